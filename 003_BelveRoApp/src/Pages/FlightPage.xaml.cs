@@ -1,0 +1,217 @@
+/*
+ * Holds the observable state of the flight page view model and the handlers that run when that
+ * state changes. Each annotated field becomes a generated property whose setter raises change
+ * notifications. The attributes also make named commands re-check whether they can run, or notify
+ * derived properties, so buttons follow the tracking, completion, unfinished, suspended and remote
+ * flags without manual calls. The generated change handlers push new values into the shown lists,
+ * clear remote state when a local flight state begins, and update presence and caching. Two cabin
+ * commands forward requests to _bossBird.
+ */
+using System.Windows;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using BelveRo.Data.Views;
+
+using BelveRo.App.Infrastructure;
+using BelveRo.App.Core.Models;
+using BelveRo.Ui.Inflight;
+
+namespace BelveRo.App.Pages;
+
+public sealed partial class FlightPageViewModel
+{
+    /// <summary>
+    /// When this drops to false, as it does when tracking starts, FillToPlanCommand re-evaluates
+    /// whether it can run.
+    /// </summary>
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(FillToPlanCommand))]
+    bool canFillToPlan;
+
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    bool hasRecentFlights;
+
+    /// <summary>
+    /// One attribute covers both variables, so ConnectionText and AircraftText each get their own
+    /// generated property.
+    /// </summary>
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    string connectionText, aircraftText;
+
+    /// <summary>
+    /// Tracking changes the enablement of four commands at once. Any new command whose guard reads
+    /// IsTracking needs its own attribute here too, or its button keeps a stale enabled state.
+    /// </summary>
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(StartTrackingCommand))]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(StopTrackingCommand))]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(ResumeFlightCommand))]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(DiscardFlightCommand))]
+    bool isTracking;
+
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(StartTrackingCommand))]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(RestoreAircraftCommand))]
+    bool canTrack;
+
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    string phaseText, outcomeText;
+
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    bool isVoided;
+
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    string warningText, sessionText;
+
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    IReadOnlyList<Stat> instruments;
+
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    FlightLogView? log;
+
+    /// <summary>
+    /// ShowsStart and ShowsComplete are derived, so changing this flag tells bindings to re-read
+    /// them, along with the two commands below.
+    /// </summary>
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowsStart))]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowsComplete))]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(CompleteFlightCommand))]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(StartTrackingCommand))]
+    bool awaitingCompletion;
+
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    FlightDebriefView? debrief;
+
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    string fuelStartText, savedText;
+
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    string checkrideText;
+
+    [CommunityToolkit.Mvvm.Input.RelayCommand]
+    async Task ToggleCabinSignAsync()
+    {
+        // The property flips before the request so the UI responds at once. The catch below flips
+        // it back if the request throws, restoring the value held before the click.
+        CabinSignOn = !CabinSignOn;
+        try
+        {
+            await _bossBird.SetCabinSignAsync(CabinSignOn).ConfigureAwait(false);
+        }
+        catch
+        {
+            CabinSignOn = !CabinSignOn;
+        }
+    }
+
+    [CommunityToolkit.Mvvm.Input.RelayCommand]
+    async Task ServeDrinksAsync()
+    {
+        // There is no catch here, so a failure from this call propagates out of the command.
+        await _bossBird.ServeDrinksAsync().ConfigureAwait(false);
+    }
+
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    BelveRo.Data.Views.FlightTimes times;
+
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(StartTrackingCommand))]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(ResumeFlightCommand))]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(DiscardFlightCommand))]
+    bool hasUnfinishedFlight;
+
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    string unfinishedText;
+
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(ResumeFlightCommand))]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(DiscardFlightCommand))]
+    bool agentHoldsFlight;
+
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(RestoreAircraftCommand))]
+    bool isSuspended;
+
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    string restoreText;
+
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowsStart))]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(StartTrackingCommand))]
+    bool isRemote;
+
+    /// <summary>
+    /// Parking a remote flight feeds the same completion display and command that
+    /// AwaitingCompletion does.
+    /// </summary>
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowsComplete))]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(CompleteFlightCommand))]
+    bool remoteParked;
+
+    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(StartTrackingCommand))]
+    bool startsElsewhere;
+
+    partial void OnCabinCardChanged(BelveRo.Data.Views.InflightCardView value)
+        => CabinRowsShown.Set(value?.Rows);
+
+    partial void OnComfortCardChanged(BelveRo.Data.Views.ComfortCardView value)
+    {
+        ComfortRowsShown.Set(value?.Rows);
+        // A null card yields an empty reason list. The list is reassigned only when its items
+        // differ in value or order, so an equal list in a new card raises no change. For example,
+        // shown [A, B] and new [A, B] keeps the old instance.
+        var reasons = value?.Reasons ?? Array.Empty<string>();
+        if (!reasons.SequenceEqual(ComfortReasonsShown))
+            ComfortReasonsShown = reasons;
+    }
+
+    partial void OnIsTrackingChanged(bool value)
+    {
+        OnPropertyChanged(nameof(ShowsTabletReconnect));
+        // Starting tracking drops the loaded fuel plan and its text and disables fill-to-plan.
+        // Stopping leaves them untouched.
+        if (value)
+        {
+            _planForFuel = null;
+            PlanFuelText = "";
+            CanFillToPlan = false;
+        }
+        // Remote state is cleared whenever a local flight begins. The completion and
+        // unfinished-flight handlers below apply the same rule.
+        if (value) ClearRemote();
+        // Presence goes through OnUi on both start and stop, while the cache call receives the
+        // flag directly.
+        OnUi(() => AppPresence.SetFlightActive(value));
+        _shared.CacheWhileFlying(value);
+    }
+
+    partial void OnInstrumentsChanged(IReadOnlyList<Stat> value)
+    {
+        InstrumentsShown.Set(value);
+    }
+
+    partial void OnAwaitingCompletionChanged(bool value)
+    {
+        if (value) ClearRemote();
+    }
+
+    partial void OnCheckrideTextChanged(string value)
+        => OnPropertyChanged(nameof(ShowCheckrideBooked));
+
+    partial void OnHasUnfinishedFlightChanged(bool value)
+    {
+        if (value) ClearRemote();
+    }
+
+    partial void OnDebriefChanged(FlightDebriefView? value)
+    {
+        // These derived flags depend on the debrief, so bindings are told to re-read them.
+        OnPropertyChanged(nameof(HasComfortNow));
+        OnPropertyChanged(nameof(HasCabinNow));
+        // The read is started without being awaited. A null debrief or a null Sharing skips it.
+        value?.Sharing?.ReadAsync();
+    }
+}

@@ -1,0 +1,20 @@
+/*
+ * Holds one home-page status check: label, text, tone, mark and optional tooltip.
+ */
+using System.Windows;
+using System.Windows.Controls;
+
+using BelveRo.App.Settings;
+using BelveRo.App.ViewModels;
+using BelveRo.Sim;
+using BelveRo.Data;
+using BelveRo.Core.Physics;
+
+namespace BelveRo.App.Pages;
+
+public sealed record DeskCheck(
+    string Label,
+    string Text,
+    string Tone,
+    string Mark,
+    string ToolTip = "");

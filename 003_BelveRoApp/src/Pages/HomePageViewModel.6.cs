@@ -1,0 +1,290 @@
+/*
+ * Builds the home page's bindable state: a fleet list showing what each owned aircraft is doing, a
+ * one-line count summary, a last-thirty-days earnings card with daily bars and a monthly
+ * sparkline, and record counts. FleetNowAsync starts the fleet, activity and crew reads together,
+ * then gives each aircraft exactly one status in a fixed priority order. LastThirtyDaysAsync reads
+ * trip totals, ledger entries and counts one after another and assembles them into Last30 and
+ * Records. The remaining observable properties hold the week, cash, feed and guide cards.
+ */
+using System.Data;
+using System.Diagnostics.CodeAnalysis;
+using CommunityToolkit.Mvvm.ComponentModel;
+using BelveRo.Core.Data;
+using BelveRo.Core.Domain;
+using BelveRo.Core.Operators;
+using BelveRo.Core.Trips;
+using BelveRo.Data;
+using BelveRo.Data.Repositories;
+using BelveRo.Data.Views;
+using BelveRo.Services;
+
+namespace BelveRo.App.Pages;
+
+public sealed partial class HomePageViewModel : PageViewModel
+{
+    private async Task FleetNowAsync(DateTime now)
+    {
+        // All three reads start before any await, so they run concurrently. When _crews is null
+        // the crew read is null and the loop below is skipped.
+        Task<IReadOnlyList<FleetAircraft>> fleetRead = _fleet.FleetAsync();
+        Task<JetActivity> activityRead = _activity.AircraftActivityAsync();
+        Task<IReadOnlyList<CrewTripView>>? crewTrips = _crews?.TripsAsync();
+        Observe([fleetRead, activityRead, crewTrips]);
+        IReadOnlyList<FleetAircraft> owned = await fleetRead;
+        Dictionary<Guid, (string Region, string Captain)> withCrews = [];
+        if (crewTrips != null)
+            foreach (CrewTripView trip in await crewTrips)
+            {
+                // Takes the first leg that is neither departing nor arrived. A trip with no such
+                // leg adds nothing, and a later trip for the same aircraft overwrites an earlier
+                // one.
+                CrewLegView? leg = trip.Legs.FirstOrDefault(l => l.Phase is not (CrewLegPhase.Departing or CrewLegPhase.Arrived));
+                if (leg == null) continue;
+                // The first text reads "FROM → TO · lands HH:mmZ" only for a flying leg that has a
+                // landing time; otherwise it ends with the leg's state.
+                withCrews[trip.AircraftId] = (
+                    $"{leg.FromIcao} → {leg.ToIcao}" + (leg.LandingUtc is { } landed && leg.Phase == CrewLegPhase.Flying
+                        ? $" · lands {landed:HH:mm}Z" : " · " + leg.State),
+                    $"Capt. {trip.CaptainName}");
+            }
+        JetActivity activity = await activityRead;
+        List<FleetNowRow> rows = [];
+        int onTrip = 0, flying = 0, rentedOut = 0, onDelivery = 0;
+        // Each aircraft goes to exactly one branch, checked in order: delivery, rented out, flown
+        // by a hired crew, the owner's non-freelance active trip, then available. So an aircraft
+        // with a delivery due shows as on its way even if it is also rented out or crewed.
+        foreach (FleetAircraft row in owned)
+        {
+            Aircraft ac = row.Aircraft;
+            string type = AircraftLabels.Name(ac.Type?.JetCardName ?? "");
+            if (ac.DeliveryDueUtc is { } due)
+            {
+                onDelivery++;
+                rows.Add(new(ac.Registration, type, new("On its way", "Info"),
+                    $"To {ac.LocationIcao} · {due:ddd dd MMM HH:mm}Z",
+                    "A delivery or a hired ferry", "Info"));
+            }
+            else if (ac.RentedOutTo != null)
+            {
+                rentedOut++;
+                rows.Add(new(ac.Registration, type, new("Rented out", "Muted"),
+                    "At " + ac.LocationIcao, row.RentOut?.RentedTo is { } renter ? "Rented by " + renter : "Rented out", "Muted"));
+            }
+            else if (withCrews.TryGetValue(ac.Id, out (string Leg, string Captain) crewed))
+            {
+                flying++;
+                rows.Add(new(ac.Registration, type, new("Flying · crew", "Info"), crewed.Leg, crewed.Captain, "Info"));
+            }
+            else if (row.IsActive && _activeTrip is { IsFreelance: false } own)
+            {
+                onTrip++;
+                rows.Add(new(ac.Registration, type, new(activity.Headline, "Accent"),
+                    "At " + ac.LocationIcao,
+                    Itinerary.Route(own) + " · you fly", "Accent"));
+            }
+            else
+            {
+                rows.Add(new(ac.Registration, type, new("Available", "Good"),
+                    "At " + ac.LocationIcao, row.IsActive ? "Your active aircraft" : "Ready for a job", "Good"));
+            }
+        }
+        // Every read has been awaited before the collection is touched, so a failed read leaves
+        // the previous rows in place.
+        FleetNow.Clear();
+        foreach (FleetNowRow row in rows) FleetNow.Add(row);
+        List<string> parts = [];
+        if (onTrip > 0) parts.Add($"{onTrip} on a trip");
+        if (flying > 0) parts.Add($"{flying} flying");
+        if (rentedOut > 0) parts.Add($"{rentedOut} rented out");
+        if (onDelivery > 0) parts.Add($"{onDelivery} on its way");
+        // Available aircraft have no counter, so they are the remainder. With five aircraft, one
+        // on a trip and two rented out, the summary is "1 on a trip  ·  2 rented out  ·  2
+        // available". An empty fleet gives an empty summary.
+        int idle = rows.Count - onTrip - flying - rentedOut - onDelivery;
+        if (idle > 0) parts.Add($"{idle} available");
+        FleetSummary = string.Join("  ·  ", parts);
+    }
+
+    private async Task LastThirtyDaysAsync(IReadOnlyList<LedgerEntry> month, TripTotals settled, DateTime now)
+    {
+        const int days = 30, spanMonths = 5;
+        (DateTime from, DateTime to) = MonthBounds(now.AddMonths(-1));
+
+        // Gross figures use the bounds MonthBounds returns for the month before now, not the
+        // rolling daily window below.
+        TripTotals window = await _trips!.TotalsBetweenAsync(from, to);
+
+        DateTime today = now.Date;
+        // 2 - 30 puts windowFrom 28 days back, so the daily window covers 29 calendar days
+        // including today.
+        DateTime windowFrom = today.AddDays(2 - days);
+        // Only days with posted entries produce a value, in date order. Days without entries are
+        // left out rather than zeroed, and DailyConnected later counts just the nonzero sums.
+        var daily = month.Where(r => r.PostedAt.Date >= windowFrom && r.PostedAt.Date <= today)
+            .GroupBy(r => r.PostedAt.Date)
+            .OrderBy(g => g.Key)
+            .Select(g => g.Sum(r => r.PostedSigned))
+            .ToList();
+
+        List<decimal> spark = [];
+        // m runs from 4 down to 0, so the sparkline goes oldest first and ends with the current
+        // month. Each month is read from the ledger in turn.
+        for (int m = spanMonths - 1; m >= 0; m--)
+        {
+            DateTime start = new(now.Year, now.Month, 1);
+            (DateTime spanMonthStart, DateTime spanMonthEnd) = MonthBounds(start.AddMonths(-m));
+            IReadOnlyList<LedgerEntry> month2 = await _ledger.BetweenAsync(spanMonthStart, spanMonthEnd);
+            spark.Add(LastThirtyDaysCalc.Net(month2, spanMonthStart, spanMonthEnd));
+        }
+
+        int hours = await _ledger.AircraftHoursSinceAsync(windowFrom);
+
+        int documents = await _documents.CountAsync();
+        int clients = await _trips.CountClientsAsync();
+        int debts = await _manifests.CountDebtsAsync();
+        int debtKes = await _manifests.SumDebtsAsync(Currency.KES);
+        int debtUsd = await _manifests.SumDebtsAsync(Currency.USD);
+
+        (string KesFigure, string NetLabel, string NetKind) = LastThirtyDaysCalc.Net(settled);
+        // When the window has no USD, the gross figure may fold in ApproximateUsd and the multi
+        // flag comes from ComposeGross. Otherwise the note shows only when the window has USD and
+        // no KES.
+        bool allKes = ! window.HasUsd;
+        string grossFigure = LastThirtyDaysCalc.ComposeGross(window, allKes ? ApproximateUsd : 0m, out bool multi);
+        bool multiNote = allKes ? multi : !window.HasKes && window.HasUsd;
+        Last30 = new Last30Card(
+            HasActivity: hours > 0,
+            KindClass: hours > 0 ? "" : "kind-empty",
+            GrossFigure: grossFigure,
+            GrossShown: (DateTime s, DateTime e) =>
+                $"{(allKes ? UiTime.KesEarned : UiTime.Earned)} · {s.Day} {s:MMM} – {e.Day} {e:MMM} {s:yyyy}",
+            MultiComputed: multiNote,
+            NetFigure: KesFigure,
+            NetLabel: $"{NetLabel} · {LastThirtyDaysCalc.NetLabel(port: false)}",
+            NetPositive: NetKind == "Good",
+            NetNegative: NetKind == "Bad",
+            Daily: daily,
+            DailyConnected: daily.Count(v => v != 0),
+            DailyEmptyLabel: "No posted activity in this window — it appears as you fly",
+            ActivityLabel: LastThirtyDaysCalc.Clause([(hours, "{0} h flown"), (settled.Count, $"{UiClauses.TripsWord(settled.Count)} settled")]),
+            NoActivityLabel: "No recorded activity",
+            Sparkline: LastThirtyDaysCalc.Sparkline(spark, 88, 22),
+            SpanLabel: LastThirtyDaysCalc.SpanLabel(spark.Count, ApproximateUsd > 0));
+        Records = LastThirtyDaysCalc.Records(documents, clients, debts, debtKes, debtUsd);
+    }
+
+    private async Task<IReadOnlyList<FlownHours>> HoursSinceAsync(DateTime sinceUtc) =>
+        await _ledger!.AircraftHoursSinceAsync(sinceUtc, 2);
+
+    /// <summary>
+    /// Each [ObservableProperty] partial property gets a generated body that raises change
+    /// notifications, so setting it updates bindings.
+    /// </summary>
+    [ObservableProperty]
+    public partial bool HasWeek { get; set; }
+
+    /// <summary>
+    /// [NotNull] tells nullable analysis that reading the property gives a non-null string despite
+    /// the nullable type.
+    /// </summary>
+    [ObservableProperty]
+    [NotNull]
+    public partial string? WeekTitle { get; set; }
+
+    [ObservableProperty]
+    [NotNull]
+    public partial string? WeekRegion { get; set; }
+
+    [ObservableProperty]
+    public partial string? WeekRegionGoes { get; set; }
+
+    [ObservableProperty]
+    [NotNull]
+    public partial string? WeekEventsEmpty { get; set; }
+
+    [ObservableProperty]
+    [NotNull]
+    public partial string? WeekOperatorsEmpty { get; set; }
+
+    [ObservableProperty]
+    public partial bool HasWeekForecast { get; set; }
+
+    [ObservableProperty]
+    [NotNull]
+    public partial string? WeekForecastLabel { get; set; }
+
+    [ObservableProperty]
+    [NotNull]
+    public partial string? Cash { get; set; }
+
+    [ObservableProperty]
+    [NotNull]
+    public partial string? CashTrend { get; set; }
+
+    [ObservableProperty]
+    public partial bool CashTrendUp { get; set; }
+
+    /// <summary>
+    /// HasCashPoints is set separately and is not computed from this collection.
+    /// </summary>
+    [ObservableProperty]
+    [NotNull]
+    public partial System.Windows.Media.PointCollection? CashPoints { get; set; }
+
+    [ObservableProperty]
+    public partial bool HasCashPoints { get; set; }
+
+    [ObservableProperty]
+    [NotNull]
+    public partial string? TripsSummary { get; set; }
+
+    [ObservableProperty]
+    [NotNull]
+    public partial string? Problem { get; set; }
+
+    [ObservableProperty]
+    public partial EmptyState NextUpEmptyView { get; set; }
+
+    [ObservableProperty]
+    public partial EmptyState ActivityEmptyView { get; set; }
+
+    [ObservableProperty]
+    [NotNull]
+    public partial string? ActivityTitle { get; set; }
+
+    [ObservableProperty]
+    [NotNull]
+    public partial string? FeedTab { get; set; }
+
+    /// <summary>
+    /// Unlike the [NotNull] strings, PastFlight may be null, so bindings must allow for a missing
+    /// debrief.
+    /// </summary>
+    [ObservableProperty]
+    public partial FlightDebriefView? PastFlight { get; set; }
+
+    [ObservableProperty]
+    [NotNull]
+    public partial string? PastFlightsNote { get; set; }
+
+    [ObservableProperty]
+    [NotNull]
+    public partial string? NewsNote { get; set; }
+
+    [ObservableProperty]
+    public partial bool HasGuide { get; set; }
+
+    [ObservableProperty]
+    public partial bool GuideIsFirstDay { get; set; }
+
+    [ObservableProperty]
+    [NotNull]
+    public partial string? GuideTitle { get; set; }
+
+    [ObservableProperty]
+    [NotNull]
+    public partial string? GuideCount { get; set; }
+
+    [ObservableProperty]
+    public partial FirstDayStep GuideNext { get; set; }
+}

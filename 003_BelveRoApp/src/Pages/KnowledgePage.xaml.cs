@@ -1,0 +1,17 @@
+using System.Windows;
+using System.Windows.Controls;
+using BelveRo.Core.Airlines;
+using BelveRo.Core.Data.Geo;
+using BelveRo.App.Services;
+using BelveRo.Core.Companies;
+using BelveRo.Core.Game;
+
+namespace BelveRo.App.Pages;
+
+/// <summary>One fact card's data: the label, the value, the note, the tone, and whether it is a total.</summary>
+public sealed record Fact(
+    string Label,
+    string Value,
+    string Note = "",
+    string Tone = "",
+    bool IsTotal = false);

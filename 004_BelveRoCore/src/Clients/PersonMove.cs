@@ -1,0 +1,11 @@
+/*
+ * PersonMove values, None first, so the zero default reads None.
+ */
+namespace BelveRo.Core.Clients;
+
+public enum PersonMove
+{
+    None,
+    Founds,
+    Moves,
+}

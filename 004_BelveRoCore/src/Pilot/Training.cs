@@ -1,0 +1,15 @@
+/*
+ * Names rating standings, pattern goal states, school kinds and powerplant types used in pilot
+ * training.
+ */
+using BelveRo.Core.Reputation;
+
+namespace BelveRo.Core.Pilot;
+
+public enum RatingStanding { Held, Ready, NeedsFirst, Booked }
+
+public enum PatternGoalState { Ahead, Current, Met, Missed }
+
+public enum SchoolKind { TrainingCenter, Local }
+
+public enum Powerplant { Piston, Turboprop, Jet }

@@ -1,0 +1,8 @@
+/*
+ * Names the kinds of controller coverage, from Center down to Ground.
+ */
+using BelveRo.Core.Abstractions;
+
+namespace BelveRo.Core.Vatsim;
+
+public enum CoverageKind { Center, Approach, Tower, Ground }

@@ -1,0 +1,98 @@
+/*
+ * Loads runways and airports through one context, then builds two destination sets: regular ones
+ * from non-private database airports, and curated ones from the bundled CSV, checked against the
+ * database. Both sets are merged by ICAO into one lookup and wrapped with per-airport traits in a
+ * WorldGeo, which is also stored in _geo.
+ */
+using System.Collections.Frozen;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Options;
+using BelveRo.Core.Charters;
+using BelveRo.Core.Domain;
+using BelveRo.Core.Fuel;
+
+namespace BelveRo.Data;
+
+public sealed partial class CharterBoardService : ICharterBoardService
+{
+    public async Task<WorldGeo> LoadWorldGeoAsync(CancellationToken ct = default)
+    {
+        await using WorldDbContext db = await dbFactory.CreateDbContextAsync(ct);
+
+        var hard = surfaceRules.HardSurfaceCodes;
+        // Only hard-surface runways are grouped, so an airport with soft runways alone has no
+        // entry here and can't become a regular destination.
+        Dictionary<string, double> longestHard = await db.Runways.AsNoTracking()
+            .Where(r => hard.Contains(r.Surface))
+            .GroupBy(r => r.AirportIcao)
+            .Select(r => new { Icao = r.Key, LengthFt = r.Max(x => x.LengthFt) })
+            .ToDictionaryAsync(x => x.Icao, x => x.LengthFt, ct);
+
+        Dictionary<string, Airport> airports = await db.Airports.AsNoTracking()
+            .ToDictionaryAsync(a => a.Icao, ct);
+
+        // Missing client data gives an empty list, and region ICAOs absent from the database are
+        // dropped, so IsRemote only sees known coordinates.
+        var regionAirports = (LoadClientData()?.Regions ?? [])
+            .SelectMany(r => r.Airports).Where(airports.ContainsKey)
+            .Select(icao => { Airport a = airports[icao]; return (a.Latitude, a.Longitude); })
+            .ToList();
+
+        var allTypes = Enum.GetValues<TripType>().ToHashSet();
+        // An airport also needs at least one TripType tag, so an untagged airport is left out;
+        // regular entries get weight 1 and no country or season.
+        var regular = longestHard.Where(kv => airports.TryGetValue(kv.Key, out Airport? a)
+                && a.Role != AirportService.Private && a.Tags.Overlaps(allTypes))
+            .Select(kv => (airport: airports[kv.Key], kv.Value))
+            .Select(x => new DestinationAirport(x.airport.Icao, x.airport.Name,
+                x.airport.Latitude, x.airport.Longitude, x.Value,
+                null, 1, x.airport.Tags, null))
+            .ToList();
+
+        var curated = new List<DestinationAirport>();
+        var character = new Dictionary<string, IReadOnlySet<string>>(
+            StringComparer.OrdinalIgnoreCase);
+        // Curated rows are read only when the database has airports, since otherwise every row
+        // would be skipped with a warning.
+        if (airports.Count > 0)
+        {
+            using var reader = new StreamReader(bundleFiles.DestinationsCsv);
+            foreach (CuratedDestination d in DestinationCsv.Parse(reader))
+            {
+                if (!airports.TryGetValue(d.Icao, out Airport? a))
+                {
+                    logger.LogWarning(
+                        "Curated destination {Icao} isn't in the sim airport database; skipped", d.Icao);
+                    continue;
+                }
+                // A curated airport with no hard runway is kept with a length of 0.
+                curated.Add(new DestinationAirport(a.Icao, a.Name, a.Latitude, a.Longitude,
+                    longestHard.GetValueOrDefault(a.Icao), d.Country, d.Weight, d.TripTypes,
+                    d.SeasonMonths, true, IsRemote(a, regionAirports)));
+                // Empty trait sets aren't stored, and a repeated ICAO overwrites earlier traits.
+                if (d.Character is { Count: > 0 } traits) character[a.Icao] = traits;
+            }
+        }
+
+        // One entry per destination: curated entries override the database's entry
+        // for the same airport.
+        Dictionary<string, DestinationAirport> byIcao = regular
+            .ToDictionary(d => d.Icao);
+        // Regular keys come from a dictionary, so they're unique; a curated ICAO listed twice
+        // keeps its last entry here, while both stay in curated.
+        foreach (DestinationAirport d in curated) byIcao[d.Icao] = d;
+
+        logger.LogInformation(
+            "World market airports: {Usable} usable ({Curated} curated, {Remote} remote) of {All} in the sim database",
+            byIcao.Count, curated.Count, byIcao.Values.Count(d => d.Remote), airports.Count);
+
+        var geo = new WorldGeo(airports, curated, regular, byIcao, character);
+        // Only publish a usable world. An empty airport database (bundle not loaded yet, or a
+        // dev DB pointed at another aircraft's sim folder) would hand back an all-empty world,
+        // and every redetect would be "handled" before the real bundle lands.
+        if (airports.Count > 0) _geo = geo;
+        // The world is returned even when it wasn't cached.
+        return geo;
+    }
+}

@@ -1,0 +1,109 @@
+/*
+ * Builds the crew-planning picture for one charter job: it loads the trip and the single company
+ * row, and returns early with readable problems if either check fails. Otherwise it lists each
+ * candidate aircraft with where it sits and why it can't fly the job. It then settles on one
+ * aircraft, either the caller's or the first one with no problems. For that aircraft it lists
+ * every employed crew member as a possible captain and first officer, and it asks for day-pilot
+ * offers for the seats the type needs.
+ */
+using Microsoft.EntityFrameworkCore;
+
+using BelveRo.Core.Crew;
+using BelveRo.Core.Domain;
+using BelveRo.Core.Flight;
+using BelveRo.Core.Operations;
+using BelveRo.Core.Trips;
+using BelveRo.Core.Weather;
+
+namespace BelveRo.Data;
+
+public sealed partial class CrewFlightService : ICrewFlightService
+{
+    public async Task<CrewChoices> PlanAsync(
+        Guid tripId, Guid? aircraftId, CancellationToken ct)
+    {
+        await using SaveDbContext db = await _dbFactory.CreateDbContextAsync(ct);
+
+        Trip? trip = await db.Trips.AsNoTracking().Include(t => t.Legs).FirstOrDefaultAsync(
+            t => t.Id == tripId, ct);
+        if (trip is null)
+            return new CrewChoices(tripId, "", null, false, [], [], [], ["That job is no longer there."], null, null);
+
+        // SingleAsync throws unless exactly one company row exists.
+        Company company = await db.Companies.AsNoTracking().SingleAsync(ct);
+        string route = Itinerary.Route(trip, " → ");
+
+        if (TripProblems(trip, company) is { Count: > 0 } problems)
+            return new CrewChoices(tripId, route, null, false, [], [], [], problems, null, null);
+
+        DateOnly now = Now;
+        IReadOnlyList<Aircraft> aircraft = await CandidateAircraftAsync(db, trip, ct);
+
+        // One airport lookup for the lot of them plus the origin (D-113).
+        List<CrewChoice> aircraftChoices = [];
+        IReadOnlyDictionary<string, AirportPoint> points = await PointsAsync(
+            aircraft.Select(a => a.LocationIcao).Append(trip.OriginIcao), ct);
+
+        // A completed trip skips this check entirely; otherwise this collects aircraft ids from
+        // open legs on other trips.
+        HashSet<Guid> playerFo = trip.Status == TripStatus.Completed ? [] : (await OpenLegs(db)
+            .AsNoTracking().Where(l => l.TripId != trip.Id)
+            .Select(l => l.AircraftId).Distinct().ToListAsync(ct)).ToHashSet();
+
+        foreach (Aircraft jet in aircraft)
+        {
+            points.TryGetValue(jet.LocationIcao, out AirportPoint? here);
+            _ = points.TryGetValue(trip.OriginIcao, out AirportPoint? origin);
+
+            // The distance appears only when both airports resolve and differ, so an aircraft
+            // parked at the origin shows only "at" its ICAO code.
+            string? where = here is not null && origin is not null && jet.LocationIcao != trip.OriginIcao
+                ? $"at {jet.LocationIcao}, {Nm(here, origin):N0} nm from {trip.OriginIcao}"
+                : $"at {jet.LocationIcao}";
+
+            // This copies into a mutable list so the busy-elsewhere reason can be appended.
+            List<string> reasons = [.. await AircraftProblemsAsync(db, trip, jet, now, ct)];
+            if (playerFo.Contains(jet.Id))
+                reasons.Add("With a crew on another trip.");
+
+            aircraftChoices.Add(new CrewChoice(jet.Id, $"{jet.Registration} · {jet.Type?.DisplayName}", where, reasons));
+        }
+
+        // A caller-supplied id wins even when its choice has reasons; otherwise the first choice
+        // whose Ok is true is used.
+        Guid? chosen = aircraftId is not null
+            ? aircraftId
+            : aircraftChoices.FirstOrDefault(r => r.Ok)?.Id;
+
+        Aircraft? jet2 = aircraft.FirstOrDefault(a => a.Id == chosen);
+
+        // An unknown id or a missing type returns the aircraft list with empty crew lists and no
+        // problems.
+        if (jet2?.Type is not AircraftType type)
+            return new CrewChoices(tripId, route, null, false, aircraftChoices, [], [], [], null, null);
+
+        List<CrewMember> crew = await db.Crew.AsNoTracking()
+            .Where(c => c.Status == CrewStatus.Employed).ToListAsync(ct);
+        // Both crew lists share this oldest-hire-first order.
+        List<CrewMember> everyone = crew.OrderBy(c => c.HiredUtc).ToList();
+        List<AircraftType> types = await db.AircraftTypes.AsNoTracking().ToListAsync(ct);
+
+        HashSet<Guid> playerFo2 = await TripService.WithPlayerAsync(db, ct, trip.Id);
+
+        IReadOnlyDictionary<string, AirportPoint> homes = await PointsAsync(
+            everyone.Select(c => c.LocationIcao).Append(jet2.LocationIcao), ct);
+
+        string? whole = await _dayPilots.DayPilotOfferAsync(
+            db, trip, company.Id, type, CrewRole.InCommand, jet2.Id, now, ct);
+        // A first-officer offer is requested only when the type needs one; otherwise it stays
+        // null.
+        string? house = CrewRules.NeedsFirstOfficer(type)
+            ? await _dayPilots.DayPilotOfferAsync(db, trip, company.Id, type, CrewRole.FirstOfficer, jet2.Id, now, ct)
+            : null;
+
+        return new CrewChoices(tripId, route, jet2.Id, CrewRules.NeedsFirstOfficer(type), aircraftChoices,
+            everyone.Select(c => CaptainChoice(c, types, jet2, trip, homes, now, playerFo2)).ToList(),
+            everyone.Select(c => FirstOfficerChoice(c, types, jet2, trip, homes, now, playerFo2)).ToList(), [],
+            whole, house);
+    }
+}

@@ -1,0 +1,131 @@
+/*
+ * Hires a temporary pilot, either for the trip in hand or for a chosen aircraft, which may be tied
+ * to a handed-over job. Each refusal returns (false, reason) before SaveChangesAsync runs. The
+ * steps are: check the context, resolve the aircraft and its type, reject the hire if a pilot is
+ * already aboard or free, and check cash. Only then does it book the pilot, save, log the hire and
+ * report when the contract ends.
+ */
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using BelveRo.Core.Contracts;
+using BelveRo.Core.Contracts.Destinations;
+using BelveRo.Core.Contracts.Load;
+using BelveRo.Core.Contracts.Traffic;
+using BelveRo.Core.Crew;
+using BelveRo.Core.Domain;
+using BelveRo.Core.Economy;
+using BelveRo.Core.Events;
+using BelveRo.Core.Geo;
+using BelveRo.Core.Operations;
+using BelveRo.Core.Personnel;
+using BelveRo.Core.Pilot;
+using BelveRo.Core.Reputation;
+using BelveRo.Core.Sim;
+using BelveRo.Core.Time;
+using BelveRo.Core.Trips;
+using BelveRo.Core.Trips.Brief;
+using BelveRo.Core.World;
+using BelveRo.Data.Catalog;
+using BelveRo.Data.Traffic;
+using AircraftDomain = BelveRo.Core.Domain.Aircraft;
+using Random = System.Random;
+
+namespace BelveRo.Data;
+
+public sealed partial class CrewService : ICrewService
+{
+    /// <summary>
+    /// Handover is true only when a pilot was hired. Outcome is always a message for the player.
+    /// </summary>
+    async Task<(bool Handover, string Outcome)> ICrewService.HireAsDayPilotAsync(CancellationToken ct, Guid? aircraftId, bool asCaptain, Guid? tripId)
+    {
+        await EnsureNamesAsync(ct);
+        // The scope from _game.EnterAsync is held until the method returns, so every check and the
+        // save below run inside it.
+        using var _ = await _game.EnterAsync(ct);
+        await using SaveDbContext db = await _saveFactory.CreateDbContextAsync(ct);
+        bool onAircraft = aircraftId != null;
+        if (asCaptain && !onAircraft)
+            return (false, "A day captain is hired for a crew's aircraft: choose it in the hand-over card first.");
+        Trip? trip = null;
+        TripLeg? leg = null;
+        // With no aircraft given, the hire is for the trip in hand. Any non-null text from
+        // LegAfterTheDay becomes the refusal.
+        if (!onAircraft)
+        {
+            (trip, leg) = await TripInHandAsync(db, ct);
+            if (trip == null || leg == null)
+                return (false, "No trip in hand to hire a day pilot for.");
+            if (LegProgress.HasLeft(leg))
+                return (false, "The leg has left: its crew is aboard.");
+            string? wasteland = LegAfterTheDay(trip, leg, Now);
+            if (wasteland != null)
+                return (false, wasteland);
+        }
+        else if (tripId is { } handed)
+        {
+            // The handed job is read without tracking. DayPilotRefusalAsync decides the refusal,
+            // and its non-null text is returned as is. With an aircraft but no tripId, no job
+            // checks run.
+            var job = await db.Trips
+                .Include(t => t.Legs)
+                .AsNoTracking()
+                .FirstOrDefaultAsync(t => t.Id == handed, ct);
+            if (job is null)
+                return (false, "That job is no longer there.");
+            // SingleAsync expects exactly one company row.
+            var company = await db.Companies.AsNoTracking().SingleAsync(ct);
+            string? beat = await DayPilotRefusalAsync(db, job, company.Id, aircraftId.Value, Now, ct);
+            if (beat != null)
+                return (false, beat);
+        }
+        // In the no-aircraft branch, trip is non-null here because that branch returned when it
+        // was missing.
+        var acft = aircraftId != null
+            ? await db.Aircraft.Include(a => a.Type).FirstOrDefaultAsync(a => a.Id == aircraftId.Value, ct)
+            : await AircraftOfAsync(db, trip!, ct);
+        AircraftType? at = acft?.Type;
+        if (at is null) return (false, "No aircraft to crew.");
+        // A captain seat is always allowed; a first officer only when CrewRules says the type
+        // needs one.
+        if (!asCaptain && !CrewRules.NeedsFirstOfficer(at))
+            return (false, $"The {at.DisplayName} is single-pilot: no first officer needed.");
+        var info = _types.InfoFor(at.JetCardName);
+        // 'here': the base the leg leaves from, else where the jet is.
+        string here = leg?.FromIcao ?? acft!.LocationIcao;
+        // Only the trip in hand reaches these checks, so aircraft hires skip them.
+        if (trip != null)
+        {
+            var seated = await SeatedAsync(db, trip, here, info, ct);
+            if (seated != null)
+                return (false, $"{seated.Name} is aboard already.");
+            var free = await FreeAtAsync(db, here, info, trip, ct);
+            if (free != null)
+                return (false, $"{free.Name}, a rated pilot, is free at {here}: seat them.");
+        }
+        var seat = asCaptain ? CrewRole.Captain : CrewRole.FirstOfficer;
+        decimal pay = DayPilotPay(at, seat);
+        decimal cash = await LedgerQueries.CashAsync(db, ct);
+        // Cash equal to the pay is enough.
+        if (cash < pay)
+            return (false, $"A day pilot costs {Usd.Text(pay)}: more than the company's cash.");
+        // The booking links the trip in hand, else the handed tripId, else no trip.
+        var day = await HireDayPilotAsync(db, acft!, at, info, here, seat, pay, trip?.Id ?? tripId, ct);
+        // This is saved together with the new pilot by the next line.
+        if (!asCaptain && trip != null) trip.CopilotId = day.Id;
+        await db.SaveChangesAsync(ct);
+        _log.LogInformation(
+            "Quick hire: {Name} for the {Type} at {Icao}, {Pay} for the day",
+            day.Name, at.JetCardName, here, pay);
+        // The ! asserts that a pilot just hired always has a contract end.
+        var until = CrewRules.QuickHireEndsUtc(day, _off)!.Value;
+        // A hire for the trip in hand is always a first officer.
+        var seatWord = !onAircraft ? "your first officer" : asCaptain ? "day captain" : "day first officer";
+        return (true,
+            string.Create(CultureInfo.InvariantCulture,
+                $"{day.Name}, {seatWord}, at {here} until {until:ddd HH:mm}Z ({Usd.Text(pay)})."));
+    }
+}

@@ -1,0 +1,4 @@
+namespace BelveRo.Data;
+
+/// <summary>One labelled figure for the developer view.</summary>
+public sealed record DeveloperFigure(string Label, string Value);

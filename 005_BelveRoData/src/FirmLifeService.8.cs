@@ -1,0 +1,103 @@
+/*
+ * Runs one region's firm month inside a single database context, and returns null when the region
+ * is missing or no month is due. On the first run it recounts the countable firms' people, sets
+ * the calendar and saves, without running any month. On later runs it takes each due month in
+ * turn, groups the countable firms by market tag and applies each market's events. It then removes
+ * orphans, advances the calendar, posts news and saves once. Messages go out after that save, and
+ * a summary is logged and returned.
+ */
+using System.Diagnostics;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using BelveRo.Core.Clients;
+using BelveRo.Core.Domain;
+
+namespace BelveRo.Data;
+
+/// <summary>
+/// The firms' living month, run by the simulation tick alongside the buildings' month.
+///
+/// A market region that does not carry the firms is left alone, its calendar not
+/// advanced, until its firms appear. On the first run the firms' people are recounted
+/// and the calendar is started, with no month run.
+/// </summary>
+public sealed partial class FirmLifeService
+{
+    public async Task<FirmMonthRun?> RunAsync(string regionId, DateTime now, CancellationToken ct)
+    {
+        var clock = Stopwatch.StartNew();
+        await using var db = await _dbf.CreateDbContextAsync(ct);
+
+        var region = await db.MarketRegions.SingleOrDefaultAsync(r => r.RegionId == regionId, ct);
+        if (region is null) return null;                      // the firms have not been declared in this market
+
+        var months = MonthsDue(regionId, region.FirmsMonthUtc, now, _openDays);
+        // If the calendar's month start already reaches the last due month, a repeated tick
+        // returns null and changes nothing.
+        if (months.Count == 0 || (region.FirmsMonthUtc is { } first && ClientLifeEvents.MonthStart(first) >= months[^1]))
+            return null;               // no firm month is due
+
+        var firms = await db.Firms.Where(f => f.RegionId == regionId).ToListAsync(ct);
+        var countable = firms.Where(Countable).ToList();
+
+        if (region.FirmsMonthUtc is null)
+        {
+            // The first run only recounts the firms' people and starts the calendar.
+            await FirmPeople.RecountAsync(db, countable, ct);
+            // The calendar starts at the last due month, so those months are skipped and only
+            // later months will run.
+            region.FirmsMonthUtc = months[^1];
+            await db.SaveChangesAsync(ct);
+            return null;
+        }
+
+        var seed = await _seeder.SeedAsync(ct);
+        var opened = await OpenAccountsAsync(db, countable.Select(f => f.FirmId).ToList(), ct);
+        var run = new RegionRun(db, regionId, firms, countable, seed, now);
+
+        foreach (var start in months)
+        {
+            // This set is rebuilt from the firms' current values at the start of each due month,
+            // so it reflects any change made earlier in the run.
+            var buyersOf = countable.Where(f => f.Buyer && f.RequestMonthUtc is not null)
+                                    .Select(f => f.FirmId)
+                                    .ToHashSet();   // whose standing order is in
+            // Ordinal ordering of the market keys gives the same processing order, and so the same
+            // event order, on every run.
+            foreach (var market in countable.GroupBy(f => StoresRunner.LifeTagFor(f.RegionId))
+                                            .OrderBy(g => g.Key, StringComparer.Ordinal))
+            {
+                var resident = market.Select(f => Resident(f, buyersOf, opened)).ToList();
+                var firm = new FirmMarket(regionId, market.Key, resident, start);
+                var events = FirmLife.Month(firm, _openDays, seed);
+                // Every firm named by this market's events is added to Folding before any of them
+                // is applied.
+                foreach (var e in events.Where(e => e.Firm != Guid.Empty))
+                    run.Folding.Add(e.Firm);
+
+                foreach (var e in events)
+                    await ApplyAsync(run, e, firms.First(f => f.FirmId == e.Firm), start, market.Key, ct);
+            }
+        }
+
+        var removed = await RemoveOrphansAsync(db, firms, now, ct);
+        region.FirmsMonthUtc = months[^1];
+        // This count must come before the closing save, while the tracked firms still carry the
+        // Modified state.
+        var changed = db.ChangeTracker.Entries<Firm>().Count(e => e.State == EntityState.Modified);
+        await PostNewsAsync(db, run.News, now, ct);
+        await db.SaveChangesAsync(ct);
+
+        // What each firm spoke today is delivered exactly once, after the closing save.
+        foreach (var (firmId, message) in run.News.Toasts)
+            _bus?.Add(firmId, message, now);
+
+        // Months is the number of due months and Firms is the number of countable firms, not all
+        // the firms loaded.
+        var result = new FirmMonthRun(regionId, months.Count, countable.Count, changed, removed, clock.Elapsed);
+        _log.LogInformation(
+            "The firms' month for {Region}: {Months} month(s), {Firms} firms, {Changed} changed, {Removed} removed, in {Ms} ms",
+            regionId, result.Months, result.Firms, result.Changed, result.Removed, (int)clock.Elapsed.TotalMilliseconds);
+        return result;
+    }
+}

@@ -1,0 +1,366 @@
+/*
+ * Settles the ends of aircraft rentals and gates renting from other players. When an NPC day ends,
+ * RentOutDaysAsync stocks a renter's copy of each plane and records an AircraftRental for it, and
+ * NpcDayEnded books that day's hours and wear onto the owner's plane. When a player rental ends,
+ * RentFromPlayerAsync moves the fee between the two companies and prices the damage, and HandBack
+ * charges the renter for fuel, damage and squawks and credits the owner. WriteBack and
+ * BackToOwnerAsync carry the copy's numbers back onto the owned plane, and ClearRentedOut always
+ * runs last so the plane no longer reads as lent.
+ */
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using BelveRo.Core.Domain;
+using BelveRo.Core.Economy;
+using BelveRo.Core.Fleet;
+using BelveRo.Core.Maintenance;
+
+namespace BelveRo.Data;
+
+public sealed partial class FleetService : IFleetService
+{
+    // The flag on the company opens it for good; otherwise it opens after enough delivered trips.
+    private async Task<bool> MayRentFromPlayersAsync(SaveDbContext db, Guid companyId, CancellationToken ct)
+    {
+        // A zero or negative trip threshold means the gate is off, so the database is not read.
+        if (_opts.RentFromPlayersAfterTrips <= 0) return true;
+        if ((await db.Companies.AsNoTracking().FirstAsync(c => c.Id == companyId, ct))
+            .CanRentOtherPlayersAircraft)
+            return true;
+        // This counts legs, not trips, so one completed three-leg trip adds three towards the
+        // threshold.
+        return await db.TripLegs.IgnoreQueryFilters().AsNoTracking()
+            .CountAsync(l => l.Trip.CompanyId == companyId && l.Trip.Status == TripStatus.Completed
+                && !l.Trip.IsFreelance, ct) >= _opts.RentFromPlayersAfterTrips;
+    }
+
+    /// <summary>
+    /// Uses the singular wording when the threshold is exactly one.
+    /// </summary>
+    private string RentFromPlayersClosed() => _opts.RentFromPlayersAfterTrips == 1
+        ? "Renting other players' aircraft opens after your first delivered trip."
+        : $"Renting other players' aircraft opens after {_opts.RentFromPlayersAfterTrips} delivered trips.";
+
+    // What of the cabin goes with the plane, as the tail cabin has it.
+    private static List<string> CabinGoingWith(Aircraft a, List<AircraftOption> fitted, Core.Cabin.CabinOptions o)
+    {
+        // The tail cabin decides what actually travels with the plane, and the fitted list is only
+        // a fallback for Wi-Fi.
+        var tail = Core.Cabin.CabinRules.Tail(a, fitted, o);
+        var going = new List<string>();
+        // A Wi-Fi item that is fitted but missing from the tail cabin is still listed, marked with
+        // its plan paused.
+        if (tail.Wifi is { } w) going.Add(Core.Cabin.CabinRules.Name(w));
+        else if (fitted.FirstOrDefault(x => Core.Cabin.CabinRules.IsWifi(x.Item)) is { } wifi)
+            going.Add(Core.Cabin.CabinRules.Name(wifi.Item) + ", its plan paused: no Wi-Fi");
+        if (tail.Galley) going.Add(Core.Cabin.CabinRules.Name(Core.Cabin.CabinItem.Galley));
+        // Seats are listed only on an executive layout that has a seat count.
+        if (a.ExecutiveLayout && tail.Seats is { } n)
+            going.Add($"{Core.Cabin.CabinRules.Name(Core.Cabin.CabinItem.Seats)}: {n} seats");
+        return going;
+    }
+
+    private static async Task<HashSet<Guid>> BusyAircraftAsync(SaveDbContext db, List<Guid> ids, CancellationToken ct)
+    {
+        // Removing the named "Company" filter lets these queries see planes of every company, not
+        // just the current one.
+        var rented = await db.AircraftRentals.IgnoreQueryFilters(["Company"])
+            .Where(r => r.OwnerAircraftId != null && ids.Contains(r.OwnerAircraftId.Value)
+                && r.EndedUtc == null)
+            .Select(r => r.OwnerAircraftId!.Value).ToListAsync(ct);
+        // Legs are joined to completed, non-freelance trips, so a plane flown on such a trip
+        // counts as busy.
+        var onTrips = await db.TripLegs.IgnoreQueryFilters(["Company"])
+            .Where(l => l.AircraftId != null && ids.Contains(l.AircraftId.Value))
+            .Join(db.Trips.IgnoreQueryFilters(["Company"]).Where(t => t.Status == TripStatus.Completed
+                    && !t.IsFreelance),
+                l => l.TripId, t => t.Id, (l, _) => l.AircraftId!.Value).ToListAsync(ct);
+        // Freelance jobs hold the plane they booked.
+        var freelance = await db.Trips.IgnoreQueryFilters(["Company"])
+            .Where(t => t.Status == TripStatus.Booked && t.BookedAircraftId != null
+                && ids.Contains(t.BookedAircraftId.Value))
+            .Select(t => t.BookedAircraftId!.Value).ToListAsync(ct);
+        // The set removes duplicates, so a plane found by two of the three queries appears once.
+        var busy = new HashSet<Guid>();
+        foreach (var id in rented) busy.Add(id);
+        foreach (var id in onTrips) busy.Add(id);
+        foreach (var id in freelance) busy.Add(id);
+        return busy;
+    }
+
+    // Open squawks on the given planes, read-only.
+    private static Task<List<Squawk>> OpenSquawksAsync(SaveDbContext db, List<Guid> ids,
+        CancellationToken ct) => db.Squawks.IgnoreQueryFilters(["Company"]).AsNoTracking()
+        .Where(s => ids.Contains(s.AircraftId) && s.FixedUtc == null).ToListAsync(ct);
+
+    private async Task RentFromPlayerAsync(SaveDbContext db, Company company, RentalOffer offer,
+        Aircraft aircraft, AircraftRental rental, DateTime now, CancellationToken ct)
+    {
+        // The turn's take when monthly, else the credit cut, falling back to a day's rent.
+        var charge = AircraftMarketService.TurnCharge(offer)
+            ?? AircraftMarketService.CreditCut(offer)
+            ?? Math.Round(offer.RentPerDayUsd, 2, MidpointRounding.AwayFromZero);
+        // The charge comes off the calling company and is rounded to cents, away from zero.
+        company.Credits = Math.Round(company.Credits - charge, 2, MidpointRounding.AwayFromZero);
+        {
+            // The aircraft's own company receives the charge and is marked able to rent other
+            // players' aircraft; if that company row is missing, nothing is credited.
+            if (await db.Companies.FirstOrDefaultAsync(c => c.Id == aircraft.CompanyId, ct) is { } renter)
+            {
+                renter.Credits = Math.Round(renter.Credits + charge, 2, MidpointRounding.AwayFromZero);
+                renter.CanRentOtherPlayersAircraft = true;
+                _jets?.Add(renter.Id,
+                    $"You flew {Core.Domain.Reg.Format(aircraft.Registration, renter.CallSignPrefix)} on your own wing", now);
+            }
+            _jets?.Add(aircraft.CompanyId,
+                $"{company.Name} rented {aircraft.Registration} for {(offer.Monthly ? "a turn" : "a day")}: {Core.Economy.Usd.Text(charge)}", now);
+        }
+        // A monthly turn counts half a planning cycle of days for the damage.
+        var turns = offer.Monthly ? PlanningService.CycleDays / 2d : 1d;
+        rental.Paid += charge;
+        rental.DamagePoints = RentOutRules.DamagePoints(offer.RentPerDayUsd * turns, aircraft.ConditionPercent,
+            _opts.ConditionPerHour);
+        // The plane is valued at its condition raised by the damage points, capped at 100, before
+        // the damage charge is priced.
+        rental.DamageCost = RentOutRules.DamageCharge(
+            ValueOf(aircraft.Type!, aircraft.YearBuilt, aircraft.AirframeHours,
+                Math.Min(100, aircraft.ConditionPercent + rental.DamagePoints), offer.PoolUntilUtc),
+            rental.DamagePoints, _opts);
+        aircraft.ConditionPercent = Math.Min(100, aircraft.ConditionPercent + rental.DamagePoints);
+        // This runs last, after every value above has read the rent-out fields it needs.
+        ClearRentedOut(aircraft);
+    }
+
+    // The owner's plane takes back what the renter's copy did to it. Fuel short of what it left with, damage
+    // beyond normal use and squawks raised on the lease are charged to the renter and credited to the owner.
+    private void HandBack(SaveDbContext db, Company renter, AircraftRental rental, Aircraft copy,
+        Aircraft owned, List<Squawk> defects, List<Squawk> repaired, DateTime when,
+        (decimal Fee, double Leg, double Hours)? ferry, decimal cover)
+    {
+        var owner = owned.CompanyId;
+        // Hours flown come from the copy's airframe minus the owner's, rounded to 0.1 and never
+        // negative; for example, 1234.56 minus 1230.0 gives 4.6.
+        var hours = Math.Max(0d, Math.Round(copy.AirframeHours - owned.AirframeHours, 1));
+        decimal from = 0m;
+        // The charge needs both fuel levels known and at least one gallon missing; for example,
+        // 100 out and 57.4 back rounds to 43 gallons, priced and rounded to whole dollars.
+        if (owned.FuelOnBoardGal is { } got && copy.FuelOnBoardGal is { } back && got - back >= 1)
+        {
+            var litres = Math.Round(got - back);
+            var refund = Math.Round((decimal)litres * _econ.Fuel.PricePerUsGallon,
+                0, MidpointRounding.AwayFromZero);
+            // Charge bills the renter, and the amount Pay returns is added to what the owner earns
+            // on this rental.
+            if (refund > 0m) { Charge(refund, string.Create(Inv, $"Fuel not put back: {owned.Registration}, {litres:N0} gal")); from += Pay(refund, string.Create(Inv, $"Fuel not put back by {renter.Name}: {owned.Registration}, {litres:N0} gal")); }
+        }
+        // Damage is billed only when the rental recorded damage points and the plane has a type to
+        // value it by.
+        if (rental.DamagePoints > 0d && owned.Type is { } type)
+        {
+            var charge = RentOutRules.DamageCharge(ValueOf(type, owned.YearBuilt, copy.AirframeHours,
+                Math.Min(100, copy.ConditionPercent + rental.DamagePoints)), rental.DamagePoints, _opts);
+            if (charge > 0m) { Charge(charge, string.Create(Inv, $"Damage to {owned.Registration}: {rental.DamagePoints:0.##} condition points beyond normal use")); from += Pay(charge, string.Create(Inv, $"Damage paid by {renter.Name}: {owned.Registration}, {rental.DamagePoints:0.##} condition points")); }
+        }
+        if (_maintenance?.Squawks is { Enabled: true } && owned.Type is { } kind)
+        {
+            // With no cost card for the type the rate is zero, so each squawk is costed at a zero
+            // rate.
+            var rate = _econ.CostsFor(kind.JetCardName)?.NonFuelVariableCostPerBlockHour ?? 0m;
+            // Squawks raised on the lease are the renter's to pay, and the owner's to fix.
+            var caused = defects.Where(s => s.RaisedUtc >= rental.StartedUtc).ToList();
+            // Only squawks raised at or after the rental start count against the renter.
+            var owed = caused.Sum(s => s.RepairCost(rate));
+            if (owed > 0m)
+            {
+                Charge(owed, string.Create(Inv, $"Squawks your flying caused on {owned.Registration} ({caused.Count}), for its owner to fix"));
+                from += Pay(owed, string.Create(Inv, $"Squawks paid by {renter.Name}: {owned.Registration} ({caused.Count})"));
+            }
+            // Older wear the renter fixed is paid back by the owner.
+            var fixedCost = repaired.Where(s => s.RaisedUtc < rental.StartedUtc).Sum(s => s.RepairPaidUsd ?? 0m);
+            if (fixedCost > 0m)
+            {
+                // The negative charge credits the renter, and the negative Pay takes the same sum
+                // off the owner's earnings.
+                Charge(-fixedCost, string.Create(Inv, $"Wear squawks fixed on {owned.Registration}, paid back by its owner"));
+                from += Pay(-fixedCost, string.Create(Inv, $"Wear squawks {renter.Name} fixed on {owned.Registration}"));
+            }
+        }
+        // The renter's defects move to the owner's plane; those raised on the lease lose their flight log.
+        foreach (var s in defects) { s.CompanyId = owner; s.AircraftId = owned.Id;
+            if (s.RaisedUtc >= rental.StartedUtc) s.FlightLogId = null; }
+        // A ferried plane goes home; otherwise it stays where the renter left it.
+        WriteBack(owned, copy, ferry == null ? copy.LocationIcao : rental.HomeIcao, when);
+        if (ferry is (_, var leg, var h))
+        {
+            var arrived = when.AddHours(leg);
+            // Drops the sub-second part, so 10:00:05.7 becomes 10:00:05.
+            arrived = arrived.AddTicks(-(arrived.Ticks % TimeSpan.TicksPerSecond));
+            // The ferry leg's hours go on the airframe after WriteBack has taken the larger hour
+            // count, and a leg with any hours adds one cycle.
+            owned.AirframeHours = Math.Round(owned.AirframeHours + h, 1);
+            if (h > 0) owned.Cycles++;
+            owned.DeliveryDueUtc = arrived;
+            owned.WearCheckedUtc = arrived;
+            // Fuel after the ferry is unknown, so it is cleared rather than left at the copy's
+            // level.
+            owned.FuelOnBoardGal = null;
+        }
+        // The rental's paid total and the plane's lifetime rental earnings both grow by the
+        // handback total, refunds included.
+        rental.Paid = rental.Paid + from;
+        owned.RentalEarned = owned.RentalEarned + from;
+        ClearRentedOut(owned);
+
+        var damage = rental.DamagePoints > 0
+            ? string.Create(Inv, $"; {rental.DamagePoints:0.##} condition points of damage paid for") : "";
+        // Without a news sink the settlement still stands, and only the message is skipped.
+        if (_jets is null) return;
+        _jets.Add(owner, string.Create(Inv,
+            $"{owned.Registration} is back from {renter.Name}{(ferry == null ? " at " + owned.LocationIcao : ", on its way to " + owned.LocationIcao)}: {hours:0.0} h flown, {Core.Economy.Usd.Text(rental.Paid)} earned{damage}."),
+            when);
+    }
+
+    // What the plane carries forward: the numbers, and where it is now.
+    private static void WriteBack(Aircraft owned, Aircraft copy, string at, DateTime when)
+    {
+        owned.FlightsSinceClean = copy.FlightsSinceClean;
+        // Hours and cycles only ever move forward, while condition and flights since cleaning take
+        // the copy's values as they are.
+        owned.AirframeHours = Math.Max(owned.AirframeHours, copy.AirframeHours);
+        owned.Cycles = Math.Max(owned.Cycles, copy.Cycles);
+        owned.ConditionPercent = copy.ConditionPercent;
+        owned.LocationIcao = at;
+        // If the copy reports no fuel, the owner's last known fuel is kept.
+        owned.FuelOnBoardGal = copy.FuelOnBoardGal ?? owned.FuelOnBoardGal;
+        owned.WearCheckedUtc = when;
+    }
+
+    private static void ClearRentedOut(Aircraft owned)
+    { owned.RentedOutTo = null; owned.RentedOutSinceUtc = null; owned.RentedOutUntilUtc = null; owned.RentedOutHours = 0; }
+
+    // A day of NPC use: its hours and the cycles they bring go on the airframe, and the wear comes off its condition.
+    private void NpcDayEnded(Company company, Aircraft a, DateTime now)
+    {
+        // The hours and the renter's name are read here, before ClearRentedOut wipes them at the
+        // end.
+        var hours = a.RentedOutHours;
+        var cycles = RentOutRules.NpcCycles(hours, _opts);
+        // Airframe hours are rounded to two places, and condition is rounded to three places with
+        // a floor of zero.
+        a.AirframeHours = Math.Round(a.AirframeHours + hours, 2);
+        a.Cycles += cycles;
+        a.ConditionPercent = Math.Max(0, Math.Round(a.ConditionPercent - RentOutRules.NpcWear(hours, cycles, _opts), 3));
+        _jets?.Add(company.Id, string.Create(Inv,
+            $"{a.Registration} is back from {a.RentedOutTo} at {a.LocationIcao}: {hours:0.0} h flown."), now);
+        _log.LogInformation("{Registration} is back from {Renter}: {Hours:0.0} h, {Cycles} cycles",
+            a.Registration, a.RentedOutTo, hours, cycles);
+        ClearRentedOut(a);
+        a.WearCheckedUtc = now;
+    }
+
+    // Puts the owner's plane where the renter left it, with the copy's numbers.
+    private static async Task<string?> BackToOwnerAsync(SaveDbContext db, AircraftRental r, Aircraft copy, CancellationToken ct)
+    {
+        var owner = r.OwnerAircraftId!.Value;
+        // If the copy sits at the home field, nothing is written and no message is returned.
+        if (r.HomeIcao == copy.LocationIcao)
+            return null;
+        // The home field counts only if it exists as an airport row.
+        bool home = await db.Airports.AsNoTracking().AnyAsync(a => a.Icao == r.HomeIcao, ct);
+        var back = home ? PlanningService.Arrival(copy.AirframeHours, r.RentedUntilHours).At : r.RentedUntilUtc;
+        // When home is not an airport, the caller gets a message back and the owned plane is left
+        // untouched.
+        if (!home)
+            return $"Delivered to {copy.LocationIcao} market, back from its rental "
+                 + $"(home field {r.HomeIcao} is not a business airport)";
+        // ExecuteUpdateAsync writes straight to the database and skips the change tracker, so an
+        // Aircraft already loaded in this context keeps its old values.
+        await db.Aircraft
+            .Where(a => a.Id == owner)
+            .ExecuteUpdateAsync(s => s
+                .SetProperty(a => a.LocationIcao, copy.LocationIcao)
+                .SetProperty(a => a.FlightsSinceClean, copy.FlightsSinceClean)
+                .SetProperty(a => a.ConditionPercent, copy.ConditionPercent)
+                .SetProperty(a => a.FuelOnBoardGal,
+                    a => copy.FuelOnBoardGal ?? a.FuelOnBoardGal)
+                .SetProperty(a => a.AirframeHours,
+                    a => Math.Max(a.AirframeHours, copy.AirframeHours))
+                .SetProperty(a => a.Cycles,
+                    a => Math.Max(a.Cycles, copy.Cycles))
+                .SetProperty(a => a.DeliveryDueUtc, back)
+                .SetProperty(a => a.WearCheckedUtc, back),
+            ct);
+        return null;
+    }
+
+    // Each plane is saved on its own, so a failure costs one plane, not all of them.
+    private async Task RentOutDaysAsync(SaveDbContext db, List<Aircraft> fleet,
+        Dictionary<string, Core.Domain.Airport> airports, DateTime now, CancellationToken ct)
+    {
+        // Cancellation is checked between planes, so a plane whose save has started finishes
+        // first.
+        foreach (var d in fleet)
+        {
+            ct.ThrowIfCancellationRequested();
+            try
+            {
+                // A rental already recorded for this owner plane and start time means the day was
+                // settled elsewhere.
+                var taken = await db.AircraftRentals.IgnoreQueryFilters().AnyAsync(
+                    r => r.OwnerAircraftId == d.Id && r.StartedUtc == d.RentedOutSinceUtc, ct);
+                if (taken)
+                    continue;                // lost the race to another turn-processing request
+                var company = await db.Companies.FirstAsync(c => c.Id == d.CompanyId, ct);
+                // Building this rental calls StockNewAsync, which creates the renter's copy at the
+                // plane's location.
+                var rental = new AircraftRental
+                {
+                    CompanyId = d.CompanyId,
+                    AircraftId = await new AircraftService(db).StockNewAsync(
+                        d.RentedOutTo!, d.LocationIcao, d.TypeId!.Value, d.CabinPlan, landleaseSource: false, ct),
+                    OwnerAircraftId = d.Id,
+                    RentedOutTo = d.RentedOutTo!,
+                    OwnerRegistration = d.Registration,
+                    TypeName = d.Type is { } ty
+                        ? Core.Domain.Reg.TypeBrand(ty.ModelName) + "-021" : d.Registration,
+                    DaysElapsed = d.RentedOutHours / BelveRo.Core.Planning.Schedule.FlightHoursPerDay,
+                    StartedUtc = d.RentedOutSinceUtc!.Value,
+                    RentedUntilUtc = d.RentedUntilUtc ?? PlanningService.Arrival(
+                        d.RentedOutSinceUtc!.Value, d.RentedOutUntilUtc),
+                };
+                // Only when NpcLeasing.Offers accepts the renter at this location is the rental
+                // paid and added.
+                if (NpcLeasing.Offers(d.RentedOutTo!, d.LocationIcao, d.RentedOutSinceUtc!.Value,
+                    d.IsAmphibian, airports))
+                {
+                    // The payment is priced from the plane's daily rent, amphibian flag, condition
+                    // and rent-out start.
+                    rental.Paid = NpcRental(d.RentPerDayUsd, d.IsAmphibian, d.ConditionPercent,
+                        d.RentedOutSinceUtc!.Value, _opts.ConditionPerHour);
+                    NpcDayEnded(company, d, now);     // the use off it, and the log
+                }
+                else
+                {
+                    _log.LogInformation("{Registration} to {Renter}: {At} is not a facility of either of theirs",
+                        d.Registration, d.RentedOutTo, d.LocationIcao);
+                    // The day's use still comes off the plane, but no rental is added and this
+                    // branch saves nothing itself.
+                    NpcDayEnded(company, d, now);     // the use off it, and the log; no rental, no cash
+                    continue;
+                }
+                // The rental and the changes to the plane are committed together, once per plane.
+                db.AircraftRentals.Add(rental);
+                await db.SaveChangesAsync(ct);
+            }
+            catch (DbUpdateException)
+            {
+                // Usually a registration clash: another request stocked this plane's copy first.
+                // The copy's existence is the claim, so nothing is counted twice.
+                db.ChangeTracker.Clear();
+                // Clearing the change tracker drops this plane's unsaved changes, so the next
+                // plane starts from a clean context.
+                _log.LogWarning("Rent-out of {Registration} to {Renter} lost to a concurrent stock; skipped",
+                    d.Registration, d.RentedOutTo);
+            }
+        }
+    }
+}

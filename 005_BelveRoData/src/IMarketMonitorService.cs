@@ -1,0 +1,29 @@
+using Microsoft.EntityFrameworkCore;
+using BelveRo.Core.Domain;
+using BelveRo.Core.Market;
+using BelveRo.Core.Platform;
+using BelveRo.Core.World;
+using BelveRo.Core.Time;
+using BelveRo.Data.Entities;
+
+namespace BelveRo.Data;
+
+/// <summary>
+/// Backs the server's monitor endpoint.
+/// </summary>
+public interface IMarketMonitorService
+{
+    /// <summary>
+    /// The monitor report for the last <paramref name="hours"/> hours.
+    /// </summary>
+    [Online(OnlineRun.Server, Admin = true, ReadOnly = true)]
+    Task<MarketMonitorReport> ReportAsync(int hours, CancellationToken ct = default);
+
+    /// <summary>
+    /// The world's figures over the last <paramref name="days"/> days. Null
+    /// <paramref name="regions"/> is every region.
+    /// </summary>
+    [Online(OnlineRun.Server, Admin = true, ReadOnly = true)]
+    Task<WorldFiguresReport> FiguresAsync(int days, string[]? regions = null,
+        CancellationToken ct = default);
+}

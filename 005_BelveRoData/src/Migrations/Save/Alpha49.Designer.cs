@@ -1,0 +1,13 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using BelveRo.Data.Save;
+
+#nullable disable
+
+namespace BelveRo.Data.Migrations.Save;
+
+[DbContext(typeof(SaveDbContext))]
+[Migration("20261126013418_Alpha49")]
+public partial class Alpha49 : Migration
+{}

@@ -1,0 +1,12 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace BelveRo.Data.Migrations.Save
+{
+    /// <inheritdoc />
+    public partial class ClientLifeEvents : Migration
+    {
+    }
+}

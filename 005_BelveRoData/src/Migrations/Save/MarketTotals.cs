@@ -1,0 +1,11 @@
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using BelveRo.Data;
+#nullable disable
+namespace BelveRo.Data.Migrations.Save
+{
+    [DbContext(typeof(SaveDbContext))]
+    [Migration("20261119122928_MarketTotals")]
+    public partial class MarketTotals : Migration
+    {}
+}

@@ -1,0 +1,15 @@
+using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+using BelveRo.Data;
+
+#nullable disable
+
+namespace BelveRo.Data.Migrations.Save
+{
+    [DbContext(typeof(SaveDbContext))]
+    [Migration("20261118200219_WeatherChoices")]
+    public partial class WeatherChoices : Migration
+    {
+    }
+}

@@ -1,0 +1,61 @@
+/*
+ * Gathers the company's player bids, keeps the given operator's bid on each of those trips, then
+ * loads those trips and turns each into an OperatorTender with a verdict from BidPricing.Evaluate.
+ * Three queries run in order on one context, each narrowing the trip set for the next, and an
+ * empty result at either early stage returns an empty list.
+ */
+using Microsoft.EntityFrameworkCore;
+using BelveRo.Core.Domain;
+using BelveRo.Core.Licensing;
+using BelveRo.Core.Operators;
+
+namespace BelveRo.Data;
+
+/// <summary>The crew's perspective on the Operator desk, reading the very same bids.</summary>
+public sealed partial class OperatorService(IDbContextFactory<SaveDbContext> factory, TimeProvider clock)
+    : IOperatorService
+{
+    public async Task<IReadOnlyList<OperatorTender>> ListAsync(
+        Guid companyId, Guid operatorId, CancellationToken ct)
+    {
+        await using var db = await factory.CreateDbContextAsync(ct);
+
+        // Only this company's non-deleted player bids count, and the "Company" query filter is
+        // bypassed so the explicit CompanyId test does the scoping.
+        var mine = await db.TenderBids.AsNoTracking().IgnoreQueryFilters(
+            ["Company"])
+            .Where(b => b.IsPlayer && b.CompanyId == companyId && b.DeletedUtc == null)
+            .ToListAsync(ct);
+        if (mine.Count == 0) return [];
+
+        var tripIds = mine.Select(b => b.TripId).Distinct().ToList();
+
+        // When the operator has several bids on one trip, only the first returned is kept, so two
+        // bids on trip A give one entry.
+        var theirs = (await db.TenderBids.AsNoTracking().IgnoreQueryFilters(
+            ["Company"])
+            .Where(b => b.OperatorId == operatorId && tripIds.Contains(b.TripId))
+            .ToListAsync(ct))
+            .GroupBy(b => b.TripId).ToDictionary(g => g.Key, g => g.First());
+        if (theirs.Count == 0) return [];
+
+        var against = theirs.Keys.ToList();
+        var rows = await db.Trips.AsNoTracking().IgnoreQueryFilters(["Company"])
+            .Where(t => against.Contains(t.Id))
+            .Select(t => new {
+                t.Id, t.ClientName, t.OriginIcao, t.DestinationIcao, t.BidClosesUtc })
+            .ToListAsync(ct);
+        var now = Now;
+
+        return [.. rows.Select(t => new OperatorTender {
+            Id = t.Id,
+            Customer = t.ClientName ?? string.Empty,
+            Origin = t.OriginIcao,
+            Destination = t.DestinationIcao,
+            ClosesUtc = t.BidClosesUtc,
+            Bid = theirs[t.Id],
+            Verdict = (int)BidPricing.Evaluate(
+                theirs[t.Id], t, companyId, now, mine: false, playerOperator: true),
+        }).OrderByDescending(t => t.ClosedUtc ?? DateTime.MaxValue)];
+    }
+}

@@ -1,0 +1,67 @@
+/*
+ * Builds one month's report from a fresh database context, using a half-open UTC window that every
+ * query below shares. It loads the month's ledger entries, the aircraft on the books during the
+ * month with their flights, and maintenance work started in the month. Cash comes from the amount
+ * returned for the month's start plus the month's entries, and that closing figure is passed on to
+ * the month-end sheet.
+ */
+using Microsoft.EntityFrameworkCore;
+using BelveRo.Core.Compliance;
+using BelveRo.Core.Documents;
+using BelveRo.Core.Domain;
+using BelveRo.Core.Fuel;
+using BelveRo.Core.Money;
+using BelveRo.Core.Reports;
+using BelveRo.Core.Services;
+
+namespace BelveRo.Data;
+
+public sealed partial class ReportService : IReportService
+{
+    /// <summary>The three statements for a month. Nothing is stored between calls; the result is
+    /// computed fresh, because the ledger holds everything the statements are derived from.</summary>
+    public async Task<MonthlyReport> MonthAsync(int year, int month, CancellationToken ct = default)
+    {
+        // The window runs from the first instant of the month up to, but not including, the first
+        // of the next; for month 12, AddMonths rolls to the first of the next year.
+        var from = new DateTime(year, month, 1, 0, 0, 0, DateTimeKind.Utc);
+        var to = from.AddMonths(1);
+        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+
+        var lines = await db.LedgerEntries.AsNoTracking()
+            .Where(e => e.OccurredUtc >= from && e.OccurredUtc < to)
+            .ToListAsync(ct);
+        var operating = Section(StatementSection.Operating);
+        var investing = Section(StatementSection.Investing);
+        var financing = Section(StatementSection.Financing);
+        var opening = operating.Sum(l => l.Amount) + investing.Sum(l => l.Amount);
+
+        // The Deleted filter is lifted so aircraft removed during or after the month still count:
+        // one is kept if created before the window ends and not deleted before it starts.
+        var aircraft = await db.Aircraft.IgnoreQueryFilters(["Deleted"]).AsNoTracking().Include(a => a.Type)
+            .Where(a => a.CreatedUtc < to && (a.DeletedUtc == null || a.DeletedUtc >= from))
+            .ToListAsync(ct);
+        var ids = aircraft.Select(a => a.Id).ToHashSet();
+        // Flights are filtered in memory to the loaded aircraft, so every remaining flight has an
+        // entry in the density dictionary below.
+        var flights = (await db.FlightLogs.AsNoTracking()
+                .Where(f => f.BlockInUtc >= from && f.BlockInUtc < to).ToListAsync(ct))
+            .Where(f => ids.Contains(f.AircraftId)).ToList();
+        var density = aircraft.ToDictionary(a => a.Id,
+            a => (double)FuelGrades.DensityLbPerGal(FuelGrades.For(a.Type, _options.Fuel), _options.Fuel));
+        var totalBurn = flights.Sum(f => f.EstimatedBurn(density[f.AircraftId]));
+        var fuelCost = -lines.Where(e => e.Category == LedgerCategory.FuelPurchase).Sum(e => e.Amount);
+
+        var work = await db.MaintenanceWorks.AsNoTracking()
+            .Where(w => w.StartedUtc >= from && w.StartedUtc < to).ToListAsync(ct);
+        var tails = aircraft.Select(Tail).ToList();
+
+        var cash = await SumBeforeAsync(db, from, null, ct);
+        // Closing cash adds every ledger entry dated in the month, whatever its section.
+        var closing = cash + lines.Sum(e => e.Amount);
+        return new MonthlyReport(year, month, operating, investing, financing,
+            opening, opening + financing.Sum(l => l.Amount),
+            Line("Operating"), Line("Investing"), Line("Financing"), cash, closing, tails,
+            await SheetAtAsync(db, to, closing, ct));
+    }
+}

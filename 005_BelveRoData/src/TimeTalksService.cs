@@ -1,0 +1,561 @@
+/*
+ * Quotes a proposed time for a trip and settles clients' asks to move booked trips, each call
+ * working through its own short-lived SaveDbContext from the context factory. QuoteAsync reads the
+ * trip and the company untracked and checks the proposal. It prices a planned trip on its jet,
+ * then hands the trip, the client and the options to TimeTalks for the quote and its zones.
+ * AskAsync draws and stores one client ask per trip. The player's DecideClientMoveAsync and the
+ * daily RunClientMovesAsync both enter the game lock and then go through AnswerAsync, which moves,
+ * charges or cancels the trip and saves once near the end. Optional services left null skip their
+ * billing, room holds or news steps.
+ */
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using BelveRo.Core.Charters;
+using BelveRo.Core.Clients;
+using BelveRo.Core.Domain;
+using BelveRo.Core.Economy;
+using BelveRo.Core.Events;
+using BelveRo.Core.Planners;
+using BelveRo.Core.Reputation;
+using BelveRo.Core.Trips;
+
+namespace BelveRo.Data;
+
+/// <summary>Talks times, inside the game (<see cref="TimeTalks"/>): quoting a proposal, and holding the agreed time to
+/// the trip.</summary>
+public sealed partial class TimeTalksService : ITimeTalksService
+{
+    private const int MostAPass = 200;
+    private readonly TripService mym;
+    private readonly IDbContextFactory<SaveDbContext> myn;
+    private readonly TimeTalkOptions myo;
+    private readonly EconomyOptions myp;
+    private readonly CharterOptions myq;
+    private readonly TimeProvider myr;
+    private readonly ILogger<TimeTalksService> mys;
+    /// <summary>
+    /// Null when no pricing service was given; QuoteAsync then leaves a planned trip's price as it
+    /// stands.
+    /// </summary>
+    private readonly AircraftPricingService? myt;
+    /// <summary>
+    /// Its Enabled flag, together with a planner and a positive amount, gates billing of change
+    /// amounts in AnswerAsync.
+    /// </summary>
+    private readonly ClientMoneyOptions myu;
+    private readonly ClientLivesOptions myv;
+    /// <summary>
+    /// Null turns off billing of change amounts and decline payments.
+    /// </summary>
+    private readonly PlannerService? myw;
+    /// <summary>
+    /// Null turns off dropping, re-holding and cancelling event room for moved or cancelled trips.
+    /// </summary>
+    private readonly EventSlotService? myx;
+    /// <summary>
+    /// Null turns off every company news line; the answers themselves still apply.
+    /// </summary>
+    private readonly CompanyNewsLog? myy;
+    /// <summary>
+    /// When Enabled, answers are scored through ReputationService; with it off, an accepted move
+    /// adds AcceptLoyalty points straight to the company instead.
+    /// </summary>
+    private readonly ReputationOptions myz;
+    /// <summary>
+    /// One lock shared by player answers and the daily tick, so the two never change the same trip
+    /// at once.
+    /// </summary>
+    private readonly GameLock _game;
+
+    private ClientMoveOptions Moves => myo.ClientMoves;
+    /// <summary>
+    /// Current UTC time read through the injected TimeProvider, which lets the clock be replaced.
+    /// </summary>
+    private DateTime Now => myr.GetUtcNow().UtcDateTime;
+    private TimeTalkOptions O => myo;
+    private PenaltyOptions Penalties => myp.Penalties;
+    /// <summary>
+    /// Longest wait between legs, passed to TimingTalk when a move for a fee is worked out.
+    /// </summary>
+    private double MaxWaitHours => myq.Itineraries.MaxWaitHours;
+
+    /// <summary>
+    /// Only the first seven arguments are required; the rest default to null and turn their steps
+    /// off. A missing GameLock becomes a new one owned by this instance, which then orders only
+    /// this instance's own callers.
+    /// </summary>
+    public TimeTalksService(
+
+        TripService trips, IDbContextFactory<SaveDbContext> saves, TimeTalkOptions options,
+        EconomyOptions economy, CharterOptions charters, TimeProvider time, ILogger<TimeTalksService> logger,
+        AircraftPricingService? aircraftPricing = null,
+        ClientMoneyOptions? clientMoney = null, ClientLivesOptions? clientLives = null,
+        PlannerService? planner = null, GameLock? game = null,
+        EventSlotService? slots = null, CompanyNewsLog? news = null,
+        ReputationOptions? reputation = null)
+    {
+        mym = trips;
+        myn = saves;
+        myo = options;
+        myp = economy;
+        myq = charters;
+        myr = time;
+        mys = logger;
+        myt = aircraftPricing;
+        myu = clientMoney!;
+        myv = clientLives!;
+        myw = planner;
+        myx = slots;
+        myy = news;
+        myz = reputation!;
+        // A player's edit of the trip's sheet and this game's own of the same trip's duties wait for each other
+        // (GameLock).
+        _game = game ?? new GameLock();
+    }
+
+    /// <summary>
+    /// Never throws for a vanished trip or a bad proposal: those come back as refusal quotes.
+    /// Otherwise it returns the talked quote with zones worked from the same proposal.
+    /// </summary>
+    public async Task<TimeQuote> QuoteAsync(Guid tripId, TimeProposal proposal, CancellationToken ct = default)
+    {
+        // Read once, so every step of the quote judges against the same instant.
+        var now = Now;
+        await using var db = await myn.CreateDbContextAsync(ct);
+        // Untracked and never saved here, so any change made to this copy for the quote stays in
+        // memory only.
+        var trip = await db.Trips.AsNoTracking().Include(t => t.Legs).FirstOrDefaultAsync(t => t.Id == tripId, ct);
+        // The first company row is taken as the player's company.
+        var company = await db.Companies.AsNoTracking().FirstOrDefaultAsync(ct);
+        if (trip is null || company is null) return Refusal(tripId, "This job is no longer on the board.");
+
+        // Trip state is checked before the proposal's scope; the first problem found becomes the
+        // refusal text.
+        var problem = Problem(trip, company.Id, now) ?? ScopeProblem(proposal);
+				if (problem is not null) return Refusal(tripId, problem);
+
+				// Booked picks the path: a booked trip is re-dated with its agreement history and
+				// first rows, a planned one is priced and may get booking bounds.
+				var booked = trip.Status == TripStatus.Booked;
+				// Pricing applies to planned trips only; a booked trip is re-dated, never re-priced. Without a proposed
+				// aircraft, a planned trip is priced on the company's active aircraft.
+				// The charter's own pricing needs the jet's card name, which lives on the type rather than the aircraft.
+				var proposed = proposal.AircraftId is { } pinned
+					? await db.Aircraft.AsNoTracking().Include(a => a.Type)
+						.FirstOrDefaultAsync(a => a.Id == pinned, ct)
+					: booked ? null : await FleetQueries.ActiveAircraftAsync(db, ct);
+        // Priced only when the trip is planned, a pricing service exists, the jet and its type
+        // loaded, and AircraftPricing says the type applies; the factor is looked up by the type's
+        // card name.
+        if (!booked && myt is not null && proposed?.Type is { } ofJet && AircraftPricing.AppliesTo(trip, ofJet))
+        {
+            var factor = await myt.FactorAsync(ofJet.JetCardName, ct);
+            CharterPricing.ForAircraft(trip, factor);
+        }
+        var client = await ClientAsync(db, trip, company.Id, now, ct);
+        // For a booked trip, its earlier time agreements go through Since, whose result also feeds
+        // the rebook credit; a planned trip starts with none.
+        var since = booked
+            ? Since(await db.TimeAgreements.AsNoTracking().Where(a => a.TripId == trip.Id).ToListAsync(ct))
+            : [];
+
+        // Only booked trips get first rows; null is passed for a planned trip.
+        var firstRows = booked ? await FirstBookedRowsAsync(db, trip.Id, since, now, ct) : null;
+        // The bounds depend on whether this proposal books a trip that is not yet booked.
+        var bounds = Bounds(now, proposal.Book && !booked);
+        // The talk works on the trip as priced above, not the stored one.
+        var talk = TimeTalks.Apply(
+            trip, Asks(proposal), client, myo, myp.Penalties, myq.Itineraries.MaxWaitHours, now, booked,
+            bounds, firstRows);
+        // Span and the zones read a fresh copy of the trip, not the one priced and talked above.
+        var trip2 = await db.Trips.AsNoTracking().Include(t => t.Legs).FirstOrDefaultAsync(t => t.Id == tripId, ct);
+        // The trip can vanish between the two reads; that is refused with the same words as the
+        // first miss.
+        if (trip2 is null) return Refusal(tripId, "This job is no longer on the board.");
+        var (earliestUtc, latestUtc) = Span(trip2, now);
+        // Zones get the same asks, client, options, bounds and first rows as the talk, so only the
+        // trip copy and its span differ.
+        var zones = TimeTalks.ZonesAsProposed(
+            trip2, Asks(proposal), client, myo, myp.Penalties, myq.Itineraries.MaxWaitHours, now, booked,
+            earliestUtc, latestUtc, bounds, firstRows);
+        // A rebook credit is worked only for booked trips; the zones are set on the finished view
+        // with a with-expression.
+        return View(trip, talk, client, booked, proposal.AsFavour,
+            booked ? RebookCredit(trip, talk, since) : null) with { Zones = zones };
+    }
+
+    /// <summary>One client ask for a move, as the Charter board shows it.</summary>
+    private ClientMoveView View(TimeAgreement ask, Trip trip) => new(
+        ask.Id, ask.TripId, trip.ClientName, trip.ClientId, Itinerary.Route(trip, " → "),
+        ask.FromUtc, ask.ToUtc, ask.CreatedUtc.AddHours(myo.ClientMoves.AnswerHours),
+        ClientMoves.ChangeFeePercent((ask.FromUtc - ask.CreatedUtc).TotalHours, myo.ClientMoves),
+        ask.Amount, myo.ClientMoves.AcceptLoyalty, myo.ClientMoves.DeclineLoyalty,
+        null);
+
+    /// <summary>Answers a waiting ask, as the player chose. Game-locked.</summary>
+    public async Task<ClientMoveAnswer> DecideClientMoveAsync(Guid askId, string answer, CancellationToken ct = default)
+    {
+        // Checked before the lock, so a wrong word never waits on it.
+        if (answer is not ("accept" or "fee" or "decline"))
+            return new(false, "Accept it, accept it with the change fee, or decline it.");
+        // Held until the answer is saved and logged; AnswerAsync expects its caller to hold it.
+        using var _ = await _game.EnterAsync(ct);
+        return await AnswerAsync(askId, answer, byDefault: false, Now, ct);
+    }
+
+    /// <summary>Applies one answer to a waiting ask and says what it cost. The caller holds the game lock.</summary>
+    private async Task<ClientMoveAnswer> AnswerAsync(Guid askId, string answer, bool byDefault, DateTime now, CancellationToken ct)
+    {
+        // One context for the whole answer; an early return before the final save leaves the
+        // database as it was.
+        await using var db = await myn.CreateDbContextAsync(ct);
+        // Only asks of kind client are answered here; any other agreement id reads as no longer
+        // waiting.
+        var ask = await db.TimeAgreements.FirstOrDefaultAsync(a => a.Id == askId && a.Kind == "client", ct);
+        if (ask is null) return new(false, "That ask is no longer waiting.");
+        // Only default answers check AnsweredUtc; a player answer is applied whatever that field
+        // holds.
+        if (byDefault && ask.AnsweredUtc is not null) return new(false, "That ask is no longer waiting.");
+        var trip = await db.Trips.Include(t => t.Legs).FirstOrDefaultAsync(t => t.Id == ask.TripId, ct);
+        if (trip is null) return new(false, "That ask is no longer waiting.");
+        var options = myo.ClientMoves;
+        // The first company row is asserted present; its loyalty, reputation and creation date are
+        // used below.
+        var company = (await db.Companies.FirstOrDefaultAsync(ct))!;
+        // Judged against the ask itself, never this save's fee percent; an ask from a build before the change must
+        // still be answerable on the terms it was drawn under.
+        var percent = ClientMoves.ChangeFeePercent((ask.FromUtc - ask.CreatedUtc).TotalHours, options);
+        string message, charged;
+        // A zero percent is worded as a free change; otherwise the ask's stored Amount is worded.
+        var feeWords = percent == 0 ? "free, they were at least that long in advance" : ClientMoves.DollarWords(ask.Amount);
+        switch (answer)
+        {
+            case "accept":
+                // The trip takes the asked times as they are; the price and the ask's Amount are
+                // left untouched.
+                trip.MoveTo(ask.FromUtc, ask.ToUtc);
+                ask.Concession = "moved";
+                ask.AnsweredUtc = now;
+                // Rehoming runs after the move, so slots and holds are judged on the new times;
+                // the airports it reports full are named in the message.
+                var full = await RehomeAsync(db, trip, company.Id, now, ct);
+                message = $"Done, the next {TripRules.Route(trip, " → ")} is now as the client asked: {Day(ask.ToUtc)}{(full.Count == 0 ? "" : $"; full at {string.Join(", ", full)}")}.";
+                charged = $" ({feeWords} for the change).";
+                // With reputation on, the event is scored against the ask's FromUtc; with it off,
+                // loyalty points are added and stamped now.
+                if (myz.Enabled) ReputationService.Score(db, company, ReputationEvents.ClientMoveAccepted, now, ask.FromUtc);
+                else { company.FavourPoints += options.AcceptLoyalty; company.FavourUpdatedUtc = now; }
+                break;
+            case "fee":
+                // The change moves the whole job, not one stop of it, and its fee settles once, here.
+                var shift = TimingTalk.Of(trip, MaxWaitHours);
+                // Whole days from the company's creation date to the trip's departure date, taken
+                // before the move; for example a departure on the 20th and a company created on
+                // the 5th gives 15.
+                var unit = (trip.DepartsUtc.Date - company.CreatedUtc.Date).TotalDays;
+                trip.MoveTo(ask.FromUtc, TimingTalk.Move(trip, shift));
+                // Each clock moves only when it is in force: the cancel floor when a cancel is
+                // due, the stale post time when a stale fee exists; an unset one starts from now
+                // before the shift.
+                trip.ClientCancelFloor = trip.ClientCancelDue is null
+                    ? trip.ClientCancelFloor
+                    : (trip.ClientCancelFloor ?? now) + shift;
+                trip.StalePostedUtc = trip.StaleFee is null ? trip.StalePostedUtc : (trip.StalePostedUtc ?? now) + shift;
+                // The positioning time is taken as at liftoff, or now when there is none, and then
+                // shifted.
+                trip.PositioningForUtc = (TripTimings.AtLiftoff(trip, trip.PositioningForUtc, now, Penalties) ?? now) + shift;
+                // The percent's share of the price comes off the price, through double and rounded
+                // back to cents; a zero share leaves the price as it is.
+                var deducted = ClientMoves.OfWork(trip.Price, percent);
+                if (deducted > 0)
+                    trip.Price = ReproducibleMoney.RoundToCents(ReproducibleMoney.ToDecimal(ReproducibleMoney.ToDouble(trip.Price) - ReproducibleMoney.ToDouble(deducted)));
+                // The owed amount is recomputed from the stored Amount, the percent and the day
+                // count taken above.
+                ask.Amount = ClientMoves.ShiftOwed(ask.Amount, percent, order: true, unitDays: unit);
+                // Name and route are captured here, before the final move, for the bill text.
+                var clientName = trip.ClientName;
+                var moved = TripRules.Route(trip, " -> ");
+                ask.Concession = "fee";
+                ask.AnsweredUtc = now;
+                // The asked times are set last, after the clocks and price have been worked from
+                // the first move.
+                trip.MoveTo(ask.FromUtc, ask.ToUtc);
+                var rehome = await RehomeAsync(db, trip, company.Id, now, ct);
+                message = $"Done, {trip.ClientName}'s {TripRules.Route(trip, " → ")} is now as asked: {Day(ask.ToUtc)}.";
+                charged = $" ({feeWords} {ClientMoves.OwedWords(ask, options)} owed, plus the positioning charge forgone).";
+                if (myz.Enabled)
+                    ReputationService.Score(db, company, ReputationEvents.ClientMoveByFee, now, ask.FromUtc);
+                // The client is billed only with a planner, billing enabled and a positive owed
+                // amount.
+                if (myw is not null && myu.Enabled && ask.Amount > 0)
+                    await myw.BillAsync(db, trip, now, clientName, $"Time change at {moved}.", ask.Amount, ct);
+                // A charter client's trip just moved, and so must the room it holds; what the holds report goes to
+                // the company news.
+                if (myx is not null && trip.ClientCancelDue is not null)
+                    await myx.HoldForCharterLossAsync(db, trip, company.Id, ct);
+                // The holds are taken whenever an event slot service exists; each line they report
+                // goes to the news only when a news log exists.
+                if (myx is not null)
+                    foreach (var line in await myx.HoldAsync(db, trip, company.Id, ct))
+                        if (myy is not null) await myy.LogAsync(line, ct);
+                if (rehome.Count > 0) message += $" Full at {string.Join(", ", rehome)}.";
+                break;
+            case "decline":
+                // Every decline path marks the ask refused and answered now before anything else.
+                ask.Concession = "refused";
+                ask.AnsweredUtc = now;
+                // With the charter's cancel clock still running, refusing is a quiet cancellation at the
+                // contracted point: no hold, no penalty.
+                if ((trip.Status == TripStatus.Booked) && trip.ClientCancelDue == "downsize"
+                    && (trip.ClientCancelsAtUtc is null || trip.ClientCancelsAtUtc.Value > now))
+                {
+                    // Taken only by booked trips whose cancel due is downsize and whose cancel
+                    // time is unset or still ahead.
+                    await TimingTalk.CancelQuietlyAsync(db, trip, now, Penalties, ct);
+                    // The room held for it goes with it.
+                    if (myx is not null)
+                        await myx.CancelAsync(db, trip.Id, ct);
+                    message = $"Done, {trip.ClientName}'s {TripRules.Route(trip, " → ")} on {Day(ask.FromUtc)} is cancelled, no penalty.";
+                    charged = "";
+                    break;
+                }
+                // A declined free change leaves the trip, the price and the money untouched.
+                if (percent == 0)
+                {
+                    message = $"{trip.ClientName} keeps the {TripRules.Route(trip, " → ")} for {Day(ask.FromUtc)} as it stands.";
+                    charged = "";
+                    break;
+                }
+                {
+                    // The decline fee comes from the ask's Amount through the client move options
+                    // and is the loss used on both paths below.
+                    var loss = ClientMoves.DeclineFeeUsd(ask.Amount, options);
+                    // Captured before TimingTalk.CancelAsync runs below, while the trip still
+                    // reads as booked with a cancel due.
+                    var charterDeclined = trip.Status == TripStatus.Booked && myx is not null
+                        && trip.ClientCancelDue is not null;
+                    // Billed on the same gate as a fee move: planner present, billing enabled and
+                    // a positive Amount.
+                    if (myw is not null && myu.Enabled && ask.Amount > 0)
+                        await myw.BillAsync(db, trip, now, trip.ClientName,
+                            $"{TripRules.Route(trip)}: {trip.ClientName} kept the {Day(ask.FromUtc)} time, paid instead.",
+                            ask.Amount, ct);
+                    // Booked, this is a client leaving, and the penalty is settled on the service lost. A planned
+                    // trip keeps its time.
+                    if (trip.Status == TripStatus.Booked)
+                    {
+                        message = $"{trip.ClientName}'s {TripRules.Route(trip, " → ")} on {Day(ask.FromUtc)} is cancelled.";
+                        // Service lost is read with the client's effective lives options; its
+                        // saved, lost travel and lost reputation dollars plus the decline fee make
+                        // the total, for example 1,000 + 200 + 300 + 150 gives 1,650.
+                        var service = ServiceLost.Of(db, trip, ClientMoves.Effective(myv, trip.ClientName), Penalties);
+                        var settlement = CancelFee.Of(
+                            trip.ClientName, service.SavedUsd + service.LostTravelUsd + service.LostReputationUsd + loss,
+                            service.ServiceUsd, loss, Penalties);
+                        charged = " " + settlement.Summary;
+                        // Cancels at the asked FromUtc and books the settlement's loss against the
+                        // company.
+                        await TimingTalk.CancelAsync(db, trip, ask.FromUtc, settlement.LossUsd, company.Id, now, ct);
+                        if (myx is not null)
+                        {
+                            // The and short-circuits, so CancelAsync runs only for a charter
+                            // decline; when it reports true the charter loss is finished,
+                            // otherwise room is held again, and either way the lines go to the
+                            // news.
+                            var goneCancels = charterDeclined &&
+                                await myx.CancelAsync(db, trip.Id, ct);
+                            foreach (var line in goneCancels ? await myx.FinishCharterLossAsync(db, trip, now, ct)
+                                : await myx.HoldAsync(db, trip, company.Id, ct))
+                                if (myy is not null) await myy.LogAsync(line, ct);
+                        }
+                        if (myy is not null)
+                            await myy.LogAsync(new CompanyNewsKind.TripCancelled(TripRules.Route(trip, " -> "),
+                                ReproducibleMoney.ToDouble(settlement.LossUsd), true), ct);
+                        if (myz.Enabled)
+                            ReputationService.Score(db, company, ReputationEvents.ClientMoveByDecline, now, ask.FromUtc);
+                    }
+                    else
+                    {
+                        // A planned trip keeps its time; the fee adds to MoveFeeLossUsd, for
+                        // example 120.00 already there plus 35.50 gives 155.50.
+                        trip.MoveFeeLossUsd = ReproducibleMoney.RoundToCents(ReproducibleMoney.ToDecimal(ReproducibleMoney.ToDouble(trip.MoveFeeLossUsd) + ReproducibleMoney.ToDouble(loss)));
+                        message = $"{trip.ClientName} declines the {TripRules.Route(trip, " → ")} time-out as agreed; they pay {ReproducibleMoney.FormatMoney(loss)} to be left as it stands.";
+                        charged = "";
+                    }
+                    break;
+                }
+            // Not reached from DecideClientMoveAsync, which checks the word, nor from the daily
+            // run, which passes accept.
+            default:
+                return new(false, "Accept it, accept it with the change fee, or decline it.");
+        }
+        // One save covers the ask, trip, slots, holds and bills made on this context; news lines
+        // written earlier in the switch are not undone if it fails.
+        await db.SaveChangesAsync(ct);
+        mys.LogInformation("{Client} asks to move {Route} {Shift} to {To:yyyy-MM-dd HH:mm}Z", trip.ClientName, TripRules.Route(trip, "->"), ClientMoves.Words(ask.Shift), ask.ToUtc);
+        // With no news log the await falls back to a completed task; decline and any other word
+        // share the last answer value.
+        await (myy?.LogAsync(new CompanyNewsKind.ClientMove(TripRules.Route(trip, " -> "), ClientMoves.Words(ask.Shift), answer switch
+        {
+            "accept" => ClientAnswered.Free, "fee" => ClientAnswered.ChargedAFee, _ => ClientAnswered.AndHeldTheJobAsIsThatWayUntilTheClockRan,
+        }), ct) ?? Task.CompletedTask);
+        // A default answer is prefixed with the client not having answered by now, the client
+        // being read again through ClientAsync.
+        return new(true, (byDefault
+            ? $"{(await ClientAsync(db, trip, company.Id, now, ct)).Name} had not answered on {Day(now)}, so {TripRules.Route(trip, " → ")} {ClientMoves.EarlierNotLater(ask, options)}. "
+            : "") + message + charged);
+    }
+
+    /// <summary>After a move: drops the trip's event slots where it no longer lands, holds room again for the booked
+    /// jet's class, rolls the positioning plans unless a plans cancellation is already due, and returns what the
+    /// holds report.</summary>
+    private async Task<IReadOnlyList<string>> RehomeAsync(SaveDbContext db, Trip trip, Guid companyId, DateTime now, CancellationToken ct)
+    {
+        // Each part lands at its destination on the day of its window start plus block hours; a
+        // part starting 22:00 with 3 block hours lands the next day.
+        var lands = Itinerary.Of(trip).Select(p => (Icao: p.ToIcao,
+            Day: EventSlots.Day(p.WindowStartUtc.AddHours(p.BlockHours)))).ToHashSet();
+        var stale = await db.EventSlots.Where(s => s.TripId == trip.Id).ToListAsync(ct);
+        // Slots are dropped only where the trip no longer lands; matching ones stay, and removal
+        // takes effect on the caller's save.
+        db.EventSlots.RemoveRange(stale.Where(s => !lands.Contains((s.AirportIcao, s.Day))));
+
+        var jetId = trip.BookedAircraftId;
+        // The booked jet's class is read from its type.
+        var klass = jetId is null ? null : await db.Aircraft.AsNoTracking()
+            .Where(a => a.Id == jetId).Select(a => (AircraftClass?)a.Type.Class).FirstOrDefaultAsync(ct);
+        // Holds are taken again for that class and the full airports returned; with no event slot
+        // service the list is empty.
+        var full = myx is null ? [] : await myx.HoldAsync(db, trip, companyId, ct, klass);
+        // A null ClientCancelsAtUtc makes the comparison false, so a plans cancel with no time set
+        // counts as not yet due and the plans are rolled.
+        if (trip.ClientCancelDue == "plans" && !(trip.ClientCancelsAtUtc <= now))
+            await mym.RollPlansAsync(db, trip, ct);
+        return full;
+    }
+
+    /// <summary>Answers every open client ask whose clock has run, by default.
+    /// Runs on the daily tick, game-locked; returns how many asks came due.</summary>
+    internal async Task<int> RunClientMovesAsync(DateTime now, CancellationToken ct = default)
+    {
+        // Held for the whole batch, so no player answer slips in between default answers.
+        using var _ = await _game.EnterAsync(ct);
+        await using var db = await myn.CreateDbContextAsync(ct);
+        // Due once the answer window since creation has run out: with AnswerHours 48, an ask
+        // created at 09:00 is due from 09:00 two days later.
+        var due = await db.TimeAgreements.Where(a => a.Kind == "client" && a.AnsweredUtc == null
+            && a.CreatedUtc.AddHours(myo.ClientMoves.AnswerHours) <= now).Select(a => a.Id).ToListAsync(ct);
+        // Each due ask is accepted by default in turn; a done answer adds a clock-ran-out news
+        // line with blank route and shift.
+        foreach (var askId in due)
+            if ((await AnswerAsync(askId, "accept", byDefault: true, now, ct)).Done && myy is not null)
+                await myy.LogAsync(new CompanyNewsKind.ClientMove("", "", ClientAnswered.ClockRanOut), ct);
+        // Counts every ask found due, whether or not its answer went through.
+        return due.Count;
+    }
+
+    /// <summary>Draws one trip's next client move ask and records it, when it may have one: the trip fits a move and
+    /// has no client ask yet, the draw is due, the trip need not go elsewhere, the move is not blocked, and
+    /// <see cref="NotTheirsAloneAsync"/> finds nothing in the way. Returns the news line, or null when nothing was
+    /// asked.</summary>
+    private async Task<string?> AskAsync(Guid tripId, DateTime now, CancellationToken ct)
+    {
+        var options = myo.ClientMoves;
+        await using var db = await myn.CreateDbContextAsync(ct);
+        var trip = await db.Trips.Include(t => t.Legs).FirstOrDefaultAsync(t => t.Id == tripId, ct);
+        if (trip is null || !ClientMoves.Fits(trip))
+            return null;
+        // At most one client ask per trip, answered or not.
+        if (await db.TimeAgreements.AnyAsync(a => a.TripId == tripId && a.Kind == "client", ct)) return null;
+        // The draw is anchored on the acceptance time, or the posting time when not accepted, and
+        // keeps the bookings' minimum lead.
+        var ask = ClientMoves.Draw(trip, trip.AcceptedUtc ?? trip.PostedUtc, myo.ClientMoves, myq.Bookings.MinLeadHours);
+        // A draw whose ask time is still ahead waits for a later run, when the same draw is made
+        // again.
+        if (ask is null || ask.AskUtc > now) return null;
+        // No ask when the trip must go elsewhere or its first stop cannot move to ToUtc within the
+        // turn minutes.
+        if (await TripService.MustGoAsync(db, trip, myv, ct) || TripRules.MoveBlocker(
+            trip, 1, ask.ToUtc, now, myo.TurnMinutes) is not null) return null;
+        if (await NotTheirsAloneAsync(db, trip, ask.FromUtc, ask.ToUtc, now, ct) is not null)
+            return null;
+        // The credit is priced on the lead from now to FromUtc; since CreatedUtc is also now, this
+        // matches the lead AnswerAsync works from creation.
+        var credit = TimeTalks.CreditUsd(trip.Price, ClientMoves.ChangeFeePercent((ask.FromUtc - now).TotalHours, options));
+        // Stored as asked at stop 1 with the credit as Amount; AnswerAsync and RunClientMovesAsync
+        // read these fields back.
+        db.TimeAgreements.Add(new TimeAgreement
+        {
+            CompanyId = trip.CompanyId!.Value, TripId = trip.Id, ClientId = trip.ClientId, Stop = 1,
+            FromUtc = ask.FromUtc, ToUtc = ask.ToUtc, Kind = "client", Concession = "asked", Amount = credit,
+            CreatedUtc = now, UpdatedUtc = now,
+        });
+        // Saved before the clash check, so the ask stands whatever the check finds.
+        await db.SaveChangesAsync(ct);
+        mys.LogInformation("{Client} asks to move {Route} {Shift} to {To:yyyy-MM-dd HH:mm}Z", trip.ClientName, Itinerary.Route(trip, "->"), ClientMoves.Words(ask.Shift), ask.ToUtc);
+        // The ask stands either way; a clash with the company's own flying is named with it.
+        var blocker = await ClashIfTakenAsync(db, trip, ask.ToUtc, now, ct);
+        return $"{trip.ClientName} asks to move {Itinerary.Route(trip, " → ")} {ClientMoves.Words(ask.Shift)}, to {Day(ask.ToUtc)}: answer on the Charter board's Booked tab " +
+            $"by {Day(now.AddHours(options.AnswerHours))}, or it's taken." + (blocker is null ? "" : $" {blocker}");
+    }
+
+    /// <summary>Why the trip's jet is not free at the asked time, or null: another booking on the same aircraft, or a
+    /// planned positioning flight.</summary>
+    private async Task<string?> NotTheirsAloneAsync(SaveDbContext db, Trip trip, DateTime fromUtc, DateTime toUtc,
+        DateTime now, CancellationToken ct)
+    {
+        // Precondition: the trip has a booked aircraft; reading Value on a null one throws.
+        var jetId = trip.BookedAircraftId!.Value;
+        var planned = await db.Trips.AsNoTracking().Where(t => t.Id != trip.Id && t.Status == TripStatus.Booked
+            && t.BookedAircraftId == jetId).ToListAsync(ct);
+        // Picks another booking on the same jet that clashes with the trip as it stands but not
+        // with a copy accepted at fromUtc with the same legs.
+        var other = planned.FirstOrDefault(o => TripTimings.Clash(trip, o, now, Penalties)
+            && !TripTimings.Clash(new Trip { AcceptedUtc = fromUtc, Legs = trip.Legs }, o, now, Penalties));
+        if (other is not null)
+            return $" Taken, it would clash with your booking {TripRules.Route(other)} on {Day(TripRules.DepartsUtc(other))}.";
+        // Only plans starting more than seven days short of DateTime.MaxValue count, and one
+        // counts when its block ends after fromUtc.
+        var later = DateTime.MaxValue - TimeSpan.FromDays(7);
+        var working = (await db.PositioningPlans.AsNoTracking()
+            .Where(p => p.AircraftId == jetId && p.Status == "planned").ToListAsync(ct))
+            .FirstOrDefault(p => p.PlannedUtc < later && p.PlannedUtc.AddHours(p.BlockHours) > fromUtc);
+        return working is null ? null
+            : $" Taken, it would run into the positioning {working.FromIcao} → {working.ToIcao} on {Day(working.PlannedUtc)}.";
+    }
+
+    /// <summary>What already holds the booked jet at the asked time, or null: another booking on the same aircraft
+    /// that the moved trip would clash with and the trip as it stands does not, or a planned positioning flight inside
+    /// the moved trip's span.</summary>
+    private async Task<string?> ClashIfTakenAsync(SaveDbContext db, Trip trip, DateTime toUtc, DateTime now, CancellationToken ct)
+    {
+        // A fresh untracked copy is moved, so the tracked trip keeps its times.
+        var moved = await db.Trips.AsNoTracking().Include(t => t.Legs).FirstAsync(t => t.Id == trip.Id, ct);
+        // Stop 1 moves to toUtc; an earliest departure, when set, follows it.
+        TripRules.MoveSlot(moved, 1, toUtc, Penalties);
+        if (moved.EarliestDepartureUtc is not null) moved.EarliestDepartureUtc = toUtc;
+        if (moved.BookedAircraftId is not { } aircraftId) return null;
+        // Finds clashes the moved copy has with another booking on the jet that the trip as it
+        // stands does not.
+        var other = (await db.Trips.AsNoTracking()
+            .Where(t => t.Id != trip.Id && t.Status == TripStatus.Booked && t.BookedAircraftId == aircraftId)
+            .ToListAsync(ct))
+            .FirstOrDefault(o => TripTimings.Clash(moved, o, now, Penalties) && !TripTimings.Clash(trip, o, now, Penalties));
+        if (other is not null)
+            return $"Taken, it would clash with your booking {Itinerary.Route(other, " → ")} on {Day(TripRules.DepartsUtc(other))}.";
+        // A plan overlaps when it starts before the moved trip ends and its block ends after the
+        // moved trip departs.
+        var start = TripRules.DepartsUtc(moved);
+        var end = Itinerary.EndsUtc(moved);
+        var positioning = (await db.PositioningPlans.AsNoTracking()
+            .Where(p => p.AircraftId == aircraftId && p.Status == "planned").ToListAsync(ct))
+            .FirstOrDefault(p => p.PlannedUtc < end && p.PlannedUtc.AddHours(p.BlockHours) > start);
+        return positioning is null ? null
+            : $"Taken, it would run into the positioning {positioning.FromIcao} → {positioning.ToIcao} on {Day(positioning.PlannedUtc)}.";
+    }
+
+    /// <summary>
+    /// Weekday, day, short month and 24-hour time in invariant culture, marked Z for UTC.
+    /// </summary>
+    private static string Day(DateTime utc) => utc.ToString("ddd d MMM HH:mm", System.Globalization.CultureInfo.InvariantCulture) + "Z";
+}

@@ -1,0 +1,537 @@
+/*
+ * Charges for and reports on a charter trip's operations. When the fuel aboard leaves too little
+ * lift for a party's bags, it books one courier fee per journey, moves the client's loyalty and
+ * returns a message. It moves a leg to another aircraft, reassigning crew and re-pricing the
+ * courier. It assembles readiness lines covering position, maintenance, crew, quotas and seating,
+ * and estimates block hours. Courier entries are matched back through a marker at the end of each
+ * ledger description, so repeated calls charge once. Moving and readiness share WhereCheck and
+ * MaintenanceChecks and keep only their failing lines.
+ */
+using System.Text.Json;
+using BelveRo.Core.Cabin;
+using BelveRo.Core.Charters;
+using BelveRo.Core.Clients;
+using BelveRo.Core.Domain;
+using BelveRo.Core.Dispatch;
+using BelveRo.Core.Economy;
+using BelveRo.Core.Events;
+using BelveRo.Core.Fleet;
+using BelveRo.Core.Fuel;
+using BelveRo.Core.Maintenance;
+using BelveRo.Core.Recurrence;
+using BelveRo.Core.Reputation;
+using BelveRo.Core.Telex;
+using BelveRo.Core.Trips;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using Microsoft.Extensions.Logging.Abstractions;
+using Microsoft.Extensions.Options;
+using PrefsSvc = BelveRo.Core.Preferences.PreferencesService;
+using UserSvc = BelveRo.Core.Preferences.UserProfileService;
+
+namespace BelveRo.Data;
+
+public sealed partial class TripService : ITripService
+{
+
+    /// <summary>
+    /// Groups legs that share a Stop number into one journey. For example, occupied legs with
+    /// Sequence 2 and 3 and Stop 7, given leg 3, yield [2, 3]; a leg with no Stop is a journey on
+    /// its own.
+    /// </summary>
+    private static IReadOnlyList<TripLeg> Journey(Trip trip, TripLeg leg)
+    {
+        if (leg.Stop is not int stop) return new[] { leg };
+
+        var legs = new List<TripLeg>();
+        // Append keeps the given leg even when it is unoccupied, and DistinctBy drops it again
+        // when the filter already matched it.
+        legs.AddRange(trip.Legs.Where(l => l.IsOccupied && l.Stop == stop)
+            .Append(leg).DistinctBy(l => l.Id).OrderBy(l => l.Sequence));
+        return legs;
+    }
+
+    /// <summary>
+    /// Returns the message to show when bags are left behind, or null when nothing is charged:
+    /// luggage rules off, a freelance trip, an empty leg, a fee already booked for the journey, or
+    /// bags that fit.
+    /// </summary>
+    internal async Task<string?> CourierAsync(SaveDbContext db, Trip trip, TripLeg leg, AircraftType type,
+        int pilots, double? takeoffFuelLb, Guid companyId, DateTime at, CancellationToken ct, int extraPax = 0)
+    {
+        var o = LuggageOn;
+        if (o is null || trip.IsFreelance || !leg.IsOccupied) return null;
+        // Checks every leg of the journey, so a fee booked against any of them stops a second one.
+        if (await CourierChargedAsync(db, trip, leg, ct)) return null;
+
+        var journey = Journey(trip, leg);
+        // A null result means the bags fit with this fuel, so no entry is written.
+        var left = await BagsLeftAsync(db, trip, leg, type, pilots, takeoffFuelLb, ct, extraPax);
+        if (left is null) return null;
+        // The bags are sent to where the journey ends, which is the last leg's destination and not
+        // necessarily this leg's.
+        var to = journey[^1].ToIcao;
+        var usd = Luggage.CourierUsd(left.LeftKg, o);
+        var line = Luggage.CourierLine(left);
+        // The amount is negative because the fee is a cost. The description must keep ending with
+        // CourierMarker(leg), because CourierChargedAsync finds earlier fees by that ending.
+        db.LedgerEntries.Add(new LedgerEntry
+        {
+            CompanyId = companyId, OccurredUtc = at,
+            Category = LedgerCategory.CourierFee, Amount = -usd, TripId = trip.Id,
+            Description = $"Courier: {line} to {to}, the {type.DisplayName} over what it lifts with the fuel {CourierMarker(leg)}"
+        });
+        // Loyalty moves only when the trip has a client and the configured loyalty step is not
+        // zero.
+        if (trip.ClientId is Guid client && o.BagsLeftLoyalty != 0)
+        {
+            var relation = await db.RelationAsync(client, companyId, ct);
+            relation.Loyalty = ReputationRules.Move(relation.Loyalty, o.BagsLeftLoyalty, nbg?.GainBands);
+        }
+        nbc.LogInformation("Leg {From}->{To} of {Route}: {Line} to {To2}, {Usd} USD, {Over} kg over what the {Type} lifts with {Fuel} lb of fuel",
+            leg.FromIcao, leg.ToIcao, trip.Route(), line, to, usd, left.ShortKg, type.DisplayName, takeoffFuelLb);
+            // The format +0;−0 shows the sign on either side, so a step of -2 prints as "−2" and 3
+            // as "+3".
+            return $"{line} to {to}: with the fuel aboard the {type.DisplayName} can't lift the party and their bags " +
+            $"({Luggage.Kg(left.ShortKg)} over). {Usd.Text(usd)} at your cost, and {trip.ClientName}'s loyalty {o.BagsLeftLoyalty:+0;−0}.";
+    }
+
+    /// <summary>
+    /// Runs at block-out. When the tanks hold clearly more than the plan, it re-runs the courier
+    /// check with the heavier takeoff fuel and posts any resulting message.
+    /// </summary>
+    private async Task CourierAtStartAsync(SaveDbContext db, Trip trip, TripLeg leg,
+        Aircraft jet, DateTime blockOutUtc, CancellationToken ct)
+    {
+        // Stops early unless luggage rules are on, the trip is an occupied non-freelance leg with
+        // a company, the plan has a positive ramp fuel and the aircraft reports gallons. The type
+        // is read from the database when the navigation is not loaded.
+        if (LuggageOn is null || trip.IsFreelance || !leg.IsOccupied
+            || trip.CompanyId is not Guid companyId
+            || leg.OfpPlannedRampFuelLb is not > 0 or null || jet.FuelOnBoardGal is not double gallons
+            || (jet.Type ?? await db.AircraftTypes.FirstOrDefaultAsync(t => t.Id == jet.AircraftTypeId, ct))
+                is not AircraftType type) return;
+        var grade = FuelGrades.For(type, naz.Fuel);
+        // Converts gallons to pounds with the density of the type's fuel grade.
+        var takeoffFuelLb = gallons * FuelGrades.DensityLbPerGal(grade, naz.Fuel);
+        var check = naz.FlightChecks;
+        // The excess must beat the larger of an absolute and a percentage tolerance. With 2000 lb
+        // planned, 100 lb and 10%, the limit is 200 lb: 2150 lb aboard returns here, and 2250 lb
+        // goes on.
+        if (takeoffFuelLb - leg.OfpPlannedRampFuelLb.Value
+            <= Math.Max(check.FuelRiseToleranceLb, leg.OfpPlannedRampFuelLb.Value * check.FuelRiseTolerancePercent / 100)) return;
+        var plan = OfpDetails.FromJson(leg.OfpDetailsJson)?.PlannedTakeoffFuelLb;
+        // Adds the excess to the planned takeoff fuel, or to the ramp figure when no takeoff
+        // figure is saved. With 1800 lb planned takeoff, 2000 ramp and 2250 aboard, this gives
+        // 2050 lb.
+        var takeoffLb = (plan ?? leg.OfpPlannedRampFuelLb.Value) + takeoffFuelLb - leg.OfpPlannedRampFuelLb.Value;
+        var after = await CourierAsync(db, trip, leg, type, PilotsOn(trip, leg, type), takeoffLb, companyId, blockOutUtc, ct,
+            await ExtraPaxOpenAsync(db, leg, ct));
+        if (after is not null) nbz?.Add(companyId, $"As {jet.Registration} left {leg.FromIcao} with more fuel than its plan: {after}", Now);
+    }
+
+    /// <summary>
+    /// Reads descriptions from saved rows and from entries still only in the context's Local set,
+    /// so a fee added earlier in the same unit of work also counts. Returns true when any of them
+    /// ends with the marker of a leg in the journey.
+    /// </summary>
+    private static async Task<bool> CourierChargedAsync(SaveDbContext db, Trip trip, TripLeg leg, CancellationToken ct)
+    {
+        var markers = Journey(trip, leg).Select(CourierMarker).ToList();
+        var saved = await db.LedgerEntries.AsNoTracking()
+            .Where(e => e.TripId == trip.Id && e.Category == LedgerCategory.CourierFee && e.Description.StartsWith("Courier:"))
+            .Select(e => e.Description).ToListAsync(ct);
+        saved.AddRange(db.LedgerEntries.Local.Where(e => e.TripId == trip.Id && e.Category == LedgerCategory.CourierFee).Select(e => e.Description));
+        return saved.Any(d => markers.Any(m => d.EndsWith(m, StringComparison.Ordinal)));
+    }
+
+    /// <summary>
+    /// Uses the first eight hex digits of the leg Id, giving text such as "(leg 1a2b3c4d)".
+    /// </summary>
+    private static string CourierMarker(TripLeg leg) => "(leg " + leg.Id.ToString("N")[..8] + ")";
+
+    /// <summary>
+    /// Sums passengers booked on the leg. With no bookings the nullable sum becomes 0, and totals
+    /// above 9 are capped at 9.
+    /// </summary>
+    private static async Task<int> ExtraPaxOpenAsync(SaveDbContext db, TripLeg leg, CancellationToken ct)
+    {
+        var booked = await db.Bookings.Where(b => b.TripLegId == leg.Id).SumAsync(b => (int?)b.Passengers, ct) ?? 0;
+        return Math.Min(booked, 9);
+    }
+
+    /// <summary>
+    /// Returns null when LegPartyAsync finds no party for the leg.
+    /// </summary>
+    private async Task<double?> SimBriefBagsKgAsync(SaveDbContext db, Trip trip, TripLeg leg, AircraftType type, CancellationToken ct)
+        => (await LegPartyAsync(db, trip, leg, type, ct))?.BagsKg;
+
+    /// <summary>
+    /// Builds one note per routed leg whose bag verdict is one of the three over outcomes. It
+    /// returns an empty list when luggage rules or the party source are missing, when there are no
+    /// passengers, for a freelance trip, or when no party is found.
+    /// </summary>
+    internal async Task<IReadOnlyList<string>> CrewBagsNotesAsync(SaveDbContext db, Trip trip, AircraftType type,
+        IEnumerable<(string From, string To, double Nm, double FuelLb, bool ByRoute)> legs, int pilots, CancellationToken ct)
+    {
+        if (LuggageOn is null || nbj is null || trip.Pax <= 0 || trip.IsFreelance) return Array.Empty<string>();
+        var party = await nbj.LuggagePartyAsync(trip, type, await ClientOfAsync(db, trip, ct), ct);
+        if (party is null) return Array.Empty<string>();
+        var density = FuelGrades.DensityLbPerGal(FuelGrades.For(type, naz.Fuel), naz.Fuel);
+        var notes = new List<string>();
+        // Only legs marked ByRoute are judged, and any other fit value adds nothing.
+        foreach (var l in legs.Where(l => l.ByRoute))
+        {
+            var v = nbj.LegVerdict(party, type, pilots, l.Nm, l.FuelLb * density, l.From + " → " + l.To, LuggageOn);
+            if (v.Fit is LuggageFit.OverLastBag or LuggageFit.OverTwoTelegrams or LuggageFit.OverTelegrams)
+                notes.Add($"Bags on {l.From} → {l.To}: {v.Line}.");
+        }
+        return notes;
+    }
+
+    /// <summary>
+    /// Returns lines for the user, and warnings do not stop the move. Only a missing trip, a
+    /// freelance leg, the same or no current aircraft, a missing target or an untyped target return
+    /// before the change.
+    /// </summary>
+    public async Task<IReadOnlyList<string>> MoveToAircraftAsync(Guid tripId, Guid aircraftId,
+        CancellationToken ct = default)
+    {
+        var found = await LoadAsync(tripId, ct);
+        if (found is null) return new[] { "That trip isn't there anymore." };
+        var (db, trip, leg, _) = found.Value;
+        var lines = new List<string>();
+
+        // For a recurring trip whose party exceeds the target's MaxSeats + 1, the work goes to
+        // ScheduleAsync and its single line is returned. With MaxSeats 6, a party of 8 takes this
+        // path, while 7 moves normally.
+        if (trip.RecurrenceId is Guid recurrenceId && leg.Aircraft is { } current && current.Id != aircraftId && current.Registration is { Length: > 0 } reg
+            && await db.Aircraft.Include(a => a.Type).FirstOrDefaultAsync(a => a.Id == aircraftId, ct) is { } standIn
+            && standIn.Type is { } standInType && trip.CompanyId is { } companyId && trip.Pax > standInType.MaxSeats + 1)
+        {
+            var operator2 = await OperatorAsync(companyId, ct);
+            return [await ScheduleAsync(db, current, standIn, recurrenceId, trip, standInType, companyId, operator2, ct)];
+        }
+
+        if (leg.TripType == TripType.Freelance || trip.IsFreelance)
+            return new[] { $"Leg {leg.Sequence} already flies as {Availability.Designator(leg)}; change the trip as it is booked." };
+        if (leg.Aircraft is null || leg.Aircraft.Id == aircraftId)
+            return new[] { $"Leg {leg.Sequence} already flies as {Availability.Designator(leg)}; there's nothing else to fly it with." };
+        if (await db.Aircraft.Include(a => a.Type)
+                .FirstOrDefaultAsync(a => a.Id == aircraftId, ct) is not { } jet)
+            return new[] { "That aircraft isn't on the books anymore." };
+        if (jet.Type is not { } type)
+        {
+            lines.Add($"{Availability.Label(jet)} doesn't have a type yet: give it one on the Fleet page before " +
+                "flying a trip with it.");
+            return lines;
+        }
+
+        // Runs only when a Market delegate is set. Airports not found are built from the ICAO code
+        // alone, and an empty result adds a warning that both fields are unusable.
+        if (Market is not null)
+        {
+            var from = await AirportAsync(leg.FromIcao, ct) ?? new Airport(leg.FromIcao, "", "0.00 0.00");
+            var to = await AirportAsync(leg.ToIcao, ct) ?? new Airport(leg.ToIcao, "", "0.00 0.00");
+            if (!(await Market(new[] { jet }, from, to, [type], ct)).Any())
+                lines.Add(
+                    $"{jet.Registration}'s {type.DisplayName} can't use that runway ({leg.FromIcao} or {leg.ToIcao}): the move can only go ahead overruled.");
+        }
+
+        // A failed position check is only a warning line here, while readiness treats it as a
+        // failure.
+        var verdict = WhereCheck(jet, leg, Now);
+        if (!verdict.Ok) lines.Add(verdict.Line);
+
+        // Maintenance lines are gathered only for an aircraft that belongs to a company.
+        var state = jet.CompanyId is { } job ? await ReadinessSoarAsync(db, jet, Now, ct) : null;
+        if (state is not null)
+            lines.AddRange(MaintenanceChecks(jet, state.Squawks, Now, MaintenanceOn!)
+                .Where(c => !c.Ok).Select(c => c.Line));
+
+        // Runs only when the tanks report no positive fuel and the aircraft sits at a hub. The
+        // price is 0 when there is no company, and the note appears only when fuelling locally
+        // carries a charge.
+        if (!(jet.FuelOnBoardGal is > 0) && await HubAsync(jet.LocationIcao, ct) is { } base2)
+        {
+            decimal price = jet.CompanyId is { } fuelJob ? await FuelPriceAsync(db, fuelJob, base2.IcaoCode, ct) : 0m;
+            if (FuelPlan.Locally(type, jet.FuelOnBoardGal, base2, price, PlanOn()).UsdCharge is > 0m)
+                lines.Add(
+                    $"{jet.Registration} is above {base2.IcaoCode}, its home field: fuel isn't pre-loaded, and " +
+                    $"the crew (or a service truck, something that's costed into the charter) have to buy what " +
+                    "it uses.");
+        }
+
+        // The first pass handles the captain (Fly) and the second the first officer (Cru). Each
+        // takes the person in that seat on the target aircraft's newest in-progress leg and picks
+        // the first on-duty candidate who is someone else.
+        if (jet.CompanyId is { } operatorId)
+        for (var dhSeat = 0; dhSeat < 2; dhSeat++)
+        {
+            var fly = dhSeat == 0 ? PilotDuty.Fly : PilotDuty.Cru;
+            var candidates = await Flyers.OnAsync(db, operatorId, fly, PilotSeat.Left,
+                CrewWhen(trip, PilotSeat.Left, Now), PilotOpt());
+            // An in-progress leg has blocked out, has no start fuel recorded and is occupied; the
+            // newest OFP decides when there are several.
+            var inYoke = await db.TripLegs.AsNoTracking()
+                .Where(l => l.AircraftId == aircraftId && l.BlockOutUtc != null && l.StartFuelGal == null && l.IsOccupied
+                    && (fly == PilotDuty.Fly ? l.CaptainId : l.FirstOfficerId) != null)
+                .OrderByDescending(l => l.OfpGeneratedUtc)
+                .Select(l => fly == PilotDuty.Fly ? l.CaptainId : l.FirstOfficerId).FirstOrDefaultAsync(ct);
+            if (inYoke is { } yoke && candidates.FirstOrDefault(p => p.Id != yoke) is { } fresh && fly == PilotDuty.Fly)
+                (await LoadAsync(tripId, ct))?.Leg.CaptainId = fresh.Id;
+            else if (inYoke is not null && candidates.FirstOrDefault(p => p.Id != inYoke) is { } fresh2)
+                (await LoadAsync(tripId, ct))?.Leg.FirstOfficerId = fresh2.Id;
+        }
+
+        // Reloads the trip into a new context for saving. Any saved OFP details are patched with
+        // the new aircraft's range, falling back to the type's maximum.
+        var (mdb, _, movedLeg, _) = (await LoadAsync(tripId, ct))!.Value;
+        if (movedLeg.OfpDetailsJson is { } stale) movedLeg.OfpDetailsJson = OfpDetails.Patched(stale,
+            new OfpDetails(Range: jet.RangeNm ?? type.MaxRangeNm, Wow: true), Now);
+
+        // The snapshot holds the leg and its old AircraftId. The extra step sets the new id, and
+        // SingleAsync throws unless exactly one aircraft has it.
+        await SaveWith(Plan, mdb, new Snapshot(leg, leg.AircraftId), $"changing the aircraft to {jet.Registration}", ct,
+            extra: async store => { movedLeg.AircraftId = (await mdb.Aircraft.SingleAsync(a => a.Id == aircraftId, ct)).Id; });
+        // Re-prices the courier with the new type and its fuel for the leg, charged to the
+        // aircraft's company at block-out time, or now if the leg has not blocked out.
+        var courier = jet.CompanyId is { } chargedTo
+            ? MoveAir(await CourierAsync(db, trip, movedLeg, type, PilotsOn(trip, movedLeg, type), await jet.FuelForLegLb(movedLeg), chargedTo, movedLeg.BlockOutUtc ?? Now, ct, await ExtraPaxOpenAsync(db, movedLeg, ct)))
+            : null;
+        SendLeg(movedLeg.Id, $"{jet.Registration} flies this leg now");
+        SendLeg(movedLeg.Id, $"{jet.Registration} now");
+        if (courier is not null) lines.Add(courier);
+        // Remembered client requests come last, after any courier line.
+        if (jet.CompanyId is { } rememberedBy) lines.AddRange(await RememberedAsync(db, trip, jet, rememberedBy, ct));
+        return lines;
+    }
+
+    /// <summary>
+    /// Returns no lines when the memory feature is off, when there is no client, or when
+    /// ClientMemories.Takes rejects the trip; otherwise it recalls the memory and renders it
+    /// against this aircraft.
+    /// </summary>
+    private async Task<IReadOnlyList<string>> RememberedAsync(SaveDbContext db, Trip job, Aircraft jet, Guid companyId,
+        CancellationToken ct)
+    {
+        if (ncb is not { Enabled: true } || job.ClientId is not Guid client || !ClientMemories.Takes(job)) return Array.Empty<string>();
+        var memory = await ClientMemoryReader.RecallAsync(db, client, companyId, job.Id, ncb, ct, nce, Now, ncm?.LateNotice);
+        return memory.IsEmpty ? Array.Empty<string>() : ClientMemoryReader.Lines(memory, job.ClientName, await ClientMemoryReader.TripAsync(db, job, jet, ct), ncb);
+    }
+
+    /// <summary>
+    /// After a delivered trip, scores how well the client's remembered asks were met, posts the
+    /// score lines and adds the score's loyalty to the request effects. For example, 2 plus 1.5
+    /// gives 3.5 with reputation kept, and a null input gives the score with reputation 0.
+    /// </summary>
+    private async Task<RequestEffects> WithMemoryAsync(SaveDbContext db, Trip trip, TripOutcome outcome,
+        RequestEffects? requests, CancellationToken ct)
+    {
+        if (ncb is not { Enabled: true } || !ClientMemories.Delivered(outcome) || !ClientMemories.Takes(trip)
+            || trip.ClientId is not Guid client || trip.CompanyId is not Guid companyId) return requests;
+        var memory = await ClientMemoryReader.RecallAsync(db, client, companyId, trip.Id, ncb, ct);
+        // With no asks the effects pass through unchanged.
+        if (memory.Asks.Count == 0) return requests;
+
+        var score = ClientMemories.Score(trip.ClientName, memory, await ClientMemoryReader.TripAsync(db, trip, null, ct), ncb);
+        foreach (var line in score.Lines)
+            nbz?.Add(companyId, line, Now);
+        // Lines are posted even when the score adds no loyalty.
+        if (score.Loyalty == 0) return requests;
+
+        nbc.LogInformation("Trip {Route}: {Client}'s asks honoured, {Loyalty:+0.#;-0.#} loyalty",
+            trip.Route(), trip.ClientName, score.Loyalty);
+        return new RequestEffects((requests?.Loyalty ?? 0) + score.Loyalty, requests?.Reputation ?? 0);
+    }
+
+    /// <summary>
+    /// Ready only when no line is collected. All checks apply to the next unflown leg, the lowest
+    /// Sequence without a block-in.
+    /// </summary>
+    public async Task<AircraftReadiness> ReadinessAsync(double? rampFuelLb = null, CancellationToken ct = default)
+    {
+        var found = await LoadAsync(GuidV7.Empty, ct);
+        if (found is null) return new AircraftReadiness(false, new[] { "That trip isn't there anymore." });
+
+        var (db, trip, _, jet) = found.Value;
+        // When every leg has blocked in, the result is not ready with that single line.
+        if (trip.Legs.All(l => l.BlockInUtc is not null))
+            return new AircraftReadiness(false,
+                new[] { "Every leg of this trip has been flown, so there's nothing left to stand the jet up for." });
+        // The throw cannot be reached, because the check above guarantees an unflown leg.
+        var leg = trip.Legs.Where(l => l.BlockInUtc is null).MinBy(l => l.Sequence)
+            ?? throw new InvalidOperationException("unreachable leg");
+
+        var lines = new List<string>();
+
+        if (UniformOn?.Enabled == true && trip.CompanyId is { } operatorId && await db.Companies.FindAsync([operatorId], ct) is { } named
+            && ClientPresentable(named) && named.UniformAnnex is null) lines.Add(
+            $"{named.Name} isn't named on the Uniform Compliance Register: the plan's operations have no asserted " +
+            "uniform (the Fleet table's Ops panel can do it)");
+
+        // A ramp fuel passed by the caller takes the place of the plan's figure.
+        var base1 = rampFuelLb ?? leg.OfpPlannedRampFuelLb;
+        // Sets the low-fuel threshold in gallons. Freelance trips get -10 and a disabled rule gets
+        // 0, and since the warning needs a positive threshold, neither ever warns; with 50
+        // enabled, 40 gallons aboard warns.
+        var one = trip.IsFreelance ? -10.0 : naz.LowFuel.Enabled ? naz.LowFuel.MinAnyLegGal : 0d;
+        if (jet.FuelOnBoardGal is not { } fuel)
+            lines.Add(base1 is > 0
+                ? "No fuel figure, so the plan's ramp weight is read as the gauge would say."
+                : "No fuel figure and no flight plan: the ramp weight can't be counted.");
+        else if (one > 0 && fuel < one)
+            lines.Add(
+                $"{naz.LowFuel.Message(jet.Registration, fuel, one)}, {FuelGrades.ForFuel(fuel, naz.Fuel)}, enough to fly this leg.");
+
+        if (WhereCheck(jet, leg, Now) is { Ok: false } place) lines.Add(place.Line);
+
+        // Maintenance lines are added only when maintenance options are configured.
+        if (MaintenanceOn is not null)
+        {
+            var state = await ReadinessSoarAsync(db, jet, Now, ct);
+            lines.AddRange(MaintenanceChecks(jet, state.Squawks, Now, MaintenanceOn!)
+                .Where(c => !c.Ok).Select(c => c.Line));
+        }
+
+        var type = jet.Type ?? await db.AircraftTypes.FirstOrDefaultAsync(t => t.Id == jet.AircraftTypeId, ct);
+        IReadOnlyList<string>? group = null;
+        // Matches on the type's family when it has one, and otherwise on jet.Type's string form.
+        bool Pinned(IReadOnlyList<string> f) => type?.Family is { Length: > 0 } ? f.Contains(type.Family) : f.Contains(jet.Type.ToString());
+        // The pinned list loads only for a company aircraft, and the check needs the trip to have
+        // a location as well.
+        if (jet.CompanyId is { } pinHolder)
+            group = await Dispatchers.PinnedAsync(pinHolder, (jet.LocationIcao, jet.CurrentRampSpot, jet.SpotScopeIcao),
+                LeasesOn, await ManagerAsync(db, pinHolder, ManagerTypeOf(jet, type), ct), ct);
+        if (trip.LocationIcao is { Length: > 0 } r && group is not null)
+            if (!Pinned(group)) lines.Add($"{jet.Registration}'s type isn't one of {r}'s" +
+                $" PINNED Certified Aircraft Managers of Ballistic here, so the plan routes through another operator's" +
+                " dispatchers (and the named one must sign) (AC 4.1.7.2.a)");
+
+        // Loads the trip's first officer, lets PlaceInSeatAsync adjust the choice for company
+        // aircraft, and checks them at the departure field.
+        var firstOfficer = await db.CrewMembers.Include(c => c.AirportBase).FirstOrDefaultAsync(c => c.Id == trip.Fo, ct);
+        if (jet.CompanyId is { } seatHolder)
+            (firstOfficer, _) = await Flyers.PlaceInSeatAsync(db, seatHolder, firstOfficer);
+        if (await FirstOfficerCheckAsync(firstOfficer, leg.FromIcao, Now, ct) is { Ok: false } foCheck) lines.Add(foCheck.Line);
+
+        // For each distinct captain or first officer on this jet's in-progress legs who is
+        // IUV-limited and not IUO, looks for a replacement. Holders of the Pic duty get a captain
+        // search and the rest a first-officer search, and a line is added either way.
+        if (jet.CompanyId is { } operatorId2 && db.TripLegs
+                .Include(l => l.Captain).Include(l => l.FirstOfficer)
+                .Where(l => l.AircraftId == jet.Id && l.BlockOutUtc != null && l.StartFuelGal == null).ToList() is { Count: > 0 } currentLegs
+            && currentLegs.SelectMany(l => new[] { l.FirstOfficer, l.Captain })
+                .DistinctBy(m => m!.Id).Where(m => !m!.IsIuo && m.IuvLimited) is { } limited)
+            foreach (var m in limited)
+            {
+                (CrewMember?, string?) swap = PilotDuty.TypesOf(m).Contains(PilotDuty.Pic)
+                    ? await Flyers.CaptainForAsync(db, operatorId2, CrewWhen(trip, PilotSeat.Left, Now, m.Id), PilotOpt(), current: m)
+                    : await Flyers.FirstOfficerForAsync(db, operatorId2, leg.FromIcao, PilotDuty.Fo, PilotSeat.Right,
+                        CrewWhen(trip, PilotSeat.Right, Now), PilotOpt(), current: m);
+                lines.Add(swap.Item1 is not null
+                    ? $"{m.Name} is IUV-limited and an in-flight leg is currently flown by them: the left seat's call, {swap.Item1.Name} steps up"
+                    : $"{m.Name} is IUV-limited and an in-flight leg is currently flown by them: the left seat's call, there's no other crew PINNED and on duty (AC 4.4.11)");
+            }
+
+        // The cabin crew line is checked only when the Foc member lacks the Cab duty, and the
+        // label falls back to "FOC" when no service code is set.
+        if (trip.Foc is { } foc
+            && !PilotDuty.TypesOf(await db.CrewMembers.Include(c => c.AirportBase).FirstAsync(c => c.Id == foc, ct)).Contains(PilotDuty.Cab)
+            && await CrewLineAsync($"{naz.Service?.Code ?? "FOC"} (cabin crew line)", await db.CrewMembers.Include(c => c.AirportBase)
+                .FirstAsync(c => c.Id == foc, ct), leg.FromIcao, Now, ct) is { Ok: false } cabinLine)
+            lines.Add(cabinLine.Line);
+
+        // Finds the company's other unfinished legs that slip behind this anchor at the departure
+        // field for this jet. The earliest by block-out is named, with legs not yet blocked out
+        // sorting last through DateTime.MaxValue.
+        if (jet.CompanyId is { } reanchored && db.TripLegs.Include(l => l.Trip).Where(l => l.Trip.CompanyId == reanchored
+            && MarkSheet.SlipsOnAnchorAt(l, leg.FromIcao, jet.Id) && l.BlockInUtc == null && l.TripId != trip.Id).ToList()
+            is { Count: > 0 } behind)
+        {
+            var first = behind.OrderBy(l => l.BlockOutUtc ?? DateTime.MaxValue).First();
+            lines.Add($"{first.Trip.ClientName}'s leg out of {first.FromIcao} slips behind this one's {leg.BlockOutUtc?.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture)}Z start (strict first-come ordering, AC 2.13.3): the two can't stand together, taking off the later one instead");
+        }
+
+        // Arrival quota is checked only when the arrival airport is found and a quota delegate is
+        // set.
+        if (await db.Airports.FindAsync(leg.ToIcao) is { } arrival && ArrivalQuotaOn is not null
+            && await ArrivalQuotaOn(leg, arrival, Now, ct) is { Ok: false } quota) lines.Add(quota.Line);
+        // The limit is MaxSeats + 1; with no type it becomes int.MaxValue and never trips. With
+        // MaxSeats 6, a party of 8 adds the line.
+        if (StowageOn is not null && trip.Pax > (type?.MaxSeats + 1 ?? int.MaxValue))
+            lines.Add($"The party is {trip.Pax}; {jet.Registration} seats {type?.MaxSeats + 1} souls, the load master (us!) and {trip.Pax - type?.MaxSeats}" +
+                " of the passengers both (we're supposed to be just another passenger)");
+
+        return new AircraftReadiness(lines.Count == 0, lines);
+    }
+
+    /// <summary>
+    /// Checks in this order: a pending delivery first, then flight, then position. Only being on
+    /// the ground at the leg's departure field, or flying this very leg, passes.
+    /// </summary>
+    private static ReadinessCheck WhereCheck(Aircraft jet, TripLeg leg, DateTime now)
+    {
+        if (jet.DeliveryDueUtc is DateTime due && due > now)
+            return new ReadinessCheck("Where",
+                $"{jet.Registration} lands at {jet.LocationIcao} {due:dd MMM HH:mm}Z from a delivery or ferry.", false, true);
+        // Being airborne counts as a pass only when this leg has already blocked out.
+        if (jet.InFlightSinceUtc is DateTime since)
+            return leg.BlockOutUtc is null
+                ? new ReadinessCheck("Where", $"{jet.Registration} is flying (since {since:HH:mm}Z): land and park it first.", false, true)
+                : new ReadinessCheck("Where", $"Flying this leg since {since:HH:mm}Z.", true, false);
+        return jet.LocationIcao == leg.FromIcao
+            ? new ReadinessCheck("Where", "At " + leg.FromIcao + ", where the leg leaves.", true, false)
+            : new ReadinessCheck("Where", $"{jet.Registration} is at {jet.LocationIcao}; this leg leaves from {leg.FromIcao}.", false, true);
+    }
+
+    /// <summary>
+    /// Lists fly blockers as failures, then open every-flight squawks deferred to a future time,
+    /// then inspections due soon. When none apply, one passing check is returned, and callers that
+    /// keep only failures show nothing for it.
+    /// </summary>
+    internal static List<ReadinessCheck> MaintenanceChecks(Aircraft jet, IReadOnlyList<Squawk> squawks,
+        DateTime now, MaintenanceOptions o)
+    {
+        var checks = MaintenanceRules.FlyBlockers(jet, squawks, now, o)
+            .Select(b => new ReadinessCheck("Maintenance", b, false, true)).ToList();
+
+        foreach (var s in squawks.Where(q => q.FixedUtc is null && q.Severity == SquawkSeverity.EveryFlight
+            && q.DeferUntilUtc is { } d && d > now))
+            checks.Add(new ReadinessCheck("Deferred",
+                $"\"{s.Title}\" is deferred until {s.DeferUntilUtc:ddd dd MMM HH:mm}Z, when it grounds {jet.Registration}. " +
+                $"Repair it on the Maintenance page.", false, false));
+
+        foreach (var status in MaintenanceRules.Inspections(jet, now, o).Where(s => s.IsDueSoon))
+            checks.Add(new ReadinessCheck("Maintenance", $"The {MaintenanceRules.Name(status.Kind)} is due " +
+                $"{(status.ByDate && status.DueUtc is { } due ? $"by {due:MMM d}" : $"in {Math.Max(0, status.HoursLeft):N1} flight hours")}: " +
+                $"book it on the Maintenance page before it grounds {jet.Registration}.", false, false));
+
+        if (checks.Count == 0)
+            checks.Add(new ReadinessCheck("Maintenance", "Nothing grounds it: no open squawk, and no inspection due.", true, false));
+        return checks;
+    }
+
+    /// <summary>
+    /// Runs the general crew-line check under the "First officer" label.
+    /// </summary>
+    private Task<ReadinessCheck> FirstOfficerCheckAsync(CrewMember fo, string atIcao, DateTime now, CancellationToken ct)
+        => CrewLineAsync("First officer", fo, atIcao, now, ct);
+
+    /// <summary>
+    /// Prefers the OFP's planned block minutes converted to hours. Otherwise it estimates from
+    /// distance and cruise speed, and returns null when neither speed nor distance is known.
+    /// </summary>
+    internal async Task<double?> LegFlightHoursAsync(TripLeg leg, AircraftType type, CancellationToken ct)
+    {
+        if (leg.OfpPlannedBlockMinutes is > 0)
+            return leg.OfpPlannedBlockMinutes.Value / 60;
+
+        // Uses the maximum cruise speed, falling back to the jet-card cruise speed, and treats a
+        // missing speed as 0.
+        var cruise = type.MaxCruiseKtas ?? type.JetCardCruiseKtas ?? 0;
+        if (cruise <= 0 || await DistanceNmAsync(leg.FromIcao, leg.ToIcao, ct) is not { } nm)
+            return null;
+        return CharterPricing.EstimateBlockHours(nm, cruise, naz.BlockTime);
+    }
+}

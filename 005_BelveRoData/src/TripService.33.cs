@@ -1,0 +1,80 @@
+/*
+ * Checks an OFP against the active trip's next leg and builds a booking clash test. The OFP check
+ * reads everything untracked and returns null when there is nothing to check. The clash finder
+ * loads pending contract flights once and returns a closure for testing each candidate trip.
+ */
+using Microsoft.EntityFrameworkCore;
+using BelveRo.Core.Catalog;
+using BelveRo.Core.Domain;
+using BelveRo.Core.Dispatch;
+using BelveRo.Core.Transactions;
+using BelveRo.Core.Trips;
+
+namespace BelveRo.Data;
+
+public sealed partial class TripService : ITripService
+{
+    public async Task<(TripLeg Leg, OfpCheck Check)?> CheckOfpAsync(OfpSummary ofp, CancellationToken ct)
+    {
+        await using var db = await _factory.CreateDbContextAsync(ct);
+
+        var trip = await ActiveQuery(db).AsNoTracking().FirstOrDefaultAsync(ct);
+        // Returns null when no trip is active or the trip has no next leg.
+        if (trip is null || TripRules.NextLeg(trip) is not { } leg)
+            return null;
+
+        var aircraft = await AircraftForAsync(db, trip, ct)
+            ?? throw new InvalidOperationException("No aircraft for this trip.");
+
+        // A courier-charged leg has no baggage shortfall. Otherwise the OFP takeoff fuel feeds the
+        // bags-left estimate.
+        var shortfall = await CourierChargedAsync(db, trip, leg, ct)
+            ? null
+            : await BagsLeftAsync(db, trip, leg, aircraft.Type, PilotsOn(trip, leg, aircraft.Type),
+                OfpTakeoffFuelLb(ofp), ct, await ExtraPaxOpenAsync(db, leg, ct));
+
+        // The OFP block time replaces the stored one only while relief crew is worked out. It is
+        // then restored, so the returned leg keeps its stored value.
+        var savedBlock = leg.OfpPlannedBlockMinutes;
+        leg.OfpPlannedBlockMinutes = ofp.PlannedBlockMinutes ?? savedBlock;
+        var relief = await ReliefNeededAsync(db, trip, leg, aircraft.Type, ct);
+        // Negative relief counts become zero.
+        var extraCrew = Math.Max(0, relief.Item1);
+        leg.OfpPlannedBlockMinutes = savedBlock;
+
+        var journey = Journey(trip, leg);
+        var check = OfpCheck.For(ofp, leg, trip, aircraft, aircraft.Type, shortfall, LuggageOn,
+            journey[journey.Count - 1].ToIcao, extraCrew);
+
+        var beyondReach = await BeyondReachAsync(leg, aircraft.Type, ct);
+        // A range error, if any, is appended to the check's errors.
+        return (leg, beyondReach is null
+            ? check
+            : check with { Errors = [.. check.Errors, beyondReach] });
+    }
+
+    /// Book_Flight's detour check: the same flight put before the one being placed
+    /// — the IDENTICAL city pair, not the same destination by any route — would
+    /// deliver her and take her back in one move (Core.Trips.Bookings.Detours).
+    public async Task<Func<Trip, BookingClash>> ClashFinderAsync(
+        SaveDbContext db, Company company, IReadOnlyList<Trip> inHand, IReadOnlyList<Trip> booked,
+        IReadOnlyList<Trip> queued, Guid? activeAircraftId, CancellationToken ct)
+    {
+        // This query is left unmaterialised so it runs as a subquery inside the next one.
+        var activeContracts = db.Contracts
+            .Where(c => c.Status == ContractStatus.Live && c.CompanyId == company.Id)
+            .Select(c => c.Id);
+        var contractFlights = await db.ContractOccurrences
+            .AsNoTracking()
+            .Where(o => o.Status == OccurrenceStatus.Pending
+                     && activeContracts.Contains(o.ContractId))
+            .ToListAsync(ct);
+
+        // Now is captured once, so every call of the closure uses the same instant.
+        var now = Now;
+        return trip => Core.Trips.Bookings.Detours.Check(
+            trip,
+            Core.Trips.Bookings.Detours.OtherTripsOf(inHand, booked, queued, activeAircraftId, now),
+            contractFlights, now);
+    }
+}

@@ -1,0 +1,42 @@
+/*
+ * LiveLegAsync passes the airborne flight's position, the destination's stored coordinates and the
+ * block time into one LateForecast.LiveEta call, and returns that call's estimate and confidence
+ * as a LiveLeg.
+ */
+using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using BelveRo.Core.Data;
+using BelveRo.Core.Domain;
+using BelveRo.Core.Reference;
+using BelveRo.Core.Roster;
+using BelveRo.Core.Tracking;
+using BelveRo.Core.Trips;
+
+namespace BelveRo.Data;
+
+public sealed partial class TripService : ITripService
+{
+    /// <inheritdoc />
+    public async Task<LiveLeg> LiveLegAsync(Trip trip, TripLeg leg, TimeSpan block, CancellationToken ct)
+    {
+        // Registrations are compared ignoring case, and the first airborne match wins; a null
+        // LiveFlights or no match leaves flight null.
+        var flight = LiveFlights?.InTheAir().Select(f => f.flight)
+            .FirstOrDefault(f => string.Equals(f.AircraftReg, trip.AircraftReg, StringComparison.OrdinalIgnoreCase));
+
+        // Stays null when no flight matched or the destination ICAO has no airport row.
+        double? remaining = null;
+        if (flight is not null)
+        {
+            // Opened only for a matched flight and disposed when this block ends.
+            await using WorldDbContext db = await nay.CreateDbContextAsync(ct);
+            var dest = await db.Airports.AsNoTracking().Where(a => a.Icao == leg.ToIcao)
+                .Select(a => new { a.Latitude, a.Longitude }).FirstOrDefaultAsync(ct);
+            if (dest is not null) remaining = GeoMath.DistanceNm(flight.Lat, flight.Lon, dest.Latitude, dest.Longitude);
+        }
+
+        var eta = LateForecast.LiveEta(leg, block, remaining, flight?.GroundSpeedKt, Now, LateOptions);
+        return new LiveLeg(leg.Id, eta.Eta, eta.Confidence);
+    }
+}

@@ -1,0 +1,532 @@
+/*
+ * Settles logged flights against the fleet, the trips and the books under one game lock. Each
+ * flight log is applied once, and its outcome is stored on the log as JSON so that a repeat call
+ * replays it instead of charging again. A company aircraft's flight clears the in-flight mark,
+ * burns fuel, raises squawks and books costs, while a crew flight stops there and leaves the trip
+ * to the crew. A freelance flight advances the dispatched leg through TripRules and settles the
+ * trip when it ends. Parking picks an FBO, hangars the aircraft and books its fuel, and a separate
+ * sweep clears stale in-flight and block-out marks.
+ */
+using System.Text.Json;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using BelveRo.Core.Airports;
+using BelveRo.Core.Contracts;
+using BelveRo.Core.Domain;
+using BelveRo.Core.Economy;
+using BelveRo.Core.Facilities;
+using BelveRo.Core.Fleet;
+using BelveRo.Core.Finance;
+using BelveRo.Core.Fuel;
+using BelveRo.Core.Tracking;
+using BelveRo.Core.Trips;
+
+namespace BelveRo.Data;
+
+public sealed partial class TripService : ITripService
+{
+    /// <summary>
+    /// Settles a checkride flown in the company's own aircraft: its fuel, squawks and costs are booked
+    /// once. A flight already applied, one that never departed, or one whose aircraft isn't in the fleet
+    /// is left alone.
+    /// </summary>
+    public async Task ApplyCheckrideFlightAsync(Guid flightLogId, CancellationToken ct = default)
+    {
+        FlightLog log;
+        Aircraft? jet;
+
+        // All reads and writes run inside the game lock, so a second settle of the same log waits
+        // and then finds AppliedResultJson already set.
+        using (await _game.EnterAsync(ct))
+        {
+            await using var db = await nax.CreateDbContextAsync(ct);
+            log = await db.FlightLogs.SingleAsync(f => f.Id == flightLogId, ct);
+            // Unlike CompleteLegCoreAsync, this returns without storing a snapshot for a
+            // never-departed or fleetless flight, so such a log can still be settled by a later
+            // call.
+            if (log.AppliedResultJson is not null || log.BlockOutUtc is null) return;
+
+            jet = await db.Aircraft.Include(a => a.Type).FirstOrDefaultAsync(a => a.Id == log.AircraftId, ct);
+            if (jet is null) return;
+
+            // ??= keeps an applied time that was already stamped.
+            log.AppliedUtc ??= Now;
+            jet.InFlightSinceUtc = null;
+            BurnFuel(jet, log);
+            await RaiseSquawksAsync(db, jet, log, trip: null, ct);
+            await BookFlightCostsAsync(db, jet, log, null, ct);
+            // A checkride belongs to no trip, so the stored result is ProgressNoChange with no
+            // settlement.
+            await SaveAppliedAsync(db, log,
+                new LegCompletion(LegResult.ProgressNoChange, null, "A checkride in the company's own aircraft: its fuel, squawks and costs."), ct);
+        }
+    }
+
+    /// <summary>
+    /// Clears the in-flight mark from aircraft no open crew leg holds, and the block-out from legs in
+    /// progress that no crewed trip holds, for when no flight is being tracked.
+    /// </summary>
+    public async Task ClearInFlightMarksAsync(CancellationToken ct = default)
+    {
+        using (await _game.EnterAsync(ct))
+        {
+            await using var db = await nax.CreateDbContextAsync(ct);
+
+            // These two queries are never materialised: Contains below turns them into SQL
+            // subqueries.
+            var crewTrips = db.Trips.Where(t => t.Status == TripStatus.InProgress && t.CaptainId != null).Select(t => t.Id);
+            // Any crew leg that is not completed or cancelled still holds its aircraft, even one
+            // that is only planned.
+            var crewAircraft = db.CrewLegs
+                .Where(l => l.Phase != CrewLegPhase.Completed && l.Phase != CrewLegPhase.Cancelled)
+                .Select(l => l.AircraftId);
+
+            // Example: an aircraft marked in flight with a planned crew leg keeps its mark, while
+            // one with only completed crew legs loses it.
+            var marked = await db.Aircraft
+                .Where(a => a.InFlightSinceUtc != null && !crewAircraft.Contains(a.Id)).ToListAsync(ct);
+            // An in-progress leg keeps its block-out only while its trip is in progress with a
+            // captain. The leg of an uncrewed trip is returned to not having departed.
+            var legs = await db.TripLegs
+                .Where(l => l.Status == LegStatus.InProgress && l.BlockOutUtc != null && !crewTrips.Contains(l.TripId))
+                .ToListAsync(ct);
+
+            // Nothing to clear, so it returns without saving or logging.
+            if (marked.Count == 0 && legs.Count == 0) return;
+
+            foreach (var jet in marked) jet.InFlightSinceUtc = null;
+            foreach (var leg in legs) leg.BlockOutUtc = null;
+            await db.SaveChangesAsync(ct);
+            nbc.LogInformation("Cleared the in-flight mark on {Count} aircraft and {Legs} legs (no flight is being tracked)",
+                marked.Count, legs.Count);
+        }
+    }
+
+    /// <summary>
+    /// A null crewTripId sends the flight down the trip-lookup path of CompleteLegCoreAsync.
+    /// </summary>
+    public Task<LegCompletion> CompleteLegAsync(Guid flightLogId, CancellationToken ct = default) =>
+        CompleteLegCoreAsync(flightLogId, crewTripId: null, ct);
+
+    /// <summary>
+    /// Settles a flight a crew flew for the given trip.
+    /// </summary>
+    internal Task<LegCompletion> CompleteCrewLegAsync(Guid flightLogId, Guid tripId, CancellationToken ct = default) =>
+        CompleteLegCoreAsync(flightLogId, tripId, ct);
+
+    /// <summary>
+    /// After the lock and the log load, the order is: replay a stored result, settle a flight that
+    /// never departed, then branch on whether the log names an aircraft and whether a crew trip was
+    /// given. Every outcome decided in this method is stored through SaveAppliedAsync, so a later
+    /// call for the same log replays it.
+    /// </summary>
+    private async Task<LegCompletion> CompleteLegCoreAsync(Guid flightLogId, Guid? crewTripId, CancellationToken ct)
+    {
+        // The lock is held through the save, so two calls for one log cannot both pass the applied
+        // check.
+        using var _ = await _game.EnterAsync(ct);
+        await using var db = await nax.CreateDbContextAsync(ct);
+
+        var log = await db.FlightLogs.SingleAsync(f => f.Id == flightLogId, ct);
+        // Already applied: the stored completion is returned and nothing is charged again.
+        if (log.AppliedResultJson is not null)
+        {
+            return AppliedBefore(log);
+        }
+        // Here a never-departed flight is marked applied, so it is not revisited.
+        if (log.BlockOutUtc is null) return await SaveAppliedAsync(db, log, new LegCompletion(
+                LegResult.ProgressNoChange, null, "This flight never went wheels-up, so there's nothing to settle."), ct);
+
+        Aircraft? jet;
+        if (log.AircraftId is { } registered)
+        {
+            jet = await db.Aircraft.Include(a => a.Type).FirstOrDefaultAsync(a => a.Id == registered, ct);
+            if (jet is null) return await SaveAppliedAsync(db, log, new LegCompletion(
+                    LegResult.ProgressNoChange, null, "The aircraft this flight was flown in isn't in your fleet."), ct);
+            if (crewTripId is null)
+            {
+                // Looks for a dispatched or in-progress trip with any leg in this aircraft. Legs
+                // are included for the count check below and for LandOnTripAsync.
+                var trip = await db.Trips.Include(t => t.Legs).FirstOrDefaultAsync(t =>
+                    (t.Status == TripStatus.Dispatched || t.Status == TripStatus.InProgress)
+                    && t.Legs.Any(l => l.AircraftId == registered), ct);
+                // This jet belongs to a pilot mid-trip rather than a charter (or the crew-leg
+                // hand-off didn't come through): the crew logs their own flight and settles up.
+                if (trip is { CaptainId: not null, Legs.Count: > 1 }) return await SaveAppliedAsync(db, log, new LegCompletion(
+                        LegResult.ProgressNoChange, null, $"{jet.Registration} was crewed when this flight count ended: your pilot records the flight.")
+                        { RemindCrew = true }, ct);
+                // The trip can be null here, or a captained trip with a single leg; both cases go
+                // to LandOnTripAsync.
+                return await LandOnTripAsync(db, jet, log, trip, freelance: false, crewed: crewTripId is not null, ct);
+            }
+            // A null mark is taken to mean the aircraft was already settled, so fuel and costs are
+            // not booked a second time.
+            if (jet.InFlightSinceUtc is null) return await SaveAppliedAsync(db, log, new LegCompletion(
+                    LegResult.ProgressNoChange, null, "A crew flight whose aircraft is already settled: nothing to do."), ct);
+            // This runs while the aircraft still carries its in-flight mark, before fuel, squawks
+            // and costs.
+            await ClearPlannedConflictsAsync(db, jet, log, ct);
+            jet.InFlightSinceUtc = null;
+            BurnFuel(jet, log);
+            await RaiseSquawksAsync(db, jet, log, null, ct);
+            // Costs carry the crew trip id, whereas the checkride passes null.
+            await BookFlightCostsAsync(db, jet, log, crewTripId, ct);
+            var msg = $"{log.DepartureIcao} → {log.ArrivalIcao}: this flight counts on the company's books. Your pilot now brings the aircraft home.";
+            return await SaveAppliedAsync(db, log,
+                new LegCompletion(LegResult.ProgressNoChange, null, msg) { RemindCrew = true }, ct);
+        }
+        // No aircraft and no dispatched trip: the log predates aircraft tracking.
+        if (crewTripId is not null) return await SaveAppliedAsync(db, log, new LegCompletion(
+                LegResult.ProgressNoChange, null, "This sector predates aircraft tracking.") { RemindCrew = true }, ct);
+        // No aircraft and no crew trip: the message names the call sign when the log has one.
+        return await SaveAppliedAsync(db, log, new LegCompletion(
+            LegResult.ProgressNoChange, null, log.CallSign is { } cs
+                ? $"Flight {cs} was flown without a company aircraft onboard: outside the charter's books."
+                : "This flight wasn't tracked onto any aircraft."), ct);
+    }
+
+    /// <summary>
+    /// Stores the completion on the flight log as its applied snapshot and saves.
+    /// </summary>
+    private static async Task<LegCompletion> SaveAppliedAsync(SaveDbContext db, FlightLog log, LegCompletion completion, CancellationToken ct)
+    {
+        // AppliedBefore reads the snapshot back with the same AppliedJson options.
+        log.AppliedResultJson = JsonSerializer.Serialize(completion, AppliedJson);
+        await db.SaveChangesAsync(ct);
+        return completion;
+    }
+
+    /// <summary>
+    /// Replays a stored completion. A snapshot that fails to deserialize falls back to a generic
+    /// already-applied message instead of throwing.
+    /// </summary>
+    private static LegCompletion AppliedBefore(FlightLog log)
+    {
+        if (log.AppliedResultJson is { } json)
+        {
+            try { return JsonSerializer.Deserialize<LegCompletion>(json, AppliedJson)!; }
+            catch (JsonException) { /* unreadable snapshot: report it applied, nothing more to say */ }
+        }
+
+        return new LegCompletion(LegResult.ProgressNoChange, null, "This flight was already applied to the trip and the aircraft.");
+    }
+
+    /// <summary>
+    /// A flight that never lifted off: it counts as never departed, so the leg and the trip's
+    /// departure marks come back and nothing is charged.
+    /// </summary>
+    private static LegCompletion Aborted(Trip trip, TripLeg leg, FlightLog log)
+    {
+        // The trip's first block-out is cleared only when this flight set it. For example, an
+        // abort on the second leg leaves the first leg's departure time intact.
+        if (trip.FirstBlockOutUtc == log.BlockOutUtc) trip.FirstBlockOutUtc = null;
+        leg.BlockOutUtc = null;
+        return new LegCompletion(LegResult.ProgressNoChange, null,
+            $"Flight aborted before touchdown: it counts as never having departed. Fly {leg.FromIcao} → {leg.ToIcao} again, or cancel the trip.");
+    }
+
+    /// <summary>
+    /// Parks the aircraft at its arrival airport: at the leg's chosen FBO when the quote still offers it,
+    /// else at the FBO an earlier fuel stop of the trip used, else at the default FBO for its fuel grade.
+    /// Then hangars it and records the stop.
+    /// </summary>
+    private async Task ParkAsync(SaveDbContext db, Aircraft jet, FlightLog log, Trip? trip, TripLeg? leg, CancellationToken ct)
+    {
+        // Only an arrival at a known airport parks. Any other outcome leaves the parking, stand
+        // and hangar fields as they were.
+        if (log.Outcome is not FlightOutcome.Arrived || log.ArrivalIcao is not { } at) return;
+
+        // A leg that named its arrival FBO parks there.
+        var chosen = leg is { ArrivalFboId: { } preferred, ToIcao: var toIcao } && toIcao == at ? preferred : null;
+        // The quote is declared outside the try, so the checks after the catch see any quote
+        // obtained before a failure.
+        FuelQuote? quote = null;
+        try
+        {
+            // With nbm null there is no quote, and only the leg's own preference can survive.
+            quote = nbm is null ? null : await nbm.QuoteAsync(at, ct);
+            // The preference only holds where the quote still lists that FBO.
+            if (chosen is not null && quote is not null && quote.Prices.All(p => p.Fbo.Id != chosen))
+            {
+                // Example: the leg prefers FBO X but the quote lists only Y and Z, so X is dropped
+                // and the fuel-stop and default choices get their turn.
+                chosen = null;
+            }
+            // A fuel stop earlier in the trip parks where that stop refuelled.
+            if (chosen is null && quote is not null && trip is { IsFreelance: false }
+                && leg is not null && leg.ToIcao == at
+                && StopFboBefore(trip, leg) is { } stopFbo && quote.Prices.Any(p => p.Fbo.Id == stopFbo))
+            {
+                // Example: for leg 3 of stop S, where an earlier occupied leg of S named FBO A,
+                // the aircraft parks at A if the quote still lists A.
+                chosen = stopFbo;
+            }
+            // Otherwise the default FBO for the aircraft's fuel grade.
+            chosen ??= quote is null ? null : FuelService.DefaultFbo(quote, null, FuelGrades.For(jet.Type, naz.Fuel));
+        }
+        catch (Exception ex)
+        {
+            // A failed lookup keeps whatever choice was made so far, and parking carries on.
+            nbc.LogWarning(ex, "No FBO found for {Registration} at {Icao}", jet.Registration, at);
+        }
+        // With no price list at the ramp, a leg that ends at a fuel stop isn't parked at an FBO.
+        if (quote is null && chosen is not null && trip is not null && leg is not null && EndsAtFuelStop(trip, leg))
+        {
+            // Example: there is no quote, the leg preferred FBO B, and a later leg of the same
+            // stop departs from here, so the aircraft is left without an FBO.
+            chosen = null;
+        }
+
+        // ParkedAtIcao is set only together with an FBO, so an aircraft with no FBO has no parked
+        // airport either.
+        jet.ParkedFboId = chosen;
+        jet.ParkedAtIcao = chosen is null ? null : at;
+        // A stand is kept only when the leg named one for this airport and it parses and matches
+        // the airport. Otherwise any old stand is cleared.
+        jet.StandJson = leg is { ArrivalStandJson: { } stand, ToIcao: var standAt }
+                        && standAt == at && ChosenStand.FromJson(stand)?.IsAt(at) == true ? stand : null;
+
+        // Without facilities, only a Parked use is recorded: there is no hangar step and no fuel
+        // step.
+        var facilities = nbm?.Facilities;
+        if (facilities is null)
+        {
+            ParkedOnly(db, jet, log, leg, at, chosen);
+            return;
+        }
+
+        // Hangaring runs even when no FBO was chosen, because it picks its own hangar from the leg
+        // or the quote.
+        await HangarAtParkAsync(db, jet, log, facilities, quote, ct);
+
+        if (chosen is null) return;
+        if (quote is null)
+        {
+            // No price list at this ramp: the aircraft is still recorded as parked there.
+            ParkedOnly(db, jet, log, leg, at, chosen);
+            return;
+        }
+        await RecordStopAsync(db, jet, log, trip, leg, quote, chosen, facilities, ct);
+    }
+
+    /// <summary>
+    /// True when a later planned or in-progress leg of the same stop and occupancy departs from
+    /// this leg's arrival airport.
+    /// </summary>
+    private static bool EndsAtFuelStop(Trip trip, TripLeg leg) =>
+        leg.Stop is { } stop
+        && trip.Legs.Any(l => l.Sequence > leg.Sequence && l.Stop == stop && l.IsOccupied == leg.IsOccupied
+            && l.FromIcao == leg.ToIcao && l.Status is LegStatus.Planned or LegStatus.InProgress);
+
+    /// <summary>
+    /// The arrival FBO of the first earlier occupied leg of the same stop; null where no stop preceded it.
+    /// </summary>
+    private static string? StopFboBefore(Trip trip, TripLeg leg) =>
+        leg.IsOccupied && leg.Stop is { } stop
+            ? trip.Legs.Where(l => l.IsOccupied && l.Stop == stop && l.Sequence < leg.Sequence
+                && l.Status is LegStatus.Planned or LegStatus.InProgress or LegStatus.Completed)
+                  .MinBy(l => l.Sequence)?.ArrivalFboId
+            : null;
+
+    /// <summary>
+    /// Adds a Parked use timed at block-in, falling back to now. Nothing is added without an FBO.
+    /// </summary>
+    private void ParkedOnly(SaveDbContext db, Aircraft jet, FlightLog log, TripLeg? leg, string at, string? fboId)
+    {
+        if (fboId is null) return;
+        db.FboUses.Add(new FboUse
+        {
+            CompanyId = jet.CompanyId, AircraftId = jet.Id, AirportIcao = at, FboId = fboId,
+            Kind = FboUseKind.Parked, AtUtc = log.BlockInUtc ?? Now, LegId = leg?.Id,
+        });
+    }
+
+    /// <summary>
+    /// Walks the aircraft into its arrival FBO's hangar when one is free, retiring any
+    /// stay it still held here from a leg it was never collected for.
+    /// </summary>
+    private async Task HangarAtParkAsync(SaveDbContext db, Aircraft jet, FlightLog log,
+        FacilityOptions facilities, FuelQuote? parkedQuote, CancellationToken ct)
+    {
+        // The aircraft leaves any current hangar before the arrival check, so a flight that didn't
+        // arrive still ends the old stay.
+        await LeaveHangarAsync(db, jet, log.BlockInUtc ?? Now, ct);
+        if (log.Outcome is not FlightOutcome.Arrived || log.ArrivalIcao is not { } at) return;
+
+        var arrivalLeg = log.PlannedTripLegId is { } planned
+            ? await db.TripLegs.FirstOrDefaultAsync(l => l.Id == planned, ct)
+            : null;
+        // Example: with no FBO named on the planned leg, the home FBO wins if the quote lists it,
+        // otherwise the FBO whose display name sorts first.
+        var hangarId = arrivalLeg is { ArrivalFboId: { } wanted, ToIcao: var toIcao } && toIcao == at
+            ? wanted
+            : parkedQuote?.Prices.OrderBy(p => p.Fbo.Id == jet.HomeFboId ? 0 : 1)
+                .ThenBy(p => p.Fbo.DisplayNameOverride ?? p.Fbo.Name).First().Fbo.Id;
+        if (hangarId is null) return;
+
+        var when = log.BlockInUtc ?? Now;
+        // The captain of the crew leg's trip sets the occupant kind: with a captain it is a crewed
+        // flight, without one a charter.
+        var crew = arrivalLeg?.CrewLeg is { } leg ? await db.Trips.AsNoTracking()
+            .Where(t => t.Id == leg.TripId).Select(t => t.CaptainId).FirstOrDefaultAsync(ct) : null;
+        new FacilityService(db, facilities) { HangarCapacitySkipsTaken = true }
+            .EnterHangar(jet, hangarId, when, crew is not null ? OccupantKind.CrewedFlight : OccupantKind.Charter, arrivalLeg, crew);
+    }
+
+    /// <summary>
+    /// Fuels the aircraft at the FBO it parked at: a pilot's own flight refuels the tank, a refusing FBO
+    /// leaves a zero fuel entry with its reason, and a charter's leg tops up the charter's drum once per occupancy.
+    /// </summary>
+    private async Task RecordStopAsync(SaveDbContext db, Aircraft jet, FlightLog log, Trip? trip, TripLeg? leg,
+        FuelQuote quote, string fboId, FacilityOptions facilities, CancellationToken ct)
+    {
+        var stoppedAt = log.BlockInUtc ?? Now;
+        // A non-null refusal means this FBO won't fuel the aircraft.
+        var refusal = FuelService.Refusal(quote, fboId);
+
+        // A pilot's booking exists only to put fuel in the tank to fly home on — not to take
+        // delivery of a load nobody will use.
+        var provision = trip is null && quote.Prices.Count > 1
+            ? FuelService.ProvisionFor(jet, quote, fboId) : null;
+        // Three cases: a normal refuel, a booked zero entry for a refusal, or only a warning when
+        // a provision reason exists. Example: with no trip and two priced FBOs, a returned
+        // provision logs a warning and nothing is refuelled.
+        if (refusal is null && provision is null)
+        {
+            await nbm!.RefuelAsync(db, jet, quote, fboId, FuelSale.Kinds.Refuel, stoppedAt);
+        }
+        else if (refusal is not null)
+        {
+            // Nothing filled at a refusing FBO, but the refusal is still booked as a zero fuel entry.
+            db.Transactions.Add(new FinanceTransaction
+            {
+                CompanyId = jet.CompanyId, Kind = TransactionKind.Fuel, Amount = Usd.Zero,
+                OccurredAtUtc = stoppedAt, AircraftId = jet.Id, FboId = fboId, TripId = trip?.Id,
+                CounterpartyKey = $"FBO:{fboId}", GameDate = GameCalendar.From(stoppedAt),
+                Description = trip is { DispatcherName: var dispatcher and not null }
+                    ? $"Fuel at {FboName(quote, fboId)} on {dispatcher}'s account: {refusal}"
+                    : $"Fuel at {FboName(quote, fboId)}: {refusal}",
+            });
+        }
+        else
+        {
+            nbc.LogWarning("Pilot's fuel at {Icao} stopped short: {Reason}", quote.Airport.Icao, provision!.Reason);
+        }
+
+        // The charter drum is topped up once per occupied departure. FedBlockOutUtc remembers the
+        // block-out already fed, so an occupied leg settled again with the same block-out is
+        // skipped, while unoccupied legs always top up.
+        if (trip is { IsFreelance: false } && leg is not null
+            && (!leg.IsOccupied || leg.FedBlockOutUtc != log.BlockOutUtc))
+        {
+            if (leg.IsOccupied) leg.FedBlockOutUtc = log.BlockOutUtc;
+            await nbm!.TopUpCharterDrumAsync(db, jet, quote, fboId, stoppedAt,
+                $"Refuelled at {FboName(quote, fboId)} for the flight on {trip.OperatorName}'s trip at {stoppedAt:yyyy-MM-dd}.",
+                refusal, provision?.Reason);
+        }
+    }
+
+    /// <summary>The name a receipt carries for an FBO id (its display name when one is set).</summary>
+    private static string FboName(FuelQuote quote, string fboId) =>
+        quote.Prices.FirstOrDefault(p => p.Fbo.Id == fboId)?.Fbo is { } fbo
+            ? fbo.DisplayNameOverride ?? fbo.Name
+            : fboId;
+
+    /// <summary>
+    /// Marks the legs added to a trip since <paramref name="before"/> as new in the context.
+    /// </summary>
+    private static void InsertNewLegs(SaveDbContext db, Trip trip, IReadOnlySet<Guid> before)
+    {
+        // Legs present before keep their tracked state. Only new ids are forced to Added, so
+        // SaveChanges inserts them instead of updating rows that don't exist.
+        foreach (var added in trip.Legs.Where(l => !before.Contains(l.Id)))
+            db.Entry(added).State = EntityState.Added;
+    }
+
+    /// <summary>
+    /// Freelance flight: the dispatched leg was flown — mark it done, land it, and settle the trip if
+    /// it was the last leg. A flight that isn't the dispatched leg is noted and left; an abort before
+    /// touchdown returns the departure.
+    /// </summary>
+    private async Task<LegCompletion> CompleteFreelanceLegAsync(SaveDbContext db, FlightLog log, Trip? trip, CancellationToken ct)
+    {
+        // A logged flight in an operator's aircraft moves that aircraft to where it landed.
+        if (log.Outcome == FlightOutcome.Arrived && log.ArrivalIcao is { } arrival
+            && await db.OperatorAircraft.FirstOrDefaultAsync(a => a.Id == log.AircraftId, ct) is { } operatorJet)
+        {
+            // The operator's aircraft moves even if the flight turns out not to count below.
+            operatorJet.LocationIcao = arrival;
+        }
+
+        // The leg from TripRules.NextLeg must be in progress and must start where the log
+        // departed; any other flight is stored as not counted.
+        var leg = trip is null ? null : TripRules.NextLeg(trip);
+        if (trip is null || leg is null || leg.Status != LegStatus.InProgress || log.DepartureIcao != leg.FromIcao)
+            return await SaveAppliedAsync(db, log, new LegCompletion(LegResult.ProgressNoChange, null,
+                "This flight wasn't the dispatched freelance leg, so it wasn't counted."), ct);
+        // An abort is stored as applied, with the leg's block-out returned by Aborted.
+        if (log.Outcome == FlightOutcome.AbortedBeforeTouchdown) return await SaveAppliedAsync(db, log, Aborted(trip, leg, log), ct);
+
+        leg.FlightLogId = log.Id;
+        // The block-out is recorded before Land so the landing sees the departure time.
+        if (log.BlockOutUtc is { } departed) TripRules.RecordBlockOut(trip, leg, departed);
+        // Leg ids are captured before Land so that InsertNewLegs can tell which legs Land added.
+        var before = trip.Legs.Select(l => l.Id).ToHashSet();
+        // reachedFilingDestination is true only for an Arrived outcome.
+        var (result, settlement) = TripRules.Land(trip, leg, log.ArrivalIcao ?? "????",
+            reachedFilingDestination: log.Outcome == FlightOutcome.Arrived, log.VoidReason, log.BlockInUtc ?? Now, naz);
+        // Flight numbers are assigned after Land, so any added legs get one before they are marked
+        // Added.
+        AssignFlightNumbers(trip);
+        InsertNewLegs(db, trip, before);
+        // Booking happens only when Land produced a settlement, and its note is appended to the
+        // completion message.
+        var note = settlement is null ? null : await BookAsync(db, trip, settlement, ct, log);
+        // Example: revenue 1,234.50 at a 40 percent share is 493.80, shown as a pilot share of
+        // 494.
+        var message = result switch
+        {
+            LegResult.TripCompleted => settlement!.Note + $" Your share: {Usd.Text(PilotPay(trip, settlement))}." + (note is null ? "" : "\n" + note),
+            LegResult.OffRouteDeviationPending =>
+                $"You landed at {trip.DivertedAtIcao}, not {leg.ToIcao}. Choose what happens next on the Trip page.",
+            _ => "Leg done.",
+        };
+        var completion = await SaveAppliedAsync(db, log, new LegCompletion(result, settlement, message), ct);
+        nbc.LogInformation("Freelance leg {From}->{To} for {Operator}: {Result}. {Message}", leg.FromIcao, leg.ToIcao, trip.OperatorName, result, message);
+        return completion;
+    }
+
+    /// <summary>
+    /// Why the logged airframe doesn't count on the trip, or null when it does:
+    /// always null for a freelance trip or an operator's aircraft.
+    /// </summary>
+    private static async Task<string?> WrongAircraftAsync(SaveDbContext db, FlightLog log, Trip trip, Aircraft jet, CancellationToken ct)
+    {
+        // Rejection applies only to a company charter flown in an airframe that isn't an
+        // operator's aircraft.
+        if (trip.IsFreelance || await db.OperatorAircraft.AnyAsync(a => a.Id == log.AircraftId, ct)) return null;
+        // The int? projection lets an absent row read as null, distinct from a sequence of 0. Any
+        // leg of this trip in this airframe selects the impoundment message; no such leg selects
+        // the wrong-aircraft message.
+        return await db.TripLegs.Where(l => l.TripId == trip.Id && l.AircraftId == log.AircraftId).Select(l => (int?)l.Sequence).FirstOrDefaultAsync(ct) is null
+            ? $"Flight {log.CallSign} was flown in {log.AircraftType}, not one of {trip.OperatorName}'s aircraft, so it wasn't counted on this charter."
+            : $"Flight {log.CallSign} was flown before its owner was impounded, so it wasn't counted on this charter.";
+    }
+
+    /// <summary>
+    /// The distance in nautical miles from an airport to a position; null when the airport is unknown.
+    /// </summary>
+    private async Task<double?> DistanceToAsync(string icao, double latitude, double longitude, CancellationToken ct)
+    {
+        // Airport data comes from a separate context created through nay and disposed when the
+        // method returns.
+        await using var world = await nay.CreateDbContextAsync(ct);
+        var airport = await world.Airports.AsNoTracking().FirstOrDefaultAsync(x => x.Icao == icao, ct);
+        // An unknown ICAO gives null rather than a distance.
+        return airport is null ? null : GeoMath.DistanceNm(airport.Latitude, airport.Longitude, latitude, longitude);
+    }
+
+    /// <summary>The pilot's share of a settlement's revenue, rounded to whole units and never negative.</summary>
+    private static decimal PilotPay(Trip trip, TripSettlement s) =>
+        Math.Max(0m, Math.Round(s.Revenue * trip.PilotSharePercent / 100m, 0, MidpointRounding.AwayFromZero));
+}

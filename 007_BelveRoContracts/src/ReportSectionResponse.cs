@@ -1,0 +1,6 @@
+/*
+ * Holds one report section; record equality compares Lines by reference.
+ */
+namespace BelveRo.Contracts;
+
+public sealed record ReportSectionResponse(string Title, IReadOnlyList<string> Lines);
