@@ -6,9 +6,6 @@
  */
 namespace BelveRo.Contracts;
 
-public sealed record SimCabinLeg(string From, string To, string ServiceClass, double Passengers,
-    DateTime DepartureUtc, DateTime ArrivalUtc);
-
 public sealed record SimCabinItem(string Name, string Result, double Effect);
 
 public sealed record SimCabinLive(string SignBlocked, string Served, double ServedMinutes,
