@@ -16,7 +16,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
 	/// </summary>
 	public async Task<int> DueSoonAsync(Guid dealId, DateTime now, CancellationToken ct)
 	{
-		await using var db = await isc.CreateDbContextAsync(ct);
+		await using var db = await _saves.CreateDbContextAsync(ct);
 		var p = await db.OperatorDeals.FirstOrDefaultAsync(d => d.Id == dealId, ct);
 		// Missing deals, deals not in Closing, and deals already reminded all return 0 without a
 		// message.

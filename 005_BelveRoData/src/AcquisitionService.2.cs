@@ -34,19 +34,19 @@ public sealed partial class AcquisitionService : IAcquisitionService
         {
             // A stored deposit is kept as it is. Otherwise a Rescue deal has none and a purchase
             // gets a computed one, which is shown here but never written back to the row.
-            deposit ??= d.Kind == OperatorDealKind.Rescue ? 0m : Acquisitions.Deposit(p, ise);
+            deposit ??= d.Kind == OperatorDealKind.Rescue ? 0m : Acquisitions.Deposit(p, _options);
             var shares = FleetShares(book, p, d.WorkUsd ?? 0m);
             // The two calls differ only in the financed flag, giving the cash due both without and
             // with loans.
-            cashDue = Acquisitions.CashDue(p, deposit.Value, shares, false, ish.LoanDownPaymentPercent);
-            financedDue = Acquisitions.CashDue(p, deposit.Value, shares, true, ish.LoanDownPaymentPercent);
-            loans = Acquisitions.Loans(shares, ish.LoanDownPaymentPercent);
+            cashDue = Acquisitions.CashDue(p, deposit.Value, shares, false, _fleetOptions.LoanDownPaymentPercent);
+            financedDue = Acquisitions.CashDue(p, deposit.Value, shares, true, _fleetOptions.LoanDownPaymentPercent);
+            loans = Acquisitions.Loans(shares, _fleetOptions.LoanDownPaymentPercent);
         }
-        var band = d.CounterOddsPercent is { } odds ? Acquisitions.Band(odds, ise) : null;
+        var band = d.CounterOddsPercent is { } odds ? Acquisitions.Band(odds, _options) : null;
         // A minimum counter is offered only while the deal is Asked, no counter has been made and
         // an ask exists.
         decimal? minCounter = d.Status == OperatorDealStatus.Asked && d.CounterUsd is null && d.AskUsd is { } ask
-            ? Acquisitions.MinCounter(ask, Parts(d), ise, Ties)
+            ? Acquisitions.MinCounter(ask, Parts(d), _options, Ties)
             : null;
         return new AcquisitionDealInfo(d.Id, d.OperatorId, op?.Name ?? d.OperatorName, d.Kind, d.Status, State(d),
             d.AnswerDueUtc, d.AskUsd, d.FleetValueUsd, d.WorkUsd, d.LeanPercent, d.AskExpiresUtc, minCounter, d.CounterUsd,
@@ -77,7 +77,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         OperatorDealStatus.Countered => $"You countered at {Usd(d.CounterUsd ?? 0m)}: it answers by {Day(d.CounterDueUtc ?? d.ApproachedUtc)}.",
         OperatorDealStatus.Priced => $"Under offer at {Usd(d.PriceUsd ?? 0m)}: it closes on {Day(d.ClosesUtc ?? d.ApproachedUtc)}.",
         OperatorDealStatus.Bought => $"Bought for {Usd(d.PriceUsd ?? 0m)}.",
-        OperatorDealStatus.Declined => "It isn't for sale.",
+        OperatorDealStatus.Declined => "It _companyNews't for sale.",
         OperatorDealStatus.Failed => d.Note ?? "The closing failed: the deposit was the seller's.",
         OperatorDealStatus.Withdrawn => d.Note ?? "You walked away.",
         OperatorDealStatus.Lapsed => d.Note ?? "The ask lapsed.",
@@ -106,8 +106,8 @@ public sealed partial class AcquisitionService : IAcquisitionService
         if (op.BooksFromUtc is not { } from || op.Health is null) return $"{op.Name} has no books to sell on yet.";
         // If MinBookDays were 30 and the books start on Mar 1, the message names Mar 31 as the
         // first readable day.
-        if ((now - from).TotalDays < ise.MinBookDays)
-            return $"{op.Name} is too new to sell: its books can be read from {from.AddDays(ise.MinBookDays).ToString("MMM d", CultureInfo.InvariantCulture)}.";
+        if ((now - from).TotalDays < _options.MinBookDays)
+            return $"{op.Name} is too new to sell: its books can be read from {from.AddDays(_options.MinBookDays).ToString("MMM d", CultureInfo.InvariantCulture)}.";
         return op.Fleet.Count == 0 ? $"{op.Name} has no aircraft." : null;
     }
 
@@ -118,14 +118,14 @@ public sealed partial class AcquisitionService : IAcquisitionService
         // insert run inside it.
         using (await _game.EnterAsync(ct))
         {
-            await using var db = await isc.CreateDbContextAsync(ct);
+            await using var db = await _saves.CreateDbContextAsync(ct);
             var company = await db.Companies.SingleAsync(ct);
             var now = Now;
             // Read without tracking, because the approach never changes the operator.
             var op = await db.Operators.AsNoTracking().Include(o => o.Fleet).FirstOrDefaultAsync(o => o.Id == operatorId, ct);
             if (op is null) return new(false, "There is no such operator.");
             var facts = await FactsAsync(db, company, ct);
-            var problem = await ApproachProblemAsync(db, company, facts, Acquisitions.Gates(facts, ise), op, now, ct);
+            var problem = await ApproachProblemAsync(db, company, facts, Acquisitions.Gates(facts, _options), op, now, ct);
             if (problem is not null) return new(false, problem);
             var deal = new OperatorDeal
             {
@@ -136,11 +136,11 @@ public sealed partial class AcquisitionService : IAcquisitionService
                 Kind = OperatorDealKind.Purchase,
                 Status = OperatorDealStatus.Approached,
                 ApproachedUtc = now,
-                AnswerDueUtc = Acquisitions.Within(now, ise.AnswerHours, _rolls.Percent() / 100),
+                AnswerDueUtc = Acquisitions.Within(now, _options.AnswerHours, _rolls.Percent() / 100),
             };
             db.OperatorDeals.Add(deal);
             await db.SaveChangesAsync(ct);
-            isj.LogInformation("{Company} asks whether {Operator} would sell", company.Name, op.Name);
+            _logger.LogInformation("{Company} asks whether {Operator} would sell", company.Name, op.Name);
             // AnswerDueUtc was set just above when the deal was built.
             return new(true, $"You asked {op.Name} whether it would sell. It answers by {Day(deal.AnswerDueUtc!.Value)}.");
         }
@@ -150,7 +150,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
     public async Task<AcquisitionResult> WithdrawAsync(Guid dealId, CancellationToken ct = default)
     {
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await isc.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var company = await db.Companies.SingleAsync(ct);
         var now = Now;
         // Filtering on CompanyId means only the company's own deals can be withdrawn.
@@ -176,7 +176,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
     /// </summary>
     private async Task<int> AnswerAsync(Guid dealId, DateTime now, CancellationToken ct)
     {
-        await using var db = await isc.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var deal = await db.OperatorDeals.FirstOrDefaultAsync(d => d.Id == dealId, ct);
         if (deal is not { Status: OperatorDealStatus.Approached }) return 0;
         var company = await db.Companies.SingleAsync(ct);
@@ -186,15 +186,15 @@ public sealed partial class AcquisitionService : IAcquisitionService
         var health = op.Health!.Value;
         // A roll at or above the willingness percent declines. With willingness 35, a roll of 40
         // declines and a roll of 20 goes on to an ask.
-        if (_rolls.Percent() >= Acquisitions.WillingPercent(health, await StandingAsync(db, company.Id, op.Id, now, ct), ise))
-            return await EndAsync(db, company, deal, OperatorDealStatus.Declined, $"{op.Name} isn't for sale. You can ask again from {now.AddDays(ise.DeclinedCooldownDays).ToString("MMM d", CultureInfo.InvariantCulture)}.", now, ct);
+        if (_rolls.Percent() >= Acquisitions.WillingPercent(health, await StandingAsync(db, company.Id, op.Id, now, ct), _options))
+            return await EndAsync(db, company, deal, OperatorDealStatus.Declined, $"{op.Name} _companyNews't for sale. You can ask again from {now.AddDays(_options.DeclinedCooldownDays).ToString("MMM d", CultureInfo.InvariantCulture)}.", now, ct);
         var (book, parts) = await BookAsync(db, op, company, now, ct);
         deal.Status = OperatorDealStatus.Asked;
         deal.AskUsd = parts.Ask;
         deal.FleetValueUsd = parts.Fleet;
         deal.WorkUsd = parts.Work;
         deal.LeanPercent = parts.LeanPercent;
-        deal.AskExpiresUtc = now.AddHours(ise.AskHours);
+        deal.AskExpiresUtc = now.AddHours(_options.AskHours);
         // The book is kept as JSON so Info can rebuild fleet shares later without recomputing it.
         deal.BookJson = JsonSerializer.Serialize(book);
         await Tell(db, company, "answer", deal,
@@ -219,7 +219,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
     private async Task Tell(SaveDbContext db, Company company, string what, OperatorDeal deal, string line, string tone)
     {
         // The third argument joins the prefix, the kind, the deal id in N format and the status.
-        await isd.PostAsync(db, NewsPost.Company(company.Id, $"{Prefix}{what}", line, $"{Prefix}{what}:{deal.Id:N}:{deal.Status}") with
+        await _newswire.PostAsync(db, NewsPost.Company(company.Id, $"{Prefix}{what}", line, $"{Prefix}{what}:{deal.Id:N}:{deal.Status}") with
             {
                 Tone = tone,
                 Weight = 60,
@@ -234,8 +234,8 @@ public sealed partial class AcquisitionService : IAcquisitionService
     {
         try { await db.SaveChangesAsync(ct); }
         catch { _toasts.Clear(); throw; }
-        // If isn is null, the staged toasts are dropped, though the list is still cleared.
-        foreach (var (companyId, line) in _toasts) isn?.Add(companyId, line, Now);
+        // If _companyNews is null, the staged toasts are dropped, though the list is still cleared.
+        foreach (var (companyId, line) in _toasts) _companyNews?.Add(companyId, line, Now);
         _toasts.Clear();
     }
 }

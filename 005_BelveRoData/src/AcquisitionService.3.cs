@@ -167,9 +167,9 @@ public sealed partial class AcquisitionService : IAcquisitionService
             return new(AcquisitionOutcome.Failed, "The estate could not be loaded — try again.");
 
         var check = AcquisitionBook.CheckFrom(deal.BookJson);
-        // Financed, with isf.DownPaymentPercent at 20 and a FullPrice of 5,000,000, the amount due
+        // Financed, with _books.DownPaymentPercent at 20 and a FullPrice of 5,000,000, the amount due
         // is 1,000,000; paid outright, it is the full 5,000,000.
-        var down = financed ? (decimal)isf.DownPaymentPercent / 100m * check.FullPrice : check.FullPrice;
+        var down = financed ? (decimal)_books.DownPaymentPercent / 100m * check.FullPrice : check.FullPrice;
         // The amount due is checked against the operator's cash, op.Cash.
         if (op.Cash < down)
             return new(AcquisitionOutcome.Failed, $"{op.Airline} doesn't have enough cash for the estate — is the full price wired in?");
@@ -177,7 +177,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         // The update matches only while Status is still Approached, so when two accepts race, only
         // one of them changes the row. It writes straight to the database and does not refresh the
         // tracked deal object. PriceUsd and DepositUsd both take the amount due, and ClosesUtc
-        // becomes now plus isf.CiviliansOfferExpiryDays.
+        // becomes now plus _books.CiviliansOfferExpiryDays.
         await db.OperatorDeals
             .Where(d => d.Id == deal.Id && d.Status == OperatorDealStatus.Approached)
             .ExecuteUpdateAsync(s => s
@@ -185,7 +185,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                 .SetProperty(d => d.PriceUsd, down)
                 .SetProperty(d => d.DepositUsd, down)
                 .SetProperty(d => d.Financed, financed)
-                .SetProperty(d => d.ClosesUtc, now.AddDays(isf.CiviliansOfferExpiryDays))
+                .SetProperty(d => d.ClosesUtc, now.AddDays(_books.CiviliansOfferExpiryDays))
                 .SetProperty(d => d.EndedUtc, now), ct);
         var lines = new List<NewsPost>();
         if (!await OpenEstateAsync(db, worlds, op, lot, acquisition, economy, fleet, now, lines, ct))
@@ -222,8 +222,8 @@ public sealed partial class AcquisitionService : IAcquisitionService
     /// </remarks>
     private async Task BackToAskAsync(Guid dealId, CancellationToken ct)
     {
-        // Works in its own context from isc, independent of any caller's context.
-        await using var db = await isc.CreateDbContextAsync(ct);
+        // Works in its own context from _saves, independent of any caller's context.
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // The Company filter is lifted so the deal is found whoever holds it; an unknown id simply
         // returns.
         var deal = await db.OperatorDeals.IgnoreQueryFilters(["Company"]).FirstOrDefaultAsync(d => d.Id == dealId, ct);
@@ -264,7 +264,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
             client.UsualOperatorId = null;
             // With RegularsLookingDays at 30, a client freed now keeps looking until now plus 30
             // days.
-            client.LookingUntilUtc = now.AddDays(isf.RegularsLookingDays);
+            client.LookingUntilUtc = now.AddDays(_books.RegularsLookingDays);
         }
     }
 }

@@ -14,9 +14,9 @@ public sealed partial class AcquisitionService : IAcquisitionService
 {
     public IReadOnlyList<AcquisitionAircraft> FleetFor(Guid operatorId)
     {
-        var now = isg.Now();
+        var now = _economy.Now();
         // ToDictionary throws if two aircraft types share a Name.
-        var types = ish.AircraftTypes().ToDictionary(t => t.Name);
+        var types = _fleetOptions.AircraftTypes().ToDictionary(t => t.Name);
         var op = data.FindOperator(operatorId);
         var all = RentalMarket.Fleet(operatorId);
         var busy = RentalMarket.BusyAircraft(operatorId);
@@ -26,7 +26,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
             var t = types.GetValueOrDefault(a.TypeName);
             // An aircraft of an unknown type is valued at 0, and values round to whole units with
             // halves going up, so 1234.5 becomes 1235.
-            var v = t == null ? 0m : FleetService.ValueOf(t, a.YearBuilt, a.AirframeHours, ish.RentalAircraftCondition, isg, ish, now);
+            var v = t == null ? 0m : FleetService.ValueOf(t, a.YearBuilt, a.AirframeHours, _fleetOptions.RentalAircraftCondition, _economy, _fleetOptions, now);
             return (A: a, T: t, V: Math.Round(v, 0, MidpointRounding.AwayFromZero));
         }).ToList();
         var shares = Acquisitions.ValueShares(valued.Select(x => x.V).ToList());
@@ -44,12 +44,12 @@ public sealed partial class AcquisitionService : IAcquisitionService
 
     public IReadOnlyList<AcquisitionContract> CharterBoard()
     {
-        var now = isg.Now();
+        var now = _economy.Now();
         var weekOut = now.AddDays(30);
         var op = data.FindOperator(Guid.Parse(session.Require()));
         var homeRegion = op.RegionId;
 
-        return ish
+        return _fleetOptions
             .OpenContracts(r => r == homeRegion, c => c.WhenUtc <= weekOut)
             .Select(entity => new { Contract = entity, Home = entity.KindText == "HomeBase" })
             .OrderByDescending(x => x.Home)
@@ -64,8 +64,8 @@ public sealed partial class AcquisitionService : IAcquisitionService
     {
         // The crew complement this fleet carries, derived from its aircraft types.
         return RentalMarket.Fleet(operatorId)
-            .Select(a => (a, ish.AircraftTypes().FirstOrDefault(t => t.Name == a.TypeName)))
-            .Select(x => Acquisitions.CrewFor(x.Item2, isg.CostsFor(x.a.TypeName)))
+            .Select(a => (a, _fleetOptions.AircraftTypes().FirstOrDefault(t => t.Name == a.TypeName)))
+            .Select(x => Acquisitions.CrewFor(x.Item2, _economy.CostsFor(x.a.TypeName)))
             .ToList();
     }
 
@@ -92,7 +92,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
     public IReadOnlyList<OperatorDeal> OpenDeals()
     {
         var op = data.FindOperator(Guid.Parse(session.Require()));
-        return ish.RegionCompaneying().Where(d => d.Status == OperatorDealStatus.Proposed && d.RegionId == op.RegionId)
+        return _fleetOptions.RegionCompaneying().Where(d => d.Status == OperatorDealStatus.Proposed && d.RegionId == op.RegionId)
             .ToList();
     }
 

@@ -19,7 +19,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
 {
     public async Task<int> SellCounterAcceptAsync(Guid dealId, DateTime now, CancellationToken ct)
     {
-        await using var db = await isc.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
 
         var deal = await db.OperatorDeals.FirstOrDefaultAsync(d => d.Id == dealId, ct);
         // A missing deal or one in any other state returns 0 untouched, so repeating the call does
@@ -45,7 +45,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
             deal.Status = OperatorDealStatus.AskAwaiting;
             deal.AskUsd = counter;
             // The counter gets a fresh hold window from now, which replaces the old expiry.
-            deal.AskExpiresUtc = now.AddHours(ise.CounterAcceptHours);
+            deal.AskExpiresUtc = now.AddHours(_options.CounterAcceptHours);
             await Tell(
                 db,
                 company,

@@ -46,15 +46,15 @@ public sealed partial class AcquisitionService : IAcquisitionService
         var brought = OperatorBooks.Fade(
             op.WindowRevenue,
             op.WindowUtc.HasValue ? (now - op.WindowUtc.Value).TotalDays : 0,
-            isf);
+            _books);
         var bv = Acquisitions.YearlyRevenue(
             brought,
             op.BooksFromUtc.HasValue ? (now - op.BooksFromUtc.Value).TotalDays : 0,
-            isf, ise);
+            _books, _options);
 
         var asked = lit.Sum(c => c.all);
         var standing = await StandingAsync(db, company.Id, op.Id, now, ct);
-        var result = Acquisitions.Ask(asked, bv, op.Health.GetValueOrDefault(), standing, ise, Ties);
+        var result = Acquisitions.Ask(asked, bv, op.Health.GetValueOrDefault(), standing, _options, Ties);
 
         // Shares is skipped for an empty list, and its result follows lit's order, so shares[t]
         // belongs to lit[t].
@@ -70,8 +70,8 @@ public sealed partial class AcquisitionService : IAcquisitionService
             .Where(c => c.UsualOperatorId == op.Id)
             .Select(c => c.RegionId)
             .ToListAsync(ct);
-        var home = company.HomeBaseIcao.Length > 0 && ism != null
-            ? await ism.RegionIdAsync(company.HomeBaseIcao, ct)
+        var home = company.HomeBaseIcao.Length > 0 && _board != null
+            ? await _board.RegionIdAsync(company.HomeBaseIcao, ct)
             : null;
 
         var out2 = await db.Trips.AsNoTracking()
@@ -88,19 +88,19 @@ public sealed partial class AcquisitionService : IAcquisitionService
         var then = Math.Round(OperatorBooks.Fade(
             op.WindowRevenue,
             op.WindowUtc.HasValue ? (now - op.WindowUtc.Value).TotalDays : 0,
-            isf));
+            _books));
         var fbo = Math.Round(OperatorBooks.Fade(
             op.WindowCosts,
             op.WindowUtc.HasValue ? (now - op.WindowUtc.Value).TotalDays : 0,
-            isf));
+            _books));
 
         // Values summing 1,234,567 at a 10 percent sale rate give 123,456.7 before RoundTo applies
         // its 1000 step.
         var book = new AcquisitionBook(
-            cash, then, fbo, isf.WindowDays, op.UtilizationPercent, op.Health,
+            cash, then, fbo, _books.WindowDays, op.UtilizationPercent, op.Health,
             names2.Count, names2.Count(id => id == home), out2, next,
             fleet, crew.Sum(c => c.Captains), crew.Sum(c => c.FirstOfficers),
-            AircraftMarket.RoundTo(lit.Sum(c => c.all) * (decimal)ish.SalePercentOfValue / 100m, 1000m));
+            AircraftMarket.RoundTo(lit.Sum(c => c.all) * (decimal)_fleetOptions.SalePercentOfValue / 100m, 1000m));
         return (book, result);
     }
 }

@@ -48,7 +48,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         catch (Exception) { await BackToAskAsync(deal.Id, ct); throw; }
 
         // A new context reads the deal as CloseAsync left it, not the copy tracked by db.
-        await using var db2 = await isc.CreateDbContextAsync(ct);
+        await using var db2 = await _saves.CreateDbContextAsync(ct);
         var won = await db2.OperatorDeals.AsNoTracking().FirstAsync(d => d.Id == deal.Id, ct);
         // A losing rival gets nothing — and a live ask is no longer for sale.
         if (won.Status == OperatorDealStatus.Closed)

@@ -14,7 +14,7 @@ namespace BelveRo.Data;
 
 // The standing travel-agreement market: per-firm size-scaled creation favoured by
 // reputation and the firm's Marketing skill, a drawn renewal term, early-termination
-// by either side, and the region's live-cap competition. Creation buffers its rolls;
+// by either side, and the region's live-cap competition. Creation buffers logger rolls;
 // the region's open agreements are read from the change tracker (loaded by the fuel
 // cycle's survey), so the competition context matches a pooled read even in the same
 // unsaved scope. Reputation convergence is dormancy-blind by design: the slate probes
@@ -25,7 +25,7 @@ public sealed partial class AgreementService : IAgreementService
         List<string> news, CancellationToken ct)
     {
         var firms = await db.Firms.AsNoTracking()
-            .Where(f => f.RegionId == region.Id && f.Group == 0 && f.MaxTravellers >= itk.MinTravellers)
+            .Where(f => f.RegionId == region.Id && f.Group == 0 && f.MaxTravellers >= options.MinTravellers)
             .CountAsync(ct);
         if (firms == 0) return;
 
@@ -36,7 +36,7 @@ public sealed partial class AgreementService : IAgreementService
         // sample of 4, it starts at 0 to 6. Fewer firms than the sample give Next(1), which is 0,
         // so all are taken. OrderBy Id keeps paging stable.
         var picked = await db.Firms.AsNoTracking()
-            .Where(f => f.RegionId == region.Id && f.Group == 0 && f.MaxTravellers >= itk.MinTravellers)
+            .Where(f => f.RegionId == region.Id && f.Group == 0 && f.MaxTravellers >= options.MinTravellers)
             .OrderBy(f => f.Id)
             .Skip(rng.Next(Math.Max(1, firms - FirmSample + 1)))
             .Take(FirmSample)
@@ -61,7 +61,7 @@ public sealed partial class AgreementService : IAgreementService
         // Each roll is keyed by firm Id, not window position, so a firm's result holds however the
         // window shifts.
         var eligible = picked.Where(f => WorldRoll.Next(seed, $"agreement-firm:{hour:yyyyMMddHH}:{f.Id}") <
-                                         itk.Base * SizeFactor(f) * ReputationFactor(f.Reputation) * MarketingFactor(f))
+                                         options.Base * SizeFactor(f) * ReputationFactor(f.Reputation) * MarketingFactor(f))
                              .ToList();
         if (eligible.Count == 0) return;
         var pickedId = eligible[rng.Next(eligible.Count)].Id;
@@ -75,7 +75,7 @@ public sealed partial class AgreementService : IAgreementService
     public async Task<(int RecentTrips, double Pct)> OnTimeRecordAsync(
         SaveDbContext db, Guid companyId, DateTime now, CancellationToken ct)
     {
-        var from = now.AddDays(-itk.RecordDays);
+        var from = now.AddDays(-options.RecordDays);
         var trips = await db.Trips.IgnoreQueryFilters(["Company"]).AsNoTracking()
             .Where(t => t.CompanyId == companyId && t.Status == TripStatus.Settled && t.SettledUtc >= from &&
                         !t.IsFerry && !t.IsFreelance && t.SubcharterId == null && t.Pax > 0)

@@ -1,6 +1,6 @@
 /*
  * Reviews live charter agreements that are due, rescheduling each one and comparing the calls
- * offered since its last review with the trips its holder booked. Holders that fall short get a
+ * offered since logger last review with the trips logger holder booked. Holders that fall short get a
  * warning or, after repeated shortfalls, an ended agreement and news lines. Signing is recorded in
  * every client history of the firm and may also be posted as airport news.
  */
@@ -36,19 +36,19 @@ public sealed partial class AgreementService : IAgreementService
             // Rescheduling happens before the shortfall check, so every due agreement moves on,
             // including unheld ones.
             a.LastReviewUtc = now;
-            a.NextReviewUtc = Agreements.NextReview(now, itk);
+            a.NextReviewUtc = Agreements.NextReview(now, options);
             // Resetting the baseline makes the next review's soFar start from zero.
             a.CallsAtReview = a.CallsOffered;
-            if (a.CompanyId is not null && Agreements.Review(soFar, under, itk) == AgreementReview.Reviews)
+            if (a.CompanyId is not null && Agreements.Review(soFar, under, options) == AgreementReview.Reviews)
             {
                 a.ReviewsUnder++;
-                if (Agreements.EndsOnReviews(a.ReviewsUnder, itk))
+                if (Agreements.EndsOnReviews(a.ReviewsUnder, options))
                 {
-                    // The agreement is ended before its news line is queued.
-                    await EndAsync(db, a, now, "two reviews under its first calls", ct);
-                    Tell(news, a.CompanyId, Agreements.EndedLine(a.FirmName, "you took too few of its first calls"), now);
+                    // The agreement is ended before logger news line is queued.
+                    await EndAsync(db, a, now, "two reviews under logger first calls", ct);
+                    Tell(news, a.CompanyId, Agreements.EndedLine(a.FirmName, "you took too few of logger first calls"), now);
                 }
-                else Tell(news, a.CompanyId, Agreements.WarningLine(a.FirmName, soFar, under, itk), now);
+                else Tell(news, a.CompanyId, Agreements.WarningLine(a.FirmName, soFar, under, options), now);
             }
         }
     }
@@ -60,17 +60,17 @@ public sealed partial class AgreementService : IAgreementService
         // A missing holder name becomes an empty string, and the history is written even when the
         // news post below is skipped.
         History(db, clients, ClientHistoryKind.AgreementSigned, Agreements.PublicLine(a.FirmName, a.HolderName ?? ""), now, a);
-        if (itu is null || firm is null || !itk.News.Enabled || firm.HqIcao.Length == 0) return;
+        if (newswire is null || firm is null || !options.News.Enabled || firm.HqIcao.Length == 0) return;
         // This is false when there is no holder company or no matching row.
         bool hidden = a.CompanyId is { } companyId
             && await db.Companies.IgnoreQueryFilters(["Company"]).AsNoTracking()
                 .Where(x => x.Id == companyId).Select(x => x.RankingsHidden).FirstOrDefaultAsync(ct);
         string line = Agreements.PublicLine(
-            Firms.PublicName(firm, Firms.DiscretionOf(firm, itu.Options.ClientStories)),
+            Firms.PublicName(firm, Firms.DiscretionOf(firm, newswire.Options.ClientStories)),
             Firms.PublicOperator(a.HolderName ?? "", hidden));
-        await itu.PostAsync(db,
+        await newswire.PostAsync(db,
             NewsPost.Airport(firm.HqIcao, firm.RegionId.Length > 0 ? firm.RegionId : null, SignedKind, line, $"{SignedKind}:{a.Id:N}")
-                with { Weight = itk.News.Weight, AtUtc = now },
+                with { Weight = options.News.Weight, AtUtc = now },
             ct);
     }
 }

@@ -5,7 +5,7 @@
  * ToTenderAsync opens the bidding, and AddNpcBidsAsync fills it from the region's active
  * operators. All ending goes through EndUntoldAsync, which writes client history and closes any
  * attached jet-card block. EndAsync also queues the resulting line in _told for the owning
- * company, while OnFirmFoldedAsync returns its lines to the caller instead.
+ * company, while OnFirmFoldedAsync returns logger lines to the caller instead.
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Charters;
@@ -24,7 +24,7 @@ namespace BelveRo.Data;
 /// <summary>Posts agreements, carries the awarded ones, renews and ends them.</summary>
 public sealed partial class AgreementService : IAgreementService
 {
-    private bool Posts => itk.Enabled && itm.Enabled;
+    private bool Posts => options.Enabled && accounts.Enabled;
 
     private async Task PostAsync(SaveDbContext db, long seed, DateTime now, List<string> news, CancellationToken ct)
     {
@@ -34,11 +34,11 @@ public sealed partial class AgreementService : IAgreementService
         if (from > hour) return;
         // how busy each region is with home bases
         var companies = await CompaniesByRegionAsync(db, ct);
-        foreach (var region in ith.Regions())
+        foreach (var region in board.Regions())
         {
             // The chance is worked out once per region, before the hour loop. A region with no
             // home-based companies passes 0 through GetValueOrDefault.
-            var chance = Agreements.HourlyChance(itk.PerYearBySize, region.Size, companies.GetValueOrDefault(region.Id), iti.Market);
+            var chance = Agreements.HourlyChance(options.PerYearBySize, region.Size, companies.GetValueOrDefault(region.Id), charters.Market);
             // Both ends are inclusive, so from 09:00 to 11:00 gives three separate rolls for each
             // region. Each roll is given the seed, the region id and that hour.
             for (var h = from; h <= hour; h = h.AddHours(1))
@@ -58,7 +58,7 @@ public sealed partial class AgreementService : IAgreementService
             .Where(c => c.DeletedUtc == null && !c.IsSandbox && c.HomeBaseIcao != null).Select(c => c.HomeBaseIcao!).ToListAsync(ct);
         foreach (var b in bases)
         {
-            var r = await ith.RegionOfAsync(b, ct);
+            var r = await board.RegionOfAsync(b, ct);
             // A base whose region lookup returns null is not counted.
             if (r != null) counts[r.Id] = counts.GetValueOrDefault(r.Id) + 1;
         }
@@ -70,7 +70,7 @@ public sealed partial class AgreementService : IAgreementService
     {
         a.Status = AgreementStatus.OpenTender;
         // Bids close TenderHours after now, and the agreement's Percent starts again at 0.
-        a.BidsCloseUtc = now.AddHours(itk.TenderHours);
+        a.BidsCloseUtc = now.AddHours(options.TenderHours);
         a.Percent = 0;
         await AddNpcBidsAsync(db, a, seed, now, ct);
     }
@@ -94,12 +94,12 @@ public sealed partial class AgreementService : IAgreementService
         // the first take of them.
         foreach (var (op, t) in bidders.OrderBy(_ => rng.Next()).Take(take))
         {
-            var style = Rivals.StyleOf(op.Id, itn.Rivals);
+            var style = Rivals.StyleOf(op.Id, operators.Rivals);
             _ = await db.AgreementBids.AddAsync(new AgreementBid
             {
                 AgreementId = a.Id, BidderName = op.Name, OperatorId = op.Id, AircraftType = t!.JetCardName, AircraftClass = t.Class,
-                Percent = (double)Rivals.BidPrice(100m, style, Tenders, itn.Rivals, rng), Reputation = Rivals.Reputation(op.Id, style, Tenders, itn.Rivals),
-                OnTimePercent = Agreements.NpcRecord(style, itn.Rivals), PlacedUtc = now,
+                Percent = (double)Rivals.BidPrice(100m, style, Tenders, operators.Rivals, rng), Reputation = Rivals.Reputation(op.Id, style, Tenders, operators.Rivals),
+                OnTimePercent = Agreements.NpcRecord(style, operators.Rivals), PlacedUtc = now,
             }, ct);
         }
     }
@@ -188,7 +188,7 @@ public sealed partial class AgreementService : IAgreementService
                 .Where(x => x.Status == AgreementStatus.Won && x.CompanyId != null && x.BlockHours > 0 && x.JetCardId == null && x.StartsUtc <= now).ToListAsync(ct);
             foreach (var a in due) await IssueBlockAsync(db, a, now, true, ct);
         }
-        // Each returned block becomes news for its company, saying its business trips come as
+        // Each returned block becomes news for logger company, saying logger business trips come as
         // first calls again.
         foreach (var (companyId, line) in await JetCardService.EndUsedBlocksAsync(db, now, ct))
             Tell(news, companyId, line + " Its business trips come as first calls again.", now);

@@ -1,5 +1,5 @@
 /*
- * Takes the game lock, rejects an agreement that is missing, not open or past its close, then runs
+ * Takes the game lock, rejects an agreement that is missing, not open or past logger close, then runs
  * the shared bid checks on the computed price; if none block, it marks the company's earlier bids
  * deleted and saves one new bid, returning reasons or an empty list.
  */
@@ -19,7 +19,7 @@ public sealed partial class AgreementService : IAgreementService
         // checked under it, against server time.
         using var _ = await _game.EnterAsync(ct);
 
-        await using var db = await itg.CreateDbContextAsync(ct);
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
 
         // Read once, so the close check, the retired bids and the new bid all carry one instant.
         var now = Now;
@@ -31,7 +31,7 @@ public sealed partial class AgreementService : IAgreementService
             return ["Bidding has closed."];
 
         var (verdict, ac) = await BidCheckAsync(db, a, companyId, aircraftId, percent, now, ct);
-        var blockers = Agreements.BidBlockers(verdict, a.ExpectedHours, BlockPrice(a, percent), Tenders, itk);
+        var blockers = Agreements.BidBlockers(verdict, a.ExpectedHours, BlockPrice(a, percent), Tenders, options);
         if (blockers.Count > 0) return blockers;
 
         var company = await db.Companies.IgnoreQueryFilters(["Company"]).AsNoTracking()

@@ -1,6 +1,6 @@
 /*
  * Gathers the facts for one company's bid on a travel agreement and returns them with the chosen
- * aircraft's type. It loads the company and its fleet, checks the chosen aircraft, and asks the
+ * aircraft's type. It loads the company and logger fleet, checks the chosen aircraft, and asks the
  * reputation rules about a home-base trip. It then sums the hours from other active agreements and
  * open bids against the free fleet's weekly hours, and finally looks up the company's worth.
  */
@@ -27,7 +27,7 @@ public sealed partial class AgreementService : IAgreementService
         // Builds a round trip from the agreement's base back to itself, used only to query the
         // reputation floor.
         var trip = new Trip { MinClass = a.Class, ClientGroup = ClientGroup.BusinessTravelers, OriginIcao = a.HqIcao, DestinationIcao = a.HqIcao };
-        var floor = ReputationRules.FloorBlocker(trip, company, itp);
+        var floor = ReputationRules.FloorBlocker(trip, company, reputation);
         var (diversionRefused, _) = await RecordAsync(db, companyId, now, ct);
         var committed = await db.TravelAgreements.AsNoTracking().IgnoreQueryFilters(["Company"])
             .Where(x => x.Id != a.Id && x.CompanyId == companyId && x.Status == AgreementStatus.Active)
@@ -39,7 +39,7 @@ public sealed partial class AgreementService : IAgreementService
         var others = await db.TravelAgreements.AsNoTracking().IgnoreQueryFilters(["Company"])
             .Where(x => bidIds.Contains(x.Id) && x.Status == AgreementStatus.Open).Select(x => new { x.Class, x.ExpectedHours }).ToListAsync(ct);
         // Demand from committed and bid hours is measured against the supply of typed, not-rented
-        // aircraft, each giving its class and weekly block hours.
+        // aircraft, each giving logger class and weekly block hours.
         var (bidCap, cap) = Agreements.Capacity(committed.Concat(others).Select(x => (x.Class, x.ExpectedHours)), a.Class, fleet.Where(x => x.Type is not null && x.RentedOutTo is null).Select(x => (x.Type!.Class, x.Type.BlockHoursPerWeek)));
         // WorthAsync runs only for agreements with block hours, otherwise decimal.MaxValue is
         // reported.

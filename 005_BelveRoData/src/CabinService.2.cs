@@ -4,7 +4,7 @@
  * leg is rated on. CatchUpAsync walks every option through PayDue, which writes fee lines via Fee
  * and FeePrefix and advances each option's NextFeeUtc. RemedyQuotesAsync and Facts both read
  * airport data through PlacesAsync. TailAsync builds the tail from fitted options and applies open
- * squawks. Most paths first check izb.Enabled.
+ * squawks. Most paths first check options.Enabled.
  */
 using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
@@ -30,7 +30,7 @@ public sealed partial class CabinService : ICabinService
         // The gate stays held until the method returns, covering the read, every fee and the
         // single save.
         using var gate = await _game.EnterAsync(ct);
-        await using var db = await iyz.CreateDbContextAsync(ct);
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
         var options = await db.AircraftOptions.ToListAsync(ct);
         // With no options there is nothing to charge, so the pass ends without opening the
         // aircraft query.
@@ -51,7 +51,7 @@ public sealed partial class CabinService : ICabinService
             if (gone is { } sold) // fees stop at the sale, and the option leaves with the jet
             {
                 option.DeletedUtc = sold;
-                izh.LogInformation("{Item} left with {Registration}", option.Item, a.Registration);
+                logger.LogInformation("{Item} left with {Registration}", option.Item, a.Registration);
             }
         }
 
@@ -68,16 +68,16 @@ public sealed partial class CabinService : ICabinService
         // Returns null when the tier is unknown, no clean is offered at that tier, or the aircraft
         // class has no list price.
         var tier = await TierOrNullAsync(icao, ct);
-        if (tier is not { } t || !CabinRules.CleanOffered(t, izb)
-                              || CabinRules.CleanUsd(a.Type.Class, izb) is not { } list)
+        if (tier is not { } t || !CabinRules.CleanOffered(t, options)
+                              || CabinRules.CleanUsd(a.Type.Class, options) is not { } list)
             return null;
         var own = await db.OwnedFbos.AsNoTracking().AnyAsync(f => f.AirportIcao == icao
                                                                && f.SoldUtc == null, ct);
-        var cost = CabinRules.CompanyCost(list, own, izb);
+        var cost = CabinRules.CompanyCost(list, own, options);
         // An owned FBO skips the deal lookup; the parked FBO is passed only when the jet is parked
         // at this same airport.
         var level = own ? null : await FboDeals.ServicesLevelAsync(
-            db, izf, a.CompanyId, icao, a.ParkedAtIcao == icao ? a.ParkedFboId : null, ct);
+            db, fuel, a.CompanyId, icao, a.ParkedAtIcao == icao ? a.ParkedFboId : null, ct);
         return level is null ? cost : FboContracts.Services(cost, level);
     }
 
@@ -108,8 +108,8 @@ public sealed partial class CabinService : ICabinService
     {
         // Any exception counts as missing data: it is logged at debug level and the tier comes
         // back null.
-        try { return await izf.TierAsync(icao, ct); }
-        catch (Exception ex) { izh.LogDebug(ex, "No airport data for {Icao}", icao); return null; }
+        try { return await fuel.TierAsync(icao, ct); }
+        catch (Exception ex) { logger.LogDebug(ex, "No airport data for {Icao}", icao); return null; }
     }
 
     private static void Fee(SaveDbContext db, Aircraft a, decimal usd, CabinItem item, DateTime from)
@@ -134,10 +134,10 @@ public sealed partial class CabinService : ICabinService
         for (int paid = 0; paid < 120 && o.NextFeeUtc is { } due && due <= now
                                       && (gone is not { } sold || due < sold); paid++)
         {
-            // When izb is not enabled the clock still advances but no fee is written, so those
+            // When options is not enabled the clock still advances but no fee is written, so those
             // months are never charged later.
-            if (izb.Enabled)
-                Fee(db, a, CabinRules.Level(o.Item, izb).MonthlyUsd, o.Item, due);
+            if (options.Enabled)
+                Fee(db, a, CabinRules.Level(o.Item, options).MonthlyUsd, o.Item, due);
             // AddMonths clamps to the month's end, so a Jan 31 due date becomes Feb 28 (or 29) and
             // keeps that day afterwards.
             o.NextFeeUtc = due.AddMonths(1);
@@ -153,8 +153,8 @@ public sealed partial class CabinService : ICabinService
     internal async Task<RemedyQuotes> RemedyQuotesAsync(SaveDbContext db, Trip trip, TripLeg leg,
         CancellationToken ct)
     {
-        // Both amounts come back null when izb is off or the leg has no stop number.
-        if (!izb.Enabled || leg.Stop is not { } stop) return new RemedyQuotes(null, false, null, false);
+        // Both amounts come back null when options is off or the leg has no stop number.
+        if (!options.Enabled || leg.Stop is not { } stop) return new RemedyQuotes(null, false, null, false);
         var b = await BookingAsync(db, trip, ct); // `Stop` counts from 1, booked-legs order
         if (b.Plans.ElementAtOrDefault(stop - 1) is not { } through)
             return new RemedyQuotes(null, false, null, false);
@@ -169,14 +169,14 @@ public sealed partial class CabinService : ICabinService
         // (cold platter with champagne). For example, a raised company cost of 300, a booked cost
         // of 120 and a client payment of 80 give 300 − 120 + 80 = 260.
         var catering = from is null || champagne ? null
-            : (decimal?)(CabinRules.CompanyCost(CateringList(level, champ, trip, from), own: false, izb)
+            : (decimal?)(CabinRules.CompanyCost(CateringList(level, champ, trip, from), own: false, options)
                 - (booked?.Cost ?? 0) + (booked?.ClientPays ?? 0));
         var ground = services.FirstOrDefault(s => s.Kind == LegServiceKind.GroundCarPool);
         // A booked car is quoted at what the client paid. Otherwise the destination's list price
         // by passenger count and tier is used, and it is null without a tier or price.
         decimal? car = ground is not null ? ground.ClientPays
-            : to?.Tier is { } land ? (CabinRules.CarUsd(trip.Pax, land, izb) is { } usd
-                ? CabinRules.CompanyCost(usd, own: false, izb) : null)
+            : to?.Tier is { } land ? (CabinRules.CarUsd(trip.Pax, land, options) is { } usd
+                ? CabinRules.CompanyCost(usd, own: false, options) : null)
             : null;
         return new RemedyQuotes(catering, champagne, car, ground is not null);
     }
@@ -198,7 +198,7 @@ public sealed partial class CabinService : ICabinService
     {
         // Duplicate codes are removed so each airport is queried and keyed once.
         var wanted = icaos.Distinct().ToList();
-        await using var world = await iza.CreateDbContextAsync(ct);
+        await using var world = await worldFactory.CreateDbContextAsync(ct);
         var airports = await world.Airports.AsNoTracking().Include(a => a.Runways)
             .Where(a => wanted.Contains(a.Icao)).ToListAsync(ct);
         // Only unsold owned FBOs are grouped by airport; an airport with none gets an empty group.
@@ -210,7 +210,7 @@ public sealed partial class CabinService : ICabinService
             AirportFuelSetup? setup = null;
             // A setup that can't be read leaves the tier null and the FBO list empty. Cancellation
             // is not caught, so it still propagates.
-            try { setup = izf.SetupOf(a); } catch (Exception ex) when (ex is not OperationCanceledException) { izh.LogDebug(ex, "No FBO data for {Icao}", a.Icao); }
+            try { setup = fuel.SetupOf(a); } catch (Exception ex) when (ex is not OperationCanceledException) { logger.LogDebug(ex, "No FBO data for {Icao}", a.Icao); }
             // Airports missing from the world database get no entry, which callers read back as
             // null through GetValueOrDefault.
             places[a.Icao] = new Place(a.Icao, a.Latitude, a.Longitude, a.Region, setup?.Tier,
@@ -234,7 +234,7 @@ public sealed partial class CabinService : ICabinService
         var catering = services.FirstOrDefault(s => s.Kind == LegServiceKind.Catering);
         return new LegFacts(
             tail.Wifi,
-            from is not null && to is not null ? CabinRules.CoveredPercent(from.Latitude, from.Longitude, to.Latitude, to.Longitude, izb.Wifi) : 0,
+            from is not null && to is not null ? CabinRules.CoveredPercent(from.Latitude, from.Longitude, to.Latitude, to.Longitude, options.Wifi) : 0,
             tail.Galley,
             tail.ExecutiveCabin,
             tail.StandUpCabin,
@@ -242,9 +242,9 @@ public sealed partial class CabinService : ICabinService
             catering?.Champagne == true,
             services.Any(s => s.Kind == LegServiceKind.GroundCarPool),
             services.Any(s => s.Kind == LegServiceKind.Airfare),
-            to?.Tier is { } t && CabinRules.CarOffered(t, izb),
-            to is not null && to.Customs(izb).Any(),
-            CabinRules.CrossesBorder(from?.Country, to?.Country, izb),
+            to?.Tier is { } t && CabinRules.CarOffered(t, options),
+            to is not null && to.Customs(options).Any(),
+            CabinRules.CrossesBorder(from?.Country, to?.Country, options),
             diverted);
     }
 
@@ -257,8 +257,8 @@ public sealed partial class CabinService : ICabinService
         // An aircraft or type that is missing yields an empty tail with no equipment.
         if (aircraft?.Type is null) return new TailCabin("", null, null, false, false, null);
         var installed = await CabinFitted.FittedToAsync(db, aircraft, ct);
-        var tail = CabinRules.Tail(aircraft, installed, izb);
-        if (!izd.Squawks.Enabled) return tail;
+        var tail = CabinRules.Tail(aircraft, installed, options);
+        if (!maintenance.Squawks.Enabled) return tail;
         // Only squawks that are not yet fixed are applied.
         var open = await db.Squawks.AsNoTracking()
             .Where(s => s.AircraftId == aircraft.Id && s.FixedUtc == null).ToListAsync(ct);
@@ -267,10 +267,10 @@ public sealed partial class CabinService : ICabinService
 
     public async System.Threading.Tasks.Task<TailCabin?> TailAsync(Guid aircraftId, CancellationToken ct = default)
     {
-        // Returns null when izb is off, or when the aircraft or its type is not found. The private
+        // Returns null when options is off, or when the aircraft or its type is not found. The private
         // overload instead returns an empty tail for those cases.
-        if (!izb.Enabled) return null;
-        await using var db = await iyz.CreateDbContextAsync(ct);
+        if (!options.Enabled) return null;
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
         var aircraft = await db.Aircraft.AsNoTracking().Include(a => a.Type).FirstOrDefaultAsync(a => a.Id == aircraftId, ct);
         return aircraft?.Type is null ? null : await TailAsync(db, aircraft, ct);
     }

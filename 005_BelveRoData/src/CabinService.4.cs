@@ -102,7 +102,7 @@ public sealed partial class CabinService : ICabinService
                     // A car can be booked only where the arrival airport has a known tier and
                     // CabinRules offers cars at that tier. An unknown airport counts as having no
                     // cars.
-                    if (!((airportTier2 = place2?.Tier).HasValue && CabinRules.CarOffered(airportTier2.GetValueOrDefault(), izb)))
+                    if (!((airportTier2 = place2?.Tier).HasValue && CabinRules.CarOffered(airportTier2.GetValueOrDefault(), options)))
                     {
                         return new string[1] { plan.ToIcao + " has no cars." };
                     }
@@ -131,11 +131,11 @@ public sealed partial class CabinService : ICabinService
                 {
                     // Customs is refused unless the two countries count as a border crossing and
                     // some FBO at the arrival airport offers customs.
-                    if (!CabinRules.CrossesBorder(place?.Country, place2?.Country, izb))
+                    if (!CabinRules.CrossesBorder(place?.Country, place2?.Country, options))
                     {
                         return new string[1] { "This leg doesn't cross a border." };
                     }
-                    if (!place2.Customs(izb).Any())
+                    if (!place2.Customs(options).Any())
                     {
                         return new string[1] { "No FBO at " + plan.ToIcao + " offers customs." };
                     }
@@ -168,7 +168,7 @@ public sealed partial class CabinService : ICabinService
         {
             return chosen;
         }
-        List<Fbo> able = (needsCustoms ? to.Customs(izb).ToList() : to.Fbos.ToList());
+        List<Fbo> able = (needsCustoms ? to.Customs(options).ToList() : to.Fbos.ToList());
         if (able.Any((Fbo f) => f.Id == chosen))
         {
             return chosen;
@@ -184,7 +184,7 @@ public sealed partial class CabinService : ICabinService
         {
             return chosen;
         }
-        FuelQuote quote = await izf.QuoteAsync(to.Icao, ct);
+        FuelQuote quote = await fuel.QuoteAsync(to.Icao, ct);
         // Example: the qualifying FBOs are A and B, chosen is C, none is owned, and only B is on
         // contract, so B is returned.
         Fbo obj = able.Where((Fbo f) => quote.IsContract(f.Id)).OrderBy((Fbo f) => quote.Contract[f.Id].JetA).FirstOrDefault();
@@ -203,7 +203,7 @@ public sealed partial class CabinService : ICabinService
     /// </summary>
     internal async Task<IReadOnlyList<string>> RerouteAsync(SaveDbContext db, Trip trip, TripLeg leg, TripLeg? onward, string bookedTo, CancellationToken ct)
     {
-        if (!izb.Enabled)
+        if (!options.Enabled)
         {
             return Array.Empty<string>();
         }
@@ -228,7 +228,7 @@ public sealed partial class CabinService : ICabinService
             {
                 // Without an onward leg, rows are retargeted to the trip destination. Customs is
                 // deleted if nobody there clears it, and nothing is charged for it.
-                if (item2.Kind == LegServiceKind.Customs && (destination == null || !destination.Customs(izb).Any()))
+                if (item2.Kind == LegServiceKind.Customs && (destination == null || !destination.Customs(options).Any()))
                 {
                     db.LegServices.Remove(item2);
                     notes.Add($"No FBO at {trip.DestinationIcao} clears customs: the customs booked at {bookedTo} is off, and nobody pays for it.");
@@ -253,19 +253,19 @@ public sealed partial class CabinService : ICabinService
 
     /// <summary>
     /// Returns the client's price for a car at icao, marked up from CarUsd for the trip's passenger
-    /// count. Returns null when izb is disabled, the airport or its tier is unknown, or CarUsd
+    /// count. Returns null when options is disabled, the airport or its tier is unknown, or CarUsd
     /// gives no cost.
     /// </summary>
     internal async Task<decimal?> WeatherCarQuoteAsync(SaveDbContext db, Trip trip, string icao, CancellationToken ct)
     {
-        if (!izb.Enabled)
+        if (!options.Enabled)
         {
             return null;
         }
         Place value = (await PlacesAsync(db, new string[1] { icao }, ct)).GetValueOrDefault(icao);
-        if (value?.Tier is AirportTier airportTier && CabinRules.CarUsd(trip.Pax, airportTier, izb) is decimal cost)
+        if (value?.Tier is AirportTier airportTier && CabinRules.CarUsd(trip.Pax, airportTier, options) is decimal cost)
         {
-            return CabinRules.ClientPays(cost, izb);
+            return CabinRules.ClientPays(cost, options);
         }
         return null;
     }
@@ -277,7 +277,7 @@ public sealed partial class CabinService : ICabinService
     /// </summary>
     internal async Task<IReadOnlyList<string>> WeatherCarAsync(SaveDbContext db, Trip trip, TripLeg leg, bool departure, string alternateIcao, string closedIcao, CancellationToken ct)
     {
-        if (!izb.Enabled)
+        if (!options.Enabled)
         {
             return Array.Empty<string>();
         }
@@ -299,7 +299,7 @@ public sealed partial class CabinService : ICabinService
         else
         {
             Place place = b.Places.GetValueOrDefault(alternateIcao);
-            if (!(place?.Tier is AirportTier airportTier && CabinRules.CarOffered(airportTier, izb)))
+            if (!(place?.Tier is AirportTier airportTier && CabinRules.CarOffered(airportTier, options)))
             {
                 notes.Add(alternateIcao + " has no cars to book: they make their own way " + (departure ? "there" : "on") + ".");
             }
@@ -317,7 +317,7 @@ public sealed partial class CabinService : ICabinService
                 };
                 db.LegServices.Add(car);
                 b.Rows.Add(car);
-                notes.Add($"A car takes them {(departure ? "from " + closedIcao + " to " + alternateIcao : "on from " + alternateIcao + " to " + closedIcao)}, at cost plus {izb.Services.ClientMarkupPercent:0.#}%, paid by {trip.ClientName} when the leg lands.");
+                notes.Add($"A car takes them {(departure ? "from " + closedIcao + " to " + alternateIcao : "on from " + alternateIcao + " to " + closedIcao)}, at cost plus {options.Services.ClientMarkupPercent:0.#}%, paid by {trip.ClientName} when the leg lands.");
             }
         }
         await RepriceAsync(db, b, ct);
@@ -330,7 +330,7 @@ public sealed partial class CabinService : ICabinService
     /// </summary>
     internal async Task LandedAsync(SaveDbContext db, Trip trip, TripLeg leg, Aircraft jet, FlightLog log, CancellationToken ct)
     {
-        if (!izb.Enabled || log.Outcome != FlightOutcome.Arrived)
+        if (!options.Enabled || log.Outcome != FlightOutcome.Arrived)
         {
             return;
         }
@@ -341,7 +341,7 @@ public sealed partial class CabinService : ICabinService
             // goes up. Example: at 3 flights the log stores 3 and the penalty for 3, and the jet
             // moves to 4.
             log.FlightsSinceClean = jet.FlightsSinceClean;
-            log.UncleanCabinPenalty = CabinRules.UncleanPenalty(jet.FlightsSinceClean, izb);
+            log.UncleanCabinPenalty = CabinRules.UncleanPenalty(jet.FlightsSinceClean, options);
             jet.FlightsSinceClean++;
             if (CabinRequests.IsScored(trip))
             {
@@ -350,7 +350,7 @@ public sealed partial class CabinService : ICabinService
                 // state that the charges and credit were based on.
                 leg.TailCabinJson = CabinRequests.ToJson(tailCabin);
                 await ChargeAsync(db, trip, leg, tailCabin, log, at, ct);
-                var (num, text) = CabinRules.Unasked(await CabinFitted.FittedToAsync(db, jet, ct), jet.ExecutiveLayout, CabinRequests.Of(trip), izb);
+                var (num, text) = CabinRules.Unasked(await CabinFitted.FittedToAsync(db, jet, ct), jet.ExecutiveLayout, CabinRequests.Of(trip), options);
                 log.UnaskedCabinCredit = num;
                 // The list of unasked extras is stored only when they earned a positive credit.
                 log.UnaskedCabinExtras = ((num > 0.0) ? text : null);
@@ -359,7 +359,7 @@ public sealed partial class CabinService : ICabinService
         // The cleaning check also runs for ferry and empty legs, using the counter as it now
         // stands. A clean is booked only if the jet opts in, a clean is due, the arrival airport
         // is known and a cost can be listed there.
-        if (!jet.CleanWhenDue || !CabinRules.CleanDue(jet.FlightsSinceClean, izb) || log.ArrivalIcao == null || await ListCleanCostAsync(db, jet, log.ArrivalIcao, ct) is not decimal cost)
+        if (!jet.CleanWhenDue || !CabinRules.CleanDue(jet.FlightsSinceClean, options) || log.ArrivalIcao == null || await ListCleanCostAsync(db, jet, log.ArrivalIcao, ct) is not decimal cost)
         {
             return;
         }
@@ -375,7 +375,7 @@ public sealed partial class CabinService : ICabinService
     /// </summary>
     internal async Task ServedAsync(SaveDbContext db, Trip trip, TripLeg leg, Aircraft jet, FlightLog log, CancellationToken ct)
     {
-        InflightOptions inflightOptions = izi;
+        InflightOptions inflightOptions = inflight;
         if (inflightOptions == null || !inflightOptions.Enabled || log.Outcome != FlightOutcome.Arrived)
         {
             return;
@@ -390,7 +390,7 @@ public sealed partial class CabinService : ICabinService
             return;
         }
         CabinLeg cabinLeg = await InflightLegAsync(db, trip, leg, jet, ct);
-        InflightScore inflightScore = InflightRules.Score(iaf, cabinLeg.Scoring, izi, false);
+        InflightScore inflightScore = InflightRules.Score(iaf, cabinLeg.Scoring, inflight, false);
         log.InflightCredit = inflightScore.Credit;
         log.InflightCreditWords = inflightScore.CreditWords;
         log.InflightPenalty = inflightScore.Penalty;
@@ -399,7 +399,7 @@ public sealed partial class CabinService : ICabinService
         // wording.
         if (inflightScore.Credit > 0.0 || inflightScore.Penalty > 0.0)
         {
-            izh.LogInformation("Cabin service on {Route}: {Credit:0.00} better ({CreditWords}), {Penalty:0.00} worse ({PenaltyWords})", Itinerary.Route(trip, " → "), inflightScore.Credit, inflightScore.CreditWords ?? "nothing", inflightScore.Penalty, inflightScore.PenaltyWords ?? "nothing");
+            logger.LogInformation("Cabin service on {Route}: {Credit:0.00} better ({CreditWords}), {Penalty:0.00} worse ({PenaltyWords})", Itinerary.Route(trip, " → "), inflightScore.Credit, inflightScore.CreditWords ?? "nothing", inflightScore.Penalty, inflightScore.PenaltyWords ?? "nothing");
         }
     }
 
@@ -444,11 +444,11 @@ public sealed partial class CabinService : ICabinService
         // Billed only when the tail has Wi-Fi and OnLeg does not return CabinWifi for this leg.
         // The charge uses the log's active hours, and nothing is billed when there are no hours or
         // the charge is zero.
-        if (wifi.HasValue && CabinRequests.OnLeg(CabinRequest.Wifi, legFacts, izb) != RequestResult.CabinWifi)
+        if (wifi.HasValue && CabinRequests.OnLeg(CabinRequest.Wifi, legFacts, options) != RequestResult.CabinWifi)
         {
             if (FlightChecks.ActiveHours(log) is double num)
             {
-                decimal num2 = CabinRules.WifiCharge(wifi, num, izb);
+                decimal num2 = CabinRules.WifiCharge(wifi, num, options);
                 if (num2 > 0m)
                 {
                     Line(db, trip, log, LedgerCategory.AmountOwed, num2, $"Wi-Fi for {trip.ClientName}, {num:0.0} h", when);

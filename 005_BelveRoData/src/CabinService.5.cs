@@ -31,7 +31,7 @@ public sealed partial class CabinService : ICabinService
     /// The Enabled switch here gates every scoring entry point, and the options are also passed to
     /// every scoring call.
     /// </summary>
-    readonly CabinOptions izb;
+    readonly CabinOptions options;
 
     /// <summary>
     /// The trip must have a CompanyId, because reading Value on a null nullable throws.
@@ -54,7 +54,7 @@ public sealed partial class CabinService : ICabinService
     internal async Task<RequestEffects?> ScoreAsync(SaveDbContext db, Trip trip,
         TripOutcome outcome, CancellationToken ct)
     {
-        if (!izb.Enabled || !CabinRequests.IsScored(trip)) return null;
+        if (!options.Enabled || !CabinRequests.IsScored(trip)) return null;
         // Only these four outcomes are scored, and any other outcome returns null before the
         // database is queried.
         if (outcome is not (TripOutcome.Complete or TripOutcome.Diverted or
@@ -67,11 +67,11 @@ public sealed partial class CabinService : ICabinService
         // unchanged.
         if (legs.Count == 0) return null;
 
-        var scored = CabinRequests.Score(requests, legs, izb);
+        var scored = CabinRequests.Score(requests, legs, options);
         // The results are only set on the trip entity, and nothing is saved to the database here.
         trip.RequestResultsJson = CabinRequests.ToJson(scored);
 
-        return CabinRequests.Effects(scored, izb);
+        return CabinRequests.Effects(scored, options);
     }
 
     /// <summary>
@@ -82,10 +82,10 @@ public sealed partial class CabinService : ICabinService
     internal async Task<RequestResult?> WishAsync(SaveDbContext db, Trip trip,
         CabinRequest wish, CancellationToken ct)
     {
-        if (!izb.Enabled || !CabinRequests.IsScored(trip)) return null;
+        if (!options.Enabled || !CabinRequests.IsScored(trip)) return null;
         var legs = await FlownFactsAsync(db, trip, ct);
         // The single wish is scored as a one-item list, and only its result is kept.
-        return legs.Count == 0 ? null : CabinRequests.Score([wish], legs, izb)[0].Result;
+        return legs.Count == 0 ? null : CabinRequests.Score([wish], legs, options)[0].Result;
     }
 
     async Task<List<LegFacts>> FlownFactsAsync(SaveDbContext db, Trip trip,
@@ -139,7 +139,7 @@ public sealed partial class CabinService : ICabinService
         // The list holds one empty entry per cabin, so an early return still lines up by index
         // with the cabins passed in.
         var none = cabins.Select(_ => ((IReadOnlyList<ScoredRequest>)Array.Empty<ScoredRequest>(), (RequestEffects?)null)).ToList();
-        if (!izb.Enabled || cabins.Count == 0 || !CabinRequests.IsScored(trip)) return none;
+        if (!options.Enabled || cabins.Count == 0 || !CabinRequests.IsScored(trip)) return none;
         if (Subcharters.Requests(trip) is not { Count: > 0 } requests) return none;
         var legs = Itinerary.Of(trip);
 
@@ -147,12 +147,12 @@ public sealed partial class CabinService : ICabinService
 
         return [.. cabins.Select(c =>
         {
-            var tail = Subcharters.Cabin(c.Type, c.Tail, c.Cabin, izb);
+            var tail = Subcharters.Cabin(c.Type, c.Tail, c.Cabin, options);
             // Operator cabins are scored over every planned leg with no booked services and no
             // diversion, and Aboard then adjusts each fact for that cabin.
             var facts = legs.Select(l => Subcharters.Aboard(Facts(l, tail, places, Array.Empty<LegService>(), false), tail, c.Cabin)).ToList();
-            var scored = CabinRequests.Score(requests, facts, izb);
-            return (scored, CabinRequests.Effects(scored, izb));
+            var scored = CabinRequests.Score(requests, facts, options);
+            return (scored, CabinRequests.Effects(scored, options));
         })];
     }
 

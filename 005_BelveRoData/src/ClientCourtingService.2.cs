@@ -1,7 +1,7 @@
 /*
  * Reads the company's standings toward rival operators and splits them into allied and strained
  * sets. It also collects the courtable firms from at-risk accounts and from firm preferences. Each
- * method returns empty results when jgo or jgm is null or not enabled.
+ * method returns empty results when _standings or _accounts is null or not enabled.
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Clients;
@@ -18,11 +18,11 @@ public sealed partial class ClientCourtingService : IRivalOfferService
         System.Collections.Generic.HashSet<System.Guid> Avoids)> TiesAsync(SaveDbContext db,
         System.Guid companyId, System.DateTime now, System.Threading.CancellationToken ct)
     {
-        // A null jgo also fails this pattern, so it gives two empty sets.
-        if (jgo is not { Enabled: true })
+        // A null _standings also fails this pattern, so it gives two empty sets.
+        if (_standings is not { Enabled: true })
             return (new(), new());
 
-        var tonnes = await jgo.ForCompanyAsync(db, companyId, now, ct);
+        var tonnes = await _standings.ForCompanyAsync(db, companyId, now, ct);
         // Standings other than Allied or Strained fall into neither set.
         var allies = tonnes.Where(x => x.Value.Standing == RelationStanding.Allied).Select(x => x.Key).ToHashSet();
         var trouble = new System.Collections.Generic.HashSet<System.Guid>();
@@ -37,7 +37,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
         bool AnyAtRisk)> CourtableAccountsAsync(SaveDbContext db, System.Guid companyId, System.DateTime now,
         System.Threading.CancellationToken ct)
     {
-        if (jgm is not { Enabled: true, CourtAccounts: true })
+        if (_accounts is not { Enabled: true, CourtAccounts: true })
             return (new(), false);
 
         // Only the query filter named Company is switched off. The window check is inclusive at

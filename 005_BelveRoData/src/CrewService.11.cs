@@ -41,7 +41,7 @@ public async Task<CrewMember?> DayPilotForRatingAsync(string icao, AircraftRatin
                 .ToHashSet();
         var now = Now;
         var relief = trip is null ? new HashSet<Guid>() : await TripService.ReliefIdsAsync(db, trip.Id, ct);
-        var queued = TripService.NearQueued(await TripService.QueuedPilotsAsync(db, ct), now, joh);
+        var queued = TripService.NearQueued(await TripService.QueuedPilotsAsync(db, ct), now, _crewOptions);
         var candidates = await db.Crew.AsNoTracking()
             .Where(c => c.Status == CrewStatus.OnDuty && c.LocationIcao == icao)
             .ToListAsync(ct);
@@ -58,11 +58,11 @@ public async Task<string?> DayPilotRefusalAsync(
         SaveDbContext db, Trip? trip, Guid companyId, Guid aircraftId,
         DateTime now, CancellationToken ct)
     {
-        var quickRefusal = CrewFlightService.TripRefusals(trip, companyId, joh.Ai.Enabled, now)?.FirstOrDefault();
+        var quickRefusal = CrewFlightService.TripRefusals(trip, companyId, _crewOptions.Ai.Enabled, now)?.FirstOrDefault();
         if (quickRefusal is not null) return quickRefusal;
         // The hire ends QuickHireHours from now. If that were 8, a hire at 10:00Z ends at 18:00Z,
         // and a crew end of 19:00Z is refused.
-        var leg = now.AddHours(joh.QuickHireHours);
+        var leg = now.AddHours(_crewOptions.QuickHireHours);
         var crewEnd = await CrewEndsAsync(db, trip!, aircraftId, now, ct);
         return crewEnd <= leg ? null
             : string.Create(CultureInfo.InvariantCulture,
@@ -78,6 +78,6 @@ public async Task<string?> DayPilotQuoteAsync(
         // 8.5 h.
         return blocker is not null ? null
             : string.Create(CultureInfo.InvariantCulture,
-                $"{Usd.Text(DayPilotPay(type, role))} for {joh.QuickHireHours:0.#} h");
+                $"{Usd.Text(DayPilotPay(type, role))} for {_crewOptions.QuickHireHours:0.#} h");
     }
 }

@@ -40,7 +40,7 @@ public sealed partial class CrewService : ICrewService
         if (info?.TypeRating is { } typeRating) ratings.Add(typeRating);
         m.Ratings = string.Join(';', ratings);
         // Raises hours to the minimum but never lowers them.
-        m.TotalHours = Math.Max(m.TotalHours, joh.QuickHireMinHours);
+        m.TotalHours = Math.Max(m.TotalHours, _crewOptions.QuickHireMinHours);
         (m.MonthlySalary, m.DayRate) = PayFor(ratings, m.TotalHours, m.Service, m.Discipline, m.Handling, null, types);
         m.CompanyId = jet.CompanyId; m.Status = CrewStatus.Hired; m.Contract = CrewContract.Day; m.HiredUtc = Now; m.AvailableUntilUtc = null; m.Role = role; m.HourlyRate = 0m;
         db.Crew.Add(m);
@@ -48,7 +48,7 @@ public sealed partial class CrewService : ICrewService
         // The fee comes from the day argument, not the computed DayRate, and is negative because
         // it is an expense.
         db.LedgerEntries.Add(new LedgerEntry { CompanyId = jet.CompanyId, OccurredUtc = Now, Category = LedgerCategory.CrewExpense, Amount = -day, TripId = tripId,
-            Description = string.Create(CultureInfo.InvariantCulture, $"Day pilot: {m.Name}, {joh.QuickHireHours:0.#} h") });
+            Description = string.Create(CultureInfo.InvariantCulture, $"Day pilot: {m.Name}, {_crewOptions.QuickHireHours:0.#} h") });
         return m;
     }
 }

@@ -42,7 +42,7 @@ public sealed partial class CrewService : ICrewService
             .OrderBy(l => l.PlannedReportUtc)
             .ToListAsync(ct);
 
-        var dutyOptions = joh.Ai.Duty;
+        var dutyOptions = _crewOptions.Ai.Duty;
 
         // The names of the operators the hires came with, fetched in one query
         // rather than one lookup apiece.
@@ -55,7 +55,7 @@ public sealed partial class CrewService : ICrewService
 
         // A missing crew setting falls back to a thirty-day notice period; a leaving date
         // further off than that is not shown yet.
-        var noticeDays = jot?.Crew.NoticeDays ?? 30;
+        var noticeDays = _acquisitionOptions?.Crew.NoticeDays ?? 30;
         foreach (var c in hired)
         {
             // With a 30-day notice period, a leaving date 45 days away is cleared, while one 20

@@ -29,7 +29,7 @@ public sealed partial class CrewService : ICrewService
 	private async Task<DateTime> CrewEndsAsync(
 		SaveDbContext db, Trip trip, Guid aircraftId, DateTime now, CancellationToken ct)
 	{
-		var timing = TripTimings.Of(trip, now, joi.Penalties);
+		var timing = TripTimings.Of(trip, now, _economy.Penalties);
 		// The duration is kept apart so that a later start moves the whole span and does not
 		// shorten it.
 		var duration = timing.PlannedEndUtc - timing.PlannedUtc;
@@ -54,7 +54,7 @@ public sealed partial class CrewService : ICrewService
 		// Max skips nulls, so busyUntil is the latest end among earlier booked trips and crewIn,
 		// and is null only when none of them exists.
 		var busyUntil = booked
-			.Select(q => TripTimings.Of(q, now, joi.Penalties))
+			.Select(q => TripTimings.Of(q, now, _economy.Penalties))
 			.Where(q => q.PlannedUtc < start)
 			.Select(q => (DateTime?)q.PlannedEndUtc)
 			.Append(crewIn)
@@ -65,19 +65,19 @@ public sealed partial class CrewService : ICrewService
 			// For example, busy at 10:00 with 30 release and 60 report minutes gives ready at
 			// 11:30; a planned 11:00 start then moves to 11:30, and a start already later than
 			// that is left alone.
-			var ready = busy.AddMinutes(joh.Ai.Duty.ReleaseMinutes + joh.ReportMinutesBeforeDeparture);
+			var ready = busy.AddMinutes(_crewOptions.Ai.Duty.ReleaseMinutes + _crewOptions.ReportMinutesBeforeDeparture);
 			if (ready > start)
 				start = ready;
 		}
 
 		// Continuing the example, a two-hour trip ends at 13:30, so the crew is released at 14:00.
-		return start + duration + TimeSpan.FromMinutes(joh.Ai.Duty.ReleaseMinutes);
+		return start + duration + TimeSpan.FromMinutes(_crewOptions.Ai.Duty.ReleaseMinutes);
 	}
 
 	/// <summary>Says why a day pilot hired now would be gone before the leg leaves, or null.</summary>
 	private string? LegAfterTheDay(Trip trip, TripLeg leg, DateTime now)
 	{
-		var gone = now.AddHours(joh.QuickHireHours);
+		var gone = now.AddHours(_crewOptions.QuickHireHours);
 		// There is nothing to say when the leg has no ready time or leaves at or before the hour
 		// the day pilot is gone.
 		if (TripRules.ReadyFromUtc(trip, leg) is not { } leaves || leaves <= gone)
@@ -92,11 +92,11 @@ public sealed partial class CrewService : ICrewService
 	{
 		// Captains are priced with YearlyFor, and every other role with PerPilotYearly.
 		var yearly = role == CrewRole.Captain
-			? CrewRules.YearlyFor(CrewRole.Captain, type, joi.CostsFor(type.JetCardName))
-			: CrewRules.PerPilotYearly(type, joi.CostsFor(type.JetCardName));
+			? CrewRules.YearlyFor(CrewRole.Captain, type, _economy.CostsFor(type.JetCardName))
+			: CrewRules.PerPilotYearly(type, _economy.CostsFor(type.JetCardName));
 		// The yearly pay is turned into a day rate with QuickHireMinHours as the hours figure, and
 		// that rate then becomes the quick-hire day pay.
-		return CrewRules.QuickHireDayPay(CrewRules.Pay(yearly, (double)joh.QuickHireMinHours, joh).DayRate, joh);
+		return CrewRules.QuickHireDayPay(CrewRules.Pay(yearly, (double)_crewOptions.QuickHireMinHours, _crewOptions).DayRate, _crewOptions);
 	}
 
 	private static async Task<(Trip? Trip, TripLeg? Leg)> TripInHandAsync(SaveDbContext db, CancellationToken ct)
@@ -135,7 +135,7 @@ public sealed partial class CrewService : ICrewService
 		// The pilot is kept only when FirstOfficerNotAboard gives no reason and their ratings
 		// cover the type.
 		return seated is not null
-			&& CrewRules.FirstOfficerNotAboard(seated, icao, Now, joh) == null
+			&& CrewRules.FirstOfficerNotAboard(seated, icao, Now, _crewOptions) == null
 			&& CrewRules.Rated(seated.Ratings, info)
 				? seated
 				: null;
@@ -150,7 +150,7 @@ public sealed partial class CrewService : ICrewService
 		Guid aircraftId, CancellationToken ct = default, decimal? monthly = null)
 	{
 		using var _ = await _game.EnterAsync(ct);
-		await using var db = await jof.CreateDbContextAsync(ct);
+		await using var db = await _saves.CreateDbContextAsync(ct);
 
 		var jet = await db.Aircraft.Include(a => a.Type).SingleOrDefaultAsync(a => a.Id == aircraftId, ct);
 		var type = jet?.Type;
@@ -159,7 +159,7 @@ public sealed partial class CrewService : ICrewService
 		if (!CrewRules.NeedsFirstOfficer(type))
 			return (false, "The " + type.DisplayName + " is single-pilot: no first officer needed.");
 
-		var info = jok.InfoFor(type.JetCardName);
+		var info = _pilots.InfoFor(type.JetCardName);
 		// Any employed pilot rated on the type blocks the hire, whatever role that pilot holds.
 		var hired = await db.Crew.AsNoTracking().Where(c => c.Status == CrewStatus.Employed).ToListAsync(ct);
 		if (hired.Any(c => CrewRules.Rated(c.Ratings, info)))
@@ -203,7 +203,7 @@ public sealed partial class CrewService : ICrewService
 				ratings.Add(typeRating);
 			fo.Ratings = string.Join(';', ratings);
 			// A generated pilot never has fewer hours than the quick-hire minimum.
-			fo.TotalHours = Math.Max(fo.TotalHours, (double)joh.QuickHireMinHours);
+			fo.TotalHours = Math.Max(fo.TotalHours, (double)_crewOptions.QuickHireMinHours);
 			db.Crew.Add(fo);
 		}
 		else
@@ -219,7 +219,7 @@ public sealed partial class CrewService : ICrewService
 		if (monthly is { } asked && asked > 0m)
 		{
 			fo.MonthlySalary = asked;
-			fo.DayRate = Math.Round(asked * (decimal)joh.DayRatePercentOfMonthly / 100m, 0, MidpointRounding.AwayFromZero);
+			fo.DayRate = Math.Round(asked * (decimal)_crewOptions.DayRatePercentOfMonthly / 100m, 0, MidpointRounding.AwayFromZero);
 		}
 
 		fo.CompanyId = company.Id;
@@ -243,7 +243,7 @@ public sealed partial class CrewService : ICrewService
 		else
 			await db.SaveChangesAsync(ct);
 
-		jom.LogInformation("Starter first officer: {Name} for the {Type} at {Icao}, {Salary}/month ({Source})",
+		_log.LogInformation("Starter first officer: {Name} for the {Type} at {Icao}, {Salary}/month ({Source})",
 			fo.Name, type.JetCardName, jet.LocationIcao, fo.MonthlySalary,
 			candidate is null ? "generated" : "regional candidate");
 
@@ -268,7 +268,7 @@ public sealed partial class CrewService : ICrewService
 		var held = CrewRules.Ratings(c.Ratings);
 		// The pilot can fly every type whose info CanFly accepts with the held ratings; the view's
 		// other fields stay null.
-		var flies = jok.Infos
+		var flies = _pilots.Infos
 			.Where(i => RatingRules.CanFly(held, i))
 			.Select(i => i.TypeName)
 			.ToList();

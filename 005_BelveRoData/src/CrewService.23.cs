@@ -21,7 +21,7 @@ public sealed partial class CrewService : ICrewService
         // either direction; for example, built at 08:00 and refreshed at 20:00, it is kept.
         if (_regionWeights is { } cached && (!refresh || (Now - cached.At).Duration() < TimeSpan.FromDays(1))) return cached.Tally;
         // ToDictionary throws if two entries share a type name.
-        var infos = jok.Infos.Where(i => i.TypeRating != null).ToDictionary(i => i.TypeName, i => i.TypeRating!);
+        var infos = _pilots.Infos.Where(i => i.TypeRating != null).ToDictionary(i => i.TypeName, i => i.TypeRating!);
         var result = new Dictionary<string, Dictionary<string, int>>();
         void Add(string? regionId, string? jetCard)
         {

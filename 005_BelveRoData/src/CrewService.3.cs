@@ -38,23 +38,23 @@ public sealed partial class CrewService : ICrewService
         var ratings = new List<string> { "SEP", "SET" };
         // NextDouble()*100 lies in [0,100), so a MultiEnginePercent of 0 never adds ME and 100
         // always does.
-        if (random.NextDouble() * 100 < joh.MultiEnginePercent)
+        if (random.NextDouble() * 100 < _crewOptions.MultiEnginePercent)
         {
             ratings.Add("ME");
             // The offered type ratings are the distinct non-null TypeRating values, sorted
             // ordinally, so the same Random draws the same ratings whatever order Infos is in.
-            var others = jok.Infos.Select(i => i.TypeRating).OfType<string>().Distinct().Order(StringComparer.Ordinal).ToList();
+            var others = _pilots.Infos.Select(i => i.TypeRating).OfType<string>().Distinct().Order(StringComparer.Ordinal).ToList();
             // A two-element range is inclusive at both ends, because of the +1 on Next's exclusive
             // upper bound; any other shape falls back to one type.
-            var wanted = joh.TypeRatings is { Length: 2 } tr ? random.Next(tr[0], tr[1] + 1) : 1;
+            var wanted = _crewOptions.TypeRatings is { Length: 2 } tr ? random.Next(tr[0], tr[1] + 1) : 1;
             // With no region weights an empty dictionary is passed rather than null.
-            ratings.AddRange(CandidateDraws.TypeRatings(random, wanted, others, regionWeights ?? new Dictionary<string, int>(), joh.Search.RegionTypeWeightPercent));
+            ratings.AddRange(CandidateDraws.TypeRatings(random, wanted, others, regionWeights ?? new Dictionary<string, int>(), _crewOptions.Search.RegionTypeWeightPercent));
         }
         // Same inclusive-range pattern as above, and 3000 hours when TotalHours isn't a pair.
-        var hours = joh.TotalHours is { Length: 2 } h ? random.Next(h[0], h[1] + 1) : 3000;
+        var hours = _crewOptions.TotalHours is { Length: 2 } h ? random.Next(h[0], h[1] + 1) : 3000;
         // Example: SEP, SET, ME and two types make five ratings, so with HoursPerRating 400 the
         // floor is (5-1)*400 = 1600, and a rolled 1200 becomes 1600.
-        hours = Math.Max(hours, (ratings.Count - 1) * joh.HoursPerRating);        // a pilot can fly to what they carry
+        hours = Math.Max(hours, (ratings.Count - 1) * _crewOptions.HoursPerRating);        // a pilot can fly to what they carry
         var service = CrewRules.RollAttribute(random);      // the CV: experience, judgement, temperament, flying
         var discipline = CrewRules.RollAttribute(random);
         var handling = CrewRules.RollAttribute(random);
@@ -72,7 +72,7 @@ public sealed partial class CrewService : ICrewService
             Ratings = string.Join(';', ratings), TotalHours = hours,
             Service = service, Discipline = discipline, Handling = handling,
             Status = CrewStatus.Available, MonthlySalary = monthly, DayRate = dayRate,
-            AvailableUntilUtc = now.AddDays(joh.CandidateDays is { Length: 2 } d ? random.Next(d[0], d[1] + 1) : 14)
+            AvailableUntilUtc = now.AddDays(_crewOptions.CandidateDays is { Length: 2 } d ? random.Next(d[0], d[1] + 1) : 14)
         };
     }
 
@@ -98,15 +98,15 @@ public sealed partial class CrewService : ICrewService
         var byName = ByName(types);
         // Only infos the person is rated for, and whose type is in the passed catalogue, are
         // priced.
-        var best = jok.Infos.Where(i => RatingRules.CanFly(held, i) && byName.ContainsKey(i.TypeName))
+        var best = _pilots.Infos.Where(i => RatingRules.CanFly(held, i) && byName.ContainsKey(i.TypeName))
             .Select(i => byName[i.TypeName]).ToList()
-            .Select(t => role is { } r ? CrewRules.YearlyFor(r, t, joi.CostsFor(t.JetCardName))
-                                       : CrewRules.PerPilotYearly(t, joi.CostsFor(t.JetCardName)))
+            .Select(t => role is { } r ? CrewRules.YearlyFor(r, t, _economy.CostsFor(t.JetCardName))
+                                       : CrewRules.PerPilotYearly(t, _economy.CostsFor(t.JetCardName)))
             .DefaultIfEmpty(0m).Max();
-        var rate = CrewRules.Pay(best, hours, joh);
+        var rate = CrewRules.Pay(best, hours, _crewOptions);
         // A handling of 0 is read as 3 and then clamped into 1..5, so 7 becomes 5 and -2 becomes
         // 1; service and discipline pass through unchanged.
-        var factor = CrewRules.QualityPayFactor(service, discipline, Math.Clamp(handling == 0 ? 3 : handling, 1, 5), joh);
+        var factor = CrewRules.QualityPayFactor(service, discipline, Math.Clamp(handling == 0 ? 3 : handling, 1, 5), _crewOptions);
         // Both figures take the same factor and are rounded to whole units with halves away from
         // zero, so 1234.5 becomes 1235.
         return (Math.Round(rate.Monthly * factor, 0, MidpointRounding.AwayFromZero),
@@ -119,19 +119,19 @@ public sealed partial class CrewService : ICrewService
     {
         // Every call makes a fresh id, even when the name is drawn from the lists.
         id = Guid.NewGuid();
-        // When jop is null or returns null, the name is drawn from the lists and the key stays
+        // When _nameRegistry is null or returns null, the name is drawn from the lists and the key stays
         // null.
-        var name = jop?.PilotName(regionId, home, id);
+        var name = _nameRegistry?.PilotName(regionId, home, id);
         // Both lists must be non-empty, or the indexing throws.
         return name is null ? (first[random.Next(first.Count)] + " " + last[random.Next(last.Count)], null)
                             : (name, NameKeys.Of(name));
     }
 
     /// <summary>
-    /// Only a jop whose On is true is asked to load; otherwise an already completed task is
+    /// Only a _nameRegistry whose On is true is asked to load; otherwise an already completed task is
     /// returned.
     /// </summary>
-    private Task EnsureNamesAsync(CancellationToken ct) => jop is { On: true } n ? n.EnsureAsync(ct) : Task.CompletedTask;
+    private Task EnsureNamesAsync(CancellationToken ct) => _nameRegistry is { On: true } n ? n.EnsureAsync(ct) : Task.CompletedTask;
 
     private (IReadOnlyList<string> First, IReadOnlyList<string> Last) Names()
     {
@@ -140,7 +140,7 @@ public sealed partial class CrewService : ICrewService
         // The JSON must hold string arrays under "firstNames" and "lastNames", since GetProperty
         // throws if either is absent. The values are copied into arrays before the document is
         // disposed.
-        using var doc = JsonDocument.Parse(File.ReadAllText(joj.ClientNamesJson));
+        using var doc = JsonDocument.Parse(File.ReadAllText(_dataFiles.ClientNamesJson));
         string[] List(string name) => doc.RootElement.GetProperty(name).EnumerateArray().Select(e => e.GetString()!).ToArray();
         var names = (List("firstNames"), List("lastNames"));
         _names = names;
@@ -193,7 +193,7 @@ public sealed partial class CrewService : ICrewService
     /// mandatory rating has no price of its own, being what the seat is hired on.
     public async Task<IReadOnlyList<string>> KeepAsync(Guid crewId, CancellationToken ct = default)
     {
-        await using var db = await jof.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // The lookup is scoped to the session's company; anyone else raises CrewConflictException.
         var c = await db.CrewMembers.FirstOrDefaultAsync(x => x.CompanyId == SaveSession.CompanyId && x.Id == crewId, ct)
             ?? throw new CrewConflictException("They're not on the books.");
@@ -213,7 +213,7 @@ public sealed partial class CrewService : ICrewService
     public async Task<LiftQuote> QuoteLiftAsync(IReadOnlyList<Guid> crewIds, bool player, string toIcao,
         CancellationToken ct = default)
     {
-        await using var db = await jof.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // The people list LiftAsync also returns is dropped here; only the quote is handed back.
         var (q, _) = await LiftAsync(db, crewIds, player, toIcao, ct);
         return q;
@@ -228,7 +228,7 @@ public sealed partial class CrewService : ICrewService
         var people = await db.CrewMembers.Where(c => c.CompanyId == company.Id && crewIds.Contains(c.Id)).ToListAsync(ct);
         // JetCrewService.LiftAsync builds the quote from the world context factory, the company,
         // the people and the active aircraft on the player's or the company's side.
-        return (await JetCrewService.LiftAsync(db, jog, company, people,
+        return (await JetCrewService.LiftAsync(db, _world, company, people,
             await FleetQueries.ActiveAircraftAsync(db, ct, player), toIcao, ct), people);
     }
 
@@ -238,7 +238,7 @@ public sealed partial class CrewService : ICrewService
     public async Task<IReadOnlyList<string>> BookLiftAsync(IReadOnlyList<Guid> crewIds, bool player, string toIcao,
         Guid aircraftId, CancellationToken ct = default)
     {
-        await using var db = await jof.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // The lift is requoted inside the booking's own context, so what is booked reflects the
         // data at booking time, not an earlier QuoteLiftAsync.
         var (q, people) = await LiftAsync(db, crewIds, player, toIcao, ct);
@@ -273,7 +273,7 @@ public sealed partial class CrewService : ICrewService
     /// taken — nearest first when asked.
     public async Task<CrewSearchResult> SearchCandidatesAsync(CrewSearch search, CancellationToken ct = default)
     {
-        await using var db = await jof.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var company = await F.CompanyAsync(db, search.Player, ct);
         // One now serves both the availability count and F.SearchAsync, so both judge expiry at
         // the same instant.
@@ -282,7 +282,7 @@ public sealed partial class CrewService : ICrewService
         var scope = search.Scope ?? CrewMarketScope.Region;
         // The meter is the person's, and settled on; never a lever. A national desk widens the cap
         // with what it gives away — the continent's desks' weather at their doors is paid for here.
-        var cost = SearchMeter.Cost(search.Intent, joh.Search.Mode, joh.Search.Intents);
+        var cost = SearchMeter.Cost(search.Intent, _crewOptions.Search.Mode, _crewOptions.Search.Intents);
         var region = await F.RegionOfAsync(db, ct);
         // Only a National scope, with a home base whose region is known, changes the cost.
         if (scope.HasFlag(CrewMarketScope.National) && F.RegionOf(company.HomeBaseIcao) is { } plays)
@@ -291,10 +291,10 @@ public sealed partial class CrewService : ICrewService
             var factor = F.NationalDist(region, plays, mul);
             // When the region has no DistortionRate, a factor below 1 moves toward 1 by
             // ContinentPoachPercent: 0.6 with 25 gives 0.6 + 0.4*0.25 = 0.7.
-            if (!region.DistortionRate.HasValue && factor < 1) factor += (1 - factor) * joh.Search.ContinentPoachPercent / 100.0;
+            if (!region.DistortionRate.HasValue && factor < 1) factor += (1 - factor) * _crewOptions.Search.ContinentPoachPercent / 100.0;
             // Minutes are divided by the factor, rounded up and capped at Repeat.MaxMinutes, so 30
             // minutes at 0.7 gives ceil(42.86) = 43. A null cost stays null.
-            cost = cost is { } c ? new SearchCost(c.Filter, Math.Min(joh.Repeat.MaxMinutes, (int)Math.Ceiling(c.Minutes / factor))) : null;
+            cost = cost is { } c ? new SearchCost(c.Filter, Math.Min(_crewOptions.Repeat.MaxMinutes, (int)Math.Ceiling(c.Minutes / factor))) : null;
         }
         // The adjusted cost travels to F.SearchAsync inside Bypass, on a copied record rather than
         // a changed one.
@@ -330,20 +330,20 @@ public sealed partial class CrewService : ICrewService
         }).ToDictionary(x => x.Id, x => (x.Fit, x.Near));
         // The final tuple reports the page's size against the whole pool's.
         return new CrewSearchResult(page, total, search2.Crew.Reputation, CrewFit.ExpectedFinds(search2.Crew.Reputation),
-            search2.Cost, CrewFit.ExpectedMinutes(search2.Crew.Reputation, search.Intent, joh.Search.Mode, joh.Search.Intents),
+            search2.Cost, CrewFit.ExpectedMinutes(search2.Crew.Reputation, search.Intent, _crewOptions.Search.Mode, _crewOptions.Search.Intents),
             fits, search2.Stock, search2.Bypass, search2.Material, (page.Count, candidates.Count));
     }
 
     /// <summary>
     /// A NearNm setting of zero or less falls back to 500.
     /// </summary>
-    private double NearNm => joh.Search.NearNm > 0 ? joh.Search.NearNm : 500;
+    private double NearNm => _crewOptions.Search.NearNm > 0 ? _crewOptions.Search.NearNm : 500;
 
     /// Each named place's position — the candidate's home, and wherever fits them. From the world
     /// only; a name the tables don't know simply has no position.
     private async Task<IReadOnlyDictionary<string, (double Lat, double Lon)>> PlacesAsync(IEnumerable<string> icaos, CancellationToken ct)
     {
-        await using var world = await jog.CreateDbContextAsync(ct);
+        await using var world = await _world.CreateDbContextAsync(ct);
         // Duplicates are removed before querying, so each code is looked up once.
         var names = icaos.Distinct().ToList();
         var at = await world.Airports.Where(a => names.Contains(a.Icao)).AsNoTracking()
@@ -360,7 +360,7 @@ public sealed partial class CrewService : ICrewService
     /// <summary>
     /// The setting is clamped to 1..500, so 0 becomes 1 and 1000 becomes 500.
     /// </summary>
-    private int PageSize => Math.Clamp(joh.Search.PageSize, 1, 500);
+    private int PageSize => Math.Clamp(_crewOptions.Search.PageSize, 1, 500);
 
     // ----- travel ------------------------------------------------------- //
 
@@ -371,7 +371,7 @@ public sealed partial class CrewService : ICrewService
     {
         // Failures come back as a null relocation with a message, never as an exception, so
         // callers must check the error first.
-        if (!joh.Relocation.Enabled) return (null!, "Relocation isn't offered.");
+        if (!_crewOptions.Relocation.Enabled) return (null!, "Relocation isn't offered.");
         var ac = await FleetQueries.ActiveAircraftAsync(db, ct, false);
         // The target is the active aircraft's location, else the home base.
         var to = ac?.LocationIcao ?? company.HomeBaseIcao;
@@ -380,21 +380,21 @@ public sealed partial class CrewService : ICrewService
         var region = RegionOf(to) ?? await RegionNearAsync(to, ct);
         // A hire already in the target region gets no relocation, only the SameRegion message.
         if (region == c.RegionId) return (null!, SameRegion);
-        // Hours stay 0 when joo is null or either airport is unknown, which makes the move instant
+        // Hours stay 0 when _charterOptions is null or either airport is unknown, which makes the move instant
         // in Relocate.
         var hours = 0.0;
-        if (joo is not null)
+        if (_charterOptions is not null)
         {
-            await using var world = await jog.CreateDbContextAsync(ct);
+            await using var world = await _world.CreateDbContextAsync(ct);
             // Both airports are fetched in one query and told apart by ICAO afterwards.
             var both = await world.Airports.AsNoTracking().Where(a => a.Icao == c.LocationIcao || a.Icao == to).ToListAsync(ct);
             var from = both.FirstOrDefault(a => a.Icao == c.LocationIcao);
             var dest = both.FirstOrDefault(a => a.Icao == to);
             if (from is not null && dest is not null)
-                hours = Travel.Hours(GeoMath.DistanceNm(from.Latitude, from.Longitude, dest.Latitude, dest.Longitude), joo.Freelance);
+                hours = Travel.Hours(GeoMath.DistanceNm(from.Latitude, from.Longitude, dest.Latitude, dest.Longitude), _charterOptions.Freelance);
         }
         // The fee is the flat Relocation.Usd setting, whatever the distance.
-        return (new Relocation(to, region, joh.Relocation.Usd, hours), null);
+        return (new Relocation(to, region, _crewOptions.Relocation.Usd, hours), null);
     }
 
     /// Move a hire to where the employer is — home moves, it's a permanent move, name and pay stand.
@@ -426,7 +426,7 @@ public sealed partial class CrewService : ICrewService
         if (move.FeeUsd > 0)
             db.LedgerEntries.Add(new LedgerEntry { CompanyId = company.Id, OccurredUtc = now, Category = LedgerCategory.PersonRelocation,
                 Amount = -move.FeeUsd, Description = string.Create(CultureInfo.InvariantCulture, $"Relocation: {c.Name}, {from} to {move.ToIcao}") });
-        jom.LogInformation("Relocated {Name} from {From} to {To} at the hire ({Fee:N0} USD)", c.Name, from, move.ToIcao, move.FeeUsd);
+        _log.LogInformation("Relocated {Name} from {From} to {To} at the hire ({Fee:N0} USD)", c.Name, from, move.ToIcao, move.FeeUsd);
     }
 
     /// Reads a hire their training — the money priced to put them back (zero if not needed), and
@@ -434,7 +434,7 @@ public sealed partial class CrewService : ICrewService
     /// at the crewing office); the jet desk adds that if it ever gets one.
     public async Task<TrainingQuote> QuoteTrainingAsync(Guid crewId, CancellationToken ct = default)
     {
-        await using var db = await jof.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // Pruning runs before the open case and the blockers are read.
         await TrainingService.PruneAsync(db, ct);
         var company = await F.CompanyAsync(db, false, ct);
@@ -443,9 +443,9 @@ public sealed partial class CrewService : ICrewService
         // Any open case goes to WaitIssue together with the current time.
         var existing = await db.CrewTrainings.FirstOrDefaultAsync(t => t.CrewMemberId == c.Id && t.Status == TrainingCaseStatus.Open, ct);
         var blockers = await TrainingBlockersAsync(db, c, ct);
-        // Training combines the member, the service context from jog, joo.Tables, the wait issue
+        // Training combines the member, the service context from _world, _charterOptions.Tables, the wait issue
         // and the blockers into the quote.
-        return Training(c, await jog.ServiceDbContextAsync(ct), joo.Tables, ma: TrainingService.WaitIssue(existing, clock.GetUtcNow().UtcDateTime), blockers: blockers);
+        return Training(c, await _world.ServiceDbContextAsync(ct), _charterOptions.Tables, ma: TrainingService.WaitIssue(existing, clock.GetUtcNow().UtcDateTime), blockers: blockers);
     }
 
     /// Why a hire can't be put forward for training yet: on a crew leg not yet flown or canceled,
@@ -460,7 +460,7 @@ public sealed partial class CrewService : ICrewService
         var onPlayerTrip = (await TripService.WithPlayerAsync(db, ct)).Contains(c.Id);
         // CrewTrainingRules.Blockers turns these three facts and the Training settings into the
         // list of reasons.
-        return CrewTrainingRules.Blockers(c, joh.Training, onCrewTrip, training, onPlayerTrip);
+        return CrewTrainingRules.Blockers(c, _crewOptions.Training, onCrewTrip, training, onPlayerTrip);
     }
 
     /// The airports named schools are at — all of them for a general course, the ones it's taught
@@ -468,8 +468,8 @@ public sealed partial class CrewService : ICrewService
     /// offered.
     private List<FlightSchool> SchoolsRunning(CourseOffer course)
         => (course.Kind == CourseKind.Initial
-            ? jok.Schools.Where(s => s.Teaches(course.Code))
-            : jok.Schools.Where(s => s.Kind == SchoolKind.Named).DistinctBy(s => s.AirportIcao)).ToList();
+            ? _pilots.Schools.Where(s => s.Teaches(course.Code))
+            : _pilots.Schools.Where(s => s.Kind == SchoolKind.Named).DistinctBy(s => s.AirportIcao)).ToList();
 
     /// Up to three of a course's schools for the picker, nearest to where the person is first; a
     /// school with no known position sorts last.
@@ -478,12 +478,12 @@ public sealed partial class CrewService : ICrewService
         => schools.Count == 0 ? Array.Empty<CourseSchool>()
             : schools.Select(s => (School: s,
                     Nights: at.TryGetValue(s.AirportIcao, out var dest)
-                        ? Travel.Hours(GeoMath.DistanceNm(c.Latitude, c.Longitude, dest.Lat, dest.Lon), joo.Freelance) / 24
+                        ? Travel.Hours(GeoMath.DistanceNm(c.Latitude, c.Longitude, dest.Lat, dest.Lon), _charterOptions.Freelance) / 24
                         : (double?)null))
                 .OrderBy(x => x.Nights ?? double.MaxValue)
                 .Take(3)
                 .Select(x => new CourseSchool(x.School.AirportIcao, x.School.Name, x.Nights,
                     !x.Nights.HasValue || TrainingRules.Free(c, x.School, x.Nights.Value) ? 0
-                        : TrainingRules.Fee(TrainingService.CostOf(joh, x.School.Kind)), x.School.MonthlyFee))
+                        : TrainingRules.Fee(TrainingService.CostOf(_crewOptions, x.School.Kind)), x.School.MonthlyFee))
                 .ToList();
 }

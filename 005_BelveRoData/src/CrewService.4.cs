@@ -1,6 +1,6 @@
 /*
  * Changes to the crew go in a fixed order: take the _game hold, get a quote from
- * QuoteTrainingAsync or TravelAsync, open a context from jof, then write only if the quote is Ok,
+ * QuoteTrainingAsync or TravelAsync, open a context from _saves, then write only if the quote is Ok,
  * otherwise return its Problems unchanged. When a booked course needs travel first, the ticket and
  * the unsaved context are passed on to GoAsync instead of being saved here. The listing methods
  * only read, without tracking, and take no hold. Place lookups go through _places, whose entries
@@ -50,7 +50,7 @@ public sealed partial class CrewService : ICrewService
         var school = Enumerable.FirstOrDefault<CourseSchool>(course.Schools, s => s.SchoolId == schoolId);
         if (school is null) return ["That school doesn't run the course."];
 
-        await using var db = await jof.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var company = await db.Companies.SingleAsync(ct);
         var cash = await LedgerQueries.CashAsync(db, ct);
         // The fee and the school's ticket are checked together against cash, e.g. a fee of 2000
@@ -92,7 +92,7 @@ public sealed partial class CrewService : ICrewService
         // Without travel the booking is saved here. Otherwise SaveChanges is not called here, and
         // the pending training and ledger rows go into GoAsync on the same context.
         if (there) await db.SaveChangesAsync(ct); else await GoAsync(db, c, ticket!, home: false, ct);
-        jom.LogInformation("Crew training booked: {Name}, {Course} at {School} ({Icao}), {Start:u} to {End:u}",
+        _log.LogInformation("Crew training booked: {Name}, {Course} at {School} ({Icao}), {Start:u} to {End:u}",
             c.Name, training.Name, school.Name, school.AirportIcao, training.StartsUtc, training.EndsUtc);
         // An empty list means the booking went through.
         return [];
@@ -116,13 +116,13 @@ public sealed partial class CrewService : ICrewService
             // to whole dollars. E.g. fee 1000 and 25 percent gives 750 back. A course already
             // started gives nothing back.
             var keep = training.StartsUtc > now
-                ? Math.Round(training.FeeUsd * (decimal)(1 - joh.Training.CancelKeepPercent / 100d), 0, MidpointRounding.AwayFromZero)
+                ? Math.Round(training.FeeUsd * (decimal)(1 - _crewOptions.Training.CancelKeepPercent / 100d), 0, MidpointRounding.AwayFromZero)
                 : 0m;
             if (keep > 0)
                 db.LedgerEntries.Add(new LedgerEntry
                 {
                     CompanyId = training.CompanyId, OccurredUtc = now, Category = LedgerCategory.CrewPay, Amount = keep,
-                    Description = $"Crew training cancelled: {training.PilotName}, {training.Name}, released ({100 - joh.Training.CancelKeepPercent:0}% back)"
+                    Description = $"Crew training cancelled: {training.PilotName}, {training.Name}, released ({100 - _crewOptions.Training.CancelKeepPercent:0}% back)"
                 });
         }
         // Cleared even when no course was found running.
@@ -132,7 +132,7 @@ public sealed partial class CrewService : ICrewService
     public async Task<IReadOnlyList<CrewTraining>> TrainingsAsync(CancellationToken ct = default)
     {
         var since = Now.AddDays(-30);
-        await using var db = await jof.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // Keeps running courses of any age plus those that ended in the last 30 days, newest
         // booking first, at most 100.
         return await db.CrewTrainings.AsNoTracking()
@@ -143,7 +143,7 @@ public sealed partial class CrewService : ICrewService
     public async Task<IReadOnlyList<TravelTicket>> TicketsAsync(CancellationToken ct = default)
     {
         var since = Now.AddDays(-30);
-        await using var db = await jof.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // Tickets still in the air or landed within 30 days, latest departure first, at most 200.
         return await db.TravelTickets.AsNoTracking()
             .Where(t => t.ArrivesUtc > since).OrderByDescending(t => t.SetsOffUtc).Take(200).ToListAsync(ct);
@@ -152,14 +152,14 @@ public sealed partial class CrewService : ICrewService
     public async Task<CrewTravelQuote> QuoteSendToAsync(Guid id, string toIcao, CancellationToken ct = default)
     {
         // Only a quote: no hold is taken and nothing is written.
-        await using var db = await jof.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         return (await TravelAsync(db, id, toIcao, ct)).Item1;
     }
 
     public async Task<CrewTravelQuote> SendToAsync(Guid id, string toIcao, CancellationToken ct = default)
     {
         using var _gameHold = await _game.EnterAsync(ct);
-        await using var db = await jof.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var (quote, c) = await TravelAsync(db, id, toIcao, ct);
         // A refused quote, or one with no pilot, is returned without moving anyone.
         if (!quote.Ok || c is null) return quote;

@@ -28,13 +28,13 @@ public sealed partial class CrewService : ICrewService {
         /// crew member. The seat counts as lacking relief whenever the rule returns any non-null
         /// reason.
         /// </summary>
-        internal bool SeatLacksRelief(int s) => CrewRules.ReliefPilotNotAboard(seats.FirstOrDefault(x => x.Item1.Seat == s).Item2, s, at, now, abqk.joh) != null;
+        internal bool SeatLacksRelief(int s) => CrewRules.ReliefPilotNotAboard(seats.FirstOrDefault(x => x.Item1.Seat == s).Item2, s, at, now, abqk._crewOptions) != null;
         /// <summary>
         /// A member whose ArrivesUtc is null counts as arrived, because a null compared with now is
         /// never greater.
         /// </summary>
         internal bool CanRelieve(CrewMember c) =>
-            CrewRules.Available(c, abqk.joh, now) && CrewRules.Rated(c.Ratings, info) && !@not.Contains(c.Id) && !(c.ArrivesUtc > now);
+            CrewRules.Available(c, abqk._crewOptions, now) && CrewRules.Rated(c.Ratings, info) && !@not.Contains(c.Id) && !(c.ArrivesUtc > now);
         internal bool IsSeat((TripReliefPilot, CrewMember?) x) => x.Item1.Seat == seat;
     }
     private sealed class RegionById {
@@ -51,7 +51,7 @@ public sealed partial class CrewService : ICrewService {
         public AircraftRatingInfo info; public HashSet<Guid> onCrewTrips, riding; public Trip? trip; public HashSet<Guid> relief;
         public Dictionary<Guid, Trip> queued;
         internal bool Eligible(CrewMember c) {
-            if (CrewRules.FirstOfficerNotAboard(c, icao, now, service.joh) is not null || !CrewRules.Rated(c.Ratings, info)) return false;
+            if (CrewRules.FirstOfficerNotAboard(c, icao, now, service._crewOptions) is not null || !CrewRules.Rated(c.Ratings, info)) return false;
             if (onCrewTrips.Contains(c.Id) || riding.Contains(c.Id) || c.Id == trip?.CopilotId) return false;
             return !relief.Contains(c.Id) && !queued.ContainsKey(c.Id);
         }
@@ -62,7 +62,7 @@ public sealed partial class CrewService : ICrewService {
         /// Members already on duty are never reported as unavailable, even when the availability
         /// rule fails.
         /// </summary>
-        internal bool IsUnavailable(CrewMember c) => !CrewRules.Available(c, service.joh, now) && !onDuty.Contains(c.Id);
+        internal bool IsUnavailable(CrewMember c) => !CrewRules.Available(c, service._crewOptions, now) && !onDuty.Contains(c.Id);
     }
     /// <summary>
     /// leavesOf maps each leaving pilot to the time they leave. Covers indexes it directly and
@@ -184,7 +184,7 @@ public sealed partial class CrewService : ICrewService {
             decimal ticket = 0; double hours = 0;
             // Ticket and hours are computed only when rates exist and the distance is known and at
             // least 1 nm, so a candidate already at the origin costs nothing.
-            if (filter.service.joo is { } rates && r.Item3.HasValue && !(nm < 1)) {
+            if (filter.service._charterOptions is { } rates && r.Item3.HasValue && !(nm < 1)) {
                 ticket = Travel.TicketUsd(nm, rates.Freelance);
                 hours = Travel.Hours(nm, rates.Freelance, fromRegion != null && fromRegion == r.Item1.RegionId);
             }
@@ -193,7 +193,7 @@ public sealed partial class CrewService : ICrewService {
             // case.
             string? move = moveTo != null && moveRegion != null && moveRegion != r.Item1.RegionId ? moveTo : null;
             return new(filter.service.Candidate(r.Item1, types), r.Item3, ticket, hours, r.Item2.Item1, r.Item2.Item2, move,
-                move == null ? 0 : filter.service.joh.Relocation.Usd);
+                move == null ? 0 : filter.service._crewOptions.Relocation.Usd);
         }
     }
     private sealed class DistanceLimit {

@@ -4,7 +4,7 @@
  * SettleAsync is the shared step. Every public change calls it first under the game lock, so
  * income up to that moment is accrued at the old figures. StandingAsync and ForBasingAsync both
  * rank all unsold FBOs on the field, whoever owns them, through Standing. Writes go through a
- * fresh context from jyc and are saved once, after any news post, and then jyi?.Forget() is
+ * fresh context from _saveFactory and are saved once, after any news post, and then _pull?.Forget() is
  * called.
  */
 using Microsoft.EntityFrameworkCore;
@@ -24,7 +24,7 @@ public sealed partial class FacilityService : IFacilityService
         AirportFbos airport, string fboId, string name, decimal price, bool openedNew,
         FboOfferings offerings, CancellationToken ct)
     {
-        await using var db = await jyc.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var company = await db.Companies.SingleAsync(ct);
         var monthly = airport.MonthlyCost;
         // Both the price and the first month's staff and rent must be covered. Any problem is
@@ -52,15 +52,15 @@ public sealed partial class FacilityService : IFacilityService
 
         // The news post happens only when FBO news is enabled. Its source key includes the minute,
         // so buying the same FBO again later gets a separate key.
-        if (jyj?.Options?.Fbos is { Enabled: true } wire)
-            await jyj.PostAsync(db, NewsPost.Airport(airport.Icao, tag: openedNew ? "fbo.opened" : "fbo.bought",
+        if (_newswire?.Options?.Fbos is { Enabled: true } wire)
+            await _newswire.PostAsync(db, NewsPost.Airport(airport.Icao, tag: openedNew ? "fbo.opened" : "fbo.bought",
                 headline: openedNew ? $"{company.Name} opens {name} at {airport.Icao}" : $"{company.Name} takes over {name} at {airport.Icao}",
                 sourceKey: $"fbo:{fboId}:{company.Id:N}:{now:yyyyMMddHHmm}") with
             { Tone = "Good", Weight = wire.Weight }, ct);
         // The purchase, both ledger entries and the news post are saved together in this one call.
         await db.SaveChangesAsync(ct);
-        jyi?.Forget();
-        jyh.LogInformation("{Action} FBO {Name} at {Icao} for {Price:N0} USD",
+        _pull?.Forget();
+        _logger.LogInformation("{Action} FBO {Name} at {Icao} for {Price:N0} USD",
             openedNew ? "Opened" : "Bought", name, airport.Icao, price);
         return [];
     }
@@ -70,12 +70,12 @@ public sealed partial class FacilityService : IFacilityService
         using var gameLock = await _game.EnterAsync(ct);
         // Settle up to now first, so the new figure applies from here on.
         await SettleAsync(ct);
-        await using var db = await jyc.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var owned = await db.OwnedFbos.SingleOrDefaultAsync(o => o.Id == id, ct);
         if (owned is null) return;
         // The value is rounded to cents before clamping, so 0.125 becomes 0.13 and then goes
         // through FboEconomics.ClampAdjust. An unknown id returns without any change or error.
-        owned.PriceAdjust = FboEconomics.ClampAdjust(decimal.Round(adjust, 2, MidpointRounding.AwayFromZero), jyd);
+        owned.PriceAdjust = FboEconomics.ClampAdjust(decimal.Round(adjust, 2, MidpointRounding.AwayFromZero), _options);
         await db.SaveChangesAsync(ct);
     }
 
@@ -93,7 +93,7 @@ public sealed partial class FacilityService : IFacilityService
             var owned = await OwnedAsync(ct);
             var view = owned.FirstOrDefault(v => v.Fbo.Id == id);
             if (view is null) return ["That FBO isn't yours."];
-            await using var db = await jyc.CreateDbContextAsync(ct);
+            await using var db = await _saveFactory.CreateDbContextAsync(ct);
             var o = await db.OwnedFbos.SingleAsync(x => x.Id == id, ct);
             var now = Now;
             // The last part-month and any remainder carried over from monthly rounding are booked
@@ -105,17 +105,17 @@ public sealed partial class FacilityService : IFacilityService
             // standing.
             o.SoldUtc = now;
             o.AccruedIncome = 0;
-            wire = jyj?.Options?.Fbos;
+            wire = _newswire?.Options?.Fbos;
             // The seller name is looked up only when news is enabled. A missing company also skips
             // the post.
             seller = wire is { Enabled: true } ? await db.Companies.AsNoTracking().Where(c => c.Id == o.CompanyId)
                 .Select(c => c.Name).FirstOrDefaultAsync(ct) : null;
             if (seller is not null)
-                await jyj!.PostAsync(db, NewsPost.Airport(o.AirportIcao, tag: "fbo.sold",
+                await _newswire!.PostAsync(db, NewsPost.Airport(o.AirportIcao, tag: "fbo.sold",
                     headline: $"{seller} sells {o.Name} at {o.AirportIcao}",
                     sourceKey: $"fbo.sold:{o.Id:N}") with { Weight = wire!.Weight }, ct);
             await db.SaveChangesAsync(ct);
-            jyi?.Forget();
+            _pull?.Forget();
         }
         return [];
     }
@@ -125,7 +125,7 @@ public sealed partial class FacilityService : IFacilityService
         await _gate.WaitAsync(ct); // one settlement at a time
         try
         {
-            await using var db = await jyc.CreateDbContextAsync(ct);
+            await using var db = await _saveFactory.CreateDbContextAsync(ct);
             var now = Now;
             // Only unsold FBOs that are behind now are loaded. An FBO settled at exactly now is
             // skipped.
@@ -138,7 +138,7 @@ public sealed partial class FacilityService : IFacilityService
                 var (_, share, daily, _, _, _, _) = await StandingAsync(f, ct);
                 // If the tier has no entry in VisitsPerDay, the count is zero, and so are the
                 // accrued visits.
-                var visitsPerDay = jyd.VisitsPerDay.GetValueOrDefault((await jyf.TierAsync(f.AirportIcao, ct)).ToString())
+                var visitsPerDay = _options.VisitsPerDay.GetValueOrDefault((await _fuel.TierAsync(f.AirportIcao, ct)).ToString())
                                    * await VisitsFactorAsync(f.AirportIcao, ct) * share;
                 var from = f.SettledThroughUtc;
                 // The span is cut at each month boundary. For example, from Jan 20 12:00 to Mar 5
@@ -185,8 +185,8 @@ public sealed partial class FacilityService : IFacilityService
         IReadOnlyList<BasedOperatorView> Based)>
         StandingAsync(OwnedFbo f, CancellationToken ct)
     {
-        var quote = await jyf.QuoteAsync(f.AirportIcao, ct);
-        await using var db = await jyc.CreateDbContextAsync(ct);
+        var quote = await _fuel.QuoteAsync(f.AirportIcao, ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         // Every owner's FBOs on the field, not just this company's.
         var owned = await db.OwnedFbos.IgnoreQueryFilters(["Company"])
             .AsNoTracking().Where(o => o.AirportIcao == f.AirportIcao && o.SoldUtc == null).ToListAsync(ct);
@@ -202,13 +202,13 @@ public sealed partial class FacilityService : IFacilityService
         // Daily income is the field's visit income for this share, plus income from based
         // operators, which is zero when none are listed.
         return (price.JetA, share,
-            FboEconomics.DailyIncome(quote.Setup.Tier, share, price.JetA, quote.CostBasis, jyd, visits) + basedIncome,
+            FboEconomics.DailyIncome(quote.Setup.Tier, share, price.JetA, quote.CostBasis, _options, visits) + basedIncome,
             price.Fbo.Tier,
             On ? scores.GetValueOrDefault(f.FboId) : null,
             loads.GetValueOrDefault(f.FboId), based ?? []);
     }
 
-    private BasingOptions Basing => jyd.Basing;
+    private BasingOptions Basing => _options.Basing;
 
     /// <summary>The FBOs at a field an operator may base at, with their price, scores and first owner.</summary>
     public async Task<(IReadOnlyList<BasingFbo> Fbos, decimal CostBasis, AirportTier Tier)> ForBasingAsync(
@@ -216,8 +216,8 @@ public sealed partial class FacilityService : IFacilityService
     {
         // The ICAO is trimmed and upper-cased so that it matches the stored airport codes.
         icao = icao.Trim().ToUpperInvariant();
-        var quote = await jyf.QuoteAsync(icao, ct);
-        await using var db = await jyc.CreateDbContextAsync(ct);
+        var quote = await _fuel.QuoteAsync(icao, ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var owned = await db.OwnedFbos.IgnoreQueryFilters(["Company"])
             .AsNoTracking().Where(o => o.AirportIcao == icao && o.SoldUtc == null).ToListAsync(ct);
         var (_, scores, _) = Standing(quote, owned, await VisitsFactorAsync(icao, ct));

@@ -1,7 +1,7 @@
 /*
  * Handles hangar rentals for a fleet aircraft: a monthly spot, paid from cash with its first month
  * taken at once, or one hangar night at the FBO where the aircraft is parked. Each public
- * operation enters the scope from _game.EnterAsync, opens its own context from jyc, and checks the
+ * operation enters the scope from _game.EnterAsync, opens its own context from _saveFactory, and checks the
  * request in turn, returning a message at the first problem. Only when every check passes does it
  * add the rental, ledger and payment rows and commit them with one SaveChangesAsync, so a refused
  * request writes nothing. The static helpers NightBlocker, PaidMonthLine and Sheltered only look
@@ -35,7 +35,7 @@ public sealed partial class FacilityService : IFacilityService
         // Every read and write below shares this scope and this one context, and nothing is saved
         // until SaveChangesAsync at the end, so each early return leaves the database as it was.
         using (await _game.EnterAsync(ct))
-        await using (var db = await jyc.CreateDbContextAsync(ct))
+        await using (var db = await _saveFactory.CreateDbContextAsync(ct))
         {
             var a = await db.Aircraft.Include(x => x.Type)
                 .SingleOrDefaultAsync(x => x.Id == aircraftId, ct);
@@ -57,10 +57,10 @@ public sealed partial class FacilityService : IFacilityService
             paid = await PaidMonthAsync(db, a.Id, ct);
             if (paid is not null)
             {
-                return [PaidMonthLine(a.Registration, paid, icao, fboId, jyd.HangarNights.Enabled)];
+                return [PaidMonthLine(a.Registration, paid, icao, fboId, _options.HangarNights.Enabled)];
             }
 
-            var airport = await jyf.QuoteAsync(icao, ct);
+            var airport = await _fuel.QuoteAsync(icao, ct);
             // An empty airport name is how QuoteAsync reports a code it doesn't know.
             if (airport.AirportName.Length == 0)
             {
@@ -70,15 +70,15 @@ public sealed partial class FacilityService : IFacilityService
             decimal rent;
             if (fboId is not null)
             {
-                if (!(await jyf.QuoteAsync(icao, ct)).Prices.Any(p => p.Fbo.Id == fboId))
+                if (!(await _fuel.QuoteAsync(icao, ct)).Prices.Any(p => p.Fbo.Id == fboId))
                 {
                     return ["That FBO isn't at " + icao + "."];
                 }
                 (rent, _, _, _) = await FboDeals.HangarRatesAsync(
-                    db, jyf, jye, jyd, a, icao, fboId, Now, ct);
+                    db, _fuel, _economy, _options, a, icao, fboId, Now, ct);
                 // A zero rate at an FBO the player owns gets its own message; a zero rate anywhere
                 // else falls through to the no-price refusal below.
-                if (rent <= 0 && (await jyf.QuoteAsync(icao, ct)).IsOwned(fboId))
+                if (rent <= 0 && (await _fuel.QuoteAsync(icao, ct)).IsOwned(fboId))
                 {
                     return ["Your own FBO shelters your fleet for free."];
                 }
@@ -115,7 +115,7 @@ public sealed partial class FacilityService : IFacilityService
             {
                 // The stay ends here: the nights the aircraft stayed are billed, then
                 // the booking closes. The month takes over from it.
-                await FboDeals.BillNightsAsync(db, jyf, night, Now, a.Registration, ct);
+                await FboDeals.BillNightsAsync(db, _fuel, night, Now, a.Registration, ct);
                 // The end time is set after billing, so BillNightsAsync still sees the booking as
                 // open when it counts its nights.
                 night.EndedUtc = Now;
@@ -144,7 +144,7 @@ public sealed partial class FacilityService : IFacilityService
             Book(db, a.CompanyId, LedgerCategory.HangarRent, -rent,
                 $"Hangar for {a.Registration} at {icao}, first month", Now, a.Id);
             await db.SaveChangesAsync(ct);
-            jyh.LogInformation("Hangar rented for {Registration} at {Icao} {Fbo}: {Rent:N0} USD/month",
+            _logger.LogInformation("Hangar rented for {Registration} at {Icao} {Fbo}: {Rent:N0} USD/month",
                 a.Registration, icao, fboId ?? "", rent);
             return [];
         }
@@ -209,7 +209,7 @@ public sealed partial class FacilityService : IFacilityService
         Guid aircraftId, CancellationToken ct = default)
     {
         // This is checked before entering the scope, so no context is opened when nights are off.
-        if (!jyd.HangarNights.Enabled)
+        if (!_options.HangarNights.Enabled)
         {
             return ["Hangar nights are off."];
         }
@@ -218,7 +218,7 @@ public sealed partial class FacilityService : IFacilityService
         (decimal month, decimal night, string name, string? owned) rate;
 
         using (await _game.EnterAsync(ct))
-        await using (var db = await jyc.CreateDbContextAsync(ct))
+        await using (var db = await _saveFactory.CreateDbContextAsync(ct))
         {
             var a = await db.Aircraft.Include(x => x.Type)
                 .SingleOrDefaultAsync(x => x.Id == aircraftId, ct);
@@ -237,7 +237,7 @@ public sealed partial class FacilityService : IFacilityService
             }
 
             rate = await FboDeals.HangarRatesAsync(
-                db, jyf, jye, jyd, a, a.LocationIcao, a.ParkedFboId, Now, ct);
+                db, _fuel, _economy, _options, a, a.LocationIcao, a.ParkedFboId, Now, ct);
             var (_, night, _, owned) = rate;
             // An FBO the player owns is free, so no booking is made even when a rate comes back.
             if (owned == "OwnFbo")
@@ -254,7 +254,7 @@ public sealed partial class FacilityService : IFacilityService
             // BookNight only adds the row to the context, so the next line is what stores it.
             FboDeals.BookNight(db, a, a.ParkedFboId, night, Now);
             await db.SaveChangesAsync(ct);
-            jyh.LogInformation("Hangar night booked for {Registration} at {Icao}, {Fbo}: {Rate:N0} USD a night",
+            _logger.LogInformation("Hangar night booked for {Registration} at {Icao}, {Fbo}: {Rate:N0} USD a night",
                 a.Registration, a.LocationIcao, rate.name, night);
             return [];
         }
@@ -292,7 +292,7 @@ public sealed partial class FacilityService : IFacilityService
         CancellationToken ct = default)
     {
         using (await _game.EnterAsync(ct))
-        await using (var db = await jyc.CreateDbContextAsync(ct))
+        await using (var db = await _saveFactory.CreateDbContextAsync(ct))
         {
             // Type isn't loaded here because only the overnight setting is changed.
             var a = await db.Aircraft.SingleOrDefaultAsync(x => x.Id == aircraftId, ct);

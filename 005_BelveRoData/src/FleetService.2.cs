@@ -3,7 +3,7 @@
  * expired listings, works out how many of each listable type to add, and places them at pooled
  * airports drawn by region weight. When coverage is on, it also lists each type in regions with no
  * standing offer within range, drawing from one registration set so no two listings collide. The
- * read methods each open their own context from kis and return live listings or filtered type
+ * read methods each open their own context from _saveFactory and return live listings or filtered type
  * lists. New aircraft registrations take the home region's pattern, found by pool membership or
  * the nearest pooled airport, and retry until unused.
  */
@@ -49,19 +49,19 @@ public sealed partial class FleetService : IFleetService
         Dictionary<string, int> live = liveListings
             .GroupBy(l => l.TypeName)
             .ToDictionary(g => g.Key, g => g.Count());
-        IReadOnlyList<AircraftType> listable = AircraftMarket.ListableTypes(types, kiw, now);
+        IReadOnlyList<AircraftType> listable = AircraftMarket.ListableTypes(types, _economy, now);
         // Types whose target comes out zero or less are dropped, so toList holds only types that
         // need new listings.
         List<(AircraftType Type, int Count)> toList = listable
             .Select(t => (Type: t, Count: AircraftMarket.TargetStock(
-                t, kiu.ListingMinCount, kiu.ListingMaxCount, live.GetValueOrDefault(t.JetCardName!), Today(now))))
+                t, _options.ListingMinCount, _options.ListingMaxCount, live.GetValueOrDefault(t.JetCardName!), Today(now))))
             .Where(x => x.Count > 0).ToList();
         // With nothing to top up and coverage off, no airport data is needed; expirations are
         // still logged.
-        if (toList.Count == 0 && kiu.ListingCoverageNm <= 0)
+        if (toList.Count == 0 && _options.ListingCoverageNm <= 0)
         {
             if (expired.Count > 0)
-                kiz.LogInformation("Aircraft market: {Added} listed, {Expired} expired", 0, expired.Count);
+                _logger.LogInformation("Aircraft market: {Added} listed, {Expired} expired", 0, expired.Count);
             return;
         }
         IReadOnlyList<Region> regions = Regions();
@@ -113,7 +113,7 @@ public sealed partial class FleetService : IFleetService
                 var (icao, region, _) = PickWeighted(places, p => p.Weight, random);
                 Add(type, icao, region);
             }
-        if (kiu.ListingCoverageNm > 0)
+        if (_options.ListingCoverageNm > 0)
         {
             // Regions with no loaded airport are skipped. The rest run smallest Size first, with
             // ties in random order.
@@ -131,14 +131,14 @@ public sealed partial class FleetService : IFleetService
                     if (spots.TryGetValue(type.JetCardName!, out var standing) &&
                         standing.Any(spot => reachable.Any(i => airports.TryGetValue(i, out Airport? at) &&
                             GeoMath.DistanceNm(at.Latitude, at.Longitude, spot.Latitude, spot.Longitude)
-                                <= kiu.ListingCoverageNm)))
+                                <= _options.ListingCoverageNm)))
                         continue;
                     // The offer goes to a random loaded airport of the region.
                     Add(type, reachable[random.Next(reachable.Count)], region);
                 }
         }
         if (added > 0 || expired.Count > 0)
-            kiz.LogInformation("Aircraft market: {Added} listed, {Expired} expired", added, expired.Count);
+            _logger.LogInformation("Aircraft market: {Added} listed, {Expired} expired", added, expired.Count);
     }
 
     /// <summary>
@@ -149,7 +149,7 @@ public sealed partial class FleetService : IFleetService
     public (int First, int Last) BuildYears(AircraftType type, int year)
     {
         // A span of any length other than two falls back to one and twenty-five years.
-        int[] span = kiu.ListingAgeYears;
+        int[] span = _options.ListingAgeYears;
         int fallback = span is [var f, _] ? f : 1;
         int oldest = span is [_, var o] ? o : 25;
         // A type delivered 1970 to 1980, seen in 2024, gives last = min(1980, 2023) = 1980 and
@@ -173,7 +173,7 @@ public sealed partial class FleetService : IFleetService
     /// </summary>
     public async Task<IReadOnlyList<AircraftListing>> ListingsAsync(CancellationToken ct = default)
     {
-        await using SaveDbContext db = await kis.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await _saveFactory.CreateDbContextAsync(ct);
         // Now is read once into the query; the context is disposed when the method returns, and
         // the results are untracked.
         List<AircraftListing> all = await db.AircraftListings.AsNoTracking()
@@ -188,11 +188,11 @@ public sealed partial class FleetService : IFleetService
     /// </summary>
     public async Task<IReadOnlyList<AircraftType>> NewTypesAsync(CancellationToken ct = default)
     {
-        await using SaveDbContext db = await kis.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await _saveFactory.CreateDbContextAsync(ct);
         // Unpriced types never reach the listable filter.
         var all = await db.AircraftTypes.AsNoTracking()
             .Where(t => t.JetCardPriceMillionsUsd != null).ToListAsync(ct);
-        return AircraftMarket.ListableTypes(all, kiw, Now)
+        return AircraftMarket.ListableTypes(all, _economy, Now)
             .Where(t => t.SoldNew && (t.FirstDeliveryYear ?? 0) <= Now.Year)
             .OrderBy(t => t.Class).ThenBy(t => t.JetCardPriceMillionsUsd).ToList();
     }
@@ -202,15 +202,15 @@ public sealed partial class FleetService : IFleetService
     /// </summary>
     public async Task<IReadOnlyList<AircraftType>> MarketTypesAsync(CancellationToken ct = default)
     {
-        await using SaveDbContext db = await kis.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await _saveFactory.CreateDbContextAsync(ct);
         var all = await db.AircraftTypes.AsNoTracking().ToListAsync(ct);
         // The operator's fleet types are read through the same context before it is disposed.
-        return AircraftMarket.MarketTypes(all, kiw, Now, await OperatorFleetTypesAsync(db, ct));
+        return AircraftMarket.MarketTypes(all, _economy, Now, await OperatorFleetTypesAsync(db, ct));
     }
 
     /// <summary>The operator's cash and credit from the save's own lines.</summary>
     private Task<(decimal Cash, decimal Credit)> CashAndCreditAsync(SaveDbContext db, CancellationToken ct)
-        => FinanceService.CashAndCreditAsync(db, kiv, Now, ct);
+        => FinanceService.CashAndCreditAsync(db, _finance, Now, ct);
 
     /// <summary>
     /// A free registration from the home airport's region (or the fallback scheme where none is

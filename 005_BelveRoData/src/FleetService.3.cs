@@ -1,8 +1,8 @@
 /*
  * Lists the used aircraft about to come onto the market at each airport, prices and books ferry
  * flights that move a company aircraft to another airport, and builds the list of rental offers.
- * Airport and runway data come from contexts made by kit; company state comes from contexts made
- * by kis. A ferry quote passes through the managed-ferry rule, then the availability checks, then
+ * Airport and runway data come from contexts made by _worldFactory; company state comes from contexts made
+ * by _saveFactory. A ferry quote passes through the managed-ferry rule, then the availability checks, then
  * PriceFerryAsync. Both booking entry points re-quote while holding _game.EnterAsync and then hand
  * the quote to BookFerryAsync, which changes the aircraft, ledger and riders and commits them with
  * one SaveChangesAsync. The region and seller-name catalogues are read on first use and cached in
@@ -28,7 +28,7 @@ public sealed partial class FleetService : IFleetService
     {
         // The context is disposed when the method returns, so the airports are read with
         // AsNoTracking and the dictionary holds detached entities that callers can keep using.
-        await using var world = await kit.CreateDbContextAsync(ct);
+        await using var world = await _worldFactory.CreateDbContextAsync(ct);
         // ICAOs with no airport simply have no key, so callers must use TryGetValue. Repeated
         // ICAOs in the input are harmless because they only feed a Contains filter.
         return await world.Airports.AsNoTracking()
@@ -60,7 +60,7 @@ public sealed partial class FleetService : IFleetService
     {
         // Only listings not yet seen, with no deal fee owed, and appearing after now but no later
         // than now plus days are counted. Each airport is reduced to its earliest appearance time.
-        await using var db = await kis.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var now = Now;
         var list = await db.AircraftListings
             .Where(m => m.DealFeeOwedUsd == 0 && m.FirstSeenUtc == null
@@ -78,7 +78,7 @@ public sealed partial class FleetService : IFleetService
             // The prospective listings for the airport are generated from the regions, seller
             // names, the current instant and the day window, then matched against the stored
             // soonest time.
-            var d = FleetDayService.ProspectiveListings(ap, Regions(), SellerNames(), now, days, kiu);
+            var d = FleetDayService.ProspectiveListings(ap, Regions(), SellerNames(), now, days, _options);
             // Takes the generated listing that appears at the stored soonest time, choosing the
             // lowest Id on a tie. If none matches, it falls back to the first generated listing,
             // which throws when the generated list is empty.
@@ -115,8 +115,8 @@ public sealed partial class FleetService : IFleetService
         if (_regions is not null) return _regions;
         // A missing or unset file caches an empty list, so the file is not checked again on later
         // calls.
-        if (kix.RegionsCsv is null || !File.Exists(kix.RegionsCsv)) return _regions = [];
-        using var reader = new StreamReader(kix.RegionsCsv);
+        if (_files.RegionsCsv is null || !File.Exists(_files.RegionsCsv)) return _regions = [];
+        using var reader = new StreamReader(_files.RegionsCsv);
         return _regions = AirportTierRules.ParseRegions(reader);
     }
 
@@ -126,7 +126,7 @@ public sealed partial class FleetService : IFleetService
         // Unlike Regions, there is no existence check here. A missing file makes ReadAllText
         // throw, and nothing is cached in that case.
         if (_sellerNames is not null) return _sellerNames;
-        using var doc = JsonDocument.Parse(File.ReadAllText(kix.ClientNamesJson));
+        using var doc = JsonDocument.Parse(File.ReadAllText(_files.ClientNamesJson));
         // Requires a top-level "companyPrefixes" array; GetProperty throws if it is absent. Each
         // element is taken as a string.
         return _sellerNames = doc.RootElement.GetProperty("companyPrefixes")
@@ -139,7 +139,7 @@ public sealed partial class FleetService : IFleetService
     {
         // The same context is shared by the rule check and the quote, so both read the same saved
         // state.
-        await using var db = await kis.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         // Only an aircraft the company may hire a crew for can be quoted.
         if (await ManagedFerryProblemAsync(db, aircraftId, toIcao, ct) is { } managed)
             return (null, managed);
@@ -202,7 +202,7 @@ public sealed partial class FleetService : IFleetService
     {
         // Skips the managed-ferry rule and every availability check; only existence and a type are
         // required.
-        await using var db = await kis.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var aircraft = await db.Aircraft.AsNoTracking().Include(x => x.Type)
             .SingleOrDefaultAsync(x => x.Id == aircraftId, ct);
         if (aircraft?.Type is null) return (null, "That aircraft isn't in the fleet.");
@@ -227,7 +227,7 @@ public sealed partial class FleetService : IFleetService
         if (!airports.TryGetValue(toIcao, out var to)) return (null, $"{toIcao} isn't in the airport database.");
 
         // The aircraft has to fit the destination's longest runway.
-        await using (var world = await kit.CreateDbContextAsync(ct))
+        await using (var world = await _worldFactory.CreateDbContextAsync(ct))
         {
             // With no runway rows the nullable maximum is null and becomes 0, so a type with a
             // LandingFt value is refused there. A type with no LandingFt skips the runway test
@@ -239,13 +239,13 @@ public sealed partial class FleetService : IFleetService
         // An origin missing from the airport data gives a distance of 0 rather than an error.
         var distance = airports.TryGetValue(fromIcao, out var from) ? GeoMath.DistanceNm(from.Latitude, from.Longitude, to.Latitude, to.Longitude) : 0;
         // With no cost entry for the type, the variable cost and fuel burn both fall back to zero.
-        var costs = kiw.CostsFor(type.JetCardName);
+        var costs = _economy.CostsFor(type.JetCardName);
         // The cruise speed prefers MaxCruiseKtas, then JetCardCruiseKtas, then 0. The fuel price
-        // comes from kiw.Fuel.
+        // comes from _economy.Fuel.
         var (fee, days, burnGalPerHour, blockHours) = AircraftMarket.Ferry(
             distance, type.MaxCruiseKtas ?? type.JetCardCruiseKtas ?? 0,
             costs?.NonFuelVariableCostPerBlockHour ?? 0m, costs?.FuelBurnGalPerBlockHour ?? 0d,
-            kiw.Fuel.PricePerUsGallon, kiu);
+            _economy.Fuel.PricePerUsGallon, _options);
         // The arrival is the departure plus the block hours. The next step drops sub-second ticks
         // (10,000,000 per second), so an arrival of 12:00:05.7 becomes 12:00:05.
         var arrives = departsUtc.AddHours(blockHours);
@@ -317,7 +317,7 @@ public sealed partial class FleetService : IFleetService
         // The game lock is held until the method returns, so the quote and the booking see the
         // same state.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await kis.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         // The booking repeats the managed-ferry rule, so booking cannot bypass the gate that
         // quoting applies.
         if (await ManagedFerryProblemAsync(db, aircraftId, toIcao, ct) is { } managed) return [managed];
@@ -335,7 +335,7 @@ public sealed partial class FleetService : IFleetService
     {
         // The game lock is held until the method returns.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await kis.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         // QuotePlannedFerryAsync opens its own context; the planned origin is priced at the
         // current instant.
         var (quoteNow, problem) = await QuotePlannedFerryAsync(aircraftId, fromIcao, toIcao, Now, ct);
@@ -399,7 +399,7 @@ public sealed partial class FleetService : IFleetService
         aboard(); // the riders board only once the booking is certain
         // One save commits the aircraft, ledger entry, ferry stamp and rider changes together.
         await db.SaveChangesAsync(ct);
-        kiz.LogInformation("Ferry of {Registration} {From}->{To} booked: {Fee:N0} USD, lands {Arrives:yyyy-MM-dd HH:mm}Z", quote.Registration, quote.FromIcao, quote.ToIcao, quote.FeeUsd, quote.ArrivesUtc);
+        _logger.LogInformation("Ferry of {Registration} {From}->{To} booked: {Fee:N0} USD, lands {Arrives:yyyy-MM-dd HH:mm}Z", quote.Registration, quote.FromIcao, quote.ToIcao, quote.FeeUsd, quote.ArrivesUtc);
         return []; // success
     }
 
@@ -408,7 +408,7 @@ public sealed partial class FleetService : IFleetService
     {
         // An open rental is one whose EndedUtc is null; if several are open, the first returned is
         // used.
-        await using var db = await kis.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         return await db.AircraftRentals.AsNoTracking()
             .FirstOrDefaultAsync(r => r.AircraftId == aircraftId && r.EndedUtc == null, ct);
     }
@@ -418,7 +418,7 @@ public sealed partial class FleetService : IFleetService
     public async Task<IReadOnlyList<RentalOffer>> RentalOffersAsync(CancellationToken ct = default)
     {
         // All offers are built from this one context and a single now, so the parts agree on time.
-        await using var db = await kis.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var now = Now;
         // Exactly one company row is expected; its founding date drives the age-based rates.
         var founded = await db.Companies.Select(c => c.FoundedUtc).SingleAsync(ct);
@@ -640,16 +640,16 @@ public sealed partial class FleetService : IFleetService
     {
         // A value of zero or less has nothing to rent against.
         if (value <= 0) return null;
-        var maintenance = kiw.CostsFor(type.JetCardName)?.NonFuelVariableCostPerBlockHour ?? 0m;
+        var maintenance = _economy.CostsFor(type.JetCardName)?.NonFuelVariableCostPerBlockHour ?? 0m;
         // The hourly rate is a percent of the value plus the per-hour maintenance times a
         // multiple, rounded to 10. With a value of 1,000,000 at 0.1 percent and maintenance of 300
         // times 2, it comes to 1,600.
-        var hourly = AircraftMarket.RoundTo(value * kiu.RentalHourlyPercentOfValue / 100 + maintenance * kiu.RentalHourlyMaintenanceMultiple, 10);
+        var hourly = AircraftMarket.RoundTo(value * _options.RentalHourlyPercentOfValue / 100 + maintenance * _options.RentalHourlyMaintenanceMultiple, 10);
         // The daily minimum is the hourly rate times the minimum hours, rounded to 10.
-        var dailyMinimum = AircraftMarket.RoundTo(hourly * (decimal)kiu.RentalDailyMinimumHours, 10);
+        var dailyMinimum = AircraftMarket.RoundTo(hourly * (decimal)_options.RentalDailyMinimumHours, 10);
         // Rounding can bring a small rate to zero, which is treated like having no value.
         if (hourly <= 0) return null;
         // The deposit is the daily minimum times the deposit days.
-        return (hourly, dailyMinimum, dailyMinimum * (decimal)kiu.RentalDepositDays);
+        return (hourly, dailyMinimum, dailyMinimum * (decimal)_options.RentalDepositDays);
     }
 }

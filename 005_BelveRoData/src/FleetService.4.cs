@@ -29,7 +29,7 @@ public sealed partial class FleetService : IFleetService
         {
         var offers = await RentalOffersAsync(ct);
         var offer = offers.FirstOrDefault(o => o.OperatorAircraftId == operatorAircraftId);
-        await using var db = await kis.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var company = await db.Companies.SingleAsync(ct);
         if (offer is null)
         {
@@ -61,9 +61,9 @@ public sealed partial class FleetService : IFleetService
             Registration = offer.Registration,
             LocationIcao = offer.LocationIcao,
             // Some years in use, and worn like an aircraft of that age.
-            YearBuilt = now.Year - kiu.RentalAircraftAgeYears,
-            AirframeHours = kiu.RentalAircraftAgeYears * kiu.HoursPerYear(type.Class),
-            ConditionPercent = kiu.RentalAircraftCondition,
+            YearBuilt = now.Year - _options.RentalAircraftAgeYears,
+            AirframeHours = _options.RentalAircraftAgeYears * _options.HoursPerYear(type.Class),
+            ConditionPercent = _options.RentalAircraftCondition,
             Tenure = AircraftTenure.Rented,
             WearCheckedUtc = now,
         };
@@ -130,7 +130,7 @@ public sealed partial class FleetService : IFleetService
         // One save commits the aircraft, the rental, the ledger entry and the mark on the source
         // together. If it fails, none of them is stored.
         await db.SaveChangesAsync(ct);
-        kiz.LogInformation(
+        _logger.LogInformation(
             "Rented {Registration} ({Type}) from {Operator} at {Hourly:N0} a flight hour, at least {Minimum:N0} a day",
             offer.Registration, offer.TypeName, offer.OperatorName, offer.HourlyRate, offer.DailyRate);
         return [];
@@ -172,7 +172,7 @@ public sealed partial class FleetService : IFleetService
             return null;
         if (type.FuelCapacityUsGal is { } fuel && fuel > 0d)
         {
-            var costs = kiw.CostsFor(type.JetCardName);
+            var costs = _economy.CostsFor(type.JetCardName);
             if (costs is not null && costs.FuelBurnGalPerBlockHour > 0d)
                 return fuel / costs.FuelBurnGalPerBlockHour;
         }
@@ -284,7 +284,7 @@ public sealed partial class FleetService : IFleetService
         var asked = a.RentOutHourlyRate!.Value;
         if (GameRate(a) is not { } game)
             return asked;
-        var (low, high) = RentOutRules.RateBand(game, kiu);
+        var (low, high) = RentOutRules.RateBand(game, _options);
         return Math.Clamp(asked, low, high);
     }
 
@@ -292,13 +292,13 @@ public sealed partial class FleetService : IFleetService
     {
         // The checks run in order and the first failure wins. A null result means the aircraft may
         // be offered.
-        if (!kiu.RentOutEnabled)
+        if (!_options.RentOutEnabled)
             return "Renting aircraft out isn't open yet.";
         if (a.Tenure == AircraftTenure.Rented)
             return "A rented aircraft isn't yours to rent out.";
         if (a.Tenure == AircraftTenure.OwnerProvided)
             return "It's its owner's aircraft: the company can't rent it out.";
-        if (!RentOutRules.CanOffer(a.Tenure, kiu))
+        if (!RentOutRules.CanOffer(a.Tenure, _options))
             return a.Tenure == AircraftTenure.Leased
                 ? "A leased aircraft is the lessor's: it can't be rented out."
                 : $"An aircraft held on a {a.Tenure} basis can't be rented out.";
@@ -309,7 +309,7 @@ public sealed partial class FleetService : IFleetService
     {
         using (await _game.EnterAsync(ct))
         {
-        await using var db = await kis.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var a = await db.Aircraft.Include(x => x.Type).SingleOrDefaultAsync(x => x.Id == aircraftId, ct);
         if (a?.Type is null)
             return ["That aircraft isn't in the fleet."];
@@ -319,7 +319,7 @@ public sealed partial class FleetService : IFleetService
             return [why];
 
         // The game rate has a value here because CantOffer rejects a null game rate.
-        var (low, high) = RentOutRules.RateBand(game!.Value, kiu);
+        var (low, high) = RentOutRules.RateBand(game!.Value, _options);
         // The ask is rounded to a step of 10 before the band check, so the stored rate is the
         // rounded one.
         var rate = AircraftMarket.RoundTo(hourlyRate, 10m);
@@ -332,7 +332,7 @@ public sealed partial class FleetService : IFleetService
             a.RentOutCheckedUtc = Now;
         a.RentOutHourlyRate = rate;
         await db.SaveChangesAsync(ct);
-        kiz.LogInformation(
+        _logger.LogInformation(
             "{Registration} offered for rent at {Rate:N0} a flight hour (the game's rate {Game:N0})",
             a.Registration, rate, game);
         return [];
@@ -343,7 +343,7 @@ public sealed partial class FleetService : IFleetService
     {
         using (await _game.EnterAsync(ct))
         {
-        await using var db = await kis.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var a = await db.Aircraft.SingleOrDefaultAsync(x => x.Id == aircraftId, ct);
         if (a is null)
             return ["That aircraft isn't in the fleet."];
@@ -354,7 +354,7 @@ public sealed partial class FleetService : IFleetService
 
         a.RentOutHourlyRate = null;
         await db.SaveChangesAsync(ct);
-        kiz.LogInformation("{Registration} taken off the rental market", a.Registration);
+        _logger.LogInformation("{Registration} taken off the rental market", a.Registration);
         return [];
         }
     }

@@ -76,7 +76,7 @@ public sealed partial class FleetService : IFleetService
 
         // Logged before ClearRentedOut, while RentedOutTo still names the renter; nothing here
         // saves, so the caller must save the tracked changes.
-        kiz.LogInformation("{Registration} is back from {Renter}, whose company closed",
+        _logger.LogInformation("{Registration} is back from {Renter}, whose company closed",
             owned.Registration, owned.RentedOutTo);
         ClearRentedOut(owned);
     }
@@ -160,7 +160,7 @@ public sealed partial class FleetService : IFleetService
     }
 
     /// <summary>The fleet trade is on, and the drift is too.</summary>
-    private bool Drifting => kjf is { Enabled: true, Trade: true, Drift.Enabled: true };
+    private bool Drifting => _operatorBooks is { Enabled: true, Trade: true, Drift.Enabled: true };
 
     /// <summary>The drift the market holds for this type, or 0 when drift is off or the type has no market.</summary>
     private async Task<double> SaleShiftAsync(SaveDbContext db, string? typeName, CancellationToken ct)
@@ -173,7 +173,7 @@ public sealed partial class FleetService : IFleetService
                     ? held : (double?)null;
         // The null-forgiving operators rest on Drifting, which has already matched a non-null
         // Drift with Enabled true.
-        return shift is { } found ? PriceDrift.SaleShift(found, kjf!.Drift!) : 0;
+        return shift is { } found ? PriceDrift.SaleShift(found, _operatorBooks!.Drift!) : 0;
     }
 
     /// <summary>
@@ -201,14 +201,14 @@ public sealed partial class FleetService : IFleetService
         string text, LedgerCategory category, CancellationToken ct)
     {
         // Nothing is billed when squawks are off or the aircraft's Type navigation is null.
-        if (kja is not { Squawks.Enabled: true } || a.Type is not { } type)
+        if (_maintenance is not { Squawks.Enabled: true } || a.Type is not { } type)
         {
             return;
         }
 
         var open = await db.Squawks.Where(s => s.AircraftId == a.Id && s.FixedUtc == null)
             .ToListAsync(ct);
-        BillOpenSquawks(db, company, type, open, now, text, category, kja, kiw);
+        BillOpenSquawks(db, company, type, open, now, text, category, _maintenance, _economy);
     }
 
     /// <summary>
@@ -278,7 +278,7 @@ public sealed partial class FleetService : IFleetService
         // shift between the test and the save.
         using (await _game.EnterAsync(ct))
         {
-            var db = await kis.CreateDbContextAsync(ct);
+            var db = await _saveFactory.CreateDbContextAsync(ct);
             await using (db)
             {
                 var a = await db.Aircraft.SingleOrDefaultAsync(x => x.Id == aircraftId, ct);
@@ -340,7 +340,7 @@ public sealed partial class FleetService : IFleetService
                 // Balance is zeroed only after the ledger entry has taken its value.
                 loan.Balance = 0;
                 await db.SaveChangesAsync(ct);
-                kiz.LogInformation("Lease-to-buy bought out: {Registration}", a.Registration);
+                _logger.LogInformation("Lease-to-buy bought out: {Registration}", a.Registration);
                 // An empty list means success; any other result lists why the buyout was refused.
                 return [];
             }

@@ -22,19 +22,19 @@ public sealed partial class FleetService : IFleetService
         if (open is null)
             return false;
         // Sessions that stopped reporting long ago count as holding the rental.
-        if ((now - (open.LastReportUtc ?? open.OpenedUtc)).TotalHours >= kiu.RentalAbandonedFlightHours)
+        if ((now - (open.LastReportUtc ?? open.OpenedUtc)).TotalHours >= _options.RentalAbandonedFlightHours)
             return true;
         // A session business logic never closed (disconnect, lost socket) times out by
         // type endurance — the longest any flight plan of this type can run, plus a
         // margin — rather than holding the rental forever.
         var maxHours = Endurance(a.Type) is { } hours
-            ? hours + kiu.RentalAbandonedFlightHours
-            : kiu.RentalOpenFlightMaxHours;
+            ? hours + _options.RentalAbandonedFlightHours
+            : _options.RentalOpenFlightMaxHours;
         // Example: an endurance of 6 hours and a 2-hour margin give 8, so a session opened 8 hours
         // ago is held. A type with no endurance uses the fixed maximum.
         if ((now - open.OpenedUtc).TotalHours >= maxHours)
             return true;
-        var since = now.AddHours(-kiu.RentalAbandonedFlightHours);
+        var since = now.AddHours(-_options.RentalAbandonedFlightHours);
         // The newest track point at least one abandon window old is compared with the session's
         // current position. Being within the still distance means the aircraft has not moved.
         var recent = await db.FlightTrackPoints.AsNoTracking()
@@ -44,7 +44,7 @@ public sealed partial class FleetService : IFleetService
         // With no older point or no current position, the aircraft counts as moving.
         if (recent is null || open.Latitude is not { } lat || open.Longitude is not { } lon)
             return false;
-        return GeoMath.DistanceNm(recent.Latitude, recent.Longitude, lat, lon) <= kiu.RentalStillNm;
+        return GeoMath.DistanceNm(recent.Latitude, recent.Longitude, lat, lon) <= _options.RentalStillNm;
     }
 
     public async Task<Dictionary<string, Airport>> KnownAirportsAsync(

@@ -3,7 +3,7 @@
  * telemetry. For a cancelled flight it offsets the rental ledger entries, undoes client and
  * contract tallies, and undoes or moves the block-out times a session recorded. The private
  * helpers take a caller's SaveDbContext and only change tracked entities, so nothing they do is
- * saved here. OpenSessionsAsync and PruneAsync each open and dispose their own context from kqx.
+ * saved here. OpenSessionsAsync and PruneAsync each open and dispose their own context from _saves.
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -61,8 +61,8 @@ public sealed partial class FlightSessionService
             var owned = await context.Aircraft.IgnoreQueryFilters(["Company"]).FirstOrDefaultAsync(a => a.Id == owningAircraftId, cancel);
             if (owned is not null) owned.RentalEarned -= paid;
         }
-        // The owner is only told when its share changed, and not at all when krg is null.
-        if (paid != 0m) krg?.Add(
+        // The owner is only told when its share changed, and not at all when _news is null.
+        if (paid != 0m) _news?.Add(
             ownerId, $"A flight {route} by your aircraft's renter was cancelled on review: the {Usd.Text(paid)} it paid for its hours is taken back.", Now);
         return $"the rental hours both ways ({Usd.Text(charged)} back to you, {Usd.Text(paid)} from the aircraft's owner)";
     }
@@ -130,7 +130,7 @@ public sealed partial class FlightSessionService
         ContractRules.Tally(contract, await context.ContractOccurrences.Where(o => o.ContractId == contractId).ToListAsync(cancel));
 
         // Only the last flight's rating counts toward the contract: take just that back.
-        if (krj is not null && contract.ComfortRated > 0)
+        if (_reputation is not null && contract.ComfortRated > 0)
         {
             // The rating is taken from the highest-sequence occupied leg that has a flight log.
             var logId = await context.TripLegs.Where(l => l.TripId == trip.Id && l.IsOccupied && l.FlightLogId != null)
@@ -138,9 +138,9 @@ public sealed partial class FlightSessionService
             if (logId is not null)
             {
                 var log = await context.FlightLogs.FirstOrDefaultAsync(f => f.Id == logId, cancel);
-                // The rating is computed again from the log with krj.Comfort and the aircraft's
+                // The rating is computed again from the log with _reputation.Comfort and the aircraft's
                 // type, and is null when the log is gone or Rate gives none.
-                var rating = log is null ? null : PassengerComfort.Rate(log, krj.Comfort, trip,
+                var rating = log is null ? null : PassengerComfort.Rate(log, _reputation.Comfort, trip,
                     await context.Aircraft.Where(a => a.Id == log.AircraftId).Select(a => a.Type).FirstOrDefaultAsync(cancel))?.Rating;
                 if (rating is { } r)
                 {
@@ -174,7 +174,7 @@ public sealed partial class FlightSessionService
     public async Task<IReadOnlyList<FlightSession>> OpenSessionsAsync(CancellationToken cancel = default)
     {
         // Each call gets a fresh context that is disposed on return.
-        await using var context = await kqx.CreateDbContextAsync(cancel);
+        await using var context = await _saves.CreateDbContextAsync(cancel);
         // The sessions come back untracked, so changes made to them are not saved through this
         // context.
         return await context.FlightSessions.AsNoTracking()
@@ -187,13 +187,13 @@ public sealed partial class FlightSessionService
     /// </summary>
     public async Task<int> PruneAsync(CancellationToken cancel = default)
     {
-        await using var context = await kqx.CreateDbContextAsync(cancel);
+        await using var context = await _saves.CreateDbContextAsync(cancel);
         var now = Now;
         // Each cutoff lies that many days before now. With TrackPointDays of 30, sessions finished
         // more than 30 days ago lose their points.
-        var points = now.AddDays(-krd.TrackPointDays);
-        var traces = now.AddDays(-krd.TraceDays);
-        var recordings = now.AddDays(-krd.RecordingDays);
+        var points = now.AddDays(-_options.TrackPointDays);
+        var traces = now.AddDays(-_options.TraceDays);
+        var recordings = now.AddDays(-_options.RecordingDays);
 
         // Track points go for any finished session, cancelled ones included.
         var gonePoints = context.FlightSessions.Where(s => s.Status != FlightSessionStatus.Open && s.FinishedUtc < points).Select(s => s.Id);
@@ -214,7 +214,7 @@ public sealed partial class FlightSessionService
                     + await context.FlightRecordings.Where(r => goneRecordings.Contains(r.SessionId)).ExecuteDeleteAsync(cancel)
                     + await context.FlightStreamChunks.Where(c => goneStreams.Contains(c.SessionId)).ExecuteDeleteAsync(cancel);
         // The log line is only written when something was removed.
-        if (removed > 0) krf.LogInformation("Flight retention removed {Count} rows", removed);
+        if (removed > 0) _logger.LogInformation("Flight retention removed {Count} rows", removed);
         return removed;
     }
 

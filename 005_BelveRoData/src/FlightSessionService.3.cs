@@ -34,21 +34,21 @@ public sealed partial class FlightSessionService
         // A checkride returns early and never reaches leg completion.
         if (session.Purpose == FlightPurpose.Checkride)
         {
-            // When krh is null, a failing result with a fixed note is built and no grading is
+            // When _pilot is null, a failing result with a fixed note is built and no grading is
             // attempted.
-            var result = krh == null
+            var result = _pilot == null
                 ? new CheckrideResult(false, "This server can't grade a checkride.")
-                : await krh.CompleteCheckrideAsync(logId, samples, ct);
+                : await _pilot.CompleteCheckrideAsync(logId, samples, ct);
             // Clears any leg result, so a checkride session carries only the grading note.
             session.LegResult = null;
             session.ResultNote = result.Note;
             // Guid.Empty means no aircraft is set, and then ApplyCheckrideFlightAsync is skipped.
             if (session.AircraftId != Guid.Empty)
-                await kqy.ApplyCheckrideFlightAsync(logId, ct);
+                await _trips.ApplyCheckrideFlightAsync(logId, ct);
             return;
         }
 
-        var completion = await kqy.CompleteLegAsync(logId, ct);
+        var completion = await _trips.CompleteLegAsync(logId, ct);
         // If completion is null, LegResult becomes null and the note falls back to the fixed
         // message.
         session.LegResult = completion?.Result;
@@ -78,25 +78,25 @@ public sealed partial class FlightSessionService
                 .FirstOrDefaultAsync(r => r.SessionId == sessionId, ct);
             if (recording != null)
             {
-                // Decompression is capped at krd.MaxRecordingDecompressedBytes, and parsing is
-                // bounded by krd.RecordingLimits.
+                // Decompression is capped at _options.MaxRecordingDecompressedBytes, and parsing is
+                // bounded by _options.RecordingLimits.
                 using var stream = new MemoryStream(recording.Data, false);
-                using var reader = BoundedText.OpenGzip(stream, krd.MaxRecordingDecompressedBytes);
+                using var reader = BoundedText.OpenGzip(stream, _options.MaxRecordingDecompressedBytes);
                 // The collection expression enumerates every sample before the using declarations
                 // dispose the reader and the stream.
-                return [.. SampleJson.Read(reader, krd.RecordingLimits)];
+                return [.. SampleJson.Read(reader, _options.RecordingLimits)];
             }
 
             var trace = await db.FlightTraces.AsNoTracking()
                 .FirstOrDefaultAsync(t => t.SessionId == sessionId, ct);
             if (trace != null)
-                return FlightTraceJson.FromBytes(trace.Data, krd.TraceLimits);
+                return FlightTraceJson.FromBytes(trace.Data, _options.TraceLimits);
         }
         catch (Exception e) when (e is FormatException or InvalidDataException or IOException)
         {
             // Only format, invalid-data and IO exceptions are caught and logged here; anything
             // else, cancellation included, propagates to the caller.
-            krf.LogWarning(e, "Flight session {Id}'s samples can't be read for its checkride", sessionId);
+            _logger.LogWarning(e, "Flight session {Id}'s samples can't be read for its checkride", sessionId);
         }
         // Reached both when neither a recording nor a trace exists and after a read failure has
         // been logged.
@@ -122,7 +122,7 @@ public sealed partial class FlightSessionService
             // Simplification looks only at latitude and longitude, so altitude never decides which
             // points are kept.
             var kept = TrackSimplifier.Simplify<FlightTrackPoint>(
-                points, p => (p.Latitude, p.Longitude), krd.TrackToleranceNm, krd.TrackMaxPoints);
+                points, p => (p.Latitude, p.Longitude), _options.TrackToleranceNm, _options.TrackMaxPoints);
             var json = new StringBuilder("[");
             foreach (var point in kept)
             {
@@ -178,13 +178,13 @@ public sealed partial class FlightSessionService
     {
         if (type == null)
             return null;
-        var costs = krb.CostsFor(type.JetCardName);
+        var costs = _economy.CostsFor(type.JetCardName);
         // Written as not-greater-than-zero, the test rejects zero, negative values and NaN alike.
         if (costs == null || !(costs.FuelBurnGalPerBlockHour > 0d))
             return null;
         // Gallons per block hour times the density of the type's fuel grade gives pounds per hour;
         // for example, 100 gal/h at 6.7 lb/gal gives 670 lb/h.
-        return costs.FuelBurnGalPerBlockHour * FuelGrades.DensityLbPerGal(FuelGrades.For(type, krb.Fuel), krb.Fuel);
+        return costs.FuelBurnGalPerBlockHour * FuelGrades.DensityLbPerGal(FuelGrades.For(type, _economy.Fuel), _economy.Fuel);
     }
 
     /// <summary>
@@ -257,8 +257,8 @@ public sealed partial class FlightSessionService
         var cruiseKtas = type?.MaxCruiseKtas ?? type?.JetCardCruiseKtas ?? 0d;
         // Zero, negative and NaN cruise speeds all fall back to the bare allowance.
         if (!(cruiseKtas > 0d))
-            return krb.BlockTime.TaxiClimbAllowanceHours;
-        return CharterPricing.EstimateBlockHours(distance, cruiseKtas, krb.BlockTime);
+            return _economy.BlockTime.TaxiClimbAllowanceHours;
+        return CharterPricing.EstimateBlockHours(distance, cruiseKtas, _economy.BlockTime);
     }
 
     /// <summary>

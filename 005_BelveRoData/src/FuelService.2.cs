@@ -18,7 +18,7 @@ public sealed partial class FuelService : IFuelService
     {
         if (Fuel.IsFixed) return new SpotHistory([], Fuel);
         var day = Today;
-        var version = ktz.Version;
+        var version = _store.Version;
         // A hit needs a stored entry whose day and version both match; either one changing forces
         // a reload.
         if (_history is { Day: var d, Version: var v } && d == day && v == version)
@@ -30,7 +30,7 @@ public sealed partial class FuelService : IFuelService
         // earliest date is used instead. For example, CostBasisDays 7 gives max(30, 21) = 30 days
         // back.
         var end = Fuel.RepriceEpoch.DayNumber <= since ? DateOnly.MinValue : Fuel.RepriceEpoch.AddDays(-since);
-        var spot = await ktz.SinceAsync("EER_EPJK_PF4_RGC_DPG", end, ct);
+        var spot = await _store.SinceAsync("EER_EPJK_PF4_RGC_DPG", end, ct);
         var value = new SpotHistory(spot, Fuel);
         _history = new Cached<SpotHistory>(day, version, value);
         return value;
@@ -41,20 +41,20 @@ public sealed partial class FuelService : IFuelService
         // Unlike the history, the catalogue never expires for the life of this instance.
         if (_catalog is not null) return _catalog;
         IReadOnlyList<Fbo> fbos;
-        using (var r = new StreamReader(kud.FbosCsv)) fbos = FboCsv.Parse(r);
+        using (var r = new StreamReader(_files.FbosCsv)) fbos = FboCsv.Parse(r);
         IReadOnlyList<Region> regions;
-        using (var r = new StreamReader(kud.RegionsCsv)) regions = AirportTierRules.ParseRegions(r);
+        using (var r = new StreamReader(_files.RegionsCsv)) regions = AirportTierRules.ParseRegions(r);
         IReadOnlyList<AirportTierOverride> overrides;
-        using (var r = new StreamReader(kud.AirportTiersCsv)) overrides = AirportTierRules.ParseOverrides(r);
-        var names = JsonSerializer.Deserialize<FboNameParts>(File.ReadAllText(kud.NamePartsJson))
+        using (var r = new StreamReader(_files.AirportTiersCsv)) overrides = AirportTierRules.ParseOverrides(r);
+        var names = JsonSerializer.Deserialize<FboNameParts>(File.ReadAllText(_files.NamePartsJson))
             ?? throw new FormatException("fbo-name-parts.json is empty.");
         // Both lists must be non-empty. Because _catalog is assigned only on success, a throw here
         // leaves nothing cached and the next call parses every file again.
         if (names.GenericPrefixes.Count == 0 || names.Suffixes.Count == 0)
             throw new FormatException("fbo-name-parts.json needs GenericPrefixes and Suffixes.");
-        kuf.LogInformation("FBO data: {Fbos} curated FBOs, {Regions} regions, {Overrides} airport tier overrides",
+        _logger.LogInformation("FBO data: {Fbos} curated FBOs, {Regions} regions, {Overrides} airport tier overrides",
             fbos.Count, regions.Count, overrides.Count);
-        return _catalog = new FboCatalog(fbos, regions, overrides, names, kub);
+        return _catalog = new FboCatalog(fbos, regions, overrides, names, _tierOptions);
     }
 
     /// <summary>

@@ -1,6 +1,6 @@
 /*
  * Rejects an open model submission with a trimmed note of 1 to 500 characters, optionally flagging
- * it as spam. While holding the scope from mfa.EnterAsync, it loads the submission. It then closes
+ * it as spam. While holding the scope from _gate.EnterAsync, it loads the submission. It then closes
  * that submission and every one whose DuplicateOfId points at it with the same reviewer, time and
  * note, and withdraws linked type additions. The changes are saved before Tell receives the
  * submission, the resubmissions (or none for spam) and message text ending with the note.
@@ -32,9 +32,9 @@ public sealed partial class ModelService : IModelService
             return Refusal("The note is longer than 500 characters.");
         }
 
-        using (await mfa.EnterAsync(ct))
+        using (await _gate.EnterAsync(ct))
         {
-            await using var db = await mev.CreateDbContextAsync(ct);
+            await using var db = await _saveFactory.CreateDbContextAsync(ct);
 
             var row = await db.ModelSubmissions.FirstOrDefaultAsync(s => s.Id == submissionId, ct);
             switch (row)

@@ -13,8 +13,8 @@ public sealed partial class ModelService : IModelService
     public async Task<IReadOnlyList<SeenModelRow>> SeenAsync(
         CancellationToken ct)
     {
-        await using var db = await mev.CreateDbContextAsync(ct);
-        var since = Now.AddDays(-mex.SeenInFlightsDays);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
+        var since = Now.AddDays(-_options.SeenInFlightsDays);
         // Lifting the "Company" filter lets flights of all companies count; null or empty titles
         // are dropped in the query.
         var rows = await db.FlightLogs.IgnoreQueryFilters(["Company"])
@@ -24,7 +24,7 @@ public sealed partial class ModelService : IModelService
                 f.BlockOutUtc }).ToListAsync(ct);
         // Matched ordinally against normalized titles, so an alias counts only if stored in that
         // form.
-        var titles = mew.Aliases.Where(a => a != null && a.By ==
+        var titles = _catalog.Aliases.Where(a => a != null && a.By ==
             ModelMatchBy.Title && !a.NotType).Select(a => a.Value)
             .ToHashSet(StringComparer.Ordinal);
         // False sorts before true, so unmatched models lead; the shown title is the group's first

@@ -33,11 +33,11 @@ public sealed partial class ModelService : IModelService
         // lookup stays outside the write context.
         string by = await ByAsync(ct);
 
-        // Everything from the reads to SaveChangesAsync runs inside the scope mfa.EnterAsync
+        // Everything from the reads to SaveChangesAsync runs inside the scope _gate.EnterAsync
         // returns, which is disposed when the block exits, refusals included.
-        using (await mfa.EnterAsync(ct))
+        using (await _gate.EnterAsync(ct))
         {
-            await using SaveDbContext db = await mev.CreateDbContextAsync(ct);
+            await using SaveDbContext db = await _saveFactory.CreateDbContextAsync(ct);
 
             ModelSubmission? row = await db.ModelSubmissions
                 .FirstOrDefaultAsync(s => s.Id == submissionId, ct);
@@ -140,7 +140,7 @@ public sealed partial class ModelService : IModelService
             return null;
         }
 
-        return mew.Aliases.FirstOrDefault(a => a is not null && a.By == ModelMatchBy.Package
+        return _catalog.Aliases.FirstOrDefault(a => a is not null && a.By == ModelMatchBy.Package
             && !a.NotType && a.Value == packageKey)?.TypeName;
     }
 
@@ -155,7 +155,7 @@ public sealed partial class ModelService : IModelService
             return null;
         }
 
-        return mew.Aliases.FirstOrDefault(a => a is not null && a.By == ModelMatchBy.Package
+        return _catalog.Aliases.FirstOrDefault(a => a is not null && a.By == ModelMatchBy.Package
             && !a.NotType && a.Value == packageKey && a.TypeName == typeName)?.SubmissionId;
     }
 
@@ -191,8 +191,8 @@ public sealed partial class ModelService : IModelService
 
         // Example: resolved A320 and toType A321 warn when notType is null; with notType B738 the
         // same title gives nothing.
-        string? resolved = await ModelCatalog.DesignatorAsync(db, atcModel, title, mew.AsideFromCodes, ct,
-            mew.ShippedModels);
+        string? resolved = await ModelCatalog.DesignatorAsync(db, atcModel, title, _catalog.AsideFromCodes, ct,
+            _catalog.ShippedModels);
 
         if (resolved is not null && resolved != toType && (notType is null || resolved == notType))
         {
@@ -205,7 +205,7 @@ public sealed partial class ModelService : IModelService
         {
             if (loggedAs != toType && (notType is null || loggedAs == notType))
             {
-                warnings.Add($"{flights} flight(s) of \"{title}\" in the last {mex.SeenInFlightsDays} days by {companies} company(ies) were logged as the {loggedAs}. The logbook keeps them, and the next ones change.");
+                warnings.Add($"{flights} flight(s) of \"{title}\" in the last {_options.SeenInFlightsDays} days by {companies} company(ies) were logged as the {loggedAs}. The logbook keeps them, and the next ones change.");
             }
         }
 
@@ -216,7 +216,7 @@ public sealed partial class ModelService : IModelService
         string? atcModel, string? toType, CancellationToken ct)
     {
         (string? type, ModelMatchRule rule) =
-            await mew.ResolveAsync(ModelIdentity.Keys(title, null), atcModel, title, ct);
+            await _catalog.ResolveAsync(ModelIdentity.Keys(title, null), atcModel, title, ct);
 
         // First of three checks, the first hit wins: current resolution, then the logbook, then
         // type-name words. ByMatch is true for any rule except the designator.
@@ -233,7 +233,7 @@ public sealed partial class ModelService : IModelService
         // is null, which this test treats as no conflict.
         if (loggedAs is not null)
         {
-            return ($"{flights} flight(s) of it in the last {mex.SeenInFlightsDays} days were logged as the {loggedAs}",
+            return ($"{flights} flight(s) of it in the last {_options.SeenInFlightsDays} days were logged as the {loggedAs}",
                 false);
         }
 
@@ -297,20 +297,20 @@ public sealed partial class ModelService : IModelService
     {
         // Example: window 30, threshold 3, block 14, and three spam rejections, the newest 5 days
         // ago: blocked until 9 days from now. If the newest was 20 days ago, the result is null.
-        DateTime since = Now.AddDays(-mex.SpamWindowDays);
+        DateTime since = Now.AddDays(-_options.SpamWindowDays);
 
         List<DateTime> spam = await Senders(db, companyId, accountId)
             .Where(s => s.Spam && s.ReviewedUtc >= since)
             .Select(s => s.ReviewedUtc!.Value)
             .ToListAsync(ct);
 
-        if (spam.Count < mex.SpamRejectsToBlock)
+        if (spam.Count < _options.SpamRejectsToBlock)
         {
             return null;
         }
 
         // Measured from the newest rejection, so each further spam reject extends the block.
-        DateTime until = spam.Max().AddDays(mex.BlockDays);
+        DateTime until = spam.Max().AddDays(_options.BlockDays);
 
         // A block that has already run out reads as not blocked.
         return until > Now ? until : null;
@@ -338,8 +338,8 @@ public sealed partial class ModelService : IModelService
     /// <summary>Logs one news line per company among the submission and its duplicates.</summary>
     private void Tell(ModelSubmission row, IEnumerable<ModelSubmission> folded, Func<string, string> line)
     {
-        // Tell does nothing when mfd is null.
-        if (mfd is null)
+        // Tell does nothing when _news is null.
+        if (_news is null)
         {
             return;
         }
@@ -350,7 +350,7 @@ public sealed partial class ModelService : IModelService
             .GroupBy(r => r.CompanyId)
             .Select(g => g.First()))
         {
-            mfd.Add(first.CompanyId, line(first.Title), Now);
+            _news.Add(first.CompanyId, line(first.Title), Now);
         }
     }
 
@@ -365,7 +365,7 @@ public sealed partial class ModelService : IModelService
             return AddedSourceType;
         }
 
-        await using SaveDbContext db = await mev.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await _saveFactory.CreateDbContextAsync(ct);
 
         string? name = await db.Companies.AsNoTracking()
             .Where(c => c.Id == id)

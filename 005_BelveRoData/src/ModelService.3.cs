@@ -70,7 +70,7 @@ public sealed partial class ModelService : IModelService
     private string? TrimmedText(string? s)
     {
         string? t = s?.Trim();
-        return string.IsNullOrEmpty(t) ? null : Cut(t, mex.MaxTextChars);
+        return string.IsNullOrEmpty(t) ? null : Cut(t, _options.MaxTextChars);
     }
     /// <summary>
     /// Kind "press" with Source " mag " gives "press: mag"; a null figure gives null.
@@ -130,7 +130,7 @@ public sealed partial class ModelService : IModelService
     private List<string> Balance(AircraftType type, TypeCostOptions costs)
     {
         // A class with no entry in the rate table gets a null rate instead of an exception.
-        decimal? rate = mey.CharterRatesPerHour.TryGetValue(ClassProfiles.RateKey(type.Class), out decimal r) ? r : null;
+        decimal? rate = _economy.CharterRatesPerHour.TryGetValue(ClassProfiles.RateKey(type.Class), out decimal r) ? r : null;
         // Costs of zero or less are passed as null. The yearly fixed figure is null when
         // FixedCostsPerYear is empty; otherwise it is the sum of fixed cost, crew salary and crew
         // training.
@@ -143,7 +143,7 @@ public sealed partial class ModelService : IModelService
         {
             // Keeps only the failed rules, each as "Rule: Detail"; an empty list means every rule
             // passed.
-            return Balancing.Check(e, mey).Rules.Where(x => !x.Pass).Select(x => $"{x.Rule}: {x.Detail}").ToList();
+            return Balancing.Check(e, _economy).Rules.Where(x => !x.Pass).Select(x => $"{x.Rule}: {x.Detail}").ToList();
         }
         catch (Exception ex) when (ex is ArgumentException or InvalidOperationException
             or DivideByZeroException or OverflowException)

@@ -37,7 +37,7 @@ public sealed partial class NewsRoom
             if (!Enum.TryParse(m, true, out BelveRo.Core.Rankings.RankingMeasure measure))
                 continue;
             IReadOnlyList<(int Rank, BelveRo.Core.Rankings.RankingCandidate Row)> table =
-                await mgw.StandingsAsync(measure, BelveRo.Core.Rankings.RankingPeriod.AllTime, ct);
+                await rankings.StandingsAsync(measure, BelveRo.Core.Rankings.RankingPeriod.AllTime, ct);
             List<(int Rank, BelveRo.Core.Rankings.RankingCandidate Row)> operators = table.Where(r => r.Row.IsNpc)
                 .ToList();
             foreach (RivalCompany company in companies)
@@ -73,7 +73,7 @@ public sealed partial class NewsRoom
                         // The key carries measure, operator, direction and day, so the same change
                         // on another day gets a new key; only posts reported as accepted are
                         // counted.
-                        if (await mgo.PostRivalryAsync(
+                        if (await newswire.PostRivalryAsync(
                                 NewsPost.Company(company.Id, "rival.passed", headline,
                                     $"rival.passed:{measure}:{r.Row.Id:N}:{(now2 ? "up" : "down")}:{now:yyyyMMdd}") with
                                 {

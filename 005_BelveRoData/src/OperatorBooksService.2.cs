@@ -45,10 +45,10 @@ public sealed partial class OperatorBooksService
         // throws. Types missing from the dictionary add no class.
         var usual = ops.Sum(o => OperatorBooks.TypicalHours(
             o.Fleet.Select(a => types.GetValueOrDefault(a.TypeName)?.Class).OfType<AircraftClass>(),
-            mit, mir, (now - o.BooksFromUtc!.Value).TotalDays));
+            fleetOptions, options, (now - o.BooksFromUtc!.Value).TotalDays));
         var keep = OperatorBooks.SettleKeep(
             fleet, OperatorBooks.UtilizationPercent(ops.Sum(o => o.WindowBlockHours), usual), floor,
-            mir);
+            options);
 
         var cut = 0;
         // Each pass cuts one aircraft. With fleets of 4 and 3 and a keep of 5, the first cut comes
@@ -75,7 +75,7 @@ public sealed partial class OperatorBooksService
         }
         // ops[0] is reached only after a cut, which needs at least one operator.
         if (cut > 0)
-            miy.LogInformation(
+            logger.LogInformation(
                 "Region {Region} settled: {Cut} of its operators' {Fleet} aircraft cut, quietly, to fly its work",
                 ops[0].RegionId, cut, fleet);
         return cut;
@@ -90,7 +90,7 @@ public sealed partial class OperatorBooksService
            coordinate is fetched once, not once per operator per trade day. */
         var listings = await db.AircraftListings.AsNoTracking()
             .Where(l => l.SoldToOperatorUtc == null && (l.ExpiresUtc == null || l.ExpiresUtc > now)
-                        && l.AirframeHours < mit.WornOutHours)
+                        && l.AirframeHours < fleetOptions.WornOutHours)
             .OrderBy(l => l.Id)
             .ToListAsync(ct);
         // Coordinates are fetched only for the distinct home airports, so operators that share a
@@ -142,7 +142,7 @@ public sealed partial class OperatorBooksService
                         && t.Class == main && Flyable(t) && market.Places.ContainsKey(l.LocationIcao))
             .Select(l => (Listing: l, Nm: GeoMath.DistanceNm(home.Item1, home.Item2,
                 market.Places[l.LocationIcao].Item1, market.Places[l.LocationIcao].Item2)))
-            .Where(x => x.Nm <= mir.BuyWithinNm)
+            .Where(x => x.Nm <= options.BuyWithinNm)
             .OrderBy(x => x.Nm).ThenBy(x => x.Listing.AskingPrice).Select(x => x.Listing)
             .FirstOrDefault();
         if (pick is null)
@@ -158,7 +158,7 @@ public sealed partial class OperatorBooksService
             OperatorId = op.Id, TypeName = pick.TypeName, Registration = pick.Registration,
             LocationIcao = op.HomeIcao, YearBuilt = pick.YearBuilt, AirframeHours = pick.AirframeHours,
             MonthlyCharge = decimal.Round(
-                pick.AskingPrice * (decimal)mir.MonthlyChargePercentOfPrice / 100m, 0, MidpointRounding.AwayFromZero),
+                pick.AskingPrice * (decimal)options.MonthlyChargePercentOfPrice / 100m, 0, MidpointRounding.AwayFromZero),
         };
         db.OperatorAircraft.Add(craft);
         // EF Core's relationship fix-up may already have put the new aircraft into op.Fleet when
@@ -166,7 +166,7 @@ public sealed partial class OperatorBooksService
         if (!op.Fleet.Contains(craft))
             op.Fleet.Add(craft);
         // Only the down payment leaves cash now, rounded the same way as the monthly charge.
-        op.Cash -= decimal.Round(pick.AskingPrice * (decimal)mir.DownPaymentPercent / 100m,
+        op.Cash -= decimal.Round(pick.AskingPrice * (decimal)options.DownPaymentPercent / 100m,
             0, MidpointRounding.AwayFromZero);
         op.LastTradeUtc = now;
         Moved(pick.TypeName, +1);
@@ -178,7 +178,7 @@ public sealed partial class OperatorBooksService
         // The news key carries the aircraft's Id, so each purchase makes its own item.
         _lines.Add(Line(op, "operator.grew",
             $"{op.Name} adds {ordinal} at {op.HomeIcao}", $"operator.grew:{craft.Id:N}", 35, "Good"));
-        miy.LogInformation(
+        logger.LogInformation(
             "{Operator} ({Region}) bought {Registration}, a {Type}, for {Price:N0} USD",
             op.Name, op.RegionId, pick.Registration, pick.TypeName, pick.AskingPrice);
         return Task.FromResult(true);
@@ -195,7 +195,7 @@ public sealed partial class OperatorBooksService
             $"operator.cut:{craft.Id:N}", 30, "Info", At(op, craft)));
         // Cash comes back only for an aircraft with no monthly charge, because a financed one
         // yields no sale proceeds here.
-        List(db, op, craft, type, now, mir.SaleAskingPercent, op.Name + ", cutting back",
+        List(db, op, craft, type, now, options.SaleAskingPercent, op.Name + ", cutting back",
             craft.MonthlyCharge == 0);
     }
 
@@ -209,10 +209,10 @@ public sealed partial class OperatorBooksService
         SaveDbContext db, Operator op, OperatorAircraft craft, AircraftType type, DateTime now,
         double[]? askingPercent, string seller, bool paid)
     {
-        // The value uses the fixed condition from mit, not the aircraft's own.
+        // The value uses the fixed condition from fleetOptions, not the aircraft's own.
         var value = FleetService.ValueOf(
-            type, craft.YearBuilt, craft.AirframeHours, mit.RentalAircraftCondition,
-            mis, mit, now);
+            type, craft.YearBuilt, craft.AirframeHours, fleetOptions.RentalAircraftCondition,
+            economy, fleetOptions, now);
         // With exactly two bounds, the percent is drawn uniformly between them; otherwise it is
         // 90. For example, [80, 95] with a draw of 0.4 gives 86.
         var percent = askingPercent is { Length: 2 }
@@ -227,22 +227,22 @@ public sealed partial class OperatorBooksService
             Seller = seller,
             YearBuilt = craft.YearBuilt, AirframeHours = craft.AirframeHours,
             Cycles = (int)(craft.AirframeHours / 1.6),
-            ConditionPercent = mit.RentalAircraftCondition,
+            ConditionPercent = fleetOptions.RentalAircraftCondition,
             AskingPrice = AircraftMarket.RoundTo(value * (decimal)percent / 100m, 10000m),
             ListedUtc = now,
-            ExpiresUtc = now.AddDays(mit.ListingDays is { Length: 2 } days
+            ExpiresUtc = now.AddDays(fleetOptions.ListingDays is { Length: 2 } days
                 ? _random.Next(days[0], days[1] + 1)
                 : 60),
         });
         // Proceeds use SalePercentOfValue on the full value, not the randomised asking price.
         if (paid)
-            op.Cash += decimal.Round(value * (decimal)mit.SalePercentOfValue / 100m,
+            op.Cash += decimal.Round(value * (decimal)fleetOptions.SalePercentOfValue / 100m,
                 0, MidpointRounding.AwayFromZero);
         // The aircraft leaves both the fleet list and the context, just as a cut does in Settle.
         Moved(craft.TypeName, -1);
         op.Fleet.Remove(craft);
         db.OperatorAircraft.Remove(craft);
-        miy.LogInformation(
+        logger.LogInformation(
             "{Operator} ({Region}) listed {Registration}, a {Type}, at {Percent:0}% of its value: {Seller}",
             op.Name, op.RegionId, craft.Registration, craft.TypeName, percent, seller);
     }
@@ -263,7 +263,7 @@ public sealed partial class OperatorBooksService
         // The result is cached for the service's lifetime, including an empty result.
         if (_sizes is not null)
             return _sizes;
-        var csv = miv.RegionsCsv;
+        var csv = files.RegionsCsv;
         // A missing path or file gives an empty map, and because that is cached too, a file that
         // appears later is never read.
         if (csv is null || !File.Exists(csv))
@@ -280,5 +280,5 @@ public sealed partial class OperatorBooksService
 
     /// <summary>An aircraft's daily fixed cost, read off its type's jet-card profile.</summary>
     private decimal Daily(AircraftType t)
-        => OperatorBooks.FixedCostPerDay(mis.TypeCosts.GetValueOrDefault(t.JetCardName));
+        => OperatorBooks.FixedCostPerDay(economy.TypeCosts.GetValueOrDefault(t.JetCardName));
 }

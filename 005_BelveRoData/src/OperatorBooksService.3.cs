@@ -26,7 +26,7 @@ public sealed partial class OperatorBooksService
         CancellationToken ct)
     {
         // A null result tells callers basing is off, unlike the empty lookup below.
-        if (Basing is null || !mir.Enabled) return null;
+        if (Basing is null || !options.Enabled) return null;
         // Null ids are dropped and repeats merged, so [a, null, a] queries only a.
         var ids = operatorIds.OfType<Guid>().Distinct().ToList();
         if (ids.Count == 0) return (_, _) => null;

@@ -28,7 +28,7 @@ public sealed partial class OperatorBooksService
     public async Task<(int First, int Moved)> RunAsync(SaveDbContext db, DateTime now, CancellationToken ct)
     {
         var books = Basing;
-        var fit = mjb;
+        var fit = facilityOptions;
         var firms = await db.Operators.Include(x => x.Fleet)
             .Where(x => x.FoldedUtc == null && x.BooksFromUtc != null && x.HomeIcao != "")
             .ToListAsync(ct);
@@ -65,7 +65,7 @@ public sealed partial class OperatorBooksService
                 continue;
 
             if (!hereCache.TryGetValue(op.HomeIcao, out var here))
-                hereCache[op.HomeIcao] = here = await mja.ForBasingAsync(op.HomeIcao, ct);
+                hereCache[op.HomeIcao] = here = await orders.ForBasingAsync(op.HomeIcao, ct);
             if (here.Fbos.Count == 0) // nothing to base at; check routinely, wait in case one opens
             {
                 op.BaseCheckedUtc = now;
@@ -75,8 +75,8 @@ public sealed partial class OperatorBooksService
                 continue;
             }
 
-            var need = FacilityService.NeedOf(op, mis,
-                mir.Rivals.Enabled ? Rivals.StyleOf(op.Id, mir.Rivals) : OperatorStyle.Generic);
+            var need = FacilityService.NeedOf(op, economy,
+                options.Rivals.Enabled ? Rivals.StyleOf(op.Id, options.Rivals) : OperatorStyle.Generic);
             var needBest = FboBasing.Best(here.Fbos, need, here.Tier, here.TierClass, fit, books);
             var current = here.Fbos.FirstOrDefault(x => x.FboId == op.BaseFboId);
 
@@ -85,7 +85,7 @@ public sealed partial class OperatorBooksService
             FboBasing.Property Owned(BasingFbo f) => new(f.Facility.Condition,
                 f.Facility.GrowthPerMonth != null && f.Facility.FromUtc is { } from
                 ? FboBasing.GrownCondition(f.Facility.Condition, f.Facility.GrowthPerMonth!.Value,
-                    (int)((mir.Now - from).TotalDays / 30.44), books) : null, f.BuiltUtc);
+                    (int)((options.Now - from).TotalDays / 30.44), books) : null, f.BuiltUtc);
 
             switch (weigh)
             {
@@ -138,7 +138,7 @@ public sealed partial class OperatorBooksService
 
         // Logs only when something changed.
         if (first + moved > 0)
-            miy.LogInformation("The operators' bases: {First} based for the first time, {Moved} moved", first, moved);
+            logger.LogInformation("The operators' bases: {First} based for the first time, {Moved} moved", first, moved);
         return (first, moved);
     }
 }

@@ -28,8 +28,8 @@ public sealed partial class OperatorService : IOperatorService
 	private async Task<IReadOnlyList<OperatorNewsLine>> OwnNewsAsync(Guid companyId, IReadOnlyList<string> names, CancellationToken ct)
 	{
 		// The window is at least one day, so NewsDays of 0 or less still gives one day.
-		var since = Now.AddDays(-Math.Max(1, mlw.Pages.NewsDays));
-		await using var db = await mlu.CreateDbContextAsync(ct);
+		var since = Now.AddDays(-Math.Max(1, options.Pages.NewsDays));
+		await using var db = await saveFactory.CreateDbContextAsync(ct);
 
 		var lines = new List<NewsItem>();
 		// Each distinct name gets its own query. Contains is a rough database filter that
@@ -115,12 +115,12 @@ public sealed partial class OperatorService : IOperatorService
 	{
 		// Returns null when loyalty is off or absent, when there is no viewer, or when the tier
 		// keeps no stand.
-		if (string.IsNullOrWhiteSpace(fboId) || mme?.Loyalty is not { Enabled: true } loyalty) return null;
+		if (string.IsNullOrWhiteSpace(fboId) || facilityOptions?.Loyalty is not { Enabled: true } loyalty) return null;
 
 		var (company, _) = await ViewerAsync(ct);
 		if (company is null) return null;
 
-		await using var db = await mlu.CreateDbContextAsync(ct);
+		await using var db = await saveFactory.CreateDbContextAsync(ct);
 		if (!FboLoyalty.KeepsStand(await FboLoyaltyReads.TierAsync(db, company.Id, fboId, Now, loyalty, ct, null))) return null;
 
 		var stand = await FboLoyaltyReads.LastStandAsync(db, company.Id, fboId, ct);

@@ -67,7 +67,7 @@ public sealed partial class PlannerService : IPlannerService
         }
         // Distance is looked up only for a four-letter code that differs from `from`; a null
         // result here means the airport is unknown.
-        double? nm = ((toIcao.Length == 4 && from != toIcao) ? await this.mqb.DistanceNmAsync(from, toIcao, ct) : null);
+        double? nm = ((toIcao.Length == 4 && from != toIcao) ? await this._board.DistanceNmAsync(from, toIcao, ct) : null);
         if (toIcao.Length == 4 && from != toIcao && nm is null)
         {
             list.Add(toIcao + " isn't in the airport database.");
@@ -77,7 +77,7 @@ public sealed partial class PlannerService : IPlannerService
         // The quote is requested only when every earlier check has passed.
         if (byFerryCrew && list.Count == 0)
         {
-            (FerryQuote, string?) tuple = await this.mpy.QuotePlannedFerryAsync(aircraftId, from, toIcao, plannedUtc, ct);
+            (FerryQuote, string?) tuple = await this._fleet.QuotePlannedFerryAsync(aircraftId, from, toIcao, plannedUtc, ct);
             (FerryQuote ferryQuote, string? failure) = tuple;
             if (failure is not null)
             {
@@ -100,7 +100,7 @@ public sealed partial class PlannerService : IPlannerService
         double num3 = ((num2 == null ) ? aircraft.Type.JetCardCruiseKtas.GetValueOrDefault() : num2.GetValueOrDefault());
         // Quoted hours win when positive; with no usable cruise speed the plan gets 1.0 hour. `nm`
         // is non-null here because any missing distance would already have returned problems.
-        double num4 = ((num > 0.0) ? num : ((!(num3 > 0.0)) ? 1.0 : CharterPricing.EstimateBlockHours(nm!.Value, num3, mqd.BlockTime)));
+        double num4 = ((num > 0.0) ? num : ((!(num3 > 0.0)) ? 1.0 : CharterPricing.EstimateBlockHours(nm!.Value, num3, _economy.BlockTime)));
         return (new PositioningPlan
         {
             CompanyId = companyId,
@@ -117,7 +117,7 @@ public sealed partial class PlannerService : IPlannerService
 
     public async Task<bool> CancelPositioningAsync(Guid planId, CancellationToken ct = default(CancellationToken))
     {
-        await using SaveDbContext db = await mqc.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await _saves.CreateDbContextAsync(ct);
         // Only a plan still "planned" becomes "dropped"; the result is TakeAsync's.
         return await this.TakeAsync(db, planId, "planned", "dropped", "Cancelled: nothing was charged.", ct);
     }
@@ -127,7 +127,7 @@ public sealed partial class PlannerService : IPlannerService
         PositioningPlan? plan;
         Guid? activeId;
         // This first context is disposed before the ferry or trip work runs.
-        await using (SaveDbContext db = await mqc.CreateDbContextAsync(ct))
+        await using (SaveDbContext db = await _saves.CreateDbContextAsync(ct))
         {
             plan = await db.PositioningPlans.AsNoTracking()
                 .FirstOrDefaultAsync(p => p.Id == planId && p.Status == "planned", ct);
@@ -148,7 +148,7 @@ public sealed partial class PlannerService : IPlannerService
         {
             if (plan.ByFerryCrew)
             {
-                problems = await this.mpy.FerryPlannedAsync(plan.AircraftId, plan.FromIcao, plan.ToIcao, plan.QuotedFee, ct);
+                problems = await this._fleet.FerryPlannedAsync(plan.AircraftId, plan.FromIcao, plan.ToIcao, plan.QuotedFee, ct);
             }
             else if (activeId != plan.AircraftId)
             {
@@ -156,7 +156,7 @@ public sealed partial class PlannerService : IPlannerService
             }
             else
             {
-                AcceptResult acceptResult = await this.mpx.CreateFerryAsync(plan.ToIcao, ct);
+                AcceptResult acceptResult = await this._trips.CreateFerryAsync(plan.ToIcao, ct);
                 tripId = acceptResult.Trip?.Id;
                 problems = acceptResult.Blockers;
             }
@@ -167,7 +167,7 @@ public sealed partial class PlannerService : IPlannerService
             await this.SettleAfterThrowAsync(planId);
             throw;
         }
-        await using SaveDbContext db3 = await mqc.CreateDbContextAsync(ct);
+        await using SaveDbContext db3 = await _saves.CreateDbContextAsync(ct);
         PositioningPlan row = await db3.PositioningPlans.FirstAsync(p => p.Id == planId, ct);
         // Any problem puts the plan back to "planned" so it can be started again. TripId is set
         // only on the own-flight path.

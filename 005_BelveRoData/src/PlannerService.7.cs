@@ -27,7 +27,7 @@ public sealed partial class PlannerService : IPlannerService
 
         // Both lists are fully read into memory before this context is disposed, and the "Company"
         // filter is lifted so every company's plans appear.
-        await using (var ign = await mqc.CreateDbContextAsync(ct))
+        await using (var ign = await _saves.CreateDbContextAsync(ct))
         {
             // At 12:00 only plans last updated before 11:50 qualify, oldest first, capped at 200.
             stuck = (await ign.PositioningPlans.IgnoreQueryFilters(["Company"]).AsNoTracking()
@@ -54,7 +54,7 @@ public sealed partial class PlannerService : IPlannerService
             {
                 // Cancellation still propagates, but any other failure is logged and the loop
                 // moves on.
-                mqi?.LogError(ex, "The positioning plan {Plan} left starting couldn't be settled", id);
+                _logger?.LogError(ex, "The positioning plan {Plan} left starting couldn't be settled", id);
             }
         }
         foreach (var (id, companyId) in due)
@@ -66,7 +66,7 @@ public sealed partial class PlannerService : IPlannerService
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {
-                mqi?.LogError(ex, "The positioning plan {Plan} failed its pass", id);
+                _logger?.LogError(ex, "The positioning plan {Plan} failed its pass", id);
             }
         }
 

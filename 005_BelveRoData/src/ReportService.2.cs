@@ -38,11 +38,11 @@ public sealed partial class ReportService : IReportService
         TimeProvider time = null,
         CabinOptions cabin = null)
     {
-        mro = saveFactory;
-        mrp = economy;
-        mrq = fleetOptions;
-        mrr = time;
-        mrs = cabin;
+        _factory = saveFactory;
+        _economy = economy;
+        _fleet = fleetOptions;
+        _clock = time;
+        _cabin = cabin;
     }
 
     /// <summary>
@@ -51,13 +51,13 @@ public sealed partial class ReportService : IReportService
     public async Task<IReadOnlyList<(int Year, int Month)>> MonthsAsync(CancellationToken ct = default)
     {
         // Each call owns its own context, so no context is held between calls.
-        await using SaveDbContext db = await mro.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await _factory.CreateDbContextAsync(ct);
         List<DateTime> dates = await db.LedgerEntries.AsNoTracking()
             .Select(e => e.OccurredUtc)
             .Distinct().ToListAsync(ct);
         // The current month is added even when it has no posted lines. The set drops duplicates,
         // so twenty lines in March give one entry for March, and no sorting is applied.
-        DateTime now = (mrr ?? TimeProvider.System).GetUtcNow().UtcDateTime;
+        DateTime now = (_clock ?? TimeProvider.System).GetUtcNow().UtcDateTime;
         var months = dates.Select(d => (d.Year, d.Month)).ToHashSet();
         months.Add((now.Year, now.Month));
         return [.. months];
@@ -70,7 +70,7 @@ public sealed partial class ReportService : IReportService
         DateTime start = new(year, month, 1, 0, 0, 0, DateTimeKind.Utc);
         DateTime end = start.AddMonths(1);
 
-        await using SaveDbContext db = await mro.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await _factory.CreateDbContextAsync(ct);
         List<LedgerEntry> lines = await db.LedgerEntries.AsNoTracking()
             .Where(e => e.OccurredUtc >= start && e.OccurredUtc < end)
             .ToListAsync(ct);
@@ -78,7 +78,7 @@ public sealed partial class ReportService : IReportService
         // Opening and closing cash are only worked out once the month has fully ended, so for the
         // current month both stay 0. For example, an opening of 1,000 with lines summing -250
         // gives a closing of 750.
-        bool finished = end <= (mrr ?? TimeProvider.System).GetUtcNow().UtcDateTime;
+        bool finished = end <= (_clock ?? TimeProvider.System).GetUtcNow().UtcDateTime;
         decimal cashAtStart = finished ? await SumBeforeAsync(db, start, null, ct) : 0m;
         decimal cashAtEnd = finished ? cashAtStart + lines.Sum(e => e.Amount) : 0m;
 
@@ -94,10 +94,10 @@ public sealed partial class ReportService : IReportService
         decimal writtenOffCost = writeOffLines.Sum(e => e.DollarValue);
 
         // Without fleet options both books are zero, so the scaled write-off cost becomes 0.
-        WriteOffBook written = mrq is null
+        WriteOffBook written = _fleet is null
             ? new WriteOffBook(0m, 0)
             : await BooksOf(db, writeOffLines, ct);
-        WriteOffBook repaired = mrq is null
+        WriteOffBook repaired = _fleet is null
             ? new WriteOffBook(0m, 0)
             : await RepairBookOf(db, ct);
         writtenOffCost = Math.Round(writtenOffCost * written.Rate, 2, MidpointRounding.AwayFromZero);
@@ -148,13 +148,13 @@ public sealed partial class ReportService : IReportService
         // Without fleet options there are no fitted values, and each frame is worth its type's jet
         // card price in millions times 1,000,000, with a missing price counting as 0, so 4.5 gives
         // 4,500,000. A frame with no type still adds any fitted value here.
-        Dictionary<Guid, decimal> board = mrq is null ? [] : FleetQueries.FittedValues(data.Options, now, mrs, mrq);
+        Dictionary<Guid, decimal> board = _fleet is null ? [] : FleetQueries.FittedValues(data.Options, now, _cabin, _fleet);
         decimal aircraftValue = owned.Sum(a =>
             (a.Type is null
                 ? 0m
-                : mrq is null
+                : _fleet is null
                     ? a.Type.JetCardPriceMillionsUsd.GetValueOrDefault() * 1_000_000m
-                    : FleetService.ValueOf(a.Type, a.YearBuilt, a.AirframeHours, a.ConditionPercent, mrp, mrq, now, FleetService.JoinedUtc(a)))
+                    : FleetService.ValueOf(a.Type, a.YearBuilt, a.AirframeHours, a.ConditionPercent, _economy, _fleet, now, FleetService.JoinedUtc(a)))
             + board.GetValueOrDefault(a.Id));
 
         // Only active loans count, lease-to-buy loans included.
@@ -173,7 +173,7 @@ public sealed partial class ReportService : IReportService
     {
         // The result is null without fleet options or for a moment after now, so callers must
         // handle null.
-        if (mrq is null || to > (mrr ?? TimeProvider.System).GetUtcNow().UtcDateTime)
+        if (_fleet is null || to > (_clock ?? TimeProvider.System).GetUtcNow().UtcDateTime)
         {
             return null;
         }
@@ -231,11 +231,11 @@ public sealed partial class ReportService : IReportService
         // not on 1 May or 1 July.
         List<Aircraft> owned = [.. data.Aircraft
             .Where(a => a.CreatedUtc < to && (a.DeletedUtc is null || a.DeletedUtc >= to))];
-        Dictionary<Guid, decimal> board = FleetQueries.FittedValues(data.Options, to, mrs, mrq);
+        Dictionary<Guid, decimal> board = FleetQueries.FittedValues(data.Options, to, _cabin, _fleet);
         // The conditional binds more loosely than the addition, so a frame without a type adds
         // nothing here, not even its fitted options.
         decimal aircraftValue = owned.Sum(a =>
-            a.Type is null ? 0m : FleetService.ValueOf(a.Type, a.YearBuilt, a.AirframeHours, a.ConditionPercent, mrp, mrq, to, FleetService.JoinedUtc(a)) + board.GetValueOrDefault(a.Id));
+            a.Type is null ? 0m : FleetService.ValueOf(a.Type, a.YearBuilt, a.AirframeHours, a.ConditionPercent, _economy, _fleet, to, FleetService.JoinedUtc(a)) + board.GetValueOrDefault(a.Id));
 
         // Lease-to-buy loans are left out of the book balance and added back through
         // LeaseToBuyBalanceAt. Their principal lines are also skipped in afterPurchase, so they
@@ -279,7 +279,7 @@ public sealed partial class ReportService : IReportService
 
     /// <summary>Fuel density of the aircraft's grade, in pounds per gallon.</summary>
     private double DensityOf(Aircraft a) =>
-        (double)FuelGrades.DensityLbPerGal(FuelGrades.For(a.Type, mrp.Fuel), mrp.Fuel);
+        (double)FuelGrades.DensityLbPerGal(FuelGrades.For(a.Type, _economy.Fuel), _economy.Fuel);
 
     /// <summary>
     /// Tally counts these categories as fixed costs, and every other non-revenue category as

@@ -90,13 +90,13 @@ public sealed partial class SubcharterService : ISubcharterService
     /// </summary>
     private async Task<string> SettleAsync(SaveDbContext db, Trip trip, Subcharter sc, SubcharterPlan plan, DateTime now, CancellationToken ct)
     {
-        var reputation = mwr.ReputationOptions;
+        var reputation = _trips.ReputationOptions;
         RequestEffects? requests = null;
 
-        // Cabin requests are judged only when mwu is set and an aircraft type's JetCardName
+        // Cabin requests are judged only when _cabin is set and an aircraft type's JetCardName
         // matches TypeName. Otherwise requests stays null and the standing is worked out without
         // them.
-        var aircraft = mwu is null
+        var aircraft = _cabin is null
             ? null
             : await db.AircraftTypes.AsNoTracking().FirstOrDefaultAsync(t => t.JetCardName == sc.TypeName, ct);
         if (aircraft is not null)
@@ -114,10 +114,10 @@ public sealed partial class SubcharterService : ISubcharterService
 
         // The callback feeds Subcharters.Standing. Its cautious flag is true only when the
         // operator's style is Cautious and Nervous(trip) also holds.
-        var settlement = await mwr.SettleSubcharterAsync(db, trip, plan, (outcome, _) =>
+        var settlement = await _trips.SettleSubcharterAsync(db, trip, plan, (outcome, _) =>
             Subcharters.Standing(outcome, plan.Comfort, sc.NoticeLoyalty,
-                Rivals.StyleOf(sc.OperatorId, mwm.Rivals) == OperatorStyle.Cautious && Nervous(trip),
-                reputation, mwl, requests), ct);
+                Rivals.StyleOf(sc.OperatorId, _operators.Rivals) == OperatorStyle.Cautious && Nervous(trip),
+                reputation, _options, requests), ct);
 
         // Every leg is counted as landed, whatever the plan's timings say.
         sc.Status = SubcharterStatus.Landed;
@@ -149,7 +149,7 @@ public sealed partial class SubcharterService : ISubcharterService
         {
             // The refund is based on the quote and the settlement net of its penalty (Revenue
             // minus Penalty).
-            var refund = Subcharters.LateRefund(sc.Quote, settlement.Revenue - settlement.Penalty, mwl);
+            var refund = Subcharters.LateRefund(sc.Quote, settlement.Revenue - settlement.Penalty, _options);
             sc.Refunded += refund;
             Ledger(db, sc, refund, $"Refund from {sc.OperatorName}: late at {plan.Legs[^1].ToIcao}", now);
             // The operator is credited the negative refund. A negative amount adds no job and no
@@ -327,8 +327,8 @@ public sealed partial class SubcharterService : ISubcharterService
         trip.BookedAircraftId = sc.BookedAircraftId;
         // The new expiry is the later of the no-show limit and now plus MinLeadHours, with at
         // least one hour. A MinLeadHours of 0 gives now + 1 h.
-        var noShow = TripRules.NoShowLimitUtc(trip, mwn.Penalties);
-        var lead = now.AddHours(Math.Max(1, mwl.MinLeadHours));
+        var noShow = TripRules.NoShowLimitUtc(trip, _economy.Penalties);
+        var lead = now.AddHours(Math.Max(1, _options.MinLeadHours));
         trip.ExpiresUtc = noShow > lead ? noShow : lead;
     }
 
@@ -349,7 +349,7 @@ public sealed partial class SubcharterService : ISubcharterService
 
     private void Credit(SaveDbContext db, Guid operatorId, decimal amount, DateTime atUtc, DateTime now, double blockHours = 0)
     {
-        var books = mwm;
+        var books = _operators;
         if (books is not { Enabled: true }) return;
         // The Local lookup finds an operator already tracked and changed on this context before
         // falling back to a query, so earlier edits aren't bypassed.
@@ -370,10 +370,10 @@ public sealed partial class SubcharterService : ISubcharterService
 
     private async Task TellAsync(SaveDbContext db, Guid companyId, string kind, Subcharter sc, string line, CancellationToken ct)
     {
-        if (mws is null) return;
+        if (_newswire is null) return;
         // The post's key joins kind and the sub-charter id in N format, with the operator
         // attached.
-        await mws.PostAsync(db, NewsPost.Company(companyId, kind, line, $"{kind}:{sc.Id:N}") with { OperatorId = sc.OperatorId }, ct);
+        await _newswire.PostAsync(db, NewsPost.Company(companyId, kind, line, $"{kind}:{sc.Id:N}") with { OperatorId = sc.OperatorId }, ct);
     }
 
     private static readonly CultureInfo Us = CultureInfo.InvariantCulture;

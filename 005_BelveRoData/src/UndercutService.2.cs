@@ -28,7 +28,7 @@ public sealed partial class UndercutService : IUndercutService
     /// </summary>
     async Task<int> DecideBookingAsync(Guid playId, DateTime now, CancellationToken ct)
     {
-        var company = await nhq.CreateDbContextAsync(ct);
+        var company = await _saves.CreateDbContextAsync(ct);
         try
         {
             var play = await company.UndercutPlays.FirstOrDefaultAsync(p => p.Id == playId, ct);
@@ -58,8 +58,8 @@ public sealed partial class UndercutService : IUndercutService
                 // the window is Min(12, 6) = 6 hours; with 3 hours left, Max clamps it to 0 and
                 // the window ends at now.
                 play.SweetenUntilUtc = now.AddHours(Math.Max(0,
-                    Math.Min(nhs.SweetenHours, hoursOut - nhs.SweetenLeadHours)));
-                await Tell(company, sim, "matched", play, Undercut.MatchedLine(play.OperatorName, route, nhs.SweetenHours), "Warn");
+                    Math.Min(_options.SweetenHours, hoursOut - _options.SweetenLeadHours)));
+                await Tell(company, sim, "matched", play, Undercut.MatchedLine(play.OperatorName, route, _options.SweetenHours), "Warn");
                 await SaveAndToastAsync(company, ct);
                 return 1;
             }
@@ -69,19 +69,19 @@ public sealed partial class UndercutService : IUndercutService
     }
 
     /// <summary>
-    /// Returns false without rolling when nhy is null, the operator is not found or CanMatch
+    /// Returns false without rolling when _game is null, the operator is not found or CanMatch
     /// rejects the price; otherwise it spends a second roll against the style- and health-based
     /// chance.
     /// </summary>
     async Task<bool> OperatorMatchesAsync(SaveDbContext company, UndercutPlay play, CancellationToken ct)
     {
-        var books = nhy;
+        var books = _game;
         if (books is null) return false;
         var op = await company.Operators.AsNoTracking().FirstOrDefaultAsync(o => o.Id == play.OperatorId, ct);
         if (op is null) return false;
         var style = Rivals.StyleOf(op.Id, books.Rivals);
         if (!Undercut.CanMatch(play.OfferedPrice, play.MarketPrice, style, books.Rivals)) return false;
-        return _rolls.Percent() < Undercut.MatchChance(style, op.Health, nhs);
+        return _rolls.Percent() < Undercut.MatchChance(style, op.Health, _options);
     }
 
     /// <summary>
@@ -97,11 +97,11 @@ public sealed partial class UndercutService : IUndercutService
                 .CountAsync(n => n.Kind == PublicKind && n.AtUtc >= day, ct)
             + company.ChangeTracker.Entries<NewsItem>()
                 .Count(e => e.State == EntityState.Added && e.Entity.Kind == PublicKind);
-        if (posted >= nhs.PublicLine.MaxPerDay) return;
+        if (posted >= _options.PublicLine.MaxPerDay) return;
         var name = sim.RankingsHidden ? "a private charter operator" : sim.Name;
-        await nhr.PostAsync(company,
+        await _newswire.PostAsync(company,
             NewsPost.Airport(icao, null, PublicKind, Undercut.PublicLine(play.OperatorName, name, icao),
-                $"{Prefix}public:{play.Id:N}") with { Weight = nhs.PublicLine.Weight, OperatorId = play.OperatorId }, ct);
+                $"{Prefix}public:{play.Id:N}") with { Weight = _options.PublicLine.Weight, OperatorId = play.OperatorId }, ct);
     }
 
     async Task<int> EndAsync(SaveDbContext company, Company sim, UndercutPlay play, UndercutStatus status,
@@ -120,7 +120,7 @@ public sealed partial class UndercutService : IUndercutService
 
     async Task Tell(SaveDbContext company, Company sim, string what, UndercutPlay play, string line, string tone)
     {
-        await nhr.PostAsync(company,
+        await _newswire.PostAsync(company,
             NewsPost.Company(sim.Id, Prefix + what, line, $"{Prefix}{what}:{play.Id:N}:{play.Round}")
                 with { Tone = tone, Weight = 60 }, default);
         _toasts.Add((sim.Id, line));
@@ -140,7 +140,7 @@ public sealed partial class UndercutService : IUndercutService
             throw;
         }
         foreach (var (companyId, line) in _toasts)
-            nib?.Add(companyId, line, Now);
+            _traits?.Add(companyId, line, Now);
         _toasts.Clear();
     }
 
