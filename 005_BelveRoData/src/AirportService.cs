@@ -21,31 +21,6 @@ using Microsoft.Extensions.Logging;
 namespace BelveRo.Data;
 
 /// <summary>
-/// The one surface that panels and reading ahead call; every ICAO taken here is trimmed and
-/// upper-cased before use.
-/// </summary>
-public interface IAirportService
-{
-    /// <summary>Everything the dock panel can lay out about an airport, or null if it's an ICAO nobody has heard of.</summary>
-    Task<AirportInfo?> InfoAsync(string icao, CancellationToken ct = default);
-
-    /// <summary>What's wrong at any airport right now: a disruption, or an event crowding it.</summary>
-    Task<IReadOnlyList<AirportAlert>> AlertsAsync(CancellationToken ct = default);
-
-    /// What people are saying about an airport (ROAD-022), or nothing when that's switched off.
-    Task<IReadOnlyList<AirportDraw>> DrawsAsync(string icao, CancellationToken ct = default);
-
-    /// What the game's copy of one place's Wikipedia article says (ROAD-023); null when that's switched off.
-    Task<CityProfile?> CityAsync(string regionId, CancellationToken ct = default);
-
-    /// What's at one airport on the ground: its layout, and the FBOs on it.
-    Task<AirportGround> GroundAsync(string icao, CancellationToken ct = default);
-
-    /// <summary>The order the airports are read ahead in: the airports with FBOs first (BACKLOG-079).</summary>
-    Task<IReadOnlyList<string>> ReadAheadOrderAsync(CancellationToken ct = default);
-}
-
-/// <summary>
 /// The optional services left null switch off their features: no source means no map reads, and no
 /// disruption, slot or crowd service means no alerts of that kind.
 /// </summary>

@@ -78,6 +78,39 @@ public sealed partial class CrewService : ICrewService
     private (IReadOnlyList<string> First, IReadOnlyList<string> Last)? _names;
     private readonly ConcurrentDictionary<string, (double Lat, double Lon)?> _places = new();
 
+    /// <summary>
+    /// Only the first eight arguments are required. Optional collaborators left null switch their
+    /// feature off: without a name registry names come from the lists, without a relation store no
+    /// standing is recorded, and without a lock the service makes its own.
+    /// </summary>
+    public CrewService(IDbContextFactory<SaveDbContext> saves, IDbContextFactory<WorldDbContext> world,
+        CrewOptions crewOptions, EconomyOptions economy, CharterDataFiles dataFiles, PilotService pilots,
+        TimeProvider clock, ILogger<CrewService> log, CharterBoardService? charterBoard = null,
+        Core.Charters.CharterOptions? charterOptions = null, NameRegistry? nameRegistry = null,
+        ModelCatalog? models = null, Core.Operators.SubcharterOptions? subcharterOptions = null,
+        OperatorRelationStore? relations = null, Core.Operators.AcquisitionOptions? acquisitionOptions = null,
+        Newswire? newswire = null, CompanyNewsLog? companyNews = null, GameLock? game = null)
+    {
+        _saves = saves;
+        _world = world;
+        _crewOptions = crewOptions;
+        _economy = economy;
+        _dataFiles = dataFiles;
+        _pilots = pilots;
+        _clock = clock;
+        _log = log;
+        _charterBoard = charterBoard!;
+        _charterOptions = charterOptions!;
+        _nameRegistry = nameRegistry!;
+        _models = models!;
+        _subcharterOptions = subcharterOptions!;
+        _relations = relations!;
+        _acquisitionOptions = acquisitionOptions!;
+        _newswire = newswire!;
+        _companyNews = companyNews!;
+        _game = game ?? new GameLock();
+    }
+
     private const string SameRegion = "They live in that region already: no move is needed.";
     private const int SchoolsPerCourse = 3;
 

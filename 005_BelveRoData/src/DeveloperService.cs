@@ -16,48 +16,6 @@ namespace BelveRo.Data;
 /// <summary>A gauge on the developer page.</summary>
 public sealed record DeveloperFigure(string Label, string Value);
 
-/// <summary>Cheats for testing the game: setting cash, an aircraft's place or condition or the
-/// pilot's; adding a rating; turning tuning knobs on this save alone; running the world by
-/// hand; kept off the player-facing interfaces.</summary>
-public interface IDeveloperService
-{
-    /// <summary>The gauges the page shows: the company, its cash, the aircraft, the pilot, the
-    /// open jobs, the operators, clients and listings, the airports and the tuning set.</summary>
-    Task<IReadOnlyList<DeveloperFigure>> OverviewAsync(CancellationToken ct = default);
-
-    /// <summary>Change the cash, up or down, by up to $1,000,000,000. Returns what the ledger
-    /// reads.</summary>
-    Task<string> AddCashAsync(decimal amountUsd, CancellationToken ct = default);
-
-    /// <summary>Set where an aircraft sits. The airport's name is checked; an aircraft in the
-    /// air can't be moved.</summary>
-    Task<string> SetAircraftAtAsync(string registration, string icao, CancellationToken ct = default);
-
-    /// <summary>Set an aircraft's condition, whatever it was.</summary>
-    Task<string> SetConditionAsync(string registration, double percent, CancellationToken ct = default);
-
-    /// <summary>Set where the pilot is at; any arrival still awaited is cleared.</summary>
-    Task<string> SetPilotAtAsync(string icao, CancellationToken ct = default);
-
-    /// <summary>Set a rating on the licence, one the pilot's tree has or the class it stands
-    /// on; what's already there is left be.</summary>
-    Task<string> AddRatingAsync(string rating, CancellationToken ct = default);
-
-    /// <summary>The tuning knobs: their economy.json values with any override on this save.</summary>
-    Task<IReadOnlyList<TuningValue>> TuningAsync(CancellationToken ct = default);
-
-    /// <summary>Override a tuning knob on this save alone, or, with no value, put it back to
-    /// economy.json's.</summary>
-    Task<string> SetTuningAsync(string key, decimal? value, CancellationToken ct = default);
-
-    /// <summary>Run the world's catch-up now; returns its news or its problem.</summary>
-    Task<string> RunWorldAsync(CancellationToken ct = default);
-
-    /// <summary>Not supported here: only the shared world resets; an offline career starts
-    /// again from a new career.</summary>
-    Task<string> ResetWorldAsync(string confirmation, CancellationToken ct = default);
-}
-
 /// <summary>
 /// Holds no save data between calls; each call works on its own contexts, so no tracked entity
 /// outlives a method.

@@ -637,6 +637,12 @@ public static partial class GameServices
 
         // AroundReads is registered as a single shared instance.
         s.AddSingleton<AroundReads>();
+        // The news desk every service posts through, and the live weather feeds the weather jobs
+        // and disruptions read.
+        s.AddSingleton<Newswire>();
+        s.AddSingleton<WeatherFeeds>();
+        s.AddSingleton<IMetarSource>(sp => sp.GetRequiredService<WeatherFeeds>());
+        s.AddSingleton<IStormSource>(sp => sp.GetRequiredService<WeatherFeeds>());
 
         // The in-game clock, also run as a hosted service.
         s.AddSingleton<WorldClock>();
@@ -728,6 +734,59 @@ public static partial class GameServices
         (typeof(ITripDossierService), typeof(TripDossierService)),
         (typeof(ITripService), typeof(TripService)),
     ];
+
+    /// <summary>
+    /// The Charters rule: a board, passenger weights, a range factor and the freelancers' travel
+    /// speed; class, trip-type and background-pool keys under names the game knows; and, where
+    /// payouts follow supply and demand, a window, a target share and a floor under the cap.
+    /// </summary>
+    private static bool CharterOptionsAreValid(CharterOptions o) =>
+        o is { BoardSize: > 0, RangeDistanceFactor: > 0, Freelance.TravelKtas: > 0 } && o.PaxWeights.Count > 0
+        && o.TripTypeWeights.Count > 0 && o.TripTypeWeights.Keys.All(k => Enum.TryParse<TripType>(k, out _))
+        && o.MinClassWeights.Keys.Concat(o.Freelance.FleetClassWeights.Keys)
+            .Concat(o.Market.ClassFloorPercent.Keys).Concat(o.Market.ClassFloorMinJobs.Keys).All(IsRateKey)
+        && o.Clients.BackgroundCapBySize.Keys.All(k => Enum.TryParse<RegionSize>(k, out _))
+        && (!o.Market.Demand.Enabled
+            || (o.Market.Demand is { ServiceWindowDays: > 0, TargetServedPercent: > 0 and <= 100, MinPayoutPercent: > 0 }
+                && o.Market.Demand.MaxPayoutPercent >= o.Market.Demand.MinPayoutPercent));
+
+    /// <summary>
+    /// The Contracts rule: terms of 4 to 13 weeks and a season's, a discount under 100%, penalties
+    /// and notice of zero or more, an offer's and a tender's hours, the misses that end a contract,
+    /// a renewal rise, the shuttles' hours and their region sizes under known names. The ranges
+    /// themselves (low before high) are SectionChecks' part.
+    /// </summary>
+    private static bool ContractOptionsAreValid(ContractOptions o) =>
+        o.TermWeeks.Length > 0 && o.TermWeeks.All(w => w is >= 4 and <= 13) && o.Season.Weeks.Length > 0
+        && o is { DiscountPercent: >= 0 and < 100, MissedPenaltyPercent: >= 0, NoticedCancelPenaltyPercent: >= 0,
+            NoticeHours: >= 0, DirectOfferHours: > 0, TenderHours: > 0, EndAfterMissed: > 0 }
+        && o.RenewalRaisePercent.Length > 0
+        && o.Shuttle.OutLocalHours.Length > 0 && o.Shuttle.BackLocalHours.Length > 0
+        && o.Shuttle.OpenBySize.Keys.All(k => Enum.TryParse<RegionSize>(k, out _));
+
+    /// <summary>
+    /// The TimeTalks rule: turn and snap minutes always; while talks are on, the punctuality
+    /// reference and its factors, credits, the patience, rebooking and stay factors, the favour's
+    /// loyalty and its two losses, trip types, notice bands, the give's word marks, the client
+    /// moves and the positioning plans.
+    /// </summary>
+    private static bool TimeTalkOptionsAreValid(TimeTalkOptions o) =>
+        o is { TurnMinutes: > 0, SnapMinutes: > 0 }
+        && (!o.Enabled
+            || (o is { PunctualityReference: >= 0 and < 1, PunctualityMinFactor: >= 0,
+                    MinCreditPercent: >= 0 and <= 100, FullGiveCreditPercent: >= 0 and <= 100, MaxCreditPercent: >= 0 and <= 100,
+                    PatienceFactor: > 0 and <= 1, RebookGiveFactor: > 0 and <= 1, ShortenStayFactor: >= 1,
+                    FavourFromLoyalty: >= 0 and <= 100 }
+                && o.PunctualityMaxFactor >= o.PunctualityMinFactor
+                && o.FavourLoyalty is [_, _]
+                && o.GiveHoursByTripType.Keys.All(k => Enum.TryParse<TripType>(k, out _))
+                && o.RebookNoticeFactors.All(n => n.Factor >= 1)
+                && o.GiveWordHours is [_, _]
+                && (!o.ClientMoves.Enabled
+                    || (o.ClientMoves is { Percent: >= 0 and <= 100, AnswerHours: > 0 }
+                        && o.ClientMoves.NoticeHours.Length > 0 && o.ClientMoves.ShiftHours.Length > 0
+                        && o.ClientMoves.ChangeFeeBands.Count > 0))
+                && o.Positioning is { DropAfterHours: >= 0, NoticeMinutes: >= 0, StartEarlyMinutes: >= 0 and <= 120 }));
 
     /// <summary>
     /// A rate-card key: the rate key of one of the aircraft classes, computed

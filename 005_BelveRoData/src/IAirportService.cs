@@ -14,7 +14,7 @@ public interface IAirportService
     /// InfoAsync and GroundAsync are the two members here also marked Device.
     /// </summary>
     [Online(OnlineRun.Server, null, ReadOnly = true, Device = true)]
-    Task<AirportInfo> InfoAsync(string icao, CancellationToken ct = default);
+    Task<AirportInfo?> InfoAsync(string icao, CancellationToken ct = default);
     [Online(OnlineRun.Server, null, ReadOnly = true, Device = true)]
     Task<AirportGround> GroundAsync(string icao, CancellationToken ct = default);
     /// <summary>
@@ -28,4 +28,6 @@ public interface IAirportService
     /// <summary>The profile of a region's city, or nothing when none exists yet.</summary>
     [Online(OnlineRun.Server, null, ReadOnly = true)]
     Task<CityProfile?> CityAsync(string regionId, CancellationToken ct = default);
+    /// <summary>The order the airports are read ahead in: the airports with FBOs first (BACKLOG-079).</summary>
+    Task<IReadOnlyList<string>> ReadAheadOrderAsync(CancellationToken ct = default);
 }

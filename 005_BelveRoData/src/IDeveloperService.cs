@@ -6,14 +6,15 @@
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Platform;
-using BelveRo.Core.Time;
 
 namespace BelveRo.Data;
 
 /// <summary>
 /// Developer mode — admin-only cheats and content editors for testing.
 /// </summary>
+/// <summary>Cheats for testing the game: setting cash, an aircraft's place or condition or the
+/// pilot's; adding a rating; turning tuning knobs on this save alone; running the world by
+/// hand; kept off the player-facing interfaces.</summary>
 public interface IDeveloperService
 {
     /// <summary>

@@ -1,10 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Market;
-using BelveRo.Core.Platform;
-using BelveRo.Core.World;
-using BelveRo.Core.Time;
-using BelveRo.Data.Entities;
 
 namespace BelveRo.Data;
 
@@ -26,4 +22,8 @@ public interface IMarketMonitorService
     [Online(OnlineRun.Server, Admin = true, ReadOnly = true)]
     Task<WorldFiguresReport> FiguresAsync(int days, string[]? regions = null,
         CancellationToken ct = default);
+
+    /// <summary>The market's headline figures and what they say, read from the given save.</summary>
+    Task<(List<MonitorFigure> Figures, List<MonitorObservation> Observations)>
+        LoadAsync(SaveDbContext db, CancellationToken ct);
 }

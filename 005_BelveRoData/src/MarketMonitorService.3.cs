@@ -11,12 +11,6 @@ using BelveRo.Core.Operators;
 
 namespace BelveRo.Data;
 
-public interface IMarketMonitorService
-{
-    Task<(List<MonitorFigure> Figures, List<MonitorObservation> Observations)>
-        LoadAsync(SaveDbContext db, CancellationToken ct);
-}
-
 /// <summary>Read-only, over the active save: the figures the board stands on, and what they say.</summary>
 public sealed partial class MarketMonitorService : IMarketMonitorService
 {
