@@ -135,7 +135,7 @@ public static class CrewTrainingRules
             b.Add("That pilot isn't on the payroll.");
         }
 
-        if (o.MonthlyOnly && c.Contract != PilotContract.Monthly)
+        if (o.MonthlyOnly && c.Contract != CrewContract.Monthly)
         {
             b.Add(c.Name + " isn't on a monthly contract: contract and agency pilots bring their own ratings.");
         }

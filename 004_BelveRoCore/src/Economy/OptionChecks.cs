@@ -471,14 +471,14 @@ public static class OptionChecks
             (nameof(EconomyOptions.PeakSurchargePercent), o.PeakSurchargePercent),
             (nameof(EconomyOptions.EmptyLegRatePercent), o.EmptyLegRatePercent),
             (nameof(EconomyOptions.ExciseTaxPercent), o.ExciseTaxPercent),
-            ($"{nameof(EconomyOptions.UpgradeBonus)}.{nameof(UpgradeBonus.ClientPercent)}", (decimal)o.UpgradeBonus.ClientPercent),
-            ($"{nameof(EconomyOptions.UpgradeBonus)}.{nameof(UpgradeBonus.PercentPerClass)}", o.UpgradeBonus.PercentPerClass),
-            ($"{nameof(EconomyOptions.UpgradeBonus)}.{nameof(UpgradeBonus.MaxPercent)}", o.UpgradeBonus.MaxPercent),
-            ($"{nameof(EconomyOptions.Penalties)}.{nameof(CancellationPenalties.AlternatePercent)}", o.Penalties.AlternatePercent),
-            ($"{nameof(EconomyOptions.Penalties)}.{nameof(CancellationPenalties.DiversionPercent)}", o.Penalties.DiversionPercent),
-            ($"{nameof(EconomyOptions.Penalties)}.{nameof(CancellationPenalties.CancelAfterIntermediateLandingPercent)}", o.Penalties.CancelAfterIntermediateLandingPercent),
-            ($"{nameof(EconomyOptions.Penalties)}.{nameof(CancellationPenalties.RecoveryCostPercent)}", o.Penalties.RecoveryCostPercent),
-            ($"{nameof(EconomyOptions.Penalties)}.{nameof(CancellationPenalties.LateBeyondCutoffPercent)}", o.Penalties.LateBeyondCutoffPercent),
+            ($"{nameof(EconomyOptions.UpgradeBonus)}.{nameof(UpgradeBonusOptions.ClientPercent)}", (decimal)o.UpgradeBonus.ClientPercent),
+            ($"{nameof(EconomyOptions.UpgradeBonus)}.{nameof(UpgradeBonusOptions.PercentPerClass)}", o.UpgradeBonus.PercentPerClass),
+            ($"{nameof(EconomyOptions.UpgradeBonus)}.{nameof(UpgradeBonusOptions.MaxPercent)}", o.UpgradeBonus.MaxPercent),
+            ($"{nameof(EconomyOptions.Penalties)}.{nameof(PenaltyOptions.AlternatePercent)}", o.Penalties.AlternatePercent),
+            ($"{nameof(EconomyOptions.Penalties)}.{nameof(PenaltyOptions.DiversionPercent)}", o.Penalties.DiversionPercent),
+            ($"{nameof(EconomyOptions.Penalties)}.{nameof(PenaltyOptions.CancelAfterIntermediateLandingPercent)}", o.Penalties.CancelAfterIntermediateLandingPercent),
+            ($"{nameof(EconomyOptions.Penalties)}.{nameof(PenaltyOptions.RecoveryCostPercent)}", o.Penalties.RecoveryCostPercent),
+            ($"{nameof(EconomyOptions.Penalties)}.{nameof(PenaltyOptions.LateBeyondCutoffPercent)}", o.Penalties.LateBeyondCutoffPercent),
         ];
         // Both ends are inclusive. Invariant formatting keeps the decimal point the same on every
         // culture, so 100.5 is always written that way.
@@ -487,7 +487,7 @@ public static class OptionChecks
         // Each fee tier is checked on its own, so two bad tiers give two lines.
         foreach (var tier in o.Penalties.CancellationFees)
             if (tier.FeePercent < 0 || tier.FeePercent > 100)
-                yield return FormattableString.Invariant($"{nameof(EconomyOptions.Penalties)}.{nameof(CancellationPenalties.CancellationFees)}: a fee of {tier.FeePercent}% is outside 0 to 100");
+                yield return FormattableString.Invariant($"{nameof(EconomyOptions.Penalties)}.{nameof(PenaltyOptions.CancellationFees)}: a fee of {tier.FeePercent}% is outside 0 to 100");
     }
 
     private static IEnumerable<string> ReputationProblems(ReputationOptions o)
@@ -503,18 +503,18 @@ public static class OptionChecks
         // comparisons before it would let pass.
         if (o.Length.Enabled && (o.Length.FromHours < 0 || o.Length.PerHour < 0 || o.Length.Max < 1
                                  || !double.IsFinite(o.Length.FromHours) || !double.IsFinite(o.Length.PerHour) || !double.IsFinite(o.Length.Max)))
-            yield return $"{nameof(ReputationOptions.Length)}: {nameof(RepDeepeningOptions.FromHours)} and {nameof(RepDeepeningOptions.PerHour)} must be 0 or more, {nameof(RepDeepeningOptions.Max)} 1 or more, each a finite number";
+            yield return $"{nameof(ReputationOptions.Length)}: {nameof(LengthLoyaltyOptions.FromHours)} and {nameof(LengthLoyaltyOptions.PerHour)} must be 0 or more, {nameof(LengthLoyaltyOptions.Max)} 1 or more, each a finite number";
         // A higher step must give at least what the one under it gives, and two steps at one score make no ladder.
         // The ladder may be written in any order, so it is sorted first.
         var ladder = o.Comfort.Ladder.OrderBy(s => s.AtLeastShown).ToList();
         // After sorting, a repeated AtLeastShown shows up as fewer distinct scores than steps.
         if (ladder.Select(s => s.AtLeastShown).Distinct().Count() != ladder.Count)
-            yield return $"{nameof(ReputationOptions.Comfort)}.{nameof(ComfortReputationOptions.Ladder)}: two steps at the same score";
+            yield return $"{nameof(ReputationOptions.Comfort)}.{nameof(ComfortOptions.Ladder)}: two steps at the same score";
         // Neighbours are compared after sorting; for example, steps at 3 giving reputation 5 and
         // at 4 giving 4 are reported, since the higher step gives less.
         for (var i = 1; i < ladder.Count; i++)
             if (ladder[i].Reputation < ladder[i - 1].Reputation || ladder[i].Loyalty < ladder[i - 1].Loyalty)
-                yield return FormattableString.Invariant($"{nameof(ReputationOptions.Comfort)}.{nameof(ComfortReputationOptions.Ladder)}: the step from {ladder[i].AtLeastShown} gives less than the one from {ladder[i - 1].AtLeastShown}");
+                yield return FormattableString.Invariant($"{nameof(ReputationOptions.Comfort)}.{nameof(ComfortOptions.Ladder)}: the step from {ladder[i].AtLeastShown} gives less than the one from {ladder[i - 1].AtLeastShown}");
         // Each band's share must lie from zero to one, and two bands from one standing make no curve.
         foreach (var band in o.GainBands)
             if (double.IsNaN(band.Share) || band.Share < 0 || band.Share > 1)

@@ -247,6 +247,13 @@ public static partial class HappeningRules
     public static DateTime ReadyUtc(TripHappening h) => h.PostedUtc.AddMinutes(h.Minutes);
 
     /// <summary>
+    /// A late client coming back to the aircraft from a meeting at a stop of a quick-stop trip under
+    /// way: the trip can't leave without them there.
+    /// </summary>
+    public static bool LateBackAtStop(Trip trip, TripHappening h)
+        => h.Kind == HappeningKind.ClientLate && trip.QuickStops && trip.FirstBlockOutUtc is not null;
+
+    /// <summary>
     /// The time the client asks to be on the stand: block-out plus the planned block (see
     /// <see cref="PlannedBlock.JudgedMinutes"/>), less the minutes asked. Null until the leg is out.
     /// </summary>

@@ -58,7 +58,7 @@ public static class InflightRules
 
     /// <summary>The minutes covered by the service clock, each span cut off at <paramref name="until"/>
     /// when that is given.</summary>
-    public static double ServedMinutes(IEnumerable<ClockSpan> clock, DateTime? until)
+    public static double ServedMinutes(IEnumerable<ClockSpan> clock, DateTime? until = null)
         => clock.Sum(span => Math.Max(0, (((until is { } to && to < span.To) ? to : span.To) - span.From).TotalMinutes));
 
     /// <summary>The moment the descent began: from the landing the phases are walked back

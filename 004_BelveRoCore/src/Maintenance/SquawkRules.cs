@@ -353,6 +353,99 @@ public static partial class SquawkRules
         return raised;
     }
 
+    /// <summary>
+    /// A squawk raised from a catalogue defect against this log: the defect's title (with the words of
+    /// how it was found, for a finding), its tier unless another is asked for, its category, limit and
+    /// system, the condition it showed at and the growth the catalogue gives it. A no-go, or a defect
+    /// with no category, grounds; any other is deferred to its category's deadline.
+    /// </summary>
+    private static Squawk FromDefect(Aircraft a, SquawkDefect d, SquawkCause cause, double hours, double days,
+        DateTime when, Guid flightLogId, SquawkOptions o, string? found, SquawkTier? tier = null)
+    {
+        var t = tier ?? d.Tier;
+        var grounds = t == SquawkTier.NoGo || d.Category is null;
+        return new Squawk
+        {
+            CompanyId = a.CompanyId,
+            AircraftId = a.Id,
+            Title = found is null ? d.Title : $"{d.Title}, {found}",
+            Code = d.Code,
+            Severity = grounds ? SquawkSeverity.Grounding : SquawkSeverity.Deferrable,
+            RaisedUtc = when,
+            DeferUntilUtc = !grounds && d.Category is { } c ? Deadline(c, when, o) : null,
+            FlightLogId = flightLogId,
+            RepairHours = hours,
+            RepairDays = days,
+            Tier = t,
+            Category = d.Category,
+            Limit = d.Limit,
+            Cause = cause,
+            System = d.System,
+            CeilingFt = d.CeilingFt,
+            RunwayFactor = d.RunwayFactor,
+            ConditionAtRaise = a.ConditionPercent,
+            GrowsPercentPer10Hours = d.Grows ? o.GrowthPercentPer10Hours : 0,
+            PartsPercent = d.PartsPercent,
+        };
+    }
+
+    /// <summary>
+    /// How hard the leg was on the aircraft, as a factor on the wear chance (1 = ordinary flying): a firm
+    /// landing rising from <see cref="SquawkOptions.FirmFromFpm"/> to <see cref="SquawkOptions.FirmFactorAtHeavy"/>
+    /// at the heavy limit, each bounce, a fast taxi beyond its tolerance, and speed warnings short of an
+    /// inspection, all times the crew's factor and capped at <see cref="SquawkOptions.MaxFlyingFactor"/>.
+    /// The systems strained and the strongest cause go with it.
+    /// </summary>
+    public static FlyingFactor Flying(FlightLog log, double crewFactor, MaintenanceOptions m, FleetOptions fleet)
+    {
+        var o = m.Squawks;
+        var factor = 1.0;
+        var systems = new List<SquawkSystem>();
+        var reasons = new List<string>();
+        SquawkCause? cause = null;
+        var strongest = 1.0;
+
+        // Each strain multiplies in; the biggest one names the cause.
+        void Add(double f, SquawkCause why, IEnumerable<SquawkSystem> strained, string words)
+        {
+            if (f <= 1) return;
+            factor *= f;
+            foreach (var system in strained) if (!systems.Contains(system)) systems.Add(system);
+            reasons.Add(words);
+            if (f > strongest) { strongest = f; cause = why; }
+        }
+
+        // A firm landing: from nothing at FirmFromFpm to the full factor at the heavy limit and beyond.
+        var landing = log.LandingUtc is not null && log.TouchdownVerticalSpeedFpm is { } fpm ? Math.Abs(fpm) : 0;
+        if (landing > o.FirmFromFpm && o.FirmFromFpm > 0)
+        {
+            var span = fleet.HeavyLandingFpm - o.FirmFromFpm;
+            var share = span > 0 ? Math.Min(1, (landing - o.FirmFromFpm) / span) : 1;
+            Add(1 + (o.FirmFactorAtHeavy - 1) * share, SquawkCause.Landing, LandingSystems, $"a firm landing ({landing:N0} fpm)");
+        }
+        if (log.LandingUtc is not null && log.Bounces > 0)
+            Add(1 + o.PerBounce * log.Bounces, SquawkCause.Bounce, LandingSystems,
+                log.Bounces == 1 ? "a bounce" : $"{log.Bounces} bounces");
+        if (log.TaxiOverSpeedSeconds > o.TaxiToleranceSeconds)
+            Add(o.TaxiFactor, SquawkCause.Taxi, TaxiSystems, $"a fast taxi ({log.TaxiOverSpeedSeconds:0} s)");
+
+        // A speed warning within its inspection allowance strains the aircraft the closer it came to it;
+        // past the allowance the inspection takes over.
+        var speed = new[]
+        {
+            Share(log.OverspeedSeconds, m.OverspeedInspectionSeconds),
+            Share(log.FlapOverspeedSeconds, m.FlapOverspeedInspectionSeconds),
+            Share(log.GearOverspeedSeconds, m.GearOverspeedInspectionSeconds),
+        }.Max();
+        if (speed > 0)
+            Add(1 + (o.SpeedWarningFactorAtAllowance - 1) * speed, SquawkCause.Speed, SpeedSystems,
+                $"speed warnings ({Overspeeds(log)})");
+
+        factor *= Math.Max(0, crewFactor);
+        if (o.MaxFlyingFactor > 0) factor = Math.Min(factor, o.MaxFlyingFactor);
+        return new FlyingFactor(factor, systems, cause, reasons);
+    }
+
     /// <summary>The overspeeds a log registered, in words.</summary>
     public static string Overspeeds(FlightLog log) => string.Join(", ",
         new[] { log.OverspeedSeconds > 0 ? $"VMO/MMO {log.OverspeedSeconds:0} s" : null,

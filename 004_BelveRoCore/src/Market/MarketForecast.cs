@@ -177,9 +177,9 @@ public static class MarketForecast
                 .Select(g => new ForecastGroupBand(g.Key, g.Name,
                     Band(Ratio(d.ExpectedByGroup.GetValueOrDefault(g.Key), d.UsualByGroup[g.Key]),
                         o.BandEdges))));
-            return new ForecastDay(d.Date, band, new ArrayWrap<ForecastGroupBand>(byClass), d.Reasons);
+            return new ForecastDay(d.Date, band, byClass, d.Reasons);
         }));
-        return new RegionForecast(regionId, regionName, new ArrayWrap<ForecastDay>(days), notes);
+        return new RegionForecast(regionId, regionName, days, notes);
     }
 
     /// the expected figures over the usual ones; 1 when there is no usual
@@ -359,7 +359,7 @@ public static class MarketForecast
         // getaways, which have no size. MaxReasons cuts the list after this order.
         take.AddRange(lines.OrderBy(l => l.Group).ThenByDescending(l => l.By)
             .Take(Math.Max(0, o.MaxReasons)).Select(l => l.Text));
-        return new ArrayWrap<string>(take);
+        return take;
     }
 
     private static string EventLine(ForecastEvent e, double move,

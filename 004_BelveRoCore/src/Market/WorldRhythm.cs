@@ -13,12 +13,15 @@ namespace BelveRo.Core.Market;
 
 public static class WorldRhythm
 {
+    /// <summary>The degrees of longitude the sun crosses in an hour: the step of local time.</summary>
+    public const double DegreesPerHour = 15;
+
     /// <summary>
     /// Local time comes from longitude alone at 15 degrees per hour, with no time zones or daylight
     /// saving; longitude 30 adds 2 hours, and -75 subtracts 5.
     /// </summary>
     public static DateTime Local(DateTime utc, double longitude) =>
-        utc + TimeSpan.FromHours(longitude / 15);
+        utc + TimeSpan.FromHours(longitude / DegreesPerHour);
 
     private static readonly IReadOnlySet<DayOfWeek> SaturdaySunday =
         new HashSet<DayOfWeek> { DayOfWeek.Saturday, DayOfWeek.Sunday };

@@ -53,7 +53,7 @@ public static class RampTrafficRules
 		// OrderBy is stable, so ramp order is kept within a rank. A negative MaxAircraft caps the
 		// list at zero.
 		pick.AddRange(picked.OrderBy(p => p.Rank).Select(p => p.Pick).Take(Math.Max(0, o.MaxAircraft)));
-		return new ReadOnlyStringListCompat<RampPick>(pick);
+		return pick;
 	}
 
 	/// <summary>
@@ -244,9 +244,9 @@ public static class RampTrafficRules
 	/// line when there is no info for it.
 	/// </summary>
 	public static IReadOnlyList<RampType> TypesFrom(IEnumerable<AircraftType> types, IReadOnlyDictionary<string, AircraftRatingInfo> infos) =>
-		new ReadOnlyStringListCompat<RampType>(types.Select(t => infos.GetValueOrDefault(t.JetCardName) is { } info
+		types.Select(t => infos.GetValueOrDefault(t.JetCardName) is { } info
 			? new RampType(t.JetCardName, t.Class, info.Sim, info.ModelName)
-			: new RampType(t.JetCardName, t.Class, SimModel.Unknown, null)).ToList());
+			: new RampType(t.JetCardName, t.Class, SimModel.Unknown, null)).ToList();
 
 	/// <summary>
 	/// The livery a registration flies a model in. Seeded by the registration rather than chosen fresh each time, so the

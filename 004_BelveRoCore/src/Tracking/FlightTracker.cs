@@ -201,6 +201,9 @@ public sealed partial class FlightTracker
 
     public FlightTrackResult Result { get; }
 
+    /// <summary>The aircraft has blocked out: the flight is under way and its readings count.</summary>
+    public bool BlockedOut => Result.BlockOutUtc is not null;
+
     /// <summary>The flight is parked and nothing more will change.</summary>
     public bool IsComplete => Phase == FlightPhase.Parked;
 

@@ -44,7 +44,7 @@ public static class ClientMoves
            && trip.ClientName.Length > 0
            && trip.FirstBlockOutUtc is null
            && TimeTalks.TripLock(trip) is null
-           && TripTimings.Kind(trip) == TripTimingKind.FixedWindow;
+           && TripTimings.Kind(trip) == TimingKind.LeaveAt;
 
     /// <summary>The reason a client's whole shifted itinerary would touch their next commitment, or null if it would not.</summary>
     public static string? Crosses(Trip trip, DateTime fromUtc, DateTime toUtc, TalkClient client)

@@ -15,6 +15,9 @@ namespace BelveRo.Core.Trips;
 /// </summary>
 public static partial class LegProgress
 {
+    /// <summary>Whether the leg has left: the aircraft has blocked out on it.</summary>
+    public static bool HasLeft(TripLeg leg) => leg.BlockOutUtc is not null;
+
     /// <summary>The leg's motion for a tracked flight phase; airborne when the phase is unknown.</summary>
     public static LegMotion Motion(FlightPhase? phase) => phase switch
     {

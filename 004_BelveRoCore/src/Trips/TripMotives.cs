@@ -10,6 +10,7 @@ namespace BelveRo.Core.Trips;
 
 using System.Globalization;
 using System.Text.RegularExpressions;
+using BelveRo.Core.Charters;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Tracking;
@@ -194,6 +195,33 @@ public static partial class TripMotives
             // A state whose key has no pool does not stop the search; the next live state is
             // tried.
             if (pick is { } hit && ctx.Templates.Motives.ContainsKey(hit.Key)) { return hit; }
+        }
+
+        return null;
+    }
+
+    /// <summary>
+    /// The motive key of the client's strongest leisure interest that this place answers in this month
+    /// (<c>interest:&lt;key&gt;</c>), when a template covers it: culture by the arts near the airport, the
+    /// rest by the place's listed characters, each in its season as seen from the client's home.
+    /// </summary>
+    private static string? InterestKey(ClientProfile p, string dest, MotiveContext ctx, int month, string homeIcao)
+    {
+        if (ctx.Leisure is not { } o || p.LeisureKeys.Count == 0) { return null; }
+        PlaceNote? place = ctx.Places.GetValueOrDefault(dest);
+        // The season rules read the place as a destination: its latitude and its season months.
+        var at = new DestinationAirport(dest, "", place?.Latitude ?? ctx.LatitudeOf?.Invoke(dest) ?? 0, 0, 0, null, 0,
+            new HashSet<TripType>(), place?.Season ?? NoMonths, false);
+        double homeLatitude = ctx.LatitudeOf?.Invoke(homeIcao) ?? 0;
+        // Stronger interests first; equal ones keep the profile's order.
+        foreach (string key in p.LeisureKeys.OrderByDescending(k => p.LeisureStrengths?.GetValueOrDefault(k) ?? 0))
+        {
+            bool reads = key == ClientInterests.CultureLover
+                ? ctx.ArtsNear?.Invoke(dest) > 0
+                : place?.Character is { } characters && ClientInterests.Characters(key).Any(characters.Contains);
+            if (!reads || !LeisureInterests.InSeason(key, at, month, homeLatitude, o)) { continue; }
+            string motive = "interest:" + key;
+            if (ctx.Templates.Motives.ContainsKey(motive)) { return motive; }
         }
 
         return null;

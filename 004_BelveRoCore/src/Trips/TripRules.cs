@@ -1129,4 +1129,15 @@ public static partial class TripRules
             AircraftId = aircraftId,
             Status = LegStatus.Pending,
         };
+
+    /// <summary>Whether any leg a move of <paramref name="stop"/> would carry under
+    /// <paramref name="scope"/> has left already.</summary>
+    private static bool HasLeft(Trip trip, int stop, MoveScope scope)
+        => Moved(trip, stop, scope).Any(LegProgress.HasLeft);
+
+    /// <summary>Whether this leg leaves when its client is ready at the leg's own window: a client
+    /// leg still on the ground with a window of its own (a deadline job's legs and the onward piece
+    /// of a fuel stop have none).</summary>
+    public static bool WaitsForClient(this Trip trip, TripLeg leg)
+        => leg.IsOccupied && !trip.IsDeadlineJob && leg.WindowStartUtc is not null && !LegProgress.HasLeft(leg);
 }
