@@ -1,5 +1,3 @@
-using BelveRo.Core.Data;
-using BelveRo.Data.Models;
 
 namespace BelveRo.Core.Clients;
 

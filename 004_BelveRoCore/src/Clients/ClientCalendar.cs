@@ -10,12 +10,6 @@ using BelveRo.Core.Tracking;
 
 namespace BelveRo.Core.Clients;
 
-public enum ClientDateKind
-{
-    Event,
-    SeasonMove,
-}
-
 public sealed record ClientDate(
     string   Key,
     ClientDateKind Kind,

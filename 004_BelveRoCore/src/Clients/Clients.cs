@@ -4,7 +4,6 @@
  */
 using BelveRo.Core.Domain;
 using BelveRo.Core.Inflight;
-using BelveRo.Core.Relations;
 
 namespace BelveRo.Core.Clients;
 

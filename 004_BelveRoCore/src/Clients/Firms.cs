@@ -6,7 +6,6 @@
  * present. FirmChange records one change on an account.
  */
 using BelveRo.Core.Domain;
-using BelveRo.Core.Locations;
 using BelveRo.Core.News;
 
 namespace BelveRo.Core.Clients;

@@ -7,8 +7,6 @@
  */
 using System.Globalization;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Economy.Pricing;
-using BelveRo.Core.Real;
 
 namespace BelveRo.Core.Clients;
 

@@ -6,7 +6,6 @@
  * GateTrip nets a single leg. GateReport bundles the well-run and low years with the leg figures
  * and rule results.
  */
-using BelveRo.Core.Simulation;
 
 namespace BelveRo.Core.Economy;
 

@@ -14,8 +14,6 @@ public enum FboTier { PremiumChain, BrandedMid, Independent }
 
 public enum RegionSize { Major, Mid, Small }
 
-public enum BenchmarkSource { Eia, FallbackSpot, Fixed }
-
 /// <summary>
 /// Keeps a fixed EIA series identifier in one constant so every lookup uses the same spelling.
 /// </summary>

@@ -4,7 +4,6 @@
 namespace BelveRo.Core.Inflight;
 
 using BelveRo.Core.Cabin;
-using BelveRo.Core.Pricing;
 using System.Text.Json.Serialization;
 
 /// <summary>

@@ -4,8 +4,6 @@
  */
 namespace BelveRo.Core.ModelScans;
 
-public enum ModelMatchRule { Alias, PackageAlias, TitleAlias, Designator, None }
-
 public enum ModelMatchBy { Key, Package, Title }
 
 public enum ModelDecision { None, Matched, NotType, NewType, ResearchPending }

@@ -2,7 +2,6 @@
  * Names one guest by looking up the culture mix for a region and home airport, then handing it to
  * the maker.
  */
-using BelveRo.Core.Data;
 
 namespace BelveRo.Core.Names;
 

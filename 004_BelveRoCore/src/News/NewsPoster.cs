@@ -6,7 +6,6 @@
  * Problem property reports the first missing or contradictory field, or null when the post is
  * usable.
  */
-using BelveRo.Core.Data;
 
 namespace BelveRo.Core.News;
 

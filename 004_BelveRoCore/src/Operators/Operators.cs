@@ -2,7 +2,6 @@
  * Describes other operators' health, style and standing toward the player, and what their aircraft
  * are doing on the ramp. Also names pass-on offers by reason, status and turn order.
  */
-using BelveRo.Core.Abstractions;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Fuel;

@@ -1,7 +1,7 @@
 /*
  * Holds configuration for world figures under the WorldFigures section.
  */
-namespace BelveRo.Core.PlaceData;
+namespace BelveRo.Core.Market;
 
 /// <summary>What is covered, and how large it likely is.</summary>
 /// <remarks>

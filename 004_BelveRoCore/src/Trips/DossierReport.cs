@@ -1,7 +1,4 @@
 using System.Collections.Generic;
-using BelveRo.Core.Cards;
-using BelveRo.Core.Trips.Despatches;
-using BelveRo.Core.Trips.Logbook;
 
 namespace BelveRo.Core.Trips;
 

@@ -2,8 +2,6 @@
  * Per-stop answers are immutable records; a quote pairs the list with its own overall verdict,
  * which is stored separately rather than computed from the answers.
  */
-using BelveRo.Core.Routes;
-using BelveRo.Core.World;
 
 namespace BelveRo.Core.Trips;
 

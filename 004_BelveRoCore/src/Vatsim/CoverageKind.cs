@@ -1,7 +1,6 @@
 /*
  * Names the kinds of controller coverage, from Center down to Ground.
  */
-using BelveRo.Core.Abstractions;
 
 namespace BelveRo.Core.Vatsim;
 

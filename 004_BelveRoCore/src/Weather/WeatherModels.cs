@@ -2,7 +2,6 @@
  * Immutable records describe one airport observation and one forecast whose periods may each list
  * cloud layers; a null field means no value was given.
  */
-using BelveRo.Core.Foundation;
 
 namespace BelveRo.Core.Weather;
 
