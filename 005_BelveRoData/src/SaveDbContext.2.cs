@@ -116,7 +116,7 @@ public sealed partial class SaveDbContext : DbContext
                  || x.CompanyId == null
                  || x.CompanyId == ScopeCompanyId);
 
-        model.Entity<ClientRelation>(ClientRelationConfig);
+        model.Entity<ClientRelation>(ConfigureRelation);
         model.Entity<RivalOffer>(e =>
         {
             e.Property(x => x.ClientName).HasMaxLength(128);
@@ -144,7 +144,7 @@ public sealed partial class SaveDbContext : DbContext
             e.HasQueryFilter(CompanyFilter,
                 x => ScopeCompanyId == null || x.CompanyId == ScopeCompanyId);
         });
-        model.Entity<OperatorRelation>(OperatorRelationConfig);
+        model.Entity<OperatorRelation>(ConfigureOperatorRelation);
         model.Entity<OperatorRelationEvent>(e =>
         {
             e.Property(x => x.Kind).HasMaxLength(40);
@@ -186,10 +186,10 @@ public sealed partial class SaveDbContext : DbContext
             e.HasQueryFilter(CompanyFilter,
                 x => ScopeCompanyId == null || x.CompanyId == ScopeCompanyId);
         });
-        // Trip is configured in several places: the inline filter above, TripEarlyConfig here, a
-        // SubcharterId index, TripConfig, and extra calls near the end. All run against one
+        // Trip is configured in several places: the inline filter above, ConfigureTripEarly here, a
+        // SubcharterId index, ConfigureTrip, and extra calls near the end. All run against one
         // builder in this order, so a later setting replaces an earlier one for the same facet.
-        model.Entity<Trip>(TripEarlyConfig);
+        model.Entity<Trip>(ConfigureTripEarly);
         model.Entity<TimeAgreement>(e =>
         {
             e.Property(x => x.Kind).HasMaxLength(16);
@@ -213,7 +213,7 @@ public sealed partial class SaveDbContext : DbContext
                 x => ScopeCompanyId == null || x.CompanyId == ScopeCompanyId);
         });
 
-        model.Entity<AircraftType>(AircraftTypeConfig);
+        model.Entity<AircraftType>(ConfigureAircraftType);
 
         model.Entity<Aircraft>(e =>
         {
@@ -253,13 +253,13 @@ public sealed partial class SaveDbContext : DbContext
             e.HasOne(x => x.Type).WithMany().HasForeignKey(x => x.AircraftTypeId).OnDelete(DeleteBehavior.Restrict);
         });
 
-        model.Entity<PilotRating>(PilotRatingConfig);
+        model.Entity<PilotRating>(ConfigurePilotRating);
 
-        model.Entity<Checkride>(CheckrideConfig);
+        model.Entity<Checkride>(ConfigureCheckride);
 
-        model.Entity<Operator>(OperatorConfig);
+        model.Entity<Operator>(ConfigureOperator);
 
-        model.Entity<OperatorStation>(OperatorStationConfig);
+        model.Entity<OperatorStation>(ConfigureOperatorStation);
 
         model.Entity<OperatorReaction>(e =>
         {
@@ -299,14 +299,14 @@ public sealed partial class SaveDbContext : DbContext
             .HasIndex(x => x.SubcharterId)
             ;
 
-        model.Entity<OperatorFormerName>(OperatorFormerNameConfig);
+        model.Entity<OperatorFormerName>(ConfigureOperatorFormerName);
 
-        model.Entity<OperatorAircraft>(OperatorAircraftConfig);
+        model.Entity<OperatorAircraft>(ConfigureOperatorAircraft);
 
-        model.Entity<Client>(ClientConfig);
-        // TripConfig runs after TripEarlyConfig and the inline Trip calls, so its settings win
+        model.Entity<Client>(ConfigureClient);
+        // ConfigureTrip runs after ConfigureTripEarly and the inline Trip calls, so its settings win
         // where they overlap.
-        model.Entity<Trip>(TripConfig);
+        model.Entity<Trip>(ConfigureTrip);
 
         model.Entity<Contract>(e =>
         {
@@ -394,8 +394,8 @@ public sealed partial class SaveDbContext : DbContext
             e.Property(x => x.BidderName).HasMaxLength(128);
             e.Property(x => x.AircraftType).HasMaxLength(64);
         });
-        model.Entity<WorldRollMark>(WorldRollMarkConfig);
-        model.Entity<Roadshow>(RoadshowConfig);
+        model.Entity<WorldRollMark>(ConfigureWorldRollMark);
+        model.Entity<Roadshow>(ConfigureRoadshow);
         model.Entity<JetCard>(e =>
         {
             e.Property(x => x.HolderName).HasMaxLength(160);
@@ -429,9 +429,9 @@ public sealed partial class SaveDbContext : DbContext
                 x => ScopeCompanyId == null
                      || x.CompanyId == ScopeCompanyId);
         });
-        // AircraftRentalConfig runs after the inline company filter set for rentals earlier. The
+        // ConfigureAircraftRental runs after the inline company filter set for rentals earlier. The
         // open-rentals index is added near the end.
-        model.Entity<AircraftRental>(AircraftRentalConfig);
+        model.Entity<AircraftRental>(ConfigureAircraftRental);
         model.Entity<TenderBid>(e =>
         {
             e.HasQueryFilter(DeletedFilter, x => x.DeletedUtc == null);
@@ -446,17 +446,17 @@ public sealed partial class SaveDbContext : DbContext
             e.Property(x => x.AircraftType).HasMaxLength(64);
             e.Property(x => x.VouchedByName).HasMaxLength(128);
         });
-        model.Entity<ReputationEvent>(ReputationEventConfig);
-        model.Entity<HangarRental>(HangarRentalConfig);
-        model.Entity<FboContract>(FboContractConfig);
-        model.Entity<FboUse>(FboUseConfig);
-        model.Entity<OwnedFbo>(OwnedFboConfig);
-        model.Entity<CrewMember>(CrewMemberConfig);
-        model.Entity<Squawk>(SquawkConfig);
-        model.Entity<MaintenanceWork>(MaintenanceWorkConfig);
+        model.Entity<ReputationEvent>(ConfigureReputationEvent);
+        model.Entity<HangarRental>(ConfigureHangarRental);
+        model.Entity<FboContract>(ConfigureFboContract);
+        model.Entity<FboUse>(ConfigureFboUse);
+        model.Entity<OwnedFbo>(ConfigureOwnedFbo);
+        model.Entity<CrewMember>(ConfigureCrewMember);
+        model.Entity<Squawk>(ConfigureSquawk);
+        model.Entity<MaintenanceWork>(ConfigureMaintenanceWork);
         // The aircraft marketplace.
-        model.Entity<AircraftListing>(AircraftListingConfig);
-        model.Entity<TypeMarket>(TypeMarketConfig);
+        model.Entity<AircraftListing>(ConfigureAircraftListing);
+        model.Entity<TypeMarket>(ConfigureTypeMarket);
         model.Entity<MarketRegion>(MarketRegionConfig);
         model.Entity<MarketEvent>(MarketEventConfig);
         model.Entity<MarketSnapshot>(MarketSnapshotConfig);
@@ -564,9 +564,9 @@ public sealed partial class SaveDbContext : DbContext
         // runs second, so whatever it sets on a facet already set by WorldSecretRowConfig wins.
         model.Entity<WorldSecretRow>(WorldSecretRowLateConfig);
 
-        model.Entity<FirmAccount>(FirmAccountConfig);
+        model.Entity<FirmAccount>(ConfigureFirmAccount);
 
-        model.Entity<ClientHistory>(ClientHistoryConfig);
+        model.Entity<ClientHistory>(ConfigureClientHistory);
         model.Entity<ClientComplaint>(e =>
         {
             e.Property(x => x.ClientName).HasMaxLength(128);

@@ -172,7 +172,7 @@ public sealed partial class SaveDbContext : DbContext
     /// Trip is given no company filter here, so its queries are not narrowed by ScopeCompanyId
     /// through this method.
     /// </summary>
-    private void ConfigureTrip(Microsoft.EntityFrameworkCore.Metadata.Builders.EntityTypeBuilder<Trip> e)
+    private void ConfigureTripEarly(Microsoft.EntityFrameworkCore.Metadata.Builders.EntityTypeBuilder<Trip> e)
     {
         e.Property(x => x.QueueProblem).HasMaxLength(400);
         e.HasIndex(x => x.BookedCaptainId);
