@@ -11,8 +11,6 @@ namespace BelveRo.Data;
 
 public sealed partial class CharterBoardService : ICharterBoardService
 {
-    private sealed partial record LapsingDates;
-
     /// <summary>
     /// At records the moment that Flights belongs to.
     /// </summary>
@@ -47,5 +45,5 @@ public sealed partial class CharterBoardService : ICharterBoardService
     internal sealed record ReferralDue(ClientRelation Relation, string ReferrerName,
         string ReferrerArchetype = "", int ReferrerBandShift = 0);
 
-    internal sealed partial record ReferralLink(Guid ClientId, Guid ReferrerId, Guid CompanyId);
+    internal sealed record ReferralLink(Guid ClientId, Guid ReferrerId, Guid CompanyId);
 }

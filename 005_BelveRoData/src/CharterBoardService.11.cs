@@ -14,7 +14,6 @@ namespace BelveRo.Data;
 
 public sealed partial class CharterBoardService : ICharterBoardService
 {
-    internal sealed partial record ReferralLink;
     /// <summary>
     /// Holiday dates keyed by country, stamped with the UTC time they were read.
     /// </summary>

@@ -20,23 +20,10 @@ namespace BelveRo.Data;
 /// JSON and the per-save export files (ADR 005 and 007).</summary>
 public sealed partial class CharterBoardService : ICharterBoardService
 {
-    /// <summary>The eight inputs the field analysis needs, gathered for one destination: its airport and
-    /// the world, and the client-society scope around it (ADR 007). A destination the curation has not seeded yields
-    /// no airport.</summary>
-    private readonly record struct FieldInputs(
-        DestinationAirport? Airport,
-        IReadOnlySet<string>? Reachable,
-        double InSeasonWeight,
-        IReadOnlyList<Institution> Institutions,
-        IReadOnlyList<Team> Teams,
-        Region? Region,
-        double[]? SeasonDays,
-        (int Current, int Previous, double Change, bool InsufficientHistory)? Demand);
-
     /// <summary>Gathers the destination's airport and its world, the client society around it, and the airport's
     /// season days and the seasonal demand read, in one pass. The airport's region resolves once, here, and the
     /// three region-keyed pieces (the season days, the demand map, and the airport's seasonal demand) share it.</summary>
-    private async Task<FieldInputs> FieldInputsAsync(string icao, CancellationToken ct)
+    internal async Task<FieldInputs> FieldInputsAsync(string icao, CancellationToken ct)
     {
         // The == comparisons below are exact matches, so trimming and upper-casing lets input like
         // " egll" find "EGLL".

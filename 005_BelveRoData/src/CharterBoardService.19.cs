@@ -26,9 +26,9 @@ public sealed partial class CharterBoardService : ICharterBoardService
 {
     public async Task CallFinalTeamFansAsync(SaveDbContext save, CharterGenerator generator, WorldGeo geo, IReadOnlyList<Region> regions, DateTime now, IReadOnlyList<Team> teams, HashSet<Guid> postedFor, CancellationToken ct)
     {
-        var life = jda;
+        var life = _clientLife;
         // Where they hear of it is this one switch. Off, or the finals calls off, and they do not hear it at all.
-        if (life is not { Enabled: true } || life.Calls is not { Enabled: true } || life.FinalCalls is not { Enabled: true } || jcq is null || jcr is null)
+        if (life is not { Enabled: true } || life.Calls is not { Enabled: true } || life.FinalCalls is not { Enabled: true } || _events is null || _eventOptions is null)
         {
             return;
         }
@@ -47,10 +47,10 @@ public sealed partial class CharterBoardService : ICharterBoardService
         _finalsPendingDay = null;
         _finalToasts.Clear();
 
-        var trips = jcj.Clients.EventTrips;
+        var trips = _options.Clients.EventTrips;
         // For example, a WindowDays of 2.5 gives Ceiling 3, plus 1, so finals from today through
         // today plus 4 days are listed.
-        var finals = (await jcq.ListAsync(day, day.AddDays((int)Math.Ceiling(trips.WindowDays) + 1), ct)).Where(e => e.Final && geo.Usable.ContainsKey(e.AirportIcao)).ToList();
+        var finals = (await _events.ListAsync(day, day.AddDays((int)Math.Ceiling(trips.WindowDays) + 1), ct)).Where(e => e.Final && geo.Usable.ContainsKey(e.AirportIcao)).ToList();
 
         if (finals.Count == 0)
         {
@@ -125,7 +125,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 // Who actually follows this team, and how hard, is the client's own interest
                 // when the interest layer is on, and else the old rule: a fan is the client
                 // whose home team this is, a devoted one the executive of that very club.
-                var l3 = jde;
+                var l3 = _clientLives;
                 // The strength is 0, 1 or 2. Without the interest layer it is never 0: it is 2
                 // only for a sports executive whose first listed team is this one, and 1 for
                 // everyone else.
@@ -166,13 +166,13 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 var rSave = generator.MarketPercent;
                 // Reads tracked MarketRegions first so that unsaved changes count, then the
                 // database. A missing row means 100.
-                generator.DemandPercent = jcj.Market.Demand.Enabled
+                generator.DemandPercent = _options.Market.Demand.Enabled
                     ? (double?)((save.MarketRegions.Local.FirstOrDefault(r => r.RegionId == regionId) ?? await save.MarketRegions.AsNoTracking().FirstOrDefaultAsync(r => r.RegionId == regionId, ct))?.DemandPercent ?? 100d)
                     : null;
-                generator.MarketPercent = jcj.Rhythm.IndexOn
-                    ? (double?)(double)BelveRo.Core.Market.WorldRhythm.RatePercent(BelveRo.Core.Market.WorldRhythm.Index(regionId, now, jcj.Rhythm), jcj.Rhythm)
+                generator.MarketPercent = _options.Rhythm.IndexOn
+                    ? (double?)(double)BelveRo.Core.Market.WorldRhythm.RatePercent(BelveRo.Core.Market.WorldRhythm.Index(regionId, now, _options.Rhythm), _options.Rhythm)
                     : null;
-                var job = generator.MakeAgendaJob(c, agenda, Origin(homeNow), areneas, e, trips, jcr, now);
+                var job = generator.MakeAgendaJob(c, agenda, Origin(homeNow), areneas, e, trips, _eventOptions, now);
                 // Restores the shared generator's settings before the next client.
                 generator.DemandPercent = dSave; generator.MarketPercent = rSave;
 
@@ -209,7 +209,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 // expiry.
                 job.FirstCallUntilUtc = job.ExpiresUtc is { } x1 && ferryUntil < x1 ? ferryUntil : job.ExpiresUtc;
                 save.Trips.Add(job);
-                jct?.Add(save, job.RegionId, 1, 0, 0, now);
+                _marketEvents?.Add(save, job.RegionId, 1, 0, 0, now);
 
                 // Marks the client so that no later final in this run, nor the caller, books them
                 // again.
@@ -217,15 +217,15 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 var toast = ClientLife.FinalLine(c.Name, ops2.Name, areneas.Icao, job.FirstCallUntilUtc!.Value);
                 _finalToasts.Add((link.CompanyId, toast));
 
-                if (jcw != null)
+                if (_newswire != null)
                 {
                     // The key joins the kind, the event and the client, so each final gets one
                     // post per client.
-                    await jcw.PostAsync(save, NewsPost.Company(link.CompanyId, FinalCallKind, toast, $"{FinalCallKind}:{e.Id}:{c.Id:N}") with { Weight = 50 }, ct);
+                    await _newswire.PostAsync(save, NewsPost.Company(link.CompanyId, FinalCallKind, toast, $"{FinalCallKind}:{e.Id}:{c.Id:N}") with { Weight = 50 }, ct);
                 }
 
                 called++;
-                jcn.LogInformation("{Client}'s team is in the final ({Event}): company {Company} called first", c.Name, e.Name, link.CompanyId);
+                _logger.LogInformation("{Client}'s team is in the final ({Event}): company {Company} called first", c.Name, e.Name, link.CompanyId);
             }
         }
 

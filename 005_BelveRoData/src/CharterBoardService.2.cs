@@ -50,6 +50,84 @@ public sealed partial class CharterBoardService : ICharterBoardService
             .ToList();
     }
 
+    private readonly IDbContextFactory<SaveDbContext> _saveFactory;
+    private readonly IDbContextFactory<WorldDbContext> _worldFactory;
+    private readonly CharterOptions _options;
+    private readonly EconomyOptions _economy;
+    private readonly CharterDataFiles _files;
+    private readonly TimeProvider _time;
+    private readonly ILogger<CharterBoardService> _logger;
+    private readonly PilotService? _pilot;
+    private readonly ReputationOptions? _reputation;
+    private readonly EventStore? _events;
+    private readonly EventOptions? _eventOptions;
+    private readonly GameLock _game;
+    private readonly AircraftPricingService? _aircraftPricing;
+    private readonly MarketEventLog? _marketEvents;
+    private readonly CabinOptions? _cabin;
+    private readonly RegionPullService? _pull;
+    private readonly Newswire? _newswire;
+    private readonly CrewOptions? _crew;
+    private readonly OperatorOptions? _operatorBooks;
+    private readonly IServiceProvider? _services;
+    private readonly ClientLifeOptions? _clientLife;
+    private readonly CompanyNewsLog? _companyNews;
+    private readonly ClientHabitsOptions? _clientHabits;
+    private readonly ClientMoneyOptions? _clientMoney;
+    private readonly ClientLivesOptions? _clientLives;
+    private readonly ClientTraitOptions? _clientTraits;
+    private readonly AccountsOptions? _accounts;
+    private readonly ForecastOptions? _forecast;
+    private readonly MarketTotals? _marketTotals;
+    private readonly ContractOptions? _contracts;
+    private readonly ClientCancelOptions? _clientCancels;
+    private readonly LuggageOptions? _luggage;
+    private readonly OutcomeRolls? _rolls;
+    private readonly AcquisitionOptions? _acquisitions;
+    private readonly AgreementOptions? _agreements;
+    private readonly JetCardService? _jetCards;
+    private readonly FirmLifeOptions? _firmLife;
+    private readonly FirmLifeService? _firmLifeService;
+    private readonly PassOnOptions? _passOn;
+    private readonly SubcharterOptions? _subcharters;
+    private readonly ManagementService? _managedAircraft;
+    private readonly AirportDemandStore? _airportDemand;
+    private readonly SemaphoreSlim _liveGate;
+    private readonly ConcurrentDictionary<(string, string, string), Lazy<Task<bool>>> _fuelStopRoutes;
+    private readonly SemaphoreSlim _gate;
+    private readonly ConcurrentDictionary<string, Region> _nearestRegion;
+    private readonly ConcurrentDictionary<string, byte> _warnedRegions;
+    private readonly SemaphoreSlim _geoGate;
+    private readonly object _clientDataGate;
+    private readonly ConcurrentDictionary<(string, string, AircraftClass), IReadOnlyList<FuelStopOffer>> _stopRoutes;
+    private readonly ConcurrentDictionary<string, byte> _busyNews;
+    private readonly List<string> _busyPending;
+    private readonly List<(Guid, string, DateTime)> _runLines;
+    private readonly ConcurrentDictionary<string, double[]> _seasons;
+    private readonly List<(Guid, string)> _finalToasts;
+    private readonly ConcurrentDictionary<string, Task<(DateTime, RegionForecast)>> _forecasts;
+
+    // What the board reads once and keeps; each is filled on first use.
+    private WorldGeo? _geo;
+    private List<Airport>? _stopAirports;
+    private string? _stopRoutesKey;
+    private IReadOnlyDictionary<string, string>? _continents;
+    private HolidayCalendar? _holidays;
+    private OpenHolidaysCountries? _openHolidays;
+    private List<SchoolRule>? _schoolRules;
+    private CultureZones? _culture;
+    private ClientData? _clientData;
+    private ClientNamePools? _names;
+    private StatesWorld? _statesWorld;
+    private DemandKept? _demand;
+    private IReadOnlyList<DemandEstimateInput>? _estimateInputs;
+    private IReadOnlyList<FinancialCentre>? _centres;
+    private (DateTime, IReadOnlyList<RealEvent>)? _races;
+    private IReadOnlyDictionary<AircraftClass, ClassProfile>? _projectProfiles;
+    private LiveFlightsKept? _live;
+    private DateOnly? _finalsDay;
+    private DateOnly? _finalsPendingDay;
+
     /// <summary>
     /// Only the first seven dependencies are required, and the optional ones stay null except the
     /// game lock. A missing lock is replaced by a new GameLock owned by this instance, so

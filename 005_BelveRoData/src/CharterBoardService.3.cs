@@ -54,7 +54,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // A share of zero or less ignores the split, and an empty side yields the other.
             // Otherwise native wins when a roll in [0, 100) is below the share: with share 30, a
             // draw of 0.25 gives 25, so native, and a draw of 0.5 gives 50, so mirror.
-            var pool = jcj.Freelance.NativeSharePercent <= 0 ? flyable : native.Count == 0 ? mirror : mirror.Count == 0 || random.NextDouble() * 100 < jcj.Freelance.NativeSharePercent ? native : mirror;
+            var pool = _options.Freelance.NativeSharePercent <= 0 ? flyable : native.Count == 0 ? mirror : mirror.Count == 0 || random.NextDouble() * 100 < _options.Freelance.NativeSharePercent ? native : mirror;
             return pool[random.Next(pool.Count)];
         }
         // Reached only when no class has a flyable aircraft.
@@ -83,7 +83,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // Only airports present in geo.Usable can serve as homes.
         var homes = region.Airports.Where(geo.Usable.ContainsKey).ToList();
         // In both cases the registrations loader is never invoked.
-        if (ops.Count >= jcj.Freelance.OperatorsPerRegion || homes.Count == 0)
+        if (ops.Count >= _options.Freelance.OperatorsPerRegion || homes.Count == 0)
         {
             return ops;
         }
@@ -91,7 +91,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var created = new List<Operator>();
         // Counts up from the current size: with a minimum of 5 and 2 operators, i runs 2, 3, 4 and
         // creates 3.
-        for (var i = ops.Count; i < jcj.Freelance.OperatorsPerRegion; i++)
+        for (var i = ops.Count; i < _options.Freelance.OperatorsPerRegion; i++)
         {
             // Every Create call gets the same taken set, loaded once per call. The sim lookup is
             // adapted to key on the type's JetCardName, and null passes through when there is
@@ -278,7 +278,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     /// </summary>
     private ClientData LoadClientData()
     {
-        if (_clientData != null || !jcl.HasClientPool)
+        if (_clientData != null || !_files.HasClientPool)
         {
             return _clientData;
         }

@@ -27,7 +27,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     {
         // All early exits return this empty list, so callers always get a list and never null.
         var created = new List<Trip>();
-        var lives = jde;
+        var lives = _clientLives;
         if (lives is null || !lives.AgendaOn || count <= 0)
             return created;
         var agenda = lives.Agenda;
@@ -57,7 +57,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var world = await AgendaWorldAsync(regions, institutions, now, ct);
         // Events are keyed by Id. ToDictionary throws if two events share an Id.
         var events = world.Events.ToDictionary(e => e.Id);
-        var clientStates = jcj.Clients.Styles.States;
+        var clientStates = _options.Clients.Styles.States;
         // When client states are disabled, this stays null, moodCtx stays null, and no client is
         // refreshed or checked for holds by state.
         var states = clientStates.Enabled
@@ -81,12 +81,12 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 || !clients.TryGetValue(entry.ClientId, out var client) || busy.Contains(client.Id))
                 continue;
             // refreshed.Add returns false for a client's second row, so the refresh runs only for
-            // that client's first row. BudgetUsedPercent stays null unless jdd is enabled and the
+            // that client's first row. BudgetUsedPercent stays null unless _clientMoney is enabled and the
             // generator gives money traits for the client.
             if (moodCtx is not null && refreshed.Add(client.Id))
                 ClientStates.Refresh(client, moodCtx with
                 {
-                    BudgetUsedPercent = jdd is { Enabled: true } money
+                    BudgetUsedPercent = _clientMoney is { Enabled: true } money
                         && generator.MoneyOf(client) is { } traits
                         ? ClientMoney.UsedPercent(client, traits, now, money.BudgetFloorDays)
                         : null,
@@ -174,7 +174,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                     // PlaceMaxNm of the old origin. When it moves, it is not posted in this tick.
                     var otherRegion = world.RegionOfAirport.GetValueOrDefault(client.CurrentIcao);
                     if (otherRegion is null || otherRegion == region.Id
-                        || !WithinReach(geo, entry.OriginIcao, client.CurrentIcao, jcj.Clients.PlaceMaxNm))
+                        || !WithinReach(geo, entry.OriginIcao, client.CurrentIcao, _options.Clients.PlaceMaxNm))
                         continue;
                     // The client is in another region within reach: the row moves to that region's board.
                     entry.RegionId = otherRegion;
@@ -216,10 +216,10 @@ public sealed partial class CharterBoardService : ICharterBoardService
                     continue;
                 }
             }
-            // The generator may return null, and the row then stays open. When jcr is null,
+            // The generator may return null, and the row then stays open. When _eventOptions is null,
             // default EventOptions are used.
             var job = generator.MakeAgendaJob(client, entry, origin, destination, ev,
-                jcj.Clients.EventTrips, jcr ?? new EventOptions(), now);
+                _options.Clients.EventTrips, _eventOptions ?? new EventOptions(), now);
             if (job is null)
                 continue;
             job.RegionId = region.Id;
@@ -232,7 +232,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // Whose company gets the first call: the firm network's global account, else the firm's
             // preferred company, else the client's own first call, a held agreement, or the most loyal company.
             Guid? firstCompany = null;
-            var accounts = jdg;
+            var accounts = _accounts;
             // The global account is used only for network firm-date keys. It needs the firm's
             // network, an account resolved from all firms in that network, and a company that is
             // not deleted; the query filter is bypassed and deletion is checked directly.
@@ -285,11 +285,11 @@ public sealed partial class CharterBoardService : ICharterBoardService
                     var until = now.AddHours(agenda.FirstHours);
                     job.FirstCallUntilUtc = job.ExpiresUtc is { } cap && until < cap ? until : job.ExpiresUtc;
                 }
-                else if (jdo is not null && client.FirmId is { } agreementFirm && job.Type == TripType.Charter
+                else if (_agreements is not null && client.FirmId is { } agreementFirm && job.Type == TripType.Charter
                     && await HeldAgreementAsync(save, agreementFirm, now, ct) is { } agreement
                     && Agreements.Covers(agreement.Class, job.MinClass))
                 {
-                    FirstCall(job, agreement, now, jdo);
+                    FirstCall(job, agreement, now, _agreements);
                     var until = now.AddHours(agenda.FirstHours);
                     job.FirstCallUntilUtc = job.ExpiresUtc is { } cap && until < cap ? until : job.ExpiresUtc;
                 }

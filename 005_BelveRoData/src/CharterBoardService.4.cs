@@ -36,13 +36,13 @@ public sealed partial class CharterBoardService : ICharterBoardService
     private CharterBoardService.ClientData ReadClientData()
     {
         IReadOnlyList<Region> regions;
-        using (var reader = new StreamReader(jcl.RegionsCsv)) { regions = AirportTierRules.ParseRegions(reader); }
+        using (var reader = new StreamReader(_files.RegionsCsv)) { regions = AirportTierRules.ParseRegions(reader); }
         IReadOnlyList<Team> teams;
-        using (var reader = new StreamReader(jcl.TeamsCsv))
+        using (var reader = new StreamReader(_files.TeamsCsv))
         {
             teams = Team.Parse(reader);
         }
-        using JsonDocument document = JsonDocument.Parse(File.ReadAllText(jcl.ArchetypesJson));
+        using JsonDocument document = JsonDocument.Parse(File.ReadAllText(_files.ArchetypesJson));
         // Property names match without regard to case, and enums are read from their names rather
         // than from numbers.
         JsonSerializerOptions options = new() { PropertyNameCaseInsensitive = true };
@@ -51,8 +51,8 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // null-forgiving operator lets a JSON null pass through as a null list.
         List<ClientArchetype> archetypes = document.RootElement.GetProperty("archetypes")
             .Deserialize<List<ClientArchetype>>(options)!;
-        IReadOnlyList<Institution> institutions = LoadInstitutions(jcl.InstitutionsCsv);
-        jcn.LogInformation(
+        IReadOnlyList<Institution> institutions = LoadInstitutions(_files.InstitutionsCsv);
+        _logger.LogInformation(
             "Client data: {Archetypes} archetypes, {Teams} teams, {Regions} regions, {Institutions} institutions",
             archetypes.Count, teams.Count, regions.Count, institutions.Count);
         return new CharterBoardService.ClientData(archetypes, teams, regions, institutions);
@@ -86,7 +86,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     /// </summary>
     private async Task<IReadOnlyDictionary<string, IReadOnlySet<DateOnly>>> HolidayCalendarAsync(CancellationToken ct)
     {
-        string path = jcj.Rhythm.HolidaysCsv;
+        string path = _options.Rhythm.HolidaysCsv;
         if (path.Length == 0)
         {
             return new Dictionary<string, IReadOnlySet<DateOnly>>();
@@ -95,7 +95,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // Bad rows are only logged; the rows that parsed are still returned.
         if (calendar.Problems.Count > 0)
         {
-            jcn.LogError(
+            _logger.LogError(
                 "Holiday calendar {Path} had {Count} bad rows — they are skipped"
                 + " (KEEP_RHYTHM_DATA_SHAPED_AND_REAL): {Problems}",
                 path, calendar.Problems.Count, string.Join("; ", calendar.Problems));
@@ -114,11 +114,11 @@ public sealed partial class CharterBoardService : ICharterBoardService
         IEnumerable<(Region Region, double Index, double Latitude, string IndexLabel)> regions,
         CharterBoardService.WorldGeo geo, DateTime now, CancellationToken ct)
     {
-        RhythmOptions rhythm = jcj.Rhythm;
+        RhythmOptions rhythm = _options.Rhythm;
         RhythmNewsOptions? options = rhythm.News;
         // Posting needs a news writer, rhythm not switched off, and news options that are enabled
         // with a cap above zero; otherwise nothing is posted.
-        if (jcw is null || rhythm.Enabled == false || options is not { Enabled: true, MaxPerRun: > 0 })
+        if (_newswire is null || rhythm.Enabled == false || options is not { Enabled: true, MaxPerRun: > 0 })
         {
             return;
         }
@@ -160,7 +160,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // longitude over 15 hours; a value of 30 moves it back 2 hours.
             DateTime until = new DateTime(local.Year, local.Month, 1, 0, 0, 0, DateTimeKind.Utc).AddMonths(1)
                 - TimeSpan.FromHours(longitude / 15.0);
-            if (await jcw.PostAsync(save, NewsPost.Region(region.Id, "rhythm.busy", headline, key) with
+            if (await _newswire.PostAsync(save, NewsPost.Region(region.Id, "rhythm.busy", headline, key) with
             {
                 Detail = string.Join("; ", busy.Reasons),
                 Tone = index > 1 ? "Good" : "Info",
@@ -180,7 +180,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     {
         // With both seasons and the index off, there is nothing to report, so the rhythms aren't
         // read.
-        if (jcj.Rhythm is { SeasonsOn: false, IndexOn: false })
+        if (_options.Rhythm is { SeasonsOn: false, IndexOn: false })
         {
             return [];
         }
@@ -193,7 +193,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         {
             return busy;
         }
-        DateOnly today = DateOnly.FromDateTime(jcm.GetUtcNow().UtcDateTime);
+        DateOnly today = DateOnly.FromDateTime(_time.GetUtcNow().UtcDateTime);
         // Region ids must be unique here, or ToDictionary throws.
         Dictionary<string, string> countries = data.Regions.ToDictionary(r => r.Id, Country);
         IReadOnlyDictionary<string, IReadOnlySet<DateOnly>> holidays = await HolidayCalendarAsync(ct);
@@ -205,7 +205,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 // The holiday set is passed only when it is a HolidayDays; any other set, or a
                 // missing country, passes null.
                 string? week = !string.IsNullOrEmpty(country)
-                    ? zones.WeekLine(country, today, jcj.Rhythm.Culture,
+                    ? zones.WeekLine(country, today, _options.Rhythm.Culture,
                         holidays.GetValueOrDefault(country.ToUpperInvariant()) as HolidayDays, days: 7)
                     : null;
                 // Entries with no week line keep the record unchanged.
@@ -222,8 +222,8 @@ public sealed partial class CharterBoardService : ICharterBoardService
     /// <summary>What the states need this read. Null where the states are off or there's no event store.</summary>
     internal async Task<StatesWorld?> StatesWorldAsync(DateTime now, CancellationToken ct)
     {
-        ClientStatesOptions options = jcj.Clients.Styles.States;
-        if (options.Enabled == false || jcq is null)
+        ClientStatesOptions options = _options.Clients.Styles.States;
+        if (options.Enabled == false || _events is null)
         {
             return null;
         }
@@ -244,14 +244,14 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // unless the date changes back and forth.
         if (unread is { Count: > 0 })
         {
-            jcn.LogError("Client states: off-season rules that don't read, their leagues left without: {Rules}",
+            _logger.LogError("Client states: off-season rules that don't read, their leagues left without: {Rules}",
                 string.Join("; ", unread));
         }
         // The fetch covers the widest of all windows. For example, HostingDays 3, SummitDays 5 and
         // CircuitBackDays 2 give 5 days back, widened further if OffSeasonBackDays is larger.
         int eventsBack = Math.Max(options.HostingDays, Math.Max(options.SummitDays, options.CircuitBackDays));
         int eventsAhead = Math.Max(options.CircuitWindowDays, Math.Max(options.HostingLeadDays, options.SummitLeadDays));
-        List<RealEvent> events = await jcq.ListAsync(
+        List<RealEvent> events = await _events.ListAsync(
             today.AddDays(-Math.Max(eventsBack, options.OffSeasonBackDays)), today.AddDays(Math.Max(eventsAhead, options.OffSeasonAheadDays)), ct);
         // All circuit league lists are merged into one set, and league names match without regard
         // to case.
@@ -284,7 +284,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // With no states world, Dates is written as empty rather than skipped.
         ClientStats stats = new() { Dates = [.. (world?.Hosting ?? []).Select(e => e.StartUtc).Order()] };
         // One game a day — the first kick-off overstates nothing and costs one event for the whole league.
-        if (jcj.Clients.Styles.States.SeasonDetail)
+        if (_options.Clients.Styles.States.SeasonDetail)
         {
             // A game counts when either side is a home team of any competitor, and several games
             // on one date collapse to a single sorted date.
@@ -304,9 +304,9 @@ public sealed partial class CharterBoardService : ICharterBoardService
     /// <summary>
     /// Reads the options on each access, so changes to them show up at once.
     /// </summary>
-    internal ClientStatesOptions ClientStatesOptions => jcj.Clients.Styles.States;
+    internal ClientStatesOptions ClientStatesOptions => _options.Clients.Styles.States;
 
-    internal CultureOptions CultureOptions => jcj.Rhythm.Culture;
+    internal CultureOptions CultureOptions => _options.Rhythm.Culture;
 
     /// <summary>The name of the region holding the airport, or null.</summary>
     internal string? PlaceName(string icao)
@@ -319,7 +319,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     public async Task<string?> RhythmLineAsync(string regionId, CancellationToken ct = default)
     {
         // Region ids compare with ordinal equality, so a different case finds no region.
-        if (jcj.Rhythm.WeekOn == false || LoadClientData() is not { } data
+        if (_options.Rhythm.WeekOn == false || LoadClientData() is not { } data
             || data.Regions.FirstOrDefault(r => r.Id == regionId) is not { } region)
         {
             return null;
@@ -333,17 +333,17 @@ public sealed partial class CharterBoardService : ICharterBoardService
         }
         string? country = Country(region);
         IReadOnlyDictionary<string, IReadOnlySet<DateOnly>> calendar = await HolidayCalendarAsync(ct);
-        DateTime now = jcm.GetUtcNow().UtcDateTime;
+        DateTime now = _time.GetUtcNow().UtcDateTime;
         // The holiday set is looked up by the upper-cased country, and a blank country or a
         // missing row passes null.
-        string? now_ = RhythmLines.Now(region.Name, now, airports.Average(a => a.Longitude), country, jcj.Rhythm,
+        string? now_ = RhythmLines.Now(region.Name, now, airports.Average(a => a.Longitude), country, _options.Rhythm,
             country is { Length: > 0 } c && calendar.TryGetValue(c.ToUpperInvariant(), out var days) ? days : null);
         // Curated places are named by their city, falling back to the ICAO code, and checked
         // against the current UTC month.
         string? seasons = RhythmLines.InSeason(WorldRhythm.InSeason(
             geo.Curated.Where(d => region.Airports.Contains(d.Icao))
                 .Select(d => (CityOf(geo, d.Icao) ?? d.Icao, d.Weight, d.SeasonMonths)),
-            now.Month, jcj.Rhythm));
+            now.Month, _options.Rhythm));
         // Either line can be missing: both are joined with a space, one stands alone, and with
         // neither the result is null.
         return now_ is null ? seasons : seasons is null ? now_ : $"{now_} {seasons}";

@@ -20,8 +20,8 @@ public sealed partial class CharterBoardService : ICharterBoardService
     public async Task PlaceStateAgendasAsync(
         Client c, DateTime now, SaveDbContext save, CancellationToken ct)
     {
-        var states = jcj.Clients.Styles.States;
-        var cfg = jde;
+        var states = _options.Clients.Styles.States;
+        var cfg = _clientLives;
         if (cfg is not { AgendaOn: true } || !states.Enabled)
             return;
         var data = LoadClientData();
@@ -59,7 +59,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                     ?? c.RegionId;
 
                 (built.PostAtUtc, built.LastMomentUtc) = ClientAgenda.PostingWindow(
-                    c, built, jcj.Clients.EventTrips, jcj.WeekMaxDays, jcj.Clients.Styles);
+                    c, built, _options.Clients.EventTrips, _options.WeekMaxDays, _options.Clients.Styles);
                 // Both stamps share one now value, so a new entry reads as unchanged since
                 // creation.
                 built.CreatedUtc = now;

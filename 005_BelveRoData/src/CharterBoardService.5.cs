@@ -39,7 +39,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     public async Task<IReadOnlyList<RegionRhythm>> RhythmsAsync(CancellationToken ct = default)
     {
         // When no client data loads, the result is an empty list and the geography is never read.
-        RhythmOptions rhythm = jcj.Rhythm;
+        RhythmOptions rhythm = _options.Rhythm;
         ClientData? data = LoadClientData();
         if (data is null)
         {
@@ -48,7 +48,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
         WorldGeo geo = await GeoAsync(ct);
         IReadOnlyDictionary<string, IReadOnlySet<DateOnly>> holidays = await HolidayCalendarAsync(ct);
-        DateTime utc = jcm.GetUtcNow().UtcDateTime;
+        DateTime utc = _time.GetUtcNow().UtcDateTime;
         var rows = new List<RegionRhythm>();
         foreach (Region region in data.Regions)
         {
@@ -96,7 +96,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             .Select(d => (d.Weight, d.SeasonMonths));
         List<double> latitudes = region.Airports.Where(geo.Usable.ContainsKey).Select(i => geo.Usable[i].Latitude).ToList();
         // The mean latitude falls back to 0 when none of the region's airports is usable.
-        return WorldRhythm.SeasonProfile(region.Id, curated, latitudes.Count > 0 ? latitudes.Average() : 0, Country(region), jcj.Rhythm);
+        return WorldRhythm.SeasonProfile(region.Id, curated, latitudes.Count > 0 ? latitudes.Average() : 0, Country(region), _options.Rhythm);
     });
 
     /// <summary>
@@ -198,7 +198,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     {
         // Naming exists only when a NameRegistry resolves, is on, and its client options have
         // UseCultures set; in every other case the result is null.
-        NameRegistry? names = jcz?.GetService(typeof(NameRegistry)) as NameRegistry;
+        NameRegistry? names = _services?.GetService(typeof(NameRegistry)) as NameRegistry;
         if (names?.On != true || names.Options?.Clients is not { UseCultures: true })
         {
             return null;
@@ -210,7 +210,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     private ClientNamePools LoadNames()
     {
         // one read per service, so a board's several names do not reopen the file.
-        return _names ??= LoadNames(jcl.ClientNamesJson);
+        return _names ??= LoadNames(_files.ClientNamesJson);
     }
 
     /// <summary>Countries that have school breaks on record, cached for the day.</summary>
@@ -224,7 +224,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             return cached.Countries;
         }
 
-        await using WorldDbContext world = await jci.CreateDbContextAsync(ct);
+        await using WorldDbContext world = await _worldFactory.CreateDbContextAsync(ct);
         // Distinct codes from the database are upper-cased and stored case-insensitively, so "de"
         // and "DE" become one entry.
         HashSet<string> countries = (await world.SchoolBreaks.AsNoTracking()
@@ -247,7 +247,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             return _schoolRules;
         }
 
-        string? path = jcl.SchoolCalendarsCsv;
+        string? path = _files.SchoolCalendarsCsv;
         if (path is null || !File.Exists(path))
         {
             return _schoolRules = [];
@@ -260,7 +260,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         _schoolRules = SchoolCalendars.Parse(reader, dropped);
         foreach (string why in dropped)
         {
-            jcn.LogWarning("School calendars: a row left out: {Why}", why);
+            _logger.LogWarning("School calendars: a row left out: {Why}", why);
         }
 
         return _schoolRules;
@@ -271,12 +271,12 @@ public sealed partial class CharterBoardService : ICharterBoardService
     {
         // The switch is checked on every call, so turning culture off returns null even after a
         // grid has been parsed and cached.
-        if (!jcj.Rhythm.Culture.Enabled)
+        if (!_options.Rhythm.Culture.Enabled)
         {
             return null;
         }
 
-        string? path = jcl.CultureZonesJson;
+        string? path = _files.CultureZonesJson;
         // The file's existence is checked on each call but it is parsed only once; if the file
         // later disappears, the result is null even though a grid is cached.
         return path is null || !File.Exists(path) ? null : _culture ??= CultureZones.Parse(File.ReadAllText(path));
@@ -285,7 +285,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     /// <summary>Boost from major real events near the origins, scaled by the tuning knob.</summary>
     private double EventBoost(IReadOnlyList<OriginAirport> origins, IReadOnlyList<RealEvent> realEvents, EventOptions eventOptions)
     {
-        EventTripOptions options = jcj.Clients.EventTrips;
+        EventTripOptions options = _options.Clients.EventTrips;
         // The boost is a neutral 1 when the knob is zero or less, when there are no events, or
         // when the geography has not been loaded yet, since _geo is read without loading it.
         if (options.RegionBoostPerImportance <= 0 || realEvents.Count == 0 || _geo is not { } geo)
@@ -300,7 +300,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         foreach (RealEvent e in realEvents.Where(e => EventRules.IsMajor(e, eventOptions)))
         {
             if (geo.Usable.TryGetValue(e.AirportIcao, out DestinationAirport? at)
-                && origins.Any(x => GeoMath.DistanceNm(x.Latitude, x.Longitude, at.Latitude, at.Longitude) <= jcj.NearbyOriginMaxNm))
+                && origins.Any(x => GeoMath.DistanceNm(x.Latitude, x.Longitude, at.Latitude, at.Longitude) <= _options.NearbyOriginMaxNm))
             {
                 importance += e.Importance;
             }
@@ -351,14 +351,14 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
     private async Task<DemandMap> DemandMapAsync(IReadOnlyList<Region> regions, WorldGeo geo, CancellationToken ct)
     {
-        AirportDemandOptions demandOptions = jcj.Market.AirportDemand;
+        AirportDemandOptions demandOptions = _options.Market.AirportDemand;
         // Demand is off, and the map is empty, when the source is absent or disabled.
-        if (jdv is null || !demandOptions.Enabled)
+        if (_airportDemand is null || !demandOptions.Enabled)
         {
             return DemandMap.Empty;
         }
 
-        IReadOnlyList<AirportDemandWeight> measured = await jdv.MeasuredAsync(ct);
+        IReadOnlyList<AirportDemandWeight> measured = await _airportDemand.MeasuredAsync(ct);
         DemandKept? kept = _demand;
         // The kept map is reused only when the measured list is the very same instance and the
         // three ADS-B settings match; a new list with equal contents still rebuilds it.

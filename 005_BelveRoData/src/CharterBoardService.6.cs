@@ -160,7 +160,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // RegionJobs is only called when the map has weights. An empty map gives an empty job
         // table.
         IReadOnlyDictionary<string, double> jobs = fresh.Weights.Count > 0
-            ? AirportDemand.RegionJobs(data.Regions, fresh.Weights, jcj.Market)
+            ? AirportDemand.RegionJobs(data.Regions, fresh.Weights, _options.Market)
             : new Dictionary<string, double>();
 
         return (data.Regions, jobs, fresh);
@@ -219,11 +219,11 @@ public sealed partial class CharterBoardService : ICharterBoardService
             _finalsDay = day;
         }
 
-        // Every queued notice gets the same timestamp. When jdb is null, nothing is posted, but
+        // Every queued notice gets the same timestamp. When _companyNews is null, nothing is posted, but
         // the queue is still cleared below.
         foreach (var (id, message) in _finalToasts)
         {
-            jdb?.Add(id, message, now);
+            _companyNews?.Add(id, message, now);
         }
 
         // Resetting both pending values keeps the next save from committing or posting them again.

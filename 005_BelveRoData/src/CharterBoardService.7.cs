@@ -11,7 +11,7 @@ using Microsoft.EntityFrameworkCore;using Microsoft.Extensions.Logging;using Bel
 namespace BelveRo.Data;
 public sealed partial class CharterBoardService:ICharterBoardService{
 private async Task NetworksDayAsync(IReadOnlyList<Region>regions,FirmNetworkOptions networkOptions,AccountsOptions accounts,DateTime now,CancellationToken ct){
-await using var save=await jch.CreateDbContextAsync(ct);
+await using var save=await _saveFactory.CreateDbContextAsync(ct);
 var centres=NetworkCentres(regions);
 // When fewer centres match than OfficeRange[0], the whole pass returns, repairs included. For
 // example, a minimum of 2 with 1 matching centre does nothing.
@@ -43,7 +43,7 @@ var count=networks.Count;
 // count rises on every attempt, even when no brand is found, so the loop is bounded. The first
 // office is the head and takes networkId as its Id, and all offices share one founded date.
 while(count<networkOptions.Count){var plan=FirmNetworks.Draw(centres,networkOptions,random);if(plan is null)break;var brand=await BrandAsync(save,plan,random,ct);if(brand!=null){var networkId=Guid.NewGuid();var founded=FirmLife.DrawnFoundedUtc(networkId,now);var first=true;foreach(var centre in plan.Offices){await OfficeAsync(save,brand,plan.Industry,networkId,centre,first,accounts,now,founded,ct,first?networkId:null);first=false;}await save.SaveChangesAsync(ct);made++;}count++;}
-if(made+opened>0)jcn.LogInformation("Firm networks: {Made} founded, {Opened} offices opened ({Count} networks)",made,opened,networks.Count+made);
+if(made+opened>0)_logger.LogInformation("Firm networks: {Made} founded, {Opened} offices opened ({Count} networks)",made,opened,networks.Count+made);
 }
 private async Task<Firm?>OfficeAsync(SaveDbContext save,string brand,string industry,Guid networkId,NetworkCentre centre,bool head,AccountsOptions accounts,DateTime now,DateTime?founded,CancellationToken ct,Guid?id=null){
         var name=FirmNetworks.OfficeName(brand,centre.City);
@@ -82,16 +82,16 @@ return _centres.Where(c=>regionOf.ContainsKey(c.Icao)).Select(c=>new NetworkCent
 private async Task<IReadOnlyList<RealEvent>>RacesAsync(WorldGeo geo,DateTime now,CancellationToken ct){
 // The cache is reused for six hours, measured against the now passed in.
 if(_races is({}loaded,var cached)&&(now-loaded).TotalHours<6)return cached;
-var projectOptions=jde.Projects;
+var projectOptions=_clientLives.Projects;
 var begins=DateOnly.FromDateTime(now);
 // Covers the latest first date plus the longest project plus one day. With 30 and 4 weeks that
-// gives 59 days. When jcq is null, the empty list is still cached.
+// gives 59 days. When _events is null, the empty list is still cached.
 var days=projectOptions.FirstDateRange[1]+projectOptions.WeeksRange[1]*7+1;
-var all=jcq==null?[]:(await jcq.ListAsync(begins,begins.AddDays(days),ct)).Where(e=>e.Category==EventCategory.Race&&e.AirportIcao is{}icao&&geo.Usable.ContainsKey(icao)).ToList();
+var all=_events==null?[]:(await _events.ListAsync(begins,begins.AddDays(days),ct)).Where(e=>e.Category==EventCategory.Race&&e.AirportIcao is{}icao&&geo.Usable.ContainsKey(icao)).ToList();
 _races=(now,all);
 return all;}
 private async Task StartProjectsAsync(SaveDbContext save,IReadOnlyList<(Client Client,IReadOnlyList<DateTime> Due)>due,ClientWorld world,WorldGeo geo,IReadOnlyList<Region>regions,CharterGenerator generator,IReadOnlyDictionary<AircraftClass,ClassProfile>profiles,DateTime now,CancellationToken ct){
-var lives=jde;
+var lives=_clientLives;
 if(lives is null or not{ProjectsOn:true})return;
 var ids=due.Select(d=>d.Client.Id).Distinct().ToList();
 var open=await save.ClientProjects.AsNoTracking().Where(p=>ids.Contains(p.ClientId)&&(p.Status==ProjectStatus.Offering||p.Status==ProjectStatus.Underway)).Select(p=>p.ClientId).ToListAsync(ct);
@@ -101,7 +101,7 @@ var inHand=open.Concat(save.ClientProjects.Local.Where(ClientProjects.InHand).Se
 var regionOf=RegionOfAirport(regions);
 IReadOnlyList<RealEvent>?races=null;
 foreach(var(client,months)in due){if(inHand.Contains(client.Id))continue;if(races==null&&ClientProjects.KindsFor(client,lives).Contains("racing"))races=await RacesAsync(geo,now,ct);
-var inputs=new ProjectInputs(world,races??[],icao=>regionOf.GetValueOrDefault(icao),BlockHours(client.PreferredClass,profiles,geo),jck.CharterRatesPerHour.GetValueOrDefault(ClassProfiles.RateKey(client.PreferredClass)),generator.MoneyOf(client),jcj.Clients.EventTrips,jcj.WeekMaxDays,icao=>CityOf(geo,icao));
+var inputs=new ProjectInputs(world,races??[],icao=>regionOf.GetValueOrDefault(icao),BlockHours(client.PreferredClass,profiles,geo),_economy.CharterRatesPerHour.GetValueOrDefault(ClassProfiles.RateKey(client.PreferredClass)),generator.MoneyOf(client),_options.Clients.EventTrips,_options.WeekMaxDays,icao=>CityOf(geo,icao));
 var draw=ClientProjects.Draw(client,months,now,inputs,lives);if(draw is null)continue;
 var keptByClient=await KeptDatesAsync(save,[client.Id],now,ct);
 // A draw without kept dates decides whether the kept dates are looked up. When kept dates exist,

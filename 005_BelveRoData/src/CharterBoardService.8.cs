@@ -74,11 +74,11 @@ public sealed partial class CharterBoardService : ICharterBoardService
             if (!profiles.TryGetValue(cls, out var p) || p.CruiseKtas <= 0) return null;
             // Both ends must be in geo.Usable; an airport known only in Airports still gives null.
             if (!geo.Usable.TryGetValue(origin, out var a) || !geo.Usable.TryGetValue(place, out var b)) return null;
-            // The distance in nautical miles, the class cruise speed and jck!.BlockTime are passed
+            // The distance in nautical miles, the class cruise speed and _economy!.BlockTime are passed
             // to CharterPricing.EstimateBlockHours; the closure reads profiles and geo each time
             // it is called.
             return CharterPricing.EstimateBlockHours(
-                Core.Tracking.GeoMath.DistanceNm(a.Latitude, a.Longitude, b.Latitude, b.Longitude), p.CruiseKtas, jck!.BlockTime);
+                Core.Tracking.GeoMath.DistanceNm(a.Latitude, a.Longitude, b.Latitude, b.Longitude), p.CruiseKtas, _economy!.BlockTime);
         };
 
     /// <summary>
@@ -89,8 +89,8 @@ public sealed partial class CharterBoardService : ICharterBoardService
     private async Task StartProjectAsync(SaveDbContext save, Client c, ProjectDraft draft,
         IReadOnlyDictionary<AircraftClass, ClassProfile> profiles, WorldGeo geo, DateTime now, CancellationToken ct)
     {
-        // The null-forgiving operator means callers must only reach this when jde is set.
-        var lives = jde!;
+        // The null-forgiving operator means callers must only reach this when _clientLives is set.
+        var lives = _clientLives!;
         var p = draft.Project;
         p.CreatedUtc = p.UpdatedUtc = now;
         save.ClientProjects.Add(p);
@@ -124,12 +124,12 @@ public sealed partial class CharterBoardService : ICharterBoardService
             await TellAsync(save, companyId, ClientProjects.TellLine(c.Name, p), $"{p.Id:N}", now, ct);
 
             // A company trusted enough may be offered the project's work directly.
-            if (jdj?.Enabled == true && loyalty >= jdj.DirectOfferMinLoyalty)
+            if (_contracts?.Enabled == true && loyalty >= _contracts.DirectOfferMinLoyalty)
                 await OfferProjectAsync(save, c, p, dates, companyId, c.Name, "their", profiles, geo, now, ct);
         }
 
         // The Told suffix is empty when no company was told.
-        jcn.LogInformation("Client {Client} started a project: {Title}, {Dates} dates from {Start:yyyy-MM-dd} ({Kind}){Told}",
+        _logger.LogInformation("Client {Client} started a project: {Title}, {Dates} dates from {Start:yyyy-MM-dd} ({Kind}){Told}",
             c.Name, p.Title, p.Dates, p.StartUtc, p.Kind,
             p.ToldCompanyId is { } told ? $", told company {told}" : "");
     }
@@ -199,9 +199,9 @@ public sealed partial class CharterBoardService : ICharterBoardService
     /// <summary>A client's news for a company, under the project category.</summary>
     private async Task TellAsync(SaveDbContext save, Guid companyId, string line, string key, DateTime now, CancellationToken ct)
     {
-        // With jcw null nothing is posted and no error is raised.
-        if (jcw is not null)
-            await jcw.PostAsync(save,
+        // With _newswire null nothing is posted and no error is raised.
+        if (_newswire is not null)
+            await _newswire.PostAsync(save,
                 NewsPost.Company(companyId, ClientProjectKind, line, $"{ClientProjectKind}:{key}") with
                 {
                     AtUtc = now,
@@ -221,14 +221,14 @@ public sealed partial class CharterBoardService : ICharterBoardService
             .OrderBy(e => e.StartUtc)
             .FirstOrDefaultAsync(ct);
         // A null next leg is passed through for ClientProjects.ReturnUtc to handle.
-        return ClientProjects.ReturnUtc(d, next, homeIcao, jde!.Projects);
+        return ClientProjects.ReturnUtc(d, next, homeIcao, _clientLives!.Projects);
     }
 
     /// <summary>When a client is back from a project leg, or null for a leg outside any project.</summary>
     internal async Task<DateTime?> ProjectReturnForAsync(SaveDbContext save, ClientAgendaEntry d, CancellationToken ct)
     {
-        // Null when jde is unset or the leg belongs to no project.
-        if (jde is null || d.ProjectId is not { } projectId) return null;
+        // Null when _clientLives is unset or the leg belongs to no project.
+        if (_clientLives is null || d.ProjectId is not { } projectId) return null;
 
         // A tracked client is checked first, so an unsaved home airport is used before the stored
         // one.
@@ -242,7 +242,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     /// <summary>Projects whose first date has come start; those in hand and past their end lapse or complete.</summary>
     private async Task ProjectsDueAsync(SaveDbContext save, DateTime now, CancellationToken ct)
     {
-        var lives = jde;
+        var lives = _clientLives;
         if (lives is null) return;   // no client lives (design-time tooling)
 
         // Started: their first date has come.  Batched, at most ProjectsAPass projects a pass.

@@ -48,8 +48,8 @@ public sealed partial class CharterBoardService : ICharterBoardService
         foreach (var holder in await CardHoldersAsync(save, shops, ct)) TellAfterSave(holder, line, now);
         // This is overwritten with the newest office even when the ICAO was already in the list.
         firm.ShuttleOfficeIcao = p.PlaceIcao;
-        await FirmAccountStore.PostOfficeAsync(save, jcw, firm, p.PlaceName, p.PlaceIcao, jdg, now, ct);
-        jcn.LogInformation("Firm {Firm}: {Line}", firm.Name, line);
+        await FirmAccountStore.PostOfficeAsync(save, _newswire, firm, p.PlaceName, p.PlaceIcao, _accounts, now, ct);
+        _logger.LogInformation("Firm {Firm}: {Line}", firm.Name, line);
     }
 
     /// <summary>The companies carrying a card for any of these clients.</summary>
@@ -64,7 +64,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     /// lapse on it.</summary>
     private async Task LapseForLifeAsync(SaveDbContext save, Client c, ClientHistoryKind change, DateTime now, CancellationToken ct)
     {
-        var o = jde.Projects;
+        var o = _clientLives.Projects;
         // These projects are loaded with tracking so that changes made by LapseAsync are saved
         // with the context.
         var mine = await save.ClientProjects.Where(x => x.ClientId == c.Id && (x.Status == ProjectStatus.Planning || x.Status == ProjectStatus.Green)).ToListAsync(ct);
@@ -78,7 +78,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     /// <summary>Lapses those of these open projects whose client has had half of their dates elsewhere.</summary>
     private async Task LapseElsewhereAsync(SaveDbContext save, IReadOnlyList<Guid> projectIds, DateTime now, CancellationToken ct)
     {
-        var o = jde.Projects;
+        var o = _clientLives.Projects;
         var open = await save.ClientProjects.Where(x => projectIds.Contains(x.Id) && (x.Status == ProjectStatus.Planning || x.Status == ProjectStatus.Green)).ToListAsync(ct);
         foreach (var p in open)
         {
@@ -119,28 +119,28 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // The set returned holds both the detached ids and the deleted ids.
         withdrawn.UnionWith(saved);
         // A client who had agreed to one of the withdrawn jobs is released from it.
-        if (jde?.IntentOn ?? false)
+        if (_clientLives?.IntentOn ?? false)
             foreach (var c in save.Clients.Local.Where(c => c.IntentTripId is { } tid && withdrawn.Contains(tid)))
             {
-                // Only tracked clients are checked, and only when jde has IntentOn. A client whose
+                // Only tracked clients are checked, and only when _clientLives has IntentOn. A client whose
                 // intent is anything other than Agreed keeps it.
                 if (c.Intent == ClientIntent.Agreed) ClientIntents.Released(c, now);
             }
         if (withdrawn.Count > 0)
-            jcn.LogInformation("{Count} jobs of a lapsed project withdrawn from the board", withdrawn.Count);
+            _logger.LogInformation("{Count} jobs of a lapsed project withdrawn from the board", withdrawn.Count);
         return withdrawn;
     }
 
     /// <summary>The client calls off the bookings made for a lapsed project's dropped dates.</summary>
     private async Task CallOffDroppedBookingsAsync(SaveDbContext save, IReadOnlyList<Guid> entryIds, DateTime now, CancellationToken ct)
     {
-        // Nothing is called off when there are no entries, or when jdk is null or not Enabled.
-        if (entryIds.Count == 0 || jdk is not { Enabled: true }) return;
+        // Nothing is called off when there are no entries, or when _clientCancels is null or not Enabled.
+        if (entryIds.Count == 0 || _clientCancels is not { Enabled: true }) return;
         // The Company query filter is ignored, so bookings of every company tied to these entries
         // are queued. The return value is the number queued.
         var queued = await TripService.QueueClientCancelsAsync(save, save.Trips.IgnoreQueryFilters(["Company"])
             .Where(t => t.AgendaEntryId != null && entryIds.Contains(t.AgendaEntryId.Value)), "dropped-date", now, ct);
-        if (queued > 0) jcn.LogInformation("{Count} bookings of a lapsed project's dates called off by the client", queued);
+        if (queued > 0) _logger.LogInformation("{Count} bookings of a lapsed project's dates called off by the client", queued);
     }
 
     /// <summary>A lapsed project's contract ends early; the companies concerned are told after the save.</summary>
@@ -204,7 +204,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         InstitutionIndex Institutions);
 
     /// <summary>Lapsing agenda dates grouped by region, with their clients.</summary>
-    private sealed partial record LapsingDates(
+    private sealed record LapsingDates(
         ILookup<string, ClientAgendaEntry> ByRegion,
         IReadOnlyDictionary<Guid, Client> Clients);
 }

@@ -32,7 +32,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     // Builds the job for one date on a client's calendar, or says why there is none.
     internal async Task<(Trip? Job, string? Error)> DateJobAsync(SaveDbContext save, ClientAgendaEntry d, DateTime now, CancellationToken ct)
     {
-        if (jde is not { AgendaOn: true }) return (null, "Their calendar is off in this world.");
+        if (_clientLives is not { AgendaOn: true }) return (null, "Their calendar is off in this world.");
         // A date whose LastMomentUtc equals now already counts as gone, and any status other than
         // Open (Posted included) is refused, so a posted date is never offered twice.
         if (d.Status != AgendaStatus.Open || d.LastMomentUtc <= now) return (null, "That date can't be offered any more.");
@@ -79,7 +79,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         IReadOnlyDictionary<AircraftClass, ClassProfile> profiles = ClassProfiles.Build(types);
 
         // Seeded from the world when it has a secret, so the same date draws the same job.
-        IWorldSecret? secret = jcz?.GetService(typeof(IWorldSecret)) as IWorldSecret;
+        IWorldSecret? secret = _services?.GetService(typeof(IWorldSecret)) as IWorldSecret;
         long seed = secret is not null ? await secret.SeedAsync(ct) : 0L;
         // With no secret, or a seed of zero, the generator is seeded from the first four bytes of
         // the date's Guid, so repeated calls for one date still draw alike.
@@ -87,22 +87,22 @@ public sealed partial class CharterBoardService : ICharterBoardService
             ? new Random(BitConverter.ToInt32(d.Id.ToByteArray(), 0))
             : WorldRoll.Rng(seed, d.Id, "agenda-date-job");
 
-        CharterGenerator generator = new(jcj, jck, profiles, LoadNames(), rng)
+        CharterGenerator generator = new(_options, _economy, profiles, LoadNames(), rng)
         {
-            Cabin = jcu,
+            Cabin = _cabin,
             AirportOf = icao => geo.Airports.GetValueOrDefault(icao),
-            Rhythm = jcj.Rhythm,
-            Habits = jdc,
-            Money = jdd,
-            Lives = jde,
-            Traits = jdf,
-            Styles = jcj.Clients.Styles,
+            Rhythm = _options.Rhythm,
+            Habits = _clientHabits,
+            Money = _clientMoney,
+            Lives = _clientLives,
+            Traits = _clientTraits,
+            Styles = _options.Clients.Styles,
         };
 
         // Demand stays null while demand is off; when it is on, a region with no market row counts
         // as 100 percent.
         double? demand = null;
-        if (jcj.Market.Demand.Enabled)
+        if (_options.Market.Demand.Enabled)
         {
             MarketRegion? market = await save.MarketRegions.AsNoTracking().FirstOrDefaultAsync(r => r.RegionId == regionId, ct);
             demand = market?.DemandPercent ?? 100d;
@@ -110,12 +110,12 @@ public sealed partial class CharterBoardService : ICharterBoardService
         generator.DemandPercent = demand;
         // The market rate is read from the region's rhythm index at now, and is null when the
         // index is off.
-        generator.MarketPercent = jcj.Rhythm.IndexOn
-            ? (double)WorldRhythm.RatePercent(WorldRhythm.Index(regionId, now, jcj.Rhythm), jcj.Rhythm)
+        generator.MarketPercent = _options.Rhythm.IndexOn
+            ? (double)WorldRhythm.RatePercent(WorldRhythm.Index(regionId, now, _options.Rhythm), _options.Rhythm)
             : null;
 
         WithStops(generator, geo, profiles);
-        Trip? job = generator.MakeAgendaJob(c, d, Origin(origin), place, ev, jcj.Clients.EventTrips, jcr ?? new EventOptions(), now);
+        Trip? job = generator.MakeAgendaJob(c, d, Origin(origin), place, ev, _options.Clients.EventTrips, _eventOptions ?? new EventOptions(), now);
         if (job is null) return (null, "No aircraft class fits that trip in time.");
 
         // The region is set on the returned job so the region listing and the counter in
@@ -160,9 +160,9 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // Only added to the context here; the caller's save writes the trip and the date change
         // together.
         save.Trips.Add(job);
-        // The counter call runs only when the job has a region and jct is present.
+        // The counter call runs only when the job has a region and _marketEvents is present.
         if (job.RegionId is string region)
-            jct?.Add(save, region, 1, 0, 0, now);
+            _marketEvents?.Add(save, region, 1, 0, 0, now);
 
         d.Status = AgendaStatus.Posted;
         d.TripId = job.Id;
@@ -170,7 +170,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
         // Intent is recorded only when intents are on; the client is loaded again here, and a
         // missing client is skipped.
-        if (jde?.IntentOn ?? false)
+        if (_clientLives?.IntentOn ?? false)
         {
             Client? c = await save.Clients.FirstOrDefaultAsync(x => x.Id == d.ClientId, ct);
             if (c is not null) ClientIntents.Requested(c, job, now);
@@ -318,8 +318,8 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
     public async Task<IReadOnlyList<Trip>> RegionJobsAsync(string regionId, CancellationToken ct = default)
     {
-        await using SaveDbContext save = await jch.CreateDbContextAsync(ct);
-        DateTime now = jcm.GetUtcNow().UtcDateTime;
+        await using SaveDbContext save = await _saveFactory.CreateDbContextAsync(ct);
+        DateTime now = _time.GetUtcNow().UtcDateTime;
         // Tenders, jobs sent straight to a company, lift jobs and expired jobs are left out, and
         // the earliest departure window comes first.
         return await save.Trips.AsNoTracking()
@@ -335,13 +335,13 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
     public async Task<IReadOnlyList<Trip>> EventJobsAsync(string eventId, CancellationToken ct = default)
     {
-        await using SaveDbContext save = await jch.CreateDbContextAsync(ct);
+        await using SaveDbContext save = await _saveFactory.CreateDbContextAsync(ct);
         return await EventJobs(save, eventId).OrderBy(t => t.DepartureWindowStartUtc).ToListAsync(ct);
     }
 
     public async Task<int> EventJobCountAsync(string eventId, CancellationToken ct = default)
     {
-        await using SaveDbContext save = await jch.CreateDbContextAsync(ct);
+        await using SaveDbContext save = await _saveFactory.CreateDbContextAsync(ct);
         return await EventJobs(save, eventId).CountAsync(ct);
     }
 
@@ -351,7 +351,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     /// </summary>
     private IQueryable<Trip> EventJobs(SaveDbContext save, string eventId)
     {
-        DateTime now = jcm.GetUtcNow().UtcDateTime;
+        DateTime now = _time.GetUtcNow().UtcDateTime;
         return save.Trips.AsNoTracking()
             .Where(t => (t.Status == TripStatus.Open || t.Status == TripStatus.Offered)
                         && t.EventId == eventId
@@ -365,7 +365,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     public Task<IReadOnlyList<PlayerFlight>> PlayerFlightsAsync(CancellationToken ct = default)
     {
         // With no flight source there is nothing to show, so the list is empty.
-        if (jcz?.GetService(typeof(IPlayerFlightSource)) is not IPlayerFlightSource source)
+        if (_services?.GetService(typeof(IPlayerFlightSource)) is not IPlayerFlightSource source)
             return Task.FromResult<IReadOnlyList<PlayerFlight>>([]);
 
         // With no current company every flight is kept; otherwise any pair whose first item is
@@ -379,14 +379,14 @@ public sealed partial class CharterBoardService : ICharterBoardService
     {
         LiveFlightsKept? kept = _live;
         // The fast path reads the kept answer without the gate while it is younger than LiveKeep.
-        if (kept is not null && jcm.GetUtcNow().UtcDateTime - kept.At < LiveKeep) return kept.Flights;
+        if (kept is not null && _time.GetUtcNow().UtcDateTime - kept.At < LiveKeep) return kept.Flights;
 
         await _liveGate.WaitAsync(ct);
         try
         {
             // The first one in reads and keeps; the rest waiting at the gate take the kept
             // answer. Failures are not kept, so the next one reads again.
-            DateTime now = jcm.GetUtcNow().UtcDateTime;
+            DateTime now = _time.GetUtcNow().UtcDateTime;
             // Read again after the gate, since another caller may have filled it while this one
             // waited.
             LiveFlightsKept? reread = _live;

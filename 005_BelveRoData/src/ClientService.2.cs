@@ -2,7 +2,7 @@
  * Assembles a client's card for the player's company: IntelAsync collects trips, in-horizon agenda
  * dates and known wishes, passes them with the FirmFactsAsync and ProjectFactsAsync results to
  * ClientIntel.Rows, then appends a recent cancellation. Each part checks its own options object
- * (jhd, jhf, jhh and others) and returns null when that feature is off, so the card simply goes
+ * (_clientLives, _accounts, _clientCancels and others) and returns null when that feature is off, so the card simply goes
  * without that part. Every database read uses AsNoTracking and nothing is saved. View and Summary
  * shape complaint and firm lines for screens, and KnownIdsAsync lists the clients the company has
  * dealt with.
@@ -21,8 +21,8 @@ public sealed partial class ClientService : IClientService
     private async Task<IReadOnlyList<IntelRow>> IntelAsync(SaveDbContext db, Client client, ClientRelation relation, IReadOnlyList<Trip> trips, DateTime now, CancellationToken ct)
     {
         // "Nothing" to read is a null list, not an empty one.
-        var lives = jhd;
-        // A missing jhd and a false CardOn both stop here, before any query runs.
+        var lives = _clientLives;
+        // A missing _clientLives and a false CardOn both stop here, before any query runs.
         if (lives is not { CardOn: true })
         {
             return null;
@@ -50,13 +50,13 @@ public sealed partial class ClientService : IClientService
                 mine.Add(new(Guid.Empty, default, TripStatus.Completed, 0, "", now, string.Join("; ", wishes)));
             }
         }
-        var talk = ClientMoney.Traits(client, jhc);
+        var talk = ClientMoney.Traits(client, _clientMoney);
         var l = talk?.Item1;
-        // Grace days go to Rows only when jhe is enabled; otherwise Rows gets null.
-        var rows = ClientIntel.Rows(client, relation, mine, dates, l, jhe is { Enabled: true } ? jhe.GraceDays : null, lives, now, await FirmFactsAsync(db, client, relation, ct), ClientPreferences.LeanFor(client, lives.Preferences, jhg, jhc), await ProjectFactsAsync(db, client, trips, now, ct), jhl?.Clients.Styles);
+        // Grace days go to Rows only when _loyaltyFade is enabled; otherwise Rows gets null.
+        var rows = ClientIntel.Rows(client, relation, mine, dates, l, _loyaltyFade is { Enabled: true } ? _loyaltyFade.GraceDays : null, lives, now, await FirmFactsAsync(db, client, relation, ct), ClientPreferences.LeanFor(client, lives.Preferences, _clientTraits, _clientMoney), await ProjectFactsAsync(db, client, trips, now, ct), _charters?.Clients.Styles);
         // The latest trip the client called off within the card's window goes
         // at the end of the rows.
-        var cancels = jhh;
+        var cancels = _clientCancels;
         // With ShowOnCardDays 7, a trip settled 3 days ago qualifies and one settled 8 days ago
         // does not; of those that qualify, the latest settlement wins.
         if (cancels is { Enabled: true } && trips
@@ -74,7 +74,7 @@ public sealed partial class ClientService : IClientService
     // and has no live charter booked against it.
     private async Task<ProjectFacts> ProjectFactsAsync(SaveDbContext db, Client client, IReadOnlyList<Trip> trips, DateTime now, CancellationToken ct)
     {
-        var lives = jhd;
+        var lives = _clientLives;
         if (lives is not { ProjectsOn: true })
         {
             return null;
@@ -109,7 +109,7 @@ public sealed partial class ClientService : IClientService
     // relation to read it from.
     private async Task<FirmFacts> FirmFactsAsync(SaveDbContext db, Client client, ClientRelation relation, CancellationToken ct)
     {
-        var accounts = jhf;
+        var accounts = _accounts;
         if (accounts is not { Enabled: true } || client.FirmId is not { } firmId || relation is null)
         {
             return null;
@@ -145,9 +145,9 @@ public sealed partial class ClientService : IClientService
     // amounts priced from the trip's revenue.
     private ClientComplaintView View(ClientComplaint c, DateTime now)
     {
-        // With jgx or its Amends missing, a default Amends object supplies the percentages and
+        // With _clientLife or its Amends missing, a default Amends object supplies the percentages and
         // loyalty values.
-        var amends = jgx?.Amends ?? new();
+        var amends = _clientLife?.Amends ?? new();
         return new(c.Id, c.Line, c.CreatedUtc, c.AnswerByUtc, ClientLife.Amount(c.TripRevenue, amends.RefundPercent), ClientLife.Amount(c.TripRevenue, amends.CreditPercent), ClientLife.Standing(c, now), c.CreditLeft, c.CreditUntilUtc, amends.RefundLoyalty, amends.CreditLoyalty);
     }
 
@@ -170,8 +170,8 @@ public sealed partial class ClientService : IClientService
         // Whether the firm is open depends only on how many of its people have flown.
         var open = Firms.IsOpen(met.Count, a);
         var preferred = f.PreferredCompanyId == companyId;
-        // The hold is checked against the current UTC time from jgr.
-        var held = Firms.Held(risk, jgr.GetUtcNow().UtcDateTime);
+        // The hold is checked against the current UTC time from _time.
+        var held = Firms.Held(risk, _time.GetUtcNow().UtcDateTime);
         // Standing is rounded to one decimal, so 3.46 shows as 3.5. Both network flags need a
         // NetworkId and networks enabled, and the second is true only for offices other than the
         // head office.
@@ -179,7 +179,7 @@ public sealed partial class ClientService : IClientService
     }
 
     /// <summary>
-    /// True only when jhk exists and is enabled.
+    /// True only when _firmLife exists and is enabled.
     /// </summary>
-    private bool LifeOn => jhk is { Enabled: true };
+    private bool LifeOn => _firmLife is { Enabled: true };
 }

@@ -65,9 +65,9 @@ public sealed partial class ClientService : IClientService
     /// <summary>What your desk is running now for one firm, by the people it flies.</summary>
     private async Task<IReadOnlyList<string>?> RoadshowLinesAsync(SaveDbContext db, Firm firm, Guid companyId, bool isPublic, CancellationToken ct)
     {
-        // Returns null rather than an empty list when jhj is null, which sets it apart from a firm
+        // Returns null rather than an empty list when _agreements is null, which sets it apart from a firm
         // with no roadshows.
-        if (jhj == null)
+        if (_agreements == null)
         {
             return null;
         }
@@ -157,7 +157,7 @@ public sealed partial class ClientService : IClientService
     /// </summary>
     public async Task<GestureResult> SendGestureAsync(Guid clientId, string key, string kind, CancellationToken ct = default)
     {
-        if (jhi is null || !jhi.GesturesOn)
+        if (_contacts is null || !_contacts.GesturesOn)
         {
             return new GestureResult(false, "Gestures are off in this world.");
         }
@@ -168,7 +168,7 @@ public sealed partial class ClientService : IClientService
         // Entered before the context is created and held until return, so the relation read and
         // the loyalty write both happen within it.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await jgq.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         // SingleAsync expects exactly one company in the save and throws otherwise.
         var company = await db.Companies.SingleAsync(ct);
         var client = await db.Clients.FirstOrDefaultAsync(x => x.Id == clientId, ct);
@@ -176,7 +176,7 @@ public sealed partial class ClientService : IClientService
         {
             return new GestureResult(false, "There's no such client.");
         }
-        var now = jgr.GetUtcNow().UtcDateTime;
+        var now = _time.GetUtcNow().UtcDateTime;
         var relation = await db.ClientRelations.FirstOrDefaultAsync(r => r.ClientId == clientId && r.CompanyId == company.Id, ct);
         var trips = await db.Trips.AsNoTracking().Where(t => t.ClientId == clientId && t.CompanyId == company.Id).ToListAsync(ct);
         // A stale or unknown key and a null offer list both fail with the same message below.
@@ -198,14 +198,14 @@ public sealed partial class ClientService : IClientService
             return new GestureResult(false, "Fly them first.");
         }
 
-        // whisper is true only when jhb is set and rates the client Secretive, and it changes the
+        // whisper is true only when _stories is set and rates the client Secretive, and it changes the
         // loyalty delta.
-        var whisper = jhb != null && jhb.DiscretionOf(client) == Discretion.Secretive;
-        var delta = Gestures.Loyalty(kind, whisper, jhi.Gestures);
+        var whisper = _stories != null && _stories.DiscretionOf(client) == Discretion.Secretive;
+        var delta = Gestures.Loyalty(kind, whisper, _contacts.Gestures);
         // A note costs nothing, and only a gift carries the offer's GiftUsd.
         var usd = kind == "gift" ? g.GiftUsd : 0m;
-        // When jgu is null, Move gets an empty band list.
-        relation.Loyalty = ReputationRules.Move(relation.Loyalty, delta, jgu?.GainBands ?? []);
+        // When _reputation is null, Move gets an empty band list.
+        relation.Loyalty = ReputationRules.Move(relation.Loyalty, delta, _reputation?.GainBands ?? []);
         var line = Gestures.Line(kind, client.Name, g.What, usd);
         var contact = new ClientContact
         {

@@ -16,16 +16,14 @@ namespace BelveRo.Data;
 public sealed partial class ContractService : IContractService
 {
     // Corporate obligations rule-out is recomputed at most once per hour.
-    private (DateTime HourKey, Dictionary<string, int> Counts)? _corporate;
-
     private async Task<Dictionary<string, int>> GetCorporateRegionCountsAsync(SaveDbContext db, DateTime now, CancellationToken ct)
     {
         // Truncates to the hour, so 14:37:12 becomes 14:00:00; the kind is always set to UTC,
         // whatever kind now has.
         var hourKey = new DateTime(now.Year, now.Month, now.Day, now.Hour, 0, 0, DateTimeKind.Utc);
         // Any other hour, earlier or later, misses and triggers a fresh query.
-        if (_corporate is { } cached && cached.HourKey == hourKey)
-            return cached.Counts;
+        if (_corporate is { } cached && cached.At == hourKey)
+            return cached.Ids;
 
         var rows = await db.Clients
             .AsNoTracking()

@@ -18,11 +18,11 @@ namespace BelveRo.Data;
 
 public sealed partial class ContractService : IContractService
 {
-    public async Task<string?> EndContractEarlyAsync(Guid contractId, CancellationToken ct = default)
+    public async Task<string?> EndAsync(Guid contractId, CancellationToken ct = default)
     {
         using (await _game.EnterAsync(ct))
         {
-            await using SaveDbContext db = await _factory.CreateDbContextAsync(ct);
+            await using SaveDbContext db = await dbFactory.CreateDbContextAsync(ct);
             DateTime now = Now;
 
             // SingleAsync throws unless exactly one company row exists.
@@ -65,15 +65,15 @@ public sealed partial class ContractService : IContractService
             decimal penalty = 0;
             foreach (ContractOccurrence occ in stranded)
             {
-                decimal due = ContractRules.EndPenalty(occ, now, _notices);
+                decimal due = ContractRules.EndPenalty(occ, now, options);
                 penalty += due;
 
                 // With NoticeHours of 48, a departure 50 h away counts as with notice and one 47 h
                 // away as missed; exactly 48 h counts as with notice.
-                bool withNotice = (occ.DepartsUtc - now).TotalHours >= _notices.NoticeHours;
+                bool withNotice = (occ.DepartsUtc - now).TotalHours >= options.NoticeHours;
                 string note = withNotice
-                    ? $"You ended the contract: {_notices.NoticedCancelPenaltyPercent:0}% of its price, with notice."
-                    : $"You ended the contract under {_notices.NoticeHours:0} h before it: {_notices.MissedPenaltyPercent:0}% of its price, as a miss.";
+                    ? $"You ended the contract: {options.NoticedCancelPenaltyPercent:0}% of its price, with notice."
+                    : $"You ended the contract under {options.NoticeHours:0} h before it: {options.MissedPenaltyPercent:0}% of its price, as a miss.";
 
                 // Only a planned trip found in the dictionary is closed, but the occurrence is
                 // settled either way.
@@ -108,7 +108,7 @@ public sealed partial class ContractService : IContractService
 
             // Standing is adjusted even when the total penalty is zero.
             await ApplyStandingAsync(db, company, contract,
-                _notices.MissedLoyalty, _loyalty.OutcomeDelta.GetValueOrDefault("Cancelled"),
+                options.MissedLoyalty, reputation.OutcomeDelta.GetValueOrDefault("Cancelled"),
                 $"Ended the {what} contract early", now, ct);
 
             ContractRules.Tally(contract, occurrences);
@@ -120,7 +120,7 @@ public sealed partial class ContractService : IContractService
             contract.RenewalDecidedUtc ??= now;
 
             await db.SaveChangesAsync(ct);
-            _log.LogInformation("Contract {Key} ended early by {Company}: {Count} flights, {Total:N0} USD",
+            log.LogInformation("Contract {Key} ended early by {Company}: {Count} flights, {Total:N0} USD",
                 contract.ContractKey, company.Name, stranded.Count, penalty);
 
             return contract.EndNote;

@@ -75,8 +75,8 @@ public sealed partial class ContractService : IContractService
                 c.Weeks = shifted;
                 c.EndsUtc = boundary;
                 var legs = occurrences.Count > 0 ? occurrences : PatternLegs(c, world);
-                carry = ContractOffers.NextShuttleTerm(c, legs, profile, now, _contractOptions, _economyOptions,
-                    await _airports.CountryAsync(c.OriginIcao, ct), _options.LongHaul.AugmentedCrew);
+                carry = ContractOffers.NextShuttleTerm(c, legs, profile, now, options, economy,
+                    await board.CountryAsync(c.OriginIcao, ct), charter.LongHaul.AugmentedCrew);
                 c.Weeks = carried;
                 c.EndsUtc = carriedEnds;
             }
@@ -103,10 +103,10 @@ public sealed partial class ContractService : IContractService
 
             carry.Contract.Status = ContractStatus.Offered;
             carry.Contract.OfferedToCompanyId = buyerId;
-            carry.Contract.OfferExpiresUtc = now.AddHours(_contractOptions.DirectOfferHours);
+            carry.Contract.OfferExpiresUtc = now.AddHours(options.DirectOfferHours);
             Add(db, carry);
             drawn++;
-            _logger.LogInformation("{Operator}'s contract {Key} offered on to its buyer: {Weeks} weeks at its rate",
+            log.LogInformation("{Operator}'s contract {Key} offered on to its buyer: {Weeks} weeks at its rate",
                 operatorName, c.ContractKey, carry.Contract.Weeks);
         }
         // Counts only offers drafted, not contracts closed.

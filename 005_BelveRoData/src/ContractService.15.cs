@@ -32,7 +32,7 @@ public sealed partial class ContractService : IContractService
         List<string> news, DateTime now, CancellationToken ct)
     {
         // With no options, or options not enabled, the run makes no offers and changes nothing.
-        ShuttleOptions? cfg = jje;
+        ShuttleOptions? cfg = accounts;
         if (cfg is not { Enabled: true })
         {
             return;
@@ -162,8 +162,8 @@ public sealed partial class ContractService : IContractService
 
             c.Status = ContractStatus.Offered;
             c.OfferedToCompanyId = standing.CompanyId;
-            // The offer lapses after jiv.DirectOfferHours, counted from this run's time.
-            c.OfferExpiresUtc = now.AddHours(jiv.DirectOfferHours);
+            // The offer lapses after options.DirectOfferHours, counted from this run's time.
+            c.OfferExpiresUtc = now.AddHours(options.DirectOfferHours);
             Add(db, draft);
             // Marking the firm busy here keeps it from getting a second offer in this run.
             busyFirms.Add(firm.Id);
@@ -181,7 +181,7 @@ public sealed partial class ContractService : IContractService
             Tell(news, standing.CompanyId,
                 Firms.ShuttleOfferLine(firm.Name, Route(c), ContractRules.Tag(c),
                     Usd.Text(c.PricePerOccurrence), Stamp(c.OfferExpiresUtc!.Value), resettled is not null), now);
-            jiz.LogInformation(
+            log.LogInformation(
                 "Contract {Key}: {Firm}'s shuttle offered to company {Company} (account {Standing:0}{Office})",
                 c.ContractKey, firm.Name, standing.CompanyId, standing.Value,
                 resettled is null ? "" : $", its new office {resettled}");

@@ -24,7 +24,7 @@ public sealed partial class ContractService : IContractService
         // The scope is disposed only when the method returns, so every read and the save happen
         // inside it.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await dbFactory.CreateDbContextAsync(ct);
         var company = await db.Companies.AsNoTracking().SingleAsync(ct);
 
         var contract = await db.Contracts.SingleOrDefaultAsync(x => x.Id == contractId, ct);
@@ -70,7 +70,7 @@ public sealed partial class ContractService : IContractService
         // A single save writes the contract and its trips together, and the log line follows only
         // if it succeeds.
         await db.SaveChangesAsync(ct);
-        _log.LogInformation("Contract {Key}: {Reg} named for its flights", contract.ContractKey, aircraft.Registration);
+        log.LogInformation("Contract {Key}: {Reg} named for its flights", contract.ContractKey, aircraft.Registration);
         return Array.Empty<string>();
     }
 }

@@ -17,7 +17,7 @@ public sealed partial class ContractService : IContractService
 	public async Task CancelAsync(Guid contractId, CancellationToken ct)
 	{
 		using IDisposable _ = await _game.EnterAsync(ct);
-		SaveDbContext db = await _factory.CreateDbContextAsync(ct);
+		SaveDbContext db = await dbFactory.CreateDbContextAsync(ct);
 		try
 		{
 			Contract? contract = await db.Contracts

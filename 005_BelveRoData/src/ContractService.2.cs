@@ -1,6 +1,6 @@
 /*
  * Serves the contracts desk over the save database. Each public method opens its own short-lived
- * context from jiq, and every method that changes state first enters the shared _game lock, so
+ * context from dbFactory, and every method that changes state first enters the shared _game lock, so
  * desk actions run one at a time. Accepting an offer re-stamps the contract's legs against a
  * freshly drawn world, checks the named aircraft with ClashAsync, then books and commits one trip
  * per leg before marking the contract Agreed. Bidding, withdrawing and naming a tail edit the
@@ -55,21 +55,21 @@ public sealed partial class ContractService : IContractService
         Newswire? newswire = null,
         AccountsOptions? accounts = null)
     {
-        this.jiq = saveFactory;
-        this.jir = board;
-        this.jis = events;
-        this.jit = charters;
-        this.jiu = economy;
-        this.jiv = options;
-        this.jiw = reputation;
-        this.jix = files;
-        this.jiy = time;
-        this.jiz = logger;
-        this.jja = trips;
-        this.jjb = companyNews;
-        this.jjc = cabin;
-        this.jjd = newswire;
-        this.jje = accounts;
+        this.dbFactory = saveFactory;
+        this.board = board;
+        this.events = events;
+        this.charter = charters;
+        this.economy = economy;
+        this.options = options;
+        this.reputation = reputation;
+        this.worldFiles = files;
+        this.clock = time;
+        this.log = logger;
+        this.trips = trips;
+        this.news = companyNews;
+        this.cabin = cabin;
+        this.wire = newswire;
+        this.accounts = accounts;
         _game = game ?? new GameLock();
         _told = new List<(Guid, string, DateTime)>();
     }
@@ -78,12 +78,12 @@ public sealed partial class ContractService : IContractService
     /// Read through the injected TimeProvider, so a test provider can set the clock; the value is
     /// always a UTC DateTime.
     /// </summary>
-    private DateTime Now => jiy.GetUtcNow().UtcDateTime;
+    private DateTime Now => clock.GetUtcNow().UtcDateTime;
 
     /// <summary>
-    /// Tender settings live under the charter options, not under the contract options held in jiv.
+    /// Tender settings live under the charter options, not under the contract options held in options.
     /// </summary>
-    private TenderOptions Tenders => jit.Tenders;
+    private TenderOptions Tenders => charter.Tenders;
 
     /// <summary>
     /// Builds the desk list in one query. Two left joins attach each contract's client and bidding
@@ -92,7 +92,7 @@ public sealed partial class ContractService : IContractService
     /// </summary>
     public async Task<ContractsView> ListAsync(CancellationToken ct = default)
     {
-        await using var db = await jiq.CreateDbContextAsync(ct);
+        await using var db = await dbFactory.CreateDbContextAsync(ct);
         var contracts = await db.Contracts.AsNoTracking()
             .GroupJoin(db.Clients.AsNoTracking(), c => c.ClientId, cl => (Guid?)cl.Id, (c, cs) => new { c, cs })
             .SelectMany(x => x.cs.DefaultIfEmpty(), (x, cl) => new { x.c, cl })
@@ -108,7 +108,7 @@ public sealed partial class ContractService : IContractService
         var companies = await db.Companies.AsNoTracking().SingleAsync(ct);
         var airports = await db.Airports.AsNoTracking().ToDictionaryAsync(a => a.Icao, AirportPresenter.Text, StringComparer.Ordinal);
         var jets = await db.Aircraft.AsNoTracking().ToDictionaryAsync(a => a.Id);
-        return ContractPresenter.List(contracts, jix.List(), companies.Id, airports, jets, jiv, Now);
+        return ContractPresenter.List(contracts, worldFiles.List(), companies.Id, airports, jets, options, Now);
     }
 
     /// <summary>
@@ -116,9 +116,9 @@ public sealed partial class ContractService : IContractService
     /// an option is added or moved.
     /// </summary>
     private ContractTerms Terms() =>
-        new(jiv.DiscountPercent, jiv.NoticeHours, jiv.NoticedCancelPenaltyPercent, jiv.MissedPenaltyPercent,
-            jiv.EndAfterMissed, jiv.DirectOfferHours, jiv.BookDaysAhead, jiv.RenewalOnTimePercent,
-            jiv.RenewalMaxComfort, jiv.MissedLoyalty, jiv.NoticedCancelLoyalty);
+        new(options.DiscountPercent, options.NoticeHours, options.NoticedCancelPenaltyPercent, options.MissedPenaltyPercent,
+            options.EndAfterMissed, options.DirectOfferHours, options.BookDaysAhead, options.RenewalOnTimePercent,
+            options.RenewalMaxComfort, options.MissedLoyalty, options.NoticedCancelLoyalty);
 
     /// <summary>Why the named aircraft can't fly the contract's coming flights, or null when it can.</summary>
     private async Task<string?> ClashAsync(SaveDbContext db, Core.Domain.Contract c, IReadOnlyList<ContractOccurrence> legs,
@@ -129,7 +129,7 @@ public sealed partial class ContractService : IContractService
         // 10:00 still counts at 11:30 but not at 12:00.
         var ahead = legs
             .Where(o => o.Status is OccurrenceStatus.Scheduled or OccurrenceStatus.Booked
-                && o.DepartsUtc.AddHours(jit.DepartureWindowHours) > now)
+                && o.DepartsUtc.AddHours(charter.DepartureWindowHours) > now)
             .OrderBy(o => o.DepartsUtc)
             .ToList();
         // With nothing ahead there is nothing to clash with, so even a missing aircraft passes.
@@ -172,7 +172,7 @@ public sealed partial class ContractService : IContractService
                 // itinerary end. A coming leg clashes when the span ContractRules.Holds gives it
                 // overlaps that.
                 var busy = (other.DepartureWindowStartUtc, Itinerary.EndsUtc(other));
-                var hit = ahead.FirstOrDefault(o => ContractRules.Overlap(ContractRules.Holds(o, jit), busy));
+                var hit = ahead.FirstOrDefault(o => ContractRules.Overlap(ContractRules.Holds(o, charter), busy));
                 if (hit is not null)
                     return $"{jet.Registration} is booked for {Itinerary.Route(other, " → ")} on {Stamp(other.DepartureWindowStartUtc)}, when this contract's {Stamp(hit.DepartsUtc)} flight needs it.";
             }
@@ -190,7 +190,7 @@ public sealed partial class ContractService : IContractService
         var theirLegs = await db.ContractOccurrences.AsNoTracking()
             .Where(o => otherContracts.Contains(o.ContractId))
             .ToListAsync(ct);
-        return ContractRules.FirstClash(ahead, theirLegs, jit) is { } clash
+        return ContractRules.FirstClash(ahead, theirLegs, charter) is { } clash
             ? $"{jet.Registration} flies another contract at {Stamp(clash.Item2.DepartsUtc)}, when this one's {Stamp(clash.Item1.DepartsUtc)} flight needs it."
             : null;
     }
@@ -210,7 +210,7 @@ public sealed partial class ContractService : IContractService
     public async Task<IReadOnlyList<string>> AcceptOfferAsync(Guid contractId, Guid aircraftId, CancellationToken ct = default)
     {
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await jiq.CreateDbContextAsync(ct);
+        await using var db = await dbFactory.CreateDbContextAsync(ct);
         var company = await db.Companies.AsNoTracking().SingleAsync(ct);
         var contract = await db.Contracts.SingleOrDefaultAsync(x => x.Id == contractId, ct)
             ?? throw new InvalidOperationException("That contract is shut.");
@@ -245,13 +245,13 @@ public sealed partial class ContractService : IContractService
             // Only one-time contracts get the crew premium and augmentation premium added here, on
             // top of the offer price left by the restamp.
             if (contract.Kind == ContractKind.OneTime)
-                contract.OfferPrice = AwardVariation.ApplyCrewPremium(contract.OfferPrice, company, jiv)
+                contract.OfferPrice = AwardVariation.ApplyCrewPremium(contract.OfferPrice, company, options)
                     + AwardVariation.AugmentationPremium(contract,
-                        FleetService.ProvidersFor(await db.CrewProviders.AsNoTracking().ToListAsync(ct), contract.CrewProvider), jiv);
+                        FleetService.ProvidersFor(await db.CrewProviders.AsNoTracking().ToListAsync(ct), contract.CrewProvider), options);
         }
 
         var quote = ContractQuote.To(Terms(), contract, legs, jet: null, charter: null, companyId: null);
-        var directives = ContractFlightPolicy.Adjustments(contract, quote, jiv.DetailedCrewThreshold);
+        var directives = ContractFlightPolicy.Adjustments(contract, quote, options.DetailedCrewThreshold);
         // Pairs the chosen aircraft id with its cabin body and the contract's passenger count. The
         // clash check and the project opening use this result, not the bare id.
         var customerJet = ContractFlightPolicy.WithCustomerCabin(
@@ -284,7 +284,7 @@ public sealed partial class ContractService : IContractService
             var leg_ = leg;
             var op = directives.First(d => d.Occurrence == leg_);
             var flight = await TripService.BookHooksCheckedAsync(db, leg.ToCharterTrip(contract), op.Aircraft,
-                ContractFlightPolicy.FlightTerms(contract, op, jiv.DetailedCrewThreshold), g => g?.IsPlayer == true,
+                ContractFlightPolicy.FlightTerms(contract, op, options.DetailedCrewThreshold), g => g?.IsPlayer == true,
                 jet => MaintenanceStatus.Of(jet, now), ct);
             // The occurrence takes its trip id before the commit, so both are saved together.
             leg.TripId = flight.Trip.Id;
@@ -298,14 +298,14 @@ public sealed partial class ContractService : IContractService
         contract.OfferPrice = 0;
         contract.OfferExpiresUtc = null;
         contract.OfferedToCompanyId = null;
-        jis.Append(new ContractAccepted(now, contract.ContractKey, contract.Name, contract.CompanyId, contract.ClientName,
+        events.Append(new ContractAccepted(now, contract.ContractKey, contract.Name, contract.CompanyId, contract.ClientName,
             contract.PricePerOccurrence, contract.Occurrences.Count, contract.FramingSeed.GetValueOrDefault(), contract.Id));
         // Only recurring kinds post a company news entry; one-time contracts don't.
         if (contract.Kind != ContractKind.OneTime)
-            CompanyWorld.Push(db, "Charter", $"WON contract {contract.ClientName}", jis, "charter", contract.PricePerOccurrence);
+            CompanyWorld.Push(db, "Charter", $"WON contract {contract.ClientName}", events, "charter", contract.PricePerOccurrence);
         await JetController.Cut(db, contract.AircraftId, aircraftId, contract.Name, now, null, ct);
         await ((DbContext)db).SaveChangesAsync(ct);
-        jiz.LogInformation("Contract {Key} accepted by {Company}: {N} occurrences at {Price:N0}; tails {Tails}", contract.ContractKey, company.Name, legs.Count, contract.PricePerOccurrence, string.Join(",", directives.Select(d => d.Aircraft?.Registration ?? "any")));
+        log.LogInformation("Contract {Key} accepted by {Company}: {N} occurrences at {Price:N0}; tails {Tails}", contract.ContractKey, company.Name, legs.Count, contract.PricePerOccurrence, string.Join(",", directives.Select(d => d.Aircraft?.Registration ?? "any")));
         return blockers;
     }
 
@@ -314,7 +314,7 @@ public sealed partial class ContractService : IContractService
     public async Task ReleaseOfferAsync(Guid contractId, CancellationToken ct = default)
     {
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await jiq.CreateDbContextAsync(ct);
+        await using var db = await dbFactory.CreateDbContextAsync(ct);
         var company = await db.Companies.AsNoTracking().SingleAsync(ct);
         var contract = await db.Contracts.SingleOrDefaultAsync(x => x.Id == contractId, ct);
         // Does nothing unless the contract is still a draft offered to this company, so a repeat
@@ -327,7 +327,7 @@ public sealed partial class ContractService : IContractService
         else
             await ToTenderAsync(db, contract, now, ct);
         await ((DbContext)db).SaveChangesAsync(ct);
-        jiz.LogInformation("Contract {Key}: {Company} passed on the offer; {Then}", contract.ContractKey, company.Name,
+        log.LogInformation("Contract {Key}: {Company} passed on the offer; {Then}", contract.ContractKey, company.Name,
             contract.Kind == ContractKind.Project ? "its dates go to the board" : "tendered");
     }
 
@@ -335,7 +335,7 @@ public sealed partial class ContractService : IContractService
     public async Task<IReadOnlyList<string>> BidAsync(Guid contractId, Guid aircraftId, decimal pricePerFlight, CancellationToken ct = default)
     {
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await jiq.CreateDbContextAsync(ct);
+        await using var db = await dbFactory.CreateDbContextAsync(ct);
         var company = await db.Companies.AsNoTracking().SingleAsync(ct);
         var c = await db.Contracts.SingleOrDefaultAsync(x => x.Id == contractId, ct)
             ?? throw new InvalidOperationException("That contract is shut.");
@@ -356,8 +356,8 @@ public sealed partial class ContractService : IContractService
         // A tender with no end set counts as open; once now passes its end, bids are refused.
         if (c.TenderEndsUtc is { } ends && now > ends)
             throw new InvalidOperationException("That tender is closed.");
-        if (pricePerFlight > jiv.OneTimePriceCap)
-            throw new InvalidOperationException($"Past {Usd.Text(jiv.OneTimePriceCap)} a contract fee unreviewed — talk to ops in person.");
+        if (pricePerFlight > options.OneTimePriceCap)
+            throw new InvalidOperationException($"Past {Usd.Text(options.OneTimePriceCap)} a contract fee unreviewed — talk to ops in person.");
 
         var jet = await db.Aircraft.SingleOrDefaultAsync(x => x.Id == aircraftId, ct)
             ?? throw new InvalidOperationException("No such aircraft.");
@@ -377,9 +377,9 @@ public sealed partial class ContractService : IContractService
         c.AircraftId = aircraftId;
         // The held offer is the bid plus the crew premium and augmentation premium, computed the
         // same way as for one-time contracts in AcceptOfferAsync.
-        c.OfferPrice = AwardVariation.ApplyCrewPremium(pricePerFlight, company, jiv)
+        c.OfferPrice = AwardVariation.ApplyCrewPremium(pricePerFlight, company, options)
             + AwardVariation.AugmentationPremium(c,
-                FleetService.ProvidersFor(await db.CrewProviders.AsNoTracking().ToListAsync(ct), c.CrewProvider), jiv);
+                FleetService.ProvidersFor(await db.CrewProviders.AsNoTracking().ToListAsync(ct), c.CrewProvider), options);
         if (initial)
         {
             var terms = await SeasonTerms(db, c, ct);
@@ -399,10 +399,10 @@ public sealed partial class ContractService : IContractService
             if (blockers.Count > 0)
             {
                 TripService.Undo(prep, () => ((DbContext)db).SaveChangesAsync(ct));
-                pricePerFlight = jiv.ContractBaseFee * jiv.SeasonMinDays;
-                c.OfferPrice = AwardVariation.ApplyCrewPremium(pricePerFlight, company, jiv)
+                pricePerFlight = options.ContractBaseFee * options.SeasonMinDays;
+                c.OfferPrice = AwardVariation.ApplyCrewPremium(pricePerFlight, company, options)
                     + AwardVariation.AugmentationPremium(c,
-                        FleetService.ProvidersFor(await db.CrewProviders.AsNoTracking().ToListAsync(ct), c.CrewProvider), jiv);
+                        FleetService.ProvidersFor(await db.CrewProviders.AsNoTracking().ToListAsync(ct), c.CrewProvider), options);
                 await StampSeasonAsync(db, c, pricePerFlight, jet.OperatingCostPerHourUsd, "awaiting the board's response", ct);
             }
             else
@@ -412,7 +412,7 @@ public sealed partial class ContractService : IContractService
                 await TripService.CommitCheckedAsync(db, prep, () => ((DbContext)db).SaveChangesAsync(ct), ct);
                 c.TenderEndsUtc = now + Tenders.TenderWindow;
                 await ((DbContext)db).SaveChangesAsync(ct);
-                jiz.LogInformation("Bidding season {Key} carved ({Days}-day weeks at ${Price}) because {Company} answered the offer with {Tail} for {Bid}; tender {Ends}",
+                log.LogInformation("Bidding season {Key} carved ({Days}-day weeks at ${Price}) because {Company} answered the offer with {Tail} for {Bid}; tender {Ends}",
                     c.ContractKey, terms.Budget.WeekDays, pricePerFlight.ToString("N0"), company.Name, jet.Registration, pricePerFlight.ToString("N0"), Stamp(c.TenderEndsUtc.Value));
                 // blockers is always empty on this path.
                 return blockers;
@@ -421,7 +421,7 @@ public sealed partial class ContractService : IContractService
         // Saves the held offer; this is reached by later bids and by a first bid whose season hit
         // blockers, which returns an empty list.
         await ((DbContext)db).SaveChangesAsync(ct);
-        jiz.LogInformation("Season {Key}: {Company} bids {Bid} on {Tail} ({N} seasons on the table)",
+        log.LogInformation("Season {Key}: {Company} bids {Bid} on {Tail} ({N} seasons on the table)",
             c.ContractKey, company.Name, c.OfferPrice.ToString("N0"), jet.Registration, await EntityFrameworkQueryableExtensions.CountAsync(db.Contracts.AsNoTracking(), x => x.Status == ContractStatus.Draft && x.Kind == ContractKind.BiddingSeason && x.TenderEndsUtc != null, ct));
         return [];
     }
@@ -430,7 +430,7 @@ public sealed partial class ContractService : IContractService
     public async Task WithdrawBidAsync(Guid contractId, CancellationToken ct = default)
     {
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await jiq.CreateDbContextAsync(ct);
+        await using var db = await dbFactory.CreateDbContextAsync(ct);
         var company = await db.Companies.AsNoTracking().SingleAsync(ct);
         var c = await db.Contracts.SingleOrDefaultAsync(x => x.Id == contractId, ct);
         // Contracts not held by this company, and cancelled ones, are ignored without error.
@@ -445,14 +445,14 @@ public sealed partial class ContractService : IContractService
         c.OfferedToCompanyId = null;
         c.BidderName = null;
         await ((DbContext)db).SaveChangesAsync(ct);
-        jiz.LogInformation("Contract {Key}: {Company} withdrew its bid", c.ContractKey, company.Name);
+        log.LogInformation("Contract {Key}: {Company} withdrew its bid", c.ContractKey, company.Name);
     }
 
     /// <summary>Name (or re-name) the tail of a standing offer held pending the tender.</summary>
     public async Task<IReadOnlyList<string>> SetAircraftAsync(Guid contractId, Guid aircraftId, CancellationToken ct = default)
     {
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await jiq.CreateDbContextAsync(ct);
+        await using var db = await dbFactory.CreateDbContextAsync(ct);
         var company = await db.Companies.AsNoTracking().SingleAsync(ct);
         var c = await db.Contracts.SingleOrDefaultAsync(x => x.Id == contractId, ct)
             ?? throw new InvalidOperationException("That contract is shut.");
@@ -476,7 +476,7 @@ public sealed partial class ContractService : IContractService
 
         c.AircraftId = aircraftId;
         await ((DbContext)db).SaveChangesAsync(ct);
-        jiz.LogInformation("Contract {Key}: {Company} names {Reg} (clear: {Clear})", c.ContractKey, company.Name, jet.Registration, blockers.Count == 0);
+        log.LogInformation("Contract {Key}: {Company} names {Reg} (clear: {Clear})", c.ContractKey, company.Name, jet.Registration, blockers.Count == 0);
         return blockers;
     }
 
@@ -495,12 +495,12 @@ public sealed partial class ContractService : IContractService
             .Select(o => o.DepartsUtc)
             .DefaultIfEmpty(c.EndsUtc)
             .Max();
-        if (!ContractRules.RenewalDue(c, lastDeparture, now, jiv))
+        if (!ContractRules.RenewalDue(c, lastDeparture, now, options))
             return null;
         // Stamped as soon as renewal is due, before any of the refusals below. Every outcome after
         // this point leaves a RenewalNote.
         c.RenewalDecidedUtc = now;
-        if (!jiv.Enabled)
+        if (!options.Enabled)
         {
             c.RenewalNote = "No renewal: new contracts are paused.";
             return null;
@@ -513,9 +513,9 @@ public sealed partial class ContractService : IContractService
         }
         // Only an unhappy client returns a message for the player; the paused, dormant and
         // unpriceable cases leave just a note.
-        if (!ContractRules.ClientHappy(c, jiv))
+        if (!ContractRules.ClientHappy(c, options))
         {
-            var why = ContractRules.WhyNotRenewing(c, jiv) ?? "nothing flown yet";
+            var why = ContractRules.WhyNotRenewing(c, options) ?? "nothing flown yet";
             c.RenewalNote = "No renewal: " + why + ".";
             return $"{Who(c)} won't renew its {Kind(c)} {Route(c)}: {why}.";
         }
@@ -525,8 +525,8 @@ public sealed partial class ContractService : IContractService
         // origin country. Seasons draft from the client's data, passing this contract's end date.
         if (c.Kind == ContractKind.Shuttle && world.Profiles.TryGetValue(c.MinClass, out var profile))
         {
-            var country = await jir.CountryAsync(c.OriginIcao, ct);
-            next = ContractOffers.NextShuttleTerm(c, legs, profile, now, jiv, jiu, country, jit.LongHaul.AugmentedCrew);
+            var country = await board.CountryAsync(c.OriginIcao, ct);
+            next = ContractOffers.NextShuttleTerm(c, legs, profile, now, options, economy, country, charter.LongHaul.AugmentedCrew);
         }
         else if (c.Kind == ContractKind.BiddingSeason && c.ClientId is Guid seasonClientId
             && await db.Clients.FindAsync(new object[] { seasonClientId }, ct) is { } client)
@@ -548,15 +548,15 @@ public sealed partial class ContractService : IContractService
         // it is positive and the offer differs from that floor; otherwise it says "the same
         // price".
         var floor = ContractOffers.RenewalFloor(next, c);
-        ContractOffers.AsRenewal(next, c, now, jiv);
+        ContractOffers.AsRenewal(next, c, now, options);
         // Renewal legs are added with no company set.
         foreach (var leg in next.Occurrences)
             leg.CompanyId = null;
         Add(db, next);
-        var raise = ContractRules.RenewalRaisePercent(c, jiv);
+        var raise = ContractRules.RenewalRaisePercent(c, options);
         c.RenewalNote = $"Renewal offered: {ContractRules.WeeksText(next.Contract.Weeks)} more at {Usd.Text(next.Contract.PricePerOccurrence)} a flight"
             + (raise > 0 && next.Contract.OfferPrice != floor ? $" (+{raise:0.#}%)." : ", the same price.");
-        jiz.LogInformation("Contract {Key}: renewal {Next} offered at {Price:N0} USD", c.ContractKey, next.Contract.ContractKey, next.Contract.OfferPrice);
+        log.LogInformation("Contract {Key}: renewal {Next} offered at {Price:N0} USD", c.ContractKey, next.Contract.ContractKey, next.Contract.OfferPrice);
         // Relies on AsRenewal having set OfferExpiresUtc; the value is read with the
         // null-forgiving operator.
         return $"{Who(c)} is happy with its {Kind(c)} {Route(c)} and offers you {ContractRules.WeeksText(next.Contract.Weeks)} more at {Usd.Text(next.Contract.PricePerOccurrence)} a flight. It's yours until {Stamp(next.Contract.OfferExpiresUtc!.Value)} (Charter board, Contracts).";
@@ -566,7 +566,7 @@ public sealed partial class ContractService : IContractService
     public async Task<bool> WaiveAsync(Guid tripId, string why, CancellationToken ct = default)
     {
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await jiq.CreateDbContextAsync(ct);
+        await using var db = await dbFactory.CreateDbContextAsync(ct);
         // Only contract trips still waiting to leave qualify: booked, or underway with no
         // block-out time yet. Anything else returns false.
         var trip = await db.Trips.Include(t => t.Legs)
@@ -580,7 +580,7 @@ public sealed partial class ContractService : IContractService
         trip.SettledUtc = Now;
         await ContractTrips.MarkAsync(db, trip, OccurrenceStatus.Waived, Now, ct);
         await ((DbContext)db).SaveChangesAsync(ct);
-        jiz.LogInformation("Contract flight {Route} waived: {Why}", Itinerary.Route(trip, " → "), why);
+        log.LogInformation("Contract flight {Route} waived: {Why}", Itinerary.Route(trip, " → "), why);
         return true;
     }
 }

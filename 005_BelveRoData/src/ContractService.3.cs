@@ -27,7 +27,7 @@ public sealed partial class ContractService : IContractService
     private async Task ApplyStandingAsync(SaveDbContext db, Company company, Contract c, double loyalty, double reputationDelta,
         string reason, DateTime now, CancellationToken ct)
     {
-        double after = ReputationRules.Move(company.Reputation(c.ClientGroup), reputationDelta, jiw.GainBands);
+        double after = ReputationRules.Move(company.Reputation(c.ClientGroup), reputationDelta, reputation.GainBands);
         company.SetReputation(c.ClientGroup, after);
 
         var recorded = new ReputationEvent { CompanyId = company.Id, Group = c.ClientGroup, OccurredUtc = now,
@@ -40,7 +40,7 @@ public sealed partial class ContractService : IContractService
 
         ClientRelation relation = await ClientRelations.RelationAsync(db, organisation, company.Id, ct);
         double before = relation.Loyalty;
-        relation.Loyalty = ReputationRules.Move(relation.Loyalty, loyalty, jiw.GainBands);
+        relation.Loyalty = ReputationRules.Move(relation.Loyalty, loyalty, reputation.GainBands);
         // Records the change actually applied after ReputationRules.Move, which can differ from
         // the requested loyalty.
         recorded.LoyaltyDelta = Math.Round(relation.Loyalty - before, 2);
@@ -51,8 +51,8 @@ public sealed partial class ContractService : IContractService
         // Max(1, …) means a setting of 0 still needs one bad trip; with DormantAfterBadTrips 3 the
         // third negative trip in a row can make the client dormant if loyalty is also at or below
         // DormantAtLoyalty. Nothing here clears IsDormant.
-        if (loyalty < 0 && relation.Loyalty <= jiw.DormantAtLoyalty
-            && relation.BadTripsInARow >= Math.Max(1, jiw.DormantAfterBadTrips))
+        if (loyalty < 0 && relation.Loyalty <= reputation.DormantAtLoyalty
+            && relation.BadTripsInARow >= Math.Max(1, reputation.DormantAfterBadTrips))
             relation.IsDormant = true;
     }
 
@@ -60,14 +60,14 @@ public sealed partial class ContractService : IContractService
     private async Task PostTakenAsync(SaveDbContext db, Contract c, string winner, decimal agreed, bool tendered,
         CancellationToken ct)
     {
-        if (jjd is null || !ContractNews.IsNews(c, agreed, jiv.News))
+        if (wire is null || !ContractNews.IsNews(c, agreed, options.News))
             return;
 
         string? at = c.OriginIcao;
         // An empty RegionId is passed as null, the same as a missing one.
-        await jjd.PostAsync(db, NewsPost.Airport(at, c.RegionId is { Length: > 0 } region ? region : null,
+        await wire.PostAsync(db, NewsPost.Airport(at, c.RegionId is { Length: > 0 } region ? region : null,
             "contract.won", ContractNews.Headline(c, winner, tendered), ContractNews.Key(c))
-            with { Detail = ContractNews.Detail(c), Weight = jiv.News.Weight }, ct);
+            with { Detail = ContractNews.Detail(c), Weight = options.News.Weight }, ct);
     }
 
     /// <summary>
@@ -95,7 +95,7 @@ public sealed partial class ContractService : IContractService
             // A leg still untaken that departs before now plus DepartureWindowHours is settled as
             // missed. With a 2-hour window, a leg leaving in 1 hour is missed and one leaving in 3
             // hours stays untaken.
-            if (leg.Status == OccurrenceStatus.Untaken && leg.DepartsUtc < now.AddHours(jit.DepartureWindowHours))
+            if (leg.Status == OccurrenceStatus.Untaken && leg.DepartsUtc < now.AddHours(charter.DepartureWindowHours))
             {
                 leg.Status = OccurrenceStatus.Missed;
                 leg.Note = "Due before the contract was taken: not flown, not charged.";
@@ -125,17 +125,17 @@ public sealed partial class ContractService : IContractService
         if (destinations.Count == 0)
             return null;
 
-        string? hqCountry = await jir.CountryAsync(hq.Icao, ct);
+        string? hqCountry = await board.CountryAsync(hq.Icao, ct);
         // The same Random goes on to Shuttle, so the draws used for ordering above shift every
         // later draw.
-        return ContractOffers.Shuttle(booker, hq, destinations, profile, now, jiv, jit, jiu, random, hqCountry, jjc);
+        return ContractOffers.Shuttle(booker, hq, destinations, profile, now, options, charter, economy, random, hqCountry, cabin);
     }
 
     public async Task<IReadOnlyList<string>> RefreshAsync(CancellationToken ct = default)
     {
         using (await _game.EnterAsync(ct))
         {
-            await using SaveDbContext db = await jiq.CreateDbContextAsync(ct);
+            await using SaveDbContext db = await dbFactory.CreateDbContextAsync(ct);
             DateTime now = Now;
             var news = new List<string>();
             // Clears messages left from a previous refresh that failed before delivery.
@@ -145,7 +145,7 @@ public sealed partial class ContractService : IContractService
             await ExpireOffersAsync(db, world, now, news, ct);
             await CloseTendersAsync(db, now, news, ct);
 
-            if (jiv.Enabled)
+            if (options.Enabled)
             {
                 // Computed once and shared, so clients given an offer in one posting step are not
                 // added to this set for later steps.
@@ -157,12 +157,12 @@ public sealed partial class ContractService : IContractService
             }
 
             await ClearOldAsync(db, now, ct);
-            // All changes from every step are written in one save; messages are passed on to jjb
+            // All changes from every step are written in one save; messages are passed on to news
             // only after it succeeds.
             await db.SaveChangesAsync(ct);
 
             foreach ((Guid company, string line, DateTime utc) in _told)
-                jjb?.Add(company, line, utc);
+                news?.Add(company, line, utc);
             _told.Clear();
             return news;
         }
@@ -170,7 +170,7 @@ public sealed partial class ContractService : IContractService
 
     private async Task<DrawWorld> DrawWorldAsync(SaveDbContext db, CancellationToken ct)
     {
-        IReadOnlyDictionary<string, DestinationAirport> usable = (await jir.AirportsAsync(ct)).Item1;
+        IReadOnlyDictionary<string, DestinationAirport> usable = (await board.AirportsAsync(ct)).Item1;
         List<AircraftType> types = await db.AircraftTypes.AsNoTracking().ToListAsync(ct);
         // Aircraft types sharing a JetCardName collapse to the first one read.
         return new DrawWorld(usable, ClassProfiles.Build(types),
@@ -211,7 +211,7 @@ public sealed partial class ContractService : IContractService
                 continue;
             }
 
-            if (!jiv.Enabled)
+            if (!options.Enabled)
             {
                 await LapseAsync(db, c, now, ct);
                 continue;
@@ -252,7 +252,7 @@ public sealed partial class ContractService : IContractService
         DrawWorld? world = null)
     {
         c.Status = ContractStatus.Tendered;
-        c.BidClosesUtc = now.AddHours(jiv.TenderHours);
+        c.BidClosesUtc = now.AddHours(options.TenderHours);
 
         // Tracked legs are checked first because legs added in this refresh exist only in the
         // context until the save; the database is read only when none are tracked.
@@ -288,7 +288,7 @@ public sealed partial class ContractService : IContractService
         if (meetings.Count == 0)
             return null;
 
-        string? hqCountry = await jir.CountryAsync(hq.Icao!, ct);
-        return ContractOffers.Shuttle(client, hq, meetings, profile_, now, jiv, jit, jiu, random, hqCountry, jjc);
+        string? hqCountry = await board.CountryAsync(hq.Icao!, ct);
+        return ContractOffers.Shuttle(client, hq, meetings, profile_, now, options, charter, economy, random, hqCountry, cabin);
     }
 }

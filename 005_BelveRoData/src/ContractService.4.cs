@@ -24,7 +24,7 @@ public sealed partial class ContractService : IContractService
         // return path, including early ones.
         using (await _game.EnterAsync(ct))
         {
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await dbFactory.CreateDbContextAsync(ct);
         var now = Now;
         var company = await db.Companies.SingleAsync(ct);
         var c = await db.Contracts.SingleOrDefaultAsync(x => x.Id == contractId, ct);
@@ -49,7 +49,7 @@ public sealed partial class ContractService : IContractService
             if (refusedTwice) blockers.Add($"{c.ClientName} won't fly with you again.");
         }
 
-        var floor = ReputationRules.FloorBlocker(ContractRules.StandIn(c, occ), company, _world);
+        var floor = ReputationRules.FloorBlocker(ContractRules.StandIn(c, occ), company, reputation);
         if (floor is not null) blockers.Add(floor);
 
         // Refusals are collected before returning, so the caller sees every reason at once.
@@ -59,7 +59,7 @@ public sealed partial class ContractService : IContractService
         await PostTakenAsync(db, c, company.Name, c.Price, false, ct);
         // One save persists the award and what PostTakenAsync recorded.
         await db.SaveChangesAsync(ct);
-        _log.LogInformation(
+        log.LogInformation(
             "Contract {Key} taken by {Company} with {Reg} at {Price:N0} USD ({Legs} flights, offered directly)",
             c.ContractKey, company.Name, aircraft!.Registration, c.Price, occ.Count);
         // An empty list signals success.

@@ -32,8 +32,8 @@ public sealed partial class ContractService : IContractService
         // A destination missing from the usable airports passes a runway length of 0 to Booking.
         double runway = world.Usable.TryGetValue(o.ToIcao, out var ap) ? ap.LongestHardRunwayFt : 0;
         var now = Now;
-        var country = await _lookup.CountryAsync(c.OriginIcao, ct);
-        var trip = ContractRules.Booking(c, o, profile, _charterOptions, _economyOptions, now, country, runway);
+        var country = await board.CountryAsync(c.OriginIcao, ct);
+        var trip = ContractRules.Booking(c, o, profile, charter, economy, now, country, runway);
 
         // A project contract resolves the client's agenda entry for this leg.
         ClientAgendaEntry? date = null;
@@ -70,10 +70,10 @@ public sealed partial class ContractService : IContractService
             }
             // The release is noted on the company's ledger.
             if (c.CompanyId is { } taken)
-                _ledger?.Add(taken,
+                news?.Add(taken,
                     $"{c.ClientName}'s flight {o.FromIcao} → {o.ToIcao} on {Stamp(o.DepartsUtc)}: " +
                     "The client is booked on another flight then: not flown, not charged.", Now);
-            _logger.LogInformation("Contract {Key}: flight {Sequence} released, the client is booked on another flight then",
+            log.LogInformation("Contract {Key}: flight {Sequence} released, the client is booked on another flight then",
                 c.ContractKey, o.Sequence);
             return null;
         }
@@ -86,7 +86,7 @@ public sealed partial class ContractService : IContractService
             trip.AgendaEntryId = date.Id;
             date.TripId = trip.Id;
             date.UpdatedUtc = Now;
-            trip.ClientReturnUtc = await _lookup.ProjectReturnForAsync(db, date, ct);
+            trip.ClientReturnUtc = await board.ProjectReturnForAsync(db, date, ct);
             // The day's other engagements carry the same flight: their agenda explains itself too.
             if (date.FirmDateKey is { } key)
             {
@@ -143,7 +143,7 @@ public sealed partial class ContractService : IContractService
         db.Trips.Add(trip);
         o.TripId = trip.Id;
         o.Status = OccurrenceStatus.Booked;
-        _logger.LogInformation("Contract {Key}: flight {Sequence} {From}->{To} booked for {Departs:yyyy-MM-dd HH:mm}Z",
+        log.LogInformation("Contract {Key}: flight {Sequence} {From}->{To} booked for {Departs:yyyy-MM-dd HH:mm}Z",
             c.ContractKey, o.Sequence, o.FromIcao, o.ToIcao, o.DepartsUtc);
         return trip;
     }

@@ -57,7 +57,7 @@ public sealed partial class ContractService : IContractService
             if (winner is null)
             {
                 await LapseAsync(db, contract, now, ct);
-                _logger.LogInformation("Contract {Key}: no bids; lapsed", contract.ContractKey);
+                log.LogInformation("Contract {Key}: no bids; lapsed", contract.ContractKey);
                 continue;
             }
 
@@ -69,7 +69,7 @@ public sealed partial class ContractService : IContractService
                 await PostTakenAsync(db, contract, winner.BidderName, contract.Price, player: true, ct);
                 Tell(news, winner.CompanyId, $"Won: {Owner(contract)} {Kind(contract)} {Route(contract)}, " +
                     $"{ContractRules.Tag(contract)}, at {Usd.Text(winner.Price)} a flight with {award.Registration}. " +
-                    $"Each flight is booked {_options.BookDaysAhead:0} days ahead (Charter board, Contracts).", now);
+                    $"Each flight is booked {options.BookDaysAhead:0} days ahead (Charter board, Contracts).", now);
             }
             else
             {
@@ -86,7 +86,7 @@ public sealed partial class ContractService : IContractService
             foreach (var lost in mine.Where(b => b.CompanyId is { } c && c != winner.CompanyId))
                 Tell(news, lost.CompanyId, $"Lost: {Who(contract)} chose {winner.BidderName} at {Usd.Text(winner.Price)} " +
                     $"a flight for its {Kind(contract)} {Route(contract)} (your bid {Usd.Text(lost.Price)}).", now);
-            _logger.LogInformation(
+            log.LogInformation(
                 "Contract {Key} closed: {Winner} at {Price:N0} USD a flight of {Count} bids (the client's {Expected:N0})",
                 contract.ContractKey, winner.BidderName, winner.Price, bids.Count, ContractRules.ExpectedPerOccurrence(contract));
         }

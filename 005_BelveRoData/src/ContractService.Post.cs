@@ -32,7 +32,7 @@ public sealed partial class ContractService
         var drawn = Teams().Where(t =>
             Tenders.TeamParty.ContainsKey(t.League)
             && ContractRules.StableUnit($"{t.League}:{t.Name}:season:{week}") * 100
-                < jiv.Season.TeamPercentPerWeek).ToList();
+                < options.Season.TeamPercentPerWeek).ToList();
         if (drawn.Count == 0) return;
 
         // A team already has a season in flight while its maker-tender is open,
@@ -50,7 +50,7 @@ public sealed partial class ContractService
             // Tender against the team's own front office rather than a
             // manufacturer's works airfield, so it lands at the club's station.
             var known = await TeamClients.FindAsync(db, team, ct);
-            var office = known ?? await TeamClients.NewAsync(team, jir, ct);
+            var office = known ?? await TeamClients.NewAsync(team, board, ct);
             if (busy.Contains(office.Id)) continue;
 
             var draft = await SeasonDraftAsync(db, office, world, now, ct, team);
@@ -67,7 +67,7 @@ public sealed partial class ContractService
             posted++;
         }
 
-        if (posted > 0) jiz.LogInformation("Contracts: {Count} seasons tendered", posted);
+        if (posted > 0) log.LogInformation("Contracts: {Count} seasons tendered", posted);
     }
 
     // Builds a team's season contract from its upcoming games, seeded per team
@@ -90,9 +90,9 @@ public sealed partial class ContractService
         // The seed string is "league:name:season:week", so the same team and week give the same
         // random offer on every run.
         var offers = ContractOffers.Season(
-            office, TeamKey(team), home, games, world.Usable, world.Profiles, party, now, jiv,
-            jit, jiu, new Random(StableSeed(TeamKey(team) + ":season:" + Week(now))),
-            await jir.CountryAsync(home.Icao, ct), jjc, startMonday);
+            office, TeamKey(team), home, games, world.Usable, world.Profiles, party, now, options,
+            charter, economy, new Random(StableSeed(TeamKey(team) + ":season:" + Week(now))),
+            await board.CountryAsync(home.Icao, ct), cabin, startMonday);
         return offers;
     }
 
@@ -116,7 +116,7 @@ public sealed partial class ContractService
         var teams = Teams();
         // The window runs 70 days from the date part of `now`, and events lacking either team are
         // dropped.
-        var upcoming = (await jis.ListAsync(DateOnly.FromDateTime(now),
+        var upcoming = (await events.ListAsync(DateOnly.FromDateTime(now),
             DateOnly.FromDateTime(now.AddDays(70)), ct))
             .Where(e => e.HomeTeam is not null && e.AwayTeam is not null).ToList();
         // The set holds the tender keys of team-night trips, matched below as
@@ -158,7 +158,7 @@ public sealed partial class ContractService
         // An empty result is cached too, so a file that appears later is not read in this
         // instance.
         if (_teams is not null) return _teams;
-        var path = jix.TeamsCsv;
+        var path = worldFiles.TeamsCsv;
         if (path is null || !File.Exists(path)) return _teams = [];
         using var reader = new StreamReader(path);
         return _teams = Team.Parse(reader);
@@ -186,7 +186,7 @@ public sealed partial class ContractService
     {
         // With KeepClosedDays at 30, a contract that ended 31 days before `now` is removed and one
         // that ended 29 days before is kept.
-        var before = now.AddDays(-jiv.KeepClosedDays);
+        var before = now.AddDays(-options.KeepClosedDays);
         var old = await db.Contracts
             .Where(c => (c.Status == ContractStatus.Settled || c.Status == ContractStatus.Closed)
                         && c.EndedUtc < before)

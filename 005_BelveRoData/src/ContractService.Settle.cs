@@ -1,7 +1,7 @@
 /*
  * Drops one flight of the company's active contract by cancelling its trip booking, first booking
  * a trip when none exists. Checks run inside a short-lived database context, and only the trip id
- * leaves it for _trips; refusals come back as messages.
+ * leaves it for trips; refusals come back as messages.
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Contracts;
@@ -12,13 +12,13 @@ namespace BelveRo.Data;
 
 public sealed partial class ContractService
 {
-    public async Task<string> DeclineAsync(Guid occurrenceId, CancellationToken ct = default)
+    public async Task<string?> CancelOccurrenceAsync(Guid occurrenceId, CancellationToken ct = default)
     {
         // The scope from _game.EnterAsync stays open until the method returns, covering checks,
         // booking and cancellation together.
         using var _ = await _game.EnterAsync(ct);
         Guid tripId;
-        await using (var db = await _dbFactory.CreateDbContextAsync(ct))
+        await using (var db = await dbFactory.CreateDbContextAsync(ct))
         {
             // SingleAsync expects exactly one company row and throws otherwise.
             var me = await db.Companies.AsNoTracking().SingleAsync(ct);
@@ -44,7 +44,7 @@ public sealed partial class ContractService
                 if (trip is null)
                     return "That flight can't be booked to cancel it: its class has no aircraft in the table.";
                 // Saved before the context closes, so the new trip exists when its id reaches
-                // _trips.
+                // trips.
                 await db.SaveChangesAsync(ct);
             }
 
@@ -52,8 +52,8 @@ public sealed partial class ContractService
         }
 
         // A null result from CancelBookingAsync falls back to the no-longer-scheduled message.
-        return _trips is null ? "Cancelling isn't available here."
-            : (await _trips.CancelBookingAsync(tripId, ct))?.Note
+        return trips is null ? "Cancelling isn't available here."
+            : (await trips.CancelBookingAsync(tripId, ct))?.Note
               ?? "That flight isn't on your schedule any more.";
     }
 }

@@ -30,23 +30,23 @@ namespace BelveRo.Data;
 /// their legs as they come due, settles the legs from their trips and pays
 /// the legal fees out of the contract's escrow account.
 /// </summary>
-public sealed partial class ContractService(
-    IDbContextFactory<SaveDbContext> dbFactory,
-    CharterBoardService board,
-    EventStore events,
-    CharterOptions charter,
-    EconomyOptions economy,
-    ContractOptions options,
-    ReputationOptions reputation,
-    CharterDataFiles worldFiles,
-    TimeProvider clock,
-    ILogger<ContractService> log,
-    TripService trips,
-    CompanyNewsLog? news = null,
-    CabinOptions? cabin = null,
-    Newswire? wire = null,
-    AccountsOptions? accounts = null) : IContractService
+public sealed partial class ContractService : IContractService
 {
+    private readonly IDbContextFactory<SaveDbContext> dbFactory;
+    private readonly CharterBoardService board;
+    private readonly EventStore events;
+    private readonly CharterOptions charter;
+    private readonly EconomyOptions economy;
+    private readonly ContractOptions options;
+    private readonly ReputationOptions reputation;
+    private readonly CharterDataFiles worldFiles;
+    private readonly TimeProvider clock;
+    private readonly ILogger<ContractService> log;
+    private readonly TripService? trips;
+    private readonly CompanyNewsLog? news;
+    private readonly CabinOptions? cabin;
+    private readonly Newswire? wire;
+    private readonly AccountsOptions? accounts;
     readonly GameLock _game;
 
     const int ShuttleSample = 30;

@@ -62,13 +62,6 @@ namespace BelveRo.Data;
 /// </summary>
 public sealed partial class CrewFlightService : ICrewFlightService
 {
-    /// <summary>What crewing looked like when this trip last deserved an answer. Unlike
-    /// the ground queue, the answer here shifts on its own as pilots finish their trips,
-    /// so it is checked on a quiet hourly cadence when nothing has changed. In memory
-    /// only, for the same reason the queue's check times are: a restart asking once is
-    /// cheaper than another column on a widely deployed schema.</summary>
-    private readonly Dictionary<Guid, DateTime> _queueChecked = [];
-
     private async Task<bool> ReviewQueueAsync(Trip t, bool changed, DateTime nowUtc, CancellationToken ct)
     {
         const string giveItAway = " Give it to another crew, a day pilot or an operator, or take it off the queue.";

@@ -2,7 +2,7 @@
  * Turns stored trips and their crew legs into the read-only views the board shows, and supplies
  * airport positions, runway ends and weather. ViewsAsync reads in batches: one query each for
  * legs, pilots and aircraft across the whole list, then one lookup of airport points in a separate
- * context from jjk. It then builds each trip's view in memory. LegView and LegState turn one leg
+ * context from worldFactory. It then builds each trip's view in memory. LegView and LegState turn one leg
  * into its row and status line, both judged at a single captured instant. MetarAtAsync keeps the
  * _historyReads counter across calls, and the shown code only ever increments it.
  */
@@ -120,7 +120,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // the result.
         var wanted = icaos.OfType<string>().Distinct().ToList();
         if (wanted.Count == 0) return new Dictionary<string, AirportPoint>();
-        await using var world = await jjk.CreateDbContextAsync(ct);
+        await using var world = await worldFactory.CreateDbContextAsync(ct);
         return await world.Airports.AsNoTracking().Where(a => wanted.Contains(a.Icao))
             .ToDictionaryAsync(a => a.Icao, a => new AirportPoint(a.Icao, a.Latitude, a.Longitude), ct);
     }
@@ -130,10 +130,10 @@ public sealed partial class CrewFlightService : ICrewFlightService
     private async Task<IReadOnlyList<RunwayEnd>> RunwayEndsAsync(string icao, CancellationToken ct)
     {
         // Opens its own world context on each call and passes all of the station's runways, with
-        // jjm.HardSurfaceCodes, to PatternRide.Ends.
-        await using var world = await jjk.CreateDbContextAsync(ct);
+        // charters.HardSurfaceCodes, to PatternRide.Ends.
+        await using var world = await worldFactory.CreateDbContextAsync(ct);
         var runways = await world.Runways.AsNoTracking().Where(r => r.AirportIcao == icao).ToListAsync(ct);
-        return PatternRide.Ends(runways, jjm.HardSurfaceCodes);
+        return PatternRide.Ends(runways, charters.HardSurfaceCodes);
     }
 
     /// <summary>
@@ -148,17 +148,17 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // Moments up to 20 minutes old, and any in the future, read the current report: with now
         // at 10:00, 09:45 gives 15 and qualifies, while 09:30 gives 30 and goes to history.
         if ((nowUtc - atUtc).TotalMinutes <= 20)
-            return jjy is null ? null : (await jjy.MetarsAtAsync([point], ct)).GetValueOrDefault(icao);
+            return metars is null ? null : (await metars.MetarsAtAsync([point], ct)).GetValueOrDefault(icao);
         // Each history read spends one of Ai.CatchUpMetarReads, clamped at zero; with 3, the
-        // fourth past moment gets null. The result is also null when jka is not set.
-        if (jka is null || _historyReads >= Math.Max(0, Ai.CatchUpMetarReads)) return null;
+        // fourth past moment gets null. The result is also null when history is not set.
+        if (history is null || _historyReads >= Math.Max(0, Ai.CatchUpMetarReads)) return null;
         _historyReads++;
         // Of the reports returned, the newest by ObservedUtc wins; if none come back, the result
         // is null.
-        return (await jka.MetarsBeforeAsync(point, atUtc, 1.5, ct)).OrderByDescending(m => m.ObservedUtc).FirstOrDefault();
+        return (await history.MetarsBeforeAsync(point, atUtc, 1.5, ct)).OrderByDescending(m => m.ObservedUtc).FirstOrDefault();
     }
 
     /// <summary>The forecast at a station, when a forecast source is set.</summary>
     private async Task<Taf?> TafAsync(string icao, CancellationToken ct) =>
-        jjz is null ? null : (await jjz.TafsAsync([icao], ct)).GetValueOrDefault(icao);
+        tafs is null ? null : (await tafs.TafsAsync([icao], ct)).GetValueOrDefault(icao);
 }

@@ -14,7 +14,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     public async Task<(IReadOnlyList<string> Errors, (DateTime Start, DateTime End)? Span, IReadOnlyList<Guid> CreatedReliefPilotIds)> AssignAsync(
         Guid tripId, Guid aircraftId, Guid captainId, Guid? foId, CancellationToken ct)
     {
-        await using var db = await jjj.CreateDbContextAsync(ct);
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
         Trip? trip = await db.Trips.Include(t => t.Legs).Include(t => t.Client).AsNoTracking().FirstOrDefaultAsync(t => t.Id == tripId, ct);
         Aircraft? aircraft = await db.Aircraft.Include(a => a.Type).AsNoTracking().FirstOrDefaultAsync(a => a.Id == aircraftId, ct);
         // A missing trip, aircraft or aircraft type returns empty errors, a null span and no
@@ -42,13 +42,13 @@ public sealed partial class CrewFlightService : ICrewFlightService
         }
         if (trip.Status is TripStatus.Draft or TripStatus.Confirmed)
         {
-            await jjo.KeepPickAsync(db, trip, aircraft.Type, ct);
+            await trips.KeepPickAsync(db, trip, aircraft.Type, ct);
         }
         if (trip.Status is TripStatus.Draft or TripStatus.Confirmed)
         {
             // SingleAsync throws unless exactly one company row exists.
             Company company = await db.Companies.AsNoTracking().SingleAsync(ct);
-            TripRules.Accept(trip, company.Id, aircraft, aircraft.Type, Now, jjl);
+            TripRules.Accept(trip, company.Id, aircraft, aircraft.Type, Now, economy);
         }
 
         Prepared prep = await PrepareAsync(db, trip, aircraft, captainId, foId, false, ct, confirmed, cancelledFlightDate, carriedRecipients);

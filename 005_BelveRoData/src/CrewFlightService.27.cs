@@ -19,16 +19,6 @@ using BelveRo.Core.Weather;
 
 namespace BelveRo.Data;
 
-// A trip's crew legs are worked out when it is booked; after an event — a crew changes,
-// a leg slips, gets added or dropped — the legs are re-worked. Crew legs whose trip leg
-// is no longer pending are superseded; the others start again, with the crews' recent
-// duty behind them.
-public interface ICrewFlightService
-{
-    Task ReplanAsync(SaveDbContext db, Trip trip, Aircraft jet, DateTime availableUtc,
-        CancellationToken ct);
-}
-
 public sealed partial class CrewFlightService : ICrewFlightService
 {
     public async Task ReplanAsync(SaveDbContext db, Trip trip, Aircraft jet, DateTime availableUtc,

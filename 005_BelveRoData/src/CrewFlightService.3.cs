@@ -20,7 +20,7 @@ namespace BelveRo.Data;
 public sealed partial class CrewFlightService : ICrewFlightService
 {
     /// <summary>Adds a line to a company's news log, where there is one.</summary>
-    void Tell(Guid companyId, string line, DateTime atUtc) => jkb?.Add(companyId, line, atUtc);
+    void Tell(Guid companyId, string line, DateTime atUtc) => news?.Add(companyId, line, atUtc);
 
     /// <summary>The crew legs neither done nor cancelled.</summary>
     static IQueryable<CrewLeg> OpenLegs(SaveDbContext db) =>
@@ -109,25 +109,25 @@ public sealed partial class CrewFlightService : ICrewFlightService
         var why = new List<string>();
         // Unlike TripRefusals, every problem found is added, so the caller can show them all at
         // once.
-        if (!CrewRules.Rated(c.Ratings, jjs?.InfoFor(type.JetCardName)))
+        if (!CrewRules.Rated(c.Ratings, pilot?.InfoFor(type.JetCardName)))
             why.Add($"Not rated on the {type.DisplayName}.");
         // A pilot on a course is not also checked for used-up hours, because the branches are
         // exclusive.
         if (CrewRules.InTraining(c, now))
             why.Add(string.Create(System.Globalization.CultureInfo.InvariantCulture,
                 $"On a course at {c.LocationIcao} until {c.TrainingUntilUtc:ddd dd MMM HH:mm}Z."));
-        else if (!CrewRules.Available(c, jjn, now))
+        else if (!CrewRules.Available(c, crew, now))
             why.Add("A quick hire whose hours are up.");
         if (asCaptain)
         {
             // A day hire is judged by the role stored on the crew member. Any other contract is
-            // judged by jjp.RoleOf over the known types.
+            // judged by crews.RoleOf over the known types.
             if (c.Contract == CrewContract.DayHire)
             {
                 if (c.Role != CrewRole.Captain)
                     why.Add("A day pilot hired as first officer flies as one.");
             }
-            else if (jjp.RoleOf(c, types) != CrewRole.Captain)
+            else if (crews.RoleOf(c, types) != CrewRole.Captain)
                 why.Add("Hired as a first officer: make them a captain on the Crew page.");
         }
         // A null set skips this check entirely.
@@ -190,7 +190,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // Each hop is timed as if it left at the Unix epoch, and only its block hours are kept.
         return pairs.Where(p => points.ContainsKey(p.Item1) && points.ContainsKey(p.Item2))
             .Select(p => (p.Item1, p.Item2, CrewLegPlanner.Times(Nm(points[p.Item1], points[p.Item2]), cruise,
-                DateTime.UnixEpoch, jjl.BlockTime, Ai, 0d).BlockHours))
+                DateTime.UnixEpoch, economy.BlockTime, Ai, 0d).BlockHours))
             .ToList();
     }
 

@@ -166,4 +166,11 @@ public interface ICrewFlightService
     /// </summary>
     [Online(OnlineRun.Server, null, ReadOnly = true)]
     Task<CrewTripView?> TripAsync(Guid tripId, CancellationToken ct = default);
+
+    // A trip's crew legs are worked out when it is booked; after an event — a crew changes,
+    // a leg slips, gets added or dropped — the legs are re-worked. Crew legs whose trip leg
+    // is no longer pending are superseded; the others start again, with the crews' recent
+    // duty behind them.
+    Task ReplanAsync(SaveDbContext db, Trip trip, Aircraft jet, DateTime availableUtc,
+        CancellationToken ct);
 }

@@ -1,7 +1,7 @@
 /*
  * Hands trips to AI crews and runs the crew legs' timed moments. HandOverCoreAsync reads the trip
  * in a short context of its own, then takes one of three paths. A booked trip with a queue reason
- * goes to AssignAsync. Otherwise a proposed or booked trip goes to jjo.AcceptForCrewAsync with a
+ * goes to AssignAsync. Otherwise a proposed or booked trip goes to trips.AcceptForCrewAsync with a
  * CommitAsync callback. Any other status is checked and committed here under _game in one save.
  * The scheduling queries all read CrewLegs.NextMomentUtc, and RunDueAsync runs due moments one at
  * a time, each under _game, pushing a failed one five minutes on.
@@ -56,7 +56,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // reason sends the call to the queue instead of a handover.
         string? queuedWhy = null;
         TripStatus status;
-        await using (SaveDbContext peek = await jjj.CreateDbContextAsync(ct))
+        await using (SaveDbContext peek = await saveFactory.CreateDbContextAsync(ct))
         {
             Trip? found = await peek.Trips.AsNoTracking().Include(t => t.Legs).FirstOrDefaultAsync(t => t.Id == tripId, ct);
             // A missing trip counts as Proposed, so it still takes the AcceptForCrewAsync path,
@@ -94,7 +94,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                     (db, trip, jet) => CommitAsync(db, trip, jet, captainId, firstOfficerId, kind, ct);
                 // The aircraft and crew tuple goes along only on a queued-only take; a direct take
                 // passes null.
-                AcceptResult accepted = await jjo.AcceptForCrewAsync(tripId, new CrewTake(aircraftId, commit, queuedOnly ? (aircraftId, captainId, firstOfficerId) : null), ct);
+                AcceptResult accepted = await trips.AcceptForCrewAsync(tripId, new CrewTake(aircraftId, commit, queuedOnly ? (aircraftId, captainId, firstOfficerId) : null), ct);
                 // A null trip means AcceptForCrewAsync refused or found nothing; its blockers and
                 // Gone flag go straight back to the caller.
                 if (accepted.Trip is null)
@@ -113,7 +113,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         {
             // The context is created inside the lock and disposed in the finally block, so every
             // early return drops unsaved changes.
-            SaveDbContext db = await jjj.CreateDbContextAsync(ct);
+            SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
             try
             {
                 Trip? mine = await db.Trips.Include(t => t.Legs).Include(t => t.Client).FirstOrDefaultAsync(t => t.Id == tripId, ct);
@@ -154,7 +154,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     {
         using (await _game.EnterAsync(ct))
         {
-            SaveDbContext db = await jjj.CreateDbContextAsync(ct);
+            SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
             try
             {
                 // The check uses its own no-tracking context, disposed before the decision, so it
@@ -167,20 +167,20 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
             // The decision and AfterDecisionAsync both run while _game is still held, so no moment
             // runs between them.
-            TripSettlement s = await jjo.DecideCrewAsync(tripId, choice, ct);
+            TripSettlement s = await trips.DecideCrewAsync(tripId, choice, ct);
             await AfterDecisionAsync(tripId, ct);
             return s;
         }
     }
 
     /// <summary>
-    /// jjv is used when set; FallbackWeather stands in when it is null.
+    /// weather is used when set; FallbackWeather stands in when it is null.
     /// </summary>
-    private WeatherOptions Wx => jjv ?? FallbackWeather;
+    private WeatherOptions Wx => weather ?? FallbackWeather;
 
     public async Task<DateTime?> NextDueAsync(CancellationToken ct = default)
     {
-        await using SaveDbContext db = await jjj.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
         // The cast to DateTime? makes an empty table give null rather than throw. Unlike the two
         // queries below, this one keeps the context's query filters.
         return await db.CrewLegs.Where(l => l.NextMomentUtc != null).MinAsync(l => (DateTime?)l.NextMomentUtc, ct);
@@ -192,7 +192,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     /// </summary>
     public async Task<IReadOnlyList<Guid>> CompaniesDueAsync(DateTime nowUtc, CancellationToken ct = default)
     {
-        await using SaveDbContext db = await jjj.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
         // Lifting the Company filter lets one call see legs of every company.
         return await db.CrewLegs.IgnoreQueryFilters(["Company"])
             .Where(l => l.NextMomentUtc != null && l.NextMomentUtc <= nowUtc).Select(l => l.CompanyId).Distinct().ToListAsync(ct);
@@ -200,7 +200,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
     public async Task<TimeSpan> LatestWaitAsync(DateTime nowUtc, CancellationToken ct = default)
     {
-        await using SaveDbContext db = await jjj.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
         DateTime? oldest = await db.CrewLegs.IgnoreQueryFilters(["Company"])
             .Where(l => l.NextMomentUtc != null && l.NextMomentUtc <= nowUtc).MinAsync(l => (DateTime?)l.NextMomentUtc, ct);
         // Example: now 12:00 and the oldest due moment at 11:50 gives ten minutes; with nothing
@@ -219,7 +219,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             Guid? failed = null;
             using (await _game.EnterAsync(ct))
             {
-                await using SaveDbContext db = await jjj.CreateDbContextAsync(ct);
+                await using SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
                 // Due moments run oldest first, with Sequence breaking ties; here the context's
                 // query filters stay on.
                 CrewLeg? leg = await db.CrewLegs
@@ -236,7 +236,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                     // A bug or a bad read must not starve the company's moments queued behind this
                     // one: this moment waits out its backoff and the next one in the queue runs.
                     // Re-read after the rollback — the leg's own save is gone.
-                    Microsoft.Extensions.Logging.LoggerExtensions.LogError(jjr, e, "Crew leg {Leg} ({From}->{To}): its {Phase} moment failed; tried again in five minutes", leg.Id, leg.FromIcao, leg.ToIcao, leg.Phase);
+                    Microsoft.Extensions.Logging.LoggerExtensions.LogError(logger, e, "Crew leg {Leg} ({From}->{To}): its {Phase} moment failed; tried again in five minutes", leg.Id, leg.FromIcao, leg.ToIcao, leg.Phase);
                     // The leg's Id and fields still read from memory after the failure; its save
                     // is gone.
                     failed = leg.Id;
@@ -245,7 +245,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
             if (failed is Guid id)
             {
-                await using SaveDbContext db2 = await jjj.CreateDbContextAsync(ct);
+                await using SaveDbContext db2 = await saveFactory.CreateDbContextAsync(ct);
                 CrewLeg? again = await db2.CrewLegs.FirstOrDefaultAsync(l => l.Id == id, ct);
                 if (again is not null)
                 {

@@ -91,8 +91,8 @@ public sealed partial class CrewFlightService : ICrewFlightService
             // Block-in is set on the leg before the log is built from it.
             leg.BlockInUtc = due;
             // The density comes from the fuel grade FuelGrades.For picks for the jet's type under
-            // jjl.Fuel.
-            var density  = FuelGrades.DensityLbPerGal(FuelGrades.For(jet.Type, jjl.Fuel), jjl.Fuel);
+            // economy.Fuel.
+            var density  = FuelGrades.DensityLbPerGal(FuelGrades.For(jet.Type, economy.Fuel), economy.Fuel);
             var log      = CrewLegRules.FlightLogOf(leg, jet.Type.JetCardName, density);
 
             db.FlightLogs.Add(log);
@@ -106,7 +106,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         }
 
         // Value always holds here: it was either set before or just assigned.
-        var completion = await jjo.CompleteCrewLegAsync(leg.FlightLogId.Value, leg.TripId, ct);
+        var completion = await trips.CompleteCrewLegAsync(leg.FlightLogId.Value, leg.TripId, ct);
         await AfterLandingAsync(leg.Id, completion, ct);
     }
 
@@ -163,7 +163,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // changes.
         await db.SaveChangesAsync(ct);
 
-        await jjo.DecideCrewAsync(trip.Id, onward ? DiversionChoice.PressOn : DiversionChoice.SetDown, ct);
+        await trips.DecideCrewAsync(trip.Id, onward ? DiversionChoice.PressOn : DiversionChoice.SetDown, ct);
         await AfterDecisionAsync(trip.Id, ct);
     }
 
@@ -174,7 +174,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     private async Task AfterDecisionAsync(Guid tripId, CancellationToken ct)
     {
         // A separate context, so callers must save their own changes before calling.
-        await using var db = await jjj.CreateDbContextAsync(ct);
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
 
         var trip = await db.Trips.Include(t => t.Legs).Include(t => t.Client)
                                  .FirstOrDefaultAsync(t => t.Id == tripId, ct);
@@ -217,7 +217,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     {
         // Settlement runs on the caller's context, then open legs are cancelled and both are saved
         // together.
-        await jjo.SettleCrewAsync(db, trip, settlement, ct);
+        await trips.SettleCrewAsync(db, trip, settlement, ct);
         await CancelOpenAsync(db, trip.Id, ct);
         await db.SaveChangesAsync(ct);
 
@@ -287,7 +287,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     {
         // The _game lock is held until the method returns.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await jjj.CreateDbContextAsync(ct);
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
 
         // Only a trip still Unstaffed can be taken off its queue.
         var trip = await db.Trips.FirstOrDefaultAsync(t => t.Id == tripId
@@ -304,7 +304,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     /// </summary>
     private (DateTime, DateTime) SpanOf(Trip t, DateTime now)
     {
-        var timing = TripTimings.Of(t, now, jjl.Penalties);
+        var timing = TripTimings.Of(t, now, economy.Penalties);
         // A trip planned 10:00 to 10:00 gets the window 10:00 to 11:00.
         return (timing.PlannedUtc, timing.PlannedEndUtc > timing.PlannedUtc ? timing.PlannedEndUtc : timing.PlannedUtc.AddHours(1));
     }

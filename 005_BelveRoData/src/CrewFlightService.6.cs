@@ -2,7 +2,7 @@
  * Handles the queue side of crew flights: it finds companies whose queued trips have a captain and
  * aircraft booked, rechecks a queued trip's crew after its aircraft changes, refreshes held
  * relief, and stores short queue notes on trips. Each write path enters _game, opens its own
- * context from jjj, reloads the trip and saves before telling the company anything. RecheckAsync
+ * context from saveFactory, reloads the trip and saves before telling the company anything. RecheckAsync
  * and QueueNoteAsync share one marker sentence in QueueProblem: while it is set, a note cannot
  * replace it, and only the recheck clears it. WaysOutAsync gathers options for a clashing booking
  * and for the trip it clashes with, and returns them ranked.
@@ -30,7 +30,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
     public async Task<IReadOnlyList<Guid>> QueuedCompaniesAsync(CancellationToken ct = default)
     {
-        await using var db = await jjj.CreateDbContextAsync(ct);
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
         // The "Company" filter is ignored, so trips of every company are scanned. Each company
         // appears once, however many qualifying trips it has, and only trips with a captain, an
         // aircraft and a company count.
@@ -65,7 +65,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     private async Task RefreshReliefAsync(Trip looked, IReadOnlyList<Guid> relief, CancellationToken ct)
     {
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await jjj.CreateDbContextAsync(ct);
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
         // The trip is reloaded in this context, and nothing happens if it has since left the
         // queue.
         var trip = await db.Trips.FirstOrDefaultAsync(x => x.Id == looked.Id && x.Status == TripStatus.Queued, ct);
@@ -82,7 +82,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     private async Task RecheckAsync(Guid tripId, CancellationToken ct)
     {
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await jjj.CreateDbContextAsync(ct);
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
         var trip = await db.Trips.Include(t => t.Legs)
             .FirstOrDefaultAsync(t => t.Id == tripId && t.Status == TripStatus.Queued, ct);
         // A trip needs both a captain and an aircraft to be rechecked.
@@ -131,7 +131,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         if (line != null && line.Length > QueueLineMax)
             line = line[..(QueueLineMax - 3)] + "…";
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await jjj.CreateDbContextAsync(ct);
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
         var t = await db.Trips.FirstOrDefaultAsync(x => x.Id == tripId, ct);
         // An unchanged note, or the pending aircraft-change marker, is left as it is.
         if (t == null || t.QueueProblem == line || t.QueueProblem == "Its aircraft changed: its crew is checked for it again.") return;
@@ -146,14 +146,14 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
     public async Task<IReadOnlyList<WayOut>> WaysOutAsync(Guid bookingId, CancellationToken ct = default)
     {
-        var views = await jjo.BookingsAsync(ct);
+        var views = await trips.BookingsAsync(ct);
         var picked = views.FirstOrDefault(v => v.Trip.Id == bookingId);
         // A booking that can't be found, or one with no clash, gets no ways out.
         if (picked == null || picked.Clash == null)
             return Array.Empty<WayOut>();
 
         // Giving the flight to a crew is always offered. Cancelling is left out for owner trips,
-        // and subcharter is offered only when jke is set.
+        // and subcharter is offered only when subcharters is set.
         var ways = new List<WayOut>
         {
             await CrewWayAsync(picked.Trip.Id, "crew", "Give this flight to a crew", ct)
@@ -161,14 +161,14 @@ public sealed partial class CrewFlightService : ICrewFlightService
         if (!picked.Trip.IsOwnerTrip)
             ways.Add(new WayOut("cancel", picked.Trip.Id, "Cancel this booking", picked.CancelFee,
                 picked.CancelCost + "; the client's loyalty and your reputation with their group drop."));
-        if (jke != null)
+        if (subcharters != null)
             ways.Add(await SubcharterWayAsync(picked.Trip.Id, picked.Trip.Price, "subcharter", "Hand this flight to an operator", ct));
 
         if (picked.ClashWithId is { } otherId && views.FirstOrDefault(v => v.Trip.Id == otherId) is { } other)
         {
             ways.Add(await CrewWayAsync(other.Trip.Id, "crew-other",
                 "Give " + BelveRo.Core.Trips.Itinerary.Route(other.Trip, " → ") + " to a crew", ct));
-            if (jke != null)
+            if (subcharters != null)
                 ways.Add(await SubcharterWayAsync(other.Trip.Id, other.Trip.Price, "subcharter-other",
                     "Hand " + BelveRo.Core.Trips.Itinerary.Route(other.Trip, " → ") + " to an operator", ct));
             // The other trip also can't be cancelled when it is a contract.
@@ -178,10 +178,10 @@ public sealed partial class CrewFlightService : ICrewFlightService
                     other.CancelCost + "; that client's loyalty and your reputation with their group drop."));
         }
 
-        // A time move is offered only if jkf can supply a TimeTalksService and that service
+        // A time move is offered only if services can supply a TimeTalksService and that service
         // proposes a move.
         if (picked.ClashWithId is { } withId &&
-            jkf?.GetService(typeof(TimeTalksService)) is TimeTalksService talks &&
+            services?.GetService(typeof(TimeTalksService)) is TimeTalksService talks &&
             await talks.MoveWayAsync(picked.Trip.Id, withId, ct) is { } move)
             ways.Add(move);
 
@@ -191,7 +191,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
     private async Task<WayOut> SubcharterWayAsync(Guid tripId, decimal price, string action, string title, CancellationToken ct)
     {
-        var terms = await jke.OffersAsync(tripId, ct);
+        var terms = await subcharters.OffersAsync(tripId, ct);
         if (terms == null)
             return new WayOut(action, tripId, title, null, "That booking isn't yours.");
         if (terms.Blocker is { } blocker)
@@ -215,7 +215,4 @@ public sealed partial class CrewFlightService : ICrewFlightService
     }
 
     private sealed record CrewClash(string Text, bool Waits);
-
-    private sealed partial record Ticket(CrewMember Pilot, string FromIcao, string ToIcao, double Nm, decimal Usd,
-        DateTime StartUtc, DateTime LandsUtc);
 }

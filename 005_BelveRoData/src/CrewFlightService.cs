@@ -70,6 +70,11 @@ public sealed partial class CrewFlightService(
     private int _historyReads;
     private readonly Dictionary<AircraftClass, (DateTime, double, double)> _rides = new();
     private readonly ConcurrentDictionary<Guid, (string, DateTime)> _queueTries = new();
+    /// <summary>What crewing looked like when this trip last deserved an answer. Unlike
+    /// the ground queue, the answer here shifts on its own as pilots finish their trips,
+    /// so it is checked on a quiet hourly cadence when nothing has changed. In memory
+    /// only, for the same reason the queue's check times are: a restart asking once is
+    /// cheaper than another column on a widely deployed schema.</summary>
     private readonly ConcurrentDictionary<Guid, DateTime> _queueChecked = new();
     private readonly ConcurrentDictionary<Guid, byte> _queueChanged = new();
 

@@ -32,7 +32,7 @@ public sealed partial class TripService : ITripService
         var jet = await AircraftForAsync(db, trip, ct);
         // The rewrite must come first because numbering and insertion work on the new legs, and
         // InsertNewLegs tells them apart using the ids in before.
-        var onward = RerouteRules.Rewrite(trip, leg, h, o, naz);
+        var onward = RerouteRules.Rewrite(trip, leg, h, o, _money);
         AssignFlightNumbers(trip);
 
         InsertNewLegs(db, trip, before);
@@ -41,7 +41,7 @@ public sealed partial class TripService : ITripService
 
         var weather = h.Kind == HappeningKind.Weather;
         // This is true only for weather that closes the origin side. For example, weather at the
-        // origin skips the slot clearing and nbp.RerouteAsync but still gets WeatherCarAsync.
+        // origin skips the slot clearing and _cabins.RerouteAsync but still gets WeatherCarAsync.
         var departure = weather && WeatherChoices.SideOf(h) == ClosedSide.Origin;
         // An airport closure, or weather at the destination side, refreshes the destination runway
         // and frees the slots held at the airport the trip was booked to.
@@ -49,26 +49,26 @@ public sealed partial class TripService : ITripService
         {
             // The runway length is kept unchanged when the new destination is not in the airport
             // table.
-            if (nbj is { } && (await nbj.AirportsAsync(ct)).Item1.TryGetValue(trip.DestinationIcao, out var runway))
+            if (_boardTime is { } && (await _boardTime.AirportsAsync(ct)).Item1.TryGetValue(trip.DestinationIcao, out var runway))
                 trip.DestinationRunwayFt = runway.LongestHardRunwayFt;
             var closure = await db.EventSlots
                 .Where(s => s.TripId == trip.Id && s.AirportIcao == bookedTo).ToListAsync(ct);
             db.EventSlots.RemoveRange(closure);
         }
 
-        if (nbp is { } && !departure)
-            notes.AddRange(await nbp.RerouteAsync(db, trip, leg, onward, bookedTo, ct));
-        if (nbp is { } && weather)
-            notes.AddRange(await nbp.WeatherCarAsync(
+        if (_cabins is { } && !departure)
+            notes.AddRange(await _cabins.RerouteAsync(db, trip, leg, onward, bookedTo, ct));
+        if (_cabins is { } && weather)
+            notes.AddRange(await _cabins.WeatherCarAsync(
                 db, trip, leg, departure, h.OfferIcao, BelveRo.Core.Happenings.HappeningRules.ClosedIcao(h), ct));
-        if (nbu is { } && trip.CompanyId is { } company)
-            notes.AddRange(await nbu.HoldAsync(db, trip, company, ct, jet?.Type?.Class));
+        if (_slots is { } && trip.CompanyId is { } company)
+            notes.AddRange(await _slots.HoldAsync(db, trip, company, ct, jet?.Type?.Class));
 
         // Written after the legs change so that the briefing names the new origin and destination.
         trip.Briefing = BelveRo.Core.Trips.BriefingWriter.Write(
             trip, await AirportNameAsync(trip.OriginIcao, ct), await AirportNameAsync(trip.DestinationIcao, ct), trip.Client);
 
-        nbc.LogInformation("Trip {Route} rewritten for {Client}'s {Kind}: {Price:N0} USD",
+        _log.LogInformation("Trip {Route} rewritten for {Client}'s {Kind}: {Price:N0} USD",
             Itinerary.Route(trip, "->"), trip.ClientName, h.Kind, trip.Price);
         // The notes are joined with single spaces, so no notes gives an empty string.
         return string.Join(" ", notes);
@@ -84,7 +84,7 @@ public sealed partial class TripService : ITripService
         // null.
         if (happenings.Count == 0) return requests;
 
-        var o = nbw ?? new HappeningOptions();
+        var o = _happenings ?? new HappeningOptions();
         foreach (var h in happenings)
         {
             var leg = trip.Legs.FirstOrDefault(l => l.Id == h.LegId);
@@ -112,7 +112,7 @@ public sealed partial class TripService : ITripService
     }
 
     /// <summary>The late-notice options, or the defaults where none are configured.</summary>
-    private LateNoticeOptions LateOptions => ncm?.LateNotice ?? new LateNoticeOptions();
+    private LateNoticeOptions LateOptions => _contacts?.LateNotice ?? new LateNoticeOptions();
 
     /// <summary>The aircraft a forecast flies: the one on the trip's legs or booked for it, else
     /// the company's active aircraft, else the first of the fleet.</summary>
@@ -143,13 +143,13 @@ public sealed partial class TripService : ITripService
         if (pass.Distances.TryGetValue((fromIcao, toIcao), out var known)) return known;
 
         double? nm = null;
-        if (nbj is { })
+        if (_boardTime is { })
         {
-            var airports = (await nbj.AirportsAsync(ct)).Item1;
+            var airports = (await _boardTime.AirportsAsync(ct)).Item1;
             if (airports.TryGetValue(fromIcao, out var from) && airports.TryGetValue(toIcao, out var to))
                 nm = GeoMath.DistanceNm(from.Latitude, from.Longitude, to.Latitude, to.Longitude);
         }
-        // This is used when nbj is absent or either airport is unknown.
+        // This is used when _boardTime is absent or either airport is unknown.
         nm ??= await DistanceNmAsync(fromIcao, toIcao, ct);
         return pass.Distances[(fromIcao, toIcao)] = nm;
     }
@@ -171,8 +171,8 @@ public sealed partial class TripService : ITripService
         if (client is null) return (fallback, false);
         // An empty firm assistant name falls through to the household.
         if (!string.IsNullOrEmpty(firmAssistant)) return (firmAssistant, true);
-        // The household counts as on when nce is null.
-        if ((nce?.HouseholdOn ?? true) && client.Household?.Assistant is { Length: > 0 } assistant)
+        // The household counts as on when _lifeRules is null.
+        if ((_lifeRules?.HouseholdOn ?? true) && client.Household?.Assistant is { Length: > 0 } assistant)
             return (assistant, true);
         return (client.Name, false);
     }
@@ -181,12 +181,12 @@ public sealed partial class TripService : ITripService
     private async Task<(string? Word, double Points)> RapportAsync(
         SaveDbContext db, Client? client, string tellName, bool assistant, Guid companyId, CancellationToken ct)
     {
-        if (!assistant || client is null || ncm is not { RapportOn: true } o) return (null, 0);
+        if (!assistant || client is null || _contacts is not { RapportOn: true } o) return (null, 0);
 
         // The firm is dropped when the person told is the household assistant, so that rapport is
         // read without a firm.
         Guid? firm = client.FirmId is { } firmId
-                     && !((nce?.HouseholdOn ?? true) && client.Household?.Assistant == tellName)
+                     && !((_lifeRules?.HouseholdOn ?? true) && client.Household?.Assistant == tellName)
             ? firmId
             : null;
         var reading = Rapport.Of(await RapportRecordAsync(db, client, firm, companyId, o.Rapport.Window, ct), o.Rapport);

@@ -2,10 +2,9 @@
  * Charges for and reports on a charter trip's operations. When the fuel aboard leaves too little
  * lift for a party's bags, it books one courier fee per journey, moves the client's loyalty and
  * returns a message. It moves a leg to another aircraft, reassigning crew and re-pricing the
- * courier. It assembles readiness lines covering position, maintenance, crew, quotas and seating,
- * and estimates block hours. Courier entries are matched back through a marker at the end of each
- * ledger description, so repeated calls charge once. Moving and readiness share WhereCheck and
- * MaintenanceChecks and keep only their failing lines.
+ * courier. It estimates block hours. Courier entries are matched back through a marker at the end
+ * of each ledger description, so repeated calls charge once. Moving keeps only the failing lines of
+ * WhereCheck and MaintenanceChecks.
  */
 using System.Text.Json;
 using BelveRo.Core.Cabin;
@@ -86,9 +85,9 @@ public sealed partial class TripService : ITripService
         if (trip.ClientId is Guid client && o.BagsLeftLoyalty != 0)
         {
             var relation = await db.RelationAsync(client, companyId, ct);
-            relation.Loyalty = ReputationRules.Move(relation.Loyalty, o.BagsLeftLoyalty, nbg?.GainBands);
+            relation.Loyalty = ReputationRules.Move(relation.Loyalty, o.BagsLeftLoyalty, _reputation?.GainBands);
         }
-        nbc.LogInformation("Leg {From}->{To} of {Route}: {Line} to {To2}, {Usd} USD, {Over} kg over what the {Type} lifts with {Fuel} lb of fuel",
+        _log.LogInformation("Leg {From}->{To} of {Route}: {Line} to {To2}, {Usd} USD, {Over} kg over what the {Type} lifts with {Fuel} lb of fuel",
             leg.FromIcao, leg.ToIcao, trip.Route(), line, to, usd, left.ShortKg, type.DisplayName, takeoffFuelLb);
             // The format +0;−0 shows the sign on either side, so a step of -2 prints as "−2" and 3
             // as "+3".
@@ -111,10 +110,10 @@ public sealed partial class TripService : ITripService
             || leg.OfpPlannedRampFuelLb is not > 0 or null || jet.FuelOnBoardGal is not double gallons
             || (jet.Type ?? await db.AircraftTypes.FirstOrDefaultAsync(t => t.Id == jet.AircraftTypeId, ct))
                 is not AircraftType type) return;
-        var grade = FuelGrades.For(type, naz.Fuel);
+        var grade = FuelGrades.For(type, _money.Fuel);
         // Converts gallons to pounds with the density of the type's fuel grade.
-        var takeoffFuelLb = gallons * FuelGrades.DensityLbPerGal(grade, naz.Fuel);
-        var check = naz.FlightChecks;
+        var takeoffFuelLb = gallons * FuelGrades.DensityLbPerGal(grade, _money.Fuel);
+        var check = _money.FlightChecks;
         // The excess must beat the larger of an absolute and a percentage tolerance. With 2000 lb
         // planned, 100 lb and 10%, the limit is 200 lb: 2150 lb aboard returns here, and 2250 lb
         // goes on.
@@ -127,7 +126,7 @@ public sealed partial class TripService : ITripService
         var takeoffLb = (plan ?? leg.OfpPlannedRampFuelLb.Value) + takeoffFuelLb - leg.OfpPlannedRampFuelLb.Value;
         var after = await CourierAsync(db, trip, leg, type, PilotsOn(trip, leg, type), takeoffLb, companyId, blockOutUtc, ct,
             await ExtraPaxOpenAsync(db, leg, ct));
-        if (after is not null) nbz?.Add(companyId, $"As {jet.Registration} left {leg.FromIcao} with more fuel than its plan: {after}", Now);
+        if (after is not null) _news?.Add(companyId, $"As {jet.Registration} left {leg.FromIcao} with more fuel than its plan: {after}", Now);
     }
 
     /// <summary>
@@ -174,15 +173,15 @@ public sealed partial class TripService : ITripService
     internal async Task<IReadOnlyList<string>> CrewBagsNotesAsync(SaveDbContext db, Trip trip, AircraftType type,
         IEnumerable<(string From, string To, double Nm, double FuelLb, bool ByRoute)> legs, int pilots, CancellationToken ct)
     {
-        if (LuggageOn is null || nbj is null || trip.Pax <= 0 || trip.IsFreelance) return Array.Empty<string>();
-        var party = await nbj.LuggagePartyAsync(trip, type, await ClientOfAsync(db, trip, ct), ct);
+        if (LuggageOn is null || _boardTime is null || trip.Pax <= 0 || trip.IsFreelance) return Array.Empty<string>();
+        var party = await _boardTime.LuggagePartyAsync(trip, type, await ClientOfAsync(db, trip, ct), ct);
         if (party is null) return Array.Empty<string>();
-        var density = FuelGrades.DensityLbPerGal(FuelGrades.For(type, naz.Fuel), naz.Fuel);
+        var density = FuelGrades.DensityLbPerGal(FuelGrades.For(type, _money.Fuel), _money.Fuel);
         var notes = new List<string>();
         // Only legs marked ByRoute are judged, and any other fit value adds nothing.
         foreach (var l in legs.Where(l => l.ByRoute))
         {
-            var v = nbj.LegVerdict(party, type, pilots, l.Nm, l.FuelLb * density, l.From + " → " + l.To, LuggageOn);
+            var v = _boardTime.LegVerdict(party, type, pilots, l.Nm, l.FuelLb * density, l.From + " → " + l.To, LuggageOn);
             if (v.Fit is LuggageFit.OverLastBag or LuggageFit.OverTwoTelegrams or LuggageFit.OverTelegrams)
                 notes.Add($"Bags on {l.From} → {l.To}: {v.Line}.");
         }
@@ -315,9 +314,9 @@ public sealed partial class TripService : ITripService
     private async Task<IReadOnlyList<string>> RememberedAsync(SaveDbContext db, Trip job, Aircraft jet, Guid companyId,
         CancellationToken ct)
     {
-        if (ncb is not { Enabled: true } || job.ClientId is not Guid client || !ClientMemories.Takes(job)) return Array.Empty<string>();
-        var memory = await ClientMemoryReader.RecallAsync(db, client, companyId, job.Id, ncb, ct, nce, Now, ncm?.LateNotice);
-        return memory.IsEmpty ? Array.Empty<string>() : ClientMemoryReader.Lines(memory, job.ClientName, await ClientMemoryReader.TripAsync(db, job, jet, ct), ncb);
+        if (_memoryRules is not { Enabled: true } || job.ClientId is not Guid client || !ClientMemories.Takes(job)) return Array.Empty<string>();
+        var memory = await ClientMemoryReader.RecallAsync(db, client, companyId, job.Id, _memoryRules, ct, _lifeRules, Now, _contacts?.LateNotice);
+        return memory.IsEmpty ? Array.Empty<string>() : ClientMemoryReader.Lines(memory, job.ClientName, await ClientMemoryReader.TripAsync(db, job, jet, ct), _memoryRules);
     }
 
     /// <summary>
@@ -328,142 +327,21 @@ public sealed partial class TripService : ITripService
     private async Task<RequestEffects> WithMemoryAsync(SaveDbContext db, Trip trip, TripOutcome outcome,
         RequestEffects? requests, CancellationToken ct)
     {
-        if (ncb is not { Enabled: true } || !ClientMemories.Delivered(outcome) || !ClientMemories.Takes(trip)
+        if (_memoryRules is not { Enabled: true } || !ClientMemories.Delivered(outcome) || !ClientMemories.Takes(trip)
             || trip.ClientId is not Guid client || trip.CompanyId is not Guid companyId) return requests;
-        var memory = await ClientMemoryReader.RecallAsync(db, client, companyId, trip.Id, ncb, ct);
+        var memory = await ClientMemoryReader.RecallAsync(db, client, companyId, trip.Id, _memoryRules, ct);
         // With no asks the effects pass through unchanged.
         if (memory.Asks.Count == 0) return requests;
 
-        var score = ClientMemories.Score(trip.ClientName, memory, await ClientMemoryReader.TripAsync(db, trip, null, ct), ncb);
+        var score = ClientMemories.Score(trip.ClientName, memory, await ClientMemoryReader.TripAsync(db, trip, null, ct), _memoryRules);
         foreach (var line in score.Lines)
-            nbz?.Add(companyId, line, Now);
+            _news?.Add(companyId, line, Now);
         // Lines are posted even when the score adds no loyalty.
         if (score.Loyalty == 0) return requests;
 
-        nbc.LogInformation("Trip {Route}: {Client}'s asks honoured, {Loyalty:+0.#;-0.#} loyalty",
+        _log.LogInformation("Trip {Route}: {Client}'s asks honoured, {Loyalty:+0.#;-0.#} loyalty",
             trip.Route(), trip.ClientName, score.Loyalty);
         return new RequestEffects((requests?.Loyalty ?? 0) + score.Loyalty, requests?.Reputation ?? 0);
-    }
-
-    /// <summary>
-    /// Ready only when no line is collected. All checks apply to the next unflown leg, the lowest
-    /// Sequence without a block-in.
-    /// </summary>
-    public async Task<AircraftReadiness> ReadinessAsync(double? rampFuelLb = null, CancellationToken ct = default)
-    {
-        var found = await LoadAsync(GuidV7.Empty, ct);
-        if (found is null) return new AircraftReadiness(false, new[] { "That trip isn't there anymore." });
-
-        var (db, trip, _, jet) = found.Value;
-        // When every leg has blocked in, the result is not ready with that single line.
-        if (trip.Legs.All(l => l.BlockInUtc is not null))
-            return new AircraftReadiness(false,
-                new[] { "Every leg of this trip has been flown, so there's nothing left to stand the jet up for." });
-        // The throw cannot be reached, because the check above guarantees an unflown leg.
-        var leg = trip.Legs.Where(l => l.BlockInUtc is null).MinBy(l => l.Sequence)
-            ?? throw new InvalidOperationException("unreachable leg");
-
-        var lines = new List<string>();
-
-        if (UniformOn?.Enabled == true && trip.CompanyId is { } operatorId && await db.Companies.FindAsync([operatorId], ct) is { } named
-            && ClientPresentable(named) && named.UniformAnnex is null) lines.Add(
-            $"{named.Name} isn't named on the Uniform Compliance Register: the plan's operations have no asserted " +
-            "uniform (the Fleet table's Ops panel can do it)");
-
-        // A ramp fuel passed by the caller takes the place of the plan's figure.
-        var base1 = rampFuelLb ?? leg.OfpPlannedRampFuelLb;
-        // Sets the low-fuel threshold in gallons. Freelance trips get -10 and a disabled rule gets
-        // 0, and since the warning needs a positive threshold, neither ever warns; with 50
-        // enabled, 40 gallons aboard warns.
-        var one = trip.IsFreelance ? -10.0 : naz.LowFuel.Enabled ? naz.LowFuel.MinAnyLegGal : 0d;
-        if (jet.FuelOnBoardGal is not { } fuel)
-            lines.Add(base1 is > 0
-                ? "No fuel figure, so the plan's ramp weight is read as the gauge would say."
-                : "No fuel figure and no flight plan: the ramp weight can't be counted.");
-        else if (one > 0 && fuel < one)
-            lines.Add(
-                $"{naz.LowFuel.Message(jet.Registration, fuel, one)}, {FuelGrades.ForFuel(fuel, naz.Fuel)}, enough to fly this leg.");
-
-        if (WhereCheck(jet, leg, Now) is { Ok: false } place) lines.Add(place.Line);
-
-        // Maintenance lines are added only when maintenance options are configured.
-        if (MaintenanceOn is not null)
-        {
-            var state = await ReadinessSoarAsync(db, jet, Now, ct);
-            lines.AddRange(MaintenanceChecks(jet, state.Squawks, Now, MaintenanceOn!)
-                .Where(c => !c.Ok).Select(c => c.Line));
-        }
-
-        var type = jet.Type ?? await db.AircraftTypes.FirstOrDefaultAsync(t => t.Id == jet.AircraftTypeId, ct);
-        IReadOnlyList<string>? group = null;
-        // Matches on the type's family when it has one, and otherwise on jet.Type's string form.
-        bool Pinned(IReadOnlyList<string> f) => type?.Family is { Length: > 0 } ? f.Contains(type.Family) : f.Contains(jet.Type.ToString());
-        // The pinned list loads only for a company aircraft, and the check needs the trip to have
-        // a location as well.
-        if (jet.CompanyId is { } pinHolder)
-            group = await Dispatchers.PinnedAsync(pinHolder, (jet.LocationIcao, jet.CurrentRampSpot, jet.SpotScopeIcao),
-                LeasesOn, await ManagerAsync(db, pinHolder, ManagerTypeOf(jet, type), ct), ct);
-        if (trip.LocationIcao is { Length: > 0 } r && group is not null)
-            if (!Pinned(group)) lines.Add($"{jet.Registration}'s type isn't one of {r}'s" +
-                $" PINNED Certified Aircraft Managers of Ballistic here, so the plan routes through another operator's" +
-                " dispatchers (and the named one must sign) (AC 4.1.7.2.a)");
-
-        // Loads the trip's first officer, lets PlaceInSeatAsync adjust the choice for company
-        // aircraft, and checks them at the departure field.
-        var firstOfficer = await db.CrewMembers.Include(c => c.AirportBase).FirstOrDefaultAsync(c => c.Id == trip.Fo, ct);
-        if (jet.CompanyId is { } seatHolder)
-            (firstOfficer, _) = await Flyers.PlaceInSeatAsync(db, seatHolder, firstOfficer);
-        if (await FirstOfficerCheckAsync(firstOfficer, leg.FromIcao, Now, ct) is { Ok: false } foCheck) lines.Add(foCheck.Line);
-
-        // For each distinct captain or first officer on this jet's in-progress legs who is
-        // IUV-limited and not IUO, looks for a replacement. Holders of the Pic duty get a captain
-        // search and the rest a first-officer search, and a line is added either way.
-        if (jet.CompanyId is { } operatorId2 && db.TripLegs
-                .Include(l => l.Captain).Include(l => l.FirstOfficer)
-                .Where(l => l.AircraftId == jet.Id && l.BlockOutUtc != null && l.StartFuelGal == null).ToList() is { Count: > 0 } currentLegs
-            && currentLegs.SelectMany(l => new[] { l.FirstOfficer, l.Captain })
-                .DistinctBy(m => m!.Id).Where(m => !m!.IsIuo && m.IuvLimited) is { } limited)
-            foreach (var m in limited)
-            {
-                (CrewMember?, string?) swap = PilotDuty.TypesOf(m).Contains(PilotDuty.Pic)
-                    ? await Flyers.CaptainForAsync(db, operatorId2, CrewWhen(trip, PilotSeat.Left, Now, m.Id), PilotOpt(), current: m)
-                    : await Flyers.FirstOfficerForAsync(db, operatorId2, leg.FromIcao, PilotDuty.Fo, PilotSeat.Right,
-                        CrewWhen(trip, PilotSeat.Right, Now), PilotOpt(), current: m);
-                lines.Add(swap.Item1 is not null
-                    ? $"{m.Name} is IUV-limited and an in-flight leg is currently flown by them: the left seat's call, {swap.Item1.Name} steps up"
-                    : $"{m.Name} is IUV-limited and an in-flight leg is currently flown by them: the left seat's call, there's no other crew PINNED and on duty (AC 4.4.11)");
-            }
-
-        // The cabin crew line is checked only when the Foc member lacks the Cab duty, and the
-        // label falls back to "FOC" when no service code is set.
-        if (trip.Foc is { } foc
-            && !PilotDuty.TypesOf(await db.CrewMembers.Include(c => c.AirportBase).FirstAsync(c => c.Id == foc, ct)).Contains(PilotDuty.Cab)
-            && await CrewLineAsync($"{naz.Service?.Code ?? "FOC"} (cabin crew line)", await db.CrewMembers.Include(c => c.AirportBase)
-                .FirstAsync(c => c.Id == foc, ct), leg.FromIcao, Now, ct) is { Ok: false } cabinLine)
-            lines.Add(cabinLine.Line);
-
-        // Finds the company's other unfinished legs that slip behind this anchor at the departure
-        // field for this jet. The earliest by block-out is named, with legs not yet blocked out
-        // sorting last through DateTime.MaxValue.
-        if (jet.CompanyId is { } reanchored && db.TripLegs.Include(l => l.Trip).Where(l => l.Trip.CompanyId == reanchored
-            && MarkSheet.SlipsOnAnchorAt(l, leg.FromIcao, jet.Id) && l.BlockInUtc == null && l.TripId != trip.Id).ToList()
-            is { Count: > 0 } behind)
-        {
-            var first = behind.OrderBy(l => l.BlockOutUtc ?? DateTime.MaxValue).First();
-            lines.Add($"{first.Trip.ClientName}'s leg out of {first.FromIcao} slips behind this one's {leg.BlockOutUtc?.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture)}Z start (strict first-come ordering, AC 2.13.3): the two can't stand together, taking off the later one instead");
-        }
-
-        // Arrival quota is checked only when the arrival airport is found and a quota delegate is
-        // set.
-        if (await db.Airports.FindAsync(leg.ToIcao) is { } arrival && ArrivalQuotaOn is not null
-            && await ArrivalQuotaOn(leg, arrival, Now, ct) is { Ok: false } quota) lines.Add(quota.Line);
-        // The limit is MaxSeats + 1; with no type it becomes int.MaxValue and never trips. With
-        // MaxSeats 6, a party of 8 adds the line.
-        if (StowageOn is not null && trip.Pax > (type?.MaxSeats + 1 ?? int.MaxValue))
-            lines.Add($"The party is {trip.Pax}; {jet.Registration} seats {type?.MaxSeats + 1} souls, the load master (us!) and {trip.Pax - type?.MaxSeats}" +
-                " of the passengers both (we're supposed to be just another passenger)");
-
-        return new AircraftReadiness(lines.Count == 0, lines);
     }
 
     /// <summary>
@@ -532,6 +410,6 @@ public sealed partial class TripService : ITripService
         var cruise = type.MaxCruiseKtas ?? type.JetCardCruiseKtas ?? 0;
         if (cruise <= 0 || await DistanceNmAsync(leg.FromIcao, leg.ToIcao, ct) is not { } nm)
             return null;
-        return CharterPricing.EstimateBlockHours(nm, cruise, naz.BlockTime);
+        return CharterPricing.EstimateBlockHours(nm, cruise, _money.BlockTime);
     }
 }

@@ -5,7 +5,7 @@
  * and otherwise searching via ReliefForAsync. The dispatch path for landed legs books pilots
  * through BringInAsync and writes ops messages, duty days and ledger costs. StretchDay and
  * PayStretchAsync lengthen a quick hire's day and pay for extra hours. Every path reads the shared
- * nbk field, so it must be loaded first, as SetReliefPilotAsync does with LoadCrewOptionsAsync.
+ * _crewTime field, so it must be loaded first, as SetReliefPilotAsync does with LoadCrewOptionsAsync.
  */
 using System.Globalization;
 using System.Text.Json;
@@ -30,9 +30,9 @@ public sealed partial class TripService : ITripService
     internal async Task<(int Needed, double Hours)> ReliefNeededAsync(
         SaveDbContext db, Trip trip, TripLeg leg, AircraftType type, CancellationToken ct)
     {
-        // Returns no relief when nbk is not loaded, when the trip is freelance, or when the type
+        // Returns no relief when _crewTime is not loaded, when the trip is freelance, or when the type
         // needs no first officer.
-        if (nbk is null || trip.IsFreelance || !CrewRules.NeedsFirstOfficer(type)) return (0, 0);
+        if (_crewTime is null || trip.IsFreelance || !CrewRules.NeedsFirstOfficer(type)) return (0, 0);
         // Sandbox companies never need relief. SingleAsync throws unless exactly one company row
         // exists.
         if ((await db.Companies.AsNoTracking().SingleAsync(ct)).IsSandbox) return (0, 0);
@@ -40,7 +40,7 @@ public sealed partial class TripService : ITripService
         if (await LegFlightHoursAsync(leg, type, ct) is not { } hours) return (0, 0);
         // The count can be negative, meaning no crew covers the leg. ReliefChecksAsync turns that
         // into a failing check.
-        return (CrewRules.ReliefPilotsNeeded(hours, type, nbk.Ai.Duty), hours);
+        return (CrewRules.ReliefPilotsNeeded(hours, type, _crewTime.Ai.Duty), hours);
     }
 
 
@@ -152,33 +152,33 @@ public sealed partial class TripService : ITripService
 
     /// <summary>
     /// Picks one pilot for a relief seat at atIcao, skipping anyone in exclude. Returns null when
-    /// nbk is not loaded or nobody fits.
+    /// _crewTime is not loaded or nobody fits.
     /// </summary>
     private async Task<CrewMember?> ReliefForAsync(
         SaveDbContext db, AircraftType type, string atIcao,
         IReadOnlySet<Guid> exclude, CancellationToken ct)
     {
-        if (nbk is null) return null;
+        if (_crewTime is null) return null;
         // The hired-seat cap decides the path. A positive cap allows rostered pilots and hire
         // offers, zero allows only quick hire, and a negative cap finds no one.
-        int seats = CrewRules.HiredSeatCap(nbk.Ai.Duty, type);
+        int seats = CrewRules.HiredSeatCap(_crewTime.Ai.Duty, type);
         // Rostered pilots are tried only when the bound seat is zero. They must be unretired
         // pilots in seats 1 to the cap, with a granted ICAO, qualified on the type and not
         // excluded, and the highest SubOnFor score wins.
-        if (seats > 0 && CrewRules.BoundSeat(type, nbk.Ai.Duty) == 0)
+        if (seats > 0 && CrewRules.BoundSeat(type, _crewTime.Ai.Duty) == 0)
         {
             var onCrew = (await db.Crew.Where(c =>
                     !c.Retired && c.Kind == CrewKind.Pilot && c.Seat >= 1 && c.Seat <= seats && c.GrantedIcao != null)
                 .ToListAsync(ct))
                 .Where(c => CrewRules.CrewQuals(c).Contains(type) && !exclude.Contains(Current(c)))
-                .OrderByDescending(c => CrewRules.SubOnFor(c, type, nbk.Ai)).FirstOrDefault();
+                .OrderByDescending(c => CrewRules.SubOnFor(c, type, _crewTime.Ai)).FirstOrDefault();
             if (onCrew is not null) return onCrew;
         }
         // Falls back to offers near the crew bases for atIcao. Only one kind of offer is ever
         // tried: a hire offer when the cap is positive, a quick hire when it is zero.
         var bases = CrewRules.CrewBasesFor(atIcao);
-        return (seats > 0 ? await Chartered.HireOfferAsync(db, type, bases, nbk, ct, exclude) : null)
-            ?? (seats == 0 ? await Chartered.QuickHireOfferAsync(db, type, bases, nbk, ct, exclude) : null);
+        return (seats > 0 ? await Chartered.HireOfferAsync(db, type, bases, _crewTime, ct, exclude) : null)
+            ?? (seats == 0 ? await Chartered.QuickHireOfferAsync(db, type, bases, _crewTime, ct, exclude) : null);
     }
 
     // Everyone riding the trip, plus its copilot.
@@ -215,7 +215,7 @@ public sealed partial class TripService : ITripService
             // For a done leg, the seat passes only when ReliefPilotNotAboard gives no reason, and
             // the passing line names the pilot at the leg's origin.
             if (leg.Status == LegStatus.Done)
-                checks.Add(CrewRules.ReliefPilotNotAboard(p, seat, leg.FromIcao, now, nbk!) is { } why
+                checks.Add(CrewRules.ReliefPilotNotAboard(p, seat, leg.FromIcao, now, _crewTime!) is { } why
                     ? new ReadinessCheck("Relief pilot", why, false, true)
                     : new ReadinessCheck("Relief pilot", p!.Name + ", at " + leg.FromIcao + ".", true));
             else
@@ -227,7 +227,7 @@ public sealed partial class TripService : ITripService
                     .Select(s => s.Pilot!.Id));
                 // The rostered pilot is kept only if available now, not avoided and not on any
                 // crew trip. Otherwise a fresh search runs for this seat.
-                var named = p is not null && CrewRules.Available(p, nbk!, now)
+                var named = p is not null && CrewRules.Available(p, _crewTime!, now)
                     && !avoid.Contains(p.Id) && !busy.Contains(p.Id)
                     ? p : await ReliefForAsync(db, type, leg.FromIcao, avoid, ct);
                 // Recording the chosen pilot stops seat 2 from picking the same person found for
@@ -265,7 +265,7 @@ public sealed partial class TripService : ITripService
         if (leg.Status != LegStatus.Done || !RelianceRules.ReliefNeeded(leg, type)) return check;
         var onboard = await CrewRules.OnboardSeat(db, leg, type);
         // Stops when hiring is capped below one seat or OnboardSeat returns zero.
-        if (nbk!.Ai.Duty.HiredSeatCap < 1 || onboard == 0) return check;
+        if (_crewTime!.Ai.Duty.HiredSeatCap < 1 || onboard == 0) return check;
         var (needed, _) = await ReliefNeededAsync(db, trip, leg, type, ct);
         var brief = new List<(CrewMember Pilot, string Role)>();
         // Walks from the onboard seat up to the needed count, so the seats already covered aboard
@@ -274,7 +274,7 @@ public sealed partial class TripService : ITripService
         {
             // A relief row's pilot, in any status, is used only for the seat
             // DispatchSafeReliefSeat picks.
-            var p = leg.Status == LegStatus.Done && CrewRules.DispatchSafeReliefSeat(leg, type, nbk.Ai.Duty) == seat
+            var p = leg.Status == LegStatus.Done && CrewRules.DispatchSafeReliefSeat(leg, type, _crewTime.Ai.Duty) == seat
                 ? (await ReliefOfAsync(db, trip.Id, ct, anyStatus: true))
                     .FirstOrDefault(s => s.Row.Seat == seat).Pilot
                 : null;
@@ -293,7 +293,7 @@ public sealed partial class TripService : ITripService
                 if (check.BlockedBy is null && p.Status == CrewStatus.OnLeave && p.LeaveEndsUtc > trip.DepartsUtc)
                     check = Blocked(check, p.Name + " is on leave until " + p.LeaveEndsUtc!.Value.ToString(
                         "ddd d MMM HH:mm", CultureInfo.InvariantCulture) + "Z — the leg can't fly without them.");
-                else if (CrewRules.RestUntilUtc(p, nbk!) is { } rested && brief.Count == 0 && rested > trip.DepartsUtc)
+                else if (CrewRules.RestUntilUtc(p, _crewTime!) is { } rested && brief.Count == 0 && rested > trip.DepartsUtc)
                     check = Flag(check, p.Name + " is resting until " + rested.ToString("ddd HH:mm", CultureInfo.InvariantCulture)
                         + "Z after a long flight, and the desk can't fly the leg without them.");
                 else
@@ -313,12 +313,12 @@ public sealed partial class TripService : ITripService
                 if (leg.Status == LegStatus.Done)
                 {
                     // Rest starts at block-in plus the release minutes.
-                    await CrewRules.ApplyRestAsync(p, trip.Id, leg.Log!.BlockInUtc!.Value.AddMinutes(nbk.Ai.Duty.ReleaseMinutes), db, ct);
+                    await CrewRules.ApplyRestAsync(p, trip.Id, leg.Log!.BlockInUtc!.Value.AddMinutes(_crewTime.Ai.Duty.ReleaseMinutes), db, ct);
                     // Extra pay for a long leg is settled here, after the day has been stretched.
                     await PayStretchAsync(
                         db, trip, leg.Log, p, ct);
                 }
-                else p.DayEndsUtc ??= trip.DepartsUtc.AddMinutes(nbk.ReportMinutesBeforeDeparture + (blockMinutes ?? 0) + nbk.Ai.Duty.ReleaseMinutes);
+                else p.DayEndsUtc ??= trip.DepartsUtc.AddMinutes(_crewTime.ReportMinutesBeforeDeparture + (blockMinutes ?? 0) + _crewTime.Ai.Duty.ReleaseMinutes);
             }
         }
         // One briefed pilot gives a hire note. Several, or none, give a summoned note that joins
@@ -336,7 +336,7 @@ public sealed partial class TripService : ITripService
                 CompanyId = trip.CompanyId!.Value,
                 OccurredUtc = trip.DepartsUtc,
                 Category = LedgerCategory.Crew,
-                Amount = -Chartered.QuickHireTotal(brief.Select(b => b.Pilot.DayRate).Sum(), nbk),
+                Amount = -Chartered.QuickHireTotal(brief.Select(b => b.Pilot.DayRate).Sum(), _crewTime),
                 TripId = trip.Id,
                 LegId = leg.Id,
                 CrewMemberId = brief[0].Pilot.Id,
@@ -361,17 +361,17 @@ public sealed partial class TripService : ITripService
         // at departure, not already on duty that day unless a done leg's pilot is in use within
         // three hours of takeoff, and rested by departure.
         var bookable = (check.BlockedBy is null || leg.Status == LegStatus.Done)
-            && CrewRules.Available(p, nbk!, trip.DepartsUtc)
-            && (await CrewRules.OnDutyToday(db, p, trip.DepartsUtc, nbk!) is null
+            && CrewRules.Available(p, _crewTime!, trip.DepartsUtc)
+            && (await CrewRules.OnDutyToday(db, p, trip.DepartsUtc, _crewTime!) is null
                 || leg.Status == LegStatus.Done && await CrewRules.InUseBetween(db, p, leg.TakeoffUtc,
                     leg.TakeoffUtc!.Value.AddHours(3), trip.CompanyId!.Value))
-            && (CrewRules.RestUntilUtc(p, nbk!) is not { } rest || rest <= trip.DepartsUtc);
+            && (CrewRules.RestUntilUtc(p, _crewTime!) is not { } rest || rest <= trip.DepartsUtc);
         // The blocking text changes with p's state: a retirement reason starting with the deserted
         // marker, a sick streak at the retirement threshold, or otherwise already being at the
         // desk.
         var method = p.Status == CrewStatus.Retired && p.RetiredReason is { } r
             && r.StartsWith(CrewStrings.DesertedMarker, StringComparison.Ordinal) ? "went quiet at" :
-            nbk!.Ai.RetireAfterSick > 0 && p.SickStreak >= nbk.Ai.RetireAfterSick
+            _crewTime!.Ai.RetireAfterSick > 0 && p.SickStreak >= _crewTime.Ai.RetireAfterSick
                 ? "handed in their notice at" : "is already at";
         // Done legs leave the check untouched. Otherwise the check is flagged with a booking note
         // or blocked.
@@ -400,8 +400,8 @@ public sealed partial class TripService : ITripService
             {
                 // Duty starts at block-out plus preflight and boarding minutes. If those were 45
                 // and 30, a 10:00Z block-out would start duty at 11:15Z.
-                var hold = leg.Log!.BlockOutUtc!.Value.AddMinutes(nbk.Ai.Duty.PreflightMinutes + nbk.BoardMinutes);
-                var arrives = leg.Log.BlockInUtc!.Value.AddMinutes(nbk.Ai.Duty.ReleaseMinutes);
+                var hold = leg.Log!.BlockOutUtc!.Value.AddMinutes(_crewTime.Ai.Duty.PreflightMinutes + _crewTime.BoardMinutes);
+                var arrives = leg.Log.BlockInUtc!.Value.AddMinutes(_crewTime.Ai.Duty.ReleaseMinutes);
                 await CrewRules.ApplyRestAsync(p, trip.Id, arrives, db, ct);
                 // Minutes is the duty span cut down to whole minutes.
                 db.CrewDutyDays.Add(new CrewDutyDay { CrewMemberId = p.Id,
@@ -414,7 +414,7 @@ public sealed partial class TripService : ITripService
                 if (trip.FrameIcao is not null && leg.ToIcao != trip.FrameIcao)
                     db.LandTimeEntries.Add(new LandTimeEntry { CompanyId = trip.CompanyId!.Value,
                         CrewMemberId = p.Id, Code = "Office", LeaveType = TimeOffType.Sick,
-                        StartUtc = arrives, EndUtc = arrives.AddMinutes(nbk.Ai.Duty.OffDutyMinutes),
+                        StartUtc = arrives, EndUtc = arrives.AddMinutes(_crewTime.Ai.Duty.OffDutyMinutes),
                         Source = LandEntrySource.Offset, Notes = "Positioning home — heading office", TripId = trip.Id });
             }
         }
@@ -425,11 +425,11 @@ public sealed partial class TripService : ITripService
     private void StretchDay(CrewMember p, DateTime now, double? blockMinutes)
     {
         // Only quick-contract pilots with a known quick-hire end are changed.
-        if (nbk is null || p.Contract != CrewContract.Quick
-            || CrewRules.QuickHireEndsUtc(p, nbk) is not { } ends) return;
+        if (_crewTime is null || p.Contract != CrewContract.Quick
+            || CrewRules.QuickHireEndsUtc(p, _crewTime) is not { } ends) return;
         // With 60 report minutes, 300 block minutes and 30 release minutes, departure at 08:00Z
         // gives 14:30Z.
-        var stretched = now.AddMinutes(nbk.ReportMinutesBeforeDeparture + (blockMinutes ?? 0) + nbk.Ai.Duty.ReleaseMinutes);
+        var stretched = now.AddMinutes(_crewTime.ReportMinutesBeforeDeparture + (blockMinutes ?? 0) + _crewTime.Ai.Duty.ReleaseMinutes);
         // The day is only ever lengthened, never shortened.
         if (stretched > ends) p.DayEndsUtc = stretched;
     }
@@ -439,7 +439,7 @@ public sealed partial class TripService : ITripService
         SaveDbContext db, Trip trip, FlightLog log, CrewMember p, CancellationToken ct)
     {
         // Pays only quick hires with a hire time, on a landed flight with both block times.
-        if (nbk is null || p.Contract != CrewContract.Quick || p.HiredUtc is not { } hired
+        if (_crewTime is null || p.Contract != CrewContract.Quick || p.HiredUtc is not { } hired
             || log.Outcome != FlightOutcome.Landed || log.BlockOutUtc is not { } off
             || log.BlockInUtc is not { } on) return;
         var paidLine = "Day pilot " + p.Name + ": ";
@@ -448,16 +448,16 @@ public sealed partial class TripService : ITripService
         if (await db.LedgerEntries.AnyAsync(e => e.TripId == trip.Id
             && e.Category == LedgerCategory.Crew && e.Description.StartsWith(paidLine)
             && e.Description.EndsWith("h more for the long leg") && e.OccurredUtc <= off, ct)) return;
-        var release = on.AddMinutes(nbk.Ai.Duty.ReleaseMinutes);
+        var release = on.AddMinutes(_crewTime.Ai.Duty.ReleaseMinutes);
         // Paid time runs to hire time plus QuickHireHours. A later DayEndsUtc that falls no later
         // than block-out extends the paid time.
-        var oldRelease = hired.AddHours(nbk.QuickHireHours);
+        var oldRelease = hired.AddHours(_crewTime.QuickHireHours);
         if (p.DayEndsUtc is { } d && d <= off && d > oldRelease) oldRelease = d;
         if (release <= oldRelease) return;
         // Extra hours round up to the next tenth: 67 minutes is 1.1167 h, which becomes 1.2 h.
         var hours = Math.Ceiling((release - oldRelease).TotalHours * 10) / 10.0;
         // Pay rounds to whole units, away from zero. At an hourly 85, 1.2 h gives 102.
-        var pay = decimal.Round(CrewRules.QuickHireHourly(p.DayRate, nbk) * (decimal)hours, 0, MidpointRounding.AwayFromZero);
+        var pay = decimal.Round(CrewRules.QuickHireHourly(p.DayRate, _crewTime) * (decimal)hours, 0, MidpointRounding.AwayFromZero);
         // The day end moves to block-in even when pay comes out at zero.
         p.DayEndsUtc = on;
         if (pay > 0) db.LedgerEntries.Add(new LedgerEntry
@@ -473,13 +473,13 @@ public sealed partial class TripService : ITripService
     }
 
     /// <summary>
-    /// Loads nbk first, so every helper called later sees the crew options. SingleAsync expects
+    /// Loads _crewTime first, so every helper called later sees the crew options. SingleAsync expects
     /// exactly one company trip.
     /// </summary>
     public async Task<(bool Ok, string Message)> SetReliefPilotAsync(CancellationToken ct = default)
     {
         using var db = await factory.CreateAsync(ct);
-        nbk = await LoadCrewOptionsAsync(db, ct);
+        _crewTime = await LoadCrewOptionsAsync(db, ct);
         var trip = await db.Trips.SingleAsync(t => t.CompanyId != null, ct);
         if (trip.Status is TripStatus.InProgress or TripStatus.Complete)
             return (false, "Take the seat before this leg flies.");

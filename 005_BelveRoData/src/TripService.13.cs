@@ -40,11 +40,11 @@ public sealed partial class TripService : ITripService
     /// <summary>
     /// The tag runs after the operator fields are cleared and before status, company and aircraft
     /// are set, so a tag cannot override the booking itself. The call returns the messages from
-    /// nbu.HoldAsync, or an empty array when nbu is null.
+    /// _slots.HoldAsync, or an empty array when _slots is null.
     /// </summary>
     private async Task<IReadOnlyList<string>> MakeCompanysAsync(SaveDbContext db, Trip trip, Aircraft jet, Company company, Action<Trip> tag, CancellationToken ct)
     {
-        nci?.OnSaved(db, b => b.WonFromNpc(trip, Now));
+        _market?.OnSaved(db, b => b.WonFromNpc(trip, Now));
         trip.OperatorId = null;
         trip.OperatorAircraftId = null;
         trip.TakenByOperatorName = null;
@@ -58,12 +58,12 @@ public sealed partial class TripService : ITripService
         trip.BookedAircraftId = jet.Id;
         // The limit is computed only after the company and booked aircraft have been written onto
         // the trip.
-        trip.ExpiresUtc = TripRules.NoShowLimitUtc(trip, naz.Penalties);
+        trip.ExpiresUtc = TripRules.NoShowLimitUtc(trip, _money.Penalties);
         trip.AcceptedUtc = Now;
         await RollPlansAsync(db, trip, ct);
-        return nbu is null
+        return _slots is null
             ? Array.Empty<string>()
-            : await nbu.HoldAsync(db, trip, company.Id, ct, jet.Type?.Class);
+            : await _slots.HoldAsync(db, trip, company.Id, ct, jet.Type?.Class);
     }
 
     /// <summary>
@@ -89,7 +89,7 @@ public sealed partial class TripService : ITripService
         if (WeatherChoices.CanUseAlternate(trip, leg) && jet?.Type is { } type
             && (hold.Side != ClosedSide.Departure || !string.Equals(jet.LocationIcao, leg.FromIcao, StringComparison.OrdinalIgnoreCase)))
         {
-            IReadOnlyDictionary<string, DestinationAirport> usable = (await nbj.AirportsAsync(ct)).Item1;
+            IReadOnlyDictionary<string, DestinationAirport> usable = (await _boardTime.AirportsAsync(ct)).Item1;
             IReadOnlyDictionary<AircraftClass, ClassProfile> profiles = ClassProfiles.Build(await db.AircraftTypes.AsNoTracking().ToListAsync(ct));
             // If either endpoint is missing from the usable airports, or there is no profile for
             // the trip's minimum class, no alternate is offered.
@@ -105,10 +105,10 @@ public sealed partial class TripService : ITripService
                     .Select(d => d.AirportIcao)
                     .ToListAsync(ct)).ToHashSet();
                 alternate = WeatherChoices.Alternate(trip, hold, leg, from, to, usable.Values, closed,
-                    icao => countries.GetValueOrDefault(icao), type, profile.CruiseKtas, naz, nba.FuelStops, w);
+                    icao => countries.GetValueOrDefault(icao), type, profile.CruiseKtas, _money, _charter.FuelStops, w);
             }
         }
-        bool priceSensitive = WeatherChoices.PriceSensitive(trip.Client, ncg, w);
+        bool priceSensitive = WeatherChoices.PriceSensitive(trip.Client, _moneyRules, w);
         return WeatherChoices.Offer(hold, flexibility, WeatherChoices.MustGoForWeatherDefault(trip, entry, priceSensitive, w), alternate);
     }
 
@@ -158,7 +158,7 @@ public sealed partial class TripService : ITripService
 
     /// <summary>
     /// Returns early when word of mouth is off, the client is null or the trip is freelance. Bad
-    /// word is spread on its own, before the notable check, and a null ncc stops the method after
+    /// word is spread on its own, before the notable check, and a null _story stops the method after
     /// that step.
     /// </summary>
     private async Task WordOfMouthAsync(SaveDbContext db, Trip trip, Client? client, ClientRelation relation, TripOutcome outcome, TripImpression impression, Guid companyId, Company company, ClientLifeOptions life, CancellationToken ct, Guid? movedReferrer = null, decimal penalty = 0m)
@@ -167,11 +167,11 @@ public sealed partial class TripService : ITripService
         WordOfMouthOptions o = life.WordOfMouth;
         if (WordOfMouth.Kind(trip, outcome, impression.Late, impression.Comfort, o, penalty) == WordKind.Bad)
             await BadWordAsync(db, trip, client, relation, companyId, o, movedReferrer, ct);
-        if (ncc is null) return;
-        Discretion discretion = ncc.DiscretionOf(client);
+        if (_story is null) return;
+        Discretion discretion = _story.DiscretionOf(client);
         // Wealthy means the first trait is at least the number of sensitivity bands, with a
         // minimum of 1. With four bands it must be 4 or more; with no bands it must be at least 1.
-        bool wealthy = ncg is { Enabled: true } money
+        bool wealthy = _moneyRules is { Enabled: true } money
             && ClientMoney.Traits(client, money) is { } traits
             && traits.Item1 >= Math.Max(1, money.SensitivityByBand.Length);
         bool open = discretion != Discretion.Discreet;
@@ -179,8 +179,8 @@ public sealed partial class TripService : ITripService
         if (notable == NotableKind.None) return;
         // The client is named only when the client is Public and stories are on. The company is
         // named unless its rankings are hidden.
-        await ncc.PostWordAsync(db, trip, notable,
-            discretion == Discretion.Public && ncc.StoriesOn ? client.Name : null,
+        await _story.PostWordAsync(db, trip, notable,
+            discretion == Discretion.Public && _story.StoriesOn ? client.Name : null,
             company.RankingsHidden ? null : company.Name, o, ct);
     }
 

@@ -55,7 +55,7 @@ public sealed partial class TripService : ITripService
             : null;
         // A null ClientCancelsAtUtc counts as not yet due: the lifted <= yields false, which is
         // then negated, so the plans still roll.
-        if (nbu != null) await nbu.HoldAsync(db, trip, companyId, ct, cls);
+        if (_slots != null) await _slots.HoldAsync(db, trip, companyId, ct, cls);
         // A move that brings a cancellation not yet due rolls its plans on.
         if (trip.ClientCancelDue == "plans"
             && !(trip.ClientCancelsAtUtc <= now))
@@ -92,7 +92,7 @@ public sealed partial class TripService : ITripService
     private async Task<string?> StateLineAsync(SaveDbContext db, Guid clientId, DateTime now,
         CancellationToken ct)
     {
-        var o = nba.Clients.Styles.States;
+        var o = _charter.Clients.Styles.States;
         if (o == null || !o.Enabled) return null;
         // A tracked entity is checked first, so changes not yet saved in this context are seen.
         // Otherwise the client is read untracked from the store.
@@ -143,7 +143,7 @@ public sealed partial class TripService : ITripService
     {
         // The accept path runs first as a check. Only its Gone flag and Blockers are used.
         var check = await AcceptCoreAsync(jobId, null, ct, true, true, null);
-        await using var db = await nax.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var job = await db.Trips.AsNoTracking().Include(t => t.Legs)
             .SingleOrDefaultAsync(t => t.Id == jobId, ct);
         // Returns null when the job is missing, gone, or no longer Offered.
@@ -173,7 +173,7 @@ public sealed partial class TripService : ITripService
         // distance is known. The distance is rounded to whole nautical miles.
         if (type != null && jet!.LocationIcao != job.OriginIcao
             && await DistanceNmAsync(jet.LocationIcao, job.OriginIcao, ct) is { } nm)
-            reposition = FlightCosts.RepositionText(Math.Round(nm), jet.LocationIcao, type, naz);
+            reposition = FlightCosts.RepositionText(Math.Round(nm), jet.LocationIcao, type, _money);
         return new BookingTerms(job, jet?.Registration, TripRules.DepartsUtc(job), MissedUtc(job),
             missFee, missCost, clash, reposition, check.Blockers,
             await RememberedAsync(db, job, jet, company.Id, ct));
@@ -183,7 +183,7 @@ public sealed partial class TripService : ITripService
     /// expiry when that is later.</summary>
     private DateTime MissedUtc(Trip booking)
     {
-        var limit = TripRules.NoShowLimitUtc(booking, naz.Penalties);
+        var limit = TripRules.NoShowLimitUtc(booking, _money.Penalties);
         // With a limit of 14:00 and an expiry of 16:00, the result is 16:00. With no expiry, the
         // limit is used.
         return booking.ExpiresUtc is { } expires && expires > limit ? expires : limit;
@@ -195,7 +195,7 @@ public sealed partial class TripService : ITripService
         // The game lock is held for the whole send-back, so no other game action interleaves with
         // it.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await nax.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var trip = await ActiveQuery(db).FirstOrDefaultAsync(ct);
         if (trip == null)
             return new SendBackResult(false, ["There's no trip in hand to send back."], null);
@@ -215,7 +215,7 @@ public sealed partial class TripService : ITripService
             + "Z, or it's missed (" + Costs(trip, now).Item2
             + "). Its plan was dropped: dispatch it again once it's started."
             + string.Concat(setAside.Select(n => " " + n));
-        nbc.LogInformation("Trip {Route} for {Client} sent back to bookings, missed at {Missed:u}",
+        _log.LogInformation("Trip {Route} for {Client} sent back to bookings, missed at {Missed:u}",
             Itinerary.Route(trip, " → "), trip.ClientName, missed);
         return new SendBackResult(true, [], message);
     }

@@ -2,7 +2,7 @@
  * Handles two trip events. When a client hears about a bad trip, the private helper freezes that
  * client's referrals until a horizon, picks one contact using the trip id, and lowers that
  * contact's loyalty, sets their freeze, or adds a history line. It then posts a news line through
- * nbz. The helper only changes entities tracked by the caller's context and never saves, so the
+ * _news. The helper only changes entities tracked by the caller's context and never saves, so the
  * caller must call SaveChangesAsync. The public block-out method opens its own context, checks the
  * optional session, marks the aircraft in flight, stamps the next enroute leg only near its
  * departure airport, and saves everything once at the end.
@@ -59,7 +59,7 @@ public sealed partial class TripService : ITripService
         {
             var before = heard.Loyalty;
             heard.Loyalty = ReputationRules.Move(before,
-                -BelveRo.Core.Clients.WordOfMouth.ContactLoss(trip.Id, o), nbg?.GainBands);
+                -BelveRo.Core.Clients.WordOfMouth.ContactLoss(trip.Id, o), _reputation?.GainBands);
             // The delta is taken from the loyalty after Move, so it records the change actually
             // applied, not the requested loss; before 60 and after 57.46 gives 2.5.
             heardDelta = Math.Round(before - heard.Loyalty, 1);
@@ -84,7 +84,7 @@ public sealed partial class TripService : ITripService
         }
         // The news line gets the loss only when it is positive; a relation with no trips flown, a
         // new history note, or a zero loss all pass null.
-        nbz?.Add(companyId, BelveRo.Core.Clients.WordOfMouth.HeardLine(Itinerary.Route(trip, " → "), who,
+        _news?.Add(companyId, BelveRo.Core.Clients.WordOfMouth.HeardLine(Itinerary.Route(trip, " → "), who,
             client.Name, heardDelta is > 0 ? heardDelta : null), Now);
     }
 
@@ -97,7 +97,7 @@ public sealed partial class TripService : ITripService
     {
         // The entry is held for the whole method and released only after the final save.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await nax.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // Without a session id the block-out is always recorded; with one, a closed or unknown
         // session ends the method before any change.
         if (sessionId is { } id && !await db.FlightSessions.AnyAsync(s => s.Id == id
@@ -114,7 +114,7 @@ public sealed partial class TripService : ITripService
         {
             var leg = TripRules.NextLeg(trip);
             if (leg is not null && leg.Status == LegStatus.Enroute &&
-                await DistanceToAsync(leg.FromIcao, latitude, longitude, ct) is { } d && d <= naz.Validation.AirportRadiusNm)
+                await DistanceToAsync(leg.FromIcao, latitude, longitude, ct) is { } d && d <= _money.Validation.AirportRadiusNm)
             {
                 TripRules.RecordBlockOut(trip, leg, blockOutUtc);
                 logger.LogInformation("Block-out {Time:HH:mm:ss}Z recorded for leg {Seq} {From}->{To}",

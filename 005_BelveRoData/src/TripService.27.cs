@@ -41,13 +41,13 @@ public sealed partial class TripService : ITripService
 		// figure.
 		Double nm = Math.Round(
 				await DistanceNmAsync(p.LocationIcao, leg.FromIcao, ct) ?? 0.0);
-		Decimal fare = Travel.TicketUsd(nm, nba.Freelance);
+		Decimal fare = Travel.TicketUsd(nm, _charter.Freelance);
 		// Someone still in transit starts this trip when they land, e.g. landing 14:00 with Now
 		// 12:00 starts at 14:00.
 		DateTime dutyStart = p.ArrivesUtc is { } t && t > Now
 				? t : Now;
 		DateTime dutyEnd = dutyStart.AddHours(
-				Travel.Hours(nm, nba.Freelance, false));
+				Travel.Hours(nm, _charter.Freelance, false));
 		db.LedgerEntries.Add(new LedgerEntry
 		{
 			CompanyId = company.Id, OccurredUtc = Now,

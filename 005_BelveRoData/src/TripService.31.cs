@@ -75,10 +75,10 @@ public sealed partial class TripService : ITripService
         if (late is not null)
         {
             var leg = LegForStop(trip, late.Stop);
-            // Quotes are fetched only when the late stop has a leg and nbp is set; otherwise every
+            // Quotes are fetched only when the late stop has a leg and _cabins is set; otherwise every
             // price is null and nothing counts as booked.
-            var quotes = leg is not null && nbp is not null
-                ? await nbp.RemedyQuotesAsync(db, trip, leg, ct)
+            var quotes = leg is not null && _cabins is not null
+                ? await _cabins.RemedyQuotesAsync(db, trip, leg, ct)
                 : new RemedyQuotes(null, false, null, false);
             // With no leg for the stop, one is built from the trip's origin to the late stop's
             // airport and marked occupied, so remedies can still be listed.
@@ -88,14 +88,14 @@ public sealed partial class TripService : ITripService
                 Stop = late.Stop, IsOccupied = true,
             };
             // The reason for having no booking service is BookingServicesWait when there is no
-            // leg, the "off in this world" text when nbp is null, and null when quotes were
+            // leg, the "off in this world" text when _cabins is null, and null when quotes were
             // fetched.
             remedies = LateNotices.Remedies(
                     trip, late, remedyLeg,
                     quotes.CateringUsd, quotes.CarUsd, quotes.CateringAtTop, gourmand,
                     quotes.CarBooked, o,
                     noBookingService: leg is null ? BookingServicesWait
-                        : nbp is null
+                        : _cabins is null
                             ? "Cabin services are off in this world."
                             : null)
                 .Select(ReputationMark)
@@ -110,7 +110,7 @@ public sealed partial class TripService : ITripService
         if (late is not null && late.Stop == 1 && late.LeavesUtc is { } noShowFirst
             && trip.FirstBlockOutUtc is null && !trip.Legs.Any(l => l.IsOccupied && LegProgress.HasLeft(l)))
         {
-            noShowLimit = TripRules.NoShowLimitUtc(trip, naz.Penalties);
+            noShowLimit = TripRules.NoShowLimitUtc(trip, _money.Penalties);
             // The limit is pushed back by how late the departure is forecast: limit 10:30, leaving
             // 10:00 forecast 10:20, gives 10:50.
             noShowMinutes = noShowLimit + (late.ForecastUtc - noShowFirst);
@@ -127,9 +127,9 @@ public sealed partial class TripService : ITripService
                     ? "They've been told twice already: land by the time you gave them."
                     : null;
         }
-        // Both deltas fall back to 0 when nbg is null or has no "DeliveredLate" entry.
-        var loyaltyDelta = nbg?.LoyaltyDelta.GetValueOrDefault("DeliveredLate") ?? 0;
-        var outcomeDelta = nbg?.OutcomeDelta.GetValueOrDefault("DeliveredLate") ?? 0;
+        // Both deltas fall back to 0 when _reputation is null or has no "DeliveredLate" entry.
+        var loyaltyDelta = _reputation?.LoyaltyDelta.GetValueOrDefault("DeliveredLate") ?? 0;
+        var outcomeDelta = _reputation?.OutcomeDelta.GetValueOrDefault("DeliveredLate") ?? 0;
         string? saidEta = null, saidNone = null;
         // The reaction is asked only once: any earlier move response, or the feature being off,
         // skips it.

@@ -14,12 +14,7 @@ using BelveRo.Core.Universe;
 
 namespace BelveRo.Data;
 
-public sealed partial class TripService(
-    IDbContextFactory<WorldDbContext> world,
-    IDbContextFactory<SaveDbContext> save,
-    GameOptions game,
-    ClientContactsOptions? contacts = null,
-    ILogger<TripService>? log = null) : ITripService
+public sealed partial class TripService : ITripService
 {
     /// <summary>
     /// The confirmation state of each trip: the first confirmation sent for it
@@ -27,12 +22,12 @@ public sealed partial class TripService(
     /// may be sent, to whom, and from when.
     /// </summary>
     private async Task<Dictionary<Guid, ConfirmationView>> ConfirmationViewsAsync(
-        SaveDbContext db, IReadOnlyList<Trip> trips, bool force, CancellationToken ct)
+        SaveDbContext db, IReadOnlyList<Trip> trips, CancellationToken ct, bool force = false)
     {
         var views = new Dictionary<Guid, ConfirmationView>();
         // Unless forced, an empty map is returned when contacts is null or ConfirmOn is not true,
         // so callers get no view for any trip.
-        if (!force && contacts?.ConfirmOn != true)
+        if (!force && _contacts?.ConfirmOn != true)
             return views;
 
         // When not forced, trips without a ClientId get no view at all.
@@ -102,7 +97,7 @@ public sealed partial class TripService(
                     ?? (trip.ClientId is { } clientId ? clients.GetValueOrDefault(clientId) : null);
                 var assistant = client?.FirmId is { } firmId ? assistants.GetValueOrDefault(firmId) : null;
                 var (toName, toAssistant) = Tell(client, trip.ClientName, assistant);
-                var planned = TripTimings.Of(trip, now, game.Penalties).PlannedUtc;
+                var planned = TripTimings.Of(trip, now, _money.Penalties).PlannedUtc;
                 var blocker = Confirmations.Blocker(trip, planned, false, now, options);
                 // The state is open only without a blocker, yet the opening time is reported
                 // either way.
@@ -126,7 +121,7 @@ public sealed partial class TripService(
         if (_countries is { Count: > 0 } cached)
             return cached;
 
-        await using var db = await world.CreateDbContextAsync(ct);
+        await using var db = await _world.CreateDbContextAsync(ct);
         // Airports with an empty Region are left out; a repeated Icao would make ToDictionaryAsync
         // throw.
         var countries = await db.Airports.AsNoTracking()

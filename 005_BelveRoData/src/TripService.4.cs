@@ -39,54 +39,54 @@ public sealed partial class TripService : ITripService
     /// </summary>
     public TripService(IDbContextFactory<SaveDbContext> saveFactory, IDbContextFactory<WorldDbContext> worldFactory, EconomyOptions economy, CharterOptions charters, TimeProvider time, ILogger<TripService> logger, PilotService? pilot = null, BelveRo.Core.Fleet.FleetOptions? fleet = null, MaintenanceOptions? maintenance = null, ReputationOptions? reputation = null, IMetarHistory? metars = null, WeatherWaiverOptions? waivers = null, CharterBoardService? board = null, BelveRo.Core.Crew.CrewOptions? crew = null, GameLock? game = null, AircraftPricingService? aircraftPricing = null, FuelService? fuel = null, MarketEventLog? marketEvents = null, CharterDataFiles? files = null, CabinService? cabin = null, BelveRo.Core.Cabin.CabinOptions? cabinOptions = null, BelveRo.Core.Contracts.ContractOptions? contracts = null, BelveRo.Core.Operators.OperatorOptions? operatorBooks = null, EventCrowdService? crowds = null, EventSlotService? slots = null, FboArrivals? arrivals = null, BelveRo.Core.Happenings.HappeningOptions? happenings = null, IServiceProvider? services = null, BelveRo.Core.Clients.ClientLifeOptions? clientLife = null, CompanyNewsLog? companyNews = null, BelveRo.Core.Clients.ClientTraitOptions? clientTraits = null, BelveRo.Core.Clients.ClientMemoryOptions? clientMemory = null, ClientStoryService? clientStories = null, BelveRo.Core.Clients.ClientHabitsOptions? clientHabits = null, BelveRo.Core.Clients.ClientLivesOptions? clientLives = null, BelveRo.Core.Weather.DisruptionOptions? disruptions = null, BelveRo.Core.Clients.ClientMoneyOptions? clientMoney = null, BelveRo.Core.Clients.AccountsOptions? accounts = null, MarketTotals? marketTotals = null, Newswire? newswire = null, BelveRo.Core.Clients.ClientCancelOptions? clientCancels = null, BelveRo.Core.Trips.LuggageOptions? luggage = null, BelveRo.Core.Clients.ClientContactsOptions? contacts = null, OutcomeRolls? rolls = null, OperatorRelationStore? standings = null, JetCardService? jetCards = null, BelveRo.Core.Clients.FirmLifeOptions? firmLife = null, BelveRo.Core.Operators.PassOnOptions? passOn = null, BelveRo.Core.Management.ManagementOptions? management = null, ManagementService? managedAircraft = null)
     {
-        nax = saveFactory;
-        nay = worldFactory;
-        naz = economy;
-        nba = charters;
-        nbb = time;
-        nbc = logger;
-        nbd = pilot;
-        nbe = fleet;
-        nbf = maintenance;
-        nbg = reputation;
-        nbh = metars;
-        nbi = waivers;
-        nbj = board;
-        nbk = crew;
-        nbl = aircraftPricing;
-        nbm = fuel;
-        nbn = marketEvents;
-        nbo = files;
-        nbp = cabin;
-        nbq = cabinOptions;
-        nbr = contracts;
-        nbs = operatorBooks;
-        nbt = crowds;
-        nbu = slots;
-        nbv = arrivals;
-        nbw = happenings;
-        nbx = services;
-        nby = clientLife;
-        nbz = companyNews;
-        nca = clientTraits;
-        ncb = clientMemory;
-        ncc = clientStories;
-        ncd = clientHabits;
-        nce = clientLives;
-        ncf = disruptions;
-        ncg = clientMoney;
-        nch = accounts;
-        nci = marketTotals;
-        ncj = newswire;
-        nck = clientCancels;
-        ncl = luggage;
-        ncm = contacts;
-        ncn = standings;
-        nco = jetCards;
-        ncp = firmLife;
-        ncq = passOn;
-        ncr = management;
-        ncs = managedAircraft;
+        _saves = saveFactory;
+        _world = worldFactory;
+        _money = economy;
+        _charter = charters;
+        _time = time;
+        _log = logger;
+        _pilots = pilot;
+        _fleet = fleet;
+        _maintenance = maintenance;
+        _reputation = reputation;
+        _history = metars;
+        _waiver = waivers;
+        _boardTime = board;
+        _crewTime = crew;
+        _aircraftPricing = aircraftPricing;
+        _fuel = fuel;
+        _marketLog = marketEvents;
+        _files = files;
+        _cabins = cabin;
+        _cabinRules = cabinOptions;
+        _contractRules = contracts;
+        _operators = operatorBooks;
+        _crowds = crowds;
+        _slots = slots;
+        _crew = arrivals;
+        _happenings = happenings;
+        _services = services;
+        _clientLife = clientLife;
+        _news = companyNews;
+        _traitRules = clientTraits;
+        _memoryRules = clientMemory;
+        _story = clientStories;
+        _habitRules = clientHabits;
+        _lifeRules = clientLives;
+        _disruptionRules = disruptions;
+        _moneyRules = clientMoney;
+        _accountRules = accounts;
+        _market = marketTotals;
+        _wire = newswire;
+        _cancelRules = clientCancels;
+        _luggageRules = luggage;
+        _contacts = contacts;
+        _relations = standings;
+        _jetCard = jetCards;
+        _firmRules = firmLife;
+        _passOnRules = passOn;
+        _managementRules = management;
+        _management = managedAircraft;
         _rolls = rolls ?? new OutcomeRolls();
         _game = game ?? new GameLock();
         _random = new Random();
@@ -96,12 +96,12 @@ public sealed partial class TripService : ITripService
     /// Looked up from the service provider on every access, and null when there is no provider or
     /// nothing is registered for it.
     /// </summary>
-    private IPlayerFlightSource? LiveFlights => nbx?.GetService(typeof(IPlayerFlightSource)) as IPlayerFlightSource;
+    private IPlayerFlightSource? LiveFlights => _services?.GetService(typeof(IPlayerFlightSource)) as IPlayerFlightSource;
 
     /// <summary>The client-letter vocabulary, read from its file the first time it is needed.</summary>
     private MotiveTemplates Templates()
     {
-        var path = nbo?.TripMotivesJson;
+        var path = _files?.TripMotivesJson;
         // Once templates are cached, the cached value is returned. When there is no path or no
         // file, nothing is cached and the file is checked again on the next call. A parse failure
         // caches the empty set, so a broken file is not read again.
@@ -112,20 +112,15 @@ public sealed partial class TripService : ITripService
             }
             catch (Exception ex)
             {
-                nbc.LogWarning(ex, "Trip motive templates failed to load");
+                _log.LogWarning(ex, "Trip motive templates failed to load");
                 return _templates = MotiveTemplates.Empty;
             }
         return _templates;
     }
 
-    /// <summary>
-    /// Every timestamp written or compared in this class comes from the injected TimeProvider.
-    /// </summary>
-    private DateTime Now => nbb.GetUtcNow().UtcDateTime;
-
     public async Task<Trip?> GetActiveTripAsync(CancellationToken ct = default)
     {
-        await using var db = await nax.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // The trip is untracked, so changes made to it by callers are not saved through this
         // context.
         return await ActiveQuery(db).AsNoTracking().FirstOrDefaultAsync(ct);
@@ -133,7 +128,7 @@ public sealed partial class TripService : ITripService
 
     public async Task<IReadOnlyList<Trip>> RecentTripsAsync(int count, CancellationToken ct = default)
     {
-        await using var db = await nax.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // Only finished trips are returned, newest update first. The count is clamped, so 0 asks
         // for 1 and 500 asks for 100.
         return await db.Trips.AsNoTracking()
@@ -188,7 +183,7 @@ public sealed partial class TripService : ITripService
                 // change of +2, the new party would be 7, which is more than 6, so the trip stays
                 // at 5.
                 var jet = change > 0 ? await ForecastAircraftAsync(db, trip, new ForecastPass(), ct) : null;
-                int? seats = jet?.Type is not null ? BelveRo.Core.Cabin.CabinRules.Seats(jet, nbq) : null;
+                int? seats = jet?.Type is not null ? BelveRo.Core.Cabin.CabinRules.Seats(jet, _cabinRules) : null;
                 if (seats is int s && trip.Pax + change > s)
                     c.Reply += $" There's no seat for one more on {jet!.Registration} ({s} seats): they'll fly {trip.Pax} as booked.";
                 else
@@ -210,7 +205,7 @@ public sealed partial class TripService : ITripService
     internal async Task SettleCrewAsync(SaveDbContext db, Trip trip, TripSettlement settlement, CancellationToken ct)
     {
         await BookAsync(db, trip, settlement, ct, null, null, false);
-        nbc.LogInformation("Crew trip {Route}: {Note}", Itinerary.Route(trip, " → "), settlement.Note);
+        _log.LogInformation("Crew trip {Route}: {Note}", Itinerary.Route(trip, " → "), settlement.Note);
     }
 
     /// <summary>
@@ -221,19 +216,19 @@ public sealed partial class TripService : ITripService
     {
         using (await _game.EnterAsync(ct))
         {
-            await using var db = await nax.CreateDbContextAsync(ct);
+            await using var db = await _saves.CreateDbContextAsync(ct);
             var trip = await CrewTripQuery(db, tripId).FirstOrDefaultAsync(ct)
                 ?? throw new InvalidOperationException("No such crew trip.");
             // The leg IDs are captured before TripRules.Decide, so that InsertNewLegs can pick out
             // the legs the decision adds. Those legs are numbered before they are inserted.
             var known = trip.Legs.Select(l => l.Id).ToHashSet();
-            var settlement = TripRules.Decide(trip, choice, naz);
+            var settlement = TripRules.Decide(trip, choice, _money);
             AssignFlightNumbers(trip);
             InsertNewLegs(db, trip, known);
             if (settlement is not null)
                 await BookAsync(db, trip, settlement, ct, null, null, false);
             await db.SaveChangesAsync(ct);
-            nbc.LogInformation("Crew trip {Route}: after the diversion, {Choice}: {Note}",
+            _log.LogInformation("Crew trip {Route}: after the diversion, {Choice}: {Note}",
                 Itinerary.Route(trip, " → "), choice, settlement?.Note ?? "continue to the destination");
             return settlement;
         }
@@ -245,9 +240,9 @@ public sealed partial class TripService : ITripService
     /// </summary>
     internal async Task<TripSettlement> CancelCrewAsync(SaveDbContext db, Trip trip, CancellationToken ct)
     {
-        var settlement = TripRules.Cancel(trip, Now, naz);
+        var settlement = TripRules.Cancel(trip, Now, _money);
         await BookAsync(db, trip, settlement, ct, null, null, false);
-        nbc.LogInformation("Crew trip {Route} cancelled: {Note}", Itinerary.Route(trip, " → "), settlement.Note);
+        _log.LogInformation("Crew trip {Route} cancelled: {Note}", Itinerary.Route(trip, " → "), settlement.Note);
         return settlement;
     }
 
@@ -260,8 +255,8 @@ public sealed partial class TripService : ITripService
     {
         var settlement = new TripSettlement(TripOutcome.Cleared, 0m, 0m, note);
         if (trip.SubcharterId is not null)
-            await SubcharterService.ReleaseForCancelAsync(db, trip, null, Now, naz.Penalties,
-                nbs ?? new BelveRo.Core.Operators.OperatorOptions(), true, ct);
+            await SubcharterService.ReleaseForCancelAsync(db, trip, null, Now, _money.Penalties,
+                _operators ?? new BelveRo.Core.Operators.OperatorOptions(), true, ct);
         trip.Outcome = TripOutcome.Cleared;
         trip.Revenue = 0m;
         trip.PenaltyAmount = 0m;
@@ -283,7 +278,7 @@ public sealed partial class TripService : ITripService
     /// </summary>
     private FuelStopOptions Reach(AircraftType type, double? maxHopNm)
     {
-        var stops = nba.FuelStops;
+        var stops = _charter.FuelStops;
         if (maxHopNm is not > 0d || type.RangeNm is not > 0d
             || BelveRo.Core.Trips.FuelStops.NonstopNm(type, stops) is not double nonstop
             || nonstop <= maxHopNm)

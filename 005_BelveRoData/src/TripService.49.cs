@@ -30,7 +30,7 @@ public sealed partial class TripService : ITripService
         if (flight is not null)
         {
             // Opened only for a matched flight and disposed when this block ends.
-            await using WorldDbContext db = await nay.CreateDbContextAsync(ct);
+            await using WorldDbContext db = await _world.CreateDbContextAsync(ct);
             var dest = await db.Airports.AsNoTracking().Where(a => a.Icao == leg.ToIcao)
                 .Select(a => new { a.Latitude, a.Longitude }).FirstOrDefaultAsync(ct);
             if (dest is not null) remaining = GeoMath.DistanceNm(flight.Lat, flight.Lon, dest.Latitude, dest.Longitude);

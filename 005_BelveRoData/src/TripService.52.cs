@@ -19,13 +19,7 @@ using Trip = BelveRo.Core.Domain.Trip;
 
 namespace BelveRo.Data;
 
-public sealed partial class TripService(
-    IDbContextFactory<SaveDbContext> factory,
-    IBookingService bookings,
-    IClock? clock = null,
-    NavDataService? navData = null,
-    IMaintenanceStore? maintenance = null)
-    : ITripService
+public sealed partial class TripService : ITripService
 {
     /// <summary>
     /// What stands between the aircraft and the next leg of the active trip:
@@ -37,7 +31,7 @@ public sealed partial class TripService(
     {
         // Each call opens and disposes its own context, and every query uses AsNoTracking because
         // nothing here is saved.
-        await using var db = await factory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var trip = await ActiveQuery(db).AsNoTracking().FirstOrDefaultAsync(ct);
         // Returns null before any aircraft lookup when there is no active trip or
         // TripRules.NextLeg yields no leg.
@@ -74,7 +68,7 @@ public sealed partial class TripService(
 
             // Without a maintenance store, no maintenance or deferred-squawk checks are added at
             // all.
-            if (maintenance is not null)
+            if (_maintenance is not null)
             {
                 // Open squawks are those with no FixedUtc. The same list feeds both the
                 // maintenance checks and the deferred problems, and each problem sets the second
@@ -82,7 +76,7 @@ public sealed partial class TripService(
                 var open = await db.Squawks.AsNoTracking()
                     .Where(s => s.AircraftId == jet.Id && s.FixedUtc == null)
                     .ToListAsync(ct);
-                checks.AddRange(MaintenanceChecks(jet, open, now, maintenance));
+                checks.AddRange(MaintenanceChecks(jet, open, now, _maintenance));
                 checks.AddRange((await SquawkProblemsAsync(trip, leg, jet, open, null, ct))
                     .Select(p => new ReadinessCheck("Deferred", p.Text, false, p.Blocks)));
             }
@@ -101,7 +95,7 @@ public sealed partial class TripService(
                     var aboard = trip.CopilotId is Guid id
                         ? await db.Crew.AsNoTracking().SingleOrDefaultAsync(c => c.Id == id, ct)
                         : null;
-                    var notAboard = CrewRules.FirstOfficerNotAboard(aboard, leg.FromIcao, now, crewSettings);
+                    var notAboard = CrewRules.FirstOfficerNotAboard(aboard, leg.FromIcao, now, _crewTime!);
                     checks.Add(notAboard != null
                         ? new ReadinessCheck("First officer", notAboard, false, true)
                         : new ReadinessCheck("First officer", aboard!.Name + ", at " + leg.FromIcao + ".", true, false));
@@ -121,7 +115,7 @@ public sealed partial class TripService(
                 // The assigned copilot is kept if active, available and not busy. Otherwise
                 // FirstOfficerForAsync picks one and is told whether relief is needed, which is
                 // when the first item from ReliefNeededAsync is above zero.
-                var firstOfficer = assigned is not null && CrewRules.Available(assigned, crewSettings, now) && !busy.Contains(assigned.Id)
+                var firstOfficer = assigned is not null && CrewRules.Available(assigned, _crewTime!, now) && !busy.Contains(assigned.Id)
                     ? assigned
                     : await FirstOfficerForAsync(db, type, ct, leg.FromIcao, busy,
                         (await ReliefNeededAsync(db, trip, leg, type, ct)).Item1 > 0);
@@ -146,9 +140,9 @@ public sealed partial class TripService(
                 jet.FuelOnBoardGal,
                 jet.FuelOrderAirportIcao == leg.FromIcao ? jet.FuelOrderGal : 0d,
                 plannedRamp,
-                FuelGrades.For(type, settings.Fuel),
-                FuelGrades.TankGallons(type, settings.Fuel),
-                settings.Fuel,
+                FuelGrades.For(type, _money.Fuel),
+                FuelGrades.TankGallons(type, _money.Fuel),
+                _money.Fuel,
                 rampFuelLb is null && leg.Status == LegStatus.Planned));
 
             if (!LegProgress.HasLeft(leg) && await BagsCheckAsync(db, trip, leg, type, rampFuelLb, ct) is { } bags)

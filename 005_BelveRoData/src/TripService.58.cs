@@ -1,7 +1,7 @@
 /*
  * Runs one lateness pass over forecast trips and collects a line for each action taken. All steps
  * share one database context and the current time. Late stops are checked first, and only when
- * ncm.LateOn is set. Replies and assistants run next. Open late contacts are then judged against
+ * _contacts.LateOn is set. Replies and assistants run next. Open late contacts are then judged against
  * their trips and saved in one batch. Quote asking runs last under WorkTally.Quiet and saves
  * again.
  */
@@ -25,9 +25,9 @@ public sealed partial class TripService : ITripService
     {
         List<string> done = [];
 
-        // When ncm is null or disabled, the empty list returns before _game is entered or a
+        // When _contacts is null or disabled, the empty list returns before _game is entered or a
         // context is opened.
-        if (ncm is not { Enabled: true })
+        if (_contacts is not { Enabled: true })
         {
             return done;
         }
@@ -37,7 +37,7 @@ public sealed partial class TripService : ITripService
         IDisposable game = await _game.EnterAsync(ct);
         try
         {
-            await using SaveDbContext db = await nax.CreateDbContextAsync(ct);
+            await using SaveDbContext db = await _saves.CreateDbContextAsync(ct);
             Guid? companyId = await ScopedCompanyAsync(db, ct);
             // Without a scoped company nothing is read or saved, and the result is empty.
             if (companyId is not Guid company)
@@ -48,7 +48,7 @@ public sealed partial class TripService : ITripService
             LateNoticeOptions late = LateOptions;
             DateTime now = Now;
 
-            if (ncm.LateOn)
+            if (_contacts.LateOn)
             {
                 List<Trip> forecast = await ForecastTripsAsync(db, ct);
                 // Holds (trip, stop) pairs that already have a notice, so the same late stop is
@@ -91,11 +91,11 @@ public sealed partial class TripService : ITripService
                 }
             }
 
-            if (ncm.ConfirmOn)
+            if (_contacts.ConfirmOn)
             {
                 done.AddRange(await DeliverRepliesAsync(db, ct));
             }
-            if (ncm.AssistantOn)
+            if (_contacts.AssistantOn)
             {
                 done.AddRange(await RunAssistantsAsync(db, company, now, ct));
             }
@@ -118,7 +118,7 @@ public sealed partial class TripService : ITripService
             // Persists the prompt marks set above together with the judgements.
             await db.SaveChangesAsync(ct);
 
-            if (ncm.AssistantOn)
+            if (_contacts.AssistantOn)
             {
                 using (WorkTally.Quiet())
                 {

@@ -28,16 +28,16 @@ public sealed partial class TripService : ITripService
     {
         // The density for the type's fuel grade turns the log's block-in reading into gallons;
         // when that yields null, the fuel on board is left as it was.
-        decimal density = FuelGrades.DensityLbPerGal(FuelGrades.For(jet.Type, naz.Fuel), naz.Fuel);
+        decimal density = FuelGrades.DensityLbPerGal(FuelGrades.For(jet.Type, _money.Fuel), _money.Fuel);
         if (ReplaySettle.BlockInGallons(log, (double)density) is { } gal)
         {
             // Negative readings floor at zero. The tank cap below is tested against the unfloored
             // figure, so with a 300 gal tank and a tolerance of, say, 6, a reading of 320 is
             // stored as 306.
             jet.FuelOnBoardGal = Math.Max(0, gal);
-            if (FuelGrades.TankGallons(jet.Type, naz.Fuel) is { } tank
-                && gal > tank + naz.Fuel.MatchToleranceGal(tank))
-                jet.FuelOnBoardGal = Math.Round(tank + naz.Fuel.MatchToleranceGal(tank), 1);
+            if (FuelGrades.TankGallons(jet.Type, _money.Fuel) is { } tank
+                && gal > tank + _money.Fuel.MatchToleranceGal(tank))
+                jet.FuelOnBoardGal = Math.Round(tank + _money.Fuel.MatchToleranceGal(tank), 1);
         }
     }
 
@@ -51,17 +51,17 @@ public sealed partial class TripService : ITripService
         string? atIcao = null, IReadOnlySet<Guid>? riding = null, bool captainsLast = false)
     {
         // Each filter and ordering below runs in memory over this one list of hired crew.
-        AircraftRatingInfo? info = nbd?.InfoFor(type.JetCardName);
+        AircraftRatingInfo? info = _pilots?.InfoFor(type.JetCardName);
         List<CrewMember> hired = await db.Crew.Where(c => c.Status == CrewStatus.Hired).ToListAsync(ct);
         // Already on another charter today (an overlapping duty period): no double bookings.
         HashSet<Guid> onCrewTrips = await OnCrewTripsAsync(db, ct);
         // Transfers and hires in flight: nearer one done means a smaller market ride.
-        Dictionary<Guid, Trip> queued = await QueuedPilotsAsync(db, ct), near = NearQueued(queued, Now, nbk);
+        Dictionary<Guid, Trip> queued = await QueuedPilotsAsync(db, ct), near = NearQueued(queued, Now, _crewTime);
         // A null riding excludes nobody. The keys act in turn, each one breaking only ties left by
         // the one before. A pilot with no ArrivesUtc sorts as MinValue, so they rank ahead of
         // anyone with an arrival time.
         return hired
-            .Where(c => CrewRules.Available(c, nbk, Now) && CrewRules.Rated(c.Ratings, info)
+            .Where(c => CrewRules.Available(c, _crewTime, Now) && CrewRules.Rated(c.Ratings, info)
                         && !onCrewTrips.Contains(c.Id) && riding?.Contains(c.Id) != true)
             .OrderBy(c => near.ContainsKey(c.Id) ? 1 : 0)      // a hire or transfer in flight that lands soon: last
             .ThenBy(c => captainsLast && c.Role == CrewRole.Captain ? 1 : 0) // captains up last
@@ -93,9 +93,9 @@ public sealed partial class TripService : ITripService
     {
         // This is cleared on every call, even when no duty period is booked below.
         fo.NightsAwayFromUtc = null;
-        // A duty is booked only with nbk set, a completed outcome and both block times, so
+        // A duty is booked only with _crewTime set, a completed outcome and both block times, so
         // diverted or cancelled legs leave no record here.
-        if (nbk == null || log.Outcome != FlightOutcome.Completed
+        if (_crewTime == null || log.Outcome != FlightOutcome.Completed
             || log.BlockOutUtc is not { } blockOut || log.BlockInUtc is not { } blockIn)
             return;
         // With a 60-minute report time and a 30-minute release, a block-out at 14:00 and a
@@ -106,14 +106,14 @@ public sealed partial class TripService : ITripService
             CrewMemberId = fo.Id,
             TripId = trip.Id,
             Kind = CrewDutyKind.Flight,
-            StartUtc = blockOut.AddMinutes(-nbk.ReportMinutesBeforeDeparture),
-            EndUtc = blockIn.AddMinutes(nbk.Ai.Duty.ReleaseMinutes),
+            StartUtc = blockOut.AddMinutes(-_crewTime.ReportMinutesBeforeDeparture),
+            EndUtc = blockIn.AddMinutes(_crewTime.Ai.Duty.ReleaseMinutes),
             FlightHours = Math.Round(FlightCosts.ActiveBlockHours(log), 2),
             Pilots = pilots,
         };
         // This is computed after the object is built because DutySpan needs the finished start and
         // end. The pilot count changes which limit applies.
-        duty.OverLimitMinutes = Math.Round(CrewDutyRules.OverLimitMinutes(DutySpan.Of(duty), pilots, nbk.Ai.Duty));
+        duty.OverLimitMinutes = Math.Round(CrewDutyRules.OverLimitMinutes(DutySpan.Of(duty), pilots, _crewTime.Ai.Duty));
         // Add only stages the row. It is written when the caller saves the context.
         db.CrewDuties.Add(duty);
     }
@@ -155,12 +155,12 @@ public sealed partial class TripService : ITripService
             // Availability is checked after pay, so the last leg is still paid. Releasing the
             // pilot also clears their queue entries, posts each resulting news line, and drops
             // them as this trip's copilot.
-            if (!CrewRules.Available(fo, nbk, Now))
+            if (!CrewRules.Available(fo, _crewTime, Now))
             {
                 fo.Status = CrewStatus.Released;
                 fo.ReleasedUtc = Now;
                 foreach (string news in CrewQueues.ClearPilot(db, fo))
-                    nbz?.Add(trip.CompanyId!.Value, news, Now);
+                    _news?.Add(trip.CompanyId!.Value, news, Now);
                 if (trip.CopilotId == fo.Id)
                     trip.CopilotId = null;
             }
@@ -197,7 +197,7 @@ public sealed partial class TripService : ITripService
     {
         // A non-null ConditionWear marks a leg as already worn, so calling this again for the same
         // log charges nothing twice.
-        if (nbe is null || log.ConditionWear != null || log.TakeoffUtc == null)
+        if (_fleet is null || log.ConditionWear != null || log.TakeoffUtc == null)
             return 0;
         DateTime takeoffUtc = (DateTime)log.TakeoffUtc;
         double before = jet.ConditionPercent;
@@ -208,25 +208,25 @@ public sealed partial class TripService : ITripService
             ? FlightCosts.AirborneActiveHours(log, arrived) : 0;
         FlightWear wear = AircraftMarket.FlightWear(
             airborneHours, log.LandingUtc != null ? log.TouchdownVerticalSpeedFpm : null,
-            log.OverspeedSeconds, log.FlapOverspeedSeconds, log.GearOverspeedSeconds, nbe);
+            log.OverspeedSeconds, log.FlapOverspeedSeconds, log.GearOverspeedSeconds, _fleet);
         // The copilot's discipline scales the flight's computed wear (heavier pilot: more,
         // lighter: less).
-        double factor = copilot is not null && nbk is { } crewOptionsForWear
+        double factor = copilot is not null && _crewTime is { } crewOptionsForWear
             ? CrewRules.WearFactor(copilot.Discipline, crewOptionsForWear) : 1;
         // Crash loss is added after the copilot factor, so discipline never scales it. For
         // example, wear of 2.0 at a factor of 0.8 plus a crash loss of 10 takes 11.6 points.
         double total = Math.Max(0, wear.Total * factor
-            + (log.Crashed ? nbe.CrashConditionLoss : 0));
+            + (log.Crashed ? _fleet.CrashConditionLoss : 0));
         log.ConditionWear = Math.Round(total, 3);
         // Condition is kept within 0 to 100 and rounded to three places, matching the stored wear.
         jet.ConditionPercent = Math.Clamp(Math.Round(jet.ConditionPercent - total, 3), 0, 100);
-        nbc.LogInformation("Wear on {Registration}: {Total:0.###} points (use {Use:0.###}, heavy landing {Heavy:0.###}, overspeed {Over:0.###}, copilot ×{Factor:0.##}{Crash}); condition {Condition:0.#}%",
+        _log.LogInformation("Wear on {Registration}: {Total:0.###} points (use {Use:0.###}, heavy landing {Heavy:0.###}, overspeed {Over:0.###}, copilot ×{Factor:0.##}{Crash}); condition {Condition:0.#}%",
             jet.Registration, total, wear.Use, wear.HeavyLanding, wear.Overspeed, factor,
-            log.Crashed ? $", crash {nbe.CrashConditionLoss:0.#}" : "", jet.ConditionPercent);
+            log.Crashed ? $", crash {_fleet.CrashConditionLoss:0.#}" : "", jet.ConditionPercent);
         // A rented leg also charges the owner, with the same copilot factor as the renter,
         // capped at the condition the jet had before the leg.
         return jet.RentedFromAircraftId != null
-            ? Math.Min(Math.Max(0, before), RentOutRules.ChargedPoints(wear, factor, log.Crashed, nbe))
+            ? Math.Min(Math.Max(0, before), RentOutRules.ChargedPoints(wear, factor, log.Crashed, _fleet))
             : 0;
     }
 
@@ -235,7 +235,7 @@ public sealed partial class TripService : ITripService
     private async Task<double?> DistanceNmAsync(string fromIcao, string toIcao, CancellationToken ct)
     {
         // A short-lived world context serves only this lookup and is disposed on return.
-        await using WorldDbContext world = await nay.CreateDbContextAsync(ct);
+        await using WorldDbContext world = await _world.CreateDbContextAsync(ct);
         List<Airport> pair = await world.Airports.AsNoTracking()
             .Where(a => a.Icao == fromIcao || a.Icao == toIcao).ToListAsync(ct);
         // Both ends come from one query. When the two codes are the same, the single row serves as
@@ -250,7 +250,7 @@ public sealed partial class TripService : ITripService
     private async Task<string> AirportNameAsync(string icao, CancellationToken ct)
     {
         // Falls back to the ICAO both when no row matches and when the matched Name is null.
-        await using WorldDbContext world = await nay.CreateDbContextAsync(ct);
+        await using WorldDbContext world = await _world.CreateDbContextAsync(ct);
         return await world.Airports.Where(a => a.Icao == icao).Select(a => a.Name)
             .FirstOrDefaultAsync(ct) ?? icao;
     }
@@ -265,7 +265,7 @@ public sealed partial class TripService : ITripService
     /// needs a fuel stop. Null when the leg is within reach or its distance is unknown.</summary>
     private async Task<string?> BeyondReachAsync(TripLeg leg, AircraftType type, CancellationToken ct)
         => await DistanceNmAsync(leg.FromIcao, leg.ToIcao, ct) is { } nm
-           && FuelStops.NeedsStop(nm, type, nba.FuelStops)
-            ? $"{leg.FromIcao} → {leg.ToIcao}: {FuelStops.BeyondReach(nm, type, nba.FuelStops)}. Choose a fuel stop on the Trip page."
+           && FuelStops.NeedsStop(nm, type, _charter.FuelStops)
+            ? $"{leg.FromIcao} → {leg.ToIcao}: {FuelStops.BeyondReach(nm, type, _charter.FuelStops)}. Choose a fuel stop on the Trip page."
             : null;
 }

@@ -39,7 +39,7 @@ public sealed partial class TripService : ITripService
         // and then finds AppliedResultJson already set.
         using (await _game.EnterAsync(ct))
         {
-            await using var db = await nax.CreateDbContextAsync(ct);
+            await using var db = await _saves.CreateDbContextAsync(ct);
             log = await db.FlightLogs.SingleAsync(f => f.Id == flightLogId, ct);
             // Unlike CompleteLegCoreAsync, this returns without storing a snapshot for a
             // never-departed or fleetless flight, so such a log can still be settled by a later
@@ -70,7 +70,7 @@ public sealed partial class TripService : ITripService
     {
         using (await _game.EnterAsync(ct))
         {
-            await using var db = await nax.CreateDbContextAsync(ct);
+            await using var db = await _saves.CreateDbContextAsync(ct);
 
             // These two queries are never materialised: Contains below turns them into SQL
             // subqueries.
@@ -97,7 +97,7 @@ public sealed partial class TripService : ITripService
             foreach (var jet in marked) jet.InFlightSinceUtc = null;
             foreach (var leg in legs) leg.BlockOutUtc = null;
             await db.SaveChangesAsync(ct);
-            nbc.LogInformation("Cleared the in-flight mark on {Count} aircraft and {Legs} legs (no flight is being tracked)",
+            _log.LogInformation("Cleared the in-flight mark on {Count} aircraft and {Legs} legs (no flight is being tracked)",
                 marked.Count, legs.Count);
         }
     }
@@ -125,7 +125,7 @@ public sealed partial class TripService : ITripService
         // The lock is held through the save, so two calls for one log cannot both pass the applied
         // check.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await nax.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
 
         var log = await db.FlightLogs.SingleAsync(f => f.Id == flightLogId, ct);
         // Already applied: the stored completion is returned and nothing is charged again.
@@ -243,8 +243,8 @@ public sealed partial class TripService : ITripService
         FuelQuote? quote = null;
         try
         {
-            // With nbm null there is no quote, and only the leg's own preference can survive.
-            quote = nbm is null ? null : await nbm.QuoteAsync(at, ct);
+            // With _fuel null there is no quote, and only the leg's own preference can survive.
+            quote = _fuel is null ? null : await _fuel.QuoteAsync(at, ct);
             // The preference only holds where the quote still lists that FBO.
             if (chosen is not null && quote is not null && quote.Prices.All(p => p.Fbo.Id != chosen))
             {
@@ -262,12 +262,12 @@ public sealed partial class TripService : ITripService
                 chosen = stopFbo;
             }
             // Otherwise the default FBO for the aircraft's fuel grade.
-            chosen ??= quote is null ? null : FuelService.DefaultFbo(quote, null, FuelGrades.For(jet.Type, naz.Fuel));
+            chosen ??= quote is null ? null : FuelService.DefaultFbo(quote, null, FuelGrades.For(jet.Type, _money.Fuel));
         }
         catch (Exception ex)
         {
             // A failed lookup keeps whatever choice was made so far, and parking carries on.
-            nbc.LogWarning(ex, "No FBO found for {Registration} at {Icao}", jet.Registration, at);
+            _log.LogWarning(ex, "No FBO found for {Registration} at {Icao}", jet.Registration, at);
         }
         // With no price list at the ramp, a leg that ends at a fuel stop isn't parked at an FBO.
         if (quote is null && chosen is not null && trip is not null && leg is not null && EndsAtFuelStop(trip, leg))
@@ -288,7 +288,7 @@ public sealed partial class TripService : ITripService
 
         // Without facilities, only a Parked use is recorded: there is no hangar step and no fuel
         // step.
-        var facilities = nbm?.Facilities;
+        var facilities = _fuel?.Facilities;
         if (facilities is null)
         {
             ParkedOnly(db, jet, log, leg, at, chosen);
@@ -393,7 +393,7 @@ public sealed partial class TripService : ITripService
         // provision logs a warning and nothing is refuelled.
         if (refusal is null && provision is null)
         {
-            await nbm!.RefuelAsync(db, jet, quote, fboId, FuelSale.Kinds.Refuel, stoppedAt);
+            await _fuel!.RefuelAsync(db, jet, quote, fboId, FuelSale.Kinds.Refuel, stoppedAt);
         }
         else if (refusal is not null)
         {
@@ -410,7 +410,7 @@ public sealed partial class TripService : ITripService
         }
         else
         {
-            nbc.LogWarning("Pilot's fuel at {Icao} stopped short: {Reason}", quote.Airport.Icao, provision!.Reason);
+            _log.LogWarning("Pilot's fuel at {Icao} stopped short: {Reason}", quote.Airport.Icao, provision!.Reason);
         }
 
         // The charter drum is topped up once per occupied departure. FedBlockOutUtc remembers the
@@ -420,7 +420,7 @@ public sealed partial class TripService : ITripService
             && (!leg.IsOccupied || leg.FedBlockOutUtc != log.BlockOutUtc))
         {
             if (leg.IsOccupied) leg.FedBlockOutUtc = log.BlockOutUtc;
-            await nbm!.TopUpCharterDrumAsync(db, jet, quote, fboId, stoppedAt,
+            await _fuel!.TopUpCharterDrumAsync(db, jet, quote, fboId, stoppedAt,
                 $"Refuelled at {FboName(quote, fboId)} for the flight on {trip.OperatorName}'s trip at {stoppedAt:yyyy-MM-dd}.",
                 refusal, provision?.Reason);
         }
@@ -474,7 +474,7 @@ public sealed partial class TripService : ITripService
         var before = trip.Legs.Select(l => l.Id).ToHashSet();
         // reachedFilingDestination is true only for an Arrived outcome.
         var (result, settlement) = TripRules.Land(trip, leg, log.ArrivalIcao ?? "????",
-            reachedFilingDestination: log.Outcome == FlightOutcome.Arrived, log.VoidReason, log.BlockInUtc ?? Now, naz);
+            reachedFilingDestination: log.Outcome == FlightOutcome.Arrived, log.VoidReason, log.BlockInUtc ?? Now, _money);
         // Flight numbers are assigned after Land, so any added legs get one before they are marked
         // Added.
         AssignFlightNumbers(trip);
@@ -492,7 +492,7 @@ public sealed partial class TripService : ITripService
             _ => "Leg done.",
         };
         var completion = await SaveAppliedAsync(db, log, new LegCompletion(result, settlement, message), ct);
-        nbc.LogInformation("Freelance leg {From}->{To} for {Operator}: {Result}. {Message}", leg.FromIcao, leg.ToIcao, trip.OperatorName, result, message);
+        _log.LogInformation("Freelance leg {From}->{To} for {Operator}: {Result}. {Message}", leg.FromIcao, leg.ToIcao, trip.OperatorName, result, message);
         return completion;
     }
 
@@ -518,9 +518,9 @@ public sealed partial class TripService : ITripService
     /// </summary>
     private async Task<double?> DistanceToAsync(string icao, double latitude, double longitude, CancellationToken ct)
     {
-        // Airport data comes from a separate context created through nay and disposed when the
+        // Airport data comes from a separate context created through _world and disposed when the
         // method returns.
-        await using var world = await nay.CreateDbContextAsync(ct);
+        await using var world = await _world.CreateDbContextAsync(ct);
         var airport = await world.Airports.AsNoTracking().FirstOrDefaultAsync(x => x.Icao == icao, ct);
         // An unknown ICAO gives null rather than a distance.
         return airport is null ? null : GeoMath.DistanceNm(airport.Latitude, airport.Longitude, latitude, longitude);

@@ -1,7 +1,7 @@
 /*
  * Builds a client's rapport record, the late card for a trip, move-ask odds and the list of
- * late-stop alerts, all for one company. Both public methods return nothing when ncm is null or
- * LateOn is false; otherwise each opens its own context from nax and disposes it at the end.
+ * late-stop alerts, all for one company. Both public methods return nothing when _contacts is null or
+ * LateOn is false; otherwise each opens its own context from _saves and disposes it at the end.
  * Alerts come from forecasting every candidate trip in one shared ForecastPass, in-progress trips
  * first, so scheduled trips are forecast after the in-hand trip's stops are known. A move ask
  * first looks for a blocker, and only when there is none does it compute the odds of acceptance.
@@ -57,8 +57,8 @@ public sealed partial class TripService : ITripService
 
     public async Task<LateCard?> LateCardAsync(Guid? tripId = null, CancellationToken ct = default)
     {
-        if (!(ncm?.LateOn ?? false)) return null;
-        await using var db = await nax.CreateDbContextAsync(ct);
+        if (!(_contacts?.LateOn ?? false)) return null;
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // With an id, the trip is loaded with its legs and client; without one, the first trip
         // from ActiveQuery is used.
         var trip = tripId is Guid id
@@ -76,8 +76,8 @@ public sealed partial class TripService : ITripService
         var mt = LateOptions.MoveTime;
         var entry = trip.AgendaEntryId is Guid eid
             ? await db.ClientAgendaEntries.AsNoTracking().FirstOrDefaultAsync(e => e.Id == eid, ct) : null;
-        // A must-go entry reaches the importance threshold, which is 3 when nce is null.
-        bool mustGo = entry is not null && entry.Importance >= (nce?.LifeEvents.MustGoImportance ?? 3);
+        // A must-go entry reaches the importance threshold, which is 3 when _lifeRules is null.
+        bool mustGo = entry is not null && entry.Importance >= (_lifeRules?.LifeEvents.MustGoImportance ?? 3);
         // A blocker short-circuits with a chance of 0, so loyalty and ask history are read only
         // for asks that are not blocked.
         var blocked = LateNotices.MoveBlocker(trip, late, announcedUtc, Now, mustGo, mt);
@@ -111,13 +111,13 @@ public sealed partial class TripService : ITripService
 
     /// <summary>Whether the client has the gourmand trait.</summary>
     private bool Gourmand(Client? client) =>
-        client is not null && nca is { Enabled: true }
-        && ClientTraits.Of(client.Id, nca).Any(x => x.Key == "gourmand");
+        client is not null && _traitRules is { Enabled: true }
+        && ClientTraits.Of(client.Id, _traitRules).Any(x => x.Key == "gourmand");
 
     /// <summary>Whether the client has the impatient trait.</summary>
     private bool Impatient(Client? client) =>
-        client is not null && nca is { Enabled: true }
-        && ClientTraits.Of(client.Id, nca).Any(x => x.Key == "impatient");
+        client is not null && _traitRules is { Enabled: true }
+        && ClientTraits.Of(client.Id, _traitRules).Any(x => x.Key == "impatient");
 
     /// <summary>The latest occupied, uncancelled leg for <paramref name="stop"/>.</summary>
     private static TripLeg? LegForStop(Trip trip, int stop) => trip.Legs
@@ -126,8 +126,8 @@ public sealed partial class TripService : ITripService
 
     public async Task<IReadOnlyList<LateAlert>> LateAlertsAsync(CancellationToken ct = default)
     {
-        if (!(ncm?.LateOn ?? false)) return [];
-        await using var db = await nax.CreateDbContextAsync(ct);
+        if (!(_contacts?.LateOn ?? false)) return [];
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var o = LateOptions;
         var alerts = new List<LateAlert>();
         var trips = await ForecastTripsAsync(db, ct);

@@ -2,7 +2,7 @@
  * Keeps the save's one active charter trip in order under the game lock: a diversion decision, a
  * cancellation, a missed cutoff or a no-show each gets a settlement from TripRules or
  * ContractTrips, which is booked and saved in a single context. When the trip is a contract and
- * nbr is set, SettleContractTripAsync books the settlement with the contract's standing and marks
+ * _contractRules is set, SettleContractTripAsync books the settlement with the contract's standing and marks
  * the contract, so the calling method skips its own BookAsync. The fuel-stop methods read a
  * pickable trip untracked and build the chain of origin, stops and destination to answer each
  * stop's neighbours and its candidate replacements. KeepPickAsync changes a tracked trip that its
@@ -64,10 +64,10 @@ public sealed partial class TripService : ITripService
     }
 
     /// <summary>
-    /// Falls back to "a rating" when nbd is null or has no info for the type.
+    /// Falls back to "a rating" when _pilots is null or has no info for the type.
     /// </summary>
     private string RatingName(string typeName) =>
-        nbd?.InfoFor(typeName) is { } info ? "the " + RatingCodes.Phrase(RatingRules.Required(info)) : "a rating";
+        _pilots?.InfoFor(typeName) is { } info ? "the " + RatingCodes.Phrase(RatingRules.Required(info)) : "a rating";
 
     /// <inheritdoc />
     public async Task<TripSettlement?> DecideAsync(DiversionChoice choice, CancellationToken ct = default)
@@ -75,13 +75,13 @@ public sealed partial class TripService : ITripService
         // The lock is held until the method returns, so the decision, the new legs and the save
         // are never interleaved with a world tick.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await nax.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var trip = await ActiveQuery(db).FirstOrDefaultAsync(ct)
             ?? throw new InvalidOperationException("No active trip.");
         // Leg ids are captured before Decide runs, so that InsertNewLegs can tell the legs Decide
         // added from the ones already stored.
         var existing = trip.Legs.Select(l => l.Id).ToHashSet();
-        var settlement = TripRules.Decide(trip, choice, naz);
+        var settlement = TripRules.Decide(trip, choice, _money);
         AssignFlightNumbers(trip);
         InsertNewLegs(db, trip, existing);
         // A null settlement means the trip carries on to its destination: nothing is booked, and
@@ -91,7 +91,7 @@ public sealed partial class TripService : ITripService
             await BookAsync(db, trip, settlement, ct);
         }
         await db.SaveChangesAsync(ct);
-        nbc.LogInformation("Diversion decision {Choice}: {Note}", choice, settlement?.Note ?? "continue to destination");
+        _log.LogInformation("Diversion decision {Choice}: {Note}", choice, settlement?.Note ?? "continue to destination");
         return settlement;
     }
 
@@ -99,7 +99,7 @@ public sealed partial class TripService : ITripService
     public async Task<TripSettlement> CancelAsync(CancellationToken ct = default)
     {
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await nax.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var trip = await ActiveQuery(db).FirstOrDefaultAsync(ct)
             ?? throw new InvalidOperationException("No active trip.");
         // A blocker refuses the cancellation with its own message before anything is changed or
@@ -109,18 +109,18 @@ public sealed partial class TripService : ITripService
             throw new InvalidOperationException(why);
         }
         // A contract is binding: walking from it is settled against its standing.
-        var settlement = trip.IsContract && nbr is not null
+        var settlement = trip.IsContract && _contractRules is not null
             ? await SettleContractTripAsync(db, trip,
-                ContractTrips.Cancelled(trip, Now, nbr, naz, nbg), ct)
-            : TripRules.Cancel(trip, Now, naz);
+                ContractTrips.Cancelled(trip, Now, _contractRules, _money, _reputation), ct)
+            : TripRules.Cancel(trip, Now, _money);
         // The contract path has already booked inside SettleContractTripAsync, and booking here as
         // well would record the settlement twice.
-        if (!(trip.IsContract && nbr is not null))
+        if (!(trip.IsContract && _contractRules is not null))
         {
             await BookAsync(db, trip, settlement, ct);
         }
         await db.SaveChangesAsync(ct);
-        nbc.LogInformation("Trip cancelled: {Note}", settlement.Note);
+        _log.LogInformation("Trip cancelled: {Note}", settlement.Note);
         return settlement;
     }
 
@@ -128,7 +128,7 @@ public sealed partial class TripService : ITripService
     public async Task<TripSettlement?> CheckNoShowAsync(CancellationToken ct = default)
     {
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await nax.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var trip = await ActiveQuery(db).FirstOrDefaultAsync(ct);
         if (trip is null)
         {
@@ -139,28 +139,28 @@ public sealed partial class TripService : ITripService
         var airborne = !trip.IsFreelance && aircraft?.InFlightSinceUtc is not null;
         // The cutoff is checked before the no-show, so a trip past its cutoff is settled as
         // stranded through TripRules, even when it is a contract.
-        if (TripRules.IsPastCutoff(trip, Now, naz.Penalties, airborne))
+        if (TripRules.IsPastCutoff(trip, Now, _money.Penalties, airborne))
         {
-            var stranded = TripRules.Cutoff(trip, naz);
+            var stranded = TripRules.Cutoff(trip, _money);
             await BookAsync(db, trip, stranded, ct);
             await db.SaveChangesAsync(ct);
-            nbc.LogWarning("Trip {Route}: {Note}", Itinerary.Route(trip), stranded.Note);
+            _log.LogWarning("Trip {Route}: {Note}", Itinerary.Route(trip), stranded.Note);
             return stranded;
         }
         // When neither check applies, nothing is changed or saved and null is returned.
-        if (!TripRules.IsNoShow(trip, Now, naz.Penalties))
+        if (!TripRules.IsNoShow(trip, Now, _money.Penalties))
         {
             return null;
         }
-        var settlement = trip.IsContract && nbr is not null
-            ? await SettleContractTripAsync(db, trip, ContractTrips.Lapsed(trip, nbr, naz, nbg), ct)
-            : TripRules.NoShow(trip, naz);
-        if (!trip.IsContract || nbr is null)
+        var settlement = trip.IsContract && _contractRules is not null
+            ? await SettleContractTripAsync(db, trip, ContractTrips.Lapsed(trip, _contractRules, _money, _reputation), ct)
+            : TripRules.NoShow(trip, _money);
+        if (!trip.IsContract || _contractRules is null)
         {
             await BookAsync(db, trip, settlement, ct);
         }
         await db.SaveChangesAsync(ct);
-        nbc.LogWarning("Trip {Origin}->{Destination} settled as a no-show: {Note}",
+        _log.LogWarning("Trip {Origin}->{Destination} settled as a no-show: {Note}",
             trip.OriginIcao, trip.DestinationIcao, settlement.Note);
         return settlement;
     }
@@ -185,7 +185,7 @@ public sealed partial class TripService : ITripService
     public async Task<IReadOnlyList<FuelStopSlot>> FuelStopSlotsAsync(Guid tripId, CancellationToken ct = default)
     {
         // Read-only: there is no game lock, and the trip is loaded untracked.
-        await using var db = await nax.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var trip = await PickableTripAsync(db, tripId, false, ct);
         if (trip is null)
         {
@@ -224,7 +224,7 @@ public sealed partial class TripService : ITripService
     public async Task<IReadOnlyList<FuelStopCandidate>> FuelStopCandidatesAsync(
         Guid tripId, int index, string? query, CancellationToken ct = default)
     {
-        await using var db = await nax.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // The span is null, and the list empty, when the trip isn't pickable, the index is out of
         // range, no aircraft type is found, or any airport in the chain is unknown.
         var span = await StopSpanAsync(db, await PickableTripAsync(db, tripId, false, ct), index, ct);
@@ -248,7 +248,7 @@ public sealed partial class TripService : ITripService
         // fixed list.
         var candidates = set.ToList();
         return await Task.Run(() => FuelStopPick.Candidates(span.Before, span.After, candidates,
-            span.Type, nba.FuelStops, MostContacts), ct);
+            span.Type, _charter.FuelStops, MostContacts), ct);
     }
 
     /// <summary>The pickable trip — and when mutating it, the one the commit saves.</summary>
@@ -340,7 +340,7 @@ public sealed partial class TripService : ITripService
             if (chain[k - 1] is { } before && chain[k + 1] is { } after)
             {
                 why = FuelStopPick.Refusal(Itinerary.FuelStops(trip)[k - 1], chain[k], before, after,
-                    type, nba.FuelStops, true, false);
+                    type, _charter.FuelStops, true, false);
             }
         }
         if (why is null)
@@ -356,7 +356,7 @@ public sealed partial class TripService : ITripService
         {
             db.TripLegs.RemoveRange(TripRules.SplitAtPlannedStops(trip));
         }
-        nbc.LogInformation("The fuel stop picked for {Trip} doesn't fit the {Type}: {Why}", trip.Id, type.Icao, why);
+        _log.LogInformation("The fuel stop picked for {Trip} doesn't fit the {Type}: {Why}", trip.Id, type.Icao, why);
         // The note shown to the player starts with a fixed lead-in, followed by the refusal
         // reason.
         return $"Fuel stops back to the suggestion. {why}";

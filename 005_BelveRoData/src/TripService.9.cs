@@ -1,7 +1,7 @@
 /*
  * Handles a trip's airport lookups, fuel stops and pre-departure customer stories. Airport lookups
- * take a fresh context from nay and count only runways whose surface is in nba.HardSurfaceCodes,
- * or every runway when that set is empty. Trip changes go through a context from nax. The public
+ * take a fresh context from _world and count only runways whose surface is in _charter.HardSurfaceCodes,
+ * or every runway when that set is empty. Trip changes go through a context from _saves. The public
  * methods hold the handle from _game.EnterAsync until they return, so each check-and-write runs
  * inside it. A story is drawn by PostBeforeDepartureAsync and PostAsync, which only add the row
  * for the caller to save; DecideHappeningAsync later resolves it and saves everything once.
@@ -30,10 +30,10 @@ public sealed partial class TripService : ITripService
     /// </summary>
     private async Task<DestinationAirport?> StopAirportAsync(string icao, CancellationToken ct)
     {
-        await using var world = await nay.CreateDbContextAsync(ct).ConfigureAwait(false);
+        await using var world = await _world.CreateDbContextAsync(ct).ConfigureAwait(false);
         var airport = await world.Airports.AsNoTracking().Include(a => a.Runways).FirstOrDefaultAsync(a => a.Icao == icao, ct).ConfigureAwait(false);
         if (airport is null) return null;
-        var hard = nba.HardSurfaceCodes;
+        var hard = _charter.HardSurfaceCodes;
         // DefaultIfEmpty makes Max yield 0 instead of throwing when no runway qualifies.
         double runwayFt = airport.Runways.Where(r => hard.Count == 0 || hard.Contains(r.Surface)).Select(r => r.LengthFt).DefaultIfEmpty().Max();
         return new DestinationAirport(airport.Icao, airport.Name, airport.Latitude, airport.Longitude, runwayFt, airport.Region, 1d, new HashSet<TripType>(), new HashSet<int>(), false, false);
@@ -46,7 +46,7 @@ public sealed partial class TripService : ITripService
     private async Task<IReadOnlySet<string>> IataMatchesAsync(string q, CancellationToken ct)
     {
         if (q.Length != 3) return new HashSet<string>();
-        await using var world = await nay.CreateDbContextAsync(ct).ConfigureAwait(false);
+        await using var world = await _world.CreateDbContextAsync(ct).ConfigureAwait(false);
         var upper = q.ToUpperInvariant();
         var icaos = await world.Airports.AsNoTracking().Where(a => a.Iata == upper).Select(a => a.Icao).ToListAsync(ct).ConfigureAwait(false);
         return icaos.ToHashSet();
@@ -71,7 +71,7 @@ public sealed partial class TripService : ITripService
             return new[] { stopIcao + " isn't one of the fuel stops on this leg's way." };
 
         // The trip is reloaded in its own context; Single throws if the leg is no longer on it.
-        await using var db = await nax.CreateDbContextAsync(ct).ConfigureAwait(false);
+        await using var db = await _saves.CreateDbContextAsync(ct).ConfigureAwait(false);
         var trip = await ActiveQuery(db).FirstAsync(ct).ConfigureAwait(false);
         var split = trip.Legs.Single(l => l.Id == legId);
         // Leg ids are taken before the split so InsertNewLegs can tell which legs AddFuelStop
@@ -87,20 +87,20 @@ public sealed partial class TripService : ITripService
         InsertNewLegs(db, trip, before);
 
         await db.SaveChangesAsync(ct).ConfigureAwait(false);
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(nbc, "Fuel stop at {Stop} on {From}->{To}", stopIcao, from, to);
+        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log, "Fuel stop at {Stop} on {From}->{To}", stopIcao, from, to);
         return Array.Empty<string>();
     }
 
     /// <summary>
-    /// When nbj is set, its airport map supplies the list; otherwise every airport is loaded with
+    /// When _boardTime is set, its airport map supplies the list; otherwise every airport is loaded with
     /// its runways and measured as in StopAirportAsync, with the region left empty.
     /// </summary>
     private async Task<IReadOnlyCollection<DestinationAirport>> StopAirportsAsync(CancellationToken ct)
     {
-        if (nbj is not null)
-            return (await nbj.AirportsAsync(ct).ConfigureAwait(false)).Item1.Values.ToList();
-        await using var world = await nay.CreateDbContextAsync(ct).ConfigureAwait(false);
-        var hard = nba.HardSurfaceCodes;
+        if (_boardTime is not null)
+            return (await _boardTime.AirportsAsync(ct).ConfigureAwait(false)).Item1.Values.ToList();
+        await using var world = await _world.CreateDbContextAsync(ct).ConfigureAwait(false);
+        var hard = _charter.HardSurfaceCodes;
         var airports = await world.Airports.AsNoTracking().Include(a => a.Runways).ToListAsync(ct).ConfigureAwait(false);
         return airports.Select(a => Destination(a, a.Runways.Where(r => hard.Count == 0 || hard.Contains(r.Surface)).Select(r => r.LengthFt).DefaultIfEmpty().Max())).ToList();
     }
@@ -110,7 +110,7 @@ public sealed partial class TripService : ITripService
     /// </summary>
     private async Task<DestinationAirport?> AirportAsync(string icao, CancellationToken ct)
     {
-        await using var world = await nay.CreateDbContextAsync(ct).ConfigureAwait(false);
+        await using var world = await _world.CreateDbContextAsync(ct).ConfigureAwait(false);
         var a = await world.Airports.AsNoTracking().FirstOrDefaultAsync(a => a.Icao == icao, ct).ConfigureAwait(false);
         return a is null ? null : Destination(a, 0d);
     }
@@ -124,7 +124,7 @@ public sealed partial class TripService : ITripService
     /// <returns>The story line, or null when there is nothing to say.</returns>
     private async Task<string?> PostBeforeDepartureAsync(SaveDbContext db, Trip trip, TripLeg leg, Aircraft? jet, CancellationToken ct)
     {
-        HappeningOptions opts = nbw;
+        HappeningOptions opts = _happenings;
         // A story needs enabled options and an occupied leg that has not blocked out yet.
         if (opts is null || !opts.Enabled || !leg.IsOccupied || leg.BlockOutUtc is not null) return null;
         var existing = await db.TripHappenings.Where(h => h.TripId == trip.Id).ToListAsync(ct).ConfigureAwait(false);
@@ -146,12 +146,12 @@ public sealed partial class TripService : ITripService
     private async Task<TripHappening?> PostAsync(SaveDbContext db, Trip trip, TripLeg leg, Aircraft? jet, HappeningOptions o, CancellationToken ct)
     {
         // Seats stay null without an aircraft or aircraft type.
-        var seats = jet?.Type is null ? null : CabinRules.Seats(jet, nbq);
+        var seats = jet?.Type is null ? null : CabinRules.Seats(jet, _cabinRules);
         var catering = await db.LegServices.AnyAsync(s => s.LegId == leg.Id && s.Kind == ServiceKind.Catering, ct).ConfigureAwait(false);
         var offers = await RerouteOffersAsync(db, trip, leg, jet, o, ct).ConfigureAwait(false);
-        // The client's punctuality counts only when ncd is enabled and the trip has a client,
+        // The client's punctuality counts only when _habitRules is enabled and the trip has a client,
         // taken from the loaded Client or else read once; otherwise null is passed.
-        var lateFactor = ClientHabits.LateFactor((ncd is { Enabled: true } && trip.ClientId is { } id ? trip.Client ?? await db.Clients.AsNoTracking().FirstOrDefaultAsync(c => c.Id == id, ct).ConfigureAwait(false) : null)?.Profile.Punctuality, ncd);
+        var lateFactor = ClientHabits.LateFactor((_habitRules is { Enabled: true } && trip.ClientId is { } id ? trip.Client ?? await db.Clients.AsNoTracking().FirstOrDefaultAsync(c => c.Id == id, ct).ConfigureAwait(false) : null)?.Profile.Punctuality, _habitRules);
         // A confirmation contact answered with "party" removes JourneyPostponed from the
         // candidates below.
         bool partySaid = await db.ClientContacts.AnyAsync(c => c.TripId == trip.Id && c.Kind == "confirm" && c.ReplyKind == "party" && c.Reply != null, ct).ConfigureAwait(false);
@@ -162,7 +162,7 @@ public sealed partial class TripService : ITripService
         // Kinds without a reroute offer get the dictionary default as their change.
         TripHappening row = HappeningRules.Post(trip, leg, kind.Value, Now, o, HappeningRules.Seeded(leg.Id, "minutes"), offers.GetValueOrDefault(kind.Value));
         db.TripHappenings.Add(row);
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(nbc, "Trip {Route}: {Kind} posted for leg {Seq}, answer by {By:HH:mm}Z", Itinerary.Route(trip), kind.Value, leg.Sequence, row.AnswerByUtc);
+        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log, "Trip {Route}: {Kind} posted for leg {Seq}, answer by {By:HH:mm}Z", Itinerary.Route(trip), kind.Value, leg.Sequence, row.AnswerByUtc);
         return row;
     }
 
@@ -176,7 +176,7 @@ public sealed partial class TripService : ITripService
         // Closed stories, missing trips and foreign stories are all handled before any change is
         // made.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await nax.CreateDbContextAsync(ct).ConfigureAwait(false);
+        await using var db = await _saves.CreateDbContextAsync(ct).ConfigureAwait(false);
         var trip = await ActiveQuery(db)
             .FirstOrDefaultAsync(ct).ConfigureAwait(false) ?? throw new InvalidOperationException("No active trip.");
         var h = await db.TripHappenings.SingleOrDefaultAsync(x => x.Id == happeningId && x.TripId == trip.Id, ct).ConfigureAwait(false)
@@ -185,7 +185,7 @@ public sealed partial class TripService : ITripService
         // nothing.
         if (!h.IsOpen) return new HappeningResult(h.Outcome ?? "Already answered.", null, false);
         TripLeg leg = trip.Legs.First(l => l.Id == h.LegId);
-        HappeningOptions o = nbw ?? new HappeningOptions();
+        HappeningOptions o = _happenings ?? new HappeningOptions();
         // One minute of grace: with a deadline of 12:00, an answer at 12:00:59 counts and 12:01:30
         // is late.
         bool late = Now > h.AnswerByUtc.AddMinutes(1);
@@ -220,7 +220,7 @@ public sealed partial class TripService : ITripService
         }
         // One save commits the resolution, reroute and bookings together.
         await db.SaveChangesAsync(ct).ConfigureAwait(false);
-        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(nbc, "Trip {Route}: {Kind} answered {Choice}: {Outcome}", Itinerary.Route(trip), h.Kind, h.Choice, h.Outcome);
+        Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log, "Trip {Route}: {Kind} answered {Choice}: {Outcome}", Itinerary.Route(trip), h.Kind, h.Choice, h.Outcome);
         // The third value is true only when the answer came in time.
         return new HappeningResult(late ? "Too late to change it. " + h.Outcome : h.Outcome + (rewritten is null ? "" : " " + rewritten), settlement, !late);
     }

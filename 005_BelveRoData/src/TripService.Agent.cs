@@ -34,7 +34,7 @@ public sealed partial class TripService : ITripService
     {
         // The context is disposed when the method returns, and the trip is read untracked because
         // nothing here is saved.
-        await using var db = await nax.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var trip = await ActiveQuery(db).AsNoTracking().FirstOrDefaultAsync(ct);
         // NextLeg is only asked when a trip exists; a trip with no next leg yields no relief
         // seats.
@@ -57,7 +57,7 @@ public sealed partial class TripService : ITripService
         return held
             .Where(s => s.Item2 is not null && s.Item1.Seat <= Math.Max(needed, 0))
             .Select(s => new ReliefSeatView(s.Item1.Seat, s.Item2!.Name, s.Item2.LocationIcao,
-                CrewRules.ReliefPilotNotAboard(s.Item2, s.Item1.Seat, leg.FromIcao, now, nbk) is null, needed))
+                CrewRules.ReliefPilotNotAboard(s.Item2, s.Item1.Seat, leg.FromIcao, now, _crewTime) is null, needed))
             .ToList();
     }
 
@@ -88,7 +88,7 @@ public sealed partial class TripService : ITripService
     /// <summary>The charter's rider roster in turn order: who rides on which leg.</summary>
     public async Task<IReadOnlyList<LegRiders>> RidersAsync(CancellationToken ct = default)
     {
-        await using var db = await nax.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var trip = await ActiveQuery(db).FirstOrDefaultAsync(ct);
         if (trip is null) return [];
 
@@ -147,7 +147,7 @@ public sealed partial class TripService : ITripService
     public async Task<IReadOnlyList<string>> SetRidersAsync(Guid legId, IReadOnlyList<Guid> crewIds,
         CancellationToken ct = default)
     {
-        await using var db = await nax.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var trip = await ActiveQuery(db).FirstOrDefaultAsync(ct);
         var leg = trip is null ? null : LegFor(trip, legId);
         // An unknown leg, no active trip, or a leg past Flown returns the empty board without
@@ -163,11 +163,11 @@ public sealed partial class TripService : ITripService
         // Free seats for travellers are always fitted ones (a cabin turned to cargo carries no
         // riders); with the cabin report off, the empty tail has them all, as before.
         var tail = jet is null ? null : await TailFor(db, jet, ct);
-        var plans = new PassengerPlanning(appearanceOptions, nbk, nbq, nba).Plans.Value;
+        var plans = new PassengerPlanning(appearanceOptions, _crewTime, _cabinRules, _charter).Plans.Value;
         int free;
         // With the cabin report on, free seats are the tail's passenger capacity, or 0 when there
         // is no tail.
-        if (nbq is { Enabled: true })
+        if (_cabinRules is { Enabled: true })
             free = tail?.PaxCapacity ?? 0;
         else
         {
@@ -260,7 +260,7 @@ public sealed partial class TripService : ITripService
 
         // With the cabin report on, capacity comes from FittedCapacityAsync; otherwise it is the
         // jet's capacity, with capacity minus occupants as the free figure.
-        PaxCapacityFitted occupancy = nbq is { Enabled: true }
+        PaxCapacityFitted occupancy = _cabinRules is { Enabled: true }
             ? await FittedCapacityAsync(ct)
             : new PaxCapacityFitted(plane.PaxCapacity, plane.PaxCapacity - plane.Occupants);
         // Example: SeatsFor gives 4 and there are 4 riders, so 5 aboard exceeds 4 and the
@@ -312,7 +312,7 @@ public sealed partial class TripService : ITripService
             if (m is null || !aboard)
             {
                 t.Status = TicketStatus.Cancelled;
-                nbc.LogInformation("Rider {Name} wasn't at {From} at block-out: left behind",
+                _log.LogInformation("Rider {Name} wasn't at {From} at block-out: left behind",
                     t.PassengerName, leg.FromIcao);
                 continue;
             }
@@ -378,7 +378,7 @@ public sealed partial class TripService : ITripService
     {
         // Open squawks are those with no FixedUtc; with squawks off or unset, the tail comes back
         // unchanged.
-        if (nbf?.Squawks is not { Enabled: true }) return tail;
+        if (_maintenance?.Squawks is not { Enabled: true }) return tail;
         var open = await db.Squawks.AsNoTracking()
             .Where(s => s.AircraftId == jet.Id && s.FixedUtc == null).ToListAsync(ct);
         return SquawkRules.Apply(tail, open);
@@ -401,7 +401,7 @@ public sealed partial class TripService : ITripService
     }
 
     /// <summary>The configured reputation options, or the defaults when none are set.</summary>
-    internal ReputationOptions ReputationOptions => nbg ?? new ReputationOptions();
+    internal ReputationOptions ReputationOptions => _reputation ?? new ReputationOptions();
 
     /// <summary>
     /// Runs the shared accept path with the agreed time deal attached; book is passed through
@@ -436,21 +436,21 @@ public sealed partial class TripService : ITripService
 
         // The tail is null when the cabin report is off; otherwise open squawks are applied over
         // the fitted cabin.
-        var tail = nbq is not { Enabled: true } ? null
-            : await WithSquawksAsync(db, jet, CabinRules.Tail(jet, await CabinFitted.FittedToAsync(db, jet, ct), nbq), ct);
-        var check = ncr is null ? null : await ManagementService.CharterCheckAsync(db, jet, trip, ct);
-        blockers.AddRange(CharterEligibility.Evaluate(trip, jet.Type, nba, naz.UpgradeBonus.MaxPercent,
-            tail, nbq, check, ncr).Blockers);
+        var tail = _cabinRules is not { Enabled: true } ? null
+            : await WithSquawksAsync(db, jet, CabinRules.Tail(jet, await CabinFitted.FittedToAsync(db, jet, ct), _cabinRules), ct);
+        var check = _managementRules is null ? null : await ManagementService.CharterCheckAsync(db, jet, trip, ct);
+        blockers.AddRange(CharterEligibility.Evaluate(trip, jet.Type, _charter, _money.UpgradeBonus.MaxPercent,
+            tail, _cabinRules, check, _managementRules).Blockers);
 
         // The fuel-stop check runs only when that service is present and reports a reason.
-        if (nbj is not null && await nbj.NoFuelStopsAsync(trip, jet.Type, ct) is { } noStops)
+        if (_boardTime is not null && await _boardTime.NoFuelStopsAsync(trip, jet.Type, ct) is { } noStops)
             blockers.Add(noStops);
 
         // Sandbox companies skip the reputation check. Example: a requirement of 60 against a
         // standing of 55 with the client group adds a blocker quoting both as whole numbers.
-        if (!company.IsSandbox && nbg is not null)
+        if (!company.IsSandbox && _reputation is not null)
         {
-            var required = ReputationRules.Required(trip, nbg);
+            var required = ReputationRules.Required(trip, _reputation);
             if (required > company.Reputation(trip.ClientGroup))
                 blockers.Add($"This client needs a reputation of {required:0} with {ReputationRules.GroupName(trip.ClientGroup)} clients; yours is {company.Reputation(trip.ClientGroup):0}.");
         }

@@ -30,10 +30,10 @@ public sealed partial class TripService
         TripSettlement s,
         CancellationToken ct)
     {
-        var opts = nca;
-        // With nca not enabled or nbg null, nothing is read from the database and the caller gets
+        var opts = _traitRules;
+        // With _traitRules not enabled or _reputation null, nothing is read from the database and the caller gets
         // no tip and no notes.
-        if (opts is not { Enabled: true } || nbg is null)
+        if (opts is not { Enabled: true } || _reputation is null)
         {
             return (null, Array.Empty<string>());
         }
@@ -66,19 +66,19 @@ public sealed partial class TripService
             ? null
             : await db.Aircraft.Where(a => a.Id == lastFlight.AircraftId).Select(a => a.Type)
                 .FirstOrDefaultAsync(ct);
-        // The crew member comes from the flight's CopilotId; without that crew row or without nbk,
+        // The crew member comes from the flight's CopilotId; without that crew row or without _crewTime,
         // the service factor stays at 1.0.
         var captain = lastFlight?.CopilotId == null
             ? null
             : await db.Crew.FindAsync(new object[] { lastFlight.CopilotId.Value }, ct);
-        var service = captain == null || nbk == null
+        var service = captain == null || _crewTime == null
             ? 1.0
-            : CrewRules.ComfortFactor(captain.Service, nbk);
+            : CrewRules.ComfortFactor(captain.Service, _crewTime);
         var weights = ClientTraits.Weights(traits);
         // A trip with zero or negative Pax gets no comfort result, so the tip sees a null rating.
         var comfort = trip.Pax <= 0
             ? null
-            : ReputationService.TripComfort(trip, lastFlight, flights, nbg.Comfort, aircraftType,
+            : ReputationService.TripComfort(trip, lastFlight, flights, _reputation.Comfort, aircraftType,
                 service, captain?.Name, weights);
         // Empty note texts are dropped; missing weights or notes give an empty list.
         var notesList = weights?.Notes?.Select(n => n.Text).Where(t => t.Length > 0).ToList()
@@ -104,9 +104,9 @@ public sealed partial class TripService
         DateTime now,
         CancellationToken ct = default)
     {
-        // Nothing is recorded unless the row can be pressed and ncm has rapport on; the row's own
+        // Nothing is recorded unless the row can be pressed and _contacts has rapport on; the row's own
         // note, or "Not now.", explains the refusal.
-        if (row is not { CanPress: true } || ncm is not { RapportOn: true })
+        if (row is not { CanPress: true } || _contacts is not { RapportOn: true })
         {
             return (false, row?.Note ?? "Not now.");
         }
@@ -114,8 +114,8 @@ public sealed partial class TripService
         // FirstAsync throws when no client has this id.
         var client = await db.Clients.AsNoTracking().FirstAsync(x => x.Id == clientId, ct);
         var lately = await RapportRecordAsync(db, client, AssistantFirm(client, card.Name, card.ToAssistant),
-            companyId, ncm.Rapport.Window, ct);
-        var points = AssistantActions.ThanksPoints(lately, ncm.Rapport, AssistantSettings.Thanks);
+            companyId, _contacts.Rapport.Window, ct);
+        var points = AssistantActions.ThanksPoints(lately, _contacts.Rapport, AssistantSettings.Thanks);
 
         var usd = card.ThanksUsd;
         // The reply is built after NewContact because its wording uses the new line's Id.

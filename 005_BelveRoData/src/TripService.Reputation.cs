@@ -5,7 +5,7 @@
  * trip's unjudged notices and JudgeNotice sets each one's Result, Loyalty and Line once.
  * EarlyNoticeKept and LateUntold read those notices to decide whether lateness went untold. The
  * referral pair works in order: ReferrerAsync finds the active referrer relation, then
- * MoveReferrerAsync shifts its loyalty. All luggage members return null unless LuggageOn and nbj
+ * MoveReferrerAsync shifts its loyalty. All luggage members return null unless LuggageOn and _boardTime
  * are both set.
  */
 using Microsoft.EntityFrameworkCore;
@@ -155,18 +155,18 @@ public sealed partial class TripService : ITripService
     private async Task<double> TimingFactorAsync(SaveDbContext db, Client client,
                                                  Guid companyId, CancellationToken ct)
     {
-        var lives = nce;
-        // A factor of 1 leaves the client's timing unchanged whenever nce is missing or its life
+        var lives = _lifeRules;
+        // A factor of 1 leaves the client's timing unchanged whenever _lifeRules is missing or its life
         // events are off.
         if (lives is null || !lives.LifeEventsOn) return 1;
         var clientId = client.Id;
         // A client who missed a stretched deadline here gets the missed factor; one still holding
         // the stretch here is not measured.
-        if (ClientStates.Handles("Stretched", nba.Clients.Styles.States))
+        if (ClientStates.Handles("Stretched", _charter.Clients.Styles.States))
         {
             // The missed factor is floored at 1, so a configured 0.8 becomes 1 and a 1.5 stays
             // 1.5.
-            if (ClientStates.MissedBy(client, companyId, nba.Clients.Styles.States, Now))
+            if (ClientStates.MissedBy(client, companyId, _charter.Clients.Styles.States, Now))
                 return Math.Max(1d, lives.LifeEvents.MissedTimingFactor);
             // A null States list is read as empty.
             if ((client.Profile.States ?? []).Any(s => s.Key == "Stretched" && s.CompanyId == companyId))
@@ -187,7 +187,7 @@ public sealed partial class TripService : ITripService
                                                       ClientRelation? relation, Guid companyId,
                                                       CancellationToken ct)
     {
-        var life = nby;
+        var life = _clientLife;
         if (life is null || !ClientLife.TrustOn(life) || client is null
             || client.ReferredById is not { } referrer || client.ReferredForCompanyId != companyId
             || relation is null || referrer == client.Id) return null;
@@ -212,27 +212,27 @@ public sealed partial class TripService : ITripService
                                          Client referred, double referredDelta,
                                          Guid companyId, CancellationToken ct)
     {
-        // Nothing moves unless both nby and nbg are set.
-        if (nby is null || nbg is null) return;
-        var move = ClientLife.ReferrerMove(referredDelta, nby.Referrals.Trust);
+        // Nothing moves unless both _clientLife and _reputation are set.
+        if (_clientLife is null || _reputation is null) return;
+        var move = ClientLife.ReferrerMove(referredDelta, _clientLife.Referrals.Trust);
         // A zero move skips both the loyalty change and the company line.
         if (move == 0) return;
         referrer.Loyalty = ReputationRules.Move(referrer.Loyalty, move,
-                                                nbg.GainBands);
+                                                _reputation.GainBands);
 
         // A referrer whose name is not found reads as "Your client".
         var referrerName = await db.Clients.AsNoTracking()
             .Where(c => c.Id == referrer.ClientId).Select(c => c.Name).FirstOrDefaultAsync(ct) ?? "Your client";
-        // When nbz is null no line is posted, but the loyalty change still stands.
-        nbz?.Add(companyId, ClientLife.ReferrerLine(referrerName, referred.Name, move), Now);
+        // When _news is null no line is posted, but the loyalty change still stands.
+        _news?.Add(companyId, ClientLife.ReferrerLine(referrerName, referred.Name, move), Now);
     }
 
     // Notes a rescue on the client's file, from the trip's origin, while life events are on.
     private void RecordRescue(SaveDbContext db, Trip trip, Guid companyId)
     {
-        // A rescue is noted only for a trip with a client while nce has life events on. Data holds
+        // A rescue is noted only for a trip with a client while _lifeRules has life events on. Data holds
         // the trip id as JSON under "trip", and the entry is added but not saved here.
-        if (nce is not null && nce.LifeEventsOn && trip.ClientId is { } clientId)
+        if (_lifeRules is not null && _lifeRules.LifeEventsOn && trip.ClientId is { } clientId)
             db.ClientHistories.Add(new ClientHistory
             {
                 ClientId = clientId,
@@ -245,7 +245,7 @@ public sealed partial class TripService : ITripService
     }
 
     // Null when luggage is off or the board has no luggage source.
-    private LuggageOptions? LuggageOn => ncl is { Enabled: true } o && nbj?.LuggageOn is not null
+    private LuggageOptions? LuggageOn => _luggageRules is { Enabled: true } o && _boardTime?.LuggageOn is not null
         ? o : null;
 
     // The trip's client, loaded untracked when the trip doesn't carry it.
@@ -261,10 +261,10 @@ public sealed partial class TripService : ITripService
     // What keeps the party's luggage from ever fitting the type, or null.
     private async Task<string?> NeverFitsAsync(SaveDbContext db, Trip trip, AircraftType type,
                                                CancellationToken ct)
-        => LuggageOn is null || nbj is null || trip.Pax <= 0
+        => LuggageOn is null || _boardTime is null || trip.Pax <= 0
             ? null
             : Luggage.NeverFitsBlocker(
-                  await nbj.LuggageAsync(trip, type, await ClientOfAsync(db, trip, ct),
+                  await _boardTime.LuggageAsync(trip, type, await ClientOfAsync(db, trip, ct),
                                          Math.Max(1, type.MinCrew ?? 1), ct), type);
 
     // The luggage verdict for a booked trip on a given jet, with the client taken from those already loaded.
@@ -273,12 +273,12 @@ public sealed partial class TripService : ITripService
                                                             CancellationToken ct)
     {
         // Freelance bookings and jets with no known type get no verdict.
-        if (LuggageOn is null || nbj is null || jet?.Type is not { } type || booking.IsFreelance) return null;
+        if (LuggageOn is null || _boardTime is null || jet?.Type is not { } type || booking.IsFreelance) return null;
         // The client comes from the preloaded dictionary, with no database call; an id missing
         // from it gives a null client.
         var client = booking.ClientId is { } id ? clients.GetValueOrDefault(id) : null;
         // The crew count is at least 1: MinCrew null or 0 gives 1, and 2 stays 2.
-        return await nbj.LuggageAsync(booking, type, client, Math.Max(1, type.MinCrew ?? 1), ct);
+        return await _boardTime.LuggageAsync(booking, type, client, Math.Max(1, type.MinCrew ?? 1), ct);
     }
 
     // The Bags readiness check for a leg: whether the party's bags ride with the plan's fuel; what
@@ -288,8 +288,8 @@ public sealed partial class TripService : ITripService
                                                        CancellationToken ct)
     {
         // Only occupied legs of booked, non-freelance trips are checked.
-        if (LuggageOn is not { } o || nbj is null || !leg.IsOccupied || trip.IsFreelance) return null;
-        var party = await nbj.LuggagePartyAsync(trip, type, await ClientOfAsync(db, trip, ct), ct);
+        if (LuggageOn is not { } o || _boardTime is null || !leg.IsOccupied || trip.IsFreelance) return null;
+        var party = await _boardTime.LuggagePartyAsync(trip, type, await ClientOfAsync(db, trip, ct), ct);
         if (party is null) return null;
         // Explicit ramp fuel wins; otherwise the leg's planned ramp fuel is used only once the leg
         // is Ready, else no fuel figure is passed.
@@ -297,7 +297,7 @@ public sealed partial class TripService : ITripService
         // An unknown distance is treated as 0 nm.
         var nm = await DistanceNmAsync(leg.FromIcao, leg.ToIcao, ct) ?? 0;
         // PilotsOn is the dispatch headcount minus the booked party on an occupied leg.
-        var v = nbj.LegVerdict(party, type, PilotsOn(trip, leg, type), nm, plan,
+        var v = _boardTime.LegVerdict(party, type, PilotsOn(trip, leg, type), nm, plan,
                                leg.FromIcao + " → " + leg.ToIcao, o);
         // The verdict line gets a capital first letter and a closing period, so "fits with room"
         // becomes "Fits with room.".
@@ -314,8 +314,8 @@ public sealed partial class TripService : ITripService
     private async Task<LuggageParty?> LegPartyAsync(SaveDbContext db, Trip trip, TripLeg leg,
                                                     AircraftType type, CancellationToken ct,
                                                     int extraPax = 0)
-        => LuggageOn is null || nbj is null || !leg.IsOccupied || trip.IsFreelance ? null
-            : await nbj.LuggagePartyAsync(trip, type, await ClientOfAsync(db, trip, ct), ct, extraPax);
+        => LuggageOn is null || _boardTime is null || !leg.IsOccupied || trip.IsFreelance ? null
+            : await _boardTime.LuggagePartyAsync(trip, type, await ClientOfAsync(db, trip, ct), ct, extraPax);
 
     /// <summary>
     /// Works out which of the party's bags stay behind on this leg for the given pilots and takeoff
@@ -328,11 +328,11 @@ public sealed partial class TripService : ITripService
     {
         // LegPartyAsync applies the occupied and non-freelance gates and passes extraPax on to the
         // party.
-        if (LuggageOn is not { } o || nbj is null || await LegPartyAsync(db, trip, leg, type, ct, extraPax)
+        if (LuggageOn is not { } o || _boardTime is null || await LegPartyAsync(db, trip, leg, type, ct, extraPax)
                                      is not { } party) return null;
         var nm = await DistanceNmAsync(leg.FromIcao, leg.ToIcao, ct) ?? 0;
         // At least one pilot is always counted.
-        var (v, called) = nbj.LegCheck(party, type, Math.Max(1, pilots), nm, takeoffFuelLb,
+        var (v, called) = _boardTime.LegCheck(party, type, Math.Max(1, pilots), nm, takeoffFuelLb,
                                        leg.FromIcao + " → " + leg.ToIcao, o);
         // The shortfall is built from the party, the leg verdict and the called result together.
         return Luggage.Shortfall(party, v, called, o);
