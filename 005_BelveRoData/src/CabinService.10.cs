@@ -19,8 +19,7 @@ namespace BelveRo.Data;
 /// Catering and ground cars booked on a charter's legs, offered by the
 /// airport tiers from the world config.
 /// </summary>
-public sealed partial class CabinService(
-    IDbContextFactory<SaveDbContext> factory, CabinOptions options, InflightOptions inflightOptions) : ICabinService
+public sealed partial class CabinService : ICabinService
 {
     /// <summary>
     /// The cabin leg for the airframe's next leg on the trip in progress,
@@ -28,10 +27,10 @@ public sealed partial class CabinService(
     /// </summary>
     public async Task<CabinLeg> InflightLegAsync(Guid aircraftId, CancellationToken ct)
     {
-        // The property pattern also returns empty when inflightOptions is null.
-        if (inflightOptions is not { Enabled: true }) return CabinLeg.Empty;
+        // The property pattern also returns empty when inflight is null.
+        if (inflight is not { Enabled: true }) return CabinLeg.Empty;
 
-        await using var db = await factory.CreateDbContextAsync(ct);
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
 
         // Only the first matching trip is used. Its legs are loaded so TripRules.NextLeg can
         // choose among them.

@@ -16,7 +16,7 @@ namespace BelveRo.Data;
 /// company the DbContext resolves, and scoped so a user only ever reviews their own company's
 /// session.
 /// </summary>
-public sealed partial class FlightSessionService(IDbContextFactory<SaveDbContext> factory, ILogger<FlightSessionService> log)
+public sealed partial class FlightSessionService
 {
     /// <summary>
     /// Clears a flight session's anomaly flag — the mechanic has reviewed it. Scoped to the
@@ -28,7 +28,7 @@ public sealed partial class FlightSessionService(IDbContextFactory<SaveDbContext
         // Opened before the context is created, so the context is built while the session's
         // company is in scope.
         using var scope = CompanyScope.For(found.CompanyId);
-        await using var db = await factory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
 
         // Re-reads by Id instead of trusting the passed object; FirstAsync throws if no row
         // matches.
@@ -40,7 +40,7 @@ public sealed partial class FlightSessionService(IDbContextFactory<SaveDbContext
             // A note of "  ok " is stored as "ok"; a blank note becomes null.
             session.ReviewNote = string.IsNullOrWhiteSpace(note) ? null : note.Trim();
             await db.SaveChangesAsync(ct);
-            log.LogInformation("Flight session {Id}'s flag cleared by {Reviewer}", session.Id, reviewer);
+            _logger.LogInformation("Flight session {Id}'s flag cleared by {Reviewer}", session.Id, reviewer);
         }
         // An already reviewed session comes back unchanged, keeping its first reviewer and time.
         return session;
