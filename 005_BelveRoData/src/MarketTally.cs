@@ -103,3 +103,18 @@ internal sealed class MarketTally
 
     }
 }
+
+/// <summary>
+/// One aircraft class's running market counts: jobs posted, taken by rivals (with the hours they
+/// waited and how many went within six), expired, and open at the last snapshot. Stored as JSON in
+/// each MarketSnapshot, keyed by class name.
+/// </summary>
+public sealed class MarketClassCounts
+{
+    public int Posted { get; set; }
+    public int NpcTaken { get; set; }
+    public double NpcWaitHours { get; set; }
+    public int NpcWithin6Hours { get; set; }
+    public int Expired { get; set; }
+    public int Open { get; set; }
+}

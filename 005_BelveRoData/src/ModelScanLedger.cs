@@ -12,6 +12,9 @@ using BelveRo.Core.SourceChecks;
 
 namespace BelveRo.Data;
 
+/// <summary>A figure a type draft gives, with the kind of figure it is and where it was read.</summary>
+public sealed record SourcedFigure(double Value, string Kind, string Source);
+
 /// <summary>
 /// Every figure after Sources defaults to null, so callers name only the figures they have;
 /// UsedValueAgeYears is a plain double that defaults to 0 rather than null.

@@ -5,6 +5,7 @@
  */
 using BelveRo.Core.Domain;
 using BelveRo.Core.ModelScans;
+using BelveRo.Core.Pilot;
 
 namespace BelveRo.Data;
 
@@ -49,3 +50,23 @@ public sealed record ModelFigureRow(
     /// </summary>
     public bool CanFill => Refusal is null;
 }
+
+/// <summary>
+/// One review decision on a submission: the type it is matched to (null for none), whether the
+/// model is not that type at all, whether the whole package is meant, whether it counts as the
+/// type's sim model and its edition, a name over the manifest's, the figures it fills, and the
+/// reviewer's note.
+/// </summary>
+public sealed record ModelApproval(
+    string? TypeName, bool NotType, bool WholePackage, bool CountsAsSimModel,
+    SimModel Sim, string? ModelName, IReadOnlyList<ModelFigure>? Fill, string? Note);
+
+/// <summary>
+/// The desk's whole view of one submission: its queue line, its scan and note, the submissions
+/// folded into it, the figure rows, the type its keys resolve to now and by which rule, whether an
+/// admin sent it, and the draft of a type it would add.
+/// </summary>
+public sealed record ModelSubmissionDetail(
+    ModelSubmissionLine Line, ModelScan Scan, string? Note,
+    IReadOnlyList<ModelSubmissionLine> Folded, IReadOnlyList<ModelFigureRow> Figures,
+    string? ResolvedNow, ModelMatchRule RuleNow, bool ByAdmin, string? DraftJson);
