@@ -113,6 +113,9 @@ public sealed class CrewLeg : Entity
     /// <summary>When the leg diverted.</summary>
     public DateTime? DivertedUtc { get; set; }
 
+    /// <summary>Whether the leg has diverted.</summary>
+    public bool Diverted => DivertedUtc is not null;
+
     /// <summary>Fuel on board at block-out.</summary>
     public double? FuelBlockOutGal { get; set; }
 

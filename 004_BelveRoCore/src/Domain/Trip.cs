@@ -377,6 +377,18 @@ public sealed class Trip : Entity
     /// </summary>
     public bool IsTender => TenderKind != TenderKind.None;
 
+    /// <summary>A trip posted under a contract.</summary>
+    public bool IsContract => ContractId is not null;
+
+    /// <summary>A trip with a latest arrival the load must make.</summary>
+    public bool IsDeadlineJob => DeadlineUtc is not null;
+
+    /// <summary>A trip one of the company's crews flies, with a captain put on the call.</summary>
+    public bool IsCrewTrip => CaptainId is not null;
+
+    /// <summary>A trip sold against a jet card.</summary>
+    public bool IsJetCardCall => JetCardId is not null;
+
     /// <summary>The agreement this charter belongs to (customer-favourites.md: multi-client charters).</summary>
     public Guid? AgreementId { get; set; }
 

@@ -84,6 +84,9 @@ namespace BelveRo.Core.Domain
         /// <summary>When the aircraft actually pushed back (UTC), if it has yet (cue_2025.17b/c).</summary>
         public DateTime? BlockOutUtc { get; set; }
 
+        /// <summary>The leg's actual departure: its block-out, null until it has pushed back.</summary>
+        public DateTime? Actual => BlockOutUtc;
+
         /// <summary>This sector's destination ICAO (cue_2025.17b); null on a leg not yet flown.</summary>
         public string ArrivalIcao { get; set; }
 

@@ -74,7 +74,7 @@ public sealed class EconomyOptions
 
     public List<PeakPeriod> PeakPeriods { get; set; } = [];
 
-    public List<PeakRule> PeakRules { get; set; } = [];
+    public List<PeakPeriod> PeakRules { get; set; } = [];
 
     public List<string> HolidayCountries { get; set; } = [];
 

@@ -1,0 +1,18 @@
+/*
+ * Holds one active tropical storm as the storm feed reports it: its name and classification, where
+ * its centre is, and which way and how fast it moves.
+ */
+namespace BelveRo.Core.Weather;
+
+/// <summary>
+/// An active storm (<see cref="IStormSource"/>). Classification is the feed's short code
+/// ("HU", "TS", "STS", …); MovementDir is degrees true and MovementSpeed is in the feed's unit,
+/// both null when the feed gives no motion.
+/// </summary>
+public sealed record Storm(
+    string Name,
+    string Classification,
+    double Latitude,
+    double Longitude,
+    double? MovementDir = null,
+    double? MovementSpeed = null);
