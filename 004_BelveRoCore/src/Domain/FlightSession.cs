@@ -82,3 +82,16 @@ public sealed class FlightTrackPoint
     public Guid SessionId { get; set; }
     public DateTime WallUtc { get; set; }
 }
+
+/// <summary>One chunk of a session's live sample stream, in sequence.</summary>
+public sealed class FlightStreamChunk
+{
+    public Guid SessionId { get; set; }
+    public Guid CompanyId { get; set; }
+    public int Sequence { get; set; }
+    public byte[] Data { get; set; } = [];
+    public int SampleCount { get; set; }
+    public DateTime? LastSampleUtc { get; set; }
+    public string? EventsJson { get; set; }
+    public DateTime? FinishedUtc { get; set; }
+}
