@@ -68,7 +68,7 @@ public static class CabinRules
         // Either galley request covers a fitted galley, and unlike Tail, a galley that comes with
         // the class alone is not counted, because only fitted items are checked.
         if (items.Any(x => x.Item == CabinItem.Galley))
-            if (!requests.Any(r => r is CabinRequest.Galley or CabinRequest.HotGalley)) unoffered.Add("a galley");
+            if (!requests.Any(r => r is CabinRequest.HotMeal or CabinRequest.FullCatering)) unoffered.Add("a galley");
         if (executiveLayout && !requests.Contains(CabinRequest.ExecutiveCabin)) unoffered.Add("an executive cabin");
         if (unoffered.Count == 0) return (0d, "");
 

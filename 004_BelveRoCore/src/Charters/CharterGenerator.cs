@@ -195,8 +195,8 @@ public sealed class CharterGenerator
         // starts with "trip:" ties it to work. Anything else is anchored.
         job.DatedBy = d.EventId is not null ? DateTie.Event
             : d.FlexDays > 0 && d.Key.StartsWith("trip:", StringComparison.Ordinal)
-                && d.Kind is AgendaKind.Business or AgendaKind.Medical ? DateTie.Work
-            : DateTie.Anchor;
+                && d.Kind is AgendaKind.Business or AgendaKind.Medical ? DateTie.None
+            : DateTie.Calendar;
 
         return job;
     }
@@ -952,7 +952,7 @@ public sealed class CharterGenerator
                 // stay.
                 if (!multiCity && !mustReturn && job.Type == TripType.Leisure && stayHours > options.MaxWaitHours
                     && Rhythm is { WeekOn: true } rhythm && options.StayHours is [var shortest, var longest]
-                    && WorldRhythm.KindAt(job.DepartureWindowStartUtc, origin.Longitude, origin.Country, rhythm.Week) is DayKind.Friday or DayKind.Saturday or DayKind.Sunday
+                    && WorldRhythm.KindAt(job.DepartureWindowStartUtc, origin.Longitude, origin.Country, rhythm.Week) is DayKind.LastWorkDay or DayKind.FirstWeekendDay or DayKind.LastWeekendDay
                     && Chance(rhythm.Week.WeekendReturnPercent)
                     && WorldRhythm.WeekendReturn(landed, shortest, longest, prev.Longitude, origin.Country, rhythm, _random, HolidaysOf?.Invoke(origin.Country)) is { } weekendBack)
                     start = RoundUpToQuarter(weekendBack);

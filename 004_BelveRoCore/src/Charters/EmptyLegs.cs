@@ -122,7 +122,7 @@ public static class EmptyLegs
     public static bool Advance(EmptyLegOffer offer, DateTime nowUtc, EmptyLegOptions options, Random random)
     {
         // Sold and expired offers are left untouched and report no sale.
-        if (offer.Status is not EmptyLegStatus.Open) return false;
+        if (offer.Status is not EmptyLegStatus.Offered) return false;
         var deadline = offer.DepartsUtc.AddHours(-options.CloseBeforeDepartureHours);
         // Hours past the close of sales never count towards a sale.
         var through = nowUtc < deadline ? nowUtc : deadline;

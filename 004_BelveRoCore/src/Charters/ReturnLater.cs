@@ -71,7 +71,7 @@ public static class ReturnLater
                               && WorldRhythm.IsSnowbird(client.Id, options.Rhythm)
                               && client.Profile.SecondHomes.Any(h => h.Icao == delivered.DestinationIcao)
                               && WorldRhythm.PhaseOf(destinationSeason, nowUtc.Month, options.Rhythm.Seasons.SnowbirdOpeningMonths)
-                                     is SeasonPhase.Peak or SeasonPhase.Shoulder;
+                                     is not SeasonPhase.Off;
         // A destination season of 0 or 12 months never counts here, because the Count pattern
         // demands 1 to 11.
         if (snowbirdAtHome) return null;

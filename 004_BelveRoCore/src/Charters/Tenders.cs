@@ -83,7 +83,7 @@ public static class Tenders
         // itinerary legs and DestinationRunwayFt.
         var tender = new Trip
         {
-            Type = kind == TenderKind.TeamCharter ? TripType.TeamCharter : TripType.Charter,
+            Type = kind == TenderKind.TeamCharter ? TripType.Sports : TripType.Executive,
             Status = TripStatus.Tendered,
             TenderKind = kind,
             OriginIcao = origin.Icao,       // round trip: back where it left

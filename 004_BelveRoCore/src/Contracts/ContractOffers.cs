@@ -636,7 +636,7 @@ public static class ContractOffers
         var baseQuote = ContractRules.ComesBack(c) ? CharterPricing.WithoutLongRange(quote) : quote;
         // With no crew options the augmented-crew price is skipped. WithCrewOn may also return
         // null, and then the base quote stands.
-        var day = crew is null ? null : CharterPricing.WithCrewOn(baseQuote, c.MinClass, nm, profile, crew, economy);
+        var day = crew is null ? null : CharterPricing.WithCrewOn(baseQuote, c.MinClass, [nm], profile, crew, economy);
 
         return (day ?? baseQuote).Total;
     }

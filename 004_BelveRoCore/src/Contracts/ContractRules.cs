@@ -231,10 +231,10 @@ public static class ContractRules
     {
         // Only open and taken flights are compared, because settled ones no longer hold an
         // aircraft. The other side's holds are computed once here rather than for each candidate.
-        var heldBy = others.Where(o => o.Status is OccurrenceStatus.Open or OccurrenceStatus.Taken)
+        var heldBy = others.Where(o => o.Status is OccurrenceStatus.Scheduled or OccurrenceStatus.Booked)
             .Select(o => (With: o, Held: Holds(o, charters))).ToList();
         // Walking these in departure order makes the returned clash the earliest one.
-        foreach (var theirs in these.Where(o => o.Status is OccurrenceStatus.Open or OccurrenceStatus.Taken).OrderBy(o => o.DepartsUtc))
+        foreach (var theirs in these.Where(o => o.Status is OccurrenceStatus.Scheduled or OccurrenceStatus.Booked).OrderBy(o => o.DepartsUtc))
         {
             // Example: a flight departing at 10:00 with a two-hour window and 0.3 block hours
             // holds from 10:00 to 12:30, since the block time is raised to half an hour.
@@ -249,7 +249,7 @@ public static class ContractRules
 
     /// <summary>An open flight is booked once it departs within <c>BookDaysAhead</c> days.</summary>
     public static bool DueToBook(ContractOccurrence o, DateTime nowUtc, ContractOptions options) =>
-        o.Status == OccurrenceStatus.Open && o.DepartsUtc <= nowUtc.AddDays(options.BookDaysAhead);
+        o.Status == OccurrenceStatus.Scheduled && o.DepartsUtc <= nowUtc.AddDays(options.BookDaysAhead);
 
     /// <summary>
     /// The leg's charter trip: quoted as a charter from the class and the distance, without
@@ -266,7 +266,7 @@ public static class ContractRules
         // Only projects keep the long-range surcharge.
         if (ComesBack(c)) quote = CharterPricing.WithoutLongRange(quote);
         // A null from the crew step means no change, and the quote stands as it was.
-        quote = CharterPricing.WithCrewOn(quote, c.MinClass, o.DistanceNm, profile,
+        quote = CharterPricing.WithCrewOn(quote, c.MinClass, [o.DistanceNm], profile,
             charters.LongHaul.AugmentedCrew, economy) ?? quote;
 
         // The breakdown copied below comes from the charter quote, while MarketPrice is the leg's
@@ -438,7 +438,7 @@ public static class ContractRules
 
     /// <summary>No flight is still open or taken.</summary>
     public static bool AllSettled(IReadOnlyList<ContractOccurrence> occurrences) =>
-        occurrences.All(o => o.Status is not (OccurrenceStatus.Open or OccurrenceStatus.Taken));
+        occurrences.All(o => o.Status is not (OccurrenceStatus.Scheduled or OccurrenceStatus.Booked));
 
     /// <summary>The average of the passengers' comfort ratings, null until one has been rated.</summary>
     public static double? AverageComfort(Contract c) =>

@@ -161,18 +161,18 @@ public static class CrewLegPlanner
             }
 
             // Close out the current duty at a rest, before the next sector would break the duty or the day.
-            if (dutyStart is { } start)
+            if (dutyStart is { } began)
             {
                 // enough means the gap since the last release already counts as rest, so a new
                 // duty begins whether or not the limits are reached.
                 bool enough = t.ReportUtc - prevRelease >= System.TimeSpan.FromHours(o.Duty.MinRestHours);
                 // over means the duty, measured from its start to this sector's release, would
                 // pass the pilots' maximum, or its flight would pass the flight limit.
-                bool over = t.ReleaseUtc - start > System.TimeSpan.FromHours(maxDuty)
+                bool over = t.ReleaseUtc - began > System.TimeSpan.FromHours(maxDuty)
                             || dutyFlight + t.BlockHours > flightLimit + 1.0 / 60;
                 if (enough || over)
                 {
-                    var closed = new DutySpan(start, prevRelease, dutyFlight, 0, pilots);
+                    var closed = new DutySpan(began, prevRelease, dutyFlight, 0, pilots);
                     duties.Add(closed);
                     dutyStart = null; dutyFlight = 0;
                     // The sector that broke the day waits out the rest the closed duty calls for.

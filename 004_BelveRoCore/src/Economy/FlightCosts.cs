@@ -40,11 +40,11 @@ public static class FlightCosts
         var rate = economy.CostsFor(typeKey)?.NonFuelVariableCostPerBlockHour ?? 0m;
         return new FlightCost(
             BlockHours: Math.Round(hours, 2),
-            FuelBurnedLb: Math.Round(burned),
-            FuelBurnedGallons: Math.Round(gallons, 1),
-            FuelCost: Money((decimal)gallons * economy.Fuel.PricePerUsGallon),
-            VariableCost: Money(rate * (decimal)hours),
-            FeesCost: log.LandingUtc != null
+            FuelBurnLb: Math.Round(burned),
+            FuelGallons: Math.Round(gallons, 1),
+            Fuel: Money((decimal)gallons * economy.Fuel.PricePerUsGallon),
+            Variable: Money(rate * (decimal)hours),
+            Fees: log.LandingUtc != null
                 ? (aircraftClass is { } cls ? economy.FeesFor(cls) : economy.FeesPerStop)
                 : 0m);
     }

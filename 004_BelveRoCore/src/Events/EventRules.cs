@@ -31,7 +31,7 @@ public static class EventRules
         // sports "Stadium Tour" is dropped, and a whole-word VIP is dropped in every category.
         return TicketmasterNoise.Any(name.Contains)
             || VipWord.IsMatch(e.Name)
-            || (e.Category is not (EventCategory.Music or EventCategory.Comedy) && TourWord.IsMatch(e.Name));
+            || (e.Category is not (EventCategory.Music or EventCategory.Theatre) && TourWord.IsMatch(e.Name));
     }
 
     /// <summary>

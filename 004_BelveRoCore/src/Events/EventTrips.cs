@@ -213,7 +213,7 @@ namespace BelveRo.Core.Events
         public static TripType TypeFor(RealEvent e) => e.Category switch
         {
             EventCategory.Sports => TripType.Sports,
-            EventCategory.Politics or EventCategory.Economy => TripType.Executive,
+            EventCategory.Summit => TripType.Executive,
             _ => TripType.Leisure,
         };
 

@@ -118,7 +118,7 @@ public static class RecurringEvents
         var fields = row.Get("AirportIcao").Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
                         .Select(f => f.Split(':') is [var yearPart, var icaoPart]
                             ? (Year: yearPart, Icao: icaoPart)
-                            : ("*", f))
+                            : (Year: "*", Icao: f))
                         .ToDictionary(f => f.Year, f => f.Icao.ToUpperInvariant(), StringComparer.Ordinal);
         var name = row.Required("Name");
         if (!EnumNames.TryParse<EventCategory>(row.Required("Category"), out var category))

@@ -180,7 +180,7 @@ public static class FboContracts
     /// <summary>A flight as the contract judges it: kept (landed the contracted chain),
     /// broken (landed elsewhere), or not counted when exempt.</summary>
     public static bool? Kept(bool usedChain, ContractExemption exemption)
-        => exemption == ContractExemption.Allow ? usedChain : null;
+        => exemption == ContractExemption.None ? usedChain : null;
 
     /// <summary>The kept share of the sample (0-100).</summary>
     public static double Compliance(int kept, int counted)

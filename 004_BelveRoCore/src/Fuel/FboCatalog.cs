@@ -96,7 +96,7 @@ public sealed class FboCatalog
         // falls on the same side of the 0.5 split between Independent and BrandedMid.
         bool independent = Seeded.Unit($"{id}:tier") < 0.5m;
         // Self-serve follows the airport tier, not the FBO tier.
-        bool selfServe = tier is AirportTier.SmallHub or AirportTier.LargeHub;
+        bool selfServe = tier is AirportTier.Regional or AirportTier.Remote;
         FboTier fboTier = independent ? FboTier.Independent : FboTier.BrandedMid;
         // A generated FBO offers only Fuel and has no display override and no chain.
         return new Fbo(id, icao, name, null, fboTier, selfServe, new HashSet<string> { "Fuel" }, IsGenerated: true);

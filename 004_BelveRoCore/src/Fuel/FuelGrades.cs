@@ -20,7 +20,7 @@ public static class FuelGrades
     /// Turboprops burn Jet A.
     /// </summary>
     public static FuelGrade For(AircraftType? type, FuelOptions o) =>
-        type?.Class is not (AircraftClass.PistonSingle or AircraftClass.PistonMulti)
+        type?.Class is not (AircraftClass.PistonSingle or AircraftClass.PistonTwin)
            || o.JetAPistonIcaos.Contains(type!.Icao ?? "", StringComparer.OrdinalIgnoreCase)
             ? FuelGrade.JetA : FuelGrade.Avgas;
 

@@ -53,7 +53,6 @@ public static class RerouteRules
     public static bool Fits(Trip trip, TripLeg leg, bool restBooked) =>
         trip.IsFlexible
         && !Itinerary.IsMultiLeg(trip)
-        && trip.Type is TripType.Passenger or TripType.Cargo
         && !trip.IsContract
         && !trip.IsTender
         && !trip.IsWorkingFlight

@@ -86,8 +86,8 @@ public static class WeatherChoices
     {
         // These date ties mean the time cannot move, so flexibility is zero whatever the agenda or
         // the flexible flag says.
-        if (trip.IsContract || trip.IsTender || trip.DatedBy is DateTie.Contract or DateTie.Leg or DateTie.Call
-                or DateTie.Fare or DateTie.Event or DateTie.Meeting)
+        if (trip.IsContract || trip.IsTender || trip.DatedBy is DateTie.Contract or DateTie.ClientReturn or DateTie.Operator
+                or DateTie.EmptyLeg or DateTie.Event or DateTie.Calendar)
             return TimeSpan.Zero;  // a fare bought, or someone waiting: the client cannot change it
         // An agenda entry overrides the trip's flexible flag, and negative days clamp to zero.
         if (entry is not null) return TimeSpan.FromDays(Math.Max(0, entry.FlexDays));
@@ -102,12 +102,12 @@ public static class WeatherChoices
             priceSensitive ? o.PriceSensitiveMustGoImportance : o.MustGoImportance)) return true;
         // Fare, event and meeting ties give zero flexibility but do not force must-go on their
         // own. An unflexible trip with no agenda entry does.
-        return trip.DatedBy is DateTie.Contract or DateTie.Leg or DateTie.Call || (entry is null && !trip.IsFlexible);
+        return trip.DatedBy is DateTie.Contract or DateTie.ClientReturn or DateTie.Operator || (entry is null && !trip.IsFlexible);
     }
 
     /// <summary>A client the day's totals decide: price steers them.</summary>
     public static bool PriceSensitive(Client? client, ClientMoneyOptions money, WeatherChoiceOptions o) =>
-        client is not null && ClientMoney.Traits(client, money) is var t && t is not null && t.Value.Attachment >= o.PriceSensitiveAt;
+        client is not null && ClientMoney.Traits(client, money) is var t && t is not null && t.Value.Sensitivity >= o.PriceSensitiveAt;
 
     /// <summary>Whether a booked trip may be charged and deviated at all: a one-way, single-leg flight that has not left and was not diverted.</summary>
     public static bool CanUseAlternate(Trip trip, TripLeg leg) =>
@@ -125,7 +125,7 @@ public static class WeatherChoices
     {
         // There is no single alternate for a hold covering both ends, and a non-positive cruise
         // speed cannot be priced.
-        if (clientCruiseKtas <= 0 || hold.Side == ClosedSide.Both) return null;
+        if (clientCruiseKtas <= 0 || hold.Side == ClosedSide.None) return null;
         var closed = hold.Side == ClosedSide.Departure ? from : to;
         // The alternate must be in the same country as the closed airport. If that country is
         // unknown, no alternate is offered.
@@ -161,7 +161,7 @@ public static class WeatherChoices
     /// <summary>The offer, if both exist: a wait within the client's flexibility, and an alternate airport.</summary>
     public static WeatherOffer? Offer(ClosureHold hold, TimeSpan flexibility, bool mustGo, RerouteOffer? alternate) =>
         TimeSpan.FromMinutes(hold.WaitMinutes) <= flexibility && alternate is not null
-            ? new WeatherOffer(hold, hold.WaitMinutes, alternate, mustGo ? HappeningChoice.TakeAlternate : HappeningChoice.Decline)
+            ? new WeatherOffer(hold, hold.WaitMinutes, alternate, mustGo ? HappeningChoice.Accept : HappeningChoice.Decline)
             : null;
 
     /// <summary>Which end of the journey a weather choice question belongs to: the one the flown runs do not reach.</summary>

@@ -142,22 +142,22 @@ public static class MidFlightActions
                 : f.Cruising ? "On: services need it off, in cruise."
                 : "On: the belts fastened.";
             // A lit sign shows as Ongoing but stays signable so it can be switched off.
-            return new ActionStatus(id, "Seatbelt sign", ActionState.Ongoing, note, Signable: true);
+            return new ActionStatus(id, "Seatbelt sign", ActionState.Ongoing, note, CanPress: true);
         }
         // Taxi is checked before rough air, so a sign that is off while taxiing in rough air shows
         // the "Warn" taxi note, not the "Bad" one.
         if (f.Taxiing)
         {
             return new ActionStatus(id, "Seatbelt sign", ActionState.Available,
-                "Off while the aircraft taxis: the passengers notice it.", Signable: true, Tone: "Warn");
+                "Off while the aircraft taxis: the passengers notice it.", CanPress: true, Tone: "Warn");
         }
         if (f.RoughAir)
         {
             return new ActionStatus(id, "Seatbelt sign", ActionState.Available,
-                "Off in rough air: put it on.", Signable: true, Tone: "Bad");
+                "Off in rough air: put it on.", CanPress: true, Tone: "Bad");
         }
         return new ActionStatus(id, "Seatbelt sign", ActionState.Available,
-            "Off: the passengers can move about and be served.", Signable: true);
+            "Off: the passengers can move about and be served.", CanPress: true);
     }
 
     /// <summary>One service's row (Inflight.md §2.2): idle, under way, done.</summary>
@@ -206,7 +206,7 @@ public static class MidFlightActions
             string.Format(
                 Inv, "{0:0} min of cruise with the sign off{1}.",
                 needed, f.Leg.Attendant ? "" : ", the passengers helping themselves"),
-            Signable: true);
+            CanPress: true);
     }
 
     /// <summary>The turbulence announcement (Inflight.md §3.2).</summary>
@@ -232,7 +232,7 @@ public static class MidFlightActions
             {
                 return new ActionStatus(Turbulence, "Announce turbulence", ActionState.Ongoing,
                     $"Told to expect turbulence until {Zulu(until)}; {left}.",
-                    until, Signable: f.CallsLeft > 0 && f.Airborne);
+                    until, CanPress: f.CallsLeft > 0 && f.Airborne);
             }
         }
         // Reached only once any window has lapsed, so a last call still in force shows as Ongoing
@@ -252,7 +252,7 @@ public static class MidFlightActions
                 "Calls are made in the air.");
         }
         return new ActionStatus(Turbulence, "Announce turbulence", ActionState.Available,
-            left + ": keep them for turbulence you expect.", Signable: true);
+            left + ": keep them for turbulence you expect.", CanPress: true);
     }
 
     /// <summary>The descent call (Inflight.md §4.3): counted at the landing.</summary>
@@ -279,7 +279,7 @@ public static class MidFlightActions
             string.Format(
                 Inv, "Once a leg: it counts if the descent begins within {0:0} minutes.",
                 o.DescentCallBeforeMinutes),
-            Signable: true);
+            CanPress: true);
     }
 
     /// <summary>
@@ -308,7 +308,7 @@ public static class MidFlightActions
             // signed here. Under two minutes left, the tone turns to "Warn".
             return new ActionStatus(ClientMessageId, m.Title, ActionState.Ongoing,
                 tabletAnswers ? note : OnTripPage(note), m.AnswerByUtc,
-                Signable: tabletAnswers,
+                CanPress: tabletAnswers,
                 Tone: remaining.TotalMinutes < 2 ? "Warn" : "");
         }
         return new ActionStatus(ClientMessageId, m.Title, ActionState.Concluded,
@@ -374,7 +374,7 @@ public static class MidFlightActions
         string text = string.Format(
             Inv, "Forecast {0} min late at {1}: the captain tells {2} {3}, {4}.",
             card.Late.MinutesLate, card.Late.ToIcao, card.TellName, Zulu(eta), card.LeadName.ToLowerInvariant());
-        return new ActionStatus(LateCall, "Tell them we're late", ActionState.Available, text, Signable: true, Tone: "Warn");
+        return new ActionStatus(LateCall, "Tell them we're late", ActionState.Available, text, CanPress: true, Tone: "Warn");
     }
 
     /// <summary>A settled text, written as a sentence.</summary>

@@ -482,7 +482,7 @@ public static partial class SquawkRules
                 s.Severity = SquawkSeverity.Grounding;
                 s.DeferUntilUtc = null;
                 // Once grounded, it no longer counts as a limiting squawk for Apply or
-                // LegProblems, which only read Info severity.
+                // LegProblems, which only read Deferrable severity.
                 limits.Add(s);
             }
         }
@@ -558,13 +558,13 @@ public static partial class SquawkRules
 
     /// <summary>The open, non-grounding squawks that put a limit on the aircraft.</summary>
     private static List<Squawk> Limiting(IEnumerable<Squawk> squawks) => squawks
-        .Where(s => s is { FixedUtc: null, Severity: SquawkSeverity.Info, Limit: not null and not SquawkLimit.None })
+        .Where(s => s is { FixedUtc: null, Severity: SquawkSeverity.Deferrable, Limit: not null and not SquawkLimit.None })
         .ToList();
 
     /// <summary>The cabin as the squawks leave it: limited by what is out, everything else as booked.</summary>
     public static TailCabin Apply(TailCabin tail, IEnumerable<Squawk> squawks)
     {
-        // Only unfixed, Info-severity squawks with a real limit count, so grounding squawks never
+        // Only unfixed, Deferrable-severity squawks with a real limit count, so grounding squawks never
         // reshape the cabin.
         var limiting = Limiting(squawks);
         // With nothing limiting, the same cabin comes back untouched.

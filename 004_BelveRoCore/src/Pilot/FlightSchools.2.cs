@@ -30,7 +30,7 @@ public static class FlightSchools
 
     /// <summary>Airports the empire runs schools at (tier ≤ 1).</summary>
     public static IReadOnlySet<string> Hubs(IEnumerable<AirportTierOverride> tiers) =>
-        tiers.Where(o => o.Tier is AirportTier.Hub or AirportTier.Major).Select(o => o.Icao).ToHashSet();
+        tiers.Where(o => o.Tier is AirportTier.CongestedHub or AirportTier.MajorMetro).Select(o => o.Icao).ToHashSet();
 
     /// <summary>Type-rating families none of whose members is a jet, plus the plain multiengine
     /// rating ("ME").</summary>

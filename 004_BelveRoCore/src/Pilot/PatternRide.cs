@@ -113,14 +113,14 @@ public static class PatternRide
         cls?.ToString() ?? (flown is { } f ? f.Powerplant switch
         {
             Powerplant.Turboprop => nameof(Domain.AircraftClass.Turboprop),
-            Powerplant.Jet => nameof(Domain.AircraftClass.Jet),
+            Powerplant.Jet => "Jet",
             _ => f.Engines > 1 ? nameof(Domain.AircraftClass.PistonTwin) : nameof(Domain.AircraftClass.PistonSingle),
         } : rating switch
         {
             "SEP" => nameof(Domain.AircraftClass.PistonSingle),
             "ME" => nameof(Domain.AircraftClass.PistonTwin),
             "SET" => nameof(Domain.AircraftClass.Turboprop),
-            _ => nameof(Domain.AircraftClass.Jet),
+            _ => "Jet",
         });
 
     /// <summary>
@@ -179,7 +179,7 @@ public static class PatternRide
     }
 
     /// <summary>Where something is from the runway, with runway ahead positive.</summary>
-    public static (double alongNm, double crossNm) From(RunwayEnd end, double lat, double lon)
+    public static (double Along, double Across) From(RunwayEnd end, double lat, double lon)
     {
         var along = GeoMath.DistanceNm(end.Latitude, end.Longitude, lat, lon);
         // At the threshold itself the course is undefined, so the point is reported as (0, 0).

@@ -623,7 +623,7 @@ public sealed class PatternTracker
         // Missed goals come first, in the order flown, each with its note.
         var list = Names.Select((n, i) => (n, i)).Where(x => _states[x.i] == PatternGoalState.Missed).Select(x => $"{x.n}: {_notes[x.i]}").ToList();
         // Goals never closed, whether waiting or current, follow as not flown.
-        list.AddRange(Names.Select((n, i) => (n, i)).Where(x => _states[x.i] is PatternGoalState.Pending or PatternGoalState.Current).Select(x => $"{x.n}: not flown."));
+        list.AddRange(Names.Select((n, i) => (n, i)).Where(x => _states[x.i] is PatternGoalState.Ahead or PatternGoalState.Current).Select(x => $"{x.n}: not flown."));
         return [.. list];
     }
 

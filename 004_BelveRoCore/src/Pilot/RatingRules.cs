@@ -129,7 +129,7 @@ public static partial class RatingRules
         if (bookedRating == family && !held.Contains(family)) return new TypeStanding(family, RatingStanding.Booked, first, false);
         // RatingHeld lets the notes tell the two NeedsFirst cases apart. With the family held but
         // ME missing, the result is NeedsFirst with RatingHeld true.
-        return new TypeStanding(family, first.Count > 0 ? RatingStanding.NeedsFirst : RatingStanding.Schools, first, held.Contains(family));
+        return new TypeStanding(family, first.Count > 0 ? RatingStanding.NeedsFirst : RatingStanding.Ready, first, held.Contains(family));
     }
 
     /// <summary>The user-facing phrasing of a standing, the way both clients show it (backlog 0019).</summary>

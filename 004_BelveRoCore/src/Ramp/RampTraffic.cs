@@ -23,7 +23,7 @@ public static class RampTrafficRules
 {
 	/// <summary>In the frame and worth drawing: arriving or landed traffic, or simulator traffic that is leaving.</summary>
 	public static bool OnField(RampAircraft a) =>
-		a.Registration.Trim().Length > 0 && (a.What is RampWhat.Arriving or RampWhat.Landed || a.What == RampWhat.Leaving && a.IsNpc);
+		a.Registration.Trim().Length > 0 && (a.What is RampWhat.Due or RampWhat.Landed || a.What == RampWhat.Leaving && a.IsNpc);
 
 	/// <summary>Who should be drawn — yours first, then companies based here, then the rest of the jostle, capped.</summary>
 	public static IReadOnlyList<RampPick> Wanted(AirportRamp ramp, IEnumerable<string> flying, Func<string, string, RampModel?> model, RampTrafficOptions o)
@@ -135,7 +135,7 @@ public static class RampTrafficRules
 
 	/// <summary>Civil transports are one group for stand-ins — whichever of them you happen to own fills in for the rest.</summary>
 	public static int Group(AircraftClass c) =>
-		c is AircraftClass.Jet or AircraftClass.RegionalJet or AircraftClass.NarrowBody or AircraftClass.WideBody ? (int)AircraftClass.Jet : (int)c;
+		c is AircraftClass.Regional or AircraftClass.Vvip ? (int)AircraftClass.Regional : (int)c;
 
 	/// <summary>Lowercase word runs, for title matching.</summary>
 	public static IReadOnlyList<string> Words(string text)

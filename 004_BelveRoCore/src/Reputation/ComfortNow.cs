@@ -109,7 +109,7 @@ public static class LiveComfort
         if (log.RideVerticalRmsG is { } rms)
             rows.Add(new("Turbulence", F("{0:0.00} g rms", rms), F("{0:0.00} g rms", rms),
                          F("{0:0.00} g rms", comfort.BumpyRideRmsG), rms >= comfort.BumpyRideRmsG,
-                         noticed: rms >= comfort.BumpyRideRmsG));
+                         null, rms >= comfort.BumpyRideRmsG));
 
         // The reading now shows only when the sample reports a positive cabin altitude. Exceeding
         // follows the sample whether airborne or not.
@@ -118,7 +118,7 @@ public static class LiveComfort
                          s is { CabinAltitudeFt: > 0 } ? F("{0:N0} ft", s.CabinAltitudeFt) : "",
                          F("{0:N0} ft", cab), PassengerComfort.CabinLimitText(comfort),
                          s is { } pc && pc.CabinAltitudeFt > comfort.CabinLimitFt,
-                         noticed: PassengerComfort.CabinNoticed(cab, comfort)));
+                         null, PassengerComfort.CabinNoticed(cab, comfort)));
 
         // Cabin rate is read the way it is felt: climbing positive, in feet a minute.
         var rate = s is null ? null : (double?)s.CabinAltitudeRateFpm;
@@ -150,7 +150,7 @@ public static class LiveComfort
             // threshold or bounced even once.
             rows.Add(new("Landing", F("{0:N0} fpm, {1}", fpm, felt), F("{0:N0} fpm", fpm),
                          F("{0:N0} fpm", comfort.LandingFeltAboveFpm), false,
-                         noticed: fpm > comfort.LandingFeltAboveFpm || log.Bounces > 0));
+                         null, fpm > comfort.LandingFeltAboveFpm || log.Bounces > 0));
         }
         return rows;
     }

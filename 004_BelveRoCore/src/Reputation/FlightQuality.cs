@@ -66,7 +66,7 @@ public static class FlightQuality
         // case-insensitively. Any class not listed here counts as a jet.
         return type.Class switch
         {
-            AircraftClass.Light or AircraftClass.Piston or AircraftClass.Turboprop => false,
+            AircraftClass.PistonSingle or AircraftClass.PistonTwin or AircraftClass.Turboprop => false,
             AircraftClass.Regional or AircraftClass.Vvip =>
                 !o.TurbopropIcaos.Contains(type.Icao ?? "", StringComparer.OrdinalIgnoreCase),
             _ => true

@@ -746,7 +746,7 @@ public sealed partial class FlightTracker
         Result.FuelBlockInGal = s.FuelTotalGal > 0 ? s.FuelTotalGal : null;
         Result.BlockInPosition = (s.Latitude, s.Longitude);
         // Only an undecided flight becomes valid; a voided or aborted one keeps its outcome.
-        if (Result.Outcome == FlightOutcome.Unknown) Result.Outcome = FlightOutcome.Valid;
+        if (Result.Outcome == FlightOutcome.InProgress) Result.Outcome = FlightOutcome.Valid;
 
         // Parking makes the touchdown readings final.
         if (Result.LandingUtc is not null) Result.TouchdownFinal = true;

@@ -85,7 +85,7 @@ public static class LateForecast
         // Other statuses are skipped entirely, and so they neither consume time nor advance the
         // chain.
         foreach (var leg in legs
-                     .Where(l => l.Status is LegStatus.Planned or LegStatus.Dispatched)
+                     .Where(l => l.Status is LegStatus.Pending or LegStatus.Dispatched)
                      .OrderBy(l => l.Sequence))
         {
             DateTime start;
@@ -200,7 +200,7 @@ public static class LateForecast
     {
         // This returns every leg of the trip, not only the active ones; the run itself filters
         // them.
-        if (trip.Legs.Any(l => l.Status is LegStatus.Planned or LegStatus.Dispatched)) return trip.Legs;
+        if (trip.Legs.Any(l => l.Status is LegStatus.Pending or LegStatus.Dispatched)) return trip.Legs;
 
         var legs = new List<TripLeg>();
         // An empty location adds no positioning leg, and a null location would throw on Length.

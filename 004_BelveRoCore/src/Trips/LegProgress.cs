@@ -21,8 +21,8 @@ public static partial class LegProgress
     /// <summary>The leg's motion for a tracked flight phase; airborne when the phase is unknown.</summary>
     public static LegMotion Motion(FlightPhase? phase) => phase switch
     {
-        FlightPhase.TaxiingOut or FlightPhase.Roll => LegMotion.TaxiingOut,
-        FlightPhase.Landed or FlightPhase.TaxiingIn or FlightPhase.OnRamp => LegMotion.Landed,
+        FlightPhase.TaxiOut or FlightPhase.Takeoff => LegMotion.TaxiingOut,
+        FlightPhase.Landed or FlightPhase.TaxiIn or FlightPhase.Parked => LegMotion.Landed,
         _ => LegMotion.Airborne,
     };
 

@@ -53,7 +53,7 @@ public static class Luggage
         int each;
         // A team trip takes the team count whatever its type.
         if (t.Team) each = b.Team;
-        else if (t.Type is TripType.Ordinary or TripType.Medical)
+        else if (t.Type is TripType.Executive or TripType.Medical)
             each = t.NightsAway is < 0.5 ? b.ExecutiveSameDay : b.ExecutiveAway;
         else if (t.SecondHomeSeason || t.NightsAway is not null && t.NightsAway >= b.LongFromNights)
             each = b.LeisureLong;
@@ -233,10 +233,10 @@ public static class Luggage
             CharterPricing.EstimateBlockHours(Math.Max(0, distanceNm), cruiseKtas, bt), alternateNm,
             cruiseKtas, burnGalPerHour, FuelGrades.TankGallons(type, fuel),
             bt, new AiCrewOptions { ReserveMinutes = reserveMinutes });
-        var lb = FuelGrades.DensityLbPerGal(FuelGrades.For(type, fuel), fuel);
+        var lb = (double)FuelGrades.DensityLbPerGal(FuelGrades.For(type, fuel), fuel);
         // The reserve is burn over the reserve minutes: 45 minutes at 200 gal/h and 6.7 lb/gal
         // gives 1,005 lb.
-        return (leg.Fuel * lb, reserveMinutes / 60.0 * burnGalPerHour * lb);
+        return (leg.loadGal * lb, reserveMinutes / 60.0 * burnGalPerHour * lb);
     }
 
     /// <summary>Judge a party against a limit; the lines read the same on every path. The
@@ -247,10 +247,10 @@ public static class Luggage
         // Checks run from the hardest limit down: no one aboard, no limit, beyond the reserve-only
         // ceiling, beyond the fuel-laden limit, then tight, then hold.
         if (party.Adults + party.Children == 0)
-            return new LuggageVerdict(LuggageFit.Quiet, "no one aboard", Route: route);
+            return new LuggageVerdict(LuggageFit.NotChecked, "no one aboard", party.Pieces, party.BagsKg, party.LoadKg, Route: route);
         var what = What(party);
         if (limit == null)
-            return new LuggageVerdict(LuggageFit.Quiet, $"{what} · no payload figure for the {type.DisplayName}",
+            return new LuggageVerdict(LuggageFit.NotChecked, $"{what} · no payload figure for the {type.DisplayName}",
                                       party.Pieces, party.BagsKg, party.LoadKg, Route: route);
         var load = party.LoadKg;
         var on = route == null ? "" : " on " + route;
@@ -294,7 +294,7 @@ public static class Luggage
     /// over, then by the least to spare; <c>null</c> where there are none.</summary>
     public static LuggageVerdict? Worst(IEnumerable<LuggageVerdict> verdicts) =>
         verdicts
-            .OrderByDescending(v => v.Fit == LuggageFit.Quiet ? -1 : (int)v.Fit)
+            .OrderByDescending(v => v.Fit == LuggageFit.NotChecked ? -1 : (int)v.Fit)
             .ThenByDescending(v => v.OverKg ?? 0)
             .ThenBy(v => v.LimitKg is { } limit ? limit - v.LoadKg : double.MaxValue)
             .FirstOrDefault();

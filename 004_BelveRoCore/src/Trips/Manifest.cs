@@ -54,7 +54,7 @@ public static class Manifest
             if (pool.First.Count == 0 || pool.Last.Count == 0) break;
             // On a leisure or second-home trip, a pool draw uses swap as its last part about half
             // the time.
-            var swapped = swap != null && t.Type is TripType.Leisure or TripType.SecondHome
+            var swapped = swap != null && t.Type is TripType.Leisure
                           && rng.NextDouble() < 0.5;
             var full = Format(pool.First[rng.Next(pool.First.Count)],
                               swapped ? swap! : pool.Last[rng.Next(pool.Last.Count)]);

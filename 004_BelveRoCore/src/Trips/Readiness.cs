@@ -59,7 +59,7 @@ public static class Readiness
             : Text($"{measured:N0} gal on board");
 
         // No ramp fuel or no usable density means no plan to be short for.
-        var density = FuelGrades.DensityLbPerGal(grade, o);
+        var density = (double)FuelGrades.DensityLbPerGal(grade, o);
         if (rampFuelLb is not { } needed || needed <= 0 || density <= 0)
             return new ReadinessCheck("Fuel", $"{Capital(have)} ({gradeName}).", Ok: true);
 

@@ -99,7 +99,7 @@ public static partial class TripMotives
             // A deal elsewhere still waits on this trip.
             if (StateMotive(t, c, dest, ctx, early: false) is { } due) { return Foe(due.Key, due.Kind); }
             if (dest == p.HqIcao) { return Foe("hq", DossierKind.Business); }
-            if (p.MeetingIcaos.Contains(dest) && t.Type == TripType.Business) { return Foe("meeting", DossierKind.Business); }
+            if (p.MeetingIcaos.Contains(dest) && t.Type == TripType.Executive) { return Foe("meeting", DossierKind.Business); }
             // A second home qualifies with no months listed, in one of its listed months, or on
             // any Leisure trip whatever the month.
             if (p.SecondHomes.FirstOrDefault(h => h.Icao == dest) is { } home
@@ -183,11 +183,11 @@ public static partial class TripMotives
                     && Math.Abs((when - d).TotalDays) <= (o.DateFlexDays + 2) => ("state:followUp", DossierKind.Medical),
                 "Hosting" when early && dest == c.HomeIcao && (t.ClientFromIcao ?? t.OriginIcao) != c.HomeIcao
                     => ("state:hosting", DossierKind.Home),
-                "Deal" when !early && t.Type == TripType.Business
+                "Deal" when !early && t.Type == TripType.Executive
                     => ("state:deal:" + (s.Source ?? "earnings").Split(':')[0], DossierKind.Business),
-                "Summit" when !early && t.Type == TripType.Business && Near(s.PlaceIcao, dest, ctx, o)
+                "Summit" when !early && t.Type == TripType.Executive && Near(s.PlaceIcao, dest, ctx, o)
                     => ("state:summit", DossierKind.Business),
-                "Circuit" when !early && t.Type == TripType.Business && Near(s.PlaceIcao, dest, ctx, o)
+                "Circuit" when !early && t.Type == TripType.Executive && Near(s.PlaceIcao, dest, ctx, o)
                     => ("state:circuit", DossierKind.Business),
                 "Celebrating" when !early && t.Type == TripType.Leisure => ("state:celebrating", DossierKind.Leisure),
                 _ => null,
@@ -237,7 +237,7 @@ public static partial class TripMotives
         // unknown position counts as not near, even if the two are close.
         if (ctx.PositionOf?.Invoke(place) is { } a && ctx.PositionOf(dest) is { } b)
         {
-            return GeoMath.DistanceNm(a.Lat, a.Lon, b.Lat, b.Lon) <= o.MotivePlaceNm;
+            return GeoMath.DistanceNm(a.Latitude, a.Longitude, b.Latitude, b.Longitude) <= o.MotivePlaceNm;
         }
 
         return false;

@@ -36,7 +36,7 @@ public static partial class TripRules
         if (hasActiveTrip) blockers.Add("Finish your trip in hand first. Or send it back to bookings, or cancel it (Trip page).");
         // A Booked job can still be taken. SendBack and Shift set a booking's ExpiresUtc to the
         // no-show limit, so it stays takeable until then.
-        if (job.Status is not (TripStatus.Available or TripStatus.Booked) || job.ExpiresUtc <= nowUtc)
+        if (job.Status is not (TripStatus.Open or TripStatus.Booked) || job.ExpiresUtc <= nowUtc)
             blockers.Add("This job is no longer on the board.");
 
         // A job with RepositionFromIcao wants the jet there, but a jet already at the origin
@@ -72,7 +72,7 @@ public static partial class TripRules
         // The checks run in order and only the first failing reason is returned.
         if (!options.Enabled)
             return "Booking for later is paused in this world: take the job now.";
-        if (job.Status != TripStatus.Available)
+        if (job.Status != TripStatus.Open)
             return job.Status == TripStatus.Booked ? "It's booked already." : "This job is no longer on the board.";
         // Lead time is measured to DepartsUtc, so a deadline job counts from its computed
         // departure, not its window start. For example, with MinLeadHours 6, a job leaving 5.5 h
