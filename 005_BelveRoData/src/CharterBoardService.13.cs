@@ -23,7 +23,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     private async Task StampFirmsAsync(IReadOnlyList<Trip> fresh, SaveDbContext save, DateTime now, CancellationToken ct)
     {
         // Without a notifier no trip is stamped at all, even if an agreement would cover it.
-        if (_notifier is null) return;
+        if (_agreements is null) return;
 
         var js = fresh.Where(j => j.ClientId is not null && !j.DirectToPlayer && j.Status == TripStatus.Open && j.Type == TripType.Charter && j.AgreementId is null).ToList();
         if (js.Count == 0) return;
@@ -56,7 +56,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // that agreement's class does not cover the trip's minimum class.
             if (firmOf.TryGetValue(j.ClientId!.Value, out var firmId) && byFirm.TryGetValue(firmId, out var ag) && Agreements.Covers(ag.Class, j.MinClass))
             {
-                FirstCall(j, ag, now, _notifier);
+                FirstCall(j, ag, now, _agreements);
             }
         }
     }

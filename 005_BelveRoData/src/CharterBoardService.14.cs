@@ -40,11 +40,11 @@ public sealed partial class CharterBoardService : ICharterBoardService
         if (archetypes.Count == 0) return null;
         var world = new Core.Clients.ClientWorld(
             geo.Usable, geo.Curated, data.Teams, archetypes,
-            LoadNames(), worldSource.Clients, null, null,
+            LoadNames(), _options.Clients, null, null,
             institutions: data.Institutions, null, null,
             nameFor: ClientNamer(), cities: Core.Clients.ClientWorld.CitiesOf(data.Regions),
             characterInterests: geo.Characters, characterWorlds, characterRoster,
-            culture: Culture(), rhythmCulture: worldSource.Rhythm.Culture,
+            culture: Culture(), rhythmCulture: _options.Rhythm.Culture,
             archetypeCatalog: data.Archetypes);
         var existing = await save.Clients.Where(c => c.RegionId == region.Id)
             .Select(c => new { c.Name, c.Company }).ToListAsync(ct);

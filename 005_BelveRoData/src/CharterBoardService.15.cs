@@ -19,13 +19,13 @@ public sealed partial class CharterBoardService : ICharterBoardService
 {
     public async Task ReadyReferralsAsync(SaveDbContext save, IEnumerable<Firm> pending, DateTime now, IReadOnlyList<Trip> fresh, List<ReferralLink> links, CancellationToken ct = default)
     {
-        // When accounts is null or disabled, nothing changes, so introductions neither advance nor
+        // When _accounts is null or disabled, nothing changes, so introductions neither advance nor
         // lapse.
-        if (accounts is not { Enabled: true })
+        if (_accounts is not { Enabled: true })
             return;
 
-        // Falls back to seven days when life is null.
-        double wait = life?.Referrals.WaitDays ?? 7;
+        // Falls back to seven days when _clientLife is null.
+        double wait = _clientLife?.Referrals.WaitDays ?? 7;
 
         foreach (var firm in pending)
         {
@@ -78,7 +78,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             firm.IntroductionCompanyId = null;
 
             TellAfterSave(companyId, $"{Firms.ColleagueLine(introducer.Name, who, firm.Name)}: a direct booking is waiting.", now);
-            logger.LogInformation("{Introducer} introduced {Colleague} of {Firm} to company {Company}: {Route}", who, introducer.Name, firm.Name, companyId, Itinerary.Route(trip, "->"));
+            _logger.LogInformation("{Introducer} introduced {Colleague} of {Firm} to company {Company}: {Route}", who, introducer.Name, firm.Name, companyId, Itinerary.Route(trip, "->"));
         }
     }
 
@@ -108,7 +108,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 if (p.ToldCompanyId is { } to)
                     await TellAsync(save, to, $"{line}.", $"{p.Id:N}:done", now, ct);
 
-                logger.LogInformation("Client {Client}'s project completed: {Title}", client.Name, p.Title);
+                _logger.LogInformation("Client {Client}'s project completed: {Title}", client.Name, p.Title);
             }
         }
     }

@@ -29,7 +29,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
         // Distinct ids keep the Contains list, and so the query's IN list, short.
         var companyIds = legs.Select(l => l.CompanyId).Distinct().ToList();
-        var rankings = services?.GetService(typeof(RankingOptions)) as RankingOptions;
+        var rankings = _services?.GetService(typeof(RankingOptions)) as RankingOptions;
         var companies = await save.Companies.IgnoreQueryFilters(["Company"]).AsNoTracking()
             .Where(c => companyIds.Contains(c.Id))
             .Select(c => new { c.Id, c.Name, c.AirlineCode, c.RankingsHidden, c.IsSandbox })
@@ -54,7 +54,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         Dictionary<string, AirportPoint> airports;
         // The lookup is fully materialized before the world context is disposed at the end of the
         // block.
-        await using (var world = await worldFactory.CreateDbContextAsync(ct))
+        await using (var world = await _worldFactory.CreateDbContextAsync(ct))
         {
             airports = await world.Airports.AsNoTracking()
                 .Where(a => icaos.Contains(a.Icao))
@@ -62,7 +62,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         }
 
         // The AI crew options, with a 30-minute top of descent when none are configured.
-        var gate = fleetOptions?.Ai ?? new AiCrewOptions { TopOfDescentMinutes = 30 };
+        var gate = _crew?.Ai ?? new AiCrewOptions { TopOfDescentMinutes = 30 };
 
         var flights = new List<AirborneFlight>();
         foreach (var leg in legs)

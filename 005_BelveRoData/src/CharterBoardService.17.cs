@@ -2,7 +2,7 @@
  * Draws and applies monthly life events for clients not yet run this month. A first loop attaches
  * each client to the context and only collects three lists: drawn changes, due months for
  * projects, and due months for refusals. Later passes apply them in a fixed order: history rows
- * and their side effects per change, then firm refusals, then project starts, then news posts.
+ * and their side effects per change, then firm refusals, then project starts, then _newswire posts.
  * Everything goes through the one SaveDbContext, and this method never calls SaveChanges itself.
  */
 using System.Text.Json;
@@ -22,7 +22,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     /// client not yet run this month and written to their history. Moves and
     /// retirements lapse what the client had open and cancel the trips they
     /// affect; refused time off is reported to the firms; due projects are
-    /// started; and every change is posted as news to the companies that
+    /// started; and every change is posted as _newswire to the companies that
     /// hold the client's card.</summary>
     private async Task DrawLivesAsync(
         SaveDbContext save,
@@ -38,7 +38,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     {
         // The field is read once into a local, so if it is reassigned during an await below, the
         // rest of this run still uses the same options object.
-        ClientLivesOptions? opts = lifeOptions;
+        ClientLivesOptions? opts = _clientLife;
                     if (opts is { LifeEventsOn: true } && clients.Count > 0)
                     {
                         // The month, and only the month: a client runs once per month.
@@ -102,7 +102,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                                     projStarts.Add((c, dueMonths));
                                 }
 
-                                FirmLifeService? firmLife = firmLifeService;
+                                FirmLifeService? firmLife = _firmLifeService;
                                 if (firmLife is { On: true } && dueMonths.Count > 0)
                                 {
                                     refusals.Add((c, dueMonths));
@@ -154,7 +154,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
                                 // The pattern binds as Kind is (Moved or Retired), so cancels run
                                 // only for those two kinds, and only while cancelling is enabled.
-                                if (cancelOptions is { Enabled: true } && change.Kind is ClientHistoryKind.Moved
+                                if (_clientCancels is { Enabled: true } && change.Kind is ClientHistoryKind.Moved
                                         or ClientHistoryKind.Retired)
                                 {
                                     // A retiree's work trips go; a mover's trips from the old home go.
@@ -180,13 +180,13 @@ public sealed partial class CharterBoardService : ICharterBoardService
                                         "dropped-date", now, ct);
                                 }
 
-                                logger.LogInformation("Client {Client}: {Line}", c.Name, change.Line);
+                                _logger.LogInformation("Client {Client}: {Line}", c.Name, change.Line);
                             }
 
                             if (refusals.Count > 0)
                             {
                                 // Every firm and line pair returned is handed to TellAfterSave.
-                                List<(Guid, string)> asked = await firmLifeService.PeopleMonthsAsync(save, refusals, now, ct);
+                                List<(Guid, string)> asked = await _firmLifeService.PeopleMonthsAsync(save, refusals, now, ct);
                                 foreach ((Guid firm, string line) in asked)
                                 {
                                     TellAfterSave(firm, line, now);
@@ -202,7 +202,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                             }
 
                             // News: once per life event, weight 30, to every company holding the client's card.
-                            if (lifeChanges.Count > 0 && news is not null)
+                            if (lifeChanges.Count > 0 && _newswire is not null)
                             {
                                 // Distinct ids let one query fetch relations for all changed
                                 // clients.
@@ -225,7 +225,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                                         // the same client therefore share a key. The with
                                         // expression sets the post time to the run time, not to
                                         // the change's own time.
-                                        await news.PostAsync(save, Core.News.NewsPost.Company(co,
+                                        await _newswire.PostAsync(save, Core.News.NewsPost.Company(co,
                                             ClientLifeKind, change.Line,
                                             $"{ClientLifeKind}:{c.Id:N}:{change.Kind}:{change.AtUtc:yyyyMMdd}")
                                             with { AtUtc = now, Weight = 30 }, ct);

@@ -120,6 +120,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     private ClientNamePools? _names;
     private StatesWorld? _statesWorld;
     private DemandKept? _demand;
+    private AdsbDemand? _adsb;
     private IReadOnlyList<DemandEstimateInput>? _estimateInputs;
     private IReadOnlyList<FinancialCentre>? _centres;
     private (DateTime, IReadOnlyList<RealEvent>)? _races;

@@ -26,11 +26,11 @@ public sealed partial class CharterBoardService : ICharterBoardService
     public async Task<IReadOnlyList<(Region Region, IReadOnlyList<ForecastFigures> Week, IReadOnlyList<string> BusyReasons)>>
         ForecastAsync(IReadOnlyList<Region> regions, DateTime now, CancellationToken ct)
     {
-        // A missing forecastOptions field falls back to default ForecastOptions, so Days and
+        // A missing _forecast field falls back to default ForecastOptions, so Days and
         // HistoryDays always have values to clamp below.
-        ForecastOptions forecastOn = forecastOptions ?? new ForecastOptions();
-        RhythmOptions rhythm = options.Rhythm;
-        EventTripOptions eventLift = options.Clients.EventTrips;
+        ForecastOptions forecastOn = _forecast ?? new ForecastOptions();
+        RhythmOptions rhythm = _options.Rhythm;
+        EventTripOptions eventLift = _options.Clients.EventTrips;
 
         WorldGeo geo = await GeoAsync(ct);
 
@@ -64,9 +64,9 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
         // One fetch for the whole window; without a calendar, or with no lift, the
         // forecast goes without events.
-        List<RealEvent> events = eventCalendar is null || eventCalendarFactory is null || eventLift.RegionBoostPerImportance <= 0
+        List<RealEvent> events = _events is null || _worldFactory is null || eventLift.RegionBoostPerImportance <= 0
             ? []
-            : (await eventCalendar.ListAsync(fromDay.AddDays(-1), windowEnd, ct)).Where(e => e.ReachesBeyondTheirOwnCountry).ToList();
+            : (await _events.ListAsync(fromDay.AddDays(-1), windowEnd, ct)).Where(e => e.ReachesBeyondTheirOwnCountry).ToList();
 
         // A day's holiday names, by country.
         var holidayDays = new Dictionary<string, Dictionary<DateOnly, string>>(StringComparer.OrdinalIgnoreCase);
@@ -79,7 +79,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // last, read once for all origin countries.
         if (rhythm.HolidaysOn && reachable.Count > 0)
         {
-            await using WorldDbContext db = await holidayCalendarFactory.CreateDbContextAsync(ct);
+            await using WorldDbContext db = await _worldFactory.CreateDbContextAsync(ct);
             // Both bounds are inclusive in the query, so a span of 7 reads from fromDay − 1
             // through fromDay + 9.
             DateOnly from = fromDay.AddDays(-1), to = fromDay.AddDays(span + 2);
@@ -103,7 +103,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
         // This context stays open for the rest of the method; every later query, including the
         // subqueries inside the agenda join, runs through it.
-        await using SaveDbContext save = await saveFactory.CreateDbContextAsync(ct);
+        await using SaveDbContext save = await _saveFactory.CreateDbContextAsync(ct);
 
         // The companies active in each origin region.
         Dictionary<string, int> origin = await save.MarketRegions.AsNoTracking()
@@ -131,20 +131,20 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // end lies one day past the week, so a span of 7 puts it 8 days after now; an agenda entry
         // is kept when its PostAtUtc is before end and its LastMomentUtc is after now.
         DateTime end = now.AddDays(span + 1);
-        bool loyalOn = loyaltyOptions is not null;
+        bool loyalOn = _reputation is not null;
         // The loyalty bar is the higher of the two thresholds, with each one taken as 0 when its
-        // options are absent; LoyalAt 40 and FirstToLoyalFrom 60 give 60.
-        double loyalFrom = Math.Max(loyaltyOptions?.LoyalAt ?? 0, agendaOptions?.Agenda.FirstToLoyalFrom ?? 0);
+        // _options are absent; LoyalAt 40 and FirstToLoyalFrom 60 give 60.
+        double loyalFrom = Math.Max(_reputation?.LoyalAt ?? 0, _clientLives?.Agenda.FirstToLoyalFrom ?? 0);
         // In the agenda query below, entries are ordered by ClientId before DistinctBy, so the
         // lowest ClientId's entry is kept for a shared FirmDateKey. The
         // There/Engaged/Loyal/Preferred filter runs after that step, so if the kept entry fails
         // it, the firm date contributes nothing, even when another client's entry would have
         // passed.
-        bool firmsFirst = accountsOptions is not null && accountsOptions.Enabled;
+        bool firmsFirst = _accounts is not null && _accounts.Enabled;
 
         // The clients' open agenda entries inside the week, kept only where the client is
         // at the origin and not already engaged, loyal elsewhere or served by its firm.
-        var holdings = agendaOptions?.AgendaOn != true
+        var holdings = _clientLives?.AgendaOn != true
             ? []
             : (await save.ClientAgendaEntries.AsNoTracking().Where(e =>
                 ids.Contains(e.RegionId) && e.Status == AgendaEntryStatus.Open
@@ -175,10 +175,10 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 .Where(d => d.There && !d.Engaged && !d.Loyal && !d.Preferred)
                 .ToList();
 
-        // The agenda share cap passed on is 0 whenever the agenda is off or its options are
+        // The agenda share cap passed on is 0 whenever the agenda is off or its _options are
         // absent.
-        var world = new ForecastRules(forecastOn, options.Market, rhythm, eventLift,
-            options.MinClassWeights, agendaOptions?.AgendaOn ?? false ? agendaOptions.Agenda.MaxSharePercent : 0);
+        var world = new ForecastRules(forecastOn, _options.Market, rhythm, eventLift,
+            _options.MinClassWeights, _clientLives?.AgendaOn ?? false ? _clientLives.Agenda.MaxSharePercent : 0);
 
         var result = new List<(Region, IReadOnlyList<ForecastFigures>, IReadOnlyList<string>)>(origins.Count);
         foreach (var (region, airports) in origins)

@@ -25,9 +25,9 @@ public sealed partial class CharterBoardService : ICharterBoardService
     public async Task OfferIfConfiguredAsync(IReadOnlyList<Trip> fresh, DateTime now,
         SaveDbContext save, CancellationToken ct)
     {
-        // Nothing happens unless the accounts settings exist and are enabled; SiblingHours and
+        // Nothing happens unless the _accounts settings exist and are enabled; SiblingHours and
         // PreferredFirstHours are read from them later.
-        if (accounts is not { Enabled: true }) return;
+        if (_accounts is not { Enabled: true }) return;
 
         // Only charter jobs with a client, no company yet, not already direct and not yet started
         // can be offered.
@@ -60,7 +60,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             if (data?.FirstCall is not { } company) continue;
             // With SiblingHours 48, a call at day 10 00:00 blocks an invitation at day 11 (day 12
             // > day 11) but not one at day 13.
-            if (called.Any(c => c.ClientId == row.ClientId && c.AtUtc.AddHours(accounts.SiblingHours) > row.AtUtc)) continue; // a sibling's call lands after the survey answers itself
+            if (called.Any(c => c.ClientId == row.ClientId && c.AtUtc.AddHours(_accounts.SiblingHours) > row.AtUtc)) continue; // a sibling's call lands after the survey answers itself
             // Only the client's first job in the fresh list is offered.
             var job = jobs.FirstOrDefault(j => j.ClientId == row.ClientId);
             if (job == null) continue;
@@ -78,7 +78,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             job.DirectToPlayer = true;
             job.OfferedToCompanyId = company;
             job.FirstCallReason = $"First call from {firm}";
-            var until = now.AddHours(accounts.PreferredFirstHours);
+            var until = now.AddHours(_accounts.PreferredFirstHours);
             // The hold never outlasts the job: with PreferredFirstHours 24 and expiry in 6 hours,
             // the hold ends at expiry.
             job.FirstCallUntilUtc = until < job.ExpiresUtc ? until : job.ExpiresUtc;

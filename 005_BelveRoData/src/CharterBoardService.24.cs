@@ -19,9 +19,9 @@ public sealed partial class CharterBoardService : ICharterBoardService
 {
     public async Task<IReadOnlyDictionary<string, IReadOnlySet<DateOnly>>> LoadHolidayDaysAsync(CancellationToken ct = default)
     {
-        if (!settings.Rhythm.HolidaysOn) return NoHolidays;
+        if (!_options.Rhythm.HolidaysOn) return NoHolidays;
 
-        var now = clock.GetUtcNow().UtcDateTime;
+        var now = _time.GetUtcNow().UtcDateTime;
         // The cache field is read once into a local, so the age check and the returned map come
         // from the same snapshot.
         var cache = _holidays;
@@ -32,16 +32,16 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var from = today.AddDays(-14);
         // The horizon is at least 30 days: LaterMaxDays 10 gives a window from today-14 to
         // today+44.
-        var to = today.AddDays(Math.Max(settings.LaterMaxDays, 30) + 14);
+        var to = today.AddDays(Math.Max(_options.LaterMaxDays, 30) + 14);
 
-        await using var db = await factory.CreateDbContextAsync(ct);
+        await using var db = await _worldFactory.CreateDbContextAsync(ct);
 
         var national = await db.PublicHolidays.AsNoTracking()
             .Where(h => h.IsNational && h.Date >= from && h.Date <= to)
             .Select(h => new { h.CountryCode, h.Date })
             .ToListAsync(ct);
 
-        var school = settings.Rhythm.Seasons.Holidays.School;
+        var school = _options.Rhythm.Seasons.Holidays.School;
         Dictionary<string, SchoolBreakCalendar> breaks = school.Enabled
             ? (await db.SchoolBreaks.AsNoTracking()
                 .Where(b => b.End >= from && b.Start <= to)
@@ -64,7 +64,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // FestivalsOn adds festival days that no held day already covers.
         if (Culture() is { } cal)
         {
-            var culture = settings.Rhythm.Culture;
+            var culture = _options.Rhythm.Culture;
             foreach (var country in cal.Zones.SelectMany(z => z.Countries).Distinct(StringComparer.OrdinalIgnoreCase)
                 .Select(c => c.ToUpperInvariant()))
             {

@@ -36,8 +36,8 @@ public sealed partial class CharterBoardService : ICharterBoardService
     public async Task<BoardList> ListAsync(string? regionId, CancellationToken ct = default)
     {
         var geo = await GeoAsync(ct);
-        await using var db = await dbFactory.CreateDbContextAsync(ct);
-        var now = clock.GetUtcNow().UtcDateTime;
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
+        var now = _time.GetUtcNow().UtcDateTime;
         var co = await db.Companies.AsNoTracking().SingleAsync(ct);
         var jet = await FleetQueries.ActiveAircraftAsync(db, ct);
         // Trips of dormant clients stay off the board.
@@ -152,7 +152,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             .Where(o => o.Status == 0 && activeContracts.Contains(o.ContractId))
             .ToListAsync(ct);
 
-        var clashNow = clock.GetUtcNow().UtcDateTime;
+        var clashNow = _time.GetUtcNow().UtcDateTime;
         var jobs = new List<BoardJob>();
         foreach (var c in trips)
         {
@@ -161,7 +161,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // Applies only to the nearby and next-stop views. A trip with no computable distance,
             // or beyond NearbyOriginMaxNm, is dropped. Example: with a 300 nm limit, a 320 nm leg
             // is skipped.
-            if (!allPast && regionId is null && (nm is null || nm > settings.NearbyOriginMaxNm)) continue;
+            if (!allPast && regionId is null && (nm is null || nm > _options.NearbyOriginMaxNm)) continue;
 
             // Next stop: only trips whose departure window is still open when the current trip ends.
             if (nextStopEnds is { } ends && c.DepartureWindowEndUtc < ends)
@@ -186,7 +186,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             jobs.Add(new BoardJob(c, nm, c.IsFreelance ? null : TripSchedule.LegFuelLbs(c, jet), null,
                 null, false, null,
                 Itinerary.IsMultiLeg(c)
-                    ? LegSchedule.Rows(c, now, rules.Penalties, settings.Itineraries.MaxWaitHours)
+                    ? LegSchedule.Rows(c, now, _economy.Penalties, _options.Itineraries.MaxWaitHours)
                     : null));
         }
 

@@ -22,17 +22,17 @@ public sealed partial class CharterBoardService : ICharterBoardService
 {
     public async Task<int> ActivateAsync(CancellationToken ct = default)
     {
-        // A null settings object or missing CrewMoves section counts as disabled, so no database
+        // A null _options object or missing CrewMoves section counts as disabled, so no database
         // context is opened.
-        var options = settings?.CrewMoves;
+        var options = _options?.CrewMoves;
         if (options is null || !options.Enabled)
         {
             return 0;
         }
 
-        var now = clock.GetUtcNow().UtcDateTime;
+        var now = _time.GetUtcNow().UtcDateTime;
 
-        await using var db = await factory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         // Example: PostDaysAhead 3 and DeadlineBeforeLegHours 6 keep trips whose window starts
         // within 3 days 6 hours; later legs are re-checked one by one below.
         var horizon = now.AddDays(options.PostDaysAhead).AddHours(options.DeadlineBeforeLegHours);
@@ -138,11 +138,11 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var aircraftTypes = await db.AircraftTypes.AsNoTracking().ToListAsync(ct);
         var profiles = ClassProfiles.Build(aircraftTypes);
 
-        // Both ends of every layover are loaded in one query against the separate world context;
+        // Both ends of every layover are loaded in one query against the separate _worldFactory context;
         // any airport missing there makes its entry skip below.
         var icaos = due.SelectMany(s => new[] { s.Op.HomeIcao, s.Icao }).Distinct().ToList();
         Dictionary<string, (double Lat, double Lon)> airports;
-        await using (var geo = await world.CreateDbContextAsync(ct))
+        await using (var geo = await _worldFactory.CreateDbContextAsync(ct))
         {
             var rows = await geo.Airports.AsNoTracking()
                 .Where(a => icaos.Contains(a.Icao))
@@ -171,12 +171,12 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // Takes the lowest class whose range covers the distance; if none reaches or that
             // class has no hourly rate, nothing is posted.
             var profile = profiles.Values.Where(p => p.Range >= nm).OrderBy(p => p.Class).FirstOrDefault();
-            if (profile is null || !pricing.CharterRatesPerHour.ContainsKey(ClassProfiles.RateKey(profile.Class)))
+            if (profile is null || !_economy.CharterRatesPerHour.ContainsKey(ClassProfiles.RateKey(profile.Class)))
             {
                 continue;
             }
 
-            var hours = CharterPricing.EstimateBlockHours(nm, profile.CruiseKtas, pricing.BlockTime);
+            var hours = CharterPricing.EstimateBlockHours(nm, profile.CruiseKtas, _economy.BlockTime);
             // The window opens MinLeadHours from now and closes at the deadline less the block
             // hours, and it must not be empty.
             var start = now.AddHours(options.MinLeadHours);
@@ -187,7 +187,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
             // The quote is scaled by PricePercent as a share of FullPercent and rounded to a whole
             // amount, midpoints away from zero.
-            var quote = CharterPricing.Quote(profile.Class, nm, profile, start, pricing, null, pax);
+            var quote = CharterPricing.Quote(profile.Class, nm, profile, start, _economy, null, pax);
             var trip = new Trip
             {
                 Status = TripStatus.Open,
@@ -220,7 +220,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             openByRegion[op.RegionId] = openByRegion.GetValueOrDefault(op.RegionId) + 1;
             added++;
             reserved.Add(source.Id);
-            logger.LogInformation(
+            _logger.LogInformation(
                 "Crew move for {Operator}: {From}->{To} by {Deadline:u}, {Pax} crew",
                 op.Name, op.HomeIcao, positionIcao, deadline, pax);
         }

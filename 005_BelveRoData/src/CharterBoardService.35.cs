@@ -18,9 +18,9 @@ public sealed partial class CharterBoardService : ICharterBoardService
 {
     public async Task<WorldGeo> LoadWorldGeoAsync(CancellationToken ct = default)
     {
-        await using WorldDbContext db = await dbFactory.CreateDbContextAsync(ct);
+        await using WorldDbContext db = await _worldFactory.CreateDbContextAsync(ct);
 
-        var hard = surfaceRules.HardSurfaceCodes;
+        var hard = _options.HardSurfaceCodes;
         // Only hard-surface runways are grouped, so an airport with soft runways alone has no
         // entry here and can't become a regular destination.
         Dictionary<string, double> longestHard = await db.Runways.AsNoTracking()
@@ -57,12 +57,12 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // would be skipped with a warning.
         if (airports.Count > 0)
         {
-            using var reader = new StreamReader(bundleFiles.DestinationsCsv);
+            using var reader = new StreamReader(_files.DestinationsCsv);
             foreach (CuratedDestination d in DestinationCsv.Parse(reader))
             {
                 if (!airports.TryGetValue(d.Icao, out Airport? a))
                 {
-                    logger.LogWarning(
+                    _logger.LogWarning(
                         "Curated destination {Icao} isn't in the sim airport database; skipped", d.Icao);
                     continue;
                 }
@@ -83,7 +83,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // keeps its last entry here, while both stay in curated.
         foreach (DestinationAirport d in curated) byIcao[d.Icao] = d;
 
-        logger.LogInformation(
+        _logger.LogInformation(
             "World market airports: {Usable} usable ({Curated} curated, {Remote} remote) of {All} in the sim database",
             byIcao.Count, curated.Count, byIcao.Values.Count(d => d.Remote), airports.Count);
 

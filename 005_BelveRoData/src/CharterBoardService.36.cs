@@ -26,7 +26,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     {
         WorldGeo geo = await GeoAsync(ct);
 
-        await using SaveDbContext save = await saveFactory.CreateDbContextAsync(ct);
+        await using SaveDbContext save = await _saveFactory.CreateDbContextAsync(ct);
 
         // Only the listed columns are projected into fresh Trip objects; any other field stays at
         // its default for code that reads these trips.

@@ -19,7 +19,7 @@ public sealed partial class CharterBoardService
     private async Task ActRefAsync(List<ReferralDue> due, IReadOnlyList<Trip> fresh, SaveDbContext save, CancellationToken ct, DateTime now, List<ReferralLink> links)
     {
         // A null trust turns off both the weight filter and the link and history records below.
-        ClientTrustOptions? trust = lifeOptions is not null && ClientLife.TrustOn(lifeOptions) ? lifeOptions.Referrals.Trust : null;
+        ClientTrustOptions? trust = _clientLife is not null && ClientLife.TrustOn(_clientLife) ? _clientLife.Referrals.Trust : null;
         // The loop runs over a copy because matched referrals are removed from due inside it.
         foreach (ReferralDue referral in due.ToList())
         {
@@ -28,11 +28,11 @@ public sealed partial class CharterBoardService
             if (forCompany.Count == 0) continue;
 
             HashSet<Guid> known = (await save.ClientRelations.AsNoTracking().Where(r => r.CompanyId == companyId).Select(r => r.ClientId).ToListAsync(ct)).ToHashSet();
-            if (WordOfMouth.On(lifeOptions))
+            if (WordOfMouth.On(_clientLife))
             {
                 // Only refusals strictly after this cutoff count, so a refusal exactly
                 // HeardBadDays old no longer blocks the client.
-                DateTime since = now.AddDays(-lifeOptions!.WordOfMouth.HeardBadDays);
+                DateTime since = now.AddDays(-_clientLife!.WordOfMouth.HeardBadDays);
                 List<Guid> ids = forCompany.Select(j => j.ClientId!.Value).ToList();
                 known.UnionWith(await save.ClientHistories.AsNoTracking()
                     .Where(h => h.CompanyId == companyId && h.Kind == ClientHistoryKind.Refused && h.AtUtc > since && ids.Contains(h.ClientId))
@@ -41,8 +41,8 @@ public sealed partial class CharterBoardService
             forCompany = forCompany.Where(j => !known.Contains(j.ClientId!.Value)).ToList();
             if (forCompany.Count == 0) continue;
 
-            if (trust is not null && moneyOptions is not null && moneyOptions.Enabled
-                && ClientMoney.Traits(new Client { Id = referral.Relation.ClientId, Name = "", ArchetypeId = referral.ReferrerArchetype, BandShift = referral.ReferrerBandShift }, moneyOptions) is { } mine)
+            if (trust is not null && _clientMoney is not null && _clientMoney.Enabled
+                && ClientMoney.Traits(new Client { Id = referral.Relation.ClientId, Name = "", ArchetypeId = referral.ReferrerArchetype, BandShift = referral.ReferrerBandShift }, _clientMoney) is { } mine)
             {
                 int myWeight = mine.Weight;
                 List<Guid> ids = forCompany.Select(j => j.ClientId!.Value).ToList();
@@ -53,7 +53,7 @@ public sealed partial class CharterBoardService
                 foreach (var c in from) archetypes.TryAdd(c.Id, (c.ArchetypeId, c.BandShift));
                 // A client found neither in memory nor in the database has no archetype, so its
                 // trip is dropped.
-                forCompany = forCompany.Where(j => archetypes.TryGetValue(j.ClientId!.Value, out (string Archetype, int Band) a) && ClientMoney.Distance(myWeight, ClientMoney.Weight(a.Archetype, a.Band, moneyOptions!)) <= trust.MaxTravelling).ToList();
+                forCompany = forCompany.Where(j => archetypes.TryGetValue(j.ClientId!.Value, out (string Archetype, int Band) a) && ClientMoney.Distance(myWeight, ClientMoney.Weight(a.Archetype, a.Band, _clientMoney!)) <= trust.MaxTravelling).ToList();
             }
             // The first survivor in the order of fresh wins, and a referral with no survivor stays
             // due for a later run.
@@ -69,7 +69,7 @@ public sealed partial class CharterBoardService
                 referral.Relation.SecondReferralOwed = false;
                 // With word of mouth off, the owed flag is still cleared but nothing new is
                 // scheduled.
-                if (WordOfMouth.On(lifeOptions)) referral.Relation.ReferralDueUtc = now.AddDays(lifeOptions!.WordOfMouth.SecondReferralAfterDays);
+                if (WordOfMouth.On(_clientLife)) referral.Relation.ReferralDueUtc = now.AddDays(_clientLife!.WordOfMouth.SecondReferralAfterDays);
             }
             if (trust is not null)
             {
@@ -79,7 +79,7 @@ public sealed partial class CharterBoardService
             // Whatever remains in due afterwards are the referrals that found no trip.
             due.Remove(referral);
             TellAfterSave(companyId, ClientLife.ReferralLine(referral.ReferrerName, trip), now);
-            logger.LogInformation("{Referrer} recommended company {Company} to {Client}: {Route}", referral.ReferrerName, companyId, trip.ClientName, Itinerary.Route(trip, "->"));
+            _logger.LogInformation("{Referrer} recommended company {Company} to {Client}: {Route}", referral.ReferrerName, companyId, trip.ClientName, Itinerary.Route(trip, "->"));
         }
     }
 }

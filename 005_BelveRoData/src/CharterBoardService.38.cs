@@ -22,7 +22,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             .Where(r => r.ReferralDueUtc != null && r.ReferralDueUtc <= now).ToListAsync(ct);
         if (rel.Count == 0) return [];
         // With no options set, a referral may wait up to 7 days past its due time.
-        double wait = lifeOptions?.Referrals.WaitDays ?? 7;
+        double wait = _clientLife?.Referrals.WaitDays ?? 7;
         List<Guid> ids = [.. rel.Select(r => r.ClientId)];
         var byId = await save.Clients.AsNoTracking()
             .Where(c => ids.Contains(c.Id)).Select(c => new { c.Id, c.RegionId, c.Name, c.ArchetypeId, c.BandShift })
@@ -34,7 +34,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // The checks stop at the first match, so c2 is always set when the region check runs.
             if ((now - r.ReferralDueUtc!.Value).TotalDays > wait         // waited too long: dropped
                 || !open.Contains(r.CompanyId) || !byId.TryGetValue(r.ClientId, out var c2) || c2.RegionId.Length == 0 || r.IsDormant
-                || (lifeOptions is { } rj && r.Loyalty < rj.Referrals.MinLoyalty)   // barely know us: no lead, let it go
+                || (_clientLife is { } rj && r.Loyalty < rj.Referrals.MinLoyalty)   // barely know us: no lead, let it go
                 || BelveRo.Core.Clients.WordOfMouth.HeardBad(r, now)) // they heard bad word of us: they won't send again
             { r.ReferralDueUtc = null; r.SecondReferralOwed = false; continue; }
             if (!by.TryGetValue(c2.RegionId, out List<ReferralDue>? g)) g = by[c2.RegionId] = [];

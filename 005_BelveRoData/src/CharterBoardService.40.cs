@@ -20,8 +20,8 @@ public sealed partial class CharterBoardService : ICharterBoardService
         IReadOnlyList<Institution> institutions, IReadOnlyList<Team> teams, WorldGeo geo,
         CharterGenerator generator, DateTime now, CancellationToken ct)
     {
-        ClientLivesOptions agendaOptions = livesOptions;
-        // Nothing is planned when the options are missing, the agenda is switched off, or there
+        ClientLivesOptions agendaOptions = _clientLives;
+        // Nothing is planned when the _options are missing, the agenda is switched off, or there
         // are no clients.
         if (agendaOptions == null || !agendaOptions.AgendaOn || clients.Count == 0)
             return;
@@ -73,8 +73,8 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 icao => geo.Usable.TryGetValue(icao, out DestinationAirport? a) ? (a.Lat, a.Lon) : null,
                 icao => geo.Usable.TryGetValue(icao, out DestinationAirport? a) ? a.Country?.ToUpperInvariant() : null,
                 country != null && world.BreaksByCountry.TryGetValue(country, out List<SchoolBreak>? breaksHere)
-                    ? breaksHere : [], patientIcao, eventOptions ?? new(), options.Clients, options.WeekMaxDays,
-                ClientMoney.Tight(client, generator.MoneyOf(client), now, dormancyOptions),
+                    ? breaksHere : [], patientIcao, _eventOptions ?? new(), _options.Clients, _options.WeekMaxDays,
+                ClientMoney.Tight(client, generator.MoneyOf(client), now, _clientMoney),
                 shares.GetValueOrDefault(client.Id));
             List<ClientAgendaEntry> drawn = ClientAgenda
                 .Draw(client, from, to, inputs, agendaOptions, bookedByClient[client.Id].ToList())

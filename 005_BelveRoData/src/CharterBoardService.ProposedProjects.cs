@@ -22,7 +22,7 @@ public sealed partial class CharterBoardService
         IReadOnlyCollection<Guid> travellerIds, IReadOnlyList<Guid> holders,
         IReadOnlyDictionary<string, string> regionOf, WorldGeo geo, DateTime now, CancellationToken ct)
     {
-        var _opt = _clients;
+        var _opt = _clientLives;
         if (_opt is null || !_opt.ProjectsOn) return;
         var _iata = change.Icao;
         if (_iata is null || travellerIds.Count == 0) return;
@@ -57,7 +57,7 @@ public sealed partial class CharterBoardService
         var draftResult = ClientProjects.FirmOffice(
             firm, travellers, _iata, CityOf(geo, _iata) ?? change.Place ?? _iata, now,
             icao => regionOf.TryGetValue(icao, out var region) ? region : null,
-            _charter.Clients.EventTrips, _charter.WeekMaxDays, _opt,
+            _options.Clients.EventTrips, _options.WeekMaxDays, _opt,
             r => geo.TryGetValue(r, out var g) ? g.MaxRangeKm : null);
         
         if (draftResult is null) return;
@@ -77,7 +77,7 @@ public sealed partial class CharterBoardService
             || save.ClientProjects.Local.Any(x => x.ClientId == draft.Project.ClientId
             && (x.Status == ClientProjectStatus.Proposed || x.Status == ClientProjectStatus.Active)))
         {
-            _log.LogInformation("Firm {Firm}: no office opening at {Icao}, its lead traveller has a project in hand", firm.Name, _iata);
+            _logger.LogInformation("Firm {Firm}: no office opening at {Icao}, its lead traveller has a project in hand", firm.Name, _iata);
             return;
         }
 
@@ -121,7 +121,7 @@ public sealed partial class CharterBoardService
             await TellAsync(save, picked.Id,
                 ClientProjects.TellLine(firm.Name, project),
                 $"{project.Id:N}", now, ct);
-            var direct = _ctrOpt;
+            var direct = _contracts;
             // With DirectOfferMinLoyalty at 80, a preferred company (100) gets the direct offer. A
             // loyal company at 75 is only told.
             if (direct is { Enabled: true } && picked.Loyalty >= direct.DirectOfferMinLoyalty)
@@ -129,6 +129,6 @@ public sealed partial class CharterBoardService
                     ProjectProfiles(), geo, now, ct);
         }
         // The aboard count is the number of resolved travellers, not travellerIds.Count.
-        _log.LogInformation("Firm {Firm}: {Line} ({Dates} dates, {Aboard} aboard)", firm.Name, change.Line, project.Dates, travellers.Count);
+        _logger.LogInformation("Firm {Firm}: {Line} ({Dates} dates, {Aboard} aboard)", firm.Name, change.Line, project.Dates, travellers.Count);
     }
 }

@@ -19,7 +19,7 @@ public sealed partial class ClientService : IClientService
     {
         // A fresh context per call, disposed when the method returns, so nothing is tracked or
         // shared between calls.
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
 
         // Company is the anchor; it must exist or nothing else does.
         var company = await db.Companies.AsNoTracking().SingleAsync(ct);
@@ -47,13 +47,13 @@ public sealed partial class ClientService : IClientService
 
         // Templates are fetched once for all rows and stay null when no driver client is
         // configured.
-        var templates = _driverClient is null
+        var templates = _dossier is null
             ? null
-            : (await _driverClient.MotiveContextAsync(ct)).Templates;
+            : (await _dossier.MotiveContextAsync(ct)).Templates;
 
         // The firm behind each client is resolved per row, so every distinct firm is looked up
         // in one pass.
-        var firmIds = _accountsOptions?.Enabled == true
+        var firmIds = _accounts?.Enabled == true
             ? clients.Where(c => c.FirmId is not null).Select(c => c.FirmId!.Value).Distinct().ToList()
             : new List<Guid>();
 

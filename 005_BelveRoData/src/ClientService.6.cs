@@ -20,10 +20,10 @@ public sealed partial class ClientService : IClientService
         bool isPublic, CancellationToken ct = default)
     {
         // Without agreement options no note is produced, not even the fiscal line.
-        if (_agreementOptions is null)
+        if (_agreements is null)
             return null;
 
-        var now = _clock.GetUtcNow().UtcDateTime;
+        var now = _time.GetUtcNow().UtcDateTime;
         // Bypasses the query filter named Company; agreements starting in the future are skipped
         // until they begin.
         var agreement = await db.TravelAgreements.IgnoreQueryFilters(["Company"]).AsNoTracking()
@@ -53,7 +53,7 @@ public sealed partial class ClientService : IClientService
 
         // For example, with a minimum of 20, a default-group firm with 25 travellers gets the
         // fiscal line, while one with 19 gets null.
-        return firm.Group == default(TradeGroup) && firm.MaxTravellers >= _agreementOptions.MinTravellers
+        return firm.Group == default(TradeGroup) && firm.MaxTravellers >= _agreements.MinTravellers
             ? Agreements.FiscalLine(firm.Id)
             : null;
     }

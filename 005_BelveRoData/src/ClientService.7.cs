@@ -21,7 +21,7 @@ public sealed partial class ClientService : IClientService
     {
         // Both settings objects must be present and enabled; the pattern also binds amends, which
         // later supplies the percents and credit days.
-        if (clientLife is not { Enabled: true } cl ||
+        if (_clientLife is not { Enabled: true } cl ||
             cl.Amends is not { Enabled: true } amends)
             return "Answering complaints is turned off on this server.";
 
@@ -30,9 +30,9 @@ public sealed partial class ClientService : IClientService
             return "Choose a refund, a credit or nothing.";
 
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
 
-        var now = clock.GetUtcNow().UtcDateTime;
+        var now = _time.GetUtcNow().UtcDateTime;
         var complaint = await db.ClientComplaints.FirstOrDefaultAsync(c => c.Id == complaintId, ct);
         if (complaint is null) return "There's no such complaint.";
         if (complaint.Answer != ComplaintAnswer.None) return "You've already answered this complaint.";
@@ -67,7 +67,7 @@ public sealed partial class ClientService : IClientService
         var loyaltyDrop = ClientLife.Loyalty(answer, amends);
         // Loyalty only moves for a positive value and an existing relation row.
         if (loyaltyDrop > 0 && state is not null)
-            state.Loyalty = ReputationRules.Move(state.Loyalty, loyaltyDrop, reputation?.GainBands);
+            state.Loyalty = ReputationRules.Move(state.Loyalty, loyaltyDrop, _reputation?.GainBands);
 
         if (answer == ComplaintAnswer.Refund)
         {

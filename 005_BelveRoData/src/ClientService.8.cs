@@ -19,11 +19,11 @@ public sealed partial class ClientService : IClientService
     public async Task<IReadOnlyList<ClientDate>?> CalendarAsync(CoreClient client, DateTime now,
         IReadOnlyCollection<TripType> flownKinds, SaveDbContext? db, CancellationToken ct)
     {
-        var life = lifeOptions;
+        var life = _clientLife;
         if (life is null || !life.Enabled) return null;
         var opts2 = life.Calendar;
         if (opts2 is null || !opts2.Enabled) return null;
-        var lives = livesOptions;
+        var lives = _clientLives;
         if (lives is not null && lives.AgendaOn && db is not null)
         {
             // the shown entries the agenda carries, nearest first
@@ -43,18 +43,18 @@ public sealed partial class ClientService : IClientService
 
         // Without all three sources the listing path cannot run, so this gives null rather than an
         // empty list.
-        if (calendarEvents is null || network is null || geocoder is null) return null;
+        if (_events is null || _dossier is null || _eventOptions is null) return null;
         var today = DateOnly.FromDateTime(now);
         // The end day rounds the horizon up and adds one: a 2.5-day horizon asks for today through
         // today plus 4.
-        var events = await calendarEvents.ListAsync(today,
+        var events = await _events.ListAsync(today,
             today.AddDays((int)Math.Ceiling(opts2.HorizonDays) + 1), ct);
-        var teams = (await network.MotiveContextAsync(ct)).Teams;
+        var teams = (await _dossier.MotiveContextAsync(ct)).Teams;
         // An empty HomeIcao skips the lookup, leaving origin null.
-        var home = airports is not null && client.HomeIcao.Length > 0
-            ? await airports.FindAsync(client.HomeIcao, ct) : null;
+        var home = _airports is not null && client.HomeIcao.Length > 0
+            ? await _airports.FindAsync(client.HomeIcao, ct) : null;
         var origin = (((double Latitude, double Longitude)?)(home is null ? null : (home.Latitude, home.Longitude)));
-        return ClientCalendar.Dates(client, events, teams, origin, geocoder, now, opts2,
-            opts?.Clients.LeisureInterests.Enabled ?? false);
+        return ClientCalendar.Dates(client, events, teams, origin, _eventOptions, now, opts2,
+            _charters?.Clients.LeisureInterests.Enabled ?? false);
     }
 }

@@ -16,13 +16,13 @@ public sealed partial class ClientService : IClientService
     public async Task<IReadOnlyList<FirmSummary>> ForCompanyAsync(CancellationToken ct)
     {
         // Read once so the null check and the Enabled check see the same instance.
-        var options = patrimonyOptions;
+        var options = _accounts;
         if (options == null || !options.Enabled)
         {
             return Array.Empty<FirmSummary>();
         }
 
-        await using var saveDbContext = await dbFactory.CreateDbContextAsync(ct);
+        await using var saveDbContext = await _saveFactory.CreateDbContextAsync(ct);
 
         // SingleAsync throws when the save holds zero or several companies.
         var company = await saveDbContext.Companies.AsNoTracking().SingleAsync(ct);

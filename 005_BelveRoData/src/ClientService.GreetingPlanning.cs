@@ -25,7 +25,7 @@ public sealed partial class ClientService
     {
         // A null options object or GesturesOn false both fail the pattern, so the method returns
         // an empty list before running any query.
-        if (clientOptions is not { GesturesOn: true } contacts) return [];
+        if (_contacts is not { GesturesOn: true } contacts) return [];
         var gestures = contacts.Gestures;
 
         // Rows are sorted newest first so that FirstOrDefault below yields the latest send time,
@@ -41,14 +41,14 @@ public sealed partial class ClientService
             .OfType<string>()
             .ToHashSet();
         DateTime? last = sent.FirstOrDefault()?.SentUtc;
-        var gift = Gestures.GiftUsd(ClientMoney.Traits(client, tripsUsd)?.Item1, gestures);
+        var gift = Gestures.GiftUsd(ClientMoney.Traits(client, _clientMoney)?.Item1, gestures);
         var owed = new List<GestureOffer>();
         var giftLoyalty = Gestures.Loyalty(
-            "gift", remembranceOptions?.DiscretionOf(client) == Discretion.On, gestures);
+            "gift", _stories?.DiscretionOf(client) == Discretion.On, gestures);
         // For example, a WindowDays of 30 with now on 31 March gives 1 March, and only history at
         // or after that instant is read.
         var since = now.AddDays(-gestures.WindowDays);
-        if (lifeEventsOptions is { LifeEventsOn: true } lifeEvents)
+        if (_clientLives is { LifeEventsOn: true } lifeEvents)
         {
             // A null relation, or no collection time, leaves this false.
             var collected = relation?.CardCollectedUtc.HasValue == true;

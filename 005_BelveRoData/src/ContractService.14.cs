@@ -25,7 +25,7 @@ public sealed partial class ContractService : IContractService
         // Sorting by loyalty, highest first, means each client's most loyal relation comes first.
         // The live-company, busy and DirectOfferDue filters then run in memory after the query.
         var relations = (await db.ClientRelations.AsNoTracking()
-            .Where(r => r.Loyalty >= o.DirectOfferMinLoyalty && !r.IsDormant)
+            .Where(r => r.Loyalty >= options.DirectOfferMinLoyalty && !r.IsDormant)
             .OrderByDescending(r => r.Loyalty)
             .ToListAsync(ct))
             .Where(r => companies.Contains(r.CompanyId) && !busy.Contains(r.ClientId) && DirectOfferDue(r, week))
@@ -56,7 +56,7 @@ public sealed partial class ContractService : IContractService
             k.OfferedToCompanyId = rel.CompanyId;
             // For example, a DirectOfferHours of 48 at 09:00 gives an expiry of 09:00 two days
             // later.
-            k.OfferExpiresUtc = now.AddHours(o.DirectOfferHours);
+            k.OfferExpiresUtc = now.AddHours(options.DirectOfferHours);
             Add(db, draft);
             // Marks the client so that its other relations make no second offer this turn.
             busy.Add(client.Id);
@@ -64,7 +64,7 @@ public sealed partial class ContractService : IContractService
                 $"{Who(k)} offers you its {Kind(k)} {Route(k)}: {ContractRules.Tag(k)}, {Usd.Text(k.PricePerOccurrence)} a flight. "
                 + $"It's yours alone until {Stamp(k.OfferExpiresUtc!.Value)} (Charter board, Contracts).",
                 now);
-            logger.LogInformation("Contract {Key} offered directly to company {Company} (loyalty {Loyalty:0})",
+            log.LogInformation("Contract {Key} offered directly to company {Company} (loyalty {Loyalty:0})",
                 k.ContractKey, rel.CompanyId, rel.Loyalty);
         }
     }

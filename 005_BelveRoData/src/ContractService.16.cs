@@ -30,13 +30,13 @@ public sealed partial class ContractService : IContractService
         var posted = 0;
         var dispatched = 0;
         var hour = now.ToString("yyyyMMddHH", CultureInfo.InvariantCulture);
-        foreach (var region in regionCatalog.Regions().OrderBy(r => r.Distance))
+        foreach (var region in board.Regions().OrderBy(r => r.Distance))
         {
             // Stops after MaxPostsPerRun posts or after trying three times that many short
             // regions; with MaxPostsPerRun 2, at most 6 regions are tried.
-            if (posted >= settings.Shuttle.MaxPostsPerRun || dispatched >= 3 * Math.Max(1, settings.Shuttle.MaxPostsPerRun))
+            if (posted >= options.Shuttle.MaxPostsPerRun || dispatched >= 3 * Math.Max(1, options.Shuttle.MaxPostsPerRun))
                 break;
-            if (!settings.Shuttle.OpenBySize.TryGetValue(region.Size.ToString(), out var expected) || expected <= 0) continue;
+            if (!options.Shuttle.OpenBySize.TryGetValue(region.Size.ToString(), out var expected) || expected <= 0) continue;
             // With expected 2.3, the target is 2, plus 1 when the stable value for this region and
             // week is below 0.3.
             var target = (int)Math.Floor(expected) +
@@ -69,6 +69,6 @@ public sealed partial class ContractService : IContractService
                 break;
             }
         }
-        if (posted > 0) logger.LogInformation("Contracts: {Count} shuttle tenders posted", posted);
+        if (posted > 0) log.LogInformation("Contracts: {Count} shuttle tenders posted", posted);
     }
 }

@@ -22,13 +22,13 @@ public sealed partial class CrewFlightService : ICrewFlightService
 {
     public async Task<(string To, double Distance)> DestinationAsync(AircraftType type, string destination, CancellationToken ct)
     {
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
         var to = await db.Airports.AsNoTracking().FirstOrDefaultAsync(a => a.Icao == destination, ct);
         if (to is null) return (null, 0);
         // LandingFt is preferred, then JetCardMinRunwayFt. If both are null, need is 0, so any
         // length qualifies.
         double need = type.LandingFt ?? type.JetCardMinRunwayFt ?? 0;
-        var hard = _runwayOptions.HardSurfaceCodes;
+        var hard = charters.HardSurfaceCodes;
 
         // The projection holds only airport fields, so Distinct collapses an airport with several
         // qualifying runways into one row.
@@ -50,14 +50,14 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // This gives the same result as an unknown destination.
         if (ranked.Count == 0) return (null, 0);
 
-        if (_metarSource is not null)
+        if (metars is not null)
         {
             // Coordinates are looked up again in near because ranked kept only Icao and distance.
             var points = ranked
                 .Select(x => near.First(n => n.Icao == x.Icao))
                 .Select(a => new AirportPoint(a.Icao, a.Latitude, a.Longitude))
                 .ToList();
-            var metars = await _metarSource.MetarsAtAsync(points, ct);
+            var metars = await metars.MetarsAtAsync(points, ct);
             foreach (var x in ranked)
                 if (!CrewLegRules.BelowMinimums(metars.GetValueOrDefault(x.Icao), Minimums))
                     return (x.Icao, Math.Round(x.Distance));

@@ -116,7 +116,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                 // Example: a previous end of 10:00, zero crew hours, a fresh crew with a 60-minute
                 // report lead and a 1.5-hour ferry give ready 12:30; a trip starting 14:00 is then
                 // held to 14:00, and a 3-hour block ends it at 17:00.
-                var lead = hours + (sameCrew ? 0d : _options.ReportMinutesBeforeDeparture / 60d);
+                var lead = hours + (sameCrew ? 0d : crew.ReportMinutesBeforeDeparture / 60d);
                 ready = prev.AddHours(lead + await FerryHoursAsync(nextAt, runAt, a?.Type, ct));
             }
             else

@@ -81,7 +81,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
         IReadOnlyList<string> problems;
         IReadOnlyList<Guid> relief;
-        await using (var db = await _dbFactory.CreateDbContextAsync(ct))
+        await using (var db = await saveFactory.CreateDbContextAsync(ct))
         {
             // Only a trip still in Queued status qualifies; the aircraft comes from the caller's
             // copy of the trip, not from this reload.

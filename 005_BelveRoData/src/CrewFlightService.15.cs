@@ -22,7 +22,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     public async Task<CrewChoices> PlanAsync(
         Guid tripId, Guid? aircraftId, CancellationToken ct)
     {
-        await using SaveDbContext db = await _dbFactory.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
 
         Trip? trip = await db.Trips.AsNoTracking().Include(t => t.Legs).FirstOrDefaultAsync(
             t => t.Id == tripId, ct);

@@ -98,7 +98,7 @@ public sealed partial class CrewFlightService : ICrewFlightService {
 
             var crewType = await db.Aircraft.AsNoTracking().Where(a => a.Id == aircraftId).Select(a => a.Type).FirstOrDefaultAsync(ct);
             // Report minutes become hours, so 90 gives 1.5.
-            var report = flightReportConfig.ReportMinutesBeforeDeparture / 60d;
+            var report = crew.ReportMinutesBeforeDeparture / 60d;
             // Each entry pairs a queued trip with one pilot it holds; only pilots being checked
             // remain.
             var held = (await HeldByQueuesAsync(db, trip.Id, ct)).Where(h => checking.Contains(h.Item2)).ToList();
@@ -108,7 +108,7 @@ public sealed partial class CrewFlightService : ICrewFlightService {
                 var candidate = group.First().Item1;
                 var pilots = group.Select(h => h.Item2).Where(checking.Contains).Distinct().ToList();
                 var (start, end) = SpanOf(candidate, now);
-                var latest = TripTimings.Of(candidate, now, crewTimeConfig.Penalties).LatestStartUtc;
+                var latest = TripTimings.Of(candidate, now, economy.Penalties).LatestStartUtc;
 
                 // For a take, a queued trip on the same aircraft is judged by time and reach
                 // alone, skipping the pilot checks below.

@@ -156,7 +156,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         }
 
         // Bookings run only when that dependency is present; otherwise this step is skipped.
-        if (bookings is not null) await bookings.BookAllForAsync(db, trip, ct);
+        if (cabin is not null) await cabin.BookAllForAsync(db, trip, ct);
 
         // The first built leg supplies the report time and airport used in the notice.
         var first = plan.Legs[0];

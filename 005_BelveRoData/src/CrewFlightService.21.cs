@@ -115,7 +115,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         }
 
         (IReadOnlyDictionary<Guid, IReadOnlyList<string>> stops, IReadOnlyList<string> stopProblems) =
-            await tripService.CrewFuelStopsAsync(trip, type, ct);
+            await trips.CrewFuelStopsAsync(trip, type, ct);
         // The stops are returned with the problems so the caller still sees them.
         if (stopProblems.Count > 0)
         {
@@ -168,7 +168,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // trip.Legs. Otherwise the stops are spliced in below as hops.
         if (commit)
         {
-            tripService.AddCrewFuelStops(db, trip, stops);
+            trips.AddCrewFuelStops(db, trip, stops);
             legs = trip.Legs
                 .Where(l => l.Status is LegStatus.Planned or LegStatus.Confirmed && !l.BlockOutUtc.HasValue)
                 .OrderBy(l => l.Sequence)
@@ -316,7 +316,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             if (lastLegs.TryGetValue(p.Id, out (string At, DateTime In) previous))
             {
                 location = previous.At;
-                DateTime released = previous.In.AddMinutes(rules.Ai.Duty.ReleaseMinutes);
+                DateTime released = previous.In.AddMinutes(crew.Ai.Duty.ReleaseMinutes);
                 if (released > free)
                 {
                     free = released;
@@ -330,8 +330,8 @@ public sealed partial class CrewFlightService : ICrewFlightService
                 && points.TryGetValue(origin, out AirportPoint? there))
             {
                 double nm = Nm(here, there);
-                DateTime lands = free.AddHours(Travel.Hours(nm, travel.Freelance, false));
-                tickets.Add(new Ticket(p, location, origin, nm, Travel.TicketUsd(nm, travel.Freelance), free, lands));
+                DateTime lands = free.AddHours(Travel.Hours(nm, charters.Freelance, false));
+                tickets.Add(new Ticket(p, location, origin, nm, Travel.TicketUsd(nm, charters.Freelance), free, lands));
                 if (lands > earliest)
                 {
                     earliest = lands;
@@ -369,7 +369,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         {
             // With a report time of 60 minutes and a turnaround of 30, the plan starts at least 30
             // minutes after the last positioning landing.
-            DateTime reported = span.EndUtc.AddMinutes(rules.ReportMinutesBeforeDeparture - Ai.TurnaroundMinutes);
+            DateTime reported = span.EndUtc.AddMinutes(crew.ReportMinutesBeforeDeparture - Ai.TurnaroundMinutes);
             if (reported > earliest)
             {
                 earliest = reported;
@@ -381,7 +381,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         CrewTripPlan plan = CrewLegPlanner.PlanTrip(
             inputs, earliest, cruise, costs?.FuelBurnGalPerBlockHour ?? 0d,
             FuelGrades.TankGallons(type, economy.Fuel), duties, economy.BlockTime, Ai,
-            rules.ReportMinutesBeforeDeparture, positioning);
+            crew.ReportMinutesBeforeDeparture, positioning);
 
         IReadOnlyList<string> result = plan.Problems;
         if (plan.Legs.Count > 0)

@@ -16,7 +16,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // With no plan, all three values come back null and the aircraft copy is left unchanged.
         if (plan is null) return (null, null, null);
 
-        var latest = TripTimings.Of(trip, Now, _settings.Penalties).LatestStartUtc;
+        var latest = TripTimings.Of(trip, Now, economy.Penalties).LatestStartUtc;
         jetCopy.LocationIcao = plan.Value.Home;
         var note = plan.Value.StartUtc > latest
             ? string.Create(Inv, $"{plan.Value.Name}. This booking must leave by {latest:ddd dd MMM HH:mm}Z: queue it in another aircraft.")

@@ -35,22 +35,22 @@ public sealed partial class CrewFlightService : ICrewFlightService
         if (trip.IsFreelance)
             return (["A freelance job flies in the operator's aircraft."], flags);
         AircraftType type = jet.Type!;
-        // The cabin tail is computed only when cabin options exist and are enabled. Otherwise null
+        // The cabin tail is computed only when cabin crew exist and are enabled. Otherwise null
         // goes to the eligibility check.
         TailCabin? cabinTail = cabinOptions is { Enabled: true }
             ? CabinRules.Tail(jet,
                 await CabinFitted.FittedToAsync(db, jet, ct),
                 cabinOptions) : null;
         // Non-null only when the charter check is on.
-        ManagedCharterCheck? charterCheck = managementOptions is null
+        ManagedCharterCheck? charterCheck = management is null
             ? null
             : await ManagementService.CharterCheckAsync(db, jet, trip, ct);
 
         // Only the Blockers of the evaluation are kept, and they are all errors.
         errors.AddRange(CharterEligibility.Evaluate(trip, type,
             minStandingForCharter,
-            charterMarket.UpgradeBonus.MaxPercent, cabinTail, cabinOptions, charterCheck,
-            managementOptions).Blockers);
+            economy.UpgradeBonus.MaxPercent, cabinTail, cabinOptions, charterCheck,
+            management).Blockers);
 
         (DateTime s, DateTime e) = SpanOf(trip, Now);
         // Pilots may be seated only while the jet is still here.
@@ -93,9 +93,9 @@ public sealed partial class CrewFlightService : ICrewFlightService
             // A day pilot blocks when their quick-hire end is earlier than the trip end e.
             foreach (CrewMember c in crew.Where(c =>
                          c.Kind == CrewKind.DayPilot &&
-                         CrewRules.QuickHireEndsUtc(c, options) is not null && CrewRules.QuickHireEndsUtc(c, options) < e))
+                         CrewRules.QuickHireEndsUtc(c, crew) is not null && CrewRules.QuickHireEndsUtc(c, crew) < e))
                 errors.Add(string.Create(QueueInv,
-                    $"{c.Name} is a day pilot until {CrewRules.QuickHireEndsUtc(c, options):ddd HH:mm}Z, before this booking ends."));
+                    $"{c.Name} is a day pilot until {CrewRules.QuickHireEndsUtc(c, crew):ddd HH:mm}Z, before this booking ends."));
         }
         // Captured once so every queued trip's span is measured against the same instant.
         DateTime now = Now;

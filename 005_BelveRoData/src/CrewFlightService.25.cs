@@ -23,14 +23,14 @@ public sealed partial class CrewFlightService
     /// <summary>
     /// What it takes to fly this trip on this aircraft, with these pilots: the
     /// legs, the problems that stop it, the notes for the player (stops, relief
-    /// pilots, pay) and the costs; or why there is no quote. Asking saves
+    /// pilots, pay) and the economy; or why there is no quote. Asking saves
     /// nothing.
     /// </summary>
     public async Task<CrewQuote> GetQuoteAsync(Guid tripId, Guid aircraftId, Guid captainId, Guid? firstOfficerId, CancellationToken ct)
     {
-        // Each call opens its own context from the factory and disposes it on return, and every
+        // Each call opens its own context from the saveFactory and disposes it on return, and every
         // helper below is handed this same context.
-        await using var db = await factory.CreateDbContextAsync(ct);
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
 
         // A job can be gone by now; the quote stands on what's there.
         var trip = await db.Trips.AsNoTracking().Include(t => t.Legs).Include(t => t.Client).FirstOrDefaultAsync(t => t.Id == tripId, ct);
@@ -79,12 +79,12 @@ public sealed partial class CrewFlightService
             // queued trip already booked on this aircraft skips this step.
             if (queued && (trip.BookedAircraftId is null || trip.BookedAircraftId != acft!.Id))
             {
-                await pricing.RequoteBookingAsync(db, trip, acft!, ct, false);
+                await trips.RequoteBookingAsync(db, trip, acft!, ct, false);
             }
             // KeepPickAsync and Accept run before PrepareAsync, so whatever they set on the trip
             // is in place when the plan is built.
-            quietShiftNote = await pricing.KeepPickAsync(db, trip, t, ct);
-            TripRules.Accept(trip, company.Id, acft!, t, now, costs);
+            quietShiftNote = await trips.KeepPickAsync(db, trip, t, ct);
+            TripRules.Accept(trip, company.Id, acft!, t, now, economy);
         }
 
         var prep = await PrepareAsync(db, trip, acft!, captainId, firstOfficerId, false, ct, queued, proposedFrom, spareRowIds);
@@ -127,7 +127,7 @@ public sealed partial class CrewFlightService
             when.Add(stops.Count == 1 ? $"Rest stop at {stops[0]}." : $"Rest stops at {NewsText.List(stops, 4)}.");
         else if (trip.RestStops > 0 && legs.Count > 0)
             when.Add("No rest stop: the crew covers it.");
-        when.AddRange(await pricing.CrewBagsNotesAsync(db, trip, t,
+        when.AddRange(await trips.CrewBagsNotesAsync(db, trip, t,
             legs.Select(l => (l.Leg.FromIcao, l.Leg.ToIcao, l.Leg.DistanceNm, l.FuelGal, l.Leg.Occupied)), prep.Pilots.Count(), ct));
 
         var wageCaptain = WagersToday(prep.Captain, now);
@@ -154,18 +154,18 @@ public sealed partial class CrewFlightService
         foreach (var l in legs)
         {
             // Without fleet prices every leg is skipped and fuel stays zero.
-            if (fleetPrices is null) continue;
-            var legPrice = await fleetPrices.CrewPriceAsync(acft!, l.Leg.FromIcao, ct);
+            if (fuel is null) continue;
+            var legPrice = await fuel.CrewPriceAsync(acft!, l.Leg.FromIcao, ct);
             // The cost uses the leg's burn, not the fuel loaded. For example, 400 gallons burned
             // at 6.50 adds 2600.
             if (legPrice is { } p) fuel += (decimal)l.BurnGal * p;
         }
 
         // The fee is per leg; the hourly non-fuel running cost is per block hour.
-        var cost = costs.CostsFor(t.JetCardName);
+        var cost = economy.CostsFor(t.JetCardName);
         // For example, a 300 fee over three legs is 900, and 3.5 block hours at 820 an hour is
         // 2870. A type with no cost entry gives no hourly cost.
-        decimal fee = costs.FeesFor(t.Class) * legs.Count;
+        decimal fee = economy.FeesFor(t.Class) * legs.Count;
         decimal hourlyOps = Math.Round((decimal)legs.Sum(l => l.Times.BlockHours) * (cost?.NonFuelVariableCostPerBlockHour ?? 0m),
             0, MidpointRounding.AwayFromZero);
 
@@ -176,7 +176,7 @@ public sealed partial class CrewFlightService
             when.Add($"{p.Name} is a day pilot, paid at the hire: nothing more to pay for the trip.");
         // The night-away note appears only when the rate is above zero.
         if (Ai.NightAwayUsd > 0)
-            when.Add($"After the trip, each night away from home costs {Usd.Text(Ai.NightAwayUsd)} a pilot, until they're home or flying again.");
+            when.Add($"After the trip, each night away from home economy {Usd.Text(Ai.NightAwayUsd)} a pilot, until they're home or flying again.");
         // The client's cabin requests are charged as ordered, when the cabin
         // service is on and the trip asks for any.
         if (cabinOptions is { Enabled: true } && CabinRequestsAsked(trip))

@@ -93,17 +93,17 @@ public sealed partial class CrewFlightService : ICrewFlightService
             worn.Add(spans);
         }
 
-        var costs = _economy.CostsFor(type.JetCardName);
+        var costs = economy.CostsFor(type.JetCardName);
         // A missing cruise speed or cost record falls back to 0 rather than failing.
         var plan = CrewLegPlanner.PlanTrip(inputs, availableUtc, type.MaxCruiseKtas ?? type.JetCardCruiseKtas ?? 0,
-            costs?.FuelBurnGalPerBlockHour ?? 0, type.TankGallons(_economy.Fuel),
-            worn, _economy.BlockTime, Ai, _crew.ReportMinutesBeforeDeparture,
+            costs?.FuelBurnGalPerBlockHour ?? 0, type.TankGallons(economy.Fuel),
+            worn, economy.BlockTime, Ai, crew.ReportMinutesBeforeDeparture,
             latest);
         if (plan.Legs.Count == 0)
         {
             // the rotation can't be worked out. Replacing the crew legs with nothing would
             // leave every leg without a crew, so they stay as they were.
-            _log.LogWarning("Crew trip {Route}: the rest can't be planned ({Problems}); its legs stay as they were",
+            logger.LogWarning("Crew trip {Route}: the rest can't be planned ({Problems}); its legs stay as they were",
                 Itinerary.Route(trip), string.Join(" ", plan.Problems));
             return;
         }

@@ -66,11 +66,11 @@ public sealed partial class CrewFlightService : ICrewFlightService
 		if (leg.Phase is not (CrewLegPhase.Airborne or CrewLegPhase.Cruise
 			or CrewLegPhase.Landed)
 			&& leg.Phase != CrewLegPhase.BlockedIn
-			&& TripRules.IsPastCutoff(trip, due, _rules.Penalties, false))
+			&& TripRules.IsPastCutoff(trip, due, economy.Penalties, false))
 		{
 			// Settlement is timed at the due moment, not at now.
 			await SettleEarlyAsync(
-				db, trip, TripRules.Cutoff(trip, _rules), due, ct);
+				db, trip, TripRules.Cutoff(trip, economy), due, ct);
 			return;
 		}
 

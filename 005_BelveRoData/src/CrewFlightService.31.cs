@@ -20,7 +20,7 @@ public sealed partial class CrewFlightService
         List<Trip> candidates;
         // The context is disposed before any per-trip work, so later steps open their own
         // contexts.
-        await using (var db = await _dbFactory.CreateDbContextAsync(ct))
+        await using (var db = await saveFactory.CreateDbContextAsync(ct))
         {
             candidates = await db.Trips.AsNoTracking()
                 .Include(t => t.Legs)
@@ -76,7 +76,7 @@ public sealed partial class CrewFlightService
             if (await QueueGoneAsync(t.Id, ct)) continue;
 
             string? reason;
-            await using (var full = await _dbFactory.CreateDbContextAsync(ct))
+            await using (var full = await saveFactory.CreateDbContextAsync(ct))
             {
                 reason = await BusyAsync(full, t, t.BookedAircraftId!.Value, t.BookedCaptainId, t.BookedFirstOfficerId, ct);
             }

@@ -21,7 +21,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     /// <summary>Land one finished crew leg: hold it for a divert choice, or park it and settle the trip.</summary>
     public async Task LandAsync(Guid legId, LegCompletion? completion, CancellationToken ct = default)
     {
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
         // FirstAsync throws when legId is missing. The trip and aircraft may be null, and every
         // later step allows for that.
         var leg = await db.CrewLegs.FirstAsync(l => l.Id == legId, ct);

@@ -33,8 +33,8 @@ public sealed partial class CrewFlightService
         DateTime dutyTo = span.Arrival > dutyFrom + TimeSpan.FromHours(hops.Sum(h => h.Hours))
             ? span.Arrival : dutyFrom + TimeSpan.FromHours(hops.Sum(h => h.Hours));
         (DateTime Report, DateTime Release) dutyWindow = (
-            dutyFrom.AddMinutes(-settings.ReportMinutesBeforeDeparture),
-            dutyTo.AddMinutes(settings.Ai.Duty.ReleaseMinutes));
+            dutyFrom.AddMinutes(-crew.ReportMinutesBeforeDeparture),
+            dutyTo.AddMinutes(crew.Ai.Duty.ReleaseMinutes));
 
         List<CrewMember> crew = pastLimit.From == null
             ? await ReliefPilotsForAsync(db, trip, aircraftId, type, pending[0].FromIcao, exclude, level, judgedAt, dutyWindow, held, thereWith, types, ct)
@@ -44,9 +44,9 @@ public sealed partial class CrewFlightService
 
         // The two-pilot limit, less 0.1 and the taxi-and-climb allowance, is divided by
         // DistanceFactor and scaled by cruise, then clamped at zero.
-        double pilotHours = Math.Max(0, (CrewDutyRules.FlightLimit(2, Ai.Duty) - 0.1 - clock.BlockTime.TaxiClimbAllowanceHours)
-                                              / clock.BlockTime.DistanceFactor * cruise);
-        (IReadOnlyDictionary<Guid, IReadOnlyList<string>>? plan, IReadOnlyList<string> short2) = await fuelPlanner.CrewFuelStopsAsync(trip, type, ct, pilotHours);
+        double pilotHours = Math.Max(0, (CrewDutyRules.FlightLimit(2, Ai.Duty) - 0.1 - economy.BlockTime.TaxiClimbAllowanceHours)
+                                              / economy.BlockTime.DistanceFactor * cruise);
+        (IReadOnlyDictionary<Guid, IReadOnlyList<string>>? plan, IReadOnlyList<string> short2) = await trips.CrewFuelStopsAsync(trip, type, ct, pilotHours);
         IReadOnlyDictionary<Guid, IReadOnlyList<string>>? extended = plan;
         // The stop plan is kept only if the planner left nothing in short2 and every re-split hop
         // needs no relief.

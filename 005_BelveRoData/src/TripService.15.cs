@@ -41,7 +41,7 @@ public sealed partial class TripService
         // The lock is held until the method returns, so the re-read below and the final save don't
         // interleave with other holders of _game.
         using var _ = await _game.EnterAsync(ct);
-        await using SaveDbContext db = await _factory.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await _saves.CreateDbContextAsync(ct);
 
         // Legs are loaded because they are snapshotted and then replaced in the TripLegs set
         // further down.
@@ -104,7 +104,7 @@ public sealed partial class TripService
         if (book)
         {
             // Checked against the current bookings, and only when the caller asked to book.
-            var blocker = TripRules.BookBlocker(trip, Now, _books.Bookings);
+            var blocker = TripRules.BookBlocker(trip, Now, _charter.Bookings);
             if (blocker != null)
                 return new AcceptResult(null, new[] { blocker });
         }
@@ -135,7 +135,7 @@ public sealed partial class TripService
         // Booked for later: on request, or for a return leg that leaves beyond the wait limit.
         var payWait = book
             || (trip.Status == TripStatus.Available && trip.ReturnOfTripId != null && !trip.IsDeadlineJob
-                && (trip.DepartureWindowStartUtc - Now).TotalHours > _books.Itineraries.MaxWaitHours);
+                && (trip.DepartureWindowStartUtc - Now).TotalHours > _charter.Itineraries.MaxWaitHours);
 
         // Reachability and reposition are only worked out for a job taken now. For example, with
         // MaxWaitHours at 48, an available return leg departing 72 hours from now sets payWait
@@ -189,15 +189,15 @@ public sealed partial class TripService
             ? await ManagementService.CharterCheckAsync(db, jet, trip, ct)
             : null;
         // Flying a job of their own only blocks the player when this job is taken now.
-        var blockers = TripRules.AcceptBlockers(trip, jet, jet.Type, parked && !payWait, Now, _books, _economy, cabin, _cabins, damage, _management).ToList();
+        var blockers = TripRules.AcceptBlockers(trip, jet, jet.Type, parked && !payWait, Now, _charter, _money, cabin, _cabins, damage, _management).ToList();
 
         // A job booked for later doesn't need the jet where it starts yet.
         if (payWait)
             blockers.RemoveAll(b => b.StartsWith("Your jet is at", StringComparison.Ordinal));
 
-        if (_routing != null)
+        if (_boardTime != null)
         {
-            var noStop = await _routing.NoFuelStopsAsync(trip, jet.Type, ct);
+            var noStop = await _boardTime.NoFuelStopsAsync(trip, jet.Type, ct);
             if (noStop != null) blockers.Add(noStop);
         }
 
@@ -220,7 +220,7 @@ public sealed partial class TripService
         }
 
         // Crew jobs and the sandbox skip the type rating check.
-        if (take == null && !company.IsSandbox && _clearance != null && !await _clearance.CanFlyAsync(jet.Type.JetCardName, ct))
+        if (take == null && !company.IsSandbox && _pilots != null && !await _pilots.CanFlyAsync(jet.Type.JetCardName, ct))
             blockers.Add($"You aren't rated for the {jet.Type.DisplayName}: it needs {RatingName(jet.Type.JetCardName)}. Earn it on the Pilot page.");
 
         // The client's reputation floor, and the pilot reputation floor to fly for an operator.
@@ -350,8 +350,8 @@ public sealed partial class TripService
         var agreedBefore = await AgreedRateAsync(db, trip, company.Id, ct);
 
         // Without an agreed rate, the price follows the aircraft's pricing factor.
-        if (!agreedBefore && _contractPricing != null && AircraftPricing.AppliesTo(trip, jet.Type))
-            CharterPricing.ForAircraft(trip, await _contractPricing.FactorAsync(jet.Type.JetCardName, ct));
+        if (!agreedBefore && _aircraftPricing != null && AircraftPricing.AppliesTo(trip, jet.Type))
+            CharterPricing.ForAircraft(trip, await _aircraftPricing.FactorAsync(jet.Type.JetCardName, ct));
 
         // The returned requote text is joined into the result message at the end.
         var requoteLog = await RequoteBookingAsync(db, trip, jet, ct, true);
@@ -364,7 +364,7 @@ public sealed partial class TripService
         // time agreements past the stop move with it.
         Trip? second = null;
         // kept is the stop the first trip ends at; the new trip takes the stops after it.
-        if (Itinerary.LongStop(trip, _books.Itineraries.MaxWaitHours) is { } kept)
+        if (Itinerary.LongStop(trip, _charter.Itineraries.MaxWaitHours) is { } kept)
         {
             second = Itinerary.Split(trip, kept);
             second.Status = TripStatus.Booked;
@@ -372,7 +372,7 @@ public sealed partial class TripService
             second.BookedAircraftId = trip.IsFreelance ? null : jet.Id;
             second.PostedUtc = Now;
             // The second trip expires at its no-show limit instead of a board expiry.
-            second.ExpiresUtc = TripRules.NoShowLimitUtc(second, _economy.Penalties);
+            second.ExpiresUtc = TripRules.NoShowLimitUtc(second, _money.Penalties);
             second.AcceptedUtc = trip.AcceptedUtc ?? Now;
             db.Trips.Add(second);
             // LoadAsync followed by a Local query also catches agreements already tracked and
@@ -393,7 +393,7 @@ public sealed partial class TripService
         // into TripLegs afterwards.
         var before = trip.Legs.ToList();
         var pick = await KeepPickAsync(db, trip, jet.Type, ct);
-        TripRules.Accept(trip, company.Id, jet, jet.Type, Now, _economy);
+        TripRules.Accept(trip, company.Id, jet, jet.Type, Now, _money);
         // Whatever Accept sets, a booking ends with the acceptance time it already had.
         if (acceptedByNow != null)
             trip.AcceptedUtc = acceptedByNow.Value;
@@ -404,7 +404,7 @@ public sealed partial class TripService
         {
             if (trip.IsFreelance)
             {
-                trip.PilotSharePercent = ReputationRules.PilotShare(_books.Freelance.PilotSharePercent, company.PilotReputation, _reputation);
+                trip.PilotSharePercent = ReputationRules.PilotShare(_charter.Freelance.PilotSharePercent, company.PilotReputation, _reputation);
             }
             else if (!trip.IsTender && !trip.IsContract && trip.WonFromName is null
                 && !agreedBefore && !trip.PriceAgreed)
@@ -417,7 +417,7 @@ public sealed partial class TripService
         // FindAsync looks at tracked entities first, so a client created above is found before it
         // is saved.
         var client = trip.Client ?? (trip.ClientId is { } cid ? await db.Clients.FindAsync(new object[] { cid }, ct) : null);
-        if (_intent?.IntentOn == true && client != null
+        if (_lifeRules?.IntentOn == true && client != null
             && (!trip.IsContract || trip.AgendaEntryId != null))
             ClientIntents.Booked(client, trip, Now);
 
@@ -427,7 +427,7 @@ public sealed partial class TripService
                 await ClientRelations.LoyaltyAsync(db, client.Id, company.Id, ct),
                 trip.RepositionNm,
                 jet.Type.MaxCruiseKtas ?? jet.Type.JetCardCruiseKtas ?? 0,
-                trip.HourlyRate, _economy.BlockTime, _books.RepositionCover)
+                trip.HourlyRate, _money.BlockTime, _charter.RepositionCover)
             : 0m;
 
         // Flight numbers are assigned before the legs are synced and before the briefing is
@@ -437,8 +437,8 @@ public sealed partial class TripService
         db.TripLegs.AddRange(trip.Legs.Where(l => !before.Contains(l)));
 
         // Only a job that was a booking carries over.
-        if (wasBooking && _carry != null)
-            await _carry.CarryOverAsync(db, trip, ct);
+        if (wasBooking && _slots != null)
+            await _slots.CarryOverAsync(db, trip, ct);
 
         // Written after the flight numbers and legs are settled, using the airport names.
         trip.Briefing = BriefingWriter.Write(
@@ -485,13 +485,13 @@ public sealed partial class TripService
 
         // The region claim is only made after the save succeeds.
         if (needsClient)
-            _regions?.Claimed(trip, Now);
+            _market?.Claimed(trip, Now);
 
-        _logger.LogInformation("Accepted trip {Origin}->{Destination} for {Client}: {Price:N0} USD + bonus {Bonus:N0}, {Legs} legs, {Kind}",
+        _log.LogInformation("Accepted trip {Origin}->{Destination} for {Client}: {Price:N0} USD + bonus {Bonus:N0}, {Legs} legs, {Kind}",
             trip.OriginIcao, trip.DestinationIcao, clientName, trip.Price, trip.UpgradeBonusAmount, trip.Legs.Count,
             trip.IsDeadlineJob ? $"deadline {trip.DeadlineUtc:yyyy-MM-dd HH:mm}Z" : $"window {trip.DepartureWindowStartUtc:yyyy-MM-dd HH:mm}Z");
         if (second != null)
-            _logger.LogInformation("Booked the rest after the long stop: {Route} for {Price:N0} USD, the client ready at {Ready:yyyy-MM-dd HH:mm}Z",
+            _log.LogInformation("Booked the rest after the long stop: {Route} for {Price:N0} USD, the client ready at {Ready:yyyy-MM-dd HH:mm}Z",
                 Itinerary.Route(second, "->"), second.Price, second.DepartureWindowStartUtc);
 
         // OfType drops null parts, and an empty join becomes a null message.

@@ -134,10 +134,10 @@ public sealed partial class TripService : ITripService
 
             if (data.ToUtc is { } slot)
             {
-                TripRules.MoveSlot(trip, 1, slot, _tripSettings.Penalties);
+                TripRules.MoveSlot(trip, 1, slot, _money.Penalties);
                 // The earliest departure is moved only when one was already set.
                 if (trip.EarliestDepartureUtc != null) trip.EarliestDepartureUtc = slot;
-                await SheetMovesAsync(db, trip, _tripSettings.Penalties, now, ct);
+                await SheetMovesAsync(db, trip, _money.Penalties, now, ct);
                 await RehomeMovedAsync(db, trip, companyId, now, ct);
                 message = $"Moved to {AssistantActions.Time(slot)}";
             }
@@ -145,7 +145,7 @@ public sealed partial class TripService : ITripService
             {
                 // A missing change counts as zero, so 4 aboard with a change of -1 leaves 3.
                 trip.Pax += data.PartyChange ?? 0;
-                await SheetMovesAsync(db, trip, _tripSettings.Penalties, now, ct);
+                await SheetMovesAsync(db, trip, _money.Penalties, now, ct);
                 message = $"{trip.Pax} aboard now, so plan the payload";
             }
             loyalty = settings.AgreeLoyalty;
@@ -155,7 +155,7 @@ public sealed partial class TripService : ITripService
 
         var rel = await ClientRelations.RelationAsync(db, clientId, companyId, ct);
         // With no reputation settings, an empty band set is passed.
-        rel.Loyalty = ReputationRules.Move(rel.Loyalty, loyalty, _reputationSettings?.GainBands ?? new());
+        rel.Loyalty = ReputationRules.Move(rel.Loyalty, loyalty, _reputation?.GainBands ?? new());
         contact.Loyalty = loyalty;
         contact.Line = message;
         contact.JudgedUtc = now;

@@ -31,7 +31,7 @@ public sealed partial class TripService : ITripService
         string? blocked = null;
         Trip? firm = null;
         if (d.Yes && d.EntryId is { } entryId
-            && _scheduler is { } scheduler)
+            && _boardTime is { } scheduler)
         {
             // When the client was asked the entry may have moved on: re-read it.
             var entry = await db.ClientAgendaEntries.FirstOrDefaultAsync(
@@ -106,7 +106,7 @@ public sealed partial class TripService : ITripService
             // non-private entries that are not already firm or tied to a project, start strictly
             // after now, and start no later than now plus HorizonDays; with 14 days, an entry
             // starting exactly fourteen days ahead still counts.
-            var upcoming = _clientLives?.AgendaOn != true
+            var upcoming = _lifeRules?.AgendaOn != true
                 ? new List<ClientAgendaEntry>()
                 : await db.ClientAgendaEntries
                     .AsNoTracking()

@@ -39,8 +39,8 @@ public sealed partial class TripService : ITripService
             // booking lead or it crosses the firm's own trips — is not asked, nor is a party change that would
             // leave nobody aboard.
             if (draw.ToUtc is DateTime to && (!ClientMoves.Fits(trip)
-                || TripRules.MoveBlocker(trip, 1, to, now, liveSettings?.LateNotice.MoveTime.TurnMinutes ?? 45) is not null
-                || to < now.AddHours(settings.Bookings.MinLeadHours) || await CrossesOwnAsync(db, trip, firstOut, to, ct))) continue;
+                || TripRules.MoveBlocker(trip, 1, to, now, _contacts?.LateNotice.MoveTime.TurnMinutes ?? 45) is not null
+                || to < now.AddHours(_charter.Bookings.MinLeadHours) || await CrossesOwnAsync(db, trip, firstOut, to, ct))) continue;
             if (draw.PartyChange is int change && trip.Pax + change < 1) continue;
 
             var (whom, assistant) = await TellAsync(db, trip.Client, trip.ClientName, ct);

@@ -2,7 +2,7 @@
  * Builds quote prompts for a company's loyal, non-dormant clients. It narrows client ids in steps:
  * loyalty and OwedALook first, then it drops anyone sent a quote contact in the past seven days.
  * It then loads their future open agenda entries in one query and groups them by client. For each
- * remaining client it picks a date, prices a trip through charterer, stages a quote ClientContact
+ * remaining client it picks a date, prices a trip through _boardTime, stages a quote ClientContact
  * and adds a player-facing line. Nothing is saved here, so the staged contacts persist only when
  * the caller saves the context.
  */
@@ -21,7 +21,7 @@ public sealed partial class TripService : ITripService
         SaveDbContext db, Guid companyId, AssistantOptions o, DateTime now, CancellationToken ct = default)
     {
         var lines = new List<string>();
-        if (charterer is null || clientLives is not { AgendaOn: true }) return lines;
+        if (_boardTime is null || _lifeRules is not { AgendaOn: true }) return lines;
 
         // The regulars we still hold whom we owe a look …
         var due = (await db.ClientRelations.AsNoTracking()
@@ -51,7 +51,7 @@ public sealed partial class TripService : ITripService
         {
             var date = AssistantActions.QuoteDate(byClient[clientId], now, o.Quote);
             if (date is null) continue;
-            var (trip, _) = await charterer.DateJobAsync(db, date, now, ct);
+            var (trip, _) = await _boardTime.DateJobAsync(db, date, now, ct);
             if (trip is null || trip.Price <= 0m) continue;
             // FirstAsync throws if the client row is missing.
             var client = await db.Clients.AsNoTracking().FirstAsync(c => c.Id == clientId, ct);

@@ -45,9 +45,9 @@ public sealed partial class TripService : ITripService
         var firm = AssistantFirm(client, name, guest);
         // With no contact options, rapport is off, so the later non-null assertion only runs when
         // options exist.
-        var rapportOn = contactOptions?.RapportOn ?? false;
+        var rapportOn = _contacts?.RapportOn ?? false;
         var rapport = guest && rapportOn
-            ? Rapport.Of(await RapportRecordAsync(db, client, firm, companyId, contactOptions!.Rapport.Window, ct), contactOptions.Rapport)
+            ? Rapport.Of(await RapportRecordAsync(db, client, firm, companyId, _contacts!.Rapport.Window, ct), _contacts.Rapport)
             : null;
 
         // A client with no relation row gets the loyalty type's default value.
@@ -74,7 +74,7 @@ public sealed partial class TripService : ITripService
             ? mine.FirstOrDefault(c => c.Kind == "day-before" && c.TripId == trip)
             : mine.FirstOrDefault(c => c.Kind == "day-before" && c.Result == null) ?? Latest("day-before");
 
-        var traits = ClientMoney.Traits(client, moneySettings);
+        var traits = ClientMoney.Traits(client, _moneyRules);
         // Traits may be null, in which case ThanksUsd receives a null first item.
         var thanksUsd = AssistantActions.ThanksUsd(traits?.Item1, options.Thanks);
 

@@ -117,7 +117,7 @@ public sealed partial class TripService : ITripService
                 await DistanceToAsync(leg.FromIcao, latitude, longitude, ct) is { } d && d <= _money.Validation.AirportRadiusNm)
             {
                 TripRules.RecordBlockOut(trip, leg, blockOutUtc);
-                logger.LogInformation("Block-out {Time:HH:mm:ss}Z recorded for leg {Seq} {From}->{To}",
+                _log.LogInformation("Block-out {Time:HH:mm:ss}Z recorded for leg {Seq} {From}->{To}",
                     blockOutUtc, leg.Sequence, leg.FromIcao, leg.ToIcao);
                 if (craft is not null)
                     // Starts any pending line courier on this leg.

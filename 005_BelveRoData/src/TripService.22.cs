@@ -1,7 +1,7 @@
 /*
- * Settles a trip in three phases. First it releases the trip's hold on rest, riders and crew
- * queues. Then, when reputation applies, it works out the client's reaction from the company, the
- * client relation, the aircraft, the crew, the flights and the cabin, and applies complaints,
+ * Settles a trip in three phases. First it releases the trip's hold on rest, riders and _crewTime
+ * queues. Then, when _reputation applies, it works out the client's reaction from the company, the
+ * client relation, the aircraft, the _crewTime, the flights and the _cabins, and applies complaints,
  * referrals, offers and posts on top of it. Last, it records standing and books the ledger.
  * Freelance trips leave before any ledger entry is made. The remarks gathered along the way are
  * joined with newlines and returned, or null if there are none.
@@ -38,9 +38,9 @@ public sealed partial class TripService : ITripService
 
         // A quiet settled cancellation doesn't count against a passenger — theirs or the rep's.
         if (s.Outcome is TripOutcome.Cancelled or TripOutcome.TooLate)
-            achievements?.OnSaved(db, b => b.RecordQuietCancel(trip.ClientId));
+            _market?.OnSaved(db, b => b.RecordQuietCancel(trip.ClientId));
 
-        // These defaults are what survives when the reputation block is skipped: no thanks, kept
+        // These defaults are what survives when the _reputation block is skipped: no thanks, kept
         // stays false for RecordStandingAsync, and there are no lines and no trait tip.
         string? thanks = null;
         var kept = false;
@@ -51,7 +51,7 @@ public sealed partial class TripService : ITripService
 
         // The same guard is repeated before TemperamentAsync, so the client reaction and the
         // temperament tip apply to the same trips.
-        if (reputation is not null && !trip.IsFerry && trip.ForOperatorId is null && !noStanding)
+        if (_reputation is not null && !trip.IsFerry && trip.ForOperatorId is null && !noStanding)
         {
             // SingleAsync throws unless exactly one company row exists.
             var company = await db.Companies.SingleAsync(ct);
@@ -63,7 +63,7 @@ public sealed partial class TripService : ITripService
                 ? null
                 : await ClientRelations.RelationAsync(db, client.Id, company.Id, ct);
 
-            // The type the charter is actually flown in and the crew that flew it. Either can be unknown.
+            // The type the charter is actually flown in and the _crewTime that flew it. Either can be unknown.
             var aircraftType = lastFlight is null
                 ? null
                 : await db.Aircraft.Where(a => a.Id == lastFlight.AircraftId)
@@ -85,11 +85,11 @@ public sealed partial class TripService : ITripService
             // lastFlight is added only if it was not already loaded, so it is counted once.
             if (lastFlight is not null && flown.All(f => f.Id != lastFlight.Id)) flown.Add(lastFlight);
 
-            // What the cabin asked for this trip and what was done about it.
-            var cabinEffects = cabin is null
+            // What the _cabins asked for this trip and what was done about it.
+            var cabinEffects = _cabins is null
                 ? null
-                : await cabin.ScoreAsync(db, trip, s.Outcome, ct);
-            // Each enrichment step takes the previous result, which may still be null when cabin
+                : await _cabins.ScoreAsync(db, trip, s.Outcome, ct);
+            // Each enrichment step takes the previous result, which may still be null when _cabins
             // is null.
             cabinEffects = await WithHappeningsAsync(db, trip, cabinEffects, ct);
             cabinEffects = await WithMemoryAsync(db, trip, s.Outcome, cabinEffects, ct);
@@ -109,8 +109,8 @@ public sealed partial class TripService : ITripService
             var softening = await LateSettlementAsync(db, trip, s, ct);
             // kept is true only when a late settlement exists and reports EarlyKept.
             kept = softening is not null && softening.EarlyKept;
-            // When contacts are off, the confirmation adds a zero delta and no line.
-            var confirm = contacts is { Enabled: true }
+            // When _contacts are off, the confirmation adds a zero delta and no line.
+            var confirm = _contacts is { Enabled: true }
                 ? await ConfirmationSettlementAsync(db, trip, s, lastFlight, ct)
                 : (delta: 0.0, line: (string?)null);
             if (confirm.line is not null)
@@ -126,8 +126,8 @@ public sealed partial class TripService : ITripService
             // OnTimeSharePercent 50 gives 0.5. The pass-on reward function is supplied only when
             // the trip was passed on and a rewarder exists.
             thanks = ReputationService.Apply(db, company, trip, s.Outcome, s.Penalty, lastFlight, relation,
-                reputation, Now, aircraftType, crewMember, crew, flown, Templates(), cabinEffects, contract,
-                client?.LookingUntilUtc, operators, last,
+                _reputation, Now, aircraftType, crewMember, _crewTime, flown, Templates(), cabinEffects, contract,
+                client?.LookingUntilUtc, _operators, last,
                 softening is { Moved: true } && s.Outcome == TripOutcome.OnTime && !TripRules.LateWithoutReason(trip)
                     ? timing * LateOptions.MoveTime.OnTimeSharePercent / 100.0
                     : timing,
@@ -135,7 +135,7 @@ public sealed partial class TripService : ITripService
                 trip.PassedOnById is not null && passOnRewards is { } rewarder
                     ? new Func<double, double>(v => rewarder.Reward(v))
                     : null,
-                client, styles.Clients.Styles);
+                client, _charter.Clients.Styles);
             // The name falls back from client to trip.ClientName to "The client".
             if (thanks is not null)
             {
@@ -159,25 +159,25 @@ public sealed partial class TripService : ITripService
             }
 
             // The win-back window opens only when the relation is on a streak of bad trips.
-            var tie = operators?.Ties;
-            if (operators is { Enabled: true } && tie is { Enabled: true } && client is not null
+            var tie = _operators?.Ties;
+            if (_operators is { Enabled: true } && tie is { Enabled: true } && client is not null
                 && relation is not null && relation.BadTripsInARow > 0)
-                client.WinBackUntilUtc = Now.AddDays(operators.Ties.WinBackDays);
+                client.WinBackUntilUtc = Now.AddDays(_operators.Ties.WinBackDays);
 
             // The client-life effects need the trip to belong to a company; companyId is also used
             // for the complaint and the note.
-            if (clientLife is { Enabled: true } life && trip.CompanyId is { } companyId)
+            if (_clientLife is { Enabled: true } life && trip.CompanyId is { } companyId)
             {
-                // 1.0 is neutral when either the crew member or the crew settings are missing; the
-                // cancel block below computes the same value again.
-                var comfortFactor = crewMember is not null && crew is not null
-                    ? CrewRules.ComfortFactor(crewMember.Service, crew)
+                // 1.0 is neutral when either the _crewTime member or the _crewTime settings are missing; the
+                // _cancelRules block below computes the same value again.
+                var comfortFactor = crewMember is not null && _crewTime is not null
+                    ? CrewRules.ComfortFactor(crewMember.Service, _crewTime)
                     : 1.0;
                 // Without passengers there is no comfort rating, so the impression's comfort is
                 // null.
                 var tripComfort = trip.Pax <= 0
                     ? null
-                    : ReputationService.TripComfort(trip, lastFlight, flown, reputation.Comfort,
+                    : ReputationService.TripComfort(trip, lastFlight, flown, _reputation.Comfort,
                         aircraftType, comfortFactor, crewMember?.Name, last);
                 // Late is also true for an on-time outcome that was late without a reason.
                 var delivered = s.Outcome is TripOutcome.OnTime or TripOutcome.Late;
@@ -190,12 +190,12 @@ public sealed partial class TripService : ITripService
                 var note = ClientLife.Note(trip, impression, life,
                     softening is { EarlyKept: true } ? LateOptions.ComplaintWithNoticePercent : null,
                     client is null ? 1.0 : ClientStyles.Effect(client, "Voice", "Notes",
-                        styles.Clients.Styles, 1.0, Now));
+                        _charter.Clients.Styles, 1.0, Now));
                 if (note is not null)
                 {
                     var stamped = note.Line;
-                    // Only amendable notes with a client get an answer-by time and a
-                    // ClientComplaint row; the row stores the plain line, while notes receive the
+                    // Only amendable _news with a client get an answer-by time and a
+                    // ClientComplaint row; the row stores the plain line, while _news receive the
                     // stamped one.
                     if (client is not null && ClientLife.Amendable(note, s.Revenue, life))
                     {
@@ -208,7 +208,7 @@ public sealed partial class TripService : ITripService
                             AnswerByUtc = answerBy, CreatedUtc = Now, UpdatedUtc = Now,
                         });
                     }
-                    notes?.Add(companyId, stamped, Now);
+                    _news?.Add(companyId, stamped, Now);
                 }
                 if (relation is not null)
                 {
@@ -218,8 +218,8 @@ public sealed partial class TripService : ITripService
                         && !TripRules.LateWithoutReason(trip), life))
                     {
                         var was = relation.Loyalty;
-                        relation.Loyalty = ReputationRules.Move(relation.Loyalty, life.Calls.LoyaltyBonus, reputation.GainBands);
-                        // The tracked reputation event for this trip is patched so its recorded
+                        relation.Loyalty = ReputationRules.Move(relation.Loyalty, life.Calls.LoyaltyBonus, _reputation.GainBands);
+                        // The tracked _reputation event for this trip is patched so its recorded
                         // delta includes the call bonus; for example, a delta of 1.5 with loyalty
                         // moving from 40 to 41.25 becomes 2.75, rounded to two places.
                         if (db.ReputationEvents.Local.LastOrDefault(e => e.TripId == trip.Id) is { LoyaltyDelta: { } acted } memo)
@@ -235,13 +235,13 @@ public sealed partial class TripService : ITripService
                 // relation! relies on Refers returning true only when a relation exists; otherwise
                 // the next line throws NullReferenceException.
                 if (ClientLife.Refers(trip, impression, relation, Now, life, client is null ? 1.0
-                    : ClientStyles.Effect(client, "Voice", "Referrals", styles.Clients.Styles, 1.0, Now)))
+                    : ClientStyles.Effect(client, "Voice", "Referrals", _charter.Clients.Styles, 1.0, Now)))
                 {
                     relation!.ReferralDueUtc = Now;
                     relation.SecondReferralOwed = WordOfMouth.On(life)
                         && WordOfMouth.TwoReferrals(WordOfMouth.Kind(trip, s.Outcome, impression.Late, impression.Comfort, life.WordOfMouth, 0m),
                             relation.Loyalty, life.WordOfMouth);
-                    logger.LogInformation("Trip {Route}: {Client} will recommend the company to someone new",
+                    _log.LogInformation("Trip {Route}: {Client} will recommend the company to someone new",
                         Itinerary.Route(trip, " → "), trip.ClientName);
                 }
                 // Word of mouth runs for every client-life trip, whether or not a referral was
@@ -250,19 +250,19 @@ public sealed partial class TripService : ITripService
                     life, ct, referrer?.ClientId, s.Penalty);
             }
 
-            if (jetCards is not null && client is not null && relation is not null && trip.CompanyId is not null)
-                await jetCards.OfferAfterTripAsync(db, trip, client, relation, company, s.Outcome, ct);
+            if (_jetCard is not null && client is not null && relation is not null && trip.CompanyId is not null)
+                await _jetCard.OfferAfterTripAsync(db, trip, client, relation, company, s.Outcome, ct);
 
             // Comfort is recomputed here the same way as above, because this block can run when
             // the client-life block did not.
-            if (cancel is { Enabled: true } && client is not null && trip.CompanyId is { } owned && !trip.IsFreelance)
+            if (_cancelRules is { Enabled: true } && client is not null && trip.CompanyId is { } owned && !trip.IsFreelance)
             {
-                var comfortFactor = crewMember is not null && crew is not null
-                    ? CrewRules.ComfortFactor(crewMember.Service, crew)
+                var comfortFactor = crewMember is not null && _crewTime is not null
+                    ? CrewRules.ComfortFactor(crewMember.Service, _crewTime)
                     : 1.0;
                 var comfort = trip.Pax <= 0
                     ? null
-                    : ReputationService.TripComfort(trip, lastFlight, flown, reputation.Comfort,
+                    : ReputationService.TripComfort(trip, lastFlight, flown, _reputation.Comfort,
                         aircraftType, comfortFactor, crewMember?.Name, last);
                 await CancelAfterSettlementAsync(db, trip, client, s.Outcome, comfort?.rating.Shown, s.Revenue,
                     owned, ct);
@@ -276,16 +276,16 @@ public sealed partial class TripService : ITripService
                     && relation is not { BadTripsInARow: > 0 }, ct);
 
             // The company name is left out of the post when rankings are hidden.
-            if (arrivalPosts is not null && client is not null
+            if (_story is not null && client is not null
                 && s.Outcome is TripOutcome.OnTime or TripOutcome.Late)
-                await arrivalPosts.PostArrivalAsync(db, trip, client,
+                await _story.PostArrivalAsync(db, trip, client,
                     company.RankingsHidden ? null : company.Name, ct);
 
             // The softening lines are only taken here, so they are lost if softening is null.
             lines = softening?.Lines ?? Array.Empty<string>();
         }
 
-        // Standing is recorded whenever noStanding is false, even when reputation is null or the
+        // Standing is recorded whenever noStanding is false, even when _reputation is null or the
         // trip is a ferry.
         if (!noStanding)
             await RecordStandingAsync(db, trip, s, ct, kept);
@@ -298,18 +298,18 @@ public sealed partial class TripService : ITripService
             return thanks;
         }
 
-        if (reputation is not null && !trip.IsFerry && trip.ForOperatorId is null && !noStanding)
+        if (_reputation is not null && !trip.IsFerry && trip.ForOperatorId is null && !noStanding)
             traitTip = await TemperamentAsync(db, trip, s, lastFlight, ct);
 
         // SettledUtc is set before goodwill and every ledger entry.
         trip.SettledUtc = Now;
-        await SubcharterService.SettleGoodwillAsync(db, trip, s.Outcome, Now, operators, ct);
+        await SubcharterService.SettleGoodwillAsync(db, trip, s.Outcome, Now, _operators, ct);
 
         var route = Itinerary.Route(trip, "→");
         // The share of the price collected is passed, clamped to 0–1; for example, 8,000 collected
         // of 10,000 gives 0.8, and a PricePlusBonus of 0 passes 1.
-        var jetCardLines = s.Revenue > 0 && trip.IsJetCardCall && jetCards is not null
-            ? await jetCards.SettleCallAsync(db, trip, route,
+        var jetCardLines = s.Revenue > 0 && trip.IsJetCardCall && _jetCard is not null
+            ? await _jetCard.SettleCallAsync(db, trip, route,
                 trip.PricePlusBonus > 0 ? Math.Clamp((double)(s.Revenue / trip.PricePlusBonus), 0d, 1d) : 1d, ct)
             : null;
         if (jetCardLines is not null)
@@ -367,8 +367,8 @@ public sealed partial class TripService : ITripService
                 ? s.Revenue
                 : jetCardLines.Where(l => l.Category == LedgerCategory.Revenue).Sum(l => l.Amount);
             // Excise is charged only when every stop is domestic; the collected and remitted
-            // entries cancel each other to zero.
-            var excise = Itinerary.AllStops(trip, ExciseTax.IsDomestic) ? ExciseTax.Amount(taxable, taxes) : 0m;
+            // entries _cancelRules each other to zero.
+            var excise = Itinerary.AllStops(trip, ExciseTax.IsDomestic) ? ExciseTax.Amount(taxable, _money) : 0m;
             if (excise > 0)
             {
                 db.LedgerEntries.Add(new LedgerEntry
@@ -376,7 +376,7 @@ public sealed partial class TripService : ITripService
                     CompanyId = trip.CompanyId!.Value, OccurredUtc = Now, Category = LedgerCategory.ExciseCollected,
                     Amount = excise,
                     Description = string.Create(CultureInfo.InvariantCulture,
-                        $"Federal excise tax collected ({taxes.ExciseTaxPercent:0.#}%) {route}"),
+                        $"Federal excise tax collected ({_money.ExciseTaxPercent:0.#}%) {route}"),
                     TripId = trip.Id,
                 });
                 db.LedgerEntries.Add(new LedgerEntry
@@ -388,15 +388,15 @@ public sealed partial class TripService : ITripService
 
             // The owner share is worked out on the taxable revenue plus the change fee, and booked
             // only when one is returned.
-            if (management is not null
+            if (_management is not null
                 && await ManagementService.OwnerShareAsync(db, trip, taxable + trip.ChangeFeeAmount, route, Now,
-                    management, ct) is { } share)
+                    _management, ct) is { } share)
                 db.LedgerEntries.Add(share);
         }
 
         // Monthly shares for owner trips are booked even when revenue is zero.
-        if (management is not null && trip.IsOwnerTrip)
-            await ManagementService.MonthlySharesAsync(db, trip, route, Now, management, ct);
+        if (_management is not null && trip.IsOwnerTrip)
+            await ManagementService.MonthlySharesAsync(db, trip, route, Now, _management, ct);
 
         // Penalties are booked as negative amounts.
         if (s.Penalty > 0)

@@ -2,7 +2,7 @@
  * Posts a flight's costs and a freelance trip's settlement as ledger entries.
  * AccrueFlightCostAsync takes one flight log and splits on tenure: a reliability-program jet pays
  * rental hours against its open rental, and the owner is paid out of them. Any other jet accrues
- * its variable cost into the maintenance reserve. The same method then adds landing fees with any
+ * its variable cost into the _maintenance reserve. The same method then adds landing fees with any
  * event surcharge, overflow parking and ground power. SettleTripAsync stamps the trip settled,
  * records it flown, charges the pilot's share of a refusal penalty, then credits the pilot's share
  * of the pay.
@@ -22,7 +22,7 @@ public sealed partial class TripService : ITripService
 {
     /// <summary>
     /// Posts what a flight log cost the jet: rental hours (and the owner's payout) for a
-    /// rented aircraft or the maintenance reserve otherwise, landing and handling fees with
+    /// rented aircraft or the _maintenance reserve otherwise, landing and handling fees with
     /// any event-crowd surcharge, overflow parking when the trip holds no FBO slot, and
     /// ground power when an open squawk grounds the jet.</summary>
     private async Task AccrueFlightCostAsync(SaveDbContext db, Aircraft jet,
@@ -31,7 +31,7 @@ public sealed partial class TripService : ITripService
         // A jet with no type passes an empty card name and a null class, so the computation must
         // handle both.
         var costs = Core.Economy.FlightCosts.Compute(log,
-            jet.Type?.JetCardName ?? "", economy, jet.Type?.Class);
+            jet.Type?.JetCardName ?? "", _money, jet.Type?.Class);
         var route = $"{log.DepartureIcao}→{log.ArrivalIcao ?? "?"}";
 
         if (jet.Tenure == AircraftTenure.ReliabilityProgram)
@@ -75,8 +75,8 @@ public sealed partial class TripService : ITripService
 
         // There is an event crowd only when the service exists and a landing time is recorded. The
         // arrival ICAO is assumed present once landed.
-        var airport = eventCrowds is not null && log.LandingUtc is { } landingUtc
-            ? await eventCrowds.AtAsync(log.ArrivalIcao!, landingUtc, ct)
+        var airport = _crowds is not null && log.LandingUtc is { } landingUtc
+            ? await _crowds.AtAsync(log.ArrivalIcao!, landingUtc, ct)
             : null;
         var fbo = EventCrowds.Fee(costs.Fees, airport);
         Post(LedgerCategory.FboFee, fbo,
@@ -85,11 +85,11 @@ public sealed partial class TripService : ITripService
 
         // Overflow parking is charged during an event when the trip holds no slot that day. A
         // flight with no trip id always pays it.
-        if (airport is not null && slots is not null && jet.Type is { } type
-            && (tripId is not { } ownTrip || !await slots.HoldsAsync(db, ownTrip,
+        if (airport is not null && _slots is not null && jet.Type is { } type
+            && (tripId is not { } ownTrip || !await _slots.HoldsAsync(db, ownTrip,
                 log.ArrivalIcao!, EventSlots.Day(log.LandingUtc!.Value), ct)))
         {
-            var overflow = slots.OverflowFee(type.Class, airport);
+            var overflow = _slots.OverflowFee(type.Class, airport);
             Post(LedgerCategory.FboFee, overflow,
                 $"Overflow parking at {log.ArrivalIcao} during {airport.Name}: no FBO slot");
             // The running total includes overflow so that the log line below reports it. Ground
@@ -100,8 +100,8 @@ public sealed partial class TripService : ITripService
         // Ground power needs squawks enabled, a known type and arrival, and a positive class
         // charge. The squawk query only runs after all of those pass, and it looks for an unfixed,
         // severity-0 squawk that grounds the jet.
-        var gpu = maintenance?.Squawks is { Enabled: true } ? jet.Type is not { } gt
-            ? null : log.ArrivalIcao is null ? (decimal?)null : SquawkRules.GroundPower(gt.Class, maintenance.Squawks)
+        var gpu = _maintenance?.Squawks is { Enabled: true } ? jet.Type is not { } gt
+            ? null : log.ArrivalIcao is null ? (decimal?)null : SquawkRules.GroundPower(gt.Class, _maintenance.Squawks)
                 is > 0 and var charge && await db.Squawks.AnyAsync(s => s.AircraftId == jet.Id
                     && s.FixedUtc == null && s.Severity == 0
                     && s.Limit == SquawkLimit.Grounded, ct)
@@ -110,7 +110,7 @@ public sealed partial class TripService : ITripService
             Post(LedgerCategory.FboFee, charge2,
                 $"Ground power at {log.ArrivalIcao}: {jet.Registration}'s APU is out");
 
-        logger.LogInformation(
+        _log.LogInformation(
             "Flight costs {Route}: variable {Variable:N0}, fees {Fees:N0} USD ({Hours:0.00} block h, burned {Burn:N0} lb)",
             route, costs.Variable, fbo, costs.BlockHours, costs.FuelBurnLb);
     }

@@ -33,7 +33,7 @@ public sealed partial class TripService : ITripService
         // earlier in the same unsaved batch also counts.
         if (db.Trips.Local.Any(t => t.ReturnOfTripId == trip.Id)
             || await db.Trips.AnyAsync(t => t.ReturnOfTripId == trip.Id, ct)) return;
-        var lives = _livesOptions;
+        var lives = _lifeRules;
         // Chaining only applies when the agenda is on, and it matches planned or confirmed entries
         // leaving this destination, not from home; for example, ChainDays 3 matches starts within
         // the next 72 hours.
@@ -48,18 +48,18 @@ public sealed partial class TripService : ITripService
         // No return is booked when the trip's minimum class has no profile among the loaded
         // aircraft types.
         if (!ClassProfiles.Build(all).TryGetValue(trip.MinClass, out var minimum)) return;
-        var stampCountry = _charterData is not null ? await _charterData.CountryAsync(client.HomeIcao, ct) : null;
-        await using var worldLook = await _worldDbFactory.CreateDbContextAsync(ct);
+        var stampCountry = _boardTime is not null ? await _boardTime.CountryAsync(client.HomeIcao, ct) : null;
+        await using var worldLook = await _world.CreateDbContextAsync(ct);
         // An airport missing from the world data yields the longitude type's default value.
         var stampCoord = await worldLook.Airports.AsNoTracking()
             .Where(a => a.Icao == trip.DestinationIcao).Select(a => a.Longitude).FirstOrDefaultAsync(ct);
-        var holidays = _charterData is not null ? await _charterData.HolidaysAsync(stampCountry!, ct) : null;
-        var charterAirports = _charterData is not null ? (await _charterData.AirportsAsync(ct)).Airports : null;
+        var holidays = _boardTime is not null ? await _boardTime.HolidaysAsync(stampCountry!, ct) : null;
+        var charterAirports = _boardTime is not null ? (await _boardTime.AirportsAsync(ct)).Airports : null;
         // Season months are passed only when the destination lists at least one; otherwise null.
         var season = charterAirports?.TryGetValue(trip.DestinationIcao, out var season_dest) == true
             && season_dest.SeasonMonths.Count > 0 ? season_dest.SeasonMonths : null;
         var legNm = await LegsNmAsync(trip, ct);
-        var back = ReturnLater.Book(trip, client, Now, minimum, _charterOptions, _economyOptions, _random, stampCountry,
+        var back = ReturnLater.Book(trip, client, Now, minimum, _charter, _money, _random, stampCountry,
             stampCoord, holidays, season, legNm);
         if (back is null) return;
         // A kept early notice reserves the return for the trip's company alone.
@@ -78,20 +78,20 @@ public sealed partial class TripService : ITripService
             back.OfferedToCompanyId = null;
         }
         // The region falls back to "direct" when there is no charter data or no region is found.
-        back.RegionId ??= (_charterData is not null
-            ? await _charterData.RegionIdAsync(back.OriginIcao, ct)
+        back.RegionId ??= (_boardTime is not null
+            ? await _boardTime.RegionIdAsync(back.OriginIcao, ct)
             : null) ?? "direct";
         // The longest hard-surface runway at the destination; none found leaves zero.
         back.DestinationRunwayFt = await worldLook.Runways.Where(r => r.AirportIcao == back.DestinationIcao
-            && _charterOptions.HardSurfaceCodes.Contains(r.Surface))
+            && _charter.HardSurfaceCodes.Contains(r.Surface))
             .MaxAsync(r => (double?)r.LengthFt, ct) ?? 0;
 
         db.Trips.Add(back);
 
         await CallOnCardAsync(db, back, JetCardCallSource.TenantTick, ct);
         // OnReturnSaved runs only after the batch saves, and it never runs without a save tracker.
-        _saveTracker?.OnSaved(db, batch => OnReturnSaved(batch, back));
-        _logger.LogInformation("{Client} booked their return {From}->{To} for {Departs:yyyy-MM-dd HH:mm}Z{Direct}",
+        _market?.OnSaved(db, batch => OnReturnSaved(batch, back));
+        _log.LogInformation("{Client} booked their return {From}->{To} for {Departs:yyyy-MM-dd HH:mm}Z{Direct}",
             back.ClientName, back.OriginIcao, back.DestinationIcao, back.DepartureWindowStartUtc,
             back.DirectToPlayer ? ", offered to you only" : "");
     }

@@ -25,14 +25,14 @@ public sealed partial class TripService : ITripService
         var told = card.Date;
         if (told is not { CanBook: true })
             return (false, card.Date?.Why ?? "They haven't told you a date yet: ask for their plans.");
-        if (jobs is null) return (false, "The job market isn't here.");
+        if (_boardTime is null) return (false, "The job market isn't here.");
 
         var entry = await db.ClientAgendaEntries.FirstOrDefaultAsync(e => e.Id == told.EntryId, ct);
         if (entry is null) return (false, "That date is gone.");
 
         // The exchange's own first-call wait, named in the answer.
         var plans = AssistantSettings.Plans;
-        var (trip, why) = await jobs.PostDateAsync(db, entry, companyId, title: "Told by " + card.Name + ": " + entry.Title,
+        var (trip, why) = await _boardTime.PostDateAsync(db, entry, companyId, title: "Told by " + card.Name + ": " + entry.Title,
             hoursToFirstCall: plans.FirstCallHours, now: now, ct: ct);
         return trip is null
             ? (false, why ?? "No job can be made for that date.")

@@ -31,7 +31,7 @@ public sealed partial class TripService : ITripService
     {
         // One context serves the whole call and is disposed when the method returns; every query
         // is read-only.
-        await using var board = await contextFactory.CreateDbContextAsync(ct);
+        await using var board = await _saves.CreateDbContextAsync(ct);
         var now = Now;
         // SingleAsync throws unless exactly one company row exists.
         var company = await board.Companies.AsNoTracking().SingleAsync(ct);
@@ -105,7 +105,7 @@ public sealed partial class TripService : ITripService
             else if (subcharter is not null)
             {
                 // Calling a sold job back costs a share of its quote, by the hours left to departure.
-                var fee = Subcharters.RecallFee(subcharter.Quote, Math.Max(0, (TripRules.DepartsUtc(trip) - now).TotalHours), narrativeSettings.Penalties);
+                var fee = Subcharters.RecallFee(subcharter.Quote, Math.Max(0, (TripRules.DepartsUtc(trip) - now).TotalHours), _money.Penalties);
                 if (fee > 0)
                 {
                     legCost += fee;
@@ -128,8 +128,8 @@ public sealed partial class TripService : ITripService
             if (own is not null && own.LocationIcao != trip.OriginIcao
                 && await DistanceNmAsync(own.LocationIcao, trip.OriginIcao, ct) is { } nm)
             {
-                hint = FlightCosts.RepositionText(Math.Round(nm), own.LocationIcao, own.Type, narrativeSettings);
-                if (own.Type is { } ownType && FlightCosts.Estimate(Math.Round(nm), ownType, narrativeSettings) is { } estimate)
+                hint = FlightCosts.RepositionText(Math.Round(nm), own.LocationIcao, own.Type, _money);
+                if (own.Type is { } ownType && FlightCosts.Estimate(Math.Round(nm), ownType, _money) is { } estimate)
                 {
                     var (hours, cost) = estimate;
                     // For example, a 14:00 first leg with a 1.5-hour empty leg gives 12:30, which
@@ -170,7 +170,7 @@ public sealed partial class TripService : ITripService
                 operatorPaying,
                 operatorStep,
                 confirmations.GetValueOrDefault(trip.Id),
-                Itinerary.IsMultiLeg(trip) ? LegSchedule.Rows(trip, now, narrativeSettings.Penalties, companySettings.Itineraries.MaxWaitHours) : null));
+                Itinerary.IsMultiLeg(trip) ? LegSchedule.Rows(trip, now, _money.Penalties, _charter.Itineraries.MaxWaitHours) : null));
         }
 
         // Rows stay in departure order, with one per booked trip of the company.

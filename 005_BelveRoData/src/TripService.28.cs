@@ -21,7 +21,7 @@ public sealed partial class TripService : ITripService
     public async Task SettleClientCancelsAsync(SaveDbContext db, Client client, Guid companyId,
         Trip settled, TripOutcome outcome, double? comfortShown, decimal revenue, CancellationToken ct = default)
     {
-        var cancel = _clientCancels;
+        var cancel = _cancelRules;
         // Missing or disabled settings end the method here, so the budget path below, which also
         // reads cancel, is skipped too.
         if (cancel is null || !cancel.Enabled) return;
@@ -38,7 +38,7 @@ public sealed partial class TripService : ITripService
             // in-progress trips count only once a captain is assigned.
             foreach (var other in underway)
             {
-                if (!ClientCancels.AfterPoorTrip(other, settled.Id, await MustGoAsync(db, other, _mustGoRules, ct),
+                if (!ClientCancels.AfterPoorTrip(other, settled.Id, await MustGoAsync(db, other, _lifeRules, ct),
                         cancel, _rolls.Random,
                         ClientStyles.Effect(client, "Steadiness", "Cancel", _world.Clients.Styles, 1d, Now))) continue;
                 // The query above is untracked, so the trip is passed again as a query by Id.
@@ -47,10 +47,10 @@ public sealed partial class TripService : ITripService
         }
 
         // A firm that pays direct puts nothing through the client's budget.
-        var moneyCancel = _clientMoney;
+        var moneyCancel = _moneyRules;
         if ((moneyCancel is not null && moneyCancel.Enabled)
             && !await FirmSpend.FirmPaysAsync(db, settled, ct)
-            && _pricing.CharterRatesPerHour.TryGetValue(ClassProfiles.RateKey(client.PreferredClass), out var tripRate)
+            && _money.CharterRatesPerHour.TryGetValue(ClassProfiles.RateKey(client.PreferredClass), out var tripRate)
             && BelveRo.Core.Clients.ClientMoney.Of(client, tripRate, (double?)settled.MarketPercent,
                 moneyCancel) is { } clientMoney)
         {
@@ -84,7 +84,7 @@ public sealed partial class TripService : ITripService
                             .Select(x => x.Importance)
                             .FirstOrDefaultAsync(ct)
                         : 1;
-                    ranked.Add((t, importance, await MustGoAsync(db, t, _mustGoRules, ct)));
+                    ranked.Add((t, importance, await MustGoAsync(db, t, _lifeRules, ct)));
                 }
                 // At most one trip is queued per settlement.
                 var least = ClientCancels.LeastImportant(ranked);

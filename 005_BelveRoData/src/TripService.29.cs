@@ -40,7 +40,7 @@ public sealed partial class TripService : ITripService
         // block disposes on every return path, the early ones included.
         using (await _game.EnterAsync(ct))
         {
-            await using var db = await dbFactory.CreateDbContextAsync(ct);
+            await using var db = await _saves.CreateDbContextAsync(ct);
             // Only a trip still in Booked status matches, so a trip in any other status, such as
             // one already cancelled, is not found.
             var trip = await db.Trips.Include(t => t.Legs).Include(t => t.Client).SingleOrDefaultAsync(t => t.Id == tripId && t.Status == TripStatus.Booked, ct);
@@ -57,22 +57,22 @@ public sealed partial class TripService : ITripService
                 return new TripSettlement(TripOutcome.Cancelled, 0m, 0m, SubcharterService.SetOffWords(assignment.OperatorName));
             // Runs for any linked subcharter that did not trigger the set-off return. Missing
             // operator options fall back to a new default instance.
-            if (trip.SubcharterId != null) await SubcharterService.ReleaseForCancelAsync(db, trip, null, Now, cat.Penalties, operatorOptions ?? new(), false, ct);
+            if (trip.SubcharterId != null) await SubcharterService.ReleaseForCancelAsync(db, trip, null, Now, _money.Penalties, _operators ?? new(), false, ct);
             TripSettlement settlement;
-            // The contract path also needs weather, so a contract trip without it is settled by
+            // The contract path also needs the contract options, so a contract trip without them is settled by
             // the rule path below.
-            if (trip.IsContract && weather != null)
-                settlement = await SettleContractTripAsync(db, trip, ContractTrips.Cancelled(trip, Now, weather, cat, money), ct);
+            if (trip.IsContract && _contractRules != null)
+                settlement = await SettleContractTripAsync(db, trip, ContractTrips.Cancelled(trip, Now, _contractRules, _money, _reputation), ct);
             else
             {
-                settlement = TripRules.Cancel(trip, Now, cat);
+                settlement = TripRules.Cancel(trip, Now, _money);
                 // The rule result is booked against this same context before the single save.
                 await BookAsync(db, trip, settlement, ct);
             }
             // The changes tracked on this context by the release and by the booking are written
             // here in one call.
             await db.SaveChangesAsync(ct);
-            log.LogInformation("Booking {Route} cancelled: {Note}", Itinerary.Route(trip), settlement.Note);
+            _log.LogInformation("Booking {Route} cancelled: {Note}", Itinerary.Route(trip), settlement.Note);
             return settlement;
         }
     }

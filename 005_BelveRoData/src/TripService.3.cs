@@ -48,7 +48,7 @@ public sealed partial class TripService : ITripService
     private async Task<double> StyleAsync(
         SaveDbContext db, Guid? clientId, string style, string effect, CancellationToken ct)
     {
-        var styles = _charterOptions.Clients.Styles;
+        var styles = _charter.Clients.Styles;
         // Both a disabled style set and a trip without a client give the same neutral 1.
         if (styles is not { Enabled: true } || clientId is not { } id) return 1;
         // Local is searched first so that a client added or changed in this context, but not yet
@@ -61,7 +61,7 @@ public sealed partial class TripService : ITripService
     /// <summary>Rolls when a client's plans change for this trip, and marks the cancel due at that time.</summary>
     internal async Task RollPlansAsync(SaveDbContext db, Trip trip, CancellationToken ct)
     {
-        var o = _cancel;
+        var o = _cancelRules;
         // Contract, tender, freelance and client-less trips never get a plans roll, and whatever
         // cancel they already carry is left untouched.
         if (o is not { Enabled: true } || trip.IsContract || trip.IsTender || trip.IsFreelance
@@ -69,7 +69,7 @@ public sealed partial class TripService : ITripService
             return;
         // The roll takes the must-go result and the client's Steadiness effect on Cancel, so both
         // can move or suppress the cancel time.
-        var at = ClientCancels.PlansChangeAtUtc(trip, Now, await MustGoAsync(db, trip, _clientLives, ct), o,
+        var at = ClientCancels.PlansChangeAtUtc(trip, Now, await MustGoAsync(db, trip, _lifeRules, ct), o,
             _rolls.Random, await StyleAsync(db, trip.ClientId, "Steadiness", "Cancel", ct));
         trip.ClientCancelsAtUtc = at;
         // A null time also clears the due reason, so re-rolling can withdraw a cancel that was set
@@ -101,7 +101,7 @@ public sealed partial class TripService : ITripService
     internal async Task<Trip?> RebookAsync(
         SaveDbContext db, Trip trip, string reason, double notice, Guid? companyId, CancellationToken ct)
     {
-        var o = _cancel;
+        var o = _cancelRules;
         // Null is returned unless the trip can take a rebook, the reason and notice qualify under
         // the options, and the trip has a region.
         if (!ClientCancels.RebookTakes(trip) || !ClientCancels.Rebooks(trip, reason, notice, o)
@@ -114,23 +114,23 @@ public sealed partial class TripService : ITripService
         // gave it; without a charter board the country passed is null.
         if (ClassProfiles.Build(await db.AircraftTypes.AsNoTracking().ToListAsync(ct))
                 .TryGetValue(job.MinClass, out var profile))
-            ClientCancels.Requote(job, profile, _charterOptions, _economyOptions,
-                _charterBoard is null ? null : await _charterBoard.CountryAsync(job.OriginIcao, ct),
+            ClientCancels.Requote(job, profile, _charter, _money,
+                _boardTime is null ? null : await _boardTime.CountryAsync(job.OriginIcao, ct),
                 await LegsNmAsync(job, ct));
         // The new job keeps the old agenda entry, so its own must-go check sees the same
         // importance.
         job.AgendaEntryId = trip.AgendaEntryId;
         db.Trips.Add(job);
         // One posting is logged for the job's region.
-        _marketEventLog?.Add(db, job.RegionId, 1, 0, 0, Now);
-        _marketTotals?.OnSaved(db, b => b.Posted(job, Now));
+        _marketLog?.Add(db, job.RegionId, 1, 0, 0, Now);
+        _market?.OnSaved(db, b => b.Posted(job, Now));
         // A job taken through the cards returns straight away, and no first-call news is sent.
         if (await CallOnCardAsync(db, job, JetCardCallSource.Rebook, ct))
             return job;
         // The news goes only to a named company, and the time in it is the first-call deadline set
         // above.
         if (companyId is { } company)
-            _companyNewsLog?.Add(company, $"{job.ClientName} would like to go on {job.DepartureWindowStartUtc:dddd d MMM} "
+            _news?.Add(company, $"{job.ClientName} would like to go on {job.DepartureWindowStartUtc:dddd d MMM} "
                 + $"instead: {Itinerary.Route(job, " → ")} is yours first until {job.FirstCallUntilUtc:HH:mm}Z, on the "
                 + "Charter board.", Now);
         return job;
@@ -148,17 +148,17 @@ public sealed partial class TripService : ITripService
         var firmId = await db.Clients.AsNoTracking().Where(c => c.Id == clientId).Select(c => c.FirmId)
             .FirstOrDefaultAsync(ct);
         // Owners are tried only when some exist, and the client's firm id is passed on to them.
-        if (_owner is not null && await _owner.OwnersAsync(db, ct) is { Any: true } owners
-            && await _owner.TryOwnerTripAsync(db, job, owners, ct, null, firmId))
+        if (_management is not null && await _management.OwnersAsync(db, ct) is { Any: true } owners
+            && await _management.TryOwnerTripAsync(db, job, owners, ct, null, firmId))
             return true;
-        if (_jetCards is null) return false;
-        var holders = await _jetCards.HoldersAsync(db, ct);
+        if (_jetCard is null) return false;
+        var holders = await _jetCard.HoldersAsync(db, ct);
         if (!holders.Any) return false;
         // Positions come from the charter board when there is one, or else from
         // WorldPositionsAsync.
-        return await _jetCards.TryCallAsync(db, job, holders, source,
+        return await _jetCard.TryCallAsync(db, job, holders, source,
             job.Type is TripType.Charter,
-            _charterBoard is { } board ? board.PositionsAsync : WorldPositionsAsync,
+            _boardTime is { } board ? board.PositionsAsync : WorldPositionsAsync,
             firmId, ct);
     }
 
@@ -176,7 +176,7 @@ public sealed partial class TripService : ITripService
     public async Task<ConfirmationView?> ConfirmationAsync(Guid? tripId = null, CancellationToken ct = default)
     {
         if (_contacts is not { ConfirmOn: true }) return null;
-        await using var db = await _factory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // Without a trip id, the active trip is used, loaded with its legs and client.
         Trip? trip = tripId is { } id
             ? await db.Trips.Include(t => t.Legs).Include(t => t.Client).FirstOrDefaultAsync(t => t.Id == id, ct)

@@ -20,7 +20,7 @@ public sealed partial class TripService : ITripService
         // The scope from EnterAsync stays held until the method returns, so it also covers the
         // final save.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await factory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
 
         // Captured once so the query filter and every limit check compare against the same
         // instant.
@@ -35,7 +35,7 @@ public sealed partial class TripService : ITripService
         var settled = new List<TripSettlement>();
         foreach (var trip in trips)
         {
-            var limit = TripRules.NoShowLimitUtc(trip, economy.Penalties);
+            var limit = TripRules.NoShowLimitUtc(trip, _money.Penalties);
             // Moving ExpiresUtc to the later limit lets a later run pick the trip up again once
             // that limit passes.
             if (limit > now)
@@ -43,29 +43,29 @@ public sealed partial class TripService : ITripService
                 trip.ExpiresUtc = limit;
                 continue;
             }
-            if (trip.IsContract && contracts is not null)
+            if (trip.IsContract && _contractRules is not null)
             {
                 // The supply contract wins over the Penalties table here.
                 settled.Add(await SettleContractTripAsync(db, trip,
-                    ContractTrips.Lapsed(trip, contracts, economy, standings), ct));
+                    ContractTrips.Lapsed(trip, _contractRules, _money, _relations), ct));
                 // settled[^1] is the contract settlement added just above.
-                logger.LogWarning("Contract booking {Route} lapsed: {Note}",
+                _log.LogWarning("Contract booking {Route} lapsed: {Note}",
                     Itinerary.Route(trip), settled[^1].Note);
                 continue;
             }
-            var result = TripRules.NoShow(trip, economy);
+            var result = TripRules.NoShow(trip, _money);
             await BookAsync(db, trip, result, ct);
             settled.Add(result);
-            if (trip.IsJetCardCall && jetCardCalls is not null
-                && await jetCardCalls.MissedCallAsync(db, trip, ct) is { } jetcardNote)
+            if (trip.IsJetCardCall && _jetCard is not null
+                && await _jetCard.MissedCallAsync(db, trip, ct) is { } jetcardNote)
             {
-                companyNews?.Add(trip.CompanyId!.Value, jetcardNote, Now);
+                _news?.Add(trip.CompanyId!.Value, jetcardNote, Now);
             }
-            if (trip.IsOwnerTrip && ownerTrips is not null)
+            if (trip.IsOwnerTrip && _management is not null)
             {
-                await ownerTrips.MissedOwnerTripAsync(db, trip, Now, ct);
+                await _management.MissedOwnerTripAsync(db, trip, Now, ct);
             }
-            logger.LogWarning("Booking {Route} missed: {Note}",
+            _log.LogWarning("Booking {Route} missed: {Note}",
                 Itinerary.Route(trip), result.Note);
         }
         // Extended deadlines and settlements are persisted only here, so an exception earlier in

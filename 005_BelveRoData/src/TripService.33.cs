@@ -16,7 +16,7 @@ public sealed partial class TripService : ITripService
 {
     public async Task<(TripLeg Leg, OfpCheck Check)?> CheckOfpAsync(OfpSummary ofp, CancellationToken ct)
     {
-        await using var db = await _factory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
 
         var trip = await ActiveQuery(db).AsNoTracking().FirstOrDefaultAsync(ct);
         // Returns null when no trip is active or the trip has no next leg.

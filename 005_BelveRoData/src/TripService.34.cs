@@ -47,7 +47,7 @@ public sealed partial class TripService : ITripService
         string? reason,
         CancellationToken ct)
     {
-        var co = _cancelOptions;
+        var co = _cancelRules;
         // Notice hours, reason and cancel options give the percent, and the percent and trip price
         // give the fee. All of this is computed before any trip field changes.
         var hours = ClientCancels.NoticeHours(trip, calledAtUtc);
@@ -64,7 +64,7 @@ public sealed partial class TripService : ITripService
         if (trip.SubcharterId is not null)
             await SubcharterService.ReleaseForCancelAsync(
                 db, trip, null, calledAtUtc,
-                _tripOptions.Penalties, _operatorOptions ?? new OperatorOptions(),
+                _money.Penalties, _operators ?? new OperatorOptions(),
                 keepFee: reason == "closure", ct);
 
         // The outcome fields are zeroed so that the settlement below books nothing. The fee is
@@ -100,8 +100,8 @@ public sealed partial class TripService : ITripService
 
         // A jet card call splits the fee into the card's own lines, which
         // take the place of the single fee entry.
-        var splits = trip.IsJetCardCall && _jetCards is not null && fee > 0
-            ? await _jetCards.CallOffAsync(db, trip, percent,
+        var splits = trip.IsJetCardCall && _jetCard is not null && fee > 0
+            ? await _jetCard.CallOffAsync(db, trip, percent,
                 $"{trip.OriginIcao} to {trip.DestinationIcao}", ct)
             : null;
 
@@ -141,7 +141,7 @@ public sealed partial class TripService : ITripService
         }
 
         // The client's intent held for this trip is released.
-        if (client is not null && _intentOptions is { IntentOn: true }
+        if (client is not null && _lifeRules is { IntentOn: true }
             && client.IntentTripId == trip.Id)
             ClientIntents.Released(client, Now);
 
@@ -149,7 +149,7 @@ public sealed partial class TripService : ITripService
         var fresh = await RebookAsync(db, trip, reason, hours, trip.CompanyId, ct);
 
         // The client's intent moves to the fresh booking.
-        if (fresh is not null && client is not null && _intentOptions is { IntentOn: true })
+        if (fresh is not null && client is not null && _lifeRules is { IntentOn: true })
             ClientIntents.Requested(client, fresh, Now);
 
         // The agenda entry points at the fresh booking, or is freed when
@@ -172,8 +172,8 @@ public sealed partial class TripService : ITripService
         var line2 = ClientCancels.Line(who, trip, why, hours, fee, percent);
 
         // The same line goes to the company's news log and the newswire.
-        if (_companyNews is not null)
-            _companyNews.Add(trip.CompanyId!.Value, line2, Now);
+        if (_news is not null)
+            _news.Add(trip.CompanyId!.Value, line2, Now);
 
         // The newswire is resolved from the service provider on each call and skipped when it is
         // absent. The key joins the kind with the trip id in N format, so every cancel post for
@@ -185,7 +185,7 @@ public sealed partial class TripService : ITripService
                     line2, $"{ClientCancelledKind}:{trip.Id:N}")
                 with { Tone = "Warn", Weight = MostContacts }, ct);
 
-        _logger.LogInformation(
+        _log.LogInformation(
             "Booking {Route} called off by {Client} ({Reason}), {Notice:0} h notice: {Fee} kept",
             Itinerary.Route(trip), who, reason, hours, fee);
     }

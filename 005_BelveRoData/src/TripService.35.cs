@@ -28,7 +28,7 @@ public sealed partial class TripService : ITripService
         // Held until the method returns, so concurrent calls for one flight can't both pass the
         // AppliedUtc check below.
         using var gameLock = await _game.EnterAsync(ct);
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
 
         var log = await db.FlightLogs.SingleAsync(f => f.Id == flightLogId, ct);
         // A flight already applied changes nothing and returns its earlier result, so retries are
@@ -77,7 +77,7 @@ public sealed partial class TripService : ITripService
         {
             log.Outcome = FlightOutcome.Voided;
             log.VoidReason = voidReason;
-            _logger.LogWarning("Flight {Id} voided: {Reason}", log.Id, voidReason);
+            _log.LogWarning("Flight {Id} voided: {Reason}", log.Id, voidReason);
         }
 
         // Voided and aborted flights don't move the pilot. A null pilot location stays null rather
@@ -98,7 +98,7 @@ public sealed partial class TripService : ITripService
 
         if (aircraft is null)
         {
-            _logger.LogWarning("Flight {Id}: aircraft {AircraftId} isn't in the fleet any more; the flight wasn't applied",
+            _log.LogWarning("Flight {Id}: aircraft {AircraftId} isn't in the fleet any more; the flight wasn't applied",
                 log.Id, log.AircraftId);
 
             return await SaveAppliedAsync(db, log, new LegCompletion(LegResult.None, null,
@@ -207,10 +207,10 @@ public sealed partial class TripService : ITripService
                              .Where(t => t.ReturnOfTripId == trip.Id && t.Status == TripStatus.Booked)
                              .ToListAsync(ct))
                 {
-                    TripRules.MoveEarlier(returnTrip, early, _difficulty.Penalties);
+                    TripRules.MoveEarlier(returnTrip, early, _money.Penalties);
                 }
 
-                _logger.LogInformation("The client left {Hours:0.#} h early: the trip's later legs follow", early.TotalHours);
+                _log.LogInformation("The client left {Hours:0.#} h early: the trip's later legs follow", early.TotalHours);
             }
         }
 
@@ -223,7 +223,7 @@ public sealed partial class TripService : ITripService
         // When the rules find a wait at the leg's destination longer than MaxWaitHours, the
         // remaining legs are split off into a new booked trip.
         if (log.Outcome == FlightOutcome.Arrived && log.ArrivalIcao == leg.ToIcao
-            && TripRules.LongWaitAt(trip, leg, log.BlockInUtc ?? Now, _options.Itineraries.MaxWaitHours) is { } splitAt)
+            && TripRules.LongWaitAt(trip, leg, log.BlockInUtc ?? Now, _charter.Itineraries.MaxWaitHours) is { } splitAt)
         {
             later = Itinerary.Split(trip, splitAt);
             later.Status = TripStatus.Booked;
@@ -233,12 +233,12 @@ public sealed partial class TripService : ITripService
             later.CaptainId = null;
             later.BookedAircraftId = trip.IsFreelance ? null : aircraft?.Id;
             later.PostedUtc = Now;
-            later.ExpiresUtc = TripRules.NoShowLimitUtc(later, _difficulty.Penalties);
+            later.ExpiresUtc = TripRules.NoShowLimitUtc(later, _money.Penalties);
             later.AcceptedUtc = trip.AcceptedUtc ?? Now;
             db.Trips.Add(later);
-            if (_carryOver is not null)
+            if (_slots is not null)
             {
-                await _carryOver.CarryOverAsync(db, trip, later, ct);
+                await _slots.CarryOverAsync(db, trip, later, ct);
             }
 
             // The original trip's later legs are marked Rebooked, because they now belong to the
@@ -249,7 +249,7 @@ public sealed partial class TripService : ITripService
             }
 
             // Example: block-in 10:00 and a window opening 16:00 the next day log a 30 h wait.
-            _logger.LogInformation("The client waits {Hours:0} h at {Stop}: the rest is booked for later, {Route}",
+            _log.LogInformation("The client waits {Hours:0} h at {Stop}: the rest is booked for later, {Route}",
                 (later.DepartureWindowStartUtc - (log.BlockInUtc ?? Now)).TotalHours,
                 leg.ToIcao,
                 Itinerary.Route(later, "->"));
@@ -260,19 +260,19 @@ public sealed partial class TripService : ITripService
         // A missing arrival airport is passed as four question marks, and a missing block-in as
         // now.
         var (result, settlement) = TripRules.Land(trip, leg, log.ArrivalIcao ?? "????",
-            log.Outcome == FlightOutcome.Arrived, log.VoidReason, log.BlockInUtc ?? Now, _difficulty);
+            log.Outcome == FlightOutcome.Arrived, log.VoidReason, log.BlockInUtc ?? Now, _money);
         AssignFlightNumbers(trip);
         InsertNewLegs(db, trip, legIds);
         await JudgeLandedNoticesAsync(db, trip, ct);
 
         // The FBO is told of the arrival only when a valid flight landed at the leg's destination
         // and the aircraft is parked at an FBO there.
-        if (_fboArrivals is not null && valid
+        if (_crew is not null && valid
             && log.Outcome == FlightOutcome.Arrived && log.ArrivalIcao == leg.ToIcao
             && aircraft is not null
             && aircraft.ParkedFboId is { } fboId && aircraft.ParkedAtIcao == leg.ToIcao)
         {
-            await _fboArrivals.PlayerAsync(db, fboId, leg.ToIcao, log.BlockInUtc ?? Now, ct);
+            await _crew.PlayerAsync(db, fboId, leg.ToIcao, log.BlockInUtc ?? Now, ct);
         }
 
         string? booked = null;
@@ -312,7 +312,7 @@ public sealed partial class TripService : ITripService
 
         // The single save for this path; logging happens after it succeeds.
         var completion = await SaveAppliedAsync(db, log, new LegCompletion(result, settlement, message), ct);
-        _logger.LogInformation("Trip leg {Seq} {From}->{To} landed at {Arrival}: {Result}. {Message}",
+        _log.LogInformation("Trip leg {Seq} {From}->{To} landed at {Arrival}: {Result}. {Message}",
             leg.Sequence, leg.FromIcao, leg.ToIcao, leg.ArrivalIcao, result, message);
 
         return completion;

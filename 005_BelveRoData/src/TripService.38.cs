@@ -78,8 +78,8 @@ public sealed partial class TripService : ITripService
                     from, to, all, type, options, runway, limit: 0), ct);
                 foreach (var offer in takeoff)
                 {
-                    if (fuelQuotes is null
-                        || (await fuelQuotes.QuoteAsync(offer.Icao, ct)).Prices.Count > 0)
+                    if (_fuel is null
+                        || (await _fuel.QuoteAsync(offer.Icao, ct)).Prices.Count > 0)
                     {
                         picked = [offer.Icao];
                         break;
@@ -98,8 +98,8 @@ public sealed partial class TripService : ITripService
                     bool allSell = true;
                     foreach (var offer in offers)
                     {
-                        if (fuelQuotes is not null
-                            && (await fuelQuotes.QuoteAsync(offer.Icao, ct)).Prices.Count == 0)
+                        if (_fuel is not null
+                            && (await _fuel.QuoteAsync(offer.Icao, ct)).Prices.Count == 0)
                         {
                             allSell = false;
                             break;
@@ -151,7 +151,7 @@ public sealed partial class TripService : ITripService
         double distanceNm = Math.Round(await DistanceNmAsync(fo.LocationIcao, atIcao, ct) ?? 0);
         return new ReadinessCheck(label,
             string.Create(culture,
-                $"{fo.Name}, at {fo.LocationIcao}: flown in at dispatch ({Usd.Text(Travel.TicketUsd(distanceNm, settings.Freelance))})."),
+                $"{fo.Name}, at {fo.LocationIcao}: flown in at dispatch ({Usd.Text(Travel.TicketUsd(distanceNm, _charter.Freelance))})."),
             true, false);
     }
 
@@ -184,14 +184,14 @@ public sealed partial class TripService : ITripService
                 return "It would clash with their other trips or dates.";
 
             string? blocker = TripRules.MoveBlocker(trip, 1, moveTo, now,
-                operations?.LateNotice.MoveTime.TurnMinutes ?? 45d, MoveScope.Whole);
+                _contacts?.LateNotice.MoveTime.TurnMinutes ?? 45d, MoveScope.Whole);
             if (blocker != null)
                 return blocker;
 
             // For example, with a 2 h minimum lead and now at 10:00, a move to 11:30 is refused.
-            if (moveTo < now.AddHours(settings.Bookings.MinLeadHours))
+            if (moveTo < now.AddHours(_charter.Bookings.MinLeadHours))
                 return string.Create(CultureInfo.InvariantCulture,
-                    $"It would leave in under {settings.Bookings.MinLeadHours:0.#} h.");
+                    $"It would leave in under {_charter.Bookings.MinLeadHours:0.#} h.");
             return null;
         }
 
@@ -207,7 +207,7 @@ public sealed partial class TripService : ITripService
                 // The seat check is skipped when there is no forecast aircraft, the aircraft has
                 // no type, or the seat count is unknown.
                 if (jet is { Type: not null }
-                    && CabinRules.Seats(jet, cabinConfig) is int seats
+                    && CabinRules.Seats(jet, _cabinRules) is int seats
                     && trip.Pax + change > seats)
                     return $"No seat for one more on {jet.Registration} ({seats} seats).";
             }

@@ -18,7 +18,7 @@ public sealed partial class TripService : ITripService
     public async Task<WaiverResult> WaiveWeatherAsync(WeatherDeclaration kind, CancellationToken ct)
     {
         // Without either collaborator the claim fails with a message rather than throwing.
-        if (_history is null || _waiverOptions is null)
+        if (_history is null || _waiver is null)
         {
             return new WaiverResult(false, null, "Weather reports aren't available.");
         }
@@ -30,7 +30,7 @@ public sealed partial class TripService : ITripService
             var now = Now;
             ValueTuple<string, DateTime> subject;
 
-            await using (var lookup = await _save.CreateDbContextAsync(ct))
+            await using (var lookup = await _saves.CreateDbContextAsync(ct))
             {
                 var trip = await ActiveQuery(lookup).AsNoTracking().FirstOrDefaultAsync(ct)
                     ?? throw new InvalidOperationException("No active trip.");
@@ -57,11 +57,11 @@ public sealed partial class TripService : ITripService
 
             // Fetched before entering _game; the re-read below catches any trip change made
             // meanwhile.
-            var reports = await _history.MetarsBeforeAsync(airport, subject.Item2, _waiverOptions.LookBackHours, ct);
+            var reports = await _history.MetarsBeforeAsync(airport, subject.Item2, _waiver.LookBackHours, ct);
 
             using (await _game.EnterAsync(ct))
             {
-                await using var store = await _save.CreateDbContextAsync(ct);
+                await using var store = await _saves.CreateDbContextAsync(ct);
                 var active = await ActiveQuery(store).FirstOrDefaultAsync(ct)
                     ?? throw new InvalidOperationException("No active trip.");
 
@@ -86,7 +86,7 @@ public sealed partial class TripService : ITripService
                 }
 
                 var result = WeatherWaivers.Judge(kind, subject.Item1, reports, Now);
-                WeatherWaivers.Apply(active, kind, result, Now, _waiverOptions);
+                WeatherWaivers.Apply(active, kind, result, Now, _waiver);
                 // Saved while still inside _game, so the waiver lands on the trip state just
                 // compared.
                 await store.SaveChangesAsync(ct);

@@ -1,6 +1,6 @@
 /*
  * Validates and dispatches the next leg of the active trip, then commits it with one save. Each
- * check (range, aircraft position and flight state, open squawks, and cabin wifi on working
+ * check (range, aircraft position and flight state, open squawks, and _cabins wifi on working
  * flights) appends to one OfpCheck, so every error is reported at once. The method returns before
  * any save if errors remain. When the aircraft type needs a first officer, one is kept or found,
  * and flown in by airline if elsewhere, with the ledger, ticket and duty rows added to the same
@@ -29,7 +29,7 @@ public sealed partial class TripService : ITripService
         // The handle from EnterAsync is held until the method returns, so it covers every read,
         // the save and the fuel order.
         using var _ = await _game.EnterAsync(ct);
-        await using SaveDbContext db = await dbFactory.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await _saves.CreateDbContextAsync(ct);
         var trip = await ActiveQuery(db).FirstOrDefaultAsync(ct)
                    ?? throw new InvalidOperationException("No active trip.");
         var leg = TripRules.NextLeg(trip)
@@ -51,7 +51,7 @@ public sealed partial class TripService : ITripService
         var beyond = await BeyondReachAsync(leg, jet.Type, ct);
         if (beyond is not null)
             check = check with { Errors = [.. check.Errors, beyond] };
-        // Freelance trips skip the position, in-flight, maintenance, cabin and FBO steps, because
+        // Freelance trips skip the position, in-flight, _maintenance, _cabins and FBO steps, because
         // the operator runs its own aircraft.
         if (!trip.IsFreelance && jet.LocationIcao != leg.FromIcao)
         {
@@ -65,14 +65,14 @@ public sealed partial class TripService : ITripService
                 $"{jet.Registration} is flying: dispatch the next leg once it's parked."] };
         }
 
-        if (!trip.IsFreelance && maintenance is not null)
+        if (!trip.IsFreelance && _maintenance is not null)
         {
             // Only squawks with no FixedUtc count; they feed both the fly blockers and the per-leg
             // problems, which split into errors (Blocks) and warnings.
             var squawks = await db.Squawks.AsNoTracking()
                 .Where(s => s.AircraftId == jet.Id && s.FixedUtc == null)
                 .ToListAsync(ct);
-            var blockers = MaintenanceRules.FlyBlockers(jet, squawks, Now, maintenance);
+            var blockers = MaintenanceRules.FlyBlockers(jet, squawks, Now, _maintenance);
             if (blockers.Count > 0)
                 check = check with { Errors = [.. check.Errors, .. blockers] };
             var problems = await SquawkProblemsAsync(trip, leg, jet, squawks, ofp, ct);
@@ -87,15 +87,15 @@ public sealed partial class TripService : ITripService
         }
 
         if (!trip.IsFreelance && trip.IsWorkingFlight && leg.IsOccupied
-            && cabin is { Enabled: true })
+            && _cabins is { Enabled: true })
         {
-            // A working flight only leaves on a tail whose cabin wifi covers
+            // A working flight only leaves on a tail whose _cabins wifi covers
             // what the trip needs.
             var fitted = await CabinFitted.FittedToAsync(db, jet, ct);
             var ran = await WithSquawksAsync(db, jet,
-                CabinRules.Tail(jet, fitted, cabin), ct);
+                CabinRules.Tail(jet, fitted, _cabins), ct);
             var blocker = CabinRules.WorkingFlightBlocker(
-                ran.Wifi, trip.WifiCoveredPercent, jet.Registration, cabin);
+                ran.Wifi, trip.WifiCoveredPercent, jet.Registration, _cabins);
             if (blocker is not null)
                 check = check with { Errors = [.. check.Errors, blocker] };
         }
@@ -125,7 +125,7 @@ public sealed partial class TripService : ITripService
                     c => c.Id == foId && c.Status == CrewStatus.Active, ct);
             // The trip's own copilot is kept only if active, available and not in that set;
             // otherwise a replacement is searched from the departure airport.
-            if (fo is null || !CrewRules.Available(fo, checkRide, Now)
+            if (fo is null || !CrewRules.Available(fo, _crewTime, Now)
                 || pickable.Contains(fo.Id))
             {
                 var vacancy = await ReliefNeededAsync(db, trip, leg, jet.Type, ct);
@@ -157,12 +157,12 @@ public sealed partial class TripService : ITripService
                 // travel time and the ledger text.
                 var miles = Math.Round(
                     await DistanceNmAsync(fo.LocationIcao, leg.FromIcao, ct) ?? 0);
-                var ticket = Travel.TicketUsd(miles, travelRates.Freelance);
+                var ticket = Travel.TicketUsd(miles, _charter.Freelance);
                 // Travel starts at the later of now or the first officer's current arrival.
                 // Example: now 12:00, arriving 14:00, 3 h travel gives foDone 17:00.
                 var arrives = fo.ArrivesUtc is { } l && l > Now ? l : Now;
                 var foDone = arrives.AddHours(
-                    Travel.Hours(miles, travelRates.Freelance, false));
+                    Travel.Hours(miles, _charter.Freelance, false));
                 // The ticket is booked as a negative amount, an expense, against this trip.
                 db.LedgerEntries.Add(new LedgerEntry
                 {
@@ -174,9 +174,9 @@ public sealed partial class TripService : ITripService
                     Description = $"Airline ticket for {fo.Name}: " +
                                   $"{fo.LocationIcao}→{leg.FromIcao} ({miles:N0} nm)"
                 });
-                // A check-ride duty period covering the travel is recorded only when checkRide is
+                // A check-ride duty period covering the travel is recorded only when _crewTime is
                 // set.
-                if (checkRide is not null)
+                if (_crewTime is not null)
                     db.CrewDuties.Add(new CrewDutyPeriod
                     {
                         CompanyId = company.Id,
@@ -221,21 +221,21 @@ public sealed partial class TripService : ITripService
             check = check with { Warnings = [.. check.Warnings, .. riders] };
 
         // Arrive at the FBO from an earlier stop when it also sells fuel here.
-        if (!trip.IsFreelance && leg.ArrivalFboId is null && suppliers is not null)
+        if (!trip.IsFreelance && leg.ArrivalFboId is null && _fuel is not null)
         {
             // The FBO from an earlier stop is reused only when it quotes a price at this leg's
             // destination.
             var stopFbo = StopFboBefore(trip, leg);
             if (stopFbo is not null
-                && (await suppliers.QuoteAsync(leg.ToIcao, ct)).Prices.Any(
+                && (await _fuel.QuoteAsync(leg.ToIcao, ct)).Prices.Any(
                     p => p.FboId == stopFbo))
                 leg.ArrivalFboId = stopFbo;
         }
 
         // The fuel tape note is only advisory and never blocks dispatch.
-        if (fuelTape is not null)
+        if (_slots is not null)
         {
-            var note = await fuelTape.DispatchNoteAsync(
+            var note = await _slots.DispatchNoteAsync(
                 db, trip, leg, ofp.PlannedBlockMinutes, ct,
                 jetClass: jet.Type?.Class);
             if (note is not null)
@@ -243,9 +243,9 @@ public sealed partial class TripService : ITripService
         }
 
         // No FBO yet: the default one here for this aircraft's fuel grade.
-        if (!trip.IsFreelance && leg.ArrivalFboId is null && suppliers is not null)
+        if (!trip.IsFreelance && leg.ArrivalFboId is null && _fuel is not null)
         {
-            leg.ArrivalFboId = await suppliers.DefaultFboAsync(leg.ToIcao, grade: FuelGrades.For(jet.Type, naming.Fuel), ct: ct);
+            leg.ArrivalFboId = await _fuel.DefaultFboAsync(leg.ToIcao, grade: FuelGrades.For(jet.Type, _money.Fuel), ct: ct);
         }
 
         // Past this point the leg is committed to flying. The OFP figures overwrite the block
@@ -278,13 +278,13 @@ public sealed partial class TripService : ITripService
         // One save writes the leg status, OFP fields, crew moves, ledger entries, tickets, duties
         // and courier changes together.
         await db.SaveChangesAsync(ct);
-        loginfo.LogInformation(
+        _log.LogInformation(
             "Dispatched leg {Seq} {From}->{To} (alternate {Alt}, ramp fuel {Fuel} lb)",
             leg.Sequence, leg.FromIcao, leg.ToIcao, ofp.AlternateIcao ?? "-",
             ofp.PlannedRampFuelLb);
 
         // The Fuel message reports how fuel was handled. An order is placed only for non-freelance
-        // trips with fillToPlan set and suppliers present.
+        // trips with fillToPlan set and _fuel present.
         if (trip.IsFreelance)
             return check with { Fuel = "The operator fuels its own aircraft." };
         if (!fillToPlan)
@@ -292,12 +292,12 @@ public sealed partial class TripService : ITripService
             {
                 Fuel = "The fuel order is left as it is: change it on the Fuel page."
             };
-        if (suppliers is null)
+        if (_fuel is null)
             return check;
 
         // Ordering happens after the save, so an order failure doesn't undo the dispatch. The
         // amount ordered is the OFP planned ramp fuel.
-        var fuelNote = await suppliers.OrderForPlanAsync(
+        var fuelNote = await _fuel.OrderForPlanAsync(
             jet.Id, ofp!.PlannedRampFuelLb, ct);
         return check with { Fuel = fuelNote };
     }

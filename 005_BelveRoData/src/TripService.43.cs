@@ -48,9 +48,9 @@ public sealed partial class TripService : ITripService
         // An unknown distance falls back to 0, so travel hours and ticket are computed for zero
         // length.
         double km = Math.Round(await DistanceNmAsync(fo.LocationIcao, atIcao, ct) ?? 0);
-        DateTime landsAt = free.AddHours(Travel.Hours(km, _rel.Freelance));
+        DateTime landsAt = free.AddHours(Travel.Hours(km, _charter.Freelance));
         bool late = landsAt > leavesBy;
-        string advice = string.Create(inv, $"First officer {fo.Name} is at {fo.LocationIcao}: {Usd.Text(Travel.TicketUsd(km, _rel.Freelance))} by airline to {atIcao}, ")
+        string advice = string.Create(inv, $"First officer {fo.Name} is at {fo.LocationIcao}: {Usd.Text(Travel.TicketUsd(km, _charter.Freelance))} by airline to {atIcao}, ")
             + (late
                 ? $"landing {When(landsAt)} if sent now, after it must leave ({When(leavesBy)})."
                 : $"in time if sent by {When(leavesBy - (landsAt - free))}.");

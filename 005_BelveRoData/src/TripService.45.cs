@@ -41,7 +41,7 @@ public sealed partial class TripService : ITripService
     /// with a fuel market attached, only stops that post prices are offered.</summary>
     public async Task<FuelStopChoice?> FuelStopChoiceAsync(CancellationToken ct)
     {
-        await using var db = await factory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var trip = await ActiveQuery(db).AsNoTracking().FirstOrDefaultAsync(ct);
         // A trip that has diverted gets no fuel-stop choice.
         if (trip == null || trip.DivertedAtIcao != null) return null;
@@ -49,7 +49,7 @@ public sealed partial class TripService : ITripService
         var aircraft = await AircraftForAsync(db, trip, ct);
         var type = aircraft?.Type;
         // A null nonstop range means fuel-stop planning does not apply to this aircraft type.
-        if (type == null || FuelStops.NonstopNm(type, fuelConfig.FuelStops) == null) return null;
+        if (type == null || FuelStops.NonstopNm(type, _charter.FuelStops) == null) return null;
 
         IReadOnlyCollection<DestinationAirport>? stops = null;
         foreach (var leg in trip.Legs.Where(l => l.Status == LegStatus.Planned).OrderBy(l => l.Sequence))
@@ -57,7 +57,7 @@ public sealed partial class TripService : ITripService
             var distance = await DistanceNmAsync(leg.FromIcao, leg.ToIcao, ct);
             if (distance == null) continue;
             var nm = distance.Value;
-            if (!FuelStops.NeedsStop(nm, type, fuelConfig.FuelStops)) continue;
+            if (!FuelStops.NeedsStop(nm, type, _charter.FuelStops)) continue;
 
             // Stop airports load once, only when the first leg needing a stop is found, and the
             // leg's endpoints are taken from that list before a single-airport lookup.
@@ -69,16 +69,16 @@ public sealed partial class TripService : ITripService
             // If either endpoint can't be resolved, the choice is still returned, with no offers.
             IReadOnlyList<FuelStopOffer> offers = from == null || to == null
                 ? Array.Empty<FuelStopOffer>()
-                : await Task.Run(() => FuelStops.Offers(from, to, all, type, fuelConfig.FuelStops), ct);
+                : await Task.Run(() => FuelStops.Offers(from, to, all, type, _charter.FuelStops), ct);
 
-            if (marketClient != null)
+            if (_fuel != null)
             {
                 var priced = new List<FuelStopOffer>();
                 foreach (var offer in offers)
                 {
                     // Quotes are fetched one offer at a time, and an offer stays only if its quote
                     // lists at least one price.
-                    if ((await marketClient.QuoteAsync(offer.Icao, ct)).Prices.Count > 0)
+                    if ((await _fuel.QuoteAsync(offer.Icao, ct)).Prices.Count > 0)
                         priced.Add(offer);
                 }
                 offers = priced;
@@ -87,7 +87,7 @@ public sealed partial class TripService : ITripService
             // Only the first leg needing a stop is returned, with its distance rounded, so a
             // 1234.6 nm leg reports 1235.
             return new FuelStopChoice(leg, Math.Round(nm),
-                FuelStops.BeyondReach(nm, type, fuelConfig.FuelStops), offers);
+                FuelStops.BeyondReach(nm, type, _charter.FuelStops), offers);
         }
         // Reached when no planned leg needs a stop or when no leg has a known distance.
         return null;

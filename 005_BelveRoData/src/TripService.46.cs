@@ -2,7 +2,7 @@
  * Ends and bills an aircraft's open hangar rentals at block-out, then may book a hangar night
  * where it is parked. Rentals are billed before the booking checks run, so those checks see only
  * rentals that are still open. A three-second-limited weather read feeds the overnight-setting
- * decision, and the fuel quote is reused when one is supplied.
+ * decision, and the _fuel quote is reused when one is supplied.
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -28,7 +28,7 @@ public sealed partial class TripService : ITripService
         foreach (var rental in open.Where(h => h.StartedUtc < log.BlockOutUtc))
         {
             await FboDeals.BillNightsAsync(
-                db, fuel, rental, log.BlockOutUtc!.Value, jet.Registration, ct);
+                db, _fuel, rental, log.BlockOutUtc!.Value, jet.Registration, ct);
             rental.EndedUtc = log.BlockOutUtc;
         }
 
@@ -44,28 +44,28 @@ public sealed partial class TripService : ITripService
             // The limit covers only the weather lookup, since the point lookup uses the caller's
             // token.
             cutoff.CancelAfter(TimeSpan.FromSeconds(3));
-            if (metars is not null
-                && await fuel.PointAsync(jet.LocationIcao, ct) is { } p)
-                readAt = (await metars.MetarsBeforeAsync(
+            if (_history is not null
+                && await _fuel.PointAsync(jet.LocationIcao, ct) is { } p)
+                readAt = (await _history.MetarsBeforeAsync(
                         p, log.BlockInUtc ?? Now, 1.5, cutoff.Token))
                     .MaxBy(m => m.ObservedUtc);
         }
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
-        { logger.LogInformation(
+        { _log.LogInformation(
             "No METAR in time at {Icao} for {Registration}'s overnight setting",
             jet.LocationIcao, jet.Registration); }
         // With no reading, a null temperature and no precipitation are passed.
         if (!HangarNights.SettingBooks(jet.HangarOvernight,
             readAt?.TemperatureC, readAt is not null && DeIcing.Precipitating(readAt, facilities.DeIcing))) return;
         // A fresh quote is fetched only when none was passed in.
-        var q = parkedQuote ?? await fuel.QuoteAsync(jet.LocationIcao, ct);
+        var q = parkedQuote ?? await _fuel.QuoteAsync(jet.LocationIcao, ct);
         if (q.IsOwned(fboId)) return;
         var (_, rate, _, settingAbort) = await FboDeals.HangarRatesAsync(
-            db, fuel, econ, facilities, jet, jet.LocationIcao, fboId, log.BlockInUtc ?? Now, ct, q);
+            db, _fuel, _money, facilities, jet, jet.LocationIcao, fboId, log.BlockInUtc ?? Now, ct, q);
         // A non-positive rate books only when settingAbort is non-null.
         if (rate <= 0m && settingAbort is null) return;
         FboDeals.BookNight(db, jet, fboId, rate, log.BlockInUtc ?? Now);
-        logger.LogInformation(
+        _log.LogInformation(
             "Hangar night booked by {Registration}'s setting at {Icao}: {Rate:N0} USD",
             jet.Registration, jet.LocationIcao, rate);
     }

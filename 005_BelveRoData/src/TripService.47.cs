@@ -34,7 +34,7 @@ public sealed partial class TripService : ITripService
         IDisposable guard = await _game.EnterAsync(ct);
         try
         {
-            await using SaveDbContext db = await _dbFactory.CreateDbContextAsync(ct);
+            await using SaveDbContext db = await _saves.CreateDbContextAsync(ct);
             var trip = await ActiveQuery(db).FirstOrDefaultAsync(ct);
             if (trip is null)
             {
@@ -54,7 +54,7 @@ public sealed partial class TripService : ITripService
             {
                 return null;
             }
-            HappeningOptions opts = _happeningOptions ?? new HappeningOptions();
+            HappeningOptions opts = _happenings ?? new HappeningOptions();
             // A deadline equal to Now already counts as expired. The default is saved and null
             // returned, so the caller sees the same result as when nothing is pending.
             if (h.AnswerByUtc <= Now)
@@ -70,12 +70,12 @@ public sealed partial class TripService : ITripService
                 : null;
             // A credit is quoted only for WeatherClear when the weather-car service exists and
             // OfferIcao is set.
-            decimal? fareCredit = h.Kind == HappeningKind.WeatherClear && _weatherCars is not null && h.OfferIcao is { } cleared
-                ? await _weatherCars.WeatherCarQuoteAsync(db, trip, cleared, ct)
+            decimal? fareCredit = h.Kind == HappeningKind.WeatherClear && _cabins is not null && h.OfferIcao is { } cleared
+                ? await _cabins.WeatherCarQuoteAsync(db, trip, cleared, ct)
                 : null;
             return HappeningRules.Card(h, trip, leg, opts,
                 jet?.Registration,
-                jet?.Type is null ? null : CabinRules.Seats(jet, _cabinOptions),
+                jet?.Type is null ? null : CabinRules.Seats(jet, _cabinRules),
                 h.OfferIcao is { } oid ? await AirportNameAsync(oid, ct) : null,
                 fareCredit);
         }

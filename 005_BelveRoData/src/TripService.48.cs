@@ -84,7 +84,7 @@ public sealed partial class TripService : ITripService
 		// Distance comes from the forecast row, else the pass lookup, else 0.
 		var nm = row is { DistanceNm: > 0 } ? row.DistanceNm : await PassDistanceAsync(leg.FromIcao, leg.ToIcao, pass, ct) ?? 0;
 		if (type is not null
-			&& FlightCosts.Estimate(nm, type, economy) is { } real)
+			&& FlightCosts.Estimate(nm, type, _money) is { } real)
 			return TimeSpan.FromHours(real.Item1);
 		// The itinerary stop, numbered from 1, is used only when there is no forecast row; a 400
 		// nm, 3 h stop flown 200 nm gives 1.5 h.
@@ -108,7 +108,7 @@ public sealed partial class TripService : ITripService
 		if (string.IsNullOrEmpty(t.PostedFuelStops))
 			return [t.DistanceNm];
 		var icaos = new[] { t.OriginIcao }.Concat(t.PostedFuelStops.Split(';')).Append(t.DestinationIcao).ToList();
-		await using var world = await worlds.CreateDbContextAsync(ct);
+		await using var world = await _world.CreateDbContextAsync(ct);
 		var at = (await world.Airports.AsNoTracking().Where(a => icaos.Contains(a.Icao))
 			.Select(a => new { a.Icao, a.Latitude, a.Longitude }).ToListAsync(ct))
 			.ToDictionary(a => a.Icao, StringComparer.OrdinalIgnoreCase);

@@ -36,9 +36,9 @@ public sealed partial class TripService : ITripService
         bool marketJob, CancellationToken ct, TimeDeal? deal = null)
     {
         // Price the trip for this aircraft unless a rate was already agreed.
-        if (!await AgreedRateAsync(db, trip, company.Id, ct) && _pricing is not null
+        if (!await AgreedRateAsync(db, trip, company.Id, ct) && _aircraftPricing is not null
             && AircraftPricing.AppliesTo(trip, jet.Type))
-            CharterPricing.ForAircraft(trip, await _pricing.FactorAsync(jet.Type!.JetCardName, ct));
+            CharterPricing.ForAircraft(trip, await _aircraftPricing.FactorAsync(jet.Type!.JetCardName, ct));
         // An agreed deal is applied before the status and company are set, so it sees the trip as
         // it was offered.
         if (deal is not null) await deal.AgreeAsync(db, trip, company, ct);
@@ -61,7 +61,7 @@ public sealed partial class TripService : ITripService
         }
         // When no market service is configured, the claim is not recorded.
         if (marketJob) _market?.Claimed(trip, Now);
-        _logger.LogInformation("Booked {Route} for {Client} for later: {Price:N0} USD, the client ready at {Ready:yyyy-MM-dd HH:mm}Z",
+        _log.LogInformation("Booked {Route} for {Client} for later: {Price:N0} USD, the client ready at {Ready:yyyy-MM-dd HH:mm}Z",
             Itinerary.Route(trip, "->"), trip.ClientName, trip.Price, trip.DepartureWindowStartUtc);
         return new AcceptResult(trip, [], RestNote: RestNote(trip),
             // The job is taken; the booking checks come back as a note alongside it.
@@ -94,7 +94,7 @@ public sealed partial class TripService : ITripService
         // Normalised so that " kjfk " becomes "KJFK" before the length check and the comparison
         // with the aircraft's field.
         toIcao = toIcao.Trim().ToUpperInvariant();
-        await using var db = await _factory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var company = await db.Companies.SingleAsync(ct);
         var jet = await FleetQueries.ActiveAircraftAsync(db, ct, includeBorrowed: false);
         var blockers = new List<string>();
@@ -120,8 +120,8 @@ public sealed partial class TripService : ITripService
         if (toIcao.Length == 4 && nm is null) blockers.Add(toIcao + " isn't in the airport database.");
         // Sandbox companies skip the rating, reach and first-officer checks. The rating check is
         // also skipped when no pilot service is present.
-        if (!company.IsSandbox && _pilot is not null
-            && !await _pilot.CanFlyAsync(jet.Type.JetCardName, ct))
+        if (!company.IsSandbox && _pilots is not null
+            && !await _pilots.CanFlyAsync(jet.Type.JetCardName, ct))
             blockers.Add("You aren't rated for the " + jet.Type.DisplayName + ". Earn it on the Pilot page.");
         // The pilot has to be able to reach the aircraft.
         if (!company.IsSandbox)
@@ -145,12 +145,12 @@ public sealed partial class TripService : ITripService
             AcceptedUtc = Now, PostedUtc = Now,
             OriginIcao = jet.LocationIcao, DestinationIcao = toIcao,
             DistanceNm = Math.Round(nm!.Value),
-            EstimatedBlockHours = kt > 0 ? CharterPricing.EstimateBlockHours(nm.Value, kt, _options.BlockTime) : 0,
+            EstimatedBlockHours = kt > 0 ? CharterPricing.EstimateBlockHours(nm.Value, kt, _money.BlockTime) : 0,
             Type = TripType.OneWay, Pax = 0, MinClass = jet.Type.Class, Price = 0m, PayoutPercent = 100m,
             ClientName = "Positioning flight", ClientGroup = ClientGroup.Retail,
             // A week to fly it, from the moment it is taken.
             DepartureWindowStartUtc = Now, DepartureWindowEndUtc = Now.AddDays(7), ExpiresUtc = Now.AddDays(7),
-            RegionId = _board is not null ? await _board.RegionIdAsync(jet.LocationIcao, ct) : null,
+            RegionId = _boardTime is not null ? await _boardTime.RegionIdAsync(jet.LocationIcao, ct) : null,
             CopilotId = firstOfficer?.Id,
         };
         // One planned leg from the aircraft's current field to the destination, tied to this
@@ -182,7 +182,7 @@ public sealed partial class TripService : ITripService
         // One save commits the trip, its leg and the company's pilot location and active aircraft
         // together.
         await db.SaveChangesAsync(ct);
-        _logger.LogInformation("Ferry planned {Origin}->{Destination} ({Nm:N0} nm) for {Registration}",
+        _log.LogInformation("Ferry planned {Origin}->{Destination} ({Nm:N0} nm) for {Registration}",
             trip.OriginIcao, toIcao, trip.DistanceNm, jet.Registration);
         return new AcceptResult(trip, [], Travel: ByGround(pilotWas, company.PilotLocationIcao));
     }
@@ -242,10 +242,10 @@ public sealed partial class TripService : ITripService
     private async Task RemedyOnCardAsync(SaveDbContext db, Trip trip, decimal money, CancellationToken ct)
     {
         // Does nothing unless the trip is a jet-card call and a jet-card service is present.
-        if (!trip.IsJetCardCall || _jetCards is null) return;
+        if (!trip.IsJetCardCall || _jetCard is null) return;
         // Each remedy line becomes a ledger entry tied to this trip and its company, which must be
         // set. The entries are only added here and are written by the caller's save.
-        foreach (var line in await _jetCards.RemedyAsync(db, trip, money, ct))
+        foreach (var line in await _jetCard.RemedyAsync(db, trip, money, ct))
             db.LedgerEntries.Add(new LedgerEntry
             {
                 CompanyId = trip.CompanyId!.Value, OccurredUtc = Now, Category = line.Category,
@@ -261,7 +261,7 @@ public sealed partial class TripService : ITripService
     {
         // The options are read once into a local, and the pattern requires that they exist and are
         // enabled.
-        var options = _traits;
+        var options = _traitRules;
         // Both the last flight and every flight in the list are checked, so one positioning flight
         // anywhere removes all traits.
         if (options is { Enabled: true } && client is not null
@@ -294,7 +294,7 @@ public sealed partial class TripService : ITripService
             rest.Outcome = TripOutcome.Cancelled;
             rest.OutcomeNote = trip.ClientName + " never got to " + rest.OriginIcao + ", so the rest of the trip is off, at no charge.";
             rest.SettledUtc = Now;
-            _logger.LogInformation("Booking {Route} released: {Note}", Itinerary.Route(rest, " → "), rest.OutcomeNote);
+            _log.LogInformation("Booking {Route} released: {Note}", Itinerary.Route(rest, " → "), rest.OutcomeNote);
         }
     }
 

@@ -27,7 +27,7 @@ public sealed partial class TripService : ITripService
 
     public async Task<(IReadOnlyList<PlannerBooking> Itinerary, Trip? Trip)> PlannerAsync(CancellationToken ct)
     {
-        await using var db = await contextFactory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // Throws unless exactly one company row exists.
         var company = await db.Companies.AsNoTracking().SingleAsync(ct);
         var trips = await db.Trips.AsNoTracking()

@@ -23,7 +23,7 @@ public sealed partial class TripService : ITripService
         // the choice window. One query that narrows only when there is weather at all —
         // a quiet grid costs nothing here.
         var wco = o.WeatherChoice;
-        if (wco.Enabled && disruptionOptions is { Enabled: true } && forecastClient is not null)
+        if (wco.Enabled && _disruptionRules is { Enabled: true } && forecastClient is not null)
         {
             // Only open closures with no Source count, and several rows for one airport collapse
             // to the first, so each ICAO maps to one disruption.
@@ -58,7 +58,7 @@ public sealed partial class TripService : ITripService
                         ? 0.0 : wco.AlternateLoyalty;
                     var ask = HappeningRules.PostWeather(trip, leg, offer, loyalty, now, o);
                     db.TripHappenings.Add(ask);
-                    logger.LogInformation("Trip {Route}: weather choice posted for leg {Seq}, {Closed} closed {Wait} minutes, default {Default}",
+                    _log.LogInformation("Trip {Route}: weather choice posted for leg {Seq}, {Closed} closed {Wait} minutes, default {Default}",
                         Itinerary.Route(trip), leg.Sequence, hold.ClosedIcao(leg), hold.WaitMinutes,
                         offer.Default);
                     var wcard = HappeningRules.Card(ask, trip, leg, o);

@@ -27,7 +27,7 @@ public sealed partial class TripService : ITripService
     {
         // The settings are read once into a local, so the same object supplies both the gate and
         // MissedTimingDays.
-        var lives = clientLives;
+        var lives = _lifeRules;
         if (lives is not { LifeEventsOn: true }) return;
 
         // Nothing is written for trips without a client, for contract or freelance trips, or for
@@ -57,7 +57,7 @@ public sealed partial class TripService : ITripService
         // The history row is added even when client is null; only the state change needs the
         // loaded entity, and it expires MissedTimingDays after Now.
         if (client is not null)
-            ClientStates.Begin(client, "Stretched", Now, options.Clients.Styles.States, "Stretched after a missed date",
+            ClientStates.Begin(client, "Stretched", Now, _charter.Clients.Styles.States, "Stretched after a missed date",
                 null, null, null, null, Now.AddDays(lives.LifeEvents.MissedTimingDays), companyId, null);
     }
 
@@ -89,9 +89,9 @@ public sealed partial class TripService : ITripService
                 var hasRoom = false;
                 // The room lookup needs a leg, a trip, an event-room service and a landing time;
                 // otherwise the venue exemption cannot apply.
-                if (leg is not null && trip is not null && eventRooms is not null && log.LandingUtc is { } landed)
+                if (leg is not null && trip is not null && _slots is not null && log.LandingUtc is { } landed)
                 {
-                    room = await eventRooms.RoomAsync(db, arrival, landed, trip.Id, ct);
+                    room = await _slots.RoomAsync(db, arrival, landed, trip.Id, ct);
                     hasRoom = room is not null;
                 }
 
@@ -115,7 +115,7 @@ public sealed partial class TripService : ITripService
 
         // Fees follow the aircraft class when the type is known; handling is zero while ramp fees
         // are off.
-        var fees = jet.Type is { } type ? stopFees.FeesFor(type.Class) : stopFees.FeesPerStop;
+        var fees = jet.Type is { } type ? _money.FeesFor(type.Class) : _money.FeesPerStop;
         var handling = facilities.RampFees.Enabled ? RampFees.Handling(fees, facilities.RampFees) : decimal.Zero;
 
         // The contract waiver needs positive handling, contracts with HandlingWaived enabled, an

@@ -95,7 +95,7 @@ public sealed partial class TripService : ITripService
 
             // The client gets back the loyalty the left-behind bags cost them.
             if (trip.ClientId is { } clientId
-                && _luggage is { BagsLeftLoyalty: < 0 } bags)
+                && _luggageRules is { BagsLeftLoyalty: < 0 } bags)
             {
                 // BagsLeftLoyalty is negative, so subtracting it raises loyalty: with -5, loyalty
                 // 40 becomes 45 before clamping. This runs once per refunded courier line.
@@ -113,7 +113,7 @@ public sealed partial class TripService : ITripService
     {
         // Tenders, contracts, won trips, agreed prices and empty-leg offers keep their price, and
         // so does a trip still on its booked aircraft.
-        if (_pricing is null
+        if (_aircraftPricing is null
             || trip.Status != TripStatus.Booked
             || trip.IsFreelance
             || trip.IsTender
@@ -153,7 +153,7 @@ public sealed partial class TripService : ITripService
         CharterPricing.ForAircraft(trip, dispatched / quoted);
         if (log)
         {
-            _logger.LogInformation(
+            _log.LogInformation(
                 "Booking {Route} started in {Registration} ({Type}), not the {Booked} it was priced for: {Before:N0} USD -> {After:N0} USD",
                 Itinerary.Route(trip, "->"), jet.Registration, type.JetCardName, bookedType.JetCardName,
                 fee, trip.Price);

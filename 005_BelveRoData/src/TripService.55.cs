@@ -19,10 +19,10 @@ public sealed partial class TripService : ITripService
     /// <summary>The current riders on every leg of a trip, in order.</summary>
     public async Task<IReadOnlyList<LegRiders>> TripRidersAsync(CancellationToken ct = default)
     {
-        var crewOptions = currentCrew;
+        var crewOptions = _crewTime;
         // Null crew options or disabled riders give an empty list before any database work.
         if (crewOptions?.Riders is not { Enabled: true }) return [];
-        await using var db = await dbf.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // Only the first trip matching this filter is read, and its legs are loaded with it.
         var trip = await db.Trips.AsNoTracking()
             .Include(t => t.Legs)
@@ -47,7 +47,7 @@ public sealed partial class TripService : ITripService
             // Seats are 0 when the leg has no aircraft type or CabinRules gives null; crew missing
             // from the roster are left out.
             options.Add(new LegRiders(leg.Id, leg.Sequence, leg.FromIcao, leg.ToIcao,
-                jet?.Type is null ? 0 : CabinRules.Seats(jet, cabin) ?? 0,
+                jet?.Type is null ? 0 : CabinRules.Seats(jet, _cabins) ?? 0,
                 roster.Where(c => ids.Contains(c.Id))
                     .Select(c => new RiderRow(c.Id, c.Name, c.Email, c.DutyRole, c.HomeAirportIcao, c.Address, c.City, c.Country, c.State, c.PostalCode, c.EmergencyContactName, c.EmergencyContactPhone,
                         c.ShoeSize, c.Height, c.Weight, c.ShirtSize, c.SafetyVestSize, c.SafetyBootSize)).ToList()));
@@ -55,7 +55,7 @@ public sealed partial class TripService : ITripService
         return options;
     }
 
-    // The riders on a leg against the cabin's seats and, with luggage rules set, against what the jet lifts.
+    // The riders on a leg against the _cabins's seats and, with luggage rules set, against what the jet lifts.
     async Task<IReadOnlyList<string>> LegIssuesAsync(Core.Domain.Aircraft? jet, int riders, TripLeg leg, Trip trip, CancellationToken ct)
     {
         // No riders means nothing to check, even on a leg with no aircraft.
@@ -64,21 +64,21 @@ public sealed partial class TripService : ITripService
         if (jetType is null) return ["The leg has no aircraft yet."];
         var issues = new List<string>();
 
-        var cabinSeats = CabinRules.Seats(jet, cabin!);
+        var cabinSeats = CabinRules.Seats(jet, _cabins!);
         var seats = cabinSeats ?? 0;
-        // For example, 8 riders in a cabin of 6 seats adds one issue.
+        // For example, 8 riders in a _cabins of 6 seats adds one issue.
         if (riders > seats) issues.Add($"The {jetType.DisplayName} seats {seats}.");
 
-        if (currentLuggage is { } luggage1)
+        if (_luggageRules is { } luggage1)
         {
             // An unknown distance or fuel burn counts as 0.
             var legNm = await DistanceNmAsync(leg.FromIcao, leg.ToIcao, ct) ?? 0;
-            var burnGalPerHour = costs.CostsFor(jetType.JetCardName)?.FuelBurnGalPerBlockHour ?? 0;
+            var burnGalPerHour = _money.CostsFor(jetType.JetCardName)?.FuelBurnGalPerBlockHour ?? 0;
             var legFuel = Luggage.LegFuelLb(legNm, jetType, burnGalPerHour, luggage1.EstimateAlternateNm,
-                              currentCrew?.Ai.ReserveMinutes ?? 0, costs.BlockTime, costs.Fuel);
+                              _crewTime?.Ai.ReserveMinutes ?? 0, _money.BlockTime, _money.Fuel);
             // Bags default to 1 without crew options and never go below 0; 3 riders at 90 kg with
             // 2 bags of 20 kg weigh 390 kg.
-            double crewWeight = riders * (luggage1.CrewKg + Math.Max(0, currentCrew?.Riders.BagsEach ?? 1) * Luggage.BagKg(LuggageHaul.Normal, luggage1));
+            double crewWeight = riders * (luggage1.CrewKg + Math.Max(0, _crewTime?.Riders.BagsEach ?? 1) * Luggage.BagKg(LuggageHaul.Normal, luggage1));
             // A null limit means no payload issue is raised.
             var limit = Luggage.Limit(jetType, PilotsOn(trip, leg, jetType), legFuel?.FuelLb, legFuel?.TripLb ?? 0, luggage1);
             if (limit is not null && crewWeight > limit.LimitKg)

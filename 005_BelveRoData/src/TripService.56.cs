@@ -124,7 +124,7 @@ public sealed partial class TripService : ITripService
                     db, d.ClientId, companyId, ct);
                 rel.Loyalty = ReputationRules.Move(rel.Loyalty,
                     settings.DayBefore.DeclineLoyalty,
-                    reputationOptions?.GainBands ?? []);
+                    _reputation?.GainBands ?? []);
                 d.Loyalty = settings.DayBefore.DeclineLoyalty;
             }
             d.JudgedUtc = now;

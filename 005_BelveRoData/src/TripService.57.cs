@@ -26,9 +26,9 @@ public sealed partial class TripService : ITripService
         // The discard keeps the guard alive until the method returns, so the whole pass, including
         // the save, runs inside it.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await _contextFactory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var now = Now;
-        var opts = _happeningOptions ?? new();
+        var opts = _happenings ?? new();
         var log = new List<string>();
         // && binds tighter than ||, so this selects unanswered happenings past their deadline,
         // plus debriefed ones not yet judged.

@@ -55,7 +55,7 @@ public sealed partial class TripService : ITripService
         for (var seat = 1; seat <= needed; seat++)
         {
             var kept = onBoard.FirstOrDefault(p => p.Relief.Seat == seat).Crew;
-            CrewMember? crew = kept is not null && CrewRules.Available(kept, _dutyLimits, now)
+            CrewMember? crew = kept is not null && CrewRules.Available(kept, _crewTime, now)
                 && !working.Contains(kept.Id) && !reliefing.Contains(kept.Id)
                 ? kept // the pilot already in this seat is still free: keep it
                 : await ReliefForAsync(db, type, leg.FromIcao, working, ct);

@@ -18,7 +18,7 @@ public sealed partial class TripService
 {
     private async Task<(string? Error, IReadOnlyList<string> Notes)> SendTripBackAsync(SaveDbContext db, Trip trip, DateTime now, CancellationToken ct)
     {
-        if (TripRules.SendBackBlocker(trip, now, _tripOptions.Penalties) is { } blocker)
+        if (TripRules.SendBackBlocker(trip, now, _money.Penalties) is { } blocker)
             return (blocker, []);
 
         // Paused sessions block as well as open ones.
@@ -42,13 +42,13 @@ public sealed partial class TripService
             // A happening whose leg is not on the trip is still set aside, but adds no note.
             if (leg is not null)
                 notes.Add(HappeningRules.SetAsideNote(happening.Kind,
-                    HappeningRules.Card(happening, trip, leg, _happeningOptions ?? new HappeningOptions()).Title));
+                    HappeningRules.Card(happening, trip, leg, _happenings ?? new HappeningOptions()).Title));
             HappeningRules.SetAside(happening, now);
         }
 
         // Sending the trip back removes its relief pilots, cancels their ride and forfeits the
         // subcharter goodwill.
-        TripRules.SendBack(trip, _tripOptions.Penalties);
+        TripRules.SendBack(trip, _money.Penalties);
         db.TripReliefPilots.RemoveRange(
             await db.TripReliefPilots.Where(r => r.TripId == trip.Id).ToListAsync(ct));
         await CancelRidersAsync(db, trip, ct);

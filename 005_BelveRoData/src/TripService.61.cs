@@ -23,18 +23,18 @@ public sealed partial class TripService
     public async Task<ConfirmResult> ConfirmAsync(Guid tripId, CancellationToken ct = default)
     {
         // A null options object counts as confirmations being off.
-        if (_contactsOptions is not { ConfirmOn: true })
+        if (_contacts is not { ConfirmOn: true })
             return new ConfirmResult(false, "Confirmations are off in this world.");
         // The scope is held until the method returns, so saving and building the view happen
         // inside it.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var trip = await db.Trips.Include(t => t.Legs).Include(t => t.Client).FirstOrDefaultAsync(t => t.Id == tripId, ct);
         // A missing trip and a trip with no company give the same refusal.
         if (trip?.CompanyId is not { } cid) return new ConfirmResult(false, "That trip isn't yours.");
         var options = ConfirmOptions;
         var now = Now;
-        var plannedUtc = TripTimings.Of(trip, now, _rules.Penalties).PlannedUtc;
+        var plannedUtc = TripTimings.Of(trip, now, _money.Penalties).PlannedUtc;
         // Any earlier "confirm" contact for this trip is passed to Blocker as already sent.
         var sent = await db.ClientContacts.AnyAsync(c => c.TripId == trip.Id && c.Kind == "confirm", ct);
         if (Confirmations.Blocker(trip, plannedUtc, sent, now, options) is { } blocked)
@@ -63,7 +63,7 @@ public sealed partial class TripService
         var replyKind = outcome.Kind;
         var replyUtc = outcome.At;
         int? changed = replyKind == "party"
-            ? Confirmations.PartyChange(row.Id, trip.Pax, aircraft?.Type is not null ? CabinRules.Seats(aircraft, _aircraftOptions) : null) : null;
+            ? Confirmations.PartyChange(row.Id, trip.Pax, aircraft?.Type is not null ? CabinRules.Seats(aircraft, _cabinRules) : null) : null;
         // The registration and type go on the sheet only for planned trips, trips with a booked
         // aircraft, or trips with a leg out of scope.
         var disturbs = trip.Status == TripStatus.Planned || trip.BookedAircraftId is not null || trip.Legs.Any(l => !l.InScope);

@@ -33,13 +33,13 @@ public sealed partial class TripService : ITripService
 {
     public async Task<LateNoticeResult> AnnounceAsync(Guid tripId, int stop, string? remedy, bool askMove, DateTime announcedUtc, CancellationToken ct)
     {
-        // A null _contactOptions fails this pattern as well, so a missing options object counts as
+        // A null _contacts fails this pattern as well, so a missing options object counts as
         // notices being off.
-        if (_contactOptions is not { LateOn: true }) return new(false, "Late notices are off in this world.", null);
+        if (_contacts is not { LateOn: true }) return new(false, "Late notices are off in this world.", null);
         // The using keeps the lock until the method returns, so it covers every read and both save
         // paths.
         using var lk = await _game.EnterAsync(ct);
-        await using var tc = await _dbFactory.CreateDbContextAsync(ct);
+        await using var tc = await _saves.CreateDbContextAsync(ct);
         var trip = await tc.Trips.Include(t => t.Legs).Include(t => t.Client).FirstOrDefaultAsync(t => t.Id == tripId, ct);
         // A missing trip and a trip with no CompanyId get the same refusal.
         if (trip is null || trip.CompanyId is not { } companyId) return new(false, "That trip isn't yours.", null);
@@ -87,9 +87,9 @@ public sealed partial class TripService : ITripService
         if (remedy is not null)
         {
             // With no next leg or no cabin service, all quotes are empty and both flags are false.
-            var quotes = next is null || _cabin is null ? new RemedyQuotes(null, false, null, false) : await _cabin.RemedyQuotesAsync(tc, trip, next, ct);
+            var quotes = next is null || _cabins is null ? new RemedyQuotes(null, false, null, false) : await _cabins.RemedyQuotesAsync(tc, trip, next, ct);
             var suggested = LateNotices.Remedies(trip, forecast, leg, quotes.CateringUsd, quotes.CarUsd, quotes.CateringAtTop, Gourmand(client), quotes.CarBooked, opt,
-                next is null ? BookingServicesWait : _cabin is null ? "Cabin services are off in this world." : null)
+                next is null ? BookingServicesWait : _cabins is null ? "Cabin services are off in this world." : null)
                 .FirstOrDefault(s => s.Key == remedy);
             // The key must match one of the suggested remedies exactly.
             if (suggested is null) return new(false, "There's no such remedy.", await CardAsync(tc, trip, ct));
@@ -129,7 +129,7 @@ public sealed partial class TripService : ITripService
             case "catering" or "car":
                 // A booking block here returns before the contact is added, so nothing from this
                 // call is saved. A null booked cost is stored as 0.
-                var (bookedUsd, bookBlocked) = await _cabin!.OnTheHouseAsync(tc, trip, next!, remedy == "catering", ct);
+                var (bookedUsd, bookBlocked) = await _cabins!.OnTheHouseAsync(tc, trip, next!, remedy == "catering", ct);
                 if (bookBlocked is not null) return new(false, bookBlocked, await CardAsync(tc, trip, ct));
                 n.RemedyUsd = bookedUsd.GetValueOrDefault();
                 words = remedy == "catering" ? $"Better catering is booked from {next!.FromIcao}, on the house ({Usd.Text(n.RemedyUsd)})." : $"A car waits at {forecast.ToIcao}, on the house ({Usd.Text(n.RemedyUsd)}).";
@@ -150,8 +150,8 @@ public sealed partial class TripService : ITripService
                 n.MoveLoyalty = LateNotices.MoveCost(trip, stop, now, opt.MoveTime);
                 // Only this stop's slot moves. A trip that ends up a no-show gets a new expiry
                 // from the penalty rules.
-                TripRules.MoveSlot(trip, stop, LateNotices.MovedStartUtc(trip, stop, forecast.DueUtc, announcedUtc), _rules.Penalties, MoveScope.ThisStop);
-                if (trip.Status == TripStatus.NoShow) trip.ExpiresUtc = TripRules.NoShowLimitUtc(trip, _rules.Penalties);
+                TripRules.MoveSlot(trip, stop, LateNotices.MovedStartUtc(trip, stop, forecast.DueUtc, announcedUtc), _money.Penalties, MoveScope.ThisStop);
+                if (trip.Status == TripStatus.NoShow) trip.ExpiresUtc = TripRules.NoShowLimitUtc(trip, _money.Penalties);
             }
             n.Reply = LateNotices.MoveWords(n.Id, who, yes, announcedUtc);
         }

@@ -42,13 +42,13 @@ public sealed partial class TripService : ITripService
     {
         // In a world without the actions the card shouldn't have been offered; say so
         // plainly if a tab left behind asks anyway.
-        if (_contactOptions is not { AssistantOn: true })
+        if (_contacts is not { AssistantOn: true })
             return new AssistantResult(false, "The assistants' actions are off in this world.", null);
 
         // The game scope is held until the method returns, so the read, the handler and the save
         // all run inside it.
         using var scope = await _game.EnterAsync(ct);
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // One moment is taken here and passed to the handler, so every check and timestamp in the
         // action agrees.
         var now = Now;

@@ -26,7 +26,7 @@ public sealed partial class TripService : ITripService
         // The handle is disposed only when the method returns, so it spans the read, the checks
         // and the save.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await _db.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var trip = await ActiveQuery(db).FirstOrDefaultAsync(ct);
         var leg = trip?.Legs.FirstOrDefault(l => l.Id == legId);
         // A missing trip, an unknown leg id and a leg in any status other than Planned or Delayed
@@ -62,7 +62,7 @@ public sealed partial class TripService : ITripService
     public async Task<(bool Ok, string Message)> SeatFirstOfficerAsync(CancellationToken ct = default)
     {
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await _db.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var trip = await ActiveQuery(db).FirstOrDefaultAsync(ct);
         // NextLeg is called only when a trip was found.
         var leg = trip is null ? null : TripRules.NextLeg(trip);
@@ -77,7 +77,7 @@ public sealed partial class TripService : ITripService
         if (type is null || !CrewRules.NeedsFirstOfficer(type))
             return (false, "This aircraft is flown by one pilot: no first officer needed.");
         var now = Now;
-        var info = _origin?.InfoFor(type.JetCardName);
+        var info = _pilots?.InfoFor(type.JetCardName);
         var onCrewTrips = await OnCrewTripsAsync(db, ct);
         // Relief crew on this trip count as busy, alongside pilots already on crew trips.
         onCrewTrips.UnionWith(await ReliefIdsAsync(db, trip.Id, ct));

@@ -28,7 +28,7 @@ public sealed partial class TripService : ITripService
         // Held until the method returns, so the checks and the save below all run inside the
         // entered scope.
         using var _ = await _game.EnterAsync(ct);
-        await using var ctx = await _contextFactory.CreateDbContextAsync(ct);
+        await using var ctx = await _saves.CreateDbContextAsync(ct);
 
         var trip = await PickableTripAsync(ctx, tripId, editable: true, ct);
         if (trip is null) return new FuelStopPickResult(["No trip of yours with fuel stops."], []);
@@ -85,7 +85,7 @@ public sealed partial class TripService : ITripService
             // Projected landing at the pick on the outbound way: the departure time plus block
             // hours over the chain up to index, then the pick. For index 0 that is chain[0],
             // chain[1], pick.
-            deadlines.Add(span.LeavesUtc.AddHours(FuelStopPick.BlockHours(upTo, cruise, _planning.BlockTime)));
+            deadlines.Add(span.LeavesUtc.AddHours(FuelStopPick.BlockHours(upTo, cruise, _money.BlockTime)));
             if (Itinerary.StopsEachWay(trip))
             {
                 var stops = Itinerary.Of(trip);
@@ -96,7 +96,7 @@ public sealed partial class TripService : ITripService
                     // now if that has passed.
                     var rest = span.Chain.Reverse().Take(span.Chain.Count - index - 2).Append(picked).ToList();
                     deadlines.Add((stops[1].WindowStartUtc < Now ? Now : stops[1].WindowStartUtc)
-                        .AddHours(FuelStopPick.BlockHours(rest, cruise, _planning.BlockTime)));
+                        .AddHours(FuelStopPick.BlockHours(rest, cruise, _money.BlockTime)));
                 }
             }
         }
@@ -110,22 +110,22 @@ public sealed partial class TripService : ITripService
                 && d.StartedUtc <= landsAt && d.ExpectedEndUtc > Now, ct);
 
         var refusal = FuelStopPick.Refusal(icao, picked, span.Before, span.After, span.Type,
-            _settings.FuelStops, quote is null || quote.Prices.Count > 0, closed);
+            _charter.FuelStops, quote is null || quote.Prices.Count > 0, closed);
         // Any refusal returns before the trip is touched, so nothing is saved.
         if (refusal is not null) return new FuelStopPickResult([refusal], []);
 
-        bool NeedsRest(DestinationAirport stop) => _planning.IsRestStop(stop);
-        int Crossing(DestinationAirport from, DestinationAirport to) => _planning.CrossingBetween(from, to);
+        bool NeedsRest(DestinationAirport stop) => _money.IsRestStop(stop);
+        int Crossing(DestinationAirport from, DestinationAirport to) => _money.CrossingBetween(from, to);
 
         // What stands there after the pick, with the alerts the route board would raise.
         var chain = span.Chain;
         var after = chain.Select((a, i) =>
             i == index + 1 ? picked! : i == index + 2 ? chain[index + 1] : a).ToList();
         // Extra block time in minutes, for example 0.5 h more gives 30.
-        var jet = (FuelStopPick.BlockHours(after, cruise, _planning.BlockTime)
-                 - FuelStopPick.BlockHours(chain, cruise, _planning.BlockTime)) * 60;
+        var jet = (FuelStopPick.BlockHours(after, cruise, _money.BlockTime)
+                 - FuelStopPick.BlockHours(chain, cruise, _money.BlockTime)) * 60;
         var deadline = Itinerary.ArriveByUtc(trip, 1);
-        var tight = span.LeavesUtc.AddHours(FuelStopPick.BlockHours(after, cruise, _planning.BlockTime)) > deadline;
+        var tight = span.LeavesUtc.AddHours(FuelStopPick.BlockHours(after, cruise, _money.BlockTime)) > deadline;
         // A rest warning is raised only when the pick needs rest and the airport now at index + 1
         // did not.
         var newRest = NeedsRest(picked!) && !NeedsRest(chain[index + 1]);
@@ -137,7 +137,7 @@ public sealed partial class TripService : ITripService
 
         // A stop a pilot's outside limit breaks — the board's own per-day test, applied
         // only where the crossing is new. One sided by design: the crew that made it.
-        if (_flightTimeLimits is not null)
+        if (_crewTime is not null)
         {
             // The widest crossing already on the route, or 0 when the chain has fewer than two
             // airports.
@@ -170,7 +170,7 @@ public sealed partial class TripService : ITripService
 
         // One save persists the removed legs, the inserted legs and the changed stops together.
         await ctx.SaveChangesAsync(ct);
-        _logger.LogInformation("Fuel stops of {Trip} now {Stops} (suggested {Suggested})",
+        _log.LogInformation("Fuel stops of {Trip} now {Stops} (suggested {Suggested})",
             trip.Id, trip.PlannedFuelStops, trip.SuggestedFuelStops ?? "-");
         // Success is an empty message list; a reset always returns no warnings.
         return new FuelStopPickResult([], warnings);

@@ -30,7 +30,7 @@ public sealed partial class TripService : ITripService
             if (!FlightNumbers.IsValidFlightNumber(number))
                 return "A flight number is 1 to 4 digits, optionally followed by one letter (e.g. 123 or 4521A).";
 
-            await using var db = await _dbFactory.CreateDbContextAsync(ct);
+            await using var db = await _saves.CreateDbContextAsync(ct);
             var trip = await ActiveQuery(db).FirstOrDefaultAsync(ct);
             // A missing trip and a trip with no next leg get the same refusal.
             var leg = trip is null ? null : TripRules.NextLeg(trip);
@@ -49,7 +49,7 @@ public sealed partial class TripService : ITripService
     {
         using (await _game.EnterAsync(ct))
         {
-            await using var db = await _dbFactory.CreateDbContextAsync(ct);
+            await using var db = await _saves.CreateDbContextAsync(ct);
             var trip = await ActiveQuery(db).FirstOrDefaultAsync(ct);
             var leg = trip is null ? null : TripRules.NextLeg(trip);
             if (trip is null || leg is null)
@@ -83,7 +83,7 @@ public sealed partial class TripService : ITripService
 
                 // A seat whose pilot is still fit, at the origin and not flying elsewhere stays as it is.
                 var stays = current is not null
-                    && CrewRules.ReliefPilotNotAboard(current, seat, leg.FromIcao, now, _crewOptions) is null;
+                    && CrewRules.ReliefPilotNotAboard(current, seat, leg.FromIcao, now, _crewTime) is null;
                 // OnCrewTripsAsync is queried only after the rule check passes; a pilot in its
                 // result is flying elsewhere and gets replaced.
                 if (stays)
@@ -120,7 +120,7 @@ public sealed partial class TripService : ITripService
                 }
                 await db.SaveChangesAsync(ct);
 
-                _logger.LogInformation("Relief pilot {Name} seated for leg {From}->{To}",
+                _log.LogInformation("Relief pilot {Name} seated for leg {From}->{To}",
                     pilot.Name, leg.FromIcao, leg.ToIcao);
                 return (true, $"{pilot.Name} is relief pilot now, at {leg.FromIcao}.");
             }

@@ -16,14 +16,14 @@ public sealed partial class TripService : ITripService
 {
     public async Task<IReadOnlyList<string>> PutCrewOnLegAsync(Guid legId, IReadOnlyList<Guid> crewIds, CancellationToken ct)
     {
-        var before = _crewOptions;
+        var before = _crewTime;
         if (before == null || before.Riders == null || !before.Riders.Enabled)
             return new[] { "Taking crew along isn't offered." };
         // The scope is held across the whole read, check and write sequence and is released when
         // the using ends.
         using (await _game.EnterAsync(ct))
         {
-            var db = await _contextFactory.CreateDbContextAsync(ct);
+            var db = await _saves.CreateDbContextAsync(ct);
             try
             {
                 // The trip must be in hand, have no captain, not be freelance, and contain the
@@ -123,7 +123,7 @@ public sealed partial class TripService : ITripService
 
                 // A single save commits the removals and the additions together.
                 await db.SaveChangesAsync(ct);
-                _logger.LogInformation(
+                _log.LogInformation(
                     "Riders on {From}->{To}: {Count}", leg.FromIcao, leg.ToIcao, wanted.Count);
                 return Array.Empty<string>();
             }

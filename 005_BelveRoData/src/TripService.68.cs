@@ -84,7 +84,7 @@ public sealed partial class TripService : ITripService
             occupied[i].BlockOutUtc = flown.LeavesUtc;
             occupied[i].AircraftId = null;
             carried = TripRules.Land(trip, occupied[i], occupied[i].ToIcao, true, null,
-                flown.LandedUtc, _clock).Settlement;
+                flown.LandedUtc, _time).Settlement;
         }
         if (carried is null)
             throw new InvalidOperationException(
@@ -107,7 +107,7 @@ public sealed partial class TripService : ITripService
     /// <inheritdoc />
     public async Task<string?> SimBriefUrlAsync(Guid tripId, CancellationToken ct = default)
     {
-        await using var db = await _factory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var trip = await ActiveQuery(db).AsNoTracking().FirstOrDefaultAsync(ct);
         // A diverted trip, like a missing one, yields no link.
         if (trip?.DivertedAtIcao is not null) return null;

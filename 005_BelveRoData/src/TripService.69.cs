@@ -21,7 +21,7 @@ public sealed partial class TripService : ITripService
 	{
 		// No problems are returned when squawk checks are disabled, the trip is freelance or the
 		// aircraft has no type.
-		if (maintenanceOptions?.Squawks is not { Enabled: true } || trip.IsFreelance || jet.Type is not { } type)
+		if (_maintenance?.Squawks is not { Enabled: true } || trip.IsFreelance || jet.Type is not { } type)
 			return [];
 
 		// Only unfixed closure squawks with a non-default limit are checked.
@@ -29,7 +29,7 @@ public sealed partial class TripService : ITripService
 		if (active.Count == 0)
 			return [];
 
-		await using var db = await dbFactory.CreateDbContextAsync(ct);
+		await using var db = await _saves.CreateDbContextAsync(ct);
 		var airports = await db.Airports.AsNoTracking().Include(a => a.Runways).Where(a => a.Icao == leg.FromIcao || a.Icao == leg.ToIcao).ToListAsync(ct);
 		var destination = airports.FirstOrDefault(a => a.Icao == leg.ToIcao);
 		DateTime? eta = ofp?.Details?.EstimatedOnUtc;
@@ -42,10 +42,10 @@ public sealed partial class TripService : ITripService
 		string? stormIcao = null;
 		// Departure is checked before destination, and the first airport whose latest METAR is
 		// stormy is reported.
-		if (weather is not null && active.Any(s => s.Limit == SquawkLimit.WeatherHold))
+		if (_history is not null && active.Any(s => s.Limit == SquawkLimit.WeatherHold))
 			foreach (var airport in airports.OrderBy(a => a.Icao == leg.FromIcao ? 0 : 1))
 			{
-				var metars = await weather.MetarsBeforeAsync(new AirportPoint(airport.Icao, airport.Latitude, airport.Longitude), Now, 2.0, ct);
+				var metars = await _history.MetarsBeforeAsync(new AirportPoint(airport.Icao, airport.Latitude, airport.Longitude), Now, 2.0, ct);
 				var metar = metars.MaxBy(m => m.ObservedUtc);
 				if (metar is not null && SquawkRules.Stormy(metar))
 				{
@@ -56,10 +56,10 @@ public sealed partial class TripService : ITripService
 		// Ramp-class runways are skipped, and an airport with no runways yields 0, which is passed
 		// on below as null.
 		double? longestRunway = destination?.Runways.Where(r => r.IspClass != IspSector.Ramp).Select(r => r.LengthFt).DefaultIfEmpty(0.0).Max();
-		int? seats = cabinOptions is { Enabled: true } ? CabinRules.Seats(type, jet.ExecutiveLayout) : type.MaxPax;
+		int? seats = _cabinRules is { Enabled: true } ? CabinRules.Seats(type, jet.ExecutiveLayout) : type.MaxPax;
 		// Ferry trips and unoccupied legs count zero passengers.
 		var pax = (trip.IsFerry || !leg.IsOccupied) ? 0 : trip.Pax;
-		var legFacts = new SquawkLeg(leg.ToIcao, pax, seats, daylight, stormIcao, longestRunway > 0.0 ? longestRunway : null, type.LandingFt, ofp?.Details?.InitialAltitudeFt, SquawkRules.GroundPower(type.Class, maintenanceOptions.Squawks));
+		var legFacts = new SquawkLeg(leg.ToIcao, pax, seats, daylight, stormIcao, longestRunway > 0.0 ? longestRunway : null, type.LandingFt, ofp?.Details?.InitialAltitudeFt, SquawkRules.GroundPower(type.Class, _maintenance.Squawks));
 		return SquawkRules.LegProblems(active, legFacts, jet.Registration);
 	}
 }

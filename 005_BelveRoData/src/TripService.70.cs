@@ -25,7 +25,7 @@ public sealed partial class TripService : ITripService
     private async Task StartClientStatesAsync(Client client, Trip trip, TripOutcome outcome,
         IReadOnlyList<FlightLog> flights, SaveDbContext db, CancellationToken ct)
     {
-        ClientStatesOptions opts = _gameplay.Clients.Styles.States;
+        ClientStatesOptions opts = _charter.Clients.Styles.States;
         // When the options are missing or disabled, no state starts and no query runs.
         if (opts is null || !opts.Enabled)
         {
@@ -69,8 +69,8 @@ public sealed partial class TripService : ITripService
         // --- A treatment pickup starts recovery only if the client is a patient at the destination.
         if (trip.Type == TripType.ImdPickup && outcome is TripOutcome.Completed or TripOutcome.Delayed)
         {
-            // When _readJson is null, there are no institutions and no recovery can start.
-            IReadOnlyList<Institution>? institutions = _readJson?.Institutions();
+            // When _boardTime is null, there are no institutions and no recovery can start.
+            IReadOnlyList<Institution>? institutions = _boardTime?.Institutions();
             if (institutions is { Count: > 0 })
             {
                 IReadOnlySet<string>? patientAt = ClientStates.PatientAt(client, InstitutionIndex.Of(institutions));
@@ -90,9 +90,9 @@ public sealed partial class TripService : ITripService
                         if (ClientStates.Begin(client, "Recovering", now, opts,
                                 "Recovering after a treatment", trip.DestinationIcao,
                                 followUp, null, null, followUp.Date.AddDays(opts.FollowUpExtraDays + 1))
-                            && _readJson is not null)
+                            && _boardTime is not null)
                         {
-                            await _readJson.WriteStateDatesAsync(db, client, now, ct);
+                            await _boardTime.WriteStateDatesAsync(db, client, now, ct);
                         }
                     }
                 }

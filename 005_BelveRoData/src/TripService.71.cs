@@ -38,7 +38,7 @@ public sealed partial class TripService : ITripService
     /// </summary>
     public async Task<string?> PreferenceSuggestionAsync(SaveDbContext db, Client client, Guid companyId, CancellationToken ct)
     {
-        var options = _clientLives;
+        var options = _lifeRules;
         // The pattern also returns null when no options are set at all.
         if (options is not { PreferencesOn: true }) return null;
         var requests = await db.Trips.AsNoTracking()
@@ -52,7 +52,7 @@ public sealed partial class TripService : ITripService
         asked.UnionWith(await KnownWishesAsync(db, client.Id, companyId, ct));
         // Preferences are taken in the order ClientPreferences.Of gives them; the first whose
         // request no collected note covers wins, otherwise null.
-        return ClientPreferences.Of(client, options.Preferences, ClientPreferences.LeanFor(client, options.Preferences, _calendar, Clock)).Select(p => p.Request)
+        return ClientPreferences.Of(client, options.Preferences, ClientPreferences.LeanFor(client, options.Preferences, _traitRules, Clock)).Select(p => p.Request)
             .FirstOrDefault(request => !asked.Any(note => ClientFollowUp.Covers(request, note)));
     }
 

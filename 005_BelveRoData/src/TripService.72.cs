@@ -29,7 +29,7 @@ public sealed partial class TripService : ITripService
         await using var db = await _saves.CreateDbContextAsync(ct);
 
         var trip = await db.Trips.FirstOrDefaultAsync(t => t.Id == tripId, ct);
-        var cancels = _clientCancels;
+        var cancels = _cancelRules;
         // A missing trip, missing cancel settings and a trip not called off all give the same
         // answer.
         if (cancels is null || trip is null || !ClientCancels.CalledOff(trip)) return "The client didn't cancel this trip.";
@@ -67,7 +67,7 @@ public sealed partial class TripService : ITripService
 
         // A single save commits the ledger entry, the trip change and the loyalty change together.
         await db.SaveChangesAsync(ct);
-        _logger.LogInformation("Cancellation fee of {Fee} given back to {Client}", fee, trip.ClientName);
+        _log.LogInformation("Cancellation fee of {Fee} given back to {Client}", fee, trip.ClientName);
         return null;
     }
 

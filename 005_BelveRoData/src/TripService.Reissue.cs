@@ -30,7 +30,7 @@ public sealed partial class TripService
         // The handle is disposed when the method returns, so every check and the save run while it
         // is held.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
 
         // Legs are loaded because both the under-way check and the leg update below read them.
         var trip = await db.Trips.Include(t => t.Legs).SingleOrDefaultAsync(t => t.Id == tripId, ct);
@@ -72,7 +72,7 @@ public sealed partial class TripService
 
         // Check against the cabin it would end up with, or the owner's own
         // earlier choice veto the move that's meant to fix it.
-        CabinOptions? config = _cabinConfig;
+        CabinOptions? config = _cabinRules;
         // The cabin stays null when cabin options are missing or disabled, and Evaluate then
         // receives a null cabin.
         TailCabin? cabin = config is null || !config.Enabled
@@ -94,10 +94,10 @@ public sealed partial class TripService
         var blockers = CharterEligibility.Evaluate(
             trip,
             newType,
-            _ticket,
-            _options.UpgradeBonus.MaxPercent,
+            _charter,
+            _money.UpgradeBonus.MaxPercent,
             cabin,
-            _cabinConfig,
+            _cabinRules,
             check,
             _management).Blockers.ToList();
 
@@ -122,9 +122,9 @@ public sealed partial class TripService
         // One save commits the requote, the booked aircraft and the leg changes together.
         await db.SaveChangesAsync(ct);
 
-        // No entry is written when _newsLog is null. The "off" part appears only when a previous
+        // No entry is written when _news is null. The "off" part appears only when a previous
         // aircraft was found.
-        _newsLog?.Add(trip.CompanyId!.Value,
+        _news?.Add(trip.CompanyId!.Value,
             $"{Itinerary.Route(trip, " → ")} moved to {aircraft.Registration}" +
             (current is null ? "." : $", off {current.Registration}.") +
             (crewMoved ? " Its crew is checked for it again within the minute." : ""),

@@ -33,7 +33,7 @@ public sealed partial class TripService : ITripService
         var offers = new Dictionary<HappeningKind, RerouteOffer>();
 
         // A null options object also matches the pattern and returns empty.
-        if (aviation is null || jet?.Type is not { } type ||
+        if (_boardTime is null || jet?.Type is not { } type ||
             o is not { DestinationChange.Weight: > 0 } and not { ExtraStop.Weight: > 0 })
         {
             return offers;
@@ -48,7 +48,7 @@ public sealed partial class TripService : ITripService
             return offers;
         }
 
-        var (airports, _) = await aviation.AirportsAsync(ct);
+        var (airports, _) = await _boardTime.AirportsAsync(ct);
         // Both ends of the leg must be known airports, or no offer can be built.
         if (!airports.TryGetValue(leg.FromIcao, out var from) ||
             !airports.TryGetValue(leg.ToIcao, out var to))
@@ -70,13 +70,13 @@ public sealed partial class TripService : ITripService
         // Gives no error when the trip has no itinerary; otherwise checks the itinerary with the
         // weather at the given airport, the jet type, customs rules, countries and fuel stops.
         string? Check(string icao) => trip.Itinerary is null ? null : From(trip.Itinerary).RouteError(
-            type, Weather(icao), customs.Restrictions.HardRules, countries, fuelStops.FuelStops);
+            type, Weather(icao), customs.Restrictions.HardRules, countries, _charter.FuelStops);
 
         // Each offer gets its own seed from the leg id and a separate label, so the destination
         // and stop choices are drawn independently.
         var offered = RerouteRules.Destination(
             trip, from, to, airports.Values, Check, type, profile.CruiseKtas,
-            names, fuelStops.FuelStops, o, HappeningRules.Seeded(leg.Id, "destination"));
+            names, _charter.FuelStops, o, HappeningRules.Seeded(leg.Id, "destination"));
         if (offered is not null)
         {
             offers[offered.Kind] = offered;
@@ -84,7 +84,7 @@ public sealed partial class TripService : ITripService
 
         var stopped = RerouteRules.Stop(
             trip, from, to, airports.Values, Check, type, profile.CruiseKtas,
-            names, fuelStops.FuelStops, o, HappeningRules.Seeded(leg.Id, "stop"));
+            names, _charter.FuelStops, o, HappeningRules.Seeded(leg.Id, "stop"));
         if (stopped is not null)
         {
             offers[stopped.Kind] = stopped;
@@ -133,7 +133,7 @@ public sealed partial class TripService : ITripService
             foreach (var lg in legs.Where(lg => lg.DistanceNm > type.MaxRangeNm))
             {
                 blockers.Add(
-                    $"{lg.FromIcao} → {lg.ToIcao}: {FuelStops.BeyondReach(lg.DistanceNm, type, fuelStops.FuelStops)}.");
+                    $"{lg.FromIcao} → {lg.ToIcao}: {FuelStops.BeyondReach(lg.DistanceNm, type, _charter.FuelStops)}.");
             }
         }
 
