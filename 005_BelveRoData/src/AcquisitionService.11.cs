@@ -6,9 +6,7 @@
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Governance;
 using BelveRo.Core.Operators;
-using BelveRo.Core.Preferences;
 
 namespace BelveRo.Data;
 

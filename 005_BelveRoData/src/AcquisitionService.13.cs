@@ -4,7 +4,6 @@
  */
 using Microsoft.EntityFrameworkCore;
 
-using BelveRo.Core.Acquisition;
 using BelveRo.Core.Domain;
 
 namespace BelveRo.Data;

@@ -10,7 +10,6 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
-using BelveRo.Core.Aero;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Fleet;

@@ -7,11 +7,7 @@
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using BelveRo.Core.AircraftAcquisition;
-using BelveRo.Core.Content;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Notifications;
-using BelveRo.Core.World;
 
 namespace BelveRo.Data;
 

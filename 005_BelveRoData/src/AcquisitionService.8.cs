@@ -14,7 +14,6 @@ using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Fleet;
 using BelveRo.Core.Operators;
-using BelveRo.Core.Reference;
 
 namespace BelveRo.Data;
 

@@ -1,9 +1,6 @@
 using System.Text.Json;
-using BelveRo.Core.Campaigns;
-using BelveRo.Core.Crews;
 using BelveRo.Core.Fleet;
 using BelveRo.Core.Operators;
-using BelveRo.Core.Routes;
 using Microsoft.EntityFrameworkCore;
 
 namespace BelveRo.Data;

@@ -8,11 +8,7 @@ using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Domain.Ai;
-using BelveRo.Core.Domain.Wire;
 using BelveRo.Core.Economy;
-using BelveRo.Core.Inbox;
-using BelveRo.Game;
 
 namespace BelveRo.Data;
 

@@ -13,11 +13,9 @@ using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Fuel;
-using BelveRo.Core.Jobs;
 using BelveRo.Core.JetCards;
 using BelveRo.Core.Operators;
 using BelveRo.Core.Randomness;
-using BelveRo.Core.Routes;
 
 namespace BelveRo.Data;
 

@@ -6,7 +6,6 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Messages;
 
 namespace BelveRo.Data;
 

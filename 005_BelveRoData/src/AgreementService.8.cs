@@ -9,10 +9,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Authors;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Permits;
 
 namespace BelveRo.Data;
 

@@ -11,8 +11,6 @@ using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core;
 using BelveRo.Core.Domain;
-using BelveRo.Core.GreatCircle;
-using BelveRo.Data.Toggles;
 
 namespace BelveRo.Data;
 

@@ -1,5 +1,4 @@
 using BelveRo.Core.Domain;
-using BelveRo.Core.Text;
 
 namespace BelveRo.Data;
 

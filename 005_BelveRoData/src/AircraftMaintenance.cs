@@ -1,6 +1,4 @@
 using BelveRo.Core.Maintenance;
-using BelveRo.Core.Rules;
-using BelveRo.Data.Entities;
 
 using Microsoft.EntityFrameworkCore;
 

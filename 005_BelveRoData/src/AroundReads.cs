@@ -7,9 +7,7 @@
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Fidelity;
 using BelveRo.Core.Market;
-using BelveRo.Core.Simulation;
 using BelveRo.Core.Tracking;
 using BelveRo.Core.Weather;
 

@@ -12,16 +12,9 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using BelveRo.Core;
 using BelveRo.Core.Cabin;
-using BelveRo.Core.Charges;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Facilities;
 using BelveRo.Core.Finance;
-using BelveRo.Core.Planning;
-using BelveRo.Core.Reservations;
-using BelveRo.Core.Revisions;
-using BelveRo.Core.Schedule;
-using BelveRo.Core.TechStops;
-using BelveRo.Core.Time;
 using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;

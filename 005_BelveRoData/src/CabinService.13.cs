@@ -8,7 +8,6 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Cabin;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Services;
 using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;

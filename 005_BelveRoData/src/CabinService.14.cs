@@ -6,11 +6,8 @@
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using BelveRo.Core.Aircraft;
 using BelveRo.Core.Cabin;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Rates;
-using BelveRo.Core.Schedule;
 using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;

@@ -7,10 +7,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using BelveRo.Core;
 using BelveRo.Core.Cabin;
-using BelveRo.Core.Catalog;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Game;
-using BelveRo.Core.Hotel;
 
 namespace BelveRo.Data;
 

@@ -7,13 +7,9 @@
  * depreciated value and install blockers. Seat count, cleaning status and cost, and any owner note
  * are added last.
  */
-using BelveRo.Core.Aviation;
 using BelveRo.Core.Cabin;
-using BelveRo.Core.Characters;
-using BelveRo.Core.Customers;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
-using BelveRo.Core.Ledger;
 using BelveRo.Core.Trips;
 using Microsoft.EntityFrameworkCore;
 

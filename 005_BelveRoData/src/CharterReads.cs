@@ -6,8 +6,6 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core;
 using BelveRo.Core.Crew;
-using BelveRo.Core.Ships;
-using BelveRo.Core.World;
 
 namespace BelveRo.Data;
 

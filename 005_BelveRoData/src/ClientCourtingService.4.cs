@@ -11,7 +11,6 @@ using Microsoft.Extensions.Logging;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Companies;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Locations;
 using BelveRo.Core.News;
 using BelveRo.Core.Trips;
 

@@ -11,7 +11,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Flights;
 using BelveRo.Core.News;
 
 namespace BelveRo.Data;

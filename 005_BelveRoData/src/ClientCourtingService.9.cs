@@ -12,9 +12,6 @@ using Microsoft.Extensions.Options;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 using BelveRo.Core.News;
-using BelveRo.Core.Roster;
-using BelveRo.Core.Services;
-using BelveRo.Core.Social;
 
 namespace BelveRo.Data;
 

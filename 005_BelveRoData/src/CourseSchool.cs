@@ -1,7 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core;
 using BelveRo.Core.Crew;
-using BelveRo.Core.Geo;
 
 namespace BelveRo.Data;
 

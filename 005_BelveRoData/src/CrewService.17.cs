@@ -14,7 +14,6 @@ using BelveRo.Core.Charters;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Operators;
-using BelveRo.Core.Sim;
 using BelveRo.Core.Tracking;
 
 /// <summary>Crew captains: who can be hired, what they cost, and the lifts that move them.</summary>

@@ -11,8 +11,6 @@ using Microsoft.Extensions.Logging;
 using BelveRo.Core;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Flying;
-using BelveRo.Core.Ops;
 using BelveRo.Core.Pilot;
 
 namespace BelveRo.Data;

@@ -7,7 +7,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using BelveRo.Core.Domain;
-using BelveRo.Game;
 
 namespace BelveRo.Data;
 

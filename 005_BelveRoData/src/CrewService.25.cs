@@ -9,7 +9,6 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Flying;
 
 namespace BelveRo.Data;
 

@@ -6,7 +6,6 @@
 using System.Globalization;
 using System.Linq;
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Abstractions;
 using BelveRo.Core.Domain;
 
 namespace BelveRo.Data;

@@ -7,9 +7,7 @@
 namespace BelveRo.Data;
 
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Configuration;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Services;
 
 public sealed partial class FacilityService : IFacilityService
 {

@@ -10,13 +10,10 @@ using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using BelveRo.Core;
-using BelveRo.Core.Catalog;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Events;
 using BelveRo.Core.Facilities;
 using BelveRo.Core.Fuel;
-using BelveRo.Core.Gameplay;
-using BelveRo.Core.Routes;
 
 namespace BelveRo.Data;
 

@@ -10,7 +10,6 @@ using BelveRo.Core;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Facilities;
 using BelveRo.Core.Fuel;
-using BelveRo.Core.World;
 
 namespace BelveRo.Data;
 

@@ -8,7 +8,6 @@ using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Facilities;
 using BelveRo.Core.Fuel;
-using BelveRo.Core.Simulation;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 

@@ -9,7 +9,6 @@
 using Microsoft.Extensions.Logging;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Locations;
 
 namespace BelveRo.Data;
 

@@ -14,11 +14,9 @@ using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using BelveRo.Core.Agents;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Fleet;
-using BelveRo.Core.Operations;
 
 namespace BelveRo.Data;
 

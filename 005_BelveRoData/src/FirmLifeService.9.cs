@@ -5,7 +5,6 @@
  */
 using BelveRo.Core.Domain;
 using BelveRo.Core.Market;
-using BelveRo.Core.Pricing;
 using BelveRo.Core.Trips;
 using Microsoft.EntityFrameworkCore;
 

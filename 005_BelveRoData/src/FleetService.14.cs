@@ -6,7 +6,6 @@
  * rescans those lists.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Constants;
 using BelveRo.Core.Domain;
 
 namespace BelveRo.Data;

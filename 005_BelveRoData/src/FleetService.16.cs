@@ -4,8 +4,6 @@
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Ports;
-using BelveRo.Core.Time;
 
 namespace BelveRo.Data;
 

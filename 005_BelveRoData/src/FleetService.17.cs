@@ -9,8 +9,6 @@ using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Cabin;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Enums;
-using BelveRo.Core.Game;
 using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;

@@ -5,11 +5,8 @@
  * paid-price guard holds proceeds down.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Asset;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Economics;
 using BelveRo.Core.Fleet;
-using BelveRo.Core.Sim;
 
 namespace BelveRo.Data;
 

@@ -7,8 +7,6 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
-using BelveRo.Core.Identity;
-using BelveRo.Core.Sim;
 
 namespace BelveRo.Data;
 

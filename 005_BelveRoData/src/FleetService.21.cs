@@ -6,16 +6,10 @@
  * a RentalOffer.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.AirframeParts;
 using BelveRo.Core.Cabin;
-using BelveRo.Core.Company;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Fleet;
-using BelveRo.Core.Flight;
-using BelveRo.Core.Geo;
 using BelveRo.Core.Maintenance;
-using BelveRo.Data.Geo;
-using BelveRo.Data.Saves;
 
 namespace BelveRo.Data;
 

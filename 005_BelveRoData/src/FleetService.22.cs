@@ -10,9 +10,7 @@ using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Finance;
 using BelveRo.Core.Fleet;
-using BelveRo.Core.Government;
 using BelveRo.Core.Tracking;
-using BelveRo.Core.Work;
 
 namespace BelveRo.Data;
 

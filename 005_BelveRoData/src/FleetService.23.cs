@@ -5,8 +5,6 @@
  * are edited as tracked entities, alongside the aircraft and rental passed in.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Data;
-using BelveRo.Core.Data.Models;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Maintenance;

@@ -9,12 +9,8 @@ using Microsoft.EntityFrameworkCore;
 using BelveRo.Core;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Fleet;
-using BelveRo.Core.Hangar;
-using BelveRo.Core.Locales;
 using BelveRo.Core.Maintenance;
-using BelveRo.Core.Map;
 using BelveRo.Core.Market;
-using BelveRo.Core.Weekly;
 
 namespace BelveRo.Data;
 

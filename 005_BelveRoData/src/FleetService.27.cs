@@ -8,10 +8,7 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Econ;
 using BelveRo.Core.Fleet;
-using BelveRo.Core.Leases;
-using BelveRo.Data.Fleet;
 
 namespace BelveRo.Data;
 

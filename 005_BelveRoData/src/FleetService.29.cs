@@ -8,9 +8,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Events;
-using BelveRo.Core.Money;
 using BelveRo.Core.Operators;
-using BelveRo.Core.Rng;
 
 namespace BelveRo.Data;
 

@@ -11,7 +11,6 @@ using Microsoft.Extensions.Logging;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Fleet;
-using BelveRo.Core.Platform;
 
 namespace BelveRo.Data;
 

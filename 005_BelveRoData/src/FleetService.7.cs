@@ -13,9 +13,7 @@ using CoreFleet = BelveRo.Core.Fleet;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Fuel;
-using BelveRo.Core.Fuel.Live;
 using BelveRo.Core.Maintenance;
-using BelveRo.Core.Simulation;
 using Microsoft.EntityFrameworkCore;
 
 public sealed partial class FleetService : IFleetService

@@ -11,7 +11,6 @@ using System.Diagnostics.CodeAnalysis;
 
 using Microsoft.EntityFrameworkCore;
 
-using BelveRo.Core.AcmiTacview;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Fleet;
 using BelveRo.Core.Fuel;

@@ -5,7 +5,6 @@
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
-using BelveRo.Core.KiuPacing;
 using BelveRo.Core.Tracking;
 
 namespace BelveRo.Data;

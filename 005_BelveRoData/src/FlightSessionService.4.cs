@@ -8,11 +8,8 @@
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using BelveRo.Core.Documents;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Places;
 using BelveRo.Core.Trips;
-using BelveRo.Data.Companies;
 
 namespace BelveRo.Data;
 

@@ -6,7 +6,6 @@ using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Interfaces;
 
 namespace BelveRo.Data;
 

@@ -10,7 +10,6 @@ using Microsoft.Extensions.Logging;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Facilities;
 using BelveRo.Core.Fuel;
-using BelveRo.Core.Simulation;
 
 namespace BelveRo.Data;
 

@@ -15,12 +15,7 @@ using BelveRo.Core;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Facilities;
 using BelveRo.Core.Fleet;
-using BelveRo.Core.Performance;
-using BelveRo.Core.Planning;
-using BelveRo.Core.Satcom;
 using BelveRo.Core.Weather;
-using BelveRo.Core.World;
-using BelveRo.Data.Weather;
 
 namespace BelveRo.Data;
 

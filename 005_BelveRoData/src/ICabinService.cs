@@ -8,7 +8,6 @@
 using BelveRo.Core.Cabin;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Inflight;
-using BelveRo.Core.Random;
 
 namespace BelveRo.Data;
 

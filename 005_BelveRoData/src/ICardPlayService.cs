@@ -4,7 +4,6 @@
  */
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Economics;
 
 namespace BelveRo.Data;
 

@@ -2,10 +2,6 @@ using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Finance;
 using BelveRo.Core.Market;
-using BelveRo.Core.Time;
-using BelveRo.Core.World;
-using BelveRo.Data.Entities;
-using BelveRo.Data.Scenarios;
 
 namespace BelveRo.Data;
 
@@ -25,14 +21,14 @@ public interface IEmptyLegService
     /// Post an offer. Returns the offer, if one was made, and the messages for the screen.
     /// </summary>
     [Online(OnlineRun.Server)]
-    Task<(EmptyLegOffer? Offer, IReadOnlyList<string> Dropped)> OfferAsync(
+    Task<(EmptyLegOffer? Offer, IReadOnlyList<string> Lines)> OfferAsync(
         string toIcao, DateTime departsUtc, decimal discountPercent, CancellationToken ct = default);
 
     /// <summary>
-    /// Where the aircraft is before anything is posted, as ICAO and name.
+    /// Where the active aircraft is now (null without one), and the company's home base.
     /// </summary>
     [Online(OnlineRun.Server, ReadOnly = true)]
-    Task<(string Icao, string Name)> WhereAsync(CancellationToken ct = default);
+    Task<(string? Now, string? Base)> WhereAsync(CancellationToken ct = default);
 
     /// <summary>
     /// Withdraw an offer.
@@ -52,3 +48,11 @@ public interface IEmptyLegService
     [Online(OnlineRun.Skip)]
     Task<IReadOnlyList<string>> AdvanceAsync(CancellationToken ct = default);
 }
+
+/// <summary>
+/// What an empty-leg offer would be: the route and its distance and block hours, the full
+/// charter price and the discounted one, the chance a buyer takes it, and what stops it (empty
+/// when nothing does).
+/// </summary>
+public sealed record EmptyLegQuote(string FromIcao, string ToIcao, double DistanceNm, double BlockHours,
+    decimal FullPrice, decimal Price, double SellChance, IReadOnlyList<string> Blockers);

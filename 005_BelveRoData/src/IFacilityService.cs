@@ -8,12 +8,9 @@
  * optional name that OpenAsync uses.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Aircraft;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Facilities;
 using BelveRo.Core.Finance;
-using BelveRo.Core.Simulation;
-using BelveRo.Core.Time;
 
 namespace BelveRo.Data;
 

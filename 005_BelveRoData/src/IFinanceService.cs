@@ -6,9 +6,6 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Finance;
-using BelveRo.Core.Platform;
-using BelveRo.Core.Time;
-using BelveRo.Data.Entities;
 
 namespace BelveRo.Data;
 

@@ -1,15 +1,7 @@
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Aircraft;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Finance;
 using BelveRo.Core.Maintenance;
-using BelveRo.Core.Platform;
-using BelveRo.Core.Random;
-using BelveRo.Core.Simulation;
-using BelveRo.Core.Time;
-using BelveRo.Core.World;
-using BelveRo.Data.Entities;
-using BelveRo.Data.Scenarios;
 
 namespace BelveRo.Data;
 

@@ -1,10 +1,7 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Fuel;
-using BelveRo.Core.Operations;
-using BelveRo.Core.Platform;
 using BelveRo.Core.Tracking;
-using BelveRo.Data.Entities;
 using Aircraft = BelveRo.Core.Domain.Aircraft;
 
 namespace BelveRo.Data;

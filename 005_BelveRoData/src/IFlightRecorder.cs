@@ -1,8 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Platform;
 using BelveRo.Core.Tracking;
-using BelveRo.Data.Entities;
 
 namespace BelveRo.Data;
 

@@ -1,6 +1,5 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Platform;
 using BelveRo.Core.Sharing;
 
 namespace BelveRo.Data;

@@ -3,11 +3,6 @@ using BelveRo.Core.Facilities;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Maintenance;
 using BelveRo.Core.Market;
-using BelveRo.Core.Platform;
-using BelveRo.Core.Simulation;
-using BelveRo.Core.Time;
-using BelveRo.Data.Entities;
-using BelveRo.Data.Scenarios;
 
 namespace BelveRo.Data;
 

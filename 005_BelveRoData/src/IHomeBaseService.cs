@@ -1,10 +1,5 @@
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Aircraft;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Platform;
-using BelveRo.Core.Travel;
-using BelveRo.Core.World;
-using BelveRo.Data.Scenarios;
 
 namespace BelveRo.Data;
 

@@ -1,9 +1,6 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Finance;
 using BelveRo.Core.Market;
-using BelveRo.Core.Time;
-using BelveRo.Data.Entities;
-using BelveRo.Data.Scenarios;
 
 namespace BelveRo.Data;
 

@@ -7,13 +7,8 @@ using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Finance;
 using BelveRo.Core.Market;
-using BelveRo.Core.Platform;
-using BelveRo.Core.Simulation;
 using BelveRo.Core.Sharing;
 using BelveRo.Core.Tracking;
-using BelveRo.Core.Time;
-using BelveRo.Data.Entities;
-using BelveRo.Data.Scenarios;
 
 namespace BelveRo.Data;
 

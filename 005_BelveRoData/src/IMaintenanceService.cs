@@ -4,9 +4,6 @@
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Maintenance;
-using BelveRo.Core.Platform;
-using BelveRo.Core.Simulation;
-using BelveRo.Core.Time;
 
 namespace BelveRo.Data;
 

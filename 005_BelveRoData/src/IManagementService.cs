@@ -8,13 +8,8 @@ using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Finance;
 using BelveRo.Core.Market;
-using BelveRo.Core.Platform;
-using BelveRo.Core.Simulation;
 using BelveRo.Core.Sharing;
 using BelveRo.Core.Tracking;
-using BelveRo.Core.World;
-using BelveRo.Data.Entities;
-using BelveRo.Data.Scenarios;
 
 namespace BelveRo.Data;
 

@@ -1,5 +1,4 @@
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Geo;
 
 namespace BelveRo.Data;
 

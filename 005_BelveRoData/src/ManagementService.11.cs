@@ -8,7 +8,6 @@
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Engine;
 using BelveRo.Core.Management;
 using BelveRo.Core.Reputation;
 

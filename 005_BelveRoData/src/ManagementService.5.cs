@@ -5,7 +5,6 @@
  * agreements and aircraft in place but never saves, so the caller must save the same context.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Auth;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Management;
 

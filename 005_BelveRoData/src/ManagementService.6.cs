@@ -8,9 +8,6 @@
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Management;
-using BelveRo.Core.Money;
-using BelveRo.Core.Queues;
-using BelveRo.Core.Sim;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 

@@ -11,7 +11,6 @@ using BelveRo.Core.Charters;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Management;
-using BelveRo.Core.Time;
 
 namespace BelveRo.Data;
 

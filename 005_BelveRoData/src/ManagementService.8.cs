@@ -10,7 +10,6 @@
 using BelveRo.Core.Domain;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using BelveRo.Core.Catalog;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Fuel;

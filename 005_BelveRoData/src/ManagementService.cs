@@ -11,7 +11,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using BelveRo.Core.Accounting;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Contracts;
 using BelveRo.Core.Crew;
@@ -19,7 +18,6 @@ using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Management;
 using BelveRo.Core.Trips;
-using BelveRo.Data.Refresh;
 
 namespace BelveRo.Data;
 

@@ -7,7 +7,6 @@
  * figures.
  */
 using BelveRo.Core.Domain;
-using BelveRo.Core.Identity;
 using BelveRo.Core.Reports;
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core;

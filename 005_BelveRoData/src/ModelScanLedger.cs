@@ -8,7 +8,6 @@ using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
 using BelveRo.Core.ModelScans;
 using BelveRo.Core.Pilot;
-using BelveRo.Core.SourceChecks;
 
 namespace BelveRo.Data;
 

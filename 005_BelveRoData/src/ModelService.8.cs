@@ -7,7 +7,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Options;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Events;
-using BelveRo.Core.Exceptions;
 using BelveRo.Core.ModelScans;
 
 namespace BelveRo.Data;

@@ -5,8 +5,6 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
 using BelveRo.Core.ModelScans;
-using BelveRo.Core.Validation;
-using BelveRo.Resources;
 
 namespace BelveRo.Data;
 

@@ -13,9 +13,6 @@ using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Market;
 using BelveRo.Core.News;
-using BelveRo.Core.Organizations;
-using BelveRo.Core.Persistence;
-using BelveRo.Core.Reporting;
 
 namespace BelveRo.Data;
 

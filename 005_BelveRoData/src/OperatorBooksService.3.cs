@@ -4,13 +4,10 @@
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Core;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Facilities;
 using BelveRo.Core.Fuel;
-using BelveRo.Core.Modifiers;
 using BelveRo.Core.Operators;
-using BelveRo.Core.Demand;
 
 namespace BelveRo.Data;
 

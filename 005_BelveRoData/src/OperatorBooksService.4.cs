@@ -16,7 +16,6 @@ using Microsoft.Extensions.Logging;
 using BelveRo.Core;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Facilities;
-using BelveRo.Core.Fees;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Operators;
 

@@ -10,10 +10,8 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Operators;
-using BelveRo.Core.Simulation.Daily;
 using BelveRo.Core.Domain;
 using BelveRo.Core.News;
-using BelveRo.Core.Simulation;
 
 namespace BelveRo.Data;
 

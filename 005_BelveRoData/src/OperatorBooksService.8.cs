@@ -8,15 +8,12 @@
  */
 using BelveRo.Core;
 using BelveRo.Core.Charters;
-using BelveRo.Core.Chat;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Fleet;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.News;
 using BelveRo.Core.Operators;
 using BelveRo.Core.Pilot;
-using BelveRo.Core.Tags;
-using BelveRo.Core.Time;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;

@@ -11,7 +11,6 @@ using BelveRo.Core.Domain;
 using BelveRo.Core.News;
 using BelveRo.Core.Operators;
 using BelveRo.Core.Randomness;
-using BelveRo.Core.World;
 
 namespace BelveRo.Data;
 

@@ -8,9 +8,7 @@
  */
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Access;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Identity;
 using BelveRo.Core.Operators;
 
 namespace BelveRo.Data;

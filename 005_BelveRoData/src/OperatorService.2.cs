@@ -12,7 +12,6 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 
 using BelveRo.Core.Airports;
-using BelveRo.Core.Airports.Movements.Desk;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Facilities;
 using BelveRo.Core.Operators;

@@ -9,23 +9,12 @@
  */
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Automatic.Offers;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Fbos;
 using BelveRo.Core.Market;
 using BelveRo.Core.Trips;
-using BelveRo.Core.Bank;
-using BelveRo.Core.Capital;
-using BelveRo.Core.Fleets.Health;
 using BelveRo.Core.Maintenance;
-using BelveRo.Core.Flights;
-using BelveRo.Core.Operations;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Operators;
-using BelveRo.Core.Standards;
-using BelveRo.Core.Tenders;
-using BelveRo.Core.Travel;
-using BelveRo.Core.Travel.A2A;
 
 namespace BelveRo.Data;
 

@@ -6,7 +6,6 @@
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Licensing;
 using BelveRo.Core.Operators;
 
 namespace BelveRo.Data;

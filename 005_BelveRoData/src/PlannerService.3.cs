@@ -6,9 +6,7 @@
  * trip-stop pairs.
  */
 using BelveRo.Core.Domain;
-using BelveRo.Core.Negotiation;
 using BelveRo.Core.Trips;
-using BelveRo.Core.Units;
 using Microsoft.EntityFrameworkCore;
 
 namespace BelveRo.Data;

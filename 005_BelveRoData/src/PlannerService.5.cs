@@ -8,7 +8,6 @@
  */
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Execution;
 using BelveRo.Core.Fleet;
 using BelveRo.Core.Trips;
 using Microsoft.EntityFrameworkCore;

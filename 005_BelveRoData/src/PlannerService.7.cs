@@ -7,7 +7,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Station;
 using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;

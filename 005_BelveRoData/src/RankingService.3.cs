@@ -7,12 +7,10 @@
  * untracked, and much of the filtering and grouping runs in memory after whole tables are loaded.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Competition;
 using BelveRo.Core.Companies;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Rankings;
-using BelveRo.Core.Stops;
 
 namespace BelveRo.Data;
 

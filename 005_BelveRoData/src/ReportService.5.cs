@@ -9,7 +9,6 @@
 using Microsoft.EntityFrameworkCore;
 
 using BelveRo.Core.Domain;
-using BelveRo.Core.Flights;
 using BelveRo.Core.Reports;
 
 namespace BelveRo.Data;

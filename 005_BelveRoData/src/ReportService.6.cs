@@ -6,13 +6,9 @@
  * the month-end sheet.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Compliance;
-using BelveRo.Core.Documents;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Fuel;
-using BelveRo.Core.Money;
 using BelveRo.Core.Reports;
-using BelveRo.Core.Services;
 
 namespace BelveRo.Data;
 

@@ -4,7 +4,6 @@
  * and standing, with one save at the end.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Company;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Operators;

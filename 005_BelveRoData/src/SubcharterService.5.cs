@@ -10,8 +10,6 @@ using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Operators;
-using BelveRo.Core.Sim;
-using BelveRo.Core.Support;
 using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;

@@ -17,7 +17,6 @@ using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Operators;
-using BelveRo.Core.Sim;
 using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;

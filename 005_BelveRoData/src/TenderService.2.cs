@@ -6,7 +6,6 @@ using BelveRo.Core.Charters;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Events;
-using BelveRo.Core.Services;
 using BelveRo.Core.Tracking;
 
 namespace BelveRo.Data;

@@ -13,7 +13,6 @@ using Microsoft.Extensions.Options;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Reputation;
-using BelveRo.Core.Schedule;
 using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;

@@ -9,7 +9,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Hq;
 using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;

@@ -15,7 +15,6 @@ using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Events;
-using BelveRo.Core.Planners;
 using BelveRo.Core.Reputation;
 using BelveRo.Core.Trips;
 

@@ -8,7 +8,6 @@ using System.Linq.Expressions;
 using Microsoft.EntityFrameworkCore;
 
 using BelveRo.Core.Domain;
-using BelveRo.Data.Configuration;
 
 namespace BelveRo.Data;
 

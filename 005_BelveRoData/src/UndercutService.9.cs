@@ -11,8 +11,6 @@ using Microsoft.Extensions.Logging;
 using BelveRo.Core;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Ledger;
-using BelveRo.Core.Simulation;
 
 namespace BelveRo.Data;
 

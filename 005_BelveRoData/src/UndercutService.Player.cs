@@ -9,7 +9,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using BelveRo.Core.Clients;
-using BelveRo.Core.Data;
 using BelveRo.Core.Domain;
 
 namespace BelveRo.Data;

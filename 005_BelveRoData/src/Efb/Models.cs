@@ -1,6 +1,4 @@
 using System.Collections.Generic;
-using BelveRo.Core.Charter;
-using BelveRo.Core.Data;
 
 namespace BelveRo.Data.Efb;
 

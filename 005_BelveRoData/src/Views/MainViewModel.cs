@@ -1,12 +1,7 @@
 using BelveRo.Core.Charters;
-using BelveRo.Core.Colleagues;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
-using BelveRo.Core.Models;
-using BelveRo.Core.Models.Ai;
-using BelveRo.Core.Safety;
 using BelveRo.Core.Trips;
-using BelveRo.Persistence;
 using Inflight = BelveRo.Core.Inflight;
 namespace BelveRo.Data.Views;
 
