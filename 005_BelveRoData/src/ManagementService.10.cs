@@ -41,7 +41,7 @@ public sealed partial class ManagementService : IManagementService
         var occurred = -entries.Where(e => e.Kind == LedgerKind.Charge).Sum(e => e.Amount)
             - entries.Where(e => e.Kind == LedgerKind.Claim).Sum(e => e.Paid);
 
-        var items = Management.Review(new ManagementReviewInput(flown, newSquawks, openAny, occurred), _reviewSettings);
+        var items = Management.Review(new ManagementReviewInput(flown, newSquawks, openAny, occurred), _options.Review);
         // The stamp is set even when no items result, so the next window starts at now.
         a.LastReviewUtc = now;
         a.LastReviewJson = JsonSerializer.Serialize(items);

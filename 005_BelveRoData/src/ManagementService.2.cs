@@ -84,9 +84,9 @@ public sealed partial class ManagementService : IManagementService
         {
             // No operator live (tests of the management rules alone), one leg.
             job.AcceptedUtc = now;
-            job.ExpiresUtc = TripRules.NoShowLimitUtc(job, mcy.Penalties);
+            job.ExpiresUtc = TripRules.NoShowLimitUtc(job, _economy.Penalties);
         }
-        mde?.Add(a.CompanyId,
+        _news?.Add(a.CompanyId,
             $"{a.OwnerName} wants their {a.TypeName} {a.Registration}: {Itinerary.Route(job)}, {job.DepartureWindowStartUtc:ddd dd MMM HH:mm}Z. It's on the Booked tab.", now);
         // The owner's own trip comes first, always: another charter that cannot sit
         // clear of it is named on the news.
@@ -96,12 +96,12 @@ public sealed partial class ManagementService : IManagementService
                 .ToListAsync(ct))
             .Where(c => TripRules.Overlaps(c, job)))
         {
-            mde?.Add(a.CompanyId,
+            _news?.Add(a.CompanyId,
                 $"{a.OwnerName}'s trip {Itinerary.Route(job)} clashes with {Itinerary.Route(clash)} on " +
                 $"{a.Registration}, and the owner comes first. Give the charter to a crew in another aircraft of its class or larger. " +
                 $"Or hand it to an operator, or cancel it (Booked tab).", now);
         }
-        mdd.LogInformation("Management {Id}: {Owner}'s job {Route} booked as an owner trip on {Registration} for company {Company}",
+        _log.LogInformation("Management {Id}: {Owner}'s job {Route} booked as an owner trip on {Registration} for company {Company}",
             a.Id, a.OwnerName, Itinerary.Route(job), a.Registration, a.CompanyId);
     }
 
@@ -126,21 +126,21 @@ public sealed partial class ManagementService : IManagementService
         misses.Add(now);
         // The new miss is added before pruning, so it always counts. With a 90-day window, a miss
         // 100 days old drops and one 30 days old stays.
-        misses.RemoveAll(m => m < now.AddDays(-mcx.MissedWindowDays));
+        misses.RemoveAll(m => m < now.AddDays(-_options.MissedWindowDays));
         a.MissesJson = JsonSerializer.Serialize(misses);
         a.UpdatedUtc = now;
         // Only an Active agreement moves to Ending. Later misses are still recorded but neither
         // reset the notice nor post news again.
-        if (a.Status == ManagementStatus.Active && misses.Count >= mcx.EndAfterMissed)
+        if (a.Status == ManagementStatus.Active && misses.Count >= _options.EndAfterMissed)
         {
             a.Status = ManagementStatus.Ending;
             a.NoticeBy = NoticeBy.Owner;
             a.NoticeUtc = now;
-            a.EndsUtc = now.AddDays(mcx.NoticeDays);
+            a.EndsUtc = now.AddDays(_options.NoticeDays);
             a.End = ManagementEnd.OwnerGaveNotice;
-            mde?.Add(a.CompanyId, $"{a.OwnerName} gave notice after {misses.Count} missed trips: their {a.TypeName} {a.Registration} leaves {a.EndsUtc:dd MMM yyyy}.", now);
+            _news?.Add(a.CompanyId, $"{a.OwnerName} gave notice after {misses.Count} missed trips: their {a.TypeName} {a.Registration} leaves {a.EndsUtc:dd MMM yyyy}.", now);
         }
     }
 
-    private T? Resolve<T>() where T : class => mdh?.GetService(typeof(T)) as T;
+    private T? Resolve<T>() where T : class => _services?.GetService(typeof(T)) as T;
 }

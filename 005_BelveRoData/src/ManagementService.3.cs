@@ -17,12 +17,12 @@ namespace BelveRo.Data;
 public sealed partial class ManagementService : IManagementService
 {
     /// <summary>The company accepts the offer, and its aircraft is in the fleet the same moment.</summary>
-    public async Task<IReadOnlyList<string>> AcceptAsync(Guid offerId, Guid? pilotId, CancellationToken ct)
+    public async Task<IReadOnlyList<string>> AcceptOfferAsync(Guid offerId, Guid? pilotId, CancellationToken ct = default)
     {
         // The scope from EnterAsync is disposed only when the method returns, so all the work
         // below runs inside it.
         using var deaths = await _game.EnterAsync(ct);
-        await using var db = await _factory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
 
         // One timestamp is read once so the aircraft, agreement, ledger and event times all match.
         var now = Now;
@@ -74,7 +74,7 @@ public sealed partial class ManagementService : IManagementService
         // registrations do not count as taken.
         if (listing is null && await db.Aircraft.IgnoreQueryFilters().AnyAsync(
             a => a.Registration == registration && a.DeletedUtc == null, ct))
-            registration = await _agent.NewRegistrationAsync(db, offer.BaseIcao, ct);
+            registration = await _fleet.NewRegistrationAsync(db, offer.BaseIcao, ct);
 
         // Without a listing, cycles are estimated from hours, for example 3200 hours divided by
         // 1.6 gives 2000 cycles.
@@ -87,7 +87,7 @@ public sealed partial class ManagementService : IManagementService
             ManagedForClientId = offer.ClientId, ManagementId = offer.Id, ExecutiveLayout = true,
             WearCheckedUtc = now, CreatedUtc = now, UpdatedUtc = now,
         };
-        _agent.SetMaintenanceHistory(jet, hasAnnual: true, now);
+        _fleet.SetMaintenanceHistory(jet, true, now);
         db.Aircraft.Add(jet);
         if (listing is not null) db.AircraftListings.Remove(listing);
 
@@ -110,15 +110,15 @@ public sealed partial class ManagementService : IManagementService
 
         // The post goes through the same context, so it is committed or lost together with the
         // rest.
-        if (_news != null && _options.News.Enabled && offer.BaseIcao.Length > 0)
-            _ = await _news.PostAsync(db, NewsPost.Airport(offer.BaseIcao, null, "management.won",
+        if (_newswire != null && _options.News.Enabled && offer.BaseIcao.Length > 0)
+            _ = await _newswire.PostAsync(db, NewsPost.Airport(offer.BaseIcao, null, "management.won",
                 ManagementNews.Headline(company.Name, type.DisplayName),
                 ManagementNews.Key(offer.Id)) with { Weight = _options.News.Weight }, ct);
 
         await db.SaveChangesAsync(ct);
 
         // This runs only after a successful save, so a failed commit leaves no event or log entry.
-        _events?.Add(company.Id,
+        _news?.Add(company.Id,
             $"{offer.OwnerName} placed their {type.DisplayName} {registration} with the company, based at {offer.BaseIcao}: {Usd.Text(offer.FeePerMonth)} a month, {offer.SharePercent:0.#}% of its charters (Fleet).", now);
         _log.LogInformation("Management {Id}: {Owner}'s {Type} {Registration} placed with {Company}, {Fee:N0} USD/month",
             offer.Id, offer.OwnerName, type.JetCardName, registration, company.Name, offer.FeePerMonth);

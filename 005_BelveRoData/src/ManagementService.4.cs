@@ -20,7 +20,7 @@ public sealed partial class ManagementService : IManagementService
     /// owner gave notice on, at its market value rounded to the thousand, within
     /// the refusal period after the notice. The aircraft has to be on the ground
     /// and the company's cash has to cover the price.</summary>
-    public async Task<IReadOnlyList<string>> FirstRefusalAsync(Guid agreementId,
+    public async Task<IReadOnlyList<string>> BuyAsync(Guid agreementId,
         CancellationToken ct = default)
     {
         // The game lock is held through the save, so no other game action can change this
@@ -28,7 +28,7 @@ public sealed partial class ManagementService : IManagementService
         using (await _game.EnterAsync(ct))
         {
             await using
-        var db = await _dbFactory.CreateDbContextAsync(ct);
+        var db = await _saves.CreateDbContextAsync(ct);
         // One timestamp is read once and reused, so every entry and record written here carries
         // the same time.
         var now = Now;
@@ -40,7 +40,7 @@ public sealed partial class ManagementService : IManagementService
             || a.Status != ManagementStatus.Active
             || a.End != ManagementEnd.NextRefusal
             || a.NoticeUtc is not { } n
-            || now > n.AddDays(_rules.FirstRefusalDays)
+            || now > n.AddDays(_options.FirstRefusalDays)
         )
             return new[] { "The owner isn't offering it to you." };
         Aircraft? ac =
@@ -55,7 +55,7 @@ public sealed partial class ManagementService : IManagementService
             return new[] { "The aircraft isn't in the fleet." };
         if (ac.InFlightSinceUtc is not null)
             return new[] { "It's flying: land and park first." };
-        var price = AircraftMarket.RoundTo(_valuation.ValueOf(ac), 1000);
+        var price = AircraftMarket.RoundTo(_fleet.ValueOf(ac), 1000);
         // All rejections come before the first ledger entry is added, so a refused call changes
         // nothing.
         if (await LedgerQueries.CashAsync(db, ct) < price)
@@ -76,7 +76,7 @@ public sealed partial class ManagementService : IManagementService
         // The rest of the month the owner has already paid for goes back as a refund.
         if (
             a.NextFeeUtc is { } end
-            && Core.Management.Management.Prorate(a.FeePerMonth, end.AddMonths(-1), end, now, _rules)
+            && Core.Management.Management.Prorate(a.FeePerMonth, end.AddMonths(-1), end, now, _options)
                 .Remaining > 0
         )
             db.LedgerEntries.Add(
@@ -90,7 +90,7 @@ public sealed partial class ManagementService : IManagementService
                         end.AddMonths(-1),
                         end,
                         now,
-                        _rules
+                        _options
                     )
                         .Remaining,
                     Description =
@@ -129,7 +129,7 @@ public sealed partial class ManagementService : IManagementService
         // A single save commits the ledger, aircraft, agreement and trip changes together, and the
         // inbox message is only posted once that save succeeds.
         await db.SaveChangesAsync(ct);
-        _inbox?.Add(
+        _news?.Add(
             a.CompanyId,
             $"You bought {ac.Type.DisplayName} {ac.Registration} from {a.OwnerName} for {Usd.Text(price)}: it's the company's own now.",
             now

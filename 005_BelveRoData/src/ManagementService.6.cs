@@ -81,7 +81,7 @@ public sealed partial class ManagementService : IManagementService
                 }
             }
         }
-        log.LogInformation("Management {Id}: ended ({Why}), {Refund:N0} USD refunded, {Moved} charters left to move", a.Id, why, refund, moved);
+        _log.LogInformation("Management {Id}: ended ({Why}), {Refund:N0} USD refunded, {Moved} charters left to move", a.Id, why, refund, moved);
         var lead = $"{a.OwnerName}'s {a.TypeName} {a.Registration} left the fleet ({ManagementLines.Words(why)})";
         var refundText = refund > 0 ? ": " + Usd.Text(refund) + " of the month's fee refunded." : ".";
         // With moved at 2, the text reads "2 charters booked on it need another aircraft".

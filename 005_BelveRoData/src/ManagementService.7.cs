@@ -51,13 +51,13 @@ public sealed partial class ManagementService : IManagementService
             var rels = await db.ClientRelations.AsNoTracking().IgnoreQueryFilters(["Company"])
                 .Where(r => r.CompanyId == companyId && ids.Contains(r.ClientId))
                 .ToListAsync(ct);
-            if (rels.Count(r => r.TripsFlown > 0) < mcx.Firms.MinTravellersFlown
-                || profiles.Sum(c => c.TripsPerYear) < mcx.Firms.MinTripsPerYear) continue;
+            if (rels.Count(r => r.TripsFlown > 0) < _options.Firms.MinTravellersFlown
+                || profiles.Sum(c => c.TripsPerYear) < _options.Firms.MinTripsPerYear) continue;
 
             // The class most clients prefer wins, and a tie goes to the higher class value.
             var preferred = profiles.GroupBy(c => c.PreferredClass)
                 .OrderByDescending(g => g.Count()).ThenByDescending(g => g.Key).First().Key;
-            if (!mcx.OwnerClasses.ToHashSet().Contains(ClassProfiles.RateKey(preferred))) continue;
+            if (!_options.OwnerClasses.ToHashSet().Contains(ClassProfiles.RateKey(preferred))) continue;
 
             // One fleet fits a company: their classes, plus the one asked
             // for. Nothing fits, and no fee comes.
@@ -71,7 +71,7 @@ public sealed partial class ManagementService : IManagementService
 
             // The cap is tested as if the requested class were already in the fleet.
             var fit = owned.all.Concat([preferred]).ToList();
-            if (!Management.CapHolds(owned.active, fit, mcx)) continue;
+            if (!Management.CapHolds(owned.active, fit, _options)) continue;
 
             var drawn = DrawableTypes(types, preferred, leftOut);
             if (drawn.Count == 0) continue;
@@ -87,16 +87,16 @@ public sealed partial class ManagementService : IManagementService
             offer.OwnerName = firm.Name;
             // An empty firm HQ keeps the base that DrawnAsync set.
             offer.BaseIcao  = firm.HqIcao.Length > 0 ? firm.HqIcao : offer.BaseIcao;
-            offer.FeePerMonth    = Management.Fee(preferred, mcx);
-            offer.SharePercent   = mcx.CharterSharePercent;
-            offer.AllowanceHours = Management.Allowance(mcz.HoursPerYear(preferred), mcx);
-            offer.MaxDaysAway    = mcx.CharterMaxDaysAway;
-            offer.NoPets         = Management.NoPets(firm.Id, seed, mcx);
+            offer.FeePerMonth    = Management.Fee(preferred, _options);
+            offer.SharePercent   = _options.CharterSharePercent;
+            offer.AllowanceHours = Management.Allowance(_fleetOptions.HoursPerYear(preferred), _options);
+            offer.MaxDaysAway    = _options.CharterMaxDaysAway;
+            offer.NoPets         = Management.NoPets(firm.Id, seed, _options);
 
             offer.Status = ManagementStatus.Offered;
             offer.OfferedUtc = now;
             // With OfferHours of 48, the offer lapses two days after now.
-            offer.OfferExpiresUtc = now.AddHours(mcx.OfferHours);
+            offer.OfferExpiresUtc = now.AddHours(_options.OfferHours);
             offer.CreatedUtc = now;
             offer.UpdatedUtc = now;
             // The offer is only tracked here, so it is stored when the context is next saved.
@@ -110,10 +110,10 @@ public sealed partial class ManagementService : IManagementService
                        $"{offer.BaseIcao}, booked through {key.Name}: " +
                        $"{Usd.Text(offer.FeePerMonth)} a month, {offer.SharePercent:0.#}% of its charters. " +
                        $"It's yours to take until {offer.OfferExpiresUtc:ddd dd MMM HH:mm}Z (Clients).";
-            // When mde is null, the line is still logged and returned but not posted.
-            mde?.Add(companyId, line, now);
+            // When _news is null, the line is still logged and returned but not posted.
+            _news?.Add(companyId, line, now);
             logged.Add(line);
-            mdd.LogInformation("Management offer {Id}: firm {Firm}'s {Type} to company {Company}",
+            _log.LogInformation("Management offer {Id}: firm {Firm}'s {Type} to company {Company}",
                                offer.Id, firm.Name, t.JetCardName, companyId);
         }
 

@@ -19,14 +19,14 @@ namespace BelveRo.Data;
 
 public sealed partial class ManagementService : IManagementService
 {
-    public async Task<IReadOnlyList<string>> AdvanceAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<string>> OffersAsync(CancellationToken ct = default)
     {
         // The lock is released only when the method returns, so the lapse pass and the new offers
         // are made under one hold.
         using var _ = await this._game.EnterAsync(ct);
         var now = this.Now;
         var messages = new List<string>();
-        await using var db = await this._contextFactory.CreateDbContextAsync(ct);
+        await using var db = await this._saves.CreateDbContextAsync(ct);
 
         // Lapse offers that ran out (all of them while offers are switched off).
         var all = db.ManagementAgreements.IgnoreQueryFilters(["Company"]);
@@ -126,7 +126,7 @@ public sealed partial class ManagementService : IManagementService
             offer.BaseIcao = string.IsNullOrEmpty(client.HomeIcao) ? offer.BaseIcao : client.HomeIcao;
             offer.FeePerMonth = Management.Fee(client.PreferredClass, this._options);
             offer.SharePercent = this._options.CharterSharePercent;
-            offer.AllowanceHours = Management.Allowance(this._catalog.HoursPerYear(client.PreferredClass), this._options);
+            offer.AllowanceHours = Management.Allowance(this._fleetOptions.HoursPerYear(client.PreferredClass), this._options);
             offer.MaxDaysAway = this._options.CharterMaxDaysAway;
             offer.NoPets = Management.NoPets(client.Id, seed, this._options);
             offer.Status = ManagementStatus.Offered;

@@ -27,6 +27,53 @@ namespace BelveRo.Data;
 /// </summary>
 public sealed partial class ManagementService : IManagementService
 {
+    private readonly IDbContextFactory<SaveDbContext> _saves;
+    private readonly ManagementOptions _options;
+    private readonly EconomyOptions _economy;
+    private readonly Core.Fleet.FleetOptions _fleetOptions;
+    private readonly FleetService _fleet;
+    private readonly IWorldSecret _seeds;
+    private readonly TimeProvider _time;
+    private readonly ILogger<ManagementService> _log;
+    /// <summary>The one-window-per-save queue; every write here takes it.</summary>
+    private readonly GameLock _game;
+    private readonly CompanyNewsLog? _news;
+    private readonly Newswire? _newswire;
+    private readonly FuelService? _fuel;
+    private readonly ClientMoneyOptions? _clientMoney;
+    /// <summary>The container, for the services and options only some passes need (resolved late).</summary>
+    private readonly IServiceProvider? _services;
+    /// <summary>The types the year check leaves out of the draw, worked out on first use.</summary>
+    private IReadOnlySet<string>? _leftOut;
+
+    /// <summary>
+    /// The first eight arguments are required. Left null, the news log and newswire post nothing,
+    /// and without a service provider the passes that need other services skip them.
+    /// </summary>
+    public ManagementService(IDbContextFactory<SaveDbContext> saves, ManagementOptions options,
+        EconomyOptions economy, Core.Fleet.FleetOptions fleetOptions, FleetService fleet, IWorldSecret seeds,
+        TimeProvider time, ILogger<ManagementService> log, GameLock? game = null, CompanyNewsLog? news = null,
+        Newswire? newswire = null, FuelService? fuel = null, ClientMoneyOptions? clientMoney = null,
+        IServiceProvider? services = null)
+    {
+        _saves = saves;
+        _options = options;
+        _economy = economy;
+        _fleetOptions = fleetOptions;
+        _fleet = fleet;
+        _seeds = seeds;
+        _time = time;
+        _log = log;
+        _game = game ?? new GameLock();
+        _news = news;
+        _newswire = newswire;
+        _fuel = fuel;
+        _clientMoney = clientMoney;
+        _services = services;
+    }
+
+    private DateTime Now => _time.GetUtcNow().UtcDateTime;
+
     /// <summary>
     /// An owner's trip on a managed aircraft is crewed at cost: each company pilot's share of salary,
     /// for the days flown, is billed to the owner.
@@ -82,32 +129,32 @@ public sealed partial class ManagementService : IManagementService
     {
         // The first call's set is returned on every later call, whatever types are passed then.
         if (_leftOut is not null) return _leftOut;
-        var rep = mdk<Core.Reputation.ReputationOptions>();
-        var fac = mdk<Core.Facilities.FacilityOptions>();
-        var chr = mdk<Core.Charters.CharterOptions>();
-        var cab = mdk<Core.Cabin.CabinOptions>();
-        var crew = mdk<Core.Crew.CrewOptions>();
+        var rep = Resolve<Core.Reputation.ReputationOptions>();
+        var fac = Resolve<Core.Facilities.FacilityOptions>();
+        var chr = Resolve<Core.Charters.CharterOptions>();
+        var cab = Resolve<Core.Cabin.CabinOptions>();
+        var crew = Resolve<Core.Crew.CrewOptions>();
         // The empty set is cached too, so the warning is logged only once.
         if (rep is null || fac is null || chr is null || cab is null || crew is null)
         {
-            mdd.LogWarning("Managed aircraft: the year check's options aren't all here, so no type is left out of the draw");
+            _log.LogWarning("Managed aircraft: the year check's options aren't all here, so no type is left out of the draw");
             return _leftOut = new HashSet<string>();
         }
-        var checkTypes = ManagedYears.All(types, mcy, mcz, rep, fac, chr, cab, crew, mcx);
+        var checkTypes = ManagedYears.All(types, _economy, _fleetOptions, rep, fac, chr, cab, crew, _options);
         _leftOut = ManagedYears.LeftOut(checkTypes);
-        mdd.LogInformation(
+        _log.LogInformation(
             "Managed aircraft: {Count} types left out of the draw by the year check ({Types})",
             _leftOut.Count, string.Join(", ", _leftOut));
         return _leftOut;
     }
 
     /// <summary>
-    /// Null when mdh is null or has no AccountsOptions service.
+    /// Null when _services is null or has no AccountsOptions service.
     /// </summary>
-    private AccountsOptions Accounts => mdh?.GetService(typeof(AccountsOptions)) as AccountsOptions;
+    private AccountsOptions Accounts => _services?.GetService(typeof(AccountsOptions)) as AccountsOptions;
 
     /// <summary>Whether the named firms' side of the game is on: the options on, and the firms' book next the company's.</summary>
-    private bool FirmsOn => mcx.Firms.Enabled && Accounts is { Enabled: true };
+    private bool FirmsOn => _options.Firms.Enabled && Accounts is { Enabled: true };
 
     /// <summary>A firm's active agreement goes on notice once the firm no longer names this operator its preferred one.</summary>
     private async Task<string> FirmLeavesAsync(SaveDbContext db, ManagementAgreement a, DateTime now, CancellationToken ct)
@@ -126,7 +173,7 @@ public sealed partial class ManagementService : IManagementService
         a.NoticeUtc = now;
         // Uses the firms' own notice days rather than the notice days Notice uses, and unlike
         // Notice it writes no log line.
-        a.EndsUtc = now.AddDays(mcx.Firms.NoticeDays);
+        a.EndsUtc = now.AddDays(_options.Firms.NoticeDays);
         a.End = ManagementEnd.FirmEnded;
         a.UpdatedUtc = now;
         return $"{a.OwnerName} no longer names you its preferred operator: its {a.TypeName} {a.Registration} leaves the fleet {a.EndsUtc:dd MMM yyyy}.";
@@ -170,15 +217,15 @@ public sealed partial class ManagementService : IManagementService
 
         // The misses and loyalty reasons are checked before selling, so a notice for either never
         // becomes a sale.
-        var why = Core.Management.Management.OwnerNotice(misses, loyalty, now, mcx);
+        var why = Core.Management.Management.OwnerNotice(misses, loyalty, now, _options);
         if (why == ManagementEnd.OwnerMisses) return Notice(a, NoticeBy.Owner, why, now, ManagementLines.Misses(misses.Count));
         if (why == ManagementEnd.OwnerNotSelling) return Notice(a, NoticeBy.Owner, why, now, "their loyalty fell under the mark.");
 
         // Selling is tried only once a month has passed since the start, and never when StartedUtc
         // is unset.
         if (a.StartedUtc is { } started && now >= started.AddMonths(1)
-            && Core.Management.Management.Sells(a.Id, now, seed, mcx, 1.0))
-            return Notice(a, NoticeBy.Owner, ManagementEnd.OwnerSelling, now, ManagementLines.Sells(now.AddDays(mcx.FirstRefusalDays)));
+            && Core.Management.Management.Sells(a.Id, now, seed, _options, 1.0))
+            return Notice(a, NoticeBy.Owner, ManagementEnd.OwnerSelling, now, ManagementLines.Sells(now.AddDays(_options.FirstRefusalDays)));
 
         return null;
     }
@@ -192,10 +239,10 @@ public sealed partial class ManagementService : IManagementService
         a.Status = ManagementStatus.Ending;
         a.NoticeBy = by;
         a.NoticeUtc = now;
-        a.EndsUtc = now.AddDays(mcx.NoticeDays);
+        a.EndsUtc = now.AddDays(_options.NoticeDays);
         a.End = why;
         a.UpdatedUtc = now;
-        mdd.LogInformation("Management {Id}: {Owner} gave notice ({Why}), ending {Ends:yyyy-MM-dd}",
+        _log.LogInformation("Management {Id}: {Owner} gave notice ({Why}), ending {Ends:yyyy-MM-dd}",
             a.Id, a.OwnerName, why, a.EndsUtc);
         return $"{a.OwnerName} gave notice on their {a.TypeName} {a.Registration}: {words} It leaves the fleet {a.EndsUtc:dd MMM yyyy}.";
     }
@@ -206,16 +253,16 @@ public sealed partial class ManagementService : IManagementService
             && (t.BookedAircraftId == aircraftId || t.Legs.Any(l => l.AircraftId == aircraftId)), ct);
 
     /// <summary>
-    /// Null when mdh is null or gives no TripService.
+    /// Null when _services is null or gives no TripService.
     /// </summary>
-    private TripService Trips => mdh?.GetService(typeof(TripService)) is TripService m ? m : null;
+    private TripService Trips => _services?.GetService(typeof(TripService)) is TripService m ? m : null;
 
     /// <summary>The live managed aircraft with their agreements, for matching owners' trip requests.</summary>
     internal async Task<ManagedOwners> OwnersAsync(SaveDbContext db, CancellationToken ct)
     {
         // The managed-aircraft options being off only returns None when no agreement exists at
         // all, so existing agreements still get their owners' trips.
-        if (!mcx.Enabled && !await db.ManagementAgreements.IgnoreQueryFilters(["Company"]).AnyAsync(ct))
+        if (!_options.Enabled && !await db.ManagementAgreements.IgnoreQueryFilters(["Company"]).AnyAsync(ct))
             return ManagedOwners.None;
 
         var live = await db.ManagementAgreements.IgnoreQueryFilters(["Company"]).AsNoTracking()
@@ -255,15 +302,97 @@ public sealed partial class ManagementService : IManagementService
         var now = Now;
         // For example, with a 24-hour minimum and a departure 10 hours away, a request dated by
         // request time moves its slot to now plus 24 hours; any other request is refused.
-        if ((TripRules.DepartsUtc(job) - now).TotalHours < mcx.OwnerMinNoticeHours)
+        if ((TripRules.DepartsUtc(job) - now).TotalHours < _options.OwnerMinNoticeHours)
         {
             if (job.DatedBy != DateTie.RequestTime) return false;
-            TripRules.MoveSlot(job, 1, now.AddHours(mcx.OwnerMinNoticeHours), mcy.Penalties);
+            TripRules.MoveSlot(job, 1, now.AddHours(_options.OwnerMinNoticeHours), _economy.Penalties);
         }
 
         // Booking happens only after every check has passed, so a false return leaves the request
         // untouched.
         await BookOwnerTripAsync(db, job, a, now, ct);
         return true;
+    }
+
+    /// <summary>
+    /// The company's monthly business on its managed aircraft: agreements whose notice has run
+    /// out end, the rest book their due fees, firms and owners may give notice, and each aircraft
+    /// is reviewed once its review is due. Returns the lines for the company's news.
+    /// </summary>
+    public async Task<IReadOnlyList<string>> StepAsync(CancellationToken ct = default)
+    {
+        var lines = new List<string>();
+        if (!_options.Enabled) return lines;
+        using var _ = await _game.EnterAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
+        var now = Now;
+        var company = await db.Companies.SingleAsync(ct);
+        var seed = await _seeds.SeedAsync(ct);
+        var running = await db.ManagementAgreements
+            .Where(a => a.CompanyId == company.Id && (a.Status == ManagementStatus.Active || a.Status == ManagementStatus.Ending))
+            .OrderBy(a => a.Id).ToListAsync(ct);
+        foreach (var a in running)
+        {
+            var aircraft = a.AircraftId is { } id ? await db.Aircraft.FirstOrDefaultAsync(x => x.Id == id, ct) : null;
+            if (a.Status == ManagementStatus.Ending && a.EndsUtc is { } ends && ends <= now)
+            {
+                lines.Add(await EndAsync(db, company, a, aircraft, a.End, now, ct));
+                continue;
+            }
+            Fees(db, a, now);
+            if (a.Status == ManagementStatus.Active
+                && (FirmsOn ? await FirmLeavesAsync(db, a, now, ct) : null) is { } firmLeaves)
+                lines.Add(firmLeaves);
+            else if (a.Status == ManagementStatus.Active && a.ClientId is not null
+                     && await OwnerLeavesAsync(db, a, now, seed, ct) is { } ownerLeaves)
+                lines.Add(ownerLeaves);
+            if (aircraft is not null && (a.LastReviewUtc ?? a.StartedUtc) is { } last && now >= last.AddMonths(1))
+                lines.AddRange(await ReviewAsync(a, now, aircraft, db, ct));
+        }
+        await db.SaveChangesAsync(ct);
+        return lines;
+    }
+
+    public async Task<ManagementView> ListAsync(CancellationToken ct = default)
+    {
+        await using var db = await _saves.CreateDbContextAsync(ct);
+        var company = await db.Companies.AsNoTracking().SingleAsync(ct);
+        var rows = await db.ManagementAgreements.AsNoTracking()
+            .Where(a => a.CompanyId == company.Id && a.Status != ManagementStatus.Declined && a.Status != ManagementStatus.Lapsed)
+            .OrderBy(a => a.Status).ThenBy(a => a.OwnerName).ToListAsync(ct);
+        return new ManagementView(rows.Select(a => new ManagementRow(a.Id, a.Status, a.ClientId ?? Guid.Empty,
+            a.OwnerName, a.TypeName, a.Registration, a.YearBuilt, a.AirframeHours, a.ConditionPercent, a.BaseIcao,
+            a.AircraftId, a.FeePerMonth, (decimal)a.SharePercent, a.AllowanceHours, a.AllowanceUsedHours,
+            a.MaxDaysAway, a.NoPets, a.OfferExpiresUtc, a.StartedUtc, a.NextFeeUtc, a.NoticeBy, a.EndsUtc, a.End,
+            a.EndedUtc)).ToList());
+    }
+
+    /// <summary>Turns an open offer down; an unknown or closed one is left as it is.</summary>
+    public async Task ReleaseOfferAsync(Guid offerId, CancellationToken ct = default)
+    {
+        using var _ = await _game.EnterAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
+        var offer = await db.ManagementAgreements.FirstOrDefaultAsync(a => a.Id == offerId, ct);
+        if (offer is not { Status: ManagementStatus.Offered }) return;
+        offer.Status = ManagementStatus.Declined;
+        offer.UpdatedUtc = Now;
+        await db.SaveChangesAsync(ct);
+    }
+
+    /// <summary>The company ends an agreement itself: the aircraft leaves the fleet now.</summary>
+    public async Task<IReadOnlyList<string>> EndAsync(Guid agreementId, CancellationToken ct = default)
+    {
+        using var _ = await _game.EnterAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
+        var company = await db.Companies.SingleAsync(ct);
+        var a = await db.ManagementAgreements.FirstOrDefaultAsync(x => x.Id == agreementId && x.CompanyId == company.Id, ct);
+        if (a is null || a.Status is not (ManagementStatus.Active or ManagementStatus.Ending))
+            return ["That agreement isn't running."];
+        var aircraft = a.AircraftId is { } id ? await db.Aircraft.FirstOrDefaultAsync(x => x.Id == id, ct) : null;
+        if (aircraft is not null && await InHandAsync(db, aircraft.Id, ct) && aircraft.InFlightSinceUtc is not null)
+            return [$"{a.Registration} is flying: end the agreement once it's on the ground."];
+        var line = await EndAsync(db, company, a, aircraft, ManagementEnd.ByCompany, Now, ct);
+        await db.SaveChangesAsync(ct);
+        return [line];
     }
 }
