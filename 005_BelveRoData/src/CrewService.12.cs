@@ -18,7 +18,7 @@ namespace BelveRo.Data;
 public sealed partial class CrewService : ICrewService
 {
     public async Task<IReadOnlyList<string>> HireAsync(Guid id, CrewContract contract,
-        CrewRole? role, bool relocate, CancellationToken ct = default)
+        CancellationToken ct = default, CrewRole? role = null, bool relocate = false)
     {
         // Only monthly and per-flight contracts pass, so every other value is refused before any
         // database work.
@@ -30,7 +30,7 @@ public sealed partial class CrewService : ICrewService
 
         // Read-modify-write across awaits; serialized with other money mutations.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await _df.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
 
         // The pilot counts as gone if it is no longer Available or if its availability cut-off is
         // at or before Now.

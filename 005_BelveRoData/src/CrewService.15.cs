@@ -20,7 +20,7 @@ public sealed partial class CrewService : ICrewService
     {
         using var _ = await _game.EnterAsync(ct);
 
-        await using var ctx = await _contextFactory.CreateDbContextAsync(ct);
+        await using var ctx = await _saves.CreateDbContextAsync(ct);
         // SingleAsync throws unless exactly one company row exists.
         var company = await ctx.Companies.SingleAsync(ct);
 

@@ -31,7 +31,7 @@ public sealed partial class CrewService : ICrewService
         // With no one leaving, nothing else is queried and the empty list is returned.
         if (crew.Count == 0) return posted;
         // notice goes out this many days before a leave date; a person is only released once they reach it
-        var noticeDays = _acquisition?.Crew.NoticeDays ?? 30;
+        var noticeDays = _acquisitionOptions?.Crew.NoticeDays ?? 30;
         var ids = crew.Select(c => c.Id).ToList();
         // Loads only trips that seat one of these crew as captain or copilot; both the held set
         // and the boarding releases below draw on this list.

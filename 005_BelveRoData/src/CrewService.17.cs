@@ -29,7 +29,7 @@ public sealed partial class CrewService : ICrewService
         // A null destination becomes empty here, which is later reported as "Choose where to."
         toIcao = (toIcao ?? "").Trim().ToUpperInvariant();
         var lifts = market.Lifts;
-        if (!lifts.Enabled || operators is null)
+        if (!lifts.Enabled || _charterOptions is null)
             return (Empty("", ["Booking an operator isn't offered."]), []);
 
         var now = Now;
@@ -83,7 +83,7 @@ public sealed partial class CrewService : ICrewService
         if (problems.Count > 0)
             return (Empty(from, problems.Distinct().ToArray()), crew);
 
-        await using var world = await worlds.CreateDbContextAsync(ct);
+        await using var world = await _world.CreateDbContextAsync(ct);
         // Both airports come from a single query and are then split by code.
         var salesport = await world.Airports.AsNoTracking().Where(a => a.Icao == from || a.Icao == toIcao).ToListAsync(ct);
         var fld = salesport.FirstOrDefault(a => a.Icao == from);
@@ -104,19 +104,19 @@ public sealed partial class CrewService : ICrewService
         // The second time adds ReadyHours and twice the repositioning hours for the trip distance
         // after the latest start.
         var need = new CapacityNeed(from, fld.Latitude, fld.Longitude, latest,
-            latest.AddHours(Travel.RepositionHours(nm, operators.Freelance) * 2 + lifts.ReadyHours),
+            latest.AddHours(Travel.RepositionHours(nm, _charterOptions.Freelance) * 2 + lifts.ReadyHours),
             seats, AircraftClass.Jet, nm, lifts.SearchNm, type => (type.MinRunwayFt ?? 0) <= runway);
 
         var airports = await OperatorHolds.FleetNearAsync(db, world, fld.Latitude, fld.Longitude, lifts.SearchNm, ct);
         var idle = OperatorCapacity.Find(need, airports, await OperatorHolds.ReadAsync(db, now, airports, holds, ct),
-            now, operators.Freelance, operators.RangeDistanceFactor);
+            now, _charterOptions.Freelance, _charterOptions.RangeDistanceFactor);
         var profiles = ClassProfiles.Build(await TypesAsync(db, ct));
         var places = await world.Airports.AsNoTracking()
             .Where(x => idle.Select(i => i.Operator.HomeIcao).Contains(x.Icao))
             .Select(x => new { x.Icao, x.Latitude, x.Longitude }).ToDictionaryAsync(x => x.Icao, ct);
-        var city = couriers is null ? null : await couriers.CountryAsync(from, ct);
-        var standings = relations is null ? new Dictionary<Guid, RelationView>()
-            : await relations.ForCompanyAsync(db, company.Id, now, ct);
+        var city = _charterBoard is null ? null : await _charterBoard.CountryAsync(from, ct);
+        var standings = _relations is null ? new Dictionary<Guid, RelationView>()
+            : await _relations.ForCompanyAsync(db, company.Id, now, ct);
 
         var options = new List<LiftOption>();
         foreach (var air in idle)
@@ -136,7 +136,7 @@ public sealed partial class CrewService : ICrewService
             decimal quote = LiftMarket(air.Type.Class, nm, profile, readyUtc, airportFees, city, seats);
             // Operators without a recorded relation are treated as Neutral.
             var standing = standings.GetValueOrDefault(air.Operator.Id)?.Standing ?? RelationStanding.Neutral;
-            if (relations is not null) quote = OperatorRelations.WithQuote(quote, standing, relations.Options);
+            if (_relations is not null) quote = OperatorRelations.WithQuote(quote, standing, _relations.Options);
             // The flight home runs from the destination to the operator's base; an unknown base
             // costs nothing.
             var reposition = places.TryGetValue(air.Operator.HomeIcao, out var home)
@@ -150,7 +150,7 @@ public sealed partial class CrewService : ICrewService
                 air.Type.JetCardName, air.PositioningNm, readyUtc, arrivesUtc, total, air.Operator.HomeIcao,
                 Math.Round(reposition),
                 standing == RelationStanding.Neutral ? null : standing.ToString(),
-                relations is null ? null : OperatorRelations.QuoteWords(standing, relations.Options)));
+                _relations is null ? null : OperatorRelations.QuoteWords(standing, _relations.Options)));
         }
         // Earliest arrival wins, then lower price; at least one offer is kept even when MaxOptions
         // is zero or negative.

@@ -26,15 +26,15 @@ namespace BelveRo.Data;
 public sealed partial class CrewService : ICrewService
 {
     /// <summary>
-    /// Handover is true only when a pilot was hired. Outcome is always a message for the player.
+    /// Ok is true only when a pilot was hired. Message is always a message for the player.
     /// </summary>
-    async Task<(bool Handover, string Outcome)> ICrewService.HireAsDayPilotAsync(CancellationToken ct, Guid? aircraftId, bool asCaptain, Guid? tripId)
+    public async Task<(bool Ok, string Message)> QuickHireAsync(Guid? aircraftId = null, bool asCaptain = false, Guid? tripId = null, CancellationToken ct = default)
     {
         await EnsureNamesAsync(ct);
         // The scope from _game.EnterAsync is held until the method returns, so every check and the
         // save below run inside it.
         using var _ = await _game.EnterAsync(ct);
-        await using SaveDbContext db = await _saveFactory.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await _saves.CreateDbContextAsync(ct);
         bool onAircraft = aircraftId != null;
         if (asCaptain && !onAircraft)
             return (false, "A day captain is hired for a crew's aircraft: choose it in the hand-over card first.");
@@ -81,7 +81,7 @@ public sealed partial class CrewService : ICrewService
         // needs one.
         if (!asCaptain && !CrewRules.NeedsFirstOfficer(at))
             return (false, $"The {at.DisplayName} is single-pilot: no first officer needed.");
-        var info = _types.InfoFor(at.JetCardName);
+        var info = _pilots.InfoFor(at.JetCardName);
         // 'here': the base the leg leaves from, else where the jet is.
         string here = leg?.FromIcao ?? acft!.LocationIcao;
         // Only the trip in hand reaches these checks, so aircraft hires skip them.

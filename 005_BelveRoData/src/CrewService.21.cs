@@ -17,11 +17,11 @@ namespace BelveRo.Data;
 
 public sealed partial class CrewService : ICrewService
 {
-    public async Task<(bool Ok, string Message)> HireReliefPilotAsync(CancellationToken ct)
+    public async Task<(bool Ok, string Message)> QuickHireReliefAsync(CancellationToken ct = default)
     {
         await EnsureNamesAsync(ct);
         using var heldClock = await _game.EnterAsync(ct);
-        await using var db = await _factory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var (trip, leg) = await TripInHandAsync(db, ct);
         if (trip is null || leg is null)
             return (false, "No trip in hand to hire a relief pilot for.");
@@ -36,7 +36,7 @@ public sealed partial class CrewService : ICrewService
             return (false, "No aircraft to crew.");
         if (!CrewRules.NeedsFirstOfficer(jet))
             return (false, $"The {jet.DisplayName} is single-pilot: no relief pilot needed.");
-        var info = _jetCards.InfoFor(jet.JetCardName);
+        var info = _pilots.InfoFor(jet.JetCardName);
         var at = leg.FromIcao;
         // A result of zero means no relief is needed, a negative one means no relief crew can
         // cover the leg, and a positive one is the number of relief seats.
@@ -62,7 +62,7 @@ public sealed partial class CrewService : ICrewService
                 not.Add(copilot);
             not.UnionWith(await TripService.RidersOfAsync(db, trip, ct));
             not.UnionWith(TripService.NearQueued(
-                await TripService.QueuedPilotsAsync(db, ct), now, _hiring).Keys);
+                await TripService.QueuedPilotsAsync(db, ct), now, _crewOptions).Keys);
             var spare = await db.Crew.AsNoTracking()
                 .Where(c => (int)c.Status == (int)CrewStatus.Available
                     && c.Role == CrewRole.Pilot && c.LocationIcao == at)
@@ -86,10 +86,10 @@ public sealed partial class CrewService : ICrewService
                     Seat = seat,
                 }).Entity).CrewMemberId = hired.Id;
             await db.SaveChangesAsync(ct);
-            _logger.LogInformation(
+            _log.LogInformation(
                 "Quick hire relief: {Name} for the {Type} at {Icao}, {Pay} for the day",
                 hired.Name, jet.JetCardName, at, pay);
-            var ends = CrewRules.QuickHireEndsUtc(hired, _hiring);
+            var ends = CrewRules.QuickHireEndsUtc(hired, _crewOptions);
             return (true, string.Create(CultureInfo.InvariantCulture,
                 $"{hired.Name}, your relief pilot, at {at} until " +
                 $"{ends!.Value:ddd HH:mm}Z ({Usd.Text(pay)})."));

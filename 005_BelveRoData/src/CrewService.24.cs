@@ -21,7 +21,7 @@ public sealed partial class CrewService : ICrewService
         // The scope is held until the method returns, so every check and write below runs inside
         // it.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
 
         // Only pilots with AtBase status match, so unknown and already released pilots both get
         // the same refusal.
@@ -53,7 +53,7 @@ public sealed partial class CrewService : ICrewService
         // News is posted only after this save succeeds. If the save throws, no refund messages are
         // posted.
         await db.SaveChangesAsync(ct);
-        foreach (var msg in refunded) _news?.Add(who.CompanyId!.Value, msg, Now);
+        foreach (var msg in refunded) _companyNews?.Add(who.CompanyId!.Value, msg, Now);
         _log.LogInformation("Released {Name}", who.Name);
         // An empty list means the release went through.
         return Array.Empty<string>();

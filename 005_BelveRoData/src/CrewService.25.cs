@@ -33,7 +33,7 @@ public sealed partial class CrewService : ICrewService
 		DateTime now = Now;
 		// The context is disposed when the method returns, so every query below, including both
 		// fleet lookups, must finish inside this call.
-		await using SaveDbContext db = await dbFactory.CreateDbContextAsync(ct);
+		await using SaveDbContext db = await _saves.CreateDbContextAsync(ct);
 
 		// Relocation runs from the charter's position: the aircraft at its
 		// point, else the pilot's own base.
@@ -58,7 +58,7 @@ public sealed partial class CrewService : ICrewService
 		// A requested type the catalogue doesn't recognise returns an empty page 0 before any crew
 		// are loaded.
 		AircraftInfo? info = search.TypeName is { Length: > 0 }
-			? catalogue.InfoFor(search.TypeName)
+			? _pilots.InfoFor(search.TypeName)
 			: null;
 		// A requested model the catalogue doesn't know ranks nobody — no pilots.
 		if (search.TypeName is { Length: > 0 } && info is null) return new CrewSearchResult(
@@ -108,7 +108,7 @@ public sealed partial class CrewService : ICrewService
 					class_ => r.Fit.Fit == ModelFit.Cleared && r.Crew.Ratings
 						.Split(',', StringSplitOptions.TrimEntries
 							| StringSplitOptions.RemoveEmptyEntries)
-						.Select(catalogue.InfoFor)
+						.Select(_pilots.InfoFor)
 						.Count(c => c?.Class == class_) > 1,
 					class_ => r.Fit.Fit == ModelFit.Cleared
 						&& info?.Class == class_
@@ -141,7 +141,7 @@ public sealed partial class CrewService : ICrewService
 		// Relocate to move up: the feature's destination, best-effort — null
 		// unless the feature is on and the aircraft's position or the home
 		// base is known. Asked once here, not per row.
-		string? moveTo = settings.Relocation.Enabled
+		string? moveTo = _crewOptions.Relocation.Enabled
 			? (await FleetQueries.ActiveAircraftAsync(db, ct))?.LocationIcao ?? pilot?.HomeBaseIcao
 			: null;
 		// RegionNearAsync is consulted only when RegionOf can't place the destination.
@@ -165,18 +165,18 @@ public sealed partial class CrewService : ICrewService
 				r.Crew.Ratings
 					.Split(',', StringSplitOptions.TrimEntries
 						| StringSplitOptions.RemoveEmptyEntries)
-					.Select(c => catalogue.InfoFor(c)?.Class)
+					.Select(c => _pilots.InfoFor(c)?.Class)
 					.OfType<CrewRole>()
 					.Distinct()
 					.ToArray(),
-				Ratings.Models(r.Crew.Ratings, catalogue.InfoFor, types),
+				Ratings.Models(r.Crew.Ratings, _pilots.InfoFor, types),
 				r.Nm,
 				r.Crew.Handling,
 				RosterPay.HourlyPayFor(r.Crew, r.Fit.Text,
 					class_ => r.Fit.Fit == ModelFit.Cleared
 						&& r.Crew.Ratings.Split(',', StringSplitOptions.TrimEntries
 							| StringSplitOptions.RemoveEmptyEntries)
-							.Select(catalogue.InfoFor)
+							.Select(_pilots.InfoFor)
 							.Count(c => c?.Class == class_) > 1,
 					class_ => r.Fit.Fit == ModelFit.Cleared
 						&& info?.Class == class_

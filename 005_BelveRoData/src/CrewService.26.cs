@@ -86,7 +86,7 @@ public sealed partial class CrewService : ICrewService
             }
 
             if (added > 0)
-                _logger.LogInformation("Pilots for hire: {Added} added across {Regions} regions", added, regions.Count);
+                _log.LogInformation("Pilots for hire: {Added} added across {Regions} regions", added, regions.Count);
             // The total adds the saved candidates to the count reported by CoverMarketTypesAsync.
             return added + await CoverMarketTypesAsync(save, world, now, ct);
         }

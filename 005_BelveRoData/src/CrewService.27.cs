@@ -43,9 +43,9 @@ public sealed partial class CrewService : ICrewService
             return (Quote(member, $"{member.Name} is on a crew's trip: take it back (Fleet trips) or let it finish first."), null);
         if (await FirstOfficerNeededAsync(db, member, to, ct) is { } needFo)
             return (Quote(member, needFo), null);
-        if (_travel is null)
+        if (_charterOptions is null)
             return (Quote(member, "Airline travel isn't available."), null);
-        await using var world = await _worldDbFactory.CreateDbContextAsync(ct);
+        await using var world = await _world.CreateDbContextAsync(ct);
         // One query loads both airports; origin and destination already differ after the check
         // above.
         var lanes = await world.Airports.AsNoTracking().Where(a => a.Icao == member.LocationIcao || a.Icao == to).ToListAsync(ct);
@@ -58,11 +58,11 @@ public sealed partial class CrewService : ICrewService
         // Distance is rounded to whole nautical miles before fare and hours use it, so the quoted
         // numbers agree: 412.6 nm becomes 413.
         var nm = Math.Round(GeoMath.DistanceNm(from.Latitude, from.Longitude, toAirport.Latitude, toAirport.Longitude));
-        var fare = Travel.TicketUsd(nm, _travel.Freelance);
-        var hours = Travel.Hours(nm, _travel.Freelance, false);
+        var fare = Travel.TicketUsd(nm, _charterOptions.Freelance);
+        var hours = Travel.Hours(nm, _charterOptions.Freelance, false);
         var arrives = now.AddHours(hours);
         // A trip home wins over the nightly cost, and a nightly cost of zero or less adds no text.
-        var home = to == member.HomeIcao ? $" Home at {to}: their nights away end once they land." : _settings.Ai.NightAwayUsd > 0m ? $" Away from home ({member.HomeIcao}), each night costs {Usd.Text(_settings.Ai.NightAwayUsd)} in lodging and meals until they're home or flying your trips." : "";
+        var home = to == member.HomeIcao ? $" Home at {to}: their nights away end once they land." : _crewOptions.Ai.NightAwayUsd > 0m ? $" Away from home ({member.HomeIcao}), each night costs {Usd.Text(_crewOptions.Ai.NightAwayUsd)} in lodging and meals until they're home or flying your trips." : "";
         return (new CrewTravelQuote(member.Id, member.Name, member.LocationIcao, to, nm, fare, now, arrives, string.Create(Inv, $"{member.Name} flies {member.LocationIcao} → {to} by airline: {nm:N0} nm, a {Usd.Text(fare)} ticket, landing {arrives:ddd dd MMM HH:mm}Z (in {hours:0.#} h).") + home, Array.Empty<string>()), member);
     }
 }

@@ -199,7 +199,7 @@ public sealed partial class CrewService : ICrewService
             ?? throw new CrewConflictException("They're not on the books.");
         // The date runs one month from now, not from the previous KeptUntilUtc, so keeping twice
         // in a row does not stack.
-        c.KeptUntilUtc = clock.GetUtcNow().UtcDateTime.AddMonths(1);
+        c.KeptUntilUtc = _clock.GetUtcNow().UtcDateTime.AddMonths(1);
         await db.SaveChangesAsync(ct);
         // Returns the member's ratings once the save has gone through.
         return CrewRules.Ratings(c);
@@ -277,7 +277,7 @@ public sealed partial class CrewService : ICrewService
         var company = await F.CompanyAsync(db, search.Player, ct);
         // One now serves both the availability count and F.SearchAsync, so both judge expiry at
         // the same instant.
-        var now = clock.GetUtcNow().UtcDateTime;
+        var now = _clock.GetUtcNow().UtcDateTime;
         // With no scope given, the search defaults to Region.
         var scope = search.Scope ?? CrewMarketScope.Region;
         // The meter is the person's, and settled on; never a lever. A national desk widens the cap
@@ -445,7 +445,7 @@ public sealed partial class CrewService : ICrewService
         var blockers = await TrainingBlockersAsync(db, c, ct);
         // Training combines the member, the service context from _world, _charterOptions.Tables, the wait issue
         // and the blockers into the quote.
-        return Training(c, await _world.ServiceDbContextAsync(ct), _charterOptions.Tables, ma: TrainingService.WaitIssue(existing, clock.GetUtcNow().UtcDateTime), blockers: blockers);
+        return Training(c, await _world.ServiceDbContextAsync(ct), _charterOptions.Tables, ma: TrainingService.WaitIssue(existing, _clock.GetUtcNow().UtcDateTime), blockers: blockers);
     }
 
     /// Why a hire can't be put forward for training yet: on a crew leg not yet flown or canceled,

@@ -184,9 +184,9 @@ public sealed partial class CrewService : ICrewService {
             decimal ticket = 0; double hours = 0;
             // Ticket and hours are computed only when rates exist and the distance is known and at
             // least 1 nm, so a candidate already at the origin costs nothing.
-            if (filter.service._charterOptions is { } rates && r.Item3.HasValue && !(nm < 1)) {
-                ticket = Travel.TicketUsd(nm, rates.Freelance);
-                hours = Travel.Hours(nm, rates.Freelance, fromRegion != null && fromRegion == r.Item1.RegionId);
+            if (filter.service._charterOptions is { } _charterOptions && r.Item3.HasValue && !(nm < 1)) {
+                ticket = Travel.TicketUsd(nm, _charterOptions.Freelance);
+                hours = Travel.Hours(nm, _charterOptions.Freelance, fromRegion != null && fromRegion == r.Item1.RegionId);
             }
             // Relocation is proposed only when both the target airport and region are set and the
             // candidate is based in another region. The relocation cost is added only in that

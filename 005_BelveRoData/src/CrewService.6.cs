@@ -36,7 +36,7 @@ public sealed partial class CrewService : ICrewService
         // The entered scope is disposed only when the method returns, so the quote, the cash check
         // and every write happen inside it.
         using var g = await _game.EnterAsync(ct);
-        await using var db = await _factory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
 
         // The quote is rebuilt here rather than taken from the caller, so the booking uses current
         // options, and `crew` holds the entities that are moved and charged below.
@@ -100,7 +100,7 @@ public sealed partial class CrewService : ICrewService
             RegionId = region
         };
         // The aircraft's way home, at the type's cruise speed when the books know it.
-        if (_travel is not null && pick.HomeIcao.Length > 0 &&
+        if (_charterOptions is not null && pick.HomeIcao.Length > 0 &&
             pick.HomeIcao != quote.ToIcao && pick.HomeNm >= 1)
         {
             // The maximum cruise speed is preferred over the jet-card speed. An unknown type, or a
@@ -108,8 +108,8 @@ public sealed partial class CrewService : ICrewService
             // freelance rate.
             var speed = type?.MaxCruiseKtas ?? type?.JetCardCruiseKtas;
             var block = speed is > 0
-                ? CharterPricing.EstimateBlockHours(pick.HomeNm, speed.Value, _marker.BlockTime)
-                : Travel.RepositionHours(pick.HomeNm, _travel.Freelance);
+                ? CharterPricing.EstimateBlockHours(pick.HomeNm, speed.Value, _economy.BlockTime)
+                : Travel.RepositionHours(pick.HomeNm, _charterOptions.Freelance);
             // The home leg leaves at the lift's arrival time and carries no price, so the whole
             // fare sits on the outbound leg. Without a distinct home airport, this itinerary is
             // never set.

@@ -12,11 +12,11 @@ namespace BelveRo.Data;
 
 public sealed partial class CrewService : ICrewService
 {
-    public async Task<IReadOnlyList<string>> CancelTrainingCourseAsync(Guid trainingId, CancellationToken ct)
+    public async Task<IReadOnlyList<string>> CancelTrainingAsync(Guid trainingId, CancellationToken ct = default)
     {
         using var _ = await _game.EnterAsync(ct);
 
-        await using var db = await _contextFactory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // Only a Scheduled course matches, so an unknown id and an already cancelled course get
         // the same reply.
         var course = await db.CrewTrainings.SingleOrDefaultAsync(x => x.Id == trainingId && x.Status == CrewTrainingStatus.Scheduled, ct);
@@ -28,7 +28,7 @@ public sealed partial class CrewService : ICrewService
                 $"{course.PilotName}'s course began {course.StartsUtc:ddd dd MMM HH:mm}Z: it runs to its end.")];
 
         // (100 − Training:CancelKeepPercent) % of the fee is booked to the ledger.
-        var keeps = Math.Round(course.FeeUsd * (decimal)(1 - _settings.Training.CancelKeepPercent / 100d),
+        var keeps = Math.Round(course.FeeUsd * (decimal)(1 - _crewOptions.Training.CancelKeepPercent / 100d),
             0, MidpointRounding.AwayFromZero);
         course.Status = CrewTrainingStatus.Cancelled;
         course.CompletedUtc = now;
@@ -44,7 +44,7 @@ public sealed partial class CrewService : ICrewService
                 Category = LedgerCategory.Wages,
                 Amount = keeps,
                 Description = $"Crew training cancelled: {course.PilotName}, {course.Name}" +
-                              $" ({100 - _settings.Training.CancelKeepPercent:0}% back)",
+                              $" ({100 - _crewOptions.Training.CancelKeepPercent:0}% back)",
             });
         await db.SaveChangesAsync(ct);
         return [];

@@ -24,7 +24,7 @@ public sealed partial class CrewService : ICrewService
     {
         using var _ = await _game.EnterAsync(ct);
 
-        await using var db = await _factory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
 
         // SingleOrDefault throws if there is more than one company; with none, the tick does
         // nothing.
@@ -112,7 +112,7 @@ public sealed partial class CrewService : ICrewService
             // Whatever notes ClearPilotAsync returns join the memo list.
             payday.AddRange(await CrewQueues.ClearPilotAsync(db, c, ct));
 
-            _logger.LogInformation("Quick hire {Name}'s {Hours} hours are up: gone",
+            _log.LogInformation("Quick hire {Name}'s {Hours} hours are up: gone",
                 c.Name, _options.QuickHireHours);
         }
 
@@ -144,7 +144,7 @@ public sealed partial class CrewService : ICrewService
         // dropped.
         foreach (var m in memos)
         {
-            _journal?.Add(co.Id, m, now);
+            _companyNews?.Add(co.Id, m, now);
         }
     }
 }

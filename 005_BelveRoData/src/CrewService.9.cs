@@ -33,7 +33,7 @@ public sealed partial class CrewService : ICrewService
         // carrying on about their turn-around time after the flight has taken off.
         var arrived = await db.Crew.Where(c => c.Status == CrewStatus.Away && c.ArrivesUtc != null && c.ArrivesUtc <= now).ToListAsync(ct);
         foreach (var c in arrived) c.ArrivesUtc = null;
-        var nightRate = _settings.Ai.NightAwayUsd;
+        var nightRate = _crewOptions.Ai.NightAwayUsd;
         // A leg stays open in every phase except Gone, Counts and Cancelled.
         var open = db.CrewLegs.Where(l => l.Phase != CrewLegPhase.Gone && l.Phase != CrewLegPhase.Counts && l.Phase != CrewLegPhase.Cancelled);
         var flown = await open.Select(l => new { l.CaptainId, l.FirstOfficerId, l.ReliefPilotId, l.ReliefPilot2Id, l.TripId, l.AircraftId }).ToListAsync(ct);
@@ -49,7 +49,7 @@ public sealed partial class CrewService : ICrewService
         foreach (var c in away)
         {
             var since = c.NightsAwayFromUtc!.Value;
-            var (nights, until) = CrewRules.NightsAway(since, now, longitudes.GetValueOrDefault(c.HomeIcao), _settings.Ai, MostNightsALine);
+            var (nights, until) = CrewRules.NightsAway(since, now, longitudes.GetValueOrDefault(c.HomeIcao), _crewOptions.Ai, MostNightsALine);
             if (nights > 0 && until != null)
             {
                 var day = until.Value;

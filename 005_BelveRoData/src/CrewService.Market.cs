@@ -26,7 +26,7 @@ public sealed partial class CrewService
     private async Task<int> TopUpMarketTypesAsync(SaveDbContext db, WorldDbContext world, DateTime now, CancellationToken ct)
     {
         // Returns zero without querying anything when both minimums are zero or negative.
-        if (options.Search.MinRatedPerType <= 0 && options.Search.MinTrainablePerType <= 0) return 0;
+        if (_crewOptions.Search.MinRatedPerType <= 0 && _crewOptions.Search.MinTrainablePerType <= 0) return 0;
         var types = await db.AircraftTypes.AsNoTracking().ToListAsync(ct);
         IReadOnlyList<string> opTypes = await FleetService.OperatorFleetTypesAsync(db, ct);
         // Keeps only types that have a type rating or more than one engine. Untyped multi-engine
@@ -72,8 +72,8 @@ public sealed partial class CrewService
             int canTrainable = hands.Count(h => CrewSearchRules.Fit(h, sample).Fit == ModelFit.Trainable);
             // For example, a minimum of 3 rated pilots with 1 already able to fly gives needRated
             // 2. Needs never go below zero.
-            int needRated = Math.Max(0, options.Search.MinRatedPerType - canRated);
-            int needTrainable = Math.Max(0, options.Search.MinTrainablePerType - canTrainable);
+            int needRated = Math.Max(0, _crewOptions.Search.MinRatedPerType - canRated);
+            int needTrainable = Math.Max(0, _crewOptions.Search.MinTrainablePerType - canTrainable);
             if (needRated + needTrainable == 0) continue;
             HashSet<string> names = group.Select(i => i.TypeName).ToHashSet();
             // Home regions are those holding listings of the group's types, plus regions whose
@@ -102,7 +102,7 @@ public sealed partial class CrewService
                 pilot.Ratings = string.Join(';', tokens);
                 // Hours are raised to at least (ratings beyond the first) times HoursPerRating.
                 // With SEP;SET;ME;X that is 3 × HoursPerRating.
-                pilot.TotalHours = Math.Max(pilot.TotalHours, (tokens.Count - 1) * options.HoursPerRating);
+                pilot.TotalHours = Math.Max(pilot.TotalHours, (tokens.Count - 1) * _crewOptions.HoursPerRating);
                 (pilot.MonthlySalary, pilot.DayRate) = PayFor(tokens.ToHashSet(), pilot.TotalHours,
                     pilot.Service, pilot.Discipline, Handling(pilot), null, types);
                 fresh.Add(pilot);
@@ -114,7 +114,7 @@ public sealed partial class CrewService
         foreach (var region in fresh.GroupBy(c => c.RegionId))
             added += await SaveCandidatesAsync(db, region.Key, region.ToList(), ct);
         if (added > 0)
-            logger.LogInformation("Pilots for hire: {Added} added so every market type has pilots who can fly it", added);
+            _log.LogInformation("Pilots for hire: {Added} added so every market type has pilots who can fly it", added);
         return added;
     }
 }

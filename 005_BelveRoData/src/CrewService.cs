@@ -111,6 +111,8 @@ public sealed partial class CrewService : ICrewService
         _game = game ?? new GameLock();
     }
 
+    private DateTime Now => _clock.GetUtcNow().UtcDateTime;
+
     private const string SameRegion = "They live in that region already: no move is needed.";
     private const int SchoolsPerCourse = 3;
 
@@ -421,5 +423,60 @@ public sealed partial class CrewService : ICrewService
             _log.LogWarning("Nights away charged more than once (the fault of Nov 2026), " +
                 "{Company}: {Removed} ledger lines removed and {Corrected} corrected, {Usd} " +
                 "given back", company.Name, removed, corrected, Usd.Text(given));
+    }
+
+    /// <summary>The regions crew live in, read once from the regions file; none without it.</summary>
+    public IReadOnlyList<Region> Regions()
+    {
+        if (_regions is not null) return _regions;
+        var path = _dataFiles.RegionsCsv;
+        if (path is null || !File.Exists(path)) return _regions = Array.Empty<Region>();
+        using var reader = new StreamReader(path);
+        return _regions = AirportTierRules.ParseRegions(reader);
+    }
+
+    public Task<IReadOnlyList<Region>> RegionsAsync(CancellationToken ct = default) => Task.FromResult(Regions());
+
+    /// <summary>The region an airport belongs to, or the nearest one; empty when none is known.</summary>
+    public async Task<string> RegionNearAsync(string icao, CancellationToken ct = default) =>
+        Regions().FirstOrDefault(r => r.Airports.Contains(icao.Trim().ToUpperInvariant()))?.Id
+        ?? (await _charterBoard.RegionNearAsync(icao, ct))?.Region.Id ?? "";
+
+    /// <summary>The pilots for hire who live in a region, the most experienced first.</summary>
+    public async Task<IReadOnlyList<CrewView>> CandidatesAsync(string regionId, CancellationToken ct = default)
+    {
+        await using var db = await _saves.CreateDbContextAsync(ct);
+        var types = await TypesAsync(db, ct);
+        var now = Now;
+        var candidates = await db.Crew.AsNoTracking()
+            .Where(c => c.CompanyId == null && c.Status == CrewStatus.Candidate && c.RegionId == regionId
+                        && (c.AvailableUntilUtc == null || c.AvailableUntilUtc > now))
+            .OrderByDescending(c => c.TotalHours).ToListAsync(ct);
+        return candidates.Select(c => Candidate(c, types)).ToList();
+    }
+
+    /// <summary>The company's own crew, as the roster shows them.</summary>
+    public async Task<IReadOnlyList<CrewView>> HiredAsync(CancellationToken ct = default)
+    {
+        await using var db = await _saves.CreateDbContextAsync(ct);
+        var company = await db.Companies.AsNoTracking().SingleAsync(ct);
+        var hired = await db.Crew
+            .Where(c => c.CompanyId == company.Id && c.Status == CrewStatus.Active)
+            .OrderBy(c => c.Name).ToListAsync(ct);
+        return await ListAsync(hired, db, ct);
+    }
+
+    /// <summary>
+    /// What a day pilot for the trip in hand would cost, as the hand-over card offers it; empty
+    /// when there is no trip in hand or a day pilot can't be had for it.
+    /// </summary>
+    public async Task<string> QuickHireOfferAsync(CancellationToken ct = default)
+    {
+        await using var db = await _saves.CreateDbContextAsync(ct);
+        var (trip, leg) = await TripInHandAsync(db, ct);
+        if (trip is null || leg is null || LegProgress.HasLeft(leg)) return "";
+        if (await AircraftOfAsync(db, trip, ct) is not { Type: { } type } aircraft) return "";
+        var company = await db.Companies.AsNoTracking().SingleAsync(ct);
+        return await DayPilotQuoteAsync(db, trip, company.Id, aircraft.Id, Now, type, CrewRole.FirstOfficer, ct) ?? "";
     }
 }

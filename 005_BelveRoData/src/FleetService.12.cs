@@ -18,9 +18,9 @@ namespace BelveRo.Data;
 /// <summary>Acquisition of aircraft: price, delivery, and terms.</summary>
 public sealed partial class FleetService : IFleetService
 {
-    public async Task<IReadOnlyList<string>> AcquireAsync(
-        Guid? listingId, string? newTypeName, string toIcao, PaymentMethod method, CancellationToken ct,
-        bool collectYourself = false, int leaseYears = 3)
+    public async Task<IReadOnlyList<string>> BuyAsync(
+        Guid? listingId, string? newTypeName, string toIcao, PaymentMethod method, int leaseYears = 0,
+        CancellationToken ct = default, bool collectYourself = false)
     {
         // The scope is held until the method returns, so quoting, checking and saving all happen
         // inside it.
@@ -29,7 +29,7 @@ public sealed partial class FleetService : IFleetService
         // A failed quote comes back as a one-item list holding its error message.
         if (quote is null) { return [error]; }
 
-        await using var db = await _kis.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var company = await db.Companies.SingleAsync(ct);
         // Checks the quote's cash and available credit against the chosen payment method; any
         // message stops the purchase before anything is written.
@@ -46,7 +46,7 @@ public sealed partial class FleetService : IFleetService
                            ?? await NewRegistrationAsync(db, company.HomeBaseIcao, ct);
         // The cruise speed falls back to the jet-card figure and then to zero when no speed is
         // known.
-        var ferryHours = AircraftMarket.Ferry(quote.DistanceNm, type.MaxCruiseKtas ?? type.JetCardCruiseKtas ?? 0, 0, 0, 0, _econ).BlockHours;
+        var ferryHours = AircraftMarket.Ferry(quote.DistanceNm, type.MaxCruiseKtas ?? type.JetCardCruiseKtas ?? 0, 0, 0, 0, _options).BlockHours;
         var now = Now;
         var aircraft = new Aircraft
         {
@@ -102,9 +102,9 @@ public sealed partial class FleetService : IFleetService
             {
                 db.Loans.Add(new Loan { CompanyId = company.Id, Kind = LoanKind.Aircraft, Status = LoanStatus.Active,
                     AircraftId = aircraft.Id, Principal = quote.LoanAmount, Balance = quote.LoanAmount,
-                    AnnualRatePercent = quote.LoanRatePercent, TermMonths = _econ.LoanTermYears * 12,
+                    AnnualRatePercent = quote.LoanRatePercent, TermMonths = _options.LoanTermYears * 12,
                     MonthlyPayment = quote.LoanMonthlyPayment, StartedUtc = now, NextDueUtc = now.AddMonths(1) });
-                Post(LedgerCategory.LoanDraw, quote.LoanAmount, $"Aircraft loan for {what}: {_econ.LoanTermYears} years at {quote.LoanRatePercent:0.##}%");
+                Post(LedgerCategory.LoanDraw, quote.LoanAmount, $"Aircraft loan for {what}: {_options.LoanTermYears} years at {quote.LoanRatePercent:0.##}%");
             }
         }
         if (quote.DeliveryFee > 0)
@@ -119,17 +119,17 @@ public sealed partial class FleetService : IFleetService
 
         // News is posted only when delivery news is enabled, its class threshold parses and the
         // type's class is at or above it.
-        if (_news?.Options?.Deliveries is { Enabled: true } delivery
+        if (_newswire?.Options?.Deliveries is { Enabled: true } delivery
             && Enum.TryParse(delivery.FromClass, out AircraftClass bar) && type.Class >= bar)
         {
-            await _news.PostAsync(db, NewsPost.Airport(quote.ToIcao, null, "fleet.added",
+            await _newswire.PostAsync(db, NewsPost.Airport(quote.ToIcao, null, "fleet.added",
                 $"{company.Name} {(method is PaymentMethod.Lease or PaymentMethod.LeaseToBuy ? "leases" : "buys")} {type.DisplayName.WithArticle()}, " +
                 $"{(aircraft.DeliveryDueUtc is null ? $"at {quote.ToIcao}" : $"delivered to {quote.ToIcao}")}",
                 $"fleet.added:{aircraft.Id:N}") with { Tone = "Good", Weight = delivery.Weight }, ct);
         }
         // One save writes the aircraft, the listing removal, any loan and the news together.
         await db.SaveChangesAsync(ct);
-        _log.LogInformation("Acquired {What} by {Method}: price {Price:N0}, delivery {Fee:N0} USD in {Days} days to {To}",
+        _logger.LogInformation("Acquired {What} by {Method}: price {Price:N0}, delivery {Fee:N0} USD in {Days} days to {To}",
             what, method, quote.Price, quote.DeliveryFee, quote.DeliveryDays, quote.ToIcao);
         return [];
     }

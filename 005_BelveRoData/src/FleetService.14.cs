@@ -22,7 +22,7 @@ public sealed partial class FleetService : IFleetService
         days = Math.Clamp(days, 1, MostDays);
         var today = Now.Date;
         var from = today.AddDays(-(days - 1));
-        await using var db = await dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
 
         // SingleAsync throws unless exactly one company row exists.
         var company = await db.Companies.AsNoTracking().SingleAsync(ct);

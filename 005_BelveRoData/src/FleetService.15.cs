@@ -52,7 +52,7 @@ public sealed partial class FleetService
                 // SingleAsync throws if that row is missing.
                 var type = a.Type ?? await db.AircraftTypes.AsNoTracking()
                     .SingleAsync(t => t.Id == a.AircraftTypeId, ct);
-                var costs = costing.CostsFor(type.JetCardName);
+                var costs = _economy.CostsFor(type.JetCardName);
                 var miles = GeoMath.DistanceNm(there.Latitude, there.Longitude, home.Latitude, home.Longitude);
                 var speed = type.MaxCruiseKtas ?? type.JetCardCruiseKtas ?? 0;
                 // A null cost profile makes the non-fuel and fuel-burn rates zero. Only cost,
@@ -61,7 +61,7 @@ public sealed partial class FleetService
                     miles, speed,
                     costs?.NonFuelVariableCostPerBlockHour ?? 0m,
                     costs?.FuelBurnGalPerBlockHour ?? 0,
-                    costing.Fuel.PricePerUsGallon, Constants);
+                    _economy.Fuel.PricePerUsGallon, Constants);
                 // The charge is booked as a negative amount and only when positive, but the tuple
                 // is always recorded so HandBack still gets miles and hours.
                 if (cost > 0)
@@ -126,7 +126,7 @@ public sealed partial class FleetService
                 (hired.RentedByCompanyId, hired.LocationIcao) = (null, a.LocationIcao);
 
                 // The operator notes whether its airframe came back damaged.
-                if (operators is not null && rental.OperatorId != Guid.Empty)
+                if (_standings is not null && rental.OperatorId != Guid.Empty)
                 {
                     // The database query misses squawks added but not yet saved, so tracked
                     // entries in Local are checked too.
@@ -138,7 +138,7 @@ public sealed partial class FleetService
                             s.RaisedUtc >= rental.StartedUtc);
 
                     // The event is keyed by the rental id as 32 hex digits without hyphens.
-                    await operators.RecordAsync(
+                    await _standings.RecordAsync(
                         db, company.Id, rental.OperatorId,
                         damaged ? "rental.damaged" : "rental.returned",
                         rental.Id.ToString("N"), a.Registration, when, ct: ct);
@@ -148,6 +148,6 @@ public sealed partial class FleetService
         // Remove runs last because the steps above still read the aircraft's location, hours and
         // condition.
         Remove(db, company, a, when);
-        logger.LogInformation("Rental of {Registration} ended at {Icao}", a.Registration, a.LocationIcao);
+        _logger.LogInformation("Rental of {Registration} ended at {Icao}", a.Registration, a.LocationIcao);
     }
 }

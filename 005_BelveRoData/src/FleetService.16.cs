@@ -14,7 +14,7 @@ public sealed partial class FleetService : IFleetService
         CancellationToken ct = default)
     {
         using var scope = await _game.EnterAsync(ct);
-        await using var ctx = await _saves.CreateDbContextAsync(ct);
+        await using var ctx = await _saveFactory.CreateDbContextAsync(ct);
 
         // Stays empty unless a check or the booking supplies a reason.
         IReadOnlyList<string> refusal = [];

@@ -70,7 +70,7 @@ public sealed partial class FleetService : IFleetService
         }
         // An aircraft with no type, or a null seat count, gives zero seats, so any rider fails;
         // e.g. two riders plus the player against 2 seats gives 3 > 2.
-        var seats = a.Type is null ? 0 : CabinRules.Seats(a, _cabinOptions) ?? 0;
+        var seats = a.Type is null ? 0 : CabinRules.Seats(a, _cabin) ?? 0;
         if (ids.Count + (playerRides ? 1 : 0) > seats)
         {
             reasons.Add($"The {a.Type?.DisplayName ?? "aircraft"} seats {seats}.");

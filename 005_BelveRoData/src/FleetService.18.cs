@@ -16,9 +16,9 @@ namespace BelveRo.Data;
 /// </summary>
 public sealed partial class FleetService : IFleetService
 {
-    public async Task<IReadOnlyList<FleetAircraft>> AllAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<FleetAircraft>> FleetAsync(CancellationToken ct = default)
     {
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var aircraft = await db.Aircraft.AsNoTracking().Include(a => a.Type)
             .OrderBy(a => a.CreatedUtc).ToListAsync(ct);
         var loans = await db.Loans.AsNoTracking()

@@ -19,7 +19,7 @@ public sealed partial class FleetService : IFleetService
         SaveDbContext db, Company company, Airport here, HashSet<string> taken, CancellationToken ct)
     {
         // gated
-        if (rentOutOptions.RentOutEnabled is false || rentOutOptions.RentOutPlayerRenters is false ||
+        if (_options.RentOutEnabled is false || _options.RentOutPlayerRenters is false ||
             await MayRentFromPlayersAsync(db, company.Id, ct) is false)
             return [];
 
@@ -75,7 +75,7 @@ public sealed partial class FleetService : IFleetService
         var squawks = await OpenSquawksAsync(db, ids, ct);
 
         // cabins travel with the offer when cabin options are enabled
-        var bk = cabinOptions is { Enabled: true }
+        var bk = _cabin is { Enabled: true }
             ? await db.AircraftOptions.IgnoreQueryFilters(["Company"]).AsNoTracking()
                 .Where(o => ids.Contains(o.AircraftId))
                 .ToListAsync(ct)
@@ -93,14 +93,14 @@ public sealed partial class FleetService : IFleetService
                 continue;
             // Fly blockers are only checked when maintenance options exist; a single blocker drops
             // the offer.
-            if (maintenanceOptions is not null
-                && MaintenanceRules.FlyBlockers(a, squawks, now, maintenanceOptions).Count > 0)
+            if (_maintenance is not null
+                && MaintenanceRules.FlyBlockers(a, squawks, now, _maintenance).Count > 0)
                 continue;
 
             var band = InBand(a);
             // The asking terms and record come from the aircraft's band under the rent-out
             // options.
-            var (asked, record) = RentOutRules.Terms(band, rentOutOptions);
+            var (asked, record) = RentOutRules.Terms(band, _options);
 
             // Cabin fittings are attached only when cabin options are enabled, otherwise null.
             offers.Add(new RentalOffer(
@@ -110,7 +110,7 @@ public sealed partial class FleetService : IFleetService
                 waived: false,
                 inBack: true,
                 a.YearBuilt, a.AirframeHours, a.ConditionPercent,
-                CabinRules.Seats(a, cabinOptions), cabinOptions is { Enabled: true } ? CabinGoingWith(a, goingWith[a.Id].ToList(), cabinOptions) : null));
+                CabinRules.Seats(a, _cabin), _cabin is { Enabled: true } ? CabinGoingWith(a, goingWith[a.Id].ToList(), _cabin) : null));
         }
         return offers;
     }

@@ -15,9 +15,9 @@ using BelveRo.Core.Tracking;
 namespace BelveRo.Data;
 
 public sealed partial class FleetService : IFleetService {
-    public async Task<(PurchaseQuote? Quote, string? Problem)> QuotePurchaseAsync(
-        Guid? listingId, string newTypeName, string toIcao, bool collectYourself, int leaseToBuyYears, CancellationToken ct) {
-        await using var db = await contextFactory.CreateDbContextAsync(ct);
+    public async Task<(PurchaseQuote? Quote, string? Problem)> QuoteAsync(
+        Guid? listingId, string? newTypeName, string toIcao, CancellationToken ct = default, bool collectYourself = false, int leaseToBuyYears = 0) {
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         // Normalised so it matches the airport dictionary keys and compares reliably with the
         // listing's location.
         toIcao = toIcao.Trim().ToUpperInvariant();
@@ -54,26 +54,26 @@ public sealed partial class FleetService : IFleetService {
         // failed above.
         double nm = airports.TryGetValue(fromIcao, out var from) ? GeoMath.DistanceNm(from.Latitude, from.Longitude, to.Latitude, to.Longitude) : 0;
 
-        var costs = economy.CostsFor(type.JetCardName);
+        var costs = _economy.CostsFor(type.JetCardName);
         // Missing cruise speeds or cost data become zero rather than failing the quote.
-        var (ferryCost, deliveryDays, _, deliveryHours) = AircraftMarket.Ferry(nm, type.MaxCruiseKtas ?? type.JetCardCruiseKtas ?? 0, costs?.NonFuelVariableCostPerBlockHour ?? 0, costs?.FuelBurnGalPerBlockHour ?? 0, economy.Fuel.PricePerUsGallon, loans);
+        var (ferryCost, deliveryDays, _, deliveryHours) = AircraftMarket.Ferry(nm, type.MaxCruiseKtas ?? type.JetCardCruiseKtas ?? 0, costs?.NonFuelVariableCostPerBlockHour ?? 0, costs?.FuelBurnGalPerBlockHour ?? 0, _economy.Fuel.PricePerUsGallon, _options);
         // New aircraft take the fixed delivery time and discard the ferry timing, although
         // ferryCost is still reported.
         if (listingId is null) {
-            deliveryDays = loans.NewDeliveryDays;
-            deliveryHours = loans.NewDeliveryDays * 24d;
+            deliveryDays = _options.NewDeliveryDays;
+            deliveryHours = _options.NewDeliveryDays * 24d;
         }
 
         // With a 2,000,000 asking price and 20 percent down, the down payment is 400,000 and
         // 1,600,000 is financed.
-        var down = Math.Round(askingPrice * loans.LoanDownPaymentPercent / 100m, 0, MidpointRounding.AwayFromZero);
+        var down = Math.Round(askingPrice * _options.LoanDownPaymentPercent / 100m, 0, MidpointRounding.AwayFromZero);
         var rate = LoanRate(await db.Companies.AsNoTracking().SingleAsync(ct));
-        var leaseMonthly = Math.Round(newPrice * loans.LeaseMonthlyPercentOfValue / 100m, 0, MidpointRounding.AwayFromZero);
+        var leaseMonthly = Math.Round(newPrice * _options.LeaseMonthlyPercentOfValue / 100m, 0, MidpointRounding.AwayFromZero);
         // A term outside the allowed list falls back to the longest allowed term, or 5 if the list
         // is empty; for example, with terms {3, 5, 7}, a request for 4 gives 7.
-        var leaseToBuyTerm = loans.LeaseTermYears.Contains(leaseToBuyYears) ? leaseToBuyYears : loans.LeaseTermYears.DefaultIfEmpty(5).Max();
-        var leaseToBuyRate = rate + loans.LeaseToBuyRatePremiumPercent;
-        var leaseToBuyFinal = Math.Round(askingPrice * loans.LeaseToBuyFinalPercent / 100m, 0, MidpointRounding.AwayFromZero);
+        var leaseToBuyTerm = _options.LeaseTermYears.Contains(leaseToBuyYears) ? leaseToBuyYears : _options.LeaseTermYears.DefaultIfEmpty(5).Max();
+        var leaseToBuyRate = rate + _options.LeaseToBuyRatePremiumPercent;
+        var leaseToBuyFinal = Math.Round(askingPrice * _options.LeaseToBuyFinalPercent / 100m, 0, MidpointRounding.AwayFromZero);
         // Payments leave leaseToBuyFinal outstanding at the end, at the company rate plus the
         // lease-to-buy premium.
         var leaseToBuyMonthly = LoanMath.MonthlyPaymentWithFinal(askingPrice, leaseToBuyFinal, leaseToBuyRate, leaseToBuyTerm * 12, 12);
@@ -91,15 +91,15 @@ public sealed partial class FleetService : IFleetService {
             down,
             askingPrice - down,
             rate,
-            LoanMath.MonthlyPayment(askingPrice - down, rate, loans.LoanTermYears * 12),
+            LoanMath.MonthlyPayment(askingPrice - down, rate, _options.LoanTermYears * 12),
             leaseMonthly,
-            leaseMonthly * loans.LeaseDepositMonths,
+            leaseMonthly * _options.LeaseDepositMonths,
             cash,
             credit,
             leaseToBuyMonthly,
             leaseToBuyRate,
             leaseToBuyFinal,
-            Math.Round(leaseToBuyMonthly * loans.LeaseDepositMonths, 0, MidpointRounding.AwayFromZero),
+            Math.Round(leaseToBuyMonthly * _options.LeaseDepositMonths, 0, MidpointRounding.AwayFromZero),
             leaseToBuyTerm,
             deliveryHours), null);
     }

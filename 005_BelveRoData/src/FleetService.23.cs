@@ -65,7 +65,7 @@ public sealed partial class FleetService : IFleetService
         }
 
         // Skipped when news is null; the notice goes to the owning company, not the renter.
-        news?.Add(owned.CompanyId,
+        _news?.Add(owned.CompanyId,
             $"{owned.Registration} is rented out to {company.Name} at {owned.LocationIcao}, at " +
             $"{Usd.Text(offer.HourlyRate)} a flight hour.", now);
     }

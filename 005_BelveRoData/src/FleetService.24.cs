@@ -92,7 +92,7 @@ public sealed partial class FleetService : IFleetService
 
             var type = aircraft.Type;
             if (type is null ||
-                fboOptions is not null && MaintenanceRules.FlyBlockers(aircraft, open, now, fboOptions).Count > 0)
+                _maintenance is not null && MaintenanceRules.FlyBlockers(aircraft, open, now, _maintenance).Count > 0)
                 continue;
 
             var longitude = airports[aircraft.LocationIcao].Longitude;
@@ -112,8 +112,8 @@ public sealed partial class FleetService : IFleetService
             aircraft.RentOutCheckedUtc = now;
             var rate = InBand(aircraft);
 
-            var demand = operatorOptions is { Enabled: true, Ties: { Enabled: true } }
-                ? await RenterDemandAsync(db, aircraft.LocationIcao, operatorOptions.Ties, ct)
+            var demand = _operatorBooks is { Enabled: true, Ties: { Enabled: true } }
+                ? await RenterDemandAsync(db, aircraft.LocationIcao, _operatorBooks.Ties, ct)
                 : 1d;
 
             if (GameRate(aircraft) is not { } gameRate)
@@ -146,7 +146,7 @@ public sealed partial class FleetService : IFleetService
             var payday = Math.Round(
                 rate * (decimal)Math.Max(hours, options.RentalDailyMinimumHours), 0, MidpointRounding.AwayFromZero);
             var maintenance = Math.Round(
-                (rateCard.CostsFor(type.JetCardName)?.NonFuelVariableCostPerBlockHour ?? 0m) * (decimal)hours,
+                (_economy.CostsFor(type.JetCardName)?.NonFuelVariableCostPerBlockHour ?? 0m) * (decimal)hours,
                 0, MidpointRounding.AwayFromZero);
 
             db.LedgerEntries.Add(new LedgerEntry
@@ -185,7 +185,7 @@ public sealed partial class FleetService : IFleetService
                     now);
             }
 
-            logger.LogInformation(
+            _logger.LogInformation(
                 "{Registration} rented for the day by {Renter} at {Icao}: {Hours:0.0} h for {Pay:N0} USD",
                 aircraft.Registration, renter, aircraft.LocationIcao, hours, payday);
         }

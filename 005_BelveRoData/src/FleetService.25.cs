@@ -15,7 +15,7 @@ public sealed partial class FleetService : IFleetService // §8.2.
 {
     public async Task<IReadOnlyList<RentalOffer>> AircraftRentalAsync(CancellationToken ct = default)
     {
-        await using var db = await contextFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         // SingleAsync throws unless the Companies table holds exactly one row.
         var agency = await db.Companies.AsNoTracking().SingleAsync(ct);
         // A null pilot location falls back to the home base as the search origin.
@@ -43,8 +43,8 @@ public sealed partial class FleetService : IFleetService // §8.2.
         var offers = new List<RentalOffer>();
         foreach (var (op, a) in pairs)
             if (airports.TryGetValue(a.LocationIcao, out var at) && byName.TryGetValue(a.TypeName, out var t)
-                && GeoMath.DistanceNm(base0.Latitude, base0.Longitude, at.Latitude, at.Longitude) is var d && d <= currency.RentalSearchNm
-                && RentalRates(t, ValueOf(t, Now.Year - currency.RentalAircraftAgeYears, currency.RentalAircraftAgeYears * currency.HoursPerYear(t.Class), currency.RentalAircraftCondition)) is { } r0)
+                && GeoMath.DistanceNm(base0.Latitude, base0.Longitude, at.Latitude, at.Longitude) is var d && d <= _options.RentalSearchNm
+                && RentalRates(t, ValueOf(t, Now.Year - _options.RentalAircraftAgeYears, _options.RentalAircraftAgeYears * _options.HoursPerYear(t.Class), _options.RentalAircraftCondition)) is { } r0)
             {
                 var r = r0;
                 // Any non-null RentCheaperFromUtc qualifies, but only while the books are enabled
@@ -56,7 +56,7 @@ public sealed partial class FleetService : IFleetService // §8.2.
             }
         foreach (var l in listings.Where(x => !taken.Contains(x.Registration)))
             if (airports.TryGetValue(l.LocationIcao, out var at) && byName.TryGetValue(l.TypeName, out var t)
-                && GeoMath.DistanceNm(base0.Latitude, base0.Longitude, at.Latitude, at.Longitude) is var d && d <= currency.RentalSearchNm
+                && GeoMath.DistanceNm(base0.Latitude, base0.Longitude, at.Latitude, at.Longitude) is var d && d <= _options.RentalSearchNm
                 && RentalRates(t, ValueOf(t, l.YearBuilt, l.AirframeHours, l.ConditionPercent)) is { } r)
                 offers.Add(new(l.Id, l.Seller, l.TypeName, l.Registration, l.LocationIcao, Math.Round(d),
                                r.DryRate, r.HourlyRate, r.Mobilisation, true, false, 0, 0, 0, null, null));

@@ -1,6 +1,6 @@
 /*
  * Ends an aircraft's lease early and explains why a rented aircraft can take no new work.
- * EndLeaseAsync runs a chain of refusal checks, and the first one that fails returns a list with a
+ * ReturnLeaseAsync runs a chain of refusal checks, and the first one that fails returns a list with a
  * single message; rented aircraft go to ReturnRentalAsync instead. Ledger and lease changes are
  * made only after every check passes, then saved once, so a refusal writes nothing.
  * RentalHandbackProblemAsync only reads the aircraft's open rental contract.
@@ -18,11 +18,11 @@ namespace BelveRo.Data;
 public sealed partial class FleetService : IFleetService
 {
     /// <summary>End an aircraft's lease early. A rented aircraft goes back to its owner; early-returning a lease ends every contractual clock through EndLease.</summary>
-    public async Task<IReadOnlyList<string>> EndLeaseAsync(Guid aircraftId, CancellationToken ct = default)
+    public async Task<IReadOnlyList<string>> ReturnLeaseAsync(Guid aircraftId, CancellationToken ct = default)
     {
         // The game lock is held until the method returns, covering both the checks and the save.
         using var gameLock = await _game.EnterAsync(ct);
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var aircraft = await db.Aircraft
             .Include(x => x.Type)
             .SingleOrDefaultAsync(x => x.Id == aircraftId, ct);

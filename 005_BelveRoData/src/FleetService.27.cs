@@ -16,10 +16,10 @@ namespace BelveRo.Data;
 public sealed partial class FleetService : IFleetService
 {
     /// <inheritdoc />
-    public async Task<IReadOnlyList<string>> SellAircraftAsync(Guid aircraftId, CancellationToken ct)
+    public async Task<IReadOnlyList<string>> SellAsync(Guid aircraftId, CancellationToken ct = default)
     {
         using IDisposable _ = await _game.EnterAsync(ct);
-        await using SaveDbContext db = await dbFactory.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await _saveFactory.CreateDbContextAsync(ct);
         // Type is included because its jet card name and display name are read when pricing and
         // describing the sale.
         Aircraft? aircraft = await db.Aircraft.Include(x => x.Type)
@@ -123,7 +123,7 @@ public sealed partial class FleetService : IFleetService
         // Nothing is persisted until this call, so an early return above leaves the save
         // unchanged.
         await db.SaveChangesAsync(ct);
-        logger.LogInformation("Sold {Registration} for {Proceeds:N0} USD", aircraft.Registration, proceeds);
+        _logger.LogInformation("Sold {Registration} for {Proceeds:N0} USD", aircraft.Registration, proceeds);
         // An empty list tells the caller the sale succeeded.
         return Array.Empty<string>();
     }

@@ -23,12 +23,12 @@ public sealed partial class FleetService : IFleetService
     /// can't be chosen, or null when it was made active: it must be delivered, not
     /// leased out, not with a crew, and no trip may be in hand and no other
     /// aircraft in flight.</summary>
-    public async Task<string?> Choose(Guid aircraftId, CancellationToken ct)
+    public async Task<string?> SetActiveAsync(Guid aircraftId, CancellationToken ct = default)
     {
         // The scope is held until Choose returns, so the checks and the write all happen inside
         // it.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await _storeFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var aircraft = await db.Aircraft.SingleOrDefaultAsync(a => a.Id == aircraftId, ct);
         if (aircraft is null) return "That aircraft isn't in the fleet.";
         if (aircraft.DeliveryDueUtc is not null)

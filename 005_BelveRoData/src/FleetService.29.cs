@@ -14,19 +14,19 @@ namespace BelveRo.Data;
 
 public sealed partial class FleetService : IFleetService
 {
-    public async Task<IReadOnlyList<string>> RecallIfReadyAsync(Guid aircraftId, CancellationToken ct)
+    public async Task<IReadOnlyList<string>> TakeBackAsync(Guid aircraftId, CancellationToken ct = default)
     {
         using var _ = await _game.EnterAsync(ct);
         Guid? renterId = null;
-        await using (var db = await _dbs.CreateDbContextAsync(ct))
+        await using (var db = await _saveFactory.CreateDbContextAsync(ct))
         {
             var aircraft = await db.Aircraft.SingleOrDefaultAsync(x => x.Id == aircraftId, ct);
             if (aircraft is null) return new[] { "That aircraft isn't in the fleet." };
             if (aircraft.RentedOutTo is null) return new[] { $"{aircraft.Registration} isn't rented out." };
             // An open-ended rental, with no until date, is refused unless the books allow owner
             // recall; a dated rental always passes here.
-            if (aircraft.RentedOutUntilUtc is null && !_books.RentOutOwnerCanRecall)
-                return new[] { $"{aircraft.Registration} is back when {aircraft.RentedOutTo} returns it, or when the rental's {_books.RentalMaxDays} days are up." };
+            if (aircraft.RentedOutUntilUtc is null && !_options.RentOutOwnerCanRecall)
+                return new[] { $"{aircraft.Registration} is back when {aircraft.RentedOutTo} returns it, or when the rental's {_options.RentalMaxDays} days are up." };
             aircraft.RentOutHourlyRate = null;
             if (aircraft.RentedOutUntilUtc is null)
             {
@@ -40,11 +40,11 @@ public sealed partial class FleetService : IFleetService
                     rental.RecalledUtc ??= Now;
                     renterId = rental.CompanyId;
                     var company = await db.Companies.SingleAsync(ct);
-                    _inbox?.Add(rental.CompanyId, $"{company.Name} wants {aircraft.Registration} back: it goes back as soon as it's parked and off its trip.", Now);
+                    _news?.Add(rental.CompanyId, $"{company.Name} wants {aircraft.Registration} back: it goes back as soon as it's parked and off its trip.", Now);
                 }
             }
             await db.SaveChangesAsync(ct);
-            _log.LogInformation("{Registration} taken back from {Renter}", aircraft.Registration, aircraft.RentedOutTo);
+            _logger.LogInformation("{Registration} taken back from {Renter}", aircraft.Registration, aircraft.RentedOutTo);
         }
         // renterId is set only when an open rental was found, so dated rentals skip the renter's
         // re-accounting.
@@ -52,7 +52,7 @@ public sealed partial class FleetService : IFleetService
         {
             using (CompanyScope.For(companyId))
             {
-                await using var db = await _dbs.CreateDbContextAsync(ct);
+                await using var db = await _saveFactory.CreateDbContextAsync(ct);
                 await RentalDaysAsync(db, Now, ct);
                 await db.SaveChangesAsync(ct);
             }

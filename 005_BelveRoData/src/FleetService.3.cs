@@ -135,7 +135,7 @@ public sealed partial class FleetService : IFleetService
 
     /// <summary>Quote moving an aircraft to an airport with a hired delivery crew: the price follows the
     /// deadhead's distance, the aircraft's cruise speed, and the type's running costs.</summary>
-    public async Task<(FerryQuote? quote, string? problem)> QuoteFerryAsync(Guid aircraftId, string toIcao, CancellationToken ct = default)
+    public async Task<(FerryQuote? Quote, string? Problem)> QuoteFerryAsync(Guid aircraftId, string toIcao, CancellationToken ct = default)
     {
         // The same context is shared by the rule check and the quote, so both read the same saved
         // state.

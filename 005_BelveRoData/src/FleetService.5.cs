@@ -108,10 +108,10 @@ public sealed partial class FleetService : IFleetService
             {
                 renter.Credits = Math.Round(renter.Credits + charge, 2, MidpointRounding.AwayFromZero);
                 renter.CanRentOtherPlayersAircraft = true;
-                _jets?.Add(renter.Id,
+                _news?.Add(renter.Id,
                     $"You flew {Core.Domain.Reg.Format(aircraft.Registration, renter.CallSignPrefix)} on your own wing", now);
             }
-            _jets?.Add(aircraft.CompanyId,
+            _news?.Add(aircraft.CompanyId,
                 $"{company.Name} rented {aircraft.Registration} for {(offer.Monthly ? "a turn" : "a day")}: {Core.Economy.Usd.Text(charge)}", now);
         }
         // A monthly turn counts half a planning cycle of days for the damage.
@@ -146,7 +146,7 @@ public sealed partial class FleetService : IFleetService
         if (owned.FuelOnBoardGal is { } got && copy.FuelOnBoardGal is { } back && got - back >= 1)
         {
             var litres = Math.Round(got - back);
-            var refund = Math.Round((decimal)litres * _econ.Fuel.PricePerUsGallon,
+            var refund = Math.Round((decimal)litres * _economy.Fuel.PricePerUsGallon,
                 0, MidpointRounding.AwayFromZero);
             // Charge bills the renter, and the amount Pay returns is added to what the owner earns
             // on this rental.
@@ -164,7 +164,7 @@ public sealed partial class FleetService : IFleetService
         {
             // With no cost card for the type the rate is zero, so each squawk is costed at a zero
             // rate.
-            var rate = _econ.CostsFor(kind.JetCardName)?.NonFuelVariableCostPerBlockHour ?? 0m;
+            var rate = _economy.CostsFor(kind.JetCardName)?.NonFuelVariableCostPerBlockHour ?? 0m;
             // Squawks raised on the lease are the renter's to pay, and the owner's to fix.
             var caused = defects.Where(s => s.RaisedUtc >= rental.StartedUtc).ToList();
             // Only squawks raised at or after the rental start count against the renter.
@@ -213,8 +213,8 @@ public sealed partial class FleetService : IFleetService
         var damage = rental.DamagePoints > 0
             ? string.Create(Inv, $"; {rental.DamagePoints:0.##} condition points of damage paid for") : "";
         // Without a news sink the settlement still stands, and only the message is skipped.
-        if (_jets is null) return;
-        _jets.Add(owner, string.Create(Inv,
+        if (_news is null) return;
+        _news.Add(owner, string.Create(Inv,
             $"{owned.Registration} is back from {renter.Name}{(ferry == null ? " at " + owned.LocationIcao : ", on its way to " + owned.LocationIcao)}: {hours:0.0} h flown, {Core.Economy.Usd.Text(rental.Paid)} earned{damage}."),
             when);
     }
@@ -249,9 +249,9 @@ public sealed partial class FleetService : IFleetService
         a.AirframeHours = Math.Round(a.AirframeHours + hours, 2);
         a.Cycles += cycles;
         a.ConditionPercent = Math.Max(0, Math.Round(a.ConditionPercent - RentOutRules.NpcWear(hours, cycles, _opts), 3));
-        _jets?.Add(company.Id, string.Create(Inv,
+        _news?.Add(company.Id, string.Create(Inv,
             $"{a.Registration} is back from {a.RentedOutTo} at {a.LocationIcao}: {hours:0.0} h flown."), now);
-        _log.LogInformation("{Registration} is back from {Renter}: {Hours:0.0} h, {Cycles} cycles",
+        _logger.LogInformation("{Registration} is back from {Renter}: {Hours:0.0} h, {Cycles} cycles",
             a.Registration, a.RentedOutTo, hours, cycles);
         ClearRentedOut(a);
         a.WearCheckedUtc = now;
@@ -340,7 +340,7 @@ public sealed partial class FleetService : IFleetService
                 }
                 else
                 {
-                    _log.LogInformation("{Registration} to {Renter}: {At} is not a facility of either of theirs",
+                    _logger.LogInformation("{Registration} to {Renter}: {At} is not a facility of either of theirs",
                         d.Registration, d.RentedOutTo, d.LocationIcao);
                     // The day's use still comes off the plane, but no rental is added and this
                     // branch saves nothing itself.
@@ -358,7 +358,7 @@ public sealed partial class FleetService : IFleetService
                 db.ChangeTracker.Clear();
                 // Clearing the change tracker drops this plane's unsaved changes, so the next
                 // plane starts from a clean context.
-                _log.LogWarning("Rent-out of {Registration} to {Renter} lost to a concurrent stock; skipped",
+                _logger.LogWarning("Rent-out of {Registration} to {Renter} lost to a concurrent stock; skipped",
                     d.Registration, d.RentedOutTo);
             }
         }

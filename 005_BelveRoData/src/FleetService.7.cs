@@ -129,7 +129,7 @@ public sealed partial class FleetService : IFleetService
     /// squawk options.
     /// </summary>
     private decimal PriceSquawk(Squawk s, decimal rate, AircraftType kind) =>
-        SquawkRules.Price(s, rate, kind.Class, maintenanceOptions.Squawks);
+        SquawkRules.Price(s, rate, kind.Class, _maintenance.Squawks);
 
     /// <summary>The ledger post made when the airframe itself was bought, financed or leased in.</summary>
     private static bool IsCreationPost(LedgerEntry e, Aircraft a) =>

@@ -79,17 +79,17 @@ public sealed partial class FleetService : IFleetService
             var year = now.Year - random.Next(first, last + 1);
             // Age times the class's yearly hours times a factor from 0.5 to 1.5: a 10-year-old
             // type at 300 hours a year lands between 1500 and 4500 hours.
-            var hours = Math.Round(year * knobs.HoursPerYear(type.Class) * (0.5 + random.NextDouble()), 1);
+            var hours = Math.Round(year * _options.HoursPerYear(type.Class) * (0.5 + random.NextDouble()), 1);
             // Uniform across a two-value ListingCondition, or 80 when the knob isn't exactly two
             // values.
-            var condition = knobs.ListingCondition is [var cc0, var cc1]
+            var condition = _options.ListingCondition is [var cc0, var cc1]
                 ? Math.Round(cc0 + random.NextDouble() * (cc1 - cc0), 1)
                 : 80.0;
             var value = ValueOf(type, now.Year - year, hours, condition);
             // A uniform percent from AskingPercentOfValue as a fraction, plus the type's drift in
             // percentage points. For example, a draw of 100 with drift 3 gives 1.03, so a value of
             // 1,000,000 reaches ListingPrice as 1,030,000.
-            var asking = (knobs.AskingPercentOfValue is [var at0, var at1]
+            var asking = (_options.AskingPercentOfValue is [var at0, var at1]
                 ? (decimal)(at0 + random.NextDouble() * (at1 - at0)) / 100m
                 : 1m) + ((decimal)(drift?.GetValueOrDefault(type.JetCardName) ?? 0) / 100m);
             // Cycles assume 1.6 hours each, truncated, so 3200 hours gives 2000 cycles. Expiry is
@@ -106,7 +106,7 @@ public sealed partial class FleetService : IFleetService
                 ConditionPercent = condition,
                 AskingPrice = ListingPrice(value * asking),
                 ListedUtc = now,
-                ExpiresUtc = now.AddDays(knobs.ListingDays is [var ld0, var ld1]
+                ExpiresUtc = now.AddDays(_options.ListingDays is [var ld0, var ld1]
                     ? random.Next(ld0, ld1 + 1)
                     : 60),
             });
@@ -131,11 +131,11 @@ public sealed partial class FleetService : IFleetService
         foreach (var spot in candidates)
         {
             // A pool already at ListingPoolTarget gets only the condition touch-ups.
-            if (listed.Count + added >= knobs.ListingPoolTarget)
+            if (listed.Count + added >= _options.ListingPoolTarget)
                 break;
             // Distance is in nautical miles from the region's centre to every live or new listing.
             if (spots.Values.SelectMany(s => s)
-                .Any(s => Core.Tracking.GeoMath.DistanceNm(spot.Latitude, spot.Longitude, s.Latitude, s.Longitude) <= knobs.ListingCoverageNm))
+                .Any(s => Core.Tracking.GeoMath.DistanceNm(spot.Latitude, spot.Longitude, s.Latitude, s.Longitude) <= _options.ListingCoverageNm))
                 continue;
             // At most one listing per region per run, placed at a random airport in that region;
             // if no type has a positive ListingWeight and a valid TypeId, nothing is added.
@@ -244,7 +244,7 @@ public sealed partial class FleetService : IFleetService
                 AcquiredUtc = now,
                 AcquisitionCost = quote.Total,
                 BookValue = quote.Total,
-                OdometerNmAtAcquisition = listing.AirframeHours * knobs.CruiseKnots,
+                OdometerNmAtAcquisition = listing.AirframeHours * _options.CruiseKnots,
             }).Entity;
             var owned = new Core.Domain.Aircraft
             {

@@ -12,10 +12,10 @@ namespace BelveRo.Data;
 public interface IFleetService
 {
     /// <summary>
-    /// The quote for buying a tail at a place, with a caption as the second item.
+    /// The quote for buying a tail at a place, or null with the reason none can be made.
     /// </summary>
     [Online(OnlineRun.Server, ReadOnly = true)]
-    Task<(PurchaseQuote Quote, string Caption)> QuoteAsync(
+    Task<(PurchaseQuote? Quote, string? Problem)> QuoteAsync(
         Guid? listingId, string? newTypeName, string toIcao, CancellationToken ct = default,
         bool collectYourself = false, int leaseToBuyYears = 0);
 
@@ -40,7 +40,7 @@ public interface IFleetService
     /// Quote the ferry that carries an owned tail to the named airport. Read only.
     /// </summary>
     [Online(OnlineRun.Server, ReadOnly = true)]
-    Task<(FerryQuote Quote, string Caption)> QuoteFerryAsync(
+    Task<(FerryQuote? Quote, string? Problem)> QuoteFerryAsync(
         Guid aircraftId, string toIcao, CancellationToken ct = default);
 
     /// <summary>
@@ -56,7 +56,7 @@ public interface IFleetService
     /// The rental standing on an owned tail.
     /// </summary>
     [Online(OnlineRun.Server, ReadOnly = true)]
-    Task<AircraftRental> RentalOfAsync(Guid aircraftId, CancellationToken ct = default);
+    Task<AircraftRental?> RentalOfAsync(Guid aircraftId, CancellationToken ct = default);
 
     /// <summary>
     /// The rental offers available.
@@ -122,7 +122,7 @@ public interface IFleetService
     /// Designate the primary airframe.
     /// </summary>
     [Online(OnlineRun.Server)]
-    Task<string> SetActiveAsync(Guid aircraftId, CancellationToken ct = default);
+    Task<string?> SetActiveAsync(Guid aircraftId, CancellationToken ct = default);
 
     /// <summary>
     /// The aircraft offered for purchase.
