@@ -28,7 +28,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                 /// </summary>
                 public async Task<int> AskAsync(Guid dealId, DateTime now, CancellationToken ct)
                     {
-                        await using var db = await dbFactory.CreateDbContextAsync(ct);
+                        await using var db = await _saves.CreateDbContextAsync(ct);
                         await using var tx = await db.Database.BeginTransactionAsync(ct);
                         var deal = await db.OperatorDeals.FirstOrDefaultAsync(d => d.Id == dealId, ct);
                         // Only deals still in talks whose closing time is not after now are
@@ -81,9 +81,9 @@ public sealed partial class AcquisitionService : IAcquisitionService
                         // A loan default blocks financing for DefaultBanMonths after it, or for 12
                         // months when no credit rules are set. A default 13 months back, under the
                         // 12-month fallback, no longer blocks it.
-                        bool defaulted = company.LoanDefaultUtc is { } d0 && d0.AddMonths(creditRules?.DefaultBanMonths ?? 12) > now;
+                        bool defaulted = company.LoanDefaultUtc is { } d0 && d0.AddMonths(_finance?.DefaultBanMonths ?? 12) > now;
                         bool hasLoan = deal.Financed && !defaulted;
-                        decimal due2 = Acquisitions.CashDue(price, deposit, assetSum, hasLoan, economy.LoanDownPaymentPercent);
+                        decimal due2 = Acquisitions.CashDue(price, deposit, assetSum, hasLoan, _fleetOptions.LoanDownPaymentPercent);
                         decimal cash = await LedgerQueries.CashAsync(db, ct);
                         // When cash falls short, the deal fails and the deposit goes to the
                         // seller's cash instead of back to the company.
@@ -93,7 +93,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                             var due = await EndAsync(db, company, deal, OperatorDealStatus.Failed,
                                 $"The closing for {op.Name} failed: {Usd(due2)} was due and you held {Usd(cash)}. The {Usd(deposit)} deposit is the seller's.", now, ct, "answer");
                             await tx.CommitAsync(ct);
-                            logger.LogInformation("{Company}'s closing for {Operator} failed: {Due} due, {Cash} held", company.Name, op.Name, due2, cash);
+                            _logger.LogInformation("{Company}'s closing for {Operator} failed: {Due} due, {Cash} held", company.Name, op.Name, due2, cash);
                             return due;
                         }
                         // The deposit is credited here because the remainder and every aircraft
@@ -139,7 +139,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                                 YearBuilt = craft.YearBuilt,
                                 AirframeHours = Math.Round(craft.AirframeHours, 1),
                                 Cycles = (int)(craft.AirframeHours / 1.6),
-                                ConditionPercent = economy.RentalAircraftCondition,
+                                ConditionPercent = _fleetOptions.RentalAircraftCondition,
                             };
                             ac.Tenure = rented ? AircraftTenure.Rented : AircraftTenure.Purchased;
                             ac.PaidUsd = paidUsd;
@@ -152,7 +152,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                             // since a taken-back rental already exists.
                             if (home is null)
                             {
-                                fleetCare?.SetMaintenanceHistory(ac, true, now);
+                                _fleetService?.SetMaintenanceHistory(ac, true, now);
                                 db.Aircraft.Add(ac);
                             }
                             string made = $"{type.DisplayName} {craft.Registration}";
@@ -184,13 +184,13 @@ public sealed partial class AcquisitionService : IAcquisitionService
                                 Book(db, company.Id, now, LedgerCategory.Aircraft, -paidUsd!.Value, $"Bought {made} with {op.Name}");
                                 if (hasLoan)
                                 {
-                                    decimal loan = Acquisitions.Loans(paidUsd!.Value, economy.LoanDownPaymentPercent);
+                                    decimal loan = Acquisitions.Loans(paidUsd!.Value, _fleetOptions.LoanDownPaymentPercent);
                                     if (loan > 0m)
                                     {
                                         // The rate comes from fleetCare when it is set, otherwise
                                         // the base interest. The same term feeds both TermMonths
                                         // and the payment calculation.
-                                        decimal rate = fleetCare?.LoanRate(company) ?? economy.LoanBaseInterestPercent;
+                                        decimal rate = _fleetService?.LoanRate(company) ?? _fleetOptions.LoanBaseInterestPercent;
                                         db.Loans.Add(new Loan
                                         {
                                             CompanyId = company.Id,
@@ -200,12 +200,12 @@ public sealed partial class AcquisitionService : IAcquisitionService
                                             Principal = loan,
                                             Balance = loan,
                                             AnnualRatePercent = rate,
-                                            TermMonths = economy.LoanTermYears * 12,
-                                            MonthlyPayment = LoanMath.MonthlyPayment(loan, rate, economy.LoanTermYears * 12),
+                                            TermMonths = _fleetOptions.LoanTermYears * 12,
+                                            MonthlyPayment = LoanMath.MonthlyPayment(loan, rate, _fleetOptions.LoanTermYears * 12),
                                             StartedUtc = now,
                                             NextDueUtc = now.AddMonths(1),
                                         });
-                                        Book(db, company.Id, now, LedgerCategory.Loan, loan, $"Aircraft loan for {made}: {economy.LoanTermYears} years at {rate:0.##}%");
+                                        Book(db, company.Id, now, LedgerCategory.Loan, loan, $"Aircraft loan for {made}: {_fleetOptions.LoanTermYears} years at {rate:0.##}%");
                                     }
                                 }
                             }
@@ -213,7 +213,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                             // Each aircraft, late joiners included, adds seats at its location for
                             // the captains and first officers its type needs. These seats drive
                             // the pilot hiring below.
-                            var need = Acquisitions.CrewFor(type, crewCosts.CostsFor(type.JetCardName));
+                            var need = Acquisitions.CrewFor(type, _economy.CostsFor(type.JetCardName));
                             for (int i = 0; i < need.Captains; i++)
                                 seats.Add(new(ac.LocationIcao, type, CrewRole.Captain));
                             for (int i = 0; i < need.FirstOfficers; i++)
@@ -237,9 +237,9 @@ public sealed partial class AcquisitionService : IAcquisitionService
                             company.FinanceCheckedUtc = now;
                         // With no crew hiring service, no pilots come over and the leaving rolls
                         // do nothing.
-                        var crews = crewHiring is null
+                        var crews = _crewService is null
                             ? new List<CrewMember>()
-                            : await crewHiring.AcquiredCrewAsync(db, company, op.RegionId, op.HomeIcao, op.Id, seats, now, ct);
+                            : await _crewService.AcquiredCrewAsync(db, company, op.RegionId, op.HomeIcao, op.Id, seats, now, ct);
                         // Each pilot has a LeavingPercent chance to give notice, leaving after
                         // NoticeDays plus up to NoticeWithinDays more. With 14 and 30, that is
                         // between 14 and 44 days.
@@ -263,7 +263,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                             // effect.
                             if (had is { IsDormant: true } || _rolls.Percent() < acquisitionRules.Clients.LookingPercent)
                             {
-                                client.LookingUntilUtc = now.AddDays(clientRules.RegularsLookingDays
+                                client.LookingUntilUtc = now.AddDays(_books.RegularsLookingDays
                                     * ClientStyles.Effect(client, "Allegiance", "Looking", styleRules, now: now));
                                 looking++;
                                 continue;
@@ -299,7 +299,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
 
                         // The number of contract offers opened on the seller's contracts is used
                         // only in the closing message.
-                        int offers = contractOffers is null ? 0 : await contractOffers.OfferOnAsync(db, op.Id, op.Name, company.Id, now, ct);
+                        int offers = _contractService is null ? 0 : await _contractService.OfferOnAsync(db, op.Id, op.Name, company.Id, now, ct);
                         // fleetIds joins what remains in the seller's fleet with all transferred
                         // aircraft, because joined aircraft were already removed from op.Fleet.
                         // Scheduled freelance trips with no company, on the seller or those
@@ -350,7 +350,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                                 .Select(x => x.CompanyId)
                                 .FirstOrDefaultAsync(ct);
                             if (holder is { } heldBy)
-                                await news.PostAsync(db, NewsPost.Company(heldBy, "fbo.tenant.left",
+                                await _newswire.PostAsync(db, NewsPost.Company(heldBy, "fbo.tenant.left",
                                     $"{op.Name} has been bought: it no longer bases at your FBO at {op.HomeIcao}",
                                     $"fbo.tenant.left:{op.Id:N}:{baseId}:{now:yyyyMMdd}") with { Tone = "Warn" }, ct);
                         }
@@ -377,14 +377,14 @@ public sealed partial class AcquisitionService : IAcquisitionService
                         // A company with hidden rankings appears only as "A company" in the
                         // regional news.
                         string boughtBy = company.RankingsHidden ? "A company" : company.Name;
-                        await news.PostAsync(db, NewsPost.Region(op.RegionId, "operator.acquired",
+                        await _newswire.PostAsync(db, NewsPost.Region(op.RegionId, "operator.acquired",
                             $"{boughtBy} buys {op.Name} and its {NewsText.Number(joined + awaiting)} aircraft at {op.HomeIcao}",
                             $"operator.acquired:{op.Id:N}") with { Weight = 60, Tone = "Info", OperatorId = op.Id }, ct);
                         // All tracked changes, including ledger entries, aircraft, loans, crews
                         // and relations, are written here and committed together.
                         await SaveAndToastAsync(db, ct);
                         await tx.CommitAsync(ct);
-                        logger.LogInformation("{Company} bought {Operator} for {Price}: {Joined} aircraft joined, {Later} later, {Crews} pilots, {Came} regulars, {Looking} looking",
+                        _logger.LogInformation("{Company} bought {Operator} for {Price}: {Joined} aircraft joined, {Later} later, {Crews} pilots, {Came} regulars, {Looking} looking",
                             company.Name, op.Name, price, joined, awaiting, crews.Count, came, looking);
                         return 1;
                     }

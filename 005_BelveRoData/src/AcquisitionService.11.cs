@@ -19,7 +19,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         price = Dollars(price);
         using var _ = await _game.EnterAsync(ct);
 
-        await using var db = await _contexts.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var company = await db.Companies.SingleAsync(ct);
         var deal = await db.OperatorDeals.FirstOrDefaultAsync(d => d.Id == dealId && d.CompanyId == company.Id, ct);
         var now = Now;
@@ -68,7 +68,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
 
     public async Task<int> AnswerCounterAsync(Guid dealId, DateTime now, CancellationToken ct)
     {
-        await using var db = await _contexts.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var deal = await db.OperatorDeals.FirstOrDefaultAsync(d => d.Id == dealId, ct);
 
         // Returns 0 when there is nothing to close, including countered deals, which are not

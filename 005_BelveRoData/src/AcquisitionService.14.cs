@@ -20,7 +20,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
 
 		List<OperatorDeal> due;
 		// The context closes before settling; handlers receive only the Id.
-		await using (var db = await _save.CreateDbContextAsync(ct))
+		await using (var db = await _saves.CreateDbContextAsync(ct))
 			due = await db.OperatorDeals.IgnoreQueryFilters(["Company"])
 			    .AsNoTracking()
 			    .Where(d => (d.Status == OperatorDealStatus.Created
@@ -62,7 +62,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
 			}
 			catch (Exception ex) when (ex is not OperationCanceledException)
 			{
-				_log.LogError(ex, "Settling the deal {Deal} for {Operator} failed",
+				_logger.LogError(ex, "Settling the deal {Deal} for {Operator} failed",
 				              deal.Id, deal.OperatorName);
 			}
 		}

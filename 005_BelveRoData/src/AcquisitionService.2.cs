@@ -77,7 +77,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         OperatorDealStatus.Countered => $"You countered at {Usd(d.CounterUsd ?? 0m)}: it answers by {Day(d.CounterDueUtc ?? d.ApproachedUtc)}.",
         OperatorDealStatus.Priced => $"Under offer at {Usd(d.PriceUsd ?? 0m)}: it closes on {Day(d.ClosesUtc ?? d.ApproachedUtc)}.",
         OperatorDealStatus.Bought => $"Bought for {Usd(d.PriceUsd ?? 0m)}.",
-        OperatorDealStatus.Declined => "It _companyNews't for sale.",
+        OperatorDealStatus.Declined => "It isn't for sale.",
         OperatorDealStatus.Failed => d.Note ?? "The closing failed: the deposit was the seller's.",
         OperatorDealStatus.Withdrawn => d.Note ?? "You walked away.",
         OperatorDealStatus.Lapsed => d.Note ?? "The ask lapsed.",
@@ -187,7 +187,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         // A roll at or above the willingness percent declines. With willingness 35, a roll of 40
         // declines and a roll of 20 goes on to an ask.
         if (_rolls.Percent() >= Acquisitions.WillingPercent(health, await StandingAsync(db, company.Id, op.Id, now, ct), _options))
-            return await EndAsync(db, company, deal, OperatorDealStatus.Declined, $"{op.Name} _companyNews't for sale. You can ask again from {now.AddDays(_options.DeclinedCooldownDays).ToString("MMM d", CultureInfo.InvariantCulture)}.", now, ct);
+            return await EndAsync(db, company, deal, OperatorDealStatus.Declined, $"{op.Name} isn't for sale. You can ask again from {now.AddDays(_options.DeclinedCooldownDays).ToString("MMM d", CultureInfo.InvariantCulture)}.", now, ct);
         var (book, parts) = await BookAsync(db, op, company, now, ct);
         deal.Status = OperatorDealStatus.Asked;
         deal.AskUsd = parts.Ask;

@@ -24,7 +24,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         Guid dealId, bool financed, CancellationToken ct)
     {
         using IDisposable _ = await _game.EnterAsync(ct);
-        await using SaveDbContext db = await _contextFactory.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await _saves.CreateDbContextAsync(ct);
 
         Company company = await db.Companies.SingleAsync(ct);
         DateTime now = Now;
@@ -69,7 +69,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         // A refusal up front, before any money changes hands. The bank is never asked for a loan
         // it has already declined: the player never sees a mid-transaction dead end.
         if (financed && company.LoanDefaultUtc is { } defaulted
-            && defaulted.AddMonths(_loanOptions?.DefaultBanMonths ?? 12) > now)
+            && defaulted.AddMonths(_finance?.DefaultBanMonths ?? 12) > now)
             return new(false, "After a default the bank won't finance the fleet yet: pay in cash, or wait.");
 
         decimal deposit = Acquisitions.Deposit(price, _acquisitionOptions);

@@ -24,7 +24,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         CancellationToken ct)
     {
         // This check comes before any database work, so a paused world never queries deals.
-        if (!options.Enabled) return "Buying operators is paused in this world.";
+        if (!_options.Enabled) return "Buying operators is paused in this world.";
 
         var gate = Acquisitions.GateProblem(facts, gates);
         if (gate is not null) return gate;
@@ -62,10 +62,10 @@ public sealed partial class AcquisitionService : IAcquisitionService
             openCount,
             lastEnded,
             captured,
-            walkAwayUtc: lastWalkedAway?.AddDays(options.DeclinedCooldownDays),
+            walkAwayUtc: lastWalkedAway?.AddDays(_options.DeclinedCooldownDays),
             recentlyDeclined: inTalksElsewhere,
             now,
-            options,
-            reAskUtc: lastAsked?.AddDays(options.ReaskCooldownDays));
+            _options,
+            reAskUtc: lastAsked?.AddDays(_options.ReaskCooldownDays));
     }
 }

@@ -15,7 +15,7 @@ namespace BelveRo.Data;
 public sealed partial class AgreementService : IAgreementService
 {
     /// <summary>
-    /// Draws up a firm's yearly <see cref="TravelAgreement"/> in the class logger lead traveller
+    /// Draws up a firm's yearly <see cref="TravelAgreement"/> in the class its lead traveller
     /// prefers, at that class's going hourly rate. A firm with a preferred company offers it
     /// straight to that company; every other agreement goes out to tender. There is no agreement
     /// when the firm has no clients or the class has no rate.
@@ -24,7 +24,7 @@ public sealed partial class AgreementService : IAgreementService
         List<string> news, CancellationToken ct)
     {
         // The query is read-only and loads only the three columns needed to choose the lead and
-        // logger class.
+        // its class.
         var clients = await db.Clients.AsNoTracking()
             .Where(c => c.FirmId == firm.Id)
             .Select(c => new { c.Id, c.CreatedUtc, c.PreferredClass })
@@ -76,7 +76,7 @@ public sealed partial class AgreementService : IAgreementService
         }
 
         // On the tender path, the logged Status is whatever ToTenderAsync left.
-        _log.LogInformation("Agreement {Key}: {Firm} tenders logger travel ({Class}, {Hours} h, {How})",
+        _log.LogInformation("Agreement {Key}: {Firm} tenders its travel ({Class}, {Hours} h, {How})",
             agreement.AgreementKey, firm.Name, cls, agreement.ExpectedHours, agreement.Status);
         return agreement;
     }

@@ -14,7 +14,7 @@ namespace BelveRo.Data;
 
 // The standing travel-agreement market: per-firm size-scaled creation favoured by
 // reputation and the firm's Marketing skill, a drawn renewal term, early-termination
-// by either side, and the region's live-cap competition. Creation buffers logger rolls;
+// by either side, and the region's live-cap competition. Creation buffers its rolls;
 // the region's open agreements are read from the change tracker (loaded by the fuel
 // cycle's survey), so the competition context matches a pooled read even in the same
 // unsaved scope. Reputation convergence is dormancy-blind by design: the slate probes

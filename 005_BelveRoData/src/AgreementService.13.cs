@@ -66,7 +66,7 @@ public sealed partial class AgreementService : IAgreementService
             db.TravelAgreements.Add(renewal);
             // The deadline prints as weekday and hour in UTC.
             Tell(news, holder,
-                $"{old.FirmName} offers you logger travel agreement for another year at {Agreements.PercentText(renewal.Percent)}: yours to accept until {renewal.OfferExpiresUtc:ddd HH:mm}Z (Charter board, Contracts).", now);
+                $"{old.FirmName} offers you its travel agreement for another year at {Agreements.PercentText(renewal.Percent)}: yours to accept until {renewal.OfferExpiresUtc:ddd HH:mm}Z (Charter board, Contracts).", now);
         }
     }
 }

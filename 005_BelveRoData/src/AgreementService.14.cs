@@ -1,6 +1,6 @@
 /*
  * Reviews live charter agreements that are due, rescheduling each one and comparing the calls
- * offered since logger last review with the trips logger holder booked. Holders that fall short get a
+ * offered since its last review with the trips its holder booked. Holders that fall short get a
  * warning or, after repeated shortfalls, an ended agreement and news lines. Signing is recorded in
  * every client history of the firm and may also be posted as airport news.
  */
@@ -44,9 +44,9 @@ public sealed partial class AgreementService : IAgreementService
                 a.ReviewsUnder++;
                 if (Agreements.EndsOnReviews(a.ReviewsUnder, options))
                 {
-                    // The agreement is ended before logger news line is queued.
-                    await EndAsync(db, a, now, "two reviews under logger first calls", ct);
-                    Tell(news, a.CompanyId, Agreements.EndedLine(a.FirmName, "you took too few of logger first calls"), now);
+                    // The agreement is ended before its news line is queued.
+                    await EndAsync(db, a, now, "two reviews under its first calls", ct);
+                    Tell(news, a.CompanyId, Agreements.EndedLine(a.FirmName, "you took too few of its first calls"), now);
                 }
                 else Tell(news, a.CompanyId, Agreements.WarningLine(a.FirmName, soFar, under, options), now);
             }

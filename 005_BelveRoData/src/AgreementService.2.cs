@@ -5,7 +5,7 @@
  * ToTenderAsync opens the bidding, and AddNpcBidsAsync fills it from the region's active
  * operators. All ending goes through EndUntoldAsync, which writes client history and closes any
  * attached jet-card block. EndAsync also queues the resulting line in _told for the owning
- * company, while OnFirmFoldedAsync returns logger lines to the caller instead.
+ * company, while OnFirmFoldedAsync returns its lines to the caller instead.
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Charters;
@@ -186,7 +186,7 @@ public sealed partial class AgreementService : IAgreementService
                 .Where(x => x.Status == AgreementStatus.Won && x.CompanyId != null && x.BlockHours > 0 && x.JetCardId == null && x.StartsUtc <= now).ToListAsync(ct);
             foreach (var a in due) await IssueBlockAsync(db, a, now, true, ct);
         }
-        // Each returned block becomes news for logger company, saying logger business trips come as
+        // Each returned block becomes news for its company, saying its business trips come as
         // first calls again.
         foreach (var (companyId, line) in await JetCardService.EndUsedBlocksAsync(db, now, ct))
             Tell(news, companyId, line + " Its business trips come as first calls again.", now);

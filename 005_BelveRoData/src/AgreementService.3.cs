@@ -1,9 +1,9 @@
 /*
- * Accepts a company's travel agreement offer while holding the game lock, checking the offer, logger
+ * Accepts a company's travel agreement offer while holding the game lock, checking the offer, its
  * deadline and the named aircraft before changing anything, and returning the first failure as a
  * message or null on success. The start is set from any agreement being renewed. An immediate
  * start is refused when the block price exceeds the allowed share of the company's worth. The
- * agreement is then started and signed, logger block is issued if it starts now, and everything is
+ * agreement is then started and signed, its block is issued if it starts now, and everything is
  * saved in one call.
  */
 using Microsoft.EntityFrameworkCore;
@@ -14,7 +14,7 @@ namespace BelveRo.Data;
 
 public sealed partial class AgreementService : IAgreementService
 {
-    /// <summary>Accept an agreement offered to your company, with `aircraftId` as logger primary. The
+    /// <summary>Accept an agreement offered to your company, with `aircraftId` as its primary. The
     /// aircraft must be your company's own and of the agreement's class or larger, and the block is
     /// issued now if the agreement starts today.</summary>
     public async Task<string?> AcceptAgreementAsync(Guid agreementId, Guid aircraftId, Guid companyId, CancellationToken ct)
@@ -62,11 +62,11 @@ public sealed partial class AgreementService : IAgreementService
             // now.
             var startUtc = prior?.EndsUtc is { } after && after > now ? after : now;
 
-            // An agreement starting now is refused when logger block costs more than the allowed
+            // An agreement starting now is refused when its block costs more than the allowed
             // share of the company's worth.
             if (startUtc <= now && BlockPrice(agreement, agreement.Percent) is var upfront && upfront > 0
                 && upfront > (await WorthAsync(companyId, ct)) * (decimal)options.BlockWorthPercent / 100)
-                return $"The block's {Usd.Text(upfront)} is more than your company is worth with logger card balances.";
+                return $"The block's {Usd.Text(upfront)} is more than your company is worth with its card balances.";
 
             Start(agreement, firm, companyId, company.Name, null, aircraftId, agreement.Percent, startUtc, now);
 

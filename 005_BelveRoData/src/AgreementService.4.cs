@@ -1,5 +1,5 @@
 /*
- * Takes the game lock, rejects an agreement that is missing, not open or past logger close, then runs
+ * Takes the game lock, rejects an agreement that is missing, not open or past its close, then runs
  * the shared bid checks on the computed price; if none block, it marks the company's earlier bids
  * deleted and saves one new bid, returning reasons or an empty list.
  */

@@ -1,6 +1,6 @@
 /*
  * Gathers the facts for one company's bid on a travel agreement and returns them with the chosen
- * aircraft's type. It loads the company and logger fleet, checks the chosen aircraft, and asks the
+ * aircraft's type. It loads the company and its fleet, checks the chosen aircraft, and asks the
  * reputation rules about a home-base trip. It then sums the hours from other active agreements and
  * open bids against the free fleet's weekly hours, and finally looks up the company's worth.
  */
@@ -39,7 +39,7 @@ public sealed partial class AgreementService : IAgreementService
         var others = await db.TravelAgreements.AsNoTracking().IgnoreQueryFilters(["Company"])
             .Where(x => bidIds.Contains(x.Id) && x.Status == AgreementStatus.Open).Select(x => new { x.Class, x.ExpectedHours }).ToListAsync(ct);
         // Demand from committed and bid hours is measured against the supply of typed, not-rented
-        // aircraft, each giving logger class and weekly block hours.
+        // aircraft, each giving its class and weekly block hours.
         var (bidCap, cap) = Agreements.Capacity(committed.Concat(others).Select(x => (x.Class, x.ExpectedHours)), a.Class, fleet.Where(x => x.Type is not null && x.RentedOutTo is null).Select(x => (x.Type!.Class, x.Type.BlockHoursPerWeek)));
         // WorthAsync runs only for agreements with block hours, otherwise decimal.MaxValue is
         // reported.

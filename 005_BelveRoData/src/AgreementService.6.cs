@@ -1,7 +1,7 @@
 /*
  * Closes every open agreement whose bid deadline is at or before now, reading all companies' rows
  * past the "Company" query filter. Each bid is rechecked, and survivors are paired with a score
- * input in one list, so the index that Award returns points back to logger bid. The results are
+ * input in one list, so the index that Award returns points back to its bid. The results are
  * written onto the tracked entities, and messages go into the caller's news list through Tell.
  */
 using BelveRo.Core.Clients;
@@ -13,7 +13,7 @@ namespace BelveRo.Data;
 
 public sealed partial class AgreementService : IAgreementService
 {
-    /// <summary>Close the bidding whose clock has run out; award each to logger most-preferred bid that passes the firm's checks.</summary>
+    /// <summary>Close the bidding whose clock has run out; award each to its most-preferred bid that passes the firm's checks.</summary>
     public async Task CloseTendersAsync(SaveDbContext db, DateTime now, List<string> news, CancellationToken ct)
     {
         // The matching agreements are loaded into a list before the loop, so status changes made
@@ -30,7 +30,7 @@ public sealed partial class AgreementService : IAgreementService
             var scored = new List<(AgreementBid Bid, AgreementScoreInput Input)>();
             foreach (var bid in bids)
             {
-                // A bid with no company is taken unchecked, with a standing of 0 and logger stored
+                // A bid with no company is taken unchecked, with a standing of 0 and its stored
                 // on-time figure.
                 if (bid.CompanyId is not { } bidder) { scored.Add((bid, new AgreementScoreInput(bid.Percent, bid.AircraftClass, bid.Reputation, 0, bid.OnTimePercent))); continue; } // the firm's own bid
                 var (check, _) = await BidCheckAsync(db, agreement, bidder, bid.AircraftId, bid.Percent, now, ct); // the close's gate is the bid's event's: the same roll the bid passed
@@ -53,11 +53,11 @@ public sealed partial class AgreementService : IAgreementService
                 // Only the preference held by the company that passed is cleared, and only if it
                 // is still the firm's preferred one.
                 if (brokered is not null && agreement.PassedByCompanyId is { } passed && brokered.PreferredCompanyId == passed) { brokered.PreferredCompanyId = null; brokered.PreferredSinceUtc = null; } // none of the broker's firms came: formality only
-                Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log, "Agreement {Key}: no bids; lapsed (the firm tries again in logger next fiscal month)", agreement.AgreementKey);
+                Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log, "Agreement {Key}: no bids; lapsed (the firm tries again in its next fiscal month)", agreement.AgreementKey);
                 continue;
             }
             var winner = scored[winnerIndex].Bid; winner.Won = true;
-            // If the company that passed is the one that won, logger preference stays.
+            // If the company that passed is the one that won, its preference stays.
             if (brokered is not null && agreement.PassedByCompanyId is { } wasPassed && winner.CompanyId != wasPassed && brokered.PreferredCompanyId == wasPassed) { brokered.PreferredCompanyId = null; brokered.PreferredSinceUtc = null; } // the bid reached the table: formality served -- any other firm could have had it
             Start(agreement, brokered, winner.CompanyId, winner.BidderName, winner.OperatorId, winner.AircraftId, winner.Percent, now, now); // the work starts AT the close
             await SignedAsync(db, brokered, agreement, now, ct); // the SIGNED wire

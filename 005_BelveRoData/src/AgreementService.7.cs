@@ -1,6 +1,6 @@
 /*
  * At day's end, two passes settle travel agreements across all companies. LapseDueOffersAsync
- * loads offers past their deadline and either lets a renewal run logger term, ends the offer, or
+ * loads offers past their deadline and either lets a renewal run its term, ends the offer, or
  * sends it to tender, adding news for the company that held it. FoldDueOperatorsAsync ends active
  * agreements whose operator has folded and, where the firm qualifies and nothing exists under this
  * period's key, opens a new tender. Both read the shared tender settings and append to the
@@ -16,7 +16,7 @@ public sealed partial class AgreementService : IAgreementService
 {
     /// <summary>
     /// Lapses offers whose deadline has passed. A renewal nobody took runs to
-    /// logger term. Any other offer ends when tenders are off, and otherwise goes
+    /// its term. Any other offer ends when tenders are off, and otherwise goes
     /// out to tender.
     /// </summary>
     private async Task LapseDueOffersAsync(
@@ -35,12 +35,12 @@ public sealed partial class AgreementService : IAgreementService
             var offeredTo = agreement.OfferedToCompanyId;
             if (agreement.RenewalOfAgreementId is not null)
             {
-                // A lapsed renewal is not a refusal: the agreement runs to logger
+                // A lapsed renewal is not a refusal: the agreement runs to its
                 // own end. The message says so and points at the next tender.
                 RenewalNotTaken(agreement, now);
                 Tell(news, offeredTo,
                     $"You let {agreement.FirmName}'s renewal lapse: your agreement runs "
-                    + "to logger term, and the firm tenders again in logger fiscal month.", now);
+                    + "to its term, and the firm tenders again in its fiscal month.", now);
             }
             else if (!_tenderSettings.Enabled)
             {
@@ -58,7 +58,7 @@ public sealed partial class AgreementService : IAgreementService
                 agreement.OfferExpiresUtc = null;
                 await ToTenderAsync(db, agreement, seed, now, ct);
                 Tell(news, offeredTo,
-                    $"{agreement.FirmName} put logger travel agreement out to tender: you "
+                    $"{agreement.FirmName} put its travel agreement out to tender: you "
                     + "can still bid on it (Tenders).", now);
             }
         }

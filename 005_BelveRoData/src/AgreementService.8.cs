@@ -1,5 +1,5 @@
 /*
- * For each accepted, started agreement that has a company, appoints an introducer on logger Firm when
+ * For each accepted, started agreement that has a company, appoints an introducer on its Firm when
  * no introduction is pending, the Firm has at least one client and Agreements.IntroductionDue
  * agrees. It changes tracked entities only and never calls SaveChanges, so the appointment
  * persists only when the caller saves the context.

@@ -1,5 +1,5 @@
 /*
- * Builds the company's agreement list in one read-only pass. It loads the single company and logger
+ * Builds the company's agreement list in one read-only pass. It loads the single company and its
  * bids, then fetches agreements it owns, was offered, or bid on while open, keeping only
  * unfinished ones or those ended within 30 days. It drops drafts, orders the projected views and
  * wraps them with the tender terms.
@@ -66,7 +66,7 @@ public sealed partial class AgreementService : IAgreementService
                 .ToDictionaryAsync(c => c.Id, c => c.HoursLeft, ct);
 
         // Sorts by status, then by the first of bid close, offer expiry or end that is set; a view
-        // with none of these sorts first within logger status.
+        // with none of these sorts first within its status.
         var views = list.Select(Project)
             .OrderBy(v => v.Status).ThenBy(v => v.BidsCloseUtc ?? v.OfferExpiresUtc ?? v.EndsUtc)
             .ToList();

@@ -23,13 +23,13 @@ namespace BelveRo.Data;
 /// <summary>
 /// The agreement desk's string (docs/core-experience.md, "The agreement
 /// desk"): a standing agreement signed is a retainer, a travel management
-/// company's file is logger army of travellers, and the rate is not Charter
+/// company's file is its army of travellers, and the rate is not Charter
 /// Board stock (docs/charter-board.md, "The travel-agreement desk") —
-/// though both read the same data: the location's airport and logger host's
+/// though both read the same data: the location's airport and its host's
 /// leisure graph, good reviews and good remarks behind it. This service is
 /// indifferent to the board until it asks of it, and the operation knows
 /// nothing of the room. Both layers run every sweep; they tell a company
-/// only of news about a standing agreement or an open tender of logger own.
+/// only of news about a standing agreement or an open tender of its own.
 /// </summary>
 public sealed partial class AgreementService(
     IDbContextFactory<SaveDbContext> saveFactory,
@@ -54,7 +54,7 @@ public sealed partial class AgreementService(
     public const string SignedKind = "account.agreement";
 
     // One at a time (docs/concurrency.md). It composes with the clocks and
-    // the operation behind it — each holds logger own lock — and keeps any
+    // the operation behind it — each holds its own lock — and keeps any
     // cross-table sweep atomic the way renewals run beside the operation's.
     private readonly GameLock _game = game ?? new GameLock();
 
@@ -65,8 +65,8 @@ public sealed partial class AgreementService(
     private DateTime Now => time.GetUtcNow().UtcDateTime;
     private TenderOptions Tenders => charters.Tenders;
 
-    /// <summary>Tell a company of news about one of logger standing agreements
-    /// or logger open tenders — on the chrome, and into logger own desk
+    /// <summary>Tell a company of news about one of its standing agreements
+    /// or its open tenders — on the chrome, and into its own desk
     /// (docs/company-news.md), which doesn't wait for the chrome to be read
     /// before hearing what the room said.</summary>
     private readonly List<(Guid Company, string Line, DateTime At)> _told = [];
@@ -111,7 +111,7 @@ public sealed partial class AgreementService(
         => BelveRo.Core.Charters.ClassProfiles.RateKey(c);
 
     /// <summary>
-    /// The company id is looked up before the lock is taken, in logger own short-lived context.
+    /// The company id is looked up before the lock is taken, in its own short-lived context.
     /// </summary>
     public async Task<string?> AcceptAgreementAsync(Guid agreementId, Guid aircraftId,
         CancellationToken ct = default)
@@ -174,11 +174,11 @@ public sealed partial class AgreementService(
     }
 
     /// <summary>
-    /// A company ends a standing agreement before logger time — no fee (that is
+    /// A company ends a standing agreement before its time — no fee (that is
     /// the §2.4.2 firm's growth engine, and it remains), but the travellers
     /// are told it was closed from below, loyalty drops at the travellers
     /// actually flown when the relationship was (SPEC-09 §3.5), and the
-    /// contract economy runs on logger trips at the flag carriers from logger next
+    /// contract economy runs on its trips at the flag carriers from its next
     /// call. Changing the plan is part of the venture's freedom; doing it too
     /// lightly costs what the travellers have learned to expect.
     /// </summary>
@@ -195,7 +195,7 @@ public sealed partial class AgreementService(
         if (a is null) return "The agreement isn't yours to end.";
         var now = Now;
         // Any text EndAsync returns is appended to the player's message at the end.
-        var block = await EndAsync(db, a, now, "ended early by logger holder", ct);
+        var block = await EndAsync(db, a, now, "ended early by its holder", ct);
         // The firm's traveller ids are loaded first, then used as a set in the relation query.
         // Only relations with at least one trip flown lose loyalty.
         var travellers = await db.Clients.AsNoTracking()
@@ -212,11 +212,11 @@ public sealed partial class AgreementService(
         Flush();
         logger.LogInformation("Agreement {Key} ended early by company {Company}",
             a.AgreementKey, companyId);
-        // With three flown relations the message reads "3 of logger travellers you've flown took it
+        // With three flown relations the message reads "3 of its travellers you've flown took it
         // to heart". With none, only the no-fee sentence is returned, plus any block text.
         var line = flown.Count == 0
             ? "Ended. No fee is due."
-            : $"Ended. No fee is due; {flown.Count} of logger travellers you've flown took it to heart ({options.EndLoyalty:0} loyalty each).";
+            : $"Ended. No fee is due; {flown.Count} of its travellers you've flown took it to heart ({options.EndLoyalty:0} loyalty each).";
         return block is null ? line : $"{line} {block}";
     }
 
@@ -252,7 +252,7 @@ public sealed partial class AgreementService(
             ? BelveRo.Core.Clients.Agreements.BlockPrice(a.BlockHours, a.MarketRate, percent)
             : 0m;
 
-    /// <summary>A company's equity less logger card balances; unbounded when no
+    /// <summary>A company's equity less its card balances; unbounded when no
     /// finance service is wired.</summary>
     private async Task<decimal> WorthAsync(Guid companyId, CancellationToken ct)
     {
@@ -266,7 +266,7 @@ public sealed partial class AgreementService(
         return sheet.Equity - sheet.CardBalances;
     }
 
-    /// <summary>Issue a started agreement's block of hours as a card to logger
+    /// <summary>Issue a started agreement's block of hours as a card to its
     /// holder, unless the block is dearer than the holder is worth.</summary>
     private async Task IssueBlockAsync(SaveDbContext db, TravelAgreement a, DateTime now,
         bool checkWorth, CancellationToken ct)
@@ -293,7 +293,7 @@ public sealed partial class AgreementService(
             // BlockPrice return zero. The notice goes only to the company buffer, not to the
             // sweep's news list.
             a.BlockHours = 0;
-            _told.Add((holder, $"{a.FirmName}'s block of hours wasn't issued: your company isn't worth logger {Usd.Text(price)} with logger card balances. The agreement runs on logger first calls.", now));
+            _told.Add((holder, $"{a.FirmName}'s block of hours wasn't issued: your company isn't worth its {Usd.Text(price)} with its card balances. The agreement runs on its first calls.", now));
             return;
         }
         // The named "Company" filter is bypassed so the holder's row is found whatever scope is
@@ -314,14 +314,14 @@ public sealed partial class AgreementService(
             now, ends, a.Id);
         // Linking the card is what makes the earlier JetCardId guard stop any second issue.
         a.JetCardId = card.Id;
-        _told.Add((holder, $"{a.FirmName} paid logger block: {a.BlockHours:0.#} h at {Usd.Text(rate)} an hour, {Usd.Text(card.Price)} held as logger card's balance "
+        _told.Add((holder, $"{a.FirmName} paid its block: {a.BlockHours:0.#} h at {Usd.Text(rate)} an hour, {Usd.Text(card.Price)} held as its card's balance "
             + $"until {ends:dd MMM yyyy}. Its business trips are calls on it while the hours last.", now));
         logger.LogInformation(
             "Agreement {Key}: block of {Hours} h issued as card {Card} to company {Company} at {Rate:N0} USD/h",
             a.AgreementKey, a.BlockHours, card.Id, holder, rate);
     }
 
-    /// <summary>Start an agreement for logger holder — a company or an operator —
+    /// <summary>Start an agreement for its holder — a company or an operator —
     /// and make the holder the firm's preferred company.</summary>
     private void Start(TravelAgreement a, Firm? firm, Guid? companyId, string holderName,
         Guid? operatorId, Guid? aircraftId, double percent, DateTime starts, DateTime now)
