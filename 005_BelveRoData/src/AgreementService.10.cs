@@ -37,7 +37,7 @@ public sealed partial class AgreementService : IAgreementService
         var cls = clients.First(t => t.Id == lead).PreferredClass;
         // The rate is looked up under the class's rate key, not the class itself; a missing key
         // returns null before anything is added to the context.
-        if (!_economy.CharterRatesPerHour.TryGetValue(ClassProfiles.RateKey(cls), out var rate))
+        if (!economy.CharterRatesPerHour.TryGetValue(ClassProfiles.RateKey(cls), out var rate))
             return null;
 
         var agreement = new TravelAgreement
@@ -76,7 +76,7 @@ public sealed partial class AgreementService : IAgreementService
         }
 
         // On the tender path, the logged Status is whatever ToTenderAsync left.
-        _log.LogInformation("Agreement {Key}: {Firm} tenders its travel ({Class}, {Hours} h, {How})",
+        logger.LogInformation("Agreement {Key}: {Firm} tenders its travel ({Class}, {Hours} h, {How})",
             agreement.AgreementKey, firm.Name, cls, agreement.ExpectedHours, agreement.Status);
         return agreement;
     }

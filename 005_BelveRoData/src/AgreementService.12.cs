@@ -19,7 +19,7 @@ namespace BelveRo.Data;
 public sealed partial class AgreementService : IAgreementService
 {
     /// <inheritdoc />
-    public async Task PassOfferAsync(Guid agreementId, CancellationToken ct)
+    public async Task ReleaseAgreementOfferAsync(Guid agreementId, CancellationToken ct = default)
     {
         // The caller's company is resolved before the hold is taken, and is later matched against
         // OfferedToCompanyId.
@@ -30,7 +30,7 @@ public sealed partial class AgreementService : IAgreementService
         {
             // A fresh context comes from the factory for each call and is disposed when the block
             // ends, after any save.
-            await using var db = await _dbs.CreateDbContextAsync(ct);
+            await using var db = await saveFactory.CreateDbContextAsync(ct);
 
             // Only the filter named "Company" is switched off, so the row loads even if that
             // filter would hide it.
@@ -55,7 +55,7 @@ public sealed partial class AgreementService : IAgreementService
                     // and the tendered outcome start with no offeree and no deadline.
                     a.OfferedToCompanyId = null;
                     a.OfferExpiresUtc = null;
-                    if (!_ai.Enabled)
+                    if (!operators.Enabled)
                     {
                         // Without AI companies nobody else can take it up; the offer expires.
                         a.Status = AgreementStatus.Expired;
@@ -65,7 +65,7 @@ public sealed partial class AgreementService : IAgreementService
                     else
                     {
                         // The pass turns the offered shipment over to the standing companies, the bids in.
-                        await ToTenderAsync(db, a, await _wire.SeedAsync(ct), Now, ct);
+                        await ToTenderAsync(db, a, await secret.SeedAsync(ct), Now, ct);
                     }
                 }
 

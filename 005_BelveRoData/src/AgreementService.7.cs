@@ -42,7 +42,7 @@ public sealed partial class AgreementService : IAgreementService
                     $"You let {agreement.FirmName}'s renewal lapse: your agreement runs "
                     + "to its term, and the firm tenders again in its fiscal month.", now);
             }
-            else if (!_tenderSettings.Enabled)
+            else if (!options.Enabled)
             {
                 agreement.Status = AgreementStatus.Ended;
                 agreement.EndedUtc = now;
@@ -85,7 +85,7 @@ public sealed partial class AgreementService : IAgreementService
                 f => f.Id == orphan.FirmId, ct);
             // A missing firm gets no tender, but the orphan stays ended either way.
             if (firm is not null && Posts && Agreements.Tenders(
-                    firm, false, null, now, _tenderSettings, null, true))
+                    firm, false, null, now, options, null, true))
             {
                 // Looks across all companies for any agreement under the key built from the firm
                 // and this moment, so a second tender is not opened for the same period.

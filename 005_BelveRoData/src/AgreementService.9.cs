@@ -16,9 +16,9 @@ namespace BelveRo.Data;
 
 public sealed partial class AgreementService : IAgreementService
 {
-    public async Task<AgreementsView> GetAsync(CancellationToken ct = default)
+    public async Task<AgreementsView> ListAgreementsAsync(CancellationToken ct = default)
     {
-        await using var db = await dbFactory.CreateDbContextAsync(ct);
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
         // SingleAsync throws unless exactly one company row exists.
         var company = await db.Companies.AsNoTracking().SingleAsync(ct);
         // Cutoff for ended agreements, so one ended 29 days ago is kept and one ended 31 days ago
@@ -40,8 +40,6 @@ public sealed partial class AgreementService : IAgreementService
                         || (a.Status == AgreementStatus.Open && bidOn.Contains(a.Id)))
             .Where(a => a.EndedUtc == null || a.EndedUtc >= keepFrom)
             .ToListAsync(ct);
-
-        var usable = (await airportSource.AirportsAsync(ct)).ByIata;
 
         // Drafts are filtered in memory after the query, so they are never projected.
         var list = agreements.Where(a => a.Status != AgreementStatus.Draft).ToList();

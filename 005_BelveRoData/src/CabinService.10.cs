@@ -25,7 +25,7 @@ public sealed partial class CabinService : ICabinService
     /// The cabin leg for the airframe's next leg on the trip in progress,
     /// or empty outside one. A lookup, not a booking: it never writes.
     /// </summary>
-    public async Task<CabinLeg> InflightLegAsync(Guid aircraftId, CancellationToken ct)
+    public async Task<CabinLeg> InflightLegAsync(Guid aircraftId, CancellationToken ct = default)
     {
         // The property pattern also returns empty when inflight is null.
         if (inflight is not { Enabled: true }) return CabinLeg.Empty;

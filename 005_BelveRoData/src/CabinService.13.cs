@@ -15,11 +15,11 @@ namespace BelveRo.Data;
 /// <summary>Gathers the services a tail's cabin can deliver for a trip.</summary>
 public sealed partial class CabinService : ICabinService
 {
-    public async Task<TripServices?> ForTripAsync(CancellationToken ct)
+    public async Task<TripServices?> ServicesAsync(CancellationToken ct = default)
     {
         // When the feature is off, nothing is read from the database.
-        if (!events.Enabled) return null;
-        await using SaveDbContext db = await dbs.CreateDbContextAsync(ct);
+        if (!options.Enabled) return null;
+        await using SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
 
         Trip? trip = await db.Trips.AsNoTracking().Include(t => t.Legs)
             .FirstOrDefaultAsync(t => t.Status == WorkStatus.Scheduled && t.CaptainId == null, ct);
@@ -56,9 +56,9 @@ public sealed partial class CabinService : ICabinService
             IReadOnlyList<Fact> facts = Facts(plan, tail, places, mine, false);
             Place? from = places.GetValueOrDefault(plan.FromIcao), to = places.GetValueOrDefault(plan.ToIcao);
             // The event room at the stop around the planned arrival, for this trip.
-            EventRoom? room = eventSlots is null
+            EventRoom? room = slots is null
                 ? null
-                : await eventSlots.RoomAsync(db, plan.ToIcao, plan.WindowStartUtc.AddHours(plan.BlockHours),
+                : await slots.RoomAsync(db, plan.ToIcao, plan.WindowStartUtc.AddHours(plan.BlockHours),
                     tripId: trip.Id, ct: ct);
 
             // Each request kind matches at most one existing service on the leg; SingleOrDefault

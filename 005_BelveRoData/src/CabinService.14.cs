@@ -14,13 +14,13 @@ namespace BelveRo.Data;
 
 public sealed partial class CabinService : ICabinService
 {
-    public async Task<IReadOnlyList<string>> MoveItineraryLegAsync(Guid legId, string fboId, CancellationToken ct)
+    public async Task<IReadOnlyList<string>> SetArrivalFboAsync(Guid legId, string? fboId, CancellationToken ct = default)
     {
         if (!_game.Enabled)
             return Off;
 
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await _df.CreateDbContextAsync(ct);
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
         var trip = await db.Trips.Include(t => t.Legs)
             .FirstOrDefaultAsync(t => t.Status == TripStatus.Booked && t.Legs.Any(l => l.Id == legId), ct);
         var leg = trip?.Legs.FirstOrDefault(l => l.Id == legId);
@@ -45,8 +45,8 @@ public sealed partial class CabinService : ICabinService
 
         // The arrival time passed is window start plus block hours, for example 09:00 plus 2.5
         // gives 11:30.
-        var notice = _events is not null
-            ? await _events.MoveAsync(db, trip, leg, plan.ToIcao,
+        var notice = slots is not null
+            ? await slots.MoveAsync(db, trip, leg, plan.ToIcao,
                 plan.WindowStartUtc.AddHours(plan.BlockHours), fboId, ct)
             : null;
         // A non-null notice stops the move, and nothing is saved.

@@ -15,14 +15,14 @@ public sealed partial class CabinService : ICabinService
 {
     /// <summary>Books or drops one of the client's requests on the named leg of the trip in hand. When that
     /// can't be done, the reasons come back. An empty list means it was set and the booking repriced.</summary>
-    public async Task<IReadOnlyList<string>> BookImitationServicesAsync(Guid legId, CabinRequest request, bool booked, CancellationToken ct)
+    public async Task<IReadOnlyList<string>> SetRequestBookedAsync(Guid legId, CabinRequest request, bool booked, CancellationToken ct = default)
     {
-        if (!_settings.Enabled) return Off;
+        if (!options.Enabled) return Off;
 
         // The handle from _game is disposed on every return, after the save when one happens.
         using (await _game.EnterAsync(ct))
         {
-            await using var db = await _dbFactory.CreateDbContextAsync(ct);
+            await using var db = await saveFactory.CreateDbContextAsync(ct);
 
             // Legs are loaded with the trip so that the leg lookup and FirstLegsToFly work on the
             // loaded list.

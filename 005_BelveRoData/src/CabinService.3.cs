@@ -23,7 +23,7 @@ public sealed partial class CabinService : ICabinService
     public async Task<IReadOnlyList<ScoredRequest>> JobRequestsAsync(Guid tripId, Guid? aircraftId = null, CancellationToken ct = default)
     {
         if (!_options.Enabled) return [];
-        await using SaveDbContext db = await _factory.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
         Trip? job = await db.Trips.AsNoTracking().FirstOrDefaultAsync(t => t.Id == tripId, ct);
         if (job is null || !CabinRequests.IsScored(job)) return [];
         IReadOnlyList<CabinRequest> requests = CabinRequests.Of(job);
@@ -149,7 +149,7 @@ public sealed partial class CabinService : ICabinService
     {
         if (!_options.Enabled) return Off;
         using IDisposable _ = await _game.EnterAsync(ct);
-        await using SaveDbContext db = await _factory.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
         // Tracked and with Legs loaded, because Set and FirstLegsToFly read the legs and the
         // changes are saved below. The first in-hand trip with no captain is the one booked.
         Trip? trip = await db.Trips.Include(t => t.Legs).FirstOrDefaultAsync(t => t.Status == TripStatus.InHand && t.CaptainId == null, ct);
@@ -163,7 +163,7 @@ public sealed partial class CabinService : ICabinService
         // see the whole booking.
         await RepriceAsync(db, booking, ct);
         await db.SaveChangesAsync(ct);
-        _logger.LogInformation("Booked what {Client} asked for on {Route}", trip.ClientName, Itinerary.Route(trip, " → "));
+        logger.LogInformation("Booked what {Client} asked for on {Route}", trip.ClientName, Itinerary.Route(trip, " → "));
         // An empty list means success; messages come back only when nothing was booked.
         return [];
     }

@@ -51,7 +51,7 @@ public sealed partial class CabinService : ICabinService
     {
         // Returns without changes unless the setting is enabled, the trip is the return of another
         // trip, and it is scored.
-        if (!settings.Enabled || rest.ReturnOfTripId is not Guid firstId || !CabinRequests.IsScored(rest)) return;
+        if (!options.Enabled || rest.ReturnOfTripId is not Guid firstId || !CabinRequests.IsScored(rest)) return;
 
         var services = await db.LegServices
             .Where(s => s.TripId == firstId && s.ChargedUtc == null)

@@ -22,10 +22,10 @@ public sealed partial class CabinService : ICabinService
     /// what it would cost, and whether she can have it at the shop the tail
     /// is at. The offer is computed from the type alone.
     /// </summary>
-    public async Task<IReadOnlyList<AircraftCabin>> ForCurrentCompanyAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<AircraftCabin>> FleetAsync(CancellationToken ct = default)
     {
         // Every query below shares this context, which is disposed when the method returns.
-        await using var db = await factory.CreateDbContextAsync(ct);
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
 
         // Every tail with its type, oldest first.
         var aircraft = await db.Aircraft.AsNoTracking().Include(a => a.Type).OrderBy(a => a.CreatedUtc).ToListAsync(ct);

@@ -1,7 +1,7 @@
 /*
  * Lists the used aircraft about to come onto the market at each airport, prices and books ferry
  * flights that move a company aircraft to another airport, and builds the list of rental offers.
- * Airport and runway data come from contexts made by kit; company state comes from contexts made
+ * Airport and runway data come from contexts made by _worldFactory; company state comes from contexts made
  * by _saveFactory. A ferry quote passes through the managed-ferry rule, then the availability checks, then
  * PriceFerryAsync. Both booking entry points re-quote while holding _game.EnterAsync and then hand
  * the quote to BookFerryAsync, which changes the aircraft, ledger and riders and commits them with

@@ -39,7 +39,7 @@ public interface ICabinService
 
     /// <summary>What one tail carries in its cabin right now.</summary>
     [Online(OnlineRun.Server, null, ReadOnly = true)]
-    Task<TailCabin> TailAsync(Guid aircraftId, CancellationToken ct = default);
+    Task<TailCabin?> TailAsync(Guid aircraftId, CancellationToken ct = default);
 
     /// <summary>
     /// Reads the cabin leg of one aircraft by its id.
@@ -57,7 +57,7 @@ public interface ICabinService
     /// trip or leg.
     /// </summary>
     [Online(OnlineRun.Server, null, ReadOnly = true)]
-    Task<TripServices> ServicesAsync(CancellationToken ct = default);
+    Task<TripServices?> ServicesAsync(CancellationToken ct = default);
 
     /// <summary>Books or returns one request's service on a leg.</summary>
     [Online(OnlineRun.Server, null)]
