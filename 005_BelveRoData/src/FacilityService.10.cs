@@ -72,7 +72,7 @@ public sealed partial class FacilityService : IFacilityService
             {
                 h.EndedUtc = through;      // gone/returned/swapped: the leased spot frees (no longer occupying the hangar)
             }
-            else if (!settings.HangarNights.Enabled)
+            else if (!_options.HangarNights.Enabled)
             {
                 h.EndedUtc = now;          // rent-less: a leave-flight starts it and a return ends it
             }

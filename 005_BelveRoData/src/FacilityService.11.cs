@@ -52,7 +52,7 @@ public sealed partial class FacilityService : IFacilityService
                 .OrderByDescending(g => g.Gallons)
                 .ToList();
 
-            var chains = FboContracts.Chains(_catalog.CuratedFbos, true, Contracts).ToDictionary(c => c.Key);
+            var chains = FboContracts.Chains(_fuel.CuratedFbos, true, Contracts).ToDictionary(c => c.Key);
             foreach (var (key, gallons) in byChain)
             {
                 if (gallons < Contracts.OfferFromGallons90d || !chains.TryGetValue(key, out var chain))
@@ -88,7 +88,7 @@ public sealed partial class FacilityService : IFacilityService
                     company,
                     FormattableString.Invariant($"{chain.Name} offers you a {level.Name} contract: {level.FuelMarginOffPercent:0}% off its fuel margin, fees waived, services {level.ServicesOffPercent:0}% less, for parking and fuelling with it wherever it's on the field. It holds for {Contracts.OfferHoldDays} days (Facilities, Contracts)."),
                     now);
-                _log.LogInformation(
+                _logger.LogInformation(
                     "{Chain} offers company {Company} a {Level} contract on {Gallons:N0} gal in 90 days",
                     chain.Name, company, level.Name, gallons);
                 // Break keeps each company to one new offer per call.

@@ -23,7 +23,7 @@ public sealed partial class FacilityService : IFacilityService
     /// </summary>
     public async Task<IReadOnlyList<OwnedFboView>> OwnedAsync(CancellationToken ct = default)
     {
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         // Reads are untracked, since nothing is saved here; sold holdings are dropped and the
         // ordering puts the oldest purchase first.
         var owned = await db.OwnedFbos.AsNoTracking()
@@ -45,7 +45,7 @@ public sealed partial class FacilityService : IFacilityService
                 : null;
             DateTime? risingUntil = offered is not null
                 ? FboOfferingRules.RisingUntil(offered, FboScores.Parse(fbo.ScoresFrom),
-                    fbo.ScoresChangedUtc, Now, _fbo.NewFboRampMonths)
+                    fbo.ScoresChangedUtc, Now, _options.NewFboRampMonths)
                 : null;
             var saleValue = await SaleValueAsync(db, fbo, worth, ct);
 
@@ -55,7 +55,7 @@ public sealed partial class FacilityService : IFacilityService
             result.Add(new OwnedFboView(
                 fbo, price, level, worth, saleValue, scores,
                 Views(fbo, OfferingsOf(fbo, fboTier), CameWith(fbo, fboTier),
-                    _fbo.MonthlyCost.GetValueOrDefault(airportTier.ToString())),
+                    _options.MonthlyCost.GetValueOrDefault(airportTier.ToString())),
                 risingUntil is null ? null : offered,
                 risingUntil,
                 traffic,
@@ -69,10 +69,10 @@ public sealed partial class FacilityService : IFacilityService
     private async Task<decimal> HangarRentAsync(Aircraft a, string icao, CancellationToken ct)
     {
         // A missing type becomes an empty name, and missing costs give a yearly hangar cost of 0.
-        var costs = _costs.CostsFor(a.Type?.JetCardName ?? "");
+        var costs = _economy.CostsFor(a.Type?.JetCardName ?? "");
         var fixedPerYear = costs?.FixedCostsPerYear.GetValueOrDefault("Hangar") ?? 0m;
         var tier = await _fuel.TierAsync(icao, ct);
-        return FboEconomics.HangarRent(fixedPerYear, tier, _fbo);
+        return FboEconomics.HangarRent(fixedPerYear, tier, _options);
     }
 
     /// <summary>

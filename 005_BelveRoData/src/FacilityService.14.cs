@@ -15,7 +15,7 @@ namespace BelveRo.Data;
 
 public sealed partial class FacilityService : IFacilityService
 {
-    private async Task ProcessOneContractMonthAsync(SaveDbContext db, FboContract c,
+    private async Task SettleMonthsAsync(SaveDbContext db, FboContract c,
         DateTime monthStart, CancellationToken ct)
     {
         // Catches up at most 24 months per call, and only while the contract is Open and its
@@ -33,7 +33,7 @@ public sealed partial class FacilityService : IFacilityService
                 c.Status = FboContractStatus.Lapsed; c.EndedUtc = mTo; c.EndReason = "FBO contracts were switched off";
                 break;
             }
-            var kept = await ChargeBackAsync(db, c, cursor, mFrom, mTo, ct);
+            var kept = await ChargeBackAsync(db, c, cursor, mTo, mTo, ct);
             // A true result from ChargeBackAsync extends the breach run and false resets it to
             // zero; the cursor advances either way.
             c.BreachMonths = kept ? c.BreachMonths + 1 : 0; c.MonthFromUtc = mTo;
@@ -44,7 +44,7 @@ public sealed partial class FacilityService : IFacilityService
                 c.Status = FboContractStatus.Lapsed; c.EndedUtc = mTo;
                 c.EndReason = $"{c.BreachMonths} months under {Contracts.MinCompliancePercent:0}% of stops kept";
                 c.LockoutUntilUtc = mTo.AddDays(Contracts.LockoutDays);
-                _newsLog?.Add(c.CompanyId, $"{c.ChainName} ends your contract: {c.EndReason}.", mTo);
+                _companyNews?.Add(c.CompanyId, $"{c.ChainName} ends your contract: {c.EndReason}.", mTo);
                 break;
             }
             // Sums this company's fuel-stop gallons at this chain over the 90 days ending at the
@@ -56,7 +56,7 @@ public sealed partial class FacilityService : IFacilityService
             // A null level leaves the current level unchanged and posts no news.
             if (lv is not null && lv.Name != c.Level)
             {
-                _newsLog?.Add(c.CompanyId, string.Create(CultureInfo.InvariantCulture,
+                _companyNews?.Add(c.CompanyId, string.Create(CultureInfo.InvariantCulture,
                     $"{c.ChainName}: your contract is {lv.Name} from {mFrom:MMMM}, on {gallons:N0} gal in 90 days."), mTo);
                 c.Level = lv.Name;
             }

@@ -9,28 +9,21 @@ using BelveRo.Core.Economy;
 using BelveRo.Core.Facilities;
 using BelveRo.Core.Fuel;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Options;
 
 namespace BelveRo.Data;
 
 /// <summary>
 /// FBOs, fuel revenue and hangar rentals.
 /// </summary>
-public sealed partial class FacilityService(IDbContextFactory<SaveDbContext> dbFactory, IOptions<GameOptions> options,
-    IOptions<EconomyOptions> eco, IAirportCatalog airports, IContractMarket market, ICharterFuelService fuel,
-    IFboService fbos, IJobTypeService jobTypes, IMaintenanceService maintenance, IDelayService delays,
-    INotificationService notifications, TimeProvider clock) : IFacilityService
+public sealed partial class FacilityService : IFacilityService
 {
-    private readonly GameOptions _game = WhatIfCheck.Validate(options.Value);
-    private readonly EconomyOptions _economy = eco.Value;
-
     /// <inheritdoc/>
-    public async Task<IReadOnlyList<FboArrivalStats>> ArrivalLogAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<FboArrivalStats>> ArrivalsAsync(CancellationToken ct = default)
     {
         // With arrivals disabled in the economy options, the log is empty and the database is
         // never opened.
         if (!_economy.Fuel.Arrivals.Enabled) return [];
-        await using SaveDbContext db = await dbFactory.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await _saveFactory.CreateDbContextAsync(ct);
         // Only yours. FBOs sold off the books no longer show their logged traffic.
         var fbos = await db.OwnedFbos.AsNoTracking()
             .Where(o => o.SoldUtc == null).OrderBy(o => o.AcquiredUtc)

@@ -24,7 +24,7 @@ public sealed partial class FacilityService : IFacilityService
     {
         // The entry is held until the method returns, so SettleAsync also runs inside it.
         using var entry = await _game.EnterAsync(ct);
-        await using (var db = await _factory.CreateDbContextAsync(ct))
+        await using (var db = await _saveFactory.CreateDbContextAsync(ct))
         {
             // With no companies nothing is saved and settlement is skipped.
             if (!await db.Companies.AnyAsync(ct))
@@ -91,7 +91,7 @@ public sealed partial class FacilityService : IFacilityService
                 {
                     var endedOn = left2.Value;
                     h.EndedUtc = endedOn;
-                    _log.LogInformation("Hangar at {Icao} ended: its aircraft left the fleet on {Left:yyyy-MM-dd}", h.AirportIcao, endedOn);
+                    _logger.LogInformation("Hangar at {Icao} ended: its aircraft left the fleet on {Left:yyyy-MM-dd}", h.AirportIcao, endedOn);
                 }
             }
 

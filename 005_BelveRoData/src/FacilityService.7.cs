@@ -12,16 +12,15 @@ using BelveRo.Core.Facilities;
 
 namespace BelveRo.Data;
 
-public sealed partial class FacilityService(WorldRegistry registry, CompanyNewsLog? newsLog = null)
-    : IFacilityService
+public sealed partial class FacilityService : IFacilityService
 {
     /// <summary>One month's audit of an FBO contract against its recorded stops: the kept
     /// and counted stops and the month's savings are stored on the contract. A breached
     /// month charges those savings back into the company's books and files a note if the
     /// news log is present. Returns whether the month was breached.</summary>
-    private async Task<bool> AuditMonthAsync(
-        FboContract c, DateTime from, DateTime to, SaveDbContext db, CancellationToken ct,
-        DateTime bookAt)
+    private async Task<bool> ChargeBackAsync(
+        SaveDbContext db, FboContract c, DateTime from, DateTime to, DateTime bookAt,
+        CancellationToken ct)
     {
         // The window is half-open, so a use stamped exactly at `to` falls to the next month's
         // audit.
@@ -49,14 +48,14 @@ public sealed partial class FacilityService(WorldRegistry registry, CompanyNewsL
                 bookAt);
 
         // With no news log the charge-back is still booked, and only the note is skipped.
-        if (newsLog is not null)
+        if (_companyNews is not null)
         {
             // `InvariantCulture` fixes the month name and number format whatever the thread
             // culture is.
             var line = string.Create(CultureInfo.InvariantCulture,
                 $"{c.ChainName}: you kept {kept} of {counted} stops in {from:MMMM}, so " +
                 $"the month's {Usd.Text(saved)} in savings is charged back.");
-            newsLog.Add(c.CompanyId, line, bookAt: bookAt);
+            _companyNews.Add(c.CompanyId, line, bookAt);
         }
         return true;
     }

@@ -15,11 +15,11 @@ namespace BelveRo.Data;
 
 public sealed partial class FacilityService : IFacilityService
 {
-    public async Task<FboContractsView> ContractsOfAsync(CancellationToken ct)
+    public async Task<FboContractsView> ContractsAsync(CancellationToken ct = default)
     {
         // The book is off until the world opens it.
         if (!Contracts.Enabled) return new FboContractsView(false, null, []);
-        await using var db = await dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         // Takes the first company id found. Every later query filters on it.
         var company = await db.Companies.AsNoTracking().Select(c => c.Id).FirstOrDefaultAsync(ct);
         var now = Now;
@@ -68,7 +68,7 @@ public sealed partial class FacilityService : IFacilityService
         // After the loop, offers are sorted unblocked first, then by larger CastFt, then by more
         // metered stops.
         var offers = new List<FboChainOffer>();
-        foreach (var chain in FboContracts.Chains(fboCatalog.CuratedFbos, true, Contracts))
+        foreach (var chain in FboContracts.Chains(_fuel.CuratedFbos, true, Contracts))
         {
             var mine = uses.Where(chain.Owns).ToList();
             // A missing length adds zero, so stops of 40, none and 60 ft give 100.

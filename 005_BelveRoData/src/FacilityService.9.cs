@@ -14,12 +14,12 @@ public sealed partial class FacilityService : IFacilityService
 {
     /// <summary>Settle the player's FBO contract through the current month and end it.
     /// Returns a notice when there is no active contract, otherwise an empty list.</summary>
-    public async Task<IReadOnlyList<string>> CollectContractMonthsAsync(
+    public async Task<IReadOnlyList<string>> EndContractAsync(
         CancellationToken ct = default)
     {
         using var _ = await _game.EnterAsync(ct);
 
-        await using var db = await _contextFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var d = await db.FboContracts.FirstOrDefaultAsync(c => c.Status == FboContractStatus.Active, ct);
         if (d is null) return new[] { "You have no FBO contract." };
         var now = Now;
@@ -45,12 +45,12 @@ public sealed partial class FacilityService : IFacilityService
 
     /// <summary>End a hangar rental that is still running, billing its nights first
     /// when it is a dry rental.</summary>
-    public async Task EndSessionAsync(
+    public async Task EndHangarAsync(
         Guid rentalId, CancellationToken ct = default)
     {
         using var _ = await _game.EnterAsync(ct);
 
-        await using var db = await _contextFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
 
         var h = await db.HangarRentals.SingleOrDefaultAsync(h => h.Id == rentalId, ct);
         // A missing rental or one already ended changes nothing, though the save still runs.
