@@ -74,7 +74,7 @@ public sealed partial class FuelService : IFuelService
         await RecordFuelAsync(db, jet, quote, price, grade, gallons, unit, atUtc, tripId, ct);
         // Unknown fuel on board counts as zero before the purchase is added.
         jet.FuelOnBoardGal = Math.Round((jet.FuelOnBoardGal ?? 0) + gallons, 1);
-        logger.LogInformation("Crew bought {Gallons:N1} gal {Grade} at {Icao} from {Fbo} at {Price:0.00} USD/gal = {Total:N0} USD, trip {Trip}",
+        _logger.LogInformation("Crew bought {Gallons:N1} gal {Grade} at {Icao} from {Fbo} at {Price:0.00} USD/gal = {Total:N0} USD, trip {Trip}",
             gallons, FuelGrades.Name(grade), icao, price.Fbo.Name, unit, total, tripId);
         return new FuelPurchase(icao, price.Fbo.Name, gallons, unit, total, tripId);
     }

@@ -25,7 +25,7 @@ namespace BelveRo.Data;
 public sealed partial class FuelService : IFuelService
 {
     /// <inheritdoc />
-    public async Task<FuelPurchase> FuelForFlightAsync(FuelStartPlan plan, double measuredGal, CancellationToken ct)
+    public async Task<FuelPurchase?> CommitStartAsync(FuelStartPlan plan, double measuredGal, CancellationToken ct = default)
     {
         // NaN or infinity in any of these would pass through the Math.Min and Math.Max calls below
         // into the ledger amounts, so all four are rejected up front.
@@ -35,7 +35,7 @@ public sealed partial class FuelService : IFuelService
         // write below runs inside it.
         using var _ = await _game.EnterAsync(ct);
 
-        await using var db = await _factory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
 
         var jet = await FleetQueries.ActiveAircraftAsync(db, ct, true) ?? throw new InvalidOperationException("No aircraft to fuel.");
         FuelPurchase? bought = null;
@@ -77,11 +77,11 @@ public sealed partial class FuelService : IFuelService
         if (jet.FuelOrderFboId is not null && price is null)
         {
             if (orderFiring && fuelGal < 0.5)
-                _log.LogInformation("Fuel order {FboId} at {Icao} dropped: the tanks had no room for it",
+                _logger.LogInformation("Fuel order {FboId} at {Icao} dropped: the tanks had no room for it",
                     jet.FuelOrderFboId, jet.LocationIcao);
             else
                 // Raced: the FBO sold, the airport went dark, or the jet moved before anyone filled up.
-                _log.LogWarning("Fuel order {FboId} at {Icao} couldn't be charged (jet at {Location}); dropped",
+                _logger.LogWarning("Fuel order {FboId} at {Icao} couldn't be charged (jet at {Location}); dropped",
                     jet.FuelOrderFboId, jet.FuelOrderAirportIcao, jet.LocationIcao);
         }
 
@@ -114,7 +114,7 @@ public sealed partial class FuelService : IFuelService
             db.LedgerEntries.Add(new LedgerEntry
             {
                 CompanyId = jet.CompanyId,
-                OccurredUtc = _clock.GetUtcNow().UtcDateTime,
+                OccurredUtc = _time.GetUtcNow().UtcDateTime,
                 Category = LedgerCategory.Fuel,
                 Amount = -total,
                 AircraftId = jet.Id,
@@ -143,7 +143,7 @@ public sealed partial class FuelService : IFuelService
                     db.LedgerEntries.Add(new LedgerEntry
                     {
                         CompanyId = owner.CompanyId,
-                        OccurredUtc = _clock.GetUtcNow().UtcDateTime,
+                        OccurredUtc = _time.GetUtcNow().UtcDateTime,
                         Category = LedgerCategory.FboFuelSale,
                         Amount = sold,
                         Description = $"{owner.Name} at {location}: fuel for {buyer}, {gallons.ToString("N1", culture)} gal × ${(usPrice - quote.CostBasis).ToString("0.00", culture)} margin",
@@ -153,9 +153,9 @@ public sealed partial class FuelService : IFuelService
 
             // The same context and trip are passed on, so the fuel record is saved together with
             // the ledger entries.
-            await RecordFuelAsync(db, jet, quote, price, grade, gallons, usPrice, _clock.GetUtcNow().UtcDateTime, tripId, ct);
+            await RecordFuelAsync(db, jet, quote, price, grade, gallons, usPrice, _time.GetUtcNow().UtcDateTime, tripId, ct);
             bought = new FuelPurchase(location, dealer, gallons, usPrice, total, tripId);
-            _log.LogInformation(
+            _logger.LogInformation(
                 "Bought {Gallons:N1} gal {Grade} at {Icao} from {Fbo} ({FboId}) at {Price:0.00} USD/gal = {Total:N0} USD{Trip}{First}",
                 gallons, FuelGrades.Name(grade), location, dealer, price?.Fbo.Id, usPrice, total,
                 tripId is null ? "" : $", trip {tripId}", baseline is null ? ": the tanks' fuel, none on record" : "");
@@ -174,14 +174,14 @@ public sealed partial class FuelService : IFuelService
             var onBoard = before + (bought?.Gallons ?? 0);
             if (servedFuel > onBoard + Fuel.MatchToleranceGal(onBoard))
             {
-                _log.LogWarning(
+                _logger.LogWarning(
                     "The tanks measured {Measured:N1} gal; the company owns {Owned:N1} gal: kept that",
                     servedFuel, onBoard);
                 servedFuel = Math.Round(onBoard, 1);
             }
             else if (servedFuel < before)
             {
-                _log.LogInformation(
+                _logger.LogInformation(
                     "The tanks measured {Measured:N1} gal; the record's {OnRecord:N1} gal stand until a flight burns them",
                     servedFuel, before);
                 servedFuel = Math.Round(before, 1);
@@ -189,7 +189,7 @@ public sealed partial class FuelService : IFuelService
         }
 
         // De-ice, booked on the flight when this start bought fuel for one.
-        await DeIceAsync(db, jet, _clock.GetUtcNow().UtcDateTime, bought?.TripId, ct);
+        await DeIceAsync(db, jet, _time.GetUtcNow().UtcDateTime, bought?.TripId, ct);
         // On a first start the capped reading itself becomes the record.
         jet.FuelOnBoardGal = servedFuel;
         // The order is cleared whether it was filled, dropped or never fired.

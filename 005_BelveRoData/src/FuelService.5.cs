@@ -24,7 +24,7 @@ public sealed partial class FuelService : IFuelService
     public async Task ChargeDeIcingAsync(Aircraft jet, DateTime atUtc, SaveDbContext db, Guid? tripId, CancellationToken ct)
     {
         // With de-icing disabled or no weather source, no charge is ever made.
-        if (opts is null || opts.DeIcing is not { Enabled: true } || storms is null)
+        if (_facilities is null || _facilities.DeIcing is not { Enabled: true } || _metars is null)
             return;
         var kind = jet.Type;
         if (kind is null)
@@ -72,14 +72,14 @@ public sealed partial class FuelService : IFuelService
             // The weather fetch gets at most 3 seconds on top of the caller's token.
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
             cts.CancelAfter(TimeSpan.FromSeconds(3));
-            var history = await storms.MetarsBeforeAsync(p, atUtc,
+            var history = await _metars.MetarsBeforeAsync(p, atUtc,
                 Math.Clamp(hours, 1, 14), cts.Token);
 
             // When sheltered, cold-soak is zero and the overnight-outside flag is off.
             var need = DeIcing.Need(history, inHangar: owned,
                 coldSoak: owned ? 0 : hours,
-                outsideOvernight: out_ > 0 && !owned, opts.DeIcing);
-            var cost = DeIcing.Cost(need, kind.Class, opts.DeIcing);
+                outsideOvernight: out_ > 0 && !owned, _facilities.DeIcing);
+            var cost = DeIcing.Cost(need, kind.Class, _facilities.DeIcing);
             if (cost <= 0)
                 return;
 
@@ -105,14 +105,14 @@ public sealed partial class FuelService : IFuelService
                 AirportIcao = icao, FboId = dealId ?? "",
                 Kind = FboUseKind.DeIcing, AtUtc = atUtc, Paid = cost
             });
-            log.LogInformation("De-icing {Registration} at {Icao}: {Need}, {Cost:N0} USD",
+            _logger.LogInformation("De-icing {Registration} at {Icao}: {Need}, {Cost:N0} USD",
                 jet.Registration, icao, need, cost);
         }
         catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested)
         {
             // A timeout or other failure only logs and makes no charge; cancellation by the
             // caller's own token propagates.
-            log.LogWarning(e, "De-icing not worked out for {Registration} at {Icao}",
+            _logger.LogWarning(e, "De-icing not worked out for {Registration} at {Icao}",
                 jet.Registration, jet.LocationIcao);
         }
     }

@@ -35,7 +35,7 @@ public sealed partial class FuelService : IFuelService
             Guid? parkedFboId;
             // The context is disposed before quoting and ordering, so only these plain values are
             // used after it closes.
-            await using (var context = await _db.CreateDbContextAsync(ct))
+            await using (var context = await _saveFactory.CreateDbContextAsync(ct))
             {
                 var aircraft = await FleetQueries.ActiveAircraftAsync(context, ct, false);
                 if (aircraft?.Type is null || aircraft.Id != aircraftId)
@@ -86,7 +86,7 @@ public sealed partial class FuelService : IFuelService
     {
         // Each lookup opens its own context, reads without tracking, and yields null for an
         // unknown ICAO.
-        await using var world = await _worldDb.CreateDbContextAsync(ct);
+        await using var world = await _worldFactory.CreateDbContextAsync(ct);
         return await world.Airports
             .AsNoTracking()
             .Where(a => a.Icao == icao)

@@ -19,7 +19,7 @@ namespace BelveRo.Data;
 /// </summary>
 public sealed partial class FuelService : IFuelService
 {
-    public async Task<FuelQuote> ForAsync(string icao, CancellationToken ct)
+    public async Task<FuelQuote> QuoteAsync(string icao, CancellationToken ct = default)
     {
         // Normalises the code so the owned-FBO query, the surcharge lookup and the returned quote
         // all use the same upper-case form.
@@ -36,10 +36,10 @@ public sealed partial class FuelService : IFuelService
         Dictionary<Guid, string> companies;
         // The context is disposed before pricing, so only the values copied into these locals
         // survive it.
-        await using (var db = await dbFactory.CreateDbContextAsync(ct))
+        await using (var db = await _saveFactory.CreateDbContextAsync(ct))
         {
             me = db.ScopeCompanyId;
-            contract = office is { Contracts.Enabled: true }
+            contract = _facilities is { Contracts.Enabled: true }
                 ? await FboDeals.ActiveAsync(db, me, ct)
                 : null;
 
@@ -74,36 +74,36 @@ public sealed partial class FuelService : IFuelService
         // company row was not found.
         var named = perFbo.Where(o => o.CompanyId != me).ToDictionary(o => o.FboId, o => companies.GetValueOrDefault(o.CompanyId) ?? "a company you own");
 
-        var crowd = fuelSurcharge is null ? null : await fuelSurcharge.AtAsync(icao, clock.GetUtcNow().UtcDateTime, ct);
+        var crowd = _crowds is null ? null : await _crowds.AtAsync(icao, _time.GetUtcNow().UtcDateTime, ct);
         // A missing surcharge service or no active event leaves the surcharge at zero.
         var surcharge = crowd?.Rules.FuelSurchargeUsd ?? 0m;
 
         var prices = fbos
-            .Select(f => Fbos.Quote(f, setup.Tier, Fuel, office, Negotiation,
+            .Select(f => Fbos.Quote(f, setup.Tier, Fuel, _facilities, Negotiation,
                 adjust.GetValueOrDefault(f.Id), mine.Contains(f.Id), Today, surcharge))
             .OrderBy(p => p.JetA)
             .ToList();
 
         // Every owned FBO, whether the caller's or another company's, is held to the minimum
         // own-FBO margin.
-        var deals = office is null ? null
+        var deals = _facilities is null ? null
             : FboDeals.Prices(contract, prices, Math.Round(costBasis, 2, MidpointRounding.AwayFromZero),
                 new HashSet<string>(mine.Concat(named.Keys)),
-                office, Fuel.OwnFboMinMarginPerUsGallon);
+                _facilities, Fuel.OwnFboMinMarginPerUsGallon);
 
         // Loyalty deals: only when the loyalty system is on.
         Dictionary<string, ContractFuelPrice>? loyaltyDeals = null;
         Dictionary<string, string>? loyaltyTiers = null;
-        var loyalty = office?.Loyalty;
+        var loyalty = _facilities?.Loyalty;
         if (loyalty is { Enabled: true } && me is { } companyId)
         {
             // Their own context.
             Dictionary<string, FboLoyaltyTier> standing;
-            await using (var loyaltyDb = await dbFactory.CreateDbContextAsync(ct))
+            await using (var loyaltyDb = await _saveFactory.CreateDbContextAsync(ct))
             {
                 // Tiers are read in a fresh context because the first one is already disposed.
                 standing = await FboLoyaltyReads.TiersAtAsync(loyaltyDb, companyId, icao,
-                    clock.GetUtcNow().UtcDateTime, loyalty, ct);
+                    _time.GetUtcNow().UtcDateTime, loyalty, ct);
             }
             loyaltyDeals = FboDeals.LoyaltyPrices(prices, standing, Math.Round(costBasis, 2, MidpointRounding.AwayFromZero),
                 new HashSet<string>(mine.Concat(named.Keys)),

@@ -36,7 +36,7 @@ public sealed partial class FuelService : IFuelService
         // Nothing changes when ramp fees are off or not configured, when the jet's type is
         // unknown, or when the jet is not parked at this quote's airport and FBO. A null
         // facilities also means no waiver.
-        if (facilities?.RampFees is not { Enabled: true } options ||
+        if (_facilities?.RampFees is not { Enabled: true } options ||
             type is null ||
             jet.ParkedFboId != price.Fbo.Id ||
             jet.ParkedAtIcao != quote.AirportIcao)
@@ -80,7 +80,7 @@ public sealed partial class FuelService : IFuelService
     /// Holds the ONE game lock for the ENTIRE order: a per-call EnterAsync() would let the
     /// world tick between its awaits. The lock is entered before the save context opens.
     /// </summary>
-    public async Task FuelAsync(string fboId, double gallons, CancellationToken ct)
+    public async Task SetOrderAsync(string? fboId, double gallons, CancellationToken ct = default)
     {
         using var _ = await _game.EnterAsync(ct);
         // This rejects NaN, infinities, zero, negatives and anything under one gallon. The gate is
@@ -90,7 +90,7 @@ public sealed partial class FuelService : IFuelService
             throw new ArgumentOutOfRangeException(nameof(gallons), "Order at least one gallon.");
         }
 
-        await using var db = await database.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var aircraft = await FleetQueries.ActiveAircraftAsync(db, ct, true)
                        ?? throw new InvalidOperationException("No aircraft to fuel.");
         // When the tank size comes back null, only the 100,000 gallon ceiling below applies.
@@ -129,7 +129,7 @@ public sealed partial class FuelService : IFuelService
         // Saving happens while the gate is still held, so no other command sees a half-written
         // order.
         await db.SaveChangesAsync(ct);
-        log.LogInformation(
+        _logger.LogInformation(
             "Fuel order: {Gallons:N1} gal {Grade} from {FboId} at {Icao}",
             gallons,
             FuelGrades.Name(FuelGrades.For(aircraft.Type!, Fuel)),
