@@ -26,7 +26,7 @@ public interface IModelService
     /// argument may be left null.
     /// </summary>
     [Online(OnlineRun.Server)]
-    Task<ModelSendResult> SendAsync(ModelScan scan, string claimedTypeName, string note,
+    Task<ModelSendResult> SendAsync(ModelScan scan, string? claimedTypeName, string? note,
         string? appVersion = null, CancellationToken ct = default);
     /// <summary>
     /// The caller's own submissions, in the same line shape the admin queue returns.
@@ -48,7 +48,7 @@ public interface IModelService
     /// Full detail for one submission, looked up by an id taken from the queue or from MineAsync.
     /// </summary>
     [Online(OnlineRun.Server, Admin = true, ReadOnly = true)]
-    Task<ModelSubmissionDetail> DetailAsync(Guid submissionId, CancellationToken ct = default);
+    Task<ModelSubmissionDetail?> DetailAsync(Guid submissionId, CancellationToken ct = default);
     /// <summary>
     /// Accepts a submission as a match, carrying the approval alongside the submission id.
     /// </summary>

@@ -10,8 +10,8 @@ namespace BelveRo.Data;
 
 public sealed partial class ModelService : IModelService
 {
-    public async Task<IReadOnlyList<SeenModelRow>> SeenAsync(
-        CancellationToken ct)
+    public async Task<IReadOnlyList<SeenModelRow>> SeenInFlightsAsync(
+        CancellationToken ct = default)
     {
         await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var since = Now.AddDays(-_options.SeenInFlightsDays);

@@ -25,7 +25,7 @@ namespace BelveRo.Data;
 public sealed partial class ModelService : IModelService
 {
     /// <summary>Scan sent in with the note and the type name the pilot picked for it.</summary>
-    public async Task<ModelSendResult> SendAsync(string appVersion, ModelScan scan, string? note, string? claimedTypeName, CancellationToken ct)
+    public async Task<ModelSendResult> SendAsync(ModelScan scan, string? claimedTypeName, string? note, string? appVersion = null, CancellationToken ct = default)
     {
         if (!modelGate.Enabled)
             return Refused("The shared world isn't taking scanned models for now.");
@@ -53,7 +53,7 @@ public sealed partial class ModelService : IModelService
 
         Company? company;
         Guid? account;
-        await using (SaveDbContext db = await factory.CreateDbContextAsync(ct))
+        await using (SaveDbContext db = await _saveFactory.CreateDbContextAsync(ct))
         {
             company = await db.Companies.AsNoTracking().FirstOrDefaultAsync(c => c.Id == companyId, ct);
             if (company is null)
@@ -63,14 +63,14 @@ public sealed partial class ModelService : IModelService
                 return Refused($"Charter Inc has no type called {claimed}. Pick one from the list, or say it's a type Charter Inc doesn't have.");
             // With no `feedback` service the account stays null, and the ban and limit checks get
             // a null account.
-            account = feedback is null
+            account = _accounts is null
                 ? null
-                : await feedback.AccountOfAsync(companyId, ct);
+                : await _accounts.AccountOfAsync(companyId, ct);
 
             if (await BlockedUntilAsync(db, companyId, account, ct) is { } blocked)
                 return Refused($"Your account can't send models until {blocked.ToString("d MMM yyyy", CultureInfo.InvariantCulture)}: three were rejected as spam.");
 
-            (string? known, ModelMatchRule known_rule) = await ranking.ResolveAsync(keys, scan.AtcModel, scan.Title, ct);
+            (string? known, ModelMatchRule known_rule) = await _catalog.ResolveAsync(keys, scan.AtcModel, scan.Title, ct);
             // Only an `Exact` match refuses. A name found by any other rule still lets the scan go
             // to review.
             if (known is not null && known_rule == ModelMatchRule.Exact)
@@ -81,9 +81,9 @@ public sealed partial class ModelService : IModelService
                 return Refused(limited);
         }
 
-        using (await sendLock.EnterAsync(ct))
+        using (await _gate.EnterAsync(ct))
         {
-            await using SaveDbContext db = await factory.CreateDbContextAsync(ct);
+            await using SaveDbContext db = await _saveFactory.CreateDbContextAsync(ct);
             // This is checked again under the lock because two sends can both pass the first check
             // before either saves.
             if (await LimitRefusalAsync(db, companyId, account, keys.Key, ct) is { } limited)
@@ -99,7 +99,7 @@ public sealed partial class ModelService : IModelService
                 CompanyId = companyId,
                 AccountId = account,
                 CompanyName = Cut(company.Name, 100),
-                ByAdmin = feedback is not null && await feedback.IsAdminAsync(companyId, ct),
+                ByAdmin = _accounts is not null && await _accounts.IsAdminAsync(companyId, ct),
                 AppVersion = appVersion is null ? null : Cut(appVersion, 64),
                 Title = scan.Title,
                 ModelKey = Cut(keys.Key, 800), PackageKey = keys.PackageKey is null ? null : Cut(keys.PackageKey, 520),
@@ -114,7 +114,7 @@ public sealed partial class ModelService : IModelService
             // The save happens before the lock is released, so the next send's duplicate query can
             // see this row.
             await db.SaveChangesAsync(ct);
-            log.LogInformation("Model scan {Title} sent by {Company}{Folded}", scan.Title, company.Name,
+            _logger.LogInformation("Model scan {Title} sent by {Company}{Folded}", scan.Title, company.Name,
                 duplicate is null ? "" : " (folded into an open one)");
             string key = duplicate is null
                 ? $"Sent for review: {scan.Title}. An admin answers it; you'll see the answer here."

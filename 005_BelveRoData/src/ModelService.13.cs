@@ -23,9 +23,9 @@ namespace BelveRo.Data
     {
 public async Task<ModelReviewOutcome> ReopenAsync(Guid submissionId, string by, CancellationToken ct)
         {
-            using IDisposable _ = await _writeGate.EnterAsync(ct);
+            using IDisposable _ = await _gate.EnterAsync(ct);
 
-            await using SaveDbContext db = await _dbFactory.CreateDbContextAsync(ct);
+            await using SaveDbContext db = await _saveFactory.CreateDbContextAsync(ct);
             ModelSubmission? row = await db.ModelSubmissions.FirstOrDefaultAsync(s => s.Id == submissionId, ct);
             if (row is null)
             {

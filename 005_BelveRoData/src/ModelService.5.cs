@@ -33,7 +33,7 @@ public sealed partial class ModelService : IModelService
         // The gate is held until the method returns, so the save and the catalogue reload both
         // happen before another review can enter it.
         using var _ = await _gate.EnterAsync(ct);
-        await using var db = await _contexts.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
 
         var row = await db.ModelSubmissions.FirstOrDefaultAsync(s => s.Id == submissionId, ct);
         if (row is null) return Refusal("There's no such submission.");
@@ -211,7 +211,7 @@ public sealed partial class ModelService : IModelService
 
         // Notices go out only after the save.
         Tell(row, before, Notice);
-        _log.LogInformation("Model {Title}: {Decision} {Type} by {By}",
+        _logger.LogInformation("Model {Title}: {Decision} {Type} by {By}",
             row.Title, decision, type.JetCardName, by);
 
         // N0 groups thousands without decimals, so a value of 12500 reads as 12,500 under a

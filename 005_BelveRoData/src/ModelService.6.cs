@@ -32,8 +32,8 @@ public sealed partial class ModelService : IModelService
         if (DraftRefusal(draft) is { } wrong) return Refusal(wrong);
         // The lock is held through the save and the estimation reload, so another call through
         // this lock cannot add the same name between the clash checks and the save.
-        using var hold = await releaseLock.EnterAsync(ct);
-        await using var ctx = await saves.CreateDbContextAsync(ct);
+        using var hold = await _gate.EnterAsync(ct);
+        await using var ctx = await _saveFactory.CreateDbContextAsync(ct);
         var item = await ctx.ModelSubmissions.FirstOrDefaultAsync(s => s.Id == submissionId, ct);
         if (item is null) return Refusal("There's no such submission.");
         if (item.Status != ModelSubmissionStatus.Open) return Refusal($"That submission is {item.Status.ToString().ToLowerInvariant()}, not open.");
@@ -89,8 +89,8 @@ public sealed partial class ModelService : IModelService
                 ModelDecision.Deferred);
         }
         IReadOnlyList<AircraftType> classes = await ctx.AircraftTypes.AsNoTracking().ToListAsync(ct);
-        var estimate = TypeCostEstimate.ClassEstimate(type, classes, economy.TypeCosts, (decimal)draft.UsedValueUsd!.Value,
-            draft.UsedValueAgeYears, $"{draft.UsedValueUsd.Kind}: {draft.UsedValueUsd.Source}", economy.Fuel.JetAPistonIcaos);
+        var estimate = TypeCostEstimate.ClassEstimate(type, classes, _economy.TypeCosts, (decimal)draft.UsedValueUsd!.Value,
+            draft.UsedValueAgeYears, $"{draft.UsedValueUsd.Kind}: {draft.UsedValueUsd.Source}", _economy.Fuel.JetAPistonIcaos);
         // Returning here drops the addition queued above, because the context is disposed without
         // saving.
         if (estimate is null) return Refusal($"No class has a type with CRAFT's costs to estimate {name}'s from.");
@@ -131,10 +131,10 @@ public sealed partial class ModelService : IModelService
         Decide(item, others, ModelDecision.TypeAdded, name, by, draft.Note);
         await ctx.SaveChangesAsync(ct);
         // The estimation reloads after the save, so it includes the new type.
-        await estimation.LoadAsync(ct);
+        await _catalog.LoadAsync(ct);
         Tell(item, others, u => $"a new type, {name}: " +
             "drab's shift rate and hull for it will take their class's, which you can change on the Types page.");
-        log.LogWarning("Model {Title}: new type {Type} added by {By}{Warnings}", item.Title, name, by,
+        _logger.LogWarning("Model {Title}: new type {Type} added by {By}{Warnings}", item.Title, name, by,
             warnings.Count == 0 ? "" : $" ({string.Join("; ", warnings)})");
         return new ModelReviewOutcome(null, $"{name} is live: costs by {estimate.Method}.", ModelDecision.TypeAdded, warnings);
     }

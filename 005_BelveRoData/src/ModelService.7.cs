@@ -16,16 +16,16 @@ public sealed partial class ModelService : IModelService
 {
     public async Task<IReadOnlyList<ModelCatalogueRow>> CatalogueAsync(CancellationToken ct = default)
     {
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var types = await db.AircraftTypes.AsNoTracking()
             .Select(t => new { t.JetCardName, t.Icao, t.Class }).ToListAsync(ct);
-        var infos = await _ratings.InfosAsync(ct);
+        var infos = await _pilot.InfosAsync(ct);
         // Membership is ordinal, so a type name differing only in case does not count as added.
-        var added = _modelScans.Additions.Select(a => a.TypeName).ToHashSet(StringComparer.Ordinal);
+        var added = _catalog.Additions.Select(a => a.TypeName).ToHashSet(StringComparer.Ordinal);
 
         // Each alias shows its ModelName, or its Title when ModelName is null or empty; entries
         // differing only in case collapse, so "A320" and "a320" yield one.
-        var known = _modelScans.Aliases.Where(a => !a.NotType)
+        var known = _catalog.Aliases.Where(a => !a.NotType)
             .GroupBy(a => a.TypeName, StringComparer.Ordinal)
             .ToDictionary(g => g.Key,
                 g => g.Select(a => string.IsNullOrEmpty(a.ModelName) ? a.Title : a.ModelName!)
@@ -61,10 +61,10 @@ public sealed partial class ModelService : IModelService
         })];
     }
 
-    public async Task<ModelReviewOutcome> UnspamAccountAsync(Guid companyId, CancellationToken ct = default)
+    public async Task<ModelReviewOutcome> LiftBlockAsync(Guid companyId, CancellationToken ct = default)
     {
-        using var _ = await _reviewLock.EnterAsync(ct);
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        using var _ = await _gate.EnterAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
 
         // Without an account lookup, accountId stays null and only rows with this companyId match.
         var accountId = _accounts is null ? null

@@ -19,10 +19,10 @@ public sealed partial class ModelService : IModelService
         // so only the first failing rule's message is returned.
         var live = await Senders(db, companyId, accountId).Select(s => new { s.ModelKey, s.Status, s.CreatedUtc }).ToListAsync(ct);
         if (live.Any(s => s.ModelKey == key)) return "You've sent this model already: it waits for review.";
-        if (live.Count(s => s.Status == ModelSubmissionStatus.Pending) >= _m.MaxOpenPerCompany) return $"You have {_m.MaxOpenPerCompany} models waiting for review; send another once one is answered.";
+        if (live.Count(s => s.Status == ModelSubmissionStatus.Pending) >= _options.MaxOpenPerCompany) return $"You have {_options.MaxOpenPerCompany} models waiting for review; send another once one is answered.";
         // Rows created within seven days of Now count toward the weekly limit, and a null result
         // means every check passed.
-        if (live.Count(s => s.CreatedUtc >= Now.AddDays(-7)) >= _m.MaxPerWeek) return $"You've sent {_m.MaxPerWeek} models this week; send another next week.";
+        if (live.Count(s => s.CreatedUtc >= Now.AddDays(-7)) >= _options.MaxPerWeek) return $"You've sent {_options.MaxPerWeek} models this week; send another next week.";
         return null;
     }
 
@@ -43,7 +43,7 @@ public sealed partial class ModelService : IModelService
 
     public async Task<List<(string Type, int Flights, int Companies)>> PopularTitleAsync(SaveDbContext db, string title, CancellationToken ct)
     {
-        var since = Now.AddDays(-_m.SeenInFlightsDays);
+        var since = Now.AddDays(-_options.SeenInFlightsDays);
         var normal = BelveRo.Core.ModelScans.ModelIdentity.NormalTitle(title);
         // Ignoring the Company filter counts flights from every company, and the stored title is
         // lowercased and trimmed before it is compared.

@@ -16,15 +16,15 @@ public sealed partial class ModelService : IModelService
 {
     #region decl
 
-    public async Task<IReadOnlyList<ModelSubmissionLine>> ListSubmissionsAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<ModelSubmissionLine>> MineAsync(CancellationToken ct = default)
     {
         var companyId = CompanyScope.Current;
         // No company in scope returns an empty list before any context is opened.
         if (companyId is null) return [];
 
-        await using var db = await factory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         // Without an accounts scope, accountId stays null and is passed to Senders as is.
-        var accountId = accountsScope is null ? null : await accountsScope.AccountOfAsync(companyId.Value, ct);
+        var accountId = _accounts is null ? null : await _accounts.AccountOfAsync(companyId.Value, ct);
 
         // Page-sized — at most one page in memory. `Senders()` scopes the submitted rows to this company and account.
         var rows = await Senders(db, companyId.Value, accountId)
