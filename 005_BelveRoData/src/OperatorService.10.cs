@@ -24,7 +24,7 @@ public sealed partial class OperatorService : IOperatorService
         var now = Now;
         // Region ids map to display names by ordinal comparison, and ToDictionary throws if the
         // fuel service returns the same id twice.
-        var regions = (await fuel.RegionsAsync(ct)).ToDictionary(r => r.Id, r => r.Name, StringComparer.Ordinal);
+        var regions = (await board.RegionsAsync(ct)).ToDictionary(r => r.Id, r => r.Name, StringComparer.Ordinal);
         IReadOnlyList<string> formerStatic = Array.Empty<string>();
         string? renamedTo = null;
         List<Trip> trips;
@@ -32,7 +32,7 @@ public sealed partial class OperatorService : IOperatorService
 
         // This context is disposed before the in-memory steps begin, and each later lookup opens
         // its own.
-        await using (var db = await saves.CreateDbContextAsync(ct))
+        await using (var db = await saveFactory.CreateDbContextAsync(ct))
         {
             var operatorId = op.Id;
             var name = op.Name;
@@ -48,7 +48,7 @@ public sealed partial class OperatorService : IOperatorService
                 .ToListAsync(ct);
 
             // The news window is at least one day, even when NewsDays is zero or negative.
-            var since = now.AddDays(-Math.Max(1, opts.Pages.NewsDays));
+            var since = now.AddDays(-Math.Max(1, options.Pages.NewsDays));
 
             // The naming history, newest first.
             var renames = await db.OperatorFormerNames.AsNoTracking()
@@ -104,7 +104,7 @@ public sealed partial class OperatorService : IOperatorService
             // One headline can match several name prefixes, so duplicates are removed by id before
             // the newest NewsLines entries are taken. At least one is always taken.
             var ids = news.DistinctBy(n => n.Id).OrderByDescending(n => n.AtUtc)
-                .Take(Math.Max(1, opts.Pages.NewsLines));
+                .Take(Math.Max(1, options.Pages.NewsLines));
             lines = ids.Select(n => new OperatorNewsLine(n.AtUtc, n.Headline, n.Detail)).ToList();
         }
 
@@ -133,7 +133,7 @@ public sealed partial class OperatorService : IOperatorService
         // The stations still open count as bases too.
         if (op.FoldedUtc is null)
         {
-            await using var db = await saves.CreateDbContextAsync(ct);
+            await using var db = await saveFactory.CreateDbContextAsync(ct);
             var assignedBases = await db.OperatorStations.AsNoTracking()
                 .Where(x => x.OperatorId == op.Id && x.ClosedUtc == null)
                 .Select(x => x.Icao)
@@ -162,7 +162,7 @@ public sealed partial class OperatorService : IOperatorService
         var aircraftIds = trips.Select(t => t.AircraftId.GetValueOrDefault()).ToHashSet();
 
         // The skies - the live fleet that is theirs, the earlier departing.
-        var live = await fuel.LiveFlightsAsync(ct);
+        var live = await board.LiveFlightsAsync(ct);
         // Only live flights whose aircraft ids are among those on the operator's delivered trips
         // are kept, ordered by departure time.
         var flights = live.Where(f => aircraftIds.Contains(f.AircraftId))
@@ -191,24 +191,24 @@ public sealed partial class OperatorService : IOperatorService
         // Their home field.
         string? homeFbo = null;
         var fboId = op.BaseFboId;
-        if (fboId is not null && atlas is not null)
+        if (fboId is not null && facilities is not null)
             try
             {
                 // If the airport lookup fails, the error is logged at debug level and homeFbo
                 // stays null, so the page still builds.
-                var airport = await atlas.AirportAsync(op.HomeIcao, ct);
+                var airport = await facilities.AirportAsync(op.HomeIcao, ct);
                 homeFbo = airport.Fbos.FirstOrDefault(f => f.Id == fboId)?.Name;
             }
             catch (Exception ex)
             {
-                log.LogDebug(ex, "Reading {Operator}'s base FBO failed", op.Name);
+                logger.LogDebug(ex, "Reading {Operator}'s base FBO failed", op.Name);
             }
 
         // Their owner - the company that bought them.
         string? ownerCompany = null;
         if (op.AcquiredByCompanyId is { } buyerId)
         {
-            await using var db = await saves.CreateDbContextAsync(ct);
+            await using var db = await saveFactory.CreateDbContextAsync(ct);
             // All query filters are bypassed here. A company that hides its rankings, or a company
             // that cannot be found, shows as "A company".
             ownerCompany = await db.Companies.IgnoreQueryFilters().AsNoTracking()
@@ -219,7 +219,7 @@ public sealed partial class OperatorService : IOperatorService
         if (op.MergedIntoId is { } intoId)
         {
             // mergedInto stays null if the partner's row is not found.
-            await using (var db = await saves.CreateDbContextAsync(ct))
+            await using (var db = await saveFactory.CreateDbContextAsync(ct))
                 mergedInto = await db.Operators.AsNoTracking().Where(o => o.Id == intoId)
                     .Select(o => o.Name).FirstOrDefaultAsync(ct);
         }
@@ -235,7 +235,7 @@ public sealed partial class OperatorService : IOperatorService
         var profile = new OperatorProfile(
             op.Id,
             op.Name,
-            OperatorPages.StyleText(Rivals.StyleOf(op.Id, opts.Rivals)),
+            OperatorPages.StyleText(Rivals.StyleOf(op.Id, options.Rivals)),
             OperatorPages.HealthText(op.Health),
             op.RegionId,
             regions.GetValueOrDefault(op.RegionId),
@@ -244,8 +244,8 @@ public sealed partial class OperatorService : IOperatorService
             op.FoundedUtc ?? op.CreatedUtc,
             op.FoldedUtc,
             op.UtilizationPercent,
-            OperatorBooks.Fade(op.WindowJobs, staleness, opts),
-            OperatorBooks.Fade(op.WindowBlockHours, staleness, opts),
+            OperatorBooks.Fade(op.WindowJobs, staleness, options),
+            OperatorBooks.Fade(op.WindowBlockHours, staleness, options),
             fleet,
             bases,
             flights,

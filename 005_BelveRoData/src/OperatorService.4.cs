@@ -29,7 +29,7 @@ public sealed partial class OperatorService : IOperatorService
         // name it once flew.
         Operator? op;
         List<Operator> matches;
-        await using (var db = await _dbFactory.CreateDbContextAsync(ct))
+        await using (var db = await saveFactory.CreateDbContextAsync(ct))
         {
             if (Guid.TryParse(nameOrId, out var id))
             {
@@ -103,7 +103,7 @@ public sealed partial class OperatorService : IOperatorService
         // Math.Max keeps at least one news line: a NewsLines setting of 0 or -3 still takes 1.
         var news = kept.Profile.News.Concat(own)
             .OrderByDescending(n => n.Date)
-            .Take(Math.Max(1, _settings.Pages.NewsLines))
+            .Take(Math.Max(1, options.Pages.NewsLines))
             .ToList();
 
         // The with expression builds a new profile, so these fields and the Standing assignment

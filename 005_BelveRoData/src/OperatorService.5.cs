@@ -31,7 +31,7 @@ public sealed partial class OperatorService : IOperatorService
         var arrivals = new List<FieldArrival>();
 
         // Every query below shares this context, which is disposed when the method returns.
-        await using var ctx = await contextFactory.CreateDbContextAsync(ct);
+        await using var ctx = await saveFactory.CreateDbContextAsync(ct);
 
         // Projected rather than materialised, and in two queries rather than one —
         // Company has a computed JSON column, so any trip query that eagerly loads

@@ -24,18 +24,18 @@ public sealed partial class OperatorService : IOperatorService
         // An empty code returns an empty map before any database work.
         if (icao.Length == 0)
             return new RampParking(icao, parked);
-        IReadOnlyList<(string FboId, double Share)> fbos = _airports != null
-                                                               ? (await _airports.AirportAsync(icao, ct)).Fbos.Select(f => (f.FboId, f.Share)).ToArray()
+        IReadOnlyList<(string FboId, double Share)> fbos = facilities != null
+                                                               ? (await facilities.AirportAsync(icao, ct)).Fbos.Select(f => (f.FboId, f.Share)).ToArray()
                                                                : Array.Empty<(string FboId, double Share)>();
         DateTime now = Now;
         // The cutoff is midnight at the end of today, so with now at 14:00 any trip whose
         // departure window opens before the next midnight qualifies.
         DateTime tomorrow = now.Date.AddDays(1);
 
-        await using SaveDbContext db = await _dbFactory.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
         // Base services are loaded only when basing is enabled, and only for operators that have
         // not folded and have a base service set.
-        Dictionary<Guid, string> based = (_settings?.Basing.Enabled ?? false)
+        Dictionary<Guid, string> based = (options?.Basing.Enabled ?? false)
                                                  ? await db.Operators.AsNoTracking()
                                                           .Where(o => o.HomeIcao == icao && o.FoldedUtc == null && o.BaseFboId != null)
                                                           .Select(o => new { o.Id, o.BaseFboId })

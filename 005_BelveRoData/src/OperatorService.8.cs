@@ -26,15 +26,15 @@ public sealed partial class OperatorService : IOperatorService
         (Company? viewer, string? region) = await ViewerAsync(ct);
         // Returns before any context is opened.
         if (region is null) return [];
-        await using SaveDbContext db = await _dbFactory.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
         List<Operator> operators = await db.Operators.AsNoTracking()
             .Include(o => o.Fleet)
             .Where(o => o.RegionId == region && o.FoldedUtc == null)
             .ToListAsync(ct);
         // Relations come only from an enabled store with a known viewer; otherwise every relation
         // kind is null.
-        IReadOnlyDictionary<Guid, RelationView>? mine = _relationStore is { Enabled: true } && viewer is not null
-            ? await _relationStore.ForCompanyAsync(db, viewer.Id, Now, ct)
+        IReadOnlyDictionary<Guid, RelationView>? mine = standings is { Enabled: true } && viewer is not null
+            ? await standings.ForCompanyAsync(db, viewer.Id, Now, ct)
             : null;
         // An operator is toned if the viewer has a relation with it or it has parsed concerns; the
         // final name tie-break is ordinal, so order ignores culture.

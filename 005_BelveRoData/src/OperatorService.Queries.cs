@@ -14,7 +14,7 @@ namespace BelveRo.Data;
 
 public sealed partial class OperatorService
 {
-    public async Task<IReadOnlyList<BusyField>> GetBusiestAirportsAsync(int count,
+    public async Task<IReadOnlyList<BusyField>> BusiestAsync(int count = 8,
         CancellationToken ct = default)
     {
         // A count of 0 becomes 1 and 50 becomes 20, so the cached twenty-entry ranking always
@@ -37,7 +37,7 @@ public sealed partial class OperatorService
 
         var flightObservations = new List<(string From, string To, DateTime StartUtc, DateTime EndUtc)>();
 
-        await using (var db = await _domains.CreateDbContextAsync(ct))
+        await using (var db = await saveFactory.CreateDbContextAsync(ct))
         {
             // The named Company filter is lifted here and in each query, so rows from all
             // companies are read.
