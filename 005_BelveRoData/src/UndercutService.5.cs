@@ -19,7 +19,7 @@ public sealed partial class UndercutService : IUndercutService
     /// </summary>
     public async Task<int> ResolvePlayNowAsync(Guid playId, DateTime now, CancellationToken ct)
     {
-        await using var db = await ctx.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var play = await db.UndercutPlays.FirstOrDefaultAsync(p => p.Id == playId, ct);
         if (play is null || play.Status != UndercutStatus.Open) return 0;
 

@@ -34,7 +34,7 @@ public sealed partial class UndercutService : IUndercutService
         price = Dollars(price);
 
         using (await _game.EnterAsync(ct))
-        await using (SaveDbContext db = await _factory.CreateDbContextAsync(ct))
+        await using (SaveDbContext db = await _saves.CreateDbContextAsync(ct))
         {
             Company me = await db.Companies.SingleAsync(ct);
             DateTime now = Now;
@@ -79,7 +79,7 @@ public sealed partial class UndercutService : IUndercutService
                 return new UndercutResult(false, "Sweeten it: a lower price, or a bigger aircraft.");
 
             // Only the first supply blocker is shown to the player.
-            List<string> blockers = await _supply.UndercutBlockersAsync(db, trip, heli, me, ct);
+            List<string> blockers = await _trips.UndercutBlockersAsync(db, trip, heli, me, ct);
             if (blockers.Count > 0)
                 return new UndercutResult(false, blockers[0]);
 

@@ -19,12 +19,12 @@ public sealed partial class UndercutService : IUndercutService
 {
     /// <summary>Offer to move a client across to this company off their usual operator, at a percentage off
     /// their next trip. The client decides a few hours later.</summary>
-    public async Task<UndercutResult> UndercutAsync(Guid clientId, double discountPercent, CancellationToken ct = default)
+    public async Task<UndercutResult> OfferRegularAsync(Guid clientId, double discountPercent, CancellationToken ct = default)
     {
         // The scope stays open until the method returns, so the checks and the save all run inside
         // it.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // SingleAsync expects exactly one company row and throws if there are none or several.
         var company = await db.Companies.SingleAsync(ct);
         var now = Now;

@@ -41,7 +41,7 @@ public sealed partial class UndercutService
                 Undercut.FailedLine(route, "that aircraft has left the fleet."), now, ct);
 
         // A tail that cannot fly this trip may not enter as a substitute.
-        var blockers = await bookings.UndercutBlockersAsync(db, trip, aircraft, company, ct);
+        var blockers = await _trips.UndercutBlockersAsync(db, trip, aircraft, company, ct);
         // Only the first blocker reason goes into the failure line, even when there are several.
         if (blockers.Count > 0)
             return await EndAsync(db, company, play, UndercutStatus.Failed,
@@ -59,7 +59,7 @@ public sealed partial class UndercutService
         // Release the lift held for the trip, then pay the operator's fee.
         var @operator = play.OperatorName;
         // The lift is credited back even when the fee is zero.
-        await lift.CreditBackAsync(db, trip, ct);
+        await _clearance.CreditBackAsync(db, trip, ct);
         if (play.Fee > 0)
         {
             var op = await db.Operators.FirstOrDefaultAsync(
@@ -89,7 +89,7 @@ public sealed partial class UndercutService
         // booking is made in the original operator's name at the offered price.
         var gapPct = Undercut.GapPercent(play.OperatorPrice, play.OfferedPrice);
         // Any extra lines the booking returns are appended to the won message below.
-        var side = await bookings.BookWonAsync(db, trip, aircraft, company,
+        var side = await _trips.BookWonAsync(db, trip, aircraft, company,
             play.OfferedPrice, @operator, ct);
 
         // Status and ResolvedUtc are set before StandingAsync and Tell, which receive the play.
@@ -100,12 +100,12 @@ public sealed partial class UndercutService
         await Tell(db, company, "won", play,
             Undercut.WonLine(@operator, route, gapPct, play.Fee)
                 + (side.Count > 0 ? " " + string.Join(" ", side) : ""), "Good");
-        if (options.PublicLine.Enabled)
+        if (_options.PublicLine.Enabled)
             await PublicAsync(db, play, company, trip.OriginIcao, now, ct);
         // Tracked changes made above, such as the added ledger entry and the edited operator and
         // play, are pending until this save.
         await SaveAndToastAsync(db, ct);
-        logger.LogInformation(
+        _logger.LogInformation(
             "{Company} won {Operator}'s booking {Route} at {Price}, fee {Fee}",
             company.Name, @operator, route, play.OfferedPrice, play.Fee);
         return 1;
