@@ -18,12 +18,12 @@ namespace BelveRo.Data;
 public sealed partial class OperatorReactionService : IOperatorReactionService
 {
     /// <inheritdoc />
-    public async Task<(bool, string)> AnswerAsync(Guid reactionId, string answer, CancellationToken ct)
+    public async Task<(bool Success, string Message)> AnswerAsync(Guid reactionId, string answer, CancellationToken ct = default)
     {
         // Disposed only when the method returns, so every read and write below happens inside this
         // scope.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await _db.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // SingleAsync throws unless exactly one company row exists.
         var company = await db.Companies.SingleAsync(ct);
         var now = Now;
@@ -53,10 +53,10 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
                 if (_partnerships is not { Options.Enabled: true })
                     return (false, "Partnerships need the operators' standing on.");
                 await _partnerships.PartnerAsync(
-                    db, company.Id, r.OperatorId, now.AddDays(_tuning.Partnership.Days), now, ct);
+                    db, company.Id, r.OperatorId, now.AddDays(_options.Partnership.Days), now, ct);
                 r.Status = OperatorReactionStatus.Accepted;
                 // Now is fixed above, so this equals the end date passed to PartnerAsync.
-                r.UntilUtc = now.AddDays(_tuning.Partnership.Days);
+                r.UntilUtc = now.AddDays(_options.Partnership.Days);
                 line = $"{r.OperatorName} is your partner until {r.UntilUtc!.Value.ToString("d MMM", Inv)}. Its overflow comes to you first.";
                 break;
             case OperatorReactionKind.Partnership when a is "decline":
@@ -91,7 +91,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
                 }
                 else if (a == "bonus")
                 {
-                    var bonus = OperatorReactionRules.StayBonus(pilot.MonthlySalary, _tuning.Poach);
+                    var bonus = OperatorReactionRules.StayBonus(pilot.MonthlySalary, _options.Poach);
                     var cash = await CashAsync(db, ct);
                     // A bonus equal to cash is allowed. On rejection nothing is saved and the
                     // offer stays open.
@@ -111,7 +111,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
                 else
                 {
                     // An existing leaving date is kept rather than pushed later.
-                    pilot.LeavesUtc ??= now.AddDays(_tuning.Poach.NoticeDays);
+                    pilot.LeavesUtc ??= now.AddDays(_options.Poach.NoticeDays);
                     r.Status = OperatorReactionStatus.LetGo;
                     line = $"{pilot.Name} leaves for {r.OperatorName} on {pilot.LeavesUtc:MMM d}.";
                 }
@@ -135,7 +135,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         }
         // One save commits the answer, pilot changes, ledger entry and superseded offers together.
         await db.SaveChangesAsync(ct);
-        _log.LogInformation("{Company} answered {Operator}'s {Kind}: {Answer}",
+        _logger.LogInformation("{Company} answered {Operator}'s {Kind}: {Answer}",
             company.Name, r.OperatorName, r.Kind, a);
         return (true, line);
     }

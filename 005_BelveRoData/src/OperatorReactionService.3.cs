@@ -12,7 +12,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
 {
     public async Task ExpireOverdueAsync(DateTime now, CancellationToken ct)
     {
-        await using SaveDbContext db = await _dbFactory.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await _saves.CreateDbContextAsync(ct);
         var gone = db.Operators.Where((Operator o) => o.FoldedUtc != null).Select((Operator o) => o.Id);
         // ExecuteUpdateAsync runs straight in the database, so these rows are already Withdrawn
         // when the next query runs and are never also expired or lapsed.
@@ -49,7 +49,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
             // days after now.
             if (e != null && e.Status == CrewStatus.Gone && !e.LeavesUtc.HasValue)
             {
-                e.LeavesUtc = now.AddDays(_settings.Poach.NoticeDays);
+                e.LeavesUtc = now.AddDays(_options.Poach.NoticeDays);
             }
         }
         await db.SaveChangesAsync(ct);

@@ -1,7 +1,7 @@
 /*
- * Runs the operators' answers for each market region at most once per month. DrainMonthAsync first
- * calls ExpireAsync, then reads every region's id and last answered month without tracking. It
- * passes each region that is still behind to RegionAsync and collects the runs that come back. A
+ * Runs the operators' answers for each market region at most once per month. MonthAsync first
+ * calls ExpireOverdueAsync, then reads every region's id and last answered month without tracking. It
+ * passes each region that is still behind to RegenerateAsync and collects the runs that come back. A
  * failure in expiry or in one region is logged and skipped, but cancellation still propagates.
  */
 using Microsoft.EntityFrameworkCore;
@@ -15,15 +15,9 @@ namespace BelveRo.Data;
 ///
 /// <para>One region's failure is logged as a warning, and the rest carry on.</para>
 /// </summary>
-public sealed partial class OperatorReactionService(
-    IDbContextFactory<SaveDbContext> factory,
-    SaveMutationService mutations,
-    TurnControl turnControl,
-    TransportClock transportClock,
-    OperatorAuthoring authoring,
-    ILogger<OperatorReactionService> log) : IOperatorReactionService
+public sealed partial class OperatorReactionService : IOperatorReactionService
 {
-    public async Task<List<ReactionMonthRun>> DrainMonthAsync(CancellationToken ct)
+    public async Task<List<ReactionMonthRun>> MonthAsync(CancellationToken ct)
     {
         var ran = new List<ReactionMonthRun>();
         // When On is false, nothing runs and an empty list is returned.
@@ -31,12 +25,12 @@ public sealed partial class OperatorReactionService(
 
         // Now is read once, so expiry and every region's target month use the same instant.
         var now = Now;
-        try { await ExpireAsync(now, ct); }
+        try { await ExpireOverdueAsync(now, ct); }
         catch (Exception e) when (e is not OperationCanceledException)
-        { log.LogWarning(e, "The operators' answers' expiry failed"); }
+        { _logger.LogWarning(e, "The operators' answers' expiry failed"); }
 
         List<(string RegionId, DateTime? ReactionsMonthUtc)> pending;
-        await using (var db = await factory.CreateDbContextAsync(ct))
+        await using (var db = await _saves.CreateDbContextAsync(ct))
             pending = (await db.MarketRegions.AsNoTracking()
                     .Select(r => new { r.RegionId, r.ReactionsMonthUtc })
                     .ToListAsync(ct))
@@ -56,11 +50,11 @@ public sealed partial class OperatorReactionService(
 
             try
             {
-                ran.Add(await RegionAsync(RegionId, now, ct));
+                ran.Add(await RegenerateAsync(RegionId, now, ct));
             }
             catch (Exception e) when (e is not OperationCanceledException)
             {
-                log.LogWarning(e, "The operators' answers failed for {Region}", RegionId);
+                _logger.LogWarning(e, "The operators' answers failed for {Region}", RegionId);
             }
         }
         return ran;

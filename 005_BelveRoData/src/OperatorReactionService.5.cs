@@ -64,15 +64,15 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         {
             // The first ranked operator undercuts your recent routes.
             OperatorReactionKind.Undercut when ranked.FirstOrDefault() is { } op =>
-                await Undercut(db, company, region, op, now, log, key, month, seed, ct),
+                await Undercut(db, company, region, op, now, _logger, key, month, seed, ct),
             // A rival opens a base at your home field.
-            OperatorReactionKind.Base => await RivalBase(db, company, region, ops, ranked, now, log, month, ct),
+            OperatorReactionKind.Base => await RivalBase(db, company, region, ops, ranked, now, _logger, month, ct),
             // An operator offers you a partnership, answered on its page.
-            OperatorReactionKind.Partner => Partner(company, ops, standing, store, now, log, month, seed),
+            OperatorReactionKind.Partner => Partner(company, ops, standing, store, now, _logger, month, seed),
             // The richest operator offers one of your crew a raise.
             OperatorReactionKind.Poach when await PoachableAsync(db, company.CompanyId, now, ct) is { } target
                 && ranked.Where(o => o.Cash > 0m).OrderByDescending(o => o.Cash).ThenBy(o => o.Id).FirstOrDefault() is { } raider =>
-                Poach(company, target, raider, now, log, key, month, seed),
+                Poach(company, target, raider, now, _logger, key, month, seed),
             _ => null,
         };
         if (post is not null)
@@ -90,12 +90,12 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
                     await _wire.PostAsync(db, post, ct);
                 }
             }
-            return log;
+            return _logger;
         }
         return null;
     }
 
-    private async Task<NewsPost?> Undercut(SaveDbContext db, CompanyShare company, MarketRegion region, Operator op, DateTime now, OperatorReaction log, string key, DateTime month, long seed, CancellationToken ct)
+    private async Task<NewsPost?> Undercut(SaveDbContext db, CompanyShare company, MarketRegion region, Operator op, DateTime now, OperatorReaction _logger, string key, DateTime month, long seed, CancellationToken ct)
     {
         IReadOnlyList<string> routes = await RoutesAsync(db, company.CompanyId, region.RegionId, now, ct);
         // With no recent routes in the region there is nothing to undercut, so no reaction is
@@ -107,15 +107,15 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         // The undercut label keeps this draw apart from the poach draw made with the same seed and
         // key.
         var pct = OperatorReactionRules.Draw(_options.Undercut.Percent, WorldRoll.Of(seed, key, "operator:reaction:undercut"));
-        log.OperatorId = op.Id;
-        log.OperatorName = op.Name;
-        log.Status = OperatorReactionStatus.Active;
-        log.UntilUtc = now.AddDays(_options.Undercut.Days);
-        log.Percent = pct;
-        log.TakeFactor = _options.Undercut.TakeFactor;
+        _logger.OperatorId = op.Id;
+        _logger.OperatorName = op.Name;
+        _logger.Status = OperatorReactionStatus.Active;
+        _logger.UntilUtc = now.AddDays(_options.Undercut.Days);
+        _logger.Percent = pct;
+        _logger.TakeFactor = _options.Undercut.TakeFactor;
         // Routes are stored semicolon-joined; in the story each hyphen becomes " to ", so
         // "AAAA-BBBB" reads "AAAA to BBBB".
-        log.Routes = string.Join(';', routes);
+        _logger.Routes = string.Join(';', routes);
         // "0.#" with Inv prints 12.5 as "12.5" and 12.0 as "12". The last argument ties the story
         // to operator, company and month.
         return NewsPost.Company(company.CompanyId, "rival.undercut", $"{op.Name} prices {pct.ToString("0.#", Inv)}% under you on {string.Join(", ", routes.Select(r => r.Replace("-", " to ")))} for {_options.Undercut.Days} days", $"rival.undercut:{op.Id:N}:{company.CompanyId:N}:{month:yyyyMM}") with
@@ -127,7 +127,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
     }
 
     /// <summary>When trips have left your home field in the region lately, a rival with room for another base opens one there and moves a few idle aircraft in.</summary>
-    private async Task<NewsPost?> RivalBase(SaveDbContext db, CompanyShare company, MarketRegion region, List<Operator> ops, List<Operator> ranked, DateTime now, OperatorReaction log, DateTime month, CancellationToken ct)
+    private async Task<NewsPost?> RivalBase(SaveDbContext db, CompanyShare company, MarketRegion region, List<Operator> ops, List<Operator> ranked, DateTime now, OperatorReaction _logger, DateTime month, CancellationToken ct)
     {
         // Null or missing home fields become "", which ends the reaction.
         var home = await db.Companies.IgnoreQueryFilters().AsNoTracking()
@@ -165,12 +165,12 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         }
         // The new station and the moved aircraft are only staged on the context here.
         db.OperatorStations.Add(new OperatorStation { OperatorId = second.Id, Icao = home, OpenedUtc = now, CreatedUtc = now, UpdatedUtc = now });
-        log.OperatorId = second.Id;
-        log.OperatorName = second.Name;
-        log.Status = OperatorReactionStatus.Active;
-        log.UntilUtc = now.AddDays(_options.Base.Days);
-        log.TakeFactor = _options.Base.TakeFactor;
-        log.Icao = home;
+        _logger.OperatorId = second.Id;
+        _logger.OperatorName = second.Name;
+        _logger.Status = OperatorReactionStatus.Active;
+        _logger.UntilUtc = now.AddDays(_options.Base.Days);
+        _logger.TakeFactor = _options.Base.TakeFactor;
+        _logger.Icao = home;
         return NewsPost.Company(company.CompanyId, "rival.base", $"{second.Name} opens a base at your home field {home}, with {_options.Base.Aircraft} aircraft", $"rival.base:{second.Id:N}:{company.CompanyId:N}:{month:yyyyMM}") with
         {
             Tone = "Warn",
@@ -180,19 +180,19 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
     }
 
     /// <summary>With relations enabled, the best-placed operator offers a partnership that waits on its page.</summary>
-    private NewsPost? Partner(CompanyShare company, List<Operator> ops, IReadOnlyDictionary<Guid, RelationView> standing, OperatorRelationStore? store, DateTime now, OperatorReaction log, DateTime month, long seed)
+    private NewsPost? Partner(CompanyShare company, List<Operator> ops, IReadOnlyDictionary<Guid, RelationView> standing, OperatorRelationStore? store, DateTime now, OperatorReaction _logger, DateTime month, long seed)
     {
         // Partnerships need the relation store and its options enabled; otherwise this kind yields
         // nothing.
-        if (store?.Options is not { Enabled: true } options)
+        if (store?.Options is not { Enabled: true } _options)
         {
             return null;
         }
         // Same ranking as RollAsync, but with the enabled options passed explicitly, taking only
         // the top operator.
         Operator? partner = ops
-            .Where(o => RelationCalculator.VisibleTo(company.CompanyId, o.ControllingCompanyId, standing.GetValueOrDefault(o.OwnerCompanyId), options, seed))
-            .OrderByDescending(o => RelationCalculator.ContactBonus(standing.GetValueOrDefault(o.OwnerCompanyId), options))
+            .Where(o => RelationCalculator.VisibleTo(company.CompanyId, o.ControllingCompanyId, standing.GetValueOrDefault(o.OwnerCompanyId), _options, seed))
+            .OrderByDescending(o => RelationCalculator.ContactBonus(standing.GetValueOrDefault(o.OwnerCompanyId), _options))
             .ThenByDescending(o => o.Fleet.Count)
             .ThenBy(o => o.Id)
             .FirstOrDefault();
@@ -200,12 +200,12 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         {
             return null;
         }
-        log.OperatorId = partner.Id;
-        log.OperatorName = partner.Name;
+        _logger.OperatorId = partner.Id;
+        _logger.OperatorName = partner.Name;
         // Pending with an expiry, unlike the Active undercut and base reactions, because the
         // company must answer the offer.
-        log.Status = OperatorReactionStatus.Pending;
-        log.ExpiresUtc = now.AddDays(_options.Partnership.OfferDays);
+        _logger.Status = OperatorReactionStatus.Pending;
+        _logger.ExpiresUtc = now.AddDays(_options.Partnership.OfferDays);
         return NewsPost.Company(company.CompanyId, "operator.partnership", $"{partner.Name} offers you a {_options.Partnership.Days}-day partnership: its overflow to you first, 5% off both ways. Answer on its page", $"operator.partnership:{partner.Id:N}:{company.CompanyId:N}:{month:yyyyMM}") with
         {
             Weight = 55,
@@ -213,18 +213,18 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         };
     }
 
-    private NewsPost? Poach(CompanyShare company, CrewMember member, Operator raider, DateTime now, OperatorReaction log, string key, DateTime month, long seed)
+    private NewsPost? Poach(CompanyShare company, CrewMember member, Operator raider, DateTime now, OperatorReaction _logger, string key, DateTime month, long seed)
     {
         // The raise is drawn like the undercut percentage but from RaisePercent under its own
         // label.
         var pct = OperatorReactionRules.Draw(_options.Poach.RaisePercent, WorldRoll.Of(seed, key, "operator:reaction:poach"));
-        log.OperatorId = raider.Id;
-        log.OperatorName = raider.Name;
-        log.Status = OperatorReactionStatus.Pending;
-        log.ExpiresUtc = now.AddDays(_options.Poach.OfferDays);
-        log.Percent = pct;
-        log.CrewMemberId = member.Id;
-        log.CrewName = member.Name;
+        _logger.OperatorId = raider.Id;
+        _logger.OperatorName = raider.Name;
+        _logger.Status = OperatorReactionStatus.Pending;
+        _logger.ExpiresUtc = now.AddDays(_options.Poach.OfferDays);
+        _logger.Percent = pct;
+        _logger.CrewMemberId = member.Id;
+        _logger.CrewName = member.Name;
         // The story is keyed by raider, crew member and month rather than by company.
         return NewsPost.Company(company.CompanyId, "crew.poach", $"{raider.Name} offers {member.Name} a {pct.ToString("0.#", Inv)}% raise to join them. Match it, keep them with a bonus or let them go, on its page", $"crew.poach:{raider.Id:N}:{member.Id:N}:{month:yyyyMM}") with
         {

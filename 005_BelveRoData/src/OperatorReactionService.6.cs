@@ -22,7 +22,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         SaveDbContext db, Guid companyId, DateTime now, CancellationToken ct)
     {
         // With MinHiredDays of 90, anyone hired in the last 90 days is left out.
-        DateTime hiredBefore = now.AddDays(-config.Poach.MinHiredDays);
+        DateTime hiredBefore = now.AddDays(-_options.Poach.MinHiredDays);
         // Declined or blocked approaches answered more than 365 days ago no longer exclude a crew
         // member.
         DateTime yearAgo = now.AddDays(-365);
@@ -49,7 +49,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
 
     public async Task<ReactionMonthRun> RegenerateAsync(string regionId, DateTime now, CancellationToken ct)
     {
-        await using var db = await factory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // Throws when no region has this id, before anything is stamped.
         var region = await db.MarketRegions.SingleAsync(r => r.RegionId == regionId, ct);
         var month = OperatorLife.TargetMonth(regionId, now);
@@ -70,14 +70,14 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         if (operators.Count > 0)
         {
             var shares = await SharesAsync(db, regionId, operators, now, ct);
-            long seed = await seeds.SeedAsync(ct);
+            long seed = await _seeds.SeedAsync(ct);
             // Either step may yield null, and then nothing is added and the result stays empty.
-            if (OperatorReactionRules.Pick(shares, regionId, month, seed, config) is { } pick
+            if (OperatorReactionRules.Pick(shares, regionId, month, seed, _options) is { } pick
                 && await MoveAsync(db, region, operators, pick.Item1, pick.Item2, month, seed, now, ct) is { } reaction)
             {
                 db.OperatorReactions.Add(reaction);
                 result = new(regionId, reaction.Kind, reaction.CompanyId);
-                log.LogInformation("{Operator} answers a company's {Share}% share in {Region}: {Kind}",
+                _logger.LogInformation("{Operator} answers a company's {Share}% share in {Region}: {Kind}",
                     reaction.OperatorName, reaction.SharePercent, regionId, reaction.Kind);
             }
         }

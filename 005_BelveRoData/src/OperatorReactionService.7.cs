@@ -17,7 +17,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
     {
         // The window includes its start: with RouteDays 7, a leg completed exactly seven days
         // before now still counts.
-        var since = now.AddDays(-_tunables.Undercut.RouteDays);
+        var since = now.AddDays(-_options.Undercut.RouteDays);
         // Only the filter named "Company" is lifted, on both sets, and the explicit CompanyId
         // check on trips scopes the rows instead.
         var companyFilter = new[] { "Company" };
@@ -41,6 +41,6 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         // frequency.
         return OperatorReactionRules.TopRoutes(
             maybeRoutes.Select(f => (f.FromIcao, f.ToIcao)),
-            _tunables.Undercut.Routes);
+            _options.Undercut.Routes);
     }
 }

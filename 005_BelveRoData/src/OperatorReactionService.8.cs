@@ -17,7 +17,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
     public async Task<List<CompanyShare>> CompanySharesAsync(
         SaveDbContext db, string regionId, List<Operator> ops, DateTime now, CancellationToken ct)
     {
-        var since = now.AddDays(-options.WindowDays);
+        var since = now.AddDays(-_options.WindowDays);
 
         // Stays a server-side subquery. It skips deleted and sandbox companies and bypasses the
         // "Company" query filter, so every tenant's airlines count.
@@ -41,7 +41,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         // Operator floor hours enlarge the denominator, so airline shares sum below 100 when
         // operators exist.
         var total = founded + hours.Values.Sum();
-        if (total < options.MinRegionHours || hours.Count == 0) return [];
+        if (total < _options.MinRegionHours || hours.Count == 0) return [];
 
         // A contract is open if it is proposed, or active with an end after now.
         var open = await Rows(db).Where(r => r.RegionId == regionId &&
@@ -53,7 +53,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         foreach (var (id, h) in hours)
         {
             var share = OperatorReactionRules.Share(h, total);
-            if (share < options.MinSharePercent) continue;
+            if (share < _options.MinSharePercent) continue;
 
             // These lookups run one at a time for each airline on the same context.
             var employer = await PoachableAsync(db, id, now, ct) is not null;

@@ -8,6 +8,7 @@
  */
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Operators;
 
@@ -15,6 +16,76 @@ namespace BelveRo.Data;
 
 public sealed partial class OperatorReactionService : IOperatorReactionService
 {
+    private readonly IDbContextFactory<SaveDbContext> _saves;
+    private readonly OperatorReactionOptions _options;
+    private readonly OperatorLifeOptions _lifeOptions;
+    private readonly Newswire _wire;
+    private readonly IWorldSecret _seeds;
+    private readonly TimeProvider _time;
+    private readonly ILogger<OperatorReactionService> _logger;
+    /// <summary>The one-window-per-save queue; answering an offer is a writer.</summary>
+    private readonly GameLock _game;
+    /// <summary>The standings a partnership is written through; null leaves partnerships off.</summary>
+    private readonly OperatorRelationStore? _partnerships;
+
+    /// <summary>
+    /// Only the first seven arguments are required; without a relation store no partnership can
+    /// be accepted, and without a lock the service makes its own.
+    /// </summary>
+    public OperatorReactionService(IDbContextFactory<SaveDbContext> saves, OperatorReactionOptions options,
+        OperatorLifeOptions lifeOptions, Newswire wire, IWorldSecret seeds, TimeProvider time,
+        ILogger<OperatorReactionService> logger, GameLock? game = null, OperatorRelationStore? partnerships = null)
+    {
+        _saves = saves;
+        _options = options;
+        _lifeOptions = lifeOptions;
+        _wire = wire;
+        _seeds = seeds;
+        _time = time;
+        _logger = logger;
+        _game = game ?? new GameLock();
+        _partnerships = partnerships;
+    }
+
+    /// <summary>Whether the operators answer the player at all.</summary>
+    public bool On => _options.Enabled;
+
+    private DateTime Now => _time.GetUtcNow().UtcDateTime;
+
+    /// <summary>
+    /// The company's notices from rival operators, newest first, optionally one operator's only;
+    /// an open one carries the answers it can take and what each costs.
+    /// </summary>
+    public async Task<IReadOnlyList<OperatorReactionView>> ReactionsAsync(Guid? operatorId = null, CancellationToken ct = default)
+    {
+        await using var db = await _saves.CreateDbContextAsync(ct);
+        var company = await db.Companies.AsNoTracking().SingleAsync(ct);
+        var rows = await db.OperatorReactions.AsNoTracking()
+            .Where(r => r.CompanyId == company.Id && (operatorId == null || r.OperatorId == operatorId))
+            .OrderByDescending(r => r.StartsUtc).ToListAsync(ct);
+        var pilots = rows.Select(r => r.CrewMemberId).OfType<Guid>().ToList();
+        var pay = await db.Crew.AsNoTracking().Where(c => pilots.Contains(c.Id))
+            .ToDictionaryAsync(c => c.Id, c => c.MonthlySalary, ct);
+        var now = Now;
+        return rows.Select(r =>
+        {
+            var open = r.Status == OperatorReactionStatus.Open && r.ExpiresUtc > now;
+            IReadOnlyList<OperatorReactionAnswer> answers = !open ? [] : r.Kind switch
+            {
+                OperatorReactionKind.Partnership => [new("accept", "Partner with them", 0m), new("decline", "Decline", 0m)],
+                OperatorReactionKind.PilotStay when r.CrewMemberId is { } id && pay.TryGetValue(id, out var monthly) =>
+                [
+                    new("match", $"Match their offer, +{r.Percent:0}% pay", OperatorReactionRules.Matched(monthly, r.Percent) - monthly),
+                    new("bonus", "Pay a stay bonus", OperatorReactionRules.StayBonus(monthly, _options.Poach)),
+                    new("letgo", "Let them go", 0m),
+                ],
+                _ => [],
+            };
+            return new OperatorReactionView(r.Id, r.OperatorId, r.OperatorName, r.Kind.ToString(), r.Status.ToString(),
+                null, r.StartsUtc, r.UntilUtc, r.ExpiresUtc, answers, r.AnsweredUtc);
+        }).ToList();
+    }
+
     // ---------- standing lookups ----------
 
     // Operators without an entry in the standing map read as neutral.
@@ -52,5 +123,5 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         => !string.Equals(o.HomeIcao, home, StringComparison.OrdinalIgnoreCase)
            && stations.All(s => s.OperatorId != o.Id || !string.Equals(s.Icao, home, StringComparison.OrdinalIgnoreCase))
            && stations.Count(s => s.OperatorId == o.Id) + 1 < maxBases
-           && IdleAtHome(o, held).Count > settings.Base.Aircraft;
+           && IdleAtHome(o, held).Count > _options.Base.Aircraft;
 }
