@@ -47,7 +47,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
             // anything.
             if (company.CityId.Length == 0) continue;
 
-            var regionId = await geography.RegionIdAsync(company.CityId, ct);
+            var regionId = await _board.RegionIdAsync(company.CityId, ct);
 
             if (regionId == null || !byRegion.TryGetValue(regionId, out var region)) continue;
 
@@ -117,16 +117,16 @@ public sealed partial class ClientCourtingService : IRivalOfferService
                 ClientCourting.LetDownLine(client.Name, client.Company, Itinerary.Route(job, " → ")),
                 $"{LetDownKind}:{company.Id:N}:{job.Id:N}") with
             {
-                Weight = rivalryService.Options.Rivalry.Weight
+                Weight = _newswire.Options.Rivalry.Weight
             };
 
             // The trip is changed and counted only when the post is accepted.
-            if (await rivalryService.PostRivalryAsync(db, post, ct))
+            if (await _newswire.PostRivalryAsync(db, post, ct))
             {
                 job.DirectToPlayer = true;
                 job.OfferedToCompanyId = company.Id;
                 counter++;
-                logger.LogInformation(
+                _logger.LogInformation(
                     "{Client}, let down by their operator, asks company {Company}: {Route}",
                     client.Name, company.Id, Itinerary.Route(job, "->"));
             }

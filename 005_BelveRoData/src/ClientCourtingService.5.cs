@@ -62,7 +62,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
         string named = await NamedAsync(db, offer, ct);
         string line = ClientCourting.AnsweredLine(status, named, offer.OperatorName, decimal.Zero, Math.Round(relation.Loyalty - loyal, 2));
         // The key joins the kind with the offer id in N format, 32 hex digits without hyphens.
-        await _news.PostAsync(db, NewsPost.Company(offer.CompanyId, AnsweredKind, line, $"{AnsweredKind}:{offer.Id:N}") with { Tone = "Warn", Weight = 40 }, ct);
+        await _newswire.PostAsync(db, NewsPost.Company(offer.CompanyId, AnsweredKind, line, $"{AnsweredKind}:{offer.Id:N}") with { Tone = "Warn", Weight = 40 }, ct);
         return line;
     }
 }

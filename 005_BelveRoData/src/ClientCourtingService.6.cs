@@ -49,8 +49,8 @@ public sealed partial class ClientCourtingService : IRivalOfferService
             // Always finds a trip, since ids came from trips. If a client has several, the first
             // one is used.
             var trip = trips.First(t => t.ClientId == r.ClientId);
-            var p = NewsPost.Company(r.CompanyId, SeenKind, ClientCourting.NeglectedLine(names.GetValueOrDefault(r.ClientId, "A client"), r.TripsFlown, trip.TakenByOperatorName, $"{trip.OriginIcao} to {trip.DestinationIcao}"), $"{prefix}{now:yyyyMMdd}") with { Tone = "Warn", Weight = rivalry.Options.Rivalry.Weight };
-            if (await rivalry.PostRivalryAsync(db, p, ct)) posted++;
+            var p = NewsPost.Company(r.CompanyId, SeenKind, ClientCourting.NeglectedLine(names.GetValueOrDefault(r.ClientId, "A client"), r.TripsFlown, trip.TakenByOperatorName, $"{trip.OriginIcao} to {trip.DestinationIcao}"), $"{prefix}{now:yyyyMMdd}") with { Tone = "Warn", Weight = _newswire.Options.Rivalry.Weight };
+            if (await _newswire.PostRivalryAsync(db, p, ct)) posted++;
         }
         return posted;
     }

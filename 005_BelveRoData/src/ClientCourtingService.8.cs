@@ -80,10 +80,10 @@ public sealed partial class ClientCourtingService : IRivalOfferService
             var courted = names.Count > 0 && await CourtableClientInAsync(db, companyId, names, now, ct);
 
             // the operator's standing with this company shapes the play
-            var standing = _relations is { Enabled: true } ? OperatorRelations.CourtingFactor(courted ? RelationStanding.Bought : RelationStanding.Neutral, factor, _relations.Options) : factor;
+            var standing = _standings is { Enabled: true } ? OperatorRelations.CourtingFactor(courted ? RelationStanding.Bought : RelationStanding.Neutral, factor, _standings.Options) : factor;
             // Math.Max keeps the at-risk factor from lowering the chance. Example: ChancePercent
             // 10, standing 1.5, at-risk factor 2 gives 30.
-            var chance = p.ChancePercent * standing * (atRisk ? Math.Max(1, _courting.AtRiskCourtingFactor) : 1);
+            var chance = p.ChancePercent * standing * (atRisk ? Math.Max(1, _accounts.AtRiskCourtingFactor) : 1);
 
             // Preferred operators for the play are the retaliators plus the rival ties.
             var first = new HashSet<Guid>(retaliating.GetValueOrDefault(companyId) ?? []);
@@ -111,7 +111,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
 
             // A null result ends the company for today, true counts a posted account play, and
             // false falls through to a client play.
-            if (accounts.Count > 0 && Seeded.Unit($"rival-play-account:{companyId:N}:{now:yyyyMMdd}") * 100 < _courting.AccountPlayPercent)
+            if (accounts.Count > 0 && Seeded.Unit($"rival-play-account:{companyId:N}:{now:yyyyMMdd}") * 100 < _accounts.AccountPlayPercent)
             {
                 nonSoliciting ??= await NonSolicitingAsync(db, now, ct);
                 var played = await AccountPlayAsync(db, companyId, accounts, rivals, books, first, nonSoliciting, partners, now, ct);
@@ -213,8 +213,8 @@ public sealed partial class ClientCourtingService : IRivalOfferService
                 }
 
                 var post = NewsPost.Company(companyId, CourtedKind, ClientCourting.PlayLine(rival.Name, client.Name, percent.Value, p.AnswerHours, rivalTies.Contains(rival.Id), learned), $"{CourtedKind}:{offer.Id:N}")
-                    with { Tone = "Warn", Weight = _news.Options.Rivalry.Weight };
-                if (await _news.PostRivalryAsync(db, post, ct))
+                    with { Tone = "Warn", Weight = _newswire.Options.Rivalry.Weight };
+                if (await _newswire.PostRivalryAsync(db, post, ct))
                 {
                     count++;
                     _logger.LogInformation("{Operator} makes a play for {Client}: {Percent}% off", rival.Name, client.Name, percent);

@@ -38,12 +38,12 @@ public sealed partial class ClientCourtingService : IRivalOfferService
     /// </summary>
     public async Task<int> TickCourtingAsync(DateTime now, CancellationToken ct = default)
     {
-        await using var db = await factory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // Lapsing runs before the enable checks, so stale dossiers still expire when rivalry or
         // courting is off; its count seeds the total.
         int total = await LapseAsync(db, now, ct);
         var opts = Options;
-        if (settings.Options.Rivalry.Enabled && opts.Enabled)
+        if (_newswire.Options.Rivalry.Enabled && opts.Enabled)
         {
             // The named "Company" query filter is bypassed, and sandbox and soft-deleted companies
             // are excluded by hand instead.

@@ -64,15 +64,15 @@ public sealed partial class MarketMonitorService : IMarketMonitorService
         foreach (var (size, util) in Enum.GetValues<RegionSize>()
                      .Select(s => (s, u: Med(books.Where(b => sizes.TryGetValue(b.RegionId, out var r) && r == s)
                                                   .Select(b => b.UtilizationPercent))))
-                     .Where(x => x.u is double median && _operatorOptions != null
-                                 && median < _operatorOptions.StruggleUtilizationPercent)
+                     .Where(x => x.u is double median && _operatorBooks != null
+                                 && median < _operatorBooks.StruggleUtilizationPercent)
                      .ToList())
             observations.Add(new("Info",
                 $"{size} regions' operators fly {util:0}% of a typical year (median): they'd shrink if they could sell."));
 
         // Added only when capacity bounding is explicitly off and at least one job was turned
         // away.
-        if (_operatorOptions is { CapacityBound: false })
+        if (_operatorBooks is { CapacityBound: false })
         {
             var turned = regions.Sum(r => r.NpcTurnedAway);
             if (turned > 0)

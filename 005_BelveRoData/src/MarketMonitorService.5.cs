@@ -21,18 +21,18 @@ public sealed partial class MarketMonitorService : IMarketMonitorService
     /// The world figures for the last <paramref name="days"/> days, read from
     /// the save's market day totals, take-up totals and market regions.
     /// </summary>
-    public async Task<WorldFiguresReport> WorldFiguresAsync(
+    public async Task<WorldFiguresReport> FiguresAsync(
         int days, string[]? regions = null, CancellationToken ct = default)
     {
         // Keeps days between 1 and KeepDays, or 180 when options or KeepDays is null, so 0 becomes
         // 1 and 400 becomes 180.
-        days = Math.Clamp(days, 1, Math.Max(1, options?.KeepDays ?? 180));
+        days = Math.Clamp(days, 1, Math.Max(1, _worldFigures?.KeepDays ?? 180));
         var now = (timeProvider ?? TimeProvider.System).GetUtcNow();
         var to = WorldFigures.Day(now.UtcDateTime);
         // Both ends are inclusive, so days = 7 covers today and the six days before it.
         var from = WorldFigures.Day(now.UtcDateTime.AddDays(1 - days));
 
-        await using var db = await dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
 
         // In-window totals per (region, source, outcome).
         var totals = await db.MarketDayTotals.AsNoTracking()
@@ -84,8 +84,8 @@ public sealed partial class MarketMonitorService : IMarketMonitorService
 
         // A null bands value or null BandWords gives an empty list. A null regions value stays
         // null, while given regions lose empty names and duplicates.
-        return WorldFigures.Of(marketTotals, takeUpRows, from, to, options,
-            bands?.BandWords ?? new List<string>(),
+        return WorldFigures.Of(marketTotals, takeUpRows, from, to, _worldFigures,
+            _money?.BandWords ?? new List<string>(),
             RegionNames(), demandPercents, regions?.Where(r => r.Length > 0).Distinct().ToList());
     }
 }

@@ -28,7 +28,7 @@ public sealed partial class MarketMonitorService : IMarketMonitorService
         var from = now.AddHours(-hours);
 
         // Every snapshot in the window, oldest first, each with its per-class counts.
-        await using var db = await contextFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
 
         // The filter and sort run in the database, while Counts runs in memory on each row's
         // ClassesJson after the list is loaded.
@@ -125,7 +125,7 @@ public sealed partial class MarketMonitorService : IMarketMonitorService
         ]);
 
         // Where each region's payout scale sits, when demand scaling is on.
-        var demand = options.Market.Demand;
+        var demand = _options.Market.Demand;
         // With the scales sorted ascending, indices Count/2, Count/10 and Count*9/10 give the
         // median, low and high values. With 10 regions these are indices 5, 1 and 9, and with one
         // region all three are 0.
@@ -152,7 +152,7 @@ public sealed partial class MarketMonitorService : IMarketMonitorService
         observations.AddRange(obs);
 
         // The posting rhythm is read only when it is switched on and a sim clock is available.
-        var rhythm = options.Rhythm.Enabled && sim is not null
+        var rhythm = _options.Rhythm.Enabled && sim is not null
             ? await RhythmAsync(db, sim, ct) : null;
 
         // The report carries the window bounds and the snapshot count, and rhythm stays null when

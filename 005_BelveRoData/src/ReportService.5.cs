@@ -23,7 +23,7 @@ public sealed partial class ReportService : IReportService
         var now = Utc((timeProvider ?? TimeProvider.System).GetUtcNow().UtcDateTime);
         var today = now.Date;
 
-        await using var db = await factory.CreateDbContextAsync(ct);
+        await using var db = await _factory.CreateDbContextAsync(ct);
         // The entry, aircraft, trip, sheet and company reads below all run inside this one
         // transaction.
         await using var tx = await db.Database.BeginTransactionAsync(System.Data.IsolationLevel.RepeatableRead, ct);

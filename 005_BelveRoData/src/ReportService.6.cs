@@ -22,7 +22,7 @@ public sealed partial class ReportService : IReportService
         // of the next; for month 12, AddMonths rolls to the first of the next year.
         var from = new DateTime(year, month, 1, 0, 0, 0, DateTimeKind.Utc);
         var to = from.AddMonths(1);
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _factory.CreateDbContextAsync(ct);
 
         var lines = await db.LedgerEntries.AsNoTracking()
             .Where(e => e.OccurredUtc >= from && e.OccurredUtc < to)
@@ -44,7 +44,7 @@ public sealed partial class ReportService : IReportService
                 .Where(f => f.BlockInUtc >= from && f.BlockInUtc < to).ToListAsync(ct))
             .Where(f => ids.Contains(f.AircraftId)).ToList();
         var density = aircraft.ToDictionary(a => a.Id,
-            a => (double)FuelGrades.DensityLbPerGal(FuelGrades.For(a.Type, _options.Fuel), _options.Fuel));
+            a => (double)FuelGrades.DensityLbPerGal(FuelGrades.For(a.Type, _economy.Fuel), _economy.Fuel));
         var totalBurn = flights.Sum(f => f.EstimatedBurn(density[f.AircraftId]));
         var fuelCost = -lines.Where(e => e.Category == LedgerCategory.FuelPurchase).Sum(e => e.Amount);
 

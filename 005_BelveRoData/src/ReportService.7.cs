@@ -25,7 +25,7 @@ public sealed partial class ReportService
 {
     public async Task<IReadOnlyList<(int Year, int Month)>> PeriodsAsync(CancellationToken ct = default)
     {
-        await using var db = await factory.CreateDbContextAsync(ct);
+        await using var db = await _factory.CreateDbContextAsync(ct);
 
         // Distinct runs in the database, so only one row per month comes back and ordering happens
         // in memory.

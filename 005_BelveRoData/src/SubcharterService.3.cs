@@ -22,7 +22,7 @@ public sealed partial class SubcharterService : ISubcharterService
         // The scope is held until the method returns, so the checks and the hire run within it
         // together.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await _contextFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var now = Now;
         var co = await db.Companies.SingleAsync(ct);
         var trip = await db.Trips.Include(t => t.Legs)

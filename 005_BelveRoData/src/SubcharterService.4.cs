@@ -20,7 +20,7 @@ public sealed partial class SubcharterService : ISubcharterService
     public async Task<SubcharterResult> RecallAsync(Guid tripId, CancellationToken ct)
     {
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var now = Now;
         var trip = await db.Trips.SingleOrDefaultAsync(t => t.Id == tripId, ct);
         // A missing trip and a trip with no SubcharterId both fail here, with the same message as

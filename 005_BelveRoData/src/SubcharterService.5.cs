@@ -26,7 +26,7 @@ public sealed partial class SubcharterService : ISubcharterService
     {
         // The handle is held for the whole pass and disposed when the method returns.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var now = Now;
         // Due means open with a failure notice, departure or last landing at or before now; a null
         // time never matches.

@@ -87,8 +87,8 @@ public sealed partial class SubcharterService : ISubcharterService
         var final = at.GetValueOrDefault(legs[legs.Count - 1].ToIcao, home);
 
         // Without a relations service or a company, every operator counts as Ordinary.
-        var rels = _relations is not null && trip.CompanyId is { } co
-            ? await _relations.ForCompanyAsync(db, co, now, ct)
+        var rels = _standings is not null && trip.CompanyId is { } co
+            ? await _standings.ForCompanyAsync(db, co, now, ct)
             : new Dictionary<Guid, RelationView>();
         var offers = new List<(SubcharterOffer Offer, IdleAircraft Idle)>();
         foreach (var i in idle)

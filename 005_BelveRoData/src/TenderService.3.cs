@@ -23,12 +23,12 @@ namespace BelveRo.Data;
 /// </summary>
 public sealed partial class TenderService : ITenderService
 {
-    public async Task<IReadOnlyList<string>> BidAsync(Guid tripId, Guid aircraftId, decimal price, CancellationToken ct)
+    public async Task<IReadOnlyList<string>> BidAsync(Guid tripId, Guid aircraftId, decimal price, CancellationToken ct = default)
     {
         // The scope from EnterAsync is held until the method returns, so the checks and the save
         // all run inside it.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
 
         var trip = await db.Trips.SingleOrDefaultAsync(t => t.Id == tripId, ct);
         if (trip is null) return ["This tender is gone."];
@@ -108,8 +108,23 @@ public sealed partial class TenderService : ITenderService
         bid.PlacedUtc = Now;
         // One save writes the new or updated bid together with all the fields set above.
         await db.SaveChangesAsync(ct);
-        _log.LogInformation("Bid {Price:N0} USD with {Reg} on tender {Key} (market {Market:N0})",
+        _logger.LogInformation("Bid {Price:N0} USD with {Reg} on tender {Key} (market {Market:N0})",
             bid.Price, aircraft.Registration, trip.TenderKey, trip.MarketPrice);
         return [];
+    }
+
+    /// <summary>
+    /// Takes the company's bid off a tender whose bidding is still open; nothing happens when the
+    /// tender is gone, closed or holds no bid of the company's.
+    /// </summary>
+    public async Task WithdrawBidAsync(Guid tripId, CancellationToken ct = default)
+    {
+        using var _ = await _game.EnterAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
+        var trip = await db.Trips.AsNoTracking().SingleOrDefaultAsync(t => t.Id == tripId, ct);
+        if (trip is null || trip.BidClosesUtc <= Now) return;
+        var company = await db.Companies.AsNoTracking().SingleAsync(ct);
+        await db.TenderBids.Where(b => b.TripId == tripId && b.IsPlayer && b.CompanyId == company.Id)
+            .ExecuteDeleteAsync(ct);
     }
 }

@@ -17,9 +17,9 @@ namespace BelveRo.Data;
 /// </summary>
 public sealed partial class TenderService : ITenderService
 {
-    public async Task<IReadOnlyList<TenderView>> BoardAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<TenderView>> ListAsync(CancellationToken ct = default)
     {
-        await using var db = await _db.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
 
         var now    = Now;
         // Cutoff for stale tenders: if now is day 10, recent is day 3, so an unmatched tender

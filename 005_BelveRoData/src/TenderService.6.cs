@@ -45,7 +45,7 @@ public sealed partial class TenderService : ITenderService
         var events = (await _events.ListAsync(from, to, ct)).Where(e => e.IsMajor).ToList();
         if (events.Count == 0) return;
 
-        var (airports, list) = await _world.AirportsAsync(ct);
+        var (airports, list) = await _board.AirportsAsync(ct);
         var types = await db.AircraftTypes.AsNoTracking().ToListAsync(ct);
         var profiles = ClassProfiles.Build(types);
         var eventIds = events.Select(e => e.Id).ToList();
@@ -104,14 +104,14 @@ public sealed partial class TenderService : ITenderService
                         TenderKind.Team, visitingHome, venue, e.StartUtc.AddHours(-O.TeamArriveBeforeHours),
                         e.StartUtc.AddHours(O.TeamLeaveAfterHours), teamClassProfile.Class,
                         Math.Min(teamPax, teamClassProfile.MaxPax), teamClassProfile,
-                        now, _charter, _economy, await _world.CountryAsync(visitingHome.Icao, ct),
+                        now, _charter, _economy, await _board.CountryAsync(visitingHome.Icao, ct),
                         fee) is { } bus)
                     {
                         // The team itself is the client.
                         bus.TenderKey = id;
                         // The team's client record is found or created, so repeat team tenders
                         // share one client.
-                        var who = await TeamClients.FindOrAddAsync(db, away, _world, ct);
+                        var who = await TeamClients.FindOrAddAsync(db, away, _board, ct);
                         bus.ClientId = who.Id;
                         bus.ClientName = who.Name;
                         bus.ClientCompany = who.Company;
@@ -155,7 +155,7 @@ public sealed partial class TenderService : ITenderService
                         + (_charter.Clients.EventTrips.StayAfterHours is [var h, _] ? h : 12.0));
                 if (Tenders.RoundTrip(TenderKind.Group, where, venue, arrive, stay,
                     that, pax, p, now, _charter, _economy,
-                    await _world.CountryAsync(where.Icao, ct), fee) is not { } trip) continue;
+                    await _board.CountryAsync(where.Icao, ct), fee) is not { } trip) continue;
                 var names = _names ??= CharterBoardService.LoadNames(_files.ClientNamesJson);
                 trip.TenderKey = kind;
                 // The order of rng calls sets every later draw for this seed, so reordering them
@@ -197,7 +197,7 @@ public sealed partial class TenderService : ITenderService
                 // Only unfolded operators in the trip's own region are passed in to bid.
                 AddNpcBids(db, trip, fleet.Where(o => o.RegionId == trip.RegionId).ToList(), jetCards);
             }
-            _log.LogInformation("Tenders: posted {Count} ({Team} team charters, {Group} event groups)",
+            _logger.LogInformation("Tenders: posted {Count} ({Team} team charters, {Group} event groups)",
                 posted.Count, posted.Count(t => t.TenderKind == TenderKind.Team),
                 posted.Count(t => t.TenderKind == TenderKind.Group));
         }

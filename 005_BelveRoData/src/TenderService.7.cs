@@ -19,7 +19,7 @@ public sealed partial class TenderService : ITenderService
         // The lock stays held until the method returns, covering both the status check and the
         // update.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var trip = await db.Trips.AsNoTracking().SingleOrDefaultAsync(t => t.Id == tripId, ct);
         // A missing trip is null, fails this pattern and also returns.
         if (trip is not { Status: TripStatus.InNegotiation }) return;
