@@ -20,6 +20,29 @@ namespace BelveRo.Data;
 public sealed partial class CharterBoardService : ICharterBoardService
 {
     /// <summary>
+    /// The forecast panel for the given regions. Each region's forecast is kept for
+    /// ForecastOptions.CacheMinutes; the regions not kept, or kept too long, are worked out in one
+    /// pass. Unknown region ids and regions with no airport in range are left out.
+    /// </summary>
+    public async Task<IReadOnlyList<RegionForecast>> ForecastAsync(IReadOnlyList<string> regionIds,
+        CancellationToken ct = default)
+    {
+        ForecastOptions o = _forecast ?? new ForecastOptions();
+        DateTime now = _time.GetUtcNow().UtcDateTime;
+        List<Region> asked = Regions().Where(r => regionIds.Contains(r.Id)).ToList();
+        List<Region> stale = asked.Where(r => !_forecasts.TryGetValue(r.Id, out var kept)
+            || !kept.IsCompletedSuccessfully || now - kept.Result.Item1 > TimeSpan.FromMinutes(o.CacheMinutes)).ToList();
+        if (stale.Count > 0)
+            foreach (var (region, week, busy) in await ForecastAsync(stale, now, ct))
+                _forecasts[region.Id] = Task.FromResult((now, MarketForecast.Of(region.Id, region.Name, week, busy, o)));
+        var result = new List<RegionForecast>();
+        foreach (Region region in asked)
+            if (_forecasts.TryGetValue(region.Id, out var kept) && kept.IsCompletedSuccessfully)
+                result.Add(kept.Result.Item2);
+        return result;
+    }
+
+    /// <summary>
     /// Returns one tuple per region that has an airport in range; regions without airports are left
     /// out instead of being returned with empty figures.
     /// </summary>

@@ -95,4 +95,28 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // The world is returned even when it wasn't cached.
         return geo;
     }
+
+    /// <summary>The regions of the client data, read once and kept; empty without a client pool.</summary>
+    public IReadOnlyList<Region> Regions() => LoadClientData()?.Regions ?? [];
+
+    /// <summary>The same regions as Regions, for callers across the wire.</summary>
+    public Task<IReadOnlyList<Region>> RegionsAsync(CancellationToken ct = default) => Task.FromResult(Regions());
+
+    /// <summary>Each known airport's position from the cached geography; unknown codes are left out.</summary>
+    public async Task<IReadOnlyDictionary<string, (double Lat, double Lon)>> PositionsAsync(
+        IEnumerable<string> icaos, CancellationToken ct = default)
+    {
+        var geo = await GeoAsync(ct);
+        return icaos.Distinct().Where(geo.Airports.ContainsKey)
+            .ToDictionary(i => i, i => (geo.Airports[i].Latitude, geo.Airports[i].Longitude));
+    }
+
+    /// <summary>Each known airport's name from the cached geography; unknown codes are left out.</summary>
+    public async Task<IReadOnlyDictionary<string, string>> NamesAsync(
+        IEnumerable<string> icaos, CancellationToken ct = default)
+    {
+        var geo = await GeoAsync(ct);
+        return icaos.Distinct().Where(geo.Airports.ContainsKey)
+            .ToDictionary(i => i, i => geo.Airports[i].Name);
+    }
 }

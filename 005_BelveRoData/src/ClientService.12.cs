@@ -15,7 +15,7 @@ namespace BelveRo.Data;
 
 public sealed partial class ClientService : IClientService
 {
-    public async Task<IReadOnlyList<ClientSummary>> GetClientsAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<ClientSummary>> KnownAsync(CancellationToken ct = default)
     {
         // A fresh context per call, disposed when the method returns, so nothing is tracked or
         // shared between calls.

@@ -13,7 +13,7 @@ namespace BelveRo.Data;
 
 public sealed partial class ClientService : IClientService
 {
-    public async Task<IReadOnlyList<FirmSummary>> ForCompanyAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<FirmSummary>> FirmsAsync(CancellationToken ct = default)
     {
         // Read once so the null check and the Enabled check see the same instance.
         var options = _accounts;

@@ -26,7 +26,7 @@ public sealed partial class CrewFlightService
     /// pilots, pay) and the economy; or why there is no quote. Asking saves
     /// nothing.
     /// </summary>
-    public async Task<CrewQuote> GetQuoteAsync(Guid tripId, Guid aircraftId, Guid captainId, Guid? firstOfficerId, CancellationToken ct)
+    public async Task<CrewQuote> QuoteAsync(Guid tripId, Guid aircraftId, Guid captainId, Guid? firstOfficerId = null, CancellationToken ct = default)
     {
         // Each call opens its own context from the saveFactory and disposes it on return, and every
         // helper below is handed this same context.

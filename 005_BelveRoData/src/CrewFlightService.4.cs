@@ -174,6 +174,25 @@ public sealed partial class CrewFlightService : ICrewFlightService
     }
 
     /// <summary>
+    /// Cancels a crew trip: the trip service books its cancellation terms, its open legs are
+    /// cancelled, and both are saved together. Null when the trip isn't a crew trip any more.
+    /// </summary>
+    public async Task<TripSettlement> CancelAsync(Guid tripId, CancellationToken ct = default)
+    {
+        using (await _game.EnterAsync(ct))
+        {
+            await using SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
+            Trip? trip = await TripService.CrewTripQuery(db, tripId).FirstOrDefaultAsync(ct);
+            if (trip is null)
+                return null!;
+            TripSettlement settlement = await trips.CancelCrewAsync(db, trip, ct);
+            await CancelOpenAsync(db, trip.Id, ct);
+            await db.SaveChangesAsync(ct);
+            return settlement;
+        }
+    }
+
+    /// <summary>
     /// weather is used when set; FallbackWeather stands in when it is null.
     /// </summary>
     private WeatherOptions Wx => weather ?? FallbackWeather;

@@ -39,19 +39,19 @@ public interface ITripService
  ///Assess the aircraft's readiness — servicing, service state, what's owed — staged for display:
  /// the ground-crew's call on a player's aircraft, else the charter line's sheet. Read-only.
  [Online(OnlineRun.Server, null, ReadOnly = true, Device = true)]
- Task<AircraftReadiness> ReadinessAsync(double? rampFuelLb = null, CancellationToken ct = default);
+ Task<AircraftReadiness?> ReadinessAsync(double? rampFuelLb = null, CancellationToken ct = default);
 
  ///Put the first officer in the right seat and settle the two-person pay. No-op if a
  /// captain is already loaded or no aircraft is chosen. Returns fit flag plus a human-readable
  /// status string the trip card shows on the button (e.g. "Welcome aboard" or "Check bags: …").
  [Online(OnlineRun.Server, null)]
- Task<(bool fit, string status)> SetFirstOfficerAsync(CancellationToken ct = default);
+ Task<(bool Ok, string Message)> SetFirstOfficerAsync(CancellationToken ct = default);
 
  ///Put a qualified captain from the crew roster in the right seat instead of the first officer —
  /// settling the relief pilot's cut at the company pay split. First Officer boarded? He's
  /// replaced. Returns fit flag plus a status string.
  [Online(OnlineRun.Server, null)]
- Task<(bool fit, string status)> SetReliefPilotAsync(CancellationToken ct = default);
+ Task<(bool Ok, string Message)> SetReliefPilotAsync(CancellationToken ct = default);
 
  ///The qualified captains benched on the crew roster for this plane (excludes the First Officer).
  [Online(OnlineRun.Server, null, ReadOnly = true)]

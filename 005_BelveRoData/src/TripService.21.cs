@@ -92,8 +92,8 @@ public sealed partial class TripService : ITripService
     /// <paramref name="sessionId"/>, only while that flight session is open. The active
     /// trip's next enroute leg is stamped when the aircraft is within the airport radius
     /// of the leg's departure airport.</summary>
-    public async Task RecordFlightBlockOutAsync(Guid aircraftId, Guid? sessionId, DateTime blockOutUtc,
-        double latitude, double longitude, CancellationToken ct = default)
+    public async Task BlockedOutAsync(Guid aircraftId, double latitude, double longitude, DateTime blockOutUtc,
+        CancellationToken ct = default, Guid? sessionId = null)
     {
         // The entry is held for the whole method and released only after the final save.
         using var _ = await _game.EnterAsync(ct);

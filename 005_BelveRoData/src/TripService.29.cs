@@ -34,7 +34,7 @@ namespace BelveRo.Data;
 public sealed partial class TripService : ITripService
 {
     /// <summary>Cancels a booking: per the contract terms where there is one, by the rule otherwise; and releases the subcharter it came off, should it have had one. A booking a subcharter runs can be cancelled until its set-off mark — past it, the operator's notice is returned instead. A jet card's call can't be cancelled.</summary>
-    public async Task<TripSettlement> CancelAsync(Guid tripId, CancellationToken ct = default)
+    public async Task<TripSettlement> CancelBookingAsync(Guid tripId, CancellationToken ct = default)
     {
         // The whole cancellation runs inside the scope from _game.EnterAsync, which the using
         // block disposes on every return path, the early ones included.

@@ -15,7 +15,7 @@ namespace BelveRo.Data;
 
 public sealed partial class TripService : ITripService
 {
-    public async Task<WaiverResult> WaiveWeatherAsync(WeatherDeclaration kind, CancellationToken ct)
+    public async Task<WaiverResult> DeclareWeatherAsync(WeatherDeclaration kind, CancellationToken ct = default)
     {
         // Without either collaborator the claim fails with a message rather than throwing.
         if (_history is null || _waiver is null)

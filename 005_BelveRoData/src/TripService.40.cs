@@ -23,6 +23,10 @@ namespace BelveRo.Data;
 
 public sealed partial class TripService : ITripService
 {
+    /// <summary>Dispatches the active trip's next leg on the given plan, with no seat loads and no aircraft change.</summary>
+    public Task<OfpCheck> DispatchAsync(OfpSummary ofp, CancellationToken ct = default, bool fillToPlan = true) =>
+        DispatchTripAsync(null, null, ofp, fillToPlan, ct);
+
     public async Task<OfpCheck> DispatchTripAsync(Dictionary<string, int>? loads, Guid? changeAircraftId,
         OfpSummary? ofp = null, bool fillToPlan = false, CancellationToken ct = default)
     {

@@ -1,6 +1,6 @@
 /*
  * Settles or presents the oldest unanswered happening on the active trip, and gathers a client's
- * wishes. AnswerHappeningAsync holds the game guard throughout and opens its own context. It
+ * wishes. HappeningAsync holds the game guard throughout and opens its own context. It
  * either resolves an overdue happening by default and saves, or returns a card with optional
  * aircraft, seat, airport and fare-credit details.
  */
@@ -27,7 +27,7 @@ namespace BelveRo.Data;
 
 public sealed partial class TripService : ITripService
 {
-    public async Task<HappeningCard?> AnswerHappeningAsync(Guid saveId, HappeningChoice choice, string? note, CancellationToken ct)
+    public async Task<HappeningCard?> HappeningAsync(CancellationToken ct = default)
     {
         // Released in the finally block, so every return path, including the early nulls, lets go
         // of the guard.

@@ -20,7 +20,7 @@ public sealed partial class TripService
     /// <summary>Sends the trip sheet to the client (or their assistant): names the aircraft, captain, arrival FBO,
     /// catering and planned departure, records the contact on <c>confirm</c> together with the client's expected reply,
     /// and returns a confirmation view for the screen to render.</summary>
-    public async Task<ConfirmResult> ConfirmAsync(Guid tripId, CancellationToken ct = default)
+    public async Task<ConfirmResult> SendConfirmationAsync(Guid tripId, CancellationToken ct = default)
     {
         // A null options object counts as confirmations being off.
         if (_contacts is not { ConfirmOn: true })

@@ -31,7 +31,7 @@ using static BelveRo.Core.World.Content;
 namespace BelveRo.Data;
 public sealed partial class TripService : ITripService
 {
-    public async Task<LateNoticeResult> AnnounceAsync(Guid tripId, int stop, string? remedy, bool askMove, DateTime announcedUtc, CancellationToken ct)
+    public async Task<LateNoticeResult> SendLateNoticeAsync(Guid tripId, int stop, DateTime announcedUtc, string remedy, bool askMove = false, CancellationToken ct = default)
     {
         // A null _contacts fails this pattern as well, so a missing options object counts as
         // notices being off.

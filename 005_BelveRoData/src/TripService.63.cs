@@ -1,6 +1,6 @@
 /*
  * Carries out one assistant-card action for the calling company and saves it in a single step.
- * ActOnAssistantAsync checks the world setting and the calling company, loads the client's card,
+ * SendToAssistantAsync checks the world setting and the calling company, loads the client's card,
  * and sends the action to its handler. The handler only changes tracked rows and reports whether
  * anything should be stored. The caller then saves once, turns a concurrency conflict into a "look
  * again" answer, and returns a freshly read card. SendQuoteAsync is the handler for quotes: it
@@ -36,9 +36,9 @@ public sealed partial class TripService : ITripService
 
     /// <summary>Carry out an action standing on one of a company's offered cards: plain
     /// words in, a plain answer out. Each read-and-act runs in one saving step.</summary>
-    public async Task<AssistantResult> ActOnAssistantAsync(
-        string action, Guid clientId, Guid? tripId, string answer, decimal? price,
-        CancellationToken ct)
+    public async Task<AssistantResult> SendToAssistantAsync(
+        Guid clientId, string action, string? answer = null, decimal? price = null, Guid? tripId = null,
+        CancellationToken ct = default)
     {
         // In a world without the actions the card shouldn't have been offered; say so
         // plainly if a tab left behind asks anyway.

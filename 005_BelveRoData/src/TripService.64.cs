@@ -59,7 +59,7 @@ public sealed partial class TripService : ITripService
     /// Seats a free, rated first officer standing at the next leg's origin on the
     /// trip in hand. Returns whether a first officer is seated, and what to say.
     /// </summary>
-    public async Task<(bool Ok, string Message)> SeatFirstOfficerAsync(CancellationToken ct = default)
+    public async Task<(bool Ok, string Message)> SetFirstOfficerAsync(CancellationToken ct = default)
     {
         using var _ = await _game.EnterAsync(ct);
         await using var db = await _saves.CreateDbContextAsync(ct);

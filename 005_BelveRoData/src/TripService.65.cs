@@ -23,7 +23,7 @@ public sealed partial class TripService : ITripService
     /// <summary>Change the stops a planned trip makes. The whole itinerary is reworked in
     /// one move, because a split changes where every stop truly begins — the board's drag
     /// can't find those itself. Blocked once the leg has left or anyone has flown it.</summary>
-    public async Task<FuelStopPickResult> SetFuelStopsAsync(Guid tripId, string? icao, int index, CancellationToken ct)
+    public async Task<FuelStopPickResult> SetFuelStopAsync(Guid tripId, int index, string icao, CancellationToken ct = default)
     {
         // Held until the method returns, so the checks and the save below all run inside the
         // entered scope.

@@ -1,6 +1,6 @@
 /*
  * Both methods hold the scope from _game.EnterAsync, open a fresh DbContext, load the active trip,
- * take its next leg from TripRules.NextLeg and save only that leg's data. SetFlightNumberAsync
+ * take its next leg from TripRules.NextLeg and save only that leg's data. SetNextLegFlightNumberAsync
  * validates the normalised number before touching the database. SeatReliefPilotsAsync walks seats
  * from 1 up to the count from ReliefNeededAsync, keeps any seat whose posted pilot still
  * qualifies, and fills at most one other seat per call. Refusals come back as message text, not
@@ -20,7 +20,7 @@ public sealed partial class TripService : ITripService
 {
     /// <summary>Gives the active trip's next leg a flight number. Returns null on success,
     /// otherwise the reason it was refused.</summary>
-    public async Task<string?> SetFlightNumberAsync(string flightNumber, CancellationToken ct = default)
+    public async Task<string?> SetNextLegFlightNumberAsync(string flightNumber, CancellationToken ct = default)
     {
         using (await _game.EnterAsync(ct))
         {

@@ -105,7 +105,7 @@ public sealed partial class TripService : ITripService
     }
 
     /// <inheritdoc />
-    public async Task<string?> SimBriefUrlAsync(Guid tripId, CancellationToken ct = default)
+    public async Task<string?> SimBriefLinkAsync(CancellationToken ct = default)
     {
         await using var db = await _saves.CreateDbContextAsync(ct);
         var trip = await ActiveQuery(db).AsNoTracking().FirstOrDefaultAsync(ct);

@@ -21,7 +21,7 @@ public sealed partial class TripService : ITripService
     /// Gives back the fee a client was charged for calling off a trip and books it in the ledger.
     /// Returns why that isn't possible, or null once it is done.
     /// </summary>
-    public async Task<string?> WaiveAsync(Guid tripId, CancellationToken ct)
+    public async Task<string?> WaiveCancelFeeAsync(Guid tripId, CancellationToken ct = default)
     {
         // Whatever EnterAsync returns is held until the method exits, so every check and write
         // below runs inside it.
