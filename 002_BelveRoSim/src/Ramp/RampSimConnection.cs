@@ -1326,4 +1326,12 @@ public sealed partial class RampSimConnection : IRampSim, IDisposable
         Place = 9004,
         TimeOfDay = 9005,
     }
+
+    /// <summary>
+    /// Request ids are drawn from <see cref="NextRequest"/> and cast to this type at each call, so it
+    /// names no members; SimConnect takes the id as an enum.
+    /// </summary>
+    private enum Req : uint
+    {
+    }
 }
