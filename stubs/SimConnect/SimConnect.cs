@@ -282,13 +282,19 @@ public class SimConnect : IDisposable
         if (SystemEventName is not ("Sim" or "Pause_EX1")) Refuse(packet, SIMCONNECT_EXCEPTION.NAME_UNRECOGNIZED);
     }
 
-    /// <summary>"Sim" answers 1 while a flight is loaded, which it always is here.</summary>
+    /// <summary>"Sim" answers 1 while a flight is loaded, which it always is here; "AircraftLoaded" the user aircraft's aircraft.cfg.</summary>
     public void RequestSystemState(Enum RequestID, string szState)
     {
         var packet = Send();
-        if (szState != "Sim") { Refuse(packet, SIMCONNECT_EXCEPTION.NAME_UNRECOGNIZED); return; }
         var request = Id(RequestID);
-        Post(() => OnRecvSystemState?.Invoke(this, new SIMCONNECT_RECV_SYSTEM_STATE { dwRequestID = request, dwInteger = 1 }));
+        SIMCONNECT_RECV_SYSTEM_STATE? answer = szState switch
+        {
+            "Sim" => new() { dwRequestID = request, dwInteger = 1 },
+            "AircraftLoaded" => new() { dwRequestID = request, szString = SimHost.AircraftLoaded },
+            _ => null,
+        };
+        if (answer is null) Refuse(packet, SIMCONNECT_EXCEPTION.NAME_UNRECOGNIZED);
+        else Post(() => OnRecvSystemState?.Invoke(this, answer));
     }
 
     public void MapClientEventToSimEvent(Enum EventID, string EventName)

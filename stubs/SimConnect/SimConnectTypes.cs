@@ -141,6 +141,7 @@ public class SIMCONNECT_RECV_SYSTEM_STATE
 {
     public uint dwRequestID;
     public uint dwInteger;
+    public string szString = "";
 }
 
 public class SIMCONNECT_RECV_ASSIGNED_OBJECT_ID

@@ -35,10 +35,16 @@ public static class SimHost
 
     internal const string Name = "SimConnect stand-in";
 
+    /// <summary>Where the user aircraft's aircraft.cfg would be: the answer to the "AircraftLoaded" system state.</summary>
+    internal const string AircraftLoaded = @"SimObjects\Airplanes\StandIn_LightJet\aircraft.cfg";
+
     static SimHost()
     {
         var user = Add("Stand-in Light Jet", "Stand-in House", aircraft: true);
-        user.AtcModel = "SLJ";
+        user.Texts["ATC MODEL"] = "SLJ";
+        user.Texts["ATC TYPE"] = "STAND-IN";
+        user.Texts["CATEGORY"] = "Airplane";
+        user.Texts["LIVERY FOLDER"] = "StandIn_House";
         user.Vars["PLANE LATITUDE"] = 47.4581;
         user.Vars["PLANE LONGITUDE"] = 8.5480;
         user.Vars["PLANE ALTITUDE"] = GroundFt;
@@ -50,6 +56,16 @@ public static class SimHost
         user.Vars["G FORCE"] = 1;
         user.Vars["TIME OF DAY"] = 1;
         user.Vars["EMPTY WEIGHT"] = 12500;
+        user.Vars["MAX GROSS WEIGHT"] = 21500;
+        user.Vars["NUMBER OF ENGINES"] = 2;
+        user.Vars["ENGINE TYPE"] = 1;
+        user.Vars["UNUSABLE FUEL TOTAL QUANTITY"] = 6;
+        user.Vars["DESIGN SPEED VC"] = 700;
+        user.Vars["ESTIMATED CRUISE SPEED"] = 690;
+        user.Vars["DESIGN CRUISE ALT"] = 41000;
+        user.Vars["DESIGN TAKEOFF SPEED"] = 115;
+        user.Vars["DESIGN SPEED VS0"] = 92;
+        user.Vars["DESIGN SPEED VS1"] = 101;
         user.Vars["FUEL WEIGHT PER GALLON"] = 6.7;
         user.Vars["PRESSURIZATION CABIN ALTITUDE"] = GroundFt;
         foreach (var (tank, quantity, capacity) in new[] { ("LEFT MAIN", 150.0, 300.0), ("RIGHT MAIN", 150.0, 300.0), ("CENTER", 0.0, 200.0) })
@@ -97,8 +113,8 @@ public static class SimHost
         public string Title { get; } = title;
         public string Livery { get; } = livery;
         public bool Aircraft { get; } = aircraft;
-        public string AtcModel { get; set; } = "";
         public Dictionary<string, double> Vars { get; } = new(StringComparer.OrdinalIgnoreCase);
+        public Dictionary<string, string> Texts { get; } = new(StringComparer.OrdinalIgnoreCase) { ["TITLE"] = title, ["LIVERY NAME"] = livery };
     }
 
     private static SimObject Add(string title, string livery, bool aircraft)
@@ -158,6 +174,8 @@ public static class SimHost
             return datum.ToUpperInvariant() switch
             {
                 "FUEL TOTAL QUANTITY" => Fuel(),
+                "FUEL TOTAL CAPACITY" => o.Vars.Where(v => v.Key.StartsWith("FUEL TANK ", StringComparison.OrdinalIgnoreCase)
+                                                      && v.Key.EndsWith(" CAPACITY", StringComparison.OrdinalIgnoreCase)).Sum(v => v.Value),
                 "FUEL TOTAL QUANTITY WEIGHT" => Weight(),
                 "TOTAL WEIGHT" => o.Vars.GetValueOrDefault("EMPTY WEIGHT") + Weight(),
                 "PLANE ALT ABOVE GROUND" => o.Vars.GetValueOrDefault("PLANE ALTITUDE") - GroundFt,
@@ -168,12 +186,10 @@ public static class SimHost
         }
     }
 
-    internal static string Text(SimObject o, string datum) => datum.ToUpperInvariant() switch
+    internal static string Text(SimObject o, string datum)
     {
-        "TITLE" => o.Title,
-        "ATC MODEL" => o.AtcModel,
-        _ => "",
-    };
+        lock (Gate) return o.Texts.GetValueOrDefault(datum, "");
+    }
 
     /// <summary>
     /// Takes a write. Only the tank quantities are settable, each held between empty and its capacity;

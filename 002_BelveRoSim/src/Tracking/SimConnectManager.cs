@@ -5,9 +5,9 @@
  * methods queued, once the sim has sent its open message. Every SampleIntervalMs (or
  * FastSampleIntervalMs while fast sampling is asked for) the pump asks for one reading of the
  * user aircraft; each answer becomes a SimSample that is kept as the latest, raised and handed to
- * every ReadAsync reader. A fuel read parks a TaskCompletionSource by request id; the tablet's
- * pages are reached through client data areas, one per event name. When a connection ends, every
- * pending read is settled and the loop dials again after a pause.
+ * every ReadAsync reader. A one-off read (the tanks, the model) parks a TaskCompletionSource by
+ * request id; the tablet's pages are reached through client data areas, one per event name. When
+ * a connection ends, every pending read is settled and the loop dials again after a pause.
  */
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
@@ -43,10 +43,10 @@ public sealed class SimConnectManager : ISimSampleSource, ITabletLink, IDisposab
     private int _lastOpenFailure;
     private int _nextRequest = 100;
 
-    /// <summary>Pending fuel reads, by request id. None outlives its connection.</summary>
-    private readonly ConcurrentDictionary<uint, TaskCompletionSource<FuelTanks>> _fuelReads = new();
+    /// <summary>Pending one-off reads, by request id, each settled with what came or null. None outlives its connection.</summary>
+    private readonly ConcurrentDictionary<uint, TaskCompletionSource<object?>> _reads = new();
 
-    /// <summary>The send id of each fuel read, to match a refusal to it.</summary>
+    /// <summary>The send id of each one-off read, to match a refusal to it.</summary>
     private readonly ConcurrentDictionary<uint, uint> _sentAs = new();
 
     /// <summary>Every name the tablet's pages are listened to for, kept across connections.</summary>
@@ -203,19 +203,43 @@ public sealed class SimConnectManager : ISimSampleSource, ITabletLink, IDisposab
     /// The tanks' quantities and capacities, read once. Not connected, a refusal or a disconnect give all
     /// zeros, which reads as nothing usable.
     /// </summary>
-    public Task<FuelTanks> ReadFuelTanksAsync(CancellationToken ct)
+    public async Task<FuelTanks> ReadFuelTanksAsync(CancellationToken ct)
+    {
+        return await ReadUserAsync(Def.FuelState, ct) is FuelStateData f
+            ? new FuelTanks(
+                [f.LeftMainGal, f.RightMainGal, f.CenterGal, f.LeftAuxGal, f.RightAuxGal, f.LeftTipGal, f.RightTipGal],
+                [f.LeftMainCapGal, f.RightMainCapGal, f.CenterCapGal, f.LeftAuxCapGal, f.RightAuxCapGal, f.LeftTipCapGal, f.RightTipCapGal])
+            : NoTanks();
+    }
+
+    /// <summary>The loaded aircraft's identity and design figures, read once; null when not connected or refused.</summary>
+    internal async Task<SimModelData?> ReadModelAsync(CancellationToken ct) =>
+        await ReadUserAsync(Def.Model, ct) is SimModelData m ? m : null;
+
+    /// <summary>A system state's text (such as "AircraftLoaded", the loaded aircraft.cfg's path); null when not connected or refused.</summary>
+    internal async Task<string?> ReadSystemStateAsync(string state, CancellationToken ct) =>
+        await AskAsync(sim => (id => sim.RequestSystemState((Req)id, state)), ct) as string;
+
+    private Task<object?> ReadUserAsync(Def def, CancellationToken ct) =>
+        AskAsync(sim => (id => sim.RequestDataOnSimObject((Req)id, def, SimConnect.SIMCONNECT_OBJECT_ID_USER, SIMCONNECT_PERIOD.ONCE, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0)), ct);
+
+    /// <summary>
+    /// One request with its own id, answered once: the answer, or null when not connected, refused or cut
+    /// off by a disconnect.
+    /// </summary>
+    private Task<object?> AskAsync(Func<SimConnect, Action<uint>> send, CancellationToken ct)
     {
         if (!_connected)
         {
-            return Task.FromResult(NoTanks());
+            return Task.FromResult<object?>(null);
         }
 
         var id = NextRequest();
-        var tcs = new TaskCompletionSource<FuelTanks>(TaskCreationOptions.RunContinuationsAsynchronously);
-        _fuelReads[id] = tcs;
+        var tcs = new TaskCompletionSource<object?>(TaskCreationOptions.RunContinuationsAsynchronously);
+        _reads[id] = tcs;
         ct.Register(() =>
         {
-            if (_fuelReads.TryRemove(id, out var pending))
+            if (_reads.TryRemove(id, out var pending))
             {
                 pending.TrySetCanceled(ct);
             }
@@ -223,7 +247,7 @@ public sealed class SimConnectManager : ISimSampleSource, ITabletLink, IDisposab
 
         Post(sim =>
         {
-            sim.RequestDataOnSimObject((Req)id, Def.FuelState, SimConnect.SIMCONNECT_OBJECT_ID_USER, SIMCONNECT_PERIOD.ONCE, SIMCONNECT_DATA_REQUEST_FLAG.DEFAULT, 0, 0, 0);
+            send(sim)(id);
             _sentAs[sim.GetLastSentPacketID()] = id;
         });
         return tcs.Task;
@@ -393,11 +417,11 @@ public sealed class SimConnectManager : ISimSampleSource, ITabletLink, IDisposab
     {
         while (_actions.TryDequeue(out _)) { }
 
-        foreach (var id in _fuelReads.Keys)
+        foreach (var id in _reads.Keys)
         {
-            if (_fuelReads.TryRemove(id, out var pending))
+            if (_reads.TryRemove(id, out var pending))
             {
-                pending.TrySetResult(NoTanks());
+                pending.TrySetResult(null);
             }
         }
         _sentAs.Clear();
@@ -462,6 +486,7 @@ public sealed class SimConnectManager : ISimSampleSource, ITabletLink, IDisposab
             sim.OnRecvSystemState += (_, d) =>
             {
                 if (d.dwRequestID == (uint)Req.SimState) Running(d.dwInteger == 1);
+                else Answered(d.dwRequestID, d.szString);
             };
             sim.OnRecvSimobjectData += (_, d) => OnObjectData(d);
             sim.OnRecvClientData += (_, d) => OnClientData(d);
@@ -547,6 +572,16 @@ public sealed class SimConnectManager : ISimSampleSource, ITabletLink, IDisposab
 
         sim.AddToDataDefinition(Def.Restore, "Initial Position", null!, SIMCONNECT_DATATYPE.INITPOSITION, 0, SimConnect.SIMCONNECT_UNUSED);
 
+        foreach (var name in SimModelData.Texts)
+        {
+            sim.AddToDataDefinition(Def.Model, name, null!, SIMCONNECT_DATATYPE.STRING256, 0, SimConnect.SIMCONNECT_UNUSED);
+        }
+        foreach (var (name, units) in SimModelData.Fields)
+        {
+            sim.AddToDataDefinition(Def.Model, name, units, SIMCONNECT_DATATYPE.FLOAT64, 0, SimConnect.SIMCONNECT_UNUSED);
+        }
+        sim.RegisterDataDefineStruct<SimModelData>(Def.Model);
+
         sim.AddToClientDataDefinition(Def.Frame, 0, JsFrame.Bytes, 0, 0);
         sim.RegisterStruct<SIMCONNECT_RECV_CLIENT_DATA, JsFrame>(Def.Frame);
 
@@ -604,10 +639,10 @@ public sealed class SimConnectManager : ISimSampleSource, ITabletLink, IDisposab
     {
         var name = Enum.GetName(typeof(SIMCONNECT_EXCEPTION), d.dwException)
                    ?? d.dwException.ToString(System.Globalization.CultureInfo.InvariantCulture);
-        if (_sentAs.TryRemove(d.dwSendID, out var id) && _fuelReads.TryRemove(id, out var read))
+        if (_sentAs.TryRemove(d.dwSendID, out var id) && _reads.TryRemove(id, out var read))
         {
-            _logger.LogInformation("MSFS 2024 refused the fuel read: {Exception}", name);
-            read.TrySetResult(NoTanks());
+            _logger.LogInformation("MSFS 2024 refused read {Id}: {Exception}", id, name);
+            read.TrySetResult(null);
             return;
         }
         // A tablet area another client made first is the one written to.
@@ -627,18 +662,25 @@ public sealed class SimConnectManager : ISimSampleSource, ITabletLink, IDisposab
                 Sampled(ToSample(s));
             }
         }
-        else if (_fuelReads.TryRemove(d.dwRequestID, out var read))
+        else
         {
-            foreach (var (sent, request) in _sentAs)
-            {
-                if (request == d.dwRequestID) _sentAs.TryRemove(sent, out _);
-            }
-            read.TrySetResult(d.dwData is { Length: >= 1 } data && data[0] is FuelStateData f
-                ? new FuelTanks(
-                    [f.LeftMainGal, f.RightMainGal, f.CenterGal, f.LeftAuxGal, f.RightAuxGal, f.LeftTipGal, f.RightTipGal],
-                    [f.LeftMainCapGal, f.RightMainCapGal, f.CenterCapGal, f.LeftAuxCapGal, f.RightAuxCapGal, f.LeftTipCapGal, f.RightTipCapGal])
-                : NoTanks());
+            Answered(d.dwRequestID, d.dwData is { Length: >= 1 } data ? data[0] : null);
         }
+    }
+
+    /// <summary>Settles a one-off read with its answer and forgets its send id.</summary>
+    private void Answered(uint requestId, object? answer)
+    {
+        if (!_reads.TryRemove(requestId, out var read))
+        {
+            return;
+        }
+
+        foreach (var (sent, request) in _sentAs)
+        {
+            if (request == requestId) _sentAs.TryRemove(sent, out _);
+        }
+        read.TrySetResult(answer);
     }
 
     private void OnClientData(SIMCONNECT_RECV_CLIENT_DATA d)
@@ -723,9 +765,10 @@ public sealed class SimConnectManager : ISimSampleSource, ITabletLink, IDisposab
         FuelTanks = 3,
         Restore = 4,
         Frame = 5,
+        Model = 6,
     }
 
-    /// <summary>The fixed requests; the fuel reads and the listens take ids from <see cref="NextRequest"/>, from 101 up.</summary>
+    /// <summary>The fixed requests; the one-off reads and the listens take ids from <see cref="NextRequest"/>, from 101 up.</summary>
     private enum Req : uint
     {
         Sample = 1,

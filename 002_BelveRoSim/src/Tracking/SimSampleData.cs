@@ -4,6 +4,8 @@
  * names the simulator variables and their units in field order; the two strings are registered
  * after them. The sequential, unpadded layout lets the block the simulator sends map onto the
  * fields one by one, so the field count and order must match the Fields entries exactly.
+ * SimModelData holds the loaded aircraft's identity and design figures for ModelScanner, its six
+ * strings first and the float64 figures after them; JsFrame is one message in a client data area.
  */
 using System.Runtime.InteropServices;
 
@@ -110,6 +112,51 @@ internal struct SimSampleData
 
     /// <summary>The strings after the numbers, each 256 bytes.</summary>
     public static readonly string[] Texts = ["TITLE", "ATC MODEL"];
+}
+
+[StructLayout(LayoutKind.Sequential, Pack = 1, CharSet = CharSet.Ansi)]
+internal struct SimModelData
+{
+    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)] public string Title;
+    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)] public string LiveryName;
+    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)] public string LiveryFolder;
+    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)] public string AtcModel;
+    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)] public string AtcType;
+    [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)] public string Category;
+    public double Engines;
+    public double EngineType;
+    public double EmptyWeightLb;
+    public double MaxGrossWeightLb;
+    public double FuelCapacityGal;
+    public double UnusableFuelGal;
+    public double FuelWeightPerGalLb;
+    public double DesignCruiseFps;
+    public double EstimatedCruiseFps;
+    public double DesignCruiseAltFt;
+    public double DesignTakeoffKt;
+    public double StallFlapsKt;
+    public double StallCleanKt;
+
+    /// <summary>The strings, 256 bytes each, in field order.</summary>
+    public static readonly string[] Texts = ["TITLE", "LIVERY NAME", "LIVERY FOLDER", "ATC MODEL", "ATC TYPE", "CATEGORY"];
+
+    /// <summary>The float64 figures with their units, in field order after the strings.</summary>
+    public static readonly (string Name, string Units)[] Fields =
+    [
+        ("NUMBER OF ENGINES", "number"),
+        ("ENGINE TYPE", "enum"),
+        ("EMPTY WEIGHT", "pounds"),
+        ("MAX GROSS WEIGHT", "pounds"),
+        ("FUEL TOTAL CAPACITY", "gallons"),
+        ("UNUSABLE FUEL TOTAL QUANTITY", "gallons"),
+        ("FUEL WEIGHT PER GALLON", "pounds"),
+        ("DESIGN SPEED VC", "feet per second"),
+        ("ESTIMATED CRUISE SPEED", "feet per second"),
+        ("DESIGN CRUISE ALT", "feet"),
+        ("DESIGN TAKEOFF SPEED", "knots"),
+        ("DESIGN SPEED VS0", "knots"),
+        ("DESIGN SPEED VS1", "knots"),
+    ];
 }
 
 /// <summary>
