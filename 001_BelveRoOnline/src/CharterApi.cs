@@ -8,6 +8,7 @@
  * unreachable, SetReachable lets the caller set it directly and hold it down, and every change
  * raises ReachableChanged.
  */
+using System.Diagnostics;
 using System.IO.Compression;
 using System.Linq;
 using System.Net;
@@ -301,6 +302,99 @@ public sealed partial class CharterApi
     }
 
     // ── Transport ────────────────────────────────────────────────────────────
+
+    /// <summary>
+    /// Sends one request with the session's bearer token and returns its successful response,
+    /// buffered. The limit is <paramref name="limit"/>, else ReadTimeout for GETs and idempotent
+    /// requests and WriteTimeout for the rest; running past it throws TimeoutException. A 401 renews
+    /// the token once and goes again. A connection that died under an idempotent request, or under
+    /// one carrying an idempotency key, goes again once (raising Retried). A keyed request the
+    /// server says is still in progress is asked again after InProgressWait while the limit
+    /// allows. Any other refusal throws ProblemAsync's CharterApiException, and every answer or
+    /// failure updates Reachable.
+    /// </summary>
+    private async Task<HttpResponseMessage> RawAsync(HttpMethod method, string path, Func<HttpContent>? content, CancellationToken ct,
+        bool idempotent = false, TimeSpan? limit = null, string? key = null)
+    {
+        var timeout = limit ?? (idempotent || method == HttpMethod.Get ? ReadTimeout : WriteTimeout);
+        var started = Stopwatch.GetTimestamp();
+        bool renewed = false, retried = false;
+        while (true)
+        {
+            var token = await AccessToken(ct).ConfigureAwait(false);
+            using var request = new HttpRequestMessage(method, path) { Content = content?.Invoke() };
+            if (!string.IsNullOrEmpty(token))
+                request.Headers.Authorization = new AuthenticationHeaderValue("Bearer", token);
+            if (key is not null)
+                request.Headers.Add(IdempotencyHeader, key);
+
+            using var wait = CancellationTokenSource.CreateLinkedTokenSource(ct);
+            var left = timeout - Stopwatch.GetElapsedTime(started);
+            wait.CancelAfter(left > TimeSpan.Zero ? left : TimeSpan.Zero);
+            var sent = Stopwatch.GetTimestamp();
+            HttpResponseMessage response;
+            try
+            {
+                response = await Http.SendAsync(request, HttpCompletionOption.ResponseContentRead, wait.Token).ConfigureAwait(false);
+            }
+            catch (OperationCanceledException e) when (!ct.IsCancellationRequested)
+            {
+                // The limit ran out, not the caller's patience: said as a timeout, whatever token
+                // the caller holds.
+                var late = new TimeoutException($"{method} {path} got no answer within {timeout.TotalSeconds:0} s.", e);
+                await SeeFailureAsync(late, ct).ConfigureAwait(false);
+                throw late;
+            }
+            catch (HttpRequestException e) when (!ct.IsCancellationRequested && !retried && (idempotent || key is not null) && ConnectionDied(e))
+            {
+                // A kept-alive connection the server had already closed: asking again can't do
+                // the work twice.
+                retried = true;
+                Retried?.Invoke(path, e);
+                continue;
+            }
+            catch (Exception e) when (!ct.IsCancellationRequested)
+            {
+                await SeeFailureAsync(e, ct).ConfigureAwait(false);
+                throw;
+            }
+
+            LogIfSlow(method, path, response, Stopwatch.GetElapsedTime(sent));
+            if (response.IsSuccessStatusCode)
+            {
+                See(true);
+                return response;
+            }
+
+            using (response)
+            {
+                // A refused token is renewed once; the request then goes again with the new one.
+                if (response.StatusCode == HttpStatusCode.Unauthorized && !renewed)
+                {
+                    renewed = true;
+                    if (RenewRefused is { } renewRefused ? await renewRefused(token, ct).ConfigureAwait(false)
+                        : _renew is { } renew && await renew(ct).ConfigureAwait(false))
+                        continue;
+                }
+
+                var problem = await ProblemAsync(response, ct).ConfigureAwait(false);
+                if (Failure.Of(problem, ct) == FailureKind.Unreachable)
+                    See(false);
+                else
+                    See(true);
+
+                // The same key's first request is still running on the server: its answer is
+                // asked for again shortly, as long as the limit leaves room.
+                if (key is not null && problem.Code == ErrorCodes.ActionInProgress
+                    && Stopwatch.GetElapsedTime(started) + InProgressWait < timeout)
+                {
+                    await Task.Delay(InProgressWait, ct).ConfigureAwait(false);
+                    continue;
+                }
+                throw problem;
+            }
+        }
+    }
 
     public event Action<string, HttpRequestException>? Retried;
 

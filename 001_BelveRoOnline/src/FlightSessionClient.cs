@@ -795,6 +795,12 @@ public sealed partial class FlightSessionClient : IAsyncDisposable
             Convert.ToBase64String(FlightTraceJson.ToBytes(_trace.Samples)),
             null);
 
+        return await SendFinishAsync(session, request, ct);
+    }
+
+    /// <summary>Sends the finish, asked again until the server takes it.</summary>
+    private async Task<FlightSessionResponse> SendFinishAsync(FlightSessionResponse session, FinishFlightRequest request, CancellationToken ct)
+    {
         // Retries without limit on failures Failure.Transient accepts, with the same waits as
         // KeepOpeningAsync; anything else, or cancellation, reaches the caller.
         for (var attempt = 0;; attempt++)
@@ -825,6 +831,21 @@ public sealed partial class FlightSessionClient : IAsyncDisposable
             if (await FlushAsync(ct, finishing: true) || Interlocked.Read(ref _refusals) != refusals) return;
             await Task.Delay(TimeSpan.FromSeconds(1), ct);
         }
+    }
+
+    /// <summary>
+    /// Finishes a streamed flight: what is left of the stream goes first, then the report, with
+    /// the stream's end in place of a trace (the server holds the samples already), asked again
+    /// until the server takes it.
+    /// </summary>
+    private async Task<FlightSessionResponse> FinishStreamedAsync(FlightSessionResponse session, FlightTracker tracker, CancellationToken ct)
+    {
+        await SendRestAsync(ct);
+        await StopSendingAsync();
+        DateTime? last;
+        lock (_gate) last = _lastStreamed;
+        var request = new FinishFlightRequest(FlightReports.Of(tracker.Result), "", new FinishStream(last));
+        return await SendFinishAsync(session, request, ct);
     }
 
     /// <summary>Ends the flight without finishing it.</summary>

@@ -26,6 +26,13 @@ public sealed partial class ReadCache
     public static readonly TimeSpan MaxAge = TimeSpan.FromDays(14);
 
     private static readonly JsonSerializerOptions Json = new(JsonSerializerDefaults.Web);
+
+    /// <param name="time">The clock read times and ages are taken on; null is the system clock.</param>
+    public ReadCache(TimeProvider? time)
+    {
+        _time = time ?? TimeProvider.System;
+        Every = SaveEvery;
+    }
     /// <summary>
     /// Member key under which the file records its company: the first entry's Arguments holds the
     /// company id as text, and this key is never loaded as an answer.
@@ -221,6 +228,50 @@ public sealed partial class ReadCache
             _savedUtc = Now;
         }
         _ = Task.Run(Save);
+    }
+
+    /// <summary>
+    /// Writes the answers to the bound file, stamped with the company, when anything changed since
+    /// the last write. The copy is taken under _gate and written under _fileGate; a copy whose file
+    /// was detached, forgotten or replaced meanwhile is not written, and a write that fails leaves
+    /// the cache dirty for the next save.
+    /// </summary>
+    public void Save()
+    {
+        string path;
+        int generation;
+        Dictionary<string, List<Entry>> copy;
+        lock (_gate)
+        {
+            if (_path is null || !_dirty) return;
+            path = _path;
+            generation = _generation;
+            copy = _members.ToDictionary(m => m.Key, m => m.Value.ToList());
+            if (_company is { } company)
+                copy[Stamp] = [new(company.ToString(), Now, JsonSerializer.SerializeToElement(company))];
+            _dirty = false;
+        }
+
+        lock (_fileGate)
+        {
+            lock (_gate)
+                if (generation != _generation) return;
+            // Written beside the file and moved over it, so a crash mid-write leaves the last whole copy.
+            var temp = path + ".tmp";
+            try
+            {
+                Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(path))!);
+                using (var output = File.Create(temp))
+                using (var gzip = new GZipStream(output, CompressionLevel.Fastest))
+                    JsonSerializer.Serialize(gzip, copy, Json);
+                File.Move(temp, path, overwrite: true);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                lock (_gate)
+                    if (generation == _generation) _dirty = true;
+            }
+        }
     }
 
     public sealed record Entry(string Arguments, DateTime ReadUtc, JsonElement Value);

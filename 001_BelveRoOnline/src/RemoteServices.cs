@@ -151,10 +151,10 @@ public class ServiceProxy : DispatchProxy
         {
             _method = method;
             _parameters = method.GetParameters();
-            Tag = MemberOf(method).TagOf();
+            Tag = RemoteCalls.TagOf(MemberOf(method));
             // Only server-run members with a result type get a converter.
             if (Tag.Run == OnlineRun.Server
-                && method.ResultType() is { } result)
+                && RemoteCalls.ResultType(method) is { } result)
                 _read = ReadMethod.MakeGenericMethod(result)
                     .CreateDelegate<Func<Task<JsonElement>, object?>>();
         }
@@ -225,7 +225,7 @@ public class ServiceProxy : DispatchProxy
                 if (ReferenceEquals(task, question.Task))
                     RecentReads.Pipe(question,
                         start: () => KeepAsync(api, services, member, key, arguments),
-                        end: ok =>
+                        done: ok =>
                         {
                             // A success stays in Kept until the next clear (an api change,
                             // ForgetReads or a reachability change). A failure is removed only if
@@ -504,7 +504,7 @@ public class ServiceProxy : DispatchProxy
             return Task.FromException(ex);
         // Requires the return type to be exactly Task of that result before building
         // Task.FromException of the same type.
-        if (method.ResultType() is { } result
+        if (RemoteCalls.ResultType(method) is { } result
             && method.ReturnType == typeof(Task<>).MakeGenericType(result))
             return FromException.MakeGenericMethod(result).Invoke(null, [ex]);
         // Any other return type throws synchronously at the call.
@@ -550,7 +550,7 @@ public class ServiceProxy : DispatchProxy
         {
             OnlineRun.Server => route.Call(api, _services, args),
             OnlineRun.Local => Forward(targetMethod, args),
-            OnlineRun.Neutral => Neutral.Answer(targetMethod.ReturnType),
+            OnlineRun.Skip => Neutral.Answer(targetMethod.ReturnType),
             _ => Refuse(targetMethod, route.Tag.Reason),
         };
     }

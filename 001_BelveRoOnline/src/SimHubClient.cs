@@ -124,7 +124,7 @@ public sealed class SimHubClient : IAsyncDisposable
         hub.Closed += _ => { client.Forget(); return Task.CompletedTask; };
         // Fire-and-forget is acceptable here because, with the default token, RegisterAsync
         // catches and logs every exception itself.
-        hub.Reconnected += _ => { _ = client.RegisterAsync(); return Task.CompletedTask; };
+        hub.Reconnected += id => { _ = client.RegisterAsync(); return Task.CompletedTask; };
         return client;
     }
 
