@@ -835,8 +835,8 @@ public sealed partial class FlightSessionClient : IAsyncDisposable
 
     /// <summary>
     /// Finishes a streamed flight: what is left of the stream goes first, then the report, with
-    /// the stream's end in place of a trace (the server holds the samples already), asked again
-    /// until the server takes it.
+    /// the stream's end (its last sample, and when and why an abandoned run was abandoned) in place
+    /// of a trace, since the server holds the samples already; asked again until the server takes it.
     /// </summary>
     private async Task<FlightSessionResponse> FinishStreamedAsync(FlightSessionResponse session, FlightTracker tracker, CancellationToken ct)
     {
@@ -844,7 +844,7 @@ public sealed partial class FlightSessionClient : IAsyncDisposable
         await StopSendingAsync();
         DateTime? last;
         lock (_gate) last = _lastStreamed;
-        var request = new FinishFlightRequest(FlightReports.Of(tracker.Result), "", new FinishStream(last));
+        var request = new FinishFlightRequest(FlightReports.Of(tracker.Result), "", new FinishStream(last, tracker.Abandoned?.At, tracker.Abandoned?.Reason));
         return await SendFinishAsync(session, request, ct);
     }
 
