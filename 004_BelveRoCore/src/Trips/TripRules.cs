@@ -36,7 +36,7 @@ public static partial class TripRules
         if (hasActiveTrip) blockers.Add("Finish your trip in hand first. Or send it back to bookings, or cancel it (Trip page).");
         // A Booked job can still be taken. SendBack and Shift set a booking's ExpiresUtc to the
         // no-show limit, so it stays takeable until then.
-        if (job.Status is not (TripStatus.Available or TripStatus.Booked) || job.ExpiresUtc <= nowUtc)
+        if (job.Status is not (TripStatus.Open or TripStatus.Booked) || job.ExpiresUtc <= nowUtc)
             blockers.Add("This job is no longer on the board.");
 
         // A job with RepositionFromIcao wants the jet there, but a jet already at the origin
@@ -72,7 +72,7 @@ public static partial class TripRules
         // The checks run in order and only the first failing reason is returned.
         if (!options.Enabled)
             return "Booking for later is paused in this world: take the job now.";
-        if (job.Status != TripStatus.Available)
+        if (job.Status != TripStatus.Open)
             return job.Status == TripStatus.Booked ? "It's booked already." : "This job is no longer on the board.";
         // Lead time is measured to DepartsUtc, so a deadline job counts from its computed
         // departure, not its window start. For example, with MinLeadHours 6, a job leaving 5.5 h
@@ -1129,4 +1129,15 @@ public static partial class TripRules
             AircraftId = aircraftId,
             Status = LegStatus.Pending,
         };
+
+    /// <summary>Whether any leg a move of <paramref name="stop"/> would carry under
+    /// <paramref name="scope"/> has left already.</summary>
+    private static bool HasLeft(Trip trip, int stop, MoveScope scope)
+        => Moved(trip, stop, scope).Any(LegProgress.HasLeft);
+
+    /// <summary>Whether this leg leaves when its client is ready at the leg's own window: a client
+    /// leg still on the ground with a window of its own (a deadline job's legs and the onward piece
+    /// of a fuel stop have none).</summary>
+    public static bool WaitsForClient(this Trip trip, TripLeg leg)
+        => leg.IsOccupied && !trip.IsDeadlineJob && leg.WindowStartUtc is not null && !LegProgress.HasLeft(leg);
 }
