@@ -198,29 +198,29 @@ public static partial class ClientLifeEvents
         switch (change.Kind)
         {
             case ClientHistoryKind.Promotion:
-                ClientStates.Begin(c, "Celebrating", now, o, "Celebrating a promotion", startedUtc: at);
+                ClientStates.Begin(c, "Celebrating", now, o, "Celebrating a promotion", from: at);
                 break;
             case ClientHistoryKind.Graduated:
-                ClientStates.Begin(c, "Celebrating", now, o, "Celebrating a graduation", startedUtc: at);
+                ClientStates.Begin(c, "Celebrating", now, o, "Celebrating a graduation", from: at);
                 break;
             case ClientHistoryKind.Child:
-                ClientStates.Begin(c, "Family", now, o, "A new baby at home", startedUtc: at);
+                ClientStates.Begin(c, "Family", now, o, "A new baby at home", from: at);
                 break;
             case ClientHistoryKind.Move:
                 // Apply has already set HomeIcao, so the text names the new home.
-                ClientStates.Begin(c, "Settling", now, o, $"Settling into a new home ({c.HomeIcao})", startedUtc: at);
+                ClientStates.Begin(c, "Settling", now, o, $"Settling into a new home ({c.HomeIcao})", from: at);
                 break;
             case ClientHistoryKind.SecondHome:
-                ClientStates.Begin(c, "Settling", now, o, "Settling into a second home", startedUtc: at);
+                ClientStates.Begin(c, "Settling", now, o, "Settling into a second home", from: at);
                 break;
             case ClientHistoryKind.Fortune:
                 if (change.Sign < 0)
                 {
-                    ClientStates.Begin(c, "Lean", now, o, firm, startedUtc: at);
+                    ClientStates.Begin(c, "Lean", now, o, firm, from: at);
                 }
                 else
                 {
-                    ClientStates.Begin(c, "Flush", now, o, "A strong year", startedUtc: at);
+                    ClientStates.Begin(c, "Flush", now, o, "A strong year", from: at);
                 }
 
                 break;
@@ -625,6 +625,13 @@ public static partial class ClientLifeEvents
     }
 
     private static Household Copy(Household h) => JsonSerializer.Deserialize<Household>(JsonSerializer.Serialize(h));
+
+    /// <summary>
+    /// Whether the trip must go: the agenda date it serves is at least <paramref name="mustGoImportance"/>,
+    /// or it flies to an event, as <see cref="ClientAgenda.MustGo"/> rules for the date itself.
+    /// </summary>
+    public static bool MustGo(Trip trip, int? agendaImportance, int mustGoImportance) =>
+        agendaImportance >= mustGoImportance || trip.EventId is not null;
 
     /// <summary>Whether the trip must go, by the importance threshold of the options.</summary>
     public static bool MustGo(Trip trip, int? agendaImportance, LifeEventOptions o) => MustGo(trip, agendaImportance, o.MustGoImportance);

@@ -38,7 +38,7 @@ public sealed class Client : Entity
     /// <summary>The client's household, kept as JSON; null until drawn.</summary>
     public BelveRo.Core.Clients.Household? Household { get; set; }
     /// <summary>The budget share life events set, and when the client's life was last drawn.</summary>
-    public double? LifeBudgetPercent { get; set; }
+    public double LifeBudgetPercent { get; set; }
     public DateTime? LifeDrawnUtc { get; set; }
     /// <summary>When the client retired, if they have.</summary>
     public DateTime? RetiredUtc { get; set; }

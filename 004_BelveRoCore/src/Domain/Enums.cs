@@ -81,7 +81,7 @@ public enum FboUseKind { Parked, Fuel, HangarNight, HangarMonth, Service, DeIce 
 
 public enum FlightOutcome { InProgress, Valid, Voided, Aborted }
 
-public enum FlightPurpose { Company, Checkride, Freelance, Crew }
+public enum FlightPurpose { Company, Checkride, Freelance, Crew, Delivery }
 
 public enum FlightSessionStatus { Open, Settled, Held, Rejected, Abandoned }
 

@@ -39,6 +39,38 @@ public static class SchoolCalendars
         return RecurringEvents.AnchorDay(year, r.Month, nth, weekday, dayOfMonth, fromEnd).AddDays(r.Offset);
     }
 
+    /// <summary>
+    /// Reads school-calendars.csv (country, name, month, anchor, offset, days, source) into rules.
+    /// A row that does not parse is left out and the reason added to <paramref name="dropped"/>.
+    /// </summary>
+    public static IReadOnlyList<SchoolRule> Parse(TextReader reader, List<string> dropped)
+    {
+        var rules = new List<SchoolRule>();
+        foreach (var row in CsvTable.Read(reader, "school-calendars.csv").Rows)
+        {
+            try
+            {
+                int Whole(string column) => int.TryParse(row.Required(column), System.Globalization.NumberStyles.Integer,
+                    System.Globalization.CultureInfo.InvariantCulture, out var n)
+                    ? n : throw new FormatException($"school-calendars.csv line {row.Line}: {column} must be a whole number, not \"{row.Get(column)}\".");
+                var month = Whole("month");
+                var days = Whole("days");
+                if (month is < 1 or > 12 || days < 1)
+                    throw new FormatException($"school-calendars.csv line {row.Line}: month must be 1 to 12 and days at least 1.");
+                var rule = new SchoolRule(row.Required("country"), row.Required("name"), month, row.Required("anchor"),
+                    row.Get("offset") is { Length: > 0 } ? Whole("offset") : 0, days, row.Get("source"));
+                // The anchor must resolve, or every year of the rule would fail later.
+                _ = Start(rule, DateTime.UtcNow.Year);
+                rules.Add(rule);
+            }
+            catch (Exception e) when (e is FormatException or ArgumentException)
+            {
+                dropped.Add(e.Message);
+            }
+        }
+        return rules;
+    }
+
     /// <summary>One country's breaks between two days, as whole runs.</summary>
     /// <remarks>Inclusive at BOTH ends: a break that overlaps the window at all is returned.</remarks>
     public static IEnumerable<SchoolBreak> Breaks(IEnumerable<SchoolRule> rules, string country,

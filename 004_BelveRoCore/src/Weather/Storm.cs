@@ -9,10 +9,12 @@ namespace BelveRo.Core.Weather;
 /// ("HU", "TS", "STS", …); MovementDir is degrees true and MovementSpeed is in the feed's unit,
 /// both null when the feed gives no motion.
 /// </summary>
-public sealed record Storm(
-    string Name,
-    string Classification,
-    double Latitude,
-    double Longitude,
-    double? MovementDir = null,
-    double? MovementSpeed = null);
+public sealed class Storm
+{
+    public string Name { get; init; } = "";
+    public string Classification { get; init; } = "";
+    public double Latitude { get; init; }
+    public double Longitude { get; init; }
+    public double? MovementDir { get; init; }
+    public double? MovementSpeed { get; init; }
+}
