@@ -183,7 +183,7 @@ public static class AirportDraws
             // Day difference: 0 is "today", 1 "tomorrow", 5 "in 5 days".
             string when = inDays == 1 ? "tomorrow" : inDays == 0 ? "today" : $"in {inDays} days";
             lines.Add(new AirportDraw("events", "Event", e.Name, e.Date.ToString("d MMM", Inv) + " · " + when +
-                (e.Tier.Length > 0 ? " · tier " + e.Tier : ""), [CityProfiles.Event(e.Name, e.Date, e.Tier, i.Icao, i.Today)]));
+                (e.Kind.Length > 0 ? " · tier " + e.Kind : ""), [CityProfiles.Event(e.Name, e.Date, e.Kind, i.Icao, i.Today)]));
         }
         // A non-null known-second-homes list selects separate client and second-home lines with a
         // chip; null falls back to one combined line.
@@ -202,7 +202,7 @@ public static class AirportDraws
                     Yours(knownHomes, top),
                     [new DrawChip("SecondHome", Count(i.SecondHomes, "client") + " " + kept + " one here", i.Icao,
                         Join(overview, Yours(knownHomes, top)),
-                        MySecondHomes: i.MySecondHomes is { Count: > 0 } mine ? mine : null)]));
+                        Clients: i.MySecondHomes is { Count: > 0 } mine ? mine : null)]));
             }
         }
         else if (i.Residents + i.SecondHomes > 0)
@@ -222,7 +222,7 @@ public static class AirportDraws
             lines.Add(new AirportDraw("firms", "Head offices",
                 Named(i.HeadOffices, i.OtherHeadOffices, top, "firm"), "",
                 i.KnownHeadIds is { Count: > 0 } heads
-                    ? new List<DrawChip>(heads.Take(top).Select(f => new DrawChip("Firm", f.Name, i.Icao, "", false, f.Id))) : null,
+                    ? new List<DrawChip>(heads.Take(top).Select(f => new DrawChip("Firm", f.Name, i.Icao, "", false, f.ClientId))) : null,
                 i.KnownHeadIds is { Count: > 0 } head && head.Count - top + i.OtherHeadOffices > 0
                     ? "and " + Count(Math.Max(0, head.Count - top) + i.OtherHeadOffices, "other firm") : ""));
         }

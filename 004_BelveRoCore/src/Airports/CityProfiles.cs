@@ -244,7 +244,7 @@ public static class CityProfiles
                 m.Add(new DrawChip("Interest", Count(match.Count, "event") + " in " + within, "", "",
                     Interest: interest,
                     Events: [.. match.Select(e => e.Name).Distinct(StringComparer.Ordinal)],
-                    Airports: [.. match.Select(e => e.AirportIcao).Distinct(StringComparer.OrdinalIgnoreCase)!]));
+                    Fields: [.. match.Select(e => e.AirportIcao).Distinct(StringComparer.OrdinalIgnoreCase)!]));
             }
 
         // A place interest already drawn from events adds its places to that chip; otherwise it
@@ -271,7 +271,7 @@ public static class CityProfiles
             m.Add(new DrawChip("Fans", Count(teams.Count, "team"), "",
                 matches.Count > 0 ? Count(matches.Count, "game") + " in " + within : "",
                 Events: matches.Count > 0 ? [.. matches.Select(e => e.Name).Distinct(StringComparer.Ordinal)] : null,
-                Airports: matches.Count > 0
+                Fields: matches.Count > 0
                     ? [.. matches.Select(e => e.AirportIcao).Distinct(StringComparer.OrdinalIgnoreCase)!]
                     : null));
         }
@@ -348,7 +348,7 @@ public static class CityProfiles
         if (field) detail.Add(d.Icao);
         // Off marks a seasonal resort whose months do not include today's month; a resort open all
         // year is never off.
-        return new("Resort", place, d.Icao, string.Join(" · ", detail), Off: seasonal && !d.SeasonMonths.Contains(today.Month));
+        return new("Resort", place, d.Icao, string.Join(" · ", detail), OutOfSeason: seasonal && !d.SeasonMonths.Contains(today.Month));
     }
 
     /// <summary>The clients who keep a second home in the metro: how many, the months at least half

@@ -130,7 +130,7 @@ public static class AssistantActions
         // `Cool` is only true when an assistant takes the calls, so a client without one is never
         // blocked here.
         if (Cool(f))
-            return new ActionStatus(Plans, "Ask for their plans", ActionState.Unactionable, CoolNote, null, false, "", $"{f.Name} shares their plans once your word has held: a Steady rapport or better.", null);
+            return new ActionStatus(Plans, "Ask for their plans", ActionState.Inactive, CoolNote, null, false, "", $"{f.Name} shares their plans once your word has held: a Steady rapport or better.", null);
         return new ActionStatus(Plans, "Ask for their plans", ActionState.Available,
             $"What's coming up in their next {o.Plans.HorizonDays} days.", null, true, "",
             string.Create(Inv, $"A date they tell you can be booked at once. Its job is yours alone for {o.Plans.FirstCallHours:0.#} h, then the open board's."), null);
@@ -150,9 +150,9 @@ public static class AssistantActions
         // Running out of preferences is checked before rapport, so a Cool client who has nothing
         // left to tell reads as fully known, not as Cool.
         if (!f.PreferencesLeft)
-            return new ActionStatus(Prefers, "Ask what they prefer", ActionState.Unactionable, "You know everything they've let on about what they like.", null, false, "", null, null);
+            return new ActionStatus(Prefers, "Ask what they prefer", ActionState.Inactive, "You know everything they've let on about what they like.", null, false, "", null, null);
         if (Cool(f))
-            return new ActionStatus(Prefers, "Ask what they prefer", ActionState.Unactionable, CoolNote, null, false, "", $"{f.Name} says what they like once your word has held: a Steady rapport or better.", null);
+            return new ActionStatus(Prefers, "Ask what they prefer", ActionState.Inactive, CoolNote, null, false, "", $"{f.Name} says what they like once your word has held: a Steady rapport or better.", null);
         return new ActionStatus(Prefers, "Ask what they prefer", ActionState.Available,
             "One thing they like aboard that's new to you.", null, true, "", null, null);
     }
@@ -191,7 +191,7 @@ public static class AssistantActions
         if (f.DayBefore is { Result: { } result } db && f.NowUtc < (db.JudgedUtc ?? db.SentUtc).AddDays(2))
             return new ActionStatus(DayBefore, "The day-before change", ActionState.Concluded, db.Line ?? "",
                 db.JudgedUtc ?? db.SentUtc, false, result == Lapsed ? "Bad" : "", result == Lapsed ? LapseWhy : null, null);
-        return new ActionStatus(DayBefore, "The day-before change", ActionState.Unactionable,
+        return new ActionStatus(DayBefore, "The day-before change", ActionState.Inactive,
             string.Create(Inv, $"They may ask a change {o.DayBefore.ToHours:0} to {o.DayBefore.FromHours:0} h before departure."), null, false, "",
             $"{f.Name} may ask to move a booking's time or change its party. You'll agree or decline here.", null);
     }
@@ -230,8 +230,8 @@ public static class AssistantActions
         // Loyalty is checked only when no quote is open or recent, so a client who falls below the
         // bar still sees a quote she already has running.
         if (f.Loyalty < o.Quote.LoyaltyFrom)
-            return new ActionStatus(Quote, "A quote request", ActionState.Unactionable, string.Create(Inv, $"They ask for quotes from loyalty {o.Quote.LoyaltyFrom:0}: {f.Loyalty:0} now."), null, false, "", null, null);
-        return new ActionStatus(Quote, "A quote request", ActionState.Unactionable, "None open: they ask at most once a week.", null, false, "",
+            return new ActionStatus(Quote, "A quote request", ActionState.Inactive, string.Create(Inv, $"They ask for quotes from loyalty {o.Quote.LoyaltyFrom:0}: {f.Loyalty:0} now."), null, false, "", null, null);
+        return new ActionStatus(Quote, "A quote request", ActionState.Inactive, "None open: they ask at most once a week.", null, false, "",
             $"{f.Name} asks you to price one of their trips. A yes puts it on your Charter board at your price.", null);
     }
 
@@ -279,7 +279,7 @@ public static class AssistantActions
     // What the next pick serves when there is a choice: in her plans, her booking, due soonest.
     /// <summary>The earliest-starting available date inside the horizon ahead whose last moment is still ahead; null when there is none.</summary>
     public static ClientAgendaEntry? PickDate(IEnumerable<ClientAgendaEntry> dates, DateTime nowUtc, PlansAskOptions o) =>
-        dates.Where(d => d.Status == ClientDateStatus.Available
+        dates.Where(d => d.Status == AgendaStatus.Planned
                       && d.StartUtc > nowUtc && d.StartUtc <= nowUtc.AddDays(o.HorizonDays)
                       && d.LastMomentUtc > nowUtc)
              .OrderBy(d => d.StartUtc).FirstOrDefault();
@@ -409,7 +409,7 @@ public static class AssistantActions
         var (from, to) = (Math.Min(lead, span), Math.Max(lead, span));
         // The earliest date that fits is taken. If none fits, the result is null and there is
         // nothing to ask about.
-        return dates.Where(d => d.Status == ClientDateStatus.Available
+        return dates.Where(d => d.Status == AgendaStatus.Planned
                              && d.StartUtc >= nowUtc.AddDays(from) && d.StartUtc <= nowUtc.AddDays(to)
                              && d.LastMomentUtc > nowUtc)
                     .OrderBy(d => d.StartUtc).FirstOrDefault();

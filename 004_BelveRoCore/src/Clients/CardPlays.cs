@@ -175,7 +175,7 @@ public static class CardPlays
         var quote = CharterPricing.Quote(c.PreferredClass, distanceNm, profile, arriveBy, economy, from.Country, pax);
         // The crew the flight is priced with is the crew it will fly with
         // (doc 27 §3.6): a trip too far for one cockpit on this class is offered for a second crew, or not at all.
-        CharterQuote augmented = CharterPricing.WithCrewOn(quote, c.PreferredClass, distanceNm, profile, charters.LongHaul.AugmentedCrew, economy);
+        CharterQuote augmented = CharterPricing.WithCrewOn(quote, c.PreferredClass, [distanceNm], profile, charters.LongHaul.AugmentedCrew, economy);
         // A null result here is the case where no crew can fly the distance, so the whole offer is
         // dropped rather than priced without the crew it would need.
         if (augmented is null) return null;

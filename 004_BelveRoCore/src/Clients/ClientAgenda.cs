@@ -179,7 +179,7 @@ public static class ClientAgenda
         bool InWindow(DateTime t) => t > fromUtc && t <= toUtc;
         // Without a place the home longitude is used; a place with no known position gives a null
         // longitude, and the clock stays unshifted.
-        DateTime Local(DateTime clock, string? from = null) => AtLocalHour(clock, from == null ? lon : x.Position(from)?.lon);
+        DateTime Local(DateTime clock, string? from = null) => AtLocalHour(clock, from == null ? lon : x.Position(from)?.Lon);
         // Next excludes its upper bound, so the +1 makes PartyMax reachable; a PartyMax below
         // PartyMin collapses to PartyMin, and the result is at least 1. Example: PartyMin 2,
         // PartyMax 4 draws 2, 3 or 4.

@@ -29,7 +29,7 @@ public static class ClientCancels
     public static bool Cancellable(Trip t) => (t.Status is TripStatus.Taken or TripStatus.Booked
         || t.Status == TripStatus.Accepted && t.CaptainId != null) && t.ClientId != null && t.Pax > 0
             && !t.IsContract && !t.IsTender && !t.IsFerry && !t.IsFreelance
-            && t.FirstBlockOutUtc == null && t.Legs.All(l => l.Status <= LegStatus.Delayed && l.BlockOutUtc == null);
+            && t.FirstBlockOutUtc == null && t.Legs.All(l => l.Status <= LegStatus.Dispatched && l.BlockOutUtc == null);
 
     /// A trip already in hand called off: queued on the trip for the scheduler to land. Nothing is queued when the trip cannot be cancelled or a call-off is already due.
     public static bool Queue(Trip t, string reason, DateTime nowUtc)

@@ -85,7 +85,7 @@ public sealed class ClientFactory
         {
             // The namer route: the name, its family part, and the taken-name guard.
             var named = namer.Name(regionId, homeIcao, $"client:{random.Next():x8}{random.Next():x8}",
-                world.Options.ForeignNamePercent, isCouple: archetype.Id == "retired-couple", takenName: n => taken?.Contains(n) ?? false);
+                world.Options.ForeignNamePercent, couple: archetype.Id == "retired-couple", isTaken: n => taken?.Contains(n) ?? false);
             first = named.First;
             last = named.Family;
             name = named.Name;
@@ -358,7 +358,7 @@ public sealed class ClientFactory
         {
             var factory = new ClientFactory(world, new Random(c.Id.ToByteArray().Aggregate(19, (acc, b) => acc * 31 + b)));
             // The company name uses the client's family name, else the whole name.
-            var last = PersonName.Split(c.Name).Family is { Length: > 0 } surname ? surname : c.Name;
+            var last = PersonName.Split(c.Name).Last is { Length: > 0 } surname ? surname : c.Name;
             // A retired client has no company — never fabricate one for a null-industry archetype.
             c.Company ??= factory.CompanyName(c.Profile.Industry.Length > 0 ? c.Profile.Industry : archetype.Industries.FirstOrDefault() ?? "", last, c.Profile.Industry != "Retired");
             // The ties test is repeated because the block may have been entered only for a missing

@@ -152,8 +152,7 @@ public static class ClientHousehold
         // A trip type not listed below carries nobody and consumes no roll.
         switch (type)
         {
-            case TripType.Passenger:
-            case TripType.RelocationPax:
+            case TripType.Leisure:
                 var all = new List<string>();
                 // OfType drops a null partner; the client is never in this list, whereas
                 // FamilyParty counts the client.
@@ -162,7 +161,7 @@ public static class ClientHousehold
                 return all;
             // The assistant is checked first, so the trip roll is consumed only for a client who
             // has one.
-            case TripType.BusinessCharter when h.Assistant is not null &&
+            case TripType.Executive when h.Assistant is not null &&
                                                 tripRoll.NextDouble() * 100d < o.AssistantTravelsPercent:
                 return [h.Assistant];
             default:

@@ -42,7 +42,7 @@ public static class ClientIntel
             ClientIntent.Booked when working is not null => $"Booked with you: {working.Route}, {working.DepartsUtc.ToString("dddd", Inv)}",
             ClientIntent.Booked or ClientIntent.Requested => "Arranging a trip",
             ClientIntent.Planning => dates.FirstOrDefault(d => c.IntentEntryId is { } ent && d.Id == ent) is { } d
-                ? $"Planning {((d.Kind is AgendaKind.Event or AgendaKind.Personal) ? d.Title : Lower(d.Title))}, {Day(d.StartUtc)}"
+                ? $"Planning {((d.Kind is AgendaKind.Event or AgendaKind.Family) ? d.Title : Lower(d.Title))}, {Day(d.StartUtc)}"
                 : "Planning a trip",
             ClientIntent.Away when c.IntentPlaceIcao is { } place
                 => $"Away at {Place(c, place)}, since {Day(c.IntentSinceUtc ?? nowUtc)}",
@@ -65,7 +65,7 @@ public static class ClientIntel
             // Family aboard is claimed only once a completed family or leisure trip carried at
             // least the household's usual party; otherwise a household with a partner or children
             // at home gets the vaguer "Travels with family".
-            var family = completed.Any(t => t.Type is TripType.Family or TripType.Leisure && t.Pax >= ClientHousehold.FamilyParty(h));
+            var family = completed.Any(t => t.Type is TripType.Leisure && t.Pax >= ClientHousehold.FamilyParty(h));
             var children = h.Children.Where(ClientHousehold.AtHome).Select(k => k.Name).ToList();
             if (family && (h.Partner is not null || children.Count > 0))
             {

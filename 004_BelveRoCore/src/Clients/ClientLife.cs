@@ -243,7 +243,7 @@ public static class ClientLife
     /// not freelance, a tender or direct-to-player, and with a client who is not the referrer.
     /// </summary>
     public static bool Referable(Trip job, Guid referrerClientId) =>
-        job.Status == TripStatus.Available && job.CompanyId is null && !job.IsFreelance && !job.IsTender
+        job.Status == TripStatus.Open && job.CompanyId is null && !job.IsFreelance && !job.IsTender
         && !job.DirectToPlayer && job.ClientId is { } id && id != referrerClientId;
 
     public static string ReferralLine(string referrer, Trip job)

@@ -349,10 +349,10 @@ public static partial class ClientLifeEvents
                 }
 
                 var old = c.HomeIcao;
-                // The client travels with the move only when they are at the old home, idle or
-                // looking for work, and no trip is in the works. A null InTheWorks counts as
+                // The client travels with the move only when they are at the old home and idle,
+                // and no trip is in the works. A null InTheWorks counts as
                 // nothing in the works.
-                if (string.Equals(c.CurrentIcao, old, StringComparison.OrdinalIgnoreCase) && c.Intent is ClientIntent.Home or ClientIntent.LookingForWork
+                if (string.Equals(c.CurrentIcao, old, StringComparison.OrdinalIgnoreCase) && c.Intent is ClientIntent.Home
                     && x.InTheWorks?.Invoke(c) != true)
                 {
                     c.CurrentIcao = icao;
@@ -399,23 +399,23 @@ public static partial class ClientLifeEvents
                 // The budget is scaled by RetirementBudgetPercent in the same way a promotion
                 // scales it.
                 c.LifeBudgetPercent = Math.Round(Budget(c) * (1.0 + o.RetirementBudgetPercent / 100.0), 2);
-                var profile = ClientFactory.Copy(c.Profile);
+                var retiree = ClientFactory.Copy(c.Profile);
                 if (lives.DriftOn)
                 {
-                    profile.Styles = ClientDrift.Retired(profile.Styles, lives.Drift);
+                    retiree.Styles = ClientDrift.Retired(retiree.Styles, lives.Drift);
                 }
 
                 // A retiree no longer travels on executive business: that share moves to leisure.
-                var exec = profile.Motives.GetValueOrDefault("Executive");
+                var exec = retiree.Motives.GetValueOrDefault("Executive");
                 // Executive 0.4 and Leisure 0.2 become Leisure 0.6 with no Executive key, so the
                 // total share is kept.
                 if (exec > 0)
                 {
-                    profile.Motives.Remove("Executive");
-                    profile.Motives["Leisure"] = profile.Motives.GetValueOrDefault("Leisure") + exec;
+                    retiree.Motives.Remove("Executive");
+                    retiree.Motives["Leisure"] = retiree.Motives.GetValueOrDefault("Leisure") + exec;
                 }
 
-                c.Profile = profile;
+                c.Profile = retiree;
                 return new LifeChange(kind, at, c.Company is { Length: > 0 } crp ? $"{c.Name} has retired from {crp}" : $"{c.Name} has retired");
             }
         }
@@ -662,7 +662,7 @@ public static partial class ClientLifeEvents
     public static bool Missed(TripOutcome outcome, decimal penalty)
     {
         // A cancellation with no penalty is not a miss.
-        return outcome is TripOutcome.PartiallyCompleted or TripOutcome.Incomplete || outcome == TripOutcome.Cancelled && penalty > 0;
+        return outcome is TripOutcome.Alternate or TripOutcome.Stranded || outcome == TripOutcome.Cancelled && penalty > 0;
     }
 
     /// <summary>Lower-cased subject, for text the tracker writes into the client's mouth.</summary>

@@ -22,7 +22,7 @@ public static class ClientMemories
     /// <summary>Delivered - and only delivered. A trip that never flew taught the client
     /// nothing except that they didn't fly.</summary>
     public static bool Delivered(TripOutcome o) => o is
-        TripOutcome.Completed or TripOutcome.DeliveredLate or TripOutcome.PartialScope;
+        TripOutcome.Delivered or TripOutcome.DeliveredLate or TripOutcome.Alternate;
 
     /// <summary>What this client's past trips say about the next one.</summary>
     public static ClientMemory Recall(

@@ -76,11 +76,12 @@ public sealed record ClientWorld(
     }
 }
 
-/// <summary>The client's intended trip.</summary>
+/// <summary>The client's intended trip; IsLivingBack when it goes back to where they live this month.</summary>
 public sealed record ClientTrip(
     TripType Type,
     DestinationAirport Destination,
     int Pax,
     EventPlan? Event = null,
     bool OneWay = false,
-    bool Hop = false);
+    bool Hop = false,
+    bool IsLivingBack = false);

@@ -123,7 +123,7 @@ public static class ClientPreferences
 
         // A null result leaves sensitivity null, which skips the price lean. A null money section
         // makes the mean 0.5.
-        double? sensitivity = ClientMoney.Traits(c, money)?.Sens;
+        double? sensitivity = ClientMoney.Traits(c, money)?.Sensitivity;
         return new PreferenceLean(those, sensitivity, money?.MeanSensitivity ?? 0.5d);
     }
 

@@ -298,7 +298,7 @@ public static class ClientProjects
             {
                 ClientId = c.Id,
                 ProjectId = p.Id,
-                Kind = type == TripType.Business ? AgendaKind.Business : eventId != null ? AgendaKind.Event : AgendaKind.Leisure,
+                Kind = type == TripType.Executive ? AgendaKind.Business : eventId != null ? AgendaKind.Event : AgendaKind.Family,
                 Key = eventId != null ? "event:" + eventId : $"project:{p.Id:N}:{i}",
                 Title = title,
                 OriginIcao = c.HomeIcao,

@@ -390,7 +390,7 @@ public sealed class ClientSource
         // The client counts as staying only in season or while it closes, and only when
         // WorldRhythm.IsSnowbird holds for this client id.
         var phase = Market.WorldRhythm.PhaseOf(abroad!.SeasonMonths, nowUtc.Month, rhythm!.Seasons.SnowbirdOpeningMonths);
-        return phase is Market.SeasonPhase.InSeason or Market.SeasonPhase.ClosingIn
+        return phase is Market.SeasonPhase.InSeason or Market.SeasonPhase.Ending
             && Market.WorldRhythm.IsSnowbird(c.Id, rhythm);
     }
 

@@ -48,8 +48,13 @@ public sealed class StateOptions
     public bool Enabled { get; set; }
     /// <summary>The higher ranks first when more states are on than count.</summary>
     public int Priority { get; set; }
-    /// <summary>The factor on the client's trips while on; 1 changes nothing.</summary>
+    /// <summary>The factors on the client's business, leisure and short-notice trips, and on all their trips, while on; 1 changes nothing.</summary>
+    public double Business { get; set; } = 1;
+    public double Leisure { get; set; } = 1;
+    public double ShortNotice { get; set; } = 1;
     public double Trips { get; set; } = 1;
+    /// <summary>The shortest trip the client takes while on, in nautical miles; 0 for any.</summary>
+    public double MinTripNm { get; set; }
     /// <summary>The factor on leisure trips to places within <see cref="PlaceNm"/> of the state's place; 1 changes nothing.</summary>
     public double PlaceLeisure { get; set; } = 1;
     public double PlaceNm { get; set; }
@@ -201,10 +206,18 @@ public sealed class ClientDriftOptions
 public sealed record IntelRow(string Label, string Text);
 
 /// <summary>A client's tie to an institution, with the role they hold there.</summary>
-public sealed record InstitutionTie(string Id, string Role);
+public sealed class InstitutionTie
+{
+    public string Id { get; set; } = "";
+    public string Role { get; set; } = "";
+}
 
 /// <summary>A client's second home, and the months they spend there.</summary>
-public sealed record SeasonalHome(string Icao, IReadOnlyList<int> Months);
+public sealed class SeasonalHome
+{
+    public string Icao { get; set; } = "";
+    public List<int> Months { get; set; } = [];
+}
 
 /// <summary>The keys of the states the code sets by name.</summary>
 public static class ClientStateKey

@@ -29,6 +29,14 @@ public static partial class ClientStates
   private static StateOptions? Of(string key, ClientStatesOptions o)
       => o.States.TryGetValue(key, out var s) && s.Enabled ? s : null;
 
+  /// <summary>
+  /// Whether the world context decides this key, so a held copy gives way to what World derives:
+  /// every world key, the money ones only where the context knows how the budget stands.
+  /// </summary>
+  private static bool Decides(string key, Domain.Client c, StateContext world)
+      => ClientStateKey.World.Contains(key)
+         && (!ClientStateKey.Money.Contains(key) || world.BudgetUsedPercent is not null);
+
   /// What is on now, one state per key, the longest lasting kept. The
   /// highest priority wins, then the earliest begun, up to MaxAtOnce.
   public static IReadOnlyList<ClientState> On(
@@ -439,7 +447,7 @@ public static partial class ClientStates
         add("ReinedIn", reined?.FromUtc ?? now.Date,
             keep(new DateTime(now.Year + 1, 1, 1, 0, 0, 0, DateTimeKind.Utc)),
             "Over budget, flying less");
-      else if (c.Group == ClientGroup.Business && day.Month >= o.SpendingFromMonth
+      else if (c.Group == ClientGroup.Corporate && day.Month >= o.SpendingFromMonth
           && used < o.SpendingUnderPercent)
       {
         // Spending runs until the configured month and day of this year; from that day on it is

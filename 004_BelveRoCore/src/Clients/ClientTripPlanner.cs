@@ -293,7 +293,7 @@ public sealed class ClientTripPlanner
             // a client with stays on who is at someone else's place while one of their own season
             // homes is open. The flight home is marked as going back to where they live.
             if (!(WorldRhythm.StaysOn(r) && c.Profile.SecondHomes.All(h => h.Icao != c.CurrentIcao) && SeasonHome(c, month) is not null)
-                && phase is SeasonPhase.Closed or SeasonPhase.Ending && _w.Airports.TryGetValue(c.HomeIcao, out var home))
+                && phase is SeasonPhase.Off or SeasonPhase.Ending && _w.Airports.TryGetValue(c.HomeIcao, out var home))
                 return (new ClientTrip(TripType.Leisure, home, pax, IsLivingBack: true), false);   // the leg back home at the season's end
             // A client at their own second home whose season is not ending is resting, so Plan
             // plans no seasonal move and may try a local hop.

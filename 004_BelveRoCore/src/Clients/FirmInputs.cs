@@ -6,11 +6,11 @@ namespace BelveRo.Core.Clients;
 /// drawn, and how the office is treated.
 /// </summary>
 /// <param name="PickOffice">
-/// Draws one (office display name, office id) pair from the given random source; may return null.
+/// Draws one (office city, office ICAO) pair from the given random source; may return null.
 /// </param>
 /// <param name="ParentName">Draws the parent organisation's name.</param>
 public sealed record FirmInputs(
-    Func<Random, (string OfficeName, string OfficeId)?> PickOffice,
+    Func<Random, (string City, string Icao)?> PickOffice,
     Func<Random, string> ParentName,
     bool OfficeAsProject = false,
     bool OfficeInHand = false,

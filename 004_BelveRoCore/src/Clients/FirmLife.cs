@@ -253,7 +253,7 @@ public static class FirmLife
                     // Its units are cut loose, so no row still names the closed firm as parent.
                     foreach (var sub in rows.Values.Where(x => x.Parent == r.S.Id))
                         sub.Parent = null;
-                    events.Add(new FirmEvent(FirmEventKind.Folds, r.S.Id, null, null, null, null, null, 0, 0));
+                    events.Add(new FirmEvent(FirmEventKind.Fold, r.S.Id, null, null, null, null, null, 0, 0));
                 }
             }
 
@@ -276,12 +276,12 @@ public static class FirmLife
             var roll = Roll(seed, t.S.Id, "firm:takeover:" + monthKey);
             if (roll.NextDouble() >= p) continue;
             var (winner, dead, pool) = PickWinner(t, roll);
-            // With no winner, a Refused event is logged only if some bidder was stopped by the
+            // With no winner, a Blocked event is logged only if some bidder was stopped by the
             // regional ceiling alone, carrying the share it would have held.
             if (winner is null)
             {
                 if (dead is not null)
-                    events.Add(new FirmEvent(FirmEventKind.Refused, t.S.Id, null, dead.S.Id, null, null, null, pool, 0));
+                    events.Add(new FirmEvent(FirmEventKind.Blocked, t.S.Id, null, dead.S.Id, null, null, null, pool, 0));
                 continue;
             }
             // Both sides are marked, so neither bids, is bid for, spins off or gives people away
@@ -350,7 +350,7 @@ public static class FirmLife
                     gone.Parent = buyer.S.Id;
                 }
                 // A null buyer in the event means the unit went independent.
-                events.Add(new FirmEvent(FirmEventKind.SpunOff, head.S.Id, null, buyer?.S.Id,
+                events.Add(new FirmEvent(FirmEventKind.Split, head.S.Id, null, buyer?.S.Id,
                     gone.S.Id, null, null, 0, 0));
                 // A head that spun off a unit never also divides in the same month.
                 continue;
@@ -368,7 +368,7 @@ public static class FirmLife
             head.People -= spunOff;
             // Counts toward the independents when the refill gap is measured below.
             divided++;
-            events.Add(new FirmEvent(FirmEventKind.Divided, head.S.Id, null, null, null, null, null, 0, spunOff));
+            events.Add(new FirmEvent(FirmEventKind.Division, head.S.Id, null, null, null, null, null, 0, spunOff));
         }
 
         // Small groups keep forming as the market ebbs, so the count of
@@ -407,7 +407,7 @@ public static class FirmLife
                     if (grown is not null && grown.People >= 2)
                     {
                         grown.People--;
-                        events.Add(new FirmEvent(FirmEventKind.JoinedGroup, grown.S.Id, null, null, null, null, null, 0, 0));
+                        events.Add(new FirmEvent(FirmEventKind.Refill, grown.S.Id, null, null, null, null, null, 0, 0));
                         grew = true;
                         break;
                     }
@@ -418,7 +418,7 @@ public static class FirmLife
                     if (small is not null)
                     {
                         small.Parent = null;
-                        events.Add(new FirmEvent(FirmEventKind.JoinedGroup, big.S.Id, null, null, small.S.Id, null, null, 0, 0));
+                        events.Add(new FirmEvent(FirmEventKind.Refill, big.S.Id, null, null, small.S.Id, null, null, 0, 0));
                         grew = true;
                         break;
                     }
@@ -683,7 +683,7 @@ public static class FirmLife
             return (PersonMove.Founds, null);
         var moved = ChangesFirms(clientId, monthUtc, room, o, seed);
         // A move always carries its destination; founding and doing nothing carry none.
-        return moved is { } firm ? (PersonMove.Moves, firm) : (PersonMove.Nothing, null);
+        return moved is { } firm ? (PersonMove.Moves, firm) : (PersonMove.None, null);
     }
 
     /// <summary>Who leaves a firm: keyed on the firm, the person and the month, so
@@ -700,7 +700,7 @@ public static class FirmLife
         Func<string, bool> taken)
     {
         // With no surname, the whole name is used.
-        string last = PersonName.Split(personName).Surname is { Length: > 0 } surname ? surname : personName;
+        string last = PersonName.Split(personName).Last is { Length: > 0 } surname ? surname : personName;
         // Sectors not in the table get generic endings.
         string[] suffixes = FoundedSuffixes.TryGetValue(sector, out var s) ? s
             : ["Partners", "Group", "Associates"];

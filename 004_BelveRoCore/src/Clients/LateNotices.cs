@@ -214,7 +214,7 @@ public static class LateNotices
         {
             return "A late notice is for a client's trip: not a ferry, freelance flying, a contract's flight or a won tender.";
         }
-        if (leg.Status is LegStatus.Landed or LegStatus.Flown)
+        if (leg.Status is LegStatus.Flown)
         {
             return $"They've landed at {stop.ToIcao} already.";
         }

@@ -67,6 +67,36 @@ public static partial class LeisureInterests
         return id == Guid.Empty ? 2 : InterestStrength.OfId(id, key, lives.Interests) + 1; // 0–2 + 1, the same offset as a drawn strength
     }
 
+    /// <summary>
+    /// How strongly a newly drawn client holds each of their leisure interests, 0-based as
+    /// <see cref="Strength"/> reads them: one weighted draw per interest from the lives' strength
+    /// shares, in the order drawn. Null with lives' interests off or nothing drawn, so Strength
+    /// falls back to the id read.
+    /// </summary>
+    public static Dictionary<string, int>? DrawStrengths(IReadOnlyList<string> interests, Random r, ClientLivesOptions? lives)
+    {
+        if (lives is not { InterestsOn: true } || interests.Count == 0) return null;
+        var strengths = new Dictionary<string, int>(StringComparer.Ordinal);
+        foreach (var key in interests)
+            strengths[key] = Math.Clamp(LivesRoll.Weighted(r, lives.Interests.StrengthShares), InterestStrength.Casual, InterestStrength.Devoted);
+        return strengths;
+    }
+
+    /// <summary>
+    /// The lean a profile's leisure interests give, each at its <see cref="Strength"/>, with golf
+    /// read as well when <paramref name="golfReadsPlaces"/>. Null with leisure interests off or none
+    /// to read.
+    /// </summary>
+    public static Lean? For(ClientWorld world, ClientProfile p, Guid id, double homeLatitude, bool golfReadsPlaces)
+    {
+        if (world.Options.LeisureInterests is not { Enabled: true } o) return null;
+        var keys = p.LeisureKeys.ToList();
+        if (golfReadsPlaces && p.Interests.Contains("golf") && !keys.Contains("golf")) keys.Add("golf");
+        if (keys.Count == 0) return null;
+        var lives = world.Lives ?? new ClientLivesOptions();
+        return new Lean(world, o, [.. keys.Select(k => (k, Strength(p, id, k, lives)))], homeLatitude);
+    }
+
     /// <summary>The trip-choice lean a client's leisure interests give, read from their home airport's latitude.</summary>
     public static Lean For(ClientWorld world, Client c)
     {

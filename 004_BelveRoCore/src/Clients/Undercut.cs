@@ -230,7 +230,7 @@ public static class Undercut
         if (trip.Status != TripStatus.Taken || !trip.OperatorId.HasValue || !trip.ClientId.HasValue)
             return "That isn't an operator's booking.";
         if (trip.IsFreelance || trip.IsFerry) return "That isn't a client's booking.";
-        if (trip.TenderKind != TenderKind.Operator || trip.DirectToPlayer || trip.ContractId.HasValue)
+        if (trip.TenderKind != TenderKind.None || trip.DirectToPlayer || trip.ContractId.HasValue)
             return "That booking came from a tender, a contract or a direct offer.";
 
         // The time check comes last, because HoursOut needs a booking that passed the checks
@@ -251,7 +251,7 @@ public static class Undercut
     public static double HoursOut(Trip trip, DateTime nowUtc)
     {
         var legs = Itinerary.Of(trip);
-        var departureUtc = legs.Count > 0 ? LiveFlights.Times(trip, legs[0], 0).DepartUtc : trip.DepartureWindowStartUtc;
+        var departureUtc = legs.Count > 0 ? LiveFlights.Times(trip, legs[0], 0).DepartsUtc : trip.DepartureWindowStartUtc;
         return (departureUtc - nowUtc).TotalHours;
     }
 

@@ -26,7 +26,7 @@ public sealed class Client : Entity
     public int BandShift { get; set; }
     public string? StatesJson { get; set; }
     public DateTime? AgendaThroughUtc { get; set; }
-    public string? Intent { get; set; }
+    public BelveRo.Core.Clients.ClientIntent Intent { get; set; }
     public Guid? IntentEntryId { get; set; }
     public string? IntentPlaceIcao { get; set; }
     public DateTime? IntentSinceUtc { get; set; }

@@ -171,7 +171,7 @@ public sealed class CrewLeg : Entity
     public DateTime? DoneUtc { get; set; }
 
     /// <summary>Whether the leg is still running.</summary>
-    public bool IsOpen => Phase is not (CrewLegPhase.Closed or CrewLegPhase.Abandoned);
+    public bool IsOpen => Phase is not (CrewLegPhase.Done or CrewLegPhase.Cancelled);
 
     /// <summary>The leg's log line.</summary>
     public string Log { get; set; } = "";

@@ -95,7 +95,7 @@ public static class TravelTickets
         var b = id.ToByteArray();
         // A passenger gets row 8 to 37 and A to F, e.g. b[7] = 45 and b[8] = 13 give 8 + 15 and
         // index 1, seat 23B; any other kind gets row 1 to 4 and A or C, so the same bytes give 2C.
-        return kind == TicketKind.Passenger
+        return kind == TicketKind.Airline
             ? $"{8 + b[7] % 30}{"ABCDEF"[b[8] % 6]}"
             : $"{1 + b[7] % 4}{"AC"[b[8] % 2]}";
     }
@@ -109,8 +109,8 @@ public static class TravelTickets
     {
         // Checked first, so a cancelled ticket reads Cancelled whatever the clock says.
         if (t.Status == TicketStatus.Cancelled) return "Cancelled";
-        // An undepartable OwnFlight ticket stays Booked even after its set-off time has passed.
-        if (t.Kind == TicketKind.OwnFlight && t.Status == TicketStatus.Undepartable) return "Booked";
+        // A booked OwnFlight ticket departs with the flight, not the clock, so it stays Booked after its set-off time.
+        if (t.Kind == TicketKind.OwnFlight && t.Status == TicketStatus.Booked) return "Booked";
         // Strictly before set-off is Booked; at exactly SetsOffUtc the ticket already reads
         // Travelling.
         if (nowUtc < t.SetsOffUtc) return "Booked";

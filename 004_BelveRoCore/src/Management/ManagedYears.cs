@@ -66,8 +66,8 @@ public static class ManagedYears {
         ManagementOptions m) {
         // Both sets switch empty legs off. The one built with cabin is read only for its well-run
         // cleaning cost, while the report handed to Of comes from the one without it.
-        var flownEmpty = GateAssumptions.AsBuilt(fleet, reputation, facilities, charters, emptyLegs: false);
-        var cleaned = GateAssumptions.AsBuilt(fleet, reputation, facilities, charters, emptyLegs: false, cabin: cabin);
+        var flownEmpty = GateAssumptions.AsBuilt(fleet, reputation, facilities, charters, sellsEmptyLegs: false);
+        var cleaned = GateAssumptions.AsBuilt(fleet, reputation, facilities, charters, sellsEmptyLegs: false, cabin: cabin);
         // Pricing factors are computed once for all types, on assumptions with empty legs on, and
         // reused for every type's gate.
         var factors = AircraftPricing.Factors(types, e, GateAssumptions.AsBuilt(fleet, reputation, facilities, charters, true));

@@ -201,7 +201,7 @@ public static class RegionBuilder
             // With MajorFromPopulation at 5,000,000 and MidFromPopulation at 1,000,000, a city of
             // 2,000,000 becomes Mid.
             RegionSize size = ov?.Size ?? ( city.Population >= o.MajorFromPopulation ? RegionSize.Major
-                : city.Population >= o.MidFromPopulation ? RegionSize.Mid : RegionSize.Minor );
+                : city.Population >= o.MidFromPopulation ? RegionSize.Mid : RegionSize.Small );
             IEnumerable<string> extras = ov?.ExtraAirports?.Where( i => !taken.Contains( i ) ) ?? [];
             var region = new Region( id, ov?.Name ?? city.EnglishName, size,
                 nearby.Select( a => a.Icao ).Concat( extras ).ToHashSet(),

@@ -92,7 +92,7 @@ public static class RhythmLines
     {
         "Executive" when !peak => "mostly business departures",
         "Executive"            => "business departures peak",
-        "LeisureOut"           => day is DayKind.WeekendFirst or DayKind.WeekendMiddle or DayKind.WeekendLast
+        "LeisureOut"           => day is DayKind.FirstWeekendDay or DayKind.LastWeekendDay
                                   ? (peak ? "weekend getaways peak" : "mostly weekend getaways")
                                   : (peak ? "leisure departures peak" : "mostly leisure departures"),
         "LeisureBack" when !peak => "mostly clients heading home",

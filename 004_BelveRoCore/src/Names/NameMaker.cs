@@ -43,7 +43,7 @@ public sealed class NameMaker(NameBook book, NameOptions options)
 
         // Gender is drawn once from the key, outside the loops, so every retry and fallback keeps
         // the same gender; a culture that is not gendered never sets female.
-        var female = culture.Gendered && Seeded.Unit(key + ":female") * 100 < options.Pilots.FemalePercent;
+        var female = culture.Gendered && (double)Seeded.Unit(key + ":female") * 100 < options.Pilots.FemalePercent;
         // An Attempts value of zero or less still gives one draw.
         var tries = Math.Max(1, options.Attempts);
         string? last = null;
@@ -90,7 +90,7 @@ public sealed class NameMaker(NameBook book, NameOptions options)
     {
         // Mix parts naming a culture the book lacks are dropped before weighting; if none remain
         // or every weight is zero, home becomes "us".
-        var known = mix.Parts.Where(p => Book.Cultures.ContainsKey(p.Id)).ToList();
+        var known = mix.Parts.Where(p => Book.Cultures.ContainsKey(p.Culture)).ToList();
         var home = Weighted(known, key + ":culture") ?? "us";
 
         // Foreign candidates are every other book culture in ordinal order, so the pick does not
@@ -102,11 +102,11 @@ public sealed class NameMaker(NameBook book, NameOptions options)
 
         // With a 10 percent rate, a key whose ":foreign" unit is 0.07 gives 7 < 10 and goes
         // abroad; a unit of 0.12 gives 12 and stays home.
-        var culture = Book.Culture(foreign.Count > 0 && Seeded.Unit(key + ":foreign") * 100 < foreignPercent
+        var culture = Book.Culture(foreign.Count > 0 && (double)Seeded.Unit(key + ":foreign") * 100 < foreignPercent
             ? Pick(foreign, key + ":abroad")
             : home);
 
-        var female = culture.Gendered && Seeded.Unit(key + ":female") * 100 < femalePercent;
+        var female = culture.Gendered && (double)Seeded.Unit(key + ":female") * 100 < femalePercent;
 
         ClientName? last = null;
         for (var i = 0; i < Math.Max(1, options.Attempts); i++)
@@ -255,7 +255,7 @@ public sealed class NameMaker(NameBook book, NameOptions options)
     // `ForeignFrom` rows whose culture this book actually has may be the foreign draw.
     public string PersonCulture(CultureMix mix, string key)
     {
-        var known = mix.Parts.Where(p => Book.Cultures.ContainsKey(p.Id)).ToList();
+        var known = mix.Parts.Where(p => Book.Cultures.ContainsKey(p.Culture)).ToList();
         var home = Weighted(known, key + ":culture") ?? "us";
         // A home-specific rate in ForeignPercentByCulture replaces the global ForeignPercent
         // rather than adding to it.
@@ -265,17 +265,17 @@ public sealed class NameMaker(NameBook book, NameOptions options)
         // Only ForeignFrom cultures other than home that the book knows qualify; an empty list
         // keeps every pilot at home.
         var foreign = options.Pilots.ForeignFrom.Where(c => c != home && Book.Cultures.ContainsKey(c)).ToList();
-        return foreign.Count > 0 && Seeded.Unit(key + ":foreign") * 100 < foreignPercent
+        return foreign.Count > 0 && (double)Seeded.Unit(key + ":foreign") * 100 < foreignPercent
             ? Pick(foreign, key + ":abroad") : home;
     }
 
     public string OperatorCulture(CultureMix mix, string key)
     {
-        var known = mix.Parts.Where(p => Book.Cultures.ContainsKey(p.Id)).ToList();
+        var known = mix.Parts.Where(p => Book.Cultures.ContainsKey(p.Culture)).ToList();
         var home = Weighted(known, key + ":culture") ?? "us";
         // Unlike pilots, the foreign pool is every book culture, home included, so a foreign draw
         // can still land on home; a rate of zero skips the draw.
-        return options.Operators.ForeignPercent > 0 && Seeded.Unit(key + ":foreign") * 100 < options.Operators.ForeignPercent
+        return options.Operators.ForeignPercent > 0 && (double)Seeded.Unit(key + ":foreign") * 100 < options.Operators.ForeignPercent
             ? Pick(Book.Cultures.Keys.OrderBy(c => c, StringComparer.Ordinal).ToList(), key + ":abroad")
             : home;
     }
@@ -378,7 +378,7 @@ public sealed class NameMaker(NameBook book, NameOptions options)
         if (items.Count == 0 || total <= 0) return null;
         // With weights us 3 and gb 1, the total is 4; a unit of 0.8 puts at at 3.2, which is 0.2
         // after us and -0.8 after gb, so gb is chosen.
-        var at = Seeded.Unit(key) * total;
+        var at = (double)Seeded.Unit(key) * total;
         foreach (var (id, weight) in items)
         {
             at -= Math.Max(0, weight);

@@ -167,7 +167,7 @@ public static class NewGameFactory
         // categorised whole.
         for (var i = 0; i < runes.Length; i++)
         {
-            var category = runes[i].GetUnicodeCategory();
+            var category = Rune.GetUnicodeCategory(runes[i]);
             // A zero-width joiner (U+200D) passes only with neighbours on both sides: before it an
             // OtherSymbol, a skin-tone modifier or U+FE0F, after it an OtherSymbol. A joiner at
             // either end of the trimmed name, or any other format character, is refused.
@@ -199,7 +199,7 @@ public static class NewGameFactory
             && IsEmojiEnd(runes[i - 1]) && IsEmoji(runes[i + 1]);
 
     // A symbol the font draws as an emoji.
-    private static bool IsEmoji(Rune r) => r.GetUnicodeCategory() == UnicodeCategory.OtherSymbol;
+    private static bool IsEmoji(Rune r) => Rune.GetUnicodeCategory(r) == UnicodeCategory.OtherSymbol;
 
     // What an emoji ends on: itself, a skin-tone modifier, or the emoji variation selector.
     private static bool IsEmojiEnd(Rune r) => IsEmoji(r) || r.Value is >= 0x1F3FB and <= 0x1F3FF or 0xFE0F;

@@ -168,7 +168,7 @@ public static class OperatorBooks
         // A new build starts at zero.
         var counter = Math.Max(0, year - manufactureYear)
                       * fleetOptions.HoursPerYear(@class)
-                      * (0.5 + Seeded.Unit("operator-hours:" + registration));
+                      * (0.5 + (double)Seeded.Unit("operator-hours:" + registration));
         // Ten years at 730 hours a year with a usage draw of 0.5 logs 7,300.0 hours.
         return (manufactureYear, Math.Round(counter, 1));
     }

@@ -144,7 +144,7 @@ public static class OperatorLife
 
     /// <summary>Healthy and in cash — the only operators that open bases or buy others.</summary>
     public static bool Healthy(OperatorMonthState op) =>
-        op.Health is OperatorHealth.Hiring or OperatorHealth.Trading && op.Cash > 0;
+        op.Health is OperatorHealth.Growing or OperatorHealth.Steady && op.Cash > 0;
 
     /// <summary>Which airport, not yet one of the operator's bases, gets a new one, if any qualifies now. Most unserved demand per day wins.</summary>
     public static string? StationFor(

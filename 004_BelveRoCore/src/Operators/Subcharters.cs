@@ -206,14 +206,14 @@ public static class Subcharters
             // The leg index is part of every key, so each leg draws on its own. A draw under the
             // style's late percent makes the leg late by a point within the range, for example
             // 20–90 with a draw of 0.5 gives 55 minutes.
-            var delay = Seeded.Unit($"{seed}:late:{i}") * 100 < tardiness
-                            ? Math.Round(late.Min + Seeded.Unit($"{seed}:by:{i}") * (late.Max - late.Min))
+            var delay = (double)Seeded.Unit($"{seed}:late:{i}") * 100 < tardiness
+                            ? Math.Round(late.Min + (double)Seeded.Unit($"{seed}:by:{i}") * (late.Max - late.Min))
                             : 0;
             legs.Add(new SubcharterLeg(i, leg.FromIcao, leg.ToIcao, earliest, latest, delay, early));
             // The draw is spread to −1..1 and applied as mean ± jitter, then clamped to 0–5 at one
             // decimal, for example 3.9 + 1 × 0.3 = 4.2.
             comfort.Add(Math.Round(Math.Clamp(
-                mean + (Seeded.Unit($"{seed}:comfort:{i}") * 2 - 1) * jitter, 0, 5), 1));
+                mean + ((double)Seeded.Unit($"{seed}:comfort:{i}") * 2 - 1) * jitter, 0, 5), 1));
             // Each leg leaves a 45-minute turn before the next can depart, and legEarliest adds
             // the early and delay minutes on top of that.
             ready = latest.AddMinutes(45);
@@ -232,7 +232,7 @@ public static class Subcharters
         }
 
         // A style with no fail percent reads 0, so its plans never fail.
-        var failed = Seeded.Unit(seed + ":fail") * 100
+        var failed = (double)Seeded.Unit(seed + ":fail") * 100
                      < o.FailPercent.GetValueOrDefault(styleName);
         // The agreed notice comes FailNoticeHours before setting off and is held no earlier than
         // now.
@@ -447,7 +447,7 @@ public static class Subcharters
     ///     with a leg flown.
     /// </summary>
     public static bool FlownByTheCompany(Trip trip, TripOutcome outcome) =>
-        trip.SubcharterId is null && outcome is TripOutcome.Completed or TripOutcome.Delayed or TripOutcome.Cancelled or TripOutcome.AbortedOnDuty
+        trip.SubcharterId is null && outcome is TripOutcome.Delivered or TripOutcome.DeliveredLate or TripOutcome.Cancelled or TripOutcome.Stranded
         && trip.Legs.Any(l => l.Actual is not null);
 
     /// <summary>Why no more bookings can be handed to operators this week; null when they can.</summary>

@@ -43,13 +43,13 @@ public static class AviationWeatherJson
                 ObservedUtc: Time(node, "obsTime") ?? Iso(Str(node, "reportTime")) ?? default,
                 Raw: raw,
                 Category: category,
-                Ceiling: ceiling,
-                Visibility: visibility,
+                CeilingFt: ceiling,
+                VisibilitySm: visibility,
                 WindDirection: Int(node, "wdir"),
-                WindSpeed: Int(node, "wspd"),
-                WindGust: Int(node, "wgst"),
+                WindKt: Int(node, "wspd"),
+                GustKt: Int(node, "wgst"),
                 Weather: weather,
-                Temperature: Dbl(node, "temp"),
+                TemperatureC: Dbl(node, "temp"),
                 Convective: WeatherRules.IsConvective(weather) || WeatherRules.HasConvectiveCloud(raw)));
         }
         return result;
@@ -80,18 +80,18 @@ public static class AviationWeatherJson
                     if (probability is { } p)
                         change = change is "PROB" or "" ? $"PROB{p}" : $"PROB{p} {change}";
                     periods.Add(new TafPeriod(
-                        From: Time(fc, "timeFrom") ?? default,
-                        To: Time(fc, "timeTo") ?? default,
+                        FromUtc: Time(fc, "timeFrom") ?? default,
+                        ToUtc: Time(fc, "timeTo") ?? default,
                         Change: change,
                         Category: WeatherRules.Category(ceiling, visibility),
-                        Ceiling: ceiling,
-                        Visibility: visibility,
-                        WindSpeed: Int(fc, "wspd"),
-                        WindGust: Int(fc, "wgst"),
+                        CeilingFt: ceiling,
+                        VisibilitySm: visibility,
+                        WindKt: Int(fc, "wspd"),
+                        GustKt: Int(fc, "wgst"),
                         Weather: Str(fc, "wxString") ?? "",
                         WindDirection: Int(fc, "wdir"),
                         Clouds: Clouds(fc),
-                        Becoming: Time(fc, "timeBec")));
+                        BecomingByUtc: Time(fc, "timeBec")));
                 }
             }
             result.Add(new Taf(

@@ -28,7 +28,7 @@ public static class DisruptionEffects
         }
 
         var leg = trip.Legs
-            .Where(l => l.IsOccupied && l.Status is LegStatus.Pending or LegStatus.Flying)
+            .Where(l => l.IsOccupied && l.Status is LegStatus.Pending or LegStatus.Dispatched)
             .OrderBy(l => l.Sequence)
             .FirstOrDefault();
         // Null when no occupied leg is pending or flying, for example when every occupied leg has
@@ -86,7 +86,7 @@ public static class DisruptionEffects
         // The job is left alone when it is not Created, when the disruption has ended, when it
         // departs from another airport, when its window already starts at or after the reopening,
         // or when it has already expired.
-        if (job.Status != TripStatus.Created || !d.IsOpen
+        if (job.Status != TripStatus.Open || !d.IsOpen
             || job.OriginIcao != d.AirportIcao
             || job.DepartureWindowStartUtc >= d.ExpectedEndUtc
             || (job.ExpiresUtc is { } live && live <= nowUtc))

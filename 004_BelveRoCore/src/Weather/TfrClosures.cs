@@ -18,7 +18,7 @@ namespace BelveRo.Core.Weather;
 /// closure's boundary as a list of points.</summary>
 public sealed record TfrArea(
     string Name,
-    IReadOnlyList<(DateTime? From, DateTime? Until)> Times,
+    IReadOnlyList<(DateTime? From, DateTime? To)> Times,
     double? CenterLat,
     double? CenterLon,
     double? RadiusNm,
@@ -118,7 +118,7 @@ public static class TfrParse
             var name = Text(a, "txtName") ?? "";
             var times = a.Descendants()
                 .Where(e => e.Name.LocalName == "ScheduleGroup")
-                .Select(s => (From: Utc(Text(s, "dateEffective")), Until: Utc(Text(s, "dateExpire"))))
+                .Select(s => (From: Utc(Text(s, "dateEffective")), To: Utc(Text(s, "dateExpire"))))
                 .ToList();
             // A window with both ends null stands for unknown times, so every returned area has at
             // least one entry in Times.

@@ -46,7 +46,7 @@ public static class WeatherWaivers
     {
         // Planned or dispatched legs count as not yet flown; the lowest Sequence among them is the
         // current leg.
-        var current = trip.Legs.Where(l => l.Status is LegStatus.Planned or LegStatus.Dispatched)
+        var current = trip.Legs.Where(l => l.Status is LegStatus.Pending or LegStatus.Dispatched)
             .OrderBy(l => l.Sequence).FirstOrDefault(); // the first leg not yet flown
         if (kind == WeatherDeclaration.Delay)
         {
