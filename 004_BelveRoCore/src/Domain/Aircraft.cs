@@ -46,6 +46,18 @@ public sealed class Aircraft : Entity
     public string? RentedOutTo { get; set; }
     public DateTime? RentedOutUntilUtc { get; set; }
     public int? PayloadCapacityKg { get; set; }
+    /// <summary>Where the airframe is parked, at which FBO and on which stand (JSON); null when not parked at one.</summary>
+    public string? ParkedAtIcao { get; set; }
+    public string? ParkedFboId { get; set; }
+    public string? StandJson { get; set; }
+    /// <summary>When to book a hangar overnight for it.</summary>
+    public BelveRo.Core.Facilities.HangarOvernight HangarOvernight { get; set; }
+    /// <summary>The management agreement it flies under, and the client whose aircraft it is.</summary>
+    public Guid? ManagementId { get; set; }
+    public Guid? ManagedForClientId { get; set; }
+    /// <summary>What was paid for it, and when.</summary>
+    public decimal? PaidUsd { get; set; }
+    public DateTime? PaidUtc { get; set; }
 
     /// <summary>Still being delivered to <see cref="LocationIcao"/> at <paramref name="nowUtc"/>.</summary>
     public bool IsOnItsWay(DateTime nowUtc) => DeliveryDueUtc is { } due && due > nowUtc;

@@ -35,6 +35,8 @@ public sealed class Client : Entity
     public Guid? ReferredById { get; set; }
     public Guid? ReferredForCompanyId { get; set; }
     public decimal SpentThisYear { get; set; }
+    /// <summary>The firm the client works for, if any.</summary>
+    public Guid? FirmId { get; set; }
     /// <summary>The client's household, kept as JSON; null until drawn.</summary>
     public BelveRo.Core.Clients.Household? Household { get; set; }
     /// <summary>The budget share life events set, and when the client's life was last drawn.</summary>
