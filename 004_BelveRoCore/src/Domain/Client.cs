@@ -26,7 +26,7 @@ public sealed class Client : Entity
     public int BandShift { get; set; }
     public string? StatesJson { get; set; }
     public DateTime? AgendaThroughUtc { get; set; }
-    public string? Intent { get; set; }
+    public BelveRo.Core.Clients.ClientIntent Intent { get; set; }
     public Guid? IntentEntryId { get; set; }
     public string? IntentPlaceIcao { get; set; }
     public DateTime? IntentSinceUtc { get; set; }
@@ -35,10 +35,12 @@ public sealed class Client : Entity
     public Guid? ReferredById { get; set; }
     public Guid? ReferredForCompanyId { get; set; }
     public decimal SpentThisYear { get; set; }
+    /// <summary>The firm the client works for, if any.</summary>
+    public Guid? FirmId { get; set; }
     /// <summary>The client's household, kept as JSON; null until drawn.</summary>
     public BelveRo.Core.Clients.Household? Household { get; set; }
     /// <summary>The budget share life events set, and when the client's life was last drawn.</summary>
-    public double? LifeBudgetPercent { get; set; }
+    public double LifeBudgetPercent { get; set; }
     public DateTime? LifeDrawnUtc { get; set; }
     /// <summary>When the client retired, if they have.</summary>
     public DateTime? RetiredUtc { get; set; }

@@ -9,6 +9,7 @@ public sealed class NewsItem
     public long Id { get; set; }
     public DateTime AtUtc { get; set; }
     public Guid? CompanyId { get; set; }
+    public Guid? OperatorId { get; set; }
     public string? Detail { get; set; }
     public string Headline { get; set; } = "";
     public string Icao { get; set; } = "";

@@ -35,6 +35,11 @@ public sealed class Operator : Entity
     public double WindowJobs { get; set; }
     public decimal WindowRevenue { get; set; }
     public DateTime? WindowUtc { get; set; }
+    /// <summary>The operator it merged into, or the company that acquired it, and when.</summary>
+    public Guid? MergedIntoId { get; set; }
+    public DateTime? MergedUtc { get; set; }
+    public Guid? AcquiredByCompanyId { get; set; }
+    public DateTime? AcquiredUtc { get; set; }
 }
 
 /// <summary>One airframe of an operator, which a company may rent.</summary>
