@@ -17,6 +17,13 @@ namespace BelveRo.Core.Pilot;
 /// </summary>
 public static class PatternRide
 {
+    /// <summary>The legs of the pattern by the names the sketch shows them under.</summary>
+    public static IReadOnlyDictionary<PatternLeg, string> Names { get; } = new Dictionary<PatternLeg, string>
+    {
+        [PatternLeg.UpwindExit] = "Upwind", [PatternLeg.Crosswind] = "Crosswind", [PatternLeg.Downwind] = "Downwind",
+        [PatternLeg.Base] = "Base", [PatternLeg.Final] = "Final",
+    };
+
     /// <summary>
     /// Feet in one nautical mile, used to turn runway lengths and speeds into NM.
     /// </summary>

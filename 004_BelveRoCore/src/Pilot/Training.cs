@@ -1,5 +1,5 @@
 /*
- * Names rating standings, pattern goal states, school kinds and powerplant types used in pilot
+ * Names rating standings, pattern goal states, pattern legs, school kinds and powerplant types used in pilot
  * training.
  */
 using BelveRo.Core.Reputation;
@@ -9,6 +9,8 @@ namespace BelveRo.Core.Pilot;
 public enum RatingStanding { Held, Ready, NeedsFirst, Booked }
 
 public enum PatternGoalState { Ahead, Current, Met, Missed }
+
+public enum PatternLeg { UpwindExit, Crosswind, Downwind, Base, Final }
 
 public enum SchoolKind { TrainingCenter, Local }
 
