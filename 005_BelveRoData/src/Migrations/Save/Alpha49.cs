@@ -21,6 +21,816 @@ namespace BelveRo.Data.Migrations.Save;
 public partial class Alpha49 : Migration
 {
     /// <inheritdoc />
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+        migrationBuilder.DropIndex(
+            name: "IX_Trips_WeatherCause_PostedUtc",
+            table: "Trips");
+
+        migrationBuilder.DropIndex(
+            name: "IX_Trips_Status",
+            table: "Trips");
+
+        migrationBuilder.AddColumn<Guid>(
+            name: "ManagedForClientId",
+            table: "Aircraft",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<DateTime>(
+            name: "FirstCallUntilUtc",
+            table: "ClientRelations",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<Guid>(
+            name: "CameWithOperatorId",
+            table: "ClientRelations",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<DateTime>(
+            name: "LeavesUtc",
+            table: "Crew",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<Guid>(
+            name: "CameWithOperatorId",
+            table: "Crew",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<Guid>(
+            name: "SplitFromFirmId",
+            table: "Firms",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<DateTime>(
+            name: "PreferredHeldUntilUtc",
+            table: "Firms",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<int>(
+            name: "People",
+            table: "Firms",
+            type: "INTEGER",
+            nullable: false,
+            defaultValue: 0);
+
+        migrationBuilder.AddColumn<Guid>(
+            name: "ParentFirmId",
+            table: "Firms",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<DateTime>(
+            name: "HealthSinceUtc",
+            table: "Firms",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<string>(
+            name: "Health",
+            table: "Firms",
+            type: "TEXT",
+            maxLength: 16,
+            nullable: false,
+            defaultValue: "Steady");
+
+        migrationBuilder.AddColumn<DateTime>(
+            name: "FoundedUtc",
+            table: "Firms",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<DateTime>(
+            name: "FoldedUtc",
+            table: "Firms",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<DateTime>(
+            name: "DebtUtc",
+            table: "Firms",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<double>(
+            name: "Debt",
+            table: "Firms",
+            type: "REAL",
+            nullable: false,
+            defaultValue: 0.0);
+
+        migrationBuilder.AddColumn<DateTime>(
+            name: "DealSignsUtc",
+            table: "Firms",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<DateTime>(
+            name: "DealOpenedUtc",
+            table: "Firms",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<Guid>(
+            name: "DealBuyerFirmId",
+            table: "Firms",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<Guid>(
+            name: "RoadshowId",
+            table: "Trips",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<string>(
+            name: "PassedOnByName",
+            table: "Trips",
+            type: "TEXT",
+            maxLength: 128,
+            nullable: true);
+
+        migrationBuilder.AddColumn<Guid>(
+            name: "PassedOnById",
+            table: "Trips",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<string>(
+            name: "PassOnReason",
+            table: "Trips",
+            type: "TEXT",
+            maxLength: 32,
+            nullable: true);
+
+        migrationBuilder.AddColumn<DateTime>(
+            name: "PassOnAtUtc",
+            table: "Trips",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<Guid>(
+            name: "ManagementId",
+            table: "Trips",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<Guid>(
+            name: "JetCardId",
+            table: "Trips",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<bool>(
+            name: "IsOwnerTrip",
+            table: "Trips",
+            type: "INTEGER",
+            nullable: false,
+            defaultValue: false);
+
+        migrationBuilder.AddColumn<DateTime>(
+            name: "CallKeptUtc",
+            table: "Trips",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<DateTime>(
+            name: "CallFailToldUtc",
+            table: "Trips",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<Guid>(
+            name: "AgreementId",
+            table: "Trips",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Aircraft_RentOutHourlyRate",
+            table: "Aircraft",
+            column: "RentOutHourlyRate",
+            filter: "\"RentOutHourlyRate\" IS NOT NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Aircraft_RentedOutUntilUtc",
+            table: "Aircraft",
+            column: "RentedOutUntilUtc",
+            filter: "\"RentedOutTo\" IS NOT NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Aircraft_ManagedForClientId",
+            table: "Aircraft",
+            column: "ManagedForClientId",
+            filter: "\"ManagedForClientId\" IS NOT NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Aircraft_DeliveryDueUtc",
+            table: "Aircraft",
+            column: "DeliveryDueUtc",
+            filter: "\"DeliveryDueUtc\" IS NOT NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Aircraft_DeletedUtc",
+            table: "Aircraft",
+            column: "DeletedUtc",
+            filter: "\"DeletedUtc\" IS NOT NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_AircraftOptions_NextFeeUtc",
+            table: "AircraftOptions",
+            column: "NextFeeUtc",
+            filter: "\"NextFeeUtc\" IS NOT NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_AircraftRentals_CompanyId_Open",
+            table: "AircraftRentals",
+            column: "CompanyId",
+            filter: "\"EndedUtc\" IS NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_ClientContacts_ReplyUtc",
+            table: "ClientContacts",
+            column: "ReplyUtc",
+            filter: "\"Reply\" IS NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_ClientContacts_Kind_Unjudged",
+            table: "ClientContacts",
+            column: "Kind",
+            filter: "\"Result\" IS NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Clients_FirmId",
+            table: "Clients",
+            column: "FirmId");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Companies_FinanceCheckedUtc",
+            table: "Companies",
+            column: "FinanceCheckedUtc");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Contracts_Status",
+            table: "Contracts",
+            column: "Status");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Crew_PayHeldUntilUtc",
+            table: "Crew",
+            column: "PayHeldUntilUtc",
+            filter: "\"PayHeldUntilUtc\" IS NOT NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Crew_NightsAwayFromUtc",
+            table: "Crew",
+            column: "NightsAwayFromUtc",
+            filter: "\"NightsAwayFromUtc\" IS NOT NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Crew_NextPayUtc",
+            table: "Crew",
+            column: "NextPayUtc",
+            filter: "\"NextPayUtc\" IS NOT NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Crew_LeavesUtc",
+            table: "Crew",
+            column: "LeavesUtc",
+            filter: "\"LeavesUtc\" IS NOT NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Crew_Handling",
+            table: "Crew",
+            column: "Handling",
+            filter: "\"Handling\" = 0");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Crew_Contract_Status",
+            table: "Crew",
+            columns: new[] { "Contract", "Status" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Crew_CompanyId_NoRole",
+            table: "Crew",
+            column: "CompanyId",
+            filter: "\"Role\" IS NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Crew_ArrivesUtc",
+            table: "Crew",
+            column: "ArrivesUtc",
+            filter: "\"ArrivesUtc\" IS NOT NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_CrewTrainings_Status_EndsUtc",
+            table: "CrewTrainings",
+            columns: new[] { "Status", "EndsUtc" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_EmptyLegOffers_Status",
+            table: "EmptyLegOffers",
+            column: "Status");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_FboContracts_Status",
+            table: "FboContracts",
+            column: "Status");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_FboContracts_OfferedUtc",
+            table: "FboContracts",
+            column: "OfferedUtc",
+            filter: "\"OfferedUtc\" IS NOT NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_FboUses_Kind_AtUtc",
+            table: "FboUses",
+            columns: new[] { "Kind", "AtUtc" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Firms_RegionId_FoldedUtc",
+            table: "Firms",
+            columns: new[] { "RegionId", "FoldedUtc" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Firms_ParentFirmId",
+            table: "Firms",
+            column: "ParentFirmId");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Firms_DealSignsUtc",
+            table: "Firms",
+            column: "DealSignsUtc");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_HangarRentals_Kind_NextPayUtc",
+            table: "HangarRentals",
+            columns: new[] { "Kind", "NextPayUtc" },
+            filter: "\"EndedUtc\" IS NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_HangarRentals_Kind_EndedUtc",
+            table: "HangarRentals",
+            columns: new[] { "Kind", "EndedUtc" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Loans_Status_NextDueUtc",
+            table: "Loans",
+            columns: new[] { "Status", "NextDueUtc" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_OwnedFbos_CompanyId_Held",
+            table: "OwnedFbos",
+            column: "CompanyId",
+            filter: "\"SoldUtc\" IS NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_TripHappenings_Choice_Judged",
+            table: "TripHappenings",
+            columns: new[] { "Choice", "Judged" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Trips_RoadshowId",
+            table: "Trips",
+            column: "RoadshowId");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Trips_PostedUtc",
+            table: "Trips",
+            column: "PostedUtc",
+            filter: "\"WeatherCause\" IS NOT NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Trips_PassOnAtUtc",
+            table: "Trips",
+            column: "PassOnAtUtc");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Trips_PassedOnById",
+            table: "Trips",
+            column: "PassedOnById");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Trips_ManagementId",
+            table: "Trips",
+            column: "ManagementId",
+            filter: "\"ManagementId\" IS NOT NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Trips_JetCardId",
+            table: "Trips",
+            column: "JetCardId",
+            filter: "\"JetCardId\" IS NOT NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Trips_AgreementId",
+            table: "Trips",
+            column: "AgreementId");
+
+        migrationBuilder.CreateTable(
+            name: "WorldSecrets",
+            columns: table => new
+            {
+                Id = table.Column<int>(type: "INTEGER", nullable: false),
+                Seed = table.Column<long>(type: "INTEGER", nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_WorldSecrets", x => x.Id);
+            });
+
+        migrationBuilder.CreateTable(
+            name: "WorldRollMarks",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                Kind = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                RolledThroughUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_WorldRollMarks", x => x.Id);
+            });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_WorldRollMarks_Kind",
+            table: "WorldRollMarks",
+            column: "Kind",
+            unique: true);
+
+        migrationBuilder.CreateTable(
+            name: "TravelAgreements",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                AgreementKey = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                FirmName = table.Column<string>(type: "TEXT", maxLength: 160, nullable: false),
+                RegionId = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
+                HqIcao = table.Column<string>(type: "TEXT", maxLength: 8, nullable: true),
+                HolderName = table.Column<string>(type: "TEXT", maxLength: 128, nullable: true),
+                EndNote = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                FirmId = table.Column<Guid>(type: "TEXT", nullable: false),
+                Status = table.Column<string>(type: "TEXT", nullable: false),
+                BidsCloseUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                NextReviewUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                CompanyId = table.Column<Guid>(type: "TEXT", nullable: true),
+                CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_TravelAgreements", x => x.Id);
+            });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_TravelAgreements_AgreementKey",
+            table: "TravelAgreements",
+            column: "AgreementKey",
+            unique: true);
+
+        migrationBuilder.CreateIndex(
+            name: "IX_TravelAgreements_CompanyId",
+            table: "TravelAgreements",
+            column: "CompanyId");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_TravelAgreements_FirmId_Status",
+            table: "TravelAgreements",
+            columns: new[] { "FirmId", "Status" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_TravelAgreements_Status_BidsCloseUtc",
+            table: "TravelAgreements",
+            columns: new[] { "Status", "BidsCloseUtc" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_TravelAgreements_Status_NextReviewUtc",
+            table: "TravelAgreements",
+            columns: new[] { "Status", "NextReviewUtc" });
+
+        migrationBuilder.CreateTable(
+            name: "Roadshows",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                RoadshowKey = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                FirmName = table.Column<string>(type: "TEXT", maxLength: 160, nullable: false),
+                RegionId = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
+                HqIcao = table.Column<string>(type: "TEXT", maxLength: 8, nullable: false),
+                PartyIds = table.Column<string>(type: "TEXT", maxLength: 400, nullable: false),
+                FirmId = table.Column<Guid>(type: "TEXT", nullable: false),
+                Status = table.Column<string>(type: "TEXT", nullable: false),
+                StartsUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                TripId = table.Column<Guid>(type: "TEXT", nullable: true),
+                CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_Roadshows", x => x.Id);
+            });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Roadshows_FirmId",
+            table: "Roadshows",
+            column: "FirmId");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Roadshows_RoadshowKey",
+            table: "Roadshows",
+            column: "RoadshowKey",
+            unique: true);
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Roadshows_Status_StartsUtc",
+            table: "Roadshows",
+            columns: new[] { "Status", "StartsUtc" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_Roadshows_TripId",
+            table: "Roadshows",
+            column: "TripId");
+
+        migrationBuilder.CreateTable(
+            name: "PassOnOffers",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                TripId = table.Column<Guid>(type: "TEXT", nullable: false),
+                OperatorId = table.Column<Guid>(type: "TEXT", nullable: false),
+                OperatorName = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false),
+                Reason = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                Price = table.Column<decimal>(type: "TEXT", nullable: false),
+                Partner = table.Column<bool>(type: "INTEGER", nullable: false),
+                OfferedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                ExpiresUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                Status = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                AnsweredUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                AircraftId = table.Column<Guid>(type: "TEXT", nullable: true),
+                ClientId = table.Column<Guid>(type: "TEXT", nullable: true),
+                HoldUntilUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_PassOnOffers", x => x.Id);
+            });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_PassOnOffers_CompanyId_ClientId_HoldUntilUtc",
+            table: "PassOnOffers",
+            columns: new[] { "CompanyId", "ClientId", "HoldUntilUtc" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_PassOnOffers_CompanyId_Status",
+            table: "PassOnOffers",
+            columns: new[] { "CompanyId", "Status" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_PassOnOffers_Status_ExpiresUtc",
+            table: "PassOnOffers",
+            columns: new[] { "Status", "ExpiresUtc" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_PassOnOffers_TripId_CompanyId",
+            table: "PassOnOffers",
+            columns: new[] { "TripId", "CompanyId" },
+            unique: true);
+
+        migrationBuilder.CreateTable(
+            name: "OperatorRelations",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                OperatorId = table.Column<Guid>(type: "TEXT", nullable: false),
+                Score = table.Column<double>(type: "REAL", nullable: false),
+                ScoreUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                Standing = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                StandingSinceUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                LastEventUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_OperatorRelations", x => x.Id);
+            });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_OperatorRelations_CompanyId_OperatorId",
+            table: "OperatorRelations",
+            columns: new[] { "CompanyId", "OperatorId" },
+            unique: true);
+
+        migrationBuilder.CreateIndex(
+            name: "IX_OperatorRelations_OperatorId",
+            table: "OperatorRelations",
+            column: "OperatorId");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_OperatorRelations_Standing_ScoreUtc",
+            table: "OperatorRelations",
+            columns: new[] { "Standing", "ScoreUtc" });
+
+        migrationBuilder.CreateTable(
+            name: "OperatorRelationEvents",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                OperatorId = table.Column<Guid>(type: "TEXT", nullable: false),
+                Kind = table.Column<string>(type: "TEXT", maxLength: 40, nullable: false),
+                Points = table.Column<double>(type: "REAL", nullable: false),
+                AtUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                Line = table.Column<string>(type: "TEXT", maxLength: 240, nullable: false),
+                RefId = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
+                CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_OperatorRelationEvents", x => x.Id);
+            });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_OperatorRelationEvents_CompanyId_OperatorId_AtUtc",
+            table: "OperatorRelationEvents",
+            columns: new[] { "CompanyId", "OperatorId", "AtUtc" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_OperatorRelationEvents_CompanyId_OperatorId_Kind_RefId",
+            table: "OperatorRelationEvents",
+            columns: new[] { "CompanyId", "OperatorId", "Kind", "RefId" },
+            unique: true);
+
+        migrationBuilder.CreateTable(
+            name: "OperatorDeals",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                OperatorName = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false),
+                RegionId = table.Column<string>(type: "TEXT", maxLength: 64, nullable: true),
+                Note = table.Column<string>(type: "TEXT", maxLength: 400, nullable: true),
+                Status = table.Column<string>(type: "TEXT", nullable: false),
+                AnswerDueUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                ClosesUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                OperatorId = table.Column<Guid>(type: "TEXT", nullable: false),
+                CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_OperatorDeals", x => x.Id);
+            });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_OperatorDeals_CompanyId_Status",
+            table: "OperatorDeals",
+            columns: new[] { "CompanyId", "Status" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_OperatorDeals_OperatorId_Status",
+            table: "OperatorDeals",
+            columns: new[] { "OperatorId", "Status" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_OperatorDeals_Status_AnswerDueUtc",
+            table: "OperatorDeals",
+            columns: new[] { "Status", "AnswerDueUtc" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_OperatorDeals_Status_ClosesUtc",
+            table: "OperatorDeals",
+            columns: new[] { "Status", "ClosesUtc" });
+
+        migrationBuilder.CreateTable(
+            name: "ManagementAgreements",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                OwnerName = table.Column<string>(type: "TEXT", maxLength: 160, nullable: false),
+                TypeName = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
+                Registration = table.Column<string>(type: "TEXT", maxLength: 12, nullable: false),
+                BaseIcao = table.Column<string>(type: "TEXT", maxLength: 8, nullable: false),
+                MissesJson = table.Column<string>(type: "TEXT", maxLength: 1024, nullable: true),
+                LastReviewJson = table.Column<string>(type: "TEXT", maxLength: 4096, nullable: true),
+                CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                Status = table.Column<string>(type: "TEXT", nullable: false),
+                ClientId = table.Column<Guid>(type: "TEXT", nullable: false),
+                AircraftId = table.Column<Guid>(type: "TEXT", nullable: true),
+                FirmId = table.Column<Guid>(type: "TEXT", nullable: true),
+                CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_ManagementAgreements", x => x.Id);
+            });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_ManagementAgreements_AircraftId",
+            table: "ManagementAgreements",
+            column: "AircraftId",
+            filter: "\"AircraftId\" IS NOT NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_ManagementAgreements_CompanyId_Status",
+            table: "ManagementAgreements",
+            columns: new[] { "CompanyId", "Status" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_ManagementAgreements_FirmId",
+            table: "ManagementAgreements",
+            column: "FirmId",
+            filter: "\"FirmId\" IS NOT NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_ManagementAgreements_Status_ClientId",
+            table: "ManagementAgreements",
+            columns: new[] { "Status", "ClientId" });
+
+        migrationBuilder.CreateTable(
+            name: "JetCards",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                HolderName = table.Column<string>(type: "TEXT", maxLength: 160, nullable: false),
+                HomeIcao = table.Column<string>(type: "TEXT", maxLength: 8, nullable: false),
+                CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                Status = table.Column<string>(type: "TEXT", nullable: false),
+                ClientId = table.Column<Guid>(type: "TEXT", nullable: false),
+                FirmId = table.Column<Guid>(type: "TEXT", nullable: true),
+                CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_JetCards", x => x.Id);
+            });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_JetCards_CompanyId_Status",
+            table: "JetCards",
+            columns: new[] { "CompanyId", "Status" });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_JetCards_FirmId",
+            table: "JetCards",
+            column: "FirmId",
+            filter: "\"FirmId\" IS NOT NULL");
+
+        migrationBuilder.CreateIndex(
+            name: "IX_JetCards_Status_ClientId",
+            table: "JetCards",
+            columns: new[] { "Status", "ClientId" });
+
+        migrationBuilder.CreateTable(
+            name: "AgreementBids",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                AgreementId = table.Column<Guid>(type: "TEXT", nullable: false),
+                CompanyId = table.Column<Guid>(type: "TEXT", nullable: true),
+                BidderName = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false),
+                AircraftType = table.Column<string>(type: "TEXT", maxLength: 64, nullable: true),
+                DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_AgreementBids", x => x.Id);
+            });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_AgreementBids_AgreementId",
+            table: "AgreementBids",
+            column: "AgreementId");
+    }
+
+    /// <inheritdoc />
     protected override void Down(MigrationBuilder migrationBuilder)
     {
         // Tables are dropped first. In SQLite, dropping a table also drops its own indexes, so

@@ -11,6 +11,11 @@ namespace BelveRo.Data.Migrations.Save
     [Migration("20261204061500_Alpha5312")]
     public partial class Alpha5312 : Migration
     {
+        /// <summary>Its operations were not kept; the schema it made stands in the initial migration.</summary>
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
+
         /// <summary>
         /// EF Core creates migrations through a parameterless constructor.
         /// </summary>

@@ -2,12 +2,15 @@
  * Creates the FlightStreamChunks table, with two required integer columns keyed together.
  */
 using Microsoft.EntityFrameworkCore.Metadata;
+using Microsoft.EntityFrameworkCore.Infrastructure;
 using Microsoft.EntityFrameworkCore.Migrations;
 
 #nullable disable
 
 namespace BelveRo.Data.Migrations.Save;
 
+[DbContext(typeof(SaveDbContext))]
+[Migration("20261205000000_Alpha54")]
 public partial class Alpha54 : Migration
 {
     /// <summary>

@@ -17,6 +17,154 @@ namespace BelveRo.Data.Migrations.Save;
 public partial class CabinFitOutAndServices : Migration
 {
     /// <inheritdoc />
+    protected override void Up(MigrationBuilder migrationBuilder)
+    {
+        migrationBuilder.AddColumn<int>(
+            name: "FlightsSinceClean",
+            table: "Aircraft",
+            type: "INTEGER",
+            nullable: false,
+            defaultValue: 0);
+
+        migrationBuilder.AddColumn<bool>(
+            name: "ExecutiveLayout",
+            table: "Aircraft",
+            type: "INTEGER",
+            nullable: false,
+            defaultValue: false);
+
+        migrationBuilder.AddColumn<bool>(
+            name: "CleanWhenDue",
+            table: "Aircraft",
+            type: "INTEGER",
+            nullable: false,
+            defaultValue: false);
+
+        migrationBuilder.AddColumn<string>(
+            name: "ExecutiveSeatsSource",
+            table: "AircraftTypes",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<int>(
+            name: "ExecutiveSeats",
+            table: "AircraftTypes",
+            type: "INTEGER",
+            nullable: true);
+
+        migrationBuilder.AddColumn<double>(
+            name: "UncleanCabinPenalty",
+            table: "FlightLogs",
+            type: "REAL",
+            nullable: false,
+            defaultValue: 0.0);
+
+        migrationBuilder.AddColumn<int>(
+            name: "FlightsSinceClean",
+            table: "FlightLogs",
+            type: "INTEGER",
+            nullable: false,
+            defaultValue: 0);
+
+        migrationBuilder.AddColumn<string>(
+            name: "TailCabinJson",
+            table: "TripLegs",
+            type: "TEXT",
+            nullable: false,
+            defaultValue: "");
+
+        migrationBuilder.AddColumn<string>(
+            name: "ArrivalFboId",
+            table: "TripLegs",
+            type: "TEXT",
+            maxLength: 64,
+            nullable: false,
+            defaultValue: "");
+
+        migrationBuilder.AddColumn<double>(
+            name: "WifiCoveredPercent",
+            table: "Trips",
+            type: "REAL",
+            nullable: true);
+
+        migrationBuilder.AddColumn<string>(
+            name: "RequestResultsJson",
+            table: "Trips",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<bool>(
+            name: "IsWorkingFlight",
+            table: "Trips",
+            type: "INTEGER",
+            nullable: false,
+            defaultValue: false);
+
+        migrationBuilder.CreateTable(
+            name: "LegServices",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                AirportIcao = table.Column<string>(type: "TEXT", maxLength: 8, nullable: false),
+                Catering = table.Column<string>(type: "TEXT", nullable: true),
+                Champagne = table.Column<bool>(type: "INTEGER", nullable: false),
+                ChargedUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                ClientPays = table.Column<decimal>(type: "TEXT", nullable: false),
+                CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                Cost = table.Column<decimal>(type: "TEXT", nullable: false),
+                Kind = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                LegId = table.Column<Guid>(type: "TEXT", nullable: false),
+                TripId = table.Column<Guid>(type: "TEXT", nullable: false),
+                CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_LegServices", x => x.Id);
+            });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_LegServices_LegId_Kind",
+            table: "LegServices",
+            columns: new[] { "LegId", "Kind" },
+            unique: true);
+
+        migrationBuilder.CreateIndex(
+            name: "IX_LegServices_TripId",
+            table: "LegServices",
+            column: "TripId");
+
+        migrationBuilder.CreateTable(
+            name: "AircraftOptions",
+            columns: table => new
+            {
+                Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                AircraftId = table.Column<Guid>(type: "TEXT", nullable: false),
+                CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                InstalledUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                Item = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                NextFeeUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                PricePaid = table.Column<decimal>(type: "TEXT", nullable: false),
+                PlanRunning = table.Column<bool>(type: "INTEGER", nullable: false),
+                CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
+            },
+            constraints: table =>
+            {
+                table.PrimaryKey("PK_AircraftOptions", x => x.Id);
+            });
+
+        migrationBuilder.CreateIndex(
+            name: "IX_AircraftOptions_AircraftId_Item",
+            table: "AircraftOptions",
+            columns: new[] { "AircraftId", "Item" },
+            unique: true,
+            filter: "\"DeletedUtc\" IS NULL");
+    }
+
+    /// <inheritdoc />
     protected override void Down(MigrationBuilder migrationBuilder)
     {
         // Dropping a table discards every row in it, so rolling back loses that data, and running

@@ -4,7 +4,7 @@ using Microsoft.EntityFrameworkCore.Migrations;
 
 namespace BelveRo.Data.Migrations.Save;
 
-[DbContext(typeof(BelveRo.Data.Db.SaveDbContext))]
+[DbContext(typeof(SaveDbContext))]
 [Migration("20261113085156_CardPlays")]
 public partial class CardPlays : Migration
 {

@@ -14,6 +14,11 @@ namespace BelveRo.Data.Migrations.Save
     [Migration("20261119122355_FinalCallPayout")]
     public partial class FinalCallPayout : Migration
     {
+        /// <summary>Its operations were not kept; the schema it made stands in the initial migration.</summary>
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
+
         /// <summary>
         /// Parameterless constructor, which the migration tooling uses to create the class.
         /// </summary>

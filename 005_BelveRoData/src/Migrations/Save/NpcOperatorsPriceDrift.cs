@@ -11,5 +11,9 @@ namespace BelveRo.Data.Migrations.Save
     [Migration("20261105134052_NpcOperatorsPriceDrift")]
     public partial class NpcOperatorsPriceDrift : Migration
     {
+        /// <summary>Its operations were not kept; the schema it made stands in the initial migration.</summary>
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
     }
 }

@@ -11,6 +11,11 @@ namespace BelveRo.Data.Migrations.Save
     [Migration("20261105100938_WorldRhythmMarketPercent")]
     public partial class WorldRhythmMarketPercent : Migration
     {
+        /// <summary>Its operations were not kept; the schema it made stands in the initial migration.</summary>
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+        }
+
         #region Constructors and Destructors
         
         /// <summary>

@@ -1,0 +1,59 @@
+/*
+ * Adds the columns and indexes of the current save model that no earlier migration adds, after
+ * the last of them, so a freshly migrated file matches the model.
+ */
+using System;
+using Microsoft.EntityFrameworkCore.Infrastructure;
+using Microsoft.EntityFrameworkCore.Migrations;
+
+#nullable disable
+
+namespace BelveRo.Data.Migrations.Save
+{
+    /// <inheritdoc />
+    [DbContext(typeof(SaveDbContext))]
+    [Migration("20261211000000_CurrentModel")]
+    public partial class CurrentModel : Migration
+    {
+        /// <inheritdoc />
+        protected override void Up(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.AddColumn<Guid>(
+                name: "CompanyId",
+                table: "FlightStreamChunks",
+                type: "TEXT",
+                nullable: false,
+                defaultValue: new Guid("00000000-0000-0000-0000-000000000000"));
+
+            migrationBuilder.AddColumn<byte[]>(
+                name: "Data",
+                table: "FlightStreamChunks",
+                type: "BLOB",
+                nullable: false,
+                defaultValue: new byte[0]);
+
+            migrationBuilder.AddColumn<int>(
+                name: "Jobs",
+                table: "MarketTakeUpTotals",
+                type: "INTEGER",
+                nullable: false,
+                defaultValue: 0);
+        }
+
+        /// <inheritdoc />
+        protected override void Down(MigrationBuilder migrationBuilder)
+        {
+            migrationBuilder.DropColumn(
+                name: "Jobs",
+                table: "MarketTakeUpTotals");
+
+            migrationBuilder.DropColumn(
+                name: "Data",
+                table: "FlightStreamChunks");
+
+            migrationBuilder.DropColumn(
+                name: "CompanyId",
+                table: "FlightStreamChunks");
+        }
+    }
+}
