@@ -4,7 +4,6 @@
  */
 using Microsoft.EntityFrameworkCore;
 
-using BelveRo.Core.Acquisition;
 using BelveRo.Core.Domain;
 
 namespace BelveRo.Data;
@@ -16,7 +15,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
 	/// </summary>
 	public async Task<int> DueSoonAsync(Guid dealId, DateTime now, CancellationToken ct)
 	{
-		await using var db = await isc.CreateDbContextAsync(ct);
+		await using var db = await _saves.CreateDbContextAsync(ct);
 		var p = await db.OperatorDeals.FirstOrDefaultAsync(d => d.Id == dealId, ct);
 		// Missing deals, deals not in Closing, and deals already reminded all return 0 without a
 		// message.

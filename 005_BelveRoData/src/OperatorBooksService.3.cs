@@ -4,13 +4,10 @@
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Core;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Facilities;
 using BelveRo.Core.Fuel;
-using BelveRo.Core.Modifiers;
 using BelveRo.Core.Operators;
-using BelveRo.Core.Demand;
 
 namespace BelveRo.Data;
 
@@ -26,7 +23,7 @@ public sealed partial class OperatorBooksService
         CancellationToken ct)
     {
         // A null result tells callers basing is off, unlike the empty lookup below.
-        if (Basing is null || !mir.Enabled) return null;
+        if (Basing is null || !options.Enabled) return null;
         // Null ids are dropped and repeats merged, so [a, null, a] queries only a.
         var ids = operatorIds.OfType<Guid>().Distinct().ToList();
         if (ids.Count == 0) return (_, _) => null;

@@ -201,6 +201,9 @@ public sealed partial class FlightTracker
 
     public FlightTrackResult Result { get; }
 
+    /// <summary>The aircraft has blocked out: the flight is under way and its readings count.</summary>
+    public bool BlockedOut => Result.BlockOutUtc is not null;
+
     /// <summary>The flight is parked and nothing more will change.</summary>
     public bool IsComplete => Phase == FlightPhase.Parked;
 
@@ -743,7 +746,7 @@ public sealed partial class FlightTracker
         Result.FuelBlockInGal = s.FuelTotalGal > 0 ? s.FuelTotalGal : null;
         Result.BlockInPosition = (s.Latitude, s.Longitude);
         // Only an undecided flight becomes valid; a voided or aborted one keeps its outcome.
-        if (Result.Outcome == FlightOutcome.Unknown) Result.Outcome = FlightOutcome.Valid;
+        if (Result.Outcome == FlightOutcome.InProgress) Result.Outcome = FlightOutcome.Valid;
 
         // Parking makes the touchdown readings final.
         if (Result.LandingUtc is not null) Result.TouchdownFinal = true;
