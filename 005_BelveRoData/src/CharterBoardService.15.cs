@@ -15,7 +15,7 @@ using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;
 
-public sealed partial class CharterBoardService : ICharterBoardService
+private sealed partial class CharterBoardService : ICharterBoardService
 {
     public async Task ReadyReferralsAsync(SaveDbContext save, IEnumerable<Firm> pending, DateTime now, IReadOnlyList<Trip> fresh, List<ReferralLink> links, CancellationToken ct = default)
     {

@@ -22,7 +22,7 @@ namespace BelveRo.Data;
 /// <summary>
 /// Charter Board: offers charter posts to the player's own companies.
 /// </summary>
-public sealed partial class CharterBoardService : ICharterBoardService
+private sealed partial class CharterBoardService : ICharterBoardService
 {
     public async Task CallFinalTeamFansAsync(SaveDbContext save, CharterGenerator generator, WorldGeo geo, IReadOnlyList<Region> regions, DateTime now, IReadOnlyList<Team> teams, HashSet<Guid> postedFor, CancellationToken ct)
     {

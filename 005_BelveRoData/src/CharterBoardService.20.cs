@@ -17,7 +17,7 @@ namespace BelveRo.Data;
 /// Builds the dated per-firm shares for a round of hires against the
 /// firms the clients report working at.
 /// </summary>
-public sealed partial class CharterBoardService : ICharterBoardService
+private sealed partial class CharterBoardService : ICharterBoardService
 {
     public async Task<Dictionary<Guid, FirmShare>> BuildSharesAsync(
         SaveDbContext save, IReadOnlyList<Client> due, DateTime now, CancellationToken ct,

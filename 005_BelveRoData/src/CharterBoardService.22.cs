@@ -12,7 +12,7 @@ using BelveRo.Core.Planning;
 
 namespace BelveRo.Data;
 
-public sealed partial class CharterBoardService
+private sealed partial class CharterBoardService
 {
     public async Task<List<Guid>> FindTripIdsAsync(
         string from, string to, WorldGeo geo, IQueryable<Trip> query, CancellationToken ct)

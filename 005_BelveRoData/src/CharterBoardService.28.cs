@@ -17,7 +17,7 @@ namespace BelveRo.Data;
 public sealed partial class CharterBoardService : ICharterBoardService
 {
     /// <summary>The trip's party under <see cref="LuggageOn"/>, with <paramref name="extraPax"/> added aboard and the aircraft's seat count; null when the switch is off or the leg has no one aboard.</summary>
-    public async Task<LuggageParty?> LuggagePartyAsync(Trip job, Client? client, int extraPax, AircraftType type, CancellationToken ct)
+    public async Task<LuggageParty?> LuggagePartyAsync(Trip job, AircraftType type, Client? client, CancellationToken ct, int extraPax = 0)
     {
         var options = LuggageOn;
         if (options != null)
@@ -89,6 +89,40 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // whole and case-sensitively.
         var office = job.SoftRequirements.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
         return new LuggageTrip(job.Id, job.Type, job.Pax, number, night, method, Luggage.SkiSeason(location, value, latitude, month, options), location?.Contains("golf") == true, client?.Profile.Interests.Contains("golf") ?? false, job.TenderKind == TenderKind.Bariatric || (job.IsContract && job.Type == TripType.Scheduled), MemoryExtensions.Contains(office, "Extra baggage", StringComparer.Ordinal), MemoryExtensions.Contains(office, "Pet on board", StringComparer.Ordinal), haul);
+    }
+
+    /// <summary>The luggage rules while they are on; null switches every luggage check off.</summary>
+    internal LuggageOptions? LuggageOn => _luggage is { Enabled: true } o ? o : null;
+
+    /// <summary>
+    /// A leg's verdict and the limit it was judged by: the party against what the type lifts with
+    /// the pilots aboard and the takeoff fuel, the fuel worked out over the leg when none is given.
+    /// </summary>
+    internal (LuggageVerdict Verdict, PayloadLimit? Limit) LegCheck(LuggageParty party, AircraftType type, int pilots,
+        double nm, double? takeoffFuelLb, string route, LuggageOptions o)
+    {
+        // An unknown fuel burn counts as 0, which leaves no fuel figure for the leg.
+        var burn = _economy.CostsFor(type.JetCardName)?.FuelBurnGalPerBlockHour ?? 0;
+        var fuel = Luggage.LegFuelLb(nm, type, burn, o.EstimateAlternateNm, _crew?.Ai.ReserveMinutes ?? 0,
+            _economy.BlockTime, _economy.Fuel);
+        var limit = Luggage.Limit(type, pilots, takeoffFuelLb ?? fuel?.TripLb, fuel?.ReserveLb ?? 0, o);
+        return (Luggage.Verdict(party, limit, type, o, route), limit);
+    }
+
+    /// <summary>A leg's verdict alone, as <see cref="LegCheck"/> gives it.</summary>
+    internal LuggageVerdict LegVerdict(LuggageParty party, AircraftType type, int pilots, double nm,
+        double? takeoffFuelLb, string route, LuggageOptions o)
+        => LegCheck(party, type, pilots, nm, takeoffFuelLb, route, o).Verdict;
+
+    /// <summary>
+    /// The worst verdict over the job's legs for this type with the crew aboard; null when luggage is
+    /// off or the job has no party.
+    /// </summary>
+    public async Task<LuggageVerdict?> LuggageAsync(Trip job, AircraftType type, Client? client, int crew, CancellationToken ct)
+    {
+        if (LuggageOn is not { } o || await LuggagePartyAsync(job, type, client, ct) is not { } party) return null;
+        return Luggage.Worst(Itinerary.Of(job).Select(leg =>
+            LegVerdict(party, type, crew, leg.DistanceNm, null, leg.FromIcao + " → " + leg.ToIcao, o)));
     }
 
     /// <summary>The client's most loyal active company relation at or above <paramref name="atLeast"/>, ties broken by company id, skipping deleted companies; null when there is none.</summary>

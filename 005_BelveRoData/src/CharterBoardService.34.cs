@@ -16,7 +16,7 @@ namespace BelveRo.Data { public sealed partial class CharterBoardService : IChar
     /// </summary>
     private static async Task<PreferredAccounts> PreferredAccountsAsync(SaveDbContext save, DateTime now, CancellationToken ct) { IQueryable<Guid> open = save.Companies.IgnoreQueryFilters(["Company"]).Where(c => c.DeletedUtc == null).Select(c => c.Id); Dictionary<Guid, Firm> f = await save.Firms.AsNoTracking().Where(f => f.PreferredCompanyId != null && open.Contains(f.PreferredCompanyId.Value)).ToDictionaryAsync(f => f.Id, ct); HashSet<(Guid, Guid)> at = (await save.FirmAccounts.IgnoreQueryFilters(["Company"]).AsNoTracking().Where(x => x.Risk == default && x.AtRiskFromUtc <= now && x.AtRiskUntilUtc >= now).Select(x => new { x.FirmId, x.CompanyId }).ToListAsync(ct)).Select(x => (x.FirmId, x.CompanyId)).ToHashSet(); return new(f, at); }
 
-    public async Task<PreferredAccounts> StampAsync(SaveDbContext save, IReadOnlyList<Trip> fresh, DateTime now, PreferredAccounts? preferredNow, CancellationToken ct) {
+    private async Task<PreferredAccounts> StampAsync(SaveDbContext save, IReadOnlyList<Trip> fresh, DateTime now, PreferredAccounts? preferredNow, CancellationToken ct) {
         AccountsOptions? o = _accounts;
         // When disabled, the caller's value comes back unchanged, which may be null despite the
         // null-forgiving operator.

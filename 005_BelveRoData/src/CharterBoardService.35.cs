@@ -14,7 +14,7 @@ using BelveRo.Core.Fuel;
 
 namespace BelveRo.Data;
 
-public sealed partial class CharterBoardService : ICharterBoardService
+private sealed partial class CharterBoardService : ICharterBoardService
 {
     public async Task<WorldGeo> LoadWorldGeoAsync(CancellationToken ct = default)
     {
@@ -95,6 +95,22 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // The world is returned even when it wasn't cached.
         return geo;
     }
+
+    /// <summary>The usable destinations by code, and the curated ones, from the cached geography.</summary>
+    public async Task<(IReadOnlyDictionary<string, DestinationAirport> Airports, IReadOnlyList<DestinationAirport> Curated)> AirportsAsync(
+        CancellationToken ct = default)
+    {
+        var geo = await GeoAsync(ct);
+        return (geo.Usable, geo.Curated);
+    }
+
+    /// <summary>The id of the region nearest the airport; null where none is.</summary>
+    public async Task<string?> RegionIdAsync(string icao, CancellationToken ct = default)
+        => (await RegionOfAsync(icao, ct))?.Id;
+
+    /// <summary>The country of the region nearest the airport; null where none is, or it names none.</summary>
+    public async Task<string?> CountryAsync(string icao, CancellationToken ct = default)
+        => await RegionOfAsync(icao, ct) is { } region ? Country(region) : null;
 
     /// <summary>The regions of the client data, read once and kept; empty without a client pool.</summary>
     public IReadOnlyList<Region> Regions() => LoadClientData()?.Regions ?? [];

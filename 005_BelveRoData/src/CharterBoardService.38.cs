@@ -11,7 +11,7 @@ using BelveRo.Core.Domain;
 namespace BelveRo.Data;
 
 
-public sealed partial class CharterBoardService : ICharterBoardService
+private sealed partial class CharterBoardService : ICharterBoardService
 {
     public async Task<Dictionary<string, List<ReferralDue>>> ReferralsDueAsync(DateTime now,
         SaveDbContext save, IReadOnlySet<Guid> open, CancellationToken ct)

@@ -12,7 +12,7 @@ using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;
 
-public sealed partial class CrewFlightService : ICrewFlightService {
+private sealed partial class CrewFlightService : ICrewFlightService {
     /// <summary>
     /// Lists what stands against taking, queueing or relieving a trip with the given aircraft and
     /// pilots over the given span: other crews' trips on the aircraft or with the same pilots, the
@@ -52,7 +52,7 @@ public sealed partial class CrewFlightService : ICrewFlightService {
             var taken = q.From < span.End && span.Start < q.To;
             if (q.Aircraft.Contains(aircraftId)) {
                 // A plain take clashes with any other trip using the aircraft, whatever its time.
-                if (kind == CrewTakeKind.Take) {
+                if (kind == CrewTakeKind.Now) {
                     clashes.Add(new(string.Create(Inv, $"{name} is with a crew on another trip, from {q.FromIcao} until {q.To:ddd dd MMM HH:mm}Z."), false));
                     continue;
                 }
@@ -93,7 +93,7 @@ public sealed partial class CrewFlightService : ICrewFlightService {
         }
 
         // A take checks the whole crew, other kinds only the relief pilots.
-        List<Guid> checking = kind == CrewTakeKind.Take ? ownCrew : (relief ?? []).Distinct().ToList();
+        List<Guid> checking = kind == CrewTakeKind.Now ? ownCrew : (relief ?? []).Distinct().ToList();
         if (checking.Count > 0) {
 
             var crewType = await db.Aircraft.AsNoTracking().Where(a => a.Id == aircraftId).Select(a => a.Type).FirstOrDefaultAsync(ct);
@@ -112,7 +112,7 @@ public sealed partial class CrewFlightService : ICrewFlightService {
 
                 // For a take, a queued trip on the same aircraft is judged by time and reach
                 // alone, skipping the pilot checks below.
-                if (kind == CrewTakeKind.Take && candidate.BookedAircraftId == aircraftId) {
+                if (kind == CrewTakeKind.Now && candidate.BookedAircraftId == aircraftId) {
                     if (start < span.End) {
                         clashes.Add(new(string.Create(Inv, $"{name} is queued for {Itinerary.Route(candidate, " → ")} on {start:ddd dd MMM HH:mm}Z first. Queue this after it, or unqueue that."), false));
                     }
@@ -132,7 +132,7 @@ public sealed partial class CrewFlightService : ICrewFlightService {
 
                 // Uses the same half-open overlap as above.
                 if (start < span.End && span.Start < end) {
-                    if (kind == CrewTakeKind.Take) {
+                    if (kind == CrewTakeKind.Now) {
                         clashes.Add(new(string.Create(Inv, $"Queued already for {Itinerary.Route(candidate, " → ")} on {start:ddd HH:mm}Z: take it off that crew's queue first."), false));
                     }
                     else {

@@ -15,7 +15,7 @@ using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;
 
-public sealed partial class CrewFlightService : ICrewFlightService
+private sealed partial class CrewFlightService : ICrewFlightService
 {
     /// <summary>
     /// Puts a captain, and an optional first officer, on a trip in the given aircraft once the

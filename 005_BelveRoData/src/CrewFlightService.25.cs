@@ -96,7 +96,7 @@ public sealed partial class CrewFlightService
             // The pilots' clashes over the plan's span, leaving out the relief
             // pilots' own.
             problems.AddRange((await ClashesAsync(db, trip, acft!.Id, captainId, firstOfficerId, span,
-                difficulty is not null ? CrewTakeKind.QuietShift : CrewTakeKind.Take, ct,
+                difficulty is not null ? CrewTakeKind.QueuedTake : CrewTakeKind.Now, ct,
                 PlanEnd(prep), prep.ReliefPilots.Select(r => r.Id))).Select(c => c.Text));
         }
 

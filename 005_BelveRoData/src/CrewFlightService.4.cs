@@ -87,9 +87,9 @@ public sealed partial class CrewFlightService : ICrewFlightService
         {
             case TripStatus.Proposed:
             case TripStatus.Booked:
-                // Queued marks a take from the queue, Booked a take asked for directly;
+                // QueuedTake marks a take from the queue, Now a take asked for directly;
                 // CommitAsync gets this kind through the callback.
-                var kind = queuedOnly ? CrewFlightService.CrewTakeKind.Queued : CrewFlightService.CrewTakeKind.Booked;
+                var kind = queuedOnly ? CrewFlightService.CrewTakeKind.QueuedTake : CrewFlightService.CrewTakeKind.Now;
                 Func<SaveDbContext, Trip, Aircraft, Task<IReadOnlyList<string>>> commit =
                     (db, trip, jet) => CommitAsync(db, trip, jet, captainId, firstOfficerId, kind, ct);
                 // The aircraft and crew tuple goes along only on a queued-only take; a direct take

@@ -47,7 +47,7 @@ public sealed partial class TripService : ITripService
         Guid? aircraftId = null, Guid? clientFirmId = null)
     {
         // Only day-before contacts with no Result yet count as waiting.
-        var sentInquiries = _saves.ClientContacts
+        var sentInquiries = dbContext.ClientContacts
             .Where(c => c.Kind == "day-before" && c.Result == null);
         // With an aircraft given, a contact matches if it names that aircraft, or if it names no
         // aircraft and its client's firm equals clientFirmId.
@@ -107,7 +107,7 @@ public sealed partial class TripService : ITripService
 
     /// <summary>Every phone call to a client on a trip — the newest first.</summary>
     public async Task<List<ClientContact>> ContactsAsync(Guid tripId) =>
-        await _saves.ClientContacts.Where(c => c.TripId == tripId).OrderByDescending(c => c.SentUtc)
+        await dbContext.ClientContacts.Where(c => c.TripId == tripId).OrderByDescending(c => c.SentUtc)
             .ToListAsync();
 
     /// <summary>Phone calls to each client for a batch of trips in one query, newest first per client.</summary>
@@ -123,7 +123,7 @@ public sealed partial class TripService : ITripService
 
         // Loads every contact for those clients, not only those on the given trips, so a client's
         // calls on other trips are included.
-        var byClient = await _saves.ClientContacts
+        var byClient = await dbContext.ClientContacts
             .Where(c => clientIds.Contains(c.ClientId))
             .ToListAsync();
 
@@ -152,7 +152,7 @@ public sealed partial class TripService : ITripService
 
         // Loads all agenda entries for these clients at once; they are returned in the order the
         // query gives them.
-        var entries = await _saves.ClientAgendaEntries
+        var entries = await dbContext.ClientAgendaEntries
             .Where(e => clientIds.Contains(e.ClientId))
             .ToListAsync()
             ;
@@ -172,15 +172,15 @@ public sealed partial class TripService : ITripService
     {
         // Held deals that have fired accrue up to the aligned game hour before balances are read
         // below.
-        foreach (var d in await _saves.JetCardDeals.Where(d => d.State == "held" && d.FiredHour != null).ToListAsync())
+        foreach (var d in await dbContext.JetCardDeals.Where(d => d.State == "held" && d.FiredHour != null).ToListAsync())
             JetCardMonthly.Accrue(d, Sim.AlignedGameHour());
 
-        var cards = await _saves.JetCardDeals.Where(d => d.State == "held").ToListAsync()
+        var cards = await dbContext.JetCardDeals.Where(d => d.State == "held").ToListAsync()
             ;
 
         // The distinct programme codes of the held deals drive the card lookups that follow.
         var programmes = cards.Select(d => d.JetCardCode).Distinct().ToList();
-        var scope = await _saves.JetCards.Where(c => programmes.Contains(c.JetCardCode)).ToListAsync();
+        var scope = await dbContext.JetCards.Where(c => programmes.Contains(c.JetCardCode)).ToListAsync();
         // The codes actually found among the programme cards.
         var codes = scope.Select(c => c.JetCardCode).Distinct().ToHashSet();
 
@@ -192,14 +192,14 @@ public sealed partial class TripService : ITripService
                 : (Guid?)null);
         // With no firm, the firm card list is empty.
         var firmJetCards = firmId is { } f
-            ? await _saves.JetCards.Where(c => c.FirmId == f).ToListAsync()
+            ? await dbContext.JetCards.Where(c => c.FirmId == f).ToListAsync()
             : new List<JetCard>();
 
         // Null when no client is given; otherwise the deal ids carrying a prepayment line for that
         // client, further filtered on Description against the codes above.
         var withLiens = clientId is null
             ? (List<Guid>?)null
-            : (await _saves.JetCardLines.Where(x =>
+            : (await dbContext.JetCardLines.Where(x =>
                     x.ClientId == clientId && x.Category == LedgerCategory.Prepayment && x.JetCardDealId != null
                     && (!programmes.Contains(x.Description) || !codes.Contains(x.Description)))
                 .ToListAsync())
@@ -224,7 +224,7 @@ public sealed partial class TripService : ITripService
             .Concat(firmJetCards.Select(c => c.FirmName)).Where(n => n != "").Distinct().ToList();
         // Maps each firm name to an id, taking the first when names repeat; the query is skipped
         // when no names exist.
-        var codeFirms = firmNames.Count == 0 ? new Dictionary<string, Guid>() : (await _saves.Firms
+        var codeFirms = firmNames.Count == 0 ? new Dictionary<string, Guid>() : (await dbContext.Firms
             .Where(f => firmNames.Contains(f.Name)).Select(f => new { f.Name, f.Id })
             .ToListAsync())
             .GroupBy(f => f.Name).ToDictionary(g => g.Key, g => g.First().Id);
@@ -297,16 +297,16 @@ public sealed partial class TripService : ITripService
         // The category floors are handed to each METAR reading below.
         var bands = FlightCategory.DescendingFloors;
         // All METARs are loaded once and matched to airports by ICAO in memory.
-        var metars = await _saves.Metars.ToListAsync();
+        var metars = await dbContext.Metars.ToListAsync();
         // Grouping by ICAO and keeping the newest issue leaves one TAF per code, so ToDictionary
         // cannot meet a duplicate key.
-        var tafByIcao = (await _saves.Tafs.GroupBy(t => t.Icao)
+        var tafByIcao = (await dbContext.Tafs.GroupBy(t => t.Icao)
             .Select(g => g.OrderByDescending(t => t.IssuedUtc).First()).ToListAsync())
             .ToDictionary(t => t.Icao);
 
         // Distances are computed in memory for every airport. The limit is inclusive, results run
         // nearest first, and an airport without a METAR or TAF gets null for that part.
-        return _saves.Airports.AsEnumerable()
+        return dbContext.Airports.AsEnumerable()
             .Select(a => (Airport: a, Miles: Geography.DistanceMiles(reference, a.Position)))
             .Where(x => x.Miles <= miles)
             .OrderBy(x => x.Miles)

@@ -36,7 +36,7 @@ public sealed partial class TripService
     /// return leg departs further out than the wait limit, the job is booked for later
     /// instead. A dry run stops after the checks.
     /// </summary>
-    public async Task<AcceptResult> AcceptAsync(Guid tripId, bool book = true, bool dryRun = false, TimeDeal? deal = null, CrewTake? take = null, CancellationToken ct = default)
+    private async Task<AcceptResult> AcceptCoreAsync(Guid tripId, CrewTake? take, CancellationToken ct, bool book = false, bool dryRun = false, TimeDeal? agreed = null)
     {
         // The lock is held until the method returns, so the re-read below and the final save don't
         // interleave with other holders of _game.
@@ -93,10 +93,10 @@ public sealed partial class TripService
             return new AcceptResult(null, new[] { "Its queue changed." }, reload: true);
         }
 
-        if (deal != null)
+        if (agreed != null)
         {
             // A non-null string from MoveAsync is the refusal message and ends the accept.
-            var dealBlocker = await deal.MoveAsync(db, trip, company, book, ct);
+            var dealBlocker = await agreed.MoveAsync(db, trip, company, book, ct);
             if (dealBlocker != null)
                 return new AcceptResult(null, new[] { dealBlocker });
         }
@@ -113,7 +113,7 @@ public sealed partial class TripService
         // tracking), else from AircraftForAsync.
         Aircraft? jet = take != null
             ? await db.Aircraft.Include(a => a.Type).FirstOrDefaultAsync(a => a.Id == take.AircraftId, ct)
-            : deal?.AircraftId is { } chosen
+            : agreed?.AircraftId is { } chosen
                 ? await db.Aircraft.AsNoTracking().Include(a => a.Type).FirstOrDefaultAsync(a => a.Id == chosen, ct)
                 : await AircraftForAsync(db, trip, ct);
         // A null aircraft and an aircraft with no loaded type are both handled as having no
@@ -285,7 +285,7 @@ public sealed partial class TripService
 
         // Booking for later returns here, before any pilot, client or pricing changes.
         if (payWait)
-            return await BookForLaterAsync(db, trip, jet, company, needsClient, ct, deal);
+            return await BookForLaterAsync(db, trip, jet, company, needsClient, ct, agreed);
 
         // Where the pilot ends up: at the origin for a freelance job, at the aircraft otherwise.
         // A crew's job leaves the pilot where they are.
@@ -357,8 +357,8 @@ public sealed partial class TripService
         var requoteLog = await RequoteBookingAsync(db, trip, jet, ct, true);
         await CrewQueues.ClearAsync(db, trip, ct);
 
-        if (deal != null)
-            await deal.AgreeAsync(db, trip, company, ct);
+        if (agreed != null)
+            await agreed.AgreeAsync(db, trip, company, ct);
 
         // A long stop splits the trip: the rest after it becomes its own booked trip, and the
         // time agreements past the stop move with it.

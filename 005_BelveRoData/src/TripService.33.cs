@@ -56,7 +56,7 @@ public sealed partial class TripService : ITripService
     /// Book_Flight's detour check: the same flight put before the one being placed
     /// — the IDENTICAL city pair, not the same destination by any route — would
     /// deliver her and take her back in one move (Core.Trips.Bookings.Detours).
-    public async Task<Func<Trip, BookingClash>> ClashFinderAsync(
+    private async Task<Func<Trip, BookingClash>> ClashFinderAsync(
         SaveDbContext db, Company company, IReadOnlyList<Trip> inHand, IReadOnlyList<Trip> booked,
         IReadOnlyList<Trip> queued, Guid? activeAircraftId, CancellationToken ct)
     {

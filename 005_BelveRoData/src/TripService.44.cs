@@ -15,7 +15,7 @@ using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;
 
-public sealed partial class TripService : ITripService
+private sealed partial class TripService : ITripService
 {
     /// <summary>Forecasts each remaining stop of the trip from what it waits on: the aircraft, the company pilot or the crew, and any leg now in the air.</summary>
     public async Task<IReadOnlyList<StopForecast>> ForecastAsync(SaveDbContext db, Trip trip, CancellationToken ct = default, ForecastPass? pass = null, int depth = 0)

@@ -25,7 +25,7 @@ public sealed partial class TripService : ITripService
             .OfType<Guid>()
             .ToHashSet();
 
-    public async Task<(IReadOnlyList<PlannerBooking> Itinerary, Trip? Trip)> PlannerAsync(CancellationToken ct)
+    internal async Task<(IReadOnlyList<PlannerBooking> Itinerary, Trip? Trip)> PlannerAsync(CancellationToken ct)
     {
         await using var db = await _saves.CreateDbContextAsync(ct);
         // Throws unless exactly one company row exists.

@@ -80,7 +80,7 @@ public sealed partial class TripService : ITripService
             // 2 bags of 20 kg weigh 390 kg.
             double crewWeight = riders * (luggage1.CrewKg + Math.Max(0, _crewTime?.Riders.BagsEach ?? 1) * Luggage.BagKg(LuggageHaul.Normal, luggage1));
             // A null limit means no payload issue is raised.
-            var limit = Luggage.Limit(jetType, PilotsOn(trip, leg, jetType), legFuel?.FuelLb, legFuel?.TripLb ?? 0, luggage1);
+            var limit = Luggage.Limit(jetType, PilotsOn(trip, leg, jetType), legFuel?.TripLb, legFuel?.ReserveLb ?? 0, luggage1);
             if (limit is not null && crewWeight > limit.LimitKg)
                 issues.Add(string.Create(RidersCulture, $"{riders} riders with their bags weigh {crewWeight:N0} kg. With its pilots and the fuel for {leg.FromIcao} → {leg.ToIcao}, the {jetType.DisplayName} lifts {limit.LimitKg:N0} kg."));
         }
