@@ -8,7 +8,6 @@ using BelveRo.Core.Domain;
 using BelveRo.Core.Events;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Market;
-using BelveRo.Core.Services;
 
 namespace BelveRo.Data;
 

@@ -5,7 +5,6 @@
  * save only when the caller commits.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Agreements;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;

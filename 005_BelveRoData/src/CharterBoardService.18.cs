@@ -11,7 +11,6 @@ using System.Threading.Tasks;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Fuel;
-using BelveRo.Core.Geo;
 using BelveRo.Core.Market;
 
 namespace BelveRo.Data;

@@ -8,7 +8,6 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Fuel;
-using BelveRo.Core.Planning;
 
 namespace BelveRo.Data;
 

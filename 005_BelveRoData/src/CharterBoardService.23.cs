@@ -11,8 +11,6 @@ using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
-using BelveRo.Core.IO;
-using BelveRo.Core.Rng;
 
 namespace BelveRo.Data;
 

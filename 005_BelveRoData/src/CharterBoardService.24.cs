@@ -8,7 +8,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
-using BelveRo.Charter;
 using Microsoft.Extensions.Options;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Market;

@@ -9,7 +9,6 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core;
 using BelveRo.Core.Clients;
-using BelveRo.Core.Directory;
 using BelveRo.Core.Domain;
 
 namespace BelveRo.Data;

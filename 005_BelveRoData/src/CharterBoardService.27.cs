@@ -9,14 +9,7 @@
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using BelveRo.Core.Brief;
-using BelveRo.Core.Commercial;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Ninety;
-using BelveRo.Core.Savegame;
-using BelveRo.Core.Sim;
-using BelveRo.Core.Sim.SimConnect;
-using BelveRo.Core.Simbrief;
 using BelveRo.Core.Trips;
 using BelveRo.Data;
 

@@ -12,13 +12,10 @@ using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Clients;
-using BelveRo.Core.CrossBorder;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Operators;
 using BelveRo.Core.Pilot;
-using BelveRo.Data.CrossBorder;
-using BelveRo.Data.Firms;
 
 namespace BelveRo.Data;
 

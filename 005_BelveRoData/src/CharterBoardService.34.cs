@@ -6,8 +6,6 @@
  * can pass it back in and skip the reload.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Abstractions;
-using BelveRo.Core.Agents;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 namespace BelveRo.Data { public sealed partial class CharterBoardService : ICharterBoardService {

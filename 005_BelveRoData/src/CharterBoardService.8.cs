@@ -11,7 +11,6 @@
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using BelveRo.Core.Aircraft;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Contracts;

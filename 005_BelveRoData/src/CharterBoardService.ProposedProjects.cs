@@ -11,7 +11,6 @@ using System.Text.Json;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Contracts;
-using BelveRo.Core.Time;
 using Microsoft.Extensions.Logging;
 
 namespace BelveRo.Data;

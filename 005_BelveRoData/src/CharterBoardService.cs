@@ -10,20 +10,14 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Clients;
-using BelveRo.Core.Commerce;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Events;
-using BelveRo.Core.Runway;
-using BelveRo.Core.Tenders;
 using BelveRo.Core.Cabin;
 using BelveRo.Core.Economy;
-using BelveRo.Core.Economy.Milestones;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Market;
 using BelveRo.Core.Randomness;
 using BelveRo.Core.Trips;
-using BelveRo.Core.Workers;
-using BelveRo.Data.Generation;
 
 namespace BelveRo.Data;
 

@@ -10,7 +10,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core;
-using BelveRo.Core.Corporate;
 using BelveRo.Core.Domain;
 
 namespace BelveRo.Data;

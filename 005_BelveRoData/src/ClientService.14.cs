@@ -9,7 +9,6 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Resolution;
 
 namespace BelveRo.Data;
 

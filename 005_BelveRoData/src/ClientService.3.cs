@@ -12,7 +12,6 @@ using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Reputation;
-using BelveRo.Core.Time;
 
 namespace BelveRo.Data;
 

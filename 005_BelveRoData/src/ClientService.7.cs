@@ -9,9 +9,7 @@ using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Finance;
-using BelveRo.Core.Random;
 using BelveRo.Core.Reputation;
-using BelveRo.Data.Trips;
 
 namespace BelveRo.Data;
 

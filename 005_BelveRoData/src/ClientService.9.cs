@@ -7,7 +7,6 @@
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Features;
 
 namespace BelveRo.Data;
 

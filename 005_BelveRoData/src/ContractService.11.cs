@@ -12,7 +12,6 @@ using Microsoft.Extensions.Logging;
 using BelveRo.Core.Contracts;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
-using BelveRo.Core.World;
 
 namespace BelveRo.Data;
 

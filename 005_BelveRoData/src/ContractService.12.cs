@@ -11,7 +11,6 @@ using Microsoft.Extensions.Logging;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Contracts;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Flying;
 
 namespace BelveRo.Data;
 

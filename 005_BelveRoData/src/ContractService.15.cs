@@ -12,7 +12,6 @@ using BelveRo.Core.Clients;
 using BelveRo.Core.Contracts;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
-using BelveRo.Core.Support;
 
 namespace BelveRo.Data;
 

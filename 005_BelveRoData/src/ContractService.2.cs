@@ -10,7 +10,6 @@
  */
 using System.Globalization;
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Aircraft;
 using BelveRo.Core.Airports;
 using BelveRo.Core.Cabin;
 using BelveRo.Core.Charters;
@@ -21,7 +20,6 @@ using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Trips;
-using BelveRo.Core.Routing;
 using BelveRo.Core.Market;
 using BelveRo.Core.Reputation;
 using Microsoft.Extensions.Logging;

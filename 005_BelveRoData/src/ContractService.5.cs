@@ -7,7 +7,6 @@ using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Contracts;
 using BelveRo.Core.Domain;
-using BelveRo.Core.World;
 
 namespace BelveRo.Data;
 

@@ -9,7 +9,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using BelveRo.Core.Contracts;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Queries;
 using BelveRo.Core.Reputation;
 
 namespace BelveRo.Data;

@@ -11,7 +11,6 @@ using Microsoft.Extensions.Logging;
 using BelveRo.Core.Contracts;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
-using BelveRo.Core.Preview;
 
 namespace BelveRo.Data;
 

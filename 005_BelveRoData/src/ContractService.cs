@@ -15,11 +15,9 @@ using BelveRo.Core.Charters;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Contracts;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Drafts;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Finance;
 using BelveRo.Core.Reputation;
-using BelveRo.Core.Simulation.Facts;
 using BelveRo.Core.Tracking;
 using BelveRo.Core.Trips;
 

@@ -12,7 +12,6 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Options;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Runways;
 using BelveRo.Core.Weather;
 using Microsoft.EntityFrameworkCore;
 

@@ -4,7 +4,6 @@
  * airborne. The first check that hits returns a crew-facing message; otherwise the result is null.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Auth;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Trips;
 using BelveRo.Data;

@@ -7,8 +7,6 @@
  * The returned flag says whether the trip now carries a late note.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Array;
-using BelveRo.Core.Data;
 using BelveRo.Core.Domain;
 
 namespace BelveRo.Data;

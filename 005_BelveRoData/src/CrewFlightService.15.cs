@@ -10,8 +10,6 @@ using Microsoft.EntityFrameworkCore;
 
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Flight;
-using BelveRo.Core.Operations;
 using BelveRo.Core.Trips;
 using BelveRo.Core.Weather;
 

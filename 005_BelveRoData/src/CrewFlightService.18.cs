@@ -6,22 +6,9 @@
  * the given context, and turns both into duty spans.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Airspace;
-using BelveRo.Core.Aviation;
-using BelveRo.Core.Commanding;
 using BelveRo.Core.Crew;
-using BelveRo.Core.Aircraft;
-using BelveRo.Core.Flightplanning;
-using BelveRo.Core.Contracting;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Navigation;
-using BelveRo.Core.Meteorology;
-using BelveRo.Core.Performance;
-using BelveRo.Core.Rostering;
-using BelveRo.Core.Sim;
 using BelveRo.Core.Trips;
-using BelveRo.Core.Units;
-using BelveRo.Core.World;
 
 
 namespace BelveRo.Data;

@@ -4,9 +4,7 @@
  * yet.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.CrewRules;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Rolling;
 using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;

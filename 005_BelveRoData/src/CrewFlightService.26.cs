@@ -8,7 +8,6 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Rest;
 
 namespace BelveRo.Data;
 

@@ -13,7 +13,6 @@ using BelveRo.Core.Domain;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Fuel;
-using BelveRo.Core.Simulation;
 using BelveRo.Core.Trips;
 using BelveRo.Core.Weather;
 

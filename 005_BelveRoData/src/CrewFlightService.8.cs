@@ -10,9 +10,6 @@ using Microsoft.Extensions.Logging;
 using BelveRo.Core;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Sim;
-using BelveRo.Core.Sim.Dispatch;
-using BelveRo.Core.Sim.Finance;
 
 namespace BelveRo.Data;
 

@@ -8,7 +8,6 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Cabin;
 using BelveRo.Core.Charters;
-using BelveRo.Core.Configuration;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Management;
 using BelveRo.Core.Maintenance;

@@ -5,11 +5,8 @@
  * notes the reason and tells the company. In every case the leg's next moment becomes its landing
  * time.
  */
-using BelveRo.Core.CalendarTime;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Math;
-using BelveRo.Core.Simulation;
 using BelveRo.Core.Weather;
 
 namespace BelveRo.Data;

@@ -17,16 +17,12 @@ using BelveRo.Core.Events;
 using BelveRo.Core.Fleet;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Maintenance;
-using BelveRo.Core.Recurrence;
 using BelveRo.Core.Reputation;
-using BelveRo.Core.Telex;
 using BelveRo.Core.Trips;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.Extensions.Options;
-using PrefsSvc = BelveRo.Core.Preferences.PreferencesService;
-using UserSvc = BelveRo.Core.Preferences.UserProfileService;
 
 namespace BelveRo.Data;
 

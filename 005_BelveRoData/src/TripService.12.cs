@@ -11,16 +11,11 @@ using System.Globalization;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Fleet;
-using BelveRo.Core.World;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Dispatch;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Economics;
 using BelveRo.Core.Fleet;
-using BelveRo.Core.Flights;
-using BelveRo.Core.Scheduling;
 using BelveRo.Core.Trips;
-using BelveRo.Core.World;
 
 namespace BelveRo.Data;
 

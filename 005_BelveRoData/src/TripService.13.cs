@@ -16,7 +16,6 @@ using BelveRo.Core.Charters;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
-using BelveRo.Core.Geography;
 using BelveRo.Core.Happenings;
 using BelveRo.Core.Trips;
 using BelveRo.Core.Weather;

@@ -8,33 +8,16 @@
  */
 using Microsoft.EntityFrameworkCore;
 using System.Text.Json;
-using BelveRo.Core.Boarding;
-using BelveRo.Core.Cargo;
-using BelveRo.Core.Catering;
 using BelveRo.Core.Clients;
-using BelveRo.Core.ComplianceRules;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Events;
-using BelveRo.Core.Filing;
-using BelveRo.Core.Flight;
 using BelveRo.Core.Fuel;
-using BelveRo.Core.Handling;
 using BelveRo.Core.JetCards;
 using BelveRo.Core.Maintenance;
-using BelveRo.Core.Navigation;
-using BelveRo.Core.Permits;
-using BelveRo.Core.Passengers;
-using BelveRo.Core.Performance;
-using BelveRo.Core.Readiness;
 using BelveRo.Core.Reputation;
-using BelveRo.Core.Reservations;
-using BelveRo.Core.Taxes;
-using BelveRo.Core.Tickets;
-using BelveRo.Core.Time;
 using BelveRo.Core.Trips;
 using BelveRo.Core.Weather;
-using BelveRo.Core.WeightBalance;
 
 namespace BelveRo.Data;
 

@@ -12,19 +12,9 @@ using Microsoft.Extensions.Options;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Fleet;
-using BelveRo.Core.People;
-using BelveRo.Core.Ops;
 using BelveRo.Core.Finance;
-using BelveRo.Core.Training;
-using BelveRo.Core.Loa;
-using BelveRo.Core.Medical;
-using BelveRo.Core.Notoria;
 using BelveRo.Core.Reputation;
-using BelveRo.Core.Security;
 using BelveRo.Core.Trips;
-using BelveRo.Core.World;
-using BelveRo.Core.Politics;
-using BelveRo.Core.Agent;
 
 namespace BelveRo.Data;
 

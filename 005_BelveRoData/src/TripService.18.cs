@@ -1,7 +1,6 @@
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Finance;
-using BelveRo.Core.Flight;
 using BelveRo.Core.Trips;
 
 

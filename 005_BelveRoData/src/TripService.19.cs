@@ -7,7 +7,6 @@
  * the caller saves the context.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Analytics;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;

@@ -1,14 +1,9 @@
 #nullable disable
 using System.Globalization;
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Abilities;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
-using BelveRo.Core.Support;
-using BelveRo.Core.Wildcards;
-using BelveRo.Data.Contract;
-using BelveRo.Data.Persistence;
 
 namespace BelveRo.Data;
 

@@ -10,15 +10,10 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
-using BelveRo.Core.Notifications;
 using BelveRo.Core.Operators;
-using BelveRo.Core.Subcharters;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Crew;
-using BelveRo.Core.Quotes;
-using BelveRo.Core.Trips.Extras;
 using BelveRo.Core.Trips;
-using BelveRo.Core.Booking;
 using BelveRo.Data;
 
 namespace BelveRo.Data;

@@ -10,7 +10,6 @@ using BelveRo.Core.Domain;
 using BelveRo.Core.Dispatch;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Charters;
-using BelveRo.Core.State;
 
 namespace BelveRo.Data;
 

@@ -10,9 +10,6 @@ using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Jobs;
-using BelveRo.Core.Random;
-using BelveRo.Core.Records;
 
 namespace BelveRo.Data;
 

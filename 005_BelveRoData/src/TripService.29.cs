@@ -6,27 +6,14 @@
  * event name, or the first open closure with no source at the origin or destination airport.
  */
 using BelveRo.Core.Domain;
-using BelveRo.Core.Documents;
-using BelveRo.Core.Dossier;
 using BelveRo.Core.Events;
-using BelveRo.Core.Flights;
-using BelveRo.Core.Labor;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Fleet;
 using BelveRo.Core.Operators;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using BelveRo.Core.Participants;
-using BelveRo.Core.People;
-using BelveRo.Core.Invoices;
-using BelveRo.Core.Programs;
 using Microsoft.EntityFrameworkCore.Storage;
-using BelveRo.Core.Reporting;
-using BelveRo.Core.Rates;
 using BelveRo.Core.Trips;
-using BelveRo.Core.Crews;
-using BelveRo.Core.PartLoads;
-using BelveRo.Core.Runs;
 using BelveRo.Core.Weather;
 namespace BelveRo.Data;
 

@@ -5,8 +5,6 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Roster;
-using BelveRo.Core.Time;
 using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;

@@ -10,19 +10,11 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using BelveRo.Core.Charter;
 using BelveRo.Core.Clients;
-using BelveRo.Core.Contacts;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
-using BelveRo.Core.Engine;
-using BelveRo.Core.Gaming;
-using BelveRo.Core.Kit;
 using BelveRo.Core.Reputation;
-using BelveRo.Core.Scheduling;
-using BelveRo.Core.Schedules;
 using BelveRo.Core.Trips;
-using BelveRo.Core.Withdrawals;
 
 namespace BelveRo.Data;
 

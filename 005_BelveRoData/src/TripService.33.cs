@@ -4,10 +4,8 @@
  * loads pending contract flights once and returns a closure for testing each candidate trip.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Catalog;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Dispatch;
-using BelveRo.Core.Transactions;
 using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;

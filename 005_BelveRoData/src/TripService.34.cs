@@ -11,25 +11,13 @@ using Microsoft.Extensions.Logging;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Contracts;
-using BelveRo.Core.Coordination;
-using BelveRo.Core.CrewPay;
-using BelveRo.Core.Demand;
-using BelveRo.Core.Departments;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Companies;
-using BelveRo.Core.Flights;
-using BelveRo.Core.FuelFinance;
-using BelveRo.Core.Landing;
-using BelveRo.Core.Ledger;
 using BelveRo.Core.Maintenance;
 using BelveRo.Core.News;
 using BelveRo.Core.JetCards;
 using BelveRo.Core.Operators;
-using BelveRo.Core.Playbills;
-using BelveRo.Core.Staff;
 using BelveRo.Core.Trips;
-using BelveRo.Core.Wear;
-using BelveRo.Core.Vip;
 
 namespace BelveRo.Data;
 

@@ -8,12 +8,9 @@ using System.Diagnostics.CodeAnalysis;
 using System.Security;
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core;
-using BelveRo.Core.Billing;
 using BelveRo.Core.Cabin;
 using BelveRo.Core.Clients;
-using BelveRo.Core.Documents;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Legs;
 using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;

@@ -10,7 +10,6 @@ using Microsoft.Extensions.Logging;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Trips;
-using BelveRo.Core.Universe;
 
 namespace BelveRo.Data;
 

@@ -4,7 +4,6 @@
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Game;
 
 namespace BelveRo.Data;
 

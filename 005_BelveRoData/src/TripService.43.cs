@@ -7,7 +7,6 @@
 using System.Globalization;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using BelveRo.Core.Aircraft;
 using BelveRo.Core.Airports;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Contracts;

@@ -10,7 +10,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Options;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Extensions;
 using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;

@@ -6,11 +6,9 @@
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using BelveRo.Core.Actors;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Facilities;
-using BelveRo.Core.Phases;
 using BelveRo.Core.Weather;
 
 namespace BelveRo.Data;

@@ -5,23 +5,12 @@
  * aircraft, seat, airport and fare-credit details.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Aircraft;
 using Microsoft.Extensions.Logging;
-using BelveRo.Core.Catalog;
 using BelveRo.Core.Cabin;
-using BelveRo.Core.Time;
-using BelveRo.Core.Compliance;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Economics;
-using BelveRo.Core.Engine;
 using BelveRo.Core.Happenings;
-using BelveRo.Core.Net;
 using System.Text.Json;
 using BelveRo.Core.Clients;
-using BelveRo.Core.Index;
-using BelveRo.Core.Opportunities;
-using MissionEngineStateEnum = BelveRo.Core.Engine.MissionEngineState;
-using static BelveRo.Core.Training.CrewFactory;
 
 namespace BelveRo.Data;
 

@@ -14,11 +14,8 @@ using BelveRo.Core;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
-using BelveRo.Core.Schedules;
-using BelveRo.Core.Sim;
 using BelveRo.Core.Trips;
 using BelveRo.Core.Weather;
-using BelveRo.Data.Broker;
 
 namespace BelveRo.Data;
 

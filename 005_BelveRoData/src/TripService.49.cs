@@ -6,10 +6,7 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using BelveRo.Core.Data;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Reference;
-using BelveRo.Core.Roster;
 using BelveRo.Core.Tracking;
 using BelveRo.Core.Trips;
 

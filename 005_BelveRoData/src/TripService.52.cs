@@ -13,7 +13,6 @@ using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Maintenance;
-using BelveRo.Core.Planning;
 using BelveRo.Core.Trips;
 using Trip = BelveRo.Core.Domain.Trip;
 

@@ -13,22 +13,12 @@ using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using BelveRo.Core;
-using BelveRo.Core.Art;
-using BelveRo.Core.Battery;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Companies;
-using BelveRo.Core.Directory;
-using BelveRo.Core.DirectFinder;
-using BelveRo.Core.Disruption;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Finance;
-using BelveRo.Core.Geo;
-using BelveRo.Core.Jetcard;
-using BelveRo.Core.Personnel;
 using BelveRo.Core.Reputation;
-using BelveRo.Core.Sim;
-using BelveRo.Core.Tenders;
 using BelveRo.Core.Trips;
 
 

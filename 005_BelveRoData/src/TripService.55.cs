@@ -6,7 +6,6 @@
  * check only when luggage options are set.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Aircraft;
 using BelveRo.Core.Cabin;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Trips;

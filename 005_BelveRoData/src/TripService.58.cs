@@ -9,7 +9,6 @@ using Microsoft.EntityFrameworkCore;
 using BelveRo.Core;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Quotes;
 using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;

@@ -11,23 +11,10 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using BelveRo.Core;
 using BelveRo.Core.Clients;
-using BelveRo.Core.Clients.Farm;
-using BelveRo.Core.Customers;
-using BelveRo.Core.Customers.Psychology;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
-using BelveRo.Core.Economy.Polls;
-using BelveRo.Core.Economy.Rules;
-using BelveRo.Core.Entities;
-using BelveRo.Core.Entities.Agents;
-using BelveRo.Core.Flights;
-using BelveRo.Core.Providence;
-using BelveRo.Core.Services;
 using BelveRo.Core.Trips;
-using BelveRo.Core.Utilities;
 using BelveRo.Core.Weather;
-using BelveRo.Core.Weather.Miss;
-using static BelveRo.Core.World.Content;
 namespace BelveRo.Data;
 public sealed partial class TripService : ITripService
 {

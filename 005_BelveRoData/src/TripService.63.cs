@@ -14,19 +14,10 @@ using Microsoft.Extensions.Logging;
 using BelveRo.Core.Companies;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
-using BelveRo.Core.GameTime;
 using Microsoft.Extensions.Options;
-using BelveRo.Core.Accidents;
-using BelveRo.Core.Routes;
-using BelveRo.Core.ScheduleChange;
 using BelveRo.Core.Trips;
-using BelveRo.Core.Assists;
 using BelveRo.Core.Clients;
-using BelveRo.Core.Flights;
 using BelveRo.Core.Inflight;
-using BelveRo.Core.Incidents;
-using BelveRo.Core.Ledger;
-using BelveRo.Core.Phrasing;
 
 namespace BelveRo.Data;
 

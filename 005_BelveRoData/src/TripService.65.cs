@@ -11,8 +11,6 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Operations;
-using BelveRo.Core.Planning;
 using BelveRo.Core.Trips;
 using BelveRo.Core.Weather;
 

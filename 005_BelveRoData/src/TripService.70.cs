@@ -6,16 +6,9 @@
  * from the save database without tracking.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Briefing;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Messaging;
-using BelveRo.Core.Rules;
-using BelveRo.Core.Simulation;
 using BelveRo.Core.Trips;
-using BelveRo.Core.Trips.Briefing;
-using BelveRo.Core.Trips.Closure;
-using BelveRo.Core.Trips.Creation;
 
 namespace BelveRo.Data;
 

@@ -7,7 +7,6 @@
  * first looks for a blocker, and only when there is none does it compute the odds of acceptance.
  */
 using BelveRo.Core.Clients;
-using BelveRo.Core.Commerce;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Trips;
 using Microsoft.EntityFrameworkCore;

@@ -5,7 +5,6 @@
  * charter legs take the new aircraft id, and a news entry is added after the save.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Bases;
 using BelveRo.Core.Cabin;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Domain;

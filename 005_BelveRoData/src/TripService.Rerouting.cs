@@ -9,13 +9,10 @@
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Charters;
-using BelveRo.Core.Customs;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Happenings;
-using BelveRo.Core.Squawks;
 using BelveRo.Core.Trips;
 using BelveRo.Core.Weather;
-using static BelveRo.Core.Time.Format;
 
 namespace BelveRo.Data;
 

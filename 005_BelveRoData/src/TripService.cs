@@ -12,14 +12,11 @@ using System.ComponentModel.DataAnnotations;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using BelveRo.Core;
-using BelveRo.Core.Calendar;
 using BelveRo.Core.Cabin;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Contracts;
 using BelveRo.Core.Crew;
-using BelveRo.Core.Db.Aircraft;
-using BelveRo.Core.Db.Planning;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Fleet;
@@ -29,12 +26,8 @@ using BelveRo.Core.Management;
 using BelveRo.Core.Operators;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Reputation;
-using BelveRo.Core.Scenarios;
-using BelveRo.Core.Requests;
 using BelveRo.Core.Trips;
 using BelveRo.Core.Weather;
-using BelveRo.Core.Clients.Named;
-using BelveRo.Core.Memory;
 
 namespace BelveRo.Data;
 
