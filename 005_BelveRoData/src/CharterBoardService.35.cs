@@ -18,9 +18,9 @@ public sealed partial class CharterBoardService : ICharterBoardService
 {
     public async Task<WorldGeo> LoadWorldGeoAsync(CancellationToken ct = default)
     {
-        await using WorldDbContext db = await dbFactory.CreateDbContextAsync(ct);
+        await using WorldDbContext db = await _worldFactory.CreateDbContextAsync(ct);
 
-        var hard = surfaceRules.HardSurfaceCodes;
+        var hard = _options.HardSurfaceCodes;
         // Only hard-surface runways are grouped, so an airport with soft runways alone has no
         // entry here and can't become a regular destination.
         Dictionary<string, double> longestHard = await db.Runways.AsNoTracking()
@@ -57,12 +57,12 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // would be skipped with a warning.
         if (airports.Count > 0)
         {
-            using var reader = new StreamReader(bundleFiles.DestinationsCsv);
+            using var reader = new StreamReader(_files.DestinationsCsv);
             foreach (CuratedDestination d in DestinationCsv.Parse(reader))
             {
                 if (!airports.TryGetValue(d.Icao, out Airport? a))
                 {
-                    logger.LogWarning(
+                    _logger.LogWarning(
                         "Curated destination {Icao} isn't in the sim airport database; skipped", d.Icao);
                     continue;
                 }
@@ -83,7 +83,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // keeps its last entry here, while both stay in curated.
         foreach (DestinationAirport d in curated) byIcao[d.Icao] = d;
 
-        logger.LogInformation(
+        _logger.LogInformation(
             "World market airports: {Usable} usable ({Curated} curated, {Remote} remote) of {All} in the sim database",
             byIcao.Count, curated.Count, byIcao.Values.Count(d => d.Remote), airports.Count);
 
@@ -94,5 +94,29 @@ public sealed partial class CharterBoardService : ICharterBoardService
         if (airports.Count > 0) _geo = geo;
         // The world is returned even when it wasn't cached.
         return geo;
+    }
+
+    /// <summary>The regions of the client data, read once and kept; empty without a client pool.</summary>
+    public IReadOnlyList<Region> Regions() => LoadClientData()?.Regions ?? [];
+
+    /// <summary>The same regions as Regions, for callers across the wire.</summary>
+    public Task<IReadOnlyList<Region>> RegionsAsync(CancellationToken ct = default) => Task.FromResult(Regions());
+
+    /// <summary>Each known airport's position from the cached geography; unknown codes are left out.</summary>
+    public async Task<IReadOnlyDictionary<string, (double Lat, double Lon)>> PositionsAsync(
+        IEnumerable<string> icaos, CancellationToken ct = default)
+    {
+        var geo = await GeoAsync(ct);
+        return icaos.Distinct().Where(geo.Airports.ContainsKey)
+            .ToDictionary(i => i, i => (geo.Airports[i].Latitude, geo.Airports[i].Longitude));
+    }
+
+    /// <summary>Each known airport's name from the cached geography; unknown codes are left out.</summary>
+    public async Task<IReadOnlyDictionary<string, string>> NamesAsync(
+        IEnumerable<string> icaos, CancellationToken ct = default)
+    {
+        var geo = await GeoAsync(ct);
+        return icaos.Distinct().Where(geo.Airports.ContainsKey)
+            .ToDictionary(i => i, i => geo.Airports[i].Name);
     }
 }

@@ -1,6 +1,6 @@
 /*
  * Both methods hold the scope from _game.EnterAsync, open a fresh DbContext, load the active trip,
- * take its next leg from TripRules.NextLeg and save only that leg's data. SetFlightNumberAsync
+ * take its next leg from TripRules.NextLeg and save only that leg's data. SetNextLegFlightNumberAsync
  * validates the normalised number before touching the database. SeatReliefPilotsAsync walks seats
  * from 1 up to the count from ReliefNeededAsync, keeps any seat whose posted pilot still
  * qualifies, and fills at most one other seat per call. Refusals come back as message text, not
@@ -20,7 +20,7 @@ public sealed partial class TripService : ITripService
 {
     /// <summary>Gives the active trip's next leg a flight number. Returns null on success,
     /// otherwise the reason it was refused.</summary>
-    public async Task<string?> SetFlightNumberAsync(string flightNumber, CancellationToken ct = default)
+    public async Task<string?> SetNextLegFlightNumberAsync(string flightNumber, CancellationToken ct = default)
     {
         using (await _game.EnterAsync(ct))
         {
@@ -30,7 +30,7 @@ public sealed partial class TripService : ITripService
             if (!FlightNumbers.IsValidFlightNumber(number))
                 return "A flight number is 1 to 4 digits, optionally followed by one letter (e.g. 123 or 4521A).";
 
-            await using var db = await _dbFactory.CreateDbContextAsync(ct);
+            await using var db = await _saves.CreateDbContextAsync(ct);
             var trip = await ActiveQuery(db).FirstOrDefaultAsync(ct);
             // A missing trip and a trip with no next leg get the same refusal.
             var leg = trip is null ? null : TripRules.NextLeg(trip);
@@ -49,7 +49,7 @@ public sealed partial class TripService : ITripService
     {
         using (await _game.EnterAsync(ct))
         {
-            await using var db = await _dbFactory.CreateDbContextAsync(ct);
+            await using var db = await _saves.CreateDbContextAsync(ct);
             var trip = await ActiveQuery(db).FirstOrDefaultAsync(ct);
             var leg = trip is null ? null : TripRules.NextLeg(trip);
             if (trip is null || leg is null)
@@ -83,7 +83,7 @@ public sealed partial class TripService : ITripService
 
                 // A seat whose pilot is still fit, at the origin and not flying elsewhere stays as it is.
                 var stays = current is not null
-                    && CrewRules.ReliefPilotNotAboard(current, seat, leg.FromIcao, now, _crewOptions) is null;
+                    && CrewRules.ReliefPilotNotAboard(current, seat, leg.FromIcao, now, _crewTime) is null;
                 // OnCrewTripsAsync is queried only after the rule check passes; a pilot in its
                 // result is flying elsewhere and gets replaced.
                 if (stays)
@@ -120,7 +120,7 @@ public sealed partial class TripService : ITripService
                 }
                 await db.SaveChangesAsync(ct);
 
-                _logger.LogInformation("Relief pilot {Name} seated for leg {From}->{To}",
+                _log.LogInformation("Relief pilot {Name} seated for leg {From}->{To}",
                     pilot.Name, leg.FromIcao, leg.ToIcao);
                 return (true, $"{pilot.Name} is relief pilot now, at {leg.FromIcao}.");
             }
