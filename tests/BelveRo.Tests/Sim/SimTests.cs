@@ -1,4 +1,5 @@
 using BelveRo.Core.Tracking;
+using BelveRo.Sim.Ramp;
 using BelveRo.Sim.Tracking;
 using Microsoft.Extensions.Logging.Abstractions;
 using Microsoft.FlightSimulator.SimConnect;
@@ -100,5 +101,42 @@ public sealed class SimTests
             Thread.Sleep(100);
             lock (heard) return heard.Contains(new JsMessage("TEST_EFB_FLIGHT", "{\"leg\":1}"));
         });
+    }
+
+    [Fact]
+    public async Task The_ramp_lists_places_finds_and_removes_an_aircraft_beside_the_user()
+    {
+        using var ramp = new RampSimConnection(NullLogger<RampSimConnection>.Instance);
+        ramp.Start();
+        Until(() => ramp.Connected);
+        var ct = CancellationToken.None;
+
+        var titles = await ramp.ListAsync(ct);
+        var jet = Assert.Single(titles);
+        Assert.Equal(["Stand-in House"], jet.Liveries);
+        var user = (await ramp.UserAsync(ct))!;
+        Assert.Equal(16.25, user.WingspanM);
+
+        var parked = await ramp.ParkAsync(jet.Title, "", "HB-SIM", user.Latitude + 0.001, user.Longitude, 90, ct);
+        var id = parked.ObjectId!.Value;
+        var at = (await ramp.WhereAsync(id, ct))!;
+        Assert.Equal(user.Latitude + 0.001, at.Latitude, 9);
+        Assert.Equal(0, at.AboveGroundFt);
+        Assert.Equal([[user.Latitude + 0.001, user.Longitude]], await ramp.TrafficAsync(500, ct));
+
+        ramp.Remove(id);
+        Until(() => ramp.TrafficAsync(500, ct).Result.Count == 0);
+    }
+
+    [Fact]
+    public async Task A_refused_ramp_request_settles_with_the_sims_reason()
+    {
+        using var ramp = new RampSimConnection(NullLogger<RampSimConnection>.Instance);
+        ramp.Start();
+        Until(() => ramp.Connected);
+
+        var made = await ramp.CreateAsync("Stand-in Light Jet", "", "HB-SIM", "LSZH", CancellationToken.None);
+        Assert.Equal(new RampCreated(null, "CREATE_OBJECT_FAILED"), made);
+        Assert.Null((await ramp.PlaceAsync("", 47, 8, 0, CancellationToken.None)).ObjectId);
     }
 }
