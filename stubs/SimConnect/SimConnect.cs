@@ -131,6 +131,11 @@ public class SimConnect : IDisposable
                 dwRequestID = Id(RequestID), dwObjectID = o.Id, dwentrynumber = (uint)answers.Count, dwoutof = (uint)found.Length, dwData = [data],
             });
         }
+        // Nothing in range is still answered, once, with an entry count of zero.
+        if (answers.Count == 0)
+        {
+            answers.Add(new SIMCONNECT_RECV_SIMOBJECT_DATA_BYTYPE { dwRequestID = Id(RequestID) });
+        }
         foreach (var a in answers) Post(() => OnRecvSimobjectDataBytype?.Invoke(this, a));
     }
 

@@ -444,6 +444,8 @@ public sealed class SimConnectManager : ISimSampleSource, ITabletLink, IDisposab
     {
         using var wake = new AutoResetEvent(false);
         Volatile.Write(ref _wake, wake);
+        // A reconnect asked for before this dial is answered by the dial itself.
+        _redial = false;
 
         SimConnect sim;
         try
