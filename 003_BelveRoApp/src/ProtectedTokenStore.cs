@@ -8,7 +8,6 @@
 using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
-using BelveRo.Core.Recovery;
 using BelveRo.Online;
 
 namespace BelveRo.App;

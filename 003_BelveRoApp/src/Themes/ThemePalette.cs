@@ -14,10 +14,6 @@ using System.Runtime.CompilerServices;
 using System.Windows;
 using System.Windows.Media;
 using CommunityToolkit.Mvvm.ComponentModel;
-using BelveRo.Contracts.Identity;
-using BelveRo.Contracts.Tenants;
-using BelveRo.Core.Assurance;
-using BelveRo.Core.Feedback;
 
 namespace BelveRo.App.Themes;
 
