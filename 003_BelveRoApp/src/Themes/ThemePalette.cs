@@ -46,7 +46,7 @@ public static class ThemePalette
     private static Color C(uint rgb) => Color.FromRgb((byte)(rgb >> 16), (byte)(rgb >> 8), (byte)rgb);
 
     // The fixed set.
-    public static IReadOnlyList<Palette> All { get; } = new[]
+    public static IReadOnlyList<Palette> All { get; } = new Palette[]
     {
         new("Gold", "Brand gold", "The logo's gold", C(0xC9A35F), C(0x755411), SoftInk,
             C(0xECE1CC), C(0xD0A868), C(0xD8B576),
