@@ -108,6 +108,13 @@ public partial class Alpha48 : Migration
             maxLength: 64,
             nullable: true);
 
+        migrationBuilder.AddColumn<bool>(
+            name: "OnTheHouse",
+            table: "LegServices",
+            type: "INTEGER",
+            nullable: false,
+            defaultValue: false);
+
         migrationBuilder.AddColumn<Guid>(
             name: "OperatorId",
             table: "NewsItems",

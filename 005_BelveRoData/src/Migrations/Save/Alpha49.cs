@@ -31,6 +31,24 @@ public partial class Alpha49 : Migration
             name: "IX_Trips_Status",
             table: "Trips");
 
+        migrationBuilder.AddColumn<DateTime>(
+            name: "PaidUtc",
+            table: "Aircraft",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<decimal>(
+            name: "PaidUsd",
+            table: "Aircraft",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<Guid>(
+            name: "ManagementId",
+            table: "Aircraft",
+            type: "TEXT",
+            nullable: true);
+
         migrationBuilder.AddColumn<Guid>(
             name: "ManagedForClientId",
             table: "Aircraft",
@@ -140,6 +158,36 @@ public partial class Alpha49 : Migration
         migrationBuilder.AddColumn<Guid>(
             name: "DealBuyerFirmId",
             table: "Firms",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<Guid>(
+            name: "MirrorOfId",
+            table: "LedgerEntries",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<Guid>(
+            name: "AircraftId",
+            table: "LedgerEntries",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<DateTime>(
+            name: "FirmsMonthUtc",
+            table: "MarketRegions",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<DateTime>(
+            name: "AcquiredUtc",
+            table: "Operators",
+            type: "TEXT",
+            nullable: true);
+
+        migrationBuilder.AddColumn<Guid>(
+            name: "AcquiredByCompanyId",
+            table: "Operators",
             type: "TEXT",
             nullable: true);
 
@@ -473,17 +521,37 @@ public partial class Alpha49 : Migration
             columns: table => new
             {
                 Id = table.Column<Guid>(type: "TEXT", nullable: false),
-                AgreementKey = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                HolderName = table.Column<string>(type: "TEXT", maxLength: 128, nullable: true),
+                FirmId = table.Column<Guid>(type: "TEXT", nullable: false),
                 FirmName = table.Column<string>(type: "TEXT", maxLength: 160, nullable: false),
                 RegionId = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
-                HqIcao = table.Column<string>(type: "TEXT", maxLength: 8, nullable: true),
-                HolderName = table.Column<string>(type: "TEXT", maxLength: 128, nullable: true),
-                EndNote = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
-                FirmId = table.Column<Guid>(type: "TEXT", nullable: false),
-                Status = table.Column<string>(type: "TEXT", nullable: false),
-                BidsCloseUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
-                NextReviewUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                HqIcao = table.Column<string>(type: "TEXT", maxLength: 8, nullable: false),
+                AgreementKey = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                Class = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                ExpectedHours = table.Column<double>(type: "REAL", nullable: false),
+                BlockHours = table.Column<double>(type: "REAL", nullable: false),
+                MarketRate = table.Column<decimal>(type: "TEXT", nullable: false),
+                Percent = table.Column<double>(type: "REAL", nullable: false),
+                Status = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
                 CompanyId = table.Column<Guid>(type: "TEXT", nullable: true),
+                AircraftId = table.Column<Guid>(type: "TEXT", nullable: true),
+                OperatorId = table.Column<Guid>(type: "TEXT", nullable: true),
+                JetCardId = table.Column<Guid>(type: "TEXT", nullable: true),
+                OfferedToCompanyId = table.Column<Guid>(type: "TEXT", nullable: true),
+                PassedByCompanyId = table.Column<Guid>(type: "TEXT", nullable: true),
+                RenewalOfAgreementId = table.Column<Guid>(type: "TEXT", nullable: true),
+                OfferExpiresUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                BidsCloseUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                IntroductionDueUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                StartsUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                EndsUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                EndedUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                LastReviewUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                NextReviewUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                CallsOffered = table.Column<int>(type: "INTEGER", nullable: false),
+                CallsAtReview = table.Column<int>(type: "INTEGER", nullable: false),
+                ReviewsUnder = table.Column<int>(type: "INTEGER", nullable: false),
+                EndNote = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
                 CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
@@ -524,15 +592,23 @@ public partial class Alpha49 : Migration
             columns: table => new
             {
                 Id = table.Column<Guid>(type: "TEXT", nullable: false),
-                RoadshowKey = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                TripId = table.Column<Guid>(type: "TEXT", nullable: true),
+                FirmId = table.Column<Guid>(type: "TEXT", nullable: false),
                 FirmName = table.Column<string>(type: "TEXT", maxLength: 160, nullable: false),
                 RegionId = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
                 HqIcao = table.Column<string>(type: "TEXT", maxLength: 8, nullable: false),
+                RoadshowKey = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
+                Kind = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                Status = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                LeadClientId = table.Column<Guid>(type: "TEXT", nullable: false),
                 PartyIds = table.Column<string>(type: "TEXT", maxLength: 400, nullable: false),
-                FirmId = table.Column<Guid>(type: "TEXT", nullable: false),
-                Status = table.Column<string>(type: "TEXT", nullable: false),
+                Bankers = table.Column<int>(type: "INTEGER", nullable: false),
                 StartsUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
-                TripId = table.Column<Guid>(type: "TEXT", nullable: true),
+                EndsUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                StopsJson = table.Column<string>(type: "TEXT", nullable: false),
+                CompanyId = table.Column<Guid>(type: "TEXT", nullable: true),
+                OperatorId = table.Column<Guid>(type: "TEXT", nullable: true),
+                PublicLineUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
                 CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
@@ -686,14 +762,31 @@ public partial class Alpha49 : Migration
             columns: table => new
             {
                 Id = table.Column<Guid>(type: "TEXT", nullable: false),
-                OperatorName = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false),
-                RegionId = table.Column<string>(type: "TEXT", maxLength: 64, nullable: true),
-                Note = table.Column<string>(type: "TEXT", maxLength: 400, nullable: true),
-                Status = table.Column<string>(type: "TEXT", nullable: false),
-                AnswerDueUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
-                ClosesUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
-                OperatorId = table.Column<Guid>(type: "TEXT", nullable: false),
                 CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                OperatorId = table.Column<Guid>(type: "TEXT", nullable: false),
+                OperatorName = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false),
+                RegionId = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
+                Kind = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                Status = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                ApproachedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                AnswerDueUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                RemindedUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                AskUsd = table.Column<decimal>(type: "TEXT", nullable: true),
+                AskExpiresUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                FleetValueUsd = table.Column<decimal>(type: "TEXT", nullable: false),
+                WorkUsd = table.Column<decimal>(type: "TEXT", nullable: false),
+                LeanPercent = table.Column<double>(type: "REAL", nullable: false),
+                CounterUsd = table.Column<decimal>(type: "TEXT", nullable: true),
+                CounterOddsPercent = table.Column<double>(type: "REAL", nullable: true),
+                CounterDueUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                PriceUsd = table.Column<decimal>(type: "TEXT", nullable: true),
+                DepositUsd = table.Column<decimal>(type: "TEXT", nullable: true),
+                Financed = table.Column<bool>(type: "INTEGER", nullable: false),
+                ClosesUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                ClosedUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                EndedUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                BookJson = table.Column<string>(type: "TEXT", nullable: true),
+                Note = table.Column<string>(type: "TEXT", maxLength: 400, nullable: true),
                 CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
@@ -728,17 +821,38 @@ public partial class Alpha49 : Migration
             columns: table => new
             {
                 Id = table.Column<Guid>(type: "TEXT", nullable: false),
+                CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
+                Status = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                ClientId = table.Column<Guid>(type: "TEXT", nullable: true),
+                FirmId = table.Column<Guid>(type: "TEXT", nullable: true),
                 OwnerName = table.Column<string>(type: "TEXT", maxLength: 160, nullable: false),
+                AircraftId = table.Column<Guid>(type: "TEXT", nullable: true),
+                ListingId = table.Column<Guid>(type: "TEXT", nullable: true),
                 TypeName = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
                 Registration = table.Column<string>(type: "TEXT", maxLength: 12, nullable: false),
+                YearBuilt = table.Column<int>(type: "INTEGER", nullable: false),
+                AirframeHours = table.Column<double>(type: "REAL", nullable: false),
+                ConditionPercent = table.Column<double>(type: "REAL", nullable: false),
                 BaseIcao = table.Column<string>(type: "TEXT", maxLength: 8, nullable: false),
-                MissesJson = table.Column<string>(type: "TEXT", maxLength: 1024, nullable: true),
+                FeePerMonth = table.Column<decimal>(type: "TEXT", nullable: false),
+                SharePercent = table.Column<double>(type: "REAL", nullable: false),
+                AllowanceHours = table.Column<double>(type: "REAL", nullable: false),
+                AllowanceUsedHours = table.Column<double>(type: "REAL", nullable: false),
+                AllowanceYearFromUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                MaxDaysAway = table.Column<int>(type: "INTEGER", nullable: false),
+                NoPets = table.Column<bool>(type: "INTEGER", nullable: false),
+                PilotId = table.Column<Guid>(type: "TEXT", nullable: true),
+                OfferedUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                OfferExpiresUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                StartedUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                EndsUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                EndedUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                NextFeeUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                NoticeBy = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                NoticeUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                LastReviewUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
                 LastReviewJson = table.Column<string>(type: "TEXT", maxLength: 4096, nullable: true),
-                CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
-                Status = table.Column<string>(type: "TEXT", nullable: false),
-                ClientId = table.Column<Guid>(type: "TEXT", nullable: false),
-                AircraftId = table.Column<Guid>(type: "TEXT", nullable: true),
-                FirmId = table.Column<Guid>(type: "TEXT", nullable: true),
+                MissesJson = table.Column<string>(type: "TEXT", maxLength: 1024, nullable: true),
                 CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
@@ -775,12 +889,31 @@ public partial class Alpha49 : Migration
             columns: table => new
             {
                 Id = table.Column<Guid>(type: "TEXT", nullable: false),
-                HolderName = table.Column<string>(type: "TEXT", maxLength: 160, nullable: false),
-                HomeIcao = table.Column<string>(type: "TEXT", maxLength: 8, nullable: false),
                 CompanyId = table.Column<Guid>(type: "TEXT", nullable: false),
-                Status = table.Column<string>(type: "TEXT", nullable: false),
-                ClientId = table.Column<Guid>(type: "TEXT", nullable: false),
+                Status = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                Source = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                ClientId = table.Column<Guid>(type: "TEXT", nullable: true),
                 FirmId = table.Column<Guid>(type: "TEXT", nullable: true),
+                AgreementId = table.Column<Guid>(type: "TEXT", nullable: true),
+                HolderName = table.Column<string>(type: "TEXT", maxLength: 160, nullable: false),
+                CardClass = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                Seats = table.Column<int>(type: "INTEGER", nullable: false),
+                Hours = table.Column<double>(type: "REAL", nullable: false),
+                HoursLeft = table.Column<double>(type: "REAL", nullable: false),
+                RatePerHour = table.Column<decimal>(type: "TEXT", nullable: false),
+                Price = table.Column<decimal>(type: "TEXT", nullable: false),
+                PeakSurcharge = table.Column<decimal>(type: "TEXT", nullable: false),
+                HomeIcao = table.Column<string>(type: "TEXT", maxLength: 8, nullable: false),
+                OfferedUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                OfferExpiresUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                OfferTripId = table.Column<Guid>(type: "TEXT", nullable: true),
+                SoldUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                ExpiresUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                EndedUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                CallsFlown = table.Column<int>(type: "INTEGER", nullable: false),
+                CallsMissed = table.Column<int>(type: "INTEGER", nullable: false),
+                Refunded = table.Column<decimal>(type: "TEXT", nullable: false),
+                RenewsCardId = table.Column<Guid>(type: "TEXT", nullable: true),
                 CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
@@ -812,12 +945,19 @@ public partial class Alpha49 : Migration
             {
                 Id = table.Column<Guid>(type: "TEXT", nullable: false),
                 AgreementId = table.Column<Guid>(type: "TEXT", nullable: false),
-                CompanyId = table.Column<Guid>(type: "TEXT", nullable: true),
                 BidderName = table.Column<string>(type: "TEXT", maxLength: 128, nullable: false),
-                AircraftType = table.Column<string>(type: "TEXT", maxLength: 64, nullable: true),
-                DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                CompanyId = table.Column<Guid>(type: "TEXT", nullable: true),
+                OperatorId = table.Column<Guid>(type: "TEXT", nullable: true),
+                AircraftId = table.Column<Guid>(type: "TEXT", nullable: true),
+                AircraftType = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
+                AircraftClass = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
+                Percent = table.Column<double>(type: "REAL", nullable: false),
+                Reputation = table.Column<double>(type: "REAL", nullable: false),
+                OnTimePercent = table.Column<double>(type: "REAL", nullable: false),
+                PlacedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
-                UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false)
+                UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
             },
             constraints: table =>
             {

@@ -133,8 +133,44 @@ namespace BelveRo.Data.Migrations.Save
                 defaultValue: false);
 
             migrationBuilder.AddColumn<DateTime>(
+                name: "ReactionsMonthUtc",
+                table: "MarketRegions",
+                type: "TEXT",
+                nullable: true);
+
+            migrationBuilder.AddColumn<DateTime>(
+                name: "OperatorsMonthUtc",
+                table: "MarketRegions",
+                type: "TEXT",
+                nullable: true);
+
+            migrationBuilder.AddColumn<DateTime>(
+                name: "AirportWorkSampledUtc",
+                table: "MarketRegions",
+                type: "TEXT",
+                nullable: true);
+
+            migrationBuilder.AddColumn<string>(
+                name: "AirportWorkJson",
+                table: "MarketRegions",
+                type: "TEXT",
+                nullable: true);
+
+            migrationBuilder.AddColumn<DateTime>(
                 name: "PartnerUntilUtc",
                 table: "OperatorRelations",
+                type: "TEXT",
+                nullable: true);
+
+            migrationBuilder.AddColumn<DateTime>(
+                name: "MergedUtc",
+                table: "Operators",
+                type: "TEXT",
+                nullable: true);
+
+            migrationBuilder.AddColumn<Guid>(
+                name: "MergedIntoId",
+                table: "Operators",
                 type: "TEXT",
                 nullable: true);
 

@@ -33,6 +33,31 @@ namespace BelveRo.Data.Migrations.Save
                 defaultValue: new byte[0]);
 
             migrationBuilder.AddColumn<int>(
+                name: "SampleCount",
+                table: "FlightStreamChunks",
+                type: "INTEGER",
+                nullable: false,
+                defaultValue: 0);
+
+            migrationBuilder.AddColumn<DateTime>(
+                name: "LastSampleUtc",
+                table: "FlightStreamChunks",
+                type: "TEXT",
+                nullable: true);
+
+            migrationBuilder.AddColumn<string>(
+                name: "EventsJson",
+                table: "FlightStreamChunks",
+                type: "TEXT",
+                nullable: true);
+
+            migrationBuilder.AddColumn<DateTime>(
+                name: "FinishedUtc",
+                table: "FlightStreamChunks",
+                type: "TEXT",
+                nullable: true);
+
+            migrationBuilder.AddColumn<int>(
                 name: "Jobs",
                 table: "MarketTakeUpTotals",
                 type: "INTEGER",
@@ -46,6 +71,22 @@ namespace BelveRo.Data.Migrations.Save
             migrationBuilder.DropColumn(
                 name: "Jobs",
                 table: "MarketTakeUpTotals");
+
+            migrationBuilder.DropColumn(
+                name: "FinishedUtc",
+                table: "FlightStreamChunks");
+
+            migrationBuilder.DropColumn(
+                name: "EventsJson",
+                table: "FlightStreamChunks");
+
+            migrationBuilder.DropColumn(
+                name: "LastSampleUtc",
+                table: "FlightStreamChunks");
+
+            migrationBuilder.DropColumn(
+                name: "SampleCount",
+                table: "FlightStreamChunks");
 
             migrationBuilder.DropColumn(
                 name: "Data",

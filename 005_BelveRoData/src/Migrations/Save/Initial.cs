@@ -306,7 +306,7 @@ namespace BelveRo.Data.Migrations.Save
                     TripsPerYear = table.Column<double>(type: "REAL", nullable: false),
                     TripsThisYear = table.Column<int>(type: "INTEGER", nullable: false),
                     Household = table.Column<string>(type: "TEXT", nullable: true),
-                    LifeBudgetPercent = table.Column<double>(type: "REAL", nullable: true),
+                    LifeBudgetPercent = table.Column<double>(type: "REAL", nullable: false),
                     LifeDrawnUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
                     RetiredUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
                     CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),

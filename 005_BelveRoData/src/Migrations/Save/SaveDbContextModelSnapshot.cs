@@ -28,7 +28,16 @@ namespace BelveRo.Data.Migrations.Save
                     b.Property<Guid>("AgreementId")
                         .HasColumnType("TEXT");
 
+                    b.Property<string>("AircraftClass")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("TEXT");
+
+                    b.Property<Guid?>("AircraftId")
+                        .HasColumnType("TEXT");
+
                     b.Property<string>("AircraftType")
+                        .IsRequired()
                         .HasMaxLength(64)
                         .HasColumnType("TEXT");
 
@@ -45,6 +54,21 @@ namespace BelveRo.Data.Migrations.Save
 
                     b.Property<DateTime?>("DeletedUtc")
                         .HasColumnType("TEXT");
+
+                    b.Property<double>("OnTimePercent")
+                        .HasColumnType("REAL");
+
+                    b.Property<Guid?>("OperatorId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<double>("Percent")
+                        .HasColumnType("REAL");
+
+                    b.Property<DateTime>("PlacedUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<double>("Reputation")
+                        .HasColumnType("REAL");
 
                     b.Property<DateTime>("UpdatedUtc")
                         .HasColumnType("TEXT");
@@ -149,6 +173,15 @@ namespace BelveRo.Data.Migrations.Save
                         .HasColumnType("TEXT");
 
                     b.Property<Guid?>("ManagedForClientId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<Guid?>("ManagementId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<decimal?>("PaidUsd")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("PaidUtc")
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ParkedAtIcao")
@@ -778,7 +811,7 @@ namespace BelveRo.Data.Migrations.Save
                     b.Property<DateTime?>("LastTripUtc")
                         .HasColumnType("TEXT");
 
-                    b.Property<double?>("LifeBudgetPercent")
+                    b.Property<double>("LifeBudgetPercent")
                         .HasColumnType("REAL");
 
                     b.Property<DateTime?>("LifeDrawnUtc")
@@ -3263,8 +3296,8 @@ namespace BelveRo.Data.Migrations.Save
 
             modelBuilder.Entity("BelveRo.Core.Domain.FlightStreamChunk", b =>
                 {
-                    b.Property<int>("SessionId")
-                        .HasColumnType("INTEGER");
+                    b.Property<Guid>("SessionId")
+                        .HasColumnType("TEXT");
 
                     b.Property<int>("Sequence")
                         .HasColumnType("INTEGER");
@@ -3275,6 +3308,18 @@ namespace BelveRo.Data.Migrations.Save
                     b.Property<byte[]>("Data")
                         .IsRequired()
                         .HasColumnType("BLOB");
+
+                    b.Property<string>("EventsJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("FinishedUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("LastSampleUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("SampleCount")
+                        .HasColumnType("INTEGER");
 
                     b.HasKey("SessionId", "Sequence");
 
@@ -3426,7 +3471,21 @@ namespace BelveRo.Data.Migrations.Save
                         .ValueGeneratedOnAdd()
                         .HasColumnType("TEXT");
 
-                    b.Property<Guid>("ClientId")
+                    b.Property<Guid?>("AgreementId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("CallsFlown")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("CallsMissed")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("CardClass")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("TEXT");
+
+                    b.Property<Guid?>("ClientId")
                         .HasColumnType("TEXT");
 
                     b.Property<Guid>("CompanyId")
@@ -3436,6 +3495,12 @@ namespace BelveRo.Data.Migrations.Save
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime?>("DeletedUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("EndedUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("ExpiresUtc")
                         .HasColumnType("TEXT");
 
                     b.Property<Guid?>("FirmId")
@@ -3451,8 +3516,50 @@ namespace BelveRo.Data.Migrations.Save
                         .HasMaxLength(8)
                         .HasColumnType("TEXT");
 
+                    b.Property<double>("Hours")
+                        .HasColumnType("REAL");
+
+                    b.Property<double>("HoursLeft")
+                        .HasColumnType("REAL");
+
+                    b.Property<DateTime?>("OfferExpiresUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<Guid?>("OfferTripId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("OfferedUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<decimal>("PeakSurcharge")
+                        .HasColumnType("TEXT");
+
+                    b.Property<decimal>("Price")
+                        .HasColumnType("TEXT");
+
+                    b.Property<decimal>("RatePerHour")
+                        .HasColumnType("TEXT");
+
+                    b.Property<decimal>("Refunded")
+                        .HasColumnType("TEXT");
+
+                    b.Property<Guid?>("RenewsCardId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("Seats")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime?>("SoldUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Source")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("TEXT");
+
                     b.Property<string>("Status")
                         .IsRequired()
+                        .HasMaxLength(32)
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime>("UpdatedUtc")
@@ -3474,6 +3581,9 @@ namespace BelveRo.Data.Migrations.Save
                 {
                     b.Property<Guid>("Id")
                         .ValueGeneratedOnAdd()
+                        .HasColumnType("TEXT");
+
+                    b.Property<Guid?>("AircraftId")
                         .HasColumnType("TEXT");
 
                     b.Property<decimal>("Amount")
@@ -3499,6 +3609,9 @@ namespace BelveRo.Data.Migrations.Save
                         .HasColumnType("TEXT");
 
                     b.Property<Guid?>("FlightLogId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<Guid?>("MirrorOfId")
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime>("OccurredUtc")
@@ -3561,6 +3674,9 @@ namespace BelveRo.Data.Migrations.Save
 
                     b.Property<Guid>("LegId")
                         .HasColumnType("TEXT");
+
+                    b.Property<bool>("OnTheHouse")
+                        .HasColumnType("INTEGER");
 
                     b.Property<Guid>("TripId")
                         .HasColumnType("TEXT");
@@ -3734,21 +3850,45 @@ namespace BelveRo.Data.Migrations.Save
                     b.Property<Guid?>("AircraftId")
                         .HasColumnType("TEXT");
 
+                    b.Property<double>("AirframeHours")
+                        .HasColumnType("REAL");
+
+                    b.Property<double>("AllowanceHours")
+                        .HasColumnType("REAL");
+
+                    b.Property<double>("AllowanceUsedHours")
+                        .HasColumnType("REAL");
+
+                    b.Property<DateTime?>("AllowanceYearFromUtc")
+                        .HasColumnType("TEXT");
+
                     b.Property<string>("BaseIcao")
                         .IsRequired()
                         .HasMaxLength(8)
                         .HasColumnType("TEXT");
 
-                    b.Property<Guid>("ClientId")
+                    b.Property<Guid?>("ClientId")
                         .HasColumnType("TEXT");
 
                     b.Property<Guid>("CompanyId")
                         .HasColumnType("TEXT");
 
+                    b.Property<double>("ConditionPercent")
+                        .HasColumnType("REAL");
+
                     b.Property<DateTime>("CreatedUtc")
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime?>("DeletedUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("EndedUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("EndsUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<decimal>("FeePerMonth")
                         .HasColumnType("TEXT");
 
                     b.Property<Guid?>("FirmId")
@@ -3758,8 +3898,37 @@ namespace BelveRo.Data.Migrations.Save
                         .HasMaxLength(4096)
                         .HasColumnType("TEXT");
 
+                    b.Property<DateTime?>("LastReviewUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<Guid?>("ListingId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("MaxDaysAway")
+                        .HasColumnType("INTEGER");
+
                     b.Property<string>("MissesJson")
                         .HasMaxLength(1024)
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("NextFeeUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<bool>("NoPets")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("NoticeBy")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("NoticeUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("OfferExpiresUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("OfferedUtc")
                         .HasColumnType("TEXT");
 
                     b.Property<string>("OwnerName")
@@ -3767,13 +3936,23 @@ namespace BelveRo.Data.Migrations.Save
                         .HasMaxLength(160)
                         .HasColumnType("TEXT");
 
+                    b.Property<Guid?>("PilotId")
+                        .HasColumnType("TEXT");
+
                     b.Property<string>("Registration")
                         .IsRequired()
                         .HasMaxLength(12)
                         .HasColumnType("TEXT");
 
+                    b.Property<double>("SharePercent")
+                        .HasColumnType("REAL");
+
+                    b.Property<DateTime?>("StartedUtc")
+                        .HasColumnType("TEXT");
+
                     b.Property<string>("Status")
                         .IsRequired()
+                        .HasMaxLength(32)
                         .HasColumnType("TEXT");
 
                     b.Property<string>("TypeName")
@@ -3783,6 +3962,9 @@ namespace BelveRo.Data.Migrations.Save
 
                     b.Property<DateTime>("UpdatedUtc")
                         .HasColumnType("TEXT");
+
+                    b.Property<int>("YearBuilt")
+                        .HasColumnType("INTEGER");
 
                     b.HasKey("Id");
 
@@ -3876,6 +4058,12 @@ namespace BelveRo.Data.Migrations.Save
                     b.Property<DateTime>("AdvancedUtc")
                         .HasColumnType("TEXT");
 
+                    b.Property<string>("AirportWorkJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("AirportWorkSampledUtc")
+                        .HasColumnType("TEXT");
+
                     b.Property<int>("Companies")
                         .HasColumnType("INTEGER");
 
@@ -3891,10 +4079,19 @@ namespace BelveRo.Data.Migrations.Save
                     b.Property<double>("DemandPercent")
                         .HasColumnType("REAL");
 
+                    b.Property<DateTime?>("FirmsMonthUtc")
+                        .HasColumnType("TEXT");
+
                     b.Property<double>("NpcTurnedAway")
                         .HasColumnType("REAL");
 
+                    b.Property<DateTime?>("OperatorsMonthUtc")
+                        .HasColumnType("TEXT");
+
                     b.Property<DateTime?>("OperatorsSettledUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("ReactionsMonthUtc")
                         .HasColumnType("TEXT");
 
                     b.Property<string>("RegionId")
@@ -4067,6 +4264,12 @@ namespace BelveRo.Data.Migrations.Save
                         .ValueGeneratedOnAdd()
                         .HasColumnType("TEXT");
 
+                    b.Property<Guid?>("AcquiredByCompanyId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("AcquiredUtc")
+                        .HasColumnType("TEXT");
+
                     b.Property<DateTime?>("BaseCheckedUtc")
                         .HasColumnType("TEXT");
 
@@ -4121,6 +4324,12 @@ namespace BelveRo.Data.Migrations.Save
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime?>("LastTradeUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<Guid?>("MergedIntoId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("MergedUtc")
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Name")
@@ -4238,10 +4447,34 @@ namespace BelveRo.Data.Migrations.Save
                     b.Property<DateTime?>("AnswerDueUtc")
                         .HasColumnType("TEXT");
 
+                    b.Property<DateTime>("ApproachedUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("AskExpiresUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<decimal?>("AskUsd")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("BookJson")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("ClosedUtc")
+                        .HasColumnType("TEXT");
+
                     b.Property<DateTime?>("ClosesUtc")
                         .HasColumnType("TEXT");
 
                     b.Property<Guid>("CompanyId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("CounterDueUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<double?>("CounterOddsPercent")
+                        .HasColumnType("REAL");
+
+                    b.Property<decimal?>("CounterUsd")
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime>("CreatedUtc")
@@ -4249,6 +4482,26 @@ namespace BelveRo.Data.Migrations.Save
 
                     b.Property<DateTime?>("DeletedUtc")
                         .HasColumnType("TEXT");
+
+                    b.Property<decimal?>("DepositUsd")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("EndedUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<bool>("Financed")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<decimal>("FleetValueUsd")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("Kind")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("TEXT");
+
+                    b.Property<double>("LeanPercent")
+                        .HasColumnType("REAL");
 
                     b.Property<string>("Note")
                         .HasMaxLength(400)
@@ -4262,15 +4515,26 @@ namespace BelveRo.Data.Migrations.Save
                         .HasMaxLength(128)
                         .HasColumnType("TEXT");
 
+                    b.Property<decimal?>("PriceUsd")
+                        .HasColumnType("TEXT");
+
                     b.Property<string>("RegionId")
+                        .IsRequired()
                         .HasMaxLength(64)
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("RemindedUtc")
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Status")
                         .IsRequired()
+                        .HasMaxLength(32)
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime>("UpdatedUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<decimal>("WorkUsd")
                         .HasColumnType("TEXT");
 
                     b.HasKey("Id");
@@ -5000,10 +5264,19 @@ namespace BelveRo.Data.Migrations.Save
                         .ValueGeneratedOnAdd()
                         .HasColumnType("TEXT");
 
+                    b.Property<int>("Bankers")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<Guid?>("CompanyId")
+                        .HasColumnType("TEXT");
+
                     b.Property<DateTime>("CreatedUtc")
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime?>("DeletedUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime>("EndsUtc")
                         .HasColumnType("TEXT");
 
                     b.Property<Guid>("FirmId")
@@ -5019,9 +5292,23 @@ namespace BelveRo.Data.Migrations.Save
                         .HasMaxLength(8)
                         .HasColumnType("TEXT");
 
+                    b.Property<string>("Kind")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("TEXT");
+
+                    b.Property<Guid>("LeadClientId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<Guid?>("OperatorId")
+                        .HasColumnType("TEXT");
+
                     b.Property<string>("PartyIds")
                         .IsRequired()
                         .HasMaxLength(400)
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("PublicLineUtc")
                         .HasColumnType("TEXT");
 
                     b.Property<string>("RegionId")
@@ -5038,6 +5325,11 @@ namespace BelveRo.Data.Migrations.Save
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Status")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("StopsJson")
                         .IsRequired()
                         .HasColumnType("TEXT");
 
@@ -5424,7 +5716,24 @@ namespace BelveRo.Data.Migrations.Save
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
 
-                    b.Property<DateTime>("BidsCloseUtc")
+                    b.Property<Guid?>("AircraftId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("BidsCloseUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<double>("BlockHours")
+                        .HasColumnType("REAL");
+
+                    b.Property<int>("CallsAtReview")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<int>("CallsOffered")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<string>("Class")
+                        .IsRequired()
+                        .HasMaxLength(32)
                         .HasColumnType("TEXT");
 
                     b.Property<Guid?>("CompanyId")
@@ -5440,6 +5749,15 @@ namespace BelveRo.Data.Migrations.Save
                         .HasMaxLength(200)
                         .HasColumnType("TEXT");
 
+                    b.Property<DateTime?>("EndedUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("EndsUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<double>("ExpectedHours")
+                        .HasColumnType("REAL");
+
                     b.Property<Guid>("FirmId")
                         .HasColumnType("TEXT");
 
@@ -5453,19 +5771,57 @@ namespace BelveRo.Data.Migrations.Save
                         .HasColumnType("TEXT");
 
                     b.Property<string>("HqIcao")
+                        .IsRequired()
                         .HasMaxLength(8)
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("IntroductionDueUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<Guid?>("JetCardId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("LastReviewUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<decimal>("MarketRate")
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime?>("NextReviewUtc")
                         .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("OfferExpiresUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<Guid?>("OfferedToCompanyId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<Guid?>("OperatorId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<Guid?>("PassedByCompanyId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<double>("Percent")
+                        .HasColumnType("REAL");
 
                     b.Property<string>("RegionId")
                         .IsRequired()
                         .HasMaxLength(64)
                         .HasColumnType("TEXT");
 
+                    b.Property<Guid?>("RenewalOfAgreementId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<int>("ReviewsUnder")
+                        .HasColumnType("INTEGER");
+
+                    b.Property<DateTime?>("StartsUtc")
+                        .HasColumnType("TEXT");
+
                     b.Property<string>("Status")
                         .IsRequired()
+                        .HasMaxLength(32)
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime>("UpdatedUtc")
