@@ -8,11 +8,10 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Fuel;
-using BelveRo.Core.Planning;
 
 namespace BelveRo.Data;
 
-public sealed partial class CharterBoardService
+private sealed partial class CharterBoardService
 {
     public async Task<List<Guid>> FindTripIdsAsync(
         string from, string to, WorldGeo geo, IQueryable<Trip> query, CancellationToken ct)

@@ -14,7 +14,7 @@ using BelveRo.Core.Fuel;
 
 namespace BelveRo.Data;
 
-public sealed partial class CharterBoardService : ICharterBoardService
+private sealed partial class CharterBoardService : ICharterBoardService
 {
     public async Task<WorldGeo> LoadWorldGeoAsync(CancellationToken ct = default)
     {
@@ -94,5 +94,45 @@ public sealed partial class CharterBoardService : ICharterBoardService
         if (airports.Count > 0) _geo = geo;
         // The world is returned even when it wasn't cached.
         return geo;
+    }
+
+    /// <summary>The usable destinations by code, and the curated ones, from the cached geography.</summary>
+    public async Task<(IReadOnlyDictionary<string, DestinationAirport> Airports, IReadOnlyList<DestinationAirport> Curated)> AirportsAsync(
+        CancellationToken ct = default)
+    {
+        var geo = await GeoAsync(ct);
+        return (geo.Usable, geo.Curated);
+    }
+
+    /// <summary>The id of the region nearest the airport; null where none is.</summary>
+    public async Task<string?> RegionIdAsync(string icao, CancellationToken ct = default)
+        => (await RegionOfAsync(icao, ct))?.Id;
+
+    /// <summary>The country of the region nearest the airport; null where none is, or it names none.</summary>
+    public async Task<string?> CountryAsync(string icao, CancellationToken ct = default)
+        => await RegionOfAsync(icao, ct) is { } region ? Country(region) : null;
+
+    /// <summary>The regions of the client data, read once and kept; empty without a client pool.</summary>
+    public IReadOnlyList<Region> Regions() => LoadClientData()?.Regions ?? [];
+
+    /// <summary>The same regions as Regions, for callers across the wire.</summary>
+    public Task<IReadOnlyList<Region>> RegionsAsync(CancellationToken ct = default) => Task.FromResult(Regions());
+
+    /// <summary>Each known airport's position from the cached geography; unknown codes are left out.</summary>
+    public async Task<IReadOnlyDictionary<string, (double Lat, double Lon)>> PositionsAsync(
+        IEnumerable<string> icaos, CancellationToken ct = default)
+    {
+        var geo = await GeoAsync(ct);
+        return icaos.Distinct().Where(geo.Airports.ContainsKey)
+            .ToDictionary(i => i, i => (geo.Airports[i].Latitude, geo.Airports[i].Longitude));
+    }
+
+    /// <summary>Each known airport's name from the cached geography; unknown codes are left out.</summary>
+    public async Task<IReadOnlyDictionary<string, string>> NamesAsync(
+        IEnumerable<string> icaos, CancellationToken ct = default)
+    {
+        var geo = await GeoAsync(ct);
+        return icaos.Distinct().Where(geo.Airports.ContainsKey)
+            .ToDictionary(i => i, i => geo.Airports[i].Name);
     }
 }

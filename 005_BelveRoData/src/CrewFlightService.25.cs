@@ -26,7 +26,7 @@ public sealed partial class CrewFlightService
     /// pilots, pay) and the economy; or why there is no quote. Asking saves
     /// nothing.
     /// </summary>
-    public async Task<CrewQuote> GetQuoteAsync(Guid tripId, Guid aircraftId, Guid captainId, Guid? firstOfficerId, CancellationToken ct)
+    public async Task<CrewQuote> QuoteAsync(Guid tripId, Guid aircraftId, Guid captainId, Guid? firstOfficerId = null, CancellationToken ct = default)
     {
         // Each call opens its own context from the saveFactory and disposes it on return, and every
         // helper below is handed this same context.
@@ -96,7 +96,7 @@ public sealed partial class CrewFlightService
             // The pilots' clashes over the plan's span, leaving out the relief
             // pilots' own.
             problems.AddRange((await ClashesAsync(db, trip, acft!.Id, captainId, firstOfficerId, span,
-                difficulty is not null ? CrewTakeKind.QuietShift : CrewTakeKind.Take, ct,
+                difficulty is not null ? CrewTakeKind.QueuedTake : CrewTakeKind.Now, ct,
                 PlanEnd(prep), prep.ReliefPilots.Select(r => r.Id))).Select(c => c.Text));
         }
 

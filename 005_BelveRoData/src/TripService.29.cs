@@ -6,27 +6,14 @@
  * event name, or the first open closure with no source at the origin or destination airport.
  */
 using BelveRo.Core.Domain;
-using BelveRo.Core.Documents;
-using BelveRo.Core.Dossier;
 using BelveRo.Core.Events;
-using BelveRo.Core.Flights;
-using BelveRo.Core.Labor;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Fleet;
 using BelveRo.Core.Operators;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using BelveRo.Core.Participants;
-using BelveRo.Core.People;
-using BelveRo.Core.Invoices;
-using BelveRo.Core.Programs;
 using Microsoft.EntityFrameworkCore.Storage;
-using BelveRo.Core.Reporting;
-using BelveRo.Core.Rates;
 using BelveRo.Core.Trips;
-using BelveRo.Core.Crews;
-using BelveRo.Core.PartLoads;
-using BelveRo.Core.Runs;
 using BelveRo.Core.Weather;
 namespace BelveRo.Data;
 
@@ -34,7 +21,7 @@ namespace BelveRo.Data;
 public sealed partial class TripService : ITripService
 {
     /// <summary>Cancels a booking: per the contract terms where there is one, by the rule otherwise; and releases the subcharter it came off, should it have had one. A booking a subcharter runs can be cancelled until its set-off mark — past it, the operator's notice is returned instead. A jet card's call can't be cancelled.</summary>
-    public async Task<TripSettlement> CancelAsync(Guid tripId, CancellationToken ct = default)
+    public async Task<TripSettlement> CancelBookingAsync(Guid tripId, CancellationToken ct = default)
     {
         // The whole cancellation runs inside the scope from _game.EnterAsync, which the using
         // block disposes on every return path, the early ones included.

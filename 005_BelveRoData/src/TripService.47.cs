@@ -1,33 +1,22 @@
 /*
  * Settles or presents the oldest unanswered happening on the active trip, and gathers a client's
- * wishes. AnswerHappeningAsync holds the game guard throughout and opens its own context. It
+ * wishes. HappeningAsync holds the game guard throughout and opens its own context. It
  * either resolves an overdue happening by default and saves, or returns a card with optional
  * aircraft, seat, airport and fare-credit details.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Aircraft;
 using Microsoft.Extensions.Logging;
-using BelveRo.Core.Catalog;
 using BelveRo.Core.Cabin;
-using BelveRo.Core.Time;
-using BelveRo.Core.Compliance;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Economics;
-using BelveRo.Core.Engine;
 using BelveRo.Core.Happenings;
-using BelveRo.Core.Net;
 using System.Text.Json;
 using BelveRo.Core.Clients;
-using BelveRo.Core.Index;
-using BelveRo.Core.Opportunities;
-using MissionEngineStateEnum = BelveRo.Core.Engine.MissionEngineState;
-using static BelveRo.Core.Training.CrewFactory;
 
 namespace BelveRo.Data;
 
 public sealed partial class TripService : ITripService
 {
-    public async Task<HappeningCard?> AnswerHappeningAsync(Guid saveId, HappeningChoice choice, string? note, CancellationToken ct)
+    public async Task<HappeningCard?> HappeningAsync(CancellationToken ct = default)
     {
         // Released in the finally block, so every return path, including the early nulls, lets go
         // of the guard.

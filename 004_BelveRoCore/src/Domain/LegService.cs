@@ -16,4 +16,6 @@ public sealed class LegService : Entity
     public LegServiceKind Kind { get; set; }
     public Guid LegId { get; set; }
     public Guid TripId { get; set; }
+    /// <summary>Whether the company gives it free.</summary>
+    public bool OnTheHouse { get; set; }
 }

@@ -16,6 +16,13 @@ public sealed class MarketRegion : Entity
     public double UnservedJobs { get; set; }
     public double NpcTurnedAway { get; set; }
     public DateTime? OperatorsSettledUtc { get; set; }
+    /// <summary>The region's airport work as last sampled (JSON), and when.</summary>
+    public string? AirportWorkJson { get; set; }
+    public DateTime? AirportWorkSampledUtc { get; set; }
+    /// <summary>The months the region's operators, their reactions and its firms were last stepped.</summary>
+    public DateTime? OperatorsMonthUtc { get; set; }
+    public DateTime? ReactionsMonthUtc { get; set; }
+    public DateTime? FirmsMonthUtc { get; set; }
 }
 
 /// <summary>What happened to one region's board in one step.</summary>
