@@ -81,14 +81,14 @@ public sealed partial class FirmLifeService
                 run.Save.ClientAgendaEntries.AddRange(FirmLife.DealEntries(
                     buyer.Id, buyer.HqIcao, seller, target.Id, target.Name, target.HqIcao, body, suspicions,
                     signsAt, clientAgenda,
-                    content?.LifeEvents.MustGoImportance ?? 3)
+                    _lives?.LifeEvents.MustGoImportance ?? 3)
                     .Select(entry => entry with
                                      {
                                          From = run.RegionId
                                      }));
             }
 
-            logger.LogInformation("Firm {Target} in talks with {Buyer}, signing {Signs:yyyy-MM-dd}", target.Name, buyer.Name, target.DealSignsUtc);
+            _logger.LogInformation("Firm {Target} in talks with {Buyer}, signing {Signs:yyyy-MM-dd}", target.Name, buyer.Name, target.DealSignsUtc);
         }
     }
 }

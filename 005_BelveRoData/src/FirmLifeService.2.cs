@@ -31,7 +31,7 @@ public sealed partial class FirmLifeService
         var working = due.Where(d => d.Months.Count > 0 && d.Item1.FirmId is { } && ClientLifeEvents.InWork(d.Item1)).ToList();
         if (working.Count == 0) { return lines; }
         // One seed is fetched for the whole run, so every roll below uses the same seed.
-        var seed = await khs.SeedAsync(ct);
+        var seed = await _seeds.SeedAsync(ct);
         foreach (var region in working.GroupBy(d => d.Item1.RegionId))
         {
             var firms = await save.Firms.Where(f => f.RegionId == region.Key).ToListAsync(ct);
@@ -40,10 +40,10 @@ public sealed partial class FirmLifeService
             {
                 var firm = firms.FirstOrDefault(f => f.Id == c.FirmId);
                 if (firm is not { Trades: true }) { continue; }
-                var sector = FirmLife.SectorOf(firm.Industry, khr);
+                var sector = FirmLife.SectorOf(firm.Industry, _options);
                 // Trades is checked again because a firm in the Trading list can stop trading
                 // during the run, and such a firm must not take joiners.
-                var market = run.Trading.Where(f => f.Trades && FirmLife.SectorOf(f.Industry, khr) == sector).ToList();
+                var market = run.Trading.Where(f => f.Trades && FirmLife.SectorOf(f.Industry, _options) == sector).ToList();
                 // The market total is taken once per client, while joinable is rebuilt each month,
                 // so head counts changed by an earlier move are seen.
                 var total = market.Sum(f => f.People);
@@ -51,9 +51,9 @@ public sealed partial class FirmLifeService
                 {
                     // A rival is offered only while People is below MaxTravellers: one with
                     // MaxTravellers 4 and People 4 is left out.
-                    var joinable = market.Where(f => f.Id != firm.Id && f.People < f.MaxTravellers && FirmLife.MayJoin(GroupPeople(market, f), total, khr))
+                    var joinable = market.Where(f => f.Id != firm.Id && f.People < f.MaxTravellers && FirmLife.MayJoin(GroupPeople(market, f), total, _options))
                         .Select(f => f.Id).ToList();
-                    var (move, to) = FirmLife.PersonMonth(c.Id, month, firm.People, joinable, khr, seed);
+                    var (move, to) = FirmLife.PersonMonth(c.Id, month, firm.People, joinable, _options, seed);
                     // Founding ends this client's months; any later month is never rolled.
                     if (move == PersonMove.Founds) { await FoundOwnAsync(run, c, firm, sector, ct); break; }
                     if (move != PersonMove.Joins) { continue; }
@@ -82,7 +82,7 @@ public sealed partial class FirmLifeService
         c.Company = to.Name; c.FirmId = to.Id; FirmPeople.Add(from, -1); FirmPeople.Add(to, 1);
         await DropFirmDatesAsync(save, c, from, now, ct);
         History(save, c.Id, ClientHistoryKind.Explored, now, $"{c.Name} moved from {from.Name} to {to.Name}", new { firm = to.Id, from = from.Id });
-        khu.LogInformation("{Client} moved from {From} to {To}", c.Name, from.Name, to.Name);
+        _logger.LogInformation("{Client} moved from {From} to {To}", c.Name, from.Name, to.Name);
     }
 
     private async Task SplitAsync(
@@ -95,17 +95,17 @@ public sealed partial class FirmLifeService
         {
             History(run.Save, id, ClientHistoryKind.FirmSplit, run.Now, $"{unit.Name} left {head.Name}'s group", new { firm = unit.Id, from = head.Id });
         }
-        var trading = run.Trading.Where(f => f.Trades && FirmLife.SectorOf(f.Industry, khr) == sector).ToList();
+        var trading = run.Trading.Where(f => f.Trades && FirmLife.SectorOf(f.Industry, _options) == sector).ToList();
         // With a buyer trading in the same sector, the unit is signed to it and the independence
         // news is skipped.
-        if (e.Other is { } buyerId && khv is { } o && trading.FirstOrDefault(f => f.Id == buyerId) is { } buyer)
+        if (e.Other is { } buyerId && _accounts is { } o && trading.FirstOrDefault(f => f.Id == buyerId) is { } buyer)
         {
             await SignAsync(run.Save, unit, buyer, trading, o, run.Now, run.News, ct); return;
         }
         var line = FirmLife.IndependentLine(unit.Name, head.Name);
         run.News.Tell(await KnowersAsync(run.Save, unit.Id, ct), line, SplitKind);
         run.News.Public.Add(new(SplitKind, FirmLife.SpunOffPublic(unit.Name), unit, new[] { unit }, unit.Id));
-        khu.LogInformation("Firm {Unit} left {Head}'s group", unit.Name, head.Name);
+        _logger.LogInformation("Firm {Unit} left {Head}'s group", unit.Name, head.Name);
     }
 
     private async Task DivisionAsync(RegionRun run, Firm firm, FirmEvent e, DateTime month, string sector, CancellationToken ct)
@@ -140,7 +140,7 @@ public sealed partial class FirmLifeService
         // Companies linked to the firm and those linked to the leavers both get the same line.
         run.News.Tell(await KnowersOfAsync(run.Save, leaving, ct), line, SplitKind);
         run.News.Public.Add(new(SplitKind, FirmLife.SpunOffPublic(made.Name), made, new[] { made }, firm.Id));
-        khu.LogInformation("Firm {Firm} spun off {New}: {People} people", firm.Name, made.Name, leavers.Count);
+        _logger.LogInformation("Firm {Firm} spun off {New}: {People} people", firm.Name, made.Name, leavers.Count);
     }
 
     private async Task RefillAsync(RegionRun run, Firm donor, FirmEvent e, DateTime month, string sector, CancellationToken ct)

@@ -13,7 +13,7 @@ public sealed partial class FirmLifeService
         Firm firm, SaveDbContext save, CancellationToken ct)
     {
         // The threshold is never below 1, so a missing setting or a value of 0 or less gives 1.
-        var opens = Math.Max(1, _settings?.OpensAtTravellers ?? 1);
+        var opens = Math.Max(1, _accounts?.OpensAtTravellers ?? 1);
 
         // This deferred query runs inside the join below and again in the preferred-company check.
         var open = save.Companies.IgnoreQueryFilters(["Company"])

@@ -49,7 +49,7 @@ public sealed partial class FirmLifeService
                 {
                     // If kif or any link in the chain is null, or the options are disabled, client
                     // states are left alone.
-                    ClientStatesOptions? states = kif?.Clients.Styles.States;
+                    ClientStatesOptions? states = _charters?.Clients.Styles.States;
                     if (states is not null && states.Enabled)
                     {
                         SaveDbContext save = run.Save;
@@ -101,7 +101,7 @@ public sealed partial class FirmLifeService
 
         // A firm that drew nothing this month, or whose event found nothing to act on,
         // simply flies on.
-        log.LogDebug("Firm {Firm}: {Kind} drawn for {Month:yyyy-MM}, left to its step",
+        _logger.LogDebug("Firm {Firm}: {Kind} drawn for {Month:yyyy-MM}, left to its step",
             f.Name, e.Kind, month);
     }
 

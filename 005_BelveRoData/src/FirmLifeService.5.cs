@@ -61,7 +61,7 @@ public sealed partial class FirmLifeService
         // is released to another firm; ask the client to release it instead.
         var booked = savable.Where(ae => !open.Any(t => t.Id == ae.CharterId)).Select(ae => ae.Id).ToList();
         // A null clientCancel skips cancellation, just like Enabled being false.
-        if (booked.Count > 0 && clientCancel?.Enabled == true)
+        if (booked.Count > 0 && _cancels?.Enabled == true)
         {
             // Trips are matched by AgendaEntryId, not CharterId, with the "Company" query filter
             // turned off.

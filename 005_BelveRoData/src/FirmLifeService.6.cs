@@ -231,7 +231,7 @@ public sealed partial class FirmLifeService
             [firm], firm.Id, knowers));
         // The moved count is the number of active clients, and the released figure sums the
         // bookings across companies.
-        logger.LogInformation("Firm {Firm} of {Region} closed: {People}"
+        _logger.LogInformation("Firm {Firm} of {Region} closed: {People}"
                 + " people moved on, {Released} bookings released",
             firm.Name, run.RegionId, clients.Count, released.Values.Sum());
     }

@@ -19,7 +19,7 @@ public sealed partial class FirmLifeService
     /// and the news carries the firm's line.</summary>
     private async Task SetPreferredCompanyAsync(RegionRun run, Firm made, IReadOnlyList<Guid> people, CancellationToken ct)
     {
-        var tuning = _clientTuning;
+        var tuning = _accounts;
         if (tuning is null) return;
 
         // This query is not run here; it stays an IQueryable, so the open-company check is folded
@@ -55,9 +55,9 @@ public sealed partial class FirmLifeService
     /// tuning.</summary>
     private async Task<HashSet<Guid>> FirmsWithOpeningCompaniesAsync(SaveDbContext save, IReadOnlyList<Guid> firmIds, CancellationToken ct)
     {
-        if (firmIds.Count == 0 || _clientTuning is null) return [];
+        if (firmIds.Count == 0 || _accounts is null) return [];
         // A threshold of zero or less is raised to 1, so a pair needs at least one client.
-        var opens = Math.Max(1, _clientTuning.OpensAtTravellers);
+        var opens = Math.Max(1, _accounts.OpensAtTravellers);
 
         var rows = await (from r in save.ClientRelations.IgnoreQueryFilters(["Company"]).AsNoTracking()
                           join c in save.Clients.AsNoTracking() on r.ClientId equals c.Id

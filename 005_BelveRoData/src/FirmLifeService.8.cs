@@ -26,12 +26,12 @@ public sealed partial class FirmLifeService
     public async Task<FirmMonthRun?> RunAsync(string regionId, DateTime now, CancellationToken ct)
     {
         var clock = Stopwatch.StartNew();
-        await using var db = await _dbf.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
 
         var region = await db.MarketRegions.SingleOrDefaultAsync(r => r.RegionId == regionId, ct);
         if (region is null) return null;                      // the firms have not been declared in this market
 
-        var months = MonthsDue(regionId, region.FirmsMonthUtc, now, _openDays);
+        var months = MonthsDue(regionId, region.FirmsMonthUtc, now, _options);
         // If the calendar's month start already reaches the last due month, a repeated tick
         // returns null and changes nothing.
         if (months.Count == 0 || (region.FirmsMonthUtc is { } first && ClientLifeEvents.MonthStart(first) >= months[^1]))
@@ -51,7 +51,7 @@ public sealed partial class FirmLifeService
             return null;
         }
 
-        var seed = await _seeder.SeedAsync(ct);
+        var seed = await _seeds.SeedAsync(ct);
         var opened = await OpenAccountsAsync(db, countable.Select(f => f.FirmId).ToList(), ct);
         var run = new RegionRun(db, regionId, firms, countable, seed, now);
 
@@ -69,7 +69,7 @@ public sealed partial class FirmLifeService
             {
                 var resident = market.Select(f => Resident(f, buyersOf, opened)).ToList();
                 var firm = new FirmMarket(regionId, market.Key, resident, start);
-                var events = FirmLife.Month(firm, _openDays, seed);
+                var events = FirmLife.Month(firm, _options, seed);
                 // Every firm named by this market's events is added to Folding before any of them
                 // is applied.
                 foreach (var e in events.Where(e => e.Firm != Guid.Empty))
@@ -90,12 +90,12 @@ public sealed partial class FirmLifeService
 
         // What each firm spoke today is delivered exactly once, after the closing save.
         foreach (var (firmId, message) in run.News.Toasts)
-            _bus?.Add(firmId, message, now);
+            _news?.Add(firmId, message, now);
 
         // Months is the number of due months and Firms is the number of countable firms, not all
         // the firms loaded.
         var result = new FirmMonthRun(regionId, months.Count, countable.Count, changed, removed, clock.Elapsed);
-        _log.LogInformation(
+        _logger.LogInformation(
             "The firms' month for {Region}: {Months} month(s), {Firms} firms, {Changed} changed, {Removed} removed, in {Ms} ms",
             regionId, result.Months, result.Firms, result.Changed, result.Removed, (int)clock.Elapsed.TotalMilliseconds);
         return result;

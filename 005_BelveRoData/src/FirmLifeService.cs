@@ -9,6 +9,7 @@
  */
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Contracts;
 using BelveRo.Core.Domain;
@@ -26,6 +27,76 @@ namespace BelveRo.Data;
 /// </summary>
 public sealed partial class FirmLifeService
 {
+    private readonly IDbContextFactory<SaveDbContext> _saves;
+    private readonly FirmLifeOptions _options;
+    private readonly IWorldSecret _seeds;
+    private readonly ILogger<FirmLifeService> _logger;
+    private readonly AccountsOptions? _accounts;
+    private readonly EconomyOptions? _economy;
+    private readonly OperatorOptions? _operatorBooks;
+    private readonly MarketTotals? _totals;
+    private readonly BelveRo.Core.Charters.CharterOptions? _charters;
+    private readonly ClientCancelOptions? _cancels;
+    private readonly ClientLivesOptions? _lives;
+    private readonly CompanyNewsLog? _news;
+    private readonly TimeProvider _time;
+
+    /// <summary>
+    /// Only the first five arguments are required. Each option left null switches its part off:
+    /// no accounts options leave a founded firm's size as drawn, no economy or operator options
+    /// leave a cancelled trip's sub-charter as it is, no cancel options keep the bookings.
+    /// </summary>
+    public FirmLifeService(IDbContextFactory<SaveDbContext> saves, FirmLifeOptions options, IWorldSecret seeds,
+        TimeProvider time, ILogger<FirmLifeService> _logger, AccountsOptions? accounts = null,
+        EconomyOptions? economy = null, OperatorOptions? operatorBooks = null, MarketTotals? totals = null,
+        BelveRo.Core.Charters.CharterOptions? charters = null, ClientCancelOptions? cancels = null,
+        ClientLivesOptions? lives = null, CompanyNewsLog? news = null)
+    {
+        _saves = saves;
+        _options = options;
+        _seeds = seeds;
+        _time = time;
+        _logger = _logger;
+        _accounts = accounts;
+        _economy = economy;
+        _operatorBooks = operatorBooks;
+        _totals = totals;
+        _charters = charters;
+        _cancels = cancels;
+        _lives = lives;
+        _news = news;
+    }
+
+    /// <summary>Whether firms live at all in this world.</summary>
+    public bool On => _options.Enabled;
+
+    /// <summary>
+    /// The firms' month for every market region that has one due, in region order; a region that
+    /// fails is logged and the rest go on.
+    /// </summary>
+    public async Task<IReadOnlyList<FirmMonthRun>> MonthAsync(CancellationToken ct = default)
+    {
+        var ran = new List<FirmMonthRun>();
+        if (!On) return ran;
+        var now = _time.GetUtcNow().UtcDateTime;
+        List<string> regions;
+        await using (var db = await _saves.CreateDbContextAsync(ct))
+            regions = await db.MarketRegions.AsNoTracking().Select(r => r.RegionId).OrderBy(r => r).ToListAsync(ct);
+        foreach (var regionId in regions)
+        {
+            ct.ThrowIfCancellationRequested();
+            try
+            {
+                if (await RunAsync(regionId, now, ct) is { } run) ran.Add(run);
+            }
+            catch (Exception e) when (e is not OperationCanceledException)
+            {
+                _logger.LogWarning(e, "The firms' month failed for {Region}", regionId);
+            }
+        }
+        return ran;
+    }
+
     /// <summary>
     /// The people with a dated booking, charter or agreement around a firm. A
     /// person with nothing booked with it is not reached — a close is no
@@ -223,9 +294,9 @@ public sealed partial class FirmLifeService
             UpdatedUtc = run.Now,
         };
 
-        if (khv is not null)
+        if (_accounts is not null)
         {
-            founded.MaxTravellers = Firms.MaxTravellersOf(founded.Id, khv);
+            founded.MaxTravellers = Firms.MaxTravellersOf(founded.Id, _accounts);
         }
 
         founded.AssistantName = Firms.AssistantName(founded.Id, founder.Household?.Assistant);
@@ -335,11 +406,11 @@ public sealed partial class FirmLifeService
         }
 
         if (t.SubcharterId is not null
-            && khw is not null && khx is not null)
+            && _economy is not null && _operatorBooks is not null)
         {
             await SubcharterService.ReleaseForCancelAsync(
                 save, t, cancelId: null, now,
-                khw.Penalties, khx, log: true, ct);
+                _economy.Penalties, _operatorBooks, log: true, ct);
         }
 
         // The caller's reason starts the release message, and SettledUtc marks the trip closed at
@@ -351,7 +422,7 @@ public sealed partial class FirmLifeService
         // Counts releases per company across all calls that share the dictionary. Example: two
         // trips of one company released in one pass take its entry from absent to 2.
         released[company] = released.GetValueOrDefault(company) + 1;
-        kib?.OnSaved(save, b => b.Cancelled(t, now));
+        _totals?.OnSaved(save, b => b.Cancelled(t, now));
         return true;
     }
 
