@@ -127,4 +127,17 @@ public sealed class LedgerService : ILedgerService
             await db.DisposeAsync();
         }
     }
+
+    /// <summary>
+    /// The settled trips' count and net over all time, and of those settled since
+    /// <paramref name="onTimeSinceUtc"/>, how many were delivered and how many of them on time.
+    /// </summary>
+    public async Task<TripTotals> TripTotalsAsync(DateTime onTimeSinceUtc, CancellationToken ct = default)
+    {
+        var results = await TripResultsAsync(ct);
+        var recent = results.Where(r => r.Trip.SettledUtc >= onTimeSinceUtc).ToList();
+        return new TripTotals(results.Count, results.Sum(r => r.Pnl.Net),
+            recent.Count(r => r.Trip.Outcome is TripOutcome.Delivered or TripOutcome.DeliveredLate),
+            recent.Count(r => r.Trip.Outcome == TripOutcome.Delivered));
+    }
 }

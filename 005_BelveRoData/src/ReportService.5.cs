@@ -16,7 +16,7 @@ namespace BelveRo.Data;
 /// <summary>EF-backed report service. Reads everything inside one read transaction.</summary>
 public sealed partial class ReportService : IReportService
 {
-    public async Task<FinanceCharts> ChartsAsync(ChartPeriod period, CancellationToken ct = default)
+    public async Task<FinanceCharts> ChartsAsync(ChartPeriod period = ChartPeriod.Months12, CancellationToken ct = default)
     {
         // Read once, so every cut-off below uses the same instant; with no time provider set, the
         // system clock is used.
