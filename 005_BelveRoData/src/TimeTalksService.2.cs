@@ -1,7 +1,7 @@
 /*
  * Checks whether a player may agree new departure times with a job's client, and commits the
  * agreement. AgreeAsync refuses while time talks are switched off. Otherwise it wraps the proposal
- * in a BoardDeal, hands that to mym.AcceptAgreedAsync, then reads the deal's Talk and Quote to log
+ * in a BoardDeal, hands that to _trips.AcceptAgreedAsync, then reads the deal's Talk and Quote to log
  * and return the outcome. Static helpers decide whether a trip may be moved, whether each leg's
  * scope is allowed, how asked times become UTC, and which earlier agreements still count.
  * RebookCredit prices each stop's answers against credit already given there and caps the total at
@@ -30,8 +30,8 @@ public sealed partial class TimeTalksService : ITimeTalksService
     {
         // Min and Max below throw on an empty sequence, so this relies on the trip yielding at
         // least one leg.
-        var legs = LanePlan.LegsOf(trip, now, myp.Penalties, myq.Itineraries.MaxWaitHours);
-        var pad = TimeSpan.FromHours(myo.PlannerSpanHours);
+        var legs = LanePlan.LegsOf(trip, now, _economy.Penalties, _charters.Itineraries.MaxWaitHours);
+        var pad = TimeSpan.FromHours(_options.PlannerSpanHours);
         var from = legs.Min(p => p.Item1.StartUtc) - pad;
         var to = legs.Max(p => p.Item1.EndUtc) + pad;
         // The start is clamped to an hour ago. With now at 12:00, a first leg at 12:30 and a
@@ -45,7 +45,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
         CancellationToken ct = default)
     {
         // Nothing commits while time talks are switched off.
-        if (!myo.Enabled)
+        if (!_options.Enabled)
         {
             // The result carries no trip, only the message, so the caller sees a refusal and
             // nothing is saved.
@@ -56,14 +56,14 @@ public sealed partial class TimeTalksService : ITimeTalksService
         var deal = new BoardDeal(this, proposal);
         // The deal goes in before the call and is read afterwards, so Talk and Quote reflect
         // whatever the accept step recorded on it.
-        var result = await mym.AcceptAgreedAsync(jobId, deal, book, ct);
+        var result = await _trips.AcceptAgreedAsync(jobId, deal, book, ct);
 
         // The log is written only when a trip came back and the talk actually moved a leg. A
         // commit with no moves is silent.
         if (result.Trip is { } trip && deal.Talk?.Moves is true)
         {
             // A missing quote logs as 0 credit rather than failing.
-            mys.LogInformation("Agreed a time with {Client} for {Route}: {Credit:0.#}% credit ({Usd:N0} USD){Favour}",
+            _logger.LogInformation("Agreed a time with {Client} for {Route}: {Credit:0.#}% credit ({Usd:N0} USD){Favour}",
                 trip.ClientName, Itinerary.Route(trip, "->"), deal.Quote?.CreditPercent ?? 0,
                 deal.Quote?.CreditUsd ?? 0, proposal.AsFavour ? ", as a favour" : "");
         }
@@ -110,11 +110,11 @@ public sealed partial class TimeTalksService : ITimeTalksService
                 TripRules.LegStartUtc(trip, talk.Stop) != talk.FromUtc)
             {
                 // Stop 1 drags the legs after it. Any other stop moves only itself.
-                TripRules.MoveSlot(trip, talk.Stop, talk.FromUtc, myp.Penalties,
+                TripRules.MoveSlot(trip, talk.Stop, talk.FromUtc, _economy.Penalties,
                     talk.Stop == 1 ? MoveScope.Cascades : MoveScope.Alone);
             }
         }
-        return LegSchedule.Rows(trip, now, myp.Penalties, myq.Itineraries.MaxWaitHours);
+        return LegSchedule.Rows(trip, now, _economy.Penalties, _charters.Itineraries.MaxWaitHours);
     }
 
     /// <summary>The last word of a name, or the name itself where it has none.</summary>
@@ -186,8 +186,8 @@ public sealed partial class TimeTalksService : ITimeTalksService
     /// Otherwise there is none.
     /// </summary>
     internal TalkBounds Bounds(DateTime nowUtc, bool book) =>
-        new(book ? nowUtc.AddHours(myq.Bookings.MinLeadHours) : null,
-                myq.Itineraries.MaxSpanHours);
+        new(book ? nowUtc.AddHours(_charters.Bookings.MinLeadHours) : null,
+                _charters.Itineraries.MaxSpanHours);
 
     /// <summary>
     /// The credit a rebooking's answers amount to. Each stop is charged only what its answer
@@ -208,7 +208,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
                 TimeTalks.CreditUsd(feeBase, g.First().WholeCreditPercent) - given.GetValueOrDefault(g.Key)));
         var all = wanted.Values.Sum();
 
-        var headroom = Math.Max(0m, TimeTalks.CreditUsd(feeBase, myo.MaxCreditPercent)
+        var headroom = Math.Max(0m, TimeTalks.CreditUsd(feeBase, _options.MaxCreditPercent)
             - trip.TimeCreditAmount);
 
         // Example: wanted {1: 300, 3: 100} and headroom 200. Stop 1 gets round(200·300/400) = 150,

@@ -21,7 +21,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
 {
     public async Task<ClientMoveAnswer> AnswerClientMoveAsync(Guid askId, string answer, bool byDefault, DateTime now, CancellationToken ct = default)
     {
-        await using var db = await this.factory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var ask = await db.TimeAgreements.FirstOrDefaultAsync(a => a.Id == askId && a.Kind == "client", ct);
 
         if (ask is null)
@@ -44,9 +44,9 @@ public sealed partial class TimeTalksService : ITimeTalksService
         var stale = trip is not null && trip.Status == TripStatus.Booked && trip.CompanyId == ask.CompanyId
             ? TripRules.LegStartUtc(trip, 1) == ask.FromUtc
                 ? (answer == "decline"
-                    || TripRules.MoveBlocker(trip, 1, ask.ToUtc, now, this.turn.TurnMinutes) is not { } m
-                    ? answer != "decline" && ask.ToUtc < now.AddHours(this.rules.Bookings.MinLeadHours)
-                        ? string.Create(CultureInfo.InvariantCulture, $"it would leave in under {this.rules.Bookings.MinLeadHours:0.#} h")
+                    || TripRules.MoveBlocker(trip, 1, ask.ToUtc, now, _options.TurnMinutes) is not { } m
+                    ? answer != "decline" && ask.ToUtc < now.AddHours(_charters.Bookings.MinLeadHours)
+                        ? string.Create(CultureInfo.InvariantCulture, $"it would leave in under {_charters.Bookings.MinLeadHours:0.#} h")
                         : null
                     : $"it can't take that time now ({m.TrimEnd('.')})")
                 : "the booking was moved since they asked"
@@ -125,7 +125,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
         {
             // The fee branch never reaches this, because its loyalty is 0.
             var relation = await ClientRelations.RelationAsync(db, clientId, ask.CompanyId, ct);
-            relation.Loyalty = ReputationRules.Move(relation.Loyalty, loyalty, this.reputation?.GainBands);
+            relation.Loyalty = ReputationRules.Move(relation.Loyalty, loyalty, _reputation?.GainBands);
         }
 
         try
@@ -139,7 +139,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
             return new ClientMoveAnswer(false, $"{who}'s booking changed while you were looking: look at it again.");
         }
 
-        this.logger.LogInformation(
+        _logger.LogInformation(
             "{Client}'s ask to move {Route} to {To:yyyy-MM-dd HH:mm}Z: {Answer}{Default}, {Fee:N0} USD, {Loyalty:0.#} loyalty",
             who, Itinerary.Route(trip!, "->"), ask.ToUtc, answer, byDefault ? " by default" : "", fee, loyalty);
 

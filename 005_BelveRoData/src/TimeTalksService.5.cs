@@ -50,8 +50,8 @@ public sealed partial class TimeTalksService : ITimeTalksService
         bool colleagues = firmId is { } f && await db.Firms.AsNoTracking()
             .AnyAsync(x => x.Id == f && x.PreferredCompanyId == companyId, ct);
 
-        DateTime patience = now.AddDays(-_talks.PatienceDays);
-        DateTime cooldown = now.AddDays(-_talks.FavourCooldownDays);
+        DateTime patience = now.AddDays(-_options.PatienceDays);
+        DateTime cooldown = now.AddDays(-_options.FavourCooldownDays);
         // One query must serve both windows, so it reaches back to the older bound: with 30
         // patience days and 14 cooldown days, since is now minus 30 days.
         DateTime since = patience < cooldown ? patience : cooldown;
@@ -132,7 +132,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
         // client gets an empty archetype.
         return new TalkClient(
             client?.ArchetypeId ?? "",
-            client?.Profile is { Punctuality: > 0 } p ? p.Punctuality : _talks.PunctualityReference,
+            client?.Profile is { Punctuality: > 0 } p ? p.Punctuality : _options.PunctualityReference,
             sensitivity, standing, colleagues,
             promises, verbalStrain,
             entry?.FlexDays, mustGo, deadline, offDate, tripCap);

@@ -15,13 +15,13 @@ namespace BelveRo.Data;
 
 public sealed partial class TimeTalksService : ITimeTalksService
 {
-    public async Task<IReadOnlyList<ClientMoveView>> ToClientAsync(
-        CancellationToken ct)
+    public async Task<IReadOnlyList<ClientMoveView>> ClientMovesAsync(
+        CancellationToken ct = default)
     {
         // Each call opens its own context. The awaits below run one at a time on it, because an EF
         // Core context does not allow parallel operations.
         await using SaveDbContext db =
-            await this.dbFactory.CreateDbContextAsync(ct);
+            await _saves.CreateDbContextAsync(ct);
 
         // The client's open move asks.
         List<TimeAgreement> stored = await db.TimeAgreements
@@ -75,14 +75,14 @@ public sealed partial class TimeTalksService : ITimeTalksService
     {
         // When talks are disabled, or the company or either trip is missing, the caller gets null
         // rather than a WayOut with a reason.
-        if (!this.talkOptions.Enabled)
+        if (!_options.Enabled)
         {
             return null;
         }
 
         DateTime now = this.Now;
         await using SaveDbContext db =
-            await this.dbFactory.CreateDbContextAsync(ct);
+            await _saves.CreateDbContextAsync(ct);
         Company air = await db.Companies.AsNoTracking().FirstOrDefaultAsync(ct);
 
         if (air is null)
@@ -121,8 +121,8 @@ public sealed partial class TimeTalksService : ITimeTalksService
         // The step is never below one minute, so the snap helpers never divide by zero. For
         // example, SnapMinutes 0 gives a 1 minute step.
         TimeSpan step = TimeSpan.FromMinutes(
-            Math.Max(1, this.talkOptions.SnapMinutes));
-        TimeSpan turn = TimeSpan.FromMinutes(this.talkOptions.TurnMinutes);
+            Math.Max(1, _options.SnapMinutes));
+        TimeSpan turn = TimeSpan.FromMinutes(_options.TurnMinutes);
 
         // The whole length of the booking is used so that the earlier way ends one turn before the
         // other booking departs.
@@ -133,8 +133,8 @@ public sealed partial class TimeTalksService : ITimeTalksService
         // Each way out: after theirs, or before it.
         DateTime[] ways =
         {
-            SnapLater(Itinerary.EndsUtc(other) + turn),
-            SnapEarlier(TripRules.DepartsUtc(other) - span - turn),
+            SnapLater(Itinerary.EndsUtc(other) + _options),
+            SnapEarlier(TripRules.DepartsUtc(other) - span - _options),
         };
 
         foreach (DateTime at in ways)
@@ -153,8 +153,8 @@ public sealed partial class TimeTalksService : ITimeTalksService
             TimeTalkResult result = TimeTalks.Apply(
                 current,
                 new[] { new TalkAsk(1, at, MoveScope.Client) },
-                talk, this.talkOptions, this.tripOptions.Penalties,
-                this.appOptions.Itineraries.MaxWaitHours, now, true,
+                talk, _options, _charters.Penalties,
+                _charters.Itineraries.MaxWaitHours, now, true,
                 this.Bounds(now), null);
 
             // Only the first refusal reason is kept for the final message.
@@ -168,7 +168,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
             // a reason. If every way ends like this, the result reads "No time they'd take clears
             // it."
             if (!result.Moves || TripTimings.Clash(
-                current, other, now, this.tripOptions.Penalties))
+                current, other, now, _charters.Penalties))
             {
                 continue;
             }
@@ -196,7 +196,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
                         $"Clears the overlap with {Itinerary.Route(other, " → ")}; "
                             + $"check the empty flight between them on the "
                             + $"planner sheet. A {result.CreditPercent:0.#}% "
-                            + $"credit and {this.talkOptions.RebookLoyalty:0.#} of "
+                            + $"credit and {_options.RebookLoyalty:0.#} of "
                             + $"their loyalty for moving a booking."));
             }
         }

@@ -22,10 +22,10 @@ namespace BelveRo.Data;
 /// </summary>
 public sealed partial class TimeTalksService : ITimeTalksService
 {
-    public async System.Threading.Tasks.Task<JobPlan?> JobPlanAsync(
+    public async System.Threading.Tasks.Task<JobPlan?> PlanAsync(
         System.Guid tripId,
-        System.Nullable<System.Guid> aircraftId,
-        System.Threading.CancellationToken ct)
+        System.Nullable<System.Guid> aircraftId = null,
+        System.Threading.CancellationToken ct = default)
     {
         // Read once so every time check below, including both calls to Problem and BookBlocker,
         // sees the same instant.
@@ -41,7 +41,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
         // Everything needed after the block is copied into the locals above, because the context
         // is disposed before the sheet is built; queries use AsNoTracking, so nothing here is
         // saved.
-        await using (var db = await dbFactory.CreateDbContextAsync(ct))
+        await using (var db = await _saves.CreateDbContextAsync(ct))
         {
             trip = await db.Trips
                 .AsNoTracking()
@@ -92,7 +92,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
                     : null;
                 // Also covers a saved copilot who is no longer Active, since that lookup returns
                 // null.
-                flies ??= await crew.FirstOfficerForAsync(
+                flies ??= await _trips.FirstOfficerForAsync(
                     db, type, ct, trip.OriginIcao);
             }
 
@@ -115,20 +115,20 @@ public sealed partial class TimeTalksService : ITimeTalksService
         var booked = trip.Status == TripStatus.Booked;
         // Runs before LegSchedule.Rows and before trip.Price is read into the plan, so both are
         // read after any repricing.
-        if (!booked && pricing is not null)
+        if (!booked && _pricing is not null)
         {
             var type = jet?.Type;
             if (type is not null && AircraftPricing.AppliesTo(trip, type))
             {
-                var factor = await pricing.FactorAsync(type.JetCardName, ct);
+                var factor = await _pricing.FactorAsync(type.JetCardName, ct);
                 CharterPricing.ForAircraft(trip, factor);
             }
         }
 
         var plan = LegSchedule.Rows(
-            trip, now, scheduleOptions.Penalties, tripOptions.Itineraries.MaxWaitHours);
+            trip, now, _economy.Penalties, _charters.Itineraries.MaxWaitHours);
         var stops = LanePlan.LegsOf(
-            trip, now, scheduleOptions.Penalties, tripOptions.Itineraries.MaxWaitHours);
+            trip, now, _economy.Penalties, _charters.Itineraries.MaxWaitHours);
         var (from, to) = Span(trip, now);
 
         string? note = band is null
@@ -137,7 +137,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
         // The flag is the same test used for Fillable at the end: unbooked and with no book
         // blocker.
         var bounds = Bounds(now,
-            !booked && TripRules.BookBlocker(trip, now, tripOptions.Bookings) is null);
+            !booked && TripRules.BookBlocker(trip, now, _charters.Bookings) is null);
         var legs = new List<SheetLeg>(plan.Count);
         foreach (var (stop, row) in stops)
         {
@@ -162,7 +162,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
                 // The floors each saying what would have to change before this
                 // leg could leave.
                 zones = TimeTalks.Zones(
-                    trip, row, band, talkOptions, booked, now, from, to,
+                    trip, row, band, _options, booked, now, from, to,
                     stop.Stop == 1 ? MoveScope.Job : MoveScope.Leg,
                     booked ? MoveNotice.HoursNotice(trip, now, stop.Stop) : null,
                     bounds,
@@ -178,14 +178,14 @@ public sealed partial class TimeTalksService : ITimeTalksService
         }
         var lanes = new List<PlanLane>();
         IReadOnlyList<SheetStation>? stations = null;
-        if (planner is not null)
+        if (_planner is not null)
         {
             // Both the other lanes and the drawn first-officer lane pass through Trim.
             PlanLane Trim(PlanLane l) => l with { Legs = LanePlan.MinAbove(l.Legs, 16) };
 
             // The other lanes on the sheet, with the jet on the toggle taken
             // out of the list.
-            var (view, chains) = await planner.LanesCoreAsync(trip.Id, ct);
+            var (view, chains) = await _planner.LanesCoreAsync(trip.Id, ct);
             // When no jet was chosen, the compared id is null, so every lane is kept.
             lanes.AddRange(view.Lanes
                 .Where(l => l.AircraftId != jet?.Id)
@@ -211,7 +211,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
             // Stations are built only for a chosen jet; a jet with no chain passes the
             // dictionary's default.
             if (jet is not null)
-                stations = await planner.StationsAsync(
+                stations = await _planner.StationsAsync(
                     jet,
                     chains.GetValueOrDefault(jet.Id), trip.OriginIcao,
                     ct);
@@ -224,22 +224,22 @@ public sealed partial class TimeTalksService : ITimeTalksService
             trip.ClientName,
             booked,
             Said: band is null ? "Fixed" : TimeTalks.GiveWord(
-                TimeTalks.GiveHours(trip, band, talkOptions, booked), note, talkOptions),
+                TimeTalks.GiveHours(trip, band, _options, booked), note, _options),
             Note: note,
             Legs: plan,
             Sheet: legs,
             Lanes: lanes,
             From: from,
             To: to,
-            SnapMinutes: System.Math.Max(1, talkOptions.SnapMinutes),
-            TurnMinutes: talkOptions.TurnMinutes,
+            SnapMinutes: System.Math.Max(1, _options.SnapMinutes),
+            TurnMinutes: _options.TurnMinutes,
             Price: trip.Price,
             AircraftId: jet?.Id,
             Charts: fleet.Select(a => new SheetAircraft(
                 a.Id, a.Registration, a.Type?.DisplayName ?? "")).ToList(),
             Fillable: !booked
-                && TripRules.BookBlocker(trip, now, tripOptions.Bookings) is null,
-            Owns: talkOptions.Enabled,
+                && TripRules.BookBlocker(trip, now, _charters.Bookings) is null,
+            Owns: _options.Enabled,
             Now: now,
             Locations: stations);
     }

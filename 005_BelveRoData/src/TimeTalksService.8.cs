@@ -26,10 +26,10 @@ public sealed partial class TimeTalksService : ITimeTalksService
     /// Every refusal comes back as a TimeAgreed rather than an exception. The quote is null
     /// whenever the request is refused before the client's answer is evaluated, or the save fails.
     /// </summary>
-    public async Task<TimeAgreed> TimeAgreedAsync(
+    public async Task<TimeAgreed> RebookAsync(
         Guid tripId,
         TimeProposal proposal,
-        CancellationToken ct)
+        CancellationToken ct = default)
     {
         // Time talks changes loyalty, an event-slot hold, the price: not in a world that doesn't
         // move, while the game waits.
@@ -51,7 +51,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
         // the same CreatedUtc.
         var now = Now;
 
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
 
         var trip = await db.Trips.Include(t => t.Legs).FirstOrDefaultAsync(t => t.Id == tripId, ct);
         // The first company row is taken without a filter. If there is none, the result is the
@@ -104,7 +104,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
         // Times read from the trip after this call are recorded as ToUtc. Only the first booked
         // rows since the current talk began are passed in.
         var evaluated = BelveRo.Core.Trips.TimeTalks.Apply(trip, Asks(proposal), client, _options,
-            _economy.Penalties, _simulation.Itineraries.MaxWaitHours, now, allowPriced: true, Bounds(now), await FirstBookedRowsAsync(db,
+            _economy.Penalties, _charters.Itineraries.MaxWaitHours, now, allowPriced: true, Bounds(now), await FirstBookedRowsAsync(db,
                 trip.Id, since, now, ct));
         var terms = RebookCredit(trip, evaluated, since);
         var quote = View(trip, evaluated, client, concedes: true, proposal.AsFavour, terms);
@@ -257,14 +257,14 @@ public sealed partial class TimeTalksService : ITimeTalksService
             : null;
         // With no aircraft booked, newClass is null. Any notes from the hold are joined into the
         // result message.
-        var notes = assignment is null
+        var notes = _slots is null
             ? Array.Empty<string>()
-            : await assignment.HoldAsync(db, trip, company.Id, ct, newClass);
+            : await _slots.HoldAsync(db, trip, company.Id, ct, newClass);
 
         // The client's plans are still pending: roll them with the new times.
         if (trip.ClientCancelDue == "plans" && !(trip.ClientCancelsAtUtc <= now))
         {
-            await ledger.RollPlansAsync(db, trip, ct);
+            await _trips.RollPlansAsync(db, trip, ct);
         }
 
         try
@@ -282,7 +282,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
         }
 
         // A favour is logged with a 0% credit, since its cost is loyalty.
-        timeTalksLog.LogInformation(
+        _logger.LogInformation(
             "Moved the booking {Route} for {Client}: {Credit:0.#}% credit ({Usd:N0} USD), {Loyalty:0.#} loyalty",
             Itinerary.Route(trip, "->"), trip.ClientName, proposal.AsFavour ? 0 : terms.Percent, usd, loyalty);
 

@@ -26,7 +26,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
         List<(Guid Id, Guid CompanyId)> agreements;
         int done = 0;
 
-        await using (SaveDbContext db = await _dbFactory.CreateDbContextAsync(ct))
+        await using (SaveDbContext db = await _saves.CreateDbContextAsync(ct))
         {
             // The client's asks that have been open past the answer window, oldest first.
             DateTime cutoff = now.AddHours(-moves.AnswerHours);
@@ -83,7 +83,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
         {
             // The clock starts at acceptance, or at posting when the trip was never accepted.
             ClientMoveAsk? ask = ClientMoves.Draw(trip, trip.AcceptedUtc ?? trip.PostedUtc, moves,
-                _settings.Bookings.MinLeadHours);
+                _charters.Bookings.MinLeadHours);
             // A trip is skipped when no ask is drawn, when the ask is not due yet, or when too
             // little notice is left: with 24 notice hours, a flight 20 hours away is skipped.
             if (ask is null || ask.AskUtc > now || (ask.FromUtc - now).TotalHours < noticeHours)

@@ -25,58 +25,58 @@ namespace BelveRo.Data;
 public sealed partial class TimeTalksService : ITimeTalksService
 {
     private const int MostAPass = 200;
-    private readonly TripService mym;
-    private readonly IDbContextFactory<SaveDbContext> myn;
-    private readonly TimeTalkOptions myo;
-    private readonly EconomyOptions myp;
-    private readonly CharterOptions myq;
-    private readonly TimeProvider myr;
-    private readonly ILogger<TimeTalksService> mys;
+    private readonly TripService _trips;
+    private readonly IDbContextFactory<SaveDbContext> _saves;
+    private readonly TimeTalkOptions _options;
+    private readonly EconomyOptions _economy;
+    private readonly CharterOptions _charters;
+    private readonly TimeProvider _time;
+    private readonly ILogger<TimeTalksService> _logger;
     /// <summary>
     /// Null when no pricing service was given; QuoteAsync then leaves a planned trip's price as it
     /// stands.
     /// </summary>
-    private readonly AircraftPricingService? myt;
+    private readonly AircraftPricingService? _pricing;
     /// <summary>
     /// Its Enabled flag, together with a planner and a positive amount, gates billing of change
     /// amounts in AnswerAsync.
     /// </summary>
-    private readonly ClientMoneyOptions myu;
-    private readonly ClientLivesOptions myv;
+    private readonly ClientMoneyOptions _clientMoney;
+    private readonly ClientLivesOptions _lives;
     /// <summary>
     /// Null turns off billing of change amounts and decline payments.
     /// </summary>
-    private readonly PlannerService? myw;
+    private readonly PlannerService? _planner;
     /// <summary>
     /// Null turns off dropping, re-holding and cancelling event room for moved or cancelled trips.
     /// </summary>
-    private readonly EventSlotService? myx;
+    private readonly EventSlotService? _slots;
     /// <summary>
     /// Null turns off every company news line; the answers themselves still apply.
     /// </summary>
-    private readonly CompanyNewsLog? myy;
+    private readonly CompanyNewsLog? _news;
     /// <summary>
     /// When Enabled, answers are scored through ReputationService; with it off, an accepted move
     /// adds AcceptLoyalty points straight to the company instead.
     /// </summary>
-    private readonly ReputationOptions myz;
+    private readonly ReputationOptions _reputation;
     /// <summary>
     /// One lock shared by player answers and the daily tick, so the two never change the same trip
     /// at once.
     /// </summary>
     private readonly GameLock _game;
 
-    private ClientMoveOptions Moves => myo.ClientMoves;
+    private ClientMoveOptions Moves => _options.ClientMoves;
     /// <summary>
     /// Current UTC time read through the injected TimeProvider, which lets the clock be replaced.
     /// </summary>
-    private DateTime Now => myr.GetUtcNow().UtcDateTime;
-    private TimeTalkOptions O => myo;
-    private PenaltyOptions Penalties => myp.Penalties;
+    private DateTime Now => _time.GetUtcNow().UtcDateTime;
+    private TimeTalkOptions O => _options;
+    private PenaltyOptions Penalties => _economy.Penalties;
     /// <summary>
     /// Longest wait between legs, passed to TimingTalk when a move for a fee is worked out.
     /// </summary>
-    private double MaxWaitHours => myq.Itineraries.MaxWaitHours;
+    private double MaxWaitHours => _charters.Itineraries.MaxWaitHours;
 
     /// <summary>
     /// Only the first seven arguments are required; the rest default to null and turn their steps
@@ -93,20 +93,20 @@ public sealed partial class TimeTalksService : ITimeTalksService
         EventSlotService? slots = null, CompanyNewsLog? news = null,
         ReputationOptions? reputation = null)
     {
-        mym = trips;
-        myn = saves;
-        myo = options;
-        myp = economy;
-        myq = charters;
-        myr = time;
-        mys = logger;
-        myt = aircraftPricing;
-        myu = clientMoney!;
-        myv = clientLives!;
-        myw = planner;
-        myx = slots;
-        myy = news;
-        myz = reputation!;
+        _trips = trips;
+        _saves = saves;
+        _options = options;
+        _economy = economy;
+        _charters = charters;
+        _time = time;
+        _logger = logger;
+        _pricing = aircraftPricing;
+        _clientMoney = clientMoney!;
+        _lives = clientLives!;
+        _planner = planner;
+        _slots = slots;
+        _news = news;
+        _reputation = reputation!;
         // A player's edit of the trip's sheet and this game's own of the same trip's duties wait for each other
         // (GameLock).
         _game = game ?? new GameLock();
@@ -120,7 +120,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
     {
         // Read once, so every step of the quote judges against the same instant.
         var now = Now;
-        await using var db = await myn.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // Untracked and never saved here, so any change made to this copy for the quote stays in
         // memory only.
         var trip = await db.Trips.AsNoTracking().Include(t => t.Legs).FirstOrDefaultAsync(t => t.Id == tripId, ct);
@@ -146,9 +146,9 @@ public sealed partial class TimeTalksService : ITimeTalksService
         // Priced only when the trip is planned, a pricing service exists, the jet and its type
         // loaded, and AircraftPricing says the type applies; the factor is looked up by the type's
         // card name.
-        if (!booked && myt is not null && proposed?.Type is { } ofJet && AircraftPricing.AppliesTo(trip, ofJet))
+        if (!booked && _pricing is not null && proposed?.Type is { } ofJet && AircraftPricing.AppliesTo(trip, ofJet))
         {
-            var factor = await myt.FactorAsync(ofJet.JetCardName, ct);
+            var factor = await _pricing.FactorAsync(ofJet.JetCardName, ct);
             CharterPricing.ForAircraft(trip, factor);
         }
         var client = await ClientAsync(db, trip, company.Id, now, ct);
@@ -164,7 +164,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
         var bounds = Bounds(now, proposal.Book && !booked);
         // The talk works on the trip as priced above, not the stored one.
         var talk = TimeTalks.Apply(
-            trip, Asks(proposal), client, myo, myp.Penalties, myq.Itineraries.MaxWaitHours, now, booked,
+            trip, Asks(proposal), client, _options, _economy.Penalties, _charters.Itineraries.MaxWaitHours, now, booked,
             bounds, firstRows);
         // Span and the zones read a fresh copy of the trip, not the one priced and talked above.
         var trip2 = await db.Trips.AsNoTracking().Include(t => t.Legs).FirstOrDefaultAsync(t => t.Id == tripId, ct);
@@ -175,7 +175,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
         // Zones get the same asks, client, options, bounds and first rows as the talk, so only the
         // trip copy and its span differ.
         var zones = TimeTalks.ZonesAsProposed(
-            trip2, Asks(proposal), client, myo, myp.Penalties, myq.Itineraries.MaxWaitHours, now, booked,
+            trip2, Asks(proposal), client, _options, _economy.Penalties, _charters.Itineraries.MaxWaitHours, now, booked,
             earliestUtc, latestUtc, bounds, firstRows);
         // A rebook credit is worked only for booked trips; the zones are set on the finished view
         // with a with-expression.
@@ -186,9 +186,9 @@ public sealed partial class TimeTalksService : ITimeTalksService
     /// <summary>One client ask for a move, as the Charter board shows it.</summary>
     private ClientMoveView View(TimeAgreement ask, Trip trip) => new(
         ask.Id, ask.TripId, trip.ClientName, trip.ClientId, Itinerary.Route(trip, " → "),
-        ask.FromUtc, ask.ToUtc, ask.CreatedUtc.AddHours(myo.ClientMoves.AnswerHours),
-        ClientMoves.ChangeFeePercent((ask.FromUtc - ask.CreatedUtc).TotalHours, myo.ClientMoves),
-        ask.Amount, myo.ClientMoves.AcceptLoyalty, myo.ClientMoves.DeclineLoyalty,
+        ask.FromUtc, ask.ToUtc, ask.CreatedUtc.AddHours(_options.ClientMoves.AnswerHours),
+        ClientMoves.ChangeFeePercent((ask.FromUtc - ask.CreatedUtc).TotalHours, _options.ClientMoves),
+        ask.Amount, _options.ClientMoves.AcceptLoyalty, _options.ClientMoves.DeclineLoyalty,
         null);
 
     /// <summary>Answers a waiting ask, as the player chose. Game-locked.</summary>
@@ -207,7 +207,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
     {
         // One context for the whole answer; an early return before the final save leaves the
         // database as it was.
-        await using var db = await myn.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // Only asks of kind client are answered here; any other agreement id reads as no longer
         // waiting.
         var ask = await db.TimeAgreements.FirstOrDefaultAsync(a => a.Id == askId && a.Kind == "client", ct);
@@ -217,7 +217,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
         if (byDefault && ask.AnsweredUtc is not null) return new(false, "That ask is no longer waiting.");
         var trip = await db.Trips.Include(t => t.Legs).FirstOrDefaultAsync(t => t.Id == ask.TripId, ct);
         if (trip is null) return new(false, "That ask is no longer waiting.");
-        var options = myo.ClientMoves;
+        var options = _options.ClientMoves;
         // The first company row is asserted present; its loyalty, reputation and creation date are
         // used below.
         var company = (await db.Companies.FirstOrDefaultAsync(ct))!;
@@ -242,7 +242,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
                 charged = $" ({feeWords} for the change).";
                 // With reputation on, the event is scored against the ask's FromUtc; with it off,
                 // loyalty points are added and stamped now.
-                if (myz.Enabled) ReputationService.Score(db, company, ReputationEvents.ClientMoveAccepted, now, ask.FromUtc);
+                if (_reputation.Enabled) ReputationService.Score(db, company, ReputationEvents.ClientMoveAccepted, now, ask.FromUtc);
                 else { company.FavourPoints += options.AcceptLoyalty; company.FavourUpdatedUtc = now; }
                 break;
             case "fee":
@@ -282,21 +282,21 @@ public sealed partial class TimeTalksService : ITimeTalksService
                 var rehome = await RehomeAsync(db, trip, company.Id, now, ct);
                 message = $"Done, {trip.ClientName}'s {TripRules.Route(trip, " → ")} is now as asked: {Day(ask.ToUtc)}.";
                 charged = $" ({feeWords} {ClientMoves.OwedWords(ask, options)} owed, plus the positioning charge forgone).";
-                if (myz.Enabled)
+                if (_reputation.Enabled)
                     ReputationService.Score(db, company, ReputationEvents.ClientMoveByFee, now, ask.FromUtc);
                 // The client is billed only with a planner, billing enabled and a positive owed
                 // amount.
-                if (myw is not null && myu.Enabled && ask.Amount > 0)
-                    await myw.BillAsync(db, trip, now, clientName, $"Time change at {moved}.", ask.Amount, ct);
+                if (_planner is not null && _clientMoney.Enabled && ask.Amount > 0)
+                    await _planner.BillAsync(db, trip, now, clientName, $"Time change at {moved}.", ask.Amount, ct);
                 // A charter client's trip just moved, and so must the room it holds; what the holds report goes to
                 // the company news.
-                if (myx is not null && trip.ClientCancelDue is not null)
-                    await myx.HoldForCharterLossAsync(db, trip, company.Id, ct);
+                if (_slots is not null && trip.ClientCancelDue is not null)
+                    await _slots.HoldForCharterLossAsync(db, trip, company.Id, ct);
                 // The holds are taken whenever an event slot service exists; each line they report
                 // goes to the news only when a news log exists.
-                if (myx is not null)
-                    foreach (var line in await myx.HoldAsync(db, trip, company.Id, ct))
-                        if (myy is not null) await myy.LogAsync(line, ct);
+                if (_slots is not null)
+                    foreach (var line in await _slots.HoldAsync(db, trip, company.Id, ct))
+                        if (_news is not null) await _news.LogAsync(line, ct);
                 if (rehome.Count > 0) message += $" Full at {string.Join(", ", rehome)}.";
                 break;
             case "decline":
@@ -312,8 +312,8 @@ public sealed partial class TimeTalksService : ITimeTalksService
                     // time is unset or still ahead.
                     await TimingTalk.CancelQuietlyAsync(db, trip, now, Penalties, ct);
                     // The room held for it goes with it.
-                    if (myx is not null)
-                        await myx.CancelAsync(db, trip.Id, ct);
+                    if (_slots is not null)
+                        await _slots.CancelAsync(db, trip.Id, ct);
                     message = $"Done, {trip.ClientName}'s {TripRules.Route(trip, " → ")} on {Day(ask.FromUtc)} is cancelled, no penalty.";
                     charged = "";
                     break;
@@ -331,12 +331,12 @@ public sealed partial class TimeTalksService : ITimeTalksService
                     var loss = ClientMoves.DeclineFeeUsd(ask.Amount, options);
                     // Captured before TimingTalk.CancelAsync runs below, while the trip still
                     // reads as booked with a cancel due.
-                    var charterDeclined = trip.Status == TripStatus.Booked && myx is not null
+                    var charterDeclined = trip.Status == TripStatus.Booked && _slots is not null
                         && trip.ClientCancelDue is not null;
                     // Billed on the same gate as a fee move: planner present, billing enabled and
                     // a positive Amount.
-                    if (myw is not null && myu.Enabled && ask.Amount > 0)
-                        await myw.BillAsync(db, trip, now, trip.ClientName,
+                    if (_planner is not null && _clientMoney.Enabled && ask.Amount > 0)
+                        await _planner.BillAsync(db, trip, now, trip.ClientName,
                             $"{TripRules.Route(trip)}: {trip.ClientName} kept the {Day(ask.FromUtc)} time, paid instead.",
                             ask.Amount, ct);
                     // Booked, this is a client leaving, and the penalty is settled on the service lost. A planned
@@ -347,7 +347,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
                         // Service lost is read with the client's effective lives options; its
                         // saved, lost travel and lost reputation dollars plus the decline fee make
                         // the total, for example 1,000 + 200 + 300 + 150 gives 1,650.
-                        var service = ServiceLost.Of(db, trip, ClientMoves.Effective(myv, trip.ClientName), Penalties);
+                        var service = ServiceLost.Of(db, trip, ClientMoves.Effective(_lives, trip.ClientName), Penalties);
                         var settlement = CancelFee.Of(
                             trip.ClientName, service.SavedUsd + service.LostTravelUsd + service.LostReputationUsd + loss,
                             service.ServiceUsd, loss, Penalties);
@@ -355,22 +355,22 @@ public sealed partial class TimeTalksService : ITimeTalksService
                         // Cancels at the asked FromUtc and books the settlement's loss against the
                         // company.
                         await TimingTalk.CancelAsync(db, trip, ask.FromUtc, settlement.LossUsd, company.Id, now, ct);
-                        if (myx is not null)
+                        if (_slots is not null)
                         {
                             // The and short-circuits, so CancelAsync runs only for a charter
                             // decline; when it reports true the charter loss is finished,
                             // otherwise room is held again, and either way the lines go to the
                             // news.
                             var goneCancels = charterDeclined &&
-                                await myx.CancelAsync(db, trip.Id, ct);
-                            foreach (var line in goneCancels ? await myx.FinishCharterLossAsync(db, trip, now, ct)
-                                : await myx.HoldAsync(db, trip, company.Id, ct))
-                                if (myy is not null) await myy.LogAsync(line, ct);
+                                await _slots.CancelAsync(db, trip.Id, ct);
+                            foreach (var line in goneCancels ? await _slots.FinishCharterLossAsync(db, trip, now, ct)
+                                : await _slots.HoldAsync(db, trip, company.Id, ct))
+                                if (_news is not null) await _news.LogAsync(line, ct);
                         }
-                        if (myy is not null)
-                            await myy.LogAsync(new CompanyNewsKind.TripCancelled(TripRules.Route(trip, " -> "),
+                        if (_news is not null)
+                            await _news.LogAsync(new CompanyNewsKind.TripCancelled(TripRules.Route(trip, " -> "),
                                 ReproducibleMoney.ToDouble(settlement.LossUsd), true), ct);
-                        if (myz.Enabled)
+                        if (_reputation.Enabled)
                             ReputationService.Score(db, company, ReputationEvents.ClientMoveByDecline, now, ask.FromUtc);
                     }
                     else
@@ -391,10 +391,10 @@ public sealed partial class TimeTalksService : ITimeTalksService
         // One save covers the ask, trip, slots, holds and bills made on this context; news lines
         // written earlier in the switch are not undone if it fails.
         await db.SaveChangesAsync(ct);
-        mys.LogInformation("{Client} asks to move {Route} {Shift} to {To:yyyy-MM-dd HH:mm}Z", trip.ClientName, TripRules.Route(trip, "->"), ClientMoves.Words(ask.Shift), ask.ToUtc);
+        _logger.LogInformation("{Client} asks to move {Route} {Shift} to {To:yyyy-MM-dd HH:mm}Z", trip.ClientName, TripRules.Route(trip, "->"), ClientMoves.Words(ask.Shift), ask.ToUtc);
         // With no news log the await falls back to a completed task; decline and any other word
         // share the last answer value.
-        await (myy?.LogAsync(new CompanyNewsKind.ClientMove(TripRules.Route(trip, " -> "), ClientMoves.Words(ask.Shift), answer switch
+        await (_news?.LogAsync(new CompanyNewsKind.ClientMove(TripRules.Route(trip, " -> "), ClientMoves.Words(ask.Shift), answer switch
         {
             "accept" => ClientAnswered.Free, "fee" => ClientAnswered.ChargedAFee, _ => ClientAnswered.AndHeldTheJobAsIsThatWayUntilTheClockRan,
         }), ct) ?? Task.CompletedTask);
@@ -425,11 +425,11 @@ public sealed partial class TimeTalksService : ITimeTalksService
             .Where(a => a.Id == jetId).Select(a => (AircraftClass?)a.Type.Class).FirstOrDefaultAsync(ct);
         // Holds are taken again for that class and the full airports returned; with no event slot
         // service the list is empty.
-        var full = myx is null ? [] : await myx.HoldAsync(db, trip, companyId, ct, klass);
+        var full = _slots is null ? [] : await _slots.HoldAsync(db, trip, companyId, ct, klass);
         // A null ClientCancelsAtUtc makes the comparison false, so a plans cancel with no time set
         // counts as not yet due and the plans are rolled.
         if (trip.ClientCancelDue == "plans" && !(trip.ClientCancelsAtUtc <= now))
-            await mym.RollPlansAsync(db, trip, ct);
+            await _trips.RollPlansAsync(db, trip, ct);
         return full;
     }
 
@@ -439,16 +439,16 @@ public sealed partial class TimeTalksService : ITimeTalksService
     {
         // Held for the whole batch, so no player answer slips in between default answers.
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await myn.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // Due once the answer window since creation has run out: with AnswerHours 48, an ask
         // created at 09:00 is due from 09:00 two days later.
         var due = await db.TimeAgreements.Where(a => a.Kind == "client" && a.AnsweredUtc == null
-            && a.CreatedUtc.AddHours(myo.ClientMoves.AnswerHours) <= now).Select(a => a.Id).ToListAsync(ct);
+            && a.CreatedUtc.AddHours(_options.ClientMoves.AnswerHours) <= now).Select(a => a.Id).ToListAsync(ct);
         // Each due ask is accepted by default in turn; a done answer adds a clock-ran-out news
         // line with blank route and shift.
         foreach (var askId in due)
-            if ((await AnswerAsync(askId, "accept", byDefault: true, now, ct)).Done && myy is not null)
-                await myy.LogAsync(new CompanyNewsKind.ClientMove("", "", ClientAnswered.ClockRanOut), ct);
+            if ((await AnswerAsync(askId, "accept", byDefault: true, now, ct)).Done && _news is not null)
+                await _news.LogAsync(new CompanyNewsKind.ClientMove("", "", ClientAnswered.ClockRanOut), ct);
         // Counts every ask found due, whether or not its answer went through.
         return due.Count;
     }
@@ -459,8 +459,8 @@ public sealed partial class TimeTalksService : ITimeTalksService
     /// asked.</summary>
     private async Task<string?> AskAsync(Guid tripId, DateTime now, CancellationToken ct)
     {
-        var options = myo.ClientMoves;
-        await using var db = await myn.CreateDbContextAsync(ct);
+        var options = _options.ClientMoves;
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var trip = await db.Trips.Include(t => t.Legs).FirstOrDefaultAsync(t => t.Id == tripId, ct);
         if (trip is null || !ClientMoves.Fits(trip))
             return null;
@@ -468,14 +468,14 @@ public sealed partial class TimeTalksService : ITimeTalksService
         if (await db.TimeAgreements.AnyAsync(a => a.TripId == tripId && a.Kind == "client", ct)) return null;
         // The draw is anchored on the acceptance time, or the posting time when not accepted, and
         // keeps the bookings' minimum lead.
-        var ask = ClientMoves.Draw(trip, trip.AcceptedUtc ?? trip.PostedUtc, myo.ClientMoves, myq.Bookings.MinLeadHours);
+        var ask = ClientMoves.Draw(trip, trip.AcceptedUtc ?? trip.PostedUtc, _options.ClientMoves, _charters.Bookings.MinLeadHours);
         // A draw whose ask time is still ahead waits for a later run, when the same draw is made
         // again.
         if (ask is null || ask.AskUtc > now) return null;
         // No ask when the trip must go elsewhere or its first stop cannot move to ToUtc within the
         // turn minutes.
-        if (await TripService.MustGoAsync(db, trip, myv, ct) || TripRules.MoveBlocker(
-            trip, 1, ask.ToUtc, now, myo.TurnMinutes) is not null) return null;
+        if (await TripService.MustGoAsync(db, trip, _lives, ct) || TripRules.MoveBlocker(
+            trip, 1, ask.ToUtc, now, _options.TurnMinutes) is not null) return null;
         if (await NotTheirsAloneAsync(db, trip, ask.FromUtc, ask.ToUtc, now, ct) is not null)
             return null;
         // The credit is priced on the lead from now to FromUtc; since CreatedUtc is also now, this
@@ -491,7 +491,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
         });
         // Saved before the clash check, so the ask stands whatever the check finds.
         await db.SaveChangesAsync(ct);
-        mys.LogInformation("{Client} asks to move {Route} {Shift} to {To:yyyy-MM-dd HH:mm}Z", trip.ClientName, Itinerary.Route(trip, "->"), ClientMoves.Words(ask.Shift), ask.ToUtc);
+        _logger.LogInformation("{Client} asks to move {Route} {Shift} to {To:yyyy-MM-dd HH:mm}Z", trip.ClientName, Itinerary.Route(trip, "->"), ClientMoves.Words(ask.Shift), ask.ToUtc);
         // The ask stands either way; a clash with the company's own flying is named with it.
         var blocker = await ClashIfTakenAsync(db, trip, ask.ToUtc, now, ct);
         return $"{trip.ClientName} asks to move {Itinerary.Route(trip, " → ")} {ClientMoves.Words(ask.Shift)}, to {Day(ask.ToUtc)}: answer on the Charter board's Booked tab " +
