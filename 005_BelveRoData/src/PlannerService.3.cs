@@ -17,14 +17,14 @@ namespace BelveRo.Data;
 public sealed partial class PlannerService : IPlannerService
 {
     /// <inheritdoc />
-    public async Task<PositioningResult> DraftAsync(Guid aircraftId, string toIcao, DateTime plannedUtc,
-        bool byFerryCrew, CancellationToken ct, Guid? forTripId = null)
+    public async Task<PositioningResult> AddPositioningAsync(Guid aircraftId, string toIcao, DateTime plannedUtc,
+        bool byFerryCrew, Guid? forTripId = null, CancellationToken ct = default)
     {
         var pos = Positioning;
         // A missing or disabled setting drafts nothing and returns one message as the reason.
         if (pos is null || !pos.Enabled)
             return new PositioningResult(null, ["Positioning plans are paused in this world: position the aircraft now from the Fleet page."]);
-        await using var db2 = await dbFactory.CreateDbContextAsync(ct);
+        await using var db2 = await _saves.CreateDbContextAsync(ct);
         // SingleAsync throws unless exactly one company row exists.
         var company = await db2.Companies.AsNoTracking().SingleAsync(ct);
         var (plan, why) = await DraftAsync(db2, company.Id, aircraftId, toIcao, plannedUtc, byFerryCrew, ct);
@@ -48,7 +48,7 @@ public sealed partial class PlannerService : IPlannerService
     {
         // Empty input returns an empty set without opening a context.
         if (tripIds.Count == 0) return new HashSet<(Guid, int)>();
-        await using var db = await dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var rows = await db.TimeAgreements.AsNoTracking()
             .Where(a => tripIds.Contains(a.TripId) && a.Concession != "declined" && a.Concession != "asked" && a.Concession != "lapsed")
             .Select(a => new { a.TripId, a.Stop })

@@ -20,12 +20,12 @@ public sealed partial class PlannerService : IPlannerService
     /// A non-null without drops that booking id from the bookings and clears the held trip if it
     /// matches, so the board is computed as if that trip were gone.
     /// </summary>
-    public async Task<(PlannerView, IReadOnlyDictionary<Guid, LaneChain>)> PlanAsync(Guid? without = null, CancellationToken ct = default)
+    internal async Task<(PlannerView, IReadOnlyDictionary<Guid, LaneChain>)> LanesCoreAsync(Guid? without = null, CancellationToken ct = default)
     {
         // Read once so every comparison, cache key and chain in this pass uses the same instant.
         var now = Now;
 
-        var (bookings, held) = await _bookingQueue.PlannerBookingsAsync(ct);
+        var (bookings, held) = await _trips.PlannerBookingsAsync(ct);
         if (without is { } skip)
         {
             bookings = bookings.Where(b => b.Id != skip).ToList();
@@ -35,11 +35,11 @@ public sealed partial class PlannerService : IPlannerService
         var fleet = await _fleet.FleetAsync(ct);
         var crew  = await _crew.HiredAsync(ct);
         // Crew trips whose duty has already ended are dropped and never reach any lane.
-        var trips = (await _crewTrips.TripsAsync(ct)).Where(x => x.Duty.EndsUtc > now).ToList();
+        var trips = (await _crewFlights.TripsAsync(ct)).Where(x => x.Duty.EndsUtc > now).ToList();
         string? here;
         // Reads the pilot location of the first company row; with no row, here stays null, the
         // operator lane shows no location and its chain starts from null.
-        await using (var db = await _dbFactory.CreateDbContextAsync(ct))
+        await using (var db = await _saves.CreateDbContextAsync(ct))
             here = await db.Companies.AsNoTracking().Select(c => c.PilotLocationIcao).FirstOrDefaultAsync(ct);
         // The held trip's id joins the booking ids only when a trip is held.
         var agreed = await AgreedAsync(
@@ -56,7 +56,7 @@ public sealed partial class PlannerService : IPlannerService
                 BookingKind.Tender => " · tender",
                 _ => " · booked"
             };
-            foreach (var (l, rec) in LanePlan.LegsOf(b.Trip, now, _scoring.Penalties, _planning.Itineraries.MaxWaitHours))
+            foreach (var (l, rec) in LanePlan.LegsOf(b.Trip, now, _economy.Penalties, _charters.Itineraries.MaxWaitHours))
                 legs.Add((b.AircraftId, l, what, b.Clash, rec));
         }
         if (held is not null)
@@ -65,7 +65,7 @@ public sealed partial class PlannerService : IPlannerService
             // legs match no aircraft lane and can appear only in the operator lane.
             var aircraftId = held.Legs.Select(x => (Guid?)x.AircraftId).FirstOrDefault(x => x is not null);
             var what = held.IsFerry ? "positioning · in hand" : Surname(held.ClientName) + " · trip in hand";
-            foreach (var (l, rec) in LanePlan.LegsOf(held, now, _scoring.Penalties, _planning.Itineraries.MaxWaitHours))
+            foreach (var (l, rec) in LanePlan.LegsOf(held, now, _economy.Penalties, _charters.Itineraries.MaxWaitHours))
                 legs.Add((aircraftId, l, what, null, rec));
         }
         // Maps each non-ferry trip id to today's cached lane result, or null when nothing is

@@ -25,7 +25,7 @@ public sealed partial class PlannerService : IPlannerService
     public async Task<bool> ProgressAsync(Guid id, Guid companyId, DateTime now, PositioningPlanOptions o, CancellationToken ct)
     {
         PositioningPlan plan;
-        await using (var context = await _contextFactory.CreateDbContextAsync(ct))
+        await using (var context = await _saves.CreateDbContextAsync(ct))
         {
             // FirstAsync throws when no plan has this id, and the snapshot is untracked, so no
             // later SaveChanges writes to it.
@@ -51,7 +51,7 @@ public sealed partial class PlannerService : IPlannerService
                     if (!await TakeAsync(context, id, "planned", "dropped", "the booking it was for is no longer booked, so it's dropped at no cost.", ct)) return false;
                     // Notices go to the companyId argument, and when there is no notice sink only
                     // the drop takes effect.
-                    _notices?.Add(companyId, NoticeFor(plan, "the booking it was for is no longer booked, so it's dropped at no cost."), now);
+                    _news?.Add(companyId, NoticeFor(plan, "the booking it was for is no longer booked, so it's dropped at no cost."), now);
                     return true;
                 }
 
@@ -59,7 +59,7 @@ public sealed partial class PlannerService : IPlannerService
                 if (trip.SubcharterId is not null)
                 {
                     if (!await TakeAsync(context, id, "planned", "dropped", "an operator flies the booking it was for, so it's dropped at no cost.", ct)) return false;
-                    _notices?.Add(companyId, NoticeFor(plan, "an operator flies the booking it was for, so it's dropped at no cost."), now);
+                    _news?.Add(companyId, NoticeFor(plan, "an operator flies the booking it was for, so it's dropped at no cost."), now);
                     return true;
                 }
 
@@ -72,7 +72,7 @@ public sealed partial class PlannerService : IPlannerService
                     // and a count of 1 means this call moved it.
                     var moved = await context.PositioningPlans.Where(p => p.Id == id && p.Status == "planned")
                         .ExecuteUpdateAsync(s => s.SetProperty(p => p.ForDepartsUtc, departs), ct) == 1;
-                    if (moved) _notices?.Add(companyId, NoticeFor(plan,
+                    if (moved) _news?.Add(companyId, NoticeFor(plan,
                         $"the booking it's for now leaves at {Day(departs)}: look at its time."), now);
                 }
             }
@@ -88,7 +88,7 @@ public sealed partial class PlannerService : IPlannerService
             if (drop is not null)
             {
                 if (!await TakeAsync(context, id, "planned", "dropped", drop, ct)) return false;
-                _notices?.Add(companyId, NoticeFor(plan, drop), now);
+                _news?.Add(companyId, NoticeFor(plan, drop), now);
                 return true;
             }
 
@@ -99,7 +99,7 @@ public sealed partial class PlannerService : IPlannerService
                 var noticed = await context.PositioningPlans
                     .Where(p => p.Id == id && p.Status == "planned" && !p.Noticed)
                     .ExecuteUpdateAsync(s => s.SetProperty(p => p.Noticed, true), ct) == 1;
-                if (noticed) _notices?.Add(companyId, NoticeFor(plan,
+                if (noticed) _news?.Add(companyId, NoticeFor(plan,
                     plan.ByFerryCrew ? "due soon; a ferry crew takes it at its time." : "due soon; start it from the Charter board, Booked."), now);
             }
 
@@ -119,7 +119,7 @@ public sealed partial class PlannerService : IPlannerService
         {
             // An empty list means the ferry crew took the move, and otherwise the first entry
             // becomes the drop note.
-            grounded = await _ferryPlanner.FerryPlannedAsync(plan.AircraftId, plan.FromIcao, plan.ToIcao, plan.QuotedFee, ct);
+            grounded = await _fleet.FerryPlannedAsync(plan.AircraftId, plan.FromIcao, plan.ToIcao, plan.QuotedFee, ct);
         }
         catch
         {
@@ -128,7 +128,7 @@ public sealed partial class PlannerService : IPlannerService
             throw;
         }
 
-        await using (var context = await _contextFactory.CreateDbContextAsync(ct))
+        await using (var context = await _saves.CreateDbContextAsync(ct))
         {
             // This read is tracked, so the assignments below are written by SaveChangesAsync.
             var current = await context.PositioningPlans.FirstAsync(p => p.Id == id, ct);
@@ -149,7 +149,7 @@ public sealed partial class PlannerService : IPlannerService
             await context.SaveChangesAsync(ct);
             // The notice is built from the saved entity, so a drop carries the planner's first
             // reason.
-            _notices?.Add(companyId, NoticeFor(current, grounded.Count == 0 ? "a ferry crew has it." : $"dropped: {current.Note}"), now);
+            _news?.Add(companyId, NoticeFor(current, grounded.Count == 0 ? "a ferry crew has it." : $"dropped: {current.Note}"), now);
         }
         return true;
     }

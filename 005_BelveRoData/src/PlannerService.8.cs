@@ -26,7 +26,7 @@ public sealed partial class PlannerService : IPlannerService
         if (from >= to) return view;
 
         IReadOnlyList<FlownRow> flown;
-        await using (var db = await _dbFactory.CreateDbContextAsync(ct))
+        await using (var db = await _saves.CreateDbContextAsync(ct))
         {
             // The captured flown history (one save's worth, bounded).
             flown = await db.FlightLogs.AsNoTracking()
