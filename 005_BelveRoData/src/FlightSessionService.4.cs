@@ -25,8 +25,8 @@ public sealed partial class FlightSessionService
         if (session is null || !IsFlagged(session)) return null;
 
         using var scope = CompanyScope.For(session.CompanyId);
-        using var gate = await _writeGate.EnterAsync(ct);
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        using var gate = await _game.EnterAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
 
         // The session is reloaded through this context so the changes below are tracked and saved.
         // FirstAsync throws if the row has vanished since the first read.
@@ -96,8 +96,8 @@ public sealed partial class FlightSessionService
         // One save commits the log, trip, checkride, rental and session changes together.
         await db.SaveChangesAsync(ct);
 
-        _log.LogWarning("Flight session {Id} ({Route}) cancelled on review by {Reviewer}: {Note}", session.Id, route, reviewer, session.ResultNote);
-        _notices?.Add(session.CompanyId, $"Your flight {route} was cancelled on review: {note}. " +
+        _logger.LogWarning("Flight session {Id} ({Route}) cancelled on review by {Reviewer}: {Note}", session.Id, route, reviewer, session.ResultNote);
+        _news?.Add(session.CompanyId, $"Your flight {route} was cancelled on review: {note}. " +
             $"{char.ToUpperInvariant(done[0]) + done[1..]}.", Now);
         return new FlightCancelResult(session, null);
     }

@@ -35,7 +35,7 @@ public sealed partial class FlightSessionService
     {
         // This untracked read happens before the gate is taken, so repeat calls for closed
         // sessions return at once instead of waiting behind other finishes.
-        await using (var early = await _practice.CreateDbContextAsync(ct))
+        await using (var early = await _saves.CreateDbContextAsync(ct))
         {
             var probe = await early.FlightSessions.AsNoTracking().FirstOrDefaultAsync(s => s.Id == sessionId, ct);
             if (probe is not null && probe.Status != FlightSessionStatus.Open)
@@ -49,7 +49,7 @@ public sealed partial class FlightSessionService
         {
             // An unreadable trace does not stop the finish: points stays empty and a problem is
             // recorded. Exceptions of other types still propagate.
-            try { points = FlightTraceJson.FromBytes(trace, _limits.TraceLimits); }
+            try { points = FlightTraceJson.FromBytes(trace, _options.TraceLimits); }
             catch (Exception ex) when (ex is FormatException or InvalidDataException or IOException)
             {
                 problems.Add("The flight's verification trace can't be read.");
@@ -57,14 +57,14 @@ public sealed partial class FlightSessionService
         }
 
         // The gate is held until the method returns, so finishes run one at a time.
-        using var gate = await _finishGate.EnterAsync(ct);
+        using var gate = await _game.EnterAsync(ct);
         // The limit is at least one second, so a configured value of 0 or below still gives one
         // second. Every database step after this uses the deadline's token.
-        using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(Math.Max(1d, _limits.FinishTimeoutSeconds)));
+        using var deadline = new CancellationTokenSource(TimeSpan.FromSeconds(Math.Max(1d, _options.FinishTimeoutSeconds)));
         var finishToken = deadline.Token;
         var now = Now;
 
-        await using var db = await _practice.CreateDbContextAsync(finishToken);
+        await using var db = await _saves.CreateDbContextAsync(finishToken);
         // This second read, made under the gate, is the one that decides. The session may have
         // been closed between the probe and here.
         var session = await db.FlightSessions.FirstOrDefaultAsync(s => s.Id == sessionId, finishToken);
@@ -136,7 +136,7 @@ public sealed partial class FlightSessionService
         result.Log.RecordingFile = $"{session.Id:N}/{session.ClientFlightId}";
         // The saved log may come back with times that differ from the report's. The comparison
         // below detects this.
-        var log = await _flights.SaveAsync(result, new TrackedFlight(session.AircraftId, session.Purpose,
+        var log = await _recorder.SaveAsync(result, new TrackedFlight(session.AircraftId, session.Purpose,
             session.ClientFlightId, false), finishToken);
         session.FlightLogId = log.Id;
 
@@ -178,7 +178,7 @@ public sealed partial class FlightSessionService
         var purchase = aircraft?.Type ?? flown;
 
         // The fuel grade's density, for converting the report's and the trace's pounds to gallons.
-        var density = FuelGrades.DensityLbPerGal(FuelGrades.For(purchase, _defaults.Fuel), _defaults.Fuel);
+        var density = FuelGrades.DensityLbPerGal(FuelGrades.For(purchase, _economy.Fuel), _economy.Fuel);
 
         // The fuel is judged estimated only when the report yields no block-in figure, whether or
         // not a substitute is found.
@@ -232,13 +232,13 @@ public sealed partial class FlightSessionService
             BurnLbPerHour = BurnLbPerHour(flown),
             // The leg's planned enroute time, from its OFP where it has one.
             PlannedAirMinutes = PlannedBlock.JudgedEnrouteMinutes(
-                trip, leg, OfpDetails.FromJson(leg?.OfpDetailsJson)?.EnrouteMinutes, _defaults.BlockTime,
+                trip, leg, OfpDetails.FromJson(leg?.OfpDetailsJson)?.EnrouteMinutes, _economy.BlockTime,
                 flown?.MaxCruiseKtas ?? flown?.JetCardCruiseKtas),
             LandedAsPlanned = leg is not null && log.ArrivalIcao == leg.ToIcao,
             FuelOwnedGal = owned,
-            FuelOwnedToleranceGal = owned is { } pinned ? _defaults.Fuel.MatchToleranceGal(pinned) : 0,
-            TankGal = aircraft is null ? null : FuelGrades.TankGallons(purchase!, _defaults.Fuel)
-        }, _check, _defaults.Validation, _defaults.FlightChecks);
+            FuelOwnedToleranceGal = owned is { } pinned ? _economy.Fuel.MatchToleranceGal(pinned) : 0,
+            TankGal = aircraft is null ? null : FuelGrades.TankGallons(purchase!, _economy.Fuel)
+        }, _check, _economy.Validation, _economy.FlightChecks);
         // Replay problems follow the findings and any trace or fuel problems already listed.
         problems.AddRange(replay.Problems);
         // The live share is stored rounded to three decimals.
@@ -253,7 +253,7 @@ public sealed partial class FlightSessionService
         var inflightWanted = result.CabinInTrace && _inflight is { Enabled: true };
 
         // A small clock offset is noise; a large one settles the log's times on the server's clock.
-        var clockDrift = Math.Abs(replay.ClockOffset.TotalSeconds) > _defaults.FlightChecks.ClockAllowanceSeconds
+        var clockDrift = Math.Abs(replay.ClockOffset.TotalSeconds) > _economy.FlightChecks.ClockAllowanceSeconds
             ? replay.ClockOffset : TimeSpan.Zero;
 
         // Clock notes are kept apart from problems, so a drift alone never asks for a recording.
@@ -265,10 +265,10 @@ public sealed partial class FlightSessionService
                 $"{ClockNote}{Math.Abs(clockDrift.TotalMinutes):N0} min {(clockDrift > TimeSpan.Zero ? "behind" : "ahead of")} the server's: the flight's times were settled on the server's."));
 
         // The report's times, settled inside the session's window with the clock allowance either side.
-        var opened = session.OpenedUtc.AddSeconds(-_defaults.FlightChecks.ClockAllowanceSeconds);
+        var opened = session.OpenedUtc.AddSeconds(-_economy.FlightChecks.ClockAllowanceSeconds);
         // The window is widened by the allowance on both sides before the times are settled into
         // it.
-        var received = now.AddSeconds(_defaults.FlightChecks.ClockAllowanceSeconds);
+        var received = now.AddSeconds(_economy.FlightChecks.ClockAllowanceSeconds);
         // The four settled times come back as a tuple in the order block-out, takeoff, landing,
         // block-in. outOfOrder lists a description for each time that had to move.
         var times = SettledTimes(log, clockDrift, opened, received, out var outOfOrder);
@@ -332,7 +332,7 @@ public sealed partial class FlightSessionService
                     // Example: with a 120 s allowance (0.033 h), a report of 2.00 h against a
                     // replay of 1.80 h differs by 0.20 h. That exceeds the allowance, so 720 s is
                     // added to InterruptedSeconds.
-                    if (reportHours - replayHours > _defaults.FlightChecks.ClockAllowanceSeconds / 3600d)
+                    if (reportHours - replayHours > _economy.FlightChecks.ClockAllowanceSeconds / 3600d)
                     {
                         stored.InterruptedSeconds = Math.Round(Math.Max(0, stored.InterruptedSeconds) + (reportHours - replayHours) * 3600);
                         problems.Add(string.Create(Text,

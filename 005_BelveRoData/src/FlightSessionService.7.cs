@@ -20,10 +20,10 @@ public sealed partial class FlightSessionService
         Guid aircraftId, FlightPurpose purpose, string clientFlightId,
         CancellationToken ct = default, bool stream = false, bool serverCabin = false)
     {
-        var gr = await gate.EnterAsync(ct);
+        var gr = await _game.EnterAsync(ct);
         try
         {
-            await using var db = await dbs.CreateDbContextAsync(ct);
+            await using var db = await _saves.CreateDbContextAsync(ct);
             // SingleAsync expects exactly one company row and throws if there are none or several.
             var company = await db.Companies.AsNoTracking().SingleAsync(ct);
             if (company.DeletedUtc is not null)
@@ -38,7 +38,7 @@ public sealed partial class FlightSessionService
                     ? new(open, [], false)
                     : new(open, ["Another flight is in progress: finish or discard it first."], true);
 
-            var trip = await trips.GetActiveTripAsync(ct);
+            var trip = await _trips.GetActiveTripAsync(ct);
             // leg is null whenever there is no active trip, so later checks on leg also cover the
             // missing trip.
             var leg = trip is null ? null : TripRules.NextLeg(trip);
@@ -51,13 +51,13 @@ public sealed partial class FlightSessionService
                 case FlightPurpose.Checkride:
                     // With no checkride source the booking reads as absent, so the caller gets the
                     // sign-up message.
-                    var ride = checkrides is null ? null : await checkrides.BookedCheckrideAsync(ct);
+                    var ride = _pilot is null ? null : await _pilot.BookedCheckrideAsync(ct);
                     if (ride is null) problems.Add("No checkride is booked: sign up at a school on the Pilot page first.");
                     else if ((ride.AircraftId ?? Guid.Empty) != aircraftId)
                         problems.Add(ride.AircraftId is null
                             ? "The checkride is flown in the school's aircraft."
                             : "That isn't the aircraft the checkride is booked in.");
-                    else problems.AddRange(await checkrides.CheckrideStartProblemsAsync(ct));
+                    else problems.AddRange(await _pilot.CheckrideStartProblemsAsync(ct));
                     break;
                 case FlightPurpose.Freelance:
                     // A freelance flight needs the active trip to be freelance and flown in this
@@ -109,7 +109,7 @@ public sealed partial class FlightSessionService
             {
                 // Readiness is checked only before the leg has a block-out time, so a leg already
                 // under way is not held back.
-                var aReadiness = await trips.ReadinessAsync(ct: ct);
+                var aReadiness = await _trips.ReadinessAsync(ct: ct);
                 if (aReadiness is not null)
                     problems.AddRange(Readiness.CrewNotAboard(aReadiness.Checks).Select(c => c.Text));
             }

@@ -126,14 +126,14 @@ public sealed partial class NewsRoom
             .Take(top)
             .Select(r => $"{r.Key}: about {r.Trips} trips a day")
             .ToList();
-        return new ReportSection("Busiest regions", total);
+        return new ReportSection("Busiest board", total);
     }
 
     private ReportSection FestivalsSection(DateTime now, int top)
     {
-        var cultures = _charter.Culture();
+        var cultures = board.Culture();
         // With no culture data, or with festivals switched off, the section has no lines.
-        if (cultures is null || !_charter.CultureOptions.FestivalsOn)
+        if (cultures is null || !board.CultureOptions.FestivalsOn)
             return new ReportSection("Festivals", []);
         var today = DateOnly.FromDateTime(now);
         // Within each zone, festivals are gathered from every country for the next seven days.
@@ -166,7 +166,7 @@ public sealed partial class NewsRoom
         // ahead, inclusive. Events with no rank are dropped.
         var lowest = Rank(o.MinEventTier) ?? Rank("B")!.Value;
         var today = DateOnly.FromDateTime(now);
-        var events = (await _events.UpcomingAsync(ct)).Where(e => Rank(e.Tier) is { } r && r <= lowest && e.FirstDay >= today && e.FirstDay <= today.AddDays(7))
+        var events = (await events.UpcomingAsync(ct)).Where(e => Rank(e.Tier) is { } r && r <= lowest && e.FirstDay >= today && e.FirstDay <= today.AddDays(7))
             .OrderByDescending(e => e.Importance).ThenBy(e => e.FirstDay).ThenBy(e => e.Name, StringComparer.Ordinal)
             .Take(top).ToList();
         return new ReportSection("Next week's events",
@@ -177,11 +177,11 @@ public sealed partial class NewsRoom
     /// <summary>The fixed fuel price, or the jet fuel benchmark and its move on the week; carries nothing when no benchmark is on record.</summary>
     private async Task<ReportSection> FuelSectionAsync(DateTime now, CancellationToken ct)
     {
-        if (_fuelOptions.IsFixed)
+        if (fuelOptions.IsFixed)
             return new ReportSection("Fuel", ["Jet fuel is at its fixed price"]);
         // The benchmark series is read from fourteen days back, so a point a full week before the
         // latest one can still be found.
-        var window = await _fuelHistory.SinceAsync(
+        var window = await fuel.SinceAsync(
             "EER_EPJK_PF4_RGC_DPG", DateOnly.FromDateTime(now).AddDays(-14), ct);
         if (window.Count == 0)
             return new ReportSection("Fuel", []);
@@ -212,7 +212,7 @@ public sealed partial class NewsRoom
             {
                 "Operators" when section.Lines[0] is var l && (l.StartsWith("Grew") || l.StartsWith("Shrank")
                     || l.StartsWith("Started") || l.StartsWith("Closed") || l.StartsWith("Bought")) => "operators on the move",
-                "Busiest regions" => "busiest: " + section.Lines[0].Split(':')[0],
+                "Busiest board" => "busiest: " + section.Lines[0].Split(':')[0],
                 "Fuel" when section.Lines[0].Contains("up ") => "fuel up",
                 "Fuel" when section.Lines[0].Contains("down ") => "fuel down",
                 "Next week's events" => NewsText.Count(section.Lines.Count, "big event") + " ahead",

@@ -62,7 +62,7 @@ public sealed partial class NewsRoom
                 };
 
                 // Only posts the poster reports as sent add to the count.
-                if (await poster.PostRivalryAsync(post, ct))
+                if (await newswire.PostRivalryAsync(post, ct))
                 {
                     posted++;
                 }

@@ -30,14 +30,14 @@ namespace BelveRo.Data;
 public sealed partial class NewsRoom {
     /// <summary>Posts the events starting within the configured days ahead; returns how many were posted.</summary>
     public async Task<int> PostEventWeekAsync(DateTime now, CancellationToken ct) {
-        var options = wire.Options.EventWeek;
+        var options = newswire.Options.EventWeek;
         // Rank returns null for an unknown tier, which disables the feature or skips the listing.
-        if (!wire.Options.Enabled || !options.Enabled || Rank(options.FromTier) is not int fromRank) return 0;
+        if (!newswire.Options.Enabled || !options.Enabled || Rank(options.FromTier) is not int fromRank) return 0;
         // An unknown world tier becomes 0, so then only ranks of 0 or lower go worldwide.
         int worldRank = Rank(options.WorldFromTier).GetValueOrDefault();
         var today = DateOnly.FromDateTime(now);
         var due = new List<(EventListing Listing, int Rank, string Key)>();
-        foreach (var listing in await calendar.UpcomingAsync(ct)) {
+        foreach (var listing in await events.UpcomingAsync(ct)) {
             if (Rank(listing.Tier) is not int rank) continue;
             // The window is inclusive at both ends: with DaysAhead 7, events starting today
             // through seven days from now qualify.
@@ -51,7 +51,7 @@ public sealed partial class NewsRoom {
         int posted = 0;
         foreach (var (listing, rank, key) in due) {
             if (said.Contains(key)) continue;
-            int jobs = await regions.EventJobCountAsync(listing.Id, ct);
+            int jobs = await board.EventJobCountAsync(listing.Id, ct);
             // Falls back to the ICAO code when the city is empty; if both are empty, the " in "
             // phrase is dropped.
             var place = listing.City is { Length: > 0 } city ? city : listing.AirportIcao;
@@ -62,7 +62,7 @@ public sealed partial class NewsRoom {
                 ? NewsPost.World("event.week", text, key)
                 : NewsPost.Airport(listing.AirportIcao, null, "event.week", text, key);
             // The notice expires at UTC midnight after the last day.
-            if (await wire.PostAsync(post with {
+            if (await newswire.PostAsync(post with {
                     UntilUtc = listing.LastDay.AddDays(1).ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc),
                     Weight = options.Weight,
                 }, ct))
@@ -79,7 +79,7 @@ public sealed partial class NewsRoom {
         // ToDictionary throws if two rows share a RegionId.
         var served = servedRows.ToDictionary(r => r.RegionId, r => r.ServedJobs, StringComparer.Ordinal);
         // A single clock read ensures every window is aged against the same instant.
-        var openedUtc = clock.GetUtcNow().UtcDateTime;
+        var openedUtc = time.GetUtcNow().UtcDateTime;
         var fade = operatorFade;
         // Unfolded operators add their window's jobs, faded by the window's own age.
         var windows = await db.Operators.AsNoTracking().Where(op => op.FoldedUtc == null)
@@ -95,7 +95,7 @@ public sealed partial class NewsRoom {
         var busiest = served.Where(r => r.Value >= 1)
                             .OrderByDescending(r => r.Value).ThenBy(r => r.Key, StringComparer.Ordinal)
                             .Take(top).ToList();
-        var names = (await regions.RegionsAsync(ct)).ToDictionary(r => r.Id, r => r.Name, StringComparer.Ordinal);
-        return new ReportSection("Busiest regions", busiest.Select(r => Describe(r.Key)).ToList());
+        var names = (await board.RegionsAsync(ct)).ToDictionary(r => r.Id, r => r.Name, StringComparer.Ordinal);
+        return new ReportSection("Busiest board", busiest.Select(r => Describe(r.Key)).ToList());
     }
 }

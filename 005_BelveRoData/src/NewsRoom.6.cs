@@ -19,15 +19,15 @@ public sealed partial class NewsRoom
     /// </summary>
     private async Task<int> RunRivalryAsync(DateTime now, CancellationToken ct)
     {
-        var opt = _optionsSource.Options.Rivalry;
-        if (!opt.Enabled || _rivalryDbFactory is null)
+        var opt = newswire.Options.Rivalry;
+        if (!opt.Enabled || saves is null)
         {
             return 0;
         }
 
         // The context lives until the method returns, so BasedAsync and TookAsync can use it while
         // they are awaited.
-        await using var db = await _rivalryDbFactory.CreateDbContextAsync(ct);
+        await using var db = await saves.CreateDbContextAsync(ct);
 
         // Only the query filter named Company is switched off, so the Where below does the sandbox
         // and deletion test itself.

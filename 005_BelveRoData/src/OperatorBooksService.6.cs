@@ -22,16 +22,16 @@ public sealed partial class OperatorBooksService
     /// <summary>Book the operators a day further, trade, close and start, drift, base and post the news.</summary>
     public async Task<OperatorDay> RunAsync(CancellationToken ct = default)
     {
-        if (!_operators.Enabled) return new OperatorDay(0, 0, 0, null);
+        if (!options.Enabled) return new OperatorDay(0, 0, 0, null);
         // These buffers are emptied here so that nothing left over from an earlier run is posted
         // again.
         _lines.Clear();
         _moves.Clear();
 
-        var now = _time.GetUtcNow().UtcDateTime;
+        var now = time.GetUtcNow().UtcDateTime;
         var today = now.Date;
 
-        await using var db = await _factory.CreateDbContextAsync(ct);
+        await using var db = await saves.CreateDbContextAsync(ct);
 
         // This existence check lets a day with nothing due return before any fleets are loaded.
         if (!await db.Operators.AnyAsync(o => o.FoldedUtc == null
@@ -59,7 +59,7 @@ public sealed partial class OperatorBooksService
             {
                 var type = types[a.TypeName];
                 var (year, hours) = OperatorBooks.SeedAirframe(
-                    a.Registration, type.Class, _aircraft.BuildYears(type, now.Year), now.Year, _fleet);
+                    a.Registration, type.Class, fleet.BuildYears(type, now.Year), now.Year, _fleet);
                 a.YearBuilt = year;
                 // The seeded hours are added to any hours already recorded and rounded to one
                 // decimal.
@@ -73,17 +73,17 @@ public sealed partial class OperatorBooksService
             // On an operator's first window, since equals now, so the fade gets zero days.
             var since = op.WindowUtc ?? now;
             var days = (now - since).TotalDays;
-            op.WindowRevenue = OperatorBooks.Fade(op.WindowRevenue, days, _operators);
-            op.WindowCosts = OperatorBooks.Fade(op.WindowCosts, days, _operators);
-            op.WindowJobs = OperatorBooks.Fade(op.WindowJobs, days, _operators);
-            op.WindowBlockHours = OperatorBooks.Fade(op.WindowBlockHours, days, _operators);
+            op.WindowRevenue = OperatorBooks.Fade(op.WindowRevenue, days, options);
+            op.WindowCosts = OperatorBooks.Fade(op.WindowCosts, days, options);
+            op.WindowJobs = OperatorBooks.Fade(op.WindowJobs, days, options);
+            op.WindowBlockHours = OperatorBooks.Fade(op.WindowBlockHours, days, options);
             op.WindowUtc = now;
 
             if (op.BooksFromUtc is null)
             {
                 // Opening books grants starting cash and marks today as booked, but charges no
                 // costs and leaves gap at zero.
-                op.Cash += OperatorBooks.StartingCash(fixedCost, _operators);
+                op.Cash += OperatorBooks.StartingCash(fixedCost, options);
                 op.BooksFromUtc = now;
                 op.BookedThroughUtc = today;
                 started++;
@@ -107,11 +107,11 @@ public sealed partial class OperatorBooksService
             var classes = fleet.Select(t => t.Class);
             // BooksFromUtc has been set in both branches above, so the null-forgiving operator
             // holds here.
-            var typical = OperatorBooks.TypicalHours(classes, _fleet, _operators, (now - op.BooksFromUtc!.Value).TotalDays);
+            var typical = OperatorBooks.TypicalHours(classes, _fleet, options, (now - op.BooksFromUtc!.Value).TotalDays);
             op.UtilizationPercent = OperatorBooks.UtilizationPercent(op.WindowBlockHours, typical);
-            op.Health = OperatorBooks.Health(op.Cash, OperatorBooks.MonthlyFixedCosts(fixedCost), op.UtilizationPercent, _operators);
+            op.Health = OperatorBooks.Health(op.Cash, OperatorBooks.MonthlyFixedCosts(fixedCost), op.UtilizationPercent, options);
             if (Basing is { } basing)
-                op.BaseGallonsPerDay = FboBasing.GallonsPerDay(op.WindowBlockHours, _operators.WindowDays, Burn(op, _economy), basing);
+                op.BaseGallonsPerDay = FboBasing.GallonsPerDay(op.WindowBlockHours, options.WindowDays, Burn(op, _economy), basing);
             // Struggling days grow by the days just charged, so an operator whose books opened
             // today adds none.
             if (op.Health == OperatorHealth.Struggling)
@@ -126,7 +126,7 @@ public sealed partial class OperatorBooksService
 
         // Player stays null when trading is off, which also skips closing, starting, drift and
         // basing.
-        OperatorTrades? player = _operators.Trade
+        OperatorTrades? player = options.Trade
             ? await TradeAsync(db, types, now, ct)
             : null;
 
@@ -136,7 +136,7 @@ public sealed partial class OperatorBooksService
             player = player with { Folded = folded, Founded = founded };
         }
 
-        if (player is not null && _operators.Drift.Enabled)
+        if (player is not null && options.Drift.Enabled)
             player = player with { Drifted = await DriftAsync(db, now, ct) };
 
         if (player is not null && Basing is not null)
@@ -147,15 +147,15 @@ public sealed partial class OperatorBooksService
 
         // News lines are posted before the save, so they go into the same SaveChangesAsync call as
         // the day's changes.
-        if (_news is not null)
+        if (newswire is not null)
             foreach (var post in _lines)
-                await _news.PostAsync(db, post, ct);
+                await newswire.PostAsync(db, post, ct);
 
         await db.SaveChangesAsync(ct);
 
         // Only operators booked in this run are counted as Critical.
         var red = operators.Count(o => o.Health == OperatorHealth.Critical);
-        _log.LogInformation("The operators' day: {Started} books opened, {Booked} a day further, {Red} in the red",
+        logger.LogInformation("The operators' day: {Started} books opened, {Booked} a day further, {Red} in the red",
             started, booked, red);
         return new OperatorDay(started, booked, red, player);
     }

@@ -53,7 +53,7 @@ public sealed partial class OperatorBooksService
 		// Idle aircraft whose type is missing from types are not listed.
 		foreach (var a in op.Fleet.Where(idle).ToList())
 			if (types.TryGetValue(a.TypeName, out var t))
-				List(db, op, a, t, now, _options.FoldAskingPercent, $"{op.Name}, closing down", auto: false);
+				List(db, op, a, t, now, options.FoldAskingPercent, $"{op.Name}, closing down", auto: false);
 		// Only unstarted trips with no company are removed, whether they are tied to the operator
 		// or to any of its aircraft.
 		var freelance = await db.Trips.Where(t => t.IsFreelance && t.Status == TripStatus.Planning
@@ -69,9 +69,9 @@ public sealed partial class OperatorBooksService
 		foreach (var c in clients)
 		{
 			c.UsualOperatorId = null;
-			c.LookingUntilUtc = now.AddDays(_options.RegularsLookingDays);
+			c.LookingUntilUtc = now.AddDays(options.RegularsLookingDays);
 		}
-		_logger.LogInformation("{Operator} ({Region}) closed after {Days} days in the red: {Gigs} gigs off the board, {Regulars} regulars looking",
+		logger.LogInformation("{Operator} ({Region}) closed after {Days} days in the red: {Gigs} gigs off the board, {Regulars} regulars looking",
 			op.Name, op.RegionId, op.DaysInRed, freelance.Count, clients.Count);
 	}
 }

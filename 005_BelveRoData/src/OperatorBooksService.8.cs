@@ -65,7 +65,7 @@ public sealed partial class OperatorBooksService
             // Skips a region that already has OperatorsPerRegion unfolded operators, or that has
             // an unfolded operator whose operating window contains now. For example, with a share
             // of two, one running operator plus one folded one still leaves room.
-            if (settled.Count(o => !o.FoldedUtc.HasValue) >= _charterOptions.Freelance.OperatorsPerRegion
+            if (settled.Count(o => !o.FoldedUtc.HasValue) >= charters.Freelance.OperatorsPerRegion
                 || settled.Any(o => o.FoldedUtc == null
                     && o.OperatedFrom <= now
                     && now < o.OperatedUntil))
@@ -101,20 +101,20 @@ public sealed partial class OperatorBooksService
                 .Concat(await db.AircraftListings.Select(l => l.Registration).ToListAsync(ct))
                 .Concat(all.SelectMany(o => o.Fleet).Select(a => a.Registration))
                 .ToHashSet();
-            names ??= CharterBoardService.LoadNames(_contentOptions.ClientNamesJson);
+            names ??= CharterBoardService.LoadNames(files.ClientNamesJson);
             // A single class weighted 1 makes the whole seeded fleet that class.
             var factory = new OperatorFactory(new FreelanceOptions
             {
                 FleetSize = _operatorOptions.FoundFleetSize,
                 FleetClassWeights = new Dictionary<string, double> { [ClassProfiles.RateKey(commonClass)] = 1 },
-                OperatorNameSuffixes = _charterOptions.Freelance.OperatorNameSuffixes
+                OperatorNameSuffixes = charters.Freelance.OperatorNameSuffixes
             }, names, _random);
             // A founding takes a name from the registry, when the turn is on.
-            factory.Namer = _nameRegistry is { On: true } registry ? op => registry.TakeName() : null;
+            factory.Namer = nameRegistry is { On: true } nameRegistry ? op => nameRegistry.TakeName() : null;
             // The registry is readied before Create runs.
-            if (_nameRegistry is { On: true })
+            if (nameRegistry is { On: true })
             {
-                await _nameRegistry.EnsureAsync(ct);
+                await nameRegistry.EnsureAsync(ct);
             }
             var op = factory.Create(region.Id, homeCandidates, types2, region.RegistrationPattern, taken, null);
             foreach (var a in op.Fleet)
@@ -124,7 +124,7 @@ public sealed partial class OperatorBooksService
                 // 16,247.
                 var type = types[a.TypeName];
                 (a.YearBuilt, a.AirframeHours) = OperatorBooks.SeedAirframe(a.Registration, type.Class,
-                    _airframeAges.BuildYears(type, now.Year), now.Year, _fleetOptions);
+                    fleet.BuildYears(type, now.Year), now.Year, _fleetOptions);
                 a.MonthlyCharge = Math.Round(FleetService.ValueOf(type, a.YearBuilt, a.AirframeHours,
                         _fleetOptions.RentalAircraftCondition, _economyOptions, _fleetOptions, now) * (decimal)_operatorOptions.MonthlyChargePercentOfPrice / 100m,
                     0, MidpointRounding.AwayFromZero);
@@ -150,7 +150,7 @@ public sealed partial class OperatorBooksService
             // announcement.
             _lines.Add(Line(op, "operator.started", $"{Described(op)} starts at {op.HomeIcao} with {NewsText.Number(op.Fleet.Count)} {ClassProfiles.DisplayName(commonClass)}{(op.Fleet.Count == 1 ? "" : "s")}", $"operator.started:{op.Id:N}",
                 severity: 45, mood: "Good"));
-            _logger.LogInformation("{Operator} started in {Region} with {Count} {Class} aircraft: {TurnedAway:0} jobs went unserved there", op.Name, region.Id, op.Fleet.Count, commonClass, market.NpcTurnedAway);
+            logger.LogInformation("{Operator} started in {Region} with {Count} {Class} aircraft: {TurnedAway:0} jobs went unserved there", op.Name, region.Id, op.Fleet.Count, commonClass, market.NpcTurnedAway);
         }
         return founded;
     }

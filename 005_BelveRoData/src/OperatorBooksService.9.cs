@@ -36,10 +36,10 @@ public sealed partial class OperatorBooksService
         var listings = new Lazy<Task<(List<AircraftListing>, Dictionary<string, (double, double)>)>>(
             () => ListingsAsync(db, operators, now, ct));
         var sizes = RegionSizes();
-        var budget = OperatorBooks.WorldChangesPerDay(operators.Sum(o => o.Fleet.Count), _operators);
+        var budget = OperatorBooks.WorldChangesPerDay(operators.Sum(o => o.Fleet.Count), options);
         // For example, 4 operators per region with FleetSize [1, 5] gives 20; without a
         // two-element FleetSize the upper bound defaults to 3.
-        var growCap = _simulation.Freelance.OperatorsPerRegion * (_simulation.Freelance.FleetSize is [_, var hi] ? hi : 3);
+        var growCap = charters.Freelance.OperatorsPerRegion * (charters.Freelance.FleetSize is [_, var hi] ? hi : 3);
         int settled = 0, cut = 0, bought = 0, cheaper = 0, sold = 0;
         foreach (var group in operators.GroupBy(o => o.RegionId))
         {
@@ -50,8 +50,8 @@ public sealed partial class OperatorBooksService
             // The floor never drops below the number of operators; a size missing from
             // FreelanceOpen contributes 0 before GigFloorExtra is added.
             var floor = Math.Max(roster.Count,
-                _simulation.Market.FreelanceOpen.GetValueOrDefault(size.ToString()) + _operators.GigFloorExtra);
-            var fleetCap = (int)(growCap * _operators.MaxRegionFleetPercentOfSeeded / 100d);
+                charters.Market.FreelanceOpen.GetValueOrDefault(size.ToString()) + options.GigFloorExtra);
+            var fleetCap = (int)(growCap * options.MaxRegionFleetPercentOfSeeded / 100d);
             if (region.OperatorsSettledUtc is null)
             {
                 // A region with any frozen operator stays unsettled and is retried on a later
@@ -63,7 +63,7 @@ public sealed partial class OperatorBooksService
                 settled++;
                 continue;
             }
-            var regionChanges = _operators.MaxChangesPerRegionPerDay;
+            var regionChanges = options.MaxChangesPerRegionPerDay;
             foreach (var op in roster)
             {
                 // The world budget carries across regions, so once it runs out every later region
@@ -77,7 +77,7 @@ public sealed partial class OperatorBooksService
                 var fleet = roster.Sum(o => o.Fleet.Count);
                 // Short-circuiting means a failed or skipped purchase falls through to the shrink
                 // check.
-                var grew = OperatorBooks.WantsToGrow(op.Health, op.Fleet.Count, demand, _operators) && fleet < fleetCap
+                var grew = OperatorBooks.WantsToGrow(op.Health, op.Fleet.Count, demand, options) && fleet < fleetCap
                     && await BuyAsync(db, op, types, await listings.Value, now);
                 if (grew)
                 {
@@ -85,7 +85,7 @@ public sealed partial class OperatorBooksService
                     regionChanges--;
                     budget--;
                 }
-                else if (OperatorBooks.WantsToShrink(op.StrugglingDays, op.Fleet.Count, demand, _operators) && fleet > floor)
+                else if (OperatorBooks.WantsToShrink(op.StrugglingDays, op.Fleet.Count, demand, options) && fleet > floor)
                 {
                     var plane = op.Fleet.Where(a => !busy.Contains(a.Id))
                         .OrderByDescending(a => a.MonthlyCharge).ThenBy(a => a.Id).FirstOrDefault();
@@ -106,7 +106,7 @@ public sealed partial class OperatorBooksService
                         // For example, with SellAfterRentCheaperDays 7, a plane marked at noon on
                         // day 1 sells from noon on day 8; an unknown type skips without using any
                         // allowance.
-                        if ((now - plane.RentCheaperFromUtc.Value).TotalDays < _operators.SellAfterRentCheaperDays
+                        if ((now - plane.RentCheaperFromUtc.Value).TotalDays < options.SellAfterRentCheaperDays
                             || !types.TryGetValue(plane.TypeName, out var type)) continue;
                         Sell(db, op, plane, type, now);
                         sold++;
@@ -120,7 +120,7 @@ public sealed partial class OperatorBooksService
             }
         }
         if (settled + bought + cheaper + sold > 0)
-            _log.LogInformation(
+            logger.LogInformation(
                 "The operators' trades: {Settled} regions settled ({Cut} aircraft cut), {Bought} bought, {Cheaper} renting cheaper, {Sold} sold",
                 settled, cut, bought, cheaper, sold);
         // The last five counts are always zero here.

@@ -27,7 +27,7 @@ public sealed partial class RankingService : IRankingService
         RankingMeasure measure, RankingPeriod period, CancellationToken ct = default)
     {
         // When rankings are off, the board is empty rather than null.
-        if (!options.Enabled) return Array.Empty<(int, RankingCandidate)>();
+        if (!_options.Enabled) return Array.Empty<(int, RankingCandidate)>();
 
         var ranked = await RankedAsync(measure, period, null, playersOnly: false, ct);
         // Only hidden companies that are not NPCs trigger the second ranking; hidden NPCs leave
@@ -48,7 +48,7 @@ public sealed partial class RankingService : IRankingService
     internal async Task<(int Rank, int Total, string ValueText)?> PlaceAsync(
         RankingMeasure measure, RankingPeriod period, string regionId, Guid id, CancellationToken ct)
     {
-        if (!options.Enabled) return null;
+        if (!_options.Enabled) return null;
 
         var ranked = await RankedAsync(
             measure, period, string.IsNullOrWhiteSpace(regionId) ? null : regionId,
@@ -69,7 +69,7 @@ public sealed partial class RankingService : IRankingService
         // An empty id list returns an empty dictionary without opening a database context.
         if (wanted.Count == 0) return [];
 
-        await using var db = await factory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         // Skips the query filter named "Company" and reads without tracking.
         var companies = await db.Companies.IgnoreQueryFilters(["Company"]).AsNoTracking()
             .Where(c => wanted.Contains(c.Id)).ToListAsync(ct);

@@ -33,7 +33,7 @@ public sealed partial class RankingService : IRankingService
         // from and until may each be null, meaning no lower or upper bound. Every window filter
         // below treats from as inclusive and until as exclusive.
         var (from, until) = RankingRules.Window(period, Now);
-        await using var db = await factory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
 
         // IgnoreQueryFilters with the "Company" name lifts only that named filter, so rows of
         // every company are visible. The sandbox and deletion tests then decide which companies
@@ -45,7 +45,7 @@ public sealed partial class RankingService : IRankingService
         // One region lookup is made per distinct home base. The case-insensitive comparer makes
         // differently cased codes share a single lookup and dictionary entry.
         foreach (var icao in companies.Select(c => c.HomeBaseIcao).Distinct(StringComparer.OrdinalIgnoreCase))
-            regions[icao] = await reference.RegionIdAsync(icao, ct);
+            regions[icao] = await _board.RegionIdAsync(icao, ct);
 
         // When a region is requested, a company whose base resolves to a null region is dropped.
         // The region id comparison itself is case-sensitive.
@@ -141,11 +141,11 @@ public sealed partial class RankingService : IRankingService
                         .ToList();
                     // Math.Max keeps the floor at one, so a MinLandings of 0 still needs one
                     // landing. With MinLandings 3, a company with two counted landings is skipped.
-                    if (landings.Count < Math.Max(1, options.MinLandings)) continue;
+                    if (landings.Count < Math.Max(1, _options.MinLandings)) continue;
                     // A landing counts as bounced when its second value is above zero. The bounce
                     // suffix is added only when at least one exists.
                     var bounced = landings.Count(l => l.Item2 > 0);
-                    candidates.Add(Candidate(company, RankingRules.LandingScore(landings, options.BounceFpm),
+                    candidates.Add(Candidate(company, RankingRules.LandingScore(landings, _options.BounceFpm),
                         Count(landings.Count, "landing")
                         + (bounced > 0 ? ", " + Count(bounced, "bounced", "bounced") : "")));
                 }
@@ -155,7 +155,7 @@ public sealed partial class RankingService : IRankingService
 
         // The pattern binds as measure is (Revenue or SeatHours). NPCs also need IncludeNpcs on
         // and playersOnly off.
-        var npcs = !playersOnly && options.IncludeNpcs
+        var npcs = !playersOnly && _options.IncludeNpcs
             && measure is RankingMeasure.Revenue or RankingMeasure.SeatHours;
         if (npcs && NpcsFromBooks)
         {

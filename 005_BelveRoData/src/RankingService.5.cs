@@ -30,7 +30,7 @@ public sealed partial class RankingService : IRankingService
         if (cached is (var at, var aircraft, var operators) && at > Now)
             return (aircraft, operators);
 
-        await using var db = await _saves.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
 
         // Owned (not rented) aircraft, counted per company; the company query filter is bypassed.
         var freeAircraft = db.Aircraft.AsNoTracking().IgnoreQueryFilters(new[] { "Company" }).Where(a => a.RentedFromAircraftId == null);

@@ -24,7 +24,7 @@ public sealed partial class RankingService : IRankingService
         bool playersOnly, CancellationToken ct = default)
     {
         // An unknown region scope names no airlines at all.
-        if (regionId is not null && _world.Regions().All(r => r.Id != regionId))
+        if (regionId is not null && _board.Regions().All(r => r.Id != regionId))
         {
             // This empty result is returned without being cached.
             return new Ranked(Array.Empty<(int, RankingCandidate)>(), Array.Empty<RankingCandidate>(), Now);
@@ -69,7 +69,7 @@ public sealed partial class RankingService : IRankingService
         {
             // The context lives only inside this block and is disposed before the region lookups
             // and ranking calls below.
-            await using var db = await _contexts.CreateDbContextAsync(ct);
+            await using var db = await _saveFactory.CreateDbContextAsync(ct);
             // The named "Company" filter is lifted so any company can be found, but sandbox and
             // deleted ones are still excluded; if several share the code, the earliest created
             // wins.
@@ -88,10 +88,10 @@ public sealed partial class RankingService : IRankingService
                 .ToListAsync(ct);
         }
 
-        var regionId = await _world.RegionIdAsync(company.HomeBaseIcao, ct);
+        var regionId = await _board.RegionIdAsync(company.HomeBaseIcao, ct);
         var regionName = regionId is null
             ? null
-            : (await _world.RegionsAsync(ct)).FirstOrDefault(r => r.Id == regionId)?.Name;
+            : (await _board.RegionsAsync(ct)).FirstOrDefault(r => r.Id == regionId)?.Name;
 
         // Null types are dropped. Types are grouped by JetCardName and each line shows the first
         // type's name and ICAO, so three of one card and one of another give counts 3 then 1, with
