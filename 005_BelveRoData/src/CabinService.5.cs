@@ -169,8 +169,4 @@ public sealed partial class CabinService : ICabinService
         public IEnumerable<Fbo> Customs(CabinOptions o) =>
             Tier is { } t ? Fbos.Where(f => CabinRules.OffersCustoms(f, t, o)) : [];
     }
-
-    sealed partial record Booking(Trip Trip, IReadOnlyList<ItineraryLeg> Legs,
-                          IReadOnlyDictionary<string, Place> Places,
-                          List<LegService> Services, IReadOnlySet<Guid> HadWork);
 }

@@ -12,6 +12,12 @@ public sealed partial class CabinService : ICabinService
 {
     private sealed partial record Booking
     {
+        private readonly Trip _trip;
+        private readonly IReadOnlyList<ItineraryLeg> _plans;
+        private readonly IReadOnlyDictionary<string, Place> _places;
+        private readonly List<LegService> _rows;
+        private readonly IReadOnlySet<Guid>? _weatherCarLegs;
+
         /// <summary>
         /// WeatherCarLegs stays null when a caller passes only the first four values.
         /// </summary>
@@ -19,29 +25,29 @@ public sealed partial class CabinService : ICabinService
             IReadOnlyDictionary<string, Place> Places, List<LegService> Rows,
             IReadOnlySet<Guid>? WeatherCarLegs = null)
         {
-            quv = Trip;
-            quw = Plans;
-            qux = Places;
-            quy = Rows;
-            quz = WeatherCarLegs;
+            _trip = Trip;
+            _plans = Plans;
+            _places = Places;
+            _rows = Rows;
+            _weatherCarLegs = WeatherCarLegs;
         }
 
         public Trip Trip
         {
-            get => quv;
-            init => quv = value;
+            get => _trip;
+            init => _trip = value;
         }
 
         public IReadOnlyList<ItineraryLeg> Plans
         {
-            get => quw;
-            init => quw = value;
+            get => _plans;
+            init => _plans = value;
         }
 
         public IReadOnlyDictionary<string, Place> Places
         {
-            get => qux;
-            init => qux = value;
+            get => _places;
+            init => _places = value;
         }
 
         /// <summary>
@@ -50,14 +56,14 @@ public sealed partial class CabinService : ICabinService
         /// </summary>
         public List<LegService> Rows
         {
-            get => quy;
-            init => quy = value;
+            get => _rows;
+            init => _rows = value;
         }
 
         public IReadOnlySet<Guid>? WeatherCarLegs
         {
-            get => quz;
-            init => quz = value;
+            get => _weatherCarLegs;
+            init => _weatherCarLegs = value;
         }
 
         /// <summary>
