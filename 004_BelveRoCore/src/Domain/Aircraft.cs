@@ -58,6 +58,8 @@ public sealed class Aircraft : Entity
     /// <summary>What was paid for it, and when.</summary>
     public decimal? PaidUsd { get; set; }
     public DateTime? PaidUtc { get; set; }
+    /// <summary>From when the resale guard counts the holding.</summary>
+    public DateTime? GuardFromUtc { get; set; }
 
     /// <summary>Still being delivered to <see cref="LocationIcao"/> at <paramref name="nowUtc"/>.</summary>
     public bool IsOnItsWay(DateTime nowUtc) => DeliveryDueUtc is { } due && due > nowUtc;

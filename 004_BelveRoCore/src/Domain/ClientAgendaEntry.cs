@@ -68,6 +68,12 @@ public sealed class ClientContact : Entity
     public double SharePercent { get; set; }
     /// <summary>The loyalty the contact moved.</summary>
     public double Loyalty { get; set; }
+    /// <summary>A credit the notice gave: what is left of it and until when.</summary>
+    public decimal CreditLeft { get; set; }
+    public DateTime? CreditUntilUtc { get; set; }
+    /// <summary>A proposed move: the odds the client takes it, and the loyalty it costs.</summary>
+    public double MoveOddsPercent { get; set; }
+    public double MoveLoyalty { get; set; }
     public string? Reply { get; set; }
     public string? ReplyKind { get; set; }
     public DateTime? ReplyUtc { get; set; }
@@ -89,4 +95,7 @@ public sealed class ClientComplaint : Entity
     public DateTime? AnswerByUtc { get; set; }
     public decimal CreditLeft { get; set; }
     public DateTime? CreditUntilUtc { get; set; }
+    /// <summary>The trip complained about, and what it earned.</summary>
+    public Guid? TripId { get; set; }
+    public decimal TripRevenue { get; set; }
 }

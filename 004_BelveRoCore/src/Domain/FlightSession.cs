@@ -45,6 +45,8 @@ public sealed class FlightSession : Entity
     public string? TrackJson { get; set; }
     public Guid? TripId { get; set; }
     public bool ServerCabin { get; set; }
+    /// <summary>Whether the session's samples come in as a live stream (<see cref="FlightStreamChunk"/>).</summary>
+    public bool Streamed { get; set; }
 }
 
 /// <summary>The compressed trace of one session.</summary>

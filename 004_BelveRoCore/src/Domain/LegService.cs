@@ -7,7 +7,7 @@ namespace BelveRo.Core.Domain;
 public sealed class LegService : Entity
 {
     public string AirportIcao { get; set; } = "";
-    public string? Catering { get; set; }
+    public BelveRo.Core.Cabin.CateringLevel? Catering { get; set; }
     public bool Champagne { get; set; }
     public DateTime? ChargedUtc { get; set; }
     public decimal ClientPays { get; set; }

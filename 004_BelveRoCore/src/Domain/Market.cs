@@ -49,6 +49,9 @@ public sealed class MarketSnapshot
     public int Regions { get; set; }
     public int SeededRegions { get; set; }
     public DateTime TakenUtc { get; set; }
+    /// <summary>The jobs posted and taken by operators, by class, as JSON counts.</summary>
+    public string? PostedJson { get; set; }
+    public string? NpcTakenJson { get; set; }
     public int Target { get; set; }
 }
 
