@@ -35,7 +35,7 @@ namespace BelveRo.Core.Clients;
 public static partial class Confirmations
 {
     /// <summary>Whether the trip is under way: it has blocked out, or one of its legs has left.</summary>
-    private static bool UnderWay(Trip t) => t.FirstBlockOutUtc is not null || t.Legs.Any(Trips.LegProgress.HasLeft);
+    public static bool UnderWay(Trip t) => t.FirstBlockOutUtc is not null || t.Legs.Any(Trips.LegProgress.HasLeft);
 
     // The outcomes and reply kinds, as plain strings.
 

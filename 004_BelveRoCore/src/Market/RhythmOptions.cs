@@ -12,6 +12,8 @@ public sealed class RhythmOptions
 {
     public bool Enabled { get; set; }
     public double MaxLiftFactor { get; set; }
+    /// <summary>The public-holidays CSV the seasons read (HolidayCalendar.Parse); empty for none.</summary>
+    public string HolidaysCsv { get; set; } = "";
     /// <summary>
     /// WeekOn is false whenever the master Enabled is false, whatever Week.Enabled says; SeasonsOn
     /// and IndexOn follow the same rule.
