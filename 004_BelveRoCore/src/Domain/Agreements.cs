@@ -61,6 +61,9 @@ public sealed class AgreementBid : Entity
     public double Reputation { get; set; }
     public double OnTimePercent { get; set; }
     public DateTime PlacedUtc { get; set; }
+    /// <summary>The score the award sorted the bid by, and whether it won.</summary>
+    public double Score { get; set; }
+    public bool Won { get; set; }
 }
 
 /// <summary>A jet card: hours of a class sold to a client or firm at a fixed rate.</summary>
@@ -90,6 +93,8 @@ public sealed class JetCard : Entity
     public int CallsFlown { get; set; }
     public int CallsMissed { get; set; }
     public decimal Refunded { get; set; }
+    /// <summary>Why the card ended; None while it runs.</summary>
+    public BelveRo.Core.JetCards.JetCardEnd End { get; set; }
     public Guid? RenewsCardId { get; set; }
 }
 
@@ -129,11 +134,18 @@ public sealed class ManagementAgreement : Entity
     public DateTime? LastReviewUtc { get; set; }
     public string? LastReviewJson { get; set; }
     public string? MissesJson { get; set; }
+    /// <summary>Why the agreement ended; None while it runs.</summary>
+    public BelveRo.Core.Management.ManagementEnd End { get; set; }
 }
 
 /// <summary>The company's approach to buy another operator, whole or from its estate.</summary>
 public sealed class OperatorDeal : Entity
 {
+    /// <summary>The states of a deal still in play: approached, asked, countered or under offer.</summary>
+    public static readonly IReadOnlySet<OperatorDealStatus> Open = new HashSet<OperatorDealStatus>
+    {
+        OperatorDealStatus.Approached, OperatorDealStatus.Asked, OperatorDealStatus.Countered, OperatorDealStatus.UnderOffer,
+    };
     public Guid CompanyId { get; set; }
     public Guid OperatorId { get; set; }
     public string OperatorName { get; set; } = "";
