@@ -42,6 +42,8 @@ public sealed class TravelAgreement : Entity
     public int CallsAtReview { get; set; }
     public int ReviewsUnder { get; set; }
     public string? EndNote { get; set; }
+    /// <summary>The holder's name as shown.</summary>
+    public string? HolderName { get; set; }
 }
 
 /// <summary>One bid on a travel agreement, by the company or a rival operator.</summary>
@@ -180,6 +182,8 @@ public sealed class Roadshow : Entity
     public Guid? CompanyId { get; set; }
     public Guid? OperatorId { get; set; }
     public DateTime? PublicLineUtc { get; set; }
+    /// <summary>The trip that flies it.</summary>
+    public Guid? TripId { get; set; }
 }
 
 /// <summary>The world's secret seed, held in one row of the save.</summary>
