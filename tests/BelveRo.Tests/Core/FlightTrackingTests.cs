@@ -16,7 +16,7 @@ public sealed class FlightTrackingTests
         BounceWindowSeconds = 5, RouteIntervalSeconds = 30, SampleIntervalMs = 1000, FastSampleIntervalMs = 250,
     };
 
-    static readonly ValidationOptions Validation = new() { InterruptionGapSeconds = 10, ResumeMaxDistanceNm = 5 };
+    static readonly ValidationOptions Validation = new() { InterruptionGapSeconds = 10, MinJumpDistanceNm = 2, MaxImpliedGroundSpeedKt = 900 };
 
     static FlightResult Fly(double touchdownFpm)
     {
@@ -42,9 +42,20 @@ public sealed class FlightTrackingTests
     }
 
     [Fact]
-    public void The_active_block_hours_run_from_block_out_to_block_in()
+    public void A_flights_cost_is_its_burn_its_block_hours_and_the_landing_fees()
     {
         var log = Fly(-180).Log;
-        Assert.Equal((log.BlockInUtc!.Value - log.BlockOutUtc!.Value).TotalHours, FlightCosts.ActiveBlockHours(log), 6);
+        var economy = new EconomyOptions
+        {
+            FeesPerStop = 250m,
+            Fuel = new FuelOptions { DensityLbPerUsGallon = 6.7m, PricePerUsGallon = 6m },
+            TypeCosts = { ["TJET"] = new TypeCostOptions { NonFuelVariableCostPerBlockHour = 600m } },
+        };
+        var cost = FlightCosts.Compute(log, "TJET", economy);
+        var burned = log.FuelBlockOutLb!.Value - log.FuelBlockInLb!.Value;
+        Assert.Equal(Math.Round(burned), cost.FuelBurnLb);
+        Assert.Equal(Math.Round(burned / 6.7 * 6), (double)cost.Fuel, 0);
+        Assert.Equal(Math.Round(600 * (decimal)FlightCosts.ActiveBlockHours(log)), cost.Variable);
+        Assert.Equal(250m, cost.Fees);
     }
 }
