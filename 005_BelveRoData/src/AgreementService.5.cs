@@ -27,7 +27,7 @@ public sealed partial class AgreementService : IAgreementService
         // Builds a round trip from the agreement's base back to itself, used only to query the
         // reputation floor.
         var trip = new Trip { MinClass = a.Class, ClientGroup = ClientGroup.BusinessTravelers, OriginIcao = a.HqIcao, DestinationIcao = a.HqIcao };
-        var floor = ReputationRules.FloorBlocker(trip, company, itp);
+        var floor = ReputationRules.FloorBlocker(trip, company, reputation);
         var (diversionRefused, _) = await RecordAsync(db, companyId, now, ct);
         var committed = await db.TravelAgreements.AsNoTracking().IgnoreQueryFilters(["Company"])
             .Where(x => x.Id != a.Id && x.CompanyId == companyId && x.Status == AgreementStatus.Active)

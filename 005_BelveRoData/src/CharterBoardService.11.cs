@@ -8,13 +8,11 @@ using BelveRo.Core.Domain;
 using BelveRo.Core.Events;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Market;
-using BelveRo.Core.Services;
 
 namespace BelveRo.Data;
 
 public sealed partial class CharterBoardService : ICharterBoardService
 {
-    internal sealed partial record ReferralLink;
     /// <summary>
     /// Holiday dates keyed by country, stamped with the UTC time they were read.
     /// </summary>

@@ -10,9 +10,6 @@ using Microsoft.Extensions.Logging;
 using BelveRo.Core;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Sim;
-using BelveRo.Core.Sim.Dispatch;
-using BelveRo.Core.Sim.Finance;
 
 namespace BelveRo.Data;
 
@@ -21,7 +18,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     /// <summary>Land one finished crew leg: hold it for a divert choice, or park it and settle the trip.</summary>
     public async Task LandAsync(Guid legId, LegCompletion? completion, CancellationToken ct = default)
     {
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
         // FirstAsync throws when legId is missing. The trip and aircraft may be null, and every
         // later step allows for that.
         var leg = await db.CrewLegs.FirstAsync(l => l.Id == legId, ct);

@@ -78,6 +78,41 @@ public sealed partial class CrewService : ICrewService
     private (IReadOnlyList<string> First, IReadOnlyList<string> Last)? _names;
     private readonly ConcurrentDictionary<string, (double Lat, double Lon)?> _places = new();
 
+    /// <summary>
+    /// Only the first eight arguments are required. Optional collaborators left null switch their
+    /// feature off: without a name registry names come from the lists, without a relation store no
+    /// standing is recorded, and without a lock the service makes its own.
+    /// </summary>
+    public CrewService(IDbContextFactory<SaveDbContext> saves, IDbContextFactory<WorldDbContext> world,
+        CrewOptions crewOptions, EconomyOptions economy, CharterDataFiles dataFiles, PilotService pilots,
+        TimeProvider clock, ILogger<CrewService> log, CharterBoardService? charterBoard = null,
+        Core.Charters.CharterOptions? charterOptions = null, NameRegistry? nameRegistry = null,
+        ModelCatalog? models = null, Core.Operators.SubcharterOptions? subcharterOptions = null,
+        OperatorRelationStore? relations = null, Core.Operators.AcquisitionOptions? acquisitionOptions = null,
+        Newswire? newswire = null, CompanyNewsLog? companyNews = null, GameLock? game = null)
+    {
+        _saves = saves;
+        _world = world;
+        _crewOptions = crewOptions;
+        _economy = economy;
+        _dataFiles = dataFiles;
+        _pilots = pilots;
+        _clock = clock;
+        _log = log;
+        _charterBoard = charterBoard!;
+        _charterOptions = charterOptions!;
+        _nameRegistry = nameRegistry!;
+        _models = models!;
+        _subcharterOptions = subcharterOptions!;
+        _relations = relations!;
+        _acquisitionOptions = acquisitionOptions!;
+        _newswire = newswire!;
+        _companyNews = companyNews!;
+        _game = game ?? new GameLock();
+    }
+
+    private DateTime Now => _clock.GetUtcNow().UtcDateTime;
+
     private const string SameRegion = "They live in that region already: no move is needed.";
     private const int SchoolsPerCourse = 3;
 
@@ -388,5 +423,60 @@ public sealed partial class CrewService : ICrewService
             _log.LogWarning("Nights away charged more than once (the fault of Nov 2026), " +
                 "{Company}: {Removed} ledger lines removed and {Corrected} corrected, {Usd} " +
                 "given back", company.Name, removed, corrected, Usd.Text(given));
+    }
+
+    /// <summary>The regions crew live in, read once from the regions file; none without it.</summary>
+    public IReadOnlyList<Region> Regions()
+    {
+        if (_regions is not null) return _regions;
+        var path = _dataFiles.RegionsCsv;
+        if (path is null || !File.Exists(path)) return _regions = Array.Empty<Region>();
+        using var reader = new StreamReader(path);
+        return _regions = AirportTierRules.ParseRegions(reader);
+    }
+
+    public Task<IReadOnlyList<Region>> RegionsAsync(CancellationToken ct = default) => Task.FromResult(Regions());
+
+    /// <summary>The region an airport belongs to, or the nearest one; empty when none is known.</summary>
+    public async Task<string> RegionNearAsync(string icao, CancellationToken ct = default) =>
+        Regions().FirstOrDefault(r => r.Airports.Contains(icao.Trim().ToUpperInvariant()))?.Id
+        ?? (await _charterBoard.RegionNearAsync(icao, ct))?.Region.Id ?? "";
+
+    /// <summary>The pilots for hire who live in a region, the most experienced first.</summary>
+    public async Task<IReadOnlyList<CrewView>> CandidatesAsync(string regionId, CancellationToken ct = default)
+    {
+        await using var db = await _saves.CreateDbContextAsync(ct);
+        var types = await TypesAsync(db, ct);
+        var now = Now;
+        var candidates = await db.Crew.AsNoTracking()
+            .Where(c => c.CompanyId == null && c.Status == CrewStatus.Candidate && c.RegionId == regionId
+                        && (c.AvailableUntilUtc == null || c.AvailableUntilUtc > now))
+            .OrderByDescending(c => c.TotalHours).ToListAsync(ct);
+        return candidates.Select(c => Candidate(c, types)).ToList();
+    }
+
+    /// <summary>The company's own crew, as the roster shows them.</summary>
+    public async Task<IReadOnlyList<CrewView>> HiredAsync(CancellationToken ct = default)
+    {
+        await using var db = await _saves.CreateDbContextAsync(ct);
+        var company = await db.Companies.AsNoTracking().SingleAsync(ct);
+        var hired = await db.Crew
+            .Where(c => c.CompanyId == company.Id && c.Status == CrewStatus.Active)
+            .OrderBy(c => c.Name).ToListAsync(ct);
+        return await ListAsync(hired, db, ct);
+    }
+
+    /// <summary>
+    /// What a day pilot for the trip in hand would cost, as the hand-over card offers it; empty
+    /// when there is no trip in hand or a day pilot can't be had for it.
+    /// </summary>
+    public async Task<string> QuickHireOfferAsync(CancellationToken ct = default)
+    {
+        await using var db = await _saves.CreateDbContextAsync(ct);
+        var (trip, leg) = await TripInHandAsync(db, ct);
+        if (trip is null || leg is null || LegProgress.HasLeft(leg)) return "";
+        if (await AircraftOfAsync(db, trip, ct) is not { Type: { } type } aircraft) return "";
+        var company = await db.Companies.AsNoTracking().SingleAsync(ct);
+        return await DayPilotQuoteAsync(db, trip, company.Id, aircraft.Id, Now, type, CrewRole.FirstOfficer, ct) ?? "";
     }
 }

@@ -5,8 +5,6 @@
  * are edited as tracked entities, alongside the aircraft and rental passed in.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Data;
-using BelveRo.Core.Data.Models;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Maintenance;
@@ -67,7 +65,7 @@ public sealed partial class FleetService : IFleetService
         }
 
         // Skipped when news is null; the notice goes to the owning company, not the renter.
-        news?.Add(owned.CompanyId,
+        _news?.Add(owned.CompanyId,
             $"{owned.Registration} is rented out to {company.Name} at {owned.LocationIcao}, at " +
             $"{Usd.Text(offer.HourlyRate)} a flight hour.", now);
     }

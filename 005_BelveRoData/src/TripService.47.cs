@@ -1,40 +1,29 @@
 /*
  * Settles or presents the oldest unanswered happening on the active trip, and gathers a client's
- * wishes. AnswerHappeningAsync holds the game guard throughout and opens its own context. It
+ * wishes. HappeningAsync holds the game guard throughout and opens its own context. It
  * either resolves an overdue happening by default and saves, or returns a card with optional
  * aircraft, seat, airport and fare-credit details.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Aircraft;
 using Microsoft.Extensions.Logging;
-using BelveRo.Core.Catalog;
 using BelveRo.Core.Cabin;
-using BelveRo.Core.Time;
-using BelveRo.Core.Compliance;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Economics;
-using BelveRo.Core.Engine;
 using BelveRo.Core.Happenings;
-using BelveRo.Core.Net;
 using System.Text.Json;
 using BelveRo.Core.Clients;
-using BelveRo.Core.Index;
-using BelveRo.Core.Opportunities;
-using MissionEngineStateEnum = BelveRo.Core.Engine.MissionEngineState;
-using static BelveRo.Core.Training.CrewFactory;
 
 namespace BelveRo.Data;
 
 public sealed partial class TripService : ITripService
 {
-    public async Task<HappeningCard?> AnswerHappeningAsync(Guid saveId, HappeningChoice choice, string? note, CancellationToken ct)
+    public async Task<HappeningCard?> HappeningAsync(CancellationToken ct = default)
     {
         // Released in the finally block, so every return path, including the early nulls, lets go
         // of the guard.
         IDisposable guard = await _game.EnterAsync(ct);
         try
         {
-            await using SaveDbContext db = await _dbFactory.CreateDbContextAsync(ct);
+            await using SaveDbContext db = await _saves.CreateDbContextAsync(ct);
             var trip = await ActiveQuery(db).FirstOrDefaultAsync(ct);
             if (trip is null)
             {
@@ -54,7 +43,7 @@ public sealed partial class TripService : ITripService
             {
                 return null;
             }
-            HappeningOptions opts = _happeningOptions ?? new HappeningOptions();
+            HappeningOptions opts = _happenings ?? new HappeningOptions();
             // A deadline equal to Now already counts as expired. The default is saved and null
             // returned, so the caller sees the same result as when nothing is pending.
             if (h.AnswerByUtc <= Now)
@@ -70,12 +59,12 @@ public sealed partial class TripService : ITripService
                 : null;
             // A credit is quoted only for WeatherClear when the weather-car service exists and
             // OfferIcao is set.
-            decimal? fareCredit = h.Kind == HappeningKind.WeatherClear && _weatherCars is not null && h.OfferIcao is { } cleared
-                ? await _weatherCars.WeatherCarQuoteAsync(db, trip, cleared, ct)
+            decimal? fareCredit = h.Kind == HappeningKind.WeatherClear && _cabins is not null && h.OfferIcao is { } cleared
+                ? await _cabins.WeatherCarQuoteAsync(db, trip, cleared, ct)
                 : null;
             return HappeningRules.Card(h, trip, leg, opts,
                 jet?.Registration,
-                jet?.Type is null ? null : CabinRules.Seats(jet, _cabinOptions),
+                jet?.Type is null ? null : CabinRules.Seats(jet, _cabinRules),
                 h.OfferIcao is { } oid ? await AirportNameAsync(oid, ct) : null,
                 fareCredit);
         }

@@ -6,10 +6,7 @@
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
-using BelveRo.Core.Data;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Reference;
-using BelveRo.Core.Roster;
 using BelveRo.Core.Tracking;
 using BelveRo.Core.Trips;
 
@@ -30,7 +27,7 @@ public sealed partial class TripService : ITripService
         if (flight is not null)
         {
             // Opened only for a matched flight and disposed when this block ends.
-            await using WorldDbContext db = await nay.CreateDbContextAsync(ct);
+            await using WorldDbContext db = await _world.CreateDbContextAsync(ct);
             var dest = await db.Airports.AsNoTracking().Where(a => a.Icao == leg.ToIcao)
                 .Select(a => new { a.Latitude, a.Longitude }).FirstOrDefaultAsync(ct);
             if (dest is not null) remaining = GeoMath.DistanceNm(flight.Lat, flight.Lon, dest.Latitude, dest.Longitude);
