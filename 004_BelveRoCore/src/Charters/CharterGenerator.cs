@@ -192,7 +192,7 @@ public sealed class CharterGenerator
         job.ClientId = c.Id; job.ClientName = c.Name; job.ClientCompany = c.Company; job.ClientGroup = c.Group;
         job.AgendaEntryId = d.Id;
         // An event link ties the date to the event. A flexible business or medical entry whose key
-        // starts with "trip:" ties it to work. Anything else is anchored.
+        // starts with "trip:" stays flexible. Anything else is held to the calendar.
         job.DatedBy = d.EventId is not null ? DateTie.Event
             : d.FlexDays > 0 && d.Key.StartsWith("trip:", StringComparison.Ordinal)
                 && d.Kind is AgendaKind.Business or AgendaKind.Medical ? DateTie.None
