@@ -23,7 +23,7 @@ public sealed partial class AgreementService : IAgreementService
         // run inside it.
         using var _ = await _game.EnterAsync(ct);
 
-        var db = await itg.CreateDbContextAsync(ct);
+        var db = await saveFactory.CreateDbContextAsync(ct);
         try
         {
             // Read once, so every comparison and timestamp below uses the same instant.
@@ -65,7 +65,7 @@ public sealed partial class AgreementService : IAgreementService
             // An agreement starting now is refused when its block costs more than the allowed
             // share of the company's worth.
             if (startUtc <= now && BlockPrice(agreement, agreement.Percent) is var upfront && upfront > 0
-                && upfront > (await WorthAsync(companyId, ct)) * (decimal)itk.BlockWorthPercent / 100)
+                && upfront > (await WorthAsync(companyId, ct)) * (decimal)options.BlockWorthPercent / 100)
                 return $"The block's {Usd.Text(upfront)} is more than your company is worth with its card balances.";
 
             Start(agreement, firm, companyId, company.Name, null, aircraftId, agreement.Percent, startUtc, now);
@@ -80,7 +80,7 @@ public sealed partial class AgreementService : IAgreementService
             await db.SaveChangesAsync(ct);
             Flush();
 
-            its.LogInformation("Agreement {Key} accepted by company {Company} at {Percent}%",
+            logger.LogInformation("Agreement {Key} accepted by company {Company} at {Percent}%",
                 agreement.AgreementKey, companyId, agreement.Percent);
 
             return null;

@@ -7,8 +7,6 @@
  * The returned flag says whether the trip now carries a late note.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Array;
-using BelveRo.Core.Data;
 using BelveRo.Core.Domain;
 
 namespace BelveRo.Data;
@@ -62,13 +60,6 @@ namespace BelveRo.Data;
 /// </summary>
 public sealed partial class CrewFlightService : ICrewFlightService
 {
-    /// <summary>What crewing looked like when this trip last deserved an answer. Unlike
-    /// the ground queue, the answer here shifts on its own as pilots finish their trips,
-    /// so it is checked on a quiet hourly cadence when nothing has changed. In memory
-    /// only, for the same reason the queue's check times are: a restart asking once is
-    /// cheaper than another column on a widely deployed schema.</summary>
-    private readonly Dictionary<Guid, DateTime> _queueChecked = [];
-
     private async Task<bool> ReviewQueueAsync(Trip t, bool changed, DateTime nowUtc, CancellationToken ct)
     {
         const string giveItAway = " Give it to another crew, a day pilot or an operator, or take it off the queue.";
@@ -88,7 +79,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
         IReadOnlyList<string> problems;
         IReadOnlyList<Guid> relief;
-        await using (var db = await _dbFactory.CreateDbContextAsync(ct))
+        await using (var db = await saveFactory.CreateDbContextAsync(ct))
         {
             // Only a trip still in Queued status qualifies; the aircraft comes from the caller's
             // copy of the trip, not from this reload.

@@ -10,7 +10,6 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Game;
 using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;
@@ -25,7 +24,7 @@ public sealed partial class CrewService : ICrewService
     {
         using var _ = await _game.EnterAsync(ct);
 
-        await using var db = await _factory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
 
         // SingleOrDefault throws if there is more than one company; with none, the tick does
         // nothing.
@@ -113,7 +112,7 @@ public sealed partial class CrewService : ICrewService
             // Whatever notes ClearPilotAsync returns join the memo list.
             payday.AddRange(await CrewQueues.ClearPilotAsync(db, c, ct));
 
-            _logger.LogInformation("Quick hire {Name}'s {Hours} hours are up: gone",
+            _log.LogInformation("Quick hire {Name}'s {Hours} hours are up: gone",
                 c.Name, _options.QuickHireHours);
         }
 
@@ -145,7 +144,7 @@ public sealed partial class CrewService : ICrewService
         // dropped.
         foreach (var m in memos)
         {
-            _journal?.Add(co.Id, m, now);
+            _companyNews?.Add(co.Id, m, now);
         }
     }
 }

@@ -4,8 +4,6 @@
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Ports;
-using BelveRo.Core.Time;
 
 namespace BelveRo.Data;
 
@@ -16,7 +14,7 @@ public sealed partial class FleetService : IFleetService
         CancellationToken ct = default)
     {
         using var scope = await _game.EnterAsync(ct);
-        await using var ctx = await _saves.CreateDbContextAsync(ct);
+        await using var ctx = await _saveFactory.CreateDbContextAsync(ct);
 
         // Stays empty unless a check or the booking supplies a reason.
         IReadOnlyList<string> refusal = [];

@@ -4,10 +4,8 @@
  * loads pending contract flights once and returns a closure for testing each candidate trip.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Catalog;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Dispatch;
-using BelveRo.Core.Transactions;
 using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;
@@ -16,7 +14,7 @@ public sealed partial class TripService : ITripService
 {
     public async Task<(TripLeg Leg, OfpCheck Check)?> CheckOfpAsync(OfpSummary ofp, CancellationToken ct)
     {
-        await using var db = await _factory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
 
         var trip = await ActiveQuery(db).AsNoTracking().FirstOrDefaultAsync(ct);
         // Returns null when no trip is active or the trip has no next leg.
@@ -56,7 +54,7 @@ public sealed partial class TripService : ITripService
     /// Book_Flight's detour check: the same flight put before the one being placed
     /// — the IDENTICAL city pair, not the same destination by any route — would
     /// deliver her and take her back in one move (Core.Trips.Bookings.Detours).
-    public async Task<Func<Trip, BookingClash>> ClashFinderAsync(
+    private async Task<Func<Trip, BookingClash>> ClashFinderAsync(
         SaveDbContext db, Company company, IReadOnlyList<Trip> inHand, IReadOnlyList<Trip> booked,
         IReadOnlyList<Trip> queued, Guid? activeAircraftId, CancellationToken ct)
     {

@@ -1,6 +1,6 @@
 /*
  * Carries out one assistant-card action for the calling company and saves it in a single step.
- * ActOnAssistantAsync checks the world setting and the calling company, loads the client's card,
+ * SendToAssistantAsync checks the world setting and the calling company, loads the client's card,
  * and sends the action to its handler. The handler only changes tracked rows and reports whether
  * anything should be stored. The caller then saves once, turns a concurrency conflict into a "look
  * again" answer, and returns a freshly read card. SendQuoteAsync is the handler for quotes: it
@@ -14,19 +14,10 @@ using Microsoft.Extensions.Logging;
 using BelveRo.Core.Companies;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
-using BelveRo.Core.GameTime;
 using Microsoft.Extensions.Options;
-using BelveRo.Core.Accidents;
-using BelveRo.Core.Routes;
-using BelveRo.Core.ScheduleChange;
 using BelveRo.Core.Trips;
-using BelveRo.Core.Assists;
 using BelveRo.Core.Clients;
-using BelveRo.Core.Flights;
 using BelveRo.Core.Inflight;
-using BelveRo.Core.Incidents;
-using BelveRo.Core.Ledger;
-using BelveRo.Core.Phrasing;
 
 namespace BelveRo.Data;
 
@@ -36,19 +27,19 @@ public sealed partial class TripService : ITripService
 
     /// <summary>Carry out an action standing on one of a company's offered cards: plain
     /// words in, a plain answer out. Each read-and-act runs in one saving step.</summary>
-    public async Task<AssistantResult> ActOnAssistantAsync(
-        string action, Guid clientId, Guid? tripId, string answer, decimal? price,
-        CancellationToken ct)
+    public async Task<AssistantResult> SendToAssistantAsync(
+        Guid clientId, string action, string? answer = null, decimal? price = null, Guid? tripId = null,
+        CancellationToken ct = default)
     {
         // In a world without the actions the card shouldn't have been offered; say so
         // plainly if a tab left behind asks anyway.
-        if (_contactOptions is not { AssistantOn: true })
+        if (_contacts is not { AssistantOn: true })
             return new AssistantResult(false, "The assistants' actions are off in this world.", null);
 
         // The game scope is held until the method returns, so the read, the handler and the save
         // all run inside it.
         using var scope = await _game.EnterAsync(ct);
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // One moment is taken here and passed to the handler, so every check and timestamp in the
         // action agrees.
         var now = Now;
