@@ -43,4 +43,7 @@ public sealed class LedgerEntry : Entity
     public Guid? FlightLogId { get; set; }
     public DateTime OccurredUtc { get; set; }
     public Guid? TripId { get; set; }
+    public Guid? AircraftId { get; set; }
+    /// <summary>The entry this one mirrors in an owner's books, if any.</summary>
+    public Guid? MirrorOfId { get; set; }
 }
