@@ -17,8 +17,8 @@ namespace BelveRo.Data;
 
 public sealed partial class CrewFlightService : ICrewFlightService
 {
-    public async Task<CrewChoices> PlanAsync(
-        Guid tripId, Guid? aircraftId, CancellationToken ct)
+    public async Task<CrewChoices> ChoicesAsync(
+        Guid tripId, Guid? aircraftId = null, CancellationToken ct = default)
     {
         await using SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
 
@@ -34,7 +34,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         if (TripProblems(trip, company) is { Count: > 0 } problems)
             return new CrewChoices(tripId, route, null, false, [], [], [], problems, null, null);
 
-        DateOnly now = Now;
+        DateTime now = Now;
         IReadOnlyList<Aircraft> aircraft = await CandidateAircraftAsync(db, trip, ct);
 
         // One airport lookup for the lot of them plus the origin (D-113).

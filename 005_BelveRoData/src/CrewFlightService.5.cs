@@ -300,6 +300,80 @@ public sealed partial class CrewFlightService : ICrewFlightService
     }
 
     /// <summary>
+    /// Puts a booking on an aircraft's crew queue with this crew: the fit is checked first, and any
+    /// problem returns before the trip is touched. A new aircraft requotes the booking. Without a
+    /// captain the trip is the player's to fly in that aircraft, and no first officer or relief is held.
+    /// </summary>
+    public async Task<CrewQueueResult> AssignAsync(Guid tripId, Guid aircraftId, Guid? captainId,
+        Guid? firstOfficerId = null, CancellationToken ct = default)
+    {
+        // The _game lock is held until the method returns, so the checks and the save run as one step.
+        using var _ = await _game.EnterAsync(ct);
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
+
+        var trip = await db.Trips.Include(t => t.Legs).FirstOrDefaultAsync(t => t.Id == tripId, ct);
+        if (trip is null) return new CrewQueueResult(false, ["That booking is no longer there."]);
+        var jet = await db.Aircraft.Include(a => a.Type).FirstOrDefaultAsync(a => a.Id == aircraftId, ct);
+        // The fit check needs the type, so a jet without one counts as missing.
+        if (jet?.Type is null) return new CrewQueueResult(false, ["That aircraft isn't in the fleet."]);
+
+        var (problems, warnings, relief) = await QueueFitAsync(db, trip, jet, captainId, firstOfficerId, ct);
+        if (problems.Count > 0) return new CrewQueueResult(false, problems, null, warnings);
+
+        var requoted = trip.BookedAircraftId != jet.Id
+            ? await trips.RequoteBookingAsync(db, trip, jet, ct, true)
+            : null;
+        var selfFlown = captainId is null;
+        trip.BookedAircraftId = jet.Id;
+        trip.BookedCaptainId = captainId;
+        trip.BookedFirstOfficerId = selfFlown ? null : firstOfficerId;
+        trip.QueueProblem = null;
+        await HoldReliefAsync(db, trip, selfFlown ? [] : relief, ct);
+        await db.SaveChangesAsync(ct);
+
+        // The retry entry and the queue notice follow only a successful save.
+        _queueTries.TryRemove(trip.Id, out _);
+        QueueChanged(trip.CompanyId);
+
+        var route = Itinerary.Route(trip, " → ");
+        var more = requoted is null ? "" : $" {requoted}";
+        if (selfFlown)
+            return new CrewQueueResult(true, [], $"{route} is yours to fly in {jet.Registration}.{more}", warnings);
+
+        var names = await db.Crew.AsNoTracking()
+            .Where(c => c.Id == captainId || c.Id == firstOfficerId || relief.Contains(c.Id))
+            .ToDictionaryAsync(c => c.Id, c => c.Name, ct);
+        var crewNames = new[] { captainId, firstOfficerId }.OfType<Guid>().Where(names.ContainsKey).Select(n => names[n]).ToList();
+        var reliefNames = relief.Where(names.ContainsKey).Select(n => names[n]).ToList();
+        logger.LogInformation("Queued {Route} for {Crew} in {Registration}", route, string.Join(" and ", crewNames), jet.Registration);
+        var withRelief = reliefNames.Count == 0 ? "" : $", {string.Join(" and ", reliefNames)} as relief";
+        return new CrewQueueResult(true, [], string.Create(QueueInv,
+            $"{route} is queued for {string.Join(" and ", crewNames)}{withRelief} in {jet.Registration}. " +
+            $"They take it once free, up to {Ai.QueueLeadHours:0} h before.{more}"), warnings);
+    }
+
+    /// <summary>
+    /// Takes a crew trip back before its crew has left: its open crew legs are cancelled and the
+    /// captain and first officer come off it, so it is the player's again. Returns null when done, or
+    /// why it could not be done.
+    /// </summary>
+    public async Task<string?> RecallAsync(Guid tripId, CancellationToken ct = default)
+    {
+        using var _ = await _game.EnterAsync(ct);
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
+        var trip = await TripService.CrewTripQuery(db, tripId).FirstOrDefaultAsync(ct);
+        if (trip is null) return "That trip is no longer with a crew.";
+        // Once anything has blocked out, the trip is the crew's to finish.
+        if (trip.FirstBlockOutUtc is not null || trip.Legs.Any(l => l.BlockOutUtc is not null))
+            return "Its crew has left: the trip is theirs to finish.";
+        await CancelOpenAsync(db, trip.Id, ct);
+        trip.CaptainId = null;
+        trip.CopilotId = null;
+        await db.SaveChangesAsync(ct);
+        return null;
+    }
+
+    /// <summary>
     /// A trip's planned window; one hour long when its planned end is not after its start.
     /// </summary>
     private (DateTime, DateTime) SpanOf(Trip t, DateTime now)
