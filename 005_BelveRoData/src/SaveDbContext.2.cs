@@ -630,7 +630,6 @@ public sealed partial class SaveDbContext : DbContext
             e.HasIndex(x => x.ReliefPilotId);
             e.HasIndex(x => x.ReliefPilot2Id);
             // The pilot lists are not stored; the per-seat columns are.
-            e.Ignore(x => x.Pilots);
             e.Ignore(x => x.PilotIds);
             e.HasQueryFilter(CompanyFilter,
                 x => ScopeCompanyId == null || x.CompanyId == ScopeCompanyId);

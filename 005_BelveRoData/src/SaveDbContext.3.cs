@@ -327,8 +327,8 @@ public sealed partial class SaveDbContext : DbContext
         aircraft.Property(x => x.ParkedAtIcao).HasMaxLength(8);
         aircraft.Property(x => x.StandJson).HasMaxLength(512);
         // EF leaves this column out of an insert when the property holds its CLR default, so the
-        // database fills in Unset.
-        aircraft.Property(x => x.HangarOvernight).HasDefaultValue(HangarOvernight.Unset);
+        // database fills in Never.
+        aircraft.Property(x => x.HangarOvernight).HasDefaultValue(HangarOvernight.Never);
         aircraft.Property(x => x.RentedOutTo).HasMaxLength(128);
 
         // Only rows that have a ManagedForClientId are indexed.

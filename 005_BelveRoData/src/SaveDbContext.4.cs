@@ -111,9 +111,8 @@ public sealed partial class SaveDbContext : DbContext
         e.HasIndex(x => x.FirstOfficerId);
         e.HasIndex(x => x.ReliefPilotId);
         e.HasIndex(x => x.ReliefPilot2Id);
-        // Pilots and PilotIds are left out of the mapping, so they get no columns and must not be
+        // PilotIds is left out of the mapping, so it gets no column and must not be
         // used inside database queries.
-        e.Ignore(x => x.Pilots);
         e.Ignore(x => x.PilotIds);
         e.HasQueryFilter(CompanyFilter,
             x => ScopeCompanyId == null || x.CompanyId == ScopeCompanyId);

@@ -162,9 +162,9 @@ public sealed partial class SaveDbContext : DbContext
         e.Property(x=>x.AirportIcao).HasMaxLength(8);
         e.Property(x=>x.FboId).HasMaxLength(64);
         // Because of the database default, EF leaves Kind out of the insert when it holds the
-        // enum's zero value, and the database then writes Leased. A HangarKind whose value is zero
-        // can therefore not be saved on a new row.
-        e.Property(x=>x.Kind).HasDefaultValue(BelveRo.Core.Facilities.HangarKind.Leased);
+        // enum's zero value, and the database then writes Monthly, the leased kind, which is that
+        // same zero value.
+        e.Property(x=>x.Kind).HasDefaultValue(BelveRo.Core.Facilities.HangarKind.Monthly);
         e.HasIndex(x=>x.AircraftId);}
 
     void ConfigureFboContract(Microsoft.EntityFrameworkCore.Metadata.Builders.EntityTypeBuilder<BelveRo.Core.Domain.FboContract> e){

@@ -46,7 +46,7 @@ public partial class Alpha48 : Migration
             type: "TEXT",
             maxLength: 32,
             nullable: false,
-            defaultValue: "Unset");
+            defaultValue: "Never");
 
         migrationBuilder.AddColumn<DateTime>(
             name: "TrainingUntilUtc",
@@ -99,7 +99,7 @@ public partial class Alpha48 : Migration
             type: "TEXT",
             maxLength: 32,
             nullable: false,
-            defaultValue: "Leased");
+            defaultValue: "Monthly");
 
         migrationBuilder.AddColumn<string>(
             name: "FboId",
@@ -765,6 +765,10 @@ public partial class Alpha48 : Migration
                 RemedyUsd = table.Column<decimal>(type: "TEXT", nullable: false),
                 SharePercent = table.Column<double>(type: "REAL", nullable: false),
                 Loyalty = table.Column<double>(type: "REAL", nullable: false),
+                CreditLeft = table.Column<decimal>(type: "TEXT", nullable: false),
+                CreditUntilUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                MoveOddsPercent = table.Column<double>(type: "REAL", nullable: false),
+                MoveLoyalty = table.Column<double>(type: "REAL", nullable: false),
                 Reply = table.Column<string>(type: "TEXT", maxLength: 600, nullable: true),
                 ReplyKind = table.Column<string>(type: "TEXT", maxLength: 16, nullable: true),
                 ReplyUtc = table.Column<DateTime>(type: "TEXT", nullable: true),

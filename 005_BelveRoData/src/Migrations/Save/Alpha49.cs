@@ -521,7 +521,6 @@ public partial class Alpha49 : Migration
             columns: table => new
             {
                 Id = table.Column<Guid>(type: "TEXT", nullable: false),
-                HolderName = table.Column<string>(type: "TEXT", maxLength: 128, nullable: true),
                 FirmId = table.Column<Guid>(type: "TEXT", nullable: false),
                 FirmName = table.Column<string>(type: "TEXT", maxLength: 160, nullable: false),
                 RegionId = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
@@ -552,6 +551,7 @@ public partial class Alpha49 : Migration
                 CallsAtReview = table.Column<int>(type: "INTEGER", nullable: false),
                 ReviewsUnder = table.Column<int>(type: "INTEGER", nullable: false),
                 EndNote = table.Column<string>(type: "TEXT", maxLength: 200, nullable: true),
+                HolderName = table.Column<string>(type: "TEXT", maxLength: 128, nullable: true),
                 CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
@@ -592,7 +592,6 @@ public partial class Alpha49 : Migration
             columns: table => new
             {
                 Id = table.Column<Guid>(type: "TEXT", nullable: false),
-                TripId = table.Column<Guid>(type: "TEXT", nullable: true),
                 FirmId = table.Column<Guid>(type: "TEXT", nullable: false),
                 FirmName = table.Column<string>(type: "TEXT", maxLength: 160, nullable: false),
                 RegionId = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
@@ -609,6 +608,7 @@ public partial class Alpha49 : Migration
                 CompanyId = table.Column<Guid>(type: "TEXT", nullable: true),
                 OperatorId = table.Column<Guid>(type: "TEXT", nullable: true),
                 PublicLineUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                TripId = table.Column<Guid>(type: "TEXT", nullable: true),
                 CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)

@@ -106,7 +106,7 @@ public partial class CabinFitOutAndServices : Migration
             {
                 Id = table.Column<Guid>(type: "TEXT", nullable: false),
                 AirportIcao = table.Column<string>(type: "TEXT", maxLength: 8, nullable: false),
-                Catering = table.Column<string>(type: "TEXT", nullable: true),
+                Catering = table.Column<string>(type: "TEXT", maxLength: 32, nullable: true),
                 Champagne = table.Column<bool>(type: "INTEGER", nullable: false),
                 ChargedUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
                 ClientPays = table.Column<decimal>(type: "TEXT", nullable: false),

@@ -63,11 +63,31 @@ namespace BelveRo.Data.Migrations.Save
                 type: "INTEGER",
                 nullable: false,
                 defaultValue: 0);
+
+            migrationBuilder.AddColumn<string>(
+                name: "PostedJson",
+                table: "MarketSnapshots",
+                type: "TEXT",
+                nullable: true);
+
+            migrationBuilder.AddColumn<string>(
+                name: "NpcTakenJson",
+                table: "MarketSnapshots",
+                type: "TEXT",
+                nullable: true);
         }
 
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
+            migrationBuilder.DropColumn(
+                name: "NpcTakenJson",
+                table: "MarketSnapshots");
+
+            migrationBuilder.DropColumn(
+                name: "PostedJson",
+                table: "MarketSnapshots");
+
             migrationBuilder.DropColumn(
                 name: "Jobs",
                 table: "MarketTakeUpTotals");

@@ -98,6 +98,7 @@ namespace BelveRo.Data.Migrations.Save
                     Suspended = table.Column<bool>(type: "INTEGER", nullable: false),
                     TrackJson = table.Column<string>(type: "TEXT", nullable: true),
                     TripId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    Streamed = table.Column<bool>(type: "INTEGER", nullable: false),
                     CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)

@@ -57,6 +57,7 @@ namespace BelveRo.Data.Migrations.Save
                     RentedOutTo = table.Column<string>(type: "TEXT", maxLength: 128, nullable: true),
                     RentedOutUntilUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
                     PayloadCapacityKg = table.Column<int>(type: "INTEGER", nullable: true),
+                    GuardFromUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
                     CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
@@ -230,6 +231,8 @@ namespace BelveRo.Data.Migrations.Save
                     AnswerByUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
                     CreditLeft = table.Column<decimal>(type: "TEXT", nullable: false),
                     CreditUntilUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
+                    TripId = table.Column<Guid>(type: "TEXT", nullable: true),
+                    TripRevenue = table.Column<decimal>(type: "TEXT", nullable: false),
                     CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                     DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)

@@ -133,12 +133,15 @@ namespace BelveRo.Data.Migrations.Save
                     b.Property<double>("FuelOrderGal")
                         .HasColumnType("REAL");
 
+                    b.Property<DateTime?>("GuardFromUtc")
+                        .HasColumnType("TEXT");
+
                     b.Property<string>("HangarOvernight")
                         .IsRequired()
                         .ValueGeneratedOnAdd()
                         .HasMaxLength(32)
                         .HasColumnType("TEXT")
-                        .HasDefaultValue("Unset");
+                        .HasDefaultValue("Never");
 
                     b.Property<DateTime?>("InFlightSinceUtc")
                         .HasColumnType("TEXT");
@@ -790,6 +793,8 @@ namespace BelveRo.Data.Migrations.Save
                         .HasComputedColumnSql("json_extract(\"Profile\", '$.Industry')", false);
 
                     b.Property<string>("Intent")
+                        .IsRequired()
+                        .HasMaxLength(32)
                         .HasColumnType("TEXT");
 
                     b.Property<Guid?>("IntentEntryId")
@@ -1033,6 +1038,12 @@ namespace BelveRo.Data.Migrations.Save
                         .HasMaxLength(600)
                         .HasColumnType("TEXT");
 
+                    b.Property<Guid?>("TripId")
+                        .HasColumnType("TEXT");
+
+                    b.Property<decimal>("TripRevenue")
+                        .HasColumnType("TEXT");
+
                     b.Property<DateTime>("UpdatedUtc")
                         .HasColumnType("TEXT");
 
@@ -1068,6 +1079,12 @@ namespace BelveRo.Data.Migrations.Save
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime>("CreatedUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<decimal>("CreditLeft")
+                        .HasColumnType("TEXT");
+
+                    b.Property<DateTime?>("CreditUntilUtc")
                         .HasColumnType("TEXT");
 
                     b.Property<string>("DataJson")
@@ -1107,6 +1124,12 @@ namespace BelveRo.Data.Migrations.Save
 
                     b.Property<string>("MoveAnswer")
                         .HasColumnType("TEXT");
+
+                    b.Property<double>("MoveLoyalty")
+                        .HasColumnType("REAL");
+
+                    b.Property<double>("MoveOddsPercent")
+                        .HasColumnType("REAL");
 
                     b.Property<string>("Remedy")
                         .HasMaxLength(16)
@@ -3273,6 +3296,9 @@ namespace BelveRo.Data.Migrations.Save
                         .HasMaxLength(32)
                         .HasColumnType("TEXT");
 
+                    b.Property<bool>("Streamed")
+                        .HasColumnType("INTEGER");
+
                     b.Property<bool>("Suspended")
                         .HasColumnType("INTEGER");
 
@@ -3433,7 +3459,7 @@ namespace BelveRo.Data.Migrations.Save
                         .ValueGeneratedOnAdd()
                         .HasMaxLength(32)
                         .HasColumnType("TEXT")
-                        .HasDefaultValue("Leased");
+                        .HasDefaultValue("Monthly");
 
                     b.Property<decimal>("MonthlyRent")
                         .HasColumnType("TEXT");
@@ -3644,6 +3670,7 @@ namespace BelveRo.Data.Migrations.Save
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Catering")
+                        .HasMaxLength(32)
                         .HasColumnType("TEXT");
 
                     b.Property<bool>("Champagne")
@@ -4135,11 +4162,17 @@ namespace BelveRo.Data.Migrations.Save
                     b.Property<double>("Hours")
                         .HasColumnType("REAL");
 
+                    b.Property<string>("NpcTakenJson")
+                        .HasColumnType("TEXT");
+
                     b.Property<int>("OpenGigs")
                         .HasColumnType("INTEGER");
 
                     b.Property<int>("OpenMarket")
                         .HasColumnType("INTEGER");
+
+                    b.Property<string>("PostedJson")
+                        .HasColumnType("TEXT");
 
                     b.Property<int>("Regions")
                         .HasColumnType("INTEGER");
