@@ -15,9 +15,9 @@ using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;
 
-private sealed partial class CharterBoardService : ICharterBoardService
+public sealed partial class CharterBoardService : ICharterBoardService
 {
-    public async Task ReadyReferralsAsync(SaveDbContext save, IEnumerable<Firm> pending, DateTime now, IReadOnlyList<Trip> fresh, List<ReferralLink> links, CancellationToken ct = default)
+    private async Task ReadyReferralsAsync(SaveDbContext save, IEnumerable<Firm> pending, DateTime now, IReadOnlyList<Trip> fresh, List<ReferralLink> links, CancellationToken ct = default)
     {
         // When _accounts is null or disabled, nothing changes, so introductions neither advance nor
         // lapse.

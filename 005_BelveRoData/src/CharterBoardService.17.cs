@@ -38,7 +38,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     {
         // The field is read once into a local, so if it is reassigned during an await below, the
         // rest of this run still uses the same options object.
-        ClientLivesOptions? opts = _clientLife;
+        ClientLivesOptions? opts = _clientLives;
                     if (opts is { LifeEventsOn: true } && clients.Count > 0)
                     {
                         // The month, and only the month: a client runs once per month.

@@ -22,9 +22,9 @@ namespace BelveRo.Data;
 /// <summary>
 /// Charter Board: offers charter posts to the player's own companies.
 /// </summary>
-private sealed partial class CharterBoardService : ICharterBoardService
+public sealed partial class CharterBoardService : ICharterBoardService
 {
-    public async Task CallFinalTeamFansAsync(SaveDbContext save, CharterGenerator generator, WorldGeo geo, IReadOnlyList<Region> regions, DateTime now, IReadOnlyList<Team> teams, HashSet<Guid> postedFor, CancellationToken ct)
+    private async Task CallFinalTeamFansAsync(SaveDbContext save, CharterGenerator generator, WorldGeo geo, IReadOnlyList<Region> regions, DateTime now, IReadOnlyList<Team> teams, HashSet<Guid> postedFor, CancellationToken ct)
     {
         var life = _clientLife;
         // Where they hear of it is this one switch. Off, or the finals calls off, and they do not hear it at all.

@@ -17,9 +17,9 @@ namespace BelveRo.Data;
 /// Builds the dated per-firm shares for a round of hires against the
 /// firms the clients report working at.
 /// </summary>
-private sealed partial class CharterBoardService : ICharterBoardService
+public sealed partial class CharterBoardService : ICharterBoardService
 {
-    public async Task<Dictionary<Guid, FirmShare>> BuildSharesAsync(
+    private async Task<Dictionary<Guid, FirmShare>> BuildSharesAsync(
         SaveDbContext save, IReadOnlyList<Client> due, DateTime now, CancellationToken ct,
         WorldGeo geo, IReadOnlyDictionary<string, string> regionOf)
     {

@@ -11,9 +11,9 @@ using BelveRo.Core.Fuel;
 
 namespace BelveRo.Data;
 
-private sealed partial class CharterBoardService
+public sealed partial class CharterBoardService
 {
-    public async Task<List<Guid>> FindTripIdsAsync(
+    private async Task<List<Guid>> FindTripIdsAsync(
         string from, string to, WorldGeo geo, IQueryable<Trip> query, CancellationToken ct)
     {
         // Computed once and passed to both Places calls.

@@ -14,9 +14,9 @@ using BelveRo.Core.Fuel;
 
 namespace BelveRo.Data;
 
-private sealed partial class CharterBoardService : ICharterBoardService
+public sealed partial class CharterBoardService : ICharterBoardService
 {
-    public async Task<WorldGeo> LoadWorldGeoAsync(CancellationToken ct = default)
+    private async Task<WorldGeo> LoadWorldGeoAsync(CancellationToken ct = default)
     {
         await using WorldDbContext db = await _worldFactory.CreateDbContextAsync(ct);
 

@@ -11,9 +11,9 @@ using BelveRo.Core.Domain;
 namespace BelveRo.Data;
 
 
-private sealed partial class CharterBoardService : ICharterBoardService
+public sealed partial class CharterBoardService : ICharterBoardService
 {
-    public async Task<Dictionary<string, List<ReferralDue>>> ReferralsDueAsync(DateTime now,
+    private async Task<Dictionary<string, List<ReferralDue>>> ReferralsDueAsync(DateTime now,
         SaveDbContext save, IReadOnlySet<Guid> open, CancellationToken ct)
     {
         // This query tracks its results, so the fields cleared below change these entities in the

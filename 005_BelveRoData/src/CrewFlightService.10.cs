@@ -56,9 +56,9 @@ public sealed partial class CrewFlightService : ICrewFlightService
                 .Select(x => near.First(n => n.Icao == x.Icao))
                 .Select(a => new AirportPoint(a.Icao, a.Latitude, a.Longitude))
                 .ToList();
-            var metars = await metars.MetarsAtAsync(points, ct);
+            var read = await metars.MetarsAtAsync(points, ct);
             foreach (var x in ranked)
-                if (!CrewLegRules.BelowMinimums(metars.GetValueOrDefault(x.Icao), Minimums))
+                if (!CrewLegRules.BelowMinimums(read.GetValueOrDefault(x.Icao), Minimums))
                     return (x.Icao, Math.Round(x.Distance));
         }
         // This is reached when there is no weather source or every candidate is below minimums.

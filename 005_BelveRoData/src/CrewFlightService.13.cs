@@ -29,7 +29,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             // When the plan gives no window, the trip's own span from now is used. Only the first
             // clash with Waits set is reported.
             var c = (await ClashesAsync(db, trip, aircraftId, captainId.Value, foId,
-                plan.Window ?? SpanOf(trip, Now), CrewTakeKind.QueuedTake, ct, null, plan.Earlier))
+                plan.Span ?? SpanOf(trip, Now), CrewTakeKind.QueuedTake, ct, null, plan.CreatedReliefPilotIds))
                 .FirstOrDefault(c => c.Waits);
             if (c is not null) return c.Text;
         }

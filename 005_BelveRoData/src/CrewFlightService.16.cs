@@ -12,14 +12,14 @@ using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;
 
-private sealed partial class CrewFlightService : ICrewFlightService {
+public sealed partial class CrewFlightService : ICrewFlightService {
     /// <summary>
     /// Lists what stands against taking, queueing or relieving a trip with the given aircraft and
     /// pilots over the given span: other crews' trips on the aircraft or with the same pilots, the
     /// limit on aircraft flying at once, trips the pilots are queued for, and whether the crew can
     /// still reach a later queued trip from where this one ends.
     /// </summary>
-    public async Task<List<CrewClash>> Problem(Guid aircraftId, Trip trip, (DateTime Start, DateTime End) span, CrewTakeKind kind, Guid? captainId, Guid? foId, IEnumerable<Guid>? relief, string? endsAtIcao, SaveDbContext db, CancellationToken ct) {
+    private async Task<List<CrewClash>> Problem(Guid aircraftId, Trip trip, (DateTime Start, DateTime End) span, CrewTakeKind kind, Guid? captainId, Guid? foId, IEnumerable<Guid>? relief, string? endsAtIcao, SaveDbContext db, CancellationToken ct) {
         var clashes = new List<CrewClash>();
         // Captain and first officer are added only when set, then any relief pilots; duplicates
         // are kept.

@@ -15,7 +15,7 @@ using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;
 
-private sealed partial class CrewFlightService : ICrewFlightService
+public sealed partial class CrewFlightService : ICrewFlightService
 {
     /// <summary>
     /// Puts a captain, and an optional first officer, on a trip in the given aircraft once the
@@ -23,7 +23,7 @@ private sealed partial class CrewFlightService : ICrewFlightService
     /// passed. It then plans each crew leg, books the airline tickets that position the pilots,
     /// and announces the crewing. Otherwise the problems found are returned and nothing is written.
     /// </summary>
-    public async Task<IReadOnlyList<string>> TakeAsync(
+    private async Task<IReadOnlyList<string>> TakeAsync(
         SaveDbContext db, Trip trip, Aircraft jet, Guid captainId, Guid? foId, CrewTakeKind kind, CancellationToken ct)
     {
         var problems = (await AircraftProblemsAsync(db, trip, jet, Now, ct)).ToList();

@@ -11,7 +11,7 @@ namespace BelveRo.Data;
 
 public sealed partial class CrewFlightService : ICrewFlightService
 {
-    public async Task<(IReadOnlyList<string> Errors, (DateTime Start, DateTime End)? Span, IReadOnlyList<Guid> CreatedReliefPilotIds)> AssignAsync(
+    private async Task<(IReadOnlyList<string> Errors, (DateTime Start, DateTime End)? Span, IReadOnlyList<Guid> CreatedReliefPilotIds)> PlanAsync(
         Guid tripId, Guid aircraftId, Guid captainId, Guid? foId, CancellationToken ct)
     {
         await using var db = await saveFactory.CreateDbContextAsync(ct);

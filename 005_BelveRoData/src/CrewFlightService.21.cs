@@ -316,7 +316,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             if (lastLegs.TryGetValue(p.Id, out (string At, DateTime In) previous))
             {
                 location = previous.At;
-                DateTime released = previous.In.AddMinutes(crew.Ai.Duty.ReleaseMinutes);
+                DateTime released = previous.In.AddMinutes(Ai.Duty.ReleaseMinutes);
                 if (released > free)
                 {
                     free = released;

@@ -21,7 +21,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         Guid aircraftId, int count, CancellationToken ct = default)
     {
         var now = Now;
-        var release = crew.Ai.Duty.ReleaseMinutes;
+        var release = Ai.Duty.ReleaseMinutes;
         // Widens the clash window by the longer augmented rest period, so a leg reporting soon
         // after this duty finishes still marks the pilot busy.
         var headroom = TimeSpan.FromHours(Math.Max(Ai.Duty.Augmented.RestAfterHours,

@@ -13,6 +13,7 @@ using BelveRo.Core.Fuel;
 using BelveRo.Core.Weather;
 using BelveRo.Core.Trips;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
 
 namespace BelveRo.Data;
 
@@ -332,7 +333,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         await db.SaveChangesAsync(ct);
 
         // The retry entry and the queue notice follow only a successful save.
-        _queueTries.TryRemove(trip.Id, out _);
+        _queueTries.TryRemove(trip.Id, out var dropped);
         QueueChanged(trip.CompanyId);
 
         var route = Itinerary.Route(trip, " → ");

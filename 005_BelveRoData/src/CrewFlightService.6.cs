@@ -118,7 +118,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             await HoldReliefAsync(db, trip, relief, ct);
         await ((DbContext)db).SaveChangesAsync(ct);
         // The tries entry is dropped only after the save succeeds.
-        _queueTries.TryRemove(tripId, out _);
+        _queueTries.TryRemove(tripId, out var dropped);
 
         if (problems.Count > 0 && trip.CompanyId is { } companyId)
             Tell(companyId, $"{BelveRo.Core.Trips.Itinerary.Route(trip, " → ")} moved to {jet?.Registration ?? "another aircraft"}, and {names} can't fly it there, so it's off their queue: {string.Join(" ", problems)} Give it to a crew again, or fly it.", Now);

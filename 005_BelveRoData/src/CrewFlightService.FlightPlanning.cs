@@ -34,13 +34,13 @@ public sealed partial class CrewFlightService
             ? span.Arrival : dutyFrom + TimeSpan.FromHours(hops.Sum(h => h.Hours));
         (DateTime Report, DateTime Release) dutyWindow = (
             dutyFrom.AddMinutes(-crew.ReportMinutesBeforeDeparture),
-            dutyTo.AddMinutes(crew.Ai.Duty.ReleaseMinutes));
+            dutyTo.AddMinutes(Ai.Duty.ReleaseMinutes));
 
-        List<CrewMember> crew = pastLimit.From == null
+        List<CrewMember> reliefCrew = pastLimit.From == null
             ? await ReliefPilotsForAsync(db, trip, aircraftId, type, pending[0].FromIcao, exclude, level, judgedAt, dutyWindow, held, thereWith, types, ct)
             : [];
-        if (pastLimit.From == null && crew.Count >= level)
-            return (crew, null, null);
+        if (pastLimit.From == null && reliefCrew.Count >= level)
+            return (reliefCrew, null, null);
 
         // The two-pilot limit, less 0.1 and the taxi-and-climb allowance, is divided by
         // DistanceFactor and scaled by cruise, then clamped at zero.

@@ -14,10 +14,10 @@ using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;
 
-private sealed partial class TripService : ITripService
+public sealed partial class TripService : ITripService
 {
     /// <summary>Forecasts each remaining stop of the trip from what it waits on: the aircraft, the company pilot or the crew, and any leg now in the air.</summary>
-    public async Task<IReadOnlyList<StopForecast>> ForecastAsync(SaveDbContext db, Trip trip, CancellationToken ct = default, ForecastPass? pass = null, int depth = 0)
+    private async Task<IReadOnlyList<StopForecast>> ForecastAsync(SaveDbContext db, Trip trip, CancellationToken ct = default, ForecastPass? pass = null, int depth = 0)
     {
         // Trips that LateForecast does not forecast return an empty list before any database work.
         if (!LateForecast.Forecasts(trip))
