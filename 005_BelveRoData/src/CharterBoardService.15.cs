@@ -19,12 +19,12 @@ public sealed partial class CharterBoardService : ICharterBoardService
 {
     private async Task ReadyReferralsAsync(SaveDbContext save, IEnumerable<Firm> pending, DateTime now, IReadOnlyList<Trip> fresh, List<ReferralLink> links, CancellationToken ct = default)
     {
-        // When _accounts is null or disabled, nothing changes, so introductions neither advance nor
+        // When accounts is null or disabled, nothing changes, so introductions neither advance nor
         // lapse.
         if (_accounts is not { Enabled: true })
             return;
 
-        // Falls back to seven days when _clientLife is null.
+        // Falls back to seven days when life is null.
         double wait = _clientLife?.Referrals.WaitDays ?? 7;
 
         foreach (var firm in pending)

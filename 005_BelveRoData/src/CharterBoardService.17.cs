@@ -2,7 +2,7 @@
  * Draws and applies monthly life events for clients not yet run this month. A first loop attaches
  * each client to the context and only collects three lists: drawn changes, due months for
  * projects, and due months for refusals. Later passes apply them in a fixed order: history rows
- * and their side effects per change, then firm refusals, then project starts, then _newswire posts.
+ * and their side effects per change, then firm refusals, then project starts, then news posts.
  * Everything goes through the one SaveDbContext, and this method never calls SaveChanges itself.
  */
 using System.Text.Json;
@@ -22,7 +22,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     /// client not yet run this month and written to their history. Moves and
     /// retirements lapse what the client had open and cancel the trips they
     /// affect; refused time off is reported to the firms; due projects are
-    /// started; and every change is posted as _newswire to the companies that
+    /// started; and every change is posted as news to the companies that
     /// hold the client's card.</summary>
     private async Task DrawLivesAsync(
         SaveDbContext save,

@@ -49,7 +49,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     public async Task<IReadOnlyList<(Region Region, IReadOnlyList<ForecastFigures> Week, IReadOnlyList<string> BusyReasons)>>
         ForecastAsync(IReadOnlyList<Region> regions, DateTime now, CancellationToken ct)
     {
-        // A missing _forecast field falls back to default ForecastOptions, so Days and
+        // A missing forecastOptions field falls back to default ForecastOptions, so Days and
         // HistoryDays always have values to clamp below.
         ForecastOptions forecastOn = _forecast ?? new ForecastOptions();
         RhythmOptions rhythm = _options.Rhythm;
@@ -156,7 +156,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         DateTime end = now.AddDays(span + 1);
         bool loyalOn = _reputation is not null;
         // The loyalty bar is the higher of the two thresholds, with each one taken as 0 when its
-        // _options are absent; LoyalAt 40 and FirstToLoyalFrom 60 give 60.
+        // options are absent; LoyalAt 40 and FirstToLoyalFrom 60 give 60.
         double loyalFrom = Math.Max(_reputation?.LoyalAt ?? 0, _clientLives?.Agenda.FirstToLoyalFrom ?? 0);
         // In the agenda query below, entries are ordered by ClientId before DistinctBy, so the
         // lowest ClientId's entry is kept for a shared FirmDateKey. The
@@ -198,7 +198,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 .Where(d => d.There && !d.Engaged && !d.Loyal && !d.Preferred)
                 .ToList();
 
-        // The agenda share cap passed on is 0 whenever the agenda is off or its _options are
+        // The agenda share cap passed on is 0 whenever the agenda is off or its options are
         // absent.
         var world = new ForecastRules(forecastOn, _options.Market, rhythm, eventLift,
             _options.MinClassWeights, _clientLives?.AgendaOn ?? false ? _clientLives.Agenda.MaxSharePercent : 0);

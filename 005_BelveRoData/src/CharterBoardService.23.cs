@@ -23,7 +23,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     public async Task OfferIfConfiguredAsync(IReadOnlyList<Trip> fresh, DateTime now,
         SaveDbContext save, CancellationToken ct)
     {
-        // Nothing happens unless the _accounts settings exist and are enabled; SiblingHours and
+        // Nothing happens unless the accounts settings exist and are enabled; SiblingHours and
         // PreferredFirstHours are read from them later.
         if (_accounts is not { Enabled: true }) return;
 

@@ -22,7 +22,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
 {
     public async Task<int> ActivateAsync(CancellationToken ct = default)
     {
-        // A null _options object or missing CrewMoves section counts as disabled, so no database
+        // A null settings object or missing CrewMoves section counts as disabled, so no database
         // context is opened.
         var options = _options?.CrewMoves;
         if (options is null || !options.Enabled)
@@ -138,7 +138,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var aircraftTypes = await db.AircraftTypes.AsNoTracking().ToListAsync(ct);
         var profiles = ClassProfiles.Build(aircraftTypes);
 
-        // Both ends of every layover are loaded in one query against the separate _worldFactory context;
+        // Both ends of every layover are loaded in one query against the separate world context;
         // any airport missing there makes its entry skip below.
         var icaos = due.SelectMany(s => new[] { s.Op.HomeIcao, s.Icao }).Distinct().ToList();
         Dictionary<string, (double Lat, double Lon)> airports;

@@ -21,7 +21,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         CharterGenerator generator, DateTime now, CancellationToken ct)
     {
         ClientLivesOptions agendaOptions = _clientLives;
-        // Nothing is planned when the _options are missing, the agenda is switched off, or there
+        // Nothing is planned when the options are missing, the agenda is switched off, or there
         // are no clients.
         if (agendaOptions == null || !agendaOptions.AgendaOn || clients.Count == 0)
             return;

@@ -31,7 +31,7 @@ public sealed partial class ContractService : IContractService
         List<string> news, DateTime now, CancellationToken ct)
     {
         // With no options, or options not enabled, the run makes no offers and changes nothing.
-        ShuttleOptions? cfg = options.Shuttle;
+        AccountsOptions? cfg = accounts;
         if (cfg is not { Enabled: true })
         {
             return;

@@ -35,7 +35,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         if (trip.IsFreelance)
             return (["A freelance job flies in the operator's aircraft."], flags);
         AircraftType type = jet.Type!;
-        // The cabin tail is computed only when cabin crew exist and are enabled. Otherwise null
+        // The cabin tail is computed only when cabin options exist and are enabled. Otherwise null
         // goes to the eligibility check.
         TailCabin? cabinTail = cabinOptions is { Enabled: true }
             ? CabinRules.Tail(jet,
@@ -74,16 +74,16 @@ public sealed partial class CrewFlightService : ICrewFlightService
             if (foId == capId) errors.Add("The captain can't be their own first officer.");
             // Only Employed crew are loaded, so a pilot with any other status falls into the
             // "isn't on the payroll" errors below.
-            List<CrewMember> crew = await db.Crew.AsNoTracking().Where(c => pilots.Contains(c.Id) && c.Status == CrewMemberStatus.Employed)
+            List<CrewMember> found = await db.Crew.AsNoTracking().Where(c => pilots.Contains(c.Id) && c.Status == CrewMemberStatus.Employed)
                 .ToListAsync(ct);
             List<AircraftType> types = await db.AircraftTypes.AsNoTracking().ToListAsync(ct);
-            CrewMember? captain = crew.FirstOrDefault(c => c.Id == capId);
+            CrewMember? captain = found.FirstOrDefault(c => c.Id == capId);
             if (captain is null) errors.Add("That captain isn't on the payroll.");
             else errors.AddRange(PilotProblems(captain, type, true, null, types,
                 s).Select(p => $"Captain {p}"));
             if (foId is { } f)
             {
-                CrewMember? fo = crew.FirstOrDefault(c => c.Id == f);
+                CrewMember? fo = found.FirstOrDefault(c => c.Id == f);
                 if (fo is null) errors.Add("That first officer isn't on the payroll.");
                 else errors.AddRange(PilotProblems(fo, type, false, null, types, s)
                     .Select(p => $"First officer {p}"));
@@ -91,7 +91,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             else if (CrewRules.NeedsFirstOfficer(type))
                 errors.Add($"The {type.DisplayName} needs two pilots: choose a first officer.");
             // A day pilot blocks when their quick-hire end is earlier than the trip end e.
-            foreach (CrewMember c in crew.Where(c =>
+            foreach (CrewMember c in found.Where(c =>
                          c.Kind == CrewKind.DayPilot &&
                          CrewRules.QuickHireEndsUtc(c, crew) is not null && CrewRules.QuickHireEndsUtc(c, crew) < e))
                 errors.Add(string.Create(QueueInv,

@@ -23,12 +23,12 @@ public sealed partial class CrewFlightService
     /// <summary>
     /// What it takes to fly this trip on this aircraft, with these pilots: the
     /// legs, the problems that stop it, the notes for the player (stops, relief
-    /// pilots, pay) and the economy; or why there is no quote. Asking saves
+    /// pilots, pay) and the costs; or why there is no quote. Asking saves
     /// nothing.
     /// </summary>
     public async Task<CrewQuote> QuoteAsync(Guid tripId, Guid aircraftId, Guid captainId, Guid? firstOfficerId = null, CancellationToken ct = default)
     {
-        // Each call opens its own context from the saveFactory and disposes it on return, and every
+        // Each call opens its own context from the factory and disposes it on return, and every
         // helper below is handed this same context.
         await using var db = await saveFactory.CreateDbContextAsync(ct);
 

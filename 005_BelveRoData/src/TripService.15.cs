@@ -175,7 +175,7 @@ public sealed partial class TripService
             }
         }
 
-        var cabinOptions = _cabins;
+        var cabinOptions = _cabinRules;
         // Cabin state is only worked out when cabins are enabled and the job isn't freelance;
         // otherwise null goes to the rules.
         TailCabin? cabin = cabinOptions is { Enabled: true } && !trip.IsFreelance
@@ -189,7 +189,7 @@ public sealed partial class TripService
             ? await ManagementService.CharterCheckAsync(db, jet, trip, ct)
             : null;
         // Flying a job of their own only blocks the player when this job is taken now.
-        var blockers = TripRules.AcceptBlockers(trip, jet, jet.Type, parked && !payWait, Now, _charter, _money, cabin, _cabins, damage, _management).ToList();
+        var blockers = TripRules.AcceptBlockers(trip, jet, jet.Type, parked && !payWait, Now, _charter, _money, cabin, _cabinRules, damage, _management).ToList();
 
         // A job booked for later doesn't need the jet where it starts yet.
         if (payWait)

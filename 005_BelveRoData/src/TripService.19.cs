@@ -2,7 +2,7 @@
  * Builds quote prompts for a company's loyal, non-dormant clients. It narrows client ids in steps:
  * loyalty and OwedALook first, then it drops anyone sent a quote contact in the past seven days.
  * It then loads their future open agenda entries in one query and groups them by client. For each
- * remaining client it picks a date, prices a trip through _boardTime, stages a quote ClientContact
+ * remaining client it picks a date, prices a trip through charterer, stages a quote ClientContact
  * and adds a player-facing line. Nothing is saved here, so the staged contacts persist only when
  * the caller saves the context.
  */

@@ -1,7 +1,7 @@
 /*
- * Settles a trip in three phases. First it releases the trip's hold on rest, riders and _crewTime
- * queues. Then, when _reputation applies, it works out the client's reaction from the company, the
- * client relation, the aircraft, the _crewTime, the flights and the _cabins, and applies complaints,
+ * Settles a trip in three phases. First it releases the trip's hold on rest, riders and crew
+ * queues. Then, when reputation applies, it works out the client's reaction from the company, the
+ * client relation, the aircraft, the crew, the flights and the cabin, and applies complaints,
  * referrals, offers and posts on top of it. Last, it records standing and books the ledger.
  * Freelance trips leave before any ledger entry is made. The remarks gathered along the way are
  * joined with newlines and returned, or null if there are none.
@@ -40,7 +40,7 @@ public sealed partial class TripService : ITripService
         if (s.Outcome is TripOutcome.Cancelled or TripOutcome.TooLate)
             _market?.OnSaved(db, b => b.RecordQuietCancel(trip.ClientId));
 
-        // These defaults are what survives when the _reputation block is skipped: no thanks, kept
+        // These defaults are what survives when the reputation block is skipped: no thanks, kept
         // stays false for RecordStandingAsync, and there are no lines and no trait tip.
         string? thanks = null;
         var kept = false;
@@ -63,7 +63,7 @@ public sealed partial class TripService : ITripService
                 ? null
                 : await ClientRelations.RelationAsync(db, client.Id, company.Id, ct);
 
-            // The type the charter is actually flown in and the _crewTime that flew it. Either can be unknown.
+            // The type the charter is actually flown in and the crew that flew it. Either can be unknown.
             var aircraftType = lastFlight is null
                 ? null
                 : await db.Aircraft.Where(a => a.Id == lastFlight.AircraftId)
@@ -85,11 +85,11 @@ public sealed partial class TripService : ITripService
             // lastFlight is added only if it was not already loaded, so it is counted once.
             if (lastFlight is not null && flown.All(f => f.Id != lastFlight.Id)) flown.Add(lastFlight);
 
-            // What the _cabins asked for this trip and what was done about it.
+            // What the cabin asked for this trip and what was done about it.
             var cabinEffects = _cabins is null
                 ? null
                 : await _cabins.ScoreAsync(db, trip, s.Outcome, ct);
-            // Each enrichment step takes the previous result, which may still be null when _cabins
+            // Each enrichment step takes the previous result, which may still be null when cabin
             // is null.
             cabinEffects = await WithHappeningsAsync(db, trip, cabinEffects, ct);
             cabinEffects = await WithMemoryAsync(db, trip, s.Outcome, cabinEffects, ct);
@@ -109,7 +109,7 @@ public sealed partial class TripService : ITripService
             var softening = await LateSettlementAsync(db, trip, s, ct);
             // kept is true only when a late settlement exists and reports EarlyKept.
             kept = softening is not null && softening.EarlyKept;
-            // When _contacts are off, the confirmation adds a zero delta and no line.
+            // When contacts are off, the confirmation adds a zero delta and no line.
             var confirm = _contacts is { Enabled: true }
                 ? await ConfirmationSettlementAsync(db, trip, s, lastFlight, ct)
                 : (delta: 0.0, line: (string?)null);
@@ -168,8 +168,8 @@ public sealed partial class TripService : ITripService
             // for the complaint and the note.
             if (_clientLife is { Enabled: true } life && trip.CompanyId is { } companyId)
             {
-                // 1.0 is neutral when either the _crewTime member or the _crewTime settings are missing; the
-                // _cancelRules block below computes the same value again.
+                // 1.0 is neutral when either the crew member or the crew settings are missing; the
+                // cancel block below computes the same value again.
                 var comfortFactor = crewMember is not null && _crewTime is not null
                     ? CrewRules.ComfortFactor(crewMember.Service, _crewTime)
                     : 1.0;
@@ -194,8 +194,8 @@ public sealed partial class TripService : ITripService
                 if (note is not null)
                 {
                     var stamped = note.Line;
-                    // Only amendable _news with a client get an answer-by time and a
-                    // ClientComplaint row; the row stores the plain line, while _news receive the
+                    // Only amendable notes with a client get an answer-by time and a
+                    // ClientComplaint row; the row stores the plain line, while notes receive the
                     // stamped one.
                     if (client is not null && ClientLife.Amendable(note, s.Revenue, life))
                     {
@@ -219,7 +219,7 @@ public sealed partial class TripService : ITripService
                     {
                         var was = relation.Loyalty;
                         relation.Loyalty = ReputationRules.Move(relation.Loyalty, life.Calls.LoyaltyBonus, _reputation.GainBands);
-                        // The tracked _reputation event for this trip is patched so its recorded
+                        // The tracked reputation event for this trip is patched so its recorded
                         // delta includes the call bonus; for example, a delta of 1.5 with loyalty
                         // moving from 40 to 41.25 becomes 2.75, rounded to two places.
                         if (db.ReputationEvents.Local.LastOrDefault(e => e.TripId == trip.Id) is { LoyaltyDelta: { } acted } memo)
@@ -285,7 +285,7 @@ public sealed partial class TripService : ITripService
             lines = softening?.Lines ?? Array.Empty<string>();
         }
 
-        // Standing is recorded whenever noStanding is false, even when _reputation is null or the
+        // Standing is recorded whenever noStanding is false, even when reputation is null or the
         // trip is a ferry.
         if (!noStanding)
             await RecordStandingAsync(db, trip, s, ct, kept);
@@ -367,7 +367,7 @@ public sealed partial class TripService : ITripService
                 ? s.Revenue
                 : jetCardLines.Where(l => l.Category == LedgerCategory.Revenue).Sum(l => l.Amount);
             // Excise is charged only when every stop is domestic; the collected and remitted
-            // entries _cancelRules each other to zero.
+            // entries cancel each other to zero.
             var excise = Itinerary.AllStops(trip, ExciseTax.IsDomestic) ? ExciseTax.Amount(taxable, _money) : 0m;
             if (excise > 0)
             {
@@ -388,15 +388,15 @@ public sealed partial class TripService : ITripService
 
             // The owner share is worked out on the taxable revenue plus the change fee, and booked
             // only when one is returned.
-            if (_management is not null
+            if (_managementRules is not null
                 && await ManagementService.OwnerShareAsync(db, trip, taxable + trip.ChangeFeeAmount, route, Now,
-                    _management, ct) is { } share)
+                    _managementRules, ct) is { } share)
                 db.LedgerEntries.Add(share);
         }
 
         // Monthly shares for owner trips are booked even when revenue is zero.
-        if (_management is not null && trip.IsOwnerTrip)
-            await ManagementService.MonthlySharesAsync(db, trip, route, Now, _management, ct);
+        if (_managementRules is not null && trip.IsOwnerTrip)
+            await ManagementService.MonthlySharesAsync(db, trip, route, Now, _managementRules, ct);
 
         // Penalties are booked as negative amounts.
         if (s.Penalty > 0)

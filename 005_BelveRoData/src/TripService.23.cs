@@ -2,7 +2,7 @@
  * Posts a flight's costs and a freelance trip's settlement as ledger entries.
  * AccrueFlightCostAsync takes one flight log and splits on tenure: a reliability-program jet pays
  * rental hours against its open rental, and the owner is paid out of them. Any other jet accrues
- * its variable cost into the _maintenance reserve. The same method then adds landing fees with any
+ * its variable cost into the maintenance reserve. The same method then adds landing fees with any
  * event surcharge, overflow parking and ground power. SettleTripAsync stamps the trip settled,
  * records it flown, charges the pilot's share of a refusal penalty, then credits the pilot's share
  * of the pay.
@@ -22,7 +22,7 @@ public sealed partial class TripService : ITripService
 {
     /// <summary>
     /// Posts what a flight log cost the jet: rental hours (and the owner's payout) for a
-    /// rented aircraft or the _maintenance reserve otherwise, landing and handling fees with
+    /// rented aircraft or the maintenance reserve otherwise, landing and handling fees with
     /// any event-crowd surcharge, overflow parking when the trip holds no FBO slot, and
     /// ground power when an open squawk grounds the jet.</summary>
     private async Task AccrueFlightCostAsync(SaveDbContext db, Aircraft jet,

@@ -46,7 +46,7 @@ public sealed partial class TripService : ITripService
             // operator options fall back to a new default instance.
             if (trip.SubcharterId != null) await SubcharterService.ReleaseForCancelAsync(db, trip, null, Now, _money.Penalties, _operators ?? new(), false, ct);
             TripSettlement settlement;
-            // The contract path also needs the contract options, so a contract trip without them is settled by
+            // The contract path also needs the contract options, so a contract trip without it is settled by
             // the rule path below.
             if (trip.IsContract && _contractRules != null)
                 settlement = await SettleContractTripAsync(db, trip, ContractTrips.Cancelled(trip, Now, _contractRules, _money, _reputation), ct);

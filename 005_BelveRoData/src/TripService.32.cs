@@ -47,7 +47,7 @@ public sealed partial class TripService : ITripService
             {
                 // The supply contract wins over the Penalties table here.
                 settled.Add(await SettleContractTripAsync(db, trip,
-                    ContractTrips.Lapsed(trip, _contractRules, _money, _relations), ct));
+                    ContractTrips.Lapsed(trip, _contractRules, _money, _reputation), ct));
                 // settled[^1] is the contract settlement added just above.
                 _log.LogWarning("Contract booking {Route} lapsed: {Note}",
                     Itinerary.Route(trip), settled[^1].Note);

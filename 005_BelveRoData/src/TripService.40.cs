@@ -1,6 +1,6 @@
 /*
  * Validates and dispatches the next leg of the active trip, then commits it with one save. Each
- * check (range, aircraft position and flight state, open squawks, and _cabins wifi on working
+ * check (range, aircraft position and flight state, open squawks, and cabin wifi on working
  * flights) appends to one OfpCheck, so every error is reported at once. The method returns before
  * any save if errors remain. When the aircraft type needs a first officer, one is kept or found,
  * and flown in by airline if elsewhere, with the ledger, ticket and duty rows added to the same
@@ -55,7 +55,7 @@ public sealed partial class TripService : ITripService
         var beyond = await BeyondReachAsync(leg, jet.Type, ct);
         if (beyond is not null)
             check = check with { Errors = [.. check.Errors, beyond] };
-        // Freelance trips skip the position, in-flight, _maintenance, _cabins and FBO steps, because
+        // Freelance trips skip the position, in-flight, maintenance, cabin and FBO steps, because
         // the operator runs its own aircraft.
         if (!trip.IsFreelance && jet.LocationIcao != leg.FromIcao)
         {
@@ -91,15 +91,15 @@ public sealed partial class TripService : ITripService
         }
 
         if (!trip.IsFreelance && trip.IsWorkingFlight && leg.IsOccupied
-            && _cabins is { Enabled: true })
+            && _cabinRules is { Enabled: true })
         {
-            // A working flight only leaves on a tail whose _cabins wifi covers
+            // A working flight only leaves on a tail whose cabin wifi covers
             // what the trip needs.
             var fitted = await CabinFitted.FittedToAsync(db, jet, ct);
             var ran = await WithSquawksAsync(db, jet,
-                CabinRules.Tail(jet, fitted, _cabins), ct);
+                CabinRules.Tail(jet, fitted, _cabinRules), ct);
             var blocker = CabinRules.WorkingFlightBlocker(
-                ran.Wifi, trip.WifiCoveredPercent, jet.Registration, _cabins);
+                ran.Wifi, trip.WifiCoveredPercent, jet.Registration, _cabinRules);
             if (blocker is not null)
                 check = check with { Errors = [.. check.Errors, blocker] };
         }
@@ -178,7 +178,7 @@ public sealed partial class TripService : ITripService
                     Description = $"Airline ticket for {fo.Name}: " +
                                   $"{fo.LocationIcao}→{leg.FromIcao} ({miles:N0} nm)"
                 });
-                // A check-ride duty period covering the travel is recorded only when _crewTime is
+                // A check-ride duty period covering the travel is recorded only when checkRide is
                 // set.
                 if (_crewTime is not null)
                     db.CrewDuties.Add(new CrewDutyPeriod
@@ -288,7 +288,7 @@ public sealed partial class TripService : ITripService
             ofp.PlannedRampFuelLb);
 
         // The Fuel message reports how fuel was handled. An order is placed only for non-freelance
-        // trips with fillToPlan set and _fuel present.
+        // trips with fillToPlan set and suppliers present.
         if (trip.IsFreelance)
             return check with { Fuel = "The operator fuels its own aircraft." };
         if (!fillToPlan)

@@ -2,7 +2,7 @@
  * Ends and bills an aircraft's open hangar rentals at block-out, then may book a hangar night
  * where it is parked. Rentals are billed before the booking checks run, so those checks see only
  * rentals that are still open. A three-second-limited weather read feeds the overnight-setting
- * decision, and the _fuel quote is reused when one is supplied.
+ * decision, and the fuel quote is reused when one is supplied.
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

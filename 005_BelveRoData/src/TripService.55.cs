@@ -46,7 +46,7 @@ public sealed partial class TripService : ITripService
             // Seats are 0 when the leg has no aircraft type or CabinRules gives null; crew missing
             // from the roster are left out.
             options.Add(new LegRiders(leg.Id, leg.Sequence, leg.FromIcao, leg.ToIcao,
-                jet?.Type is null ? 0 : CabinRules.Seats(jet, _cabins) ?? 0,
+                jet?.Type is null ? 0 : CabinRules.Seats(jet, _cabinRules) ?? 0,
                 roster.Where(c => ids.Contains(c.Id))
                     .Select(c => new RiderRow(c.Id, c.Name, c.Email, c.DutyRole, c.HomeAirportIcao, c.Address, c.City, c.Country, c.State, c.PostalCode, c.EmergencyContactName, c.EmergencyContactPhone,
                         c.ShoeSize, c.Height, c.Weight, c.ShirtSize, c.SafetyVestSize, c.SafetyBootSize)).ToList()));
@@ -54,7 +54,7 @@ public sealed partial class TripService : ITripService
         return options;
     }
 
-    // The riders on a leg against the _cabins's seats and, with luggage rules set, against what the jet lifts.
+    // The riders on a leg against the cabin's seats and, with luggage rules set, against what the jet lifts.
     async Task<IReadOnlyList<string>> LegIssuesAsync(Core.Domain.Aircraft? jet, int riders, TripLeg leg, Trip trip, CancellationToken ct)
     {
         // No riders means nothing to check, even on a leg with no aircraft.
@@ -63,9 +63,9 @@ public sealed partial class TripService : ITripService
         if (jetType is null) return ["The leg has no aircraft yet."];
         var issues = new List<string>();
 
-        var cabinSeats = CabinRules.Seats(jet, _cabins!);
+        var cabinSeats = CabinRules.Seats(jet, _cabinRules!);
         var seats = cabinSeats ?? 0;
-        // For example, 8 riders in a _cabins of 6 seats adds one issue.
+        // For example, 8 riders in a cabin of 6 seats adds one issue.
         if (riders > seats) issues.Add($"The {jetType.DisplayName} seats {seats}.");
 
         if (_luggageRules is { } luggage1)

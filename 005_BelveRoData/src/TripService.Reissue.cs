@@ -98,7 +98,7 @@ public sealed partial class TripService
             cabin,
             _cabinRules,
             check,
-            _management).Blockers.ToList();
+            _managementRules).Blockers.ToList();
 
         // Nothing has been changed or saved yet, so a refused move leaves the trip untouched.
         if (blockers.Count > 0)
