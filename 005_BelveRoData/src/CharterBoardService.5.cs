@@ -120,7 +120,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         await _geoGate.WaitAsync(ct);
         try
         {
-            return _geo ?? await ReadGeoAsync(ct);
+            return _geo ?? await LoadWorldGeoAsync(ct);
         }
         finally
         {

@@ -386,7 +386,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             LiveFlightsKept? reread = _live;
             if (reread is not null && now - reread.At < LiveKeep) return reread.Flights;
 
-            IReadOnlyList<AirborneFlight> list = await ReadLiveFlightsAsync(now, ct);
+            IReadOnlyList<AirborneFlight> list = await LiveFlightsAsync(now, ct);
             // Only a finished read replaces the kept answer; an exception leaves the older one in
             // place.
             _live = new LiveFlightsKept(now, list);

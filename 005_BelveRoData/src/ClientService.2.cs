@@ -126,7 +126,7 @@ public sealed partial class ClientService : IClientService
         var flown = (await db.ClientRelations.AsNoTracking().Where(r => r.CompanyId == relation.CompanyId && ids.Contains(r.ClientId)).ToListAsync(ct)).Where(r => r.TripsFlown > 0).ToList();
         // LifeBitsAsync is asked for this one firm; with no entry the lookup yields null, and
         // GroupName and Health stay null.
-        var life = (await LifeBitsAsync(db, [firm], ct)).GetValueOrDefault(firm.Id);
+        var life = (await LoadLifeBitsAsync([firm], db, ct)).GetValueOrDefault(firm.Id);
         // Standing uses only people who have flown, and headcount is the larger of staff and
         // flown, so 5 staff with 3 flown gives 5.
         return new(firm.Name, firm.HqIcao,

@@ -75,7 +75,7 @@ public sealed partial class ClientService : IClientService
 
         // A client may appear under several firms, so ids are deduplicated.
         var ids = people.Select(p => p.Id).Distinct().ToList();
-        var bits = await LifeBitsAsync(saveDbContext, firms, ct);
+        var bits = await LoadLifeBitsAsync(firms, saveDbContext, ct);
 
         // ToDictionaryAsync throws if a client has two relations with the company; FirmAccounts
         // below throws the same way on a duplicate firm.

@@ -26,7 +26,7 @@ public sealed partial class ContractService : IContractService
             .GroupBy(c => c.RegionId).Select(g => new { Region = g.Key, Count = g.Count() })
             .ToListAsync(ct);
         var counts = current.ToDictionary(x => x.Region, x => x.Count);
-        var corporate = await CorporateCountsAsync(db, now, ct);
+        var corporate = await GetCorporateRegionCountsAsync(db, now, ct);
         var posted = 0;
         var dispatched = 0;
         var hour = now.ToString("yyyyMMddHH", CultureInfo.InvariantCulture);

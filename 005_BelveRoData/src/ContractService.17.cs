@@ -40,7 +40,7 @@ public sealed partial class ContractService : IContractService
             .OrderBy(o => o.Sequence)
             .ToListAsync(ct);
         var aircraft = await db.Aircraft.Include(a => a.Type).SingleOrDefaultAsync(a => a.Id == aircraftId, ct);
-        var problems = await AircraftBlockersAsync(db, contract, occurrences, aircraft, ct);
+        var problems = await AircraftBlockers(db, contract, occurrences, aircraft, ct);
 
         // The aircraft the contract names now — the floor the new one has to clear.
         Aircraft? was = contract.AircraftId is { } named

@@ -389,7 +389,7 @@ public sealed partial class ContractService : IContractService
             // design/11 "The offer" — re-strung legs stamped the bid's terms before we know whether this one lands:
             // stamp, decide, then commit or roll back.
             var prep = await PrepareSeasonAsync(db, c, jet.Id, terms, ct);
-            var blockers = await AircraftBlockersAsync(db, c, prep.Legs, jet, ct);
+            var blockers = await AircraftBlockers(db, c, prep.Legs, jet, ct);
             // With blockers, the prepared trips are undone and the season is re-stamped at a
             // fallback of ContractBaseFee times SeasonMinDays; for example, a fee of 500 and 7
             // days gives 3500 before premiums. TenderEndsUtc stays null, so the next bid is
@@ -470,7 +470,7 @@ public sealed partial class ContractService : IContractService
             aircraftId, await CabinBodyAsync(db, aircraftId, ct), c.PassengerCount);
         // Blockers are reported but don't stop the naming: the tail is saved even when the list is
         // non-empty.
-        var blockers = await AircraftBlockersAsync(db, c, legs, customerJet, ct);
+        var blockers = await AircraftBlockers(db, c, legs, customerJet, ct);
 
         c.AircraftId = aircraftId;
         await ((DbContext)db).SaveChangesAsync(ct);

@@ -150,8 +150,8 @@ public sealed partial class ContractService : IContractService
                 // Computed once and shared, so clients given an offer in one posting step are not
                 // added to this set for later steps.
                 HashSet<Guid> busy = await BusyClientsAsync(db, ct);
-                await PostFirmShuttlesAsync(db, world, busy, now, news, ct);
-                await PostDirectOffersAsync(db, world, busy, now, news, ct);
+                await RollFirmShuttleOffersAsync(db, busy, world, news, now, ct);
+                await DirectOffersAsync(db, world, busy, news, now, ct);
                 await PostShuttlesAsync(db, world, busy, now, ct);
                 await PostSeasonsAsync(db, world, busy, now, ct);
             }
@@ -262,7 +262,7 @@ public sealed partial class ContractService : IContractService
 
         // Callers without a snapshot get a freshly built one.
         world ??= await DrawWorldAsync(db, ct);
-        await AddNpcBidsAsync(db, c, legs, world, now, ct);
+        await SeedNpcBidsAsync(db, c, legs, world, now, ct);
     }
 
     private async Task<ContractDraft?> ShuttleDraftAsync(Client client, DrawWorld world, DateTime now, CancellationToken ct)

@@ -39,7 +39,7 @@ public sealed partial class ContractService : IContractService
         var aircraft = await db.Aircraft.Include(a => a.Type)
             .SingleOrDefaultAsync(a => a.Id == aircraftId, ct);
 
-        var blockers = await AircraftBlockersAsync(db, c, occ, aircraft, ct);
+        var blockers = await AircraftBlockers(db, c, occ, aircraft, ct);
 
         if (c.ClientId is { } clientId)
         {

@@ -96,7 +96,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 				await TopOfDescentAsync(db, leg, trip, current, due, now, ct);
 				break;
 			case CrewLegPhase.Cruise:
-				await LandingAsync(db, leg, aircraft, due, now, ct);
+				await LandAsync(db, leg, aircraft, due, now, ct);
 				break;
 			case CrewLegPhase.Landed:
 				await BlockInAsync(db, leg, trip, aircraft, due, ct);

@@ -321,7 +321,7 @@ public sealed partial class TripService : ITripService
         }
 
         await RecordFlownAsync(db, trip, s, ct);
-        await RefundCourierAsync(db, trip, s, ct);
+        await RefundCourierIfTripOffAsync(trip, s, db, ct);
 
         if (jetCardLines is not null)
         {

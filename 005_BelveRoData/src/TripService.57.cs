@@ -68,7 +68,7 @@ public sealed partial class TripService : ITripService
         }
         if (opts.Enabled)
         {
-            await PostWeatherChoicesAsync(db, now, opts, log, ct);
+            await WeatherChoiceTickAsync(db, now, opts, log, ct);
 
             // Without live flights the set is empty, so no company trip passes the check below.
             var cruising = (LiveFlights?.InTheAir() ?? Array.Empty<(Guid Id, PlayerFlight Flight)>())
