@@ -42,7 +42,7 @@ public sealed partial class ClientService : IClientService
         {
             // Wishes are keyed by the relation's company, so a client with no relation has none
             // read.
-            var wishes = await TripService.KnownWishesAsync(db, client.Id, relation.CompanyId, ct);
+            var wishes = await TripService.ClientWishesAsync(db, relation.CompanyId, client.Id, ct);
             if (wishes is { Count: > 0 })
             {
                 // Known wishes ride as one extra trip row whose requirements text joins them, so

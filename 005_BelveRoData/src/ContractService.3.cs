@@ -152,7 +152,7 @@ public sealed partial class ContractService : IContractService
                 HashSet<Guid> busy = await BusyClientsAsync(db, ct);
                 await RollFirmShuttleOffersAsync(db, busy, world, news, now, ct);
                 await DirectOffersAsync(db, world, busy, news, now, ct);
-                await PostShuttlesAsync(db, world, busy, now, ct);
+                await GenerateShuttlesAsync(db, busy, now, ct, world);
                 await PostSeasonsAsync(db, world, busy, now, ct);
             }
 

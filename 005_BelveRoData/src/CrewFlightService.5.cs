@@ -108,7 +108,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
         // Value always holds here: it was either set before or just assigned.
         var completion = await trips.CompleteCrewLegAsync(leg.FlightLogId.Value, leg.TripId, ct);
-        await AfterLandingAsync(leg.Id, completion, ct);
+        await LandAsync(leg.Id, completion, ct);
     }
 
     /// <summary>

@@ -141,7 +141,7 @@ public sealed partial class TripService : ITripService
         {
             if (valid)
             {
-                await BookFlightCostsAsync(db, aircraft, log, null, ct);
+                await AccrueFlightCostAsync(db, aircraft, log, null, ct);
                 if (_landingHooks is not null)
                 {
                     await _landingHooks.LandedAsync(db, null, null, aircraft, log, ct);
@@ -158,7 +158,7 @@ public sealed partial class TripService : ITripService
         {
             if (valid)
             {
-                await BookFlightCostsAsync(db, aircraft, log, null, ct);
+                await AccrueFlightCostAsync(db, aircraft, log, null, ct);
             }
 
             return await SaveAppliedAsync(db, log, new LegCompletion(LegResult.None, null,
@@ -170,7 +170,7 @@ public sealed partial class TripService : ITripService
         {
             if (valid)
             {
-                await BookFlightCostsAsync(db, aircraft, log, trip.Id, ct);
+                await AccrueFlightCostAsync(db, aircraft, log, trip.Id, ct);
             }
 
             return await SaveAppliedAsync(db, log, Aborted(trip, leg, log), ct);
@@ -180,7 +180,7 @@ public sealed partial class TripService : ITripService
         leg.FlightLogId = log.Id;
         if (valid)
         {
-            await BookFlightCostsAsync(db, aircraft, log, trip.Id, ct);
+            await AccrueFlightCostAsync(db, aircraft, log, trip.Id, ct);
         }
 
         await CrewFlewAsync(db, trip, log, ct);

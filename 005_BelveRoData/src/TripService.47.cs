@@ -73,7 +73,7 @@ public sealed partial class TripService : ITripService
             guard.Dispose();
         }
     }
-    private static async Task<IReadOnlyList<string>> ClientWishesAsync(SaveDbContext db, Guid companyId, Guid clientId, CancellationToken ct)
+    internal static async Task<IReadOnlyList<string>> ClientWishesAsync(SaveDbContext db, Guid companyId, Guid clientId, CancellationToken ct)
     {
         var rows = await db.ClientContacts.AsNoTracking()
             .Where(c => c.ClientId == clientId && c.CompanyId == companyId &&

@@ -54,7 +54,7 @@ public sealed partial class TripService : ITripService
             jet.InFlightSinceUtc = null;
             BurnFuel(jet, log);
             await RaiseSquawksAsync(db, jet, log, trip: null, ct);
-            await BookFlightCostsAsync(db, jet, log, null, ct);
+            await AccrueFlightCostAsync(db, jet, log, null, ct);
             // A checkride belongs to no trip, so the stored result is ProgressNoChange with no
             // settlement.
             await SaveAppliedAsync(db, log,
@@ -170,7 +170,7 @@ public sealed partial class TripService : ITripService
             BurnFuel(jet, log);
             await RaiseSquawksAsync(db, jet, log, null, ct);
             // Costs carry the crew trip id, whereas the checkride passes null.
-            await BookFlightCostsAsync(db, jet, log, crewTripId, ct);
+            await AccrueFlightCostAsync(db, jet, log, crewTripId, ct);
             var msg = $"{log.DepartureIcao} → {log.ArrivalIcao}: this flight counts on the company's books. Your pilot now brings the aircraft home.";
             return await SaveAppliedAsync(db, log,
                 new LegCompletion(LegResult.ProgressNoChange, null, msg) { RemindCrew = true }, ct);

@@ -49,7 +49,7 @@ public sealed partial class TripService : ITripService
         // entries, and the set ignores case.
         var asked = requests.SelectMany(s => s.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
-        asked.UnionWith(await KnownWishesAsync(db, client.Id, companyId, ct));
+        asked.UnionWith(await ClientWishesAsync(db, companyId, client.Id, ct));
         // Preferences are taken in the order ClientPreferences.Of gives them; the first whose
         // request no collected note covers wins, otherwise null.
         return ClientPreferences.Of(client, options.Preferences, ClientPreferences.LeanFor(client, options.Preferences, _traitRules, Clock)).Select(p => p.Request)

@@ -170,7 +170,7 @@ public sealed partial class TripService : ITripService
             .ToHashSet(StringComparer.OrdinalIgnoreCase);
         // Preferences already known for the client count as asked, so they are never offered
         // again.
-        asked.UnionWith(await KnownWishesAsync(db, client.Id, companyId, ct));
+        asked.UnionWith(await ClientWishesAsync(db, companyId, client.Id, ct));
         // The order from ClientPreferences.Of decides which preference comes first; null once
         // every one has been asked or is known.
         return ClientPreferences.Of(client, lives.Preferences,
