@@ -13,6 +13,7 @@ using BelveRo.Core.Fuel;
 using BelveRo.Core.Weather;
 using BelveRo.Core.Trips;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
 
 namespace BelveRo.Data;
 
@@ -107,7 +108,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
         // Value always holds here: it was either set before or just assigned.
         var completion = await trips.CompleteCrewLegAsync(leg.FlightLogId.Value, leg.TripId, ct);
-        await AfterLandingAsync(leg.Id, completion, ct);
+        await LandAsync(leg.Id, completion, ct);
     }
 
     /// <summary>
@@ -332,7 +333,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         await db.SaveChangesAsync(ct);
 
         // The retry entry and the queue notice follow only a successful save.
-        _queueTries.TryRemove(trip.Id, out _);
+        _queueTries.TryRemove(trip.Id, out var dropped);
         QueueChanged(trip.CompanyId);
 
         var route = Itinerary.Route(trip, " → ");
