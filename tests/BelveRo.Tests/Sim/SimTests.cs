@@ -139,4 +139,17 @@ public sealed class SimTests
         Assert.Equal(new RampCreated(null, "CREATE_OBJECT_FAILED"), made);
         Assert.Null((await ramp.PlaceAsync("", 47, 8, 0, CancellationToken.None)).ObjectId);
     }
+
+    [Fact]
+    public async Task A_model_scan_reads_the_loaded_aircraft()
+    {
+        using var sim = Manager(0);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => ModelScanner.ScanAsync(sim, NullLogger.Instance));
+        sim.Start();
+        Until(() => sim.Connected);
+
+        var scan = await ModelScanner.ScanAsync(sim, NullLogger.Instance);
+        Assert.Equal(("Stand-in Light Jet", "SLJ", 2), (scan.Title, scan.AtcModel, scan.Engines));
+        Assert.Equal((800, 414.7, null), (scan.FuelCapacityGal, scan.DesignCruiseKt, scan.MaxZeroFuelWeightLb));
+    }
 }
