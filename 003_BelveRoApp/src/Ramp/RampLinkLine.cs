@@ -1,7 +1,8 @@
 /*
  * Converts one ramp-plugin message to and from a single JSON object, with one shared set of
  * serializer options so both directions agree on property names. Write serializes the whole
- * record, and Read reverses it, turning malformed text into null instead of an exception.
+ * record, and Read reverses it, turning malformed text into null instead of an exception. The
+ * child side builds its answers by position; the parent side names the fields of its requests.
  */
 using System.Text.Json;
 using System.Text.Json.Serialization;
@@ -35,6 +36,9 @@ internal sealed record RampLinkLine(
     BelveRo.Sim.Ramp.SimObjectPlace Place = null,
     int? Tod = null)
 {
+    /// <summary>An empty line, for the parent side's requests, which name their fields.</summary>
+    public RampLinkLine() : this("") { }
+
     /// <summary>The wire form: this line as one JSON object, no newline.</summary>
     public string Write()
         => JsonSerializer.Serialize(this, Json);

@@ -261,7 +261,7 @@ public sealed partial class RampLinkProcess : IRampLink, IDisposable
     {
         var answer = await AskAsync(new RampLinkLine
         {
-            T = "place", Title = title, Lat = latitude, Lon = longitude, Hdg = headingTrue,
+            T = "place", Title = title, Lat = latitude, Lon = longitude, Heading = headingTrue,
             Within = withinSeconds,
         }, TimeSpan.FromSeconds(withinSeconds + 10), ct);
         return answer.T == "created"
@@ -273,11 +273,11 @@ public sealed partial class RampLinkProcess : IRampLink, IDisposable
     public async Task<RampCreated> PlaceAtAsync(string title, double latitude, double longitude,
         double altitudeFt, double headingTrue, double withinSeconds, CancellationToken ct = default)
     {
-        // FrozenAlt is the only field that sets this apart from PlaceAsync's request.
+        // Alt is the only field that sets this apart from PlaceAsync's request.
         var answer = await AskAsync(new RampLinkLine
         {
-            T = "place", Title = title, Lat = latitude, Lon = longitude, Hdg = headingTrue,
-            FrozenAlt = altitudeFt,
+            T = "place", Title = title, Lat = latitude, Lon = longitude, Heading = headingTrue,
+            Alt = altitudeFt,
             Within = withinSeconds,
         }, TimeSpan.FromSeconds(withinSeconds + 10), ct);
         return answer.T == "created"
@@ -293,7 +293,7 @@ public sealed partial class RampLinkProcess : IRampLink, IDisposable
         var answer = await AskAsync(new RampLinkLine
         {
             T = "park", Title = title, Livery = livery, Tail = tailNumber,
-            Lat = latitude, Lon = longitude, Hdg = headingTrue,
+            Lat = latitude, Lon = longitude, Heading = headingTrue,
             Within = withinSeconds,
         }, TimeSpan.FromSeconds(withinSeconds + 10), ct);
         return answer.T == "created"
@@ -338,7 +338,7 @@ public sealed partial class RampLinkProcess : IRampLink, IDisposable
     public async Task<IReadOnlyList<double[]>?> TrafficOrNullAsync(double radiusM,
         CancellationToken ct = default)
     {
-        var answer = await AskAsync(new RampLinkLine { T = "traffic", Metres = radiusM, Within = TrafficWithinSeconds },
+        var answer = await AskAsync(new RampLinkLine { T = "traffic", Radius = radiusM, Within = TrafficWithinSeconds },
             Ground(TrafficWithinSeconds), ct, ground: true);
         // A failure or any other answer type gives null; "seen" without points means nothing is
         // near.
