@@ -34,23 +34,3 @@ public sealed record MapOverlay(System.Collections.Generic.IReadOnlyList<MapArea
     System.Collections.Generic.IReadOnlyList<MapOwn>? Fleet = null,
     System.Collections.Generic.IReadOnlyList<MapCrewSpot>? Crew = null,
     System.Collections.Generic.IReadOnlyList<MapClientSpot>? Clients = null);
-
-/// <summary>
-/// Only the ICAO code and position are required. Asset, Label and Detail default to null when not
-/// supplied.
-/// </summary>
-public sealed record MapOwn(string Icao, double Lat, double Lon, string? Asset = null, string? Label = null, string? Detail = null);
-
-/// <summary>
-/// Label and Detail default to null. This record has the same fields as MapClientSpot but is a
-/// distinct type, so the two are kept in separate overlay lists.
-/// </summary>
-public sealed record MapCrewSpot(string Airport, int Crew, double Lat, double Lon,
-    string? Label = null, string? Detail = null);
-
-/// <summary>
-/// Because this is a separate record type, it never equals a MapCrewSpot, even when every field
-/// matches.
-/// </summary>
-public sealed record MapClientSpot(string Airport, int Crew, double Lat, double Lon,
-    string? Label = null, string? Detail = null);

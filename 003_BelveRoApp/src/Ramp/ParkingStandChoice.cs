@@ -7,9 +7,6 @@ public sealed record StandChoice(string Icao, IReadOnlyList<StandRow> Rows,
     ChosenStand Chosen, string Line, string Moved = null, bool NoSpan = false,
     IReadOnlyList<StandRow> All = null);
 
-/// <summary>A stand look plus the reason nothing came back, when it did not.</summary>
-public sealed record StandLook(StandChoice Choice, StandMiss Miss = StandMiss.None);
-
 /// <summary>The airport layout, its FBOs and runways a map draws parking and ramp traffic from.</summary>
 public sealed record StandMap(AirportLayout Layout, IReadOnlyList<FboPlace> Fbos,
     IReadOnlyList<Data.AirportRunway> Runways, bool GroundFailed = false);
