@@ -29,7 +29,6 @@ using Serilog;
 using BelveRo.App.Controls;
 using BelveRo.App.Dialogs;
 using BelveRo.App.Efb;
-using BelveRo.App.Elevation;
 using BelveRo.App.Pages;
 using BelveRo.App.Ramp;
 using BelveRo.App.Shell;

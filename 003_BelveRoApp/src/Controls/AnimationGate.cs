@@ -5,7 +5,6 @@
  * transition.
  */
 using System.ComponentModel;
-using BelveRo.App.Services;
 
 namespace BelveRo.App.Controls;
 

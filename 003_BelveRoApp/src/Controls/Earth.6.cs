@@ -19,7 +19,6 @@ using System.Runtime.InteropServices;
 using System.Windows;
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
-using BelveRo.App.Services;
 
 namespace BelveRo.App.Controls;
 

@@ -1,6 +1,6 @@
 using System.Windows;
 using System.Windows.Media;
-using Earth;
+using static BelveRo.App.Controls.Earth;
 using BelveRo.Core;
 using BelveRo.Core.Maps;
 

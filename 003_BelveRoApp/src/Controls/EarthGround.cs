@@ -7,9 +7,8 @@
  * fractions (0.5, 0.25, 0.1, 0.1) become (768, 240, 153.6, 96).
  */
 using System.Windows;
-using Earth;
+using static BelveRo.App.Controls.Earth;
 using BelveRo.App.Shell;
-using BelveRo.Core.Online;
 
 namespace BelveRo.App.Controls;
 

@@ -10,7 +10,6 @@
  */
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;
-using BelveRo.App.Services;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Market;

@@ -17,7 +17,6 @@ using System.Windows.Media.Imaging;
 using System.Windows.Threading;
 using Serilog;
 using BelveRo.App.Controls.Gpu;
-using BelveRo.App.Platform;
 using BelveRo.App.Themes;
 
 namespace BelveRo.App.Controls;

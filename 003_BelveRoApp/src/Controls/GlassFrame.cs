@@ -21,8 +21,6 @@ using BelveRo.App;
 using BelveRo.App.Controls.Gpu;
 using BelveRo.App.Themes;
 using BelveRo.Core;
-using BelveRo.Data.Geo;
-using BelveRo.Data.Io;
 using BelveRo.Online;
 
 namespace BelveRo.App.Controls;
@@ -85,7 +83,6 @@ public sealed partial class GlassFrame : FrameworkElement
     private EarthPane _front;
     private EarthPane _back;
     private readonly EarthCover _cover;
-    private readonly EarthUnderline _hoverLine;
     /// <summary>
     /// The view actually drawn: the page's Earth moved, tilted and oriented by the hand. When it is
     /// null the earth host is collapsed and no paint is asked.
@@ -582,7 +579,6 @@ public sealed partial class GlassFrame : FrameworkElement
     private int _citiesTicket;
     private long _citiesChangedAt;
     private const int CitiesAfterMs = 180;
-    private long _panelsSeen;
     private long _panelsMovedAt;
     private DispatcherTimer? _panelsSoon;
 

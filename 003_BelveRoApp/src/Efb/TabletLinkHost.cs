@@ -14,7 +14,6 @@ using Microsoft.Extensions.Logging;
 using Serilog;
 using Serilog.Extensions.Logging;
 using BelveRo.Core.Tracking;
-using BelveRo.Online.Tablet;
 using BelveRo.Sim.Tracking;
 
 namespace BelveRo.App.Efb;

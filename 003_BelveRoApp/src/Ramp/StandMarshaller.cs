@@ -14,7 +14,6 @@ using BelveRo.Core.Domain;
 using BelveRo.Core.Facilities;
 using BelveRo.Core.Ramp;
 using static BelveRo.Core.Ramp.ParkingGuide;
-using BelveRo.Core.Sim;
 using BelveRo.Sim.Ramp;
 
 namespace BelveRo.App.Ramp;

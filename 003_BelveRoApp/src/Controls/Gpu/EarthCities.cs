@@ -6,7 +6,7 @@
  */
 using System.Windows;
 using System.Windows.Media;
-using Earth;
+using static BelveRo.App.Controls.Earth;
 
 namespace BelveRo.App.Controls.Gpu;
 

@@ -16,6 +16,7 @@ using System.Windows.Interop;
 using System.Windows.Media;
 using Vortice.Mathematics;
 using VorticeColor = Vortice.Mathematics.Color4;
+using Size = System.Windows.Size;
 using Vortice.Direct3D9;
 
 namespace BelveRo.App.Controls.Gpu;
