@@ -1,12 +1,11 @@
 /*
- * Takes the game lock, rejects an agreement that is missing, not open or past logger close, then runs
+ * Takes the game lock, rejects an agreement that is missing, not open or past its close, then runs
  * the shared bid checks on the computed price; if none block, it marks the company's earlier bids
  * deleted and saves one new bid, returning reasons or an empty list.
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Messages;
 
 namespace BelveRo.Data;
 

@@ -4,9 +4,7 @@
  * yet.
  */
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.CrewRules;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Rolling;
 using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;
@@ -21,7 +19,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
  {
   using (await _game.EnterAsync(ct))
   {
-   await using var db = await _dbFactory.CreateDbContextAsync(ct);
+   await using var db = await saveFactory.CreateDbContextAsync(ct);
    var t = await db.Trips.FirstOrDefaultAsync(t => t.Id == tripId && t.Status == TripStatus.Assigned, ct);
    // A missing or non-Assigned trip, or one with no booked captain, only loses its retry entry and
    // reports true.

@@ -87,9 +87,9 @@ public sealed partial class CrewFlightService : ICrewFlightService
         {
             case TripStatus.Proposed:
             case TripStatus.Booked:
-                // Queued marks a take from the queue, Booked a take asked for directly;
+                // QueuedTake marks a take from the queue, Now a take asked for directly;
                 // CommitAsync gets this kind through the callback.
-                var kind = queuedOnly ? CrewFlightService.CrewTakeKind.Queued : CrewFlightService.CrewTakeKind.Booked;
+                var kind = queuedOnly ? CrewFlightService.CrewTakeKind.QueuedTake : CrewFlightService.CrewTakeKind.Now;
                 Func<SaveDbContext, Trip, Aircraft, Task<IReadOnlyList<string>>> commit =
                     (db, trip, jet) => CommitAsync(db, trip, jet, captainId, firstOfficerId, kind, ct);
                 // The aircraft and crew tuple goes along only on a queued-only take; a direct take
@@ -170,6 +170,25 @@ public sealed partial class CrewFlightService : ICrewFlightService
             TripSettlement s = await trips.DecideCrewAsync(tripId, choice, ct);
             await AfterDecisionAsync(tripId, ct);
             return s;
+        }
+    }
+
+    /// <summary>
+    /// Cancels a crew trip: the trip service books its cancellation terms, its open legs are
+    /// cancelled, and both are saved together. Null when the trip isn't a crew trip any more.
+    /// </summary>
+    public async Task<TripSettlement> CancelAsync(Guid tripId, CancellationToken ct = default)
+    {
+        using (await _game.EnterAsync(ct))
+        {
+            await using SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
+            Trip? trip = await TripService.CrewTripQuery(db, tripId).FirstOrDefaultAsync(ct);
+            if (trip is null)
+                return null!;
+            TripSettlement settlement = await trips.CancelCrewAsync(db, trip, ct);
+            await CancelOpenAsync(db, trip.Id, ct);
+            await db.SaveChangesAsync(ct);
+            return settlement;
         }
     }
 

@@ -7,9 +7,7 @@
 namespace BelveRo.Data;
 
 using Microsoft.EntityFrameworkCore;
-using BelveRo.Core.Configuration;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Services;
 
 public sealed partial class FacilityService : IFacilityService
 {
@@ -74,7 +72,7 @@ public sealed partial class FacilityService : IFacilityService
             {
                 h.EndedUtc = through;      // gone/returned/swapped: the leased spot frees (no longer occupying the hangar)
             }
-            else if (!settings.HangarNights.Enabled)
+            else if (!_options.HangarNights.Enabled)
             {
                 h.EndedUtc = now;          // rent-less: a leave-flight starts it and a return ends it
             }

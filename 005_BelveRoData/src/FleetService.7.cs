@@ -13,9 +13,7 @@ using CoreFleet = BelveRo.Core.Fleet;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Fuel;
-using BelveRo.Core.Fuel.Live;
 using BelveRo.Core.Maintenance;
-using BelveRo.Core.Simulation;
 using Microsoft.EntityFrameworkCore;
 
 public sealed partial class FleetService : IFleetService
@@ -131,7 +129,7 @@ public sealed partial class FleetService : IFleetService
     /// squawk options.
     /// </summary>
     private decimal PriceSquawk(Squawk s, decimal rate, AircraftType kind) =>
-        SquawkRules.Price(s, rate, kind.Class, maintenanceOptions.Squawks);
+        SquawkRules.Price(s, rate, kind.Class, _maintenance.Squawks);
 
     /// <summary>The ledger post made when the airframe itself was bought, financed or leased in.</summary>
     private static bool IsCreationPost(LedgerEntry e, Aircraft a) =>

@@ -11,16 +11,11 @@ using System.Globalization;
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Fleet;
-using BelveRo.Core.World;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Dispatch;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Economics;
 using BelveRo.Core.Fleet;
-using BelveRo.Core.Flights;
-using BelveRo.Core.Scheduling;
 using BelveRo.Core.Trips;
-using BelveRo.Core.World;
 
 namespace BelveRo.Data;
 
@@ -478,7 +473,7 @@ public sealed partial class TripService : ITripService
     /// </summary>
     public async Task<(bool Ok, string Message)> SetReliefPilotAsync(CancellationToken ct = default)
     {
-        using var db = await factory.CreateAsync(ct);
+        using var db = await _saves.CreateAsync(ct);
         _crewTime = await LoadCrewOptionsAsync(db, ct);
         var trip = await db.Trips.SingleAsync(t => t.CompanyId != null, ct);
         if (trip.Status is TripStatus.InProgress or TripStatus.Complete)
