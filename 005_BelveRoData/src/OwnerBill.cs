@@ -28,7 +28,7 @@ internal static class OwnerBill
     // Crew pay and crew expenses are billed to an owner only through the owner
     // trip they belong to, never through the managed aircraft alone.
     private static bool IsCrew(LedgerCategory c) =>
-        c is LedgerCategory.PilotsPay or LedgerCategory.CrewExpenses;
+        c is LedgerCategory.PilotPay or LedgerCategory.CrewPay or LedgerCategory.CrewTravel;
 
     // The mirror entry for one cost: the same company, time, category and trip
     // context, the opposite sign, linked back with MirrorOfId. The owner's name
@@ -127,7 +127,7 @@ internal static class OwnerBill
         // filtered by the caller's company context.
         var managed = await db.Aircraft.IgnoreQueryFilters(["Company"]).AsNoTracking()
             .Where(a => aircraftIds.Contains(a.Id)
-                     && a.Tenure == Tenure.ManagedByOwner
+                     && a.Tenure == AircraftTenure.Managed
                      && a.ManagementId != null)
             .ToDictionaryAsync(a => a.Id, a => a.ManagementId!.Value, ct);
 
@@ -158,8 +158,8 @@ internal static class OwnerBill
         var owners = await db.ManagementAgreements
             .IgnoreQueryFilters(["Company"]).AsNoTracking()
             .Where(a => agreementIds.Contains(a.Id)
-                     && (a.Status == ManagementStatus.Sent
-                      || a.Status == ManagementStatus.Executed))
+                     && (a.Status == ManagementStatus.Active
+                      || a.Status == ManagementStatus.Notice))
             .ToDictionaryAsync(a => a.Id, a => a.OwnerName, ct);
 
         // Add only reads the three maps; the mirrors it adds join this same pending save.
@@ -184,7 +184,7 @@ internal static class OwnerBill
         // filtered by the caller's company context.
         var managed = db.Aircraft.IgnoreQueryFilters(["Company"]).AsNoTracking()
             .Where(a => aircraftIds.Contains(a.Id)
-                     && a.Tenure == Tenure.ManagedByOwner
+                     && a.Tenure == AircraftTenure.Managed
                      && a.ManagementId != null)
             .ToDictionary(a => a.Id, a => a.ManagementId!.Value);
 
@@ -208,8 +208,8 @@ internal static class OwnerBill
         var owners = db.ManagementAgreements
             .IgnoreQueryFilters(["Company"]).AsNoTracking()
             .Where(a => agreementIds.Contains(a.Id)
-                     && (a.Status == ManagementStatus.Sent
-                      || a.Status == ManagementStatus.Executed))
+                     && (a.Status == ManagementStatus.Active
+                      || a.Status == ManagementStatus.Notice))
             .ToDictionary(a => a.Id, a => a.OwnerName);
 
         // The mirrors are added to the context and committed by the save that called this step.
