@@ -1,7 +1,7 @@
 /*
  * Before a save commits, finds new aircraft-linked ledger costs that have no mirror yet, reads
  * which managed aircraft and owner trips they touch, and resolves those to management agreements
- * that are sent or executed. It then adds one opposite-signed mirror entry per billable cost to
+ * that are active or on notice. It then adds one opposite-signed mirror entry per billable cost to
  * the same context, so the cost and its mirror are saved together. Pending, the lookup reads and
  * Add share only the change tracker and the maps passed between them. The save must call
  * MirrorPending or MirrorPendingAsync before it commits, since mirrors are only added here, never
