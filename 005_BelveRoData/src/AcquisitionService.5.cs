@@ -20,8 +20,8 @@ namespace BelveRo.Data;
 /// closing.</summary>
 public sealed partial class AcquisitionService : IAcquisitionService
 {
-    public async Task<AcquisitionResult> AcquireAsync(
-        Guid dealId, bool financed, CancellationToken ct)
+    public async Task<AcquisitionResult> AcceptAsync(
+        Guid dealId, bool financed, CancellationToken ct = default)
     {
         using IDisposable _ = await _game.EnterAsync(ct);
         await using SaveDbContext db = await _saves.CreateDbContextAsync(ct);

@@ -6,7 +6,7 @@ using BelveRo.Core.Airports;
 
 namespace BelveRo.Data;
 
-public static class AirportList
+public static partial class AirportList
 {
  /// <summary>
  /// A factory that hands out world contexts over one fixed set of options.

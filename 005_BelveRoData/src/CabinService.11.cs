@@ -10,7 +10,7 @@ namespace BelveRo.Data;
 
 public sealed partial class CabinService : ICabinService
 {
-    public async Task<IReadOnlyDictionary<Guid, CabinService.Parties>> ListOngoingPartiesAsync(List<Guid> ids, SaveDbContext db, CancellationToken ct)
+    private async Task<IReadOnlyDictionary<Guid, CabinService.Parties>> ListOngoingPartiesAsync(List<Guid> ids, SaveDbContext db, CancellationToken ct)
     {
         // Empty input returns early, so no query runs.
         if (ids.Count == 0)

@@ -22,7 +22,7 @@ namespace BelveRo.Data;
 public sealed partial class CabinService : ICabinService
 {
     /// <inheritdoc/>
-    public async Task RebuildAsync(Booking b, SaveDbContext db, CancellationToken ct)
+    private async Task RebuildAsync(Booking b, SaveDbContext db, CancellationToken ct)
     {
         var trip = b.Trip;
         var a = await AircraftOfAsync(db, trip, ct);

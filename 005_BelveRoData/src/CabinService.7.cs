@@ -19,7 +19,7 @@ public sealed partial class CabinService : ICabinService
     /// The Booking holds every service row of the trip, whether charged or not, and the golf halts
     /// as a set of leg ids.
     /// </summary>
-    public async Task<Booking> LoadAsync(Trip trip, SaveDbContext db, CancellationToken ct)
+    private async Task<Booking> LoadAsync(Trip trip, SaveDbContext db, CancellationToken ct)
     {
         var legs = Itinerary.Of(trip);
 

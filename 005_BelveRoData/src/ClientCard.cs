@@ -3,14 +3,6 @@ using BelveRo.Core.Domain;
 
 namespace BelveRo.Data;
 
-/// <summary>One row of a client's trip history, shaped for the card.</summary>
-public sealed record ClientTripLine(Guid Id, string TripNumber, string Operator, string Status,
-    string? Pickup, string? Destination, decimal Quoted, DateTime CreatedAt);
-
-/// <summary>One of the caller's relationships that touches this client.</summary>
-public sealed record ClientTie(Guid Id, string EmployeeNumber, string Relationship,
-    string? EmailAddress, string? PhoneNumber);
-
 /// <summary>The open-complaint panel as the client card reads it.</summary>
 public sealed record ClientComplaintView(Guid Id, string Line, DateTime RaisedUtc,
     DateTime AnswerByUtc, decimal Refund, decimal Credit, ComplaintAnswer Answer,

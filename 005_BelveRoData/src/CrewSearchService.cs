@@ -10,7 +10,7 @@ public sealed record CandidateMatch(
     double? DistanceNm,
     decimal TicketUsd,
     double TicketHours,
-    ModelFit Fit = ModelFit.Unknown,
+    ModelFit Fit = ModelFit.No,
     string? Course = null,
     string? RelocateToIcao = null,
     decimal RelocationUsd = 0m);

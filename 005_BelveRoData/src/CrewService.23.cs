@@ -5,7 +5,6 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Pilot;
-using BelveRo.Data.Services;
 
 namespace BelveRo.Data;
 

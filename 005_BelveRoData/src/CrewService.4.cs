@@ -31,8 +31,6 @@ public sealed partial class CrewService : ICrewService
 
     private sealed record TypeIndex(IReadOnlyList<AircraftType> Types, Dictionary<string, AircraftType> ByName);
 
-    private sealed record TypesAt(int Version, IReadOnlyList<AircraftType> Types);
-
     private sealed partial record Relocation(string ToIcao, string RegionId, decimal FeeUsd, double Hours);
 
     public async Task<IReadOnlyList<string>> BookTrainingAsync(Guid crewId, string code, string schoolId,

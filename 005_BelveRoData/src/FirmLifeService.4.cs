@@ -22,7 +22,7 @@ public sealed partial class FirmLifeService
     /// other event runs its own step, but only while the firm trades; an event that finds
     /// nothing to do is logged and left to its step.
     /// </summary>
-    public async Task OnFirmMonthAsync(RegionRun run, Firm f, FirmEvent e, DateTime month, string? sector, CancellationToken ct)
+    internal async Task OnFirmMonthAsync(RegionRun run, Firm f, FirmEvent e, DateTime month, string? sector, CancellationToken ct)
     {
         switch (e.Kind)
         {

@@ -13,7 +13,7 @@ public sealed record JetFuel(
     string?       OrderFboId,
     string?       OrderAirportIcao,
     double        OrderGal,
-    FuelGrade     Grade       = FuelGrade.Jet_A,
+    FuelGrade     Grade       = FuelGrade.JetA,
     double?       CapacityGal = null)
 {
     /// <summary>True when a fuel order names an FBO and a positive quantity.</summary>

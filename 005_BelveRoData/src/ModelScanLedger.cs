@@ -55,5 +55,5 @@ public sealed record NewTypeDraft(
 public sealed record ModelReviewOutcome(
     string? Refusal,
     string? Message,
-    ModelDecision Decision = ModelDecision.Approve,
+    ModelDecision Decision = ModelDecision.Matched,
     IReadOnlyList<string>? Warnings = null);

@@ -190,7 +190,7 @@ public sealed partial class ModelService : IModelService
         => await AcceptMatchAsync(submissionId, approval, await ByAsync(ct), ct);
 
     /// <inheritdoc/>
-    public async Task<ModelReviewOutcome> AcceptTitleAsync(string title, string typeName, bool countsAsSimModel = false, SimModel sim = SimModel.Custom, string? modelName = null, CancellationToken ct = default)
+    public async Task<ModelReviewOutcome> AcceptTitleAsync(string title, string typeName, bool countsAsSimModel = false, SimModel sim = SimModel.Unknown, string? modelName = null, CancellationToken ct = default)
         => await AcceptTitleAsync(title, typeName, countsAsSimModel, sim, modelName, await ByAsync(ct), ct);
 
     /// <inheritdoc/>

@@ -1,6 +1,22 @@
 using System.Collections.Generic;
+using BelveRo.Core.Domain;
 
 namespace BelveRo.Data;
+
+/// <summary>One ledger category's total on a monthly report.</summary>
+public sealed record ReportLine(LedgerCategory Category, decimal Amount);
+
+/// <summary>One tail's flying and costs over a monthly report's month.</summary>
+public sealed record TailReport(
+    string Registration,
+    string TypeName,
+    int Flights,
+    double BlockHours,
+    decimal Fuel,
+    decimal Maintenance,
+    decimal Fees,
+    decimal Total,
+    decimal? PerHour);
 
 /// <summary>
 /// One month's report: the revenue and cost lines, the profit figures, the cash flows

@@ -17,7 +17,7 @@ public sealed partial class NewsRoom
     /// based aircraft at in the day before <paramref name="now"/>, skipping the company
     /// that owns the operator's base. Returns the number of posts that went out.
     /// </summary>
-    public async Task<int> PostRivalsBasedAsync(DateTime now, List<RivalCompany> companies, SaveDbContext db, NewsRivalryOptions o, CancellationToken ct)
+    private async Task<int> PostRivalsBasedAsync(DateTime now, List<RivalCompany> companies, SaveDbContext db, NewsRivalryOptions o, CancellationToken ct)
     {
         var since = now.AddDays(-1);
         // Companies with an empty home field are dropped. The lookup can hold several companies

@@ -21,7 +21,7 @@ namespace BelveRo.Data;
 /// </summary>
 public sealed partial class OperatorService : IOperatorService
 {
-    public async Task<IReadOnlyList<FieldArrival>> FieldArrivalsAsync(
+    private async Task<IReadOnlyList<FieldArrival>> FieldArrivalsAsync(
         DateTime through, string to, DateTime now, IReadOnlyList<(string Fbo, double Share)> shares,
         CancellationToken ct)
     {

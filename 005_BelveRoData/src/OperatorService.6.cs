@@ -18,7 +18,7 @@ namespace BelveRo.Data;
 
 public sealed partial class OperatorService : IOperatorService
 {
-    public async Task<RampParking> ParkingAsync(string icao, CancellationToken ct = default)
+    private async Task<RampParking> ReadParkingAsync(string icao, CancellationToken ct)
     {
         Dictionary<string, string> parked = new(StringComparer.OrdinalIgnoreCase);
         // An empty code returns an empty map before any database work.

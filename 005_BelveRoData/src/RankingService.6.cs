@@ -20,7 +20,7 @@ namespace BelveRo.Data;
 public sealed partial class RankingService : IRankingService
 {
     /// <summary>Ranks one measure over <paramref name="playersOnly"/>'s kind of airline, optionally scoped to a region.</summary>
-    public async Task<Ranked> RankedAsync(RankingMeasure measure, RankingPeriod period, string? regionId,
+    private async Task<Ranked> RankedAsync(RankingMeasure measure, RankingPeriod period, string? regionId,
         bool playersOnly, CancellationToken ct = default)
     {
         // An unknown region scope names no airlines at all.

@@ -8,19 +8,6 @@ using BelveRo.Core.Domain;
 
 namespace BelveRo.Data;
 
-public sealed record ReportLine(LedgerCategory Category, decimal Amount);
-
-public sealed record TailReport(
-    string Registration,
-    string TypeName,
-    int Flights,
-    double BlockHours,
-    decimal Fuel,
-    decimal Maintenance,
-    decimal Fees,
-    decimal Total,
-    decimal? PerHour);
-
 public sealed partial class ReportService
 {
     public async Task<IReadOnlyList<(int Year, int Month)>> PeriodsAsync(CancellationToken ct = default)

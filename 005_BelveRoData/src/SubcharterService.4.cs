@@ -17,7 +17,7 @@ public sealed partial class SubcharterService : ISubcharterService
     /// Back out of a flight handed to an operator before it sets off: it's the player's
     /// booking again, and the operator keeps a fee set by the hours left to departure.
     /// </summary>
-    public async Task<SubcharterResult> RecallAsync(Guid tripId, CancellationToken ct)
+    public async Task<SubcharterResult> RecallAsync(Guid tripId, CancellationToken ct = default)
     {
         using var _ = await _game.EnterAsync(ct);
         await using var db = await _saveFactory.CreateDbContextAsync(ct);

@@ -9,9 +9,9 @@ internal abstract class TimeDeal
 {
     /// <summary>
     /// Plan the deal's moves. <paramref name="book"/> tells whether they are booked;
-    /// the return value is a human-readable note.
+    /// the return value is a human-readable refusal, or null when the moves go ahead.
     /// </summary>
-    public abstract Task<string> MoveAsync(
+    public abstract Task<string?> MoveAsync(
         SaveDbContext db, Trip trip, Company company, bool book, CancellationToken ct);
 
     /// <summary>Settle the deal.</summary>

@@ -1,8 +1,5 @@
 namespace BelveRo.Data.Efb;
 
-/// <summary>One pair of cabins under the cab claim.</summary>
-public sealed record EfbCabinRow(string Forward, string Aft);
-
 /// <summary>
 /// The cabin gauge — the off-duty mirror of the cab, as much service and air as the
 /// cab, at the cabin's numbers. One item of state, written out whole every page (family

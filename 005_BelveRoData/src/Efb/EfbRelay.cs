@@ -1,8 +1,5 @@
 namespace BelveRo.Data.Efb;
 
-/// <summary>One choice a command offers — a key, a handle, a face.</summary>
-public sealed record EfbChoice(string Id, string Label);
-
 /// <summary>
 /// One service the cab offers when asked — its key, its label, the line the command
 /// asks into the open. The Target, when present, opens a destination line above the
