@@ -75,7 +75,7 @@ public sealed partial class OperatorBooksService
             }
 
             var need = FacilityService.NeedOf(op, economy,
-                options.Rivals.Enabled ? Rivals.StyleOf(op.Id, options.Rivals) : OperatorStyle.Generic);
+                options.Rivals.Enabled ? Rivals.StyleOf(op.Id, options.Rivals) : OperatorStyle.Standard);
             var needBest = FboBasing.Best(here.Fbos, need, here.Tier, here.TierClass, fit, books);
             var current = here.Fbos.FirstOrDefault(x => x.FboId == op.BaseFboId);
 

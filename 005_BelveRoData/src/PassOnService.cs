@@ -65,7 +65,7 @@ public sealed class PassOnService(
             .ToListAsync(ct);
         foreach (var t in held.Where(t => t.PassOnAtUtc is null))
         {
-            var style = operators.Rivals.Enabled ? Rivals.StyleOf(t.OperatorId!.Value, operators.Rivals) : OperatorStyle.Generic;
+            var style = operators.Rivals.Enabled ? Rivals.StyleOf(t.OperatorId!.Value, operators.Rivals) : OperatorStyle.Standard;
             var draw = PassOnRules.Draw(t.TakenUtc ?? t.PostedUtc, TripRules.DepartsUtc(t),
                 PassOnRules.FailPercent(style, subcharters), new Random(t.Id.GetHashCode()), options);
             if (draw is null) continue;

@@ -7,6 +7,7 @@
 using Microsoft.Data.Sqlite;
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
+using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;
 
@@ -43,3 +44,9 @@ public sealed record PlanBlock(string Kind,
 /// Id and Tone may be null, and the lane's blocks come as a read-only list.
 /// </summary>
 public sealed record PlanLane(string Kind, Guid? Id, string Name, string Line1, string Line2, string? Tone, IReadOnlyList<PlanBlock> Blocks);
+
+/// <summary>
+/// One aircraft's committed path as the planner chains it: its legs in time order, the
+/// positioning hops the chain needs between them, and the conflicts found at legs.
+/// </summary>
+public sealed record LaneChain(IReadOnlyList<LaneLeg> Legs, IReadOnlyList<LaneHop> Hops, IReadOnlyList<LaneConflict> Conflicts);

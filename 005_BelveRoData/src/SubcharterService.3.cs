@@ -16,8 +16,8 @@ namespace BelveRo.Data;
 
 public sealed partial class SubcharterService : ISubcharterService
 {
-    public async Task<SubcharterResult> HireAsync(Guid tripId, Guid operatorAircraftId, CancellationToken ct,
-        decimal? quoted = null)
+    public async Task<SubcharterResult> HireAsync(Guid tripId, Guid operatorAircraftId,
+        decimal? quoted = null, CancellationToken ct = default)
     {
         // The scope is held until the method returns, so the checks and the hire run within it
         // together.

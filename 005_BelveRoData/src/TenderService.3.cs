@@ -42,17 +42,17 @@ public sealed partial class TenderService : ITenderService
         // The 2010 sim's figures are enormous and full of cents (185 025 872.000062 USD). A bid is dollars: rounding
         // here keeps the message and the stored price sane however the UI sent the number.
         price = Math.Round(price, 0, MidpointRounding.AwayFromZero);
-        var cabin = new TailCabin(aircraft.Registration, CabinRules.Seats(aircraft, _seatOptions), null);
+        var cabin = new TailCabin(aircraft.Registration, CabinRules.Seats(aircraft, _cabin), null);
         // Blockers are collected rather than returned at the first one, so the player sees every
         // reason in a single reply.
-        var blockers = Tenders.BidBlockers(trip, aircraft.Type, price, Now, _marketplace, _bags, cabin).ToList();
+        var blockers = Tenders.BidBlockers(trip, aircraft.Type, price, Now, _options, _economy, cabin).ToList();
         if (await _board.NoFuelStopsAsync(trip, aircraft.Type, ct) is { } fuel) blockers.Add(fuel);
 
         if (trip.TenderKind == TenderKind.Roadshow)
         {
             var nonstop = Itinerary.Of(trip);
             // A null range becomes 0 here and is passed to the nonstop check as is.
-            if (!Roadshows.Nonstop(nonstop, aircraft.Type.RangeNm.GetValueOrDefault(), _marketplace))
+            if (!Roadshows.Nonstop(nonstop, aircraft.Type.RangeNm.GetValueOrDefault(), _options))
                 blockers.Add("A roadshow's meetings leave no time for a fuel stop: this aircraft can't fly every leg nonstop.");
         }
 
@@ -79,8 +79,8 @@ public sealed partial class TenderService : ITenderService
             blockers.Add($"{trip.ClientName} won't fly with you again.");
 
         // And you only compete for what your company's standing puts you in front of.
-        if (_companyCharter is not null
-            && ReputationRules.FloorBlocker(trip, company, _companyCharter) is { } floorBlocker)
+        if (_reputation is not null
+            && ReputationRules.FloorBlocker(trip, company, _reputation) is { } floorBlocker)
             blockers.Add(floorBlocker);
 
         if (blockers.Count > 0) return blockers;          // can't stand, so not worth committing a plane to

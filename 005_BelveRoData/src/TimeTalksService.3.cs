@@ -1,8 +1,9 @@
 /*
  * Decides whether an operator's move of a booked trip's stop times goes ahead, and returns a
- * refusal message or null; AgreeAsync settles the agreed moves. The request is checked, TimeTalks.Apply gives the client's answer, and
- * its view is kept in Quote even when the client refuses. A rated cost must match what the
- * operator last saw before the moved stops are recorded and the result is kept in Talk.
+ * refusal message or null; AgreeAsync settles the agreed moves. The request is checked,
+ * TimeTalks.Apply gives the client's answer, and its view is kept in Quote even when the client
+ * refuses. A rated cost must match what the operator last saw before the moved stops are
+ * recorded and the result is kept in Talk.
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;

@@ -25,6 +25,7 @@ using BelveRo.Core.Reputation;
 using BelveRo.Core.Tracking;
 using BelveRo.Core.Weather;
 using BelveRo.Data.Views;
+using TafRow = BelveRo.Data.Views.TafRow;
 
 namespace BelveRo.Data.Efb;
 
