@@ -215,7 +215,7 @@ internal static class ClientMemoryReader
         var past = trips.Select(Past).ToList();
         // Fleet ids and active crew ids let Recall tell which remembered tails and captains are
         // still with the company.
-        var activeCrew = crew.Where(c => c.CompanyId == companyId && c.Status == CrewStatus.Active)
+        var activeCrew = crew.Where(c => c.CompanyId == companyId && c.Status == CrewStatus.Hired)
             .Select(c => c.Id).ToHashSet();
         return ClientMemories.Recall(past,
             fleet.Select(a => a.Id).ToHashSet(), activeCrew, o);

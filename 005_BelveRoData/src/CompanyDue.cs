@@ -84,7 +84,7 @@ public sealed class CompanyDue(IDbContextFactory<SaveDbContext> saveFactory, IDb
 
         // Counts crew with no company who either need a role or are set to train. The query has
         // the same shape as the per-company role read below, but with CompanyId null.
-        bool hasCrew = await db.Crew.AnyAsync(c => c.CompanyId == null && (c.Status == CrewStatus.Active && c.Role == null || c.Handling == PilotHandling.Train), ct);
+        bool hasCrew = await db.Crew.AnyAsync(c => c.CompanyId == null && (c.Status == CrewStatus.Hired && c.Role == null || c.Handling == PilotHandling.Train), ct);
         // Such unowned crew have no company to attach to, so only the oldest non-deleted company
         // is marked for Salaries. If there is no live company, nothing is marked.
         if (hasCrew)
@@ -123,7 +123,7 @@ public sealed class CompanyDue(IDbContextFactory<SaveDbContext> saveFactory, IDb
 
         // the crew: a wage, a quick hire's hours up, a course over, pay held after it, a role to set, arrivals and leavings
         yield return new(CompanyStep.Salaries, "a monthly salary due",
-            (db, now) => db.Crew.Where(c => c.CompanyId != null && c.Status == CrewStatus.Active
+            (db, now) => db.Crew.Where(c => c.CompanyId != null && c.Status == CrewStatus.Hired
                     && c.Contract == CrewContract.Salaried && c.NextPayUtc <= now)
                 .Select(c => c.CompanyId!.Value));
         // The cutoff is a fixed number of hours back. With QuickHireHours of 8 and now at 12:00,
@@ -133,7 +133,7 @@ public sealed class CompanyDue(IDbContextFactory<SaveDbContext> saveFactory, IDb
         {
             DateTime hiredBy = now.AddHours(-crew.QuickHireHours);
             return db.Crew
-                .Where(c => c.CompanyId != null && c.Status == CrewStatus.Active
+                .Where(c => c.CompanyId != null && c.Status == CrewStatus.Hired
                     && c.Contract == CrewContract.OnDemand
                     && (c.HiredUtc <= hiredBy || c.TrainingUntilUtc > now))
                 .Select(c => c.CompanyId!.Value);
@@ -143,27 +143,27 @@ public sealed class CompanyDue(IDbContextFactory<SaveDbContext> saveFactory, IDb
             (db, now) => db.CrewTrainings.Where(t => t.Status == TrainingStatus.Underway && t.EndsUtc <= now).Select(t => t.CompanyId));
         // Active crew whose held-pay period has ended.
         yield return new(CompanyStep.Salaries, "pay held after a course, its months over",
-            (db, now) => db.Crew.Where(c => c.CompanyId != null && c.Status == CrewStatus.Active
+            (db, now) => db.Crew.Where(c => c.CompanyId != null && c.Status == CrewStatus.Hired
                     && c.PayHeldUntilUtc <= now).Select(c => c.CompanyId!.Value));
         // The && is grouped before the ||, so any owned crew member set to train matches whatever
         // their status. This read has no time test.
         yield return new(CompanyStep.Salaries, "a pilot's role or handling to set", (db, _) => db.Crew
             .Where(c => c.CompanyId != null
-                && (c.Status == CrewStatus.Active && c.Role == null || c.Handling == PilotHandling.Train)).Select(c => c.CompanyId!.Value));
+                && (c.Status == CrewStatus.Hired && c.Role == null || c.Handling == PilotHandling.Train)).Select(c => c.CompanyId!.Value));
         // Active crew whose arrival time has come.
         yield return new(CompanyStep.Salaries, "a pilot arriving",
-            (db, now) => db.Crew.Where(c => c.CompanyId != null && c.Status == CrewStatus.Active && c.ArrivesUtc <= now).Select(c => c.CompanyId!.Value));
+            (db, now) => db.Crew.Where(c => c.CompanyId != null && c.Status == CrewStatus.Hired && c.ArrivesUtc <= now).Select(c => c.CompanyId!.Value));
         // Anyone with a nights-away start is returned on every tick, because this read has no time
         // test.
         yield return new(CompanyStep.Salaries, "a pilot away: nights counted at the home's 03:00, home again",
-            (db, _) => db.Crew.Where(c => c.CompanyId != null && c.Status == CrewStatus.Active && c.NightsAwayFromUtc != null).Select(c => c.CompanyId!.Value));
+            (db, _) => db.Crew.Where(c => c.CompanyId != null && c.Status == CrewStatus.Hired && c.NightsAwayFromUtc != null).Select(c => c.CompanyId!.Value));
         // The window looks forward rather than back. With NoticeDays of 30, or 30 when no
         // acquisition options are given, a pilot leaving on day 20 matches from day -10 onward.
         yield return new(CompanyStep.Salaries, "a bought operator's pilot giving notice or leaving", (db, now) =>
         {
             DateTime noticeBy = now.AddDays(acquisitions?.Crew.NoticeDays ?? 30);
             return db.Crew
-                .Where(c => c.CompanyId != null && c.Status == CrewStatus.Active
+                .Where(c => c.CompanyId != null && c.Status == CrewStatus.Hired
                     && c.LeavesUtc != null && c.LeavesUtc <= noticeBy)
                 .Select(c => c.CompanyId!.Value);
         });

@@ -38,7 +38,7 @@ public sealed partial class CrewService(GameCalendar calendar, GameOptions optio
             // An existing hold reaching past the course end is kept. A negative PayHoldMonths
             // counts as zero, giving a hold that ends at EndsUtc, so the pass below restores pay
             // in this same call.
-            if (member.Status == CrewStatus.Active
+            if (member.Status == CrewStatus.Hired
                 && !(member.PayHeldUntilUtc > t.EndsUtc))
                 member.PayHeldUntilUtc =
                     t.EndsUtc.AddMonths(Math.Max(0, options.Training.PayHoldMonths));
@@ -47,7 +47,7 @@ public sealed partial class CrewService(GameCalendar calendar, GameOptions optio
 
         // A member whose pay-hold ran out resumes here with the wage their experience earns.
         List<CrewMember> due = await db.Crew
-            .Where(c => c.Status == CrewStatus.Active && c.PayHeldUntilUtc != null
+            .Where(c => c.Status == CrewStatus.Hired && c.PayHeldUntilUtc != null
                         && c.PayHeldUntilUtc <= now)
             .ToListAsync(ct);
         if (due.Count > 0)

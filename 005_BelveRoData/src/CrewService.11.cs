@@ -20,7 +20,7 @@ public async Task<CrewMember?> DayPilotForRatingAsync(string icao, AircraftRatin
         // Each leg has four nullable seat ids, which are flattened into one set; OfType<Guid>
         // drops the empty seats.
         var onCrewTrips = (await db.CrewLegs.AsNoTracking()
-                .Where(l => l.Phase != CrewLegPhase.Completed && l.Phase != CrewLegPhase.Cancelled)
+                .Where(l => l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Cancelled)
                 .Select(l => new { l.CaptainId, l.FirstOfficerId, l.ReliefPilotId, l.ReliefPilot2Id })
                 .ToListAsync(ct))
             .SelectMany(l => new[] { l.CaptainId, l.FirstOfficerId, l.ReliefPilotId, l.ReliefPilot2Id })

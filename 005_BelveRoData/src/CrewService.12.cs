@@ -80,7 +80,7 @@ public sealed partial class CrewService : ICrewService
         if (!await ClaimAsync(db, crew.Id, me.Id, ct)) return [TakenByAnother];
         if (move is not null) Relocate(db, me, crew, move, sets);
         crew.CompanyId = me.Id;
-        crew.Status = CrewStatus.Employed;
+        crew.Status = CrewStatus.Hired;
         crew.Contract = contract;
         crew.HiredUtc = sets;
         crew.AvailableUntilUtc = null;

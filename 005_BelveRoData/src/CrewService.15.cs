@@ -27,7 +27,7 @@ public sealed partial class CrewService : ICrewService
         // Matching on company too means another company's crew reads as not found.
         var pilot = await ctx.Crew.FirstOrDefaultAsync(
             c => c.Id == crewId && c.CompanyId == company.Id, ct);
-        if (pilot is null || pilot.Status != CrewStatus.Employed)
+        if (pilot is null || pilot.Status != CrewStatus.Hired)
             return ["That pilot isn't with the company."];
         if (pilot.LeavesUtc is not { } leaves)
             return [$"{pilot.Name} isn't leaving."];

@@ -26,7 +26,7 @@ public sealed partial class CrewService : ICrewService
     {
         var posted = new List<string>();
         var crew = await db.Crew
-            .Where(c => c.Status == CrewStatus.Active && c.LeavesUtc != null)
+            .Where(c => c.Status == CrewStatus.Hired && c.LeavesUtc != null)
             .ToListAsync(ct);
         // With no one leaving, nothing else is queried and the empty list is returned.
         if (crew.Count == 0) return posted;

@@ -37,7 +37,7 @@ public sealed partial class CrewService : ICrewService
         // matches one active crew member.
         var ids = crewIds.Distinct().ToList();
         var company = await db.Companies.SingleAsync(ct);
-        var crew = await db.Crew.Where(c => ids.Contains(c.Id) && c.Status == CrewStatus.Active).ToListAsync(ct);
+        var crew = await db.Crew.Where(c => ids.Contains(c.Id) && c.Status == CrewStatus.Hired).ToListAsync(ct);
         // A mismatch means an id was not found or that crew member is not Active.
         if (crew.Count != ids.Count)
             return (Empty("", ["One of them isn't on the payroll."]), []);
@@ -66,7 +66,7 @@ public sealed partial class CrewService : ICrewService
             || (l.FirstOfficerId != null && crew.Select(c => c.Id).Contains(l.FirstOfficerId.Value))
             || (l.ReliefPilotId != null && crew.Select(c => c.Id).Contains(l.ReliefPilotId.Value))
             || (l.ReliefPilot2Id != null && crew.Select(c => c.Id).Contains(l.ReliefPilot2Id.Value)))
-            && l.Phase != CrewLegPhase.Completed && l.Phase != CrewLegPhase.Cancelled, ct))
+            && l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Cancelled, ct))
             problems.Add("One of them is on a crew's trip: let it finish or take it back first.");
         if (player)
         {

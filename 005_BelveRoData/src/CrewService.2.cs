@@ -39,7 +39,7 @@ public sealed partial class CrewService : ICrewService
 		// this trip starts; an actual block-in is used in preference to the planned one.
 		var crewIn = await db.CrewLegs.AsNoTracking()
 			.Where(l => l.AircraftId == aircraftId && l.TripId != trip.Id
-				&& l.Phase != CrewLegPhase.Completed && l.Phase != CrewLegPhase.Cancelled
+				&& l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Cancelled
 				&& l.PlannedReportUtc < start)
 			.MaxAsync(l => l.BlockInUtc ?? l.PlannedBlockInUtc, ct);
 
@@ -130,7 +130,7 @@ public sealed partial class CrewService : ICrewService
 			return null;
 
 		var seated = await db.Crew.AsNoTracking()
-			.FirstOrDefaultAsync(c => c.Id == id && c.Status == CrewStatus.Employed, ct);
+			.FirstOrDefaultAsync(c => c.Id == id && c.Status == CrewStatus.Hired, ct);
 
 		// The pilot is kept only when FirstOfficerNotAboard gives no reason and their ratings
 		// cover the type.
@@ -161,7 +161,7 @@ public sealed partial class CrewService : ICrewService
 
 		var info = _pilots.InfoFor(type.JetCardName);
 		// Any employed pilot rated on the type blocks the hire, whatever role that pilot holds.
-		var hired = await db.Crew.AsNoTracking().Where(c => c.Status == CrewStatus.Employed).ToListAsync(ct);
+		var hired = await db.Crew.AsNoTracking().Where(c => c.Status == CrewStatus.Hired).ToListAsync(ct);
 		if (hired.Any(c => CrewRules.Rated(c.Ratings, info)))
 			return (false, "A pilot rated on it is hired already.");
 
@@ -223,7 +223,7 @@ public sealed partial class CrewService : ICrewService
 		}
 
 		fo.CompanyId = company.Id;
-		fo.Status = CrewStatus.Employed;
+		fo.Status = CrewStatus.Hired;
 		fo.Contract = CrewContract.Salaried;
 		fo.HiredUtc = Now;
 		fo.AvailableUntilUtc = null;

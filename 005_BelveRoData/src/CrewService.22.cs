@@ -31,7 +31,7 @@ public sealed partial class CrewService(
         await using var db = await dbFactory.CreateDbContextAsync(ct);
 
         var crew = await db.Crew.AsNoTracking()
-            .SingleOrDefaultAsync(x => x.Id == crewId && x.Status == CrewStatus.Active, ct);
+            .SingleOrDefaultAsync(x => x.Id == crewId && x.Status == CrewStatus.Hired, ct);
         // An unknown id, or a pilot whose status is not Active, gets an empty name, no courses and
         // one message.
         if (crew is null)

@@ -22,7 +22,7 @@ public sealed partial class CrewService : ICrewService
     public async Task<(CrewTravelQuote Quote, CrewMember? Sent)> DirectAsync(Guid id, string toIcao, SaveDbContext db, CancellationToken ct)
     {
         // Members of any status other than Active are not found and get the payroll refusal.
-        var member = await db.Crew.SingleOrDefaultAsync(x => x.Id == id && x.Status == CrewStatus.Active, ct);
+        var member = await db.Crew.SingleOrDefaultAsync(x => x.Id == id && x.Status == CrewStatus.Hired, ct);
         if (member is null)
             return (CrewTravelQuote.Refused(id, "", (toIcao ?? "").Trim().ToUpperInvariant(), "That pilot isn't on the payroll."), null);
         var now = Now;

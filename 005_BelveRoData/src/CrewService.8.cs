@@ -39,7 +39,7 @@ public sealed partial class CrewService : ICrewService
 
         // 1) Monthly pay.
         var monthlyCrew = await db.Crew
-            .Where(c => c.Status == CrewStatus.Active
+            .Where(c => c.Status == CrewStatus.Hired
                      && c.Contract == CrewContract.Contract
                      && c.NextPayUtc <= now)
             .ToListAsync(ct);
@@ -82,7 +82,7 @@ public sealed partial class CrewService : ICrewService
             .ToListAsync(ct));
 
         var activeLegs = db.CrewLegs.Where(l =>
-            l.Phase != CrewLegPhase.Completed && l.Phase != CrewLegPhase.Cancelled);
+            l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Cancelled);
         var legCrews = await activeLegs
             .Select(l => new { l.CaptainId, l.FirstOfficerId, l.ReliefPilotId, l.ReliefPilot2Id })
             .ToListAsync(ct);
@@ -93,7 +93,7 @@ public sealed partial class CrewService : ICrewService
 
         // 3) Quick hires whose hours are up and who are not on duty leave.
         var quickHires = await db.Crew
-            .Where(c => c.Status == CrewStatus.Active
+            .Where(c => c.Status == CrewStatus.Hired
                      && c.Contract == CrewContract.Quick)
             .ToListAsync(ct);
 

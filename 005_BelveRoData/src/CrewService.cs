@@ -158,7 +158,7 @@ public sealed partial class CrewService : ICrewService
                 ratings, crew.TotalHours, crew.Service, crew.Discipline, crew.Handling,
                 seat.Role, types);
             crew.CompanyId = company.Id;
-            crew.Status = CrewStatus.Active;
+            crew.Status = CrewStatus.Hired;
             crew.Contract = CrewContract.Permanent;
             crew.HiredUtc = now;
             crew.AvailableUntilUtc = null;
@@ -244,7 +244,7 @@ public sealed partial class CrewService : ICrewService
         using var _ = await _game.EnterAsync(ct);
         await using var db = await _saves.CreateDbContextAsync(ct);
         // A missing id and a pilot who isn't active get the same message.
-        var crew = await db.Crew.SingleOrDefaultAsync(x => x.Id == id && x.Status == CrewStatus.Active, ct);
+        var crew = await db.Crew.SingleOrDefaultAsync(x => x.Id == id && x.Status == CrewStatus.Hired, ct);
         if (crew is null) return new[] { "That pilot isn't on the payroll." };
         if (crew.Contract == CrewContract.Agency)
             return new[] { $"{crew.Name} is an agency pilot for the day: a quick hire flies as a first officer only." };
@@ -272,7 +272,7 @@ public sealed partial class CrewService : ICrewService
         using var _ = await _game.EnterAsync(ct);
         await using var db = await _saves.CreateDbContextAsync(ct);
         var crew = await db.Crew.AsNoTracking().SingleOrDefaultAsync(
-            x => x.Id == id && x.Status == CrewStatus.Active, ct);
+            x => x.Id == id && x.Status == CrewStatus.Hired, ct);
         if (crew is null) return "That pilot isn't on the payroll.";
         // A pilot at base who still has an arrival later than Now is not treated as home and can
         // be sent; only a pilot at base with no pending arrival is refused.
@@ -461,7 +461,7 @@ public sealed partial class CrewService : ICrewService
         await using var db = await _saves.CreateDbContextAsync(ct);
         var company = await db.Companies.AsNoTracking().SingleAsync(ct);
         var hired = await db.Crew
-            .Where(c => c.CompanyId == company.Id && c.Status == CrewStatus.Active)
+            .Where(c => c.CompanyId == company.Id && c.Status == CrewStatus.Hired)
             .OrderBy(c => c.Name).ToListAsync(ct);
         return await ListAsync(hired, db, ct);
     }

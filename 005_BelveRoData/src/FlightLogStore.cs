@@ -114,7 +114,7 @@ public sealed class FlightLogStore : IFlightLogStore
             // hours are not company hours.
             .Where(f => f.Purpose != HopPurpose.Crew)
             .Where(f => f.BlockOutUtc >= sinceUtc && f.BlockInUtc != null
-                && (!validOnly || f.Outcome == FlightOutcome.Completed));
+                && (!validOnly || f.Outcome == FlightOutcome.Valid));
 
         // Only the three needed columns are fetched, and the filtering is done in memory. A hop
         // with a block-in at or before its block-out is dropped. Each hop counts wholly in its
@@ -237,7 +237,7 @@ public sealed class FlightLogStore : IFlightLogStore
         // The whole welcome depends on the fuel service's loyalty options. A missing service,
         // facilities block or loyalty block, or a disabled one, gives no welcome.
         Core.Facilities.FboLoyaltyOptions? o = _fuel?.Facilities?.Loyalty;
-        if (o is null || !o.Enabled || log.Outcome != FlightOutcome.Completed
+        if (o is null || !o.Enabled || log.Outcome != FlightOutcome.Valid
             || log.BlockInUtc is not DateTime blockIn) return null;
         // The anchor stop is the refuel logged at this hop's block-in, first by FBO id.
         FboUse? stop = await db.FboUses.AsNoTracking()

@@ -170,7 +170,7 @@ public sealed partial class FlightSessionService
         // one aircraft query.
         var flying = db.FlightSessions.Where(s => s.Status == FlightSessionStatus.InFlight).Select(s => s.AircraftId);
         var crewed = db.CrewLegs
-            .Where(l => l.Phase != CrewLegPhase.Completed && l.Phase != CrewLegPhase.Abandoned)
+            .Where(l => l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Abandoned)
             .Select(l => l.AircraftId);
         // For example, an aircraft still marked in flight whose only session was discarded and
         // whose crew legs are all Completed or Abandoned is stray and gets its mark cleared.

@@ -201,7 +201,7 @@ public sealed class FlightShareService(
         }
 
         // The settlement check on AppliedUtc is only reached for completed flights.
-        return log.Outcome != FlightOutcome.Completed
+        return log.Outcome != FlightOutcome.Valid
             ? $"Only a valid flight can be shared: this one was {(log.Outcome == FlightOutcome.Void ? "stopped" : "voided")}."
             : log.AppliedUtc is null
                 ? "The flight isn't settled yet: it can be shared once it is."
@@ -234,7 +234,7 @@ public sealed class FlightShareService(
             .FirstOrDefaultAsync(f => f.ShareId == shareId, ct);
 
         // Only a completed, real, shared flight the pilot flew has a page.
-        if (log is null || log.Outcome != FlightOutcome.Completed || log.IsSynthetic
+        if (log is null || log.Outcome != FlightOutcome.Valid || log.IsSynthetic
             || log.SharedUtc is not { } shared
             || log.Purpose == FlightPurpose.Crew)
         {
@@ -387,7 +387,7 @@ public sealed class FlightShareService(
             .IgnoreQueryFilters(["Company"])
             .Where(f => f.CompanyId == companyId
                 && f.ShareId != null
-                && f.Outcome == FlightOutcome.Completed
+                && f.Outcome == FlightOutcome.Valid
                 && f.Purpose != FlightPurpose.Crew)
             .OrderByDescending(f => f.SharedUtc)
             .Take(count)

@@ -133,7 +133,7 @@ public sealed partial class ManagementService : IManagementService
         // reset the notice nor post news again.
         if (a.Status == ManagementStatus.Active && misses.Count >= _options.EndAfterMissed)
         {
-            a.Status = ManagementStatus.Ending;
+            a.Status = ManagementStatus.Notice;
             a.NoticeBy = NoticeBy.Owner;
             a.NoticeUtc = now;
             a.EndsUtc = now.AddDays(_options.NoticeDays);

@@ -54,7 +54,7 @@ public sealed partial class ManagementService : IManagementService
         var alreadyManaged = await db.ManagementAgreements.IgnoreQueryFilters([nameof(Company)])
             .AnyAsync(a => a.ClientId == offer.ClientId
                 && a.Id != offer.Id
-                && (a.Status == ManagementStatus.Active || a.Status == ManagementStatus.Delinquent), ct);
+                && (a.Status == ManagementStatus.Active || a.Status == ManagementStatus.Notice), ct);
         if (alreadyManaged)
             return new[] { $"{offer.OwnerName}'s aircraft is managed already." };
 

@@ -92,7 +92,7 @@ public sealed partial class ManagementService : IManagementService
         // The owner's name comes only from an Active or Ending agreement; an ended or missing one
         // bills nothing.
         var owner = await db.ManagementAgreements.IgnoreQueryFilters(["Company"]).AsNoTracking()
-            .Where(a => a.Id == id && (a.Status == ManagementStatus.Active || a.Status == ManagementStatus.Ending))
+            .Where(a => a.Id == id && (a.Status == ManagementStatus.Active || a.Status == ManagementStatus.Notice))
             .Select(a => a.OwnerName)
             .FirstOrDefaultAsync(ct);
         if (owner is null) return;
@@ -168,7 +168,7 @@ public sealed partial class ManagementService : IManagementService
             .FirstOrDefaultAsync(ct);
         if (preferred == a.CompanyId) return null;          // still preferred: nothing to say
 
-        a.Status = ManagementStatus.Ending;
+        a.Status = ManagementStatus.Notice;
         a.NoticeBy = NoticeBy.Owner;
         a.NoticeUtc = now;
         // Uses the firms' own notice days rather than the notice days Notice uses, and unlike
@@ -236,7 +236,7 @@ public sealed partial class ManagementService : IManagementService
     /// </summary>
     private string Notice(ManagementAgreement a, NoticeBy by, ManagementEnd why, DateTime now, string words)
     {
-        a.Status = ManagementStatus.Ending;
+        a.Status = ManagementStatus.Notice;
         a.NoticeBy = by;
         a.NoticeUtc = now;
         a.EndsUtc = now.AddDays(_options.NoticeDays);
@@ -266,7 +266,7 @@ public sealed partial class ManagementService : IManagementService
             return ManagedOwners.None;
 
         var live = await db.ManagementAgreements.IgnoreQueryFilters(["Company"]).AsNoTracking()
-            .Where(a => (a.Status == ManagementStatus.Active || a.Status == ManagementStatus.Ending) && a.AircraftId != null)
+            .Where(a => (a.Status == ManagementStatus.Active || a.Status == ManagementStatus.Notice) && a.AircraftId != null)
             .ToListAsync(ct);
         // Only Active or Ending agreements with an aircraft count as live.
         if (live.Count == 0) return ManagedOwners.None;
@@ -329,12 +329,12 @@ public sealed partial class ManagementService : IManagementService
         var company = await db.Companies.SingleAsync(ct);
         var seed = await _seeds.SeedAsync(ct);
         var running = await db.ManagementAgreements
-            .Where(a => a.CompanyId == company.Id && (a.Status == ManagementStatus.Active || a.Status == ManagementStatus.Ending))
+            .Where(a => a.CompanyId == company.Id && (a.Status == ManagementStatus.Active || a.Status == ManagementStatus.Notice))
             .OrderBy(a => a.Id).ToListAsync(ct);
         foreach (var a in running)
         {
             var aircraft = a.AircraftId is { } id ? await db.Aircraft.FirstOrDefaultAsync(x => x.Id == id, ct) : null;
-            if (a.Status == ManagementStatus.Ending && a.EndsUtc is { } ends && ends <= now)
+            if (a.Status == ManagementStatus.Notice && a.EndsUtc is { } ends && ends <= now)
             {
                 lines.Add(await EndAsync(db, company, a, aircraft, a.End, now, ct));
                 continue;
@@ -386,7 +386,7 @@ public sealed partial class ManagementService : IManagementService
         await using var db = await _saves.CreateDbContextAsync(ct);
         var company = await db.Companies.SingleAsync(ct);
         var a = await db.ManagementAgreements.FirstOrDefaultAsync(x => x.Id == agreementId && x.CompanyId == company.Id, ct);
-        if (a is null || a.Status is not (ManagementStatus.Active or ManagementStatus.Ending))
+        if (a is null || a.Status is not (ManagementStatus.Active or ManagementStatus.Notice))
             return ["That agreement isn't running."];
         var aircraft = a.AircraftId is { } id ? await db.Aircraft.FirstOrDefaultAsync(x => x.Id == id, ct) : null;
         if (aircraft is not null && await InHandAsync(db, aircraft.Id, ct) && aircraft.InFlightSinceUtc is not null)

@@ -92,7 +92,7 @@ public sealed partial class ModelService : IModelService
             // The oldest pending row with the same key is where a repeat scan is folded in, so
             // every duplicate points at one row.
             ModelSubmission? duplicate = await db.ModelSubmissions.Where(s => s.ModelKey == keys.Key
-                    && s.Status == ModelSubmissionStatus.Pending)
+                    && s.Status == ModelSubmissionStatus.Open)
                 .OrderBy(s => s.CreatedUtc).FirstOrDefaultAsync(ct);
             ModelSubmission submission = new()
             {
@@ -107,7 +107,7 @@ public sealed partial class ModelService : IModelService
                 ScanJson = JsonSerializer.Serialize(scan, Json),
                 ClaimedTypeName = claimed,
                 Note = note is { Length: > 0 } ? note : null,
-                Status = duplicate is null ? ModelSubmissionStatus.Pending : ModelSubmissionStatus.Duplicate,
+                Status = duplicate is null ? ModelSubmissionStatus.Open : ModelSubmissionStatus.Duplicate,
                 DuplicateOfId = duplicate?.Id,
             };
             db.ModelSubmissions.Add(submission);

@@ -203,7 +203,7 @@ public sealed partial class ModelService : IModelService
             new(r.Id, r.CreatedUtc, r.CompanyName, r.Title, r.ClaimedTypeName, r.Status, r.Decision, r.DecidedTypeName,
                 r.ReviewNote, r.ReviewedUtc, seen.GetValueOrDefault(r.DuplicateOfId ?? r.Id, 1),
                 ModelIdentity.Package(Scan(r).AircraftCfgPath), r.Designator, r.Spam,
-                r.Status == ModelSubmissionStatus.Pending ? service.PackageType(r.PackageKey) : null);
+                r.Status == ModelSubmissionStatus.Open ? service.PackageType(r.PackageKey) : null);
     }
 
     private sealed record SubmissionStamp(string ModelKey, ModelSubmissionStatus Status, DateTime CreatedUtc);
@@ -217,7 +217,7 @@ public sealed partial class ModelService : IModelService
         /// Key match is exact and case-sensitive; only Pending and Held count as open.
         /// </summary>
         internal bool IsOpenForKey(SubmissionStamp s) =>
-            s.ModelKey == key && s.Status is ModelSubmissionStatus.Pending or ModelSubmissionStatus.Held;
+            s.ModelKey == key && s.Status is ModelSubmissionStatus.Open or ModelSubmissionStatus.Held;
 
         /// <summary>
         /// Strictly newer than seven days before Now, so a submission created exactly seven days

@@ -37,7 +37,7 @@ public sealed partial class ModelService : IModelService
 
         var row = await db.ModelSubmissions.FirstOrDefaultAsync(s => s.Id == submissionId, ct);
         if (row is null) return Refusal("There's no such submission.");
-        if (row.Status != ModelSubmissionStatus.Pending)
+        if (row.Status != ModelSubmissionStatus.Open)
             return Refusal($"That submission is {row.Status.ToString().ToLowerInvariant()}, not open.");
 
         // The approval's name wins, then the submitter's claimed name, then whatever PackageType
@@ -129,7 +129,7 @@ public sealed partial class ModelService : IModelService
             // Oldest first, so the matched and left lists read in queue order.
             var waiting = await db.ModelSubmissions
                 .Where(s => s.PackageKey == row.PackageKey && s.Id != row.Id
-                    && s.Status == ModelSubmissionStatus.Pending)
+                    && s.Status == ModelSubmissionStatus.Open)
                 .OrderBy(s => s.CreatedUtc).ToListAsync(ct);
             var matched = new List<string>();
             var left = new List<string>();

@@ -19,7 +19,7 @@ public sealed partial class ModelService : IModelService
         // so only the first failing rule's message is returned.
         var live = await Senders(db, companyId, accountId).Select(s => new { s.ModelKey, s.Status, s.CreatedUtc }).ToListAsync(ct);
         if (live.Any(s => s.ModelKey == key)) return "You've sent this model already: it waits for review.";
-        if (live.Count(s => s.Status == ModelSubmissionStatus.Pending) >= _options.MaxOpenPerCompany) return $"You have {_options.MaxOpenPerCompany} models waiting for review; send another once one is answered.";
+        if (live.Count(s => s.Status == ModelSubmissionStatus.Open) >= _options.MaxOpenPerCompany) return $"You have {_options.MaxOpenPerCompany} models waiting for review; send another once one is answered.";
         // Rows created within seven days of Now count toward the weekly limit, and a null result
         // means every check passed.
         if (live.Count(s => s.CreatedUtc >= Now.AddDays(-7)) >= _options.MaxPerWeek) return $"You've sent {_options.MaxPerWeek} models this week; send another next week.";

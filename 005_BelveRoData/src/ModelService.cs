@@ -86,7 +86,7 @@ public sealed partial class ModelService : IModelService
             // A Folded submission counts as open alongside Pending; the newest by CreatedUtc wins.
             ModelSubmission? mine = await db.ModelSubmissions.AsNoTracking()
                 .Where(s => s.CompanyId == company && s.ModelKey == keys.Key
-                    && (s.Status == ModelSubmissionStatus.Pending || s.Status == ModelSubmissionStatus.Folded))
+                    && (s.Status == ModelSubmissionStatus.Open || s.Status == ModelSubmissionStatus.Folded))
                 .OrderByDescending(s => s.CreatedUtc).FirstOrDefaultAsync(ct);
             if (mine is not null)
             {
@@ -106,7 +106,7 @@ public sealed partial class ModelService : IModelService
         // Folded rows never appear; includeClosed adds every other status. Rows are sorted by
         // status value, then oldest first, and only the first 500 are returned.
         List<ModelSubmission> rows = await db.ModelSubmissions.AsNoTracking()
-            .Where(s => s.Status != ModelSubmissionStatus.Folded && (includeClosed || s.Status == ModelSubmissionStatus.Pending))
+            .Where(s => s.Status != ModelSubmissionStatus.Folded && (includeClosed || s.Status == ModelSubmissionStatus.Open))
             .OrderBy(s => s.Status).ThenBy(s => s.CreatedUtc).Take(500).ToListAsync(ct);
         return await LinesAsync(db, rows, ct);
     }

@@ -73,7 +73,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
                     : null;
                 // Covers a missing crew id, a pilot not found for this company, and a pilot in any
                 // non-Active status.
-                if (pilot is not { Status: CrewStatus.Active })
+                if (pilot is not { Status: CrewStatus.Hired })
                 {
                     r.Status = OperatorReactionStatus.Superseded;
                     await db.SaveChangesAsync(ct);

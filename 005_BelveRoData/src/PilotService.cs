@@ -368,7 +368,7 @@ public sealed class PilotService(
         if (aircraft.Count == 0) return new HashSet<Guid>();
         var ids = aircraft.Select(a => a.Id).ToList();
         var crewed = await db.CrewLegs.AsNoTracking()
-            .Where(l => ids.Contains(l.AircraftId) && l.Phase != CrewLegPhase.Completed && l.Phase != CrewLegPhase.Cancelled)
+            .Where(l => ids.Contains(l.AircraftId) && l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Cancelled)
             .Select(l => l.AircraftId)
             .Distinct()
             .ToListAsync(ct);
@@ -739,7 +739,7 @@ public sealed class PilotService(
             return (null, null, aircraft.Registration + " has no MSFS 2024 model, so it can't fly the checkride.");
 
         var crewed = await db.CrewLegs.AsNoTracking()
-            .AnyAsync(l => l.AircraftId == id && l.Phase != CrewLegPhase.Completed && l.Phase != CrewLegPhase.Cancelled, ct);
+            .AnyAsync(l => l.AircraftId == id && l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Cancelled, ct);
         if (CheckrideAnywhere.Unavailable(aircraft, crewed, Now) is { } unavailable)
             return (null, null, unavailable);
 
@@ -920,7 +920,7 @@ public sealed class PilotService(
                     log.OverspeedSeconds, log.FlapOverspeedSeconds, log.GearOverspeedSeconds, fleetOptions);
                 // Hours and cycles are added only for completed flights, but wear applies to any
                 // outcome.
-                if (log.Outcome == FlightOutcome.Completed)
+                if (log.Outcome == FlightOutcome.Valid)
                 {
                     own.AirframeHours = Math.Round(own.AirframeHours + airborneHours, 2);
                     own.Cycles += 1;

@@ -82,7 +82,7 @@ public sealed partial class RankingService : IRankingService
         // counts. Both block times must be present for the active-hours calculation below.
         var flights = await db.FlightLogs.IgnoreQueryFilters(["Company"]).AsNoTracking()
             .Where(f => ids.Contains(f.CompanyId)
-                     && f.Outcome == FlightOutcome.Completed
+                     && f.Outcome == FlightOutcome.Valid
                      && !f.IsSynthetic
                      && f.BlockOutUtc != null && f.BlockInUtc != null
                      && (from == null || f.BlockInUtc >= from)

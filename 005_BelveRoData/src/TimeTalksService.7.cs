@@ -87,7 +87,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
                 flies = trip.CopilotId is { } seated
                     ? await db.Crew.AsNoTracking()
                         .FirstOrDefaultAsync(
-                            c => c.Id == seated && c.Status == CrewStatus.Active,
+                            c => c.Id == seated && c.Status == CrewStatus.Hired,
                             ct)
                     : null;
                 // Also covers a saved copilot who is no longer Active, since that lookup returns
