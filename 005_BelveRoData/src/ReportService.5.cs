@@ -16,14 +16,14 @@ namespace BelveRo.Data;
 /// <summary>EF-backed report service. Reads everything inside one read transaction.</summary>
 public sealed partial class ReportService : IReportService
 {
-    public async Task<FinanceCharts> ChartsAsync(ChartPeriod period, CancellationToken ct = default)
+    public async Task<FinanceCharts> ChartsAsync(ChartPeriod period = ChartPeriod.Months12, CancellationToken ct = default)
     {
         // Read once, so every cut-off below uses the same instant; with no time provider set, the
         // system clock is used.
         var now = Utc((timeProvider ?? TimeProvider.System).GetUtcNow().UtcDateTime);
         var today = now.Date;
 
-        await using var db = await factory.CreateDbContextAsync(ct);
+        await using var db = await _factory.CreateDbContextAsync(ct);
         // The entry, aircraft, trip, sheet and company reads below all run inside this one
         // transaction.
         await using var tx = await db.Database.BeginTransactionAsync(System.Data.IsolationLevel.RepeatableRead, ct);
