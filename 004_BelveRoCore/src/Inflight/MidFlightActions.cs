@@ -2,7 +2,7 @@
  * Builds the status rows of an air leg's cabin and client card from snapshots of the leg's state
  * (CabinFacts, ClientMessageFacts, LateCard) and the current UTC time. Each method walks its
  * checks in a fixed order and returns at the first case that fits, with a state (Inactive,
- * Ongoing, Available or Concluded), a note and optionally a time, a Signable flag and a tone of
+ * Ongoing, Available or Concluded), a note and optionally a time, a CanPress flag and a tone of
  * "Warn" or "Bad". Cabin puts the five cabin rows together, and Service reuses ServeBlocker for
  * its blocked case. The methods keep no state of their own, so the same inputs always give the
  * same rows.

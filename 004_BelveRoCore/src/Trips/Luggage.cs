@@ -290,7 +290,7 @@ public static class Luggage
             ? Pieces(party)
             : $"{Pieces(party)}, {Kg(party.BagsKg)}";
 
-    /// <summary>The worst of a set of verdicts: by fit, with a quiet one last, then by how much
+    /// <summary>The worst of a set of verdicts: by fit, with an unchecked one last, then by how much
     /// over, then by the least to spare; <c>null</c> where there are none.</summary>
     public static LuggageVerdict? Worst(IEnumerable<LuggageVerdict> verdicts) =>
         verdicts
