@@ -108,7 +108,7 @@ public sealed partial class CrewFlightService
                 continue;
             }
             string note = flying
-                ? string.Create(QueueInv, $"{ClashLine}{reason} at its time. Fly it yourself or give it to another crew before {TripRules.NoShowLimitUtc(t, _db.Penalties):ddd HH:mm}Z, or it's missed.")
+                ? string.Create(QueueInv, $"{ClashLine}{reason} at its time. Fly it yourself or give it to another crew before {TripRules.NoShowLimitUtc(t, economy.Penalties):ddd HH:mm}Z, or it's missed.")
                 : $"Waits: {reason}.";
             await QueueNoteAsync(t.Id, note, flying, ct);
             // A trip that has started is retried after 5 minutes and one still waiting after 2.
