@@ -24,7 +24,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     {
         // A null settings object or missing CrewMoves section counts as disabled, so no database
         // context is opened.
-        var options = _options?.CrewMoves;
+        var options = _crew?.CrewMoves;
         if (options is null || !options.Enabled)
         {
             return 0;

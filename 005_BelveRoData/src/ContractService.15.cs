@@ -8,6 +8,7 @@
  * clients.
  */
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Contracts;
 using BelveRo.Core.Domain;

@@ -354,9 +354,9 @@ public sealed partial class CrewFlightService : ICrewFlightService
         }
 
         // Duties are collected in crew order: captain, first officer, then relief.
-        List<CrewMember> crew = new[] { captain, fo }.OfType<CrewMember>().Concat(relief).ToList();
+        List<CrewMember> aboard = new[] { captain, fo }.OfType<CrewMember>().Concat(relief).ToList();
         List<IReadOnlyList<DutySpan>> duties = [];
-        foreach (CrewMember p in crew)
+        foreach (CrewMember p in aboard)
         {
             duties.Add((await DutiesOfAsync(db, p.Id, trip.Id, now, ct)).ToList());
         }
@@ -389,7 +389,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             // This second leaving check uses the planned last block-in and ignores the notice
             // window.
             DateTime lastIn = plan.Legs.Max(l => l.Times.BlockInUtc);
-            List<string> leaving = crew
+            List<string> leaving = aboard
                 .Where(p => p.LeavesUtc is { } leaves && leaves < lastIn)
                 .Select(p => $"{p.Name} leaves before this trip ends: keep them (Crew page), or give it to another pilot.")
                 .ToList();

@@ -473,7 +473,7 @@ public sealed partial class TripService : ITripService
     /// </summary>
     public async Task<(bool Ok, string Message)> SetReliefPilotAsync(CancellationToken ct = default)
     {
-        using var db = await _saves.CreateAsync(ct);
+        using var db = await _saves.CreateDbContextAsync(ct);
         _crewTime = await LoadCrewOptionsAsync(db, ct);
         var trip = await db.Trips.SingleAsync(t => t.CompanyId != null, ct);
         if (trip.Status is TripStatus.InProgress or TripStatus.Complete)

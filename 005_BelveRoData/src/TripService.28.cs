@@ -37,7 +37,7 @@ public sealed partial class TripService : ITripService
             {
                 if (!ClientCancels.AfterPoorTrip(other, settled.Id, await MustGoAsync(db, other, _lifeRules, ct),
                         cancel, _rolls.Random,
-                        ClientStyles.Effect(client, "Steadiness", "Cancel", _world.Clients.Styles, 1d, Now))) continue;
+                        ClientStyles.Effect(client, "Steadiness", "Cancel", _charter.Clients.Styles, 1d, Now))) continue;
                 // The query above is untracked, so the trip is passed again as a query by Id.
                 await QueueClientCancelsAsync(db, db.Trips.Where(t => t.Id == other.Id), "poor-trip", Now, ct);
             }
