@@ -143,7 +143,7 @@ public sealed partial class ContractService : IContractService
 
             DrawWorld world = await DrawWorldAsync(db, ct);
             await ExpireOffersAsync(db, world, now, news, ct);
-            await CloseTendersAsync(db, now, news, ct);
+            await CloseDueAsync(db, now, news, ct);
 
             if (options.Enabled)
             {

@@ -37,7 +37,7 @@ public sealed partial class CrewFlightService
             dutyTo.AddMinutes(Ai.Duty.ReleaseMinutes));
 
         List<CrewMember> reliefCrew = pastLimit.From == null
-            ? await ReliefPilotsForAsync(db, trip, aircraftId, type, pending[0].FromIcao, exclude, level, judgedAt, dutyWindow, held, thereWith, types, ct)
+            ? await CaptainsForAsync(trip, exclude, type, types, judgedAt, dutyWindow, held, pending[0].FromIcao, thereWith, db, aircraftId, level, ct)
             : [];
         if (pastLimit.From == null && reliefCrew.Count >= level)
             return (reliefCrew, null, null);

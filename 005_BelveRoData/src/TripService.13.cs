@@ -165,7 +165,7 @@ public sealed partial class TripService : ITripService
         if (!WordOfMouth.On(life) || client is null || trip.IsFreelance) return;
         WordOfMouthOptions o = life.WordOfMouth;
         if (WordOfMouth.Kind(trip, outcome, impression.Late, impression.Comfort, o, penalty) == WordKind.Bad)
-            await BadWordAsync(db, trip, client, relation, companyId, o, movedReferrer, ct);
+            await StampHeardBadDeadlineAsync(db, companyId, relation, client, trip, o, movedReferrer, ct);
         if (_story is null) return;
         Discretion discretion = _story.DiscretionOf(client);
         // Wealthy means the first trait is at least the number of sensitivity bands, with a

@@ -117,7 +117,7 @@ public sealed partial class TripService : ITripService
         }
         else
         {
-            var blocked = await DayBeforeBlockerAsync(db, trip, data, now, ct);
+            var blocked = await AssistantChangeBlockerAsync(db, trip, data, now, ct);
             // The blocker text is fitted into the sentence, so "Crew is resting." becomes "Can't
             // agree now: crew is resting."
             if (!string.IsNullOrEmpty(blocked)) return (false, $"Can't agree now: {char.ToLowerInvariant(blocked[0])}{blocked[1..].TrimEnd('.')}.");

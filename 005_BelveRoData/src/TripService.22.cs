@@ -144,10 +144,10 @@ public sealed partial class TripService : ITripService
             }
 
             if (!trip.IsFreelance)
-                await RecordMissedAsync(db, trip, s, company.Id, ct, client);
+                await PostMissedClientEventAsync(db, trip, s, company.Id, client, ct);
 
             if (client is not null && !trip.IsFreelance)
-                await StatesAfterTripAsync(db, trip, client, s.Outcome, flown, ct);
+                await StartClientStatesAsync(client, trip, s.Outcome, flown, db, ct);
 
             // The connection that set this up learns whether it was worth passing on, whatever the turn.
             if (referrer is not null && relation is not null && referrerLoyalty is not null)

@@ -40,7 +40,7 @@ public sealed partial class TripService : ITripService
         var forecast = (await ForecastAsync(tc, trip, ct)).FirstOrDefault(f => f.Stop == stop);
         // The forecast only lists stops still ahead, so a stop that has passed or does not exist
         // is refused here.
-        if (forecast is null) return new(false, "That stop isn't ahead on the trip.", await CardAsync(tc, trip, ct));
+        if (forecast is null) return new(false, "That stop isn't ahead on the trip.", await LateCardAsync(tc, trip, ct));
         var next = LegForStop(trip, stop);
         var contact = await tc.ClientContacts.FirstOrDefaultAsync(c => c.TripId == trip.Id && c.Kind == "late" && c.Stop == stop, ct);
         // When no leg exists for the stop, this placeholder runs from the trip's origin to the
@@ -48,7 +48,7 @@ public sealed partial class TripService : ITripService
         // context.
         var leg = next ?? new TripLeg { FromIcao = trip.OriginIcao, ToIcao = forecast.ToIcao, Stop = stop, IsOccupied = true };
         var blocker = LateNotices.SendBlocker(trip, forecast, leg, announcedUtc, contact, now, opt);
-        if (blocker is not null) return new(false, blocker, await CardAsync(tc, trip, ct));
+        if (blocker is not null) return new(false, blocker, await LateCardAsync(tc, trip, ct));
         // Falls back to loading the client by ClientId when the navigation is empty, and client
         // may still be null after that.
         var client = trip.Client ?? (trip.ClientId is { } cid ? await tc.Clients.FindAsync(new object[] { cid }, ct) : null);
@@ -67,7 +67,7 @@ public sealed partial class TripService : ITripService
             await tc.SaveChangesAsync(ct);
             _log.LogInformation("Late notice updated for {Route} stop {Stop}: {At}", Itinerary.Route(trip), stop, howTold);
             var updated = $"{contact.ToName} was told {howTold} now. {contact.Reply}";
-            return new(true, updated, await CardAsync(tc, trip, ct));
+            return new(true, updated, await LateCardAsync(tc, trip, ct));
         }
         // An empty string counts as no remedy.
         remedy = remedy is { Length: > 0 } r ? r : null;
@@ -79,8 +79,8 @@ public sealed partial class TripService : ITripService
                 next is null ? BookingServicesWait : _cabins is null ? "Cabin services are off in this world." : null)
                 .FirstOrDefault(s => s.Key == remedy);
             // The key must match one of the suggested remedies exactly.
-            if (suggested is null) return new(false, "There's no such remedy.", await CardAsync(tc, trip, ct));
-            if (suggested.Blocked is { } blocked) return new(false, blocked, await CardAsync(tc, trip, ct));
+            if (suggested is null) return new(false, "There's no such remedy.", await LateCardAsync(tc, trip, ct));
+            if (suggested.Blocked is { } blocked) return new(false, blocked, await LateCardAsync(tc, trip, ct));
         }
         var (who, assistant) = await TellAsync(tc, client, trip.ClientName, ct);
         var (_, account) = await RapportAsync(tc, client, who, assistant, companyId, ct);
@@ -89,7 +89,7 @@ public sealed partial class TripService : ITripService
         if (askMove)
         {
             ask = await MoveAskAsync(tc, trip, forecast, announcedUtc, client, companyId, account, ct);
-            if (ask.Blocked is { } moveBlocker) return new(false, moveBlocker, await CardAsync(tc, trip, ct));
+            if (ask.Blocked is { } moveBlocker) return new(false, moveBlocker, await LateCardAsync(tc, trip, ct));
         }
         var n = new ClientContact { CompanyId = companyId, ClientId = trip.ClientId!.Value, TripId = trip.Id, Stop = stop, LegId = next?.Id,
             Kind = "late", ToName = who, ToAssistant = assistant,
@@ -117,7 +117,7 @@ public sealed partial class TripService : ITripService
                 // A booking block here returns before the contact is added, so nothing from this
                 // call is saved. A null booked cost is stored as 0.
                 var (bookedUsd, bookBlocked) = await _cabins!.OnTheHouseAsync(tc, trip, next!, remedy == "catering", ct);
-                if (bookBlocked is not null) return new(false, bookBlocked, await CardAsync(tc, trip, ct));
+                if (bookBlocked is not null) return new(false, bookBlocked, await LateCardAsync(tc, trip, ct));
                 n.RemedyUsd = bookedUsd.GetValueOrDefault();
                 words = remedy == "catering" ? $"Better catering is booked from {next!.FromIcao}, on the house ({Usd.Text(n.RemedyUsd)})." : $"A car waits at {forecast.ToIcao}, on the house ({Usd.Text(n.RemedyUsd)}).";
                 break;
@@ -152,7 +152,7 @@ public sealed partial class TripService : ITripService
         var tone = LateNotices.Band(lead, opt).Name;
         // The card is read after the save, so it shows a moved slot, and the no-show warning is
         // built from it.
-        var manners = await CardAsync(tc, trip, ct);
+        var manners = await LateCardAsync(tc, trip, ct);
         var warning = manners is null ? null : LateNotices.NoShowWarning(manners, announcedUtc);
         var said = $"{tone} sent: {who} was told {howTold} at {forecast.ToIcao}. {(words is null ? "" : words + " ")}{n.Reply}{(warning is null ? "" : " " + warning)}";
         return new(true, said, manners);

@@ -63,7 +63,7 @@ public sealed partial class TripService : ITripService
         var trip = tripId is Guid id
             ? await db.Trips.Include(t => t.Legs).Include(t => t.Client).FirstOrDefaultAsync(t => t.Id == id, ct)
             : await ActiveQuery(db).FirstOrDefaultAsync(ct);
-        return trip is null ? null : await CardAsync(db, trip, ct);
+        return trip is null ? null : await LateCardAsync(db, trip, ct);
     }
 
     /// <summary>Whether a move can be asked of the client for a late stop:

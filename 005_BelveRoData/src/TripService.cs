@@ -240,7 +240,7 @@ public sealed partial class TripService : ITripService
         var trip = await EntityFrameworkQueryableExtensions.Include(EntityFrameworkQueryableExtensions.AsNoTracking(db.Trips), t => t.Legs)
             .FirstOrDefaultAsync(t => t.Id == tripId, ct);
         // A deleted trip still yields the ask, with a fixed blocker text instead of a check.
-        var blocker = trip is null ? "The booking is gone." : await DayBeforeBlockerAsync(db, trip, d, now, ct);
+        var blocker = trip is null ? "The booking is gone." : await AssistantChangeBlockerAsync(db, trip, d, now, ct);
         return new AssistantAsk(ask.Id, tripId, d.Route ?? "", ask.Reply ?? "", by, blocker,
             AssistantActions.DayBeforeChange(d.Route ?? "", d));
     }
