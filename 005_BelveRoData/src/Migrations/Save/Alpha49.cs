@@ -853,6 +853,7 @@ public partial class Alpha49 : Migration
                 LastReviewUtc = table.Column<DateTime>(type: "TEXT", nullable: true),
                 LastReviewJson = table.Column<string>(type: "TEXT", maxLength: 4096, nullable: true),
                 MissesJson = table.Column<string>(type: "TEXT", maxLength: 1024, nullable: true),
+                End = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
                 CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)
@@ -913,6 +914,7 @@ public partial class Alpha49 : Migration
                 CallsFlown = table.Column<int>(type: "INTEGER", nullable: false),
                 CallsMissed = table.Column<int>(type: "INTEGER", nullable: false),
                 Refunded = table.Column<decimal>(type: "TEXT", nullable: false),
+                End = table.Column<string>(type: "TEXT", maxLength: 32, nullable: false),
                 RenewsCardId = table.Column<Guid>(type: "TEXT", nullable: true),
                 CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
@@ -955,6 +957,8 @@ public partial class Alpha49 : Migration
                 Reputation = table.Column<double>(type: "REAL", nullable: false),
                 OnTimePercent = table.Column<double>(type: "REAL", nullable: false),
                 PlacedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
+                Score = table.Column<double>(type: "REAL", nullable: false),
+                Won = table.Column<bool>(type: "INTEGER", nullable: false),
                 CreatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 UpdatedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 DeletedUtc = table.Column<DateTime>(type: "TEXT", nullable: true)

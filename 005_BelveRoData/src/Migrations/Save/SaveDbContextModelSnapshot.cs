@@ -70,8 +70,14 @@ namespace BelveRo.Data.Migrations.Save
                     b.Property<double>("Reputation")
                         .HasColumnType("REAL");
 
+                    b.Property<double>("Score")
+                        .HasColumnType("REAL");
+
                     b.Property<DateTime>("UpdatedUtc")
                         .HasColumnType("TEXT");
+
+                    b.Property<bool>("Won")
+                        .HasColumnType("INTEGER");
 
                     b.HasKey("Id");
 
@@ -3523,6 +3529,11 @@ namespace BelveRo.Data.Migrations.Save
                     b.Property<DateTime?>("DeletedUtc")
                         .HasColumnType("TEXT");
 
+                    b.Property<string>("End")
+                        .IsRequired()
+                        .HasMaxLength(32)
+                        .HasColumnType("TEXT");
+
                     b.Property<DateTime?>("EndedUtc")
                         .HasColumnType("TEXT");
 
@@ -3907,6 +3918,11 @@ namespace BelveRo.Data.Migrations.Save
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime?>("DeletedUtc")
+                        .HasColumnType("TEXT");
+
+                    b.Property<string>("End")
+                        .IsRequired()
+                        .HasMaxLength(32)
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime?>("EndedUtc")
