@@ -277,7 +277,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // project lapses, otherwise it completes.
             if (ClientProjects.HalfElsewhere(ours.Count(e => e.Status == AgendaStatus.Done),
                     Math.Max(p.Dates, ours.Count), lives.Projects))
-                await LapseAsync(save, p, legs, now, ct);
+                await EndLapsedProjectAsync(save, p, now, legs, ct);
             else
                 await CompleteAsync(save, p, now, ct);
         }

@@ -60,7 +60,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                 : $"at {jet.LocationIcao}";
 
             // This copies into a mutable list so the busy-elsewhere reason can be appended.
-            List<string> reasons = [.. await AircraftProblemsAsync(db, trip, jet, now, ct)];
+            List<string> reasons = [.. await BlockersAsync(db, jet, trip, now, ct)];
             if (playerFo.Contains(jet.Id))
                 reasons.Add("With a crew on another trip.");
 

@@ -26,7 +26,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     private async Task<IReadOnlyList<string>> TakeAsync(
         SaveDbContext db, Trip trip, Aircraft jet, Guid captainId, Guid? foId, CrewTakeKind kind, CancellationToken ct)
     {
-        var problems = (await AircraftProblemsAsync(db, trip, jet, Now, ct)).ToList();
+        var problems = (await BlockersAsync(db, jet, trip, Now, ct)).ToList();
         if (problems.Count > 0) return problems;                            // the aircraft is checked before the crew
         var prep = await PrepareAsync(db, trip, jet, captainId, foId, handsOn: true, ct);   // the crew checks against the trip as it now stands
         if (prep.Problems.Count > 0) return prep.Problems;                  // stop before anything is written

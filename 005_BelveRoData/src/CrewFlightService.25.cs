@@ -59,7 +59,7 @@ public sealed partial class CrewFlightService
         var difficulty = queued
             ? await QueueWhyAsync(db, trip, acft!.Id, captainId, firstOfficerId, ct) : null;
 
-        var problems = (await AircraftProblemsAsync(db, trip, acft!, now, ct)).ToList();
+        var problems = (await BlockersAsync(db, acft!, trip, now, ct)).ToList();
         // Only the first item of the queue check's result is used.
         if (difficulty is not null) problems.AddRange((await QueueCheckAsync(db, trip, acft!, captainId, firstOfficerId, ct)).Item1);
         DateTime? proposedFrom = null;

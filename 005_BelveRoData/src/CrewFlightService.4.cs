@@ -135,7 +135,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                 Aircraft? jet = await db.Aircraft.Include(a => a.Type).FirstOrDefaultAsync(a => a.Id == aircraftId, ct);
         if (jet?.Type is null) return new CrewHandOverResult(false, ["That aircraft isn't in the fleet."]);
                 // Aircraft checks run against Now, not any time the caller supplies.
-                IReadOnlyList<string> problems2 = await AircraftProblemsAsync(db, trip, jet, Now, ct);
+                IReadOnlyList<string> problems2 = await BlockersAsync(db, jet, trip, Now, ct);
         if (problems2.Count > 0) return new CrewHandOverResult(false, problems2);
 
                 IReadOnlyList<string> skill = await CommitAsync(db, trip, jet, captainId, firstOfficerId, CrewFlightService.CrewTakeKind.Now, ct);

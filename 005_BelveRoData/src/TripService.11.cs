@@ -390,7 +390,7 @@ public sealed partial class TripService : ITripService
     /// Runs the general crew-line check under the "First officer" label.
     /// </summary>
     private Task<ReadinessCheck> FirstOfficerCheckAsync(CrewMember fo, string atIcao, DateTime now, CancellationToken ct)
-        => CrewLineAsync("First officer", fo, atIcao, now, ct);
+        => CrewReadinessAsync(fo, atIcao, now, "First officer", ct);
 
     /// <summary>
     /// Prefers the OFP's planned block minutes converted to hours. Otherwise it estimates from
