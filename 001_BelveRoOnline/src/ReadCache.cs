@@ -232,30 +232,28 @@ public sealed partial class ReadCache
 
     /// <summary>
     /// Writes the answers to the bound file, stamped with the company, when anything changed since
-    /// the last write. The copy is taken under _gate and written under _fileGate; a copy whose file
-    /// was detached, forgotten or replaced meanwhile is not written, and a write that fails leaves
-    /// the cache dirty for the next save.
+    /// the last write. The whole save holds _fileGate, so a save waits for one already writing and
+    /// returns only once the file is whole; the copy is taken under _gate, and a write that fails
+    /// leaves the cache dirty for the next save.
     /// </summary>
     public void Save()
     {
-        string path;
-        int generation;
-        Dictionary<string, List<Entry>> copy;
-        lock (_gate)
-        {
-            if (_path is null || !_dirty) return;
-            path = _path;
-            generation = _generation;
-            copy = _members.ToDictionary(m => m.Key, m => m.Value.ToList());
-            if (_company is { } company)
-                copy[Stamp] = [new(company.ToString(), Now, JsonSerializer.SerializeToElement(company))];
-            _dirty = false;
-        }
-
         lock (_fileGate)
         {
+            string path;
+            int generation;
+            Dictionary<string, List<Entry>> copy;
             lock (_gate)
-                if (generation != _generation) return;
+            {
+                if (_path is null || !_dirty) return;
+                path = _path;
+                generation = _generation;
+                copy = _members.ToDictionary(m => m.Key, m => m.Value.ToList());
+                if (_company is { } company)
+                    copy[Stamp] = [new(company.ToString(), Now, JsonSerializer.SerializeToElement(company))];
+                _dirty = false;
+            }
+
             // Written beside the file and moved over it, so a crash mid-write leaves the last whole copy.
             var temp = path + ".tmp";
             try
