@@ -16,7 +16,7 @@ namespace BelveRo.App;
 /// flight with two gives a copy holding three, while the original still holds two.
 /// </summary>
 public record ActiveFlight(string RecordingFile, Guid AircraftId, DateTime StartedUtc,
-    FlightPurpose Purpose = FlightPurpose.Normal, bool Synthetic = false,
+    FlightPurpose Purpose = FlightPurpose.Company, bool Synthetic = false,
     // For game-booked flights: the booking session and the leg flown. Null for the player's own work and
     // for older files.
     Guid? SessionId = null, Guid? LegId = null,

@@ -6,6 +6,7 @@
  * saved file, but only if it still names this DeviceId. On and Of decide whether a saved link
  * belongs to a given server and account.
  */
+using System.Net.Http;
 using System.Net.Http.Headers;
 using System.Security.Cryptography;
 using System.Text;

@@ -5,6 +5,8 @@
  * older copy still serves; with none, the failure goes to the caller.
  */
 using System.IO;
+using System.Net.Http;
+using Microsoft.Extensions.Logging;
 using BelveRo.App.Controls;
 
 namespace BelveRo.App;

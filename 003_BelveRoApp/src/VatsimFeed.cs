@@ -59,10 +59,9 @@ public sealed partial class VatsimFeed(VatsimOptions options, TimeProvider time,
                 var info = $"<b>{MapScenes.Html(m.Callsign)}</b> {MapScenes.Html(m.Frequency)}"
                     + $"<br/>{MapScenes.Html(m.Name)}";
                 if (polygons is not null)
-                    areas.Add(new MapArea(kind, polygons, Name: m.Callsign, Info: info));
+                    areas.Add(new MapArea(kind, polygons, null, null, 0, m.Callsign, info));
                 else if (m.Lat is { } lat && m.Lon is { } lon && m.RadiusNm > 0)
-                    areas.Add(new MapArea(kind, Lat: lat, Lon: lon, RadiusNm: m.RadiusNm,
-                        Name: m.Callsign, Info: info));
+                    areas.Add(new MapArea(kind, null, lat, lon, m.RadiusNm, m.Callsign, info));
             }
             var result = new VatsimCoverageResult(areas,
                 $"VATSIM: {matched.Select(m => m.Callsign).Distinct().Count()} of {controllers.Count} "
