@@ -21,7 +21,7 @@ public static class ActionLook
 {
     public static readonly DependencyProperty StateProperty =
         DependencyProperty.RegisterAttached("State", typeof(ActionState), typeof(ActionLook),
-            new FrameworkPropertyMetadata(ActionState.Unknown));
+            new FrameworkPropertyMetadata(ActionState.Inactive));
 
     public static ActionState GetState(DependencyObject d) => (ActionState)d.GetValue(StateProperty);
     public static void SetState(DependencyObject d, ActionState value) => d.SetValue(StateProperty, value);

@@ -82,7 +82,7 @@ public static class AircraftDrawings
         AircraftClass.SuperMidsizeJet => "Super Midsize Jet",
         AircraftClass.LargeJet => "Large Jet",
         AircraftClass.UltraLongRangeJet => "Ultra Long Range Jet",
-        AircraftClass.VvipNarrowbody => "VVIP / ACJ / BBJ",
+        AircraftClass.Vvip => "VVIP / ACJ / BBJ",
         _ => "Regional / Group Charter",
     };
 

@@ -49,7 +49,7 @@ internal sealed class TabletLinkRelay(ITabletLink link, Stream pipe, Microsoft.E
     {
         using var stop = CancellationTokenSource.CreateLinkedTokenSource(ct);
         // Unbounded and never completed here, so TryWrite from the event handler always succeeds
-        // without waiting; several threads may raise JsReceived, while only the drain task reads.
+        // without waiting; several threads may raise JsMessageReceived, while only the drain task reads.
         var back = Channel.CreateUnbounded<string>(new UnboundedChannelOptions { SingleReader = true, SingleWriter = false });
 
         // One writer for both directions, guarded: the answers and the beat both head for the
@@ -59,7 +59,7 @@ internal sealed class TabletLinkRelay(ITabletLink link, Stream pipe, Microsoft.E
         // bare \n rather than \r\n.
         var writer = new StreamWriter(pipe) { AutoFlush = true, NewLine = "\n" };
         // The handler only queues, so the link's event never waits on the pipe or the lock.
-        link.JsReceived += (_, m) => back.Writer.TryWrite(new TabletLinkLine("js", m.Name, m.Data).Write());
+        link.JsMessageReceived += (_, m) => back.Writer.TryWrite(new TabletLinkLine("js", m.Name, m.Data).Write());
         var every = beatEvery ?? TimeSpan.FromMinutes(2);
 
         await Task.WhenAll(
@@ -95,7 +95,7 @@ internal sealed class TabletLinkRelay(ITabletLink link, Stream pipe, Microsoft.E
                             // every ping gets a pong.
                             if (!restarted)
                             {
-                                link.Restart();
+                                link.Reconnect();
                                 restarted = true;
                             }
                             lock (gate) writer.WriteLine(new TabletLinkLine("pong").Write());
@@ -115,7 +115,7 @@ internal sealed class TabletLinkRelay(ITabletLink link, Stream pipe, Microsoft.E
                             if (!asking()) restarted = true;
                             break;
                         case "js":
-                            link.SendJs(msg.E!, msg.D);
+                            link.SendToJs(msg.E!, msg.D);
                             if (msg.E is "IsolateUi:0" && !restarted)
                             {
                                 lock (gate) writer.WriteLine(new TabletLinkLine(Ready).Write());
@@ -129,7 +129,7 @@ internal sealed class TabletLinkRelay(ITabletLink link, Stream pipe, Microsoft.E
                             // The flag is set even when the restart is held back, so a later ping
                             // will not restart the link either.
                             lock (gate) restarted = true;
-                            if (!asking()) link.Restart();
+                            if (!asking()) link.Reconnect();
                             break;
                         default:
                             logger.LogWarning("Unknown tablet link message type {Type}", msg.T);

@@ -63,7 +63,7 @@ public sealed partial class TabletLinkProcess : ITabletLink, IDisposable
     {
         // False when no copy is connected or the channel refuses the line; true only once the
         // serialized line is queued.
-        return _out?.Writer.TryWrite(new TabletLinkLine(Type: "send", Name: eventName, Data: data).Write()) == true;
+        return _out?.Writer.TryWrite(new TabletLinkLine(T: "send", E: eventName, D: data).Write()) == true;
     }
 
     public void ListenToJs(string eventName)
@@ -73,7 +73,7 @@ public sealed partial class TabletLinkProcess : ITabletLink, IDisposable
         {
             // Sent only if there is a link to send it over: one that starts after the call announces the name itself
             // (_listening is read on the way up).
-            _out?.Writer.TryWrite(new TabletLinkLine(Type: "listen", Name: eventName).Write());
+            _out?.Writer.TryWrite(new TabletLinkLine(T: "listen", E: eventName).Write());
         }
     }
 

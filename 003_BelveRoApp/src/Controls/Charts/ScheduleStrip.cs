@@ -11,6 +11,7 @@ using System.Windows;
 using System.Windows.Input;
 using System.Windows.Media;
 using BelveRo.App.Pages;
+using Point = System.Windows.Point;
 
 namespace BelveRo.App.Controls.Charts;
 
@@ -118,7 +119,7 @@ public sealed class ScheduleStrip : FrameworkElement
         // Non-TimelineLane items, header lanes and the lane named "You" are skipped. A null Lanes
         // draws no blocks.
         foreach (var lane in (Lanes ?? Array.Empty<object>()).OfType<TimelineLane>().Where(l => !l.IsHeader && l.Name != "You"))
-            foreach (var block in lane.Blocks.Where(b => b.ToUtc > today && b.FromUtc < end && (b.Kind == TimelineBlockKind.Plan || b.Kind == TimelineBlockKind.Crew || b.Kind == TimelineBlockKind.Shop)))
+            foreach (var block in lane.Blocks.Where(b => b.ToUtc > today && b.FromUtc < end && (b.Kind == TimelineBlockKind.Mine || b.Kind == TimelineBlockKind.Crew || b.Kind == TimelineBlockKind.Shop)))
             {
                 var x0 = Math.Max(0, X(block.FromUtc));
                 // Both ends are clamped to the strip. A minimum width of 4 keeps very short blocks
