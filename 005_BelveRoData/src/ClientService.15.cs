@@ -15,10 +15,6 @@ using BelveRo.Core.Economy;
 
 namespace BelveRo.Data;
 
-public sealed partial class ClientService : IClientService
-{
-}
-
 public static class ClientSettings
 {
     public const string Route = "settings";

@@ -91,12 +91,12 @@ public sealed partial class CrewFlightService : ICrewFlightService
         IReadOnlyDictionary<string, AirportPoint> homes = await PointsAsync(
             everyone.Select(c => c.LocationIcao).Append(jet2.LocationIcao), ct);
 
-        string? whole = await _dayPilots.DayPilotOfferAsync(
-            db, trip, company.Id, type, CrewRole.InCommand, jet2.Id, now, ct);
+        string? whole = await crews.DayPilotQuoteAsync(
+            db, trip, company.Id, jet2.Id, now, type, CrewRole.Captain, ct);
         // A first-officer offer is requested only when the type needs one; otherwise it stays
         // null.
         string? house = CrewRules.NeedsFirstOfficer(type)
-            ? await _dayPilots.DayPilotOfferAsync(db, trip, company.Id, type, CrewRole.FirstOfficer, jet2.Id, now, ct)
+            ? await crews.DayPilotQuoteAsync(db, trip, company.Id, jet2.Id, now, type, CrewRole.FirstOfficer, ct)
             : null;
 
         return new CrewChoices(tripId, route, jet2.Id, CrewRules.NeedsFirstOfficer(type), aircraftChoices,
