@@ -46,7 +46,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                         // A client whose LifeMonthUtc falls in an earlier month passes, and one
                         // already stamped with the current month is skipped. DistinctBy keeps the
                         // first of any duplicate Ids, so a client listed twice is drawn once.
-                        List<Client> lives = [.. clients.Where(c => ClientLifeEvents.MonthStart(c.LifeMonthUtc.UtcDateTime) < month)
+                        List<Client> lives = [.. clients.Where(c => ClientLifeEvents.MonthStart(c.LifeDrawnUtc.UtcDateTime) < month)
                             .DistinctBy(c => c.Id)];
                         if (lives.Count > 0)
                         {

@@ -29,7 +29,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var cb = board;
         if (cb is null || !cb.Enabled) return shares;
         // Mystery clients never get a firm or a share.
-        var withFirm = due.Where(x => x.Category != Categories.Mystery).ToList();
+        var withFirm = due.Where(x => x.Group != Categories.Mystery).ToList();
         if (withFirm.Count == 0) return shares;
         // Look firms up by the company names the books report, not only the
         // linked id: a later sheet reset can re-draw the pool and leave a link

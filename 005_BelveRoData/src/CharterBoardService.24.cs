@@ -46,7 +46,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 .Where(b => b.End >= from && b.Start <= to)
                 .ToListAsync(ct))
                 .GroupBy(b => b.CountryCode.ToUpperInvariant())
-                .ToDictionary(g => g.Key, g => SchoolBreakCalendar.Compile(g, school.PriorBreakDays, school.PriorMinimumDays))
+                .ToDictionary(g => g.Key, g => SchoolBreakCalendar.Build(g, school.LookBackDays, school.MinBreakDays))
             : new Dictionary<string, SchoolBreakCalendar>();
 
         var byCountry = national

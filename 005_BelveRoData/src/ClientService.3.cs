@@ -27,7 +27,7 @@ public sealed partial class ClientService : IClientService
     {
         // Only Id and Data are fetched, and the firm is parsed afterwards in memory from the JSON
         // text.
-        var people = await db.Clients.AsNoTracking().Where(c => clients.Contains(c.Id)).Select(c => new { c.Id, c.Data }).ToListAsync(ct);
+        var people = await db.Clients.AsNoTracking().Where(c => clients.Contains(c.Id)).Select(c => new { c.Id, c.Profile }).ToListAsync(ct);
         return people
             .Select(p => new { p.Id, Firm = FirmOfData(p.Data) })
             .Where(p => p.Firm != null && p.Firm != firmId)

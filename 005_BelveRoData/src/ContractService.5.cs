@@ -32,7 +32,7 @@ public sealed partial class ContractService : IContractService
                 // Types that reach the longest leg sort first, then the cheapest typical jet
                 // monthly rate. If none has the range, the cheapest type is still taken.
                 var bestClass = o.Fleet
-                    .Select(a => world.Types.GetValueOrDefault(a.AircraftTypeId))
+                    .Select(a => world.Types.GetValueOrDefault(a.TypeName))
                     .Where(t => t is not null)
                     .OrderByDescending(t => t!.RangeNm >= longest)
                     .ThenBy(t => (double)BacklogRules.TypicalJet(t!.Class).Value.MonthlyRate)

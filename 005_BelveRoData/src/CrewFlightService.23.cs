@@ -110,7 +110,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
         // Every other queued booking that holds this jet or a pilot at an overlapping time.
         var relief = (await db.TripReliefPilots.AsNoTracking().Where(r => queuedIds.Contains(r.TripId)).ToListAsync(ct))
-            .ToLookup(r => r.TripId, r => r.CrewId);
+            .ToLookup(r => r.TripId, r => r.CrewMemberId);
 
         foreach (Trip t in queued)
         {

@@ -93,8 +93,8 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // An exact type match ranks first only for a real trip aircraft, and fewer than count
         // return when candidates run short.
         return [.. crew
-            .OrderBy(c => trip.Aircraft is not BelveRo.Core.Domain.AircraftType.Null && c.AssignedType == trip.Aircraft ? 0 : 1)
-            .ThenBy(c => c.AssignedType is BelveRo.Core.Domain.AircraftType.Null or null ? 1 : 0)
+            .OrderBy(c => trip.Aircraft is not BelveRo.Core.Domain.AircraftType.Default && c.AssignedType == trip.Aircraft ? 0 : 1)
+            .ThenBy(c => c.AssignedType is BelveRo.Core.Domain.AircraftType.Default or null ? 1 : 0)
             .ThenBy(c => busy.Contains(c.Id) ? 1 : 0)
             .ThenBy(c => rested.Contains(c.Id) ? 0 : 1)
             .ThenBy(c => c.Contract != Contract.FullTime ? 1 : 0)

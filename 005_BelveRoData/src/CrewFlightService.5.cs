@@ -43,7 +43,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             // only grows: a two-pilot period stays at two for a one-pilot leg.
             last.Kind      = CrewDutyKind.FlightDuty;
             last.TripId    = leg.TripId;
-            last.Pilots    = Math.Max(last.Pilots, leg.Pilots);
+            last.PilotIds    = Math.Max(last.PilotIds, leg.PilotIds);
             // The end only moves later, so a period already running past this leg's release keeps
             // its end.
             if (release > last.EndUtc) last.EndUtc = release;
@@ -59,7 +59,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             EndUtc      = release,
             Kind        = CrewDutyKind.FlightDuty,
             TripId      = leg.TripId,
-            Pilots      = leg.Pilots,
+            Pilots      = leg.PilotIds,
         });
     }
 
@@ -117,7 +117,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     /// </summary>
     private async Task DutyFlownAsync(SaveDbContext db, CrewLeg leg, DateTime blockIn, CancellationToken ct)
     {
-        var pilots = leg.Pilots;
+        var pilots = leg.PilotIds;
         // Block hours are zero when the leg has no block-out time; out 09:00 and in 11:15 gives
         // 2.25.
         var block  = (blockIn - leg.BlockOutUtc)?.TotalHours ?? 0;

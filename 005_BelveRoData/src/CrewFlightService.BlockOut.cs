@@ -103,7 +103,7 @@ public sealed partial class CrewFlightService
         var poundsPerGallon = FuelGrades.DensityLbPerGal(FuelGrades.For(jet.Type, Settings.Fuel), Settings.Fuel);
         if (tripLeg.IsOccupied && jet.Type is { } aircraftType)
         {
-            var banker = await TripService.CourierAsync(db, trip, tripLeg, aircraftType, leg.Pilots,
+            var banker = await TripService.CourierAsync(db, trip, tripLeg, aircraftType, leg.PilotIds,
                                                         leg.FuelBlockOutGal.Value * poundsPerGallon, leg.CompanyId, due, ct);
             if (banker is not null) { CrewLegRules.Note(leg, due, banker); Tell(leg.CompanyId, $"{jet.Registration} at {leg.FromIcao}: {banker}", due); }
         }

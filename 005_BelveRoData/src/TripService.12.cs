@@ -285,10 +285,10 @@ public sealed partial class TripService : ITripService
                 // A pilot on leave past departure blocks the check, unless it is already blocked.
                 // A pilot still resting at departure flags it, but only while nobody has been
                 // briefed yet.
-                if (check.BlockedBy is null && p.Status == CrewStatus.OnLeave && p.LeaveEndsUtc > trip.DepartsUtc)
+                if (check.BlockedBy is null && p.Status == CrewStatus.OnLeave && p.LeaveEndsUtc > trip.DepartureWindowStartUtc)
                     check = Blocked(check, p.Name + " is on leave until " + p.LeaveEndsUtc!.Value.ToString(
                         "ddd d MMM HH:mm", CultureInfo.InvariantCulture) + "Z — the leg can't fly without them.");
-                else if (CrewRules.RestUntilUtc(p, _crewTime!) is { } rested && brief.Count == 0 && rested > trip.DepartsUtc)
+                else if (CrewRules.RestUntilUtc(p, _crewTime!) is { } rested && brief.Count == 0 && rested > trip.DepartureWindowStartUtc)
                     check = Flag(check, p.Name + " is resting until " + rested.ToString("ddd HH:mm", CultureInfo.InvariantCulture)
                         + "Z after a long flight, and the desk can't fly the leg without them.");
                 else
@@ -296,7 +296,7 @@ public sealed partial class TripService : ITripService
                     // Briefed pilots are later named in the ops message and summed into the ledger
                     // entry.
                     brief.Add((p, role));
-                    StretchDay(p, trip.DepartsUtc, null);
+                    StretchDay(p, trip.DepartureWindowStartUtc, null);
                 }
             }
             else
@@ -304,21 +304,21 @@ public sealed partial class TripService : ITripService
                 brief.Add((p, role));
                 // Passing the block minutes lets StretchDay cover the whole flight, not just
                 // report and release.
-                StretchDay(p, trip.DepartsUtc, blockMinutes);
+                StretchDay(p, trip.DepartureWindowStartUtc, blockMinutes);
                 if (leg.Status == LegStatus.Done)
                 {
                     // Rest starts at block-in plus the release minutes.
-                    await CrewRules.ApplyRestAsync(p, trip.Id, leg.Log!.BlockInUtc!.Value.AddMinutes(_crewTime.Ai.Duty.ReleaseMinutes), db, ct);
+                    await CrewRules.ApplyRestAsync(p, trip.Id, leg.FlightLog!.BlockInUtc!.Value.AddMinutes(_crewTime.Ai.Duty.ReleaseMinutes), db, ct);
                     // Extra pay for a long leg is settled here, after the day has been stretched.
                     await PayStretchAsync(
-                        db, trip, leg.Log, p, ct);
+                        db, trip, leg.FlightLog, p, ct);
                 }
-                else p.DayEndsUtc ??= trip.DepartsUtc.AddMinutes(_crewTime.ReportMinutesBeforeDeparture + (blockMinutes ?? 0) + _crewTime.Ai.Duty.ReleaseMinutes);
+                else p.DayEndsUtc ??= trip.DepartureWindowStartUtc.AddMinutes(_crewTime.ReportMinutesBeforeDeparture + (blockMinutes ?? 0) + _crewTime.Ai.Duty.ReleaseMinutes);
             }
         }
         // One briefed pilot gives a hire note. Several, or none, give a summoned note that joins
         // the names with "and".
-        if (leg.Status != LegStatus.Done) db.OpsMessages.Add(Note(trip, leg.Seq,
+        if (leg.Status != LegStatus.Done) db.OpsMessages.Add(Note(trip, leg.Sequence,
             brief.Count == 1 ? brief[0].Pilot.Name + " is booked in as " + brief[0].Role + "."
                 : "The crew is short today — we've committed to bringing in " + string.Join(" and ",
                     brief.Select(b => b.Pilot.Name)) + ".",
@@ -329,7 +329,7 @@ public sealed partial class TripService : ITripService
             db.LedgerEntries.Add(new LedgerEntry
             {
                 CompanyId = trip.CompanyId!.Value,
-                OccurredUtc = trip.DepartsUtc,
+                OccurredUtc = trip.DepartureWindowStartUtc,
                 Category = LedgerCategory.Crew,
                 Amount = -Chartered.QuickHireTotal(brief.Select(b => b.Pilot.DayRate).Sum(), _crewTime),
                 TripId = trip.Id,
@@ -356,11 +356,11 @@ public sealed partial class TripService : ITripService
         // at departure, not already on duty that day unless a done leg's pilot is in use within
         // three hours of takeoff, and rested by departure.
         var bookable = (check.BlockedBy is null || leg.Status == LegStatus.Done)
-            && CrewRules.Available(p, _crewTime!, trip.DepartsUtc)
-            && (await CrewRules.OnDutyToday(db, p, trip.DepartsUtc, _crewTime!) is null
+            && CrewRules.Available(p, _crewTime!, trip.DepartureWindowStartUtc)
+            && (await CrewRules.OnDutyToday(db, p, trip.DepartureWindowStartUtc, _crewTime!) is null
                 || leg.Status == LegStatus.Done && await CrewRules.InUseBetween(db, p, leg.TakeoffUtc,
                     leg.TakeoffUtc!.Value.AddHours(3), trip.CompanyId!.Value))
-            && (CrewRules.RestUntilUtc(p, _crewTime!) is not { } rest || rest <= trip.DepartsUtc);
+            && (CrewRules.RestUntilUtc(p, _crewTime!) is not { } rest || rest <= trip.DepartureWindowStartUtc);
         // The blocking text changes with p's state: a retirement reason starting with the deserted
         // marker, a sick streak at the retirement threshold, or otherwise already being at the
         // desk.
@@ -375,35 +375,35 @@ public sealed partial class TripService : ITripService
                     ? " The captain's request on the way in brings " + p.Name + " in as " + role + " at " + leg.FromIcao + "."
                     : p.Name + " signed on with the desk with a seat free to fill on paper after your landing, and is the day's " + role + ".")
             : Blocked(check, p.Name + " " + method
-                + (p.Status == CrewStatus.Retired ? " " + company.AirportIcao : " the desk")
+                + (p.Status == CrewStatus.Retired ? " " + company.HomeBaseIcao : " the desk")
                 + " and the desk can't fly the leg without them.");
         if (bookable)
         {
             // A handoff note is written only when the pilot is not already at the leg's origin.
             if (p.GrantedIcao != leg.FromIcao)
-                db.OpsMessages.Add(Note(trip, leg.Seq,
+                db.OpsMessages.Add(Note(trip, leg.Sequence,
                         leg.Status == LegStatus.Planned
                             ? p.Name + " is on approach to " + leg.FromIcao + "."
-                            : p.Name + " signed on with the desk; there's no seat free to fill here, so they run empty to " + trip.DepartsIcao
-                              + (leg.FromIcao == trip.DepartsIcao ? "." : " and out to " + leg.FromIcao + "."),
+                            : p.Name + " signed on with the desk; there's no seat free to fill here, so they run empty to " + trip.OriginIcao
+                              + (leg.FromIcao == trip.OriginIcao ? "." : " and out to " + leg.FromIcao + "."),
                         OpsMessageKind.PilotHandoff));
             // The pilot moves to the leg's origin for done legs, or to the trip's departure
             // airport otherwise.
-            p.GrantedIcao = leg.Status == LegStatus.Done ? leg.FromIcao : trip.DepartsIcao;
-            StretchDay(p, trip.DepartsUtc, null);
+            p.GrantedIcao = leg.Status == LegStatus.Done ? leg.FromIcao : trip.OriginIcao;
+            StretchDay(p, trip.DepartureWindowStartUtc, null);
             if (leg.Status == LegStatus.Done && leg.CaptainId is null)
             {
                 // Duty starts at block-out plus preflight and boarding minutes. If those were 45
                 // and 30, a 10:00Z block-out would start duty at 11:15Z.
-                var hold = leg.Log!.BlockOutUtc!.Value.AddMinutes(_crewTime.Ai.Duty.PreflightMinutes + _crewTime.BoardMinutes);
-                var arrives = leg.Log.BlockInUtc!.Value.AddMinutes(_crewTime.Ai.Duty.ReleaseMinutes);
+                var hold = leg.FlightLog!.BlockOutUtc!.Value.AddMinutes(_crewTime.Ai.Duty.PreflightMinutes + _crewTime.BoardMinutes);
+                var arrives = leg.FlightLog.BlockInUtc!.Value.AddMinutes(_crewTime.Ai.Duty.ReleaseMinutes);
                 await CrewRules.ApplyRestAsync(p, trip.Id, arrives, db, ct);
                 // Minutes is the duty span cut down to whole minutes.
                 db.CrewDutyDays.Add(new CrewDutyDay { CrewMemberId = p.Id,
                     Kind = CrewDutyKind.Pilot, StartsUtc = hold, EndsUtc = arrives, Minutes = (int)((arrives - hold).TotalMinutes),
                     AircraftId = leg.AircraftId, TripId = trip.Id, LegId = leg.Id });
                 await PayStretchAsync(
-                    db, trip, leg.Log, p, ct);
+                    db, trip, leg.FlightLog, p, ct);
                 // When the trip has a frame ICAO and this leg ends elsewhere, the pilot gets a
                 // land-time entry starting at arrival and lasting OffDutyMinutes.
                 if (trip.FrameIcao is not null && leg.ToIcao != trip.FrameIcao)
@@ -478,7 +478,7 @@ public sealed partial class TripService : ITripService
         var trip = await db.Trips.SingleAsync(t => t.CompanyId != null, ct);
         if (trip.Status is TripStatus.InProgress or TripStatus.Complete)
             return (false, "Take the seat before this leg flies.");
-        var legs = await db.TripLegs.Where(l => l.TripId == trip.Id).OrderBy(l => l.Seq).ToListAsync(ct);
+        var legs = await db.TripLegs.Where(l => l.TripId == trip.Id).OrderBy(l => l.Sequence).ToListAsync(ct);
         // Once any leg has a start moment, the seat can no longer be taken.
         if (legs.Any(l => l.StartMoment.HasValue))
             return (false, "Take the seat before " + (legs.Count > 1 ? "a leg flies" : "this flight starts") + ".");

@@ -38,7 +38,7 @@ public sealed partial class TripService : ITripService
             {
                 return null;
             }
-            TripLeg? leg = trip.Legs.FirstOrDefault(l => l.Number == h.LegNumber);
+            TripLeg? leg = trip.Legs.FirstOrDefault(l => l.Sequence == h.LegNumber);
             if (leg is null)
             {
                 return null;

@@ -85,7 +85,7 @@ public sealed partial class TripService : ITripService
                 var leg = TripRules.NextLeg(trip);
                 // One happening per leg: a leg that already has any happening is never rolled
                 // again.
-                if (leg is null || happenings.Any(h => h.TripLegId == leg.Id))
+                if (leg is null || happenings.Any(h => h.LegId == leg.Id))
                 {
                     continue;
                 }

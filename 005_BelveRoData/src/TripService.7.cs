@@ -509,7 +509,7 @@ public sealed partial class TripService : ITripService
         // leg of this trip in this airframe selects the impoundment message; no such leg selects
         // the wrong-aircraft message.
         return await db.TripLegs.Where(l => l.TripId == trip.Id && l.AircraftId == log.AircraftId).Select(l => (int?)l.Sequence).FirstOrDefaultAsync(ct) is null
-            ? $"Flight {log.CallSign} was flown in {log.AircraftType}, not one of {trip.OperatorName}'s aircraft, so it wasn't counted on this charter."
+            ? $"Flight {log.CallSign} was flown in {log.AircraftTypeName}, not one of {trip.OperatorName}'s aircraft, so it wasn't counted on this charter."
             : $"Flight {log.CallSign} was flown before its owner was impounded, so it wasn't counted on this charter.";
     }
 

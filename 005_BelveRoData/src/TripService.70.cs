@@ -82,7 +82,7 @@ public sealed partial class TripService : ITripService
                         // written only when Begin returns true.
                         if (ClientStates.Begin(client, "Recovering", now, opts,
                                 "Recovering after a treatment", trip.DestinationIcao,
-                                followUp, null, null, followUp.Date.AddDays(opts.FollowUpExtraDays + 1))
+                                followUp, null, null, followUp.Date.AddDays(opts.FollowUpDays + 1))
                             && _boardTime is not null)
                         {
                             await _boardTime.WriteStateDatesAsync(db, client, now, ct);

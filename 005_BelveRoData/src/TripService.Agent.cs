@@ -99,7 +99,7 @@ public sealed partial class TripService : ITripService
         var crew = await db.Crew.AsNoTracking().ToDictionaryAsync(m => m.Id, ct);
         // Legs are listed in departure order with names sorted within each; ids with no crew
         // record are skipped.
-        return trip.Legs.OrderBy(l => l.DepartUtc).Select(leg => new LegRiders(leg,
+        return trip.Legs.OrderBy(l => l.BlockOutUtc).Select(leg => new LegRiders(leg,
             riding.Where(id => crew.TryGetValue(id, out var m) && m.AirborneLegId == leg.Id)
                   .Select(id => crew[id].Name).Order().ToList())).ToList();
     }
@@ -262,7 +262,7 @@ public sealed partial class TripService : ITripService
         // jet's capacity, with capacity minus occupants as the free figure.
         PaxCapacityFitted occupancy = _cabinRules is { Enabled: true }
             ? await FittedCapacityAsync(ct)
-            : new PaxCapacityFitted(plane.PaxCapacity, plane.PaxCapacity - plane.Occupants);
+            : new PaxCapacityFitted(plane.Type.MaxPax, plane.Type.MaxPax - plane.Occupants);
         // Example: SeatsFor gives 4 and there are 4 riders, so 5 aboard exceeds 4 and the
         // aircraft's registration is named in the warning.
         var room = occupancy.SeatsFor(trip.Legs.Count);

@@ -66,7 +66,7 @@ public sealed partial class TripService
                 $"it needs {requiredClass.WithArticle()} or larger."
             };
 
-        if (trip.IsOwnerTrip && aircraft.IsManaged && aircraft.ManagementId != trip.ManagementId)
+        if (trip.IsOwnerTrip && aircraft.Tenure == AircraftTenure.Managed && aircraft.ManagementId != trip.ManagementId)
             return new[] { "An owner's trip flies on their own aircraft or one of the company's, never another owner's." };
 
         // Check against the cabin it would end up with, or the owner's own

@@ -127,7 +127,7 @@ public sealed partial class TripService : ITripService
         {
             // Only a leg strictly longer than the range blocks: with MaxRangeNm 2000, a 2100 nm
             // leg is listed and a 2000 nm leg is not.
-            foreach (var lg in legs.Where(lg => lg.DistanceNm > type.MaxRangeNm))
+            foreach (var lg in legs.Where(lg => lg.DistanceNm > type.RangeNm))
             {
                 blockers.Add(
                     $"{lg.FromIcao} → {lg.ToIcao}: {FuelStops.BeyondReach(lg.DistanceNm, type, _charter.FuelStops)}.");
