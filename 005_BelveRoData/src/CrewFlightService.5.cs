@@ -43,7 +43,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             // only grows: a two-pilot period stays at two for a one-pilot leg.
             last.Kind      = CrewDutyKind.FlightDuty;
             last.TripId    = leg.TripId;
-            last.PilotIds    = Math.Max(last.PilotIds, leg.PilotIds);
+            last.Pilots    = Math.Max(last.Pilots, leg.PilotIds.Count());
             // The end only moves later, so a period already running past this leg's release keeps
             // its end.
             if (release > last.EndUtc) last.EndUtc = release;
@@ -59,7 +59,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             EndUtc      = release,
             Kind        = CrewDutyKind.FlightDuty,
             TripId      = leg.TripId,
-            Pilots      = leg.PilotIds,
+            Pilots      = leg.PilotIds.Count(),
         });
     }
 
@@ -117,7 +117,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     /// </summary>
     private async Task DutyFlownAsync(SaveDbContext db, CrewLeg leg, DateTime blockIn, CancellationToken ct)
     {
-        var pilots = leg.PilotIds;
+        var pilots = leg.PilotIds.Count();
         // Block hours are zero when the leg has no block-out time; out 09:00 and in 11:15 gives
         // 2.25.
         var block  = (blockIn - leg.BlockOutUtc)?.TotalHours ?? 0;
