@@ -22,6 +22,24 @@ public sealed class DatabaseTests : IDisposable
     }
 
     [Fact]
+    public async Task NewCareerBuildsAFreshSaveDatabase()
+    {
+        var paths = new GamePaths { DataDirectory = _dir };
+        var csv = Path.Combine(_dir, "aircraft_performance.csv");
+        await File.WriteAllTextAsync(csv, "ICAO,JetCard name\n");
+        var saves = new SaveContextFactory(paths, TimeProvider.System);
+
+        var company = await new NewGameService(saves, TimeProvider.System, NullLogger<NewGameService>.Instance)
+            .CreateCareerAsync("Test Air", "KTEB", csv);
+
+        Assert.True(File.Exists(paths.SaveDatabasePath));
+        await using var db = saves.CreateDbContext();
+        Assert.Equal(company.Id, (await db.Companies.SingleAsync()).Id);
+        Assert.Empty(await db.Database.GetPendingMigrationsAsync());
+        Assert.False(db.Database.HasPendingModelChanges());
+    }
+
+    [Fact]
     public async Task AirportStoreBuildsAFreshWorldDatabase()
     {
         var paths = new GamePaths { DataDirectory = _dir };
