@@ -2,8 +2,10 @@
  * Opens fresh save and world databases the way the game does: a new career migrates save.db
  * through the game's own save factory, and the airport store migrates world.db. Both files must
  * come up to the current model with every migration applied and nothing left pending against the
- * model snapshots.
+ * model snapshots. On a fresh save, a company-scoped context sees only its own company, and a
+ * client's history refuses to be rewritten.
  */
+using BelveRo.Core.Domain;
 using BelveRo.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -54,5 +56,46 @@ public sealed class DatabaseTests : IDisposable
         await using var db = await worlds.CreateDbContextAsync();
         Assert.Empty(await db.Database.GetPendingMigrationsAsync());
         Assert.False(db.Database.HasPendingModelChanges());
+    }
+
+    [Fact]
+    public async Task AScopedSaveSeesOnlyItsOwnCompany()
+    {
+        var saves = await FreshSaveAsync();
+        Company a = new() { Name = "Alpha Air", HomeBaseIcao = "KTEB" }, b = new() { Name = "Bravo Air", HomeBaseIcao = "KVNY" };
+        await using (var db = saves.CreateDbContext())
+        {
+            db.Companies.AddRange(a, b);
+            await db.SaveChangesAsync();
+        }
+
+        using (CompanyScope.For(a.Id))
+        {
+            await using var db = saves.CreateDbContext();
+            Assert.Equal(a.Id, (await db.Companies.SingleAsync()).Id);
+        }
+    }
+
+    [Fact]
+    public async Task AClientsHistoryIsOnlyAddedTo()
+    {
+        var saves = await FreshSaveAsync();
+        var client = new Client { Name = "Ann Lee" };
+        var row = new ClientHistory { ClientId = client.Id, Line = "First trip" };
+        await using var db = saves.CreateDbContext();
+        db.AddRange(client, row);
+        await db.SaveChangesAsync();
+
+        row.Line = "Another trip";
+
+        await Assert.ThrowsAsync<InvalidOperationException>(() => db.SaveChangesAsync());
+    }
+
+    private async Task<SaveContextFactory> FreshSaveAsync()
+    {
+        var saves = new SaveContextFactory(new GamePaths { DataDirectory = _dir }, TimeProvider.System);
+        await using var db = saves.CreateDbContext();
+        await db.Database.MigrateAsync();
+        return saves;
     }
 }
