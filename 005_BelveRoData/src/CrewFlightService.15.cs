@@ -60,7 +60,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                 : $"at {jet.LocationIcao}";
 
             // This copies into a mutable list so the busy-elsewhere reason can be appended.
-            List<string> reasons = [.. await AircraftProblemsAsync(db, trip, jet, now, ct)];
+            List<string> reasons = [.. await BlockersAsync(db, jet, trip, now, ct)];
             if (playerFo.Contains(jet.Id))
                 reasons.Add("With a crew on another trip.");
 
@@ -91,12 +91,12 @@ public sealed partial class CrewFlightService : ICrewFlightService
         IReadOnlyDictionary<string, AirportPoint> homes = await PointsAsync(
             everyone.Select(c => c.LocationIcao).Append(jet2.LocationIcao), ct);
 
-        string? whole = await _dayPilots.DayPilotOfferAsync(
-            db, trip, company.Id, type, CrewRole.InCommand, jet2.Id, now, ct);
+        string? whole = await crews.DayPilotQuoteAsync(
+            db, trip, company.Id, jet2.Id, now, type, CrewRole.Captain, ct);
         // A first-officer offer is requested only when the type needs one; otherwise it stays
         // null.
         string? house = CrewRules.NeedsFirstOfficer(type)
-            ? await _dayPilots.DayPilotOfferAsync(db, trip, company.Id, type, CrewRole.FirstOfficer, jet2.Id, now, ct)
+            ? await crews.DayPilotQuoteAsync(db, trip, company.Id, jet2.Id, now, type, CrewRole.FirstOfficer, ct)
             : null;
 
         return new CrewChoices(tripId, route, jet2.Id, CrewRules.NeedsFirstOfficer(type), aircraftChoices,
