@@ -113,7 +113,7 @@ public sealed class DeveloperService : IDeveloperService
         {
             CompanyId = company.Id,
             OccurredUtc = Now,
-            Category = LedgerCategory.InitialCapital,
+            Category = LedgerCategory.StartingCapital,
             Amount = amountUsd,
             Description = amountUsd > 0 ? "Developer tools: cash added" : "Developer tools: cash taken"
         });

@@ -271,7 +271,7 @@ public sealed class HomeBaseService(
         AirportFuelSetup setup = await fuel.AirportAsync(icao, ct);
         (Region Region, double Kilometers)? near = await board.RegionNearAsync(icao, ct);
         double nearby = options.NearbyOriginMaxNm;
-        // A region from the fuel setup wins over the board's nearest region. FromHome is then 0,
+        // A region from the fuel setup wins over the board's nearest region. RegionNm is then 0,
         // and otherwise it is the board's distance. FBOs show their display-name override when one
         // is set.
         return new HomeBaseDetails(
@@ -280,9 +280,9 @@ public sealed class HomeBaseService(
             a.HasTower, setup.Tier,
             Region: setup.Region ?? near?.Region,
             setup.Region is not null,
-            FromHome: setup.Region is not null ? 0 : near?.Kilometers,
-            Nearby: near is { Kilometers: var km } && km <= nearby,
-            NearbyNm: nearby,
+            RegionNm: setup.Region is not null ? 0 : near?.Kilometers,
+            WorkInReach: near is { Kilometers: var km } && km <= nearby,
+            ReachNm: nearby,
             Fbos: [.. setup.Fbos.Select(f => f.DisplayNameOverride ?? f.Name)]);
     }
 

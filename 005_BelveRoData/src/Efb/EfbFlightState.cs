@@ -59,7 +59,7 @@ public sealed record EfbFlightState(string State)
     /// <summary>The recorder's terminal classification for the flight being
     /// shown — Landed on a clean hook-down stop, Abandoned on a void. Russell
     /// renders blocks-off times only for Landed; BALT's card likewise (reads
-    /// bypass the gate). <see cref="FlightOutcome.Pending"/> while airborne or
+    /// bypass the gate). <see cref="FlightOutcome.InProgress"/> while airborne or
     /// when no flight's resolved.</summary>
     public FlightOutcome Outcome { get; init; } = FlightOutcome.Pending;
 

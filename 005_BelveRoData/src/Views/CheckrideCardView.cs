@@ -32,7 +32,7 @@ namespace BelveRo.Data.Views
             var goals = view.Goals.Select(g => g.State switch
             {
                 PatternGoalState.Met  => new CheckrideGoalRow(g.Name, Said(Capital(g.Note), g.Checks), "Good", "IconCheck", false),
-                PatternGoalState.Miss => new CheckrideGoalRow(g.Name, Said(Capital(g.Note), g.Checks), "Bad", "IconClose", false),
+                PatternGoalState.Missed => new CheckrideGoalRow(g.Name, Said(Capital(g.Note), g.Checks), "Bad", "IconClose", false),
                 PatternGoalState.Current => new CheckrideGoalRow(g.Name, g.Checks is { Length: > 0 } keep ? $"Now: {keep}." : "now", "Accent", "IconPlay", true),
                 _                     => new CheckrideGoalRow(g.Name, Said("", g.Checks), "Muted", "IconClockOutline", false),
             }).ToList();
