@@ -92,7 +92,7 @@ public sealed class FlightLogStore : IFlightLogStore
             // Untracked AND bounded (§89): only the newest MostLogs are ever read.
             // Crew hops (§93a) are on this table but not ON the books — filtered before the
             // Take, so the category stays intact.
-            .Where(f => includeCrew || f.Purpose != HopPurpose.Crew)
+            .Where(f => includeCrew || f.Purpose != FlightPurpose.Crew)
             // Newest first by the stored record's creation time.
             .OrderByDescending(f => f.CreatedUtc)
             .Take(Math.Clamp(count, 1, MostLogs))
@@ -112,7 +112,7 @@ public sealed class FlightLogStore : IFlightLogStore
         IQueryable<FlightLog> q = db.FlightLogs.AsNoTracking()
             // A crew hop flies frames that are NOT in the company's fleet (§93a) — its
             // hours are not company hours.
-            .Where(f => f.Purpose != HopPurpose.Crew)
+            .Where(f => f.Purpose != FlightPurpose.Crew)
             .Where(f => f.BlockOutUtc >= sinceUtc && f.BlockInUtc != null
                 && (!validOnly || f.Outcome == FlightOutcome.Valid));
 
@@ -184,7 +184,7 @@ public sealed class FlightLogStore : IFlightLogStore
         await using SaveDbContext db = await _saveFactory.CreateDbContextAsync(ct);
         List<FlightLog> logs = await db.FlightLogs.AsNoTracking()
             // Crew rotations (§93a) are not this company's charter history.
-            .Where(f => includeCrew || f.Purpose != HopPurpose.Crew)
+            .Where(f => includeCrew || f.Purpose != FlightPurpose.Crew)
             .OrderByDescending(f => f.CreatedUtc)
             .Take(Math.Clamp(count, 1, MostDebriefs))
             .ToListAsync(ct);
@@ -241,7 +241,7 @@ public sealed class FlightLogStore : IFlightLogStore
             || log.BlockInUtc is not DateTime blockIn) return null;
         // The anchor stop is the refuel logged at this hop's block-in, first by FBO id.
         FboUse? stop = await db.FboUses.AsNoTracking()
-            .Where(u => u.Kind == FboUseKind.Refuel && u.AircraftId == log.AircraftId
+            .Where(u => u.Kind == FboUseKind.Fuel && u.AircraftId == log.AircraftId
                 && u.AtUtc == blockIn)
             .OrderBy(u => u.FboId).FirstOrDefaultAsync(ct);
         // The refuel must match the hop's block-in timestamp exactly, so a refuel logged at any

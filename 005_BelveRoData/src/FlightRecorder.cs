@@ -67,14 +67,14 @@ public sealed class FlightRecorder : IFlightRecorder
     {
         try
         {
-            // Only transport and trip flights can name a booked type; checkrides and any other
+            // Only company and freelance flights can name a booked type; checkrides and any other
             // purpose give null.
             return flight.Purpose switch
             {
-                FlightPurpose.Transport => (await logs.AircraftAsync(flight.AircraftId, ct))?.Type?.JetCardName,
+                FlightPurpose.Company => (await logs.AircraftAsync(flight.AircraftId, ct))?.Type?.JetCardName,
                 // The leg a checkride flight crosses belongs to no trip, so there is nothing booked beyond the aircraft.
                 FlightPurpose.Checkride => null,
-                FlightPurpose.Trip => (await trips.GetActiveTripAsync(ct)) is { OperatorAircraftId: { } id } trip && id == flight.AircraftId
+                FlightPurpose.Freelance => (await trips.GetActiveTripAsync(ct)) is { OperatorAircraftId: { } id } trip && id == flight.AircraftId
                     ? trip.OperatorAircraftType
                     : null,
                 _ => null,
@@ -118,7 +118,7 @@ public sealed class FlightRecorder : IFlightRecorder
             // Without an active trip there is no leg, so the leg-based entries below come out
             // null.
             var leg = trip is null ? null : TripRules.NextLeg(trip);
-            var homeIcao = flight.Purpose is FlightPurpose.Transport
+            var homeIcao = flight.Purpose is FlightPurpose.Company
                 ? (await logs.AircraftAsync(flight.AircraftId, ct))?.LocationIcao
                 : null;
             // Departure may be the leg's origin or, for a transport, where the aircraft sits;

@@ -354,8 +354,8 @@ public sealed class OperatorRelationStore(
             $"{tier}:{op.Id:N}:{state.StandingSinceUtc:yyyyMMddHHmmss}") with
         { OperatorId = op.Id, Tone = state.Standing switch
         {
-            RelationStanding.Partnered => "Good",
-            RelationStanding.Warned => "Warn",
+            RelationStanding.Partner => "Good",
+            RelationStanding.Rival => "Warn",
             _ => "Info"
         } };
         await newswire.PostAsync(db, post, ct);
@@ -387,7 +387,7 @@ public sealed class OperatorRelationStore(
         // A partner period in the future overrides the score tier and keeps the stored since time.
         if (row.PartnerUntilUtc > now)
             return new RelationView(row.CompanyId, row.OperatorId,
-                RelationStanding.Partnered, score, row.StandingSinceUtc);
+                RelationStanding.Partner, score, row.StandingSinceUtc);
         return new RelationView(row.CompanyId, row.OperatorId, tier, score,
             tier == row.Standing ? row.StandingSinceUtc : null);
     }

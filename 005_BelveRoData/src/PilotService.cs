@@ -461,7 +461,7 @@ public sealed class PilotService(
         var flyable = ownNearby || quotes.Any(q => q.SchoolAircraftType != null || q.OwnAircraft is not null);
         // Booking needs a non-sandbox company, Eligible standing, no ride already booked, at least
         // one quote, and some way to fly: an own aircraft or a school aircraft.
-        var canBook = !state.IsSandbox && standing.Standing == RatingStanding.Eligible
+        var canBook = !state.IsSandbox && standing.Standing == RatingStanding.Ready
             && state.Booked is null && quotes.Count > 0 && flyable;
 
         var booked = state.Booked is { } ride ? (ride.Rating, ride.SchoolName) : ((string, string)?)null;
@@ -933,7 +933,7 @@ public sealed class PilotService(
             }
 
             // Abandoned flights don't count as attempts.
-            if (log.Outcome != FlightOutcome.Abandoned)
+            if (log.Outcome != FlightOutcome.Aborted)
                 checkride.Attempts++;
             checkride.LastNote = result.Note;
 

@@ -154,7 +154,7 @@ public sealed class ReputationService : IReputationService
         var verdict = lateWithoutReason ? "Delivered after the deadline" : outcome.ToString();
         // A waiver applies only when the trip carries the weather flag and the outcome is
         // diverted, late or stranded by weather. An on-time delivery is never waived.
-        var waived = trip.WeatherDiversionWaived && outcome is TripOutcome.DeliveredDiverted or TripOutcome.DeliveredLate or TripOutcome.StrandedWeather;
+        var waived = trip.WeatherDiversionWaived && outcome is TripOutcome.Diverted or TripOutcome.DeliveredLate or TripOutcome.Stranded;
 
         // Waived gives 0. Otherwise a contract's own reputation figure wins, and a contract
         // without one falls back to the ordinary trip delta.
