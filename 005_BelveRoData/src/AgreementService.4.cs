@@ -26,7 +26,7 @@ public sealed partial class AgreementService : IAgreementService
             .FirstOrDefaultAsync(x => x.Id == agreementId, ct);
         // A missing agreement gets the same message as a closed one, and a close time equal to now
         // already counts as closed.
-        if (a is null || a.Status != AgreementStatus.Open || a.BidsCloseUtc <= now)
+        if (a is null || a.Status != AgreementStatus.Tendered || a.BidsCloseUtc <= now)
             return ["Bidding has closed."];
 
         var (verdict, ac) = await BidCheckAsync(db, a, companyId, aircraftId, percent, now, ct);

@@ -37,7 +37,7 @@ public sealed partial class AgreementService : IAgreementService
         var bidIds = await db.AgreementBids.AsNoTracking().IgnoreQueryFilters(["Company"])
             .Where(b => b.CompanyId == companyId && b.AgreementId != a.Id).Select(b => b.AgreementId).Distinct().ToListAsync(ct);
         var others = await db.TravelAgreements.AsNoTracking().IgnoreQueryFilters(["Company"])
-            .Where(x => bidIds.Contains(x.Id) && x.Status == AgreementStatus.Open).Select(x => new { x.Class, x.ExpectedHours }).ToListAsync(ct);
+            .Where(x => bidIds.Contains(x.Id) && x.Status == AgreementStatus.Tendered).Select(x => new { x.Class, x.ExpectedHours }).ToListAsync(ct);
         // Demand from committed and bid hours is measured against the supply of typed, not-rented
         // aircraft, each giving its class and weekly block hours.
         var (bidCap, cap) = Agreements.Capacity(committed.Concat(others).Select(x => (x.Class, x.ExpectedHours)), a.Class, fleet.Where(x => x.Type is not null && x.RentedOutTo is null).Select(x => (x.Type!.Class, x.Type.BlockHoursPerWeek)));

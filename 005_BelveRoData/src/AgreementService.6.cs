@@ -19,7 +19,7 @@ public sealed partial class AgreementService : IAgreementService
         // The matching agreements are loaded into a list before the loop, so status changes made
         // inside it cannot alter what is enumerated.
         foreach (var agreement in await db.TravelAgreements.IgnoreQueryFilters(["Company"])
-            .Where(x => x.Status == AgreementStatus.Open && x.BidsCloseUtc <= now).ToListAsync(ct))
+            .Where(x => x.Status == AgreementStatus.Tendered && x.BidsCloseUtc <= now).ToListAsync(ct))
         {
             var bids = await db.AgreementBids.IgnoreQueryFilters(["Company"]).Where(b => b.AgreementId == agreement.Id).ToListAsync(ct); // the reputation gate must see every bid -- even a firm's own checked out
             var firm = await FirmAccountStore.StandingsAsync(db, agreement.FirmId, _calendar, ct);

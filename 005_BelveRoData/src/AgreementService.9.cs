@@ -37,7 +37,7 @@ public sealed partial class AgreementService : IAgreementService
         // short record of those ended in the last 30 days.
         var agreements = await allAgreements
             .Where(a => a.CompanyId == company.Id || a.OfferedToCompanyId == company.Id
-                        || (a.Status == AgreementStatus.Open && bidOn.Contains(a.Id)))
+                        || (a.Status == AgreementStatus.Tendered && bidOn.Contains(a.Id)))
             .Where(a => a.EndedUtc == null || a.EndedUtc >= keepFrom)
             .ToListAsync(ct);
 

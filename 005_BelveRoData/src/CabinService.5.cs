@@ -94,7 +94,7 @@ public sealed partial class CabinService : ICabinService
         // Each group holds the completed, occupied legs for one planned stop, in ascending stop
         // order.
         var flown = trip.Legs
-            .Where(l => l.IsOccupied && l.Stop is not null && l.Status == LegStatus.Completed)
+            .Where(l => l.IsOccupied && l.Stop is not null && l.Status == LegStatus.Flown)
             .GroupBy(l => l.Stop!.Value)
             .OrderBy(g => g.Key)
             .ToList();

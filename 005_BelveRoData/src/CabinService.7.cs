@@ -63,7 +63,7 @@ public sealed partial class CabinService : ICabinService
         // 3 kept legs, completed stop 5 maps to return stop 2.
         var kept = Itinerary.Of(first).Count;
         var flown = from old in first.Legs
-                    where old.Status == LegStatus.Completed
+                    where old.Status == LegStatus.Flown
                        && old.Stop > kept
                     select old;
         var carried = new List<LegService>();

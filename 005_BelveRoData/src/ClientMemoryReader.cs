@@ -145,7 +145,7 @@ internal static class ClientMemoryReader
                 // The arrival time is the latest completion among occupied, completed legs at the
                 // broken notice's stop.
                 var completed = t.Legs.Where(l => l.IsOccupied && l.Stop == broken.Stop
-                    && l.Status == LegStatus.Completed).Max(l => l.CompletedUtc);
+                    && l.Status == LegStatus.Flown).Max(l => l.CompletedUtc);
                 return new PastNotice(true, broken.AnnouncedUtc, completed, false);
             }
             // After the broken check every remaining notice is kept; one counts only if IsEarly
@@ -172,7 +172,7 @@ internal static class ClientMemoryReader
             // Ordering by Sequence makes LastOrDefault below pick the last flown leg in the trip's
             // own order.
             var occupied = t.Legs.Where(l => l.IsOccupied).OrderBy(l => l.Sequence).ToList();
-            var flown = occupied.Where(l => l.Status == LegStatus.Completed).ToList();
+            var flown = occupied.Where(l => l.Status == LegStatus.Flown).ToList();
             // One tail per distinct aircraft on completed legs, each given the type name from the
             // first of its legs whose log was loaded.
             var tails = flown.Where(l => l.AircraftId != null)

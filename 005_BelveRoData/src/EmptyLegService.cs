@@ -108,7 +108,7 @@ public sealed class EmptyLegService : IEmptyLegService
         if (await db.CrewLegs.AnyAsync(l => l.AircraftId == jet.Id
                 && l.Phase != CrewLegPhase.Returned && l.Phase != CrewLegPhase.Aborted, ct))
             blockers.Add(jet.Registration + " is with a crew on its trip.");
-        if (await db.EmptyLegOffers.AnyAsync(o => o.Status == EmptyLegStatus.Active
+        if (await db.EmptyLegOffers.AnyAsync(o => o.Status == EmptyLegStatus.Offered
                 && o.AircraftId == jet.Id, ct))
             blockers.Add("This jet already has an empty leg on offer. Withdraw it first.");
 
@@ -163,7 +163,7 @@ public sealed class EmptyLegService : IEmptyLegService
             FullPrice = quote.FullPrice,
             DiscountPercent = discountPercent,
             Price = quote.Price,
-            Status = EmptyLegStatus.Active,
+            Status = EmptyLegStatus.Offered,
             PostedUtc = Now,
             CheckedUtc = Now,
         };
@@ -194,7 +194,7 @@ public sealed class EmptyLegService : IEmptyLegService
         using var guard = await _game.EnterAsync(ct);
         await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var offer = await db.EmptyLegOffers.FindAsync([offerId], ct);
-        if (offer is not null && offer.Status == EmptyLegStatus.Active)
+        if (offer is not null && offer.Status == EmptyLegStatus.Offered)
         {
             Close(offer, EmptyLegStatus.Withdrawn, "Withdrawn.");
             await db.SaveChangesAsync(ct);
@@ -221,7 +221,7 @@ public sealed class EmptyLegService : IEmptyLegService
         {
             var lines = new List<string>();
             await using var db = await _saveFactory.CreateDbContextAsync(ct);
-            var active = await db.EmptyLegOffers.Where(o => o.Status == EmptyLegStatus.Active).ToListAsync(ct);
+            var active = await db.EmptyLegOffers.Where(o => o.Status == EmptyLegStatus.Offered).ToListAsync(ct);
             // With no Active offers it returns at once, before reading trips or the fleet.
             if (active.Count == 0) return lines;
             // Read once, then set to true after the first sale. At most one offer can sell per

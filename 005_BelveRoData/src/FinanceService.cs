@@ -422,7 +422,7 @@ public sealed partial class FinanceService : IFinanceService
         // A full repayment closes the loan and pins the balance to exactly zero.
         if (loan.Balance <= 0m)
         {
-            loan.Status = LoanStatus.Repaid;
+            loan.Status = LoanStatus.PaidOff;
             loan.ClosedUtc = now;
             loan.Balance = 0m;
         }
@@ -734,7 +734,7 @@ public sealed partial class FinanceService : IFinanceService
                 book(LedgerCategory.DepositRefund, loan.Deposit, $"Lease-to-buy deposit refunded: {tail?.Registration}", due);
             if (tail is not null)
                 tail.Tenure = AircraftTenure.Owned;
-            loan.Status = LoanStatus.Repaid;
+            loan.Status = LoanStatus.PaidOff;
             loan.ClosedUtc = due;
             loan.Balance = 0m;
             khd.LogInformation("Lease-to-buy {Id} completed; {Registration} owned", loan.Id, tail?.Registration);
@@ -744,7 +744,7 @@ public sealed partial class FinanceService : IFinanceService
         // A balance of half a cent or less counts as paid off.
         if (loan.Balance <= 0.005m)
         {
-            loan.Status = LoanStatus.Repaid;
+            loan.Status = LoanStatus.PaidOff;
             loan.ClosedUtc = due;
             loan.Balance = 0m;
         }
@@ -835,7 +835,7 @@ public sealed partial class FinanceService : IFinanceService
         }
         else
         {
-            loan.Status = LoanStatus.Repaid;
+            loan.Status = LoanStatus.PaidOff;
             loan.ClosedUtc = when;
         }
         // Logged for both branches.

@@ -238,7 +238,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
                 // Rehoming runs after the move, so slots and holds are judged on the new times;
                 // the airports it reports full are named in the message.
                 var full = await RehomeAsync(db, trip, company.Id, now, ct);
-                message = $"Done, the next {TripRules.Route(trip, " → ")} is now as the client asked: {Day(ask.ToUtc)}{(full.Count == 0 ? "" : $"; full at {string.Join(", ", full)}")}.";
+                message = $"Done, the next {Itinerary.Route(trip, " → ")} is now as the client asked: {Day(ask.ToUtc)}{(full.Count == 0 ? "" : $"; full at {string.Join(", ", full)}")}.";
                 charged = $" ({feeWords} for the change).";
                 // With reputation on, the event is scored against the ask's FromUtc; with it off,
                 // loyalty points are added and stamped now.
@@ -273,14 +273,14 @@ public sealed partial class TimeTalksService : ITimeTalksService
                 ask.Amount = ClientMoves.ShiftOwed(ask.Amount, percent, order: true, unitDays: unit);
                 // Name and route are captured here, before the final move, for the bill text.
                 var clientName = trip.ClientName;
-                var moved = TripRules.Route(trip, " -> ");
+                var moved = Itinerary.Route(trip, " -> ");
                 ask.Concession = "fee";
                 ask.AnsweredUtc = now;
                 // The asked times are set last, after the clocks and price have been worked from
                 // the first move.
                 trip.MoveTo(ask.FromUtc, ask.ToUtc);
                 var rehome = await RehomeAsync(db, trip, company.Id, now, ct);
-                message = $"Done, {trip.ClientName}'s {TripRules.Route(trip, " → ")} is now as asked: {Day(ask.ToUtc)}.";
+                message = $"Done, {trip.ClientName}'s {Itinerary.Route(trip, " → ")} is now as asked: {Day(ask.ToUtc)}.";
                 charged = $" ({feeWords} {ClientMoves.OwedWords(ask, options)} owed, plus the positioning charge forgone).";
                 if (_reputation.Enabled)
                     ReputationService.Score(db, company, ReputationEvents.ClientMoveByFee, now, ask.FromUtc);
@@ -314,14 +314,14 @@ public sealed partial class TimeTalksService : ITimeTalksService
                     // The room held for it goes with it.
                     if (_slots is not null)
                         await _slots.CancelAsync(db, trip.Id, ct);
-                    message = $"Done, {trip.ClientName}'s {TripRules.Route(trip, " → ")} on {Day(ask.FromUtc)} is cancelled, no penalty.";
+                    message = $"Done, {trip.ClientName}'s {Itinerary.Route(trip, " → ")} on {Day(ask.FromUtc)} is cancelled, no penalty.";
                     charged = "";
                     break;
                 }
                 // A declined free change leaves the trip, the price and the money untouched.
                 if (percent == 0)
                 {
-                    message = $"{trip.ClientName} keeps the {TripRules.Route(trip, " → ")} for {Day(ask.FromUtc)} as it stands.";
+                    message = $"{trip.ClientName} keeps the {Itinerary.Route(trip, " → ")} for {Day(ask.FromUtc)} as it stands.";
                     charged = "";
                     break;
                 }
@@ -337,13 +337,13 @@ public sealed partial class TimeTalksService : ITimeTalksService
                     // a positive Amount.
                     if (_planner is not null && _clientMoney.Enabled && ask.Amount > 0)
                         await _planner.BillAsync(db, trip, now, trip.ClientName,
-                            $"{TripRules.Route(trip)}: {trip.ClientName} kept the {Day(ask.FromUtc)} time, paid instead.",
+                            $"{Itinerary.Route(trip)}: {trip.ClientName} kept the {Day(ask.FromUtc)} time, paid instead.",
                             ask.Amount, ct);
                     // Booked, this is a client leaving, and the penalty is settled on the service lost. A planned
                     // trip keeps its time.
                     if (trip.Status == TripStatus.Booked)
                     {
-                        message = $"{trip.ClientName}'s {TripRules.Route(trip, " → ")} on {Day(ask.FromUtc)} is cancelled.";
+                        message = $"{trip.ClientName}'s {Itinerary.Route(trip, " → ")} on {Day(ask.FromUtc)} is cancelled.";
                         // Service lost is read with the client's effective lives options; its
                         // saved, lost travel and lost reputation dollars plus the decline fee make
                         // the total, for example 1,000 + 200 + 300 + 150 gives 1,650.
@@ -368,7 +368,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
                                 if (_news is not null) await _news.LogAsync(line, ct);
                         }
                         if (_news is not null)
-                            await _news.LogAsync(new CompanyNewsKind.TripCancelled(TripRules.Route(trip, " -> "),
+                            await _news.LogAsync(new CompanyNewsKind.TripCancelled(Itinerary.Route(trip, " -> "),
                                 ReproducibleMoney.ToDouble(settlement.LossUsd), true), ct);
                         if (_reputation.Enabled)
                             ReputationService.Score(db, company, ReputationEvents.ClientMoveByDecline, now, ask.FromUtc);
@@ -378,7 +378,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
                         // A planned trip keeps its time; the fee adds to MoveFeeLossUsd, for
                         // example 120.00 already there plus 35.50 gives 155.50.
                         trip.MoveFeeLossUsd = ReproducibleMoney.RoundToCents(ReproducibleMoney.ToDecimal(ReproducibleMoney.ToDouble(trip.MoveFeeLossUsd) + ReproducibleMoney.ToDouble(loss)));
-                        message = $"{trip.ClientName} declines the {TripRules.Route(trip, " → ")} time-out as agreed; they pay {ReproducibleMoney.FormatMoney(loss)} to be left as it stands.";
+                        message = $"{trip.ClientName} declines the {Itinerary.Route(trip, " → ")} time-out as agreed; they pay {ReproducibleMoney.FormatMoney(loss)} to be left as it stands.";
                         charged = "";
                     }
                     break;
@@ -391,17 +391,17 @@ public sealed partial class TimeTalksService : ITimeTalksService
         // One save covers the ask, trip, slots, holds and bills made on this context; news lines
         // written earlier in the switch are not undone if it fails.
         await db.SaveChangesAsync(ct);
-        _logger.LogInformation("{Client} asks to move {Route} {Shift} to {To:yyyy-MM-dd HH:mm}Z", trip.ClientName, TripRules.Route(trip, "->"), ClientMoves.Words(ask.Shift), ask.ToUtc);
+        _logger.LogInformation("{Client} asks to move {Route} {Shift} to {To:yyyy-MM-dd HH:mm}Z", trip.ClientName, Itinerary.Route(trip, "->"), ClientMoves.Words(ask.Shift), ask.ToUtc);
         // With no news log the await falls back to a completed task; decline and any other word
         // share the last answer value.
-        await (_news?.LogAsync(new CompanyNewsKind.ClientMove(TripRules.Route(trip, " -> "), ClientMoves.Words(ask.Shift), answer switch
+        await (_news?.LogAsync(new CompanyNewsKind.ClientMove(Itinerary.Route(trip, " -> "), ClientMoves.Words(ask.Shift), answer switch
         {
             "accept" => ClientAnswered.Free, "fee" => ClientAnswered.ChargedAFee, _ => ClientAnswered.AndHeldTheJobAsIsThatWayUntilTheClockRan,
         }), ct) ?? Task.CompletedTask);
         // A default answer is prefixed with the client not having answered by now, the client
         // being read again through ClientAsync.
         return new(true, (byDefault
-            ? $"{(await ClientAsync(db, trip, company.Id, now, ct)).Name} had not answered on {Day(now)}, so {TripRules.Route(trip, " → ")} {ClientMoves.EarlierNotLater(ask, options)}. "
+            ? $"{(await ClientAsync(db, trip, company.Id, now, ct)).Name} had not answered on {Day(now)}, so {Itinerary.Route(trip, " → ")} {ClientMoves.EarlierNotLater(ask, options)}. "
             : "") + message + charged);
     }
 
@@ -512,7 +512,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
         var other = planned.FirstOrDefault(o => TripTimings.Clash(trip, o, now, Penalties)
             && !TripTimings.Clash(new Trip { AcceptedUtc = fromUtc, Legs = trip.Legs }, o, now, Penalties));
         if (other is not null)
-            return $" Taken, it would clash with your booking {TripRules.Route(other)} on {Day(TripRules.DepartsUtc(other))}.";
+            return $" Taken, it would clash with your booking {Itinerary.Route(other)} on {Day(TripRules.DepartsUtc(other))}.";
         // Only plans starting more than seven days short of DateTime.MaxValue count, and one
         // counts when its block ends after fromUtc.
         var later = DateTime.MaxValue - TimeSpan.FromDays(7);

@@ -79,7 +79,7 @@ public static class EfbPayloads
     public static IReadOnlyList<FlightPhase> Phases { get; } =
     [
         FlightPhase.TaxiOut, FlightPhase.Takeoff, FlightPhase.Climb, FlightPhase.Cruise,
-        FlightPhase.Descent, FlightPhase.Approach, FlightPhase.Landing, FlightPhase.TaxiIn, FlightPhase.Arrived,
+        FlightPhase.Descent, FlightPhase.Approach, FlightPhase.Landing, FlightPhase.TaxiIn, FlightPhase.Parked,
     ];
 
     /// <summary>
@@ -110,7 +110,7 @@ public static class EfbPayloads
         // The latest sim sample; a null sample falls through to the advisory card below.
         var now = s.Sample;
         // On the ground after landing: guide the aircraft onto its stand.
-        if (now is { OnGround: true } && s.Phase is FlightPhase.Landing or FlightPhase.TaxiIn or FlightPhase.Arrived)
+        if (now is { OnGround: true } && s.Phase is FlightPhase.Landing or FlightPhase.TaxiIn or FlightPhase.Parked)
         {
             // Guide yields the distance in metres, the bearing and whether the aircraft counts as
             // on the stand under the given options.
@@ -124,7 +124,7 @@ public static class EfbPayloads
                 // digits, so a bearing of 5 degrees reads "005°".
                 return new EfbStand(label, s0.Kind, dist.ToString("N0", Us) + " m", brg.ToString("000", Us) + "°",
                     onStand,
-                    s.Phase == FlightPhase.Arrived
+                    s.Phase == FlightPhase.Parked
                         ? StandPicker.ParkedText(s0, now.Latitude, now.Longitude) + "."
                         : onStand
                             ? "Stop: on your stand. Set the brake and shut down."
@@ -590,7 +590,7 @@ public static class EfbPayloads
         // For example, at Cruise the first three phases are done, Cruise is now and the rest are
         // next; at Arrived all are done, since the last phase reads done rather than now.
         return Phases.Select((p, n) => new EfbStep(PhaseName(p),
-            i < 0 || n > i ? "next" : n == i ? (p == FlightPhase.Arrived ? "done" : "now") : "done")).ToList();
+            i < 0 || n > i ? "next" : n == i ? (p == FlightPhase.Parked ? "done" : "now") : "done")).ToList();
     }
 
     /// <summary>
@@ -628,7 +628,7 @@ public static class EfbPayloads
         var l = s.Leg;
         var now = s.Sample;
         // From landing on, the remaining distance is shown as zero, whatever the position says.
-        var done = s.Phase is FlightPhase.Landing or FlightPhase.TaxiIn or FlightPhase.Arrived;
+        var done = s.Phase is FlightPhase.Landing or FlightPhase.TaxiIn or FlightPhase.Parked;
         // Only a sample that says it is airborne counts as in the air; a missing sample does not.
         var inAir = now is { OnGround: false };
         // A free flight has no destination, so fuel is the only cell it gets.
@@ -646,7 +646,7 @@ public static class EfbPayloads
         else cells.Add(new EfbCell("Distance to go", "—", "no position yet", ""));
         // After landing the time to go is a dash, with a note for parked or taxiing in.
         if (done)
-            cells.Add(new EfbCell("Time to go", "—", s.Phase == FlightPhase.Arrived ? "parked" : "taxiing in", ""));
+            cells.Add(new EfbCell("Time to go", "—", s.Phase == FlightPhase.Parked ? "parked" : "taxiing in", ""));
         else if (inAir && now!.GroundSpeedKt >= 60 && left is { } l2)
         {
             // Despite its name, this holds minutes: distance over ground speed in hours, times 60;
