@@ -95,5 +95,6 @@ public sealed record FlightReport(
     double? MealServedMinutes = null,
     bool    MealSpilled = false,
     double? DescentCallMinutes = null,
-    bool    CabinInTrace = false
+    bool    CabinInTrace = false,
+    bool    Confirmed = false
 );
