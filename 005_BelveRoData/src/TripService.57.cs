@@ -68,7 +68,7 @@ public sealed partial class TripService : ITripService
         }
         if (opts.Enabled)
         {
-            await PostWeatherChoicesAsync(db, now, opts, log, ct);
+            await WeatherChoiceTickAsync(db, now, opts, log, ct);
 
             // Without live flights the set is empty, so no company trip passes the check below.
             var cruising = (LiveFlights?.InTheAir() ?? Array.Empty<(Guid Id, PlayerFlight Flight)>())
@@ -85,7 +85,7 @@ public sealed partial class TripService : ITripService
                 var leg = TripRules.NextLeg(trip);
                 // One happening per leg: a leg that already has any happening is never rolled
                 // again.
-                if (leg is null || happenings.Any(h => h.TripLegId == leg.Id))
+                if (leg is null || happenings.Any(h => h.LegId == leg.Id))
                 {
                     continue;
                 }
