@@ -29,14 +29,14 @@ public static class AppDialog
     /// answer at all.
     /// </summary>
     public static bool Confirm(
-        string text, string ok = "OK", string cancel = "Cancel", bool warning = false)
+        string text, string confirm = "OK", string keep = "Cancel", bool warning = false)
     {
         if (Answering is { } answering)
         {
             return answering(text) ?? false;
         }
 
-        var dialog = new ConfirmDialog(text, ok, cancel, null, warning);
+        var dialog = new ConfirmDialog(text, confirm, keep, null, warning);
         dialog.ShowDialog();
         // ShowDialog blocks until the window closes, so Answer is read only after the operator has
         // responded or dismissed it.
@@ -72,7 +72,7 @@ public static class AppDialog
             return answering(text);
         }
 
-        var dialog = new ConfirmDialog(text, yes, no, "Cancel");
+        var dialog = new ConfirmDialog(text, yes, no, "Cancel", false);
         dialog.ShowDialog();
         // Unlike Confirm, a null Answer is passed on rather than turned into false.
         return dialog.Answer;

@@ -313,7 +313,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable {
             if (flight.IsTracking) return;
             AppDialog.Info(
                 "This account's company changed on another PC. It was closed, or a new one made. The shared world answers again. Charter Inc starts again to open it.",
-                dismiss: true);
+                warning: true);
             App.Restart();
         });
         _tripService = trips;
@@ -868,7 +868,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable {
                 "The flight keeps recording on this PC. Once it's parked, sign out and in again, then resume it.");
             return;
         }
-        AppDialog.Info("Your shared-world sign-in ended. The password was changed, or it's been too long. Sign in again.", dismiss: true);
+        AppDialog.Info("Your shared-world sign-in ended. The password was changed, or it's been too long. Sign in again.", warning: true);
         App.Restart();
     }
 
@@ -1044,7 +1044,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable {
         // Blocked while tracking, so the recording is never orphaned by the restart.
         if (_flight.IsTracking) {
             AppDialog.Info("A flight is being tracked. Stop or finish it on the Trip page's Flight step, then close the company.",
-                dismiss: false);
+                warning: false);
             return;
         }
         if (!AppDialog.Confirm($"Close {CompanyName} for good?\n\n" +
@@ -1056,7 +1056,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable {
             await _shared.Api.CloseCompanyAsync();
         } catch (Exception exception) {
             _logger.LogError(exception, "Closing {Company} failed", CompanyName);
-            AppDialog.Info("Couldn't close the company: " + _shared.Problem(exception), dismiss: false);
+            AppDialog.Info("Couldn't close the company: " + _shared.Problem(exception), warning: false);
             return;
         }
         // The active flight file goes first, so the next company doesn't find a flight of the
@@ -1081,7 +1081,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable {
     private async Task SignOutAsync() {
         // Same tracking rule as closing the company.
         if (_flight.IsTracking) {
-            AppDialog.Info("A flight is being tracked. Stop or finish it on the Trip page's Flight step, then sign out.", dismiss: false);
+            AppDialog.Info("A flight is being tracked. Stop or finish it on the Trip page's Flight step, then sign out.", warning: false);
             return;
         }
         if (!AppDialog.Confirm($"Sign out of {SignedInEmail}? Charter Inc restarts at the login screen.",
@@ -1334,7 +1334,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable {
         // download and no state changes.
         var folder = Updates.WritableInstallFolder();
         if (folder is null) {
-            AppDialog.Info("Charter Inc can't update itself here. It can't write to the folder it runs from. Download the new version from downloads.example and unzip it over this one.", dismiss: true);
+            AppDialog.Info("Charter Inc can't update itself here. It can't write to the folder it runs from. Download the new version from downloads.example and unzip it over this one.", warning: true);
             return;
         }
 
@@ -1372,7 +1372,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable {
             BusyText = "";
             _updating = false; // offered again next check, and at the next launch
             _agentSetup?.BringBack();
-            AppDialog.Info("The update couldn't be installed: " + exception.Message, dismiss: true);
+            AppDialog.Info("The update couldn't be installed: " + exception.Message, warning: true);
         } finally {
             // The cancel button goes away on every way out.
             _updateCancel = null;
@@ -1997,7 +1997,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable {
             }
             _logger.LogWarning(exception, "The tablet app {Version} couldn't be put in the sim", state.Bundled);
             AppDialog.Info("The tablet app couldn't be put in MSFS 2024: " + exception.Message
-                + "\n\nCharter Inc asks again at its next launch, and Settings, Connections, \"Put it in the sim\", tries any time.", dismiss: true);
+                + "\n\nCharter Inc asks again at its next launch, and Settings, Connections, \"Put it in the sim\", tries any time.", warning: true);
             return;
         }
         // The offer records the copy, so it won't offer the same version again.
