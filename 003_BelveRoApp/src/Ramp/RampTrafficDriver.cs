@@ -405,13 +405,13 @@ public sealed partial class RampTrafficDriver : IDisposable
         _wasOn = true;
         // While just off the ground nothing is decided; otherwise the rules pick the moment from
         // the sample and the latched flags.
-        var moment = aground ? RampMoment.Nothing
+        var moment = aground ? RampMoment.Hold
             : RampTrafficRules.Moment(sample, _brakeWasSet, _landed, _slowed, _options);
         switch (moment)
         {
-            case RampMoment.Nothing:
+            case RampMoment.Hold:
                 return Task.CompletedTask;
-            case RampMoment.Move:
+            case RampMoment.Leaving:
                 // Kept through the taxi while that is asked for
                 if (KeepOnTaxi() && sample.OnGround)
                 {
@@ -433,7 +433,7 @@ public sealed partial class RampTrafficDriver : IDisposable
         }
         // Slowing after landing: the parked timer is dropped, so a later stop settles from
         // scratch.
-        if (moment == RampMoment.Slowed) { _parkedSinceUtc = null; _slowed = true; }
+        if (moment == RampMoment.TaxiingIn) { _parkedSinceUtc = null; _slowed = true; }
         else
         {
             _landed = false;
@@ -470,7 +470,7 @@ public sealed partial class RampTrafficDriver : IDisposable
             if (!TakeRead(finished, at)) return Task.CompletedTask;
         }
         if (_icao is null) return Task.CompletedTask;
-        var holding = moment == RampMoment.Slowed;
+        var holding = moment == RampMoment.TaxiingIn;
         // While holding after landing the player's stands are read again, at least five seconds
         // apart: a HeldRefreshSeconds of 2 still gives 5.
         if (holding && _heldRead is null && at >= _nextHeldUtc && _places is not null)

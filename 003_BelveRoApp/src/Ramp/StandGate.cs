@@ -82,6 +82,6 @@ public sealed class StandGate : IStandGate
         }
     }
 
-    /// <summary>Ask the server for the role, waiting for the answer.</summary>
-    private bool? AskRole() => _ramp.AskAdmin(wait: true);
+    /// <summary>Ask the server for the role (asked only with the developer tools on); null until it answers.</summary>
+    private bool? AskRole() => _ramp.AskAdmin(developerTools: true);
 }
