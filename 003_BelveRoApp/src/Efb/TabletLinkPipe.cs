@@ -125,6 +125,10 @@ internal sealed class TabletLinkRelay(ITabletLink link, Stream pipe, Microsoft.E
                         case "beat":
                             link.Beat();
                             break;
+                        case "listen":
+                            // A name the app's pages listen for, heard from now on.
+                            if (msg.E is { } listened) link.ListenToJs(listened);
+                            break;
                         case "restart":
                             // The flag is set even when the restart is held back, so a later ping
                             // will not restart the link either.

@@ -63,7 +63,7 @@ public sealed partial class TabletLinkProcess : ITabletLink, IDisposable
     {
         // False when no copy is connected or the channel refuses the line; true only once the
         // serialized line is queued.
-        return _out?.Writer.TryWrite(new TabletLinkLine(T: "send", E: eventName, D: data).Write()) == true;
+        return _out?.Writer.TryWrite(new TabletLinkLine(T: "js", E: eventName, D: data).Write()) == true;
     }
 
     public void ListenToJs(string eventName)
