@@ -49,7 +49,11 @@ public sealed class SharedWorld : ISharedAccounts
         _accounts = new AccountClient(Http, time);
         _store = new ProtectedTokenStore(Path.Combine(AppPaths.DataDirectory, "sign-in.json"));
         Tokens = new SessionTokens(_accounts, _store, time);
-        Api = new CharterApi(Http, async ct => await Tokens.AccessTokenAsync(ct) ?? "", Tokens.RenewAsync);
+        // A refused token renews once for every client that sent it (RenewRefused), not once each.
+        Api = new CharterApi(Http, async ct => await Tokens.AccessTokenAsync(ct) ?? "", Tokens.RenewAsync)
+        {
+            RenewRefused = Tokens.RenewAsync,
+        };
         Api.ReachableChanged += OnReachableChanged;
         Tokens.Expired += () => Expired?.Invoke();
         services.Wrote += () => Wrote?.Invoke();
