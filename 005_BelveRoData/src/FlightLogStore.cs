@@ -92,7 +92,7 @@ public sealed class FlightLogStore : IFlightLogStore
             // Untracked AND bounded (§89): only the newest MostLogs are ever read.
             // Crew hops (§93a) are on this table but not ON the books — filtered before the
             // Take, so the category stays intact.
-            .Where(f => includeCrew || f.Purpose != HopPurpose.Crew)
+            .Where(f => includeCrew || f.Purpose != FlightPurpose.Crew)
             // Newest first by the stored record's creation time.
             .OrderByDescending(f => f.CreatedUtc)
             .Take(Math.Clamp(count, 1, MostLogs))
@@ -112,9 +112,9 @@ public sealed class FlightLogStore : IFlightLogStore
         IQueryable<FlightLog> q = db.FlightLogs.AsNoTracking()
             // A crew hop flies frames that are NOT in the company's fleet (§93a) — its
             // hours are not company hours.
-            .Where(f => f.Purpose != HopPurpose.Crew)
+            .Where(f => f.Purpose != FlightPurpose.Crew)
             .Where(f => f.BlockOutUtc >= sinceUtc && f.BlockInUtc != null
-                && (!validOnly || f.Outcome == FlightOutcome.Completed));
+                && (!validOnly || f.Outcome == FlightOutcome.Valid));
 
         // Only the three needed columns are fetched, and the filtering is done in memory. A hop
         // with a block-in at or before its block-out is dropped. Each hop counts wholly in its
@@ -184,7 +184,7 @@ public sealed class FlightLogStore : IFlightLogStore
         await using SaveDbContext db = await _saveFactory.CreateDbContextAsync(ct);
         List<FlightLog> logs = await db.FlightLogs.AsNoTracking()
             // Crew rotations (§93a) are not this company's charter history.
-            .Where(f => includeCrew || f.Purpose != HopPurpose.Crew)
+            .Where(f => includeCrew || f.Purpose != FlightPurpose.Crew)
             .OrderByDescending(f => f.CreatedUtc)
             .Take(Math.Clamp(count, 1, MostDebriefs))
             .ToListAsync(ct);
@@ -237,11 +237,11 @@ public sealed class FlightLogStore : IFlightLogStore
         // The whole welcome depends on the fuel service's loyalty options. A missing service,
         // facilities block or loyalty block, or a disabled one, gives no welcome.
         Core.Facilities.FboLoyaltyOptions? o = _fuel?.Facilities?.Loyalty;
-        if (o is null || !o.Enabled || log.Outcome != FlightOutcome.Completed
+        if (o is null || !o.Enabled || log.Outcome != FlightOutcome.Valid
             || log.BlockInUtc is not DateTime blockIn) return null;
         // The anchor stop is the refuel logged at this hop's block-in, first by FBO id.
         FboUse? stop = await db.FboUses.AsNoTracking()
-            .Where(u => u.Kind == FboUseKind.Refuel && u.AircraftId == log.AircraftId
+            .Where(u => u.Kind == FboUseKind.Fuel && u.AircraftId == log.AircraftId
                 && u.AtUtc == blockIn)
             .OrderBy(u => u.FboId).FirstOrDefaultAsync(ct);
         // The refuel must match the hop's block-in timestamp exactly, so a refuel logged at any
