@@ -25,7 +25,7 @@ public enum AircraftClass
     SuperMidsizeJet, Regional, LargeJet, UltraLongRangeJet, Vvip
 }
 
-public enum AircraftTenure { Owned, Leased, LeaseToBuy, Rented, Managed }
+public enum AircraftTenure { Owned, Leased, LeaseToBuy, Rented, Managed, ReliabilityProgram }
 
 public enum CheckrideStatus { Booked, Passed, Cancelled }
 
@@ -38,7 +38,7 @@ public enum ClientHistoryKind
     ProjectCompleted, ProjectLapsed, SubCharter, Gift, CameWith,
     AgreementSigned, AgreementEnded, Roadshow, Fortune, School, FirmFolded,
     FirmJoined, FirmFounded, FirmSplit, FirmTalks, FirmFirstCall, ForOperator,
-    HeardAboutYou, Wedding
+    HeardAboutYou, Wedding, Refused
 }
 
 public enum ComplaintAnswer { Open, Nothing, Credit, Refund }
@@ -49,7 +49,7 @@ public enum ContractStatus { Offered, Tendered, Active, Completed, Ended, Taken,
 
 public enum CrewContract { Monthly, PerFlight, QuickHire }
 
-public enum CrewDutyKind { CrewTrip, BesidePlayer, Travel }
+public enum CrewDutyKind { CrewTrip, BesidePlayer, Travel, Rest }
 
 public enum CrewLegPhase
 {
@@ -70,7 +70,7 @@ public enum CrewTrainingStatus { Booked, Done, Cancelled }
 /// </summary>
 public enum DateTie
 {
-    None, Event, Tender, Contract, Weather, ClientReturn, EmptyLeg, Calendar, Operator
+    None, Event, Tender, Contract, Weather, ClientReturn, EmptyLeg, Calendar, Operator, Crew
 }
 
 public enum EmptyLegStatus { Offered, Sold, Withdrawn, Expired }
