@@ -189,7 +189,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 }
                 else
                 {
-                    found.Status = AgendaStatus.Offered;
+                    found.Status = AgendaStatus.Posted;
                     found.TripId = job.Id;
                     found.UpdatedUtc = now;
                 }

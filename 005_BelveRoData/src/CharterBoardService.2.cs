@@ -363,7 +363,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // region that cannot be resolved falls back to "test".
             var job = new Trip
             {
-                Status = TripStatus.Posted, Type = TripType.OnDemand,
+                Status = TripStatus.Open, Type = TripType.OnDemand,
                 OriginIcao = from.Icao, DestinationIcao = pick.Field.Icao, Pax = 2,
                 DepartureWindowStartUtc = start, DepartureWindowEndUtc = start.AddHours(_options.DepartureWindowHours),
                 ExpiresUtc = start.AddHours(_options.DepartureWindowHours), PostedUtc = now,
@@ -372,7 +372,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 HourlyRate = quote.HourlyRate, BaseAmount = quote.BaseAmount, Fees = quote.Fees,
                 PeakSurcharge = quote.PeakSurcharge, PeakName = quote.PeakName, Price = quote.Total,
                 ClientName = "Test client", ClientCompany = "Charter Inc test flight",
-                ClientGroup = ClientGroup.Executive,
+                ClientGroup = ClientGroup.Corporate,
                 DestinationRunwayFt = pick.Field.LongestHardRunwayFt
             };
             save.Trips.Add(job);

@@ -70,7 +70,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             save.ClientHistories.Add(new ClientHistory
             {
                 ClientId = c.Id,
-                Kind = ClientHistoryKind.JoinedFirm,
+                Kind = ClientHistoryKind.FirmJoined,
                 AtUtc = now,
                 Line = $"{c.Name} joined {office.Name}",
                 Data = JsonSerializer.Serialize(new { firm = office.Id }),

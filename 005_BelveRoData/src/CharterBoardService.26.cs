@@ -33,7 +33,7 @@ public sealed partial class CharterBoardService
             // Uncommitted entries lapse whatever their trip or start time.
             if (d.Status is AgendaStatus.Booking or AgendaStatus.AwaitingColleague)
             {
-                d.Status = AgendaStatus.Withdrawn;
+                d.Status = AgendaStatus.Dropped;
                 d.UpdatedUtc = now;
             }
             else if (d.Status == AgendaStatus.Planning && d.TripId != null && d.StartUtc > now)
@@ -48,7 +48,7 @@ public sealed partial class CharterBoardService
         var withdrawn = await WithdrawJobsAsync(save, planned.Select(d => d.TripId!.Value).Distinct().ToList(), now, ct);
         foreach (var d in planned.Where(d => d.TripId is { } t && withdrawn.Contains(t)))
         {
-            d.Status = AgendaStatus.Withdrawn;
+            d.Status = AgendaStatus.Dropped;
             d.UpdatedUtc = now;
         }
         // Bookings still out under the dates that just dropped are called off.

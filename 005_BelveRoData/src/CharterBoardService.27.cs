@@ -81,9 +81,9 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // tendered. A direct offer passes only when it names no company or names this company.
         var q = db.Trips.AsNoTracking()
             .Where(t =>
-                (t.Status == TripStatus.Offered || t.Status == TripStatus.Rejected)
+                (t.Status == TripStatus.Open || t.Status == TripStatus.Rejected)
                 && t.RegionId != null && t.ExpiresUtc > now
-                && t.TenderKind == TripTenderKind.None
+                && t.TenderKind == TenderKind.None
                 && (!t.DirectToPlayer || t.OfferedToCompanyId == null || t.OfferedToCompanyId == co.Id));
 
         if (find is { } f)

@@ -36,7 +36,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var firmIds = firms.Select(c => c.FirmId!.Value).Distinct().ToList();
         // Only the query filter named Company is lifted, so agreements it would hide still load.
         var windows = await save.TravelAgreements.IgnoreQueryFilters(["Company"]).AsNoTracking()
-            .Where(a => firmIds.Contains(a.FirmId) && a.Status == TravelAgreementStatus.Active
+            .Where(a => firmIds.Contains(a.FirmId) && a.Status == AgreementStatus.Active
                         && a.OperatorId != null
                         && a.StartsUtc <= now)
             .Select(a => new { a.FirmId, a.OperatorId, a.Class })

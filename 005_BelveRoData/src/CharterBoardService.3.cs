@@ -176,7 +176,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // pending or active projects keep a client.
         var kept = (await save.Trips.Where(t => t.ClientId != null && ids.Contains(t.ClientId.Value)).Select(t => t.ClientId!.Value)
             .Union(save.ClientRelations.Where(r => ids.Contains(r.ClientId)).Select(r => r.ClientId))
-            .Union(save.ClientProjects.Where(p => ids.Contains(p.ClientId) && (p.Status == ClientProjectStatus.Pending || p.Status == ClientProjectStatus.Active)).Select(p => p.ClientId))
+            .Union(save.ClientProjects.Where(p => ids.Contains(p.ClientId) && (p.Status == ProjectStatus.Planned || p.Status == ProjectStatus.Running)).Select(p => p.ClientId))
             .Union(save.ClientComplaints.Where(x => ids.Contains(x.ClientId)).Select(x => x.ClientId))
             .Union(save.RivalOffers.Where(x => ids.Contains(x.ClientId)).Select(x => x.ClientId))
             .Union(save.UndercutPlays.Where(x => ids.Contains(x.ClientId)).Select(x => x.ClientId))

@@ -199,7 +199,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 Pax = pax,
                 MinClass = profile.Class,
                 Type = TripType.Executive,
-                ClientGroup = ClientGroup.Executive,
+                ClientGroup = ClientGroup.Corporate,
                 ClientName = $"{op.Name} crew",
                 Price = Math.Round(quote.Total * (decimal)options.PricePercent / (decimal)FullPercent, 0, MidpointRounding.AwayFromZero),
                 PayoutPercent = (decimal)FullPercent,

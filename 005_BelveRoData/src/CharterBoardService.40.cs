@@ -43,7 +43,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // only in the context. Drawn dates matching any of these keys are dropped below.
         HashSet<(Guid, string)> notRedrawn = kept.Select(e => (e.ClientId, e.Key))
             .Concat(save.ClientAgendaEntries.Local
-                .Where(e => e.Status == ClientAgendaStatus.Done).Select(e => (e.ClientId, e.Key)))
+                .Where(e => e.Status == AgendaStatus.Done).Select(e => (e.ClientId, e.Key)))
             .ToHashSet();
         DateTime to = now.AddDays(agenda.HorizonDays);
         // Looks back by the larger of ChainDays and MinHoursBetweenDates in days. With ChainDays 2
@@ -51,7 +51,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         DateTime nearFrom = now.AddDays(-Math.Max(agenda.ChainDays,
             agenda.MinHoursBetweenDates / 24.0));
         List<ClientAgendaEntry> booked = await save.ClientAgendaEntries.AsNoTracking()
-            .Where(e => ids.Contains(e.ClientId) && e.Status != ClientAgendaStatus.Cancelled
+            .Where(e => ids.Contains(e.ClientId) && e.Status != AgendaStatus.Dropped
                 && e.StartUtc > nearFrom).ToListAsync(ct);
         ILookup<Guid, ClientAgendaEntry> bookedByClient = booked.ToLookup(e => e.ClientId);
         Dictionary<Guid, FirmShare> shares = await FirmSharesAsync(
@@ -87,7 +87,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             save.ClientAgendaEntries.AddRange(drawn);
             // The agenda end moves to the horizon even when no date was drawn.
             client.AgendaThroughUtc = to;
-            ClientAgendaEntry? nextDate = drawn.Where(d => d.Status == ClientAgendaStatus.Accepted
+            ClientAgendaEntry? nextDate = drawn.Where(d => d.Status == AgendaStatus.Contracted
                 && d.StartUtc > now && d.PlaceIcao != null).MinBy(d => d.StartUtc);
             // With PlanningDays 7, an accepted date five days away moves an Idle or Returning
             // client into planning.

@@ -94,7 +94,7 @@ private async Task StartProjectsAsync(SaveDbContext save,IReadOnlyList<(Client C
 var lives=_clientLives;
 if(lives is null or not{ProjectsOn:true})return;
 var ids=due.Select(d=>d.Client.Id).Distinct().ToList();
-var open=await save.ClientProjects.AsNoTracking().Where(p=>ids.Contains(p.ClientId)&&(p.Status==ProjectStatus.Offering||p.Status==ProjectStatus.Underway)).Select(p=>p.ClientId).ToListAsync(ct);
+var open=await save.ClientProjects.AsNoTracking().Where(p=>ids.Contains(p.ClientId)&&(p.Status==ProjectStatus.Planned||p.Status==ProjectStatus.Running)).Select(p=>p.ClientId).ToListAsync(ct);
 // Adds projects tracked in this context but not yet saved to the open ones already in the
 // database.
 var inHand=open.Concat(save.ClientProjects.Local.Where(ClientProjects.InHand).Select(p=>p.ClientId)).ToHashSet();

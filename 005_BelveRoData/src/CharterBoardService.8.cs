@@ -252,14 +252,14 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // At most ProjectsAPass projects change per pass, oldest start first with Id breaking
             // ties; the rest wait for later passes. The next query reads stored status, but it
             // accepts both Planned and Underway, so these edits do not change what it finds.
-            p.Status = ProjectStatus.Underway;
+            p.Status = ProjectStatus.Running;
             p.UpdatedUtc = now;
         }
 
         // Past their end and still in hand: the client's own legs decide whether
         // the project lapsed or was completed.
         foreach (var p in (await save.ClientProjects
-                     .Where(p => (p.Status == ProjectStatus.Planned || p.Status == ProjectStatus.Underway)
+                     .Where(p => (p.Status == ProjectStatus.Planned || p.Status == ProjectStatus.Running)
                          && p.EndUtc <= now)
                      .OrderBy(p => p.EndUtc).Take(ProjectsAPass).ToListAsync(ct))
                      .Where(ClientProjects.InHand))

@@ -67,7 +67,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var o = _clientLives.Projects;
         // These projects are loaded with tracking so that changes made by LapseAsync are saved
         // with the context.
-        var mine = await save.ClientProjects.Where(x => x.ClientId == c.Id && (x.Status == ProjectStatus.Planning || x.Status == ProjectStatus.Green)).ToListAsync(ct);
+        var mine = await save.ClientProjects.Where(x => x.ClientId == c.Id && (x.Status == ProjectStatus.Planned || x.Status == ProjectStatus.Green)).ToListAsync(ct);
         // Any change other than Retired lapses every open project. Retired lapses only those that
         // LapsesOnRetirement accepts. No agenda entries are passed in.
         foreach (var p in mine)
@@ -79,7 +79,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     private async Task LapseElsewhereAsync(SaveDbContext save, IReadOnlyList<Guid> projectIds, DateTime now, CancellationToken ct)
     {
         var o = _clientLives.Projects;
-        var open = await save.ClientProjects.Where(x => projectIds.Contains(x.Id) && (x.Status == ProjectStatus.Planning || x.Status == ProjectStatus.Green)).ToListAsync(ct);
+        var open = await save.ClientProjects.Where(x => projectIds.Contains(x.Id) && (x.Status == ProjectStatus.Planned || x.Status == ProjectStatus.Green)).ToListAsync(ct);
         foreach (var p in open)
         {
             // Every entry of the project is loaded, including other clients' entries, and the
@@ -102,14 +102,14 @@ public sealed partial class CharterBoardService : ICharterBoardService
         if (tripIds.Count == 0) return withdrawn;
         // ToList takes a copy first, because detaching removes entities from the Local view while
         // it is being walked. Detached trips are neither inserted nor updated by the later save.
-        foreach (var d in save.Trips.Local.Where(t => tripIds.Contains(t.Id) && t.Status == TripStatus.Offered && t.CompanyId == null).ToList())
+        foreach (var d in save.Trips.Local.Where(t => tripIds.Contains(t.Id) && t.Status == TripStatus.Open && t.CompanyId == null).ToList())
         {
             save.Entry(d).State = EntityState.Detached;
             withdrawn.Add(d.Id);
         }
         // Only stored trips that are Offered, untaken and flight tenders are picked. Stored trips
         // of other tender kinds stay in the database.
-        var saved = await save.Trips.AsNoTracking().Where(t => tripIds.Contains(t.Id) && t.Status == TripStatus.Offered && t.CompanyId == null
+        var saved = await save.Trips.AsNoTracking().Where(t => tripIds.Contains(t.Id) && t.Status == TripStatus.Open && t.CompanyId == null
                                                                && t.TenderKind == TripTenderKind.Flight)
             .Select(t => t.Id).ToListAsync(ct);
         // ExecuteDeleteAsync runs straight away against the database, outside the change tracker,

@@ -72,9 +72,9 @@ public sealed partial class CharterBoardService
         // The no-tracking query sees only saved rows, and Local covers projects added earlier in
         // this context but not yet saved. Both are needed to avoid a second open project.
         if (await save.ClientProjects.AsNoTracking().AnyAsync(x => x.ClientId == draft.Project.ClientId
-            && (x.Status == ClientProjectStatus.Proposed || x.Status == ClientProjectStatus.Active), ct)
+            && (x.Status == ProjectStatus.Planned || x.Status == ProjectStatus.Running), ct)
             || save.ClientProjects.Local.Any(x => x.ClientId == draft.Project.ClientId
-            && (x.Status == ClientProjectStatus.Proposed || x.Status == ClientProjectStatus.Active)))
+            && (x.Status == ProjectStatus.Planned || x.Status == ProjectStatus.Running)))
         {
             _logger.LogInformation("Firm {Firm}: no office opening at {Icao}, its lead traveller has a project in hand", firm.Name, _iata);
             return;

@@ -35,7 +35,7 @@ public sealed partial class ClientService : IClientService
             await db.Trips.AsNoTracking()
                 .Where(t => t.CompanyId == company.Id && t.ClientId != null
                             && (t.Status == TripStatus.Booked || t.Status == TripStatus.Completed
-                                || t.Status == TripStatus.Finalized))
+                                || t.Status == TripStatus.Completed))
                 .Select(t => t.ClientId!.Value)
                 .Distinct()
                 .ToListAsync(ct)).ToList();

@@ -36,7 +36,7 @@ public sealed partial class ClientService : IClientService
         var until = now.AddDays(lives.Card.HorizonDays);
         // Upcoming dates within the card's horizon, as shown, kept to the
         // kinds this client has a reason to hear about.
-        var dates = (await db.ClientAgendaEntries.AsNoTracking().Where(e => e.ClientId == client.Id && e.StartUtc > now && e.StartUtc <= until && (e.Status == AgendaStatus.Planned || e.Status == AgendaStatus.Declared || e.Status == AgendaStatus.DeclaredPublicly)).OrderBy(e => e.StartUtc).ToListAsync(ct)).Select(Shown).Where(e => e.Kind is AgendaKind.Meeting or AgendaKind.Assessment or AgendaKind.OfficeVisit || e.Kind == AgendaKind.EmptyHausen && flown.Contains(TripType.Cargo) || e.Kind == AgendaKind.SevenSeven && flown.Contains(TripType.Business) || e.Kind == AgendaKind.LunaAutograph && flown.Contains(TripType.Luxury)).ToList();
+        var dates = (await db.ClientAgendaEntries.AsNoTracking().Where(e => e.ClientId == client.Id && e.StartUtc > now && e.StartUtc <= until && (e.Status == AgendaStatus.Planned || e.Status == AgendaStatus.Declared || e.Status == AgendaStatus.DeclaredPublicly)).OrderBy(e => e.StartUtc).ToListAsync(ct)).Select(Shown).Where(e => e.Kind is AgendaKind.Meeting or AgendaKind.Assessment or AgendaKind.OfficeVisit || e.Kind == AgendaKind.EmptyHausen && flown.Contains(TripType.Cargo) || e.Kind == AgendaKind.SevenSeven && flown.Contains(TripType.Executive) || e.Kind == AgendaKind.LunaAutograph && flown.Contains(TripType.Leisure)).ToList();
         var mine = trips.Select(t => new IntelTrip(t.Id, t.Type, t.Status, t.Pax, Itinerary.Route(t, " → "), t.DepartureWindowStartUtc, t.SoftRequirements)).ToList();
         if (relation is not null)
         {
@@ -83,7 +83,7 @@ public sealed partial class ClientService : IClientService
         // several.
         var company = await db.Companies.AsNoTracking().Select(c => c.Id).SingleAsync(ct);
         var project = await db.ClientProjects.AsNoTracking()
-            .Where(p => p.ClientId == client.Id && (p.Status == ProjectStatus.Open || p.Status == ProjectStatus.InProgress))
+            .Where(p => p.ClientId == client.Id && (p.Status == ProjectStatus.Planned || p.Status == ProjectStatus.Running))
             .OrderByDescending(p => p.StartUtc)
             .FirstOrDefaultAsync(ct);
         if (project is null)

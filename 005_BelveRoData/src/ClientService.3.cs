@@ -85,8 +85,8 @@ public sealed partial class ClientService : IClientService
                 var state = r.Status switch
                 {
                     RoadshowStatus.Flown => r.CompanyId == companyId ? "flown by you, on time throughout" : "flown on time",
-                    RoadshowStatus.Misfired => "missed a part",
-                    RoadshowStatus.Cancelled => "called off",
+                    RoadshowStatus.Missed => "missed a part",
+                    RoadshowStatus.CalledOff => "called off",
                     RoadshowStatus.Booked => r.CompanyId == companyId ? "booked with you" : "booked",
                     _ => "being arranged",
                 };

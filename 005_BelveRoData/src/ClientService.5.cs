@@ -97,7 +97,7 @@ public sealed partial class ClientService
             AgendaKind.Birthday => ClientDateKind.Birthday,
             AgendaKind.Anniversary => ClientDateKind.Anniversary,
             AgendaKind.Holiday => ClientDateKind.Holiday,
-            AgendaKind.Meeting when flownKinds?.Contains(TripType.Business) == true => ClientDateKind.Meeting,
+            AgendaKind.Meeting when flownKinds?.Contains(TripType.Executive) == true => ClientDateKind.Meeting,
             AgendaKind.Vacation when flownKinds?.Contains(TripType.Leisure) == true => ClientDateKind.Vacation,
             AgendaKind.Event when flownKinds?.Contains(TripType.Event) == true => ClientDateKind.Event,
             _ => null,

@@ -28,7 +28,7 @@ public sealed partial class ClientService : IClientService
         // until they begin.
         var agreement = await db.TravelAgreements.IgnoreQueryFilters(["Company"]).AsNoTracking()
             .Where(x => x.FirmId == firm.Id
-                && x.Status == TravelAgreementStatus.Active
+                && x.Status == AgreementStatus.Active
                 && x.StartsUtc <= now)
             .OrderByDescending(x => x.StartsUtc)
             .FirstOrDefaultAsync(ct);

@@ -129,7 +129,7 @@ public sealed partial class ClientService
         var firstSettled = await db.Trips.AsNoTracking()
             .Where(t => t.ClientId == client.Id && t.CompanyId == companyId &&
                         t.Status == TripStatus.Completed && t.SettledUtc != null &&
-                        (t.Outcome == TripOutcome.OnTime ||
+                        (t.Outcome == TripOutcome.Delivered ||
                          t.Outcome == TripOutcome.Diverted ||
                          t.Outcome == TripOutcome.Delayed))
             .MinAsync(t => t.SettledUtc, ct);

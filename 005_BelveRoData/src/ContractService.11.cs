@@ -52,7 +52,7 @@ public sealed partial class ContractService : IContractService
 
             // Pending is read only after ResultsAsync and ReleaseOverdue, so occurrences they
             // settle are not charged again here.
-            List<ContractOccurrence> stranded = occurrences.Where(o => o.Status == OccurrenceStatus.Pending).ToList();
+            List<ContractOccurrence> stranded = occurrences.Where(o => o.Status == OccurrenceStatus.Scheduled).ToList();
             // With nothing stranded, the tally is saved but the contract keeps its Active status.
             if (stranded.Count == 0)
             {

@@ -22,7 +22,7 @@ public sealed partial class ContractService : IContractService
         var current =
             await db.Contracts.AsNoTracking().Where(c =>
                 c.Kind == ContractKind.Shuttle &&
-                (c.Status == ContractStatus.Open || c.Status == ContractStatus.Board))
+                (c.Status == ContractStatus.Offered || c.Status == ContractStatus.Board))
             .GroupBy(c => c.RegionId).Select(g => new { Region = g.Key, Count = g.Count() })
             .ToListAsync(ct);
         var counts = current.ToDictionary(x => x.Region, x => x.Count);
@@ -53,7 +53,7 @@ public sealed partial class ContractService : IContractService
             var random = new Random(StableSeed($"{region.Id}:{week}:{desired}"));
             // The offset keeps a full window of ShuttleSample clients; with fewer businesses than
             // that, Next(1) yields 0.
-            var candidates = await db.Clients.Where(c => c.RegionId == region.Id && c.Group == ClientGroup.Business && c.Company != null)
+            var candidates = await db.Clients.Where(c => c.RegionId == region.Id && c.Group == ClientGroup.Corporate && c.Company != null)
                 .OrderBy(c => c.Id).Skip(random.Next(Math.Max(1, businesses - ShuttleSample + 1)))
                 .Take(ShuttleSample).ToListAsync(ct);
             foreach (var client in candidates.Where(c => !busy.Contains(c.Id)).OrderBy(_ => random.Next()))

@@ -225,7 +225,7 @@ public sealed partial class ContractService : IContractService
 
     private static async Task LapseAsync(SaveDbContext db, Contract c, DateTime now, CancellationToken ct)
     {
-        c.Status = ContractStatus.Lapsed;
+        c.Status = ContractStatus.Expired;
         c.EndedUtc = now;
         // Legs are loaded as tracked entities so they are deleted with the next save.
         db.ContractOccurrences.RemoveRange(
@@ -241,7 +241,7 @@ public sealed partial class ContractService : IContractService
         // Agenda entries held for the lapsed project return to Pending so their flights can be
         // offered again.
         foreach (ClientAgendaEntry entry in await db.ClientAgendaEntries
-                     .Where(e => e.ProjectId == projectId && e.Status == AgendaStatus.Offered).ToListAsync(ct))
+                     .Where(e => e.ProjectId == projectId && e.Status == AgendaStatus.Posted).ToListAsync(ct))
         {
             entry.Status = AgendaStatus.Pending;
             entry.UpdatedUtc = now;

@@ -39,7 +39,7 @@ public sealed partial class ContractService
         // under review or awarded.
         var flying = (await db.Contracts.AsNoTracking()
             .Where(c => c.Kind == ContractKind.MakerTender
-                        && (c.Status == ContractStatus.Open
+                        && (c.Status == ContractStatus.Offered
                             || c.Status == ContractStatus.UnderReview
                             || c.Status == ContractStatus.Awarded))
             .Select(c => c.Team).ToListAsync(ct)).OfType<string>().ToHashSet();
@@ -188,7 +188,7 @@ public sealed partial class ContractService
         // that ended 29 days before is kept.
         var before = now.AddDays(-options.KeepClosedDays);
         var old = await db.Contracts
-            .Where(c => (c.Status == ContractStatus.Settled || c.Status == ContractStatus.Closed)
+            .Where(c => (c.Status == ContractStatus.Settled || c.Status == ContractStatus.Ended)
                         && c.EndedUtc < before)
             .ToListAsync(ct);
         if (old.Count == 0) return;

@@ -81,7 +81,7 @@ public sealed partial class ContractService : IContractService
                 var contract = await db.Contracts.SingleAsync(c => c.Id == o.ContractId, ct);
                 // A leg whose departure time equals now already counts as too late.
                 if (contract.BuyerId != buyerId
-                    || contract.Status != ContractStatus.Open
+                    || contract.Status != ContractStatus.Offered
                     || now >= o.DepartsUtc)
                 {
                     continue;
@@ -164,7 +164,7 @@ public sealed partial class ContractService : IContractService
                 db, dbFactory, cabin, events, news, wire, ct);
 
             var open = await Track(
-                db.Set<Contract>().Where(c => c.Status == ContractStatus.Open))
+                db.Set<Contract>().Where(c => c.Status == ContractStatus.Offered))
                 .ToListAsync(ct);
             if (open.Count == 0)
             {
@@ -465,7 +465,7 @@ public sealed partial class ContractService : IContractService
             leg.SettledUtc = trip.SettledUtc ?? now;
             // Comfort counts only for flown or late legs that yield a rating. ComfortRated counts
             // the ratings summed into ComfortTotal.
-            if (leg.Status is OccurrenceStatus.Flown or OccurrenceStatus.Late
+            if (leg.Status is OccurrenceStatus.Flown or OccurrenceStatus.FlownLate
                 && await ComfortAsync(db, trip, ct) is { } rating)
             {
                 c.ComfortTotal += rating;
@@ -623,7 +623,7 @@ public sealed partial class ContractService : IContractService
         var others = await db.Trips.IgnoreQueryFilters(["Company"])
             .Where(t => t.ClientId == clientId && t.Id != trip.Id
                         && (t.Status == TripStatus.Payable || t.Status == TripStatus.Accepted
-                            || t.Status == TripStatus.Done || t.Status == TripStatus.Held)
+                            || t.Status == TripStatus.Completed || t.Status == TripStatus.Held)
                         && (t.ContractId == null || t.AgendaEntryId != null)).AsNoTracking()
             .Select(t => new Trip
             {

@@ -103,7 +103,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             var block = System.TimeSpan.FromHours(System.Math.Max(0.5, i.trip.EstimatedBlockHours));
             // The stop the aircraft starts this run from — the next unflown
             // occupied leg's origin; the queued trip's own origin when none.
-            var runAt = i.trip.Legs.Where(l => l.Status != LegStatus.Completed && l.IsOccupied)
+            var runAt = i.trip.Legs.Where(l => l.Status != LegStatus.Flown && l.IsOccupied)
                 .OrderBy(l => l.Sequence).FirstOrDefault()?.FromIcao ?? i.trip.OriginIcao;
             // With no earlier place known there is nothing to chain from, so crew hours are zero.
             var hours = nextAt is null ? 0d : await QueuedCrewHoursAsync(db, i.trip, nextAt, ct, inFlightCrew);
@@ -128,7 +128,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             // The next place is the arrival of the last unflown leg, or the trip's destination
             // when every leg is completed, and it becomes the ferry origin for the following
             // queued run.
-            nextAt = i.trip.Legs.Where(l => l.Status != LegStatus.Completed)
+            nextAt = i.trip.Legs.Where(l => l.Status != LegStatus.Flown)
                 .OrderBy(l => l.Sequence).LastOrDefault()?.ToIcao ?? i.trip.DestinationIcao;
             inFlight = string.Create(Inv, $"{aircraft} is queued for {Itinerary.Route(i.trip, " → ")} until about " +
                        $"{nextWhen:ddd dd MMM HH:mm}Z, at {nextAt}");

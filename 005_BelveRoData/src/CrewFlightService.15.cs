@@ -81,7 +81,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             return new CrewChoices(tripId, route, null, false, aircraftChoices, [], [], [], null, null);
 
         List<CrewMember> crew = await db.Crew.AsNoTracking()
-            .Where(c => c.Status == CrewStatus.Employed).ToListAsync(ct);
+            .Where(c => c.Status == CrewStatus.Hired).ToListAsync(ct);
         // Both crew lists share this oldest-hire-first order.
         List<CrewMember> everyone = crew.OrderBy(c => c.HiredUtc).ToList();
         List<AircraftType> types = await db.AircraftTypes.AsNoTracking().ToListAsync(ct);

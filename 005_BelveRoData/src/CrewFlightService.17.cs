@@ -52,13 +52,13 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
         // Every leg still to fly goes to this aircraft. A leg that was ready to fly but has not
         // blocked out goes back to planned, with its flight plan cleared so it is cut again.
-        foreach (var leg in trip.Legs.Where(l => l.Status is LegStatus.Planned or LegStatus.ReadyToFly))
+        foreach (var leg in trip.Legs.Where(l => l.Status is LegStatus.Pending or LegStatus.ReadyToFly))
         {
             // Legs in any other status keep whatever aircraft they already had.
             leg.AircraftId = jet.Id;
             if (leg.Status == LegStatus.ReadyToFly && leg.BlockOutUtc is null)
             {
-                leg.Status = LegStatus.Planned;
+                leg.Status = LegStatus.Pending;
                 // Only a ReadyToFly leg that has not blocked out loses its flight plan; one
                 // already off blocks keeps its status and plan untouched.
                 leg.OfpGeneratedUtc = null;                     // a build again means a plan cut again
@@ -68,7 +68,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                 leg.OfpRoute = null;
                 leg.OfpDetailsJson = null;
             }
-            else if (leg.Status == LegStatus.Planned && leg.BlockOutUtc is null)
+            else if (leg.Status == LegStatus.Pending && leg.BlockOutUtc is null)
                 leg.OfpPlannedBlockMinutes = null;              // earlier planned times don't map onto this build's block
         }
 

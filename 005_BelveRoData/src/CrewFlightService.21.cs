@@ -42,9 +42,9 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // Only Active crew match, so a pilot with any other status comes back null and is refused
         // below.
         CrewMember? captain = await db.Crew.FirstOrDefaultAsync(
-            c => c.Id == captainId && c.Status == CrewStatus.Active, ct);
+            c => c.Id == captainId && c.Status == CrewStatus.Hired, ct);
         CrewMember? fo = foId is { } firstOfficerId
-            ? await db.Crew.FirstOrDefaultAsync(c => c.Id == firstOfficerId && c.Status == CrewStatus.Active, ct)
+            ? await db.Crew.FirstOrDefaultAsync(c => c.Id == firstOfficerId && c.Status == CrewStatus.Hired, ct)
             : null;
 
         if (captain is null)
@@ -124,7 +124,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
         // Only Planned or Confirmed legs that haven't blocked out remain, in Sequence order.
         List<TripLeg> legs = trip.Legs
-            .Where(l => l.Status is LegStatus.Planned or LegStatus.Confirmed && !l.BlockOutUtc.HasValue)
+            .Where(l => l.Status is LegStatus.Pending or LegStatus.Confirmed && !l.BlockOutUtc.HasValue)
             .OrderBy(l => l.Sequence)
             .ToList();
         if (legs.Count == 0)
@@ -170,7 +170,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         {
             trips.AddCrewFuelStops(db, trip, stops);
             legs = trip.Legs
-                .Where(l => l.Status is LegStatus.Planned or LegStatus.Confirmed && !l.BlockOutUtc.HasValue)
+                .Where(l => l.Status is LegStatus.Pending or LegStatus.Confirmed && !l.BlockOutUtc.HasValue)
                 .OrderBy(l => l.Sequence)
                 .ToList();
         }
@@ -207,7 +207,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                 .Where(l => (l.CaptainId == p.Id || l.FirstOfficerId == p.Id
                              || l.ReliefPilotId == p.Id || l.ReliefPilot2Id == p.Id)
                             && l.TripId != trip.Id
-                            && l.Phase != CrewLegPhase.Completed
+                            && l.Phase != CrewLegPhase.Done
                             && l.Phase != CrewLegPhase.Cancelled
                             && l.PlannedReportUtc < tripFrom)
                 .OrderByDescending(l => l.PlannedBlockInUtc)

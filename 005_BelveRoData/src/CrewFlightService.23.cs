@@ -105,7 +105,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             .Where(t => t.Id != trip.Id &&
                         (t.CompanyId == company.Id && t.SubcharterId == null &&
                          (t.Status == TripStatus.Booked ||
-                          (t.Status == TripStatus.Invalid && t.FirstBlockOutUtc == null && t.CaptainId == null)))).ToListAsync(ct);
+                          (t.Status == TripStatus.Voided && t.FirstBlockOutUtc == null && t.CaptainId == null)))).ToListAsync(ct);
         var queuedIds = queued.Select(t => t.Id).ToList();
 
         // Every other queued booking that holds this jet or a pilot at an overlapping time.

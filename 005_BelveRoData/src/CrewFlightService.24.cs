@@ -32,7 +32,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
    var crew = new Guid?[] { cap, t.BookedFirstOfficerId }.OfType<Guid>().ToList();
 
    // An active captain with an inactive first officer counts 1 against 2, so the trip is cleared.
-   var own = await db.Crew.CountAsync(c => crew.Contains(c.Id) && c.Status == CrewStatus.Active, ct);
+   var own = await db.Crew.CountAsync(c => crew.Contains(c.Id) && c.Status == CrewStatus.Hired, ct);
    var has = t.BookedAircraftId is Guid air && await db.Aircraft.AnyAsync(a => a.Id == air, ct);
    if (own == crew.Count && has)
     return false;

@@ -170,7 +170,7 @@ public sealed partial class CrewFlightService
             0, MidpointRounding.AwayFromZero);
 
         var price = trip.PricePlusBonus;
-        if (prep.Captain is { Contract: CrewContract.Salaried })
+        if (prep.Captain is { Contract: CrewContract.Monthly })
             when.Add($"{prep.Captain.Name} is on a monthly salary: nothing more to pay for the trip.");
         foreach (var p in prep.Pilots.Where(p => p is { Contract: CrewContract.Hourly, HourlyRate: 0 }))
             when.Add($"{p.Name} is a day pilot, paid at the hire: nothing more to pay for the trip.");

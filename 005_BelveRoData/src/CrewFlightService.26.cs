@@ -76,7 +76,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                 busy.Add(lead);
         }
         // Qualification checks run in memory on the loaded active crew.
-        var crew = (await db.Crew.Where(c => c.Status == CrewStatus.Active).ToListAsync(ct))
+        var crew = (await db.Crew.Where(c => c.Status == CrewStatus.Hired).ToListAsync(ct))
             .Where(c => c.CanFly(Ai.CountryOf(c.LicenceCountry))
                         && c.CanFly(trip.Aircraft, Ai.WeightClassOf(type), types)
                         && !exclude.Contains(c.Id))

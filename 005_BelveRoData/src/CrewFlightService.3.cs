@@ -31,14 +31,14 @@ public sealed partial class CrewFlightService : ICrewFlightService
     {
         // Legs that have not yet flown are cancelled outright, and their next moment is cleared so
         // nothing wakes them again. Nothing is saved here.
-        foreach (CrewLeg leg in await OpenLegs(db).Where(l => l.TripId == tripId && l.Phase != CrewLegPhase.Flying).ToListAsync(ct))
+        foreach (CrewLeg leg in await OpenLegs(db).Where(l => l.TripId == tripId && l.Phase != CrewLegPhase.Airborne).ToListAsync(ct))
         {
             leg.Phase = CrewLegPhase.Cancelled;
             leg.NextMomentUtc = null;
         }
         // Flying legs are never in the first set, so no leg is touched twice. A leg in the air is
         // closed as done rather than cancelled.
-        foreach (CrewLeg leg in await db.CrewLegs.Where(l => l.TripId == tripId && l.Phase == CrewLegPhase.Flying).ToListAsync(ct))
+        foreach (CrewLeg leg in await db.CrewLegs.Where(l => l.TripId == tripId && l.Phase == CrewLegPhase.Airborne).ToListAsync(ct))
         {
             leg.Phase = CrewLegPhase.Done;
             leg.NextMomentUtc = null;
@@ -68,7 +68,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             // An offer counts only until it expires. A direct offer counts only for the company it
             // names, or for any company when it names none; a direct offer to company B, asked
             // about by company A, falls to the default reason.
-            case TripStatus.Offered when trip.ExpiresUtc > now && (!trip.DirectToPlayer || trip.OfferedToCompanyId is not { } o || o == companyId):
+            case TripStatus.Open when trip.ExpiresUtc > now && (!trip.DirectToPlayer || trip.OfferedToCompanyId is not { } o || o == companyId):
             case TripStatus.Booked when trip.CompanyId == companyId:
                 return [];
             case TripStatus.InProgress:
@@ -76,7 +76,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                 // first block-out, and none of its legs has blocked out or been cancelled. A trip
                 // with no legs passes the All test.
                 if (trip.CompanyId == companyId && trip.FirstBlockOutUtc is null
-                    && trip.Legs.All(l => l.BlockOutUtc is null && l.Status != LegStatus.Cancelled))
+                    && trip.Legs.All(l => l.BlockOutUtc is null && l.Status != LegStatus.Voided))
                     return [];
                 return ["It has left: the trip is yours to finish."];
             default:

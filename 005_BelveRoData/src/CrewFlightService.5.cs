@@ -188,7 +188,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         {
             // A leg that never blocked in is marked done at the current time.
             var done        = l.BlockInUtc ?? now;
-            l.Phase         = CrewLegPhase.Completed;
+            l.Phase         = CrewLegPhase.Done;
             l.NextMomentUtc = null;
             l.DoneUtc       = done;
         }

@@ -77,7 +77,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                                                           || !readyInTime));
         }
 
-        if (trip.Status is TripStatus.Available or TripStatus.Queued)
+        if (trip.Status is TripStatus.Open or TripStatus.Queued)
         {
             // Cabin and management results stay null when their options are absent or cabin rules
             // are disabled, and Evaluate receives those nulls.

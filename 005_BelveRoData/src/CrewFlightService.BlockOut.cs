@@ -94,7 +94,7 @@ public sealed partial class CrewFlightService
         leg.GustyAtDeparture = CrewLegRules.Gusty(metar, Wx);
         leg.StormAtDeparture = metar?.Convective ?? false;
         leg.BlockOutUtc = due;
-        leg.Phase = CrewLegPhase.InFlight;
+        leg.Phase = CrewLegPhase.Airborne;
         // Cleared on departure so a later hold on this leg starts a fresh first-hold sequence.
         leg.WeatherHeldSinceUtc = null;
         jet.InFlightSinceUtc = due;
@@ -109,7 +109,7 @@ public sealed partial class CrewFlightService
         }
 
         // Only a Planned leg is promoted; any other status is left as it is.
-        if (tripLeg.Status == LegStatus.Planned) tripLeg.Status = LegStatus.Active;
+        if (tripLeg.Status == LegStatus.Pending) tripLeg.Status = LegStatus.Active;
 
         // The flight plan is re-cut against the fuel they actually left with; it keeps the time it was first printed.
         tripLeg.OfpGeneratedUtc = tripLeg.OfpGeneratedUtc ?? due;

@@ -178,7 +178,7 @@ public sealed partial class TripService : ITripService
         foreach (var l in legs.Where(l => l.ByRoute))
         {
             var v = _boardTime.LegVerdict(party, type, pilots, l.Nm, l.FuelLb * density, l.From + " → " + l.To, LuggageOn);
-            if (v.Fit is LuggageFit.OverLastBag or LuggageFit.OverTwoTelegrams or LuggageFit.OverTelegrams)
+            if (v.Fit is LuggageFit.Over or LuggageFit.Over or LuggageFit.Over)
                 notes.Add($"Bags on {l.From} → {l.To}: {v.Line}.");
         }
         return notes;
@@ -236,13 +236,13 @@ public sealed partial class TripService : ITripService
         // A failed position check is only a warning line here, while readiness treats it as a
         // failure.
         var verdict = WhereCheck(jet, leg, Now);
-        if (!verdict.Ok) lines.Add(verdict.Line);
+        if (!verdict.Ok) lines.Add(verdict.Text);
 
         // Maintenance lines are gathered only for an aircraft that belongs to a company.
         var state = jet.CompanyId is { } job ? await ReadinessSoarAsync(db, jet, Now, ct) : null;
         if (state is not null)
             lines.AddRange(MaintenanceChecks(jet, state.Squawks, Now, MaintenanceOn!)
-                .Where(c => !c.Ok).Select(c => c.Line));
+                .Where(c => !c.Ok).Select(c => c.Text));
 
         // Runs only when the tanks report no positive fuel and the aircraft sits at a hub. The
         // price is 0 when there is no company, and the note appears only when fuelling locally

@@ -55,7 +55,7 @@ public sealed partial class TripService : ITripService
             var pilot = pilots.GetValueOrDefault(r.CrewMemberId);
             // The row is kept even when its pilot is dropped, so an empty seat stays visible. Only
             // active pilots count unless anyStatus is set.
-            return (r, pilot is not null && (anyStatus || pilot.Status == CrewStatus.Active) ? pilot : null);
+            return (r, pilot is not null && (anyStatus || pilot.Status == CrewStatus.Hired) ? pilot : null);
         }).ToList();
     }
 
@@ -96,7 +96,7 @@ public sealed partial class TripService : ITripService
     {
         var trips = await db.Trips
             .Where(t => t.CompanyId != null && (t.Status == TripStatus.Booked
-                || t.Status == TripStatus.InProgress || t.Status == TripStatus.Complete)).ToListAsync(ct);
+                || t.Status == TripStatus.InProgress || t.Status == TripStatus.Completed)).ToListAsync(ct);
         var onCrew = trips.SelectMany(t => new[] { t.CaptainId, t.CopilotId, t.BookedCaptainId, t.BookedFirstOfficerId })
             .Where(id => id is not null).Select(id => id!.Value).ToHashSet();
         // When no trip names anyone, this returns early and relief rows are not queried at all.
@@ -209,7 +209,7 @@ public sealed partial class TripService : ITripService
             var p = seats.FirstOrDefault(s => s.Row.Seat == seat).Pilot;
             // For a done leg, the seat passes only when ReliefPilotNotAboard gives no reason, and
             // the passing line names the pilot at the leg's origin.
-            if (leg.Status == LegStatus.Done)
+            if (leg.Status == LegStatus.Flown)
                 checks.Add(CrewRules.ReliefPilotNotAboard(p, seat, leg.FromIcao, now, _crewTime!) is { } why
                     ? new ReadinessCheck("Relief pilot", why, false, true)
                     : new ReadinessCheck("Relief pilot", p!.Name + ", at " + leg.FromIcao + ".", true));
@@ -257,7 +257,7 @@ public sealed partial class TripService : ITripService
         double? blockMinutes, OfpCheck check, CancellationToken ct)
     {
         // Proceeds only for done legs that RelianceRules says need relief.
-        if (leg.Status != LegStatus.Done || !RelianceRules.ReliefNeeded(leg, type)) return check;
+        if (leg.Status != LegStatus.Flown || !RelianceRules.ReliefNeeded(leg, type)) return check;
         var onboard = await CrewRules.OnboardSeat(db, leg, type);
         // Stops when hiring is capped below one seat or OnboardSeat returns zero.
         if (_crewTime!.Ai.Duty.HiredSeatCap < 1 || onboard == 0) return check;
@@ -269,14 +269,14 @@ public sealed partial class TripService : ITripService
         {
             // A relief row's pilot, in any status, is used only for the seat
             // DispatchSafeReliefSeat picks.
-            var p = leg.Status == LegStatus.Done && CrewRules.DispatchSafeReliefSeat(leg, type, _crewTime.Ai.Duty) == seat
+            var p = leg.Status == LegStatus.Flown && CrewRules.DispatchSafeReliefSeat(leg, type, _crewTime.Ai.Duty) == seat
                 ? (await ReliefOfAsync(db, trip.Id, ct, anyStatus: true))
                     .FirstOrDefault(s => s.Row.Seat == seat).Pilot
                 : null;
             var role = onboard == 0 ? "second-in-command" : "relief pilot";
             if (p is null)
             {
-                check = leg.Status == LegStatus.Done ? check : await BringInAsync(
+                check = leg.Status == LegStatus.Flown ? check : await BringInAsync(
                     db, trip, leg, company, await ReliefForAsync(db, type, leg.FromIcao,
                         await NotReliefAsync(db, trip, ct), ct), role, check, ct);
             }
@@ -305,7 +305,7 @@ public sealed partial class TripService : ITripService
                 // Passing the block minutes lets StretchDay cover the whole flight, not just
                 // report and release.
                 StretchDay(p, trip.DepartureWindowStartUtc, blockMinutes);
-                if (leg.Status == LegStatus.Done)
+                if (leg.Status == LegStatus.Flown)
                 {
                     // Rest starts at block-in plus the release minutes.
                     await CrewRules.ApplyRestAsync(p, trip.Id, leg.FlightLog!.BlockInUtc!.Value.AddMinutes(_crewTime.Ai.Duty.ReleaseMinutes), db, ct);
@@ -318,14 +318,14 @@ public sealed partial class TripService : ITripService
         }
         // One briefed pilot gives a hire note. Several, or none, give a summoned note that joins
         // the names with "and".
-        if (leg.Status != LegStatus.Done) db.OpsMessages.Add(Note(trip, leg.Sequence,
+        if (leg.Status != LegStatus.Flown) db.OpsMessages.Add(Note(trip, leg.Sequence,
             brief.Count == 1 ? brief[0].Pilot.Name + " is booked in as " + brief[0].Role + "."
                 : "The crew is short today — we've committed to bringing in " + string.Join(" and ",
                     brief.Select(b => b.Pilot.Name)) + ".",
             brief.Count == 1 ? OpsMessageKind.CrewHired : OpsMessageKind.CrewSummoned));
         // One ledger entry covers all briefed pilots, pricing the sum of their day rates through
         // QuickHireTotal and recording the first pilot as the crew member.
-        if (brief.Count > 0 && leg.Status != LegStatus.Done)
+        if (brief.Count > 0 && leg.Status != LegStatus.Flown)
             db.LedgerEntries.Add(new LedgerEntry
             {
                 CompanyId = trip.CompanyId!.Value,
@@ -355,11 +355,11 @@ public sealed partial class TripService : ITripService
         // Bookable means all of these hold: no earlier block (unless the leg is done), available
         // at departure, not already on duty that day unless a done leg's pilot is in use within
         // three hours of takeoff, and rested by departure.
-        var bookable = (check.BlockedBy is null || leg.Status == LegStatus.Done)
+        var bookable = (check.BlockedBy is null || leg.Status == LegStatus.Flown)
             && CrewRules.Available(p, _crewTime!, trip.DepartureWindowStartUtc)
             && (await CrewRules.OnDutyToday(db, p, trip.DepartureWindowStartUtc, _crewTime!) is null
-                || leg.Status == LegStatus.Done && await CrewRules.InUseBetween(db, p, leg.TakeoffUtc,
-                    leg.TakeoffUtc!.Value.AddHours(3), trip.CompanyId!.Value))
+                || leg.Status == LegStatus.Flown && await CrewRules.InUseBetween(db, p, leg.FlightLog.TakeoffUtc,
+                    leg.FlightLog.TakeoffUtc!.Value.AddHours(3), trip.CompanyId!.Value))
             && (CrewRules.RestUntilUtc(p, _crewTime!) is not { } rest || rest <= trip.DepartureWindowStartUtc);
         // The blocking text changes with p's state: a retirement reason starting with the deserted
         // marker, a sick streak at the retirement threshold, or otherwise already being at the
@@ -370,8 +370,8 @@ public sealed partial class TripService : ITripService
                 ? "handed in their notice at" : "is already at";
         // Done legs leave the check untouched. Otherwise the check is flagged with a booking note
         // or blocked.
-        check = leg.Status == LegStatus.Done ? check : bookable
-            ? Flag(check, leg.Status == LegStatus.Planned
+        check = leg.Status == LegStatus.Flown ? check : bookable
+            ? Flag(check, leg.Status == LegStatus.Pending
                     ? " The captain's request on the way in brings " + p.Name + " in as " + role + " at " + leg.FromIcao + "."
                     : p.Name + " signed on with the desk with a seat free to fill on paper after your landing, and is the day's " + role + ".")
             : Blocked(check, p.Name + " " + method
@@ -382,16 +382,16 @@ public sealed partial class TripService : ITripService
             // A handoff note is written only when the pilot is not already at the leg's origin.
             if (p.GrantedIcao != leg.FromIcao)
                 db.OpsMessages.Add(Note(trip, leg.Sequence,
-                        leg.Status == LegStatus.Planned
+                        leg.Status == LegStatus.Pending
                             ? p.Name + " is on approach to " + leg.FromIcao + "."
                             : p.Name + " signed on with the desk; there's no seat free to fill here, so they run empty to " + trip.OriginIcao
                               + (leg.FromIcao == trip.OriginIcao ? "." : " and out to " + leg.FromIcao + "."),
                         OpsMessageKind.PilotHandoff));
             // The pilot moves to the leg's origin for done legs, or to the trip's departure
             // airport otherwise.
-            p.GrantedIcao = leg.Status == LegStatus.Done ? leg.FromIcao : trip.OriginIcao;
+            p.GrantedIcao = leg.Status == LegStatus.Flown ? leg.FromIcao : trip.OriginIcao;
             StretchDay(p, trip.DepartureWindowStartUtc, null);
-            if (leg.Status == LegStatus.Done && leg.CaptainId is null)
+            if (leg.Status == LegStatus.Flown && leg.CaptainId is null)
             {
                 // Duty starts at block-out plus preflight and boarding minutes. If those were 45
                 // and 30, a 10:00Z block-out would start duty at 11:15Z.
@@ -420,7 +420,7 @@ public sealed partial class TripService : ITripService
     private void StretchDay(CrewMember p, DateTime now, double? blockMinutes)
     {
         // Only quick-contract pilots with a known quick-hire end are changed.
-        if (_crewTime is null || p.Contract != CrewContract.Quick
+        if (_crewTime is null || p.Contract != CrewContract.QuickHire
             || CrewRules.QuickHireEndsUtc(p, _crewTime) is not { } ends) return;
         // With 60 report minutes, 300 block minutes and 30 release minutes, departure at 08:00Z
         // gives 14:30Z.
@@ -434,8 +434,8 @@ public sealed partial class TripService : ITripService
         SaveDbContext db, Trip trip, FlightLog log, CrewMember p, CancellationToken ct)
     {
         // Pays only quick hires with a hire time, on a landed flight with both block times.
-        if (_crewTime is null || p.Contract != CrewContract.Quick || p.HiredUtc is not { } hired
-            || log.Outcome != FlightOutcome.Landed || log.BlockOutUtc is not { } off
+        if (_crewTime is null || p.Contract != CrewContract.QuickHire || p.HiredUtc is not { } hired
+            || log.Outcome != FlightOutcome.Valid || log.BlockOutUtc is not { } off
             || log.BlockInUtc is not { } on) return;
         var paidLine = "Day pilot " + p.Name + ": ";
         // Once per trip: an existing crew entry with the same prefix and suffix, dated no later
@@ -476,18 +476,18 @@ public sealed partial class TripService : ITripService
         using var db = await _saves.CreateDbContextAsync(ct);
         _crewTime = await LoadCrewOptionsAsync(db, ct);
         var trip = await db.Trips.SingleAsync(t => t.CompanyId != null, ct);
-        if (trip.Status is TripStatus.InProgress or TripStatus.Complete)
+        if (trip.Status is TripStatus.InProgress or TripStatus.Completed)
             return (false, "Take the seat before this leg flies.");
         var legs = await db.TripLegs.Where(l => l.TripId == trip.Id).OrderBy(l => l.Sequence).ToListAsync(ct);
         // Once any leg has a start moment, the seat can no longer be taken.
         if (legs.Any(l => l.StartMoment.HasValue))
             return (false, "Take the seat before " + (legs.Count > 1 ? "a leg flies" : "this flight starts") + ".");
         // Works on the first leg that is not done. When every leg is done, nothing changes.
-        var next = legs.FirstOrDefault(l => l.Status != LegStatus.Done);
+        var next = legs.FirstOrDefault(l => l.Status != LegStatus.Flown);
         if (next is null) return (false, "Everyone's down.");
         // Clearing the first leg's captain also clears the trip-level captain, so the two stay in
         // step.
-        if (next.Seq == 1) trip.CaptainId = null;
+        if (next.Sequence == 1) trip.CaptainId = null;
         next.CaptainId = null;
         // A trip with one or two freelance seats drops to one, and its legs are wiped via
         // WipeFromForAbreast.
@@ -496,7 +496,7 @@ public sealed partial class TripService : ITripService
             trip.FreelanceSeats = 1;
             WipeFromForAbreast(legs);
         }
-        db.OpsMessages.Add(Note(trip, next.Seq, next.Seq == 1
+        db.OpsMessages.Add(Note(trip, next.Sequence, next.Sequence == 1
             ? "We've brought " + Pilot(trip.CopilotId, true) + " aboard as captain."
             : "We've brought " + Pilot(trip.CopilotId, true) + " aboard as your point pilot."));
         // Changes are saved before the reply is built. The reply names the copilot when one is

@@ -52,7 +52,7 @@ public sealed partial class TripService
         Company company = await db.Companies.SingleAsync(ct);
 
         // A job offered directly to another company isn't ours to take.
-        if (trip.Status is not (TripStatus.Available or TripStatus.Booked)
+        if (trip.Status is not (TripStatus.Open or TripStatus.Booked)
             || trip.ExpiresUtc <= Now
             || (trip.DirectToPlayer && trip.OfferedToCompanyId is { } offeredTo && offeredTo != company.Id))
             return new AcceptResult(null, new[] { "This job is no longer on the board." }, reload: true);
@@ -64,7 +64,7 @@ public sealed partial class TripService
 
         // A regional job taken straight off the open board (not a tender) counts as a claim
         // on that region's activity.
-        var needsClient = trip.Status == TripStatus.Available
+        var needsClient = trip.Status == TripStatus.Open
             && trip.RegionId != null && trip.TenderKind == TenderKind.None;
 
         // A dormant relation between this client and the company counts as a refusal.
@@ -134,7 +134,7 @@ public sealed partial class TripService
 
         // Booked for later: on request, or for a return leg that leaves beyond the wait limit.
         var payWait = book
-            || (trip.Status == TripStatus.Available && trip.ReturnOfTripId != null && !trip.IsDeadlineJob
+            || (trip.Status == TripStatus.Open && trip.ReturnOfTripId != null && !trip.IsDeadlineJob
                 && (trip.DepartureWindowStartUtc - Now).TotalHours > _charter.Itineraries.MaxWaitHours);
 
         // Reachability and reposition are only worked out for a job taken now. For example, with
@@ -152,7 +152,7 @@ public sealed partial class TripService
                 // The distance is only looked up again when the aircraft is somewhere other than
                 // the origin and other than the remembered reposition start. Rounding stores, for
                 // example, 123.6 nm as 124.
-                if (trip.Status is TripStatus.Available or TripStatus.Booked && jet.LocationIcao != trip.OriginIcao
+                if (trip.Status is TripStatus.Open or TripStatus.Booked && jet.LocationIcao != trip.OriginIcao
                     && trip.RepositionFromIcao != jet.LocationIcao)
                 {
                     // The reposition distance is remembered on the trip.
@@ -201,7 +201,7 @@ public sealed partial class TripService
             if (noStop != null) blockers.Add(noStop);
         }
 
-        if (!trip.IsFreelance && trip.Status == TripStatus.Available)
+        if (!trip.IsFreelance && trip.Status == TripStatus.Open)
         {
             var neverFits = await NeverFitsAsync(db, trip, jet.Type, ct);
             if (neverFits != null) blockers.Add(neverFits);

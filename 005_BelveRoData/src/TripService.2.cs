@@ -147,7 +147,7 @@ public sealed partial class TripService : ITripService
         var job = await db.Trips.AsNoTracking().Include(t => t.Legs)
             .SingleOrDefaultAsync(t => t.Id == jobId, ct);
         // Returns null when the job is missing, gone, or no longer Offered.
-        if (job == null || check.Gone || job.Status != TripStatus.Offered) return null;
+        if (job == null || check.Gone || job.Status != TripStatus.Open) return null;
         var now = Now;
         var company = await db.Companies.AsNoTracking().SingleAsync(ct);
         var booked = await db.Trips.AsNoTracking()

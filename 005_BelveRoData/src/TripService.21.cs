@@ -76,7 +76,7 @@ public sealed partial class TripService : ITripService
             {
                 ClientId = contactId,
                 CompanyId = companyId,
-                Kind = ClientHistoryKind.HeardFromPeer,
+                Kind = ClientHistoryKind.HeardAboutYou,
                 AtUtc = Now,
                 Line = $"Heard about {client.Name}'s trip ({Itinerary.Route(trip, " → ")})",
                 Data = System.Text.Json.JsonSerializer.Serialize(new { trip = trip.Id, until = horizon }),

@@ -128,7 +128,7 @@ public sealed partial class TripService : ITripService
             thanks = ReputationService.Apply(db, company, trip, s.Outcome, s.Penalty, lastFlight, relation,
                 _reputation, Now, aircraftType, crewMember, _crewTime, flown, Templates(), cabinEffects, contract,
                 client?.LookingUntilUtc, _operators, last,
-                softening is { Moved: true } && s.Outcome == TripOutcome.OnTime && !TripRules.LateWithoutReason(trip)
+                softening is { Moved: true } && s.Outcome == TripOutcome.Delivered && !TripRules.LateWithoutReason(trip)
                     ? timing * LateOptions.MoveTime.OnTimeSharePercent / 100.0
                     : timing,
                 softening,
@@ -180,8 +180,8 @@ public sealed partial class TripService : ITripService
                     : ReputationService.TripComfort(trip, lastFlight, flown, _reputation.Comfort,
                         aircraftType, comfortFactor, crewMember?.Name, last);
                 // Late is also true for an on-time outcome that was late without a reason.
-                var delivered = s.Outcome is TripOutcome.OnTime or TripOutcome.Late;
-                var late = s.Outcome == TripOutcome.Late || TripRules.LateWithoutReason(trip);
+                var delivered = s.Outcome is TripOutcome.Delivered or TripOutcome.DeliveredLate;
+                var late = s.Outcome == TripOutcome.DeliveredLate || TripRules.LateWithoutReason(trip);
                 var impression = new TripImpression(delivered, late,
                     tripComfort?.rating.Shown, CabinRequests.FromJson(trip.RequestResultsJson));
 
@@ -214,7 +214,7 @@ public sealed partial class TripService : ITripService
                 {
                     // A call is answered only for an on-time trip that was not late without a
                     // reason.
-                    if (ClientLife.CallAnswered(trip, s.Outcome == TripOutcome.OnTime
+                    if (ClientLife.CallAnswered(trip, s.Outcome == TripOutcome.Delivered
                         && !TripRules.LateWithoutReason(trip), life))
                     {
                         var was = relation.Loyalty;
@@ -272,12 +272,12 @@ public sealed partial class TripService : ITripService
             // streak; a null relation also counts as clean.
             if (client is not null && trip.CompanyId is { } pilotOwned && !trip.IsFreelance)
                 await FirmAfterTripAsync(db, trip, client, relation, pilotOwned, referrerLoyalty,
-                    s.Outcome == TripOutcome.OnTime && !TripRules.LateWithoutReason(trip)
+                    s.Outcome == TripOutcome.Delivered && !TripRules.LateWithoutReason(trip)
                     && relation is not { BadTripsInARow: > 0 }, ct);
 
             // The company name is left out of the post when rankings are hidden.
             if (_story is not null && client is not null
-                && s.Outcome is TripOutcome.OnTime or TripOutcome.Late)
+                && s.Outcome is TripOutcome.Delivered or TripOutcome.DeliveredLate)
                 await _story.PostArrivalAsync(db, trip, client,
                     company.RankingsHidden ? null : company.Name, ct);
 

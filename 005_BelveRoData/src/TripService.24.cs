@@ -41,7 +41,7 @@ public sealed partial class TripService : ITripService
             && await db.ClientAgendaEntries.AnyAsync(e => e.ClientId == clientId
                 && e.OriginIcao == trip.DestinationIcao
                 && e.OriginIcao != client.HomeIcao
-                && (e.Status == AgendaEntryStatus.Planned || e.Status == AgendaEntryStatus.Confirmed)
+                && (e.Status == AgendaStatus.Planned || e.Status == AgendaStatus.Contracted)
                 && e.StartUtc > Now && e.StartUtc <= Now.AddDays(lives.Agenda.ChainDays), ct);
         if (chained) return;
         var all = await db.AircraftTypes.AsNoTracking().ToListAsync(ct);

@@ -40,7 +40,7 @@ public sealed partial class TripService : ITripService
             // row gives null and skips that check.
             Subcharter? assignment = trip.SubcharterId is { } operatedBy ? await db.Subcharters.AsNoTracking().FirstOrDefaultAsync(s => s.Id == operatedBy, ct) : null;
             // Past the subcharter's set-off mark, the operator's notice is returned instead.
-            if (assignment is { Status: SubcharterStatus.Assigned or SubcharterStatus.Confirmed or SubcharterStatus.Flying } && Now >= assignment.SetsOffUtc)
+            if (assignment is { Status: SubcharterStatus.Confirmed or SubcharterStatus.Confirmed or SubcharterStatus.Flying } && Now >= assignment.SetsOffUtc)
                 return new TripSettlement(TripOutcome.Cancelled, 0m, 0m, SubcharterService.SetOffWords(assignment.OperatorName));
             // Runs for any linked subcharter that did not trigger the set-off return. Missing
             // operator options fall back to a new default instance.

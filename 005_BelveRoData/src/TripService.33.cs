@@ -60,11 +60,11 @@ public sealed partial class TripService : ITripService
     {
         // This query is left unmaterialised so it runs as a subquery inside the next one.
         var activeContracts = db.Contracts
-            .Where(c => c.Status == ContractStatus.Live && c.CompanyId == company.Id)
+            .Where(c => c.Status == ContractStatus.Active && c.CompanyId == company.Id)
             .Select(c => c.Id);
         var contractFlights = await db.ContractOccurrences
             .AsNoTracking()
-            .Where(o => o.Status == OccurrenceStatus.Pending
+            .Where(o => o.Status == OccurrenceStatus.Scheduled
                      && activeContracts.Contains(o.ContractId))
             .ToListAsync(ct);
 

@@ -57,7 +57,7 @@ public sealed partial class TripService : ITripService
 
         // The outcome fields are zeroed so that the settlement below books nothing. The fee is
         // entered on its own afterwards.
-        trip.Outcome = TripOutcome.ClientCancel;
+        trip.Outcome = TripOutcome.Cancelled;
         trip.Revenue = 0m;
         trip.PenaltyAmount = 0m;
         trip.OutcomeNote = note;
@@ -65,15 +65,15 @@ public sealed partial class TripService : ITripService
 
         // Only legs still Scheduled or Blocked are cancelled; legs in any other status keep it.
         foreach (var leg in trip.Legs
-                     .Where(l => l.Status is LegStatus.Scheduled or LegStatus.Blocked))
-            leg.Status = LegStatus.Cancelled;
+                     .Where(l => l.Status is LegStatus.Pending or LegStatus.Blocked))
+            leg.Status = LegStatus.Voided;
 
         trip.ClientCancelReason = reason;
         ClientCancels.Clear(trip);
 
         await BookAsync(
             db, trip,
-            new TripSettlement(TripOutcome.ClientCancel, 0m, 0m, note), ct);
+            new TripSettlement(TripOutcome.Cancelled, 0m, 0m, note), ct);
 
         // Revenue takes the fee only after the settlement has been booked with zero amounts.
         trip.Revenue = fee;

@@ -63,14 +63,14 @@ public sealed partial class TripService : ITripService
 
         if (!log.BlockOutUtc.HasValue)
         {
-            return await SaveAppliedAsync(db, log, new LegCompletion(LegResult.None, null,
+            return await SaveAppliedAsync(db, log, new LegCompletion(LegResult.Continue, null,
                 "Nothing was flown (tracking ended before the aircraft left the stand), so nothing changed."), ct);
         }
 
         // Only arrived flights are checked. A voided flight still runs the trip path below with
         // valid false: it skips wear, parking and costs, but its leg is linked and judged by the
         // trip rules.
-        var voidReason = log.Outcome == FlightOutcome.Arrived
+        var voidReason = log.Outcome == FlightOutcome.Valid
             ? await WrongAircraftAsync(db, log, trip, aircraft, ct)
             : null;
         if (voidReason is not null)
@@ -82,7 +82,7 @@ public sealed partial class TripService : ITripService
 
         // Voided and aborted flights don't move the pilot. A null pilot location stays null rather
         // than being set here.
-        if (!delivery && log.Outcome == FlightOutcome.Arrived)
+        if (!delivery && log.Outcome == FlightOutcome.Valid)
         {
             var arrival = log.ArrivalIcao;
             if (arrival is not null && company.PilotLocationIcao is not null)
@@ -101,7 +101,7 @@ public sealed partial class TripService : ITripService
             _log.LogWarning("Flight {Id}: aircraft {AircraftId} isn't in the fleet any more; the flight wasn't applied",
                 log.Id, log.AircraftId);
 
-            return await SaveAppliedAsync(db, log, new LegCompletion(LegResult.None, null,
+            return await SaveAppliedAsync(db, log, new LegCompletion(LegResult.Continue, null,
                 "The aircraft flown isn't in the fleet any more, so the flight wasn't applied."), ct);
         }
 
@@ -149,7 +149,7 @@ public sealed partial class TripService : ITripService
             }
 
             return await SaveAppliedAsync(db, log,
-                voidReason is null ? null : new LegCompletion(LegResult.None, null, "Flight voided: " + voidReason), ct);
+                voidReason is null ? null : new LegCompletion(LegResult.Continue, null, "Flight voided: " + voidReason), ct);
         }
 
         // A flight from the wrong airport books costs against no trip and leaves the leg
@@ -161,7 +161,7 @@ public sealed partial class TripService : ITripService
                 await AccrueFlightCostAsync(db, aircraft, log, null, ct);
             }
 
-            return await SaveAppliedAsync(db, log, new LegCompletion(LegResult.None, null,
+            return await SaveAppliedAsync(db, log, new LegCompletion(LegResult.Continue, null,
                 $"This flight left {log.DepartureIcao}, but the leg departs {leg.FromIcao}; it wasn't counted for the trip."), ct);
         }
 
@@ -196,7 +196,7 @@ public sealed partial class TripService : ITripService
             TripRules.RecordBlockOut(trip, leg, blockOut);
         }
 
-        if (log.Outcome == FlightOutcome.Arrived && log.BlockOutUtc is { } departed)
+        if (log.Outcome == FlightOutcome.Valid && log.BlockOutUtc is { } departed)
         {
             // For example, if the client left 3 h early, each booked return trip of this trip is
             // moved 3 h earlier.
@@ -214,7 +214,7 @@ public sealed partial class TripService : ITripService
             }
         }
 
-        if (log.Outcome == FlightOutcome.Arrived && log.ArrivalIcao == leg.ToIcao && log.BlockInUtc is { } blockIn)
+        if (log.Outcome == FlightOutcome.Valid && log.ArrivalIcao == leg.ToIcao && log.BlockInUtc is { } blockIn)
         {
             TripRules.FollowQuickStop(trip, leg, blockIn);
         }
@@ -222,7 +222,7 @@ public sealed partial class TripService : ITripService
         Trip? later = null;
         // When the rules find a wait at the leg's destination longer than MaxWaitHours, the
         // remaining legs are split off into a new booked trip.
-        if (log.Outcome == FlightOutcome.Arrived && log.ArrivalIcao == leg.ToIcao
+        if (log.Outcome == FlightOutcome.Valid && log.ArrivalIcao == leg.ToIcao
             && TripRules.LongWaitAt(trip, leg, log.BlockInUtc ?? Now, _charter.Itineraries.MaxWaitHours) is { } splitAt)
         {
             later = Itinerary.Split(trip, splitAt);
@@ -260,7 +260,7 @@ public sealed partial class TripService : ITripService
         // A missing arrival airport is passed as four question marks, and a missing block-in as
         // now.
         var (result, settlement) = TripRules.Land(trip, leg, log.ArrivalIcao ?? "????",
-            log.Outcome == FlightOutcome.Arrived, log.VoidReason, log.BlockInUtc ?? Now, _money);
+            log.Outcome == FlightOutcome.Valid, log.VoidReason, log.BlockInUtc ?? Now, _money);
         AssignFlightNumbers(trip);
         InsertNewLegs(db, trip, legIds);
         await JudgeLandedNoticesAsync(db, trip, ct);
@@ -268,7 +268,7 @@ public sealed partial class TripService : ITripService
         // The FBO is told of the arrival only when a valid flight landed at the leg's destination
         // and the aircraft is parked at an FBO there.
         if (_crew is not null && valid
-            && log.Outcome == FlightOutcome.Arrived && log.ArrivalIcao == leg.ToIcao
+            && log.Outcome == FlightOutcome.Valid && log.ArrivalIcao == leg.ToIcao
             && aircraft is not null
             && aircraft.ParkedFboId is { } fboId && aircraft.ParkedAtIcao == leg.ToIcao)
         {
@@ -287,7 +287,7 @@ public sealed partial class TripService : ITripService
         // The split trip wins. Otherwise, on completion, a booked return trip is searched first
         // among tracked entities, so one added in this context is found before the database query
         // runs.
-        var rest = later ?? (result == LegResult.TripCompleted
+        var rest = later ?? (result == LegResult.Settled
             ? db.Trips.Local.FirstOrDefault(t => t.ReturnOfTripId == trip.Id && t.Status == TripStatus.Booked)
               ?? await db.Trips.AsNoTracking()
                   .FirstOrDefaultAsync(t => t.ReturnOfTripId == trip.Id && t.Status == TripStatus.Booked, ct)
@@ -297,10 +297,10 @@ public sealed partial class TripService : ITripService
         // future.
         var message = result switch
         {
-            LegResult.TripCompleted => settlement!.Note
+            LegResult.Settled => settlement!.Note
                 + (booked is null ? "" : "\n" + booked)
                 + (rest is null ? "" : "\n" + RestNote(rest)),
-            LegResult.Diverted =>
+            LegResult.AwaitingDecision =>
                 $"You landed at {trip.DivertedAtIcao}, not {leg.ToIcao}. Choose what happens next on the Trip page.",
             _ => TripRules.NextLeg(trip) is { } next
                 ? "Leg done. Next: " + next.FromIcao + " → " + next.ToIcao

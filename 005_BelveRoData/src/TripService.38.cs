@@ -50,7 +50,7 @@ public sealed partial class TripService : ITripService
         // Only planned or cleared legs that have not blocked out are considered, and they are
         // taken in sequence order.
         foreach (var leg in trip.Legs
-                     .Where(leg => leg.Status is LegStatus.Planned or LegStatus.Cleared
+                     .Where(leg => leg.Status is LegStatus.Pending or LegStatus.Cleared
                          && leg.BlockOutUtc is null).OrderBy(l => l.Sequence))
         {
             double? metres = await DistanceNmAsync(leg.FromIcao, leg.ToIcao, ct);
@@ -184,7 +184,7 @@ public sealed partial class TripService : ITripService
                 return "It would clash with their other trips or dates.";
 
             string? blocker = TripRules.MoveBlocker(trip, 1, moveTo, now,
-                _contacts?.LateNotice.MoveTime.TurnMinutes ?? 45d, MoveScope.Whole);
+                _contacts?.LateNotice.MoveTime.TurnMinutes ?? 45d, MoveScope.FromHere);
             if (blocker != null)
                 return blocker;
 

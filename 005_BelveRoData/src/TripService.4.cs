@@ -259,8 +259,8 @@ public sealed partial class TripService : ITripService
         trip.PenaltyAmount = 0m;
         trip.OutcomeNote = note;
         trip.Status = TripStatus.Declined;
-        foreach (var leg in trip.Legs.Where(l => l.Status is LegStatus.Scheduled or LegStatus.Planned))
-            leg.Status = LegStatus.Cancelled;
+        foreach (var leg in trip.Legs.Where(l => l.Status is LegStatus.Pending or LegStatus.Pending))
+            leg.Status = LegStatus.Voided;
         await BookAsync(db, trip, settlement, ct, null, null, true);
         return settlement;
     }
@@ -304,9 +304,9 @@ public sealed partial class TripService : ITripService
                 continue;
             // A planned leg that has not blocked out goes back to Scheduled and loses its
             // flight-plan fields, because the stop changes its route.
-            if (leg.Status == LegStatus.Planned && leg.BlockOutUtc is null)
+            if (leg.Status == LegStatus.Pending && leg.BlockOutUtc is null)
             {
-                leg.Status = LegStatus.Scheduled;
+                leg.Status = LegStatus.Pending;
                 leg.OfpGeneratedUtc = null;
                 leg.OfpAlternateIcao = null;
                 leg.OfpPlannedRampFuelLb = null;

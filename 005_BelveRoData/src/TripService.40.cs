@@ -126,7 +126,7 @@ public sealed partial class TripService : ITripService
             CrewMember? fo = null;
             if (trip.CopilotId is { } foId)
                 fo = await db.Crew.SingleOrDefaultAsync(
-                    c => c.Id == foId && c.Status == CrewStatus.Active, ct);
+                    c => c.Id == foId && c.Status == CrewStatus.Hired, ct);
             // The trip's own copilot is kept only if active, available and not in that set;
             // otherwise a replacement is searched from the departure airport.
             if (fo is null || !CrewRules.Available(fo, _crewTime, Now)

@@ -64,7 +64,7 @@ public sealed partial class TripService : ITripService
         {
             var captain = trip.CaptainId is { } captainId ? crew.GetValueOrDefault(captainId) : null;
             var legs = await db.CrewLegs.AsNoTracking()
-                .Where(l => l.TripId == trip.Id && l.Phase != CrewLegPhase.Completed && l.Phase != CrewLegPhase.Cancelled)
+                .Where(l => l.TripId == trip.Id && l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Cancelled)
                 .OrderBy(l => l.Sequence)
                 .ToListAsync(ct);
 
@@ -103,7 +103,7 @@ public sealed partial class TripService : ITripService
         var blocks = new Dictionary<TripLeg, TimeSpan>();
         // Block times are computed only for planned or in-flight legs, and any other leg is looked
         // up as a zero TimeSpan at the end.
-        foreach (var leg in planned.Where(l => l.Status is LegStatus.Planned or LegStatus.InFlight))
+        foreach (var leg in planned.Where(l => l.Status is LegStatus.Pending or LegStatus.InFlight))
             blocks[leg] = await LegBlockAsync(trip, leg, aircraft?.Type, pass, ct);
 
         // On company trips, live starts out null, so it is set only from the first leg that

@@ -29,7 +29,7 @@ public sealed partial class TripService : ITripService
             .OfType<Guid>()
             .ToHashSet();
         var relief = await ReliefIdsAsync(db, trip.Id, ct);
-        var active = await db.Crew.Where(c => c.Status == CrewStatus.Active).ToListAsync(ct);
+        var active = await db.Crew.Where(c => c.Status == CrewStatus.Hired).ToListAsync(ct);
         // Candidates must also be based at the trip's origin airport.
         return active
             .Where(c => !onCrewTrips.Contains(c.Id) && !relief.Contains(c.Id) && c.BaseIcao == trip.OriginIcao)
@@ -52,7 +52,7 @@ public sealed partial class TripService : ITripService
         if (type == null || FuelStops.NonstopNm(type, _charter.FuelStops) == null) return null;
 
         IReadOnlyCollection<DestinationAirport>? stops = null;
-        foreach (var leg in trip.Legs.Where(l => l.Status == LegStatus.Planned).OrderBy(l => l.Sequence))
+        foreach (var leg in trip.Legs.Where(l => l.Status == LegStatus.Pending).OrderBy(l => l.Sequence))
         {
             var distance = await DistanceNmAsync(leg.FromIcao, leg.ToIcao, ct);
             if (distance == null) continue;

@@ -30,7 +30,7 @@ public sealed partial class TripService : ITripService
             rental.EndedUtc = log.BlockOutUtc;
         }
 
-        if (!facilities.HangarNights.Enabled || jet.HangarOvernight == HangarOvernight.Outside
+        if (!facilities.HangarNights.Enabled || jet.HangarOvernight == HangarOvernight.Never
             || jet.ParkedFboId is not { } fboId
             || FacilityService.NightBlocker(jet, open.Where(h => h.EndedUtc is null)) is not null)
             return;

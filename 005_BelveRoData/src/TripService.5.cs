@@ -159,7 +159,7 @@ public sealed partial class TripService : ITripService
         {
             TripId = trip.Id, CompanyId = company.Id, Sequence = 1, FromIcao = trip.OriginIcao,
             ToIcao = toIcao, IsOccupied = true, Stop = 1, AircraftId = jet.Id,
-            Status = LegStatus.Planned,
+            Status = LegStatus.Pending,
         });
         // Gives this new leg a flight number before the save.
         AssignFlightNumbers(trip);
@@ -281,7 +281,7 @@ public sealed partial class TripService : ITripService
     {
         // On-time, late and very-late outcomes mean the client arrived. Any other outcome goes on
         // to release the remainder.
-        if (s.Outcome is TripOutcome.OnTime or TripOutcome.Late or TripOutcome.VeryLate) return;
+        if (s.Outcome is TripOutcome.Delivered or TripOutcome.DeliveredLate or TripOutcome.VeryLate) return;
         // Only trips still Booked as this trip's return are released. Trips already started,
         // settled or cancelled are left alone.
         var booked = await db.Trips
@@ -306,13 +306,13 @@ public sealed partial class TripService : ITripService
     {
         // The aircraft moves only after a completed flight that recorded an arrival field.
         // Otherwise it stays where it was.
-        if (log.Outcome == FlightOutcome.Completed && log.ArrivalIcao is { } arrived)
+        if (log.Outcome == FlightOutcome.Valid && log.ArrivalIcao is { } arrived)
             jet.LocationIcao = arrived;
         // Fuel is burned whatever the outcome, unlike the hours and cycles below.
         BurnFuel(jet, log);
         // Hours and a cycle are added only when the flight completed and has both takeoff and
         // landing times.
-        if (log.Outcome == FlightOutcome.Completed && log.TakeoffUtc is not null && log.LandingUtc is { } landed)
+        if (log.Outcome == FlightOutcome.Valid && log.TakeoffUtc is not null && log.LandingUtc is { } landed)
         {
             // Rounded to two decimals. For example, 1234.56 plus 1.333 airborne hours gives
             // 1235.89.

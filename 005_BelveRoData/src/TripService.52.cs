@@ -87,7 +87,7 @@ public sealed partial class TripService : ITripService
             // On a planned leg the trip's copilot is only checked for being at the departure
             // airport, and only until the leg has left. A reason from FirstOfficerNotAboard gives
             // a failing check.
-            if (!company.IsSandbox && CrewRules.NeedsFirstOfficer(type) && leg.Status == LegStatus.Planned)
+            if (!company.IsSandbox && CrewRules.NeedsFirstOfficer(type) && leg.Status == LegStatus.Pending)
             {
                 if (!LegProgress.HasLeft(leg))
                 {
@@ -109,7 +109,7 @@ public sealed partial class TripService : ITripService
                 busy.UnionWith(await ReliefIdsAsync(db, trip.Id, ct));
 
                 var assigned = trip.CopilotId is Guid cid
-                    ? await db.Crew.AsNoTracking().SingleOrDefaultAsync(c => c.Id == cid && c.Status == CrewStatus.Active, ct)
+                    ? await db.Crew.AsNoTracking().SingleOrDefaultAsync(c => c.Id == cid && c.Status == CrewStatus.Hired, ct)
                     : null;
                 // The assigned copilot is kept if active, available and not busy. Otherwise
                 // FirstOfficerForAsync picks one and is told whether relief is needed, which is
@@ -132,7 +132,7 @@ public sealed partial class TripService : ITripService
 
             // The caller's ramp fuel wins. Otherwise a planned leg uses its OFP ramp fuel, and any
             // other status has none.
-            double? plannedRamp = rampFuelLb ?? (leg.Status == LegStatus.Planned ? leg.OfpPlannedRampFuelLb : null);
+            double? plannedRamp = rampFuelLb ?? (leg.Status == LegStatus.Pending ? leg.OfpPlannedRampFuelLb : null);
             // An open fuel order counts only if it is for the departure airport. For example, a
             // 200 gal order placed at another airport adds 0.
             checks.Add(Readiness.Fuel(
@@ -142,7 +142,7 @@ public sealed partial class TripService : ITripService
                 FuelGrades.For(type, _money.Fuel),
                 FuelGrades.TankGallons(type, _money.Fuel),
                 _money.Fuel,
-                rampFuelLb is null && leg.Status == LegStatus.Planned));
+                rampFuelLb is null && leg.Status == LegStatus.Pending));
 
             if (!LegProgress.HasLeft(leg) && await BagsCheckAsync(db, trip, leg, type, rampFuelLb, ct) is { } bags)
                 checks.Add(bags);

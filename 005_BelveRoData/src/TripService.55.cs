@@ -28,12 +28,12 @@ public sealed partial class TripService : ITripService
             .FirstOrDefaultAsync(t => t.Status == TripStatus.Cancelled && t.CaptainId == null && !t.IsFreelance, ct);
         if (trip is null) return [];
         var legs = trip.Legs
-            .Where(l => l.Status is LegStatus.Scheduled or LegStatus.Flown && l.FromIcao != l.ToIcao)
+            .Where(l => l.Status is LegStatus.Pending or LegStatus.Flown && l.FromIcao != l.ToIcao)
             .OrderBy(l => l.Sequence).ToList();
         if (legs.Count == 0) return [];
         // Just enough tickets to find who rode which leg — the roster is the crew, not the passengers.
         var tickets = (await db.TravelTickets.AsNoTracking()
-                .Where(t => t.TripLegId != null && t.Kind == PassengerKind.CrewMember && t.Status == TicketStatus.Confirmed)
+                .Where(t => t.TripLegId != null && t.Kind == PassengerKind.CrewMember && t.Status == TicketStatus.Booked)
                 .ToListAsync(ct)).Where(t => legs.Any(l => l.Id == t.TripLegId)).ToList();
         var roster = await FreeRidersAsync(db, trip, ct);
         var options = new List<LegRiders>();
@@ -77,7 +77,7 @@ public sealed partial class TripService : ITripService
                               _crewTime?.Ai.ReserveMinutes ?? 0, _money.BlockTime, _money.Fuel);
             // Bags default to 1 without crew options and never go below 0; 3 riders at 90 kg with
             // 2 bags of 20 kg weigh 390 kg.
-            double crewWeight = riders * (luggage1.CrewKg + Math.Max(0, _crewTime?.Riders.BagsEach ?? 1) * Luggage.BagKg(LuggageHaul.Normal, luggage1));
+            double crewWeight = riders * (luggage1.CrewKg + Math.Max(0, _crewTime?.Riders.BagsEach ?? 1) * Luggage.BagKg(LuggageHaul.Domestic, luggage1));
             // A null limit means no payload issue is raised.
             var limit = Luggage.Limit(jetType, PilotsOn(trip, leg, jetType), legFuel?.TripLb, legFuel?.ReserveLb ?? 0, luggage1);
             if (limit is not null && crewWeight > limit.LimitKg)

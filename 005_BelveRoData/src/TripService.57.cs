@@ -39,7 +39,7 @@ public sealed partial class TripService : ITripService
         {
             var trip = await db.Trips.Include(t => t.Legs).Include(t => t.Client)
                 .SingleOrDefaultAsync(t => t.Id == h.TripId, ct);
-            var leg = trip?.Legs.FirstOrDefault(l => l.Id == h.TripLegId);
+            var leg = trip?.Legs.FirstOrDefault(l => l.Id == h.LegId);
             // A happening whose trip or leg no longer loads is skipped and stays as it is.
             if (trip is null || leg is null)
             {

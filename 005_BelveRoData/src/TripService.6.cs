@@ -95,7 +95,7 @@ public sealed partial class TripService : ITripService
         fo.NightsAwayFromUtc = null;
         // A duty is booked only with _crewTime set, a completed outcome and both block times, so
         // diverted or cancelled legs leave no record here.
-        if (_crewTime == null || log.Outcome != FlightOutcome.Completed
+        if (_crewTime == null || log.Outcome != FlightOutcome.Valid
             || log.BlockOutUtc is not { } blockOut || log.BlockInUtc is not { } blockIn)
             return;
         // With a 60-minute report time and a 30-minute release, a block-out at 14:00 and a
@@ -125,7 +125,7 @@ public sealed partial class TripService : ITripService
     {
         // Location and total hours move only on a completed leg, but pay below is due on any
         // outcome that has both block times.
-        bool completed = log.Outcome == FlightOutcome.Completed;
+        bool completed = log.Outcome == FlightOutcome.Valid;
         if (completed && log.ArrivalIcao is { } arrival)
             fo.LocationIcao = arrival;
         if (completed && log.TakeoffUtc != null && log.LandingUtc is { } landed)

@@ -46,7 +46,7 @@ public sealed partial class TripService : ITripService
 
                 // Only Scheduled or Boarding legs pass, and LegProgress.HasLeft can still reject
                 // one of those.
-                if ((leg.Status != LegStatus.Scheduled && leg.Status != LegStatus.Boarding)
+                if ((leg.Status != LegStatus.Pending && leg.Status != LegStatus.Boarding)
                     || LegProgress.HasLeft(leg))
                 {
                     return new[] { "That leg has left already." };
@@ -98,7 +98,7 @@ public sealed partial class TripService : ITripService
                 // and the trip's hours spread over its legs.
                 var tickets = await db.TravelTickets
                     .Where(t => t.TripLegId == leg.Id
-                                && t.Kind == TicketKind.Flight && t.Status == TicketStatus.Issued)
+                                && t.Kind == TicketKind.Flight && t.Status == TicketStatus.Booked)
                     .ToListAsync(ct);
                 // Tickets the user booked stay, and the other issued flight tickets on this leg
                 // are removed.

@@ -29,13 +29,13 @@ public sealed partial class TripService : ITripService
     {
         // Nobody flies the repositioning legs any more; the operator brings its own aircraft.
         foreach (var leg in trip.Legs.Where(l => !l.IsOccupied
-            && l.Status is LegStatus.Scheduled or LegStatus.InProgress))
-            leg.Status = LegStatus.Cancelled;
+            && l.Status is LegStatus.Pending or LegStatus.InProgress))
+            leg.Status = LegStatus.Voided;
 
         // Collected after the cancellation pass and sorted by Sequence, so landing follows flight
         // order over still-open passenger legs only.
         var occupied = trip.Legs
-            .Where(l => l.IsOccupied && l.Status is LegStatus.Scheduled or LegStatus.InProgress)
+            .Where(l => l.IsOccupied && l.Status is LegStatus.Pending or LegStatus.InProgress)
             .OrderBy(l => l.Sequence)
             .ToList();
 
@@ -92,7 +92,7 @@ public sealed partial class TripService : ITripService
 
         // Only a Completed outcome that TripRules.LateWithoutReason flags is downgraded; every
         // other outcome passes through.
-        var outcome = carried.Outcome == TripOutcome.Completed && TripRules.LateWithoutReason(trip)
+        var outcome = carried.Outcome == TripOutcome.Delivered && TripRules.LateWithoutReason(trip)
             ? TripOutcome.LateWithoutReason
             : carried.Outcome;
 

@@ -58,7 +58,7 @@ public sealed partial class TripService : ITripService
             // A checkride belongs to no trip, so the stored result is ProgressNoChange with no
             // settlement.
             await SaveAppliedAsync(db, log,
-                new LegCompletion(LegResult.ProgressNoChange, null, "A checkride in the company's own aircraft: its fuel, squawks and costs."), ct);
+                new LegCompletion(LegResult.Continue, null, "A checkride in the company's own aircraft: its fuel, squawks and costs."), ct);
         }
     }
 
@@ -78,7 +78,7 @@ public sealed partial class TripService : ITripService
             // Any crew leg that is not completed or cancelled still holds its aircraft, even one
             // that is only planned.
             var crewAircraft = db.CrewLegs
-                .Where(l => l.Phase != CrewLegPhase.Completed && l.Phase != CrewLegPhase.Cancelled)
+                .Where(l => l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Cancelled)
                 .Select(l => l.AircraftId);
 
             // Example: an aircraft marked in flight with a planned crew leg keeps its mark, while
@@ -135,14 +135,14 @@ public sealed partial class TripService : ITripService
         }
         // Here a never-departed flight is marked applied, so it is not revisited.
         if (log.BlockOutUtc is null) return await SaveAppliedAsync(db, log, new LegCompletion(
-                LegResult.ProgressNoChange, null, "This flight never went wheels-up, so there's nothing to settle."), ct);
+                LegResult.Continue, null, "This flight never went wheels-up, so there's nothing to settle."), ct);
 
         Aircraft? jet;
         if (log.AircraftId is { } registered)
         {
             jet = await db.Aircraft.Include(a => a.Type).FirstOrDefaultAsync(a => a.Id == registered, ct);
             if (jet is null) return await SaveAppliedAsync(db, log, new LegCompletion(
-                    LegResult.ProgressNoChange, null, "The aircraft this flight was flown in isn't in your fleet."), ct);
+                    LegResult.Continue, null, "The aircraft this flight was flown in isn't in your fleet."), ct);
             if (crewTripId is null)
             {
                 // Looks for a dispatched or in-progress trip with any leg in this aircraft. Legs
@@ -153,7 +153,7 @@ public sealed partial class TripService : ITripService
                 // This jet belongs to a pilot mid-trip rather than a charter (or the crew-leg
                 // hand-off didn't come through): the crew logs their own flight and settles up.
                 if (trip is { CaptainId: not null, Legs.Count: > 1 }) return await SaveAppliedAsync(db, log, new LegCompletion(
-                        LegResult.ProgressNoChange, null, $"{jet.Registration} was crewed when this flight count ended: your pilot records the flight.")
+                        LegResult.Continue, null, $"{jet.Registration} was crewed when this flight count ended: your pilot records the flight.")
                         { RemindCrew = true }, ct);
                 // The trip can be null here, or a captained trip with a single leg; both cases go
                 // to LandOnTripAsync.
@@ -162,7 +162,7 @@ public sealed partial class TripService : ITripService
             // A null mark is taken to mean the aircraft was already settled, so fuel and costs are
             // not booked a second time.
             if (jet.InFlightSinceUtc is null) return await SaveAppliedAsync(db, log, new LegCompletion(
-                    LegResult.ProgressNoChange, null, "A crew flight whose aircraft is already settled: nothing to do."), ct);
+                    LegResult.Continue, null, "A crew flight whose aircraft is already settled: nothing to do."), ct);
             // This runs while the aircraft still carries its in-flight mark, before fuel, squawks
             // and costs.
             await ClearPlannedConflictsAsync(db, jet, log, ct);
@@ -173,14 +173,14 @@ public sealed partial class TripService : ITripService
             await AccrueFlightCostAsync(db, jet, log, crewTripId, ct);
             var msg = $"{log.DepartureIcao} → {log.ArrivalIcao}: this flight counts on the company's books. Your pilot now brings the aircraft home.";
             return await SaveAppliedAsync(db, log,
-                new LegCompletion(LegResult.ProgressNoChange, null, msg) { RemindCrew = true }, ct);
+                new LegCompletion(LegResult.Continue, null, msg) { RemindCrew = true }, ct);
         }
         // No aircraft and no dispatched trip: the log predates aircraft tracking.
         if (crewTripId is not null) return await SaveAppliedAsync(db, log, new LegCompletion(
-                LegResult.ProgressNoChange, null, "This sector predates aircraft tracking.") { RemindCrew = true }, ct);
+                LegResult.Continue, null, "This sector predates aircraft tracking.") { RemindCrew = true }, ct);
         // No aircraft and no crew trip: the message names the call sign when the log has one.
         return await SaveAppliedAsync(db, log, new LegCompletion(
-            LegResult.ProgressNoChange, null, log.CallSign is { } cs
+            LegResult.Continue, null, log.CallSign is { } cs
                 ? $"Flight {cs} was flown without a company aircraft onboard: outside the charter's books."
                 : "This flight wasn't tracked onto any aircraft."), ct);
     }
@@ -208,7 +208,7 @@ public sealed partial class TripService : ITripService
             catch (JsonException) { /* unreadable snapshot: report it applied, nothing more to say */ }
         }
 
-        return new LegCompletion(LegResult.ProgressNoChange, null, "This flight was already applied to the trip and the aircraft.");
+        return new LegCompletion(LegResult.Continue, null, "This flight was already applied to the trip and the aircraft.");
     }
 
     /// <summary>
@@ -221,7 +221,7 @@ public sealed partial class TripService : ITripService
         // abort on the second leg leaves the first leg's departure time intact.
         if (trip.FirstBlockOutUtc == log.BlockOutUtc) trip.FirstBlockOutUtc = null;
         leg.BlockOutUtc = null;
-        return new LegCompletion(LegResult.ProgressNoChange, null,
+        return new LegCompletion(LegResult.Continue, null,
             $"Flight aborted before touchdown: it counts as never having departed. Fly {leg.FromIcao} → {leg.ToIcao} again, or cancel the trip.");
     }
 
@@ -234,7 +234,7 @@ public sealed partial class TripService : ITripService
     {
         // Only an arrival at a known airport parks. Any other outcome leaves the parking, stand
         // and hangar fields as they were.
-        if (log.Outcome is not FlightOutcome.Arrived || log.ArrivalIcao is not { } at) return;
+        if (log.Outcome is not FlightOutcome.Valid || log.ArrivalIcao is not { } at) return;
 
         // A leg that named its arrival FBO parks there.
         var chosen = leg is { ArrivalFboId: { } preferred, ToIcao: var toIcao } && toIcao == at ? preferred : null;
@@ -316,7 +316,7 @@ public sealed partial class TripService : ITripService
     private static bool EndsAtFuelStop(Trip trip, TripLeg leg) =>
         leg.Stop is { } stop
         && trip.Legs.Any(l => l.Sequence > leg.Sequence && l.Stop == stop && l.IsOccupied == leg.IsOccupied
-            && l.FromIcao == leg.ToIcao && l.Status is LegStatus.Planned or LegStatus.InProgress);
+            && l.FromIcao == leg.ToIcao && l.Status is LegStatus.Pending or LegStatus.InProgress);
 
     /// <summary>
     /// The arrival FBO of the first earlier occupied leg of the same stop; null where no stop preceded it.
@@ -324,7 +324,7 @@ public sealed partial class TripService : ITripService
     private static string? StopFboBefore(Trip trip, TripLeg leg) =>
         leg.IsOccupied && leg.Stop is { } stop
             ? trip.Legs.Where(l => l.IsOccupied && l.Stop == stop && l.Sequence < leg.Sequence
-                && l.Status is LegStatus.Planned or LegStatus.InProgress or LegStatus.Completed)
+                && l.Status is LegStatus.Pending or LegStatus.InProgress or LegStatus.Flown)
                   .MinBy(l => l.Sequence)?.ArrivalFboId
             : null;
 
@@ -351,7 +351,7 @@ public sealed partial class TripService : ITripService
         // The aircraft leaves any current hangar before the arrival check, so a flight that didn't
         // arrive still ends the old stay.
         await LeaveHangarAsync(db, jet, log.BlockInUtc ?? Now, ct);
-        if (log.Outcome is not FlightOutcome.Arrived || log.ArrivalIcao is not { } at) return;
+        if (log.Outcome is not FlightOutcome.Valid || log.ArrivalIcao is not { } at) return;
 
         var arrivalLeg = log.PlannedTripLegId is { } planned
             ? await db.TripLegs.FirstOrDefaultAsync(l => l.Id == planned, ct)
@@ -451,7 +451,7 @@ public sealed partial class TripService : ITripService
     private async Task<LegCompletion> CompleteFreelanceLegAsync(SaveDbContext db, FlightLog log, Trip? trip, CancellationToken ct)
     {
         // A logged flight in an operator's aircraft moves that aircraft to where it landed.
-        if (log.Outcome == FlightOutcome.Arrived && log.ArrivalIcao is { } arrival
+        if (log.Outcome == FlightOutcome.Valid && log.ArrivalIcao is { } arrival
             && await db.OperatorAircraft.FirstOrDefaultAsync(a => a.Id == log.AircraftId, ct) is { } operatorJet)
         {
             // The operator's aircraft moves even if the flight turns out not to count below.
@@ -462,10 +462,10 @@ public sealed partial class TripService : ITripService
         // departed; any other flight is stored as not counted.
         var leg = trip is null ? null : TripRules.NextLeg(trip);
         if (trip is null || leg is null || leg.Status != LegStatus.InProgress || log.DepartureIcao != leg.FromIcao)
-            return await SaveAppliedAsync(db, log, new LegCompletion(LegResult.ProgressNoChange, null,
+            return await SaveAppliedAsync(db, log, new LegCompletion(LegResult.Continue, null,
                 "This flight wasn't the dispatched freelance leg, so it wasn't counted."), ct);
         // An abort is stored as applied, with the leg's block-out returned by Aborted.
-        if (log.Outcome == FlightOutcome.AbortedBeforeTouchdown) return await SaveAppliedAsync(db, log, Aborted(trip, leg, log), ct);
+        if (log.Outcome == FlightOutcome.Aborted) return await SaveAppliedAsync(db, log, Aborted(trip, leg, log), ct);
 
         leg.FlightLogId = log.Id;
         // The block-out is recorded before Land so the landing sees the departure time.
@@ -474,7 +474,7 @@ public sealed partial class TripService : ITripService
         var before = trip.Legs.Select(l => l.Id).ToHashSet();
         // reachedFilingDestination is true only for an Arrived outcome.
         var (result, settlement) = TripRules.Land(trip, leg, log.ArrivalIcao ?? "????",
-            reachedFilingDestination: log.Outcome == FlightOutcome.Arrived, log.VoidReason, log.BlockInUtc ?? Now, _money);
+            reachedFilingDestination: log.Outcome == FlightOutcome.Valid, log.VoidReason, log.BlockInUtc ?? Now, _money);
         // Flight numbers are assigned after Land, so any added legs get one before they are marked
         // Added.
         AssignFlightNumbers(trip);
@@ -486,8 +486,8 @@ public sealed partial class TripService : ITripService
         // 494.
         var message = result switch
         {
-            LegResult.TripCompleted => settlement!.Note + $" Your share: {Usd.Text(PilotPay(trip, settlement))}." + (note is null ? "" : "\n" + note),
-            LegResult.OffRouteDeviationPending =>
+            LegResult.Settled => settlement!.Note + $" Your share: {Usd.Text(PilotPay(trip, settlement))}." + (note is null ? "" : "\n" + note),
+            LegResult.AwaitingDecision =>
                 $"You landed at {trip.DivertedAtIcao}, not {leg.ToIcao}. Choose what happens next on the Trip page.",
             _ => "Leg done.",
         };

@@ -50,7 +50,7 @@ public sealed partial class TripService : ITripService
         if (flights.Where(f => f is { BlockOutUtc: not null, BlockInUtc: not null })
                 .Select(f => (f.BlockInUtc!.Value - f.BlockOutUtc!.Value).TotalHours)
                 .DefaultIfEmpty(0).Max() >= opts.LongHaulHours
-            && outcome is TripOutcome.Completed or TripOutcome.Delayed)
+            && outcome is TripOutcome.Delivered or TripOutcome.Delayed)
         {
             // Uses the longest block time among flights that have both times. For example, a
             // 5.5-hour leg meets a LongHaulHours of 5. With no timed flights the value is 0.
@@ -60,7 +60,7 @@ public sealed partial class TripService : ITripService
 
 
         // --- A treatment pickup starts recovery only if the client is a patient at the destination.
-        if (trip.Type == TripType.ImdPickup && outcome is TripOutcome.Completed or TripOutcome.Delayed)
+        if (trip.Type == TripType.ImdPickup && outcome is TripOutcome.Delivered or TripOutcome.Delayed)
         {
             // When _boardTime is null, there are no institutions and no recovery can start.
             IReadOnlyList<Institution>? institutions = _boardTime?.Institutions();

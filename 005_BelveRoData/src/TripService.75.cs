@@ -120,7 +120,7 @@ public sealed partial class TripService : ITripService
 
     /// <summary>The latest occupied, uncancelled leg for <paramref name="stop"/>.</summary>
     private static TripLeg? LegForStop(Trip trip, int stop) => trip.Legs
-        .Where(l => l.IsOccupied && l.Stop == stop && l.Status != LegStatus.Cancelled)
+        .Where(l => l.IsOccupied && l.Stop == stop && l.Status != LegStatus.Voided)
         .OrderByDescending(l => l.Sequence).FirstOrDefault();
 
     public async Task<IReadOnlyList<LateAlert>> LateAlertsAsync(CancellationToken ct = default)

@@ -281,7 +281,7 @@ public sealed partial class TripService : ITripService
     {
         // Only a completed flight with both block times moves riders; in any other case their
         // tickets stay booked.
-        if (log.Outcome != FlightOutcome.Completed || log.BlockOutUtc is not { } off
+        if (log.Outcome != FlightOutcome.Valid || log.BlockOutUtc is not { } off
             || log.BlockInUtc is not { } on) return;
         var tickets = await db.TravelTickets
             .Where(t => t.TripLegId == leg.Id && t.Kind == TravelTicketKind.RiderOnTrip
@@ -324,12 +324,12 @@ public sealed partial class TripService : ITripService
             t.ToIcao = arrival;
             t.SetsOffUtc = off;
             t.ArrivesUtc = on;
-            t.Status = TicketStatus.Settled;
+            t.Status = TicketStatus.Flown;
             // The ride is logged as travel duty for the trip.
             db.CrewDuties.Add(new CrewDutyPeriod
             {
                 CompanyId = t.CompanyId, CrewMemberId = m!.Id,
-                StartUtc = off, EndUtc = on, Kind = CrewDutyKind.Traveling, TripId = trip.Id,
+                StartUtc = off, EndUtc = on, Kind = CrewDutyKind.Travel, TripId = trip.Id,
             });
             // Landing at home clears the nights-away start; elsewhere an existing start is kept,
             // so a second leg away still counts from the first block-out.

@@ -84,9 +84,9 @@ public sealed partial class TripService
         var notesList = weights?.Notes?.Select(n => n.Text).Where(t => t.Length > 0).ToList()
                         ?? new List<string>();
 
-        var arrived = s.Outcome == TripOutcome.Completed || s.Outcome == TripOutcome.Diverted;
+        var arrived = s.Outcome == TripOutcome.Delivered || s.Outcome == TripOutcome.Diverted;
         // A diverted trip can still be tipped, but it never counts as respecting the minimum.
-        var minRespected = s.Outcome == TripOutcome.Completed && !TripRules.LateWithoutReason(trip);
+        var minRespected = s.Outcome == TripOutcome.Delivered && !TripRules.LateWithoutReason(trip);
         var tip = arrived
             ? ClientTraits.Tip(traits, trip.Price, comfort?.Rating.Shown, minRespected, MinutesSaved(trip, flights), opts)
             : null;

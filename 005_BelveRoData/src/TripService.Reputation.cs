@@ -304,7 +304,7 @@ public sealed partial class TripService : ITripService
         var line = char.ToUpperInvariant(v.Line[0]) + v.Line[1..] + ".";
         // This relies on the enum order: any fit at or better than Comfortable passes, and
         // anything worse fails with the courier note.
-        return v.Fit <= LuggageFit.Comfortable
+        return v.Fit <= LuggageFit.Fits
             ? new ReadinessCheck("Bags", line, true)
             : new ReadinessCheck("Bags", line + " What the aircraft can't lift with the plan's fuel " +
                                  "goes on ahead by courier, at your cost.", false);

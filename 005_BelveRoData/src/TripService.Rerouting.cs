@@ -146,7 +146,7 @@ public sealed partial class TripService : ITripService
             // Only unfixed defects of grounding severity on this aircraft count.
             var deferred = await db.Squawks.AsNoTracking()
                 .Where(s => s.AircraftId == jet.Id && s.FixedUtc == null
-                            && s.Severity == SquawkSeverity.Grounded)
+                            && s.Severity == SquawkSeverity.Grounding)
                 .ToListAsync(ct);
 
             foreach (var s in deferred)

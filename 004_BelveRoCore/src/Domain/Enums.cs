@@ -9,9 +9,9 @@ namespace BelveRo.Core.Domain;
 
 public enum AccountRisk { AtRisk, Kept, Lost, Lapsed }
 
-public enum AgendaKind { Game, Event, Season, Business, Family, Medical }
+public enum AgendaKind { Game, Event, Season, Business, Family, Medical, Anniversary, Assessment, AwayTrip, Birthday, Holiday, Meeting, OfficeVisit, Private, Vacation }
 
-public enum AgendaStatus { Planned, Posted, FlownElsewhere, Dropped, Contracted }
+public enum AgendaStatus { Planned, Posted, FlownElsewhere, Dropped, Contracted, AwaitingColleague, Booked, Booking, Declared, DeclaredPublicly, Done, Freed, Missed, Occurred, Open, Pending, Planning, Proposed, Released, Scheduled }
 
 public enum AgreementStatus { Offered, Tendered, Active, Ended, Lapsed }
 
@@ -25,11 +25,11 @@ public enum AircraftClass
     SuperMidsizeJet, Regional, LargeJet, UltraLongRangeJet, Vvip
 }
 
-public enum AircraftTenure { Owned, Leased, LeaseToBuy, Rented, Managed }
+public enum AircraftTenure { Owned, Leased, LeaseToBuy, Rented, Managed, ReliabilityProgram }
 
 public enum CheckrideStatus { Booked, Passed, Cancelled }
 
-public enum ClientGroup { Corporate, Sports, Medical, Vip }
+public enum ClientGroup { Corporate, Sports, Medical, Vip, Broker, Consultant, Retail, SmallBusiness, Worker }
 
 public enum ClientHistoryKind
 {
@@ -38,22 +38,22 @@ public enum ClientHistoryKind
     ProjectCompleted, ProjectLapsed, SubCharter, Gift, CameWith,
     AgreementSigned, AgreementEnded, Roadshow, Fortune, School, FirmFolded,
     FirmJoined, FirmFounded, FirmSplit, FirmTalks, FirmFirstCall, ForOperator,
-    HeardAboutYou, Wedding
+    HeardAboutYou, Wedding, ArrangementOffered, AwardedOn, FirstCall, Invitation, Missed, Moved, OfficeOpened, Refused, Retired, Settled
 }
 
 public enum ComplaintAnswer { Open, Nothing, Credit, Refund }
 
-public enum ContractKind { Shuttle, Season, Project }
+public enum ContractKind { Shuttle, Season, Project, BiddingSeason, Client, MakerTender, OneTime, Passenger }
 
-public enum ContractStatus { Offered, Tendered, Active, Completed, Ended, Taken, Expired }
+public enum ContractStatus { Offered, Tendered, Active, Completed, Ended, Taken, Expired, Accepted, Agreed, Awarded, BiddingOpen, Board, BoughtOut, Cancelled, Draft, Settled, Signed, TakenByThirdParty, UnderReview }
 
-public enum CrewContract { Monthly, PerFlight, QuickHire }
+public enum CrewContract { Monthly, PerFlight, QuickHire, DayHire, DayRate, Hourly, Retainer }
 
-public enum CrewDutyKind { CrewTrip, BesidePlayer, Travel }
+public enum CrewDutyKind { CrewTrip, BesidePlayer, Travel, CheckRide, Ferry, Flight, FlightDuty, Flown, Pilot, Rest }
 
 public enum CrewLegPhase
 {
-    Planned, Reported, Taxiing, Airborne, Landed, Waiting, Done, Cancelled
+    Planned, Reported, Taxiing, Airborne, Landed, Waiting, Done, Cancelled, Arrived, AwaitingDecision, BlockedIn, Boarding, Cruise, DivertChoice, Downed, Holding, Off, Released, Returned, Standby, Superseded, WaitingForRouting
 }
 
 /// <summary>
@@ -61,7 +61,7 @@ public enum CrewLegPhase
 /// </summary>
 public enum CrewRole { FirstOfficer, Captain }
 
-public enum CrewStatus { Candidate, Hired, Released, Expired }
+public enum CrewStatus { Candidate, Hired, Released, Expired, Available, OnLeave, Retired }
 
 public enum CrewTrainingStatus { Booked, Done, Cancelled }
 
@@ -70,30 +70,30 @@ public enum CrewTrainingStatus { Booked, Done, Cancelled }
 /// </summary>
 public enum DateTie
 {
-    None, Event, Tender, Contract, Weather, ClientReturn, EmptyLeg, Calendar, Operator
+    None, Event, Tender, Contract, Weather, ClientReturn, EmptyLeg, Calendar, Operator, Crew
 }
 
 public enum EmptyLegStatus { Offered, Sold, Withdrawn, Expired }
 
 public enum FboContractStatus { Offered, Active, Ended }
 
-public enum FboUseKind { Parked, Fuel, HangarNight, HangarMonth, Service, DeIce }
+public enum FboUseKind { Parked, Fuel, HangarNight, HangarMonth, Service, DeIce, Arrival }
 
 public enum FlightOutcome { InProgress, Valid, Voided, Aborted }
 
-public enum FlightPurpose { Company, Checkride, Freelance, Crew, Delivery }
+public enum FlightPurpose { Company, Checkride, Freelance, Crew, Delivery, Positioning, PositioningRepositioning, RoundTripPositioning, RoundTripTrip }
 
-public enum FlightSessionStatus { Open, Settled, Held, Rejected, Abandoned }
+public enum FlightSessionStatus { Open, Settled, Held, Rejected, Abandoned, Paused }
 
-public enum HappeningChoice { Wait, Leave, Accept, Decline, Promise, KeepPlan }
+public enum HappeningChoice { Wait, Leave, Accept, Decline, Promise, KeepPlan, Debrief, Keep, Reroute }
 
 public enum HappeningKind
 {
     ClientLate, ExtraPassenger, CateringLate, ArriveSooner, DestinationChange,
-    ExtraStop, WeatherChoice
+    ExtraStop, WeatherChoice, AirportClosure, CateringMissing, Choice, JetUp, JourneyPostponed, Minutes, OnTime, SicknessCall, Weather, WeatherClear, WeatherClosure, WeatherDelay
 }
 
-public enum HappeningResolver { Player, Default, Crew }
+public enum HappeningResolver { Player, Default, Crew, Auto, Customer, Office, Perf }
 
 public enum JetCardSource { Offer, Tender }
 
@@ -114,12 +114,12 @@ public enum LedgerCategory
     CrewPay, CrewTravel, HangarRent, FboIncome, FboCosts, FboPurchase,
     FboSale, RentalIncome, CabinInstall, CabinPlanFee, TripServiceIncome,
     TripServiceCost, Subcharter, FboContract, DeIcing, Acquisition,
-    JetCardBalance, ManagementIncome
+    JetCardBalance, ManagementIncome, ClientCost, ContractPenalty, CourierFee, Crew, CrewExpense, CrewWages, FboFee, FinalSettlement, Gifts, Goodwill, GoodwillRefund, MaintenanceReserve, Other, Promotion, ReliabilityProgramFee, Revenue, SuspendedPayment, TravelReimbursement, TripRevenue
 }
 
-public enum LegServiceKind { Catering, Car, Customs }
+public enum LegServiceKind { Catering, Car, Customs, Turnaround }
 
-public enum LegStatus { Pending, Dispatched, Flown, Voided }
+public enum LegStatus { Pending, Dispatched, Flown, Voided, Active, Arrived, Blocked, Boarding, Cleared, Confirmed, Delayed, Enroute, Flying, InFlight, InProgress, Ready, ReadyToFly, Rebooked }
 
 public enum LoanKind { Cash, Aircraft, Lease, LeaseToBuy, Training }
 
@@ -131,7 +131,7 @@ public enum NoticeBy { None, Owner, Company }
 
 public enum OccurrenceStatus
 {
-    Scheduled, Booked, Flown, FlownLate, Missed, Cancelled, Waived, Released
+    Scheduled, Booked, Flown, FlownLate, Missed, Cancelled, Waived, Released, Buyout, CancelledWithNotice, Flying, ReleasedAccount, Rostered, Untaken
 }
 
 public enum OperatorDealKind { GoingConcern, Estate }
@@ -148,19 +148,19 @@ public enum OperatorReactionStatus
     Active, Offered, Accepted, Declined, Matched, Bonus, LetGo, Lapsed, Ended
 }
 
-public enum ProjectStatus { Planned, Running, Completed, Lapsed }
+public enum ProjectStatus { Planned, Running, Completed, Lapsed, Green, Standby }
 
-public enum RoadshowKind { Listing, Fundraising }
+public enum RoadshowKind { Listing, Fundraising, Annual }
 
 public enum RoadshowStatus { Posted, Booked, Flown, Missed, CalledOff }
 
-public enum SquawkSeverity { Deferrable, Grounding }
+public enum SquawkSeverity { Deferrable, Grounding, Closure, EveryFlight }
 
 public enum SubcharterStatus { Confirmed, Positioning, Flying, Settled, Failed, Recalled }
 
-public enum TenderKind { None, EventGroup, TeamCharter, Roadshow }
+public enum TenderKind { None, EventGroup, TeamCharter, Roadshow, Bariatric, TeamNight }
 
-public enum TicketKind { Airline, OperatorLift, OwnFlight, HiredFerry }
+public enum TicketKind { Airline, OperatorLift, OwnFlight, HiredFerry, Flight, Relief }
 
 public enum TicketStatus { Booked, Cancelled, Flown }
 
@@ -170,7 +170,7 @@ public enum TicketStatus { Booked, Cancelled, Flown }
 /// </summary>
 public enum TripOutcome
 {
-    None, Delivered, Alternate, DeliveredLate, Diverted, Cancelled, NoShow, Stranded, Voided
+    None, Delivered, Alternate, DeliveredLate, Diverted, Cancelled, NoShow, Stranded, Voided, AllNoShow, Booked, Bumped, Carried, Cleared, Delayed, EarlyNotice, Grounded, LateWithoutReason, Refused, TooLate, VeryLate
 }
 
 /// <summary>
@@ -179,7 +179,7 @@ public enum TripOutcome
 /// </summary>
 public enum TripStatus
 {
-    Open, Taken, Expired, Accepted, Completed, Cancelled, Voided, Tendered, Booked
+    Open, Taken, Expired, Accepted, Completed, Cancelled, Voided, Tendered, Booked, Active, Arrived, Ask, Assigned, BenchQueued, CancelledByBuyer, CancelledBySeller, ClientCancelled, Committed, Confirmed, Declined, Delivered, Departed, Dispatched, Draft, Failed, Filled, Flown, Flying, FlyingCrew, Held, InFlight, InHand, InProgress, LoadingDelayed, NoShow, NoShows, Payable, Planned, Prepping, Proposed, Queued, Quoted, Rejected, Returned, Running, Scheduled, SetDown, Settled, Underway, Unstaffed, Unstarted, Withdrawn
 }
 
-public enum TripType { Executive, Leisure, Medical, Sports }
+public enum TripType { Executive, Leisure, Medical, Sports, Adjunct, Cargo, Charter, Event, Ferry, Freelance, ImdPickup, OnDemand, OneWay, Scheduled }
