@@ -13,7 +13,7 @@ public sealed partial class ClientService : IClientService {
     // server-side: only Client histories without a company that carry Data;
     // a firm filter first narrows the rows by the firm guid's text in Data
     var q = db.ClientHistories.AsNoTracking()
-        .Where(h => h.Kind == HistoryKind.Client && h.CompanyId == null && h.Data != null);
+        .Where(h => h.Kind == ClientHistoryKind.FirmJoined && h.CompanyId == null && h.Data != null);
     // The collection is copied to a list so Contains can be translated into a database filter; an
     // empty collection matches no rows.
     if (clients != null) { var l = clients.ToList(); q = q.Where(h => l.Contains(h.ClientId)); }

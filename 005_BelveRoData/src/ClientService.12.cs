@@ -73,22 +73,17 @@ public sealed partial class ClientService : IClientService
                 .ToListAsync(ct))
                 .GroupBy(c => c.FirmId)
                 .ToDictionary(
-                    g => g.OrderBy(c => c.CreatedUtc).First().Id,
-                    g => g.First().Id.ToString()[^HubColorPicker.PrintTagHexDigits..]
-                        .ToUpperInvariant());
+                    g => g.Key,
+                    g => Firms.Print(g.OrderBy(c => c.CreatedUtc).First().Id));
 
         // Clients without a relation pass a null relation; rows sort by highest balance, then
         // latest trip, then name in current culture.
         return clients
-            .Select(c => (c, relation: relations.TryGetValue(c.Id, out var r) ? r : null!))
-            .Select(x => ToSummary(x.c, x.relation,
-                templates, company.CurrentMotiveIntegrationSelection,
-                x.c.FirmId is { } fid && firms.TryGetValue(fid, out var f)
-                    ? f : null,
-                firmless.TryGetValue(x.c.Id, out var tag) ? tag : null))
-            .OrderByDescending(c => c.Balance)
-            .ThenByDescending(c => c.LastTrip)
-            .ThenBy(c => c.FullName, StringComparer.CurrentCulture)
+            .Select(c => WithRelation(c, relations))
+            .Select(x => SummaryOf(x, templates, firms, firmless))
+            .OrderByDescending(c => c.Loyalty)
+            .ThenByDescending(c => c.LastTripUtc)
+            .ThenBy(c => c.Name, StringComparer.CurrentCulture)
             .ToList();
     }
 }

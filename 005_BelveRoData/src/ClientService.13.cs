@@ -46,6 +46,6 @@ public sealed partial class ClientService : IClientService
             .ToListAsync(ct);
 
         // ToDictionary throws if two firms in the batch share an Id.
-        return firms.ToDictionary(f => f.Id, f => LifeBitsFor(f, names, buying));
+        return firms.ToDictionary(f => f.Id, f => LifeBitsOf(f, names, buying.Select(b => (b.Buyer, b.Name))));
     }
 }

@@ -36,7 +36,7 @@ public sealed partial class ClientService : IClientService
         var until = now.AddDays(lives.Card.HorizonDays);
         // Upcoming dates within the card's horizon, as shown, kept to the
         // kinds this client has a reason to hear about.
-        var dates = (await db.ClientAgendaEntries.AsNoTracking().Where(e => e.ClientId == client.Id && e.StartUtc > now && e.StartUtc <= until && (e.Status == AgendaStatus.Planned || e.Status == AgendaStatus.Declared || e.Status == AgendaStatus.DeclaredPublicly)).OrderBy(e => e.StartUtc).ToListAsync(ct)).Select(Shown).Where(e => e.Kind is AgendaKind.Meeting or AgendaKind.Assessment or AgendaKind.OfficeVisit || e.Kind == AgendaKind.EmptyHausen && flown.Contains(TripType.Cargo) || e.Kind == AgendaKind.SevenSeven && flown.Contains(TripType.Executive) || e.Kind == AgendaKind.LunaAutograph && flown.Contains(TripType.Leisure)).ToList();
+        var dates = (await db.ClientAgendaEntries.AsNoTracking().Where(e => e.ClientId == client.Id && e.StartUtc > now && e.StartUtc <= until && (e.Status == AgendaStatus.Planned || e.Status == AgendaStatus.Declared || e.Status == AgendaStatus.DeclaredPublicly)).OrderBy(e => e.StartUtc).ToListAsync(ct)).Select(Shown).Where(e => e.Kind is AgendaKind.Meeting or AgendaKind.Assessment or AgendaKind.OfficeVisit || e.Kind == AgendaKind.Game && flown.Contains(TripType.Cargo) || e.Kind == AgendaKind.Business && flown.Contains(TripType.Executive) || e.Kind == AgendaKind.Family && flown.Contains(TripType.Leisure)).ToList();
         var mine = trips.Select(t => new IntelTrip(t.Id, t.Type, t.Status, t.Pax, Itinerary.Route(t, " → "), t.DepartureWindowStartUtc, t.SoftRequirements)).ToList();
         if (relation is not null)
         {
@@ -148,7 +148,7 @@ public sealed partial class ClientService : IClientService
         // With _clientLife or its Amends missing, a default Amends object supplies the percentages and
         // loyalty values.
         var amends = _clientLife?.Amends ?? new();
-        return new(c.Id, c.Line, c.CreatedUtc, c.AnswerByUtc, ClientLife.Amount(c.TripRevenue, amends.RefundPercent), ClientLife.Amount(c.TripRevenue, amends.CreditPercent), ClientLife.Standing(c, now), c.CreditLeft, c.CreditUntilUtc, amends.RefundLoyalty, amends.CreditLoyalty);
+        return new(c.Id, c.Line, c.CreatedUtc, c.AnswerByUtc ?? DateTime.MaxValue, ClientLife.Amount(c.TripRevenue, amends.RefundPercent), ClientLife.Amount(c.TripRevenue, amends.CreditPercent), ClientLife.Standing(c, now), c.CreditLeft, c.CreditUntilUtc, amends.RefundLoyalty, amends.CreditLoyalty);
     }
 
     // Every client the company has a relation with or a trip for.

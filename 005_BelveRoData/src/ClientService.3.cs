@@ -27,9 +27,9 @@ public sealed partial class ClientService : IClientService
     {
         // Only Id and Data are fetched, and the firm is parsed afterwards in memory from the JSON
         // text.
-        var people = await db.Clients.AsNoTracking().Where(c => clients.Contains(c.Id)).Select(c => new { c.Id, c.Profile }).ToListAsync(ct);
+        var people = await db.Clients.AsNoTracking().Where(c => clients.Contains(c.Id)).Select(c => new { c.Id, c.FirmId }).ToListAsync(ct);
         return people
-            .Select(p => new { p.Id, Firm = FirmOfData(p.Data) })
+            .Select(p => new { p.Id, Firm = p.FirmId })
             .Where(p => p.Firm != null && p.Firm != firmId)
             .Select(p => (p.Id, p.Firm!.Value))
             .ToList();
@@ -199,7 +199,7 @@ public sealed partial class ClientService : IClientService
 
         // whisper is true only when _stories is set and rates the client Secretive, and it changes the
         // loyalty delta.
-        var whisper = _stories != null && _stories.DiscretionOf(client) == Discretion.Secretive;
+        var whisper = _stories != null && _stories.DiscretionOf(client) == Discretion.Private;
         var delta = Gestures.Loyalty(kind, whisper, _contacts.Gestures);
         // A note costs nothing, and only a gift carries the offer's GiftUsd.
         var usd = kind == "gift" ? g.GiftUsd : 0m;

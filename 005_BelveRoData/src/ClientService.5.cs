@@ -94,11 +94,11 @@ public sealed partial class ClientService
         // trip-bound kind.
         ClientDateKind? kind = e.Kind switch
         {
-            AgendaKind.Birthday => ClientDateKind.Birthday,
-            AgendaKind.Anniversary => ClientDateKind.Anniversary,
-            AgendaKind.Holiday => ClientDateKind.Holiday,
-            AgendaKind.Meeting when flownKinds?.Contains(TripType.Executive) == true => ClientDateKind.Meeting,
-            AgendaKind.Vacation when flownKinds?.Contains(TripType.Leisure) == true => ClientDateKind.Vacation,
+            AgendaKind.Birthday => ClientDateKind.Family,
+            AgendaKind.Anniversary => ClientDateKind.Family,
+            AgendaKind.Holiday => ClientDateKind.Family,
+            AgendaKind.Meeting when flownKinds?.Contains(TripType.Executive) == true => ClientDateKind.Business,
+            AgendaKind.Vacation when flownKinds?.Contains(TripType.Leisure) == true => ClientDateKind.Family,
             AgendaKind.Event when flownKinds?.Contains(TripType.Event) == true => ClientDateKind.Event,
             _ => null,
         };

@@ -24,7 +24,7 @@ public sealed partial class ClientService : IClientService
             return "Answering complaints is turned off on this server.";
 
         // None also marks a complaint as unanswered, so accepting it here would record nothing.
-        if (answer == ComplaintAnswer.Nothing)
+        if (answer == ComplaintAnswer.Open)
             return "Choose a refund, a credit or nothing.";
 
         using var _ = await _game.EnterAsync(ct);
@@ -33,12 +33,11 @@ public sealed partial class ClientService : IClientService
         var now = _time.GetUtcNow().UtcDateTime;
         var complaint = await db.ClientComplaints.FirstOrDefaultAsync(c => c.Id == complaintId, ct);
         if (complaint is null) return "There's no such complaint.";
-        if (complaint.Answer != ComplaintAnswer.Nothing) return "You've already answered this complaint.";
+        if (complaint.Answer != ComplaintAnswer.Open) return "You've already answered this complaint.";
         // The deadline is exclusive, so an answer at exactly AnswerByUtc is refused.
         if (now >= complaint.AnswerByUtc) return "The time to answer this complaint has passed.";
 
         complaint.Answer = answer;
-        complaint.AnsweredUtc = now;
         complaint.UpdatedUtc = now;
 
         // SingleAsync throws unless exactly one company row exists.
@@ -77,7 +76,7 @@ public sealed partial class ClientService : IClientService
 
             var who = await db.Clients.FirstOrDefaultAsync(x => x.Id == complaint.ClientId, ct);
             if (who is not null && who.TripYear == now.Year
-                && !await FirmSpend.FirmPaysAsync(db, complaint.TripId, ct))
+                && !(complaint.TripId is { } tripId && await FirmSpend.FirmPaysAsync(db, tripId, ct)))
                 who.SpentThisYear = Math.Max(0, who.SpentThisYear - refunded);
         }
 

@@ -32,13 +32,13 @@ public sealed partial class ClientService : IClientService
             // leave MaxRows rows; MaxRows 5 reads at most 10.
             var shown = await db.ClientAgendaEntries.AsNoTracking()
                 .Where(e => e.ClientId == client.Id && e.StartUtc > now && e.StartUtc <= until
-                    && (e.Status == 0 || e.Status == 1 || e.Status == 4))
+                    && (e.Status == AgendaStatus.Planned || e.Status == AgendaStatus.Posted || e.Status == AgendaStatus.Contracted))
                 .OrderBy(e => e.StartUtc)
                 .Take(opts2.MaxRows * 2)
                 .ToListAsync(ct);
             foreach (var e in shown) Shown(e);
-            return shown.Select(client.Agenda).Where(ClientCalendar.InScope).Take(opts2.MaxRows).Select(p =>
-                new ClientDate(p.Entry.StartUtc, p.Kind, p.Entry.Title, p.Entry.Place, p.Entry.Attendees)).ToList();
+            return shown.Select(e => DateKindOf(e, flownKinds)).Where(p => p.Kind is not null).Take(opts2.MaxRows).Select(p =>
+                new ClientDate(p.Entry.Key, p.Kind!.Value, p.Entry.StartUtc, p.Entry.Title, p.Entry.PlaceIcao)).ToList();
         }
 
         // Without all three sources the listing path cannot run, so this gives null rather than an

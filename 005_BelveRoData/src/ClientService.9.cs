@@ -7,6 +7,7 @@
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
+using BelveRo.Core.Clients;
 
 namespace BelveRo.Data;
 
@@ -37,7 +38,7 @@ public sealed partial class ClientService : IClientService
         // With lifecycle off, former placements are ignored and only current firms count.
         if (LifeOn)
         {
-            former = await FormerAsync(saveDbContext, known, default(Guid?), ct);
+            former = await GetClientFirmsAsync(saveDbContext, known, default(Guid?), ct);
         }
         else
         {
@@ -91,13 +92,15 @@ public sealed partial class ClientService : IClientService
 
         // Open firms (Closed false) sort first, then higher Known, AtRisk and Share.
         return firms
-            .Select(f => SummarizeFirm(
+            .Select(f => Summary(
                 f,
-                knownSet,
-                people.Where(p => p.FirmId == f.Id).Select(p => (p.Id, p.CreatedUtc)),
-                bits,
-                relations,
-                risks))
+                people.Count(p => p.FirmId == f.Id && knownSet.Contains(p.Id)),
+                people.Where(p => p.FirmId == f.Id && relations.ContainsKey(p.Id)).Select(p => relations[p.Id]).ToList(),
+                company.Id,
+                risks.GetValueOrDefault(f.Id),
+                options,
+                people.Where(p => p.FirmId == f.Id).OrderBy(p => p.CreatedUtc).Select(p => Firms.Print(p.Id)).FirstOrDefault() ?? "",
+                bits.GetValueOrDefault(f.Id)))
             .OrderBy(s => s.Closed)
             .ThenByDescending(s => s.Known)
             .ThenByDescending(s => s.AtRisk)

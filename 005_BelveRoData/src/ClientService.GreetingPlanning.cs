@@ -20,8 +20,8 @@ public sealed partial class ClientService
     /// first settled trip.
     /// </summary>
     private async Task<IReadOnlyList<GestureOffer>> GestureOffersAsync(
-        Client client, Guid companyId, DateTime now, ClientRelation? relation,
-        SaveDbContext db, IReadOnlyList<Trip> trips, CancellationToken ct)
+        SaveDbContext db, Client client, Guid companyId, ClientRelation? relation,
+        IReadOnlyList<Trip> trips, DateTime now, CancellationToken ct)
     {
         // A null options object or GesturesOn false both fail the pattern, so the method returns
         // an empty list before running any query.
@@ -44,7 +44,7 @@ public sealed partial class ClientService
         var gift = Gestures.GiftUsd(ClientMoney.Traits(client, _clientMoney)?.Item1, gestures);
         var owed = new List<GestureOffer>();
         var giftLoyalty = Gestures.Loyalty(
-            "gift", _stories?.DiscretionOf(client) == Discretion.On, gestures);
+            "gift", _stories?.DiscretionOf(client) == Discretion.Attention, gestures);
         // For example, a WindowDays of 30 with now on 31 March gives 1 March, and only history at
         // or after that instant is read.
         var since = now.AddDays(-gestures.WindowDays);
@@ -144,5 +144,18 @@ public sealed partial class ClientService
         // late. But two years late is not the record - it tells nothing about
         // the day, so it would only crowd out what still could be marked.
         return owed.Where(x => x.Blocked != "Too long ago to mark now.").ToList();
+
+        // One gesture worth offering, keyed so a sent one is known again, with
+        // what would stop it going now.
+        GestureOffer Offer(string key, (string What, string Said) about, DateTime atUtc) =>
+            new(key, about.What, atUtc, atUtc.AddDays(gestures.WindowDays), gift,
+                Gestures.Loyalty(Gestures.Note, _stories?.DiscretionOf(client) == Discretion.Attention, gestures),
+                giftLoyalty, Gestures.Blocker(atUtc, marked.Contains(key), last, now, gestures), about.Said);
+
+        // A trip settled inside the window and no later than now.
+        bool KnownAt(Trip t) => t.SettledUtc is { } at && at >= since && at <= now;
+
+        // The milestone this trip count has just reached.
+        bool Reached(int milestone) => milestone == relation!.TripsFlown;
     }
 }

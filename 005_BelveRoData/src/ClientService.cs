@@ -128,7 +128,7 @@ public sealed partial class ClientService : IClientService
         // Open tenders are not limited to this company: any open, unexpired, transactional trip
         // qualifies, but a direct offer counts only when it names no company or names this one.
         var open = await db.Trips.AsNoTracking().Where(t => t.ClientId == clientId && t.Status == TripStatus.Open
-            && t.ExpiresUtc > now && t.TenderKind == TripTenderKind.Transactional
+            && t.ExpiresUtc > now && t.TenderKind == TenderKind.None
             && (!t.DirectToPlayer || t.OfferedToCompanyId == null || t.OfferedToCompanyId == company.Id))
             .OrderBy(t => t.DepartureWindowStartUtc).Take(FirmTripLines).ToListAsync(ct);
         // Booked is judged only from the 50 newest trips, so a client with 60 trips whose newest
@@ -181,9 +181,9 @@ public sealed partial class ClientService : IClientService
             ties,
             memory is { IsEmpty: false } ? memory : null,
             complaint is null ? null : View(complaint, now),
-            booked ? await CalendarAsync(client, now, ct,
+            booked ? await CalendarAsync(client, now,
                 // Only the trip types the player has actually flown for this client.
-                trips.Where(t => t.Status == TripStatus.Flown).Select(t => t.Type).ToHashSet(), db)
+                trips.Where(t => t.Status == TripStatus.Flown).Select(t => t.Type).ToHashSet(), db, ct)
                 : null,
             booked ? _stories?.CardDiscretion(client) : null,
             memberBand,
@@ -273,7 +273,7 @@ public sealed partial class ClientService : IClientService
                     // This company's rows or unattributed ones, never another company's.
                     && (h.CompanyId == null || h.CompanyId == companyId)
                     // A question the client asked is not a card line.
-                    && h.Kind != ClientEventKind.ClientAsked)
+                    && h.Kind != ClientHistoryKind.ClientAsked)
                 .OrderByDescending(h => h.AtUtc).Take(TripLines).ToListAsync(ct))
             .Where(IsPlayersKnowledge).Take(LifeLines).ToList();
         if (rows.Count == 0) return null;

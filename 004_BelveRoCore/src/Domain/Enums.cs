@@ -38,7 +38,7 @@ public enum ClientHistoryKind
     ProjectCompleted, ProjectLapsed, SubCharter, Gift, CameWith,
     AgreementSigned, AgreementEnded, Roadshow, Fortune, School, FirmFolded,
     FirmJoined, FirmFounded, FirmSplit, FirmTalks, FirmFirstCall, ForOperator,
-    HeardAboutYou, Wedding, ArrangementOffered, AwardedOn, FirstCall, Invitation, Missed, Moved, OfficeOpened, Refused, Retired, Settled
+    HeardAboutYou, Wedding, ArrangementOffered, AwardedOn, FirstCall, Invitation, Missed, Moved, OfficeOpened, Refused, Retired, Settled, ClientAsked
 }
 
 public enum ComplaintAnswer { Open, Nothing, Credit, Refund }
