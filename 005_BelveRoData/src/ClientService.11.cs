@@ -45,7 +45,7 @@ public sealed partial class ClientService : IClientService
 
         var ordered = subsidiaries
             .Where(m => knownFirms.Contains(m.Id))
-            .Select(m => new FirmGroupRow(m.Id, m.Name, m.Id == headId))
+            .Select(m => new FirmGroupRow(m.Id, m.Name, true, m.Id == headId))
             .OrderByDescending(r => r.Head)
             .ThenBy(r => r.Name, StringComparer.CurrentCulture)
             .ToList();

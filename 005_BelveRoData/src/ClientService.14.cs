@@ -50,15 +50,14 @@ public sealed partial class ClientService : IClientService
             .ThenBy(f => f.HqIcao, StringComparer.Ordinal)
             .Select(f => new FirmNetworkOffice(
                 f.Id,
-                f.Name,
-                f.Aliases?.Split(',')
-                    .Select(a => a.Trim().ToUpperInvariant())
-                    .FirstOrDefault(a => AirportLookup.IsIcaoCode(a) && knownIds.Any(
-                        id => holds.First(h => h.Id == id).FirmId == f.Id)),
+                f.HqIcao,
+                f.RegionId,
                 f.IsHeadOffice,
+                f.Health,
                 holds.Count(h => h.FirmId == f.Id),
-                !f.IsHeadOffice && f.WilsonRef is { } ref_ && f.Registrations.Any(r => r.WilsonRef == ref_),
-                f.LastSeenAtUtc >= DateTime.UtcNow.AddDays(-AccountSurfaces.FilingsWindowDays)))
+                Math.Round(Firms.Standing(holds.Where(h => h.FirmId == f.Id && relations.ContainsKey(h.Id))
+                    .Select(h => relations[h.Id].Loyalty).ToList(), a), 1),
+                f.PreferredCompanyId == companyId))
             .ToList();
 
         return (offices, FirmNetworks.GlobalAccount(sisters, a.Networks) == companyId);

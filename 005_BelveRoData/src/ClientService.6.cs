@@ -53,7 +53,7 @@ public sealed partial class ClientService : IClientService
 
         // For example, with a minimum of 20, a default-group firm with 25 travellers gets the
         // fiscal line, while one with 19 gets null.
-        return firm.Group == default(TradeGroup) && firm.MaxTravellers >= _agreements.MinTravellers
+        return firm.Group == default(ClientGroup) && firm.MaxTravellers >= _agreements.MinTravellers
             ? Agreements.FiscalLine(firm.Id)
             : null;
     }

@@ -101,10 +101,10 @@ public sealed partial class ClientService : IClientService
                 options,
                 people.Where(p => p.FirmId == f.Id).OrderBy(p => p.CreatedUtc).Select(p => Firms.Print(p.Id)).FirstOrDefault() ?? "",
                 bits.GetValueOrDefault(f.Id)))
-            .OrderBy(s => s.Closed)
-            .ThenByDescending(s => s.Known)
+            .OrderBy(s => s.ClosedUtc != null)
+            .ThenByDescending(s => s.Travellers)
             .ThenByDescending(s => s.AtRisk)
-            .ThenByDescending(s => s.Share)
+            .ThenByDescending(s => s.Standing)
             .ThenBy(s => s.Name, StringComparer.CurrentCulture)
             .ToList();
     }
