@@ -184,7 +184,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                         e.FirmDateKey,
                         c.PreferredClass,
                         There = c.CurrentIcao == e.OriginIcao,
-                        Engaged = (c.Intent == ClientIntent.Engaged || c.Intent == ClientIntent.Approved)
+                        Engaged = (c.Intent == ClientIntent.Requested || c.Intent == ClientIntent.Booked)
                             && c.IntentUntilUtc > now,
                         Loyal = loyalOn && save.ClientRelations.Any(r => r.ClientId == c.Id && !r.IsDormant
                             && r.Loyalty >= loyalFrom),

@@ -33,11 +33,11 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // copy with Pax 6.
             if (extraPax > 0)
             {
-                value = trip.Value with { Pax = trip.Value.Pax + extraPax };
+                value = trip with { Pax = trip.Pax + extraPax };
             }
             else
             {
-                value = trip.Value;
+                value = trip;
             }
 
             // An aircraft type with no MaxPax passes a seat count of 0.

@@ -30,6 +30,9 @@ namespace BelveRo.Data;
 /// </summary>
 public sealed partial class CharterBoardService : ICharterBoardService
 {
+    // The character of a place nobody described: no character at all.
+    private static readonly IReadOnlySet<string> NoCharacter = new HashSet<string>();
+
     /// <summary>
     /// Each call reads and parses all four sources again; nothing here keeps the result.
     /// </summary>

@@ -257,7 +257,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         using var reader = new StreamReader(path);
         // Parse records a reason for each row it rejects in dropped; each reason is logged as a
         // warning and the kept rules are returned either way.
-        _schoolRules = SchoolCalendars.Parse(reader, dropped);
+        _schoolRules = SchoolCalendars.Parse(reader, dropped).ToList();
         foreach (string why in dropped)
         {
             _logger.LogWarning("School calendars: a row left out: {Why}", why);

@@ -281,8 +281,6 @@ public sealed partial class CharterBoardService : ICharterBoardService
         Styles = p.Styles,
         MotiveFactors = p.MotiveFactors,
         CultureChecked = p.CultureChecked,
-        FortuneYear = p.FortuneYear,
-        FortuneRun = p.FortuneRun,
         PartyMin = p.PartyMin,
         PartyMax = p.PartyMax,
         Punctuality = p.Punctuality,

@@ -108,7 +108,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // Only the client's own dates are considered. For example, with PlanningDays 14, a first
         // date 10 days out starts planning now and one 20 days out does not.
         if (lead is not null && (lead.StartUtc - now).TotalDays <= lives.Intent.PlanningDays
-            && c.Intent is ClientIntent.None or ClientIntent.Work)
+            && c.Intent is ClientIntent.Home or ClientIntent.Away)
             ClientIntents.Planning(c, lead.Id, lead.PlaceIcao, now, lead.StartUtc);
 
         // Their most loyal company hears of it, if the loyalty clears the bar.

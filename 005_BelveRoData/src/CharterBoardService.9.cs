@@ -124,7 +124,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             {
                 // Only tracked clients are checked, and only when _clientLives has IntentOn. A client whose
                 // intent is anything other than Agreed keeps it.
-                if (c.Intent == ClientIntent.Agreed) ClientIntents.Released(c, now);
+                if (c.Intent == ClientIntent.Booked) ClientIntents.Released(c, now);
             }
         if (withdrawn.Count > 0)
             _logger.LogInformation("{Count} jobs of a lapsed project withdrawn from the board", withdrawn.Count);
