@@ -16,6 +16,9 @@ namespace BelveRo.Data;
 
 public sealed partial class CharterBoardService : ICharterBoardService
 {
+    // Holidays off: no country keeps a day.
+    private static readonly IReadOnlyDictionary<string, IReadOnlySet<DateOnly>> NoHolidays = new Dictionary<string, IReadOnlySet<DateOnly>>();
+
     public async Task<IReadOnlyDictionary<string, IReadOnlySet<DateOnly>>> LoadHolidayDaysAsync(CancellationToken ct = default)
     {
         if (!_options.Rhythm.HolidaysOn) return NoHolidays;
@@ -46,7 +49,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 .Where(b => b.End >= from && b.Start <= to)
                 .ToListAsync(ct))
                 .GroupBy(b => b.CountryCode.ToUpperInvariant())
-                .ToDictionary(g => g.Key, g => SchoolBreakCalendar.Build(g, school.LookBackDays, school.MinBreakDays))
+                .ToDictionary(g => g.Key, g => SchoolBreakCalendar.Build(g, school.MinBreakDays))
             : new Dictionary<string, SchoolBreakCalendar>();
 
         var byCountry = national

@@ -114,7 +114,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     private async Task<Dictionary<string, List<Client>>> VisitorsByRegionAsync(SaveDbContext save, IReadOnlyList<Region> regions, IReadOnlyDictionary<string, IReadOnlySet<string>> airportsOf, IReadOnlyDictionary<Guid, Client> moved, CancellationToken ct)
     {
         // Clients moved this pass are not saved yet, so their tracked versions replace the stored rows.
-        var fleshed = (await save.Clients.AsNoTracking().Where(c => c.CurrentIcao != c.HomeIcao).Select(SlimClient).ToListAsync(ct)).ToDictionary(c => c.Id);
+        var fleshed = (await save.Clients.AsNoTracking().Where(c => c.CurrentIcao != c.HomeIcao).ToListAsync(ct)).ToDictionary(c => c.Id);
         foreach (var c in moved.Values)
         {
             fleshed[c.Id] = c;

@@ -84,27 +84,10 @@ public sealed partial class CharterBoardService : ICharterBoardService
         => !string.IsNullOrEmpty(country) && (await HolidayCalendarAsync(ct)).TryGetValue(country.ToUpperInvariant(), out var days) ? days : null;
 
     /// <summary>
-    /// The file is read and parsed again on every call. An empty path gives an empty map, so every
-    /// holiday lookup misses.
+    /// Each country's holiday days, from the world's public holidays and school breaks.
     /// </summary>
-    private async Task<IReadOnlyDictionary<string, IReadOnlySet<DateOnly>>> HolidayCalendarAsync(CancellationToken ct)
-    {
-        string path = _options.Rhythm.HolidaysCsv;
-        if (path.Length == 0)
-        {
-            return new Dictionary<string, IReadOnlySet<DateOnly>>();
-        }
-        HolidayCalendar calendar = HolidayCalendar.Parse(await File.ReadAllTextAsync(path, ct));
-        // Bad rows are only logged; the rows that parsed are still returned.
-        if (calendar.Problems.Count > 0)
-        {
-            _logger.LogError(
-                "Holiday calendar {Path} had {Count} bad rows — they are skipped"
-                + " (KEEP_RHYTHM_DATA_SHAPED_AND_REAL): {Problems}",
-                path, calendar.Problems.Count, string.Join("; ", calendar.Problems));
-        }
-        return calendar.ByCountry;
-    }
+    private Task<IReadOnlyDictionary<string, IReadOnlySet<DateOnly>>> HolidayCalendarAsync(CancellationToken ct)
+        => LoadHolidayDaysAsync(ct);
 
     /// <summary>
     /// Only queues the line with its company and time in _runLines; nothing is written here.
