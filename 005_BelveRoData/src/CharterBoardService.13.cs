@@ -25,7 +25,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // Without a notifier no trip is stamped at all, even if an agreement would cover it.
         if (_agreements is null) return;
 
-        var js = fresh.Where(j => j.ClientId is not null && !j.DirectToPlayer && j.Status == TripStatus.Open && j.Type == TripType.Charter && j.AgreementId is null).ToList();
+        var js = fresh.Where(j => j.ClientId is not null && !j.DirectToPlayer && j.Status == TripStatus.Open && j.Type == TripType.Executive && j.AgreementId is null).ToList();
         if (js.Count == 0) return;
 
         var ids = js.Select(j => j.ClientId!.Value).Distinct().ToList();

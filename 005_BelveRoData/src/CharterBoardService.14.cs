@@ -25,15 +25,15 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var region = await NearestRegionAsync(icao, ct);
         if (region == null) return null;
         var city = await save.Clients.Where(c => c.RegionId == region.Id
-            && c.HomeIcao == icao && (c.Group == Core.Domain.ClientGroup.Broker
-                || c.Group == Core.Domain.ClientGroup.Consultant)).ToListAsync(ct);
+            && c.HomeIcao == icao && (c.Group == Core.Domain.ClientGroup.Corporate
+                || c.Group == Core.Domain.ClientGroup.Corporate)).ToListAsync(ct);
         // An existing broker or consultant homed at this airport in its nearest region is picked
         // at random, and nothing new is built.
         if (city.Count > 0) return city[random.Next(city.Count)];
 
         var geo = await GeoAsync(ct);
-        var archetypes = data.Archetypes.Where(a => a.Group == Core.Domain.ClientGroup.Broker
-            || a.Group == Core.Domain.ClientGroup.Consultant).ToList();
+        var archetypes = data.Archetypes.Where(a => a.Group == Core.Domain.ClientGroup.Corporate
+            || a.Group == Core.Domain.ClientGroup.Corporate).ToList();
         // Without a broker or consultant archetype no client can be made, so the lookup yields
         // null.
         if (archetypes.Count == 0) return null;

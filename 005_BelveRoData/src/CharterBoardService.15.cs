@@ -66,7 +66,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             links.Add(new ReferralLink(introducer.Id, introducerId, companyId));
             save.ClientHistories.Add(new ClientHistory
             {
-                ClientId = introducer.Id, CompanyId = companyId, Kind = ClientHistoryKind.ArrangementOffered, AtUtc = now,
+                ClientId = introducer.Id, CompanyId = companyId, Kind = ClientHistoryKind.Referred, AtUtc = now,
                 Line = Firms.ColleagueLine(introducer.Name, who, firm.Name),
                 Data = JsonSerializer.Serialize(new { referrer = introducerId, trip = trip.Id, firm = firm.Id })
             });

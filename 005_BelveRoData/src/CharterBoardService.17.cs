@@ -126,14 +126,14 @@ public sealed partial class CharterBoardService : ICharterBoardService
                                 });
                                 // Moves and retirements lapse what the client had open before any
                                 // headcount, move or cancel steps run.
-                                if (change.Kind is ClientHistoryKind.Moved
-                                    or ClientHistoryKind.Retired)
+                                if (change.Kind is ClientHistoryKind.Move
+                                    or ClientHistoryKind.Retirement)
                                 {
                                     await LapseForLifeAsync(save, c, change.Kind, now, ct);
                                 }
 
                                 // A retiree leaves their firm's headcount.
-                                if (change.Kind == ClientHistoryKind.Retired && c.FirmId is { } fid)
+                                if (change.Kind == ClientHistoryKind.Retirement && c.FirmId is { } fid)
                                 {
                                     // Each retirement takes one off the firm's headcount. A client
                                     // with no FirmId changes no headcount.
@@ -142,27 +142,27 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
                                 // The move step runs only when the change names the old home to
                                 // move from.
-                                if (change.Kind == ClientHistoryKind.Moved && change.OldHomeIcao is { } from)
+                                if (change.Kind == ClientHistoryKind.Move && change.OldHomeIcao is { } from)
                                 {
                                     await MovedAsync(save, c, from, now, ct);
                                 }
 
-                                if (change.Kind == ClientHistoryKind.AwardedOn)
+                                if (change.Kind == ClientHistoryKind.AgreementSigned)
                                 {
                                     await WriteStateDatesAsync(save, c, now, ct);
                                 }
 
                                 // The pattern binds as Kind is (Moved or Retired), so cancels run
                                 // only for those two kinds, and only while cancelling is enabled.
-                                if (_clientCancels is { Enabled: true } && change.Kind is ClientHistoryKind.Moved
-                                        or ClientHistoryKind.Retired)
+                                if (_clientCancels is { Enabled: true } && change.Kind is ClientHistoryKind.Move
+                                        or ClientHistoryKind.Retirement)
                                 {
                                     // A retiree's work trips go; a mover's trips from the old home go.
                                     Guid clientId = c.Id;
                                     // For a move this stays null. For a retirement it is an
                                     // uncomposed query of the client's Work agenda entry ids,
                                     // which becomes a subquery inside the trip filter.
-                                    IQueryable<Guid?>? business = change.Kind != ClientHistoryKind.Retired ? null
+                                    IQueryable<Guid?>? business = change.Kind != ClientHistoryKind.Retirement ? null
                                         : save.ClientAgendaEntries
                                             .Where(e => e.ClientId == clientId && e.Kind == AgendaEntryKind.Work)
                                             .Select(e => (Guid?)e.Id);

@@ -138,7 +138,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
                 // A client already out on one - or already holding one on the board - does not book
                 // a second.
-                if (c.Intent is ClientIntent.OnCall or ClientIntent.Transferring || postedFor.Contains(c.Id) || flying.Contains(c.Id)
+                if (c.Intent is ClientIntent.Requested or ClientIntent.Away || postedFor.Contains(c.Id) || flying.Contains(c.Id)
                     || await save.Trips.AnyAsync(t => t.ClientId == c.Id && t.EventId == e.Id, ct))
                 {
                     continue;
@@ -158,7 +158,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 var found = await save.ClientAgendaEntries.FirstOrDefaultAsync(x => x.ClientId == c.Id && x.EventId == e.Id && x.Status == 0, ct);
                 // A fresh entry is built in memory only and is never added to the context.
                 var agenda = found
-                    ?? new ClientAgendaEntry { ClientId = c.Id, Kind = AgendaKind.AwayTrip, Key = $"event:{e.Id}", Title = e.Name, OriginIcao = home, PlaceIcao = areneas.Icao, StartUtc = EventTrips.ArriveBy(e, trips), Importance = 4, Party = Math.Max(1, c.Profile.PartyMin), TripType = TripType.Ferry, EventId = e.Id };
+                    ?? new ClientAgendaEntry { ClientId = c.Id, Kind = AgendaKind.Game, Key = $"event:{e.Id}", Title = e.Name, OriginIcao = home, PlaceIcao = areneas.Icao, StartUtc = EventTrips.ArriveBy(e, trips), Importance = 4, Party = Math.Max(1, c.Profile.PartyMin), TripType = TripType.Ferry, EventId = e.Id };
                 // Uses the region of the departure airport, or the client's own region if that
                 // airport has none.
                 var regionId = regionOf.GetValueOrDefault(home) ?? c.RegionId;

@@ -363,7 +363,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // region that cannot be resolved falls back to "test".
             var job = new Trip
             {
-                Status = TripStatus.Open, Type = TripType.OnDemand,
+                Status = TripStatus.Open, Type = TripType.Executive,
                 OriginIcao = from.Icao, DestinationIcao = pick.Field.Icao, Pax = 2,
                 DepartureWindowStartUtc = start, DepartureWindowEndUtc = start.AddHours(_options.DepartureWindowHours),
                 ExpiresUtc = start.AddHours(_options.DepartureWindowHours), PostedUtc = now,

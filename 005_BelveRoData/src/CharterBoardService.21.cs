@@ -170,7 +170,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var holdings = _clientLives?.AgendaOn != true
             ? []
             : (await save.ClientAgendaEntries.AsNoTracking().Where(e =>
-                ids.Contains(e.RegionId) && e.Status == AgendaStatus.Open
+                ids.Contains(e.RegionId) && e.Status == AgendaStatus.Planned
                     && e.PostAtUtc < end && e.LastMomentUtc > now)
                 .Join(save.Clients.AsNoTracking(), e => e.ClientId, c => c.Id,
                     (e, c) => new

@@ -30,7 +30,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // Only charter jobs with a client, no company yet, not already direct and not yet started
         // can be offered.
         var jobs = fresh.Where(j => j.ClientId != null && !j.DirectToPlayer
-            && j.Status == TripStatus.Unstarted && j.Type == TripType.Charter
+            && j.Status == TripStatus.Open && j.Type == TripType.Executive
             && j.CompanyId == null).ToList(); // namings aren't a client's errand — opera and feast games have their own doors
         if (jobs.Count == 0) return;
 
@@ -40,12 +40,12 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // The same one-year window bounds both the invitations and the earlier first calls.
         var since = now.AddDays(-365);
         List<ClientHistory> offers = await save.ClientHistories.IgnoreQueryFilters(["Company"]) // the survey's question came from a company that may have closed — the client still needs to answer it
-            .Where(h => ids.Contains(h.ClientId) && h.Kind == ClientHistoryKind.Invitation
+            .Where(h => ids.Contains(h.ClientId) && h.Kind == ClientHistoryKind.Referred
                 && h.AtUtc >= since && h.Data != null)
             .ToListAsync(ct);
         var called = await save.ClientHistories.IgnoreQueryFilters(["Company"]) // AsNoTracking: these rows are swift-written every claim — a second tracked copy would stomp its edits at save
             .AsNoTracking()
-            .Where(h => ids.Contains(h.ClientId) && h.Kind == ClientHistoryKind.FirstCall
+            .Where(h => ids.Contains(h.ClientId) && h.Kind == ClientHistoryKind.FirmFirstCall
                 && h.AtUtc >= since)
             .Select(h => new { h.ClientId, h.AtUtc }).ToListAsync(ct);
         // This query is deferred and runs once per offer at the open-company check.
@@ -68,7 +68,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // heard - the ask, written back, sweep left behind: the firm called the player first
             save.ClientHistories.Add(new ClientHistory
             {
-                ClientId = row.ClientId, CompanyId = company, Kind = ClientHistoryKind.FirstCall, AtUtc = now,
+                ClientId = row.ClientId, CompanyId = company, Kind = ClientHistoryKind.FirmFirstCall, AtUtc = now,
                 Line = $"{client} called you first for {firm}",
                 Data = JsonSerializer.Serialize(new { firm = data.Firm, trip = job.Id }),
             });

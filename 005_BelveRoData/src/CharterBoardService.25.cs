@@ -31,7 +31,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // can still leave fewer than take.
         var waiting = (await save.Clients
                 .Where(c => c.RegionId == office.RegionId && c.FirmId == null && c.RetiredUtc == null
-                            && c.Group == ClientGroup.Worker && c.Company != null && c.Company != ""
+                            && c.Group == ClientGroup.Corporate && c.Company != null && c.Company != ""
                             && c.ArchetypeId != "" && c.ArchetypeId != "retired-couple")
                 .OrderBy(c => c.Id)
                 .Take(take * 8 + 40)

@@ -21,7 +21,7 @@ public sealed partial class CharterBoardService
     public async Task EndLapsedProjectAsync(SaveDbContext save, ClientProject p, DateTime now,
         IReadOnlyList<ClientAgendaEntry>? dates = null, CancellationToken ct = default)
     {
-        p.Status = ProjectStatus.Standby;
+        p.Status = ProjectStatus.Planned;
         p.EndedUtc = now;
         p.UpdatedUtc = now;
         // Caller-supplied dates are used as given; otherwise every entry of the project is loaded
@@ -31,12 +31,12 @@ public sealed partial class CharterBoardService
         foreach (var d in dates)
         {
             // Uncommitted entries lapse whatever their trip or start time.
-            if (d.Status is AgendaStatus.Booking or AgendaStatus.AwaitingColleague)
+            if (d.Status is AgendaStatus.Posted or AgendaStatus.Posted)
             {
                 d.Status = AgendaStatus.Dropped;
                 d.UpdatedUtc = now;
             }
-            else if (d.Status == AgendaStatus.Planning && d.TripId != null && d.StartUtc > now)
+            else if (d.Status == AgendaStatus.Planned && d.TripId != null && d.StartUtc > now)
             {
                 // Only future planning entries with a trip are candidates; past or tripless ones
                 // are left alone.

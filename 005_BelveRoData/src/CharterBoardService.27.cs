@@ -65,7 +65,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // The trip in progress is the earliest accepted Active trip that has no captain. Trips
             // with a captain assigned never count.
             var current = await db.Trips.AsNoTracking()
-                .Where(t => t.Status == TripStatus.Active && t.CaptainId == null)
+                .Where(t => t.Status == TripStatus.Accepted && t.CaptainId == null)
                 .OrderBy(t => t.AcceptedUtc)
                 .FirstOrDefaultAsync(ct);
             if (current is null)
@@ -81,7 +81,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // tendered. A direct offer passes only when it names no company or names this company.
         var q = db.Trips.AsNoTracking()
             .Where(t =>
-                (t.Status == TripStatus.Open || t.Status == TripStatus.Rejected)
+                (t.Status == TripStatus.Open || t.Status == TripStatus.Cancelled)
                 && t.RegionId != null && t.ExpiresUtc > now
                 && t.TenderKind == TenderKind.None
                 && (!t.DirectToPlayer || t.OfferedToCompanyId == null || t.OfferedToCompanyId == co.Id));
@@ -138,7 +138,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var trips = await q.OrderBy(t => t.DepartureWindowStartUtc).ToListAsync(ct);
 
         var bookings = await db.Trips.AsNoTracking()
-            .Where(t => t.Status == TripStatus.Flown)
+            .Where(t => t.Status == TripStatus.Completed)
             .ToListAsync(ct);
         var activeContracts = from c in db.Contracts where c.Status == ContractStatus.Active && c.CompanyId == co.Id select c.Id;
         var contractFlights = await db.ContractOccurrences.AsNoTracking()

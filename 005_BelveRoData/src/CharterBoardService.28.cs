@@ -76,7 +76,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // neither has the code.
         var latitude = geo.Airports.TryGetValue(legIcao, out var position) ? position.Latitude : present?.Latitude ?? 0;
         var night = Luggage.NightsAway(job);
-        var home = job.Type == TripType.Adjunct
+        var home = job.Type == TripType.Executive
             ? client?.Profile.SecondHomes.FirstOrDefault(h => h.Country == legIcao)
             : null;
         // A second home counts when it lists no months or lists the trip's month; only Adjunct
@@ -88,7 +88,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // Requirements are split on semicolons, trimmed and stripped of empties, then matched
         // whole and case-sensitively.
         var office = job.SoftRequirements.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        return new LuggageTrip(job.Id, job.Type, job.Pax, number, night, method, Luggage.SkiSeason(location, value, latitude, month, options), location?.Contains("golf") == true, client?.Profile.Interests.Contains("golf") ?? false, job.TenderKind == TenderKind.Bariatric || (job.IsContract && job.Type == TripType.Scheduled), MemoryExtensions.Contains(office, "Extra baggage", StringComparer.Ordinal), MemoryExtensions.Contains(office, "Pet on board", StringComparer.Ordinal), haul);
+        return new LuggageTrip(job.Id, job.Type, job.Pax, number, night, method, Luggage.SkiSeason(location, value, latitude, month, options), location?.Contains("golf") == true, client?.Profile.Interests.Contains("golf") ?? false, job.TenderKind == TenderKind.Bariatric || (job.IsContract && job.Type == TripType.Executive), MemoryExtensions.Contains(office, "Extra baggage", StringComparer.Ordinal), MemoryExtensions.Contains(office, "Pet on board", StringComparer.Ordinal), haul);
     }
 
     /// <summary>The luggage rules while they are on; null switches every luggage check off.</summary>

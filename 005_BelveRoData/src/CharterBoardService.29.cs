@@ -23,7 +23,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     {
         // Only charter trips that have a client count, and duplicates are removed, so each client
         // is queried and keyed once.
-        var ids = jobs.Where(j => j.ClientId is not null && j.Type == TripType.Charter)
+        var ids = jobs.Where(j => j.ClientId is not null && j.Type == TripType.Executive)
             .Select(j => j.ClientId!.Value).Distinct().ToList();
         if (ids.Count == 0) return new Dictionary<Guid, (Guid, AircraftClass)>();
 

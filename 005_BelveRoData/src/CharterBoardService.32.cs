@@ -42,7 +42,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // A row is due once its post time has come and before its last moment. A row whose last
         // moment equals now is already excluded.
         var all = save.ClientAgendaEntries
-            .Where(e => e.RegionId == region.Id && e.Status == AgendaStatus.Open && e.PostAtUtc <= now && e.LastMomentUtc > now);
+            .Where(e => e.RegionId == region.Id && e.Status == AgendaStatus.Planned && e.PostAtUtc <= now && e.LastMomentUtc > now);
         // Clients already standing at the row's origin come first, then the earliest starts.
         var rows = await all
             .OrderBy(e => save.Clients.Any(c => c.Id == e.ClientId && c.CurrentIcao == e.OriginIcao) ? 0 : 1)
@@ -77,7 +77,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 break;
             // Status is checked again because settling return legs earlier in this loop can mark a
             // later loaded row as Done. A client in busy already has a trip.
-            if (entry.Status != AgendaStatus.Open
+            if (entry.Status != AgendaStatus.Planned
                 || !clients.TryGetValue(entry.ClientId, out var client) || busy.Contains(client.Id))
                 continue;
             // refreshed.Add returns false for a client's second row, so the refresh runs only for
@@ -107,11 +107,11 @@ public sealed partial class CharterBoardService : ICharterBoardService
                     continue;
                 }
                 // Held past its last moment: the row is settled, and so are the legs home that belong to it.
-                entry.Status = AgendaStatus.Done;
+                entry.Status = AgendaStatus.Contracted;
                 entry.UpdatedUtc = now;
                 // A surprise intent tied to this exact row is released, because the row can no
                 // longer be posted.
-                if (lives.IntentOn && client.Intent == ClientIntent.Surprise
+                if (lives.IntentOn && client.Intent == ClientIntent.Planning
                     && client.IntentEntryId == entry.Id)
                     ClientIntents.Released(client, now);
                 // A client who is already at the row's place still needs to get home, so the
@@ -121,7 +121,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 // These candidates are the client's open rows that start later and go home from
                 // somewhere other than home.
                 var returns = await save.ClientAgendaEntries
-                    .Where(e => e.ClientId == client.Id && e.Status == AgendaStatus.Open
+                    .Where(e => e.ClientId == client.Id && e.Status == AgendaStatus.Planned
                         && e.StartUtc > entry.StartUtc
                         && e.PlaceIcao == client.HomeIcao && e.OriginIcao != client.HomeIcao)
                     .ToListAsync(ct);
@@ -144,7 +144,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                     }
                     if (settles)
                     {
-                        back.Status = AgendaStatus.Done;
+                        back.Status = AgendaStatus.Contracted;
                         back.UpdatedUtc = now;
                     }
                 }
@@ -154,7 +154,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // The intent is repaired first so that the Stay and Rest check below reads current
             // values. Those intents skip the row only while IntentUntilUtc is still ahead.
             await ClientIntentStore.RepairAsync(save, client, now, ct);
-            if (client.Intent is ClientIntent.Stay or ClientIntent.Rest && client.IntentUntilUtc > now)
+            if (client.Intent is ClientIntent.Away or ClientIntent.Home && client.IntentUntilUtc > now)
                 continue;
             // The client is not at the row's origin.
             if (!string.Equals(client.CurrentIcao, entry.OriginIcao, StringComparison.OrdinalIgnoreCase))
@@ -200,7 +200,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             {
                 shared = await save.ClientAgendaEntries
                     .Where(e => e.FirmDateKey == firmKey && e.Id != entry.Id
-                        && e.Status == AgendaStatus.Open)
+                        && e.Status == AgendaStatus.Planned)
                     .ToListAsync(ct);
                 // Among the open rows of a shared date, only the one with the lowest Id goes
                 // ahead. With rows A < B, B waits and A posts the trip and joins the others.
@@ -211,7 +211,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                         && e.Status == AgendaStatus.Posted, ct))
                 {
                     // The shared date is already on the board: this row is settled, not posted twice.
-                    entry.Status = AgendaStatus.Done;
+                    entry.Status = AgendaStatus.Contracted;
                     entry.UpdatedUtc = now;
                     continue;
                 }
@@ -285,7 +285,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                     var until = now.AddHours(agenda.FirstHours);
                     job.FirstCallUntilUtc = job.ExpiresUtc is { } cap && until < cap ? until : job.ExpiresUtc;
                 }
-                else if (_agreements is not null && client.FirmId is { } agreementFirm && job.Type == TripType.Charter
+                else if (_agreements is not null && client.FirmId is { } agreementFirm && job.Type == TripType.Executive
                     && await HeldAgreementAsync(save, agreementFirm, now, ct) is { } agreement
                     && Agreements.Covers(agreement.Class, job.MinClass))
                 {

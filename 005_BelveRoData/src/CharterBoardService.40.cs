@@ -43,7 +43,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // only in the context. Drawn dates matching any of these keys are dropped below.
         HashSet<(Guid, string)> notRedrawn = kept.Select(e => (e.ClientId, e.Key))
             .Concat(save.ClientAgendaEntries.Local
-                .Where(e => e.Status == AgendaStatus.Done).Select(e => (e.ClientId, e.Key)))
+                .Where(e => e.Status == AgendaStatus.Contracted).Select(e => (e.ClientId, e.Key)))
             .ToHashSet();
         DateTime to = now.AddDays(agenda.HorizonDays);
         // Looks back by the larger of ChainDays and MinHoursBetweenDates in days. With ChainDays 2
@@ -92,7 +92,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // With PlanningDays 7, an accepted date five days away moves an Idle or Returning
             // client into planning.
             if (nextDate != null && (nextDate.StartUtc - now).TotalDays <= agendaOptions.Intent.PlanningDays
-                && client.Intent is ClientIntent.Idle or ClientIntent.Returning)
+                && client.Intent is ClientIntent.Home or ClientIntent.Away)
                 ClientIntents.Planning(client, nextDate.Id, nextDate.PlaceIcao!, now, nextDate.StartUtc);
             // A detached client's change would not be saved by the context, so its agenda end is
             // written straight to the database.

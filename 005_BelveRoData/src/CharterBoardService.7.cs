@@ -49,7 +49,7 @@ private async Task<Firm?>OfficeAsync(SaveDbContext save,string brand,string indu
         var name=FirmNetworks.OfficeName(brand,centre.City);
 // A name clash adds nothing and returns null, so the caller does not count the office.
 if(await save.Firms.AnyAsync(f=>f.Name==name,ct))return null;
-var firm=new Firm{Id=id??Guid.NewGuid(),Name=name,RegionId=centre.RegionId,Industry=industry,Group=ClientGroup.SmallBusiness,HqIcao=centre.Icao,NetworkId=networkId,IsHeadOffice=head,DrawnUtc=now,FoundedUtc=founded??now};
+var firm=new Firm{Id=id??Guid.NewGuid(),Name=name,RegionId=centre.RegionId,Industry=industry,Group=ClientGroup.Corporate,HqIcao=centre.Icao,NetworkId=networkId,IsHeadOffice=head,DrawnUtc=now,FoundedUtc=founded??now};
 // MaxTravellers is derived from the Id, so the Id must be set first.
 firm.MaxTravellers=Firms.MaxTravellersOf(firm.Id,accounts);
 save.Firms.Add(firm);

@@ -48,10 +48,10 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // on Id drops any entry present in both. Clients with no matching entries get no key in
         // the result.
         return (await save.ClientAgendaEntries.AsNoTracking()
-                .Where(e => clientIds.Contains(e.ClientId) && e.Status != AgendaStatus.Missed && e.StartUtc > from)
+                .Where(e => clientIds.Contains(e.ClientId) && e.Status != AgendaStatus.Dropped && e.StartUtc > from)
                 .ToListAsync(ct))
             .Concat(save.ClientAgendaEntries.Local.Where(e =>
-                clientIds.Contains(e.ClientId) && e.Status != AgendaStatus.Missed && e.StartUtc > from))
+                clientIds.Contains(e.ClientId) && e.Status != AgendaStatus.Dropped && e.StartUtc > from))
             .DistinctBy(e => e.Id)
             .GroupBy(e => e.ClientId)
             .ToDictionary(g => g.Key, g => g.ToList());
@@ -108,7 +108,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // Only the client's own dates are considered. For example, with PlanningDays 14, a first
         // date 10 days out starts planning now and one 20 days out does not.
         if (lead is not null && (lead.StartUtc - now).TotalDays <= lives.Intent.PlanningDays
-            && c.Intent is ClientIntent.Home or ClientIntent.Away)
+            && c.Intent is ClientIntent.Home)
             ClientIntents.Planning(c, lead.Id, lead.PlaceIcao, now, lead.StartUtc);
 
         // Their most loyal company hears of it, if the loyalty clears the bar.
@@ -154,7 +154,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // Only Proposed or Scheduled entries are reused; a Done or Missed entry with the same
             // key leaves the draft to be added as a new entry.
             var ex = existing.FirstOrDefault(e => e.ClientId == d.ClientId && e.Key == d.Key
-                && e.Status is AgendaStatus.Proposed or AgendaStatus.Scheduled);
+                && e.Status is AgendaStatus.Planned or AgendaStatus.Planned);
             if (ex is not null)
             {
                 // Any earlier ProjectId on the entry is overwritten.
@@ -216,7 +216,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // their last leg; it reads only saved rows.
         var next = await save.ClientAgendaEntries.AsNoTracking()
             .Where(e => e.ProjectId == projectId && e.ClientId == d.ClientId && e.StartUtc > d.StartUtc
-                && e.Status != AgendaStatus.Missed)
+                && e.Status != AgendaStatus.Dropped)
             .OrderBy(e => e.StartUtc)
             .FirstOrDefaultAsync(ct);
         // A null next leg is passed through for ClientProjects.ReturnUtc to handle.
@@ -275,7 +275,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // The second count never falls below the planned date count; for example, Dates 4 with
             // three own legs, one Done, passes 1 and 4. When HalfElsewhere returns true the
             // project lapses, otherwise it completes.
-            if (ClientProjects.HalfElsewhere(ours.Count(e => e.Status == AgendaStatus.Done),
+            if (ClientProjects.HalfElsewhere(ours.Count(e => e.Status == AgendaStatus.Contracted),
                     Math.Max(p.Dates, ours.Count), lives.Projects))
                 await EndLapsedProjectAsync(save, p, now, legs, ct);
             else

@@ -40,7 +40,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         foreach (var id in shops.Where(id => !Going(save, id)))
             save.ClientHistories.Add(new ClientHistory
             {
-                ClientId = id, Kind = ClientHistoryKind.OfficeOpened, AtUtc = now, Line = line,
+                ClientId = id, Kind = ClientHistoryKind.FirmOffice, AtUtc = now, Line = line,
                 Data = JsonSerializer.Serialize(new { firm = firm.Id, icao = p.PlaceIcao, project = p.Id }),
             });
         // CardHoldersAsync returns distinct company ids, so each holder is told once, and only
@@ -67,11 +67,11 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var o = _clientLives.Projects;
         // These projects are loaded with tracking so that changes made by LapseAsync are saved
         // with the context.
-        var mine = await save.ClientProjects.Where(x => x.ClientId == c.Id && (x.Status == ProjectStatus.Planned || x.Status == ProjectStatus.Green)).ToListAsync(ct);
+        var mine = await save.ClientProjects.Where(x => x.ClientId == c.Id && (x.Status == ProjectStatus.Planned || x.Status == ProjectStatus.Running)).ToListAsync(ct);
         // Any change other than Retired lapses every open project. Retired lapses only those that
         // LapsesOnRetirement accepts. No agenda entries are passed in.
         foreach (var p in mine)
-            if (change != ClientHistoryKind.Retired || ClientProjects.LapsesOnRetirement(p, o))
+            if (change != ClientHistoryKind.Retirement || ClientProjects.LapsesOnRetirement(p, o))
                 await LapseAsync(save, p, null, now, ct);
     }
 
@@ -79,7 +79,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     private async Task LapseElsewhereAsync(SaveDbContext save, IReadOnlyList<Guid> projectIds, DateTime now, CancellationToken ct)
     {
         var o = _clientLives.Projects;
-        var open = await save.ClientProjects.Where(x => projectIds.Contains(x.Id) && (x.Status == ProjectStatus.Planned || x.Status == ProjectStatus.Green)).ToListAsync(ct);
+        var open = await save.ClientProjects.Where(x => projectIds.Contains(x.Id) && (x.Status == ProjectStatus.Planned || x.Status == ProjectStatus.Running)).ToListAsync(ct);
         foreach (var p in open)
         {
             // Every entry of the project is loaded, including other clients' entries, and the
@@ -88,7 +88,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             var mine = entries.Where(e => e.ClientId == p.ClientId).ToList();
             // The count used is the larger of the planned Dates and the client's entries. With
             // Dates 4 and two entries, one of them Occurred, the call is HalfElsewhere(1, 4, o).
-            if (ClientProjects.HalfElsewhere(mine.Count(e => e.Status == AgendaStatus.Occurred), Math.Max(p.Dates, mine.Count), o))
+            if (ClientProjects.HalfElsewhere(mine.Count(e => e.Status == AgendaStatus.FlownElsewhere), Math.Max(p.Dates, mine.Count), o))
                 await LapseAsync(save, p, entries, now, ct);
         }
     }

@@ -29,7 +29,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         if (_clientLives is not { AgendaOn: true }) return (null, "Their calendar is off in this world.");
         // A date whose LastMomentUtc equals now already counts as gone, and any status other than
         // Open (Posted included) is refused, so a posted date is never offered twice.
-        if (d.Status != AgendaStatus.Open || d.LastMomentUtc <= now) return (null, "That date can't be offered any more.");
+        if (d.Status != AgendaStatus.Planned || d.LastMomentUtc <= now) return (null, "That date can't be offered any more.");
         if (d.FirmDateKey is not null || d.ProjectId is not null)
             return (null, "That date goes out with their firm's or their project's own jobs.");
 

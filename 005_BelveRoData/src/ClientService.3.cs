@@ -75,7 +75,7 @@ public sealed partial class ClientService : IClientService
         var stops = await db.Roadshows.AsNoTracking().Where(r => r.FirmId == firm.Id).OrderByDescending(r => r.StartsUtc).Take(6).ToListAsync(ct);
         // Because && binds tighter than ||, this company's roadshows always show, and isPublic
         // only admits annual ones run by others.
-        return stops.Where(r => r.CompanyId == companyId || isPublic && r.Kind == RoadshowKind.Annual)
+        return stops.Where(r => r.CompanyId == companyId || isPublic && r.Kind == RoadshowKind.Listing)
             .Select(r =>
             {
                 // A JSON null list counts as 0 cities, while malformed JSON throws.
@@ -226,7 +226,7 @@ public sealed partial class ClientService : IClientService
         // entry; a zero-priced gift records just the contact.
         if (usd > 0m)
         {
-            db.LedgerEntries.Add(new LedgerEntry { CompanyId = company.Id, OccurredUtc = now, Category = LedgerCategory.Gifts, Amount = -usd, Description = $"Gift to {client.Name}: {g.What}" });
+            db.LedgerEntries.Add(new LedgerEntry { CompanyId = company.Id, OccurredUtc = now, Category = LedgerCategory.VariableCost, Amount = -usd, Description = $"Gift to {client.Name}: {g.What}" });
             db.ClientHistories.Add(new ClientHistory { ClientId = clientId, CompanyId = company.Id, Kind = ClientHistoryKind.Gift, AtUtc = now, Line = Gestures.Remembered(g.Said ?? g.What), Data = JsonSerializer.Serialize(new { key, usd }) });
         }
         await db.SaveChangesAsync(ct);

@@ -44,7 +44,7 @@ public sealed partial class ClientService
         => x.DataJson is { } json ? JsonSerializer.Deserialize<GestureData>(json)?.Key : null;
 
     static bool IsClosed(Trip t)
-        => t.Status is TripStatus.Arrived or TripStatus.Withdrawn or TripStatus.Declined;
+        => t.Status is TripStatus.Completed or TripStatus.Cancelled or TripStatus.Cancelled;
 
     /// <summary>
     /// Matches the exact Blocked text, so any other wording counts as still markable.
@@ -89,17 +89,15 @@ public sealed partial class ClientService
     // Trip-bound dates only count once the client has flown that kind of trip.
     static (ClientAgendaEntry Entry, ClientDateKind? Kind) DateKindOf(ClientAgendaEntry e, IReadOnlyCollection<TripType>? flownKinds)
     {
-        // Birthday, anniversary and holiday always count. For example, a client who has flown only
-        // Leisure gets Vacation but a null kind for Meeting, and a null flownKinds nulls every
+        // Family and season dates always count. For example, a client who has flown only
+        // Leisure gets a null kind for a business date, and a null flownKinds nulls every
         // trip-bound kind.
         ClientDateKind? kind = e.Kind switch
         {
-            AgendaKind.Birthday => ClientDateKind.Family,
-            AgendaKind.Anniversary => ClientDateKind.Family,
-            AgendaKind.Holiday => ClientDateKind.Family,
-            AgendaKind.Meeting when flownKinds?.Contains(TripType.Executive) == true => ClientDateKind.Business,
-            AgendaKind.Vacation when flownKinds?.Contains(TripType.Leisure) == true => ClientDateKind.Family,
-            AgendaKind.Event when flownKinds?.Contains(TripType.Event) == true => ClientDateKind.Event,
+            AgendaKind.Family => ClientDateKind.Family,
+            AgendaKind.Season => ClientDateKind.SeasonMove,
+            AgendaKind.Business when flownKinds?.Contains(TripType.Executive) == true => ClientDateKind.Business,
+            AgendaKind.Event when flownKinds?.Contains(TripType.Executive) == true => ClientDateKind.Event,
             _ => null,
         };
         return (e, kind);

@@ -48,7 +48,7 @@ public sealed partial class ClientService : IClientService
             {
                 CompanyId = company.Id,
                 OccurredUtc = now,
-                Category = LedgerCategory.GoodwillRefund,
+                Category = LedgerCategory.Penalty,
                 TripId = complaint.TripId,
                 Amount = -ClientLife.Amount(complaint.TripRevenue, amends.RefundPercent),
                 Description = "Goodwill refund to " + complaint.ClientName,

@@ -54,7 +54,7 @@ public sealed partial class ClientService
             var collected = relation?.CardCollectedUtc.HasValue == true;
             // The latest departure among the trips flown or under way.
             var lastDeparture = trips
-                .Where(t => t.Status is TripStatus.Departed or TripStatus.Completed or TripStatus.Returned)
+                .Where(t => t.Status is TripStatus.Accepted or TripStatus.Completed or TripStatus.Completed)
                 .Select(t => (DateTime?)t.DepartureWindowStartUtc)
                 .Max();
             // Only history rows with no company attached are read.
@@ -131,7 +131,7 @@ public sealed partial class ClientService
                         t.Status == TripStatus.Completed && t.SettledUtc != null &&
                         (t.Outcome == TripOutcome.Delivered ||
                          t.Outcome == TripOutcome.Diverted ||
-                         t.Outcome == TripOutcome.Delayed))
+                         t.Outcome == TripOutcome.DeliveredLate))
             .MinAsync(t => t.SettledUtc, ct);
         // Each anniversary yields its own offer keyed by its year count, so every year stays
         // distinct.

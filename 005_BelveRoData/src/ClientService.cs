@@ -54,7 +54,7 @@ public sealed partial class ClientService : IClientService
     /// </summary>
     private const int LifeLines = 10;
     private static readonly TripStatus[] Moved =
-        [TripStatus.Delivered, TripStatus.NoShows, TripStatus.CancelledByBuyer, TripStatus.CancelledBySeller];
+        [TripStatus.Completed, TripStatus.Cancelled, TripStatus.Cancelled, TripStatus.Cancelled];
     private static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
     /// <summary>
     /// Cap on open trips listed on the card, soonest departure first.
@@ -133,7 +133,7 @@ public sealed partial class ClientService : IClientService
             .OrderBy(t => t.DepartureWindowStartUtc).Take(FirmTripLines).ToListAsync(ct);
         // Booked is judged only from the 50 newest trips, so a client with 60 trips whose newest
         // 50 were all cancelled reads as not booked.
-        var booked = trips.Any(t => t.Status is TripStatus.Accepted or TripStatus.Flown or TripStatus.InFlight);
+        var booked = trips.Any(t => t.Status is TripStatus.Accepted or TripStatus.Completed or TripStatus.Accepted);
         // Runs only when the intent option is on, before any other section is read.
         if (_clientLives?.IntentOn == true) await ClientIntentStore.RepairAsync(db, client, now, ct);
         // A booked client shows the institutions they are tied to, named from the world file.
@@ -183,7 +183,7 @@ public sealed partial class ClientService : IClientService
             complaint is null ? null : View(complaint, now),
             booked ? await CalendarAsync(client, now,
                 // Only the trip types the player has actually flown for this client.
-                trips.Where(t => t.Status == TripStatus.Flown).Select(t => t.Type).ToHashSet(), db, ct)
+                trips.Where(t => t.Status == TripStatus.Completed).Select(t => t.Type).ToHashSet(), db, ct)
                 : null,
             booked ? _stories?.CardDiscretion(client) : null,
             memberBand,
@@ -264,16 +264,14 @@ public sealed partial class ClientService : IClientService
         var holder = relation is not null && relation.CardCollectedUtc.HasValue;
         // Latest departure among accepted, flown or in-flight trips; null when there are none,
         // which hides every unattributed row unless the card is held.
-        var lastTrip = trips.Where(t => t.Status is TripStatus.Accepted or TripStatus.Flown or TripStatus.InFlight)
+        var lastTrip = trips.Where(t => t.Status is TripStatus.Accepted or TripStatus.Completed or TripStatus.Accepted)
             .Select(t => (DateTime?)t.DepartureWindowStartUtc).Max();
         // Up to 50 newest rows are fetched, the knowledge filter runs in memory, and then 10 are
         // kept, so known rows older than the 50th are never reached.
         IReadOnlyList<ClientHistory> rows = (await db.ClientHistories.AsNoTracking()
                 .Where(h => h.ClientId == client.Id
                     // This company's rows or unattributed ones, never another company's.
-                    && (h.CompanyId == null || h.CompanyId == companyId)
-                    // A question the client asked is not a card line.
-                    && h.Kind != ClientHistoryKind.ClientAsked)
+                    && (h.CompanyId == null || h.CompanyId == companyId))
                 .OrderByDescending(h => h.AtUtc).Take(TripLines).ToListAsync(ct))
             .Where(IsPlayersKnowledge).Take(LifeLines).ToList();
         if (rows.Count == 0) return null;

@@ -44,7 +44,7 @@ public sealed partial class ContractService : IContractService
 
             // This check comes before anything is changed, so a refusal leaves the context
             // untouched and unsaved.
-            if (trips.Values.Any(t => t.Status == TripStatus.InFlight))
+            if (trips.Values.Any(t => t.Status == TripStatus.Accepted))
                 return "One of its flights is under way: finish it, or cancel it on the Trip page, first.";
 
             await ResultsAsync(db, contract, occurrences, trips, now, ct);
@@ -77,13 +77,13 @@ public sealed partial class ContractService : IContractService
                 // Only a planned trip found in the dictionary is closed, but the occurrence is
                 // settled either way.
                 if (occ.TripId is Guid tripId && trips.TryGetValue(tripId, out Trip? trip)
-                    && trip.Status == TripStatus.Planned)
+                    && trip.Status == TripStatus.Booked)
                 {
                     ContractRules.EndedEarly(trip, due, note);
                     trip.SettledUtc = now;
                 }
 
-                occ.Status = withNotice ? OccurrenceStatus.CancelledWithNotice : OccurrenceStatus.Missed;
+                occ.Status = withNotice ? OccurrenceStatus.Cancelled : OccurrenceStatus.Missed;
                 occ.Penalty = due;
                 occ.Note = note;
                 occ.SettledUtc = now;
@@ -98,7 +98,7 @@ public sealed partial class ContractService : IContractService
                 {
                     CompanyId = company.Id,
                     OccurredUtc = now,
-                    Category = LedgerCategory.ContractPenalty,
+                    Category = LedgerCategory.Penalty,
                     Amount = -penalty,
                     Description = Clip($"Contract ended early: {what}, {stranded.Count} flight" +
                                        $"{(stranded.Count == 1 ? "" : "s")} cancelled"),

@@ -52,7 +52,7 @@ public sealed partial class ContractService(
             .IgnoreQueryFilters(["Company"])
             .Where(c => c.CompanyId == company.Id
                 || (c.Status == ContractStatus.Posted && c.OfferedToCompanyId == company.Id)
-                || c.Status == ContractStatus.Ended
+                || c.Status == ContractStatus.Completed
                 || bidOn.Contains(c.Id))
             .ToListAsync(ct);
 
@@ -69,7 +69,7 @@ public sealed partial class ContractService(
         // Positions are also requested for the landing airfields of open contracts that have no
         // aircraft assigned.
         var position = await positions.PositionsAsync(points
-                .Concat(rows.Where(r => r.AircraftId is null && r.Status != ContractStatus.Ended)
+                .Concat(rows.Where(r => r.AircraftId is null && r.Status != ContractStatus.Completed)
                     .Select(r => r.LandingIcao)), ct);
 
         // Only the company's own contract ids go on, so occurrences and bids are loaded for those

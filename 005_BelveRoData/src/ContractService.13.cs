@@ -24,7 +24,7 @@ public sealed partial class ContractService : IContractService
     {
         var weekOut = now.AddDays(7);
         var contracts = await db.Contracts.IgnoreQueryFilters(["Company"])
-            .Where(c => c.OperatorId == operatorId && c.Status == ContractStatus.Accepted
+            .Where(c => c.OperatorId == operatorId && c.Status == ContractStatus.Active
                         && c.EndsUtc > weekOut && c.Kind != ContractKind.Shuttle)
             .ToListAsync(ct);
         if (contracts.Count == 0) return 0;
@@ -46,14 +46,14 @@ public sealed partial class ContractService : IContractService
                 .Select(o => o.DepartsUtc).DefaultIfEmpty(now).Max();
             if (boundary < now) boundary = now;
 
-            foreach (var o in occurrences.Where(o => o.Status == OccurrenceStatus.Rostered))
+            foreach (var o in occurrences.Where(o => o.Status == OccurrenceStatus.Booked))
             {
-                o.Status = OccurrenceStatus.Buyout;
+                o.Status = OccurrenceStatus.Waived;
                 o.Note = $"{operatorName} was bought.";
                 o.SettledUtc = now;
             }
 
-            c.Status = ContractStatus.BoughtOut;
+            c.Status = ContractStatus.Ended;
             c.EndedUtc = now;
             c.EndNote = $"{operatorName} was bought: its weeks left went to its buyer.";
 
@@ -65,7 +65,7 @@ public sealed partial class ContractService : IContractService
 
             world ??= await DrawWorldAsync(db, ct);
             ContractDraft? carry = null;
-            if (c.Kind == ContractKind.Passenger && world.Profiles.TryGetValue(c.MinClass, out var profile))
+            if (c.Kind == ContractKind.Shuttle && world.Profiles.TryGetValue(c.MinClass, out var profile))
             {
                 // Weeks and EndsUtc are swapped so the next term is drafted as if the contract ran
                 // the shifted weeks to the boundary, then restored so the closed contract keeps
@@ -80,7 +80,7 @@ public sealed partial class ContractService : IContractService
                 c.Weeks = carried;
                 c.EndsUtc = carriedEnds;
             }
-            else if (c.Kind == ContractKind.Client && c.ClientId is { } clientId
+            else if (c.Kind == ContractKind.Shuttle && c.ClientId is { } clientId
                      && await db.Clients.FindAsync(new object[] { clientId }, ct) is { } cl)
             {
                 carry = await SeasonDraftAsync(db, cl, world, now, ct, startsUtc: monday);

@@ -46,7 +46,7 @@ public sealed partial class ContractService : IContractService
         // firm.
         HashSet<Guid> busyFirms = (await db.Contracts.AsNoTracking()
             .Where(c => c.FirmId != null && (
-                c.Status == ContractStatus.Offered || c.Status == ContractStatus.Signed || c.Status == ContractStatus.Active))
+                c.Status == ContractStatus.Offered || c.Status == ContractStatus.Active || c.Status == ContractStatus.Active))
             .Select(c => c.FirmId!.Value)
             .ToListAsync(ct))
             .ToHashSet();

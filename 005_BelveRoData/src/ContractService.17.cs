@@ -56,7 +56,7 @@ public sealed partial class ContractService : IContractService
         if (problems.Count > 0) return problems;
 
         contract.AircraftId = aircraft!.Id;
-        var booked = occurrences.Where(o => o.Status is TripStatus.Scheduled or TripStatus.Assigned)
+        var booked = occurrences.Where(o => o.Status is TripStatus.Booked or TripStatus.Booked)
                                 .Select(o => o.Id).ToList();
         // Only trips still Booked whose id matches a Scheduled or Assigned occurrence are moved.
         var trips = await db.Trips.Where(t => booked.Contains(t.Id) && t.Status == TripStatus.Booked).ToListAsync(ct);

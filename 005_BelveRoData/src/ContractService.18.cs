@@ -23,7 +23,7 @@ public sealed partial class ContractService : IContractService
 			Contract? contract = await db.Contracts
 				.AsNoTracking()
 				.SingleOrDefaultAsync(x => x.Id == contractId, ct);
-			if (contract is null || contract.Status != ContractStatus.Signed)
+			if (contract is null || contract.Status != ContractStatus.Active)
 				return;
 
 			DateTime now = Now;

@@ -96,7 +96,7 @@ public sealed partial class ContractService : IContractService
             .SelectMany(x => x.cs.DefaultIfEmpty(), (x, cl) => new { x.c, cl })
             .GroupJoin(db.BiddingSeasons.AsNoTracking(), x => x.c.SeasonId, s => s.Id, (x, ss) => new { x, ss })
             .SelectMany(y => y.ss.DefaultIfEmpty(), (y, season) => new { y.x, season })
-            .Where(z => z.x.c.Status != ContractStatus.Draft
+            .Where(z => z.x.c.Status != ContractStatus.Offered
                 || z.x.c.OfferedToCompanyId != null)
             .OrderByDescending(z => z.x.c.FiledUtc)
             .ToListAsync(ct);
@@ -150,14 +150,14 @@ public sealed partial class ContractService : IContractService
         // trips are matched to this aircraft below through their legs, not through
         // BookedAircraftId.
         var others = await db.Trips.AsNoTracking()
-            .Where(t => (t.Status == TripStatus.Booked && t.BookedAircraftId == jet.Id || t.Status == TripStatus.Underway)
+            .Where(t => (t.Status == TripStatus.Booked && t.BookedAircraftId == jet.Id || t.Status == TripStatus.Accepted)
                 && t.ContractId != c.Id)
             .ToListAsync(ct);
         if (others.Count > 0)
         {
             // Only the ids of airborne trips are needed to ask TripLegs which of them have a leg
             // on this aircraft. The query is skipped when no trip is underway.
-            var flying = others.Where(t => t.Status == TripStatus.Underway).Select(t => t.Id).ToList();
+            var flying = others.Where(t => t.Status == TripStatus.Accepted).Select(t => t.Id).ToList();
             var onJet = flying.Count == 0
                 ? new List<Guid>()
                 : await db.TripLegs.AsNoTracking()
@@ -180,7 +180,7 @@ public sealed partial class ContractService : IContractService
         // pair FirstClash returns, Item1 is this contract's leg and Item2 is the other contract's
         // leg.
         var otherContracts = await db.Contracts.AsNoTracking()
-            .Where(x => x.Status == ContractStatus.Agreed && x.AircraftId == jet.Id && x.Id != c.Id)
+            .Where(x => x.Status == ContractStatus.Active && x.AircraftId == jet.Id && x.Id != c.Id)
             .Select(x => x.Id)
             .ToListAsync(ct);
         if (otherContracts.Count == 0)
@@ -223,7 +223,7 @@ public sealed partial class ContractService : IContractService
 
         // Each kind re-stamps differently before quoting: seasons and the remaining kinds through
         // their restamp helpers, projects through ContractProjectPlanner.
-        if (contract.Kind == ContractKind.BiddingSeason)
+        if (contract.Kind == ContractKind.Season)
             await RestampSeasonAsync(db, contract, legs, world, now, ct);
         else if (contract.Kind == ContractKind.Project)
         {
@@ -242,7 +242,7 @@ public sealed partial class ContractService : IContractService
             await RestampAsync(db, contract, legs, world, now, ct);
             // Only one-time contracts get the crew premium and augmentation premium added here, on
             // top of the offer price left by the restamp.
-            if (contract.Kind == ContractKind.OneTime)
+            if (contract.Kind == ContractKind.Project)
                 contract.OfferPrice = AwardVariation.ApplyCrewPremium(contract.OfferPrice, company, options)
                     + AwardVariation.AugmentationPremium(contract,
                         FleetService.ProvidersFor(await db.CrewProviders.AsNoTracking().ToListAsync(ct), contract.CrewProvider), options);
@@ -291,7 +291,7 @@ public sealed partial class ContractService : IContractService
 
         // The offer fields are cleared, so the contract no longer reads as a pending offer once it
         // is agreed.
-        contract.Status = ContractStatus.Agreed;
+        contract.Status = ContractStatus.Active;
         contract.DecidedUtc = now;
         contract.OfferPrice = 0;
         contract.OfferExpiresUtc = null;
@@ -299,7 +299,7 @@ public sealed partial class ContractService : IContractService
         events.Append(new ContractAccepted(now, contract.ContractKey, contract.Name, contract.CompanyId, contract.ClientName,
             contract.PricePerOccurrence, contract.Occurrences.Count, contract.FramingSeed.GetValueOrDefault(), contract.Id));
         // Only recurring kinds post a company news entry; one-time contracts don't.
-        if (contract.Kind != ContractKind.OneTime)
+        if (contract.Kind != ContractKind.Project)
             CompanyWorld.Push(db, "Charter", $"WON contract {contract.ClientName}", events, "charter", contract.PricePerOccurrence);
         await JetController.Cut(db, contract.AircraftId, aircraftId, contract.Name, now, null, ct);
         await ((DbContext)db).SaveChangesAsync(ct);
@@ -317,7 +317,7 @@ public sealed partial class ContractService : IContractService
         var contract = await db.Contracts.SingleOrDefaultAsync(x => x.Id == contractId, ct);
         // Does nothing unless the contract is still a draft offered to this company, so a repeat
         // call returns quietly.
-        if (contract is null || contract.Status != ContractStatus.Draft || contract.OfferedToCompanyId != company.Id)
+        if (contract is null || contract.Status != ContractStatus.Offered || contract.OfferedToCompanyId != company.Id)
             return;
         var now = Now;
         if (contract.Kind == ContractKind.Project)
@@ -369,7 +369,7 @@ public sealed partial class ContractService : IContractService
         // initial is true only for the first bid on a contract with no tender yet. That bid carves
         // the season and opens the tender window; later bids only replace the held offer.
         bool initial = c.TenderEndsUtc is null;
-        c.Status = ContractStatus.Draft;
+        c.Status = ContractStatus.Offered;
         c.OfferedToCompanyId = company.Id;
         c.BidderName = company.Name;
         c.AircraftId = aircraftId;
@@ -420,7 +420,7 @@ public sealed partial class ContractService : IContractService
         // blockers, which returns an empty list.
         await ((DbContext)db).SaveChangesAsync(ct);
         log.LogInformation("Season {Key}: {Company} bids {Bid} on {Tail} ({N} seasons on the table)",
-            c.ContractKey, company.Name, c.OfferPrice.ToString("N0"), jet.Registration, await EntityFrameworkQueryableExtensions.CountAsync(db.Contracts.AsNoTracking(), x => x.Status == ContractStatus.Draft && x.Kind == ContractKind.BiddingSeason && x.TenderEndsUtc != null, ct));
+            c.ContractKey, company.Name, c.OfferPrice.ToString("N0"), jet.Registration, await EntityFrameworkQueryableExtensions.CountAsync(db.Contracts.AsNoTracking(), x => x.Status == ContractStatus.Offered && x.Kind == ContractKind.Season && x.TenderEndsUtc != null, ct));
         return [];
     }
 
@@ -436,7 +436,7 @@ public sealed partial class ContractService : IContractService
         // as they are.
         if (c is null || c.OfferedToCompanyId != company.Id)
             return;
-        if (c.Status == ContractStatus.Cancelled)
+        if (c.Status == ContractStatus.Ended)
             return;
         c.AircraftId = null;
         c.OfferPrice = 0;
@@ -455,7 +455,7 @@ public sealed partial class ContractService : IContractService
         var c = await db.Contracts.SingleOrDefaultAsync(x => x.Id == contractId, ct)
             ?? throw new InvalidOperationException("That contract is shut.");
         // Only a draft offer held by this company can take a tail; any other case throws.
-        if (c.Status != ContractStatus.Draft || c.OfferedToCompanyId != company.Id)
+        if (c.Status != ContractStatus.Offered || c.OfferedToCompanyId != company.Id)
             throw new InvalidOperationException("There's no offer held for you on that contract.");
         var jet = await db.Aircraft.SingleOrDefaultAsync(x => x.Id == aircraftId, ct)
             ?? throw new InvalidOperationException("No such aircraft.");
@@ -526,7 +526,7 @@ public sealed partial class ContractService : IContractService
             var country = await board.CountryAsync(c.OriginIcao, ct);
             next = ContractOffers.NextShuttleTerm(c, legs, profile, now, options, economy, country, charter.LongHaul.AugmentedCrew);
         }
-        else if (c.Kind == ContractKind.BiddingSeason && c.ClientId is Guid seasonClientId
+        else if (c.Kind == ContractKind.Season && c.ClientId is Guid seasonClientId
             && await db.Clients.FindAsync(new object[] { seasonClientId }, ct) is { } client)
         {
             next = await SeasonDraftAsync(db, client, world, now, ct, null, DateOnly.FromDateTime(c.EndsUtc));
@@ -536,7 +536,7 @@ public sealed partial class ContractService : IContractService
         // isn't added twice.
         if (next is null || await KeyTakenAsync(db, next.Contract.ContractKey, ct))
         {
-            c.RenewalNote = c.Kind == ContractKind.BiddingSeason
+            c.RenewalNote = c.Kind == ContractKind.Season
                 ? "No renewal: the team's next games aren't known yet."
                 : "No renewal: its route can't be priced again.";
             return null;
@@ -569,7 +569,7 @@ public sealed partial class ContractService : IContractService
         // block-out time yet. Anything else returns false.
         var trip = await db.Trips.Include(t => t.Legs)
             .SingleOrDefaultAsync(t => t.Id == tripId && t.ContractId != null
-                && (t.Status == TripStatus.Booked || t.Status == TripStatus.Underway && t.FirstBlockOutUtc == null), ct);
+                && (t.Status == TripStatus.Booked || t.Status == TripStatus.Accepted && t.FirstBlockOutUtc == null), ct);
         if (trip is null)
             return false;
         // The trip is marked waived and settled, then the contract occurrence is marked Waived,

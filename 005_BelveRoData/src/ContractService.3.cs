@@ -95,7 +95,7 @@ public sealed partial class ContractService : IContractService
             // A leg still untaken that departs before now plus DepartureWindowHours is settled as
             // missed. With a 2-hour window, a leg leaving in 1 hour is missed and one leaving in 3
             // hours stays untaken.
-            if (leg.Status == OccurrenceStatus.Untaken && leg.DepartsUtc < now.AddHours(charter.DepartureWindowHours))
+            if (leg.Status == OccurrenceStatus.Scheduled && leg.DepartsUtc < now.AddHours(charter.DepartureWindowHours))
             {
                 leg.Status = OccurrenceStatus.Missed;
                 leg.Note = "Due before the contract was taken: not flown, not charged.";
@@ -243,7 +243,7 @@ public sealed partial class ContractService : IContractService
         foreach (ClientAgendaEntry entry in await db.ClientAgendaEntries
                      .Where(e => e.ProjectId == projectId && e.Status == AgendaStatus.Posted).ToListAsync(ct))
         {
-            entry.Status = AgendaStatus.Pending;
+            entry.Status = AgendaStatus.Planned;
             entry.UpdatedUtc = now;
         }
     }

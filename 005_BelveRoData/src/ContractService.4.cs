@@ -30,7 +30,7 @@ public sealed partial class ContractService : IContractService
         var c = await db.Contracts.SingleOrDefaultAsync(x => x.Id == contractId, ct);
         // A missing, taken, expired or other-company offer all get the same single message,
         // returned before any aircraft checks run.
-        if (c is null || c.Status != ContractStatus.Available
+        if (c is null || c.Status != ContractStatus.Offered
             || c.OfferedToCompanyId != company.Id || c.OfferExpiresUtc <= now)
             return ["This offer is no longer open."];
 

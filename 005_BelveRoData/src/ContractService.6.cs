@@ -43,7 +43,7 @@ public sealed partial class ContractService : IContractService
         // The rest turns on what flies when, so load the legs of the other signed contracts
         // on this aircraft and let the one check decide.
         var others = await db.Contracts.AsNoTracking()
-            .Where(x => x.Status == ContractStatus.Signed && x.AircraftId == jet.Id
+            .Where(x => x.Status == ContractStatus.Active && x.AircraftId == jet.Id
                         && x.Id != c.Id)
             .Select(x => new { x.Id, x.ClientName })
             .ToListAsync(ct);

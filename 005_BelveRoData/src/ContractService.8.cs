@@ -49,22 +49,22 @@ public sealed partial class ContractService : IContractService
         {
             // The trip built above is dropped here: it was never added to db.Trips, so no row
             // results.
-            o.Status = OccurrenceStatus.ReleasedAccount;
+            o.Status = OccurrenceStatus.Released;
             o.Note = "The client is booked on another flight then: not flown, not charged.";
             o.SettledUtc = Now;
             if (date is not null)
             {
-                date.Status = AgendaStatus.Released;
+                date.Status = AgendaStatus.Dropped;
                 date.UpdatedUtc = Now;
                 // Only Pending entries on the same firm date key are released; entries in any
                 // other state keep theirs.
                 if (date.FirmDateKey is { } dropKey)
                     foreach (var e in await db.ClientAgendaEntries
                         .Where(e => e.FirmDateKey == dropKey && e.Id != date.Id
-                            && e.Status == AgendaStatus.Pending)
+                            && e.Status == AgendaStatus.Planned)
                         .ToListAsync(ct))
                     {
-                        e.Status = AgendaStatus.Released;
+                        e.Status = AgendaStatus.Dropped;
                         e.UpdatedUtc = Now;
                     }
             }

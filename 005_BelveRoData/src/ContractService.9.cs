@@ -25,7 +25,7 @@ public sealed partial class ContractService : IContractService
         // The comparison is <=, so a contract whose bidding closes exactly at now is closed in
         // this pass.
         var due = (await db.Contracts.Where(
-                c => c.Status == ContractStatus.BiddingOpen && c.BidClosesUtc <= now)
+                c => c.Status == ContractStatus.Tendered && c.BidClosesUtc <= now)
             .ToListAsync(ct));
         foreach (var contract in due)
         {
@@ -72,7 +72,7 @@ public sealed partial class ContractService : IContractService
             }
             else
             {
-                contract.Status = ContractStatus.TakenByThirdParty;
+                contract.Status = ContractStatus.Taken;
                 contract.TakenByOperatorName = winner.BidderName;
                 contract.OperatorId = winner.OperatorId;
                 contract.EndedUtc = now;

@@ -38,10 +38,10 @@ public sealed partial class ContractService
         // A team already has a season in flight while its maker-tender is open,
         // under review or awarded.
         var flying = (await db.Contracts.AsNoTracking()
-            .Where(c => c.Kind == ContractKind.MakerTender
+            .Where(c => c.Kind == ContractKind.Project
                         && (c.Status == ContractStatus.Offered
-                            || c.Status == ContractStatus.UnderReview
-                            || c.Status == ContractStatus.Awarded))
+                            || c.Status == ContractStatus.Tendered
+                            || c.Status == ContractStatus.Active))
             .Select(c => c.Team).ToListAsync(ct)).OfType<string>().ToHashSet();
 
         var posted = 0;
@@ -122,7 +122,7 @@ public sealed partial class ContractService
         // The set holds the tender keys of team-night trips, matched below as
         // "eventId:team:teamName".
         var withCrew = (await db.Trips.AsNoTracking()
-            .Where(t => t.TenderKind == TenderKind.TeamNight && t.TenderKey != null)
+            .Where(t => t.TenderKind == TenderKind.TeamCharter && t.TenderKey != null)
             .Select(t => t.TenderKey!).ToListAsync(ct)).ToHashSet();
 
         var byTeam = new Dictionary<string, List<TeamGame>>();
@@ -188,7 +188,7 @@ public sealed partial class ContractService
         // that ended 29 days before is kept.
         var before = now.AddDays(-options.KeepClosedDays);
         var old = await db.Contracts
-            .Where(c => (c.Status == ContractStatus.Settled || c.Status == ContractStatus.Ended)
+            .Where(c => (c.Status == ContractStatus.Completed || c.Status == ContractStatus.Completed)
                         && c.EndedUtc < before)
             .ToListAsync(ct);
         if (old.Count == 0) return;
@@ -233,7 +233,7 @@ public sealed partial class ContractService
     /// A maker tender has no destination, so it reads "from EGLL" where other kinds read
     /// "EGLL–LFPG".
     /// </summary>
-    private static string Route(Contract c) => c.Kind != ContractKind.MakerTender
+    private static string Route(Contract c) => c.Kind != ContractKind.Project
         ? $"{c.OriginIcao}–{c.DestinationIcao}"
         : $"from {c.OriginIcao}";
 

@@ -30,13 +30,13 @@ public sealed partial class ContractService
             if (occurrence is null || contract is null
                 || contract.Status != ContractStatus.Active || contract.CompanyId != me.Id)
                 return "That flight isn't on your schedule.";
-            if (occurrence.Status is not (OccurrenceStatus.Scheduled or OccurrenceStatus.Flying))
+            if (occurrence.Status is not (OccurrenceStatus.Scheduled or OccurrenceStatus.Booked))
                 return "That flight is already settled.";
 
             Trip? trip = null;
             if (occurrence.TripId is { } booked)
                 trip = await db.Trips.AsNoTracking().SingleOrDefaultAsync(t => t.Id == booked, ct);
-            if (trip is { Status: TripStatus.Flying })
+            if (trip is { Status: TripStatus.Accepted })
                 return "It's under way: cancel it on the Trip page.";
             if (trip is null)
             {

@@ -251,7 +251,7 @@ public sealed partial class ContractService : IContractService
                     // Only a held trip can be released. A leg with no trip looks up Guid.Empty,
                     // which finds nothing here.
                     if (byTrip.GetValueOrDefault(leg.TripId ?? Guid.Empty)
-                            is { Status: TripStatus.Held } t
+                            is { Status: TripStatus.Accepted } t
                         && await ClientBookedThenAsync(db, c.ClientId, t, ct))
                     {
                         // The trip is released and settled, the leg is cancelled uncharged, and
@@ -454,7 +454,7 @@ public sealed partial class ContractService : IContractService
                 continue;
             }
             // Accepted and held trips are still ahead of their flight, so the leg stays booked.
-            if (trip.Status is TripStatus.Accepted or TripStatus.Held)
+            if (trip.Status is TripStatus.Accepted or TripStatus.Accepted)
             {
                 continue; // not flown yet
             }
@@ -512,7 +512,7 @@ public sealed partial class ContractService : IContractService
         foreach (var leg in legs.Where(o => o.Status is OccurrenceStatus.Scheduled or OccurrenceStatus.Booked))
         {
             if (leg.TripId is { } tid && trips.TryGetValue(tid, out var trip)
-                                      && trip.Status == TripStatus.Held)
+                                      && trip.Status == TripStatus.Accepted)
             {
                 ContractRules.Release(trip, note);
                 trip.SettledUtc = now;
@@ -622,8 +622,8 @@ public sealed partial class ContractService : IContractService
         // booking.
         var others = await db.Trips.IgnoreQueryFilters(["Company"])
             .Where(t => t.ClientId == clientId && t.Id != trip.Id
-                        && (t.Status == TripStatus.Payable || t.Status == TripStatus.Accepted
-                            || t.Status == TripStatus.Completed || t.Status == TripStatus.Held)
+                        && (t.Status == TripStatus.Completed || t.Status == TripStatus.Accepted
+                            || t.Status == TripStatus.Completed || t.Status == TripStatus.Accepted)
                         && (t.ContractId == null || t.AgendaEntryId != null)).AsNoTracking()
             .Select(t => new Trip
             {

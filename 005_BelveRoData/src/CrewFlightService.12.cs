@@ -62,7 +62,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // Trips the aircraft is queued to carry out: their blocks run back to
         // back after the crew's current trip.
         var queued = await db.Trips.AsNoTracking().Include(t => t.Legs)
-            .Where(t => t.Id != trip.Id && t.Status == TripStatus.Draft
+            .Where(t => t.Id != trip.Id && t.Status == TripStatus.Open
                 && t.BookedCaptainId != null && t.BookedAircraftId == aircraftId).ToListAsync(ct);
         // HasReadyClearance is checked on the loaded trips after the query, not in the database.
         queued = queued.Where(t => t.HasReadyClearance).ToList();

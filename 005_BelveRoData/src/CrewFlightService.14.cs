@@ -84,7 +84,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             // Only a trip still in Queued status qualifies; the aircraft comes from the caller's
             // copy of the trip, not from this reload.
             var trip = await db.Trips.AsNoTracking().Include(x => x.Legs)
-                .FirstOrDefaultAsync(x => x.Id == t.Id && x.Status == TripStatus.Queued, ct);
+                .FirstOrDefaultAsync(x => x.Id == t.Id && x.Status == TripStatus.Booked, ct);
             var aircraft = t.BookedAircraftId is Guid id
                 ? await db.Aircraft.AsNoTracking().Include(a => a.Type).FirstOrDefaultAsync(a => a.Id == id, ct)
                 : null;

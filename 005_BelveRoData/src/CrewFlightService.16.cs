@@ -155,7 +155,7 @@ public sealed partial class CrewFlightService : ICrewFlightService {
         }
 
         if (kind == CrewTakeKind.QueuedTake) {
-            var outSet1 = await db.Trips.AsNoTracking().Include(t => t.Legs).Where(t => t.Id != trip.Id && t.Status == TripStatus.Quoted && t.BookedCaptainId != null && t.BookedAircraftId == aircraftId).ToListAsync(ct);
+            var outSet1 = await db.Trips.AsNoTracking().Include(t => t.Legs).Where(t => t.Id != trip.Id && t.Status == TripStatus.Open && t.BookedCaptainId != null && t.BookedAircraftId == aircraftId).ToListAsync(ct);
             // Picks the earliest-starting quoted trip with a booked captain on this aircraft that
             // starts before this span.
             var before = outSet1.Where(t => SpanOf(t, now).Item1 < span.Start).OrderBy(t => SpanOf(t, now).Item1).FirstOrDefault();

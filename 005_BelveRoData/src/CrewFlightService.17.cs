@@ -52,11 +52,11 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
         // Every leg still to fly goes to this aircraft. A leg that was ready to fly but has not
         // blocked out goes back to planned, with its flight plan cleared so it is cut again.
-        foreach (var leg in trip.Legs.Where(l => l.Status is LegStatus.Pending or LegStatus.ReadyToFly))
+        foreach (var leg in trip.Legs.Where(l => l.Status is LegStatus.Pending or LegStatus.Dispatched))
         {
             // Legs in any other status keep whatever aircraft they already had.
             leg.AircraftId = jet.Id;
-            if (leg.Status == LegStatus.ReadyToFly && leg.BlockOutUtc is null)
+            if (leg.Status == LegStatus.Dispatched && leg.BlockOutUtc is null)
             {
                 leg.Status = LegStatus.Pending;
                 // Only a ReadyToFly leg that has not blocked out loses its flight plan; one
@@ -101,7 +101,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                 CrewMemberId = t.Pilot.Id,
                 StartUtc = t.StartUtc,
                 EndUtc = t.LandsUtc,
-                Kind = CrewDutyKind.Ferry,
+                Kind = CrewDutyKind.CrewTrip,
                 TripId = trip.Id,
             });
             // The ticket is built from the same fields and price as the ledger entry above.

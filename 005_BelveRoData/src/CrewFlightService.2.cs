@@ -50,11 +50,11 @@ public sealed partial class CrewFlightService : ICrewFlightService
             var aircraft = fl.Count > 0 && fleet.TryGetValue(fl[0].AircraftId, out var a) ? a : null;
             var views = fl.Select(l => LegView(l, points, now)).ToList();
             var open = fl.FirstOrDefault(l => l.IsOpen);
-            var waiting = fl.FirstOrDefault(l => l.Phase == CrewLegPhase.WaitingForRouting);
+            var waiting = fl.FirstOrDefault(l => l.Phase == CrewLegPhase.Waiting);
             // A leg waiting for routing outranks the open leg: a flying trip shows that prompt,
             // else the open leg's line, else Planned; other trips show their outcome note or the
             // status name.
-            var state = t.Status == TripStatus.FlyingCrew
+            var state = t.Status == TripStatus.Accepted
                 ? waiting is null ? open is null ? "Planned" : LegState(open, now)
                     : "Waiting for your choice at " + (t.DivertedAtIcao ?? waiting.ArrivalIcao)
                 : t.OutcomeNote ?? t.Status.ToString();
@@ -67,7 +67,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                 pilots.GetValueOrDefault(t.CaptainId.Value)?.Name ?? "the captain",
                 t.CopilotId, t.CopilotId is { } co ? pilots.GetValueOrDefault(co)?.Name : null,
                 views,
-                t.Status == TripStatus.FlyingCrew && t.FirstBlockOutUtc is null
+                t.Status == TripStatus.Accepted && t.FirstBlockOutUtc is null
                     && fl.All(l => l.BlockOutUtc is null),
                 waiting?.NextMomentUtc, t.DivertedAtIcao, state,
                 [.. fl.SelectMany(l => new[] { l.ReliefPilotId, l.ReliefPilot2Id }).OfType<Guid>().Distinct()
@@ -108,8 +108,8 @@ public sealed partial class CrewFlightService : ICrewFlightService
             ? string.Create(Inv, $"Diverting to {l.ArrivalIcao}, landing {l.LandingUtc:HH:mm}Z")
             : string.Create(Inv, $"In the air to {l.ToIcao}, landing {l.LandingUtc:HH:mm}Z"),
         CrewLegPhase.Landed => "Landed at " + (l.ArrivalIcao ?? l.ToIcao) + ", taxiing in",
-        CrewLegPhase.WaitingForRouting => "Landed at " + l.ArrivalIcao + ": waiting for your choice",
-        CrewLegPhase.Arrived => string.Create(Inv, $"Parked at {l.ArrivalIcao ?? l.ToIcao} {l.BlockInUtc:HH:mm}Z"),
+        CrewLegPhase.Waiting => "Landed at " + l.ArrivalIcao + ": waiting for your choice",
+        CrewLegPhase.Landed => string.Create(Inv, $"Parked at {l.ArrivalIcao ?? l.ToIcao} {l.BlockInUtc:HH:mm}Z"),
         _ => "Cancelled",
     };
 

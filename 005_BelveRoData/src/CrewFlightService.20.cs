@@ -25,7 +25,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             return (err, null, Array.Empty<Guid>());
         }
 
-        bool confirmed = trip.Status == TripStatus.Confirmed;
+        bool confirmed = trip.Status == TripStatus.Booked;
         DateTime? cancelledFlightDate = null;
         string? committedAnnotation = null;
         IReadOnlySet<Guid>? carriedRecipients = null;
@@ -40,11 +40,11 @@ public sealed partial class CrewFlightService : ICrewFlightService
             var structural = new[] { committedAnnotation };
             return (structural, null, Array.Empty<Guid>());
         }
-        if (trip.Status is TripStatus.Draft or TripStatus.Confirmed)
+        if (trip.Status is TripStatus.Open or TripStatus.Booked)
         {
             await trips.KeepPickAsync(db, trip, aircraft.Type, ct);
         }
-        if (trip.Status is TripStatus.Draft or TripStatus.Confirmed)
+        if (trip.Status is TripStatus.Open or TripStatus.Booked)
         {
             // SingleAsync throws unless exactly one company row exists.
             Company company = await db.Companies.AsNoTracking().SingleAsync(ct);

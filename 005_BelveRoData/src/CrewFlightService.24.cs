@@ -20,7 +20,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
   using (await _game.EnterAsync(ct))
   {
    await using var db = await saveFactory.CreateDbContextAsync(ct);
-   var t = await db.Trips.FirstOrDefaultAsync(t => t.Id == tripId && t.Status == TripStatus.Assigned, ct);
+   var t = await db.Trips.FirstOrDefaultAsync(t => t.Id == tripId && t.Status == TripStatus.Booked, ct);
    // A missing or non-Assigned trip, or one with no booked captain, only loses its retry entry and
    // reports true.
    if (t is null || t.BookedCaptainId is not Guid cap)

@@ -53,7 +53,7 @@ public sealed partial class CrewFlightService
         var now = Now;
 
         // A queued trip says why it waits.
-        bool queued = trip.Status == TripStatus.Queued;
+        bool queued = trip.Status == TripStatus.Booked;
         // difficulty stays null for a trip that isn't queued, and also when QueueWhyAsync returns
         // null. Every queue step below keys off difficulty, not off queued.
         var difficulty = queued
@@ -73,7 +73,7 @@ public sealed partial class CrewFlightService
 
         // An open or queued trip is taken on this aircraft for the quote: a
         // queued one moving to another aircraft is requoted first.
-        if (trip.Status is TripStatus.Planned or TripStatus.Queued)
+        if (trip.Status is TripStatus.Booked or TripStatus.Booked)
         {
             // Only a queued trip with no booked aircraft, or a different one, is requoted. A
             // queued trip already booked on this aircraft skips this step.
@@ -172,7 +172,7 @@ public sealed partial class CrewFlightService
         var price = trip.PricePlusBonus;
         if (prep.Captain is { Contract: CrewContract.Monthly })
             when.Add($"{prep.Captain.Name} is on a monthly salary: nothing more to pay for the trip.");
-        foreach (var p in prep.Pilots.Where(p => p is { Contract: CrewContract.Hourly, HourlyRate: 0 }))
+        foreach (var p in prep.Pilots.Where(p => p is { Contract: CrewContract.PerFlight, HourlyRate: 0 }))
             when.Add($"{p.Name} is a day pilot, paid at the hire: nothing more to pay for the trip.");
         // The night-away note appears only when the rate is above zero.
         if (Ai.NightAwayUsd > 0)

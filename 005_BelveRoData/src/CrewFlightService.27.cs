@@ -27,14 +27,14 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // the final SaveChangesAsync.
         var all = await db.CrewLegs.Where(l => l.TripId == trip.Id).ToListAsync(ct);
         // Only Off or Waiting crew legs are re-worked; every other phase is left untouched.
-        var crews = all.Where(l => l.Phase is CrewLegPhase.Off or CrewLegPhase.Waiting).ToList();
+        var crews = all.Where(l => l.Phase is CrewLegPhase.Waiting or CrewLegPhase.Waiting).ToList();
         var pending = trip.Legs.Where(l => crews.Any(c => c.TripLegId == l.Id))
             .OrderBy(l => l.Sequence).ToList();
         // pending holds only trip legs that still have a re-workable crew leg, so this catches
         // crew legs whose trip leg is no longer on the trip.
         foreach (var crew in crews.Where(l => pending.All(p => p.Id != l.TripLegId)))
         {
-            crew.Phase = CrewLegPhase.Superseded;
+            crew.Phase = CrewLegPhase.Cancelled;
             crew.NextMomentUtc = null;
         }
         if (pending.Count == 0 || trip.CaptainId is not { } captain) return;
@@ -74,7 +74,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         {
             var spans = (await DutiesOfAsync(db, id, trip.Id, availableUtc, ct)).ToList();
             var last = await db.CrewDuties.AsNoTracking()
-                .Where(d => d.CrewMemberId == id && d.Kind == CrewDutyKind.Flown && d.TripId == trip.Id)
+                .Where(d => d.CrewMemberId == id && d.Kind == CrewDutyKind.CrewTrip && d.TripId == trip.Id)
                 .OrderByDescending(d => d.EndUtc)
                 .FirstOrDefaultAsync(ct);
             // This applies when the last leg flown on this trip ended short of the minimum rest
@@ -139,7 +139,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             crew.PlannedFuelGal = planned.FuelGal;
             crew.PlannedBurnGal = planned.BurnGal;
             // Each re-planned leg starts over as Off, with its next moment at the new report time.
-            crew.Phase = CrewLegPhase.Off;
+            crew.Phase = CrewLegPhase.Waiting;
             crew.NextMomentUtc = planned.Times.ReportUtc;
         }
         // This single save commits the superseded legs, the new legs and the updated timings

@@ -35,7 +35,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // type name matches a JetCardName, which supplies the class.
         var rows = await db.FlightLogs.IgnoreQueryFilters(["Company"]).AsNoTracking()
             .Where(f => f.BlockInUtc > since && f.RideVerticalRmsG != null
-                        && f.Outcome == FlightOutcome.upset
+                        && f.Outcome == FlightOutcome.Aborted
                         && (f.Purpose == FlightPurpose.incident || f.Purpose == FlightPurpose.evacUpset)
                         && !f.IsSynthetic)
             .Join(db.AircraftTypes.AsNoTracking(), f => f.AircraftTypeName, t => t.JetCardName,

@@ -60,7 +60,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         if (!aiEnabled) return ["AI crews are off on this server."];
         if (trip.IsFreelance) return ["A freelance job flies in the operator's aircraft with you: it isn't a crew's."];
         // An in-progress trip without a captain goes on to the status switch below.
-        if (trip.CaptainId != null && trip.Status == TripStatus.InProgress) return ["It's with a crew already."];
+        if (trip.CaptainId != null && trip.Status == TripStatus.Accepted) return ["It's with a crew already."];
         if (trip.DivertedAtIcao != null) return ["Decide what happens after the diversion first."];
 
         switch (trip.Status)
@@ -71,7 +71,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             case TripStatus.Open when trip.ExpiresUtc > now && (!trip.DirectToPlayer || trip.OfferedToCompanyId is not { } o || o == companyId):
             case TripStatus.Booked when trip.CompanyId == companyId:
                 return [];
-            case TripStatus.InProgress:
+            case TripStatus.Accepted:
                 // An in-progress trip still counts as free when it is this company's, it has no
                 // first block-out, and none of its legs has blocked out or been cancelled. A trip
                 // with no legs passes the All test.
@@ -89,7 +89,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     private static async Task<IReadOnlyList<Aircraft>> CandidateAircraftAsync(SaveDbContext db, Trip trip, CancellationToken ct)
     {
         IIncludableQueryable<Aircraft, AircraftType> query = db.Aircraft.AsNoTracking().Include(a => a.Type);
-        if (trip.Status == TripStatus.InProgress)
+        if (trip.Status == TripStatus.Accepted)
         {
             // Takes the first leg that carries an aircraft id; a null from FirstOrDefault fails
             // the pattern and falls through.
@@ -122,7 +122,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         {
             // A day hire is judged by the role stored on the crew member. Any other contract is
             // judged by crews.RoleOf over the known types.
-            if (c.Contract == CrewContract.DayHire)
+            if (c.Contract == CrewContract.PerFlight)
             {
                 if (c.Role != CrewRole.Captain)
                     why.Add("A day pilot hired as first officer flies as one.");

@@ -36,13 +36,13 @@ public sealed partial class CrewFlightService : ICrewFlightService
 		var aircraft = await db.Aircraft
 			.Include(a => a.Type)
 			.FirstOrDefaultAsync(a => a.Id == leg.AircraftId, ct);
-		if (trip is null || trip.Status != TripStatus.Running
+		if (trip is null || trip.Status != TripStatus.Accepted
 			|| trip.CaptainId is null || aircraft?.Type is null)
 		{
 			// A leg that already has a flight log ends as Reported, one without ends as Released;
 			// a null moment stops further advances.
 			leg.Phase = leg.FlightLogId is null
-				? CrewLegPhase.Released : CrewLegPhase.Reported;
+				? CrewLegPhase.Done : CrewLegPhase.Reported;
 			leg.NextMomentUtc = null;
 			await db.SaveChangesAsync(ct);
 			return;
@@ -52,10 +52,10 @@ public sealed partial class CrewFlightService : ICrewFlightService
 		// Also released when the trip still counts this leg as Pending or InProgress but no flight
 		// log exists.
 		if (current is null
-			|| (current.Status is (LegStatus.Pending or LegStatus.InProgress)
+			|| (current.Status is (LegStatus.Pending or LegStatus.Dispatched)
 				&& leg.FlightLogId is null))
 		{
-			leg.Phase = CrewLegPhase.Released;
+			leg.Phase = CrewLegPhase.Done;
 			leg.NextMomentUtc = null;
 			await db.SaveChangesAsync(ct);
 			return;
@@ -63,9 +63,9 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
 		// Once the aircraft is airborne the leg runs to its end; only a leg
 		// still on the ground is settled when the cutoff has passed.
-		if (leg.Phase is not (CrewLegPhase.Airborne or CrewLegPhase.Cruise
+		if (leg.Phase is not (CrewLegPhase.Airborne or CrewLegPhase.Airborne
 			or CrewLegPhase.Landed)
-			&& leg.Phase != CrewLegPhase.BlockedIn
+			&& leg.Phase != CrewLegPhase.Landed
 			&& TripRules.IsPastCutoff(trip, due, economy.Penalties, false))
 		{
 			// Settlement is timed at the due moment, not at now.
@@ -76,15 +76,15 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
 		switch (leg.Phase)
 		{
-			case CrewLegPhase.Holding:
+			case CrewLegPhase.Airborne:
 				await ReportAsync(db, leg, due, ct);
 				break;
-			case CrewLegPhase.Boarding:
+			case CrewLegPhase.Reported:
 				await BlockOutAsync(db, leg, trip, current, aircraft, due, now, ct);
 				break;
 			case CrewLegPhase.Airborne:
 				leg.TakeoffUtc = due;
-				leg.Phase = CrewLegPhase.Cruise;
+				leg.Phase = CrewLegPhase.Airborne;
 				// Landing is due plus airborne time, and the next moment is the top of descent
 				// before it.
 				leg.LandingUtc = due + CrewLegRules.Airborne(leg, Ai);
@@ -92,17 +92,17 @@ public sealed partial class CrewFlightService : ICrewFlightService
 				break;
 			// This guarded case must stay ahead of the plain Cruise case: without an arrival
 			// airport the leg goes to top of descent, with one it lands.
-			case CrewLegPhase.Cruise when leg.ArrivalIcao is null:
+			case CrewLegPhase.Airborne when leg.ArrivalIcao is null:
 				await TopOfDescentAsync(db, leg, trip, current, due, now, ct);
 				break;
-			case CrewLegPhase.Cruise:
+			case CrewLegPhase.Airborne:
 				await LandAsync(db, leg, aircraft, due, now, ct);
 				break;
 			case CrewLegPhase.Landed:
 				await BlockInAsync(db, leg, trip, aircraft, due, ct);
 				// Landed and BlockedIn return here, skipping the shared save below.
 				return;
-			case CrewLegPhase.BlockedIn:
+			case CrewLegPhase.Landed:
 				await DecisionDueAsync(db, leg, trip, due, now, ct);
 				return;
 			default:

@@ -61,7 +61,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             Trip? found = await peek.Trips.AsNoTracking().Include(t => t.Legs).FirstOrDefaultAsync(t => t.Id == tripId, ct);
             // A missing trip counts as Proposed, so it still takes the AcceptForCrewAsync path,
             // which reports its absence.
-            status = found?.Status ?? TripStatus.Proposed;
+            status = found?.Status ?? TripStatus.Open;
             if (found is not null && found.Status == TripStatus.Booked && !queuedOnly)
                 queuedWhy = await QueueWhyAsync(peek, found, aircraftId, captainId, firstOfficerId, ct);
         }
@@ -85,7 +85,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // The common case goes through TripService's door (AcceptForCrewAsync).
         switch (status)
         {
-            case TripStatus.Proposed:
+            case TripStatus.Open:
             case TripStatus.Booked:
                 // QueuedTake marks a take from the queue, Now a take asked for directly;
                 // CommitAsync gets this kind through the callback.

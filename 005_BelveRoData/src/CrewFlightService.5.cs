@@ -41,7 +41,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         {
             // Any non-rest period is turned into flight duty for this trip, and the pilot count
             // only grows: a two-pilot period stays at two for a one-pilot leg.
-            last.Kind      = CrewDutyKind.FlightDuty;
+            last.Kind      = CrewDutyKind.CrewTrip;
             last.TripId    = leg.TripId;
             last.Pilots    = Math.Max(last.Pilots, leg.PilotIds.Count());
             // The end only moves later, so a period already running past this leg's release keeps
@@ -57,7 +57,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             CrewMemberId= pilotId,
             StartUtc    = due,
             EndUtc      = release,
-            Kind        = CrewDutyKind.FlightDuty,
+            Kind        = CrewDutyKind.CrewTrip,
             TripId      = leg.TripId,
             Pilots      = leg.PilotIds.Count(),
         });
@@ -183,7 +183,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         if (trip == null) return;
 
         var now = Now;
-        foreach (var l in await db.CrewLegs.Where(l => l.TripId == tripId && l.Phase == CrewLegPhase.AwaitingDecision)
+        foreach (var l in await db.CrewLegs.Where(l => l.TripId == tripId && l.Phase == CrewLegPhase.Waiting)
                                            .ToListAsync(ct))
         {
             // A leg that never blocked in is marked done at the current time.
@@ -203,7 +203,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
         // Only a trip set down with no diversion field and a loaded aircraft is replanned; every
         // other case cancels what is still open.
-        if (trip.Status == TripStatus.SetDown && trip.DivertedAtIcao == null && jet != null)
+        if (trip.Status == TripStatus.Accepted && trip.DivertedAtIcao == null && jet != null)
             await ReplanAsync(db, trip, jet, now, ct);
         else
             await CancelOpenAsync(db, tripId, ct);
@@ -292,7 +292,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
         // Only a trip still Unstaffed can be taken off its queue.
         var trip = await db.Trips.FirstOrDefaultAsync(t => t.Id == tripId
-                                                        && t.Status == TripStatus.Unstaffed, ct);
+                                                        && t.Status == TripStatus.Booked, ct);
         if (trip == null) return "That booking is no longer there.";
 
         await CrewQueues.ClearAsync(db, trip, ct);

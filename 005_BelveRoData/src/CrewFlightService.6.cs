@@ -35,7 +35,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // appears once, however many qualifying trips it has, and only trips with a captain, an
         // aircraft and a company count.
         return await db.Trips.IgnoreQueryFilters(["Company"])
-            .Where(t => t.Status == TripStatus.Queued && t.BookedCaptainId != null && t.BookedAircraftId != null && t.CompanyId != null)
+            .Where(t => t.Status == TripStatus.Booked && t.BookedCaptainId != null && t.BookedAircraftId != null && t.CompanyId != null)
             .Select(t => t.CompanyId!.Value)
             .Distinct()
             .ToListAsync(ct);
@@ -68,7 +68,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         await using var db = await saveFactory.CreateDbContextAsync(ct);
         // The trip is reloaded in this context, and nothing happens if it has since left the
         // queue.
-        var trip = await db.Trips.FirstOrDefaultAsync(x => x.Id == looked.Id && x.Status == TripStatus.Queued, ct);
+        var trip = await db.Trips.FirstOrDefaultAsync(x => x.Id == looked.Id && x.Status == TripStatus.Booked, ct);
         if (trip == null) return;
         // Only while it is still booked to the aircraft and crew that were looked at.
         if (trip.BookedAircraftId != looked.BookedAircraftId ||
@@ -84,7 +84,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         using var _ = await _game.EnterAsync(ct);
         await using var db = await saveFactory.CreateDbContextAsync(ct);
         var trip = await db.Trips.Include(t => t.Legs)
-            .FirstOrDefaultAsync(t => t.Id == tripId && t.Status == TripStatus.Queued, ct);
+            .FirstOrDefaultAsync(t => t.Id == tripId && t.Status == TripStatus.Booked, ct);
         // A trip needs both a captain and an aircraft to be rechecked.
         if (trip?.BookedCaptainId is not { } cap || trip.BookedAircraftId is not { } jetId) return;
         // It acts only while the marker sentence is still there, so a trip that was already

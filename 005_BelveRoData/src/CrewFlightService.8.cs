@@ -35,7 +35,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // leg is marked done.
         if (trip is { Status: TripStatus.Booked, DivertedAtIcao: { } diverted })
         {
-            leg.Phase = CrewLegPhase.DivertChoice;
+            leg.Phase = CrewLegPhase.Waiting;
             leg.NextMomentUtc = nowUtc.AddHours(Ai.DiversionDecisionHours);
             CrewLegRules.Note(leg, nowUtc, $"Parked at {diverted}: the trip waits for your choice.");
             Tell(leg.CompanyId,

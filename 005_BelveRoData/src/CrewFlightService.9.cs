@@ -35,7 +35,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         var span = SpanOf(trip, now);
         // For a queued trip with a 24-hour lead, now Monday 10:00 and a start of Tuesday 12:00,
         // the start falls past Tuesday 10:00, so pastDue is true.
-        var pastDue = trip.Status == TripStatus.Queued && span.Item1 > now.AddHours(Ai.QueueLeadHours);
+        var pastDue = trip.Status == TripStatus.Booked && span.Item1 > now.AddHours(Ai.QueueLeadHours);
 
         // A delivery landing exactly at the trip start is not a blocker; only a later one is.
         if (a.DeliveryDueUtc is { } delivery && delivery > span.Item1)
@@ -43,17 +43,17 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
         var rented = FleetService.RentedOutProblem(a);
         if (rented != null) blockers.Add(rented);
-        if (trip.Status != TripStatus.Queued && a.InFlightSinceUtc.HasValue)
+        if (trip.Status != TripStatus.Booked && a.InFlightSinceUtc.HasValue)
             blockers.Add("Flying now: it can take a trip once it's parked.");
 
         // Belt and braces: a leg of another scheduled, uncrewed trip already holds this jet.
         // A queued trip skips this check.
-        if (trip.Status != TripStatus.Queued)
+        if (trip.Status != TripStatus.Booked)
         {
             // Only the count of matching legs matters; the selected captain ids are not read.
             var busy = await db.TripLegs.Where(l => l.AircraftId == a.Id && l.TripId != trip.Id)
                 .Join(
-                    db.Trips.Where(t => t.Status == TripStatus.Scheduled && !t.IsFreelance && t.CaptainId == null),
+                    db.Trips.Where(t => t.Status == TripStatus.Booked && !t.IsFreelance && t.CaptainId == null),
                     l => l.TripId, t => t.Id, (l, t) => t.CaptainId)
                 .ToListAsync(ct);
             if (busy.Count > 0) blockers.Add("On your trip in hand.");
@@ -77,7 +77,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                                                           || !readyInTime));
         }
 
-        if (trip.Status is TripStatus.Open or TripStatus.Queued)
+        if (trip.Status is TripStatus.Open or TripStatus.Booked)
         {
             // Cabin and management results stay null when their options are absent or cabin rules
             // are disabled, and Evaluate receives those nulls.

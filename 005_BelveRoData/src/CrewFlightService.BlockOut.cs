@@ -66,7 +66,7 @@ public sealed partial class CrewFlightService
                 // the destination forecast is.
                 if (tripLeg.IsOccupied && LegLog is not null && metar is not null && CrewLegRules.BelowMinimums(metar, Ai))
                 {
-                    WeatherWaivers.Apply(trip, WeatherDeclaration.Still, WeatherWaivers.Judge(WeatherDeclaration.Still, leg.FromIcao, new[] { metar }, due), due, LegLog);
+                    WeatherWaivers.Apply(trip, WeatherDeclaration.Delay, WeatherWaivers.Judge(WeatherDeclaration.Delay, leg.FromIcao, new[] { metar }, due), due, LegLog);
                 }
                 CrewLegRules.Note(leg, due, $"Held by the weather: {held}.");
                 Tell(leg.CompanyId, $"{jet.Registration} is held at {leg.FromIcao} by the weather: {held}.", due);
@@ -109,7 +109,7 @@ public sealed partial class CrewFlightService
         }
 
         // Only a Planned leg is promoted; any other status is left as it is.
-        if (tripLeg.Status == LegStatus.Pending) tripLeg.Status = LegStatus.Active;
+        if (tripLeg.Status == LegStatus.Pending) tripLeg.Status = LegStatus.Dispatched;
 
         // The flight plan is re-cut against the fuel they actually left with; it keeps the time it was first printed.
         tripLeg.OfpGeneratedUtc = tripLeg.OfpGeneratedUtc ?? due;

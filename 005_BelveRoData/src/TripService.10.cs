@@ -39,13 +39,13 @@ public sealed partial class TripService : ITripService
         var notes = new List<string>();
         if (wasDispatched) notes.Add($"Dispatch the leg to {leg.ToIcao} again with a new OFP.");
 
-        var weather = h.Kind == HappeningKind.Weather;
+        var weather = h.Kind == HappeningKind.WeatherChoice;
         // This is true only for weather that closes the origin side. For example, weather at the
         // origin skips the slot clearing and _cabins.RerouteAsync but still gets WeatherCarAsync.
         var departure = weather && WeatherChoices.SideOf(h) == ClosedSide.Origin;
         // An airport closure, or weather at the destination side, refreshes the destination runway
         // and frees the slots held at the airport the trip was booked to.
-        if (h.Kind == HappeningKind.AirportClosure || weather && !departure)
+        if (h.Kind == HappeningKind.WeatherChoice || weather && !departure)
         {
             // The runway length is kept unchanged when the new destination is not in the airport
             // table.
@@ -91,7 +91,7 @@ public sealed partial class TripService : ITripService
             if (leg is null) continue;                       // a row orphaned by rewriting the legs
             // Only open happenings are applied, each with its default choice, but every one found
             // is judged.
-            if (h.IsOpen) HappeningRules.Apply(trip, leg, h, HappeningRules.Default(h), HappeningResolver.Perf, Now, o);
+            if (h.IsOpen) HappeningRules.Apply(trip, leg, h, HappeningRules.Default(h), HappeningResolver.Default, Now, o);
             HappeningRules.Judge(h, trip, leg, o);
             // A happening the judging left unjudged is closed with zero loyalty, so it adds
             // nothing.

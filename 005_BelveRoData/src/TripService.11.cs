@@ -73,7 +73,7 @@ public sealed partial class TripService : ITripService
         db.LedgerEntries.Add(new LedgerEntry
         {
             CompanyId = companyId, OccurredUtc = at,
-            Category = LedgerCategory.CourierFee, Amount = -usd, TripId = trip.Id,
+            Category = LedgerCategory.TripServiceCost, Amount = -usd, TripId = trip.Id,
             Description = $"Courier: {line} to {to}, the {type.DisplayName} over what it lifts with the fuel {CourierMarker(leg)}"
         });
         // Loyalty moves only when the trip has a client and the configured loyalty step is not
@@ -134,9 +134,9 @@ public sealed partial class TripService : ITripService
     {
         var markers = Journey(trip, leg).Select(CourierMarker).ToList();
         var saved = await db.LedgerEntries.AsNoTracking()
-            .Where(e => e.TripId == trip.Id && e.Category == LedgerCategory.CourierFee && e.Description.StartsWith("Courier:"))
+            .Where(e => e.TripId == trip.Id && e.Category == LedgerCategory.TripServiceCost && e.Description.StartsWith("Courier:"))
             .Select(e => e.Description).ToListAsync(ct);
-        saved.AddRange(db.LedgerEntries.Local.Where(e => e.TripId == trip.Id && e.Category == LedgerCategory.CourierFee).Select(e => e.Description));
+        saved.AddRange(db.LedgerEntries.Local.Where(e => e.TripId == trip.Id && e.Category == LedgerCategory.TripServiceCost).Select(e => e.Description));
         return saved.Any(d => markers.Any(m => d.EndsWith(m, StringComparison.Ordinal)));
     }
 
@@ -370,7 +370,7 @@ public sealed partial class TripService : ITripService
         var checks = MaintenanceRules.FlyBlockers(jet, squawks, now, o)
             .Select(b => new ReadinessCheck("Maintenance", b, false, true)).ToList();
 
-        foreach (var s in squawks.Where(q => q.FixedUtc is null && q.Severity == SquawkSeverity.EveryFlight
+        foreach (var s in squawks.Where(q => q.FixedUtc is null && q.Severity == SquawkSeverity.Deferrable
             && q.DeferUntilUtc is { } d && d > now))
             checks.Add(new ReadinessCheck("Deferred",
                 $"\"{s.Title}\" is deferred until {s.DeferUntilUtc:ddd dd MMM HH:mm}Z, when it grounds {jet.Registration}. " +

@@ -69,7 +69,7 @@ public sealed partial class TripService : ITripService
     {
         var trips = await db.Trips
             .Where(t => t.CompanyId != null && (t.Status == TripStatus.Booked
-                || t.Status == TripStatus.InProgress || t.Status == TripStatus.BenchQueued)).ToListAsync(ct);
+                || t.Status == TripStatus.Accepted || t.Status == TripStatus.Booked)).ToListAsync(ct);
         // The excluded trip is dropped before its legs are loaded, so its leg crews never reach
         // the set.
         var ids = trips.Where(t => t.Id != exceptTripId).Select(t => t.Id).ToList();
@@ -96,7 +96,7 @@ public sealed partial class TripService : ITripService
     {
         var trips = await db.Trips
             .Where(t => t.CompanyId != null && (t.Status == TripStatus.Booked
-                || t.Status == TripStatus.InProgress || t.Status == TripStatus.Completed)).ToListAsync(ct);
+                || t.Status == TripStatus.Accepted || t.Status == TripStatus.Completed)).ToListAsync(ct);
         var onCrew = trips.SelectMany(t => new[] { t.CaptainId, t.CopilotId, t.BookedCaptainId, t.BookedFirstOfficerId })
             .Where(id => id is not null).Select(id => id!.Value).ToHashSet();
         // When no trip names anyone, this returns early and relief rows are not queried at all.
@@ -114,7 +114,7 @@ public sealed partial class TripService : ITripService
         // Reads bench-queued bookings that have a booked captain, without tracking, because the
         // result is only used for lookups.
         var queued = await db.Trips.AsNoTracking().Include(t => t.Legs)
-            .Where(t => t.Status == TripStatus.BenchQueued
+            .Where(t => t.Status == TripStatus.Booked
                 && t.BookedCaptainId != null)
             .ToListAsync(ct);
         var ids = queued.Select(t => t.Id).ToList();
@@ -285,7 +285,7 @@ public sealed partial class TripService : ITripService
                 // A pilot on leave past departure blocks the check, unless it is already blocked.
                 // A pilot still resting at departure flags it, but only while nobody has been
                 // briefed yet.
-                if (check.BlockedBy is null && p.Status == CrewStatus.OnLeave && p.LeaveEndsUtc > trip.DepartureWindowStartUtc)
+                if (check.BlockedBy is null && p.Status == CrewStatus.Hired && p.LeaveEndsUtc > trip.DepartureWindowStartUtc)
                     check = Blocked(check, p.Name + " is on leave until " + p.LeaveEndsUtc!.Value.ToString(
                         "ddd d MMM HH:mm", CultureInfo.InvariantCulture) + "Z — the leg can't fly without them.");
                 else if (CrewRules.RestUntilUtc(p, _crewTime!) is { } rested && brief.Count == 0 && rested > trip.DepartureWindowStartUtc)
@@ -330,7 +330,7 @@ public sealed partial class TripService : ITripService
             {
                 CompanyId = trip.CompanyId!.Value,
                 OccurredUtc = trip.DepartureWindowStartUtc,
-                Category = LedgerCategory.Crew,
+                Category = LedgerCategory.CrewPay,
                 Amount = -Chartered.QuickHireTotal(brief.Select(b => b.Pilot.DayRate).Sum(), _crewTime),
                 TripId = trip.Id,
                 LegId = leg.Id,
@@ -364,7 +364,7 @@ public sealed partial class TripService : ITripService
         // The blocking text changes with p's state: a retirement reason starting with the deserted
         // marker, a sick streak at the retirement threshold, or otherwise already being at the
         // desk.
-        var method = p.Status == CrewStatus.Retired && p.RetiredReason is { } r
+        var method = p.Status == CrewStatus.Released && p.RetiredReason is { } r
             && r.StartsWith(CrewStrings.DesertedMarker, StringComparison.Ordinal) ? "went quiet at" :
             _crewTime!.Ai.RetireAfterSick > 0 && p.SickStreak >= _crewTime.Ai.RetireAfterSick
                 ? "handed in their notice at" : "is already at";
@@ -375,7 +375,7 @@ public sealed partial class TripService : ITripService
                     ? " The captain's request on the way in brings " + p.Name + " in as " + role + " at " + leg.FromIcao + "."
                     : p.Name + " signed on with the desk with a seat free to fill on paper after your landing, and is the day's " + role + ".")
             : Blocked(check, p.Name + " " + method
-                + (p.Status == CrewStatus.Retired ? " " + company.HomeBaseIcao : " the desk")
+                + (p.Status == CrewStatus.Released ? " " + company.HomeBaseIcao : " the desk")
                 + " and the desk can't fly the leg without them.");
         if (bookable)
         {
@@ -400,7 +400,7 @@ public sealed partial class TripService : ITripService
                 await CrewRules.ApplyRestAsync(p, trip.Id, arrives, db, ct);
                 // Minutes is the duty span cut down to whole minutes.
                 db.CrewDutyDays.Add(new CrewDutyDay { CrewMemberId = p.Id,
-                    Kind = CrewDutyKind.Pilot, StartsUtc = hold, EndsUtc = arrives, Minutes = (int)((arrives - hold).TotalMinutes),
+                    Kind = CrewDutyKind.BesidePlayer, StartsUtc = hold, EndsUtc = arrives, Minutes = (int)((arrives - hold).TotalMinutes),
                     AircraftId = leg.AircraftId, TripId = trip.Id, LegId = leg.Id });
                 await PayStretchAsync(
                     db, trip, leg.FlightLog, p, ct);
@@ -441,7 +441,7 @@ public sealed partial class TripService : ITripService
         // Once per trip: an existing crew entry with the same prefix and suffix, dated no later
         // than block-out, means this pilot was already paid.
         if (await db.LedgerEntries.AnyAsync(e => e.TripId == trip.Id
-            && e.Category == LedgerCategory.Crew && e.Description.StartsWith(paidLine)
+            && e.Category == LedgerCategory.CrewPay && e.Description.StartsWith(paidLine)
             && e.Description.EndsWith("h more for the long leg") && e.OccurredUtc <= off, ct)) return;
         var release = on.AddMinutes(_crewTime.Ai.Duty.ReleaseMinutes);
         // Paid time runs to hire time plus QuickHireHours. A later DayEndsUtc that falls no later
@@ -459,7 +459,7 @@ public sealed partial class TripService : ITripService
         {
             CompanyId = trip.CompanyId!.Value,
             OccurredUtc = on,
-            Category = LedgerCategory.Crew,
+            Category = LedgerCategory.CrewPay,
             Amount = -pay,
             TripId = trip.Id,
             AircraftId = log.AircraftId,
@@ -476,7 +476,7 @@ public sealed partial class TripService : ITripService
         using var db = await _saves.CreateDbContextAsync(ct);
         _crewTime = await LoadCrewOptionsAsync(db, ct);
         var trip = await db.Trips.SingleAsync(t => t.CompanyId != null, ct);
-        if (trip.Status is TripStatus.InProgress or TripStatus.Completed)
+        if (trip.Status is TripStatus.Accepted or TripStatus.Completed)
             return (false, "Take the seat before this leg flies.");
         var legs = await db.TripLegs.Where(l => l.TripId == trip.Id).OrderBy(l => l.Sequence).ToListAsync(ct);
         // Once any leg has a start moment, the seat can no longer be taken.

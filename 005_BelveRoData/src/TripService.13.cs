@@ -52,7 +52,7 @@ public sealed partial class TripService : ITripService
         // company booking.
         trip.UpgradeBonusPercentPerClass = 0;
         tag(trip);
-        trip.Status = TripStatus.Assigned;
+        trip.Status = TripStatus.Booked;
         trip.CompanyId = company.Id;
         trip.BookedAircraftId = jet.Id;
         // The limit is computed only after the company and booked aircraft have been written onto
@@ -119,9 +119,9 @@ public sealed partial class TripService : ITripService
     private async Task<string?> ResolveDefaultAsync(SaveDbContext db, Trip trip, TripLeg leg, TripHappening h, HappeningOptions o, CancellationToken ct)
     {
         HappeningChoice choice = HappeningRules.Default(h);
-        if (h.Kind != HappeningKind.WeatherClosure || choice != HappeningChoice.Reroute)
+        if (h.Kind != HappeningKind.WeatherChoice || choice != HappeningChoice.Accept)
         {
-            await ResolveAsync(db, trip, leg, h, choice, HappeningResolver.Auto, o, ct);
+            await ResolveAsync(db, trip, leg, h, choice, HappeningResolver.Default, o, ct);
             return null;
         }
         List<string>? problems = await RerouteProblemsAsync(db, trip, leg, h, o, ct);
@@ -131,8 +131,8 @@ public sealed partial class TripService : ITripService
         HashSet<Guid> before = trip.Legs.Select(l => l.Id).ToHashSet();
         string bookedTo = leg.ToIcao;
         bool wasDispatched = leg.Status == LegStatus.Dispatched;
-        await ResolveAsync(db, trip, leg, h, choice, HappeningResolver.Auto, o, ct);
-        return choice == HappeningChoice.Reroute
+        await ResolveAsync(db, trip, leg, h, choice, HappeningResolver.Default, o, ct);
+        return choice == HappeningChoice.Accept
             ? await RerouteAsync(db, trip, leg, h, before, bookedTo, wasDispatched, o, ct)
             : null;
     }
@@ -146,7 +146,7 @@ public sealed partial class TripService : ITripService
         List<string> problems = new();
         string? alt = h.OfferIcao;
         if (alt is not null && await db.AirportDisruptions.AsNoTracking()
-                .AnyAsync(d => d.AirportIcao == alt && d.EndedUtc == null && (d.Source == null || d.Kind == DisruptionKind.Closure), ct))
+                .AnyAsync(d => d.AirportIcao == alt && d.EndedUtc == null && (d.Source == null || d.Kind == DisruptionKind.Closed), ct))
             problems.Add(alt + " has closed too.");
         if (WeatherChoices.SideOf(h) == ClosedSide.Departure
             && await AircraftForAsync(db, trip, ct) is { } jet
@@ -173,13 +173,13 @@ public sealed partial class TripService : ITripService
         bool wealthy = _moneyRules is { Enabled: true } money
             && ClientMoney.Traits(client, money) is { } traits
             && traits.Item1 >= Math.Max(1, money.SensitivityByBand.Length);
-        bool open = discretion != Discretion.Discreet;
-        NotableKind notable = WordOfMouth.Notable(trip, outcome, impression.Comfort, wealthy && open, open && (wealthy || discretion == Discretion.Public), o, penalty);
+        bool open = discretion != Discretion.Private;
+        NotableKind notable = WordOfMouth.Notable(trip, outcome, impression.Comfort, wealthy && open, open && (wealthy || discretion == Discretion.Attention), o, penalty);
         if (notable == NotableKind.None) return;
         // The client is named only when the client is Public and stories are on. The company is
         // named unless its rankings are hidden.
         await _story.PostWordAsync(db, trip, notable,
-            discretion == Discretion.Public && _story.StoriesOn ? client.Name : null,
+            discretion == Discretion.Attention && _story.StoriesOn ? client.Name : null,
             company.RankingsHidden ? null : company.Name, o, ct);
     }
 

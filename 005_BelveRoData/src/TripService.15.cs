@@ -126,7 +126,7 @@ public sealed partial class TripService
 
         // Whether the player is already flying a job themselves, with no hired captain.
         var parked = take == null
-            && await db.Trips.AnyAsync(t => t.Status == TripStatus.InProgress && t.CaptainId == null, ct);
+            && await db.Trips.AnyAsync(t => t.Status == TripStatus.Accepted && t.CaptainId == null, ct);
 
         // Reachability messages are kept apart so that they can replace the aircraft-location
         // blockers further down.

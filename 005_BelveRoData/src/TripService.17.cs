@@ -111,7 +111,7 @@ public sealed partial class TripService : ITripService
                 : await db.ClientAgendaEntries
                     .AsNoTracking()
                     .Where(e => e.ClientId == clientId
-                        && e.Status == AgendaStatus.Planned && e.Kind != AgendaKind.Private
+                        && e.Status == AgendaStatus.Planned && e.Kind != AgendaKind.Family
                         && e.FirmDateKey == null && e.ProjectId == null
                         && e.StartUtc > now
                         && e.StartUtc <= now.AddDays(o.Plans.HorizonDays))

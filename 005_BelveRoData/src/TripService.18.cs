@@ -16,7 +16,7 @@ public sealed partial class TripService : ITripService
     {
         var until = now.AddHours(o.DayBefore.FromHours + 1);
         var waiting = await db.Trips.Include(t => t.Legs).Include(t => t.Client)
-            .Where(t => t.CompanyId == companyId && t.Status == TripStatus.Confirmed && t.ClientId != null && t.SubcharterId == null
+            .Where(t => t.CompanyId == companyId && t.Status == TripStatus.Booked && t.ClientId != null && t.SubcharterId == null
                 && t.FirstBlockOutUtc == null && t.Pax > 0 && !t.IsFerry && !t.IsFreelance && t.DepartureWindowStartUtc <= until
                 && t.ContractId == null && t.JetCardId == null && t.CaptainId == null)
             .ToListAsync(ct);

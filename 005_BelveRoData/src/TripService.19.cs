@@ -39,7 +39,7 @@ public sealed partial class TripService : ITripService
 
         // Their open, unbooked non-trip agenda dates still ahead.
         var entries = await db.ClientAgendaEntries.Where(e => due.Contains(e.ClientId)
-            && e.Status == AgendaStatus.Open && e.Kind != ClientAgendaKind.Trip
+            && e.Status == AgendaStatus.Planned && e.Kind != ClientAgendaKind.Trip
             && e.FirmDateKey == null && e.ProjectId == null && e.StartUtc > now).ToListAsync(ct);
         // The lookup returns an empty sequence for a client with no entries, so QuoteDate gets
         // that and may return null.

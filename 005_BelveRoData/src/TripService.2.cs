@@ -119,16 +119,16 @@ public sealed partial class TripService : ITripService
         // are stated explicitly here.
         var booked = await db.Trips.AsNoTracking().IgnoreQueryFilters(["Company"])
             .Where(t => t.CompanyId == company.Id && t.Id != trip.Id && t.DeletedUtc == null
-                && (t.Status == TripStatus.Booked || t.Status == TripStatus.Committed))
+                && (t.Status == TripStatus.Booked || t.Status == TripStatus.Booked))
             .Include(t => t.Legs).ToListAsync(ct);
         // All Booked trips are passed. Committed trips go in by two separate tests, so one may
         // appear in both lists or in neither. The finder returns a function that is applied to
         // this trip.
         return (await ClashFinderAsync(db, company,
             [.. booked.Where(t => t.Status == TripStatus.Booked)],
-            [.. booked.Where(t => t.Status == TripStatus.Committed && PlayersOwn(t))],
+            [.. booked.Where(t => t.Status == TripStatus.Booked && PlayersOwn(t))],
             ct,
-            [.. booked.Where(t => t.Status == TripStatus.Committed && CrewsQueued(t))],
+            [.. booked.Where(t => t.Status == TripStatus.Booked && CrewsQueued(t))],
             company.ActiveAircraftId))(trip)?.Text;
     }
 
@@ -151,7 +151,7 @@ public sealed partial class TripService : ITripService
         var now = Now;
         var company = await db.Companies.AsNoTracking().SingleAsync(ct);
         var booked = await db.Trips.AsNoTracking()
-            .Where(t => t.Status == TripStatus.Committed && t.CompanyId == company.Id)
+            .Where(t => t.Status == TripStatus.Booked && t.CompanyId == company.Id)
             .ToListAsync(ct);
         // In hand means Booked with no captain. Unlike booked, this query does not filter by
         // company.

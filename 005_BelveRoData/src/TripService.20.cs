@@ -34,7 +34,7 @@ public sealed partial class TripService : ITripService
         // Any one trip in these states is enough; tripId is not checked here.
         var hasTrip = await db.Trips.AsNoTracking()
             .AnyAsync(t => t.ClientId == clientId && t.CompanyId == companyId &&
-                (t.Status == TripStatus.Confirmed || t.Status == TripStatus.Completed || t.Status == TripStatus.Underway), ct);
+                (t.Status == TripStatus.Booked || t.Status == TripStatus.Completed || t.Status == TripStatus.Accepted), ct);
         if (!hasTrip)
         {
             return null;

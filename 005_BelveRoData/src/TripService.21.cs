@@ -113,7 +113,7 @@ public sealed partial class TripService : ITripService
         if (trip is not null)
         {
             var leg = TripRules.NextLeg(trip);
-            if (leg is not null && leg.Status == LegStatus.Enroute &&
+            if (leg is not null && leg.Status == LegStatus.Dispatched &&
                 await DistanceToAsync(leg.FromIcao, latitude, longitude, ct) is { } d && d <= _money.Validation.AirportRadiusNm)
             {
                 TripRules.RecordBlockOut(trip, leg, blockOutUtc);

@@ -37,7 +37,7 @@ public sealed partial class TripService : ITripService
         if (trip.BookedCaptainId is not null) await CrewQueues.ClearAsync(db, trip, ct);
 
         // A quiet settled cancellation doesn't count against a passenger — theirs or the rep's.
-        if (s.Outcome is TripOutcome.Cancelled or TripOutcome.TooLate)
+        if (s.Outcome is TripOutcome.Cancelled or TripOutcome.Cancelled)
             _market?.OnSaved(db, b => b.RecordQuietCancel(trip.ClientId));
 
         // These defaults are what survives when the reputation block is skipped: no thanks, kept
@@ -316,7 +316,7 @@ public sealed partial class TripService : ITripService
         {
             // Revenue becomes the sum of the jet card revenue lines before RecordFlownAsync and
             // the ledger below read it.
-            s = s with { Revenue = jetCardLines.Where(l => l.Category == LedgerCategory.Revenue).Sum(l => l.Amount) };
+            s = s with { Revenue = jetCardLines.Where(l => l.Category == LedgerCategory.CharterRevenue).Sum(l => l.Amount) };
             trip.Revenue = s.Revenue;
         }
 
@@ -345,7 +345,7 @@ public sealed partial class TripService : ITripService
             {
                 db.LedgerEntries.Add(new LedgerEntry
                 {
-                    CompanyId = trip.CompanyId!.Value, OccurredUtc = Now, Category = LedgerCategory.Revenue,
+                    CompanyId = trip.CompanyId!.Value, OccurredUtc = Now, Category = LedgerCategory.CharterRevenue,
                     Amount = s.Revenue, Description = "Charter " + route + ", " + trip.ClientName + AgreedTimeNote(trip),
                     TripId = trip.Id,
                 });
@@ -354,7 +354,7 @@ public sealed partial class TripService : ITripService
             {
                 db.LedgerEntries.Add(new LedgerEntry
                 {
-                    CompanyId = trip.CompanyId!.Value, OccurredUtc = Now, Category = LedgerCategory.Revenue,
+                    CompanyId = trip.CompanyId!.Value, OccurredUtc = Now, Category = LedgerCategory.CharterRevenue,
                     Amount = trip.ChangeFeeAmount,
                     Description = $"Change fee {route}, {trip.ClientName}: the new time they asked for",
                     TripId = trip.Id,
@@ -365,7 +365,7 @@ public sealed partial class TripService : ITripService
             // same base; the change fee stays out of it.
             var taxable = jetCardLines is null
                 ? s.Revenue
-                : jetCardLines.Where(l => l.Category == LedgerCategory.Revenue).Sum(l => l.Amount);
+                : jetCardLines.Where(l => l.Category == LedgerCategory.CharterRevenue).Sum(l => l.Amount);
             // Excise is charged only when every stop is domestic; the collected and remitted
             // entries cancel each other to zero.
             var excise = Itinerary.AllStops(trip, ExciseTax.IsDomestic) ? ExciseTax.Amount(taxable, _money) : 0m;
@@ -464,7 +464,7 @@ public sealed partial class TripService : ITripService
         {
             db.LedgerEntries.Add(new LedgerEntry
             {
-                CompanyId = trip.CompanyId!.Value, OccurredUtc = Now, Category = LedgerCategory.Revenue,
+                CompanyId = trip.CompanyId!.Value, OccurredUtc = Now, Category = LedgerCategory.CharterRevenue,
                 Amount = tip.Amount, Description = $"Tip from {who}, {route}: {tip.Words}", TripId = trip.Id,
             });
             said.Add($"{who} tipped {Usd.Text(tip.Amount)}: {tip.Words}.");

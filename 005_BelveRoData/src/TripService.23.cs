@@ -45,7 +45,7 @@ public sealed partial class TripService : ITripService
             // block h is 499.5, which becomes 500.
             var hourlyCharge = Math.Round(hourly * (decimal)costs.BlockHours,
                 0, MidpointRounding.AwayFromZero);
-            Post(LedgerCategory.ReliabilityProgramFee, hourlyCharge,
+            Post(LedgerCategory.MaintenanceWork, hourlyCharge,
                 string.Create(CultureInfo.InvariantCulture,
                     $"Rental flight hours {route}: {costs.BlockHours:0.00} block h"),
                 log.BlockInUtc ?? Now);
@@ -66,7 +66,7 @@ public sealed partial class TripService : ITripService
         {
             // The ledger always gets this line, but the jet's reserve only grows when the variable
             // cost is positive.
-            Post(LedgerCategory.MaintenanceReserve, costs.Variable,
+            Post(LedgerCategory.MaintenanceWork, costs.Variable,
                 string.Create(CultureInfo.InvariantCulture,
                     $"Maintenance and reserves {route}: {costs.BlockHours:0.00} block h"));
             if (costs.Variable > 0)
@@ -79,7 +79,7 @@ public sealed partial class TripService : ITripService
             ? await _crowds.AtAsync(log.ArrivalIcao!, landingUtc, ct)
             : null;
         var fbo = EventCrowds.Fee(costs.Fees, airport);
-        Post(LedgerCategory.FboFee, fbo,
+        Post(LedgerCategory.FboCosts, fbo,
             airport is null ? $"Landing and handling at {log.ArrivalIcao ?? "?"}"
                 : $"Landing and handling at {log.ArrivalIcao} during {airport.Name}");
 
@@ -90,7 +90,7 @@ public sealed partial class TripService : ITripService
                 log.ArrivalIcao!, EventSlots.Day(log.LandingUtc!.Value), ct)))
         {
             var overflow = _slots.OverflowFee(type.Class, airport);
-            Post(LedgerCategory.FboFee, overflow,
+            Post(LedgerCategory.FboCosts, overflow,
                 $"Overflow parking at {log.ArrivalIcao} during {airport.Name}: no FBO slot");
             // The running total includes overflow so that the log line below reports it. Ground
             // power is not added.
@@ -107,7 +107,7 @@ public sealed partial class TripService : ITripService
                     && s.Limit == SquawkLimit.Grounded, ct)
                 ? charge : (decimal?)null : null;
         if (gpu is { } charge2)
-            Post(LedgerCategory.FboFee, charge2,
+            Post(LedgerCategory.FboCosts, charge2,
                 $"Ground power at {log.ArrivalIcao}: {jet.Registration}'s APU is out");
 
         _log.LogInformation(
@@ -123,7 +123,7 @@ public sealed partial class TripService : ITripService
         // The trip is stamped settled before it is recorded as flown.
         trip.SettledUtc = Now;
         await RecordFlownAsync(db, trip, s, ct);
-        if (s.Outcome == TripOutcome.Refused)
+        if (s.Outcome == TripOutcome.Cancelled)
         {
             // The fee is the pilot's share of the penalty: a 10,000 penalty at 35% posts -3,500. A
             // missing company id throws.
@@ -133,7 +133,7 @@ public sealed partial class TripService : ITripService
                 db.LedgerEntries.Add(new LedgerEntry
                 {
                     CompanyId = trip.CompanyId!.Value, OccurredUtc = Now,
-                    Category = LedgerCategory.SuspendedPayment, Amount = -fee,
+                    Category = LedgerCategory.Penalty, Amount = -fee,
                     TripId = trip.Id,
                     Description = string.Create(CultureInfo.InvariantCulture,
                         $"Missed freelance job {Itinerary.Route(trip, "→")} "
@@ -147,7 +147,7 @@ public sealed partial class TripService : ITripService
             db.LedgerEntries.Add(new LedgerEntry
             {
                 CompanyId = trip.CompanyId!.Value, OccurredUtc = Now,
-                Category = LedgerCategory.FinalSettlement, Amount = take,
+                Category = LedgerCategory.ManagementIncome, Amount = take,
                 TripId = trip.Id,
                 Description = string.Create(CultureInfo.InvariantCulture,
                     $"Freelance pay {Itinerary.Route(trip, "→")} "

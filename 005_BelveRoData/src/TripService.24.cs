@@ -63,7 +63,7 @@ public sealed partial class TripService : ITripService
             stampCoord, holidays, season, legNm);
         if (back is null) return;
         // A kept early notice reserves the return for the trip's company alone.
-        if (!back.DirectToPlayer && trip.Outcome == TripOutcome.EarlyNotice
+        if (!back.DirectToPlayer && trip.Outcome == TripOutcome.Cancelled
             && EarlyNoticeKept(db, trip, LateOptions))
         {
             back.DirectToPlayer = true;
@@ -88,7 +88,7 @@ public sealed partial class TripService : ITripService
 
         db.Trips.Add(back);
 
-        await CallOnCardAsync(db, back, JetCardCallSource.TenantTick, ct);
+        await CallOnCardAsync(db, back, JetCardCallSource.WayHome, ct);
         // OnReturnSaved runs only after the batch saves, and it never runs without a save tracker.
         _market?.OnSaved(db, batch => OnReturnSaved(batch, back));
         _log.LogInformation("{Client} booked their return {From}->{To} for {Departs:yyyy-MM-dd HH:mm}Z{Direct}",

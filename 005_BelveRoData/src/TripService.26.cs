@@ -39,7 +39,7 @@ public sealed partial class TripService : ITripService
         // Left as a query, not a list, so it is composed into the aircraft query below instead of
         // being loaded first.
         var assigned = board.CrewLegs
-            .Where(l => l.Phase != CrewLegPhase.Standby && l.Phase != CrewLegPhase.Done)
+            .Where(l => l.Phase != CrewLegPhase.Waiting && l.Phase != CrewLegPhase.Done)
             .Select(l => l.AircraftId);
         var ownPlane = await board.Aircraft.AsNoTracking()
             .Where(a => a.InFlightSinceUtc != null && !assigned.Contains(a.Id))

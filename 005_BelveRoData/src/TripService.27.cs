@@ -62,7 +62,7 @@ public sealed partial class TripService : ITripService
 			Kind = CrewDutyKind.Travel, TripId = trip.Id,
 		});
 		db.TravelTickets.Add(TravelTickets.New(
-				company.Id, p.Id, p.Name, TicketKind.Flight,
+				company.Id, p.Id, p.Name, TicketKind.Airline,
 				p.LocationIcao, leg.FromIcao, dutyStart, dutyEnd, fare,
 				""));
 		String done = string.Create(inv,

@@ -28,8 +28,8 @@ public sealed partial class TripService : ITripService
             var underway = await db.Trips.AsNoTracking()
                 .Where(t => t.ClientId == client.Id && t.CompanyId == companyId
                             && t.Id != settled.Id && t.ReturnOfTripId != settled.Id
-                            && (t.Status == TripStatus.Queued
-                                || (t.Status == TripStatus.InProgress && t.CaptainId != null)))
+                            && (t.Status == TripStatus.Booked
+                                || (t.Status == TripStatus.Accepted && t.CaptainId != null)))
                 .ToListAsync(ct);
             // Each trip is judged on its own, so one poor trip can queue several cancellations;
             // in-progress trips count only once a captain is assigned.
@@ -66,8 +66,8 @@ public sealed partial class TripService : ITripService
                 var candidates = await db.Trips.IgnoreQueryFilters(["Company"]).AsNoTracking()
                     .Where(t => t.ClientId == client.Id && t.Id != settled.Id && t.ReturnOfTripId != settled.Id
                                 && (t.ClientCancelDue == null || t.ClientCancelsAtUtc > Now)
-                                && (t.Status == TripStatus.Queued || t.Status == TripStatus.Prepping
-                                    || (t.Status == TripStatus.InProgress && t.CaptainId != null)))
+                                && (t.Status == TripStatus.Booked || t.Status == TripStatus.Booked
+                                    || (t.Status == TripStatus.Accepted && t.CaptainId != null)))
                     .ToListAsync(ct);
                 var ranked = new List<(Trip, int, bool)>();
                 // Contract, tender and freelance trips are never ranked.

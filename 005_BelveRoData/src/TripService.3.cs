@@ -84,7 +84,7 @@ public sealed partial class TripService : ITripService
         // Because && binds tighter than ||, the captain check applies only to Assigned trips; a
         // null FirstBlockOutUtc keeps out any trip that has already blocked out.
         var rows = await which.Include(t => t.Legs).Where(t =>
-                (t.Status == TripStatus.Open || t.Status == TripStatus.Filled || t.Status == TripStatus.Assigned && t.CaptainId != null)
+                (t.Status == TripStatus.Open || t.Status == TripStatus.Booked || t.Status == TripStatus.Booked && t.CaptainId != null)
                 && t.ContractId == null && t.TenderKind == TenderKind.None && !t.IsFreelance
                 && t.FirstBlockOutUtc == null)
             .ToListAsync(ct);
@@ -157,7 +157,7 @@ public sealed partial class TripService : ITripService
         // Positions come from the charter board when there is one, or else from
         // WorldPositionsAsync.
         return await _jetCard.TryCallAsync(db, job, holders, source,
-            job.Type is TripType.Charter,
+            job.Type is TripType.Executive,
             _boardTime is { } board ? board.PositionsAsync : WorldPositionsAsync,
             firmId, ct);
     }

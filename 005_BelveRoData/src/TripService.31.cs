@@ -143,7 +143,7 @@ public sealed partial class TripService : ITripService
             saidNone,
             LateNotices.Share(lead, null, gourmand, points, o),
             noShowLimit, noShowMinutes,
-            trip.Status == TripStatus.LoadingDelayed,
+            trip.Status == TripStatus.Accepted,
             late is null ? null : LateNotices.LatestTime(late, o));
     }
 }

@@ -61,11 +61,11 @@ public sealed partial class TripService : ITripService
         trip.Revenue = 0m;
         trip.PenaltyAmount = 0m;
         trip.OutcomeNote = note;
-        trip.Status = TripStatus.ClientCancelled;
+        trip.Status = TripStatus.Cancelled;
 
         // Only legs still Scheduled or Blocked are cancelled; legs in any other status keep it.
         foreach (var leg in trip.Legs
-                     .Where(l => l.Status is LegStatus.Pending or LegStatus.Blocked))
+                     .Where(l => l.Status is LegStatus.Pending or LegStatus.Pending))
             leg.Status = LegStatus.Voided;
 
         trip.ClientCancelReason = reason;
@@ -110,7 +110,7 @@ public sealed partial class TripService : ITripService
             // TripRevenue and 200 in another category leave Revenue at 300, yet both lines are
             // written to the ledger.
             trip.Revenue = splits
-                .Where(l => l.Category == LedgerCategory.TripRevenue)
+                .Where(l => l.Category == LedgerCategory.CharterRevenue)
                 .Sum(l => l.Amount);
         }
         else if (fee > 0)
@@ -121,7 +121,7 @@ public sealed partial class TripService : ITripService
             {
                 CompanyId = trip.CompanyId!.Value,
                 OccurredUtc = Now,
-                Category = LedgerCategory.TripRevenue,
+                Category = LedgerCategory.CharterRevenue,
                 Amount = fee,
                 Description = $"Cancellation fee: {who}, {trip.OriginIcao} to {trip.DestinationIcao}",
                 TripId = trip.Id,
@@ -151,8 +151,8 @@ public sealed partial class TripService : ITripService
                 // With no fresh booking the entry is freed but keeps its old TripId; otherwise it
                 // is pointed at the fresh trip.
                 entry.Status = fresh is null
-                    ? AgendaStatus.Freed
-                    : AgendaStatus.Booked;
+                    ? AgendaStatus.Dropped
+                    : AgendaStatus.Contracted;
                 entry.TripId = fresh?.Id ?? entry.TripId;
             }
         }

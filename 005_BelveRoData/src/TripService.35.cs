@@ -132,12 +132,12 @@ public sealed partial class TripService : ITripService
         if (valid)
         {
             await ParkAsync(db, aircraft, log, trip,
-                leg is { Status: LegStatus.Active } && log.DepartureIcao == leg.FromIcao ? leg : null, ct);
+                leg is { Status: LegStatus.Dispatched } && log.DepartureIcao == leg.FromIcao ? leg : null, ct);
         }
 
         // A flight with no active trip leg books its costs against no trip. It returns a null
         // completion unless voided.
-        if (trip is null || leg is not { Status: LegStatus.Active })
+        if (trip is null || leg is not { Status: LegStatus.Dispatched })
         {
             if (valid)
             {
@@ -245,7 +245,7 @@ public sealed partial class TripService : ITripService
             // split trip.
             foreach (var moved in trip.Legs.Where(l => l.Sequence > leg.Sequence))
             {
-                moved.Status = LegStatus.Rebooked;
+                moved.Status = LegStatus.Voided;
             }
 
             // Example: block-in 10:00 and a window opening 16:00 the next day log a 30 h wait.

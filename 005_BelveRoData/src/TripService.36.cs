@@ -38,7 +38,7 @@ public sealed partial class TripService : ITripService
         if (sheet is null) { return (Loyalty: 0, Line: null); }
 
         var options = this.ConfirmOptions;
-        if (s.Outcome is not (TripOutcome.Booked or TripOutcome.Grounded or TripOutcome.Cancelled))
+        if (s.Outcome is not (TripOutcome.None or TripOutcome.Stranded or TripOutcome.Cancelled))
         {
             // Setting Result keeps the query above from returning this contact on a later call,
             // while loyalty stays zero.

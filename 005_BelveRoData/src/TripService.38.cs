@@ -50,7 +50,7 @@ public sealed partial class TripService : ITripService
         // Only planned or cleared legs that have not blocked out are considered, and they are
         // taken in sequence order.
         foreach (var leg in trip.Legs
-                     .Where(leg => leg.Status is LegStatus.Pending or LegStatus.Cleared
+                     .Where(leg => leg.Status is LegStatus.Pending or LegStatus.Dispatched
                          && leg.BlockOutUtc is null).OrderBy(l => l.Sequence))
         {
             double? metres = await DistanceNmAsync(leg.FromIcao, leg.ToIcao, ct);
@@ -164,7 +164,7 @@ public sealed partial class TripService : ITripService
     private async Task<string?> AssistantChangeBlockerAsync(SaveDbContext db, Trip trip,
         AssistantData d, DateTime now, CancellationToken ct)
     {
-        if (trip.Status != TripStatus.Confirmed || trip.SubcharterId.HasValue)
+        if (trip.Status != TripStatus.Booked || trip.SubcharterId.HasValue)
             return "It's no longer your booking to change.";
 
         // A request is stale if the departure it recorded no longer matches the first leg's

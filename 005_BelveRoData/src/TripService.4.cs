@@ -129,7 +129,7 @@ public sealed partial class TripService : ITripService
         // Only finished trips are returned, newest update first. The count is clamped, so 0 asks
         // for 1 and 500 asks for 100.
         return await db.Trips.AsNoTracking()
-            .Where(t => t.Status == TripStatus.Completed || t.Status == TripStatus.Declined || t.Status == TripStatus.Cancelled)
+            .Where(t => t.Status == TripStatus.Completed || t.Status == TripStatus.Cancelled || t.Status == TripStatus.Cancelled)
             .OrderByDescending(t => t.UpdatedUtc)
             .Take(Math.Clamp(count, 1, 100))
             .ToListAsync(ct);
@@ -171,7 +171,7 @@ public sealed partial class TripService : ITripService
                 c.Reply += $" An operator flies it for you now, on its own plan: they'll fly {trip.Pax} as booked.";
             else if (c.ReplyKind == "party" && sheet?.PartyChange is int change && trip is not null
                 && !Confirmations.UnderWay(trip)
-                && trip.Status is TripStatus.Confirmed or TripStatus.Booked
+                && trip.Status is TripStatus.Booked or TripStatus.Booked
                 && trip.Pax + change >= 1)
             {
                 // Only a growing party is checked against seats; a shrinking one is applied
@@ -250,15 +250,15 @@ public sealed partial class TripService : ITripService
     /// </summary>
     internal async Task<TripSettlement> ClearAsync(SaveDbContext db, Trip trip, string note, CancellationToken ct)
     {
-        var settlement = new TripSettlement(TripOutcome.Cleared, 0m, 0m, note);
+        var settlement = new TripSettlement(TripOutcome.None, 0m, 0m, note);
         if (trip.SubcharterId is not null)
             await SubcharterService.ReleaseForCancelAsync(db, trip, null, Now, _money.Penalties,
                 _operators ?? new BelveRo.Core.Operators.OperatorOptions(), true, ct);
-        trip.Outcome = TripOutcome.Cleared;
+        trip.Outcome = TripOutcome.None;
         trip.Revenue = 0m;
         trip.PenaltyAmount = 0m;
         trip.OutcomeNote = note;
-        trip.Status = TripStatus.Declined;
+        trip.Status = TripStatus.Cancelled;
         foreach (var leg in trip.Legs.Where(l => l.Status is LegStatus.Pending or LegStatus.Pending))
             leg.Status = LegStatus.Voided;
         await BookAsync(db, trip, settlement, ct, null, null, true);

@@ -172,7 +172,7 @@ public sealed partial class TripService : ITripService
                 {
                     CompanyId = company.Id,
                     OccurredUtc = Now,
-                    Category = LedgerCategory.TravelReimbursement,
+                    Category = LedgerCategory.CrewTravel,
                     Amount = -ticket,
                     TripId = trip.Id,
                     Description = $"Airline ticket for {fo.Name}: " +
@@ -187,11 +187,11 @@ public sealed partial class TripService : ITripService
                         CrewMemberId = fo.Id,
                         StartUtc = arrives,
                         EndUtc = foDone,
-                        Kind = CrewDutyKind.CheckRide,
+                        Kind = CrewDutyKind.BesidePlayer,
                         TripId = trip.Id,
                     });
                 db.TravelTickets.Add(TravelTickets.New(
-                    company.Id, fo.Id, fo.Name, TicketKind.Relief,
+                    company.Id, fo.Id, fo.Name, TicketKind.Airline,
                     fo.LocationIcao, leg.FromIcao, arrives, foDone, ticket));
                 check = check with { Warnings = [.. check.Warnings,
                     FirstOfficerArrives(fo.Name, fo.LocationIcao,
@@ -254,7 +254,7 @@ public sealed partial class TripService : ITripService
 
         // Past this point the leg is committed to flying. The OFP figures overwrite the block
         // value restored earlier.
-        leg.Status = LegStatus.Flying;
+        leg.Status = LegStatus.Dispatched;
         leg.OfpGeneratedUtc = ofp!.GeneratedUtc;
         leg.OfpAlternateIcao = ofp.AlternateIcao;
         leg.OfpPlannedRampFuelLb = ofp.PlannedRampFuelLb;

@@ -13,9 +13,9 @@ public sealed partial class TripService : ITripService
     {
         // Include any tracked-but-unsaved happenings added this session alongside persisted ones.
         var pending =
-            db.TripHappenings.Local.Any(h => h.LegId == leg.Id && h.Kind == HappeningKind.Choice && h.Choice == null)
+            db.TripHappenings.Local.Any(h => h.LegId == leg.Id && h.Kind == HappeningKind.WeatherChoice && h.Choice == null)
             || await db.TripHappenings.AnyAsync(
-                h => h.LegId == leg.Id && h.Kind == HappeningKind.Choice && h.Choice == null, ct);
+                h => h.LegId == leg.Id && h.Kind == HappeningKind.WeatherChoice && h.Choice == null, ct);
 
         return pending ? 1 : 0;
     }

@@ -84,9 +84,9 @@ public sealed partial class TripService : ITripService
         var preferred = Firms.Preferred(firm, companyId, standing, accounts, holderOpen);
         // A takeover is dropped when the firm does not count as open for the number of travellers
         // who have flown.
-        if (preferred == PreferredMove.Takes
+        if (preferred == PreferredMove.Named
             && !Firms.IsOpen(travellerRelations.Count, accounts))
-            preferred = PreferredMove.Nothing;
+            preferred = PreferredMove.None;
         var lostActivity = await FirmAccountStore.AfterTripAsync(
             db, firm, companyId, good, accounts, Reputation, Now, ct,
             FirmLifeOptions);
@@ -98,22 +98,22 @@ public sealed partial class TripService : ITripService
         // A held account, or one resolved as lost at this exact Now, cancels any preferred move.
         if (account is not null && (Firms.Held(account, Now)
             || account.Risk == AccountRisk.Lost && account.ResolvedUtc == Now))
-            preferred = PreferredMove.Nothing;
+            preferred = PreferredMove.None;
         // A loss is ignored while PreferredHeldUntilUtc is still in the future.
         if (preferred == PreferredMove.Lost
             && firm.PreferredHeldUntilUtc is { } heldUntil && heldUntil > Now)
-            preferred = PreferredMove.Nothing;
+            preferred = PreferredMove.None;
         var clockNow = Now;
         // Any started agreement for the firm with status 2 freezes the preference.
         if (await db.TravelAgreements.IgnoreQueryFilters(["Company"])
             .AnyAsync(x => x.FirmId == firm.Id && x.Status == 2
                            && x.StartsUtc <= clockNow, ct))
-            preferred = PreferredMove.Nothing;
+            preferred = PreferredMove.None;
 
         switch (preferred)
         {
             // A takeover resets PreferredSinceUtc, sends a notice and posts the preferred payment.
-            case PreferredMove.Takes:
+            case PreferredMove.Named:
                 firm.PreferredCompanyId = companyId;
                 firm.PreferredSinceUtc = Now;
                 Notify?.Add(companyId,

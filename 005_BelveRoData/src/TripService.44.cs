@@ -103,7 +103,7 @@ public sealed partial class TripService : ITripService
         var blocks = new Dictionary<TripLeg, TimeSpan>();
         // Block times are computed only for planned or in-flight legs, and any other leg is looked
         // up as a zero TimeSpan at the end.
-        foreach (var leg in planned.Where(l => l.Status is LegStatus.Pending or LegStatus.InFlight))
+        foreach (var leg in planned.Where(l => l.Status is LegStatus.Pending or LegStatus.Dispatched))
             blocks[leg] = await LegBlockAsync(trip, leg, aircraft?.Type, pass, ct);
 
         // On company trips, live starts out null, so it is set only from the first leg that

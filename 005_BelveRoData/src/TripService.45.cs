@@ -20,7 +20,7 @@ public sealed partial class TripService : ITripService
         // Only Released and Cancelled legs are treated as closed; every other phase counts as
         // crewed, and all four seat ids are pulled.
         var crewed = await db.CrewLegs
-            .Where(l => l.Phase != CrewLegPhase.Released && l.Phase != CrewLegPhase.Cancelled)
+            .Where(l => l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Cancelled)
             .Select(l => new { l.CaptainId, l.FirstOfficerId, l.ReliefPilotId, l.ReliefPilot2Id })
             .ToListAsync(ct);
         // Empty seats are null and drop out through OfType<Guid>, so they add nothing to the set.

@@ -59,7 +59,7 @@ public sealed partial class TripService : ITripService
                 : null;
             // A credit is quoted only for WeatherClear when the weather-car service exists and
             // OfferIcao is set.
-            decimal? fareCredit = h.Kind == HappeningKind.WeatherClear && _cabins is not null && h.OfferIcao is { } cleared
+            decimal? fareCredit = h.Kind == HappeningKind.WeatherChoice && _cabins is not null && h.OfferIcao is { } cleared
                 ? await _cabins.WeatherCarQuoteAsync(db, trip, cleared, ct)
                 : null;
             return HappeningRules.Card(h, trip, leg, opts,

@@ -37,7 +37,7 @@ public sealed partial class TripService : ITripService
 		if (contacts.Count == 0)
 			return null;
 		var options = LateOptions;
-		var completed = s.Outcome is TripOutcome.Delivered or TripOutcome.Diverted or TripOutcome.Carried;
+		var completed = s.Outcome is TripOutcome.Delivered or TripOutcome.Diverted or TripOutcome.Delivered;
 		foreach (var contact in contacts) {
 			JudgeNotice(contact, trip, options, Now);
 			// A contact the judging left without a result is closed as set-aside so none stays
@@ -55,7 +55,7 @@ public sealed partial class TripService : ITripService
 				{
 					CompanyId = companyId,
 					OccurredUtc = Now,
-					Category = LedgerCategory.Goodwill,
+					Category = LedgerCategory.Penalty,
 					Amount = -Math.Min(contact.RemedyUsd, s.Revenue),
 					Description =
 						$"Goodwill discount {Itinerary.Route(trip, "→")}, {trip.ClientName}: told they'd be late",

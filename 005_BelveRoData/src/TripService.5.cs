@@ -146,8 +146,8 @@ public sealed partial class TripService : ITripService
             OriginIcao = jet.LocationIcao, DestinationIcao = toIcao,
             DistanceNm = Math.Round(nm!.Value),
             EstimatedBlockHours = kt > 0 ? CharterPricing.EstimateBlockHours(nm.Value, kt, _money.BlockTime) : 0,
-            Type = TripType.OneWay, Pax = 0, MinClass = jet.Type.Class, Price = 0m, PayoutPercent = 100m,
-            ClientName = "Positioning flight", ClientGroup = ClientGroup.Retail,
+            Type = TripType.Executive, Pax = 0, MinClass = jet.Type.Class, Price = 0m, PayoutPercent = 100m,
+            ClientName = "Positioning flight", ClientGroup = ClientGroup.Corporate,
             // A week to fly it, from the moment it is taken.
             DepartureWindowStartUtc = Now, DepartureWindowEndUtc = Now.AddDays(7), ExpiresUtc = Now.AddDays(7),
             RegionId = _boardTime is not null ? await _boardTime.RegionIdAsync(jet.LocationIcao, ct) : null,
@@ -265,8 +265,8 @@ public sealed partial class TripService : ITripService
         // Both the last flight and every flight in the list are checked, so one positioning flight
         // anywhere removes all traits.
         if (options is { Enabled: true } && client is not null
-            && lastFlight?.Purpose != FlightPurpose.Positioning
-            && !flights.Any(f => f.Purpose == FlightPurpose.Positioning))
+            && lastFlight?.Purpose != FlightPurpose.Company
+            && !flights.Any(f => f.Purpose == FlightPurpose.Company))
             return ClientTraits.Of(client.Id, options);
         // Positioning flights, disabled traits and trips with no client all give this same empty
         // list.
@@ -281,7 +281,7 @@ public sealed partial class TripService : ITripService
     {
         // On-time, late and very-late outcomes mean the client arrived. Any other outcome goes on
         // to release the remainder.
-        if (s.Outcome is TripOutcome.Delivered or TripOutcome.DeliveredLate or TripOutcome.VeryLate) return;
+        if (s.Outcome is TripOutcome.Delivered or TripOutcome.DeliveredLate or TripOutcome.DeliveredLate) return;
         // Only trips still Booked as this trip's return are released. Trips already started,
         // settled or cancelled are left alone.
         var booked = await db.Trips

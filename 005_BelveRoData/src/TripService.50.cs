@@ -18,7 +18,7 @@ public sealed partial class TripService : ITripService
     /// </summary>
     private static async Task<HashSet<Guid>> OnAnotherCrewAsync(SaveDbContext db, CancellationToken ct) =>
         (await db.CrewLegs
-            .Where(l => l.Phase != CrewLegPhase.Returned && l.Phase != CrewLegPhase.Downed)
+            .Where(l => l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Cancelled)
             .Select(l => new { l.CaptainId, l.FirstOfficerId, l.ReliefPilotId, l.ReliefPilot2Id })
             .ToListAsync(ct))
             .SelectMany(l => new Guid?[] { l.CaptainId, l.FirstOfficerId, l.ReliefPilotId, l.ReliefPilot2Id })
@@ -31,7 +31,7 @@ public sealed partial class TripService : ITripService
         // Throws unless exactly one company row exists.
         var company = await db.Companies.AsNoTracking().SingleAsync(ct);
         var trips = await db.Trips.AsNoTracking()
-            .Where(t => t.Status == TripStatus.Draft && t.CompanyId == company.Id)
+            .Where(t => t.Status == TripStatus.Open && t.CompanyId == company.Id)
             .ToListAsync(ct);
         // Booked trips with no captain assigned.
         var unstaffed = await db.Trips.AsNoTracking()

@@ -32,7 +32,7 @@ public sealed partial class TripService : ITripService
             // With no closures, trips are never loaded.
             if (wdi.Count > 0)
                 foreach (var trip in await db.Trips.Include(t => t.Legs).Include(t => t.Client)
-                    .Where(t => t.Status == TripStatus.Confirmed).ToListAsync(ct))
+                    .Where(t => t.Status == TripStatus.Booked).ToListAsync(ct))
                 {
                     var leg = TripRules.NextLeg(trip);
                     // A leg with a block-out time has already departed and is skipped; a closure

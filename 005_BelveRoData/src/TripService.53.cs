@@ -49,7 +49,7 @@ public sealed partial class TripService : ITripService
             : trip.EventName is { Length: > 0 } name ? name : $"your trip to {trip.DestinationIcao}";
         db.ClientHistories.Add(new ClientHistory
         {
-            ClientId = clientId, CompanyId = companyId, Kind = ClientHistoryKind.Missed, AtUtc = Now,
+            ClientId = clientId, CompanyId = companyId, Kind = ClientHistoryKind.MissedMustGo, AtUtc = Now,
             Line = ClientLifeEvents.MissedLine(what),
             Data = JsonSerializer.Serialize(new { trip = trip.Id, outcome = s.Outcome.ToString() })
         });
@@ -144,7 +144,7 @@ public sealed partial class TripService : ITripService
             AirportIcao = arrival,
             FboId = fboId,
             ChainKey = FboDeals.ChainOf(quote, fboId, facilities),
-            Kind = FboUseKind.Arrival,
+            Kind = FboUseKind.Parked,
             AtUtc = log.BlockInUtc ?? Now,
             LegId = leg?.Id,
             ContractId = kept is null && judged == ContractExemption.None ? null : contract?.Id,

@@ -39,7 +39,7 @@ public sealed partial class TripService : ITripService
     {
         // Freelance trips and trips without a company have no company ledger to refund into, so
         // nothing happens for them.
-        if (s.Outcome is not (TripOutcome.Cancelled or TripOutcome.Refused or TripOutcome.Bumped)
+        if (s.Outcome is not (TripOutcome.Cancelled or TripOutcome.Cancelled or TripOutcome.Cancelled)
             || trip.IsFreelance
             || trip.CompanyId is not { } companyId)
         {
@@ -49,13 +49,13 @@ public sealed partial class TripService : ITripService
         // The database query only sees saved rows.
         var paid = await db.LedgerEntries
             .Where(e => e.TripId == trip.Id
-                && e.Category == LedgerCategory.CrewExpense
+                && e.Category == LedgerCategory.CrewTravel
                 && e.Description.StartsWith("Courier:"))
             .ToListAsync(ct);
         // This adds courier lines added earlier in the same unit of work but not yet saved. The
         // Added-state filter keeps rows the query above already returned from being counted twice.
         paid.AddRange(db.LedgerEntries.Local.Where(e => e.TripId == trip.Id
-            && e.Category == LedgerCategory.CrewExpense
+            && e.Category == LedgerCategory.CrewTravel
             && e.Description.StartsWith("Courier:")
             && db.Entry(e).State == EntityState.Added));
 
@@ -77,7 +77,7 @@ public sealed partial class TripService : ITripService
             {
                 CompanyId = companyId,
                 OccurredUtc = Now,
-                Category = LedgerCategory.CrewExpense,
+                Category = LedgerCategory.CrewTravel,
                 Amount = -line.Amount,
                 TripId = trip.Id,
                 Description = $"Courier refunded, the trip off before its bags went {CourierMarker(leg)}",

@@ -47,7 +47,7 @@ public sealed partial class TripService : ITripService
         HashSet<Guid> openTrips = askTrips.Count == 0
             ? []
             : (await db.Trips.AsNoTracking()
-                .Where(t => askTrips.Contains(t.Id) && t.Status == TripStatus.Ask)
+                .Where(t => askTrips.Contains(t.Id) && t.Status == TripStatus.Open)
                 .Select(t => t.Id)
                 .ToListAsync(ct)).ToHashSet();
 

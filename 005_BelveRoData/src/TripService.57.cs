@@ -102,7 +102,7 @@ public sealed partial class TripService : ITripService
                     // choice.
                     if (miss is not null)
                     {
-                        await ResolveAsync(db, trip, leg, miss, BelveRo.Core.Happenings.HappeningRules.Default(miss.Kind), HappeningResolver.Office, opts, ct);
+                        await ResolveAsync(db, trip, leg, miss, BelveRo.Core.Happenings.HappeningRules.Default(miss.Kind), HappeningResolver.Default, opts, ct);
                         log.Add(miss.Outcome ?? "");
                     }
                     continue;

@@ -68,7 +68,7 @@ public sealed partial class TripService : ITripService
             .ThenBy(c => c.LocationIcao == atIcao ? 0 : 1)     // already at the departure field: no deadhead at all
             .ThenBy(c => queued.ContainsKey(c.Id) ? 1 : 0)     // no hiring or transfer in flight first
             .ThenBy(c => c.ArrivesUtc ?? DateTime.MinValue)    // earliest arrival first
-            .ThenBy(c => c.Contract == CrewContract.Retainer ? 0 : 1)
+            .ThenBy(c => c.Contract == CrewContract.Monthly ? 0 : 1)
             .FirstOrDefault();
     }
 
@@ -105,7 +105,7 @@ public sealed partial class TripService : ITripService
             CompanyId = trip.CompanyId!.Value,
             CrewMemberId = fo.Id,
             TripId = trip.Id,
-            Kind = CrewDutyKind.Flight,
+            Kind = CrewDutyKind.CrewTrip,
             StartUtc = blockOut.AddMinutes(-_crewTime.ReportMinutesBeforeDeparture),
             EndUtc = blockIn.AddMinutes(_crewTime.Ai.Duty.ReleaseMinutes),
             FlightHours = Math.Round(FlightCosts.ActiveBlockHours(log), 2),
@@ -145,7 +145,7 @@ public sealed partial class TripService : ITripService
                     {
                         CompanyId = trip.CompanyId!.Value,
                         OccurredUtc = blockInUtc,
-                        Category = LedgerCategory.CrewWages,
+                        Category = LedgerCategory.CrewPay,
                         Amount = -pay,
                         TripId = trip.Id,
                         AircraftId = log.AircraftId,
@@ -168,7 +168,7 @@ public sealed partial class TripService : ITripService
             return;
         }
 
-        if (fo.Contract != CrewContract.DayRate
+        if (fo.Contract != CrewContract.PerFlight
             || log.BlockOutUtc is not { } blockOut || log.BlockInUtc is not { } arrivedUtc)
             return;
         // The count runs from block-out to arrival, measured against the last paid day. A zero or
@@ -180,7 +180,7 @@ public sealed partial class TripService : ITripService
         {
             CompanyId = trip.CompanyId!.Value,
             OccurredUtc = arrivedUtc,
-            Category = LedgerCategory.CrewWages,
+            Category = LedgerCategory.CrewPay,
             Amount = -fo.DayRate * days,
             TripId = trip.Id,
             AircraftId = log.AircraftId,

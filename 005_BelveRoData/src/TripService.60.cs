@@ -22,7 +22,7 @@ public sealed partial class TripService
             return (blocker, []);
 
         // Paused sessions block as well as open ones.
-        if (await db.FlightSessions.AnyAsync(s => s.TripId == trip.Id && (s.Status == FlightSessionStatus.Open || s.Status == FlightSessionStatus.Paused), ct))
+        if (await db.FlightSessions.AnyAsync(s => s.TripId == trip.Id && (s.Status == FlightSessionStatus.Open || s.Status == FlightSessionStatus.Held), ct))
             return ("A flight of this trip is still open: finish it first.", []);
         if (!trip.IsFreelance)
         {

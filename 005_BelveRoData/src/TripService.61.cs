@@ -66,7 +66,7 @@ public sealed partial class TripService
             ? Confirmations.PartyChange(row.Id, trip.Pax, aircraft?.Type is not null ? CabinRules.Seats(aircraft, _cabinRules) : null) : null;
         // The registration and type go on the sheet only for planned trips, trips with a booked
         // aircraft, or trips with a leg out of scope.
-        var disturbs = trip.Status == TripStatus.Planned || trip.BookedAircraftId is not null || trip.Legs.Any(l => !l.InScope);
+        var disturbs = trip.Status == TripStatus.Booked || trip.BookedAircraftId is not null || trip.Legs.Any(l => !l.InScope);
         var reg = disturbs ? aircraft?.Registration : null;
         var type = disturbs ? aircraft?.Type?.DisplayName : null;
         var posA = leg?.ArrivalFboId;

@@ -138,7 +138,7 @@ public sealed partial class TripService : ITripService
                 // Only this stop's slot moves. A trip that ends up a no-show gets a new expiry
                 // from the penalty rules.
                 TripRules.MoveSlot(trip, stop, LateNotices.MovedStartUtc(trip, stop, forecast.DueUtc, announcedUtc), _money.Penalties, MoveScope.ThisLeg);
-                if (trip.Status == TripStatus.NoShow) trip.ExpiresUtc = TripRules.NoShowLimitUtc(trip, _money.Penalties);
+                if (trip.Status == TripStatus.Cancelled) trip.ExpiresUtc = TripRules.NoShowLimitUtc(trip, _money.Penalties);
             }
             n.Reply = LateNotices.MoveWords(n.Id, who, yes, announcedUtc);
         }

@@ -31,7 +31,7 @@ public sealed partial class TripService : ITripService
         var leg = trip?.Legs.FirstOrDefault(l => l.Id == legId);
         // A missing trip, an unknown leg id and a leg in any status other than Planned or Delayed
         // all get the same reply.
-        if (leg is null || leg.Status is not (LegStatus.Pending or LegStatus.Delayed))
+        if (leg is null || leg.Status is not (LegStatus.Pending or LegStatus.Pending))
             return "That leg isn't one still to fly on the trip in hand.";
         // A null stand skips these checks because it means clear. The IsFinite tests are needed
         // because NaN fails every comparison. For example, a RadiusM of NaN makes both "<= 0" and
@@ -83,7 +83,7 @@ public sealed partial class TripService : ITripService
         onCrewTrips.UnionWith(await ReliefIdsAsync(db, trip.Id, ct));
         var queued = await QueuedPilotsAsync(db, ct);
         var free = await db.Crew
-            .Where(c => c.Status == CrewStatus.Available && c.LocationIcao == leg.FromIcao)
+            .Where(c => c.Status == CrewStatus.Candidate && c.LocationIcao == leg.FromIcao)
             .ToListAsync(ct);
         // Candidates not in the queue come first, then the trip's current copilot, then pilots
         // whose Contract is default. For example, an unqueued pilot with a contract outranks the

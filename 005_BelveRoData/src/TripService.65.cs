@@ -104,7 +104,7 @@ public sealed partial class TripService : ITripService
         // closed.
         foreach (var landsAt in deadlines)
             closed |= await ctx.AirportDisruptions.AsNoTracking().AnyAsync(d =>
-                d.AirportIcao == icao && d.EndedUtc == null && d.Kind == DisruptionKind.Closure
+                d.AirportIcao == icao && d.EndedUtc == null && d.Kind == DisruptionKind.Closed
                 && d.StartedUtc <= landsAt && d.ExpectedEndUtc > Now, ct);
 
         var refusal = FuelStopPick.Refusal(icao, picked, span.Before, span.After, span.Type,

@@ -29,7 +29,7 @@ public sealed partial class TripService : ITripService
                 // The trip must be in hand, have no captain, not be freelance, and contain the
                 // requested leg.
                 var trip = await db.Trips.Include(t => t.Legs).FirstOrDefaultAsync(
-                    t => t.Status == TripStatus.InHand
+                    t => t.Status == TripStatus.Booked
                          && t.CaptainId == null
                          && !t.IsFreelance
                          && t.Legs.Any(l => l.Id == legId), ct);
@@ -46,7 +46,7 @@ public sealed partial class TripService : ITripService
 
                 // Only Scheduled or Boarding legs pass, and LegProgress.HasLeft can still reject
                 // one of those.
-                if ((leg.Status != LegStatus.Pending && leg.Status != LegStatus.Boarding)
+                if ((leg.Status != LegStatus.Pending && leg.Status != LegStatus.Dispatched)
                     || LegProgress.HasLeft(leg))
                 {
                     return new[] { "That leg has left already." };
@@ -98,7 +98,7 @@ public sealed partial class TripService : ITripService
                 // and the trip's hours spread over its legs.
                 var tickets = await db.TravelTickets
                     .Where(t => t.TripLegId == leg.Id
-                                && t.Kind == TicketKind.Flight && t.Status == TicketStatus.Booked)
+                                && t.Kind == TicketKind.Airline && t.Status == TicketStatus.Booked)
                     .ToListAsync(ct);
                 // Tickets the user booked stay, and the other issued flight tickets on this leg
                 // are removed.
@@ -116,7 +116,7 @@ public sealed partial class TripService : ITripService
                 foreach (var id in wanted.Where(id => tickets.All(t => t.CrewMemberId != id)))
                 {
                     db.TravelTickets.Add(TravelTickets.New(
-                        company.Id, id, free[id].Name, TicketKind.Flight,
+                        company.Id, id, free[id].Name, TicketKind.Airline,
                         leg.FromIcao, leg.ToIcao, due, due.AddHours(hours),
                         0m, flight.Length > 0 ? $"{company.Name} {flight}" : company.Name, leg.Id));
                 }

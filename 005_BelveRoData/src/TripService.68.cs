@@ -29,13 +29,13 @@ public sealed partial class TripService : ITripService
     {
         // Nobody flies the repositioning legs any more; the operator brings its own aircraft.
         foreach (var leg in trip.Legs.Where(l => !l.IsOccupied
-            && l.Status is LegStatus.Pending or LegStatus.InProgress))
+            && l.Status is LegStatus.Pending or LegStatus.Dispatched))
             leg.Status = LegStatus.Voided;
 
         // Collected after the cancellation pass and sorted by Sequence, so landing follows flight
         // order over still-open passenger legs only.
         var occupied = trip.Legs
-            .Where(l => l.IsOccupied && l.Status is LegStatus.Pending or LegStatus.InProgress)
+            .Where(l => l.IsOccupied && l.Status is LegStatus.Pending or LegStatus.Dispatched)
             .OrderBy(l => l.Sequence)
             .ToList();
 
@@ -57,7 +57,7 @@ public sealed partial class TripService : ITripService
                     ToIcao = itinerary[i].ToIcao,
                     IsOccupied = true,
                     Stop = i + 1,
-                    Status = LegStatus.InProgress,
+                    Status = LegStatus.Dispatched,
                     WindowStartUtc = itinerary[i].WindowStartUtc,
                     WindowEndUtc = itinerary[i].WindowEndUtc
                 };
@@ -93,7 +93,7 @@ public sealed partial class TripService : ITripService
         // Only a Completed outcome that TripRules.LateWithoutReason flags is downgraded; every
         // other outcome passes through.
         var outcome = carried.Outcome == TripOutcome.Delivered && TripRules.LateWithoutReason(trip)
-            ? TripOutcome.LateWithoutReason
+            ? TripOutcome.DeliveredLate
             : carried.Outcome;
 
         var earned = standing(outcome, trip);

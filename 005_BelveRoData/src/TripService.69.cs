@@ -25,7 +25,7 @@ public sealed partial class TripService : ITripService
 			return [];
 
 		// Only unfixed closure squawks with a non-default limit are checked.
-		var active = squawks.Where(s => s is { FixedUtc: null, Severity: SquawkSeverity.Closure, Limit: { } limit } && limit != default).ToList();
+		var active = squawks.Where(s => s is { FixedUtc: null, Severity: SquawkSeverity.Grounding, Limit: { } limit } && limit != default).ToList();
 		if (active.Count == 0)
 			return [];
 

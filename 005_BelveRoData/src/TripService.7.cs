@@ -74,7 +74,7 @@ public sealed partial class TripService : ITripService
 
             // These two queries are never materialised: Contains below turns them into SQL
             // subqueries.
-            var crewTrips = db.Trips.Where(t => t.Status == TripStatus.InProgress && t.CaptainId != null).Select(t => t.Id);
+            var crewTrips = db.Trips.Where(t => t.Status == TripStatus.Accepted && t.CaptainId != null).Select(t => t.Id);
             // Any crew leg that is not completed or cancelled still holds its aircraft, even one
             // that is only planned.
             var crewAircraft = db.CrewLegs
@@ -88,7 +88,7 @@ public sealed partial class TripService : ITripService
             // An in-progress leg keeps its block-out only while its trip is in progress with a
             // captain. The leg of an uncrewed trip is returned to not having departed.
             var legs = await db.TripLegs
-                .Where(l => l.Status == LegStatus.InProgress && l.BlockOutUtc != null && !crewTrips.Contains(l.TripId))
+                .Where(l => l.Status == LegStatus.Dispatched && l.BlockOutUtc != null && !crewTrips.Contains(l.TripId))
                 .ToListAsync(ct);
 
             // Nothing to clear, so it returns without saving or logging.
@@ -148,7 +148,7 @@ public sealed partial class TripService : ITripService
                 // Looks for a dispatched or in-progress trip with any leg in this aircraft. Legs
                 // are included for the count check below and for LandOnTripAsync.
                 var trip = await db.Trips.Include(t => t.Legs).FirstOrDefaultAsync(t =>
-                    (t.Status == TripStatus.Dispatched || t.Status == TripStatus.InProgress)
+                    (t.Status == TripStatus.Accepted || t.Status == TripStatus.Accepted)
                     && t.Legs.Any(l => l.AircraftId == registered), ct);
                 // This jet belongs to a pilot mid-trip rather than a charter (or the crew-leg
                 // hand-off didn't come through): the crew logs their own flight and settles up.
@@ -316,7 +316,7 @@ public sealed partial class TripService : ITripService
     private static bool EndsAtFuelStop(Trip trip, TripLeg leg) =>
         leg.Stop is { } stop
         && trip.Legs.Any(l => l.Sequence > leg.Sequence && l.Stop == stop && l.IsOccupied == leg.IsOccupied
-            && l.FromIcao == leg.ToIcao && l.Status is LegStatus.Pending or LegStatus.InProgress);
+            && l.FromIcao == leg.ToIcao && l.Status is LegStatus.Pending or LegStatus.Dispatched);
 
     /// <summary>
     /// The arrival FBO of the first earlier occupied leg of the same stop; null where no stop preceded it.
@@ -324,7 +324,7 @@ public sealed partial class TripService : ITripService
     private static string? StopFboBefore(Trip trip, TripLeg leg) =>
         leg.IsOccupied && leg.Stop is { } stop
             ? trip.Legs.Where(l => l.IsOccupied && l.Stop == stop && l.Sequence < leg.Sequence
-                && l.Status is LegStatus.Pending or LegStatus.InProgress or LegStatus.Flown)
+                && l.Status is LegStatus.Pending or LegStatus.Dispatched or LegStatus.Flown)
                   .MinBy(l => l.Sequence)?.ArrivalFboId
             : null;
 
@@ -461,7 +461,7 @@ public sealed partial class TripService : ITripService
         // The leg from TripRules.NextLeg must be in progress and must start where the log
         // departed; any other flight is stored as not counted.
         var leg = trip is null ? null : TripRules.NextLeg(trip);
-        if (trip is null || leg is null || leg.Status != LegStatus.InProgress || log.DepartureIcao != leg.FromIcao)
+        if (trip is null || leg is null || leg.Status != LegStatus.Dispatched || log.DepartureIcao != leg.FromIcao)
             return await SaveAppliedAsync(db, log, new LegCompletion(LegResult.Continue, null,
                 "This flight wasn't the dispatched freelance leg, so it wasn't counted."), ct);
         // An abort is stored as applied, with the leg's block-out returned by Aborted.

@@ -30,8 +30,8 @@ public sealed partial class TripService : ITripService
         DateTime now = Now;
 
         // --- A trip with a waived weather diversion that closed badly leaves the client wary.
-        if (trip.WeatherDiversionWaived && outcome is TripOutcome.Diverted or TripOutcome.Delayed
-                or TripOutcome.Cancelled or TripOutcome.AllNoShow)
+        if (trip.WeatherDiversionWaived && outcome is TripOutcome.Diverted or TripOutcome.DeliveredLate
+                or TripOutcome.Cancelled or TripOutcome.NoShow)
         {
             // Only a Diverted outcome is unique to this branch, so a delayed trip without a waived
             // diversion falls through to the stretched check.
@@ -40,7 +40,7 @@ public sealed partial class TripService : ITripService
                 triggeredByCondition: "closure");
         }
         // --- A rough outcome, or a bad excuse, stretches a client out.
-        else if (outcome is TripOutcome.Delayed or TripOutcome.Cancelled or TripOutcome.AllNoShow || TripRules.LateWithoutReason(trip))
+        else if (outcome is TripOutcome.DeliveredLate or TripOutcome.Cancelled or TripOutcome.NoShow || TripRules.LateWithoutReason(trip))
         {
             ClientStates.Begin(client, "Stretched", now, opts,
                 "Stretched after a bad trip");
@@ -50,7 +50,7 @@ public sealed partial class TripService : ITripService
         if (flights.Where(f => f is { BlockOutUtc: not null, BlockInUtc: not null })
                 .Select(f => (f.BlockInUtc!.Value - f.BlockOutUtc!.Value).TotalHours)
                 .DefaultIfEmpty(0).Max() >= opts.LongHaulHours
-            && outcome is TripOutcome.Delivered or TripOutcome.Delayed)
+            && outcome is TripOutcome.Delivered or TripOutcome.DeliveredLate)
         {
             // Uses the longest block time among flights that have both times. For example, a
             // 5.5-hour leg meets a LongHaulHours of 5. With no timed flights the value is 0.
@@ -60,7 +60,7 @@ public sealed partial class TripService : ITripService
 
 
         // --- A treatment pickup starts recovery only if the client is a patient at the destination.
-        if (trip.Type == TripType.ImdPickup && outcome is TripOutcome.Delivered or TripOutcome.Delayed)
+        if (trip.Type == TripType.Medical && outcome is TripOutcome.Delivered or TripOutcome.DeliveredLate)
         {
             // When _boardTime is null, there are no institutions and no recovery can start.
             IReadOnlyList<Institution>? institutions = _boardTime?.Institutions();
@@ -99,7 +99,7 @@ public sealed partial class TripService : ITripService
         // below.
         int recent = await db.Trips.IgnoreQueryFilters(["Company"]).AsNoTracking()
             .Where(t => t.ClientId == client.Id && t.Id != trip.Id
-                        && (t.Status == TripStatus.Completed || t.Status == TripStatus.Failed)
+                        && (t.Status == TripStatus.Completed || t.Status == TripStatus.Cancelled)
                         && t.DepartureWindowStartUtc >= since && t.DepartureWindowStartUtc <= now)
             .CountAsync(ct);
         // For example, 3 earlier trips plus this one passes 4 to Weary along with TripsPerYear.

@@ -92,7 +92,7 @@ public sealed partial class TripService : ITripService
                 {
                     CompanyId = trip.CompanyId!.Value,
                     OccurredUtc = now,
-                    Category = LedgerCategory.Other,
+                    Category = LedgerCategory.VariableCost,
                     Amount = -taken,
                     Description = $"Credit used {route}, {trip.ClientName}: told they'd be late on an earlier trip",
                     TripId = trip.Id,

@@ -46,7 +46,7 @@ public sealed partial class TripService : ITripService
         db.LedgerEntries.Add(new LedgerEntry
         {
             CompanyId = trip.CompanyId!.Value, OccurredUtc = Now,
-            Category = LedgerCategory.ClientCost, Amount = -fee,
+            Category = LedgerCategory.TripServiceCost, Amount = -fee,
             Description = $"Cancellation fee given back: {trip.ClientName}, {trip.OriginIcao} to {trip.DestinationIcao}",
             TripId = trip.Id,
         });
@@ -77,7 +77,7 @@ public sealed partial class TripService : ITripService
     {
         // A null exceptTripId leaves no trip out.
         var rows = await db.Trips.AsNoTracking()
-            .Where(t => t.Status == TripStatus.InProgress
+            .Where(t => t.Status == TripStatus.Accepted
                 && t.CaptainId == null && t.Id != exceptTripId)
             .Select(t => new { t.Id, t.CopilotId })
             .ToListAsync(ct);

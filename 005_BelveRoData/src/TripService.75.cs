@@ -159,12 +159,12 @@ public sealed partial class TripService : ITripService
         var all = new List<(Trip, IReadOnlyList<StopForecast>)>();
         // In-progress trips sort first so that pass.InHand is set before any scheduled trip is
         // forecast.
-        foreach (var trip in trips.OrderBy(t => t.Status == TripStatus.InProgress ? 0 : 1))
+        foreach (var trip in trips.OrderBy(t => t.Status == TripStatus.Accepted ? 0 : 1))
         {
             var stops = await ForecastAsync(db, trip, ct, pass);
             // Crew trips never become the in-hand trip, and with several in-progress trips the
             // last one wins.
-            if (trip.Status == TripStatus.InProgress && !trip.IsCrewTrip)
+            if (trip.Status == TripStatus.Accepted && !trip.IsCrewTrip)
             { pass.InHand = trip; pass.InHandRead = true; pass.InHandStops = stops; }
             all.Add((trip, stops));
         }
@@ -179,11 +179,11 @@ public sealed partial class TripService : ITripService
         var inWindow = await db.Trips
             .Include(t => t.Legs).Include(t => t.Client)
             .Where(t => t.CompanyId != null &&
-                (t.Status == TripStatus.InProgress ||
-                 (t.Status == TripStatus.Scheduled && t.DepartureWindowStartUtc <= until)))
+                (t.Status == TripStatus.Accepted ||
+                 (t.Status == TripStatus.Booked && t.DepartureWindowStartUtc <= until)))
             .ToListAsync(ct);
         inWindow = inWindow.Where(LateForecast.Forecasts).ToList();
-        return inWindow.Where(t => t.Status == TripStatus.InProgress || TripRules.DepartsUtc(t) <= until).ToList();
+        return inWindow.Where(t => t.Status == TripStatus.Accepted || TripRules.DepartsUtc(t) <= until).ToList();
     }
 
     /// <summary>

@@ -259,7 +259,7 @@ public sealed partial class TripService : ITripService
         var q = db.Trips.Include(t => t.Legs)
             .Where(t => t.Id == tripId && t.PlannedFuelStops != null
                 && (t.Status == TripStatus.Booked
-                    || (t.Status == TripStatus.Rejected && t.CaptainId is null)));
+                    || (t.Status == TripStatus.Cancelled && t.CaptainId is null)));
         // The trip is tracked only when the caller will save changes to it.
         return await (tracked ? q : q.AsNoTracking()).FirstOrDefaultAsync(ct);
     }

@@ -157,7 +157,7 @@ public sealed partial class TripService : ITripService
         bool partySaid = await db.ClientContacts.AnyAsync(c => c.TripId == trip.Id && c.Kind == "confirm" && c.ReplyKind == "party" && c.Reply != null, ct).ConfigureAwait(false);
         // Pick chooses among fitting kinds using a seed from the leg id and "kind".
         HappeningKind? kind = HappeningRules.Pick(HappeningRules.FitsBeforeDeparture(trip, leg, seats, catering, o, offers.Keys.ToList(), lateFactor,
-            await StyleAsync(db, trip.ClientId, "Planning", "Changes", ct).ConfigureAwait(false)).Where(f => !partySaid || f.Kind != HappeningKind.JourneyPostponed).ToList(), HappeningRules.Seeded(leg.Id, "kind"));
+            await StyleAsync(db, trip.ClientId, "Planning", "Changes", ct).ConfigureAwait(false)).Where(f => !partySaid || f.Kind != HappeningKind.ClientLate).ToList(), HappeningRules.Seeded(leg.Id, "kind"));
         if (kind is null) return null;
         // Kinds without a reroute offer get the dictionary default as their change.
         TripHappening row = HappeningRules.Post(trip, leg, kind.Value, Now, o, HappeningRules.Seeded(leg.Id, "minutes"), offers.GetValueOrDefault(kind.Value));
@@ -197,7 +197,7 @@ public sealed partial class TripService : ITripService
         if (reroute
             && await RerouteProblemsAsync(db, trip, leg, h, o, ct).ConfigureAwait(false) is { Count: > 0 } problems)
             return new HappeningResult("You can't take it: " + string.Join(" ", problems)
-                + " " + (h.Kind == HappeningKind.SicknessCall ? "Postpone instead, or let the time run out." : "Keep to the booking instead, or let the time run out."), null, false);
+                + " " + (h.Kind == HappeningKind.ClientLate ? "Postpone instead, or let the time run out." : "Keep to the booking instead, or let the time run out."), null, false);
 
         // Taken before resolving so RerouteAsync can spot legs it adds.
         var before = trip.Legs.Select(l => l.Id).ToHashSet();
@@ -214,7 +214,7 @@ public sealed partial class TripService : ITripService
         else
         {
             // The customer's answer is applied first, then any reroute.
-            settlement = await ResolveAsync(db, trip, leg, h, choice, HappeningResolver.Customer, o, ct).ConfigureAwait(false);
+            settlement = await ResolveAsync(db, trip, leg, h, choice, HappeningResolver.Player, o, ct).ConfigureAwait(false);
             rewritten = reroute
                 ? await RerouteAsync(db, trip, leg, h, before, bookedTo, wasDispatched, o, ct).ConfigureAwait(false) : null;
         }
@@ -230,7 +230,7 @@ public sealed partial class TripService : ITripService
     {
         TripSettlement? settlement = HappeningRules.Apply(trip, leg, h, choice, by, Now, o);
         // Keeping the booking after missing catering removes the leg's catering services.
-        if (h is not null && h.Kind == HappeningKind.CateringMissing && h.Choice == HappeningChoice.Keep)
+        if (h is not null && h.Kind == HappeningKind.CateringLate && h.Choice == HappeningChoice.KeepPlan)
         {
             db.LegServices.RemoveRange(await db.LegServices.Where(s => s.LegId == leg.Id && s.Kind == ServiceKind.Catering).ToListAsync(ct).ConfigureAwait(false));
         }

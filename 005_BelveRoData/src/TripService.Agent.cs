@@ -76,7 +76,7 @@ public sealed partial class TripService : ITripService
             PilotFlew(db, trip, log, crew);
             // BesidePlayer is skipped on round-trip flights; the pilots count is passed through
             // unchanged.
-            if (log.Purpose != FlightPurpose.RoundTripTrip) BesidePlayer(db, trip, log, crew, pilots);
+            if (log.Purpose != FlightPurpose.Company) BesidePlayer(db, trip, log, crew, pilots);
         }
         // Every relief row for the trip is removed after the loop, paid or not, so the next leg
         // starts with no relief seats; the removal only takes effect when the caller saves.
@@ -176,7 +176,7 @@ public sealed partial class TripService : ITripService
                 : await db.Crew.AsNoTracking().CountAsync(m => (m.Duty == CrewDuty.AircraftMinder
                     || m.Duty == CrewDuty.RoleplayPassenger) && m.AirborneLegId == leg.Id
                     && (m.AirborneTripId == null || m.AirborneTripId == trip.Id)
-                    && (m.AirborneFlight == null || (m.AirborneFlight.Purpose != FlightPurpose.PositioningRepositioning && m.AirborneFlight.Purpose != FlightPurpose.RoundTripPositioning)), ct);
+                    && (m.AirborneFlight == null || (m.AirborneFlight.Purpose != FlightPurpose.Company && m.AirborneFlight.Purpose != FlightPurpose.Company)), ct);
             // Minders on positioning flights are not counted. Example: capacity 8, 2 occupants and
             // 1 minder on this leg leave 5 free; no jet leaves 0.
             free = jet is null ? 0 : jet.PaxCapacity - jet.Occupants - (minders ?? 0);
@@ -227,7 +227,7 @@ public sealed partial class TripService : ITripService
             // Rejoining needs an acknowledged ticket and a requested member who is Available, not
             // airborne on any leg, at the departure field, and travelling now.
             if (wanted.GetValueOrDefault(g.CrewMemberId!.Value) is not { } mate
-                || mate.Status != CrewStatus.Available
+                || mate.Status != CrewStatus.Candidate
                 || mate.AirborneLegId is not null || mate.LocationIcao != leg.FromIcao || !mate.IsAcross(now))
                 continue;
             if (RiderBoards(mate, leg.FromIcao, now) is not { } ride) continue;
@@ -305,7 +305,7 @@ public sealed partial class TripService : ITripService
             }
             // A null ArrivesUtc passes, because the lifted comparison with block-out is false; a
             // rider still arriving after block-out, or in training then, does not board.
-            bool aboard = m is not null && m.Status == CrewStatus.Available
+            bool aboard = m is not null && m.Status == CrewStatus.Candidate
                 && m.LocationIcao == leg.FromIcao && !(m.ArrivesUtc > off)
                 && !CrewRules.InTraining(m, off);
             // A ticket with no crew id is cancelled and logged the same way.

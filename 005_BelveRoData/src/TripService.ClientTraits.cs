@@ -134,7 +134,7 @@ public sealed partial class TripService
         {
             db.LedgerEntries.Add(new LedgerEntry
             {
-                CompanyId = companyId, OccurredUtc = now, Category = LedgerCategory.Promotion, Amount = -usd,
+                CompanyId = companyId, OccurredUtc = now, Category = LedgerCategory.VariableCost, Amount = -usd,
                 Description = $"Thank-you gift to {card.Name}, {(card.ToAssistant ? client.Name + "'s assistant" : client.Name)}",
             });
         }

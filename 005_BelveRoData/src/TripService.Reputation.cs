@@ -106,7 +106,7 @@ public sealed partial class TripService : ITripService
         // Sequence wins.
         var booked = Itinerary.Of(trip);
         var leg = trip.Legs
-            .Where(l => l.IsOccupied && l.Status == LegStatus.Arrived
+            .Where(l => l.IsOccupied && l.Status == LegStatus.Flown
                         && l.Stop == notice.Stop && l.CompletedUtc is not null
                         && booked.ElementAtOrDefault((notice.Stop ?? 1) - 1)?.ToIcao == l.ArrivalIcao)
             .OrderByDescending(l => l.Sequence).FirstOrDefault();
@@ -146,7 +146,7 @@ public sealed partial class TripService : ITripService
         var kept = notices.Where(n => n.Kind == "late" && n.Result == "kept")
                           .Select(n => n.Stop ?? 1).ToHashSet();
         return trip.WeatherDelayUntilUtc is null && !trip.WeatherDiversionWaived
-            && trip.Legs.Any(l => l.IsOccupied && l.Status == LegStatus.Arrived
+            && trip.Legs.Any(l => l.IsOccupied && l.Status == LegStatus.Flown
                                   && l.Stop is { } n && l.CompletedUtc is { } at
                                   && at > Itinerary.ArriveByUtc(trip, n) && !kept.Contains(n));
     }
@@ -176,7 +176,7 @@ public sealed partial class TripService : ITripService
         // client with no settled flight here; that null goes on to TimingFactor.
         var last = await db.ClientHistories.AsNoTracking()
             .Where(h => h.ClientId == clientId && h.CompanyId == companyId
-                        && h.Kind == ClientHistoryKind.Settled)
+                        && h.Kind == ClientHistoryKind.Move)
             .MaxAsync(h => (DateTime?)h.AtUtc, ct);
         return ClientLifeEvents.TimingFactor(last, Now, lives.LifeEvents);
     }
@@ -293,7 +293,7 @@ public sealed partial class TripService : ITripService
         if (party is null) return null;
         // Explicit ramp fuel wins; otherwise the leg's planned ramp fuel is used only once the leg
         // is Ready, else no fuel figure is passed.
-        var plan = rampFuelLb ?? (leg.Status == LegStatus.Ready ? leg.OfpPlannedRampFuelLb : null);
+        var plan = rampFuelLb ?? (leg.Status == LegStatus.Dispatched ? leg.OfpPlannedRampFuelLb : null);
         // An unknown distance is treated as 0 nm.
         var nm = await DistanceNmAsync(leg.FromIcao, leg.ToIcao, ct) ?? 0;
         // PilotsOn is the dispatch headcount minus the booked party on an occupied leg.

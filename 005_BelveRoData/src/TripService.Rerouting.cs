@@ -39,7 +39,7 @@ public sealed partial class TripService : ITripService
         // True only when a declined trip names this trip as its return; Fits gets this alongside
         // the trip and leg.
         var hasReturn = await db.Trips.AnyAsync(t => t.ReturnOfTripId == trip.Id
-                                                     && t.Status == TripStatus.Declined, ct);
+                                                     && t.Status == TripStatus.Cancelled, ct);
         if (!RerouteRules.Fits(trip, leg, hasReturn))
         {
             return offers;
@@ -107,7 +107,7 @@ public sealed partial class TripService : ITripService
         }
 
         // Weather problems are looked at only for a weather-delay happening.
-        if (h.Kind == HappeningKind.WeatherDelay)
+        if (h.Kind == HappeningKind.WeatherChoice)
         {
             blockers.AddRange(await WeatherProblemsAsync(db, trip, leg, h, ct));
         }

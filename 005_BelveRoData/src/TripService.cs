@@ -195,11 +195,11 @@ public sealed partial class TripService : ITripService
         // Checks run in order and the first match gives the reason: a missing entry or a Posted or
         // Done status, then Booked, then any other status except Open, then an Open entry whose
         // LastMomentUtc is at or before now. A null reason means the date can be booked.
-        var why = entry is null || entry.Status is AgendaStatus.Posted or AgendaStatus.Done
+        var why = entry is null || entry.Status is AgendaStatus.Posted or AgendaStatus.Contracted
             ? "Their plans changed: that date is gone."
-            : entry.Status == AgendaStatus.Booked
+            : entry.Status == AgendaStatus.Contracted
                 ? "Posted already: it's on the Charter board."
-                : entry.Status != AgendaStatus.Open
+                : entry.Status != AgendaStatus.Planned
                     ? "It's spoken for already."
                     : entry.LastMomentUtc <= now
                         ? "Too late to post it now: they'll go with another operator." : null;
@@ -270,7 +270,7 @@ public sealed partial class TripService : ITripService
         var trips = await EntityFrameworkQueryableExtensions.AnyAsync(
             EntityFrameworkQueryableExtensions.AsNoTracking(db.Trips),
             t => t.ClientId == client && t.Id != trip.Id
-                 && (t.Status == TripStatus.Assigned || t.Status == TripStatus.Dispatched)
+                 && (t.Status == TripStatus.Booked || t.Status == TripStatus.Accepted)
                  && t.DepartureWindowStartUtc < hi && t.DepartureWindowEndUtc > lo, ct);
         // A trip clash answers at once and skips the agenda query.
         if (trips) return true;
@@ -280,7 +280,7 @@ public sealed partial class TripService : ITripService
         return await EntityFrameworkQueryableExtensions.AnyAsync(
             EntityFrameworkQueryableExtensions.AsNoTracking(db.ClientAgendaEntries),
             e => e.ClientId == client && e.TripId != trip.Id
-                 && (e.Status == AgendaStatus.Open || e.Status == AgendaStatus.Booked)
+                 && (e.Status == AgendaStatus.Planned || e.Status == AgendaStatus.Contracted)
                  && e.StartUtc > lo
                  && e.StartUtc < hi, ct);
     }
