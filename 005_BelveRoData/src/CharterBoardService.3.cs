@@ -114,7 +114,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     private async Task<Dictionary<string, List<Client>>> VisitorsByRegionAsync(SaveDbContext save, IReadOnlyList<Region> regions, IReadOnlyDictionary<string, IReadOnlySet<string>> airportsOf, IReadOnlyDictionary<Guid, Client> moved, CancellationToken ct)
     {
         // Clients moved this pass are not saved yet, so their tracked versions replace the stored rows.
-        var fleshed = (await save.Clients.AsNoTracking().Where(c => c.CurrentIcao != c.HomeIcao).Select(SlimClient).ToListAsync(ct)).ToDictionary(c => c.Id);
+        var fleshed = (await save.Clients.AsNoTracking().Where(c => c.CurrentIcao != c.HomeIcao).ToListAsync(ct)).ToDictionary(c => c.Id);
         foreach (var c in moved.Values)
         {
             fleshed[c.Id] = c;
@@ -176,7 +176,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // pending or active projects keep a client.
         var kept = (await save.Trips.Where(t => t.ClientId != null && ids.Contains(t.ClientId.Value)).Select(t => t.ClientId!.Value)
             .Union(save.ClientRelations.Where(r => ids.Contains(r.ClientId)).Select(r => r.ClientId))
-            .Union(save.ClientProjects.Where(p => ids.Contains(p.ClientId) && (p.Status == ClientProjectStatus.Pending || p.Status == ClientProjectStatus.Active)).Select(p => p.ClientId))
+            .Union(save.ClientProjects.Where(p => ids.Contains(p.ClientId) && (p.Status == ProjectStatus.Planned || p.Status == ProjectStatus.Running)).Select(p => p.ClientId))
             .Union(save.ClientComplaints.Where(x => ids.Contains(x.ClientId)).Select(x => x.ClientId))
             .Union(save.RivalOffers.Where(x => ids.Contains(x.ClientId)).Select(x => x.ClientId))
             .Union(save.UndercutPlays.Where(x => ids.Contains(x.ClientId)).Select(x => x.ClientId))

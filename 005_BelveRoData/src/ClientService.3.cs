@@ -27,9 +27,9 @@ public sealed partial class ClientService : IClientService
     {
         // Only Id and Data are fetched, and the firm is parsed afterwards in memory from the JSON
         // text.
-        var people = await db.Clients.AsNoTracking().Where(c => clients.Contains(c.Id)).Select(c => new { c.Id, c.Profile }).ToListAsync(ct);
+        var people = await db.Clients.AsNoTracking().Where(c => clients.Contains(c.Id)).Select(c => new { c.Id, c.FirmId }).ToListAsync(ct);
         return people
-            .Select(p => new { p.Id, Firm = FirmOfData(p.Data) })
+            .Select(p => new { p.Id, Firm = p.FirmId })
             .Where(p => p.Firm != null && p.Firm != firmId)
             .Select(p => (p.Id, p.Firm!.Value))
             .ToList();
@@ -75,7 +75,7 @@ public sealed partial class ClientService : IClientService
         var stops = await db.Roadshows.AsNoTracking().Where(r => r.FirmId == firm.Id).OrderByDescending(r => r.StartsUtc).Take(6).ToListAsync(ct);
         // Because && binds tighter than ||, this company's roadshows always show, and isPublic
         // only admits annual ones run by others.
-        return stops.Where(r => r.CompanyId == companyId || isPublic && r.Kind == RoadshowKind.Annual)
+        return stops.Where(r => r.CompanyId == companyId || isPublic && r.Kind == RoadshowKind.Listing)
             .Select(r =>
             {
                 // A JSON null list counts as 0 cities, while malformed JSON throws.
@@ -85,8 +85,8 @@ public sealed partial class ClientService : IClientService
                 var state = r.Status switch
                 {
                     RoadshowStatus.Flown => r.CompanyId == companyId ? "flown by you, on time throughout" : "flown on time",
-                    RoadshowStatus.Misfired => "missed a part",
-                    RoadshowStatus.Cancelled => "called off",
+                    RoadshowStatus.Missed => "missed a part",
+                    RoadshowStatus.CalledOff => "called off",
                     RoadshowStatus.Booked => r.CompanyId == companyId ? "booked with you" : "booked",
                     _ => "being arranged",
                 };
@@ -199,7 +199,7 @@ public sealed partial class ClientService : IClientService
 
         // whisper is true only when _stories is set and rates the client Secretive, and it changes the
         // loyalty delta.
-        var whisper = _stories != null && _stories.DiscretionOf(client) == Discretion.Secretive;
+        var whisper = _stories != null && _stories.DiscretionOf(client) == Discretion.Private;
         var delta = Gestures.Loyalty(kind, whisper, _contacts.Gestures);
         // A note costs nothing, and only a gift carries the offer's GiftUsd.
         var usd = kind == "gift" ? g.GiftUsd : 0m;
@@ -226,7 +226,7 @@ public sealed partial class ClientService : IClientService
         // entry; a zero-priced gift records just the contact.
         if (usd > 0m)
         {
-            db.LedgerEntries.Add(new LedgerEntry { CompanyId = company.Id, OccurredUtc = now, Category = LedgerCategory.Gifts, Amount = -usd, Description = $"Gift to {client.Name}: {g.What}" });
+            db.LedgerEntries.Add(new LedgerEntry { CompanyId = company.Id, OccurredUtc = now, Category = LedgerCategory.VariableCost, Amount = -usd, Description = $"Gift to {client.Name}: {g.What}" });
             db.ClientHistories.Add(new ClientHistory { ClientId = clientId, CompanyId = company.Id, Kind = ClientHistoryKind.Gift, AtUtc = now, Line = Gestures.Remembered(g.Said ?? g.What), Data = JsonSerializer.Serialize(new { key, usd }) });
         }
         await db.SaveChangesAsync(ct);

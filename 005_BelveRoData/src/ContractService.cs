@@ -81,7 +81,7 @@ public sealed partial class ContractService : IContractService
                 var contract = await db.Contracts.SingleAsync(c => c.Id == o.ContractId, ct);
                 // A leg whose departure time equals now already counts as too late.
                 if (contract.BuyerId != buyerId
-                    || contract.Status != ContractStatus.Open
+                    || contract.Status != ContractStatus.Offered
                     || now >= o.DepartsUtc)
                 {
                     continue;
@@ -164,7 +164,7 @@ public sealed partial class ContractService : IContractService
                 db, dbFactory, cabin, events, news, wire, ct);
 
             var open = await Track(
-                db.Set<Contract>().Where(c => c.Status == ContractStatus.Open))
+                db.Set<Contract>().Where(c => c.Status == ContractStatus.Offered))
                 .ToListAsync(ct);
             if (open.Count == 0)
             {
@@ -251,7 +251,7 @@ public sealed partial class ContractService : IContractService
                     // Only a held trip can be released. A leg with no trip looks up Guid.Empty,
                     // which finds nothing here.
                     if (byTrip.GetValueOrDefault(leg.TripId ?? Guid.Empty)
-                            is { Status: TripStatus.Held } t
+                            is { Status: TripStatus.Accepted } t
                         && await ClientBookedThenAsync(db, c.ClientId, t, ct))
                     {
                         // The trip is released and settled, the leg is cancelled uncharged, and
@@ -454,7 +454,7 @@ public sealed partial class ContractService : IContractService
                 continue;
             }
             // Accepted and held trips are still ahead of their flight, so the leg stays booked.
-            if (trip.Status is TripStatus.Accepted or TripStatus.Held)
+            if (trip.Status is TripStatus.Accepted or TripStatus.Accepted)
             {
                 continue; // not flown yet
             }
@@ -465,7 +465,7 @@ public sealed partial class ContractService : IContractService
             leg.SettledUtc = trip.SettledUtc ?? now;
             // Comfort counts only for flown or late legs that yield a rating. ComfortRated counts
             // the ratings summed into ComfortTotal.
-            if (leg.Status is OccurrenceStatus.Flown or OccurrenceStatus.Late
+            if (leg.Status is OccurrenceStatus.Flown or OccurrenceStatus.FlownLate
                 && await ComfortAsync(db, trip, ct) is { } rating)
             {
                 c.ComfortTotal += rating;
@@ -512,7 +512,7 @@ public sealed partial class ContractService : IContractService
         foreach (var leg in legs.Where(o => o.Status is OccurrenceStatus.Scheduled or OccurrenceStatus.Booked))
         {
             if (leg.TripId is { } tid && trips.TryGetValue(tid, out var trip)
-                                      && trip.Status == TripStatus.Held)
+                                      && trip.Status == TripStatus.Accepted)
             {
                 ContractRules.Release(trip, note);
                 trip.SettledUtc = now;
@@ -622,8 +622,8 @@ public sealed partial class ContractService : IContractService
         // booking.
         var others = await db.Trips.IgnoreQueryFilters(["Company"])
             .Where(t => t.ClientId == clientId && t.Id != trip.Id
-                        && (t.Status == TripStatus.Payable || t.Status == TripStatus.Accepted
-                            || t.Status == TripStatus.Done || t.Status == TripStatus.Held)
+                        && (t.Status == TripStatus.Completed || t.Status == TripStatus.Accepted
+                            || t.Status == TripStatus.Completed || t.Status == TripStatus.Accepted)
                         && (t.ContractId == null || t.AgendaEntryId != null)).AsNoTracking()
             .Select(t => new Trip
             {

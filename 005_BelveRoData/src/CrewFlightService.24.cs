@@ -20,7 +20,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
   using (await _game.EnterAsync(ct))
   {
    await using var db = await saveFactory.CreateDbContextAsync(ct);
-   var t = await db.Trips.FirstOrDefaultAsync(t => t.Id == tripId && t.Status == TripStatus.Assigned, ct);
+   var t = await db.Trips.FirstOrDefaultAsync(t => t.Id == tripId && t.Status == TripStatus.Booked, ct);
    // A missing or non-Assigned trip, or one with no booked captain, only loses its retry entry and
    // reports true.
    if (t is null || t.BookedCaptainId is not Guid cap)
@@ -32,7 +32,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
    var crew = new Guid?[] { cap, t.BookedFirstOfficerId }.OfType<Guid>().ToList();
 
    // An active captain with an inactive first officer counts 1 against 2, so the trip is cleared.
-   var own = await db.Crew.CountAsync(c => crew.Contains(c.Id) && c.Status == CrewStatus.Active, ct);
+   var own = await db.Crew.CountAsync(c => crew.Contains(c.Id) && c.Status == CrewStatus.Hired, ct);
    var has = t.BookedAircraftId is Guid air && await db.Aircraft.AnyAsync(a => a.Id == air, ct);
    if (own == crew.Count && has)
     return false;

@@ -20,7 +20,7 @@ public sealed partial class TripService : ITripService
         // Only Released and Cancelled legs are treated as closed; every other phase counts as
         // crewed, and all four seat ids are pulled.
         var crewed = await db.CrewLegs
-            .Where(l => l.Phase != CrewLegPhase.Released && l.Phase != CrewLegPhase.Cancelled)
+            .Where(l => l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Cancelled)
             .Select(l => new { l.CaptainId, l.FirstOfficerId, l.ReliefPilotId, l.ReliefPilot2Id })
             .ToListAsync(ct);
         // Empty seats are null and drop out through OfType<Guid>, so they add nothing to the set.
@@ -29,7 +29,7 @@ public sealed partial class TripService : ITripService
             .OfType<Guid>()
             .ToHashSet();
         var relief = await ReliefIdsAsync(db, trip.Id, ct);
-        var active = await db.Crew.Where(c => c.Status == CrewStatus.Active).ToListAsync(ct);
+        var active = await db.Crew.Where(c => c.Status == CrewStatus.Hired).ToListAsync(ct);
         // Candidates must also be based at the trip's origin airport.
         return active
             .Where(c => !onCrewTrips.Contains(c.Id) && !relief.Contains(c.Id) && c.BaseIcao == trip.OriginIcao)
@@ -52,7 +52,7 @@ public sealed partial class TripService : ITripService
         if (type == null || FuelStops.NonstopNm(type, _charter.FuelStops) == null) return null;
 
         IReadOnlyCollection<DestinationAirport>? stops = null;
-        foreach (var leg in trip.Legs.Where(l => l.Status == LegStatus.Planned).OrderBy(l => l.Sequence))
+        foreach (var leg in trip.Legs.Where(l => l.Status == LegStatus.Pending).OrderBy(l => l.Sequence))
         {
             var distance = await DistanceNmAsync(leg.FromIcao, leg.ToIcao, ct);
             if (distance == null) continue;

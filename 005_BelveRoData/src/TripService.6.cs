@@ -68,7 +68,7 @@ public sealed partial class TripService : ITripService
             .ThenBy(c => c.LocationIcao == atIcao ? 0 : 1)     // already at the departure field: no deadhead at all
             .ThenBy(c => queued.ContainsKey(c.Id) ? 1 : 0)     // no hiring or transfer in flight first
             .ThenBy(c => c.ArrivesUtc ?? DateTime.MinValue)    // earliest arrival first
-            .ThenBy(c => c.Contract == CrewContract.Retainer ? 0 : 1)
+            .ThenBy(c => c.Contract == CrewContract.Monthly ? 0 : 1)
             .FirstOrDefault();
     }
 
@@ -95,7 +95,7 @@ public sealed partial class TripService : ITripService
         fo.NightsAwayFromUtc = null;
         // A duty is booked only with _crewTime set, a completed outcome and both block times, so
         // diverted or cancelled legs leave no record here.
-        if (_crewTime == null || log.Outcome != FlightOutcome.Completed
+        if (_crewTime == null || log.Outcome != FlightOutcome.Valid
             || log.BlockOutUtc is not { } blockOut || log.BlockInUtc is not { } blockIn)
             return;
         // With a 60-minute report time and a 30-minute release, a block-out at 14:00 and a
@@ -105,7 +105,7 @@ public sealed partial class TripService : ITripService
             CompanyId = trip.CompanyId!.Value,
             CrewMemberId = fo.Id,
             TripId = trip.Id,
-            Kind = CrewDutyKind.Flight,
+            Kind = CrewDutyKind.CrewTrip,
             StartUtc = blockOut.AddMinutes(-_crewTime.ReportMinutesBeforeDeparture),
             EndUtc = blockIn.AddMinutes(_crewTime.Ai.Duty.ReleaseMinutes),
             FlightHours = Math.Round(FlightCosts.ActiveBlockHours(log), 2),
@@ -125,7 +125,7 @@ public sealed partial class TripService : ITripService
     {
         // Location and total hours move only on a completed leg, but pay below is due on any
         // outcome that has both block times.
-        bool completed = log.Outcome == FlightOutcome.Completed;
+        bool completed = log.Outcome == FlightOutcome.Valid;
         if (completed && log.ArrivalIcao is { } arrival)
             fo.LocationIcao = arrival;
         if (completed && log.TakeoffUtc != null && log.LandingUtc is { } landed)
@@ -145,7 +145,7 @@ public sealed partial class TripService : ITripService
                     {
                         CompanyId = trip.CompanyId!.Value,
                         OccurredUtc = blockInUtc,
-                        Category = LedgerCategory.CrewWages,
+                        Category = LedgerCategory.CrewPay,
                         Amount = -pay,
                         TripId = trip.Id,
                         AircraftId = log.AircraftId,
@@ -168,7 +168,7 @@ public sealed partial class TripService : ITripService
             return;
         }
 
-        if (fo.Contract != CrewContract.DayRate
+        if (fo.Contract != CrewContract.PerFlight
             || log.BlockOutUtc is not { } blockOut || log.BlockInUtc is not { } arrivedUtc)
             return;
         // The count runs from block-out to arrival, measured against the last paid day. A zero or
@@ -180,7 +180,7 @@ public sealed partial class TripService : ITripService
         {
             CompanyId = trip.CompanyId!.Value,
             OccurredUtc = arrivedUtc,
-            Category = LedgerCategory.CrewWages,
+            Category = LedgerCategory.CrewPay,
             Amount = -fo.DayRate * days,
             TripId = trip.Id,
             AircraftId = log.AircraftId,
