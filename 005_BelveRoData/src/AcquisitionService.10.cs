@@ -141,7 +141,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                                 Cycles = (int)(craft.AirframeHours / 1.6),
                                 ConditionPercent = _fleetOptions.RentalAircraftCondition,
                             };
-                            ac.Tenure = rented ? AircraftTenure.Rented : AircraftTenure.Purchased;
+                            ac.Tenure = rented ? AircraftTenure.Rented : AircraftTenure.Owned;
                             ac.PaidUsd = paidUsd;
                             // A late joiner gets a delivery date LateJoinHoldDays ahead and keeps
                             // its seller record until then.
@@ -181,7 +181,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                                 // The aircraft's share is debited. When the deal is financed, the
                                 // loan from Acquisitions.Loans is credited back, so the net cost
                                 // is the share less the loan.
-                                Book(db, company.Id, now, LedgerCategory.Aircraft, -paidUsd!.Value, $"Bought {made} with {op.Name}");
+                                Book(db, company.Id, now, LedgerCategory.AircraftPurchase, -paidUsd!.Value, $"Bought {made} with {op.Name}");
                                 if (hasLoan)
                                 {
                                     decimal loan = Acquisitions.Loans(paidUsd!.Value, _fleetOptions.LoanDownPaymentPercent);
@@ -205,7 +205,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                                             StartedUtc = now,
                                             NextDueUtc = now.AddMonths(1),
                                         });
-                                        Book(db, company.Id, now, LedgerCategory.Loan, loan, $"Aircraft loan for {made}: {_fleetOptions.LoanTermYears} years at {rate:0.##}%");
+                                        Book(db, company.Id, now, LedgerCategory.LoanProceeds, loan, $"Aircraft loan for {made}: {_fleetOptions.LoanTermYears} years at {rate:0.##}%");
                                     }
                                 }
                             }
@@ -306,7 +306,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                         // aircraft, are deleted.
                         var fleetIds = op.Fleet.Select(a => a.Id)
                             .Concat(workCraft.Select(a => a.Id)).Concat(rentedCraft.Select(a => a.Id)).Distinct().ToList();
-                        var flying = db.Trips.Where(t => t.IsFreelance && t.Status == TripStatus.Scheduled && t.CompanyId == null
+                        var flying = db.Trips.Where(t => t.IsFreelance && t.Status == TripStatus.Booked && t.CompanyId == null
                                 && (t.OperatorId == op.Id || (t.OperatorAircraftId != null && fleetIds.Contains(t.OperatorAircraftId.Value))));
                         db.Trips.RemoveRange(await flying.ToListAsync(ct));
                         // These bulk updates run against the database at once rather than at the
@@ -326,7 +326,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                             .ToListAsync(ct);
                         foreach (var p in plays)
                         {
-                            p.Status = UndercutStatus.Withdrawn;
+                            p.Status = UndercutStatus.Walked;
                             p.ResolvedUtc = now;
                         }
 

@@ -29,7 +29,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
 
         // An ask that expires exactly now already counts as expired, the same boundary
         // AnswerCounterAsync uses to close it.
-        if (deal.Status != OperatorDealStatus.Offered || deal.AskUsd is null || deal.AskExpiresUtc <= now)
+        if (deal.Status != OperatorDealStatus.UnderOffer || deal.AskUsd is null || deal.AskExpiresUtc <= now)
             return new(false, "There is no ask to counter.");
 
         if (deal.Kind == OperatorDealKind.Estate)
@@ -73,7 +73,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
 
         // Returns 0 when there is nothing to close, including countered deals, which are not
         // Offered.
-        if (deal is null || deal.Status != OperatorDealStatus.Offered || deal.AskExpiresUtc > now)
+        if (deal is null || deal.Status != OperatorDealStatus.UnderOffer || deal.AskExpiresUtc > now)
             return 0;
 
         var company = await db.Companies.SingleAsync(ct);

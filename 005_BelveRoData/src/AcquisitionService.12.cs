@@ -64,7 +64,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         // from the dictionary and read as 0 below.
         var flown = (await db.Trips.IgnoreQueryFilters(["Company"]).AsNoTracking()
                 .Where(t => t.CompanyId != null && ids.Contains(t.CompanyId.Value) && t.SettledUtc != null
-                    && (t.Outcome == TripOutcome.Completed || t.Outcome == TripOutcome.Late))
+                    && (t.Outcome == TripOutcome.Delivered || t.Outcome == TripOutcome.DeliveredLate))
                 .GroupBy(t => t.CompanyId!.Value)
                 .Select(g => new { g.Key, Count = g.Count() })
                 .ToListAsync(ct))
@@ -110,7 +110,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                 OperatorName = op.Name,
                 RegionId = op.RegionId,
                 Kind = OperatorDealKind.Estate,
-                Status = OperatorDealStatus.Offered,
+                Status = OperatorDealStatus.UnderOffer,
                 ApproachedUtc = now,
                 AskUsd = ask,
                 FleetValueUsd = ask,

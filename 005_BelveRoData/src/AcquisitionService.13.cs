@@ -19,7 +19,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
 		var p = await db.OperatorDeals.FirstOrDefaultAsync(d => d.Id == dealId, ct);
 		// Missing deals, deals not in Closing, and deals already reminded all return 0 without a
 		// message.
-		if (p is not { Status: OperatorDealStatus.Closing } || p.RemindedUtc is not null)
+		if (p is not { Status: OperatorDealStatus.UnderOffer } || p.RemindedUtc is not null)
 			return 0;
 
 		var co = await db.Companies.SingleAsync(ct);

@@ -27,9 +27,9 @@ public sealed partial class AcquisitionService : IAcquisitionService
 			                && d.AnswerDueUtc <= now)
 			           || (d.Status == OperatorDealStatus.Costed
 			               && d.CounterDueUtc <= now)
-			           || (d.Status == OperatorDealStatus.Asking
+			           || (d.Status == OperatorDealStatus.Asked
 			               && d.AskExpiresUtc <= now)
-			           || (d.Status == OperatorDealStatus.Accepted
+			           || (d.Status == OperatorDealStatus.Closed
 			               && (d.ClosesUtc <= now
 			                   || (d.RemindedUtc == null
 			                       && d.ClosesUtc <= remindFrom))))
@@ -54,8 +54,8 @@ public sealed partial class AcquisitionService : IAcquisitionService
 				{
 					OperatorDealStatus.Created => await AnswerAsync(deal.Id, now, ct),
 					OperatorDealStatus.Costed => await AnswerCounterAsync(deal.Id, now, ct),
-					OperatorDealStatus.Asking => await LapseAsync(deal.Id, now, ct),
-					OperatorDealStatus.Accepted when deal.ClosesUtc <= now =>
+					OperatorDealStatus.Asked => await LapseAsync(deal.Id, now, ct),
+					OperatorDealStatus.Closed when deal.ClosesUtc <= now =>
 						await CloseAsync(deal.Id, now, ct),
 					_ => await RemindAsync(deal.Id, now, ct)
 				};

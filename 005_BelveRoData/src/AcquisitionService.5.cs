@@ -44,7 +44,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
 
         // An ask whose expiry is exactly now already counts as expired; the price comes from
         // AskUsd here.
-        if (deal.Status != OperatorDealStatus.Asking
+        if (deal.Status != OperatorDealStatus.Asked
             || deal.AskUsd is not { } price || deal.AskExpiresUtc <= now)
             return new(false, "There is no ask to accept.");
 

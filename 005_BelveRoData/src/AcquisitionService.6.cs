@@ -38,7 +38,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         // declines.
         if (_rolls.Percent() < (deal.CounterOddsPercent ?? 0))
         {
-            deal.Status = OperatorDealStatus.AskAwaiting;
+            deal.Status = OperatorDealStatus.Asked;
             deal.AskUsd = counter;
             // The counter gets a fresh hold window from now, which replaces the old expiry.
             deal.AskExpiresUtc = now.AddHours(_options.CounterAcceptHours);
@@ -61,7 +61,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         {
             // Declining keeps the old ask price and expiry; only the status moves back to
             // awaiting.
-            deal.Status = OperatorDealStatus.AskAwaiting;
+            deal.Status = OperatorDealStatus.Asked;
             await Tell(
                 db,
                 company,

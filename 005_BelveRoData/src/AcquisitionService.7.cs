@@ -49,9 +49,9 @@ public sealed partial class AcquisitionService : IAcquisitionService
         // null below.
         var lastAsked = deals.Where(d => d.OperatorId == op.Id).Max(d => d.EndedUtc);
         var openCount = deals.Count(d => OperatorDeal.Open.Contains(d.Status));
-        var lastEnded = deals.Where(d => d.Status == OperatorDealStatus.Ended).Max(d => d.ClosedUtc);
+        var lastEnded = deals.Where(d => d.Status == OperatorDealStatus.Closed).Max(d => d.ClosedUtc);
         var captured = deals.Count(d => d.OperatorId == op.Id);
-        var walkedAway = deals.Where(d => d.OperatorId == op.Id && d.Status is OperatorDealStatus.Declined or OperatorDealStatus.Ended);
+        var walkedAway = deals.Where(d => d.OperatorId == op.Id && d.Status is OperatorDealStatus.Declined or OperatorDealStatus.Closed);
         var lastWalkedAway = walkedAway.Max(d => d.EndedUtc);
 
         // The operator may still be in open talks with another company.

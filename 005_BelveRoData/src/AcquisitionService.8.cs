@@ -74,7 +74,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
             : null;
 
         var out2 = await db.Trips.AsNoTracking()
-            .CountAsync(t => t.Status == TripStatus.Flown && t.OperatorId == op.Id, ct);
+            .CountAsync(t => t.Status == TripStatus.Completed && t.OperatorId == op.Id, ct);
         var weekOut = now.AddDays(7);
         // Only the "Company" query filter is dropped; kept contracts end more than seven days
         // after now.

@@ -20,7 +20,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         CancellationToken ct = default)
     {
         // An ask expiring exactly at now already counts as lapsed, because the check is <=.
-        if (deal.Status != OperatorDealStatus.Pending || deal.AskUsd is not { } usd || deal.AskExpiresUtc <= now)
+        if (deal.Status != OperatorDealStatus.Approached || deal.AskUsd is not { } usd || deal.AskExpiresUtc <= now)
             return new AcquisitionResult(false, "The estate is no longer for sale.");
 
         // Re-read under the write lock — a cached ask can lapse or be taken.
@@ -37,7 +37,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
             return new AcquisitionResult(false, $"Buying it takes {Usd(cost)} now; you hold {Usd(cash)}.");
 
         // Close the deal first, hold a dealer's seat second — the closing is the commitment.
-        deal.Status = OperatorDealStatus.Closing;
+        deal.Status = OperatorDealStatus.UnderOffer;
         deal.PriceUsd = usd;
         deal.DepositUsd = 0;
         deal.Financed = financed;
@@ -56,7 +56,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
             var op = stored;
             // Ignoring the "Company" filter reaches rival companies' asks too.
             foreach (var ask in await db2.OperatorDeals.IgnoreQueryFilters(["Company"])
-                .Where(d => d.OperatorId == deal.OperatorId && d.Id != deal.Id && d.Status == OperatorDealStatus.Pending)
+                .Where(d => d.OperatorId == deal.OperatorId && d.Id != deal.Id && d.Status == OperatorDealStatus.Approached)
                 .ToListAsync(ct))
             {
                 ask.Status = OperatorDealStatus.Lapsed;

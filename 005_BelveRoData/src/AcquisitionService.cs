@@ -124,7 +124,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         // RentalDeposit, which returns the money to the company.
         if (rental.Deposit > 0)
         {
-            Book(db, company.Id, now, LedgerCategory.RentalDeposit, rental.Deposit,
+            Book(db, company.Id, now, LedgerCategory.LeaseDeposit, rental.Deposit,
                 "Rental deposit refunded: " + craft.Registration);
         }
 
@@ -288,13 +288,13 @@ public sealed partial class AcquisitionService : IAcquisitionService
 
     /// <summary>Deals still being worked: resting, quoted, accepted or exclusive negotiation.</summary>
     private static IQueryable<OperatorDeal> OpenDeals(IQueryable<OperatorDeal> deals) =>
-        deals.Where(d => d.Status == OperatorDealStatus.Approached || d.Status == OperatorDealStatus.Quoted ||
-                         d.Status == OperatorDealStatus.Accepted || d.Status == OperatorDealStatus.Exclusive);
+        deals.Where(d => d.Status == OperatorDealStatus.Approached || d.Status == OperatorDealStatus.UnderOffer ||
+                         d.Status == OperatorDealStatus.Closed || d.Status == OperatorDealStatus.Exclusive);
 
     /// <summary>Operators mid-sale by anyone (M17). Nobody general-buys them.</summary>
     public static async Task<HashSet<Guid>> FrozenAsync(SaveDbContext db, CancellationToken ct) =>
         (await db.OperatorDeals.IgnoreQueryFilters(["Company"]).AsNoTracking()
-            .Where(d => d.Status == OperatorDealStatus.Quoted || d.Status == OperatorDealStatus.Accepted ||
+            .Where(d => d.Status == OperatorDealStatus.UnderOffer || d.Status == OperatorDealStatus.Closed ||
                         d.Status == OperatorDealStatus.Exclusive)
             .Select(d => d.OperatorId).Distinct().ToListAsync(ct)).ToHashSet();
 
@@ -393,8 +393,8 @@ public sealed partial class AcquisitionService : IAcquisitionService
         // newest 50 overall are kept, so very old open deals can fall outside the cap.
         var deals = await db.OperatorDeals.AsNoTracking()
             .Where(d => d.CompanyId == company.Id &&
-                        (d.Status == OperatorDealStatus.Approached || d.Status == OperatorDealStatus.Quoted ||
-                         d.Status == OperatorDealStatus.Accepted || d.Status == OperatorDealStatus.Exclusive ||
+                        (d.Status == OperatorDealStatus.Approached || d.Status == OperatorDealStatus.UnderOffer ||
+                         d.Status == OperatorDealStatus.Closed || d.Status == OperatorDealStatus.Exclusive ||
                          d.ApproachedUtc >= since))
             .OrderByDescending(d => d.ApproachedUtc).Take(50).ToListAsync(ct);
         var ids = deals.Select(d => d.OperatorId).Distinct().ToList();

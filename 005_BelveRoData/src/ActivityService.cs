@@ -35,7 +35,7 @@ public sealed class ActivityService : IActivityService
         var events = new List<ActivityItem>();
 
         foreach (var e in await db.LedgerEntries.AsNoTracking()
-                     .Where(e => e.OccurredUtc >= since && e.Category != LedgerCategory.SalaryAccrual && e.Category != LedgerCategory.RentalFine)
+                     .Where(e => e.OccurredUtc >= since && e.Category != LedgerCategory.CrewPay && e.Category != LedgerCategory.Penalty)
                      .OrderByDescending(e => e.OccurredUtc).Take(max).ToListAsync(ct))
             events.Add(new ActivityItem(e.OccurredUtc, e.Amount >= 0 ? "money-in" : "money-out", e.Description,
                 e.Amount, "Ledger", e.CreatedUtc));
@@ -63,7 +63,7 @@ public sealed class ActivityService : IActivityService
         }
 
         foreach (var o in await db.EmptyLegOffers.AsNoTracking()
-                     .Where(o => o.ClosedUtc != null && o.ClosedUtc >= since && o.Status != EmptyLegStatus.Open)
+                     .Where(o => o.ClosedUtc != null && o.ClosedUtc >= since && o.Status != EmptyLegStatus.Offered)
                      .OrderByDescending(o => o.ClosedUtc).Take(max).ToListAsync(ct))
             events.Add(new ActivityItem(o.ClosedUtc!.Value,
                 o.Status == EmptyLegStatus.Sold ? "empty-leg-sold" : "empty-leg-expired",
@@ -97,13 +97,13 @@ public sealed class ActivityService : IActivityService
         var from = window > sinceUtc ? window : sinceUtc;
         // Same five sources, counted rather than shown; each family gets its own range count.
         var n = await db.LedgerEntries.CountAsync(e => e.CreatedUtc > sinceUtc && e.OccurredUtc >= window
-                                                      && e.Category != LedgerCategory.SalaryAccrual && e.Category != LedgerCategory.RentalFine, ct)
+                                                      && e.Category != LedgerCategory.CrewPay && e.Category != LedgerCategory.Penalty, ct)
               + await db.FlightLogs.CountAsync(f => f.CreatedUtc > from, ct)
               + await db.Trips.CountAsync(t => t.BidClosesUtc != null && t.BidClosesUtc > from
                                               && t.BidClosesUtc <= now
                                               && db.TenderBids.Any(b => b.TripId == t.Id && b.IsPlayer), ct)
               + await db.EmptyLegOffers.CountAsync(o => o.ClosedUtc != null && o.ClosedUtc > from
-                                                        && o.Status != EmptyLegStatus.Open, ct)
+                                                        && o.Status != EmptyLegStatus.Offered, ct)
               + await db.ClientRelations.CountAsync(r => r.CardCollectedUtc != null && r.CardCollectedUtc > from, ct);
         return Math.Min(n, MaxNew);
     }

@@ -77,7 +77,7 @@ public sealed partial class AgreementService : IAgreementService
     {
         var from = now.AddDays(-options.RecordDays);
         var trips = await db.Trips.IgnoreQueryFilters(["Company"]).AsNoTracking()
-            .Where(t => t.CompanyId == companyId && t.Status == TripStatus.Settled && t.SettledUtc >= from &&
+            .Where(t => t.CompanyId == companyId && t.Status == TripStatus.Completed && t.SettledUtc >= from &&
                         !t.IsFerry && !t.IsFreelance && t.SubcharterId == null && t.Pax > 0)
             .Select(t => new { t.DepartedLate, t.ArrivedLate })
             .ToListAsync(ct);

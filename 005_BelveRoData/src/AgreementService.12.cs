@@ -39,7 +39,7 @@ public sealed partial class AgreementService : IAgreementService
             // A missing row, a status other than Proposed, or an offer to another company returns
             // quietly without saving or throwing.
             if (a is not null
-                && a.Status == AgreementStatus.Proposed
+                && a.Status == AgreementStatus.Offered
                 && a.OfferedToCompanyId == companyId)
             {
                 // A renewal falls outright, to the renewal-not-taken economics.
@@ -58,7 +58,7 @@ public sealed partial class AgreementService : IAgreementService
                     if (!operators.Enabled)
                     {
                         // Without AI companies nobody else can take it up; the offer expires.
-                        a.Status = AgreementStatus.Expired;
+                        a.Status = AgreementStatus.Lapsed;
                         a.EndedUtc = Now;
                         a.EndNote = "the offer was passed";
                     }

@@ -39,7 +39,7 @@ public sealed partial class AgreementService : IAgreementService
             a.NextReviewUtc = Agreements.NextReview(now, options);
             // Resetting the baseline makes the next review's soFar start from zero.
             a.CallsAtReview = a.CallsOffered;
-            if (a.CompanyId is not null && Agreements.Review(soFar, under, options) == AgreementReview.Reviews)
+            if (a.CompanyId is not null && Agreements.Review(soFar, under, options) == AgreementReview.Under)
             {
                 a.ReviewsUnder++;
                 if (Agreements.EndsOnReviews(a.ReviewsUnder, options))

@@ -106,7 +106,7 @@ public sealed partial class AgreementService : IAgreementService
     internal static void RenewalNotTaken(TravelAgreement a, DateTime now)
     {
         // Clearing the offer fields means no company is left holding the withdrawn offer.
-        a.Status = AgreementStatus.Expired;
+        a.Status = AgreementStatus.Lapsed;
         a.EndedUtc = now;
         a.EndNote = "the renewal wasn't taken";
         a.OfferedToCompanyId = null;
@@ -153,14 +153,14 @@ public sealed partial class AgreementService : IAgreementService
     {
         var lines = new List<(Guid, string)>();
         var agreements = await db.TravelAgreements.IgnoreQueryFilters(["Company"])
-            .Where(x => x.FirmId == firmId && (x.Status == AgreementStatus.Won || x.Status == AgreementStatus.Offered || x.Status == AgreementStatus.OpenTender)).ToListAsync(ct);
+            .Where(x => x.FirmId == firmId && (x.Status == AgreementStatus.Active || x.Status == AgreementStatus.Offered || x.Status == AgreementStatus.OpenTender)).ToListAsync(ct);
         foreach (var a in agreements)
         {
             // Offered and tendered agreements expire like RenewalNotTaken, but with why as the
             // note. Only Won agreements are ended.
-            if (a.Status != AgreementStatus.Won)
+            if (a.Status != AgreementStatus.Active)
             {
-                a.Status = AgreementStatus.Expired;
+                a.Status = AgreementStatus.Lapsed;
                 a.EndedUtc = now;
                 a.EndNote = why;
                 a.OfferedToCompanyId = null;
@@ -183,7 +183,7 @@ public sealed partial class AgreementService : IAgreementService
         if (CardsOn)
         {
             var due = await db.TravelAgreements.IgnoreQueryFilters(["Company"])
-                .Where(x => x.Status == AgreementStatus.Won && x.CompanyId != null && x.BlockHours > 0 && x.JetCardId == null && x.StartsUtc <= now).ToListAsync(ct);
+                .Where(x => x.Status == AgreementStatus.Active && x.CompanyId != null && x.BlockHours > 0 && x.JetCardId == null && x.StartsUtc <= now).ToListAsync(ct);
             foreach (var a in due) await IssueBlockAsync(db, a, now, true, ct);
         }
         // Each returned block becomes news for its company, saying its business trips come as

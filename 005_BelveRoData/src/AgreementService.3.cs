@@ -7,6 +7,7 @@
  * saved in one call.
  */
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 
@@ -34,7 +35,7 @@ public sealed partial class AgreementService : IAgreementService
             var agreement = await db.TravelAgreements.IgnoreQueryFilters([nameof(Company)])
                 .FirstOrDefaultAsync(x => x.Id == agreementId, ct);
 
-            if (agreement is null || agreement.Status != AgreementStatus.Available
+            if (agreement is null || agreement.Status != AgreementStatus.Offered
                 || agreement.OfferedToCompanyId != companyId)
                 return "The offer isn't yours to take.";
 

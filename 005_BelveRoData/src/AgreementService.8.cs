@@ -27,7 +27,7 @@ public sealed partial class AgreementService : IAgreementService
         // any other query filters still apply.
         var ending = await db.TravelAgreements
             .IgnoreQueryFilters(["Company"])
-            .Where(x => x.Status == TravelAgreementStatus.Accepted
+            .Where(x => x.Status == AgreementStatus.Active
                      && x.CompanyId != null
                      && x.StartsUtc <= now)
             .ToListAsync(ct);
@@ -48,7 +48,7 @@ public sealed partial class AgreementService : IAgreementService
             // The check weighs the agreement's own due date, the client count, the Firm's
             // traveller limit and now.
             if (!Agreements.IntroductionDue(
-                    agreement.IntroductionDueUtc, started.Count, firm.MaxTravellers, now, _introductionKey))
+                    agreement.IntroductionDueUtc, started.Count, firm.MaxTravellers, now, options))
                 continue;
 
             var introducer = Firms.FirstTraveller(started.Select(t => (t.Id, t.CreatedUtc)));

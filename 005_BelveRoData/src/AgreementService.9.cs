@@ -42,7 +42,7 @@ public sealed partial class AgreementService : IAgreementService
             .ToListAsync(ct);
 
         // Drafts are filtered in memory after the query, so they are never projected.
-        var list = agreements.Where(a => a.Status != AgreementStatus.Draft).ToList();
+        var list = agreements.Where(a => a.Status != AgreementStatus.Offered).ToList();
         var ids = list.Select(a => a.Id).ToList();
         var counts = await db.AgreementBids.IgnoreQueryFilters(["Company"]).AsNoTracking()
             .Where(b => ids.Contains(b.AgreementId))
@@ -70,7 +70,7 @@ public sealed partial class AgreementService : IAgreementService
             .ToList();
         // The minimum bid percent comes from Tenders, while every other term comes from options.
         return new AgreementsView(options.Enabled, views,
-            new AgreementTerms(Tenders.MinBidPercentOfMarket, options.MaxBidPercent, options.DirectDiscountPercent,
+            new AgreementTerms((double)Tenders.MinBidPercentOfMarket, options.MaxBidPercent, options.DirectDiscountPercent,
                 options.FirstCallHours, options.ReviewEveryDays, options.MinTakenPercent, options.TermMonths, options.MinTrips,
                 options.RecordDays));
     }

@@ -27,7 +27,7 @@ public sealed record BalanceSheet(
     /// as a positive figure.
     /// </summary>
     public static decimal DepositsHeld(IEnumerable<(LedgerCategory Kind, decimal Amount)> lines) =>
-        Math.Max(0m, -lines.Where(l => l.Kind == LedgerCategory.DepositsHeld).Sum(l => l.Amount));
+        Math.Max(0m, -lines.Where(l => l.Kind == LedgerCategory.LeaseDeposit).Sum(l => l.Amount));
 
     /// <summary>
     /// The spending a jet card has been charged for, as the bank is owed it.

@@ -67,8 +67,8 @@ namespace BelveRo.Data
             ? $"Correction undone ({c.Kind} {c.EventId})"
             : c.Kind switch
             {
-                EventCorrectionKind.Hidden => $"{c.EventId} is hidden",
-                EventCorrectionKind.Added => $"{c.Name} added as {c.EventId}",
+                EventCorrectionKind.Hide => $"{c.EventId} is hidden",
+                EventCorrectionKind.Add => $"{c.Name} added as {c.EventId}",
                 _ => $"{c.EventId} corrected",
             };
     }

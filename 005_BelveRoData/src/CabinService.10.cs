@@ -35,7 +35,7 @@ public sealed partial class CabinService : ICabinService
         // Only the first matching trip is used. Its legs are loaded so TripRules.NextLeg can
         // choose among them.
         var trip = await db.Trips.AsNoTracking().Include(t => t.Legs)
-            .FirstOrDefaultAsync(t => t.Status == TripStatus.InProgress
+            .FirstOrDefaultAsync(t => t.Status == TripStatus.Booked
                                       && t.CaptainId == null, ct);
         var leg = trip is null ? null : TripRules.NextLeg(trip);
         // Since && binds tighter than ||, a leg with no aircraft assigned matches any airframe,
@@ -104,7 +104,7 @@ public sealed partial class CabinService : ICabinService
         {
             // The car meets them where they land: refused once they are
             // there, and refused where no car goes at all.
-            if (leg.Status == LegStatus.Arrived) return (null, "They've landed.");
+            if (leg.Status == LegStatus.Flown) return (null, "They've landed.");
             // An existing ground row skips the tier check, so booking the car again only reprices
             // it.
             row = booking.Rows.FirstOrDefault(r => r.LegId == leg.Id && r.Kind == LegServiceKind.Ground);

@@ -17,7 +17,7 @@ public sealed partial class CabinService : ICabinService
             return new Dictionary<Guid, CabinService.Parties>();
         // The query is only composed here; the leg join and the booked-aircraft query each run it.
         var activeTrips = db.Trips.AsNoTracking()
-            .Where(t => t.Status == TripStatus.Active || t.Status == TripStatus.Charter);
+            .Where(t => t.Status == TripStatus.Booked || t.Status == TripStatus.Charter);
         var ongoing = await db.TripLegs.AsNoTracking().Where(l => l.AircraftId != null && ids.Contains(l.AircraftId!.Value))
             .Join(activeTrips,
                   l => l.TripId,

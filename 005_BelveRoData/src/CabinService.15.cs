@@ -27,7 +27,7 @@ public sealed partial class CabinService : ICabinService
             // Legs are loaded with the trip so that the leg lookup and FirstLegsToFly work on the
             // loaded list.
             var trip = await db.Trips.Include(t => t.Legs)
-                .FirstOrDefaultAsync(t => t.Status == TripStatus.InProgress && t.Legs.Any(l => l.Id == legId),
+                .FirstOrDefaultAsync(t => t.Status == TripStatus.Booked && t.Legs.Any(l => l.Id == legId),
                     ct);
             var leg = trip?.Legs.FirstOrDefault(l => l.Id == legId);
             if (trip is null || leg is null || !CabinRequests.IsScored(trip))

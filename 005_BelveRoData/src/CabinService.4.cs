@@ -330,7 +330,7 @@ public sealed partial class CabinService : ICabinService
     /// </summary>
     internal async Task LandedAsync(SaveDbContext db, Trip trip, TripLeg leg, Aircraft jet, FlightLog log, CancellationToken ct)
     {
-        if (!options.Enabled || log.Outcome != FlightOutcome.Arrived)
+        if (!options.Enabled || log.Outcome != FlightOutcome.Valid)
         {
             return;
         }
@@ -376,7 +376,7 @@ public sealed partial class CabinService : ICabinService
     internal async Task ServedAsync(SaveDbContext db, Trip trip, TripLeg leg, Aircraft jet, FlightLog log, CancellationToken ct)
     {
         InflightOptions inflightOptions = inflight;
-        if (inflightOptions == null || !inflightOptions.Enabled || log.Outcome != FlightOutcome.Arrived)
+        if (inflightOptions == null || !inflightOptions.Enabled || log.Outcome != FlightOutcome.Valid)
         {
             return;
         }

@@ -57,7 +57,7 @@ public sealed partial class CabinService : ICabinService
         if (!options.Enabled || !CabinRequests.IsScored(trip)) return null;
         // Only these four outcomes are scored, and any other outcome returns null before the
         // database is queried.
-        if (outcome is not (TripOutcome.Complete or TripOutcome.Diverted or
+        if (outcome is not (TripOutcome.Delivered or TripOutcome.Diverted or
                             TripOutcome.Goodwill or TripOutcome.AdminError)) return null;
         // A charter is the charterer's trip. The cabin isn't theirs to plan.
         if (trip.SubcharterId is not null) return null;

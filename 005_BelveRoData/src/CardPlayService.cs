@@ -442,7 +442,7 @@ public sealed class CardPlayService : ICardPlayService
         // with a close time ahead, earliest closing first.
         List<TenderBid> bids = await db.TenderBids.AsNoTracking().Where(b => b.IsPlayer && b.CompanyId == companyId).ToListAsync(ct);
         List<Guid> ids = bids.Select(b => b.TripId).ToList();
-        List<Trip> open = await db.Trips.AsNoTracking().Where(t => ids.Contains(t.Id) && t.Status == TripStatus.Tendering && t.BidClosesUtc > now)
+        List<Trip> open = await db.Trips.AsNoTracking().Where(t => ids.Contains(t.Id) && t.Status == TripStatus.Tendered && t.BidClosesUtc > now)
             .OrderBy(t => t.BidClosesUtc).ToListAsync(ct);
         if (open.Count == 0)
         {
@@ -465,7 +465,7 @@ public sealed class CardPlayService : ICardPlayService
     /// The message names this client or whoever vouched.
     /// </summary>
     private static string? VouchNeeds(Trip tender, TenderBid bid, Client c, DateTime now) =>
-        tender.Status != TripStatus.Tendering || tender.BidClosesUtc is not { } closes || closes <= now ? "This tender is closed"
+        tender.Status != TripStatus.Tendered || tender.BidClosesUtc is not { } closes || closes <= now ? "This tender is closed"
         : tender.ClientId == c.Id ? "It's their own tender: their loyalty counts already"
         : bid.VouchedByName switch { null => null, _ when bid.VouchedByName == c.Name => c.Name + " vouches for this bid already", _ => bid.VouchedByName + " vouches for this bid already" };
 

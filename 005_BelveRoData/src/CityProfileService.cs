@@ -279,7 +279,7 @@ public sealed class CityProfileService(
         var shipped = await db.Trips.AsNoTracking()
             .Where(t => t.CompanyId == companyId && t.ClientId != null
                         && (t.Status == TripStatus.Completed || t.Status == TripStatus.Sanctioned
-                            || t.Status == TripStatus.Active))
+                            || t.Status == TripStatus.Booked))
             .Select(t => t.ClientId!.Value).Distinct().ToListAsync(ct);
         // Union removes duplicates, so a client both related and shipped appears once in Known.
         return (related.Union(shipped).ToList(), shipped);

@@ -132,7 +132,7 @@ public sealed class ClientCancelService(
             ClientIntents.Released(operatorClient, now);
         if (job.AgendaEntryId is { } entryId)
             if (await db.ClientAgendaEntries.FirstOrDefaultAsync(e => e.Id == entryId, ct) is { } entry)
-                entry.Status = AgendaStatus.Cancelled;
+                entry.Status = AgendaStatus.Dropped;
         // All three conditions must hold before a copy is listed, and the copy needs a region for
         // its market event.
         if (ClientCancels.RebookTakes(job)

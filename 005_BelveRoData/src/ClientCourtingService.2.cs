@@ -24,9 +24,9 @@ public sealed partial class ClientCourtingService : IRivalOfferService
 
         var tonnes = await _standings.ForCompanyAsync(db, companyId, now, ct);
         // Standings other than Allied or Strained fall into neither set.
-        var allies = tonnes.Where(x => x.Value.Standing == RelationStanding.Allied).Select(x => x.Key).ToHashSet();
+        var allies = tonnes.Where(x => x.Value.Standing == RelationStanding.Partner).Select(x => x.Key).ToHashSet();
         var trouble = new System.Collections.Generic.HashSet<System.Guid>();
-        foreach (var id in tonnes.Where(x => x.Value.Standing == RelationStanding.Strained).Select(x => x.Key))
+        foreach (var id in tonnes.Where(x => x.Value.Standing == RelationStanding.Rival).Select(x => x.Key))
             trouble.Add(id);
         return (allies, trouble);
     }

@@ -51,9 +51,9 @@ public sealed partial class ClientCourtingService : IRivalOfferService
         {
             var risk = await FirmAccountStore.AtRiskAsync(db, at, offer.CompanyId, ct);
             // Only a Slipping account is resolved; other risk states are left unchanged.
-            if (risk != null && risk.Risk == AccountRisk.Slipping)
+            if (risk != null && risk.Risk == AccountRisk.AtRisk)
             {
-                Firms.Resolve(risk, AccountRisk.Resolved, now);
+                Firms.Resolve(risk, AccountRisk.Kept, now);
                 risk.UpdatedUtc = now;
             }
         }

@@ -259,7 +259,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
             {
                 CompanyId = company.Id,
                 OccurredUtc = now,
-                Category = LedgerCategory.Revenue,
+                Category = LedgerCategory.CharterRevenue,
                 Amount = -rebate,
                 Description = $"Retention rebate to {named} ({percent:0.#}% on {play.SpendMonths} months), against {offer.OperatorName}",
             });
@@ -360,7 +360,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
         // Only Revenue rows tied to one of those trips count, so rows without a trip id are left
         // out of the spend.
         var revenue = await db.LedgerEntries.AsNoTracking()
-            .Where(e => e.Category == LedgerCategory.Revenue && e.TripId != null
+            .Where(e => e.Category == LedgerCategory.CharterRevenue && e.TripId != null
                         && trips.Contains(e.TripId!.Value))
             .Select(e => e.Amount)
             .ToListAsync(ct);

@@ -37,21 +37,21 @@ public static class ClientIntentStore
         // copied from the client's current ICAO.
         foreach (var ids in postedFor.Chunk(500))
             await save.Clients.Where(c => ids.Contains(c.Id)).ExecuteUpdateAsync(u => u
-                .SetProperty(c => c.Intent, ClientIntent.NoteWithUs)
-                .SetProperty(c => c.IntentTripId, c => save.Trips.Where(t => t.ClientId == c.Id && t.Status == TripStatus.Posted)
+                .SetProperty(c => c.Intent, ClientIntent.Requested)
+                .SetProperty(c => c.IntentTripId, c => save.Trips.Where(t => t.ClientId == c.Id && t.Status == TripStatus.Open)
                                                          .OrderByDescending(t => t.PostedUtc).Select(t => (Guid?)t.Id).FirstOrDefault())
-                .SetProperty(c => c.IntentEntryId, c => save.Trips.Where(t => t.ClientId == c.Id && t.Status == TripStatus.Posted)
+                .SetProperty(c => c.IntentEntryId, c => save.Trips.Where(t => t.ClientId == c.Id && t.Status == TripStatus.Open)
                                                            .OrderByDescending(t => t.PostedUtc).Select(t => t.AgendaEntryId).FirstOrDefault())
                 .SetProperty(c => c.IntentSinceUtc, nowUtc)
                 .SetProperty(c => c.IntentPlaceIcao, c => c.CurrentIcao)
-                .SetProperty(c => c.IntentUntilUtc, c => save.Trips.Where(t => t.ClientId == c.Id && t.Status == TripStatus.Posted)
+                .SetProperty(c => c.IntentUntilUtc, c => save.Trips.Where(t => t.ClientId == c.Id && t.Status == TripStatus.Open)
                                                                .OrderByDescending(t => t.PostedUtc)
                                                                .Select(t => (DateTime?)t.ExpiresUtc).FirstOrDefault()), ct);
         // This pass mirrors the posted pass but picks the latest Taken trip by TakenUtc. It runs
         // second, so it wins for any id present in both lists.
         foreach (var ids in takenFor.Chunk(500))
             await save.Clients.Where(c => ids.Contains(c.Id)).ExecuteUpdateAsync(u => u
-                .SetProperty(c => c.Intent, ClientIntent.Flying)
+                .SetProperty(c => c.Intent, ClientIntent.Booked)
                 .SetProperty(c => c.IntentTripId, c => save.Trips.Where(t => t.ClientId == c.Id && t.Status == TripStatus.Taken)
                                                          .OrderByDescending(t => t.TakenUtc).Select(t => (Guid?)t.Id).FirstOrDefault())
                 .SetProperty(c => c.IntentEntryId, c => save.Trips.Where(t => t.ClientId == c.Id && t.Status == TripStatus.Taken)

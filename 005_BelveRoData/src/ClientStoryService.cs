@@ -82,7 +82,7 @@ public sealed class ClientStoryService(
         // Only clients whose discretion is exactly Normal get an arrival note. Trips with no
         // passengers are left out as well.
         if (trip.IsFerry || trip.IsFreelance || trip.Pax <= 0
-            || DiscretionOf(client) != Discretion.Normal)
+            || DiscretionOf(client) != Discretion.Neutral)
             return false; // ferries and operated flights aren't what passengers notice; quiet people neither
 
         var day = time.GetUtcNow().UtcDateTime.Date;

@@ -247,20 +247,20 @@ public sealed class CompanyDue(IDbContextFactory<SaveDbContext> saveFactory, IDb
 
         // the bookings: a leg to close, a sub-charter to advance, a trip whose window comes due
         yield return new(CompanyStep.Bookings, "a booking past its start", (db, now) => db.Trips
-            .Where(t => t.Status == TripStatus.BookingConfirmed && t.CompanyId != null && t.ExpiresUtc <= now && t.SubcharterId == null).Select(t => t.CompanyId!.Value));
+            .Where(t => t.Status == TripStatus.Booked && t.CompanyId != null && t.ExpiresUtc <= now && t.SubcharterId == null).Select(t => t.CompanyId!.Value));
         // Marks the company for any sub-charter that is reserved, under way or stranded, with no
         // time test.
         yield return new(CompanyStep.Bookings, "a sub-charter under way", (db, now) => db.Subcharters
-            .Where(s => s.Status == SubcharterStatus.Reserved || s.Status == SubcharterStatus.Underway || s.Status == SubcharterStatus.Stranded).Select(s => s.CompanyId));
+            .Where(s => s.Status == SubcharterStatus.Reserved || s.Status == SubcharterStatus.Flying || s.Status == SubcharterStatus.Stranded).Select(s => s.CompanyId));
         // In progress with no captain assigned and a window start already passed.
         yield return new(CompanyStep.Bookings, "a trip in hand past its window's start: a no-show, a client stranded",
-            (db, now) => db.Trips.Where(t => t.Status == TripStatus.InProgress && t.CompanyId != null
+            (db, now) => db.Trips.Where(t => t.Status == TripStatus.Booked && t.CompanyId != null
                 && t.CaptainId == null && t.DepartureWindowStartUtc <= now).Select(t => t.CompanyId!.Value));
         if (jetCards is { Enabled: true })
         {
             // A confirmed jet-card booking, not sub-chartered, whose call has not been kept.
             yield return new(CompanyStep.Bookings, "a jet card's call not handed over yet",
-                (db, _) => db.Trips.Where(t => t.Status == TripStatus.BookingConfirmed && t.JetCardId != null
+                (db, _) => db.Trips.Where(t => t.Status == TripStatus.Booked && t.JetCardId != null
                         && t.SubcharterId == null && t.CallKeptUtc == null && t.CompanyId != null)
                     .Select(t => t.CompanyId!.Value));
             // Every active jet card marks its company on every tick.
@@ -283,13 +283,13 @@ public sealed class CompanyDue(IDbContextFactory<SaveDbContext> saveFactory, IDb
         {
             // Every in-progress trip with a captain matches on every tick.
             yield return new(CompanyStep.Happenings, "a crew's trip in hand, before its next leg",
-                (db, now) => db.Trips.Where(t => t.Status == TripStatus.InProgress && t.CompanyId != null && t.CaptainId != null).Select(t => t.CompanyId!.Value));
+                (db, now) => db.Trips.Where(t => t.Status == TripStatus.Booked && t.CompanyId != null && t.CaptainId != null).Select(t => t.CompanyId!.Value));
             // Needs both the weather choice and disruptions enabled. For each in-progress trip,
             // the subquery looks for an open disruption at either end of any leg that has not yet
             // blocked out.
             if (happenings.WeatherChoice is { Enabled: true } && disruptions is { Enabled: true })
                 yield return new(CompanyStep.Happenings, "a trip in hand whose next legs touch a closed field",
-                    (db, now) => db.Trips.Where(t => t.Status == TripStatus.InProgress && t.CompanyId != null
+                    (db, now) => db.Trips.Where(t => t.Status == TripStatus.Booked && t.CompanyId != null
                         && db.AirportDisruptions.Any(d => d.EndedUtc == null
                             && t.Legs.Any(l => l.BlockOutUtc == null && (d.AirportIcao == l.FromIcao || d.AirportIcao == l.ToIcao))))
                         .Select(t => t.CompanyId!.Value));
@@ -310,7 +310,7 @@ public sealed class CompanyDue(IDbContextFactory<SaveDbContext> saveFactory, IDb
                     // its window starts within forecastHours from now.
                     DateTime soon = now.AddHours(forecastHours);
                     return db.Trips.Where(t => t.CompanyId != null
-                            && (t.Status == TripStatus.InProgress || t.Status == TripStatus.BookingConfirmed && t.DepartureWindowStartUtc <= soon))
+                            && (t.Status == TripStatus.Booked || t.Status == TripStatus.Booked && t.DepartureWindowStartUtc <= soon))
                         .Select(t => t.CompanyId!.Value);
                 });
         }
@@ -340,7 +340,7 @@ public sealed class CompanyDue(IDbContextFactory<SaveDbContext> saveFactory, IDb
             yield return new(CompanyStep.Timing, "a booking within the day-before change's hours", (db, now) =>
             {
                 DateTime soon = now.AddHours(dayBeforeHours);
-                return db.Trips.Where(t => t.CompanyId != null && t.Status == TripStatus.BookingConfirmed
+                return db.Trips.Where(t => t.CompanyId != null && t.Status == TripStatus.Booked
                         && t.ClientId != null && t.DepartureWindowStartUtc <= soon).Select(t => t.CompanyId!.Value);
             });
         }

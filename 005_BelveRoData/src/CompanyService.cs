@@ -36,10 +36,9 @@ public sealed class CompanyService : ICompanyService
             return null;
 
         // Image is set on a copy, leaving the value CompanyLooks.Of returned untouched.
-        var look = CompanyLooks.Of(company) with { };
         var digest = company.LogoImageHash;
+        var look = CompanyLooks.Of(company) with { Image = digest is { Length: > 0 } ? CompanyLooks.OwnImagePath(digest) : null };
         // A null or empty hash means the company has no image of its own, so Image is cleared.
-        look.Image = digest is { Length: > 0 } ? CompanyLooks.OwnImagePath(digest) : null;
         return look;
     }
 
@@ -107,7 +106,7 @@ public sealed class CompanyService : ICompanyService
         // Null and whitespace become empty, which clears the code; for example " ab " becomes "AB"
         // before validation.
         var value = (code ?? "").Trim().ToUpperInvariant();
-        if (value.Length > 0 && !AirlineCodes.IsValid(value))
+        if (value.Length > 0 && !FlightNumbers.IsValidAirlineCode(value))
             return "The ICAO code is two or three letters.";
         await using var db = await saveFactory.CreateDbContextAsync(ct);
         // Loaded with tracking so SaveChangesAsync writes the changed field.

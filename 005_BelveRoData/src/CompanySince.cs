@@ -66,7 +66,7 @@ internal static class CompanySince
             .CountAsync(t => t.CompanyId == company
                 && t.SettledUtc > from && t.SettledUtc <= to
                 && t.Id != tripId
-                && (t.Outcome == TripOutcome.Completed || t.Outcome == TripOutcome.Abandoned), ct);
+                && (t.Outcome == TripOutcome.Delivered || t.Outcome == TripOutcome.Abandoned), ct);
         // The company's own news from the window (§11.2), heaviest first. Detail notes (the
         // ".detail" kind suffix) are excluded.
         var headlines = await db.NewsItems.AsNoTracking()

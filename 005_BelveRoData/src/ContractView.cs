@@ -21,6 +21,6 @@ public sealed record ContractView(
     /// <summary>The earliest scheduled or completed occurrence, or null when there is none.</summary>
     public ContractOccurrence? NextLeg() =>
         Occurrences
-            .Where(o => o.Status is OccurrenceStatus.Scheduled or OccurrenceStatus.Completed)
+            .Where(o => o.Status is OccurrenceStatus.Scheduled or OccurrenceStatus.Flown)
             .MinBy(o => o.DepartsUtc);
 }

@@ -76,7 +76,7 @@ internal static class CrewQueues
         // Only Planned trips are cleared, and a trip where the pilot holds either seat gets a
         // single notice, whichever seat it was.
         var pairs = await db.Trips
-            .Where(t => t.Status == TripStatus.Planned
+            .Where(t => t.Status == TripStatus.Booked
                      && (t.BookedCaptainId == pilot.Id || t.BookedFirstOfficerId == pilot.Id))
             .ToListAsync(ct);
         foreach (var trip in pairs)
@@ -103,7 +103,7 @@ internal static class CrewQueues
 
         // Follows the same rules as ClearPilotAsync but stays synchronous, so it can run inside
         // the save that sets the delete flag.
-        foreach (var trip in db.Trips.Where(t => t.Status == TripStatus.Planned
+        foreach (var trip in db.Trips.Where(t => t.Status == TripStatus.Booked
              && (t.BookedCaptainId == pilot.Id || t.BookedFirstOfficerId == pilot.Id)).ToList())
         {
             Clear(trip);
@@ -147,7 +147,7 @@ internal static class CrewQueues
     /// is the one the relief setter writes and the one that kept the seat closed (#581), so it leads.
     static IQueryable<TripReliefPilot> HeldRelief(SaveDbContext db, Guid pilotId) =>
         db.TripReliefPilots.Where(r => r.CrewMemberId == pilotId
-            && db.Trips.Any(t => t.Id == r.TripId && t.Status == TripStatus.Planned
+            && db.Trips.Any(t => t.Id == r.TripId && t.Status == TripStatus.Booked
                 && (t.BookedCaptainId != null || t.BookedFirstOfficerId != null || t.BookedReliefPilotIds != "")));
 
     /// Saved against the aircraft in the same save that makes it outdated (#550): the crew is checked against the wing
@@ -156,7 +156,7 @@ internal static class CrewQueues
     {
         // Only Planned trips on this aircraft that have a captain set are cleared. Unlike the
         // pilot paths, no notices are built here.
-        foreach (var trip in db.Trips.Where(t => t.Status == TripStatus.Planned && t.BookedAircraftId == aircraftId
+        foreach (var trip in db.Trips.Where(t => t.Status == TripStatus.Booked && t.BookedAircraftId == aircraftId
                                                                                 && t.BookedCaptainId != null).ToList())
         {
             Clear(trip);

@@ -35,7 +35,7 @@ public sealed partial class CrewService : ICrewService
         // The pilot counts as gone if it is no longer Available or if its availability cut-off is
         // at or before Now.
         var crew = await db.Crew.SingleOrDefaultAsync(x => x.Id == id, ct);
-        if (crew is null || crew.Status != CrewStatus.Available
+        if (crew is null || crew.Status != CrewStatus.Hired
                          || crew.AvailableUntilUtc is { } cut && cut <= Now)
             return ["That pilot is no longer available."];
         var me = await db.Companies.SingleAsync(ct);

@@ -28,7 +28,7 @@ public sealed partial class CrewService : ICrewService
         var region = RegionOf(at);
         // With no configured region for this id, a medium fallback region centred on the airport
         // stands in; a null region id becomes an empty one.
-        var home = Regions().FirstOrDefault(r => r.Id == region) ?? new Region(region ?? "", at, RegionSize.Medium, new HashSet<string> { at }, "N%##@@", false, "", null);
+        var home = Regions().FirstOrDefault(r => r.Id == region) ?? new Region(region ?? "", at, RegionSize.Mid, new HashSet<string> { at }, "N%##@@", false, "", null);
         var types = await db.AircraftTypes.AsNoTracking().ToListAsync(ct);
         // A fresh unseeded Random makes each quick hire a different candidate.
         var m = NewCandidate(home, at, major, banned, types, new Random(), Now, null);
@@ -47,7 +47,7 @@ public sealed partial class CrewService : ICrewService
 
         // The fee comes from the day argument, not the computed DayRate, and is negative because
         // it is an expense.
-        db.LedgerEntries.Add(new LedgerEntry { CompanyId = jet.CompanyId, OccurredUtc = Now, Category = LedgerCategory.CrewExpense, Amount = -day, TripId = tripId,
+        db.LedgerEntries.Add(new LedgerEntry { CompanyId = jet.CompanyId, OccurredUtc = Now, Category = LedgerCategory.CrewTravel, Amount = -day, TripId = tripId,
             Description = string.Create(CultureInfo.InvariantCulture, $"Day pilot: {m.Name}, {_crewOptions.QuickHireHours:0.#} h") });
         return m;
     }

@@ -47,7 +47,7 @@ public sealed partial class CrewService : ICrewService
         {
             CompanyId = company.Id,
             OccurredUtc = when,
-            Category = LedgerCategory.StayBonus,
+            Category = LedgerCategory.CrewPay,
             Amount = -bonus,
             Description = $"Stay bonus: {pilot.Name}",
         });

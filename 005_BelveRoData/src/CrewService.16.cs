@@ -36,7 +36,7 @@ public sealed partial class CrewService : ICrewService
         // Loads only trips that seat one of these crew as captain or copilot; both the held set
         // and the boarding releases below draw on this list.
         var activeTrips = await db.Trips
-            .Where(t => (t.Status == TripStatus.Scheduled || t.Status == TripStatus.Boarding)
+            .Where(t => (t.Status == TripStatus.Booked || t.Status == TripStatus.Boarding)
                         && ((t.CopilotId != null && ids.Contains(t.CopilotId.Value))
                             || (t.CaptainId != null && ids.Contains(t.CaptainId.Value))))
             .ToListAsync(ct);

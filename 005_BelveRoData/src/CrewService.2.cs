@@ -191,7 +191,7 @@ public sealed partial class CrewService : ICrewService
 			var (first, last) = Names();
 			await EnsureNamesAsync(ct);
 			var region = Regions().FirstOrDefault(r => r.Id == regionId)
-				?? new Region(regionId ?? "", jet.LocationIcao, RegionSize.Medium,
+				?? new Region(regionId ?? "", jet.LocationIcao, RegionSize.Mid,
 					new HashSet<string> { jet.LocationIcao }, "N%##@@", false, "", null);
 
 			fo = NewCandidate(region, jet.LocationIcao, first, last, types, new Random(), Now, null);

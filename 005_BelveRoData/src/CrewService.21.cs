@@ -64,19 +64,19 @@ public sealed partial class CrewService : ICrewService
             not.UnionWith(TripService.NearQueued(
                 await TripService.QueuedPilotsAsync(db, ct), now, _crewOptions).Keys);
             var spare = await db.Crew.AsNoTracking()
-                .Where(c => (int)c.Status == (int)CrewStatus.Available
-                    && c.Role == CrewRole.Pilot && c.LocationIcao == at)
+                .Where(c => (int)c.Status == (int)CrewStatus.Hired
+                    && c.Role == CrewRole.Captain && c.LocationIcao == at)
                 .ToListAsync(ct);
             if (spare.FirstOrDefault(c => !not.Contains(c.Id)) is { } rested)
                 return (false, $"{rested.Name}, a rated captain, is free at {at}: seat them.");
-            var pay = DayPilotPay(jet, CrewRole.Pilot);
+            var pay = DayPilotPay(jet, CrewRole.Captain);
             // Cash equal to the pay is enough.
             if (await LedgerQueries.CashAsync(db, ct) < pay)
                 return (false, $"A day captain costs {Usd.Text(pay)}: more than the company's cash.");
             // An expired row for the chosen seat is reused, and otherwise a new row is added.
             // Either way it now points at the hired pilot.
             var hired = await HireDayPilotAsync(
-                db, aircraft, jet, info, at, CrewRole.Pilot, pay, trip.Id, ct);
+                db, aircraft, jet, info, at, CrewRole.Captain, pay, trip.Id, ct);
             (seats.FirstOrDefault(s => s.Item1.Seat == seat).Item1
                 ?? db.TripReliefPilots.Add(new TripReliefPilot
                 {

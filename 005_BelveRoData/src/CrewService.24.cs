@@ -25,20 +25,20 @@ public sealed partial class CrewService : ICrewService
 
         // Only pilots with AtBase status match, so unknown and already released pilots both get
         // the same refusal.
-        var who = await db.Crew.SingleOrDefaultAsync(x => x.Id == id && x.Status == CrewStatus.AtBase, ct);
+        var who = await db.Crew.SingleOrDefaultAsync(x => x.Id == id && x.Status == CrewStatus.Hired, ct);
         if (who is null) return new[] { "That pilot isn't on the payroll." };
 
         // Anyone running a trip — as captain or as copilot — has to leave that
         // contract before they can be paid off.
-        if (await db.Trips.AnyAsync(t => t.Status == TripStatus.InProgress
+        if (await db.Trips.AnyAsync(t => t.Status == TripStatus.Booked
                                          && (t.CopilotId == who.Id || t.CaptainId == who.Id), ct)
             || (await TripService.WithPlayerAsync(db, ct)).Contains(who.Id))
             return new[] { $"{who.Name} is on a trip." };
         // A leg blocks release in any of its four seats unless its phase is Complete or Failed.
         if (await db.CrewLegs.AnyAsync(l => (l.CaptainId == who.Id || l.FirstOfficerId == who.Id
                                                  || l.ReliefPilotId == who.Id || l.ReliefPilot2Id == who.Id)
-                                              && l.Phase != CrewLegPhase.Complete 
-                                              && l.Phase != CrewLegPhase.Failed, ct))
+                                              && l.Phase != CrewLegPhase.Done 
+                                              && l.Phase != CrewLegPhase.Cancelled, ct))
             return new[] { $"{who.Name} is flying a crew's trip." };
 
         who.Status = CrewStatus.Released;

@@ -48,7 +48,7 @@ public sealed partial class CrewService : ICrewService
 		// The query is still server-side here; the region and rating filters below narrow the same
 		// SQL.
 		IQueryable<CrewMember> query = db.Crew.AsNoTracking()
-			.Where(c => c.Status == CrewStatus.Available
+			.Where(c => c.Status == CrewStatus.Hired
 					 && c.AvailableUntilUtc > now);
 		// The region filter applies only to roster searches; charter searches are narrowed by
 		// distance instead.

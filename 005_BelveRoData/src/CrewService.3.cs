@@ -71,7 +71,7 @@ public sealed partial class CrewService : ICrewService
             RegionId = region.Id, HomeIcao = home, LocationIcao = home,
             Ratings = string.Join(';', ratings), TotalHours = hours,
             Service = service, Discipline = discipline, Handling = handling,
-            Status = CrewStatus.Available, MonthlySalary = monthly, DayRate = dayRate,
+            Status = CrewStatus.Hired, MonthlySalary = monthly, DayRate = dayRate,
             AvailableUntilUtc = now.AddDays(_crewOptions.CandidateDays is { Length: 2 } d ? random.Next(d[0], d[1] + 1) : 14)
         };
     }
@@ -168,7 +168,7 @@ public sealed partial class CrewService : ICrewService
         var ago = now.AddMonths(-1);
         // Counts salaried Resigned crew whose status changed inside the window but more than a
         // month before now; members with zero salary are left out.
-        var resigned = await db.CrewMembers.CountAsync(c => c.CompanyId == company.Id && c.Status == CrewStatus.Resigned
+        var resigned = await db.CrewMembers.CountAsync(c => c.CompanyId == company.Id && c.Status == CrewStatus.Released
             && c.MonthlySalary > 0 && c.StatusAtUtc != null && c.StatusAtUtc >= since && c.StatusAtUtc < ago, ct);
         if (resigned == 0) return new();
         // The chance grows with the months and is capped at 0.8, so one month gives 0.2 and two
@@ -176,7 +176,7 @@ public sealed partial class CrewService : ICrewService
         var p = Math.Min(1 - Math.Pow(0.8, months), 0.8);
         // Example: 7 resigned over two months gives ceil(7*0.36) = ceil(2.52) = 3.
         var leave = (int)Math.Ceiling(resigned * p);
-        var people = await db.CrewMembers.Where(c => c.CompanyId == company.Id && c.Status == CrewStatus.Resigned
+        var people = await db.CrewMembers.Where(c => c.CompanyId == company.Id && c.Status == CrewStatus.Released
             && c.MonthlySalary > 0 && c.StatusAtUtc != null && c.StatusAtUtc >= since && c.StatusAtUtc < ago)
             .ToListAsync(ct);
         // Rows are only marked for removal on the passed context; nothing is saved here, so the
@@ -301,7 +301,7 @@ public sealed partial class CrewService : ICrewService
         search = search with { Bypass = search.Bypass with { Cost = cost } };
         // The total counts the company's Available members whose offer hasn't lapsed, with a null
         // AvailableUntilUtc counting as open-ended.
-        var total = await db.CrewMembers.Where(c => c.CompanyId == company.Id && c.Status == CrewStatus.Available && (c.AvailableUntilUtc == null || c.AvailableUntilUtc > now)).CountAsync(ct);
+        var total = await db.CrewMembers.Where(c => c.CompanyId == company.Id && c.Status == CrewStatus.Hired && (c.AvailableUntilUtc == null || c.AvailableUntilUtc > now)).CountAsync(ct);
         var search2 = await F.SearchAsync(db, search, now, ct);
         var candidates = search2.Candidates;
         var owned = await db.Aircraft.Where(a => a.CompanyId == company.Id).ToListAsync(ct);

@@ -75,7 +75,7 @@ public sealed partial class CrewService : ICrewService
             CompanyId = company.Id, CrewMemberId = c.Id, PilotName = c.Name, Kind = course.Course.Kind,
             Code = course.Course.Code, Name = course.Course.Name, SchoolName = school.Name,
             AirportIcao = school.AirportIcao, FeeUsd = course.Course.FeeUsd, BookedUtc = now,
-            StartsUtc = start, EndsUtc = start.AddDays(course.Course.Days), Status = CrewTrainingStatus.Running
+            StartsUtc = start, EndsUtc = start.AddDays(course.Course.Days), Status = CrewTrainingStatus.Booked
         };
         db.CrewTrainings.Add(training);
         c.TrainingUntilUtc = training.EndsUtc;
@@ -104,7 +104,7 @@ public sealed partial class CrewService : ICrewService
     {
         var now = Now;
         var running = await db.CrewTrainings
-            .Where(x => x.CrewMemberId == c.Id && x.Status == CrewTrainingStatus.Running)
+            .Where(x => x.CrewMemberId == c.Id && x.Status == CrewTrainingStatus.Booked)
             .ToListAsync(ct);
         foreach (var training in running)
         {
@@ -134,7 +134,7 @@ public sealed partial class CrewService : ICrewService
         // Keeps running courses of any age plus those that ended in the last 30 days, newest
         // booking first, at most 100.
         return await db.CrewTrainings.AsNoTracking()
-            .Where(t => t.Status == CrewTrainingStatus.Running || t.EndsUtc > since)
+            .Where(t => t.Status == CrewTrainingStatus.Booked || t.EndsUtc > since)
             .OrderByDescending(t => t.BookedUtc).Take(100).ToListAsync(ct);
     }
 
@@ -170,9 +170,9 @@ public sealed partial class CrewService : ICrewService
     {
         // First looks for an active trip on which this pilot is copilot; failing that, for an
         // active, captainless trip among those where the pilot is a relief pilot.
-        var trip = await db.Trips.AsNoTracking().Include(t => t.Legs).FirstOrDefaultAsync(t => t.Status == TripStatus.Active && t.CopilotId == c.Id, ct);
+        var trip = await db.Trips.AsNoTracking().Include(t => t.Legs).FirstOrDefaultAsync(t => t.Status == TripStatus.Booked && t.CopilotId == c.Id, ct);
         if (trip is null && (await db.TripReliefPilots.AsNoTracking().Where(r => r.CrewMemberId == c.Id).Select(r => r.TripId).ToListAsync(ct)) is { Count: > 0 } seated)
-            trip = await db.Trips.AsNoTracking().Include(t => t.Legs).FirstOrDefaultAsync(t => seated.Contains(t.Id) && t.Status == TripStatus.Active && t.CaptainId == null, ct);
+            trip = await db.Trips.AsNoTracking().Include(t => t.Legs).FirstOrDefaultAsync(t => seated.Contains(t.Id) && t.Status == TripStatus.Booked && t.CaptainId == null, ct);
         if (trip is null) return null;
         var next = TripRules.NextLeg(trip)?.FromIcao;
         // Sending is allowed when the trip has no next leg or that leg leaves from the target.

@@ -19,7 +19,7 @@ public sealed partial class CrewService : ICrewService
         await using var db = await _saves.CreateDbContextAsync(ct);
         // Only a Scheduled course matches, so an unknown id and an already cancelled course get
         // the same reply.
-        var course = await db.CrewTrainings.SingleOrDefaultAsync(x => x.Id == trainingId && x.Status == CrewTrainingStatus.Scheduled, ct);
+        var course = await db.CrewTrainings.SingleOrDefaultAsync(x => x.Id == trainingId && x.Status == CrewTrainingStatus.Booked, ct);
         if (course == null) return ["There's no such course booked."];
         var now = Now;
         // A start time exactly equal to now counts as started.
@@ -41,7 +41,7 @@ public sealed partial class CrewService : ICrewService
             {
                 CompanyId = course.CompanyId,
                 OccurredUtc = now,
-                Category = LedgerCategory.Wages,
+                Category = LedgerCategory.CrewPay,
                 Amount = keeps,
                 Description = $"Crew training cancelled: {course.PilotName}, {course.Name}" +
                               $" ({100 - _crewOptions.Training.CancelKeepPercent:0}% back)",

@@ -62,7 +62,7 @@ public sealed partial class CrewService : ICrewService
         // 2) Who is on duty: co-pilots of assigned trips with scheduled legs,
         //    relief pilots of those trips, and everyone on an active crew leg.
         var onDuty = (await db.Trips
-            .Where(t => t.Status == TripStatus.Assigned
+            .Where(t => t.Status == TripStatus.Booked
                      && t.CopilotId != null
                      && t.Legs.Any(l => l.Status == TripLegStatus.Scheduled))
             .Select(t => t.CopilotId!.Value)
@@ -72,7 +72,7 @@ public sealed partial class CrewService : ICrewService
         // Same trip filter as above, but without needing a copilot, so relief pilots of
         // copilot-less trips also count.
         var dispatched = await db.Trips
-            .Where(t => t.Status == TripStatus.Assigned && t.Legs.Any(l => l.Status == TripLegStatus.Scheduled))
+            .Where(t => t.Status == TripStatus.Booked && t.Legs.Any(l => l.Status == TripLegStatus.Scheduled))
             .Select(t => t.Id)
             .ToListAsync(ct);
 
@@ -123,7 +123,7 @@ public sealed partial class CrewService : ICrewService
             // Leavers are never on duty, so only assigned trips without scheduled legs can match
             // here.
             var orphaned = await db.Trips
-                .Where(t => t.Status == TripStatus.Assigned && t.CopilotId != null && leaverIds.Contains(t.CopilotId.Value))
+                .Where(t => t.Status == TripStatus.Booked && t.CopilotId != null && leaverIds.Contains(t.CopilotId.Value))
                 .ToListAsync(ct);
             foreach (var t in orphaned)
             {

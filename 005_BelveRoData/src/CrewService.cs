@@ -344,7 +344,7 @@ public sealed partial class CrewService : ICrewService
         // RepeatedNightsBeforeUtc window and the marker, then checked again in memory with ordinal
         // comparison, which also requires the lodging text.
         var lines = (await db.LedgerEntries
-            .Where(e => e.CompanyId == company.Id && e.Category == LedgerCategory.Crew
+            .Where(e => e.CompanyId == company.Id && e.Category == LedgerCategory.CrewPay
                 && e.OccurredUtc >= RepeatedNightsFromUtc && e.OccurredUtc < RepeatedNightsBeforeUtc
                 && e.Description.Contains(NightsAwayAt))
             .ToListAsync(ct))

@@ -577,7 +577,7 @@ public sealed partial class DisruptionService
         // touches a disrupted airport.
         List<Trip> aboard = await db.Trips.IgnoreQueryFilters(["Company"])
             .Include(t => t.Legs)
-            .Where(t => (t.Status == TripStatus.InProgress || t.Status == TripStatus.PendingDispatcher)
+            .Where(t => (t.Status == TripStatus.Booked || t.Status == TripStatus.PendingDispatcher)
                 && (icaos.Contains(t.OriginIcao) || icaos.Contains(t.DestinationIcao)
                     || t.Legs.Any(l => icaos.Contains(l.FromIcao) || icaos.Contains(l.ToIcao))))
             .ToListAsync(ct);

@@ -106,7 +106,7 @@ public sealed class EmptyLegService : IEmptyLegService
         if (await db.Trips.AnyAsync(t => t.Status == TripStatus.Accepted && t.CaptainId == null, ct))
             blockers.Add("Finish your current trip first: an empty leg starts from where the jet is parked.");
         if (await db.CrewLegs.AnyAsync(l => l.AircraftId == jet.Id
-                && l.Phase != CrewLegPhase.Returned && l.Phase != CrewLegPhase.Aborted, ct))
+                && l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Cancelled, ct))
             blockers.Add(jet.Registration + " is with a crew on its trip.");
         if (await db.EmptyLegOffers.AnyAsync(o => o.Status == EmptyLegStatus.Offered
                 && o.AircraftId == jet.Id, ct))

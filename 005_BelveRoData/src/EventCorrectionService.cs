@@ -101,7 +101,7 @@ public sealed class EventCorrectionService
         // the event store links to them, so an event listed under a former id still shows as
         // corrected.
         var corrected = new HashSet<string>(fixes.Select(c => c.EventId), StringComparer.Ordinal);
-        foreach (var change in fixes.Where(c => c.Kind != EventCorrectionKind.Added))
+        foreach (var change in fixes.Where(c => c.Kind != EventCorrectionKind.Add))
         {
             foreach (var id in await jut.TargetIdsAsync(change, ct)) { corrected.Add(id); }
         }
@@ -124,13 +124,13 @@ public sealed class EventCorrectionService
         using (await juv.EnterAsync(ct))
         {
             await using var db = await jur.CreateDbContextAsync(ct);
-            if (await db.EventCorrections.AnyAsync(c => c.EventId == eventId && c.Kind == EventCorrectionKind.Hidden && c.RemovedUtc == null, ct))
+            if (await db.EventCorrections.AnyAsync(c => c.EventId == eventId && c.Kind == EventCorrectionKind.Hide && c.RemovedUtc == null, ct))
             {
                 return new(null, "That event is hidden already.");
             }
 
             var was = await jut.FindStoredAsync(eventId, ct)!;
-            var correction = New(EventCorrectionKind.Hidden, eventId, note, by, was!);
+            var correction = New(EventCorrectionKind.Hide, eventId, note, by, was!);
             db.EventCorrections.Add(correction);
             await db.SaveChangesAsync(ct);
             // A hide always notifies clients, because the event no longer exists for them.
@@ -183,7 +183,7 @@ public sealed class EventCorrectionService
         var id = Guid.NewGuid();
         var correction = new EventCorrection
         {
-            Id = id, Kind = EventCorrectionKind.Added, EventId = EventCorrections.ManualId(id),
+            Id = id, Kind = EventCorrectionKind.Add, EventId = EventCorrections.ManualId(id),
             CreatedBy = by, CreatedUtc = juw.GetUtcNow().UtcDateTime, Note = Clean(fields.Note),
         };
         // The correction is built before this check, but it is discarded on refusal, so nothing is
@@ -268,7 +268,7 @@ public sealed class EventCorrectionService
 
             // An undone hide just brings the event back; undoing a move or an addition
             // withdraws what was written against the corrected event.
-            return correction.Kind != EventCorrectionKind.Hidden && correction.MovesOrRemoves
+            return correction.Kind != EventCorrectionKind.Hide && correction.MovesOrRemoves
                 ? await WithdrawAsync(correction, ct, callOff: false)
                 : new(correction, null);
         }
@@ -297,19 +297,19 @@ public sealed class EventCorrectionService
         // The customers' tenders outlive their event row, so they're found by the key they were given.
         var w = await save.Trips.Where(t => t.TenderKey != null && t.EventId == null).ToListAsync(ct);
         posted.AddRange(w.Where(t => prefixes.Any(p => t.TenderKey!.StartsWith(p, StringComparison.Ordinal))));
-        var tenders = posted.Where(t => t.Status == TripStatus.Tender).Select(t => t.Id).ToList();
+        var tenders = posted.Where(t => t.Status == TripStatus.Tendered).Select(t => t.Id).ToList();
 
         var bids = tenders.Count == 0 ? [] :
             await save.TenderBids.IgnoreQueryFilters().Where(b => tenders.Contains(b.TripId)).ToListAsync(ct);
         var bidOn = bids.Where(b => b.IsPlayer && !b.DeletedUtc.HasValue).Select(b => b.TripId).ToHashSet();
 
         // Plans and unbid tenders go; tenders a player has bid on stand.
-        var withdraw = posted.Where(t => t.Status == TripStatus.Planned
-                                      || (t.Status == TripStatus.Tender && !bidOn.Contains(t.Id))).ToList();
+        var withdraw = posted.Where(t => t.Status == TripStatus.Booked
+                                      || (t.Status == TripStatus.Tendered && !bidOn.Contains(t.Id))).ToList();
 
         // What stands already: a trip under way, or a tender a player has bid on.
-        var standing = posted.Count(t => t.Status is TripStatus.InProgress or TripStatus.Standing or TripStatus.Awarded
-                                      || (t.Status == TripStatus.Tender && bidOn.Contains(t.Id)));
+        var standing = posted.Count(t => t.Status is TripStatus.Booked or TripStatus.Standing or TripStatus.Accepted
+                                      || (t.Status == TripStatus.Tendered && bidOn.Contains(t.Id)));
 
         // Clients whose flights are dated by the event are told it moved, before any trip goes.
         // Return legs are left out.

@@ -229,7 +229,7 @@ public sealed class EventCrowdService
         // Open = awaiting and not yet surcharged. Filter in SQL by either end being an event
         // airport or an itinerary whose stops may be, then settle in memory.
         var candidates = await db.Trips.AsNoTracking()
-            .Where(t => t.Status == TripStatus.Awaiting
+            .Where(t => t.Status == TripStatus.Booked
                         && t.EventFees == 0m
                         && (airports.Contains(t.OriginIcao) || airports.Contains(t.DestinationIcao)
                             || t.ItineraryJson != null))
@@ -287,7 +287,7 @@ public sealed class EventCrowdService
         // Tracked reload repeats the Awaiting and EventFees checks, so a trip changed since the
         // first query is skipped; no ids means no query.
         var full = ids.Count == 0 ? [] : await db.Trips.Where(t => ids.Contains(t.Id)
-            && t.Status == TripStatus.Awaiting
+            && t.Status == TripStatus.Booked
             && t.EventFees == 0m).ToListAsync(ct);
         foreach (var trip in full)
         {

@@ -36,7 +36,7 @@ public sealed class EventSlotService(
 {
     /// <summary>The trip statuses still holding a room.</summary>
     private static readonly TripStatus[] Holding =
-        [TripStatus.Dispatched, TripStatus.Flown, TripStatus.Reported, TripStatus.Settled];
+        [TripStatus.Dispatched, TripStatus.Completed, TripStatus.Reported, TripStatus.Completed];
     /// <summary>The off-field / overflow overhead for a class at a closed field.</summary>
     public decimal OverflowFee(AircraftClass cls, EventCrowd crowd) =>
         economy is null ? 0 : EventCrowds.OverflowFee(economy.FeesFor(cls), crowd, O);

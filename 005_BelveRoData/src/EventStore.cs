@@ -133,7 +133,7 @@ public sealed class EventStore
         var have = stored.Select(e => e.Id).ToHashSet(StringComparer.Ordinal);
         // RenameIcao corrections never cause a fetch here.
         var eligible = corrections
-            .Where(c => c.Kind != EventCorrectionKind.RenameIcao && !have.Contains(c.EventId)).ToList();
+            .Where(c => c.Kind != EventCorrectionKind.Fix && !have.Contains(c.EventId)).ToList();
         if (eligible.Count == 0) return stored;
         var ids = eligible.Select(c => c.EventId).Distinct().ToList();
         // An id that is no longer stored simply returns no row.

@@ -41,7 +41,7 @@ public sealed partial class FacilityService : IFacilityService
 
             var since = now.AddDays(-90);
             var uses = await db.FboUses
-                .Where(u => u.CompanyId == company && u.Kind == (int)FboUseKind.Buy
+                .Where(u => u.CompanyId == company && u.Kind == (int)FboUseKind.Fuel
                     && u.ChainKey != null && u.AtUtc >= since)
                 .Select(u => new { u.ChainKey, u.Gallons })
                 .ToListAsync(ct);

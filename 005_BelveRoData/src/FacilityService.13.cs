@@ -29,7 +29,7 @@ public sealed partial class FacilityService : BelveRo.Data.IFacilityService
 		if (fbo is null) return ["That FBO isn't yours."];
 		var quote = await _fuel.QuoteAsync(fbo.AirportIcao, ct);
 		// If the quote lists no price for this FBO, its tier falls back to Minor.
-		var tier = quote.Prices.FirstOrDefault(p => p.Fbo.Id == fbo.FboId)?.Fbo.Tier ?? BelveRo.Core.Fuel.FboTier.Minor;
+		var tier = quote.Prices.FirstOrDefault(p => p.Fbo.Id == fbo.FboId)?.Fbo.Tier ?? BelveRo.Core.Fuel.FboTier.Independent;
 		var current = OfferingsOf(fbo, tier);
 		var was = BelveRo.Core.Facilities.FboOfferingRules.Level(current, key);
 		// Asking for the level already in place returns an empty list and saves nothing.
@@ -65,7 +65,7 @@ public sealed partial class FacilityService : BelveRo.Data.IFacilityService
 		Apply(fbo, chosen);
 		fbo.MonthlyCost = BelveRo.Core.Facilities.FboOfferingRules.RunningCost(monthlyScaled, chosen, this.CameWith(fbo, tier), this.Offer);
 		var what = BelveRo.Core.Facilities.FboOfferingRules.Name(key) + ": " + BelveRo.Core.Facilities.FboOfferingRules.LevelName(key, level, this.Offer);
-		if (cost > 0m) Book(db, fbo.CompanyId, BelveRo.Core.Domain.LedgerCategory.FboImprovements, -cost, $"{fbo.Name} at {fbo.AirportIcao}: {what}", Now);
+		if (cost > 0m) Book(db, fbo.CompanyId, BelveRo.Core.Domain.LedgerCategory.FboCosts, -cost, $"{fbo.Name} at {fbo.AirportIcao}: {what}", Now);
 		// Forget runs only after the save completes.
 		await db.SaveChangesAsync(ct); _pull?.Forget();
 		this._logger.LogInformation("FBO {Name} at {Icao}: {What} for {Cost:N0} USD; running costs {Monthly:N0} USD a month", fbo.Name, fbo.AirportIcao, what, cost, fbo.MonthlyCost);

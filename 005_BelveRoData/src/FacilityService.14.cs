@@ -21,7 +21,7 @@ public sealed partial class FacilityService : IFacilityService
         // Catches up at most 24 months per call, and only while the contract is Open and its
         // cursor is before monthStart; e.g. a cursor in March with monthStart in June settles
         // March, April and May.
-        for (var monthsDone = 0; monthsDone < 24 && c.Status == FboContractStatus.Open
+        for (var monthsDone = 0; monthsDone < 24 && c.Status == FboContractStatus.Active
                                  && c.MonthFromUtc is { } cursor && cursor < monthStart; monthsDone++)
         {
             // Normalizes the cursor to the first instant of its month in UTC, so mTo is exactly
@@ -30,7 +30,7 @@ public sealed partial class FacilityService : IFacilityService
             var mTo = mFrom.AddMonths(1);
             if (!Contracts.Enabled)
             {
-                c.Status = FboContractStatus.Lapsed; c.EndedUtc = mTo; c.EndReason = "FBO contracts were switched off";
+                c.Status = FboContractStatus.Ended; c.EndedUtc = mTo; c.EndReason = "FBO contracts were switched off";
                 break;
             }
             var kept = await ChargeBackAsync(db, c, cursor, mTo, mTo, ct);
@@ -41,7 +41,7 @@ public sealed partial class FacilityService : IFacilityService
             // first breach month.
             if (c.BreachMonths >= Math.Max(1, Contracts.BreachMonthsToEnd))
             {
-                c.Status = FboContractStatus.Lapsed; c.EndedUtc = mTo;
+                c.Status = FboContractStatus.Ended; c.EndedUtc = mTo;
                 c.EndReason = $"{c.BreachMonths} months under {Contracts.MinCompliancePercent:0}% of stops kept";
                 c.LockoutUntilUtc = mTo.AddDays(Contracts.LockoutDays);
                 _companyNews?.Add(c.CompanyId, $"{c.ChainName} ends your contract: {c.EndReason}.", mTo);
@@ -50,7 +50,7 @@ public sealed partial class FacilityService : IFacilityService
             // Sums this company's fuel-stop gallons at this chain over the 90 days ending at the
             // month's end.
             var gallons = await db.FboUses.Where(u => u.CompanyId == c.CompanyId && u.ChainKey == c.ChainKey
-                    && u.Kind == FboUseKind.FuelStop && u.AtUtc >= mTo.AddDays(-90) && u.AtUtc < mTo)
+                    && u.Kind == FboUseKind.Fuel && u.AtUtc >= mTo.AddDays(-90) && u.AtUtc < mTo)
                 .SumAsync(u => u.Gallons, ct);
             var lv = FboContracts.Level(gallons, Contracts);
             // A null level leaves the current level unchanged and posts no news.

@@ -98,7 +98,7 @@ public sealed partial class FacilityService : IFacilityService
             var now = Now;
             // The last part-month and any remainder carried over from monthly rounding are booked
             // as income before the sale, and then cleared.
-            if (o.AccruedIncome != 0) Book(db, o.CompanyId, LedgerCategory.FacilityIncome,
+            if (o.AccruedIncome != 0) Book(db, o.CompanyId, LedgerCategory.FboIncome,
                 o.AccruedIncome, o.Name + ": income to the sale", now);
             Book(db, o.CompanyId, LedgerCategory.FacilitySale, view.Value, "Sold " + o.Name + " at " + o.AirportIcao, now);
             // Setting SoldUtc takes the FBO out of later settlements and out of every field's
@@ -161,7 +161,7 @@ public sealed partial class FacilityService : IFacilityService
                         // 1234.56 books 1235 and leaves -0.44 for the next month.
                         var booked = decimal.Round(f.AccruedIncome, 0, MidpointRounding.AwayFromZero);
                         if (booked != 0)
-                            Book(db, f.CompanyId, LedgerCategory.FacilityIncome, booked,
+                            Book(db, f.CompanyId, LedgerCategory.FboIncome, booked,
                                 $"{f.Name} at {f.AirportIcao}: {f.AccruedVisits:N0} visits, {monthEnd.AddDays(-1):MMMM yyyy}", monthEnd);
                         f.AccruedIncome -= booked;
                         f.AccruedVisits = 0;

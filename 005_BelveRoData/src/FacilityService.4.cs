@@ -109,7 +109,7 @@ public sealed partial class FacilityService : IFacilityService
             // from them here; a night booked at another airport stays open.
             var visits = await db.HangarRentals
                 .Where(h => h.AircraftId == a.Id && h.EndedUtc == null
-                         && h.Kind == HangarKind.Overnight && h.AirportIcao == icao)
+                         && h.Kind == HangarKind.Nightly && h.AirportIcao == icao)
                 .ToListAsync(ct);
             foreach (var night in visits)
             {
@@ -277,7 +277,7 @@ public sealed partial class FacilityService : IFacilityService
                 ? "It's rented out to " + a.RentedOutTo + ": the renter has it."
                 : (a.ParkedFboId is null || a.ParkedAtIcao != a.LocationIcao
                     ? "It isn't parked at an FBO yet: book once it has landed."
-                    : (open.Any(h => h.Kind == HangarKind.Overnight)
+                    : (open.Any(h => h.Kind == HangarKind.Nightly)
                         ? "Its hangar night is booked already."
                         : (!open.Any(h => h.Kind == HangarKind.Monthly && h.AirportIcao == a.LocationIcao)
                             ? null

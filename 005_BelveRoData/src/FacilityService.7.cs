@@ -41,7 +41,7 @@ public sealed partial class FacilityService : IFacilityService
 
         // A breached month charges back the savings the contract brought this month.
         if (saved > 0m)
-            FacilityService.Book(db, c.CompanyId, LedgerCategory.FboContractRebate, -saved,
+            FacilityService.Book(db, c.CompanyId, LedgerCategory.FboContract, -saved,
                 string.Create(CultureInfo.InvariantCulture,
                     $"{c.ChainName} contract, {from:MMMM}: {kept} of {counted} stops kept, " +
                     $"under {Contracts.MinCompliancePercent:0}%: its savings charged back"),

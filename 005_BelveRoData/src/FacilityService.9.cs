@@ -34,7 +34,7 @@ public sealed partial class FacilityService : IFacilityService
         {
             if (d.MonthFromUtc is { } from && from < now)
                 await ChargeBackAsync(db, d, from, now.AddTicks(1), now, ct);
-            d.Status = FboContractStatus.EndedByYou;
+            d.Status = FboContractStatus.Ended;
             d.EndedUtc = now;
             d.EndReason = EndedByYou;
         }

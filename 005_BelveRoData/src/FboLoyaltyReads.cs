@@ -77,7 +77,7 @@ internal static class FboLoyaltyReads
         // Returns Standard without touching the database when loyalty is off or no FBO is given.
         if (o is null || !o.Enabled || fboId is null)
         {
-            return FboLoyaltyTier.Standard;
+            return FboLoyaltyTier.Regular;
         }
         var counted = await CountedAsync(db, companyId, fboId, icao, FboLoyalty.WindowFrom(now, o), now, inclusive: true, ct);
         return FboLoyalty.TierOf(Days(counted).Count, o);
@@ -90,7 +90,7 @@ internal static class FboLoyaltyReads
         SaveDbContext db, Guid companyId, string fboId, CancellationToken ct) =>
         (from u in db.FboUses.IgnoreQueryFilters(["Company"])
          where u.CompanyId == companyId && u.FboId == fboId
-             && u.Kind == FboUseKind.JetA && u.LegId != null
+             && u.Kind == FboUseKind.Fuel && u.LegId != null
          join l in db.TripLegs.IgnoreQueryFilters(["Company"]).Where(l => l.ArrivalStandJson != null)
              on u.LegId equals (Guid?)l.Id
          select new { u.AtUtc, l.ArrivalStandJson })
@@ -114,14 +114,14 @@ internal static class FboLoyaltyReads
         var committed = await db.FboUses.IgnoreQueryFilters(["Company"])
             .CountAsync(u =>
                 u.CompanyId == companyId && u.FboId == fboId
-                && u.Kind == FboUseKind.Other
+                && u.Kind == FboUseKind.Service
                 && u.AtUtc >= month && u.AtUtc < next
                 && u.Paid == 0 && u.Saved > 0 && u.ContractId == null, ct);
         // Added entities are not in the database yet, so the same predicate applied in memory
         // counts them without overlapping the saved count.
         return committed + Unsaved(db).Count(u =>
             u.CompanyId == companyId && u.FboId == fboId
-            && u.Kind == FboUseKind.Other && u.AtUtc >= month && u.AtUtc < next
+            && u.Kind == FboUseKind.Service && u.AtUtc >= month && u.AtUtc < next
             && u.Paid == 0 && u.Saved > 0 && u.ContractId == null);
     }
 
@@ -134,7 +134,7 @@ internal static class FboLoyaltyReads
     {
         // Only JetA uses tied to a leg can count as arrivals.
         var uses = db.FboUses.IgnoreQueryFilters(["Company"])
-            .Where(u => u.CompanyId == companyId && u.Kind == FboUseKind.JetA && u.LegId != null);
+            .Where(u => u.CompanyId == companyId && u.Kind == FboUseKind.Fuel && u.LegId != null);
         // inclusive chooses whether a use stamped exactly at atUtc is kept.
         uses = inclusive ? uses.Where(u => u.AtUtc <= atUtc) : uses.Where(u => u.AtUtc < atUtc);
         if (fboId != null)
@@ -164,7 +164,7 @@ internal static class FboLoyaltyReads
                 on x.FlightLogId equals (Guid?)f.Id
             select new { x.FboId, x.AtUtc, x.AirportIcao, f.DepartureIcao, f.Outcome }
             into y
-            where y.Outcome == FlightOutcome.Flown && y.DepartureIcao != y.AirportIcao
+            where y.Outcome == FlightOutcome.Valid && y.DepartureIcao != y.AirportIcao
             select new { y.FboId, y.AtUtc })
             .ToListAsync(ct))
             .Select(s => (s.FboId, s.AtUtc))
@@ -174,7 +174,7 @@ internal static class FboLoyaltyReads
         // than on the live tracker.
         foreach (var u in Unsaved(db))
         {
-            if (u.CompanyId != companyId || u.Kind != FboUseKind.JetA || u.LegId is null)
+            if (u.CompanyId != companyId || u.Kind != FboUseKind.Fuel || u.LegId is null)
             {
                 continue;
             }
@@ -198,7 +198,7 @@ internal static class FboLoyaltyReads
             }
             var log = Tracked(db, () => db.FlightLogs.Local.FindEntry(logId)?.Entity);
             if (log is not null
-                && log.Outcome == FlightOutcome.Flown
+                && log.Outcome == FlightOutcome.Valid
                 && FboLoyalty.ArrivalCounts(counts: true, departureIcao: log.DepartureIcao, arrivalIcao: u.AirportIcao))
             {
                 // Pending arrivals go after the committed ones; several on one date collapse later

@@ -687,7 +687,7 @@ public sealed partial class FinanceService : IFinanceService
             // The late fee is based on the lease payment, or on the interest and principal just
             // booked.
             loan.MissedInARow++;
-            book(LedgerCategory.LateFee, -LoanMath.LateFee(loan.Kind == LoanKind.Lease ? loan.MonthlyPayment : interest + principal, khb), $"Late fee: payment {n} not covered by cash ({loan.MissedInARow} in a row)", due);
+            book(LedgerCategory.Penalty, -LoanMath.LateFee(loan.Kind == LoanKind.Lease ? loan.MonthlyPayment : interest + principal, khb), $"Late fee: payment {n} not covered by cash ({loan.MissedInARow} in a row)", due);
             khd.LogWarning("Loan {Id}: payment {N} missed ({Missed} in a row)", loan.Id, n, loan.MissedInARow);
         }
         else
@@ -767,7 +767,7 @@ public sealed partial class FinanceService : IFinanceService
         if (tail is not null && loan.Kind == LoanKind.Aircraft && khe is not null)
         {
             var value = (ValueOf(tail) + FittedValue(db, tail, when)) * khe.RepossessionPercentOfValue / 100m;
-            book(LedgerCategory.AircraftSaleProceeds, AircraftMarket.RoundTo(value, 1000m), $"Repossessed: {tail.Registration} sold by the bank", when);
+            book(LedgerCategory.AircraftSale, AircraftMarket.RoundTo(value, 1000m), $"Repossessed: {tail.Registration} sold by the bank", when);
         }
         // The cost of open squawks is booked as a negative amount: against the sale proceeds when
         // the bank sold the tail, as repairs otherwise.
@@ -778,7 +778,7 @@ public sealed partial class FinanceService : IFinanceService
             {
                 var open = db.Squawks.Where(s => s.AircraftId == tail.Id && s.FixedUtc == null).ToList();
                 var sold = loan.Kind == LoanKind.Aircraft;
-                book(sold ? LedgerCategory.AircraftSaleProceeds : LedgerCategory.RepairsAndMaintenance, -FleetService.CloseOpenSquawks(company, type, open, when, khi, khf), FleetService.SquawksText(sold ? $"Open squawks the bank's buyer found: {tail.Registration}" : $"Open squawks billed as the lessor took {tail.Registration} back", open.Count), when);
+                book(sold ? LedgerCategory.AircraftSale : LedgerCategory.MaintenanceWork, -FleetService.CloseOpenSquawks(company, type, open, when, khi, khf), FleetService.SquawksText(sold ? $"Open squawks the bank's buyer found: {tail.Registration}" : $"Open squawks billed as the lessor took {tail.Registration} back", open.Count), when);
             }
         }
         // The unpaid balance leaves cash as principal, except on a lease-to-buy.
@@ -795,7 +795,7 @@ public sealed partial class FinanceService : IFinanceService
             var why = $"{missed} missed payment{(missed == 1 ? "" : "s")} forgiven: the lessor took {tail?.Registration ?? "the aircraft"} back";
             book(LedgerCategory.LoanInterest, missed * interest, $"Lease-to-buy interest, {why}", when);
             book(LedgerCategory.LoanPrincipal, missed * (loan.MonthlyPayment - interest), $"Lease-to-buy principal, {why}", when);
-            book(LedgerCategory.LateFee, missed * LoanMath.LateFee(loan.MonthlyPayment, khb), $"Late fees, {why}", when);
+            book(LedgerCategory.Penalty, missed * LoanMath.LateFee(loan.MonthlyPayment, khb), $"Late fees, {why}", when);
             // Clearing the weekly training loans' misses keeps them from being called on the same
             // shortfall.
             foreach (var training in loans.Where(l => l.IsWeekly && l.Kind == LoanKind.Training && l.Status == LoanStatus.Active))
@@ -827,7 +827,7 @@ public sealed partial class FinanceService : IFinanceService
             {
                 var type = tail.Type ?? db.AircraftTypes.AsNoTracking().FirstOrDefault(t => t.Id == tail.AircraftTypeId);
                 if (type is not null)
-                    FleetService.BillOpenSquawks(db, company, type, db.Squawks.Where(s => s.AircraftId == tail.Id && s.FixedUtc == null).ToList(), when, $"Open squawks billed at the lease's end: {tail.Registration}", LedgerCategory.RepairsAndMaintenance, khi, khf);
+                    FleetService.BillOpenSquawks(db, company, type, db.Squawks.Where(s => s.AircraftId == tail.Id && s.FixedUtc == null).ToList(), when, $"Open squawks billed at the lease's end: {tail.Registration}", LedgerCategory.MaintenanceWork, khi, khf);
             }
             // The aircraft goes back through FleetService, and this pass no longer tracks it.
             FleetService.EndLease(db, company, loan, tail, when, khe);

@@ -31,15 +31,15 @@ public sealed partial class FirmLifeService
             .Where(t => t.ClientId != null && people.Contains(t.ClientId.Value) && t.Type == TripType.Charter
                 && t.ContractId == null && t.FirstBlockOutUtc == null
                 && (roadshowId == null || t.RoadshowId == roadshowId)
-                && (t.Status == TripStatus.Planned || t.Status == TripStatus.Open
-                    || t.Status == TripStatus.Retendered || t.Status == TripStatus.Offered))
+                && (t.Status == TripStatus.Booked || t.Status == TripStatus.Open
+                    || t.Status == TripStatus.Retendered || t.Status == TripStatus.Open))
             .ToListAsync(ct)).Where(t => t.ExpiresUtc == null || t.ExpiresUtc > now).ToList();
         var firm = new List<Trip>();
         foreach (Trip t in trips)
         {
             // Checks run in order: a Planned trip with a company is firm, so it is only collected
             // here.
-            if (t.Status == TripStatus.Planned && t.CompanyId != null)
+            if (t.Status == TripStatus.Booked && t.CompanyId != null)
             {
                 firm.Add(t);
                 continue;
@@ -73,7 +73,7 @@ public sealed partial class FirmLifeService
             }
             // Only quotes whose first-leg time from LiveFlights.Times is still after now are
             // deleted. Other Offered trips stay.
-            if (t.Status == TripStatus.Offered && t.CompanyId == null && t.OperatorId != null
+            if (t.Status == TripStatus.Open && t.CompanyId == null && t.OperatorId != null
                 && LiveFlights.Times(t, Itinerary.Of(t)[0], 0).Item1 > now)
             {
                 // A quote not yet under way leaves the market's totals with the trip.

@@ -225,7 +225,7 @@ public sealed partial class FirmLifeService
                                 && string.Equals(entry.PlaceIcao, leaving.HqIcao, StringComparison.OrdinalIgnoreCase);
             if (concernsLeaving || concernsOther)
             {
-                entry.Status = AgendaStatus.Cancelled;
+                entry.Status = AgendaStatus.Dropped;
             }
         }
     }
@@ -365,7 +365,7 @@ public sealed partial class FirmLifeService
         foreach (var leg in await save.Trips.IgnoreQueryFilters(["Company"]).Include(t => t.Legs)
                      .Where(t => t.ReturnOfTripId != null
                                  && gone.Contains(t.ReturnOfTripId.Value)
-                                 && t.Status == TripStatus.Scheduled
+                                 && t.Status == TripStatus.Booked
                                  && t.FirstBlockOutUtc == null)
                      .ToListAsync(ct))
         {
@@ -384,7 +384,7 @@ public sealed partial class FirmLifeService
     {
         // A trip under a subcharter that has already set off never releases.
         if (t.CompanyId is not { } company
-            || t.Status != TripStatus.Scheduled
+            || t.Status != TripStatus.Booked
             || t.FirstBlockOutUtc != null
             || TripRules.CancelBlocker(t) != null)
         {
@@ -489,7 +489,7 @@ public sealed partial class FirmLifeService
             {
                 // Entries are matched by the show's RoadshowKey, and those in Followups status go
                 // as well.
-                e.Status = AgendaStatus.Cancelled;
+                e.Status = AgendaStatus.Dropped;
                 e.UpdatedUtc = now;
             }
         }
@@ -525,7 +525,7 @@ public sealed partial class FirmLifeService
                                          || e.Status == AgendaStatus.Followups))
                          .ToListAsync(ct))
             {
-                entry.Status = AgendaStatus.Cancelled;
+                entry.Status = AgendaStatus.Dropped;
                 entry.UpdatedUtc = now;
             }
         }

@@ -29,7 +29,7 @@ public sealed partial class FleetService : IFleetService
         // filtered out.
         var owner = await db.Aircraft.IgnoreQueryFilters(["Company"]).AsNoTracking()
            .Where(x => x.Id == r.OwnerAircraftId)
-            .Select(x => x.CompanyId)
+            .Select(x => (Guid?)x.CompanyId)
            .FirstOrDefaultAsync(ct);
         if (owner is null)
             return "its owner no longer has it";

@@ -41,7 +41,7 @@ public sealed partial class FleetService : IFleetService
                          && f.BlockOutUtc != null && f.BlockInUtc != null
                          && f.BlockOutUtc >= from
                          && f.Outcome != FlightOutcome.Diverted
-                         && f.Outcome != FlightOutcome.Rejected)
+                         && f.Outcome != FlightOutcome.Voided)
                 .Select(f => new { f.AircraftId, Out = f.BlockOutUtc!.Value, In = f.BlockInUtc!.Value })
                 .ToListAsync(ct);
         // Keeps works that overlap the window: finished on or after from and started by now.
@@ -58,7 +58,7 @@ public sealed partial class FleetService : IFleetService
             .ToListAsync(ct);
         // Every repositioning leg charges a ledger entry in its own category; those days count as away.
         var moved = await db.LedgerEntries.AsNoTracking()
-            .Where(e => e.CompanyId == company.Id && e.Category == LedgerCategory.RepositioningFee && e.OccurredUtc >= from)
+            .Where(e => e.CompanyId == company.Id && e.Category == LedgerCategory.AircraftFerry && e.OccurredUtc >= from)
             .Select(e => new { e.OccurredUtc, e.Description })
             .ToListAsync(ct);
 

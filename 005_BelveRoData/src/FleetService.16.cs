@@ -33,7 +33,7 @@ public sealed partial class FleetService : IFleetService
             // whatever the booking returns is passed back.
             if (quote is null) refusal = [error!];
             else refusal = await BookFerryAsync(ctx, quote with { FeeUsd = quotedFee },
-                                                [], fundHonestly: false, ct);
+                                                [], playerRides: false, ct);
         }
 
         return refusal;

@@ -36,7 +36,7 @@ public sealed partial class FleetService : IFleetService
         var reasons = new List<string>();
         // A pilot on any leg not yet Returned or Arrived counts as busy, whichever of the four
         // pilot slots they fill; OfType drops the empty relief slots.
-        var busy = (await db.CrewLegs.Where(l => l.Phase != CrewLegPhase.Returned && l.Phase != CrewLegPhase.Arrived)
+        var busy = (await db.CrewLegs.Where(l => l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Cancelled)
             .Select(l => new { l.CaptainId, l.FirstOfficerId, l.ReliefPilotId, l.ReliefPilot2Id }).ToListAsync(ct))
             .SelectMany(l => new[] { (Guid?)l.CaptainId, l.FirstOfficerId, l.ReliefPilotId, l.ReliefPilot2Id }).OfType<Guid>().ToHashSet();
         var pilots = await db.Crew.Where(c => ids.Contains(c.Id)).ToListAsync(ct);

@@ -68,7 +68,7 @@ public sealed partial class FleetService : IFleetService
         {
             CompanyId = owner,
             OccurredUtc = to,
-            Category = LedgerCategory.PartsSale,
+            Category = LedgerCategory.AircraftSale,
             Amount = -refund,
             Description = prefix + " the daily minimum given back for hours flown that day",
         });

@@ -23,7 +23,7 @@ public sealed partial class FleetService : IFleetService
         // so no blocker.
         var group = await db.Aircraft.AsNoTracking().Where(x => x.Id == aircraftId)
             .Select(x => new { x.Tenure, x.ManagementId }).FirstOrDefaultAsync(ct);
-        if (group is null || group.Tenure != AircraftTenure.Management) return null;
+        if (group is null || group.Tenure != AircraftTenure.Managed) return null;
         // The cast lets the query compare against the nullable ManagementId; with no id or no
         // matching agreement, managedBase is null and is still passed on.
         var managedBase = await db.ManagementAgreements.AsNoTracking()
@@ -58,13 +58,13 @@ public sealed partial class FleetService : IFleetService
         decimal paid = Math.Min(charge, Math.Max(0m, await LedgerQueries.CashOfAsync(db, rental.CompanyId, ct) + rental.Deposit));
         if (paid > 0m)
         {
-            db.LedgerEntries.Add(new LedgerEntry { CompanyId = ownerCompany, OccurredUtc = when, Category = LedgerCategory.RentalRevenue, Amount = paid,
+            db.LedgerEntries.Add(new LedgerEntry { CompanyId = ownerCompany, OccurredUtc = when, Category = LedgerCategory.RentalIncome, Amount = paid,
                 FlightLogId = flightLogId, Description = string.Create(Inv, $"Rental flight hours {route}: {copy.Registration}, {blockHours:0.00} block h by {renterName}{(paid < charge ? ", what it could cover" : "")}") });
         }
         // Maintenance is booked against the owner and added to the reserve even when paid is 0.
         if (maintenance > 0m)
         {
-            db.LedgerEntries.Add(new LedgerEntry { CompanyId = ownerCompany, OccurredUtc = when, Category = LedgerCategory.Maintenance, Amount = -maintenance,
+            db.LedgerEntries.Add(new LedgerEntry { CompanyId = ownerCompany, OccurredUtc = when, Category = LedgerCategory.MaintenanceWork, Amount = -maintenance,
                 FlightLogId = flightLogId, Description = string.Create(Inv, $"Maintenance and reserves, rented out {route}: {copy.Registration}, {blockHours:0.00} block h") });
             owned.MaintenanceReserve += maintenance;
         }

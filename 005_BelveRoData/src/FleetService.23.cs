@@ -53,7 +53,7 @@ public sealed partial class FleetService : IFleetService
 
         // The squawks still open on the airframe ride along with the rented copy.
         // (On a playthrough without the squawk layer there's nothing to ride along.)
-        MaintenanceOptions? opt = squawks;
+        MaintenanceOptions? opt = _maintenance;
         // The pattern is false when opt or its Squawks is null, so squawks stay with the owner in
         // that case too.
         if (opt is { Squawks.Enabled: true })

@@ -93,13 +93,13 @@ public sealed partial class FleetService : IFleetService
         {
             CompanyId = company.Id,
             OccurredUtc = now,
-            Category = LedgerCategory.SaleOfAircraft,
+            Category = LedgerCategory.AircraftSale,
             Amount = proceeds,
             Description = $"Sold {aircraft.Type?.DisplayName} {aircraft.Registration}"
         });
         await OpenSquawksAsync(db, company, aircraft, now,
             $"Open squawks a buyer's inspection found: {aircraft.Registration}",
-            LedgerCategory.SaleOfAircraft, ct);
+            LedgerCategory.AircraftSale, ct);
         // SingleOrDefaultAsync throws if the aircraft has more than one active loan.
         Loan? loan = await db.Loans.SingleOrDefaultAsync(
             l => l.AircraftId == aircraft.Id && l.Status == LoanStatus.Active, ct);
@@ -115,7 +115,7 @@ public sealed partial class FleetService : IFleetService
                 Amount = -loan.Balance,
                 Description = $"Aircraft loan repaid from the sale of {aircraft.Registration}"
             });
-            loan.Status = LoanStatus.Closed;
+            loan.Status = LoanStatus.PaidOff;
             loan.ClosedUtc = now;
             loan.Balance = 0m;
         }

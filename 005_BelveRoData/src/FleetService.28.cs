@@ -41,7 +41,7 @@ public sealed partial class FleetService : IFleetService
             return "Finish your trip in hand first. Or send it back to bookings, or cancel it (Trip page).";
         // Legs that are Done or Failed no longer tie up an aircraft.
         var withCrews = db.CrewLegs
-            .Where(l => l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Failed)
+            .Where(l => l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Cancelled)
             .Select(l => l.AircraftId);
         if (await withCrews.ContainsAsync(aircraftId, ct))
             return aircraft.Registration + " is with a crew on its trip.";
@@ -67,7 +67,7 @@ public sealed partial class FleetService : IFleetService
         var flights = db.FlightLogs.Where(l => l.AircraftId == a.Id).Select(l => l.Id);
         // Counts only hire charges tied to this aircraft's flight logs that fall in the window
         // from inclusive to exclusive.
-        var drawn = await db.LedgerEntries.Where(e => e.Category == LedgerCategory.HireCharge
+        var drawn = await db.LedgerEntries.Where(e => e.Category == LedgerCategory.AircraftRental
                     && e.FlightLogId != null && flights.Contains(e.FlightLogId.Value)
                     && e.OccurredUtc >= from && e.OccurredUtc < to)
                 .Select(e => e.Amount).ToListAsync(ct);
@@ -83,7 +83,7 @@ public sealed partial class FleetService : IFleetService
         db.LedgerEntries.Add(new LedgerEntry
         {
             CompanyId = company.Id, OccurredUtc = to,
-            Category = LedgerCategory.HireCharge, Amount = -shortfall,
+            Category = LedgerCategory.AircraftRental, Amount = -shortfall,
             Description = cover > 0
                 ? $"{DayLine(day, a.Registration)} the daily minimum ({Usd.Text(cover)} of hours flown)"
                 : $"{DayLine(day, a.Registration)} the daily minimum (not flown)",

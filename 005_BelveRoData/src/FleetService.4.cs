@@ -116,7 +116,7 @@ public sealed partial class FleetService : IFleetService
         {
             CompanyId = company.Id,
             OccurredUtc = now,
-            Category = LedgerCategory.RentalDeposit,
+            Category = LedgerCategory.LeaseDeposit,
             Amount = -offer.Deposit,
             Description = $"Rental deposit: {type.DisplayName} {offer.Registration} from {offer.OperatorName}",
         });
@@ -227,13 +227,13 @@ public sealed partial class FleetService : IFleetService
             {
                 CompanyId = company.Id,
                 OccurredUtc = when,
-                Category = LedgerCategory.RentalDeposit,
+                Category = LedgerCategory.LeaseDeposit,
                 Amount = lease.Deposit,
                 Description = "Lease deposit refunded: " + a.Registration,
             });
         // The loan is closed before the aircraft is removed. Nothing here is saved, so the caller
         // must call SaveChangesAsync.
-        lease.Status = LoanStatus.Closed;
+        lease.Status = LoanStatus.PaidOff;
         lease.ClosedUtc = when;
         Remove(db, company, a, when);
     }

@@ -144,7 +144,7 @@ public sealed partial class FleetService : IFleetService
         {
             CompanyId = id,
             OccurredUtc = when,
-            Category = LedgerCategory.RentalRevenue,
+            Category = LedgerCategory.RentalIncome,
             Amount = amount,
             Description = text,
         });
@@ -335,7 +335,7 @@ public sealed partial class FleetService : IFleetService
                 }
 
                 a.Tenure = AircraftTenure.Bought;
-                loan.Status = LoanStatus.Closed;
+                loan.Status = LoanStatus.PaidOff;
                 loan.ClosedUtc = at;
                 // Balance is zeroed only after the ledger entry has taken its value.
                 loan.Balance = 0;

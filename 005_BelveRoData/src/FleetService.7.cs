@@ -33,7 +33,7 @@ public sealed partial class FleetService : IFleetService
     {
         // These three tenures carry a value of zero, so they add nothing to a valuation that sums
         // card values.
-        var notOurs = a.Tenure is AircraftTenure.Leased or AircraftTenure.ManagedIn or AircraftTenure.RentedIn;
+        var notOurs = a.Tenure is AircraftTenure.Leased or AircraftTenure.Managed or AircraftTenure.RentedIn;
         // An owned airframe adds the value of its fitted items, or nothing when it has no entry in
         // the map.
         var value = notOurs
@@ -82,7 +82,7 @@ public sealed partial class FleetService : IFleetService
     /// Managed-in airframes never count as in rent-out, even when their rent fields are set.
     /// </summary>
     private static bool InRentOut(Aircraft a) =>
-        a.Tenure != AircraftTenure.ManagedIn && (a.RentOutHourlyRate != null || a.RentedOutTo != null);
+        a.Tenure != AircraftTenure.Managed && (a.RentOutHourlyRate != null || a.RentedOutTo != null);
 
     /// <summary>The renter pays for the rental.</summary>
     private static void ChargeRenter(SaveDbContext db, Company renter, DateTime when, decimal amount, string text) =>

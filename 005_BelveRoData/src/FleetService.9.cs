@@ -52,16 +52,16 @@ public sealed partial class FleetService : IFleetService
         // " egll" and "EGLL" become one key.
         var list = icaos.Where(c => c is not null).Select(c => c!.Trim().ToUpperInvariant())
             .Distinct().ToList();
-        await using var world = await worldDb();
+        await using var world = await _worldFactory.CreateDbContextAsync(ct);
         var found = new Dictionary<string, Airport>();
         // Translated queries only — the ids are normalized before the query, so no
         // normalization is needed inside the expression.
         foreach (var batch in list.Chunk(400))
         {
-            var rows = await world.Airports.Where(a => batch.Contains(a.Id))
+            var rows = await world.Airports.Where(a => batch.Contains(a.Icao))
                 .ToListAsync(ct);
             foreach (var a in rows)
-                found[a.Id] = a;
+                found[a.Icao] = a;
         }
         return found;
     }

@@ -280,7 +280,7 @@ public sealed partial class FleetService : IFleetService
     internal static async Task<HashSet<Guid>> AircraftOnTripsAsync(SaveDbContext db, CancellationToken ct) =>
         (await db.TripLegs
             .Where(l => l.AircraftId != null)
-            .Join(db.Trips.Where(t => t.Status == TripStatus.InProgress && !t.IsFreelance),
+            .Join(db.Trips.Where(t => t.Status == TripStatus.Booked && !t.IsFreelance),
                 l => l.TripId, t => t.Id, (l, _) => l.AircraftId!.Value)
             .ToListAsync(ct))
         .ToHashSet();

@@ -167,5 +167,5 @@ public sealed record FlightDebrief
     // —— While you flew ——
 
     /// <summary>What happened while you flew.</summary>
-    public WhileYouFlew WhileYouFlew { get; init; } = WhileYouFlew.Empty;
+    public WhileYouFlew WhileYouFlew { get; init; } = new(default, default, []);
 }

@@ -325,10 +325,10 @@ public static class FlightDebriefs
         {
             LedgerCategory.Fuel => "Fuel",
             LedgerCategory.Charter => "Charter payment",
-            LedgerCategory.Crew => "Your pay",
+            LedgerCategory.CrewPay => "Your pay",
             LedgerCategory.Penalty => "Penalty",
             LedgerCategory.Fee => "Landing and handling",
-            LedgerCategory.Maintenance => "Maintenance reserve",
+            LedgerCategory.MaintenanceWork => "Maintenance reserve",
             LedgerCategory.Rental => "Aircraft rental",
             LedgerCategory.RentalIncome => "Rental income",
             LedgerCategory.CrewMember => "First officer",

@@ -166,7 +166,7 @@ public sealed partial class FlightSessionService
     /// not open, not cancelled, and not yet reviewed.
     /// </summary>
     public static bool IsFlagged(FlightSession s)
-        => s is not null && s.Status != FlightSessionStatus.Cancelled
+        => s is not null && s.Status != FlightSessionStatus.Abandoned
             && s.Status != FlightSessionStatus.Open && s.Problems is not null
             && !s.ReviewedUtc.HasValue;
 
@@ -199,7 +199,7 @@ public sealed partial class FlightSessionService
         var gonePoints = context.FlightSessions.Where(s => s.Status != FlightSessionStatus.Open && s.FinishedUtc < points).Select(s => s.Id);
         // Traces stay for cancelled sessions and for sessions with problems that are not yet
         // reviewed.
-        var goneTraces = context.FlightSessions.Where(s => s.Status != FlightSessionStatus.Open && s.Status != FlightSessionStatus.Cancelled
+        var goneTraces = context.FlightSessions.Where(s => s.Status != FlightSessionStatus.Open && s.Status != FlightSessionStatus.Abandoned
             && (s.Problems == null || s.ReviewedUtc != null) && s.FinishedUtc < traces).Select(s => s.Id);
         // Recordings age from review time. An unreviewed session's null ReviewedUtc never compares
         // as earlier, so its recordings stay.

@@ -89,8 +89,8 @@ public sealed partial class FlightSessionService
                 // The unfinished crew leg with the lowest Sequence is reported. Any leg not yet
                 // Returned or Complete holds the aircraft.
                 var crewLeg = await db.CrewLegs.AsNoTracking()
-                    .Where(l => l.AircraftId == aircraftId && l.Phase != CrewLegPhase.Returned
-                        && l.Phase != CrewLegPhase.Complete)
+                    .Where(l => l.AircraftId == aircraftId && l.Phase != CrewLegPhase.Done
+                        && l.Phase != CrewLegPhase.Done)
                     .OrderBy(l => l.Sequence)
                     .FirstOrDefaultAsync(ct);
                 if (crewLeg is not null)

@@ -101,7 +101,7 @@ public sealed partial class FlightSessionService
         // There is no ordering, so if more than one session were InFlight, the database decides
         // which one comes back.
         return await db.FlightSessions.AsNoTracking()
-            .FirstOrDefaultAsync(s => s.Status == FlightSessionStatus.InFlight, ct);
+            .FirstOrDefaultAsync(s => s.Status == FlightSessionStatus.Open, ct);
     }
 
     /// <summary>One session by its id, or null.</summary>
@@ -137,7 +137,7 @@ public sealed partial class FlightSessionService
             return null;
         // A held, finished or already discarded session comes back untouched, so a second discard
         // of the same id changes nothing.
-        if (session.Status != FlightSessionStatus.InFlight)
+        if (session.Status != FlightSessionStatus.Open)
             return session;
 
         // UndoBlockOutAsync runs while the status still reads InFlight; BlockOutUtc is read only
@@ -168,7 +168,7 @@ public sealed partial class FlightSessionService
         await using var db = await _saves.CreateDbContextAsync(ct);
         // Neither query runs on its own: the Contains calls below turn both into subqueries of the
         // one aircraft query.
-        var flying = db.FlightSessions.Where(s => s.Status == FlightSessionStatus.InFlight).Select(s => s.AircraftId);
+        var flying = db.FlightSessions.Where(s => s.Status == FlightSessionStatus.Open).Select(s => s.AircraftId);
         var crewed = db.CrewLegs
             .Where(l => l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Abandoned)
             .Select(l => l.AircraftId);

@@ -202,7 +202,7 @@ public sealed class FlightShareService(
 
         // The settlement check on AppliedUtc is only reached for completed flights.
         return log.Outcome != FlightOutcome.Valid
-            ? $"Only a valid flight can be shared: this one was {(log.Outcome == FlightOutcome.Void ? "stopped" : "voided")}."
+            ? $"Only a valid flight can be shared: this one was {(log.Outcome == FlightOutcome.Aborted ? "stopped" : "voided")}."
             : log.AppliedUtc is null
                 ? "The flight isn't settled yet: it can be shared once it is."
                 : null;

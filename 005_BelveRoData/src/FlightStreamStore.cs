@@ -81,7 +81,7 @@ public sealed class FlightStreamStore
         // Takes sessions that were streamed, are no longer Active and still have chunks, oldest
         // FinishedUtc first, up to max.
         var ended = await db.FlightSessions.AsNoTracking()
-            .Where(s => s.Streamed && s.Status != SessionStatus.Active && db.FlightStreamChunks.Any(c => c.SessionId == s.Id))
+            .Where(s => s.Streamed && s.Status != FlightSessionStatus.Open && db.FlightStreamChunks.Any(c => c.SessionId == s.Id))
             .OrderBy(s => s.FinishedUtc).Take(max).Select(s => new { s.Id, s.CompanyId }).ToListAsync(ct);
         // The tuples are built in memory after the anonymous projection has run in SQL.
         return ended.Select(s => (s.Id, s.CompanyId)).ToList();

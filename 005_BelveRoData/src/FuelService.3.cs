@@ -65,7 +65,7 @@ public sealed partial class FuelService : IFuelService
                     .Select(c => c.Name).FirstOrDefaultAsync(ct) ?? "a company";
                 db.LedgerEntries.Add(new LedgerEntry
                 {
-                    CompanyId = held.CompanyId, OccurredUtc = atUtc, Category = LedgerCategory.FboSaleMargin, Amount = cut,
+                    CompanyId = held.CompanyId, OccurredUtc = atUtc, Category = LedgerCategory.FboIncome, Amount = cut,
                     Description = string.Create(cult, $"{held.Name} at {icao}: fuel for {name}, {gallons:N1} gal × ${unit - quote.CostBasis:0.00} margin"),
                 });
             }

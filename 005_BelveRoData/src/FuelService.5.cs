@@ -43,7 +43,7 @@ public sealed partial class FuelService : IFuelService
             // Any de-icing use recorded since the last block-in means this ground stay was already
             // charged.
             var calledAt = await db.FboUses.AnyAsync(
-                u => u.AircraftId == jet.Id && u.Kind == FboUseKind.DeIcing
+                u => u.AircraftId == jet.Id && u.Kind == FboUseKind.DeIce
                      && u.AtUtc >= parkedSince, ct);
             if (calledAt)
                 return;
@@ -93,7 +93,7 @@ public sealed partial class FuelService : IFuelService
             db.LedgerEntries.Add(new LedgerEntry
             {
                 CompanyId = jet.CompanyId, OccurredUtc = atUtc,
-                Category = LedgerCategory.FboService, Amount = -cost,
+                Category = LedgerCategory.FboCosts, Amount = -cost,
                 TripId = tripId, AircraftId = jet.Id,
                 Description = $"De-icing at {icao}, {jet.Registration}: {DeIcing.Text(need)}"
             });
@@ -103,7 +103,7 @@ public sealed partial class FuelService : IFuelService
             {
                 CompanyId = jet.CompanyId, AircraftId = jet.Id,
                 AirportIcao = icao, FboId = dealId ?? "",
-                Kind = FboUseKind.DeIcing, AtUtc = atUtc, Paid = cost
+                Kind = FboUseKind.DeIce, AtUtc = atUtc, Paid = cost
             });
             _logger.LogInformation("De-icing {Registration} at {Icao}: {Need}, {Cost:N0} USD",
                 jet.Registration, icao, need, cost);

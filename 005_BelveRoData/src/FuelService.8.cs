@@ -67,7 +67,7 @@ public sealed partial class FuelService : IFuelService
         {
             CompanyId = jet.CompanyId,
             OccurredUtc = atUtc,
-            Category = LedgerCategory.RampFees,
+            Category = LedgerCategory.Fees,
             Amount = use.HandlingDue,
             Description = string.Create(CultureInfo.InvariantCulture,
                 $"Handling waived at {quote.AirportIcao}, {price.Fbo.Name}: {gallons:N0} gal bought"),

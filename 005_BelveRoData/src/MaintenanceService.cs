@@ -219,7 +219,7 @@ public sealed class MaintenanceService : IMaintenanceService
             db.LedgerEntries.Add(new LedgerEntry
             {
                 CompanyId = a.CompanyId, OccurredUtc = now,
-                Category = LedgerCategory.Maintenance,
+                Category = LedgerCategory.MaintenanceWork,
                 Amount = -job.FromCash, AircraftId = a.Id,
                 Description = $"{job.Title}: {a.Registration} at {a.LocationIcao}" +
                     (job.FromReserve > 0 ? $" (reserve paid {job.FromReserve:N0})" : ""),

@@ -103,7 +103,7 @@ public sealed partial class ManagementService : IManagementService
         offer.UpdatedUtc = now;
         db.LedgerEntries.Add(new LedgerEntry
         {
-            CompanyId = company.Id, OccurredUtc = now, Category = LedgerCategory.ManagementFee,
+            CompanyId = company.Id, OccurredUtc = now, Category = LedgerCategory.ManagementIncome,
             Amount = offer.FeePerMonth,
             Description = $"Management fee: {offer.OwnerName}'s {type.DisplayName} {registration}, {now:MMM yyyy}",
         });

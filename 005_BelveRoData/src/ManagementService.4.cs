@@ -84,7 +84,7 @@ public sealed partial class ManagementService : IManagementService
                 {
                     CompanyId = a.CompanyId,
                     OccurredUtc = now,
-                    Category = LedgerCategory.ManagementFee,
+                    Category = LedgerCategory.ManagementIncome,
                     Amount = -Core.Management.Management.Prorate(
                         a.FeePerMonth,
                         end.AddMonths(-1),
@@ -111,7 +111,7 @@ public sealed partial class ManagementService : IManagementService
         foreach (
             var t in await db
                 .Trips.Where(t =>
-                    t.Status == TripStatus.Offered
+                    t.Status == TripStatus.Open
                     && t.ManagementId == a.Id
                     && t.IsOwnerTrip
                 )

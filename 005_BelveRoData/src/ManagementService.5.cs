@@ -28,7 +28,7 @@ public sealed partial class ManagementService : IManagementService
         var newOwn = held.Where(a => ManagedLocks.IsOwn(a.Tenure)).Select(a => a.Class).ToList();
 
         var managedTypes = await db.ManagementAgreements.IgnoreQueryFilters(["Company"]).AsNoTracking()
-            .Where(a => a.CompanyId == companyId && (a.Status == ManagementStatus.Pending || a.Status == ManagementStatus.Active))
+            .Where(a => a.CompanyId == companyId && (a.Status == ManagementStatus.Offered || a.Status == ManagementStatus.Active))
             .Select(a => a.TypeName).ToListAsync(ct);
         // Agreements refer to types by JetCardName, so names are mapped to classes here.
         var classOf = await db.AircraftTypes.AsNoTracking()
@@ -45,11 +45,11 @@ public sealed partial class ManagementService : IManagementService
     public async Task EndAllOpenAgreementsAsync(SaveDbContext db, Guid companyId, DateTime now, CancellationToken ct)
     {
         var open = await db.ManagementAgreements.IgnoreQueryFilters(["Company"])
-            .Where(x => x.CompanyId == companyId && (x.Status == ManagementStatus.Pending || x.Status == ManagementStatus.Active || x.Status == ManagementStatus.Proposed))
+            .Where(x => x.CompanyId == companyId && (x.Status == ManagementStatus.Offered || x.Status == ManagementStatus.Active || x.Status == ManagementStatus.Offered))
             .ToListAsync(ct);
         foreach (var agr in open)
         {
-            if (agr.Status == ManagementStatus.Proposed)
+            if (agr.Status == ManagementStatus.Offered)
             {
                 // Proposals only get a status and end time; their aircraft are left alone.
                 agr.Status = ManagementStatus.Rescinded; agr.EndedUtc = now; continue;

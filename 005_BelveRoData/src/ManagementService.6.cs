@@ -24,11 +24,11 @@ public sealed partial class ManagementService : IManagementService
         ManagementAgreement a, Aircraft? aircraft, ManagementEnd why, DateTime now, CancellationToken ct)
     {
         var refund = 0m;
-        if (a.NextFeeUtc is { } posted && why != ManagementEnd.OwnerSold)
+        if (a.NextFeeUtc is { } posted && why != ManagementEnd.OwnerSells)
         {
             // The fee month is taken as the one ending at NextFeeUtc, the next charge date. Item2
             // of the Prorate result is used as the refund.
-            refund = Management.Prorate(a.FeePerMonth, posted.AddMonths(-1), posted, now, sm).Item2;
+            refund = Management.Prorate(a.FeePerMonth, posted.AddMonths(-1), posted, now, _options).Item2;
             if (refund > 0)
             {
                 // The refund is recorded as a negative amount. The day count in the text is
@@ -36,7 +36,7 @@ public sealed partial class ManagementService : IManagementService
                 db.LedgerEntries.Add(new LedgerEntry
                 {
                     CompanyId = a.CompanyId, OccurredUtc = now,
-                    Category = LedgerCategory.ManagementFee, Amount = -refund,
+                    Category = LedgerCategory.ManagementIncome, Amount = -refund,
                     Description = $"Management fee refunded: {a.OwnerName}, the month's {(posted - now).TotalDays:0} days left",
                 });
             }

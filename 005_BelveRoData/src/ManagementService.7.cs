@@ -39,7 +39,7 @@ public sealed partial class ManagementService : IManagementService
             // A firm offers only once in any status, and a company holds at most one agreement
             // that is not Released or Declined.
             if (all.Any(o => o.FirmId == firm.Id
-                      || (o.CompanyId == companyId && o.Status != ManagementStatus.Released
+                      || (o.CompanyId == companyId && o.Status != ManagementStatus.Ended
                           && o.Status != ManagementStatus.Declined))) continue;
 
             // The company's book, and what the firm does with it.

@@ -55,7 +55,7 @@ public sealed partial class ManagementService : IManagementService
         return owner <= 0 ? null : new LedgerEntry
         {
             CompanyId = companyId, OccurredUtc = now,
-            Category = LedgerCategory.OwnerDistribution, Amount = -owner, TripId = trip.Id,
+            Category = LedgerCategory.ManagementIncome, Amount = -owner, TripId = trip.Id,
             Description = $"Owner's share ({100 - agr.SharePercent:0.#}%): {agr.OwnerName}, " +
                           $"charter {route} on {agr.Registration}",
         };

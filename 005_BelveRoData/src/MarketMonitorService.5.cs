@@ -27,7 +27,7 @@ public sealed partial class MarketMonitorService : IMarketMonitorService
         // Keeps days between 1 and KeepDays, or 180 when options or KeepDays is null, so 0 becomes
         // 1 and 400 becomes 180.
         days = Math.Clamp(days, 1, Math.Max(1, _worldFigures?.KeepDays ?? 180));
-        var now = (timeProvider ?? TimeProvider.System).GetUtcNow();
+        var now = (_time ?? TimeProvider.System).GetUtcNow();
         var to = WorldFigures.Day(now.UtcDateTime);
         // Both ends are inclusive, so days = 7 covers today and the six days before it.
         var from = WorldFigures.Day(now.UtcDateTime.AddDays(1 - days));

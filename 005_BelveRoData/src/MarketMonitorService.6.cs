@@ -24,7 +24,7 @@ public sealed partial class MarketMonitorService : IMarketMonitorService
         hours = Math.Clamp(hours, 1, 24 * 30);
         // Uses the injected time provider when one is set, otherwise the system clock, so the
         // window can be pinned to a fixed time.
-        var now = (timeProvider ?? TimeProvider.System).GetUtcNow().UtcDateTime;
+        var now = (_time ?? TimeProvider.System).GetUtcNow().UtcDateTime;
         var from = now.AddHours(-hours);
 
         // Every snapshot in the window, oldest first, each with its per-class counts.

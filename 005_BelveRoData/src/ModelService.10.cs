@@ -56,8 +56,8 @@ public sealed partial class ModelService : IModelService
             // note on why.
             foreach (var submission in new ModelSubmission[] { row }.Concat(resubmissions))
             {
-                submission.Status = ModelSubmissionStatus.Decided;
-                submission.Decision = ModelDecision.Reject;
+                submission.Status = ModelSubmissionStatus.Rejected;
+                submission.Decision = ModelDecision.NotType;
                 submission.ReviewedBy = by;
                 submission.ReviewedUtc = Now;
                 submission.ReviewNote = note;

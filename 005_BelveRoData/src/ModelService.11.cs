@@ -37,7 +37,7 @@ public sealed partial class ModelService : IModelService
                 g.Select(f => f.AircraftTypeName).Where(s => !string.IsNullOrWhiteSpace(s))
                     .GroupBy(s => s, StringComparer.OrdinalIgnoreCase).OrderByDescending(h => h.Count())
                     .Select(h => h.Key).FirstOrDefault(),
-                g.Max(f => f.BlockOutUtc),
+                g.Max(f => f.BlockOutUtc) ?? default,
                 titles.Contains(ModelIdentity.NormalTitle(g.First().Title)))).OrderBy(r => r.Matched)
                 .ThenByDescending(r => r.Companies).ThenByDescending(r => r.Flights)
                 .Take(200)];

@@ -218,5 +218,5 @@ public sealed partial class ModelService : IModelService
     /// <summary>
     /// The decision stays Pending, and the reason fills both text slots.
     /// </summary>
-    private static ModelReviewOutcome Refusal(string why) => new(why, why, ModelDecision.Pending, null);
+    private static ModelReviewOutcome Refusal(string why) => new(why, why, ModelDecision.None, null);
 }

@@ -307,7 +307,7 @@ public sealed class NameRename
             .ExecuteUpdateAsync(u => u.SetProperty(t => t.TakenByOperatorName, name), ct);
         // The operator's own freelance trips, offered or under way, matched by ID.
         await trips.Where(t => t.IsFreelance && t.OperatorId == id
-                    && (t.Status == TripStatus.Offered || t.Status == TripStatus.Open))
+                    && (t.Status == TripStatus.Open || t.Status == TripStatus.Open))
             .ExecuteUpdateAsync(u => u.SetProperty(t => t.OperatorName, name), ct);
         // Each dependent table is limited by status to rows still in play, so rows in any other
         // status keep the name they had.
@@ -321,21 +321,21 @@ public sealed class NameRename
                 && (r.Status == OperatorReactionStatus.Waiting || r.Status == OperatorReactionStatus.Cleared || r.Status == OperatorReactionStatus.Underway))
             .ExecuteUpdateAsync(u => u.SetProperty(r => r.OperatorName, name), ct);
         await db.Subcharters.IgnoreQueryFilters(["Company"]).Where(s => s.OperatorId == id
-                && (s.Status == SubcharterStatus.Offered || s.Status == SubcharterStatus.Quoted || s.Status == SubcharterStatus.Underway))
+                && (s.Status == SubcharterStatus.Offered || s.Status == SubcharterStatus.Quoted || s.Status == SubcharterStatus.Flying))
             .ExecuteUpdateAsync(u => u.SetProperty(s => s.OperatorName, name), ct);
         await db.AircraftRentals.IgnoreQueryFilters(["Company"]).Where(r => r.OperatorId == id && r.EndedUtc == null)
             .ExecuteUpdateAsync(u => u.SetProperty(r => r.OperatorName, name), ct);
         // Trips flown for the operator are rewritten while offered, open or flown.
         await trips.Where(t => t.ForOperatorId == id
-                && (t.Status == TripStatus.Offered || t.Status == TripStatus.Open || t.Status == TripStatus.Flown))
+                && (t.Status == TripStatus.Open || t.Status == TripStatus.Open || t.Status == TripStatus.Completed))
             .ExecuteUpdateAsync(u => u.SetProperty(t => t.ForOperatorName, name), ct);
         await db.PassOnOffers.IgnoreQueryFilters(["Company"]).Where(o => o.OperatorId == id && o.Status == PassOnStatus.Offered)
             .ExecuteUpdateAsync(u => u.SetProperty(o => o.OperatorName, name), ct);
-        await trips.Where(t => t.PassedOnById == id && (t.Status == TripStatus.Open || t.Status == TripStatus.Flown))
+        await trips.Where(t => t.PassedOnById == id && (t.Status == TripStatus.Open || t.Status == TripStatus.Completed))
             .ExecuteUpdateAsync(u => u.SetProperty(t => t.PassedOnByName, name), ct);
         // Kept as a query, not a list, so it becomes a subquery of the bid update and only bids on
         // trips still tendering change.
-        IQueryable<Guid> open = trips.Where(t => t.Status == TripStatus.Tendering).Select(t => t.Id);
+        IQueryable<Guid> open = trips.Where(t => t.Status == TripStatus.Tendered).Select(t => t.Id);
         await db.TenderBids.Where(b => b.OperatorId == id && open.Contains(b.TripId))
             .ExecuteUpdateAsync(u => u.SetProperty(b => b.BidderName, name), ct);
 

@@ -303,7 +303,7 @@ public sealed class OldJobsClearance
             // and Pending or Confirmed. Legs are included because UnderWayAsync reads them.
             candidates = await db.Trips.AsNoTracking().Include(t => t.Legs)
                 .Where(t => t.CompanyId != null && !t.IsFerry && t.PostedUtc < before
-                    && (t.Status == TripStatus.Pending || t.Status == TripStatus.Confirmed))
+                    && (t.Status == TripStatus.Open || t.Status == TripStatus.Booked))
                 .ToListAsync(ct);
 
             // Iterates a copy so kept trips can be dropped from candidates; what remains matches
@@ -313,7 +313,7 @@ public sealed class OldJobsClearance
                 // Pending reads as "booking" and Confirmed as "trip in hand". A missing region
                 // becomes empty and the report shows it as "(none)".
                 var row = new OldJobRow(
-                    t.Status == TripStatus.Pending ? "booking" : "trip in hand",
+                    t.Status == TripStatus.Open ? "booking" : "trip in hand",
                     KindOf(t), t.RegionId ?? "",
                     t.Status.ToString());
                 if (IsDated(row.Kind) && !scope.Dated)
@@ -383,12 +383,12 @@ public sealed class OldJobsClearance
     private static async Task<string?> UnderWayAsync(SaveDbContext db, Trip trip, CancellationToken ct)
     {
         // Cheap in-memory checks come first; the database is queried only when they find nothing.
-        if (trip.FirstBlockOutUtc is not null || trip.Legs.Any(l => l.Status is LegStatus.InFlight or LegStatus.Arrived))
+        if (trip.FirstBlockOutUtc is not null || trip.Legs.Any(l => l.Status is LegStatus.InFlight or LegStatus.Flown))
         {
             return "a leg flown";
         }
 
-        if (trip.Legs.Any(l => l.Status == LegStatus.Scheduled))
+        if (trip.Legs.Any(l => l.Status == LegStatus.Pending))
         {
             return "a leg under way";
         }

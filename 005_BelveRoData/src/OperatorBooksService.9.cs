@@ -46,7 +46,7 @@ public sealed partial class OperatorBooksService
             if (!regions.TryGetValue(group.Key, out var region)) continue;
             // Sorting by Id fixes the order, so lower Ids draw on the shared allowances first.
             var roster = group.OrderBy(o => o.Id).ToList();
-            var size = sizes.GetValueOrDefault(group.Key, RegionSize.Airport);
+            var size = sizes.GetValueOrDefault(group.Key, RegionSize.Small);
             // The floor never drops below the number of operators; a size missing from
             // FreelanceOpen contributes 0 before GigFloorExtra is added.
             var floor = Math.Max(roster.Count,

@@ -95,14 +95,14 @@ public static class OperatorHolds
         {
             var held = await db.Trips.IgnoreQueryFilters(["Company"]).AsNoTracking()
                 .Where(t => t.OperatorAircraftId != null && aircraftIds.Contains(t.OperatorAircraftId.Value)
-                         && (t.Status == TripStatus.Offered || t.Status == TripStatus.Reserved || t.Status == TripStatus.Scheduled))
+                         && (t.Status == TripStatus.Open || t.Status == TripStatus.Reserved || t.Status == TripStatus.Booked))
                 .Select(t => new { t.OperatorId, t.OperatorAircraftId, t.Status, t.DepartureWindowStartUtc, t.ExpiresUtc })
                 .ToListAsync(ct);
             // A Scheduled trip is held from the start of its departure window, while Offered and
             // Reserved trips are held from now. The hold ends at ExpiresUtc if that is still in
             // the future. A null or past ExpiresUtc gives DateTime.MaxValue, an open-ended hold.
             holds.AddRange(held.Select(t => new CapacityHold(t.OperatorId ?? Guid.Empty, t.OperatorAircraftId,
-                t.Status == TripStatus.Scheduled ? t.DepartureWindowStartUtc : now,
+                t.Status == TripStatus.Booked ? t.DepartureWindowStartUtc : now,
                 t.ExpiresUtc is { } expires && expires > now ? expires : DateTime.MaxValue)));
 
             var runs = await db.Subcharters.IgnoreQueryFilters(["Company"]).AsNoTracking()

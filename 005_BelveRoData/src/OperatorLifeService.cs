@@ -41,7 +41,7 @@ public sealed partial class OperatorLifeService(
     /// </summary>
     private readonly Newswire? _newswire = newswire;
 
-    private static readonly TripStatus[] Done = [TripStatus.Delivered, TripStatus.Denied];
+    private static readonly TripStatus[] Done = [TripStatus.Completed, TripStatus.Denied];
 
     /// <summary>Whether the month runs at all — Operators master switch and ours.</summary>
     public bool On => _options.Enabled && _operators is { Enabled: true };
@@ -114,7 +114,7 @@ public sealed partial class OperatorLifeService(
         // company, are neither freelance nor ferry, and are Open or Assigned.
         var byRegion = (await save.Trips.IgnoreQueryFilters(["Company"]).AsNoTracking().Where(t => t.RegionId != null &&
             ids.Contains(t.RegionId) && t.CompanyId == null && !t.IsFreelance && !t.IsFerry &&
-            (t.Status == TripStatus.Open || t.Status == TripStatus.Assigned))
+            (t.Status == TripStatus.Open || t.Status == TripStatus.Booked))
             .Select(t => new { t.RegionId, t.OriginIcao, t.Status }).ToListAsync(ct))
             .GroupBy(j => j.RegionId).ToDictionary(g => g.Key, g => g.ToList());
         foreach (var r in regions)

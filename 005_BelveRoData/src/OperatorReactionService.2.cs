@@ -101,7 +101,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
                     // CashAsync reads.
                     db.LedgerEntries.Add(new LedgerEntry
                     {
-                        CompanyId = company.Id, OccurredUtc = now, Category = LedgerCategory.StayBonus,
+                        CompanyId = company.Id, OccurredUtc = now, Category = LedgerCategory.CrewPay,
                         Amount = -bonus, Description = $"Stay bonus: {pilot.Name}",
                     });
                     r.Status = OperatorReactionStatus.BonusPaid;

@@ -41,7 +41,7 @@ public sealed partial class OperatorService : IOperatorService
             // A delivered trip counts if it carries this operator's id, or if it has no operator
             // id but was taken under the current name in the same region.
             trips = await db.Trips.IgnoreQueryFilters(["Company"]).AsNoTracking()
-                .Where(t => t.Status == TripStatus.Delivered
+                .Where(t => t.Status == TripStatus.Completed
                          && (t.OperatorId == operatorId
                              || (t.OperatorId == null && t.TakenByOperatorName == name
                                  && t.RegionId == regionId)))

@@ -106,10 +106,10 @@ public sealed partial class OperatorService : IOperatorService
         // Charter legs into the player's corporate base.
         var legs = await ctx.TripLegs.AsNoTracking().IgnoreQueryFilters(["Company"])
             .Where(l => l.ToIcao == to && l.ArrivalFboId != null
-                        && (l.Status == LegStatus.Scheduled || l.Status == LegStatus.Airborne)
+                        && (l.Status == LegStatus.Pending || l.Status == LegStatus.Dispatched)
                         && !sandboxes.Contains(l.CompanyId))
             .Join(ctx.Trips.IgnoreQueryFilters(["Company"])
-                    .Where(t => (t.Status == TripStatus.Booked || t.Status == TripStatus.InProgress)
+                    .Where(t => (t.Status == TripStatus.Booked || t.Status == TripStatus.Booked)
                              && t.DepartureWindowStartUtc < through),
                 l => l.TripId, t => t.Id,
                 (l, t) => new

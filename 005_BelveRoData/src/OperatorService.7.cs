@@ -136,7 +136,7 @@ public sealed partial class OperatorService : IOperatorService
 
             var booked = await db.Trips.IgnoreQueryFilters(["Company"]).AsNoTracking()
                 .Where(t => t.CompanyId != null
-                            && (t.Status == TripStatus.Accepted || t.Status == TripStatus.InProgress)
+                            && (t.Status == TripStatus.Accepted || t.Status == TripStatus.Booked)
                             && t.DepartureWindowStartUtc < tomorrow
                             && (t.OriginIcao == icao || t.DestinationIcao == icao))
                 .ToListAsync(ct);

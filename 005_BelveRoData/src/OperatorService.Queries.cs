@@ -68,7 +68,7 @@ public sealed partial class OperatorService
                 .AsNoTracking()
                 .Where(t => t.CompanyId != null
                             && !sandboxes!.Contains(t.CompanyId.Value)
-                            && (t.Status == TripStatus.Offered || t.Status == TripStatus.Offer)
+                            && (t.Status == TripStatus.Open || t.Status == TripStatus.Offer)
                             && t.DepartureWindowStartUtc < tomorrow)
                 .ToListAsync(ct);
             // Legs whose window has already ended are skipped; a leg of 0.1 block hours is

@@ -47,7 +47,7 @@ public sealed partial class PlannerService : IPlannerService
             list.Add("Plan it for a time still to come.");
         }
         IEnumerable<(DateTime EndsUtc, string At)> source = (await db.Trips.AsNoTracking()
-                                                             .Where(t => t.Status == TripStatus.Delivered && t.BookedAircraftId == aircraftId)
+                                                             .Where(t => t.Status == TripStatus.Completed && t.BookedAircraftId == aircraftId)
                                                              .ToListAsync(ct)).Select(t => (Itinerary.EndsUtc(t), t.DestinationIcao));
         // Each planned move counts as arriving at PlannedUtc plus BlockHours, alongside the end
         // times of delivered trips.

@@ -65,7 +65,7 @@ public sealed partial class PlannerService : IPlannerService
 
                 // The booking was moved after the plan was made: the plan's departure follows it, and the
                 // player is told so they can look at its time.
-                if (trip.Status == TripStatus.Planned
+                if (trip.Status == TripStatus.Booked
                     && TripRules.LegStartUtc(trip, 1) is var departs && departs != plan.ForDepartsUtc)
                 {
                     // The Status filter leaves a plan alone if another process took it meanwhile,

@@ -193,7 +193,7 @@ public sealed partial class RankingService : IRankingService
             // Only trips still Scheduled and taken by a named operator count. They are windowed on
             // TakenUtc.
             var npcTrips = await db.Trips.AsNoTracking().IgnoreQueryFilters(["Company"])
-                .Where(t => t.Status == TripStatus.Scheduled && t.TakenByOperatorName != null && t.TakenUtc != null)
+                .Where(t => t.Status == TripStatus.Booked && t.TakenByOperatorName != null && t.TakenUtc != null)
                 .Where(t => regionId == null || t.RegionId == regionId)
                 .Where(t => from == null || t.TakenUtc >= from)
                 .Where(t => until == null || t.TakenUtc < until)

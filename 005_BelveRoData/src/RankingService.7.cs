@@ -48,7 +48,7 @@ public sealed partial class RankingService : IRankingService
         // company are excluded, and an empty ids list yields an empty map.
         var trips = await db.Trips.IgnoreQueryFilters(["Company"]).AsNoTracking()
             .Where(t => t.CompanyId != null && ids.Contains(t.CompanyId.Value)
-                     && t.Status == TripStatus.Settled && t.SettledUtc != null
+                     && t.Status == TripStatus.Completed && t.SettledUtc != null
                      && !t.IsFerry && !t.IsFreelance && t.SubcharterId == null
                      && (from == null || t.SettledUtc >= from)
                      && (until == null || t.SettledUtc < until))

@@ -182,7 +182,7 @@ public sealed partial class ReportService : IReportService
         // subtracts them from today's balances.
         List<LedgerEntry> later = await db.LedgerEntries.AsNoTracking()
             .Where(e => e.OccurredUtc >= to
-                && (e.Category == LedgerCategory.LoanPrincipalPayment || e.Category == LedgerCategory.ExtraPrincipalPayment))
+                && (e.Category == LedgerCategory.LoanPrincipal || e.Category == LedgerCategory.LoanPrincipal))
             .ToListAsync(ct);
 
         // Deposit lines are flipped in sign and floored at 0, so a sum of -2,000 gives 2,000 and a
@@ -248,8 +248,8 @@ public sealed partial class ReportService : IReportService
         // With 100,000 on the book and later principal lines summing -5,000, the balance at the
         // moment is 105,000. Any negative result is floored at 0.
         decimal loans = loansOnBook
-            - afterPurchase.Where(e => e.Category == LedgerCategory.LoanPrincipalPayment).Sum(e => e.Amount)
-            - afterPurchase.Where(e => e.Category == LedgerCategory.ExtraPrincipalPayment).Sum(e => e.Amount)
+            - afterPurchase.Where(e => e.Category == LedgerCategory.LoanPrincipal).Sum(e => e.Amount)
+            - afterPurchase.Where(e => e.Category == LedgerCategory.LoanPrincipal).Sum(e => e.Amount)
             + data.Loans.Sum(l => LoanMath.LeaseToBuyBalanceAt(l, to));
 
         decimal overdraft = Math.Max(0m, -cash);
@@ -262,7 +262,7 @@ public sealed partial class ReportService : IReportService
     /// The match is an ordinal, case-sensitive check on the description's opening text.
     /// </summary>
     private static bool IsLeaseToBuyPrincipal(LedgerEntry e) =>
-        e.Category == LedgerCategory.LoanPrincipalPayment && e.Description.StartsWith("Lease-to-buy", StringComparison.Ordinal);
+        e.Category == LedgerCategory.LoanPrincipal && e.Description.StartsWith("Lease-to-buy", StringComparison.Ordinal);
 
     /// <summary>A chart point from a sheet.</summary>
     private static SheetPoint Point(DateTime at, bool isNow, BalanceSheet s) =>

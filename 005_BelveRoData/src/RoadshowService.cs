@@ -322,7 +322,7 @@ public sealed class RoadshowService
         // An agreement discount is undone before tender, so bidders see the market price.
         if (trip.AgreementId is not null && trip.MarketPrice > 0) { CharterPricing.PriceAt(trip, trip.MarketPrice); }
         (_, DateTime lastMoment) = Roadshows.OfferTimes(trip.PostedUtc, show.StartsUtc, _options);
-        trip.Status = TripStatus.Tendering;
+        trip.Status = TripStatus.Tendered;
         trip.TenderKind = TenderKind.Open;
         // Bids close at the last moment if it is still ahead. If it has passed, they close an hour
         // from now: at 10:00 with a last moment of 09:00, bidding closes at 11:00.
@@ -354,14 +354,14 @@ public sealed class RoadshowService
             // && binds tighter than ||. The roadshow counts as flown either when an operator holds
             // it and every leg is Taken or Flown, or when a company won, legs exist, and all of
             // them flew on time.
-            bool flown = show.OperatorId is not null && trips.All(p => p.Status == TripStatus.Taken || p.Status == TripStatus.Flown)
+            bool flown = show.OperatorId is not null && trips.All(p => p.Status == TripStatus.Taken || p.Status == TripStatus.Completed)
                 || won is not null && trips.Count > 0
-                    && trips.All(p => p.Status == TripStatus.Flown && !p.DepartedLate && !p.ArrivedLate);
+                    && trips.All(p => p.Status == TripStatus.Completed && !p.DepartedLate && !p.ArrivedLate);
             if (!flown)
             {
                 // A roadshow that was not fully flown is Celebrated if any leg flew or a company
                 // won; only one with neither is Cancelled.
-                show.Status = trips.Any(p => p.Status == TripStatus.Flown) || won is not null
+                show.Status = trips.Any(p => p.Status == TripStatus.Completed) || won is not null
                     ? RoadshowStatus.Celebrated : RoadshowStatus.Cancelled;
                 continue;
             }

@@ -193,7 +193,7 @@ public sealed class StarterService : IStarterService
         {
             CompanyId = company.Id,
             Kind = LoanKind.Lease,
-            Status = LoanStatus.Current,
+            Status = LoanStatus.Active,
             AircraftId = aircraft.Id,
             Principal = offer.Price,
             Balance = offer.Price,
@@ -223,7 +223,7 @@ public sealed class StarterService : IStarterService
             {
                 CompanyId = company.Id,
                 Kind = LoanKind.Training,
-                Status = LoanStatus.Current,
+                Status = LoanStatus.Active,
                 Principal = offer.TrainingPrincipal,
                 Balance = offer.TrainingPrincipal,
                 AnnualRatePercent = offer.TrainingRatePercent,

@@ -58,7 +58,7 @@ public sealed partial class SubcharterService : ISubcharterService
     /// </summary>
     public static string StateOf(Subcharter s, SubcharterPlan? plan, DateTime now) => s.Status switch
     {
-        SubcharterStatus.Landed    => "Landed",
+        SubcharterStatus.Settled    => "Landed",
         SubcharterStatus.Forfeited => W.Text("FlyingJobsKey_CouldntFlyIt"),
         SubcharterStatus.Cancelled => "Called off",
         _ when plan?.Legs.FirstOrDefault(l => now >= l.LeavesUtc && now < l.LandedUtc)
@@ -120,7 +120,7 @@ public sealed partial class SubcharterService : ISubcharterService
                 reputation, _options, requests), ct);
 
         // Every leg is counted as landed, whatever the plan's timings say.
-        sc.Status = SubcharterStatus.Landed;
+        sc.Status = SubcharterStatus.Settled;
         sc.SettledUtc = now;
         sc.LegsLanded = plan.Legs.Count;
 
@@ -186,7 +186,7 @@ public sealed partial class SubcharterService : ISubcharterService
             sc = await db.Subcharters.SingleOrDefaultAsync(s => s.Id == id, ct);
         // Nothing happens when there is no sub-charter or when its status is Landed or later in
         // the enum's order.
-        if (sc is null || sc.Status >= SubcharterStatus.Landed) return;
+        if (sc is null || sc.Status >= SubcharterStatus.Settled) return;
 
         // These are the hours until departure, floored at zero. The 999 used without a trip never
         // reaches RecallFee, because that branch refunds the whole quote.

@@ -32,7 +32,7 @@ public sealed partial class SubcharterService : ISubcharterService
         // time never matches.
         var sold = await db.Subcharters
             .Where(s => (s.Status == SubcharterStatus.Requested
-                || s.Status == SubcharterStatus.Booked
+                || s.Status == SubcharterStatus.Confirmed
                 || s.Status == SubcharterStatus.Held)
                 && (s.FailToldUtc <= now || s.SetsOffUtc <= now || s.LastLandsUtc <= now))
             .ToListAsync(ct);
@@ -40,7 +40,7 @@ public sealed partial class SubcharterService : ISubcharterService
         // Every open subcharter is checked here, due or not, to find those whose trip has left the
         // Subchartered status.
         var active = await db.Subcharters
-            .Where(s => s.Status == SubcharterStatus.Requested || s.Status == SubcharterStatus.Booked || s.Status == SubcharterStatus.Held)
+            .Where(s => s.Status == SubcharterStatus.Requested || s.Status == SubcharterStatus.Confirmed || s.Status == SubcharterStatus.Held)
             .Select(a => new { a.Id, a.TripId })
             .ToListAsync(ct);
         var activeTrips = active.Select(a => a.TripId).ToList();
@@ -97,7 +97,7 @@ public sealed partial class SubcharterService : ISubcharterService
                 lines.Add(await SettleAsync(db, t, sc, plan, now, ct));
             }
             else
-                sc.Status = plan.Legs.Any(l => l.OperatorKept) ? SubcharterStatus.Held : SubcharterStatus.Booked;
+                sc.Status = plan.Legs.Any(l => l.OperatorKept) ? SubcharterStatus.Held : SubcharterStatus.Confirmed;
         }
         // A single save commits both loops' changes.
         await db.SaveChangesAsync(ct);

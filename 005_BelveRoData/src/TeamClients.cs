@@ -53,7 +53,7 @@ internal static class TeamClients
         Group = ClientGroup.Corporate,
         ArchetypeId = Archetype,
         // Not the regional feeder tier: an NBA or NHL travel party on a small jet loads one -- their whole roster, staff, gear and charter, no demand to share.
-        PreferredClass = AircraftClass.Airliner,
+        PreferredClass = AircraftClass.LargeJet,
         HomeIcao = team.AirportIcao,
         CurrentIcao = team.AirportIcao,
         RegionId = await board.RegionIdAsync(team.AirportIcao, ct) ?? "",

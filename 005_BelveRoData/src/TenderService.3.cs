@@ -42,7 +42,7 @@ public sealed partial class TenderService : ITenderService
         // The 2010 sim's figures are enormous and full of cents (185 025 872.000062 USD). A bid is dollars: rounding
         // here keeps the message and the stored price sane however the UI sent the number.
         price = Math.Round(price, 0, MidpointRounding.AwayFromZero);
-        var cabin = new TailCabin(aircraft.Registration, CabinRules.Seats(aircraft, _cabin), null);
+        var cabin = new TailCabin(aircraft.Registration, CabinRules.Seats(aircraft, _cabin), null, false, null, null);
         // Blockers are collected rather than returned at the first one, so the player sees every
         // reason in a single reply.
         var blockers = Tenders.BidBlockers(trip, aircraft.Type, price, Now, _options, _economy, cabin).ToList();

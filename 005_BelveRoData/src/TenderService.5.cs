@@ -46,11 +46,11 @@ public sealed partial class TenderService : ITenderService
                 (t.TenderKind != TenderKind.None
                     && (t.CompanyId == null || t.CompanyId == company.Id || bidOn.Contains(t.Id))
                     // the board shows what's matched, booked, or still recent
-                    && (t.Status == TripStatus.Matched || t.Status == TripStatus.Confirmed
+                    && (t.Status == TripStatus.Matched || t.Status == TripStatus.Booked
                         || (t.PostedUtc >= recent.AddDays(-O.PostDaysBefore)
                             && t.BidClosesUtc >= recent)))
                 // sold: yours, booked
-                || (t.Status == TripStatus.Confirmed && t.CompanyId == company.Id))
+                || (t.Status == TripStatus.Booked && t.CompanyId == company.Id))
             .ToListAsync(ct);
 
         var ids = trips.Select(t => t.Id).ToList();
@@ -94,7 +94,7 @@ public sealed partial class TenderService : ITenderService
         // Confirmed sorts first, Matched second, everything else (including TenderAwarded) last,
         // each group by departure window start.
         return all
-            .OrderBy(v => v.Tender.Status == TripStatus.Confirmed ? 0
+            .OrderBy(v => v.Tender.Status == TripStatus.Booked ? 0
                 : v.Tender.Status == TripStatus.Matched ? 1 : 2)
             .ThenBy(v => v.Tender.DepartureWindowStartUtc)
             .ToList();

@@ -22,7 +22,7 @@ public sealed partial class TenderService : ITenderService
         await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var trip = await db.Trips.AsNoTracking().SingleOrDefaultAsync(t => t.Id == tripId, ct);
         // A missing trip is null, fails this pattern and also returns.
-        if (trip is not { Status: TripStatus.InNegotiation }) return;
+        if (trip is not { Status: TripStatus.Tendered }) return;
 
         var now = Now;
         // SingleAsync throws unless exactly one company row exists.

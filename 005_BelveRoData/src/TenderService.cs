@@ -332,7 +332,7 @@ public sealed partial class TenderService : ITenderService
 		// Cargo tenders and tenders still open or in any other status are never touched here.
 		var old = await db.Trips
 			.Where(t => t.TenderKind != TenderKind.Cargo
-				&& (t.Status == TripStatus.Closed || t.Status == TripStatus.Awarded)
+				&& (t.Status == TripStatus.Closed || t.Status == TripStatus.Accepted)
 				&& t.BidClosesUtc < before)
 			.ToListAsync(ct);
 		if (old.Count == 0)

@@ -91,7 +91,7 @@ public sealed partial class UndercutService : IUndercutService
             // Setting round 2 and clearing the deadline means any later call fails the check
             // above, so only one second offer is possible.
             play.Round = 2;
-            play.Status = UndercutStatus.Pending;
+            play.Status = UndercutStatus.Open;
             play.DecidesUtc = now.AddHours(Undercut.DecideAfterHours(play.Id, _tuning));
             play.SweetenUntilUtc = null;
             await db.SaveChangesAsync(ct);

@@ -61,7 +61,7 @@ public sealed partial class UndercutService : IUndercutService
             Summary = $"A regular of {usual.Name}'s",
             DiscountPercent = pct,
             OddsPercent = odds,
-            Status = UndercutStatus.Offered,
+            Status = UndercutStatus.Open,
         };
         // The delay comes from play.Id, which is read here before the play is added and saved.
         play.DecidesUtc = now.AddHours(Undercut.DecideAfterHours(play.Id, _settings));

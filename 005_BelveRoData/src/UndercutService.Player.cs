@@ -78,7 +78,7 @@ public sealed partial class UndercutService
             {
                 CompanyId = company.Id,
                 OccurredUtc = now,
-                Category = LedgerCategory.Undercut,
+                Category = LedgerCategory.Penalty,
                 Amount = -play.Fee,
                 Description = $"Cancellation fee covered: {@operator}",
                 TripId = trip.Id,

@@ -497,7 +497,7 @@ public sealed partial class UndercutService : IUndercutService
         // Open plays stay; resolved ones for a month.
         var since = Now.AddDays(-30);
         var plays = await db.UndercutPlays.AsNoTracking()
-            .Where(p => p.CompanyId == company.Id && (p.Status == UndercutStatus.Offered || p.Status == UndercutStatus.Pending || p.CreatedUtc >= since))
+            .Where(p => p.CompanyId == company.Id && (p.Status == UndercutStatus.Open || p.Status == UndercutStatus.Open || p.CreatedUtc >= since))
             .OrderByDescending(p => p.CreatedUtc)
             .Take(50)
             .ToListAsync(ct);
@@ -538,7 +538,7 @@ public sealed partial class UndercutService : IUndercutService
         // Any play on this trip in Offered, Resigning or Pending blocks a new offer from the same
         // company.
         if (await db.UndercutPlays.AnyAsync(p => p.CompanyId == company.Id && p.TripId == tripId
-            && (p.Status == UndercutStatus.Offered || p.Status == UndercutStatus.Resigning || p.Status == UndercutStatus.Pending), ct))
+            && (p.Status == UndercutStatus.Open || p.Status == UndercutStatus.Resigning || p.Status == UndercutStatus.Open), ct))
             return new UndercutResult(false, "An offer for this client is already out.");
 
         var aircraft = await _clearance.OwnedToFlyAsync(db, company.Id, aircraftId, ct);
@@ -825,7 +825,7 @@ public sealed partial class UndercutService : IUndercutService
                             + (movedOn ? " The client has moved on."
                                 : " The client is staying put, and may well hold a grudge."),
                         new UndercutPlayInfo(Guid.Empty, UndercutKind.Job, Summary(trip, null), trip.TakenByOperatorName!,
-                            null, null, null, 0, UndercutStatus.Pending, Now,
+                            null, null, null, 0, UndercutStatus.Open, Now,
                             NextYouOutcome: movedOn ? "RefusedToMove" : "RefusedToMoveClientStaying",
                             TripId: tripId, AircraftId: aircraftId),
                         []);
@@ -881,7 +881,7 @@ public sealed partial class UndercutService : IUndercutService
                 // waiting state always agree; it is null for a client that is not travelling.
                 return new UndercutResult(false, reason,
                     new UndercutPlayInfo(Guid.Empty, UndercutKind.Job, Summary(trip, null), trip.TakenByOperatorName!,
-                        null, null, null, 0, UndercutStatus.Pending, Now, NextYouOutcome: "MainKept",
+                        null, null, null, 0, UndercutStatus.Open, Now, NextYouOutcome: "MainKept",
                         NextYouAwaits: client.Commitment == ClientCommitment.Travelling
                             ? (ClientPricing.ShelfThisRound(client, relation, trip, Now, dictateOverBid: true, style: style)
                                 ? WaitsOutOfSight : WaitsInSight) : null,
@@ -924,7 +924,7 @@ public sealed partial class UndercutService : IUndercutService
             Kind = UndercutKind.Job, Summary = Summary(trip, null), OperatorName = trip.TakenByOperatorName!,
             OperatorId = once?.OperatorId ?? Guid.Empty,
             OfferedPrice = offered, Fee = Undercut.Fee(trip.Price, Undercut.HoursOut(trip, Now), _options),
-            OddsPercent = odds, Status = UndercutStatus.Offered, CreatedUtc = Now,
+            OddsPercent = odds, Status = UndercutStatus.Open, CreatedUtc = Now,
             DecidesUtc = resolvesPrice
                 ? Now.AddHours(_options.DecisionHoursBeforeTravel)
                 : Now.Add(_options.SweepInterval),
@@ -951,7 +951,7 @@ public sealed partial class UndercutService : IUndercutService
         var play = await db.UndercutPlays.FirstOrDefaultAsync(p => p.Id == playId && p.CompanyId == company.Id, ct);
         // Only job plays that are still Offered or Pending can be renewed; any other status, or
         // another company's play, reads as no open offer.
-        if (play is null || play.Kind != UndercutKind.Job || (play.Status != UndercutStatus.Offered && play.Status != UndercutStatus.Pending))
+        if (play is null || play.Kind != UndercutKind.Job || (play.Status != UndercutStatus.Open && play.Status != UndercutStatus.Open))
             return new UndercutResult(false, "There is no open offer to take over.");
         // The operator won up on the player's own word and now that trip is gone: the offer
         // is withdrawn. A deal already struck keeps its agreed fee (CanceledByOperatorUtc).
@@ -1080,7 +1080,7 @@ public sealed partial class UndercutService : IUndercutService
         // A main-kept contest leaves the play as it was. A Pending play that would have won is
         // told to withdraw; any other gets its typed price refused in whole currency units.
         if (contest.Outcome == UndercutOutcome.MainKept)
-            return new UndercutResult(false, play.Status == UndercutStatus.Pending && undercutterWon
+            return new UndercutResult(false, play.Status == UndercutStatus.Open && undercutterWon
                     ? "The client is settled with their operator. You will not shake this one loose. Withdraw it to be refunded what you staked."
                     : $"The client has not turned for you — they will not pay {price:C0}.");
 
@@ -1097,7 +1097,7 @@ public sealed partial class UndercutService : IUndercutService
         play.OddsPercent = odds;
         // One overturn in every five fails outright — the veteran keeps their word (Lannetro-635),
         // and the undercutter staked its trip on the bet adjourned.
-        if (play.Status == UndercutStatus.Pending && !undercutterWon)
+        if (play.Status == UndercutStatus.Open && !undercutterWon)
         {
             // Only a Pending play can fail here; an Offered play that loses the draw keeps its
             // status and waits for RunAsync.
@@ -1130,9 +1130,9 @@ public sealed partial class UndercutService : IUndercutService
         await using var db = await _saves.CreateDbContextAsync(ct);
         var company = await db.Companies.SingleAsync(ct);
         var play = await db.UndercutPlays.FirstOrDefaultAsync(p => p.Id == playId && p.CompanyId == company.Id, ct);
-        if (play is null || play.Status != UndercutStatus.Pending)
+        if (play is null || play.Status != UndercutStatus.Open)
             return new UndercutResult(false, "There is nothing to walk away from.");
-        play.Status = UndercutStatus.Withdrawn;
+        play.Status = UndercutStatus.Walked;
         play.ResolvedUtc = Now;
         // The standing kind is the prefix plus tried, stamped with the withdrawal time, and goes
         // out in the same save as the status change.
@@ -1223,8 +1223,8 @@ public sealed partial class UndercutService : IUndercutService
             // run, earliest decision first, and this context is disposed before any play is
             // settled.
             due = await db.UndercutPlays.IgnoreQueryFilters(["Company"]).AsNoTracking()
-                .Where(p => p.Status == UndercutStatus.Offered && p.DecidesUtc <= now
-                    || p.Status == UndercutStatus.Pending && p.SweetenUntilUtc <= now
+                .Where(p => p.Status == UndercutStatus.Open && p.DecidesUtc <= now
+                    || p.Status == UndercutStatus.Open && p.SweetenUntilUtc <= now
                     || p.Status == UndercutStatus.Won && p.Kind == UndercutKind.Regular && p.TripId == null && p.HonourUntilUtc > now)
                 .OrderBy(p => p.DecidesUtc)
                 .Take(200)
@@ -1244,12 +1244,12 @@ public sealed partial class UndercutService : IUndercutService
                 // copy only chooses the route.
                 switch (p.Status)
                 {
-                    case UndercutStatus.Offered:
+                    case UndercutStatus.Open:
                         settled += p.Kind == UndercutKind.Job
                             ? await DecideBookingAsync(p.Id, now, ct)
                             : await DecideRegularAsync(p.Id, now, ct);
                         break;
-                    case UndercutStatus.Pending:
+                    case UndercutStatus.Open:
                         settled += await LapseAsync(p.Id, now, ct);
                         break;
                     // Given the due filter, only won regular plays reach the default branch.
@@ -1276,7 +1276,7 @@ public sealed partial class UndercutService : IUndercutService
     {
         await using var db = await _saves.CreateDbContextAsync(ct);
         var play = await db.UndercutPlays.FirstOrDefaultAsync(p => p.Id == playId, ct);
-        if (play is null || play.Status != UndercutStatus.Pending)
+        if (play is null || play.Status != UndercutStatus.Open)
             return 0;
         play.Status = UndercutStatus.Lapsed;
         play.ResolvedUtc = now;

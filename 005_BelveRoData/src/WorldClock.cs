@@ -3,7 +3,9 @@
  * (Charters.RefreshMinutes) it runs the world half of catch-up, so the board, the operators,
  * the markets and the news move on whether or not anybody is playing. The first pass waits one
  * interval. A pass that fails is logged and the clock goes on; stopping the host ends the loop.
+ * Before the first pass, the host's start loads the shipped airport list into world.db.
  */
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Hosting;
 using Microsoft.Extensions.Logging;
@@ -17,6 +19,14 @@ public sealed class WorldClock(IServiceProvider services, CharterOptions charter
 {
     /// <summary>The interval when the settings give none.</summary>
     private static readonly TimeSpan Fallback = TimeSpan.FromMinutes(5);
+
+    /// <summary>Loads the shipped airport list into world.db (AirportList.LoadAsync) before the clock starts.</summary>
+    public override async Task StartAsync(CancellationToken cancellationToken)
+    {
+        await AirportList.LoadAsync(services.GetRequiredService<IDbContextFactory<WorldDbContext>>(),
+            services.GetRequiredService<GamePaths>().DataFile(AirportList.FileName), logger, cancellationToken);
+        await base.StartAsync(cancellationToken);
+    }
 
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {

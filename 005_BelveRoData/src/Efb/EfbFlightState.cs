@@ -61,7 +61,7 @@ public sealed record EfbFlightState(string State)
     /// renders blocks-off times only for Landed; BALT's card likewise (reads
     /// bypass the gate). <see cref="FlightOutcome.InProgress"/> while airborne or
     /// when no flight's resolved.</summary>
-    public FlightOutcome Outcome { get; init; } = FlightOutcome.Pending;
+    public FlightOutcome Outcome { get; init; } = FlightOutcome.InProgress;
 
     /// <summary>The abandonment reason when <see cref="Outcome"/> is
     /// Abandoned, plain-English ("Gear not down at the field"); null

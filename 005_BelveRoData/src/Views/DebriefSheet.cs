@@ -90,7 +90,7 @@ public sealed record DebriefSheet
     private static Chip TripTag(TripOutcome o) => o switch
     {
         TripOutcome.OnTime => new Chip("Trip delivered", "Good", "IconFlagCheckered"),
-        TripOutcome.Late => new Chip("Delivered late", "Warn", "IconClockOutline"),
+        TripOutcome.DeliveredLate => new Chip("Delivered late", "Warn", "IconClockOutline"),
         TripOutcome.Alternate => new Chip("At the alternate", "Warn", "IconFlagVariant"),
         TripOutcome.Diverted => new Chip("Diverted", "Warn", "IconFlagVariant"),
         TripOutcome.Void => new Chip("Trip voided", "Bad", "IconAlertCircleOutline"),

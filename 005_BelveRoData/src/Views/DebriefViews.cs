@@ -23,7 +23,7 @@ public sealed record RequestMark(string Request, string Why, Chip Mark)
     public static Chip ChipOf(RequestResult result) => result switch
     {
         RequestResult.Met      => new Chip("Met",               "Good",  "IconCheck"),
-        RequestResult.Partial  => new Chip("Part",              "Warn",  "IconAlertCircleOutline"),
+        RequestResult.Part  => new Chip("Part",              "Warn",  "IconAlertCircleOutline"),
         RequestResult.Missed   => new Chip("Missed",            "Bad",   "IconClose"),
         _                      => new Chip("Excused",           "Muted", "", "It couldn't be had on this trip, so it counts neither way"),
     };
