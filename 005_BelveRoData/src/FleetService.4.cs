@@ -153,7 +153,7 @@ public sealed partial class FleetService : IFleetService
             return ["That isn't a rented aircraft."];
 
         var company = await db.Companies.SingleAsync(ct);
-        await EndRentalAsync(db, company, rental, a, Now, ct);
+        await EndRentalAsync(db, company, a, rental, Now, false, ct);
         await db.SaveChangesAsync(ct);
         return [];
     }
@@ -217,7 +217,7 @@ public sealed partial class FleetService : IFleetService
             {
                 CompanyId = company.Id,
                 OccurredUtc = when,
-                Category = LedgerCategory.ExcessWear,
+                Category = LedgerCategory.LeaseCharge,
                 Amount = -wear,
                 Description = "Excess wear on return: " + a.Registration,
             });
@@ -295,7 +295,7 @@ public sealed partial class FleetService : IFleetService
             return "Renting aircraft out isn't open yet.";
         if (a.Tenure == AircraftTenure.Rented)
             return "A rented aircraft isn't yours to rent out.";
-        if (a.Tenure == AircraftTenure.OwnerProvided)
+        if (a.Tenure == AircraftTenure.Managed)
             return "It's its owner's aircraft: the company can't rent it out.";
         if (!RentOutRules.CanOffer(a.Tenure, _options))
             return a.Tenure == AircraftTenure.Leased

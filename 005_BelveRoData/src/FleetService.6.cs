@@ -316,7 +316,7 @@ public sealed partial class FleetService : IFleetService
                 {
                     CompanyId = company.Id,
                     OccurredUtc = at,
-                    Category = LedgerCategory.Financing,
+                    Category = LedgerCategory.LoanPrincipal,
                     Amount = -loan.Balance,
                     Description = "Lease-to-buy buyout: " + a.Registration + " is yours",
                 });
@@ -328,13 +328,13 @@ public sealed partial class FleetService : IFleetService
                     {
                         CompanyId = company.Id,
                         OccurredUtc = at,
-                        Category = LedgerCategory.Refund,
+                        Category = LedgerCategory.LeaseDeposit,
                         Amount = loan.Deposit,
                         Description = "Lease-to-buy deposit refunded: " + a.Registration,
                     });
                 }
 
-                a.Tenure = AircraftTenure.Bought;
+                a.Tenure = AircraftTenure.Owned;
                 loan.Status = LoanStatus.PaidOff;
                 loan.ClosedUtc = at;
                 // Balance is zeroed only after the ledger entry has taken its value.

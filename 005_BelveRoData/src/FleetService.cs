@@ -197,6 +197,17 @@ public sealed partial class FleetService : IFleetService
     }
 
     /// <summary>
+    /// When an inspection of one kind was last done: a new airframe had it at delivery (its hours now);
+    /// a used one part-way through the interval, the same drawn share of both the hours and the months.
+    /// </summary>
+    private static (double Hours, DateTime? Utc) InspectionHistory(InspectionOptions o, Aircraft a, bool used, DateTime now, Random random)
+    {
+        if (!used) return (a.AirframeHours, now);
+        var share = random.NextDouble();
+        return (Math.Max(0, a.AirframeHours - share * o.IntervalHours), now.AddDays(-share * o.IntervalMonths * 30.44));
+    }
+
+    /// <summary>
     /// The current UTC time from the injected time provider.
     /// </summary>
     private DateTime Now => _time.GetUtcNow().UtcDateTime;
@@ -306,7 +317,7 @@ public sealed partial class FleetService : IFleetService
                 // without restocking or saving, even if market was also asked for. The finally
                 // block still releases the gate.
                 if (company && !await db.Companies.AnyAsync(ct)) return;
-                if (company) await CatchUpCompanyAsync(db, now, ct);
+                if (company) await TickAsync(db, now, ct);
                 if (market) await RestockListingsAsync(db, now, ct);
                 // A single save commits both catch-ups together.
                 await db.SaveChangesAsync(ct);

@@ -45,8 +45,8 @@ public static class ModelExport
         [AircraftClass.SuperMidsizeJet] = "Super Midsize Jet",
         [AircraftClass.LargeJet] = "Large Jet",
         [AircraftClass.UltraLongRangeJet] = "Ultra Long Range Jet",
-        [AircraftClass.RegionalGroup] = "Regional / Group Charter",
-        [AircraftClass.VvipAcjBbj] = "VVIP / ACJ / BBJ",
+        [AircraftClass.Regional] = "Regional / Group Charter",
+        [AircraftClass.Vvip] = "VVIP / ACJ / BBJ",
     };
 
     /// <summary>
@@ -161,7 +161,7 @@ public static class ModelExport
         SimModel.Deluxe => "Deluxe",
         SimModel.PremiumDeluxe => "Premium Deluxe",
         SimModel.Aviator => "Aviator",
-        SimModel.Addon => "Add-on",
+        SimModel.AddOn => "Add-on",
         _ => "",
     };
 

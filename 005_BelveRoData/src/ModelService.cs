@@ -205,7 +205,7 @@ public sealed partial class ModelService : IModelService
         }
         // An alias that counts as a sim model must name a real edition; Unrated and Unknown are
         // refused.
-        if (countsAsSimModel && sim is SimModel.Unrated or SimModel.Unknown)
+        if (countsAsSimModel && sim is SimModel.None or SimModel.Unknown)
         {
             return Refusal("A model that counts is native (its edition) or an add-on.");
         }
@@ -236,7 +236,7 @@ public sealed partial class ModelService : IModelService
                 Title = Cut(title.Trim(), 256), CountsAsSimModel = countsAsSimModel
             };
             // An alias that does not count is always stored as Unrated with no model name.
-            alias.Sim = countsAsSimModel ? sim : SimModel.Unrated;
+            alias.Sim = countsAsSimModel ? sim : SimModel.None;
             // A blank or missing model name falls back to the trimmed title, cut to 200
             // characters.
             alias.ModelName = countsAsSimModel
