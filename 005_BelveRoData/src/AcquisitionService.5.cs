@@ -34,7 +34,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         OperatorDeal deal = await db.OperatorDeals.FirstOrDefaultAsync(
             d => d.Id == dealId && d.CompanyId == company.Id, ct);
         if (deal is null) return new(false, "There is no such deal.");
-        if (deal.Status == OperatorDealStatus.Acquiring)
+        if (deal.Status == OperatorDealStatus.UnderOffer)
             return new(false, "It's under offer already: the deposit is paid.");
 
         // A standing estate that's sold to somebody else is sold to nobody else: there is
@@ -63,7 +63,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         // the same operator.
         bool other = await db.OperatorDeals.IgnoreQueryFilters(["Company"]).AsNoTracking().AnyAsync(
             d => d.OperatorId == op.Id && d.CompanyId != company.Id
-                 && d.Status == OperatorDealStatus.Acquiring, ct);
+                 && d.Status == OperatorDealStatus.UnderOffer, ct);
         if (other) return new(false, "It's under offer to another company.");
 
         // A refusal up front, before any money changes hands. The bank is never asked for a loan
@@ -88,7 +88,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
 
         // Once the status is Acquiring, a repeat call on this deal is refused, and other companies
         // fail the check above for this operator.
-        deal.Status = OperatorDealStatus.Acquiring;
+        deal.Status = OperatorDealStatus.UnderOffer;
         deal.PriceUsd = price;
         deal.DepositUsd = deposit;
         deal.Financed = financed;

@@ -246,7 +246,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         {
             ClientId = client.Id,
             CompanyId = buyerId,
-            Kind = ClientHistoryKind.CameWithOperator,
+            Kind = ClientHistoryKind.CameWith,
             AtUtc = landedUtc,
             Line = "Came with " + operatorName
         });
@@ -289,13 +289,13 @@ public sealed partial class AcquisitionService : IAcquisitionService
     /// <summary>Deals still being worked: resting, quoted, accepted or exclusive negotiation.</summary>
     private static IQueryable<OperatorDeal> OpenDeals(IQueryable<OperatorDeal> deals) =>
         deals.Where(d => d.Status == OperatorDealStatus.Approached || d.Status == OperatorDealStatus.UnderOffer ||
-                         d.Status == OperatorDealStatus.Closed || d.Status == OperatorDealStatus.Exclusive);
+                         d.Status == OperatorDealStatus.Closed || d.Status == OperatorDealStatus.UnderOffer);
 
     /// <summary>Operators mid-sale by anyone (M17). Nobody general-buys them.</summary>
     public static async Task<HashSet<Guid>> FrozenAsync(SaveDbContext db, CancellationToken ct) =>
         (await db.OperatorDeals.IgnoreQueryFilters(["Company"]).AsNoTracking()
             .Where(d => d.Status == OperatorDealStatus.UnderOffer || d.Status == OperatorDealStatus.Closed ||
-                        d.Status == OperatorDealStatus.Exclusive)
+                        d.Status == OperatorDealStatus.UnderOffer)
             .Select(d => d.OperatorId).Distinct().ToListAsync(ct)).ToHashSet();
 
     /// <summary>The company closed: end its deals and refund held deposits.</summary>
@@ -308,7 +308,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         {
             // Only an exclusive deal with a positive deposit refunds anything. The refund goes to
             // the operator's cash and no company ledger entry is booked.
-            if (deal.Status == OperatorDealStatus.Exclusive && deal.DepositUsd is > 0)
+            if (deal.Status == OperatorDealStatus.UnderOffer && deal.DepositUsd is > 0)
             {
                 var operatorToRefund = await db.Operators.FirstOrDefaultAsync(o => o.Id == deal.OperatorId, ct);
                 // If the operator row is gone nothing is refunded, but the deal still ends.
@@ -319,7 +319,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
             }
 
             // Every open status, Approached included, ends as withdrawn by the buyer.
-            deal.Status = OperatorDealStatus.WithdrawnByBuyer;
+            deal.Status = OperatorDealStatus.Withdrawn;
             deal.EndedUtc = now;
             deal.Note = "The company closed.";
         }
@@ -394,7 +394,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         var deals = await db.OperatorDeals.AsNoTracking()
             .Where(d => d.CompanyId == company.Id &&
                         (d.Status == OperatorDealStatus.Approached || d.Status == OperatorDealStatus.UnderOffer ||
-                         d.Status == OperatorDealStatus.Closed || d.Status == OperatorDealStatus.Exclusive ||
+                         d.Status == OperatorDealStatus.Closed || d.Status == OperatorDealStatus.UnderOffer ||
                          d.ApproachedUtc >= since))
             .OrderByDescending(d => d.ApproachedUtc).Take(50).ToListAsync(ct);
         var ids = deals.Select(d => d.OperatorId).Distinct().ToList();

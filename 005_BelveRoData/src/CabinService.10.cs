@@ -107,7 +107,7 @@ public sealed partial class CabinService : ICabinService
             if (leg.Status == LegStatus.Flown) return (null, "They've landed.");
             // An existing ground row skips the tier check, so booking the car again only reprices
             // it.
-            row = booking.Rows.FirstOrDefault(r => r.LegId == leg.Id && r.Kind == LegServiceKind.Ground);
+            row = booking.Rows.FirstOrDefault(r => r.LegId == leg.Id && r.Kind == LegServiceKind.Car);
             if (row is null)
             {
                 var tier = booking.Places.GetValueOrDefault(plan.ToIcao)?.Tier;
@@ -119,7 +119,7 @@ public sealed partial class CabinService : ICabinService
                     CompanyId = trip.CompanyId!.Value,
                     TripId = trip.Id,
                     LegId = leg.Id,
-                    Kind = LegServiceKind.Ground,
+                    Kind = LegServiceKind.Car,
                     AirportIcao = plan.ToIcao,
                 };
                 db.LegServices.Add(row);

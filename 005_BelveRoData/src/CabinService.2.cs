@@ -163,7 +163,7 @@ public sealed partial class CabinService : ICabinService
         // Only services not yet charged count toward the quote.
         var services = b.Rows.Where(s => s.LegId == leg.Id && s.ChargedUtc == null).ToList();
         var booked = services.FirstOrDefault(s => s.Kind == LegServiceKind.Catering);
-        var champagne = booked is { Catering: CateringLevel.ColdPlatter, Champagne: true };
+        var champagne = booked is { Catering: CateringLevel.Light, Champagne: true };
         var (level, champ) = Raise(booked);
         // No catering quote when the departure is unknown or the booking is already at the top
         // (cold platter with champagne). For example, a raised company cost of 300, a booked cost
@@ -171,7 +171,7 @@ public sealed partial class CabinService : ICabinService
         var catering = from is null || champagne ? null
             : (decimal?)(CabinRules.CompanyCost(CateringList(level, champ, trip, from), own: false, options)
                 - (booked?.Cost ?? 0) + (booked?.ClientPays ?? 0));
-        var ground = services.FirstOrDefault(s => s.Kind == LegServiceKind.GroundCarPool);
+        var ground = services.FirstOrDefault(s => s.Kind == LegServiceKind.Car);
         // A booked car is quoted at what the client paid. Otherwise the destination's list price
         // by passenger count and tier is used, and it is null without a tier or price.
         decimal? car = ground is not null ? ground.ClientPays
@@ -188,10 +188,10 @@ public sealed partial class CabinService : ICabinService
     private static (CateringLevel Level, bool Champagne) Raise(LegService? catering) => catering?.Catering switch
     {
         // One step up from what was booked; nothing booked stays at a snack.
-        _ when catering is null => (CateringLevel.Snack, false),
-        null or CateringLevel.Snack => (CateringLevel.ColdLuncheon, catering!.Champagne),
-        CateringLevel.ColdLuncheon => (CateringLevel.ColdPlatter, catering!.Champagne),
-        _ => (CateringLevel.ColdPlatter, true),
+        _ when catering is null => (CateringLevel.Light, false),
+        null or CateringLevel.Light => (CateringLevel.Light, catering!.Champagne),
+        CateringLevel.Light => (CateringLevel.Light, catering!.Champagne),
+        _ => (CateringLevel.Light, true),
     };
 
     private async Task<Dictionary<string, Place>> PlacesAsync(SaveDbContext db, IEnumerable<string> icaos, CancellationToken ct)
@@ -240,7 +240,7 @@ public sealed partial class CabinService : ICabinService
             tail.StandUpCabin,
             catering?.Catering,
             catering?.Champagne == true,
-            services.Any(s => s.Kind == LegServiceKind.GroundCarPool),
+            services.Any(s => s.Kind == LegServiceKind.Car),
             services.Any(s => s.Kind == LegServiceKind.Airfare),
             to?.Tier is { } t && CabinRules.CarOffered(t, options),
             to is not null && to.Customs(options).Any(),

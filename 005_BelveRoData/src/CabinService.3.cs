@@ -91,7 +91,7 @@ public sealed partial class CabinService : ICabinService
     /// <summary>Whether <paramref name="mine"/> already holds a row for the request.</summary>
     static bool IsBooked(CabinRequest r, IReadOnlyList<LegService> mine) => r switch
     {
-        CabinRequest.Caviar => mine.Any(s => s.Kind == ServiceKind.Provedoring && s.CateringAsk is CateringLevel.Caviar),
+        CabinRequest.Caviar => mine.Any(s => s.Kind == ServiceKind.Provedoring && s.CateringAsk is CateringLevel.Full),
         CabinRequest.CavChaser => mine.Any(s => s.Kind == ServiceKind.Provedoring && s.CateringAsk is CateringLevel.CaviarWithDressing),
         CabinRequest.FullCatering => mine.Any(s => s.Kind == ServiceKind.Provedoring && s.CateringAsk is CateringLevel.Champagne),
         CabinRequest.Champagne => mine.Any(s => s.Kind == ServiceKind.Provedoring && s.CateringAsk is not null),
@@ -104,7 +104,7 @@ public sealed partial class CabinService : ICabinService
     /// Everything other than Caviar and CavChaser maps to Champagne level, FullCatering included.
     /// </summary>
     static CateringLevel LevelOf(CabinRequest r) => r switch
-    { CabinRequest.Caviar => CateringLevel.Caviar, CabinRequest.CavChaser => CateringLevel.CaviarWithDressing, _ => CateringLevel.Champagne };
+    { CabinRequest.Caviar => CateringLevel.Full, CabinRequest.CavChaser => CateringLevel.CaviarWithDressing, _ => CateringLevel.Champagne };
 
     /// <summary>
     /// A missing departure place is priced at the Regional tier.
@@ -138,7 +138,7 @@ public sealed partial class CabinService : ICabinService
         {
             CabinRequest.Caviar or CabinRequest.CavChaser or CabinRequest.FullCatering => CateringList(LevelOf(r), false, trip, from),
             CabinRequest.Champagne => requests.Any(IsCatering) ? ChampagnePaysAt(leg, trip, rows) ? _options.Services.Catering.ChampagnePerTripUsd : 0m
-                : CateringList(CateringLevel.Caviar, ChampagnePaysAt(leg, trip, rows), trip, from),
+                : CateringList(CateringLevel.Full, ChampagnePaysAt(leg, trip, rows), trip, from),
             CabinRequest.SmallCar or CabinRequest.BigCar => CarList(trip, to),
             CabinRequest.Customs => CustomsList(aircraft),
             _ => 0m,

@@ -204,7 +204,7 @@ public sealed partial class CabinService(IDbContextFactory<SaveDbContext> saveFa
         {
             CompanyId = a.CompanyId,
             OccurredUtc = now,
-            Category = LedgerCategory.CabinWork,
+            Category = LedgerCategory.CabinInstall,
             Amount = -offer.InstalledUsd,
             Description = $"{title}: {a.Registration} at {a.LocationIcao}",
         });
@@ -271,7 +271,7 @@ public sealed partial class CabinService(IDbContextFactory<SaveDbContext> saveFa
             // Finds the latest fee this item paid for this aircraft, matched by the description
             // prefix. The nullable cast makes MaxAsync return null when there is none.
             var lastFee = await db.LedgerEntries.AsNoTracking()
-                .Where(e => e.Category == LedgerCategory.Internet
+                .Where(e => e.Category == LedgerCategory.CabinPlanFee
                     && e.CompanyId == a.CompanyId
                     && e.Description.StartsWith(prefix))
                 .MaxAsync(e => (DateTime?)e.OccurredUtc, ct);

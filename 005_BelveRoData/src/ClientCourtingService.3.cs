@@ -23,7 +23,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
     {
         var stale = await db.RivalOffers
             .IgnoreQueryFilters(["Company"])
-            .Where(o => o.Status == RivalOfferStatus.Sent && o.ExpiresUtc <= now)
+            .Where(o => o.Status == RivalOfferStatus.Open && o.ExpiresUtc <= now)
             .ToListAsync(ct);
 
         var companyIds = stale.Select(o => o.CompanyId).Distinct().ToList();
@@ -42,14 +42,14 @@ public sealed partial class ClientCourtingService : IRivalOfferService
         {
             if (deletedIds.Contains(offer.CompanyId))
             {
-                offer.Status = RivalOfferStatus.Expired;
+                offer.Status = RivalOfferStatus.Lapsed;
                 offer.AnsweredUtc = now;
                 continue;
             }
 
             // These calls are awaited one at a time because a DbContext cannot run concurrent
             // operations.
-            await LetGoAsync(db, offer, RivalOfferStatus.Expired, now, ct);
+            await LetGoAsync(db, offer, RivalOfferStatus.Lapsed, now, ct);
             letGo++;
         }
 

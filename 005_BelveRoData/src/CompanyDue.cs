@@ -243,7 +243,7 @@ public sealed class CompanyDue(IDbContextFactory<SaveDbContext> saveFactory, IDb
 
         // Every open offer marks its company on every tick. The given time is not used.
         yield return new(CompanyStep.EmptyLegs, "an empty leg on offer",
-            (db, now) => db.EmptyLegOffers.Where(o => o.Status == EmptyLegStatus.Open).Select(o => o.CompanyId));
+            (db, now) => db.EmptyLegOffers.Where(o => o.Status == EmptyLegStatus.Offered).Select(o => o.CompanyId));
 
         // the bookings: a leg to close, a sub-charter to advance, a trip whose window comes due
         yield return new(CompanyStep.Bookings, "a booking past its start", (db, now) => db.Trips

@@ -105,16 +105,16 @@ public sealed partial class CrewService : ICrewService
 		IReadOnlyDictionary<Guid, decimal>? pays = search.Sort == CrewSearchSort.PayAsc
 			? rows.ToDictionary(r => r.Crew.Id,
 				r => RosterPay.HourlyPayFor(r.Crew, r.Fit.Text,
-					class_ => r.Fit.Fit == ModelFit.Cleared && r.Crew.Ratings
+					class_ => r.Fit.Fit == ModelFit.Rated && r.Crew.Ratings
 						.Split(',', StringSplitOptions.TrimEntries
 							| StringSplitOptions.RemoveEmptyEntries)
 						.Select(_pilots.InfoFor)
 						.Count(c => c?.Class == class_) > 1,
-					class_ => r.Fit.Fit == ModelFit.Cleared
+					class_ => r.Fit.Fit == ModelFit.Rated
 						&& info?.Class == class_
 						&& info.SubType is not null
 						&& RosterPay.OfficeExpertiseHeld(r.Crew.Ratings, info.SubType),
-					r.Fit.Fit == ModelFit.Cleared && info?.Class == role,
+					r.Fit.Fit == ModelFit.Rated && info?.Class == role,
 					DepartPremiumPercent()))
 			: null;
 
@@ -173,16 +173,16 @@ public sealed partial class CrewService : ICrewService
 				r.Nm,
 				r.Crew.Handling,
 				RosterPay.HourlyPayFor(r.Crew, r.Fit.Text,
-					class_ => r.Fit.Fit == ModelFit.Cleared
+					class_ => r.Fit.Fit == ModelFit.Rated
 						&& r.Crew.Ratings.Split(',', StringSplitOptions.TrimEntries
 							| StringSplitOptions.RemoveEmptyEntries)
 							.Select(_pilots.InfoFor)
 							.Count(c => c?.Class == class_) > 1,
-					class_ => r.Fit.Fit == ModelFit.Cleared
+					class_ => r.Fit.Fit == ModelFit.Rated
 						&& info?.Class == class_
 						&& info.SubType is not null
 						&& RosterPay.OfficeExpertiseHeld(r.Crew.Ratings, info.SubType),
-					r.Fit.Fit == ModelFit.Cleared && info?.Class == role,
+					r.Fit.Fit == ModelFit.Rated && info?.Class == role,
 					DepartPremiumPercent()),
 				r.Crew.ExternalHireUrl,
 				r.Crew.ExternalHireLabel,

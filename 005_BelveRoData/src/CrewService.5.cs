@@ -149,7 +149,7 @@ public sealed partial class CrewService : ICrewService {
         /// trainable crew.
         /// </summary>
         internal bool Fits((CrewMember c, (ModelFit, string)) x) =>
-            x.Item2.Item1 == ModelFit.Cleared || (search.Trainable && x.Item2.Item1 == ModelFit.ToBeCleared);
+            x.Item2.Item1 == ModelFit.Rated || (search.Trainable && x.Item2.Item1 == ModelFit.ToBeCleared);
     }
     private sealed class CandidateRanking {
         public IReadOnlyDictionary<string, (double Lat, double Lon)> at;

@@ -19,19 +19,19 @@ public sealed partial class CrewService : ICrewService
         await CatchUpTrainingAsync(db, now, ct);
         // Handling of zero counts as missing, whatever the detail's status, while a missing role
         // is only filled in for details who are away.
-        var idled = await db.Crew.Where(c => (c.Status == CrewStatus.Away && c.Role == null) || c.Handling == 0).ToListAsync(ct);
+        var idled = await db.Crew.Where(c => (c.Status == CrewStatus.Hired && c.Role == null) || c.Handling == 0).ToListAsync(ct);
         if (idled.Count > 0)
         {
             var types = await TypesAsync(db, ct);
             foreach (var c in idled)
             {
                 if (c.Handling == 0) c.Handling = Handling(c);
-                if (c.Status == CrewStatus.Away && c.Role == null) c.Role = RoleOf(c, types);
+                if (c.Status == CrewStatus.Hired && c.Role == null) c.Role = RoleOf(c, types);
             }
         }
         // a position that has been reached is no longer going anywhere — two details left
         // carrying on about their turn-around time after the flight has taken off.
-        var arrived = await db.Crew.Where(c => c.Status == CrewStatus.Away && c.ArrivesUtc != null && c.ArrivesUtc <= now).ToListAsync(ct);
+        var arrived = await db.Crew.Where(c => c.Status == CrewStatus.Hired && c.ArrivesUtc != null && c.ArrivesUtc <= now).ToListAsync(ct);
         foreach (var c in arrived) c.ArrivesUtc = null;
         var nightRate = _crewOptions.Ai.NightAwayUsd;
         // A leg stays open in every phase except Gone, Counts and Cancelled.
@@ -44,7 +44,7 @@ public sealed partial class CrewService : ICrewService
         foreach (var l in flown)
             foreach (var id in new Guid?[] { l.CaptainId, l.FirstOfficerId, l.ReliefPilotId, l.ReliefPilot2Id }.OfType<Guid>())
                 tripOf.TryAdd(id, (l.TripId, l.AircraftId));
-        var away = await db.Crew.Where(c => c.Status == CrewStatus.Away && c.NightsAwayFromUtc != null).ToListAsync(ct);
+        var away = await db.Crew.Where(c => c.Status == CrewStatus.Hired && c.NightsAwayFromUtc != null).ToListAsync(ct);
         var longitudes = await HomeLongitudesAsync(away.Select(c => c.HomeIcao), ct);
         foreach (var c in away)
         {

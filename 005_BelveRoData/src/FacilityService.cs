@@ -142,11 +142,11 @@ public sealed partial class FacilityService : IFacilityService
     /// </summary>
     private static string StopText(FboUse u)=>u.Exemption switch
     {
-        ContractExemption.NoCapacity=>(u.Kind==FboUseKind.Fuel?"Fuel":"Parked")
+        ContractExemption.ChainFull=>(u.Kind==FboUseKind.Fuel?"Fuel":"Parked")
             +" elsewhere: the chain was full",
-        ContractExemption.NoService=>"Parked elsewhere for a service the chain lacks",
+        ContractExemption.ServiceMissing=>"Parked elsewhere for a service the chain lacks",
         ContractExemption.Diverted=>"Diverted",
-        ContractExemption.OwnedFbo=>"At your own FBO",
+        ContractExemption.OwnFbo=>"At your own FBO",
         _=>u.Kind==FboUseKind.Fuel?"Fuel bought at another FBO":"Parked at another FBO",
     };
     public async Task<IReadOnlyList<string>>SignContractAsync(string chainKey,CancellationToken ct=default)
@@ -231,7 +231,7 @@ public sealed partial class FacilityService : IFacilityService
         var offer=airport.Fbos.First(f=>f.FboId==fboId);
         // An offer with no tier gets the Standard defaults.
         return await AcquireAsync(airport,fboId,offer.Name,offer.Price,false,
-            FboOfferingRules.DefaultsFor(offer.Tier??FboTier.Standard,Offer),ct);
+            FboOfferingRules.DefaultsFor(offer.Tier??FboTier.BrandedMid,Offer),ct);
     }
     /// <summary>Opens an FBO of your own (ADR 0015)</summary>
     public async Task<IReadOnlyList<string>>OpenAsync(string icao,string name,CancellationToken ct=default)

@@ -362,7 +362,7 @@ public sealed partial class FinanceService : IFinanceService
         {
             CompanyId = company.Id,
             OccurredUtc = now,
-            Category = LedgerCategory.FinancingReceipt,
+            Category = LedgerCategory.LoanProceeds,
             Amount = amount,
             Description = $"Bank loan: {Usd.Text(amount)} over {termYears} years at {quote.RatePercent:0.##}%",
         });
@@ -731,7 +731,7 @@ public sealed partial class FinanceService : IFinanceService
             if (loan.Balance > 0m)
                 book(LedgerCategory.LoanPrincipal, -loan.Balance, $"Lease-to-buy final payment: {tail?.Registration} is yours", due);
             if (loan.Deposit > 0m)
-                book(LedgerCategory.DepositRefund, loan.Deposit, $"Lease-to-buy deposit refunded: {tail?.Registration}", due);
+                book(LedgerCategory.LeaseDeposit, loan.Deposit, $"Lease-to-buy deposit refunded: {tail?.Registration}", due);
             if (tail is not null)
                 tail.Tenure = AircraftTenure.Owned;
             loan.Status = LoanStatus.PaidOff;
@@ -802,7 +802,7 @@ public sealed partial class FinanceService : IFinanceService
                 training.MissedInARow = 0;
         }
         // The default date set here is what LoanMath later reads for credit and loan blockers.
-        loan.Status = LoanStatus.Repossessed;
+        loan.Status = LoanStatus.Defaulted;
         loan.ClosedUtc = when;
         loan.Balance = 0m;
         company.LoanDefaultUtc = when;

@@ -442,7 +442,7 @@ public sealed partial class FirmLifeService
         // Both Planned and Moved shows are still to come, so both can be called off.
         foreach (var show in await save.Roadshows.IgnoreQueryFilters(["Company"])
                      .Where(r => r.FirmId == firmId
-                                 && (r.Status == RoadshowStatus.Planned
+                                 && (r.Status == RoadshowStatus.Posted
                                      || r.Status == RoadshowStatus.Moved))
                      .ToListAsync(ct))
         {
@@ -476,7 +476,7 @@ public sealed partial class FirmLifeService
                 tell(id, $"{why}: its roadshow is called off, and your booking is released at no charge.");
             }
 
-            show.Status = RoadshowStatus.Cancelled;
+            show.Status = RoadshowStatus.CalledOff;
             show.UpdatedUtc = now;
 
             // The show's open agenda entries come off with it.
@@ -513,7 +513,7 @@ public sealed partial class FirmLifeService
                                      || p.Status == ProjectStatus.Logged))
                      .ToListAsync(ct))
         {
-            project.Status = ProjectStatus.Done;
+            project.Status = ProjectStatus.Completed;
             project.EndedUtc = now;
             project.UpdatedUtc = now;
 

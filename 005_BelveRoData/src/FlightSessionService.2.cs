@@ -29,7 +29,7 @@ public sealed partial class FlightSessionService
         // Both directions recorded on this flight, netted per firm and category.
         var entries = await context.LedgerEntries.IgnoreQueryFilters(["Company"])
             .Where(e => e.FlightLogId == log.Id
-                && (e.Category == LedgerCategory.RentalOwnerShare || e.Category == LedgerCategory.RentalFee))
+                && (e.Category == LedgerCategory.RentalIncome || e.Category == LedgerCategory.RentalFee))
             .ToListAsync(cancel);
         // The offsets carry the same FlightLogId and category as the originals, so once they are
         // saved a second call finds each group netting to zero and adds nothing.
@@ -47,7 +47,7 @@ public sealed partial class FlightSessionService
             // Owner-share nets add to paid and fee nets subtract from charged. For example, a fee
             // net of -50 and an owner share of +40 give offsets of +50 and -40, with charged 50
             // and paid 40.
-            if (pair.Key.Category == LedgerCategory.RentalOwnerShare) paid += net; else charged -= net;
+            if (pair.Key.Category == LedgerCategory.RentalIncome) paid += net; else charged -= net;
         }
         // Null when every group already netted to zero, so the rental, aircraft and notice stay
         // untouched.

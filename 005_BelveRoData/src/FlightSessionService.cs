@@ -143,7 +143,7 @@ public sealed partial class FlightSessionService
         // UndoBlockOutAsync runs while the status still reads InFlight; BlockOutUtc is read only
         // after it, so the note and problem text reflect the session as that call left it.
         await UndoBlockOutAsync(db, session, ct);
-        session.Status = FlightSessionStatus.Discarded;
+        session.Status = FlightSessionStatus.Abandoned;
         session.ResultNote = session.BlockOutUtc is null
             ? "Discarded before the aircraft left the stand: nothing changed."
             : "Discarded: the flight counts as never having departed.";
@@ -170,7 +170,7 @@ public sealed partial class FlightSessionService
         // one aircraft query.
         var flying = db.FlightSessions.Where(s => s.Status == FlightSessionStatus.Open).Select(s => s.AircraftId);
         var crewed = db.CrewLegs
-            .Where(l => l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Abandoned)
+            .Where(l => l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Cancelled)
             .Select(l => l.AircraftId);
         // For example, an aircraft still marked in flight whose only session was discarded and
         // whose crew legs are all Completed or Abandoned is stray and gets its mark cleared.
@@ -328,7 +328,7 @@ public sealed partial class FlightSessionService
             : [], ct);
         // ResultNote is not set here: the log and news lines use whatever value it holds after
         // ApplyAsync.
-        session.Status = approve ? FlightSessionStatus.Approved : FlightSessionStatus.Rejected;
+        session.Status = approve ? FlightSessionStatus.Settled : FlightSessionStatus.Rejected;
         session.ReviewedUtc = Now;
         session.ReviewedBy = reviewer;
         // A blank note is stored as null; any other note is trimmed.

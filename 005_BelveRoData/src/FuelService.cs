@@ -342,7 +342,7 @@ public sealed partial class FuelService : IFuelService
         // is appended.
         list.AddRange(owned
             .Where(o => list.All(f => f.Id != o.FboId))
-            .Select(o => new Fbo(o.FboId, icao, o.Name, null, FboTier.Premium, false, new HashSet<string>(), false, null))
+            .Select(o => new Fbo(o.FboId, icao, o.Name, null, FboTier.PremiumChain, false, new HashSet<string>(), false, null))
             .ToList());
         return list;
     }

@@ -431,7 +431,7 @@ public sealed class MaintenanceService : IMaintenanceService
         try
         {
             // Every tier except a strip counts as having a shop.
-            return await _fuel.TierAsync(icao, ct) != AirportTier.Strip;
+            return await _fuel.TierAsync(icao, ct) != AirportTier.Remote;
         }
         catch (Exception e)
         {

@@ -52,9 +52,9 @@ public sealed partial class ManagementService : IManagementService
             if (agr.Status == ManagementStatus.Offered)
             {
                 // Proposals only get a status and end time; their aircraft are left alone.
-                agr.Status = ManagementStatus.Rescinded; agr.EndedUtc = now; continue;
+                agr.Status = ManagementStatus.Declined; agr.EndedUtc = now; continue;
             }
-            agr.Status = ManagementStatus.Completed; agr.End = ManagementEnd.TerminatedForCause;
+            agr.Status = ManagementStatus.Ended; agr.End = ManagementEnd.TerminatedForCause;
             agr.EndedUtc = now; agr.NextFeeUtc = null; agr.UpdatedUtc = now;
             if (agr.AircraftId is { } aid)
             {

@@ -199,7 +199,7 @@ public sealed partial class ManagementService : IManagementService
             {
                 CompanyId = a.CompanyId,
                 OccurredUtc = due,
-                Category = LedgerCategory.ManagementFees,
+                Category = LedgerCategory.ManagementIncome,
                 Amount = a.FeePerMonth,
                 Description = $"Management fee: {a.OwnerName}'s {a.TypeName} {a.Registration}, {due:MMM yyyy}"
             });
@@ -225,7 +225,7 @@ public sealed partial class ManagementService : IManagementService
         // is unset.
         if (a.StartedUtc is { } started && now >= started.AddMonths(1)
             && Core.Management.Management.Sells(a.Id, now, seed, _options, 1.0))
-            return Notice(a, NoticeBy.Owner, ManagementEnd.OwnerSelling, now, ManagementLines.Sells(now.AddDays(_options.FirstRefusalDays)));
+            return Notice(a, NoticeBy.Owner, ManagementEnd.OwnerSells, now, ManagementLines.Sells(now.AddDays(_options.FirstRefusalDays)));
 
         return null;
     }

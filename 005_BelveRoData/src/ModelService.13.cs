@@ -141,13 +141,13 @@ public async Task<ModelReviewOutcome> ReopenAsync(Guid submissionId, string by, 
             foreach (ModelSubmission fold in folds)
             {
                 fold.Status = ModelSubmissionStatus.Retired;
-                fold.Decision = ModelDecision.Park;
+                fold.Decision = ModelDecision.ResearchPending;
                 fold.ReviewedUtc = null;
                 fold.ReviewNote = null;
             }
 
             row.Status = ModelSubmissionStatus.Open;
-            row.Decision = ModelDecision.Park;
+            row.Decision = ModelDecision.ResearchPending;
             row.DecidedTypeName = null;
             row.ReviewedBy = by;
             row.ReviewedUtc = Now;
@@ -169,7 +169,7 @@ public async Task<ModelReviewOutcome> ReopenAsync(Guid submissionId, string by, 
             return new ModelReviewOutcome(
                 null,
                 row.Title + " is open again" + (undone.Count == 0 ? "." : "; undone: " + string.Join(", ", undone) + "."),
-                ModelDecision.Park,
+                ModelDecision.ResearchPending,
                 null);
         }
     }

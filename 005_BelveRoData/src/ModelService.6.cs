@@ -80,13 +80,13 @@ public sealed partial class ModelService : IModelService
         // the Decision and review fields of the submission change.
         if (gaps.Count > 0)
         {
-            item.Decision = ModelDecision.Deferred;
+            item.Decision = ModelDecision.ResearchPending;
             item.DecidedTypeName = name;
             item.ReviewedBy = by;
             item.ReviewedUtc = Now;
             await ctx.SaveChangesAsync(ct);
             return new ModelReviewOutcome(null, $"{name} is kept as research pending: it needs a sourced {string.Join(", ", gaps)} to go live.",
-                ModelDecision.Deferred);
+                ModelDecision.ResearchPending);
         }
         IReadOnlyList<AircraftType> classes = await ctx.AircraftTypes.AsNoTracking().ToListAsync(ct);
         var estimate = TypeCostEstimate.ClassEstimate(type, classes, _economy.TypeCosts, (decimal)draft.UsedValueUsd!.Value,
@@ -110,7 +110,7 @@ public sealed partial class ModelService : IModelService
         var matches = new List<(ModelMatchBy, string)>();
         // If the title is taken and the key is title-only, nothing is matched; if only the title
         // is taken, the model key alone is matched; otherwise both keys are matched.
-        if (noTake is null || !alsoRevised) matches.Add((ModelMatchBy.ModelKey, item.ModelKey));
+        if (noTake is null || !alsoRevised) matches.Add((ModelMatchBy.Key, item.ModelKey));
         if (noTake is null) matches.Add((ModelMatchBy.TitleKey, item.TitleKey));
         else warnings.Add($"\"{item.Title}\": {noTake.Value.Item1}, so " + (alsoRevised
             ? $"nothing was matched to the {name} (the scan has no package to tell it apart)"
@@ -122,13 +122,13 @@ public sealed partial class ModelService : IModelService
             // existing match keeps its type and no duplicate is added.
             if (!await ctx.SimModelAliases.AnyAsync(a => a.By == matchBy && a.Value == value && a.RemovedUtc == null && !a.NotType, ct))
                 ctx.SimModelAliases.Add(new SimModelAlias { By = matchBy, Value = value, TypeName = name, Title = item.Title,
-                    CountsAsSimModel = matchBy == ModelMatchBy.ModelKey, Sim = draft.Sim,
-                    ModelName = matchBy == ModelMatchBy.ModelKey ? addition.ModelName : null,
+                    CountsAsSimModel = matchBy == ModelMatchBy.Key, Sim = draft.Sim,
+                    ModelName = matchBy == ModelMatchBy.Key ? addition.ModelName : null,
                     SubmissionId = item.Id, CreatedBy = by, Note = draft.Note });
         }
         // The title change is applied only when no other type holds the title.
         if (noTake is null) warnings.AddRange(await TitleChangeAsync(ctx, item.Title, scan.AtcModel, name, null, ct));
-        Decide(item, others, ModelDecision.TypeAdded, name, by, draft.Note);
+        Decide(item, others, ModelDecision.NewType, name, by, draft.Note);
         await ctx.SaveChangesAsync(ct);
         // The estimation reloads after the save, so it includes the new type.
         await _catalog.LoadAsync(ct);
@@ -136,6 +136,6 @@ public sealed partial class ModelService : IModelService
             "drab's shift rate and hull for it will take their class's, which you can change on the Types page.");
         _logger.LogWarning("Model {Title}: new type {Type} added by {By}{Warnings}", item.Title, name, by,
             warnings.Count == 0 ? "" : $" ({string.Join("; ", warnings)})");
-        return new ModelReviewOutcome(null, $"{name} is live: costs by {estimate.Method}.", ModelDecision.TypeAdded, warnings);
+        return new ModelReviewOutcome(null, $"{name} is live: costs by {estimate.Method}.", ModelDecision.NewType, warnings);
     }
 }

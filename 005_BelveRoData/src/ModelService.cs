@@ -86,7 +86,7 @@ public sealed partial class ModelService : IModelService
             // A Folded submission counts as open alongside Pending; the newest by CreatedUtc wins.
             ModelSubmission? mine = await db.ModelSubmissions.AsNoTracking()
                 .Where(s => s.CompanyId == company && s.ModelKey == keys.Key
-                    && (s.Status == ModelSubmissionStatus.Open || s.Status == ModelSubmissionStatus.Folded))
+                    && (s.Status == ModelSubmissionStatus.Open || s.Status == ModelSubmissionStatus.Duplicate))
                 .OrderByDescending(s => s.CreatedUtc).FirstOrDefaultAsync(ct);
             if (mine is not null)
             {
@@ -106,7 +106,7 @@ public sealed partial class ModelService : IModelService
         // Folded rows never appear; includeClosed adds every other status. Rows are sorted by
         // status value, then oldest first, and only the first 500 are returned.
         List<ModelSubmission> rows = await db.ModelSubmissions.AsNoTracking()
-            .Where(s => s.Status != ModelSubmissionStatus.Folded && (includeClosed || s.Status == ModelSubmissionStatus.Open))
+            .Where(s => s.Status != ModelSubmissionStatus.Duplicate && (includeClosed || s.Status == ModelSubmissionStatus.Open))
             .OrderBy(s => s.Status).ThenBy(s => s.CreatedUtc).Take(500).ToListAsync(ct);
         return await LinesAsync(db, rows, ct);
     }
@@ -167,7 +167,7 @@ public sealed partial class ModelService : IModelService
         // Refused scans are dropped and only each company's newest scan is kept. A null value
         // fails the > 0 test, so missing and non-positive figures are left out too.
         List<(bool ByAdmin, double? Value)> scanned = [.. new[] { row }.Concat(folded)
-            .Where(s => s.Status != ModelSubmissionStatus.Refused).GroupBy(s => s.CompanyId)
+            .Where(s => s.Status != ModelSubmissionStatus.Rejected).GroupBy(s => s.CompanyId)
             .Select(g => g.OrderByDescending(s => s.CreatedUtc).First())
             .Select(s => (s.ByAdmin, Value: ModelFigureRules.SimValue(Scan(s), field)))
             .Where(x => x.Value > 0)];
@@ -247,7 +247,7 @@ public sealed partial class ModelService : IModelService
             await db.SaveChangesAsync(ct);
             // The catalog is reloaded after the save, so later resolves match this title.
             await _catalog.LoadAsync(ct);
-            return new ModelReviewOutcome(null, title.Trim() + " is matched to the " + type.JetCardName + ".", ModelDecision.Accepted, warnings);
+            return new ModelReviewOutcome(null, title.Trim() + " is matched to the " + type.JetCardName + ".", ModelDecision.Matched, warnings);
         }
     }
 

@@ -31,14 +31,14 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         var r = await db.OperatorReactions.FirstOrDefaultAsync(x => x.Id == reactionId && x.CompanyId == company.Id, ct);
         if (r is null) return (false, "That offer isn't yours.");
         // An offer expiring exactly at now already counts as closed.
-        if (r.Status is not OperatorReactionStatus.Open || r.ExpiresUtc <= now)
+        if (r.Status is not OperatorReactionStatus.Active || r.ExpiresUtc <= now)
             return (false, "That offer is closed.");
         // The offer is marked Superseded and saved, even though the call reports failure.
         var held = await db.Operators.AnyAsync(o => o.Id == r.OperatorId && o.FoldedUtc != null, ct);
         if (held)
         {
             // The operator has folded: its ask closes quietly.
-            r.Status = OperatorReactionStatus.Superseded;
+            r.Status = OperatorReactionStatus.Ended;
             await db.SaveChangesAsync(ct);
             return (false, $"{r.OperatorName} no longer trades: its offer has ended.");
         }
@@ -75,7 +75,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
                 // non-Active status.
                 if (pilot is not { Status: CrewStatus.Hired })
                 {
-                    r.Status = OperatorReactionStatus.Superseded;
+                    r.Status = OperatorReactionStatus.Ended;
                     await db.SaveChangesAsync(ct);
                     return (false, "That pilot isn't with the company any more.");
                 }
@@ -130,8 +130,8 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
             // Runs for match, bonus and letgo alike, so no second offer for this pilot can be
             // answered afterwards.
             var rest = await db.OperatorReactions.Where(x => x.Id != r.Id && x.CompanyId == company.Id
-                && x.CrewMemberId == sortedPilot && x.Status == OperatorReactionStatus.Open).ToListAsync(ct);
-            foreach (var other in rest) { other.Status = OperatorReactionStatus.Superseded; other.AnsweredUtc = now; }
+                && x.CrewMemberId == sortedPilot && x.Status == OperatorReactionStatus.Active).ToListAsync(ct);
+            foreach (var other in rest) { other.Status = OperatorReactionStatus.Ended; other.AnsweredUtc = now; }
         }
         // One save commits the answer, pilot changes, ledger entry and superseded offers together.
         await db.SaveChangesAsync(ct);

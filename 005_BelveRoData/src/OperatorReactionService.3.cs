@@ -16,12 +16,12 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         var gone = db.Operators.Where((Operator o) => o.FoldedUtc != null).Select((Operator o) => o.Id);
         // ExecuteUpdateAsync runs straight in the database, so these rows are already Withdrawn
         // when the next query runs and are never also expired or lapsed.
-        await Rows(db).Where((OperatorReaction r) => gone.Contains(r.OperatorId) && (r.Status == OperatorReactionStatus.Requested || r.Status == OperatorReactionStatus.Seen || r.Status == OperatorReactionStatus.Held)).ExecuteUpdateAsync(delegate(UpdateSettersBuilder<OperatorReaction> set)
+        await Rows(db).Where((OperatorReaction r) => gone.Contains(r.OperatorId) && (r.Status == OperatorReactionStatus.Offered || r.Status == OperatorReactionStatus.Seen || r.Status == OperatorReactionStatus.Held)).ExecuteUpdateAsync(delegate(UpdateSettersBuilder<OperatorReaction> set)
         {
             set.SetProperty((OperatorReaction r) => r.Status, OperatorReactionStatus.Withdrawn);
             set.SetProperty((OperatorReaction r) => r.ResolvedUtc, now);
         }, ct);
-        List<OperatorReaction> list = await Rows(db).Where((OperatorReaction r) => ((r.Status == OperatorReactionStatus.Requested || r.Status == OperatorReactionStatus.Seen) && r.UntilUtc < now) || (r.Status == OperatorReactionStatus.Held && r.ExpiresUtc < now)).ToListAsync(ct);
+        List<OperatorReaction> list = await Rows(db).Where((OperatorReaction r) => ((r.Status == OperatorReactionStatus.Offered || r.Status == OperatorReactionStatus.Seen) && r.UntilUtc < now) || (r.Status == OperatorReactionStatus.Held && r.ExpiresUtc < now)).ToListAsync(ct);
         // The withdrawal is already stored, so returning early loses nothing.
         if (list.Count == 0)
         {
@@ -30,7 +30,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         foreach (OperatorReaction item in list)
         {
             OperatorReactionStatus status = item.Status;
-            if (status == OperatorReactionStatus.Requested || status == OperatorReactionStatus.Seen)
+            if (status == OperatorReactionStatus.Offered || status == OperatorReactionStatus.Seen)
             {
                 item.Status = OperatorReactionStatus.Expired;
                 continue;

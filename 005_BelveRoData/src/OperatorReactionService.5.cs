@@ -204,7 +204,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         _logger.OperatorName = partner.Name;
         // Pending with an expiry, unlike the Active undercut and base reactions, because the
         // company must answer the offer.
-        _logger.Status = OperatorReactionStatus.Pending;
+        _logger.Status = OperatorReactionStatus.Offered;
         _logger.ExpiresUtc = now.AddDays(_options.Partnership.OfferDays);
         return NewsPost.Company(company.CompanyId, "operator.partnership", $"{partner.Name} offers you a {_options.Partnership.Days}-day partnership: its overflow to you first, 5% off both ways. Answer on its page", $"operator.partnership:{partner.Id:N}:{company.CompanyId:N}:{month:yyyyMM}") with
         {
@@ -220,7 +220,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         var pct = OperatorReactionRules.Draw(_options.Poach.RaisePercent, WorldRoll.Of(seed, key, "operator:reaction:poach"));
         _logger.OperatorId = raider.Id;
         _logger.OperatorName = raider.Name;
-        _logger.Status = OperatorReactionStatus.Pending;
+        _logger.Status = OperatorReactionStatus.Offered;
         _logger.ExpiresUtc = now.AddDays(_options.Poach.OfferDays);
         _logger.Percent = pct;
         _logger.CrewMemberId = member.Id;

@@ -32,7 +32,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
             .Where(r => r.CompanyId == companyId
                 && r.Kind == OperatorReactionKind.Staff
                 && r.CrewMemberId != null
-                && (r.Status == OperatorReactionStatus.Pending
+                && (r.Status == OperatorReactionStatus.Offered
                     || ((r.Status == OperatorReactionStatus.Declined || r.Status == OperatorReactionStatus.Blocked)
                         && r.AnsweredUtc > yearAgo)))
             .Select(r => r.CrewMemberId!.Value); // one per row, not a HashSet: Contains translates to SQL from this

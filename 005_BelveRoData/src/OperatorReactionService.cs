@@ -69,7 +69,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         var now = Now;
         return rows.Select(r =>
         {
-            var open = r.Status == OperatorReactionStatus.Open && r.ExpiresUtc > now;
+            var open = r.Status == OperatorReactionStatus.Active && r.ExpiresUtc > now;
             IReadOnlyList<OperatorReactionAnswer> answers = !open ? [] : r.Kind switch
             {
                 OperatorReactionKind.Partnership => [new("accept", "Partner with them", 0m), new("decline", "Decline", 0m)],
@@ -94,19 +94,19 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
 
     // Neither hostile nor grounded; an unknown health reads as the default state.
     private static bool CanAct(IReadOnlyDictionary<Guid, RelationView> standing, Operator o)
-        => StandingOf(standing, o) != RelationStanding.Hostile
-           && o.Health.GetValueOrDefault() != OperatorHealth.Grounded;
+        => StandingOf(standing, o) != RelationStanding.Rival
+           && o.Health.GetValueOrDefault() != OperatorHealth.InTheRed;
 
     /// <summary>
     /// An operator with no map entry reads as neutral, so it is never favoured.
     /// </summary>
     private static bool IsFavoured(IReadOnlyDictionary<Guid, RelationView> standing, Operator o)
-        => StandingOf(standing, o) == RelationStanding.Favoured;
+        => StandingOf(standing, o) == RelationStanding.Partner;
 
     // Neutral standing and a known health no worse than strained.
     private static bool IsNeutralAndSound(IReadOnlyDictionary<Guid, RelationView> standing, Operator o)
         => StandingOf(standing, o) == RelationStanding.Neutral
-           && (o.Health is OperatorHealth.Healthy or OperatorHealth.Strained);
+           && (o.Health is OperatorHealth.Steady or OperatorHealth.Struggling);
 
     /// <summary>
     /// A missing entry scores 0, the same as an entry whose score is zero.

@@ -132,10 +132,10 @@ public sealed partial class OperatorService : IOperatorService
 	internal static int WhatOrder(RampWhat what) => what switch
 	{
 		RampWhat.Based => 0,
-		RampWhat.Arriving => 1,
+		RampWhat.Due => 1,
 		RampWhat.Parked => 2,
 		RampWhat.Transient => 3,
-		RampWhat.Departing => 4,
+		RampWhat.Leaving => 4,
 		_ => 5,
 	};
 

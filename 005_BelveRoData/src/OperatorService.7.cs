@@ -125,7 +125,7 @@ public sealed partial class OperatorService : IOperatorService
                 // Parked aircraft whose operator is missing or folded are not shown.
                 if (owner is null || owner.FoldedUtc is not null) continue;
                 ramp.Add((new RampAircraft(a.Registration, a.TypeName, owner.Name, true, false,
-                                           RampWhat.OnRamp, null), null));
+                                           RampWhat.Parked, null), null));
             }
 
             // Only aircraft with no DeliveryDueUtc are read.
@@ -185,7 +185,7 @@ public sealed partial class OperatorService : IOperatorService
                 var tail = LeaseCompany(a.CompanyId);
                 if (tail is null) continue;
                 ramp.Add((new RampAircraft(a.Registration, a.Type?.JetCardName ?? "", tail, false, false,
-                                           a.InFlightSinceUtc is not null ? RampWhat.InTheAir : RampWhat.OnRamp,
+                                           a.InFlightSinceUtc is not null ? RampWhat.InTheAir : RampWhat.Parked,
                                            a.InFlightSinceUtc), a.CompanyId));
             }
 
@@ -210,14 +210,14 @@ public sealed partial class OperatorService : IOperatorService
                     // LegToday are dropped.
                     if (OperatorPages.LegToday(icao, leg.FromIcao,
                             leg.ToIcao, leg.WindowStartUtc, leg.WindowStartUtc.AddHours(blockHours), clock) is { } live
-                        && (live.Item1 == RampWhat.Arriving || live.Item1 == RampWhat.Departing))
+                        && (live.Item1 == RampWhat.Due || live.Item1 == RampWhat.Leaving))
                         ramp.Add((new RampAircraft(a?.Registration ?? "", a?.Type?.JetCardName ?? "", tail,
                             false, false, live.Item1, live.Item2), t.CompanyId));
 
                     foreach (var m in AirportBoards.Moves(icao,
                                  leg.FromIcao, leg.ToIcao, leg.WindowStartUtc,
                                  leg.WindowStartUtc.AddHours(blockHours), clock)
-                             .Where(m => m.Item4 == RampWhat.Arriving || m.Item4 == RampWhat.Departing))
+                             .Where(m => m.Item4 == RampWhat.Due || m.Item4 == RampWhat.Leaving))
                         moves.Add((new RampMovement(a?.Registration ?? "", a?.Type?.JetCardName ?? "", tail,
                             false, false, m.Item1, m.Item2, m.Item3, m.Item4), t.CompanyId));
                 }

@@ -106,14 +106,14 @@ public sealed partial class RankingService : IRankingService
         var ranks = new List<ProfileRank>();
         var scopes = new List<(RankingPeriod Period, string? RegionId)>
         {
-            (RankingPeriod.Month, null),
+            (RankingPeriod.ThisMonth, null),
             (RankingPeriod.AllTime, null)
         };
         if (regionId is not null)
         {
             // When the home region is known, each measure lists its regional monthly rank first,
             // then the monthly and all-time ranks.
-            scopes.Insert(0, (RankingPeriod.Month, regionId));
+            scopes.Insert(0, (RankingPeriod.ThisMonth, regionId));
         }
         foreach (var measure in Enum.GetValues<RankingMeasure>())
         {

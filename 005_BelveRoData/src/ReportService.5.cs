@@ -88,8 +88,8 @@ public sealed partial class ReportService : IReportService
             var start = m < from ? from : m;
             var span = rangeEntries.Where(e => e.OccurredUtc >= start && e.OccurredUtc < m.AddMonths(1)).ToList();
             var revenue = SectionTotal(span, StatementSection.Revenue);
-            var expenses = SectionTotal(span, StatementSection.Expense);
-            var operating = SectionTotal(span, StatementSection.Operating);
+            var expenses = SectionTotal(span, StatementSection.OperatingCost);
+            var operating = SectionTotal(span, StatementSection.OperatingCost);
             // A row is marked partial when it starts after the 1st or its month has not yet ended,
             // and its end is capped at now.
             months.Add(new MonthFigures(m.Year, m.Month, start, m.AddMonths(1) < now ? m.AddMonths(1) : now,
@@ -97,8 +97,8 @@ public sealed partial class ReportService : IReportService
         }
 
         var revenueSum = SectionTotal(incomeEntries, StatementSection.Revenue);
-        var expensesSum = SectionTotal(incomeEntries, StatementSection.Expense);
-        var operatingSum = SectionTotal(incomeEntries, StatementSection.Operating);
+        var expensesSum = SectionTotal(incomeEntries, StatementSection.OperatingCost);
+        var operatingSum = SectionTotal(incomeEntries, StatementSection.OperatingCost);
         var net = revenueSum + expensesSum + operatingSum;
         // Sums the whole ledger, including entries before the range, unlike the section totals
         // above.
@@ -116,7 +116,7 @@ public sealed partial class ReportService : IReportService
 
         // Expense and operating entries are pooled into one share set and revenue into another,
         // each call getting its own sign argument.
-        var shares = Shares(incomeEntries.Where(e => Statements.Section(e.Category) is StatementSection.Expense or StatementSection.Operating), -1);
+        var shares = Shares(incomeEntries.Where(e => Statements.Section(e.Category) is StatementSection.OperatingCost or StatementSection.OperatingCost), -1);
         var revenueShares = Shares(incomeEntries.Where(e => Statements.Section(e.Category) == StatementSection.Revenue), 1);
 
         // The "Deleted" filter is lifted so an aircraft removed during the range still reports;

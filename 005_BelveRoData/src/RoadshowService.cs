@@ -156,7 +156,7 @@ public sealed class RoadshowService
         // roadshow and when its latest listing one started.
         List<Firm> candidates = sample.Where(f =>
             Roadshows.KindFor(f.Industry, _options) is { } kind &&
-            !past.Any(r => r.FirmId == f.Id && r.Status is RoadshowStatus.Draft or RoadshowStatus.Charterable) &&
+            !past.Any(r => r.FirmId == f.Id && r.Status is RoadshowStatus.Posted or RoadshowStatus.Posted) &&
             Roadshows.Due(kind, past.Any(r => r.FirmId == f.Id && r.Kind == RoadshowKind.Corporate),
                 past.Where(r => r.FirmId == f.Id && r.Kind == RoadshowKind.Listing).Max(r => (DateTime?)r.StartsUtc), now, _options)).ToList();
         if (candidates.Count == 0) { return; }
@@ -218,7 +218,7 @@ public sealed class RoadshowService
         var roadshow = new Roadshow
         {
             FirmId = firm.Id, FirmName = firm.Name, RegionId = firm.RegionId, HqIcao = firm.HqIcao,
-            RoadshowKey = key, Kind = rs, Status = RoadshowStatus.Draft, LeadClientId = lead,
+            RoadshowKey = key, Kind = rs, Status = RoadshowStatus.Posted, LeadClientId = lead,
             PartyIds = string.Join(",", aboard), Bankers = bankers,
             StartsUtc = plan.FirstDepartsUtc, EndsUtc = plan.LastLandsUtc,
             StopsJson = System.Text.Json.JsonSerializer.Serialize(plan.Stops),
@@ -273,7 +273,7 @@ public sealed class RoadshowService
             trip.Status = TripStatus.Taken; trip.OperatorId = op; trip.OperatorName = a.HolderName; trip.TakenUtc = now;
             // Such a roadshow skips both first call and tender and becomes Charterable with that
             // operator.
-            show.Status = RoadshowStatus.Charterable; show.OperatorId = op;
+            show.Status = RoadshowStatus.Posted; show.OperatorId = op;
             return;
         }
         // With no agreement company and no preferred company there is nobody to call first, so the
@@ -342,7 +342,7 @@ public sealed class RoadshowService
         // Roadshows are settled one hour after their end, and only while still Draft or
         // Charterable.
         foreach (Roadshow show in await db.Roadshows
-                     .Where(r => (r.Status == RoadshowStatus.Draft || r.Status == RoadshowStatus.Charterable) && r.EndsUtc <= now.AddHours(-1))
+                     .Where(r => (r.Status == RoadshowStatus.Posted || r.Status == RoadshowStatus.Posted) && r.EndsUtc <= now.AddHours(-1))
                      .ToListAsync(ct))
         {
             // Trips are read without the Company filter and untracked, so every company's legs are
@@ -362,7 +362,7 @@ public sealed class RoadshowService
                 // A roadshow that was not fully flown is Celebrated if any leg flew or a company
                 // won; only one with neither is Cancelled.
                 show.Status = trips.Any(p => p.Status == TripStatus.Completed) || won is not null
-                    ? RoadshowStatus.Celebrated : RoadshowStatus.Cancelled;
+                    ? RoadshowStatus.Celebrated : RoadshowStatus.CalledOff;
                 continue;
             }
             show.Status = RoadshowStatus.Closed;

@@ -96,7 +96,7 @@ public sealed partial class SubcharterService : ISubcharterService
             // Distance from where the trip ends to the operator's home, or zero if that home has
             // no coordinates.
             var positioning = at.TryGetValue(i.Operator.HomeIcao, out var h) ? GeoMath.DistanceNm(final.Lat, final.Lon, h.Lat, h.Lon) : 0;
-            var standing = rels.GetValueOrDefault(i.Operator.Id)?.Standing ?? RelationStanding.Ordinary;
+            var standing = rels.GetValueOrDefault(i.Operator.Id)?.Standing ?? RelationStanding.Neutral;
             var quote = Subcharters.Quote(trip, i, positioning, now,
                 _game, _rivalry, _sub, standing);
             var style = Rivals.StyleOf(i.Operator.Id, _rivalry.Rivals);
@@ -105,7 +105,7 @@ public sealed partial class SubcharterService : ISubcharterService
             offers.Add((new SubcharterOffer(i.Operator.Id, i.Operator.Name, Style(style), i.Aircraft.Id,
                 i.Aircraft.Registration, i.Type.JetCardName, i.Aircraft.LocationIcao, i.PositioningNm,
                 i.AtUtc, i.ClassUp(trip.MinClass), Subcharters.Punctuality(style, _rivalry.Rivals), quote, trip.Price - quote, [],
-                standing == RelationStanding.Ordinary ? null : standing.ToString(),
+                standing == RelationStanding.Neutral ? null : standing.ToString(),
                 OperatorRelations.QuoteWords(standing, _rivalry.Relations)), i));
         }
 

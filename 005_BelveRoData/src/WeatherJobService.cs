@@ -211,7 +211,7 @@ public sealed partial class WeatherJobService(IDbContextFactory<SaveDbContext> s
             if (!Due(cause)) continue;
             // Only the hub's business airports that are also in the usable set become origins.
             var feeders = hub.BizAirports.Where(usable.ContainsKey).Select(i => usable[i]).ToList();
-            var trips = await MakeAsync(WeatherJobKind.HubStranding, cause, feeders,
+            var trips = await MakeAsync(WeatherJobKind.StrandedTravellers, cause, feeders,
                 O.StrandedJobsPerHub, O.StrandedDepartHours, O.StrandedPax, o =>
                     curated.Where(d => !d.Remote && Within(o, d, options.MinTripDistanceNm, O.StrandedMaxNm)).ToList(), profiles, ct);
             if (trips.Count == 0) continue;
@@ -362,7 +362,7 @@ public sealed partial class WeatherJobService(IDbContextFactory<SaveDbContext> s
                     var origins = hubs.TryGetValue(d.AirportIcao, out var hub)
                         ? hub.BizAirports.Where(usable.ContainsKey).Select(i => usable[i]).Where(NotClosed).ToList()
                         : Nearby(place, 0, O.StrandedNearbyNm, O.StrandedNearbyMinRunwayFt);
-                    var stranded = await Post(WeatherJobKind.HubStranding, d.AirportIcao + " " + what, origins, O.StrandedJobsPerHub, O.StrandedDepartHours, O.StrandedPax,
+                    var stranded = await Post(WeatherJobKind.StrandedTravellers, d.AirportIcao + " " + what, origins, O.StrandedJobsPerHub, O.StrandedDepartHours, O.StrandedPax,
                         o => curated.Where(c => !c.Remote && NotClosed(c) && Within(o, c, options.MinTripDistanceNm, O.StrandedMaxNm)).ToList());
                     if (stranded.Count > 0)
                     {
@@ -447,7 +447,7 @@ public sealed partial class WeatherJobService(IDbContextFactory<SaveDbContext> s
                 if (!profiles.TryGetValue(cls, out var profile)) continue;
                 // Departs with the stranded trip's window start and carries between 1 and the
                 // profile's MaxPax passengers.
-                var trip = WeatherJobs.Make(WeatherJobKind.HubStranding, origin, home, stranded.DepartureWindowStartUtc, cls, Math.Min(profile.MaxPax, Math.Max(1, stranded.Pax)),
+                var trip = WeatherJobs.Make(WeatherJobKind.StrandedTravellers, origin, home, stranded.DepartureWindowStartUtc, cls, Math.Min(profile.MaxPax, Math.Max(1, stranded.Pax)),
                     profile, cause, Now, options, economy, await board.CountryAsync(origin.Icao, ct), c.PayoutPercent);
                 if (trip is null) continue;
                 (trip.ClientId, trip.ClientName, trip.ClientCompany, trip.ClientGroup) = (client.Id, client.Name, client.Company, client.Group);
