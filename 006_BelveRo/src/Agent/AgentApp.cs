@@ -164,7 +164,7 @@ internal sealed class AgentApp : ApplicationContext
             $"Put the aircraft back where the flight stopped?\n\n" +
             $"{where.Latitude:F4}, {where.Longitude:F4} at {where.AltitudeFt:N0} ft, {where.GroundSpeedKt:N0} kt.",
             "Restore the aircraft", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
-            _ = _loop.Restore();
+            _loop.Restore();
     }
 
     private void ToggleWithSim()

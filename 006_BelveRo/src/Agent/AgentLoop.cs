@@ -258,7 +258,7 @@ internal sealed partial class AgentLoop : IAgentFlight, IAsyncDisposable
     /// <summary>
     /// The server's answer for the flight most recently sent.
     /// </summary>
-    public (Guid Id, bool Delivered, string? Note)? LastSent { get; private set; }
+    public (Guid session, bool finished, string? why)? LastSent { get; private set; }
 
     /// <summary>
     /// True while the agent is looking or has a flight of its own going on.
@@ -810,7 +810,7 @@ internal sealed partial class AgentLoop : IAgentFlight, IAsyncDisposable
         string fuel;
         // Only trip legs pass the fuel gate; freelance and other flights get a line without any
         // check.
-        if (plan.Purpose is FlightPurpose.TripLeg)
+        if (plan.Purpose is FlightPurpose.Company)
         {
             FuelGateResult gate;
             // Any failure other than the loop's own cancellation becomes a refusal carrying its
@@ -880,7 +880,7 @@ internal sealed partial class AgentLoop : IAgentFlight, IAsyncDisposable
         return (true, "Tracking started: fly the flight. " + fuel);
     }
 
-    Task<(bool Started, string Message)> IAgentFlight.StartAsync(AgentStartPlan plan, CancellationToken ct)
+    Task<(bool ok, string message)> IAgentFlight.StartAsync(AgentStartPlan plan, CancellationToken ct)
     {
         // Started from an order: a flight already open on the PC refuses the start, and the line
         // says whether its recording is still there.
@@ -925,7 +925,7 @@ internal sealed partial class AgentLoop : IAgentFlight, IAsyncDisposable
     /// otherwise release the hold so the send happens now and answer when it lands (at most
     /// twenty seconds).
     /// </summary>
-    public async Task<(bool Sent, string Message)> CompleteAsync(CancellationToken ct)
+    public async Task<(bool ok, string message)> CompleteAsync(CancellationToken ct)
     {
         // The flight this send is asked about, captured at once.
         Guid? asked = SessionId;
@@ -936,8 +936,8 @@ internal sealed partial class AgentLoop : IAgentFlight, IAsyncDisposable
         if (_run is not { } run)
         {
             // Already sent: the same flight's answer is repeated.
-            return LastSent is { Id: var id } queued && id == asked
-                ? (queued.Delivered, queued.Note)
+            return LastSent is { session: var id } queued && id == asked
+                ? (queued.finished, queued.why)
                 : (false, "The flight stopped before it was parked. It's sent when it's taken up.");
         }
         // Only a parked flight is sent here; one still tracking has no send yet and gets the
@@ -968,7 +968,7 @@ internal sealed partial class AgentLoop : IAgentFlight, IAsyncDisposable
     /// marker, and the flight is sent.
     /// </summary>
     /// <param name="reason">Why, in one line: logged beside what the agent did.</param>
-    public async Task<(bool Done, string Message)> DiscardAsync(string reason, CancellationToken ct)
+    public async Task<(bool ok, string message)> DiscardAsync(string reason, CancellationToken ct)
     {
         // Called from an order while a flight is going on.
         FlightRun run = _run!;
@@ -1022,8 +1022,8 @@ internal sealed partial class AgentLoop : IAgentFlight, IAsyncDisposable
             sample?.AircraftTitle is { Length: > 0 } title ? title : null,
             sample?.AtcModel is { Length: > 0 } model ? model : null,
             sample?.FuelLb,
-            ClientAlive: _tablet?.Heard ?? false,
-            FlightId: SessionId);
+            TabletHeard: _tablet?.Heard ?? false,
+            SessionId: SessionId);
     }
 
     /// <summary>The server's cabin for the flight, taken only while the flight's cabin is on the
@@ -1055,7 +1055,7 @@ internal sealed partial class AgentLoop : IAgentFlight, IAsyncDisposable
         {
             // Only trip legs are watched with their leg id; other flights are watched without one.
             run.Sampled += stand.Sampled;
-            stand.Watch(run.Flight.Purpose != FlightPurpose.TripLeg ? (Guid?)null : run.Flight.LegId);
+            stand.Watch(run.Flight.Purpose != FlightPurpose.Company ? (Guid?)null : run.Flight.LegId);
         }
         // Tracking runs in the background; LookAsync sees it end through _tracking's completion.
         _tracking = run.RunAsync(_runStop.Token);
@@ -1492,10 +1492,10 @@ internal sealed partial class AgentLoop : IAgentFlight, IAsyncDisposable
         FlightSessionClient client = new(_server.Api, _server.Tracker(), _settings.Get<EconomyOptions>().FlightChecks)
         {
             Stream = stream,
+            // Whether the cabin runs on the server follows the hub's current registration, and is
+            // false without one.
+            ServerCabin = _simHub?.Registration?.CabinOnServer ?? false,
         };
-        // Whether the cabin runs on the server follows the hub's current registration, and is
-        // false without one.
-        client.ServerCabin = _simHub?.Registration?.CabinOnServer ?? false;
         client.Refused += why =>
         {
             if (why is not null) _logger.LogWarning("The server refused the flight's samples: {Why}", why);

@@ -215,7 +215,7 @@ internal sealed class AgentServer : IAsyncDisposable
         }
         // Without a title, a 503 for example gives "The server answered 503.", with the code and
         // detail left null.
-        throw new CharterApiException(response.StatusCode, code, title ?? $"The server answered {(int)response.StatusCode}.", detail);
+        throw new CharterApiException(response.StatusCode, code, title ?? $"The server answered {(int)response.StatusCode}.", detail, null, null);
     }
 
     /// <summary>Where the server is: the settings file's "ServerUrl" entry, or SolreVo's own.</summary>
