@@ -16,36 +16,17 @@ namespace BelveRo.App.Pages;
 
 public sealed partial class CharterBoardPageViewModel : PageViewModel
 {
-    [ObservableProperty]
-    private string _minSize;
 
-    [ObservableProperty]
-    private string _maxSize;
 
-    [ObservableProperty]
-    private IReadOnlyList<string> _dayChoices;
 
-    [ObservableProperty]
-    private string _readyFrom;
 
-    [ObservableProperty]
-    private string _readyTo;
 
-    [ObservableProperty]
-    private string _rhythmLine;
 
-    [ObservableProperty]
-    private string _findText;
 
-    [ObservableProperty]
-    private string _foundText;
 
     /// <summary>
     /// A change here also raises HasFoundRegion, so bindings on that flag update too.
     /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasFoundRegion))]
-    private BoardRegionChoice? _foundRegion;
 
     partial void OnFromTextChanged(string value) => SuggestSoon(FromSide, value);
 

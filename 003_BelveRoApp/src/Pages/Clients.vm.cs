@@ -102,8 +102,8 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         // older call sees a different _firmSeq and returns without touching the page.
         var seq = ++_firmSeq;
         FirmView? firm = null;
-        try { firm = await cdp.FirmAsync(id); }
-        catch (Exception ex) { cds.LogWarning(ex, "Reading a firm failed"); }
+        try { firm = await _clients.FirmAsync(id); }
+        catch (Exception ex) { _logger.LogWarning(ex, "Reading a firm failed"); }
         if (seq != _firmSeq) return;
         // The map is cleared only when switching to a different firm, so reopening the same firm
         // keeps it.
@@ -132,7 +132,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         // Keys ignore case, so codes that differ only in case share one entry.
         var found = new Dictionary<string, AirportInfo>(StringComparer.OrdinalIgnoreCase);
         // Without the lookup service the dictionary comes back empty.
-        if (cdy is not { } service) return found;
+        if (_airports is not { } service) return found;
         // The codes are the head office, the other offices and the places of the firm's dates.
         // Blank codes are dropped and repeats are merged ignoring case.
         var codes = new[] { firm.Summary.HqIcao }.Concat(Offices(firm)).Concat(firm.Dates.Select(d => d.PlaceIcao))
@@ -147,7 +147,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
     // The contracts whose clients are people at this firm: its shuttle plan, read from the same book the clients page keeps.
     private async Task<IReadOnlyList<BelveRo.Data.ContractView>> FirmContractsAsync(FirmView firm)
     {
-        if (cdt is null) return [];
+        if (_contracts is null) return [];
         try
         {
             // A contract qualifies when it is yours or offered to you, and either names this firm
@@ -155,7 +155,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
             var people = firm.People.Select(p => p.ClientId).ToHashSet();
             return
             [
-                .. (await cdt.ListAsync()).Contracts
+                .. (await _contracts.ListAsync()).Contracts
                 .Where(v => (v.IsMine || v.IsOfferedToMe) &&
                             (v.Contract.FirmId == firm.Summary.Id || v.Contract.ClientId is { } client && people.Contains(client)))
             ];
@@ -164,7 +164,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         {
             // A failed read is logged at debug level and yields no contracts, so the rest of the
             // firm page still fills.
-            cds.LogDebug(ex, "The contracts weren't read for a firm's page");
+            _logger.LogDebug(ex, "The contracts weren't read for a firm's page");
             return [];
         }
     }

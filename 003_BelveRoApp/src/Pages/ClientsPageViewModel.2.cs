@@ -131,7 +131,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         // The number every Superseded check below compares against.
         var load = NextLoad();
         // All three loads start before any await, so they run side by side.
-        var known = cdp.KnownAsync();
+        var known = _clients.KnownAsync();
         var ready = ReadyAsync(load);
         var offers = LoadRivalOffersAsync(load);
         Observe(ready, offers);
@@ -149,7 +149,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         {
             // Checked before logging so only the current pass reports its failure.
             if (Superseded(load)) return;
-            cds.LogError(ex, "Loading the clients failed");
+            _logger.LogError(ex, "Loading the clients failed");
             Message = "Couldn't load your clients: " + ex.Message;
             // An empty list on failure keeps the later _all! uses from meeting null, and Filter
             // still runs to clear the roster.
@@ -192,12 +192,12 @@ public sealed partial class ClientsPageViewModel : PageViewModel
     /// off the page - and gone when the world is newer than the page (the toolbar's rebuild).</summary>
     private async Task LoadRivalOffersAsync(int load)
     {
-        // Starts empty so a missing cdw or a failed read leaves no offers showing.
+        // Starts empty so a missing _rivals or a failed read leaves no offers showing.
         IReadOnlyList<RivalOfferRow> read = Array.Empty<RivalOfferRow>();
-        if (cdw is not null)
+        if (_rivals is not null)
         {
-            try { read = (await cdw.ListAsync()).Select(RivalOfferRow.From).ToList(); }
-            catch (Exception ex) { cds.LogWarning(ex, "Loading the rivals' offers failed"); }
+            try { read = (await _rivals.ListAsync()).Select(RivalOfferRow.From).ToList(); }
+            catch (Exception ex) { _logger.LogWarning(ex, "Loading the rivals' offers failed"); }
         }
         // Even an empty or failed read replaces the list, as long as this pass is still current.
         if (Superseded(load)) return;
@@ -216,12 +216,12 @@ public sealed partial class ClientsPageViewModel : PageViewModel
 
     private async Task AnswerOfferAsync(RivalOfferRow? offer, RivalAnswer answer)
     {
-        // A null offer or no cdw does nothing at all, not even a reload.
-        if (offer is null || cdw is null) return;
+        // A null offer or no _rivals does nothing at all, not even a reload.
+        if (offer is null || _rivals is null) return;
         string said;
         // Both the service's own line and a failure's text end up in said, shown after the reload.
-        try { said = (await cdw.DecideAsync(offer.Id, answer)).Message; }
-        catch (Exception ex) { cds.LogError(ex, "Answering a rival's offer failed"); said = "Couldn't answer the offer: " + ex.Message; }
+        try { said = (await _rivals.DecideAsync(offer.Id, answer)).Message; }
+        catch (Exception ex) { _logger.LogError(ex, "Answering a rival's offer failed"); said = "Couldn't answer the offer: " + ex.Message; }
         // A full pass rather than a local edit, so the offers, loyalty readings and drawer all
         // reflect the answer.
         await OnNavigatedToAsync();
@@ -232,7 +232,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
     /// <summary>
     /// Leaves this page for the charter board.
     /// </summary>
-    [RelayCommand] private void OpenBoard() => cdr.To<CharterBoardPageViewModel>();
+    [RelayCommand] private void OpenBoard() => _navigator.To<CharterBoardPageViewModel>();
     [RelayCommand]
     private async Task OpenCardAsync(BusinessCard? card)
     {
@@ -268,9 +268,9 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         FillCardGroups();
         // Blank when there are no cards; otherwise "1 card", "2 cards".
         CardsCount = Cards.Count == 0 ? "" : $"{Cards.Count} card{(Cards.Count == 1 ? "" : "s")}";
-        // The empty state appears only with no cards, naming the loyalty threshold cdq.LoyalAt.
+        // The empty state appears only with no cards, naming the loyalty threshold _reputation.LoyalAt.
         CardsEmptyView = Cards.Count == 0
-            ? new EmptyState("IconHeart", $"No business cards yet. Fly a client well, trip after trip: at loyalty {cdq.LoyalAt:0} they book you directly and give you their card.")
+            ? new EmptyState("IconHeart", $"No business cards yet. Fly a client well, trip after trip: at loyalty {_reputation.LoyalAt:0} they book you directly and give you their card.")
             : null;
     }
 
@@ -300,7 +300,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         if (id is not { } clientId) return;
         try
         {
-            var card = await cdp.CardAsync(clientId);
+            var card = await _clients.CardAsync(clientId);
             if (card is null || show != _showing) return;    // the client has gone, or another was asked for meanwhile
             await LoyaltyByTripAsync();                       // the drawer's per-trip reading, once per open
             // Checked again because the loyalty fetch awaited.
@@ -340,7 +340,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
             if (show != _showing) return;
             HasCard = true;
         }
-        catch (Exception ex) { cds.LogError(ex, "Loading the client failed"); Message = "Couldn't load the client: " + ex.Message; }
+        catch (Exception ex) { _logger.LogError(ex, "Loading the client failed"); Message = "Couldn't load the client: " + ex.Message; }
         finally
         {
             // Raised in finally so the Has* flags match the cleared or filled lists even after an
@@ -357,9 +357,9 @@ public sealed partial class ClientsPageViewModel : PageViewModel
     /// later isn't overwritten by this slower one.</summary>
     private async Task AssistantAsync(ClientCard card, int show)
     {
-        // Without ceb, or for a client who isn't booked, the Assistant card stays off.
-        if (ceb is null || !card.Booked) return;
-        var vm = new AssistantCardViewModel(ceb, card.Client.Id, null, cds);
+        // Without _trips, or for a client who isn't booked, the Assistant card stays off.
+        if (_trips is null || !card.Booked) return;
+        var vm = new AssistantCardViewModel(_trips, card.Client.Id, null, _logger);
         await vm.LoadAsync();
         if (show != _showing) return;
         // Kept only when the loaded card has content; otherwise the block stays hidden.
@@ -372,12 +372,12 @@ public sealed partial class ClientsPageViewModel : PageViewModel
     /// land on this card.</summary>
     private async Task ContractsAsync(System.Guid clientId, int show)
     {
-        if (cdt is null) return;
+        if (_contracts is null) return;
         try
         {
             var now = AppClock.UtcNow;
             // Every contract is fetched, then narrowed to this client below.
-            var all = (await cdt.ListAsync()).Contracts;
+            var all = (await _contracts.ListAsync()).Contracts;
             if (show != _showing) return;
             // Only this client's contracts that are mine or offered to me; others on the ledger
             // are skipped.
@@ -412,7 +412,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
                     new Chip(BelveRo.Core.Contracts.ContractRules.KindName(c.Kind), "Info", "IconRefresh"), null));
             }
         }
-        catch (Exception ex) { cds.LogWarning(ex, "The client's contracts failed to load"); }
+        catch (Exception ex) { _logger.LogWarning(ex, "The client's contracts failed to load"); }
     }
 
     /// <summary>Fills the card's complaint block for a complaint (null hides it).</summary>
@@ -455,14 +455,14 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         if (_complaintId is not { } id) return;
         try
         {
-            Message = await cdp.AnswerComplaintAsync(id, answer) ?? ""; // voids quietly move on (used, stale, lapsed)
+            Message = await _clients.AnswerComplaintAsync(id, answer) ?? ""; // voids quietly move on (used, stale, lapsed)
             await ShowAsync(_shown);               // the card reflects the answer and redraws the complaint's note
         }
-        catch (Exception ex) { cds.LogError(ex, "Answering the complaint failed"); Message = "Couldn't answer the complaint: " + ex.Message; }
+        catch (Exception ex) { _logger.LogError(ex, "Answering the complaint failed"); Message = "Couldn't answer the complaint: " + ex.Message; }
     }
 
     /// <summary>
     /// Opens the charter board on its Contracts view.
     /// </summary>
-    [RelayCommand] private void OpenContracts() => cdr.To<CharterBoardPageViewModel>("Contracts");
+    [RelayCommand] private void OpenContracts() => _navigator.To<CharterBoardPageViewModel>("Contracts");
 }

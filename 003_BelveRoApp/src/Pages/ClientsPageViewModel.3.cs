@@ -49,17 +49,17 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         _clientPlace = EarthPlace = client.HomeIcao.Length >= 3 ? new EarthPlace(client.HomeIcao, "", false) : null;
 
         // Only a card that has been given, or is due to a loyal client still flying, is shown.
-        SelectedCard = relation is null || relation.CardCollectedUtc is null && (relation.Loyalty < cdq.LoyalAt || relation.IsDormant)
+        SelectedCard = relation is null || relation.CardCollectedUtc is null && (relation.Loyalty < _reputation.LoyalAt || relation.IsDormant)
             ? null
             : CardOf(client.Id, client.Company, client.Name, profile.Role, profile.Industry,
                 client.HomeIcao, client.Group, relation.Loyalty, relation.IsDormant);
         // The count rounds with the "0" format. For example, with LoyalAt at 60 and loyalty 42.4,
         // the gap of 17.6 reads "18 more".
         NoCardNote = relation is null
-            ? $"Not flown with you yet. Fly them well: at loyalty {cdq.LoyalAt:0} they give you their card."
+            ? $"Not flown with you yet. Fly them well: at loyalty {_reputation.LoyalAt:0} they give you their card."
             : relation.IsDormant
                 ? "They won't fly with you again."
-                : $"Loyalty {relation.Loyalty:0}: {cdq.LoyalAt - relation.Loyalty:0} more and they give you their card.";
+                : $"Loyalty {relation.Loyalty:0}: {_reputation.LoyalAt - relation.Loyalty:0} more and they give you their card.";
         CardWordsNote = relation?.CardCollectedUtc is { } given
             ? $"On the back of their business card · received {given.ToString("d MMM yyyy", Formats.Usd)}"
             : "";
@@ -73,7 +73,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         {
             HeaderChips.Add(new Data.Views.Chip("Won't fly with you", "Bad"));
         }
-        else if (relation is not null && relation.Loyalty >= cdq.LoyalAt)
+        else if (relation is not null && relation.Loyalty >= _reputation.LoyalAt)
         {
             HeaderChips.Add(new Data.Views.Chip("Loyal client", "Good"));
         }
@@ -108,11 +108,11 @@ public sealed partial class ClientsPageViewModel : PageViewModel
                 ? "Not flown with you yet"
                 : relation.IsDormant
                     ? "Won't fly with you again"
-                    : relation.Loyalty >= cdq.LoyalAt
-                        ? $"Offers you {ReputationRules.DirectBookingChance(relation.Loyalty, cdq):P0} of their trips"
-                        : $"At {cdq.LoyalAt:0} they book you directly",
-            relation is { IsDormant: false } && relation.Loyalty >= cdq.LoyalAt, relation?.IsDormant == true,
-            relation?.Loyalty, cdq.LoyalAt, $"card at {cdq.LoyalAt:0}",
+                    : relation.Loyalty >= _reputation.LoyalAt
+                        ? $"Offers you {ReputationRules.DirectBookingChance(relation.Loyalty, _reputation):P0} of their trips"
+                        : $"At {_reputation.LoyalAt:0} they book you directly",
+            relation is { IsDormant: false } && relation.Loyalty >= _reputation.LoyalAt, relation?.IsDormant == true,
+            relation?.Loyalty, _reputation.LoyalAt, $"card at {_reputation.LoyalAt:0}",
             relation is null ? "" : "/ 100"));
         // Only Scheduled and Confirmed trips count as booked ahead; trips with any other status
         // are left out.
@@ -436,7 +436,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         {
             // After the await, Superseded(load) lets a newer load win; this one then returns
             // without touching Firms or View.
-            summaries = await cdp.FirmsAsync();
+            summaries = await _clients.FirmsAsync();
             if (Superseded(load))
             {
                 return;
@@ -454,7 +454,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         {
             // A failed read is logged at debug level and handled as no firms, except that
             // FirmsEmptyView is cleared so no empty message appears.
-            cds.LogDebug(ex, "Reading the firms failed");
+            _logger.LogDebug(ex, "Reading the firms failed");
             if (Superseded(load))
             {
                 return;

@@ -403,7 +403,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         try
         {
             // kind is "note" or "gift", fixed by the two commands above.
-            var result = await cdp.SendGestureAsync(id, row.Key, kind);
+            var result = await _clients.SendGestureAsync(id, row.Key, kind);
             Message = result.Message;
             // The server's message is set first, then the shown item is loaded again.
             await ShowAsync(_shown);
@@ -412,7 +412,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         {
             // A failure in sending or in reloading ends here as a logged error and a message,
             // rather than propagating out of the command.
-            cds.LogError(ex, "Sending the gesture failed");
+            _logger.LogError(ex, "Sending the gesture failed");
             Message = "Couldn't send it: " + ex.Message;
         }
     }

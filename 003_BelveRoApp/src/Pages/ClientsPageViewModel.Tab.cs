@@ -46,5 +46,5 @@ public sealed partial class ClientsPageViewModel : PageViewModel
     /// and not dormant.
     /// </summary>
     private bool IsManagedStanding(ClientSummary s)
-        => s.Loyalty >= cdq.LoyalAt && !s.IsDormant;
+        => s.Loyalty >= _reputation.LoyalAt && !s.IsDormant;
 }

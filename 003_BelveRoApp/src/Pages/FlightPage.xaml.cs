@@ -24,19 +24,12 @@ public sealed partial class FlightPageViewModel
     /// When this drops to false, as it does when tracking starts, FillToPlanCommand re-evaluates
     /// whether it can run.
     /// </summary>
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(FillToPlanCommand))]
-    bool canFillToPlan;
 
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    bool hasRecentFlights;
 
     /// <summary>
     /// One attribute covers both variables, so ConnectionText and AircraftText each get their own
     /// generated property.
     /// </summary>
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    string connectionText, aircraftText;
 
     /// <summary>
     /// Tracking changes the enablement of four commands at once. Any new command whose guard reads
@@ -54,20 +47,10 @@ public sealed partial class FlightPageViewModel
     [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(RestoreAircraftCommand))]
     bool canTrack;
 
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    string phaseText, outcomeText;
 
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    bool isVoided;
 
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    string warningText, sessionText;
 
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    IReadOnlyList<Stat> instruments;
 
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    FlightLogView? log;
 
     /// <summary>
     /// ShowsStart and ShowsComplete are derived, so changing this flag tells bindings to re-read
@@ -80,14 +63,8 @@ public sealed partial class FlightPageViewModel
     [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(StartTrackingCommand))]
     bool awaitingCompletion;
 
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    FlightDebriefView? debrief;
 
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    string fuelStartText, savedText;
 
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    string checkrideText;
 
     [CommunityToolkit.Mvvm.Input.RelayCommand]
     async Task ToggleCabinSignAsync()
@@ -112,8 +89,6 @@ public sealed partial class FlightPageViewModel
         await _bossBird.ServeDrinksAsync().ConfigureAwait(false);
     }
 
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    BelveRo.Data.Views.FlightTimes times;
 
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
     [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(StartTrackingCommand))]
@@ -121,38 +96,20 @@ public sealed partial class FlightPageViewModel
     [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(DiscardFlightCommand))]
     bool hasUnfinishedFlight;
 
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    string unfinishedText;
 
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
     [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(ResumeFlightCommand))]
     [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(DiscardFlightCommand))]
     bool agentHoldsFlight;
 
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(RestoreAircraftCommand))]
-    bool isSuspended;
 
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    string restoreText;
 
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    [CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowsStart))]
-    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(StartTrackingCommand))]
-    bool isRemote;
 
     /// <summary>
     /// Parking a remote flight feeds the same completion display and command that
     /// AwaitingCompletion does.
     /// </summary>
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    [CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowsComplete))]
-    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(CompleteFlightCommand))]
-    bool remoteParked;
 
-    [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
-    [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(StartTrackingCommand))]
-    bool startsElsewhere;
 
     partial void OnCabinCardChanged(BelveRo.Data.Views.InflightCardView value)
         => CabinRowsShown.Set(value?.Rows);

@@ -321,8 +321,6 @@ public sealed partial class FlightPageViewModel : ObservableObject
     /// <summary>Looks for the unfinished flight again while the sim agent holds or flies one and nothing is being tracked or resumed.</summary>
     public void RefreshUnfinished() { if (!IsTracking && !ResumeFlightCommand.IsRunning && (AgentHoldsFlight || AgentFlying())) CheckUnfinishedFlight(); }
 
-    /// <summary>How an unfinished flight is taken up: handed over by the agent, recorded on the tablet, waiting after block-out, or fresh.</summary>
-    public enum ResumeKind { Fresh, TabletRecord, Joined, Waits }
     /// <summary>
     /// Order decides ties: a handover wins over a tablet record, which wins over block-out; (false,
     /// true, true) gives TabletRecord.

@@ -478,12 +478,7 @@ public sealed partial class FlightPageViewModel
     /// <summary>
     /// Changing the card also raises HasCabinNow.
     /// </summary>
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasCabinNow))]
-    private InflightCardView? _cabinCard;
 
-    [ObservableProperty]
-    private IReadOnlyList<ActionStatus> _cabinActions;
 
     /// <summary>
     /// Changing the checkride card also raises HasCheckride and ShowCheckrideBooked.
@@ -501,12 +496,6 @@ public sealed partial class FlightPageViewModel
     [NotifyPropertyChangedFor(nameof(HasComfortGauges))]
     private ComfortCardView? _comfortCard;
 
-    [ObservableProperty]
-    private IReadOnlyList<string> _comfortReasonsShown;
 
-    [ObservableProperty]
-    private string _planText;
 
-    [ObservableProperty]
-    private string _planFuelText;
 }

@@ -88,16 +88,10 @@ public sealed partial class FlightPageViewModel : ObservableObject
     private PatternTracker? _pattern;
     private volatile PatternView? _patternView;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasCheckride), nameof(ShowCheckrideBooked))]
-    private CheckrideCardView? _checkride;
     private string? _checkrideShown;
 
     private volatile ComfortNow? _comfortNow;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(HasComfortNow), nameof(HasComfortGauges))]
-    private ComfortCardView? _comfortCard;
 
     /// <summary>
     /// The cabin card hides as soon as a debrief exists, even if a snapshot is still held.
@@ -413,17 +407,12 @@ public sealed partial class FlightPageViewModel : ObservableObject
     [ObservableProperty, NotifyCanExecuteChangedFor(nameof(StartTrackingCommand), nameof(StopTrackingCommand),
         nameof(ResumeFlightCommand), nameof(DiscardFlightCommand))]
     private bool _isTracking;
-    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(StartTrackingCommand), nameof(RestoreAircraftCommand))]
-    private bool _canTrack;
     [ObservableProperty] private bool _isVoided;
     [ObservableProperty] private FlightLogView? _log;
 
     /// <summary>True while the flight has ended and the landing is being read —
     /// nothing to do but wait for the assessment to land, and cancel if they
     /// prefer to fly on.</summary>
-    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(CompleteFlightCommand), nameof(StartTrackingCommand))]
-    [NotifyPropertyChangedFor(nameof(ShowsStart), nameof(ShowsComplete))]
-    private bool _awaitingCompletion;
     /// <summary>
     /// Holds a tracker, its flight and session together while the flight waits to be completed.
     /// </summary>
@@ -441,14 +430,10 @@ public sealed partial class FlightPageViewModel : ObservableObject
     /// <summary>The loaded leg's airports, for the tinting — not views.</summary>
     private ActiveFlight? _shown;
 
-    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(StartTrackingCommand), nameof(ResumeFlightCommand), nameof(DiscardFlightCommand))]
-    private bool _hasUnfinishedFlight;
 
     /// <summary>True while a flight is tracked elsewhere — on another PC, or by
     /// the tracker's own idle probe — and the live numbers are off the sim:
     /// only that connection's agent may end the flight.</summary>
-    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(ResumeFlightCommand), nameof(DiscardFlightCommand))]
-    private bool _agentHoldsFlight;
 
     /// <summary>True when Start missed the imported aircraft idling at
     /// its registered gate. Restoring puts it there.</summary>

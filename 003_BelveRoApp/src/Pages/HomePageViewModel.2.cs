@@ -5,7 +5,7 @@
  * LoadPastFlightsAsync to pick up. The fields are shared between loads: the map load fills _fleet
  * and the milestone facts reuse it, the trip totals set _settled, which gates the first-report
  * mark, and _worldRegions resolves taps on the map. Every tap, whether on a row, a guide step or
- * the map, ends in dcu.To with a page type and an optional view name.
+ * the map, ends in navigator.To with a page type and an optional view name.
  */
 using System.Collections.ObjectModel;
 using CommunityToolkit.Mvvm.Input;
@@ -28,19 +28,19 @@ public sealed partial class HomePageViewModel : PageViewModel
 {
     private async Task LoadNewsAsync()
     {
-        // When ddl is null the method returns at once, so News and NewsNote keep whatever they
+        // When news is null the method returns at once, so News and NewsNote keep whatever they
         // held.
-        if (ddl is null) return;
+        if (news is null) return;
 
         try
         {
             // Region names are read only while the dictionary is empty, so later loads reuse them;
             // an empty result is read again next time.
             if (_regionNames.Count == 0)
-                _regionNames = (await ddc.RegionsAsync()).ToDictionary(r => r.Id, r => r.Name);
+                _regionNames = (await board.RegionsAsync()).ToDictionary(r => r.Id, r => r.Name);
 
             IReadOnlyList<NewsLine> stories =
-                await ddl.FeedAsync(NewsFilter.Near, null, NewsShown);
+                await news.FeedAsync(NewsFilter.Near, null, NewsShown);
 
             // One instant is taken for all rows, so every story's age is measured from the same
             // moment.
@@ -57,14 +57,14 @@ public sealed partial class HomePageViewModel : PageViewModel
         }
         catch (Exception ex)
         {
-            dcv.LogWarning(ex, "The news couldn't be read for Home");
+            logger.LogWarning(ex, "The news couldn't be read for Home");
             NewsNote = "The news couldn't be read: " + ex.Message;
         }
     }
 
     /// <summary>Opens the full news page.</summary>
     [RelayCommand]
-    private void OpenNews() => dcu.To(typeof(NewsPageViewModel), null);
+    private void OpenNews() => navigator.To(typeof(NewsPageViewModel), null);
 
     /// <summary>
     /// Opens the debrief in the panel below the list, already read there: the
@@ -88,12 +88,12 @@ public sealed partial class HomePageViewModel : PageViewModel
         {
             // The debriefs are copied into a List so that a wanted older debrief can be inserted
             // ahead of them.
-            List<FlightDebrief> debriefs = (await dct.DebriefsAsync(20, default, true)).ToList();
+            List<FlightDebrief> debriefs = (await logs.DebriefsAsync(20, default, true)).ToList();
             // A flight asked for through OpenView wins; otherwise the one already in the panel
             // stays chosen across reloads.
             Guid? chosen = _wantedFlight ?? PastFlight?.FlightLogId;
             if (_wantedFlight is { } wanted && debriefs.All(x => x.FlightLogId != wanted))
-                older = await dct.DebriefAsync(wanted);
+                older = await logs.DebriefAsync(wanted);
             if (older is not null)
                 debriefs.Insert(0, older);
             // The wish is cleared after use, so later reloads fall back to the panel's flight. If
@@ -101,12 +101,12 @@ public sealed partial class HomePageViewModel : PageViewModel
             _wantedFlight = null;
 
             PastFlights.Clear();
-            // Each row gets a share control only when both ddg and ddh are set; comfort comes from
-            // ddf, or a new default when ddf is null.
+            // Each row gets a share control only when both shares and toasts are set; comfort comes from
+            // reputation, or a new default when reputation is null.
             foreach (FlightDebrief debrief in debriefs)
-                PastFlights.Add(FlightDebriefView.Of(debrief, ddf?.Comfort ?? new(),
-                    ddg is null || ddh is null ? null
-                        : new FlightShareControl(ddg, ddh, dcv, debrief.FlightLogId)));
+                PastFlights.Add(FlightDebriefView.Of(debrief, reputation?.Comfort ?? new(),
+                    shares is null || toasts is null ? null
+                        : new FlightShareControl(shares, toasts, logger, debrief.FlightLogId)));
 
             // When the chosen id is not in the list, the first row is shown; when the list is
             // empty, PastFlight becomes null.
@@ -119,7 +119,7 @@ public sealed partial class HomePageViewModel : PageViewModel
         }
         catch (Exception ex)
         {
-            dcv.LogWarning(ex, "Past flights couldn't be read");
+            logger.LogWarning(ex, "Past flights couldn't be read");
             PastFlightsNote = "The past flights couldn't be read: " + ex.Message;
         }
     }
@@ -152,7 +152,7 @@ public sealed partial class HomePageViewModel : PageViewModel
             return;
         }
 
-        dcu.To(step.Page, step.View);
+        navigator.To(step.Page, step.View);
     }
 
     /// <summary>Hides the first-day guide for good.</summary>
@@ -194,11 +194,11 @@ public sealed partial class HomePageViewModel : PageViewModel
     {
         // The three reads are started before any await so they run together. Each one is null when
         // its source is null, and the checks below then count it as not done.
-        Task<IReadOnlyList<ClientSummary>>? known = ddm is null ? null : ReadOrNullAsync(() => ddm.KnownAsync());
-        Task<IReadOnlyList<CrewView>>? hired = ddn is null ? null : ReadOrNullAsync(() => ddn.HiredAsync());
-        Task<IReadOnlyList<OwnedFboView>>? fbos = ddk is null ? null : ReadOrNullAsync(() => ddk.OwnedAsync());
+        Task<IReadOnlyList<ClientSummary>>? known = clients is null ? null : ReadOrNullAsync(() => clients.KnownAsync());
+        Task<IReadOnlyList<CrewView>>? hired = crew is null ? null : ReadOrNullAsync(() => crew.HiredAsync());
+        Task<IReadOnlyList<OwnedFboView>>? fbos = facilities is null ? null : ReadOrNullAsync(() => facilities.OwnedAsync());
         // An unreadable fleet counts as empty, the same as every other count this can't read.
-        IReadOnlyList<FleetAircraft> fleet = _fleet.Count > 0 ? _fleet : await ReadOrNullAsync(() => ddd.FleetAsync()) ?? [];
+        IReadOnlyList<FleetAircraft> fleet = _fleet.Count > 0 ? _fleet : await ReadOrNullAsync(() => fleet.FleetAsync()) ?? [];
         // Aircraft still awaiting delivery and traded-in aircraft are left out of the vehicle test
         // and the fleet count.
         IReadOnlyList<FleetAircraft> delivered = fleet.Where(f => f.Aircraft.DeliveryDueUtc is null
@@ -209,7 +209,7 @@ public sealed partial class HomePageViewModel : PageViewModel
         // LoyalAt is above zero. The == true turns a null list into false.
         bool hasRelationships = known is not null && (await known)?.Any(c =>
             c.CardCollectedUtc.HasValue
-            || ddf is { LoyalAt: > 0 } reputation && c.Loyalty >= reputation.LoyalAt) == true;
+            || reputation is { LoyalAt: > 0 } reputation && c.Loyalty >= reputation.LoyalAt) == true;
         bool hasVehicle = delivered.Any(f => f.Aircraft.Tenure == AircraftTenure.Owned);
         // A null list gives a null comparison, which the && treats as false.
         bool hasCrew = hired is not null && (await hired)?.Count > 0;
@@ -236,19 +236,19 @@ public sealed partial class HomePageViewModel : PageViewModel
         }
         catch (Exception ex)
         {
-            dcv.LogError(ex, "Loading the home page failed");
+            logger.LogError(ex, "Loading the home page failed");
             Problem = "Couldn't load everything: " + ex.Message;
         }
     }
 
     [RelayCommand]
-    private void OpenPage(Type page) => dcu.To(page, null);
+    private void OpenPage(Type page) => navigator.To(page, null);
 
     [RelayCommand]
-    private void OpenNext(NextRow row) => dcu.To(row.Page, row.View);
+    private void OpenNext(NextRow row) => navigator.To(row.Page, row.View);
 
     [RelayCommand]
-    private void OpenActivity(ActivityRow row) => dcu.To(row.Page, row.View);
+    private void OpenActivity(ActivityRow row) => navigator.To(row.Page, row.View);
 
     /// <summary>Shows a feed tab, or a past flight ("Flight:" and its id) in the Flights tab.</summary>
     public override void OpenView(string view)
@@ -282,7 +282,7 @@ public sealed partial class HomePageViewModel : PageViewModel
     /// </summary>
     [RelayCommand]
     private void Open(string page) =>
-        dcu.To(page switch
+        navigator.To(page switch
         {
             "Board" => typeof(CharterBoardPageViewModel),
             "Trip" or "Flight" => typeof(TripPageViewModel),
@@ -300,10 +300,10 @@ public sealed partial class HomePageViewModel : PageViewModel
     private async Task LoadAsync()
     {
         DateTime now = AppClock.UtcNow;
-        Task<decimal> balance = dcs.BalanceAsync();
+        Task<decimal> balance = ledger.BalanceAsync();
         // The window starts at midnight UTC thirty days before today, so it does not depend on the
         // current time of day.
-        Task<IReadOnlyList<LedgerEntry>> entries = dcs.EntriesSinceAsync(now.Date.AddDays(-30));
+        Task<IReadOnlyList<LedgerEntry>> entries = ledger.EntriesSinceAsync(now.Date.AddDays(-30));
         Task<TripTotals> settled = TotalsAsync(now.Date.AddDays(-30));
         Task nextUp = LoadNextUpAsync(now);
         // Balance, entries, totals, next steps, activity and the map are all started before the
@@ -350,18 +350,18 @@ public sealed partial class HomePageViewModel : PageViewModel
         // opens the board filtered to it alone.
         if (id.StartsWith("region+:", StringComparison.Ordinal))
         {
-            dcu.To<CharterBoardPageViewModel>(CharterBoardPageViewModel.AddRegionView(id["region+:".Length..]));
+            navigator.To<CharterBoardPageViewModel>(CharterBoardPageViewModel.AddRegionView(id["region+:".Length..]));
             return;
         }
 
         // Pin ids are tried first; the region lookup runs only when MapPicks.Open has not handled
         // the id.
-        if (MapPicks.Open(dcu, id))
+        if (MapPicks.Open(navigator, id))
             return;
 
         // The world map's region styles read this scene's own list.
         if (_worldRegions is not null && _worldRegions.Any(r => r.Id == id))
-            dcu.To<CharterBoardPageViewModel>(CharterBoardPageViewModel.RegionView(id));
+            navigator.To<CharterBoardPageViewModel>(CharterBoardPageViewModel.RegionView(id));
     }
 
     /// <summary>
@@ -378,11 +378,11 @@ public sealed partial class HomePageViewModel : PageViewModel
             return true;
         }
 
-        // The search radius is ddo's NearbyOriginMaxNm, or 150 when ddo is null. Holding Add turns
+        // The search radius is charterOptions's NearbyOriginMaxNm, or 150 when charterOptions is null. Holding Add turns
         // the tap into an addition to the board's filter.
         if (_worldRegions is not null &&
             CharterBoardPageViewModel.RegionAt(_worldRegions, click.At.Lat, click.At.Lon,
-                ddo?.NearbyOriginMaxNm ?? 150) is { } near)
+                charterOptions?.NearbyOriginMaxNm ?? 150) is { } near)
         {
             PickOnWorld(click.Add ? "region+:" + near.Id : near.Id);
         }
@@ -399,9 +399,9 @@ public sealed partial class HomePageViewModel : PageViewModel
         try
         {
             Task<IReadOnlyList<MapRegionPick>> regions = LoadWorldRegionsAsync();
-            Task<IReadOnlyList<FleetAircraft>> fleetRead = ddd.FleetAsync();
-            Task<Trip?> activeRead = dcy.GetActiveTripAsync();
-            Task<IReadOnlyList<TenderView>> tendersRead = dcz.ListAsync();
+            Task<IReadOnlyList<FleetAircraft>> fleetRead = fleet.FleetAsync();
+            Task<Trip?> activeRead = trips.GetActiveTripAsync();
+            Task<IReadOnlyList<TenderView>> tendersRead = tenders.ListAsync();
             Task<IReadOnlyList<FboArrivalStats>> fbosRead = FboArrivalsAsync();
             // The four reads start together. The regions are awaited first, before any of them.
             Observe([fleetRead, activeRead, tendersRead, fbosRead]);
@@ -425,7 +425,7 @@ public sealed partial class HomePageViewModel : PageViewModel
             IReadOnlyDictionary<string, string> fbos = MapScenes.FboLines(owned_fbos);
 
             // Distinct makes each ICAO code appear only once in the position request.
-            IReadOnlyDictionary<string, (double Lat, double Lon)> positions = await ddc.PositionsAsync(
+            IReadOnlyDictionary<string, (double Lat, double Lon)> positions = await board.PositionsAsync(
                 owned.Select(f => f.Aircraft.LocationIcao).Concat(routes).Concat(fbos.Keys).Distinct());
 
             MapScene scene = MapScenes.World(
@@ -443,23 +443,23 @@ public sealed partial class HomePageViewModel : PageViewModel
         }
         catch (Exception ex)
         {
-            dcv.LogWarning(ex, "The home page's world map could not be drawn");
+            logger.LogWarning(ex, "The home page's world map could not be drawn");
         }
     }
 
     private async Task<IReadOnlyList<FboArrivalStats>> FboArrivalsAsync()
     {
-        // With no ddk, or on a failed read, the map is drawn without FBO arrival figures.
-        if (ddk is null) return [];
-        try { return await ddk.ArrivalsAsync(); }
-        catch (Exception ex) { dcv.LogDebug(ex, "The FBOs' arrivals couldn't be read for the world map"); return []; }
+        // With no facilities, or on a failed read, the map is drawn without FBO arrival figures.
+        if (facilities is null) return [];
+        try { return await facilities.ArrivalsAsync(); }
+        catch (Exception ex) { logger.LogDebug(ex, "The FBOs' arrivals couldn't be read for the world map"); return []; }
     }
 
     /// <summary>The live feed's other players, for the world map; nothing on a failed read.</summary>
     private async Task<IReadOnlyList<PlayerFlight>> OtherPlayersAsync()
     {
         // A failed read gives an empty list, so the map is drawn without other players' flights.
-        try { return await ddc.PlayerFlightsAsync(); }
-        catch (Exception ex) { dcv.LogDebug(ex, "The other players' flights couldn't be read for the world map"); return []; }
+        try { return await board.PlayerFlightsAsync(); }
+        catch (Exception ex) { logger.LogDebug(ex, "The other players' flights couldn't be read for the world map"); return []; }
     }
 }

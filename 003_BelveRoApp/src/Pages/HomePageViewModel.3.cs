@@ -71,11 +71,11 @@ public sealed partial class HomePageViewModel : PageViewModel
     /// <summary>Travel agreements for Next up: one offered to us until its offer lapses, and one of ours under review.</summary>
     private async Task AgreementsNextAsync(List<(DateTime At, NextRow Row)> rows, DateTime now)
     {
-        // When ddu is null, no agreement rows are added.
-        if (ddu is null) { return; }
+        // When agreements is null, no agreement rows are added.
+        if (agreements is null) { return; }
         AgreementsView view;
-        try { view = await ddu.ListAgreementsAsync(); }
-        catch (Exception exception) { dcv.LogWarning(exception, "Agreements for Next up failed to load"); return; }
+        try { view = await agreements.ListAgreementsAsync(); }
+        catch (Exception exception) { logger.LogWarning(exception, "Agreements for Next up failed to load"); return; }
         foreach (var ag in view.Agreements)
         {
             // Offers whose expiry has already passed are dropped. The row's time is the expiry.
@@ -99,11 +99,11 @@ public sealed partial class HomePageViewModel : PageViewModel
     /// <summary>An operator or its estate for sale: one asking until the ask lapses, and one closing with cash due.</summary>
     private async Task DealsNextAsync(List<(DateTime At, NextRow Row)> rows, DateTime now)
     {
-        // When ddt is null, no deal rows are added.
-        if (ddt is null) { return; }
+        // When acquisitions is null, no deal rows are added.
+        if (acquisitions is null) { return; }
         IReadOnlyList<AcquisitionDealInfo> all;
-        try { all = await ddt.DealsAsync(); }
-        catch (Exception exception) { dcv.LogWarning(exception, "Deals for Next up failed to load"); return; }
+        try { all = await acquisitions.DealsAsync(); }
+        catch (Exception exception) { logger.LogWarning(exception, "Deals for Next up failed to load"); return; }
         foreach (var deal in all)
         {
             var company = deal.Kind == BelveRo.Core.Domain.OperatorDealKind.Acquisition;
@@ -139,18 +139,18 @@ public sealed partial class HomePageViewModel : PageViewModel
     {
         // the agreements run with their own offers and reviews
         await AgreementsNextAsync(rows, now);
-        // The agreement rows above are already in the list even when ddi is null or the contracts
+        // The agreement rows above are already in the list even when contracts is null or the contracts
         // fail to load.
-        if (ddi is null) { return; }
+        if (contracts is null) { return; }
         ContractsView all;
         try
         {
-            all = await ddi.ListAsync();
+            all = await contracts.ListAsync();
             // _hasContract is set only after a successful load. On failure it keeps whatever value
             // it had.
             _hasContract = all.Contracts.Any(c => c.IsMine);
         }
-        catch (Exception exception) { dcv.LogWarning(exception, "Contracts for Next up failed to load"); return; }
+        catch (Exception exception) { logger.LogWarning(exception, "Contracts for Next up failed to load"); return; }
         foreach (var row in all.Contracts)
         {
             var c = row.Contract;
@@ -186,7 +186,7 @@ public sealed partial class HomePageViewModel : PageViewModel
     private async Task<IReadOnlyList<BelveRo.Core.Clients.LateAlert>> LateAlertsSafelyAsync()
     {
         // Any failure yields an empty list, and nothing is logged.
-        try { return await dcy.LateAlertsAsync(); }
+        try { return await trips.LateAlertsAsync(); }
         catch { return []; }
     }
 
@@ -194,7 +194,7 @@ public sealed partial class HomePageViewModel : PageViewModel
     private async Task<BelveRo.Core.Happenings.HappeningCard?> HappeningSafelyAsync()
     {
         // Any failure yields null, and nothing is logged.
-        try { return await dcy.HappeningAsync(); }
+        try { return await trips.HappeningAsync(); }
         catch { return null; }
     }
 }

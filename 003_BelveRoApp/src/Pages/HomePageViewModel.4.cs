@@ -34,13 +34,13 @@ public sealed partial class HomePageViewModel : PageViewModel
         // immediately use now, so they sort to the head of their list.
         var rows = new List<(DateTime At, NextRow Row)>();
         // Fetches go out together (09 doc 19).
-        var activeTask = dcy.GetActiveTripAsync();
-        // The ddj read is optional: when ddj is null, crewsRead stays null and the crew section
+        var activeTask = trips.GetActiveTripAsync();
+        // The crews read is optional: when crews is null, crewsRead stays null and the crew section
         // below is skipped.
-        var crewsRead = ddj?.TripsAsync();
-        var tendersRead = dcz.ListAsync();
-        var maintenanceRead = dda.StatusAsync();
-        var financeRead = dcx.StateAsync();
+        var crewsRead = crews?.TripsAsync();
+        var tendersRead = tenders.ListAsync();
+        var maintenanceRead = maintenance.StatusAsync();
+        var financeRead = finance.StateAsync();
         var contractsRows = new List<(DateTime At, NextRow Row)>();
         // Contract and deal rows go into their own lists rather than into rows. Because rows is
         // local here, those tasks never touch it while this method adds to it, and their lists are
@@ -204,12 +204,12 @@ public sealed partial class HomePageViewModel : PageViewModel
                     nearest?.DeferUntilUtc is { } overdue && (overdue - now).TotalDays < 3)));
             }
         }
-        // Offers are read only when ddv is set. Any exception from that read or from building the
+        // Offers are read only when passOn is set. Any exception from that read or from building the
         // rows is discarded, and offer rows added before it stay in place.
-        if (ddv is not null)
+        if (passOn is not null)
             try
             {
-                foreach (var offer in await ddv.OffersAsync())
+                foreach (var offer in await passOn.OffersAsync())
                     rows.Add(new(offer.ExpiresUtc, new NextRow("IconAirplane",
                         $"{offer.OperatorName} offers you {offer.FromIcao} → {offer.ToIcao} {offer.DepartsUtc.ToString("ddd HH:mm", System.Globalization.CultureInfo.InvariantCulture)}Z, {offer.Price.ToString("C0", Formats.Usd)}",
                         "Answer by " + offer.ExpiresUtc.ToString("HH:mm", System.Globalization.CultureInfo.InvariantCulture) + "Z · " + offer.Reason,
@@ -224,10 +224,10 @@ public sealed partial class HomePageViewModel : PageViewModel
         {
             var lease = loan.Kind is LoanKind.LeaseMonthly or LoanKind.LeaseWeekly;
             var kind = lease ? "Lease payment" : loan.Kind == LoanKind.TrainingOrPersonal ? "Training loan payment" : "Loan payment";
-            // When dde has DefaultAfterMissedPayments above zero, the text states the default
+            // When financeOptions has DefaultAfterMissedPayments above zero, the text states the default
             // threshold for each loan kind; otherwise it gives a general line. This text is shown
             // only once a payment has been missed.
-            var eta = dde is { DefaultAfterMissedPayments: > 0 } o
+            var eta = financeOptions is { DefaultAfterMissedPayments: > 0 } o
                 ? loan.Kind == LoanKind.TrainingOrPersonal
                     ? $"{loan.MissedInARow} missed in a row: each goes on the overdraft with a late fee."
                     : lease && loan.IsWeekly
@@ -264,7 +264,7 @@ public sealed partial class HomePageViewModel : PageViewModel
         OnPropertyChanged(nameof(HasAttention));
         // An empty NextUp gets a prompt whose command navigates to the Charter board.
         NextUpEmptyView = NextUp.Count == 0 ? new("IconCalendar", "Nothing scheduled: take a Charter board job, or bid on a tender.", "Charter board",
-            new RelayCommand(() => dcu.To<CharterBoardPageViewModel>())) : null;
+            new RelayCommand(() => navigator.To<CharterBoardPageViewModel>())) : null;
     }
 
     private async Task LoadActivityAsync(DateTime now)
@@ -272,7 +272,7 @@ public sealed partial class HomePageViewModel : PageViewModel
         // The earlier last-seen stamp is read first, so items are judged against it and not
         // against the stamp this call may write.
         var lastSeen = AccountSettings.Load().LastSeenActivityUtc;
-        var items = await ddb.RecentAsync(30);
+        var items = await activity.RecentAsync(30);
         Activity.Clear();
         DateOnly? seen = null;
         var today = DateOnly.FromDateTime(now);

@@ -35,10 +35,10 @@ public sealed partial class HomePageViewModel : PageViewModel
         // tab. Anything else opens the trip page at the card's LeadView, which InFlightCard sets
         // to "Flight" once the leg is flying.
         var flight = NextFlight;
-        if (flight is null) { dcu.To<CharterBoardPageViewModel>(); return; }
-        if (flight.IsBooking) { dcu.To<CharterBoardPageViewModel>("Booked"); return; }
+        if (flight is null) { navigator.To<CharterBoardPageViewModel>(); return; }
+        if (flight.IsBooking) { navigator.To<CharterBoardPageViewModel>("Booked"); return; }
 
-        dcu.To<TripPageViewModel>(flight.LeadView);
+        navigator.To<TripPageViewModel>(flight.LeadView);
     }
     /// <summary>The lead card's hand-off: the trip's crew, on the fleet's trips page.</summary>
     [RelayCommand]
@@ -47,11 +47,11 @@ public sealed partial class HomePageViewModel : PageViewModel
         var flight = NextFlight;
         // The pattern needs a card that is there and has CanHandOver set; InFlightCard clears it,
         // so no hand-off is offered while flying. The argument is "Crew:" followed by the trip id.
-        if (flight is { CanHandOver: true }) dcu.To<FleetTripsPageViewModel>($"Crew:{flight.TripId}");
+        if (flight is { CanHandOver: true }) navigator.To<FleetTripsPageViewModel>($"Crew:{flight.TripId}");
     }
     /// <summary>The lead trip's page, whole: its itinerary, its dispatch, its page's Trip tab.</summary>
     [RelayCommand]
-    private void OpenTripDossier() => dcu.To<TripPageViewModel>("Trip");
+    private void OpenTripDossier() => navigator.To<TripPageViewModel>("Trip");
 
     /// <summary>The lead flight, the fleet and the last 30 days, read side by side.</summary>
     private async Task LoadDeskAsync(IReadOnlyList<LedgerEntry> month, TripTotals settled, DateTime now)
@@ -93,15 +93,15 @@ public sealed partial class HomePageViewModel : PageViewModel
         _shown = true;
         _leadMinute.Start();
         // The handlers are attached at most once, so later visits restart the timer without
-        // stacking subscriptions. With no dds nothing is attached and _watchingFlight stays false,
+        // stacking subscriptions. With no flightPage nothing is attached and _watchingFlight stays false,
         // so a later call can try again.
-        if (_watchingFlight || dds is not { } flight) return;
+        if (_watchingFlight || flightPage is not { } flight) return;
 
         _watchingFlight = true;
         _leadMinute.Tick += (_, _) =>
         {
             // A tick does nothing unless the page is shown and presence is Active.
-            if (!_shown || AppPresence.Level != PresenceLevel.Active) return;
+            if (!_shown || AppPresence.Level != PresenceLevel.Normal) return;
             if (_lead is not { } lead || NextFlight is not { } shown) return;
 
             // Item5 is passed on only when positive; zero or less goes through as null. Item3 is
@@ -137,7 +137,7 @@ public sealed partial class HomePageViewModel : PageViewModel
                 var now = AppClock.UtcNow;
                 // The active trip is read first; the lead flight and the fleet are then read
                 // together against the same instant.
-                _activeTrip = await dcy.GetActiveTripAsync();
+                _activeTrip = await trips.GetActiveTripAsync();
                 await Task.WhenAll(NextFlightAsync(now), FleetNowAsync(now));
                 OnPropertyChanged(nameof(HasFleetNow));
             } while (_followAgain && _shown);
@@ -145,7 +145,7 @@ public sealed partial class HomePageViewModel : PageViewModel
         catch (Exception ex)
         {
             // A failure ends the loop with a warning and leaves the card as it was.
-            dcv.LogWarning(ex, "Home couldn't follow the flight's phase");
+            logger.LogWarning(ex, "Home couldn't follow the flight's phase");
         }
         finally
         {
@@ -199,9 +199,9 @@ public sealed partial class HomePageViewModel : PageViewModel
     /// <summary>The lead card's own leg's airports' places: read once for it, and the chart-space composed from them.</summary>
     private async Task EarthAsync(DeskFlight? flight)
     {
-        // With no card or no ddr, the leg view is dropped and ComposeEarth falls back to the world
+        // With no card or no airportService, the leg view is dropped and ComposeEarth falls back to the world
         // outline or nothing.
-        if (flight is null || ddr is null)
+        if (flight is null || airportService is null)
         {
             _legEarth = null;
             ComposeEarth();
@@ -237,7 +237,7 @@ public sealed partial class HomePageViewModel : PageViewModel
         catch (Exception ex)                                  //Nothing hangs off the airports' places: the flight still reads, a frame poorer.
         {
             // Any failure is logged at debug level only and falls back like a missing place.
-            dcv.LogDebug(ex, "Home's earth: the airports' places weren't read");
+            logger.LogDebug(ex, "Home's earth: the airports' places weren't read");
             _legEarth = null;
             ComposeEarth();
         }
@@ -256,8 +256,8 @@ public sealed partial class HomePageViewModel : PageViewModel
     private async Task<ConfirmationView?> ConfirmationSafelyAsync()
     {
         // A failure gives null, which ConfirmCheck turns into no check at all.
-        try { return await dcy.ConfirmationAsync(); }
-        catch (Exception ex) { dcv.LogDebug(ex, "Home's trip sheet wasn't read"); return null; }
+        try { return await trips.ConfirmationAsync(); }
+        catch (Exception ex) { logger.LogDebug(ex, "Home's trip sheet wasn't read"); return null; }
     }
 
     /// <summary>The lead leg's checks: the plan, the aircraft, the crew, the fuel and the client.</summary>
@@ -358,9 +358,9 @@ public sealed partial class HomePageViewModel : PageViewModel
     /// <summary>An airport's name, nothing when it can't be read - the card simply has no town.</summary>
     private async Task<string> NameOf(string icao)
     {
-        // With no ddq, or when the lookup throws, the name is empty.
-        if (ddq is null) return "";
-        try { return await ddq.NameAsync(icao); }
+        // With no dossier, or when the lookup throws, the name is empty.
+        if (dossier is null) return "";
+        try { return await dossier.NameAsync(icao); }
         catch (Exception) { return ""; }
     }
 

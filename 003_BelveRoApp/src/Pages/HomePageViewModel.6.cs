@@ -189,58 +189,58 @@ public sealed partial class HomePageViewModel : PageViewModel
     /// </summary>
     [ObservableProperty]
     [NotNull]
-    public partial string? WeekTitle { get; set; }
+    public partial string? WeekTitle { get; set; } = "";
 
     [ObservableProperty]
     [NotNull]
-    public partial string? WeekRegion { get; set; }
+    public partial string? WeekRegion { get; set; } = "";
 
     [ObservableProperty]
-    public partial string? WeekRegionGoes { get; set; }
-
-    [ObservableProperty]
-    [NotNull]
-    public partial string? WeekEventsEmpty { get; set; }
+    public partial string? WeekRegionGoes { get; set; } = "";
 
     [ObservableProperty]
     [NotNull]
-    public partial string? WeekOperatorsEmpty { get; set; }
+    public partial string? WeekEventsEmpty { get; set; } = "";
+
+    [ObservableProperty]
+    [NotNull]
+    public partial string? WeekOperatorsEmpty { get; set; } = "";
 
     [ObservableProperty]
     public partial bool HasWeekForecast { get; set; }
 
     [ObservableProperty]
     [NotNull]
-    public partial string? WeekForecastLabel { get; set; }
+    public partial string? WeekForecastLabel { get; set; } = "";
 
     [ObservableProperty]
     [NotNull]
-    public partial string? Cash { get; set; }
+    public partial string? Cash { get; set; } = "";
 
     [ObservableProperty]
     [NotNull]
-    public partial string? CashTrend { get; set; }
+    public partial string? CashTrend { get; set; } = "";
 
     [ObservableProperty]
-    public partial bool CashTrendUp { get; set; }
+    public partial bool CashTrendUp { get; set; } = true;
 
     /// <summary>
     /// HasCashPoints is set separately and is not computed from this collection.
     /// </summary>
     [ObservableProperty]
     [NotNull]
-    public partial System.Windows.Media.PointCollection? CashPoints { get; set; }
+    public partial System.Windows.Media.PointCollection? CashPoints { get; set; } = new();
 
     [ObservableProperty]
     public partial bool HasCashPoints { get; set; }
 
     [ObservableProperty]
     [NotNull]
-    public partial string? TripsSummary { get; set; }
+    public partial string? TripsSummary { get; set; } = "";
 
     [ObservableProperty]
     [NotNull]
-    public partial string? Problem { get; set; }
+    public partial string? Problem { get; set; } = "";
 
     [ObservableProperty]
     public partial EmptyState NextUpEmptyView { get; set; }
@@ -250,11 +250,11 @@ public sealed partial class HomePageViewModel : PageViewModel
 
     [ObservableProperty]
     [NotNull]
-    public partial string? ActivityTitle { get; set; }
+    public partial string? ActivityTitle { get; set; } = "Activity";
 
     [ObservableProperty]
     [NotNull]
-    public partial string? FeedTab { get; set; }
+    public partial string? FeedTab { get; set; } = "Activity";
 
     /// <summary>
     /// Unlike the [NotNull] strings, PastFlight may be null, so bindings must allow for a missing
@@ -265,11 +265,11 @@ public sealed partial class HomePageViewModel : PageViewModel
 
     [ObservableProperty]
     [NotNull]
-    public partial string? PastFlightsNote { get; set; }
+    public partial string? PastFlightsNote { get; set; } = "";
 
     [ObservableProperty]
     [NotNull]
-    public partial string? NewsNote { get; set; }
+    public partial string? NewsNote { get; set; } = "";
 
     [ObservableProperty]
     public partial bool HasGuide { get; set; }
@@ -279,11 +279,11 @@ public sealed partial class HomePageViewModel : PageViewModel
 
     [ObservableProperty]
     [NotNull]
-    public partial string? GuideTitle { get; set; }
+    public partial string? GuideTitle { get; set; } = "";
 
     [ObservableProperty]
     [NotNull]
-    public partial string? GuideCount { get; set; }
+    public partial string? GuideCount { get; set; } = "";
 
     [ObservableProperty]
     public partial FirstDayStep GuideNext { get; set; }

@@ -28,25 +28,11 @@ public sealed partial class HomePageViewModel : PageViewModel
     // The top bar: a slim one-glance strip above the briefing.
     [ObservableProperty] private double guideShare = 1;
     /// <summary>The next booked flight, or null while there is none.</summary>
-    [ObservableProperty] private DeskFlight? nextFlight;
     /// <summary>True while a NextFlight exists, so the strip shows or stands down
     /// without juggling nulls in XAML.</summary>
-    [ObservableProperty] private bool hasNextFlight;
     /// <summary>
     /// Each summary string starts as a dash and stays that way until a value is written to it.
     /// </summary>
-    [ObservableProperty] private string attentionCount = "—";
-    [ObservableProperty] private string attentionSummary = "—";
-    [ObservableProperty] private string fleetSummary = "—";
-    [ObservableProperty] private string airportsNote = "—";
-    [ObservableProperty] private string net = "—";
-    [ObservableProperty] private string netDetail = "no flights reported yet";
-    [ObservableProperty] private bool netUp;
-    [ObservableProperty] private string hoursFlown = "—";
-    [ObservableProperty] private string hoursDetail = "no flights flown yet";
-    [ObservableProperty] private string onTime = "—";
-    [ObservableProperty] private string onTimeDetail = "no blocks closed yet";
-    [ObservableProperty] private double onTimeShare;
 
     internal static readonly TimeSpan UpcomingKept = TimeSpan.FromHours(1);
 

@@ -32,7 +32,7 @@ public sealed partial class HomePageViewModel : PageViewModel
 
         // Both tasks start before either is awaited, so the two lookups overlap.
         var hoursTask = HoursSinceAsync(now.Date.AddDays(-30));
-        var fleetTask = ddd.FleetAsync(default);
+        var fleetTask = fleet.FleetAsync(default);
         Observe([hoursTask, fleetTask]);
         var hours = await hoursTask;
         var fleet = await fleetTask;

@@ -74,22 +74,16 @@ public sealed partial class HomePageViewModel(
     public override string Placeholder => "";
     public override bool QuietWhenReadOnly => true;
 
-    [ObservableProperty] private bool _hasGuide;
 
     /// <summary>Whether the guide still runs the first day; the title says which.</summary>
-    [ObservableProperty] private bool _guideIsFirstDay;
 
-    [ObservableProperty] private string _guideTitle = "";
 
     /// <summary>e.g. "3 of 7 done" - how close the guide is to closing itself.</summary>
-    [ObservableProperty] private string _guideCount = "";
 
     /// <summary>The step that says what to do now, its button filled
     /// (PALETTE_ASSIGNMENTS.md); null once every step is done.</summary>
-    [ObservableProperty] private FirstDayStep? _guideNext;
 
     /// <summary>The line into the green - 0..1 for the ribbon over the steps.</summary>
-    [ObservableProperty] private double _guideShare;
 
     /// <summary>The heads-up that there's nothing on the desk, so the panel keeps
     /// its place when the rows don't fill it.</summary>
@@ -99,21 +93,15 @@ public sealed partial class HomePageViewModel(
     };
 
     /// <summary>The heads-up shown when the activity card has no rows.</summary>
-    [ObservableProperty] private EmptyState? _activityEmptyView;
 
-    [ObservableProperty] private string _activityTitle = "Activity";
 
     /// <summary>The feed card's open tab.</summary>
-    [ObservableProperty] private string _feedTab = "Activity";
 
     /// <summary>The pilot's past flights, each as its debrief card.</summary>
     public ObservableCollection<FlightDebriefView> PastFlights { get; } = [];
 
-    [ObservableProperty] private FlightDebriefView? _pastFlight;
-    [ObservableProperty] private string _pastFlightsNote = "";
 
     public ObservableCollection<NewsRow> News { get; } = [];
-    [ObservableProperty] private string _newsNote = "";
 
     /// <summary>Region names by id, for the news rows.</summary>
     private IReadOnlyDictionary<string, string> _regionNames = new Dictionary<string, string>();
@@ -139,17 +127,10 @@ public sealed partial class HomePageViewModel(
     [ObservableProperty] private string _netDetail = "";
     [ObservableProperty] private bool _netUp = true;
 
-    [ObservableProperty] private string _cash = "";
-    [ObservableProperty] private string _cashTrend = "";
-    [ObservableProperty] private bool _cashTrendUp = true;
     /// <summary>
     /// Points are kept as a WPF PointCollection so a shape can bind to them directly; HasCashPoints
     /// is set alongside so the view can tell an empty series apart.
     /// </summary>
-    [ObservableProperty] private PointCollection _cashPoints = new();
-    [ObservableProperty] private bool _hasCashPoints;
-    [ObservableProperty] private string _tripsSummary = "";
-    [ObservableProperty] private string _problem = "";
 
     /// <summary>Map keys for the airports each place stands for - the charter
     /// board's catalog speaks IATA codes, the bundled map's ids lower-case ones
@@ -200,16 +181,8 @@ public sealed partial class HomePageViewModel(
     /// All of these are written only by LoadWeekAsync, so they keep their last values when a later
     /// pass fails or returns early.
     /// </summary>
-    [ObservableProperty] private bool _hasWeek;
-    [ObservableProperty] private string _weekTitle = "";
-    [ObservableProperty] private string _weekRegion = "";
     /// <summary>The region breadcrumb's own goal - "region:&lt;id&gt;" for the
     /// home region.</summary>
-    [ObservableProperty] private string _weekRegionGoes = "";
-    [ObservableProperty] private string _weekEventsEmpty = "";
-    [ObservableProperty] private string _weekOperatorsEmpty = "";
-    [ObservableProperty] private bool _hasWeekForecast;
-    [ObservableProperty] private string _weekForecastLabel = "";
 
     /// <summary>The scheduled events (IEventService.UpcomingAsync), kept so the
     /// region read refreshes without a network call until UpcomingKept passes.</summary>

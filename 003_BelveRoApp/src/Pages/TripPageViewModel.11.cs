@@ -15,32 +15,32 @@ namespace BelveRo.App.Pages;
 
 public sealed partial class TripPageViewModel : PageViewModel
 {
-    [ObservableProperty] public partial string? LateTold { get; set; }
+    [ObservableProperty] public partial string? LateTold { get; set; } = "";
     [ObservableProperty] public partial DateTime LateAtUtc { get; set; }
     [ObservableProperty] public partial bool LateAskMove { get; set; }
 
     [ObservableProperty] public partial bool CanAskMove { get; set; }
-    [ObservableProperty] public partial string? LateMove { get; set; }
+    [ObservableProperty] public partial string? LateMove { get; set; } = "";
 
     /// <summary>
     /// Changing ReliefBlock also raises a change for ShowReliefWays, so bindings on that derived
     /// value refresh with it.
     /// </summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowReliefWays))]
-    public partial string? ReliefBlock { get; set; }
+    public partial string? ReliefBlock { get; set; } = "";
 
     [ObservableProperty] public partial bool HasRiderLeg { get; set; }
 
-    [ObservableProperty] public partial string? RidersNote { get; set; }
+    [ObservableProperty] public partial string? RidersNote { get; set; } = "";
 
     [ObservableProperty] public partial bool HasStand { get; set; }
 
-    [ObservableProperty] public partial string? StandTitle { get; set; }
-    [ObservableProperty] public partial string? StandLine { get; set; }
+    [ObservableProperty] public partial string? StandTitle { get; set; } = "";
+    [ObservableProperty] public partial string? StandLine { get; set; } = "";
     [ObservableProperty] public partial bool ShowStandList { get; set; }
 
     [ObservableProperty] public partial bool StandMissed { get; set; }
-    [ObservableProperty] public partial string? StandPicking { get; set; }
+    [ObservableProperty] public partial string? StandPicking { get; set; } = "";
 
     [ObservableProperty] public partial bool HasStandMap { get; set; }
     [ObservableProperty] public partial ChosenStand StandTarget { get; set; }
@@ -54,7 +54,7 @@ public sealed partial class TripPageViewModel : PageViewModel
     [ObservableProperty] public partial IReadOnlyList<Data.AirportRunway> StandMapRunways { get; set; } = [];
     [ObservableProperty] public partial double StandMapLatitude { get; set; }
     [ObservableProperty] public partial double StandMapLongitude { get; set; }
-    [ObservableProperty] public partial string? StandMapNote { get; set; }
+    [ObservableProperty] public partial string? StandMapNote { get; set; } = "Yours in gold, the arrow the way you'll face. The sim's other stands: free ones as rings, taken ones filled, those too small dashed. Click a free ring to pick it instead.";
 
     /// <summary>
     /// The returned task is discarded, so the setter returns at once, and each edit to destination,

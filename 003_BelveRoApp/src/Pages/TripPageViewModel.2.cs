@@ -126,18 +126,11 @@ public sealed partial class TripPageViewModel : PageViewModel
 
     public ObservableCollection<ReadinessRow> ReadinessRows { get; } = new();
 
-    [ObservableProperty] private string _readinessTitle = "";
-    [ObservableProperty] private string _readinessSimModel = "";
-    [ObservableProperty] private string _readinessLine = "";
 
     /// <summary>
     /// Setting the block also raises a change for `ShowFirstOfficerWays`, so the first officer
     /// options reappear or hide with it.
     /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowFirstOfficerWays))] private string _firstOfficerBlock = "";
-    [ObservableProperty] private string _quickHireOffer = "A pilot rated on it, at the departure, for a day";
-    [ObservableProperty] private string _confirmLabel = "";
-    [ObservableProperty] private string _confirmText = "";
     /// <summary>
     /// Ticks once a minute; the handler set in the constructor reloads the page through
     /// `LoadAsync(true)`.
@@ -147,105 +140,41 @@ public sealed partial class TripPageViewModel : PageViewModel
     public ObservableCollection<TripHistoryRow> History { get; } = new();
     public ObservableCollection<EmptyLegRow> EmptyLegs { get; } = new();
     public ObservableCollection<FuelStopRow> FuelStops { get; } = new();
-    [ObservableProperty] private string _fuelStopText = "";
     public ObservableCollection<ServiceLegView> ServiceLegs { get; } = new();
-    [ObservableProperty] private string _emptyLegTo = "";
-    [ObservableProperty] private string _ferryTo = "";
-    [ObservableProperty] private string _ferryText = "";
-    [ObservableProperty] private bool _canStrand = true;
-    [ObservableProperty] private string _sendBackNote = "";
-    [ObservableProperty] private string _emptyLegDeparts = "";
-    [ObservableProperty] private string _emptyLegDiscount = "50";
-    [ObservableProperty] private string _emptyLegQuote = "";
-    [ObservableProperty] private string _emptyLegFrom = "";
-    [ObservableProperty] private string _header = "";
-    [ObservableProperty] private string _money = "";
-    [ObservableProperty] private string _briefing = "";
     public ObservableCollection<Fact> ClientFacts { get; } = new();
-    [ObservableProperty] private string _clientName = "";
-    [ObservableProperty] private string _nextStep = "";
-    [ObservableProperty] private string _ofpText = "";
-    [ObservableProperty] private string _ofpProblems = "";
-    [ObservableProperty] private string _ofpWarnings = "";
-    [ObservableProperty] private string _planFuelText = "";
-    [ObservableProperty] private bool _fillToPlan = true;
-    [ObservableProperty] private string _message = "";
     /// <summary>
     /// Setting the text also raises a change for `ShowTrackingBanner`.
     /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowTrackingBanner))] private string _trackingText = "";
-    [ObservableProperty] private string _dispatchedPlanText = "";
-    [ObservableProperty] private string _flightNumber = "";
-    [ObservableProperty] private string _flightNumberError = "";
-    [ObservableProperty] private string _weatherReport = "";
-    [ObservableProperty] private string _weatherWarnings = "";
-    [ObservableProperty] private string _weatherLog = "";
     public ObservableCollection<WeightBar> PlanWeights { get; } = new();
     public ObservableCollection<PlanRow> PlanLoad { get; } = new();
     public ObservableCollection<FuelLine> PlanFuel { get; } = new();
     public ObservableCollection<PlanRow> PlanNavlog { get; } = new();
-    [ObservableProperty] private string _planTitle = "";
-    [ObservableProperty] private string _planRoute = "";
-    [ObservableProperty] private string _planSummary = "";
     public ObservableCollection<ScheduleRow> ScheduleRows { get; } = new();
     public ObservableCollection<Chip> ScheduleChips { get; } = new();
     public ObservableCollection<ScheduleNote> ScheduleNotes { get; } = new();
-    [ObservableProperty] private string _decisionText = "";
 
     /// <summary>
     /// The step drives which links and banner show; each change raises change notices for all four
     /// dependent flags.
     /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowDispatchLink), nameof(ShowFlyLink), nameof(ShowUpdatePlanLink), nameof(ShowTrackingBanner))] private string _step = "Trip";
     private DateTime _weatherAt = DateTime.UnixEpoch;
-    [ObservableProperty] private string _simBriefIdentity = "";
-    [ObservableProperty] private string _startAt = "";
 
     public ObservableCollection<Stat> TripStats { get; } = new();
-    [ObservableProperty] private string _tripStepTag = "";
-    [ObservableProperty] private string _dispatchStepTag = "";
-    [ObservableProperty] private string _tripRoute = "";
-    [ObservableProperty] private string _tripSubtitle = "";
-    [ObservableProperty] private string _dossierHeadline = "";
     public ObservableCollection<DossierLine> DossierWhy { get; } = new();
     public ObservableCollection<DossierLine> DossierBooking { get; } = new();
-    [ObservableProperty] private string _groundNote = "";
     public ObservableCollection<TimeStop> TimeStops { get; } = new();
-    [ObservableProperty] private string _briefLeg = "";
-    [ObservableProperty] private string _firstOfficer = "";
-    [ObservableProperty] private string _departureFbo = "";
-    [ObservableProperty] private string _arrivalFbo = "";
-    [ObservableProperty] private string _fuelOrderText = "";
-    [ObservableProperty] private string _overnightText = "";
-    [ObservableProperty] private string _manifestTitle = "";
     public ObservableCollection<ManifestRow> Manifest { get; } = new();
     private IReadOnlyList<string> _manifestNames = [];
-    [ObservableProperty] private string _dispatchFlight = "";
 
-    [ObservableProperty] private string _dispatchFrom = "";
-    [ObservableProperty] private string _dispatchTo = "";
-    [ObservableProperty] private string _dispatchFromName = "";
-    [ObservableProperty] private string _dispatchToName = "";
-    [ObservableProperty] private string _dispatchFigures = "";
     public ObservableCollection<Stat> DispatchTiles { get; } = new();
     public ObservableCollection<WeatherCard> WeatherCards { get; } = new();
-    [ObservableProperty] private IReadOnlyList<string> _routeTowns = [];
-    [ObservableProperty] private IReadOnlyList<string> _routeCodes = [];
 
     public ObservableCollection<ActualStop> ActualStops { get; } = new();
-    [ObservableProperty] private string _actualTimesNote = "";
 
     private IReadOnlyList<PlannedStop> _plannedStops = [];
 
-    [ObservableProperty] private string _happeningTitle = "";
-    [ObservableProperty] private string _happeningText = "";
-    [ObservableProperty] private string _happeningDefault = "";
-    [ObservableProperty] private string _happeningTimeLeft = "";
     public ObservableCollection<HappeningChoiceRow> HappeningChoices { get; } = new();
 
-    [ObservableProperty] private string _lateTitle = "";
-    [ObservableProperty] private string _lateTold = "";
-    [ObservableProperty] private string _lateMove = "";
     public ObservableCollection<LateRow> LateRows { get; } = new();
     public ObservableCollection<LateRemedyRow> LateRemedies { get; } = new();
     public ObservableCollection<LateRow> LateSent { get; } = new();
@@ -254,23 +183,14 @@ public sealed partial class TripPageViewModel : PageViewModel
     /// Setting the relief block raises a change for `ShowReliefWays`, like the first officer block
     /// does for its options.
     /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(ShowReliefWays))] private string _reliefBlock = "";
     private IReadOnlyList<ReliefSeatView> _reliefSeats = [];
     private IReadOnlyList<string> _reliefLines = [];
     public ObservableCollection<RiderChoice> RiderChoices { get; } = new();
-    [ObservableProperty] private string _ridersNote = "";
     private IReadOnlyList<string> _riderNames = [];
     public ObservableCollection<StandRowView> StandRows { get; } = new();
 
-    [ObservableProperty] private string _standTitle = "";
-    [ObservableProperty] private string _standLine = "";
-    [ObservableProperty] private string _standPicking = "";
     private IReadOnlyList<Core.Airports.StandRow> _standList = [];
     private IReadOnlyList<Core.Airports.StandRow> _standAll = [];
-    [ObservableProperty] private IReadOnlyList<Core.Airports.StandRow> _standMapStands = [];
-    [ObservableProperty] private IReadOnlyList<Core.Airports.FboPlace> _standMapFbos = [];
-    [ObservableProperty] private IReadOnlyList<AirportRunway> _standMapRunways = [];
-    [ObservableProperty] private string _standMapNote = "Yours in gold, the arrow the way you'll face. The sim's other stands: free ones as rings, taken ones filled, those too small dashed. Click a free ring to pick it instead.";
     /// <summary>
     /// Field initialisers run during construction, so this captures the dispatcher of the thread
     /// that builds the view model.

@@ -28,16 +28,16 @@ public sealed partial class TripPageViewModel : PageViewModel
     /// The toolkit generator supplies the backing storage and a setter that raises PropertyChanged
     /// only when the new value differs from the stored one.
     /// </summary>
-    [ObservableProperty] public partial string OfpText { get; set; }
-    [ObservableProperty] public partial string OfpProblems { get; set; }
-    [ObservableProperty] public partial string OfpWarnings { get; set; }
-    [ObservableProperty] public partial string PlanFuelText { get; set; }
+    [ObservableProperty] public partial string OfpText { get; set; } = "";
+    [ObservableProperty] public partial string OfpProblems { get; set; } = "";
+    [ObservableProperty] public partial string OfpWarnings { get; set; } = "";
+    [ObservableProperty] public partial string PlanFuelText { get; set; } = "";
     [ObservableProperty] public partial bool CanFillToPlan { get; set; }
-    [ObservableProperty] public partial bool FillToPlan { get; set; }
-    [ObservableProperty] public partial string Message { get; set; }
+    [ObservableProperty] public partial bool FillToPlan { get; set; } = true;
+    [ObservableProperty] public partial string Message { get; set; } = "";
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowTrackingBanner))]
-    public partial string TrackingText { get; set; }
+    public partial string TrackingText { get; set; } = "";
     /// <summary>
     /// Defaults to true, so until a value is assigned the leg is treated as still needing dispatch,
     /// and the dependent link, card texts and both plan commands reflect that state.
@@ -60,7 +60,7 @@ public sealed partial class TripPageViewModel : PageViewModel
     [NotifyCanExecuteChangedFor(nameof(FetchOfpCommand))]
     [NotifyCanExecuteChangedFor(nameof(PlanInSimBriefCommand))]
     public partial bool CanUpdatePlan { get; set; }
-    [ObservableProperty] public partial string DispatchedPlanText { get; set; }
+    [ObservableProperty] public partial string DispatchedPlanText { get; set; } = "";
     /// <summary>
     /// DispatchLegCommand is the only command tied to this flag, so setting it re-queries just that
     /// command's CanExecute.
@@ -71,22 +71,22 @@ public sealed partial class TripPageViewModel : PageViewModel
     [ObservableProperty]
     [NotifyPropertyChangedFor(nameof(ShowFlyLink))]
     public partial bool ReadyToFly { get; set; }
-    [ObservableProperty] public partial string FlightNumber { get; set; }
-    [ObservableProperty] public partial string FlightNumberError { get; set; }
+    [ObservableProperty] public partial string FlightNumber { get; set; } = "";
+    [ObservableProperty] public partial string FlightNumberError { get; set; } = "";
     [ObservableProperty] public partial bool AwaitingDecision { get; set; }
-    [ObservableProperty] public partial string WeatherReport { get; set; }
-    [ObservableProperty] public partial string WeatherWarnings { get; set; }
+    [ObservableProperty] public partial string WeatherReport { get; set; } = "";
+    [ObservableProperty] public partial string WeatherWarnings { get; set; } = "";
     [ObservableProperty] public partial bool HasWeatherWarnings { get; set; }
-    [ObservableProperty] public partial string WeatherLog { get; set; }
+    [ObservableProperty] public partial string WeatherLog { get; set; } = "";
     [ObservableProperty] public partial FuelBar PlanFuelBar { get; set; }
-    [ObservableProperty] public partial string PlanTitle { get; set; }
-    [ObservableProperty] public partial string PlanRoute { get; set; }
-    [ObservableProperty] public partial string PlanSummary { get; set; }
+    [ObservableProperty] public partial string PlanTitle { get; set; } = "";
+    [ObservableProperty] public partial string PlanRoute { get; set; } = "";
+    [ObservableProperty] public partial string PlanSummary { get; set; } = "";
     [ObservableProperty] public partial bool HasPlan { get; set; }
-    [ObservableProperty] public partial string DecisionText { get; set; }
+    [ObservableProperty] public partial string DecisionText { get; set; } = "";
     [ObservableProperty] public partial bool NeedsSimBrief { get; set; }
-    [ObservableProperty] public partial string SimBriefIdentity { get; set; }
-    [ObservableProperty] public partial string StartAt { get; set; }
+    [ObservableProperty] public partial string SimBriefIdentity { get; set; } = "";
+    [ObservableProperty] public partial string StartAt { get; set; } = "";
     /// <summary>
     /// One assignment refreshes four visibility flags at once. ShowFlyLink and ShowTrackingBanner
     /// are also refreshed separately by ReadyToFly and TrackingText.
@@ -96,6 +96,6 @@ public sealed partial class TripPageViewModel : PageViewModel
     [NotifyPropertyChangedFor(nameof(ShowFlyLink))]
     [NotifyPropertyChangedFor(nameof(ShowUpdatePlanLink))]
     [NotifyPropertyChangedFor(nameof(ShowTrackingBanner))]
-    public partial string Step { get; set; }
-    [ObservableProperty] public partial string TripStepTag { get; set; }
+    public partial string Step { get; set; } = "Trip";
+    [ObservableProperty] public partial string TripStepTag { get; set; } = "";
 }

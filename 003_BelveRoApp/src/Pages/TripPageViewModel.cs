@@ -44,14 +44,8 @@ public sealed partial class TripPageViewModel : PageViewModel
 {
     private ConfirmationView? _confirmation;
 
-    [ObservableProperty]
-    private bool _hasConfirmation;
 
-    [ObservableProperty]
-    private bool _canConfirm;
 
-    [ObservableProperty]
-    private bool _canGiveToCrew;
 
     private readonly ITripService _trips;
     private readonly IContractService _contracts;
@@ -74,75 +68,35 @@ public sealed partial class TripPageViewModel : PageViewModel
     private Guid? _ofpLegId;
     private Trip? _trip;
 
-    [ObservableProperty]
-    private bool _needsFuelStop;
 
     private Guid? _fuelStopLegId;
     private FuelStopPicker? _stopPicker;
 
-    [ObservableProperty]
-    private bool _hasServices;
 
-    [ObservableProperty]
-    private bool _canBookAllServices;
 
-    [ObservableProperty]
-    private bool _showSendBack;
 
-    [ObservableProperty]
-    private bool _canSendBack;
 
-    [ObservableProperty]
-    private bool _hasTrip;
 
-    [ObservableProperty]
-    private bool _hasClient;
 
-    [ObservableProperty]
-    private bool _hasClientLink;
 
     private Guid? _clientId;
 
-    [ObservableProperty]
-    private bool _canFillToPlan;
 
     /// <summary>
     /// A change here re-evaluates whether FetchOfpCommand and PlanInSimBriefCommand can run, and
     /// raises change notices for the properties derived from it.
     /// </summary>
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(FetchOfpCommand), nameof(PlanInSimBriefCommand))]
-    [NotifyPropertyChangedFor(nameof(ShowDispatchLink), nameof(CanPlan), nameof(PlanCardTitle), nameof(PlanCardAction))]
-    private bool _needsDispatch;
 
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(FetchOfpCommand), nameof(PlanInSimBriefCommand))]
-    [NotifyPropertyChangedFor(nameof(CanPlan), nameof(ShowUpdatePlanLink))]
-    private bool _canUpdatePlan;
 
     /// <summary>
     /// Only DispatchLegCommand depends on this, so its can-run state is re-evaluated when the flag
     /// changes.
     /// </summary>
-    [ObservableProperty]
-    [NotifyCanExecuteChangedFor(nameof(DispatchLegCommand))]
-    private bool _ofpOk;
 
-    [ObservableProperty]
-    [NotifyPropertyChangedFor(nameof(ShowFlyLink))]
-    private bool _readyToFly;
 
-    [ObservableProperty]
-    private bool _awaitingDecision;
 
-    [ObservableProperty]
-    private bool _hasWeatherWarnings;
 
-    [ObservableProperty]
-    private FuelBar? _planFuelBar;
 
-    [ObservableProperty]
-    private bool _hasPlan;
 
     private string? _mapDrawn;
     private bool _shown;
@@ -152,8 +106,6 @@ public sealed partial class TripPageViewModel : PageViewModel
     /// </summary>
     internal const string OnAnotherPc = "The flight is under way on another PC: complete it first.";
 
-    [ObservableProperty]
-    private bool _needsSimBrief;
 
     /// <summary>
     /// Holds a flag and a text as one pair, or null when nothing is held.
@@ -164,51 +116,27 @@ public sealed partial class TripPageViewModel : PageViewModel
     private string? _stepFor;
     private string? _requestedStep;
 
-    [ObservableProperty]
-    private Chip? _tripTypeChip;
 
-    [ObservableProperty]
-    private Chip? _dossierMotive;
 
-    [ObservableProperty]
-    private bool _hasBooking;
 
-    [ObservableProperty]
-    private Chip? _timesSource;
 
     private readonly IAirportService _airportService;
     private EarthView? _legEarth;
 
-    [ObservableProperty]
-    private bool _hasActualTimes;
 
     private TripLeg? _timesLeg;
     private HappeningCard? _happening;
     private Guid? _happeningToasted;
     private readonly ClientMessageLog _clientMessages;
 
-    [ObservableProperty]
-    private bool _hasHappening;
 
-    [ObservableProperty]
-    private ActionStatus _clientMessageDone;
 
     private LateCard? _late;
 
-    [ObservableProperty]
-    private bool _hasLate;
 
-    [ObservableProperty]
-    private bool _canSendLate;
 
-    [ObservableProperty]
-    private DateTime _lateAtUtc;
 
-    [ObservableProperty]
-    private bool _lateAskMove;
 
-    [ObservableProperty]
-    private bool _canAskMove;
 
     /// <summary>True when an assistant card is up.</summary>
     public bool HasAssistant => Assistant is not null;
@@ -272,8 +200,6 @@ public sealed partial class TripPageViewModel : PageViewModel
     /// <summary>The readiness check label for the relief pilot.</summary>
     internal const string ReliefLabel = "Relief pilot";
 
-    [ObservableProperty]
-    private bool _hasRiderLeg;
 
     private Guid? _riderLeg;
 
@@ -379,14 +305,8 @@ public sealed partial class TripPageViewModel : PageViewModel
         return (chip, line, rows);
     }
 
-    [ObservableProperty]
-    private bool _hasStand;
 
-    [ObservableProperty]
-    private bool _showStandList;
 
-    [ObservableProperty]
-    private bool _standMissed;
 
     private int _standPick;
 
@@ -394,20 +314,10 @@ public sealed partial class TripPageViewModel : PageViewModel
 
     private ChosenStand? _standSmall;
 
-    [ObservableProperty]
-    private bool _hasStandMap;
 
-    [ObservableProperty]
-    private ChosenStand? _standTarget;
 
-    [ObservableProperty]
-    private AirportLayout? _standMapLayout;
 
-    [ObservableProperty]
-    private double _standMapLatitude;
 
-    [ObservableProperty]
-    private double _standMapLongitude;
 
     /// <summary>
     /// The map legend used when a stand is chosen and the sim's stands are known.
