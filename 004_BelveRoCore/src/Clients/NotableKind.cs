@@ -10,4 +10,5 @@ public enum NotableKind
     Perfect,
     LongHaul,
     TopClient,
+    Departure,
 }

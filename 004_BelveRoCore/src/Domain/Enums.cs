@@ -170,7 +170,8 @@ public enum TicketStatus { Booked, Cancelled, Flown }
 /// </summary>
 public enum TripOutcome
 {
-    None, Delivered, Alternate, DeliveredLate, Diverted, Cancelled, NoShow, Stranded, Voided
+    None, Delivered, Alternate, DeliveredLate, Diverted, Cancelled, NoShow, Stranded, Voided,
+    ContractWaived, Goodwill, AdminError
 }
 
 /// <summary>

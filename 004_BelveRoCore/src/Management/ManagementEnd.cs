@@ -7,5 +7,5 @@ namespace BelveRo.Core.Management;
 public enum ManagementEnd
 {
     None, OwnerMisses, OwnerLoyalty, OwnerSells, ByCompany, Crash, Closed, Fold,
-    PreferredLost, Uncovered
+    PreferredLost, Uncovered, OwnerGaveNotice
 }
