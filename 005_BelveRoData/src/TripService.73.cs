@@ -1,7 +1,7 @@
 /*
  * Decides whether a logged sim flight used the wrong aircraft by comparing the flown type name
  * with the expected one, then confirming the mismatch through both types' ICAO codes from the
- * database; BookingView carries a booking's details to callers.
+ * database.
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
@@ -51,13 +51,3 @@ public sealed partial class TripService : ITripService
 		return $"Wrong aircraft: the sim had a {flownName} ({flownIcao}); this flight is in the {expectedName} ({expectedIcao}).";
 	}
 }
-
-/// <summary>
-/// Parameters from Reposition on default to null or false, so callers name only the ones that
-/// apply.
-/// </summary>
-public sealed record BookingView(Trip Trip, BookingKind Kind, string? AircraftRegistration, string? AircraftType, DateTime DepartsUtc, DateTime MissedUtc, decimal MissFee, string? MissCost,
-	decimal CancelFee, string? CancelCost, string? Clash, string? NotNow, string? Reposition = null, string? Crew = null, Guid? SendCrewId = null, string? SendCrewTo = null,
-	bool CrewLate = false, DateTime? EndsUtc = null, Guid? ClashWithId = null, BookingEmptyLeg? EmptyLeg = null, Guid? AircraftId = null, LuggageVerdict? Luggage = null,
-	string? OperatedBy = null, string? NoCancel = null, ConfirmationView? Confirmation = null,
-	IReadOnlyList<BelveRo.Core.Trips.LegTimesRow>? Legs = null);
