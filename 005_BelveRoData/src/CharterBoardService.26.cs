@@ -21,7 +21,7 @@ public sealed partial class CharterBoardService
     public async Task EndLapsedProjectAsync(SaveDbContext save, ClientProject p, DateTime now,
         IReadOnlyList<ClientAgendaEntry>? dates = null, CancellationToken ct = default)
     {
-        p.Status = ProjectStatus.Planned;
+        p.Status = ProjectStatus.Lapsed;
         p.EndedUtc = now;
         p.UpdatedUtc = now;
         // Caller-supplied dates are used as given; otherwise every entry of the project is loaded

@@ -72,7 +72,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // LapsesOnRetirement accepts. No agenda entries are passed in.
         foreach (var p in mine)
             if (change != ClientHistoryKind.Retirement || ClientProjects.LapsesOnRetirement(p, o))
-                await LapseAsync(save, p, null, now, ct);
+                await EndLapsedProjectAsync(save, p, now, null, ct);
     }
 
     /// <summary>Lapses those of these open projects whose client has had half of their dates elsewhere.</summary>
@@ -89,7 +89,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // The count used is the larger of the planned Dates and the client's entries. With
             // Dates 4 and two entries, one of them Occurred, the call is HalfElsewhere(1, 4, o).
             if (ClientProjects.HalfElsewhere(mine.Count(e => e.Status == AgendaStatus.FlownElsewhere), Math.Max(p.Dates, mine.Count), o))
-                await LapseAsync(save, p, entries, now, ct);
+                await EndLapsedProjectAsync(save, p, now, entries, ct);
         }
     }
 
@@ -110,7 +110,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // Only stored trips that are Offered, untaken and flight tenders are picked. Stored trips
         // of other tender kinds stay in the database.
         var saved = await save.Trips.AsNoTracking().Where(t => tripIds.Contains(t.Id) && t.Status == TripStatus.Open && t.CompanyId == null
-                                                               && t.TenderKind == TripTenderKind.Flight)
+                                                               && t.TenderKind == TenderKind.None)
             .Select(t => t.Id).ToListAsync(ct);
         // ExecuteDeleteAsync runs straight away against the database, outside the change tracker,
         // and does not wait for SaveChanges.
@@ -169,7 +169,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     /// <summary>The region's active panic and slump reactions still running, earliest start first.</summary>
     private static Task<List<OperatorReaction>> ReactingAsync(SaveDbContext save, string regionId, DateTime now, CancellationToken ct)
         => save.OperatorReactions.IgnoreQueryFilters(["Company"]).AsNoTracking()
-            .Where(r => r.RegionId == regionId && r.Status == ReactionStatus.Active && r.UntilUtc > now
+            .Where(r => r.RegionId == regionId && r.Status == OperatorReactionStatus.Active && r.UntilUtc > now
                         && (r.Kind == ReactionKind.Panic || r.Kind == ReactionKind.Slump))
             .OrderBy(r => r.StartsUtc).ToListAsync(ct);
 
