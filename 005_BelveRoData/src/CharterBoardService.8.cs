@@ -182,7 +182,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     {
         // Loyalty is summed per company across all of the client's charter history, grouped and
         // sorted in the database.
-        var agg = await save.CharterHistory.AsNoTracking()
+        var agg = await save.ClientRelations.AsNoTracking()
             .Where(h => h.ClientId == clientId)
             .GroupBy(h => h.CompanyId)
             .Select(g => new { CompanyId = g.Key, Score = g.Sum(h => h.Loyalty) })
@@ -194,6 +194,12 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // gives null.
         return top is not null && top.Score >= atLeast ? (top.CompanyId, top.Score) : null;
     }
+
+    // The news category of a client's project.
+    private const string ClientProjectKind = "client.project";
+
+    // Projects started, or settled, in one pass at most; the rest wait for the next.
+    private const int ProjectsAPass = 200;
 
     /// <summary>A client's news for a company, under the project category.</summary>
     private async Task TellAsync(SaveDbContext save, Guid companyId, string line, string key, DateTime now, CancellationToken ct)
