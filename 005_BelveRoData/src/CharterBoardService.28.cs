@@ -63,9 +63,10 @@ public sealed partial class CharterBoardService : ICharterBoardService
             return null;
         }
 
-        // Only each leg's destination varies here; the two numeric fields of every haul are zero.
+        // Each leg's haul by its two airports' countries, where the destination table knows them.
         var haul = Luggage.Longest(from leg in itinerary
-            select new LuggageHaul(0, 0, leg.ToIcao));
+            select Luggage.Haul(leg.FromIcao, geo.Usable.GetValueOrDefault(leg.FromIcao)?.Country,
+                leg.ToIcao, geo.Usable.GetValueOrDefault(leg.ToIcao)?.Country, options));
         // Month, character, season months and latitude all come from the first leg's destination
         // and window start.
         var legIcao = itinerary[0].ToIcao;
@@ -77,10 +78,10 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var latitude = geo.Airports.TryGetValue(legIcao, out var position) ? position.Latitude : present?.Latitude ?? 0;
         var night = Luggage.NightsAway(job);
         var home = job.Type == TripType.Executive
-            ? client?.Profile.SecondHomes.FirstOrDefault(h => h.Country == legIcao)
+            ? client?.Profile.SecondHomes.FirstOrDefault(h => h.Icao == legIcao)
             : null;
         // A second home counts when it lists no months or lists the trip's month; only Adjunct
-        // trips look one up, matching Country against the destination code.
+        // trips look one up, matching its airport against the destination code.
         var method = home != null && (home.Months.Count == 0 || home.Months.Contains(month));
         var household = client?.Household;
         // With no household on record, no children are counted aboard.
@@ -88,7 +89,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // Requirements are split on semicolons, trimmed and stripped of empties, then matched
         // whole and case-sensitively.
         var office = job.SoftRequirements.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
-        return new LuggageTrip(job.Id, job.Type, job.Pax, number, night, method, Luggage.SkiSeason(location, value, latitude, month, options), location?.Contains("golf") == true, client?.Profile.Interests.Contains("golf") ?? false, job.TenderKind == TenderKind.Bariatric || (job.IsContract && job.Type == TripType.Executive), MemoryExtensions.Contains(office, "Extra baggage", StringComparer.Ordinal), MemoryExtensions.Contains(office, "Pet on board", StringComparer.Ordinal), haul);
+        return new LuggageTrip(job.Id, job.Type, job.Pax, number, night, method, Luggage.SkiSeason(location, value, latitude, month, options), location?.Contains("golf") == true, client?.Profile.Interests.Contains("golf") ?? false, (job.IsContract && job.Type == TripType.Executive), MemoryExtensions.Contains(office, "Extra baggage", StringComparer.Ordinal), MemoryExtensions.Contains(office, "Pet on board", StringComparer.Ordinal), haul);
     }
 
     /// <summary>The luggage rules while they are on; null switches every luggage check off.</summary>
