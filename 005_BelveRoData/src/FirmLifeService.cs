@@ -225,7 +225,7 @@ public sealed partial class FirmLifeService
                                 && string.Equals(entry.PlaceIcao, leaving.HqIcao, StringComparison.OrdinalIgnoreCase);
             if (concernsLeaving || concernsOther)
             {
-                entry.Status = AgendaStatus.Cancelled;
+                entry.Status = AgendaStatus.Dropped;
             }
         }
     }
@@ -365,7 +365,7 @@ public sealed partial class FirmLifeService
         foreach (var leg in await save.Trips.IgnoreQueryFilters(["Company"]).Include(t => t.Legs)
                      .Where(t => t.ReturnOfTripId != null
                                  && gone.Contains(t.ReturnOfTripId.Value)
-                                 && t.Status == TripStatus.Scheduled
+                                 && t.Status == TripStatus.Booked
                                  && t.FirstBlockOutUtc == null)
                      .ToListAsync(ct))
         {
@@ -384,7 +384,7 @@ public sealed partial class FirmLifeService
     {
         // A trip under a subcharter that has already set off never releases.
         if (t.CompanyId is not { } company
-            || t.Status != TripStatus.Scheduled
+            || t.Status != TripStatus.Booked
             || t.FirstBlockOutUtc != null
             || TripRules.CancelBlocker(t) != null)
         {
@@ -442,7 +442,7 @@ public sealed partial class FirmLifeService
         // Both Planned and Moved shows are still to come, so both can be called off.
         foreach (var show in await save.Roadshows.IgnoreQueryFilters(["Company"])
                      .Where(r => r.FirmId == firmId
-                                 && (r.Status == RoadshowStatus.Planned
+                                 && (r.Status == RoadshowStatus.Posted
                                      || r.Status == RoadshowStatus.Moved))
                      .ToListAsync(ct))
         {
@@ -476,7 +476,7 @@ public sealed partial class FirmLifeService
                 tell(id, $"{why}: its roadshow is called off, and your booking is released at no charge.");
             }
 
-            show.Status = RoadshowStatus.Cancelled;
+            show.Status = RoadshowStatus.CalledOff;
             show.UpdatedUtc = now;
 
             // The show's open agenda entries come off with it.
@@ -489,7 +489,7 @@ public sealed partial class FirmLifeService
             {
                 // Entries are matched by the show's RoadshowKey, and those in Followups status go
                 // as well.
-                e.Status = AgendaStatus.Cancelled;
+                e.Status = AgendaStatus.Dropped;
                 e.UpdatedUtc = now;
             }
         }
@@ -513,7 +513,7 @@ public sealed partial class FirmLifeService
                                      || p.Status == ProjectStatus.Logged))
                      .ToListAsync(ct))
         {
-            project.Status = ProjectStatus.Done;
+            project.Status = ProjectStatus.Completed;
             project.EndedUtc = now;
             project.UpdatedUtc = now;
 
@@ -525,7 +525,7 @@ public sealed partial class FirmLifeService
                                          || e.Status == AgendaStatus.Followups))
                          .ToListAsync(ct))
             {
-                entry.Status = AgendaStatus.Cancelled;
+                entry.Status = AgendaStatus.Dropped;
                 entry.UpdatedUtc = now;
             }
         }

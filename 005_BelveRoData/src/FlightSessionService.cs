@@ -101,7 +101,7 @@ public sealed partial class FlightSessionService
         // There is no ordering, so if more than one session were InFlight, the database decides
         // which one comes back.
         return await db.FlightSessions.AsNoTracking()
-            .FirstOrDefaultAsync(s => s.Status == FlightSessionStatus.InFlight, ct);
+            .FirstOrDefaultAsync(s => s.Status == FlightSessionStatus.Open, ct);
     }
 
     /// <summary>One session by its id, or null.</summary>
@@ -137,13 +137,13 @@ public sealed partial class FlightSessionService
             return null;
         // A held, finished or already discarded session comes back untouched, so a second discard
         // of the same id changes nothing.
-        if (session.Status != FlightSessionStatus.InFlight)
+        if (session.Status != FlightSessionStatus.Open)
             return session;
 
         // UndoBlockOutAsync runs while the status still reads InFlight; BlockOutUtc is read only
         // after it, so the note and problem text reflect the session as that call left it.
         await UndoBlockOutAsync(db, session, ct);
-        session.Status = FlightSessionStatus.Discarded;
+        session.Status = FlightSessionStatus.Abandoned;
         session.ResultNote = session.BlockOutUtc is null
             ? "Discarded before the aircraft left the stand: nothing changed."
             : "Discarded: the flight counts as never having departed.";
@@ -168,9 +168,9 @@ public sealed partial class FlightSessionService
         await using var db = await _saves.CreateDbContextAsync(ct);
         // Neither query runs on its own: the Contains calls below turn both into subqueries of the
         // one aircraft query.
-        var flying = db.FlightSessions.Where(s => s.Status == FlightSessionStatus.InFlight).Select(s => s.AircraftId);
+        var flying = db.FlightSessions.Where(s => s.Status == FlightSessionStatus.Open).Select(s => s.AircraftId);
         var crewed = db.CrewLegs
-            .Where(l => l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Abandoned)
+            .Where(l => l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Cancelled)
             .Select(l => l.AircraftId);
         // For example, an aircraft still marked in flight whose only session was discarded and
         // whose crew legs are all Completed or Abandoned is stray and gets its mark cleared.
@@ -328,7 +328,7 @@ public sealed partial class FlightSessionService
             : [], ct);
         // ResultNote is not set here: the log and news lines use whatever value it holds after
         // ApplyAsync.
-        session.Status = approve ? FlightSessionStatus.Approved : FlightSessionStatus.Rejected;
+        session.Status = approve ? FlightSessionStatus.Settled : FlightSessionStatus.Rejected;
         session.ReviewedUtc = Now;
         session.ReviewedBy = reviewer;
         // A blank note is stored as null; any other note is trimmed.
