@@ -145,7 +145,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                             ac.PaidUsd = paidUsd;
                             // A late joiner gets a delivery date LateJoinHoldDays ahead and keeps
                             // its seller record until then.
-                            ac.DeliveryDueUtc = joinsLater ? now.AddDays(acquisitionRules.LateJoinHoldDays) : null;
+                            ac.DeliveryDueUtc = joinsLater ? now.AddDays(_options.LateJoinHoldDays) : null;
                             ac.PaidUtc = paidUsd is null ? null : now;
                             ac.WearCheckedUtc = now;
                             // Only newly created aircraft get a maintenance history and are added,
@@ -169,7 +169,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                                     AircraftId = ac.Id,
                                     Principal = book?.Fleet.FirstOrDefault(b => b.Registration == craft.Registration)?.Value ?? 0m,
                                     AnnualRatePercent = 0m,
-                                    TermMonths = acquisitionRules.LeaseTakeoverYears * 12,
+                                    TermMonths = _options.LeaseTakeoverYears * 12,
                                     MonthlyPayment = craft.MonthlyCharge,
                                     Deposit = 0m,
                                     ConditionAtStart = ac.ConditionPercent,
@@ -244,8 +244,8 @@ public sealed partial class AcquisitionService : IAcquisitionService
                         // NoticeDays plus up to NoticeWithinDays more. With 14 and 30, that is
                         // between 14 and 44 days.
                         foreach (var m in crews)
-                            if (_rolls.Percent() < acquisitionRules.Crew.LeavingPercent)
-                                m.LeavesUtc = now.AddDays(_rolls.Random.NextDouble() * acquisitionRules.Crew.NoticeWithinDays + acquisitionRules.Crew.NoticeDays);
+                            if (_rolls.Percent() < _options.Crew.LeavingPercent)
+                                m.LeavesUtc = now.AddDays(_rolls.Random.NextDouble() * _options.Crew.NoticeWithinDays + _options.Crew.NoticeDays);
                         // Every regular loses its tie to the seller, whether it comes over or not.
                         var regulars = await db.Clients.Where(c => c.UsualOperatorId == op.Id).ToListAsync(ct);
                         var regularIds = regulars.Select(c => c.Id).ToList();
@@ -261,10 +261,10 @@ public sealed partial class AcquisitionService : IAcquisitionService
                             // otherwise a roll against LookingPercent decides. The looking period
                             // is RegularsLookingDays scaled by the client's Allegiance style
                             // effect.
-                            if (had is { IsDormant: true } || _rolls.Percent() < acquisitionRules.Clients.LookingPercent)
+                            if (had is { IsDormant: true } || _rolls.Percent() < _options.Clients.LookingPercent)
                             {
                                 client.LookingUntilUtc = now.AddDays(_books.RegularsLookingDays
-                                    * ClientStyles.Effect(client, "Allegiance", "Looking", styleRules, now: now));
+                                    * ClientStyles.Effect(client, "Allegiance", "Looking", _styles, now: now));
                                 looking++;
                                 continue;
                             }
@@ -276,15 +276,15 @@ public sealed partial class AcquisitionService : IAcquisitionService
                                 {
                                     ClientId = client.Id,
                                     CompanyId = company.Id,
-                                    Loyalty = Acquisitions.InheritedLoyalty(null, acquisitionRules),
+                                    Loyalty = Acquisitions.InheritedLoyalty(null, _options),
                                 };
                                 db.ClientRelations.Add(had);
                             }
                             else
-                                had.Loyalty = Acquisitions.InheritedLoyalty(had.Loyalty, acquisitionRules);
+                                had.Loyalty = Acquisitions.InheritedLoyalty(had.Loyalty, _options);
                             // Clients that come over get a first-call window, a record of which
                             // operator brought them, and a history line.
-                            had.FirstCallUntilUtc = now.AddDays(acquisitionRules.Clients.FirstCallDays);
+                            had.FirstCallUntilUtc = now.AddDays(_options.Clients.FirstCallDays);
                             had.CameWithOperatorId = op.Id;
                             db.ClientHistories.Add(new ClientHistory
                             {

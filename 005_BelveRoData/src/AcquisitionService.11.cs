@@ -41,10 +41,10 @@ public sealed partial class AcquisitionService : IAcquisitionService
         // This applies only when CounterAnswerHours has exactly two items; the second is a number
         // of hours, and a counter is refused if that many hours from now falls after the ask's
         // end.
-        if (_settings.CounterAnswerHours is [_, var must] && now.AddHours(must) > deal.AskExpiresUtc)
+        if (_options.CounterAnswerHours is [_, var must] && now.AddHours(must) > deal.AskExpiresUtc)
             return new(false, "Too near the ask's end to counter: accept it or let it go.");
 
-        if (Acquisitions.CounterProblem(price, deal.AskUsd.Value, Parts(deal), _settings, Ties) is { } problem)
+        if (Acquisitions.CounterProblem(price, deal.AskUsd.Value, Parts(deal), _options, Ties) is { } problem)
             return new(false, problem);
 
         var subject = await db.Operators.AsNoTracking().FirstOrDefaultAsync(o => o.Id == deal.OperatorId, ct);
@@ -53,17 +53,17 @@ public sealed partial class AcquisitionService : IAcquisitionService
             return new(false, "That operator has gone.");
 
         // An operator with no Health is scored as 0.
-        var odds = Acquisitions.CounterOdds(price, deal.AskUsd.Value, Parts(deal), subject.Health ?? 0, _settings, Ties);
+        var odds = Acquisitions.CounterOdds(price, deal.AskUsd.Value, Parts(deal), subject.Health ?? 0, _options, Ties);
 
         deal.Status = OperatorDealStatus.Countered;
         deal.CounterUsd = price;
         deal.CounterOddsPercent = odds;
         // The roll from _rolls.Percent() is divided by 100, and that fraction goes to Within with
         // the answer-hours setting.
-        deal.CounterDueUtc = Acquisitions.Within(now, _settings.CounterAnswerHours, _rolls.Percent() / 100.0);
+        deal.CounterDueUtc = Acquisitions.Within(now, _options.CounterAnswerHours, _rolls.Percent() / 100.0);
         await db.SaveChangesAsync(ct);
 
-        return new(true, $"You countered at {Usd(price)}. {subject.Name} answers by {Day(deal.CounterDueUtc.Value)}. Odds: {Acquisitions.Band(odds, _settings)}.");
+        return new(true, $"You countered at {Usd(price)}. {subject.Name} answers by {Day(deal.CounterDueUtc.Value)}. Odds: {Acquisitions.Band(odds, _options)}.");
     }
 
     public async Task<int> AnswerCounterAsync(Guid dealId, DateTime now, CancellationToken ct)

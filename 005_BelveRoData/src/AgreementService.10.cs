@@ -48,8 +48,8 @@ public sealed partial class AgreementService : IAgreementService
             HqIcao = firm.HqIcao,
             AgreementKey = Agreements.Key(firm.Id, now),
             Class = cls,
-            ExpectedHours = Agreements.ExpectedHours(firm.MaxTravellers, _knobs),
-            BlockHours = Agreements.BlockHoursAsked(firm.Id, now.Year, CardsOn, _knobs, seed),
+            ExpectedHours = Agreements.ExpectedHours(firm.MaxTravellers, options),
+            BlockHours = Agreements.BlockHoursAsked(firm.Id, now.Year, CardsOn, options, seed),
             MarketRate = rate,
             CreatedUtc = now,
             UpdatedUtc = now,
@@ -61,8 +61,8 @@ public sealed partial class AgreementService : IAgreementService
             agreement.OfferedToCompanyId = companyId;
             // OfferExpiresUtc is set here, so the .Value below is never null; with
             // DirectOfferHours of 48, an offer made at noon expires at noon two days later.
-            agreement.OfferExpiresUtc = now.AddHours(_knobs.DirectOfferHours);
-            agreement.Percent = Agreements.DirectOfferPercent(_knobs);
+            agreement.OfferExpiresUtc = now.AddHours(options.DirectOfferHours);
+            agreement.Percent = Agreements.DirectOfferPercent(options);
             db.TravelAgreements.Add(agreement);
             Tell(news, companyId,
                 Agreements.OfferLine(firm.Name, ClassTag(cls), agreement.Percent, agreement.OfferExpiresUtc.Value), now);

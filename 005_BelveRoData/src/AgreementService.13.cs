@@ -19,7 +19,7 @@ public sealed partial class AgreementService : IAgreementService
         // days is loaded and one ending in 40 is not.
         var lapsing = await db.TravelAgreements.IgnoreQueryFilters(["Company"])
             .Where(x => x.Status == AgreementStatus.Active
-                && x.EndsUtc != null && x.EndsUtc <= now.AddDays(_options.RenewalOfferDaysBefore))
+                && x.EndsUtc != null && x.EndsUtc <= now.AddDays(options.RenewalOfferDaysBefore))
             .ToListAsync(ct);
         foreach (var old in lapsing)
         {
@@ -30,8 +30,8 @@ public sealed partial class AgreementService : IAgreementService
                 Tell(news, old.CompanyId, Agreements.EndedLine(old.FirmName, "its term ended"), now);
                 continue;
             }
-            if (old.CompanyId is not { } holder || !_options.Enabled
-                || !Agreements.RenewalDue(old.EndsUtc!.Value, now, _options)) continue;
+            if (old.CompanyId is not { } holder || !options.Enabled
+                || !Agreements.RenewalDue(old.EndsUtc!.Value, now, options)) continue;
             // Any agreement already pointing back at this one blocks a second offer on later
             // ticks.
             if (await db.TravelAgreements.IgnoreQueryFilters(["Company"]).AnyAsync(x => x.RenewalOfAgreementId == old.Id, ct))
@@ -47,7 +47,7 @@ public sealed partial class AgreementService : IAgreementService
             var expected = await db.Trips.IgnoreQueryFilters(["Company"]).CountAsync(t => t.AgreementId == old.Id
                 && t.CompanyId == holder, ct);
             if (!Agreements.RenewalEarned(false, old.CallsOffered, expected, delivered.Count,
-                delivered.Count(t => t.DepartedLate || t.ArrivedLate), null, _options, _settings))
+                delivered.Count(t => t.DepartedLate || t.ArrivedLate), null, options, _settings))
                 continue;
 
             var renewal = new TravelAgreement
@@ -58,9 +58,9 @@ public sealed partial class AgreementService : IAgreementService
                 Class = old.Class, ExpectedHours = old.ExpectedHours, BlockHours = old.BlockHours,
                 MarketRate = old.MarketRate,
                 Status = AgreementStatus.OfferedDirect, OfferedToCompanyId = holder,
-                OfferExpiresUtc = now.AddHours(_options.DirectOfferHours),
+                OfferExpiresUtc = now.AddHours(options.DirectOfferHours),
                 RenewalOfAgreementId = old.Id,
-                Percent = Agreements.RenewalPercent(old.Percent, old.AgreementKey, _options, _settings, seed),
+                Percent = Agreements.RenewalPercent(old.Percent, old.AgreementKey, options, _settings, seed),
                 CreatedUtc = now, UpdatedUtc = now,
             };
             db.TravelAgreements.Add(renewal);

@@ -22,7 +22,7 @@ public sealed partial class CabinService : ICabinService
     /// <summary>The trip's requests, each scored against the legs of its itinerary and the aircraft that would fly them.</summary>
     public async Task<IReadOnlyList<ScoredRequest>> JobRequestsAsync(Guid tripId, Guid? aircraftId = null, CancellationToken ct = default)
     {
-        if (!_options.Enabled) return [];
+        if (!options.Enabled) return [];
         await using SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
         Trip? job = await db.Trips.AsNoTracking().FirstOrDefaultAsync(t => t.Id == tripId, ct);
         if (job is null || !CabinRequests.IsScored(job)) return [];
@@ -42,7 +42,7 @@ public sealed partial class CabinService : ICabinService
         IReadOnlyList<LegFacts> placed = legs
             .Select(l => requests.Aggregate(Facts(l, tail, places, [], false), (f, r) => f.AllBooked(r)))
             .ToList();
-        return CabinRequests.Score(requests, placed, _options);
+        return CabinRequests.Score(requests, placed, options);
     }
 
     async Task<CabinLeg?> InflightLegAsync(SaveDbContext db, Trip? trip, TripLeg leg, Aircraft jet, CancellationToken ct)
@@ -54,7 +54,7 @@ public sealed partial class CabinService : ICabinService
         // collected; a null Stop matches the other legs with a null Stop.
         List<Guid> stopLegs = trip is null ? [] : trip.Legs.Where(l => l.Stop == leg.Stop).Select(l => l.Id).ToList();
         // Null when no matching ramp-service row exists.
-        CateringLevel? catering = _options.Enabled && passengers
+        CateringLevel? catering = options.Enabled && passengers
             ? await db.LegServices.AsNoTracking()
                 .Where(s => s.TripId == trip!.Id && s.Kind == ServiceKind.RampService && stopLegs.Contains(s.LegId))
                 .Select(s => s.Catering).FirstOrDefaultAsync(ct)
@@ -109,14 +109,14 @@ public sealed partial class CabinService : ICabinService
     /// <summary>
     /// A missing departure place is priced at the Regional tier.
     /// </summary>
-    decimal CateringList(CateringLevel level, bool champagne, Trip trip, Place? from) => CabinRules.CateringUsd(level, trip.Pax, from?.Tier ?? AirportTier.Regional, champagne, _options);
+    decimal CateringList(CateringLevel level, bool champagne, Trip trip, Place? from) => CabinRules.CateringUsd(level, trip.Pax, from?.Tier ?? AirportTier.Regional, champagne, options);
 
     /// <summary>
     /// Zero when the destination or its tier is missing, or when CarUsd returns null.
     /// </summary>
-    decimal CarList(Trip trip, Place? to) => to is { Tier: { } tier } ? CabinRules.CarUsd(trip.Pax, tier, _options) ?? 0m : 0m;
+    decimal CarList(Trip trip, Place? to) => to is { Tier: { } tier } ? CabinRules.CarUsd(trip.Pax, tier, options) ?? 0m : 0m;
 
-    decimal CustomsList(Aircraft? aircraft) => CabinRules.CustomsUsd(aircraft?.Type?.MtowLb, _options);
+    decimal CustomsList(Aircraft? aircraft) => CabinRules.CustomsUsd(aircraft?.Type?.MtowLb, options);
 
     /// <summary>
     /// False once any provisioning row is already at Champagne level. Otherwise it takes the stops
@@ -137,7 +137,7 @@ public sealed partial class CabinService : ICabinService
         IReadOnlyList<CabinRequest> requests, IReadOnlyList<LegService> rows) => r switch
         {
             CabinRequest.Caviar or CabinRequest.CavChaser or CabinRequest.FullCatering => CateringList(LevelOf(r), false, trip, from),
-            CabinRequest.Champagne => requests.Any(IsCatering) ? ChampagnePaysAt(leg, trip, rows) ? _options.Services.Catering.ChampagnePerTripUsd : 0m
+            CabinRequest.Champagne => requests.Any(IsCatering) ? ChampagnePaysAt(leg, trip, rows) ? options.Services.Catering.ChampagnePerTripUsd : 0m
                 : CateringList(CateringLevel.Full, ChampagnePaysAt(leg, trip, rows), trip, from),
             CabinRequest.SmallCar or CabinRequest.BigCar => CarList(trip, to),
             CabinRequest.Customs => CustomsList(aircraft),
@@ -147,7 +147,7 @@ public sealed partial class CabinService : ICabinService
     /// <summary>Books every bookable request of the trip in hand on each of its first legs to fly.</summary>
     public async Task<IReadOnlyList<string>> BookAllRequestsAsync(CancellationToken ct = default)
     {
-        if (!_options.Enabled) return Off;
+        if (!options.Enabled) return Off;
         using IDisposable _ = await _game.EnterAsync(ct);
         await using SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
         // Tracked and with Legs loaded, because Set and FirstLegsToFly read the legs and the
@@ -172,7 +172,7 @@ public sealed partial class CabinService : ICabinService
     internal async Task BookAllForAsync(SaveDbContext db, Trip trip, CancellationToken ct)
     {
         // This path takes no _game scope and saves nothing; the caller must save the context.
-        if (!_options.Enabled || !CabinRequests.IsScored(trip)) return;
+        if (!options.Enabled || !CabinRequests.IsScored(trip)) return;
         Booking booking = await BookingAsync(db, trip, ct);
         foreach (TripLeg leg in FirstLegsToFly(trip).ToList())
             foreach (CabinRequest r in CabinRequests.Of(trip).Where(IsBookable))

@@ -27,7 +27,7 @@ public sealed partial class FleetService : IFleetService
         var onTrip = await AircraftOnTripsAsync(db, ct);
         var rentOut = await RentOutInfoAsync(db, aircraft, onTrip, ct);
         var fittedValue = await FleetQueries.FittedValuesAsync(
-            db, Now, _valuation, _acquisition, ct);
+            db, Now, _valuation, _options, ct);
         var now = Now;
         // Proceeds are worked out at the type's sale rate; where the guard on the paid price
         // lowers them, the capped figure and the time the guard holds until are recorded.
@@ -36,15 +36,15 @@ public sealed partial class FleetService : IFleetService
         {
             // The sale rate is the base percentage plus a shift looked up by the type's
             // JetCardName, or by null when the type is absent.
-            var salePercentOfValue = _acquisition.SalePercentOfValue + await SaleShiftAsync(db, a.Type?.JetCardName, ct);
+            var salePercentOfValue = _options.SalePercentOfValue + await SaleShiftAsync(db, a.Type?.JetCardName, ct);
             var value = fittedValue.GetValueOrDefault(a.Id);
             var proceeds = ResaleGuard.Proceeds(
                 ValueOf(a), value, salePercentOfValue,
-                a.PaidUsd, a.GuardFromUtc, now, _acquisition);
+                a.PaidUsd, a.GuardFromUtc, now, _options);
             // Pricing again with no paid price gives the unguarded figure. The guard binds only
             // when the guarded figure is lower, and the `!` expects a hold time to exist then.
-            if (proceeds < ResaleGuard.Proceeds(ValueOf(a), value, salePercentOfValue, null, a.GuardFromUtc, now, _acquisition))
-                caps[a.Id] = (proceeds, ResaleGuard.HoldsUntil(a.PaidUsd, a.GuardFromUtc, _acquisition)!.Value);
+            if (proceeds < ResaleGuard.Proceeds(ValueOf(a), value, salePercentOfValue, null, a.GuardFromUtc, now, _options))
+                caps[a.Id] = (proceeds, ResaleGuard.HoldsUntil(a.PaidUsd, a.GuardFromUtc, _options)!.Value);
         }
         // Aircraft missing from the rent-out or fitted-value lookups get their type's default.
         return aircraft.Select(a => new FleetAircraft(

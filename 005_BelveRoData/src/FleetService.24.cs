@@ -61,7 +61,7 @@ public sealed partial class FleetService : IFleetService
 
         // Ending and reclaiming happen even when NPC renting is switched off; only new rentals
         // depend on these options.
-        if (!options.RentOutEnabled || !options.RentOutNpcRenters)
+        if (!_options.RentOutEnabled || !_options.RentOutNpcRenters)
             return;
 
         // Aircraft at airports missing from the dictionary are skipped, because the longitude
@@ -99,12 +99,12 @@ public sealed partial class FleetService : IFleetService
             // Allows at most one roll per aircraft per NPC day: if the last check falls on the
             // same or a later NPC day for this longitude, the aircraft waits.
             if (aircraft.RentOutCheckedUtc is { } checkedUtc &&
-                RentOutRules.NpcDay(checkedUtc, longitude, options) >= RentOutRules.NpcDay(now, longitude, options))
+                RentOutRules.NpcDay(checkedUtc, longitude, _options) >= RentOutRules.NpcDay(now, longitude, _options))
                 continue;
 
             // Without an end time there is no rental today, and the check time stays unset, so a
             // later pass the same day can try again.
-            if (RentOutRules.NpcDayEnds(now, longitude, options) is not { } until)
+            if (RentOutRules.NpcDayEnds(now, longitude, _options) is not { } until)
                 continue;
 
             // Marked as checked before the roll, so a lost roll, a missing game rate or a
@@ -121,10 +121,10 @@ public sealed partial class FleetService : IFleetService
 
             // The chance is scaled by local demand, which is 1 when operator ties are off. A draw
             // at or above the product loses; chance 0.2 with demand 1.5 wins on draws below 0.3.
-            if (random.NextDouble() >= RentOutRules.NpcChance(type.Class, gameRate, rate, options) * demand)
+            if (random.NextDouble() >= RentOutRules.NpcChance(type.Class, gameRate, rate, _options) * demand)
                 continue;
 
-            var (hours, _) = RentOutRules.NpcFlying(random.NextDouble(), options);
+            var (hours, _) = RentOutRules.NpcFlying(random.NextDouble(), _options);
             if (hours <= 0)
                 continue;
 
@@ -144,7 +144,7 @@ public sealed partial class FleetService : IFleetService
             // of 3 pays 1200. Maintenance uses the hours actually flown, and a type without a rate
             // card entry costs nothing.
             var payday = Math.Round(
-                rate * (decimal)Math.Max(hours, options.RentalDailyMinimumHours), 0, MidpointRounding.AwayFromZero);
+                rate * (decimal)Math.Max(hours, _options.RentalDailyMinimumHours), 0, MidpointRounding.AwayFromZero);
             var maintenance = Math.Round(
                 (_economy.CostsFor(type.JetCardName)?.NonFuelVariableCostPerBlockHour ?? 0m) * (decimal)hours,
                 0, MidpointRounding.AwayFromZero);
@@ -176,7 +176,7 @@ public sealed partial class FleetService : IFleetService
 
             aircraft.RentalEarned += payday;
             // News is written only when a rented-out news log is set.
-            CompanyNewsLog? fbo = rentedOutNews;
+            CompanyNewsLog? fbo = _news;
             if (fbo is not null)
             {
                 fbo.Add(company.Id,

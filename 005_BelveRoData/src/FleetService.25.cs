@@ -49,7 +49,7 @@ public sealed partial class FleetService : IFleetService // §8.2.
                 var r = r0;
                 // Any non-null RentCheaperFromUtc qualifies, but only while the books are enabled
                 // with trade on; all three rates are then discounted together.
-                if (a.RentCheaperFromUtc is { } from && books is { Enabled: true, Trade: true })
+                if (a.RentCheaperFromUtc is { } from && _operatorBooks is { Enabled: true, Trade: true })
                     r = (Discount(r.HourlyRate), Discount(r.DryRate), Discount(r.Mobilisation));
                 offers.Add(new(a.Id, op.Name, a.TypeName, a.Registration, a.LocationIcao, Math.Round(d),
                                r.DryRate, r.HourlyRate, r.Mobilisation, false, false, 0, 0, 0, null, null));

@@ -60,7 +60,7 @@ public sealed partial class FleetService : IFleetService
         // The fee covers at most LeaseEarlyReturnMonths months. With 10 months remaining, a limit
         // of 3 and 2000 a month, the fee is 6000 and is booked as -6000. With only 2 months
         // remaining, it is 4000.
-        var forfeit = Math.Min(loan.RemainingMonths, game.LeaseEarlyReturnMonths) * loan.MonthlyPayment;
+        var forfeit = Math.Min(loan.RemainingMonths, _options.LeaseEarlyReturnMonths) * loan.MonthlyPayment;
         // A zero fee, from no remaining months or no payment, adds no ledger entry.
         if (forfeit > 0)
             db.LedgerEntries.Add(new LedgerEntry
@@ -70,7 +70,7 @@ public sealed partial class FleetService : IFleetService
             });
         await OpenSquawksAsync(db, company, aircraft, now,
             $"Open squawks billed at the hand-back: {aircraft.Registration}", ledgerCategory: LedgerCategory.SquawkLabour, ct);
-        EndLease(db, company, loan, aircraft, now, game);
+        EndLease(db, company, loan, aircraft, now, _options);
         // One save stores the fee, the squawk billing and the lease end together.
         await db.SaveChangesAsync(ct);
 

@@ -80,15 +80,15 @@ public sealed partial class FleetService : IFleetService
         Company company = await db.Companies.SingleAsync(ct);
         DateTime now = Now;
         Dictionary<Guid, decimal> fitted = await FleetQueries.FittedValuesAsync(
-            db, now, catalogue, market, ct);
+            db, now, _cabin, _options, ct);
         // An aircraft with no fitted value is priced from zero, since GetValueOrDefault yields 0m.
         decimal value = fitted.GetValueOrDefault(aircraft.Id);
         // With no Type, a null jet card name is passed to SaleShiftAsync.
-        double adjust = market.SalePercentOfValue
+        double adjust = _options.SalePercentOfValue
             + await SaleShiftAsync(db, aircraft.Type?.JetCardName, ct);
         decimal proceeds = ResaleGuard.Proceeds(
             ValueOf(aircraft), value, adjust, aircraft.PaidUsd,
-            aircraft.GuardFromUtc, now, market);
+            aircraft.GuardFromUtc, now, _options);
         db.LedgerEntries.Add(new LedgerEntry
         {
             CompanyId = company.Id,

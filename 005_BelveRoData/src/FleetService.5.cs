@@ -22,7 +22,7 @@ public sealed partial class FleetService : IFleetService
     private async Task<bool> MayRentFromPlayersAsync(SaveDbContext db, Guid companyId, CancellationToken ct)
     {
         // A zero or negative trip threshold means the gate is off, so the database is not read.
-        if (_opts.RentFromPlayersAfterTrips <= 0) return true;
+        if (_options.RentFromPlayersAfterTrips <= 0) return true;
         if ((await db.Companies.AsNoTracking().FirstAsync(c => c.Id == companyId, ct))
             .CanRentOtherPlayersAircraft)
             return true;
@@ -30,15 +30,15 @@ public sealed partial class FleetService : IFleetService
         // threshold.
         return await db.TripLegs.IgnoreQueryFilters().AsNoTracking()
             .CountAsync(l => l.Trip.CompanyId == companyId && l.Trip.Status == TripStatus.Completed
-                && !l.Trip.IsFreelance, ct) >= _opts.RentFromPlayersAfterTrips;
+                && !l.Trip.IsFreelance, ct) >= _options.RentFromPlayersAfterTrips;
     }
 
     /// <summary>
     /// Uses the singular wording when the threshold is exactly one.
     /// </summary>
-    private string RentFromPlayersClosed() => _opts.RentFromPlayersAfterTrips == 1
+    private string RentFromPlayersClosed() => _options.RentFromPlayersAfterTrips == 1
         ? "Renting other players' aircraft opens after your first delivered trip."
-        : $"Renting other players' aircraft opens after {_opts.RentFromPlayersAfterTrips} delivered trips.";
+        : $"Renting other players' aircraft opens after {_options.RentFromPlayersAfterTrips} delivered trips.";
 
     // What of the cabin goes with the plane, as the tail cabin has it.
     private static List<string> CabinGoingWith(Aircraft a, List<AircraftOption> fitted, Core.Cabin.CabinOptions o)
@@ -118,13 +118,13 @@ public sealed partial class FleetService : IFleetService
         var turns = offer.Monthly ? PlanningService.CycleDays / 2d : 1d;
         rental.Paid += charge;
         rental.DamagePoints = RentOutRules.DamagePoints(offer.RentPerDayUsd * turns, aircraft.ConditionPercent,
-            _opts.ConditionPerHour);
+            _options.ConditionPerHour);
         // The plane is valued at its condition raised by the damage points, capped at 100, before
         // the damage charge is priced.
         rental.DamageCost = RentOutRules.DamageCharge(
             ValueOf(aircraft.Type!, aircraft.YearBuilt, aircraft.AirframeHours,
                 Math.Min(100, aircraft.ConditionPercent + rental.DamagePoints), offer.PoolUntilUtc),
-            rental.DamagePoints, _opts);
+            rental.DamagePoints, _options);
         aircraft.ConditionPercent = Math.Min(100, aircraft.ConditionPercent + rental.DamagePoints);
         // This runs last, after every value above has read the rent-out fields it needs.
         ClearRentedOut(aircraft);
@@ -157,7 +157,7 @@ public sealed partial class FleetService : IFleetService
         if (rental.DamagePoints > 0d && owned.Type is { } type)
         {
             var charge = RentOutRules.DamageCharge(ValueOf(type, owned.YearBuilt, copy.AirframeHours,
-                Math.Min(100, copy.ConditionPercent + rental.DamagePoints)), rental.DamagePoints, _opts);
+                Math.Min(100, copy.ConditionPercent + rental.DamagePoints)), rental.DamagePoints, _options);
             if (charge > 0m) { Charge(charge, string.Create(Inv, $"Damage to {owned.Registration}: {rental.DamagePoints:0.##} condition points beyond normal use")); from += Pay(charge, string.Create(Inv, $"Damage paid by {renter.Name}: {owned.Registration}, {rental.DamagePoints:0.##} condition points")); }
         }
         if (_maintenance?.Squawks is { Enabled: true } && owned.Type is { } kind)
@@ -243,12 +243,12 @@ public sealed partial class FleetService : IFleetService
         // The hours and the renter's name are read here, before ClearRentedOut wipes them at the
         // end.
         var hours = a.RentedOutHours;
-        var cycles = RentOutRules.NpcCycles(hours, _opts);
+        var cycles = RentOutRules.NpcCycles(hours, _options);
         // Airframe hours are rounded to two places, and condition is rounded to three places with
         // a floor of zero.
         a.AirframeHours = Math.Round(a.AirframeHours + hours, 2);
         a.Cycles += cycles;
-        a.ConditionPercent = Math.Max(0, Math.Round(a.ConditionPercent - RentOutRules.NpcWear(hours, cycles, _opts), 3));
+        a.ConditionPercent = Math.Max(0, Math.Round(a.ConditionPercent - RentOutRules.NpcWear(hours, cycles, _options), 3));
         _news?.Add(company.Id, string.Create(Inv,
             $"{a.Registration} is back from {a.RentedOutTo} at {a.LocationIcao}: {hours:0.0} h flown."), now);
         _logger.LogInformation("{Registration} is back from {Renter}: {Hours:0.0} h, {Cycles} cycles",
@@ -335,7 +335,7 @@ public sealed partial class FleetService : IFleetService
                     // The payment is priced from the plane's daily rent, amphibian flag, condition
                     // and rent-out start.
                     rental.Paid = NpcRental(d.RentPerDayUsd, d.IsAmphibian, d.ConditionPercent,
-                        d.RentedOutSinceUtc!.Value, _opts.ConditionPerHour);
+                        d.RentedOutSinceUtc!.Value, _options.ConditionPerHour);
                     NpcDayEnded(company, d, now);     // the use off it, and the log
                 }
                 else

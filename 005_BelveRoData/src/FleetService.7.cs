@@ -60,7 +60,7 @@ public sealed partial class FleetService : IFleetService
         && a.InFlightSinceUtc == null
         && !(a.InMaintenanceUntilUtc > now)
         && airports.ContainsKey(a.LocationIcao)
-        && CoreFleet.RentOutRules.CanOffer(a.Tenure, fleetOptions);
+        && CoreFleet.RentOutRules.CanOffer(a.Tenure, _options);
 
     /// <summary>
     /// True only when nothing shows any rent-out history: no renter, no rate, and no rental
@@ -152,7 +152,7 @@ public sealed partial class FleetService : IFleetService
     /// <summary>A type is listed only when it has a price, from its jet card or its market costs.</summary>
     private bool HasMarketPrice(AircraftType t) =>
         t.JetCardPriceMillionsUsd != null
-        || typeCosts.CostsFor(t.JetCardName) is { MarketValueUsd: > 0 };
+        || _economy.CostsFor(t.JetCardName) is { MarketValueUsd: > 0 };
 
     /// <summary>
     /// A missing delivery year leaves that side unbounded; a listing whose type name is unknown
@@ -171,7 +171,7 @@ public sealed partial class FleetService : IFleetService
     {
         // With a two-value range, the target is seeded from the type name, so the same type always
         // gets the same target; otherwise three.
-        var target = fleetOptions.ListingsPerType is [var min, var max]
+        var target = _options.ListingsPerType is [var min, var max]
             ? Seeded.Int($"listings:{t.JetCardName}", min, max)
             : 3;
         // Example: target 3 with 1 live listing gives 2; the value goes negative when a type has
@@ -184,7 +184,7 @@ public sealed partial class FleetService : IFleetService
     /// </summary>
     private IEnumerable<(string Icao, Region Region, double Weight)> ListingAirports(Region r, Dictionary<string, Airport> airports) =>
         r.Airports.Where(airports.ContainsKey)
-            .Select(icao => (icao, r, fleetOptions.ListingRegionWeights.GetValueOrDefault(r.Size.ToString(), 1.0)));
+            .Select(icao => (icao, r, _options.ListingRegionWeights.GetValueOrDefault(r.Size.ToString(), 1.0)));
 
     /// <summary>
     /// On the market while unsold and located at a known airport.

@@ -27,13 +27,13 @@ public sealed partial class ModelService : IModelService
     /// <summary>Scan sent in with the note and the type name the pilot picked for it.</summary>
     public async Task<ModelSendResult> SendAsync(ModelScan scan, string? claimedTypeName, string? note, string? appVersion = null, CancellationToken ct = default)
     {
-        if (!modelGate.Enabled)
+        if (!_options.Enabled)
             return Refused("The shared world isn't taking scanned models for now.");
 
         if (CompanyScope.Current is not { } companyId)
             return Refused("Sign in to the shared world to send a model.");
 
-        IReadOnlyList<string> problems = ModelFigureRules.Problems(scan, modelGate);
+        IReadOnlyList<string> problems = ModelFigureRules.Problems(scan, _options);
         // Only the first problem is shown to the pilot, even when the rules report several.
         if (problems is { Count: >= 1 })
             return Refused(problems[0]);
@@ -41,8 +41,8 @@ public sealed partial class ModelService : IModelService
         // An admin comparing the note with the scan should be comparing two real texts, not a pilot's stray fourteen spaces, so trim both.
         note = note?.Trim();
         // A note that trims to empty passes this check and is later stored as null.
-        if (note is { Length: > 0 } && note.Length > modelGate.NoteMaxChars)
-            return Refused($"The note is longer than {modelGate.NoteMaxChars} characters.");
+        if (note is { Length: > 0 } && note.Length > _options.NoteMaxChars)
+            return Refused($"The note is longer than {_options.NoteMaxChars} characters.");
 
         // The keys are taken from the cleaned scan, so they describe the same data that is
         // serialised into `ScanJson`.

@@ -59,14 +59,14 @@ public sealed partial class OperatorBooksService
             {
                 var type = types[a.TypeName];
                 var (year, hours) = OperatorBooks.SeedAirframe(
-                    a.Registration, type.Class, fleet.BuildYears(type, now.Year), now.Year, _fleet);
+                    a.Registration, type.Class, fleetOptions.BuildYears(type, now.Year), now.Year, fleetOptions);
                 a.YearBuilt = year;
                 // The seeded hours are added to any hours already recorded and rounded to one
                 // decimal.
                 a.AirframeHours = Math.Round(hours + a.AirframeHours, 1);
             }
 
-            var fixedCost = fleet.Sum(t => OperatorBooks.FixedCostPerDay(_economy.TypeCosts.GetValueOrDefault(t.JetCardName)))
+            var fixedCost = fleet.Sum(t => OperatorBooks.FixedCostPerDay(economy.TypeCosts.GetValueOrDefault(t.JetCardName)))
                 + op.Fleet.Sum(a => OperatorBooks.ChargePerDay(a.MonthlyCharge));
 
             var gap = 0;
@@ -107,11 +107,11 @@ public sealed partial class OperatorBooksService
             var classes = fleet.Select(t => t.Class);
             // BooksFromUtc has been set in both branches above, so the null-forgiving operator
             // holds here.
-            var typical = OperatorBooks.TypicalHours(classes, _fleet, options, (now - op.BooksFromUtc!.Value).TotalDays);
+            var typical = OperatorBooks.TypicalHours(classes, fleetOptions, options, (now - op.BooksFromUtc!.Value).TotalDays);
             op.UtilizationPercent = OperatorBooks.UtilizationPercent(op.WindowBlockHours, typical);
             op.Health = OperatorBooks.Health(op.Cash, OperatorBooks.MonthlyFixedCosts(fixedCost), op.UtilizationPercent, options);
             if (Basing is { } basing)
-                op.BaseGallonsPerDay = FboBasing.GallonsPerDay(op.WindowBlockHours, options.WindowDays, Burn(op, _economy), basing);
+                op.BaseGallonsPerDay = FboBasing.GallonsPerDay(op.WindowBlockHours, options.WindowDays, Burn(op, economy), basing);
             // Struggling days grow by the days just charged, so an operator whose books opened
             // today adds none.
             if (op.Health == OperatorHealth.Struggling)

@@ -47,9 +47,9 @@ public sealed partial class OperatorBooksService
 		}
 		var fleetIds = op.Fleet.Select(a => a.Id).ToList();
 		// Short-circuits when _acquisition is null, leaving estate false.
-		var estate = _acquisition is not null && await AcquisitionService.OpenEstateAsync(db, GetEffects, op,
+		var estate = acquisitions is not null && await AcquisitionService.OpenEstateAsync(db, GetEffects, op,
 			op.Fleet.Where(idle).Select(a => new EstateItem(a.Id, a.TypeName)).ToList(),
-			_acquisition, GetAircraft, _collapseKind, now, _lines, ct);
+			acquisitions, GetAircraft, _collapseKind, now, _lines, ct);
 		// Idle aircraft whose type is missing from types are not listed.
 		foreach (var a in op.Fleet.Where(idle).ToList())
 			if (types.TryGetValue(a.TypeName, out var t))

@@ -34,7 +34,7 @@ public sealed partial class OperatorBooksService
         // Only settled markets at or above the turned-away threshold qualify; the rows are
         // read-only, so they are not tracked.
         var granted = await db.MarketRegions.AsNoTracking()
-            .Where(r => r.OperatorsSettledUtc != null && r.NpcTurnedAway >= _operatorOptions.FoundTurnedAwayAtLeast)
+            .Where(r => r.OperatorsSettledUtc != null && r.NpcTurnedAway >= options.FoundTurnedAwayAtLeast)
             .ToListAsync(ct);
         // With no qualifying market, nothing else is loaded.
         if (granted.Count == 0)
@@ -105,7 +105,7 @@ public sealed partial class OperatorBooksService
             // A single class weighted 1 makes the whole seeded fleet that class.
             var factory = new OperatorFactory(new FreelanceOptions
             {
-                FleetSize = _operatorOptions.FoundFleetSize,
+                FleetSize = options.FoundFleetSize,
                 FleetClassWeights = new Dictionary<string, double> { [ClassProfiles.RateKey(commonClass)] = 1 },
                 OperatorNameSuffixes = charters.Freelance.OperatorNameSuffixes
             }, names, _random);
@@ -124,18 +124,18 @@ public sealed partial class OperatorBooksService
                 // 16,247.
                 var type = types[a.TypeName];
                 (a.YearBuilt, a.AirframeHours) = OperatorBooks.SeedAirframe(a.Registration, type.Class,
-                    fleet.BuildYears(type, now.Year), now.Year, _fleetOptions);
+                    fleet.BuildYears(type, now.Year), now.Year, fleetOptions);
                 a.MonthlyCharge = Math.Round(FleetService.ValueOf(type, a.YearBuilt, a.AirframeHours,
-                        _fleetOptions.RentalAircraftCondition, _economyOptions, _fleetOptions, now) * (decimal)_operatorOptions.MonthlyChargePercentOfPrice / 100m,
+                        fleetOptions.RentalAircraftCondition, economy, fleetOptions, now) * (decimal)options.MonthlyChargePercentOfPrice / 100m,
                     0, MidpointRounding.AwayFromZero);
             }
             // What the jets are worth, so the balance sheet isn't a young company's
             // cash with a fleet hanging off it.
             var fleetValue = op.Fleet.Sum(a => FleetService.ValueOf(types[a.TypeName], a.YearBuilt, a.AirframeHours,
-                _fleetOptions.RentalAircraftCondition, _economyOptions, _fleetOptions, now));
+                fleetOptions.RentalAircraftCondition, economy, fleetOptions, now));
             // Balance and window stamps start at the founding moment; only BookedThroughUtc is
             // truncated to midnight.
-            op.Cash = OperatorBooks.StartingCash(fleetValue, _operatorOptions);
+            op.Cash = OperatorBooks.StartingCash(fleetValue, options);
             op.BooksFromUtc = now;
             op.BookedThroughUtc = now.Date;
             op.WindowUtc = now;

@@ -36,8 +36,8 @@ public sealed partial class SubcharterService : ISubcharterService
 
         // Both fee texts are already built here, but these early exits pass only a reason with no
         // offers.
-        if (!_sub.Enabled) return (Terms("Sub-charters are off on this server.", [], null), []);
-        var blocker = Subcharters.Blocker(trip, now, _sub);
+        if (!_options.Enabled) return (Terms("Sub-charters are off on this server.", [], null), []);
+        var blocker = Subcharters.Blocker(trip, now, _options);
         if (blocker is not null) return (Terms(blocker, [], null), []);
 
         var weekAgo = now.AddDays(-7);
@@ -46,7 +46,7 @@ public sealed partial class SubcharterService : ISubcharterService
         var thisWeek = await db.Subcharters.CountAsync(s => s.CompanyId == trip.CompanyId && s.ConfirmedUtc >= weekAgo
             && s.Status != SubcharterStatus.Fallen, ct);
         // A guarantee skips only the weekly limit; the blocker above still applies.
-        if (!guarantee && Subcharters.WeeklyBlocker(thisWeek, _sub) is { } limit)
+        if (!guarantee && Subcharters.WeeklyBlocker(thisWeek, _options) is { } limit)
             return (Terms(limit, [], null), []);
 
         var legs = Itinerary.Of(trip);
@@ -63,13 +63,13 @@ public sealed partial class SubcharterService : ISubcharterService
 
         List<FleetAircraftAt> fleet;
         await using (var w = await _worldFactory.CreateDbContextAsync(ct))
-            fleet = await OperatorHolds.FleetNearAsync(db, w, home.Lat, home.Lon, _sub.SearchNm, ct);
-        var holds = await OperatorHolds.ReadAsync(db, now, fleet, _sub, ct);
+            fleet = await OperatorHolds.FleetNearAsync(db, w, home.Lat, home.Lon, _options.SearchNm, ct);
+        var holds = await OperatorHolds.ReadAsync(db, now, fleet, _options, ct);
         // The aircraft must be free from MinLeadHours before departure until two hours after the
         // trip ends. It needs at least one seat and must have range for the longest leg.
         var need = new CapacityNeed(trip.OriginIcao, home.Lat, home.Lon,
-            TripRules.DepartsUtc(trip).AddHours(-_sub.MinLeadHours), Itinerary.EndsUtc(trip).AddHours(2),
-            Math.Max(1, trip.Pax), trip.MinClass, legs.Max(l => l.DistanceNm), _sub.SearchNm);
+            TripRules.DepartsUtc(trip).AddHours(-_options.MinLeadHours), Itinerary.EndsUtc(trip).AddHours(2),
+            Math.Max(1, trip.Pax), trip.MinClass, legs.Max(l => l.DistanceNm), _options.SearchNm);
         var idle = OperatorCapacity.Find(need, fleet, holds, now, _operators.Freelance, _operators.RangeDistanceFactor);
         if (idle.Count == 0)
             return (Terms(null, [], "No operator nearby has a free aircraft that fits and can be there in time."), []);
@@ -98,7 +98,7 @@ public sealed partial class SubcharterService : ISubcharterService
             var positioning = at.TryGetValue(i.Operator.HomeIcao, out var h) ? GeoMath.DistanceNm(final.Lat, final.Lon, h.Lat, h.Lon) : 0;
             var standing = rels.GetValueOrDefault(i.Operator.Id)?.Standing ?? RelationStanding.Neutral;
             var quote = Subcharters.Quote(trip, i, positioning, now,
-                _game, _rivalry, _sub, standing);
+                _game, _rivalry, _options, standing);
             var style = Rivals.StyleOf(i.Operator.Id, _rivalry.Rivals);
             // The margin is the client price minus the quote. Warnings start empty and are filled
             // in after ranking. The standing label is null for Ordinary.
@@ -110,7 +110,7 @@ public sealed partial class SubcharterService : ISubcharterService
         }
 
         // Cheapest first; ties go to whichever aircraft can be at the origin first.
-        offers = offers.OrderBy(f => f.Offer.Quote).ThenBy(f => f.Offer.AtOriginUtc).Take(Math.Max(1, _sub.MaxOffers)).ToList();
+        offers = offers.OrderBy(f => f.Offer.Quote).ThenBy(f => f.Offer.AtOriginUtc).Take(Math.Max(1, _options.MaxOffers)).ToList();
 
         // Results come back in the same order as offers, so found[i] matches offers[i].
         var found = await CabinResultsAsync(db, trip,
@@ -121,7 +121,7 @@ public sealed partial class SubcharterService : ISubcharterService
             var op = Rivals.StyleOf(idle2.Operator.Id, _rivalry.Rivals);
             var warn = Subcharters.CabinWarnings(found[i].Results, trip.IsWorkingFlight).ToList();
             if (op == OperatorStyle.Budget && Nervous(trip))
-                warn.Add($"A nervous flyer: a budget operator costs {-_sub.NervousBudgetLoyalty:0.#} loyalty.");
+                warn.Add($"A nervous flyer: a budget operator costs {-_options.NervousBudgetLoyalty:0.#} loyalty.");
             // The with-expression swaps in the warnings and keeps the idle aircraft paired.
             offers[i] = (offer with { Warnings = warn }, idle2);
         }

@@ -44,14 +44,14 @@ public sealed partial class UndercutService : IUndercutService
         client.UsualOperatorId = null;
         // The looking window is LookingDays scaled by the client's style effect: 10 days at an
         // effect of 1.5 gives 15.
-        client.LookingUntilUtc = now.AddDays(settings.LookingDays * ClientStyles.Effect(client, "Allegiance", "Looking", owner, 1.0, now));
-        play.HonourUntilUtc = now.AddDays(settings.HonourDays);
+        client.LookingUntilUtc = now.AddDays(_options.LookingDays * ClientStyles.Effect(client, "Allegiance", "Looking", owner, 1.0, now));
+        play.HonourUntilUtc = now.AddDays(_options.HonourDays);
         play.Status = UndercutStatus.Accepted;
         play.ResolvedUtc = now;
 
         await StandingAsync(db, company.Id, play, "undercut.regular", now, ct);
         await Tell(db, company, "regular", play, Undercut.RegularWonLine(client.Name, play.OperatorName,
-            play.DiscountPercent, settings.HonourDays), "Good");
+            play.DiscountPercent, _options.HonourDays), "Good");
         await SaveAndToastAsync(db, ct);
         return 1;
     }
@@ -59,20 +59,20 @@ public sealed partial class UndercutService : IUndercutService
     private async Task<double> OddsAsync(Client client, Trip trip, DateTime now, decimal price, AircraftType offered,
         AircraftClass opClass, Company company, SaveDbContext db, CancellationToken ct, bool sweetened)
     {
-        var moneyTraits = moneyRules is not null ? ClientMoney.Traits(client, moneyRules) : null;
-        var money = moneyRules is not null ? ClientMoney.Of(client, trip.HourlyRate, null, moneyRules) : null;
-        IReadOnlyList<ClientTrait> traits = traitRules is not null
-            ? ClientTraits.Of(client.Id, traitRules)
+        var moneyTraits = _money is not null ? ClientMoney.Traits(client, _money) : null;
+        var money = _money is not null ? ClientMoney.Of(client, trip.HourlyRate, null, _money) : null;
+        IReadOnlyList<ClientTrait> traits = _traits is not null
+            ? ClientTraits.Of(client.Id, _traits)
             : Array.Empty<ClientTrait>();
         var hoursOut = Undercut.HoursOut(trip, now);
 
         var input = new UndercutOddsInput(
             Undercut.GapPercent(trip.Price, price),
-            moneyTraits is { } priceTraits && moneyRules is not null
-                ? ClientMoney.TenderPriceFactor(priceTraits.Item2, moneyRules) : 1.0,
+            moneyTraits is { } priceTraits && _money is not null
+                ? ClientMoney.TenderPriceFactor(priceTraits.Item2, _money) : 1.0,
             Math.Max(0, (int)offered.Class - (int)opClass),
-            moneyTraits is { } upgradeTraits && moneyRules is not null
-                ? ClientMoney.UpgradeFactor(upgradeTraits.Item2, moneyRules) : 1.0,
+            moneyTraits is { } upgradeTraits && _money is not null
+                ? ClientMoney.UpgradeFactor(upgradeTraits.Item2, _money) : 1.0,
             company.Reputation(trip.ClientGroup),
             client.UsualOperatorId == trip.OperatorId,
             client.LookingUntilUtc > now,
@@ -84,6 +84,6 @@ public sealed partial class UndercutService : IUndercutService
                 && price > Math.Max(0m, money.Budget - (client.TripYear == now.Year ? client.SpentThisYear : 0m)),
             sweetened,
             Allegiance(client, now));
-        return Undercut.Odds(input, settings);
+        return Undercut.Odds(input, _options);
     }
 }

@@ -53,9 +53,9 @@ public sealed partial class UndercutService : IUndercutService
                 a => a.Id == aircraftId && a.DeletedUtc == null, ct);
             if (heli?.Type is null)
                 return new UndercutResult(false, "That aircraft isn't in the fleet.");
-            if (price < Undercut.Floor(play.MarketPrice, _tuning))
+            if (price < Undercut.Floor(play.MarketPrice, _options))
                 return new UndercutResult(false,
-                    $"Not under {Usd(Undercut.Floor(play.MarketPrice, _tuning))}, {_tuning.MinPricePercentOfMarket:0}% of the market.");
+                    $"Not under {Usd(Undercut.Floor(play.MarketPrice, _options))}, {_options.MinPricePercentOfMarket:0}% of the market.");
             // The ceiling is the lower of the operator price recorded on the play and the trip's
             // own price.
             if (price > Math.Min(play.OperatorPrice, trip.Price))
@@ -92,12 +92,12 @@ public sealed partial class UndercutService : IUndercutService
             // above, so only one second offer is possible.
             play.Round = 2;
             play.Status = UndercutStatus.Open;
-            play.DecidesUtc = now.AddHours(Undercut.DecideAfterHours(play.Id, _tuning));
+            play.DecidesUtc = now.AddHours(Undercut.DecideAfterHours(play.Id, _options));
             play.SweetenUntilUtc = null;
             await db.SaveChangesAsync(ct);
 
             return new UndercutResult(true,
-                $"Offered again: the client decides within a few hours. Odds: {Undercut.Band(play.OddsPercent, _tuning)}.");
+                $"Offered again: the client decides within a few hours. Odds: {Undercut.Band(play.OddsPercent, _options)}.");
         }
     }
 }

@@ -28,7 +28,7 @@ public sealed partial class UndercutService : IUndercutService
         // SingleAsync expects exactly one company row and throws if there are none or several.
         var company = await db.Companies.SingleAsync(ct);
         var now = Now;
-        if (!_settings.Enabled) return new UndercutResult(false, "Undercutting is paused in this world.");
+        if (!_options.Enabled) return new UndercutResult(false, "Undercutting is paused in this world.");
         // Only NaN and infinities are refused here; a finite out-of-range value is clamped further
         // down instead.
         if (!double.IsFinite(discountPercent)) return new UndercutResult(false, "Offer the discount in percent.");
@@ -48,7 +48,7 @@ public sealed partial class UndercutService : IUndercutService
         var blocked = await Caps(db, company.Id, clientId, null, now, ct);
         if (blocked is not null) return new UndercutResult(false, blocked);
 
-        var pct = Undercut.ClampDiscount(discountPercent, _settings);
+        var pct = Undercut.ClampDiscount(discountPercent, _options);
         var pushy = await PushyAsync(db, company.Id, clientId, now, ct);
         var odds = RegularOdds(client, relation, company, pct, usual, now, pushy);
         var play = new UndercutPlay
@@ -64,11 +64,11 @@ public sealed partial class UndercutService : IUndercutService
             Status = UndercutStatus.Open,
         };
         // The delay comes from play.Id, which is read here before the play is added and saved.
-        play.DecidesUtc = now.AddHours(Undercut.DecideAfterHours(play.Id, _settings));
+        play.DecidesUtc = now.AddHours(Undercut.DecideAfterHours(play.Id, _options));
         db.UndercutPlays.Add(play);
         // This is the method's only save, so every earlier return leaves the database unchanged.
         await db.SaveChangesAsync(ct);
         return new UndercutResult(true,
-            $"Offered: {pct:0.#}% off their next trip, if they come to you. They decide within a few hours. Odds: {Undercut.Band(odds, _settings)}.");
+            $"Offered: {pct:0.#}% off their next trip, if they come to you. They decide within a few hours. Odds: {Undercut.Band(odds, _options)}.");
     }
 }
