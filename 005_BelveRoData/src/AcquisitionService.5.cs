@@ -56,7 +56,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         if (gone != null) return new(false, gone);
 
         BuyerFacts facts = await FactsAsync(db, company, ct);
-        string blocked = Acquisitions.GateProblem(facts, Acquisitions.Gates(facts, _acquisitionOptions));
+        string blocked = Acquisitions.GateProblem(facts, Acquisitions.Gates(facts, _options));
         if (blocked != null) return new(false, blocked);
 
         // Lifting the filter named Company lets this read-only query see other companies' deals on
@@ -72,7 +72,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
             && defaulted.AddMonths(_finance?.DefaultBanMonths ?? 12) > now)
             return new(false, "After a default the bank won't finance the fleet yet: pay in cash, or wait.");
 
-        decimal deposit = Acquisitions.Deposit(price, _acquisitionOptions);
+        decimal deposit = Acquisitions.Deposit(price, _options);
 
         decimal cash = await LedgerQueries.CashAsync(db, ct);
         // Only the deposit must fit the ledger balance now; the rest is due at the closing.
@@ -93,7 +93,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         deal.DepositUsd = deposit;
         deal.Financed = financed;
         // The roll is divided by 100, so a roll of 50 passes 0.5 to the closing-date calculation.
-        deal.ClosesUtc = Acquisitions.ClosesUtc(now, _acquisitionOptions, _rolls.Percent() / 100d);
+        deal.ClosesUtc = Acquisitions.ClosesUtc(now, _options, _rolls.Percent() / 100d);
         await db.SaveChangesAsync(ct);
 
         _logger.LogInformation(

@@ -49,7 +49,7 @@ public sealed partial class CabinService : ICabinService
                 // A contract level is looked up only when the departure is not owned and the trip
                 // has a company; no FBO id is passed.
                 FboContractLevel? contracted = !ownDeparture && trip.CompanyId is { } ccompany
-                    ? await FboDeals.ServicesLevelAsync(db, _clock, ccompany, catering.AirportIcao, null, ct)
+                    ? await FboDeals.ServicesLevelAsync(db, fuel, ccompany, catering.AirportIcao, null, ct)
                     : null;
                 if (contracted is not null) cost = FboContracts.Services(cost, contracted);
                 catering.Cost = cost;
@@ -68,7 +68,7 @@ public sealed partial class CabinService : ICabinService
             var fboId = leg.ArrivalFboId;
             bool ownArrival = fboId is not null && owned.Any(f => f.Id == fboId);
             FboContractLevel? arrivalContracted = !ownArrival && trip.CompanyId is { } dcompany
-                ? await FboDeals.ServicesLevelAsync(db, _clock, dcompany, leg1.ToIcao, leg.ArrivalFboId, ct)
+                ? await FboDeals.ServicesLevelAsync(db, fuel, dcompany, leg1.ToIcao, leg.ArrivalFboId, ct)
                 : null;
 
             foreach (var row in generators)

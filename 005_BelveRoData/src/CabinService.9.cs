@@ -52,7 +52,7 @@ public sealed partial class CabinService : ICabinService
         // Ids of tails with a completed trip leg; a tail with many legs collapses to one entry in
         // the set below.
         var airborne = await db.TripLegs.AsNoTracking()
-            .Where(l => l.AircraftId != null && l.Status == TripLegStatus.Completed)
+            .Where(l => l.AircraftId != null && l.Status == LegStatus.Flown)
             .Select(l => l.AircraftId!.Value)
             .ToListAsync(ct);
         var airborneOn = airborne.ToHashSet();

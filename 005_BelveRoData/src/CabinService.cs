@@ -157,7 +157,7 @@ public sealed partial class CabinService(IDbContextFactory<SaveDbContext> saveFa
         var fitted = await db.AircraftOptions.Where(o => o.AircraftId == a.Id).ToListAsync(ct);
         var has = Has(a, item, fitted);
         var offer = CabinRules.Offer(item, a.Type, options);
-        var dispatched = await db.TripLegs.AnyAsync(l => l.AircraftId == a.Id && l.Status == TripLegStatus.Dispatched, ct);
+        var dispatched = await db.TripLegs.AnyAsync(l => l.AircraftId == a.Id && l.Status == LegStatus.Dispatched, ct);
         // The seat bills are read for just the one aircraft, never the fleet.
         var layout = item == CabinItem.FullCabin;
         // When there is no entry for the aircraft, GetValueOrDefault gives null and the layout's
@@ -259,7 +259,7 @@ public sealed partial class CabinService(IDbContextFactory<SaveDbContext> saveFa
         // Asking for the state it already has succeeds without checks or charges.
         if (plan.PlanRunning == running)
             return [];
-        var dispatched = await db.TripLegs.AnyAsync(l => l.AircraftId == a.Id && l.Status == TripLegStatus.Dispatched, ct);
+        var dispatched = await db.TripLegs.AnyAsync(l => l.AircraftId == a.Id && l.Status == LegStatus.Dispatched, ct);
         var now = Now;
         var blocker = MovableBlocker(a, dispatched, now, "change its plan");
         if (blocker != null)

@@ -64,7 +64,7 @@ public sealed partial class CrewService : ICrewService
         var onDuty = (await db.Trips
             .Where(t => t.Status == TripStatus.Booked
                      && t.CopilotId != null
-                     && t.Legs.Any(l => l.Status == TripLegStatus.Scheduled))
+                     && t.Legs.Any(l => l.Status == LegStatus.Pending))
             .Select(t => t.CopilotId!.Value)
             .ToListAsync(ct))
             .ToHashSet();
@@ -72,7 +72,7 @@ public sealed partial class CrewService : ICrewService
         // Same trip filter as above, but without needing a copilot, so relief pilots of
         // copilot-less trips also count.
         var dispatched = await db.Trips
-            .Where(t => t.Status == TripStatus.Booked && t.Legs.Any(l => l.Status == TripLegStatus.Scheduled))
+            .Where(t => t.Status == TripStatus.Booked && t.Legs.Any(l => l.Status == LegStatus.Pending))
             .Select(t => t.Id)
             .ToListAsync(ct);
 
@@ -98,14 +98,14 @@ public sealed partial class CrewService : ICrewService
             .ToListAsync(ct);
 
         var leavers = quickHires
-            .Where(c => !onDuty.Contains(c.Id) && CrewRules.QuickHireEndsUtc(c, _options) <= now)
+            .Where(c => !onDuty.Contains(c.Id) && CrewRules.QuickHireEndsUtc(c, _crewOptions) <= now)
             .ToList();
 
         var payday = new List<string>();
         foreach (var c in leavers)
         {
             // The release time is the end of the hire, not now, even when the tick runs late.
-            var releasedUtc = CrewRules.QuickHireEndsUtc(c, _options);
+            var releasedUtc = CrewRules.QuickHireEndsUtc(c, _crewOptions);
             c.Status = CrewStatus.Departed;
             c.ReleasedUtc = releasedUtc;
 
@@ -113,7 +113,7 @@ public sealed partial class CrewService : ICrewService
             payday.AddRange(await CrewQueues.ClearPilotAsync(db, c, ct));
 
             _log.LogInformation("Quick hire {Name}'s {Hours} hours are up: gone",
-                c.Name, _options.QuickHireHours);
+                c.Name, _crewOptions.QuickHireHours);
         }
 
         // A trip left on a departed pilot is unassigned for the dispatcher to re-crew.

@@ -53,7 +53,7 @@ public sealed partial class FacilityService : IFacilityService
             // the operator used the Standard style.
             var paying = atFbo.OrderBy(o => o.Name, StringComparer.Ordinal)
                              .Select(o => (Op: o, PaymentDaily: FboBasing.DailyPayment(NeedOf(o, Economy, OperatorStyle.Standard), fbo,
-                                 quote.CostBasis, quote.Setup.Tier, Options, Basing)))
+                                 quote.CostBasis, quote.Setup.Tier, _options, Basing)))
                              .ToList();
             // The daily total stays unrounded, while each monthly figure is daily × 365 / 12
             // rounded away from zero, so 100 a day gives 3041.67 and shows as 3042.
@@ -107,18 +107,18 @@ public sealed partial class FacilityService : IFacilityService
             // A place nobody owns gets a neutral ramp of 1. Its scores lookup below always
             // succeeds because ScoresAt keys every FBO id on the board.
             var o = owned.FirstOrDefault(o => o.FboId == p.Fbo.Id);
-            double ramp = o is null ? 1d : FboEconomics.Ramp(o.OpenedNew, o.AcquiredUtc, Now, Options);
+            double ramp = o is null ? 1d : FboEconomics.Ramp(o.OpenedNew, o.AcquiredUtc, Now, _options);
             // off: every customer is a customer, full stop (the world as it was).
             return new FboStanding(p.Fbo.Id, p.JetA, ramp * (On ? FboOfferingRules.AttractionFactor(scores[p.Fbo.Id], Offer) : 1d));
-        }).ToList(), Options);
+        }).ToList(), _options);
 
     /// <summary>The service mix switches.</summary>
-    private FboOfferingOptions Offer => Options.Offerings;
+    private FboOfferingOptions Offer => _options.Offerings;
     /// <summary>
     /// Busy needs both this switch and the operations switch, so operations alone change nothing.
     /// </summary>
     private bool On => FboOfferingRules.On(Offer);
-    private FboOperationsOptions Ops => Options.Operations;
+    private FboOperationsOptions Ops => _options.Operations;
     private bool Busy => On && Ops.Enabled;
 
     /// <summary>The region-wide visit factor, neutral when the switch or the pull are off.</summary>
@@ -149,7 +149,7 @@ public sealed partial class FacilityService : IFacilityService
 
     /// <summary>The stand's scores now, ramp-in months included.</summary>
     private FboScores EffectiveScores(OwnedFbo o, FboTier tier) =>
-        FboOfferingRules.ScoresNow(o, tier, Now, Options.NewFboRampMonths, Offer);
+        FboOfferingRules.ScoresNow(o, tier, Now, _options.NewFboRampMonths, Offer);
 
     /// <summary>Writes an offering set onto the owned FBO and marks it as set.</summary>
     private static void Apply(OwnedFbo o, FboOfferings f)
@@ -185,13 +185,13 @@ public sealed partial class FacilityService : IFacilityService
     /// <summary>The hangar offers on the board; empty while hangar nights are off.</summary>
     public async Task<IReadOnlyList<HangarOffer>> HangarsAsync(CancellationToken ct = default)
     {
-        if (!Options.HangarNights.Enabled) return [];
+        if (!_options.HangarNights.Enabled) return [];
         // The midpoint weights the score midpoint five parts to one part 100, so a midpoint of 40
         // gives (200 + 100) / 6 = 50.
         double midpoint = (FboOptions.ScoreMidpoint * 5 + 100) / 6;
-        var (basedBase, basedAdj) = await FboDeals.BasedTermsAsync(Options, Basing, midpoint, Now, ct);
+        var (basedBase, basedAdj) = await FboDeals.BasedTermsAsync(_options, Basing, midpoint, Now, ct);
         // The open tier stands are pinned so that none falls below the based-operator terms.
-        return FboDeals.PinnedToFloor(HangarFees.OpenTierStands(Options, midpoint), basedBase, basedAdj);
+        return FboDeals.PinnedToFloor(HangarFees.OpenTierStands(_options, midpoint), basedBase, basedAdj);
     }
 
     /// <summary>The hangar quotes for an aircraft at one airport, one per FBO on the board, owned FBOs first and
@@ -213,10 +213,10 @@ public sealed partial class FacilityService : IFacilityService
         {
             // The quote already fetched is passed along, and the fourth returned value is
             // discarded.
-            var (penalized, term, note, _) = await FboDeals.HangarRatesAsync(db, Fuel, Economy, Options, aircraft, icao, price.Fbo.Id, Now, ct, quote);
+            var (penalized, term, note, _) = await FboDeals.HangarRatesAsync(db, Fuel, Economy, _options, aircraft, icao, price.Fbo.Id, Now, ct, quote);
             // The penalized rate is still reported while hangar nights are off; only the term is
             // zeroed.
-            result.Add(new HangarQuote(price.Fbo.Id, note, penalized, Options.HangarNights.Enabled ? term : 0m, quote.IsOwned(price.Fbo.Id)));
+            result.Add(new HangarQuote(price.Fbo.Id, note, penalized, _options.HangarNights.Enabled ? term : 0m, quote.IsOwned(price.Fbo.Id)));
         }
 
         // Owned FBOs sort first (key 0 before 1), then the rest follow in ascending monthly rate.

@@ -92,7 +92,7 @@ public sealed partial class FleetService : IFleetService
                 if (nights > 0)
                     aircraft.ConditionPercent = Math.Max(0,
                         Math.Round(aircraft.ConditionPercent
-                            - nights * Options.WearPerNightOutside, 3));
+                            - nights * _options.WearPerNightOutside, 3));
             }
 
             // This is advanced even when the airport is unknown or the plane is sheltered, so

@@ -27,7 +27,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
     /// </summary>
     public async Task<OperatorReaction?> RollAsync(SaveDbContext db, CompanyShare company, MarketRegion region, List<Operator> ops, DateTime month, OperatorReactionKind kind, long seed, DateTime now, CancellationToken ct)
     {
-        OperatorRelationStore? store = _relations;
+        OperatorRelationStore? store = _partnerships;
         // Without a relation store the standing is empty, so every lookup yields the default
         // RelationView and the calculator receives null options.
         IReadOnlyDictionary<Guid, RelationView> standing = store is null

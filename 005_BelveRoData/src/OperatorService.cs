@@ -154,7 +154,7 @@ public sealed partial class OperatorService(
             // completed and cancelled legs, and takes its arrival FBO.
             fboId = await db.TripLegs.AsNoTracking()
                 .Where(l => l.TripId == tripId && l.FromIcao == from && l.ToIcao == to
-                    && l.Status != TripLegStatus.Completed && l.Status != TripLegStatus.Cancelled)
+                    && l.Status != LegStatus.Flown && l.Status != LegStatus.Voided)
                 .OrderBy(l => l.Sequence).Select(l => l.ArrivalFboId).FirstOrDefaultAsync(ct);
         }
         if (fboId is null) return null;

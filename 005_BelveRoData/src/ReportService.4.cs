@@ -41,7 +41,7 @@ public sealed partial class ReportService : IReportService
         var legs = tripIds.Count == 0
             ? new List<TripLeg>()
             : await db.TripLegs.AsNoTracking().Include(l => l.FlightLog)
-                .Where(l => tripIds.Contains(l.TripId) && l.Status == TripLegStatus.Completed && l.AircraftId != null)
+                .Where(l => tripIds.Contains(l.TripId) && l.Status == LegStatus.Flown && l.AircraftId != null)
                 .ToListAsync(ct);
         // A charter trip's costs pro-rate by its completed legs' flight-log
         // block hours.

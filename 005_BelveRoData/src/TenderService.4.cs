@@ -51,7 +51,7 @@ public sealed partial class TenderService : ITenderService
             // null leaves that bid's price as it was.
             decimal leader = active.Min(b => b.Price);
             foreach (TenderBid bid in bids.Where(b => b.CompanyId is null))
-            if (Core.Operators.Rivals.Undercut(leader, bid.Price, tender.MarketPrice, Core.Operators.Rivals.StyleOf(bid.OperatorId!.Value, Rivals), Options, Rivals, _random) is { } cut)
+            if (Core.Operators.Rivals.Undercut(leader, bid.Price, tender.MarketPrice, Core.Operators.Rivals.StyleOf(bid.OperatorId!.Value, Rivals), _options, Rivals, _random) is { } cut)
             bid.Price = cut;
             };
             // then the payer's own character reads the stack
@@ -63,7 +63,7 @@ public sealed partial class TenderService : ITenderService
             : await db.Clients.AsNoTracking().FirstOrDefaultAsync(c => c.Id == payerId.Value, ct);
             double priceFactor = payerClient is { ArchetypeId.Length: > 0 } && ClientMoney.Traits(payerClient, money!) is { } traits ? ClientMoney.TenderPriceFactor(traits.Item2, money!) : 1d;
             // Only RFP tenders pass weights to Award; every other kind passes null.
-            var winner = Tenders.Award(tender, bids, _ => loyalty.GetValueOrDefault(_.Id), Options, priceFactor,
+            var winner = Tenders.Award(tender, bids, _ => loyalty.GetValueOrDefault(_.Id), _options, priceFactor,
             tender.TenderKind == TenderKind.Rfp ? Rfp?.Weights : null);
             if (winner is null)
             {
@@ -84,7 +84,7 @@ public sealed partial class TenderService : ITenderService
                 tender.UpgradeBonusPercentPerClass = 0m;
                 // The booking stays open for BookedGraceHours past the end of the departure
                 // window.
-                tender.ExpiresUtc = tender.DepartureWindowEndUtc.AddHours(Options.BookedGraceHours);
+                tender.ExpiresUtc = tender.DepartureWindowEndUtc.AddHours(_options.BookedGraceHours);
                 tender.AcceptedUtc = now;
                 IReadOnlyList<string> holds = EventSlots is null ? [] : await EventSlots.HoldAsync(db, tender, tender.CompanyId!.Value, ct);
                 Tell(messages, tender.CompanyId, $"Won: {tender.ClientName}, {Itinerary.Route(tender, " → ")} for {Usd.Text(winner.Price)}. It's booked; start it from the Charter board, Booked, when you're free.");

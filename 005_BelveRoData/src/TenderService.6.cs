@@ -78,7 +78,7 @@ public sealed partial class TenderService : ITenderService
         {
             // An event whose venue is not in the world gets neither team nor group tenders.
             if (!airports.TryGetValue(e.AirportIcao, out var venue)) continue;
-            (double, string)? fee = EventRules.Tier(e, _eventRules) is { PremiumPercent: > 0 } tier
+            (double, string)? fee = EventRules.Tier(e, _eventOptions) is { PremiumPercent: > 0 } tier
                 ? (tier.PremiumPercent, $"{e.Name} ({tier.Name}-tier)") : null;
 
             // The fee stays null unless the event's tier has a positive premium; otherwise it
@@ -122,7 +122,7 @@ public sealed partial class TenderService : ITenderService
             }
 
             // Event groups, a few for every major event.
-            if (!EventRules.IsMajor(e, _eventRules)) continue;
+            if (!EventRules.IsMajor(e, _eventOptions)) continue;
             // Slot indexes start at zero, so an already posted slot keeps its key and is skipped
             // by index.
             var take = Tenders.GroupTenderCount(e, O);
