@@ -82,7 +82,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         db.LedgerEntries.Add(new LedgerEntry
         {
             CompanyId = company.Id, OccurredUtc = now,
-            Category = LedgerCategory.OperatorAcquisition, Amount = -deposit,
+            Category = LedgerCategory.Acquisition, Amount = -deposit,
             Description = $"Deposit on {op.Name} ({Usd(price)})"
         });
 

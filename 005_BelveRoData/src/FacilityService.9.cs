@@ -62,7 +62,7 @@ public sealed partial class FacilityService : IFacilityService
                                            .Where(a => a.Id == h.AircraftId)
                                            .Select(a => a.Registration)
                                            .FirstOrDefaultAsync(ct) ?? "";
-                await FboDeals.BillNightsAsync(db, _fuelPrices, h, Now, registration, ct);
+                await FboDeals.BillNightsAsync(db, _fuel, h, Now, registration, ct);
             }
             h.EndedUtc = Now;
         }

@@ -199,7 +199,7 @@ internal static class FboLoyaltyReads
             var log = Tracked(db, () => db.FlightLogs.Local.FindEntry(logId)?.Entity);
             if (log is not null
                 && log.Outcome == FlightOutcome.Valid
-                && FboLoyalty.ArrivalCounts(counts: true, departureIcao: log.DepartureIcao, arrivalIcao: u.AirportIcao))
+                && FboLoyalty.ArrivalCounts(tripLeg: true, fromIcao: log.DepartureIcao, atIcao: u.AirportIcao))
             {
                 // Pending arrivals go after the committed ones; several on one date collapse later
                 // in Days.

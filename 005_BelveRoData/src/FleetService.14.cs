@@ -40,7 +40,7 @@ public sealed partial class FleetService : IFleetService
                 .Where(f => ids.Contains(f.AircraftId)
                          && f.BlockOutUtc != null && f.BlockInUtc != null
                          && f.BlockOutUtc >= from
-                         && f.Outcome != FlightOutcome.Diverted
+                         && f.Outcome != FlightOutcome.Aborted
                          && f.Outcome != FlightOutcome.Voided)
                 .Select(f => new { f.AircraftId, Out = f.BlockOutUtc!.Value, In = f.BlockInUtc!.Value })
                 .ToListAsync(ct);

@@ -33,7 +33,7 @@ public sealed partial class FleetService : IFleetService
     {
         // These three tenures carry a value of zero, so they add nothing to a valuation that sums
         // card values.
-        var notOurs = a.Tenure is AircraftTenure.Leased or AircraftTenure.Managed or AircraftTenure.RentedIn;
+        var notOurs = a.Tenure is AircraftTenure.Leased or AircraftTenure.Managed or AircraftTenure.Rented;
         // An owned airframe adds the value of its fitted items, or nothing when it has no entry in
         // the map.
         var value = notOurs

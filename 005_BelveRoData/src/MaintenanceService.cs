@@ -175,7 +175,7 @@ public sealed class MaintenanceService : IMaintenanceService
                 a.ConditionPercent = Math.Max(a.ConditionPercent, _options.RefurbishToCondition);
                 // The purchase price grows by the refurbishment cost only while the resale guard
                 // returns a cap for this aircraft.
-                if (ResaleGuard.CapNow(a.PaidUsd, a.GuardFromUtc, now, _fleet) is not null)
+                if (a.GuardFromUtc is { } joined && ResaleGuard.CapNow(a.PaidUsd, joined, now, _fleet) is not null)
                     a.PaidUsd += job.Cost;
                 break;
             case "Repair":

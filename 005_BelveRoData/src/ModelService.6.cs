@@ -58,7 +58,7 @@ public sealed partial class ModelService : IModelService
             {
                 var agreed = AgreedValue(corroborating, item, others).Item1;
                 if (agreed is null)
-                    return Refusal($"The {ModelFigureRules.Label(corroborating)} needs {options.CorroborateCompanies} companies' scans to agree, or an admin's own scan.");
+                    return Refusal($"The {ModelFigureRules.Label(corroborating)} needs {_options.CorroborateCompanies} companies' scans to agree, or an admin's own scan.");
                 // The typed figure is rounded first: with an agreed value of 412, a typed 412.4
                 // rounds to 412 and passes, while 413.6 rounds to 414 and is refused.
                 if (Math.Abs(Math.Round(figure.Value) - agreed.Value) > 0.5)
@@ -111,7 +111,7 @@ public sealed partial class ModelService : IModelService
         // If the title is taken and the key is title-only, nothing is matched; if only the title
         // is taken, the model key alone is matched; otherwise both keys are matched.
         if (noTake is null || !alsoRevised) matches.Add((ModelMatchBy.Key, item.ModelKey));
-        if (noTake is null) matches.Add((ModelMatchBy.TitleKey, item.TitleKey));
+        if (noTake is null) matches.Add((ModelMatchBy.Title, item.TitleKey));
         else warnings.Add($"\"{item.Title}\": {noTake.Value.Item1}, so " + (alsoRevised
             ? $"nothing was matched to the {name} (the scan has no package to tell it apart)"
             : $"only this model's own scans were matched to the {name}")

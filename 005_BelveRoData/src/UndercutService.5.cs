@@ -46,7 +46,7 @@ public sealed partial class UndercutService : IUndercutService
         // effect of 1.5 gives 15.
         client.LookingUntilUtc = now.AddDays(_options.LookingDays * ClientStyles.Effect(client, "Allegiance", "Looking", owner, 1.0, now));
         play.HonourUntilUtc = now.AddDays(_options.HonourDays);
-        play.Status = UndercutStatus.Accepted;
+        play.Status = UndercutStatus.Won;
         play.ResolvedUtc = now;
 
         await StandingAsync(db, company.Id, play, "undercut.regular", now, ct);
