@@ -100,7 +100,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     internal static string LegState(CrewLeg l, DateTime now) => l.Phase switch
     {
         CrewLegPhase.Planned => string.Create(Inv, $"The crew reports {l.PlannedReportUtc:ddd dd MMM HH:mm}Z at {l.FromIcao}"),
-        CrewLegPhase.Waiting => l.WeatherHeldSinceUtc is { } since
+        CrewLegPhase.Waiting when l.LandingUtc is null => l.WeatherHeldSinceUtc is { } since
             ? string.Create(Inv, $"Held by the weather at {l.FromIcao} since {since:HH:mm}Z")
             : string.Create(Inv, $"On duty at {l.FromIcao}, leaving {l.NextMomentUtc ?? l.PlannedBlockOutUtc:HH:mm}Z"),
         CrewLegPhase.Taxiing => "Taxiing out at " + l.FromIcao,
@@ -109,7 +109,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             : string.Create(Inv, $"In the air to {l.ToIcao}, landing {l.LandingUtc:HH:mm}Z"),
         CrewLegPhase.Landed => "Landed at " + (l.ArrivalIcao ?? l.ToIcao) + ", taxiing in",
         CrewLegPhase.Waiting => "Landed at " + l.ArrivalIcao + ": waiting for your choice",
-        CrewLegPhase.Landed => string.Create(Inv, $"Parked at {l.ArrivalIcao ?? l.ToIcao} {l.BlockInUtc:HH:mm}Z"),
+        CrewLegPhase.Done => string.Create(Inv, $"Parked at {l.ArrivalIcao ?? l.ToIcao} {l.BlockInUtc:HH:mm}Z"),
         _ => "Cancelled",
     };
 

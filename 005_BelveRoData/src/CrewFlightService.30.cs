@@ -76,13 +76,13 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
 		switch (leg.Phase)
 		{
-			case CrewLegPhase.Airborne:
+			case CrewLegPhase.Planned:
 				await ReportAsync(db, leg, due, ct);
 				break;
 			case CrewLegPhase.Reported:
 				await BlockOutAsync(db, leg, trip, current, aircraft, due, now, ct);
 				break;
-			case CrewLegPhase.Airborne:
+			case CrewLegPhase.Taxiing:
 				leg.TakeoffUtc = due;
 				leg.Phase = CrewLegPhase.Airborne;
 				// Landing is due plus airborne time, and the next moment is the top of descent
@@ -102,7 +102,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 				await BlockInAsync(db, leg, trip, aircraft, due, ct);
 				// Landed and BlockedIn return here, skipping the shared save below.
 				return;
-			case CrewLegPhase.Landed:
+			case CrewLegPhase.Waiting when leg.LandingUtc is not null:
 				await DecisionDueAsync(db, leg, trip, due, now, ct);
 				return;
 			default:

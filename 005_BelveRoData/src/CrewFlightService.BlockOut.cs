@@ -94,7 +94,7 @@ public sealed partial class CrewFlightService
         leg.GustyAtDeparture = CrewLegRules.Gusty(metar, Wx);
         leg.StormAtDeparture = metar?.Convective ?? false;
         leg.BlockOutUtc = due;
-        leg.Phase = CrewLegPhase.Airborne;
+        leg.Phase = CrewLegPhase.Taxiing;
         // Cleared on departure so a later hold on this leg starts a fresh first-hold sequence.
         leg.WeatherHeldSinceUtc = null;
         jet.InFlightSinceUtc = due;
