@@ -22,7 +22,7 @@ public sealed partial class AgreementService : IAgreementService
             .Where(x => x.Status == AgreementStatus.Tendered && x.BidsCloseUtc <= now).ToListAsync(ct))
         {
             var bids = await db.AgreementBids.IgnoreQueryFilters(["Company"]).Where(b => b.AgreementId == agreement.Id).ToListAsync(ct); // the reputation gate must see every bid -- even a firm's own checked out
-            var firm = await FirmAccountStore.StandingsAsync(db, agreement.FirmId, _calendar, ct);
+            var firm = await FirmAccountStore.StandingsAsync(db, agreement.FirmId, accounts, ct);
             // ToDictionary throws if the standings hold two entries for one company.
             var standing = firm.ToDictionary(s => s.CompanyId, s => s.Value);
             // Bids and inputs share one index here, and a bid that is set aside never enters, so
@@ -36,7 +36,7 @@ public sealed partial class AgreementService : IAgreementService
                 var (check, _) = await BidCheckAsync(db, agreement, bidder, bid.AircraftId, bid.Percent, now, ct); // the close's gate is the bid's event's: the same roll the bid passed
                 // A bidder told here is left out of the loser notices below, so it gets one
                 // message only.
-                if (Agreements.BidBlockers(check, agreement.ExpectedHours, BlockPrice(agreement, bid.Percent), Tenders, _scoring).Count > 0) { Tell(news, bidder, $"Your bid on {agreement.FirmName}'s travel agreement was set aside at the close: it no longer passed the firm's checks.", now); continue; } // a tick ago it did; it does not now -- a reputation that fell between
+                if (Agreements.BidBlockers(check, agreement.ExpectedHours, BlockPrice(agreement, bid.Percent), Tenders, options).Count > 0) { Tell(news, bidder, $"Your bid on {agreement.FirmName}'s travel agreement was set aside at the close: it no longer passed the firm's checks.", now); continue; } // a tick ago it did; it does not now -- a reputation that fell between
                 // A bidder missing from the standings gets 0.
                 bid.Standing = standing.GetValueOrDefault(bidder); // last quarter's collected revenue -- what the firm's seating reads
                 var track = await RecordAsync(db, bidder, now, ct); // the seating reads the touchdowns
@@ -44,16 +44,16 @@ public sealed partial class AgreementService : IAgreementService
                 scored.Add((bid, new AgreementScoreInput(bid.Percent, bid.AircraftClass, bid.Reputation, bid.Standing, track.Item2)));
             }
             // Scores are kept to four places: 0.812367 becomes 0.8124.
-            foreach (var (b, input) in scored) b.Score = Math.Round(Agreements.Score(input, agreement.Class, Tenders, _scoring), 4); // RECORDED from the one score the award sorts by (agreement-score.md): what every bid showed the firm, and what a "pass" is about
+            foreach (var (b, input) in scored) b.Score = Math.Round(Agreements.Score(input, agreement.Class, Tenders, options), 4); // RECORDED from the one score the award sorts by (agreement-score.md): what every bid showed the firm, and what a "pass" is about
             Firm? brokered = await db.Firms.FirstOrDefaultAsync(f => f.Id == agreement.FirmId, ct); // the broker
             // A null index, for example when every bid was set aside, lapses the agreement.
-            if (Agreements.Award(scored.Select(v => v.Input).ToList(), agreement.Class, Tenders, _scoring) is not { } winnerIndex)
+            if (Agreements.Award(scored.Select(v => v.Input).ToList(), agreement.Class, Tenders, options) is not { } winnerIndex)
             {
                 agreement.Status = AgreementStatus.Lapsed; agreement.EndedUtc = now; agreement.EndNote = "no bids";
                 // Only the preference held by the company that passed is cleared, and only if it
                 // is still the firm's preferred one.
                 if (brokered is not null && agreement.PassedByCompanyId is { } passed && brokered.PreferredCompanyId == passed) { brokered.PreferredCompanyId = null; brokered.PreferredSinceUtc = null; } // none of the broker's firms came: formality only
-                Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log, "Agreement {Key}: no bids; lapsed (the firm tries again in its next fiscal month)", agreement.AgreementKey);
+                Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(logger, "Agreement {Key}: no bids; lapsed (the firm tries again in its next fiscal month)", agreement.AgreementKey);
                 continue;
             }
             var winner = scored[winnerIndex].Bid; winner.Won = true;
@@ -67,7 +67,7 @@ public sealed partial class AgreementService : IAgreementService
             // company.
             foreach (var loser in scored.Select(v => v.Bid).Where(b => b.CompanyId is not null && b.CompanyId != winner.CompanyId)) Tell(news, loser.CompanyId, Agreements.LostLine(agreement.FirmName, winner.BidderName, winner.Percent), now);
             // The count includes bids that were set aside at the close.
-            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(_log, "Agreement {Key} closed: {Winner} at {Percent}% of {Count} bids", agreement.AgreementKey, winner.BidderName, winner.Percent, bids.Count);
+            Microsoft.Extensions.Logging.LoggerExtensions.LogInformation(logger, "Agreement {Key} closed: {Winner} at {Percent}% of {Count} bids", agreement.AgreementKey, winner.BidderName, winner.Percent, bids.Count);
         }
     }
 }

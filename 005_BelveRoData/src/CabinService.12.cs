@@ -45,7 +45,7 @@ public sealed partial class CabinService : ICabinService
                 // Ownership here means an owned FBO whose Id equals the catering row's airport
                 // code.
                 var ownDeparture = owned.Any(f => f.Id == catering.AirportIcao);
-                decimal cost = CabinRules.CompanyCost(list, ownDeparture, _defaults);
+                decimal cost = CabinRules.CompanyCost(list, ownDeparture, options);
                 // A contract level is looked up only when the departure is not owned and the trip
                 // has a company; no FBO id is passed.
                 FboContractLevel? contracted = !ownDeparture && trip.CompanyId is { } ccompany
@@ -54,7 +54,7 @@ public sealed partial class CabinService : ICabinService
                 if (contracted is not null) cost = FboContracts.Services(cost, contracted);
                 catering.Cost = cost;
                 // A service on the house still keeps its full company cost.
-                catering.ClientPays = catering.OnTheHouse ? 0 : CabinRules.ClientPays(list, _defaults);
+                catering.ClientPays = catering.OnTheHouse ? 0 : CabinRules.ClientPays(list, options);
             }
 
             var generators = rows.Where(r => r.Kind == LegServiceKind.Generator).ToList();
@@ -80,11 +80,11 @@ public sealed partial class CabinService : ICabinService
                 var list = row.Kind == LegServiceKind.Generator
                     ? CarList(trip, hasCustoms ? departurePlace : arrivalPlace)
                     : CustomsList(a);
-                decimal cost = CabinRules.CompanyCost(list, ownArrival && !hasCustoms, _defaults);
+                decimal cost = CabinRules.CompanyCost(list, ownArrival && !hasCustoms, options);
                 // The contract discount applies only to rows priced at the arrival.
                 if (!hasCustoms && arrivalContracted is not null) cost = FboContracts.Services(cost, arrivalContracted);
                 row.Cost = cost;
-                row.ClientPays = row.OnTheHouse ? 0 : CabinRules.ClientPays(list, _defaults);
+                row.ClientPays = row.OnTheHouse ? 0 : CabinRules.ClientPays(list, options);
             }
         }
     }

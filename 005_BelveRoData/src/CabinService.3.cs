@@ -60,7 +60,7 @@ public sealed partial class CabinService : ICabinService
                 .Select(s => s.Catering).FirstOrDefaultAsync(ct)
             : null;
         bool galley = (await TailAsync(db, jet, ct)).Galley;
-        return new CabinLeg(passengers, passengers ? trip!.Pax : 0, catering, galley, InflightRules.HasAttendant(jet.Type, _inflight));
+        return new CabinLeg(passengers, passengers ? trip!.Pax : 0, catering, galley, InflightRules.HasAttendant(jet.Type, inflight));
     }
 
     /// <summary>The first leg at each stop, in stop order, that has an aircraft on it.</summary>

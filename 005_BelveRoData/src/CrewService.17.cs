@@ -28,7 +28,7 @@ public sealed partial class CrewService : ICrewService
     {
         // A null destination becomes empty here, which is later reported as "Choose where to."
         toIcao = (toIcao ?? "").Trim().ToUpperInvariant();
-        var lifts = market.Lifts;
+        var lifts = _crewOptions.Lifts;
         if (!lifts.Enabled || _charterOptions is null)
             return (Empty("", ["Booking an operator isn't offered."]), []);
 
@@ -57,7 +57,7 @@ public sealed partial class CrewService : ICrewService
             if (c.LocationIcao != from) { problems.Add($"{c.Name} is at {c.LocationIcao}, not {from}: one lift carries those at one airport."); continue; }
             if (c.ArrivesUtc is { } arrives && arrives > now) { problems.Add($"{c.Name} is still travelling to {from}."); continue; }
             if (CrewRules.InTraining(c, now)) { problems.Add(OnCourse(c)); continue; }
-            if (!CrewRules.Available(c, market, now)) problems.Add($"{c.Name}'s hours as a quick hire are up.");
+            if (!CrewRules.Available(c, _crewOptions, now)) problems.Add($"{c.Name}'s hours as a quick hire are up.");
             else if (await FirstOfficerNeededAsync(db, c, toIcao, ct) is { } shortage) problems.Add(shortage);
         }
         // Any leg that is neither Completed nor Cancelled and names a chosen person in any of its
@@ -131,9 +131,9 @@ public sealed partial class CrewService : ICrewService
             var readyUtc = air.AtUtc.AddHours(lifts.ReadyHours);
             // Truncates to the minute and adds one, so 10:42:30 and 10:42:00 both become 10:43.
             readyUtc = readyUtc.AddTicks(-(readyUtc.Ticks % TimeSpan.TicksPerMinute)).AddMinutes(1);
-            var arrivesUtc = readyUtc.AddHours(CharterPricing.EstimateBlockHours(nm, ktas, airportFees.BlockTime));
+            var arrivesUtc = readyUtc.AddHours(CharterPricing.EstimateBlockHours(nm, ktas, _economy.BlockTime));
             arrivesUtc = arrivesUtc.AddTicks(-(arrivesUtc.Ticks % TimeSpan.TicksPerSecond));
-            decimal quote = LiftMarket(air.Type.Class, nm, profile, readyUtc, airportFees, city, seats);
+            decimal quote = LiftMarket(air.Type.Class, nm, profile, readyUtc, _economy, city, seats);
             // Operators without a recorded relation are treated as Neutral.
             var standing = standings.GetValueOrDefault(air.Operator.Id)?.Standing ?? RelationStanding.Neutral;
             if (_relations is not null) quote = OperatorRelations.WithQuote(quote, standing, _relations.Options);
@@ -144,8 +144,8 @@ public sealed partial class CrewService : ICrewService
             // Quote plus empty legs to the pickup and back home, rounded to whole dollars with
             // halves away from zero, e.g. 12,345.5 becomes 12,346.
             var total = Math.Round(quote
-                + OperatorCapacity.EmptyFlightCost(air.PositioningNm, air.Type, airportFees)
-                + OperatorCapacity.EmptyFlightCost(reposition, air.Type, airportFees), 0, MidpointRounding.AwayFromZero);
+                + OperatorCapacity.EmptyFlightCost(air.PositioningNm, air.Type, _economy)
+                + OperatorCapacity.EmptyFlightCost(reposition, air.Type, _economy), 0, MidpointRounding.AwayFromZero);
             options.Add(new LiftOption(air.Operator.Id, air.Operator.Name, air.Aircraft.Id, air.Aircraft.Registration,
                 air.Type.JetCardName, air.PositioningNm, readyUtc, arrivesUtc, total, air.Operator.HomeIcao,
                 Math.Round(reposition),

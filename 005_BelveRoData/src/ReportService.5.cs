@@ -20,7 +20,7 @@ public sealed partial class ReportService : IReportService
     {
         // Read once, so every cut-off below uses the same instant; with no time provider set, the
         // system clock is used.
-        var now = Utc((timeProvider ?? TimeProvider.System).GetUtcNow().UtcDateTime);
+        var now = Utc((_clock ?? TimeProvider.System).GetUtcNow().UtcDateTime);
         var today = now.Date;
 
         await using var db = await _factory.CreateDbContextAsync(ct);

@@ -57,7 +57,7 @@ public sealed partial class SubcharterService : ISubcharterService
             var sc = sold.FirstOrDefault(s => s.Id == gone.Id) ?? await db.Subcharters.SingleAsync(s => s.Id == gone.Id, ct);
             var t = await db.Trips.SingleOrDefaultAsync(t => t.Id == sc.TripId, ct);
             var was = sc.Refunded;
-            await ReleaseForCancelAsync(db, t, sc, now, _options.Penalties, _finance, false, ct);
+            await ReleaseForCancelAsync(db, t, sc, now, _options.Penalties, _operators, false, ct);
             sold.Remove(sc);
             // If release added 600 to Refunded on a 1000 quote, the operator keeps 400; if it
             // added the full 1000, the quote is reported as returned.
@@ -78,10 +78,10 @@ public sealed partial class SubcharterService : ISubcharterService
             {
                 Release(db, t, sc, SubcharterStatus.Refused, now);
                 // The refund replaces any earlier Refunded value rather than adding to it.
-                sc.Refunded = Subcharters.FailRefund(sc.Quote, _terms);
-                sc.GoodwillOwed = Subcharters.FailGoodwill(sc.Quote, _terms);
+                sc.Refunded = Subcharters.FailRefund(sc.Quote, _options);
+                sc.GoodwillOwed = Subcharters.FailGoodwill(sc.Quote, _options);
                 Ledger(db, sc, sc.Refunded, $"Refund from {sc.OperatorName}: couldn't fly " + Itinerary.Route(t, "→"), now);
-                await BookAsync(db, _finance, sc, -sc.Refunded, now, true, ct);
+                await BookAsync(db, _operators, sc, -sc.Refunded, now, true, ct);
                 var failMsg = $"{sc.OperatorName} can't fly {Itinerary.Route(t, "→")} after all: it's back in your bookings, {Usd.Text(sc.Refunded)} refunded. "
                     + (sc.GoodwillOwed > 0m
                         ? $"Fly it yourself or with a crew and they add {Usd.Text(sc.GoodwillOwed)} for the trouble; or find another operator."

@@ -104,7 +104,7 @@ public sealed partial class TenderService : ITenderService
                         TenderKind.Team, visitingHome, venue, e.StartUtc.AddHours(-O.TeamArriveBeforeHours),
                         e.StartUtc.AddHours(O.TeamLeaveAfterHours), teamClassProfile.Class,
                         Math.Min(teamPax, teamClassProfile.MaxPax), teamClassProfile,
-                        now, _charter, _economy, await _board.CountryAsync(visitingHome.Icao, ct),
+                        now, _options, _economy, await _board.CountryAsync(visitingHome.Icao, ct),
                         fee) is { } bus)
                     {
                         // The team itself is the client.
@@ -146,15 +146,15 @@ public sealed partial class TenderService : ITenderService
                 // other shape uses MaxPax.
                 int pax = O.GroupPax is [var lo, var hi]
                     ? Math.Min(p.MaxPax, rng.Next(lo, hi + 1)) : p.MaxPax;
-                var arrive = EventTrips.ArriveBy(e, _charter.Clients.EventTrips);
+                var arrive = EventTrips.ArriveBy(e, _options.Clients.EventTrips);
                 // Departure is the last day's start plus EventHours plus the first StayAfterHours
                 // entry, or 12 hours when that list is not a pair: EventHours 4 with [6, 10] gives
                 // 10 hours.
-                var stay = EventTrips.LastDayStart(e, _charter.Clients.EventTrips)
-                    .AddHours(_charter.Clients.EventTrips.EventHours
-                        + (_charter.Clients.EventTrips.StayAfterHours is [var h, _] ? h : 12.0));
+                var stay = EventTrips.LastDayStart(e, _options.Clients.EventTrips)
+                    .AddHours(_options.Clients.EventTrips.EventHours
+                        + (_options.Clients.EventTrips.StayAfterHours is [var h, _] ? h : 12.0));
                 if (Tenders.RoundTrip(TenderKind.Group, where, venue, arrive, stay,
-                    that, pax, p, now, _charter, _economy,
+                    that, pax, p, now, _options, _economy,
                     await _board.CountryAsync(where.Icao, ct), fee) is not { } trip) continue;
                 var names = _names ??= CharterBoardService.LoadNames(_files.ClientNamesJson);
                 trip.TenderKey = kind;
@@ -172,7 +172,7 @@ public sealed partial class TenderService : ITenderService
                 {
                     trip.ClientCompany = names.CompanyPrefixes[rng.Next(names.CompanyPrefixes.Count)]
                         + " " + names.CompanySuffixes[rng.Next(names.CompanySuffixes.Count)];
-                    var pool = names.PoolFor(where.Icao, rng, _charter.Clients.ForeignNamePercent);
+                    var pool = names.PoolFor(where.Icao, rng, _options.Clients.ForeignNamePercent);
                     trip.ClientName = pool.First[rng.Next(pool.First.Count)] + " " + pool.Last[rng.Next(pool.Last.Count)];
                     // Motor racing and northern lights groups count as travellers; every other
                     // category counts as entertainment.
