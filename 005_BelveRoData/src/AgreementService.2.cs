@@ -66,7 +66,7 @@ public sealed partial class AgreementService : IAgreementService
     /// <summary>Puts an agreement out to tender: bids close after the tender hours, and the region's operators bid.</summary>
     private async Task ToTenderAsync(SaveDbContext db, TravelAgreement a, long seed, DateTime now, CancellationToken ct)
     {
-        a.Status = AgreementStatus.OpenTender;
+        a.Status = AgreementStatus.Tendered;
         // Bids close TenderHours after now, and the agreement's Percent starts again at 0.
         a.BidsCloseUtc = now.AddHours(options.TenderHours);
         a.Percent = 0;
@@ -153,7 +153,7 @@ public sealed partial class AgreementService : IAgreementService
     {
         var lines = new List<(Guid, string)>();
         var agreements = await db.TravelAgreements.IgnoreQueryFilters(["Company"])
-            .Where(x => x.FirmId == firmId && (x.Status == AgreementStatus.Active || x.Status == AgreementStatus.Offered || x.Status == AgreementStatus.OpenTender)).ToListAsync(ct);
+            .Where(x => x.FirmId == firmId && (x.Status == AgreementStatus.Active || x.Status == AgreementStatus.Offered || x.Status == AgreementStatus.Tendered)).ToListAsync(ct);
         foreach (var a in agreements)
         {
             // Offered and tendered agreements expire like RenewalNotTaken, but with why as the

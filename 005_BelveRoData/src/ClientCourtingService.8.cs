@@ -59,7 +59,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
         {
             // The Company filter is ignored so one query covers every company in the batch.
             var plays = await db.UndercutPlays.IgnoreQueryFilters(["Company"]).AsNoTracking()
-                .Where(u => u.Status == UndercutPlayStatus.Accepted && u.Kind == UndercutKind.Client && u.ResolvedUtc >= now.AddDays(-_undercut.Retaliation.Days))
+                .Where(u => u.Status == UndercutPlayStatus.Accepted && u.Kind == UndercutKind.Regular && u.ResolvedUtc >= now.AddDays(-_undercut.Retaliation.Days))
                 .Select(u => new { u.CompanyId, u.OperatorId })
                 .ToListAsync(ct);
             retaliating = plays.GroupBy(x => x.CompanyId).ToDictionary(g => g.Key, g => g.Select(x => x.OperatorId).ToHashSet());

@@ -824,7 +824,7 @@ public sealed partial class UndercutService : IUndercutService
                         "The operator holding this client's will does not see any need to chase. RefusedToMove"
                             + (movedOn ? " The client has moved on."
                                 : " The client is staying put, and may well hold a grudge."),
-                        new UndercutPlayInfo(Guid.Empty, UndercutKind.Job, Summary(trip, null), trip.TakenByOperatorName!,
+                        new UndercutPlayInfo(Guid.Empty, UndercutKind.Booking, Summary(trip, null), trip.TakenByOperatorName!,
                             null, null, null, 0, UndercutStatus.Open, Now,
                             NextYouOutcome: movedOn ? "RefusedToMove" : "RefusedToMoveClientStaying",
                             TripId: tripId, AircraftId: aircraftId),
@@ -880,7 +880,7 @@ public sealed partial class UndercutService : IUndercutService
                 // NextYouAwaits repeats the shelf test used for the note, so the note and the
                 // waiting state always agree; it is null for a client that is not travelling.
                 return new UndercutResult(false, reason,
-                    new UndercutPlayInfo(Guid.Empty, UndercutKind.Job, Summary(trip, null), trip.TakenByOperatorName!,
+                    new UndercutPlayInfo(Guid.Empty, UndercutKind.Booking, Summary(trip, null), trip.TakenByOperatorName!,
                         null, null, null, 0, UndercutStatus.Open, Now, NextYouOutcome: "MainKept",
                         NextYouAwaits: client.Commitment == ClientCommitment.Travelling
                             ? (ClientPricing.ShelfThisRound(client, relation, trip, Now, dictateOverBid: true, style: style)
@@ -913,7 +913,7 @@ public sealed partial class UndercutService : IUndercutService
             }
             // The contest's records are staged under the job kind before the play row is added,
             // and both go out in the single save below.
-            await PersistContestAsync(db, contest, company, tripId, trip.TakenByOperatorName!, UndercutKind.Job, Summary(trip, null), Now, ct);
+            await PersistContestAsync(db, contest, company, tripId, trip.TakenByOperatorName!, UndercutKind.Booking, Summary(trip, null), Now, ct);
         }
         // Reached both when no contest ran and when the contest did not keep the main. The fee
         // uses the trip price and hours out. The decision time is the decision-hours offset when
@@ -921,7 +921,7 @@ public sealed partial class UndercutService : IUndercutService
         db.UndercutPlays.Add(new UndercutPlay
         {
             CompanyId = company.Id, TripId = tripId, ClientId = trip.ClientId, AircraftId = aircraftId,
-            Kind = UndercutKind.Job, Summary = Summary(trip, null), OperatorName = trip.TakenByOperatorName!,
+            Kind = UndercutKind.Booking, Summary = Summary(trip, null), OperatorName = trip.TakenByOperatorName!,
             OperatorId = once?.OperatorId ?? Guid.Empty,
             OfferedPrice = offered, Fee = Undercut.Fee(trip.Price, Undercut.HoursOut(trip, Now), _options),
             OddsPercent = odds, Status = UndercutStatus.Open, CreatedUtc = Now,
@@ -951,7 +951,7 @@ public sealed partial class UndercutService : IUndercutService
         var play = await db.UndercutPlays.FirstOrDefaultAsync(p => p.Id == playId && p.CompanyId == company.Id, ct);
         // Only job plays that are still Offered or Pending can be renewed; any other status, or
         // another company's play, reads as no open offer.
-        if (play is null || play.Kind != UndercutKind.Job || (play.Status != UndercutStatus.Open && play.Status != UndercutStatus.Open))
+        if (play is null || play.Kind != UndercutKind.Booking || (play.Status != UndercutStatus.Open && play.Status != UndercutStatus.Open))
             return new UndercutResult(false, "There is no open offer to take over.");
         // The operator won up on the player's own word and now that trip is gone: the offer
         // is withdrawn. A deal already struck keeps its agreed fee (CanceledByOperatorUtc).
@@ -1074,7 +1074,7 @@ public sealed partial class UndercutService : IUndercutService
             // assumed-winner. A jet her wing does not fly, on a longer day, is the regular's own
             // and the winner's (Lannetro-t9f).
             && NextYouCompany.RegularKind(trip.Status == TripStatus.Booked
-                ? (regular.PriceBanks?.Floor > 0 ? CompetedOnWill.Floor : CompetedOnWill.Bank) : null) is UndercutKind.Job
+                ? (regular.PriceBanks?.Floor > 0 ? CompetedOnWill.Floor : CompetedOnWill.Bank) : null) is UndercutKind.Booking
                 && NextYouCompany.ClientRunsOurWing(trip, regular, types, _styles) ? (bool?)null : (bool?)true;
 
         // A main-kept contest leaves the play as it was. A Pending play that would have won is
@@ -1090,7 +1090,7 @@ public sealed partial class UndercutService : IUndercutService
         play.OperatorId = owator ?? Guid.Empty;
         play.OfferedPrice = offered;
         WriteCommitments(db, true, regular, relation, owator, type, trip.DistanceNm, offered, decidedPrice, floor, odds, fit, contest, Now, clears);
-        await PersistContestAsync(db, contest, company, play.TripId!.Value, play.OperatorName, UndercutKind.Job, Summary(trip, null), Now, ct);
+        await PersistContestAsync(db, contest, company, play.TripId!.Value, play.OperatorName, UndercutKind.Booking, Summary(trip, null), Now, ct);
         // The expected price stored here is the prepared price that the 95 percent bonus is tested
         // against on the next renewal.
         play.ExpectedPrice = decidedPrice;
@@ -1177,7 +1177,7 @@ public sealed partial class UndercutService : IUndercutService
         var since = now.AddDays(-_options.Pushy.Days);
         return await db.UndercutPlays.AsNoTracking()
             .AnyAsync(p => p.CompanyId == companyId && p.ClientId == clientId
-                && p.Status == UndercutStatus.Rejected && p.ResolvedUtc >= since, ct);
+                && p.Status == UndercutStatus.Declined && p.ResolvedUtc >= since, ct);
     }
 
     /// <summary>
@@ -1245,7 +1245,7 @@ public sealed partial class UndercutService : IUndercutService
                 switch (p.Status)
                 {
                     case UndercutStatus.Open:
-                        settled += p.Kind == UndercutKind.Job
+                        settled += p.Kind == UndercutKind.Booking
                             ? await DecideBookingAsync(p.Id, now, ct)
                             : await DecideRegularAsync(p.Id, now, ct);
                         break;
