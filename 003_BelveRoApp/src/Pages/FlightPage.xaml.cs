@@ -4,8 +4,7 @@
  * notifications. The attributes also make named commands re-check whether they can run, or notify
  * derived properties, so buttons follow the tracking, completion, unfinished, suspended and remote
  * flags without manual calls. The generated change handlers push new values into the shown lists,
- * clear remote state when a local flight state begins, and update presence and caching. Two cabin
- * commands forward requests to _bossBird.
+ * clear remote state when a local flight state begins, and update presence and caching.
  */
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
@@ -66,28 +65,6 @@ public sealed partial class FlightPageViewModel
 
 
 
-    [CommunityToolkit.Mvvm.Input.RelayCommand]
-    async Task ToggleCabinSignAsync()
-    {
-        // The property flips before the request so the UI responds at once. The catch below flips
-        // it back if the request throws, restoring the value held before the click.
-        CabinSignOn = !CabinSignOn;
-        try
-        {
-            await _bossBird.SetCabinSignAsync(CabinSignOn).ConfigureAwait(false);
-        }
-        catch
-        {
-            CabinSignOn = !CabinSignOn;
-        }
-    }
-
-    [CommunityToolkit.Mvvm.Input.RelayCommand]
-    async Task ServeDrinksAsync()
-    {
-        // There is no catch here, so a failure from this call propagates out of the command.
-        await _bossBird.ServeDrinksAsync().ConfigureAwait(false);
-    }
 
 
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]

@@ -32,7 +32,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
     /// The slice of the tracker the page needs to redraw: phase, the four
     /// ground-truth stamps, the four fuel readings and result diagnostics.
     /// </summary>
-    private sealed record TrackerView(
+    private sealed partial record TrackerView(
         FlightPhase Phase, bool IsSuspended,
         FlightOutcome Outcome, string? VoidReason, IReadOnlyList<string> Warnings,
         DateTime? BlockOut, DateTime? Takeoff, DateTime? Landing, DateTime? BlockIn,

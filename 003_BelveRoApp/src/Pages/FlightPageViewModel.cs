@@ -404,9 +404,6 @@ public sealed partial class FlightPageViewModel : ObservableObject
     private volatile TrackerView _view = new(AtAirport: true, Grounded: true, TooFast: false, Overweight: false,
         AvailableSeatsKg: null, WeightBalanced: true, UnableToTakeOff: false);
     [ObservableProperty] private bool _hasRecentFlights;
-    [ObservableProperty, NotifyCanExecuteChangedFor(nameof(StartTrackingCommand), nameof(StopTrackingCommand),
-        nameof(ResumeFlightCommand), nameof(DiscardFlightCommand))]
-    private bool _isTracking;
     [ObservableProperty] private bool _isVoided;
     [ObservableProperty] private FlightLogView? _log;
 

@@ -1,10 +1,8 @@
 /*
- * Builds the home page's bindable state: a fleet list showing what each owned aircraft is doing, a
- * one-line count summary, a last-thirty-days earnings card with daily bars and a monthly
- * sparkline, and record counts. FleetNowAsync starts the fleet, activity and crew reads together,
- * then gives each aircraft exactly one status in a fixed priority order. LastThirtyDaysAsync reads
- * trip totals, ledger entries and counts one after another and assembles them into Last30 and
- * Records. The remaining observable properties hold the week, cash, feed and guide cards.
+ * Builds the home page's bindable state: a fleet list showing what each owned aircraft is doing and
+ * a one-line count summary. FleetNowAsync starts the fleet, activity and crew reads together,
+ * then gives each aircraft exactly one status in a fixed priority order.
+ * The remaining observable properties hold the week, cash, feed and guide cards.
  */
 using System.Data;
 using System.Diagnostics.CodeAnalysis;
@@ -105,74 +103,6 @@ public sealed partial class HomePageViewModel : PageViewModel
         FleetSummary = string.Join("  ·  ", parts);
     }
 
-    private async Task LastThirtyDaysAsync(IReadOnlyList<LedgerEntry> month, TripTotals settled, DateTime now)
-    {
-        const int days = 30, spanMonths = 5;
-        (DateTime from, DateTime to) = MonthBounds(now.AddMonths(-1));
-
-        // Gross figures use the bounds MonthBounds returns for the month before now, not the
-        // rolling daily window below.
-        TripTotals window = await _trips!.TotalsBetweenAsync(from, to);
-
-        DateTime today = now.Date;
-        // 2 - 30 puts windowFrom 28 days back, so the daily window covers 29 calendar days
-        // including today.
-        DateTime windowFrom = today.AddDays(2 - days);
-        // Only days with posted entries produce a value, in date order. Days without entries are
-        // left out rather than zeroed, and DailyConnected later counts just the nonzero sums.
-        var daily = month.Where(r => r.PostedAt.Date >= windowFrom && r.PostedAt.Date <= today)
-            .GroupBy(r => r.PostedAt.Date)
-            .OrderBy(g => g.Key)
-            .Select(g => g.Sum(r => r.PostedSigned))
-            .ToList();
-
-        List<decimal> spark = [];
-        // m runs from 4 down to 0, so the sparkline goes oldest first and ends with the current
-        // month. Each month is read from the ledger in turn.
-        for (int m = spanMonths - 1; m >= 0; m--)
-        {
-            DateTime start = new(now.Year, now.Month, 1);
-            (DateTime spanMonthStart, DateTime spanMonthEnd) = MonthBounds(start.AddMonths(-m));
-            IReadOnlyList<LedgerEntry> month2 = await _ledger.BetweenAsync(spanMonthStart, spanMonthEnd);
-            spark.Add(LastThirtyDaysCalc.Net(month2, spanMonthStart, spanMonthEnd));
-        }
-
-        int hours = await _ledger.AircraftHoursSinceAsync(windowFrom);
-
-        int documents = await _documents.CountAsync();
-        int clients = await _trips.CountClientsAsync();
-        int debts = await _manifests.CountDebtsAsync();
-        int debtKes = await _manifests.SumDebtsAsync(Currency.KES);
-        int debtUsd = await _manifests.SumDebtsAsync(Currency.USD);
-
-        (string KesFigure, string NetLabel, string NetKind) = LastThirtyDaysCalc.Net(settled);
-        // When the window has no USD, the gross figure may fold in ApproximateUsd and the multi
-        // flag comes from ComposeGross. Otherwise the note shows only when the window has USD and
-        // no KES.
-        bool allKes = ! window.HasUsd;
-        string grossFigure = LastThirtyDaysCalc.ComposeGross(window, allKes ? ApproximateUsd : 0m, out bool multi);
-        bool multiNote = allKes ? multi : !window.HasKes && window.HasUsd;
-        Last30 = new Last30Card(
-            HasActivity: hours > 0,
-            KindClass: hours > 0 ? "" : "kind-empty",
-            GrossFigure: grossFigure,
-            GrossShown: (DateTime s, DateTime e) =>
-                $"{(allKes ? UiTime.KesEarned : UiTime.Earned)} · {s.Day} {s:MMM} – {e.Day} {e:MMM} {s:yyyy}",
-            MultiComputed: multiNote,
-            NetFigure: KesFigure,
-            NetLabel: $"{NetLabel} · {LastThirtyDaysCalc.NetLabel(port: false)}",
-            NetPositive: NetKind == "Good",
-            NetNegative: NetKind == "Bad",
-            Daily: daily,
-            DailyConnected: daily.Count(v => v != 0),
-            DailyEmptyLabel: "No posted activity in this window — it appears as you fly",
-            ActivityLabel: LastThirtyDaysCalc.Clause([(hours, "{0} h flown"), (settled.Count, $"{UiClauses.TripsWord(settled.Count)} settled")]),
-            NoActivityLabel: "No recorded activity",
-            Sparkline: LastThirtyDaysCalc.Sparkline(spark, 88, 22),
-            SpanLabel: LastThirtyDaysCalc.SpanLabel(spark.Count, ApproximateUsd > 0));
-        Records = LastThirtyDaysCalc.Records(documents, clients, debts, debtKes, debtUsd);
-    }
-
     private async Task<IReadOnlyList<FlownHours>> HoursSinceAsync(DateTime sinceUtc) =>
         await _ledger!.AircraftHoursSinceAsync(sinceUtc, 2);
 
@@ -243,7 +173,7 @@ public sealed partial class HomePageViewModel : PageViewModel
     public partial string? Problem { get; set; } = "";
 
     [ObservableProperty]
-    public partial EmptyState NextUpEmptyView { get; set; }
+    public partial EmptyState NextUpEmptyView { get; set; } = new() { Kind = EmptyKind.Quiet, Glyph = System.Windows.Application.Current.TryFindResource("IconHome") as string };
 
     [ObservableProperty]
     public partial EmptyState ActivityEmptyView { get; set; }

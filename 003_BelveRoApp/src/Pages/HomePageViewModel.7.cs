@@ -120,10 +120,4 @@ public sealed partial class HomePageViewModel : PageViewModel
         _ = newValue?.Sharing?.ReadAsync();
     }
 
-    /// <summary>
-    /// This goes through OpenPage, so a null Destination is ignored as well.
-    /// </summary>
-    [RelayCommand] private void OpenGuide(FirstDayStep? step) { if (step is not null) OpenPage(step.Destination); }
-    [RelayCommand] private void HideFirstDay() => Owner.NavigateTo<HomePage>();
-    [RelayCommand] private void OpenPage(Type? page) { if (page is not null) Owner.NavigateTo(page); }
 }

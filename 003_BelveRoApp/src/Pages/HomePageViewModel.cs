@@ -87,10 +87,6 @@ public sealed partial class HomePageViewModel(
 
     /// <summary>The heads-up that there's nothing on the desk, so the panel keeps
     /// its place when the rows don't fill it.</summary>
-    [ObservableProperty] private EmptyState _nextUpEmptyView = new()
-    {
-        Kind = EmptyKind.Quiet, Glyph = System.Windows.Application.Current.TryFindResource("IconHome") as string
-    };
 
     /// <summary>The heads-up shown when the activity card has no rows.</summary>
 

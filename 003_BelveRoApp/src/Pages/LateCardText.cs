@@ -100,8 +100,4 @@ public static class LateCardText
     }
 }
 
-/// <summary>A row in the Lateness card or its remedies column.</summary>
-public sealed record LateRow(string Label, string Text, string Tone = "");
 
-/// <summary>A remedy, already priced against the one that runs on this invoice.</summary>
-public sealed record LateRemedyRow(string Key, string Label, string Sticker, string Effect, string? Blocked = null);

@@ -41,7 +41,7 @@ public sealed partial class LateRemedyRow : CommunityToolkit.Mvvm.ComponentModel
     /// The blocked parameter is declared non-nullable but is stored in a nullable property. Callers
     /// pass null to mean the remedy can be taken; any non-null string marks it unavailable.
     /// </summary>
-    public LateRemedyRow(string key, string label, string price, string effect, string blocked)
+    public LateRemedyRow(string key, string label, string price, string effect, string? blocked = null)
     {
         Key = key;
         Label = label;

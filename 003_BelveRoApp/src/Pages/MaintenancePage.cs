@@ -320,28 +320,3 @@ public sealed partial class MaintenancePageViewModel(
         return new SquawkRow(standing, s.Title, SquawkRules.Standing(s, at), string.Join(" · ", lines));
     }
 }
-
-/// <summary>
-/// ToInspectionRow gives an overdue inspection an Hours value of -1. That value is below the
-/// 10-hour threshold, so IsDueSoon counts it, and MinBy puts it first in NextDue.
-/// </summary>
-public sealed record MaintenanceCard(string Registration, string TypeName, string Where, string Status, bool IsGrounded, string Reserve,
-    string Condition, IReadOnlyList<InspectionRow> Inspections, IReadOnlyList<SquawkRow> Squawks, IReadOnlyList<MaintenanceJobRow> Jobs,
-    IReadOnlyList<string> History, string Risk, double ConditionPercent)
-{
-    /// <summary>An inspection is due, or open squawks will ground it — what someone checking first wants to see.</summary>
-    public bool IsDueSoon => IsGrounded || Inspections.Any(i => i.Hours < 10);
-
-    /// <summary>The inspection with the fewest hours left.</summary>
-    public InspectionRow? NextDue => Inspections.Count == 0 ? null : Inspections.MinBy(i => i.Hours);
-}
-
-/// <summary>One work that can be booked now.</summary>
-public sealed record MaintenanceJobRow(Guid AircraftId, string Key, Guid? SquawkId, string Title, string Price, string Detail, bool CanBook,
-    string BlockedBy, string Early = "");
-
-/// <summary>One row of the check ledger: which check, how near it is, and when it falls due.</summary>
-public sealed record InspectionRow(string Name, string Left, string Note, double Percent, string Outcome, double Hours);
-
-/// <summary>One open squawk as a display row: its standing, title, limit and cost.</summary>
-public sealed record SquawkRow(Chip Standing, string Title, string LimitText, string CostText);

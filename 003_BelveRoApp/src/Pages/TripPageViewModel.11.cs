@@ -85,10 +85,4 @@ public sealed partial class TripPageViewModel : PageViewModel
     partial void OnStandMapStandsChanged(IReadOnlyList<StandRow> value) => ShowStandMapNote();
     partial void OnStandMapLayoutChanged(AirportLayout value) => ShowStandMapNote();
 
-    /// <summary>
-    /// The toolkit drops the Async suffix, generating SeatFirstOfficerCommand and
-    /// QuickHireFirstOfficerCommand.
-    /// </summary>
-    [RelayCommand] private Task SeatFirstOfficerAsync() => SeatManagedFlightCrewAsync();
-    [RelayCommand] private Task QuickHireFirstOfficerAsync() => HireAndSeatManagedFlightCrewAsync();
 }

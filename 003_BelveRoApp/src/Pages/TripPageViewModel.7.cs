@@ -51,27 +51,6 @@ public sealed partial class TripPageViewModel : PageViewModel
         // the page.
         ClientMessageDone = status is { State: ActionState.Done } ? status : null;
     }
-    /// <summary>
-    /// Surfaces at most one card. When neither source yields one, ShowHappening is not called, so
-    /// the page keeps whatever card it already held.
-    /// </summary>
-    private async Task LoadHappeningAsync()
-    {
-        // The trip's boards: the airline's own pool, then the APPROVED cabin-crew alliances
-        // linked to it. A freelancer passes none: their answers stay between them and the office.
-        var boards = await _trips.HappeningBoardsAsync(default);
-        // A trip's OWN happenings first (its client asking after its luggage waits on
-        // THIS card, never behind a board card with an expiry the clock hasn't sounded),
-        // then the boards.
-        if (await _trips.ActionableHappeningAsync(default) is { } own)
-        {
-            ShowHappening(own);
-            return;
-        }
-        var card = await _happenings.NextHappeningAsync((IReadOnlyList<Guid>?)boards, default);
-        if (card is not null) ShowHappening(card);
-    }
-
     /// <summary>Put a happening card on the trip page: its words, the time left, one button per
     /// choice.</summary>
     internal void ShowHappening(HappeningCard card)
@@ -133,33 +112,6 @@ public sealed partial class TripPageViewModel : PageViewModel
         await DecideAsync(_happening, c);
         // The reload picks up the next card, or clears the buttons when the card was the last one.
         await LoadAsync(false);
-    }
-
-    /// <summary>Decide a happening — in a trip or on a board — and say what happened. One
-    /// function, so the toast means the same thing wherever the answer came from.</summary>
-    private async Task<(bool Ok, string Message)> DecideAsync(HappeningCard card, HappeningChoice c)
-    {
-        var result = await _trips.DecideHappeningAsync(card.Id, c, AppClock.StampAsEntered, default);
-        // The toast and the returned value both use the result as LifeRule.First gives it back.
-        result = LifeRule.First(result);
-        // The toast lasts one second per 15 characters, by integer division: a 90-character
-        // message stays 6 seconds, and a message under 15 characters gets 0.
-        Toasts.Push(result.Ok ? card.Title : "Couldn't answer that", result.Message,
-            trip: card.TripId, seconds: result.Message.Length / 15);
-        // A result with LifeIsOut switches the page off through the crew service after the toast
-        // is pushed.
-        if (result.LifeIsOut) await SwitchOffAsync(_crewService);
-        return result;
-    }
-
-    private async Task<bool> GoneAsync(Guid id)
-    {
-        // The page reloads only when the happening was actually gone; otherwise it stays as it is
-        // and the toast says the card is no longer on offer.
-        var gone = await _trips.HappeningsGoneAsync(id, AppClock.StampAsEntered);
-        Toasts.Push(gone ? "Happening handled" : "That one is no longer on offer", seconds: 5);
-        if (gone) await LoadAsync(false);
-        return gone;
     }
 
     /// <summary>

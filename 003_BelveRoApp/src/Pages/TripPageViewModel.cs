@@ -353,7 +353,6 @@ public sealed partial class TripPageViewModel : PageViewModel
 
     private StandWatch _standWatch;
 
-    internal enum StandWatch { Idle, Closed, Listed, AlreadyListed }
 
     /// <summary>
     /// The leg and aircraft type from the latest readiness result, set together in ShowReadiness.

@@ -16,8 +16,6 @@ using BelveRo.Data.Views;
 
 namespace BelveRo.App.Pages;
 
-/// <summary>A row of the inline council: a what, the when, an optional chip, and the board it belongs to.</summary>
-public sealed record WeekRow(string Title, string Detail, Chip? Chip, Type View, string? ViewFilter);
 
 /// <summary>A day's cell in the forecast strip: its short name, band, tone, bar height, detail and tooltip.</summary>
 public sealed record ForecastCell(string Day, string Band, string Tone, double BarHeight, string Detail, string Tip);
