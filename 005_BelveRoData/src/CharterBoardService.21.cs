@@ -170,7 +170,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var holdings = _clientLives?.AgendaOn != true
             ? []
             : (await save.ClientAgendaEntries.AsNoTracking().Where(e =>
-                ids.Contains(e.RegionId) && e.Status == AgendaEntryStatus.Open
+                ids.Contains(e.RegionId) && e.Status == AgendaStatus.Planned
                     && e.PostAtUtc < end && e.LastMomentUtc > now)
                 .Join(save.Clients.AsNoTracking(), e => e.ClientId, c => c.Id,
                     (e, c) => new
@@ -184,7 +184,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                         e.FirmDateKey,
                         c.PreferredClass,
                         There = c.CurrentIcao == e.OriginIcao,
-                        Engaged = (c.Intent == ClientIntent.Engaged || c.Intent == ClientIntent.Approved)
+                        Engaged = (c.Intent == ClientIntent.Requested || c.Intent == ClientIntent.Booked)
                             && c.IntentUntilUtc > now,
                         Loyal = loyalOn && save.ClientRelations.Any(r => r.ClientId == c.Id && !r.IsDormant
                             && r.Loyalty >= loyalFrom),

@@ -23,7 +23,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     {
         // Only charter trips that have a client count, and duplicates are removed, so each client
         // is queried and keyed once.
-        var ids = jobs.Where(j => j.ClientId is not null && j.Type == TripType.Charter)
+        var ids = jobs.Where(j => j.ClientId is not null && j.Type == TripType.Executive)
             .Select(j => j.ClientId!.Value).Distinct().ToList();
         if (ids.Count == 0) return new Dictionary<Guid, (Guid, AircraftClass)>();
 
@@ -36,7 +36,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var firmIds = firms.Select(c => c.FirmId!.Value).Distinct().ToList();
         // Only the query filter named Company is lifted, so agreements it would hide still load.
         var windows = await save.TravelAgreements.IgnoreQueryFilters(["Company"]).AsNoTracking()
-            .Where(a => firmIds.Contains(a.FirmId) && a.Status == TravelAgreementStatus.Active
+            .Where(a => firmIds.Contains(a.FirmId) && a.Status == AgreementStatus.Active
                         && a.OperatorId != null
                         && a.StartsUtc <= now)
             .Select(a => new { a.FirmId, a.OperatorId, a.Class })

@@ -49,7 +49,7 @@ private async Task<Firm?>OfficeAsync(SaveDbContext save,string brand,string indu
         var name=FirmNetworks.OfficeName(brand,centre.City);
 // A name clash adds nothing and returns null, so the caller does not count the office.
 if(await save.Firms.AnyAsync(f=>f.Name==name,ct))return null;
-var firm=new Firm{Id=id??Guid.NewGuid(),Name=name,RegionId=centre.RegionId,Industry=industry,Group=ClientGroup.SmallBusiness,HqIcao=centre.Icao,NetworkId=networkId,IsHeadOffice=head,DrawnUtc=now,FoundedUtc=founded??now};
+var firm=new Firm{Id=id??Guid.NewGuid(),Name=name,RegionId=centre.RegionId,Industry=industry,Group=ClientGroup.Corporate,HqIcao=centre.Icao,NetworkId=networkId,IsHeadOffice=head,DrawnUtc=now,FoundedUtc=founded??now};
 // MaxTravellers is derived from the Id, so the Id must be set first.
 firm.MaxTravellers=Firms.MaxTravellersOf(firm.Id,accounts);
 save.Firms.Add(firm);
@@ -94,7 +94,7 @@ private async Task StartProjectsAsync(SaveDbContext save,IReadOnlyList<(Client C
 var lives=_clientLives;
 if(lives is null or not{ProjectsOn:true})return;
 var ids=due.Select(d=>d.Client.Id).Distinct().ToList();
-var open=await save.ClientProjects.AsNoTracking().Where(p=>ids.Contains(p.ClientId)&&(p.Status==ProjectStatus.Offering||p.Status==ProjectStatus.Underway)).Select(p=>p.ClientId).ToListAsync(ct);
+var open=await save.ClientProjects.AsNoTracking().Where(p=>ids.Contains(p.ClientId)&&(p.Status==ProjectStatus.Planned||p.Status==ProjectStatus.Running)).Select(p=>p.ClientId).ToListAsync(ct);
 // Adds projects tracked in this context but not yet saved to the open ones already in the
 // database.
 var inHand=open.Concat(save.ClientProjects.Local.Where(ClientProjects.InHand).Select(p=>p.ClientId)).ToHashSet();

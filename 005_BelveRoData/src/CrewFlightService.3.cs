@@ -31,14 +31,14 @@ public sealed partial class CrewFlightService : ICrewFlightService
     {
         // Legs that have not yet flown are cancelled outright, and their next moment is cleared so
         // nothing wakes them again. Nothing is saved here.
-        foreach (CrewLeg leg in await OpenLegs(db).Where(l => l.TripId == tripId && l.Phase != CrewLegPhase.Flying).ToListAsync(ct))
+        foreach (CrewLeg leg in await OpenLegs(db).Where(l => l.TripId == tripId && l.Phase != CrewLegPhase.Airborne).ToListAsync(ct))
         {
             leg.Phase = CrewLegPhase.Cancelled;
             leg.NextMomentUtc = null;
         }
         // Flying legs are never in the first set, so no leg is touched twice. A leg in the air is
         // closed as done rather than cancelled.
-        foreach (CrewLeg leg in await db.CrewLegs.Where(l => l.TripId == tripId && l.Phase == CrewLegPhase.Flying).ToListAsync(ct))
+        foreach (CrewLeg leg in await db.CrewLegs.Where(l => l.TripId == tripId && l.Phase == CrewLegPhase.Airborne).ToListAsync(ct))
         {
             leg.Phase = CrewLegPhase.Done;
             leg.NextMomentUtc = null;
@@ -60,7 +60,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         if (!aiEnabled) return ["AI crews are off on this server."];
         if (trip.IsFreelance) return ["A freelance job flies in the operator's aircraft with you: it isn't a crew's."];
         // An in-progress trip without a captain goes on to the status switch below.
-        if (trip.CaptainId != null && trip.Status == TripStatus.InProgress) return ["It's with a crew already."];
+        if (trip.CaptainId != null && trip.Status == TripStatus.Accepted) return ["It's with a crew already."];
         if (trip.DivertedAtIcao != null) return ["Decide what happens after the diversion first."];
 
         switch (trip.Status)
@@ -68,15 +68,15 @@ public sealed partial class CrewFlightService : ICrewFlightService
             // An offer counts only until it expires. A direct offer counts only for the company it
             // names, or for any company when it names none; a direct offer to company B, asked
             // about by company A, falls to the default reason.
-            case TripStatus.Offered when trip.ExpiresUtc > now && (!trip.DirectToPlayer || trip.OfferedToCompanyId is not { } o || o == companyId):
+            case TripStatus.Open when trip.ExpiresUtc > now && (!trip.DirectToPlayer || trip.OfferedToCompanyId is not { } o || o == companyId):
             case TripStatus.Booked when trip.CompanyId == companyId:
                 return [];
-            case TripStatus.InProgress:
+            case TripStatus.Accepted:
                 // An in-progress trip still counts as free when it is this company's, it has no
                 // first block-out, and none of its legs has blocked out or been cancelled. A trip
                 // with no legs passes the All test.
                 if (trip.CompanyId == companyId && trip.FirstBlockOutUtc is null
-                    && trip.Legs.All(l => l.BlockOutUtc is null && l.Status != LegStatus.Cancelled))
+                    && trip.Legs.All(l => l.BlockOutUtc is null && l.Status != LegStatus.Voided))
                     return [];
                 return ["It has left: the trip is yours to finish."];
             default:
@@ -89,7 +89,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     private static async Task<IReadOnlyList<Aircraft>> CandidateAircraftAsync(SaveDbContext db, Trip trip, CancellationToken ct)
     {
         IIncludableQueryable<Aircraft, AircraftType> query = db.Aircraft.AsNoTracking().Include(a => a.Type);
-        if (trip.Status == TripStatus.InProgress)
+        if (trip.Status == TripStatus.Accepted)
         {
             // Takes the first leg that carries an aircraft id; a null from FirstOrDefault fails
             // the pattern and falls through.
@@ -122,7 +122,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         {
             // A day hire is judged by the role stored on the crew member. Any other contract is
             // judged by crews.RoleOf over the known types.
-            if (c.Contract == CrewContract.DayHire)
+            if (c.Contract == CrewContract.PerFlight)
             {
                 if (c.Role != CrewRole.Captain)
                     why.Add("A day pilot hired as first officer flies as one.");

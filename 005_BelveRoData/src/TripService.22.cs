@@ -37,7 +37,7 @@ public sealed partial class TripService : ITripService
         if (trip.BookedCaptainId is not null) await CrewQueues.ClearAsync(db, trip, ct);
 
         // A quiet settled cancellation doesn't count against a passenger — theirs or the rep's.
-        if (s.Outcome is TripOutcome.Cancelled or TripOutcome.TooLate)
+        if (s.Outcome is TripOutcome.Cancelled or TripOutcome.Cancelled)
             _market?.OnSaved(db, b => b.RecordQuietCancel(trip.ClientId));
 
         // These defaults are what survives when the reputation block is skipped: no thanks, kept
@@ -128,7 +128,7 @@ public sealed partial class TripService : ITripService
             thanks = ReputationService.Apply(db, company, trip, s.Outcome, s.Penalty, lastFlight, relation,
                 _reputation, Now, aircraftType, crewMember, _crewTime, flown, Templates(), cabinEffects, contract,
                 client?.LookingUntilUtc, _operators, last,
-                softening is { Moved: true } && s.Outcome == TripOutcome.OnTime && !TripRules.LateWithoutReason(trip)
+                softening is { Moved: true } && s.Outcome == TripOutcome.Delivered && !TripRules.LateWithoutReason(trip)
                     ? timing * LateOptions.MoveTime.OnTimeSharePercent / 100.0
                     : timing,
                 softening,
@@ -180,8 +180,8 @@ public sealed partial class TripService : ITripService
                     : ReputationService.TripComfort(trip, lastFlight, flown, _reputation.Comfort,
                         aircraftType, comfortFactor, crewMember?.Name, last);
                 // Late is also true for an on-time outcome that was late without a reason.
-                var delivered = s.Outcome is TripOutcome.OnTime or TripOutcome.Late;
-                var late = s.Outcome == TripOutcome.Late || TripRules.LateWithoutReason(trip);
+                var delivered = s.Outcome is TripOutcome.Delivered or TripOutcome.DeliveredLate;
+                var late = s.Outcome == TripOutcome.DeliveredLate || TripRules.LateWithoutReason(trip);
                 var impression = new TripImpression(delivered, late,
                     tripComfort?.rating.Shown, CabinRequests.FromJson(trip.RequestResultsJson));
 
@@ -214,7 +214,7 @@ public sealed partial class TripService : ITripService
                 {
                     // A call is answered only for an on-time trip that was not late without a
                     // reason.
-                    if (ClientLife.CallAnswered(trip, s.Outcome == TripOutcome.OnTime
+                    if (ClientLife.CallAnswered(trip, s.Outcome == TripOutcome.Delivered
                         && !TripRules.LateWithoutReason(trip), life))
                     {
                         var was = relation.Loyalty;
@@ -272,12 +272,12 @@ public sealed partial class TripService : ITripService
             // streak; a null relation also counts as clean.
             if (client is not null && trip.CompanyId is { } pilotOwned && !trip.IsFreelance)
                 await FirmAfterTripAsync(db, trip, client, relation, pilotOwned, referrerLoyalty,
-                    s.Outcome == TripOutcome.OnTime && !TripRules.LateWithoutReason(trip)
+                    s.Outcome == TripOutcome.Delivered && !TripRules.LateWithoutReason(trip)
                     && relation is not { BadTripsInARow: > 0 }, ct);
 
             // The company name is left out of the post when rankings are hidden.
             if (_story is not null && client is not null
-                && s.Outcome is TripOutcome.OnTime or TripOutcome.Late)
+                && s.Outcome is TripOutcome.Delivered or TripOutcome.DeliveredLate)
                 await _story.PostArrivalAsync(db, trip, client,
                     company.RankingsHidden ? null : company.Name, ct);
 
@@ -316,7 +316,7 @@ public sealed partial class TripService : ITripService
         {
             // Revenue becomes the sum of the jet card revenue lines before RecordFlownAsync and
             // the ledger below read it.
-            s = s with { Revenue = jetCardLines.Where(l => l.Category == LedgerCategory.Revenue).Sum(l => l.Amount) };
+            s = s with { Revenue = jetCardLines.Where(l => l.Category == LedgerCategory.CharterRevenue).Sum(l => l.Amount) };
             trip.Revenue = s.Revenue;
         }
 
@@ -345,7 +345,7 @@ public sealed partial class TripService : ITripService
             {
                 db.LedgerEntries.Add(new LedgerEntry
                 {
-                    CompanyId = trip.CompanyId!.Value, OccurredUtc = Now, Category = LedgerCategory.Revenue,
+                    CompanyId = trip.CompanyId!.Value, OccurredUtc = Now, Category = LedgerCategory.CharterRevenue,
                     Amount = s.Revenue, Description = "Charter " + route + ", " + trip.ClientName + AgreedTimeNote(trip),
                     TripId = trip.Id,
                 });
@@ -354,7 +354,7 @@ public sealed partial class TripService : ITripService
             {
                 db.LedgerEntries.Add(new LedgerEntry
                 {
-                    CompanyId = trip.CompanyId!.Value, OccurredUtc = Now, Category = LedgerCategory.Revenue,
+                    CompanyId = trip.CompanyId!.Value, OccurredUtc = Now, Category = LedgerCategory.CharterRevenue,
                     Amount = trip.ChangeFeeAmount,
                     Description = $"Change fee {route}, {trip.ClientName}: the new time they asked for",
                     TripId = trip.Id,
@@ -365,7 +365,7 @@ public sealed partial class TripService : ITripService
             // same base; the change fee stays out of it.
             var taxable = jetCardLines is null
                 ? s.Revenue
-                : jetCardLines.Where(l => l.Category == LedgerCategory.Revenue).Sum(l => l.Amount);
+                : jetCardLines.Where(l => l.Category == LedgerCategory.CharterRevenue).Sum(l => l.Amount);
             // Excise is charged only when every stop is domestic; the collected and remitted
             // entries cancel each other to zero.
             var excise = Itinerary.AllStops(trip, ExciseTax.IsDomestic) ? ExciseTax.Amount(taxable, _money) : 0m;
@@ -464,7 +464,7 @@ public sealed partial class TripService : ITripService
         {
             db.LedgerEntries.Add(new LedgerEntry
             {
-                CompanyId = trip.CompanyId!.Value, OccurredUtc = Now, Category = LedgerCategory.Revenue,
+                CompanyId = trip.CompanyId!.Value, OccurredUtc = Now, Category = LedgerCategory.CharterRevenue,
                 Amount = tip.Amount, Description = $"Tip from {who}, {route}: {tip.Words}", TripId = trip.Id,
             });
             said.Add($"{who} tipped {Usd.Text(tip.Amount)}: {tip.Words}.");
