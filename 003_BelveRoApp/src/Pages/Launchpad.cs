@@ -5,14 +5,10 @@
  * which note it shows, from whether a blocking reason was supplied. RiderChoice starts from the
  * riding state its creator passes in.
  */
-using BelveRo.Contracts.Online;
 using BelveRo.Core.Finance;
 using BelveRo.Core.Fleet;
 using BelveRo.Core.Reputation;
-using BelveRo.Core.World;
-using BelveRo.Core.Markets;
 using BelveRo.Sim;
-using BelveRo.App.Services;
 
 namespace BelveRo.App.Pages;
 
