@@ -241,7 +241,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         foreach (var item in firm.News ?? []) FirmNews.Add(new(item.Label, item.Text));
         // Null news means nothing has been learned. An empty list means there is genuinely
         // nothing, worded differently for a private firm.
-        if (FirmNews.Count == 0) FirmNews.Add(firm.News == null ? new("In the news", NotLearned, Muted: true)
+        if (FirmNews.Count == 0) FirmNews.Add(firm.News == null ? new("In the news", NotLearned, Unknown: true)
             : new KnownLine("In the news", firm.Discretion == "Private" ? "Nothing: it keeps itself out of the news" : "Nothing about it yet"));
         foreach (var item in firm.History) FirmHistory.Add(new(item.Label, item.Text));
         // The place lines are drawn first with the empty cache and no contracts. ShowFirmAsync
@@ -260,7 +260,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         yield return new("Your reach", (known == 0
             ? $"None of its {network.Count} offices yet" : $"{known} of its {network.Count} offices") + (firm.GlobalAccount ? " · its global account" : ""),
             false, firm.GlobalAccount ? "Good" : "",
-            Muted: false, Act: firm.GlobalAccount ? "Preferred at two offices or more: its visits between offices and its global meeting come to you first." : "Be preferred at two of its offices and its travel between them comes to you first.");
+            Unknown: false, How: firm.GlobalAccount ? "Preferred at two offices or more: its visits between offices and its global meeting come to you first." : "Be preferred at two of its offices and its travel between them comes to you first.");
         // Each office line joins its place, people, standing, preferred status and health. Empty
         // parts are dropped, and a "Steady" health is left out.
         foreach (var office in network)

@@ -87,7 +87,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         if (relation is not null && !relation.IsDormant && relation.FirstCallUntilUtc is { } first && first > AppClock.UtcNow)
         {
             HeaderChips.Add(new Data.Views.Chip($"Calls you first until {first.ToString("d MMM", Formats.Usd)}", "Good",
-                Tooltip: "They came with an operator you bought: the trips on their calendar are offered to you first, whatever their loyalty."));
+                ToolTip: "They came with an operator you bought: the trips on their calendar are offered to you first, whatever their loyalty."));
         }
 
         // Discretion is shown as it is: a private client warns, any other value informs.
@@ -96,8 +96,8 @@ public sealed partial class ClientsPageViewModel : PageViewModel
             // The match is exact and case-sensitive, so only the text "Private" warns; every other
             // non-empty value gets the Info tone.
             HeaderChips.Add(discretion == "Private"
-                ? new Data.Views.Chip(discretion, "Warn", Tooltip: "They value their privacy: a flight of theirs you share costs loyalty.")
-                : new Data.Views.Chip(discretion, "Info", Tooltip: "They like attention: a flight of theirs you share earns loyalty, and a notable trip may be in the news."));
+                ? new Data.Views.Chip(discretion, "Warn", ToolTip: "They value their privacy: a flight of theirs you share costs loyalty.")
+                : new Data.Views.Chip(discretion, "Info", ToolTip: "They like attention: a flight of theirs you share earns loyalty, and a notable trip may be in the news."));
         }
 
         // With no relation, the value is "—" and no "/ 100" suffix is added. Otherwise the
@@ -499,7 +499,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         if (f.AtRisk)
         {
             // With no Risk text, the tooltip falls back to the takeover wording.
-            chips.Add(new Data.Views.Chip("At risk", "Warn", Tooltip: f.Risk ?? "Taken over: its account with you is at risk"));
+            chips.Add(new Data.Views.Chip("At risk", "Warn", ToolTip: f.Risk ?? "Taken over: its account with you is at risk"));
         }
 
         // An open account that is also preferred shows only the Preferred chip, not Account as
@@ -516,17 +516,17 @@ public sealed partial class ClientsPageViewModel : PageViewModel
 
         if (f.Talks is { Length: > 0 } talks)
         {
-            chips.Add(new Data.Views.Chip("In talks", "Info", Tooltip: talks));
+            chips.Add(new Data.Views.Chip("In talks", "Info", ToolTip: talks));
         }
 
         if (f.ClosedUtc is { } closed)
         {
-            chips.Add(new Data.Views.Chip("Closed", "Muted", Tooltip: FirmLife.ClosedWords(closed)));
+            chips.Add(new Data.Views.Chip("Closed", "Muted", ToolTip: FirmLife.ClosedWords(closed)));
         }
 
         if (f.Multinational)
         {
-            chips.Add(new Data.Views.Chip("Multinational", "Info", Tooltip: "Offices in several regions: each its own account, its people flying between them"));
+            chips.Add(new Data.Views.Chip("Multinational", "Info", ToolTip: "Offices in several regions: each its own account, its people flying between them"));
         }
 
         // The status reads, for example, "Bank · head office EGLL · part of X"; the group part is
@@ -551,8 +551,8 @@ public sealed partial class ClientsPageViewModel : PageViewModel
     /// <summary>A firm's health where it has one worth naming: struggling warns, growing reads good, anything else leaves the chip out.</summary>
     internal static Data.Views.Chip? HealthChip(string health) => health switch
     {
-        "Struggling" => new Data.Views.Chip("Struggling", "Warn", Tooltip: "Its people are spending less"),
-        "Growing" => new Data.Views.Chip("Growing", "Good", Tooltip: "Its people are spending more"),
+        "Struggling" => new Data.Views.Chip("Struggling", "Warn", ToolTip: "Its people are spending less"),
+        "Growing" => new Data.Views.Chip("Growing", "Good", ToolTip: "Its people are spending more"),
         _ => null,
     };
 

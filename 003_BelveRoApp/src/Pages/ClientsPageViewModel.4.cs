@@ -60,7 +60,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
                 var shuttle = MarkOf(firm, "A shuttle for its people");
                 FirmTravelGaps.Add(shuttle != null
                     ? new KnownLine("A shuttle", "None with you yet", false, "",
-                        Muted: false, $"Offered {shuttle.Label.ToLowerInvariant()} on its account with you ({Status(shuttle)}).", null)
+                        Unknown: false, $"Offered {shuttle.Label.ToLowerInvariant()} on its account with you ({Status(shuttle)}).", null)
                     : new KnownLine("A shuttle", "None with you yet"));
             }
         }
@@ -68,14 +68,14 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         // the call.
         if (FirmDates.Count == 0)
             FirmTravelGaps.Add(new KnownLine("Board meetings", NotLearned, false, "",
-                Muted: true, "Its board meetings and offsites show here once one of its people you know is going.", null));
+                Unknown: true, "Its board meetings and offsites show here once one of its people you know is going.", null));
         // The total of TripsFlown over its known people: people with 2 and 3 trips give "5 in
         // all". The line shows only while the firm's trip list is null and the total is above
         // zero.
         var owed = firm.People.Sum(p => p.TripsFlown);
         if (firm.Trips == null && owed > 0)
             FirmTravelGaps.Add(new KnownLine("Its trips with you", $"{owed} in all", false, "",
-                Muted: false, "Each one shows here once the server lists them.", null));
+                Unknown: false, "Each one shows here once the server lists them.", null));
         // Raised before the early return so the Has flags update even when contracts haven't been
         // read.
         NotifyFirm();
@@ -157,7 +157,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         if (firm.GroupUnknown > 0)
         {
             var more = $"{firm.GroupUnknown} more firm{(firm.GroupUnknown == 1 ? "" : "s")} you don't know";
-            yield return new KnownLine("Its group", more, false, "", Muted: true,
+            yield return new KnownLine("Its group", more, false, "", Unknown: true,
                 "A firm of its group shows here by name once you've booked one of its people.");
         }
         if (firm.FoundedUtc is { } founded)
@@ -200,11 +200,11 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         // Only the stats are learned facts; the account, people and news lines added below are
         // placeholders marked as not learned.
         foreach (var stat in LifeStats(firm)) FirmStats.Add(stat);
-        FirmMarks.Add(new KnownLine("Its account with you", NotLearned, false, "", Muted: true,
+        FirmMarks.Add(new KnownLine("Its account with you", NotLearned, false, "", Unknown: true,
             "Book one of its people and its account with you shows here."));
-        FirmUnmet.Add(new KnownLine("Its people", NotLearned, false, "", Muted: true,
+        FirmUnmet.Add(new KnownLine("Its people", NotLearned, false, "", Unknown: true,
             "You know this firm through its group: its people show here once you book one."));
-        FirmNews.Add(new KnownLine("In the news", NotLearned, Muted: true));
+        FirmNews.Add(new KnownLine("In the news", NotLearned, Unknown: true));
         // Passing null contracts means FillPlaces never sets the read flag or draws the Earth.
         // _firmAt is read with !, so an earlier fill must already have set it.
         FillPlaces(firm, _firmAt!, null);
@@ -221,7 +221,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         { Length: > 0 } named => new KnownLine("Preferred operator", named),
         _ => firm.Summary.Preferred
             ? new KnownLine("Preferred operator", "You", false, "Good")
-            : new KnownLine("Preferred operator", NotLearned, false, "", Muted: true,
+            : new KnownLine("Preferred operator", NotLearned, false, "", Unknown: true,
                 firm.Discretion == "Private"
                     ? "It keeps itself out of the news, so its choice isn't public: you'd know at once if it named you."
                     : ""),

@@ -294,7 +294,7 @@ public sealed partial class ContractsTabViewModel : ObservableObject
         IReadOnlyList<FleetAircraft> fleetNow) =>
         fleetNow.Select(a => (a.Aircraft, Why: a.Aircraft.Type is { } t
                 ? ContractRules.AircraftBlockers(c, legs, t, _options,
-                        new TailCabin(a.Aircraft.Registration, CabinRules.Seats(a.Aircraft, _cabin))).FirstOrDefault()
+                        new TailCabin(a.Aircraft.Registration, CabinRules.Seats(a.Aircraft, _cabin), null, false, null, null)).FirstOrDefault()
                 : "Its type isn't known."))
             .Select(x => new TenderAircraftChoice(x.Aircraft.Id, x.Aircraft.Registration + " · " + x.Aircraft.Type?.DisplayName, x.Why))
             .OrderBy(x => x.Blocker is null ? 0 : 1).ToList();
@@ -370,7 +370,7 @@ public sealed partial class ContractsTabViewModel : ObservableObject
     {
         if (card.IsAgreement && _agreements is not null)
         {
-            if (!AppDialog.Confirm("End this travel agreement early?\n\nNo fee on either side, but each of the firm's travellers you've flown takes it to heart.", "End agreement", "Keep it", Danger: true)) return;
+            if (!AppDialog.Confirm("End this travel agreement early?\n\nNo fee on either side, but each of the firm's travellers you've flown takes it to heart.", "End agreement", "Keep it", warning: true)) return;
             // The agreement's ending message is shown and raised as a toast without a page to
             // open. The contract branch below links the toast to the Ledger instead.
             await RunAsync(async () => { Message = await _agreements.EndAgreementAsync(card.Id); _toasts.Show($"Travel agreement ended", Message, null, "Open"); }, "Couldn't end the agreement");
@@ -395,7 +395,7 @@ public sealed partial class ContractsTabViewModel : ObservableObject
         // without numbers.
         var what = t is null ? "With notice it costs the contract's smaller fee; with less it's a miss."
             : $"With {t.NoticeHours:0} hours' notice it costs {t.NoticedCancelPenaltyPercent:0}% of its price; with less it's a miss, at {t.MissedPenaltyPercent:0}%.";
-        if (!AppDialog.Confirm($"Cancel the {leg.When} flight, {leg.Route}?\n\n{what}", "Cancel flight", "Keep it", Danger: true)) return;
+        if (!AppDialog.Confirm($"Cancel the {leg.When} flight, {leg.Route}?\n\n{what}", "Cancel flight", "Keep it", warning: true)) return;
         await RunAsync(async () =>
         {
             // The service returns the message to show. The toast repeats it under the flight's

@@ -472,7 +472,7 @@ public sealed partial class FinancePageViewModel(IFinanceService finance, Financ
         // method.
         _ = LoadDebtAsync();
         Stats.Clear();
-        Stats.Add(new Stat("Cash", Usd(s.Cash), s.Cash < 0 ? "overdrawn" : "", Negative: s.Cash < 0));
+        Stats.Add(new Stat("Cash", Usd(s.Cash), s.Cash < 0 ? "overdrawn" : "", IsBad: s.Cash < 0));
         var active = s.Loans.Where(l => l.Status == LoanStatus.Active).ToList();
         // Leases are counted on their own, while lease-to-buy, aircraft and training loans count
         // as loans. For example, "2 loans · 1 lease".
@@ -486,11 +486,11 @@ public sealed partial class FinancePageViewModel(IFinanceService finance, Financ
         // Debt is loans plus overdraft; the card is marked negative only when there is an
         // overdraft.
         Stats.Add(new Stat("Debt", Usd(s.Sheet.Loans + s.Sheet.Overdraft),
-            bits.Length > 0 ? bits : "no loans", Negative: s.Sheet.Overdraft > 0));
+            bits.Length > 0 ? bits : "no loans", IsBad: s.Sheet.Overdraft > 0));
         Stats.Add(new Stat("Equity", Signed(s.Sheet.Equity),
-            "assets " + Usd(s.Sheet.Assets), Negative: s.Sheet.Equity < 0));
+            "assets " + Usd(s.Sheet.Assets), IsBad: s.Sheet.Equity < 0));
         Stats.Add(new Stat("Can borrow", Usd(s.CreditAvailable),
-            "limit " + Usd(s.CreditLimit), Negative: s.CreditAvailable <= 0));
+            "limit " + Usd(s.CreditLimit), IsBad: s.CreditAvailable <= 0));
 
         // The headline gives overdraft first, then credit available, then cash with no credit; the
         // built stats are copied into it.

@@ -222,14 +222,14 @@ public sealed partial class FlightPageViewModel : ObservableObject
         var (trip, leg) = activeLeg ?? default;
         // Trip blockers are checked only for an active leg, and any one of them stops the start;
         // all of them are joined into the message.
-        if (leg is { Status: LegStatus.Active } && TripRules.StartBlockers(trip, leg, AppClock.UtcNow) is { Count: > 0 } blockers)
+        if (leg is { Status: LegStatus.Dispatched } && TripRules.StartBlockers(trip, leg, AppClock.UtcNow) is { Count: > 0 } blockers)
         {
             SavedText = string.Join(" ", blockers);
             return null;
         }
         // The crew check applies only to a company trip whose active leg hasn't blocked out yet;
         // the first crew member not aboard gives the message.
-        if (leg is { Status: LegStatus.Active, BlockOutUtc: null } && trip is { IsFreelance: false }
+        if (leg is { Status: LegStatus.Dispatched, BlockOutUtc: null } && trip is { IsFreelance: false }
             && await _trips.ReadinessAsync(null) is { } ready
             && Readiness.CrewNotAboard(ready.Checks).FirstOrDefault() is { } notAboard)
         {
@@ -253,7 +253,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
             }
             // The leg is linked to the flight only while it is active.
             var freelanceFlight = new ActiveFlight($"flight-{AppClock.UtcNow:yyyyMMdd-HHmmss}Z.jsonl", operatorAircraft, AppClock.UtcNow,
-                FlightPurpose.Freelance, false, null, leg.Status == LegStatus.Active ? (Guid?)leg.Id : null, false, null, null);
+                FlightPurpose.Freelance, false, null, leg.Status == LegStatus.Dispatched ? (Guid?)leg.Id : null, false, null, null);
             _pattern = null;
             _patternView = null;
             FuelStartText = $"Freelance for {trip.OperatorName} in {trip.OperatorAircraftRegistration}, {AircraftLabels.Name(trip.OperatorAircraftType)}; the operator fuels it."
@@ -302,7 +302,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
         FuelStartText = fuel.Message + (_modelCaution is { } fuelCaution ? " " + fuelCaution : "");
         // A leg is linked only for a company trip with an active leg.
         var flight = new ActiveFlight($"flight-{AppClock.UtcNow:yyyyMMdd-HHmmss}Z.jsonl", aircraft.Id, AppClock.UtcNow,
-            FlightPurpose.Company, false, null, trip is { IsFreelance: false } && leg is { Status: LegStatus.Active } ? (Guid?)leg.Id : null, false, null, null);
+            FlightPurpose.Company, false, null, trip is { IsFreelance: false } && leg is { Status: LegStatus.Dispatched } ? (Guid?)leg.Id : null, false, null, null);
         _pattern = null;
         _patternView = null;
         _logger.LogInformation("Tracking started for {Registration}; recording to {File}", aircraft.Registration, flight.RecordingFile);
@@ -440,7 +440,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
         // Load's result is assigned inside the test; a missing marker ends the discard.
         if (!HasUnfinishedFlight || (flight = ActiveFlightFile.Load()!) is null) return;
         if (AgentFlying()) { CheckUnfinishedFlight(); return; }
-        if (!AppDialog.Confirm("Discard the unfinished flight?\n\nBefore touchdown it's aborted and counts as never having departed; after touchdown it's saved as landed where it was.", "Discard", "Keep", acceptByDefault: true)
+        if (!AppDialog.Confirm("Discard the unfinished flight?\n\nBefore touchdown it's aborted and counts as never having departed; after touchdown it's saved as landed where it was.", "Discard", "Keep")
             || !HasUnfinishedFlight) return;
         if (AgentFlying()) { CheckUnfinishedFlight(); return; }   // between the confirm and here
         // Cleared before the awaits that follow, so CanResume stays false while the discard runs.

@@ -40,7 +40,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
         var outcome = outbound
             ? "You've landed, so the flight is parked where it stands, its landing counted. Complete it then to settle it."
             : "The flight is aborted: the leg counts as never flown. Fly it again, or cancel the trip.";
-        if (AppDialog.Confirm("Stop tracking?\n\n" + outcome, "Stop", "Keep flying", destructive: true))
+        if (AppDialog.Confirm("Stop tracking?\n\n" + outcome, "Stop", "Keep flying", warning: true))
             _cts?.Cancel();
     }
 

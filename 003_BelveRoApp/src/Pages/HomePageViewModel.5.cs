@@ -310,7 +310,7 @@ public sealed partial class HomePageViewModel : PageViewModel
         "Range" => "Beyond its range",
         "Diversion" => "Decide the diversion",
         "First officer" => !c.Blocks ? "FO on the way" : c.Text.Contains("by airline", StringComparison.Ordinal) ? "FO not here yet" : "No first officer aboard",
-        "Relief pilot" => !c.Blocks ? "Relief pilot" : leg.Status == LegStatus.Ready ? "Relief pilot not aboard" : "No relief pilot",
+        "Relief pilot" => !c.Blocks ? "Relief pilot" : leg.Status == LegStatus.Dispatched ? "Relief pilot not aboard" : "No relief pilot",
         "Captain" or "Crew" => "No crew ready",
         "Duty" => "Out of duty time",
         "Fuel" => c.Blocks ? "No fuel on record" : "Short of the plan",

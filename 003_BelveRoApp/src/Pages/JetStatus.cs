@@ -109,7 +109,7 @@ public sealed class JetStatus(ITripService trips, FlightPageViewModel flight)
 
         // A Planned leg sends the operator to SimBrief. Every other status is treated below as
         // already dispatched.
-        if (leg.Status == LegStatus.Planned)
+        if (leg.Status == LegStatus.Pending)
         {
             return new JetActivity(
                 Headline: "Trip accepted",

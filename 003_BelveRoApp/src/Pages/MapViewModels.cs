@@ -12,7 +12,7 @@ namespace BelveRo.App.Pages;
 /// <summary>One row of the on-site inspection manifest. The reference design's `ManifestRow` adds a
 /// here-and-now note column.</summary>
 public sealed record ManifestRow(string Number, string Name, string Role, Chip State,
-                                 string Note, string ToolTip = "")
+                                 string Note = "", string ToolTip = "")
 {
     /// <summary>
     /// True for any non-empty Note, so an empty string hides the note; Note must not be null, since

@@ -175,7 +175,7 @@ public sealed partial class TendersPageViewModel : PageViewModel
         // stable, so a fleet of A (blocked), B and C (usable) lists as B, C, A.
         IReadOnlyList<TenderAircraftChoice> ChoicesFor(Trip tender) => fleetNow
             .Select(a => (a.Aircraft, fit: a.Aircraft.Type is { } type
-                ? CharterEligibility.Evaluate(tender, type, _options, 0m, new TailCabin(a.Aircraft.Registration, CabinRules.Seats(a.Aircraft, _cabin)))
+                ? CharterEligibility.Evaluate(tender, type, _options, 0m, new TailCabin(a.Aircraft.Registration, CabinRules.Seats(a.Aircraft, _cabin), null, false, null, null))
                 : null))
             .Select(x => new TenderAircraftChoice(x.Aircraft.Id,
                 x.Aircraft.Registration + " · " + x.Aircraft.Type?.DisplayName + (x.fit?.FuelStopNote is null ? "" : " · fuel stop"),
@@ -244,7 +244,7 @@ public sealed partial class TendersPageViewModel : PageViewModel
                 KindChip = t.IsContract ? new Chip("Contract", "Good", "IconRefresh")
                     : !t.IsTender ? new Chip("Booking", "Info", "IconCalendar")
                     : Tones.TenderKind(t.TenderKind),
-                ClosesChip = t.Status == TripStatus.Tendering && t.BidClosesUtc is { } c
+                ClosesChip = t.Status == TripStatus.Tendered && t.BidClosesUtc is { } c
                     ? Tones.TimeLeft("closes " + Ago(c - now), c - now)
                     : t.Status == TripStatus.Booked ? new Chip("Booked", "Good", "IconCheck") : null,
                 Title = t.ClientName + (t.ClientCompany is { } cc && cc != t.ClientName && !t.ClientName.StartsWith(cc, StringComparison.Ordinal) ? ", " + cc : ""),
@@ -260,18 +260,18 @@ public sealed partial class TendersPageViewModel : PageViewModel
                         : $"Price {Usd.Text(t.Price)}  ·  the rest of the trip you took",
                 Status = t.Status switch
                 {
-                    TripStatus.Tendering => $"Closes {t.BidClosesUtc!.Value.ToString("ddd dd MMM HH:mm", Formats.Usd)}Z ({Ago(t.BidClosesUtc.Value - now)})  ·  {v.Bidders} bid{(v.Bidders == 1 ? "" : "s")}"
+                    TripStatus.Tendered => $"Closes {t.BidClosesUtc!.Value.ToString("ddd dd MMM HH:mm", Formats.Usd)}Z ({Ago(t.BidClosesUtc.Value - now)})  ·  {v.Bidders} bid{(v.Bidders == 1 ? "" : "s")}"
                         + (v.MyBid is { } b ? $"  ·  your bid {Usd.Text(b.Price)} with {AircraftLabels.Name(b.AircraftType)}" : "")
                         + (v.MyBid?.VouchedByName is { } vb ? $"  ·  {vb} vouches for you" : ""),
                     TripStatus.Booked when t.IsTender => $"Booked: start by {t.DepartureWindowEndUtc.ToString("ddd dd MMM HH:mm", Formats.Usd)}Z",
                     TripStatus.Booked => $"Booked: the client's ready at {t.OriginIcao} from {t.DepartureWindowStartUtc.ToString("ddd dd MMM HH:mm", Formats.Usd)}Z; be there with the aircraft before then",
                     _ => v.Winner is { IsPlayer: true } ? "You won" : $"Won by {v.Winner?.BidderName ?? "nobody"} at {Usd.Text(v.Winner?.Price ?? 0)} (your bid {Usd.Text(v.MyBid?.Price ?? 0)})",
                 },
-                RowStatus = t.Status == TripStatus.Tendering
+                RowStatus = t.Status == TripStatus.Tendered
                     ? $"Closes {t.BidClosesUtc!.Value.ToString("ddd dd MMM HH:mm", Formats.Usd)}Z  ·  {v.Bidders} bid{(v.Bidders == 1 ? "" : "s")}"
                     : "",
                 HasBid = v.MyBid is not null,
-                IsOpen = t.Status == TripStatus.Tendering,
+                IsOpen = t.Status == TripStatus.Tendered,
                 IsBooked = t.Status == TripStatus.Booked,
                 RouteShort = Itinerary.Route(t),
                 Price = Usd.Text(t.Status == TripStatus.Booked ? t.Price : v.MyBid?.Price ?? t.MarketPrice),

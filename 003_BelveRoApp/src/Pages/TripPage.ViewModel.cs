@@ -258,7 +258,7 @@ public sealed partial class TripPageViewModel
             await pending;
         // A repeat look runs only while the leg is still loaded.
         if (StandLegOf(_trip) is not { } leg || leg.Id != legId
-            || again && leg.Status != LegStatus.Loaded) return;
+            || again && leg.Status != LegStatus.Dispatched) return;
         if (sayLooking) (StandTitle, StandLine) = ($"{leg.ToIcao}: looking for a stand", LookingLine);
         _standLoadFor = leg.Id;
         // Stored before it is awaited, so a look asked meanwhile sees it pending and waits.
@@ -369,7 +369,7 @@ public sealed partial class TripPageViewModel
         // Looks again only when the service is on and CanTakeOff holds, for the current leg while
         // it is loaded.
         if (_stands is not { On: true, CanTakeOff: true }
-            || StandLegOf(_trip) is not { } leg || leg.Id != legId || leg.Status != LegStatus.Loaded)
+            || StandLegOf(_trip) is not { } leg || leg.Id != legId || leg.Status != LegStatus.Dispatched)
             return Task.CompletedTask;
         // Before a landing, a stand already stored for the leg is kept and no look runs.
         if (!landed && leg.ArrivalStandJson is not null) return Task.CompletedTask;

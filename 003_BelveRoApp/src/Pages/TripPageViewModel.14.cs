@@ -38,7 +38,7 @@ public sealed partial class TripPageViewModel : PageViewModel
         if (!landed || _marshaller == null) return;
 
         var leg = _trip?.Legs.FirstOrDefault(l => l.Id == legId);
-        if (leg == null || leg.Status != LegStatus.InProgress) return;
+        if (leg == null || leg.Status != LegStatus.Dispatched) return;
 
         // Guidance runs only when the saved stand parses and lies at the leg's destination; a
         // stand saved for another airport is ignored.

@@ -117,7 +117,7 @@ public sealed partial class TripPageViewModel : PageViewModel
         // freelance trip. For example, a two-leg trip whose first leg shows Completed fails the
         // check even if no block-out time was recorded.
         CanGiveToCrew = trip is not null && trip.FirstBlockOutUtc is null
-            && trip.Legs.All(l => l.BlockOutUtc is null && l.Status != LegStatus.Completed)
+            && trip.Legs.All(l => l.BlockOutUtc is null && l.Status != LegStatus.Flown)
             && !_flight.IsTracking && !_flight.IsRemote
             && !trip.IsFreelance;
     }

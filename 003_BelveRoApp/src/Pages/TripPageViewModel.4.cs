@@ -275,8 +275,7 @@ public sealed partial class TripPageViewModel : PageViewModel
             string time = l.Status switch
             {
                 LegStatus.Dispatched => $"OFP alternate {l.OfpAlternateIcao ?? "none"}, ramp fuel {l.OfpPlannedRampFuelLb:N0} lb, block {l.OfpPlannedBlockMinutes:N0} min",
-                LegStatus.Completed => $"Landed at {l.ArrivalIcao} {l.CompletedUtc:HH:mm}Z",
-                LegStatus.Active => string.Empty,
+                LegStatus.Flown => $"Landed at {l.ArrivalIcao} {l.CompletedUtc:HH:mm}Z",
                 _ when Core.Trips.TripRules.WaitsForClient(t, l) => $"Client ready {Z(l.WindowStartUtc.Value)}",
                 _ when l.IsOccupied && l.WindowStartUtc is not null => "Leaves when you're ready",
                 _ => "",
@@ -296,8 +295,8 @@ public sealed partial class TripPageViewModel : PageViewModel
             // last means the leg reaches the itinerary leg's destination. An active leg hasn't got
             // there yet, and a completed one counts only if it actually arrived there rather than
             // somewhere else.
-            bool last = rules is not null && l.ToIcao == rules.ToIcao && l.Status != LegStatus.Active
-                && (l.Status != LegStatus.Completed || l.ArrivalIcao == rules.ToIcao);
+            bool last = rules is not null && l.ToIcao == rules.ToIcao && l.Status != LegStatus.Dispatched
+                && (l.Status != LegStatus.Flown || l.ArrivalIcao == rules.ToIcao);
             // For a whole leg, a block text such as 1:30 becomes 1h 30m. Legs that split an
             // itinerary leg read "fuel stop" or "on to" its destination, and a repositioning leg
             // shows the trip's repositioning distance when it is above zero.
@@ -315,7 +314,7 @@ public sealed partial class TripPageViewModel : PageViewModel
                 bar,
                 // The leg that reaches the itinerary leg's destination carries its price.
                 last && !t.IsFerry && !t.IsFreelance ? Usd(rules!.Price) : "",
-                flying is not null ? "Info" : l.Status switch { LegStatus.Dispatched => "Accent", LegStatus.Completed => "Good", _ => isNext ? "Info" : "Muted" },
+                flying is not null ? "Info" : l.Status switch { LegStatus.Dispatched => "Accent", LegStatus.Flown => "Good", _ => isNext ? "Info" : "Muted" },
                 isNext,
                 l.FlightNumber ?? ""));
         }
@@ -326,13 +325,13 @@ public sealed partial class TripPageViewModel : PageViewModel
         DecisionText = !AwaitingDecision
             ? ""
             : t.IsFerry ? $"You landed at {t.DivertedAtIcao}, not at {t.DestinationIcao}. End here (the jet stays at {t.DivertedAtIcao}) or continue to {t.DestinationIcao}."
-            : $"You landed at {t.DivertedAtIcao} with the client, not at {t.Legs.Where(l => l.IsOccupied && l.Status == LegStatus.Completed).MaxBy(l => l.Sequence)?.ToIcao ?? t.DestinationIcao} or the filed alternate. " +
+            : $"You landed at {t.DivertedAtIcao} with the client, not at {t.Legs.Where(l => l.IsOccupied && l.Status == LegStatus.Flown).MaxBy(l => l.Sequence)?.ToIcao ?? t.DestinationIcao} or the filed alternate. " +
               $"End here: paid minus {_economy.Penalties.DiversionPercent:0}%. Continue: fly on, paid minus {_economy.Penalties.AlternatePercent:0}%. " +
               $"Strand: you pay {_economy.Penalties.CancelAfterIntermediateLandingPercent + _economy.Penalties.RecoveryCostPercent:0}% of the price.";
 
         var next = TripRules.NextLeg(t);
         // Only a Booked next leg with no pending diversion asks for dispatch.
-        NeedsDispatch = next is not null && next.Status == LegStatus.Booked && !AwaitingDecision;
+        NeedsDispatch = next is not null && next.Status == LegStatus.Pending && !AwaitingDecision;
         UpdatePlanOption(next);
         // SimBrief asks for an identity only when planning is possible and none is stored.
         NeedsSimBrief = CanPlan && AccountSettings.Load().SimBriefIdentity.Length == 0;
@@ -364,7 +363,7 @@ public sealed partial class TripPageViewModel : PageViewModel
             ? ""
             : flying is not null
             ? InFlightLine(next, flying, _flight.IsTracking || _flight.AwaitingCompletion || _flight.IsRemote)
-            : next.Status == LegStatus.Booked
+            : next.Status == LegStatus.Pending
             ? $"Next: plan leg {next.Sequence}, {next.FromIcao} → {next.ToIcao}, in SimBrief, then fetch its OFP."
             : blockers.Count > 0
             ? blockers[0]

@@ -477,7 +477,7 @@ public sealed partial class TripPageViewModel : PageViewModel
     /// <summary>
     /// Every confirm in the page uses this destructive Yes/No dialog.
     /// </summary>
-    private static bool Confirm(string text) => AppDialog.Confirm(text, "Yes", "No", destructive: true);
+    private static bool Confirm(string text) => AppDialog.Confirm(text, "Yes", "No", warning: true);
 
     private static string Usd(decimal v) => Core.Economy.Usd.Text(v);
 

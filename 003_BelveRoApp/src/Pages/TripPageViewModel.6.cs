@@ -112,7 +112,7 @@ public sealed partial class TripPageViewModel : PageViewModel
 
             // A start line only for a Planned or Dispatched leg that has not left, on a trip that
             // has not diverted; otherwise StartAt stays "".
-            StartAt = next.Status is LegStatus.Planned or LegStatus.Dispatched && !LegProgress.HasLeft(next) && t.DivertedAtIcao == null
+            StartAt = next.Status is LegStatus.Pending or LegStatus.Dispatched && !LegProgress.HasLeft(next) && t.DivertedAtIcao == null
                 ? StartLine(next.FromIcao, b.Tail, AircraftLabels.Name(b.AircraftName)) : "";
             FirstOfficer = b.FirstOfficer;
             DepartureFbo = b.DepartureFbo.Length > 0 ? b.DepartureFbo : "No FBO listed";
@@ -245,7 +245,7 @@ public sealed partial class TripPageViewModel : PageViewModel
         // "flown" here counts occupied legs, whatever their status; positioning legs are left out
         // and reported separately.
         var flown = t.Legs.Where(l => l.IsOccupied).ToList();
-        var done = flown.Count(l => l.Status == LegStatus.Completed);
+        var done = flown.Count(l => l.Status == LegStatus.Flown);
 
         // The contract sum with its bonus; on a freelance ride, the pilot's share of the price.
         TripStats.Clear();

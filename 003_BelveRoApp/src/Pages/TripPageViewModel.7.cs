@@ -402,7 +402,7 @@ public sealed partial class TripPageViewModel : PageViewModel
             && !trip.IsFreelance && trip.DivertedAtIcao is null
             ? TripRules.NextLeg(trip) : null;
         // A leg already under way has no stand to draw.
-        return leg is { Status: LegStatus.Planned or LegStatus.Ready } ? leg : null;
+        return leg is { Status: LegStatus.Pending or LegStatus.Dispatched } ? leg : null;
     }
 
     /// <summary>Start drawing the stand for the trip's next leg. A leg change (or no leg at
@@ -418,7 +418,7 @@ public sealed partial class TripPageViewModel : PageViewModel
         if (leg is null) { HasStand = false; StandMissed = false; return; }
         // The client's own watch: a delay or a gate change lands as it happens,
         // not when somebody next presses the tool.
-        if (leg.Status == LegStatus.Planned) Watch(leg);
+        if (leg.Status == LegStatus.Pending) Watch(leg);
         // The leg is the SAME one the panel's showing: a refresh to resume the draw it
         // just broke, or a boarding with the door already shut, never
         // a wipe back to "looking". In every other case the panel forgets first.

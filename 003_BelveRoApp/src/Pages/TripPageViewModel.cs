@@ -298,9 +298,9 @@ public sealed partial class TripPageViewModel : PageViewModel
             : $"{r.Registration} can fly this leg now.";
         // Row order is blockers ("Bad"), then cautions ("Warn"), then passing checks ("Good").
         // Each group keeps the order the checks came in.
-        var rows = blockers.Select(c => new ReadinessRow(c.Label, c.Text, Level: "Bad", Icon: "IconClose"))
-            .Concat(warnings.Select(c => new ReadinessRow(c.Label, c.Text, Level: "Warn", Icon: "IconAlertCircleOutline")))
-            .Concat(r.Checks.Where(c => c.Ok).Select(c => new ReadinessRow(c.Label, c.Text, Level: "Good", Icon: "IconCheck")))
+        var rows = blockers.Select(c => new ReadinessRow(c.Label, c.Text, Tone: "Bad", Icon: "IconClose"))
+            .Concat(warnings.Select(c => new ReadinessRow(c.Label, c.Text, Tone: "Warn", Icon: "IconAlertCircleOutline")))
+            .Concat(r.Checks.Where(c => c.Ok).Select(c => new ReadinessRow(c.Label, c.Text, Tone: "Good", Icon: "IconCheck")))
             .ToList();
         return (chip, line, rows);
     }
