@@ -5,14 +5,10 @@
  * which note it shows, from whether a blocking reason was supplied. RiderChoice starts from the
  * riding state its creator passes in.
  */
-using BelveRo.Contracts.Online;
 using BelveRo.Core.Finance;
 using BelveRo.Core.Fleet;
 using BelveRo.Core.Reputation;
-using BelveRo.Core.World;
-using BelveRo.Core.Markets;
 using BelveRo.Sim;
-using BelveRo.App.Services;
 
 namespace BelveRo.App.Pages;
 
@@ -41,7 +37,7 @@ public sealed partial class LateRemedyRow : CommunityToolkit.Mvvm.ComponentModel
     /// The blocked parameter is declared non-nullable but is stored in a nullable property. Callers
     /// pass null to mean the remedy can be taken; any non-null string marks it unavailable.
     /// </summary>
-    public LateRemedyRow(string key, string label, string price, string effect, string blocked)
+    public LateRemedyRow(string key, string label, string price, string effect, string? blocked = null)
     {
         Key = key;
         Label = label;
