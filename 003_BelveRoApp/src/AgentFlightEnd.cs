@@ -28,7 +28,7 @@ internal static class AgentFlightEnd
 
         // The flight carries the reason it was let go, and the person's words are only in the
         // tracker; copy them across so the server does not say a generic thing a person did not say.
-        var s = tracker.Abandoned is { } a ? flight with { Stopped = new FlightStop(a.AtUtc, a.Reason) } : flight;
+        var s = tracker.Abandoned is { } a ? flight with { Stopped = new FlightStop(a.At, a.Reason) } : flight;
 
         // A missing block-out time wins over completeness. Otherwise a complete tracker reads as
         // landed where it was, and anything else as never departed.

@@ -159,7 +159,7 @@ internal sealed class AgentStand : IAsyncDisposable
 
             // Arrived, then touchdown or rollout, then the airborne case are tested in that order,
             // and each branch returns, so one sample posts at most one item.
-            if (phase == FlightPhase.Arrived)
+            if (phase == FlightPhase.Parked)
             {
                 // Block-in, once per watch.
                 if (watch.Parked())
@@ -172,7 +172,7 @@ internal sealed class AgentStand : IAsyncDisposable
                 return;
             }
 
-            if (phase is FlightPhase.TouchedDown or FlightPhase.Rollout)
+            if (phase is FlightPhase.Landed)
             {
                 // The arrival is read once after the touchdown as well.
                 if (!watch.LandedDone && _gate.On && watch.Landed())
@@ -500,7 +500,7 @@ internal sealed class AgentStand : IAsyncDisposable
         // A leg is returned only when the trip is active, not freelance and not diverted, and its
         // next leg is in progress and is the watched one.
         if (trip is null || trip.IsFreelance || trip.DivertedAtIcao is not null
-            || TripRules.NextLeg(trip) is not { Status: LegStatus.InProgress } leg
+            || TripRules.NextLeg(trip) is not { Status: LegStatus.Dispatched } leg
             || leg.Id != watch.LegId)
         {
             return null;

@@ -1,5 +1,6 @@
 using BelveRo.Contracts;
 using BelveRo.Core.Domain;
+using BelveRo.Core.Fleet;
 using BelveRo.Core.Pilot;
 using BelveRo.Core.Tracking;
 using BelveRo.Core.Trips;
@@ -55,7 +56,7 @@ internal sealed class AgentStarts(
         new(
             string.Empty,
             Guid.Empty,
-            FlightPurpose.Leg,
+            FlightPurpose.Company,
             null,
             null,
             why);
@@ -135,7 +136,7 @@ internal sealed class AgentStarts(
         string? loose = await AtAirportProblemAsync(
             here, aircraft.LocationIcao, $"{aircraft.Registration} is at {aircraft.LocationIcao}", ct)
             ?? await WrongAircraftAsync(here, aircraft.Type?.JetCardName, aircraft.Registration, ct);
-        return new AgentStartPlan(title, id, FlightPurpose.Leg, none, null, loose);
+        return new AgentStartPlan(title, id, FlightPurpose.Company, none, null, loose);
     }
 
     private async Task<AgentStartPlan?> LegAsync(
@@ -180,7 +181,7 @@ internal sealed class AgentStarts(
         return new AgentStartPlan(
             $"{aircraft.Registration}, {route}",
             aircraft.Id,
-            FlightPurpose.Leg,
+            FlightPurpose.Company,
             leg.Id,
             null,
             problem);

@@ -13,9 +13,6 @@ using BelveRo.Core.Pilot;
 
 namespace BelveRo.Data;
 
-/// <summary>A gauge on the developer page.</summary>
-public sealed record DeveloperFigure(string Label, string Value);
-
 /// <summary>
 /// Holds no save data between calls; each call works on its own contexts, so no tracked entity
 /// outlives a method.

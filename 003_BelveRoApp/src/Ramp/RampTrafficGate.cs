@@ -104,7 +104,7 @@ public sealed class RampTrafficGate
     /// has the simulated ramp traffic switched on already, or this PC's mode is on on an account
     /// that administers the world.
     /// </summary>
-    internal static bool Offers(bool signedIn, bool worldOn, bool developerTools, bool? admin)
+    internal static bool Offers(bool signedIn, bool worldOn, bool developerTools = false, bool? admin = null)
         => signedIn && (worldOn || (developerTools && admin == true));
 
     /// <summary>The account's role now: the world's switch needs no question; otherwise the question on first use.</summary>

@@ -246,7 +246,8 @@ public sealed class StandService
 
             // Business jets and turboprops are flagged for Rank; every other class, and a null
             // class, are not.
-            var businessClass = cls is AircraftClass.BusinessJet or AircraftClass.Turboprop;
+            var businessClass = cls is AircraftClass.VeryLightJet or AircraftClass.LightJet or AircraftClass.MidsizeJet
+                or AircraftClass.SuperMidsizeJet or AircraftClass.UltraLongRangeJet or AircraftClass.Turboprop;
 
             // A null span means no fit can be judged: no new stand is then picked, and the card
             // falls back to LoadFirstLine.
@@ -261,7 +262,7 @@ public sealed class StandService
             // forces a fresh pick.
             var keptRow = kept is null ? null : ranked.FirstOrDefault(r => Same(r, kept));
             string? advice = null;
-            var anyFits = ranked.AnyFits();
+            var anyFits = StandPicker.AnyFits(ranked);
 
             // A stand kept for another FBO yields to this FBO's nearer stand.
             var keep = kept is not null && !kept.ByHand && kept.FboId != leg.ArrivalFboId;
@@ -370,7 +371,7 @@ public sealed class StandService
     {
         // A taken stand is refused, and so is a too-small one when the given list holds any stand
         // that fits; without a list a free stand is taken even if small.
-        if (!row.Free || (!row.Fits && among is not null && among.AnyFits()))
+        if (!row.Free || (!row.Fits && among is not null && StandPicker.AnyFits(among)))
             return null;
         // Marked as by hand, so later looks keep it while it is free, whatever its fit.
         var chosen = Chosen(row, leg.ArrivalFboId, true, leg.ToIcao);
