@@ -42,7 +42,7 @@ public sealed partial class TripService : ITripService
         var weather = h.Kind == HappeningKind.WeatherChoice;
         // This is true only for weather that closes the origin side. For example, weather at the
         // origin skips the slot clearing and _cabins.RerouteAsync but still gets WeatherCarAsync.
-        var departure = weather && WeatherChoices.SideOf(h) == ClosedSide.Origin;
+        var departure = weather && WeatherChoices.SideOf(h) == ClosedSide.Departure;
         // An airport closure, or weather at the destination side, refreshes the destination runway
         // and frees the slots held at the airport the trip was booked to.
         if (h.Kind == HappeningKind.WeatherChoice || weather && !departure)
@@ -98,7 +98,7 @@ public sealed partial class TripService : ITripService
             if (!h.Judged) { h.Judged = true; h.Loyalty = 0; }
         }
         var loyalty = HappeningRules.Loyalty(happenings);
-        var rep = happenings.Where(h => h.Judged && h.Kind == HappeningKind.OnTime && h.Loyalty < 0).Sum(h => h.Loyalty);
+        var rep = happenings.Where(h => h.Judged && h.Loyalty < 0).Sum(h => h.Loyalty);
         if (rep < 0)
         {
             // The sum of the negative on-time loyalties is scaled by the patience style minus one.

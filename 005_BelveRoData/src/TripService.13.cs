@@ -113,7 +113,7 @@ public sealed partial class TripService : ITripService
 
     /// <summary>
     /// Other kinds of happening, and non-reroute defaults, are resolved directly and return null. A
-    /// weather reroute falls back to Wait if RerouteProblemsAsync reports any problem. Only a
+    /// weather reroute falls back to Wait if DivertOfferBlockersAsync reports any problem. Only a
     /// reroute that is kept returns RerouteAsync's result.
     /// </summary>
     private async Task<string?> ResolveDefaultAsync(SaveDbContext db, Trip trip, TripLeg leg, TripHappening h, HappeningOptions o, CancellationToken ct)
@@ -124,7 +124,7 @@ public sealed partial class TripService : ITripService
             await ResolveAsync(db, trip, leg, h, choice, HappeningResolver.Default, o, ct);
             return null;
         }
-        List<string>? problems = await RerouteProblemsAsync(db, trip, leg, h, o, ct);
+        List<string>? problems = await DivertOfferBlockersAsync(db, trip, leg, h, o, ct);
         if (problems is { Count: > 0 }) choice = HappeningChoice.Wait;
         // The leg ids, the booked destination and the dispatched flag are captured before
         // ResolveAsync, so RerouteAsync receives them as they stood before the choice was applied.

@@ -59,7 +59,7 @@ public sealed partial class TripService : ITripService
                 last = (lands, inHand.DestinationIcao);
         }
 
-        pass.Bookings ??= await db.Trips.AsNoTracking()
+        pass.Bookings ??= await db.Trips.AsNoTracking().Include(t => t.Legs)
             .Where(t => t.Status == TripStatus.Booked && t.CompanyId == company.Id && t.CaptainId == null)
             .ToListAsync(ct);
 
@@ -80,7 +80,7 @@ public sealed partial class TripService : ITripService
 
         // Gives the aircraft a trip is flown on, compared with the jet to decide whether that trip
         // moves it.
-        Guid? JetOf(Trip t) => t.AircraftId ?? (t.CompanyId == company.Id ? null : t.AircraftId);
+        Guid? JetOf(Trip t) => t.Legs.FirstOrDefault(l => l.AircraftId != null)?.AircraftId;
     }
 
     /// <summary>

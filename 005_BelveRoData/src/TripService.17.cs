@@ -120,7 +120,7 @@ public sealed partial class TripService : ITripService
             // created.
             data = AssistantActions.PickDate(upcoming, now, o.Plans) is { } pick
                 ? new AssistantData(EntryId: pick.Id, Title: pick.Title,
-                    PlaceIcao: pick.PlaceIcao, DesiredUtc: pick.StartUtc)
+                    PlaceIcao: pick.PlaceIcao, StartUtc: pick.StartUtc)
                 : new AssistantData();
         }
         else

@@ -45,8 +45,8 @@ public sealed partial class TripService : ITripService
             var (whom, assistant) = await TellAsync(db, trip.Client, trip.ClientName, ct);
             var route = Itinerary.Route(trip, " → ");
             var data = new AssistantData(
-                null, DueUtc: firstOut, ToUtc: draw.ToUtc, PartyChange: draw.PartyChange,
-                FirstBlockOut: route, AnswerByUtc: draw.AnswerByUtc);
+                null, FromUtc: firstOut, ToUtc: draw.ToUtc, PartyChange: draw.PartyChange,
+                Route: route, AnswerByUtc: draw.AnswerByUtc);
             var contact = new ClientContact
             {
                 CompanyId = companyId, ClientId = trip.ClientId!.Value, TripId = trip.Id, Kind = "day-before",

@@ -25,7 +25,7 @@ public sealed partial class TripService : ITripService
         // The regulars we still hold whom we owe a look …
         var due = (await db.ClientRelations.AsNoTracking()
             .Where(r => r.CompanyId == companyId && r.Loyalty >= o.Quote.LoyaltyFrom && !r.IsDormant)
-            .Select(r => r.ClientId).ToListAsync(ct)).Where(AssistantActions.OwedALook).ToList();
+            .Select(r => r.ClientId).ToListAsync(ct)).Where(id => AssistantActions.QuoteAskUtc(id, now, o.Quote) <= now).ToList();
         if (due.Count == 0) return lines;
 
         // … minus any still awaiting a first quote: no double-asking.
@@ -39,7 +39,7 @@ public sealed partial class TripService : ITripService
 
         // Their open, unbooked non-trip agenda dates still ahead.
         var entries = await db.ClientAgendaEntries.Where(e => due.Contains(e.ClientId)
-            && e.Status == AgendaStatus.Planned && e.Kind != ClientAgendaKind.Trip
+            && e.Status == AgendaStatus.Planned
             && e.FirmDateKey == null && e.ProjectId == null && e.StartUtc > now).ToListAsync(ct);
         // The lookup returns an empty sequence for a client with no entries, so QuoteDate gets
         // that and may return null.
@@ -61,14 +61,11 @@ public sealed partial class TripService : ITripService
             var at = trip.DeadlineUtc is not null ? trip.DepartureWindowEndUtc : TripRules.LegStartUtc(trip, 1);
 
             var data = new AssistantData(
-                FromAgendaEntryId: date.Id,
-                Act: date.Title,
-                TouchMode: null,
-                TouchAtUtc: at,
-                SeatKey: null, IssueState: false, ExpiresUtc: null, CurrentStartUtc: null,
-                TripId: null, TripPhase: null, TripRoute: route,
-                TripPax: trip.Pax, TripQuote: trip.Price, AssetValue: null,
-                Risk: 0, Block: false,
+                EntryId: date.Id,
+                Title: date.Title,
+                StartUtc: at,
+                Route: route,
+                Pax: trip.Pax, MarketUsd: trip.Price,
                 AnswerByUtc: now.AddHours(o.Quote.AnswerHours));
 
             var contact = new ClientContact

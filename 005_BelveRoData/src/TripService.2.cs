@@ -137,6 +137,9 @@ public sealed partial class TripService : ITripService
     internal static bool PlayersOwn(Trip b)
         => b.SubcharterId == null && b.BookedCaptainId == null;
 
+    /// <summary>A trip queued for a hired crew: a captain booked on it.</summary>
+    internal static bool CrewsQueued(Trip b) => b.BookedCaptainId != null;
+
     /// <summary>The terms of taking an offered job: its jet, departure, miss
     /// time and cost, any clash, repositioning and blockers.</summary>
     public async Task<BookingTerms?> BookingTermsAsync(Guid jobId, CancellationToken ct = default)
@@ -187,6 +190,21 @@ public sealed partial class TripService : ITripService
         // With a limit of 14:00 and an expiry of 16:00, the result is 16:00. With no expiry, the
         // limit is used.
         return booking.ExpiresUtc is { } expires && expires > limit ? expires : limit;
+    }
+
+    /// <summary>What missing a booking and what cancelling it now would cost, each with its words;
+    /// a contract trip pays the contract's percentages.</summary>
+    private (decimal MissFee, string MissCost, decimal CancelFee, string CancelCost) Costs(Trip booking, DateTime now)
+    {
+        var contract = booking.IsContract ? _contractRules : null;
+        var missPercent = contract?.MissedPenaltyPercent ?? TripRules.MissFeePercent(_money);
+        var cancelPercent = contract is not null
+            ? BelveRo.Core.Contracts.ContractRules.CancelNowPercent(booking, now, contract)
+            : TripRules.CancelNowFeePercent(booking, now, _money);
+        var missFee = Math.Round(TripRules.FeeBase(booking) * missPercent / 100m, 0);
+        var cancelFee = Math.Round(TripRules.FeeBase(booking) * cancelPercent / 100m, 0);
+        return (missFee, $"missing it costs {Usd.Text(missFee)} ({missPercent:0}%)",
+            cancelFee, cancelFee > 0 ? $"cancelling now costs {Usd.Text(cancelFee)} ({cancelPercent:0}%)" : "cancelling now is free");
     }
 
     /// <summary>Put the trip in hand back on the bookings board.</summary>

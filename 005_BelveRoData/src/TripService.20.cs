@@ -54,7 +54,7 @@ public sealed partial class TripService : ITripService
         var loyalty = (await db.ClientRelations.AsNoTracking()
             .Where(r => r.ClientId == clientId && r.CompanyId == companyId)
             .Select(r => r.Loyalty)
-            .FirstOrDefaultAsync(ct)).GetValueOrDefault();
+            .FirstOrDefaultAsync(ct));
 
         // Copied into a list first, so the query captures a plain list.
         var kinds = AssistantActions.Kinds.ToList();

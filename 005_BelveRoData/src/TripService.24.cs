@@ -58,7 +58,7 @@ public sealed partial class TripService : ITripService
         // Season months are passed only when the destination lists at least one; otherwise null.
         var season = charterAirports?.TryGetValue(trip.DestinationIcao, out var season_dest) == true
             && season_dest.SeasonMonths.Count > 0 ? season_dest.SeasonMonths : null;
-        var legNm = await LegsNmAsync(trip, ct);
+        var legNm = await FlownDetoursAsync(trip, ct);
         var back = ReturnLater.Book(trip, client, Now, minimum, _charter, _money, _random, stampCountry,
             stampCoord, holidays, season, legNm);
         if (back is null) return;
@@ -89,8 +89,8 @@ public sealed partial class TripService : ITripService
         db.Trips.Add(back);
 
         await CallOnCardAsync(db, back, JetCardCallSource.WayHome, ct);
-        // OnReturnSaved runs only after the batch saves, and it never runs without a save tracker.
-        _market?.OnSaved(db, batch => OnReturnSaved(batch, back));
+        // The return counts as posted only after the batch saves, and it never runs without a save tracker.
+        _market?.OnSaved(db, batch => batch.Posted(back, Now));
         _log.LogInformation("{Client} booked their return {From}->{To} for {Departs:yyyy-MM-dd HH:mm}Z{Direct}",
             back.ClientName, back.OriginIcao, back.DestinationIcao, back.DepartureWindowStartUtc,
             back.DirectToPlayer ? ", offered to you only" : "");

@@ -27,8 +27,8 @@ public sealed partial class TripService : ITripService
 
         // The exchange's own first-call wait, named in the answer.
         var plans = AssistantSettings.Plans;
-        var (trip, why) = await _boardTime.PostDateAsync(db, entry, companyId, title: "Told by " + card.Name + ": " + entry.Title,
-            hoursToFirstCall: plans.FirstCallHours, now: now, ct: ct);
+        var (trip, why) = await _boardTime.PostDateAsync(db, entry, companyId, null, "Told by " + card.Name + ": " + entry.Title,
+            plans.FirstCallHours, now, ct);
         return trip is null
             ? (false, why ?? "No job can be made for that date.")
             : (true, string.Create(CultureInfo.InvariantCulture,

@@ -31,10 +31,10 @@ public sealed partial class TripService : ITripService
         // SingleAsync throws unless exactly one company row exists.
         var company = await board.Companies.AsNoTracking().SingleAsync(ct);
         var planes = await board.Trips.AsNoTracking()
-            .Where(t => t.Status == TripState.Booked && t.CompanyId == company.Id)
+            .Where(t => t.Status == TripStatus.Booked && t.CompanyId == company.Id)
             .ToListAsync(ct);
         var peopled = await board.Trips.AsNoTracking()
-            .Where(t => t.Status == TripState.EnRoute && t.CaptainId == null)
+            .Where(t => t.Status == TripStatus.Accepted && t.CaptainId == null)
             .ToListAsync(ct);
         // Left as a query, not a list, so it is composed into the aircraft query below instead of
         // being loaded first.
@@ -51,14 +51,14 @@ public sealed partial class TripService : ITripService
         var airborne = fleet.FirstOrDefault(a => assigned.Contains(a.Id)) ?? fleet.FirstOrDefault();
         // Keyed by trip, so two live subcharters on one trip make this throw.
         var outsource = await board.Subcharters.AsNoTracking()
-            .Where(s => s.Status is SubcharterQuoteState.AwaitingOperator or SubcharterQuoteState.TentativelyHeld or SubcharterQuoteState.Confirmed)
+            .Where(s => s.Status is SubcharterStatus.Confirmed or SubcharterStatus.Positioning or SubcharterStatus.Flying)
             .ToDictionaryAsync(s => s.TripId, ct);
         var clashOf = await ClashFinderAsync(
             board, company,
             peopled,
-            new Clashable<Trip>(planes.Where(PlayersOwn).ToList()),
+            planes.Where(PlayersOwn).ToList(),
             ct,
-            new Clashable<Trip>(planes.Where(CrewsQueued).ToList()),
+            planes.Where(CrewsQueued).ToList(),
             airborne?.Id);
         // OfType drops bookings with no client, and Distinct keeps the lookup list short.
         var bookingClientIds = planes.Select(b => b.ClientId).OfType<Guid>().Distinct().ToList();
@@ -136,7 +136,7 @@ public sealed partial class TripService : ITripService
             // The booking's own first officer, when the aircraft calls for one (never on a sandbox).
             var type = own?.Type;
             (string, Guid?, bool)? copilotLine = type is not null && !company.IsSandbox && CrewRules.NeedsFirstOfficer(type) && trip.BookedCaptainId is null
-                ? await FirstOfficerLineAsync(board, type, own!.LocationIcao, departs, now, ct) : null;
+                ? await FoAdvice(board, type, own!.LocationIcao, now, departs, ct) : null;
             // A freelance, sold-off or already crewed booking is not checked for clashes.
             var clash = trip.IsFreelance || operatorPaying is not null || trip.BookedCaptainId is not null ? null : clashOf(trip);
             rows.Add(new BookingView(

@@ -26,12 +26,12 @@ public sealed partial class TripService : ITripService
 			{
 				// The record copy gets its own Warnings list, so the caller's check is left
 				// unchanged.
-				OfpCheck stillResting = check with { };
-				stillResting.Warnings = [.. check.Warnings,
+				OfpCheck stillResting = check with {
+				Warnings = [.. check.Warnings,
 						string.Create(inv,
 								$"{p.Name}, {role}, lands at {leg.FromIcao} "
 								+ $"{dutyEnds:ddd HH:mm}Z "
-								+ $"by airline.")];
+								+ $"by airline.")] };
 				return stillResting;
 			}
 			return check;
@@ -71,8 +71,7 @@ public sealed partial class TripService : ITripService
 		// Moved only after the message is built, so it still names the origin airport.
 		p.LocationIcao = leg.FromIcao;
 		p.ArrivesUtc = dutyEnd;
-		OfpCheck flown = check with { };
-		flown.Warnings = [.. check.Warnings, done];
+		OfpCheck flown = check with { Warnings = [.. check.Warnings, done] };
 		return flown;
 	}
 }

@@ -54,7 +54,7 @@ public sealed partial class TripService : ITripService
             {
                 settlement = TripRules.Cancel(trip, Now, _money);
                 // The rule result is booked against this same context before the single save.
-                await BookAsync(db, trip, settlement, ct);
+                await SettleAsync(db, trip, settlement, null, false, null, ct);
             }
             // The changes tracked on this context by the release and by the booking are written
             // here in one call.

@@ -116,7 +116,7 @@ public sealed partial class TripService : ITripService
                 .TryGetValue(job.MinClass, out var profile))
             ClientCancels.Requote(job, profile, _charter, _money,
                 _boardTime is null ? null : await _boardTime.CountryAsync(job.OriginIcao, ct),
-                await LegsNmAsync(job, ct));
+                await FlownDetoursAsync(job, ct));
         // The new job keeps the old agenda entry, so its own must-go check sees the same
         // importance.
         job.AgendaEntryId = trip.AgendaEntryId;
@@ -160,6 +160,16 @@ public sealed partial class TripService : ITripService
             job.Type is TripType.Executive,
             _boardTime is { } board ? board.PositionsAsync : WorldPositionsAsync,
             firmId, ct);
+    }
+
+    /// <summary>Each known airport's position from the world database; unknown codes are left out.</summary>
+    private async Task<IReadOnlyDictionary<string, (double Lat, double Lon)>> WorldPositionsAsync(
+        IEnumerable<string> icaos, CancellationToken ct = default)
+    {
+        var wanted = icaos.Distinct().ToList();
+        await using var world = await _world.CreateDbContextAsync(ct);
+        return await world.Airports.AsNoTracking().Where(a => wanted.Contains(a.Icao))
+            .ToDictionaryAsync(a => a.Icao, a => (a.Latitude, a.Longitude), ct);
     }
 
     /// <summary>

@@ -86,11 +86,10 @@ public sealed partial class TripService : ITripService
                     trip, late, remedyLeg,
                     quotes.CateringUsd, quotes.CarUsd, quotes.CateringAtTop, gourmand,
                     quotes.CarBooked, o,
-                    noBookingService: leg is null ? BookingServicesWait
+                    servicesBlocked: leg is null ? BookingServicesWait
                         : _cabins is null
                             ? "Cabin services are off in this world."
                             : null)
-                .Select(ReputationMark)
                 .ToList();
         }
         // The first-departure clock, measured the way the rule is written:
@@ -107,7 +106,7 @@ public sealed partial class TripService : ITripService
             // 10:00 forecast 10:20, gives 10:50.
             noShowMinutes = noShowLimit + (late.ForecastUtc - noShowFirst);
         }
-        var tells = contacts.Select(LateCardService.NoticeView).ToList();
+        var tells = contacts.Select(c => View(c, o)).ToList();
         string? toldTwice = null;
         if (late is not null)
         {
@@ -125,7 +124,7 @@ public sealed partial class TripService : ITripService
         string? saidEta = null, saidNone = null;
         // The reaction is asked only once: any earlier move response, or the feature being off,
         // skips it.
-        if (late is not null && contacts.All(c => !c.IsMoveResponse) && o.MoveTime.Enabled)
+        if (late is not null && contacts.All(c => c.MoveAnswer is null) && o.MoveTime.Enabled)
         {
             var (miss, minutes) = await MoveAskAsync(db, trip, late,
                 LateNotices.DefaultTime(late, o), client, companyId, points, ct);

@@ -54,7 +54,7 @@ public sealed partial class TripService : ITripService
                 continue;
             }
             var result = TripRules.NoShow(trip, _money);
-            await BookAsync(db, trip, result, ct);
+            await SettleAsync(db, trip, result, null, false, null, ct);
             settled.Add(result);
             if (trip.IsJetCardCall && _jetCard is not null
                 && await _jetCard.MissedCallAsync(db, trip, ct) is { } jetcardNote)

@@ -53,10 +53,10 @@ public sealed partial class TripService : ITripService
 
     /// Book_Flight's detour check: the same flight put before the one being placed
     /// — the IDENTICAL city pair, not the same destination by any route — would
-    /// deliver her and take her back in one move (Core.Trips.Bookings.Detours).
+    /// deliver her and take her back in one move (TripTimings.Clash).
     private async Task<Func<Trip, BookingClash>> ClashFinderAsync(
         SaveDbContext db, Company company, IReadOnlyList<Trip> inHand, IReadOnlyList<Trip> booked,
-        IReadOnlyList<Trip> queued, Guid? activeAircraftId, CancellationToken ct)
+        CancellationToken ct, IReadOnlyList<Trip> queued, Guid? activeAircraftId)
     {
         // This query is left unmaterialised so it runs as a subquery inside the next one.
         var activeContracts = db.Contracts
@@ -70,9 +70,23 @@ public sealed partial class TripService : ITripService
 
         // Now is captured once, so every call of the closure uses the same instant.
         var now = Now;
-        return trip => Core.Trips.Bookings.Detours.Check(
-            trip,
-            Core.Trips.Bookings.Detours.OtherTripsOf(inHand, booked, queued, activeAircraftId, now),
-            contractFlights, now);
+        // The player's own trips all share the one jet; a crew-queued trip counts only on the active
+        // aircraft.
+        var others = inHand.Concat(booked)
+            .Concat(queued.Where(q => q.BookedAircraftId == null || q.BookedAircraftId == activeAircraftId))
+            .DistinctBy(t => t.Id).ToList();
+        return trip =>
+        {
+            if (others.FirstOrDefault(o => o.Id != trip.Id && TripTimings.Clash(trip, o, now, _money.Penalties)) is { } with)
+                return new BookingClash(string.Create(Inv,
+                    $"Clashes with {with.ClientName}'s {Itinerary.Route(with, " → ")}, {TripRules.DepartsUtc(with):ddd HH:mm}Z."), with.Id);
+            // A contract flight clashes when it leaves while the trip would be under way.
+            var timing = TripTimings.Of(trip, now, _money.Penalties);
+            return contractFlights.FirstOrDefault(o => o.DepartsUtc < timing.LatestStartUtc + timing.Duration
+                    && o.DepartsUtc.AddHours(o.BlockHours) > timing.ReadyUtc) is { } flight
+                ? new BookingClash(string.Create(Inv,
+                    $"Clashes with the contract flight {flight.FromIcao} → {flight.ToIcao}, {flight.DepartsUtc:ddd HH:mm}Z."), flight.TripId)
+                : null!;
+        };
     }
 }

@@ -41,19 +41,19 @@ public sealed partial class TripService : ITripService
         var hours = ClientCancels.NoticeHours(trip, calledAtUtc);
         var percent = ClientCancels.FeePercent(hours, reason, co);
         var fee = ClientCancels.Fee(trip.Price, percent);
-        var why = ClientCancels.Words(reason, await CancelDetailAsync(db, trip, reason, ct));
+        var why = ClientCancels.Words(reason, await DrawingReasonAsync(db, trip, reason, ct));
         var note = ClientCancels.Note(why, hours, fee, percent);
 
         if (trip.IsCrewTrip)
             await CrewFlightService.CancelOpenAsync(db, trip.Id, ct);
 
-        // keepFee is true only when the reason is exactly "closure"; any other reason, null
+        // free (no recall fee) is true only when the reason is exactly "closure"; any other reason, null
         // included, passes false.
         if (trip.SubcharterId is not null)
             await SubcharterService.ReleaseForCancelAsync(
                 db, trip, null, calledAtUtc,
                 _money.Penalties, _operators ?? new OperatorOptions(),
-                keepFee: reason == "closure", ct);
+                free: reason == "closure", ct);
 
         // The outcome fields are zeroed so that the settlement below books nothing. The fee is
         // entered on its own afterwards.
@@ -71,9 +71,9 @@ public sealed partial class TripService : ITripService
         trip.ClientCancelReason = reason;
         ClientCancels.Clear(trip);
 
-        await BookAsync(
+        await SettleAsync(
             db, trip,
-            new TripSettlement(TripOutcome.Cancelled, 0m, 0m, note), ct);
+            new TripSettlement(TripOutcome.Cancelled, 0m, 0m, note), null, false, null, ct);
 
         // Revenue takes the fee only after the settlement has been booked with zero amounts.
         trip.Revenue = fee;

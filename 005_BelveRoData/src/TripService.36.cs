@@ -53,19 +53,19 @@ public sealed partial class TripService : ITripService
         // Searches only tracked entities, so an announce contact not loaded into this context
         // yields a null announcement time.
         var announced = db.ClientContacts.Local.FirstOrDefault(x =>
-            x.TripId == trip.Id && x.Kind == ClientContact.AnnounceKind)?.AnnouncedUtc;
+            x.TripId == trip.Id && x.Kind == "late")?.AnnouncedUtc;
 
         var result = Confirmations.Judge(sheet, registration, landed, trip.FirstBlockOutUtc, announced, options);
         // Every result other than "kept" earns ChangedLoyalty.
         double loyalty = result == "kept" ? options.ConfirmLoyalty : options.ChangedLoyalty;
 
         var wish = sheet.Wish;
-        // The bonus needs a parsable wish, a cabin request service and a WishMet answer, giving
+        // The bonus needs a parsable wish, a cabin request service and a Met answer, giving
         // ConfirmLoyalty plus WishMetLoyalty on a kept trip.
         if (wish is not null
             && BelveRo.Core.Cabin.CabinRequests.TryParse(wish, out var request)
-            && this.cabinRequests is not null
-            && await this.cabinRequests.WishAsync(db, trip, request, ct) is RequestResult.WishMet)
+            && _cabins is not null
+            && await _cabins.WishAsync(db, trip, request, ct) is RequestResult.Met)
         {
             loyalty += options.WishMetLoyalty;
         }

@@ -75,7 +75,7 @@ public sealed partial class TripService : ITripService
                 && FuelStops.StopsNeeded(legNm, type, options) <= 1)
             {
                 IReadOnlyList<FuelStopOffer> takeoff = await Task.Run(() => FuelStops.Offers(
-                    from, to, all, type, options, runway, limit: 0), ct);
+                    from, to, all, type, runway, options), ct);
                 foreach (var offer in takeoff)
                 {
                     if (_fuel is null
@@ -91,8 +91,8 @@ public sealed partial class TripService : ITripService
             // single offer without prices discards the whole set.
             if (picked is null && from is not null && to is not null)
             {
-                IReadOnlyList<FuelStopOffer>? offers = await Task.Run(() => FuelStops.Offers(
-                    from, to, all, type, options, runway, limit: 2), ct);
+                IReadOnlyList<FuelStopOffer>? offers = await Task.Run(() => FuelStops.Route(
+                    from, to, all, type, runway, options), ct);
                 if (offers is { Count: > 0 })
                 {
                     bool allSell = true;

@@ -95,4 +95,10 @@ public sealed partial class TripService : ITripService
             }
         }
     }
+
+    /// <summary>Nothing to judge: the active trip has no leg that kind of weather can hold up now.</summary>
+    private static WaiverResult FixNotNeeded(WeatherDeclaration kind) => new(false, null,
+        kind == WeatherDeclaration.Delay
+            ? "Nothing on this trip is waiting on the weather: no delay to declare."
+            : "Nothing on this trip is diverting: no diversion to declare.");
 }

@@ -201,7 +201,7 @@ public sealed partial class TripService : ITripService
     /// </summary>
     internal async Task SettleCrewAsync(SaveDbContext db, Trip trip, TripSettlement settlement, CancellationToken ct)
     {
-        await BookAsync(db, trip, settlement, ct, null, null, false);
+        await SettleAsync(db, trip, settlement, null, false, null, ct);
         _log.LogInformation("Crew trip {Route}: {Note}", Itinerary.Route(trip, " → "), settlement.Note);
     }
 
@@ -223,7 +223,7 @@ public sealed partial class TripService : ITripService
             AssignFlightNumbers(trip);
             InsertNewLegs(db, trip, known);
             if (settlement is not null)
-                await BookAsync(db, trip, settlement, ct, null, null, false);
+                await SettleAsync(db, trip, settlement, null, false, null, ct);
             await db.SaveChangesAsync(ct);
             _log.LogInformation("Crew trip {Route}: after the diversion, {Choice}: {Note}",
                 Itinerary.Route(trip, " → "), choice, settlement?.Note ?? "continue to the destination");
@@ -238,7 +238,7 @@ public sealed partial class TripService : ITripService
     internal async Task<TripSettlement> CancelCrewAsync(SaveDbContext db, Trip trip, CancellationToken ct)
     {
         var settlement = TripRules.Cancel(trip, Now, _money);
-        await BookAsync(db, trip, settlement, ct, null, null, false);
+        await SettleAsync(db, trip, settlement, null, false, null, ct);
         _log.LogInformation("Crew trip {Route} cancelled: {Note}", Itinerary.Route(trip, " → "), settlement.Note);
         return settlement;
     }
@@ -261,7 +261,7 @@ public sealed partial class TripService : ITripService
         trip.Status = TripStatus.Cancelled;
         foreach (var leg in trip.Legs.Where(l => l.Status is LegStatus.Pending or LegStatus.Pending))
             leg.Status = LegStatus.Voided;
-        await BookAsync(db, trip, settlement, ct, null, null, true);
+        await SettleAsync(db, trip, settlement, null, true, null, ct);
         return settlement;
     }
 

@@ -26,7 +26,7 @@ public sealed partial class TripService : ITripService
         DateTime leavesBy, CancellationToken ct)
     {
         CultureInfo inv = CultureInfo.InvariantCulture;
-        string When(DateTime t) => string.Create(inv, $"{t:d-MMM} {t.InGameClock()}");
+        string When(DateTime t) => string.Create(inv, $"{t:d-MMM} {t:HH:mm}Z");
 
         CrewMember? fo = await FirstOfficerForAsync(db, type, ct, atIcao);
         if (fo is null)

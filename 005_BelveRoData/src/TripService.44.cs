@@ -58,7 +58,7 @@ public sealed partial class TripService : ITripService
             // Only the top-level call (depth 0) looks at the trips ahead, and that call may move
             // the origin.
             if (trip.Status == TripStatus.Accepted && depth == 0)
-                origin = await AheadAsync(db, trip, aircraft, origin, waits, pass, ct);
+                origin = await JetPositionAsync(db, trip, pass, origin, waits, aircraft, ct);
         }
         else
         {
@@ -104,7 +104,7 @@ public sealed partial class TripService : ITripService
         // Block times are computed only for planned or in-flight legs, and any other leg is looked
         // up as a zero TimeSpan at the end.
         foreach (var leg in planned.Where(l => l.Status is LegStatus.Pending or LegStatus.Dispatched))
-            blocks[leg] = await LegBlockAsync(trip, leg, aircraft?.Type, pass, ct);
+            blocks[leg] = await RealBlocksAsync(leg, trip, pass, aircraft?.Type, ct);
 
         // On company trips, live starts out null, so it is set only from the first leg that
         // LegProgress reports as having left.

@@ -32,7 +32,7 @@ public sealed partial class TripService : ITripService
         var active = await db.Crew.Where(c => c.Status == CrewStatus.Hired).ToListAsync(ct);
         // Candidates must also be based at the trip's origin airport.
         return active
-            .Where(c => !onCrewTrips.Contains(c.Id) && !relief.Contains(c.Id) && c.BaseIcao == trip.OriginIcao)
+            .Where(c => !onCrewTrips.Contains(c.Id) && !relief.Contains(c.Id) && c.HomeIcao == trip.OriginIcao)
             .OrderBy(c => c.Name)
             .ToList();
     }
@@ -69,7 +69,7 @@ public sealed partial class TripService : ITripService
             // If either endpoint can't be resolved, the choice is still returned, with no offers.
             IReadOnlyList<FuelStopOffer> offers = from == null || to == null
                 ? Array.Empty<FuelStopOffer>()
-                : await Task.Run(() => FuelStops.Offers(from, to, all, type, _charter.FuelStops), ct);
+                : await Task.Run(() => FuelStops.Offers(from, to, all, type, Math.Max(type.TakeoffFt ?? 0, type.LandingFt ?? 0), _charter.FuelStops), ct);
 
             if (_fuel != null)
             {

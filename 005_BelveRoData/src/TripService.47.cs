@@ -38,7 +38,7 @@ public sealed partial class TripService : ITripService
             {
                 return null;
             }
-            TripLeg? leg = trip.Legs.FirstOrDefault(l => l.Sequence == h.LegNumber);
+            TripLeg? leg = trip.Legs.FirstOrDefault(l => l.Id == h.LegId);
             if (leg is null)
             {
                 return null;
@@ -52,9 +52,9 @@ public sealed partial class TripService : ITripService
                 await db.SaveChangesAsync(ct);
                 return null;
             }
-            // The aircraft is fetched only for JetUp, and seats are counted only when it has a
+            // The aircraft is fetched only for ExtraPassenger, and seats are counted only when it has a
             // Type.
-            Aircraft? jet = h.Kind == HappeningKind.JetUp
+            Aircraft? jet = h.Kind == HappeningKind.ExtraPassenger
                 ? await AircraftForAsync(db, trip, ct)
                 : null;
             // A credit is quoted only for WeatherClear when the weather-car service exists and

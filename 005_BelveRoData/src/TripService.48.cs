@@ -114,6 +114,6 @@ public sealed partial class TripService : ITripService
 			return null;
 		// Consecutive airports are paired, so origin;A;B;destination gives three hops.
 		return [.. icaos.Zip(icaos.Skip(1),
-			(a, b) => Flights.Bend(at[a].Latitude, at[a].Longitude, at[b].Latitude, at[b].Longitude))];
+			(a, b) => Core.Tracking.GeoMath.DistanceNm(at[a].Latitude, at[a].Longitude, at[b].Latitude, at[b].Longitude))];
 	}
 }

@@ -17,10 +17,10 @@ public sealed partial class TripService : ITripService
     /// <inheritdoc />
     public async Task<LiveLeg> LiveLegAsync(Trip trip, TripLeg leg, TimeSpan block, CancellationToken ct)
     {
-        // Registrations are compared ignoring case, and the first airborne match wins; a null
-        // LiveFlights or no match leaves flight null.
-        var flight = LiveFlights?.InTheAir().Select(f => f.flight)
-            .FirstOrDefault(f => string.Equals(f.AircraftReg, trip.AircraftReg, StringComparison.OrdinalIgnoreCase));
+        // The trip's company's airborne flight is the match; a null LiveFlights or no match leaves
+        // flight null.
+        var flight = LiveFlights?.InTheAir().Where(f => f.CompanyId == trip.CompanyId).Select(f => f.Flight)
+            .FirstOrDefault(f => f is not null);
 
         // Stays null when no flight matched or the destination ICAO has no airport row.
         double? remaining = null;
@@ -34,6 +34,6 @@ public sealed partial class TripService : ITripService
         }
 
         var eta = LateForecast.LiveEta(leg, block, remaining, flight?.GroundSpeedKt, Now, LateOptions);
-        return new LiveLeg(leg.Id, eta.Eta, eta.Confidence);
+        return new LiveLeg(leg.Id, eta.Item1, eta.Item2);
     }
 }

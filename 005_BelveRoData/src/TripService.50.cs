@@ -49,7 +49,7 @@ public sealed partial class TripService : ITripService
 
         // The clash function is called once per trip, and equal departures keep their load order.
         var itinerary = trips.OrderBy(TripRules.DepartsUtc)
-                             .Select(t => new PlannerBooking(t, clash(t))).ToList();
+                             .Select(t => new PlannerBooking(t, KindOf(t), t.BookedAircraftId, clash(t)?.Text)).ToList();
 
         // Null when no trip matches.
         var trip = await ActiveQuery(db).AsNoTracking().FirstOrDefaultAsync(ct);

@@ -23,7 +23,7 @@ public sealed partial class TripService : ITripService
         // the choice window. One query that narrows only when there is weather at all —
         // a quiet grid costs nothing here.
         var wco = o.WeatherChoice;
-        if (wco.Enabled && _disruptionRules is { Enabled: true } && forecastClient is not null)
+        if (wco.Enabled && _disruptionRules is { Enabled: true } && _history is not null)
         {
             // Only open closures with no Source count, and several rows for one airport collapse
             // to the first, so each ICAO maps to one disruption.
@@ -48,7 +48,7 @@ public sealed partial class TripService : ITripService
                     // The routing is priced before the offer — and the offer is decided FROM it.
                     var offer = await WeatherOfferAsync(db, trip, leg, hold, wdi, o, ct);
                     if (offer is null) continue;
-                    var priceSensitive = WeatherChoices.PriceSensitive(trip.Client, weatherChoiceOptions, wco);
+                    var priceSensitive = WeatherChoices.PriceSensitive(trip.Client, _moneyRules, wco);
                     var entry = trip.AgendaEntryId is { } eid
                         ? await db.ClientAgendaEntries.AsNoTracking().FirstOrDefaultAsync(e => e.Id == eid, ct) : null;
                     // Loyalty is 0.0 only when the client is price-sensitive and the trip is not

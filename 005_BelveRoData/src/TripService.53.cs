@@ -98,14 +98,14 @@ public sealed partial class TripService : ITripService
                 // Venue applies only when the chain has FBOs here and none of them hosts the room.
                 // The customs test uses All, which is true on an empty list, so booked customs
                 // with no chain FBO also exempts.
-                if (hasRoom && prices.Count > 0 && prices.All(p => p.Fbo.Id != room!.FboId))
-                    exemption = ContractExemption.EventVenue;
+                if (hasRoom && prices.Count > 0 && prices.All(p => p.Fbo.Id != room!.Fbos.FirstOrDefault(f => f.HeldByTrip)?.FboId))
+                    exemption = ContractExemption.ChainFull;
                 else if (leg is not null
                     && await db.LegServices.AnyAsync(x => x.LegId == leg.Id && x.Kind == LegServiceKind.Customs, ct)
                     && prices.All(c => !c.Fbo.Services.Contains("Customs")))
-                    exemption = ContractExemption.Customs;
+                    exemption = ContractExemption.ServiceMissing;
                 else if (trip?.AcceptedUtc is { } accepted && contract.StartedUtc is { } started && accepted < started)
-                    exemption = ContractExemption.PredatesContract;
+                    exemption = ContractExemption.BookedBefore;
             }
         }
 

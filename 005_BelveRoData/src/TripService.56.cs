@@ -87,8 +87,8 @@ public sealed partial class TripService : ITripService
                 {
                     continue;
                 }
-                notes.Add(await AnswerQuoteAsync(db, d, data, quote, who, companyId,
-                    now, settings, ct));
+                notes.Add(await ActOnClientContactAsync(db, companyId, d, data, quote, who,
+                    settings, now, ct));
                 continue;
             }
 
@@ -133,7 +133,7 @@ public sealed partial class TripService : ITripService
         }
 
         // Runs after the loop, so its notes follow all of this turn's replies and results.
-        notes.AddRange(await AskDayBeforeAsync(db, companyId, now, settings, ct));
+        notes.AddRange(await WaitingAsync(db, companyId, settings, now, ct));
 
         return notes;
     }

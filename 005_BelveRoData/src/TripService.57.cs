@@ -30,10 +30,8 @@ public sealed partial class TripService : ITripService
         var now = Now;
         var opts = _happenings ?? new();
         var log = new List<string>();
-        // && binds tighter than ||, so this selects unanswered happenings past their deadline,
-        // plus debriefed ones not yet judged.
-        var debriefed = await db.TripHappenings.Where(h => h.Choice == null && h.AnswerByUtc <= now
-                || h.Choice == HappeningChoice.Debrief && h.Judged == false)
+        // This selects unanswered happenings past their deadline.
+        var debriefed = await db.TripHappenings.Where(h => h.Choice == null && h.AnswerByUtc <= now)
             .ToListAsync(ct);
         foreach (var h in debriefed)
         {
@@ -73,7 +71,7 @@ public sealed partial class TripService : ITripService
             // Without live flights the set is empty, so no company trip passes the check below.
             var cruising = (LiveFlights?.InTheAir() ?? Array.Empty<(Guid Id, PlayerFlight Flight)>())
                 .Where(f => f.Flight is { Phase: "Cruise", Suspended: false })
-                .Select(f => f.Id).ToHashSet();
+                .Select(f => f.CompanyId).ToHashSet();
             var onTheWay = await db.Trips.Include(t => t.Legs).Where(t => t.Status == TripStatus.Accepted).ToListAsync(ct);
             foreach (var trip in onTheWay)
             {
@@ -118,7 +116,7 @@ public sealed partial class TripService : ITripService
                 {
                     continue;
                 }
-                var happening = HappeningRules.Post(trip, leg, HappeningKind.Minutes, now, opts,
+                var happening = HappeningRules.Post(trip, leg, HappeningKind.ArriveSooner, now, opts,
                     HappeningRules.Seeded(leg.Id, "minutes"));
                 db.TripHappenings.Add(happening);
                 var card = HappeningRules.Card(happening, trip, leg, opts);

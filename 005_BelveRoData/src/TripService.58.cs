@@ -52,7 +52,7 @@ public sealed partial class TripService : ITripService
                 List<Trip> forecast = await ForecastTripsAsync(db, ct);
                 // Holds (trip, stop) pairs that already have a notice, so the same late stop is
                 // never reported twice.
-                HashSet<(Guid Trip, int Stop)> told = await ToldStopsAsync(db, forecast, ct);
+                HashSet<(Guid Trip, int Stop)> told = await FollowedUpAsync(forecast, db, ct);
                 List<(Trip Trip, IReadOnlyList<StopForecast> Forecast)> forecasts = await ForecastAllAsync(db, forecast, ct);
                 foreach (var (trip, items) in forecasts)
                 {
@@ -96,7 +96,7 @@ public sealed partial class TripService : ITripService
             }
             if (_contacts.AssistantOn)
             {
-                done.AddRange(await RunAssistantsAsync(db, company, now, ct));
+                done.AddRange(await ClientTurnAsync(db, company, now, ct));
             }
 
             // Only unresolved late contacts are judged. Contacts with no trip id, or whose trip is
@@ -121,7 +121,7 @@ public sealed partial class TripService : ITripService
             {
                 using (WorkTally.Quiet())
                 {
-                    done.AddRange(await AskQuotesAsync(db, company, now, AssistantSettings, ct));
+                    done.AddRange(await ProactiveAsync(db, company, AssistantSettings, now, ct));
                     await db.SaveChangesAsync(ct);
                 }
             }

@@ -90,7 +90,7 @@ public sealed partial class TripService : ITripService
         // current copilot if that copilot is queued.
         var candidates = free
             .Where(c => c.Role == CrewRole.FirstOfficer && !onCrewTrips.Contains(c.Id)
-                        && CrewRules.CanFlyAs(c, info, now))
+                        && CrewRules.Rated(c.Ratings, info) && !CrewRules.InTraining(c, now))
             .OrderBy(c => queued.ContainsKey(c.Id) ? 1 : 0)
             .ThenBy(c => c.Id == trip.CopilotId ? 0 : 1)
             .ThenBy(c => c.Contract != default ? 1 : 0)

@@ -28,7 +28,7 @@ public sealed partial class TripService : ITripService
         using var _ = await _game.EnterAsync(ct);
         await using var ctx = await _saves.CreateDbContextAsync(ct);
 
-        var trip = await PickableTripAsync(ctx, tripId, editable: true, ct);
+        var trip = await PickableTripAsync(ctx, tripId, tracked: true, ct);
         if (trip is null) return new FuelStopPickResult(["No trip of yours with fuel stops."], []);
         if (!TripRules.StopsChangeable(trip))
             return new FuelStopPickResult(["Locked: the leg has left."], []);

@@ -100,9 +100,9 @@ public sealed partial class TripService : ITripService
                     .Where(t => t.TripLegId == leg.Id
                                 && t.Kind == TicketKind.Airline && t.Status == TicketStatus.Booked)
                     .ToListAsync(ct);
-                // Tickets the user booked stay, and the other issued flight tickets on this leg
+                // Tickets the user booked (paid for) stay, and the other issued flight tickets on this leg
                 // are removed.
-                db.TravelTickets.RemoveRange(tickets.Where(t => !t.UserBooked));
+                db.TravelTickets.RemoveRange(tickets.Where(t => t.Usd == 0m));
                 var company = await db.Companies.SingleAsync(ct);
                 var flight = $"{company.AirlineCode}{leg.FlightNumber}".Trim();
                 // Departure is the window start while it is still ahead, otherwise now.

@@ -84,7 +84,7 @@ public sealed partial class TripService : ITripService
             occupied[i].BlockOutUtc = flown.LeavesUtc;
             occupied[i].AircraftId = null;
             carried = TripRules.Land(trip, occupied[i], occupied[i].ToIcao, true, null,
-                flown.LandedUtc, _time).Settlement;
+                flown.LandedUtc, _money).Item2;
         }
         if (carried is null)
             throw new InvalidOperationException(
@@ -97,8 +97,8 @@ public sealed partial class TripService : ITripService
             : carried.Outcome;
 
         var earned = standing(outcome, trip);
-        await BookAsync(db, trip, carried, ct, null,
-            new ContractStanding(earned.Loyalty, earned.Reputation), false);
+        await SettleAsync(db, trip, carried, null, false,
+            new ContractStanding(earned.Loyalty, earned.Reputation), ct);
         // The standing's words are added to the note with their first letter capitalised and a
         // closing full stop.
         return carried with { Note = $"{carried.Note} {char.ToUpperInvariant(earned.Words[0])}{earned.Words[1..]}." };
@@ -121,6 +121,6 @@ public sealed partial class TripService : ITripService
         // A negative relief requirement is passed on as zero.
         return SimBriefDispatchLink.Build(trip!, next, aircraft, aircraft.Type, airline, Now,
             await SimBriefBagsKgAsync(db, trip!, next, aircraft.Type, ct),
-            Math.Max(0, (await ReliefNeededAsync(db, trip!, next, aircraft.Type, ct)).required));
+            Math.Max(0, (await ReliefNeededAsync(db, trip!, next, aircraft.Type, ct)).Needed));
     }
 }

@@ -29,7 +29,7 @@ public sealed partial class TripService : ITripService
 		if (active.Count == 0)
 			return [];
 
-		await using var db = await _saves.CreateDbContextAsync(ct);
+		await using var db = await _world.CreateDbContextAsync(ct);
 		var airports = await db.Airports.AsNoTracking().Include(a => a.Runways).Where(a => a.Icao == leg.FromIcao || a.Icao == leg.ToIcao).ToListAsync(ct);
 		var destination = airports.FirstOrDefault(a => a.Icao == leg.ToIcao);
 		DateTime? eta = ofp?.Details?.EstimatedOnUtc;
@@ -42,7 +42,7 @@ public sealed partial class TripService : ITripService
 		string? stormIcao = null;
 		// Departure is checked before destination, and the first airport whose latest METAR is
 		// stormy is reported.
-		if (_history is not null && active.Any(s => s.Limit == SquawkLimit.WeatherHold))
+		if (_history is not null && active.Any(s => s.Limit == SquawkLimit.Thunderstorms))
 			foreach (var airport in airports.OrderBy(a => a.Icao == leg.FromIcao ? 0 : 1))
 			{
 				var metars = await _history.MetarsBeforeAsync(new AirportPoint(airport.Icao, airport.Latitude, airport.Longitude), Now, 2.0, ct);
@@ -53,9 +53,9 @@ public sealed partial class TripService : ITripService
 					break;
 				}
 			}
-		// Ramp-class runways are skipped, and an airport with no runways yields 0, which is passed
+		// Only hard-surface runways count, and an airport with no runways yields 0, which is passed
 		// on below as null.
-		double? longestRunway = destination?.Runways.Where(r => r.IspClass != IspSector.Ramp).Select(r => r.LengthFt).DefaultIfEmpty(0.0).Max();
+		double? longestRunway = destination?.Runways.Where(r => _charter.HardSurfaceCodes.Contains(r.Surface)).Select(r => r.LengthFt).DefaultIfEmpty(0.0).Max();
 		int? seats = _cabinRules is { Enabled: true } ? CabinRules.Seats(type, jet.ExecutiveLayout) : type.MaxPax;
 		// Ferry trips and unoccupied legs count zero passengers.
 		var pax = (trip.IsFerry || !leg.IsOccupied) ? 0 : trip.Pax;

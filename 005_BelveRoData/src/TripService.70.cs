@@ -37,7 +37,7 @@ public sealed partial class TripService : ITripService
             // diversion falls through to the stretched check.
             ClientStates.Begin(client, "StormWary", now, opts,
                 "Wary after the weather", trip.DestinationIcao,
-                triggeredByCondition: "closure");
+                source: "closure");
         }
         // --- A rough outcome, or a bad excuse, stretches a client out.
         else if (outcome is TripOutcome.DeliveredLate or TripOutcome.Cancelled or TripOutcome.NoShow || TripRules.LateWithoutReason(trip))
@@ -77,12 +77,11 @@ public sealed partial class TripService : ITripService
                     if (ClientStates.StartsRecovery(client.Id, trip.Id, trip.DestinationIcao, patientAt, at, opts))
                     {
                         DateTime followUp = ClientStates.FollowUp(client.Id, trip.Id, now, opts);
-                        // The last date is the follow-up date plus FollowUpExtraDays + 1 days, so
-                        // a follow-up on day 10 with 2 extra days gives day 13. State dates are
-                        // written only when Begin returns true.
+                        // The last date is the day after the follow-up, so a follow-up on day 10
+                        // gives day 11. State dates are written only when Begin returns true.
                         if (ClientStates.Begin(client, "Recovering", now, opts,
                                 "Recovering after a treatment", trip.DestinationIcao,
-                                followUp, null, null, followUp.Date.AddDays(opts.FollowUpDays + 1))
+                                followUp, null, null, followUp.Date.AddDays(1))
                             && _boardTime is not null)
                         {
                             await _boardTime.WriteStateDatesAsync(db, client, now, ct);

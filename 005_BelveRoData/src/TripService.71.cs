@@ -28,7 +28,7 @@ public sealed partial class TripService : ITripService
             .ToListAsync(ct);
         // TripId is never null here, because the filter only matched ids from the list; a contact
         // with Stop null becomes (id, 1).
-        return lates.Select(c => (c.TripId.Value, c.Stop ?? 1)).ToHashSet();
+        return lates.Select(c => (c.TripId.Value, Math.Max(1, c.Stop))).ToHashSet();
     }
 
     /// <summary>
@@ -52,8 +52,8 @@ public sealed partial class TripService : ITripService
         asked.UnionWith(await ClientWishesAsync(db, companyId, client.Id, ct));
         // Preferences are taken in the order ClientPreferences.Of gives them; the first whose
         // request no collected note covers wins, otherwise null.
-        return ClientPreferences.Of(client, options.Preferences, ClientPreferences.LeanFor(client, options.Preferences, _traitRules, Clock)).Select(p => p.Request)
-            .FirstOrDefault(request => !asked.Any(note => ClientFollowUp.Covers(request, note)));
+        return ClientPreferences.Of(client, options.Preferences, ClientPreferences.LeanFor(client, options.Preferences, _traitRules, _moneyRules)).Select(p => p.Request)
+            .FirstOrDefault(request => !asked.Any(note => note.Contains(request, StringComparison.OrdinalIgnoreCase)));
     }
 
     /// <summary>

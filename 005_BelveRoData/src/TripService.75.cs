@@ -104,7 +104,7 @@ public sealed partial class TripService : ITripService
     /// is true only when the notice is unjudged and has no updates.
     /// </summary>
     private static LateNoticeView View(ClientContact n, LateNoticeOptions o) => new(n.Id,
-        n.Stop ?? 1, n.AirportIcao ?? "", n.SentUtc, n.AnnouncedUtc ?? n.SentUtc, n.ToName,
+        Math.Max(1, n.Stop), n.AirportIcao ?? "", n.SentUtc, n.AnnouncedUtc ?? n.SentUtc, n.ToName,
         n.Remedy, n.RemedyUsd, n.SharePercent, LateNotices.Band(n.LeadMinutes, o).Name, n.Reply,
         n.Result, n.Line, n.Result is null && n.Updates < 1, n.MoveAnswer);
 
@@ -132,7 +132,7 @@ public sealed partial class TripService : ITripService
         var trips = await ForecastTripsAsync(db, ct);
         // told holds (trip, stop) pairs that were already announced, matched against each trip's
         // first late stop.
-        var told = await ToldStopsAsync(db, trips, ct);
+        var told = await FollowedUpAsync(trips, db, ct);
         foreach (var (trip, stops) in await ForecastAllAsync(db, trips, ct))
         {
             // Each trip gives at most one alert, for its first late stop, and trips with no late

@@ -195,7 +195,7 @@ public sealed partial class TripService : ITripService
         // Any reroute problem refuses the answer before anything is saved, and the suggested
         // alternative depends on whether the kind is SicknessCall.
         if (reroute
-            && await RerouteProblemsAsync(db, trip, leg, h, o, ct).ConfigureAwait(false) is { Count: > 0 } problems)
+            && await DivertOfferBlockersAsync(db, trip, leg, h, o, ct).ConfigureAwait(false) is { Count: > 0 } problems)
             return new HappeningResult("You can't take it: " + string.Join(" ", problems)
                 + " " + (h.Kind == HappeningKind.ClientLate ? "Postpone instead, or let the time run out." : "Keep to the booking instead, or let the time run out."), null, false);
 

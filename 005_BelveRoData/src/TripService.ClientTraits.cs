@@ -81,7 +81,7 @@ public sealed partial class TripService
             : ReputationService.TripComfort(trip, lastFlight, flights, _reputation.Comfort, aircraftType,
                 service, captain?.Name, weights);
         // Empty note texts are dropped; missing weights or notes give an empty list.
-        var notesList = weights?.Notes?.Select(n => n.Text).Where(t => t.Length > 0).ToList()
+        var notesList = weights?.Notes?.Select(n => n.Words).Where(t => t.Length > 0).ToList()
                         ?? new List<string>();
 
         var arrived = s.Outcome == TripOutcome.Delivered || s.Outcome == TripOutcome.Diverted;
@@ -92,6 +92,11 @@ public sealed partial class TripService
             : null;
         return (tip, notesList);
     }
+
+    /// <summary>How many minutes before the trip's planned end its last flight blocked in; 0 when none did or it was late.</summary>
+    private static double MinutesSaved(Trip trip, IEnumerable<FlightLog> flights) =>
+        flights.Where(f => f.BlockInUtc is not null).Select(f => f.BlockInUtc!.Value).DefaultIfEmpty().Max() is var last && last != default
+            ? Math.Max(0, (Itinerary.EndsUtc(trip) - last).TotalMinutes) : 0;
 
     // Send a thank-you gift to a client or their assistant: the contact is recorded as sent
     // with its rapport points, and any cost is booked to the ledger.

@@ -108,7 +108,7 @@ public sealed partial class TripService : ITripService
         var leg = trip.Legs
             .Where(l => l.IsOccupied && l.Status == LegStatus.Flown
                         && l.Stop == notice.Stop && l.CompletedUtc is not null
-                        && booked.ElementAtOrDefault((notice.Stop ?? 1) - 1)?.ToIcao == l.ArrivalIcao)
+                        && booked.ElementAtOrDefault(Math.Max(1, notice.Stop) - 1)?.ToIcao == l.ArrivalIcao)
             .OrderByDescending(l => l.Sequence).FirstOrDefault();
         if (leg is null)
         {
@@ -125,7 +125,7 @@ public sealed partial class TripService : ITripService
         // A weather delay or a waived diversion is passed to Judge as an excuse for landing late.
         var excused = trip.WeatherDelayUntilUtc is not null || trip.WeatherDiversionWaived;
         var (result, shift) = LateNotices.Judge(notice, leg.CompletedUtc!.Value, o,
-                                                Itinerary.ArriveByUtc(trip, notice.Stop ?? 1), excused);
+                                                Itinerary.ArriveByUtc(trip, Math.Max(1, notice.Stop)), excused);
         // A set-aside result always carries zero loyalty; otherwise the judged shift is added to
         // the notice's own move, so a shift of 2 with MoveLoyalty 1 gives 3.
         notice.Loyalty = result == "set-aside" ? 0 : shift + notice.MoveLoyalty;
@@ -144,7 +144,7 @@ public sealed partial class TripService : ITripService
     {
         // Kept stops are keyed like JudgeNotice keys them, with a null stop counted as stop 1.
         var kept = notices.Where(n => n.Kind == "late" && n.Result == "kept")
-                          .Select(n => n.Stop ?? 1).ToHashSet();
+                          .Select(n => Math.Max(1, n.Stop)).ToHashSet();
         return trip.WeatherDelayUntilUtc is null && !trip.WeatherDiversionWaived
             && trip.Legs.Any(l => l.IsOccupied && l.Status == LegStatus.Flown
                                   && l.Stop is { } n && l.CompletedUtc is { } at

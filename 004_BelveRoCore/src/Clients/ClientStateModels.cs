@@ -143,6 +143,8 @@ public sealed class ClientStatesOptions
     public double TreatmentPercent { get; set; } = 50;
     public int[] FollowUpDays { get; set; } = [14, 28];
     public int FollowUpHour { get; set; } = 9;
+    /// <summary>The longest block hours of a trip from which the client rests after it (the LongHaul state).</summary>
+    public double LongHaulHours { get; set; } = 5;
 
     /// <summary>A grown child's wedding: the chance a year, how far ahead [min, max], the hour, and the days around it.</summary>
     public double WeddingPerYearPercent { get; set; } = 5;
