@@ -66,6 +66,20 @@ public sealed partial class TripService : ITripService
     }
 
     /// <summary>
+    /// The steps every booking shares once its company is set: the no-show limit, the accepted time,
+    /// the client's plans, and the event slot holds, whose messages come back (none without _slots).
+    /// A market job's claim is made by the caller, once its save has gone through.
+    /// </summary>
+    internal async Task<IReadOnlyList<string>> BookedStepsAsync(SaveDbContext db, Trip trip, Guid companyId,
+        AircraftClass? cls, bool marketJob, CancellationToken ct)
+    {
+        trip.ExpiresUtc = TripRules.NoShowLimitUtc(trip, _money.Penalties);
+        trip.AcceptedUtc = Now;
+        await RollPlansAsync(db, trip, ct);
+        return _slots is null ? Array.Empty<string>() : await _slots.HoldAsync(db, trip, companyId, ct, cls);
+    }
+
+    /// <summary>
     /// Returns null when the closure's wait exceeds the client's flexibility. For example, with 90
     /// minutes of flexibility a 120-minute wait gives null, while a 60-minute wait goes on to build
     /// an offer. The alternate stays null unless the trip and leg allow one and the aircraft type

@@ -47,7 +47,7 @@ public sealed partial class TripService
         // further down.
         Trip? trip = await db.Trips.Include(t => t.Legs).SingleOrDefaultAsync(t => t.Id == tripId, ct);
         if (trip == null)
-            return new AcceptResult(null, new[] { "This job is no longer on the board." }, reload: true);
+            return new AcceptResult(null, new[] { "This job is no longer on the board." }, Gone: true);
         // SingleAsync expects exactly one company row and throws if there are none or several.
         Company company = await db.Companies.SingleAsync(ct);
 
@@ -55,7 +55,7 @@ public sealed partial class TripService
         if (trip.Status is not (TripStatus.Open or TripStatus.Booked)
             || trip.ExpiresUtc <= Now
             || (trip.DirectToPlayer && trip.OfferedToCompanyId is { } offeredTo && offeredTo != company.Id))
-            return new AcceptResult(null, new[] { "This job is no longer on the board." }, reload: true);
+            return new AcceptResult(null, new[] { "This job is no longer on the board." }, Gone: true);
 
         // This check comes before any aircraft or crew lookup, so a subchartered booking never
         // reaches them.
@@ -90,7 +90,7 @@ public sealed partial class TripService
                 || trip.BookedCaptainId != held.Item2
                 || trip.BookedFirstOfficerId != held.Item3))
         {
-            return new AcceptResult(null, new[] { "Its queue changed." }, reload: true);
+            return new AcceptResult(null, new[] { "Its queue changed." }, Gone: true);
         }
 
         if (agreed != null)
@@ -189,7 +189,7 @@ public sealed partial class TripService
             ? await ManagementService.CharterCheckAsync(db, jet, trip, ct)
             : null;
         // Flying a job of their own only blocks the player when this job is taken now.
-        var blockers = TripRules.AcceptBlockers(trip, jet, jet.Type, parked && !payWait, Now, _charter, _money, cabin, _cabinRules, damage, _management).ToList();
+        var blockers = TripRules.AcceptBlockers(trip, jet, jet.Type, parked && !payWait, Now, _charter, _money, cabin, _cabinRules, damage, _managementRules).ToList();
 
         // A job booked for later doesn't need the jet where it starts yet.
         if (payWait)
@@ -259,12 +259,11 @@ public sealed partial class TripService
             // Fly blockers are all kept when the aircraft is ready in time. Otherwise a blocker is
             // dropped when its text contains the Cause of any open squawk.
             blockers.AddRange(MaintenanceRules.FlyBlockers(jet, squawks, Now, _maintenance)
-                .Where(b => readyInTime || !squawks.Any(s => s.Cause != null && b.Contains(s.Cause))).ToList());
+                .Where(b => readyInTime || !squawks.Any(s => s.Cause != null && b.Contains(s.Cause.Value.ToString()))).ToList());
             var tripEnds = Itinerary.EndsUtc(trip);
-            // A deferred defect blocks when its deferral ends at or before the trip's end. When
-            // the end is unknown, every deferred defect blocks.
+            // A deferred defect blocks when its deferral ends at or before the trip's end.
             foreach (var all in squawks.Where(s => s.DeferUntilUtc != null
-                         && (tripEnds == null || s.DeferUntilUtc.Value <= tripEnds.Value)))
+                         && s.DeferUntilUtc.Value <= tripEnds))
             {
                 blockers.Add($"{jet.Registration}'s deferred defect \"{all.Title}\" must be fixed by {all.DeferUntilUtc:MMM d, HH:mm}Z, before this trip ends. Repair it on the Maintenance page first.");
             }
@@ -274,7 +273,7 @@ public sealed partial class TripService
             blockers.Add(out_);
 
         // Unlike the rented-out check, the rental stop also applies to jobs booked for later.
-        if (!trip.IsFreelance && await FleetService.RentalStopAsync(db, jet, _rentals, Now, "trip", ct) is { } stop)
+        if (!trip.IsFreelance && await FleetService.RentalHandbackProblemAsync(db, jet, "trip", _fleet, Now, ct) is { } stop)
             blockers.Add(stop);
 
         // All blockers are returned together, so the player sees every reason at once.
@@ -354,7 +353,7 @@ public sealed partial class TripService
             CharterPricing.ForAircraft(trip, await _aircraftPricing.FactorAsync(jet.Type.JetCardName, ct));
 
         // The returned requote text is joined into the result message at the end.
-        var requoteLog = await RequoteBookingAsync(db, trip, jet, ct, true);
+        var requoteLog = await ReElectedJetAsync(trip, jet, db, ct, true);
         await CrewQueues.ClearAsync(db, trip, ct);
 
         if (agreed != null)
@@ -438,7 +437,7 @@ public sealed partial class TripService
 
         // Only a job that was a booking carries over.
         if (wasBooking && _slots != null)
-            await _slots.CarryOverAsync(db, trip, ct);
+            await _slots.CarryOverAsync(db, trip, second ?? trip, ct);
 
         // Written after the flight numbers and legs are settled, using the airport names.
         trip.Briefing = BriefingWriter.Write(
@@ -449,21 +448,21 @@ public sealed partial class TripService
 
         // Hub assets tied up by the new booking (and its second half), reported back.
         List<string> artHeld;
-        if (_hub == null)
+        if (_slots == null)
         {
             artHeld = new List<string>();
         }
         else
         {
             // Both halves of a split trip are held, and their messages are concatenated.
-            var reOffered = await _hub.HoldAsync(db, trip, company.Id, ct, jet.Type?.Class);
-            var reOffered2 = second == null ? Array.Empty<string>() : await _hub.HoldAsync(db, second, company.Id, ct, jet.Type?.Class);
+            var reOffered = await _slots.HoldAsync(db, trip, company.Id, ct, jet.Type?.Class);
+            var reOffered2 = second == null ? Array.Empty<string>() : await _slots.HoldAsync(db, second, company.Id, ct, jet.Type?.Class);
             artHeld = reOffered.Concat(reOffered2).ToList();
         }
 
         // The activity entry goes into the same save as the trip.
         if (needsClient)
-            _activity?.Add(db, trip.RegionId, 0, 1, 0, Now);
+            _marketLog?.Add(db, trip.RegionId, 0, 1, 0, Now);
 
         if (take != null)
         {
@@ -480,7 +479,7 @@ public sealed partial class TripService
         catch (DbUpdateConcurrencyException)
         {
             // A concurrency conflict is reported as the job having gone, with a reload.
-            return new AcceptResult(null, new[] { "This job is no longer on the board." }, reload: true);
+            return new AcceptResult(null, new[] { "This job is no longer on the board." }, Gone: true);
         }
 
         // The region claim is only made after the save succeeds.

@@ -218,8 +218,8 @@ public sealed partial class TripService : ITripService
         if (trip == null)
             return new SendBackResult(false, ["There's no trip in hand to send back."], null);
         var now = Now;
-        var (error, setAside) = await SendBackCoreAsync(db, trip, now, ct);
-        // A refusal from SendBackCoreAsync returns before SaveChanges, so nothing from it is
+        var (error, setAside) = await SendTripBackAsync(db, trip, now, ct);
+        // A refusal from SendTripBackAsync returns before SaveChanges, so nothing from it is
         // persisted.
         if (error != null) return new SendBackResult(false, [error], null);
         await db.SaveChangesAsync(ct);

@@ -106,12 +106,12 @@ public sealed partial class TripService : ITripService
             // Loyalty is captured before Apply changes it, so the referrer later receives only
             // this trip's move.
             var referrerLoyalty = relation?.Loyalty;
-            var softening = await LateSettlementAsync(db, trip, s, ct);
+            var softening = await NoteLateAsync(trip, db, s, ct);
             // kept is true only when a late settlement exists and reports EarlyKept.
             kept = softening is not null && softening.EarlyKept;
             // When contacts are off, the confirmation adds a zero delta and no line.
             var confirm = _contacts is { Enabled: true }
-                ? await ConfirmationSettlementAsync(db, trip, s, lastFlight, ct)
+                ? ((double delta, string? line))await ConfirmAsync(db, trip, s, lastFlight, ct)
                 : (delta: 0.0, line: (string?)null);
             if (confirm.line is not null)
             {
@@ -132,8 +132,8 @@ public sealed partial class TripService : ITripService
                     ? timing * LateOptions.MoveTime.OnTimeSharePercent / 100.0
                     : timing,
                 softening,
-                trip.PassedOnById is not null && passOnRewards is { } rewarder
-                    ? new Func<double, double>(v => rewarder.Reward(v))
+                trip.PassedOnById is not null && _passOnRules is { } passOn
+                    ? new Func<double, double>(v => PassOnRules.LoyaltyScale(v, passOn))
                     : null,
                 client, _charter.Clients.Styles);
             // The name falls back from client to trip.ClientName to "The client".
@@ -183,7 +183,7 @@ public sealed partial class TripService : ITripService
                 var delivered = s.Outcome is TripOutcome.Delivered or TripOutcome.DeliveredLate;
                 var late = s.Outcome == TripOutcome.DeliveredLate || TripRules.LateWithoutReason(trip);
                 var impression = new TripImpression(delivered, late,
-                    tripComfort?.rating.Shown, CabinRequests.FromJson(trip.RequestResultsJson));
+                    tripComfort?.Rating?.Shown, CabinRequests.FromJson(trip.RequestResultsJson));
 
                 // The complaint-with-notice percent applies only when the early notice was kept,
                 // and the voice style multiplier defaults to 1.0 without a client.
@@ -264,14 +264,14 @@ public sealed partial class TripService : ITripService
                     ? null
                     : ReputationService.TripComfort(trip, lastFlight, flown, _reputation.Comfort,
                         aircraftType, comfortFactor, crewMember?.Name, last);
-                await CancelAfterSettlementAsync(db, trip, client, s.Outcome, comfort?.rating.Shown, s.Revenue,
-                    owned, ct);
+                await SettleClientCancelsAsync(db, client, owned, trip, s.Outcome, comfort?.Rating?.Shown, s.Revenue,
+                    ct);
             }
 
             // The clean flag needs an on-time trip with no unexplained lateness and no bad-trip
             // streak; a null relation also counts as clean.
             if (client is not null && trip.CompanyId is { } pilotOwned && !trip.IsFreelance)
-                await FirmAfterTripAsync(db, trip, client, relation, pilotOwned, referrerLoyalty,
+                await ApplyCompanyFirmAsync(db, trip, client, pilotOwned, relation, referrerLoyalty,
                     s.Outcome == TripOutcome.Delivered && !TripRules.LateWithoutReason(trip)
                     && relation is not { BadTripsInARow: > 0 }, ct);
 
@@ -290,16 +290,16 @@ public sealed partial class TripService : ITripService
         if (!noStanding)
             await RecordStandingAsync(db, trip, s, ct, kept);
 
-        // Freelance trips book through BookFreelanceAsync and return only thanks: they get no
+        // Freelance trips book through SettleTripAsync and return only thanks: they get no
         // settled stamp, no ledger entries from below, and no softening lines or trait remarks.
         if (trip.IsFreelance)
         {
-            await BookFreelanceAsync(db, trip, s, ct);
+            await SettleTripAsync(db, trip, s, ct);
             return thanks;
         }
 
         if (_reputation is not null && !trip.IsFerry && trip.ForOperatorId is null && !noStanding)
-            traitTip = await TemperamentAsync(db, trip, s, lastFlight, ct);
+            traitTip = await PersonalityTipAsync(db, trip, lastFlight, s, ct);
 
         // SettledUtc is set before goodwill and every ledger entry.
         trip.SettledUtc = Now;
@@ -450,7 +450,7 @@ public sealed partial class TripService : ITripService
         // tracked entries, so a trip gets one credit or the other, never both.
         if (s.Revenue > 0 && trip.ClientId is { } lateClient
             && !db.LedgerEntries.Local.Any(e => e.TripId == trip.Id && e.Description.StartsWith("Credit used ")))
-            await UseLateCreditAsync(db, trip, lateClient, s.Revenue, route, ct);
+            await ApplyOutcomeAsync(db, lateClient, trip, s.Revenue, route, ct);
 
         // Remarks are gathered in order: thanks, then softening lines, then trait remarks, then
         // the tip line.
@@ -471,5 +471,25 @@ public sealed partial class TripService : ITripService
         }
         // Null means nothing was said.
         return said.Count == 0 ? null : string.Join('\n', said);
+    }
+
+    /// <summary>Books the operator's standing for a trip flown on its behalf, a sold movement or a
+    /// freelance gig: flown, late, missed or called off. A late notice kept early counts as told ahead.</summary>
+    private async Task RecordStandingAsync(SaveDbContext db, Trip trip, TripSettlement s, CancellationToken ct, bool toldAhead)
+    {
+        var gig = trip.ForOperatorId is null;
+        if (_relations is null || trip.CompanyId is not { } companyId
+            || (trip.ForOperatorId ?? (trip.IsFreelance ? trip.OperatorId : null)) is not { } operatorId) return;
+        var kind = s.Outcome switch
+        {
+            TripOutcome.Delivered => gig ? RelationKinds.GigFlown : RelationKinds.OverflowFlown,
+            TripOutcome.DeliveredLate => gig ? RelationKinds.GigLate : RelationKinds.OverflowLate,
+            TripOutcome.NoShow => gig ? RelationKinds.GigMissed : RelationKinds.OverflowMissed,
+            TripOutcome.Cancelled when !gig => RelationKinds.OverflowCancelled,
+            _ => null,
+        };
+        if (kind is not null)
+            await _relations.RecordAsync(db, companyId, operatorId, kind, trip.Id.ToString("N"),
+                Itinerary.Route(trip, " → "), Now, toldAhead, ct);
     }
 }

@@ -33,6 +33,14 @@ public sealed partial class TripService : ITripService
         var costs = Core.Economy.FlightCosts.Compute(log,
             jet.Type?.JetCardName ?? "", _money, jet.Type?.Class);
         var route = $"{log.DepartureIcao}→{log.ArrivalIcao ?? "?"}";
+        // Each cost goes on the ledger as a line against the jet and the flight's trip, at
+        // block-in unless a time is given.
+        void Post(LedgerCategory category, decimal usd, string what, DateTime? at = null) =>
+            db.LedgerEntries.Add(new LedgerEntry
+            {
+                CompanyId = jet.CompanyId, OccurredUtc = at ?? log.BlockInUtc ?? Now, Category = category,
+                Amount = -usd, TripId = tripId, AircraftId = jet.Id, Description = what,
+            });
 
         if (jet.Tenure == AircraftTenure.ReliabilityProgram)
         {
@@ -51,15 +59,15 @@ public sealed partial class TripService : ITripService
                 log.BlockInUtc ?? Now);
             if (rental is not null)
             {
-                var paid = await FleetService.PayOwnerForFlightAsync(db, jet, rental, hourlyCharge,
-                    costs.Variable, route, costs.BlockHours,
-                    log.BlockInUtc ?? Now, log.Id, ct);
+                var paid = await FleetService.ChargeRentalAsync(db, rental, jet, hourlyCharge,
+                    log.Id, route, costs.BlockHours, costs.Variable,
+                    log.BlockInUtc ?? Now, ct);
                 // The owner's late-hours step runs only when block-in is known. It gets the full
                 // charge if the rental has no owner company, or otherwise what was actually paid
                 // out.
                 if (log.BlockInUtc is { } rentalBlockIn)
-                    await FleetService.LateHoursAsync(db, jet, rental,
-                        rentalBlockIn, rental.OwnerCompanyId is null ? hourlyCharge : paid, ct);
+                    await FleetService.RefundCharterTimeAsync(jet, rental,
+                        rental.OwnerCompanyId is null ? hourlyCharge : paid, rentalBlockIn, db, ct);
             }
         }
         else
@@ -104,7 +112,7 @@ public sealed partial class TripService : ITripService
             ? null : log.ArrivalIcao is null ? (decimal?)null : SquawkRules.GroundPower(gt.Class, _maintenance.Squawks)
                 is > 0 and var charge && await db.Squawks.AnyAsync(s => s.AircraftId == jet.Id
                     && s.FixedUtc == null && s.Severity == 0
-                    && s.Limit == SquawkLimit.Grounded, ct)
+                    && s.Limit == SquawkLimit.Apu, ct)
                 ? charge : (decimal?)null : null;
         if (gpu is { } charge2)
             Post(LedgerCategory.FboCosts, charge2,
@@ -113,6 +121,21 @@ public sealed partial class TripService : ITripService
         _log.LogInformation(
             "Flight costs {Route}: variable {Variable:N0}, fees {Fees:N0} USD ({Hours:0.00} block h, burned {Burn:N0} lb)",
             route, costs.Variable, fbo, costs.BlockHours, costs.FuelBurnLb);
+    }
+
+    /// <summary>Records a settled trip in the market totals once its save goes through: flown, with the
+    /// revenue it paid (a repeat when the client had flown with the company before), or called off.</summary>
+    private async Task RecordFlownAsync(SaveDbContext db, Trip trip, TripSettlement s, CancellationToken ct)
+    {
+        if (_market is null) return;
+        if (s.Outcome is TripOutcome.Cancelled or TripOutcome.NoShow)
+        {
+            _market.OnSaved(db, b => b.Cancelled(trip, Now));
+            return;
+        }
+        var repeat = trip.ClientId is { } clientId && await db.ClientRelations.AsNoTracking()
+            .AnyAsync(r => r.ClientId == clientId && r.CompanyId == trip.CompanyId && r.TripsFlown > 0, ct);
+        _market.OnSaved(db, b => b.Flown(trip, s.Revenue, repeat, Now));
     }
 
     /// <summary>Close the books on a freelance trip: the missed-job fee for a refusal, and the

@@ -51,7 +51,7 @@ public sealed partial class TripService : ITripService
         var airborne = fleet.FirstOrDefault(a => assigned.Contains(a.Id)) ?? fleet.FirstOrDefault();
         // Keyed by trip, so two live subcharters on one trip make this throw.
         var outsource = await board.Subcharters.AsNoTracking()
-            .Where(s => s.Status is SubcharterStatus.Confirmed or SubcharterStatus.Positioning or SubcharterStatus.Flying)
+            .Where(s => s.Status == SubcharterStatus.Confirmed || s.Status == SubcharterStatus.Positioning || s.Status == SubcharterStatus.Flying)
             .ToDictionaryAsync(s => s.TripId, ct);
         var clashOf = await ClashFinderAsync(
             board, company,

@@ -142,9 +142,9 @@ public sealed partial class TripService : ITripService
             if (valid)
             {
                 await AccrueFlightCostAsync(db, aircraft, log, null, ct);
-                if (_landingHooks is not null)
+                if (_cabins is not null)
                 {
-                    await _landingHooks.LandedAsync(db, null, null, aircraft, log, ct);
+                    await _cabins.LandedAsync(db, null, null, aircraft, log, ct);
                 }
             }
 
@@ -185,10 +185,10 @@ public sealed partial class TripService : ITripService
 
         await CrewFlewAsync(db, trip, log, ct);
         await RidersFlewAsync(db, trip, leg, log, ct);
-        if (valid && _landingHooks is not null)
+        if (valid && _cabins is not null)
         {
-            await _landingHooks.LandedAsync(db, trip, leg, aircraft, log, ct);
-            await _landingHooks.ServedAsync(db, trip, leg, aircraft, log, ct);
+            await _cabins.LandedAsync(db, trip, leg, aircraft, log, ct);
+            await _cabins.ServedAsync(db, trip, leg, aircraft, log, ct);
         }
 
         if (log.BlockOutUtc is { } blockOut)
@@ -280,7 +280,7 @@ public sealed partial class TripService : ITripService
         // follow it.
         if (settlement is not null)
         {
-            booked = await BookAsync(db, trip, settlement, ct, log, null, false);
+            booked = await SettleAsync(db, trip, settlement, log, false, null, ct);
             await BookReturnAsync(db, trip, ct);
         }
 
@@ -316,5 +316,28 @@ public sealed partial class TripService : ITripService
             leg.Sequence, leg.FromIcao, leg.ToIcao, leg.ArrivalIcao, result, message);
 
         return completion;
+    }
+
+    /// <summary>Raises what the leg's flying earned on the aircraft; the pilot's discipline weighs on
+    /// wear's draw as it does on the wear itself. Nothing without maintenance and fleet options.</summary>
+    private Task RaiseSquawksAsync(SaveDbContext db, Aircraft jet, FlightLog log, CrewMember? pilot, CancellationToken ct)
+    {
+        if (_maintenance is not null && _fleet is not null)
+            db.Squawks.AddRange(MaintenanceService.RaiseAfterFlight(jet, log, _maintenance, _fleet, _random, Now, null,
+                pilot is not null && _crewTime is { } crew ? BelveRo.Core.Crew.CrewRules.WearFactor(pilot.Discipline, crew) : 1));
+        return Task.CompletedTask;
+    }
+
+    /// <summary>Credits a flown leg to the hired crew: the first officer beside the player, then the
+    /// seated relief pilots; the pilot count decides which duty limit applies.</summary>
+    private async Task CrewFlewAsync(SaveDbContext db, Trip trip, FlightLog log, CancellationToken ct)
+    {
+        var pilots = 2 + await db.TripReliefPilots.CountAsync(r => r.TripId == trip.Id, ct);
+        if (log.CopilotId is { } copilotId && await db.Crew.FindAsync([copilotId], ct) is { } fo)
+        {
+            PilotFlew(db, trip, log, fo);
+            if (log.Purpose != FlightPurpose.Company) BesidePlayer(db, trip, log, fo, pilots);
+        }
+        await ReliefFlewAsync(db, trip, log, pilots, ct);
     }
 }

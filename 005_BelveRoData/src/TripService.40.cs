@@ -48,10 +48,10 @@ public sealed partial class TripService : ITripService
         leg.OfpPlannedBlockMinutes = ofp!.PlannedBlockMinutes ?? plannedBlock;
         var involuntary = await ReliefNeededAsync(db, trip, leg, jet.Type, ct);
         // A negative relief figure is clamped to zero before it reaches the OFP check.
-        var involuntaryMinutes = Math.Max(0, involuntary.minutes);
+        var involuntaryMinutes = Math.Max(0, involuntary.Needed);
         leg.OfpPlannedBlockMinutes = plannedBlock;
         var check = OfpCheck.For(ofp, leg, trip, jet, jet.Type,
-            luggageShortfall: null, luggage: null, seatZoneBlocker: null, involuntaryMinutes);
+            bagsLeft: null, luggage: null, courierTo: null, involuntaryMinutes);
         var beyond = await BeyondReachAsync(leg, jet.Type, ct);
         if (beyond is not null)
             check = check with { Errors = [.. check.Errors, beyond] };
@@ -134,8 +134,8 @@ public sealed partial class TripService : ITripService
             {
                 var vacancy = await ReliefNeededAsync(db, trip, leg, jet.Type, ct);
                 fo = await FirstOfficerForAsync(db, jet.Type, ct,
-                    leg.FromIcao, excluding: pickable,
-                    departureNeeded: vacancy.minutes > 0);
+                    leg.FromIcao, riding: pickable,
+                    captainsLast: vacancy.Needed > 0);
                 // Errors was empty at this point because check passed, so this message becomes the
                 // only error.
                 if (fo is null)
@@ -232,7 +232,7 @@ public sealed partial class TripService : ITripService
             var stopFbo = StopFboBefore(trip, leg);
             if (stopFbo is not null
                 && (await _fuel.QuoteAsync(leg.ToIcao, ct)).Prices.Any(
-                    p => p.FboId == stopFbo))
+                    p => p.Fbo.Id == stopFbo))
                 leg.ArrivalFboId = stopFbo;
         }
 
@@ -241,7 +241,7 @@ public sealed partial class TripService : ITripService
         {
             var note = await _slots.DispatchNoteAsync(
                 db, trip, leg, ofp.PlannedBlockMinutes, ct,
-                jetClass: jet.Type?.Class);
+                flownIn: jet.Type?.Class);
             if (note is not null)
                 check = check with { Warnings = [.. check.Warnings, note] };
         }
@@ -249,7 +249,7 @@ public sealed partial class TripService : ITripService
         // No FBO yet: the default one here for this aircraft's fuel grade.
         if (!trip.IsFreelance && leg.ArrivalFboId is null && _fuel is not null)
         {
-            leg.ArrivalFboId = await _fuel.DefaultFboAsync(leg.ToIcao, grade: FuelGrades.For(jet.Type, _money.Fuel), ct: ct);
+            leg.ArrivalFboId = await _fuel.DefaultFboAsync(leg.ToIcao, null, grade: FuelGrades.For(jet.Type, _money.Fuel), ct: ct);
         }
 
         // Past this point the leg is committed to flying. The OFP figures overwrite the block
@@ -301,7 +301,7 @@ public sealed partial class TripService : ITripService
 
         // Ordering happens after the save, so an order failure doesn't undo the dispatch. The
         // amount ordered is the OFP planned ramp fuel.
-        var fuelNote = await _fuel.OrderForPlanAsync(
+        var fuelNote = await _fuel.AutoOrderFuelFromLegPlansAsync(
             jet.Id, ofp!.PlannedRampFuelLb, ct);
         return check with { Fuel = fuelNote };
     }

@@ -22,11 +22,11 @@ public sealed partial class TripService : ITripService
                                              Guid companyId, ClientRelation? relation,
                                              double? loyaltyBefore, bool good, CancellationToken ct)
     {
-        var accounts = FirmAccounts;
+        var accounts = _accountRules;
         // Nothing happens unless firm accounts are enabled, the client belongs to a firm and
         // Reputation is set.
         if (accounts is not { Enabled: true } || client.FirmId is not { } firmId
-            || Reputation is null) return;
+            || _reputation is null) return;
 
         var firm = await db.Firms.FirstOrDefaultAsync(f => f.Id == firmId, ct);
         if (firm is null) return;
@@ -53,7 +53,7 @@ public sealed partial class TripService : ITripService
                 var other = await ClientRelations.RelationAsync(
                     db, travellerId, companyId, ct);
                 other.Loyalty = ReputationRules.Move(other.Loyalty, loyaltyChange,
-                    Reputation.GainBands);
+                    _reputation.GainBands);
                 other.TripsFlown++;
                 other.LastTripUtc = Now;
             }
@@ -88,10 +88,10 @@ public sealed partial class TripService : ITripService
             && !Firms.IsOpen(travellerRelations.Count, accounts))
             preferred = PreferredMove.None;
         var lostActivity = await FirmAccountStore.AfterTripAsync(
-            db, firm, companyId, good, accounts, Reputation, Now, ct,
-            FirmLifeOptions);
+            db, firm, companyId, good, accounts, _reputation, Now, ct,
+            _firmRules);
         if (lostActivity is not null)
-            Notify?.Add(companyId,
+            _news?.Add(companyId,
                 lostActivity, Now);
 
         var account = await FirmAccountStore.AtRiskAsync(db, firm.Id, companyId, ct);
@@ -104,9 +104,9 @@ public sealed partial class TripService : ITripService
             && firm.PreferredHeldUntilUtc is { } heldUntil && heldUntil > Now)
             preferred = PreferredMove.None;
         var clockNow = Now;
-        // Any started agreement for the firm with status 2 freezes the preference.
+        // Any started active agreement for the firm freezes the preference.
         if (await db.TravelAgreements.IgnoreQueryFilters(["Company"])
-            .AnyAsync(x => x.FirmId == firm.Id && x.Status == 2
+            .AnyAsync(x => x.FirmId == firm.Id && x.Status == AgreementStatus.Active
                            && x.StartsUtc <= clockNow, ct))
             preferred = PreferredMove.None;
 
@@ -116,15 +116,15 @@ public sealed partial class TripService : ITripService
             case PreferredMove.Named:
                 firm.PreferredCompanyId = companyId;
                 firm.PreferredSinceUtc = Now;
-                Notify?.Add(companyId,
+                _news?.Add(companyId,
                     Firms.PreferredLine(firm.Name), Now);
                 await FirmAccountStore.PostPreferredAsync(
-                    db, Banking, firm, companyId, accounts, Now, ct);
+                    db, _wire, firm, companyId, accounts, Now, ct);
                 break;
             case PreferredMove.Lost:
                 firm.PreferredCompanyId = null;
                 firm.PreferredSinceUtc = null;
-                Notify?.Add(companyId,
+                _news?.Add(companyId,
                     Firms.PreferredLostLine(firm.Name), Now);
                 break;
         }
@@ -132,7 +132,7 @@ public sealed partial class TripService : ITripService
         // A good trip may lead the firm to introduce new clients.
         if (good && firm.IntroductionDueUtc is null
             && Firms.Introduces(firm, travellerIds.Count, standing, trip.Id, Now, accounts,
-                FirmLifeOptions is { Enabled: true } health
+                _firmRules is { Enabled: true } health
                     ? FirmLife.Factor(health.Health.IntroductionFactor, firm.Health)
                     : 1.0))
         {

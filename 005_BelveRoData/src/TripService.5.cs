@@ -57,15 +57,15 @@ public sealed partial class TripService : ITripService
         catch (DbUpdateConcurrencyException)
         {
             // Another tab or window took this job first.
-            return new AcceptResult(null, ["This job is no longer on the board."], Lost: true);
+            return new AcceptResult(null, ["This job is no longer on the board."], Gone: true);
         }
         // When no market service is configured, the claim is not recorded.
         if (marketJob) _market?.Claimed(trip, Now);
         _log.LogInformation("Booked {Route} for {Client} for later: {Price:N0} USD, the client ready at {Ready:yyyy-MM-dd HH:mm}Z",
             Itinerary.Route(trip, "->"), trip.ClientName, trip.Price, trip.DepartureWindowStartUtc);
-        return new AcceptResult(trip, [], RestNote: RestNote(trip),
+        return new AcceptResult(trip, [], BookedNote: RestNote(trip),
             // The job is taken; the booking checks come back as a note alongside it.
-            BookingCheck: full.Count == 0 ? null : string.Join(" ", full));
+            EventNote: full.Count == 0 ? null : string.Join(" ", full));
     }
 
     /// <summary>
@@ -96,7 +96,7 @@ public sealed partial class TripService : ITripService
         toIcao = toIcao.Trim().ToUpperInvariant();
         await using var db = await _saves.CreateDbContextAsync(ct);
         var company = await db.Companies.SingleAsync(ct);
-        var jet = await FleetQueries.ActiveAircraftAsync(db, ct, includeBorrowed: false);
+        var jet = await FleetQueries.ActiveAircraftAsync(db, ct);
         var blockers = new List<string>();
         // Returns at once because every later check dereferences jet.Type.
         if (jet?.Type is null) return new AcceptResult(null, new[] { "You have no aircraft to position." });
@@ -184,7 +184,7 @@ public sealed partial class TripService : ITripService
         await db.SaveChangesAsync(ct);
         _log.LogInformation("Ferry planned {Origin}->{Destination} ({Nm:N0} nm) for {Registration}",
             trip.OriginIcao, toIcao, trip.DistanceNm, jet.Registration);
-        return new AcceptResult(trip, [], Travel: ByGround(pilotWas, company.PilotLocationIcao));
+        return new AcceptResult(trip, [], TravelNote: ByGround(pilotWas, company.PilotLocationIcao));
     }
 
     /// <summary>The sentence naming how the resting pilot got to the aircraft, or null when they didn't move.</summary>

@@ -49,13 +49,13 @@ public sealed partial class TripService : ITripService
         // The database query only sees saved rows.
         var paid = await db.LedgerEntries
             .Where(e => e.TripId == trip.Id
-                && e.Category == LedgerCategory.CrewTravel
+                && e.Category == LedgerCategory.TripServiceCost
                 && e.Description.StartsWith("Courier:"))
             .ToListAsync(ct);
         // This adds courier lines added earlier in the same unit of work but not yet saved. The
         // Added-state filter keeps rows the query above already returned from being counted twice.
         paid.AddRange(db.LedgerEntries.Local.Where(e => e.TripId == trip.Id
-            && e.Category == LedgerCategory.CrewTravel
+            && e.Category == LedgerCategory.TripServiceCost
             && e.Description.StartsWith("Courier:")
             && db.Entry(e).State == EntityState.Added));
 
@@ -63,10 +63,10 @@ public sealed partial class TripService : ITripService
         {
             // The leg this line's courier was flying. A line whose leg is still flying keeps
             // its bags — that leg carried them.
-            var leg = trip.Legs.FirstOrDefault(l => l.CourierId == line.SourceCrewId);
+            var leg = trip.Legs.FirstOrDefault(l => line.Description.EndsWith(CourierMarker(l), StringComparison.Ordinal));
             // A line is skipped when no leg carries its courier, or when any leg of that leg's
             // journey still flies.
-            if (leg is null || Journey(trip, leg).Any(l => !l.Off()))
+            if (leg is null || Journey(trip, leg).Any(l => l.Status is LegStatus.Dispatched or LegStatus.Flown))
             {
                 continue;
             }
@@ -77,7 +77,7 @@ public sealed partial class TripService : ITripService
             {
                 CompanyId = companyId,
                 OccurredUtc = Now,
-                Category = LedgerCategory.CrewTravel,
+                Category = LedgerCategory.TripServiceCost,
                 Amount = -line.Amount,
                 TripId = trip.Id,
                 Description = $"Courier refunded, the trip off before its bags went {CourierMarker(leg)}",
@@ -129,8 +129,8 @@ public sealed partial class TripService : ITripService
         }
 
         var minClass = trip.MinClass;
-        var quoted = await ResolvedPlacementCost(minClass, bookedType, ct);
-        var dispatched = await ResolvedPlacementCost(minClass, type, ct);
+        var quoted = await _aircraftPricing.FactorAsync(bookedType.JetCardName, ct);
+        var dispatched = await _aircraftPricing.FactorAsync(type.JetCardName, ct);
         // A ratio within 1e-9 of 1 counts as unchanged. For example, costs of 10,000 quoted and
         // 12,500 dispatched give a factor of 1.25.
         if (quoted <= 0 || dispatched <= 0 || Math.Abs(dispatched / quoted - 1) < 1e-9)

@@ -33,7 +33,7 @@ public sealed partial class TripService : ITripService
     {
         // How many relief pilots the block needs, and the night figure the messages quote.
         var (needed, night) = await ReliefNeededAsync(db, trip, leg, type, ct);
-        var onBoard = await ReliefOfAsync(db, trip.Id, ct, track: false);
+        var onBoard = (await ReliefOfAsync(db, trip.Id, ct)).Select(p => (Relief: p.Row, Crew: p.Pilot)).ToList();
         // Seats are cut before the needed checks, so when needed is 0 or negative every seat
         // numbered 1 or above is dropped; with needed 1, a seat 2 is dropped.
         foreach (var (s, _) in onBoard.Where(p => p.Relief.Seat > needed))
@@ -70,7 +70,7 @@ public sealed partial class TripService : ITripService
                     // is 0.
                     await db.TripLegs
                         .Where(l => l.Id == leg.Id && (int)l.Status == 0)
-                        .ExecuteUpdateAsync(s => s.SetProperty(l => l.BlockMinutes, blockMinutes), ct);
+                        .ExecuteUpdateAsync(s => s.SetProperty(l => l.OfpPlannedBlockMinutes, blockMinutes), ct);
                 }
                 return check with { Errors = [NeedsRelief(night, seat)] };
             }

@@ -24,14 +24,14 @@ public sealed partial class TripService
     {
         // A null options object counts as confirmations being off.
         if (_contacts is not { ConfirmOn: true })
-            return new ConfirmResult(false, "Confirmations are off in this world.");
+            return new ConfirmResult(false, "Confirmations are off in this world.", null);
         // The scope is held until the method returns, so saving and building the view happen
         // inside it.
         using var _ = await _game.EnterAsync(ct);
         await using var db = await _saves.CreateDbContextAsync(ct);
         var trip = await db.Trips.Include(t => t.Legs).Include(t => t.Client).FirstOrDefaultAsync(t => t.Id == tripId, ct);
         // A missing trip and a trip with no company give the same refusal.
-        if (trip?.CompanyId is not { } cid) return new ConfirmResult(false, "That trip isn't yours.");
+        if (trip?.CompanyId is not { } cid) return new ConfirmResult(false, "That trip isn't yours.", null);
         var options = ConfirmOptions;
         var now = Now;
         var plannedUtc = TripTimings.Of(trip, now, _money.Penalties).PlannedUtc;
@@ -49,10 +49,10 @@ public sealed partial class TripService
             ? (await db.Crew.AsNoTracking().FirstOrDefaultAsync(c => c.Id == capId, ct))?.Name : null;
         var catering = leg is null ? null : await db.LegServices.AsNoTracking()
             .Where(s => s.LegId == leg.Id && s.Kind == LegServiceKind.Catering).Select(s => s.Catering).FirstOrDefaultAsync(ct);
-        // Turnarounds are matched across the whole trip, not just the sheet leg, but only count
-        // when a sheet leg exists.
-        var serviced = leg is not null && await db.LegServices.AnyAsync(s => s.TripId == trip.Id && s.Kind == LegServiceKind.Turnaround, ct);
-        var alias = toName is null ? null : await UnknownWishAsync(db, toName, trip, cid, ct);
+        // A car is matched across the whole trip, not just the sheet leg, but only counts when a
+        // sheet leg exists.
+        var serviced = leg is not null && await db.LegServices.AnyAsync(s => s.TripId == trip.Id && s.Kind == LegServiceKind.Car, ct);
+        var alias = toName is null ? null : await PreferenceSuggestionAsync(db, toName, cid, ct);
         var row = new ClientContact
         {
             CompanyId = cid, ClientId = trip.ClientId!.Value, TripId = trip.Id, Kind = "confirm",
@@ -61,12 +61,12 @@ public sealed partial class TripService
         // The reply depends on the row's Id, whether an alias was found, and the options.
         var outcome = Confirmations.Reply(row.Id, now, alias is not null, options);
         var replyKind = outcome.Kind;
-        var replyUtc = outcome.At;
+        var replyUtc = outcome.ReplyUtc;
         int? changed = replyKind == "party"
             ? Confirmations.PartyChange(row.Id, trip.Pax, aircraft?.Type is not null ? CabinRules.Seats(aircraft, _cabinRules) : null) : null;
         // The registration and type go on the sheet only for planned trips, trips with a booked
         // aircraft, or trips with a leg out of scope.
-        var disturbs = trip.Status == TripStatus.Booked || trip.BookedAircraftId is not null || trip.Legs.Any(l => !l.InScope);
+        var disturbs = trip.Status == TripStatus.Booked || trip.BookedAircraftId is not null || trip.Legs.Any(l => !l.IsOccupied);
         var reg = disturbs ? aircraft?.Registration : null;
         var type = disturbs ? aircraft?.Type?.DisplayName : null;
         var posA = leg?.ArrivalFboId;

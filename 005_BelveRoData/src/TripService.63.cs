@@ -58,29 +58,29 @@ public sealed partial class TripService : ITripService
 
         // This is null when the card doesn't offer the action; the booking and quote handlers
         // don't take it.
-        var asking = card.Actions.FirstOrDefault(a => a.Key == action);
+        var asking = card.Actions.FirstOrDefault(a => a.Id == action);
         bool stored;
         string message;
         if (action is "plans" or "prefers")
         {
             // These only ask: the trip itself doesn't move yet.
-            (stored, message) = await AskAssistantAsync(
+            (stored, message) = await AskCardAsync(
                 db, acting, clientId, action, card, asking, now, ct);
         }
         else if (action == "thanks")
         {
-            (stored, message) = await ThankAssistantAsync(
-                db, acting, clientId, card, asking, now, ct);
+            (stored, message) = await UseThanksCardAsync(
+                db, clientId, card, asking, acting, now, ct);
         }
         else if (action == "book")
         {
-            (stored, message) = await BookToldDateAsync(
-                db, acting, card, now, ct);
+            (stored, message) = await AnswerClientOfferAsync(
+                db, card, acting, now, ct);
         }
         else if (action == "day-before")
         {
-            (stored, message) = await AnswerDayBeforeAsync(
-                db, acting, clientId, card, answer, now, ct);
+            (stored, message) = await AnswerAssistantCardAsync(
+                db, card, acting, clientId, now, answer, ct);
         }
         else if (action == "quote")
         {

@@ -481,7 +481,7 @@ public sealed partial class TripService : ITripService
         InsertNewLegs(db, trip, before);
         // Booking happens only when Land produced a settlement, and its note is appended to the
         // completion message.
-        var note = settlement is null ? null : await BookAsync(db, trip, settlement, ct, log);
+        var note = settlement is null ? null : await SettleAsync(db, trip, settlement, log, false, null, ct);
         // Example: revenue 1,234.50 at a 40 percent share is 493.80, shown as a pilot share of
         // 494.
         var message = result switch

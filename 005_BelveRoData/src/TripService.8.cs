@@ -88,7 +88,7 @@ public sealed partial class TripService : ITripService
         // the log line reads "continue to destination".
         if (settlement is not null)
         {
-            await BookAsync(db, trip, settlement, ct);
+            await SettleAsync(db, trip, settlement, null, false, null, ct);
         }
         await db.SaveChangesAsync(ct);
         _log.LogInformation("Diversion decision {Choice}: {Note}", choice, settlement?.Note ?? "continue to destination");
@@ -117,7 +117,7 @@ public sealed partial class TripService : ITripService
         // well would record the settlement twice.
         if (!(trip.IsContract && _contractRules is not null))
         {
-            await BookAsync(db, trip, settlement, ct);
+            await SettleAsync(db, trip, settlement, null, false, null, ct);
         }
         await db.SaveChangesAsync(ct);
         _log.LogInformation("Trip cancelled: {Note}", settlement.Note);
@@ -142,7 +142,7 @@ public sealed partial class TripService : ITripService
         if (TripRules.IsPastCutoff(trip, Now, _money.Penalties, airborne))
         {
             var stranded = TripRules.Cutoff(trip, _money);
-            await BookAsync(db, trip, stranded, ct);
+            await SettleAsync(db, trip, stranded, null, false, null, ct);
             await db.SaveChangesAsync(ct);
             _log.LogWarning("Trip {Route}: {Note}", Itinerary.Route(trip), stranded.Note);
             return stranded;
@@ -157,7 +157,7 @@ public sealed partial class TripService : ITripService
             : TripRules.NoShow(trip, _money);
         if (!trip.IsContract || _contractRules is null)
         {
-            await BookAsync(db, trip, settlement, ct);
+            await SettleAsync(db, trip, settlement, null, false, null, ct);
         }
         await db.SaveChangesAsync(ct);
         _log.LogWarning("Trip {Origin}->{Destination} settled as a no-show: {Note}",
@@ -174,7 +174,7 @@ public sealed partial class TripService : ITripService
     {
         // Passes the contract's standing, and true in the last argument only when there is no
         // standing.
-        await BookAsync(db, trip, c.Settlement, ct, null, c.Standing, c.Standing is null);
+        await SettleAsync(db, trip, c.Settlement, null, c.Standing is null, c.Standing, ct);
         // The contract is marked on the same context, so the caller's single SaveChangesAsync
         // writes the trip and the contract together.
         await ContractTrips.MarkAsync(db, trip, c.Status, Now, ct);
@@ -259,7 +259,7 @@ public sealed partial class TripService : ITripService
         var q = db.Trips.Include(t => t.Legs)
             .Where(t => t.Id == tripId && t.PlannedFuelStops != null
                 && (t.Status == TripStatus.Booked
-                    || (t.Status == TripStatus.Cancelled && t.CaptainId is null)));
+                    || (t.Status == TripStatus.Cancelled && t.CaptainId == null)));
         // The trip is tracked only when the caller will save changes to it.
         return await (tracked ? q : q.AsNoTracking()).FirstOrDefaultAsync(ct);
     }

@@ -147,7 +147,7 @@ public sealed partial class TripService : ITripService
     {
         // Seats stay null without an aircraft or aircraft type.
         var seats = jet?.Type is null ? null : CabinRules.Seats(jet, _cabinRules);
-        var catering = await db.LegServices.AnyAsync(s => s.LegId == leg.Id && s.Kind == ServiceKind.Catering, ct).ConfigureAwait(false);
+        var catering = await db.LegServices.AnyAsync(s => s.LegId == leg.Id && s.Kind == LegServiceKind.Catering, ct).ConfigureAwait(false);
         var offers = await RerouteOffersAsync(db, trip, leg, jet, o, ct).ConfigureAwait(false);
         // The client's punctuality counts only when _habitRules is enabled and the trip has a client,
         // taken from the loaded Client or else read once; otherwise null is passed.
@@ -157,7 +157,7 @@ public sealed partial class TripService : ITripService
         bool partySaid = await db.ClientContacts.AnyAsync(c => c.TripId == trip.Id && c.Kind == "confirm" && c.ReplyKind == "party" && c.Reply != null, ct).ConfigureAwait(false);
         // Pick chooses among fitting kinds using a seed from the leg id and "kind".
         HappeningKind? kind = HappeningRules.Pick(HappeningRules.FitsBeforeDeparture(trip, leg, seats, catering, o, offers.Keys.ToList(), lateFactor,
-            await StyleAsync(db, trip.ClientId, "Planning", "Changes", ct).ConfigureAwait(false)).Where(f => !partySaid || f.Kind != HappeningKind.ClientLate).ToList(), HappeningRules.Seeded(leg.Id, "kind"));
+            await StyleAsync(db, trip.ClientId, "Planning", "Changes", ct).ConfigureAwait(false)).Where(f => !partySaid || f.kind != HappeningKind.ClientLate).ToList(), HappeningRules.Seeded(leg.Id, "kind"));
         if (kind is null) return null;
         // Kinds without a reroute offer get the dictionary default as their change.
         TripHappening row = HappeningRules.Post(trip, leg, kind.Value, Now, o, HappeningRules.Seeded(leg.Id, "minutes"), offers.GetValueOrDefault(kind.Value));
@@ -232,10 +232,10 @@ public sealed partial class TripService : ITripService
         // Keeping the booking after missing catering removes the leg's catering services.
         if (h is not null && h.Kind == HappeningKind.CateringLate && h.Choice == HappeningChoice.KeepPlan)
         {
-            db.LegServices.RemoveRange(await db.LegServices.Where(s => s.LegId == leg.Id && s.Kind == ServiceKind.Catering).ToListAsync(ct).ConfigureAwait(false));
+            db.LegServices.RemoveRange(await db.LegServices.Where(s => s.LegId == leg.Id && s.Kind == LegServiceKind.Catering).ToListAsync(ct).ConfigureAwait(false));
         }
         // Booking runs only when Apply produced a settlement, with a zero contract standing.
-        if (settlement is not null) await BookAsync(db, trip, settlement, ct, null, new ContractStanding(0d, 0d), false).ConfigureAwait(false);
+        if (settlement is not null) await SettleAsync(db, trip, settlement, null, false, new ContractStanding(0d, 0d), ct).ConfigureAwait(false);
         return settlement;
     }
 }

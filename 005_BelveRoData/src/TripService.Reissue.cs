@@ -63,7 +63,7 @@ public sealed partial class TripService
             return new[]
             {
                 $"{aircraft.Registration} is smaller than the class it's booked in: " +
-                $"it needs {requiredClass.WithArticle()} or larger."
+                $"it needs {ClassProfiles.WithArticle(requiredClass)} or larger."
             };
 
         if (trip.IsOwnerTrip && aircraft.Tenure == AircraftTenure.Managed && aircraft.ManagementId != trip.ManagementId)
@@ -105,7 +105,7 @@ public sealed partial class TripService
             return blockers;
 
         // This runs while trip.BookedAircraftId still points at the old aircraft.
-        await RequoteBookingAsync(db, trip, aircraft, ct, true);
+        await ReElectedJetAsync(trip, aircraft, db, ct, true);
 
         // The result only decides whether the crew sentence is added to the news entry.
         var crewMoved = CrewQueues.Moved(trip);
@@ -114,7 +114,7 @@ public sealed partial class TripService
 
         // Charter legs carry the booked aircraft's id; a ferry leg is the
         // company's own aircraft and stays put.
-        foreach (var leg in trip.Legs.Where(l => l.Role == LegRole.Charter))
+        foreach (var leg in trip.Legs.Where(l => l.IsOccupied))
             leg.AircraftId = aircraft.Id;
 
         trip.UpdatedUtc = Now;

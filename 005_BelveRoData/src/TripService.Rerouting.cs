@@ -64,16 +64,14 @@ public sealed partial class TripService : ITripService
         }
 
         var countries = await CountriesAsync(ct);
-        // Gives no error when the trip has no itinerary; otherwise checks the itinerary with the
-        // weather at the given airport, the jet type, customs rules, countries and fuel stops.
-        string? Check(string icao) => trip.Itinerary is null ? null : From(trip.Itinerary).RouteError(
-            type, Weather(icao), customs.Restrictions.HardRules, countries, _charter.FuelStops);
+        // The country of the given airport, or null when it is not known.
+        string? Check(string icao) => countries.GetValueOrDefault(icao);
 
         // Each offer gets its own seed from the leg id and a separate label, so the destination
         // and stop choices are drawn independently.
         var offered = RerouteRules.Destination(
             trip, from, to, airports.Values, Check, type, profile.CruiseKtas,
-            names, _charter.FuelStops, o, HappeningRules.Seeded(leg.Id, "destination"));
+            _money, _charter.FuelStops, o, HappeningRules.Seeded(leg.Id, "destination"));
         if (offered is not null)
         {
             offers[offered.Kind] = offered;
@@ -81,7 +79,7 @@ public sealed partial class TripService : ITripService
 
         var stopped = RerouteRules.Stop(
             trip, from, to, airports.Values, Check, type, profile.CruiseKtas,
-            names, _charter.FuelStops, o, HappeningRules.Seeded(leg.Id, "stop"));
+            _money, _charter.FuelStops, o, HappeningRules.Seeded(leg.Id, "stop"));
         if (stopped is not null)
         {
             offers[stopped.Kind] = stopped;
@@ -113,7 +111,7 @@ public sealed partial class TripService : ITripService
         }
         
         var flying = await db.FlightSessions.AnyAsync(
-            s => s.LegId == leg.Id && s.Status == SessionStatus.InProgress, ct);
+            s => s.LegId == leg.Id && s.Status == FlightSessionStatus.Open, ct);
         if (flying)
         {
             blockers.Add($"your flight to {leg.ToIcao} is running, so they fly as booked.");
@@ -134,7 +132,7 @@ public sealed partial class TripService : ITripService
             }
         }
 
-        if (jet is not null && jetSquawks is not null)
+        if (jet is not null && _maintenance is not null)
         {
             // What the diversion would add to the trip.
             var added = RerouteRules.Added(trip, legs, o);
