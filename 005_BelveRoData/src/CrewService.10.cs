@@ -13,19 +13,18 @@ using BelveRo.Core.Domain;
 namespace BelveRo.Data;
 
 /// <summary>Hires and training, arriving, for SQLite. See <see cref="ICrewService"/>.</summary>
-public sealed partial class CrewService(GameCalendar calendar, GameOptions options,
-    ILogger<CrewService> log) : ICrewService
+public sealed partial class CrewService : ICrewService
 {
     /// <inheritdoc />
     public async Task CompleteTrainingAsync(SaveDbContext db, DateTime now,
         CancellationToken ct)
     {
         List<CrewTraining> arrived = await db.CrewTrainings
-            .Where(t => t.Status == CrewTrainingStatus.Scheduled && t.EndsUtc <= now)
+            .Where(t => t.Status == CrewTrainingStatus.Booked && t.EndsUtc <= now)
             .ToListAsync(ct);
         foreach (CrewTraining t in arrived)
         {
-            t.Status = CrewTrainingStatus.Completed;
+            t.Status = CrewTrainingStatus.Done;
             // Uses the scheduled end rather than now, so a late run still records the true
             // completion time.
             t.CompletedUtc = t.EndsUtc;
@@ -41,8 +40,8 @@ public sealed partial class CrewService(GameCalendar calendar, GameOptions optio
             if (member.Status == CrewStatus.Hired
                 && !(member.PayHeldUntilUtc > t.EndsUtc))
                 member.PayHeldUntilUtc =
-                    t.EndsUtc.AddMonths(Math.Max(0, options.Training.PayHoldMonths));
-            log.LogInformation("Crew training done: {Name}, {Course}", member.Name, t.Name);
+                    t.EndsUtc.AddMonths(Math.Max(0, _crewOptions.Training.PayHoldMonths));
+            _log.LogInformation("Crew training done: {Name}, {Course}", member.Name, t.Name);
         }
 
         // A member whose pay-hold ran out resumes here with the wage their experience earns.
@@ -59,7 +58,7 @@ public sealed partial class CrewService(GameCalendar calendar, GameOptions optio
                 (c.MonthlySalary, c.DayRate) = PayFor(CrewRules.Ratings(c.Ratings),
                     c.TotalHours, c.Service, c.Discipline, Handling(c), RoleOf(c, types), types);
                 c.PayHeldUntilUtc = null;
-                log.LogInformation("{Name}'s pay after training: {Monthly:N0} USD a month",
+                _log.LogInformation("{Name}'s pay after training: {Monthly:N0} USD a month",
                     c.Name, c.MonthlySalary);
             }
         }

@@ -7,6 +7,7 @@
  */
 using System.Globalization;
 using Microsoft.EntityFrameworkCore;
+using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Pilot;
@@ -27,15 +28,15 @@ public async Task<CrewMember?> DayPilotForRatingAsync(string icao, AircraftRatin
             .OfType<Guid>().ToHashSet();
         // Only legs at or before Departed count. With no trip the list is empty, so the ticket
         // query is skipped.
-        var legs = trip?.Legs.Where(l => l.Status <= LegStatus.Departed)
+        var legs = trip?.Legs.Where(l => l.Status <= LegStatus.Dispatched)
                        .Select(l => l.Id).ToList()
                    ?? new List<Guid>();
         var riding = legs.Count == 0
             ? new HashSet<Guid>()
             : (await db.TravelTickets.AsNoTracking()
                     .Where(t => t.TripLegId != null && legs.Contains(t.TripLegId.Value)
-                                && t.Kind == TicketKind.CrewMember
-                                && t.Status == TicketStatus.Issued && t.CrewMemberId != null)
+                                && t.Kind == TicketKind.OwnFlight
+                                && t.Status == TicketStatus.Booked && t.CrewMemberId != null)
                     .Select(t => t.CrewMemberId!.Value)
                     .ToListAsync(ct))
                 .ToHashSet();
@@ -43,16 +44,16 @@ public async Task<CrewMember?> DayPilotForRatingAsync(string icao, AircraftRatin
         var relief = trip is null ? new HashSet<Guid>() : await TripService.ReliefIdsAsync(db, trip.Id, ct);
         var queued = TripService.NearQueued(await TripService.QueuedPilotsAsync(db, ct), now, _crewOptions);
         var candidates = await db.Crew.AsNoTracking()
-            .Where(c => c.Status == CrewStatus.OnDuty && c.LocationIcao == icao)
+            .Where(c => c.Status == CrewStatus.Hired && c.LocationIcao == icao)
             .ToListAsync(ct);
         // A queued pilot passes only as a relief pilot for this trip, or when queued for another
         // trip and flyable now. The first match wins, so the order of the candidate list decides
         // ties.
         return candidates.FirstOrDefault(c =>
-            !onCrewTrips.Contains(c.Id) && !riding.Contains(c.Id) && c.CarriedBanner is null &&
+            !onCrewTrips.Contains(c.Id) && !riding.Contains(c.Id) &&
             (relief.Contains(c.Id) || !queued.TryGetValue(c.Id, out var qt) ||
-             (qt != trip?.Id && c.Fatigue.IsFlyableAt(now))) &&
-            (info is null || info.Qualifies(c.Certificates, c.ApprovedAircraft, c.Seniority)));
+             (qt.Id != trip?.Id && CrewRules.Available(c, _crewOptions, now))) &&
+            (info is null || CrewRules.Rated(c.Ratings, info)));
     }
 public async Task<string?> DayPilotRefusalAsync(
         SaveDbContext db, Trip? trip, Guid companyId, Guid aircraftId,

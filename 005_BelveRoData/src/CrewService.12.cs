@@ -118,7 +118,7 @@ public sealed partial class CrewService : ICrewService
             EndUtc = quote.ArrivesUtc,
             Kind = CrewDutyKind.Travel,
         });
-        db.TravelTickets.Add(TravelTickets.New(me.Id, crew.Id, crew.Name, TicketKind.Crew,
+        db.TravelTickets.Add(TravelTickets.New(me.Id, crew.Id, crew.Name, TicketKind.Airline,
             quote.FromIcao, quote.ToIcao, quote.SetsOffUtc, quote.ArrivesUtc, quote.Usd, "", null));
         // Location switches to the destination at once, and ArrivesUtc marks when the pilot is
         // really there.
@@ -130,5 +130,31 @@ public sealed partial class CrewService : ICrewService
         await db.SaveChangesAsync(ct);
         _log.LogInformation("{Name} sent by airline {From}->{To}, landing {Lands:u}",
             crew.Name, quote.FromIcao, quote.ToIcao, quote.ArrivesUtc);
+    }
+
+    /// <summary>
+    /// Takes a candidate for a company in the database at once, so two companies can't hire the
+    /// same pilot; false when another company took them first.
+    /// </summary>
+    private static async Task<bool> ClaimAsync(SaveDbContext db, Guid crewId, Guid companyId, CancellationToken ct) =>
+        await db.Crew.Where(c => c.Id == crewId && c.CompanyId == null && c.Status == CrewStatus.Candidate)
+            .ExecuteUpdateAsync(s => s.SetProperty(c => c.CompanyId, companyId), ct) == 1;
+
+    /// <summary>
+    /// Saves a claimed hire; when the save fails the claim is given back, so the pilot stays a
+    /// candidate for hire.
+    /// </summary>
+    private static async Task SaveClaimedAsync(SaveDbContext db, Guid crewId, Guid companyId, CancellationToken ct)
+    {
+        try
+        {
+            await db.SaveChangesAsync(ct);
+        }
+        catch
+        {
+            await db.Crew.Where(c => c.Id == crewId && c.CompanyId == companyId && c.Status == CrewStatus.Candidate)
+                .ExecuteUpdateAsync(s => s.SetProperty(c => c.CompanyId, (Guid?)null), CancellationToken.None);
+            throw;
+        }
     }
 }

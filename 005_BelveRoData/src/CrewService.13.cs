@@ -42,7 +42,7 @@ public sealed partial class CrewService : ICrewService
         // Raises hours to the minimum but never lowers them.
         m.TotalHours = Math.Max(m.TotalHours, _crewOptions.QuickHireMinHours);
         (m.MonthlySalary, m.DayRate) = PayFor(ratings, m.TotalHours, m.Service, m.Discipline, m.Handling, null, types);
-        m.CompanyId = jet.CompanyId; m.Status = CrewStatus.Hired; m.Contract = CrewContract.Day; m.HiredUtc = Now; m.AvailableUntilUtc = null; m.Role = role; m.HourlyRate = 0m;
+        m.CompanyId = jet.CompanyId; m.Status = CrewStatus.Hired; m.Contract = CrewContract.QuickHire; m.HiredUtc = Now; m.AvailableUntilUtc = null; m.Role = role; m.HourlyRate = 0m;
         db.Crew.Add(m);
 
         // The fee comes from the day argument, not the computed DayRate, and is negative because

@@ -30,11 +30,11 @@ public sealed partial class CrewService : ICrewService
         var duties    = (await db.CrewDuties.AsNoTracking()
             .Where(d => ids.Contains(d.CrewMemberId) && d.EndUtc > since)
             .ToListAsync(ct)).ToLookup(d => d.CrewMemberId);
-        // A leg counts for a member who holds any of its four seats, and cancelled or reported
+        // A leg counts for a member who holds any of its four seats, and cancelled or finished
         // legs are left out.
         var legs      = await db.CrewLegs.AsNoTracking()
-            .Where(l => l.Phase != (int)FlightLegPhase.Cancelled
-                     && l.Phase != (int)FlightLegPhase.Reported
+            .Where(l => l.Phase != CrewLegPhase.Cancelled
+                     && l.Phase != CrewLegPhase.Done
                      && (ids.Contains(l.CaptainId)
                          || (l.FirstOfficerId != null && ids.Contains(l.FirstOfficerId.Value))
                          || (l.ReliefPilotId != null && ids.Contains(l.ReliefPilotId.Value))
@@ -66,25 +66,12 @@ public sealed partial class CrewService : ICrewService
             }
         }
 
-        IReadOnlyList<CrewView> views = hired.Select(crew =>
+        // Each view is drawn by CrewViews.ToView over the duties and legs read above.
+        var v = new CrewViews
         {
-            var mine     = duties.Contains(crew.Id) ? duties[crew.Id] : [];
-            var myLegs   = legs.Where(l => CrewService.Crews(l, crew.Id));
-            var planned  = CrewFatigue.Duty(mine, now);
-
-            // The unavailable flag is true only while now is before UnavailableUntilUtc. A null
-            // operator name means either none was recorded or none matched.
-            return CrewView.From(crew,
-                CrewService.Station(crew, types, now),
-                crew.CameWithOperatorId is Guid cameWith ? operatorNames.GetValueOrDefault(cameWith) : null,
-                planned.Hours,
-                CrewFatigue.Hours(mine, now, FlightHours.Forward),
-                now < crew.UnavailableUntilUtc,
-                CrewFatigue.Standing(planned, CrewService.Scheduled(myLegs, now)),
-                CrewFatigue.Rest(mine, now) > 0,
-                dutyOptions.ToMinutes(planned.Required));
-        }).ToList();
-
-        return views;
+            ids = ids, since = since, cameFrom = cameFrom, duties = duties, legs = legs, now = now,
+            dutyOptions = dutyOptions, service = this, types = types, operatorNames = operatorNames,
+        };
+        return hired.Select(v.ToView).ToList();
     }
 }

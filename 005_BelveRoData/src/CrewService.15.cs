@@ -15,7 +15,7 @@ namespace BelveRo.Data;
 
 public sealed partial class CrewService : ICrewService
 {
-    public async Task<IReadOnlyList<string>> KeepPilotAsync(
+    public async Task<IReadOnlyList<string>> KeepAsync(
         Guid crewId, CancellationToken ct = default)
     {
         using var _ = await _game.EnterAsync(ct);

@@ -36,7 +36,7 @@ public sealed partial class CrewService : ICrewService
         // Loads only trips that seat one of these crew as captain or copilot; both the held set
         // and the boarding releases below draw on this list.
         var activeTrips = await db.Trips
-            .Where(t => (t.Status == TripStatus.Booked || t.Status == TripStatus.Boarding)
+            .Where(t => (t.Status == TripStatus.Booked || t.Status == TripStatus.Accepted)
                         && ((t.CopilotId != null && ids.Contains(t.CopilotId.Value))
                             || (t.CaptainId != null && ids.Contains(t.CaptainId.Value))))
             .ToListAsync(ct);
@@ -51,15 +51,15 @@ public sealed partial class CrewService : ICrewService
         crewedTrips.UnionWith((await TripService.WithPlayerAsync(db, ct)).Where(leavesOf.ContainsKey)); // the player's own hold them, too
         // Pairs each leaving pilot with a boarding trip id, so that the release loop touches only
         // the trips that person sits on.
-        var pastFor = activeTrips.Where(t => t.Status == TripStatus.Boarding)               // boarding trips that lose a leaving pilot
+        var pastFor = activeTrips.Where(t => t.Status == TripStatus.Accepted)               // boarding trips that lose a leaving pilot
             .SelectMany(t => new[] { t.CaptainId, t.CopilotId }
                 .Where(id => id.HasValue && leavesOf.ContainsKey(id.Value))
                 .Select(id => (Who: id!.Value, t.Id)))
             .ToHashSet();
-        // Legs in phase Flown or Active are not checked; on all other legs, any of the four seats
+        // Legs in phase Done or Cancelled are not checked; on all other legs, any of the four seats
         // holds its person.
         crewedTrips.UnionWith((await db.CrewLegs.AsNoTracking()                                 // crew on a leg still to finish are held as well
-                .Where(l => l.Phase != CrewPhase.Flown && l.Phase != CrewPhase.Active
+                .Where(l => l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Cancelled
                     && (ids.Contains(l.CaptainId) || (l.FirstOfficerId != null && ids.Contains(l.FirstOfficerId.Value))
                         || (l.ReliefPilotId != null && ids.Contains(l.ReliefPilotId.Value))
                         || (l.ReliefPilot2Id != null && ids.Contains(l.ReliefPilot2Id.Value))))
@@ -75,15 +75,15 @@ public sealed partial class CrewService : ICrewService
             // example, a leave date on day 40 with 30 notice days gives notices from day 10. The
             // same dedupe key is passed each time, and the line is returned only when PostAsync
             // reports it posted.
-            if (now >= date.AddDays(-noticeDays) && News != null)
+            if (now >= date.AddDays(-noticeDays) && _newswire != null)
             {
                 var gone = $"{c.Name} has given notice: they leave on {date.ToString("MMM d", System.Globalization.CultureInfo.InvariantCulture)} unless you keep them";
-                if (await News.PostAsync(db, NewsPost.Company(company.Id, "crew.notice", gone,
-                       dedupeKey: $"crew.notice:{c.Id:N}") with { Tone = "Warn", Weight = 60 }, ct))
+                if (await _newswire.PostAsync(db, NewsPost.Company(company.Id, "crew.notice", gone,
+                       key: $"crew.notice:{c.Id:N}") with { Tone = "Warn", Weight = 60 }, ct))
                     posted.Add(gone);
             }
             if (now < date || crewedTrips.Contains(c.Id)) continue;       // not yet due, or they still hold a trip or leg
-            c.Status = CrewStatus.Left;
+            c.Status = CrewStatus.Released;
             c.ReleasedUtc = now;
             var cleared = await CrewQueues.ClearPilotAsync(db, c, ct);    // pull them from every queue before they go
             posted.AddRange(cleared);
@@ -94,11 +94,11 @@ public sealed partial class CrewService : ICrewService
                 await CrewFlightService.CancelOpenAsync(db, trip.Id, ct);
                 if (trip.CaptainId == c.Id) trip.CaptainId = null;
                 if (trip.CopilotId == c.Id) trip.CopilotId = null;
-                if (News != null)
+                if (_newswire != null)
                 {
                     var whole = $"{c.Name} has left: your booking {trip.OriginIcao} to {trip.DestinationIcao} needs another pilot";
-                    if (await News.PostAsync(db, NewsPost.Company(company.Id, "crew.left", whole,
-                           dedupeKey: $"crew.left:{c.Id:N}:{trip.Id:N}") with { Tone = "Warn", Weight = 60 }, ct))
+                    if (await _newswire.PostAsync(db, NewsPost.Company(company.Id, "crew.left", whole,
+                           key: $"crew.left:{c.Id:N}:{trip.Id:N}") with { Tone = "Warn", Weight = 60 }, ct))
                         posted.Add(whole);
                 }
             }

@@ -72,8 +72,8 @@ public sealed partial class CrewService : ICrewService
         {
             if (company.PilotLocationIcao != from) problems.Add($"You're at {company.PilotLocationIcao}, not {from}.");
             if (company.PilotArrivesUtc is { } arrives && arrives > now) problems.Add("You're travelling already.");
-            // Any Directed trip without a captain blocks the player's travel.
-            if (await db.Trips.AnyAsync(t => t.Status == TripStatus.Directed && t.CaptainId == null, ct))
+            // Any trip in hand (accepted, without a captain) blocks the player's travel.
+            if (await db.Trips.AnyAsync(t => t.Status == TripStatus.Accepted && t.CaptainId == null, ct))
                 problems.Add("Finish your trip in hand before travelling. Or send it back to bookings, or cancel it (Trip page).");
         }
         if (toIcao.Length == 0) problems.Add("Choose where to.");
@@ -94,7 +94,7 @@ public sealed partial class CrewService : ICrewService
         // The aircraft has to fit the shorter of the two fields' longest runways.
         var toRunway = await world.Runways.AsNoTracking().Where(r => r.AirportIcao == toIcao).MaxAsync(r => (double?)r.LengthFt, ct) ?? 0;
         // An airport with no runways yields 0, so the minimum is 0 and only types whose
-        // MinRunwayFt is 0 or unset pass the filter below; e.g. 7000 and 5000 ft give 5000.
+        // JetCardMinRunwayFt is 0 or unset pass the filter below; e.g. 7000 and 5000 ft give 5000.
         var fromRunway = await world.Runways.AsNoTracking().Where(r => r.AirportIcao == from).MaxAsync(r => (double?)r.LengthFt, ct) ?? 0;
         var runway = Math.Min(toRunway, fromRunway);
 
@@ -105,10 +105,10 @@ public sealed partial class CrewService : ICrewService
         // after the latest start.
         var need = new CapacityNeed(from, fld.Latitude, fld.Longitude, latest,
             latest.AddHours(Travel.RepositionHours(nm, _charterOptions.Freelance) * 2 + lifts.ReadyHours),
-            seats, AircraftClass.Jet, nm, lifts.SearchNm, type => (type.MinRunwayFt ?? 0) <= runway);
+            seats, AircraftClass.VeryLightJet, nm, lifts.SearchNm, type => (type.JetCardMinRunwayFt ?? 0) <= runway);
 
         var airports = await OperatorHolds.FleetNearAsync(db, world, fld.Latitude, fld.Longitude, lifts.SearchNm, ct);
-        var idle = OperatorCapacity.Find(need, airports, await OperatorHolds.ReadAsync(db, now, airports, holds, ct),
+        var idle = OperatorCapacity.Find(need, airports, await OperatorHolds.ReadAsync(db, now, airports, _subcharterOptions, ct),
             now, _charterOptions.Freelance, _charterOptions.RangeDistanceFactor);
         var profiles = ClassProfiles.Build(await TypesAsync(db, ct));
         var places = await world.Airports.AsNoTracking()

@@ -90,7 +90,7 @@ public sealed partial class CrewService : ICrewService
             var seated = await SeatedAsync(db, trip, here, info, ct);
             if (seated != null)
                 return (false, $"{seated.Name} is aboard already.");
-            var free = await FreeAtAsync(db, here, info, trip, ct);
+            var free = await DayPilotForRatingAsync(here, info, trip, db, ct);
             if (free != null)
                 return (false, $"{free.Name}, a rated pilot, is free at {here}: seat them.");
         }
@@ -101,7 +101,7 @@ public sealed partial class CrewService : ICrewService
         if (cash < pay)
             return (false, $"A day pilot costs {Usd.Text(pay)}: more than the company's cash.");
         // The booking links the trip in hand, else the handed tripId, else no trip.
-        var day = await HireDayPilotAsync(db, acft!, at, info, here, seat, pay, trip?.Id ?? tripId, ct);
+        var day = await ApplyQuickHireAsync(db, here, acft!, info, seat, pay, trip?.Id ?? tripId, ct);
         // This is saved together with the new pilot by the next line.
         if (!asCaptain && trip != null) trip.CopilotId = day.Id;
         await db.SaveChangesAsync(ct);
@@ -109,7 +109,7 @@ public sealed partial class CrewService : ICrewService
             "Quick hire: {Name} for the {Type} at {Icao}, {Pay} for the day",
             day.Name, at.JetCardName, here, pay);
         // The ! asserts that a pilot just hired always has a contract end.
-        var until = CrewRules.QuickHireEndsUtc(day, _off)!.Value;
+        var until = CrewRules.QuickHireEndsUtc(day, _crewOptions)!.Value;
         // A hire for the trip in hand is always a first officer.
         var seatWord = !onAircraft ? "your first officer" : asCaptain ? "day captain" : "day first officer";
         return (true,

@@ -224,7 +224,7 @@ public sealed partial class CrewService : ICrewService
 
 		fo.CompanyId = company.Id;
 		fo.Status = CrewStatus.Hired;
-		fo.Contract = CrewContract.Salaried;
+		fo.Contract = CrewContract.Monthly;
 		fo.HiredUtc = Now;
 		fo.AvailableUntilUtc = null;
 		fo.Role = CrewRole.FirstOfficer;
@@ -257,7 +257,7 @@ public sealed partial class CrewService : ICrewService
 		{
 			CompanyId = company.Id,
 			OccurredUtc = when,
-			Category = LedgerCategory.Salaries,
+			Category = LedgerCategory.CrewPay,
 			Amount = -c.MonthlySalary,
 			Description = text,
 		});

@@ -40,7 +40,7 @@ public sealed partial class CrewService : ICrewService
         var at = leg.FromIcao;
         // A result of zero means no relief is needed, a negative one means no relief crew can
         // cover the leg, and a positive one is the number of relief seats.
-        var need = await ReliefNeededAsync(db, trip, leg, jet, ct);
+        var need = (await _trips!.ReliefNeededAsync(db, trip, leg, jet, ct)).Needed;
         if (need == 0)
             return (false, "This leg needs no relief pilot.");
         if (need < 0)
@@ -51,7 +51,7 @@ public sealed partial class CrewService : ICrewService
         // example, with need 2, an active seat 1 and an expired seat 2, seat 2 is chosen. When
         // every seat is taken, FirstOrDefault yields 0 and control reaches the final message.
         if (Enumerable.Range(1, need)
-                .FirstOrDefault(s => !seats.Any(t => t.Item1.Seat == s && t.Item1.EndsUtc > now)) is not 0 and var seat)
+                .FirstOrDefault(s => !seats.Any(t => t.Item1.Seat == s && t.Item2 is { } p && CrewRules.Available(p, _crewOptions, now))) is not 0 and var seat)
         {
             // Collects pilots who can't count as free: those on crew trips, seated relief pilots,
             // the trip's copilot, its riders and pilots queued near now.
@@ -75,8 +75,8 @@ public sealed partial class CrewService : ICrewService
                 return (false, $"A day captain costs {Usd.Text(pay)}: more than the company's cash.");
             // An expired row for the chosen seat is reused, and otherwise a new row is added.
             // Either way it now points at the hired pilot.
-            var hired = await HireDayPilotAsync(
-                db, aircraft, jet, info, at, CrewRole.Captain, pay, trip.Id, ct);
+            var hired = await ApplyQuickHireAsync(
+                db, at, aircraft!, info, CrewRole.Captain, pay, trip.Id, ct);
             (seats.FirstOrDefault(s => s.Item1.Seat == seat).Item1
                 ?? db.TripReliefPilots.Add(new TripReliefPilot
                 {

@@ -9,9 +9,11 @@ using System.Collections.Immutable;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using BelveRo.Core;
+using BelveRo.Core.Charters;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Pilot;
+using BelveRo.Core.Tracking;
 
 namespace BelveRo.Data;
 
@@ -19,16 +21,11 @@ namespace BelveRo.Data;
 /// Runs the training academy's book against the save — priced and scheduled, in the
 /// company's own time. Pure maths lives in <c>Core.Crew.CrewTrainingRules</c>.
 /// </summary>
-public sealed partial class CrewService(
-    IDbContextFactory<SaveDbContext> dbFactory,
-    IDbContextFactory<WorldDbContext> worldDbFactory,
-    SeedLoader load,
-    ICrewRatingGenerator generator,
-    ILogger<CrewService> log) : ICrewService
+public sealed partial class CrewService : ICrewService
 {
-    public async Task<TrainingQuote> QuoteTrainingAsync(Guid crewId, CancellationToken ct)
+    public async Task<TrainingQuote> QuoteTrainingAsync(Guid crewId, CancellationToken ct = default)
     {
-        await using var db = await dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
 
         var crew = await db.Crew.AsNoTracking()
             .SingleOrDefaultAsync(x => x.Id == crewId && x.Status == CrewStatus.Hired, ct);
@@ -50,7 +47,7 @@ public sealed partial class CrewService(
             .ToHashSet();
 
         var offers = CrewTrainingRules.Offers(
-            crew, ratingCatalog.Infos, types, ratingCatalog.RatingOptions, load.Training, fleet);
+            crew, _pilots.Infos, types, _pilots.RatingOptions, _crewOptions.Training, fleet);
 
         // This list stays index-aligned with offers, because QuoteCourse reads running[i] for the
         // offer at position i.
@@ -64,7 +61,7 @@ public sealed partial class CrewService(
 
         Dictionary<string, (double Latitude, double Longitude)> coords;
         // The world database uses its own context, which is disposed before any course is quoted.
-        await using (var world = await worldDbFactory.CreateDbContextAsync(ct))
+        await using (var world = await _world.CreateDbContextAsync(ct))
         {
             var airports = await world.Airports.AsNoTracking()
                 .Where(a => places.Contains(a.Icao))
@@ -79,5 +76,30 @@ public sealed partial class CrewService(
 
         // A successful quote always carries an empty blocker list.
         return new TrainingQuote(crew.Id, crew.Name, quotes.Where(q => q.Schools.Count > 0).ToList(), []);
+    }
+
+    /// <summary>
+    /// One course with the schools that run it, nearest to the pilot first and at most
+    /// SchoolsPerCourse of them: the airline ticket there, and the nights away for the course's
+    /// days when the school is away from home. A school whose airport has no position is left out.
+    /// </summary>
+    private CourseQuote QuoteCourse(CourseOffer offer, IReadOnlyList<FlightSchool> schools,
+        IReadOnlyDictionary<string, (double Latitude, double Longitude)> at, CrewMember crew)
+    {
+        var here = at.TryGetValue(crew.LocationIcao, out var p) ? p : ((double Latitude, double Longitude)?)null;
+        var quoted = new List<CourseSchool>();
+        foreach (var s in schools)
+        {
+            if (here is not { } from || !at.TryGetValue(s.AirportIcao, out var to)) continue;
+            var nm = s.AirportIcao == crew.LocationIcao ? 0
+                : Math.Round(GeoMath.DistanceNm(from.Latitude, from.Longitude, to.Latitude, to.Longitude));
+            var ticket = nm == 0 || _charterOptions is null ? 0m : Travel.TicketUsd(nm, _charterOptions.Freelance);
+            var hours = nm == 0 || _charterOptions is null ? 0 : Travel.Hours(nm, _charterOptions.Freelance, false);
+            var nights = s.AirportIcao == crew.HomeIcao ? 0 : offer.Days;
+            var nightsUsd = nights * _crewOptions.Ai.NightAwayUsd;
+            quoted.Add(new CourseSchool(s.Id, s.Name, s.AirportIcao, nm, ticket, hours, nights, nightsUsd,
+                offer.FeeUsd + ticket + nightsUsd));
+        }
+        return new CourseQuote(offer, quoted.OrderBy(q => q.DistanceNm).Take(SchoolsPerCourse).ToList());
     }
 }

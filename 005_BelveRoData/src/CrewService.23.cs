@@ -17,7 +17,7 @@ public sealed partial class CrewService : ICrewService
     {
         // A cached tally is returned when no refresh is asked, or when it is under a day old in
         // either direction; for example, built at 08:00 and refreshed at 20:00, it is kept.
-        if (_regionWeights is { } cached && (!refresh || (Now - cached.At).Duration() < TimeSpan.FromDays(1))) return cached.Tally;
+        if (_regionWeights is { } cached && (!refresh || (Now - cached.Day).Duration() < TimeSpan.FromDays(1))) return cached.Weights;
         // ToDictionary throws if two entries share a type name.
         var infos = _pilots.Infos.Where(i => i.TypeRating != null).ToDictionary(i => i.TypeName, i => i.TypeRating!);
         var result = new Dictionary<string, Dictionary<string, int>>();

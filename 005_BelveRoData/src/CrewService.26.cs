@@ -48,14 +48,14 @@ public sealed partial class CrewService : ICrewService
             // With a target of 5 and 3 open candidates, the shortfall is 2; regions at or above
             // target are dropped.
             var regions = Regions()
-                .Select(r => (r, PoolTarget(r) - counts.GetValueOrDefault(r.Id)))
+                .Select(r => (r, _crewOptions.CandidatesPerRegion - counts.GetValueOrDefault(r.Id)))
                 .Where(x => x.Item2 > 0)
                 .ToList();
 
             await using var world = await _world.CreateDbContextAsync(ct);
             // Market types are still covered when no region needs pilots.
             if (regions.Count == 0)
-                return await CoverMarketTypesAsync(save, world, now, ct);
+                return await TopUpMarketTypesAsync(save, world, now, ct);
 
             var wanted = regions.SelectMany(x => x.Item1.Airports).Distinct().ToList();
             // A region whose airports are all unknown gets no homes and is skipped at the check
@@ -69,7 +69,7 @@ public sealed partial class CrewService : ICrewService
             var (first, last) = Names();
             await EnsureNamesAsync(ct);
             var types = await save.AircraftTypes.AsNoTracking().ToListAsync(ct);
-            var weights = await RegionTypeWeightsAsync(save, ct, true);
+            var weights = await RegionalWeightsAsync(save, true, ct);
 
             var added = 0;
             foreach (var (region, n) in regions)
@@ -80,16 +80,26 @@ public sealed partial class CrewService : ICrewService
                     continue;
                 var regionWeights = weights.GetValueOrDefault(region.Id) ?? new Dictionary<string, int>();
                 var crew = Enumerable.Range(0, n)
-                    .Select(_ => MintCandidate(region, homes, regionWeights, types, first, last, random, now))
+                    .Select(_ => NewCandidate(region, homes[random.Next(homes.Count)], first, last, types, random, now, regionWeights))
                     .ToList();
                 added += await SaveCandidatesAsync(save, region.Id, crew, ct);
             }
 
             if (added > 0)
                 _log.LogInformation("Pilots for hire: {Added} added across {Regions} regions", added, regions.Count);
-            // The total adds the saved candidates to the count reported by CoverMarketTypesAsync.
-            return added + await CoverMarketTypesAsync(save, world, now, ct);
+            // The total adds the saved candidates to the count reported by TopUpMarketTypesAsync.
+            return added + await TopUpMarketTypesAsync(save, world, now, ct);
         }
         finally { _gate.Release(); }
+    }
+
+    /// <summary>Adds a region's new candidates to the pool and saves them; answers how many were added.</summary>
+    private static async Task<int> SaveCandidatesAsync(SaveDbContext db, string regionId, List<CrewMember> crew,
+        CancellationToken ct)
+    {
+        if (crew.Count == 0) return 0;
+        db.Crew.AddRange(crew);
+        await db.SaveChangesAsync(ct);
+        return crew.Count;
     }
 }

@@ -39,7 +39,7 @@ public sealed partial class CrewService : ICrewService
         if (member.LocationIcao == to)
             return (Quote(member, $"{member.Name} is at {to} already."), null);
         // Any seat on any leg not yet Done or Cancelled blocks the trip.
-        if (await db.CrewLegs.AnyAsync(l => (l.CaptainId == member.Id || l.FirstOfficerId == member.Id || l.ReliefPilotId == member.Id || l.ReliefPilot2Id == member.Id) && l.Phase != LegPhase.Done && l.Phase != LegPhase.Cancelled, ct))
+        if (await db.CrewLegs.AnyAsync(l => (l.CaptainId == member.Id || l.FirstOfficerId == member.Id || l.ReliefPilotId == member.Id || l.ReliefPilot2Id == member.Id) && l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Cancelled, ct))
             return (Quote(member, $"{member.Name} is on a crew's trip: take it back (Fleet trips) or let it finish first."), null);
         if (await FirstOfficerNeededAsync(db, member, to, ct) is { } needFo)
             return (Quote(member, needFo), null);
@@ -64,5 +64,8 @@ public sealed partial class CrewService : ICrewService
         // A trip home wins over the nightly cost, and a nightly cost of zero or less adds no text.
         var home = to == member.HomeIcao ? $" Home at {to}: their nights away end once they land." : _crewOptions.Ai.NightAwayUsd > 0m ? $" Away from home ({member.HomeIcao}), each night costs {Usd.Text(_crewOptions.Ai.NightAwayUsd)} in lodging and meals until they're home or flying your trips." : "";
         return (new CrewTravelQuote(member.Id, member.Name, member.LocationIcao, to, nm, fare, now, arrives, string.Create(Inv, $"{member.Name} flies {member.LocationIcao} → {to} by airline: {nm:N0} nm, a {Usd.Text(fare)} ticket, landing {arrives:ddd dd MMM HH:mm}Z (in {hours:0.#} h).") + home, Array.Empty<string>()), member);
+
+        // A refusal for this member, to the airport asked for.
+        CrewTravelQuote Quote(CrewMember m, string why) => CrewTravelQuote.Refused(m.Id, m.Name, to, why);
     }
 }

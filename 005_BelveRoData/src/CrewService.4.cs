@@ -64,7 +64,7 @@ public sealed partial class CrewService : ICrewService
         CrewTravelQuote? ticket = null;
         if (!there)
         {
-            ticket = (await TravelAsync(db, crewId, school.AirportIcao, ct)).Item1;
+            ticket = (await DirectAsync(crewId, school.AirportIcao, db, ct)).Item1;
             if (ticket is { Ok: false } bad) return bad.Problems;
         }
         // The course begins when the pilot lands, or now if no travel is needed, and ends Days
@@ -89,7 +89,7 @@ public sealed partial class CrewService : ICrewService
             });
         // Without travel the booking is saved here. Otherwise SaveChanges is not called here, and
         // the pending training and ledger rows go into GoAsync on the same context.
-        if (there) await db.SaveChangesAsync(ct); else await GoAsync(db, c, ticket!, home: false, ct);
+        if (there) await db.SaveChangesAsync(ct); else await SendByAirlineAsync(db, c, ticket!, home: false, ct);
         _log.LogInformation("Crew training booked: {Name}, {Course} at {School} ({Icao}), {Start:u} to {End:u}",
             c.Name, training.Name, school.Name, school.AirportIcao, training.StartsUtc, training.EndsUtc);
         // An empty list means the booking went through.
@@ -151,17 +151,17 @@ public sealed partial class CrewService : ICrewService
     {
         // Only a quote: no hold is taken and nothing is written.
         await using var db = await _saves.CreateDbContextAsync(ct);
-        return (await TravelAsync(db, id, toIcao, ct)).Item1;
+        return (await DirectAsync(id, toIcao, db, ct)).Item1;
     }
 
     public async Task<CrewTravelQuote> SendToAsync(Guid id, string toIcao, CancellationToken ct = default)
     {
         using var _gameHold = await _game.EnterAsync(ct);
         await using var db = await _saves.CreateDbContextAsync(ct);
-        var (quote, c) = await TravelAsync(db, id, toIcao, ct);
+        var (quote, c) = await DirectAsync(id, toIcao, db, ct);
         // A refused quote, or one with no pilot, is returned without moving anyone.
         if (!quote.Ok || c is null) return quote;
-        await GoAsync(db, c, quote, home: false, ct);
+        await SendByAirlineAsync(db, c, quote, home: false, ct);
         return quote;
     }
 

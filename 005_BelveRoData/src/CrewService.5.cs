@@ -23,6 +23,7 @@ namespace BelveRo.Data;
 
 public sealed partial class CrewService : ICrewService {
     private sealed partial class bkz {
+        public List<(TripReliefPilot, CrewMember?)> seats; public string at; public DateTime now; public CrewService abqk; public HashSet<Guid> @not; public AircraftRatingInfo info; public int seat;
         /// <summary>
         /// If no entry has seat s, FirstOrDefault returns the default pair, so the rule gets a null
         /// crew member. The seat counts as lacking relief whenever the rule returns any non-null
@@ -74,7 +75,7 @@ public sealed partial class CrewService : ICrewService {
         /// For example, a pilot leaving at 12:00 is covered on a trip whose window opens at 10:00
         /// but not on one opening at 14:00. Abandoned trips always count as covered.
         /// </summary>
-        internal bool Covers(Trip t, Guid pilot) => t.Status == TripStatus.Abandoned || t.DepartureWindowStartUtc < leavesOf[pilot];
+        internal bool Covers(Trip t, Guid pilot) => t.Status == TripStatus.Cancelled || t.DepartureWindowStartUtc < leavesOf[pilot];
         /// <summary>
         /// Yields at most two pilots, copilot before captain; a null seat is skipped.
         /// </summary>
@@ -112,7 +113,7 @@ public sealed partial class CrewService : ICrewService {
         /// Only launched trips with the member as captain or copilot count; relief seats are
         /// ignored.
         /// </summary>
-        internal bool Flying(Trip t) => t.Status == TripStatus.Launched && (t.CaptainId == c.Id || t.CopilotId == c.Id);
+        internal bool Flying(Trip t) => t.Status == TripStatus.Accepted && (t.CaptainId == c.Id || t.CopilotId == c.Id);
     }
     private sealed class DutyKeys {
         public Guid crewId; public Company? company;
@@ -149,7 +150,7 @@ public sealed partial class CrewService : ICrewService {
         /// trainable crew.
         /// </summary>
         internal bool Fits((CrewMember c, (ModelFit, string)) x) =>
-            x.Item2.Item1 == ModelFit.Rated || (search.Trainable && x.Item2.Item1 == ModelFit.ToBeCleared);
+            x.Item2.Item1 == ModelFit.Rated || (search.Trainable && x.Item2.Item1 == ModelFit.Trainable);
     }
     private sealed class CandidateRanking {
         public IReadOnlyDictionary<string, (double Lat, double Lon)> at;
@@ -250,7 +251,7 @@ public sealed partial class CrewService : ICrewService {
         /// A leg counts as on duty once its actual report time, or else its planned one, has passed
         /// and it is not idle.
         /// </summary>
-        internal bool IsOnDuty(CrewLeg l) => (l.ReportedUtc ?? l.PlannedReportUtc) <= now && l.Phase != LegPhase.Idle;
+        internal bool IsOnDuty(CrewLeg l) => (l.ReportedUtc ?? l.PlannedReportUtc) <= now && l.Phase != CrewLegPhase.Waiting;
     }
     private sealed class CrewLegMatch {
         public CrewMember c;

@@ -26,11 +26,11 @@ namespace BelveRo.Data;
 public sealed partial class CrewService : ICrewService
 {
     /// <inheritdoc />
-    public async Task<IReadOnlyList<string>> LiftAsync(
-        Guid aircraftId,
+    public async Task<IReadOnlyList<string>> BookLiftAsync(
         IReadOnlyList<Guid> crewIds,
         bool player,
         string toIcao,
+        Guid aircraftId,
         CancellationToken ct = default)
     {
         // The entered scope is disposed only when the method returns, so the quote, the cash check
@@ -40,7 +40,7 @@ public sealed partial class CrewService : ICrewService
 
         // The quote is rebuilt here rather than taken from the caller, so the booking uses current
         // options, and `crew` holds the entities that are moved and charged below.
-        var (quote, crew) = await LiftAsync(db, crewIds, player, toIcao, ct);
+        var (quote, crew) = await QuoteLiftAsync(db, crewIds, toIcao, player, ct);
         if (quote.Problems.Count > 0)
         {
             return quote.Problems;
@@ -70,8 +70,8 @@ public sealed partial class CrewService : ICrewService
         }
         // The operator's aircraft class, so a helicopter-only lift bills as such. Best effort:
         // a type the books don't know falls back to jets.
-        var type = (await TypesAsync(db, ct)).FirstOrDefault(t => t.Name == pick.TypeName);
-        var klass = type?.Class ?? AircraftClass.Jet;
+        var type = (await TypesAsync(db, ct)).FirstOrDefault(t => t.JetCardName == pick.TypeName);
+        var klass = type?.Class ?? AircraftClass.VeryLightJet;
         var trip = new Trip
         {
             Status = TripStatus.Booked,
@@ -86,8 +86,8 @@ public sealed partial class CrewService : ICrewService
             DestinationIcao = quote.ToIcao,
             DistanceNm = quote.Nm,
             EstimatedBlockHours = (pick.ArrivesUtc - pick.DepartsUtc).TotalHours,
-            Type = TripType.Charter,
-            ClientGroup = ClientGroup.Individual,
+            Type = TripType.Executive,
+            ClientGroup = ClientGroup.Corporate,
             ClientName = $"{company.Name} crew",
             Pax = quote.Travellers.Count,
             MinClass = klass,
@@ -116,9 +116,9 @@ public sealed partial class CrewService : ICrewService
             Itinerary.Set(trip, new ItineraryLeg[]
             {
                 new(quote.FromIcao, quote.ToIcao, pick.DepartsUtc, pick.DepartsUtc, quote.Nm,
-                    trip.EstimatedBlockHours, Usd: pick.Usd),
+                    trip.EstimatedBlockHours, Price: pick.Usd),
                 new(quote.ToIcao, pick.HomeIcao, pick.ArrivesUtc, pick.ArrivesUtc, pick.HomeNm, block,
-                    Usd: 0m)
+                    Price: 0m)
             });
         }
         // The operator's aircraft ends the lift at the destination.
@@ -140,7 +140,7 @@ public sealed partial class CrewService : ICrewService
             {
                 CompanyId = company.Id,
                 OccurredUtc = posted,
-                Category = LedgerCategory.Handling,
+                Category = LedgerCategory.CrewTravel,
                 Amount = -each,
                 Description = string.Create(CultureInfo.InvariantCulture,
                     $"Operator lift for {person.Name}: {quote.FromIcao}→{quote.ToIcao} with {pick.Operator}")
@@ -155,7 +155,7 @@ public sealed partial class CrewService : ICrewService
                 CrewMemberId = person.Id,
                 StartUtc = pick.DepartsUtc,
                 EndUtc = pick.ArrivesUtc,
-                Kind = CrewDutyKind.OperatorLift
+                Kind = CrewDutyKind.Travel
             });
             // A crew member ends the lift where the aircraft put them.
             person.LocationIcao = quote.ToIcao;
@@ -179,7 +179,7 @@ public sealed partial class CrewService : ICrewService
             {
                 CompanyId = company.Id,
                 OccurredUtc = posted,
-                Category = HandlingStream,
+                Category = LedgerCategory.Travel,
                 Amount = -share,
                 Description = string.Create(CultureInfo.InvariantCulture,
                     $"Operator lift {quote.FromIcao}→{quote.ToIcao} with {pick.Operator}")

@@ -40,7 +40,7 @@ public sealed partial class CrewService : ICrewService
         // 1) Monthly pay.
         var monthlyCrew = await db.Crew
             .Where(c => c.Status == CrewStatus.Hired
-                     && c.Contract == CrewContract.Contract
+                     && c.Contract == CrewContract.Monthly
                      && c.NextPayUtc <= now)
             .ToListAsync(ct);
 
@@ -94,7 +94,7 @@ public sealed partial class CrewService : ICrewService
         // 3) Quick hires whose hours are up and who are not on duty leave.
         var quickHires = await db.Crew
             .Where(c => c.Status == CrewStatus.Hired
-                     && c.Contract == CrewContract.Quick)
+                     && c.Contract == CrewContract.QuickHire)
             .ToListAsync(ct);
 
         var leavers = quickHires
@@ -106,7 +106,7 @@ public sealed partial class CrewService : ICrewService
         {
             // The release time is the end of the hire, not now, even when the tick runs late.
             var releasedUtc = CrewRules.QuickHireEndsUtc(c, _crewOptions);
-            c.Status = CrewStatus.Departed;
+            c.Status = CrewStatus.Released;
             c.ReleasedUtc = releasedUtc;
 
             // Whatever notes ClearPilotAsync returns join the memo list.
@@ -131,8 +131,8 @@ public sealed partial class CrewService : ICrewService
             }
         }
 
-        var memos = payday.Concat(await LeaversAsync(db, co, now, ct)).ToList();
-        await CatchUpCrewsAsync(db, co, now, ct);
+        var memos = payday.Concat(await RunAsync(db, co, now, ct)).ToList();
+        await CatchUpAsync(db, co, now, ct);
 
         // Saving is skipped when nothing changed.
         if (db.ChangeTracker.HasChanges())

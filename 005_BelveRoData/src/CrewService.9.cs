@@ -16,7 +16,7 @@ public sealed partial class CrewService : ICrewService
     public async Task CatchUpAsync(SaveDbContext db, Company company, DateTime now, CancellationToken ct)
     {
         await GiveBackRepeatedNightsAsync(db, company, ct);
-        await CatchUpTrainingAsync(db, now, ct);
+        await CompleteTrainingAsync(db, now, ct);
         // Handling of zero counts as missing, whatever the detail's status, while a missing role
         // is only filled in for details who are away.
         var idled = await db.Crew.Where(c => (c.Status == CrewStatus.Hired && c.Role == null) || c.Handling == 0).ToListAsync(ct);
@@ -34,8 +34,8 @@ public sealed partial class CrewService : ICrewService
         var arrived = await db.Crew.Where(c => c.Status == CrewStatus.Hired && c.ArrivesUtc != null && c.ArrivesUtc <= now).ToListAsync(ct);
         foreach (var c in arrived) c.ArrivesUtc = null;
         var nightRate = _crewOptions.Ai.NightAwayUsd;
-        // A leg stays open in every phase except Gone, Counts and Cancelled.
-        var open = db.CrewLegs.Where(l => l.Phase != CrewLegPhase.Gone && l.Phase != CrewLegPhase.Counts && l.Phase != CrewLegPhase.Cancelled);
+        // A leg stays open in every phase except Done and Cancelled.
+        var open = db.CrewLegs.Where(l => l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Cancelled);
         var flown = await open.Select(l => new { l.CaptainId, l.FirstOfficerId, l.ReliefPilotId, l.ReliefPilot2Id, l.TripId, l.AircraftId }).ToListAsync(ct);
         var onLeg = flown.SelectMany(l => new Guid?[] { l.CaptainId, l.FirstOfficerId, l.ReliefPilotId, l.ReliefPilot2Id }).OfType<Guid>().ToHashSet();
         var tripOf = new Dictionary<Guid, (Guid TripId, Guid AircraftId)>();
@@ -56,7 +56,7 @@ public sealed partial class CrewService : ICrewService
                 // Three nights at 120 post one entry of -360, dated at the end of the last night
                 // counted.
                 if (nightRate > 0)
-                    db.LedgerEntries.Add(new LedgerEntry { CompanyId = company.Id, OccurredUtc = day, Category = LedgerCategory.AccommodatingPerNight,
+                    db.LedgerEntries.Add(new LedgerEntry { CompanyId = company.Id, OccurredUtc = day, Category = LedgerCategory.CrewPay,
                         Amount = -nightRate * nights, Description = NightsLine(c.Name, nights, $"{NightsAwayAt}{c.LocationIcao}, {NightsLodging} ({Usd.Text(nightRate)} a night)"),
                         TripId = tripOf.TryGetValue(c.Id, out var t) ? t.TripId : null, AircraftId = tripOf.TryGetValue(c.Id, out var a) ? a.AircraftId : null });
                 // The start moves forward even when the rate is zero, so those nights are never

@@ -31,10 +31,8 @@ public sealed partial class CrewService
         IReadOnlyList<string> opTypes = await FleetService.OperatorFleetTypesAsync(db, ct);
         // Keeps only types that have a type rating or more than one engine. Untyped multi-engine
         // types share the "ME" group, so two untyped twins form one group keyed "ME".
-        Dictionary<string, List<AircraftRatingInfo>> byCode = AircraftMarket.MarketTypes(types, marketOptions, now, opTypes)
-            .Select(t => new AircraftRatingInfo(t.Name, t.Manufacturer, t.ManufacturerCode,
-                t.EquipmentCode, t.TypeRating, t.Engines, t.Equipment, t.HullMass, t.CruiseKts,
-                t.RangeNm))
+        Dictionary<string, List<AircraftRatingInfo>> byCode = AircraftMarket.MarketTypes(types, _economy, now, opTypes)
+            .Select(t => _pilots.InfoFor(t.JetCardName))
             .OfType<AircraftRatingInfo>()
             .Where(i => i.TypeRating != null || i.Engines > 1)
             .GroupBy(i => i.TypeRating ?? "ME").ToDictionary(g => g.Key, g => g.ToList());
@@ -47,7 +45,7 @@ public sealed partial class CrewService
         List<IReadOnlySet<string>> hands = pilots.Select(CrewRules.Ratings).ToList();
         var edges = await db.AircraftListings.AsNoTracking()
             .Select(l => new { l.TypeName, l.LocationIcao }).ToListAsync(ct);
-        IReadOnlyDictionary<string, Dictionary<string, int>> weights = await RegionTypeWeightsAsync(db, ct);
+        IReadOnlyDictionary<string, Dictionary<string, int>> weights = await RegionalWeightsAsync(db, false, ct);
         IReadOnlyList<Region> regions = Regions();
         List<string> wanted = regions.SelectMany(r => r.Airports).Distinct().ToList();
         List<string> found = await world.Airports.AsNoTracking().Where(a => wanted.Contains(a.Icao))
@@ -77,11 +75,11 @@ public sealed partial class CrewService
             if (needRated + needTrainable == 0) continue;
             HashSet<string> names = group.Select(i => i.TypeName).ToHashSet();
             // Home regions are those holding listings of the group's types, plus regions whose
-            // weights mention this code, resolved through RegionAt. Airports that map to no region
-            // are dropped.
+            // weights for this code name them. Airports that map to no region are dropped.
             var home = edges.Where(l => names.Contains(l.TypeName)).Select(l => l.LocationIcao).OfType<string>()
-                .Concat(weights.Where(w => w.Value.ContainsKey(code)).Select(w => w.Key))
-                .Select(FleetFlyService.RegionAt).OfType<Region>().Distinct().ToList();
+                .Select(RegionOf)
+                .Concat(weights.GetValueOrDefault(code)?.Keys ?? Enumerable.Empty<string>())
+                .Select(id => regions.FirstOrDefault(r => r.Id == id)).OfType<Region>().Distinct().ToList();
             if (home.Count == 0) { home = withAirports; }
             bool twin = group.Any(i => i.Engines > 1);
             for (int n = 0; n < needRated + needTrainable; n++)

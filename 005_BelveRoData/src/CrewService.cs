@@ -17,6 +17,7 @@ using BelveRo.Core.Economy;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Operators;
 using BelveRo.Core.Pilot;
+using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;
 
@@ -67,6 +68,8 @@ public sealed partial class CrewService : ICrewService
     private readonly Newswire _newswire;
     private readonly CompanyNewsLog _companyNews;
     private readonly GameLock _game;
+    /// <summary>The trips, asked how many relief pilots a leg needs.</summary>
+    private readonly TripService? _trips;
     private readonly SemaphoreSlim _gate = new(1, 1);
     private IReadOnlyList<Region> _regions;
     private (DateTime Day, IReadOnlyDictionary<string, Dictionary<string, int>> Weights)? _regionWeights;
@@ -89,7 +92,8 @@ public sealed partial class CrewService : ICrewService
         Core.Charters.CharterOptions? charterOptions = null, NameRegistry? nameRegistry = null,
         ModelCatalog? models = null, Core.Operators.SubcharterOptions? subcharterOptions = null,
         OperatorRelationStore? relations = null, Core.Operators.AcquisitionOptions? acquisitionOptions = null,
-        Newswire? newswire = null, CompanyNewsLog? companyNews = null, GameLock? game = null)
+        Newswire? newswire = null, CompanyNewsLog? companyNews = null, GameLock? game = null,
+        TripService? trips = null)
     {
         _saves = saves;
         _world = world;
@@ -109,6 +113,7 @@ public sealed partial class CrewService : ICrewService
         _newswire = newswire!;
         _companyNews = companyNews!;
         _game = game ?? new GameLock();
+        _trips = trips;
     }
 
     private DateTime Now => _clock.GetUtcNow().UtcDateTime;
@@ -131,7 +136,7 @@ public sealed partial class CrewService : ICrewService
         // A region missing from the loaded list is replaced by a one-airport country region around
         // the base, so candidate generation always has a region to draw from.
         var region = Regions().FirstOrDefault(r => r.Id == regionId) ?? new Region(
-            regionId, homeIcao, RegionSize.Country, new HashSet<string> { homeIcao }, "N%##@@",
+            regionId, homeIcao, RegionSize.Small, new HashSet<string> { homeIcao }, "N%##@@",
             false, "", null);
         var types = await TypesAsync(db, ct);
         var random = new Random();
@@ -159,7 +164,7 @@ public sealed partial class CrewService : ICrewService
                 seat.Role, types);
             crew.CompanyId = company.Id;
             crew.Status = CrewStatus.Hired;
-            crew.Contract = CrewContract.Permanent;
+            crew.Contract = CrewContract.Monthly;
             crew.HiredUtc = now;
             crew.AvailableUntilUtc = null;
             crew.Role = seat.Role;
@@ -226,14 +231,14 @@ public sealed partial class CrewService : ICrewService
         // Handling(c) is used rather than the field, so an old record with zero handling is priced
         // with the drawn value without the record being changed.
         var handling = Handling(c);
-        var (first, _) = PayFor(ratings, c.TotalHours, c.Service, c.Discipline, handling,
+        var first = PayFor(ratings, c.TotalHours, c.Service, c.Discipline, handling,
             CrewRole.Captain, types);
-        var (second, _) = PayFor(ratings, c.TotalHours, c.Service, c.Discipline, handling,
+        var second = PayFor(ratings, c.TotalHours, c.Service, c.Discipline, handling,
             CrewRole.FirstOfficer, types);
         return View(c) with
         {
-            AsCaptain = new CrewPay(first.Monthly, first.Daily),
-            AsFirstOfficer = new CrewPay(second.Monthly, second.Daily),
+            AsCaptain = new CrewPay(first.Monthly, first.DayRate),
+            AsFirstOfficer = new CrewPay(second.Monthly, second.DayRate),
         };
     }
 
@@ -246,7 +251,7 @@ public sealed partial class CrewService : ICrewService
         // A missing id and a pilot who isn't active get the same message.
         var crew = await db.Crew.SingleOrDefaultAsync(x => x.Id == id && x.Status == CrewStatus.Hired, ct);
         if (crew is null) return new[] { "That pilot isn't on the payroll." };
-        if (crew.Contract == CrewContract.Agency)
+        if (crew.Contract == CrewContract.QuickHire)
             return new[] { $"{crew.Name} is an agency pilot for the day: a quick hire flies as a first officer only." };
         var types = await TypesAsync(db, ct);
         // RoleOf falls back to the rating-based role for records without one, so an old record
@@ -278,11 +283,11 @@ public sealed partial class CrewService : ICrewService
         // be sent; only a pilot at base with no pending arrival is refused.
         if (crew.LocationIcao == crew.HomeIcao && !(crew.ArrivesUtc > Now))
             return $"{crew.Name} is home at {crew.HomeIcao}.";
-        var (quote, c) = await TravelAsync(db, id, crew.HomeIcao, ct);
+        var (quote, c) = await DirectAsync(id, crew.HomeIcao, db, ct);
         // A refused quote, or no record returned with it, yields the quote's problems joined into
         // one message.
         if (!quote.Ok || c is null) return string.Join(" ", quote.Problems);
-        await GoAsync(db, c, quote, pays: true, ct);
+        await SendByAirlineAsync(db, c, quote, home: true, ct);
         return null;
     }
 
@@ -436,6 +441,10 @@ public sealed partial class CrewService : ICrewService
     }
 
     public Task<IReadOnlyList<Region>> RegionsAsync(CancellationToken ct = default) => Task.FromResult(Regions());
+
+    /// <summary>The region whose airports include this one; null when no region lists it.</summary>
+    private string? RegionOf(string icao) =>
+        Regions().FirstOrDefault(r => r.Airports.Contains(icao.Trim().ToUpperInvariant()))?.Id;
 
     /// <summary>The region an airport belongs to, or the nearest one; empty when none is known.</summary>
     public async Task<string> RegionNearAsync(string icao, CancellationToken ct = default) =>
