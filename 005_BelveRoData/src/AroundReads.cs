@@ -39,7 +39,7 @@ public sealed class AroundReads
         // When departure and arrival are the same airport it is checked only once, so its closure
         // is not listed twice; route entries carry false and no distance.
         foreach (var icao in from == to ? new[] { from } : [from, to])
-            if (open.GetValueOrDefault(icao) is { } d) avoid.Add(new AroundClosure(icao, d.Kind == DisruptionKind.Facility, d.Headline, d.ExpectedEndUtc, false));
+            if (open.GetValueOrDefault(icao) is { } d) avoid.Add(new AroundClosure(icao, d.Kind == DisruptionKind.Closed, d.Headline, d.ExpectedEndUtc, false, null));
         // Every open airport except the route's own is a candidate alternate.
         var others = open.Keys.Where(k => k != from && k != to).ToList();
         if (others.Count == 0) return avoid;                       // nothing open beyond the route's own airports
@@ -56,7 +56,7 @@ public sealed class AroundReads
         var ranked = others.Where(points.ContainsKey).Select(icao =>
         {
             var d = points[icao]; var disruption = open[icao];
-            return new AroundClosure(icao, disruption.Kind == DisruptionKind.Facility, disruption.Headline, disruption.ExpectedEndUtc, true,
+            return new AroundClosure(icao, disruption.Kind == DisruptionKind.Closed, disruption.Headline, disruption.ExpectedEndUtc, true,
                 System.Math.Round(GeoMath.DistanceNm(arrival.Latitude, arrival.Longitude, d.Latitude, d.Longitude)));
         });
         // Alternates are appended after the route closures, so those always lead the list.

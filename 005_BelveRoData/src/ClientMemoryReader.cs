@@ -46,12 +46,13 @@ internal static class ClientMemoryReader
         // 730.5 days.
         var since = now.AddDays(-365.25 * lives.LifeEvents.MemoryYears);
 
-        // Take(2) runs after the newest-first ordering, so only the two most recent Named, Flown
-        // or HeavyArrival lines inside the window survive.
+        // Take(2) runs after the newest-first ordering, so only the two most recent life events
+        // (the kinds ClientLifeEvents draws) inside the window survive.
         var lasting = await db.ClientHistories.AsNoTracking()
             .Where(h => h.ClientId == clientId && h.CompanyId == companyId
-                     && (h.Kind == HistoryKind.Named || h.Kind == HistoryKind.Flown
-                         || h.Kind == HistoryKind.HeavyArrival)
+                     && (h.Kind == ClientHistoryKind.Promotion || h.Kind == ClientHistoryKind.SecondHome
+                         || h.Kind == ClientHistoryKind.Move || h.Kind == ClientHistoryKind.Child
+                         || h.Kind == ClientHistoryKind.Retirement)
                      && h.AtUtc >= since)
             .OrderByDescending(h => h.AtUtc)
             .Select(h => h.Line)
@@ -194,7 +195,7 @@ internal static class ClientMemoryReader
 
             // Only the requests that were served.
             var requests = CabinRequests.FromJson(t.RequestResultsJson)
-                .Where(r => r.Result == RequestResult.Served)
+                .Where(r => r.Result == RequestResult.Met)
                 .Select(r => r.Request).ToList();
 
             // SettledUtc is non-null here because the trip query required it; the captain's name

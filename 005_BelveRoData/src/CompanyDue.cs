@@ -82,9 +82,9 @@ public sealed class CompanyDue(IDbContextFactory<SaveDbContext> saveFactory, IDb
             foreach (var (company, flight) in flights.InTheAir())
                 if (flight is { Phase: "Cruise", Suspended: false }) Mark(company, CompanyStep.Happenings);
 
-        // Counts crew with no company who either need a role or are set to train. The query has
+        // Counts crew with no company who need a role. The query has
         // the same shape as the per-company role read below, but with CompanyId null.
-        bool hasCrew = await db.Crew.AnyAsync(c => c.CompanyId == null && (c.Status == CrewStatus.Hired && c.Role == null || c.Handling == PilotHandling.Train), ct);
+        bool hasCrew = await db.Crew.AnyAsync(c => c.CompanyId == null && (c.Status == CrewStatus.Hired && c.Role == null), ct);
         // Such unowned crew have no company to attach to, so only the oldest non-deleted company
         // is marked for Salaries. If there is no live company, nothing is marked.
         if (hasCrew)
@@ -124,7 +124,7 @@ public sealed class CompanyDue(IDbContextFactory<SaveDbContext> saveFactory, IDb
         // the crew: a wage, a quick hire's hours up, a course over, pay held after it, a role to set, arrivals and leavings
         yield return new(CompanyStep.Salaries, "a monthly salary due",
             (db, now) => db.Crew.Where(c => c.CompanyId != null && c.Status == CrewStatus.Hired
-                    && c.Contract == CrewContract.Salaried && c.NextPayUtc <= now)
+                    && c.Contract == CrewContract.Monthly && c.NextPayUtc <= now)
                 .Select(c => c.CompanyId!.Value));
         // The cutoff is a fixed number of hours back. With QuickHireHours of 8 and now at 12:00,
         // anyone hired on demand at or before 04:00 matches, as does anyone whose training still
@@ -134,22 +134,21 @@ public sealed class CompanyDue(IDbContextFactory<SaveDbContext> saveFactory, IDb
             DateTime hiredBy = now.AddHours(-crew.QuickHireHours);
             return db.Crew
                 .Where(c => c.CompanyId != null && c.Status == CrewStatus.Hired
-                    && c.Contract == CrewContract.OnDemand
+                    && c.Contract == CrewContract.QuickHire
                     && (c.HiredUtc <= hiredBy || c.TrainingUntilUtc > now))
                 .Select(c => c.CompanyId!.Value);
         });
         // A course still marked Underway whose end time has passed.
         yield return new(CompanyStep.Salaries, "a course over",
-            (db, now) => db.CrewTrainings.Where(t => t.Status == TrainingStatus.Underway && t.EndsUtc <= now).Select(t => t.CompanyId));
+            (db, now) => db.CrewTrainings.Where(t => t.Status == CrewTrainingStatus.Booked && t.EndsUtc <= now).Select(t => t.CompanyId));
         // Active crew whose held-pay period has ended.
         yield return new(CompanyStep.Salaries, "pay held after a course, its months over",
             (db, now) => db.Crew.Where(c => c.CompanyId != null && c.Status == CrewStatus.Hired
                     && c.PayHeldUntilUtc <= now).Select(c => c.CompanyId!.Value));
-        // The && is grouped before the ||, so any owned crew member set to train matches whatever
-        // their status. This read has no time test.
+        // Hired crew with no role set match. This read has no time test.
         yield return new(CompanyStep.Salaries, "a pilot's role or handling to set", (db, _) => db.Crew
             .Where(c => c.CompanyId != null
-                && (c.Status == CrewStatus.Hired && c.Role == null || c.Handling == PilotHandling.Train)).Select(c => c.CompanyId!.Value));
+                && (c.Status == CrewStatus.Hired && c.Role == null)).Select(c => c.CompanyId!.Value));
         // Active crew whose arrival time has come.
         yield return new(CompanyStep.Salaries, "a pilot arriving",
             (db, now) => db.Crew.Where(c => c.CompanyId != null && c.Status == CrewStatus.Hired && c.ArrivesUtc <= now).Select(c => c.CompanyId!.Value));
@@ -209,7 +208,7 @@ public sealed class CompanyDue(IDbContextFactory<SaveDbContext> saveFactory, IDb
                 DateTime since = now.AddDays(-90);
                 DateTime lately = now.AddDays(-30);
                 double gallons = facilities.Contracts.OfferFromGallons90d;
-                var busy = db.FboUses.Where(u => u.Kind == FboUseKind.Card && u.ChainKey != null && u.AtUtc >= since)
+                var busy = db.FboUses.Where(u => u.Kind == FboUseKind.Fuel && u.ChainKey != null && u.AtUtc >= since)
                     .GroupBy(u => new { u.CompanyId, u.ChainKey }).Where(g => g.Sum(u => u.Gallons) >= gallons)
                     .Select(g => g.Key.CompanyId);
                 return busy.Where(company => !db.FboContracts.Any(c => c.CompanyId == company
@@ -239,7 +238,7 @@ public sealed class CompanyDue(IDbContextFactory<SaveDbContext> saveFactory, IDb
         // has made its full term of payments. The && binds before the ||.
         yield return new(CompanyStep.Bank, "a loan to call, or a lease's term over",
             (db, _) => db.Loans.Where(l => l.Status == LoanStatus.Active && (l.MissedInARow >= finance.DefaultAfterMissedPayments
-                || l.Kind == LoanKind.AssetLease && l.PaymentsMade >= l.TermMonths)).Select(l => l.CompanyId));
+                || l.Kind == LoanKind.Lease && l.PaymentsMade >= l.TermMonths)).Select(l => l.CompanyId));
 
         // Every open offer marks its company on every tick. The given time is not used.
         yield return new(CompanyStep.EmptyLegs, "an empty leg on offer",
@@ -251,7 +250,7 @@ public sealed class CompanyDue(IDbContextFactory<SaveDbContext> saveFactory, IDb
         // Marks the company for any sub-charter that is reserved, under way or stranded, with no
         // time test.
         yield return new(CompanyStep.Bookings, "a sub-charter under way", (db, now) => db.Subcharters
-            .Where(s => s.Status == SubcharterStatus.Reserved || s.Status == SubcharterStatus.Flying || s.Status == SubcharterStatus.Stranded).Select(s => s.CompanyId));
+            .Where(s => s.Status == SubcharterStatus.Confirmed || s.Status == SubcharterStatus.Flying || s.Status == SubcharterStatus.Positioning).Select(s => s.CompanyId));
         // In progress with no captain assigned and a window start already passed.
         yield return new(CompanyStep.Bookings, "a trip in hand past its window's start: a no-show, a client stranded",
             (db, now) => db.Trips.Where(t => t.Status == TripStatus.Booked && t.CompanyId != null
@@ -269,7 +268,7 @@ public sealed class CompanyDue(IDbContextFactory<SaveDbContext> saveFactory, IDb
         }
         // Marks the company for any agreement that is active or reported off.
         yield return new(CompanyStep.Bookings, "a managed aircraft's agreement held: its months",
-            (db, now) => db.ManagementAgreements.Where(a => a.Status == ManagementAgreementStatus.Active || a.Status == ManagementAgreementStatus.ReportedOff)
+            (db, now) => db.ManagementAgreements.Where(a => a.Status == ManagementStatus.Active || a.Status == ManagementStatus.Notice)
                 .Select(a => a.CompanyId));
 
         // the happenings and the weather: asks to expire and promises to judge, a leg cleared under way, and a crew's
@@ -347,7 +346,7 @@ public sealed class CompanyDue(IDbContextFactory<SaveDbContext> saveFactory, IDb
 
         // the contracts running
         yield return new(CompanyStep.ContractFlights, "a contract running", (db, _) => db.Contracts
-            .Where(c => c.Status == ContractStatus.Running && c.CompanyId != null).Select(c => c.CompanyId!.Value));
+            .Where(c => c.Status == ContractStatus.Active && c.CompanyId != null).Select(c => c.CompanyId!.Value));
 
     }
 

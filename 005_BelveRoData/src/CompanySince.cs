@@ -42,8 +42,8 @@ internal static class CompanySince
                 && e.OccurredUtc > from && e.OccurredUtc <= to
                 && e.FlightLogId != log.Id
                 && (tripId == null || e.TripId != tripId)
-                && e.Category != LedgerCategory.PayForFlight
-                && e.Category != LedgerCategory.PayForHours)
+                && e.Category != LedgerCategory.PilotPay
+                && e.Category != LedgerCategory.PilotPay)
             .Select(e => e.Amount)
             .ToListAsync(ct);
 
@@ -60,17 +60,17 @@ internal static class CompanySince
             .CountAsync(t => t.CompanyId == company
                 && t.AcceptedUtc > from && t.AcceptedUtc <= to
                 && t.Id != tripId, ct);
-        // Only trips settled as Completed or Abandoned count, so trips settled in the window with
+        // Only trips settled as Delivered or Stranded count, so trips settled in the window with
         // any other outcome are ignored.
         var settlement = await db.Trips.AsNoTracking()
             .CountAsync(t => t.CompanyId == company
                 && t.SettledUtc > from && t.SettledUtc <= to
                 && t.Id != tripId
-                && (t.Outcome == TripOutcome.Delivered || t.Outcome == TripOutcome.Abandoned), ct);
+                && (t.Outcome == TripOutcome.Delivered || t.Outcome == TripOutcome.Stranded), ct);
         // The company's own news from the window (§11.2), heaviest first. Detail notes (the
         // ".detail" kind suffix) are excluded.
         var headlines = await db.NewsItems.AsNoTracking()
-            .Where(n => n.Scope == NewsScope.Company && n.CompanyId == company
+            .Where(n => n.Scope == nameof(NewsScope.Company) && n.CompanyId == company
                 && n.AtUtc > from && n.AtUtc <= to
                 && !n.Kind.EndsWith(".detail"))
             .OrderByDescending(n => n.Weight).ThenByDescending(n => n.Id)
@@ -80,10 +80,10 @@ internal static class CompanySince
         // World news, and the given region's news, from the same window, heaviest first, with
         // the company filter lifted.
         var economy = await db.NewsItems.IgnoreQueryFilters(["Company"]).AsNoTracking()
-            .Where(n => n.Scope != NewsScope.Company
+            .Where(n => n.Scope != nameof(NewsScope.Company)
                 && n.AtUtc > from && n.AtUtc <= to
                 && !n.Kind.EndsWith(".detail")
-                && (n.Scope == NewsScope.Global || (regionId != null && n.RegionId == regionId)))
+                && (n.Scope == nameof(NewsScope.World) || (regionId != null && n.RegionId == regionId)))
             .OrderByDescending(n => n.Weight).ThenByDescending(n => n.Id)
             .Take(3)
             .Select(n => new { n.Headline, n.Tone })

@@ -148,7 +148,7 @@ public sealed class EventCorrectionService
         if (refusal != null) { return new(null, refusal); }
 
         var was = (await jut.FindStoredAsync(eventId, ct))!;
-        var correction = New(EventCorrectionKind.Fixed, eventId, fields.Note, by, was);
+        var correction = New(EventCorrectionKind.Fix, eventId, fields.Note, by, was);
         // The stored first day is passed in so that an end date given alone is still checked
         // against it.
         var invalid = await ReadFieldsAsync(correction, fields, was.LocalDate, ct);
@@ -308,7 +308,7 @@ public sealed class EventCorrectionService
                                       || (t.Status == TripStatus.Tendered && !bidOn.Contains(t.Id))).ToList();
 
         // What stands already: a trip under way, or a tender a player has bid on.
-        var standing = posted.Count(t => t.Status is TripStatus.Booked or TripStatus.Standing or TripStatus.Accepted
+        var standing = posted.Count(t => t.Status is TripStatus.Booked or TripStatus.Accepted
                                       || (t.Status == TripStatus.Tendered && bidOn.Contains(t.Id)));
 
         // Clients whose flights are dated by the event are told it moved, before any trip goes.
@@ -320,7 +320,7 @@ public sealed class EventCorrectionService
             // trips they refer to are removed.
             if (await TripService.QueueClientCancelsAsync(save,
                 save.Trips.IgnoreQueryFilters(["Company"]).Where(t =>
-                    t.EventId != null && idList.Contains(t.EventId) && t.DatedBy == TripDatedBy.Event && t.ReturnOfTripId == null),
+                    t.EventId != null && idList.Contains(t.EventId) && t.DatedBy == DateTie.Event && t.ReturnOfTripId == null),
                 "event-moved", juw.GetUtcNow().UtcDateTime, ct) > 0)
             {
                 await save.SaveChangesAsync(ct);

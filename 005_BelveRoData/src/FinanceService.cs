@@ -167,9 +167,9 @@ public sealed partial class FinanceService : IFinanceService
     {
         // Cash is every category total added together, the same sum StateAsync uses.
         var cash = byCategory.Values.Sum();
-        // Only owned and lent-out aircraft count as assets; leased tails belong to the lessor.
+        // Only owned aircraft (lent out or not) count as assets; leased tails belong to the lessor.
         var aircraft = await db.Aircraft.AsNoTracking().Include(a => a.Type)
-            .Where(a => a.Tenure == AircraftTenure.Owned || a.Tenure == AircraftTenure.LentOut)
+            .Where(a => a.Tenure == AircraftTenure.Owned)
             .ToListAsync(ct);
         // Fitted values are keyed by aircraft id; an aircraft with no entry adds nothing through
         // GetValueOrDefault.
@@ -282,11 +282,24 @@ public sealed partial class FinanceService : IFinanceService
                           && (l.Kind == LoanKind.Cash || l.Kind == LoanKind.Training))
                 .Sum(l => l.Balance);
 
-    /// <summary>Settled trips that were delivered or expired.</summary>
+    /// <summary>Settled trips that were delivered, on time or late.</summary>
     internal static Task<int> DeliveredTripsAsync(SaveDbContext db, CancellationToken ct)
         => db.Trips.AsNoTracking()
             .CountAsync(t => t.SettledUtc != null
-                          && (t.Outcome == TripOutcome.Delivered || t.Outcome == TripOutcome.Expired), ct);
+                          && (t.Outcome == TripOutcome.Delivered || t.Outcome == TripOutcome.DeliveredLate), ct);
+
+    /// <summary>
+    /// The starting credit a closed company of this save keeps while a cash or training loan of
+    /// it stands unpaid (active or defaulted): all of it then, else nothing.
+    /// </summary>
+    private static async Task<decimal> StartingCreditWithheldAsync(SaveDbContext db, FinanceOptions options, CancellationToken ct)
+    {
+        var closed = db.Companies.IgnoreQueryFilters().Where(c => c.DeletedUtc != null).Select(c => c.Id);
+        var unpaid = await db.Loans.IgnoreQueryFilters().AnyAsync(l => closed.Contains(l.CompanyId)
+            && (l.Status == LoanStatus.Active || l.Status == LoanStatus.Defaulted)
+            && (l.Kind == LoanKind.Cash || l.Kind == LoanKind.Training), ct);
+        return unpaid ? options.StartingCreditUsd : 0m;
+    }
 
     /// <summary>The loan rate's reputation adjustment, read off the cached average.</summary>
     internal decimal RateAdjust(Company company)
@@ -766,7 +779,7 @@ public sealed partial class FinanceService : IFinanceService
         // 1,000.
         if (tail is not null && loan.Kind == LoanKind.Aircraft && khe is not null)
         {
-            var value = (ValueOf(tail) + FittedValue(db, tail, when)) * khe.RepossessionPercentOfValue / 100m;
+            var value = (ValueOf(tail) + FittedValue(db, tail, when)) * (decimal)khe.RepossessionPercentOfValue / 100m;
             book(LedgerCategory.AircraftSale, AircraftMarket.RoundTo(value, 1000m), $"Repossessed: {tail.Registration} sold by the bank", when);
         }
         // The cost of open squawks is booked as a negative amount: against the sale proceeds when

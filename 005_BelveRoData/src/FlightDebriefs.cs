@@ -61,7 +61,7 @@ public static class FlightDebriefs
         {
             // Trip-level entries with no flight log, other than purchases and sales, go in front
             // of this leg's lines, largest amount first.
-            money.InsertRange(0, thisLegs.Where(e => e.FlightLogId is null && e.Category is not (LedgerCategory.Purchase or LedgerCategory.Sale))
+            money.InsertRange(0, thisLegs.Where(e => e.FlightLogId is null && e.Category is not (LedgerCategory.AircraftPurchase or LedgerCategory.AircraftSale))
                 .OrderByDescending(e => e.Amount).Select(e => Line(e, true)));
             // Entries of the trip's other legs are summed into one line; for example -120 and -80
             // give a single "Earlier legs" line of -200, and a sum of zero adds no line.
@@ -324,21 +324,21 @@ public static class FlightDebriefs
         e.Category switch
         {
             LedgerCategory.Fuel => "Fuel",
-            LedgerCategory.Charter => "Charter payment",
-            LedgerCategory.CrewPay => "Your pay",
+            LedgerCategory.CharterRevenue => "Charter payment",
+            LedgerCategory.PilotPay => "Your pay",
             LedgerCategory.Penalty => "Penalty",
-            LedgerCategory.Fee => "Landing and handling",
+            LedgerCategory.Fees => "Landing and handling",
             LedgerCategory.MaintenanceWork => "Maintenance reserve",
-            LedgerCategory.Rental => "Aircraft rental",
+            LedgerCategory.AircraftRental => "Aircraft rental",
             LedgerCategory.RentalIncome => "Rental income",
-            LedgerCategory.CrewMember => "First officer",
-            LedgerCategory.Expense => "First officer's travel",
-            LedgerCategory.Commission => "Paid by the client",
-            LedgerCategory.Service => "Services",
-            LedgerCategory.Sub => "Sub-charter",
-            LedgerCategory.Deice => "De-icing",
-            LedgerCategory.Owner => "FBO contract",
-            LedgerCategory.Card => e.Amount < 0 ? "From the jet card" : "Back on the jet card",
+            LedgerCategory.CrewPay => "First officer",
+            LedgerCategory.CrewTravel => "First officer's travel",
+            LedgerCategory.TripServiceIncome => "Paid by the client",
+            LedgerCategory.TripServiceCost => "Services",
+            LedgerCategory.Subcharter => "Sub-charter",
+            LedgerCategory.DeIcing => "De-icing",
+            LedgerCategory.FboContract => "FBO contract",
+            LedgerCategory.JetCardBalance => e.Amount < 0 ? "From the jet card" : "Back on the jet card",
             _ => e.Category.ToString()
         }, e.Description, e.Amount, trip);
 }

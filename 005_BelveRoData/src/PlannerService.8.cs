@@ -31,8 +31,7 @@ public sealed partial class PlannerService : IPlannerService
             // The captured flown history (one save's worth, bounded).
             flown = await db.FlightLogs.AsNoTracking()
                 .Where(l => l.BlockOutUtc != null && l.BlockInUtc != null &&
-                            l.BlockOutUtc < to && l.BlockInUtc > from &&
-                            l.Purpose != FlightPurpose.HubPowerImport)
+                            l.BlockOutUtc < to && l.BlockInUtc > from)
                 .OrderByDescending(l => l.BlockOutUtc)
                 .Take(MaxFlown)
                 .Select(l => new FlownRow(l.Id, l.AircraftId, l.CaptainId, l.CopilotId, l.Purpose,
@@ -45,12 +44,20 @@ public sealed partial class PlannerService : IPlannerService
         // The with copy keeps every other view member and replaces only the lanes.
         return view with { Lanes = lanes };
     }
-}
 
-/// <summary>
-/// As a positional record, two instances with equal fields compare equal.
-/// </summary>
-public sealed record PlayerFlight(
-    Guid Id, string Company, string CompanyCode, string FromIcao, string ToIcao,
-    double Lat, double Lon, int AltitudeFt, int GroundSpeedKt, int HeadingDeg,
-    string Phase, bool Suspended);
+    /// <summary>
+    /// The lane with a block for each flown leg that is its own: an aircraft lane takes its
+    /// aircraft's flights, a pilot lane those the pilot flew as captain or first officer, and
+    /// your own lane those flown with no hired captain. Each block opens its flight log.
+    /// </summary>
+    private static PlanLane AttachActuals(PlanLane lane, IReadOnlyList<FlownRow> flown)
+    {
+        var own = flown.Where(f => lane.Kind == "aircraft" ? f.AircraftId == lane.Id
+            : lane.Id is { } pilot ? f.CaptainId == pilot || f.CopilotId == pilot
+            : f.CaptainId is null).ToList();
+        if (own.Count == 0) return lane;
+        var blocks = lane.Blocks.Concat(own.Select(f => new PlanBlock("flown", f.OutUtc, f.InUtc,
+            f.FromIcao + " → " + f.ToIcao, "flown", FlightLogId: f.Id)));
+        return lane with { Blocks = blocks.OrderBy(b => b.FromUtc).ToList() };
+    }
+}

@@ -87,9 +87,9 @@ public sealed partial class PlannerService : IPlannerService
         // Only the first part of the pair from LanesCoreAsync is used here.
         var (model, _) = await LanesCoreAsync(null, ct);
         var from = fromUtc;
-        // Without fromUtc the board is returned as built; otherwise WithFlownAsync adds the flown
+        // Without fromUtc the board is returned as built; otherwise Finish adds the flown
         // work from then, and toUtc is passed on even when it is null.
-        return (!from.HasValue) ? model : await WithFlownAsync(model, from.GetValueOrDefault(), toUtc, ct);
+        return (!from.HasValue) ? model : await Finish(model, from.GetValueOrDefault(), toUtc, ct);
     }
 
     /// <summary>

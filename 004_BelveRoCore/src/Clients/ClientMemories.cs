@@ -24,6 +24,9 @@ public static class ClientMemories
     public static bool Delivered(TripOutcome o) => o is
         TripOutcome.Delivered or TripOutcome.DeliveredLate or TripOutcome.Alternate;
 
+    /// <summary>A client's own charter - no ferry, freelance or contract trip - is one a memory takes.</summary>
+    public static bool Takes(Trip trip) => !trip.IsFerry && !trip.IsFreelance && trip.ContractId is null;
+
     /// <summary>What this client's past trips say about the next one.</summary>
     public static ClientMemory Recall(
         IReadOnlyList<PastTrip> past, IReadOnlySet<Guid> fleet, IReadOnlySet<Guid> payroll, ClientMemoryOptions o)

@@ -40,6 +40,8 @@ public sealed class EventCorrection
     /// Stays active until RemovedUtc is set, whatever RemovedBy holds.
     /// </summary>
     public bool IsActive => RemovedUtc is null;
+    /// <summary>A hide, an addition, or a fix that moves the day, the end day or the airport.</summary>
+    public bool MovesOrRemoves => Kind != EventCorrectionKind.Fix || LocalDate != null || EndLocalDate != null || AirportIcao != null;
 }
 
 /// <summary>

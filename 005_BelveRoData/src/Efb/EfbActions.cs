@@ -165,7 +165,7 @@ public static class EfbActions
     /// </summary>
     public static string? AnswerQuestion(HappeningCard card, HappeningOption option)
     {
-        if (card.Kind == HappeningKind.NoShow && (option.Choice == HappeningChoice.Accept))
+        if (card.Kind == HappeningKind.ClientLate && (option.Choice == HappeningChoice.Accept))
             return option.Effect + " Leave without them?";
         return RerouteRules.Rewrites(card.Kind) && option.Choice == HappeningChoice.Decline
             ? option.Effect + " Take it?"

@@ -74,9 +74,9 @@ public sealed record EfbTime(
     string Label,
     string Planned,
     string Actual,
-    string Note,
-    string Tone,
-    bool Estimate);
+    string Note = "",
+    string Tone = "",
+    bool Estimate = false);
 
 /// <summary>One instrument card: a current reading, the figure it is allowed to
 /// reach, and how far that still is.</summary>

@@ -23,6 +23,7 @@ using BelveRo.Core.Operators;
 using BelveRo.Core.Pilot;
 using BelveRo.Core.Reputation;
 using BelveRo.Core.Tracking;
+using BelveRo.Core.Trips;
 using BelveRo.Core.Weather;
 using BelveRo.Data.Views;
 using TafRow = BelveRo.Data.Views.TafRow;
@@ -79,7 +80,7 @@ public static class EfbPayloads
     public static IReadOnlyList<FlightPhase> Phases { get; } =
     [
         FlightPhase.TaxiOut, FlightPhase.Takeoff, FlightPhase.Climb, FlightPhase.Cruise,
-        FlightPhase.Descent, FlightPhase.Approach, FlightPhase.Landing, FlightPhase.TaxiIn, FlightPhase.Parked,
+        FlightPhase.Descent, FlightPhase.Approach, FlightPhase.Landed, FlightPhase.TaxiIn, FlightPhase.Parked,
     ];
 
     /// <summary>
@@ -110,7 +111,7 @@ public static class EfbPayloads
         // The latest sim sample; a null sample falls through to the advisory card below.
         var now = s.Sample;
         // On the ground after landing: guide the aircraft onto its stand.
-        if (now is { OnGround: true } && s.Phase is FlightPhase.Landing or FlightPhase.TaxiIn or FlightPhase.Parked)
+        if (now is { OnGround: true } && s.Phase is FlightPhase.Landed or FlightPhase.TaxiIn or FlightPhase.Parked)
         {
             // Guide yields the distance in metres, the bearing and whether the aircraft counts as
             // on the stand under the given options.
@@ -324,7 +325,7 @@ public static class EfbPayloads
         // Empty action and mid-flight lists are sent as null, and the event line is left out
         // during a checkride.
         return new EfbFlight(
-            Schema: 2,
+            V: 2,
             Seq: seq,
             UpdatedAtUtc: nowUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
             Look: look,
@@ -474,7 +475,7 @@ public static class EfbPayloads
         MoneyNote: d.MoneyNote,
         Checks: d.Checks.Take(10).Select(c => new EfbCheckLine(c.Name, c.Detail, c.Effect, c.Tone)).ToList(),
         ChecksNote: d.ChecksNote,
-        ComfortValue: d.HasComfort ? d.ComfortValue : "",
+        Comfort: d.HasComfort ? d.ComfortValue : "",
         ComfortWords: d.HasComfort ? d.ComfortWords : "",
         ComfortTone: d.ComfortTone,
         ComfortReasons: d.ComfortReasons.Take(6).ToList(),
@@ -516,7 +517,7 @@ public static class EfbPayloads
             : bounces > 0 ? "It bounced: the passengers felt it, whatever the first contact's rate."
             : abs > benefit ? "The passengers felt it: past " + benefit.ToString("N0", Us) + " fpm."
             : PassengerComfort.SoftLanding(abs, bounces, c) is { } soft
-                ? $"Under {(soft.Band == "very soft" ? c.VerySoftLandingBelowFpm : c.SoftLandingBelowFpm).ToString("N0", Us)} fpm: a {soft.Band} touchdown, which lifts the passengers' rating."
+                ? $"Under {(soft.Word == "very soft" ? c.VerySoftLandingBelowFpm : c.SoftLandingBelowFpm).ToString("N0", Us)} fpm: a {soft.Word} touchdown, which lifts the passengers' rating."
             : "Under " + benefit.ToString("N0", Us) + " fpm: the passengers didn't feel it.";
         // where the rate was measured comes first
         if (source is { } s)
@@ -628,7 +629,7 @@ public static class EfbPayloads
         var l = s.Leg;
         var now = s.Sample;
         // From landing on, the remaining distance is shown as zero, whatever the position says.
-        var done = s.Phase is FlightPhase.Landing or FlightPhase.TaxiIn or FlightPhase.Parked;
+        var done = s.Phase is FlightPhase.Landed or FlightPhase.TaxiIn or FlightPhase.Parked;
         // Only a sample that says it is airborne counts as in the air; a missing sample does not.
         var inAir = now is { OnGround: false };
         // A free flight has no destination, so fuel is the only cell it gets.
@@ -684,7 +685,7 @@ public static class EfbPayloads
             return (along.Nm, true, along.Segment);
         // The great-circle fallback reports segment 0 and not on route, and null when the leg has
         // no known destination.
-        return l.Destination is { } to ? (GeoMath.DistanceNm(now.Latitude, now.Longitude, to.Latitude, to.Longitude), false, 0) : null;
+        return l.Destination is { } to ? (GeoMath.DistanceNm(now.Latitude, now.Longitude, to.Lat, to.Lon), false, 0) : null;
     }
 
     /// <summary>

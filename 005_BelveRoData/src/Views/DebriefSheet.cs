@@ -79,9 +79,8 @@ public sealed record DebriefSheet
     /// Whether a flight can be lifted off the ledger into standing, logbook, reputation, or share.
     /// </summary>
     public static bool Shareable(FlightDebrief? d) => d is not null
-        && d.Outcome == FlightOutcome.Landed
-        && !d.Synthetic
-        && d.Purpose != FlightPurpose.Family;
+        && d.Outcome == FlightOutcome.Valid
+        && !d.Synthetic;
 
     /// <summary>
     /// Each known trip outcome gets its own label, tone and icon. Any other value falls back to a
@@ -89,13 +88,13 @@ public sealed record DebriefSheet
     /// </summary>
     private static Chip TripTag(TripOutcome o) => o switch
     {
-        TripOutcome.OnTime => new Chip("Trip delivered", "Good", "IconFlagCheckered"),
+        TripOutcome.Delivered => new Chip("Trip delivered", "Good", "IconFlagCheckered"),
         TripOutcome.DeliveredLate => new Chip("Delivered late", "Warn", "IconClockOutline"),
         TripOutcome.Alternate => new Chip("At the alternate", "Warn", "IconFlagVariant"),
         TripOutcome.Diverted => new Chip("Diverted", "Warn", "IconFlagVariant"),
-        TripOutcome.Void => new Chip("Trip voided", "Bad", "IconAlertCircleOutline"),
+        TripOutcome.Voided => new Chip("Trip voided", "Bad", "IconAlertCircleOutline"),
         TripOutcome.Stranded => new Chip("Client stranded", "Bad", "IconAlertCircleOutline"),
-        _ => new Chip($"Trip {o.ToString().Words()}", "Muted"),
+        _ => new Chip($"Trip {ViewText.Words(o.ToString())}", "Muted"),
     };
 
     /// <summary>
@@ -142,7 +141,7 @@ public sealed record DebriefSheet
     /// <summary>
     /// VIP is written in capitals, and every other group uses its enum name unchanged.
     /// </summary>
-    private static string GroupWords(ClientGroup g) => g == ClientGroup.VIP ? "VIP" : g.ToString();
+    private static string GroupWords(ClientGroup g) => g == ClientGroup.Vip ? "VIP" : g.ToString();
 
     /// <summary>
     /// An empty string is returned as it is, and only the first character is upper-cased, so "late
