@@ -12,6 +12,7 @@ using System.Threading.Tasks;
 using Microsoft.Extensions.Options;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
+using BelveRo.Core.Tracking;
 using BelveRo.Core.Weather;
 using Microsoft.EntityFrameworkCore;
 
@@ -21,7 +22,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 {
     public async Task<(string To, double Distance)> DestinationAsync(AircraftType type, string destination, CancellationToken ct)
     {
-        await using var db = await saveFactory.CreateDbContextAsync(ct);
+        await using var db = await worldFactory.CreateDbContextAsync(ct);
         var to = await db.Airports.AsNoTracking().FirstOrDefaultAsync(a => a.Icao == destination, ct);
         if (to is null) return (null, 0);
         // LandingFt is preferred, then JetCardMinRunwayFt. If both are null, need is 0, so any
@@ -43,7 +44,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         ).Distinct().ToListAsync(ct);
 
         var ranked = near
-            .Select(a => (a.Icao, Distance: Airports.Haversine(to.Latitude, to.Longitude, a.Latitude, a.Longitude)))
+            .Select(a => (a.Icao, Distance: GeoMath.DistanceNm(to.Latitude, to.Longitude, a.Latitude, a.Longitude)))
             .Where(a => a.Distance <= 200)
             .OrderBy(a => a.Distance).Take(6).ToList();
         // This gives the same result as an unknown destination.
@@ -58,7 +59,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                 .ToList();
             var read = await metars.MetarsAtAsync(points, ct);
             foreach (var x in ranked)
-                if (!CrewLegRules.BelowMinimums(read.GetValueOrDefault(x.Icao), Minimums))
+                if (!CrewLegRules.BelowMinimums(read.GetValueOrDefault(x.Icao), Ai))
                     return (x.Icao, Math.Round(x.Distance));
         }
         // This is reached when there is no weather source or every candidate is below minimums.

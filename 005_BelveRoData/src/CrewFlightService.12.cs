@@ -21,11 +21,11 @@ namespace BelveRo.Data;
 /// </summary>
 public sealed partial class CrewFlightService : ICrewFlightService
 {
-    public async Task<(DateTime at, string at2, string to, IReadOnlySet<Guid> crew, Guid crewTripId)?>
-        WhereIsCrewedAircraftAsync(SaveDbContext db, Guid aircraftId, Trip trip, CancellationToken ct = default)
+    public async Task<(DateTime StartUtc, string Home, string Name, IReadOnlySet<Guid> BookingIds, Guid CrewTripId)?>
+        BeforeItAsync(SaveDbContext db, Trip trip, Guid aircraftId, CancellationToken ct = default)
     {
         var now = Now;
-        var own = SpanOf(trip, now).from;
+        var own = SpanOf(trip, now).Item1;
         var a = await db.Aircraft.AsNoTracking().Include(a => a.Type).FirstOrDefaultAsync(a => a.Id == aircraftId, ct);
         var aircraft = a?.Registration ?? "The aircraft";
         // The crew legs on this aircraft (other trips only), grouped by the
@@ -40,7 +40,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             .ToListAsync(ct);
         var crewTripIds = laid.Select(l => l.TripId).Distinct().ToList();
         var startByTrip = (await db.Trips.AsNoTracking().Include(t => t.Legs).Where(t => crewTripIds.Contains(t.Id))
-            .ToListAsync(ct)).ToDictionary(t => t.Id, t => SpanOf(t, now).from);
+            .ToListAsync(ct)).ToDictionary(t => t.Id, t => SpanOf(t, now).Item1);
         var runs = new List<(DateTime from, DateTime? to, string? at, Trip? trip, string at2, HashSet<Guid> crew, Guid tripId)>();
         foreach (var g in laid.GroupBy(l => l.TripId))
         {
@@ -62,10 +62,8 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // Trips the aircraft is queued to carry out: their blocks run back to
         // back after the crew's current trip.
         var queued = await db.Trips.AsNoTracking().Include(t => t.Legs)
-            .Where(t => t.Id != trip.Id && t.Status == TripStatus.Open
+            .Where(t => t.Id != trip.Id && t.Status == TripStatus.Booked
                 && t.BookedCaptainId != null && t.BookedAircraftId == aircraftId).ToListAsync(ct);
-        // HasReadyClearance is checked on the loaded trips after the query, not in the database.
-        queued = queued.Where(t => t.HasReadyClearance).ToList();
         var queuedIds = queued.Select(q => q.Id).ToList();
         var reliefPilots = await db.TripReliefPilots.AsNoTracking()
             .Where(r => queuedIds.Contains(r.TripId)).ToListAsync(ct);
@@ -73,7 +71,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // get their booked crew.
         var crewByTrip = reliefPilots.ToLookup(r => r.TripId, r => r.CrewMemberId);
         foreach (var t in queued)
-            runs.Add((SpanOf(t, now).from, null, null, t, "",
+            runs.Add((SpanOf(t, now).Item1, null, null, t, "",
                 new[] { t.BookedCaptainId, t.BookedFirstOfficerId }.OfType<Guid>()
                     .Concat(crewByTrip[t.Id]).ToHashSet(), t.Id));
         if (runs.Count == 0) return null;
@@ -98,7 +96,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                 inFlight = i.at2;
                 continue;
             }
-            var start = SpanOf(i.trip, now).from;
+            var start = SpanOf(i.trip, now).Item1;
             // Block time is at least half an hour, so an estimate of 0.2 hours counts as 0.5.
             var block = System.TimeSpan.FromHours(System.Math.Max(0.5, i.trip.EstimatedBlockHours));
             // The stop the aircraft starts this run from — the next unflown

@@ -28,8 +28,8 @@ public sealed partial class CrewFlightService : ICrewFlightService
             var plan = await PlanAsync(trip.Id, aircraftId, captainId.Value, foId, ct);
             // When the plan gives no window, the trip's own span from now is used. Only the first
             // clash with Waits set is reported.
-            var c = (await ClashesAsync(db, trip, aircraftId, captainId.Value, foId,
-                plan.Span ?? SpanOf(trip, Now), CrewTakeKind.QueuedTake, ct, null, plan.CreatedReliefPilotIds))
+            var c = (await Problem(aircraftId, trip,
+                plan.Span ?? SpanOf(trip, Now), CrewTakeKind.QueuedTake, captainId.Value, foId, plan.CreatedReliefPilotIds, null, db, ct))
                 .FirstOrDefault(c => c.Waits);
             if (c is not null) return c.Text;
         }

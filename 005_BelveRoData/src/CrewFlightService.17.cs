@@ -28,7 +28,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     {
         var problems = (await BlockersAsync(db, jet, trip, Now, ct)).ToList();
         if (problems.Count > 0) return problems;                            // the aircraft is checked before the crew
-        var prep = await PrepareAsync(db, trip, jet, captainId, foId, handsOn: true, ct);   // the crew checks against the trip as it now stands
+        var prep = await PrepareAsync(db, trip, jet, captainId, foId, commit: true, ct);   // the crew checks against the trip as it now stands
         if (prep.Problems.Count > 0) return prep.Problems;                  // stop before anything is written
         // With no problems but no plan or captain, the still empty list is returned and nothing is
         // touched.
@@ -36,8 +36,8 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // The plan's span, with the relief pilots it brings in, is checked against duties already
         // booked before anything is written.
         if (PlanSpan(prep) is { } span
-            && await ClashesAsync(db, trip, jet.Id, captainId, foId, span, kind, ct, PlanEnd(prep),
-                   prep.ReliefPilots.Select(r => r.Id)) is { Count: > 0 } clashes)
+            && await Problem(jet.Id, trip, span, kind, captainId, foId,
+                   prep.ReliefPilots.Select(r => r.Id), PlanEnd(prep), db, ct) is { Count: > 0 } clashes)
             return clashes.Select(c => c.Text).ToList();
         var copilot = prep.FirstOfficer;
         // Now is read once here so every ledger entry and the notice carry the same timestamp.

@@ -15,19 +15,7 @@ namespace BelveRo.Data;
 
 /// <summary>A trip flies with hired pilots: a captain and, where the aircraft needs one, a first officer.
 /// The cheapest workable pairing is offered, or the reason no one can take the trip.</summary>
-public sealed partial class CrewFlightService(
-    CharterSimulation sim,
-    IJetTimeProvider jets,
-    WorldService world,
-    Airports airports,
-    Network network,
-    Navaids navaids,
-    Aerodromes aerodromes,
-    Airspace airspace,
-    AircraftPerformance perf,
-    CharterContractService contracts,
-    BelveRo.Core.Airspace.CorridorDirections directions,
-    CharterDutyControl duty) : ICrewFlightService
+public sealed partial class CrewFlightService : ICrewFlightService
 {
     /// <summary>The cheapest way to fly the trip with hired crew: up to three qualified captains are quoted,
     /// each with the first officer if one is needed.</summary>
@@ -102,7 +90,7 @@ public sealed partial class CrewFlightService(
         var operated = await db.CrewLegs.AsNoTracking()
             .Where(l => (l.CaptainId == pilotId || l.FirstOfficerId == pilotId || l.ReliefPilotId == pilotId
                 || l.ReliefPilot2Id == pilotId) && l.TripId != exceptTripId
-                && l.Phase != (int)FlightPhase.Scheduled && l.Phase != (int)FlightPhase.Cancelled)
+                && l.Phase != CrewLegPhase.Planned && l.Phase != CrewLegPhase.Cancelled)
             .Select(l => new
             {
                 l.PlannedReportUtc,
@@ -113,20 +101,14 @@ public sealed partial class CrewFlightService(
                 l.ReliefPilot2Id,
             })
             .ToListAsync(ct);
-        var release = jets.Ai.Duty.ReleaseMinutes;
         var spans = new List<DutySpan>();
         spans.AddRange(setups.Select(DutySpan.Of));
-        // Each leg gives its report time, planned block-in, block hours and the remaining minutes
-        // for this pilot's seat. For example, block-out 10:00 and block-in 13:30 give 3.5 hours.
+        // Each leg gives its report time, planned block-in, block hours and the pilots aboard: the
+        // captain and each seat filled. For example, block-out 10:00 and block-in 13:30 give 3.5 hours.
         spans.AddRange(CrewDutyRules.Planned(operated.Select(l => (l.PlannedReportUtc, l.PlannedBlockInUtc,
-            (l.PlannedBlockInUtc - l.PlannedBlockOutUtc).TotalHours, PilotRosterRules.RemainingMinutesFor(
-            pilotId,
-            l.FirstOfficerId,
-            l.ReliefPilotId,
-            l.ReliefPilot2Id,
             (l.PlannedBlockInUtc - l.PlannedBlockOutUtc).TotalHours,
-            release))),
-            jets.Ai.Duty));
+            1 + (l.FirstOfficerId != null ? 1 : 0) + (l.ReliefPilotId != null ? 1 : 0) + (l.ReliefPilot2Id != null ? 1 : 0))),
+            Ai.Duty));
         return new List<DutySpan>(spans);
     }
 }

@@ -31,7 +31,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         IReadOnlySet<Guid>? carriedRecipients = null;
         if (confirmed)
         {
-            (cancelledFlightDate, committedAnnotation, carriedRecipients) = await QueueBehindAsync(db, trip, aircraft, ct);
+            (cancelledFlightDate, committedAnnotation, carriedRecipients) = await BeforeItAsync(db, trip, aircraft, ct);
         }
         // Only a confirmed trip can reach this; the annotation becomes the sole error and nothing
         // further runs.

@@ -29,9 +29,9 @@ public sealed partial class CrewFlightService : ICrewFlightService
     /// and the jet are ready.
     /// </summary>
     private async Task<Prepared> PrepareAsync(
-        SaveDbContext db, Trip trip, Aircraft jet, Guid captainId, Guid? foId,
-        bool booking, DateTime? notBefore, IReadOnlySet<Guid>? thereWith, bool commit,
-        CancellationToken ct)
+        SaveDbContext db, Trip trip, Aircraft jet, Guid captainId, Guid? foId, bool commit,
+        CancellationToken ct, bool booking = false, DateTime? notBefore = null,
+        IReadOnlySet<Guid>? thereWith = null)
     {
         AircraftType type = jet.Type;
         // Now is read once, so every check below compares against the same instant.
@@ -89,7 +89,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
         // The settings default is 30 days. A pilot leaving in 40 days is not flagged yet, but one
         // leaving in 25 days is flagged if the trip ends after that.
-        int noticeDays = settings?.Crew.NoticeDays ?? 30;
+        int noticeDays = acquisitions?.Crew.NoticeDays ?? 30;
         DateTime tripEnds = Itinerary.EndsUtc(trip);
         foreach (CrewMember pilot in new[] { captain, fo }.OfType<CrewMember>())
         {
@@ -115,7 +115,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         }
 
         (IReadOnlyDictionary<Guid, IReadOnlyList<string>> stops, IReadOnlyList<string> stopProblems) =
-            await trips.CrewFuelStopsAsync(trip, type, ct);
+            await trips.VetFuelStopsAsync(trip, type, null, ct);
         // The stops are returned with the problems so the caller still sees them.
         if (stopProblems.Count > 0)
         {
@@ -151,8 +151,8 @@ public sealed partial class CrewFlightService : ICrewFlightService
             ? reliefNotBefore
             : tripStart;
         (List<CrewMember> relief, string? reliefProblem, IReadOnlyDictionary<Guid, IReadOnlyList<string>>? reliefStops) =
-            await ReliefForHopsAsync(
-                db, trip, jet.Id, type, legs, stops, cruise, busy, from, reliefFrom, reliefIds, thereWith, types, ct);
+            await ExtendedCrewForRouteAsync(
+                db, trip, jet.Id, type, legs, stops, cruise, reliefFrom, from, busy, reliefIds, thereWith, types, ct);
         if (reliefProblem is not null)
         {
             return new Prepared([reliefProblem], captain, fo, [], null, stops, null);
@@ -236,7 +236,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                 return Prepared.Refused([$"{fromIcao} or {toIcao} isn't in the airport database."]);
             }
 
-            (string alternate, double alternateNm) = await AlternateAsync(toIcao, type, ct);
+            (string alternate, double alternateNm) = await DestinationAsync(type, toIcao, ct);
             // Only a leg's first hop gets a ready time: the window start when the trip waits for
             // the client, otherwise ReadyFromUtc.
             DateTime? readyFrom = first
@@ -280,7 +280,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                 flies = free;
             }
 
-            IReadOnlyList<DutySpan> pastDuties = await DutiesOfAsync(db, p.Id, trip.Id, now, ct);
+            IReadOnlyList<DutySpan> pastDuties = await DutySpansAsync(p.Id, trip.Id, now, db, ct);
             // Only duties ending by the departure time count toward rest. A rest time later than
             // free moves free.
             if (CrewDutyRules.RestedFromUtc(pastDuties.Where(d => d.EndUtc <= flies), Ai.Duty) is { } rested
@@ -358,7 +358,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         List<IReadOnlyList<DutySpan>> duties = [];
         foreach (CrewMember p in aboard)
         {
-            duties.Add((await DutiesOfAsync(db, p.Id, trip.Id, now, ct)).ToList());
+            duties.Add((await DutySpansAsync(p.Id, trip.Id, now, db, ct)).ToList());
         }
 
         // One span covers every ticket, from the earliest departure to the latest landing.

@@ -61,7 +61,7 @@ public sealed partial class CrewFlightService
 
         var problems = (await BlockersAsync(db, acft!, trip, now, ct)).ToList();
         // Only the first item of the queue check's result is used.
-        if (difficulty is not null) problems.AddRange((await QueueCheckAsync(db, trip, acft!, captainId, firstOfficerId, ct)).Item1);
+        if (difficulty is not null) problems.AddRange((await ColumnProblemsAsync(db, trip, acft!, captainId, firstOfficerId, ct)).Item1);
         DateTime? proposedFrom = null;
         string? behindNote = null;
         IReadOnlySet<Guid>? spareRowIds = null;
@@ -95,9 +95,9 @@ public sealed partial class CrewFlightService
         {
             // The pilots' clashes over the plan's span, leaving out the relief
             // pilots' own.
-            problems.AddRange((await ClashesAsync(db, trip, acft!.Id, captainId, firstOfficerId, span,
-                difficulty is not null ? CrewTakeKind.QueuedTake : CrewTakeKind.Now, ct,
-                PlanEnd(prep), prep.ReliefPilots.Select(r => r.Id))).Select(c => c.Text));
+            problems.AddRange((await Problem(acft!.Id, trip, span,
+                difficulty is not null ? CrewTakeKind.QueuedTake : CrewTakeKind.Now, captainId, firstOfficerId,
+                prep.ReliefPilots.Select(r => r.Id), PlanEnd(prep), db, ct)).Select(c => c.Text));
         }
 
         // Without a plan the leg list is empty, so fuel, fee, hourly cost and nights all come out

@@ -54,7 +54,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             var crew = crews.FirstOrDefault(c => c.TripLegId == leg.Id);
             var (alternate, alternateNm) = crew is not null
                 ? (crew.AlternateIcao, crew.AlternateNm)
-                : await AlternateAsync(leg.ToIcao, type, ct);
+                : await DestinationAsync(type, leg.ToIcao, ct);
             inputs.Add(new CrewLegInput(leg.Id, leg.Sequence, leg.FromIcao, leg.ToIcao,
                 Nm(p, d), alternate, alternateNm, trip.WaitsForClient(leg) ? leg.WindowStartUtc : null,
                 null, leg.IsOccupied));
@@ -72,7 +72,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         DutySpan? latest = null;
         foreach (var id in crewIds)
         {
-            var spans = (await DutiesOfAsync(db, id, trip.Id, availableUtc, ct)).ToList();
+            var spans = (await DutySpansAsync(id, trip.Id, availableUtc, db, ct)).ToList();
             var last = await db.CrewDuties.AsNoTracking()
                 .Where(d => d.CrewMemberId == id && d.Kind == CrewDutyKind.CrewTrip && d.TripId == trip.Id)
                 .OrderByDescending(d => d.EndUtc)
@@ -95,7 +95,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         var costs = economy.CostsFor(type.JetCardName);
         // A missing cruise speed or cost record falls back to 0 rather than failing.
         var plan = CrewLegPlanner.PlanTrip(inputs, availableUtc, type.MaxCruiseKtas ?? type.JetCardCruiseKtas ?? 0,
-            costs?.FuelBurnGalPerBlockHour ?? 0, type.FuelCapacityUsGal(economy.Fuel),
+            costs?.FuelBurnGalPerBlockHour ?? 0, type.FuelCapacityUsGal,
             worn, economy.BlockTime, Ai, crew.ReportMinutesBeforeDeparture,
             latest);
         if (plan.Legs.Count == 0)

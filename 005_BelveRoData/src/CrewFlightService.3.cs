@@ -168,7 +168,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
     /// <summary>The hops of the pending legs, through each leg's stops, with their block hours at the cruise;
     /// a hop with an airport that has no known position is left out.</summary>
-    private async Task<List<(string, string, double)>> HopsAsync(IReadOnlyList<TripLeg> pending,
+    private async Task<List<(string From, string To, double Hours)>> HopsAsync(IReadOnlyList<TripLeg> pending,
         IReadOnlyDictionary<Guid, IReadOnlyList<string>> stops, double cruise, CancellationToken ct)
     {
         List<(string, string)> pairs = [];

@@ -88,10 +88,10 @@ public sealed partial class CrewFlightService : ICrewFlightService
             case TripStatus.Open:
             case TripStatus.Booked:
                 // QueuedTake marks a take from the queue, Now a take asked for directly;
-                // CommitAsync gets this kind through the callback.
+                // TakeAsync gets this kind through the callback.
                 var kind = queuedOnly ? CrewFlightService.CrewTakeKind.QueuedTake : CrewFlightService.CrewTakeKind.Now;
                 Func<SaveDbContext, Trip, Aircraft, Task<IReadOnlyList<string>>> commit =
-                    (db, trip, jet) => CommitAsync(db, trip, jet, captainId, firstOfficerId, kind, ct);
+                    (db, trip, jet) => TakeAsync(db, trip, jet, captainId, firstOfficerId, kind, ct);
                 // The aircraft and crew tuple goes along only on a queued-only take; a direct take
                 // passes null.
                 AcceptResult accepted = await trips.AcceptForCrewAsync(tripId, new CrewTake(aircraftId, commit, queuedOnly ? (aircraftId, captainId, firstOfficerId) : null), ct);
@@ -138,7 +138,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                 IReadOnlyList<string> problems2 = await BlockersAsync(db, jet, trip, Now, ct);
         if (problems2.Count > 0) return new CrewHandOverResult(false, problems2);
 
-                IReadOnlyList<string> skill = await CommitAsync(db, trip, jet, captainId, firstOfficerId, CrewFlightService.CrewTakeKind.Now, ct);
+                IReadOnlyList<string> skill = await TakeAsync(db, trip, jet, captainId, firstOfficerId, CrewFlightService.CrewTakeKind.Now, ct);
                 if (skill.Count > 0) return new CrewHandOverResult(false, skill);
 
                 // This is reached only when the trip, aircraft and crew checks all came back

@@ -234,7 +234,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     private async Task<(List<string> Problems, List<string> Warnings, IReadOnlyList<Guid> Relief)> QueueFitAsync(
         SaveDbContext db, Trip trip, Aircraft jet, Guid? captainId, Guid? foId, CancellationToken ct)
     {
-        var (problems, warnings) = await QueueCheckAsync(db, trip, jet, captainId, foId, ct);
+        var (problems, warnings) = await ColumnProblemsAsync(db, trip, jet, captainId, foId, ct);
         // Queue problems stop the check, and without a captain no plan is made, so no relief
         // pilots are returned.
         if (problems.Count > 0 || captainId is not { } cap)
@@ -246,7 +246,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // pilots.
         if (span is { } window)
         {
-            var clashes = await ClashesAsync(db, trip, jet.Id, cap, foId, window, CrewTakeKind.Queue, ct, null, relief);
+            var clashes = await Problem(jet.Id, trip, window, CrewTakeKind.Queue, cap, foId, relief, null, db, ct);
             problems.AddRange(clashes.Select(c => c.Text));
         }
 

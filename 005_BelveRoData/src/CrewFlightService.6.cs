@@ -101,7 +101,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             relief = Array.Empty<Guid>();
         }
         else
-            (problems, _, relief) = await QueueFitAsync(db, trip, jet, cap, trip.BookedFirstOfficerId, ct);
+            (problems, var _, relief) = await QueueFitAsync(db, trip, jet, cap, trip.BookedFirstOfficerId, ct);
 
         var crewNames = await db.Crew.AsNoTracking()
             .Where(c => c.Id == cap || c.Id == trip.BookedFirstOfficerId)
@@ -156,7 +156,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // and subcharter is offered only when subcharters is set.
         var ways = new List<WayOut>
         {
-            await CrewWayAsync(picked.Trip.Id, "crew", "Give this flight to a crew", ct)
+            await HireWayOutAsync(picked.Trip.Id, "crew", "Give this flight to a crew", ct)
         };
         if (!picked.Trip.IsOwnerTrip)
             ways.Add(new WayOut("cancel", picked.Trip.Id, "Cancel this booking", picked.CancelFee,
@@ -166,7 +166,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
         if (picked.ClashWithId is { } otherId && views.FirstOrDefault(v => v.Trip.Id == otherId) is { } other)
         {
-            ways.Add(await CrewWayAsync(other.Trip.Id, "crew-other",
+            ways.Add(await HireWayOutAsync(other.Trip.Id, "crew-other",
                 "Give " + BelveRo.Core.Trips.Itinerary.Route(other.Trip, " → ") + " to a crew", ct));
             if (subcharters != null)
                 ways.Add(await SubcharterWayAsync(other.Trip.Id, other.Trip.Price, "subcharter-other",
@@ -182,7 +182,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // proposes a move.
         if (picked.ClashWithId is { } withId &&
             services?.GetService(typeof(TimeTalksService)) is TimeTalksService talks &&
-            await talks.MoveWayAsync(picked.Trip.Id, withId, ct) is { } move)
+            await talks.MoveThisAsync(picked.Trip.Id, withId, ct) is { } move)
             ways.Add(move);
 
         // WaysOut.Rank decides the final order, not the order in which the ways were added.

@@ -61,7 +61,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
         // Open squawks on the jet. Not checked when MaintenanceOptions isn't wired (the unit
         // tests), nor for a queued trip that starts beyond the queue lead hours.
-        if (Mx != null && !pastDue)
+        if (maintenance != null && !pastDue)
         {
             var outstanding = await db.Squawks.AsNoTracking()
                 .Where(s => s.AircraftId == a.Id && s.FixedUtc == null)
@@ -72,7 +72,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             var readyInTime = a.InMaintenanceUntilUtc is { } shopEnds && shopEnds <= deadline;
             // Only the "still in the shop" reason is dropped, and only when the shop time ends on
             // or before that deadline; every other maintenance reason is kept.
-            blockers.AddRange(MaintenanceRules.FlyBlockers(a, outstanding, now, Mx)
+            blockers.AddRange(MaintenanceRules.FlyBlockers(a, outstanding, now, maintenance)
                                               .Where(b => !b.Contains("still in the shop")
                                                           || !readyInTime));
         }
@@ -81,11 +81,11 @@ public sealed partial class CrewFlightService : ICrewFlightService
         {
             // Cabin and management results stay null when their options are absent or cabin rules
             // are disabled, and Evaluate receives those nulls.
-            var cabin = Cab is { Enabled: true }
-                ? CabinRules.Tail(a, await CabinFitted.FittedToAsync(db, a, ct), Cab) : null;
-            var mgmt = Mgmt == null ? null : await ManagementService.CharterCheckAsync(db, a, trip, ct);
+            var cabin = cabinOptions is { Enabled: true }
+                ? CabinRules.Tail(a, await CabinFitted.FittedToAsync(db, a, ct), cabinOptions) : null;
+            var mgmt = management == null ? null : await ManagementService.CharterCheckAsync(db, a, trip, ct);
             blockers.AddRange(CharterEligibility.Evaluate(
-                trip, type, Charter, Pricing.UpgradeBonus.MaxPercent, cabin, Cab, mgmt, Mgmt).Blockers);
+                trip, type, charters, economy.UpgradeBonus.MaxPercent, cabin, cabinOptions, mgmt, management).Blockers);
         }
 
         // An empty list means the aircraft is free for the trip.

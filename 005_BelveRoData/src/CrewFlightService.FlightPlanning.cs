@@ -19,7 +19,7 @@ public sealed partial class CrewFlightService
         CancellationToken ct)
     {
         List<(string From, string To, double Hours, int NeedsExtended)> hops = (await HopsAsync(pending, stops, cruise, ct))
-            .Select(h => (h.From, h.To, h.Hours, ReliefPilotsNeeded(h.Hours, type)))
+            .Select(h => (h.From, h.To, h.Hours, CrewRules.ReliefPilotsNeeded(h.Hours, type, Ai.Duty)))
             .ToList();
         (string? From, string? To, double Hours, int NeedsExtended) pastLimit = hops.FirstOrDefault(h => h.NeedsExtended < 0);
         int level = hops.Count == 0 ? 0 : hops.Max(h => h.NeedsExtended);
@@ -46,11 +46,11 @@ public sealed partial class CrewFlightService
         // DistanceFactor and scaled by cruise, then clamped at zero.
         double pilotHours = Math.Max(0, (CrewDutyRules.FlightLimit(2, Ai.Duty) - 0.1 - economy.BlockTime.TaxiClimbAllowanceHours)
                                               / economy.BlockTime.DistanceFactor * cruise);
-        (IReadOnlyDictionary<Guid, IReadOnlyList<string>>? plan, IReadOnlyList<string> short2) = await trips.CrewFuelStopsAsync(trip, type, ct, pilotHours);
+        (IReadOnlyDictionary<Guid, IReadOnlyList<string>>? plan, IReadOnlyList<string> short2) = await trips.VetFuelStopsAsync(trip, type, pilotHours, ct);
         IReadOnlyDictionary<Guid, IReadOnlyList<string>>? extended = plan;
         // The stop plan is kept only if the planner left nothing in short2 and every re-split hop
         // needs no relief.
-        if (short2.Count == 0 && (await HopsAsync(pending, extended, cruise, ct)).All(h => ReliefPilotsNeeded(h.Hours, type) == 0))
+        if (short2.Count == 0 && (await HopsAsync(pending, extended, cruise, ct)).All(h => CrewRules.ReliefPilotsNeeded(h.Hours, type, Ai.Duty) == 0))
             return ([], null, extended);
 
         if (pastLimit.From != null)

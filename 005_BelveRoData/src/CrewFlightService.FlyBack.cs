@@ -38,13 +38,13 @@ public sealed partial class CrewFlightService : ICrewFlightService
             leg.ArrivalIcao = alternate;
             // The landing is extended here, before the note and message, so the company is told
             // the later landing time and NextMomentUtc picks it up.
-            leg.LandingUtc = leg.LandingUtc!.Value + CrewLegRules.ToAlternate(leg, Jets.BlockTime);
+            leg.LandingUtc = leg.LandingUtc!.Value + CrewLegRules.ToAlternate(leg, economy.BlockTime);
             // The waiver is applied only when the leg carries passengers and a weather service is
             // present, and it is judged on this one report.
-            if (tripLeg.IsOccupied && Weather is not null)
+            if (tripLeg.IsOccupied && waivers is not null)
             {
-                WeatherWaivers.Apply(trip, WeatherDeclaration.None,
-                    WeatherWaivers.Judge(WeatherDeclaration.None, leg.ToIcao, [metar], due), due, Weather);
+                WeatherWaivers.Apply(trip, WeatherDeclaration.Diversion,
+                    WeatherWaivers.Judge(WeatherDeclaration.Diversion, leg.ToIcao, [metar], due), due, waivers);
             }
 
             var words = CrewLegRules.WeatherWords(metar);
