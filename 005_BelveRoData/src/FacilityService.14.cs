@@ -64,10 +64,3 @@ public sealed partial class FacilityService : IFacilityService
         }
     }
 }
-
-/// <summary>
-/// Describes one fuel-station offer; owner name, scores and tier are optional and default to null.
-/// </summary>
-public sealed record FboOffer(string FboId, string Name, decimal JetA, bool Owned, double Share,
-    decimal DailyIncome, decimal YearlyProfit, decimal Price, string? OwnerName = null,
-    FboScores? Scores = null, FboTier? Tier = null);

@@ -29,7 +29,7 @@ internal static class FboDeals
         companyId is null && await db.Companies.IgnoreQueryFilters(["Company"]).CountAsync(ct) != 1
             ? null
             : await db.FboContracts.IgnoreQueryFilters(["Company"])
-                .Where(c => c.Status == ContractStatus.Active
+                .Where(c => c.Status == FboContractStatus.Active
                     && (companyId == null || c.CompanyId == companyId))
                 .OrderBy(c => c.StartedUtc).FirstOrDefaultAsync(ct);
 
@@ -103,7 +103,7 @@ internal static class FboDeals
         if (chain.Contains(fboId)) return (true, ContractExemption.None);
         // A company's own base is the claimant's business where privately held, and a
         // sibling's where not — no judgement in either direction.
-        if (OwnedByACompany(quote, fboId)) return (null, ContractExemption.ThirdPartyBase);
+        if (OwnedByACompany(quote, fboId)) return (null, ContractExemption.OwnFbo);
         // The broken verdict goes through FboContracts.Kept with the caller's exemption, and that
         // exemption is returned beside it.
         return (FboContracts.Kept(false, exemption), exemption);
@@ -126,7 +126,7 @@ internal static class FboDeals
         // An FBO id that is null or not in the quote falls back to the quote's default FBO.
         var chosenId = fboId is not null && quote.Prices.Any(p => p.Fbo.Id == fboId)
             ? fboId
-            : FuelService.DefaultFbo(quote);
+            : FuelService.DefaultFbo(quote, null);
         // No chosen FBO, an owned one, or one off the contracted chain gets no level.
         return chosenId is null || quote.IsOwned(chosenId)
             || ChainOf(quote, chosenId, fuel.Facilities) != contract.ChainKey
@@ -227,7 +227,7 @@ internal static class FboDeals
         db.LedgerEntries.Add(new LedgerEntry
         {
             CompanyId = h.CompanyId, OccurredUtc = untilUtc,
-            Category = LedgerCategory.CrewOverhead, Amount = -amount,
+            Category = LedgerCategory.HangarRent, Amount = -amount,
             AircraftId = h.AircraftId,
             Description = string.Create(CultureInfo.InvariantCulture,
                 $"Hangar for {registration} at {h.AirportIcao}: {nights} night{(nights == 1 ? "" : "s")} × {Usd.Text(h.NightlyRent)}"),
@@ -258,7 +258,7 @@ internal static class FboDeals
         db.LedgerEntries.Add(new LedgerEntry
         {
             CompanyId = owner.CompanyId, OccurredUtc = at,
-            Category = LedgerCategory.FboOwnership, Amount = amount,
+            Category = LedgerCategory.FboIncome, Amount = amount,
             Description = $"{owner.Name} at {icao}: {what}",
         });
     }

@@ -76,15 +76,13 @@ public static class FleetQueries
     }
 
     /// <summary>Trips that occupy an owned operator aircraft — the pool
-    /// <see cref="TripStaleness.OperatorAircraftTrips"/> reads. ItemStatus
-    /// discriminators match FacilityQueries (0 confirmed, 1 detained, 3 farm
-    /// out, 8 sightseeing). Tenanted flights hold the craft too: Company-only
+    /// <see cref="TripStaleness.OperatorAircraftTrips"/> reads: booked and
+    /// under way (accepted). Tenanted flights hold the craft too: Company-only
     /// (see <see cref="CompanyWebQueries"/>).</summary>
     public static IQueryable<Trip> HoldingOperatorAircraft(this SaveDbContext db)
         => db.Trips.IgnoreQueryFilters(["Company"]).AsNoTracking().Where(t =>
-            t.OperatorAircraftId != null && (t.Status == TravelStatus.Confirmed
-                || t.Status == TravelStatus.Detained || t.Status == TravelStatus.FarmOut
-                || t.Status == TravelStatus.Sightseeing));
+            t.OperatorAircraftId != null && (t.Status == TripStatus.Booked
+                || t.Status == TripStatus.Accepted));
 
     /// <summary>Owned aircraft currently holding a trip — the craft that must not
     /// relocate. Distinct, so read it (never Count): one aircraft holding many

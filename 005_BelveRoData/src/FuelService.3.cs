@@ -20,7 +20,7 @@ public sealed partial class FuelService : IFuelService
         Guid tripId, CancellationToken ct = default)
     {
         // De-icing is booked even when the fuel step below returns null.
-        await DeIceAsync(db, jet, atUtc, tripId, ct);
+        await ChargeDeIcingAsync(jet, atUtc, db, tripId, ct);
 
         // The amount is rounded to tenths first, so a request that rounds below half a gallon buys
         // nothing.

@@ -87,7 +87,7 @@ public sealed partial class FuelService : IFuelService
 
         // With no fill on record, the first open pump prices the reading.
         price ??= baseline is null && quote?.Prices is { } open
-            ? open.FirstOrDefault(p => p.Price > 0 && !quote.PumpsOut.Contains(p.Fbo.Id))
+            ? open.FirstOrDefault(p => quote.CompanyPrice(p, grade) > 0)
             : null;
 
         // A purchase is booked when a price was found, or on a first start even without one, which
@@ -109,7 +109,7 @@ public sealed partial class FuelService : IFuelService
             var leg = flight is null ? null : TripRules.NextLeg(flight);
             // The trip is linked only when its next leg is flying and departs from this airport;
             // otherwise the entry carries no trip.
-            Guid? tripId = leg is not null && leg.Status == LegStatus.Flying && leg.FromIcao == location ? flight!.Id : null;
+            Guid? tripId = leg is not null && leg.Status == LegStatus.Dispatched && leg.FromIcao == location ? flight!.Id : null;
             var culture = CultureInfo.InvariantCulture;
             db.LedgerEntries.Add(new LedgerEntry
             {
@@ -144,7 +144,7 @@ public sealed partial class FuelService : IFuelService
                     {
                         CompanyId = owner.CompanyId,
                         OccurredUtc = _time.GetUtcNow().UtcDateTime,
-                        Category = LedgerCategory.FboFuelSale,
+                        Category = LedgerCategory.FboIncome,
                         Amount = sold,
                         Description = $"{owner.Name} at {location}: fuel for {buyer}, {gallons.ToString("N1", culture)} gal × ${(usPrice - quote.CostBasis).ToString("0.00", culture)} margin",
                     });
@@ -189,7 +189,7 @@ public sealed partial class FuelService : IFuelService
         }
 
         // De-ice, booked on the flight when this start bought fuel for one.
-        await DeIceAsync(db, jet, _time.GetUtcNow().UtcDateTime, bought?.TripId, ct);
+        await ChargeDeIcingAsync(jet, _time.GetUtcNow().UtcDateTime, db, bought?.TripId, ct);
         // On a first start the capped reading itself becomes the record.
         jet.FuelOnBoardGal = servedFuel;
         // The order is cleared whether it was filled, dropped or never fired.

@@ -4,7 +4,7 @@
  * aircraft once from a short-lived context and copies out only the values it needs. It then gets
  * the gallons short from FuelStart.OrderForPlan, using the grade's density and the tank size. A
  * shortfall under one gallon clears any order; otherwise QuoteAsync supplies the airport's FBO
- * prices and SetOrderAsync places the order. AirportPointAsync reads an airport's coordinates from
+ * prices and SetOrderAsync places the order. PointAsync reads an airport's coordinates from
  * the world database.
  */
 using Microsoft.EntityFrameworkCore;
@@ -21,7 +21,7 @@ public sealed partial class FuelService : IFuelService
     /// <summary>Orders the fuel the OFP's ramp fuel calls for at the active aircraft's airport.
     /// If it can't be done (another aircraft, no ramp fuel, no fuel on record) the reason is
     /// returned instead.</summary>
-    public async Task<string> AutoOrderFuelFromLegPlansAsync(Guid aircraftId, double? rampFuelLb, CancellationToken ct)
+    public async Task<string> OrderForPlanAsync(Guid aircraftId, double? rampFuelLb, CancellationToken ct)
     {
         // The handle is held until the method returns, so the checks, the quote and the order all
         // happen inside it.
@@ -31,8 +31,8 @@ public sealed partial class FuelService : IFuelService
             double onBoard;
             string icao;
             string registration;
-            Guid? orderFboId;
-            Guid? parkedFboId;
+            string? orderFboId;
+            string? parkedFboId;
             // The context is disposed before quoting and ordering, so only these plain values are
             // used after it closes.
             await using (var context = await _saveFactory.CreateDbContextAsync(ct))
@@ -57,7 +57,7 @@ public sealed partial class FuelService : IFuelService
 
             var grade = FuelGrades.For(type, Fuel);
             var need = FuelStart.OrderForPlan(rampFuelLb.Value,
-                FuelGrades.DensityLbPerGal(grade, Fuel),
+                (double)FuelGrades.DensityLbPerGal(grade, Fuel),
                 onBoard, FuelGrades.TankGallons(type, Fuel));
             // Invariant culture makes N0 render 1234.5 as "1,235" whatever the user's culture is.
             var en = System.Globalization.CultureInfo.InvariantCulture;
@@ -75,14 +75,14 @@ public sealed partial class FuelService : IFuelService
             // The parked FBO's price first; otherwise the one already ordered; otherwise the lowest price.
             var choice = quote.Prices.FirstOrDefault(p => p.Fbo.Id == parkedFboId)
                          ?? quote.Prices.FirstOrDefault(p => p.Fbo.Id == orderFboId)
-                         ?? quote.Prices.MinBy(p => p.NextAuctionPricePerPound)!;
+                         ?? quote.Prices.MinBy(p => quote.CompanyPrice(p, grade))!;
             await SetOrderAsync(choice.Fbo.Id, need, ct);
             return string.Create(en, $"{need:N0} gal {FuelGrades.Name(grade)} ordered from {choice.Fbo.DisplayNameOverride ?? choice.Fbo.Name} at {icao} for the plan's {rampFuelLb:N0} lb ramp fuel. Change it on the Fuel page.");
         }
     }
 
     /// <summary>Where the airport <paramref name="icao"/> lies, or null if it isn't known.</summary>
-    private async Task<AirportPoint?> AirportPointAsync(string icao, CancellationToken ct)
+    internal async Task<AirportPoint?> PointAsync(string icao, CancellationToken ct)
     {
         // Each lookup opens its own context, reads without tracking, and yields null for an
         // unknown ICAO.

@@ -79,8 +79,8 @@ public sealed partial class FuelService : IFuelService
         var surcharge = crowd?.Rules.FuelSurchargeUsd ?? 0m;
 
         var prices = fbos
-            .Select(f => Fbos.Quote(f, setup.Tier, Fuel, _facilities, Negotiation,
-                adjust.GetValueOrDefault(f.Id), mine.Contains(f.Id), Today, surcharge))
+            .Select(f => Fbos.Quote(f, airport, history, Today, Fuel,
+                adjust.GetValueOrDefault(f.Id), surcharge))
             .OrderBy(p => p.JetA)
             .ToList();
 

@@ -48,7 +48,7 @@ public sealed partial class FuelService : IFuelService
         var use = await db.FboUses
             .Where(u =>
                 u.AircraftId == jet.Id &&
-                u.Kind == FboServiceKind.Fuel &&
+                u.Kind == FboUseKind.Fuel &&
                 u.AirportIcao == quote.AirportIcao &&
                 u.FboId == price.Fbo.Id)
             .OrderByDescending(u => u.AtUtc)

@@ -243,13 +243,13 @@ public sealed partial class FuelService : IFuelService
         var arrival = contract is null
             ? null
             : await db.FboUses.AsNoTracking()
-                .Where(u => u.AircraftId == jet.Id && u.Kind == FboUseKind.Arrival && u.AirportIcao == quote.AirportIcao)
+                .Where(u => u.AircraftId == jet.Id && u.Kind == FboUseKind.Parked && u.AirportIcao == quote.AirportIcao)
                 .OrderByDescending(u => u.AtUtc)
                 .FirstOrDefaultAsync(ct);
         // An exemption carries over only when the latest arrival at this airport had a live one
-        // (neither None nor Consumed) and used this same FBO. Otherwise the judgement starts from
+        // (not None) and used this same FBO. Otherwise the judgement starts from
         // None.
-        var carried = arrival is { Exemption: not (ContractExemption.None or ContractExemption.Consumed) }
+        var carried = arrival is { Exemption: not ContractExemption.None }
                       && arrival.FboId == price.Fbo.Id
             ? arrival.Exemption
             : ContractExemption.None;
@@ -284,7 +284,7 @@ public sealed partial class FuelService : IFuelService
             Exemption = exemption,
         });
         // The row is only added to the context here; this method never calls SaveChanges itself.
-        await WaiveHandlingAsync(db, jet, quote, price, gallons, atUtc, tripId, ct);
+        await ApplyHandlingWaiverAsync(db, jet, quote, price, gallons, atUtc, tripId, ct);
     }
 
     private static void ClearOrder(Aircraft jet)

@@ -136,9 +136,9 @@ public sealed class MaintenanceService : IMaintenanceService
         // booking.
         if (job.Blockers.Count > 0)
             return job.Blockers;
-        // Checked only after the job itself is accepted; the status is compared as an int.
+        // Checked only after the job itself is accepted.
         var dispatched = await db.TripLegs.AnyAsync(
-            l => l.AircraftId == a.Id && (int)l.Status == (int)SimulatedFlightStatus.Dispatched, ct);
+            l => l.AircraftId == a.Id && l.Status == LegStatus.Dispatched, ct);
         if (dispatched)
             return ["It's dispatched for a trip leg: fly the leg first."];
 

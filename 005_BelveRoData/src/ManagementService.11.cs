@@ -36,15 +36,15 @@ internal static class ManagementLines
     /// </summary>
     public static string Words(ManagementEnd why) => why switch
     {
-        ManagementEnd.Missed => "trips missed",
-        ManagementEnd.Departed => "the owner left",
-        ManagementEnd.Sold => "sold",
-        ManagementEnd.Terminated => "your notice",
-        ManagementEnd.Withdrawn => "it's gone from the fleet",
-        ManagementEnd.CompanyFailed => "the company closed",
-        ManagementEnd.FirmClosed => "the firm folded",
-        ManagementEnd.FirmDeparted => "the firm moved on",
-        ManagementEnd.NoCompanyCover => "no aircraft of yours covered it",
+        ManagementEnd.OwnerMisses => "trips missed",
+        ManagementEnd.OwnerLoyalty => "the owner left",
+        ManagementEnd.OwnerSells => "sold",
+        ManagementEnd.ByCompany => "your notice",
+        ManagementEnd.Crash => "it's gone from the fleet",
+        ManagementEnd.Closed => "the company closed",
+        ManagementEnd.Fold => "the firm folded",
+        ManagementEnd.PreferredLost => "the firm moved on",
+        ManagementEnd.Uncovered => "no aircraft of yours covered it",
         _ => "ended",
     };
 }
@@ -80,7 +80,7 @@ internal sealed class ManagedOwners
         _byClient = owners
             .Where(o => o.Agreement.FirmId is null)
             .OrderBy(o => o.Agreement.StartedUtc).ThenBy(o => o.Agreement.Id)
-            .GroupBy(o => o.Agreement.ClientId).ToDictionary(g => g.Key, g => g.First());
+            .GroupBy(o => o.Agreement.ClientId.GetValueOrDefault()).ToDictionary(g => g.Key, g => g.First());
 
         // The Where above ensures FirmId has a value before it is unwrapped; an earlier StartedUtc
         // wins, and the smaller Id breaks a tie.
