@@ -15,7 +15,7 @@ namespace BelveRo.Data;
 /// </summary>
 public sealed partial class FleetService : IFleetService
 {
-    public async Task<IReadOnlyList<FleetDays>> OccupancyAsync(int days, CancellationToken ct = default)
+    public async Task<IReadOnlyList<FleetDays>> DaysAsync(int days = 30, CancellationToken ct = default)
     {
         // Days is kept between 1 and MostDays; with 7, from is today minus 6, giving seven dates
         // including today.

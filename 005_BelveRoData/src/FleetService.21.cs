@@ -36,7 +36,7 @@ public sealed partial class FleetService : IFleetService
                         && a.CompanyId != company.Id
                         && a.DeliveryDueUtc == null
                         && a.InFlightSinceUtc == null
-                        && a.Tenure != AircraftTenure.Market
+                        && a.Tenure != AircraftTenure.Rented
                         && (a.InMaintenanceUntilUtc == null
                             || a.InMaintenanceUntilUtc <= now))
             .ToListAsync(ct);
@@ -105,10 +105,10 @@ public sealed partial class FleetService : IFleetService
             // Cabin fittings are attached only when cabin options are enabled, otherwise null.
             offers.Add(new RentalOffer(
                 a.Id, rentee, a.Type.JetCardName, a.Registration,
-                a.LocationIcao, Math.Round(VacanciesPerOwner(a).Value),
+                a.LocationIcao, Math.Round(GeoMath.DistanceNm(here.Latitude, here.Longitude, airports[a.LocationIcao].Latitude, airports[a.LocationIcao].Longitude)),
                 asked, band, record,
-                waived: false,
-                inBack: true,
+                false,
+                true,
                 a.YearBuilt, a.AirframeHours, a.ConditionPercent,
                 CabinRules.Seats(a, _cabin), _cabin is { Enabled: true } ? CabinGoingWith(a, goingWith[a.Id].ToList(), _cabin) : null));
         }

@@ -13,7 +13,7 @@ namespace BelveRo.Data;
 
 public sealed partial class FleetService : IFleetService // §8.2.
 {
-    public async Task<IReadOnlyList<RentalOffer>> AircraftRentalAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<RentalOffer>> RentalOffersAsync(CancellationToken ct = default)
     {
         await using var db = await _saveFactory.CreateDbContextAsync(ct);
         // SingleAsync throws unless the Companies table holds exactly one row.
@@ -26,7 +26,7 @@ public sealed partial class FleetService : IFleetService // §8.2.
         busy.UnionWith(await SubcharterService.HeldAircraftAsync(db, Now, ct));
         var operators = await db.Operators.AsNoTracking().Include(o => o.Fleet).Where(o => o.FoldedUtc == null).ToListAsync(ct);
         var pairs = operators.SelectMany(o => o.Fleet.Select(a => (Operator: o, Fleet: a)))
-            .Where(x => x.Fleet.Status == "Available" && !busy.Contains(x.Fleet.Id)).ToList();
+            .Where(x => x.Fleet.RentedByCompanyId == null && !busy.Contains(x.Fleet.Id)).ToList();
         // Registrations already in the Aircraft table, compared case-insensitively; matching
         // listings are hidden and the set is passed on to player offers.
         var taken = (await db.Aircraft.AsNoTracking().Select(a => a.Registration).ToListAsync(ct)).ToHashSet(StringComparer.OrdinalIgnoreCase);
@@ -50,20 +50,23 @@ public sealed partial class FleetService : IFleetService // §8.2.
                 // Any non-null RentCheaperFromUtc qualifies, but only while the books are enabled
                 // with trade on; all three rates are then discounted together.
                 if (a.RentCheaperFromUtc is { } from && _operatorBooks is { Enabled: true, Trade: true })
-                    r = (Discount(r.HourlyRate), Discount(r.DryRate), Discount(r.Mobilisation));
+                    r = (Discount(r.hourly), Discount(r.dailyMinimum), Discount(r.deposit));
                 offers.Add(new(a.Id, op.Name, a.TypeName, a.Registration, a.LocationIcao, Math.Round(d),
-                               r.DryRate, r.HourlyRate, r.Mobilisation, false, false, 0, 0, 0, null, null));
+                               r.dailyMinimum, r.hourly, r.deposit, false, false, 0, 0, 0, null, null));
             }
         foreach (var l in listings.Where(x => !taken.Contains(x.Registration)))
             if (airports.TryGetValue(l.LocationIcao, out var at) && byName.TryGetValue(l.TypeName, out var t)
                 && GeoMath.DistanceNm(base0.Latitude, base0.Longitude, at.Latitude, at.Longitude) is var d && d <= _options.RentalSearchNm
                 && RentalRates(t, ValueOf(t, l.YearBuilt, l.AirframeHours, l.ConditionPercent)) is { } r)
                 offers.Add(new(l.Id, l.Seller, l.TypeName, l.Registration, l.LocationIcao, Math.Round(d),
-                               r.DryRate, r.HourlyRate, r.Mobilisation, true, false, 0, 0, 0, null, null));
+                               r.dailyMinimum, r.hourly, r.deposit, true, false, 0, 0, 0, null, null));
 
-        offers.AddRange(await PlayerOffersAsync(db, agency, base0, taken, ct)); // §8.2.
+        offers.AddRange(await RentalOffers(db, agency, base0, taken, ct)); // §8.2.
         // Distances were rounded when the offers were built, so offers within the same whole
         // nautical mile are ordered by hourly rate.
         return offers.OrderBy(o => o.DistanceNm).ThenBy(o => o.HourlyRate).ToList();
+
+        // An operator renting cheaper takes RentCheaperPercent off each figure.
+        decimal Discount(decimal v) => Math.Round(v * (1m - (decimal)_operatorBooks!.RentCheaperPercent / 100m), 2, MidpointRounding.AwayFromZero);
     }
 }

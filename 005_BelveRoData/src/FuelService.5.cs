@@ -76,9 +76,9 @@ public sealed partial class FuelService : IFuelService
                 Math.Clamp(hours, 1, 14), cts.Token);
 
             // When sheltered, cold-soak is zero and the overnight-outside flag is off.
-            var need = DeIcing.Need(history, inHangar: owned,
-                coldSoak: owned ? 0 : hours,
-                outsideOvernight: out_ > 0 && !owned, _facilities.DeIcing);
+            var need = DeIcing.Need(history, fromHangar: owned,
+                hoursOutside: owned ? 0 : hours,
+                nightOutside: out_ > 0 && !owned, _facilities.DeIcing);
             var cost = DeIcing.Cost(need, kind.Class, _facilities.DeIcing);
             if (cost <= 0)
                 return;
