@@ -27,7 +27,7 @@ public interface IManagementService
 
     /// <summary>Accept an offer, optionally with a pilot.</summary>
     [Online(OnlineRun.Server)]
-    Task<IReadOnlyList<string>> AcceptOfferAsync(Guid offerId, Guid? pilotId, CancellationToken ct = default);
+    Task<IReadOnlyList<string>> AcceptOfferAsync(Guid offerId, Guid? pilotId = null, CancellationToken ct = default);
 
     /// <summary>
     /// Releases by offer id and, unlike AcceptOfferAsync, returns no messages.

@@ -30,18 +30,16 @@ public sealed partial class ManagementService : IManagementService
         // Open squawks are checked across all time, not just the window.
         var openAny = squawks.Any(s => s.FixedUtc == null);
 
-        var ids = charters.Where(t => t.IsOwnerTrip == false && t.Outcome != TripOutcome.Cancel)
+        var ids = charters.Where(t => t.IsOwnerTrip == false && t.Outcome != TripOutcome.Cancelled)
             .Select(t => (Guid?)t.Id).ToList();
         // An empty id list skips the ledger query entirely.
         var entries = ids.Count == 0
             ? new List<LedgerEntry>()
             : await db.LedgerEntries.AsNoTracking().Where(e => ids.Contains(e.TripId)).ToListAsync(ct);
-        // Charges are negated and paid claims subtracted: charges summing -300 with 50 paid give
-        // 250.
-        var occurred = -entries.Where(e => e.Kind == LedgerKind.Charge).Sum(e => e.Amount)
-            - entries.Where(e => e.Kind == LedgerKind.Claim).Sum(e => e.Paid);
+        // What the charters' entries come to: earnings less charges.
+        var occurred = entries.Sum(e => e.Amount);
 
-        var items = Management.Review(new ManagementReviewInput(flown, newSquawks, openAny, occurred), _options.Review);
+        var items = Management.Review(new ManagementReviewInput(flown, newSquawks, openAny, occurred), _options);
         // The stamp is set even when no items result, so the next window starts at now.
         a.LastReviewUtc = now;
         a.LastReviewJson = JsonSerializer.Serialize(items);
@@ -49,7 +47,7 @@ public sealed partial class ManagementService : IManagementService
 
         if (items.Count == 0) return Array.Empty<string>();
 
-        var loyaltyMoved = items.Sum(i => i.LoyaltyDelta);
+        var loyaltyMoved = items.Sum(i => i.Loyalty);
         if (loyaltyMoved != 0)
         {
             var relation = await db.ClientRelations.SingleOrDefaultAsync(r => r.ClientId == a.ClientId, ct);
@@ -58,7 +56,7 @@ public sealed partial class ManagementService : IManagementService
         }
 
         var headline = $"{a.OwnerName}'s month with their {a.TypeName} {a.Registration}: "
-            + string.Join("; ", items.Select(i => i.Reason))
+            + string.Join("; ", items.Select(i => i.Words))
             + string.Create(CultureInfo.InvariantCulture, $" (loyalty {loyaltyMoved:+0;-0;0}).");
         return [headline];
     }

@@ -37,8 +37,8 @@ public sealed partial class ManagementService : IManagementService
         // open until the same time on the 15th, and later calls are refused.
         if (
             a is null
-            || a.Status != ManagementStatus.Active
-            || a.End != ManagementEnd.NextRefusal
+            || a.Status != ManagementStatus.Notice
+            || a.End != ManagementEnd.OwnerSells
             || a.NoticeUtc is not { } n
             || now > n.AddDays(_options.FirstRefusalDays)
         )
@@ -77,7 +77,7 @@ public sealed partial class ManagementService : IManagementService
         if (
             a.NextFeeUtc is { } end
             && Core.Management.Management.Prorate(a.FeePerMonth, end.AddMonths(-1), end, now, _options)
-                .Remaining > 0
+                .CoveredByOwner > 0
         )
             db.LedgerEntries.Add(
                 new LedgerEntry
@@ -92,7 +92,7 @@ public sealed partial class ManagementService : IManagementService
                         now,
                         _options
                     )
-                        .Remaining,
+                        .CoveredByOwner,
                     Description =
                         $"Management fee refunded: {a.OwnerName}, the month's {(end - now).TotalDays:0} days left",
                 }

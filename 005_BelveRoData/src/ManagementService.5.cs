@@ -54,7 +54,7 @@ public sealed partial class ManagementService : IManagementService
                 // Proposals only get a status and end time; their aircraft are left alone.
                 agr.Status = ManagementStatus.Declined; agr.EndedUtc = now; continue;
             }
-            agr.Status = ManagementStatus.Ended; agr.End = ManagementEnd.TerminatedForCause;
+            agr.Status = ManagementStatus.Ended; agr.End = ManagementEnd.ByCompany;
             agr.EndedUtc = now; agr.NextFeeUtc = null; agr.UpdatedUtc = now;
             if (agr.AircraftId is { } aid)
             {

@@ -88,9 +88,9 @@ public sealed partial class ManagementService : IManagementService
             // An empty firm HQ keeps the base that DrawnAsync set.
             offer.BaseIcao  = firm.HqIcao.Length > 0 ? firm.HqIcao : offer.BaseIcao;
             offer.FeePerMonth    = Management.Fee(preferred, _options);
-            offer.SharePercent   = _options.CharterSharePercent;
+            offer.SharePercent   = (double)_options.CharterSharePercent;
             offer.AllowanceHours = Management.Allowance(_fleetOptions.HoursPerYear(preferred), _options);
-            offer.MaxDaysAway    = _options.CharterMaxDaysAway;
+            offer.MaxDaysAway    = (int)_options.CharterMaxDaysAway;
             offer.NoPets         = Management.NoPets(firm.Id, seed, _options);
 
             offer.Status = ManagementStatus.Offered;

@@ -54,8 +54,8 @@ public sealed partial class ManagementService : IManagementService
         var relations = await db.ClientRelations.IgnoreQueryFilters(["Company"]).AsNoTracking()
             .Where(r => !r.IsDormant && r.Loyalty >= this._options.OfferMinLoyalty && r.TripsFlown >= this._options.OfferMinTripsFlown)
             .ToListAsync(ct);
-        // DueNow is applied in memory to the relations already loaded.
-        relations = [.. relations.Where(r => this.DueNow(r, now))];
+        // The week's seeded draw is applied in memory to the relations already loaded.
+        relations = [.. relations.Where(r => Management.Offers(r.ClientId, now, seed, this._options))];
         var clientIds = relations.Select(r => r.ClientId).Distinct().ToList();
         var clientList = await db.Clients.AsNoTracking().Where(c => clientIds.Contains(c.Id)).ToDictionaryAsync(c => c.Id, ct);
         var types = await db.AircraftTypes.AsNoTracking().ToListAsync(ct);
@@ -65,12 +65,11 @@ public sealed partial class ManagementService : IManagementService
             .Select(c => c.ClientId!.Value).ToListAsync(ct);
         var flyingHere = flying.ToHashSet();
         var agreements = await all.AsNoTracking().ToListAsync(ct);
-        var clientsAlreadyWith = agreements.Where(Management.Placing).Select(a => a.ClientId).ToHashSet();
+        var clientsAlreadyWith = agreements.Where(Placing).Select(a => a.ClientId).ToHashSet();
         var listings = await db.AircraftListings.AsNoTracking()
             .Where(l => l.ExpiresUtc > now && l.RentedByCompanyId == null && l.SoldToOperatorUtc == null)
             .ToListAsync(ct);
-        var listed = agreements.Where(Management.Placing).Select(a => a.ListingId!.Value).ToHashSet();
-        var regions = this._fuel.RegionList;
+        var listed = agreements.Where(a => Placing(a) && a.ListingId != null).Select(a => a.ListingId!.Value).ToHashSet();
 
         // Each company's aircraft classes, loaded once apiece.
         var groups = new Dictionary<Guid, (List<AircraftClass> Ours, List<AircraftClass> Elsewhere)>();
@@ -94,8 +93,8 @@ public sealed partial class ManagementService : IManagementService
                 client.Profile.BooksForGroup,
                 relation.Loyalty,
                 relation.TripsFlown,
-                money?.Price,
-                agreements.Count(relation.IsOurs),
+                money?.Band,
+                agreements.Count(a => a.CompanyId == relation.CompanyId && a.Status == ManagementStatus.Offered),
                 group.Elsewhere,
                 group.Ours,
                 flyingHere.Contains(client.Id),
@@ -108,16 +107,14 @@ public sealed partial class ManagementService : IManagementService
             // changes.
             if (Management.OfferBlocker(check, this._options) is not null)
                 continue;
-            var region = regions.FirstOrDefault(rg => string.Equals(rg.Code, client.HomeRegion, StringComparison.OrdinalIgnoreCase));
-            var names = drawable.Select(t => t.Name).ToHashSet();
+            var names = drawable.Select(t => t.JetCardName).ToHashSet();
             // Only listings based exactly at the client's home ICAO and of a drawable type
-            // qualify. Distance ordering then picks the first.
+            // qualify; the first is taken.
             var listing = listings
-                .Where(l => l.BaseIcao == client.HomeIcao && names.Contains(l.TypeName))
-                .OrderBy(l => OrderIssueMoney.Distance(client.HomeIcao, l.BaseIcao, this._catalog.Airports, region)).FirstOrDefault();
+                .Where(l => l.LocationIcao == client.HomeIcao && names.Contains(l.TypeName)).FirstOrDefault();
             // Single throws unless exactly one drawable type carries the listing's name.
             ManagementAgreement offer = listing is not null
-                ? OfferFrom(listing, drawable.Single(t => t.Name == listing.TypeName))
+                ? OfferFrom(listing, drawable.Single(t => t.JetCardName == listing.TypeName))
                 : await this.DrawnAsync(db, drawable, client, seed, now, ct);
             offer.CompanyId = relation.CompanyId;
             offer.ClientId = client.Id;
@@ -125,9 +122,9 @@ public sealed partial class ManagementService : IManagementService
             // When the client has no home ICAO, the base set by OfferFrom or DrawnAsync is kept.
             offer.BaseIcao = string.IsNullOrEmpty(client.HomeIcao) ? offer.BaseIcao : client.HomeIcao;
             offer.FeePerMonth = Management.Fee(client.PreferredClass, this._options);
-            offer.SharePercent = this._options.CharterSharePercent;
+            offer.SharePercent = (double)this._options.CharterSharePercent;
             offer.AllowanceHours = Management.Allowance(this._fleetOptions.HoursPerYear(client.PreferredClass), this._options);
-            offer.MaxDaysAway = this._options.CharterMaxDaysAway;
+            offer.MaxDaysAway = (int)this._options.CharterMaxDaysAway;
             offer.NoPets = Management.NoPets(client.Id, seed, this._options);
             offer.Status = ManagementStatus.Offered;
             offer.OfferedUtc = now;
@@ -145,7 +142,7 @@ public sealed partial class ManagementService : IManagementService
                 listed.Add(parked);
             group.Elsewhere.Add(client.PreferredClass);
             // Single throws if no aircraft type, or more than one, has the offer's type name.
-            var plane = types.Single(t => t.Name == offer.TypeName);
+            var plane = types.Single(t => t.JetCardName == offer.TypeName);
             var line = client.Name + " would place their " + plane.DisplayName + " " + offer.Registration + " with the company, based at " + offer.BaseIcao + ": "
                 + Usd.Text(offer.FeePerMonth) + " a month, " + offer.SharePercent.ToString("0.#") + "% of its charters. It's yours to take until " + offer.OfferExpiresUtc!.Value.ToString("ddd dd MMM HH:mm") + "Z (Clients).";
             this._news?.Add(relation.CompanyId, line, now);
@@ -155,7 +152,7 @@ public sealed partial class ManagementService : IManagementService
 
         // FirmOffersAsync shares the same mutable agreements, groups and seed. Its lines follow
         // the new-offer lines.
-        messages.AddRange(await this.FirmOffersAsync(db, agreements, types, leftOut, groups, seed, now, ct));
+        messages.AddRange(await this.ScoutAsync(db, now, seed, agreements, groups, types, leftOut, ct));
 
         // A single save commits the new offers together with any changes FirmOffersAsync tracked
         // on this context.

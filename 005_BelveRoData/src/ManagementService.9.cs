@@ -32,7 +32,7 @@ public sealed partial class ManagementService : IManagementService
         var flown = trip.Legs.Select(l => l.AircraftId).OfType<Guid>()
             .Append(trip.BookedAircraftId ?? Guid.Empty).Distinct().ToList();
         if (await db.Aircraft.AsNoTracking()
-            .Where(a => flown.Contains(a.Id) && a.Tenure == OwnershipType.Management
+            .Where(a => flown.Contains(a.Id) && a.Tenure == AircraftTenure.Managed
                      && a.ManagementId != null)
             .Select(a => a.ManagementId).FirstOrDefaultAsync(ct) is not { } managementId)
             return null;
@@ -49,7 +49,7 @@ public sealed partial class ManagementService : IManagementService
         agr.UpdatedUtc = now;
 
         // Only the owner half of the split is booked.
-        var (company, owner) = Management.Split(charter, agr.SharePercent);
+        var (company, owner) = Management.Split(charter, (decimal)agr.SharePercent);
         // The owner's share is stored as a negative amount, and a zero share returns null even
         // though the trip is already tagged.
         return owner <= 0 ? null : new LedgerEntry

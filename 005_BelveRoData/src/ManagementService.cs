@@ -86,7 +86,7 @@ public sealed partial class ManagementService : IManagementService
         if (!o.CrewBilledAtCost || !trip.IsOwnerTrip || trip.ManagementId is not { } id || trip.CompanyId is not { } companyId) return;
 
         // Positioning legs are left out, so a trip made only of positioning legs bills nothing.
-        var flown = trip.Legs.Where(l => !l.IsPositioning).ToList();
+        var flown = trip.Legs.Where(l => l.IsOccupied).ToList();
         if (flown.Count == 0) return;
 
         // The owner's name comes only from an Active or Ending agreement; an ended or missing one
@@ -99,11 +99,11 @@ public sealed partial class ManagementService : IManagementService
 
         // The days run from the first flown departure to the last flown arrival, as
         // CrewRules.DaysToPay counts them.
-        var days = CrewRules.DaysToPay(flown.Min(l => l.DepartsUtc), flown.Max(l => l.ArrivesUtc));
+        var days = CrewRules.DaysToPay(flown.Min(l => l.BlockOutUtc ?? now), flown.Max(l => l.CompletedUtc ?? now), null);
         // Unset seats are dropped and one pilot in both seats is billed once.
         var pilots = new[] { trip.CaptainId, trip.CopilotId }.OfType<Guid>().Distinct().ToList();
         // Only company-contract pilots are billed; other contracts add no entry.
-        var crew = await db.Crew.AsNoTracking().Where(c => pilots.Contains(c.Id) && c.Contract == CrewContract.Company).ToListAsync(ct);
+        var crew = await db.Crew.AsNoTracking().Where(c => pilots.Contains(c.Id) && c.Contract == CrewContract.Monthly).ToListAsync(ct);
         foreach (var c in crew)
         {
             var share = Core.Management.Management.MonthlyPilotShare(c.MonthlySalary, days, o);
@@ -113,7 +113,7 @@ public sealed partial class ManagementService : IManagementService
             {
                 CompanyId = companyId,
                 OccurredUtc = now,
-                Category = LedgerCategory.CrewWages,
+                Category = LedgerCategory.CrewPay,
                 Amount = share,
                 Description = $"Billed to {owner}: {c.Name}'s salary, {days} day{(days == 1 ? "" : "s")} of {o.CrewMonthlyShareDays}, {route}",
                 TripId = trip.Id
@@ -174,7 +174,7 @@ public sealed partial class ManagementService : IManagementService
         // Uses the firms' own notice days rather than the notice days Notice uses, and unlike
         // Notice it writes no log line.
         a.EndsUtc = now.AddDays(_options.Firms.NoticeDays);
-        a.End = ManagementEnd.FirmEnded;
+        a.End = ManagementEnd.PreferredLost;
         a.UpdatedUtc = now;
         return $"{a.OwnerName} no longer names you its preferred operator: its {a.TypeName} {a.Registration} leaves the fleet {a.EndsUtc:dd MMM yyyy}.";
     }
@@ -219,7 +219,7 @@ public sealed partial class ManagementService : IManagementService
         // becomes a sale.
         var why = Core.Management.Management.OwnerNotice(misses, loyalty, now, _options);
         if (why == ManagementEnd.OwnerMisses) return Notice(a, NoticeBy.Owner, why, now, ManagementLines.Misses(misses.Count));
-        if (why == ManagementEnd.OwnerNotSelling) return Notice(a, NoticeBy.Owner, why, now, "their loyalty fell under the mark.");
+        if (why == ManagementEnd.OwnerLoyalty) return Notice(a, NoticeBy.Owner, why, now, "their loyalty fell under the mark.");
 
         // Selling is tried only once a month has passed since the start, and never when StartedUtc
         // is unset.
@@ -291,10 +291,10 @@ public sealed partial class ManagementService : IManagementService
         // Jet-card calls, owner, contract, tender and freelance trips, and trips for another
         // operator are never turned into owner trips; a passed firmId is used before the client's
         // own firm.
-        if (job.ClientId is not { } clientId || job.Status != TripStatus.Requested || job.IsJetCardCall
+        if (job.ClientId is not { } clientId || job.Status != TripStatus.Open || job.IsJetCardCall
             || job.IsOwnerTrip || job.IsContract || job.IsTender || job.IsFreelance
             || job.ForOperatorId is not null
-            || owners.For(clientId, firmId ?? job.Client?.FirmId, job.Type == TripType.OneWay) is not { } a
+            || owners.For(clientId, firmId ?? job.Client?.FirmId, job.Type == TripType.Executive) is not { } a
             || onlyCompanyId is not null && a.Agreement.CompanyId != onlyCompanyId
             || OwnerTripBlocker(job, a) is not null) return false;
 
@@ -304,7 +304,7 @@ public sealed partial class ManagementService : IManagementService
         // request time moves its slot to now plus 24 hours; any other request is refused.
         if ((TripRules.DepartsUtc(job) - now).TotalHours < _options.OwnerMinNoticeHours)
         {
-            if (job.DatedBy != DateTie.RequestTime) return false;
+            if (job.DatedBy != DateTie.None) return false;
             TripRules.MoveSlot(job, 1, now.AddHours(_options.OwnerMinNoticeHours), _economy.Penalties);
         }
 
