@@ -69,20 +69,4 @@ public sealed partial class AgreementService : IAgreementService
         var firm = await db.Firms.FirstAsync(f => f.Id == pickedId, ct);
         await OpenAsync(db, firm, seed, now, news, ct);
     }
-
-    // Convergence: the firm's recent liveness — late trips count as misses, so a
-    // firm trading only during suspension decays too. Guarded by the caller.
-    public async Task<(int RecentTrips, double Pct)> OnTimeRecordAsync(
-        SaveDbContext db, Guid companyId, DateTime now, CancellationToken ct)
-    {
-        var from = now.AddDays(-options.RecordDays);
-        var trips = await db.Trips.IgnoreQueryFilters(["Company"]).AsNoTracking()
-            .Where(t => t.CompanyId == companyId && t.Status == TripStatus.Completed && t.SettledUtc >= from &&
-                        !t.IsFerry && !t.IsFreelance && t.SubcharterId == null && t.Pax > 0)
-            .Select(t => new { t.DepartedLate, t.ArrivedLate })
-            .ToListAsync(ct);
-        // With 8 trips, 6 neither departing nor arriving late, the result is (8, 75.0). With no
-        // trips, it is (0, 0).
-        return (trips.Count, trips.Count == 0 ? 0 : 100.0 * trips.Count(t => !t.DepartedLate && !t.ArrivedLate) / trips.Count);
-    }
 }

@@ -39,7 +39,7 @@ public sealed partial class AgreementService : IAgreementService
 
             // earned from the outgoing term alone: no new pax, no expectation
             var delivered = await db.Trips.IgnoreQueryFilters(["Company"]).AsNoTracking()
-                .Where(t => t.AgreementId == old.Id && t.CompanyId == holder && t.Status == TripStatus.Complete)
+                .Where(t => t.AgreementId == old.Id && t.CompanyId == holder && t.Status == TripStatus.Completed)
                 .Select(t => new { t.DepartedLate, t.ArrivedLate })
                 .ToListAsync(ct);
             // Expected counts this holder's trips of every status, while delivered keeps only
@@ -47,7 +47,7 @@ public sealed partial class AgreementService : IAgreementService
             var expected = await db.Trips.IgnoreQueryFilters(["Company"]).CountAsync(t => t.AgreementId == old.Id
                 && t.CompanyId == holder, ct);
             if (!Agreements.RenewalEarned(false, old.CallsOffered, expected, delivered.Count,
-                delivered.Count(t => t.DepartedLate || t.ArrivedLate), null, options, _settings))
+                delivered.Count(t => t.DepartedLate || t.ArrivedLate), null, options, contracts))
                 continue;
 
             var renewal = new TravelAgreement
@@ -57,10 +57,10 @@ public sealed partial class AgreementService : IAgreementService
                 // Class and the hour share follow the outgoing term
                 Class = old.Class, ExpectedHours = old.ExpectedHours, BlockHours = old.BlockHours,
                 MarketRate = old.MarketRate,
-                Status = AgreementStatus.OfferedDirect, OfferedToCompanyId = holder,
+                Status = AgreementStatus.Offered, OfferedToCompanyId = holder,
                 OfferExpiresUtc = now.AddHours(options.DirectOfferHours),
                 RenewalOfAgreementId = old.Id,
-                Percent = Agreements.RenewalPercent(old.Percent, old.AgreementKey, options, _settings, seed),
+                Percent = Agreements.RenewalPercent(old.Percent, old.AgreementKey, options, contracts, seed),
                 CreatedUtc = now, UpdatedUtc = now,
             };
             db.TravelAgreements.Add(renewal);

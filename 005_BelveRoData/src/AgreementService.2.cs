@@ -144,7 +144,7 @@ public sealed partial class AgreementService : IAgreementService
         var clients = await db.Clients.AsNoTracking().Where(c => c.FirmId == a.FirmId).Select(c => c.Id).ToListAsync(ct);
         History(db, clients, ClientHistoryKind.AgreementEnded, $"{a.FirmName}'s travel agreement with {a.HolderName} ended: {why}.", now, a);
         // Without a JetCardId there is no block to end, so no line comes back.
-        return a.JetCardId is null ? null : await JetCardService.EndBlockAsync(db, a.Id, JetCardEnd.AgreementReclaimed, now, ct);
+        return a.JetCardId is null ? null : await JetCardService.EndBlockAsync(db, a.Id, JetCardEnd.AgreementEnded, now, ct);
     }
 
     /// <summary>A folded firm's agreements: running ones end, offered and tendered ones expire. Returns the

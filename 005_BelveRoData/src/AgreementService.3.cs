@@ -71,7 +71,7 @@ public sealed partial class AgreementService : IAgreementService
 
             Start(agreement, firm, companyId, company.Name, null, aircraftId, agreement.Percent, startUtc, now);
 
-            await SignedAsync(db, firm, agreement, now, ct);
+            await AnnounceSignedAsync(db, agreement, firm, now, ct);
 
             if (startUtc <= now)
                 await IssueBlockAsync(db, agreement, now, false, ct);

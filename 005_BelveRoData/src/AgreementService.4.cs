@@ -29,7 +29,7 @@ public sealed partial class AgreementService : IAgreementService
         if (a is null || a.Status != AgreementStatus.Tendered || a.BidsCloseUtc <= now)
             return ["Bidding has closed."];
 
-        var (verdict, ac) = await BidCheckAsync(db, a, companyId, aircraftId, percent, now, ct);
+        var (verdict, ac) = await BidCheckAsync(db, companyId, aircraftId, a, now, percent, ct);
         var blockers = Agreements.BidBlockers(verdict, a.ExpectedHours, BlockPrice(a, percent), Tenders, options);
         if (blockers.Count > 0) return blockers;
 
@@ -48,7 +48,7 @@ public sealed partial class AgreementService : IAgreementService
         {
             AgreementId = a.Id, BidderName = company.Name, CompanyId = companyId,
             AircraftId = aircraftId, AircraftType = ac!.JetCardName, AircraftClass = ac.Class,
-            Percent = percent, Reputation = company.Reputation(), PlacedUtc = now
+            Percent = percent, Reputation = company.Reputation(ClientGroup.Corporate), PlacedUtc = now
         });
         await db.SaveChangesAsync(ct);
         // An empty list means the bid was accepted.

@@ -23,12 +23,12 @@ public sealed partial class AgreementService : IAgreementService
         var mt = mh?.Type;
         // False when aircraftId is null, not in this fleet, typeless, of an unfitting class, or
         // rented out.
-        var belowFloor = mt is not null && mt.Class.Fits(a.Class) && mh!.RentedOutTo is null;
+        var belowFloor = mt is not null && Agreements.Fits(mt.Class, a.Class) && mh!.RentedOutTo is null;
         // Builds a round trip from the agreement's base back to itself, used only to query the
         // reputation floor.
-        var trip = new Trip { MinClass = a.Class, ClientGroup = ClientGroup.BusinessTravelers, OriginIcao = a.HqIcao, DestinationIcao = a.HqIcao };
+        var trip = new Trip { MinClass = a.Class, ClientGroup = ClientGroup.Corporate, OriginIcao = a.HqIcao, DestinationIcao = a.HqIcao };
         var floor = ReputationRules.FloorBlocker(trip, company, reputation);
-        var (diversionRefused, _) = await RecordAsync(db, companyId, now, ct);
+        var (diversionRefused, _) = await OnTimeRecordAsync(db, companyId, now, ct);
         var committed = await db.TravelAgreements.AsNoTracking().IgnoreQueryFilters(["Company"])
             .Where(x => x.Id != a.Id && x.CompanyId == companyId && x.Status == AgreementStatus.Active)
             .Where(x => x.RenewalOfAgreementId == null || x.StartsUtc <= now)
@@ -40,7 +40,7 @@ public sealed partial class AgreementService : IAgreementService
             .Where(x => bidIds.Contains(x.Id) && x.Status == AgreementStatus.Tendered).Select(x => new { x.Class, x.ExpectedHours }).ToListAsync(ct);
         // Demand from committed and bid hours is measured against the supply of typed, not-rented
         // aircraft, each giving its class and weekly block hours.
-        var (bidCap, cap) = Agreements.Capacity(committed.Concat(others).Select(x => (x.Class, x.ExpectedHours)), a.Class, fleet.Where(x => x.Type is not null && x.RentedOutTo is null).Select(x => (x.Type!.Class, x.Type.BlockHoursPerWeek)));
+        var (bidCap, cap) = Agreements.Capacity(committed.Concat(others).Select(x => (x.Class, x.ExpectedHours)), a.Class, fleet.Where(x => x.Type is not null && x.RentedOutTo is null).Select(x => (x.Type!.Class, (double)economy.UtilizationHoursPerYear)));
         // WorthAsync runs only for agreements with block hours, otherwise decimal.MaxValue is
         // reported.
         var worth = a.BlockHours > 0 ? await WorthAsync(companyId, ct) : decimal.MaxValue;

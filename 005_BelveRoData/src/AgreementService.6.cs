@@ -33,13 +33,13 @@ public sealed partial class AgreementService : IAgreementService
                 // A bid with no company is taken unchecked, with a standing of 0 and its stored
                 // on-time figure.
                 if (bid.CompanyId is not { } bidder) { scored.Add((bid, new AgreementScoreInput(bid.Percent, bid.AircraftClass, bid.Reputation, 0, bid.OnTimePercent))); continue; } // the firm's own bid
-                var (check, _) = await BidCheckAsync(db, agreement, bidder, bid.AircraftId, bid.Percent, now, ct); // the close's gate is the bid's event's: the same roll the bid passed
+                var (check, _) = await BidCheckAsync(db, bidder, bid.AircraftId, agreement, now, bid.Percent, ct); // the close's gate is the bid's event's: the same roll the bid passed
                 // A bidder told here is left out of the loser notices below, so it gets one
                 // message only.
                 if (Agreements.BidBlockers(check, agreement.ExpectedHours, BlockPrice(agreement, bid.Percent), Tenders, options).Count > 0) { Tell(news, bidder, $"Your bid on {agreement.FirmName}'s travel agreement was set aside at the close: it no longer passed the firm's checks.", now); continue; } // a tick ago it did; it does not now -- a reputation that fell between
                 // A bidder missing from the standings gets 0.
                 bid.Standing = standing.GetValueOrDefault(bidder); // last quarter's collected revenue -- what the firm's seating reads
-                var track = await RecordAsync(db, bidder, now, ct); // the seating reads the touchdowns
+                var track = await OnTimeRecordAsync(db, bidder, now, ct); // the seating reads the touchdowns
                 bid.OnTimePercent = track.Item2; // what the close weighed, fixed to the award: what the winner is paid from, what the runner-up is told
                 scored.Add((bid, new AgreementScoreInput(bid.Percent, bid.AircraftClass, bid.Reputation, bid.Standing, track.Item2)));
             }
@@ -60,7 +60,7 @@ public sealed partial class AgreementService : IAgreementService
             // If the company that passed is the one that won, its preference stays.
             if (brokered is not null && agreement.PassedByCompanyId is { } wasPassed && winner.CompanyId != wasPassed && brokered.PreferredCompanyId == wasPassed) { brokered.PreferredCompanyId = null; brokered.PreferredSinceUtc = null; } // the bid reached the table: formality served -- any other firm could have had it
             Start(agreement, brokered, winner.CompanyId, winner.BidderName, winner.OperatorId, winner.AircraftId, winner.Percent, now, now); // the work starts AT the close
-            await SignedAsync(db, brokered, agreement, now, ct); // the SIGNED wire
+            await AnnounceSignedAsync(db, agreement, brokered, now, ct); // the SIGNED wire
             // A firm's own winning bid has no company, so nobody is told.
             if (winner.CompanyId is { } wonBy) Tell(news, wonBy, Agreements.WonLine(agreement.FirmName, winner.Percent), now);
             // The company filter skips the firm's own bid and any other bid from the winner's

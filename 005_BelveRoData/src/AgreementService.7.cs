@@ -93,7 +93,7 @@ public sealed partial class AgreementService : IAgreementService
                     x => x.AgreementKey == Agreements.Key(firm.Id, now), ct);
                 if (!live)
                 {
-                    await OpenAsync(db, firm, seed, now, news, ct);
+                    await IssueAgreementAsync(db, firm, now, seed, news, ct);
                 }
             }
         }

@@ -10,6 +10,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core;
+using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 
 namespace BelveRo.Data;
@@ -73,5 +74,21 @@ public sealed partial class AgreementService : IAgreementService
             new AgreementTerms((double)Tenders.MinBidPercentOfMarket, options.MaxBidPercent, options.DirectDiscountPercent,
                 options.FirstCallHours, options.ReviewEveryDays, options.MinTakenPercent, options.TermMonths, options.MinTrips,
                 options.RecordDays));
+
+        // One agreement as the desk shows it, with this company's bid, the bidders, the winner and
+        // the hours its card has left.
+        AgreementView Project(TravelAgreement a)
+        {
+            var mine = myBids.FirstOrDefault(b => b.AgreementId == a.Id && b.DeletedUtc == null);
+            var winner = counts.FirstOrDefault(b => b.AgreementId == a.Id && b.Won);
+            return new AgreementView(a.Id, a.FirmName, a.HqIcao, a.Status, ClassTag(a.Class),
+                Agreements.VolumeText(a.ExpectedHours), a.BlockHours, a.MarketRate, a.Percent,
+                Agreements.HourlyText(a.MarketRate, a.Percent), a.OfferExpiresUtc, a.BidsCloseUtc, a.StartsUtc,
+                a.EndsUtc, a.NextReviewUtc, a.ReviewsUnder, a.CallsOffered, taken.GetValueOrDefault(a.Id),
+                counts.Count(b => b.AgreementId == a.Id), mine?.Percent, mine?.AircraftId, winner?.BidderName,
+                winner?.Percent, a.CompanyId == company.Id, a.OfferedToCompanyId == company.Id,
+                a.RenewalOfAgreementId is not null, a.EndNote ?? "",
+                a.JetCardId is { } card && left.TryGetValue(card, out var hours) ? hours : null);
+        }
     }
 }

@@ -115,14 +115,14 @@ public sealed partial class AgreementService(
     /// </summary>
     public async Task<string?> AcceptAgreementAsync(Guid agreementId, Guid aircraftId,
         CancellationToken ct = default)
-        => await AcceptAsync(agreementId, await CompanyIdAsync(ct), aircraftId, ct);
+        => await AcceptAgreementAsync(agreementId, aircraftId, await CompanyIdAsync(ct), ct);
 
     /// <summary>
     /// Same shape as AcceptAgreementAsync; the percent is handed on to BidAsync as given.
     /// </summary>
     public async Task<IReadOnlyList<string>> BidAgreementAsync(Guid agreementId, Guid aircraftId,
         double percent, CancellationToken ct = default)
-        => await BidAsync(agreementId, await CompanyIdAsync(ct), aircraftId, percent, ct);
+        => await PlaceBidAsync(agreementId, await CompanyIdAsync(ct), aircraftId, percent, ct);
 
     /// <summary>
     /// Withdraw the standing bid — the standing offer isn't the client's to
@@ -372,13 +372,13 @@ public sealed partial class AgreementService(
         // Buffered lines left by an earlier call that failed before flushing are discarded, so
         // they are never reported twice.
         _told.Clear();
-        await ExpireOffersAsync(db, seed, now, news, ct);
+        await LapseDueOffersAsync(db, seed, now, news, ct);
         await CloseTendersAsync(db, now, news, ct);
         await ReviewAsync(db, now, news, ct);
-        await RenewAndEndAsync(db, seed, now, news, ct);
+        await LifecycleTickAsync(db, now, news, seed, ct);
         await BlocksAsync(db, now, news, ct);
-        await IntroduceAsync(db, now, ct);
-        await FoldedHoldersAsync(db, seed, now, news, ct);
+        await AppointIntroducerAsync(db, now, ct);
+        await FoldDueOperatorsAsync(db, seed, now, news, ct);
         // Posting runs only when Posts is true; every other step runs on each sweep.
         if (Posts) await PostAsync(db, seed, now, news, ct);
         await UsualOperatorsAsync(db, ct);

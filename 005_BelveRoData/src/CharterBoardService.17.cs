@@ -52,7 +52,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                         {
                             // The origins dictionary is captured by the origin picker below, so
                             // every client drawn in this run shares the same instance.
-                            var regionOf = RegionOfAirport(regions);
+                            var regionOf = ClientWorld.CitiesOf(regions);
                             Dictionary<string, Region> byId = regions.ToDictionary(r => r.Id);
                             Dictionary<string, List<OriginAirport>> origins = [];
                             // Bundles the world, an origin picker for the client's home region, a

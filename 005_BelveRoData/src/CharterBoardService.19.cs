@@ -77,7 +77,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // Clients who follow no team are dropped, so a later lookup in this dictionary also
         // screens out teamless clients.
         var clients = (await save.Clients.AsNoTracking().Where(c => ids.Contains(c.Id)).ToListAsync(ct)).Where(c => c.Profile.Teams.Count > 0).ToDictionary(c => c.Id);
-        var regionOf = RegionOfAirport(regions);
+        var regionOf = ClientWorld.CitiesOf(regions);
         var since = now.AddDays(-life.FinalCalls!.SeriesDays);
 
         // Whoever is already out on a final: a client flies the ticket once.

@@ -33,7 +33,7 @@ public sealed partial class CharterBoardService
 
         // Only the first set of the destination tuple is used.
         var toSet = to.Length > 0
-            ? Places(to, geo.Airports.Values, regions).set
+            ? Places(to, geo.Airports.Values, regions).Airports
             : null;
 
         if (fromSet is not null)
@@ -93,7 +93,8 @@ public sealed partial class CharterBoardService
 
                 (r.OriginIcao is not null &&
                  r.DestinationIcao is not null &&
-                 Itinerary(r.OriginIcao, r.DestinationIcao, r.ItineraryJson).Any(toSet.Contains)))
+                 Itinerary.Of(new Trip { OriginIcao = r.OriginIcao, DestinationIcao = r.DestinationIcao, ItineraryJson = r.ItineraryJson })
+                     .Any(l => toSet.Contains(l.ToIcao))))
             .OrderBy(r => r.DepartureWindowStartUtc)
             .Take(MostFound)
             .Select(r => r.Id)

@@ -1,7 +1,7 @@
 /*
  * Attaches unattached, working clients of the firm's region to the firm in Id order, up to take of
  * them. A database query selects candidates, and an in-memory InWork check narrows them further.
- * When firm-life settings are enabled, a per-seat roll built from same-sector firms in the region
+ * When firm-life settings are enabled, a per-seat cap check (FirmLife.MayJoin) over same-sector firms in the region
  * decides each seat, and the first refusal ends the intake. Changes are only tracked on save and
  * never saved here.
  */
@@ -42,7 +42,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
         // Without enabled firm-life settings every seat up to the limit is offered.
         Func<int, bool> sector = _ => true;
-        var life = FirmLifeSettings!;
+        var life = _firmLife;
         if (life is { Enabled: true })
         {
             var sector0 = FirmLife.SectorOf(office.Industry, life);
@@ -55,8 +55,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 .Where(f => FirmLife.SectorOf(f.Industry, life) == sector0).ToList();
             var total = sectorRivals.Sum(f => f.People);
             var group = FirmLifeService.GroupPeople(sectorRivals, office);
-            sector = i => FirmLife.OfferedRoll(i, take,
-                FirmLife.AddressScore(group, total, FirmLifeService.FirmRoll(office, i, save.Db), ct, "address"));
+            sector = i => FirmLife.MayJoin(group + i, total + i, life);
         }
 
         var joined = 0;

@@ -88,7 +88,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
         if (find is { } f)
         {
-            if (f.ClickedOnly)
+            if (f.PastClients)
             {
                 // Materialised as a list so Contains becomes an IN clause. Unlike the past-clients
                 // view, this filter also keeps return trips.
@@ -101,7 +101,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
             // FoundAsync searches the already-narrowed query and returns trip ids. Only those ids
             // stay on the board.
-            var found = await FoundAsync(q, geo, f.What, f.Where, ct);
+            var found = await FindTripIdsAsync(f.From, f.To, geo, q, ct);
             q = q.Where(t => found.Contains(t.Id));
         }
         else if (allPast)

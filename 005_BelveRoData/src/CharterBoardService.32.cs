@@ -65,7 +65,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             : null;
         // Gives the coordinates of an ICAO code, or null when the airport is not in geo.Usable.
         Func<string, (double, double)?> place = icao =>
-            geo.Usable.TryGetValue(icao, out var at) ? (at.Lat, at.Lon) : default((double, double)?);
+            geo.Usable.TryGetValue(icao, out var at) ? (at.Latitude, at.Longitude) : default((double, double)?);
         var moodCtx = states is null ? null : new StateContext(
             now, states.Events, place, null, states.Schedule, LoadClientData()?.Teams);
         // Each client's state is refreshed at most once per tick.

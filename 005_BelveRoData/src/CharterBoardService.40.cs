@@ -31,7 +31,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // DistinctBy keeps the first client for each Id.
         List<Client> due = clients.Where(c =>
             c.AgendaThroughUtc == null || c.AgendaThroughUtc <= now
-                || c.AgendaThroughUtc < now.AddDays(agenda.PlanAheadDays)).DistinctBy(c => c.Id).ToList();
+                || c.AgendaThroughUtc < now.AddDays(agenda.TopUpBeforeDays)).DistinctBy(c => c.Id).ToList();
         if (due.Count == 0)
             return;
         AgendaWorld world = await AgendaWorldAsync(regions, institutions, now, ct);
@@ -70,7 +70,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                     .FirstOrDefault(a => a != null)
                 : null;
             AgendaInputs inputs = new(world.Events, teams,
-                icao => geo.Usable.TryGetValue(icao, out DestinationAirport? a) ? (a.Lat, a.Lon) : null,
+                icao => geo.Usable.TryGetValue(icao, out DestinationAirport? a) ? (a.Latitude, a.Longitude) : null,
                 icao => geo.Usable.TryGetValue(icao, out DestinationAirport? a) ? a.Country?.ToUpperInvariant() : null,
                 country != null && world.BreaksByCountry.TryGetValue(country, out List<SchoolBreak>? breaksHere)
                     ? breaksHere : [], patientIcao, _eventOptions ?? new(), _options.Clients, _options.WeekMaxDays,

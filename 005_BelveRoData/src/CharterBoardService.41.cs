@@ -35,7 +35,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             return;
 
         var geo = await GeoAsync(ct);
-        var regionOf = RegionOfAirport(data.Regions);
+        var regionOf = ClientWorld.CitiesOf(data.Regions);
 
         foreach (var state in stateWindows)
         {

@@ -36,7 +36,7 @@ foreach(var network in networks){var head=network.FirstOrDefault(f=>f.IsHeadOffi
 var joined=0;
 // The target is the smaller of TravellersPerOffice and MaxTravellers. With 4 and 3 and People at
 // 1, two join. Offices opened in this pass are staffed by OfficeAsync instead.
-foreach(var office in offices.Where(f=>f.People<Math.Min(networkOptions.TravellersPerOffice,f.MaxTravellers)))joined+=await JoinAsync(save,office,Math.Min(networkOptions.TravellersPerOffice,office.MaxTravellers)-office.People,now,ct);
+foreach(var office in offices.Where(f=>f.People<Math.Min(networkOptions.TravellersPerOffice,f.MaxTravellers)))joined+=await BoardWaitingCompaniesAsync(office,Math.Min(networkOptions.TravellersPerOffice,office.MaxTravellers)-office.People,save,now,ct);
 if(joined>0)await save.SaveChangesAsync(ct);
 var made=0;
 var count=networks.Count;
@@ -53,7 +53,7 @@ var firm=new Firm{Id=id??Guid.NewGuid(),Name=name,RegionId=centre.RegionId,Indus
 // MaxTravellers is derived from the Id, so the Id must be set first.
 firm.MaxTravellers=Firms.MaxTravellersOf(firm.Id,accounts);
 save.Firms.Add(firm);
-await JoinAsync(save,firm,Math.Min(accounts.Networks.TravellersPerOffice,firm.MaxTravellers),now,ct);
+await BoardWaitingCompaniesAsync(firm,Math.Min(accounts.Networks.TravellersPerOffice,firm.MaxTravellers),save,now,ct);
 return firm;
 }
 private async Task<string?>BrandAsync(SaveDbContext save,NetworkPlan plan,Random random,CancellationToken ct){
@@ -98,7 +98,7 @@ var open=await save.ClientProjects.AsNoTracking().Where(p=>ids.Contains(p.Client
 // Adds projects tracked in this context but not yet saved to the open ones already in the
 // database.
 var inHand=open.Concat(save.ClientProjects.Local.Where(ClientProjects.InHand).Select(p=>p.ClientId)).ToHashSet();
-var regionOf=RegionOfAirport(regions);
+var regionOf=ClientWorld.CitiesOf(regions);
 IReadOnlyList<RealEvent>?races=null;
 foreach(var(client,months)in due){if(inHand.Contains(client.Id))continue;if(races==null&&ClientProjects.KindsFor(client,lives).Contains("racing"))races=await RacesAsync(geo,now,ct);
 var inputs=new ProjectInputs(world,races??[],icao=>regionOf.GetValueOrDefault(icao),BlockHours(client.PreferredClass,profiles,geo),_economy.CharterRatesPerHour.GetValueOrDefault(ClassProfiles.RateKey(client.PreferredClass)),generator.MoneyOf(client),_options.Clients.EventTrips,_options.WeekMaxDays,icao=>CityOf(geo,icao));

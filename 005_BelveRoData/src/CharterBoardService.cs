@@ -68,7 +68,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
         // The region comes from the departure airport and falls back to the client's own region
         // when no region lists that airport.
-        string regionId = RegionOfAirport(data.Regions).GetValueOrDefault(from) ?? c.RegionId;
+        string regionId = ClientWorld.CitiesOf(data.Regions).GetValueOrDefault(from) ?? c.RegionId;
         List<AircraftType> types = await save.AircraftTypes.AsNoTracking().ToListAsync(ct);
         IReadOnlyDictionary<AircraftClass, ClassProfile> profiles = ClassProfiles.Build(types);
 

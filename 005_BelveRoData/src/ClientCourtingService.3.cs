@@ -49,7 +49,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
 
             // These calls are awaited one at a time because a DbContext cannot run concurrent
             // operations.
-            await LetGoAsync(db, offer, RivalOfferStatus.Lapsed, now, ct);
+            await SilenceAsync(db, offer, RivalOfferStatus.Lapsed, now, ct);
             letGo++;
         }
 

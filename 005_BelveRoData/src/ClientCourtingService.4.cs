@@ -72,7 +72,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
             // A negative cap is clamped to 0, so every company is skipped. With a cap of 2 and two
             // posts this week, the company is skipped.
             if (recent.Count >= Math.Max(0, letDown.MaxPerCompanyPerWeek)
-                || recent.Any(t => now - t < Recency))
+                || recent.Any(t => now - t < TimeSpan.FromDays(letDown.CooldownDays)))
             {
                 continue;
             }
@@ -93,7 +93,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
                     && t.CompanyId == null
                     && t.ClientId != null
                     && ids.Contains(t.ClientId.Value)
-                    && t.TenderKind == TenderKind.Open
+                    && t.TenderKind == TenderKind.None
                     && !t.IsFreelance && !t.DirectToPlayer
                     && t.FirstCallReason == null
                     && t.ExpiresUtc > now)

@@ -41,7 +41,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
         await using var db = await _saves.CreateDbContextAsync(ct);
         // Lapsing runs before the enable checks, so stale dossiers still expire when rivalry or
         // courting is off; its count seeds the total.
-        int total = await LapseAsync(db, now, ct);
+        int total = await ExpireStaleOffersAsync(db, now, ct);
         var opts = Options;
         if (_newswire.Options.Rivalry.Enabled && opts.Enabled)
         {
@@ -56,18 +56,18 @@ public sealed partial class ClientCourtingService : IRivalOfferService
             {
                 if (opts.Play.Enabled)
                 {
-                    total += await PlaysAsync(db, companies.Select(c => (c.Id, c.Name)).ToList(), now, ct);
+                    total += await CourtAsync(db, companies.Select(c => (c.Id, c.Name)).ToList(), now, ct);
                 }
 
                 if (opts.LetDown.Enabled)
                 {
                     // Let-down is the only phase that also receives each company's home base ICAO.
-                    total += await LetDownAsync(db, companies.Select(c => (c.Id, c.Name, c.HomeBaseIcao)).ToList(), now, ct);
+                    total += await RunAsync(db, companies.Select(c => (c.Id, c.Name, c.HomeBaseIcao)).ToList(), now, ct);
                 }
 
                 if (opts.Neglected.Enabled)
                 {
-                    total += await NeglectedAsync(db, companies.Select(c => (c.Id, c.Name)).ToList(), now, ct);
+                    total += await ScanNeglectedAsync(db, companies.Select(c => (c.Id, c.Name)).ToList(), now, ct);
                 }
             }
         }

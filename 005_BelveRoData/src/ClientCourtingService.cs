@@ -193,15 +193,15 @@ public sealed partial class ClientCourtingService : IRivalOfferService
         if (offer.ExpiresUtc <= now)
         {
             // The lapse is saved and returned as a failure, whatever answer was asked for.
-            string times = await LetGoAsync(db, offer, RivalOfferStatus.Lapsed, now, ct);
+            string times = await SilenceAsync(db, offer, RivalOfferStatus.Lapsed, now, ct);
             await db.SaveChangesAsync(ct);
             return new RivalAnswerResult(false, "The time ran out. " + times);
         }
 
-        if (answer == RivalAnswer.Refuse)
+        if (answer == RivalAnswer.LetGo)
         {
             // A refusal is a success; no rebate is computed and no cash is checked.
-            string line = await LetGoAsync(db, offer, RivalOfferStatus.Refused, now, ct);
+            string line = await SilenceAsync(db, offer, RivalOfferStatus.LetGo, now, ct);
             await db.SaveChangesAsync(ct);
             return new RivalAnswerResult(true, line);
         }
@@ -265,10 +265,10 @@ public sealed partial class ClientCourtingService : IRivalOfferService
             });
         }
 
-        // A match is recorded as Declined, meaning the rival's offer was declined by the client.
+        // A match is recorded as Matched.
         RivalOfferStatus status = answer == RivalAnswer.Sweeten
             ? RivalOfferStatus.Sweetened
-            : RivalOfferStatus.Declined;
+            : RivalOfferStatus.Matched;
         offer.Status = status;
         offer.AnsweredUtc = now;
         offer.Rebate = rebate;

@@ -49,9 +49,9 @@ internal static class ContractEnds
 
 		// A Won offer never went into force, so its occurrences are deleted rather than cancelled,
 		// no trip is released, and the notice goes to the offered company if there is one.
-		if (c.Status == ContractStatus.Won)
+		if (c.Status == ContractStatus.Offered)
 		{
-			c.Status = ContractStatus.Cancelled;
+			c.Status = ContractStatus.Ended;
 			c.EndedUtc = now;
 			c.EndNote = why;
 			save.ContractOccurrences.RemoveRange(rows);
@@ -66,14 +66,14 @@ internal static class ContractEnds
 
 		// Ended, Cancelled and other statuses return 0 untouched, so a second call on an ended
 		// contract changes nothing.
-		if (c.Status != ContractStatus.InForce)
+		if (c.Status != ContractStatus.Active)
 		{
 			return 0;
 		}
 
 		// Trip ids come from Filed or Operating occurrences; with none, the database is not
 		// queried.
-		var tripIds = rows.Where(o => o.Status is OccurrenceStatus.Filed or OccurrenceStatus.Operating)
+		var tripIds = rows.Where(o => o.Status is OccurrenceStatus.Booked)
 			.Select(o => o.TripId!.Value).ToList();
 		// All trips are fetched in one query over the collected ids, never one per occurrence.
 		var tripsById = tripIds.Count == 0
@@ -81,13 +81,13 @@ internal static class ContractEnds
 			: await save.Trips.IgnoreQueryFilters(["Company"]).Where(t => tripIds.Contains(t.Id)).ToListAsync(ct);
 		var released = 0;
 		foreach (var o in rows.Where(o =>
-			         o.Status is OccurrenceStatus.Planned or OccurrenceStatus.Confirmed))
+			         o.Status is OccurrenceStatus.Scheduled or OccurrenceStatus.Booked))
 		{
 			var t = o.TripId is { } id ? tripsById.FirstOrDefault(x => x.Id == id) : null;
 			// An occurrence whose trip is MarshallerReady is left as it is; otherwise it is
 			// cancelled, and a Booked trip is also released and counted. For example, one Booked
 			// and one tripless Planned occurrence give 1.
-			if (t is null || t.Status != TripStatus.MarshallerReady)
+			if (t is null || t.Status != TripStatus.Accepted)
 			{
 				if (t is not null && t.Status == TripStatus.Booked)
 				{

@@ -60,6 +60,8 @@ public sealed class AgreementBid : Entity
     public double Percent { get; set; }
     public double Reputation { get; set; }
     public double OnTimePercent { get; set; }
+    /// <summary>The bidder's standing with the firm at the close (last quarter's collected revenue).</summary>
+    public double Standing { get; set; }
     public DateTime PlacedUtc { get; set; }
     /// <summary>The score the award sorted the bid by, and whether it won.</summary>
     public double Score { get; set; }
