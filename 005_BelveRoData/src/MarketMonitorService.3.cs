@@ -44,12 +44,12 @@ public sealed partial class MarketMonitorService : IMarketMonitorService
         var figures = new List<MonitorFigure>
         {
             new("NPC books", books.Count.ToString("N0", Us),
-                $"{Count(OperatorHealth.Growing):N0} growing · {Count(OperatorHealth.Steady):N0} steady · " +
-                $"{Count(OperatorHealth.Struggling):N0} struggling · {Count(OperatorHealth.Gone):N0} in the red"),
+                $"{books.Count(b => b.Health == OperatorHealth.Growing):N0} growing · {books.Count(b => b.Health == OperatorHealth.Steady):N0} steady · " +
+                $"{books.Count(b => b.Health == OperatorHealth.Struggling):N0} struggling · {books.Count(b => b.Health == OperatorHealth.InTheRed):N0} in the red"),
             new("NPC utilization",
-                Med(books.Select(b => b.UtilizationPercent)) is double m ? $"{m:0}%" : "–",
+                Median(books.Select(b => b.UtilizationPercent)) is double m ? $"{m:0}%" : "–",
                 "of a typical year, median: " + ByRegion(books, b => b.RegionId,
-                    rows => Med(rows.Select(r => r.UtilizationPercent)) is double p ? $"{p:0}%" : "–")),
+                    rows => Median(rows.Select(r => r.UtilizationPercent)) is double p ? $"{p:0}%" : "–")),
             new("NPC cash", cash[cash.Count / 2].ToString("C0", Us),
                 "median; " + books.Sum(b => b.WindowRevenue).ToString("C0", Us) + " earned over the window"),
             new("NPC turned away", regions.Sum(r => r.NpcTurnedAway).ToString("N0", Us),
@@ -62,7 +62,7 @@ public sealed partial class MarketMonitorService : IMarketMonitorService
         // that size. Operators in unmapped regions are skipped. A size is reported only when it
         // has a median and options are present with that median under the struggle threshold.
         foreach (var (size, util) in Enum.GetValues<RegionSize>()
-                     .Select(s => (s, u: Med(books.Where(b => sizes.TryGetValue(b.RegionId, out var r) && r == s)
+                     .Select(s => (s, u: Median(books.Where(b => sizes.TryGetValue(b.RegionId, out var r) && r == s)
                                                   .Select(b => b.UtilizationPercent))))
                      .Where(x => x.u is double median && _operatorBooks != null
                                  && median < _operatorBooks.StruggleUtilizationPercent)
@@ -82,4 +82,13 @@ public sealed partial class MarketMonitorService : IMarketMonitorService
         }
         return (figures, observations);
     }
+
+    /// <summary>
+    /// One figure per region, by region name, in name order: "Alps 40% · Baltic 55%". Rows without
+    /// a region are left out.
+    /// </summary>
+    private string ByRegion<T>(IEnumerable<T> rows, Func<T, string?> region, Func<IEnumerable<T>, string> figure) =>
+        string.Join(" · ", rows.Where(r => region(r) is not null).GroupBy(r => region(r)!)
+            .Select(g => (Name: RegionNames().GetValueOrDefault(g.Key, g.Key), Rows: g))
+            .OrderBy(g => g.Name, StringComparer.Ordinal).Select(g => $"{g.Name} {figure(g.Rows)}"));
 }

@@ -17,7 +17,7 @@ namespace BelveRo.Data;
 // it places nothing, resolves nothing and changes nobody's posture.
 public sealed partial class MarketMonitorService : IMarketMonitorService
 {
-    public async Task<MarketMonitorReport> BuildAsync(int hours, CancellationToken ct)
+    public async Task<MarketMonitorReport> ReportAsync(int hours, CancellationToken ct = default)
     {
         // For example, 0 becomes 1 and 1000 becomes 720, so the window is never empty and never
         // longer than thirty days.
@@ -42,12 +42,12 @@ public sealed partial class MarketMonitorService : IMarketMonitorService
 
         // Market tenders that companies accepted in the window.
         var claims = await db.Trips.IgnoreQueryFilters(CompanyRows).AsNoTracking()
-            .Where(t => t.CompanyId != null && t.RegionId != null && t.AcceptedUtc > from && t.TenderKind == TenderKind.Market && !t.IsFerry)
+            .Where(t => t.CompanyId != null && t.RegionId != null && t.AcceptedUtc > from && t.TenderKind == TenderKind.None && !t.IsFerry)
             .Select(t => new Claim(t.MinClass, t.IsFreelance, t.AcceptedUtc)).ToListAsync(ct);
 
         // Every job the board holds right now, however old.
         var open = await db.Trips.AsNoTracking()
-            .Where(t => t.Status == TripState.Posted && t.RegionId != null && !t.DirectToPlayer && t.TenderKind == TenderKind.Market)
+            .Where(t => t.Status == TripStatus.Open && t.RegionId != null && !t.DirectToPlayer && t.TenderKind == TenderKind.None)
             .Select(t => new OpenJob(t.MinClass, t.IsFreelance, t.Price, t.EstimatedBlockHours, t.DistanceNm)).ToListAsync(ct);
         // Market jobs are the open jobs that are not gigs, so open.Count minus market.Count gives
         // the open gig count used below.
@@ -70,10 +70,21 @@ public sealed partial class MarketMonitorService : IMarketMonitorService
         // Every aircraft class is tried. A class with no snapshot totals still counts its open
         // jobs and claims, with zero for posted, NPC taken and expired. Rows where all six counts
         // are zero are then dropped.
+        // The NPC share is over the class's ended jobs, the wait is per NPC take, the median pay
+        // per block hour and the open share are over the class's open market jobs.
+        MonitorClassRow Row(AircraftClass k, int posted, int npcTaken, int expired, double waitHours)
+        {
+            var claimed = claims.Count(c => c.Class == k);
+            var ended = npcTaken + claimed + expired;
+            var jobs = market.Where(j => j.Class == k).ToList();
+            return new MonitorClassRow(k, jobs.Count, open.Count(j => j.IsGig && j.Class == k), posted, npcTaken, claimed, expired,
+                ended > 0 ? 100.0 * npcTaken / ended : null, npcTaken > 0 ? waitHours / npcTaken : null,
+                (decimal?)Median(jobs.Where(j => j.Hours > 0).Select(j => (double?)((double)j.Price / j.Hours))),
+                market.Count > 0 ? 100.0 * jobs.Count / market.Count : 0);
+        }
         var classRows = Enum.GetValues<AircraftClass>().Select(k => totals.TryGetValue(k, out var t)
-            ? new MonitorClassRow(k, open.Count(j => !j.IsGig && j.Class == k), open.Count(j => j.IsGig && j.Class == k), t.Posted, t.NpcTaken,
-                claims.Count(c => c.Class == k), t.Expired)
-            : new MonitorClassRow(k, open.Count(j => !j.IsGig && j.Class == k), open.Count(j => j.IsGig && j.Class == k), 0, 0, claims.Count(c => c.Class == k), 0))
+            ? Row(k, t.Posted, t.NpcTaken, t.Expired, t.NpcWaitHours)
+            : Row(k, 0, 0, 0, 0))
             .Where(r => r.Open + r.OpenGigs + r.Posted + r.NpcTaken + r.Claimed + r.Expired > 0).ToList();
 
         var expired = totals.Values.Sum(t => t.Expired);
@@ -110,16 +121,16 @@ public sealed partial class MarketMonitorService : IMarketMonitorService
         // run yet".
         var figures = new List<MonitorFigure>
         {
-            new("Open market jobs", market.Count.ToString("N0", Us), last is { Target: > 0 } ? $"{Ratio(market.Count, last.Target)} of the {last.Target:N0} target" : "no market run yet"),
+            new("Open market jobs", market.Count.ToString("N0", Us), last is { Target: > 0 } ? $"{Percent(market.Count, last.Target)} of the {last.Target:N0} target" : "no market run yet"),
             new("Open freelance gigs", (open.Count - market.Count).ToString("N0", Us), $"{gigsP:N0} posted, {gigsH:N0} flown, {gigsF:N0} expired")
         };
         // Each detail text checks its own denominator, so an empty window shows fallback text
         // instead of dividing by zero.
         figures.AddRange(
         [
-            new("Jobs that ended", ended.ToString("N0", Us), ended > 0 ? $"NPC {Ratio(bookings, ended)} · companies {Ratio(playerTaken, ended)} · expired {Ratio(expired, ended)}" : "none in this window"),
-            new("NPC bookings waited", bookings > 0 ? $"{wait / bookings:0.0} h" : "–", bookings > 0 ? $"{Ratio(quick, bookings)} within 6 h" : "no bookings"),
-            new("NPC operators", desks.ToString("N0", Us), operators > 0 ? $"{operators:N0} aircraft, {Ratio(busy, operators)} busy" : "no fleets yet"),
+            new("Jobs that ended", ended.ToString("N0", Us), ended > 0 ? $"NPC {Percent(bookings, ended)} · companies {Percent(playerTaken, ended)} · expired {Percent(expired, ended)}" : "none in this window"),
+            new("NPC bookings waited", bookings > 0 ? $"{wait / bookings:0.0} h" : "–", bookings > 0 ? $"{Percent(quick, bookings)} within 6 h" : "no bookings"),
+            new("NPC operators", desks.ToString("N0", Us), operators > 0 ? $"{operators:N0} aircraft, {Percent(busy, operators)} busy" : "no fleets yet"),
             new("Long hauls open", market.Count(j => j.DistanceNm >= LongHaulNm).ToString("N0", Us), $"{LongHaulNm:N0} nm or more"),
             new("Regions", routes.Count.ToString("N0", Us), $"{routes.Count(r => r.Companies > 0):N0} with companies")
         ]);
@@ -133,17 +144,17 @@ public sealed partial class MarketMonitorService : IMarketMonitorService
         // The Count check keeps the indexing above from running on an empty list.
         if (demand.Enabled && scales.Count > 0)
             figures.Add(new MonitorFigure("Payout scale", $"{scales[scales.Count / 2]:0}%",
-                $"{scales[scales.Count / 10]:0}–{scales[scales.Count * 9 / 10]:0}% · {scales.Count(p => p >= demand.MaxPercent):N0} top, {scales.Count(p => p <= demand.MinPercent):N0} bottom"));
+                $"{scales[scales.Count / 10]:0}–{scales[scales.Count * 9 / 10]:0}% · {scales.Count(p => p >= demand.MaxPayoutPercent):N0} top, {scales.Count(p => p <= demand.MinPayoutPercent):N0} bottom"));
 
         // The books' own figures and observations.
-        var books = await BooksAsync(db, ct);
+        var books = await LoadAsync(db, ct);
         // The books' figures follow the headline figures, but their observations are held back so
         // they come after the market observations.
         var (bookFigures, companyObservations) = books;
         figures.AddRange(bookFigures);
 
         // Company activity over the same window, for the report's own panel.
-        var (panelFigures, obs) = await CompaniesAsync(db, from, ct);
+        var (panelFigures, obs) = await ReadAsync(db, from, ct);
 
         // The final order of observations is market and class observations first, then the books'
         // observations, then the company panel's.
@@ -151,12 +162,12 @@ public sealed partial class MarketMonitorService : IMarketMonitorService
         observations.AddRange(companyObservations);
         observations.AddRange(obs);
 
-        // The posting rhythm is read only when it is switched on and a sim clock is available.
-        var rhythm = _options.Rhythm.Enabled && sim is not null
-            ? await RhythmAsync(db, sim, ct) : null;
+        // The posting rhythm is read only when it is switched on and the board is at hand.
+        var rhythm = _options.Rhythm.Enabled && _board is not null
+            ? await RhythmsAsync(_board, ct, db) : null;
 
         // The report carries the window bounds and the snapshot count, and rhythm stays null when
-        // it is switched off or no sim clock is present.
+        // it is switched off or no board is present.
         return new(from, now, days.Count, figures, classRows, series, panelFigures, observations, rhythm);
     }
 }

@@ -21,7 +21,7 @@ public sealed partial class MarketMonitorService : IMarketMonitorService
         var byId = rhythms.ToDictionary(r => r.Region.Id);
         var open = await db.Trips.AsNoTracking()
             .Where(t => t.Status == TripStatus.Open && t.RegionId != null && !t.IsFreelance
-                && !t.DirectToPlayer && t.TenderKind == TenderKind.Board)
+                && !t.DirectToPlayer && t.TenderKind == TenderKind.None)
             .Select(t => new { RegionId = t.RegionId!, t.PostedUtc, t.DepartureWindowStartUtc })
             .ToListAsync(ct);
         // Drops open trips whose region has no rhythm, so jobs and the "Open jobs placed" count
@@ -42,10 +42,10 @@ public sealed partial class MarketMonitorService : IMarketMonitorService
 
         var figures = new List<MonitorFigure>
         {
-            new("Season", Fmt(rhythms.Select(r => r.Season)),
+            new("Season", Spread(rhythms.Select(r => r.Season)),
                 $"{rhythms.Count(r => r.Season >= 1.03):N0} regions in season, {rhythms.Count(r => r.Season <= 0.97):N0} out of it"),
-            new("Demand index", Fmt(rhythms.Select(r => r.Index)), "worldwide × each region's own, within its bounds"),
-            new("Today's postings", Fmt(rhythms.Select(r => r.Day)), "each region's working day and holidays, at its solar time"),
+            new("Demand index", Spread(rhythms.Select(r => r.Index)), "worldwide × each region's own, within its bounds"),
+            new("Today's postings", Spread(rhythms.Select(r => r.Day)), "each region's working day and holidays, at its solar time"),
             new("Busy this month", $"{shadeCounts.GetValueOrDefault(3) + shadeCounts.GetValueOrDefault(4):N0} busier, {shadeCounts.GetValueOrDefault(0) + shadeCounts.GetValueOrDefault(1):N0} quieter",
                 $"of {rhythms.Count:N0} regions, the map's five shades"),
             new("Open jobs placed", jobs.Count.ToString("N0", Us), "the departures and postings below, at their region's solar time")
@@ -59,10 +59,10 @@ public sealed partial class MarketMonitorService : IMarketMonitorService
 
         return new MonitorRhythm(
             figures,
-            Rows(jobs.Select(j => j.Departure.DayOfWeek), dayOrder, DayLabel),
-            Rows(jobs.Select(j => j.Departure.Hour), hourOrder, HourLabel),
-            Rows(jobs.Select(j => j.Posted.DayOfWeek), dayOrder, DayLabel),
-            Rows(jobs.Select(j => j.Posted.Hour), hourOrder, HourLabel),
+            Bars(jobs.Select(j => j.Departure.DayOfWeek), dayOrder, DayName),
+            Bars(jobs.Select(j => j.Departure.Hour), hourOrder, HourName),
+            Bars(jobs.Select(j => j.Posted.DayOfWeek), dayOrder, DayName),
+            Bars(jobs.Select(j => j.Posted.Hour), hourOrder, HourName),
             [.. extremes
                 .Select(r => new MonitorRegionRow(r.Region.Name, r.Season, r.Index, r.Day, r.Busy.Factor, string.Join("; ", r.Busy.Reasons)))]);
     }

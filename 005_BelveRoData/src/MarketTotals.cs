@@ -234,6 +234,35 @@ public sealed partial class MarketTotals
         }
     }
 
+    /// <summary>
+    /// Adds the job marks to a copy of the day tally, counts the take-up by the client's money band
+    /// (0 without a client or with money off), and upserts both, in a transaction of its own when
+    /// <paramref name="own"/>.
+    /// </summary>
+    private async Task WriteAsync(SaveDbContext db, List<Pending> pending,
+        Dictionary<(int, string, string, string, string), Sums> days, bool own, CancellationToken ct)
+    {
+        var all = days.ToDictionary(d => d.Key, d => new Sums { Jobs = d.Value.Jobs, Usd = d.Value.Usd, RepeatJobs = d.Value.RepeatJobs, RepeatUsd = d.Value.RepeatUsd });
+        foreach (var p in pending)
+        {
+            var s = all.TryGetValue((p.Day, p.Region, p.Class, p.Source, p.DayOutcome), out var t) ? t : all[(p.Day, p.Region, p.Class, p.Source, p.DayOutcome)] = new Sums();
+            s.Jobs += p.Jobs;
+            s.Usd += p.Usd;
+        }
+        var ids = pending.Where(p => p.TakeUpOutcome != null && p.ClientId != null).Select(p => p.ClientId!.Value).Distinct().ToList();
+        var clients = await db.Clients.IgnoreQueryFilters().AsNoTracking().Where(c => ids.Contains(c.Id)).ToDictionaryAsync(c => c.Id, ct);
+        var takeUp = new Dictionary<(int, int, int, string), int>();
+        foreach (var p in pending.Where(p => p.TakeUpOutcome != null))
+        {
+            var band = p.ClientId is { } id && clients.TryGetValue(id, out var c) ? ClientMoney.Traits(c, _money)?.Band ?? 0 : 0;
+            takeUp[(p.Day, band, p.PriceBand, p.TakeUpOutcome!)] = takeUp.GetValueOrDefault((p.Day, band, p.PriceBand, p.TakeUpOutcome!)) + p.Jobs;
+        }
+        await using var tx = own ? await db.Database.BeginTransactionAsync(ct) : null;
+        await UpsertDaysAsync(db, all, ct);
+        await UpsertTakeUpAsync(db, takeUp, ct);
+        if (tx is not null) await tx.CommitAsync(ct);
+    }
+
     // The day-level tallies, inserted or their numbers added, a number of rows to each
     // statement rather than one statement per row.
     private static async Task UpsertDaysAsync(SaveDbContext db,

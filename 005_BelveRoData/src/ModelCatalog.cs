@@ -233,7 +233,7 @@ public sealed class ModelCatalog
     {
         var aliases = Aliases;
         return Task.FromResult(aliases.Count == 0
-            ? ModelMatch.Nothing
+            ? new ModelMatch(null, ModelMatchRule.None, new HashSet<string>())
             : ModelMatching.Aliases(keys, aliases.Select(a => a.Entry)));
     }
 
@@ -251,7 +251,7 @@ public sealed class ModelCatalog
 
         // Types the matcher excluded and the aside names are both kept out of the ICAO candidates,
         // ignoring case.
-        var excluded = new HashSet<string>(match.Excluded, StringComparer.OrdinalIgnoreCase);
+        var excluded = new HashSet<string>(match.BlockedTypes, StringComparer.OrdinalIgnoreCase);
         excluded.UnionWith(AsideFromCodes);
         var designated = await DesignatorAsync(db, atcModel, title, excluded, ct, ShippedModels);
         return designated != null
@@ -423,23 +423,23 @@ public sealed class ModelCatalog
         // weights in WeightsSource joined by "; ".
         switch (fill.Field)
         {
-            case ModelFigure.FuelCapacity:
+            case ModelFigure.FuelCapacityUsGal:
                 type.FuelCapacityUsGal = fill.Value;
                 type.Sources = Join(type.Sources, fill.Mark, " | ");
                 break;
-            case ModelFigure.BasicOperatingWeight:
+            case ModelFigure.BasicOperatingWeightLb:
                 type.BasicOperatingWeightLb = fill.Value;
                 // Marks the filled weight as an empty weight.
                 type.BasicOperatingWeightIsEmpty = true;
                 type.WeightsSource = Join(type.WeightsSource, fill.Mark, "; ");
                 break;
-            case ModelFigure.MaxPayload:
+            case ModelFigure.MaxPayloadLb:
                 type.MaxPayloadLb = fill.Value;
                 // Marks the filled payload as including crew.
                 type.MaxPayloadIncludesCrew = true;
                 type.WeightsSource = Join(type.WeightsSource, fill.Mark, "; ");
                 break;
-            case ModelFigure.MaxZeroFuelWeight:
+            case ModelFigure.MaxZeroFuelWeightLb:
                 type.MaxZeroFuelWeightLb = fill.Value;
                 type.WeightsSource = Join(type.WeightsSource, fill.Mark, "; ");
                 break;

@@ -73,11 +73,11 @@ public sealed partial class ModelService : IModelService
             (string? known, ModelMatchRule known_rule) = await _catalog.ResolveAsync(keys, scan.AtcModel, scan.Title, ct);
             // Only an `Exact` match refuses. A name found by any other rule still lets the scan go
             // to review.
-            if (known is not null && known_rule == ModelMatchRule.Exact)
+            if (known is not null && known_rule == ModelMatchRule.Alias)
                 return Refused($"Charter Inc already knows this model as the {known}.");
 
             // Checking here first means a send that will be refused never waits on the lock.
-            if (await LimitRefusalAsync(db, companyId, account, keys.Key, ct) is { } limited)
+            if (await CheckSendLimitsAsync(db, companyId, account, keys.Key, ct) is { } limited)
                 return Refused(limited);
         }
 
@@ -86,7 +86,7 @@ public sealed partial class ModelService : IModelService
             await using SaveDbContext db = await _saveFactory.CreateDbContextAsync(ct);
             // This is checked again under the lock because two sends can both pass the first check
             // before either saves.
-            if (await LimitRefusalAsync(db, companyId, account, keys.Key, ct) is { } limited)
+            if (await CheckSendLimitsAsync(db, companyId, account, keys.Key, ct) is { } limited)
                 return Refused(limited);
 
             // The oldest pending row with the same key is where a repeat scan is folded in, so

@@ -32,14 +32,14 @@ public async Task<ModelReviewOutcome> ReopenAsync(Guid submissionId, string by, 
                 return Refusal("There's no such submission.");
             }
 
-            if (row.Status == ModelSubmissionStatus.Retired)
+            if (row.Status == ModelSubmissionStatus.Duplicate)
             {
                 return Refusal("Undo the submission it's folded into.");
             }
 
             // An open row marked Spam gets past this check, so its Spam flag can be cleared
             // further down.
-            if (row.Status == ModelSubmissionStatus.Open && row.Decision != ModelDecision.Spam)
+            if (row.Status == ModelSubmissionStatus.Open && !row.Spam)
             {
                 return Refusal("That submission has nothing to undo.");
             }
@@ -140,7 +140,7 @@ public async Task<ModelReviewOutcome> ReopenAsync(Guid submissionId, string by, 
             // had.
             foreach (ModelSubmission fold in folds)
             {
-                fold.Status = ModelSubmissionStatus.Retired;
+                fold.Status = ModelSubmissionStatus.Duplicate;
                 fold.Decision = ModelDecision.ResearchPending;
                 fold.ReviewedUtc = null;
                 fold.ReviewNote = null;

@@ -84,7 +84,7 @@ public sealed partial class ModelService : IModelService
     /// <summary>Admin entry point: records who they are in the review note.</summary>
     public async Task<ModelReviewOutcome> UndoAsync(Guid submissionId,
         CancellationToken ct = default) =>
-        await UndoAsync(submissionId, await ByAsync(ct), ct);
+        await ReopenAsync(submissionId, await ByAsync(ct), ct);
 
     /// <summary>
     /// Text fields pass through mff, with Title falling back to empty when mff yields null, and the
@@ -98,18 +98,18 @@ public sealed partial class ModelService : IModelService
         // derived from the path.
         return scan with
         {
-            Title = mff(scan.Title) ?? "",
-            LiveryName = mff(scan.LiveryName),
-            LiveryFolder = mff(scan.LiveryFolder),
-            AtcModel = mff(scan.AtcModel),
-            AtcType = mff(scan.AtcType),
-            Category = mff(scan.Category),
+            Title = TrimmedText(scan.Title) ?? "",
+            LiveryName = TrimmedText(scan.LiveryName),
+            LiveryFolder = TrimmedText(scan.LiveryFolder),
+            AtcModel = TrimmedText(scan.AtcModel),
+            AtcType = TrimmedText(scan.AtcType),
+            Category = TrimmedText(scan.Category),
             AircraftCfgPath = aircraftCfg,
-            PackageSource = scan.PackageSource == ModelPackageSource.Root
+            PackageSource = scan.PackageSource == ModelPackageSource.Unknown
                 ? source : scan.PackageSource,
-            ManifestTitle = mff(scan.ManifestTitle),
-            ManifestCreator = mff(scan.ManifestCreator),
-            ManifestVersion = mff(scan.ManifestVersion)
+            ManifestTitle = TrimmedText(scan.ManifestTitle),
+            ManifestCreator = TrimmedText(scan.ManifestCreator),
+            ManifestVersion = TrimmedText(scan.ManifestVersion)
         };
     }
 
@@ -201,7 +201,7 @@ public sealed partial class ModelService : IModelService
 
         // One entry per type the title's recent flights were logged as; each type differing from
         // toType adds a warning with its flight and company counts.
-        foreach ((string loggedAs, int flights, int companies) in await LoggedAsAsync(db, title, ct))
+        foreach ((string loggedAs, int flights, int companies) in await PopularTitleAsync(db, title, ct))
         {
             if (loggedAs != toType && (notType is null || loggedAs == notType))
             {
@@ -227,7 +227,7 @@ public sealed partial class ModelService : IModelService
         }
 
         (string? loggedAs, int flights, _) =
-            (await LoggedAsAsync(db, title, ct)).FirstOrDefault(l => l.Item1 != toType);
+            (await PopularTitleAsync(db, title, ct)).FirstOrDefault(l => l.Item1 != toType);
 
         // When every logged type equals toType, FirstOrDefault returns a default tuple whose type
         // is null, which this test treats as no conflict.
@@ -332,7 +332,7 @@ public sealed partial class ModelService : IModelService
             decided.ReviewNote = note;
         }
 
-        row.Status = ModelSubmissionStatus.Decided;
+        row.Status = ModelSubmissionStatus.Approved;
     }
 
     /// <summary>Logs one news line per company among the submission and its duplicates.</summary>

@@ -17,6 +17,10 @@ public sealed partial class ModelService : IModelService
 {
     private sealed partial class CatalogueRowScope
     {
+        public IReadOnlyDictionary<string, AircraftRatingInfo> infos;
+        public Dictionary<string, List<string>> known;
+        public HashSet<string> added;
+
         /// <summary>
         /// A type with no entry in infos gets empty sim-model text and counts as flyable. Missing
         /// known aliases become an empty list, and the last flag is true when the type's name is in
@@ -153,7 +157,7 @@ public sealed partial class ModelService : IModelService
         public TypeFigureFill fill;
     }
 
-    private sealed class CompanyScope
+    private sealed class CompanyIdScope
     {
         public Guid companyId;
         public Guid? accountId;
@@ -188,6 +192,17 @@ public sealed partial class ModelService : IModelService
         internal DateTime SeenAt(SeenFlight f) => f.BlockOutUtc.GetValueOrDefault(since);
     }
 
+    /// <summary>The selectors SeenModelsScope.Row groups one title's flights by.</summary>
+    private sealed class SeenSelectors
+    {
+        public static readonly SeenSelectors Instance = new();
+        internal Guid CompanyOf(SeenFlight f) => f.CompanyId;
+        internal bool IsNamed(SeenFlight f) => !string.IsNullOrWhiteSpace(f.TypeName);
+        internal string NameOf(SeenFlight f) => f.TypeName;
+        internal int GroupSize(IGrouping<string, SeenFlight> g) => g.Count();
+        internal string KeyOf(IGrouping<string, SeenFlight> g) => g.Key;
+    }
+
     private sealed class SubmissionLinesScope
     {
         public List<Guid> ids;
@@ -217,7 +232,7 @@ public sealed partial class ModelService : IModelService
         /// Key match is exact and case-sensitive; only Pending and Held count as open.
         /// </summary>
         internal bool IsOpenForKey(SubmissionStamp s) =>
-            s.ModelKey == key && s.Status is ModelSubmissionStatus.Open or ModelSubmissionStatus.Held;
+            s.ModelKey == key && s.Status is ModelSubmissionStatus.Open;
 
         /// <summary>
         /// Strictly newer than seven days before Now, so a submission created exactly seven days

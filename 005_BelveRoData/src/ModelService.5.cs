@@ -27,7 +27,7 @@ public sealed partial class ModelService : IModelService
         if (approval.CountsAsSimModel && approval.NotType)
             return Refusal("A model that isn't the type can't count as its sim model.");
         if (approval.CountsAsSimModel && approval.Sim is
-                SimModel.Msfs2020World or SimModel.Msfs2024World)
+                SimModel.Unknown or SimModel.None)
             return Refusal("A model that counts is native (its edition) or an add-on.");
 
         // The gate is held until the method returns, so the save and the catalogue reload both
@@ -98,7 +98,9 @@ public sealed partial class ModelService : IModelService
         var warnings = new List<string>();
 
         var active = await db.SimModelAliases.Where(a => a.RemovedUtc == null).ToListAsync(ct);
-        MatchAlias(ModelMatchBy.Livery, row.ModelKey, approval.CountsAsSimModel, null);
+        var alias = new AliasScope { row = row, active = active, type = type, warnings = warnings, db = db, modelName = title,
+            approvalScope = new ApprovalScope { submissionId = submissionId, approval = approval, by = by } };
+        alias.AddAlias(ModelMatchBy.Key, row.ModelKey, approval.CountsAsSimModel, null);
 
         (string Reason, bool Taken)? conflict = null;
         // The package's earlier reviewed scan is consulted only when the reviewer named no type
@@ -118,14 +120,14 @@ public sealed partial class ModelService : IModelService
             }
         }
         if (conflict is null)
-            MatchAlias(ModelMatchBy.Title, row.TitleKey, false, null);
+            alias.AddAlias(ModelMatchBy.Title, row.TitleKey, false, null);
         else
             warnings.Add($"\"{row.Title}\": {conflict.Value.Reason}, so only this livery's own "
                 + $"scans were matched. {TakeTitle(conflict.Value.Taken, type.JetCardName)}");
 
         if (approval.WholePackage)
         {
-            MatchAlias(ModelMatchBy.Package, row.PackageKey, false, null);
+            alias.AddAlias(ModelMatchBy.Package, row.PackageKey, false, null);
             // Oldest first, so the matched and left lists read in queue order.
             var waiting = await db.ModelSubmissions
                 .Where(s => s.PackageKey == row.PackageKey && s.Id != row.Id
@@ -153,7 +155,7 @@ public sealed partial class ModelService : IModelService
                     continue;
                 }
 
-                MatchAlias(ModelMatchBy.Title, livery.TitleKey, false, livery.Title);
+                alias.AddAlias(ModelMatchBy.Title, livery.TitleKey, false, livery.Title);
                 var chained = await db.ModelSubmissions
                     .Where(s => s.DuplicateOfId == livery.Id).ToListAsync(ct);
                 // Rows that duplicated the matched livery are pointed at this row instead, so no
@@ -210,7 +212,7 @@ public sealed partial class ModelService : IModelService
         await _catalog.LoadAsync(ct);
 
         // Notices go out only after the save.
-        Tell(row, before, Notice);
+        Tell(row, before, alias.Reply);
         _logger.LogInformation("Model {Title}: {Decision} {Type} by {By}",
             row.Title, decision, type.JetCardName, by);
 

@@ -17,8 +17,7 @@ public sealed partial class ModelService : IModelService
     public async Task<IReadOnlyList<ModelCatalogueRow>> CatalogueAsync(CancellationToken ct = default)
     {
         await using var db = await _saveFactory.CreateDbContextAsync(ct);
-        var types = await db.AircraftTypes.AsNoTracking()
-            .Select(t => new { t.JetCardName, t.Icao, t.Class }).ToListAsync(ct);
+        var types = await db.AircraftTypes.AsNoTracking().ToListAsync(ct);
         var infos = await _pilot.InfosAsync(ct);
         // Membership is ordinal, so a type name differing only in case does not count as added.
         var added = _catalog.Additions.Select(a => a.TypeName).ToHashSet(StringComparer.Ordinal);
@@ -33,32 +32,9 @@ public sealed partial class ModelService : IModelService
                     .ToList());
 
         // Rows sort by class, then by jet card name ordinally. A type absent from the rating infos
-        // gets null details and PilotRating "—"; one without aliases gets an empty list.
-        return [.. types.OrderBy(t => t.Class).ThenBy(t => t.JetCardName, StringComparer.Ordinal).Select(t =>
-        {
-            infos.TryGetValue(t.Icao, out var info);
-            known.TryGetValue(t.JetCardName, out var aliases);
-            return new ModelCatalogueRow
-            {
-                Icao = t.Icao,
-                JetCard = t.JetCardName,
-                ClassCode = t.Class.ToString(),
-                Manufacturer = info?.Manufacturer,
-                Model = info?.Model,
-                RatingCode = info?.RatingCode,
-                RatingFlag = info?.RatingFlag,
-                PilotRating = PilotRatings.Primary(info?.RatingCode) ?? "—",
-                BaseIcao = info?.BaseIcao,
-                CoPilotIcao = info?.CoPilotIcao,
-                Mtow = info?.MaxGrossWeight,
-                EmptyWeight = info?.EmptyWeight,
-                Range = info?.Range,
-                Series = info?.ModelSeries,
-                Engines = info?.Engines,
-                IsAdded = added.Contains(t.JetCardName),
-                Aliases = aliases ?? [],
-            };
-        })];
+        // gets empty sim-model text and counts as flyable; one without aliases gets an empty list.
+        var scope = new CatalogueRowScope { infos = infos, known = known, added = added };
+        return [.. types.OrderBy(t => t.Class).ThenBy(t => t.JetCardName, StringComparer.Ordinal).Select(scope.Row)];
     }
 
     public async Task<ModelReviewOutcome> LiftBlockAsync(Guid companyId, CancellationToken ct = default)

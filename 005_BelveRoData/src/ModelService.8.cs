@@ -38,7 +38,7 @@ public sealed partial class ModelService : IModelService
             .Select(s => new { Root = s.DuplicateOfId ?? s.Id, s.CompanyId }).ToListAsync(ct);
         // per root: how many distinct companies sent that model
         var seen = pairs.GroupBy(x => x.Root).ToDictionary(g => g.Key, g => g.Select(x => x.CompanyId).Distinct().Count());
-        return [.. rows.Select(r => Line(r, seen))];
+        return [.. rows.Select(new SubmissionLinesScope { ids = ids, seen = seen, service = this }.Line)];
     }
 
     public async Task<List<(string Type, int Flights, int Companies)>> PopularTitleAsync(SaveDbContext db, string title, CancellationToken ct)

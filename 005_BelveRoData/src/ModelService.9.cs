@@ -33,19 +33,19 @@ public sealed partial class ModelService : IModelService
             .ToListAsync(ct);
 
         // Resolve each row's parent via one IN-select — no N+1 per row.
-        var parents = rows.Where(r => r.BasedOnSubmissionId is not null).Select(r => r.BasedOnSubmissionId!.Value)
+        var parents = rows.Where(r => r.DuplicateOfId is not null).Select(r => r.DuplicateOfId!.Value)
             .Distinct().ToList();
-        // A parent id missing from this lookup leaves that line's based-on name null.
+        // A parent id missing from this lookup leaves that line's LiveryOf null.
         var byId = await db.ModelSubmissions.AsNoTracking().Where(s => parents.Contains(s.Id))
             .ToDictionaryAsync(s => s.Id, ct);
 
-        var lines = await LinesAsync(db, rows, ct);
-        // Lines are paired with rows by index, so LinesAsync must return at most one line per row,
+        var lines = await MapAsync(db, rows, ct);
+        // Lines are paired with rows by index, so MapAsync must return at most one line per row,
         // in the same order; an extra line would index past the end of rows.
         return [.. lines.Select((l, i) => l with
             {
-                BasedOnDisplayName = rows[i].BasedOnSubmissionId is { } parent && byId.TryGetValue(parent, out var p)
-                    ? p.GivenName : null,
+                LiveryOf = rows[i].DuplicateOfId is { } parent && byId.TryGetValue(parent, out var p)
+                    ? p.DecidedTypeName : null,
             })];
     }
 

@@ -71,8 +71,8 @@ public sealed partial class ModelService : IModelService
         (string? type, ModelMatchRule rule) = await _catalog.ResolveAsync(keys, scan.AtcModel, scan.Title, ct);
         // A match made only by keywords is resolved again from keys built from the title alone,
         // and that result is reported as the ICAO type; any other rule reuses the first match.
-        string? icao = rule is ModelMatchRule.KeywordsCategory or ModelMatchRule.KeywordsOnly
-            ? (await _catalog.ResolveAsync(ModelIdentity.Keys(scan.Title, null), scan.AtcModel, scan.Title, ct)).Type
+        string? icao = rule is ModelMatchRule.Designator
+            ? (await _catalog.ResolveAsync(ModelIdentity.Keys(scan.Title, null), scan.AtcModel, scan.Title, ct)).Item1
             : type;
 
         Guid company;
@@ -90,7 +90,7 @@ public sealed partial class ModelService : IModelService
                 .OrderByDescending(s => s.CreatedUtc).FirstOrDefaultAsync(ct);
             if (mine is not null)
             {
-                open = (await LinesAsync(db, new[] { mine }, ct))[0];
+                open = (await MapAsync(db, new[] { mine }, ct))[0];
             }
         }
 
@@ -108,7 +108,7 @@ public sealed partial class ModelService : IModelService
         List<ModelSubmission> rows = await db.ModelSubmissions.AsNoTracking()
             .Where(s => s.Status != ModelSubmissionStatus.Duplicate && (includeClosed || s.Status == ModelSubmissionStatus.Open))
             .OrderBy(s => s.Status).ThenBy(s => s.CreatedUtc).Take(500).ToListAsync(ct);
-        return await LinesAsync(db, rows, ct);
+        return await MapAsync(db, rows, ct);
     }
 
     /// <inheritdoc/>
@@ -140,8 +140,8 @@ public sealed partial class ModelService : IModelService
         (string? now, rule) = await _catalog.ResolveAsync(ModelIdentity.Keys(scan), scan.AtcModel, scan.Title, ct);
         // Only a draft whose addition has not been removed is shown.
         string? draft = await db.TypeAdditions.AsNoTracking().Where(a => a.SubmissionId == row.Id && a.RemovedUtc == null).Select(a => a.DraftJson).FirstOrDefaultAsync(ct);
-        var open = await LinesAsync(db, new[] { row }, ct);
-        return new ModelSubmissionDetail(open[0], scan, row.Note, await LinesAsync(db, folded, ct), figures, now, rule, row.ByAdmin, draft);
+        var open = await MapAsync(db, new[] { row }, ct);
+        return new ModelSubmissionDetail(open[0], scan, row.Note, await MapAsync(db, folded, ct), figures, now, rule, row.ByAdmin, draft);
     }
 
     private ModelFigureRow FigureRow(AircraftType type, ModelFigure field, ModelSubmission row,
@@ -187,7 +187,7 @@ public sealed partial class ModelService : IModelService
 
     /// <inheritdoc/>
     public async Task<ModelReviewOutcome> AcceptMatchAsync(Guid submissionId, ModelApproval approval, CancellationToken ct = default)
-        => await AcceptMatchAsync(submissionId, approval, await ByAsync(ct), ct);
+        => await ApplyAsync(submissionId, approval, await ByAsync(ct), ct);
 
     /// <inheritdoc/>
     public async Task<ModelReviewOutcome> AcceptTitleAsync(string title, string typeName, bool countsAsSimModel = false, SimModel sim = SimModel.Unknown, string? modelName = null, CancellationToken ct = default)

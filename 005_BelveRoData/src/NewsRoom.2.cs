@@ -104,31 +104,6 @@ public sealed partial class NewsRoom
         return lines;
     }
 
-    private async Task<ReportSection> RegionsSectionAsync(SaveDbContext db, int top, CancellationToken ct)
-    {
-        // Region demand is the sum of DailyDemand over both airport tables. Rows with no
-        // TrafficRegion are skipped.
-        var busiest = await db.Airports.AsNoTracking()
-            .Where(a => a.TrafficRegion != null)
-            .GroupBy(a => a.TrafficRegion!)
-            .Select(g => new { Region = g.Key, Trips = g.Sum(a => a.DailyDemand) })
-            .ToListAsync(ct);
-        var realWorld = await db.SceneryAirports.AsNoTracking()
-            .Where(s => s.TrafficRegion != null)
-            .GroupBy(s => s.TrafficRegion!)
-            .Select(g => new { Region = g.Key, Trips = g.Sum(s => s.DailyDemand) })
-            .ToListAsync(ct);
-        // Totals for a region that appears in both tables are added together. A region at 300 in
-        // one table and 200 in the other prints "about 500 trips a day".
-        var total = busiest.Concat(realWorld).GroupBy(r => r.Region)
-            .Select(g => new { g.Key, Trips = g.Sum(r => r.Trips) })
-            .OrderByDescending(r => r.Trips).ThenBy(r => r.Key, StringComparer.Ordinal)
-            .Take(top)
-            .Select(r => $"{r.Key}: about {r.Trips} trips a day")
-            .ToList();
-        return new ReportSection("Busiest board", total);
-    }
-
     private ReportSection FestivalsSection(DateTime now, int top)
     {
         var cultures = board.Culture();
@@ -166,11 +141,11 @@ public sealed partial class NewsRoom
         // ahead, inclusive. Events with no rank are dropped.
         var lowest = Rank(o.MinEventTier) ?? Rank("B")!.Value;
         var today = DateOnly.FromDateTime(now);
-        var events = (await events.UpcomingAsync(ct)).Where(e => Rank(e.Tier) is { } r && r <= lowest && e.FirstDay >= today && e.FirstDay <= today.AddDays(7))
+        var week = (await events.UpcomingAsync(ct)).Where(e => Rank(e.Tier) is { } r && r <= lowest && e.FirstDay >= today && e.FirstDay <= today.AddDays(7))
             .OrderByDescending(e => e.Importance).ThenBy(e => e.FirstDay).ThenBy(e => e.Name, StringComparer.Ordinal)
             .Take(top).ToList();
         return new ReportSection("Next week's events",
-        [.. events.Select(e =>
+        [.. week.Select(e =>
             e.Name + (e.City is { Length: > 0 } ? $" in {e.City}" : e.AirportIcao is { Length: > 0 } ? $" at {e.AirportIcao}" : "") + $", {e.FirstDay.ToString("ddd d MMM", CultureInfo.InvariantCulture)}")]);
     }
 

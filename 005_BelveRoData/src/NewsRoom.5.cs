@@ -80,7 +80,7 @@ public sealed partial class NewsRoom {
         var served = servedRows.ToDictionary(r => r.RegionId, r => r.ServedJobs, StringComparer.Ordinal);
         // A single clock read ensures every window is aged against the same instant.
         var openedUtc = time.GetUtcNow().UtcDateTime;
-        var fade = operatorFade;
+        var fade = operatorBooks;
         // Unfolded operators add their window's jobs, faded by the window's own age.
         var windows = await db.Operators.AsNoTracking().Where(op => op.FoldedUtc == null)
                           .Select(op => new { op.RegionId, op.WindowJobs, op.WindowUtc })
@@ -96,6 +96,6 @@ public sealed partial class NewsRoom {
                             .OrderByDescending(r => r.Value).ThenBy(r => r.Key, StringComparer.Ordinal)
                             .Take(top).ToList();
         var names = (await board.RegionsAsync(ct)).ToDictionary(r => r.Id, r => r.Name, StringComparer.Ordinal);
-        return new ReportSection("Busiest board", busiest.Select(r => Describe(r.Key)).ToList());
+        return new ReportSection("Busiest board", busiest.Select(r => $"{names.GetValueOrDefault(r.Key, r.Key)}: {NewsText.Count((int)Math.Round(r.Value), "job", null)}").ToList());
     }
 }

@@ -25,7 +25,7 @@ public sealed partial class NewsRoom
             return 0;
         }
 
-        // The context lives until the method returns, so BasedAsync and TookAsync can use it while
+        // The context lives until the method returns, so PostRivalsBasedAsync and RivalryAsync can use it while
         // they are awaited.
         await using var db = await saves.CreateDbContextAsync(ct);
 
@@ -45,18 +45,18 @@ public sealed partial class NewsRoom
         var posted = 0;
         if (opt.Based.Enabled)
         {
-            posted += await BasedAsync(db, companies, now, opt, ct);
+            posted += await PostRivalsBasedAsync(now, companies, db, opt, ct);
         }
 
-        // PassedAsync gets no context, and it also needs _passedSource to be set.
-        if (opt.Passed.Enabled && _passedSource != null)
+        // PassedAsync gets no context, and it also needs the rankings to be set.
+        if (opt.Passed.Enabled && rankings != null)
         {
             posted += await PassedAsync(companies, now, opt, ct);
         }
 
         if (opt.Took.Enabled)
         {
-            posted += await TookAsync(db, companies, now, opt, ct);
+            posted += await RivalryAsync(opt, now, db, companies, ct);
         }
 
         // For example, two based posts and one took post return 3.

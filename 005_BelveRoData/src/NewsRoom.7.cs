@@ -17,7 +17,7 @@ using BelveRo.Core.News;
 
 namespace BelveRo.Data;
 
-public sealed partial class NewsRoom(NewsPoster poster, IDbContextFactory<SaveDbContext> factory, ILogger<NewsRoom> log) : IHostedService
+public sealed partial class NewsRoom
 {
     /// <summary>
     /// Once the configured weekday and hour of the ISO week have passed, print the world's weekly
@@ -26,21 +26,21 @@ public sealed partial class NewsRoom(NewsPoster poster, IDbContextFactory<SaveDb
     /// </summary>
     private async Task<int> ReportAsync(DateTime now, CancellationToken ct)
     {
-        if (!poster.Options.WeeklyReport.Enabled || factory is null)
+        if (!newswire.Options.WeeklyReport.Enabled || saves is null)
         {
             return 0;
         }
         // An unrecognised weekday falls back to Monday, and parsing ignores case.
-        DayOfWeek day = Enum.TryParse(poster.Options.WeeklyReport.Weekday, true, out DayOfWeek parsed) ? parsed : DayOfWeek.Monday;
+        DayOfWeek day = Enum.TryParse(newswire.Options.WeeklyReport.Weekday, true, out DayOfWeek parsed) ? parsed : DayOfWeek.Monday;
         // The due moment lies inside the current ISO week. With Wednesday and hour 9, a Tuesday
         // call returns 0 and a call on Wednesday at 10:00 proceeds. An hour of 30 clamps to 23.
-        DateTime due = ISOWeek.ToDateTime(ISOWeek.GetYear(now), ISOWeek.GetWeekOfYear(now), day).AddHours(Math.Clamp(poster.Options.WeeklyReport.Hour, 0, 23));
+        DateTime due = ISOWeek.ToDateTime(ISOWeek.GetYear(now), ISOWeek.GetWeekOfYear(now), day).AddHours(Math.Clamp(newswire.Options.WeeklyReport.Hour, 0, 23));
         if (now < due)
         {
             return 0;
         }
         string? week = WeekKey(now);
-        await using SaveDbContext db = await factory.CreateDbContextAsync(ct);
+        await using SaveDbContext db = await saves.CreateDbContextAsync(ct);
         // Once a report for this week key exists, later calls that week return 0, so the report
         // prints at most once a week.
         if (await db.WeeklyReports.AnyAsync(r => r.Week == week, ct))
@@ -50,7 +50,7 @@ public sealed partial class NewsRoom(NewsPoster poster, IDbContextFactory<SaveDb
         // The newest stored report supplies last week's fleet counts for comparison, and is null
         // on the very first report.
         WeeklyReport? last = await db.WeeklyReports.AsNoTracking().OrderByDescending(r => r.AtUtc).FirstOrDefaultAsync(ct);
-        int top = Math.Max(1, poster.Options.WeeklyReport.Top);
+        int top = Math.Max(1, newswire.Options.WeeklyReport.Top);
         var operators = await db.Operators.AsNoTracking().Select(op => new { op.Id, op.Name, op.FoldedUtc, op.FoundedUtc, op.AcquiredUtc, op.AcquiredByCompanyId, op.MergedUtc, op.MergedIntoId, Fleet = op.Fleet.Count }).ToListAsync(ct);
         // Lists mergers from the last seven days. A merge target missing from the operators yields
         // an empty name.
@@ -71,8 +71,8 @@ public sealed partial class NewsRoom(NewsPoster poster, IDbContextFactory<SaveDb
         var sections = new List<ReportSection>
         {
             OperatorsSection(live.Select(op => (op.Id, op.Name, op.Fleet, op.FoldedUtc, op.FoundedUtc, op.AcquiredUtc, buyers.TryGetValue(op.AcquiredByCompanyId ?? Guid.Empty, out string? who) ? who : null)).ToList(), last?.Fleets(), now, top, lifeLines),
-            await RegionsSectionAsync(db, top, ct),
-            await EventsSectionAsync(poster.Options.WeeklyReport, now, top, ct),
+            await TopRegionsAsync(db, top, ct),
+            await EventsSectionAsync(newswire.Options.WeeklyReport, now, top, ct),
             FestivalsSection(now, top),
         };
         sections.Add(await FuelSectionAsync(now, ct));
@@ -95,10 +95,10 @@ public sealed partial class NewsRoom(NewsPoster poster, IDbContextFactory<SaveDb
         NewsPost post = NewsPost.World(ReportKind, Headline(title, sections), "world.report:" + week) with
         {
             Detail = Bullets(sections),
-            Weight = poster.Options.WeeklyReport.Weight,
+            Weight = newswire.Options.WeeklyReport.Weight,
             AtUtc = now,
         };
-        await poster.PostAsync(db, post, ct);
+        await newswire.PostAsync(db, post, ct);
         // The report row is only written here, after posting. A failure earlier leaves the week
         // unreported, so it is retried.
         _ = await db.SaveChangesAsync(ct);

@@ -85,24 +85,33 @@ public sealed partial class NewsRoom(
         // nothing.
         var written = 0;
         if (undercut is not null) written += await PassAsync("the undercut plays",
-            async () => (await undercut.RunAsync(now, promote: true, ct: ct)).NewlyEstablished.Count);
+            () => undercut.RunAsync(now, ct));
         if (acquisitions is not null) written += await PassAsync("the operators' sales",
-            async () => (await acquisitions.RunAsync(now, ct)).Closed.Count);
+            () => acquisitions.TickAsync(now, ct));
         if (passOn is not null) written += await PassAsync("operators' overflow",
             async () => (await passOn.RunAsync(now, ct)).Hired.Count);
-        if (courting is not null) written += await PassAsync("rivals' courting",
-            async () => (await courting.RunAsync(now, ct)).Clients.Count);
+        if (courting is not null && saves is not null) written += await PassAsync("rivals' courting", async () =>
+        {
+            // Every live company, placed by its home base; the offers the pass marks are saved here.
+            await using var db = await saves.CreateDbContextAsync(ct);
+            var companies = await db.Companies.IgnoreQueryFilters(["Company"]).AsNoTracking()
+                .Where(c => !c.IsSandbox && c.DeletedUtc == null)
+                .Select(c => new ValueTuple<Guid, string, string>(c.Id, c.Name, c.HomeBaseIcao)).ToListAsync(ct);
+            var offered = await courting.RunAsync(db, companies, now, ct);
+            await db.SaveChangesAsync(ct);
+            return offered;
+        });
         if (cancels is not null) written += await PassAsync("clients' cancellations",
-            async () => (await cancels.RunAsync(now, ct)).Cancelled.Count);
+            () => cancels.RunAsync(now, ct));
         if (talks is not null) written += await PassAsync("clients' asks to move",
-            async () => (await talks.RunAsync(now, ct)).Asks.Count);
+            () => talks.ReconcileAsync(now, ct));
         // The class's own storylines run after the services' passes, so headlines the services
         // post reach the newswire first.
-        written += await PassAsync("event weeks", () => EventWeeksAsync(now, ct));
+        written += await PassAsync("event weeks", () => PostEventWeekAsync(now, ct));
         written += await PassAsync("the fuel week", () => FuelWeekAsync(now, ct));
         written += await PassAsync("FBO records", () => FboRecordsAsync(now, ct));
-        written += await PassAsync("rivalry", () => RivalryAsync(now, ct));
-        written += await PassAsync("the weekly report", () => WeeklyReportAsync(now, ct));
+        written += await PassAsync("rivalry", () => RunRivalryAsync(now, ct));
+        written += await PassAsync("the weekly report", () => ReportAsync(now, ct));
 
         // After a failure the next call, even minutes later, runs every pass again, and whatever
         // already landed is turned away by its key.

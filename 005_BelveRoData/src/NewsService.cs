@@ -133,7 +133,7 @@ public sealed class NewsService : INewsService
         foreach (string icao in await db.OwnedFbos.AsNoTracking().Where(f => f.SoldUtc == null).Select(f => f.AirportIcao).ToListAsync(ct)) await Named(icao, "Your FBO", "Near your FBO");
         foreach (var a in await db.Aircraft.AsNoTracking().Where(a => a.CompanyId == cid).Select(a => new { a.Registration, a.LocationIcao }).ToListAsync(ct)) await Named(a.LocationIcao, $"{a.Registration} is here", $"Near {a.Registration}");
         // A charter's open trips are its place too: one waiting at a field and one in the air. Both ends of each leg count.
-        IQueryable<Guid> trips = db.Trips.Where(t => t.CompanyId == cid && (t.Status == TripStatus.Waiting || t.Status == TripStatus.InFlight)).Select(t => t.Id);
+        IQueryable<Guid> trips = db.Trips.Where(t => t.CompanyId == cid && (t.Status == TripStatus.Booked || t.Status == TripStatus.Accepted)).Select(t => t.Id);
         foreach (var fly in await db.TripLegs.AsNoTracking().Where(l => trips.Contains(l.TripId)).Select(l => new { l.FromIcao, l.ToIcao }).ToListAsync(ct)) { await Named(fly.FromIcao, "Your trip", "Near your trip"); await Named(fly.ToIcao, "Your trip", "Near your trip"); }
         return stake;
     }

@@ -99,7 +99,7 @@ public sealed class Newswire
         {
             AtUtc = Utc(post.AtUtc ?? time.GetUtcNow().UtcDateTime),
             Kind = Cut(post.Kind, 64),
-            Scope = post.Scope.ToString(),
+            Scope = post.Scope,
             RegionId = CutOrNull(regionId, 64),
             Icao = CutOrNull(post.Icao?.ToUpperInvariant(), 8),
             CompanyId = post.CompanyId,

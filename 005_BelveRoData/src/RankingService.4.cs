@@ -54,6 +54,9 @@ public sealed partial class RankingService : IRankingService
         // ids limits every player query below to the companies that survived the region filter.
         var ids = companies.Select(c => c.Id).ToList();
         var candidates = new List<RankingCandidate>();
+        // A player company's row, in the region of its home base.
+        RankingCandidate Candidate(Company c, double value, string detail) =>
+            new(c.Id, c.Name, c.AirlineCode, false, value, detail, regions.GetValueOrDefault(c.HomeBaseIcao), c.RankingsHidden);
 
         switch (measure)
         {
@@ -65,8 +68,8 @@ public sealed partial class RankingService : IRankingService
                     .Where(t => t.SubcharterId != null).Select(t => t.Id);
                 var realMoney = db.LedgerEntries.AsNoTracking().IgnoreQueryFilters(["Company"])
                     .Where(l => ids.Contains(l.CompanyId)
-                             && (l.Category == LedgerCategory.TripRevenue
-                                 || l.Category == LedgerCategory.WetLeaseRevenue));
+                             && (l.Category == LedgerCategory.CharterRevenue
+                                 || l.Category == LedgerCategory.TripServiceIncome));
                 // Entries without a trip are always kept. Trip-linked entries count only if that
                 // trip has no subcharter.
                 var money = realMoney
@@ -84,18 +87,18 @@ public sealed partial class RankingService : IRankingService
                         .GroupBy(l => l.CompanyId)
                         .ToDictionary(g => g.Key, g => (double)g.Sum(l => l.Amount));
 
-                var trips = await SettledTripsAsync(db, ids, from, until, ct);
-                // The raw sum feeds NetWorthScore for the score and MoneyLabel for the detail.
+                var trips = await CostPerformanceAsync(db, ids, from, until, ct);
+                // The raw sum is the score, and RankingRules.Money words it for the detail.
                 candidates.AddRange(companies
                     .Where(c => sums.ContainsKey(c.Id))
-                    .Select(c => Candidate(c, RankingRules.NetWorthScore(sums[c.Id]),
-                        MoneyLabel(sums[c.Id]))));
+                    .Select(c => Candidate(c, sums[c.Id],
+                        RankingRules.Money(sums[c.Id]))));
                 break;
             }
 
-            case RankingMeasure.SeatHours:
+            case RankingMeasure.HoursFlown:
             {
-                var flights = await ValidFlightsAsync(db, ids, from, until, ct);
+                var flights = await FleetUtilisationAsync(db, ids, from, until, ct);
                 // The score is the sum of each flight's first tuple item, and the detail counts
                 // the flights.
                 candidates.AddRange(companies.Where(c => flights.ContainsKey(c.Id))
@@ -104,33 +107,33 @@ public sealed partial class RankingService : IRankingService
                 break;
             }
 
-            case RankingMeasure.NetWorth:
+            case RankingMeasure.Reputation:
             {
                 // Passing null bounds ignores the period, so any valid flight ever qualifies a
-                // company. The one-argument Candidate overload supplies the score.
-                var flown = (await ValidFlightsAsync(db, ids, null, null, ct)).Keys.ToHashSet();
-                candidates.AddRange(companies.Where(c => flown.Contains(c.Id)).Select(Candidate));
+                // company. The score is the company's average reputation.
+                var flown = (await FleetUtilisationAsync(db, ids, null, null, ct)).Keys.ToHashSet();
+                candidates.AddRange(companies.Where(c => flown.Contains(c.Id)).Select(c => Candidate(c, c.AverageReputation, "")));
                 break;
             }
 
-            case RankingMeasure.CompletionRate:
+            case RankingMeasure.OnTime:
             {
-                var trips = await SettledTripsAsync(db, ids, from, until, ct);
+                var trips = await CostPerformanceAsync(db, ids, from, until, ct);
                 candidates.AddRange(companies.Where(c => trips.ContainsKey(c.Id)).Select(c =>
                 {
-                    // Every settled trip not marked cancelled counts as completed. For example, 10
-                    // settled trips with 2 cancelled gives CompletionScore(8, 10).
-                    var completed = trips[c.Id].Count(t => !t.Cancelled);
-                    return Candidate(c, RankingRules.CompletionScore(completed, trips[c.Id].Count),
-                        $"{Count(completed, "flight")} of {trips[c.Id].Count} completed");
+                    // Every settled trip neither departed nor arrived late counts as on time. For example, 10
+                    // settled trips with 2 late give 0.8.
+                    var completed = trips[c.Id].Count(t => t.OnTime);
+                    return Candidate(c, (double)completed / trips[c.Id].Count,
+                        $"{Count(completed, "flight")} of {trips[c.Id].Count} on time");
                 }));
                 break;
             }
 
-            case RankingMeasure.SmoothestLandings:
+            case RankingMeasure.SmoothLandings:
             {
                 // A landing without a measured rate, or one in weather, is not counted.
-                var flights = await ValidFlightsAsync(db, ids, from, until, ct);
+                var flights = await FleetUtilisationAsync(db, ids, from, until, ct);
                 foreach (var company in companies)
                 {
                     // A company with no flights gets an empty list and then fails the minimum
@@ -156,7 +159,7 @@ public sealed partial class RankingService : IRankingService
         // The pattern binds as measure is (Revenue or SeatHours). NPCs also need IncludeNpcs on
         // and playersOnly off.
         var npcs = !playersOnly && _options.IncludeNpcs
-            && measure is RankingMeasure.Revenue or RankingMeasure.SeatHours;
+            && measure is RankingMeasure.Revenue or RankingMeasure.HoursFlown;
         if (npcs && NpcsFromBooks)
         {
             // An operator's Fade columns only mean something evaluated now, so a past window
@@ -174,17 +177,17 @@ public sealed partial class RankingService : IRankingService
             foreach (var o in operators)
             {
                 // Age is clamped at zero, and a missing WindowUtc gives an age of zero. For
-                // example, a window stamped 10 days ago is faded by 10 days against halfLifeDays.
+                // example, a window stamped 10 days ago is faded by 10 days against _operators!.
                 var age = TimeSpan.FromDays(Math.Max(0, (now - (o.WindowUtc ?? now)).TotalDays));
                 double score = measure switch
                 {
-                    RankingMeasure.Revenue => (double)OperatorBooks.Fade(o.WindowRevenue, age.TotalDays, halfLifeDays),
-                    _ => OperatorBooks.Fade(o.WindowBlockHours, age.TotalDays, halfLifeDays)
+                    RankingMeasure.Revenue => (double)OperatorBooks.Fade(o.WindowRevenue, age.TotalDays, _operators!),
+                    _ => OperatorBooks.Fade(o.WindowBlockHours, age.TotalDays, _operators!)
                 };
                 // Operators whose faded measure is zero or below are left off.
                 if (score <= 0) continue;
                 // Jobs fade the same way and are rounded to a whole count for the label.
-                var detail = $"last 30 days, {Count((int)Math.Round(OperatorBooks.Fade(o.WindowJobs, age.TotalDays, halfLifeDays)), "job")}";
+                var detail = $"last 30 days, {Count((int)Math.Round(OperatorBooks.Fade(o.WindowJobs, age.TotalDays, _operators!)), "job")}";
                 candidates.Add(new RankingCandidate(o.Id, o.Name, null, IsNpc: true, score, detail, o.RegionId));
             }
         }

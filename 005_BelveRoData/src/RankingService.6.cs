@@ -35,7 +35,7 @@ public sealed partial class RankingService : IRankingService
         // rebuilt and overwritten below.
         if (_kept.TryGetValue(key, out var got) && got.Item1 > Now) return got.Item2;
 
-        var candidates = await CandidatesAsync(measure, period, regionId, playersOnly, ct);
+        var candidates = await MeasureAsync(period, measure, regionId, playersOnly, ct);
         // The cache lifetime has a floor of half a minute, so a CacheMinutes of 0 or less still
         // keeps results for 30 seconds.
         got = (Now.AddMinutes(Math.Max(0.5, _options.CacheMinutes)),
@@ -122,7 +122,7 @@ public sealed partial class RankingService : IRankingService
                 var lb = await RankedAsync(measure, period, region, playersOnly: false, ct);
                 // A company missing from a board gets the default tuple with a null candidate and
                 // no rank for that scope; the rank's total is the board's row count.
-                var (rank, candidate) = lb.Rows.FirstOrDefault(r => r.Candidate.CompanyId == company.Id);
+                var (rank, candidate) = lb.Rows.FirstOrDefault(r => r.Candidate.Id == company.Id);
                 if (candidate is not null)
                     ranks.Add(new ProfileRank(measure, period, region, rank, lb.Rows.Count, RankingRules.ValueText(measure, candidate.Value)));
             }

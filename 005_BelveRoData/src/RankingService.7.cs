@@ -107,6 +107,6 @@ public sealed partial class RankingService : IRankingService
                         PausedSeconds = f.PausedSeconds,
                         InterruptedSeconds = f.InterruptedSeconds
                     }),
-                    f.TouchdownVerticalSpeedFpm, f.Bounces, f.Purpose == FlightPurpose.Positioning)).ToList());
+                    f.TouchdownVerticalSpeedFpm, f.Bounces, f.Purpose == FlightPurpose.Delivery)).ToList());
     }
 }

@@ -81,7 +81,7 @@ public sealed partial class RankingService : IRankingService
         var text = RankingRules.Explanation(measure, _options);
         // The text changes only when NPC operators come from books, NPCs are included, and the
         // measure is all-time revenue or most loads.
-        if (!NpcsFromBooks || !_options.IncludeNpcs || measure is not (RankingMeasure.RevenueAllTime or RankingMeasure.MostLoads))
+        if (!NpcsFromBooks || !_options.IncludeNpcs || measure is not (RankingMeasure.Revenue or RankingMeasure.HoursFlown))
         {
             return text;
         }
@@ -169,11 +169,10 @@ public sealed partial class RankingService : IRankingService
         var names = (await _board.RegionsAsync(ct))
             .ToDictionary(r => r.Id, r => r.Name, StringComparer.Ordinal);
         RankingRow Row((int Position, RankingCandidate Candidate) entry, bool own = false) => new(
-            entry.Candidate.Id, entry.Position, entry.Candidate.Name, entry.Candidate.AirlineCode,
-            entry.Candidate.Equals,
-            (entry.Candidate.RegionId, entry.Candidate.RegionId is not null && names.TryGetValue(entry.Candidate.RegionId, out var name) ? name : null, RankingRules.Climate(entry.Candidate.RegionId, names)),
-            entry.Candidate.Metric, RankingRules.Display(measure, entry.Candidate), own,
-            HiddenFromRankings: entry.Candidate.Hidden, IsNpc: entry.Candidate.IsNpc);
+            entry.Position, entry.Candidate.Id, entry.Candidate.Name, entry.Candidate.Code, entry.Candidate.IsNpc,
+            entry.Candidate.Value, RankingRules.ValueText(measure, entry.Candidate.Value), entry.Candidate.Detail,
+            entry.Candidate.RegionId ?? "", entry.Candidate.RegionId is not null && names.TryGetValue(entry.Candidate.RegionId, out var name) ? name : "",
+            own, entry.Candidate.Hidden);
 
         // At least one top row is shown even if Top is zero or negative.
         var top = table.Rows.Take(Math.Max(1, _options.Top)).Select(e => Row(e)).ToList();
@@ -184,7 +183,7 @@ public sealed partial class RankingService : IRankingService
         {
             // A hidden company's position is worked out with RankingRules.RankOf against the
             // ranked rows; otherwise its numbered position is taken.
-            var position = mine.Hidden ? RankingRules.RankOf(mine, table.Rows, measure) : table.Rows.First(e => e.Candidate.Id == me).Position;
+            var position = mine.Hidden ? RankingRules.RankOf(mine, table.Rows, measure) : table.Rows.First(e => e.Candidate.Id == me).Rank;
             own = Row((position, mine), own: true);
         }
 
@@ -192,8 +191,8 @@ public sealed partial class RankingService : IRankingService
         var looks = await LooksAsync(top.Concat(own is null ? [] : [own]).Where(r => !r.IsNpc).Select(r => r.Id), ct);
 
         return new RankingTable(measure, period, regionId, title, explanation,
-            top.Select(r => r with { Catchphrase = looks.GetValueOrDefault(r.Id)?.Catchphrase }).ToList(),
-            own is null ? null : own with { Catchphrase = looks.GetValueOrDefault(own.Id)?.Catchphrase }, table.Rows.Count, table.ComputedUtc);
+            top.Select(r => r with { Look = looks.GetValueOrDefault(r.Id) }).ToList(),
+            own is null ? null : own with { Look = looks.GetValueOrDefault(own.Id) }, table.Rows.Count, table.ComputedUtc);
     }
 
     public async Task<RankingAround> AroundAsync(
@@ -226,7 +225,7 @@ public sealed partial class RankingService : IRankingService
         var entered = mine is not null;
         // A viewer missing from a revenue or loads table gets a placeholder with metric 0 and its
         // home region, while entered stays false.
-        if (mine is null && viewer is not null && measure is RankingMeasure.RevenueAllTime or RankingMeasure.MostLoads)
+        if (mine is null && viewer is not null && measure is RankingMeasure.Revenue or RankingMeasure.HoursFlown)
         {
             mine = new RankingCandidate(viewer.Id, viewer.Name, viewer.AirlineCode, false, 0, "not in the table yet", await _board.RegionIdAsync(viewer.HomeBaseIcao, ct), viewer.RankingsHidden);
         }
@@ -236,15 +235,14 @@ public sealed partial class RankingService : IRankingService
         // The viewer is removed and the rest renumbered; at is the index where the viewer slots in
         // by RankOf, or the end when there is no viewer.
         var others = table.All.Where(c => c.Id != mine?.Id).ToList();
-        var all = Numbered(others);
+        var all = Numbered(others, measure);
         var at = mine is null ? all.Count : all.ToList().FindIndex(e => e.Position == RankingRules.RankOf(mine, all, measure));
 
         RankingRow Row((int Position, RankingCandidate Candidate) entry) => new(
-            entry.Candidate.Id, entry.Position, entry.Candidate.Name, entry.Candidate.AirlineCode,
-            entry.Candidate.Equals,
-            (entry.Candidate.RegionId, entry.Candidate.RegionId is not null && names.TryGetValue(entry.Candidate.RegionId, out var name) ? name : null, RankingRules.Climate(entry.Candidate.RegionId, names)),
-            entry.Candidate.Metric, RankingRules.Display(measure, entry.Candidate), entry.Candidate.Id == mine?.Id,
-            HiddenFromRankings: entry.Candidate.Hidden, IsNpc: entry.Candidate.IsNpc);
+            entry.Position, entry.Candidate.Id, entry.Candidate.Name, entry.Candidate.Code, entry.Candidate.IsNpc,
+            entry.Candidate.Value, RankingRules.ValueText(measure, entry.Candidate.Value), entry.Candidate.Detail,
+            entry.Candidate.RegionId ?? "", entry.Candidate.RegionId is not null && names.TryGetValue(entry.Candidate.RegionId, out var name) ? name : "",
+            entry.Candidate.Id == mine?.Id, entry.Candidate.Hidden);
 
         // Without a viewer, no rows are taken below the slot.
         var near = RankingRules.Around(all, at, _options.AroundAbove, mine is null ? 0 : _options.AroundBelow).Select(Row).ToList();
@@ -260,12 +258,12 @@ public sealed partial class RankingService : IRankingService
         }
 
         // The bracket of your own size band
-        var (companySizes, npcSizes) = await FleetSizesAsync(ct);
+        var (companySizes, npcSizes) = await GetAsync(ct);
         // The band comes from the viewer's fleet size, counting 0 when there is no viewer or no
         // recorded size.
         var band = RankingRules.SizeBand(viewer is { } ? companySizes.GetValueOrDefault(viewer.Id) : 0, _options.SizeBands);
         // NPC sizes are looked up by name and company sizes by id; a missing entry counts as 0.
-        var peers = Numbered(others.Where(c => band.Contains(c.IsNpc ? npcSizes.GetValueOrDefault(c.Name) : companySizes.GetValueOrDefault(c.Id))));
+        var peers = Numbered(others.Where(c => (c.IsNpc ? npcSizes.GetValueOrDefault(c.Name) : companySizes.GetValueOrDefault(c.Id)) is var n && n >= band.Low && n <= (band.High ?? int.MaxValue)), measure);
         var end = mine is null ? peers.Count : peers.ToList().FindIndex(e => e.Position == RankingRules.RankOf(mine, peers, measure));
         // A negative PeersAround is clamped to 0, and the same count is used above and below.
         var around = Math.Max(0, _options.PeersAround);
@@ -280,14 +278,18 @@ public sealed partial class RankingService : IRankingService
         // the measure is all-time revenue or loads.
         return new RankingAround(
             measure, period, regionId, explanation,
-            near.Select(r => r with { Catchphrase = looks.GetValueOrDefault(r.Id)?.Catchphrase }).ToList(),
-            you is null ? null : you with { Catchphrase = looks.GetValueOrDefault(you.Id)?.Catchphrase },
-            pass is null ? null : pass with { Catchphrase = looks.GetValueOrDefault(pass.Id)?.Catchphrase },
+            near.Select(r => r with { Look = looks.GetValueOrDefault(r.Id) }).ToList(),
+            you is null ? null : you with { Look = looks.GetValueOrDefault(you.Id) },
+            pass is null ? null : pass with { Look = looks.GetValueOrDefault(pass.Id) },
             table.Rows.Count, entered,
             RankingRules.SizeTitle(band),
-            peerRows.Select(r => r with { Catchphrase = looks.GetValueOrDefault(r.Id)?.Catchphrase }).ToList(),
+            peerRows.Select(r => r with { Look = looks.GetValueOrDefault(r.Id) }).ToList(),
             peers.Count, table.ComputedUtc,
-            NpcsFromBooks && period == RankingPeriod.AllTime && measure is RankingMeasure.RevenueAllTime or RankingMeasure.MostLoads
+            NpcsFromBooks && period == RankingPeriod.AllTime && measure is RankingMeasure.Revenue or RankingMeasure.HoursFlown
                 ? NpcPeriod : null);
     }
+
+    /// <summary>The candidates ranked afresh on the measure, each with its place.</summary>
+    private static List<(int Position, RankingCandidate Candidate)> Numbered(IEnumerable<RankingCandidate> candidates, RankingMeasure measure)
+        => [.. RankingRules.Rank(candidates, measure)];
 }

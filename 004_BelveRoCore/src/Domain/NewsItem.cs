@@ -16,7 +16,7 @@ public sealed class NewsItem
     public string Key { get; set; } = "";
     public string Kind { get; set; } = "";
     public string? RegionId { get; set; }
-    public string Scope { get; set; } = "";
+    public BelveRo.Core.News.NewsScope Scope { get; set; }
     public string Tone { get; set; } = "";
     public DateTime? UntilUtc { get; set; }
     public int Weight { get; set; }
