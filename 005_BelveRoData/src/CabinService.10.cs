@@ -35,7 +35,7 @@ public sealed partial class CabinService : ICabinService
         // Only the first matching trip is used. Its legs are loaded so TripRules.NextLeg can
         // choose among them.
         var trip = await db.Trips.AsNoTracking().Include(t => t.Legs)
-            .FirstOrDefaultAsync(t => t.Status == TripStatus.Booked
+            .FirstOrDefaultAsync(t => t.Status == TripStatus.Accepted
                                       && t.CaptainId == null, ct);
         var leg = trip is null ? null : TripRules.NextLeg(trip);
         // Since && binds tighter than ||, a leg with no aircraft assigned matches any airframe,
@@ -59,7 +59,7 @@ public sealed partial class CabinService : ICabinService
         if (leg.Stop is not { } stop)
             return (null, "That leg carries no client.");
 
-        var booking = await BookingAsync(db, trip, ct);
+        var booking = await LoadAsync(trip, db, ct);
         // Stops count from one, so stop 1 reads Plans[0]. A stop of zero, below zero or past the
         // last plan gives null.
         var plan = booking.Plans.ElementAtOrDefault(stop - 1);
@@ -133,7 +133,7 @@ public sealed partial class CabinService : ICabinService
         var paidBefore = row.OnTheHouse ? 0m : row.ClientPays;
         row.OnTheHouse = true;
 
-        await RepriceAsync(db, booking, ct);
+        await RebuildAsync(booking, db, ct);
         // Cost change plus what the client stopped paying. For example, cost 100 with the client
         // paying 40, repriced to 130, returns 130 - 100 + 40 = 70.
         return (row.Cost - billedBefore + paidBefore, null);

@@ -17,7 +17,7 @@ public sealed partial class CabinService : ICabinService
             return new Dictionary<Guid, CabinService.Parties>();
         // The query is only composed here; the leg join and the booked-aircraft query each run it.
         var activeTrips = db.Trips.AsNoTracking()
-            .Where(t => t.Status == TripStatus.Booked || t.Status == TripStatus.Charter);
+            .Where(t => t.Status == TripStatus.Booked || t.Status == TripStatus.Accepted);
         var ongoing = await db.TripLegs.AsNoTracking().Where(l => l.AircraftId != null && ids.Contains(l.AircraftId!.Value))
             .Join(activeTrips,
                   l => l.TripId,
@@ -42,8 +42,8 @@ public sealed partial class CabinService : ICabinService
         // Distinct prevents a duplicate-key exception from ToDictionary; unmatched ids get empty
         // arrays.
         return ids.Distinct().ToDictionary(id => id, id => new CabinService.Parties(
-            scheduledByAircraft.Contains(id) ? scheduledByAircraft[id].Order().ToArray() : [],
-            bidsByAircraft.Contains(id) ? bidsByAircraft[id].Order().ToArray() : []
+            scheduledByAircraft.Contains(id) ? scheduledByAircraft[id].Max() : null,
+            bidsByAircraft.Contains(id) ? bidsByAircraft[id].Max() : null
         ));
     }
 }

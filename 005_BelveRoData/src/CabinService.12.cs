@@ -28,7 +28,7 @@ public sealed partial class CabinService : ICabinService
         var a = await AircraftOfAsync(db, trip, ct);
         var owned = await db.OwnedFbos.AsNoTracking().Where(f => f.SoldUtc == null).ToListAsync(ct);
 
-        foreach (var leg in trip.Legs.Where(l => l.Status != LegStatus.Cancelled).OrderBy(l => l.Stop))
+        foreach (var leg in trip.Legs.Where(l => l.Status != LegStatus.Voided).OrderBy(l => l.Stop))
         {
             var rows = b.Rows.Where(r => r.LegId == leg.Id).ToList();
             if (rows.Count == 0) continue;
@@ -44,7 +44,7 @@ public sealed partial class CabinService : ICabinService
                     trip, departurePlace);
                 // Ownership here means an owned FBO whose Id equals the catering row's airport
                 // code.
-                var ownDeparture = owned.Any(f => f.Id == catering.AirportIcao);
+                var ownDeparture = owned.Any(f => f.AirportIcao == catering.AirportIcao);
                 decimal cost = CabinRules.CompanyCost(list, ownDeparture, options);
                 // A contract level is looked up only when the departure is not owned and the trip
                 // has a company; no FBO id is passed.
@@ -57,16 +57,16 @@ public sealed partial class CabinService : ICabinService
                 catering.ClientPays = catering.OnTheHouse ? 0 : CabinRules.ClientPays(list, options);
             }
 
-            var generators = rows.Where(r => r.Kind == LegServiceKind.Generator).ToList();
+            var generators = rows.Where(r => r.Kind != LegServiceKind.Catering).ToList();
             // Once catering is priced, a leg with no generators has nothing more to price.
             if (generators.Count == 0) continue;
 
-            bool hasGenerators = generators.Any(r => r.Kind == LegServiceKind.Generator);
+            bool hasGenerators = generators.Any(r => r.Kind == LegServiceKind.Customs);
             // The arrival FBO is resolved and stored on the leg first, because both the ownership
             // check and the contract lookup depend on it.
             leg.ArrivalFboId = await ArrivalFboAsync(leg.ArrivalFboId, arrivalPlace, hasGenerators, owned, ct);
             var fboId = leg.ArrivalFboId;
-            bool ownArrival = fboId is not null && owned.Any(f => f.Id == fboId);
+            bool ownArrival = fboId is not null && owned.Any(f => f.FboId == fboId);
             FboContractLevel? arrivalContracted = !ownArrival && trip.CompanyId is { } dcompany
                 ? await FboDeals.ServicesLevelAsync(db, fuel, dcompany, leg1.ToIcao, leg.ArrivalFboId, ct)
                 : null;
@@ -75,9 +75,9 @@ public sealed partial class CabinService : ICabinService
             {
                 // A row at the leg's departure airport is priced off the departure place and gets
                 // no arrival discount.
-                bool hasCustoms = row.Kind == LegServiceKind.Generator
+                bool hasCustoms = row.Kind == LegServiceKind.Car
                     && row.AirportIcao == leg1.FromIcao && row.AirportIcao != leg1.ToIcao;
-                var list = row.Kind == LegServiceKind.Generator
+                var list = row.Kind == LegServiceKind.Car
                     ? CarList(trip, hasCustoms ? departurePlace : arrivalPlace)
                     : CustomsList(a);
                 decimal cost = CabinRules.CompanyCost(list, ownArrival && !hasCustoms, options);

@@ -22,7 +22,7 @@ public sealed partial class CabinService : ICabinService
         await using SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
 
         Trip? trip = await db.Trips.AsNoTracking().Include(t => t.Legs)
-            .FirstOrDefaultAsync(t => t.Status == WorkStatus.Scheduled && t.CaptainId == null, ct);
+            .FirstOrDefaultAsync(t => t.Status == TripStatus.Accepted && t.CaptainId == null, ct);
         // A missing, unscored or diverted trip offers no services.
         if (trip is not { } || !CabinRequests.IsScored(trip) || trip.DivertedAtIcao is not null) return null;
 
@@ -53,7 +53,7 @@ public sealed partial class CabinService : ICabinService
             // Narrows the trip-wide service list to this leg so each row can find its existing
             // booking.
             List<Core.Domain.LegService> mine = [.. services.Where(s => s.LegId == leg.Id)];
-            IReadOnlyList<Fact> facts = Facts(plan, tail, places, mine, false);
+            LegFacts facts = Facts(plan, tail, places, mine, false);
             Place? from = places.GetValueOrDefault(plan.FromIcao), to = places.GetValueOrDefault(plan.ToIcao);
             // The event room at the stop around the planned arrival, for this trip.
             EventRoom? room = slots is null
@@ -61,22 +61,40 @@ public sealed partial class CabinService : ICabinService
                 : await slots.RoomAsync(db, plan.ToIcao, plan.WindowStartUtc.AddHours(plan.BlockHours),
                     tripId: trip.Id, ct: ct);
 
-            // Each request kind matches at most one existing service on the leg; SingleOrDefault
-            // throws if two share a kind.
-            List<ServiceRow> rows = [.. requests.Select(r => Row(r.Kind, facts, mine.SingleOrDefault(s => s.Kind == r.Kind), plan,
-                (int)leg.Stop.Value, room, from, to))];
+            // Each request is read against the services already on the leg.
+            List<ServiceRow> rows = [.. requests.Select(r => Row(r, facts, mine, leg, trip, aircraft, requests, from, to))];
 
             // The stop's contract fuel prices, by FBO id, shown beside each FBO choice.
             IReadOnlyDictionary<string, ContractFuelPrice>? deals = to is null ? null
                 : (await fuel.QuoteAsync(to.Icao, ct)).Contract;
 
             legResults.Add(new LegServices(leg.Id, plan.FromIcao, plan.ToIcao, rows,
-                to?.Fbos.Select(f => new FboChoice(f.Id, f.Name, f.CanRefuel, owned.Contains(f.Id),
-                                                   deals?.GetValueOrDefault(f.Id)?.Price)).ToList() ?? [],
+                to?.Fbos.Select(f => new FboChoice(f.Id, f.Name, owned.Contains(f.Id), to.Customs(options).Contains(f),
+                    room?.Fbos.FirstOrDefault(x => x.FboId == f.Id) is { Full: true } ? "full for " + room.Crowd.Name : null,
+                    deals?.GetValueOrDefault(f.Id)?.Contract)).ToList() ?? [],
                 leg.ArrivalFboId));
         }
 
         // The flag is true when any row on any leg can be booked but is not booked yet.
         return new TripServices(trip.Id, legResults, legResults.Any(l => l.Rows.Any(r => r.CanBook && !r.Booked)));
+    }
+
+    /// <summary>One request's line on a leg: its result on the leg as booked, what the client pays
+    /// for it, and whether it is booked or can be (bookable, not booked, and not excused here).</summary>
+    private ServiceRow Row(CabinRequest r, LegFacts facts, IReadOnlyList<Core.Domain.LegService> mine, TripLeg leg, Trip trip,
+        Aircraft? aircraft, IReadOnlyList<CabinRequest> requests, Place? from, Place? to)
+    {
+        var result = CabinRequests.OnLeg(r, facts, options);
+        var booked = IsBooked(r, mine);
+        var why = result switch
+        {
+            RequestResult.Met => "Laid on.",
+            RequestResult.Part => "Only partly met on this leg.",
+            RequestResult.Excused => "Not needed on this leg.",
+            _ => IsBookable(r) ? "Not booked yet." : "The aircraft doesn't have it.",
+        };
+        return new ServiceRow(r, CabinRequests.Text(r), result, why,
+            CabinRules.ClientPays(ListPrice(r, leg, trip, aircraft, from, to, requests, mine), options),
+            booked, IsBookable(r) && !booked && result != RequestResult.Excused);
     }
 }

@@ -16,13 +16,13 @@ public sealed partial class CabinService : ICabinService
 {
     public async Task<IReadOnlyList<string>> SetArrivalFboAsync(Guid legId, string? fboId, CancellationToken ct = default)
     {
-        if (!_game.Enabled)
+        if (!options.Enabled)
             return Off;
 
         using var _ = await _game.EnterAsync(ct);
         await using var db = await saveFactory.CreateDbContextAsync(ct);
         var trip = await db.Trips.Include(t => t.Legs)
-            .FirstOrDefaultAsync(t => t.Status == TripStatus.Booked && t.Legs.Any(l => l.Id == legId), ct);
+            .FirstOrDefaultAsync(t => t.Status == TripStatus.Accepted && t.Legs.Any(l => l.Id == legId), ct);
         var leg = trip?.Legs.FirstOrDefault(l => l.Id == legId);
         // Stop is used as a 1-based index into booking.Plans, so a leg without a Stop is refused
         // here.
@@ -31,7 +31,7 @@ public sealed partial class CabinService : ICabinService
         if (!FirstLegsToFly(trip).Contains(leg))
             return new List<string> { "That leg has left already." };
 
-        var booking = await BookingAsync(db, trip, ct);
+        var booking = await LoadAsync(trip, db, ct);
         // Stop 1 maps to Plans[0].
         var plan    = booking.Plans[stop - 1];
         var fbo     = booking.Places.GetValueOrDefault(plan.ToIcao)?.Fbos.FirstOrDefault(f => f.Id == fboId);
@@ -40,7 +40,7 @@ public sealed partial class CabinService : ICabinService
         // Customs is required only when some booking row references this leg.
         if (booking.Rows.Any(r => r.LegId == leg.Id)
          && booking.Places.TryGetValue(plan.ToIcao, out var there)
-         && !there.Customs(_game).Contains(fbo))
+         && !there.Customs(options).Contains(fbo))
             return new List<string> { $"{fbo.Name} doesn't offer customs." };
 
         // The arrival time passed is window start plus block hours, for example 09:00 plus 2.5
@@ -56,7 +56,7 @@ public sealed partial class CabinService : ICabinService
         // This is set before repricing, and a single SaveChangesAsync then persists it along with
         // any repricing changes.
         leg.ArrivalFboId = fboId;
-        await RepriceAsync(db, booking, ct);
+        await RebuildAsync(booking, db, ct);
         await db.SaveChangesAsync(ct);
         return [];
     }

@@ -27,7 +27,7 @@ public sealed partial class CabinService : ICabinService
             // Legs are loaded with the trip so that the leg lookup and FirstLegsToFly work on the
             // loaded list.
             var trip = await db.Trips.Include(t => t.Legs)
-                .FirstOrDefaultAsync(t => t.Status == TripStatus.Booked && t.Legs.Any(l => l.Id == legId),
+                .FirstOrDefaultAsync(t => t.Status == TripStatus.Accepted && t.Legs.Any(l => l.Id == legId),
                     ct);
             var leg = trip?.Legs.FirstOrDefault(l => l.Id == legId);
             if (trip is null || leg is null || !CabinRequests.IsScored(trip))
@@ -36,14 +36,14 @@ public sealed partial class CabinService : ICabinService
             if (!CabinRequests.Of(trip).Contains(request) || !IsBookable(request))
                 return new[] { "The client didn't ask for that." };
 
-            var Booking = await BookingAsync(db, trip, ct);
+            var Booking = await LoadAsync(trip, db, ct);
 
             var problems = Set(db, Booking, leg, request, booked);
             // When Set reports problems, this returns before repricing and saving, so the unsaved
             // changes go with the context.
             if (problems.Count > 0) return problems;
 
-            await RepriceAsync(db, Booking, ct);
+            await RebuildAsync(Booking, db, ct);
             await db.SaveChangesAsync(ct);
             return Array.Empty<string>();
         }

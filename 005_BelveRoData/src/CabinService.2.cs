@@ -93,13 +93,13 @@ public sealed partial class CabinService : ICabinService
         if (free is { } f)
         {
             db.FboUses.Add(new FboUse { CompanyId = a.CompanyId, AircraftId = a.Id,
-                AirportIcao = icao, FboId = f.Fbo, Kind = FboUseKind.Clean, AtUtc = when, Saved = f.Saved });
+                AirportIcao = icao, FboId = f.Fbo, Kind = FboUseKind.Service, AtUtc = when, Saved = f.Saved });
             // A free clean records the saving as an FboUse and writes no ledger line, so usd is
             // ignored here.
             return;
         }
         db.LedgerEntries.Add(new LedgerEntry { CompanyId = a.CompanyId, OccurredUtc = when,
-            Category = LedgerCategory.CabinClean, Amount = -usd, AircraftId = a.Id,
+            Category = LedgerCategory.TripServiceCost, Amount = -usd, AircraftId = a.Id,
             Description = $"Cabin clean: {a.Registration} at {icao}", TripId = tripId, FlightLogId = flightLogId });
     }
 
@@ -117,7 +117,7 @@ public sealed partial class CabinService : ICabinService
         // The description joins FeePrefix with the due date, giving "{name} plan, {registration},
         // month from Jan 15".
         db.LedgerEntries.Add(new LedgerEntry { CompanyId = a.CompanyId, OccurredUtc = from,
-            Category = LedgerCategory.CabinFee, Amount = -usd, AircraftId = a.Id,
+            Category = LedgerCategory.CabinPlanFee, Amount = -usd, AircraftId = a.Id,
             Description = $"{FeePrefix(item, a.Registration)}month from {from:MMM d}" });
     }
 
@@ -155,7 +155,7 @@ public sealed partial class CabinService : ICabinService
     {
         // Both amounts come back null when options is off or the leg has no stop number.
         if (!options.Enabled || leg.Stop is not { } stop) return new RemedyQuotes(null, false, null, false);
-        var b = await BookingAsync(db, trip, ct); // `Stop` counts from 1, booked-legs order
+        var b = await LoadAsync(trip, db, ct); // `Stop` counts from 1, booked-legs order
         if (b.Plans.ElementAtOrDefault(stop - 1) is not { } through)
             return new RemedyQuotes(null, false, null, false);
         var to = b.Places.GetValueOrDefault(through.ToIcao);
@@ -163,20 +163,20 @@ public sealed partial class CabinService : ICabinService
         // Only services not yet charged count toward the quote.
         var services = b.Rows.Where(s => s.LegId == leg.Id && s.ChargedUtc == null).ToList();
         var booked = services.FirstOrDefault(s => s.Kind == LegServiceKind.Catering);
-        var champagne = booked is { Catering: CateringLevel.Light, Champagne: true };
+        var champagne = booked is { Catering: CateringLevel.Full, Champagne: true };
         var (level, champ) = Raise(booked);
         // No catering quote when the departure is unknown or the booking is already at the top
         // (cold platter with champagne). For example, a raised company cost of 300, a booked cost
         // of 120 and a client payment of 80 give 300 − 120 + 80 = 260.
         var catering = from is null || champagne ? null
-            : (decimal?)(CabinRules.CompanyCost(CateringList(level, champ, trip, from), own: false, options)
+            : (decimal?)(CabinRules.CompanyCost(CateringList(level, champ, trip, from), atOwnFbo: false, options)
                 - (booked?.Cost ?? 0) + (booked?.ClientPays ?? 0));
         var ground = services.FirstOrDefault(s => s.Kind == LegServiceKind.Car);
         // A booked car is quoted at what the client paid. Otherwise the destination's list price
         // by passenger count and tier is used, and it is null without a tier or price.
         decimal? car = ground is not null ? ground.ClientPays
             : to?.Tier is { } land ? (CabinRules.CarUsd(trip.Pax, land, options) is { } usd
-                ? CabinRules.CompanyCost(usd, own: false, options) : null)
+                ? CabinRules.CompanyCost(usd, atOwnFbo: false, options) : null)
             : null;
         return new RemedyQuotes(catering, champagne, car, ground is not null);
     }
@@ -189,9 +189,9 @@ public sealed partial class CabinService : ICabinService
     {
         // One step up from what was booked; nothing booked stays at a snack.
         _ when catering is null => (CateringLevel.Light, false),
-        null or CateringLevel.Light => (CateringLevel.Light, catering!.Champagne),
-        CateringLevel.Light => (CateringLevel.Light, catering!.Champagne),
-        _ => (CateringLevel.Light, true),
+        null or CateringLevel.Light => (CateringLevel.Hot, catering!.Champagne),
+        CateringLevel.Hot => (CateringLevel.Full, catering!.Champagne),
+        _ => (CateringLevel.Full, true),
     };
 
     private async Task<Dictionary<string, Place>> PlacesAsync(SaveDbContext db, IEnumerable<string> icaos, CancellationToken ct)
@@ -241,7 +241,7 @@ public sealed partial class CabinService : ICabinService
             catering?.Catering,
             catering?.Champagne == true,
             services.Any(s => s.Kind == LegServiceKind.Car),
-            services.Any(s => s.Kind == LegServiceKind.Airfare),
+            services.Any(s => s.Kind == LegServiceKind.Customs),
             to?.Tier is { } t && CabinRules.CarOffered(t, options),
             to is not null && to.Customs(options).Any(),
             CabinRules.CrossesBorder(from?.Country, to?.Country, options),

@@ -56,7 +56,7 @@ public sealed partial class CabinService : ICabinService
         // Null when no matching ramp-service row exists.
         CateringLevel? catering = options.Enabled && passengers
             ? await db.LegServices.AsNoTracking()
-                .Where(s => s.TripId == trip!.Id && s.Kind == ServiceKind.RampService && stopLegs.Contains(s.LegId))
+                .Where(s => s.TripId == trip!.Id && s.Kind == LegServiceKind.Catering && stopLegs.Contains(s.LegId))
                 .Select(s => s.Catering).FirstOrDefaultAsync(ct)
             : null;
         bool galley = (await TailAsync(db, jet, ct)).Galley;
@@ -84,27 +84,27 @@ public sealed partial class CabinService : ICabinService
         return id is null ? null : await db.Aircraft.AsNoTracking().Include(a => a.Type).FirstOrDefaultAsync(a => a.Id == id, ct);
     }
 
-    static bool IsCatering(CabinRequest r) => r is CabinRequest.Caviar or CabinRequest.CavChaser or CabinRequest.FullCatering;
+    static bool IsCatering(CabinRequest r) => r is CabinRequest.LightCatering or CabinRequest.HotMeal or CabinRequest.FullCatering;
 
-    static bool IsBookable(CabinRequest r) => IsCatering(r) || r is CabinRequest.Champagne or CabinRequest.SmallCar or CabinRequest.BigCar or CabinRequest.Customs;
+    static bool IsBookable(CabinRequest r) => IsCatering(r) || r is CabinRequest.Champagne or CabinRequest.GroundTransport or CabinRequest.CarToClinic or CabinRequest.CustomsAtFbo;
 
     /// <summary>Whether <paramref name="mine"/> already holds a row for the request.</summary>
     static bool IsBooked(CabinRequest r, IReadOnlyList<LegService> mine) => r switch
     {
-        CabinRequest.Caviar => mine.Any(s => s.Kind == ServiceKind.Provedoring && s.CateringAsk is CateringLevel.Full),
-        CabinRequest.CavChaser => mine.Any(s => s.Kind == ServiceKind.Provedoring && s.CateringAsk is CateringLevel.CaviarWithDressing),
-        CabinRequest.FullCatering => mine.Any(s => s.Kind == ServiceKind.Provedoring && s.CateringAsk is CateringLevel.Champagne),
-        CabinRequest.Champagne => mine.Any(s => s.Kind == ServiceKind.Provedoring && s.CateringAsk is not null),
-        CabinRequest.SmallCar or CabinRequest.BigCar => mine.Any(s => s.Kind == ServiceKind.GroundCar),
-        CabinRequest.Customs => mine.Any(s => s.Kind == ServiceKind.CustomsFee),
+        CabinRequest.LightCatering => mine.Any(s => s.Kind == LegServiceKind.Catering && s.Catering is CateringLevel.Light),
+        CabinRequest.HotMeal => mine.Any(s => s.Kind == LegServiceKind.Catering && s.Catering is CateringLevel.Hot),
+        CabinRequest.FullCatering => mine.Any(s => s.Kind == LegServiceKind.Catering && s.Catering is CateringLevel.Full),
+        CabinRequest.Champagne => mine.Any(s => s.Kind == LegServiceKind.Catering && s.Champagne),
+        CabinRequest.GroundTransport or CabinRequest.CarToClinic => mine.Any(s => s.Kind == LegServiceKind.Car),
+        CabinRequest.CustomsAtFbo => mine.Any(s => s.Kind == LegServiceKind.Customs),
         _ => false,
     };
 
     /// <summary>
-    /// Everything other than Caviar and CavChaser maps to Champagne level, FullCatering included.
+    /// Everything other than light catering and a hot meal maps to full catering.
     /// </summary>
     static CateringLevel LevelOf(CabinRequest r) => r switch
-    { CabinRequest.Caviar => CateringLevel.Full, CabinRequest.CavChaser => CateringLevel.CaviarWithDressing, _ => CateringLevel.Champagne };
+    { CabinRequest.LightCatering => CateringLevel.Light, CabinRequest.HotMeal => CateringLevel.Hot, _ => CateringLevel.Full };
 
     /// <summary>
     /// A missing departure place is priced at the Regional tier.
@@ -127,8 +127,8 @@ public sealed partial class CabinService : ICabinService
     /// </summary>
     static bool ChampagnePaysAt(TripLeg leg, Trip trip, IReadOnlyList<LegService> rows)
     {
-        List<LegService> catering = [.. rows.Where(s => s.Kind == ServiceKind.Provedoring)];
-        if (catering.Any(s => s.CateringAsk is CateringLevel.Champagne)) return false;
+        List<LegService> catering = [.. rows.Where(s => s.Kind == LegServiceKind.Catering)];
+        if (catering.Any(s => s.Catering is CateringLevel.Full)) return false;
         List<int> goingTo = [.. catering.Where(s => s.LegId != leg.Id).Select(s => trip.Legs.Where(l => l.Id == s.LegId).Select(l => l.Stop ?? 0).FirstOrDefault())];
         return goingTo.Count == 0 || (goingTo.Count < catering.Count && leg.Stop < goingTo.Min());
     }
@@ -136,11 +136,11 @@ public sealed partial class CabinService : ICabinService
     decimal ListPrice(CabinRequest r, TripLeg leg, Trip trip, Aircraft? aircraft, Place? from, Place? to,
         IReadOnlyList<CabinRequest> requests, IReadOnlyList<LegService> rows) => r switch
         {
-            CabinRequest.Caviar or CabinRequest.CavChaser or CabinRequest.FullCatering => CateringList(LevelOf(r), false, trip, from),
+            CabinRequest.LightCatering or CabinRequest.HotMeal or CabinRequest.FullCatering => CateringList(LevelOf(r), false, trip, from),
             CabinRequest.Champagne => requests.Any(IsCatering) ? ChampagnePaysAt(leg, trip, rows) ? options.Services.Catering.ChampagnePerTripUsd : 0m
-                : CateringList(CateringLevel.Full, ChampagnePaysAt(leg, trip, rows), trip, from),
-            CabinRequest.SmallCar or CabinRequest.BigCar => CarList(trip, to),
-            CabinRequest.Customs => CustomsList(aircraft),
+                : CateringList(CateringLevel.Light, ChampagnePaysAt(leg, trip, rows), trip, from),
+            CabinRequest.GroundTransport or CabinRequest.CarToClinic => CarList(trip, to),
+            CabinRequest.CustomsAtFbo => CustomsList(aircraft),
             _ => 0m,
         };
 
@@ -152,16 +152,16 @@ public sealed partial class CabinService : ICabinService
         await using SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
         // Tracked and with Legs loaded, because Set and FirstLegsToFly read the legs and the
         // changes are saved below. The first in-hand trip with no captain is the one booked.
-        Trip? trip = await db.Trips.Include(t => t.Legs).FirstOrDefaultAsync(t => t.Status == TripStatus.InHand && t.CaptainId == null, ct);
+        Trip? trip = await db.Trips.Include(t => t.Legs).FirstOrDefaultAsync(t => t.Status == TripStatus.Accepted && t.CaptainId == null, ct);
         if (trip is null || !CabinRequests.IsScored(trip)) return ["There's no trip in hand to book for."];
 
-        Booking booking = await BookingAsync(db, trip, ct);
+        Booking booking = await LoadAsync(trip, db, ct);
         foreach (TripLeg leg in FirstLegsToFly(trip).ToList())
             foreach (CabinRequest r in CabinRequests.Of(trip).Where(IsBookable))
                 Set(db, booking, leg, r, true);
         // Repricing comes after every Set, so prices that depend on other rows, such as champagne,
         // see the whole booking.
-        await RepriceAsync(db, booking, ct);
+        await RebuildAsync(booking, db, ct);
         await db.SaveChangesAsync(ct);
         logger.LogInformation("Booked what {Client} asked for on {Route}", trip.ClientName, Itinerary.Route(trip, " → "));
         // An empty list means success; messages come back only when nothing was booked.
@@ -173,10 +173,10 @@ public sealed partial class CabinService : ICabinService
     {
         // This path takes no _game scope and saves nothing; the caller must save the context.
         if (!options.Enabled || !CabinRequests.IsScored(trip)) return;
-        Booking booking = await BookingAsync(db, trip, ct);
+        Booking booking = await LoadAsync(trip, db, ct);
         foreach (TripLeg leg in FirstLegsToFly(trip).ToList())
             foreach (CabinRequest r in CabinRequests.Of(trip).Where(IsBookable))
                 Set(db, booking, leg, r, true);
-        await RepriceAsync(db, booking, ct);
+        await RebuildAsync(booking, db, ct);
     }
 }

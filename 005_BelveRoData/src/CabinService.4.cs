@@ -33,9 +33,9 @@ public sealed partial class CabinService : ICabinService
         Place place2 = b.Places.GetValueOrDefault(plan.ToIcao);
         switch (request)
         {
-            case CabinRequest.Catering:
-            case CabinRequest.CateringAndChampagne:
-            case CabinRequest.Champagne:
+            case CabinRequest.LightCatering:
+            case CabinRequest.HotMeal:
+            case CabinRequest.FullCatering:
             {
                 CateringLevel level = LevelOf(request);
                 if (booked)
@@ -66,7 +66,7 @@ public sealed partial class CabinService : ICabinService
                 }
                 break;
             }
-            case CabinRequest.NoChampagne:
+            case CabinRequest.Champagne:
                 if (booked)
                 {
                     // Champagne needs a catering row, so one is created at Standard level when
@@ -75,7 +75,7 @@ public sealed partial class CabinService : ICabinService
                     CateringLevel? catering3 = legService6.Catering;
                     if (!catering3.HasValue)
                     {
-                        legService6.Catering = CateringLevel.Standard;
+                        legService6.Catering = CateringLevel.Light;
                     }
                     legService6.Champagne = true;
                 }
@@ -94,8 +94,8 @@ public sealed partial class CabinService : ICabinService
                     }
                 }
                 break;
-            case CabinRequest.Car300:
-            case CabinRequest.Car500:
+            case CabinRequest.GroundTransport:
+            case CabinRequest.CarToClinic:
                 if (booked)
                 {
                     AirportTier? airportTier2;
@@ -126,7 +126,7 @@ public sealed partial class CabinService : ICabinService
                     }
                 }
                 break;
-            case CabinRequest.Customs:
+            case CabinRequest.CustomsAtFbo:
                 if (booked)
                 {
                     // Customs is refused unless the two countries count as a border crossing and
@@ -155,6 +155,21 @@ public sealed partial class CabinService : ICabinService
                 break;
         }
         return Array.Empty<string>();
+
+        // The leg's row of a kind; a new one at an airport; a row dropped from the book.
+        LegService? SoldFor(LegServiceKind kind) => b.Rows.FirstOrDefault(r => r.LegId == leg.Id && r.Kind == kind);
+        LegService AddFor(LegServiceKind kind, string icao)
+        {
+            var row = new LegService { CompanyId = b.Trip.CompanyId!.Value, TripId = b.Trip.Id, LegId = leg.Id, Kind = kind, AirportIcao = icao };
+            db.LegServices.Add(row);
+            b.Rows.Add(row);
+            return row;
+        }
+        void Remove(SaveDbContext db, LegService row)
+        {
+            db.LegServices.Remove(row);
+            b.Rows.Remove(row);
+        }
     }
 
     /// <summary>
@@ -243,11 +258,11 @@ public sealed partial class CabinService : ICabinService
                 notes.Add($"The car booked at {bookedTo} now meets them at {trip.DestinationIcao}.");
             }
         }
-        Booking b = await BookingAsync(db, trip, ct);
+        Booking b = await LoadAsync(trip, db, ct);
         // Rows that were just marked Deleted are taken out of the booking so that RepriceAsync
         // does not price them.
         b.Rows.RemoveAll((LegService r) => db.Entry(r).State == EntityState.Deleted);
-        await RepriceAsync(db, b, ct);
+        await RebuildAsync(b, db, ct);
         return notes;
     }
 
@@ -282,7 +297,7 @@ public sealed partial class CabinService : ICabinService
             return Array.Empty<string>();
         }
         List<string> notes = new List<string>();
-        Booking b = await BookingAsync(db, trip, ct);
+        Booking b = await LoadAsync(trip, db, ct);
         if (departure)
         {
             foreach (LegService legService in b.Rows.Where((LegService s) => s.LegId == leg.Id && s.ChargedUtc == null && s.Kind == LegServiceKind.Catering))
@@ -320,7 +335,7 @@ public sealed partial class CabinService : ICabinService
                 notes.Add($"A car takes them {(departure ? "from " + closedIcao + " to " + alternateIcao : "on from " + alternateIcao + " to " + closedIcao)}, at cost plus {options.Services.ClientMarkupPercent:0.#}%, paid by {trip.ClientName} when the leg lands.");
             }
         }
-        await RepriceAsync(db, b, ct);
+        await RebuildAsync(b, db, ct);
         return notes;
     }
 
@@ -429,8 +444,8 @@ public sealed partial class CabinService : ICabinService
             };
             // Each row writes two ledger lines: what the client owes, and the supplier cost as a
             // negative paid amount, which is labelled on the house when OnTheHouse is set.
-            Line(db, trip, log, LedgerCategory.AmountOwed, item.ClientPays, kind + ", paid by " + trip.ClientName, when);
-            Line(db, trip, log, LedgerCategory.AmountPaid, -item.Cost, item.OnTheHouse ? kind + ", on the house" : kind, when);
+            Line(db, trip, log, LedgerCategory.TripServiceIncome, item.ClientPays, kind + ", paid by " + trip.ClientName, when);
+            Line(db, trip, log, LedgerCategory.TripServiceCost, -item.Cost, item.OnTheHouse ? kind + ", on the house" : kind, when);
         }
         // Wi-Fi is considered only when the trip asked for it and the leg has a stop number that
         // matches an itinerary leg.
@@ -444,14 +459,14 @@ public sealed partial class CabinService : ICabinService
         // Billed only when the tail has Wi-Fi and OnLeg does not return CabinWifi for this leg.
         // The charge uses the log's active hours, and nothing is billed when there are no hours or
         // the charge is zero.
-        if (wifi.HasValue && CabinRequests.OnLeg(CabinRequest.Wifi, legFacts, options) != RequestResult.CabinWifi)
+        if (wifi.HasValue && CabinRequests.OnLeg(CabinRequest.Wifi, legFacts, options) != RequestResult.Missed)
         {
             if (FlightChecks.ActiveHours(log) is double num)
             {
                 decimal num2 = CabinRules.WifiCharge(wifi, num, options);
                 if (num2 > 0m)
                 {
-                    Line(db, trip, log, LedgerCategory.AmountOwed, num2, $"Wi-Fi for {trip.ClientName}, {num:0.0} h", when);
+                    Line(db, trip, log, LedgerCategory.TripServiceIncome, num2, $"Wi-Fi for {trip.ClientName}, {num:0.0} h", when);
                 }
             }
         }

@@ -23,14 +23,14 @@ public sealed partial class CabinService : ICabinService
     {
         var legs = Itinerary.Of(trip);
 
-        // The golf stops booked on the trip; only those on the island side of the
-        // weather choice count as halts.
+        // The weather choices the client took on the trip; only those on the arrival side of the
+        // weather choice put a car on their leg.
         var halts = await db.TripHappenings.AsNoTracking()
             .Where(h => h.TripId == trip.Id
-                && h.Kind == HappeningKind.WagsGolf && h.Choice == HappeningChoice.Golf)
+                && h.Kind == HappeningKind.WeatherChoice && h.Choice == HappeningChoice.Accept)
             .ToListAsync(ct);
         var golfHalts = halts
-            .Where(h => WeatherChoices.SideOf(h) == ClosedSide.Island)
+            .Where(h => WeatherChoices.SideOf(h) == ClosedSide.Arrival)
             .Select(h => h.LegId).ToHashSet();
 
         // Both ends of every leg are collected, so an airport shared by consecutive legs is passed
@@ -92,7 +92,7 @@ public sealed partial class CabinService : ICabinService
         var legsNow = Itinerary.Of(rest);
         var places = await PlacesAsync(db, legsNow.SelectMany(l => new[] { l.FromIcao, l.ToIcao }), ct);
         // Only the carried services are repriced, against the return trip's current itinerary.
-        await RepriceAsync(db, new Booking(rest, legsNow, places, carried, null), ct);
+        await RebuildAsync(new Booking(rest, legsNow, places, carried, null), db, ct);
         logger.LogInformation("{Count} services booked for {Client} carried over to {Route}",
             carried.Count, rest.ClientName, Itinerary.Route(rest, " → "));
     }

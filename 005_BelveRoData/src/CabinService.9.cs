@@ -47,7 +47,7 @@ public sealed partial class CabinService : ICabinService
         var leasedOut = owners.Count == 0 ? new Dictionary<Guid, string>()
             : await db.AircraftRentals.AsNoTracking()
                 .Where(r => r.EndedUtc == null && r.OwnerAircraftId != null && owners.Contains(r.OwnerAircraftId.Value))
-                .ToDictionaryAsync(r => r.OwnerAircraftId!.Value, r => r.Customer.Name, ct);
+                .ToDictionaryAsync(r => r.OwnerAircraftId!.Value, r => r.OperatorName, ct);
 
         // Ids of tails with a completed trip leg; a tail with many legs collapses to one entry in
         // the set below.
@@ -58,7 +58,7 @@ public sealed partial class CabinService : ICabinService
         var airborneOn = airborne.ToHashSet();
         var cash = await LedgerQueries.CashAsync(db, ct);
 
-        var travelling = await PartiesAsync(db, aircraft.Where(a => a.Tenure is AircraftTenure.Owned or AircraftTenure.Leased).Select(a => a.BasedAt).ToList(), ct);
+        var travelling = await ListOngoingPartiesAsync(aircraft.Where(a => a.Tenure is AircraftTenure.Owned or AircraftTenure.Leased).Select(a => a.Id).ToList(), db, ct);
 
         // Captured once, so every age and check in this call uses the same instant.
         var now = Now;
@@ -75,7 +75,7 @@ public sealed partial class CabinService : ICabinService
             var rows = new List<CabinRow>();
             // A rented-in tail reads the owner's fittings, keyed by the owner's tail id rather
             // than its own.
-            var options = fittedOn.Contains(a.RentedFromAircraftId ?? a.Id) ? fittedOn[a.RentedFromAircraftId ?? a.Id].ToList() : [];
+            var fittings = fittedOn.Contains(a.RentedFromAircraftId ?? a.Id) ? fittedOn[a.RentedFromAircraftId ?? a.Id].ToList() : [];
             var movable = MovableBlocker(a, airborneOn.Contains(a.Id), now, "fit it");
 
             // Walks every fitting in ascending enum value order, so rows appear in the same order
@@ -83,15 +83,15 @@ public sealed partial class CabinService : ICabinService
             foreach (var item in Enum.GetValues<CabinItem>())
             {
                 // A galley the type's class carries as standard is built in.
-                if (item == CabinItem.Galley && CabinRules.GalleyIncluded(a.Type.Class, profile))
+                if (item == CabinItem.Galley && CabinRules.GalleyIncluded(a.Type.Class, options))
                 {
-                    rows.Add(new CabinRow(item, CabinRules.Name(item), Standard: true, Fitted: true, InstalledUsd: 0, MonthlyUsd: 0, ShopDays: 0, PlanRunning: false, ValueUsd: 0, Blockers: []));
+                    rows.Add(new CabinRow(item, CabinRules.Name(item), Included: true, Fitted: true, Price: 0, MonthlyFee: 0, ShopDays: 0, PlanRunning: false, Value: 0, Blockers: []));
                     continue;
                 }
 
-                var choice = options.FirstOrDefault(o => o.Item == item);
-                var fitted = Has(a, item, options);
-                var offer = CabinRules.Offer(item, a.Type, profile);
+                var choice = fittings.FirstOrDefault(o => o.Item == item);
+                var fitted = Has(a, item, fittings);
+                var offer = CabinRules.Offer(item, a.Type, options);
                 // A fitting with no offer for this type is shown only if one is already fitted.
                 if (offer is null && !fitted)
                 {
@@ -111,19 +111,19 @@ public sealed partial class CabinService : ICabinService
                     rows.Add(new CabinRow(
                         item,
                         CabinRules.Name(item),
-                        Standard: false,
+                        Included: false,
                         Fitted: fitted,
-                        InstalledUsd: offer?.InstalledUsd ?? 0,
-                        MonthlyUsd: offer?.MonthlyUsd ?? 0,
+                        Price: offer?.InstalledUsd ?? 0,
+                        MonthlyFee: offer?.MonthlyUsd ?? 0,
                         ShopDays: offer?.ShopDays ?? 0,
                         PlanRunning: choice?.PlanRunning ?? false,
-                        ValueUsd: a.RentedFromAircraftId is null && choice is not null ? CabinRules.FittedValue(choice.PricePaid, (now - choice.InstalledUtc).TotalDays / 365.25, profile, clock) : 0,
+                        Value: a.RentedFromAircraftId is null && choice is not null ? CabinRules.FittedValue(choice.PricePaid, (now - choice.InstalledUtc).TotalDays / 365.25, options, fleet) : 0,
                         Blockers: blockers));
                 }
             }
 
             // A null cost marks an airport without cabin cleaners.
-            var cleanCost = await CleanCostAsync(db, a, a.LocationIcao, ct);
+            var cleanCost = await ResolveTurnaroundCostAsync(db, a, a.LocationIcao, ct);
             // A movement reason takes precedence over the missing-cleaners message.
             var movableClean = MovableBlocker(a, false, now, "clean it")
                 ?? (cleanCost is null ? $"{a.LocationIcao} has no cabin cleaners." : null);
@@ -136,7 +136,7 @@ public sealed partial class CabinService : ICabinService
                 a.RentedFromAircraftId is not null ? $"Its owner, {leasedOut.GetValueOrDefault(a.Id, "who rents it to you")}, fitted its cabin, which goes with it while you rent it. They pay the Wi-Fi plan, and the cleans your flights run up are yours." : CabinRules.CanBeFitted(a.Tenure) ? null : CantFit(a.Tenure),
                 a.FlightsSinceClean,
                 a.CleanWhenDue,
-                CabinRules.CleanDue(a.FlightsSinceClean, profile),
+                CabinRules.CleanDue(a.FlightsSinceClean, options),
                 cleanCost,
                 movableClean));
         }

@@ -58,7 +58,7 @@ public sealed partial class CabinService(IDbContextFactory<SaveDbContext> saveFa
     /// whose Item matches.
     /// </summary>
     private static bool Has(Aircraft a, CabinItem item, IEnumerable<AircraftOption> fitted)
-        => item == CabinItem.FullCabin ? a.ExecutiveLayout : fitted.Any(o => o.Item == item);
+        => item == CabinItem.ExecutiveLayout ? a.ExecutiveLayout : fitted.Any(o => o.Item == item);
 
     /// <summary>Why the aircraft can't be worked on right now, or null when it can: not out to a
     /// renter, not flying, not on its way somewhere, and not dispatched for a trip leg.</summary>
@@ -90,17 +90,17 @@ public sealed partial class CabinService(IDbContextFactory<SaveDbContext> saveFa
         // With no offer, the cash check below is skipped too, since there is no price to compare.
         if (offer is null)
             blockers.Add("The " + a.Type.DisplayName + " can't have it.");
-        else if (has && item != CabinItem.FullCabin)
+        else if (has && item != CabinItem.ExecutiveLayout)
             blockers.Add(a.Registration + " has it already.");
         if (!atShop)
             blockers.Add(a.LocationIcao + " has no shop for this: bring " + a.Registration + " to an airport that has one.");
         // Re-fitting the executive layout still costs, because that switches it back. Example:
         // installed 5,000 plus monthly 200 needs 5,200 in cash.
-        if (offer is not null && (!has || item == CabinItem.FullCabin) && cash < Upfront(offer))
+        if (offer is not null && (!has || item == CabinItem.ExecutiveLayout) && cash < Upfront(offer))
             blockers.Add($"Needs {Usd.Text(Upfront(offer))}; you have {Usd.Text(cash)}.");
         // Party sizes only matter when the layout is going in, since switching back to the most
         // seats can only add seats.
-        if (item == CabinItem.FullCabin && !has && parties is not null)
+        if (item == CabinItem.ExecutiveLayout && !has && parties is not null)
             blockers.AddRange(LayoutBlockers(a, parties));
         return blockers;
     }
@@ -114,7 +114,7 @@ public sealed partial class CabinService(IDbContextFactory<SaveDbContext> saveFa
     {
         // Example: if the executive layout seats 8, a scheduled trip for 10 blocks it and a party
         // of 8 does not.
-        var seats = CabinRules.Seats(a.Type, executive: true);
+        var seats = CabinRules.Seats(a.Type, executiveLayout: true);
         if (parties.Scheduled > seats)
             yield return $"{a.Registration} has a trip for {parties.Scheduled} on the schedule, and the executive layout seats {seats}.";
         if (parties.Bid > seats)
@@ -159,10 +159,10 @@ public sealed partial class CabinService(IDbContextFactory<SaveDbContext> saveFa
         var offer = CabinRules.Offer(item, a.Type, options);
         var dispatched = await db.TripLegs.AnyAsync(l => l.AircraftId == a.Id && l.Status == LegStatus.Dispatched, ct);
         // The seat bills are read for just the one aircraft, never the fleet.
-        var layout = item == CabinItem.FullCabin;
+        var layout = item == CabinItem.ExecutiveLayout;
         // When there is no entry for the aircraft, GetValueOrDefault gives null and the layout's
         // party checks are skipped.
-        var parties = layout && !has ? (await PartiesAsync(db, [a.Id], ct)).GetValueOrDefault(a.Id) : null;
+        var parties = layout && !has ? (await ListOngoingPartiesAsync([a.Id], db, ct)).GetValueOrDefault(a.Id) : null;
         var now = Now;
         var blockers = InstallBlockers(a, item, offer, has,
             await shops.AtShopAsync(a.LocationIcao, ct),

@@ -165,7 +165,7 @@ public static class FirmAccountStore
             // no line.
             if (!open.Contains(account.CompanyId) || Firms.Lapses(account, now, o))
             {
-                Firms.Resolve(account, AccountRisk.Quiet, now);
+                Firms.Resolve(account, AccountRisk.Lapsed, now);
                 continue;
             }
 
@@ -245,7 +245,7 @@ public static class FirmAccountStore
         // Watches resolve Quiet without LoseAsync, so no loyalty is charged and no desk moves.
         foreach (var account in books)
         {
-            Firms.Resolve(account, AccountRisk.Quiet, now);
+            Firms.Resolve(account, AccountRisk.Lapsed, now);
             account.UpdatedUtc = now;
         }
 
@@ -282,7 +282,7 @@ public static class FirmAccountStore
         // An empty region id becomes null. The ident combines firm, company and the day, so posts
         // for the same pair on the same day share one ident.
         await newswire.PostAsync(save, NewsPost.Airport(firm.HqIcao, firm.RegionId.Length > 0 ? firm.RegionId : null, PreferredKind, line,
-            ident: $"{PreferredKind}:{firm.Id:N}:{companyId:N}:{now:yyyyMMdd}") with
+            key: $"{PreferredKind}:{firm.Id:N}:{companyId:N}:{now:yyyyMMdd}") with
         { Weight = o.News.Weight, AtUtc = now }, ct);
     }
 
@@ -300,7 +300,7 @@ public static class FirmAccountStore
             Firms.PublicName(firm, Firms.DiscretionOf(firm, newswire.Options.ClientStories)), place, icao);
         // The ident has no day part, so every post for a firm at a port carries the same ident. No
         // region is passed.
-        await newswire.PostAsync(save, NewsPost.Airport(icao, null, OfficeKind, line, ident: $"{OfficeKind}:{firm.Id:N}:{icao}") with
+        await newswire.PostAsync(save, NewsPost.Airport(icao, null, OfficeKind, line, key: $"{OfficeKind}:{firm.Id:N}:{icao}") with
         { Weight = o.News.Weight, AtUtc = now }, ct);
     }
 
@@ -458,7 +458,7 @@ public static class FirmAccountStore
         var open = save.Companies.IgnoreQueryFilters(["Company"]).Where(c => c.DeletedUtc == null).Select(c => c.Id);
         // Held agreements naming an open company, with each company taken once.
         var fly = await save.TravelAgreements.AsNoTracking().IgnoreQueryFilters(["Company"])
-            .Where(x => x.FirmId == firm.Id && x.Status == TravelAgreementStatus.Held
+            .Where(x => x.FirmId == firm.Id && x.Status == AgreementStatus.Active
                 && x.CompanyId != null && open.Contains(x.CompanyId.Value))
             .Select(x => x.CompanyId!.Value).Distinct().ToListAsync(ct);
         foreach (var holder in fly)

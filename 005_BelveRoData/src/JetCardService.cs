@@ -70,10 +70,10 @@ public sealed class JetCardService : IJetCardService
         // Looks across every company, because the agreement id alone picks the card, and takes the
         // first used card of that agreement.
         var card = await db.JetCards.IgnoreQueryFilters(["Company"])
-            .FirstOrDefaultAsync(c => c.AgreementId == agreementId && c.Status == JetCardStatus.Ended, ct);
+            .FirstOrDefaultAsync(c => c.AgreementId == agreementId && c.Status == JetCardStatus.Active, ct);
         // Returns End's news line; the card is only ended and refunded here, and the caller's save
         // commits it.
-        return card is { Status: JetCardStatus.Ended } ? End(db, card, why, now) : null;
+        return card is { Status: JetCardStatus.Active } ? End(db, card, why, now) : null;
     }
 
     // A call on a block's card is counted on its travel agreement.
@@ -94,7 +94,7 @@ public sealed class JetCardService : IJetCardService
     internal static async Task<IReadOnlyList<(Guid CompanyId, string Text)>> EndUsedBlocksAsync(SaveDbContext db,
         DateTime now, CancellationToken ct) =>
         (await db.JetCards.IgnoreQueryFilters(["Company"])
-            .Where(c => c.AgreementId != null && c.Status == JetCardStatus.Ended && c.HoursLeft <= 0)
+            .Where(c => c.AgreementId != null && c.Status == JetCardStatus.Active && c.HoursLeft <= 0)
             .ToListAsync(ct))
         .Select(c => (c.CompanyId, End(db, c, JetCardEnd.Used, now))).ToList();
 
@@ -154,7 +154,7 @@ public sealed class JetCardService : IJetCardService
         // so they show up here too.
         var cards = await db.JetCards.AsNoTracking()
             .Where(c => (c.Status == JetCardStatus.Offered && c.OfferExpiresUtc > now)
-                        || c.Status == JetCardStatus.Ended
+                        || c.Status == JetCardStatus.Active
                         || (c.EndedUtc != null && c.EndedUtc >= keepFrom))
             .ToListAsync(ct);
         // The balance entries are summed in memory, and the total is clamped at zero when shown.
@@ -198,7 +198,7 @@ public sealed class JetCardService : IJetCardService
         // One used card per client, except the card this offer renews, which RollRenewedAsync ends
         // below. Firm cards with no ClientId skip this check.
         if (card.ClientId is { } holderId && await db.JetCards.AnyAsync(c => c.ClientId == holderId
-                && c.Status == JetCardStatus.Ended && c.Id != card.RenewsCardId, ct))
+                && c.Status == JetCardStatus.Active && c.Id != card.RenewsCardId, ct))
             return new[] { $"{card.HolderName} holds a card with the company already." };
         var held = BalanceSheet.CardBalancesHeld((await db.LedgerEntries.AsNoTracking()
             .Where(e => e.Category == LedgerCategory.JetCardBalance).Select(e => e.Amount)
@@ -209,7 +209,7 @@ public sealed class JetCardService : IJetCardService
             return new[] { "The company isn't worth its card balances with this one in." };
         // The card runs from now: its sale date and expiry are both taken from this one clock
         // read.
-        card.Status = JetCardStatus.Ended;
+        card.Status = JetCardStatus.Active;
         card.SoldUtc = now;
         card.ExpiresUtc = JetCards.ExpiresUtc(now, _options);
         card.UpdatedUtc = now;
@@ -355,7 +355,7 @@ public sealed class JetCardService : IJetCardService
         // One untracked read of every used card in every company, for the sweep to look up in
         // memory.
         return new JetCardHolders(await db.JetCards.IgnoreQueryFilters(["Company"]).AsNoTracking()
-            .Where(c => c.Status == JetCardStatus.Ended).ToListAsync(ct));
+            .Where(c => c.Status == JetCardStatus.Active).ToListAsync(ct));
     }
 
     // Books a call as a booked trip under the lock a caller holds. The slot
@@ -519,10 +519,10 @@ public sealed class JetCardService : IJetCardService
         // holdsCard and offerOpen run under the default query filters, while the management check
         // looks across all companies. An open offer for any client blocks a new one.
         var holdsCard = await db.JetCards.AnyAsync(c => c.ClientId == client.Id
-            && c.Status == JetCardStatus.Ended, ct);
+            && c.Status == JetCardStatus.Active, ct);
         var onAccount = await db.ManagementAgreements.IgnoreQueryFilters(["Company"]).AnyAsync(a =>
-            a.ClientId == client.Id && (a.Status == ManagementStatus.Prevailing
-                || a.Status == ManagementStatus.Suspended), ct);
+            a.ClientId == client.Id && (a.Status == ManagementStatus.Active
+                || a.Status == ManagementStatus.Notice), ct);
         var offerOpen = await db.JetCards.AnyAsync(c => c.Status == JetCardStatus.Offered
             && c.OfferExpiresUtc > now, ct);
         // Any blocker reason from the check means no offer; the sub-charter switch counts as on
@@ -539,7 +539,7 @@ public sealed class JetCardService : IJetCardService
             .TryGetValue(cardClass, out var profile) ? profile.MaxPax : 0;
         var card = new JetCard
         {
-            CompanyId = company.Id, Status = JetCardStatus.Offered, Source = JetCardSource.Purchased,
+            CompanyId = company.Id, Status = JetCardStatus.Offered, Source = JetCardSource.Offer,
             ClientId = client.Id, HolderName = client.Name, CardClass = cardClass, Seats = seats,
             Hours = _options.Hours, HoursLeft = _options.Hours, RatePerHour = rate, Price = price,
             HomeIcao = company.HomeBaseIcao ?? "", OfferedUtc = now,
@@ -559,7 +559,7 @@ public sealed class JetCardService : IJetCardService
 
     /// <summary>The holder ids of the used cards.</summary>
     public static async Task<HashSet<Guid>> HolderIdsAsync(SaveDbContext db, CancellationToken ct) =>
-        (await db.JetCards.IgnoreQueryFilters(["Company"]).AsNoTracking().Where(c => c.Status == JetCardStatus.Ended)
+        (await db.JetCards.IgnoreQueryFilters(["Company"]).AsNoTracking().Where(c => c.Status == JetCardStatus.Active)
         .Select(c => c.FirmId ?? c.ClientId).ToListAsync(ct)).OfType<Guid>().ToHashSet();
 
     // A call nobody flew: a strike on its card, which ends it past the
@@ -568,12 +568,12 @@ public sealed class JetCardService : IJetCardService
     {
         var badge = await CardOfAsync(db, trip, ct);
         // Only a used card takes a strike; a call on an ended card changes nothing.
-        if (badge is null || badge.Status != JetCardStatus.Ended) return null;
+        if (badge is null || badge.Status != JetCardStatus.Active) return null;
         badge.CallsMissed++;
         badge.UpdatedUtc = Now;
         // Once the miss count reaches the programme's limit, the card ends with its hours refunded
         // and the news line is returned.
-        return JetCards.EndsAfterMiss(badge.CallsMissed, _options) ? End(db, badge, JetCardEnd.CallsMissed, Now) : null;
+        return JetCards.EndsAfterMiss(badge.CallsMissed, _options) ? End(db, badge, JetCardEnd.Misses, Now) : null;
     }
 
     /// <summary>The company is closing: its open offers lapse and its used
@@ -584,7 +584,7 @@ public sealed class JetCardService : IJetCardService
         // Runs under the default query filters and does not save. Offers lapse with no ledger
         // lines, and used cards go through End and are refunded.
         foreach (var card in await db.JetCards.Where(c => c.CompanyId == companyId
-                     && (c.Status == JetCardStatus.Ended || c.Status == JetCardStatus.Offered)).ToListAsync(ct))
+                     && (c.Status == JetCardStatus.Active || c.Status == JetCardStatus.Offered)).ToListAsync(ct))
             if (card.Status == JetCardStatus.Offered)
             {
                 card.Status = JetCardStatus.Lapsed;
@@ -606,7 +606,7 @@ public sealed class JetCardService : IJetCardService
         var price = JetCards.Price(rate, hours);
         var card = new JetCard
         {
-            CompanyId = companyId, Status = JetCardStatus.Ended, Source = JetCardSource.Membership,
+            CompanyId = companyId, Status = JetCardStatus.Active, Source = JetCardSource.Tender,
             FirmId = firmId, HolderName = holderName, CardClass = cardClass, Seats = seats,
             Hours = hours, HoursLeft = hours, RatePerHour = rate, Price = price,
             HomeIcao = homeIcao, OfferedUtc = startsUtc, SoldUtc = startsUtc, ExpiresUtc = expiresUtc,
@@ -631,8 +631,8 @@ public sealed class JetCardService : IJetCardService
         var now = Now;
         var lines = new List<(Guid, string)>();
         foreach (var card in await db.JetCards.IgnoreQueryFilters(["Company"])
-                     .Where(c => c.FirmId == firmId && c.Status == JetCardStatus.Ended).ToListAsync(ct))
-            lines.Add((card.CompanyId, End(db, card, JetCardEnd.FirmClosed, now)));
+                     .Where(c => c.FirmId == firmId && c.Status == JetCardStatus.Active).ToListAsync(ct))
+            lines.Add((card.CompanyId, End(db, card, JetCardEnd.Fold, now)));
         return lines;
     }
 
@@ -687,7 +687,7 @@ public sealed class JetCardService : IJetCardService
         // Nothing happens unless the renewed card is still in use; an old card already ended adds
         // no hours.
         if (card.RenewsCardId is not { } oldId
-            || await db.JetCards.FirstOrDefaultAsync(c => c.Id == oldId && c.Status == JetCardStatus.Ended, ct) is not { } old)
+            || await db.JetCards.FirstOrDefaultAsync(c => c.Id == oldId && c.Status == JetCardStatus.Active, ct) is not { } old)
             return;
         // The old hours are converted from the old rate to the new one by RolledHours and rounded
         // to two places.

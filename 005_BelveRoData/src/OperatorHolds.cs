@@ -62,7 +62,7 @@ public static class OperatorHolds
 
         // Trips under way. Projected to the columns needed for the last landing time.
         var trips = await db.Trips.IgnoreQueryFilters(["Company"]).AsNoTracking()
-            .Where(t => t.Status == TripStatus.Flying || t.Status == TripStatus.Landed)
+            .Where(t => t.Status == TripStatus.Taken)
             .Where(t => (t.OperatorId != null && operatorIds.Contains(t.OperatorId.Value))
                      || (t.OperatorAircraftId != null && aircraftIds.Contains(t.OperatorAircraftId.Value)))
             .Select(t => new Trip
@@ -95,7 +95,7 @@ public static class OperatorHolds
         {
             var held = await db.Trips.IgnoreQueryFilters(["Company"]).AsNoTracking()
                 .Where(t => t.OperatorAircraftId != null && aircraftIds.Contains(t.OperatorAircraftId.Value)
-                         && (t.Status == TripStatus.Open || t.Status == TripStatus.Reserved || t.Status == TripStatus.Booked))
+                         && (t.Status == TripStatus.Open || t.Status == TripStatus.Accepted || t.Status == TripStatus.Booked))
                 .Select(t => new { t.OperatorId, t.OperatorAircraftId, t.Status, t.DepartureWindowStartUtc, t.ExpiresUtc })
                 .ToListAsync(ct);
             // A Scheduled trip is held from the start of its departure window, while Offered and
@@ -106,7 +106,7 @@ public static class OperatorHolds
                 t.ExpiresUtc is { } expires && expires > now ? expires : DateTime.MaxValue)));
 
             var runs = await db.Subcharters.IgnoreQueryFilters(["Company"]).AsNoTracking()
-                .Where(s => s.Status == SubcharterStatus.Confirmed || s.Status == SubcharterStatus.InFlight)
+                .Where(s => s.Status == SubcharterStatus.Confirmed || s.Status == SubcharterStatus.Flying)
                 .Where(s => aircraftIds.Contains(s.OperatorAircraftId))
                 .Select(s => new { s.OperatorId, s.OperatorAircraftId, s.ConfirmedUtc, s.LastLandsUtc, s.PlanJson })
                 .ToListAsync(ct);
@@ -117,7 +117,7 @@ public static class OperatorHolds
                 // fallback.
                 var plan = SubcharterService.PlanOf(s.PlanJson);
                 return new CapacityHold(s.OperatorId, s.OperatorAircraftId, s.ConfirmedUtc,
-                    plan is not null ? plan.HoldsUntilUtc(subcharters) : s.LastLandsUtc.AddHours(2d));
+                    plan is not null ? Subcharters.HoldsUntilUtc(plan, subcharters ?? new()) : s.LastLandsUtc.AddHours(2d));
             }));
         }
 

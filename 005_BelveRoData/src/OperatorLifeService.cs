@@ -41,7 +41,7 @@ public sealed partial class OperatorLifeService(
     /// </summary>
     private readonly Newswire? _newswire = newswire;
 
-    private static readonly TripStatus[] Done = [TripStatus.Completed, TripStatus.Denied];
+    private static readonly TripStatus[] Done = [TripStatus.Completed, TripStatus.Cancelled];
 
     /// <summary>Whether the month runs at all — Operators master switch and ours.</summary>
     public bool On => _options.Enabled && _operators is { Enabled: true };
@@ -310,4 +310,50 @@ public sealed partial class OperatorLifeService(
     /// </summary>
     private static OperatorMonthState State(Operator o, bool free)
         => new(o.Id, o.Health, o.StrugglingDays, o.DaysInRed, o.Cash, o.Fleet.Count, free && !o.AcquiredByCompanyId.HasValue && o.Fleet.All(a => !a.RentedByCompanyId.HasValue));
+
+    /// <summary>The operators' aircraft tied up now: committed to a trip or a leg flown for another
+    /// card (<see cref="OperatorHolds"/>), or held by a live sub-charter.</summary>
+    internal static async Task<HashSet<Guid>> HeldAircraftAsync(SaveDbContext db, List<Operator> ops, DateTime now, CancellationToken ct)
+    {
+        var holds = await OperatorHolds.ReadAsync(db, now, ops.Select(o => o.Id).ToList(),
+            ops.SelectMany(o => o.Fleet).Select(a => a.Id).ToList(), ct);
+        var held = holds.Where(h => h.AircraftId is not null && h.FromUtc <= now && h.UntilUtc > now)
+            .Select(h => h.AircraftId!.Value).ToHashSet();
+        held.UnionWith(await SubcharterService.HeldAircraftAsync(db, now, ct));
+        return held;
+    }
+
+    /// <summary>The operators free to take part in a merger: none of their trips is still running
+    /// (every one is done or has lapsed).</summary>
+    private static async Task<HashSet<Guid>> FreeAsync(SaveDbContext db, List<Operator> ops, DateTime now, CancellationToken ct)
+    {
+        var ids = ops.Select(o => o.Id).ToList();
+        var busy = await db.Trips.IgnoreQueryFilters(["Company"]).AsNoTracking()
+            .Where(t => t.OperatorId != null && ids.Contains(t.OperatorId.Value) && !Done.Contains(t.Status)
+                && (t.ExpiresUtc == null || t.ExpiresUtc > now))
+            .Select(t => t.OperatorId!.Value).Distinct().ToListAsync(ct);
+        return ids.Except(busy).ToHashSet();
+    }
+
+    /// <summary>The buyer takes over the bought house: its aircraft and cash pass to the buyer, its
+    /// bases close, and it folds as merged into the buyer, with a news line.</summary>
+    private static Task MergeAsync(SaveDbContext save, Operator buyer, Operator bought, List<OperatorStation> stations,
+        DateTime now, List<NewsPost> lines, CancellationToken ct)
+    {
+        ct.ThrowIfCancellationRequested();
+        var planes = bought.Fleet.ToList();
+        foreach (var a in planes) { a.OperatorId = buyer.Id; buyer.Fleet.Add(a); }
+        bought.Fleet.Clear();
+        buyer.Cash += bought.Cash;
+        bought.Cash = 0;
+        foreach (var st in stations.Where(x => x.OperatorId == bought.Id).ToList())
+        { st.ClosedUtc = now; stations.Remove(st); }
+        bought.FoldedUtc = now;
+        bought.MergedIntoId = buyer.Id;
+        bought.MergedUtc = now;
+        lines.Add(Line(buyer, buyer.HomeIcao, "operator.merged",
+            $"{buyer.Name} buys out {bought.Name}: {NewsText.Number(planes.Count)} aircraft join its fleet",
+            $"operator.merged:{buyer.Id:N}:{bought.Id:N}", 50));
+        return Task.CompletedTask;
+    }
 }

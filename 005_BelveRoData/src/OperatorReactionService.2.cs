@@ -31,7 +31,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         var r = await db.OperatorReactions.FirstOrDefaultAsync(x => x.Id == reactionId && x.CompanyId == company.Id, ct);
         if (r is null) return (false, "That offer isn't yours.");
         // An offer expiring exactly at now already counts as closed.
-        if (r.Status is not OperatorReactionStatus.Active || r.ExpiresUtc <= now)
+        if (r.Status is not OperatorReactionStatus.Offered || r.ExpiresUtc <= now)
             return (false, "That offer is closed.");
         // The offer is marked Superseded and saved, even though the call reports failure.
         var held = await db.Operators.AnyAsync(o => o.Id == r.OperatorId && o.FoldedUtc != null, ct);
@@ -57,13 +57,13 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
                 r.Status = OperatorReactionStatus.Accepted;
                 // Now is fixed above, so this equals the end date passed to PartnerAsync.
                 r.UntilUtc = now.AddDays(_options.Partnership.Days);
-                line = $"{r.OperatorName} is your partner until {r.UntilUtc!.Value.ToString("d MMM", Inv)}. Its overflow comes to you first.";
+                line = $"{r.OperatorName} is your partner until {r.UntilUtc!.Value.ToString("d MMM", System.Globalization.CultureInfo.InvariantCulture)}. Its overflow comes to you first.";
                 break;
             case OperatorReactionKind.Partnership when a is "decline":
                 r.Status = OperatorReactionStatus.Declined;
                 line = $"You declined {r.OperatorName}'s partnership.";
                 break;
-            case OperatorReactionKind.PilotStay when a is "match" or "bonus" or "letgo":
+            case OperatorReactionKind.Poach when a is "match" or "bonus" or "letgo":
             {
                 // The pilot may be gone already (poached to somewhere else, or furloughed): the ask then
                 // tidies itself away rather than letting the player resolve a pilot not there to move.
@@ -92,7 +92,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
                 else if (a == "bonus")
                 {
                     var bonus = OperatorReactionRules.StayBonus(pilot.MonthlySalary, _options.Poach);
-                    var cash = await CashAsync(db, ct);
+                    var cash = await LedgerQueries.CashAsync(db, ct);
                     // A bonus equal to cash is allowed. On rejection nothing is saved and the
                     // offer stays open.
                     if (bonus > cash)
@@ -104,7 +104,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
                         CompanyId = company.Id, OccurredUtc = now, Category = LedgerCategory.CrewPay,
                         Amount = -bonus, Description = $"Stay bonus: {pilot.Name}",
                     });
-                    r.Status = OperatorReactionStatus.BonusPaid;
+                    r.Status = OperatorReactionStatus.Bonus;
                     r.Amount = bonus;
                     line = $"{pilot.Name} stays for a bonus of {Usd.Text(bonus)}.";
                 }
@@ -125,12 +125,12 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         r.AnsweredUtc = now;
 
         // You sorted this pilot: any other open ask for the same pilot closes with it.
-        if (r.Kind == OperatorReactionKind.PilotStay && r.CrewMemberId is { } sortedPilot)
+        if (r.Kind == OperatorReactionKind.Poach && r.CrewMemberId is { } sortedPilot)
         {
             // Runs for match, bonus and letgo alike, so no second offer for this pilot can be
             // answered afterwards.
             var rest = await db.OperatorReactions.Where(x => x.Id != r.Id && x.CompanyId == company.Id
-                && x.CrewMemberId == sortedPilot && x.Status == OperatorReactionStatus.Active).ToListAsync(ct);
+                && x.CrewMemberId == sortedPilot && x.Status == OperatorReactionStatus.Offered).ToListAsync(ct);
             foreach (var other in rest) { other.Status = OperatorReactionStatus.Ended; other.AnsweredUtc = now; }
         }
         // One save commits the answer, pilot changes, ledger entry and superseded offers together.

@@ -16,12 +16,12 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         var gone = db.Operators.Where((Operator o) => o.FoldedUtc != null).Select((Operator o) => o.Id);
         // ExecuteUpdateAsync runs straight in the database, so these rows are already Withdrawn
         // when the next query runs and are never also expired or lapsed.
-        await Rows(db).Where((OperatorReaction r) => gone.Contains(r.OperatorId) && (r.Status == OperatorReactionStatus.Offered || r.Status == OperatorReactionStatus.Seen || r.Status == OperatorReactionStatus.Held)).ExecuteUpdateAsync(delegate(UpdateSettersBuilder<OperatorReaction> set)
+        await Rows(db).Where((OperatorReaction r) => gone.Contains(r.OperatorId) && (r.Status == OperatorReactionStatus.Active || r.Status == OperatorReactionStatus.Offered)).ExecuteUpdateAsync(delegate(UpdateSettersBuilder<OperatorReaction> set)
         {
-            set.SetProperty((OperatorReaction r) => r.Status, OperatorReactionStatus.Withdrawn);
-            set.SetProperty((OperatorReaction r) => r.ResolvedUtc, now);
+            set.SetProperty((OperatorReaction r) => r.Status, OperatorReactionStatus.Ended);
+            set.SetProperty((OperatorReaction r) => r.AnsweredUtc, now);
         }, ct);
-        List<OperatorReaction> list = await Rows(db).Where((OperatorReaction r) => ((r.Status == OperatorReactionStatus.Offered || r.Status == OperatorReactionStatus.Seen) && r.UntilUtc < now) || (r.Status == OperatorReactionStatus.Held && r.ExpiresUtc < now)).ToListAsync(ct);
+        List<OperatorReaction> list = await Rows(db).Where((OperatorReaction r) => (r.Status == OperatorReactionStatus.Active && r.UntilUtc < now) || (r.Status == OperatorReactionStatus.Offered && r.ExpiresUtc < now)).ToListAsync(ct);
         // The withdrawal is already stored, so returning early loses nothing.
         if (list.Count == 0)
         {
@@ -30,14 +30,14 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         foreach (OperatorReaction item in list)
         {
             OperatorReactionStatus status = item.Status;
-            if (status == OperatorReactionStatus.Offered || status == OperatorReactionStatus.Seen)
+            if (status == OperatorReactionStatus.Active)
             {
-                item.Status = OperatorReactionStatus.Expired;
+                item.Status = OperatorReactionStatus.Ended;
                 continue;
             }
-            // Only Held reactions reach here, overdue by ExpiresUtc rather than UntilUtc.
+            // Only Offered reactions reach here, overdue by ExpiresUtc rather than UntilUtc.
             item.Status = OperatorReactionStatus.Lapsed;
-            if (item.Kind != OperatorReactionKind.PoachCounter || !item.CrewMemberId.HasValue)
+            if (item.Kind != OperatorReactionKind.Poach || !item.CrewMemberId.HasValue)
             {
                 continue;
             }
@@ -47,7 +47,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
             CrewMember? e = await db.Crew.IgnoreQueryFilters(["Company"]).FirstOrDefaultAsync((CrewMember x) => x.Id == crewId && x.CompanyId == item.CompanyId, ct);
             // An existing leaving date is kept. With NoticeDays of 14, the crew member leaves 14
             // days after now.
-            if (e != null && e.Status == CrewStatus.Gone && !e.LeavesUtc.HasValue)
+            if (e != null && e.Status == CrewStatus.Hired && !e.LeavesUtc.HasValue)
             {
                 e.LeavesUtc = now.AddDays(_options.Poach.NoticeDays);
             }

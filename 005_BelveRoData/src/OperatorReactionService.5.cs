@@ -40,8 +40,8 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         // Visible operators come first by contact bonus, then by larger fleet; the final order by
         // Id makes ties come out the same on every roll.
         var ranked = ops
-            .Where(o => RelationCalculator.VisibleTo(company.CompanyId, o.ControllingCompanyId, standing.GetValueOrDefault(o.OwnerCompanyId), store?.Options, seed))
-            .OrderByDescending(o => RelationCalculator.ContactBonus(standing.GetValueOrDefault(o.OwnerCompanyId), store?.Options))
+            .Where(o => CanAct(standing, o))
+            .OrderByDescending(o => ScoreOf(standing, o))
             .ThenByDescending(o => o.Fleet.Count)
             .ThenBy(o => o.Id)
             .ToList();
@@ -64,15 +64,15 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         {
             // The first ranked operator undercuts your recent routes.
             OperatorReactionKind.Undercut when ranked.FirstOrDefault() is { } op =>
-                await Undercut(db, company, region, op, now, _logger, key, month, seed, ct),
+                await Undercut(db, company, region, op, now, log, key, month, seed, ct),
             // A rival opens a base at your home field.
-            OperatorReactionKind.Base => await RivalBase(db, company, region, ops, ranked, now, _logger, month, ct),
+            OperatorReactionKind.Based => await RivalBase(db, company, region, ops, ranked, now, log, month, ct),
             // An operator offers you a partnership, answered on its page.
-            OperatorReactionKind.Partner => Partner(company, ops, standing, store, now, _logger, month, seed),
+            OperatorReactionKind.Partnership => Partner(company, ops, standing, store, now, log, month, seed),
             // The richest operator offers one of your crew a raise.
-            OperatorReactionKind.Poach when await PoachableAsync(db, company.CompanyId, now, ct) is { } target
+            OperatorReactionKind.Poach when await CrewApproachAsync(db, company.CompanyId, now, ct) is { } target
                 && ranked.Where(o => o.Cash > 0m).OrderByDescending(o => o.Cash).ThenBy(o => o.Id).FirstOrDefault() is { } raider =>
-                Poach(company, target, raider, now, _logger, key, month, seed),
+                Poach(company, target, raider, now, log, key, month, seed),
             _ => null,
         };
         if (post is not null)
@@ -90,14 +90,14 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
                     await _wire.PostAsync(db, post, ct);
                 }
             }
-            return _logger;
+            return log;
         }
         return null;
     }
 
     private async Task<NewsPost?> Undercut(SaveDbContext db, CompanyShare company, MarketRegion region, Operator op, DateTime now, OperatorReaction _logger, string key, DateTime month, long seed, CancellationToken ct)
     {
-        IReadOnlyList<string> routes = await RoutesAsync(db, company.CompanyId, region.RegionId, now, ct);
+        IReadOnlyList<string> routes = await TopUndercutRoutesAsync(region.RegionId, company.CompanyId, now, db, ct);
         // With no recent routes in the region there is nothing to undercut, so no reaction is
         // recorded.
         if (routes.Count == 0)
@@ -118,7 +118,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         _logger.Routes = string.Join(';', routes);
         // "0.#" with Inv prints 12.5 as "12.5" and 12.0 as "12". The last argument ties the story
         // to operator, company and month.
-        return NewsPost.Company(company.CompanyId, "rival.undercut", $"{op.Name} prices {pct.ToString("0.#", Inv)}% under you on {string.Join(", ", routes.Select(r => r.Replace("-", " to ")))} for {_options.Undercut.Days} days", $"rival.undercut:{op.Id:N}:{company.CompanyId:N}:{month:yyyyMM}") with
+        return NewsPost.Company(company.CompanyId, "rival.undercut", $"{op.Name} prices {pct.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)}% under you on {string.Join(", ", routes.Select(r => r.Replace("-", " to ")))} for {_options.Undercut.Days} days", $"rival.undercut:{op.Id:N}:{company.CompanyId:N}:{month:yyyyMM}") with
         {
             Tone = "Warn",
             Weight = 55,
@@ -184,15 +184,15 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
     {
         // Partnerships need the relation store and its options enabled; otherwise this kind yields
         // nothing.
-        if (store?.Options is not { Enabled: true } _options)
+        if (store?.Options is not { Enabled: true })
         {
             return null;
         }
         // Same ranking as RollAsync, but with the enabled options passed explicitly, taking only
         // the top operator.
         Operator? partner = ops
-            .Where(o => RelationCalculator.VisibleTo(company.CompanyId, o.ControllingCompanyId, standing.GetValueOrDefault(o.OwnerCompanyId), _options, seed))
-            .OrderByDescending(o => RelationCalculator.ContactBonus(standing.GetValueOrDefault(o.OwnerCompanyId), _options))
+            .Where(o => IsNeutralAndSound(standing, o))
+            .OrderByDescending(o => ScoreOf(standing, o))
             .ThenByDescending(o => o.Fleet.Count)
             .ThenBy(o => o.Id)
             .FirstOrDefault();
@@ -226,7 +226,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         _logger.CrewMemberId = member.Id;
         _logger.CrewName = member.Name;
         // The story is keyed by raider, crew member and month rather than by company.
-        return NewsPost.Company(company.CompanyId, "crew.poach", $"{raider.Name} offers {member.Name} a {pct.ToString("0.#", Inv)}% raise to join them. Match it, keep them with a bonus or let them go, on its page", $"crew.poach:{raider.Id:N}:{member.Id:N}:{month:yyyyMM}") with
+        return NewsPost.Company(company.CompanyId, "crew.poach", $"{raider.Name} offers {member.Name} a {pct.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)}% raise to join them. Match it, keep them with a bonus or let them go, on its page", $"crew.poach:{raider.Id:N}:{member.Id:N}:{month:yyyyMM}") with
         {
             Tone = "Warn",
             Weight = 60,

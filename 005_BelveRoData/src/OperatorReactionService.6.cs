@@ -30,16 +30,16 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         // both execute in one round trip.
         var approached = Rows(db)
             .Where(r => r.CompanyId == companyId
-                && r.Kind == OperatorReactionKind.Staff
+                && r.Kind == OperatorReactionKind.Poach
                 && r.CrewMemberId != null
                 && (r.Status == OperatorReactionStatus.Offered
-                    || ((r.Status == OperatorReactionStatus.Declined || r.Status == OperatorReactionStatus.Blocked)
+                    || ((r.Status == OperatorReactionStatus.Declined || r.Status == OperatorReactionStatus.LetGo)
                         && r.AnsweredUtc > yearAgo)))
             .Select(r => r.CrewMemberId!.Value); // one per row, not a HashSet: Contains translates to SQL from this
         // Returns null when nobody passes every condition; equal hours fall back to the lowest Id,
         // so repeated calls return the same person.
         return await db.Crew.IgnoreQueryFilters(["Company"]) // the company is in the filter's chain
-            .Where(c => c.CompanyId == companyId && c.Status == CrewStatus.Working
+            .Where(c => c.CompanyId == companyId && c.Status == CrewStatus.Hired
                 && c.LeavesUtc == null && c.MonthlySalary > 0 // hourly people were hired by the hour, and carry no contract to offer terms against
                 && c.HiredUtc != null && c.HiredUtc <= hiredBefore
                 && !approached.Contains(c.Id))
@@ -69,11 +69,11 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
 
         if (operators.Count > 0)
         {
-            var shares = await SharesAsync(db, regionId, operators, now, ct);
+            var shares = await CompanySharesAsync(db, regionId, operators, now, ct);
             long seed = await _seeds.SeedAsync(ct);
             // Either step may yield null, and then nothing is added and the result stays empty.
             if (OperatorReactionRules.Pick(shares, regionId, month, seed, _options) is { } pick
-                && await MoveAsync(db, region, operators, pick.Item1, pick.Item2, month, seed, now, ct) is { } reaction)
+                && await RollAsync(db, pick.Item1, region, operators, month, pick.Item2, seed, now, ct) is { } reaction)
             {
                 db.OperatorReactions.Add(reaction);
                 result = new(regionId, reaction.Kind, reaction.CompanyId);

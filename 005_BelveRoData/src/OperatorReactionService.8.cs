@@ -37,7 +37,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
             .GroupBy(l => l.CompanyId)
             .ToDictionary(g => g.Key, g => g.Sum(l => Math.Max(0, (l.CompletedUtc!.Value - l.BlockOutUtc!.Value).TotalHours)));
 
-        var founded = ops.Sum(OperatorReactionRules.Floor);
+        var founded = ops.Sum(o => o.WindowBlockHours);
         // Operator floor hours enlarge the denominator, so airline shares sum below 100 when
         // operators exist.
         var total = founded + hours.Values.Sum();
@@ -45,8 +45,8 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
 
         // A contract is open if it is proposed, or active with an end after now.
         var open = await Rows(db).Where(r => r.RegionId == regionId &&
-            (r.Status == ContractStatus.Proposed ||
-             (r.Status == ContractStatus.Active && r.UntilUtc > now))).Select(r => r.CompanyId).ToListAsync(ct);
+            (r.Status == OperatorReactionStatus.Offered ||
+             (r.Status == OperatorReactionStatus.Active && r.UntilUtc > now))).Select(r => r.CompanyId).ToListAsync(ct);
         var taken = open.ToHashSet();
 
         var shares = new List<CompanyShare>();
@@ -56,8 +56,8 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
             if (share < _options.MinSharePercent) continue;
 
             // These lookups run one at a time for each airline on the same context.
-            var employer = await PoachableAsync(db, id, now, ct) is not null;
-            var route = (await RoutesAsync(db, id, regionId, now, ct)).Count > 0;
+            var employer = await CrewApproachAsync(db, id, now, ct) is not null;
+            var route = (await TopUndercutRoutesAsync(regionId, id, now, db, ct)).Count > 0;
             shares.Add(new CompanyShare(id, h, share, employer, route, taken.Contains(id)));
         }
         return shares;

@@ -69,11 +69,11 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
         var now = Now;
         return rows.Select(r =>
         {
-            var open = r.Status == OperatorReactionStatus.Active && r.ExpiresUtc > now;
+            var open = r.Status == OperatorReactionStatus.Offered && r.ExpiresUtc > now;
             IReadOnlyList<OperatorReactionAnswer> answers = !open ? [] : r.Kind switch
             {
                 OperatorReactionKind.Partnership => [new("accept", "Partner with them", 0m), new("decline", "Decline", 0m)],
-                OperatorReactionKind.PilotStay when r.CrewMemberId is { } id && pay.TryGetValue(id, out var monthly) =>
+                OperatorReactionKind.Poach when r.CrewMemberId is { } id && pay.TryGetValue(id, out var monthly) =>
                 [
                     new("match", $"Match their offer, +{r.Percent:0}% pay", OperatorReactionRules.Matched(monthly, r.Percent) - monthly),
                     new("bonus", "Pay a stay bonus", OperatorReactionRules.StayBonus(monthly, _options.Poach)),
@@ -95,7 +95,7 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
     // Neither hostile nor grounded; an unknown health reads as the default state.
     private static bool CanAct(IReadOnlyDictionary<Guid, RelationView> standing, Operator o)
         => StandingOf(standing, o) != RelationStanding.Rival
-           && o.Health.GetValueOrDefault() != OperatorHealth.InTheRed;
+           && o.Health != OperatorHealth.InTheRed;
 
     /// <summary>
     /// An operator with no map entry reads as neutral, so it is never favoured.
@@ -124,4 +124,14 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
            && stations.All(s => s.OperatorId != o.Id || !string.Equals(s.Icao, home, StringComparison.OrdinalIgnoreCase))
            && stations.Count(s => s.OperatorId == o.Id) + 1 < maxBases
            && IdleAtHome(o, held).Count > _options.Base.Aircraft;
+
+    /// <summary>The operator's aircraft standing at its home field, neither held nor rented by a
+    /// company, by registration so the choice of which move is repeatable.</summary>
+    private static List<OperatorAircraft> IdleAtHome(Operator o, HashSet<Guid> held)
+        => o.Fleet.Where(a => (a.LocationIcao.Length == 0 || string.Equals(a.LocationIcao, o.HomeIcao, StringComparison.OrdinalIgnoreCase))
+                && !held.Contains(a.Id) && !a.RentedByCompanyId.HasValue)
+            .OrderBy(a => a.Registration, StringComparer.Ordinal).ToList();
+
+    /// <summary>Every company's reactions: the month's passes run over the whole world.</summary>
+    private static IQueryable<OperatorReaction> Rows(SaveDbContext db) => db.OperatorReactions.IgnoreQueryFilters(["Company"]);
 }

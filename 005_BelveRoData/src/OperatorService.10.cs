@@ -11,6 +11,7 @@ using Microsoft.Extensions.Logging;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Names;
+using BelveRo.Core.News;
 using BelveRo.Core.Operators;
 using BelveRo.Core.Rankings;
 
@@ -64,7 +65,7 @@ public sealed partial class OperatorService : IOperatorService
 
             // The news.
             var news = await db.NewsItems.IgnoreQueryFilters(["Company"]).AsNoTracking()
-                .Where(n => n.AtUtc >= since && n.Scope != NewsScope.Company
+                .Where(n => n.AtUtc >= since && n.Scope != nameof(NewsScope.Company)
                             && n.OperatorId == operatorId)
                 .OrderByDescending(n => n.AtUtc)
                 .Take(200)
@@ -91,7 +92,7 @@ public sealed partial class OperatorService : IOperatorService
                                + await db.Operators.AsNoTracking().CountAsync(o => o.Name == said, ct);
 
                 var historical = await db.NewsItems.IgnoreQueryFilters(["Company"]).AsNoTracking()
-                    .Where(n => n.AtUtc >= since && n.Scope != NewsScope.Company
+                    .Where(n => n.AtUtc >= since && n.Scope != nameof(NewsScope.Company)
                                 && n.OperatorId == null && n.Headline.StartsWith(said))
                     .OrderByDescending(n => n.AtUtc)
                     .Take(200)
@@ -105,29 +106,25 @@ public sealed partial class OperatorService : IOperatorService
             // the newest NewsLines entries are taken. At least one is always taken.
             var ids = news.DistinctBy(n => n.Id).OrderByDescending(n => n.AtUtc)
                 .Take(Math.Max(1, options.Pages.NewsLines));
-            lines = ids.Select(n => new OperatorNewsLine(n.AtUtc, n.Headline, n.Detail)).ToList();
+            lines = ids.Select(n => new OperatorNewsLine(n.AtUtc, n.Headline, n.Tone, n.Icao)).ToList();
         }
 
-        // Trips with no aircraft are left out of the per-aircraft counts.
-        var byAircraft = trips.Where(t => t.AircraftId is not null)
-            .GroupBy(t => t.AircraftId!.Value)
-            .ToDictionary(g => g.Key, g => g.ToList());
-        // Fleet lines sort by aircraft model, then registration. Each line shows its
-        // delivered-trip count and whether any of those trips was an emergency.
-        var fleet = op.Fleet.OrderBy(x => x.Aircraft, StringComparer.Ordinal).ThenBy(x => x.Registration, StringComparer.Ordinal)
-            .Select(x => new OperatorAircraftLine(x.Registration, x.Aircraft, x.State, x.Base,
-                byAircraft.TryGetValue(x.Id, out var t) ? t.Count : 0, t is { Count: > 0 } && t.Any(z => z.IsEmergency), x.IsBeingDelivered))
+        // Fleet lines sort by aircraft model, then registration; an aircraft a company rents reads
+        // as rented out.
+        var fleet = op.Fleet.OrderBy(x => x.TypeName, StringComparer.Ordinal).ThenBy(x => x.Registration, StringComparer.Ordinal)
+            .Select(x => new OperatorAircraftLine(x.Registration, x.TypeName, x.LocationIcao,
+                x.RentedByCompanyId is null ? "Parked" : "Rented out", x.YearBuilt))
             .ToList();
 
         // The bases - the airports things are based at, in the stacking order.
-        var bases = op.Fleet.Where(x => !string.IsNullOrEmpty(x.Base))
-            .GroupBy(x => x.Base!, StringComparer.OrdinalIgnoreCase)
+        var bases = op.Fleet.Where(x => !string.IsNullOrEmpty(x.LocationIcao))
+            .GroupBy(x => x.LocationIcao, StringComparer.OrdinalIgnoreCase)
             .Select(g => new OperatorBase(g.Key, g.Count(),
                 string.Equals(g.Key, op.HomeIcao, StringComparison.OrdinalIgnoreCase), false))
             .ToList();
         // If no aircraft is based at the home airport, the home airport is still listed as the hub
         // with zero aircraft.
-        if (op.HomeIcao.Length > 0 && bases.All(x => !x.IsHub))
+        if (op.HomeIcao.Length > 0 && bases.All(x => !x.IsHome))
             bases.Add(new OperatorBase(op.HomeIcao, 0, true, false));
 
         // The stations still open count as bases too.
@@ -156,37 +153,34 @@ public sealed partial class OperatorService : IOperatorService
 
         // The hub comes first, then bases with more aircraft, then ICAO order. For example, a hub
         // with 0 aircraft, KBOS with 3 and KALB with 3 give the order hub, KALB, KBOS.
-        bases = bases.OrderByDescending(x => x.IsHub).ThenByDescending(x => x.Aircraft)
+        bases = bases.OrderByDescending(x => x.IsHome).ThenByDescending(x => x.Aircraft)
             .ThenBy(x => x.Icao, StringComparer.Ordinal).ToList();
-
-        var aircraftIds = trips.Select(t => t.AircraftId.GetValueOrDefault()).ToHashSet();
 
         // The skies - the live fleet that is theirs, the earlier departing.
         var live = await board.LiveFlightsAsync(ct);
-        // Only live flights whose aircraft ids are among those on the operator's delivered trips
-        // are kept, ordered by departure time.
-        var flights = live.Where(f => aircraftIds.Contains(f.AircraftId))
-            .Select(f => new OperatorFlight(f.Registration, f.Model, f.TypeDesignator ?? "",
-                f.Callsign ?? "", f.GroundSpeedKnots, f.Departure ?? "", f.Destination ?? "", f.DepartureUtc))
-            .OrderBy(f => f.DepartureUtc)
+        // Only live flights flown under the operator's name are kept, ordered by landing time.
+        var flights = live.Where(f => f.Operator == op.Name)
+            .Select(f => new OperatorFlight(f.TripId, f.FromIcao, f.ToIcao, f.LandsUtc, f.Pax))
+            .OrderBy(f => f.LandsUtc)
             .ToList();
 
-        // Each booking pairs the curated job id as text, or an empty string when there is none,
-        // with its Booking, ordered by delivery time.
-        var bookings = trips.Select(t => (t.CuratedJobId?.ToString() ?? "", Booking(t)))
-            .OrderBy(b => b.Item2.DeliveredUtc)
+        // Each booking pairs its region id, or an empty string when there is none, with its
+        // booking, ordered by departure.
+        var bookings = trips.Select(t => (t.RegionId ?? "", new OperatorBooking(t.Id, t.OriginIcao, t.DestinationIcao,
+                t.TakenUtc, t.DepartureWindowStartUtc, t.Pax)))
+            .OrderBy(b => b.Item2.DepartsFromUtc)
             .ToList();
 
         // Where they stand.
         var placings = new List<ProfileRank>();
-        // Up to four placings are made: fleet value and net worth, each within the operator's
+        // Up to four placings are made: revenue and hours flown, each within the operator's
         // region and overall. Measures with no place are skipped, and folded operators get none.
         if (rankings is not null && op.FoldedUtc is null)
-            foreach (var m in new[] { RankingMeasure.FleetValue, RankingMeasure.NetWorth })
+            foreach (var m in new[] { RankingMeasure.Revenue, RankingMeasure.HoursFlown })
                 foreach (var scope in new[] { op.RegionId, (string?)null })
-                    if (await rankings.PlaceAsync(m, RankingPeriod.Allocation, scope,
+                    if (await rankings.PlaceAsync(m, RankingPeriod.AllTime, scope!,
                             rankings.NpcRowId(op.Id, op.Name), ct) is { } place)
-                        placings.Add(new ProfileRank(m, RankingPeriod.Allocation, scope, place.Place, place.Of, place.Company));
+                        placings.Add(new ProfileRank(m, RankingPeriod.AllTime, scope, place.Rank, place.Total, place.ValueText));
 
         // Their home field.
         string? homeFbo = null;
@@ -197,7 +191,7 @@ public sealed partial class OperatorService : IOperatorService
                 // If the airport lookup fails, the error is logged at debug level and homeFbo
                 // stays null, so the page still builds.
                 var airport = await facilities.AirportAsync(op.HomeIcao, ct);
-                homeFbo = airport.Fbos.FirstOrDefault(f => f.Id == fboId)?.Name;
+                homeFbo = airport.Fbos.FirstOrDefault(f => f.FboId == fboId)?.Name;
             }
             catch (Exception ex)
             {
@@ -268,4 +262,9 @@ public sealed partial class OperatorService : IOperatorService
         // built above.
         return new Kept(now + Keep, profile, bookings, formerStatic);
     }
+
+    /// <summary>An operator's line in a region list: its fleet, style, health and faded 30 days.</summary>
+    private OperatorSummary Summary(Operator o) => new(o.Id, o.Name, o.RegionId, o.HomeIcao, o.Fleet.Count,
+        OperatorPages.StyleText(Rivals.StyleOf(o.Id, options.Rivals)), OperatorPages.HealthText(o.Health),
+        o.WindowJobs, o.WindowBlockHours, o.WindowRevenue, o.FoldedUtc is not null);
 }

@@ -14,6 +14,7 @@ using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Airports;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Facilities;
+using BelveRo.Core.News;
 using BelveRo.Core.Operators;
 using BelveRo.Core.Ramp;
 
@@ -36,7 +37,7 @@ public sealed partial class OperatorService : IOperatorService
 		// than fifty lines may survive for a name.
 		foreach (var name in names.Distinct(StringComparer.Ordinal))
 			lines.AddRange((await db.NewsItems.AsNoTracking().IgnoreQueryFilters(["Company"])
-				.Where(n => n.AtUtc >= since && n.Scope == NewsScope.Company && n.CompanyId == companyId
+				.Where(n => n.AtUtc >= since && n.Scope == nameof(NewsScope.Company) && n.CompanyId == companyId
 					&& n.Headline.Contains(name))
 				.OrderByDescending(n => n.AtUtc).Take(50)
 				.ToListAsync(ct)).Where(n => OperatorPages.Names(n.Headline, name)));
@@ -65,8 +66,8 @@ public sealed partial class OperatorService : IOperatorService
 		// again, so the map does not fill with fields nobody returns to.
 		if (!_ramps.TryGetValue(icao, out var kept) || kept.Until <= Now)
 		{
-			var read = await ReadRampAsync(icao, ct);
-			kept = (Now + Keep, read.Ramp, read.Owner, read.Resident, read.MoverOwner);
+			var read = await OperatorAsync(icao, null, ct);
+			kept = (Now + Keep, read.ramp, read.rampCompanies, read.controlled, read.moveCompanies);
 			_ramps[icao] = kept;
 
 			var now = Now;
@@ -131,10 +132,10 @@ public sealed partial class OperatorService : IOperatorService
 	/// </summary>
 	internal static int WhatOrder(RampWhat what) => what switch
 	{
-		RampWhat.Based => 0,
+		RampWhat.Parked => 0,
 		RampWhat.Due => 1,
-		RampWhat.Parked => 2,
-		RampWhat.Transient => 3,
+		RampWhat.Landed => 2,
+		RampWhat.Flying => 3,
 		RampWhat.Leaving => 4,
 		_ => 5,
 	};

@@ -14,7 +14,7 @@ namespace BelveRo.Data;
 
 public sealed partial class OperatorService : IOperatorService
 {
-    public async Task<OperatorProfile?> BriefAsync(
+    public async Task<OperatorProfile?> ProfileAsync(
         string nameOrId, CancellationToken ct = default)
     {
         // A null argument becomes empty, so null, empty and whitespace-only input all return null
@@ -82,7 +82,7 @@ public sealed partial class OperatorService : IOperatorService
         // so only viewer-independent data may go into it.
         if (!_profiles.TryGetValue(op.Id, out var kept) || kept.Until <= Now)
         {
-            kept = await WorldPartAsync(op, matches, ct);
+            kept = await BuildAsync(op, matches, ct);
             _profiles[op.Id] = kept;
         }
 
@@ -102,7 +102,7 @@ public sealed partial class OperatorService : IOperatorService
         var own = await OwnNewsAsync(viewer.Id, [op.Name, .. kept.FormerNames], ct);
         // Math.Max keeps at least one news line: a NewsLines setting of 0 or -3 still takes 1.
         var news = kept.Profile.News.Concat(own)
-            .OrderByDescending(n => n.Date)
+            .OrderByDescending(n => n.AtUtc)
             .Take(Math.Max(1, options.Pages.NewsLines))
             .ToList();
 
@@ -113,9 +113,9 @@ public sealed partial class OperatorService : IOperatorService
             Tenders = tenders,
             InYourRegion = fromArea,
             InYourRegionIsHome = viewerRegion is not null && op.RegionId == viewerRegion,
-            News = news
+            News = news,
+            Standing = await StandingCardAsync(viewer.Id, op.Id, ct)
         };
-        profile.Standing = await StandingCardAsync(viewer.Id, op.Id, ct);
         return profile;
     }
 }

@@ -35,7 +35,7 @@ public sealed partial class OperatorService : IOperatorService
         await using SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
         // Base services are loaded only when basing is enabled, and only for operators that have
         // not folded and have a base service set.
-        Dictionary<Guid, string> based = (options?.Basing.Enabled ?? false)
+        Dictionary<Guid, string> based = (facilityOptions?.Basing.Enabled ?? false)
                                                  ? await db.Operators.AsNoTracking()
                                                           .Where(o => o.HomeIcao == icao && o.FoldedUtc == null && o.BaseFboId != null)
                                                           .Select(o => new { o.Id, o.BaseFboId })
@@ -47,7 +47,7 @@ public sealed partial class OperatorService : IOperatorService
         List<Trip> trips = (await db.Trips.AsNoTracking().IgnoreQueryFilters(["Company"])
                                   .Where(t => t.Status == TripStatus.Accepted && t.DepartureWindowStartUtc < tomorrow &&
                                          (t.OriginIcao == icao || t.DestinationIcao == icao) && t.ItineraryJson != null)
-                                  .ToListAsync(ct)).Where(t => SimSafety.ParksIcao(t, icao)).ToList();
+                                  .ToListAsync(ct)).Where(t => Itinerary.Of(t).Any(l => l.FromIcao == icao || l.ToIcao == icao)).ToList();
 
         // Trips without an assigned aircraft add no id here.
         List<Guid> ids = trips.Select(t => t.OperatorAircraftId).OfType<Guid>().Distinct().ToList();
@@ -72,7 +72,7 @@ public sealed partial class OperatorService : IOperatorService
                     // The first pass claims only sold arrivals and departures, using leg i, and
                     // the second claims other ramp events, using the previous leg clamped at 0, so
                     // leg 0 uses 0 and leg 3 uses 2.
-                    if (today is { } leg && (leg.Item1 is RampWhat.ArrivalSold or RampWhat.Departure) == accepted)
+                    if (today is { } leg && (leg.Item1 is RampWhat.Due or RampWhat.Leaving) == accepted)
                         parked.TryAdd(aircraft?.Registration ?? t.OperatorAircraftRegistration,
                             FboArrivalRules.NpcFbo(fbos, t.Id, accepted ? i : Math.Max(0, i - 1), Base(aircraft)));
                 }
@@ -80,7 +80,7 @@ public sealed partial class OperatorService : IOperatorService
 
         // general cleanup after the second pass
         foreach (OperatorAircraft a in na.Where(a => string.Equals(a.LocationIcao, icao, StringComparison.OrdinalIgnoreCase)))
-            parked.TryAdd(a.Registration, Base(a) ?? FboArrivalRules.NpcFbo(fbos, a.Id));
+            parked.TryAdd(a.Registration, Base(a) ?? FboArrivalRules.NpcFbo(fbos, a.Id, 0, null));
 
         var owned = await db.OwnedFbos.AsNoTracking().IgnoreQueryFilters(["Company"]).Where(o => o.AirportIcao == icao && o.SoldUtc == null)
                          .Select(o => new { o.CompanyId, o.FboId }).ToListAsync(ct);
@@ -95,7 +95,7 @@ public sealed partial class OperatorService : IOperatorService
             string? own = string.Equals(a.ParkedAtIcao, icao, StringComparison.OrdinalIgnoreCase) ? a.ParkedFboId : null;
             // Otherwise the company's first owned, unsold service here is used, and then a default
             // chosen from the shares by aircraft id.
-            own ??= owned.FirstOrDefault(o => o.CompanyId == a.CompanyId)?.FboId ?? FboArrivalRules.NpcFbo(fbos, a.Id);
+            own ??= owned.FirstOrDefault(o => o.CompanyId == a.CompanyId)?.FboId ?? FboArrivalRules.NpcFbo(fbos, a.Id, 0, null);
             parked.TryAdd(reg, own);
         }
 
@@ -103,6 +103,6 @@ public sealed partial class OperatorService : IOperatorService
 
         // A base service applies only when the aircraft's home is this airport and its operator
         // appears in the based map.
-        string? Base(OperatorAircraft? a) => a?.HomeIcao == icao && based.TryGetValue(a.OperatorId, out var b) ? b : null;
+        string? Base(OperatorAircraft? a) => a is not null && based.TryGetValue(a.OperatorId, out var b) ? b : null;
     }
 }

@@ -38,7 +38,7 @@ public sealed partial class OperatorService : IOperatorService
         List<RampOperator> operators;
         int promised;
 
-        await using (var db = await this.db.CreateDbContextAsync(ct))
+        await using (var db = await saveFactory.CreateDbContextAsync(ct))
         {
             // The operators based at this airport, biggest fleet first.
             var all = await db.Operators.AsNoTracking()
@@ -50,11 +50,11 @@ public sealed partial class OperatorService : IOperatorService
             // between calls.
             operators = all.OrderByDescending(o => o.Fleet.Count)
                            .ThenBy(o => o.Name, System.StringComparer.Ordinal)
-                           .Select(o => new RampOperator(o.Name, o.Color, o.FalseColor, o.SpokeSince)).ToList();
+                           .Select(o => new RampOperator(o.Id, o.Name, o.Fleet.Count, OperatorPages.StyleText(Rivals.StyleOf(o.Id, options.Rivals)), o.BaseFboId)).ToList();
 
             // Work the AI operators have taken that touches this airport today.
             var trips = await db.Trips.IgnoreQueryFilters(["Company"]).AsNoTracking()
-                .Where(t => t.Status == TripStatus.TakenByOperator
+                .Where(t => t.Status == TripStatus.Taken
                             && t.DepartureWindowStartUtc < tomorrow
                             && (t.OriginIcao == icao || t.DestinationIcao == icao || t.ItineraryJson != null))
                 .ToListAsync(ct);
@@ -185,7 +185,7 @@ public sealed partial class OperatorService : IOperatorService
                 var tail = LeaseCompany(a.CompanyId);
                 if (tail is null) continue;
                 ramp.Add((new RampAircraft(a.Registration, a.Type?.JetCardName ?? "", tail, false, false,
-                                           a.InFlightSinceUtc is not null ? RampWhat.InTheAir : RampWhat.Parked,
+                                           a.InFlightSinceUtc is not null ? RampWhat.Flying : RampWhat.Parked,
                                            a.InFlightSinceUtc), a.CompanyId));
             }
 
@@ -240,12 +240,12 @@ public sealed partial class OperatorService : IOperatorService
                 if (f.ArrivalIcao == icao && f.LandingUtc is { } landed
                     && landed >= dayStart && landed < dayEnd)
                     moves.Add((new RampMovement(reg, ty, tail,
-                        false, false, true, f.DepartureIcao, landed, RampWhat.LandedHere), f.CompanyId));
+                        false, false, true, f.DepartureIcao, landed, RampWhat.Landed), f.CompanyId));
 
                 if (f.DepartureIcao == icao && f.TakeoffUtc is { } left
                     && left >= dayStart && left < dayEnd)
                     moves.Add((new RampMovement(reg, ty, tail,
-                        false, false, false, f.ArrivalIcao ?? "", left, RampWhat.DepartedHere), f.CompanyId));
+                        false, false, false, f.ArrivalIcao ?? "", left, RampWhat.Left), f.CompanyId));
             }
             // Moves at or after midnight belong to tomorrow and are removed.
             moves.RemoveAll(m => m.Item1.AtUtc >= tomorrow);
@@ -264,7 +264,7 @@ public sealed partial class OperatorService : IOperatorService
         var one = ramp.Where(r => r.Item1.Registration.Length == 0)
             .Concat(ramp.Where(r => r.Item1.Registration.Length > 0)
                 .GroupBy(r => r.Item1.Registration, System.StringComparer.OrdinalIgnoreCase)
-                .Select(g => g.OrderBy(r => RampRank(r.Item1.What))
+                .Select(g => g.OrderBy(r => WhatOrder(r.Item1.What))
                               .ThenBy(r => r.Item1.AtUtc ?? DateTime.MaxValue)
                               .First()))
             .ToList();

@@ -21,7 +21,7 @@ public sealed partial class OperatorService : IOperatorService
     /// The list for the viewer's present region: the region's non-folded operators, each with its fleet and the
     /// viewer's relation, in 30-day revenue then fleet then name order. Null region: empty.
     /// </summary>
-    public async Task<IReadOnlyList<OperatorSummary>> ListAsync(CancellationToken ct)
+    public async Task<IReadOnlyList<OperatorSummary>> RegionAsync(CancellationToken ct = default)
     {
         (Company? viewer, string? region) = await ViewerAsync(ct);
         // Returns before any context is opened.
@@ -36,13 +36,13 @@ public sealed partial class OperatorService : IOperatorService
         IReadOnlyDictionary<Guid, RelationView>? mine = standings is { Enabled: true } && viewer is not null
             ? await standings.ForCompanyAsync(db, viewer.Id, Now, ct)
             : null;
-        // An operator is toned if the viewer has a relation with it or it has parsed concerns; the
-        // final name tie-break is ordinal, so order ignores culture.
+        // The viewer's standing with each operator, where there is one; the final name tie-break is
+        // ordinal, so order ignores culture.
         return operators
-            .Select(o => new OperatorSummary(o,
-                (mine is not null && mine.TryGetValue(o.Id, out RelationView rel)) || o.ConcernsParsed.Length > 0
-                    ? OperatorTone.Toned : OperatorTone.Neutral,
-                mine is not null && mine.TryGetValue(o.Id, out rel) ? rel.RelationKind : null))
+            .Select(o => Summary(o) with
+            {
+                Standing = mine is not null && mine.TryGetValue(o.Id, out RelationView? rel) ? rel.Standing.ToString() : null
+            })
             .OrderByDescending(s => s.Revenue30)
             .ThenByDescending(s => s.Fleet)
             .ThenBy(s => s.Name, StringComparer.Ordinal)

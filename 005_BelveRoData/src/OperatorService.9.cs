@@ -1,6 +1,6 @@
 /*
  * Gathers the company's player bids, keeps the given operator's bid on each of those trips, then
- * loads those trips and turns each into an OperatorTender with a verdict from BidPricing.Evaluate.
+ * loads those trips and turns each into an OperatorTender: both prices, and who won once it closed.
  * Three queries run in order on one context, each narrowing the trip set for the next, and an
  * empty result at either early stage returns an empty list.
  */
@@ -11,13 +11,12 @@ using BelveRo.Core.Operators;
 namespace BelveRo.Data;
 
 /// <summary>The crew's perspective on the Operator desk, reading the very same bids.</summary>
-public sealed partial class OperatorService(IDbContextFactory<SaveDbContext> factory, TimeProvider clock)
-    : IOperatorService
+public sealed partial class OperatorService : IOperatorService
 {
-    public async Task<IReadOnlyList<OperatorTender>> ListAsync(
+    private async Task<IReadOnlyList<OperatorTender>> TendersAsync(
         Guid companyId, Guid operatorId, CancellationToken ct)
     {
-        await using var db = await factory.CreateDbContextAsync(ct);
+        await using var db = await saveFactory.CreateDbContextAsync(ct);
 
         // Only this company's non-deleted player bids count, and the "Company" query filter is
         // bypassed so the explicit CompanyId test does the scoping.
@@ -42,19 +41,15 @@ public sealed partial class OperatorService(IDbContextFactory<SaveDbContext> fac
         var rows = await db.Trips.AsNoTracking().IgnoreQueryFilters(["Company"])
             .Where(t => against.Contains(t.Id))
             .Select(t => new {
-                t.Id, t.ClientName, t.OriginIcao, t.DestinationIcao, t.BidClosesUtc })
+                t.Id, t.ClientName, t.OriginIcao, t.DestinationIcao, t.BidClosesUtc, t.CompanyId, t.OperatorId })
             .ToListAsync(ct);
         var now = Now;
 
-        return [.. rows.Select(t => new OperatorTender {
-            Id = t.Id,
-            Customer = t.ClientName ?? string.Empty,
-            Origin = t.OriginIcao,
-            Destination = t.DestinationIcao,
-            ClosesUtc = t.BidClosesUtc,
-            Bid = theirs[t.Id],
-            Verdict = (int)BidPricing.Evaluate(
-                theirs[t.Id], t, companyId, now, mine: false, playerOperator: true),
-        }).OrderByDescending(t => t.ClosedUtc ?? DateTime.MaxValue)];
+        // A tender is closed once its bids have closed; the trip then names who won it.
+        return [.. rows.Select(t => new OperatorTender(t.Id,
+            $"{t.ClientName ?? string.Empty}: {t.OriginIcao} to {t.DestinationIcao}",
+            t.BidClosesUtc <= now ? t.BidClosesUtc : null,
+            t.BidClosesUtc <= now && t.CompanyId == companyId, t.BidClosesUtc <= now && t.OperatorId == operatorId,
+            mine.First(b => b.TripId == t.Id).Price, theirs[t.Id].Price)).OrderByDescending(t => t.ClosedUtc ?? DateTime.MaxValue)];
     }
 }

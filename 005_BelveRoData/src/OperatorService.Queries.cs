@@ -50,7 +50,7 @@ public sealed partial class OperatorService
             // Every accepted trip from the last two days, each leg timed as the live flights time it.
             var trips = await db.Trips.IgnoreQueryFilters(["Company"])
                 .AsNoTracking()
-                .Where(t => t.Status == TripStatus.OfferAccepted
+                .Where(t => t.Status == TripStatus.Accepted
                             && t.DepartureWindowStartUtc < tomorrow
                             && t.DepartureWindowStartUtc >= today.AddDays(-2))
                 .ToListAsync(ct);
@@ -68,7 +68,7 @@ public sealed partial class OperatorService
                 .AsNoTracking()
                 .Where(t => t.CompanyId != null
                             && !sandboxes!.Contains(t.CompanyId.Value)
-                            && (t.Status == TripStatus.Open || t.Status == TripStatus.Offer)
+                            && (t.Status == TripStatus.Open || t.Status == TripStatus.Booked)
                             && t.DepartureWindowStartUtc < tomorrow)
                 .ToListAsync(ct);
             // Legs whose window has already ended are skipped; a leg of 0.1 block hours is

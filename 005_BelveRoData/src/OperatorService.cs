@@ -51,11 +51,11 @@ public sealed partial class OperatorService(
     private readonly ConcurrentDictionary<string, (DateTime, DateTime, IReadOnlyList<RampMovement>,
         IReadOnlyList<Guid?>, IReadOnlySet<Guid>)> _nextDayMoves = new(StringComparer.OrdinalIgnoreCase);
     private readonly ConcurrentDictionary<Guid, Kept> _profiles = new();
-    private readonly ConcurrentDictionary<string, (DateTime, AirportRamp, IReadOnlyList<Guid?>,
-        IReadOnlySet<Guid>, IReadOnlyList<Guid?>)> _ramps = new(StringComparer.OrdinalIgnoreCase);
-    private (DateTime, IReadOnlyList<BusyField>)? _busiest;
+    private readonly ConcurrentDictionary<string, (DateTime Until, AirportRamp Data, IReadOnlyList<Guid?> Owner,
+        IReadOnlySet<Guid> Yours, IReadOnlyList<Guid?> MoverOwner)> _ramps = new(StringComparer.OrdinalIgnoreCase);
+    private (DateTime At, IReadOnlyList<BusyField> Fields)? _busiest;
     private (DateTime, IReadOnlyList<string>)? _names;
-    private readonly ConcurrentDictionary<string, (DateTime, RampParking)> _parkings
+    private readonly ConcurrentDictionary<string, (DateTime Until, RampParking Data)> _parkings
         = new(StringComparer.OrdinalIgnoreCase);
 
     /// <summary>
@@ -122,7 +122,7 @@ public sealed partial class OperatorService(
         if (!_nextDayMoves.TryGetValue(icao, out var kept) || kept.Item1 <= now || kept.Item2 != tomorrow)
         {
             (AirportRamp ramp, _, IReadOnlySet<Guid> reliefs, IReadOnlyList<Guid?> legs) =
-                await ReadRampAsync(icao, ct, tomorrow);
+                await OperatorAsync(icao, tomorrow, ct);
             // The tuple elements come back in a different order than they are kept here, which is
             // why the two lists are named in the deconstruction.
             kept = (now + Keep, tomorrow, ramp.Movements ?? [], legs, reliefs);
@@ -192,7 +192,7 @@ public sealed partial class OperatorService(
             DateTime through = eta > now.AddHours(ArrivalsAheadHours)
                 ? eta.AddHours(1)
                 : now.AddHours(ArrivalsAheadHours);
-            kept = (now + Keep, through, await ReadArrivalsAsync(to, shares, now, through, ct));
+            kept = (now + Keep, through, await FieldArrivalsAsync(through, to, now, shares, ct));
             _fieldArrivals[to] = kept;
             foreach (var k in _fieldArrivals)
                 if (k.Value.Item1 <= now) _fieldArrivals.TryRemove(k);
@@ -226,22 +226,6 @@ public sealed partial class OperatorService(
         return tab;
     }
 
-    public async Task<IReadOnlyList<OperatorSummary>> RegionAsync(CancellationToken ct = default)
-    {
-        (Company? company, _) = await ViewerAsync(ct);
-        (long Seed, OperatorRoster Roster) world = await board.WorldAsync(ct);
-        // With no viewer, Guid.Empty stands for the company in the memory and ranking lookups.
-        Guid viewer = company?.Id ?? Guid.Empty;
-
-        var now = Now;
-        await using SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
-        OperatorMemory memory = await Remembered(db, viewer, world.Roster.Operators.Select(o => o.Id).ToArray(), now, ct);
-        var rows = world.Roster.Operators.ToDictionary(o => o.Id);
-        // The viewer id is passed for both viewer arguments.
-        return OperatorsService.Region(viewer, viewer, now, world.Seed, world.Roster, RowsById(memory, rows),
-            RankingsFor(viewer, world.Roster.Operators), StandingsFor(viewer, world.Roster.Operators));
-    }
-
     private async Task<(Company? company, string? region)> ViewerAsync(CancellationToken ct)
     {
         Company? company;
@@ -265,53 +249,6 @@ public sealed partial class OperatorService(
         // company.
         string? region = company is null ? null : await board.RegionIdAsync(company.HomeBaseIcao, ct);
         return (company, region);
-    }
-
-    public async Task<OperatorProfile?> ProfileAsync(string nameOrId, CancellationToken ct = default)
-    {
-        (Company? company, _) = await ViewerAsync(ct);
-        (long seed, OperatorRoster roster) = await board.WorldAsync(ct);
-        Guid viewer = company?.Id ?? Guid.Empty;
-
-        var now = Now;
-        await using SaveDbContext db = await saveFactory.CreateDbContextAsync(ct);
-        OperatorMemory memory = await Remembered(db, viewer, roster.Operators.Select(o => o.Id).ToArray(), now, ct);
-        // Null input becomes empty; when it does not parse as a Guid, id is left as Guid.Empty for
-        // the roster lookup below.
-        string cs = (nameOrId ?? "").Trim();
-
-        // A saved ghost: gone from the shared feed, but still known to this company,
-        // still opening its door of what it last published, and still leaving a look
-        // at who they are. His history and his nicknames are his own.
-        if (Guid.TryParse(cs, out Guid id))
-        {
-            // Only an operator this company has observed can appear as a ghost, and Ghost(now)
-            // decides whether it still does.
-            Operator? ghost = memory.Observed.TryGetValue(id, out OperatorRow? seen)
-                ? seen.Ghost(now) : null;
-            if (ghost is not null)
-                return OperatorsService.Profile(viewer, viewer, now, seed, roster, ghost,
-                    memory.Rows.TryGetValue(id, out OperatorRow? was) ? was : null,
-                    standing: await StandingCardAsync(viewer, ghost.Id, ct), passOn?.Options);
-        }
-
-        // Operators still on the roster are matched by the raw input together with the parsed id.
-        Operator? theirs = MadeFor(roster, nameOrId, id);
-        if (theirs is null) return null;
-        OperatorRow? row = RowsById(memory, new Dictionary<Guid, Operator> { [theirs.Id] = theirs })
-            .TryGetValue(theirs.Id, out OperatorRow? fresh) ? fresh : null;
-
-        // The operator is shown under the viewer's own nickname when memory holds one.
-        Operator shown = theirs.RenameFor(viewer, memory.Nicknames, profiles);
-        // Deadlines are read for every operator the company knows plus this one, keyed by callsign
-        // so the profile can set rivals against each other.
-        var rivals = (await TheirDeadlinesAsync(new HashSet<Guid>(memory.Known) { theirs.Id }, now, ct))
-            .ToDictionary(
-                t => new OperatorCallsign(new Operator(t.Owner, t.By), t.Call),
-                t => (t.Register, t.Days, t.OnPace));
-        return OperatorsService.Profile(viewer, viewer, now, seed, roster, shown, row,
-            memory.Rows[theirs.Id], rivals, rankings?.WheresTo(viewer, theirs.Id, now),
-            await StandingCardAsync(viewer, theirs.Id, ct), passOn?.Options);
     }
 
     private async Task<OperatorStandingCard?> StandingCardAsync(Guid companyId, Guid operatorId,

@@ -156,9 +156,9 @@ public sealed class RoadshowService
         // roadshow and when its latest listing one started.
         List<Firm> candidates = sample.Where(f =>
             Roadshows.KindFor(f.Industry, _options) is { } kind &&
-            !past.Any(r => r.FirmId == f.Id && r.Status is RoadshowStatus.Posted or RoadshowStatus.Posted) &&
-            Roadshows.Due(kind, past.Any(r => r.FirmId == f.Id && r.Kind == RoadshowKind.Corporate),
-                past.Where(r => r.FirmId == f.Id && r.Kind == RoadshowKind.Listing).Max(r => (DateTime?)r.StartsUtc), now, _options)).ToList();
+            !past.Any(r => r.FirmId == f.Id && r.Status is RoadshowStatus.Posted or RoadshowStatus.Booked) &&
+            Roadshows.Due(kind, past.Any(r => r.FirmId == f.Id && r.Kind == RoadshowKind.Listing),
+                past.Where(r => r.FirmId == f.Id && r.Kind == RoadshowKind.Fundraising).Max(r => (DateTime?)r.StartsUtc), now, _options)).ToList();
         if (candidates.Count == 0) { return; }
         Guid pickedId = candidates[pick.Next(candidates.Count)].Id;
         // The sample was read without tracking, so the chosen firm is loaded again as a tracked
@@ -240,10 +240,10 @@ public sealed class RoadshowService
             // to the trip and the roadshow key.
             db.ClientAgendaEntries.Add(new ClientAgendaEntry
             {
-                ClientId = c, RegionId = firm.RegionId, Kind = AgendaKind.CalendarEvent, Key = key,
+                ClientId = c, RegionId = firm.RegionId, Kind = AgendaKind.Business, Key = key,
                 Title = title, OriginIcao = firm.HqIcao, PlaceIcao = plan.Stops[^1].Icao,
                 StartUtc = plan.FirstDepartsUtc, Importance = 4, Party = aboard.Count + bankers,
-                TripType = TripType.OneWay, Status = AgendaStatus.Planning, TripId = trip.Id,
+                TripType = TripType.Executive, Status = AgendaStatus.Planned, TripId = trip.Id,
                 FirmDateKey = key, PostAtUtc = now, LastMomentUtc = lastMoment, CreatedUtc = now, UpdatedUtc = now,
             });
         }
@@ -273,7 +273,7 @@ public sealed class RoadshowService
             trip.Status = TripStatus.Taken; trip.OperatorId = op; trip.OperatorName = a.HolderName; trip.TakenUtc = now;
             // Such a roadshow skips both first call and tender and becomes Charterable with that
             // operator.
-            show.Status = RoadshowStatus.Posted; show.OperatorId = op;
+            show.Status = RoadshowStatus.Booked; show.OperatorId = op;
             return;
         }
         // With no agreement company and no preferred company there is nobody to call first, so the
@@ -323,14 +323,14 @@ public sealed class RoadshowService
         if (trip.AgreementId is not null && trip.MarketPrice > 0) { CharterPricing.PriceAt(trip, trip.MarketPrice); }
         (_, DateTime lastMoment) = Roadshows.OfferTimes(trip.PostedUtc, show.StartsUtc, _options);
         trip.Status = TripStatus.Tendered;
-        trip.TenderKind = TenderKind.Open;
+        trip.TenderKind = TenderKind.Roadshow;
         // Bids close at the last moment if it is still ahead. If it has passed, they close an hour
         // from now: at 10:00 with a last moment of 09:00, bidding closes at 11:00.
         trip.BidClosesUtc = trip.ExpiresUtc = lastMoment > now ? lastMoment : now.AddHours(1);
         trip.DirectToPlayer = false;
         trip.OfferedToCompanyId = null;
         trip.AgreementId = null;
-        trip.DatedBy = DateTie.Bid;
+        trip.DatedBy = DateTie.Tender;
         trip.MarketPrice = trip.Price;
         await _tenders.AddRoadshowBidsAsync(db, trip, ct);
     }
@@ -342,7 +342,7 @@ public sealed class RoadshowService
         // Roadshows are settled one hour after their end, and only while still Draft or
         // Charterable.
         foreach (Roadshow show in await db.Roadshows
-                     .Where(r => (r.Status == RoadshowStatus.Posted || r.Status == RoadshowStatus.Posted) && r.EndsUtc <= now.AddHours(-1))
+                     .Where(r => (r.Status == RoadshowStatus.Posted || r.Status == RoadshowStatus.Booked) && r.EndsUtc <= now.AddHours(-1))
                      .ToListAsync(ct))
         {
             // Trips are read without the Company filter and untracked, so every company's legs are
@@ -362,10 +362,10 @@ public sealed class RoadshowService
                 // A roadshow that was not fully flown is Celebrated if any leg flew or a company
                 // won; only one with neither is Cancelled.
                 show.Status = trips.Any(p => p.Status == TripStatus.Completed) || won is not null
-                    ? RoadshowStatus.Celebrated : RoadshowStatus.CalledOff;
+                    ? RoadshowStatus.Missed : RoadshowStatus.CalledOff;
                 continue;
             }
-            show.Status = RoadshowStatus.Closed;
+            show.Status = RoadshowStatus.Flown;
             show.CompanyId = won;
             var stops = System.Text.Json.JsonSerializer.Deserialize<List<RoadshowStop>>(show.StopsJson) ?? [];
             // Stop days count from zero: stops on days 0, 1 and 2 make a three-day roadshow.
@@ -388,7 +388,7 @@ public sealed class RoadshowService
             {
                 db.ClientHistories.Add(new ClientHistory
                 {
-                    ClientId = c, Kind = ClientHistoryKind.Aviation, AtUtc = now, Line = line,
+                    ClientId = c, Kind = ClientHistoryKind.Roadshow, AtUtc = now, Line = line,
                     Data = System.Text.Json.JsonSerializer.Serialize(new { roadshow = show.Id }),
                 });
             }
@@ -398,7 +398,7 @@ public sealed class RoadshowService
                 _board.ClientStatesOptions, ct);
             // Only corporate roadshows reach the airport notice channel, and only when a newswire
             // is present and roadshow news is on.
-            if (show.Kind != RoadshowKind.Corporate || _newswire is null || !_options.News.Enabled) { continue; }
+            if (show.Kind != RoadshowKind.Listing || _newswire is null || !_options.News.Enabled) { continue; }
             Firm? firm = await db.Firms.AsNoTracking().FirstOrDefaultAsync(f => f.Id == show.FirmId, ct);
             if (firm is null) { continue; }
             // The public line uses the firm's public name under the newswire's discretion rules,
