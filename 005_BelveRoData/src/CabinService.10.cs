@@ -50,7 +50,7 @@ public sealed partial class CabinService : ICabinService
     }
 
     /// <summary>Books catering or the car on one leg: the added price, or why it was refused.</summary>
-    private async Task<(decimal? Added, string? Refused)> BookLegAsync(
+    internal async Task<(decimal? Added, string? Refused)> BookLegAsync(
         SaveDbContext db, Trip trip, TripLeg leg, bool catering, CancellationToken ct)
     {
         if (!options.Enabled) return (null, "Cabin services are off in this world.");

@@ -56,7 +56,7 @@ public sealed partial class FirmLifeService
         _options = options;
         _seeds = seeds;
         _time = time;
-        _logger = _logger;
+        this._logger = _logger;
         _accounts = accounts;
         _economy = economy;
         _operatorBooks = operatorBooks;

@@ -394,6 +394,73 @@ public sealed class JetCardService : IJetCardService
         // The caller's trip save commits the booking.
     }
 
+    /// <summary>Offers a job to its client's used jet cards (the firm's first, on business), in
+    /// card order; the first card that covers it books it as a call. Given a company, only that
+    /// company's cards are asked. True when a holder takes it.</summary>
+    internal async Task<bool> TryCallAsync(SaveDbContext db, Trip job, JetCardHolders holders, JetCardCallSource source,
+        bool executive, Func<IEnumerable<string>, CancellationToken, Task<IReadOnlyDictionary<string, (double Lat, double Lon)>>> positions,
+        Guid? firmId, CancellationToken ct, Guid? companyId = null)
+    {
+        if (!_options.Enabled || !holders.Any || job.ClientId is not { } clientId) return false;
+        var cards = holders.CardsFor(clientId, firmId, executive)
+            .Where(c => companyId is not { } only || c.CompanyId == only).ToList();
+        if (cards.Count == 0) return false;
+        var now = Now;
+        var stops = Itinerary.Of(job).SelectMany(l => new[] { l.FromIcao, l.ToIcao }).Distinct().ToList();
+        var at = await positions(stops.Concat(cards.Select(c => c.HomeIcao)).Distinct(), ct);
+        foreach (var card in cards)
+        {
+            // A stop or home with no position counts as inside the service area.
+            var distances = at.TryGetValue(card.HomeIcao, out var home)
+                ? stops.Where(at.ContainsKey).Select(s => GeoMath.DistanceNm(home.Lat, home.Lon, at[s].Lat, at[s].Lon)).ToList()
+                : [];
+            var cover = JetCards.Covers(new JetCardCoverInput(card.CardClass, card.Seats, job.MinClass, job.Pax, distances,
+                (TripRules.DepartsUtc(job) - now).TotalHours, job.PeakSurcharge > 0, job.IsFlexible, job.DatedBy,
+                IsContract: job.IsContract, IsFreelance: job.IsFreelance), _options);
+            if (!cover.Covered || await CallHoursAsync(db, job, card, ct) is null) continue;
+            await BookCallAsync(db, job, card, cover, source, now, ct);
+            return true;
+        }
+        return false;
+    }
+
+    /// <summary>Ends every used card whose time is up (expired, missed out, its holder retired or
+    /// gone quiet), refunding the hours left, and offers a renewal where a holder who has flown
+    /// runs low. The company's headlines come back.</summary>
+    public async Task<IReadOnlyList<string>> EndsAsync(CancellationToken ct = default)
+    {
+        if (!_options.Enabled) return Array.Empty<string>();
+        using var _ = await _game.EnterAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
+        var now = Now;
+        var cards = await db.JetCards.IgnoreQueryFilters(["Company"])
+            .Where(c => c.Status == JetCardStatus.Active).ToListAsync(ct);
+        var ids = cards.Select(c => c.ClientId).OfType<Guid>().Distinct().ToList();
+        var retired = (await db.Clients.IgnoreQueryFilters(["Company"]).AsNoTracking()
+            .Where(c => ids.Contains(c.Id) && c.RetiredUtc != null).Select(c => c.Id).ToListAsync(ct)).ToHashSet();
+        var dormant = (await db.ClientRelations.IgnoreQueryFilters(["Company"]).AsNoTracking()
+            .Where(r => ids.Contains(r.ClientId) && r.IsDormant).Select(r => new { r.CompanyId, r.ClientId }).ToListAsync(ct))
+            .Select(r => (r.CompanyId, r.ClientId)).ToHashSet();
+        var renewing = (await db.JetCards.IgnoreQueryFilters(["Company"])
+            .Where(c => c.Status == JetCardStatus.Offered && c.RenewsCardId != null)
+            .Select(c => c.RenewsCardId!.Value).ToListAsync(ct)).ToHashSet();
+        var lines = new List<string>();
+        foreach (var card in cards)
+        {
+            // A block card has no client, and ends with its agreement instead.
+            var why = JetCards.EndOf(now, card.ExpiresUtc ?? DateTime.MaxValue, card.CallsMissed,
+                card.ClientId is { } c && dormant.Contains((card.CompanyId, c)),
+                card.ClientId is { } r && retired.Contains(r), _options);
+            string? line = why != JetCardEnd.None ? End(db, card, why, now)
+                : card.AgreementId is null && !renewing.Contains(card.Id)
+                    && JetCards.OffersRenewal(card.HoursLeft, card.CallsFlown, card.CallsMissed, _options)
+                    ? OfferRenewal(db, card, now) : null;
+            if (line is not null) lines.Add(line);
+        }
+        await db.SaveChangesAsync(ct);
+        return lines;
+    }
+
     // An offer that lapses without a sale.
     private static void Lapse(JetCard card, DateTime now)
     {

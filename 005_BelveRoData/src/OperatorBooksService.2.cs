@@ -95,20 +95,21 @@ public sealed partial class OperatorBooksService
         // Coordinates are fetched only for the distinct home airports, so operators that share a
         // home cost a single row.
         var homes = operators.Select(o => o.HomeIcao).Distinct().ToList();
+        await using var world = await worldFactory.CreateDbContextAsync(ct);
         var places = new Dictionary<string, (double, double)>(
-            (await db.Airports.AsNoTracking().Where(a => homes.Contains(a.Icao))
+            (await world.Airports.AsNoTracking().Where(a => homes.Contains(a.Icao))
                 .Select(a => new { a.Icao, a.Latitude, a.Longitude })
                 .ToListAsync(ct))
             .Select(a => KeyValuePair.Create(a.Icao, (a.Latitude, a.Longitude))));
         // Airports of the market regions are added one query at a time when homes did not already
         // cover them. An airport with no row is left out, and listings there can then never be
         // bought.
-        var (marketRegions, _) = await SubcharterService.LeaguesAsync(db, ct);
+        var marketRegions = Regions();
         foreach (var region in marketRegions)
             foreach (var icao in region.Airports.Distinct())
                 if (!places.ContainsKey(icao))
                 {
-                    var airport = await db.Airports.AsNoTracking().FirstOrDefaultAsync(a => a.Icao == icao, ct);
+                    var airport = await world.Airports.AsNoTracking().FirstOrDefaultAsync(a => a.Icao == icao, ct);
                     if (airport is not null)
                         places[icao] = (airport.Latitude, airport.Longitude);
                 }
@@ -173,7 +174,7 @@ public sealed partial class OperatorBooksService
         // gives 3, so the headline reads "a third".
         var count = op.Fleet.Count(a => a.TypeName == pick.TypeName);
         var named = Named(types, pick.TypeName);
-        var ordinal = count switch { 1 => named.WithArticle(), 2 => "a second " + named, 3 => "a third " + named, _ => "another " + named };
+        var ordinal = count switch { 1 => NewsText.WithArticle(named), 2 => "a second " + named, 3 => "a third " + named, _ => "another " + named };
         // The news key carries the aircraft's Id, so each purchase makes its own item.
         _lines.Add(Line(op, "operator.grew",
             $"{op.Name} adds {ordinal} at {op.HomeIcao}", $"operator.grew:{craft.Id:N}", 35, "Good"));
@@ -190,7 +191,7 @@ public sealed partial class OperatorBooksService
         // The news line is built before List runs, while the aircraft is still in the fleet for At
         // to read.
         _lines.Add(Line(op, "operator.cut",
-            $"{op.Name} sells {type.DisplayName.WithArticle()} at {At(op, craft)}, cutting back",
+            $"{op.Name} sells {NewsText.WithArticle(type.DisplayName)} at {At(op, craft)}, cutting back",
             $"operator.cut:{craft.Id:N}", 30, "Info", At(op, craft)));
         // Cash comes back only for an aircraft with no monthly charge, because a financed one
         // yields no sale proceeds here.

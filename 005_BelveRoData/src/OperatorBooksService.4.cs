@@ -81,10 +81,7 @@ public sealed partial class OperatorBooksService
 
             // Months since FromUtc are truncated, so 91 days gives 91 / 30.44 = 2.99, counted as
             // 2. Without a growth rate or start date, the grown condition is null.
-            FboBasing.Property Owned(BasingFbo f) => new(f.Facility.Condition,
-                f.Facility.GrowthPerMonth != null && f.Facility.FromUtc is { } from
-                ? FboBasing.GrownCondition(f.Facility.Condition, f.Facility.GrowthPerMonth!.Value,
-                    (int)((options.Now - from).TotalDays / 30.44), books) : null, f.BuiltUtc);
+            decimal Owned(BasingFbo f) => FboBasing.YearlyValue(need, f, here.Tier, here.TierClass, fit!, books);
 
             switch (weigh)
             {

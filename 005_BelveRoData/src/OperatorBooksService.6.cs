@@ -59,7 +59,7 @@ public sealed partial class OperatorBooksService
             {
                 var type = types[a.TypeName];
                 var (year, hours) = OperatorBooks.SeedAirframe(
-                    a.Registration, type.Class, fleetOptions.BuildYears(type, now.Year), now.Year, fleetOptions);
+                    a.Registration, type.Class, this.fleet!.BuildYears(type, now.Year), now.Year, fleetOptions);
                 a.YearBuilt = year;
                 // The seeded hours are added to any hours already recorded and rounded to one
                 // decimal.
@@ -127,7 +127,7 @@ public sealed partial class OperatorBooksService
         // Player stays null when trading is off, which also skips closing, starting, drift and
         // basing.
         OperatorTrades? player = options.Trade
-            ? await TradeAsync(db, types, now, ct)
+            ? await TickAsync(db, now, types, ct)
             : null;
 
         if (player is not null)
@@ -141,7 +141,7 @@ public sealed partial class OperatorBooksService
 
         if (player is not null && Basing is not null)
         {
-            var (based, moved) = await BaseAsync(db, now, ct);
+            var (based, moved) = await RunAsync(db, now, ct);
             player = player with { Based = based, Moved = moved };
         }
 
@@ -153,8 +153,8 @@ public sealed partial class OperatorBooksService
 
         await db.SaveChangesAsync(ct);
 
-        // Only operators booked in this run are counted as Critical.
-        var red = operators.Count(o => o.Health == OperatorHealth.Critical);
+        // Only operators booked in this run are counted as in the red.
+        var red = operators.Count(o => o.Health == OperatorHealth.InTheRed);
         logger.LogInformation("The operators' day: {Started} books opened, {Booked} a day further, {Red} in the red",
             started, booked, red);
         return new OperatorDay(started, booked, red, player);

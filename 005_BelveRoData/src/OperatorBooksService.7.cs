@@ -47,16 +47,17 @@ public sealed partial class OperatorBooksService
 		}
 		var fleetIds = op.Fleet.Select(a => a.Id).ToList();
 		// Short-circuits when _acquisition is null, leaving estate false.
-		var estate = acquisitions is not null && await AcquisitionService.OpenEstateAsync(db, GetEffects, op,
-			op.Fleet.Where(idle).Select(a => new EstateItem(a.Id, a.TypeName)).ToList(),
-			acquisitions, GetAircraft, _collapseKind, now, _lines, ct);
+		var estate = acquisitions is not null && await AcquisitionService.TryOfferEstateAsync(op, acquisitions,
+			op.Fleet.Where(idle).Where(a => types.ContainsKey(a.TypeName))
+				.Select(a => new EstateItem(a, types[a.TypeName], FoldPrice(a, types[a.TypeName], now))).ToList(),
+			db, ct, worldFactory, now, economy, fleetOptions, _lines);
 		// Idle aircraft whose type is missing from types are not listed.
-		foreach (var a in op.Fleet.Where(idle).ToList())
+		foreach (var a in estate ? new List<OperatorAircraft>() : op.Fleet.Where(idle).ToList())
 			if (types.TryGetValue(a.TypeName, out var t))
-				List(db, op, a, t, now, options.FoldAskingPercent, $"{op.Name}, closing down", auto: false);
+				List(db, op, a, t, now, options.FoldAskingPercent, $"{op.Name}, closing down", paid: false);
 		// Only unstarted trips with no company are removed, whether they are tied to the operator
 		// or to any of its aircraft.
-		var freelance = await db.Trips.Where(t => t.IsFreelance && t.Status == TripStatus.Planning
+		var freelance = await db.Trips.Where(t => t.IsFreelance && t.Status == TripStatus.Open
 			&& t.CompanyId == null && (t.OperatorId == op.Id || t.OperatorAircraftId != null && fleetIds.Contains(t.OperatorAircraftId!.Value)))
 			.ToListAsync(ct);
 		db.Trips.RemoveRange(freelance);
@@ -73,5 +74,32 @@ public sealed partial class OperatorBooksService
 		}
 		logger.LogInformation("{Operator} ({Region}) closed after {Days} days in the red: {Gigs} gigs off the board, {Regulars} regulars looking",
 			op.Name, op.RegionId, op.DaysInRed, freelance.Count, clients.Count);
+	}
+
+	/// <summary>The day's closings, then its foundings. An operator in the red for
+	/// <see cref="OperatorOptions.FoldAfterDaysInRed"/> days folds, the longest in the red first, within the week's
+	/// <see cref="OperatorOptions.MaxFoldsPerWeek"/> and one a region every <see cref="OperatorOptions.RegionFoldEveryDays"/>
+	/// days; its busy aircraft stay out of the sale. New operators are founded within the week's
+	/// <see cref="OperatorOptions.MaxFoundsPerWeek"/>.</summary>
+	private async Task<(int Folded, int Founded)> CloseAndStartAsync(SaveDbContext db,
+		IReadOnlyDictionary<string, AircraftType> types, DateTime now, CancellationToken ct)
+	{
+		var week = now.AddDays(-7);
+		var regionSince = now.AddDays(-options.RegionFoldEveryDays);
+		var all = await db.Operators.Include(o => o.Fleet).ToListAsync(ct);
+		var busy = await BusyAsync(db, now, ct);
+		var folds = options.MaxFoldsPerWeek - all.Count(o => o.FoldedUtc >= week && o.MergedUtc is null);
+		var folded = 0;
+		foreach (var op in all.Where(o => o.FoldedUtc is null && o.BooksFromUtc is not null
+				&& OperatorBooks.ShouldFold(o.DaysInRed, options)).OrderByDescending(o => o.DaysInRed).ThenBy(o => o.Id).ToList())
+		{
+			if (folded >= folds) break;
+			if (all.Any(o => o.RegionId == op.RegionId && o.FoldedUtc >= regionSince)) continue;
+			await FoldAsync(db, op, types, a => !busy.Contains(a.Id), now, ct);
+			folded++;
+		}
+		var founded = await FoundAsync(db, types, all.Where(o => o.FoldedUtc is null).ToList(),
+			options.MaxFoundsPerWeek - all.Count(o => o.FoundedUtc >= week), now, ct);
+		return (folded, founded);
 	}
 }

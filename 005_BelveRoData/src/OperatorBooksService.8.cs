@@ -67,12 +67,12 @@ public sealed partial class OperatorBooksService
             // of two, one running operator plus one folded one still leaves room.
             if (settled.Count(o => !o.FoldedUtc.HasValue) >= charters.Freelance.OperatorsPerRegion
                 || settled.Any(o => o.FoldedUtc == null
-                    && o.OperatedFrom <= now
-                    && now < o.OperatedUntil))
+                    && o.BooksFromUtc <= now
+                    && now < o.BookedThroughUtc))
             {
                 continue;
             }
-            var trip = await db.Trips.AsNoTracking().Where(t => t.RegionId == region.Id && t.Status == TripStatus.Live && !t.IsFreelance)
+            var trip = await db.Trips.AsNoTracking().Where(t => t.RegionId == region.Id && t.Status == TripStatus.Open && !t.IsFreelance)
                 .Select(t => t.MinClass)
                 .ToListAsync(ct);
             // Ranks the trips' minimum classes by how many trips ask for them, breaking ties by
@@ -108,9 +108,11 @@ public sealed partial class OperatorBooksService
                 FleetSize = options.FoundFleetSize,
                 FleetClassWeights = new Dictionary<string, double> { [ClassProfiles.RateKey(commonClass)] = 1 },
                 OperatorNameSuffixes = charters.Freelance.OperatorNameSuffixes
-            }, names, _random);
-            // A founding takes a name from the registry, when the turn is on.
-            factory.Namer = nameRegistry is { On: true } nameRegistry ? op => nameRegistry.TakeName() : null;
+            }, names, _random)
+            {
+                // A founding takes a name from the registry, when the turn is on.
+                Namer = nameRegistry is { On: true } registry ? o => registry.OperatorName(o.RegionId, o.HomeIcao, o.Id, [o.HomeIcao])! : null!,
+            };
             // The registry is readied before Create runs.
             if (nameRegistry is { On: true })
             {
@@ -140,7 +142,7 @@ public sealed partial class OperatorBooksService
             op.BookedThroughUtc = now.Date;
             op.WindowUtc = now;
             op.FoundedUtc = now;
-            op.Health = OperatorHealth.Sound;
+            op.Health = OperatorHealth.Steady;
             db.Operators.Add(op);
             // Appended so the per-region checks for later markets count this newcomer.
             all.Add(op);
@@ -149,7 +151,7 @@ public sealed partial class OperatorBooksService
             // fleet has exactly one aircraft; the key built from the operator id identifies this
             // announcement.
             _lines.Add(Line(op, "operator.started", $"{Described(op)} starts at {op.HomeIcao} with {NewsText.Number(op.Fleet.Count)} {ClassProfiles.DisplayName(commonClass)}{(op.Fleet.Count == 1 ? "" : "s")}", $"operator.started:{op.Id:N}",
-                severity: 45, mood: "Good"));
+                45, "Good"));
             logger.LogInformation("{Operator} started in {Region} with {Count} {Class} aircraft: {TurnedAway:0} jobs went unserved there", op.Name, region.Id, op.Fleet.Count, commonClass, market.NpcTurnedAway);
         }
         return founded;

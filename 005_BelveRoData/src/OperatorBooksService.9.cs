@@ -34,7 +34,7 @@ public sealed partial class OperatorBooksService
         // Lazy, so the listings query runs only when some operator reaches a purchase, and every
         // later buyer shares the same task.
         var listings = new Lazy<Task<(List<AircraftListing>, Dictionary<string, (double, double)>)>>(
-            () => ListingsAsync(db, operators, now, ct));
+            () => MarketAsync(db, operators, now, ct));
         var sizes = RegionSizes();
         var budget = OperatorBooks.WorldChangesPerDay(operators.Sum(o => o.Fleet.Count), options);
         // For example, 4 operators per region with FleetSize [1, 5] gives 20; without a

@@ -76,6 +76,8 @@ public sealed class FleetOptions
     public double[] AskingPercentOfValue { get; set; } = [];
     public Dictionary<string, double> ListingRegionWeights { get; set; } = new();
     public double ListingCoverageNm { get; set; }
+    /// <summary>Airframe hours from which a listed aircraft is worn out and no operator buys it; no limit unless set.</summary>
+    public double WornOutHours { get; set; } = double.MaxValue;
     public double SalePercentOfValue { get; set; }
     public bool ResaleGuardEnabled { get; set; }
     public int ResaleGuardDays { get; set; }
