@@ -50,8 +50,8 @@ public sealed class BoardReset
     /// </summary>
     public static string ClassGroup(AircraftClass c) => c switch
     {
-        AircraftClass.Piston or AircraftClass.TurbopropSingle or AircraftClass.TurbopropTwin => "piston or turboprop",
-        AircraftClass.LightJet or AircraftClass.Midsize => "light or midsize jet",
+        AircraftClass.PistonSingle or AircraftClass.PistonTwin or AircraftClass.Turboprop => "piston or turboprop",
+        AircraftClass.VeryLightJet or AircraftClass.LightJet or AircraftClass.MidsizeJet => "light or midsize jet",
         _ => "super-midsize or larger",
     };
 

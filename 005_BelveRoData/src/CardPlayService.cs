@@ -252,7 +252,7 @@ public sealed class CardPlayService : ICardPlayService
                         fact = c.Name + " said yes, on their own aircraft: " + Itinerary.Route(trip!, " → ") + " is booked as an owner trip (Booked tab).";
                     }
                     else if (_jetCards is not null && _board is not null && await _jetCards.HoldersAsync(db, ct) is { Any: true } jc
-                        && await _jetCards.TryCallAsync(db, trip!, jc, JetCardCallSource.Card, trip!.Type == TripType.RoundTrip, _board.PositionsAsync, c.FirmId, ct, r.CompanyId))
+                        && await _jetCards.TryCallAsync(db, trip!, jc, JetCardCallSource.CardPlay, trip!.Type == TripType.Executive, _board.PositionsAsync, c.FirmId, ct, r.CompanyId))
                     {
                         fact = c.Name + " said yes, on their jet card: " + Itinerary.Route(trip!, " → ") + " is booked as a call (Booked tab).";
                     }

@@ -278,12 +278,12 @@ public sealed class EmptyLegService : IEmptyLegService
                 var result = await _trips.AcceptAsync(trip.Id, ct);
                 await using var step = await _saveFactory.CreateDbContextAsync(ct);
                 var e = await step.EmptyLegOffers.SingleAsync(o => o.Id == offer.Id, ct);
-                // On refusal the trip is marked Declined and the offer Expired, with the
+                // On refusal the trip is marked Cancelled and the offer Expired, with the
                 // acceptance blockers joined by spaces into its note.
                 if (result.Trip is null)
                 {
                     var t = await step.Trips.SingleAsync(x => x.Id == trip.Id, ct);
-                    t.Status = TripStatus.Declined;
+                    t.Status = TripStatus.Cancelled;
                     e.Status = EmptyLegStatus.Expired;
                     e.Note = "A buyer booked it, but the trip couldn't be accepted: " + string.Join(" ", result.Blockers);
                     lines.Add($"Empty leg {offer.FromIcao} → {offer.ToIcao}: {e.Note}");

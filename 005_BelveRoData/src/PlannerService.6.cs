@@ -46,12 +46,12 @@ public sealed partial class PlannerService : IPlannerService
                 // A booking the plan was tied to and that no longer stands, so the plan is refused before
                 // anyone is sent by it.
                 if (trip is null || trip.CompanyId != plan.CompanyId ||
-                    trip.Status is TripStatus.Completed or TripStatus.Cancelled or TripStatus.Bounced)
+                    trip.Status is TripStatus.Completed or TripStatus.Cancelled or TripStatus.Voided)
                 {
                     if (!await TakeAsync(context, id, "planned", "dropped", "the booking it was for is no longer booked, so it's dropped at no cost.", ct)) return false;
                     // Notices go to the companyId argument, and when there is no notice sink only
                     // the drop takes effect.
-                    _news?.Add(companyId, NoticeFor(plan, "the booking it was for is no longer booked, so it's dropped at no cost."), now);
+                    _news?.Add(companyId, PositioningLog(plan, "the booking it was for is no longer booked, so it's dropped at no cost."), now);
                     return true;
                 }
 
@@ -59,7 +59,7 @@ public sealed partial class PlannerService : IPlannerService
                 if (trip.SubcharterId is not null)
                 {
                     if (!await TakeAsync(context, id, "planned", "dropped", "an operator flies the booking it was for, so it's dropped at no cost.", ct)) return false;
-                    _news?.Add(companyId, NoticeFor(plan, "an operator flies the booking it was for, so it's dropped at no cost."), now);
+                    _news?.Add(companyId, PositioningLog(plan, "an operator flies the booking it was for, so it's dropped at no cost."), now);
                     return true;
                 }
 
@@ -72,7 +72,7 @@ public sealed partial class PlannerService : IPlannerService
                     // and a count of 1 means this call moved it.
                     var moved = await context.PositioningPlans.Where(p => p.Id == id && p.Status == "planned")
                         .ExecuteUpdateAsync(s => s.SetProperty(p => p.ForDepartsUtc, departs), ct) == 1;
-                    if (moved) _news?.Add(companyId, NoticeFor(plan,
+                    if (moved) _news?.Add(companyId, PositioningLog(plan,
                         $"the booking it's for now leaves at {Day(departs)}: look at its time."), now);
                 }
             }
@@ -88,7 +88,7 @@ public sealed partial class PlannerService : IPlannerService
             if (drop is not null)
             {
                 if (!await TakeAsync(context, id, "planned", "dropped", drop, ct)) return false;
-                _news?.Add(companyId, NoticeFor(plan, drop), now);
+                _news?.Add(companyId, PositioningLog(plan, drop), now);
                 return true;
             }
 
@@ -99,7 +99,7 @@ public sealed partial class PlannerService : IPlannerService
                 var noticed = await context.PositioningPlans
                     .Where(p => p.Id == id && p.Status == "planned" && !p.Noticed)
                     .ExecuteUpdateAsync(s => s.SetProperty(p => p.Noticed, true), ct) == 1;
-                if (noticed) _news?.Add(companyId, NoticeFor(plan,
+                if (noticed) _news?.Add(companyId, PositioningLog(plan,
                     plan.ByFerryCrew ? "due soon; a ferry crew takes it at its time." : "due soon; start it from the Charter board, Booked."), now);
             }
 
@@ -149,7 +149,7 @@ public sealed partial class PlannerService : IPlannerService
             await context.SaveChangesAsync(ct);
             // The notice is built from the saved entity, so a drop carries the planner's first
             // reason.
-            _news?.Add(companyId, NoticeFor(current, grounded.Count == 0 ? "a ferry crew has it." : $"dropped: {current.Note}"), now);
+            _news?.Add(companyId, PositioningLog(current, grounded.Count == 0 ? "a ferry crew has it." : $"dropped: {current.Note}"), now);
         }
         return true;
     }

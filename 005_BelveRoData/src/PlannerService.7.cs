@@ -1,7 +1,7 @@
 /*
  * Reads two lists of positioning plans across all companies, then works through them in order:
  * first the plans stuck in "starting", passing each to SettleStuckAsync, then the due "planned"
- * ones, passing each to PassAsync.
+ * ones, passing each to ProgressAsync.
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
@@ -61,7 +61,7 @@ public sealed partial class PlannerService : IPlannerService
             try
             {
                 using (CompanyScope.For(companyId))
-                    if (await PassAsync(id, companyId, now, o, ct)) handled++;
+                    if (await ProgressAsync(id, companyId, now, o, ct)) handled++;
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
             {

@@ -14,7 +14,7 @@ namespace BelveRo.Data;
 public sealed partial class NewsRoom
 {
     /// <summary>Posts a <c>rival.took</c> headline to each company whose home region has a clear leading rival operator today, up to the weekly cap per company.</summary>
-    private async Task<int> RivalryAsync(NewsRivalryOptions o, DateTime now, SaveDbContext db, List<RivalCompany> companies, CancellationToken ct)
+    private async Task<int> TookAsync(SaveDbContext db, List<RivalCompany> companies, DateTime now, NewsRivalryOptions o, CancellationToken ct)
     {
         var day = now.Date;
         // The company filter is lifted so that every operator's trips count toward the tally, not
@@ -27,7 +27,7 @@ public sealed partial class NewsRoom
         if (tallies.Count == 0)
             return 0;
 
-        var regions = (await _regions.RegionsAsync(ct)).ToDictionary(r => r.Id, StringComparer.Ordinal);
+        var regions = (await board.RegionsAsync(ct)).ToDictionary(r => r.Id, StringComparer.Ordinal);
         var leaders = tallies
             .GroupBy(c => c.RegionId)
             .Select(g =>
@@ -51,7 +51,7 @@ public sealed partial class NewsRoom
         {
             if (company.HomeBaseIcao.Length == 0)
                 continue;
-            var regionId = await _regions.RegionIdAsync(company.HomeBaseIcao, ct);
+            var regionId = await board.RegionIdAsync(company.HomeBaseIcao, ct);
             if (regionId == null || !leaders.TryGetValue(regionId, out var leader))
                 continue;
 
@@ -69,7 +69,7 @@ public sealed partial class NewsRoom
                 $"{leader.Name} has booked {NewsText.Count(leader.Count, "job", null)} in {regionName} today, more than any other operator",
                 $"rival.took:{leader.Name}:{regionId}:{day:yyyy-MM-dd}") with { Tone = "Warn", Weight = o.Weight };
             // Only posts that the poster reports as accepted count toward the returned total.
-            if (await _poster.PostRivalryAsync(post, ct))
+            if (await newswire.PostRivalryAsync(post, ct))
                 posted++;
         }
         return posted;

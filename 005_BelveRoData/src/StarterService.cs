@@ -183,7 +183,7 @@ public sealed class StarterService : IStarterService
             Tenure = AircraftTenure.Leased,
             WearCheckedUtc = now
         };
-        _fleet.SetMaintenanceHistory(aircraft, shop: true, now: now);
+        _fleet.SetMaintenanceHistory(aircraft, used: true, now: now);
         db.Aircraft.Add(aircraft);
 
         string what = $"{type.DisplayName} {aircraft.Registration}";
@@ -237,7 +237,7 @@ public sealed class StarterService : IStarterService
             // courses, so cash is unchanged.
             Entry(LedgerCategory.LoanProceeds, offer.TrainingPrincipal,
                 $"Training loan for the {ratingList}: {offer.TrainingYears} years at {offer.TrainingRatePercent:0.##}%, weekly");
-            Entry(LedgerCategory.Courses, -offer.TrainingPrincipal,
+            Entry(LedgerCategory.Training, -offer.TrainingPrincipal,
                 $"Courses with the starter aircraft: {ratingList}");
         }
 
@@ -281,9 +281,9 @@ public sealed class StarterService : IStarterService
 
         var loans = await db.Loans.AsNoTracking().ToListAsync(ct);
         // The exception below allows a repeat lease. It needs exactly one weekly lease loan, with
-        // Forgiven status, and no loan of any kind that isn't weekly.
+        // PaidOff (forgiven) status, and no loan of any kind that isn't weekly.
         var weekly = loans.Where(l => l.IsWeekly && l.Kind == LoanKind.Lease).ToList();
-        bool firstMonth = weekly is { Count: 1 } && weekly[0]?.Status == LoanStatus.Forgiven
+        bool firstMonth = weekly is { Count: 1 } && weekly[0]?.Status == LoanStatus.PaidOff
             && loans.All(l => l.IsWeekly);
         // The exception also needs the company to have exactly one aircraft that the global query
         // filters hide. For example, one forgiven lease plus one filtered-out aircraft lets the
@@ -396,8 +396,8 @@ public sealed class StarterService : IStarterService
             offers.Add(new StarterOffer(
                 TypeName: type.JetCardName,
                 Class: type.Class,
-                SimShortName: info.Sim,
-                Capacity: type.MaxPax ?? type.JetCardPax,
+                Sim: info.Sim,
+                MaxPax: type.MaxPax ?? type.JetCardPax,
                 RangeNm: type.RangeNm ?? type.JetCardRangeNm,
                 YearBuilt: built,
                 AirframeHours: hours,
@@ -412,10 +412,10 @@ public sealed class StarterService : IStarterService
                 TrainingRatePercent: trainingTotal > 0 ? trainingRate : 0m,
                 TrainingYears: trainingTotal > 0 ? opts.TrainingTermYears : 0,
                 TrainingPayment: trainingPayment,
-                BlockRatePerHourUsd: blockRate,
-                VariableCostPerHourUsd: variable,
-                IcaoType: type.Icao,
-                SimModelName: info.ModelName,
+                RatePerHour: blockRate,
+                CostPerHour: variable,
+                Icao: type.Icao,
+                ModelName: info.ModelName,
                 FirstOfficerWeekly: foMonthly,
                 StretchFromHoursPerWeek: opts.StretchFromHoursPerWeek));
         }
@@ -431,7 +431,7 @@ public sealed class StarterService : IStarterService
     private static double CycleHours(AircraftClass c) => c switch
     {
         AircraftClass.Turboprop => 1.0,
-        AircraftClass.Airliner => 1.5,
+        AircraftClass.Regional => 1.5,
         _ => 1.2
     };
 }

@@ -157,7 +157,7 @@ public sealed class TravelService : ITravelService
         // A ticket is written even for a free fare, but a ledger entry is added only for a
         // positive cost.
         db.TravelTickets.Add(BelveRo.Core.Domain.TravelTickets.New(co.Id, null, PlayerPassenger,
-            TicketKind.Rental, quote.FromIcao, quote.ToIcao, now, co.PilotArrivesUtc.Value, quote.CostUsd, ""));
+            TicketKind.Airline, quote.FromIcao, quote.ToIcao, now, co.PilotArrivesUtc.Value, quote.CostUsd, ""));
         if (quote.CostUsd > 0)
         {
             db.LedgerEntries.Add(new LedgerEntry

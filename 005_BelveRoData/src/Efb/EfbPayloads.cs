@@ -327,7 +327,7 @@ public static class EfbPayloads
         return new EfbFlight(
             V: 2,
             Seq: seq,
-            UpdatedAtUtc: nowUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
+            SentUtc: nowUtc.ToString("yyyy-MM-ddTHH:mm:ssZ", System.Globalization.CultureInfo.InvariantCulture),
             Look: look,
             App: app,
             State: s.State,
@@ -481,7 +481,7 @@ public static class EfbPayloads
         ComfortReasons: d.ComfortReasons.Take(6).ToList(),
         Standing: d.Standing.Take(8).Select(s => new EfbStandingLine(s.Who, s.Note, s.Change.Text, s.Change.Tone, s.Now)).ToList(),
         StandingNote: d.StandingNote,
-        CardWords: d.CardWords,
+        ClientWords: d.CardWords,
         FboWelcome: d.FboWelcome, FboWelcomeDetail: d.FboWelcomeDetail,
         FboWelcomeTone: d.FboWelcome.Length > 0 ? d.FboWelcomeTone : "",
         WhileYouFlew: d.WhileYouFlew.Count > 0
