@@ -164,7 +164,7 @@ public sealed class CatchUpService : ICatchUpService
         // If the board refresh throws, Step swallows it and problem stays null in the result.
         if (world) await WorldStep("Running the world market", async () =>
             problem = (await _board.RefreshAsync(ct)).Problem);
-        if (world && _operatorBooks != null) await WorldStep("The operators' books", () => _operatorBooks.DayAsync(ct));
+        if (world && _operatorBooks != null) await WorldStep("The operators' books", () => _operatorBooks.RunAsync(ct));
         // The standings move before anything that reads how an operator feels.
         if (world && _relations is { Enabled: true }) await WorldStep("Operator standings", () => _relations.PassAsync(ct));
         // These monthly passes run only when the service is present and switched on; a null
@@ -172,8 +172,8 @@ public sealed class CatchUpService : ICatchUpService
         if (world && _firmLife is { On: true }) await WorldStep("The firms' month", () => _firmLife.MonthAsync(ct));
         if (world && _operatorLife is { On: true }) await WorldStep("The operators' month", () => _operatorLife.MonthAsync(ct));
         if (world && _operatorReactions is { On: true }) await WorldStep("The operators' answers", () => _operatorReactions.MonthAsync(ct));
-        if (world) await WorldStep("Pilots for hire", () => _crew.StockRegionsAsync(ct));
-        if (world) await WorldStep("Operators' crew moves", () => _board.PostCrewMovesAsync(ct));
+        if (world) await WorldStep("Pilots for hire", () => _crew.RefillCrewAsync(ct));
+        if (world) await WorldStep("Operators' crew moves", () => _board.ActivateAsync(ct));
 
         // Deliveries and the aircraft market: in a world pass they share one step, which counts as a world
         // step when deliveries aren't asked for.
@@ -188,8 +188,8 @@ public sealed class CatchUpService : ICatchUpService
 
         // In a full pass these company steps sit between the aircraft market and the tenders, so
         // salaries, facilities and the bank settle before offers refresh.
-        await RunCompanyStep(CompanyStep.Salaries, "Salaries", () => _crew.CatchUpAsync(ct));
-        await RunCompanyStep(CompanyStep.Facilities, "Hangars and FBOs", () => _facilities.CatchUpAsync(ct));
+        await RunCompanyStep(CompanyStep.Salaries, "Salaries", () => _crew.TickAsync(ct));
+        await RunCompanyStep(CompanyStep.Facilities, "Hangars and FBOs", () => _facilities.TickAsync(ct));
         if (_cabin != null) await RunCompanyStep(CompanyStep.WifiPlans, "Wi-Fi plans", () => _cabin.CatchUpAsync(ct));
         await RunCompanyStep(CompanyStep.Bank, "The bank's calendar", () => _finance.CatchUpAsync(ct));
         // Empty-leg headlines land in the list ahead of any tender or contract headlines from the
@@ -218,7 +218,7 @@ public sealed class CatchUpService : ICatchUpService
         await RunCompanyStep(CompanyStep.Happenings, "The day's happenings", async () =>
             news.AddRange(await _trips.RunHappeningsAsync(ct)));
         await RunCompanyStep(CompanyStep.Timing, "The trips' timing", async () =>
-            news.AddRange(await _trips.RunLateNoticesAsync(ct)));
+            news.AddRange(await _trips.ScanTripLatenessAsync(ct)));
         // Contract flights come last and need the contract service, which also supplies the
         // world-side Contracts refresh above.
         if (_contracts != null) await RunCompanyStep(CompanyStep.ContractFlights, "Contract flights", async () =>
@@ -262,7 +262,7 @@ public sealed class CatchUpService : ICatchUpService
         // Results append as they arrive, so missed bookings precede subcharter and jet-card notes;
         // a throw here ends the rest of this method for the pass, since Step wraps it whole.
         news.AddRange((await _trips.CheckMissedBookingsAsync(ct)).Select(s => s.Note));
-        if (_subcharters != null) news.AddRange(await _subcharters.RunAsync(ct));
+        if (_subcharters != null) news.AddRange(await _subcharters.ReconcileAsync(ct));
         // Jet-card calls are committed only when both services exist, because the commit is handed
         // the subcharter service.
         if (_subcharters != null && _jetCards != null) news.AddRange(await _jetCards.CommitCallsAsync(_subcharters, ct));

@@ -134,35 +134,35 @@ public sealed class CityProfileService(
         var homes = await HomesAsync(db, shipped, [.. airports], ct);
 
         // Firms splits the region's firms: known ones are listed, the rest only counted. With 5
-        // firms and 2 known, Firms holds 2 and RocFirms is 3.
+        // firms and 2 known, KnownFirms holds 2 and OtherFirms is 3.
         var input = new CityProfileInputs(
             Region: world.Region.Region,
-            InRegion: world.Region.Airports,
+            Airports: world.Region.Airports,
             SeasonProfile: world.Region.SeasonProfile,
-            RhythmLine: world.Rhythm,
-            Companies: world.Region.Institutions,
+            Rhythm: world.Rhythm,
+            Institutions: world.Region.Institutions,
             Teams: world.Region.Teams,
-            PublicVenues: Venues(),
+            Venues: Venues(),
             Curated: world.Region.Curated,
-            Accumulations: world.Region.Characters,
-            PlaceNames: world.Region.Places,
+            Characters: world.Region.Characters,
+            Places: world.Region.Places,
             Events: world.Events,
-            PlayerCentre: world.Region.Centre,
-            Firms: [.. world.Firms.Where(f => knownFirms.Contains(f.Id))],
-            RocFirms: world.Firms.Count(f => !knownFirms.Contains(f.Id)),
-            PropertyField: world.SecondHomes,
+            Centre: world.Region.Centre,
+            KnownFirms: [.. world.Firms.Where(f => knownFirms.Contains(f.Id))],
+            OtherFirms: world.Firms.Count(f => !knownFirms.Contains(f.Id)),
+            SecondHomeMonths: world.SecondHomes,
             homes,
             anyTies,
-            Years: world.YearEvents,
-            Now: DateOnly.FromDateTime(now),
-            Config: eventOptions,
-            HorizonDays: TypeWindow,
+            YearEvents: world.YearEvents,
+            Today: DateOnly.FromDateTime(now),
+            EventOptions: eventOptions,
+            TypeDays: TypeWindow,
             LeisureInterests: board.LeisureInterests.Enabled,
-            LeisureMinInstitutions: board.LeisureInterests.FoodCityMinInstitutions,
-            Areas: world.Region.Arts,
-            AreaPosition: world.Region.PositionOf,
-            AreaCity: world.Region.CityOf,
-            AreaOptions: board.LeisureInterests);
+            FoodCityMinInstitutions: board.LeisureInterests.FoodCityMinInstitutions,
+            Arts: world.Region.Arts,
+            PositionOf: world.Region.PositionOf,
+            CityOf: world.Region.CityOf,
+            Leisure: board.LeisureInterests);
 
         // EventDays is overwritten after building so the profile reports the clamped window
         // actually used for events.
@@ -278,7 +278,7 @@ public sealed class CityProfileService(
             .Select(r => r.ClientId).ToListAsync(ct);
         var shipped = await db.Trips.AsNoTracking()
             .Where(t => t.CompanyId == companyId && t.ClientId != null
-                        && (t.Status == TripStatus.Completed || t.Status == TripStatus.Sanctioned
+                        && (t.Status == TripStatus.Completed || t.Status == TripStatus.Accepted
                             || t.Status == TripStatus.Booked))
             .Select(t => t.ClientId!.Value).Distinct().ToListAsync(ct);
         // Union removes duplicates, so a client both related and shipped appears once in Known.

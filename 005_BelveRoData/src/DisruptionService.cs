@@ -233,7 +233,7 @@ public sealed partial class DisruptionService
     List<string> Disrupted(IReadOnlyDictionary<string, Metar> reports)
     {
         // Keyed on each report's own Icao, so only airports that returned a METAR can appear.
-        return reports.Values.Where(IsDisruptive).Select(m => m.Icao).ToList();
+        return reports.Values.Where(m => Disruptions.Classify(m, _options) is not null).Select(m => m.Icao).ToList();
     }
 
     /// <summary>
@@ -577,7 +577,7 @@ public sealed partial class DisruptionService
         // touches a disrupted airport.
         List<Trip> aboard = await db.Trips.IgnoreQueryFilters(["Company"])
             .Include(t => t.Legs)
-            .Where(t => (t.Status == TripStatus.Booked || t.Status == TripStatus.PendingDispatcher)
+            .Where(t => (t.Status == TripStatus.Booked || t.Status == TripStatus.Accepted)
                 && (icaos.Contains(t.OriginIcao) || icaos.Contains(t.DestinationIcao)
                     || t.Legs.Any(l => icaos.Contains(l.FromIcao) || icaos.Contains(l.ToIcao))))
             .ToListAsync(ct);
@@ -797,7 +797,7 @@ public sealed partial class DisruptionService
     void NoteStartless(IReadOnlyList<TfrNotice> notices, DateTime now)
     {
         // A NOTAM counts as startless when any time window in any of its areas has no start.
-        HashSet<string> startless = notices.Where(n => n.Areas.Any(a => a.Times.Any(t => t.Start is null)))
+        HashSet<string> startless = notices.Where(n => n.Areas.Any(a => a.Times.Any(t => t.From is null)))
             .Select(n => n.NotamId).ToHashSet(StringComparer.Ordinal);
         // Ids no longer startless, because they gained a start or left the feed, are forgotten
         // first. ToList copies the keys before the removals.
@@ -996,9 +996,9 @@ public sealed partial class DisruptionService
         // freelance and not under a contract, with origin or destination at a closure.
         List<Trip> trips = await db.Trips.IgnoreQueryFilters(["Company"])
             .Include(t => t.Legs)
-            .Where(t => (t.Status == TripStatus.PendingDispatcher || t.Status == TripStatus.Accepted)
+            .Where(t => (t.Status == TripStatus.Booked || t.Status == TripStatus.Accepted)
                 && t.ClientId != null && !t.IsFreelance
-                && t.ContractId == null && t.TenderKind == TenderKind.Ad
+                && t.ContractId == null && t.TenderKind == TenderKind.None
                 && (icaos.Contains(t.OriginIcao) || icaos.Contains(t.DestinationIcao)))
             .ToListAsync(ct);
         if (trips.Count == 0)

@@ -36,7 +36,7 @@ public sealed class EventSlotService(
 {
     /// <summary>The trip statuses still holding a room.</summary>
     private static readonly TripStatus[] Holding =
-        [TripStatus.Dispatched, TripStatus.Completed, TripStatus.Reported, TripStatus.Completed];
+        [TripStatus.Accepted, TripStatus.Completed, TripStatus.Booked, TripStatus.Completed];
     /// <summary>The off-field / overflow overhead for a class at a closed field.</summary>
     public decimal OverflowFee(AircraftClass cls, EventCrowd crowd) =>
         economy is null ? 0 : EventCrowds.OverflowFee(economy.FeesFor(cls), crowd, O);
@@ -71,11 +71,12 @@ public sealed class EventSlotService(
         // quiet field.
         if (!options.Enabled) return null;
         var day = EventSlots.Day(arrivalUtc);
-        // Every saved crowd is loaded, and EventCrowds.At picks the one covering this field and
-        // day, if any.
-        var crowd = EventCrowds.At(await db.EventCrowds.AsNoTracking().ToListAsync(ct), icao, day, O);
+        // The crowd service picks the event crowding this field at the arrival, if any.
+        var crowd = await crowds.AtAsync(icao, arrivalUtc, ct);
         if (crowd is null) return null;
-        var capacity = crowd.Rules.FboSlots;
+        // The field's FBOs and tier come with its fuel quote; each FBO has the tier's slots a day.
+        var quote = await fuel.QuoteAsync(icao, ct);
+        var capacity = EventSlots.Capacity(quote.Setup.Tier, O);
         var all = await db.EventSlots.AsNoTracking()
             .Where(s => s.AirportIcao == icao && s.Day == day).ToListAsync(ct);
         // Slots added in this context but not saved yet count as held too.
@@ -89,10 +90,6 @@ public sealed class EventSlotService(
             all = [.. all.Where(s => s.AirportIcao == icao && s.Day == day && held.All(h => h.Id != s.Id)), .. held
                 .Where(s => s.AirportIcao == icao && s.Day == day)];
         }
-        // With a trip given, the trip's contract FBO id is read by a synchronous query and passed
-        // to the quote so it can be flagged as contract; otherwise no context is passed.
-        var quote = await fuel.QuoteAsync(icao, tripId is { } tid ? new FuelQuoteContext(ContractFbo: db.Trips.AsNoTracking()
-                .Where(t => t.Id == tid).Select(t => t.ContractFboId).FirstOrDefault()) : null, ct);
         // Owned FBOs first, then the contract FBO, then the rest.
         var fbos = quote.Prices
             .OrderByDescending(p => quote.IsOwned(p.Fbo.Id))
@@ -101,10 +98,7 @@ public sealed class EventSlotService(
                 EventSlots.NpcTaken(p.Fbo.Id, day, crowd, capacity, O)
                     + all.Count(s => s.FboId == p.Fbo.Id),
                 tripId is { } id && all.Any(s => s.FboId == p.Fbo.Id && s.TripId == id))).ToList();
-        // Field-wide totals: NPC share at the field (keyed by ICAO rather than FBO id), player
-        // slots held there that day, and whether the trip holds any FBO at this field.
-        return new EventRoom(crowd, day, capacity,
-            EventSlots.NpcTaken(icao, day, crowd, capacity, O), all.Count, tripId is { } t && all.Any(s => s.TripId == t), fbos);
+        return new EventRoom(icao, day, crowd, fbos);
     }
 
     public async Task<string?> CrowdLineAsync(string icao, CancellationToken ct = default)

@@ -312,16 +312,16 @@ public sealed class NameRename
         // Each dependent table is limited by status to rows still in play, so rows in any other
         // status keep the name they had.
         await db.RivalOffers.IgnoreQueryFilters(["Company"]).Where(r => r.OperatorId == id
-                && (r.Status == RivalMoveStatus.Waiting || r.Status == RivalMoveStatus.Cleared))
+                && (r.Status == RivalOfferStatus.Open || r.Status == RivalOfferStatus.Sweetened))
             .ExecuteUpdateAsync(u => u.SetProperty(r => r.OperatorName, name), ct);
         await db.UndercutPlays.IgnoreQueryFilters(["Company"]).Where(p => p.OperatorId == id
-                && (p.Status == UndercutStatus.Offered || p.Status == UndercutStatus.Underway))
+                && (p.Status == UndercutStatus.Open || p.Status == UndercutStatus.Matched))
             .ExecuteUpdateAsync(u => u.SetProperty(p => p.OperatorName, name), ct);
         await db.OperatorReactions.IgnoreQueryFilters(["Company"]).Where(r => r.OperatorId == id
-                && (r.Status == OperatorReactionStatus.Waiting || r.Status == OperatorReactionStatus.Cleared || r.Status == OperatorReactionStatus.Underway))
+                && (r.Status == OperatorReactionStatus.Active || r.Status == OperatorReactionStatus.Offered || r.Status == OperatorReactionStatus.Accepted))
             .ExecuteUpdateAsync(u => u.SetProperty(r => r.OperatorName, name), ct);
         await db.Subcharters.IgnoreQueryFilters(["Company"]).Where(s => s.OperatorId == id
-                && (s.Status == SubcharterStatus.Offered || s.Status == SubcharterStatus.Quoted || s.Status == SubcharterStatus.Flying))
+                && (s.Status == SubcharterStatus.Confirmed || s.Status == SubcharterStatus.Positioning || s.Status == SubcharterStatus.Flying))
             .ExecuteUpdateAsync(u => u.SetProperty(s => s.OperatorName, name), ct);
         await db.AircraftRentals.IgnoreQueryFilters(["Company"]).Where(r => r.OperatorId == id && r.EndedUtc == null)
             .ExecuteUpdateAsync(u => u.SetProperty(r => r.OperatorName, name), ct);
@@ -329,7 +329,7 @@ public sealed class NameRename
         await trips.Where(t => t.ForOperatorId == id
                 && (t.Status == TripStatus.Open || t.Status == TripStatus.Open || t.Status == TripStatus.Completed))
             .ExecuteUpdateAsync(u => u.SetProperty(t => t.ForOperatorName, name), ct);
-        await db.PassOnOffers.IgnoreQueryFilters(["Company"]).Where(o => o.OperatorId == id && o.Status == PassOnStatus.Offered)
+        await db.PassOnOffers.IgnoreQueryFilters(["Company"]).Where(o => o.OperatorId == id && o.Status == PassOnStatus.Open)
             .ExecuteUpdateAsync(u => u.SetProperty(o => o.OperatorName, name), ct);
         await trips.Where(t => t.PassedOnById == id && (t.Status == TripStatus.Open || t.Status == TripStatus.Completed))
             .ExecuteUpdateAsync(u => u.SetProperty(t => t.PassedOnByName, name), ct);
@@ -412,7 +412,7 @@ public sealed class NameRename
             }
             // Only hired and retired pilots record a former name and rename time; other pilots
             // just take the new name.
-            if (isHired || c.Status == CrewStatus.Retired)
+            if (isHired || c.Status == CrewStatus.Released)
             {
                 c.FormerName = c.Name;
                 c.RenamedUtc = now;

@@ -167,7 +167,7 @@ public sealed class OldJobsClearance
         var rows = await db.Trips
             .Where(t => t.CompanyId == null && t.RegionId != null && t.PostedUtc < before
                 && t.LiftForCompanyId == null && t.RoadshowId == null
-                && (scope.Open && t.Status == TripStatus.Open || scope.Taken && t.Status == TripStatus.Subscribed))
+                && (scope.Open && t.Status == TripStatus.Open || scope.Taken && t.Status == TripStatus.Taken))
             .ToListAsync(ct);
 
         var perRegion = new Dictionary<string, int>();
@@ -185,7 +185,7 @@ public sealed class OldJobsClearance
             // A taken job whose first leg departs, by LiveFlights.Times, at or before now is kept;
             // open jobs skip this check. With now at 14:00, a 13:30 departure is kept and a 14:30
             // one is cleared.
-            if (t.Status == TripStatus.Subscribed && LiveFlights.Times(t, Itinerary.Of(t)[0]).departUtc <= now)
+            if (t.Status == TripStatus.Taken && LiveFlights.Times(t, Itinerary.Of(t)[0]).departUtc <= now)
             {
                 kept.Add(row with { KeptBecause = "left already" });
                 continue;
@@ -203,7 +203,7 @@ public sealed class OldJobsClearance
             // every taken one, and open ones only when freelance. CreditBackAsync may still change
             // nothing.
             if (t.OperatorId != null && t.TenderKind == default
-                && (t.Status == TripStatus.Subscribed || t.IsFreelance))
+                && (t.Status == TripStatus.Taken || t.IsFreelance))
             {
                 await CreditBackAsync(db, t, ct);
             }
@@ -360,10 +360,10 @@ public sealed class OldJobsClearance
 
             if (trip.ContractId is not null)
             {
-                foreach (var o in await one.ContractOccurrences.Where(o => o.TripId == trip.Id && o.Status == OccurrenceStatus.Adopted).ToListAsync(ct))
+                foreach (var o in await one.ContractOccurrences.Where(o => o.TripId == trip.Id && o.Status == OccurrenceStatus.Booked).ToListAsync(ct))
                 {
-                    // Adopted occurrences go back to Open in the same save as the clear.
-                    o.Status = OccurrenceStatus.Open;
+                    // Booked occurrences go back to Scheduled in the same save as the clear.
+                    o.Status = OccurrenceStatus.Scheduled;
                 }
             }
 
@@ -383,7 +383,7 @@ public sealed class OldJobsClearance
     private static async Task<string?> UnderWayAsync(SaveDbContext db, Trip trip, CancellationToken ct)
     {
         // Cheap in-memory checks come first; the database is queried only when they find nothing.
-        if (trip.FirstBlockOutUtc is not null || trip.Legs.Any(l => l.Status is LegStatus.InFlight or LegStatus.Flown))
+        if (trip.FirstBlockOutUtc is not null || trip.Legs.Any(l => l.Status is LegStatus.Dispatched or LegStatus.Flown))
         {
             return "a leg flown";
         }
@@ -404,7 +404,7 @@ public sealed class OldJobsClearance
         }
 
         if (await db.CrewLegs.AnyAsync(l => l.TripId == trip.Id && (l.BlockOutUtc != null
-            || l.Phase == CrewPhase.OnBoard || l.Phase == CrewPhase.Arrived || l.Phase == CrewPhase.Landed), ct))
+            || l.Phase == CrewLegPhase.Taxiing || l.Phase == CrewLegPhase.Airborne || l.Phase == CrewLegPhase.Landed), ct))
         {
             return "its crew under way";
         }

@@ -28,7 +28,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
                 return problem;
             if (trip.Status != TripStatus.Booked)
                 return "A booking's time is moved from the Booked tab.";
-            var client = await service.ClientAsync(db, trip, company.Id, now, ct);
+            var client = await service.ForTripAsync(company.Id, trip, db, ct, now);
             // These starts are read before Apply so each moved stop can be paired with its earlier
             // start. The list is zero-based while stops count from 1, so stop 2 maps to starts[1].
             var starts = Itinerary.Of(trip)

@@ -68,7 +68,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
             // the company filter.
             using var scope = CompanyScope.For(companyId);
             using var turn = await _game.EnterAsync(ct);
-            ClientMoveAnswer end = await AnswerAsync(id, "accept", true, now, ct);
+            ClientMoveAnswer end = await AnswerClientMoveAsync(id, "accept", true, now, ct);
             _news?.Add(companyId, end.Line, now);
             ++done;
         }

@@ -241,7 +241,7 @@ public sealed partial class WeatherJobService(IDbContextFactory<SaveDbContext> s
                 : [];
             // Passenger range [0, 0] makes these zero-pax trips, which the owner lookup further
             // down treats as ferries.
-            var trips = await MakeAsync(WeatherJobKind.StormFerry, cause, threatened, O.FerryJobsPerStorm, O.FerryDepartHours, [0, 0],
+            var trips = await MakeAsync(WeatherJobKind.StormEvacuation, cause, threatened, O.FerryJobsPerStorm, O.FerryDepartHours, [0, 0],
                 o => safe.Where(d => Within(o, d, options.MinTripDistanceNm, double.MaxValue)).ToList(), profiles, ct);
             if (trips.Count == 0) continue;
             posted.AddRange(trips);
@@ -490,7 +490,7 @@ public sealed partial class WeatherJobService(IDbContextFactory<SaveDbContext> s
             var jobs = EventCrowds.WaveJobs(ev, eventOptions);
             // A count range of [jobs, jobs] asks for exactly that many trips, though fewer may be
             // made.
-            var trips = await MakeAsync(WeatherJobKind.EventDeparture, cause, [venue], [jobs, jobs],
+            var trips = await MakeAsync(WeatherJobKind.DepartureWave, cause, [venue], [jobs, jobs],
                 [Math.Max(0.5, earliest - sinceEnd), Math.Max(1, latest - sinceEnd)], eventOptions.WavePax,
                 origin => curated.Where(c => !c.Remote && Within(origin, c, options.MinTripDistanceNm, reach)).ToList(), profiles, ct, eventOptions.WavePayoutPercent);
             if (trips.Count == 0) continue;
@@ -505,6 +505,22 @@ public sealed partial class WeatherJobService(IDbContextFactory<SaveDbContext> s
                 "event.departures:" + ev.Id) with { Tone = "Good", UntilUtc = trips.Max(t => t.DepartureWindowStartUtc), Weight = newsOptions.WaveWeight }, ct);
         }
         return news;
+    }
+
+    /// <summary>
+    /// Once a day per storm, the clients living at an airport inside its radius turn wary of
+    /// storms (the StormWary state), when client states are on.
+    /// </summary>
+    private async Task StormWaryAsync(SaveDbContext db, Storm storm, IReadOnlyDictionary<string, DestinationAirport> usable, CancellationToken ct)
+    {
+        var states = options.Clients.Styles.States;
+        var cause = WeatherJobs.Cause(storm);
+        if (!states.Enabled || _waryDay.GetValueOrDefault(cause) == Now.Date || _waryPending.ContainsKey(cause)) return;
+        var near = usable.Values.Where(d => WeatherJobs.StormDistanceNm(storm, d) <= O.StormRadiusNm).Select(d => d.Icao).ToList();
+        if (near.Count == 0) return;
+        foreach (var client in await db.Clients.Where(c => near.Contains(c.HomeIcao)).ToListAsync(ct))
+            ClientStates.Begin(client, "StormWary", Now, states, place: client.HomeIcao, source: cause);
+        _waryPending[cause] = Now.Date;
     }
 
     /// <summary>
