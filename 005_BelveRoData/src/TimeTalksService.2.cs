@@ -50,7 +50,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
             // The result carries no trip, only the message, so the caller sees a refusal and
             // nothing is saved.
             return new TimeAgreed(new AcceptResult(null,
-                ["Agreeing a time with a client is paused in this world: take or book the job as it is."]));
+                ["Agreeing a time with a client is paused in this world: take or book the job as it is."]), null);
         }
 
         var deal = new BoardDeal(this, proposal);
@@ -111,7 +111,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
             {
                 // Stop 1 drags the legs after it. Any other stop moves only itself.
                 TripRules.MoveSlot(trip, talk.Stop, talk.FromUtc, _economy.Penalties,
-                    talk.Stop == 1 ? MoveScope.Cascades : MoveScope.Alone);
+                    talk.Stop == 1 ? MoveScope.FromHere : MoveScope.ThisLeg);
             }
         }
         return LegSchedule.Rows(trip, now, _economy.Penalties, _charters.Itineraries.MaxWaitHours);
@@ -146,7 +146,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
             // reject it.
             return null;
         }
-        if (trip.Status != TripStatus.Available)
+        if (trip.Status != TripStatus.Open)
         {
             return "Only a job on the board, or a booking of yours, can be moved.";
         }
@@ -160,7 +160,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
 
     /// <summary>
     /// Why a proposal's scopes don't hold: the first leg moves with the legs after it
-    /// (<see cref="MoveScope.Cascades"/>), a later leg moves alone (<see cref="MoveScope.Alone"/>).
+    /// (<see cref="MoveScope.FromHere"/>), a later leg moves alone (<see cref="MoveScope.ThisLeg"/>).
     /// </summary>
     internal static string? ScopeProblem(TimeProposal proposal) =>
         proposal.Legs.Any(l => l.Stop == 1 ? l.Alone : !l.Alone)
@@ -179,7 +179,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
                 DateTimeKind.Local => l.StartUtc.ToUniversalTime(),
                 _ => DateTime.SpecifyKind(l.StartUtc, DateTimeKind.Utc),
             },
-            l.Alone ? MoveScope.Alone : MoveScope.Cascades)).ToList();
+            l.Alone ? MoveScope.ThisLeg : MoveScope.FromHere)).ToList();
 
     /// <summary>
     /// An earliest allowed start applies only when booking, as now plus the minimum lead hours.
@@ -241,7 +241,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
     /// A refusal quote that carries the reason in both text fields, an empty list and zero figures.
     /// </summary>
     private static TimeQuote Refusal(Guid tripId, string why) =>
-        new(tripId, false, why, [], 0, 0, 0, null, "Fixed", why);
+        new(tripId, false, why, [], 0, 0, 0, null, "Fixed", why, false);
 
     /// <summary>
     /// Returns the later of the two, or b when a is null. The result is never null.

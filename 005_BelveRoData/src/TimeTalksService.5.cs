@@ -31,12 +31,12 @@ public sealed partial class TimeTalksService : ITimeTalksService
             : null;
 
         // The configured mean sensitivity applies unless a known client's own traits replace it.
-        double sensitivity = _personality is { MeanSensitivity: > 0 and < 1 }
-            ? _personality.MeanSensitivity
+        double sensitivity = _clientMoney is { MeanSensitivity: > 0 and < 1 }
+            ? _clientMoney.MeanSensitivity
             : 0.4;
         if (client is not null)
         {
-            (int, double Average)? traits = ClientMoney.Traits(client, _personality);
+            (int, double Average)? traits = ClientMoney.Traits(client, _clientMoney);
             // A client whose traits resolve replaces the configured or 0.4 default with their own
             // average.
             if (traits is { } t) sensitivity = t.Average;
@@ -63,12 +63,12 @@ public sealed partial class TimeTalksService : ITimeTalksService
             : await db.TimeAgreements.AsNoTracking()
                 .Where(a => a.TripId == trip.Id && a.ClientId == null && a.CompanyId == companyId && a.CreatedUtc >= since).ToListAsync(ct);
 
-        IEnumerable<TimeAgreement> yours = agreements.Where(a => a.Kind != OfferKinds.Favour);
+        IEnumerable<TimeAgreement> yours = agreements.Where(a => a.Concession != TimeAgreement.Favour);
         // Non-rebook agreements share DateTime.MinValue, so several on one trip count once, while
         // each rebook counts apart: two confirmations plus rebooks at t1 and t2 on trip A give 3.
         int promises = yours.Select(a => (a.TripId, Rebook: a.Kind == "rebook" ? a.CreatedUtc : DateTime.MinValue)).Distinct().Count();
         // Only favours owed to this same company strain the talks.
-        bool verbalStrain = agreements.Any(a => a.Kind == OfferKinds.Favour && a.WithCompanyId == companyId);
+        bool verbalStrain = agreements.Any(a => a.Concession == TimeAgreement.Favour && a.CompanyId == companyId);
 
         // A move asked for THIS trip cannot be the one that breaks it.
         ClientAgendaEntry? entry = trip.AgendaEntryId is { } eid
@@ -115,7 +115,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
             // entry is excluded.
             List<DateTime> dated = await db.ClientAgendaEntries.AsNoTracking()
                 .Where(e => e.ClientId == client.Id && e.Id != trip.AgendaEntryId
-                    && e.Status != AgendaEntryStatus.Completed && e.Status != AgendaEntryStatus.Cancelled
+                    && e.Status != AgendaStatus.FlownElsewhere && e.Status != AgendaStatus.Dropped
                     && e.StartUtc > start.AddDays(-30) && e.StartUtc < end.AddDays(30))
                 .Select(e => e.StartUtc).ToListAsync(ct);
             foreach (DateTime d in dated)

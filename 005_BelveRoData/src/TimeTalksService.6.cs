@@ -117,7 +117,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
             return new WayOut("move", bookingId, what, null, problem);
         }
 
-        TalkClient talk = await this.ClientAsync(db, asked, air.Id, now, ct);
+        TalkClient talk = await this.ForTripAsync(air.Id, asked, db, ct, now);
         // The step is never below one minute, so the snap helpers never divide by zero. For
         // example, SnapMinutes 0 gives a 1 minute step.
         TimeSpan step = TimeSpan.FromMinutes(
@@ -133,8 +133,8 @@ public sealed partial class TimeTalksService : ITimeTalksService
         // Each way out: after theirs, or before it.
         DateTime[] ways =
         {
-            SnapLater(Itinerary.EndsUtc(other) + _options),
-            SnapEarlier(TripRules.DepartsUtc(other) - span - _options),
+            SnapLater(Itinerary.EndsUtc(other) + turn),
+            SnapEarlier(TripRules.DepartsUtc(other) - span - turn),
         };
 
         foreach (DateTime at in ways)
@@ -150,12 +150,12 @@ public sealed partial class TimeTalksService : ITimeTalksService
                 break;
             }
 
-            TimeTalkResult result = TimeTalks.Apply(
+            TalkQuote result = TimeTalks.Apply(
                 current,
-                new[] { new TalkAsk(1, at, MoveScope.Client) },
-                talk, _options, _charters.Penalties,
+                new[] { new TalkAsk(1, at, MoveScope.FromHere) },
+                talk, _options, _economy.Penalties,
                 _charters.Itineraries.MaxWaitHours, now, true,
-                this.Bounds(now), null);
+                this.Bounds(now, false), null);
 
             // Only the first refusal reason is kept for the final message.
             if (!result.Yes)
@@ -168,7 +168,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
             // a reason. If every way ends like this, the result reads "No time they'd take clears
             // it."
             if (!result.Moves || TripTimings.Clash(
-                current, other, now, _charters.Penalties))
+                current, other, now, _economy.Penalties))
             {
                 continue;
             }

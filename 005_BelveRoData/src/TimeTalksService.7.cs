@@ -69,11 +69,11 @@ public sealed partial class TimeTalksService : ITimeTalksService
             System.Guid? own = trip.Status == TripStatus.Booked
                 ? trip.BookedAircraftId : null;
             // Example: with no aircraftId and an unbooked trip, the first jet by registration that
-            // TimeTalks.Carries accepts is chosen. If none carries it, the first jet by
+            // CharterEligibility finds no blocker for is chosen. If none carries it, the first jet by
             // registration is chosen. The result is null only for an empty fleet.
             jet = asked
                 ?? (own is { } o ? fleet.FirstOrDefault(j => j.Id == o) : null)
-                ?? fleet.FirstOrDefault(j => TimeTalks.Carries(trip, j))
+                ?? fleet.FirstOrDefault(j => j.Type is { } t && CharterEligibility.Evaluate(trip, t, _charters, 0m).Blockers.Count == 0)
                 ?? fleet.FirstOrDefault();
             var type = jet?.Type;
             // Sandbox companies never get a first-officer seat; otherwise seat is set to true even
@@ -97,9 +97,9 @@ public sealed partial class TimeTalksService : ITimeTalksService
             }
 
             // A band is fetched only when Problem reports nothing; a null band makes every leg
-            // fixed and the Said text "Fixed".
+            // fixed and the GiveWord "Fixed".
             if (Problem(trip, company.Id, now) is null)
-                band = await ClientAsync(db, trip, company.Id, now, ct);
+                band = await ForTripAsync(company.Id, trip, db, ct, now);
 
             if (band is not null && trip.Status == TripStatus.Booked)
             {
@@ -163,7 +163,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
                 // leg could leave.
                 zones = TimeTalks.Zones(
                     trip, row, band, _options, booked, now, from, to,
-                    stop.Stop == 1 ? MoveScope.Job : MoveScope.Leg,
+                    stop.Stop == 1 ? MoveScope.FromHere : MoveScope.ThisLeg,
                     booked ? MoveNotice.HoursNotice(trip, now, stop.Stop) : null,
                     bounds,
                     first is not null && stop.Stop <= first.Count
@@ -181,14 +181,14 @@ public sealed partial class TimeTalksService : ITimeTalksService
         if (_planner is not null)
         {
             // Both the other lanes and the drawn first-officer lane pass through Trim.
-            PlanLane Trim(PlanLane l) => l with { Legs = LanePlan.MinAbove(l.Legs, 16) };
+            PlanLane Trim(PlanLane l) => l with { Blocks = LanePlan.MinAbove(l.Blocks, 16) };
 
             // The other lanes on the sheet, with the jet on the toggle taken
             // out of the list.
             var (view, chains) = await _planner.LanesCoreAsync(trip.Id, ct);
             // When no jet was chosen, the compared id is null, so every lane is kept.
             lanes.AddRange(view.Lanes
-                .Where(l => l.AircraftId != jet?.Id)
+                .Where(l => l.Id != jet?.Id)
                 .Select(Trim));
             if (seat)
             {
@@ -197,7 +197,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
                 // an empty id and a "Warn" flag is added instead.
                 lanes.Add(flies is not null
                     && view.Lanes.FirstOrDefault(
-                        l => l.AircraftId == flies.Id)
+                        l => l.Id == flies.Id)
                     is { } wasDrawn
                         ? Trim(wasDrawn) with
                         {
@@ -217,30 +217,30 @@ public sealed partial class TimeTalksService : ITimeTalksService
                     ct);
         }
 
-        // SnapMinutes is kept at 1 or more, and Charts lists the whole fleet, with an empty
+        // SnapMinutes is kept at 1 or more, and Fleet lists the whole fleet, with an empty
         // display name when a jet has no type.
         return new JobPlan(
             trip.Id,
             trip.ClientName,
             booked,
-            Said: band is null ? "Fixed" : TimeTalks.GiveWord(
+            GiveWord: band is null ? "Fixed" : TimeTalks.GiveWord(
                 TimeTalks.GiveHours(trip, band, _options, booked), note, _options),
-            Note: note,
-            Legs: plan,
-            Sheet: legs,
+            Locked: note,
+            Rows: plan,
+            Legs: legs,
             Lanes: lanes,
-            From: from,
-            To: to,
+            FromUtc: from,
+            ToUtc: to,
             SnapMinutes: System.Math.Max(1, _options.SnapMinutes),
             TurnMinutes: _options.TurnMinutes,
-            Price: trip.Price,
+            PriceUsd: trip.Price,
             AircraftId: jet?.Id,
-            Charts: fleet.Select(a => new SheetAircraft(
+            Fleet: fleet.Select(a => new SheetAircraft(
                 a.Id, a.Registration, a.Type?.DisplayName ?? "")).ToList(),
-            Fillable: !booked
+            CanBook: !booked
                 && TripRules.BookBlocker(trip, now, _charters.Bookings) is null,
-            Owns: _options.Enabled,
-            Now: now,
-            Locations: stations);
+            Enabled: _options.Enabled,
+            NowUtc: now,
+            Stations: stations);
     }
 }

@@ -92,7 +92,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
                 null);
         }
 
-        var client = await ClientAsync(db, trip, company.Id, now, ct);
+        var client = await ForTripAsync(company.Id, trip, db, ct, now);
         // These start times are captured before Apply runs, and later become each record's
         // FromUtc. Stops are 1-based, so leg i is read as stop i + 1 and looked up again as
         // asked[Stop - 1].
@@ -104,7 +104,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
         // Times read from the trip after this call are recorded as ToUtc. Only the first booked
         // rows since the current talk began are passed in.
         var evaluated = BelveRo.Core.Trips.TimeTalks.Apply(trip, Asks(proposal), client, _options,
-            _economy.Penalties, _charters.Itineraries.MaxWaitHours, now, allowPriced: true, Bounds(now), await FirstBookedRowsAsync(db,
+            _economy.Penalties, _charters.Itineraries.MaxWaitHours, now, booked: true, Bounds(now, false), await FirstBookedRowsAsync(db,
                 trip.Id, since, now, ct));
         var terms = RebookCredit(trip, evaluated, since);
         var quote = View(trip, evaluated, client, concedes: true, proposal.AsFavour, terms);
@@ -248,7 +248,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
         var kept = lands.Select(p => (p.ToIcao,
             BelveRo.Core.Events.EventSlots.Day(p.WindowStartUtc.AddHours(p.BlockHours)))).ToHashSet();
         var held = await db.EventSlots.Where(s => s.TripId == trip.Id).ToListAsync(ct);
-        db.EventSlots.RemoveRange(held.Where(s => !kept.Contains((s.Location, s.EventDay))));
+        db.EventSlots.RemoveRange(held.Where(s => !kept.Contains((s.AirportIcao, s.Day))));
 
         // And the jet, when it has been chosen already.
         AircraftClass? newClass = trip.BookedAircraftId is { } jetId
