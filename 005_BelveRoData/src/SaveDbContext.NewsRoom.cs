@@ -14,7 +14,7 @@ namespace BelveRo.Data;
 public sealed partial class NewsRoom
 {
     /// <summary>Posts a <c>rival.took</c> headline to each company whose home region has a clear leading rival operator today, up to the weekly cap per company.</summary>
-    private async Task<int> RivalryAsync(NewsRivalryOptions o, DateTime now, SaveDbContext db, List<RivalCompany> companies, CancellationToken ct)
+    private async Task<int> TookAsync(SaveDbContext db, List<RivalCompany> companies, DateTime now, NewsRivalryOptions o, CancellationToken ct)
     {
         var day = now.Date;
         // The company filter is lifted so that every operator's trips count toward the tally, not
