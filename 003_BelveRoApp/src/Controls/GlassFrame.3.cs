@@ -200,7 +200,7 @@ public sealed partial class GlassFrame : FrameworkElement
                 _holds.Drew(TimeSpan.FromMilliseconds(Environment.TickCount64));
             }
             // The first 30 frames on the window's thread are judged once: a slow card hands over to the painter.
-            if (tick.Drew && _costs.Count < 30 && AppPresence.Level == PresenceLevel.Full)
+            if (tick.Drew && _costs.Count < 30 && AppPresence.Level == PresenceLevel.Normal)
             {
                 // The costs are sorted and index 15 is taken, so the check fails only when at
                 // least 15 of the 30 frames cost over 6 ms. _costs is never cleared in this code.

@@ -225,7 +225,7 @@ internal static class MapScenes
         {
             var plane = f.Aircraft;
             // Only an active crew trip counts, and the first one for this aircraft is used.
-            var onTrip = crewTrips.FirstOrDefault(t => t.AircraftId == plane.Id && t.Status == TripStatus.Active);
+            var onTrip = crewTrips.FirstOrDefault(t => t.AircraftId == plane.Id && t.Status == TripStatus.Accepted);
             // The leg with a live position is the one being flown right now.
             var leg = onTrip?.Legs.FirstOrDefault(l => l.Position is not null);
             var head = $"<b>{Html(plane.Registration)}</b> {TypeName(plane)}";

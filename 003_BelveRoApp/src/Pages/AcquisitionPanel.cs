@@ -163,17 +163,17 @@ public sealed partial class AcquisitionPanel : ObservableObject
 
     /// <summary>Whether the deal can be asked for right now.</summary>
     public bool CanApproach => !IsEstate && sheet.Enabled && sheet.Problem is null
-                                 && Deal?.Status is not (OperatorDealStatus.Pending or OperatorDealStatus.OnOffer
-                                                        or OperatorDealStatus.Countered or OperatorDealStatus.Accepted);
+                                 && Deal?.Status is not (OperatorDealStatus.Asked or OperatorDealStatus.UnderOffer
+                                                        or OperatorDealStatus.Countered or OperatorDealStatus.Closed);
 
     /// <summary>Whether the player may counter one.</summary>
-    public bool CanCounter => !IsEstate && Deal is { Status: OperatorDealStatus.OnOffer, MinCounter: not null };
+    public bool CanCounter => !IsEstate && Deal is { Status: OperatorDealStatus.UnderOffer, MinCounter: not null };
 
     /// <summary>Whether the player may take one.</summary>
-    public bool CanAccept => Deal is { Status: OperatorDealStatus.OnOffer };
+    public bool CanAccept => Deal is { Status: OperatorDealStatus.UnderOffer };
 
     /// <summary>Whether the player may walk away from one.</summary>
-    public bool CanWithdraw => Deal is not null && Deal.Status is OperatorDealStatus.Pending or OperatorDealStatus.OnOffer or OperatorDealStatus.Countered or OperatorDealStatus.Accepted;
+    public bool CanWithdraw => Deal is not null && Deal.Status is OperatorDealStatus.Asked or OperatorDealStatus.UnderOffer or OperatorDealStatus.Countered or OperatorDealStatus.Closed;
 
     /// <summary>The counter's floor, to the side of the box.</summary>
     public string CounterHint => Deal?.MinCounter is { } floor
@@ -241,7 +241,7 @@ public sealed partial class AcquisitionPanel : ObservableObject
         // The loss of the deposit is mentioned only once a deal is Accepted with a positive
         // deposit. For example, Accepted with a 50,000 deposit warns of losing it, and OnOffer
         // says nothing is charged.
-        var message = deal.Status == OperatorDealStatus.Accepted && deal.Deposit is > 0
+        var message = deal.Status == OperatorDealStatus.Closed && deal.Deposit is > 0
             ? $"Walk away from {sheet.OperatorName}?\n\nThe {Usd.Text(deal.Deposit!.Value)} deposit is the seller's."
             : $"Walk away from {sheet.OperatorName}?\n\nNothing is charged.";
         // The second button keeps the deal and makes no call.

@@ -11,7 +11,6 @@ using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BelveRo.Core.Clients;
-using BelveRo.Core.Fin;
 
 namespace BelveRo.App.Pages;
 

@@ -829,7 +829,7 @@ public sealed partial class AirportPageViewModel : PageViewModel
 			Ramp.Clear();
 			// Without a movements list the ramp lists every aircraft. With one, only those parked
 			// or gone, since the board already shows the due and leaving ones.
-			foreach (RampAircraft r in ramp.Aircraft.Where(r => !hasBoard || r.What is RampWhat.Parked or RampWhat.Departed))
+			foreach (RampAircraft r in ramp.Aircraft.Where(r => !hasBoard || r.What is RampWhat.Parked or RampWhat.Left))
 			{
 				// A missing time leaves an empty suffix, for example "Due " with nothing after it.
 				string at = r.AtUtc is { } t ? t.ToString("HH:mm", Us) + "Z" : "";

@@ -437,17 +437,17 @@ public sealed partial class AnalyticsPageViewModel : PageViewModel
 	/// </summary>
 	internal static string MoveName(CashMove m) => m.Category switch
 	{
-		LedgerCategory.Capital => "Capital",
-		LedgerCategory.Loan => "Loan",
-		LedgerCategory.LoanRepaid => "Loan repaid",
-		LedgerCategory.AircraftPurchased => "Aircraft bought",
-		LedgerCategory.AircraftSold => "Aircraft sold",
-		LedgerCategory.AircraftDelivered => "Delivery",
-		LedgerCategory.FboPurchased => "FBO bought",
-		LedgerCategory.FboSold => "FBO sold",
+		LedgerCategory.StartingCapital => "Capital",
+		LedgerCategory.LoanProceeds => "Loan",
+		LedgerCategory.LoanPrincipal => "Loan repaid",
+		LedgerCategory.AircraftPurchase => "Aircraft bought",
+		LedgerCategory.AircraftSale => "Aircraft sold",
+		LedgerCategory.AircraftDelivery => "Delivery",
+		LedgerCategory.FboPurchase => "FBO bought",
+		LedgerCategory.FboSale => "FBO sold",
 		LedgerCategory.LeaseDeposit => m.Amount < 0 ? "Lease deposit" : "Deposit back",
-		LedgerCategory.CabinFitted => "Cabin fitted",
-		LedgerCategory.JetCardMember => m.Amount < 0 ? "Jet card used" : "Jet card sold",
+		LedgerCategory.CabinInstall => "Cabin fitted",
+		LedgerCategory.JetCardBalance => m.Amount < 0 ? "Jet card used" : "Jet card sold",
 		_ => LedgerPageViewModel.CategoryName(m.Category),
 	};
 

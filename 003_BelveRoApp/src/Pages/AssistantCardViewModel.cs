@@ -2,7 +2,6 @@ using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using BelveRo.App.Services;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Inflight;

@@ -38,7 +38,7 @@ public sealed record LiftRow(
                 + o.ArrivesUtc.ToString("HH:mm", CultureInfo.InvariantCulture) + "Z",
             o.Usd.ToString("C0", Formats.Usd),
             TicketView.Preview(passenger, quote.FromIcao, quote.ToIcao, o.DepartsUtc, o.ArrivesUtc,
-                o.Usd, TicketKind.Charter, o.Operator + " · " + o.Registration, isPlayer),
+                o.Usd, TicketKind.OperatorLift, o.Operator + " · " + o.Registration, isPlayer),
             string.IsNullOrEmpty(o.Standing) ? "" : "your " + o.Standing.ToLowerInvariant()
                 + (o.StandingTerm is { Length: > 0 } t ? $", {char.ToLowerInvariant(t[0])}{t[1..]}" : ""));
 }

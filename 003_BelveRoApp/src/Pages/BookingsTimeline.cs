@@ -208,7 +208,7 @@ public static class BookingsTimeline
             : t.Kind switch
             {
                 TimingKind.DueBy => $" · due by {Dates.DayTime(t.DueByUtc!.Value, nowUtc)}",
-                TimingKind.AnyTime => " · any time",
+                TimingKind.Flexible => " · any time",
                 _ => t.ReadyUtc > nowUtc ? $" · from {Dates.DayTime(t.ReadyUtc, nowUtc)}" : ""
             };
         // Before block-out the window runs from ready to the due-by or, lacking it, the missed

@@ -7,16 +7,10 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BelveRo.App;
-using BelveRo.App.Execution;
-using BelveRo.App.Questions;
 using BelveRo.Core;
 using BelveRo.Core.Cabin;
-using BelveRo.Core.Charter;
-using BelveRo.Core.Engineering;
 using BelveRo.Core.Events;
-using BelveRo.Core.Planning;
 using BelveRo.Data;
-using BelveRo.Data.Entities;
 using BelveRo.Data.Views;
 using BelveRo.Sim;
 

@@ -4,7 +4,6 @@
  * binding.
  */
 using System;
-using BelveRo.App.ViewModels;
 
 namespace BelveRo.App.Pages;
 

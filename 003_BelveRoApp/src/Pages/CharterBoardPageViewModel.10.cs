@@ -7,9 +7,6 @@
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using BelveRo.Data;
-using BelveRo.Flight;
-using BelveRo.Online.Client;
-using BelveRo.Online.Contracts;
 using BelveRo.Sim;
 
 namespace BelveRo.App.Pages;

@@ -5,15 +5,12 @@
 using System.Text.Json;
 using System.Windows;
 using BelveRo.Contracts;
-using BelveRo.Core.Brokerage;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Trips;
-using BelveRo.Core.World;
 using BelveRo.Data;
 using BelveRo.Online;
-using BelveRo.Sim.Airline;
 
 namespace BelveRo.App.Pages;
 

@@ -201,7 +201,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
         {
             if (owner.InMode(x.Item1))
             {
-                return x.Item1.Status == TripStatus.Free;
+                return x.Item1.Status == TripStatus.Open;
             }
             return false;
         }

@@ -360,7 +360,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
 
     /// <summary>A trip tied to an event, by its event id or by being dated by one.</summary>
     internal static bool IsEvent(Trip j) =>
-        j.EventId is not null || j.DatedBy == DateTie.EventBased;
+        j.EventId is not null || j.DatedBy == DateTie.Event;
 
     /// <summary>One toggle per trip type.</summary>
     public ObservableCollection<TypeChoice> TypeChoices { get; }

@@ -8,7 +8,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using BelveRo.App.Data;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
@@ -100,7 +99,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
         // No note for a job that isn't a planned charter, for a freelance job with no fit, or when
         // a fit exists and the blocker isn't among its own blockers (for example blocker "X" with
         // fit blockers ["Y"]).
-        if (job.Status != TripStatus.PlannedCharter || (job.IsFreelance && fit is null)
+        if (job.Status != TripStatus.Booked || (job.IsFreelance && fit is null)
             || (blocker is not null && fit is not null && !fit.Blockers.Contains(blocker)))
             return null;
         if (blocker is not null)

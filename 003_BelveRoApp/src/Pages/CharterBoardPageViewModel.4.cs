@@ -7,11 +7,8 @@
  * shown again along with the map. A load counter lets a newer call abandon an older one after each
  * await, and a final log line reports the outcome, the call count and the stage times.
  */
-using BelveRo.App.Charters;
 using System.Diagnostics;
 using Microsoft.Extensions.Logging;
-using BelveRo.App.Messaging;
-using BelveRo.App.Tracking;
 using BelveRo.Core.Cabin;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Domain;
@@ -20,12 +17,10 @@ using BelveRo.Core.Fuel;
 using BelveRo.Core.Pilot;
 using BelveRo.Core.Reputation;
 using BelveRo.Core.Trips;
-using BelveRo.Core.Trips.Legality;
 using BelveRo.Data;
 using BelveRo.Core.Tracking;
 using BelveRo.Online;
 using BelveRo.Sim;
-using BelveRo.Sim.SimConnect;
 
 namespace BelveRo.App.Pages;
 

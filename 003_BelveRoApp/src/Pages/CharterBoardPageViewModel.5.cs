@@ -19,7 +19,6 @@ using BelveRo.Core.Charters;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Pilot;
-using BelveRo.Core.Repositioning;
 using BelveRo.Core.Trips;
 using BelveRo.Data.Views;
 using BelveRo.Data;
@@ -57,7 +56,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
         // open; `booked` counts claimed jobs of either kind.
         var free = _all.Where(x => x.Job.IsFreelance).ToList();
         var open = _all.Where(x => !x.Job.IsFreelance && x.Job.Status == TripStatus.Open).ToList();
-        var booked = _all.Count(x => x.Job.Status == TripStatus.Claimed);
+        var booked = _all.Count(x => x.Job.Status == TripStatus.Taken);
 
         // A job with no `Fit` counts as not cleared. The share is formatted invariantly with
         // "0.#", so 12.5 gives "12.5%" and 30 gives "30%".
@@ -297,7 +296,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
         // "leaves".
         var (label, tip) = LegTimesTable.Tag(
             j.IsDeadlineJob ? "due"
-            : TripTimings.Kind(j) == TimingKind.ByTime ? "until" : "leaves");
+            : TripTimings.Kind(j) == TimingKind.DueBy ? "until" : "leaves");
         return new Chip(label, tip, "", "");
     }
 }

@@ -8,25 +8,17 @@
  * and short texts are filled in. Nothing is kept between calls.
  */
 using CommunityToolkit.Mvvm.Input;
-using BelveRo.App.Services;
-using BelveRo.Core.Util;
-using BelveRo.Contracts.Api;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Trips;
 using BelveRo.Core.Reputation;
-using BelveRo.Core.Scheduling;
 using BelveRo.Core.Events;
 using BelveRo.Core.Clients;
-using BelveRo.Core.Agendas;
 using BelveRo.Core.Pilot;
 using BelveRo.Core.Cabin;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Market;
-using BelveRo.Core.Referrals;
-using BelveRo.Data.Repositories;
 using BelveRo.Data.Views;
-using static BelveRo.App.Pages.RowFormat;
 using Trip = BelveRo.Core.Domain.Trip;
 using ClientUnit = BelveRo.Core.Domain.Client;
 

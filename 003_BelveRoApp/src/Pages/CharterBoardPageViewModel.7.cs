@@ -21,7 +21,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     internal static string BagsTone(LuggageFit fit) => fit switch
     {
         LuggageFit.Fits => "Good",
-        LuggageFit.Cramped or LuggageFit.Close => "Warn",
+        LuggageFit.Tight or LuggageFit.Tight => "Warn",
         LuggageFit.Over => "Bad",
         _ => "",
     };
@@ -100,11 +100,11 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
         DateTie.Bow => j.EventName is { } e ? $"Tender: {e}" : "A tender",
         DateTie.Crew => "A contract's flight",
         DateTie.Weather => j.WeatherCause is { } w ? $"Weather: {w}" : $"Weather at {j.OriginIcao}",
-        DateTie.RoundTrip => "The client's own date for the way back",
+        DateTie.ClientReturn => "The client's own date for the way back",
         DateTie.EmptyLeg => "An owner's empty leg, on their date",
-        DateTie.ClientDate => "A date in the client's own calendar",
-        DateTie.CrewSwap when j.ForOperatorName is { } o => $"Crew swap for {o}",
-        DateTie.CrewSwap => "An operator's crew swap",
+        DateTie.Calendar => "A date in the client's own calendar",
+        DateTie.Crew when j.ForOperatorName is { } o => $"Crew swap for {o}",
+        DateTie.Crew => "An operator's crew swap",
         _ => null,
     };
     /// <summary>The Dated fact for a job: its mark, with its leaves-from time while that

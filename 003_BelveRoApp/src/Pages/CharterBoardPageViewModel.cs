@@ -16,7 +16,6 @@ using Microsoft.Extensions.Logging;
 using BelveRo.App;
 using BelveRo.App.Controls;
 using BelveRo.Core.Charters;
-using BelveRo.Core.Charters.Models;
 using BelveRo.Core.Cabin;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;

@@ -14,7 +14,6 @@ using Microsoft.Extensions.Logging;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Reputation;
-using BelveRo.Core.Simulation;
 using BelveRo.Data;
 using BelveRo.Data.Views;
 
@@ -321,7 +320,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
             // "Second home" chip.
             foreach (var date in card.Calendar ?? Array.Empty<BelveRo.Core.Clients.ClientDate>())
                 Calendar.Add(new ClientTripRow(date.WhenUtc.ToString("ddd dd MMM", Formats.Usd),
-                    date.Title + (date.AirportIcao is { } place && date.Kind != BelveRo.Core.Clients.ClientDateKind.SecondHome ? "  ·  " + place : ""), "",
+                    date.Title + (date.AirportIcao is { } place && date.Kind != BelveRo.Core.Clients.ClientDateKind.SeasonMove ? "  ·  " + place : ""), "",
                     date.Kind switch { BelveRo.Core.Clients.ClientDateKind.Entourage => new Chip("Their team", "Info"),
                                        BelveRo.Core.Clients.ClientDateKind.Household => new Chip("They follow it", "Info"),
                                        BelveRo.Core.Clients.ClientDateKind.Office => new Chip("Business", "Info"),
@@ -389,8 +388,8 @@ public sealed partial class ClientsPageViewModel : PageViewModel
                 var route = c.Kind switch
                 {
                     // The season has no order: the place they fly it is its whole shape.
-                    BelveRo.Core.Domain.ContractKind.Anywhere => c.OriginIcao + " season",
-                    BelveRo.Core.Domain.ContractKind.Pattern => view.Pattern.FirstOrDefault() ?? c.OriginIcao + " → " + c.DestinationIcao,
+                    BelveRo.Core.Domain.ContractKind.Project => c.OriginIcao + " season",
+                    BelveRo.Core.Domain.ContractKind.Shuttle => view.Pattern.FirstOrDefault() ?? c.OriginIcao + " → " + c.DestinationIcao,
                     _ => c.OriginIcao + " ⇄ " + c.DestinationIcao
                 };
                 // An offer outranks status; active contracts show progress such as "3 of 10
@@ -399,7 +398,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
                     ? new Chip(c.RenewalOfContractId is null ? "Offered to you" : "Renewal offered", "Direct")
                     : c.Status == BelveRo.Core.Domain.ContractStatus.Active
                         ? new Chip($"{c.FlownCount} of {c.Occurrences} flown", "Info")
-                        : new Chip(Words(c.Status.ToString()), c.Status == BelveRo.Core.Domain.ContractStatus.Broken ? "Bad" : "Muted");
+                        : new Chip(Words(c.Status.ToString()), c.Status == BelveRo.Core.Domain.ContractStatus.Ended ? "Bad" : "Muted");
                 // The shown end is the day before EndsUtc, so an end of 01 Jul 00:00 reads 30 Jun;
                 // offer times are UTC, marked with Z.
                 var span = view.IsOfferedToMe && c.OfferExpiresUtc is { } offerInto
@@ -421,7 +420,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         // The flags are set even for null, so hiding a complaint also turns off its buttons.
         HasComplaint = c is not null;
         // Only a pending complaint can be answered.
-        CanAnswerComplaint = c is { Answer: BelveRo.Core.Domain.ComplaintAnswer.Pending };
+        CanAnswerComplaint = c is { Answer: BelveRo.Core.Domain.ComplaintAnswer.Open };
         // Kept for AnswerComplaintAsync; null there makes the answer commands do nothing.
         _complaintId = c?.Id;
         if (c is null) return;
@@ -432,9 +431,9 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         // when nothing is left, else "now lapsed".
         ComplaintNote = c.Answer switch
         {
-            BelveRo.Core.Domain.ComplaintAnswer.Pending   => "Answer by " + c.AnswerByUtc.ToString("ddd dd MMM HH:mm", Formats.Usd) + "Z. Doing nothing is the default.",
-            BelveRo.Core.Domain.ComplaintAnswer.Refunded  => "You refunded them " + Usd.Text(c.Refund) + ".",
-            BelveRo.Core.Domain.ComplaintAnswer.Credited =>
+            BelveRo.Core.Domain.ComplaintAnswer.Open   => "Answer by " + c.AnswerByUtc.ToString("ddd dd MMM HH:mm", Formats.Usd) + "Z. Doing nothing is the default.",
+            BelveRo.Core.Domain.ComplaintAnswer.Refund  => "You refunded them " + Usd.Text(c.Refund) + ".",
+            BelveRo.Core.Domain.ComplaintAnswer.Credit =>
                 c.CreditLeft > decimal.Zero && c.CreditUntilUtc is { } until
                     ? $"You gave them a credit: {Usd.Text(c.CreditLeft)} left for their next flight, until {until.ToString("dd MMM yyyy", Formats.Usd)}."
                     : "You gave them a credit of " + Usd.Text(c.Credit) + (c.CreditLeft <= decimal.Zero ? ", used" : ", now lapsed") + ".",
@@ -445,9 +444,9 @@ public sealed partial class ClientsPageViewModel : PageViewModel
     /// <summary>
     /// All three answers go through one path that sends the answer and redraws the card.
     /// </summary>
-    [RelayCommand] private Task RefundComplaintAsync() => AnswerComplaintAsync(BelveRo.Core.Domain.ComplaintAnswer.Refunded);
-    [RelayCommand] private Task CreditComplaintAsync() => AnswerComplaintAsync(BelveRo.Core.Domain.ComplaintAnswer.Credited);
-    [RelayCommand] private Task IgnoreComplaintAsync() => AnswerComplaintAsync(BelveRo.Core.Domain.ComplaintAnswer.Ignored);
+    [RelayCommand] private Task RefundComplaintAsync() => AnswerComplaintAsync(BelveRo.Core.Domain.ComplaintAnswer.Refund);
+    [RelayCommand] private Task CreditComplaintAsync() => AnswerComplaintAsync(BelveRo.Core.Domain.ComplaintAnswer.Credit);
+    [RelayCommand] private Task IgnoreComplaintAsync() => AnswerComplaintAsync(BelveRo.Core.Domain.ComplaintAnswer.Nothing);
 
     private async Task AnswerComplaintAsync(BelveRo.Core.Domain.ComplaintAnswer answer)
     {

@@ -13,11 +13,9 @@ using Microsoft.Extensions.Logging;
 using BelveRo.App.Controls;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Clients;
-using BelveRo.Core.Common;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Reputation;
-using BelveRo.Core.Sim;
 using BelveRo.Core.Trips;
 using BelveRo.Data;
 using BelveRo.Data.Views;
@@ -116,7 +114,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
             relation is null ? "" : "/ 100"));
         // Only Scheduled and Confirmed trips count as booked ahead; trips with any other status
         // are left out.
-        int upcoming = card.Trips.Count(t => t.Status is TripStatus.Scheduled or TripStatus.Confirmed);
+        int upcoming = card.Trips.Count(t => t.Status is TripStatus.Booked or TripStatus.Booked);
         // A run of bad trips outranks the upcoming count in the sub-line, but only for a client
         // who is not dormant. The last flag still marks the run when they are dormant.
         Stats.Add(new Stat("Trips with you", $"{relation?.TripsFlown ?? 0}",
@@ -234,7 +232,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
             // name.
             Trips.Add(new ClientTripRow(trip.DepartsUtc.ToString("ddd dd MMM yyyy", Formats.Usd), trip.Route, Usd.Text(trip.Price),
                 trip.Outcome != TripOutcome.None ? new Data.Views.Chip(Words(trip.Outcome.ToString()), Tones.Outcome(trip.Outcome)) : new Data.Views.Chip(Words(trip.Status.ToString()),
-                    trip.Status is TripStatus.Scheduled or TripStatus.Confirmed ? "Info" : "Muted"), eventName is not null ? new Data.Views.Chip(eventName, "Event") : null,
+                    trip.Status is TripStatus.Booked or TripStatus.Booked ? "Info" : "Muted"), eventName is not null ? new Data.Views.Chip(eventName, "Event") : null,
                     notes.TryGetValue(trip.TripId, out (double Loyalty, double Standing) note) ? LoyaltyChip(note.Loyalty, note.Standing) : null));
         }
 
@@ -263,7 +261,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         // Rows keep a fixed order: asks first, then the last-time remark, then lasting remarks.
         // Regular asks read as "The usual", and any other ask reads as the subject followed by ",
         // again".
-        var rows = memory.Asks.Select(a => a.Kind == MemoryAskKind.Regular
+        var rows = memory.Asks.Select(a => a.Kind == MemoryAskKind.Usual
             ? new KnownLine("The usual", Capital(a.Subject), false, "", false, "", null)
             : new KnownLine("Asks for", a.Subject + ", again", false, "", false, "", null)).ToList();
         if (memory.LastTime is { } last)

@@ -105,9 +105,9 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         if (trips == null) return "";
         // MaxBy picks the latest flown departure and MinBy below picks the earliest booked or
         // confirmed one; both give null when nothing matches, which ends in "".
-        var last = trips.Where(t => t.Status == TripStatus.Flown).MaxBy(t => t.DepartsUtc);
+        var last = trips.Where(t => t.Status == TripStatus.Completed).MaxBy(t => t.DepartsUtc);
         if (last != null) return "the last " + Dates.Short(last.DepartsUtc);
-        var next = trips.Where(t => t.Status is TripStatus.Booked or TripStatus.Confirmed).MinBy(t => t.DepartsUtc);
+        var next = trips.Where(t => t.Status is TripStatus.Booked or TripStatus.Booked).MinBy(t => t.DepartsUtc);
         return next == null ? "" : "next " + Dates.Short(next.DepartsUtc);
     }
 
@@ -253,8 +253,8 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         // origin → destination when there's none. Any other kind reads origin ⇄ destination.
         var route = c.Kind switch
         {
-            ContractKind.Charter => c.OriginIcao + " season",
-            ContractKind.Standing => v.Pattern.FirstOrDefault() ?? c.OriginIcao + " → " + c.DestinationIcao,
+            ContractKind.Project => c.OriginIcao + " season",
+            ContractKind.Shuttle => v.Pattern.FirstOrDefault() ?? c.OriginIcao + " → " + c.DestinationIcao,
             _ => c.OriginIcao + " ⇄ " + c.DestinationIcao,
         };
         // An offer to you overrides the status. An active contract shows its progress, such as "3

@@ -10,7 +10,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BelveRo.App;
 using BelveRo.Data;
-using BelveRo.Game;
 
 namespace BelveRo.App.Pages;
 

@@ -94,12 +94,12 @@ public sealed partial class ClientsPageViewModel : PageViewModel
             if (show != _showing) return;
             // An open offer wins; otherwise any agreement not yet Ended is shown, Held or Ending
             // included.
-            ManagementRow? row = agreements.FirstOrDefault(a => a.ClientId == clientId && a.Status == ManagementStatus.Open)
+            ManagementRow? row = agreements.FirstOrDefault(a => a.ClientId == clientId && a.Status == ManagementStatus.Offered)
                 ?? agreements.FirstOrDefault(a => a.ClientId == clientId && a.Status != ManagementStatus.Ended);
             if (row is null) return;
             _managedId = row.Id;
             string type = AircraftLabels.Name(row.TypeName), fee = Usd.Text(row.FeePerMonth);
-            if (row.Status == ManagementStatus.Open)
+            if (row.Status == ManagementStatus.Offered)
             {
                 // Invariant culture fixes the number forms; a share of 12.5 prints "12.5%" and 20
                 // prints "20%".
@@ -115,12 +115,12 @@ public sealed partial class ClientsPageViewModel : PageViewModel
                 // Hours left are clamped at zero: an allowance of 120 with 130 used shows "0 of
                 // 120".
                 ManagedNote = string.Create(CultureInfo.InvariantCulture, $"{Math.Max(0, row.AllowanceHours - row.AllowanceUsedHours):0.#} of {row.AllowanceHours:0} charter hours left this year.")
-                    + (row.Status == ManagementStatus.Ending && row.EndsUtc is { } end ? $" Notice is given: it leaves the fleet {end:dd MMM yyyy}." : "")
-                    + (row.End == ManagementEnd.Sale && row.Status == ManagementStatus.Ending ? " They're selling it, and it's yours to buy first at its value." : "");
-                ManagedHeld = row.Status == ManagementStatus.Held;
+                    + (row.Status == ManagementStatus.Notice && row.EndsUtc is { } end ? $" Notice is given: it leaves the fleet {end:dd MMM yyyy}." : "")
+                    + (row.End == ManagementEnd.OwnerSells && row.Status == ManagementStatus.Notice ? " They're selling it, and it's yours to buy first at its value." : "");
+                ManagedHeld = row.Status == ManagementStatus.Active;
                 // The same condition as the sale sentence above, so the buy option appears only
                 // when that sentence does.
-                ManagedForSale = row.Status == ManagementStatus.Ending && row.End == ManagementEnd.Sale;
+                ManagedForSale = row.Status == ManagementStatus.Notice && row.End == ManagementEnd.OwnerSells;
             }
             HasManaged = true;
         }

@@ -15,7 +15,6 @@ using Microsoft.Extensions.Logging;
 using BelveRo.App.Controls;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Reputation;
-using BelveRo.Core.Tools.Firms;
 using BelveRo.Core.Trips;
 using BelveRo.Data;
 

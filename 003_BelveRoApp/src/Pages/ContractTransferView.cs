@@ -6,8 +6,6 @@ using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
 using BelveRo.Sim;
-using BelveRo.Sim.Finance;
-using BelveRo.Sim.Fleet;
 
 namespace BelveRo.App.Pages;
 

@@ -7,7 +7,6 @@
 using CommunityToolkit.Mvvm.ComponentModel;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Sim;
 using BelveRo.Data.Views;
 
 namespace BelveRo.App.Pages;

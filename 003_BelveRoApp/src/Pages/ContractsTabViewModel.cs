@@ -198,7 +198,7 @@ public sealed partial class ContractsTabViewModel : ObservableObject
             Title = c.ClientName + (c.ClientCompany is { } co && co != c.ClientName && !c.ClientName.StartsWith(co, StringComparison.Ordinal) ? $", {co}" : ""),
             TitleRest = c.ClientCompany is { } cc && cc != c.ClientName && !c.ClientName.StartsWith(cc, StringComparison.Ordinal) ? $", {cc}" : "",
             ClientId = c.ClientId, ClientName = c.ClientName,
-            Route = c.Kind == ContractKind.Charter
+            Route = c.Kind == ContractKind.Project
                 ? $"{v.Pattern.FirstOrDefault() ?? "A client's project"}  ·  from {c.OriginIcao}"
                 : v.Pattern.Count > 0
                     ? string.Join("  ·  ", v.Pattern) + " (local time)"
@@ -206,15 +206,15 @@ public sealed partial class ContractsTabViewModel : ObservableObject
             Chips = chips,
             Facts = facts,
             Note = v.IsOfferedToMe && c.OfferExpiresUtc is { } until
-                ? (c.Kind == ContractKind.Charter
+                ? (c.Kind == ContractKind.Project
                     ? $"Yours alone until {Stamp(until)}; then its flights go to the board as they come."
                     : $"Yours alone until {Stamp(until)}; then the client tenders it.")
                 : (c.EndNote ?? c.RenewalNote ?? ""),
             Clash = v.Clash ?? "",
             IsOffer = v.IsOfferedToMe,
             IsActive = v.IsMine && c.Status == ContractStatus.Active,
-            Next = rows.Where((r, i) => legs[i].Status is OccurrenceStatus.Scheduled or OccurrenceStatus.NoticedCancellation).Take(8).ToArray(),
-            Past = rows.Where((r, i) => legs[i].Status is not (OccurrenceStatus.Scheduled or OccurrenceStatus.NoticedCancellation)).TakeLast(6).ToArray(),
+            Next = rows.Where((r, i) => legs[i].Status is OccurrenceStatus.Scheduled or OccurrenceStatus.Cancelled).Take(8).ToArray(),
+            Past = rows.Where((r, i) => legs[i].Status is not (OccurrenceStatus.Scheduled or OccurrenceStatus.Cancelled)).TakeLast(6).ToArray(),
             Choices = choices,
             // The contract's own aircraft if it names one, else the first choice.
             Aircraft = choices.FirstOrDefault(x => c.AircraftId is { } a && x.Id == a)

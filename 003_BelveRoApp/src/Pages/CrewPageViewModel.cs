@@ -229,12 +229,12 @@ public sealed partial class CrewPageViewModel(
     /// chosen, because being one course short needs a type to measure against.
     /// </summary>
     private CrewSearch Query(int page) => new(
-        Where switch { "In a region" => CrewSearchWhere.InRegion, "Near my aircraft" => CrewSearchWhere.NearAircraft, _ => CrewSearchWhere.Anywhere },
+        Where switch { "In a region" => CrewSearchWhere.Region, "Near my aircraft" => CrewSearchWhere.Near, _ => CrewSearchWhere.Anywhere },
         Region?.Id,
         Model: Model?.TypeName,
         For: HireAs,
         Trainable: Trainable && HasModel,
-        Sort: Sort switch { "Cheapest first" => CrewSearchSort.Cheapest, "Most hours" => CrewSearchSort.MostHours, "Best hands" => CrewSearchSort.BestHands, _ => CrewSearchSort.Nearest },
+        Sort: Sort switch { "Cheapest first" => CrewSearchSort.Cheapest, "Most hours" => CrewSearchSort.MostHours, "Best hands" => CrewSearchSort.BestHandling, _ => CrewSearchSort.Nearest },
         Page: page);
 
     /// <summary>
@@ -285,7 +285,7 @@ public sealed partial class CrewPageViewModel(
                     // Left blank when the ticket costs nothing, otherwise the fare and the flying
                     // hours, for example "$1,240 · 3.5 h".
                     TicketLine = m.TicketUsd > 0 ? $"{m.TicketUsd.ToString("C0", Formats.Usd)} · {m.TicketHours.ToString("0.#", CultureInfo.InvariantCulture)} h" : "",
-                    FitChip = m.Fit == ModelFit.OneCourseShort && m.Course is { } course
+                    FitChip = m.Fit == ModelFit.Trainable && m.Course is { } course
                         ? new Chip($"+ {course}", "Type", "IconSchool",
                             $"One course short of the {Model?.Name}: the {RatingCodes.Phrase(course)}")
                         : null,
@@ -514,7 +514,7 @@ public sealed partial class CrewPageViewModel(
         var c = v.Pilot;
         // Pilots who are neither monthly nor per flight are day pilots, shown with the time their
         // quick hire ends.
-        var contract = c.Contract switch { CrewContract.Monthly => $"monthly, next salary {c.NextPayUtc:MMM d}", CrewContract.PerDay => "per flight", _ => $"day pilot until {CrewRules.QuickHireEndsUtc(c, _crewOptions):ddd HH:mm}Z" };
+        var contract = c.Contract switch { CrewContract.Monthly => $"monthly, next salary {c.NextPayUtc:MMM d}", CrewContract.PerFlight => "per flight", _ => $"day pilot until {CrewRules.QuickHireEndsUtc(c, _crewOptions):ddd HH:mm}Z" };
         var row = Row(v, contract, null);
         var duty = _crewOptions.Ai.Duty;
         var listed = duty.FlightHoursPer24;
@@ -522,7 +522,7 @@ public sealed partial class CrewPageViewModel(
         // in when the list is missing or empty.
         var dayLimit = listed is { Length: > 0 } ? listed[^1] : 10;
         var d = v.Duty;
-        var pay = c.Contract switch { CrewContract.Monthly => $"{c.MonthlySalary.ToString("C0", Formats.Usd)}/mo", CrewContract.PerDay => $"{c.DayRate.ToString("C0", Formats.Usd)}/day", _ => "paid for the day" };
+        var pay = c.Contract switch { CrewContract.Monthly => $"{c.MonthlySalary.ToString("C0", Formats.Usd)}/mo", CrewContract.PerFlight => $"{c.DayRate.ToString("C0", Formats.Usd)}/day", _ => "paid for the day" };
         // The with-expression keeps Row's shared columns and fills in the payroll's own status,
         // meters and actions.
         return row with
@@ -573,7 +573,7 @@ public sealed partial class CrewPageViewModel(
     private CrewRole HireAs => HireRole == "Captain" ? CrewRole.Captain : CrewRole.Flying;
 
     [RelayCommand] private Task HireMonthlyAsync(Guid id) => HireAsync(id, CrewContract.Monthly);
-    [RelayCommand] private Task HirePerFlightAsync(Guid id) => HireAsync(id, CrewContract.PerDay);
+    [RelayCommand] private Task HirePerFlightAsync(Guid id) => HireAsync(id, CrewContract.PerFlight);
 
     private async Task HireAsync(Guid id, CrewContract contract)
     {
@@ -908,14 +908,14 @@ public sealed partial class CrewPageViewModel(
             // 2.3 days into a 5-day course reads "Day 3 of 5".
             var (phase, tone) = t.Status switch
             {
-                CrewTrainingStatus.Passed => ("Done", "Good"),
+                CrewTrainingStatus.Done => ("Done", "Good"),
                 CrewTrainingStatus.Cancelled => ("Cancelled", "Muted"),
                 _ when now < t.StartsUtc => ("Flying there", "Accent"),
                 _ => ($"Day {Math.Min(days, Math.Floor((now - t.StartsUtc).TotalDays) + 1):0} of {days:0}", "Info"),
             };
             // The same course is 46% done (2.3 of 5 days). A passed course is full, while a
             // cancelled course, or one not yet started, is empty.
-            var percent = t.Status == CrewTrainingStatus.Passed ? 100
+            var percent = t.Status == CrewTrainingStatus.Done ? 100
                 : t.Status == CrewTrainingStatus.Cancelled || now < t.StartsUtc ? 0
                 : Math.Clamp(100 * (now - t.StartsUtc).TotalDays / days, 0, 100);
             Trainings.Add(new(t.Id, t.CrewMemberId, t.PilotName, t.Name, t.SchoolName, t.AirportIcao, phase,

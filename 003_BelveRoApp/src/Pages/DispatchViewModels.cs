@@ -91,8 +91,8 @@ public sealed record TicketView(
     public static string CarrierText(TicketKind kind, string carrier) => kind switch
     {
         TicketKind.Airline => "Airline ticket · Economy",
-        TicketKind.Charter => carrier.Length > 0 ? carrier : "Operator charter",
-        TicketKind.Ferry => carrier.Length > 0 ? carrier : "With the ferry crew",
+        TicketKind.OperatorLift => carrier.Length > 0 ? carrier : "Operator charter",
+        TicketKind.HiredFerry => carrier.Length > 0 ? carrier : "With the ferry crew",
         _ => carrier.Length > 0 ? carrier : "Company flight",
     };
 }

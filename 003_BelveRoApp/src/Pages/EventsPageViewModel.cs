@@ -225,7 +225,7 @@ public sealed partial class EventsPageViewModel : PageViewModel
             // Keeps tenders that are still open or already bid on, and only those tied to an
             // event.
             tenderTrips = [.. tenderList.Select(v => v.Tender)
-                .Where(t => t.IsTender && t.EventId is not null && t.Status is TripStatus.Open or TripStatus.Bid)];
+                .Where(t => t.IsTender && t.EventId is not null && t.Status is TripStatus.Open or TripStatus.Tendered)];
             here = (await pilotRead).Location;
             (Region near, double _)? nearRegion = here is null ? null : await board.RegionNearAsync(here);
             // No location or no nearby region leaves region null, which lifts the region filter on
@@ -294,7 +294,7 @@ public sealed partial class EventsPageViewModel : PageViewModel
                                          .OrderBy(t => t.BidClosesUtc))
                 EventTenders.Add(new EventWorkRow(Itinerary.Route(t), t.ClientId, t.ClientName,
                     $"  ·  {t.Pax} pax",
-                    t.Status == TripStatus.Bid ? "Booked by you" : $"Bids close {t.BidClosesUtc?.ToString("ddd dd MMM HH:mm", Formats.Usd)}Z",
+                    t.Status == TripStatus.Tendered ? "Booked by you" : $"Bids close {t.BidClosesUtc?.ToString("ddd dd MMM HH:mm", Formats.Usd)}Z",
                     Usd.Text(t.MarketPrice), Tones.TenderKind(t.TenderKind)));
         }
         JobsTitle = $"Jobs near you ({EventJobs.Count})";

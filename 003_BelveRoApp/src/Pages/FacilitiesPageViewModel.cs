@@ -275,8 +275,8 @@ public sealed partial class FacilitiesPageViewModel(IFacilityService facilities,
             var current = Hangars.FirstOrDefault(h => h.AircraftId == aircraftId)?.Overnight
                 ?? HangarOvernight.Never;
             var next = current switch {
-                HangarOvernight.Never => HangarOvernight.WhenFreezing,
-                HangarOvernight.WhenFreezing => HangarOvernight.AlwaysBook,
+                HangarOvernight.Never => HangarOvernight.Freezing,
+                HangarOvernight.Freezing => HangarOvernight.Always,
                 _ => HangarOvernight.Never,
             };
             await facilities.SetHangarOvernightAsync(aircraftId, next);
@@ -288,8 +288,8 @@ public sealed partial class FacilitiesPageViewModel(IFacilityService facilities,
     /// overnight cycle.
     /// </summary>
     internal static string OvernightText(HangarOvernight o) => o switch {
-        HangarOvernight.WhenFreezing => "Overnight: when freezing",
-        HangarOvernight.AlwaysBook => "Overnight: always",
+        HangarOvernight.Freezing => "Overnight: when freezing",
+        HangarOvernight.Always => "Overnight: always",
         _ => "Overnight: never",
     };
 

@@ -7,12 +7,6 @@
 using System;
 using System.Windows;
 using System.Windows.Controls;
-using BelveRo.App.Services;
-using BelveRo.Core.Airlines;
-using BelveRo.Core.Game;
-using BelveRo.Core.Scopes;
-using BelveRo.Core.Services;
-using BelveRo.Core.Time;
 using BelveRo.Data;
 
 namespace BelveRo.App.Pages;

@@ -133,7 +133,7 @@ public sealed partial class FinancePageViewModel(IFinanceService finance, Financ
         {
             // Only employed pilots with a scheduled pay date are paid from cash here; other
             // contract types are skipped.
-            if (c.Pilot.Contract == CrewContract.Employed
+            if (c.Pilot.Contract == CrewContract.Monthly
                 && c.Pilot.NextPayUtc is DateTime due && due <= cut)
                 all.Add(new Payment(due, c.Pilot.Name + "'s pay",
                     c.Pilot.MonthlySalary));
@@ -644,7 +644,7 @@ public sealed partial class FinancePageViewModel(IFinanceService finance, Financ
     /// </summary>
     internal static string StatusText(Loan l) => l.Status switch
     {
-        LoanStatus.Repaid => l.Kind == LoanKind.Lease
+        LoanStatus.PaidOff => l.Kind == LoanKind.Lease
             ? "Returned " + l.ClosedUtc?.ToString("MMM d, yyyy")
             : l.Kind == LoanKind.LeaseToBuy && l.Balance > 0
                 ? "Handed back " + l.ClosedUtc?.ToString("MMM d, yyyy")

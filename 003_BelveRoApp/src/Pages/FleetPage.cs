@@ -4,11 +4,8 @@
  */
 using System.Collections.Generic;
 using Microsoft.Extensions.Hosting;
-using BelveRo.App.Io;
-using BelveRo.App.State;
 using BelveRo.Core.Domain;
 using BelveRo.Data;
-using BelveRo.Data.Catalogues;
 using BelveRo.Data.Views;
 
 namespace BelveRo.App.Pages;

@@ -6,7 +6,6 @@ using System;
 using System.Collections.Generic;
 using System.Windows;
 using System.Windows.Controls;
-using BelveRo.App.Services;
 using BelveRo.Data;
 using BelveRo.Online;
 

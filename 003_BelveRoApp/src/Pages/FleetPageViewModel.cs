@@ -1,4 +1,3 @@
-using BelveRo.Core.Crews;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Data;

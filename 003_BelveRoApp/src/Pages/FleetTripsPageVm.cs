@@ -9,6 +9,9 @@
  */
 using System.Globalization;
 using System.Linq;
+using System.Windows.Threading;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Trips;

@@ -70,8 +70,8 @@ public partial class FleetTripsPageViewModel
             var flown = FlownLine(l);
             // Tone by phase: Exception warns, Planned is muted, FlightComplete is good, and every
             // other phase takes the accent.
-            var tone = l.Phase == CrewLegPhase.Exception ? "Warn" : l.Phase == CrewLegPhase.Planned ? "Muted"
-                : l.Phase == CrewLegPhase.FlightComplete ? "Good" : "Accent";
+            var tone = l.Phase == CrewLegPhase.Waiting ? "Warn" : l.Phase == CrewLegPhase.Planned ? "Muted"
+                : l.Phase == CrewLegPhase.Landed ? "Good" : "Accent";
             return new CrewLegRow(leg, l.State, when, flown, l.Log, tone);
         }).ToList(),
         Diversion = c.Diversion switch

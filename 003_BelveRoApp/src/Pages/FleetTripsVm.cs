@@ -4,6 +4,7 @@
  * whenever their sources change. CrewTripCard carries one trip's ready-made text and flags.
  */
 using System.Collections.ObjectModel;
+using CommunityToolkit.Mvvm.ComponentModel;
 using BelveRo.Data;
 
 namespace BelveRo.App.Pages;

@@ -7,16 +7,11 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using BelveRo.App.Efb;
-using BelveRo.Core.Career;
 using BelveRo.Core;
-using BelveRo.Core.Career.Incidents;
-using BelveRo.Core.Identity;
-using BelveRo.Core.Profiling;
 using BelveRo.Core.Tracking;
 using BelveRo.Core.Weather;
 using BelveRo.Data;
 using BelveRo.Sim;
-using BelveRo.Sim.Connection;
 
 namespace BelveRo.App.Pages;
 

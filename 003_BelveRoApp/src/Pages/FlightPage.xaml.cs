@@ -11,9 +11,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using BelveRo.Data.Views;
 
-using BelveRo.App.Infrastructure;
-using BelveRo.App.Core.Models;
-using BelveRo.Ui.Inflight;
 
 namespace BelveRo.App.Pages;
 

@@ -24,7 +24,6 @@ using BelveRo.Core.Inflight;
 using BelveRo.Core.Dispatch;
 using BelveRo.Core.ModelScans;
 using BelveRo.Core.Pilot;
-using BelveRo.Core.Plan;
 using BelveRo.Core.Reputation;
 using BelveRo.Core.Tracking;
 using BelveRo.Core.Trips;
@@ -86,7 +85,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
         // Cleared first, so a flight that returns early below leaves no grader from an earlier
         // flight.
         _pattern = null;
-        if (flight.Purpose != FlightPurpose.Revenue) return;
+        if (flight.Purpose != FlightPurpose.Company) return;
         var ride = await _pilot.BookedCheckrideAsync();
         if (ride == null) return;
         var pattern = await PatternForAsync(ride, last);

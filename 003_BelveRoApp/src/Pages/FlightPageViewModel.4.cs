@@ -36,7 +36,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
     private void StopTracking()
     {
         // The outcome differs, and the prompt says which.
-        var outbound = _view?.Phase is FlightPhase.Touchdown or FlightPhase.Parked;
+        var outbound = _view?.Phase is FlightPhase.Landed or FlightPhase.Parked;
         var outcome = outbound
             ? "You've landed, so the flight is parked where it stands, its landing counted. Complete it then to settle it."
             : "The flight is aborted: the leg counts as never flown. Fly it again, or cancel the trip.";
@@ -81,7 +81,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
     {
         // The deconstruction pattern both tests the nullable tuple and binds lat and lon, so a
         // null position returns before any call.
-        if (flight.Purpose == FlightPurpose.Multileg || flight.Synthetic || position is not var (lat, lon))
+        if (flight.Purpose == FlightPurpose.Company || flight.Synthetic || position is not var (lat, lon))
             return;
         try
         {
@@ -207,7 +207,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
         // type null, which is still passed to the quality rating.
         var type = log.AircraftTypeName is not null && (await _board.TypesAsync()).TryGetValue(log.AircraftTypeName, out var t) ? t : null;
         // A brief summary, a multileg flight or an aborted one gets no quality rating.
-        var quality = brief || purpose == FlightPurpose.Multileg || log.Outcome == FlightOutcome.Aborted
+        var quality = brief || purpose == FlightPurpose.Company || log.Outcome == FlightOutcome.Aborted
             ? null
             : FlightQuality.Rate(log, type, _quality);
         // Any outcome other than Valid or Aborted is reported as voided, with its reason.

@@ -66,7 +66,7 @@ public sealed partial class FlightPageViewModel
 
         // The purpose is read from _remoteFlight before ClearRemote runs; a missing or unparsable
         // value becomes Free.
-        var purpose = Enum.TryParse<FlightPurpose>(_remoteFlight?.Purpose, out var p) ? p : FlightPurpose.Free;
+        var purpose = Enum.TryParse<FlightPurpose>(_remoteFlight?.Purpose, out var p) ? p : FlightPurpose.Freelance;
         ClearRemote();
         _logger.LogInformation("The company's flight on another PC ({Session}) closed", sessionId);
         if (!_shared.Shared) return;               // nothing shared to read the outcome from

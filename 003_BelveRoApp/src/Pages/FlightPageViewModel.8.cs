@@ -15,15 +15,11 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 using BelveRo.App.Efb;
 using BelveRo.Core;
-using BelveRo.Core.Career;
-using BelveRo.Core.Career.Incidents;
 using BelveRo.Online;
 using BelveRo.Core.Tracking;
 using BelveRo.Core.Weather;
 using BelveRo.Data;
-using BelveRo.Data.Scratchpad;
 using BelveRo.Sim;
-using BelveRo.Sim.Connection;
 
 namespace BelveRo.App.Pages;
 

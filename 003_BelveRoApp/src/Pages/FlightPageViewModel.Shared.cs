@@ -15,20 +15,13 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 
 using CommunityToolkit.Mvvm.ComponentModel;
-using BelveRo.App.Ui;
-using BelveRo.App.Views;
 using BelveRo.Contracts;
 using BelveRo.Core.Cabin;
-using BelveRo.Core.Catalog;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Flights;
 using BelveRo.Core.Inflight;
 using BelveRo.Core.Reputation;
-using BelveRo.Core.Store;
 using BelveRo.Core.Tracking;
-using BelveRo.Core.Voice;
 using BelveRo.Data;
-using BelveRo.Data.Repositories;
 using BelveRo.Data.Views;
 using BelveRo.Online;
 using BelveRo.Sim;
@@ -558,7 +551,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
     private void Track(FlightLiveState state)
     {
         // A phase that doesn't parse is recorded as Planning.
-        FlightPhase phase = Enum.TryParse(state.Phase, out FlightPhase p) ? p : FlightPhase.Planning;
+        FlightPhase phase = Enum.TryParse(state.Phase, out FlightPhase p) ? p : FlightPhase.Preflight;
 
         // A point at each phase change, otherwise at most one every 30 seconds
         if (_remoteRoute.Count > 0)

@@ -133,7 +133,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
         _cabinNotice = "";
         _signSource = "Charter Inc";
         _cabinLeg = empty;
-        if (!_inflight.Enabled || flight.Purpose != FlightPurpose.Charter) return;
+        if (!_inflight.Enabled || flight.Purpose != FlightPurpose.Company) return;
         try
         {
             _cabinLeg = await _cabinService!.InflightLegAsync(flight.AircraftId);
@@ -203,7 +203,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
         }
         // The controller's update runs after the switch is handled and is told whether the phase
         // has reached Arrived. Any text it returns replaces the notice set by the switch.
-        var turn = _cabin.Update(tracker.Result, _cabinLeg, tracker.Phase >= FlightPhase.Arrived);
+        var turn = _cabin.Update(tracker.Result, _cabinLeg, tracker.Phase >= FlightPhase.Parked);
         if (turn != null) _cabinNotice = turn;
     }
 
@@ -213,7 +213,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
         // id, and reading cabin facts from it. The last argument is true only before the Arrived
         // phase.
         var now = InflightRules.Score(InflightFacts.Of(FlightLogFactory.Create(tracker.Result, Guid.Empty, "????")),
-            _cabinLeg.Scoring, _inflight, tracker.Phase < FlightPhase.Arrived);
+            _cabinLeg.Scoring, _inflight, tracker.Phase < FlightPhase.Parked);
         // A null progress means no service is under way, and the fields below then fall back to
         // None, 0 and 0.
         var progress = _cabin.Progress(tracker.Result, _cabinLeg);
@@ -222,7 +222,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
         // the four phases listed. For example, 20 kt during Taxiing counts, but 20 kt in any other
         // phase on the ground does not.
         var ground = sample.OnGround && sample.GroundSpeedKt > _tracking.ParkedSpeedKt
-            && tracker.Phase is FlightPhase.Taxiing or FlightPhase.TakingOff or FlightPhase.Arrived or FlightPhase.TaxiingIn;
+            && tracker.Phase is FlightPhase.TaxiOut or FlightPhase.Takeoff or FlightPhase.Parked or FlightPhase.TaxiIn;
         string state, stateTone;
         if (flying)
         {
@@ -247,7 +247,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
             tracker.AnnouncementsLeft, _tracking.AnnouncementsPerFlight,
             _cabin.DescentCalled, _cabinLeg, now.Items,
             now.Credit, now.Penalty,
-            flying, tracker.Phase == FlightPhase.InFlight, _cabinNotice,
+            flying, tracker.Phase == FlightPhase.Cruise, _cabinNotice,
             ground,
             new CabinFacts(_cabin.SignOff, _cabin.SignBlocker(sample.WallUtc), progress?.Item1 ?? InflightServing.None, progress?.Item2 ?? 0,
                 progress?.Item3 ?? 0, _cabin.DrinksOver, _cabin.MealOver,
@@ -256,7 +256,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
                 tracker.AnnouncementsLeft, _tracking.AnnouncementsPerFlight,
                 sim.Announcements.Count > 0 ? sim.Announcements[^1] : null, _cabin.DescentCalled, sim.DescentCallUtc,
                 _cabinLeg, flying,
-                tracker.Phase == FlightPhase.InFlight, ground, sim.RoughNow));
+                tracker.Phase == FlightPhase.Cruise, ground, sim.RoughNow));
     }
 
     /// <summary>

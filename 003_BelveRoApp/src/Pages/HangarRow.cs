@@ -14,7 +14,7 @@ public sealed record HangarRow(
     // The aircraft's standing overnight state on its airport. Its words decide whether the
     // caption speaks at all: a permit's own line already states it covers the stay, so a second
     // facility line only where the permit is NOT the answer is what keeps the list from stuttering.
-    HangarOvernight Overnight = HangarOvernight.Open, string OvernightText = "")
+    HangarOvernight Overnight = HangarOvernight.Never, string OvernightText = "")
 {
     /// <summary>Whether any facility line beyond the daily rate has words of its own.</summary>
     public bool HasOvernight => OvernightText.Length > 0;

@@ -4,11 +4,8 @@
 using System.Windows;
 using System.Windows.Controls;
 
-using BelveRo.App.Settings;
-using BelveRo.App.ViewModels;
 using BelveRo.Sim;
 using BelveRo.Data;
-using BelveRo.Core.Physics;
 
 namespace BelveRo.App.Pages;
 

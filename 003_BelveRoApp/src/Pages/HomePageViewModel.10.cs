@@ -4,11 +4,9 @@
  * registered dispatch service, then from a locally built dispatcher, then null when both fail.
  */
 using Microsoft.Extensions.DependencyInjection;
-using BelveRo.App.Settings;
 using BelveRo.Sim;
 using BelveRo.Online;
 using BelveRo.Data;
-using BelveRo.Core.Physics;
 
 namespace BelveRo.App.Pages;
 

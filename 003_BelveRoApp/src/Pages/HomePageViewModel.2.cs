@@ -40,7 +40,7 @@ public sealed partial class HomePageViewModel : PageViewModel
                 _regionNames = (await board.RegionsAsync()).ToDictionary(r => r.Id, r => r.Name);
 
             IReadOnlyList<NewsLine> stories =
-                await news.FeedAsync(NewsFilter.Near, null, NewsShown);
+                await news.FeedAsync(NewsFilter.NearYou, null, NewsShown);
 
             // One instant is taken for all rows, so every story's age is measured from the same
             // moment.
@@ -414,7 +414,7 @@ public sealed partial class HomePageViewModel : PageViewModel
             Trip? active = await activeRead;
             IReadOnlyList<TenderView> tenders = await tendersRead;
             // Only confirmed tenders are drawn as booked routes.
-            List<Trip> booked = tenders.Select(v => v.Tender).Where(t => t.Status == TripStatus.Confirmed).ToList();
+            List<Trip> booked = tenders.Select(v => v.Tender).Where(t => t.Status == TripStatus.Booked).ToList();
 
             // Wrapping the active trip in an array and filtering with OfType drops it when it is
             // null. Each trip adds every leg's origin plus its destination.

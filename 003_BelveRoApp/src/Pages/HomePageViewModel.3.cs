@@ -106,12 +106,12 @@ public sealed partial class HomePageViewModel : PageViewModel
         catch (Exception exception) { logger.LogWarning(exception, "Deals for Next up failed to load"); return; }
         foreach (var deal in all)
         {
-            var company = deal.Kind == BelveRo.Core.Domain.OperatorDealKind.Acquisition;
+            var company = deal.Kind == BelveRo.Core.Domain.OperatorDealKind.GoingConcern;
             // Only a quoted deal with an ask expiry and a closing deal with a close time add a
             // row. Every other status, or a missing date, adds nothing.
             switch (deal.Status)
             {
-                case BelveRo.Core.Domain.OperatorDealStatus.Quoted when deal.AskExpiresUtc is { } until:
+                case BelveRo.Core.Domain.OperatorDealStatus.Countered when deal.AskExpiresUtc is { } until:
                     // A missing ask reads as zero. The flag is true once fewer than 24 hours
                     // remain.
                     rows.Add((until, new NextRow(
@@ -120,7 +120,7 @@ public sealed partial class HomePageViewModel : PageViewModel
                         $"{(company ? "As one lot" : "It asks")} {deal.Ask.GetValueOrDefault().ToString("C0", Formats.Usd)}, held until {until.ToString("MMM d HH:mm", Formats.Usd)} UTC.",
                         Countdown(until, now), typeof(OperatorPageViewModel), "Operators", (until - now) < TimeSpan.FromHours(24), "Later", deal.OperatorId.ToString())));
                     break;
-                case BelveRo.Core.Domain.OperatorDealStatus.Closing when deal.ClosesUtc is { } at:
+                case BelveRo.Core.Domain.OperatorDealStatus.UnderOffer when deal.ClosesUtc is { } at:
                     // The financed amount is used when the deal is financed, and zero when the
                     // chosen amount is missing.
                     var due = (deal.Financed ? deal.CashDueFinanced : deal.CashDue).GetValueOrDefault();

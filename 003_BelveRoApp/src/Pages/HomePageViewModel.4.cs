@@ -15,7 +15,6 @@ using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Maintenance;
 using BelveRo.Core.Finance;
-using BelveRo.Core.Sim;
 using BelveRo.Core.Trips;
 using BelveRo.Data;
 using BelveRo.App;
@@ -120,10 +119,10 @@ public sealed partial class HomePageViewModel : PageViewModel
                     $"{t.Route} for {t.ClientName} · {t.CaptainName} decides at {due:HH:mm}Z if you don't", "now",
                     typeof(FleetTripsPageViewModel), "Decide", true, "Later")));
             else if (t.Legs.FirstOrDefault(l => l.Phase is not (CrewLegPhase.Landed or CrewLegPhase.Cancelled)) is { } leg)
-                rows.Add(new(leg.Phase == CrewLegPhase.Scheduled ? leg.PlannedReportUtc : leg.LandingUtc ?? leg.PlannedBlockInUtc, new NextRow("IconAccountGroup",
+                rows.Add(new(leg.Phase == CrewLegPhase.Planned ? leg.PlannedReportUtc : leg.LandingUtc ?? leg.PlannedBlockInUtc, new NextRow("IconAccountGroup",
                     $"Crew: {leg.FromIcao} → {leg.ToIcao} in {t.Registration}",
                     $"{leg.State} · {t.CaptainName}{(t.FirstOfficerName is null ? "" : " and " + t.FirstOfficerName)} · {t.Route} for {t.ClientName}",
-                    Countdown(leg.Phase == CrewLegPhase.Scheduled ? leg.PlannedReportUtc : leg.LandingUtc ?? leg.PlannedBlockInUtc, now),
+                    Countdown(leg.Phase == CrewLegPhase.Planned ? leg.PlannedReportUtc : leg.LandingUtc ?? leg.PlannedBlockInUtc, now),
                     typeof(FleetTripsPageViewModel), "Fleet trips", false, "Later")));
 
         var bookings = await tendersRead;
@@ -222,13 +221,13 @@ public sealed partial class HomePageViewModel : PageViewModel
         // The <= test keeps overdue payments as well as those due within the next seven days.
         foreach (var loan in state.Loans.Where(l => LoanMath.HasPaymentsDue(l) && l.NextDueUtc <= now.AddDays(7)))
         {
-            var lease = loan.Kind is LoanKind.LeaseMonthly or LoanKind.LeaseWeekly;
-            var kind = lease ? "Lease payment" : loan.Kind == LoanKind.TrainingOrPersonal ? "Training loan payment" : "Loan payment";
+            var lease = loan.Kind is LoanKind.Lease or LoanKind.LeaseToBuy;
+            var kind = lease ? "Lease payment" : loan.Kind == LoanKind.Training ? "Training loan payment" : "Loan payment";
             // When financeOptions has DefaultAfterMissedPayments above zero, the text states the default
             // threshold for each loan kind; otherwise it gives a general line. This text is shown
             // only once a payment has been missed.
             var eta = financeOptions is { DefaultAfterMissedPayments: > 0 } o
-                ? loan.Kind == LoanKind.TrainingOrPersonal
+                ? loan.Kind == LoanKind.Training
                     ? $"{loan.MissedInARow} missed in a row: each goes on the overdraft with a late fee."
                     : lease && loan.IsWeekly
                         ? $"{loan.MissedInARow} missed in a row: at {o.DefaultAfterMissedPayments}, once you owe {o.DefaultAfterMissedPayments} weeks, the lessor takes the aircraft back."

@@ -169,7 +169,7 @@ public sealed partial class HomePageViewModel : PageViewModel
             new("State", flying.Label, "Info", "·", ""),
             new("Left", $"{leg.BlockOutUtc:HH:mm}Z {leg.FromIcao}", "Good", "✓", ""),
             new("Flown", LegProgress.Span(flying.Flown), "Good", "·", ""),
-            new("To go", flying.Motion == LegMotion.AwaitingCompletion ? "Park and complete" : flying.Left is { } left ? LegProgress.Span(left) : "No plan's block", "Info", "·", ""),
+            new("To go", flying.Motion == LegMotion.Landed ? "Park and complete" : flying.Left is { } left ? LegProgress.Span(left) : "No plan's block", "Info", "·", ""),
             new("Progress", $"{100 * flying.Progress:0}%" + (distanceNm > 0 ? $" of {distanceNm:N0} NM" : ""), "Info", "·", ""),
         };
         // The with-expression keeps the card's airports, cities and anything not named here.
@@ -181,7 +181,7 @@ public sealed partial class HomePageViewModel : PageViewModel
             TimeLabel = "ETA",
             LegChip = new Chip(flying.Label, "Info", "", ""),
             LeaveBy = flying.EtaUtc is { } eta ? $"{eta:HH:mm}Z" : "—",
-            TimeLeft = flying.Left is { } remaining && flying.Motion != LegMotion.AwaitingCompletion ? LegProgress.Span(remaining) + " left" : "",
+            TimeLeft = flying.Left is { } remaining && flying.Motion != LegMotion.Landed ? LegProgress.Span(remaining) + " left" : "",
             TimeTone = "Accent",
             Checks = checks,
             Stops = [],
@@ -368,7 +368,7 @@ public sealed partial class HomePageViewModel : PageViewModel
     internal static Chip? CategoryChip(FlightCategory c) => c switch
     {
         FlightCategory.Vfr => new Chip("VFR", "VFR", "", ""),
-        FlightCategory.Marginal => new Chip("MVFR", "MVFR", "", ""),
+        FlightCategory.Mvfr => new Chip("MVFR", "MVFR", "", ""),
         FlightCategory.Ifr => new Chip("IFR", "IFR", "", ""),
         FlightCategory.Lifr => new Chip("LIFR", "LIFR", "", ""),
         _ => null,

@@ -7,14 +7,11 @@
 using System.Data;
 using System.Diagnostics.CodeAnalysis;
 using CommunityToolkit.Mvvm.ComponentModel;
-using BelveRo.Core.Data;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Operators;
 using BelveRo.Core.Trips;
 using BelveRo.Data;
-using BelveRo.Data.Repositories;
 using BelveRo.Data.Views;
-using BelveRo.Services;
 
 namespace BelveRo.App.Pages;
 
@@ -36,12 +33,12 @@ public sealed partial class HomePageViewModel : PageViewModel
                 // Takes the first leg that is neither departing nor arrived. A trip with no such
                 // leg adds nothing, and a later trip for the same aircraft overwrites an earlier
                 // one.
-                CrewLegView? leg = trip.Legs.FirstOrDefault(l => l.Phase is not (CrewLegPhase.Departing or CrewLegPhase.Arrived));
+                CrewLegView? leg = trip.Legs.FirstOrDefault(l => l.Phase is not (CrewLegPhase.Taxiing or CrewLegPhase.Landed));
                 if (leg == null) continue;
                 // The first text reads "FROM → TO · lands HH:mmZ" only for a flying leg that has a
                 // landing time; otherwise it ends with the leg's state.
                 withCrews[trip.AircraftId] = (
-                    $"{leg.FromIcao} → {leg.ToIcao}" + (leg.LandingUtc is { } landed && leg.Phase == CrewLegPhase.Flying
+                    $"{leg.FromIcao} → {leg.ToIcao}" + (leg.LandingUtc is { } landed && leg.Phase == CrewLegPhase.Airborne
                         ? $" · lands {landed:HH:mm}Z" : " · " + leg.State),
                     $"Capt. {trip.CaptainName}");
             }

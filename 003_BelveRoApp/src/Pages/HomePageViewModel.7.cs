@@ -16,7 +16,6 @@ using BelveRo.Core.Fuel;
 using BelveRo.Core.Trips;
 using BelveRo.Core.Weather;
 using BelveRo.Data;
-using BelveRo.Data.Settings;
 using BelveRo.Data.Views;
 using BelveRo.Sim;
 

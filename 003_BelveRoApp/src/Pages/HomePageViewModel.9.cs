@@ -15,16 +15,12 @@ using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
-using BelveRo.App.Services;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Trips;
-using BelveRo.Core.Versions;
 using BelveRo.Core.Weather;
 using BelveRo.Data;
-using BelveRo.Data.Versions;
 using BelveRo.Data.Views;
-using BelveRo.Data.Weather;
 
 namespace BelveRo.App.Pages;
 
@@ -120,7 +116,7 @@ public sealed partial class HomePageViewModel : PageViewModel
                     : "",
                 next.Status == LegStatus.Dispatched ? "Fly it" : "Open dispatch",
                 next.Status == LegStatus.Dispatched ? "Flight" : "Dispatch",
-                canHold: !trip.IsFreelance && next.Status == LegStatus.Reserved && trip.CaptainId is null,
+                canHold: !trip.IsFreelance && next.Status == LegStatus.Pending && trip.CaptainId is null,
                 tripId: trip.Id,
                 opensTrip: false,
                 aircraftType: tripReadiness?.TypeName ?? "",
@@ -260,7 +256,7 @@ public sealed partial class HomePageViewModel : PageViewModel
             {
                 // The first leg that is neither completed nor cancelled is where the crew trip
                 // lands next. A trip with no such leg adds nothing.
-                var leg = crewTrip.Legs.FirstOrDefault(l => l.Phase is not (CrewLegPhase.Completed or CrewLegPhase.Cancelled));
+                var leg = crewTrip.Legs.FirstOrDefault(l => l.Phase is not (CrewLegPhase.Done or CrewLegPhase.Cancelled));
                 if (leg is not null)
                     newsShown.Add((leg.ToIcao, leg.LandingUtc is { } landing
                         ? $"{crewTrip.Registration} {landing:HH:mm}Z"

@@ -20,7 +20,6 @@ using BelveRo.Core.Finance;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Market;
 using BelveRo.Core.Reputation;
-using BelveRo.Core.Presentation;
 using BelveRo.Data;
 
 namespace BelveRo.App.Pages;
@@ -206,7 +205,7 @@ public sealed partial class HomePageViewModel(
             Task<IReadOnlyList<RegionBusy>> busyTask = board.BusyAsync();
             // News is optional; without it linesTask stays null and the operators list is left
             // empty below.
-            Task<IReadOnlyList<NewsLine>>? linesTask = news?.FeedAsync(NewsFilter.News, null, 100);
+            Task<IReadOnlyList<NewsLine>>? linesTask = news?.FeedAsync(NewsFilter.All, null, 100);
             // The three reads are started before the location await, so they run while the pilot's
             // location and nearest region are resolved.
             Observe(busyTask, linesTask, eventsTask);

@@ -1,10 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
-using BelveRo.Core.Airlines;
-using BelveRo.Core.Data.Geo;
-using BelveRo.App.Services;
 using BelveRo.Core.Companies;
-using BelveRo.Core.Game;
 
 namespace BelveRo.App.Pages;
 

@@ -4,7 +4,6 @@
  * refresh.
  */
 using CommunityToolkit.Mvvm.ComponentModel;
-using BelveRo.App.Cartography;
 using BelveRo.Core.Domain;
 
 namespace BelveRo.App.Pages;

@@ -31,7 +31,7 @@ public sealed record NewsRow(long Id, string When, string Tone, string Headline,
         // Aerodrome rows show the ICAO code but cannot be navigated. A region id missing from
         // regionNames is shown as the raw id.
         var (where, whereIsRegion) = line.Scope switch {
-            BelveRo.Core.News.NewsScope.Aerodrome => (line.Icao ?? "", false),
+            BelveRo.Core.News.NewsScope.Airport => (line.Icao ?? "", false),
             BelveRo.Core.News.NewsScope.Region => line.RegionId is { } r ? (regionNames.GetValueOrDefault(r, r), true) : ("World", false),
             BelveRo.Core.News.NewsScope.Company => ("Yours", false),
             _ => ("World", false),

@@ -84,7 +84,7 @@ public sealed partial class NewsPageViewModel : PageViewModel
     /// </summary>
     internal static NewsFilter FilterOf(string filter) => filter switch
     {
-        "All" => NewsFilter.World,
+        "All" => NewsFilter.All,
         "Yours" => NewsFilter.Yours,
         _ => NewsFilter.NearYou
     };

@@ -328,7 +328,7 @@ public sealed partial class OperatorPageViewModel(
             if (load != _load || sheet is null) return;
             // A closed operator's sheet is shown only when its deal is an acquisition; any other
             // closed sheet is dropped.
-            if (p.ClosedUtc is not null && sheet.Deal?.Kind != OperatorDealKind.Acquisition) return;
+            if (p.ClosedUtc is not null && sheet.Deal?.Kind != OperatorDealKind.GoingConcern) return;
             Buy = new AcquisitionPanel(_acquisitions, sheet, LoadAsync);
         }
         catch (Exception ex)

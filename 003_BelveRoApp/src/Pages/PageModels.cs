@@ -14,13 +14,7 @@ using CommunityToolkit.Mvvm.Input;
 using BelveRo.App.Controls;
 using BelveRo.App.Controls.Charts;
 using BelveRo.Contracts;
-using BelveRo.Core.Operations;
-using BelveRo.Core.Repositioning;
-using BelveRo.Core.Sim;
 using BelveRo.Data;
-using BelveRo.Data.Entities;
-using BelveRo.Core.Shared;
-using BelveRo.Data.Stores;
 using BelveRo.Data.Views;
 
 namespace BelveRo.App.Pages;

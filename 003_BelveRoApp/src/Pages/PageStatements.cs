@@ -7,19 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Serialization;
 using Microsoft.Extensions.Hosting;
-using BelveRo.App.Raw.Options;
-using BelveRo.App.Raw.Services;
-using BelveRo.App.Raw.Services.Data;
-using BelveRo.App.Raw.Services.Online;
-using BelveRo.App.Raw.UI;
-using BelveRo.Core.Temporal;
-using BelveRo.Core.World;
-using BelveRo.Data.Sqlite;
-using BelveRo.Sim.Economy;
-using BelveRo.Sim.Mint;
-using BelveRo.Sim.Nav;
-using static BelveRo.App.Raw.UI.Shared;
-using static BelveRo.App.Raw.Theme.Theme;
 
 #pragma warning disable WPF0065
 

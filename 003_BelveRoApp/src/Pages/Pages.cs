@@ -14,12 +14,8 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Options;
 using Serilog;
 using BelveRo.App.Dialogs;
-using BelveRo.App.Hosting;
-using BelveRo.App.Services;
-using BelveRo.App.ViewModels;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Economy;
-using BelveRo.Core.Online;
 using BelveRo.Data;
 using BelveRo.Data.Views;
 using BelveRo.Sim;
@@ -173,12 +169,12 @@ public sealed partial class UndercutPlayRow : ObservableObject
     /// </summary>
     public string Pill => play.Status switch
     {
-        UndercutStatus.Recorded => "Waiting",
+        UndercutStatus.Open => "Waiting",
         UndercutStatus.Matched => "Matched",
         UndercutStatus.Won => "Won",
         UndercutStatus.Lost => "Stayed",
-        UndercutStatus.Withdrawn => "Walked",
-        UndercutStatus.Refused => "Lost",
+        UndercutStatus.Walked => "Walked",
+        UndercutStatus.Declined => "Lost",
         UndercutStatus.Lapsed => "Lapsed",
         _ => "Failed",
     };
@@ -187,7 +183,7 @@ public sealed partial class UndercutPlayRow : ObservableObject
     {
         UndercutStatus.Won => "Good",
         UndercutStatus.Matched => "Warn",
-        UndercutStatus.Recorded => "Info",
+        UndercutStatus.Open => "Info",
         UndercutStatus.Failed => "Bad",
         _ => "Muted",
     };
@@ -201,7 +197,7 @@ public sealed partial class UndercutPlayRow : ObservableObject
         ? string.Create(CultureInfo.InvariantCulture, $"{play.DiscountPercent:0.#}% off their next trip · odds {play.OddsBand}") +
           (play.HonourUntilUtc is { } h && h > now ? " · stands until " + Dates.ShortTime(h, now) : "")
         : $"You offered {Usd.Text(play.OfferedPrice)} · odds {play.OddsBand}" +
-          (play.Status == UndercutStatus.Recorded ? " · decided " + Dates.ShortTime(play.DecidesUtc, now) : "") +
+          (play.Status == UndercutStatus.Open ? " · decided " + Dates.ShortTime(play.DecidesUtc, now) : "") +
           (play.Status == UndercutStatus.Matched && play.SweetenUntilUtc is { } d ? " · sweeten or walk by " + Dates.ShortTime(d, now) : "");
 
     [ObservableProperty] private string _priceText;

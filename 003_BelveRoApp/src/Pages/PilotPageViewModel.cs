@@ -14,7 +14,6 @@ using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using BelveRo.App.Controls;
 using BelveRo.App.Dialogs;
-using BelveRo.App.Wpf;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;

@@ -404,7 +404,7 @@ public sealed partial class RankingsPageViewModel(
             RankingMeasure.HoursFlown => "in hours flown",
             RankingMeasure.Reputation => "in reputation",
             RankingMeasure.OnTime => "on time",
-            RankingMeasure.Landings => "for smooth landings",
+            RankingMeasure.SmoothLandings => "for smooth landings",
             _ => "in revenue"
         };
         var when = period switch

@@ -370,8 +370,8 @@ public sealed partial class ReputationPageViewModel : PageViewModel
         var group = Capital(e.Group is { } g ? ReputationRules.GroupName(g) : "pilot");
         var kind = e.Group switch
         {
-            ClientGroup.Premium => "Premium",
-            ClientGroup.Executive => "Executive",
+            ClientGroup.Vip => "Premium",
+            ClientGroup.Corporate => "Executive",
             ClientGroup.Medical => "Medical",
             ClientGroup.Sports => "Sports",
             _ => "Muted",

@@ -273,7 +273,7 @@ public sealed partial class SimModelsPageViewModel : PageViewModel
         if (s.LiveryName is { } livery) yield return ("Livery", livery);
         // The package name from the cfg path comes first; without one, the package source's enum
         // name is shown unless it is None, and only then not known.
-        var package = ModelIdentity.Package(s.AircraftCfgPath) ?? (s.PackageSource != ModelPackageSource.None ? s.PackageSource.ToString() : "not known");
+        var package = ModelIdentity.Package(s.AircraftCfgPath) ?? (s.PackageSource != ModelPackageSource.Unknown ? s.PackageSource.ToString() : "not known");
         yield return ("Package", package);
         if (s.ManifestCreator is { } creator)
             yield return ("Studio", creator + (s.ManifestVersion is { } version ? ", version " + version : ""));
@@ -394,11 +394,11 @@ public sealed partial class SimModelsPageViewModel : PageViewModel
     internal static Chip State(ModelSubmissionLine l) => (l.Status, l.Decision) switch
     {
         (ModelSubmissionStatus.Rejected, _) => new Chip(l.Spam ? "Rejected as spam" : "Not taken", "Bad"),
-        (ModelSubmissionStatus.Processing, _) => new Chip("A second look", "Muted"),
-        (ModelSubmissionStatus.Accepted, ModelDecision.Reject) => new Chip("Not a " + AircraftLabels.Name(l.DecidedTypeName!), "Warn"),
-        (ModelSubmissionStatus.Accepted, ModelDecision.AddType) => new Chip("Added: " + AircraftLabels.Name(l.DecidedTypeName!), "Good"),
-        (ModelSubmissionStatus.Accepted, _) => new Chip("Matched: " + AircraftLabels.Name(l.DecidedTypeName!), "Good"),
-        (_, ModelDecision.NoType) => new Chip("Research pending", "Info"),
+        (ModelSubmissionStatus.Open, _) => new Chip("A second look", "Muted"),
+        (ModelSubmissionStatus.Approved, ModelDecision.NotType) => new Chip("Not a " + AircraftLabels.Name(l.DecidedTypeName!), "Warn"),
+        (ModelSubmissionStatus.Approved, ModelDecision.NewType) => new Chip("Added: " + AircraftLabels.Name(l.DecidedTypeName!), "Good"),
+        (ModelSubmissionStatus.Approved, _) => new Chip("Matched: " + AircraftLabels.Name(l.DecidedTypeName!), "Good"),
+        (_, ModelDecision.NotType) => new Chip("Research pending", "Info"),
         _ => new Chip("Waiting for review", "Info"),
     };
 

@@ -369,10 +369,10 @@ public sealed partial class StarterPicker : ObservableObject
     /// <summary>The simulator an aircraft arrives with, in words.</summary>
     private static string Edition(SimModel sim) => sim switch
     {
-        SimModel.Sim2024 => "MSFS 2024 Standard",
-        SimModel.Deluxe2024 => "MSFS 2024 Deluxe",
-        SimModel.PremiumDeluxe2024 => "MSFS 2024 Premium Deluxe",
-        SimModel.Aviator2024 => "MSFS 2024 Aviator",
+        SimModel.Standard => "MSFS 2024 Standard",
+        SimModel.Deluxe => "MSFS 2024 Deluxe",
+        SimModel.PremiumDeluxe => "MSFS 2024 Premium Deluxe",
+        SimModel.Aviator => "MSFS 2024 Aviator",
         _ => "MSFS 2024"
     };
 

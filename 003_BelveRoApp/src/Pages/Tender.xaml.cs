@@ -9,7 +9,6 @@ using System.Windows;
 using System.Windows.Controls;
 using CommunityToolkit.Mvvm.ComponentModel;
 using BelveRo.App;
-using BelveRo.Data.Model;
 using BelveRo.Data.Views;
 using BelveRo.Sim;
 

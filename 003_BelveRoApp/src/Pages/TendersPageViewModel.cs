@@ -237,7 +237,7 @@ public sealed partial class TendersPageViewModel : PageViewModel
                 Id = t.Id,
                 Kind = t.IsContract ? "Contract flight" : t.IsTender ? t.TenderKind switch
                 {
-                    TenderKind.Team => "Team charter",
+                    TenderKind.TeamCharter => "Team charter",
                     TenderKind.Roadshow => "Roadshow",
                     _ => "Event group",
                 } : "Booking",
@@ -419,7 +419,7 @@ public sealed partial class TendersPageViewModel : PageViewModel
         var c = v.Contract;
         var legs = v.Occurrences.OrderBy(o => o.DepartsUtc).ToList();
         // A null close time makes the lifted comparison false, so such a contract is never open.
-        var open = c.Status == ContractStatus.Open && c.BidClosesUtc > now;
+        var open = c.Status == ContractStatus.Offered && c.BidClosesUtc > now;
         var kind = ContractRules.KindName(c.Kind);
         // Here an aircraft of unknown type is blocked with a message, unlike ChoicesFor, where it
         // counts as usable. Usable aircraft are listed first.

@@ -36,7 +36,7 @@ public static class Tones
     /// <summary>How a tender is sold: what kind of job it is, at a glance.</summary>
     public static Chip TenderKind(TenderKind kind) => kind switch
     {
-        BelveRo.Core.Domain.TenderKind.Team => new Chip("Team charter", "Sports", "IconTshirtCrew"),
+        BelveRo.Core.Domain.TenderKind.TeamCharter => new Chip("Team charter", "Sports", "IconTshirtCrew"),
         BelveRo.Core.Domain.TenderKind.Roadshow => new Chip("Roadshow", "Info", "IconPresentation",
             "A firm's team through the financial centres: its meetings are fixed"),
         _ => new Chip("Event group", "Event", "IconTicketConfirmation"),
@@ -67,9 +67,9 @@ public static class Tones
     /// </summary>
     public static string Outcome(TripOutcome outcome) => outcome switch
     {
-        TripOutcome.OnTime => "Good",
-        TripOutcome.Delayed or TripOutcome.Diverted or TripOutcome.Repositioned => "Warn",
-        TripOutcome.Departed or TripOutcome.Completed => "Muted",   // it already happened
+        TripOutcome.Delivered => "Good",
+        TripOutcome.DeliveredLate or TripOutcome.Diverted or TripOutcome.Repositioned => "Warn",
+        TripOutcome.None or TripOutcome.Delivered => "Muted",   // it already happened
         _ => "Bad",
     };
 
@@ -217,7 +217,7 @@ public static class Tones
     public static Chip ClientGroup(ClientGroup group) => group switch
     {
         BelveRo.Core.Domain.ClientGroup.Corporate => new Chip("Corporate", "Executive", "IconBriefcaseOutline"),
-        BelveRo.Core.Domain.ClientGroup.VIP => new Chip("VIP", "Premium", "IconStar"),
+        BelveRo.Core.Domain.ClientGroup.Vip => new Chip("VIP", "Premium", "IconStar"),
         BelveRo.Core.Domain.ClientGroup.Sports => new Chip("Sports", "Sports", "IconStadiumVariant"),
         BelveRo.Core.Domain.ClientGroup.Medical => new Chip("Medical", "Medical", "IconStethoscope"),
         _ => new Chip(group.ToString(), "Muted", ""),

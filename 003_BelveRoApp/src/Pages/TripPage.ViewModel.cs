@@ -334,7 +334,7 @@ public sealed partial class TripPageViewModel
             // Reports for any other leg are ignored.
             if (Volatile.Read(ref _standWatch) is not { } watch || flight.LegId != watch.LegId)
                 return;
-            if (tracker.Phase == Core.Tracking.FlightPhase.Complete)
+            if (tracker.Phase == Core.Tracking.FlightPhase.Parked)
             {
                 // The flight is over and nothing else will look: say where the sim
                 // says we're parked, so the owner sees the job end somewhere.

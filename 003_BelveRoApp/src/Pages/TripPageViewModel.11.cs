@@ -7,7 +7,6 @@
 using System.Windows;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
-using BelveRo.App.Services;
 using BelveRo.Core.Airports;
 using BelveRo.Sim;
 

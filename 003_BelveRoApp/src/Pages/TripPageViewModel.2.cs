@@ -13,7 +13,6 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using System.Windows.Threading;
-using BelveRo.App.Views.Components;
 
 using BelveRo.Contracts;
 using BelveRo.Core;
@@ -27,10 +26,7 @@ using BelveRo.Data.Efb;
 using BelveRo.Data.Views;
 using System.Windows;
 using BelveRo.Core.Cabin;
-using BelveRo.App.Flight;
-using BelveRo.Data.Saves;
 
-using BelveRo.Sim.FS;
 
 namespace BelveRo.App.Pages;
 

@@ -381,7 +381,7 @@ public sealed partial class TripPageViewModel : PageViewModel
         // landed leg gets the shutdown instruction instead of progress.
         string where = flying.Motion switch
         {
-            LegMotion.Taxiing => $"Leg {leg.Sequence} is taxiing out: {progress}.",
+            LegMotion.TaxiingOut => $"Leg {leg.Sequence} is taxiing out: {progress}.",
             LegMotion.Landed => $"Leg {leg.Sequence} has landed at {leg.ToIcao}: park, set the brake and shut down, then complete the flight.",
             _ => $"Leg {leg.Sequence} is airborne: {progress}.",
         };

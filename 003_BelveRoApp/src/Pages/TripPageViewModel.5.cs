@@ -11,18 +11,14 @@
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using BelveRo.App.Dialogs;
-using BelveRo.App.Navigation;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Dispatch;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
-using BelveRo.Core.Geo;
 using BelveRo.Core.Happenings;
 using BelveRo.Core.Trips;
 using BelveRo.Data;
-using BelveRo.Data.Services;
 using BelveRo.Data.Views;
-using BelveRo.Sim.Status;
 
 namespace BelveRo.App.Pages;
 
@@ -432,7 +428,7 @@ public sealed partial class TripPageViewModel : PageViewModel
                 Tones.Money(result),
                 t.Outcome switch
                 {
-                    TripOutcome.Late => "Late",
+                    TripOutcome.DeliveredLate => "Late",
                     TripOutcome.Cancelled when t.ClientCancelReason != null => "Called off",
                     TripOutcome.NoShow => "No-show",
                     _ => t.Outcome.ToString()!
@@ -500,7 +496,7 @@ public sealed partial class TripPageViewModel : PageViewModel
     internal static string NaturalStep(Trip t, TripLeg? next, bool tracking)
     {
         // A diversion, a launched next leg or live tracking each puts the trip in flight.
-        var inFlight = t.DivertedAtIcao is not null || next?.Status == LegStatus.Launched || tracking;
+        var inFlight = t.DivertedAtIcao is not null || next?.Status == LegStatus.Dispatched || tracking;
         // Example: a two-leg trip with the first leg flown, the second not launched and nothing
         // tracked gives "Dispatch"; with nothing flown yet it gives "Trip".
         return inFlight ? "Flight" : next is null || !t.Legs.Any(l => l.Status == LegStatus.Flown)
@@ -573,7 +569,7 @@ public sealed partial class TripPageViewModel : PageViewModel
         var leg = TripRules.NextLeg(t);
         if (leg == null) return;
         var boarding = Core.Trips.Boarding.Of(leg, InFlight(t, leg));
-        var note = boarding == Core.Trips.BoardingState.Waiting
+        var note = boarding == Core.Trips.BoardingState.WaitingToBoard
             ? Core.Trips.Boarding.WaitingNote(t, leg, AppClock.UtcNow) : "";
         var status = new Chip(Core.Trips.Boarding.Word(boarding), Core.Trips.Boarding.Tone(boarding));
         // The first name is labelled Client only when the client has a name and doesn't book for a
@@ -590,7 +586,7 @@ public sealed partial class TripPageViewModel : PageViewModel
         if (t.IsFreelance) return;
         // While passengers wait, the crew shows as at the departure airport; otherwise they share
         // the passengers' status.
-        var cockpit = boarding == Core.Trips.BoardingState.Waiting ? new Chip("At " + leg.FromIcao, "Muted") : status;
+        var cockpit = boarding == Core.Trips.BoardingState.WaitingToBoard ? new Chip("At " + leg.FromIcao, "Muted") : status;
         // No captain assigned means you fly as captain.
         if (t.CaptainId == null)
         {

@@ -11,23 +11,16 @@ using System.IO;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
 using BelveRo.App.Ramp;
-using BelveRo.App.View;
 using BelveRo.Contracts;
 using BelveRo.Core.Clients;
-using BelveRo.Core.Crewing;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Airliners;
-using BelveRo.Core.Aviation;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Happenings;
 using BelveRo.Core.Inflight;
-using BelveRo.Core.Options;
 using BelveRo.Core.Trips;
-using BelveRo.Core.Worlds;
 using BelveRo.Data;
 using BelveRo.Data.Views;
 using BelveRo.Sim;
-using BelveRo.Sim.Cockpit;
 
 namespace BelveRo.App.Pages;
 

@@ -8,9 +8,6 @@
  */
 using CommunityToolkit.Mvvm.ComponentModel;
 using BelveRo.Contracts;
-using BelveRo.Core.Ofp;
-using BelveRo.Core.Pirep.Internal;
-using BelveRo.Core.SimBriefPlan;
 using BelveRo.Core.Weather;
 using BelveRo.Data;
 using BelveRo.Online;

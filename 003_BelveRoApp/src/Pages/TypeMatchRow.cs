@@ -4,10 +4,7 @@
  */
 using System.Windows;
 using System.Windows.Controls;
-using BelveRo.App.ViewModels;
-using BelveRo.Data.Sim;
 using BelveRo.Data.Views;
-using BelveRo.Sim.Novel;
 
 namespace BelveRo.App.Pages;
 ///<summary>One row in a type match list: type name, display text, classification and sim summary.</summary>

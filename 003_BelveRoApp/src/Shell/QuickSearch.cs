@@ -55,7 +55,7 @@ public static class QuickSearch
 
         // Only page names that carry a view count as tabs, and that view is what the hit opens on
         // its page.
-        foreach (var (title, page, view) in LinkText.PageNames.Where(t => t.View is not null))
+        foreach (var (title, page, view) in LinkText.PageNames.Where(t => t.Stage is not null))
         {
             hits.Add((new SearchHit("Tab", title, "On the " + PageTitle(page, pages) + " page", page, view!), 1));
         }

@@ -120,7 +120,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable {
             var legsInOrder = trip.Legs.OrderBy(l => l.Sequence).ToList();
             // The current leg is the first one neither flown nor skipped; -1 means every leg is
             // done.
-            var at = legsInOrder.FindIndex(l => l.Status is not (LegStatus.Flown or LegStatus.Skipped));
+            var at = legsInOrder.FindIndex(l => l.Status is not (LegStatus.Flown or LegStatus.Voided));
             // Marks run through the current leg inclusive. With four legs and the first two flown,
             // at is 2, current is 3, and the marks are true, true, true, false; with all done
             // every mark is true.
@@ -425,7 +425,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable {
     [RelayCommand]
     private void OpenSimModels() {
         if (!HasGame || Pages.OfType<SimModelsPageViewModel>().FirstOrDefault() is not { } page) return;
-        page.OpenView(nameof(SimModelsPageViewModel.Scan));
+        page.OpenView("Scan");
         CurrentPage = page;
     }
 
@@ -1250,7 +1250,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable {
         if (_news is not { } news) return;
         var started = _newsHeardUtc;
         try {
-            var newest = (await news.FeedAsync(NewsFilter.Company, null, 20))
+            var newest = (await news.FeedAsync(NewsFilter.Yours, null, 20))
                 .Where(l => l.Kind == "company.line").Max(l => (DateTime?)l.AtUtc);
             // Skipped if a live line moved the floor during the read. No company lines at all sets
             // the floor to the minimum, so every later line is new.
@@ -1266,7 +1266,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable {
             if (_news is not null) {
                 // Only the latest 20 company lines are read; any older part of a long gap is not
                 // seen.
-                var missed = (await _news.FeedAsync(NewsFilter.Company, null, 20))
+                var missed = (await _news.FeedAsync(NewsFilter.Yours, null, 20))
                     .Where(l => l.Kind == "company.line" && l.AtUtc > _newsHeardUtc).OrderBy(l => l.AtUtc).ToList();
                 // At most the three newest missed lines are toasted, oldest first.
                 foreach (var line in missed.TakeLast(3)) Toasts.Show(line.Headline);
@@ -1802,7 +1802,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable {
     private void LayersTick()
     { // Not live: the read waits for the app's return.
         // A tick while not live only records that a read is owed.
-        if (AppPresence.Level != PresenceLevel.Live) { _layersBehind = true; return; }
+        if (AppPresence.Level != PresenceLevel.Normal) { _layersBehind = true; return; }
         // With nothing ticked there is nothing to read.
         if (_layers != EarthLayer.None) ReadLayersAsync();
     }
@@ -1822,7 +1822,7 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable {
     private void LayersBack()
     {
         // A presence change that isn't a return to live leaves the debt in place.
-        if (!_layersBehind || AppPresence.Level != PresenceLevel.Live) return;
+        if (!_layersBehind || AppPresence.Level != PresenceLevel.Normal) return;
         _layersBehind = false;
         ReadLayersAsync();
     }

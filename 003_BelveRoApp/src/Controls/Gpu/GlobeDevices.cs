@@ -193,7 +193,7 @@ internal sealed class GlobeHolds
     {
         // Returns Wait unless presence is Full, frames have been held for more than TooLong, and
         // the measuring span is at least TooLong.
-        if (level != PresenceLevel.Full || heldFor <= TooLong || measured < TooLong)
+        if (level != PresenceLevel.Normal || heldFor <= TooLong || measured < TooLong)
         {
             return HoldVerdict.Wait;
         }

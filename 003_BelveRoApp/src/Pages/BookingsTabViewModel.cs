@@ -1,0 +1,207 @@
+/*
+ * The charter board's Booked tab: the company's bookings as rows, as a list or as the timeline of
+ * aircraft and crew lanes. A load reads the bookings, the trip in hand, the fleet and the crews
+ * together, then rebuilds Views, the rows and the lanes; a failed read keeps what was shown. The
+ * filter keeps the bookings of one aircraft or one pilot. Picking a row is what the globe follows,
+ * and the two openings report the area the list or the timeline leaves free for it. Cancelling a
+ * booking asks the trip service and reloads.
+ */
+using System.Collections.ObjectModel;
+using System.Globalization;
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using Microsoft.Extensions.Logging;
+using BelveRo.App.Controls;
+using BelveRo.Core.Domain;
+using BelveRo.Core.Economy;
+using BelveRo.Core.Trips;
+using BelveRo.Data;
+using BelveRo.Data.Views;
+
+namespace BelveRo.App.Pages;
+
+/// <summary>The bookings the company has taken, as a list and as a timeline.</summary>
+public sealed partial class BookingsTabViewModel : ObservableObject
+{
+    private static readonly CultureInfo Us = CultureInfo.GetCultureInfo("en-US");
+
+    private readonly ITripService _trips;
+    private readonly IFleetService? _fleet;
+    private readonly Navigator _navigator;
+    private readonly ToastService _toasts;
+    private readonly EconomyOptions _economy;
+    private readonly ILogger _logger;
+    private readonly ICrewService? _crew;
+    private readonly ICrewFlightService? _crewFlights;
+
+    /// <summary>
+    /// The subcharter, planner, talks, jet card and pass-on services are the board's too; the tab
+    /// takes them so the board hands every service it has to both its tabs.
+    /// </summary>
+    public BookingsTabViewModel(ITripService trips, IFleetService? fleet, Navigator navigator, ToastService toasts,
+        EconomyOptions economy, ILogger logger, ICrewService? crew = null, ICrewFlightService? crewFlights = null,
+        ISubcharterService? subcharters = null, IPlannerService? planner = null, ITimeTalksService? talks = null,
+        TimeTalkOptions? talkOptions = null, IJetCardService? jetCards = null, IPassOnService? passOn = null)
+    {
+        _trips = trips; _fleet = fleet; _navigator = navigator; _toasts = toasts; _economy = economy;
+        _logger = logger; _crew = crew; _crewFlights = crewFlights;
+    }
+
+    /// <summary>Every booking as the trip service reports it, filtered to the aircraft or pilot asked for.</summary>
+    [ObservableProperty] private IReadOnlyList<BookingView> _views = [];
+
+    /// <summary>The rows of the list, one per booking in <see cref="Views"/>.</summary>
+    public ObservableCollection<BookingRow> Rows { get; } = [];
+
+    /// <summary>The timeline's aircraft and crew lanes.</summary>
+    [ObservableProperty] private IReadOnlyList<TimelineLane> _lanes = [];
+
+    /// <summary>The booking the globe follows.</summary>
+    [ObservableProperty] private BookingRow? _picked;
+
+    /// <summary>"List" or "Timeline".</summary>
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(IsList))] private string _view = "List";
+
+    /// <summary>The globe's line under the bookings: what it shows and what lies out of view.</summary>
+    [ObservableProperty] private string _earthLine = "";
+
+    /// <summary>What the filter keeps, or empty when it keeps everything.</summary>
+    [ObservableProperty] private string _filterLine = "";
+
+    /// <summary>The last action's outcome or the read that failed.</summary>
+    [ObservableProperty] private string _message = "";
+
+    /// <summary>Whether the tab is the board's current one.</summary>
+    public bool IsShown { get; set; }
+
+    public bool IsList => View == "List";
+
+    /// <summary>The area the list leaves free for the globe.</summary>
+    public EarthOpening ListOpen { get; } = new();
+
+    /// <summary>The area the timeline leaves free for the globe.</summary>
+    public EarthOpening TimelineOpen { get; } = new();
+
+    private IReadOnlyList<BookingView> _all = [];
+    private string? _aircraft;
+    private string? _pilot;
+
+    /// <summary>Keeps only one aircraft's or one pilot's bookings; both null keeps every booking.</summary>
+    public void FilterTo(string? aircraft, string? pilot)
+    {
+        _aircraft = aircraft;
+        _pilot = pilot;
+        if (aircraft is not null || pilot is not null) View = "Timeline";
+        Show();
+    }
+
+    /// <summary>Reads the bookings and what the timeline lays them against.</summary>
+    public async Task LoadAsync()
+    {
+        try
+        {
+            var bookingsRead = _trips.BookingsAsync();
+            var inHandRead = _trips.GetActiveTripAsync();
+            var fleetRead = _fleet?.FleetAsync() ?? Task.FromResult<IReadOnlyList<FleetAircraft>>([]);
+            var crewRead = _crew?.HiredAsync() ?? Task.FromResult<IReadOnlyList<CrewView>>([]);
+            var crewTripsRead = _crewFlights?.TripsAsync() ?? Task.FromResult<IReadOnlyList<CrewTripView>>([]);
+            await Task.WhenAll(bookingsRead, inHandRead, fleetRead, crewRead, crewTripsRead);
+            _all = await bookingsRead;
+            Lanes = BookingsTimeline.Lanes(_all, await inHandRead, await fleetRead, await crewRead, await crewTripsRead,
+                AppClock.UtcNow, _economy.Penalties);
+            Show();
+            Message = "";
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "The bookings couldn't be read");
+            Message = "The bookings couldn't be read: " + ex.Message;
+        }
+    }
+
+    /// <summary>Rebuilds Views and the rows from the last read, through the filter.</summary>
+    private void Show()
+    {
+        var kept = _all.Where(v =>
+            (_aircraft is null || string.Equals(v.AircraftRegistration, _aircraft, StringComparison.OrdinalIgnoreCase))
+            && (_pilot is null || (v.Crew ?? "").Contains(_pilot, StringComparison.OrdinalIgnoreCase))).ToList();
+        FilterLine = _aircraft is not null ? $"{_aircraft}'s bookings" : _pilot is not null ? $"{_pilot}'s bookings" : "";
+        var picked = Picked?.Id;
+        Rows.Clear();
+        foreach (var v in kept.OrderBy(v => v.DepartsUtc)) Rows.Add(Row(v));
+        Views = kept;
+        Picked = Rows.FirstOrDefault(r => r.Id == picked);
+        if (Picked is not null) Picked.IsSelected = true;
+    }
+
+    /// <summary>Picks the booking of a trip, or clears the pick when it is picked already.</summary>
+    [RelayCommand]
+    private void Pick(Guid tripId)
+    {
+        foreach (var r in Rows) r.IsSelected = false;
+        Picked = Picked?.Id == tripId ? null : Rows.FirstOrDefault(r => r.Id == tripId);
+        if (Picked is not null) Picked.IsSelected = true;
+    }
+
+    /// <summary>Shows the list or the timeline.</summary>
+    [RelayCommand]
+    private void ShowView(string view) => View = view == "Timeline" ? "Timeline" : "List";
+
+    /// <summary>Opens the trip page on a booking.</summary>
+    [RelayCommand]
+    private void Open(BookingRow row) => _navigator.To(typeof(TripPageViewModel), row.Id.ToString());
+
+    /// <summary>Cancels a booking at the fee its row shows.</summary>
+    [RelayCommand]
+    private async Task CancelAsync(BookingRow row)
+    {
+        try
+        {
+            var settled = await _trips.CancelBookingAsync(row.Id);
+            _toasts.Show("Booking cancelled", settled.Note);
+        }
+        catch (Exception ex)
+        {
+            Message = ex.Message;
+        }
+        await LoadAsync();
+    }
+
+    /// <summary>One booking's row.</summary>
+    private static BookingRow Row(BookingView v)
+    {
+        var t = v.Trip;
+        var now = AppClock.UtcNow;
+        var left = v.DepartsUtc - now;
+        return new BookingRow
+        {
+            Id = t.Id,
+            KindChip = new Chip(v.Kind.ToString(), "Muted"),
+            Departs = v.DepartsUtc.ToString("ddd dd MMM HH:mm", Us) + "Z",
+            DepartsIn = left <= TimeSpan.Zero ? "now" : left.TotalHours >= 24 ? $"in {left.TotalDays:0} d" : $"in {left.TotalHours:0} h",
+            DepartsLabel = "Departs",
+            Route = t.OriginIcao + " → " + t.DestinationIcao,
+            ClientName = t.ClientName,
+            Aircraft = v.AircraftRegistration is null ? "" : $"{v.AircraftRegistration} · {v.AircraftType}",
+            AircraftId = v.AircraftId,
+            Registration = v.AircraftRegistration ?? "",
+            From = t.OriginIcao,
+            To = t.DestinationIcao,
+            Price = t.Price.ToString("C0", Us),
+            MissCost = v.MissCost ?? "",
+            MissFee = v.MissFee > 0 ? v.MissFee.ToString("C0", Us) : "Nothing.",
+            MissedAfter = v.MissedUtc.ToString("ddd dd MMM HH:mm", Us) + "Z",
+            CancelCost = v.CancelCost ?? "",
+            CancelFee = v.CancelFee,
+            CanCancel = v.NoCancel is null,
+            Clash = v.Clash ?? "",
+            NotNow = v.NotNow ?? "",
+            Reposition = v.Reposition ?? "",
+            Crew = v.Crew ?? "",
+            CrewLate = v.CrewLate,
+            SendCrewId = v.SendCrewId,
+            SendCrewTo = v.SendCrewTo ?? "",
+            OperatedBy = v.OperatedBy ?? "",
+        };
+    }
+}
