@@ -26,10 +26,10 @@ public static class AppDialog
 
     /// <summary>
     /// A yes/no question. Returns true for OK and false for Cancel or for no
-    /// answer at all.
+    /// answer at all. Without <paramref name="acceptByDefault"/>, Enter doesn't confirm.
     /// </summary>
     public static bool Confirm(
-        string text, string confirm = "OK", string keep = "Cancel", bool warning = false)
+        string text, string confirm = "OK", string keep = "Cancel", bool warning = false, bool acceptByDefault = true)
     {
         if (Answering is { } answering)
         {
@@ -37,6 +37,7 @@ public static class AppDialog
         }
 
         var dialog = new ConfirmDialog(text, confirm, keep, null, warning);
+        dialog.Primary.IsDefault = acceptByDefault;
         dialog.ShowDialog();
         // ShowDialog blocks until the window closes, so Answer is read only after the operator has
         // responded or dismissed it.

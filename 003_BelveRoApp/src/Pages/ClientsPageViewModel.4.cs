@@ -267,13 +267,13 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         // An offer with an expiry shows its closing time in UTC with a trailing Z. Otherwise the
         // date range ends a day before EndsUtc, so an end of 01 Jul reads 30 Jun.
         return new ClientTripRow(
-            WhenLine: v.IsOfferedToMe && c.OfferExpiresUtc is { } until
+            When: v.IsOfferedToMe && c.OfferExpiresUtc is { } until
                 ? "Yours until " + until.ToString("ddd dd MMM HH:mm", Formats.Usd) + "Z"
                 : c.StartsUtc.ToString("dd MMM", Formats.Usd) + " – " + c.EndsUtc.AddDays(-1).ToString("dd MMM yyyy", Formats.Usd),
-            ReferenceLine: route + "  ·  " + v.Tag,
-            ChargeLine: Usd.Text(c.PricePerOccurrence) + "/flight",
-            Status: status,
-            Channel: new Chip(c.FirmId != null ? "The firm's shuttle" : ContractRules.KindName(c.Kind), "Info", "IconRefresh"));
+            Route: route + "  ·  " + v.Tag,
+            Price: Usd.Text(c.PricePerOccurrence) + "/flight",
+            Chip: status,
+            EventChip: new Chip(c.FirmId != null ? "The firm's shuttle" : ContractRules.KindName(c.Kind), "Info", "IconRefresh"));
     }
 
     /// <summary>

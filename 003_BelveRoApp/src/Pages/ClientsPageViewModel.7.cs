@@ -58,7 +58,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
                     yield return new KnownLine("Office", place(icao));
         }
         string booksThrough = firm.Assistant is { Length: > 0 } assistant ? assistant + ", its assistant" : NotLearned;
-        yield return new KnownLine("Books through", booksThrough, not: booksThrough == NotLearned);
+        yield return new KnownLine("Books through", booksThrough, Unknown: booksThrough == NotLearned);
         // The checks run in order: a GroupName from the summary, then owning a non-empty group,
         // then a takeover parent. Independence is claimed only for a holder or a Short firm; every
         // other case stays NotLearned.
@@ -68,7 +68,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
             : holder || firm.Short ? "Itself: independent, as far as its people tell you"
             : NotLearned;
         // The hint appears only while ownership is still NotLearned.
-        yield return new KnownLine("Owned by", ownedBy, not: ownedBy == NotLearned, hint: ownedBy == NotLearned ? "A card holder hears at once; others learn on their next trip." : "");
+        yield return new KnownLine("Owned by", ownedBy, Unknown: ownedBy == NotLearned, How: ownedBy == NotLearned ? "A card holder hears at once; others learn on their next trip." : "");
         foreach (KnownLine line in LifeFacts(firm)) yield return line;
         // Any Discretion besides the two exact strings, null included, counts as not learned.
         string press = firm.Discretion switch
@@ -77,7 +77,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
             "Public" => "Named when it names its operator or opens an office",
             _ => NotLearned,
         };
-        yield return new KnownLine("In the news", press, not: press == NotLearned);
+        yield return new KnownLine("In the news", press, Unknown: press == NotLearned);
     }
 
     private async Task LoadManagedAsync(Guid clientId, int show)

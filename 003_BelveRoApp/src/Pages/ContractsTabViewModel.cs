@@ -379,7 +379,7 @@ public sealed partial class ContractsTabViewModel : ObservableObject
         // Ending a contract cancels every remaining flight. Its toast therefore opens the Ledger,
         // where those fees are recorded.
         if (!AppDialog.Confirm("End this contract early?\n\nEvery flight left is cancelled with its own notice: a smaller fee days ahead, a miss's within the notice. The client's loyalty drops once. There's no renewal.",
-            "End contract", "Keep it", Danger: true)) return;
+            "End contract", "Keep it", warning: true)) return;
         await RunAsync(async () =>
         {
             Message = await _contracts.EndAsync(card.Id);

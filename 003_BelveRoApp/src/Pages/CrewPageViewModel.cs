@@ -231,8 +231,8 @@ public sealed partial class CrewPageViewModel(
     private CrewSearch Query(int page) => new(
         Where switch { "In a region" => CrewSearchWhere.Region, "Near my aircraft" => CrewSearchWhere.Near, _ => CrewSearchWhere.Anywhere },
         Region?.Id,
-        Model: Model?.TypeName,
-        For: HireAs,
+        TypeName: Model?.TypeName,
+        Role: HireAs,
         Trainable: Trainable && HasModel,
         Sort: Sort switch { "Cheapest first" => CrewSearchSort.Cheapest, "Most hours" => CrewSearchSort.MostHours, "Best hands" => CrewSearchSort.BestHandling, _ => CrewSearchSort.Nearest },
         Page: page);
@@ -570,7 +570,7 @@ public sealed partial class CrewPageViewModel(
     /// "First officer" hires for the Flying role, which the roster's role filter counts as a first
     /// officer.
     /// </summary>
-    private CrewRole HireAs => HireRole == "Captain" ? CrewRole.Captain : CrewRole.Flying;
+    private CrewRole HireAs => HireRole == "Captain" ? CrewRole.Captain : CrewRole.FirstOfficer;
 
     [RelayCommand] private Task HireMonthlyAsync(Guid id) => HireAsync(id, CrewContract.Monthly);
     [RelayCommand] private Task HirePerFlightAsync(Guid id) => HireAsync(id, CrewContract.PerFlight);
@@ -708,7 +708,7 @@ public sealed partial class CrewPageViewModel(
             // starts out riding.
             foreach (var c in Hired.Where(h => h.Id != row.Id && h.Icao == row.Icao && h.CanSendTo))
             {
-                var choice = new RiderChoice(c.Id, c.Name, c.Icao, Rides: true, IsPlayer: false);
+                var choice = new RiderChoice(c.Id, c.Name, c.Icao, there: false, riding: true);
                 choice.PropertyChanged += OnLiftAlongChanged;
                 LiftAlong.Add(choice);
             }
@@ -763,7 +763,7 @@ public sealed partial class CrewPageViewModel(
             var along = ids.Count - 1 + (player ? 1 : 0);
             if (along > 0) who = $"{who} and {along} more";
             foreach (var option in quote.Options)
-                SendLifts.Add(LiftRow.Of(option, quote, who, confirm: false));
+                SendLifts.Add(LiftRow.Of(option, quote, who));
             // With options, the note introduces them; with none, the quote's problems explain why.
             LiftNote = quote.Options.Count > 0 ? "Or an operator flies them there:" : string.Join(" ", quote.Problems);
         }
@@ -920,7 +920,7 @@ public sealed partial class CrewPageViewModel(
                 : Math.Clamp(100 * (now - t.StartsUtc).TotalDays / days, 0, 100);
             Trainings.Add(new(t.Id, t.CrewMemberId, t.PilotName, t.Name, t.SchoolName, t.AirportIcao, phase,
                 t.EndsUtc.ToString("ddd dd MMM HH:mm", CultureInfo.InvariantCulture) + "Z", percent,
-                CancellableUntilStart: t.Status == CrewTrainingStatus.Booked && now < t.StartsUtc,
+                CanCancel: t.Status == CrewTrainingStatus.Booked && now < t.StartsUtc,
                 new Chip(phase, tone, "", "")));
         }
         // The picked trainee is kept across the reload if they are still eligible; otherwise the

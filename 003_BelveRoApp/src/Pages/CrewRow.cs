@@ -55,13 +55,13 @@ public sealed record CrewRow(Guid Id, string Name, string Ratings, string Experi
 
     /// <summary>One chip per rating; a type rating shows the type alone.</summary>
     public IReadOnlyList<Chip> RatingChips => Ratings.Split(", ", StringSplitOptions.RemoveEmptyEntries).Select(r =>
-        new Chip(r.StartsWith("type ", StringComparison.Ordinal) ? r[5..] : r, Tones.Rating(r), tip: r.StartsWith("type ", StringComparison.Ordinal) ? "Type rating " + r[5..] : Core.Pilot.RatingCodes.Describe(r))).ToList();
+        new Chip(r.StartsWith("type ", StringComparison.Ordinal) ? r[5..] : r, Tones.Rating(r), ToolTip: r.StartsWith("type ", StringComparison.Ordinal) ? "Type rating " + r[5..] : Core.Pilot.RatingCodes.Describe(r))).ToList();
 
     // The avatar's initials: the first letters of the first two words of the name.
     public string Initials => string.Concat(Name.Split(' ', StringSplitOptions.RemoveEmptyEntries).Take(2).Select(w => char.ToUpperInvariant(w[0])));
 
     // The role pill: "Captain" or "FO"; none without a role.
-    public Chip? RoleChip => Role.Length == 0 ? null : new Chip(Role == "Captain" ? "Captain" : "FO", Role == "Captain" ? "Accent" : "Info", tip: Role);
+    public Chip? RoleChip => Role.Length == 0 ? null : new Chip(Role == "Captain" ? "Captain" : "FO", Role == "Captain" ? "Accent" : "Info", ToolTip: Role);
     // The coloured pill — state an airline reads across a room, with the why one hover away.
     public Chip? Status { get; init; }
     public string HomeNote { get; init; } = "";

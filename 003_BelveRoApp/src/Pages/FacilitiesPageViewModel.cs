@@ -460,7 +460,7 @@ public sealed partial class FacilitiesPageViewModel(IFacilityService facilities,
                 new FboScoreBar("Pilots", $"{s.PilotAmenities:0.0}", s.PilotAmenities * 20),
                 new FboScoreBar("Facilities", $"{s.Facilities:0.0}", s.Facilities * 20),
                 new FboScoreBar("CSRs", $"{s.Csrs:0.0}", s.Csrs * 20),
-                new FboScoreBar("Overall", $"{s.Overall:0.0}", s.Overall * 20, Headline: true),
+                new FboScoreBar("Overall", $"{s.Overall:0.0}", s.Overall * 20, IsOverall: true),
             ] : [],
             o.JetA.ToString("C2", Formats.Usd),
             (RisingWords(o.RisingTo, o.RisingUntilUtc) + Stretch(o.Load)).TrimStart(',', ' ', '·') is { Length: > 0 } x

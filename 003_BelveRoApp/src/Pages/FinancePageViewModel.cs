@@ -370,7 +370,7 @@ public sealed partial class FinancePageViewModel(IFinanceService finance, Financ
             DebtPoints = [.. charts.Sheets.Select(p => new LinePoint(p.AtUtc,
                 (double)p.Liabilities,
                 [Usd(p.Liabilities), p.IsNow ? "now" : "at the end of " + p.AtUtc.AddDays(-1).ToString("MMMM")],
-                Tick: p.IsNow ? "Now" : p.AtUtc.AddDays(-1).ToString("MMM", Formats.Usd)))];
+                AxisLabel: p.IsNow ? "Now" : p.AtUtc.AddDays(-1).ToString("MMM", Formats.Usd)))];
             DebtFacts.Clear();
             // The change compares the first sheet with the last. For example, $200,000 owed then
             // and $150,000 now gives moved = -50,000, shown as −$50,000, "paid down" and Good; no

@@ -88,7 +88,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
         if (flight.Purpose != FlightPurpose.Company) return;
         var ride = await _pilot.BookedCheckrideAsync();
         if (ride == null) return;
-        var pattern = await PatternForAsync(ride, last);
+        var pattern = await PlanCheckrideAsync(ride, last);
         if (pattern == null) return;
 
         // Replay what was already flown, from the flight's recording.
@@ -485,7 +485,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
         await LoadRecentAsync();
         await RecoverLostFlightAsync();
         await RefreshAsync(trip);
-        await CheckRemoteAsync();
+        await RestoreOpenFlightAsync();
     }
 
     public async Task RefreshAsync(Trip? trip)

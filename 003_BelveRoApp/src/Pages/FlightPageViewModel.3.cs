@@ -202,7 +202,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
                     return null;
                 }
                 // The pattern is built from the sim's latest sample at the moment of starting.
-                _pattern = await PatternForAsync(checkride, _sim.LatestSample);
+                _pattern = await PlanCheckrideAsync(checkride, _sim.LatestSample);
                 _patternView = _pattern?.View;
                 // The recording name comes from the UTC start time, formatted yyyyMMdd-HHmmss with
                 // a Z suffix; a checkride without an aircraft gets Guid.Empty.

@@ -477,7 +477,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
                         "Discard the company's other open flight and start this one?\n\n" +
                         "It's open on the server: started on another PC, or one this PC lost. " +
                         "Discarded, it counts as never having departed.",
-                        "Discard it", "Keep it", destructive: true))
+                        "Discard it", "Keep it", warning: true))
                 {
                     SavedText = "Tracking not started: another flight is open on the server.";
                     return null;

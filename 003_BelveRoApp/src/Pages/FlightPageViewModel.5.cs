@@ -39,7 +39,7 @@ public sealed partial class FlightPageViewModel
                 // The delay comes first, so the first check runs one full RemoteCheckEvery after
                 // the watch opens, not at once.
                 await Task.Delay(RemoteCheckEvery, watch.Token);
-                await CheckRemoteAsync(watch.Token);
+                await RestoreOpenFlightAsync(watch.Token);
             }
         }
         catch (OperationCanceledException) { /* the watch was stopped */ }
@@ -124,7 +124,7 @@ public sealed partial class FlightPageViewModel
         // Only a press that went through asks the server about the remote flight at once, rather
         // than waiting for the watch's next round.
         if (done)
-            await CheckRemoteAsync();
+            await RestoreOpenFlightAsync();
     }
 
     /// <summary>What to start: a booked checkride when the captain takes it, the trip's

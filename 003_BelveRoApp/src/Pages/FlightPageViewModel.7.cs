@@ -28,7 +28,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
 {
     // On a two-PC setup that shares its flights, this PC picks up the company's
     // open flight unless it is flying its own.
-    private async Task RestoreOpenFlightAsync(CancellationToken ct)
+    private async Task RestoreOpenFlightAsync(CancellationToken ct = default)
     {
         if (_twoPcs && _shared.Shared && !OwnFlightNow)
         {

@@ -245,7 +245,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
     /// </summary>
     internal void SimHeld(bool twoPcs, bool elsewhere, bool elsewhereSim = true)
     {
-        // arrived is true only on the change from one PC to two, so CheckRemoteAsync starts once
+        // arrived is true only on the change from one PC to two, so RestoreOpenFlightAsync starts once
         // per arrival rather than on every report.
         bool arrived = twoPcs && !_twoPcs;
         _twoPcs = twoPcs;
@@ -254,7 +254,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
         // Losing the second PC drops the whole mirror at once.
         if (!twoPcs) ClearRemote();
         UpdateConnection();
-        if (arrived) _ = CheckRemoteAsync();
+        if (arrived) _ = RestoreOpenFlightAsync();
     }
 
     /// <summary>
@@ -284,7 +284,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
         }
 
         // known is read before _remoteFlight may be dropped below; an unknown session triggers
-        // CheckRemoteAsync to fetch its record.
+        // RestoreOpenFlightAsync to fetch its record.
         bool known = RemoteId == state.SessionId;
         // A route line belongs to one session, so it restarts when the live session changes.
         if (_remoteLive?.SessionId != state.SessionId)
@@ -298,7 +298,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
         ShowRemote();
 
         WatchRemote();
-        if (!known) _ = CheckRemoteAsync();
+        if (!known) _ = RestoreOpenFlightAsync();
     }
 
     /// <summary>

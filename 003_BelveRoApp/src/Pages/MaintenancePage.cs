@@ -121,7 +121,7 @@ public sealed partial class MaintenancePageViewModel(
         // shows the fleet average both as text, rounded to a whole percent, and as the Percent
         // value.
         Sky = new PageSky(headline, detail, [
-            new Stat("Squawks open", squawks.ToString(System.Globalization.CultureInfo.InvariantCulture), squawks == 0 ? "none" : "across the fleet", Grounded: _cards.Any(c => c.IsGrounded)),
+            new Stat("Squawks open", squawks.ToString(System.Globalization.CultureInfo.InvariantCulture), squawks == 0 ? "none" : "across the fleet", IsBad: _cards.Any(c => c.IsGrounded)),
             new Stat("Condition", $"{_cards.Average(c => c.ConditionPercent):0}%", "the fleet's average", Percent: _cards.Average(c => c.ConditionPercent)),
             new Stat("Due soon", _cards.Count(c => c.IsDueSoon).ToString(System.Globalization.CultureInfo.InvariantCulture), "an inspection near")]);
         // The watched aircraft, or the first card when none needs attention, picks the map place.

@@ -436,15 +436,15 @@ public sealed partial class RankingsPageViewModel(
     private static RankingLine LineOf(RankingRow r, bool inRegion, double share) => new(
         Rank: r.Hidden ? $"({r.Rank})" : r.Rank.ToString(CultureInfo.InvariantCulture),
         Name: r.Name,
-        Detail: r.Code ?? string.Empty,
+        Code: r.Code ?? string.Empty,
         IsNpc: r.IsNpc,
         Value: r.ValueText,
-        Note: r.Detail,
+        Detail: r.Detail,
         Region: inRegion ? string.Empty : r.RegionName ?? string.Empty,
         IsYou: r.IsYou,
-        Marker: r.Hidden ? "Kept out of the public tables: this is where you'd stand."
+        Note: r.Hidden ? "Kept out of the public tables: this is where you'd stand."
             : r.IsYou ? "You" : string.Empty,
         Share: Math.Clamp(share, 0, 100),
-        IsHidden: r.Hidden,
+        Hidden: r.Hidden,
         Look: r.Look);
 }

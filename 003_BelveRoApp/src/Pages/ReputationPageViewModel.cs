@@ -272,7 +272,7 @@ public sealed partial class ReputationPageViewModel : PageViewModel
                    : relation.Loyalty >= options.LoyalAt
                        ? $" · offers you {ReputationRules.DirectBookingChance(relation.Loyalty, options):P0} of their trips directly" : ""),
                 by.Id,
-                Secondary: by.Company is { } c ? ", " + c : ""));
+                After: by.Company is { } c ? ", " + c : ""));
         }
 
         Events.Clear();

@@ -74,7 +74,7 @@ public sealed partial class TripPageViewModel
                 string.Create(CultureInfo.InvariantCulture, $"{row.Stand.RadiusM * 2:0} m"),
                 double.IsNaN(row.MetresToFbo)
                     ? "" : string.Create(CultureInfo.InvariantCulture, $"{row.MetresToFbo:N0} m from the FBO"),
-                state, Pickable: row.Free && !yours && (row.Fits || !anyFits), Chosen: yours));
+                state, CanPick: row.Free && !yours && (row.Fits || !anyFits), Chosen: yours));
         }
         // With no chosen stand, noSpan decides between asking for the sim flight and saying
         // nothing is free. Otherwise the title reads like "icao: B12, your pick, smaller than your

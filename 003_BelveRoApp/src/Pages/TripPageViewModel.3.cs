@@ -389,15 +389,15 @@ public sealed partial class TripPageViewModel : PageViewModel
         };
         // Only roles above zero become lines; a null value compares as false and is dropped.
         var lines = roles.Where(r => r.Value > 0).Select(r =>
-            new FuelLine(r.Label, Lb(r.Value!.Value), Kind: r.Kind)).ToList();
+            new FuelLine(r.Label, Lb(r.Value!.Value), Tone: r.Kind)).ToList();
         // The minimum note appears only when it differs from the planned take-off fuel by at least
         // 1 lb.
         if (d.PlannedTakeoffFuelLb is { } takeoff)
-            lines.Add(new FuelLine("Takeoff", Lb(takeoff), Emphasised: true,
+            lines.Add(new FuelLine("Takeoff", Lb(takeoff), IsTotal: true,
                 Note: d.MinTakeoffFuelLb is { } min && Math.Abs(min - takeoff) >= 1
                     ? $"minimum {min:N0} lb" : ""));
         if (d.TaxiFuelLb is { } taxi) lines.Add(new FuelLine("Taxi", Lb(taxi)));
-        if (rampFuelLb is { } ramp) lines.Add(new FuelLine("Ramp", Lb(ramp), Emphasised: true));
+        if (rampFuelLb is { } ramp) lines.Add(new FuelLine("Ramp", Lb(ramp), IsTotal: true));
         if (d.PlannedLandingFuelLb is { } landing)
             lines.Add(new FuelLine("Landing", Lb(landing), Note: "left on arrival"));
         // Star widths make each segment proportional: trip 4000, contingency 200, alternate 800,

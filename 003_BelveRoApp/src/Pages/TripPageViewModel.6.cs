@@ -262,7 +262,7 @@ public sealed partial class TripPageViewModel : PageViewModel
         // 50. With no occupied legs it shows "0/1" and no progress value.
         TripStats.Add(new Stat("Legs completed", $"{done}/{Math.Max(1, flown.Count)}",
             t.Legs.Count > flown.Count ? $"+{t.Legs.Count - flown.Count} positioning" : "",
-            val: flown.Count == 0 ? null : 100.0 * done / flown.Count));
+            Percent: flown.Count == 0 ? null : 100.0 * done / flown.Count));
 
         var flight = next == null ? null : InFlight(t, next);
         // While airborne, the ETA and live status tiles replace the countdown and planning status,
@@ -272,10 +272,10 @@ public sealed partial class TripPageViewModel : PageViewModel
             TripStats.Add(new Stat("ETA", flight.EtaUtc is { } eta ? $"{eta:HH:mm}Z" : "—",
                 next.ToIcao + " · " + (flight.Left is { } left
                     ? LegProgress.Span(left) + " left" : LegProgress.Span(flight.Flown) + " flown"),
-                val: 100.0 * flight.Progress));
+                Percent: 100.0 * flight.Progress));
             TripStats.Add(new Stat("Status", flight.Label,
                 $"leg {next.Sequence}: {next.FromIcao} → {next.ToIcao} · {LegProgress.Span(flight.Flown)} since block-out",
-                live: true));
+                IsGood: true));
             return;
         }
 
@@ -294,17 +294,17 @@ public sealed partial class TripPageViewModel : PageViewModel
             // ferry with nothing to wait for says "Now". Otherwise it shows the arrive-by time,
             // flagged inside three hours.
             TripStats.Add(readyAt != null && due > TimeSpan.Zero
-                ? new Stat("Next departure", Countdown(due), $"{next.FromIcao} → {next.ToIcao} · client ready {readyAt:HH:mm}Z", attention: due < TimeSpan.FromHours(1))
+                ? new Stat("Next departure", Countdown(due), $"{next.FromIcao} → {next.ToIcao} · client ready {readyAt:HH:mm}Z", IsBad: due < TimeSpan.FromHours(1))
                 : t.IsFerry
                     ? new Stat("Next departure", "Now", $"{next.FromIcao} → {next.ToIcao} · by {t.DepartureWindowEndUtc:ddd dd MMM}")
-                    : new Stat("Arrive by", $"{arrive:HH:mm}Z", $"{wantTo} · {arrive:ddd dd MMM}", attention: arrive - AppClock.UtcNow < TimeSpan.FromHours(3)));
+                    : new Stat("Arrive by", $"{arrive:HH:mm}Z", $"{wantTo} · {arrive:ddd dd MMM}", IsBad: arrive - AppClock.UtcNow < TimeSpan.FromHours(3)));
         }
 
         // No next leg reads "Done". A dispatched leg is live. A pending decision takes the
         // attention flag, and anything else is "Planning".
         TripStats.Add(new Stat("Status",
             next == null ? "Done" : next.Status == LegStatus.Dispatched ? "Dispatched" : AwaitingDecision ? "Decision" : "Planning",
-            next == null ? "" : $"leg {next.Sequence}: {next.FromIcao} → {next.ToIcao}", live: next?.Status == LegStatus.Dispatched, attention: AwaitingDecision));
+            next == null ? "" : $"leg {next.Sequence}: {next.FromIcao} → {next.ToIcao}", IsGood: next?.Status == LegStatus.Dispatched, IsBad: AwaitingDecision));
     }
 
     /// <summary> One card per airport of the leg, with its observed weather and its forecast. </summary>
