@@ -163,8 +163,12 @@ public sealed partial class FlightPageViewModel : ObservableObject
             message => _logger.LogWarning("Recording {File} ends with an unreadable line, ignored: {Message}", flight.RecordingFile, message));
 
         // With the recording on disk, the cabin is restored from its last sample.
-        if (File.Exists(Path.Combine(AppPaths.RecordingsDirectory, flight.RecordingFile)))
-            _cabin.Restore(last, tracker.Result);
+        // A service started and no longer under way is over.
+        if (File.Exists(Path.Combine(AppPaths.RecordingsDirectory, flight.RecordingFile)) && last is not null)
+            _cabin.Adopt(new CabinState(last.CabinSignOff, last.CabinServing, last.CabinCalls, last.DescentCalled,
+                tracker.Result.DrinksStartedUtc is not null && last.CabinServing != InflightServing.Drinks,
+                tracker.Result.MealStartedUtc is not null && last.CabinServing != InflightServing.Meal,
+                null, 0));
 
         return tracker;
     }

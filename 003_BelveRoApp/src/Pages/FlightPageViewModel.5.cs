@@ -457,7 +457,7 @@ public sealed partial class FlightPageViewModel
 
         // CanAnnounce has just been checked, so it is passed as true.
         var cabin = _cabin.CallTurbulence(tracker.CanAnnounce);
-        if (cabin.Ok) MirrorCockpit(calledAir: true);
+        if (cabin.Ok) MirrorCockpit(on: true);
         _logger.LogInformation("Turbulence announced to the cabin at {Time:HH:mm:ss}Z; {Left} calls left after it",
             AppClock.UtcNow, Math.Max(0, tracker.AnnouncementsLeft - 1));
         // Example: a 15-minute cover at 1420Z shows 1435Z; the time is added only when the call

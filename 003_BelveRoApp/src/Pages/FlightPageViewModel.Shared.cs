@@ -73,10 +73,10 @@ public sealed partial class FlightPageViewModel : ObservableObject
             }
 
             // The rebuilt marker takes the server session's id, leg, open time and streamed flag,
-            // with SeasonRun always false, so the flight resumes as that session.
+            // with Synthetic always false, so the flight resumes as that session.
             ActiveFlightFile.Save(new ActiveFlight(
                 recording, session.AircraftId, session.OpenedUtc, purpose,
-                SeasonRun: false,
+                Synthetic: false,
                 SessionId: session.Id, session.LegId, session.Streamed));
             _logger.LogWarning("The flight marker was lost: flight {File} offered again from its session {Session}, open on the server",
                 clientFlightId, session.Id);

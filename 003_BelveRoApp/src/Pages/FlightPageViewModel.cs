@@ -392,17 +392,15 @@ public sealed partial class FlightPageViewModel : ObservableObject
     /// <summary>The latest SimBrief plan this session read, with the moment it was
     /// copied, so the ramp can warn when the weights differ and start from the
     /// ATC route rather than SimBrief's own. Null until one has been copied.</summary>
-    private (DateTime CopiedUtc, SavedPlan Saved)? _latestOfp;
+    private (DateTime At, SavedPlan Plan)? _latestOfp;
 
     private CancellationTokenSource? _cts;
     private FlightTracker? _tracker;
     private DateTime _lastUiUpdate;
     /// <summary>
-    /// Until the first sample, the view assumes the aircraft is parked and grounded at an airport,
-    /// balanced, with nothing blocking takeoff.
+    /// The tracker's view of the flight: null until a flight is tracked.
     /// </summary>
-    private volatile TrackerView _view = new(AtAirport: true, Grounded: true, TooFast: false, Overweight: false,
-        AvailableSeatsKg: null, WeightBalanced: true, UnableToTakeOff: false);
+    private volatile TrackerView? _view;
     [ObservableProperty] private bool _hasRecentFlights;
     [ObservableProperty] private bool _isVoided;
     [ObservableProperty] private FlightLogView? _log;
@@ -442,7 +440,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
     private DateTime _lastMapUpdate;
     private string? _mapDrawn;
 
-    private (double, TouchdownSource)? _savedTouchdown;
+    private (double FeetPerMinute, TouchdownSource Source)? _savedTouchdown;
     private TaskCompletionSource<ResumeKind?>? _resuming;
     private ResumeKind _resumeKind;
     private ActiveFlight? _takingUp;

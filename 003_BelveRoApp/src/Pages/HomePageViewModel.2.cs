@@ -137,7 +137,7 @@ public sealed partial class HomePageViewModel : PageViewModel
     public ObservableCollection<ActivityRow> Activity { get; } = [];
 
     /// <summary>The first-day guide's steps, each opening the page that covers it.</summary>
-    public ObservableCollection<FirstDayStep> Guide { get; }
+    public ObservableCollection<FirstDayStep> Guide { get; } = [];
 
     /// <summary>Opens a step's page, or the feed tab it names on Home.</summary>
     [RelayCommand]
@@ -194,22 +194,20 @@ public sealed partial class HomePageViewModel : PageViewModel
     {
         // The three reads are started before any await so they run together. Each one is null when
         // its source is null, and the checks below then count it as not done.
-        Task<IReadOnlyList<ClientSummary>>? known = clients is null ? null : ReadOrNullAsync(() => clients.KnownAsync());
-        Task<IReadOnlyList<CrewView>>? hired = crew is null ? null : ReadOrNullAsync(() => crew.HiredAsync());
-        Task<IReadOnlyList<OwnedFboView>>? fbos = facilities is null ? null : ReadOrNullAsync(() => facilities.OwnedAsync());
+        Task<IReadOnlyList<ClientSummary>>? known = clients is null ? null : TryReadAsync(() => clients.KnownAsync());
+        Task<IReadOnlyList<CrewView>>? hired = crew is null ? null : TryReadAsync(() => crew.HiredAsync());
+        Task<IReadOnlyList<OwnedFboView>>? fbos = facilities is null ? null : TryReadAsync(() => facilities.OwnedAsync());
         // An unreadable fleet counts as empty, the same as every other count this can't read.
-        IReadOnlyList<FleetAircraft> fleet = _fleet.Count > 0 ? _fleet : await ReadOrNullAsync(() => fleet.FleetAsync()) ?? [];
-        // Aircraft still awaiting delivery and traded-in aircraft are left out of the vehicle test
-        // and the fleet count.
-        IReadOnlyList<FleetAircraft> delivered = fleet.Where(f => f.Aircraft.DeliveryDueUtc is null
-            && f.Aircraft.Tenure != AircraftTenure.TradedIn).ToList();
+        IReadOnlyList<FleetAircraft> aircraft = _fleet.Count > 0 ? _fleet : await TryReadAsync(() => fleet.FleetAsync()) ?? [];
+        // Aircraft still awaiting delivery are left out of the vehicle test and the fleet count.
+        IReadOnlyList<FleetAircraft> delivered = aircraft.Where(f => f.Aircraft.DeliveryDueUtc is null).ToList();
 
         int settled = _settled;
         // A client counts when its card was collected, or when its loyalty reaches LoyalAt and
         // LoyalAt is above zero. The == true turns a null list into false.
         bool hasRelationships = known is not null && (await known)?.Any(c =>
             c.CardCollectedUtc.HasValue
-            || reputation is { LoyalAt: > 0 } reputation && c.Loyalty >= reputation.LoyalAt) == true;
+            || reputation is { LoyalAt: > 0 } loyal && c.Loyalty >= loyal.LoyalAt) == true;
         bool hasVehicle = delivered.Any(f => f.Aircraft.Tenure == AircraftTenure.Owned);
         // A null list gives a null comparison, which the && treats as false.
         bool hasCrew = hired is not null && (await hired)?.Count > 0;
@@ -304,7 +302,7 @@ public sealed partial class HomePageViewModel : PageViewModel
         // The window starts at midnight UTC thirty days before today, so it does not depend on the
         // current time of day.
         Task<IReadOnlyList<LedgerEntry>> entries = ledger.EntriesSinceAsync(now.Date.AddDays(-30));
-        Task<TripTotals> settled = TotalsAsync(now.Date.AddDays(-30));
+        Task<TripTotals> settled = ledger.TripTotalsAsync(now.Date.AddDays(-30));
         Task nextUp = LoadNextUpAsync(now);
         // Balance, entries, totals, next steps, activity and the map are all started before the
         // first await so they overlap.
@@ -398,7 +396,7 @@ public sealed partial class HomePageViewModel : PageViewModel
     {
         try
         {
-            Task<IReadOnlyList<MapRegionPick>> regions = LoadWorldRegionsAsync();
+            Task<IReadOnlyList<MapRegionPick>> regions = WorldRegionsAsync();
             Task<IReadOnlyList<FleetAircraft>> fleetRead = fleet.FleetAsync();
             Task<Trip?> activeRead = trips.GetActiveTripAsync();
             Task<IReadOnlyList<TenderView>> tendersRead = tenders.ListAsync();
@@ -412,9 +410,9 @@ public sealed partial class HomePageViewModel : PageViewModel
             IReadOnlyList<FleetAircraft> owned = _fleet.Where(f => f.Aircraft.DeliveryDueUtc is null)
                 .OrderByDescending(f => f.IsActive).ToList();
             Trip? active = await activeRead;
-            IReadOnlyList<TenderView> tenders = await tendersRead;
+            IReadOnlyList<TenderView> tendered = await tendersRead;
             // Only confirmed tenders are drawn as booked routes.
-            List<Trip> booked = tenders.Select(v => v.Tender).Where(t => t.Status == TripStatus.Booked).ToList();
+            List<Trip> booked = tendered.Select(v => v.Tender).Where(t => t.Status == TripStatus.Booked).ToList();
 
             // Wrapping the active trip in an array and filtering with OfType drops it when it is
             // null. Each trip adds every leg's origin plus its destination.

@@ -211,8 +211,8 @@ public sealed partial class HomePageViewModel : PageViewModel
         try
         {
             // Both lookups start before either is awaited, so the two places are read together.
-            var fromAt = PlaceOfAsync(flight.FromIcao);
-            var toAt = PlaceOfAsync(flight.ToIcao);
+            var fromAt = PlaceAsync(flight.FromIcao);
+            var toAt = PlaceAsync(flight.ToIcao);
             Observe(toAt);
             // Either place missing gives the same fallback as having no card.
             if (await fromAt is not { } from || await toAt is not { } to)

@@ -19,11 +19,11 @@ public sealed partial class HomePageViewModel : PageViewModel
 {
     private async Task FleetNowAsync(DateTime now)
     {
-        // All three reads start before any await, so they run concurrently. When _crews is null
+        // All three reads start before any await, so they run concurrently. When crews is null
         // the crew read is null and the loop below is skipped.
-        Task<IReadOnlyList<FleetAircraft>> fleetRead = _fleet.FleetAsync();
-        Task<JetActivity> activityRead = _activity.AircraftActivityAsync();
-        Task<IReadOnlyList<CrewTripView>>? crewTrips = _crews?.TripsAsync();
+        Task<IReadOnlyList<FleetAircraft>> fleetRead = fleet.FleetAsync();
+        Task<JetActivity> activityRead = activity.AircraftActivityAsync();
+        Task<IReadOnlyList<CrewTripView>>? crewTrips = crews?.TripsAsync();
         Observe([fleetRead, activityRead, crewTrips]);
         IReadOnlyList<FleetAircraft> owned = await fleetRead;
         Dictionary<Guid, (string Region, string Captain)> withCrews = [];
@@ -42,7 +42,7 @@ public sealed partial class HomePageViewModel : PageViewModel
                         ? $" · lands {landed:HH:mm}Z" : " · " + leg.State),
                     $"Capt. {trip.CaptainName}");
             }
-        JetActivity activity = await activityRead;
+        JetActivity jet = await activityRead;
         List<FleetNowRow> rows = [];
         int onTrip = 0, flying = 0, rentedOut = 0, onDelivery = 0;
         // Each aircraft goes to exactly one branch, checked in order: delivery, rented out, flown
@@ -73,7 +73,7 @@ public sealed partial class HomePageViewModel : PageViewModel
             else if (row.IsActive && _activeTrip is { IsFreelance: false } own)
             {
                 onTrip++;
-                rows.Add(new(ac.Registration, type, new(activity.Headline, "Accent"),
+                rows.Add(new(ac.Registration, type, new(jet.Headline, "Accent"),
                     "At " + ac.LocationIcao,
                     Itinerary.Route(own) + " · you fly", "Accent"));
             }
@@ -101,7 +101,7 @@ public sealed partial class HomePageViewModel : PageViewModel
     }
 
     private async Task<IReadOnlyList<FlownHours>> HoursSinceAsync(DateTime sinceUtc) =>
-        await _ledger!.AircraftHoursSinceAsync(sinceUtc, 2);
+        await ledger!.AircraftHoursSinceAsync(sinceUtc, 2);
 
     /// <summary>
     /// Each [ObservableProperty] partial property gets a generated body that raises change
@@ -170,7 +170,7 @@ public sealed partial class HomePageViewModel : PageViewModel
     public partial string? Problem { get; set; } = "";
 
     [ObservableProperty]
-    public partial EmptyState NextUpEmptyView { get; set; } = new() { Kind = EmptyKind.Quiet, Glyph = System.Windows.Application.Current.TryFindResource("IconHome") as string };
+    public partial EmptyState NextUpEmptyView { get; set; } = new("IconHome", "");
 
     [ObservableProperty]
     public partial EmptyState ActivityEmptyView { get; set; }

@@ -56,7 +56,7 @@ public sealed partial class HomePageViewModel : PageViewModel
         {
             // The failure is only logged at debug level, so callers must treat null as "nothing to
             // show".
-            _log.LogDebug(ex, "A milestone's read failed");
+            logger.LogDebug(ex, "A milestone's read failed");
             return null;
         }
     }
@@ -71,15 +71,14 @@ public sealed partial class HomePageViewModel : PageViewModel
             // the next call tries again.
             if (picks is null)
             {
-                var board = _board;
-                var regions = await _board.RegionsAsync(CancellationToken.None);
+                var regions = await board.RegionsAsync(CancellationToken.None);
                 picks = _worldRegions = await MapScenes.RegionPicksAsync(board, regions);
             }
             return picks;
         }
         catch (Exception ex)
         {
-            _log.LogDebug(ex, "The regions couldn't be read for the world map");
+            logger.LogDebug(ex, "The regions couldn't be read for the world map");
             // The empty list is not kept, so the regions are read again on the next call.
             return Array.Empty<MapRegionPick>();
         }
@@ -91,7 +90,7 @@ public sealed partial class HomePageViewModel : PageViewModel
         // Only airports that were found are kept. An unknown code returns null and is looked up
         // again on every call.
         if (_places.TryGetValue(icao, out var known)) return known;
-        var info = await _airports.InfoAsync(icao, CancellationToken.None);
+        var info = await airportService.InfoAsync(icao, CancellationToken.None);
         if (info is null) return null;
         // An empty municipality adds no entry, so _towns can lack airports that _places has.
         if (info.Municipality.Length > 0) _towns[icao] = info.Municipality;

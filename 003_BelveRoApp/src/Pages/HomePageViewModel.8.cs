@@ -35,10 +35,10 @@ public sealed partial class HomePageViewModel : PageViewModel
         var fleetTask = fleet.FleetAsync(default);
         Observe([hoursTask, fleetTask]);
         var hours = await hoursTask;
-        var fleet = await fleetTask;
+        var owned = await fleetTask;
 
         // ToDictionary throws if two fleet items share an aircraft Id.
-        var regs = fleet.ToDictionary(f => f.Aircraft.Id, f => f.Aircraft.Registration);
+        var regs = owned.ToDictionary(f => f.Aircraft.Id, f => f.Aircraft.Registration);
         var byAircraft = hours
             .GroupBy(h => h.AircraftId)
             .Select(g => (Registration: g.Key is { } id ? regs.GetValueOrDefault(id) ?? "Other" : "Other",

@@ -31,19 +31,19 @@ public sealed partial class HomePageViewModel : PageViewModel
         DeskFlight? card = null;
         var newsShown = new List<(string At, string Text)>();
         // Started before the trip lookup and left unawaited, so it runs alongside the rest of the
-        // refresh; it is only awaited near the end. When _crew is null, crewTrips stays null and
+        // refresh; it is only awaited near the end. When crews is null, crewTrips stays null and
         // the crew section is skipped.
-        var crewTrips = _crew?.TripsAsync();
+        var crewTrips = crews?.TripsAsync();
         Observe(crewTrips);
 
         // A trip already held in _activeTrip wins; the service is only asked when that field is
         // null. With no trip, or no leg left to fly, the booking branch runs instead.
-        var trip = _activeTrip ?? await _trips.GetActiveTripAsync();
+        var trip = _activeTrip ?? await trips.GetActiveTripAsync();
         if (trip is not null && TripRules.NextLeg(trip) is { } next)
         {
             // Readiness, both airport names and the confirmation are all started here before any
             // is awaited, so the lookups overlap.
-            var readiness = _trips.ReadinessAsync(null);
+            var readiness = trips.ReadinessAsync(null);
             var fromName = NameOf(next.FromIcao);
             var toName = NameOf(next.ToIcao);
             var confirmation = ConfirmationSafelyAsync();
@@ -51,9 +51,9 @@ public sealed partial class HomePageViewModel : PageViewModel
             var tripReadiness = await readiness;
             var (miles, blockHours) = Span(trip, next);
             // A non-positive block time is passed as null rather than zero.
-            var airborne = _flight is null
+            var airborne = flightPage is null
                 ? null
-                : _flight.InFlight(next, blockHours > 0 ? blockHours : null);
+                : flightPage.InFlight(next, blockHours > 0 ? blockHours : null);
             // The ready time falls back in order: the computed ready time, then the leg's window
             // start, then the trip's departure window start.
             var ready = TripRules.ReadyFromUtc(trip, next) ?? next.WindowStartUtc ?? trip.DepartureWindowStartUtc;
@@ -134,7 +134,7 @@ public sealed partial class HomePageViewModel : PageViewModel
             // leg beats the next one every time.
             if (airborne is not null)
                 card = InFlightCard(card, next, airborne, miles,
-                    _flight is not null && (_flight.IsTracking || _flight.AwaitingCompletion));
+                    flightPage is not null && (flightPage.IsTracking || flightPage.AwaitingCompletion));
 
             // Who is on the jet, and who has not turned up.
             var stage = Boarding.Of(next, airborne);
@@ -168,7 +168,7 @@ public sealed partial class HomePageViewModel : PageViewModel
             // Nothing left to fly: the card shows the soonest booking.
             _lead = null;
             // Takes the booking departing soonest; an empty list leaves card null.
-            var scheduled = (await _trips.BookingsAsync())
+            var scheduled = (await trips.BookingsAsync())
                 .OrderBy(b => b.DepartsUtc)
                 .FirstOrDefault();
             if (scheduled is not null)
@@ -267,7 +267,7 @@ public sealed partial class HomePageViewModel : PageViewModel
         // What Home said about each airport, together with the professional
         // reason the page shows, so the chip and its caption are the one
         // decision. Five airports at the most.
-        if (card is not null && _plan is not null && newsShown.Count > 0)
+        if (card is not null && dossier is not null && newsShown.Count > 0)
         {
             // Airports are kept in order of first mention, deduplicated ignoring case, and capped
             // at five. For example, notes for KTEB, KPBI, KTEB and three crew airports yield KTEB,
@@ -278,9 +278,9 @@ public sealed partial class HomePageViewModel : PageViewModel
                 .ToList();
             // Alerts are optional. A failure while awaiting them is caught below and logged, and
             // the page still shows weather.
-            var alerts = _airport?.AlertsAsync();
+            var alerts = airportService?.AlertsAsync();
             Observe(alerts);
-            var weather = await _plan.WeatherAsync(airports);
+            var weather = await dossier.WeatherAsync(airports);
 
             // Null when the airport has no METAR, so the card shows no category chip for it.
             Chip? Category(string icao) =>
@@ -298,7 +298,7 @@ public sealed partial class HomePageViewModel : PageViewModel
                 }
                 catch (Exception ex)
                 {
-                    _log.LogWarning(ex, "Home's airport alerts failed");
+                    logger.LogWarning(ex, "Home's airport alerts failed");
                 }
 
             card = card with

@@ -268,15 +268,15 @@ public sealed partial class HomePageViewModel(
                 try { foreach (var fill in await events.SlotsAsync(shownNearYou.Where(e => e.IsMajor).Select(e => e.Id).ToList())) fills[fill.EventId] = fill; }
                 catch (Exception e) { logger.LogDebug(e, "The events' slots couldn't be read"); }
             }
-            Replace(WeekEvents, WeekNearYou.Events(shownNearYou, region.Airports, fills, today));
+            Refill(WeekEvents, WeekNearYou.Events(shownNearYou, region.Airports, fills, today));
             // busy covers every region; FirstOrDefault gives null when the home region has no
             // entry, and that null is passed on as is.
-            Replace(WeekMarket, WeekNearYou.Market(busy.FirstOrDefault(b => b.RegionId == region.Id), region.Id, region.Name));
-            Replace(WeekOperators, WeekNearYou.Operators(lines, region.Id, now));
-            Replace(WeekForecast, WeekNearYou.ForecastCells(forecast));
+            Refill(WeekMarket, WeekNearYou.Market(busy.FirstOrDefault(b => b.RegionId == region.Id), region.Id, region.Name));
+            Refill(WeekOperators, WeekNearYou.Operators(lines, region.Id, now));
+            Refill(WeekForecast, WeekNearYou.ForecastCells(forecast));
             // The same per-day detail under the cells, each row Open into the
             // board for that day (DESKTOP_FORECAST.md).
-            Replace(WeekForecastRows, WeekNearYou.ForecastRows(forecast));
+            Refill(WeekForecastRows, WeekNearYou.ForecastRows(forecast));
             HasWeekForecast = WeekForecast.Count > 0;
             WeekForecastLabel = WeekNearYou.ForecastLabel(forecast);
             // The empty lines are cleared whenever rows exist, so a stale message never sits over
