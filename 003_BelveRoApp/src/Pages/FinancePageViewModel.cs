@@ -133,7 +133,7 @@ public sealed partial class FinancePageViewModel(IFinanceService finance, Financ
         {
             // Only employed pilots with a scheduled pay date are paid from cash here; other
             // contract types are skipped.
-            if (c.Pilot.Contract == CrewContract.Employed
+            if (c.Pilot.Contract == CrewContract.Monthly
                 && c.Pilot.NextPayUtc is DateTime due && due <= cut)
                 all.Add(new Payment(due, c.Pilot.Name + "'s pay",
                     c.Pilot.MonthlySalary));
@@ -370,7 +370,7 @@ public sealed partial class FinancePageViewModel(IFinanceService finance, Financ
             DebtPoints = [.. charts.Sheets.Select(p => new LinePoint(p.AtUtc,
                 (double)p.Liabilities,
                 [Usd(p.Liabilities), p.IsNow ? "now" : "at the end of " + p.AtUtc.AddDays(-1).ToString("MMMM")],
-                Tick: p.IsNow ? "Now" : p.AtUtc.AddDays(-1).ToString("MMM", Formats.Usd)))];
+                AxisLabel: p.IsNow ? "Now" : p.AtUtc.AddDays(-1).ToString("MMM", Formats.Usd)))];
             DebtFacts.Clear();
             // The change compares the first sheet with the last. For example, $200,000 owed then
             // and $150,000 now gives moved = -50,000, shown as −$50,000, "paid down" and Good; no
@@ -644,7 +644,7 @@ public sealed partial class FinancePageViewModel(IFinanceService finance, Financ
     /// </summary>
     internal static string StatusText(Loan l) => l.Status switch
     {
-        LoanStatus.Repaid => l.Kind == LoanKind.Lease
+        LoanStatus.PaidOff => l.Kind == LoanKind.Lease
             ? "Returned " + l.ClosedUtc?.ToString("MMM d, yyyy")
             : l.Kind == LoanKind.LeaseToBuy && l.Balance > 0
                 ? "Handed back " + l.ClosedUtc?.ToString("MMM d, yyyy")

@@ -39,7 +39,7 @@ public sealed partial class FlightPageViewModel
                 // The delay comes first, so the first check runs one full RemoteCheckEvery after
                 // the watch opens, not at once.
                 await Task.Delay(RemoteCheckEvery, watch.Token);
-                await CheckRemoteAsync(watch.Token);
+                await RestoreOpenFlightAsync(watch.Token);
             }
         }
         catch (OperationCanceledException) { /* the watch was stopped */ }
@@ -66,7 +66,7 @@ public sealed partial class FlightPageViewModel
 
         // The purpose is read from _remoteFlight before ClearRemote runs; a missing or unparsable
         // value becomes Free.
-        var purpose = Enum.TryParse<FlightPurpose>(_remoteFlight?.Purpose, out var p) ? p : FlightPurpose.Free;
+        var purpose = Enum.TryParse<FlightPurpose>(_remoteFlight?.Purpose, out var p) ? p : FlightPurpose.Freelance;
         ClearRemote();
         _logger.LogInformation("The company's flight on another PC ({Session}) closed", sessionId);
         if (!_shared.Shared) return;               // nothing shared to read the outcome from
@@ -124,7 +124,7 @@ public sealed partial class FlightPageViewModel
         // Only a press that went through asks the server about the remote flight at once, rather
         // than waiting for the watch's next round.
         if (done)
-            await CheckRemoteAsync();
+            await RestoreOpenFlightAsync();
     }
 
     /// <summary>What to start: a booked checkride when the captain takes it, the trip's
@@ -457,7 +457,7 @@ public sealed partial class FlightPageViewModel
 
         // CanAnnounce has just been checked, so it is passed as true.
         var cabin = _cabin.CallTurbulence(tracker.CanAnnounce);
-        if (cabin.Ok) MirrorCockpit(calledAir: true);
+        if (cabin.Ok) MirrorCockpit(on: true);
         _logger.LogInformation("Turbulence announced to the cabin at {Time:HH:mm:ss}Z; {Left} calls left after it",
             AppClock.UtcNow, Math.Max(0, tracker.AnnouncementsLeft - 1));
         // Example: a 15-minute cover at 1420Z shows 1435Z; the time is added only when the call
