@@ -18,6 +18,13 @@ namespace BelveRo.Data.Migrations.Save
         /// <inheritdoc />
         protected override void Up(MigrationBuilder migrationBuilder)
         {
+            migrationBuilder.AddColumn<double>(
+                name: "Standing",
+                table: "AgreementBids",
+                type: "REAL",
+                nullable: false,
+                defaultValue: 0.0);
+
             migrationBuilder.AddColumn<Guid>(
                 name: "CompanyId",
                 table: "FlightStreamChunks",
@@ -80,6 +87,10 @@ namespace BelveRo.Data.Migrations.Save
         /// <inheritdoc />
         protected override void Down(MigrationBuilder migrationBuilder)
         {
+            migrationBuilder.DropColumn(
+                name: "Standing",
+                table: "AgreementBids");
+
             migrationBuilder.DropColumn(
                 name: "NpcTakenJson",
                 table: "MarketSnapshots");
