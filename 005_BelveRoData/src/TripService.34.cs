@@ -24,6 +24,32 @@ namespace BelveRo.Data;
 public sealed partial class TripService : ITripService
 {
     /// <summary>
+    /// Applies a client call-off that has fallen due on one trip: it is cleared when it can no longer
+    /// apply (not cancellable, no company, leaving by then, a must-go date, or a crew already away),
+    /// else settled through CancelAsync. True when the trip was called off; saves either way.
+    /// </summary>
+    internal async Task<bool> CancelDueAsync(Guid tripId, CancellationToken ct = default)
+    {
+        if (_cancelRules is not { Enabled: true }) return false;
+        await using var db = await _saves.CreateDbContextAsync(ct);
+        var trip = await db.Trips.Include(t => t.Legs).Include(t => t.Client)
+            .FirstOrDefaultAsync(t => t.Id == tripId, ct);
+        if (trip is not { ClientCancelsAtUtc: { } at } || at > Now) return false;
+        var due = trip.ClientCancelDue ?? "plans";
+        if (!ClientCancels.Cancellable(trip) || trip.CompanyId is null || TripRules.DepartsUtc(trip) <= at
+            || (due is "plans" or "budget" && await MustGoAsync(db, trip, _lifeRules, ct))
+            || (trip.IsCrewTrip && await db.CrewLegs.AnyAsync(l => l.TripId == trip.Id && l.BlockOutUtc != null, ct)))
+        {
+            ClientCancels.Clear(trip);
+            await db.SaveChangesAsync(ct);
+            return false;
+        }
+        await CancelAsync(db, trip, at, due, ct);
+        await db.SaveChangesAsync(ct);
+        return true;
+    }
+
+    /// <summary>
     /// Charges a late cancellation. The trip is settled as a client cancel
     /// with nothing booked, and the fee charged is then entered in the
     /// ledger as revenue.

@@ -79,7 +79,7 @@ public sealed partial class TripService : ITripService
             var blockers = MaintenanceRules.FlyBlockers(jet, squawks, Now, _maintenance);
             if (blockers.Count > 0)
                 check = check with { Errors = [.. check.Errors, .. blockers] };
-            var problems = await SquawkProblemsAsync(trip, leg, jet, squawks, ofp, ct);
+            var problems = await LegSquawkProblems(trip, leg, jet, squawks, ofp, ct);
             if (problems.Count > 0)
             {
                 check = check with
@@ -210,11 +210,11 @@ public sealed partial class TripService : ITripService
                         $"{fo.Name} lands at {leg.FromIcao} {foa:ddd dd MMM HH:mm}Z by airline: leave after that, with them aboard.")] };
             }
 
-            // SeatReliefAsync may add errors; returning then skips the save, so the ledger, ticket
+            // CreateLegAsync may add errors; returning then skips the save, so the ledger, ticket
             // and crew changes above are never written.
             trip.CopilotId = fo.Id;
-            check = await SeatReliefAsync(db, trip, leg, jet.Type,
-                company, ofp.PlannedBlockMinutes, check, ct);
+            check = await CreateLegAsync(db, trip, leg, jet.Type,
+                company, check, ofp.PlannedBlockMinutes, ct);
             if (!check.Ok)
                 return check;
         }

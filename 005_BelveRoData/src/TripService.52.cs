@@ -76,7 +76,7 @@ public sealed partial class TripService : ITripService
                     .Where(s => s.AircraftId == jet.Id && s.FixedUtc == null)
                     .ToListAsync(ct);
                 checks.AddRange(MaintenanceChecks(jet, open, now, _maintenance));
-                checks.AddRange((await SquawkProblemsAsync(trip, leg, jet, open, null, ct))
+                checks.AddRange((await LegSquawkProblems(trip, leg, jet, open, null, ct))
                     .Select(p => new ReadinessCheck("Deferred", p.Text, false, p.Blocks)));
             }
 

@@ -1,6 +1,6 @@
 /*
  * Builds a per-leg crew roster for one trip and checks each leg's riders against seats and lift.
- * TripRidersAsync reads the trip and its legs, collects confirmed crew tickets for those legs, and
+ * RidersAsync reads the trip and its legs, collects confirmed crew tickets for those legs, and
  * matches them to the roster from FreeRidersAsync. Each leg's seat count comes from CabinRules.
  * LegIssuesAsync takes a leg's rider count and returns readable issue messages, adding a payload
  * check only when luggage options are set.
@@ -16,7 +16,7 @@ namespace BelveRo.Data;
 public sealed partial class TripService : ITripService
 {
     /// <summary>The current riders on every leg of a trip, in order.</summary>
-    public async Task<IReadOnlyList<LegRiders>> TripRidersAsync(CancellationToken ct = default)
+    public async Task<IReadOnlyList<LegRiders>> RidersAsync(CancellationToken ct = default)
     {
         var crewOptions = _crewTime;
         // Null crew options or disabled riders give an empty list before any database work.
@@ -25,7 +25,7 @@ public sealed partial class TripService : ITripService
         // Only the first trip matching this filter is read, and its legs are loaded with it.
         var trip = await db.Trips.AsNoTracking()
             .Include(t => t.Legs)
-            .FirstOrDefaultAsync(t => t.Status == TripStatus.Cancelled && t.CaptainId == null && !t.IsFreelance, ct);
+            .FirstOrDefaultAsync(t => t.Status == TripStatus.Booked && t.CaptainId == null && !t.IsFreelance, ct);
         if (trip is null) return [];
         var legs = trip.Legs
             .Where(l => l.Status is LegStatus.Pending or LegStatus.Flown && l.FromIcao != l.ToIcao)
@@ -33,7 +33,7 @@ public sealed partial class TripService : ITripService
         if (legs.Count == 0) return [];
         // Just enough tickets to find who rode which leg — the roster is the crew, not the passengers.
         var tickets = (await db.TravelTickets.AsNoTracking()
-                .Where(t => t.TripLegId != null && t.Kind == PassengerKind.CrewMember && t.Status == TicketStatus.Booked)
+                .Where(t => t.TripLegId != null && t.Kind == TicketKind.Airline && t.Status == TicketStatus.Booked)
                 .ToListAsync(ct)).Where(t => legs.Any(l => l.Id == t.TripLegId)).ToList();
         var roster = await FreeRidersAsync(db, trip, ct);
         var options = new List<LegRiders>();
@@ -48,8 +48,7 @@ public sealed partial class TripService : ITripService
             options.Add(new LegRiders(leg.Id, leg.Sequence, leg.FromIcao, leg.ToIcao,
                 jet?.Type is null ? 0 : CabinRules.Seats(jet, _cabinRules) ?? 0,
                 roster.Where(c => ids.Contains(c.Id))
-                    .Select(c => new RiderRow(c.Id, c.Name, c.Email, c.DutyRole, c.HomeAirportIcao, c.Address, c.City, c.Country, c.State, c.PostalCode, c.EmergencyContactName, c.EmergencyContactPhone,
-                        c.ShoeSize, c.Height, c.Weight, c.ShirtSize, c.SafetyVestSize, c.SafetyBootSize)).ToList()));
+                    .Select(c => new RiderRow(c.Id, c.Name, c.LocationIcao, c.LocationIcao == leg.FromIcao, true)).ToList()));
         }
         return options;
     }

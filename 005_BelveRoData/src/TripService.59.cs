@@ -86,7 +86,7 @@ public sealed partial class TripService : ITripService
                 {
                     CompanyId = company.Id, TripId = trip.Id, CrewMemberId = crew.Id, Seat = seat
                 });
-            check = await BringInAsync(db, trip, leg, company, crew, "relief pilot", check, ct);
+            check = await EnsureCrewReadyAsync(db, company, crew, trip, leg, check, "relief pilot", ct);
 
             // A pilot already queued for another trip gets a caution.
             if ((await QueuedPilotsAsync(db, ct)).GetValueOrDefault(crew.Id) is { } queuedTrip)

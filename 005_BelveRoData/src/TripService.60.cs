@@ -16,7 +16,7 @@ namespace BelveRo.Data;
 
 public sealed partial class TripService
 {
-    private async Task<(string? Error, IReadOnlyList<string> Notes)> SendTripBackAsync(SaveDbContext db, Trip trip, DateTime now, CancellationToken ct)
+    internal async Task<(string? Error, IReadOnlyList<string> Notes)> SendTripBackAsync(SaveDbContext db, Trip trip, DateTime now, CancellationToken ct)
     {
         if (TripRules.SendBackBlocker(trip, now, _money.Penalties) is { } blocker)
             return (blocker, []);

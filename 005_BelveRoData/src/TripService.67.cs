@@ -14,7 +14,7 @@ namespace BelveRo.Data;
 
 public sealed partial class TripService : ITripService
 {
-    public async Task<IReadOnlyList<string>> PutCrewOnLegAsync(Guid legId, IReadOnlyList<Guid> crewIds, CancellationToken ct)
+    public async Task<IReadOnlyList<string>> SetRidersAsync(Guid legId, IReadOnlyList<Guid> crewIds, CancellationToken ct)
     {
         var before = _crewTime;
         if (before == null || before.Riders == null || !before.Riders.Enabled)

@@ -20,7 +20,7 @@ public sealed partial class TripService : ITripService
     /// passenger legs take the operator's times in turn until one of them settles the trip, and
     /// the result is booked with the standing the operator earned for it.
     /// </summary>
-    private async Task<TripSettlement> SettleSubcharterAsync(
+    internal async Task<TripSettlement> SettleSubcharterAsync(
         SaveDbContext db,
         Trip trip,
         SubcharterPlan plan,

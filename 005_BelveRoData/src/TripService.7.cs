@@ -41,7 +41,7 @@ public sealed partial class TripService : ITripService
         {
             await using var db = await _saves.CreateDbContextAsync(ct);
             log = await db.FlightLogs.SingleAsync(f => f.Id == flightLogId, ct);
-            // Unlike CompleteLegCoreAsync, this returns without storing a snapshot for a
+            // Unlike ApplyFlightAsync, this returns without storing a snapshot for a
             // never-departed or fleetless flight, so such a log can still be settled by a later
             // call.
             if (log.AppliedResultJson is not null || log.BlockOutUtc is null) return;
@@ -53,7 +53,7 @@ public sealed partial class TripService : ITripService
             log.AppliedUtc ??= Now;
             jet.InFlightSinceUtc = null;
             BurnFuel(jet, log);
-            await RaiseSquawksAsync(db, jet, log, trip: null, ct);
+            await RaiseSquawksAsync(db, jet, log, pilot: null, ct);
             await AccrueFlightCostAsync(db, jet, log, null, ct);
             // A checkride belongs to no trip, so the stored result is ProgressNoChange with no
             // settlement.
@@ -103,87 +103,16 @@ public sealed partial class TripService : ITripService
     }
 
     /// <summary>
-    /// A null crewTripId sends the flight down the trip-lookup path of CompleteLegCoreAsync.
+    /// A null crewTripId files the flight against the active trip (ApplyFlightAsync).
     /// </summary>
     public Task<LegCompletion> CompleteLegAsync(Guid flightLogId, CancellationToken ct = default) =>
-        CompleteLegCoreAsync(flightLogId, crewTripId: null, ct);
+        ApplyFlightAsync(flightLogId, null, ct);
 
     /// <summary>
     /// Settles a flight a crew flew for the given trip.
     /// </summary>
     internal Task<LegCompletion> CompleteCrewLegAsync(Guid flightLogId, Guid tripId, CancellationToken ct = default) =>
-        CompleteLegCoreAsync(flightLogId, tripId, ct);
-
-    /// <summary>
-    /// After the lock and the log load, the order is: replay a stored result, settle a flight that
-    /// never departed, then branch on whether the log names an aircraft and whether a crew trip was
-    /// given. Every outcome decided in this method is stored through SaveAppliedAsync, so a later
-    /// call for the same log replays it.
-    /// </summary>
-    private async Task<LegCompletion> CompleteLegCoreAsync(Guid flightLogId, Guid? crewTripId, CancellationToken ct)
-    {
-        // The lock is held through the save, so two calls for one log cannot both pass the applied
-        // check.
-        using var _ = await _game.EnterAsync(ct);
-        await using var db = await _saves.CreateDbContextAsync(ct);
-
-        var log = await db.FlightLogs.SingleAsync(f => f.Id == flightLogId, ct);
-        // Already applied: the stored completion is returned and nothing is charged again.
-        if (log.AppliedResultJson is not null)
-        {
-            return AppliedBefore(log);
-        }
-        // Here a never-departed flight is marked applied, so it is not revisited.
-        if (log.BlockOutUtc is null) return await SaveAppliedAsync(db, log, new LegCompletion(
-                LegResult.Continue, null, "This flight never went wheels-up, so there's nothing to settle."), ct);
-
-        Aircraft? jet;
-        if (log.AircraftId is { } registered)
-        {
-            jet = await db.Aircraft.Include(a => a.Type).FirstOrDefaultAsync(a => a.Id == registered, ct);
-            if (jet is null) return await SaveAppliedAsync(db, log, new LegCompletion(
-                    LegResult.Continue, null, "The aircraft this flight was flown in isn't in your fleet."), ct);
-            if (crewTripId is null)
-            {
-                // Looks for a dispatched or in-progress trip with any leg in this aircraft. Legs
-                // are included for the count check below and for LandOnTripAsync.
-                var trip = await db.Trips.Include(t => t.Legs).FirstOrDefaultAsync(t =>
-                    (t.Status == TripStatus.Accepted || t.Status == TripStatus.Accepted)
-                    && t.Legs.Any(l => l.AircraftId == registered), ct);
-                // This jet belongs to a pilot mid-trip rather than a charter (or the crew-leg
-                // hand-off didn't come through): the crew logs their own flight and settles up.
-                if (trip is { CaptainId: not null, Legs.Count: > 1 }) return await SaveAppliedAsync(db, log, new LegCompletion(
-                        LegResult.Continue, null, $"{jet.Registration} was crewed when this flight count ended: your pilot records the flight.")
-                        { RemindCrew = true }, ct);
-                // The trip can be null here, or a captained trip with a single leg; both cases go
-                // to LandOnTripAsync.
-                return await LandOnTripAsync(db, jet, log, trip, freelance: false, crewed: crewTripId is not null, ct);
-            }
-            // A null mark is taken to mean the aircraft was already settled, so fuel and costs are
-            // not booked a second time.
-            if (jet.InFlightSinceUtc is null) return await SaveAppliedAsync(db, log, new LegCompletion(
-                    LegResult.Continue, null, "A crew flight whose aircraft is already settled: nothing to do."), ct);
-            // This runs while the aircraft still carries its in-flight mark, before fuel, squawks
-            // and costs.
-            await ClearPlannedConflictsAsync(db, jet, log, ct);
-            jet.InFlightSinceUtc = null;
-            BurnFuel(jet, log);
-            await RaiseSquawksAsync(db, jet, log, null, ct);
-            // Costs carry the crew trip id, whereas the checkride passes null.
-            await AccrueFlightCostAsync(db, jet, log, crewTripId, ct);
-            var msg = $"{log.DepartureIcao} → {log.ArrivalIcao}: this flight counts on the company's books. Your pilot now brings the aircraft home.";
-            return await SaveAppliedAsync(db, log,
-                new LegCompletion(LegResult.Continue, null, msg) { RemindCrew = true }, ct);
-        }
-        // No aircraft and no dispatched trip: the log predates aircraft tracking.
-        if (crewTripId is not null) return await SaveAppliedAsync(db, log, new LegCompletion(
-                LegResult.Continue, null, "This sector predates aircraft tracking.") { RemindCrew = true }, ct);
-        // No aircraft and no crew trip: the message names the call sign when the log has one.
-        return await SaveAppliedAsync(db, log, new LegCompletion(
-            LegResult.Continue, null, log.CallSign is { } cs
-                ? $"Flight {cs} was flown without a company aircraft onboard: outside the charter's books."
-                : "This flight wasn't tracked onto any aircraft."), ct);
-    }
+        ApplyFlightAsync(flightLogId, tripId, ct);
 
     /// <summary>
     /// Stores the completion on the flight log as its applied snapshot and saves.
@@ -286,27 +215,8 @@ public sealed partial class TripService : ITripService
         jet.StandJson = leg is { ArrivalStandJson: { } stand, ToIcao: var standAt }
                         && standAt == at && ChosenStand.FromJson(stand)?.IsAt(at) == true ? stand : null;
 
-        // Without facilities, only a Parked use is recorded: there is no hangar step and no fuel
-        // step.
-        var facilities = _fuel?.Facilities;
-        if (facilities is null)
-        {
-            ParkedOnly(db, jet, log, leg, at, chosen);
-            return;
-        }
-
-        // Hangaring runs even when no FBO was chosen, because it picks its own hangar from the leg
-        // or the quote.
-        await HangarAtParkAsync(db, jet, log, facilities, quote, ct);
-
-        if (chosen is null) return;
-        if (quote is null)
-        {
-            // No price list at this ramp: the aircraft is still recorded as parked there.
-            ParkedOnly(db, jet, log, leg, at, chosen);
-            return;
-        }
-        await RecordStopAsync(db, jet, log, trip, leg, quote, chosen, facilities, ct);
+        // The aircraft is recorded as parked at its FBO.
+        ParkedOnly(db, jet, log, leg, at, chosen);
     }
 
     /// <summary>
@@ -339,91 +249,6 @@ public sealed partial class TripService : ITripService
             CompanyId = jet.CompanyId, AircraftId = jet.Id, AirportIcao = at, FboId = fboId,
             Kind = FboUseKind.Parked, AtUtc = log.BlockInUtc ?? Now, LegId = leg?.Id,
         });
-    }
-
-    /// <summary>
-    /// Walks the aircraft into its arrival FBO's hangar when one is free, retiring any
-    /// stay it still held here from a leg it was never collected for.
-    /// </summary>
-    private async Task HangarAtParkAsync(SaveDbContext db, Aircraft jet, FlightLog log,
-        FacilityOptions facilities, FuelQuote? parkedQuote, CancellationToken ct)
-    {
-        // The aircraft leaves any current hangar before the arrival check, so a flight that didn't
-        // arrive still ends the old stay.
-        await LeaveHangarAsync(db, jet, log.BlockInUtc ?? Now, ct);
-        if (log.Outcome is not FlightOutcome.Valid || log.ArrivalIcao is not { } at) return;
-
-        var arrivalLeg = log.PlannedTripLegId is { } planned
-            ? await db.TripLegs.FirstOrDefaultAsync(l => l.Id == planned, ct)
-            : null;
-        // Example: with no FBO named on the planned leg, the home FBO wins if the quote lists it,
-        // otherwise the FBO whose display name sorts first.
-        var hangarId = arrivalLeg is { ArrivalFboId: { } wanted, ToIcao: var toIcao } && toIcao == at
-            ? wanted
-            : parkedQuote?.Prices.OrderBy(p => p.Fbo.Id == jet.HomeFboId ? 0 : 1)
-                .ThenBy(p => p.Fbo.DisplayNameOverride ?? p.Fbo.Name).First().Fbo.Id;
-        if (hangarId is null) return;
-
-        var when = log.BlockInUtc ?? Now;
-        // The captain of the crew leg's trip sets the occupant kind: with a captain it is a crewed
-        // flight, without one a charter.
-        var crew = arrivalLeg?.CrewLeg is { } leg ? await db.Trips.AsNoTracking()
-            .Where(t => t.Id == leg.TripId).Select(t => t.CaptainId).FirstOrDefaultAsync(ct) : null;
-        new FacilityService(db, facilities) { HangarCapacitySkipsTaken = true }
-            .EnterHangar(jet, hangarId, when, crew is not null ? OccupantKind.CrewedFlight : OccupantKind.Charter, arrivalLeg, crew);
-    }
-
-    /// <summary>
-    /// Fuels the aircraft at the FBO it parked at: a pilot's own flight refuels the tank, a refusing FBO
-    /// leaves a zero fuel entry with its reason, and a charter's leg tops up the charter's drum once per occupancy.
-    /// </summary>
-    private async Task RecordStopAsync(SaveDbContext db, Aircraft jet, FlightLog log, Trip? trip, TripLeg? leg,
-        FuelQuote quote, string fboId, FacilityOptions facilities, CancellationToken ct)
-    {
-        var stoppedAt = log.BlockInUtc ?? Now;
-        // A non-null refusal means this FBO won't fuel the aircraft.
-        var refusal = FuelService.Refusal(quote, fboId);
-
-        // A pilot's booking exists only to put fuel in the tank to fly home on — not to take
-        // delivery of a load nobody will use.
-        var provision = trip is null && quote.Prices.Count > 1
-            ? FuelService.ProvisionFor(jet, quote, fboId) : null;
-        // Three cases: a normal refuel, a booked zero entry for a refusal, or only a warning when
-        // a provision reason exists. Example: with no trip and two priced FBOs, a returned
-        // provision logs a warning and nothing is refuelled.
-        if (refusal is null && provision is null)
-        {
-            await _fuel!.RefuelAsync(db, jet, quote, fboId, FuelSale.Kinds.Refuel, stoppedAt);
-        }
-        else if (refusal is not null)
-        {
-            // Nothing filled at a refusing FBO, but the refusal is still booked as a zero fuel entry.
-            db.Transactions.Add(new FinanceTransaction
-            {
-                CompanyId = jet.CompanyId, Kind = TransactionKind.Fuel, Amount = Usd.Zero,
-                OccurredAtUtc = stoppedAt, AircraftId = jet.Id, FboId = fboId, TripId = trip?.Id,
-                CounterpartyKey = $"FBO:{fboId}", GameDate = GameCalendar.From(stoppedAt),
-                Description = trip is { DispatcherName: var dispatcher and not null }
-                    ? $"Fuel at {FboName(quote, fboId)} on {dispatcher}'s account: {refusal}"
-                    : $"Fuel at {FboName(quote, fboId)}: {refusal}",
-            });
-        }
-        else
-        {
-            _log.LogWarning("Pilot's fuel at {Icao} stopped short: {Reason}", quote.Airport.Icao, provision!.Reason);
-        }
-
-        // The charter drum is topped up once per occupied departure. FedBlockOutUtc remembers the
-        // block-out already fed, so an occupied leg settled again with the same block-out is
-        // skipped, while unoccupied legs always top up.
-        if (trip is { IsFreelance: false } && leg is not null
-            && (!leg.IsOccupied || leg.FedBlockOutUtc != log.BlockOutUtc))
-        {
-            if (leg.IsOccupied) leg.FedBlockOutUtc = log.BlockOutUtc;
-            await _fuel!.TopUpCharterDrumAsync(db, jet, quote, fboId, stoppedAt,
-                $"Refuelled at {FboName(quote, fboId)} for the flight on {trip.OperatorName}'s trip at {stoppedAt:yyyy-MM-dd}.",
-                refusal, provision?.Reason);
-        }
     }
 
     /// <summary>The name a receipt carries for an FBO id (its display name when one is set).</summary>
@@ -472,9 +297,9 @@ public sealed partial class TripService : ITripService
         if (log.BlockOutUtc is { } departed) TripRules.RecordBlockOut(trip, leg, departed);
         // Leg ids are captured before Land so that InsertNewLegs can tell which legs Land added.
         var before = trip.Legs.Select(l => l.Id).ToHashSet();
-        // reachedFilingDestination is true only for an Arrived outcome.
+        // flightValid is true only for an Arrived outcome.
         var (result, settlement) = TripRules.Land(trip, leg, log.ArrivalIcao ?? "????",
-            reachedFilingDestination: log.Outcome == FlightOutcome.Valid, log.VoidReason, log.BlockInUtc ?? Now, _money);
+            flightValid: log.Outcome == FlightOutcome.Valid, log.VoidReason, log.BlockInUtc ?? Now, _money);
         // Flight numbers are assigned after Land, so any added legs get one before they are marked
         // Added.
         AssignFlightNumbers(trip);
@@ -509,8 +334,8 @@ public sealed partial class TripService : ITripService
         // leg of this trip in this airframe selects the impoundment message; no such leg selects
         // the wrong-aircraft message.
         return await db.TripLegs.Where(l => l.TripId == trip.Id && l.AircraftId == log.AircraftId).Select(l => (int?)l.Sequence).FirstOrDefaultAsync(ct) is null
-            ? $"Flight {log.CallSign} was flown in {log.AircraftTypeName}, not one of {trip.OperatorName}'s aircraft, so it wasn't counted on this charter."
-            : $"Flight {log.CallSign} was flown before its owner was impounded, so it wasn't counted on this charter.";
+            ? $"The flight from {log.DepartureIcao} was flown in {log.AircraftTypeName}, not one of {trip.OperatorName}'s aircraft, so it wasn't counted on this charter."
+            : $"The flight from {log.DepartureIcao} was flown before its owner was impounded, so it wasn't counted on this charter.";
     }
 
     /// <summary>

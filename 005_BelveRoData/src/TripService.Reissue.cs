@@ -21,7 +21,7 @@ public sealed partial class TripService
     /// What it deliberately does NOT do: move a trip that is under way, that
     /// one of the company's crews holds, or that an operator is flying.
     /// </summary>
-    public async Task<IReadOnlyList<string>> ReissueOnAircraftAsync(
+    public async Task<IReadOnlyList<string>> MoveToAircraftAsync(
         Guid tripId,
         Guid aircraftId,
         CancellationToken ct = default)

@@ -24,6 +24,9 @@ public static class ClientMemories
     public static bool Delivered(TripOutcome o) => o is
         TripOutcome.Delivered or TripOutcome.DeliveredLate or TripOutcome.Alternate;
 
+    /// <summary>A trip the client remembers by: their own booking, not a ferry or a freelance job.</summary>
+    public static bool Takes(Trip t) => t.ClientId != null && !t.IsFerry && !t.IsFreelance;
+
     /// <summary>What this client's past trips say about the next one.</summary>
     public static ClientMemory Recall(
         IReadOnlyList<PastTrip> past, IReadOnlySet<Guid> fleet, IReadOnlySet<Guid> payroll, ClientMemoryOptions o)
