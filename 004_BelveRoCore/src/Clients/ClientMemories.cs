@@ -24,8 +24,8 @@ public static class ClientMemories
     public static bool Delivered(TripOutcome o) => o is
         TripOutcome.Delivered or TripOutcome.DeliveredLate or TripOutcome.Alternate;
 
-    /// <summary>A trip the client remembers by: their own booking, not a ferry or a freelance job.</summary>
-    public static bool Takes(Trip t) => t.ClientId != null && !t.IsFerry && !t.IsFreelance;
+    /// <summary>A client's own charter - no ferry, freelance or contract trip - is one a memory takes.</summary>
+    public static bool Takes(Trip trip) => !trip.IsFerry && !trip.IsFreelance && trip.ContractId is null;
 
     /// <summary>What this client's past trips say about the next one.</summary>
     public static ClientMemory Recall(
