@@ -116,7 +116,7 @@ public sealed partial class TripService : ITripService
             case "catering" or "car":
                 // A booking block here returns before the contact is added, so nothing from this
                 // call is saved. A null booked cost is stored as 0.
-                var (bookedUsd, bookBlocked) = await _cabins!.OnTheHouseAsync(tc, trip, next!, remedy == "catering", ct);
+                var (bookedUsd, bookBlocked) = await _cabins!.BookLegAsync(tc, trip, next!, remedy == "catering", ct);
                 if (bookBlocked is not null) return new(false, bookBlocked, await LateCardAsync(tc, trip, ct));
                 n.RemedyUsd = bookedUsd.GetValueOrDefault();
                 words = remedy == "catering" ? $"Better catering is booked from {next!.FromIcao}, on the house ({Usd.Text(n.RemedyUsd)})." : $"A car waits at {forecast.ToIcao}, on the house ({Usd.Text(n.RemedyUsd)}).";

@@ -84,7 +84,7 @@ public sealed partial class TripService : ITripService
                                 followUp, null, null, followUp.Date.AddDays(1))
                             && _boardTime is not null)
                         {
-                            await _boardTime.WriteStateDatesAsync(db, client, now, ct);
+                            await _boardTime.PlaceStateAgendasAsync(client, now, db, ct);
                         }
                     }
                 }
