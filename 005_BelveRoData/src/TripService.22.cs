@@ -36,10 +36,6 @@ public sealed partial class TripService : ITripService
         await CancelRidersAsync(db, trip, ct);
         if (trip.BookedCaptainId is not null) await CrewQueues.ClearAsync(db, trip, ct);
 
-        // A quiet settled cancellation doesn't count against a passenger — theirs or the rep's.
-        if (s.Outcome is TripOutcome.Cancelled or TripOutcome.Cancelled)
-            _market?.OnSaved(db, b => b.RecordQuietCancel(trip.ClientId));
-
         // These defaults are what survives when the reputation block is skipped: no thanks, kept
         // stays false for RecordStandingAsync, and there are no lines and no trait tip.
         string? thanks = null;

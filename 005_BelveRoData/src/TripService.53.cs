@@ -99,7 +99,7 @@ public sealed partial class TripService : ITripService
                 // The customs test uses All, which is true on an empty list, so booked customs
                 // with no chain FBO also exempts.
                 if (hasRoom && prices.Count > 0 && prices.All(p => p.Fbo.Id != room!.Fbos.FirstOrDefault(f => f.HeldByTrip)?.FboId))
-                    exemption = ContractExemption.ChainFull;
+                    exemption = ContractExemption.ServiceMissing;
                 else if (leg is not null
                     && await db.LegServices.AnyAsync(x => x.LegId == leg.Id && x.Kind == LegServiceKind.Customs, ct)
                     && prices.All(c => !c.Fbo.Services.Contains("Customs")))
