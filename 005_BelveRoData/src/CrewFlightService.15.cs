@@ -104,4 +104,29 @@ public sealed partial class CrewFlightService : ICrewFlightService
             everyone.Select(c => FirstOfficerChoice(c, types, jet2, trip, homes, now, playerFo2)).ToList(), [],
             whole, house);
     }
+
+    /// <summary>A pilot offered as the trip's captain, with what keeps them from it.</summary>
+    private CrewChoice CaptainChoice(CrewMember c, IReadOnlyList<AircraftType> types, Aircraft jet, Trip trip,
+        IReadOnlyDictionary<string, AirportPoint> homes, DateTime now, IReadOnlySet<Guid> withPlayer) =>
+        PilotChoice(c, types, jet, homes, now, withPlayer, asCaptain: true);
+
+    /// <summary>A pilot offered as the trip's first officer, with what keeps them from it.</summary>
+    private CrewChoice FirstOfficerChoice(CrewMember c, IReadOnlyList<AircraftType> types, Aircraft jet, Trip trip,
+        IReadOnlyDictionary<string, AirportPoint> homes, DateTime now, IReadOnlySet<Guid> withPlayer) =>
+        PilotChoice(c, types, jet, homes, now, withPlayer, asCaptain: false);
+
+    /// <summary>
+    /// One pilot as a choice: their hours and where they are, with the distance to the aircraft
+    /// when both airports resolve and differ, and PilotProblems for the seat.
+    /// </summary>
+    private CrewChoice PilotChoice(CrewMember c, IReadOnlyList<AircraftType> types, Aircraft jet,
+        IReadOnlyDictionary<string, AirportPoint> homes, DateTime now, IReadOnlySet<Guid> withPlayer, bool asCaptain)
+    {
+        homes.TryGetValue(c.LocationIcao, out AirportPoint? here);
+        homes.TryGetValue(jet.LocationIcao, out AirportPoint? there);
+        string where = here is not null && there is not null && c.LocationIcao != jet.LocationIcao
+            ? $"{c.TotalHours:N0} h, at {c.LocationIcao}, {Nm(here, there):N0} nm from {jet.LocationIcao}"
+            : $"{c.TotalHours:N0} h, at {c.LocationIcao}";
+        return new CrewChoice(c.Id, c.Name, where, PilotProblems(c, jet.Type!, asCaptain, withPlayer, types, now));
+    }
 }

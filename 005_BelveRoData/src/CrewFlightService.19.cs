@@ -26,9 +26,9 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // handling value.
         int bounces = person is null ? 3 : CrewService.Handling(person);
         double crosswind = CrewLegRules.CrosswindKt(await RunwayEndsAsync(icao, ct), wx,
-            PilotRules?.Checkride ?? new CheckrideOptions { CalmWindKt = 3.0 });
+            ratings?.Checkride ?? new CheckrideOptions { CalmWindKt = 3.0 });
         var (touchdown, hits) = CrewLegRules.Touchdown(leg.Seed, bounces, crosswind, wx, Ai);
-        var (verticalBase, lateralBase) = await RideBaseAsync(db, jet.Type.Class, now, ct);
+        var (verticalBase, lateralBase) = await GetRidingRmsAsync(jet.Type.Class, now, db, ct);
         var (vertical, lateral) = CrewLegRules.Ride(leg.Seed, verticalBase, lateralBase,
             CrewLegRules.Gusty(wx, Wx) || leg.GustyAtDeparture, wx?.Convective is true || leg.StormAtDeparture, Ai);
         var (bank, overspeed) = CrewLegRules.Slips(leg.Seed, bounces, Ai);

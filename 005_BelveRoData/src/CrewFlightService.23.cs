@@ -48,7 +48,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
         // Only the Blockers of the evaluation are kept, and they are all errors.
         errors.AddRange(CharterEligibility.Evaluate(trip, type,
-            minStandingForCharter,
+            charters,
             economy.UpgradeBonus.MaxPercent, cabinTail, cabinOptions, charterCheck,
             management).Blockers);
 
@@ -72,9 +72,9 @@ public sealed partial class CrewFlightService : ICrewFlightService
             if (!Ai.Enabled)
                 return (["AI crews are off on this server."], flags);
             if (foId == capId) errors.Add("The captain can't be their own first officer.");
-            // Only Employed crew are loaded, so a pilot with any other status falls into the
+            // Only hired crew are loaded, so a pilot with any other status falls into the
             // "isn't on the payroll" errors below.
-            List<CrewMember> found = await db.Crew.AsNoTracking().Where(c => pilots.Contains(c.Id) && c.Status == CrewMemberStatus.Employed)
+            List<CrewMember> found = await db.Crew.AsNoTracking().Where(c => pilots.Contains(c.Id) && c.Status == CrewStatus.Hired)
                 .ToListAsync(ct);
             List<AircraftType> types = await db.AircraftTypes.AsNoTracking().ToListAsync(ct);
             CrewMember? captain = found.FirstOrDefault(c => c.Id == capId);
@@ -92,7 +92,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                 errors.Add($"The {type.DisplayName} needs two pilots: choose a first officer.");
             // A day pilot blocks when their quick-hire end is earlier than the trip end e.
             foreach (CrewMember c in found.Where(c =>
-                         c.Kind == CrewKind.DayPilot &&
+                         c.Contract == CrewContract.QuickHire &&
                          CrewRules.QuickHireEndsUtc(c, crew) is not null && CrewRules.QuickHireEndsUtc(c, crew) < e))
                 errors.Add(string.Create(QueueInv,
                     $"{c.Name} is a day pilot until {CrewRules.QuickHireEndsUtc(c, crew):ddd HH:mm}Z, before this booking ends."));

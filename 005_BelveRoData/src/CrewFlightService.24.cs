@@ -51,6 +51,6 @@ public sealed partial class CrewFlightService : ICrewFlightService
   // decides.
   if (a.AddHours(-Ai.QueueLeadHours) > Now)
    return string.Create(Inv, $"it leaves {a:ddd dd MMM HH:mm}Z");
-  return await BusyAsync(db, trip, aircraftId, captainId, foId, ct);
+  return await CrewClashAsync(db, trip, aircraftId, captainId, foId, ct);
  }
 }

@@ -54,10 +54,10 @@ public sealed partial class CrewFlightService
 
         // A queued trip says why it waits.
         bool queued = trip.Status == TripStatus.Booked;
-        // difficulty stays null for a trip that isn't queued, and also when QueueWhyAsync returns
+        // difficulty stays null for a trip that isn't queued, and also when CrewClashAsync returns
         // null. Every queue step below keys off difficulty, not off queued.
         var difficulty = queued
-            ? await QueueWhyAsync(db, trip, acft!.Id, captainId, firstOfficerId, ct) : null;
+            ? await CrewClashAsync(db, trip, acft!.Id, captainId, firstOfficerId, ct) : null;
 
         var problems = (await BlockersAsync(db, acft!, trip, now, ct)).ToList();
         // Only the first item of the queue check's result is used.
@@ -67,7 +67,7 @@ public sealed partial class CrewFlightService
         IReadOnlySet<Guid>? spareRowIds = null;
         // Outside the queue all three values stay null. Either way they are passed on to
         // PrepareAsync.
-        if (difficulty is not null) (proposedFrom, behindNote, spareRowIds) = await QueueBehindAsync(db, trip, acft!, ct);
+        if (difficulty is not null) (proposedFrom, behindNote, spareRowIds) = await BeforeItAsync(db, trip, acft!, ct);
         if (behindNote is not null) problems.Add(behindNote);
         string? quietShiftNote = null;
 
@@ -132,12 +132,12 @@ public sealed partial class CrewFlightService
 
         var wageCaptain = WagersToday(prep.Captain, now);
         var wageFo = WagersToday(prep.FirstOfficer, now);
-        // A ticket counts for a pilot when its AircraftId equals that pilot's Id. Relief tickets
-        // are those that match any relief pilot.
-        var captainTickets = prep.Tickets.Where(x => x.AircraftId == prep.Captain?.Id).Sum(x => x.Usd);
-        var foTickets = prep.Tickets.Where(x => x.AircraftId == prep.FirstOfficer?.Id).Sum(x => x.Usd);
+        // A ticket counts for the pilot it carries. Relief tickets are those that carry any relief
+        // pilot.
+        var captainTickets = prep.Tickets.Where(x => x.Pilot.Id == prep.Captain?.Id).Sum(x => x.Usd);
+        var foTickets = prep.Tickets.Where(x => x.Pilot.Id == prep.FirstOfficer?.Id).Sum(x => x.Usd);
         var relievedWage = prep.ReliefPilots.Sum(r => WagersToday(r, now));
-        var relievedTickets = prep.Tickets.Where(x => x.AircraftId is Guid g && prep.ReliefPilots.Any(r => r.Id == g)).Sum(x => x.Usd);
+        var relievedTickets = prep.Tickets.Where(x => prep.ReliefPilots.Any(r => r.Id == x.Pilot.Id)).Sum(x => x.Usd);
 
         var pilots = prep.Pilots.ToList();
         var homes = await PointsAsync(pilots.Select(p => p.HomeIcao), ct);
@@ -145,12 +145,12 @@ public sealed partial class CrewFlightService
         // the plan's last arrival, to home. For example, at 150 a night, two pilots with three
         // nights each cost 900.
         var nights = legs.Count == 0 ? 0
-            : pilots.Sum(p => CrewRosterService.NightsBetween(p.CurrentIcao, trip.Legs[0].FromIcao, legs[legs.Count - 1].Leg.ToIcao, p.HomeIcao, homes));
+            : pilots.Sum(p => NightsBetween(p.LocationIcao, trip.Legs[0].FromIcao, legs[legs.Count - 1].Leg.ToIcao, p.HomeIcao, homes));
         var awayPay = Ai.NightAwayUsd * nights;
 
         // The fuel for each leg, at the departure field's price for this
         // aircraft; a leg without a price adds nothing.
-        decimal fuel = 0m;
+        decimal fuelUsd = 0m;
         foreach (var l in legs)
         {
             // Without fleet prices every leg is skipped and fuel stays zero.
@@ -158,7 +158,7 @@ public sealed partial class CrewFlightService
             var legPrice = await fuel.CrewPriceAsync(acft!, l.Leg.FromIcao, ct);
             // The cost uses the leg's burn, not the fuel loaded. For example, 400 gallons burned
             // at 6.50 adds 2600.
-            if (legPrice is { } p) fuel += (decimal)l.BurnGal * p;
+            if (legPrice is { } p) fuelUsd += (decimal)l.BurnGal * p;
         }
 
         // The fee is per leg; the hourly non-fuel running cost is per block hour.
@@ -172,7 +172,7 @@ public sealed partial class CrewFlightService
         var price = trip.PricePlusBonus;
         if (prep.Captain is { Contract: CrewContract.Monthly })
             when.Add($"{prep.Captain.Name} is on a monthly salary: nothing more to pay for the trip.");
-        foreach (var p in prep.Pilots.Where(p => p is { Contract: CrewContract.PerFlight, HourlyRate: 0 }))
+        foreach (var p in prep.Pilots.Where(p => p is { Contract: CrewContract.QuickHire, HourlyRate: 0 }))
             when.Add($"{p.Name} is a day pilot, paid at the hire: nothing more to pay for the trip.");
         // The night-away note appears only when the rate is above zero.
         if (Ai.NightAwayUsd > 0)
@@ -192,7 +192,7 @@ public sealed partial class CrewFlightService
             problems.Distinct().ToArray(),
             price, wageCaptain + wageFo + relievedWage,
             captainTickets + foTickets + relievedTickets,
-            awayPay, Math.Round(fuel, 0),
+            awayPay, Math.Round(fuelUsd, 0),
             fee, hourlyOps,
             when);
         // The net is set on a copy made with the with expression. For example, a price of 20000
@@ -202,5 +202,20 @@ public sealed partial class CrewFlightService
         {
             NetIfYouFly = price - quote.Fuel - fee - hourlyOps - wageFo - foTickets - relievedWage - relievedTickets
         };
+
+        // The nights a pilot spends away on the trip, from where they are, through its first
+        // departure and last arrival: the nights between the plan's first report and last
+        // block-in, counted at the longitude of their home.
+        int NightsBetween(string at, string firstFrom, string lastTo, string home,
+            IReadOnlyDictionary<string, AirportPoint> positions) =>
+            CrewRules.NightsAway(legs.Min(l => l.Times.ReportUtc), legs.Max(l => l.Times.BlockInUtc),
+                positions.TryGetValue(home, out var h) ? h.Longitude : 0d, Ai).Item1;
+
+        // A pilot paid by the day costs their day rate for each day of the plan not paid yet; a
+        // salaried pilot, or a day pilot paid at the hire, costs nothing more.
+        decimal WagersToday(CrewMember? p, DateTime at) =>
+            p is { Contract: CrewContract.PerFlight } && legs.Count > 0
+                ? p.DayRate * CrewRules.DaysToPay(legs.Min(l => l.Times.BlockOutUtc), legs.Max(l => l.Times.BlockInUtc), p.LastPaidDayUtc)
+                : 0m;
     }
 }

@@ -1,9 +1,8 @@
 /*
- * Picks up to count captains for a trip from active crew who hold the licence and aircraft
- * qualifications and are not excluded. Open legs and queued trips first sort pilots into busy near
+ * Picks up to count captains for a trip from active crew who are rated on the type and are not
+ * excluded. Open legs and queued trips first sort pilots into busy near
  * the duty window, free later, or expected at an arrival airport. Logged duties then decide who is
- * rested by duty start. The result is sorted by aircraft match, assigned type, not busy, rested,
- * full-time contract and name.
+ * rested by duty start. The result is sorted by not busy, rested, salaried contract and name.
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Crew;
@@ -75,29 +74,27 @@ public sealed partial class CrewFlightService : ICrewFlightService
             else
                 busy.Add(lead);
         }
-        // Qualification checks run in memory on the loaded active crew.
+        // Qualification checks run in memory on the loaded active crew: rated on the type and
+        // able to captain.
         var crew = (await db.Crew.Where(c => c.Status == CrewStatus.Hired).ToListAsync(ct))
-            .Where(c => c.CanFly(Ai.CountryOf(c.LicenceCountry))
-                        && c.CanFly(trip.Aircraft, Ai.WeightClassOf(type), types)
+            .Where(c => CrewRules.Rated(c.Ratings, pilot?.InfoFor(type.JetCardName))
+                        && CrewRules.CanCaptain(c)
                         && !exclude.Contains(c.Id))
             .ToList();
         var rested = new HashSet<Guid>();
         foreach (var c in crew)
         {
-            var used = await DutiesOfAsync(db, c.Id, trip.Id, now, ct);
-            var restedAt = CrewDutyRules.RestedFromUtc(used.Where(d => d.End > now), Ai.Duty);
+            var used = await DutySpansAsync(c.Id, trip.Id, now, db, ct);
+            var restedAt = CrewDutyRules.RestedFromUtc(used.Where(d => d.EndUtc > now), Ai.Duty);
             // Rested when running duties impose no rest or rest ends by duty start.
             if (restedAt is not { } r || r <= duty.Start)
                 rested.Add(c.Id);
         }
-        // An exact type match ranks first only for a real trip aircraft, and fewer than count
-        // return when candidates run short.
+        // Fewer than count return when candidates run short.
         return [.. crew
-            .OrderBy(c => trip.Aircraft is not BelveRo.Core.Domain.AircraftType.Default && c.AssignedType == trip.Aircraft ? 0 : 1)
-            .ThenBy(c => c.AssignedType is BelveRo.Core.Domain.AircraftType.Default or null ? 1 : 0)
-            .ThenBy(c => busy.Contains(c.Id) ? 1 : 0)
+            .OrderBy(c => busy.Contains(c.Id) ? 1 : 0)
             .ThenBy(c => rested.Contains(c.Id) ? 0 : 1)
-            .ThenBy(c => c.Contract != Contract.FullTime ? 1 : 0)
+            .ThenBy(c => c.Contract != CrewContract.Monthly ? 1 : 0)
             .ThenBy(c => c.Name)
             .Take(count)];
     }

@@ -95,7 +95,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         var costs = economy.CostsFor(type.JetCardName);
         // A missing cruise speed or cost record falls back to 0 rather than failing.
         var plan = CrewLegPlanner.PlanTrip(inputs, availableUtc, type.MaxCruiseKtas ?? type.JetCardCruiseKtas ?? 0,
-            costs?.FuelBurnGalPerBlockHour ?? 0, type.FuelCapacityUsGal,
+            costs?.FuelBurnGalPerBlockHour ?? 0, FuelGrades.TankGallons(type, economy.Fuel),
             worn, economy.BlockTime, Ai, crew.ReportMinutesBeforeDeparture,
             latest);
         if (plan.Legs.Count == 0)

@@ -4,7 +4,6 @@
  * cuts open duty, returns the leg to Planned and replans the trip. Both record what happened
  * through CrewLegRules.Note.
  */
-using BelveRo.Core.Companies;
 using BelveRo.Core.Trips;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
@@ -17,7 +16,7 @@ namespace BelveRo.Data;
 /// departure field, and when a weather hold outlasts their duty they are stood
 /// down to rest and the trip is replanned around their next report time.
 /// </summary>
-public sealed partial class CrewFlightService(CompanySettings settings) : ICrewFlightService
+public sealed partial class CrewFlightService : ICrewFlightService
 {
     public async Task HoldAsync(SaveDbContext db, CrewLeg leg, DateTime due,
         CancellationToken ct)
@@ -46,8 +45,8 @@ public sealed partial class CrewFlightService(CompanySettings settings) : ICrewF
         }
 
         leg.ReportedUtc = due;
-        leg.Phase = CrewLegPhase.OnCall;
-        var callAt = due.AddMinutes(settings.ReportMinutesBeforeDeparture);
+        leg.Phase = CrewLegPhase.Reported;
+        var callAt = due.AddMinutes(crew.ReportMinutesBeforeDeparture);
         // The call takes the later of planned block-out and due plus the report lead: due 10:00,
         // 60 minutes and block-out 10:30 give 11:00.
         leg.NextMomentUtc = leg.PlannedBlockOutUtc > callAt ? leg.PlannedBlockOutUtc : callAt;

@@ -36,7 +36,6 @@ public sealed partial class CrewFlightService : ICrewFlightService
         var rows = await db.FlightLogs.IgnoreQueryFilters(["Company"]).AsNoTracking()
             .Where(f => f.BlockInUtc > since && f.RideVerticalRmsG != null
                         && f.Outcome == FlightOutcome.Aborted
-                        && (f.Purpose == FlightPurpose.incident || f.Purpose == FlightPurpose.evacUpset)
                         && !f.IsSynthetic)
             .Join(db.AircraftTypes.AsNoTracking(), f => f.AircraftTypeName, t => t.JetCardName,
                   (f, t) => new { Cls = t.Class, V = f.RideVerticalRmsG!.Value, L = f.RideLateralRmsG ?? 0 })
@@ -57,5 +56,12 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // meanwhile.
         _rides[cls] = (now, result.V, result.L);
         return result;
+    }
+
+    /// <summary>The root mean square of per-flight RMS values; 0 for none.</summary>
+    private static double Rms(IEnumerable<double> values)
+    {
+        var list = values.ToList();
+        return list.Count == 0 ? 0 : Math.Sqrt(list.Average(v => v * v));
     }
 }

@@ -77,10 +77,10 @@ public sealed partial class CrewFlightService : ICrewFlightService
 		switch (leg.Phase)
 		{
 			case CrewLegPhase.Planned:
-				await ReportAsync(db, leg, due, ct);
+				await HoldAsync(db, leg, due, ct);
 				break;
 			case CrewLegPhase.Reported:
-				await BlockOutAsync(db, leg, trip, current, aircraft, due, now, ct);
+				await BlockOutAsync(db, trip, current, leg, aircraft, due, now, ct);
 				break;
 			case CrewLegPhase.Taxiing:
 				leg.TakeoffUtc = due;
@@ -93,7 +93,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 			// This guarded case must stay ahead of the plain Cruise case: without an arrival
 			// airport the leg goes to top of descent, with one it lands.
 			case CrewLegPhase.Airborne when leg.ArrivalIcao is null:
-				await TopOfDescentAsync(db, leg, trip, current, due, now, ct);
+				await FlyBackCorrectionsLegAsync(leg, current, trip, due, now, ct);
 				break;
 			case CrewLegPhase.Airborne:
 				await LandAsync(db, leg, aircraft, due, now, ct);

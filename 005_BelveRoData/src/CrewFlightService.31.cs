@@ -48,13 +48,14 @@ public sealed partial class CrewFlightService
             var (k, t0) = kv;
             if (t0 < nowUtc.AddHours(-2)) _queueChecked.TryRemove(k, out _);
         }
-        // A null ScopedCompanyIds keeps every company of the candidates.
+        // The companies whose queue changed since the last pass (QueueChanged); each mark is
+        // taken off as it is read.
         var scopedCompanyIds = candidates.Select(t => t.CompanyId).OfType<Guid>().Distinct()
-            .Where(id => _db.ScopedCompanyIds == null || _db.ScopedCompanyIds.Contains(id)).ToHashSet();
+            .Where(id => _queueChanged.TryRemove(id, out _)).ToHashSet();
 
         var done = 0;
         // Ordering by Id after the window start keeps the pass order stable when start times tie.
-        foreach (var t in candidates.OrderBy(t => TripRules.WindowStartUtc(t, nowUtc)).ThenBy(t => t.Id))
+        foreach (var t in candidates.OrderBy(t => SpanOf(t, nowUtc).Item1).ThenBy(t => t.Id))
         {
             if (t.QueueProblem == "Its aircraft changed: its crew is checked for it again.")
             {
@@ -66,19 +67,19 @@ public sealed partial class CrewFlightService
             // pre-checks, because 08:00 is after 07:00. A run at 08:00 goes on.
             if (startsAt.AddHours(-Ai.QueueLeadHours) > nowUtc)
             {
-                await CheckAheadAsync(t, nowUtc, t.CompanyId is Guid cid && scopedCompanyIds.Contains(cid), ct);
+                await ReviewQueueAsync(t, t.CompanyId is Guid cid && scopedCompanyIds.Contains(cid), nowUtc, ct);
                 continue;
             }
             var key = $"{t.BookedAircraftId}|{t.BookedCaptainId}|{t.BookedFirstOfficerId}";
             // The key holds the aircraft, captain and first officer, so changing any of them makes
             // a waiting trip eligible again at once.
             if (_queueTries.TryGetValue(t.Id, out var qt) && qt.Item1 == key && qt.Item2 > nowUtc) continue;
-            if (await QueueGoneAsync(t.Id, ct)) continue;
+            if (await LaunchAsync(t.Id, ct)) continue;
 
             string? reason;
             await using (var full = await saveFactory.CreateDbContextAsync(ct))
             {
-                reason = await BusyAsync(full, t, t.BookedAircraftId!.Value, t.BookedCaptainId, t.BookedFirstOfficerId, ct);
+                reason = await CrewClashAsync(full, t, t.BookedAircraftId!.Value, t.BookedCaptainId, t.BookedFirstOfficerId, ct);
             }
             if (reason == null)
             {
@@ -102,7 +103,7 @@ public sealed partial class CrewFlightService
             var flying = nowUtc >= startsAt;
             // If a trip that has not started passes its pre-check, its note is left unchanged and
             // it waits 2 minutes.
-            if (!flying && await CheckAheadAsync(t, nowUtc, t.CompanyId is Guid companyId && scopedCompanyIds.Contains(companyId), ct))
+            if (!flying && await ReviewQueueAsync(t, t.CompanyId is Guid companyId && scopedCompanyIds.Contains(companyId), nowUtc, ct))
             {
                 _queueTries[t.Id] = (key, nowUtc.AddMinutes(2));
                 continue;

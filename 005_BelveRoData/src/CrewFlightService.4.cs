@@ -63,7 +63,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             // which reports its absence.
             status = found?.Status ?? TripStatus.Open;
             if (found is not null && found.Status == TripStatus.Booked && !queuedOnly)
-                queuedWhy = await QueueWhyAsync(peek, found, aircraftId, captainId, firstOfficerId, ct);
+                queuedWhy = await CrewClashAsync(peek, found, aircraftId, captainId, firstOfficerId, ct);
         }
 
         // The queued-only path acts only on a trip still booked when read; anything else is
@@ -248,7 +248,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
                     break;
                 try
                 {
-                    await RunMomentAsync(db, leg, nowUtc, ct);
+                    await AdvanceAsync(db, leg, nowUtc, ct);
                 }
                 catch (Exception e) when (!(e is OperationCanceledException && ct.IsCancellationRequested))
                 {

@@ -94,7 +94,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             // The density comes from the fuel grade FuelGrades.For picks for the jet's type under
             // economy.Fuel.
             var density  = FuelGrades.DensityLbPerGal(FuelGrades.For(jet.Type, economy.Fuel), economy.Fuel);
-            var log      = CrewLegRules.FlightLogOf(leg, jet.Type.JetCardName, density);
+            var log      = CrewLegRules.FlightLogOf(leg, jet.Type.JetCardName, (double)density);
 
             db.FlightLogs.Add(log);
             // With FlightLogId set, a repeat call skips this branch and only completes the leg.
@@ -164,7 +164,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // changes.
         await db.SaveChangesAsync(ct);
 
-        await trips.DecideCrewAsync(trip.Id, onward ? DiversionChoice.PressOn : DiversionChoice.SetDown, ct);
+        await trips.DecideCrewAsync(trip.Id, onward ? DiversionChoice.ContinueToDestination : DiversionChoice.EndHere, ct);
         await AfterDecisionAsync(trip.Id, ct);
     }
 
@@ -261,7 +261,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
     private static async Task HoldReliefAsync(SaveDbContext db, Trip trip, IReadOnlyList<Guid> relief, CancellationToken ct)
     {
         // Pilots held by other trips on the same aircraft are not left out.
-        var others    = (await HeldByQueuesAsync(db, excluding: trip.Id, ct))
+        var others    = (await HeldByQueuesAsync(db, exceptTripId: trip.Id, ct))
                             .Where(h => h.Trip.BookedAircraftId != trip.BookedAircraftId)
                             .Select(h => h.PilotId).ToHashSet();
         var fresh     = relief.Where(p => !others.Contains(p)).ToList();

@@ -21,10 +21,10 @@ public sealed partial class CrewFlightService
     /// it was worth when the crew started down the drive may not be what it is worth on the apron.</summary>
     private async Task BlockOutAsync(SaveDbContext db, Trip trip, TripLeg tripLeg, CrewLeg leg, Aircraft jet, DateTime due, DateTime now, CancellationToken ct)
     {
-        if (TripRules.IsNoShow(trip, due, Settings.Penalties))
+        if (TripRules.IsNoShow(trip, due, economy.Penalties))
         {
             // A no-show ends here, before weather or fuel, so nothing is bought for it.
-            await SettleEarlyAsync(db, trip, TripRules.NoShow(trip, Settings), due, ct);
+            await SettleEarlyAsync(db, trip, TripRules.NoShow(trip, economy), due, ct);
             return;
         }
 
@@ -64,9 +64,9 @@ public sealed partial class CrewFlightService
                 leg.WeatherHeldSinceUtc = due;
                 // A waiver applies only when the origin itself is below minimums, not when only
                 // the destination forecast is.
-                if (tripLeg.IsOccupied && LegLog is not null && metar is not null && CrewLegRules.BelowMinimums(metar, Ai))
+                if (tripLeg.IsOccupied && waivers is not null && metar is not null && CrewLegRules.BelowMinimums(metar, Ai))
                 {
-                    WeatherWaivers.Apply(trip, WeatherDeclaration.Delay, WeatherWaivers.Judge(WeatherDeclaration.Delay, leg.FromIcao, new[] { metar }, due), due, LegLog);
+                    WeatherWaivers.Apply(trip, WeatherDeclaration.Delay, WeatherWaivers.Judge(WeatherDeclaration.Delay, leg.FromIcao, new[] { metar }, due), due, waivers);
                 }
                 CrewLegRules.Note(leg, due, $"Held by the weather: {held}.");
                 Tell(leg.CompanyId, $"{jet.Registration} is held at {leg.FromIcao} by the weather: {held}.", due);
@@ -75,7 +75,7 @@ public sealed partial class CrewFlightService
             var look = CrewLegRules.NextWeatherLook(due, Wx);
             // When duty would expire before the next weather look, the crew rests instead of
             // waiting.
-            if (await DutyRunsOutAsync(db, leg, look, ct)) await RestCrewAsync(db, leg, trip, jet, due, ct);
+            if (await DutyRunsOutAsync(db, leg, look, ct)) await RestAsync(db, trip, leg, jet, due, ct);
             else leg.NextMomentUtc = look;
             return;
         }
@@ -85,9 +85,9 @@ public sealed partial class CrewFlightService
         var aboard = jet.FuelOnBoardGal ?? 0;
         // Without a fuel desk, 300 gallons aboard and a 250-gallon plan stays at 300; with one,
         // only the plan minus what is aboard is requested.
-        if (FuelPricing is null) jet.FuelOnBoardGal = Math.Max(aboard, leg.PlannedFuelGal);
-        else await FuelPricing.BuyForCrewAsync(db, jet, leg.FromIcao, leg.PlannedFuelGal - aboard,
-                                               trip.Id, due, ct);
+        if (fuel is null) jet.FuelOnBoardGal = Math.Max(aboard, leg.PlannedFuelGal);
+        else await fuel.RefuelAsync(db, jet, leg.FromIcao, leg.PlannedFuelGal - aboard,
+                                               due, trip.Id, ct);
 
         // Falls back to the plan when the aircraft's fuel figure is still null.
         leg.FuelBlockOutGal = jet.FuelOnBoardGal ?? leg.PlannedFuelGal;
@@ -100,10 +100,10 @@ public sealed partial class CrewFlightService
         jet.InFlightSinceUtc = due;
 
         // An occupied leg goes to the courier with the fuel weight it leaves the ramp with.
-        var poundsPerGallon = FuelGrades.DensityLbPerGal(FuelGrades.For(jet.Type, Settings.Fuel), Settings.Fuel);
+        var poundsPerGallon = (double)FuelGrades.DensityLbPerGal(FuelGrades.For(jet.Type, economy.Fuel), economy.Fuel);
         if (tripLeg.IsOccupied && jet.Type is { } aircraftType)
         {
-            var banker = await TripService.CourierAsync(db, trip, tripLeg, aircraftType, leg.PilotIds,
+            var banker = await trips.CourierAsync(db, trip, tripLeg, aircraftType, leg.PilotIds.Count(),
                                                         leg.FuelBlockOutGal.Value * poundsPerGallon, leg.CompanyId, due, ct);
             if (banker is not null) { CrewLegRules.Note(leg, due, banker); Tell(leg.CompanyId, $"{jet.Registration} at {leg.FromIcao}: {banker}", due); }
         }

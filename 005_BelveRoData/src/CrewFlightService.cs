@@ -68,7 +68,7 @@ public sealed partial class CrewFlightService(
     /// </summary>
     private readonly GameLock _game = game ?? new GameLock();
     private int _historyReads;
-    private readonly Dictionary<AircraftClass, (DateTime, double, double)> _rides = new();
+    private readonly Dictionary<AircraftClass, (DateTime At, double V, double L)> _rides = new();
     private readonly ConcurrentDictionary<Guid, (string, DateTime)> _queueTries = new();
     /// <summary>What crewing looked like when this trip last deserved an answer. Unlike
     /// the ground queue, the answer here shifts on its own as pilots finish their trips,

@@ -148,7 +148,7 @@ internal static class CrewQueues
     static IQueryable<TripReliefPilot> HeldRelief(SaveDbContext db, Guid pilotId) =>
         db.TripReliefPilots.Where(r => r.CrewMemberId == pilotId
             && db.Trips.Any(t => t.Id == r.TripId && t.Status == TripStatus.Booked
-                && (t.BookedCaptainId != null || t.BookedFirstOfficerId != null || t.BookedReliefPilotIds != "")));
+                && (t.BookedCaptainId != null || t.BookedFirstOfficerId != null)));
 
     /// Saved against the aircraft in the same save that makes it outdated (#550): the crew is checked against the wing
     /// below, so what it was checked against has to be gone in the same breath.
