@@ -275,8 +275,8 @@ public sealed partial class FacilitiesPageViewModel(IFacilityService facilities,
             var current = Hangars.FirstOrDefault(h => h.AircraftId == aircraftId)?.Overnight
                 ?? HangarOvernight.Never;
             var next = current switch {
-                HangarOvernight.Never => HangarOvernight.WhenFreezing,
-                HangarOvernight.WhenFreezing => HangarOvernight.AlwaysBook,
+                HangarOvernight.Never => HangarOvernight.Freezing,
+                HangarOvernight.Freezing => HangarOvernight.Always,
                 _ => HangarOvernight.Never,
             };
             await facilities.SetHangarOvernightAsync(aircraftId, next);
@@ -288,8 +288,8 @@ public sealed partial class FacilitiesPageViewModel(IFacilityService facilities,
     /// overnight cycle.
     /// </summary>
     internal static string OvernightText(HangarOvernight o) => o switch {
-        HangarOvernight.WhenFreezing => "Overnight: when freezing",
-        HangarOvernight.AlwaysBook => "Overnight: always",
+        HangarOvernight.Freezing => "Overnight: when freezing",
+        HangarOvernight.Always => "Overnight: always",
         _ => "Overnight: never",
     };
 
@@ -460,7 +460,7 @@ public sealed partial class FacilitiesPageViewModel(IFacilityService facilities,
                 new FboScoreBar("Pilots", $"{s.PilotAmenities:0.0}", s.PilotAmenities * 20),
                 new FboScoreBar("Facilities", $"{s.Facilities:0.0}", s.Facilities * 20),
                 new FboScoreBar("CSRs", $"{s.Csrs:0.0}", s.Csrs * 20),
-                new FboScoreBar("Overall", $"{s.Overall:0.0}", s.Overall * 20, Headline: true),
+                new FboScoreBar("Overall", $"{s.Overall:0.0}", s.Overall * 20, IsOverall: true),
             ] : [],
             o.JetA.ToString("C2", Formats.Usd),
             (RisingWords(o.RisingTo, o.RisingUntilUtc) + Stretch(o.Load)).TrimStart(',', ' ', '·') is { Length: > 0 } x

@@ -272,7 +272,7 @@ public sealed partial class ReputationPageViewModel : PageViewModel
                    : relation.Loyalty >= options.LoyalAt
                        ? $" · offers you {ReputationRules.DirectBookingChance(relation.Loyalty, options):P0} of their trips directly" : ""),
                 by.Id,
-                Secondary: by.Company is { } c ? ", " + c : ""));
+                After: by.Company is { } c ? ", " + c : ""));
         }
 
         Events.Clear();
@@ -370,8 +370,8 @@ public sealed partial class ReputationPageViewModel : PageViewModel
         var group = Capital(e.Group is { } g ? ReputationRules.GroupName(g) : "pilot");
         var kind = e.Group switch
         {
-            ClientGroup.Premium => "Premium",
-            ClientGroup.Executive => "Executive",
+            ClientGroup.Vip => "Premium",
+            ClientGroup.Corporate => "Executive",
             ClientGroup.Medical => "Medical",
             ClientGroup.Sports => "Sports",
             _ => "Muted",
