@@ -1,6 +1,6 @@
 /*
  * Estimates the expected vertical and lateral ride vibration for an aircraft class from recent
- * upset flights on incident or evacuation trips. It prefers the class's own flights, then all such
+ * aborted flights. It prefers the class's own flights, then all such
  * flights, then configured defaults, and keeps each result per class with its timestamp.
  */
 using Microsoft.EntityFrameworkCore;
@@ -11,8 +11,7 @@ namespace BelveRo.Data;
 
 /// <summary>
 /// The jump-seat ride vibration aids for a ride on a given class's aircraft.
-/// They are the RECENT RMS average from UPSET FLIGHTS flown on incident or evacuation
-/// trips, which is the picture of what the fleet actually experiences. The class's own
+/// They are the RECENT RMS average from ABORTED FLIGHTS, which is the picture of what the fleet actually experiences. The class's own
 /// flights are used first, then all such flights, else the configured default.
 /// A missing lateral value is taken as 0. Cached ~1 h.
 /// </summary>
@@ -26,8 +25,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         if (_rides.TryGetValue(cls, out var c) && now - c.At < TimeSpan.FromHours(1))
             return (c.V, c.L);
 
-        // The RECENT flights with a recorded vertical RMS that were logged as an upset on an
-        // incident or evacuation trip: the picture of what it feels like (the fleet jump-seat
+        // The RECENT flights with a recorded vertical RMS that were logged as aborted: the picture of what it feels like (the fleet jump-seat
         // ride vibrations).
         var since = now.AddDays(-Math.Max(1, Ai.RideDays));
         // The look-back is at least one day even if the setting is zero or negative. The Company

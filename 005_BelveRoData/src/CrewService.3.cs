@@ -1,11 +1,11 @@
 /*
  * Draws market candidates with rolled CVs and pay priced from the best aircraft their ratings
- * allow. It also searches and ranks the candidate pool, prices and books crew lifts, relocates
- * hires, and checks training eligibility. NewCandidate chains the rating draws, the hours, the
- * attribute rolls, PayFor and Named, and PayFor relies on ByName, which caches a name index in
- * _typeIndex keyed on the list instance. Names caches the parsed name lists in _names.
- * QuoteLiftAsync and BookLiftAsync both go through LiftAsync, so a quote and a booking are built
- * the same way, and each public method opens its own database context and disposes it on return.
+ * allow. It also quotes crew lifts, relocates hires, and checks training eligibility.
+ * NewCandidate chains the rating draws, the hours, the attribute rolls, PayFor and Named, and
+ * PayFor relies on ByName, which caches a name index in _typeIndex keyed on the list instance.
+ * Names caches the parsed name lists in _names. QuoteLiftAsync and BookLiftAsync
+ * (CrewService.6) both price through the QuoteLiftAsync of CrewService.17, so a quote and a
+ * booking are built the same way.
  */
 using System.Globalization;
 using System.Text.Json;
