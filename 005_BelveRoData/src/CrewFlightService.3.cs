@@ -122,7 +122,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         {
             // A day hire is judged by the role stored on the crew member. Any other contract is
             // judged by crews.RoleOf over the known types.
-            if (c.Contract == CrewContract.PerFlight)
+            if (c.Contract == CrewContract.QuickHire)
             {
                 if (c.Role != CrewRole.Captain)
                     why.Add("A day pilot hired as first officer flies as one.");
