@@ -8,6 +8,7 @@ namespace BelveRo.Data;
 
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
+using BelveRo.Core.Facilities;
 
 public sealed partial class FacilityService : IFacilityService
 {
@@ -21,7 +22,7 @@ public sealed partial class FacilityService : IFacilityService
         // Rentals with EndedUtc set stay in this query until nights are billed through that end,
         // so a finished rental gets its last nights billed on a later pass.
         var open = await db.HangarRentals
-            .Where(h => h.Kind == HangarRentalKind.Aircraft
+            .Where(h => h.Kind == HangarKind.Nightly
                         && (h.EndedUtc == null || h.NightsBilledThroughUtc == null || h.NightsBilledThroughUtc < h.EndedUtc))
             .ToListAsync(ct);
         if (open.Count == 0) return;
@@ -45,7 +46,7 @@ public sealed partial class FacilityService : IFacilityService
             if (h.EndedUtc is { } endedAt)
             {
                 // Rental already ended: bill through its exact end moment.
-                await FboDeals.BillNightsAsync(db, billingSettings, h, endedAt < now ? endedAt : now, ac?.Registration ?? "", ct);
+                await FboDeals.BillNightsAsync(db, _fuel, h, endedAt < now ? endedAt : now, ac?.Registration ?? "", ct);
                 continue;
             }
             // Effective end: airframe gone first; else in flight or rented out; else still "here".
@@ -67,7 +68,7 @@ public sealed partial class FacilityService : IFacilityService
             // For example, an end of 10:00 with now at 12:00 bills through 10:00, while a null end
             // bills through 12:00.
             var through = end is { } e && e < now ? e : now;
-            await FboDeals.BillNightsAsync(db, billingSettings, h, through, ac?.Registration ?? "", ct);
+            await FboDeals.BillNightsAsync(db, _fuel, h, through, ac?.Registration ?? "", ct);
             if (end != null)
             {
                 h.EndedUtc = through;      // gone/returned/swapped: the leased spot frees (no longer occupying the hangar)

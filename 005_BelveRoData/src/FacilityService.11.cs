@@ -41,7 +41,7 @@ public sealed partial class FacilityService : IFacilityService
 
             var since = now.AddDays(-90);
             var uses = await db.FboUses
-                .Where(u => u.CompanyId == company && u.Kind == (int)FboUseKind.Fuel
+                .Where(u => u.CompanyId == company && u.Kind == FboUseKind.Fuel
                     && u.ChainKey != null && u.AtUtc >= since)
                 .Select(u => new { u.ChainKey, u.Gallons })
                 .ToListAsync(ct);
@@ -83,8 +83,8 @@ public sealed partial class FacilityService : IFacilityService
                     OfferedUtc = now,
                     OfferExpiresUtc = now.AddDays(Contracts.OfferHoldDays),
                 });
-                // When CompanyNews is null no news is posted, but the contract is still added.
-                CompanyNews?.Add(
+                // When _companyNews is null no news is posted, but the contract is still added.
+                _companyNews?.Add(
                     company,
                     FormattableString.Invariant($"{chain.Name} offers you a {level.Name} contract: {level.FuelMarginOffPercent:0}% off its fuel margin, fees waived, services {level.ServicesOffPercent:0}% less, for parking and fuelling with it wherever it's on the field. It holds for {Contracts.OfferHoldDays} days (Facilities, Contracts)."),
                     now);

@@ -45,17 +45,17 @@ public sealed partial class FacilityService : IFacilityService
         // Offerings are applied only when On is set. Otherwise the new FBO keeps its defaults.
         if (On) Apply(owned, offerings);
         db.OwnedFbos.Add(owned);
-        Book(db, company.Id, LedgerCategory.FacilityUpkeep, -price,
+        Book(db, company.Id, LedgerCategory.FboPurchase, -price,
             openedNew ? "Opened " + name + " at " + airport.Icao : "Bought " + name + " at " + airport.Icao, now);
-        Book(db, company.Id, LedgerCategory.Overhead,
+        Book(db, company.Id, LedgerCategory.FboCosts,
             -monthly, $"{name} at {airport.Icao}: staff and rent, first month", now);
 
         // The news post happens only when FBO news is enabled. Its source key includes the minute,
         // so buying the same FBO again later gets a separate key.
         if (_newswire?.Options?.Fbos is { Enabled: true } wire)
-            await _newswire.PostAsync(db, NewsPost.Airport(airport.Icao, tag: openedNew ? "fbo.opened" : "fbo.bought",
+            await _newswire.PostAsync(db, NewsPost.Airport(airport.Icao, regionId: null!, kind: openedNew ? "fbo.opened" : "fbo.bought",
                 headline: openedNew ? $"{company.Name} opens {name} at {airport.Icao}" : $"{company.Name} takes over {name} at {airport.Icao}",
-                sourceKey: $"fbo:{fboId}:{company.Id:N}:{now:yyyyMMddHHmm}") with
+                key: $"fbo:{fboId}:{company.Id:N}:{now:yyyyMMddHHmm}") with
             { Tone = "Good", Weight = wire.Weight }, ct);
         // The purchase, both ledger entries and the news post are saved together in this one call.
         await db.SaveChangesAsync(ct);
@@ -100,7 +100,7 @@ public sealed partial class FacilityService : IFacilityService
             // as income before the sale, and then cleared.
             if (o.AccruedIncome != 0) Book(db, o.CompanyId, LedgerCategory.FboIncome,
                 o.AccruedIncome, o.Name + ": income to the sale", now);
-            Book(db, o.CompanyId, LedgerCategory.FacilitySale, view.Value, "Sold " + o.Name + " at " + o.AirportIcao, now);
+            Book(db, o.CompanyId, LedgerCategory.FboSale, view.Value, "Sold " + o.Name + " at " + o.AirportIcao, now);
             // Setting SoldUtc takes the FBO out of later settlements and out of every field's
             // standing.
             o.SoldUtc = now;
@@ -111,9 +111,9 @@ public sealed partial class FacilityService : IFacilityService
             seller = wire is { Enabled: true } ? await db.Companies.AsNoTracking().Where(c => c.Id == o.CompanyId)
                 .Select(c => c.Name).FirstOrDefaultAsync(ct) : null;
             if (seller is not null)
-                await _newswire!.PostAsync(db, NewsPost.Airport(o.AirportIcao, tag: "fbo.sold",
+                await _newswire!.PostAsync(db, NewsPost.Airport(o.AirportIcao, regionId: null!, kind: "fbo.sold",
                     headline: $"{seller} sells {o.Name} at {o.AirportIcao}",
-                    sourceKey: $"fbo.sold:{o.Id:N}") with { Weight = wire!.Weight }, ct);
+                    key: $"fbo.sold:{o.Id:N}") with { Weight = wire!.Weight }, ct);
             await db.SaveChangesAsync(ct);
             _pull?.Forget();
         }
@@ -193,10 +193,10 @@ public sealed partial class FacilityService : IFacilityService
         var visits = await VisitsFactorAsync(f.AirportIcao, ct);
         var (shares, scores, loads) = Standing(quote, owned, visits);
         var price = quote.Prices.FirstOrDefault(p => p.Fbo.Id == f.FboId);
-        // If the quote has no price for this FBO, it gets zero share and income, the Supported
+        // If the quote has no price for this FBO, it gets zero share and income, the Independent
         // tier and no scores.
         if (price is null)
-            return (decimal.Zero, 0, decimal.Zero, FboTier.Supported, null, 0, []);
+            return (decimal.Zero, 0, decimal.Zero, FboTier.Independent, null, 0, []);
         var share = shares.GetValueOrDefault(f.FboId);
         var (basedIncome, based) = (await BasedAsync(quote, ct)).GetValueOrDefault(f.FboId);
         // Daily income is the field's visit income for this share, plus income from based

@@ -34,7 +34,7 @@ public sealed partial class FacilityService : IFacilityService
         // With basing off, callers get an empty dictionary rather than null.
         if (!Basing.Enabled) return result;
 
-        await using var db = await DbContextFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         // Fleet is included only because its count feeds the view, and folded operators or those
         // without a base FBO never reach the grouping.
         var based = await db.Operators.AsNoTracking().Include(o => o.Fleet)
@@ -48,11 +48,11 @@ public sealed partial class FacilityService : IFacilityService
             // any entry.
             var price = quote.Prices.FirstOrDefault(p => p.Fbo.Id == atFbo.Key);
             if (price is null) continue; // the FBO isn't on this board
-            var fbo = new BasingFbo(price.Fbo.Id, price.Fbo.Name, price.Fbo.Tier, price.JetA);
+            var fbo = new BasingFbo(price.Fbo.Id, price.Fbo.Name, price.Fbo.Tier, price.JetA, FboOfferingRules.NpcScores(price.Fbo.Id, price.Fbo.Tier, Offer));
             // Ordinal name order keeps the operator list stable, and every payment is priced as if
             // the operator used the Standard style.
             var paying = atFbo.OrderBy(o => o.Name, StringComparer.Ordinal)
-                             .Select(o => (Op: o, PaymentDaily: FboBasing.DailyPayment(NeedOf(o, Economy, OperatorStyle.Standard), fbo,
+                             .Select(o => (Op: o, PaymentDaily: FboBasing.DailyPayment(NeedOf(o, _economy, OperatorStyle.Standard), fbo,
                                  quote.CostBasis, quote.Setup.Tier, _options, Basing)))
                              .ToList();
             // The daily total stays unrounded, while each monthly figure is daily × 365 / 12
@@ -123,8 +123,8 @@ public sealed partial class FacilityService : IFacilityService
 
     /// <summary>The region-wide visit factor, neutral when the switch or the pull are off.</summary>
     private async Task<double> VisitsFactorAsync(string icao, CancellationToken ct) =>
-        RegionPull is not null && On
-            ? await RegionPull.VisitsFactorAsync(icao, ct)
+        _pull is not null && On
+            ? await _pull.VisitsFactorAsync(icao, ct)
             : 1d;
 
     /// <summary>Each board place's scores: an owned place's effective scores, otherwise the stand-in scores for
@@ -171,7 +171,7 @@ public sealed partial class FacilityService : IFacilityService
     /// <summary>Settles the second owners owed at <paramref name="now"/>. Returns the number settled.</summary>
     public static async Task<int> ResolveSecondOwnersAsync(SaveDbContext db, DateTime now,
         ILogger logger, CancellationToken ct = default) =>
-        await SecondOwners.ResolveAsync(db, now, logger, ct);
+        await RefundDuplicateOwnersAsync(db, ct, now, logger);
 
     /// <summary>
     /// This only adds the entry to the context. Nothing is written until the caller saves that same
@@ -182,23 +182,11 @@ public sealed partial class FacilityService : IFacilityService
         db.LedgerEntries.Add(new LedgerEntry { CompanyId = companyId, OccurredUtc = when, Category = category,
             Amount = amount, Description = text, AircraftId = aircraftId });
 
-    /// <summary>The hangar offers on the board; empty while hangar nights are off.</summary>
-    public async Task<IReadOnlyList<HangarOffer>> HangarsAsync(CancellationToken ct = default)
-    {
-        if (!_options.HangarNights.Enabled) return [];
-        // The midpoint weights the score midpoint five parts to one part 100, so a midpoint of 40
-        // gives (200 + 100) / 6 = 50.
-        double midpoint = (FboOptions.ScoreMidpoint * 5 + 100) / 6;
-        var (basedBase, basedAdj) = await FboDeals.BasedTermsAsync(_options, Basing, midpoint, Now, ct);
-        // The open tier stands are pinned so that none falls below the based-operator terms.
-        return FboDeals.PinnedToFloor(HangarFees.OpenTierStands(_options, midpoint), basedBase, basedAdj);
-    }
-
     /// <summary>The hangar quotes for an aircraft at one airport, one per FBO on the board, owned FBOs first and
     /// then by monthly rate. The term is zero while hangar nights are off.</summary>
     public async Task<IReadOnlyList<HangarQuote>> HangarQuotesAsync(Guid aircraftId, string icao, CancellationToken ct = default)
     {
-        await using var db = await DbContextFactory.CreateDbContextAsync(ct);
+        await using var db = await _saveFactory.CreateDbContextAsync(ct);
         var aircraft = await db.Aircraft.AsNoTracking().Include(x => x.Type)
             .SingleOrDefaultAsync(x => x.Id == aircraftId, ct);
         // A null code becomes empty, which the length check then refuses.
@@ -207,13 +195,13 @@ public sealed partial class FacilityService : IFacilityService
         // error.
         if (aircraft is null || icao.Length < 3) return [];
 
-        var quote = await Fuel.QuoteAsync(icao, ct);
+        var quote = await _fuel.QuoteAsync(icao, ct);
         var result = new List<HangarQuote>();
         foreach (var price in quote.Prices)
         {
             // The quote already fetched is passed along, and the fourth returned value is
             // discarded.
-            var (penalized, term, note, _) = await FboDeals.HangarRatesAsync(db, Fuel, Economy, _options, aircraft, icao, price.Fbo.Id, Now, ct, quote);
+            var (penalized, term, note, _) = await FboDeals.HangarRatesAsync(db, _fuel, _economy, _options, aircraft, icao, price.Fbo.Id, Now, ct, quote);
             // The penalized rate is still reported while hangar nights are off; only the term is
             // zeroed.
             result.Add(new HangarQuote(price.Fbo.Id, note, penalized, _options.HangarNights.Enabled ? term : 0m, quote.IsOwned(price.Fbo.Id)));
@@ -231,7 +219,7 @@ public sealed partial class FacilityService : IFacilityService
         string? fboId;
         // The context is disposed at the end of this block, before RentHangarAtAsync runs, so the
         // rental does not share it.
-        await using (var db = await DbContextFactory.CreateDbContextAsync(ct))
+        await using (var db = await _saveFactory.CreateDbContextAsync(ct))
         {
             var aircraft = await db.Aircraft.AsNoTracking().SingleOrDefaultAsync(x => x.Id == aircraftId, ct);
             if (aircraft is null) return ["That aircraft isn't in the fleet."];

@@ -85,7 +85,7 @@ public sealed partial class FacilityService : IFacilityService
             }
             else
             {
-                rent = await RentAsync(a, icao, ct);
+                rent = await HangarRentAsync(a, icao, ct);
             }
             if (rent <= 0)
             {

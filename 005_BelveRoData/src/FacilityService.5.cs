@@ -20,9 +20,9 @@ public sealed partial class FacilityService : IFacilityService
     /// <inheritdoc/>
     public async Task<IReadOnlyList<FboArrivalStats>> ArrivalsAsync(CancellationToken ct = default)
     {
-        // With arrivals disabled in the economy options, the log is empty and the database is
+        // With arrivals disabled in the facility options, the log is empty and the database is
         // never opened.
-        if (!_economy.Fuel.Arrivals.Enabled) return [];
+        if (!_options.Arrivals.Enabled) return [];
         await using SaveDbContext db = await _saveFactory.CreateDbContextAsync(ct);
         // Only yours. FBOs sold off the books no longer show their logged traffic.
         var fbos = await db.OwnedFbos.AsNoTracking()

@@ -9,6 +9,7 @@ using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 using BelveRo.Core;
 using BelveRo.Core.Domain;
+using BelveRo.Core.Facilities;
 using BelveRo.Core.Fuel;
 
 namespace BelveRo.Data;
@@ -37,7 +38,7 @@ public sealed partial class FacilityService : IFacilityService
                 .Where(a => a.DeletedUtc != null)
                 .Select(a => new { a.Id, a.DeletedUtc }).ToListAsync(ct);
             var lefts = left.ToDictionary(a => a.Id, a => a.DeletedUtc!.Value);
-            var rentals = await db.HangarRentals.Where(h => h.EndedUtc == null && h.Kind == HangarRecurrence.Monthly).ToListAsync(ct);
+            var rentals = await db.HangarRentals.Where(h => h.EndedUtc == null && h.Kind == HangarKind.Monthly).ToListAsync(ct);
             var ids = rentals.Select(h => h.AircraftId).ToHashSet();
             // Query filters are ignored so an aircraft that has left the fleet still supplies its
             // registration for the ledger text.
@@ -59,7 +60,7 @@ public sealed partial class FacilityService : IFacilityService
                         .FirstOrDefaultAsync(a => a.Id == h.AircraftId, ct);
                 if (plane != null)
                 {
-                    var rates = await FboDeals.HangarRatesAsync(db, _market, _lots, _rules, plane, h.AirportIcao, fboId!, now, ct, null);
+                    var rates = await FboDeals.HangarRatesAsync(db, _fuel, _economy, _options, plane, h.AirportIcao, fboId!, now, ct, null);
                     // A hangar at the renter's own FBO ends; it pays no rent to itself.
                     if (rates.Item4 == "OwnFbo")
                     {
@@ -102,9 +103,9 @@ public sealed partial class FacilityService : IFacilityService
                 var owned = await db.OwnedFbos.Where(f => f.SoldUtc == null && !f.OfferingsSet).ToListAsync(ct);
                 foreach (var fbo in owned)
                 {
-                    var quote = await _market.QuoteAsync(fbo.AirportIcao, ct);
-                    // Large is used when the quote lists no FBO at that airport.
-                    var tier = quote.Prices.FirstOrDefault(p => p.Fbo.AirportIcao == fbo.AirportIcao)?.Fbo.Tier ?? FboTier.Large;
+                    var quote = await _fuel.QuoteAsync(fbo.AirportIcao, ct);
+                    // PremiumChain is used when the quote lists no FBO at that airport.
+                    var tier = quote.Prices.FirstOrDefault(p => p.Fbo.AirportIcao == fbo.AirportIcao)?.Fbo.Tier ?? FboTier.PremiumChain;
                     Apply(fbo, OfferingsOf(fbo, tier));
                 }
             }
@@ -116,14 +117,14 @@ public sealed partial class FacilityService : IFacilityService
                 // This is the same capped catch-up as the hangar loop, without a departure limit.
                 for (var months = 0; fbo.NextPayUtc <= now && months < 120; months++)
                 {
-                    Book(db, fbo.CompanyId, LedgerCategory.FboUpkeep, -fbo.MonthlyCost,
+                    Book(db, fbo.CompanyId, LedgerCategory.FboCosts, -fbo.MonthlyCost,
                         $"{fbo.Name} at {fbo.AirportIcao}: staff and rent, month from {fbo.NextPayUtc:MMM d}", fbo.NextPayUtc);
                     fbo.NextPayUtc = fbo.NextPayUtc.AddMonths(1);
                 }
             }
 
             // Nights catch up first, then contracts.
-            await NightsCatchUpAsync(db, now, ct);
+            await BillRentalsAsync(db, now, ct);
             await ContractsCatchUpAsync(db, now, ct);
 
             // Every change in this pass is written by this one call, so an exception before it

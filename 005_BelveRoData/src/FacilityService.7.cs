@@ -27,8 +27,8 @@ public sealed partial class FacilityService : IFacilityService
         var uses = await db.FboUses.Where(u => u.ContractId == c.Id
                                                && u.AtUtc >= from && u.AtUtc < to)
             .ToListAsync(ct);
-        var kept = uses.Count(u => u.Kept);
-        var counted = uses.Count(u => u.Counted);
+        var kept = uses.Count(u => u.Kept == true);
+        var counted = uses.Count(u => u.Kept != null);
         var saved = uses.Sum(u => u.Saved);
         var breached = FboContracts.Breached(kept, counted, Contracts);
         // The totals are stored before the early return, so a month that is not breached still

@@ -24,9 +24,9 @@ public sealed partial class FacilityService : IFacilityService
         var company = await db.Companies.AsNoTracking().Select(c => c.Id).FirstOrDefaultAsync(ct);
         var now = Now;
         var contracts = await db.FboContracts.AsNoTracking().Where(c => c.CompanyId == company).ToListAsync(ct);
-        // The active contract is the first one with no abandonment time. Contracts that were
-        // abandoned still count for the offer rows below.
-        var active = contracts.FirstOrDefault(c => c.AbandonedUtc == null);
+        // The active contract is the first one in force. Contracts that ended still count for the
+        // offer rows below.
+        var active = contracts.FirstOrDefault(c => c.Status == FboContractStatus.Active);
         var since = now.AddDays(-90);
         // Every stop inside the book's own time — the active card's bonus
         // counts and the offer level read them alike.
@@ -40,14 +40,14 @@ public sealed partial class FacilityService : IFacilityService
             var monthUses = await db.FboUses.AsNoTracking()
                 .Where(u => u.ContractId == active.Id && u.AtUtc >= (active.MonthFromUtc ?? active.StartedUtc ?? now))
                 .ToListAsync(ct);
-            // Only metered stops count. For example, 8 metered stops with 6 AtKerosene give
+            // Only judged stops count. For example, 8 judged stops with 6 kept give
             // Compliance(6, 8).
-            var counted = monthUses.Count(u => u.Metered);
-            var kept = monthUses.Count(u => u.Metered && u.AtKerosene);
-            // Keeps the 20 newest metered stops, newest first.
-            var stops = monthUses.Where(u => u.Metered)
+            var counted = monthUses.Count(u => u.Kept != null);
+            var kept = monthUses.Count(u => u.Kept == true);
+            // Keeps the 20 newest broken stops, newest first.
+            var stops = monthUses.Where(u => u.Kept == false)
                 .OrderByDescending(u => u.AtUtc).Take(20)
-                .Select(u => new FboContractStop(u.At, u.AtKerosene))
+                .Select(u => new FboContractStop(u.AtUtc, u.AirportIcao, u.FboId, u.Kind.ToString(), u.LegId))
                 .ToList();
             // The last-month text is null when nothing was counted. A breach switches "saved" to
             // "charged back".
@@ -56,7 +56,7 @@ public sealed partial class FacilityService : IFacilityService
                 FboContractTerms.Of(held, Contracts), active.StartedUtc ?? now,
                 active.RenewsUtc ?? now,
                 kept, counted, FboContracts.Compliance(kept, counted),
-                monthUses.Sum(u => u.FeeWaivedUsd), stops,
+                monthUses.Sum(u => u.Saved), stops,
                 active.BreachMonths,
                 active.LastMonthCounted <= 0 ? null
                     : string.Create(CultureInfo.InvariantCulture, $"{active.LastMonthKept} of {active.LastMonthCounted} stops kept")
@@ -65,36 +65,32 @@ public sealed partial class FacilityService : IFacilityService
                           : $", saved {Usd.Text(active.LastMonthSaved)}"),
                 Contracts.MinCompliancePercent);
         }
-        // After the loop, offers are sorted unblocked first, then by larger CastFt, then by more
-        // metered stops.
+        // After the loop, offers are sorted unblocked first, then by more gallons, then by more
+        // stops.
         var offers = new List<FboChainOffer>();
         foreach (var chain in FboContracts.Chains(_fuel.CuratedFbos, true, Contracts))
         {
-            var mine = uses.Where(chain.Owns).ToList();
-            // A missing length adds zero, so stops of 40, none and 60 ft give 100.
-            var castFt = mine.Sum(u => u.AtLengthFt.GetValueOrDefault());
+            var mine = uses.Where(u => u.ChainKey == chain.Key).ToList();
+            var gallons = mine.Sum(u => u.Gallons);
             // Chains whose total falls below every tier get no offer.
-            if (FboContracts.Level(castFt, Contracts) is not { } level) continue;
-            // Sums the fees from the last 24 hours. Waived handling is added only when
-            // HandlingWaived is set.
-            var chargedToday = mine.Where(u => u.AtUtc >= now.AddDays(-1)).Sum(u => u.FeeChargedUsd)
-                             + (Contracts.HandlingWaived
-                                 ? mine.Where(u => u.AtUtc >= now.AddDays(-1)).Sum(u => u.HandlingWaivedUsd)
-                                 : 0m);
+            if (FboContracts.Level(gallons, Contracts) is not { } level) continue;
+            // What the level's margin off would have saved on the fuel bought at the chain.
+            var wouldHaveSaved = mine.Sum(u => (decimal)u.Gallons * Math.Max(0m, u.Posted - u.CostBasis))
+                                 * (decimal)level.FuelMarginOffPercent / 100m;
             // Matches any contract for the chain, abandoned or not. Its offer expiry is passed
             // through.
             var declined = contracts.FirstOrDefault(c => c.ChainKey == chain.Key);
             offers.Add(new FboChainOffer(chain.Key, chain.Name, chain.IsNetwork, chain.Locations,
-                mine.Select(u => u.AtIcao).Distinct().Count(),
-                Math.Round(castFt), mine.Count(u => u.Metered),
+                mine.Select(u => u.AirportIcao).Distinct().Count(),
+                Math.Round(gallons), mine.Count,
                 // Rounded to a whole USD.
-                Math.Round(chargedToday, 0, MidpointRounding.AwayFromZero),
+                Math.Round(wouldHaveSaved, 0, MidpointRounding.AwayFromZero),
                 FboContractTerms.Of(level, Contracts), declined?.OfferExpiresUtc,
                 Blocked(contracts, chain.Key, now)));
         }
         // Standing first, the one nearest a tier beside.
         return new FboContractsView(true, card, [.. offers
-            .OrderByDescending(o => o.Blocked is null).ThenByDescending(o => o.CastFt)
-            .ThenByDescending(o => o.Stops)]);
+            .OrderByDescending(o => o.Blocked is null).ThenByDescending(o => o.Gallons90d)
+            .ThenByDescending(o => o.Stops90d)]);
     }
 }

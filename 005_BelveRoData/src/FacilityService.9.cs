@@ -56,7 +56,7 @@ public sealed partial class FacilityService : IFacilityService
         // A missing rental or one already ended changes nothing, though the save still runs.
         if (h is not null && h.EndedUtc is null)
         {
-            if (h.Kind == HangarKind.Dry)
+            if (h.Kind == HangarKind.Nightly)
             {
                 var registration = await db.Aircraft.AsNoTracking()
                                            .Where(a => a.Id == h.AircraftId)

@@ -191,7 +191,7 @@ public sealed partial class FacilityService : IFacilityService
         // Signing one contract declines any other's offer
         foreach(var other in contracts.Where(c=>c!=contract&&c.Status==FboContractStatus.Offered))
         {
-            other.Status=FboContractStatus.Declined;other.EndedUtc=now;
+            other.Status=FboContractStatus.Ended;other.EndedUtc=now;
             other.EndReason="Another contract was signed";
         }
         // A single save commits the activation and the declines together.
@@ -208,14 +208,14 @@ public sealed partial class FacilityService : IFacilityService
         // A standing offer that lapsed unsigned is a decline
         foreach(var old in await db.FboContracts
             .Where(c=>c.Status==FboContractStatus.Offered&&c.OfferExpiresUtc<=now).ToListAsync(ct))
-            {old.Status=FboContractStatus.Declined;old.EndedUtc=now;old.EndReason="The offer lapsed";}
+            {old.Status=FboContractStatus.Ended;old.EndedUtc=now;old.EndReason="The offer lapsed";}
         var monthStart=new DateTime(now.Year,now.Month,1,0,0,0,DateTimeKind.Utc);
         var active=await db.FboContracts.Where(c=>c.Status==FboContractStatus.Active)
             .ToListAsync(ct);
         // Offers that lapsed are declined before months are settled. Settling happens even when
         // contracts are turned off, while new offers need Contracts.Enabled.
         foreach(var c in active)await SettleMonthsAsync(db,c,monthStart,ct);
-        if(Contracts.Enabled)await OfferAsync(db,now,ct);
+        if(Contracts.Enabled)await OfferFboContractsAsync(now,db,ct);
     }
     /// <summary>Buys an existing FBO off the airport</summary>
     public async Task<IReadOnlyList<string>>BuyAsync(string icao,string fboId,CancellationToken ct=default)
