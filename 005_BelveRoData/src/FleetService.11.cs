@@ -28,13 +28,13 @@ public sealed partial class FleetService : IFleetService
             // are what SaveChangesAsync persists.
             var aircraft = await db.Aircraft
                 .IgnoreQueryFilters(["Company"])
-                .Where(a => a.PaidUsd == null && a.CreatedUtc > since && (a.Tenure == BelveRo.Core.Inventory.AircraftTenure.Owned || a.Tenure == BelveRo.Core.Inventory.AircraftTenure.Financed))
+                .Where(a => a.PaidUsd == null && a.CreatedUtc > since && a.Tenure == BelveRo.Core.Domain.AircraftTenure.Owned)
                 .ToListAsync(ct);
             if (aircraft.Count > 0)
             {
                 var ids = aircraft.Select(a => a.Id).ToList();
                 var loans = await db.Loans.IgnoreQueryFilters(["Company"]).AsNoTracking()
-                    .Where(l => l.Kind == BelveRo.Core.Finance.LoanKind.AircraftPurchase
+                    .Where(l => l.Kind == BelveRo.Core.Domain.LoanKind.Aircraft
                              && l.AircraftId != null && ids.Contains(l.AircraftId.Value))
                     .ToListAsync(ct);
                 // With several purchase loans, the earliest StartedUtc wins: loans of 50,000 and
@@ -47,7 +47,7 @@ public sealed partial class FleetService : IFleetService
                 // The extra minute keeps entries for aircraft created just after the window start
                 // inside the one-minute match below.
                 var ledger = await db.LedgerEntries.IgnoreQueryFilters(["Company"]).AsNoTracking()
-                    .Where(e => e.Category == BelveRo.Core.Finance.LedgerCategory.FleetInvestment
+                    .Where(e => e.Category == BelveRo.Core.Domain.LedgerCategory.AircraftPurchase
                              && companies.Contains(e.CompanyId)
                              && e.OccurredUtc > since.AddMinutes(-1))
                     .ToListAsync(ct);

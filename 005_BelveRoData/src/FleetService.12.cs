@@ -46,7 +46,7 @@ public sealed partial class FleetService : IFleetService
                            ?? await NewRegistrationAsync(db, company.HomeBaseIcao, ct);
         // The cruise speed falls back to the jet-card figure and then to zero when no speed is
         // known.
-        var ferryHours = AircraftMarket.Ferry(quote.DistanceNm, type.MaxCruiseKtas ?? type.JetCardCruiseKtas ?? 0, 0, 0, 0, _options).BlockHours;
+        var ferryHours = AircraftMarket.Ferry(quote.DistanceNm, type.MaxCruiseKtas ?? type.JetCardCruiseKtas ?? 0, 0, 0, 0, _options).AirframeHours;
         var now = Now;
         var aircraft = new Aircraft
         {
@@ -57,7 +57,7 @@ public sealed partial class FleetService : IFleetService
             AirframeHours = Math.Round((listing?.AirframeHours ?? 0) + ferryHours, 1),
             Cycles = (listing?.Cycles ?? 0) + (ferryHours > 0 ? 1 : 0),
             ConditionPercent = listing?.ConditionPercent ?? 100,
-            Tenure = method switch { PaymentMethod.Lease => AircraftTenure.Lease, PaymentMethod.LeaseToBuy => AircraftTenure.LeaseToBuy, _ => AircraftTenure.Purchase },
+            Tenure = method switch { PaymentMethod.Lease => AircraftTenure.Leased, PaymentMethod.LeaseToBuy => AircraftTenure.LeaseToBuy, _ => AircraftTenure.Owned },
             DeliveryDueUtc = quote.DeliveryHours > 0 ? now.AddHours(quote.DeliveryHours) : null,
             PaidUsd = method == PaymentMethod.Lease ? null : quote.Price,
             PaidUtc = method == PaymentMethod.Lease ? null : now
@@ -69,6 +69,9 @@ public sealed partial class FleetService : IFleetService
         if (listing is not null) { db.AircraftListings.Remove(listing); }
 
         var what = $"{type.DisplayName} {registration}";
+        // Each line goes to the company's ledger at the same instant, tied to the aircraft.
+        void Post(LedgerCategory category, decimal amount, string text) => db.LedgerEntries.Add(new LedgerEntry
+            { CompanyId = company.Id, OccurredUtc = now, Category = category, Amount = amount, Description = text, AircraftId = aircraft.Id });
         if (method == PaymentMethod.LeaseToBuy)
         {
             // The aircraft is already in service; title moves over only after the final payment.
@@ -104,12 +107,12 @@ public sealed partial class FleetService : IFleetService
                     AircraftId = aircraft.Id, Principal = quote.LoanAmount, Balance = quote.LoanAmount,
                     AnnualRatePercent = quote.LoanRatePercent, TermMonths = _options.LoanTermYears * 12,
                     MonthlyPayment = quote.LoanMonthlyPayment, StartedUtc = now, NextDueUtc = now.AddMonths(1) });
-                Post(LedgerCategory.LoanDraw, quote.LoanAmount, $"Aircraft loan for {what}: {_options.LoanTermYears} years at {quote.LoanRatePercent:0.##}%");
+                Post(LedgerCategory.LoanProceeds, quote.LoanAmount, $"Aircraft loan for {what}: {_options.LoanTermYears} years at {quote.LoanRatePercent:0.##}%");
             }
         }
         if (quote.DeliveryFee > 0)
         {
-            Post(LedgerCategory.DeliveryFlight, -quote.DeliveryFee, $"Ferry {what} {quote.FromIcao}→{quote.ToIcao} ({quote.DistanceNm:N0} nm)");
+            Post(LedgerCategory.AircraftDelivery, -quote.DeliveryFee, $"Ferry {what} {quote.FromIcao}→{quote.ToIcao} ({quote.DistanceNm:N0} nm)");
         }
         // Set only the first time, so an existing finance check time is kept.
         company.FinanceCheckedUtc ??= now;
@@ -123,7 +126,7 @@ public sealed partial class FleetService : IFleetService
             && Enum.TryParse(delivery.FromClass, out AircraftClass bar) && type.Class >= bar)
         {
             await _newswire.PostAsync(db, NewsPost.Airport(quote.ToIcao, null, "fleet.added",
-                $"{company.Name} {(method is PaymentMethod.Lease or PaymentMethod.LeaseToBuy ? "leases" : "buys")} {type.DisplayName.WithArticle()}, " +
+                $"{company.Name} {(method is PaymentMethod.Lease or PaymentMethod.LeaseToBuy ? "leases" : "buys")} {NewsText.WithArticle(type.DisplayName)}, " +
                 $"{(aircraft.DeliveryDueUtc is null ? $"at {quote.ToIcao}" : $"delivered to {quote.ToIcao}")}",
                 $"fleet.added:{aircraft.Id:N}") with { Tone = "Good", Weight = delivery.Weight }, ct);
         }

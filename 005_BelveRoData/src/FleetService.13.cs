@@ -49,19 +49,11 @@ public sealed partial class FleetService : IFleetService
             if (aircraft.DeliveryDueUtc is { } due && due <= now)
             {
                 aircraft.DeliveryDueUtc = null;
-                Log.LogInformation("{Registration} delivered at {Icao}", aircraft.Registration, aircraft.LocationIcao);
+                _logger.LogInformation("{Registration} delivered at {Icao}", aircraft.Registration, aircraft.LocationIcao);
             }
             // A delivery still in the future skips the aircraft without moving its WearCheckedUtc.
             if (aircraft.DeliveryDueUtc != null)
                 continue;
-
-            // A privately-held plane is flown by its owner, not this tick, so there's nothing to wear it down (Phase 7F,
-            // stage 2). The clock still moves on for it.
-            if (aircraft.Tenure == AircraftTenure.Private)
-            {
-                aircraft.WearCheckedUtc = now;
-                continue;
-            }
 
             // A plane out on a long-term lease is the lessee's to run, not the tick's to wear down - same reasoning as the private
             // ownership: nobody here is flying it, and there's nothing of the charter's to repair.
@@ -101,7 +93,7 @@ public sealed partial class FleetService : IFleetService
             aircraft.WearCheckedUtc = now;
         }
 
-        await RentOutDaysAsync(db, fleet, airports, now, ct);
+        await NpcRentalPassAsync(db, fleet, airports, now, ct);
         await RentalDaysAsync(db, now, ct);
     }
 }

@@ -32,7 +32,7 @@ public sealed partial class FleetService
         {
             // Moving PaidThroughUtc to the hand-back time afterwards keeps any later settlement
             // from billing this span a second time.
-            await SettleRentalDayAsync(db, company, rental, a, rental.PaidThroughUtc, when, ct);
+            await DrainRentalMinimum(db, company, a, rental, rental.PaidThroughUtc, when, ct);
             rental.PaidThroughUtc = when;
         }
 
@@ -61,11 +61,11 @@ public sealed partial class FleetService
                     miles, speed,
                     costs?.NonFuelVariableCostPerBlockHour ?? 0m,
                     costs?.FuelBurnGalPerBlockHour ?? 0,
-                    _economy.Fuel.PricePerUsGallon, Constants);
+                    _economy.Fuel.PricePerUsGallon, _options);
                 // The charge is booked as a negative amount and only when positive, but the tuple
                 // is always recorded so HandBack still gets miles and hours.
                 if (cost > 0)
-                    Charge(db, company, LedgerCategory.AircraftPurchase, -cost,
+                    Charge(db, company, LedgerCategory.AircraftFerry, -cost,
                         $"Return ferry {a.LocationIcao}→{rental.HomeIcao}: {a.Registration}");
                 ferry = (cost, mi, h);
             }

@@ -27,12 +27,12 @@ public sealed partial class FleetService : IFleetService
         var onTrip = await AircraftOnTripsAsync(db, ct);
         var rentOut = await RentOutInfoAsync(db, aircraft, onTrip, ct);
         var fittedValue = await FleetQueries.FittedValuesAsync(
-            db, Now, _valuation, _options, ct);
+            db, Now, _cabin, _options, ct);
         var now = Now;
         // Proceeds are worked out at the type's sale rate; where the guard on the paid price
         // lowers them, the capped figure and the time the guard holds until are recorded.
         var caps = new Dictionary<Guid, (decimal Proceeds, DateTime HoldsUntil)>();
-        foreach (var a in aircraft.Where(a => a.Status == AircraftStatus.Active))
+        foreach (var a in aircraft.Where(a => a.DeletedUtc == null))
         {
             // The sale rate is the base percentage plus a shift looked up by the type's
             // JetCardName, or by null when the type is absent.
@@ -40,15 +40,13 @@ public sealed partial class FleetService : IFleetService
             var value = fittedValue.GetValueOrDefault(a.Id);
             var proceeds = ResaleGuard.Proceeds(
                 ValueOf(a), value, salePercentOfValue,
-                a.PaidUsd, a.GuardFromUtc, now, _options);
+                a.PaidUsd, a.GuardFromUtc ?? a.CreatedUtc, now, _options);
             // Pricing again with no paid price gives the unguarded figure. The guard binds only
             // when the guarded figure is lower, and the `!` expects a hold time to exist then.
-            if (proceeds < ResaleGuard.Proceeds(ValueOf(a), value, salePercentOfValue, null, a.GuardFromUtc, now, _options))
-                caps[a.Id] = (proceeds, ResaleGuard.HoldsUntil(a.PaidUsd, a.GuardFromUtc, _options)!.Value);
+            if (proceeds < ResaleGuard.Proceeds(ValueOf(a), value, salePercentOfValue, null, a.GuardFromUtc ?? a.CreatedUtc, now, _options))
+                caps[a.Id] = (proceeds, ResaleGuard.HoldsUntil(a.PaidUsd, a.GuardFromUtc ?? a.CreatedUtc, _options)!.Value);
         }
         // Aircraft missing from the rent-out or fitted-value lookups get their type's default.
-        return aircraft.Select(a => new FleetAircraft(
-            a, active.Contains(a.Id), onTrip.Contains(a.Id),
-            rentOut.GetValueOrDefault(a.Id), fittedValue.GetValueOrDefault(a.Id))).ToList();
+        return aircraft.Select(a => ToFleetAircraft(a, fittedValue, loans, active, onTrip, rentOut, caps)).ToList();
     }
 }

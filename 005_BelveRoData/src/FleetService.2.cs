@@ -53,8 +53,8 @@ public sealed partial class FleetService : IFleetService
         // Types whose target comes out zero or less are dropped, so toList holds only types that
         // need new listings.
         List<(AircraftType Type, int Count)> toList = listable
-            .Select(t => (Type: t, Count: AircraftMarket.TargetStock(
-                t, _options.ListingMinCount, _options.ListingMaxCount, live.GetValueOrDefault(t.JetCardName!), Today(now))))
+            .Select(t => (Type: t, Count: TargetStock(
+                t, _options.ListingsPerType, live.GetValueOrDefault(t.JetCardName!), DateOnly.FromDateTime(now))))
             .Where(x => x.Count > 0).ToList();
         // With nothing to top up and coverage off, no airport data is needed; expirations are
         // still logged.
@@ -69,7 +69,7 @@ public sealed partial class FleetService : IFleetService
         Dictionary<string, Airport> airports = await AirportsAsync(ids, ct);
         // An airport pooled by two regions appears twice, once with each region's weight.
         List<(string Icao, Region Region, double Weight)> places =
-            regions.SelectMany(r => r.Airports.Select(a => (Icao: a, Region: r, Weight: r.ListingWeight))).ToList();
+            regions.SelectMany(r => r.Airports.Select(a => (Icao: a, Region: r, Weight: _options.ListingRegionWeights.GetValueOrDefault(r.Id, 1.0)))).ToList();
         // No pooled airports means there is nowhere to place a listing.
         if (places.Count == 0) return;
         // a drifting tick reads each type's asking shift; the opening leaves it out
@@ -84,21 +84,20 @@ public sealed partial class FleetService : IFleetService
         // the operators' frames
         foreach (string registration in await db.OperatorAircraft.Select(a => a.Registration).ToListAsync(ct))
             used.Add(registration);
-        Dictionary<string, string> names = SellerNames();
+        List<string> names = SellerNames();
         int added = 0;
         // Positions of standing listings whose jet-card name maps to a type sold new, keyed by
         // type name. Listings added in this tick are not recorded here, so the coverage pass tests
         // only standing offers.
         Dictionary<string, List<(double Latitude, double Longitude)>> spots = liveListings
-            .Where(l => JetCards.NameFor(l.TypeName, l.Year) is { } name
-                && byName.GetValueOrDefault(name)?.SoldNew == true)
+            .Where(l => byName.GetValueOrDefault(l.TypeName)?.InProduction == "Yes" && airports.ContainsKey(l.LocationIcao))
             .GroupBy(l => l.TypeName)
-            .ToDictionary(g => g.Key, g => g.Select(l => (l.Latitude, l.Longitude)).ToList());
+            .ToDictionary(g => g.Key, g => g.Select(l => (airports[l.LocationIcao].Latitude, airports[l.LocationIcao].Longitude)).ToList());
         // Every listing goes through here, so its registration joins used at once and later draws
         // in the same tick can't repeat it.
         AircraftListing Add(AircraftType type, string icao, Region region)
         {
-            AircraftListing listing = AircraftMarket.ListingFor(type, region, airports[icao], now,
+            AircraftListing listing = ListingFor(type, region, airports[icao], now,
                 BuildYears(type, now.Year), used, random, names, drift?.GetValueOrDefault(type.JetCardName!) ?? 0);
             db.AircraftListings.Add(listing);
             used.Add(listing.Registration);
@@ -119,7 +118,7 @@ public sealed partial class FleetService : IFleetService
             // ties in random order.
             var weighted = regions.Select(r => (R: r, Ids: r.Airports.Where(airports.ContainsKey).ToList()))
                 .Where(x => x.Ids.Count > 0)
-                .Select(x => (x.R, x.Ids, Weight: x.R.ListingWeight, Size: x.R.Size))
+                .Select(x => (x.R, x.Ids, Weight: _options.ListingRegionWeights.GetValueOrDefault(x.R.Id, 1.0), Size: x.R.Size))
                 .OrderBy(x => x.Size).ThenBy(_ => random.Next()).ToList();
             // This pass can add one listing per listable type per region, on top of the weighted
             // pass.
@@ -193,7 +192,7 @@ public sealed partial class FleetService : IFleetService
         var all = await db.AircraftTypes.AsNoTracking()
             .Where(t => t.JetCardPriceMillionsUsd != null).ToListAsync(ct);
         return AircraftMarket.ListableTypes(all, _economy, Now)
-            .Where(t => t.SoldNew && (t.FirstDeliveryYear ?? 0) <= Now.Year)
+            .Where(t => t.InProduction == "Yes" && (t.FirstDeliveryYear ?? 0) <= Now.Year)
             .OrderBy(t => t.Class).ThenBy(t => t.JetCardPriceMillionsUsd).ToList();
     }
 
@@ -205,7 +204,7 @@ public sealed partial class FleetService : IFleetService
         await using SaveDbContext db = await _saveFactory.CreateDbContextAsync(ct);
         var all = await db.AircraftTypes.AsNoTracking().ToListAsync(ct);
         // The operator's fleet types are read through the same context before it is disposed.
-        return AircraftMarket.MarketTypes(all, _economy, Now, await OperatorFleetTypesAsync(db, ct));
+        return AircraftMarket.MarketTypes(all, _economy, Now, await RatingTypeNamesAsync(db, ct));
     }
 
     /// <summary>The operator's cash and credit from the save's own lines.</summary>

@@ -10,6 +10,7 @@ using BelveRo.Core.Cabin;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Fleet;
 using BelveRo.Core.Maintenance;
+using BelveRo.Core.Tracking;
 
 namespace BelveRo.Data;
 
@@ -41,19 +42,9 @@ public sealed partial class FleetService : IFleetService
                             || a.InMaintenanceUntilUtc <= now))
             .ToListAsync(ct);
 
-        // an offer you can't actually fly isn't an offer
-        list.RemoveAll(a => a.Type.MaxTakeoffWeightKg >= here.MaxTowKg);
-        // Returning here skips the airport and owner lookups when nothing passed the weight
-        // filter.
-        if (list.Count is 0)
-            return [];
-
-        // An aircraft whose location ICAO is missing from the result is removed just like one at a
-        // permanently closed field.
+        // An aircraft whose location ICAO is missing from the result is removed.
         var airports = await AirportsAsync(list.Select(a => a.LocationIcao), ct);
-        list.RemoveAll(a =>
-            !airports.TryGetValue(a.LocationIcao, out var from)
-            || from.Has(AirportFactKind.PermanentlyClosed));
+        list.RemoveAll(a => !airports.ContainsKey(a.LocationIcao));
         if (list.Count is 0)
             return [];
 

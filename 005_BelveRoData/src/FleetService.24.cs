@@ -35,11 +35,11 @@ public sealed partial class FleetService : IFleetService
         DateTime now,
         CancellationToken ct)
     {
-        // Joint-tenure aircraft are left out entirely. An aircraft counts if it has a rent-out
+        // Managed aircraft are left out entirely. An aircraft counts if it has a rent-out
         // rate or is currently rented, so a rented aircraft whose rate was cleared is still ended
         // or reclaimed.
         var rentable = fleet
-            .Where(a => a.Tenure != AircraftTenure.Joint && (a.RentOutHourlyRate.HasValue || a.RentedOutTo != null))
+            .Where(a => a.Tenure != AircraftTenure.Managed && (a.RentOutHourlyRate.HasValue || a.RentedOutTo != null))
             .ToList();
         if (rentable.Count == 0)
             return;
@@ -153,7 +153,7 @@ public sealed partial class FleetService : IFleetService
             {
                 CompanyId = company.Id,
                 OccurredUtc = now,
-                Category = LedgerCategory.RevenueRental,
+                Category = LedgerCategory.RentalIncome,
                 Amount = payday,
                 Description = string.Create(Inv,
                     $"Rented for the day by {renter}: {aircraft.Registration} at {aircraft.LocationIcao}, {hours:0.0} h at {Usd.Text(rate)} a flight hour"),
@@ -164,7 +164,7 @@ public sealed partial class FleetService : IFleetService
                 {
                     CompanyId = company.Id,
                     OccurredUtc = now,
-                    Category = LedgerCategory.FboMaintenance,
+                    Category = LedgerCategory.MaintenanceWork,
                     Amount = -maintenance,
                     Description = string.Create(Inv,
                         $"Maintenance and reserves, rented out: {aircraft.Registration}, {hours:0.0} h"),

@@ -34,15 +34,15 @@ public sealed partial class FleetService : IFleetService
         if (aircraft?.Tenure == AircraftTenure.Rented)
             return await ReturnRentalAsync(db, aircraft, ct);
 
-        if (aircraft?.Tenure == AircraftTenure.Scheduled)
+        if (aircraft?.Tenure == AircraftTenure.Managed)
             return ["It's its owner's aircraft, not a lease: ending the agreement hands it back."];
 
         if (aircraft is not null && RentedOutProblem(aircraft) is { } blocked) return [blocked];
 
-        // Only an active Lease or Gearbox loan counts, and SingleOrDefaultAsync throws if more
+        // Only an active Lease or LeaseToBuy loan counts, and SingleOrDefaultAsync throws if more
         // than one matches.
         var loan = aircraft is null ? null : await db.Loans.SingleOrDefaultAsync(
-            l => l.AircraftId == aircraft.Id && (l.Kind == LoanKind.Lease || l.Kind == LoanKind.Gearbox)
+            l => l.AircraftId == aircraft.Id && (l.Kind == LoanKind.Lease || l.Kind == LoanKind.LeaseToBuy)
                  && l.Status == LoanStatus.Active, ct);
         if (aircraft is null || loan is null) return ["That isn't a leased aircraft."];
         if (InShopProblem(aircraft, Now) is { } laid) return [laid];
@@ -52,7 +52,7 @@ public sealed partial class FleetService : IFleetService
         if (onTrips.Contains(aircraft.Id)) return ["It's on a trip."];
 
         // Any text from the cap check becomes the refusal message as it stands.
-        if (await ManagementService.CapBlockerAsync(db, aircraft, _capRules, ct) is { } caps)
+        if (await ManagementService.CapBlockerAsync(db, aircraft, _management, ct) is { } caps)
             return [caps];
 
         var company = await db.Companies.SingleAsync(ct);
@@ -65,11 +65,11 @@ public sealed partial class FleetService : IFleetService
         if (forfeit > 0)
             db.LedgerEntries.Add(new LedgerEntry
             {
-                CompanyId = company.Id, OccurredUtc = now, Category = LedgerCategory.LeaseEarlyReturnFee,
+                CompanyId = company.Id, OccurredUtc = now, Category = LedgerCategory.LeaseCharge,
                 Amount = -forfeit, Description = $"Early lease return: {aircraft.Registration}",
             });
         await OpenSquawksAsync(db, company, aircraft, now,
-            $"Open squawks billed at the hand-back: {aircraft.Registration}", ledgerCategory: LedgerCategory.SquawkLabour, ct);
+            $"Open squawks billed at the hand-back: {aircraft.Registration}", LedgerCategory.MaintenanceWork, ct);
         EndLease(db, company, loan, aircraft, now, _options);
         // One save stores the fee, the squawk billing and the lease end together.
         await db.SaveChangesAsync(ct);

@@ -34,7 +34,7 @@ public sealed partial class FleetService : IFleetService
         {
             return new[] { "A leased aircraft is returned, not sold." };
         }
-        if (aircraft.Tenure == AircraftTenure.PartnerOwned)
+        if (aircraft.Tenure == AircraftTenure.LeaseToBuy)
         {
             return new[] { "Buy it out first; then it's yours to sell." };
         }
@@ -42,7 +42,7 @@ public sealed partial class FleetService : IFleetService
         {
             return new[] { "A rented aircraft goes back to its operator: return it." };
         }
-        if (aircraft.Tenure == AircraftTenure.PartnerManaged)
+        if (aircraft.Tenure == AircraftTenure.Managed)
         {
             return new[]
             {
@@ -72,7 +72,7 @@ public sealed partial class FleetService : IFleetService
         {
             return new[] { "It's on a trip." };
         }
-        string? blocker = await ManagementService.CapBlockerAsync(db, aircraft, managementRules, ct);
+        string? blocker = await ManagementService.CapBlockerAsync(db, aircraft, _management, ct);
         if (blocker is not null)
         {
             return new[] { blocker };
@@ -88,7 +88,7 @@ public sealed partial class FleetService : IFleetService
             + await SaleShiftAsync(db, aircraft.Type?.JetCardName, ct);
         decimal proceeds = ResaleGuard.Proceeds(
             ValueOf(aircraft), value, adjust, aircraft.PaidUsd,
-            aircraft.GuardFromUtc, now, _options);
+            aircraft.GuardFromUtc ?? aircraft.CreatedUtc, now, _options);
         db.LedgerEntries.Add(new LedgerEntry
         {
             CompanyId = company.Id,
@@ -111,7 +111,7 @@ public sealed partial class FleetService : IFleetService
             {
                 CompanyId = company.Id,
                 OccurredUtc = now,
-                Category = LedgerCategory.LoanPayment,
+                Category = LedgerCategory.LoanPrincipal,
                 Amount = -loan.Balance,
                 Description = $"Aircraft loan repaid from the sale of {aircraft.Registration}"
             });

@@ -1,8 +1,10 @@
 /*
  * Another version's fleet desk parts, moved out of FleetService.3.cs: a days-to-market list over
  * listing appearance dates, a managed-ferry rule over synthetic fleet-day ids, ferry riders as
- * staff members with manifests, and rental offers from a held-type catalogue. This version's
- * FleetService answers DaysAsync, RentalOffersAsync and the ferry riders in its own halves.
+ * staff members with manifests, and rental offers from a held-type catalogue; and, moved out of
+ * FleetService.5.cs, renting from a player over company credits, a copy's return through an
+ * ExecuteUpdate and NPC rent-out days over a stocking AircraftService. This version's FleetService
+ * answers these in its own halves (RentFromPlayerAsync in FleetService.Gaps.cs, NpcRentalPassAsync).
  */
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
@@ -362,5 +364,150 @@ public sealed partial class FleetService
                     Markup: 0);
             }))
             .ToList();
+    }
+
+    private async Task RentFromPlayerAsync(SaveDbContext db, Company company, RentalOffer offer,
+        Aircraft aircraft, AircraftRental rental, DateTime now, CancellationToken ct)
+    {
+        // The turn's take when monthly, else the credit cut, falling back to a day's rent.
+        var charge = AircraftMarketService.TurnCharge(offer)
+            ?? AircraftMarketService.CreditCut(offer)
+            ?? Math.Round(offer.RentPerDayUsd, 2, MidpointRounding.AwayFromZero);
+        // The charge comes off the calling company and is rounded to cents, away from zero.
+        company.Credits = Math.Round(company.Credits - charge, 2, MidpointRounding.AwayFromZero);
+        {
+            // The aircraft's own company receives the charge and is marked able to rent other
+            // players' aircraft; if that company row is missing, nothing is credited.
+            if (await db.Companies.FirstOrDefaultAsync(c => c.Id == aircraft.CompanyId, ct) is { } renter)
+            {
+                renter.Credits = Math.Round(renter.Credits + charge, 2, MidpointRounding.AwayFromZero);
+                renter.CanRentOtherPlayersAircraft = true;
+                _news?.Add(renter.Id,
+                    $"You flew {Core.Domain.Reg.Format(aircraft.Registration, renter.CallSignPrefix)} on your own wing", now);
+            }
+            _news?.Add(aircraft.CompanyId,
+                $"{company.Name} rented {aircraft.Registration} for {(offer.Monthly ? "a turn" : "a day")}: {Core.Economy.Usd.Text(charge)}", now);
+        }
+        // A monthly turn counts half a planning cycle of days for the damage.
+        var turns = offer.Monthly ? PlanningService.CycleDays / 2d : 1d;
+        rental.Paid += charge;
+        rental.DamagePoints = RentOutRules.DamagePoints(offer.RentPerDayUsd * turns, aircraft.ConditionPercent,
+            _options.ConditionPerHour);
+        // The plane is valued at its condition raised by the damage points, capped at 100, before
+        // the damage charge is priced.
+        rental.DamageCost = RentOutRules.DamageCharge(
+            ValueOf(aircraft.Type!, aircraft.YearBuilt, aircraft.AirframeHours,
+                Math.Min(100, aircraft.ConditionPercent + rental.DamagePoints), offer.PoolUntilUtc),
+            rental.DamagePoints, _options);
+        aircraft.ConditionPercent = Math.Min(100, aircraft.ConditionPercent + rental.DamagePoints);
+        // This runs last, after every value above has read the rent-out fields it needs.
+        ClearRentedOut(aircraft);
+    }
+
+    // Puts the owner's plane where the renter left it, with the copy's numbers.
+    private static async Task<string?> BackToOwnerAsync(SaveDbContext db, AircraftRental r, Aircraft copy, CancellationToken ct)
+    {
+        var owner = r.OwnerAircraftId!.Value;
+        // If the copy sits at the home field, nothing is written and no message is returned.
+        if (r.HomeIcao == copy.LocationIcao)
+            return null;
+        // The home field counts only if it exists as an airport row.
+        bool home = await db.Airports.AsNoTracking().AnyAsync(a => a.Icao == r.HomeIcao, ct);
+        var back = home ? PlanningService.Arrival(copy.AirframeHours, r.RentedUntilHours).At : r.RentedUntilUtc;
+        // When home is not an airport, the caller gets a message back and the owned plane is left
+        // untouched.
+        if (!home)
+            return $"Delivered to {copy.LocationIcao} market, back from its rental "
+                 + $"(home field {r.HomeIcao} is not a business airport)";
+        // ExecuteUpdateAsync writes straight to the database and skips the change tracker, so an
+        // Aircraft already loaded in this context keeps its old values.
+        await db.Aircraft
+            .Where(a => a.Id == owner)
+            .ExecuteUpdateAsync(s => s
+                .SetProperty(a => a.LocationIcao, copy.LocationIcao)
+                .SetProperty(a => a.FlightsSinceClean, copy.FlightsSinceClean)
+                .SetProperty(a => a.ConditionPercent, copy.ConditionPercent)
+                .SetProperty(a => a.FuelOnBoardGal,
+                    a => copy.FuelOnBoardGal ?? a.FuelOnBoardGal)
+                .SetProperty(a => a.AirframeHours,
+                    a => Math.Max(a.AirframeHours, copy.AirframeHours))
+                .SetProperty(a => a.Cycles,
+                    a => Math.Max(a.Cycles, copy.Cycles))
+                .SetProperty(a => a.DeliveryDueUtc, back)
+                .SetProperty(a => a.WearCheckedUtc, back),
+            ct);
+        return null;
+    }
+
+    // Each plane is saved on its own, so a failure costs one plane, not all of them.
+    private async Task RentOutDaysAsync(SaveDbContext db, List<Aircraft> fleet,
+        Dictionary<string, Core.Domain.Airport> airports, DateTime now, CancellationToken ct)
+    {
+        // Cancellation is checked between planes, so a plane whose save has started finishes
+        // first.
+        foreach (var d in fleet)
+        {
+            ct.ThrowIfCancellationRequested();
+            try
+            {
+                // A rental already recorded for this owner plane and start time means the day was
+                // settled elsewhere.
+                var taken = await db.AircraftRentals.IgnoreQueryFilters().AnyAsync(
+                    r => r.OwnerAircraftId == d.Id && r.StartedUtc == d.RentedOutSinceUtc, ct);
+                if (taken)
+                    continue;                // lost the race to another turn-processing request
+                var company = await db.Companies.FirstAsync(c => c.Id == d.CompanyId, ct);
+                // Building this rental calls StockNewAsync, which creates the renter's copy at the
+                // plane's location.
+                var rental = new AircraftRental
+                {
+                    CompanyId = d.CompanyId,
+                    AircraftId = await new AircraftService(db).StockNewAsync(
+                        d.RentedOutTo!, d.LocationIcao, d.TypeId!.Value, d.CabinPlan, landleaseSource: false, ct),
+                    OwnerAircraftId = d.Id,
+                    RentedOutTo = d.RentedOutTo!,
+                    OwnerRegistration = d.Registration,
+                    TypeName = d.Type is { } ty
+                        ? Core.Domain.Reg.TypeBrand(ty.ModelName) + "-021" : d.Registration,
+                    DaysElapsed = d.RentedOutHours / BelveRo.Core.Planning.Schedule.FlightHoursPerDay,
+                    StartedUtc = d.RentedOutSinceUtc!.Value,
+                    RentedUntilUtc = d.RentedUntilUtc ?? PlanningService.Arrival(
+                        d.RentedOutSinceUtc!.Value, d.RentedOutUntilUtc),
+                };
+                // Only when NpcLeasing.Offers accepts the renter at this location is the rental
+                // paid and added.
+                if (NpcLeasing.Offers(d.RentedOutTo!, d.LocationIcao, d.RentedOutSinceUtc!.Value,
+                    d.IsAmphibian, airports))
+                {
+                    // The payment is priced from the plane's daily rent, amphibian flag, condition
+                    // and rent-out start.
+                    rental.Paid = NpcRental(d.RentPerDayUsd, d.IsAmphibian, d.ConditionPercent,
+                        d.RentedOutSinceUtc!.Value, _options.ConditionPerHour);
+                    NpcDayEnded(company, d, now);     // the use off it, and the log
+                }
+                else
+                {
+                    _logger.LogInformation("{Registration} to {Renter}: {At} is not a facility of either of theirs",
+                        d.Registration, d.RentedOutTo, d.LocationIcao);
+                    // The day's use still comes off the plane, but no rental is added and this
+                    // branch saves nothing itself.
+                    NpcDayEnded(company, d, now);     // the use off it, and the log; no rental, no cash
+                    continue;
+                }
+                // The rental and the changes to the plane are committed together, once per plane.
+                db.AircraftRentals.Add(rental);
+                await db.SaveChangesAsync(ct);
+            }
+            catch (DbUpdateException)
+            {
+                // Usually a registration clash: another request stocked this plane's copy first.
+                // The copy's existence is the claim, so nothing is counted twice.
+                db.ChangeTracker.Clear();
+                // Clearing the change tracker drops this plane's unsaved changes, so the next
+                // plane starts from a clean context.
+                _logger.LogWarning("Rent-out of {Registration} to {Renter} lost to a concurrent stock; skipped",
+                    d.Registration, d.RentedOutTo);
+            }
+        }
     }
 }

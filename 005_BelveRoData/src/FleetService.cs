@@ -233,7 +233,7 @@ public sealed partial class FleetService : IFleetService
         var typeCosts = economy.CostsFor(type.JetCardName);
         return AircraftMarket.Value(new TypePrices(
                 type.JetCardPriceMillionsUsd.GetValueOrDefault() * 1_000_000m,
-                type.SoldNew, typeCosts?.MarketValueUsd ?? 0m,
+                type.InProduction == "Yes", typeCosts?.MarketValueUsd ?? 0m,
                 typeCosts is { MarketValueAgeYears: > 0 } ? typeCosts.MarketValueAgeYears : options.MedianAgeYears,
                 options.YearlyValueLossPastMiddle(type)),
             AgeYears(yearBuilt, nowUtc, joinedUtc), hours, condition, options,
