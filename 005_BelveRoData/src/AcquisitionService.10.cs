@@ -34,15 +34,15 @@ public sealed partial class AcquisitionService : IAcquisitionService
                         // Only deals still in talks whose closing time is not after now are
                         // settled. A missing deal, or one that closes later, returns 0 without
                         // writing anything.
-                        if (deal is null || deal.Status != OperatorDealStatus.InTalks || deal.ClosesUtc > now)
+                        if (deal is null || deal.Status != OperatorDealStatus.UnderOffer || deal.ClosesUtc > now)
                             return 0;
                         var company = await db.Companies.SingleAsync(ct);
                         var op = await db.Operators.Include(o => o.Fleet).FirstOrDefaultAsync(o => o.Id == deal.OperatorId, ct);
                         decimal price = deal.PriceUsd ?? 0m, deposit = deal.DepositUsd ?? 0m;
                         // The seller counts as gone when it no longer exists, was already bought,
-                        // or has folded. A folded seller still completes a deal of Sale kind. The
+                        // or has folded. A folded seller still completes a deal of Estate kind. The
                         // deposit comes back as a positive ledger entry before the deal is failed.
-                        if (op is null || op.AcquiredByCompanyId is not null || (op.FoldedUtc is not null && deal.Kind != OperatorDealKind.Sale))
+                        if (op is null || op.AcquiredByCompanyId is not null || (op.FoldedUtc is not null && deal.Kind != OperatorDealKind.Estate))
                         {
                             if (deposit > 0m)
                                 Book(db, company.Id, now, LedgerCategory.Acquisition, deposit, $"Deposit back: {deal.OperatorName} closed before its sale");
@@ -54,11 +54,11 @@ public sealed partial class AcquisitionService : IAcquisitionService
                         // An empty or missing BookJson leaves book null, so lease principals below
                         // fall back to 0.
                         var book = deal.BookJson is { Length: > 0 } json ? JsonSerializer.Deserialize<AcquisitionBook>(json) : null;
-                        // For Sale deals, lotOf holds the registrations listed in the book (an
+                        // For Estate deals, lotOf holds the registrations listed in the book (an
                         // empty set with no book), so only those aircraft are paid for. Other
                         // kinds leave lotOf null, so no aircraft are bought and only the seller's
                         // aircraft with a monthly charge come over, as lease takeovers.
-                        var lotOf = deal.Kind != OperatorDealKind.Sale
+                        var lotOf = deal.Kind != OperatorDealKind.Estate
                             ? null
                             : book?.Fleet.Select(b => b.Registration).ToHashSet() ?? new HashSet<string>();
                         var workCraft = op.Fleet.Where(a => lotOf is not null && lotOf.Contains(a.Registration))
@@ -68,9 +68,9 @@ public sealed partial class AcquisitionService : IAcquisitionService
                             : new List<OperatorAircraft>();
                         // shares lines up index by index with workCraft, which is why both follow
                         // registration order before cashOf pairs them. The shares split the price
-                        // using each aircraft's work weight and the deal's work amount.
-                        var weights = workCraft.Select(a => WorkWeight(a, now)).ToList();
-                        var shares = weights.Count == 0 ? Array.Empty<decimal>() : Acquisitions.Shares(weights, price, deal.WorkUsd ?? 0m).Cash;
+                        // using each aircraft's value in the book and the deal's work amount.
+                        var weights = workCraft.Select(a => book!.Fleet.First(b => b.Registration == a.Registration).Value).ToList();
+                        var shares = weights.Count == 0 ? Array.Empty<decimal>() : Acquisitions.Shares(weights, price, deal.WorkUsd).FleetShares;
                         var cashOf = workCraft.Select((a, i) => (a.Id, shares[i])).ToDictionary(x => x.Id, x => x.Item2);
                         decimal assetSum = cashOf.Values.Sum();
                         // Whatever the aircraft shares do not cover is the price of the business
@@ -264,7 +264,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                             if (had is { IsDormant: true } || _rolls.Percent() < _options.Clients.LookingPercent)
                             {
                                 client.LookingUntilUtc = now.AddDays(_books.RegularsLookingDays
-                                    * ClientStyles.Effect(client, "Allegiance", "Looking", _styles, now: now));
+                                    * ClientStyles.Effect(client, "Allegiance", "Looking", _styles, at: now));
                                 looking++;
                                 continue;
                             }
@@ -290,7 +290,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                             {
                                 ClientId = client.Id,
                                 CompanyId = company.Id,
-                                Kind = ClientHistoryKind.Assigned,
+                                Kind = ClientHistoryKind.CameWith,
                                 AtUtc = now,
                                 Line = $"Came with {op.Name}",
                             });
@@ -322,7 +322,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                         // The Company filter is ignored so that undercut plays from every company
                         // against this seller are withdrawn, not only the current company's.
                         var plays = await db.UndercutPlays.IgnoreQueryFilters(["Company"])
-                            .Where(p => p.OperatorId == op.Id && (p.Status == UndercutStatus.Watching || p.Status == UndercutStatus.Poaching))
+                            .Where(p => p.OperatorId == op.Id && p.Status == UndercutStatus.Open)
                             .ToListAsync(ct);
                         foreach (var p in plays)
                         {
@@ -333,11 +333,11 @@ public sealed partial class AcquisitionService : IAcquisitionService
                         // Rival offers still being watched are likewise withdrawn across all
                         // companies.
                         var sent = await db.RivalOffers.IgnoreQueryFilters(["Company"])
-                            .Where(o => o.OperatorId == op.Id && o.Status == RivalOfferStatus.Watching)
+                            .Where(o => o.OperatorId == op.Id && o.Status == RivalOfferStatus.Open)
                             .ToListAsync(ct);
                         foreach (var o in sent)
                         {
-                            o.Status = RivalOfferStatus.Withdrawn;
+                            o.Status = RivalOfferStatus.Lapsed;
                             o.AnsweredUtc = now;
                         }
                         // The FBO's earliest unsold owner is warned that the tenant has left. The

@@ -29,7 +29,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
 
         // An ask that expires exactly now already counts as expired, the same boundary
         // AnswerCounterAsync uses to close it.
-        if (deal.Status != OperatorDealStatus.UnderOffer || deal.AskUsd is null || deal.AskExpiresUtc <= now)
+        if (deal.Status != OperatorDealStatus.Asked || deal.AskUsd is null || deal.AskExpiresUtc <= now)
             return new(false, "There is no ask to counter.");
 
         if (deal.Kind == OperatorDealKind.Estate)
@@ -52,8 +52,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         if (subject is null)
             return new(false, "That operator has gone.");
 
-        // An operator with no Health is scored as 0.
-        var odds = Acquisitions.CounterOdds(price, deal.AskUsd.Value, Parts(deal), subject.Health ?? 0, _options, Ties);
+                var odds = Acquisitions.CounterOdds(price, deal.AskUsd.Value, Parts(deal), subject.Health, _options, Ties);
 
         deal.Status = OperatorDealStatus.Countered;
         deal.CounterUsd = price;
@@ -72,15 +71,15 @@ public sealed partial class AcquisitionService : IAcquisitionService
         var deal = await db.OperatorDeals.FirstOrDefaultAsync(d => d.Id == dealId, ct);
 
         // Returns 0 when there is nothing to close, including countered deals, which are not
-        // Offered.
-        if (deal is null || deal.Status != OperatorDealStatus.UnderOffer || deal.AskExpiresUtc > now)
+        // Asked.
+        if (deal is null || deal.Status != OperatorDealStatus.Asked || deal.AskExpiresUtc > now)
             return 0;
 
         var company = await db.Companies.SingleAsync(ct);
 
         await EstateUnsoldAsync(db, deal, now, ct);
 
-        return await EndAsync(db, company, deal, OperatorDealStatus.Lost,
+        return await EndAsync(db, company, deal, OperatorDealStatus.Lapsed,
             deal.Kind == OperatorDealKind.Estate
                 ? $"{deal.OperatorName}'s estate went unsold to you: its aircraft go on sale one by one."
                 : $"{deal.OperatorName}'s ask lapsed: you didn't take it in time.",

@@ -110,7 +110,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                 OperatorName = op.Name,
                 RegionId = op.RegionId,
                 Kind = OperatorDealKind.Estate,
-                Status = OperatorDealStatus.UnderOffer,
+                Status = OperatorDealStatus.Asked,
                 ApproachedUtc = now,
                 AskUsd = ask,
                 FleetValueUsd = ask,

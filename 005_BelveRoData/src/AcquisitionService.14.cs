@@ -23,13 +23,13 @@ public sealed partial class AcquisitionService : IAcquisitionService
 		await using (var db = await _saves.CreateDbContextAsync(ct))
 			due = await db.OperatorDeals.IgnoreQueryFilters(["Company"])
 			    .AsNoTracking()
-			    .Where(d => (d.Status == OperatorDealStatus.Created
+			    .Where(d => (d.Status == OperatorDealStatus.Approached
 			                && d.AnswerDueUtc <= now)
-			           || (d.Status == OperatorDealStatus.Costed
+			           || (d.Status == OperatorDealStatus.Countered
 			               && d.CounterDueUtc <= now)
 			           || (d.Status == OperatorDealStatus.Asked
 			               && d.AskExpiresUtc <= now)
-			           || (d.Status == OperatorDealStatus.Closed
+			           || (d.Status == OperatorDealStatus.UnderOffer
 			               && (d.ClosesUtc <= now
 			                   || (d.RemindedUtc == null
 			                       && d.ClosesUtc <= remindFrom))))
@@ -52,12 +52,12 @@ public sealed partial class AcquisitionService : IAcquisitionService
 				// Accepted deals not yet closed fall to the default branch, the reminder case.
 				settled += deal.Status switch
 				{
-					OperatorDealStatus.Created => await AnswerAsync(deal.Id, now, ct),
-					OperatorDealStatus.Costed => await AnswerCounterAsync(deal.Id, now, ct),
-					OperatorDealStatus.Asked => await LapseAsync(deal.Id, now, ct),
-					OperatorDealStatus.Closed when deal.ClosesUtc <= now =>
-						await CloseAsync(deal.Id, now, ct),
-					_ => await RemindAsync(deal.Id, now, ct)
+					OperatorDealStatus.Approached => await AnswerAsync(deal.Id, now, ct),
+					OperatorDealStatus.Countered => await SellCounterAcceptAsync(deal.Id, now, ct),
+					OperatorDealStatus.Asked => await AnswerCounterAsync(deal.Id, now, ct),
+					OperatorDealStatus.UnderOffer when deal.ClosesUtc <= now =>
+						await AskAsync(deal.Id, now, ct),
+					_ => await DueSoonAsync(deal.Id, now, ct)
 				};
 			}
 			catch (Exception ex) when (ex is not OperationCanceledException)

@@ -32,10 +32,10 @@ public sealed partial class AcquisitionService : IAcquisitionService
         var deposit = d.DepositUsd;
         if (price is { } p)
         {
-            // A stored deposit is kept as it is. Otherwise a Rescue deal has none and a purchase
+            // A stored deposit is kept as it is. Otherwise an Estate deal has none and a purchase
             // gets a computed one, which is shown here but never written back to the row.
-            deposit ??= d.Kind == OperatorDealKind.Rescue ? 0m : Acquisitions.Deposit(p, _options);
-            var shares = FleetShares(book, p, d.WorkUsd ?? 0m);
+            deposit ??= d.Kind == OperatorDealKind.Estate ? 0m : Acquisitions.Deposit(p, _options);
+            var shares = FleetShares(book, p, d.WorkUsd);
             // The two calls differ only in the financed flag, giving the cash due both without and
             // with loans.
             cashDue = Acquisitions.CashDue(p, deposit.Value, shares, false, _fleetOptions.LoanDownPaymentPercent);
@@ -56,7 +56,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
     /// <summary>
     /// Missing parts count as zero: a fleet of 2,000,000 with no work recorded gives 2,000,000.
     /// </summary>
-    private static decimal Parts(OperatorDeal d) => (d.FleetValueUsd ?? 0m) + (d.WorkUsd ?? 0m);
+    private static decimal Parts(OperatorDeal d) => d.FleetValueUsd + d.WorkUsd;
 
     private static decimal FleetShares(AcquisitionBook? book, decimal price, decimal work)
     {
@@ -75,8 +75,8 @@ public sealed partial class AcquisitionService : IAcquisitionService
         OperatorDealStatus.Approached => $"Asked whether it would sell: it answers by {Day(d.AnswerDueUtc ?? d.ApproachedUtc)}.",
         OperatorDealStatus.Asked => $"It asks {Usd(d.AskUsd ?? 0m)}, held until {Day(d.AskExpiresUtc ?? d.ApproachedUtc)}.",
         OperatorDealStatus.Countered => $"You countered at {Usd(d.CounterUsd ?? 0m)}: it answers by {Day(d.CounterDueUtc ?? d.ApproachedUtc)}.",
-        OperatorDealStatus.Priced => $"Under offer at {Usd(d.PriceUsd ?? 0m)}: it closes on {Day(d.ClosesUtc ?? d.ApproachedUtc)}.",
-        OperatorDealStatus.Bought => $"Bought for {Usd(d.PriceUsd ?? 0m)}.",
+        OperatorDealStatus.UnderOffer => $"Under offer at {Usd(d.PriceUsd ?? 0m)}: it closes on {Day(d.ClosesUtc ?? d.ApproachedUtc)}.",
+        OperatorDealStatus.Closed => $"Bought for {Usd(d.PriceUsd ?? 0m)}.",
         OperatorDealStatus.Declined => "It isn't for sale.",
         OperatorDealStatus.Failed => d.Note ?? "The closing failed: the deposit was the seller's.",
         OperatorDealStatus.Withdrawn => d.Note ?? "You walked away.",
@@ -89,7 +89,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         // Counts live aircraft the company holds outright or on finance; deleted ones are
         // excluded.
         var owned = await db.Aircraft.AsNoTracking()
-            .CountAsync(a => a.DeletedUtc == null && (a.Tenure == AircraftTenure.Owned || a.Tenure == AircraftTenure.Financed), ct);
+            .CountAsync(a => a.DeletedUtc == null && a.Tenure == AircraftTenure.Owned, ct);
         var days = (Now - company.CreatedUtc).TotalDays;
         var trips = await FinanceService.DeliveredTripsAsync(db, ct);
         return new BuyerFacts(days, trips, company.AverageReputation, owned, company.IsSandbox);
@@ -97,13 +97,13 @@ public sealed partial class AcquisitionService : IAcquisitionService
 
     /// <summary>
     /// Returns the first reason the operator can't be dealt with, or null if none applies.
-    /// AnswerAsync relies on the Health check here before it reads op.Health!.Value.
+    /// AnswerAsync reads op.Health once nothing here stands against the deal.
     /// </summary>
     private string? NotTrading(Operator op, DateTime now)
     {
         if (op.AcquiredByCompanyId is not null) return $"{op.Name} has been bought.";
         if (op.FoldedUtc is not null) return $"{op.Name} has closed.";
-        if (op.BooksFromUtc is not { } from || op.Health is null) return $"{op.Name} has no books to sell on yet.";
+        if (op.BooksFromUtc is not { } from) return $"{op.Name} has no books to sell on yet.";
         // If MinBookDays were 30 and the books start on Mar 1, the message names Mar 31 as the
         // first readable day.
         if ((now - from).TotalDays < _options.MinBookDays)
@@ -125,7 +125,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
             var op = await db.Operators.AsNoTracking().Include(o => o.Fleet).FirstOrDefaultAsync(o => o.Id == operatorId, ct);
             if (op is null) return new(false, "There is no such operator.");
             var facts = await FactsAsync(db, company, ct);
-            var problem = await ApproachProblemAsync(db, company, facts, Acquisitions.Gates(facts, _options), op, now, ct);
+            var problem = await BuyAsync(company, op, facts, Acquisitions.Gates(facts, _options), now, db, ct);
             if (problem is not null) return new(false, problem);
             var deal = new OperatorDeal
             {
@@ -133,7 +133,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
                 OperatorId = op.Id,
                 OperatorName = op.Name,
                 RegionId = op.RegionId,
-                Kind = OperatorDealKind.Purchase,
+                Kind = OperatorDealKind.GoingConcern,
                 Status = OperatorDealStatus.Approached,
                 ApproachedUtc = now,
                 AnswerDueUtc = Acquisitions.Within(now, _options.AnswerHours, _rolls.Percent() / 100),
@@ -157,8 +157,8 @@ public sealed partial class AcquisitionService : IAcquisitionService
         var deal = await db.OperatorDeals.FirstOrDefaultAsync(d => d.Id == dealId && d.CompanyId == company.Id, ct);
         if (deal is null || !OperatorDeal.Open.Contains(deal.Status))
             return new(false, "There is nothing to walk away from.");
-        // Only a Priced deal has paid a deposit; walking away at any earlier stage costs nothing.
-        var lost = deal.Status == OperatorDealStatus.Priced ? deal.DepositUsd ?? 0m : 0m;
+        // Only a deal under offer has paid a deposit; walking away at any earlier stage costs nothing.
+        var lost = deal.Status == OperatorDealStatus.UnderOffer ? deal.DepositUsd ?? 0m : 0m;
         // The operator is tracked here, so its cash gain is saved with the deal. With a deposit of
         // 150,000 its Cash rises by 150,000. If the operator row is gone, the deposit goes
         // nowhere.
@@ -183,12 +183,12 @@ public sealed partial class AcquisitionService : IAcquisitionService
         var op = await db.Operators.Include(o => o.Fleet).FirstOrDefaultAsync(o => o.Id == deal.OperatorId, ct);
         if (op is null || NotTrading(op, now) is not null)
             return await EndAsync(db, company, deal, OperatorDealStatus.Lapsed, $"{deal.OperatorName} is no longer trading: there is nothing to buy.", now, ct);
-        var health = op.Health!.Value;
+        var health = op.Health;
         // A roll at or above the willingness percent declines. With willingness 35, a roll of 40
         // declines and a roll of 20 goes on to an ask.
         if (_rolls.Percent() >= Acquisitions.WillingPercent(health, await StandingAsync(db, company.Id, op.Id, now, ct), _options))
             return await EndAsync(db, company, deal, OperatorDealStatus.Declined, $"{op.Name} isn't for sale. You can ask again from {now.AddDays(_options.DeclinedCooldownDays).ToString("MMM d", CultureInfo.InvariantCulture)}.", now, ct);
-        var (book, parts) = await BookAsync(db, op, company, now, ct);
+        var (book, parts) = await AcquisitionBookAsync(db, company, op, now, ct);
         deal.Status = OperatorDealStatus.Asked;
         deal.AskUsd = parts.Ask;
         deal.FleetValueUsd = parts.Fleet;

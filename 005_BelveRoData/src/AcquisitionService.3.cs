@@ -2,10 +2,9 @@
  * Values a collapsed operator's aircraft lot and sells it to a buying company. BuyEstateAsync
  * checks that the deal is still approached and loads the operator, company and lot. It works out
  * the cash due from the stored book and claims the deal with a conditional update. OpenEstateAsync
- * then logs the estate and turns each listed aircraft into an owned fleet row. EstateBook builds
- * the book that gets logged, and EstatePricesAsync reads the newest stored book back as prices by
- * registration. BackToAskAsync resets a deal to the approach list, and EstateUnsoldAsync frees the
- * operator's regular clients once no other live deal remains for that operator.
+ * then logs the estate and turns each listed aircraft into an owned fleet row. EstatePricesAsync
+ * reads the newest stored book back as prices by registration. (EstateBook, BackToAskAsync and
+ * EstateUnsoldAsync moved to AcquisitionService.Estate.cs.)
  */
 using System.Text.Json;
 using Microsoft.EntityFrameworkCore;
@@ -101,31 +100,6 @@ public sealed partial class AcquisitionService : IAcquisitionService
         return true;
     }
 
-    /// <summary>The estate's book, for capital and the desk: what the lot is worth on the books.</summary>
-    private static AcquisitionBook EstateBook(Operator op, IReadOnlyList<EstateItem> lot, EconomyOptions economy, FleetOptions fleetOptions, DateTime now, int regulars)
-    {
-        // Crew needs are worked out per aircraft type and summed below into the book's captain and
-        // first-officer totals.
-        var crew = lot.Select(i => Acquisitions.CrewFor(i.Type, economy.CostsFor(i.Type.JetCardName))).ToList();
-        // Book rows list each aircraft as not owned, with no monthly charge, and with the item's
-        // Price as both value and asked price.
-        var fleetRows = lot.Select(i => new AcquisitionAircraft(
-            i.Craft.Registration, i.Craft.TypeName, i.Type.DisplayName,
-            i.Craft.LocationIcao.Length > 0 ? i.Craft.LocationIcao : op.HomeIcao,
-            Owned: false, i.Price, AskedPrice: i.Price, Variant: false, MonthlyCharge: 0m)).ToList();
-        // The asking total is the summed computed value scaled by SalePercentOfValue. For example,
-        // 2,345,600 at 80 percent gives 1,876,480, which RoundTo then brings to a multiple of
-        // 1,000.
-        var computed = lot.Select(i => FleetService.ValueOf(i.Type, i.Craft.YearBuilt, i.Craft.AirframeHours,
-            fleetOptions.RentalAircraftCondition, economy, fleetOptions, now, default)).Sum();
-        // Math.Round(op.Cash, 0) rounds to whole dollars, and by default it sends a midpoint such
-        // as 0.5 to the even neighbour.
-        return new AcquisitionBook(Math.Round(op.Cash, 0), 0m, 0m, 0, op.UtilizationPercent, op.Health, regulars,
-            0, 0, Array.Empty<string>(), fleetRows,
-            crew.Sum(c => c.Captains), crew.Sum(c => c.FirstOfficers),
-            AircraftMarket.RoundTo(computed * (decimal)fleetOptions.SalePercentOfValue / 100m, 1000m));
-    }
-
     /// <summary>The asking prices of an estate, by registration — the aircraft it owns.</summary>
     /// <remarks>
     /// Each estate deal carries the whole lot and its asking prices (the desk bank's
@@ -210,60 +184,5 @@ public sealed partial class AcquisitionService : IAcquisitionService
         if (financed)
             note += $" The seller holds a {AcquisitionBook.MoneyFormat(deal.PriceUsd!.Value)} loan from the deposit; several sellers line up like debenture holders, and a default hands the estate back — and the loans.";
         return new(AcquisitionOutcome.Accepted, message, note);
-    }
-
-    /// <summary>Refunds a buyer's deposit, or withdraws an estate.</summary>
-    /// <remarks>
-    /// The prospect returns to the approach list: the civilians recover while the
-    /// operator is owned — the regulars wait for a call on the company — so one buyer
-    /// backing out doesn't leave the estate stranded. An estate goes back to the sale
-    /// agreements, its price held against a buyer who quits without paying.
-    /// </remarks>
-    private async Task BackToAskAsync(Guid dealId, CancellationToken ct)
-    {
-        // Works in its own context from _saves, independent of any caller's context.
-        await using var db = await _saves.CreateDbContextAsync(ct);
-        // The Company filter is lifted so the deal is found whoever holds it; an unknown id simply
-        // returns.
-        var deal = await db.OperatorDeals.IgnoreQueryFilters(["Company"]).FirstOrDefaultAsync(d => d.Id == dealId, ct);
-        if (deal == null)
-            return;
-        // Clears every field that BuyEstateAsync sets, along with the note, so the deal looks
-        // freshly approached again.
-        deal.Status = OperatorDealStatus.Approached;
-        deal.PriceUsd = null;
-        deal.DepositUsd = null;
-        deal.Financed = false;
-        deal.ClosesUtc = null;
-        deal.EndedUtc = null;
-        deal.Note = null;
-        // CancellationToken.None means a cancelled request still saves the reset once the fields
-        // have been cleared.
-        await db.SaveChangesAsync(CancellationToken.None);
-    }
-    /// <summary>Closes the approach list when the estate is withdrawn or left unsold.</summary>
-    /// <remarks>The estate held the list open until it sold — a withdrawal releases it.
-    /// That state follows the <em>region</em> now, not the operator: only a withdrawal
-    /// that leaves no other estate on the coast releases it.</remarks>
-    private async Task EstateUnsoldAsync(SaveDbContext db, OperatorDeal deal, DateTime now, CancellationToken ct)
-    {
-        // Deals of any other kind leave the clients alone.
-        if (deal.Kind != OperatorDealKind.Estate)
-            return;
-        // Any other deal for the same operator that is Approached, Sold or Closed keeps the
-        // regulars attached.
-        if (await db.OperatorDeals.IgnoreQueryFilters(["Company"])
-            .AnyAsync(d => d.OperatorId == deal.OperatorId && d.Id != deal.Id
-                && (d.Status == OperatorDealStatus.Approached || d.Status == OperatorDealStatus.Sold || d.Status == OperatorDealStatus.Closed), ct))
-            return;
-        // The changes are made on tracked clients only; they persist when the caller's context is
-        // saved.
-        foreach (var client in await db.Clients.Where(c => c.UsualOperatorId == deal.OperatorId).ToListAsync(ct))
-        {
-            client.UsualOperatorId = null;
-            // With RegularsLookingDays at 30, a client freed now keeps looking until now plus 30
-            // days.
-            client.LookingUntilUtc = now.AddDays(_books.RegularsLookingDays);
-        }
     }
 }

@@ -40,7 +40,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         // A standing estate that's sold to somebody else is sold to nobody else: there is
         // only one of it to buy.
         if (deal.Kind == OperatorDealKind.Estate)
-            return await BuyEstateAsync(db, deal, financed, now, ct);
+            return await BuyAsync(db, deal, financed, now, ct);
 
         // An ask whose expiry is exactly now already counts as expired; the price comes from
         // AskUsd here.

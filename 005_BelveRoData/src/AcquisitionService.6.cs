@@ -29,7 +29,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
             .FirstOrDefaultAsync(o => o.Id == deal.OperatorId, ct);
         if (op is null || NotTrading(op, now) is not null)
         {
-            return await EndAsync(db, company, deal, OperatorDealStatus.Unmatched,
+            return await EndAsync(db, company, deal, OperatorDealStatus.Failed,
                 $"{deal.OperatorName} is no longer trading: there is nothing to buy.",
                 now, ct, "answer");
         }
@@ -54,7 +54,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         {
             // The counter was turned down and its ask has ended;
             // this buyer will not come up off an ended price.
-            return await EndAsync(db, company, deal, OperatorDealStatus.Unmatched,
+            return await EndAsync(db, company, deal, OperatorDealStatus.Failed,
                 $"{op.Name} turned down your counter, and its ask has ended.", now, ct, "answer");
         }
         else

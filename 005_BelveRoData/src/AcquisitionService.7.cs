@@ -62,10 +62,10 @@ public sealed partial class AcquisitionService : IAcquisitionService
             openCount,
             lastEnded,
             captured,
-            walkAwayUtc: lastWalkedAway?.AddDays(_options.DeclinedCooldownDays),
-            recentlyDeclined: inTalksElsewhere,
+            declinedUntilUtc: lastWalkedAway?.AddDays(_options.DeclinedCooldownDays),
+            underOfferToOther: inTalksElsewhere,
             now,
             _options,
-            reAskUtc: lastAsked?.AddDays(_options.ReaskCooldownDays));
+            askAgainUtc: lastAsked?.AddDays(_options.ReaskCooldownDays));
     }
 }

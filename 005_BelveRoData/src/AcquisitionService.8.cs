@@ -53,7 +53,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
 
         var asked = lit.Sum(c => c.all);
         var standing = await StandingAsync(db, company.Id, op.Id, now, ct);
-        var result = Acquisitions.Ask(asked, bv, op.Health.GetValueOrDefault(), standing, _options, Ties);
+        var result = Acquisitions.Ask(asked, bv, op.Health, standing, _options, Ties);
 
         // Shares is skipped for an empty list, and its result follows lit's order, so shares[t]
         // belongs to lit[t].
@@ -79,9 +79,9 @@ public sealed partial class AcquisitionService : IAcquisitionService
         // Only the "Company" query filter is dropped; kept contracts end more than seven days
         // after now.
         var next = (await db.Contracts.AsNoTracking().IgnoreQueryFilters(["Company"])
-                .Where(c => c.OperatorId == op.Id && c.Status == ContractStatus.Signed && c.EndsUtc > weekOut)
+                .Where(c => c.OperatorId == op.Id && c.Status == ContractStatus.Active && c.EndsUtc > weekOut)
                 .ToListAsync(ct))
-            .Select(ContractTemplates.Period).ToList();
+            .Select(c => $"{c.ClientCompany ?? c.Kind.ToString()} {c.OriginIcao}-{c.DestinationIcao} until {c.EndsUtc:MMM yyyy}").ToList();
 
         var cash = Math.Round(op.Cash);
         var then = Math.Round(OperatorBooks.Fade(
@@ -101,5 +101,23 @@ public sealed partial class AcquisitionService : IAcquisitionService
             fleet, crew.Sum(c => c.Captains), crew.Sum(c => c.FirstOfficers),
             AircraftMarket.RoundTo(lit.Sum(c => c.all) * (decimal)_fleetOptions.SalePercentOfValue / 100m, 1000m));
         return (book, result);
+
+        // An airframe with its type and its value at the fallback condition the operators' frames carry.
+        (OperatorAircraft a, AircraftType? t, decimal all) Value(OperatorAircraft a, DateTime now, HashSet<Guid> busy,
+            Dictionary<string, AircraftType> types)
+        {
+            var t = types.GetValueOrDefault(a.TypeName);
+            return (a, t, t is null ? 0m : FleetService.ValueOf(t, a.YearBuilt, a.AirframeHours,
+                _fleetOptions.RentalAircraftCondition, _economy, _fleetOptions, now));
+        }
+
+        // One row of the book's fleet: busy if held by a trip or a subcharter, its share of the ask, leased when it carries a monthly charge.
+        AcquisitionAircraft Cell(OperatorAircraft a, AircraftType? t, decimal all) =>
+            new(a.Registration, a.TypeName, t?.DisplayName ?? a.TypeName, a.LocationIcao, busy.Contains(a.Id), all,
+                share.TryGetValue(a.Id, out var s) ? s : null, a.MonthlyCharge > 0m, a.MonthlyCharge);
+
+        // The crew an airframe of the type needs.
+        CrewToMake Crew(OperatorAircraft a, AircraftType? t) =>
+            t is null ? new CrewToMake(0, 0) : Acquisitions.CrewFor(t, _economy.CostsFor(t.JetCardName));
     }
 }

@@ -20,7 +20,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         CancellationToken ct = default)
     {
         // An ask expiring exactly at now already counts as lapsed, because the check is <=.
-        if (deal.Status != OperatorDealStatus.Approached || deal.AskUsd is not { } usd || deal.AskExpiresUtc <= now)
+        if (deal.Status != OperatorDealStatus.Asked || deal.AskUsd is not { } usd || deal.AskExpiresUtc <= now)
             return new AcquisitionResult(false, "The estate is no longer for sale.");
 
         // Re-read under the write lock — a cached ask can lapse or be taken.
@@ -44,10 +44,10 @@ public sealed partial class AcquisitionService : IAcquisitionService
         deal.ClosesUtc = now;
         await db.SaveChangesAsync(ct);
         // The exception is rethrown after BackToAskAsync, so callers still see the failure.
-        try { await CloseAsync(deal.Id, now, ct); }
+        try { await AskAsync(deal.Id, now, ct); }
         catch (Exception) { await BackToAskAsync(deal.Id, ct); throw; }
 
-        // A new context reads the deal as CloseAsync left it, not the copy tracked by db.
+        // A new context reads the deal as AskAsync left it, not the copy tracked by db.
         await using var db2 = await _saves.CreateDbContextAsync(ct);
         var won = await db2.OperatorDeals.AsNoTracking().FirstAsync(d => d.Id == deal.Id, ct);
         // A losing rival gets nothing — and a live ask is no longer for sale.
@@ -56,7 +56,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
             var op = stored;
             // Ignoring the "Company" filter reaches rival companies' asks too.
             foreach (var ask in await db2.OperatorDeals.IgnoreQueryFilters(["Company"])
-                .Where(d => d.OperatorId == deal.OperatorId && d.Id != deal.Id && d.Status == OperatorDealStatus.Approached)
+                .Where(d => d.OperatorId == deal.OperatorId && d.Id != deal.Id && d.Status == OperatorDealStatus.Asked)
                 .ToListAsync(ct))
             {
                 ask.Status = OperatorDealStatus.Lapsed;

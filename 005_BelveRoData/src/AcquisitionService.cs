@@ -351,7 +351,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
         // why a new approach is or is not possible.
         var problem = deal is not null && OperatorDeal.Open.Contains(deal.Status)
             ? null
-            : await ApproachProblemAsync(db, company, facts, gates, op, now, ct);
+            : await BuyAsync(company, op, facts, gates, now, db, ct);
 
         // You can own more than your crews fly (AI crews, M13); the hint names the cap someone will hit.
         string? cap = null;
