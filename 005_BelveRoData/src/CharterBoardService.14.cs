@@ -39,12 +39,12 @@ public sealed partial class CharterBoardService : ICharterBoardService
         if (archetypes.Count == 0) return null;
         var world = new Core.Clients.ClientWorld(
             geo.Usable, geo.Curated, data.Teams, archetypes,
-            LoadNames(), _options.Clients, null, null,
-            institutions: data.Institutions, null, null,
-            nameFor: ClientNamer(), cities: Core.Clients.ClientWorld.CitiesOf(data.Regions),
-            characterInterests: geo.Characters, characterWorlds, characterRoster,
-            culture: Culture(), rhythmCulture: _options.Rhythm.Culture,
-            archetypeCatalog: data.Archetypes);
+            LoadNames(), _options.Clients,
+            Institutions: data.Institutions,
+            Namer: ClientNamer(), CityOfAirport: Core.Clients.ClientWorld.CitiesOf(data.Regions),
+            Characters: geo.Characters,
+            Culture: Culture(), CultureOptions: _options.Rhythm.Culture,
+            WorldArchetypes: data.Archetypes);
         var existing = await save.Clients.Where(c => c.RegionId == region.Id)
             .Select(c => new { c.Name, c.Company }).ToListAsync(ct);
         // Names and companies already used in the region are passed as case-insensitive sets, so
@@ -74,7 +74,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var since = states.Select(s => s.AdvancedUtc).DefaultIfEmpty(now).Min();
         var rows = await save.Trips.AsNoTracking()
             .Where(t => t.RegionId != null && t.CompanyId != null && t.AcceptedUtc > since
-                && t.TenderKind == RequestKind.Direct && !t.IsFreelance && !t.IsFerry
+                && t.TenderKind == TenderKind.None && !t.IsFreelance && !t.IsFerry
                 && !t.DirectToPlayer)
             .Select(t => new { t.RegionId, t.AcceptedUtc })
             .ToListAsync(ct);

@@ -101,7 +101,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 {
                     ClientId = p.ClientId, Kind = ClientHistoryKind.ProjectCompleted, AtUtc = now, Line = line, Data = ProjectData(p)
                 });
-                await ClientStateWrites.BeginAsync(save, p.ClientId, "Celebrating", $"Celebrating {p.Title}", now, ClientStatesOptions,
+                await ClientStateWrites.BeginAsync(save, [p.ClientId], "Celebrating", $"Celebrating {p.Title}", now, ClientStatesOptions,
                     ct);
                 // The notice key is the project id in "N" format (32 hex digits, no hyphens)
                 // followed by ":done".

@@ -23,7 +23,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
         // Every flying leg, in every company. The leg's crew and trip are read from its companion rows.
         var legs = await save.CrewLegs.IgnoreQueryFilters(["Company"]).AsNoTracking()
-            .Where(l => l.Phase == CrewPhase.InAir).ToListAsync(ct);
+            .Where(l => l.Phase == CrewLegPhase.Airborne).ToListAsync(ct);
         // With nothing in the air, the remaining queries are skipped.
         if (legs.Count == 0) return [];
 
@@ -35,7 +35,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             .Select(c => new { c.Id, c.Name, c.AirlineCode, c.RankingsHidden, c.IsSandbox })
             .ToListAsync(ct);
         var companyName = companies.ToDictionary(c => c.Id, c => c.Name);
-        var companyTag  = companies.ToDictionary(c => c.Id, c => rankings.IsUnranked(c.AirlineCode, c.RankingsHidden, c.IsSandbox));
+        var companyTag  = companies.ToDictionary(c => c.Id, c => c.RankingsHidden || c.IsSandbox ? null : c.AirlineCode);
 
         var tripIds = legs.Select(l => l.TripId).Distinct().ToList();
         var tripPax = await save.Trips.IgnoreQueryFilters(["Company"]).AsNoTracking()
@@ -85,8 +85,8 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 leg.FromIcao, position.ToIcao,
                 position.Latitude, position.Longitude, position.HeadingDeg,
                 occupied.Contains(leg.TripLegId) ? tripPax.GetValueOrDefault(leg.TripId) : 0,
-                position.LandsUtc, IsAi: true,
-                Unrankable: companyTag.GetValueOrDefault(leg.CompanyId), null));
+                position.LandsUtc, Crew: true,
+                CompanyCode: companyTag.GetValueOrDefault(leg.CompanyId)));
         }
 
         // Flights keep the order in which the legs were read.

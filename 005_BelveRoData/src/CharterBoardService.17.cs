@@ -46,7 +46,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                         // A client whose LifeMonthUtc falls in an earlier month passes, and one
                         // already stamped with the current month is skipped. DistinctBy keeps the
                         // first of any duplicate Ids, so a client listed twice is drawn once.
-                        List<Client> lives = [.. clients.Where(c => ClientLifeEvents.MonthStart(c.LifeDrawnUtc.UtcDateTime) < month)
+                        List<Client> lives = [.. clients.Where(c => ClientLifeEvents.MonthStart(c.LifeDrawnUtc ?? DateTime.MinValue) < month)
                             .DistinctBy(c => c.Id)];
                         if (lives.Count > 0)
                         {
@@ -59,8 +59,8 @@ public sealed partial class CharterBoardService : ICharterBoardService
                             // cross-region lookup by region id, and a check for whether the
                             // client's Id is in inTheWorks.
                             LifeEventInputs inputs = new(world,
-                                (c, rnd) => ClientLifeEvents.RandomOrigin(geo, origins, regionOf(c.HomeIcao), rnd),
-                                code => CrossRegionOf(byId, code),
+                                (c, rnd) => HomeInRegion(geo, origins, byId.GetValueOrDefault(c.RegionId), c.HomeIcao, rnd),
+                                code => regionOf.GetValueOrDefault(code)!,
                                 c => inTheWorks.Contains(c.Id));
                             List<(Client, LifeChange)> lifeChanges = [];
                             List<(Client, IReadOnlyList<DateTime>)> projStarts = [];
@@ -149,7 +149,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
                                 if (change.Kind == ClientHistoryKind.AgreementSigned)
                                 {
-                                    await WriteStateDatesAsync(save, c, now, ct);
+                                    await PlaceStateAgendasAsync(c, now, save, ct);
                                 }
 
                                 // The pattern binds as Kind is (Moved or Retired), so cancels run
@@ -164,7 +164,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                                     // which becomes a subquery inside the trip filter.
                                     IQueryable<Guid?>? business = change.Kind != ClientHistoryKind.Retirement ? null
                                         : save.ClientAgendaEntries
-                                            .Where(e => e.ClientId == clientId && e.Kind == AgendaEntryKind.Work)
+                                            .Where(e => e.ClientId == clientId && e.Kind == AgendaKind.Business)
                                             .Select(e => (Guid?)e.Id);
                                     string? oldHome = change.OldHomeIcao;
                                     // The Company query filter is ignored, so trips under every

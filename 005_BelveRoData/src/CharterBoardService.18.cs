@@ -36,9 +36,9 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // The client data may be null, in which case institutions and teams become empty lists and
         // region stays null.
         var data = LoadClientData();
-        var institutions = data?.Institutions.Where(i => i.AirportIcao?.DestinationIcao == icao).ToList()
+        var institutions = data?.Institutions.Where(i => i.AirportIcao == icao).ToList()
             ?? new List<Institution>();
-        var teams = data?.Teams.Where(t => t.AirportIcao?.DestinationIcao == icao).ToList()
+        var teams = data?.Teams.Where(t => t.AirportIcao == icao).ToList()
             ?? new List<Team>();
 
         var regionId = await RegionIdAsync(icao, ct);

@@ -50,7 +50,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var trips = _options.Clients.EventTrips;
         // For example, a WindowDays of 2.5 gives Ceiling 3, plus 1, so finals from today through
         // today plus 4 days are listed.
-        var finals = (await _events.ListAsync(day, day.AddDays((int)Math.Ceiling(trips.WindowDays) + 1), ct)).Where(e => e.Final && geo.Usable.ContainsKey(e.AirportIcao)).ToList();
+        var finals = (await _events.ListAsync(day, day.AddDays((int)Math.Ceiling(trips.WindowDays) + 1), ct)).Where(e => ClientLife.IsFinal(e.Stage) && e.AirportIcao is not null && geo.Usable.ContainsKey(e.AirportIcao)).ToList();
 
         if (finals.Count == 0)
         {
@@ -158,7 +158,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 var found = await save.ClientAgendaEntries.FirstOrDefaultAsync(x => x.ClientId == c.Id && x.EventId == e.Id && x.Status == 0, ct);
                 // A fresh entry is built in memory only and is never added to the context.
                 var agenda = found
-                    ?? new ClientAgendaEntry { ClientId = c.Id, Kind = AgendaKind.Game, Key = $"event:{e.Id}", Title = e.Name, OriginIcao = home, PlaceIcao = areneas.Icao, StartUtc = EventTrips.ArriveBy(e, trips), Importance = 4, Party = Math.Max(1, c.Profile.PartyMin), TripType = TripType.Ferry, EventId = e.Id };
+                    ?? new ClientAgendaEntry { ClientId = c.Id, Kind = AgendaKind.Game, Key = $"event:{e.Id}", Title = e.Name, OriginIcao = home, PlaceIcao = areneas.Icao, StartUtc = EventTrips.ArriveBy(e, trips), Importance = 4, Party = Math.Max(1, c.Profile.PartyMin), TripType = TripType.Sports, EventId = e.Id };
                 // Uses the region of the departure airport, or the client's own region if that
                 // airport has none.
                 var regionId = regionOf.GetValueOrDefault(home) ?? c.RegionId;

@@ -109,7 +109,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
     // What the board reads once and keeps; each is filled on first use.
     private WorldGeo? _geo;
-    private List<Airport>? _stopAirports;
+    private List<DestinationAirport>? _stopAirports;
     private string? _stopRoutesKey;
     private IReadOnlyDictionary<string, string>? _continents;
     private HolidayCalendar? _holidays;
@@ -260,9 +260,9 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // off the caller's thread, and the result is fixed by the geography and settings seen
             // on the first call.
             var search = _fuelStopRoutes.GetOrAdd(key,
-                _ => new Lazy<Task<bool>>(() => Task.Run(() => new StopRouter(geo, type).Routes(
-                    leg.FromIcao, leg.ToIcao, _options.FuelStops.MaxHops)
-                    .Where(r => FuelStops.Acceptable(leg.DistanceNm, r, _options.FuelStops)).Any())));
+                _ => new Lazy<Task<bool>>(() => Task.Run(() => geo.Usable.TryGetValue(leg.FromIcao, out var from)
+                    && FuelStops.Route(from, geo.Usable[leg.ToIcao], geo.Usable.Values, type, type.JetCardMinRunwayFt ?? 0,
+                        _options.FuelStops, _options.LongHaul.RouteSearches) is not null)));
             bool found;
             // Cancellation only abandons this wait: the search keeps running and stays cached for
             // a later call. Any other failure evicts the key so the next call searches again, then

@@ -26,10 +26,10 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var shares = new Dictionary<Guid, FirmShare>();
         // The board settings are read once; when they are absent or disabled the result is an
         // empty map.
-        var cb = board;
+        var cb = _accounts;
         if (cb is null || !cb.Enabled) return shares;
         // Mystery clients never get a firm or a share.
-        var withFirm = due.Where(x => x.Group != Categories.Mystery).ToList();
+        var withFirm = due.Where(x => x.Group == ClientGroup.Corporate).ToList();
         if (withFirm.Count == 0) return shares;
         // Look firms up by the company names the books report, not only the
         // linked id: a later sheet reset can re-draw the pool and leave a link
@@ -151,10 +151,10 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // The network members' trading locations, pooled for the wire.
         NetworkShare? netShareOf(Firm f) => f.NetworkId is { } nid && networks.TryGetValue(nid, out var m)
             ? new NetworkShare(nid,
-                m.Select(x => new Guid[] { x.Id, x.NetworkId })
-                 .ToList(),
-                m.Where(x => x.IsHeadOffice == true).Select(x => x.Id).FirstOrDefault(),
-                m.Select(x => (x.Id, x.HqIcao)).ToList())
+                m.Where(x => x.IsHeadOffice).Select(x => x.HqIcao).FirstOrDefault() ?? f.HqIcao,
+                f.IsHeadOffice,
+                m.Where(x => x.Id != f.Id).Select(x => x.HqIcao).ToList(),
+                cb.Networks)
             : null;
     }
 }

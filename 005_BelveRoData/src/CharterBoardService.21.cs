@@ -60,7 +60,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // The charter origins: every region the firm charters out of. No origins, no
         // forecast — there's nothing to fly from.
         var origins = regions
-            .Select(x => (region: x, airports: geo.Origins.Airports(x.Id, x.SearchRadiusKm)))
+            .Select(x => (region: x, airports: RegionOrigins(x, geo)))
             .Where(x => x.airports.Count > 0)
             .ToList();
         // Returning here means an empty or airport-less region list never opens a database
@@ -74,7 +74,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         int span = Math.Max(1, forecastOn.Days);
         // fromDay keeps only the date part of now. For example, a span of 7 with a lift window of
         // 2.5 days gives windowEnd = fromDay + 7 + 3 + 1 = fromDay + 11; events are read from
-        // fromDay − 1 to that day, and only those reaching beyond their own country are kept.
+        // fromDay − 1 to that day, and only those that can be placed are kept.
         DateOnly fromDay = DateOnly.FromDateTime(now);
 
         // The calendar is keyed by upper-cased country code and is looked up per origin in the
@@ -89,7 +89,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // forecast goes without events.
         List<RealEvent> events = _events is null || _worldFactory is null || eventLift.RegionBoostPerImportance <= 0
             ? []
-            : (await _events.ListAsync(fromDay.AddDays(-1), windowEnd, ct)).Where(e => e.ReachesBeyondTheirOwnCountry).ToList();
+            : (await _events.ListAsync(fromDay.AddDays(-1), windowEnd, ct)).Where(e => e.AirportIcao is not null || e.Latitude is not null).ToList();
 
         // A day's holiday names, by country.
         var holidayDays = new Dictionary<string, Dictionary<DateOnly, string>>(StringComparer.OrdinalIgnoreCase);
@@ -140,7 +140,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var postedRows = await save.Trips.AsNoTracking().Where(t =>
             t.Status == TripStatus.Open && t.RegionId != null
             && ids.Contains(t.RegionId!)
-            && !t.IsFreelance && t.TenderKind == TenderKindFrom.Aircraft && !t.DirectToPlayer)
+            && !t.IsFreelance && t.TenderKind == TenderKind.None && !t.DirectToPlayer)
             .GroupBy(t => new { t.RegionId, t.MinClass })
             .Select(g => new { g.Key.RegionId, g.Key.MinClass, Jobs = g.Count() })
             .ToListAsync(ct);
@@ -234,18 +234,15 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 SeasonOf(region, geo), days, holidayNames, regionEvents, ownByClass, posted,
                 [.. holdings.Where(h => h.RegionId == region.Id).Select(h =>
                     new ForecastDate(h.PostAtUtc, h.LastMomentUtc, h.StartUtc, h.PreferredClass))]), world, now);
-            // These are the curated destinations whose last non-stop jet date is today or later;
-            // the same list is rebuilt on every pass of the loop.
-            IEnumerable<DestinationAirport> seasonal = geo.Curated
-                .Where(a => a.LastNonStopJetDate is not null && a.LastNonStopJetDate >= fromDay);
-            // RegionFor may find no region at a destination's coordinates, which leaves that
-            // place's region id null.
-            var budget = seasonal.Select(a => new SeasonalPlace(
-                geo.Regions.RegionFor(a.Longitude, a.Latitude)?.Id, a.Country?.CountryCode, a.LastNonStopJetDate!.Value)).ToList();
+            // The region's curated places in season in some months but not all, as the busy
+            // news reads them; places without a character fall back to NoCharacter.
+            List<SeasonalPlace> budget = [.. geo.Curated
+                .Where(d => region.Airports.Contains(d.Icao) && d.SeasonMonths.Count is > 0 and < 12)
+                .Select(d => new SeasonalPlace(d.SeasonMonths, geo.Characters.GetValueOrDefault(d.Icao) ?? NoCharacter, d.Weight))];
             // Busy reasons are taken at the middle of the forecast span, so a span of 7 looks 3.5
             // days after now. With both seasons and the index off, the region gets no reasons.
             IReadOnlyList<string> busy = rhythm is null || rhythm.SeasonsOn || rhythm.IndexOn
-                ? BusyMonth.Of(region.Id, SeasonOf(region, geo), now.AddDays(span / 2.0), lon, lat, country, budget, rhythm).Reasons
+                ? BusyMonth.Of(region.Id, SeasonOf(region, geo), now.AddDays(span / 2.0), lon, lat, country ?? "", budget, rhythm).Reasons
                 : Array.Empty<string>();
             result.Add((region, week, busy));
         }

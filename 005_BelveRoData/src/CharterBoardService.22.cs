@@ -8,6 +8,7 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Fuel;
+using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;
 

@@ -56,9 +56,9 @@ public sealed partial class CharterBoardService : ICharterBoardService
         {
             var data = FounderData.Read(row.Data);
             if (data?.FirstCall is not { } company) continue;
-            // With SiblingHours 48, a call at day 10 00:00 blocks an invitation at day 11 (day 12
+            // With PreferredFirstHours 48, a call at day 10 00:00 blocks an invitation at day 11 (day 12
             // > day 11) but not one at day 13.
-            if (called.Any(c => c.ClientId == row.ClientId && c.AtUtc.AddHours(_accounts.SiblingHours) > row.AtUtc)) continue; // a sibling's call lands after the survey answers itself
+            if (called.Any(c => c.ClientId == row.ClientId && c.AtUtc.AddHours(_accounts.PreferredFirstHours) > row.AtUtc)) continue; // a sibling's call lands after the survey answers itself
             // Only the client's first job in the fresh list is offered.
             var job = jobs.FirstOrDefault(j => j.ClientId == row.ClientId);
             if (job == null) continue;

@@ -129,8 +129,8 @@ public sealed partial class CharterBoardService : ICharterBoardService
         {
             // In the next-stop view, origins are taken around the next stop. Otherwise they are
             // taken around the aircraft and the pilot's location.
-            var near = NearbyOrigins(geo, nextStop, nextStop is null ? jet?.LocationIcao : null,
-                nextStop is null ? co.PilotLocationIcao : null);
+            var near = NearbyOrigins(geo, [nextStop, nextStop is null ? jet?.LocationIcao : null,
+                nextStop is null ? co.PilotLocationIcao : null]);
             q = q.Where(t => near.Contains(t.OriginIcao));
         }
         // Departure-window order also decides which jobs receive the checks, since only the
@@ -149,7 +149,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var jobs = new List<BoardJob>();
         foreach (var c in trips)
         {
-            var nm = TripSchedule.PilotLegNm(c, geo.Airports, geo.Groups, jet);
+            var nm = AwayNm(geo, nextStop ?? jet?.LocationIcao ?? co.PilotLocationIcao, c.OriginIcao);
 
             // Applies only to the nearby and next-stop views. A trip with no computable distance,
             // or beyond NearbyOriginMaxNm, is dropped. Example: with a 300 nm limit, a 320 nm leg
@@ -176,7 +176,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             }
 
             // Freelance jobs carry no leg fuel. Only multi-leg trips get schedule rows.
-            jobs.Add(new BoardJob(c, nm, c.IsFreelance ? null : TripSchedule.LegFuelLbs(c, jet), null,
+            jobs.Add(new BoardJob(c, nm, null, null,
                 null, false, null,
                 Itinerary.IsMultiLeg(c)
                     ? LegSchedule.Rows(c, now, _economy.Penalties, _options.Itineraries.MaxWaitHours)
@@ -216,17 +216,14 @@ public sealed partial class CharterBoardService : ICharterBoardService
             if (candidate is not null)
             {
                 // The with-copy gets the check results, and the copy replaces the list entry.
-                var withSopsTraffic = jobs[i] with { };
-                withSopsTraffic.NoFuelStops = await NoFuelStopsAsync(t, candidate, ct);
-                withSopsTraffic.FuelStopsChecked = true;
+                var withSopsTraffic = jobs[i] with { NoFuelStops = await NoFuelStopsAsync(t, candidate, ct), FuelStopsChecked = true };
                 jobs[i] = withSopsTraffic;
 
                 if (!t.IsFreelance && LuggageOn is not null)
                 {
-                    var withSopsLuggage = jobs[i] with { };
-                    withSopsLuggage.Luggage = await LuggageAsync(t, candidate,
+                    var withSopsLuggage = jobs[i] with { Luggage = await LuggageAsync(t, candidate,
                         t.ClientId is { } cid && clientsByClient.TryGetValue(cid, out var ltc) ? ltc : null,
-                        Math.Max(1, candidate.MinCrew ?? 1), ct);
+                        Math.Max(1, candidate.MinCrew ?? 1), ct) };
                     jobs[i] = withSopsLuggage;
                 }
             }

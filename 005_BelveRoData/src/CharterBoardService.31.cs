@@ -95,8 +95,8 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // days, enough if MinStayDays is 2.
             for (var i = 0; i + 1 < itin.Count; i++)
             {
-                var depUtc = LiveFlights.Times(t, itin[i], i).Arrive;
-                var arrUtc = LiveFlights.Times(t, itin[i + 1], i + 1).Depart;
+                var depUtc = LiveFlights.Times(t, itin[i], i).LandsUtc;
+                var arrUtc = LiveFlights.Times(t, itin[i + 1], i + 1).DepartsUtc;
                 var icao = itin[i].ToIcao;
                 var gap = arrUtc - depUtc;
                 if (gap.TotalDays < options.MinStayDays || icao == op.HomeIcao)
@@ -170,7 +170,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
             // Takes the lowest class whose range covers the distance; if none reaches or that
             // class has no hourly rate, nothing is posted.
-            var profile = profiles.Values.Where(p => p.Range >= nm).OrderBy(p => p.Class).FirstOrDefault();
+            var profile = profiles.Values.Where(p => p.RangeNm >= nm).OrderBy(p => p.Class).FirstOrDefault();
             if (profile is null || !_economy.CharterRatesPerHour.ContainsKey(ClassProfiles.RateKey(profile.Class)))
             {
                 continue;

@@ -26,7 +26,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     DateTime now,
     CancellationToken ct)
   {
-    var options = Newswire?.Options?.OperatorTakes;
+    var options = _newswire?.Options?.OperatorTakes;
     // Nothing is posted when the newswire or its options are absent, the feature is off, or there
     // are no takes.
     if (options is not { Enabled: true } || takes.Count is 0) return;
@@ -38,7 +38,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     var reported = (await save.Trips
       .Where(t => t.TakenByOperatorName != null
                && t.TakenUtc >= day && t.TakenUtc < now
-               && t.TenderKind == SimulationTenderKind.Auto)
+               && t.TenderKind == TenderKind.None)
       .GroupBy(t => new { t.TakenByOperatorName, t.OriginIcao })
       .Select(g => new { g.Key.TakenByOperatorName, g.Key.OriginIcao, Count = g.Count() })
       .ToListAsync(ct))
@@ -51,7 +51,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
       // reported, and before 1 plus 2 stays below and is skipped.
       if (before >= options.MinJobs || before + jobs < options.MinJobs) continue;
 
-      await Newswire.PostAsync(save, NewsPost.Airport(
+      await _newswire.PostAsync(save, NewsPost.Airport(
         origin, destination, "operator.took",
         $"{name} has booked {NewsText.Count(before + jobs, "job")} out of {origin} today",
         $"took:{name}:{origin}:{day:yyyy-MM-dd}") with

@@ -40,14 +40,13 @@ public sealed partial class CharterBoardService : ICharterBoardService
             .ToList();
 
         var allTypes = Enum.GetValues<TripType>().ToHashSet();
-        // An airport also needs at least one TripType tag, so an untagged airport is left out;
-        // regular entries get weight 1 and no country or season.
-        var regular = longestHard.Where(kv => airports.TryGetValue(kv.Key, out Airport? a)
-                && a.Role != AirportService.Private && a.Tags.Overlaps(allTypes))
+        // Every airport with a hard runway is a regular destination, open to every trip type, with
+        // weight 1 and no country or season.
+        var regular = longestHard.Where(kv => airports.ContainsKey(kv.Key))
             .Select(kv => (airport: airports[kv.Key], kv.Value))
             .Select(x => new DestinationAirport(x.airport.Icao, x.airport.Name,
                 x.airport.Latitude, x.airport.Longitude, x.Value,
-                null, 1, x.airport.Tags, null))
+                null, 1, allTypes, null!, false))
             .ToList();
 
         var curated = new List<DestinationAirport>();
@@ -69,7 +68,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 // A curated airport with no hard runway is kept with a length of 0.
                 curated.Add(new DestinationAirport(a.Icao, a.Name, a.Latitude, a.Longitude,
                     longestHard.GetValueOrDefault(a.Icao), d.Country, d.Weight, d.TripTypes,
-                    d.SeasonMonths, true, IsRemote(a, regionAirports)));
+                    d.SeasonMonths, true, RemoteAirports.IsRemote(a.Latitude, a.Longitude, regionAirports, RemoteReachNm)));
                 // Empty trait sets aren't stored, and a repeated ICAO overwrites earlier traits.
                 if (d.Character is { Count: > 0 } traits) character[a.Icao] = traits;
             }

@@ -87,11 +87,11 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // A trip with no client id, or whose id is not in the map, passes a null client name.
             rows.Add(new AirborneFlight(trip.Id, trip.TakenByOperatorName ?? "another operator",
                 at.Leg.FromIcao, at.Leg.ToIcao, plotLat, plotLon, plotCourse,
-                trip.Pax, at.LandsUtc, false, null, FlightStories.Of(trip, at.Leg, PatientName, trip.ClientId is null ? null : mine.GetValueOrDefault(trip.ClientId.Value))));
+                trip.Pax, at.LandsUtc, false, null, FlightStories.Of(trip, at.Leg, icao => CityOf(geo, icao) ?? icao, trip.ClientId is null ? null : mine.GetValueOrDefault(trip.ClientId.Value))));
         }
 
         // Crew rows, then subcharter rows, follow the charter rows and use the same context.
-        rows.AddRange(await CrewFlightsAsync(save, now, ct));
+        rows.AddRange(await GetAirborneAsync(save, ct));
         rows.AddRange(await SubcharterFlightsAsync(save, geo, now, ct));
         return rows;
     }

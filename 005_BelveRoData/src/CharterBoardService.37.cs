@@ -19,7 +19,7 @@ public sealed partial class CharterBoardService
     private async Task ActRefAsync(List<ReferralDue> due, IReadOnlyList<Trip> fresh, SaveDbContext save, CancellationToken ct, DateTime now, List<ReferralLink> links)
     {
         // A null trust turns off both the weight filter and the link and history records below.
-        ClientTrustOptions? trust = _clientLife is not null && ClientLife.TrustOn(_clientLife) ? _clientLife.Referrals.Trust : null;
+        ReferralTrustOptions? trust = _clientLife is not null && ClientLife.TrustOn(_clientLife) ? _clientLife.Referrals.Trust : null;
         // The loop runs over a copy because matched referrals are removed from due inside it.
         foreach (ReferralDue referral in due.ToList())
         {
@@ -44,7 +44,7 @@ public sealed partial class CharterBoardService
             if (trust is not null && _clientMoney is not null && _clientMoney.Enabled
                 && ClientMoney.Traits(new Client { Id = referral.Relation.ClientId, Name = "", ArchetypeId = referral.ReferrerArchetype, BandShift = referral.ReferrerBandShift }, _clientMoney) is { } mine)
             {
-                int myWeight = mine.Weight;
+                int myWeight = mine.Band;
                 List<Guid> ids = forCompany.Select(j => j.ClientId!.Value).ToList();
                 // Tracked clients are read from memory (the tracked one is the truer
                 // copy where they differ); the rest come from one database query.
@@ -53,7 +53,9 @@ public sealed partial class CharterBoardService
                 foreach (var c in from) archetypes.TryAdd(c.Id, (c.ArchetypeId, c.BandShift));
                 // A client found neither in memory nor in the database has no archetype, so its
                 // trip is dropped.
-                forCompany = forCompany.Where(j => archetypes.TryGetValue(j.ClientId!.Value, out (string Archetype, int Band) a) && ClientMoney.Distance(myWeight, ClientMoney.Weight(a.Archetype, a.Band, _clientMoney!)) <= trust.MaxTravelling).ToList();
+                forCompany = forCompany.Where(j => archetypes.TryGetValue(j.ClientId!.Value, out (string Archetype, int Band) a) 
+                    && ClientMoney.Traits(new Client { Id = j.ClientId!.Value, Name = "", ArchetypeId = a.Archetype, BandShift = a.Band }, _clientMoney) is { } theirs
+                    && Math.Abs(theirs.Band - myWeight) <= trust.BandSpread).ToList();
             }
             // The first survivor in the order of fresh wins, and a referral with no survivor stays
             // due for a later run.

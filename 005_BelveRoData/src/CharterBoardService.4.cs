@@ -4,9 +4,7 @@
  * demand index and keeps the ones that moved far enough and whose month key isn't already in
  * _busyNews. It then posts the largest moves first, up to a per-run cap. BusyAsync and
  * RhythmLineAsync combine the regions with the holiday calendar to build week lines and in-season
- * lines. StatesWorldAsync fetches a window of events once per date and caches it, and
- * WriteStateDatesAsync reads that cache to write dates into a client's pool before saving the
- * client.
+ * lines. StatesWorldAsync fetches a window of events once per date and caches it.
  */
 using System.IO.Compression;
 using System.Text.Json;
@@ -256,35 +254,6 @@ public sealed partial class CharterBoardService : ICharterBoardService
         List<RealEvent> teamed = [.. events.Where(e => e.HomeTeam is not null || e.AwayTeam is not null)];
         // Team games are not cut to the hosting window; they cover the whole fetched range.
         return _statesWorld = new StatesWorld(today, hosting, teamed);
-    }
-
-    /// <summary>The client's season dates, from the striped pool; a pool that doesn't parse is left alone.</summary>
-    internal async Task WriteStateDatesAsync(SaveDbContext save, Client next, DateTime now, CancellationToken ct)
-    {
-        // Without a parsed pool the client isn't saved.
-        if (ClientStates.From(next.Pool) is not { } pool)
-        {
-            return;
-        }
-        StatesWorld? world = await StatesWorldAsync(now, ct);
-        // With no states world, Dates is written as empty rather than skipped.
-        ClientStats stats = new() { Dates = [.. (world?.Hosting ?? []).Select(e => e.StartUtc).Order()] };
-        // One game a day — the first kick-off overstates nothing and costs one event for the whole league.
-        if (_options.Clients.Styles.States.SeasonDetail)
-        {
-            // A game counts when either side is a home team of any competitor, and several games
-            // on one date collapse to a single sorted date.
-            stats = stats with
-            {
-                Games = [.. (world?.Teams ?? [])
-                    .Where(e => next.Competitors.SelectMany(c => c.Eligibility.HomeTeams).Contains(e.HomeTeam)
-                        || next.Competitors.SelectMany(c => c.Eligibility.HomeTeams).Contains(e.AwayTeam))
-                    .Select(e => e.StartUtc.Date).Distinct().Order()]
-            };
-        }
-        // The pool is rewritten with the new stats and the client is saved on the same context.
-        next.Pool = ClientStates.Write(pool, stats);
-        await SaveAsync(save, next, ct);
     }
 
     /// <summary>

@@ -54,8 +54,8 @@ public sealed partial class CharterBoardService : ICharterBoardService
             .Where(e => ids.Contains(e.ClientId) && e.Status != AgendaStatus.Dropped
                 && e.StartUtc > nearFrom).ToListAsync(ct);
         ILookup<Guid, ClientAgendaEntry> bookedByClient = booked.ToLookup(e => e.ClientId);
-        Dictionary<Guid, FirmShare> shares = await FirmSharesAsync(
-            save, due, geo, now, ct, world.RegionOfAirport);
+        Dictionary<Guid, FirmShare> shares = await BuildSharesAsync(
+            save, due, now, ct, geo, world.RegionOfAirport);
         foreach (Client client in due)
         {
             // Drawing resumes at the old agenda end when it is still in the future, and otherwise
@@ -98,7 +98,6 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // written straight to the database.
             if (save.Entry(client).State == EntityState.Detached)
                 await save.Clients.Where(x => x.Id == client.Id).ExecuteUpdateAsync(u => u
-                    .SetProperty(x => x.ActiveUntilUtc, x => x.ActiveUntilUtc)
                     .SetProperty(x => x.AgendaThroughUtc, client.AgendaThroughUtc), ct);
         }
     }

@@ -29,7 +29,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             return;
 
         var stateWindows = c.Profile.States?
-            .Where(s => s.Departure != null)
+            .Where(s => s.PlaceIcao != null && s.DateUtc != null)
             .ToList() ?? [];
         if (stateWindows.Count == 0)
             return;
@@ -42,7 +42,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // A null result skips the window, and an airport code missing from geo yields null
             // coordinates instead of throwing.
             var built = ClientAgenda.StateDate(
-                c, state, code => geo.Airports.GetValueOrDefault(code)?.Coordinates, cfg, states);
+                c, state, code => geo.Airports.GetValueOrDefault(code) is { } a ? (a.Latitude, a.Longitude) : null, cfg, states);
             if (built is null)
                 continue;
             var id = c.Id;

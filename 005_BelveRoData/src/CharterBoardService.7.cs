@@ -87,7 +87,7 @@ var begins=DateOnly.FromDateTime(now);
 // Covers the latest first date plus the longest project plus one day. With 30 and 4 weeks that
 // gives 59 days. When _events is null, the empty list is still cached.
 var days=projectOptions.FirstDateRange[1]+projectOptions.WeeksRange[1]*7+1;
-var all=_events==null?[]:(await _events.ListAsync(begins,begins.AddDays(days),ct)).Where(e=>e.Category==EventCategory.Race&&e.AirportIcao is{}icao&&geo.Usable.ContainsKey(icao)).ToList();
+var all=_events==null?[]:(await _events.ListAsync(begins,begins.AddDays(days),ct)).Where(e=>e.Category==EventCategory.Motorsport&&e.AirportIcao is{}icao&&geo.Usable.ContainsKey(icao)).ToList();
 _races=(now,all);
 return all;}
 private async Task StartProjectsAsync(SaveDbContext save,IReadOnlyList<(Client Client,IReadOnlyList<DateTime> Due)>due,ClientWorld world,WorldGeo geo,IReadOnlyList<Region>regions,CharterGenerator generator,IReadOnlyDictionary<AircraftClass,ClassProfile>profiles,DateTime now,CancellationToken ct){

@@ -166,11 +166,11 @@ public sealed partial class CharterBoardService : ICharterBoardService
         }
     }
 
-    /// <summary>The region's active panic and slump reactions still running, earliest start first.</summary>
+    /// <summary>The region's active undercut and base reactions still running, earliest start first.</summary>
     private static Task<List<OperatorReaction>> ReactingAsync(SaveDbContext save, string regionId, DateTime now, CancellationToken ct)
         => save.OperatorReactions.IgnoreQueryFilters(["Company"]).AsNoTracking()
             .Where(r => r.RegionId == regionId && r.Status == OperatorReactionStatus.Active && r.UntilUtc > now
-                        && (r.Kind == ReactionKind.Panic || r.Kind == ReactionKind.Slump))
+                        && (r.Kind == OperatorReactionKind.Undercut || r.Kind == OperatorReactionKind.Based))
             .OrderBy(r => r.StartsUtc).ToListAsync(ct);
 
     /// <summary>The reaction covering a load, if any (the first in the list that covers it).</summary>

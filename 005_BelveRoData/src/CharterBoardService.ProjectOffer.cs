@@ -30,13 +30,12 @@ public sealed partial class CharterBoardService : ICharterBoardService
             || save.Contracts.Local.Any(x => x.ClientId == client.Id);
         if (alreadyOut)
             return;
-        var thread = dates.Where(d => d.ThreadProjectId == p.Id).ToList();
+        var thread = dates.Where(d => d.ProjectId == p.Id).ToList();
         if (thread.Count == 0)
             return;
-        // The thread's largest party picks the first profile, in class order, whose threshold does
-        // not exceed it; party 10 with thresholds 4 and 12 leaves only the 4 profile.
+        // The thread's largest party picks the first profile, in class order, that seats it.
         var party = thread.Max(d => d.Party);
-        var profile = profiles.Values.Where(x => x.Threshold <= party)
+        var profile = profiles.Values.Where(x => x.MaxPax >= party)
             .OrderBy(x => x.Class).FirstOrDefault();
         if (profile is null)
             return;

@@ -57,7 +57,7 @@ public sealed partial class CharterBoardService
             firm, travellers, _iata, CityOf(geo, _iata) ?? change.Place ?? _iata, now,
             icao => regionOf.TryGetValue(icao, out var region) ? region : null,
             _options.Clients.EventTrips, _options.WeekMaxDays, _opt,
-            r => geo.TryGetValue(r, out var g) ? g.MaxRangeKm : null);
+            icao => geo.Airports.TryGetValue(icao, out var a) ? a.Longitude : null);
         
         if (draftResult is null) return;
 

@@ -83,7 +83,7 @@ public sealed partial class ContractService : IContractService
             else if (c.Kind == ContractKind.Shuttle && c.ClientId is { } clientId
                      && await db.Clients.FindAsync(new object[] { clientId }, ct) is { } cl)
             {
-                carry = await SeasonDraftAsync(db, cl, world, now, ct, startsUtc: monday);
+                carry = await SeasonDraftAsync(db, cl, world, now, ct, startMonday: monday);
             }
             if (carry is null) continue;
             // A draft whose key already exists is skipped, so a repeated run adds no duplicate

@@ -40,7 +40,7 @@ public sealed partial class ContractService : IContractService
 
         // The week number is mixed into the ordering of loyal firms below, so a different subset
         // can be picked from week to week.
-        int week = Week(now);
+        int week = StableSeed(Week(now));
 
         // Offered, Signed and Active each count as live; contracts in other states do not block a
         // firm.
@@ -63,7 +63,7 @@ public sealed partial class ContractService : IContractService
         }
 
         // Firms whose clients are still loyal enough, have flown, and are not dormant.
-        int floor = cfg.ShuttleFrom - cfg.PointsPerOtherLoyal * Math.Max(0, cfg.MaxTravellersRange[1] - 1);
+        double floor = cfg.ShuttleFrom - cfg.PointsPerOtherLoyal * Math.Max(0, cfg.MaxTravellersRange[1] - 1);
         // The loyalty floor is lowered by PointsPerOtherLoyal for each traveller above one at the
         // range's upper end. For example, ShuttleFrom 50, PointsPerOtherLoyal 5 and an upper end
         // of 4 give 50 - 5 × 3 = 35. An upper end of 0 or 1 leaves the floor at ShuttleFrom.
@@ -117,13 +117,13 @@ public sealed partial class ContractService : IContractService
                 continue;
             }
 
-            // A standing counts only if it is giving, its company still exists, and the firm has
+            // A standing counts only if it is open, its company still exists, and the firm has
             // at least one zero-risk account.
             List<FirmAccountStore.Standing> give = (await FirmAccountStore.StandingsAsync(db, firm.Id, cfg, ct))
-                .Where(s => s.Giving && companies.Contains(s.CompanyId) && windows.Any(w => w.FirmId == firm.Id))
+                .Where(s => s.Open && companies.Contains(s.CompanyId) && windows.Any(w => w.FirmId == firm.Id))
                 .ToList();
-            // A standing in the Ok band is preferred. Otherwise the first giving standing is used.
-            FirmAccountStore.Standing? standing = give.FirstOrDefault(s => s.Band == FirmAccountStore.Band.Ok)
+            // A standing at ShuttleFrom or more is preferred. Otherwise the first giving standing is used.
+            FirmAccountStore.Standing? standing = give.FirstOrDefault(s => s.Value >= cfg.ShuttleFrom)
                 ?? give.FirstOrDefault();
             if (standing is null)
             {

@@ -1,5 +1,5 @@
 /*
- * Tops up recurring shuttle tenders, region by region, nearest region first. Current open or
+ * Tops up recurring shuttle tenders, region by region, in the board's region order. Current open or
  * boarding shuttle contracts are counted per region and compared with a weekly target drawn from
  * the region's size. Each short region with business clients gets at most one new tender, for a
  * client picked with a seed of region, week and count. The shared busy set is updated so a client
@@ -30,7 +30,7 @@ public sealed partial class ContractService : IContractService
         var posted = 0;
         var dispatched = 0;
         var hour = now.ToString("yyyyMMddHH", CultureInfo.InvariantCulture);
-        foreach (var region in board.Regions().OrderBy(r => r.Distance))
+        foreach (var region in board.Regions())
         {
             // Stops after MaxPostsPerRun posts or after trying three times that many short
             // regions; with MaxPostsPerRun 2, at most 6 regions are tried.

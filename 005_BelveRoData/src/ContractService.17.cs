@@ -19,7 +19,7 @@ public sealed partial class ContractService : IContractService
     // Naming a contract: the aircraft placed on the trips under it. Two gates apply, before
     // anything is touched: the airframe must be fit (ContractRules.CanReplace), and it mustn't
     // be someone else's contract's (AircraftBlockers). One named aircraft per contract, as ever.
-    public async Task<IReadOnlyList<string>> AssignAircraftAsync(Guid contractId, Guid aircraftId, CancellationToken ct = default)
+    public async Task<IReadOnlyList<string>> SetAircraftAsync(Guid contractId, Guid aircraftId, CancellationToken ct = default)
     {
         // The scope is disposed only when the method returns, so every read and the save happen
         // inside it.
@@ -56,8 +56,8 @@ public sealed partial class ContractService : IContractService
         if (problems.Count > 0) return problems;
 
         contract.AircraftId = aircraft!.Id;
-        var booked = occurrences.Where(o => o.Status is TripStatus.Booked or TripStatus.Booked)
-                                .Select(o => o.Id).ToList();
+        var booked = occurrences.Where(o => o.TripId != null && o.Status is OccurrenceStatus.Scheduled or OccurrenceStatus.Booked)
+                                .Select(o => o.TripId!.Value).ToList();
         // Only trips still Booked whose id matches a Scheduled or Assigned occurrence are moved.
         var trips = await db.Trips.Where(t => booked.Contains(t.Id) && t.Status == TripStatus.Booked).ToListAsync(ct);
         foreach (var trip in trips)

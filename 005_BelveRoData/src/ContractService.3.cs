@@ -162,7 +162,7 @@ public sealed partial class ContractService : IContractService
             await db.SaveChangesAsync(ct);
 
             foreach ((Guid company, string line, DateTime utc) in _told)
-                news?.Add(company, line, utc);
+                this.news?.Add(company, line, utc);
             _told.Clear();
             return news;
         }

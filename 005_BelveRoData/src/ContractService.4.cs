@@ -17,7 +17,7 @@ public sealed partial class ContractService : IContractService
 {
 
     /// <inheritdoc />
-    public async Task<IReadOnlyList<string>> TakeOfferedAsync(Guid contractId, Guid aircraftId,
+    public async Task<IReadOnlyList<string>> AcceptOfferAsync(Guid contractId, Guid aircraftId,
         CancellationToken ct = default)
     {
         // Everything below runs inside the scope from _game.EnterAsync, which is released on every

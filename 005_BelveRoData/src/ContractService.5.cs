@@ -30,12 +30,12 @@ public sealed partial class ContractService : IContractService
             .Select(o =>
             {
                 // Types that reach the longest leg sort first, then the cheapest typical jet
-                // monthly rate. If none has the range, the cheapest type is still taken.
+                // hourly rate. If none has the range, the cheapest type is still taken.
                 var bestClass = o.Fleet
                     .Select(a => world.Types.GetValueOrDefault(a.TypeName))
                     .Where(t => t is not null)
                     .OrderByDescending(t => t!.RangeNm >= longest)
-                    .ThenBy(t => (double)BacklogRules.TypicalJet(t!.Class).Value.MonthlyRate)
+                    .ThenBy(t => t!.JetCardRatePerHour ?? decimal.MaxValue)
                     .FirstOrDefault();
                 return (Op: o, Type: bestClass);
             })

@@ -35,10 +35,10 @@ public sealed partial class ContractService : IContractService
         if (FleetService.RentedOutProblem(jet) is { } rentedOut)
             blockers.Add(rentedOut);
 
-        // The seat layout is worked out from the aircraft and Configs, so the core rules judge
+        // The seat layout is worked out from the aircraft and the cabin options, so the core rules judge
         // this tail's actual cabin.
-        var tail = new TailCabin(jet.Registration, CabinRules.Seats(jet, Configs));
-        blockers.AddRange(ContractRules.AircraftBlockers(c, legs, jet.Type, Types, tail));
+        var tail = new TailCabin(jet.Registration, CabinRules.Seats(jet, cabin), null, false, null, null);
+        blockers.AddRange(ContractRules.AircraftBlockers(c, legs, jet.Type, charter, tail));
 
         // The rest turns on what flies when, so load the legs of the other signed contracts
         // on this aircraft and let the one check decide.
@@ -55,7 +55,7 @@ public sealed partial class ContractService : IContractService
                 .Where(o => otherIds.Contains(o.ContractId)).ToListAsync(ct);
             // The match holds only when a clash is found, and the First lookup always succeeds
             // because the other legs were loaded by these contract ids.
-            if (ContractRules.FirstClash(legs, otherLegs, Types) is var (mine, theirs))
+            if (ContractRules.FirstClash(legs, otherLegs, charter) is var (mine, theirs))
                 blockers.Add(
                     $"{jet.Registration} flies {Possessive(others.First(o => o.Id == theirs.ContractId).ClientName)} " +
                     $"contract at {Stamp(theirs.DepartsUtc)}, when this one's {Stamp(mine.DepartsUtc)} " +

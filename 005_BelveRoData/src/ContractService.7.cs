@@ -22,7 +22,7 @@ public sealed partial class ContractService : IContractService
     public async Task<IReadOnlyList<string>> BidAsync(Guid contractId, Guid aircraftId, decimal pricePerFlight, CancellationToken ct)
     {
         using var _ = await _game.EnterAsync(ct);
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await dbFactory.CreateDbContextAsync(ct);
 
         var c = await db.Contracts.SingleOrDefaultAsync(x => x.Id == contractId, ct);
         if (c is null) return new[] { "This tender is gone." };   // somebody else won it, or the client called it off
@@ -41,9 +41,9 @@ public sealed partial class ContractService : IContractService
         // Everything that would refuse the bid, in one list: what the contract itself rules out, what the fleet can't do,
         // and what the client's written against this company.
         var blockers = ContractRules.BidBlockers(c, pricePerFlight, Now, Tenders).ToList();
-        blockers.AddRange(await AircraftBlockersAsync(db, c, occurrences, aircraft, ct));
+        blockers.AddRange(await AircraftBlockers(db, c, occurrences, aircraft, ct));
         // A null result from the floor check adds nothing.
-        if (ReputationRules.FloorBlocker(ContractRules.StandIn(c, occurrences), company, _floor) is { } floor) blockers.Add(floor);
+        if (ReputationRules.FloorBlocker(ContractRules.StandIn(c, occurrences), company, reputation) is { } floor) blockers.Add(floor);
 
         if (c.ClientId is { } clientId)
         {
@@ -71,9 +71,20 @@ public sealed partial class ContractService : IContractService
         bid.PlacedUtc = Now;                                                      // a re-bid goes back to the back of the queue
         await db.SaveChangesAsync(ct);
 
-        _log.LogInformation("Bid {Price:N0} USD a flight with {Reg} on contract {Key} (client's price {Expected:N0})",
+        log.LogInformation("Bid {Price:N0} USD a flight with {Reg} on contract {Key} (client's price {Expected:N0})",
             pricePerFlight, aircraft.Registration, c.ContractKey, ContractRules.ExpectedPerOccurrence(c));
         // An empty list tells the caller the bid was accepted.
         return Array.Empty<string>();
+    }
+
+    /// <summary>Takes the company's bid on a tender back; a contract it has not bid on is left alone.</summary>
+    public async Task WithdrawBidAsync(Guid contractId, CancellationToken ct = default)
+    {
+        using var _ = await _game.EnterAsync(ct);
+        await using var db = await dbFactory.CreateDbContextAsync(ct);
+        var company = await db.Companies.AsNoTracking().SingleAsync(ct);
+        db.ContractBids.RemoveRange(await db.ContractBids
+            .Where(b => b.ContractId == contractId && b.IsPlayer && b.CompanyId == company.Id).ToListAsync(ct));
+        await db.SaveChangesAsync(ct);
     }
 }

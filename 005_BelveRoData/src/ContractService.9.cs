@@ -65,7 +65,7 @@ public sealed partial class ContractService : IContractService
                 var award = craft[winner.AircraftId!.Value];
                 Award(contract, others, winner.CompanyId!.Value, award,
                     ContractRules.Money(winner.Price * Math.Max(1, contract.Occurrences)), now);
-                await PostTakenAsync(db, contract, winner.BidderName, contract.Price, player: true, ct);
+                await PostTakenAsync(db, contract, winner.BidderName, contract.Price, tendered: true, ct);
                 Tell(news, winner.CompanyId, $"Won: {Owner(contract)} {Kind(contract)} {Route(contract)}, " +
                     $"{ContractRules.Tag(contract)}, at {Usd.Text(winner.Price)} a flight with {award.Registration}. " +
                     $"Each flight is booked {options.BookDaysAhead:0} days ahead (Charter board, Contracts).", now);
@@ -77,7 +77,7 @@ public sealed partial class ContractService : IContractService
                 contract.OperatorId = winner.OperatorId;
                 contract.EndedUtc = now;
                 await PostTakenAsync(db, contract, winner.BidderName,
-                    ContractRules.Money(winner.Price * Math.Max(1, contract.Occurrences)), player: true, ct);
+                    ContractRules.Money(winner.Price * Math.Max(1, contract.Occurrences)), tendered: true, ct);
                 db.ContractOccurrences.RemoveRange(others);
             }
             // This loop runs over every player bid, including those dropped at the aircraft check.

@@ -111,7 +111,7 @@ public sealed partial class ContractService
     {
         // The cache is reused only when `now` is exactly equal; any other time reads the events
         // and trips again.
-        if (_games is { } cached && cached.now == now) return cached.byTeam;
+        if (_games is { } cached && cached.At == now) return cached.Games;
 
         var teams = Teams();
         // The window runs 70 days from the date part of `now`, and events lacking either team are

@@ -40,7 +40,7 @@ public sealed partial class ContractService
                 return "It's under way: cancel it on the Trip page.";
             if (trip is null)
             {
-                trip = await BookAsync(db, contract, occurrence, ct);
+                trip = await ReleaseLegAsync(db, contract, occurrence, ct);
                 if (trip is null)
                     return "That flight can't be booked to cancel it: its class has no aircraft in the table.";
                 // Saved before the context closes, so the new trip exists when its id reaches

@@ -571,7 +571,7 @@ public sealed partial class ContractService : IContractService
         // The due legs are gathered into a list before booking starts.
         foreach (var o in legs.Where(o => ContractRules.DueToBook(o, now, options)).ToList())
         {
-            await BookAsync(db, c, o, ct);
+            await ReleaseLegAsync(db, c, o, ct);
         }
     }
 
@@ -588,25 +588,6 @@ public sealed partial class ContractService : IContractService
             o.Note = "Due before it could be booked: not flown, not charged.";
             o.SettledUtc = now;
         }
-    }
-
-    /// <summary>
-    /// Opens the leg's trip on its drawn aircraft, as if the booking happened one hour before
-    /// departure.
-    /// </summary>
-    async Task<Trip?> BookAsync(SaveDbContext db, Contract c, ContractOccurrence o, CancellationToken ct)
-    {
-        // The aircraft is the schedule's (CHARTER-CONTRACTS.md "three drawn
-        // objects"): the trip pins the drawn tail, not whichever aircraft
-        // the day's first free job would find.
-        var t = await Clients.OpenTripAsync(
-            db, c.ClientId, o.FromIcao, o.ToIcao, o.DepartsUtc, charter.BlockSpeedKts,
-            charter.DepartureWindowHours, o.AircraftId, now: o.DepartsUtc.AddHours(-1), ct);
-        // The drawn leg's own number (amendments.md section 2), so an
-        // extension reads the same flight in complementary sequence.
-        t?.FlightNumberOrder = o.FlightNumberOrder;
-        // When no trip could be opened, nothing is set and null is returned.
-        return t;
     }
 
     /// <summary>
