@@ -323,4 +323,359 @@ public sealed partial class ContractService : IContractService
         // When no trip could be opened, nothing is set and null is returned.
         return t;
     }
+
+    /// <summary>
+    /// Signs each open contract of the given buyer that has an offered leg not yet departed, and
+    /// returns how many signings were made. The changes stay on the caller's context.
+    /// </summary>
+    internal Task<int> OfferOnAsync(SaveDbContext db, Guid operatorId, string operatorName,
+        Guid buyerId, DateTime now, CancellationToken ct)
+        => RunLockedAsync(async () =>
+        {
+            // Loads every offered leg across all contracts; the buyer filter is applied per leg
+            // below.
+            var occurrences = await db.Set<ContractOccurrence>()
+                .Where(o => o.Status == OccurrenceStatus.OfferedOn)
+                .ToListAsync(ct);
+            var signed = 0;
+            foreach (var o in occurrences)
+            {
+                if (o.Status != OccurrenceStatus.OfferedOn)
+                {
+                    continue;
+                }
+                var contract = await db.Contracts.SingleAsync(c => c.Id == o.ContractId, ct);
+                // A leg whose departure time equals now already counts as too late.
+                if (contract.BuyerId != buyerId
+                    || contract.Status != ContractStatus.Offered
+                    || now >= o.DepartsUtc)
+                {
+                    continue;
+                }
+                // The charter company supplies the employer id and name used for the signing and
+                // for the facts below; SingleAsync throws if the company is not found exactly
+                // once.
+                var charter = await db.CharterCompanies.SingleAsync(c => c.Id == contract.CompanyId, ct);
+                await board.SignAsync(db, contract, charter.EmployerId, charter.EmployerName,
+                    now, "Accepted on the exchange", ct);
+
+                // Their project is done: the work is awarded.
+                var request = await db.ClientRequests.SingleOrDefaultAsync(
+                    r => r.Id == contract.RequestId, ct);
+                // Only a still-open request is awarded. A request that is missing or already
+                // decided leaves the signing in place but records no award.
+                if (request is { Status: ClientRequestStatus.Open })
+                {
+                    request.Status = ClientRequestStatus.Awarded;
+                    request.BidCount = 1;
+                    request.AwardedContractId = contract.Id;
+                    // The request's mission row is deleted at award time; SingleAsync throws if it
+                    // is not there.
+                    db.Missions.Remove(await db.Missions
+                        .SingleAsync(m => m.Id == request.MissionId, ct));
+                    events.Append(new ClientRequestAwardedFact(
+                        request.Id, request.MissionId, "(You)", charter.Ownership, operatorName,
+                        "Accepted on the exchange", now));
+                }
+
+                signed++;
+                // The summary reads, for example, "12-leg upgauge (6 weeks)" for a contract with
+                // TotalLegs 12 and WeeksDuration 6.
+                events.Append(new ContractSignedFact(
+                    contract.Id, contract.ContractKey, charter.EmployerId, charter.EmployerName,
+                    contract.ClientId, contract.OriginIcao, contract.MinClass,
+                    $"{contract.TotalLegs}-leg upgauge ({contract.WeeksDuration} weeks)",
+                    $"Upgauge contract #{contract.ContractKey} was struck through the contractor exchange "
+                    + $"by {charter.Ownership} {charter.EmployerName}: {contract.TotalLegs} legs over "
+                    + $"{contract.WeeksDuration} weeks.",
+                    now, operatorId, operatorName));
+            }
+            return signed;
+        }, ct);
+
+    /// <summary>
+    /// Returns one human-readable line for each thing that happened during the pass.
+    /// </summary>
+    public Task<IReadOnlyList<string>> AdvanceAsync(CancellationToken ct = default)
+        => RunLockedAsync(async () =>
+        {
+            var msgs = new List<string>();
+            // One timestamp serves the whole pass, so every leg and contract settled here carries
+            // the same time.
+            var now = clock.GetUtcNow().UtcDateTime;
+            await using var db = await dbFactory.CreateDbContextAsync(ct);
+
+            // Contracts whose seat-holdings from lost floors are gone too.
+            await CabinService.DismantleCollapsedFloorsAsync(
+                db, dbFactory, cabin, events, news, wire, ct);
+
+            var open = await Track(
+                db.Set<Contract>().Where(c => c.Status == ContractStatus.Offered))
+                .ToListAsync(ct);
+            if (open.Count == 0)
+            {
+                // With no open contracts, no world or no primary account, the pass returns without
+                // reaching the save at the end.
+                return (IReadOnlyList<string>)msgs;
+            }
+            var world = await LoadWorldAsync(db, ct);
+            if (world is null)
+            {
+                return msgs;
+            }
+            var account = await db.Accounts.SingleOrDefaultAsync(a => a.IsPrimary, ct);
+            if (account is null)
+            {
+                return msgs;
+            }
+
+            var ids = open.Select(c => c.Id).ToList();
+            // Legs are grouped by contract. A contract with no legs has no entry, and
+            // GetValueOrDefault then hands back a fresh empty list.
+            var legs = (await Track(
+                    db.Set<ContractOccurrence>()
+                        .Where(o => ids.Contains(o.ContractId)))
+                .ToListAsync(ct)).GroupBy(l => l.ContractId)
+                    .ToDictionary(g => g.Key, g => g.ToList());
+            // All trips behind booked legs are loaded in one query. A leg whose trip is not in
+            // byTrip is later treated as having lost its booking.
+            var tripIds = legs.Values.SelectMany(l => l)
+                .Where(l => l.TripId is not null).Select(l => l.TripId!.Value).Distinct().ToList();
+            var tripList = await Track(db.Trips.Where(t => tripIds.Contains(t.Id)))
+                .ToListAsync(ct);
+            var byTrip = tripList.ToDictionary(t => t.Id);
+
+            // A contract whose last leg settled is over.
+            foreach (var c in open.Where(c =>
+                         legs.GetValueOrDefault(c.Id, []).All(l => l.Status.IsSettled())))
+            {
+                c.Status = ContractStatus.Completed;
+                c.EndedUtc = now;
+                c.EndNote = $"All {c.TotalLegs} legs settled.";
+                events.Append(new ContractEndedFact(
+                    c.Id, c.ContractKey, c.EmployerId, c.EmployerName, c.ClientId, c.OriginIcao,
+                    c.MinClass, $"{Who(c)} completed its season.", now));
+                msgs.Add($"Contract {c.ContractKey}: done");
+            }
+
+            foreach (var c in open)
+            {
+                var principal = await board.EmployerOfAsync(db, c.CompanyId, ct);
+                // A null principal does not match the pattern, so such contracts are still
+                // processed.
+                if (principal is { Core: false })
+                {
+                    continue; // their own charter line, out of the core's custody
+                }
+                // Settling runs first, so booked legs that already have a trip result leave Booked
+                // before the release check further down.
+                await ResultsAsync(db, c, legs.GetValueOrDefault(c.Id, []), byTrip, now, ct);
+
+                // A leg past its end, still unbooked, is too late: = miss.
+                foreach (var leg in legs.GetValueOrDefault(c.Id, [])
+                             .Where(l => l.Status == OccurrenceStatus.Scheduled
+                                         && l.DepartsUtc.AddMinutes(
+                                             ContractSchedule.ServiceMinutes(charter.Class)) < now))
+                {
+                    Miss(c, leg, now, "Never booked in time.");
+                    msgs.Add($"Contract {c.ContractKey}: missed {leg.FromIcao}-{leg.ToIcao}");
+                }
+
+                // Further legs pin once their destination is known (CONTRACTS §3).
+                if (charter.AutoBook)
+                {
+                    // This contract's entry becomes the list MoreGamesAsync returns, and the later
+                    // booking steps read that list.
+                    legs[c.Id] = (await MoreGamesAsync(db, c, legs.GetValueOrDefault(c.Id, []),
+                        world, now, ct)).ToList();
+                }
+
+                await BookDueAsync(db, c, legs.GetValueOrDefault(c.Id, []), now, ct);
+                foreach (var leg in legs.GetValueOrDefault(c.Id, [])
+                             .Where(l => l.Status == OccurrenceStatus.Booked))
+                {
+                    // Only a held trip can be released. A leg with no trip looks up Guid.Empty,
+                    // which finds nothing here.
+                    if (byTrip.GetValueOrDefault(leg.TripId ?? Guid.Empty)
+                            is { Status: TripStatus.Accepted } t
+                        && await ClientBookedThenAsync(db, c.ClientId, t, ct))
+                    {
+                        // The trip is released and settled, the leg is cancelled uncharged, and
+                        // the whole contract drops to InTrouble.
+                        ContractRules.Release(t, "The client booked the seats themselves.");
+                        t.SettledUtc = now;
+                        leg.Status = OccurrenceStatus.Cancelled;
+                        leg.Note = "It is the client's own booking now; not flown, not charged.";
+                        leg.SettledUtc = now;
+                        c.Status = ContractStatus.InTrouble;
+                        events.Append(new ContractBrokenFact(
+                            c.Id, c.ContractKey, c.EmployerId, c.EmployerName, c.ClientId,
+                            c.OriginIcao, c.MinClass, $"{leg.FromIcao}-{leg.ToIcao}",
+                            $"{Who(c)} booked {leg.FromIcao}-{leg.ToIcao} itself; contractor released.",
+                            now));
+                    }
+                }
+                // A leg is due from BookingAdvanceMinutes before departure until the end of its
+                // departure window. With 120 minutes and a 2-hour window, a 14:00 leg is due from
+                // 12:00 up to but not including 16:00.
+                var due = legs.GetValueOrDefault(c.Id, [])
+                    .Where(l => l.Status == OccurrenceStatus.Scheduled
+                                && now >= l.DepartsUtc.AddMinutes(-options.BookingAdvanceMinutes)
+                                && now < l.DepartsUtc.AddMinutes(charter.DepartureWindowHours * 60))
+                    .ToList();
+                foreach (var leg in due)
+                {
+                    // A null trip means the leg cannot be opened, so it is missed instead of
+                    // booked.
+                    var t = await Clients.OpenTripAsync(
+                        db, c.ClientId, leg.FromIcao, leg.ToIcao, leg.DepartsUtc, charter.BlockSpeedKts,
+                        charter.DepartureWindowHours, null, now);
+                    if (t is null)
+                    {
+                        Miss(c, leg, now, $"The aircraft was taken before {leg.FromIcao}.");
+                        msgs.Add($"Contract {c.ContractKey}: missed {leg.FromIcao}-{leg.ToIcao} "
+                                 + "(the seats were sold first)");
+                        continue;
+                    }
+                    if (!ContractRules.IsBooking(t))
+                    {
+                        ContractRules.MakeBooking(t.Id);
+                    }
+                    await trips.AcceptAsync(db, t.Id,
+                        $"{Who(c)} under contract. Cabin held against need; "
+                        + $"{options.ReleaseHoursBeforeDeparture}h release clause.", ct);
+                    // Linking the trip lets ResultsAsync find it and settle the leg on a later
+                    // pass.
+                    leg.TripId = t.Id;
+                    leg.Status = OccurrenceStatus.Booked;
+                    events.Append(new ContractLegBookedFact(
+                        c.Id, c.ContractKey, c.EmployerId, c.EmployerName, c.ClientId,
+                        c.OriginIcao, c.MinClass, $"{leg.FromIcao}-{leg.ToIcao}",
+                        $"{Who(c)}'s {leg.FromIcao}-{leg.ToIcao} booked for {leg.DepartsUtc:g}.", now));
+                    msgs.Add($"Contract {c.ContractKey}: booked {leg.FromIcao}-{leg.ToIcao} @ {leg.DepartsUtc:g}");
+                }
+            }
+
+            // The open books. The contract is already paid, the contractor is
+            // the client of record from the signing, and the legal fees come
+            // out of the escrow account (CONTRACTS.md "The payments").
+            var contractIds = open.Select(c => c.Id).ToList();
+            // Only reserved or impounded payments take part; if a contract has several, the first
+            // one is used.
+            var payments = await Track(db.Set<ContractPayment>()
+                    .Where(p => contractIds.Contains(p.ContractId)
+                                && (p.Status == ContractPaymentStatus.Reserved
+                                    || p.Status == ContractPaymentStatus.Impounded)))
+                .ToListAsync(ct);
+            var paymentByContract = payments.GroupBy(p => p.ContractId)
+                .ToDictionary(g => g.Key, g => g.First());
+            // The escrow balance is read once, and each MoveAsync below returns the new balance
+            // that the next draw is capped by.
+            var escrow = await CharterFinanceService.EscrowOnAsync(
+                db, account.Id, events, website: HtmlText.Website(wire, "accounts"), ct);
+
+            foreach (var c in open)
+            {
+                var principal = await board.EmployerOfAsync(db, c.CompanyId, ct);
+                if (principal is { Core: false })
+                {
+                    continue; // their own charter line, out of the core's custody
+                }
+
+                // Fourth-party contracts bill through a band org, not a wallet
+                // here, and keep no V2 bookkeeping in this save (DATA-MODEL).
+                if (principal?.BandOrgId is { } bandOrg)
+                {
+                    var band = await db.Set<CompanyOrganization>()
+                        .SingleOrDefaultAsync(o => o.Id == bandOrg, ct);
+                    await FourthParty.BillBandAsync(
+                        db, c, band, economy, options, events, now, ct);
+                    continue;
+                }
+
+                if (!paymentByContract.TryGetValue(c.Id, out var payment))
+                {
+                    continue; // nothing underwritten: a pre-money save
+                }
+                var paid = c.ActualLegs;
+
+                // In trouble while anything is open; back active otherwise.
+                c.Status = c.OpenMissedLegs > 0 ? ContractStatus.InTrouble : ContractStatus.Active;
+
+                // The whole petty-cash level: what the contract still needs to
+                // replenish the float, plus a little for the remote ceremonies
+                // the spreadsheet leaves to the contractor. A refund owed (a
+                // repriced Company contract) nets against the same struck
+                // target: if the recovery has meanwhile shrunk below the float,
+                // the excess comes back out of it.
+                var target = 0m;
+                // Each pending payment adds to the target and each refund subtracts from it; all
+                // are marked paid at once. For example, pending 500 and a refund of 200 give a
+                // target of 300.
+                foreach (var pending in await Track(db.PendingContractPayments
+                        .Where(p => p.ContractId == c.Id && p.Status == PendingPaymentStatus.Pending))
+                    .ToListAsync(ct))
+                {
+                    target += pending.IsRefund ? -pending.Amount : pending.Amount;
+                    pending.Status = PendingPaymentStatus.Paid;
+                    pending.PaidUtc = now;
+                    events.Append(new ContractPendingPaidFact(
+                        c.Id, c.ContractKey, c.EmployerId, c.EmployerName, c.ClientId,
+                        c.OriginIcao, c.MinClass, pending.Amount,
+                        pending.IsRefund
+                            ? $"A contractor's payment of {pending.Amount:C0} recovered while "
+                              + $"{Who(c)} ate a bad leg; {pending.Amount:C0} refunded to the contractor."
+                            : $"A contractor's payment of {pending.Amount:C0} returned to the "
+                              + $"contract account while {Who(c)} ate a bad leg.",
+                        now, ContractPaymentReasons.PendingPaid));
+                }
+
+                // The float draws from escrow down to the target, never past
+                // zero; whatever is owed above the float follows when cash
+                // comes (CONTRACTS.md "Contract cash flow").
+                var draw = BelveRo.Core.Money.Round(
+                    Math.Min(target - payment.CashOnHand, escrow));
+                // Steps go in their configured order. A step is skipped if it already has a paid
+                // amount or is not yet due, that is, before SignedUtc plus DueAfter.
+                foreach (var step in options.Steps)
+                {
+                    if (draw <= 0m)
+                    {
+                        break;
+                    }
+                    if (payment.PaidAmount(step.Name) != 0m || now < c.SignedUtc.Add(step.DueAfter))
+                    {
+                        continue;
+                    }
+                    var amount = payment.Amount(step.Name);
+                    // When the draw is short the step is part-paid. An amount of 400 against a
+                    // draw of 150 pays 150, and the message adds "(escrow running low)".
+                    var share = Math.Min(amount, draw);
+                    escrow = await CharterFinanceService.MoveAsync(
+                        db, dbFactory, account.Id, amount, share, true,
+                        ContractPaymentReasons.EscrowOut, c, step.Name, events, ct);
+                    payment.SetPaid(step.Name, share);
+                    // AmountDue is reduced using the step's full amount, while AmountPaid grows
+                    // only by the share actually moved.
+                    c.AmountDue = ContractPayment.Remaining(c.AmountDue, amount);
+                    c.AmountPaid += share;
+                    draw -= share;
+                    msgs.Add($"Contract {c.ContractKey}: {step.Name} fee {share:C0}"
+                             + (share == amount ? "" : $" of {amount:C0} (escrow running low)"));
+                    events.Append(new ContractPaymentFact(
+                        c.Id, c.ContractKey, c.EmployerId, c.EmployerName, c.ClientId,
+                        c.OriginIcao, c.MinClass, share, share,
+                        $"{step.Name} fee of {share:C0} paid from contract escrow to "
+                        + $"{principal?.Ownership ?? "the contractor"} "
+                        + $"{principal?.Name ?? "not on file"}; "
+                        + $"{Who(c)} now owes {c.AmountDue:C0}.",
+                        now, source: ContractPaymentReasons.EscrowOut));
+                }
+            }
+
+            // This single save persists everything the pass changed: statuses, new legs, trips and
+            // payments.
+            await board.SaveAsync(db, ct);
+            return msgs;
+        }, ct);
 }

@@ -86,7 +86,7 @@ public sealed partial class ContractService : IContractService
             : (await db.ClientProjects.AsNoTracking()
                 .Where(p => projectIds.Contains(p.Id))
                 .ToListAsync(ct))
-              .ToDictionary(p => p.Id, p => p.ShownTitle());
+              .ToDictionary(p => p.Id, p => p.Title);
 
         var cards = new List<ContractView>();
         foreach (var contract in rows)

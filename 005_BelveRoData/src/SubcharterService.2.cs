@@ -59,15 +59,15 @@ public sealed partial class SubcharterService : ISubcharterService
     public static string StateOf(Subcharter s, SubcharterPlan? plan, DateTime now) => s.Status switch
     {
         SubcharterStatus.Settled    => "Landed",
-        SubcharterStatus.Forfeited => W.Text("FlyingJobsKey_CouldntFlyIt"),
-        SubcharterStatus.Cancelled => "Called off",
+        SubcharterStatus.Failed => "Couldn't fly it",
+        SubcharterStatus.Recalled => "Called off",
         _ when plan?.Legs.FirstOrDefault(l => now >= l.LeavesUtc && now < l.LandedUtc)
             is { } airborne                              => $"In the air {airborne.FromIcao} → {airborne.ToIcao}",
         _ when now >= s.SetsOffUtc
             && plan?.Legs.FirstOrDefault() is { } first
-            && now < first.LeavesUtc                    => W.Text("FlyingJobsKey_Positioning"),
+            && now < first.LeavesUtc                    => "Positioning",
         _ when plan?.Legs.FirstOrDefault() is { } firstLeg
-            && now < firstLeg.LeavesUtc                 => W.Text("FlyingJobsKey_Confirmed"),
+            && now < firstLeg.LeavesUtc                 => "Confirmed",
         _ => "Between legs",
     };
 
@@ -131,7 +131,7 @@ public sealed partial class SubcharterService : ISubcharterService
             {
                 ClientId = clientId,
                 CompanyId = sc.CompanyId,
-                Kind = ClientHistoryKind.Subchartered,
+                Kind = ClientHistoryKind.SubCharter,
                 AtUtc = now,
                 Line = $"{sc.OperatorName} flew me for you, {Itinerary.Route(trip, "→")}",
                 Data = JsonSerializer.Serialize(new { subcharter = sc.Id, operatorId = sc.OperatorId, trip = trip.Id }),
@@ -196,7 +196,7 @@ public sealed partial class SubcharterService : ISubcharterService
         var refund = trip is null ? sc.Quote
             : now < sc.SetsOffUtc ? sc.Quote - (free ? 0m : Subcharters.RecallFee(sc.Quote, hours, penalties))
             : 0m; // the operator had left
-        sc.Status = SubcharterStatus.Cancelled;
+        sc.Status = SubcharterStatus.Recalled;
         sc.SettledUtc = now;
         sc.Refunded += refund;
         if (trip is not null)
@@ -253,7 +253,7 @@ public sealed partial class SubcharterService : ISubcharterService
         // The status filter runs in the database and the GoodwillOwed filter runs in memory on the
         // loaded rows.
         var owed = (await db.Subcharters
-                .Where(s => s.TripId == trip.Id && s.Status == SubcharterStatus.Forfeited)
+                .Where(s => s.TripId == trip.Id && s.Status == SubcharterStatus.Failed)
                 .ToListAsync(ct))
             .Where(s => s.GoodwillOwed > 0m)
             .ToList();
@@ -284,7 +284,7 @@ public sealed partial class SubcharterService : ISubcharterService
     {
         var total = 0m;
         var forfeited = await db.Subcharters
-            .Where(s => s.TripId == tripId && s.Status == SubcharterStatus.Forfeited)
+            .Where(s => s.TripId == tripId && s.Status == SubcharterStatus.Failed)
             .ToListAsync(ct);
         foreach (var sc in forfeited)
         {
@@ -311,7 +311,7 @@ public sealed partial class SubcharterService : ISubcharterService
     {
         // Only GoodwillOwed is cleared; goodwill already paid is kept.
         foreach (var sc in await db.Subcharters
-                     .Where(s => s.TripId == tripId && s.Status == SubcharterStatus.Forfeited)
+                     .Where(s => s.TripId == tripId && s.Status == SubcharterStatus.Failed)
                      .ToListAsync(ct))
             sc.GoodwillOwed = 0m;
     }

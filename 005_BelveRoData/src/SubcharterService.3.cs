@@ -30,7 +30,7 @@ public sealed partial class SubcharterService : ISubcharterService
         if (trip is null) return new(false, "That trip isn't yours.");
         // Offers are worked out afresh here, so an aircraft that is no longer among them is
         // reported as taken.
-        var (terms, offers) = await TermsAsync(db, trip, now, ct, false);
+        var (terms, offers) = await FeelOutAsync(db, trip, now, false, ct);
         if (terms.Blocker is { } why) return new(false, why);
         var pick = offers.FirstOrDefault(f => f.Idle.Aircraft.Id == operatorAircraftId);
         if (pick is not { Offer: { } offer, Idle: { } idle })

@@ -30,13 +30,13 @@ public sealed partial class SubcharterService : ISubcharterService
         var sub = await db.Subcharters.SingleOrDefaultAsync(s => s.Id == id, ct);
         if (sub is null)
             return new SubcharterResult(false, "No operator is flying that trip.");
-        // Only a Proposed sub-charter can be recalled, and only strictly before SetsOffUtc.
-        if (sub.Status != SubcharterStatus.Proposed || now >= sub.SetsOffUtc)
+        // Only a Confirmed sub-charter can be recalled, and only strictly before SetsOffUtc.
+        if (sub.Status != SubcharterStatus.Confirmed || now >= sub.SetsOffUtc)
             return new SubcharterResult(false, SetOffWords(sub.OperatorName));
 
         // Floored at zero: departure in 90 minutes gives 1.5, a past departure gives 0.
         var hours = Math.Max(0.0, (TripRules.DepartsUtc(trip) - now).TotalHours);
-        var fee = Subcharters.RecallFee(sub.Quote, hours, _options.Penalties);
+        var fee = Subcharters.RecallFee(sub.Quote, hours, _economy.Penalties);
         Release(db, trip, sub, SubcharterStatus.Recalled, now);
         // The operator keeps the fee, and the rest of the quote goes back to the player.
         sub.Refunded = sub.Quote - fee;
@@ -44,7 +44,7 @@ public sealed partial class SubcharterService : ISubcharterService
         Ledger(db, sub, sub.Refunded, $"Sub-charter called off: {sub.OperatorName}, "
             + $"{Itinerary.Route(trip, "→")}{(fee > 0m ? $" ({Usd.Text(fee)} kept)" : "")}", now);
         // Booked as the negative of the refund written to the ledger above.
-        await BookAsync(db, _migrationOnDemand, sub, -(sub.Quote - fee), now, onMorningMail: true, ct: ct);
+        await BookAsync(db, _operators, sub, -(sub.Quote - fee), now, unflown: true, ct: ct);
         await TellAsync(db, sub.CompanyId, "subcharter.recalled", sub,
             $"You called off {sub.OperatorName}'s flight of {Itinerary.Route(trip, "→")}: it's "
             + $"your booking again{(fee > 0m ? $"; they keep {Usd.Text(fee)}." : ".")}", ct);

@@ -2,7 +2,7 @@
  * Reconciles a company's open subcharters against the current simulated time and the state of
  * their trips. Subcharters whose trip is no longer subchartered are released first and dropped
  * from the time-due set. The remaining due ones are then refunded on a failure notice, settled
- * once their last leg has landed, or moved to Held or Booked. All tracked changes are saved
+ * once their last leg has landed, or moved to Positioning or Flying. All tracked changes are saved
  * together at the end.
  */
 using System.Text.Json;
@@ -31,21 +31,21 @@ public sealed partial class SubcharterService : ISubcharterService
         // Due means open with a failure notice, departure or last landing at or before now; a null
         // time never matches.
         var sold = await db.Subcharters
-            .Where(s => (s.Status == SubcharterStatus.Requested
-                || s.Status == SubcharterStatus.Confirmed
-                || s.Status == SubcharterStatus.Held)
+            .Where(s => (s.Status == SubcharterStatus.Confirmed
+                || s.Status == SubcharterStatus.Positioning
+                || s.Status == SubcharterStatus.Flying)
                 && (s.FailToldUtc <= now || s.SetsOffUtc <= now || s.LastLandsUtc <= now))
             .ToListAsync(ct);
         var lines = new List<string>();
         // Every open subcharter is checked here, due or not, to find those whose trip has left the
         // Subchartered status.
         var active = await db.Subcharters
-            .Where(s => s.Status == SubcharterStatus.Requested || s.Status == SubcharterStatus.Confirmed || s.Status == SubcharterStatus.Held)
+            .Where(s => s.Status == SubcharterStatus.Confirmed || s.Status == SubcharterStatus.Positioning || s.Status == SubcharterStatus.Flying)
             .Select(a => new { a.Id, a.TripId })
             .ToListAsync(ct);
         var activeTrips = active.Select(a => a.TripId).ToList();
         var stillBooked = (await db.Trips
-            .Where(t => activeTrips.Contains(t.Id) && t.Status == TripStatus.Subchartered)
+            .Where(t => activeTrips.Contains(t.Id) && t.SubcharterId != null && (t.Status == TripStatus.Booked || t.Status == TripStatus.Accepted))
             .Select(t => t.Id)
             .ToListAsync(ct)).ToHashSet();
         // A trip that is missing from the database also lands here, since its id can't be in
@@ -57,7 +57,7 @@ public sealed partial class SubcharterService : ISubcharterService
             var sc = sold.FirstOrDefault(s => s.Id == gone.Id) ?? await db.Subcharters.SingleAsync(s => s.Id == gone.Id, ct);
             var t = await db.Trips.SingleOrDefaultAsync(t => t.Id == sc.TripId, ct);
             var was = sc.Refunded;
-            await ReleaseForCancelAsync(db, t, sc, now, _options.Penalties, _operators, false, ct);
+            await ReleaseForCancelAsync(db, t, sc, now, _economy.Penalties, _operators, false, ct);
             sold.Remove(sc);
             // If release added 600 to Refunded on a 1000 quote, the operator keeps 400; if it
             // added the full 1000, the quote is reported as returned.
@@ -76,7 +76,7 @@ public sealed partial class SubcharterService : ISubcharterService
             // A failure notice wins even when the last leg has already landed.
             if (sc.FailToldUtc is { } denied && denied <= now)
             {
-                Release(db, t, sc, SubcharterStatus.Refused, now);
+                Release(db, t, sc, SubcharterStatus.Failed, now);
                 // The refund replaces any earlier Refunded value rather than adding to it.
                 sc.Refunded = Subcharters.FailRefund(sc.Quote, _options);
                 sc.GoodwillOwed = Subcharters.FailGoodwill(sc.Quote, _options);
@@ -97,7 +97,8 @@ public sealed partial class SubcharterService : ISubcharterService
                 lines.Add(await SettleAsync(db, t, sc, plan, now, ct));
             }
             else
-                sc.Status = plan.Legs.Any(l => l.OperatorKept) ? SubcharterStatus.Held : SubcharterStatus.Confirmed;
+                sc.Status = plan.Legs.Any(l => now >= l.LeavesUtc) ? SubcharterStatus.Flying
+                    : now >= sc.SetsOffUtc ? SubcharterStatus.Positioning : SubcharterStatus.Confirmed;
         }
         // A single save commits both loops' changes.
         await db.SaveChangesAsync(ct);

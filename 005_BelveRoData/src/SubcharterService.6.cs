@@ -29,8 +29,8 @@ public sealed partial class SubcharterService : ISubcharterService
         var price = trip.IsOwnerTrip ? trip.MarketPrice : trip.Price;
         // Rounds to whole units, halves away from zero; for example, a price of 10,000 at 15
         // percent gives 1,500.
-        var missFee = Math.Round(price * TripRules.MissFeePercent(_game) / 100m, 0, MidpointRounding.AwayFromZero);
-        var cancelFee = Math.Round(price * TripRules.CancellationFeePercent(hours, _game.Penalties) / 100m, 0, MidpointRounding.AwayFromZero);
+        var missFee = Math.Round(price * TripRules.MissFeePercent(_economy) / 100m, 0, MidpointRounding.AwayFromZero);
+        var cancelFee = Math.Round(price * TripRules.CancellationFeePercent(hours, _economy.Penalties) / 100m, 0, MidpointRounding.AwayFromZero);
         var missCost = $"{Usd.Text(missFee)}, 30 loyalty and 12 reputation";
         var cancelCost = cancelFee > 0 ? Usd.Text(cancelFee) : "nothing";
 
@@ -41,10 +41,10 @@ public sealed partial class SubcharterService : ISubcharterService
         if (blocker is not null) return (Terms(blocker, [], null), []);
 
         var weekAgo = now.AddDays(-7);
-        // Counts this company's sub-charters confirmed in the last seven days, leaving out Fallen
+        // Counts this company's sub-charters confirmed in the last seven days, leaving out Failed
         // ones.
         var thisWeek = await db.Subcharters.CountAsync(s => s.CompanyId == trip.CompanyId && s.ConfirmedUtc >= weekAgo
-            && s.Status != SubcharterStatus.Fallen, ct);
+            && s.Status != SubcharterStatus.Failed, ct);
         // A guarantee skips only the weekly limit; the blocker above still applies.
         if (!guarantee && Subcharters.WeeklyBlocker(thisWeek, _options) is { } limit)
             return (Terms(limit, [], null), []);
@@ -70,7 +70,7 @@ public sealed partial class SubcharterService : ISubcharterService
         var need = new CapacityNeed(trip.OriginIcao, home.Lat, home.Lon,
             TripRules.DepartsUtc(trip).AddHours(-_options.MinLeadHours), Itinerary.EndsUtc(trip).AddHours(2),
             Math.Max(1, trip.Pax), trip.MinClass, legs.Max(l => l.DistanceNm), _options.SearchNm);
-        var idle = OperatorCapacity.Find(need, fleet, holds, now, _operators.Freelance, _operators.RangeDistanceFactor);
+        var idle = OperatorCapacity.Find(need, fleet, holds, now, _charters.Freelance, _charters.RangeDistanceFactor);
         if (idle.Count == 0)
             return (Terms(null, [], "No operator nearby has a free aircraft that fits and can be there in time."), []);
 
@@ -98,15 +98,15 @@ public sealed partial class SubcharterService : ISubcharterService
             var positioning = at.TryGetValue(i.Operator.HomeIcao, out var h) ? GeoMath.DistanceNm(final.Lat, final.Lon, h.Lat, h.Lon) : 0;
             var standing = rels.GetValueOrDefault(i.Operator.Id)?.Standing ?? RelationStanding.Neutral;
             var quote = Subcharters.Quote(trip, i, positioning, now,
-                _game, _rivalry, _options, standing);
-            var style = Rivals.StyleOf(i.Operator.Id, _rivalry.Rivals);
+                _economy, _operators, _options, standing);
+            var style = Rivals.StyleOf(i.Operator.Id, _operators.Rivals);
             // The margin is the client price minus the quote. Warnings start empty and are filled
             // in after ranking. The standing label is null for Ordinary.
             offers.Add((new SubcharterOffer(i.Operator.Id, i.Operator.Name, Style(style), i.Aircraft.Id,
                 i.Aircraft.Registration, i.Type.JetCardName, i.Aircraft.LocationIcao, i.PositioningNm,
-                i.AtUtc, i.ClassUp(trip.MinClass), Subcharters.Punctuality(style, _rivalry.Rivals), quote, trip.Price - quote, [],
+                i.AtUtc, i.ClassUp(trip.MinClass), Subcharters.Punctuality(style, _operators.Rivals), quote, trip.Price - quote, [],
                 standing == RelationStanding.Neutral ? null : standing.ToString(),
-                OperatorRelations.QuoteWords(standing, _rivalry.Relations)), i));
+                OperatorRelations.QuoteWords(standing, _operators.Relations)), i));
         }
 
         // Cheapest first; ties go to whichever aircraft can be at the origin first.
@@ -118,13 +118,17 @@ public sealed partial class SubcharterService : ISubcharterService
         for (var i = 0; i < offers.Count; i++)
         {
             var (offer, idle2) = offers[i];
-            var op = Rivals.StyleOf(idle2.Operator.Id, _rivalry.Rivals);
-            var warn = Subcharters.CabinWarnings(found[i].Results, trip.IsWorkingFlight).ToList();
+            var op = Rivals.StyleOf(idle2.Operator.Id, _operators.Rivals);
+            var warn = Subcharters.CabinWarnings(found[i].Requests, trip.IsWorkingFlight).ToList();
             if (op == OperatorStyle.Budget && Nervous(trip))
                 warn.Add($"A nervous flyer: a budget operator costs {-_options.NervousBudgetLoyalty:0.#} loyalty.");
             // The with-expression swaps in the warnings and keeps the idle aircraft paired.
             offers[i] = (offer with { Warnings = warn }, idle2);
         }
         return (Terms(null, offers.Select(f => f.Offer).ToList(), null), offers);
+
+        // The trip's terms with its fees, and a reason when no offer can be had.
+        SubcharterTerms Terms(string? blocker, IReadOnlyList<SubcharterOffer> found, string? note) =>
+            new(trip.Id, route, blocker!, price, missFee, missCost, cancelFee, cancelCost, found, note);
     }
 }

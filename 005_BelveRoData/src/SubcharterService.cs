@@ -119,7 +119,7 @@ public sealed partial class SubcharterService : ISubcharterService
             return null;
         }
         // Only the terms are returned; the priced walk of offers is used only when hiring.
-        var (terms, _) = await TermsAsync(db, trip, Now, ct);
+        var (terms, _) = await FeelOutAsync(db, trip, Now, false, ct);
         return terms;
     }
 
@@ -172,8 +172,8 @@ public sealed partial class SubcharterService : ISubcharterService
         // Only the named Company filter is lifted, so any other query filters still apply.
         // Building a set merges an aircraft that appears in more than one row.
         return (await db.Subcharters.AsNoTracking().IgnoreQueryFilters(["Company"])
-            .Where(s => (s.Status == SubcharterStatus.Pending || s.Status == SubcharterStatus.SetOff
-                    || s.Status == SubcharterStatus.Completing) && s.LastLandsUtc > since)
+            .Where(s => (s.Status == SubcharterStatus.Confirmed || s.Status == SubcharterStatus.Positioning
+                    || s.Status == SubcharterStatus.Flying) && s.LastLandsUtc > since)
             .Select(s => s.OperatorAircraftId)
             .ToListAsync(ct)).ToHashSet();
     }
@@ -187,7 +187,7 @@ public sealed partial class SubcharterService : ISubcharterService
         // The trips are loaded tracked, so changes made while releasing them stay in the caller's
         // context.
         var closed = await db.Trips.Where(t => t.SubcharterId != null
-            && (t.Status == TripStatus.Closed || t.Status == TripStatus.Cancelled)).ToListAsync(ct);
+            && (t.Status == TripStatus.Completed || t.Status == TripStatus.Cancelled)).ToListAsync(ct);
         foreach (var trip in closed)
         {
             // Trips are released one after another, all in the same context.
@@ -205,7 +205,7 @@ public sealed partial class SubcharterService : ISubcharterService
         // The clock is read once, so pricing and the hire use the same instant.
         var now = Now;
         var company = await db.Companies.SingleAsync(c => c.Id == trip.CompanyId, ct);
-        var (terms, walk) = await TermsAsync(db, trip, now, ct, true);
+        var (terms, walk) = await FeelOutAsync(db, trip, now, true, ct);
         // A blocker ends the hire before any aircraft is considered.
         if (terms.Blocker is { } blocker)
         {
@@ -244,7 +244,7 @@ public sealed partial class SubcharterService : ISubcharterService
         {
             // Only a cancelled trip sends its booking back. An error returns before the
             // sub-charter row or ledger line is added.
-            var (error, aside) = await this._trips.SendBackCoreAsync(db, trip, now, ct);
+            var (error, aside) = await this._trips.SendTripBackAsync(db, trip, now, ct);
             if (error is not null)
             {
                 return new SubcharterResult(false, error);
@@ -262,7 +262,7 @@ public sealed partial class SubcharterService : ISubcharterService
             Registration = aircraft.Aircraft.Registration,
             TypeName = aircraft.Type.JetCardName,
             Quote = offer.Quote,
-            Status = SubcharterStatus.Pending,
+            Status = SubcharterStatus.Confirmed,
             ConfirmedUtc = now,
             BookedAircraftId = trip.BookedAircraftId,
             NoticeLoyalty = noticeLoyalty ?? Subcharters.NoticeLoyalty(hoursOut, offer.ClassUp, this._options),
@@ -291,7 +291,7 @@ public sealed partial class SubcharterService : ISubcharterService
         {
             CompanyId = company.Id,
             OccurredUtc = now,
-            Category = LedgerCategory.SubcharterCharge,
+            Category = LedgerCategory.Subcharter,
             Amount = -offer.Quote,
             TripId = trip.Id,
             Description = $"Sub-charter: {aircraft.Operator.Name}, " +
@@ -361,7 +361,7 @@ public sealed partial class SubcharterService : ISubcharterService
                 s.Id, s.TripId, trip is null ? "" : Itinerary.Route(trip, " → "),
                 s.OperatorId, s.OperatorName, s.Registration, s.TypeName, s.Quote, s.Refunded, s.Status,
                 StateOf(s, plan, now), s.SetsOffUtc, landsUtc,
-                s.Status == SubcharterStatus.Pending && now < s.SetsOffUtc,
+                s.Status == SubcharterStatus.Confirmed && now < s.SetsOffUtc,
                 Subcharters.RecallFee(s.Quote, hoursOut, this._economy.Penalties), legs);
         })];
     }

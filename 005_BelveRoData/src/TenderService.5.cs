@@ -1,7 +1,7 @@
 /*
  * Builds the tender board: loads the player's company and its dormant clients, selects trips from
- * the shared market across all companies, fetches every bid on those trips in one query, relabels
- * matches won by rivals, then reads each tender's situation and sorts the views. Trips and bids
+ * the shared market across all companies, fetches every bid on those trips in one query, names
+ * the winner of tenders rivals took, then makes one card per tender and sorts them. Trips and bids
  * are loaded with AsNoTracking, so the status change made here stays in memory and is never saved.
  */
 using Microsoft.EntityFrameworkCore;
@@ -46,7 +46,7 @@ public sealed partial class TenderService : ITenderService
                 (t.TenderKind != TenderKind.None
                     && (t.CompanyId == null || t.CompanyId == company.Id || bidOn.Contains(t.Id))
                     // the board shows what's matched, booked, or still recent
-                    && (t.Status == TripStatus.Matched || t.Status == TripStatus.Booked
+                    && (t.Status == TripStatus.Taken || t.Status == TripStatus.Booked
                         || (t.PostedUtc >= recent.AddDays(-O.PostDaysBefore)
                             && t.BidClosesUtc >= recent)))
                 // sold: yours, booked
@@ -60,42 +60,27 @@ public sealed partial class TenderService : ITenderService
                 .ToListAsync(ct))
             .GroupBy(b => b.TripId).ToDictionary(g => g.Key, g => g.ToList());
 
-        foreach (var t in trips.Where(t => t.Status == TripStatus.Matched
+        foreach (var t in trips.Where(t => t.Status == TripStatus.Taken
                                            && t.CompanyId != null && t.CompanyId != company.Id))
         {
             // TakenByOperatorName stays null when no bid on the trip is marked Won.
-            t.Status = TripStatus.TenderAwarded;   // lost to another operator: shown with the winner's name
+            t.Status = TripStatus.Taken;   // lost to another operator: shown with the winner's name
             t.TakenByOperatorName = byTrip.GetValueOrDefault(t.Id)?.FirstOrDefault(b => b.Won)?.BidderName;
         }
 
-        var all = trips
-            .Where(t => bidOn.Contains(t.Id))
-            .Select(t =>
-            {
-                var offers = byTrip.GetValueOrDefault(t.Id) ?? [];
-                // A dormant buyer skips the rules and forces price-only and release-read;
-                // otherwise lead time counts to departure and buffer to bid close, falling back to
-                // departure: closing in 30 hours and departing in 72 gives lead 72, buffer 30.
-                var situations = dormant.Contains(t.BuyerCompanyId ?? Guid.Empty)
-                    ? new TenderSituations(PriceOnly: true, ReleaseRead: true)
-                    : TenderSituationRules.Read(
-                        generallyFreightCapable: O.Capacity.GenerallyFreightCapable(company),
-                        offeredToPairs: offers.Count,
-                        leadHours: ((DateTime)t.DepartureUtc! - now).TotalHours,
-                        bufferHours: (t.BidClosesUtc != null
-                            ? (DateTime)t.BidClosesUtc! - now
-                            : (DateTime)t.DepartureUtc! - now).TotalHours,
-                        guestCount: t.GuestCount,
-                        vesselBerths: O.Capacity.Berths,
-                        vesselHasCargoSpace: O.Capacity.CargoVolumeCuFt > 0);
-                return new TenderView(t, situations, offers);
-            });
+        // One card per trip: its bidders, this company's bid and the winning bid.
+        var all = trips.Select(t =>
+        {
+            var offers = byTrip.GetValueOrDefault(t.Id) ?? [];
+            return new TenderView(t, offers.Count,
+                offers.FirstOrDefault(b => b.IsPlayer && b.CompanyId == company.Id), offers.FirstOrDefault(b => b.Won));
+        });
 
-        // Confirmed sorts first, Matched second, everything else (including TenderAwarded) last,
+        // Booked sorts first, Taken second, everything else last,
         // each group by departure window start.
         return all
             .OrderBy(v => v.Tender.Status == TripStatus.Booked ? 0
-                : v.Tender.Status == TripStatus.Matched ? 1 : 2)
+                : v.Tender.Status == TripStatus.Taken ? 1 : 2)
             .ThenBy(v => v.Tender.DepartureWindowStartUtc)
             .ToList();
     }

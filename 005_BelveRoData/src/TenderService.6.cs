@@ -42,7 +42,7 @@ public sealed partial class TenderService : ITenderService
         // to thirty days ahead are considered.
         var from = DateOnly.FromDateTime(now.AddDays(O.MinLeadDays));
         var to   = DateOnly.FromDateTime(now.AddDays(O.PostDaysBefore));
-        var events = (await _events.ListAsync(from, to, ct)).Where(e => e.IsMajor).ToList();
+        var events = (await _events.ListAsync(from, to, ct)).Where(e => EventRules.IsMajor(e, _eventOptions)).ToList();
         if (events.Count == 0) return;
 
         var (airports, list) = await _board.AirportsAsync(ct);
@@ -56,11 +56,11 @@ public sealed partial class TenderService : ITenderService
                 && eventIds.Contains(t.EventId)).Select(t => t.TenderKey!).ToListAsync(ct))
             .ToHashSet();
 
-        // Events already served by a live tender contract get no team jet.
+        // Events already served by a live season contract get no team jet.
         var booked = await db.Contracts
-            .Where(c => c.Kind == ContractKind.Tender
-                && (c.Status == ContractStatus.Proposed || c.Status == ContractStatus.Offered
-                    || c.Status == ContractStatus.Accepted))
+            .Where(c => c.Kind == ContractKind.Season
+                && (c.Status == ContractStatus.Offered || c.Status == ContractStatus.Tendered
+                    || c.Status == ContractStatus.Active))
             .Select(c => c.Id).ToListAsync(ct);
         // When no tender contract is live, the occurrence query is skipped and no event counts as
         // covered.
@@ -101,7 +101,7 @@ public sealed partial class TenderService : ITenderService
                     // Passengers are capped by the class: a party of 40 with a MaxPax of 16 gives
                     // 16.
                     if (!existing.Contains(id) && Tenders.RoundTrip(
-                        TenderKind.Team, visitingHome, venue, e.StartUtc.AddHours(-O.TeamArriveBeforeHours),
+                        TenderKind.TeamCharter, visitingHome, venue, e.StartUtc.AddHours(-O.TeamArriveBeforeHours),
                         e.StartUtc.AddHours(O.TeamLeaveAfterHours), teamClassProfile.Class,
                         Math.Min(teamPax, teamClassProfile.MaxPax), teamClassProfile,
                         now, _options, _economy, await _board.CountryAsync(visitingHome.Icao, ct),
@@ -153,7 +153,7 @@ public sealed partial class TenderService : ITenderService
                 var stay = EventTrips.LastDayStart(e, _options.Clients.EventTrips)
                     .AddHours(_options.Clients.EventTrips.EventHours
                         + (_options.Clients.EventTrips.StayAfterHours is [var h, _] ? h : 12.0));
-                if (Tenders.RoundTrip(TenderKind.Group, where, venue, arrive, stay,
+                if (Tenders.RoundTrip(TenderKind.EventGroup, where, venue, arrive, stay,
                     that, pax, p, now, _options, _economy,
                     await _board.CountryAsync(where.Icao, ct), fee) is not { } trip) continue;
                 var names = _names ??= CharterBoardService.LoadNames(_files.ClientNamesJson);
@@ -174,9 +174,9 @@ public sealed partial class TenderService : ITenderService
                         + " " + names.CompanySuffixes[rng.Next(names.CompanySuffixes.Count)];
                     var pool = names.PoolFor(where.Icao, rng, _options.Clients.ForeignNamePercent);
                     trip.ClientName = pool.First[rng.Next(pool.First.Count)] + " " + pool.Last[rng.Next(pool.Last.Count)];
-                    // Motor racing and northern lights groups count as travellers; every other
-                    // category counts as entertainment.
-                    trip.ClientGroup = e.Category is EventCategory.MotorRacing or EventCategory.NorthLights ? ClientGroup.Traveller : ClientGroup.Entertainment;
+                    // Sports and motorsport groups count as sports clients; every other category
+                    // counts as VIP.
+                    trip.ClientGroup = e.Category is EventCategory.Sports or EventCategory.Motorsport ? ClientGroup.Sports : ClientGroup.Vip;
                 }
                 trip.Type = EventTrips.TypeFor(e);
                 posted.Add(await DressAsync(trip, e, ct));
@@ -198,8 +198,8 @@ public sealed partial class TenderService : ITenderService
                 AddNpcBids(db, trip, fleet.Where(o => o.RegionId == trip.RegionId).ToList(), jetCards);
             }
             _logger.LogInformation("Tenders: posted {Count} ({Team} team charters, {Group} event groups)",
-                posted.Count, posted.Count(t => t.TenderKind == TenderKind.Team),
-                posted.Count(t => t.TenderKind == TenderKind.Group));
+                posted.Count, posted.Count(t => t.TenderKind == TenderKind.TeamCharter),
+                posted.Count(t => t.TenderKind == TenderKind.EventGroup));
         }
     }
 }

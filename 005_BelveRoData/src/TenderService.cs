@@ -145,8 +145,8 @@ public sealed partial class TenderService : ITenderService
 
 			// Posting, closing and clearing share one context, and nothing is written until
 			// SaveChangesAsync below, so a failure in any step saves none of them.
-			await PostAsync(db, ct);
-			news.AddRange(await CloseAsync(db, ct));
+			await RefreshAsync(db, ct);
+			news.AddRange(await TickAsync(db, ct));
 			await ClearOldAsync(db, ct);
 
 			await db.SaveChangesAsync(ct);
@@ -171,10 +171,10 @@ public sealed partial class TenderService : ITenderService
 
 	private const string TeamArchetype = "team-travel";
 	/// <summary>
-	/// Prefers the E175 profile, falls back to E75, and returns null when neither is present.
+	/// Prefers the regional jet profile, falls back to the large jet, and returns null when neither is present.
 	/// </summary>
 	private static ClassProfile? TeamClass(IReadOnlyDictionary<AircraftClass, ClassProfile> profiles)
-		=> profiles.GetValueOrDefault(AircraftClass.E175) ?? profiles.GetValueOrDefault(AircraftClass.E75);
+		=> profiles.GetValueOrDefault(AircraftClass.Regional) ?? profiles.GetValueOrDefault(AircraftClass.LargeJet);
 
 	/// <summary>
 	/// A client the player has worked fits a town better than a name drawn out
@@ -233,7 +233,7 @@ public sealed partial class TenderService : ITenderService
 		// hash of tender id and operator id keeps the order fixed for one tender while it differs
 		// between tenders.
 		var bidders = regional
-			.Select(o => (op: o, t: byName.GetValueOrDefault(o.Fleet.First().AircraftType)))
+			.Select(o => (op: o, t: byName.GetValueOrDefault(o.Fleet.First().TypeName)))
 			.Where(x => x.t is not null)
 			.OrderBy(x => StableSeed($"{tender.Id:N}:{x.op.Id:N}")).ToList();
 
@@ -245,10 +245,10 @@ public sealed partial class TenderService : ITenderService
 			: bidders.Count;
 		foreach (var (op, t) in bidders.Take(count))
 		{
-			// Style falls back to Sturdy while rivals are off.
+			// Style falls back to Standard while rivals are off.
 			var style = Rivals is { } options
 				? BelveRo.Core.Operators.Rivals.StyleOf(op.Id, options)
-				: OperatorStyle.Sturdy;
+				: OperatorStyle.Standard;
 			// The base price comes from the rival pricing or the plain NPC pricing, is then moved
 			// by ByHealth, and the bid is only added to the context, so the caller's save commits
 			// it.
@@ -329,10 +329,10 @@ public sealed partial class TenderService : ITenderService
 		// Tenders are judged by their close time, so one is kept for KeepClosedDays after it
 		// closed.
 		var before = Now.AddDays(-O.KeepClosedDays);
-		// Cargo tenders and tenders still open or in any other status are never touched here.
+		// Trips that are no tender, and tenders still open or in any other status, are never touched here.
 		var old = await db.Trips
-			.Where(t => t.TenderKind != TenderKind.Cargo
-				&& (t.Status == TripStatus.Closed || t.Status == TripStatus.Accepted)
+			.Where(t => t.TenderKind != TenderKind.None
+				&& (t.Status == TripStatus.Taken || t.Status == TripStatus.Expired || t.Status == TripStatus.Accepted)
 				&& t.BidClosesUtc < before)
 			.ToListAsync(ct);
 		if (old.Count == 0)
@@ -358,11 +358,11 @@ public sealed partial class TenderService : ITenderService
 	private static string TenderWords(Trip tender)
 	{
 		// A charter with no event name falls through to the leg-count wording below.
-		if (tender.TenderKind == TenderKind.Charter && tender.EventName is { Length: > 0 } eventName)
+		if (tender.TenderKind == TenderKind.EventGroup && tender.EventName is { Length: > 0 } eventName)
 		{
 			return "the group charter to " + eventName;
 		}
-		if (tender.TenderKind == TenderKind.Team)
+		if (tender.TenderKind == TenderKind.TeamCharter)
 		{
 			return "a team's road trip";
 		}
