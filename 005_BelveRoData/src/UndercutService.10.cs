@@ -15,7 +15,7 @@ public sealed partial class UndercutService : IUndercutService
 {
     public async Task<UndercutQuote?> QuoteAsync(Guid tripId, Guid? aircraftId, decimal? price, CancellationToken ct)
     {
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         // SingleAsync throws unless exactly one company row exists.
         var op = await db.Companies.AsNoTracking().SingleAsync(ct);
         var now = Now;
@@ -24,7 +24,7 @@ public sealed partial class UndercutService : IUndercutService
         if (trip is null)
             return null;
         var warnings = new List<string>();
-        var blocker = Undercut.Blocker(trip, now, _settings);
+        var blocker = Undercut.Blocker(trip, now, _options);
         if (blocker is not null)
             warnings.Add(blocker);
         var candidate = Candidate(trip, now);
@@ -37,7 +37,7 @@ public sealed partial class UndercutService : IUndercutService
             // At this point warnings can only hold the trip blocker, so a blocked trip skips the
             // per-aircraft lookups and each aircraft gets an empty list.
             var wx = warnings.Count == 0
-                ? await _availability.UndercutBlockersAsync(db, trip, a, op, ct) : [];
+                ? await _trips.UndercutBlockersAsync(db, trip, a, op, ct) : [];
             var classUp = a.Type!.Class > tripClass;
             others.Add(new UndercutAircraft(a.Id,
                 a.Registration + " · " + a.Type.DisplayName + (classUp ? " (a class up)" : ""),
@@ -56,20 +56,20 @@ public sealed partial class UndercutService : IUndercutService
             var priceDollars = Dollars(aircraftPrice);
             var odds = await OddsAsync(db, trip, client, op, tipped.Type,
                 tripClass, priceDollars, now, false, ct);
-            band = Undercut.Band(odds, _settings);
+            band = Undercut.Band(odds, _options);
             // The floor and overprice checks are independent, so both warnings can appear
             // together.
             if (priceDollars < candidate.FloorPrice)
                 warnings.Add($"Not under {Usd(candidate.FloorPrice)}, "
-                    + $"{_settings.MinPricePercentOfMarket:0}% of the market.");
+                    + $"{_options.MinPricePercentOfMarket:0}% of the market.");
             if (priceDollars > trip.Price)
                 warnings.Add("An offer can't be over the operator's price.");
         }
         string? poach = null;
         // The poach check is skipped when relations are absent or disabled, or when the trip has
         // no operator.
-        if (_relations is { Enabled: true } && trip.OperatorId is { } opKey
-            && await _relations.OfAsync(db, op.Id, opKey, now, ct) is { Standing: RelationStanding.Rival })
+        if (_standings is { Enabled: true } && trip.OperatorId is { } opKey
+            && await _standings.OfAsync(db, op.Id, opKey, now, ct) is { Standing: RelationStanding.Rival })
             poach = BelveRo.Core.Operators.OperatorRelations.PoachWarning(candidate.OperatorName);
         return new UndercutQuote(candidate, others, band, warnings, poach);
     }

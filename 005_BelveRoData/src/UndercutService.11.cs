@@ -12,11 +12,11 @@ namespace BelveRo.Data;
 
 public sealed partial class UndercutService : IUndercutService
 {
-    public async Task<UndercutRegularInfo?> GetRegularInfoAsync(Guid clientId, CancellationToken ct = default)
+    public async Task<UndercutRegularInfo?> RegularAsync(Guid clientId, CancellationToken ct = default)
     {
         // The context belongs to this call only and is disposed in the finally block, even on
         // early returns.
-        SaveDbContext db = await _dbFactory.CreateDbContextAsync(ct);
+        SaveDbContext db = await _saves.CreateDbContextAsync(ct);
         try
         {
             // SingleAsync throws unless exactly one company row exists.
@@ -37,8 +37,8 @@ public sealed partial class UndercutService : IUndercutService
 
             string? blockedReason = null;
             // Checks run in order: a paused world wins, then an unflown or dormant relation, then
-            // Caps.
-            if (!_tunables.Enabled)
+            // CanPlayAsync.
+            if (!_options.Enabled)
             {
                 blockedReason = "Undercutting is paused in this world.";
             }
@@ -48,15 +48,15 @@ public sealed partial class UndercutService : IUndercutService
             }
             else
             {
-                blockedReason = await Caps(db, company.Id, clientId, null, t, ct);
+                blockedReason = await CanPlayAsync(company.Id, clientId, t, db, ct);
             }
 
             // Odds are computed even when an offer is blocked. PushyAsync is awaited only when a
             // relation exists.
             double odds = relation == null ? 0 : RegularOdds(
-                client, relation, company, _tunables.MinDiscountPercent, @operator, t, await PushyAsync(db, company.Id, clientId, t, ct));
+                client, relation, company, _options.MinDiscountPercent, @operator, t, await PushyAsync(db, company.Id, clientId, t, ct));
 
-            return new UndercutRegularInfo(@operator.Name, blockedReason, Undercut.Band(odds, _tunables), _tunables.MinDiscountPercent);
+            return new UndercutRegularInfo(@operator.Name, blockedReason, Undercut.Band(odds, _options), _options.MinDiscountPercent);
         }
         finally { await db.DisposeAsync(); }
     }

@@ -23,8 +23,8 @@ namespace BelveRo.Data;
 public sealed partial class UndercutService : IUndercutService
 {
     /// <summary>
-    /// Returns 0 when the play is missing or no longer BookingPending; each other path returns 1,
-    /// or WinAsync's result, and the context is disposed in the finally block.
+    /// Returns 0 when the play is missing or no longer Open; each other path returns 1,
+    /// or ResolveAsync's result, and the context is disposed in the finally block.
     /// </summary>
     async Task<int> DecideBookingAsync(Guid playId, DateTime now, CancellationToken ct)
     {
@@ -32,7 +32,7 @@ public sealed partial class UndercutService : IUndercutService
         try
         {
             var play = await company.UndercutPlays.FirstOrDefaultAsync(p => p.Id == playId, ct);
-            if (play is null || play.Status != UndercutStatus.BookingPending) return 0;
+            if (play is null || play.Status != UndercutStatus.Open) return 0;
             var sim = await company.Companies.SingleAsync(ct);
             var trip = await company.Trips.Include(t => t.Client).FirstOrDefaultAsync(t => t.Id == play.TripId, ct);
             // When the trip cannot be loaded, the stored summary stands in for the route text in
@@ -53,7 +53,7 @@ public sealed partial class UndercutService : IUndercutService
                 // The second HoursOut call reads the trip after the earlier guard, so it is known
                 // to be positive here.
                 var hoursOut = Undercut.HoursOut(trip, now);
-                play.Status = UndercutStatus.Sweetened;
+                play.Status = UndercutStatus.Matched;
                 // For example, with SweetenHours 12, SweetenLeadHours 4 and 10 hours to departure,
                 // the window is Min(12, 6) = 6 hours; with 3 hours left, Max clamps it to 0 and
                 // the window ends at now.
@@ -63,19 +63,19 @@ public sealed partial class UndercutService : IUndercutService
                 await SaveAndToastAsync(company, ct);
                 return 1;
             }
-            return await WinAsync(company, sim, play, trip, route, now, ct);
+            return await ResolveAsync(company, play, sim, trip, route, now, ct);
         }
         finally { await company.DisposeAsync(); }
     }
 
     /// <summary>
-    /// Returns false without rolling when _game is null, the operator is not found or CanMatch
+    /// Returns false without rolling when _operatorBooks is null, the operator is not found or CanMatch
     /// rejects the price; otherwise it spends a second roll against the style- and health-based
     /// chance.
     /// </summary>
     async Task<bool> OperatorMatchesAsync(SaveDbContext company, UndercutPlay play, CancellationToken ct)
     {
-        var books = _game;
+        var books = _operatorBooks;
         if (books is null) return false;
         var op = await company.Operators.AsNoTracking().FirstOrDefaultAsync(o => o.Id == play.OperatorId, ct);
         if (op is null) return false;
@@ -140,7 +140,7 @@ public sealed partial class UndercutService : IUndercutService
             throw;
         }
         foreach (var (companyId, line) in _toasts)
-            _traits?.Add(companyId, line, Now);
+            _companyNews?.Add(companyId, line, Now);
         _toasts.Clear();
     }
 

@@ -24,7 +24,7 @@ public sealed partial class UndercutService : IUndercutService
             return $"You can make {_options.MaxPlaysPerWeek} plays a week.";
         // The open limit counts only plays from that seven-day list.
         if (plays.Count(p => p.Status is BelveRo.Core.Clients.UndercutStatus.Open or
-            BelveRo.Core.Clients.UndercutStatus.Open) >= _options.MaxOpen)
+            BelveRo.Core.Clients.UndercutStatus.Matched) >= _options.MaxOpen)
             return $"You have {_options.MaxOpen} plays open already.";
 
         var cooldown = now.AddDays(-_options.ClientCooldownDays);
@@ -33,7 +33,7 @@ public sealed partial class UndercutService : IUndercutService
         if (await db.UndercutPlays.AsNoTracking().AnyAsync(
             p => p.CompanyId == companyId && p.ClientId == clientId &&
                 (p.CreatedUtc >= cooldown || p.Status == BelveRo.Core.Clients.UndercutStatus.Open ||
-                p.Status == BelveRo.Core.Clients.UndercutStatus.Open), ct))
+                p.Status == BelveRo.Core.Clients.UndercutStatus.Matched), ct))
             return "You played on this client lately.";
 
         var hold = await PassOnService.HoldAsync(db, companyId, clientId, now, ct);

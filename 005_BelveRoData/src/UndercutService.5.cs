@@ -44,7 +44,7 @@ public sealed partial class UndercutService : IUndercutService
         client.UsualOperatorId = null;
         // The looking window is LookingDays scaled by the client's style effect: 10 days at an
         // effect of 1.5 gives 15.
-        client.LookingUntilUtc = now.AddDays(_options.LookingDays * ClientStyles.Effect(client, "Allegiance", "Looking", owner, 1.0, now));
+        client.LookingUntilUtc = now.AddDays(_options.LookingDays * (_styles is null ? 1.0 : ClientStyles.Effect(client, "Allegiance", "Looking", _styles, 1.0, now)));
         play.HonourUntilUtc = now.AddDays(_options.HonourDays);
         play.Status = UndercutStatus.Won;
         play.ResolvedUtc = now;
@@ -56,8 +56,8 @@ public sealed partial class UndercutService : IUndercutService
         return 1;
     }
 
-    private async Task<double> OddsAsync(Client client, Trip trip, DateTime now, decimal price, AircraftType offered,
-        AircraftClass opClass, Company company, SaveDbContext db, CancellationToken ct, bool sweetened)
+    private async Task<double> OddsAsync(SaveDbContext db, Trip trip, Client client, Company company, AircraftType offered,
+        AircraftClass opClass, decimal price, DateTime now, bool reconsidering, CancellationToken ct)
     {
         var moneyTraits = _money is not null ? ClientMoney.Traits(client, _money) : null;
         var money = _money is not null ? ClientMoney.Of(client, trip.HourlyRate, null, _money) : null;
@@ -82,7 +82,7 @@ public sealed partial class UndercutService : IUndercutService
             await PushyAsync(db, company.Id, client.Id, now, ct),
             money is not null
                 && price > Math.Max(0m, money.Budget - (client.TripYear == now.Year ? client.SpentThisYear : 0m)),
-            sweetened,
+            reconsidering,
             Allegiance(client, now));
         return Undercut.Odds(input, _options);
     }

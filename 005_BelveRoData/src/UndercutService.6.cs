@@ -26,7 +26,7 @@ public sealed partial class UndercutService : IUndercutService
     /// is held for the read-decide-write as a whole. A second sweeten
     /// from the same page reads what the first left and refuses.
     /// </summary>
-    public async Task<UndercutResult> SweetenAsync(
+    public async Task<UndercutResult> OfferAgainAsync(
         Guid playId, Guid aircraftId, decimal price, CancellationToken ct = default)
     {
         // The price is passed through Dollars first, so every bound below checks the same value
@@ -43,11 +43,11 @@ public sealed partial class UndercutService : IUndercutService
                 .FirstOrDefaultAsync(p => p.Id == playId && p.CompanyId == me.Id, ct);
             // The play is refused if it is not hesitating, has no sweeten deadline, or its
             // deadline has passed; a deadline equal to now counts as passed.
-            if (play is not { Status: UndercutStatus.Hesitating, SweetenUntilUtc: { } until } || until <= now)
+            if (play is not { Status: UndercutStatus.Matched, SweetenUntilUtc: { } until } || until <= now)
                 return new UndercutResult(false, "There is nothing to sweeten any more.");
 
             Trip? trip = await db.Trips.Include(t => t.Client).FirstOrDefaultAsync(t => t.Id == play.TripId, ct);
-            if (trip is not { Status: TripStatus.Hesitating, Client: { } client })
+            if (trip is not { Status: TripStatus.Booked, Client: { } client })
                 return new UndercutResult(false, "That booking has gone.");
             Aircraft? heli = await db.Aircraft.Include(a => a.Type).FirstOrDefaultAsync(
                 a => a.Id == aircraftId && a.DeletedUtc == null, ct);

@@ -32,12 +32,12 @@ public sealed partial class UndercutService : IUndercutService
         // The guard is disposed only when the method returns, so every read and the save below
         // happen while it is held.
         using var guard = await _game.EnterAsync(ct);
-        await using var db = await _dbFactory.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
 
         // SingleAsync throws unless exactly one company row exists.
         var company = await db.Companies.SingleAsync(ct);
         var now = Now;
-        if (!_settings.Enabled)
+        if (!_options.Enabled)
             return new UndercutResult(false, "Undercutting is paused in this world.");
 
         var trip = await db.Trips
@@ -45,7 +45,7 @@ public sealed partial class UndercutService : IUndercutService
             .FirstOrDefaultAsync(t => t.Id == tripId, ct);
         if (trip is null)
             return new UndercutResult(false, "That booking has gone.");
-        if (Undercut.Blocker(trip, now, _settings) is { } blocked)
+        if (Undercut.Blocker(trip, now, _options) is { } blocked)
             return new UndercutResult(false, blocked);
 
         var client = trip.Client;
@@ -65,15 +65,15 @@ public sealed partial class UndercutService : IUndercutService
         if (aircraft?.Type is null)
             return new UndercutResult(false, "That aircraft isn't in the fleet.");
 
-        if (await Caps(db, company.Id, client.Id, trip.Id, now, ct) is { } cap)
+        if (await CanPlayAsync(company.Id, client.Id, now, db, ct) is { } cap)
             return new UndercutResult(false, cap);
 
         // A market price of zero or less falls back to the operator's price: with MarketPrice 0
         // and Price 1200, the floor is worked from 1200.
         var market = trip.MarketPrice > 0m ? trip.MarketPrice : trip.Price;
-        var floor = Undercut.Floor(market, _settings);
+        var floor = Undercut.Floor(market, _options);
         if (price < floor)
-            return new UndercutResult(false, $"Not under {Usd(floor)}, {_settings.MinPricePercentOfMarket:0}% of the market.");
+            return new UndercutResult(false, $"Not under {Usd(floor)}, {_options.MinPricePercentOfMarket:0}% of the market.");
         if (price > trip.Price)
             return new UndercutResult(false, "An offer can't be over the operator's price.");
 
@@ -85,12 +85,12 @@ public sealed partial class UndercutService : IUndercutService
             return new UndercutResult(false, "Offer less than the operator asks, or a bigger aircraft.");
 
         // Only the first blocker is shown to the player.
-        var blockers = await _undercutRules.UndercutBlockersAsync(db, trip, aircraft, company, ct);
+        var blockers = await _trips.UndercutBlockersAsync(db, trip, aircraft, company, ct);
         if (blockers.Count > 0)
             return new UndercutResult(false, blockers[0]);
 
         var hours = Undercut.HoursOut(trip, now);
-        var fee = Undercut.Fee(trip.Price, hours, _settings);
+        var fee = Undercut.Fee(trip.Price, hours, _options);
         // The fee depends on how many hours remain before the trip, so the same offer made nearer
         // departure can be refused here.
         if (fee > await LedgerQueries.CashAsync(db, ct))
@@ -102,7 +102,7 @@ public sealed partial class UndercutService : IUndercutService
         var play = new UndercutPlay
         {
             CompanyId = company.Id,
-            Kind = UndercutKind.Undercut,
+            Kind = UndercutKind.Booking,
             ClientId = client.Id,
             OperatorId = trip.OperatorId!.Value,
             OperatorName = trip.TakenByOperatorName ?? "An operator",
@@ -114,11 +114,11 @@ public sealed partial class UndercutService : IUndercutService
             OfferedPrice = price,
             Fee = fee,
             OddsPercent = odds,
-            Status = UndercutStatus.Pending,
-            DecidesUtc = now.AddHours(Undercut.DecideAfterHours(Guid.NewGuid(), _settings))
+            Status = UndercutStatus.Open,
+            DecidesUtc = now.AddHours(Undercut.DecideAfterHours(Guid.NewGuid(), _options))
         };
         // The decide hour derives from the play's id.
-        play.DecidesUtc = now.AddHours(Undercut.DecideAfterHours(play.Id, _settings));
+        play.DecidesUtc = now.AddHours(Undercut.DecideAfterHours(play.Id, _options));
         db.UndercutPlays.Add(play);
         await db.SaveChangesAsync(ct);
 
@@ -126,6 +126,6 @@ public sealed partial class UndercutService : IUndercutService
             company.Name, price, play.OperatorName, Itinerary.Route(trip, "->"), odds);
         // The player sees the odds as a band, while the log above records the exact percentage.
         return new UndercutResult(true,
-            $"Offered: the client decides within a few hours. Odds: {Undercut.Band(odds, _settings)}.");
+            $"Offered: the client decides within a few hours. Odds: {Undercut.Band(odds, _options)}.");
     }
 }

@@ -13,24 +13,24 @@ namespace BelveRo.Data;
 
 /// <summary>The write side of a player's undercut: the player lowballs a client's regular trip,
 /// which is then offered direct to the player's company at the discounted price.</summary>
-public sealed partial class UndercutService(IDbContextFactory<SaveDbContext> dbs) : IUndercutService
+public sealed partial class UndercutService : IUndercutService
 {
     /// <summary>Takes the earliest open, unassigned, unexpired regular trip of the play's client
     /// that the client may refer, discounts it and offers it direct to the player's company.
     /// Returns 1 when a trip was taken, 0 otherwise.</summary>
     private async Task<int> RunOrderForAsync(Guid playId, DateTime now, CancellationToken ct)
     {
-        await using var db = await dbs.CreateDbContextAsync(ct);
+        await using var db = await _saves.CreateDbContextAsync(ct);
         var play = await db.UndercutPlays.FirstOrDefaultAsync(p => p.Id == playId, ct);
-        // A missing, non-open or non-job play yields 0, as does one already linked to a trip, so
+        // A missing play, or one that is not a won regular play, yields 0, as does one already linked to a trip, so
         // repeat runs never take a second trip.
-        if (play is not { Status: UndercutStatus.Open, Kind: UndercutKind.Job } || play.TripId is not null)
+        if (play is not { Status: UndercutStatus.Won, Kind: UndercutKind.Regular } || play.TripId is not null)
             return 0;
 
         var company = await db.Companies.SingleAsync(ct);
         var trips = await db.Trips
             .Where(t => t.Status == TripStatus.Open && t.CompanyId == null && t.ClientId == play.ClientId
-                        && t.TenderKind == TenderKind.Regular && !t.IsFreelance && !t.DirectToPlayer
+                        && t.TenderKind == TenderKind.None && !t.IsFreelance && !t.DirectToPlayer
                         && t.ExpiresUtc > now)
             .OrderBy(t => t.DepartureWindowStartUtc)
             .Take(5)

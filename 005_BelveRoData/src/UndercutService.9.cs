@@ -44,8 +44,8 @@ public sealed partial class UndercutService : IUndercutService
         if (client.UsualOperatorId is { } uid)
             usual = await db.Operators.AsNoTracking().FirstOrDefaultAsync(o => o.Id == uid, ct);
         if (usual is null) return new UndercutResult(false, "This client has no usual operator to win them from.");
-        // A non-null string from Caps is the refusal text and is returned unchanged.
-        var blocked = await Caps(db, company.Id, clientId, null, now, ct);
+        // A non-null string from CanPlayAsync is the refusal text and is returned unchanged.
+        var blocked = await CanPlayAsync(company.Id, clientId, now, db, ct);
         if (blocked is not null) return new UndercutResult(false, blocked);
 
         var pct = Undercut.ClampDiscount(discountPercent, _options);

@@ -50,6 +50,8 @@ public sealed class UndercutOptions
 
     // How many days a client counts as looking around.
     public double LookingDays { get; set; } = 14;
+    /// <summary>How far ahead the undercut listing looks for operators' bookings.</summary>
+    public TimeSpan Window { get; set; } = TimeSpan.FromDays(14);
 
     /// <summary>
     /// ClampDiscount keeps discounts between these two values, so Min must not exceed Max or
