@@ -38,13 +38,13 @@ public sealed partial class CrewFlightService : ICrewFlightService
             leg.ArrivalIcao = alternate;
             // The landing is extended here, before the note and message, so the company is told
             // the later landing time and NextMomentUtc picks it up.
-            leg.LandingUtc = leg.LandingUtc!.Value + CrewLegRules.ToAlternate(leg, Jets.BlockTime);
+            leg.LandingUtc = leg.LandingUtc!.Value + CrewLegRules.ToAlternate(leg, economy.BlockTime);
             // The waiver is applied only when the leg carries passengers and a weather service is
             // present, and it is judged on this one report.
-            if (tripLeg.IsOccupied && Weather is not null)
+            if (tripLeg.IsOccupied && waivers is not null)
             {
-                WeatherWaivers.Apply(trip, WeatherDeclaration.None,
-                    WeatherWaivers.Judge(WeatherDeclaration.None, leg.ToIcao, [metar], due), due, Weather);
+                WeatherWaivers.Apply(trip, WeatherDeclaration.Diversion,
+                    WeatherWaivers.Judge(WeatherDeclaration.Diversion, leg.ToIcao, [metar], due), due, waivers);
             }
 
             var words = CrewLegRules.WeatherWords(metar);
@@ -63,42 +63,3 @@ public sealed partial class CrewFlightService : ICrewFlightService
         await Task.CompletedTask;
     }
 }
-
-/// <summary>
-/// What a trip could be staffed with: the aircraft, captains and first officers on offer, what stands in the
-/// way, and any quick-hire names.
-/// </summary>
-public sealed record CrewChoices(
-    Guid TripId,
-    string Route,
-    Guid? AircraftId,
-    bool NeedsFirstOfficer,
-    IReadOnlyList<CrewChoice> Aircraft,
-    IReadOnlyList<CrewChoice> Captains,
-    IReadOnlyList<CrewChoice> FirstOfficers,
-    IReadOnlyList<string> Problems,
-    string? QuickHireCaptain = null,
-    string? QuickHireFirstOfficer = null);
-
-/// <summary>One option among a trip's staffing choices, with the problems that rule it out.</summary>
-public sealed record CrewChoice(Guid Id, string Name, string Detail, IReadOnlyList<string> Problems)
-{
-    /// <summary>
-    /// An option is usable only when it has no problems.
-    /// </summary>
-    public bool Ok => Problems.Count == 0;
-}
-
-/// <summary>One planned leg of a crew's day.</summary>
-public sealed record CrewPlanLeg(
-    int Sequence,
-    string FromIcao,
-    string ToIcao,
-    bool Occupied,
-    DateTime ReportUtc,
-    DateTime BlockOutUtc,
-    DateTime LandingUtc,
-    DateTime BlockInUtc,
-    double FuelGal,
-    string? AlternateIcao,
-    bool NewDuty);

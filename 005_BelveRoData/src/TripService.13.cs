@@ -66,6 +66,20 @@ public sealed partial class TripService : ITripService
     }
 
     /// <summary>
+    /// The steps every booking shares once its company is set: the no-show limit, the accepted time,
+    /// the client's plans, and the event slot holds, whose messages come back (none without _slots).
+    /// A market job's claim is made by the caller, once its save has gone through.
+    /// </summary>
+    internal async Task<IReadOnlyList<string>> BookedStepsAsync(SaveDbContext db, Trip trip, Guid companyId,
+        AircraftClass? cls, bool marketJob, CancellationToken ct)
+    {
+        trip.ExpiresUtc = TripRules.NoShowLimitUtc(trip, _money.Penalties);
+        trip.AcceptedUtc = Now;
+        await RollPlansAsync(db, trip, ct);
+        return _slots is null ? Array.Empty<string>() : await _slots.HoldAsync(db, trip, companyId, ct, cls);
+    }
+
+    /// <summary>
     /// Returns null when the closure's wait exceeds the client's flexibility. For example, with 90
     /// minutes of flexibility a 120-minute wait gives null, while a 60-minute wait goes on to build
     /// an offer. The alternate stays null unless the trip and leg allow one and the aircraft type
@@ -113,7 +127,7 @@ public sealed partial class TripService : ITripService
 
     /// <summary>
     /// Other kinds of happening, and non-reroute defaults, are resolved directly and return null. A
-    /// weather reroute falls back to Wait if RerouteProblemsAsync reports any problem. Only a
+    /// weather reroute falls back to Wait if DivertOfferBlockersAsync reports any problem. Only a
     /// reroute that is kept returns RerouteAsync's result.
     /// </summary>
     private async Task<string?> ResolveDefaultAsync(SaveDbContext db, Trip trip, TripLeg leg, TripHappening h, HappeningOptions o, CancellationToken ct)
@@ -124,7 +138,7 @@ public sealed partial class TripService : ITripService
             await ResolveAsync(db, trip, leg, h, choice, HappeningResolver.Default, o, ct);
             return null;
         }
-        List<string>? problems = await RerouteProblemsAsync(db, trip, leg, h, o, ct);
+        List<string>? problems = await DivertOfferBlockersAsync(db, trip, leg, h, o, ct);
         if (problems is { Count: > 0 }) choice = HappeningChoice.Wait;
         // The leg ids, the booked destination and the dispatched flag are captured before
         // ResolveAsync, so RerouteAsync receives them as they stood before the choice was applied.

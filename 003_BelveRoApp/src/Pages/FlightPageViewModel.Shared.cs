@@ -15,20 +15,13 @@ using Microsoft.Extensions.Logging;
 using Microsoft.Win32;
 
 using CommunityToolkit.Mvvm.ComponentModel;
-using BelveRo.App.Ui;
-using BelveRo.App.Views;
 using BelveRo.Contracts;
 using BelveRo.Core.Cabin;
-using BelveRo.Core.Catalog;
 using BelveRo.Core.Domain;
-using BelveRo.Core.Flights;
 using BelveRo.Core.Inflight;
 using BelveRo.Core.Reputation;
-using BelveRo.Core.Store;
 using BelveRo.Core.Tracking;
-using BelveRo.Core.Voice;
 using BelveRo.Data;
-using BelveRo.Data.Repositories;
 using BelveRo.Data.Views;
 using BelveRo.Online;
 using BelveRo.Sim;
@@ -80,10 +73,10 @@ public sealed partial class FlightPageViewModel : ObservableObject
             }
 
             // The rebuilt marker takes the server session's id, leg, open time and streamed flag,
-            // with SeasonRun always false, so the flight resumes as that session.
+            // with Synthetic always false, so the flight resumes as that session.
             ActiveFlightFile.Save(new ActiveFlight(
                 recording, session.AircraftId, session.OpenedUtc, purpose,
-                SeasonRun: false,
+                Synthetic: false,
                 SessionId: session.Id, session.LegId, session.Streamed));
             _logger.LogWarning("The flight marker was lost: flight {File} offered again from its session {Session}, open on the server",
                 clientFlightId, session.Id);
@@ -252,7 +245,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
     /// </summary>
     internal void SimHeld(bool twoPcs, bool elsewhere, bool elsewhereSim = true)
     {
-        // arrived is true only on the change from one PC to two, so CheckRemoteAsync starts once
+        // arrived is true only on the change from one PC to two, so RestoreOpenFlightAsync starts once
         // per arrival rather than on every report.
         bool arrived = twoPcs && !_twoPcs;
         _twoPcs = twoPcs;
@@ -261,7 +254,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
         // Losing the second PC drops the whole mirror at once.
         if (!twoPcs) ClearRemote();
         UpdateConnection();
-        if (arrived) _ = CheckRemoteAsync();
+        if (arrived) _ = RestoreOpenFlightAsync();
     }
 
     /// <summary>
@@ -291,7 +284,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
         }
 
         // known is read before _remoteFlight may be dropped below; an unknown session triggers
-        // CheckRemoteAsync to fetch its record.
+        // RestoreOpenFlightAsync to fetch its record.
         bool known = RemoteId == state.SessionId;
         // A route line belongs to one session, so it restarts when the live session changes.
         if (_remoteLive?.SessionId != state.SessionId)
@@ -305,7 +298,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
         ShowRemote();
 
         WatchRemote();
-        if (!known) _ = CheckRemoteAsync();
+        if (!known) _ = RestoreOpenFlightAsync();
     }
 
     /// <summary>
@@ -558,7 +551,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
     private void Track(FlightLiveState state)
     {
         // A phase that doesn't parse is recorded as Planning.
-        FlightPhase phase = Enum.TryParse(state.Phase, out FlightPhase p) ? p : FlightPhase.Planning;
+        FlightPhase phase = Enum.TryParse(state.Phase, out FlightPhase p) ? p : FlightPhase.Preflight;
 
         // A point at each phase change, otherwise at most one every 30 seconds
         if (_remoteRoute.Count > 0)
