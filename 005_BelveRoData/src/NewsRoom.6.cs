@@ -25,7 +25,7 @@ public sealed partial class NewsRoom
             return 0;
         }
 
-        // The context lives until the method returns, so PostRivalsBasedAsync and RivalryAsync can use it while
+        // The context lives until the method returns, so PostRivalsBasedAsync and TookAsync can use it while
         // they are awaited.
         await using var db = await saves.CreateDbContextAsync(ct);
 
@@ -56,7 +56,7 @@ public sealed partial class NewsRoom
 
         if (opt.Took.Enabled)
         {
-            posted += await RivalryAsync(opt, now, db, companies, ct);
+            posted += await TookAsync(db, companies, now, opt, ct);
         }
 
         // For example, two based posts and one took post return 3.

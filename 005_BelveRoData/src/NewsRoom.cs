@@ -63,7 +63,7 @@ public sealed partial class NewsRoom(
             // its failure is only logged; it never marks the run failed.
             try
             {
-                var planned = await planner.RunPositioningAsync(now, ct);
+                var planned = await planner.SweepAsync(now, ct);
                 if (planned > 0)
                     logger.LogInformation("News room: {Count} positioning plans started or dropped", planned);
             }

@@ -236,7 +236,8 @@ public sealed partial class RankingService : IRankingService
         // by RankOf, or the end when there is no viewer.
         var others = table.All.Where(c => c.Id != mine?.Id).ToList();
         var all = Numbered(others, measure);
-        var at = mine is null ? all.Count : all.ToList().FindIndex(e => e.Position == RankingRules.RankOf(mine, all, measure));
+        var rank = mine is null ? 0 : RankingRules.RankOf(mine, all, measure);
+        var at = mine is null ? all.Count : all.Count(e => e.Position < rank);
 
         RankingRow Row((int Position, RankingCandidate Candidate) entry) => new(
             entry.Position, entry.Candidate.Id, entry.Candidate.Name, entry.Candidate.Code, entry.Candidate.IsNpc,
@@ -248,10 +249,10 @@ public sealed partial class RankingService : IRankingService
         var near = RankingRules.Around(all, at, _options.AroundAbove, mine is null ? 0 : _options.AroundBelow).Select(Row).ToList();
 
         (int Position, RankingCandidate Candidate)? toPass = null;
-        // Scans upward for the nearest entry with a strictly smaller position so that ties are
-        // skipped: with positions [1,2,2,4] and at=2, index 1 (2) is passed over and index 0 (1)
-        // becomes toPass.
-        var firstAhead = mine is null ? int.MaxValue : all[at].Position;
+        // Scans upward for the nearest entry with a strictly smaller position than the viewer's, so
+        // that ties are skipped: with positions [1,2,2,4] and the viewer tied at 2, at=1 and index 0
+        // (1) becomes toPass.
+        var firstAhead = mine is null ? int.MaxValue : rank;
         for (var i = Math.Min(at, all.Count) - 1; i >= 0; i--)
         {
             if (all[i].Position < firstAhead) { toPass = all[i]; break; }
@@ -264,12 +265,12 @@ public sealed partial class RankingService : IRankingService
         var band = RankingRules.SizeBand(viewer is { } ? companySizes.GetValueOrDefault(viewer.Id) : 0, _options.SizeBands);
         // NPC sizes are looked up by name and company sizes by id; a missing entry counts as 0.
         var peers = Numbered(others.Where(c => (c.IsNpc ? npcSizes.GetValueOrDefault(c.Name) : companySizes.GetValueOrDefault(c.Id)) is var n && n >= band.Low && n <= (band.High ?? int.MaxValue)), measure);
-        var end = mine is null ? peers.Count : peers.ToList().FindIndex(e => e.Position == RankingRules.RankOf(mine, peers, measure));
+        var end = mine is null ? peers.Count : peers.Count(e => e.Position < RankingRules.RankOf(mine, peers, measure));
         // A negative PeersAround is clamped to 0, and the same count is used above and below.
         var around = Math.Max(0, _options.PeersAround);
         var peerRows = RankingRules.Around(peers, end, around, mine is null ? 0 : around).Select(Row).ToList();
 
-        var you = mine is null ? null : Row(all[at]);
+        var you = mine is null ? null : Row((rank, mine));
         var pass = toPass is { } p ? Row(p) : null;
         // OfType drops the null you and pass entries before their ids are collected.
         var looks = await LooksAsync(near.Concat(peerRows).Append(you).Append(pass).OfType<RankingRow>().Where(r => !r.IsNpc).Select(r => r.Id), ct);
