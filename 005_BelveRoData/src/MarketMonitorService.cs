@@ -1,10 +1,11 @@
 /*
  * Builds a market-monitor report from the save database by reading the market snapshots, posted
  * jobs, claim records and active company aircraft in a window that ends now and reaches back the
- * requested number of hours. ReportAsync drives the work: it takes claim timings from BooksAsync
- * and CompaniesAsync, folds them into per-class rows and summary figures, passes them to Series
- * for the chart and to Observations for the plain-English judgements, and finally awaits
- * RhythmAsync for the regional, weekday and hour data. The two region lookups read the regions CSV
+ * requested number of hours. ReportAsync (MarketMonitorService.6.cs) drives the work: it takes the
+ * books' figures from LoadAsync and the companies' from ReadAsync, folds the snapshots into per-class
+ * rows and summary figures, passes them to Series for the chart and to Observations for the
+ * plain-English judgements, and finally awaits RhythmsAsync for the regional, weekday and hour
+ * data. The two region lookups read the regions CSV
  * once and keep the result in instance fields. The constants decide when a figure becomes a
  * warning.
  */
