@@ -26,7 +26,7 @@ public sealed partial class FirmLifeService
     {
         // LIQUIDATED firms never reach the query, so only a parent or deal-buyer edge can keep
         // one.
-        var candidates = firms.Where(f => f.Status != FirmStatus.LIQUIDATED)
+        var candidates = firms.Where(f => f.FoldedUtc is not { } folded || folded > now.AddDays(-_options.Fold.KeepClosedDays))
             .Select(f => f.Id).ToList();
         // With no candidates nothing is removed, liquidated firms included.
         if (candidates.Count == 0) return 0;
@@ -38,15 +38,15 @@ public sealed partial class FirmLifeService
                 .Select(c => c.FirmId!.Value)
             .Union(save.Contracts.IgnoreQueryFilters()
                 .Where(x => x.FirmId != null && candidates.Contains(x.FirmId.Value)
-                    && (x.Status == ContractStatus.PENDING || x.Status == ContractStatus.ACTIVE
-                        || x.Status == ContractStatus.SUSPENDED))
+                    && (x.Status == ContractStatus.Offered || x.Status == ContractStatus.Tendered
+                        || x.Status == ContractStatus.Active))
                 .Select(x => x.FirmId!.Value))
             .Union(save.FirmAccounts.IgnoreQueryFilters(["Company"])
                 .Where(x => candidates.Contains(x.FirmId))
                 .Select(x => x.FirmId))
             .Union(save.ClientProjects
                 .Where(p => p.FirmId != null && candidates.Contains(p.FirmId.Value)
-                    && (p.Status == ProjectStatus.ACTIVE || p.Status == ProjectStatus.COMPLETED))
+                    && (p.Status == ProjectStatus.Running || p.Status == ProjectStatus.Completed))
                 .Select(p => p.FirmId!.Value))
             .ToListAsync(ct))
             .ToHashSet();

@@ -15,13 +15,9 @@ using BelveRo.Core.Operators;
 
 namespace BelveRo.Data;
 
-public sealed partial class FirmLifeService(
-    FirmsOptions firms,
-    OperatorsOptions? operators = null,
-    OperatorRelationStore? relations = null,
-    ILogger<FirmLifeService>? logger = null)
+public sealed partial class FirmLifeService
 {
-    public async Task SignAsync(
+    internal async Task SignAsync(
         SaveDbContext save,
         Firm target,
         Firm head,
@@ -53,7 +49,7 @@ public sealed partial class FirmLifeService(
         await LeaveNetworkAsync(save, target, ct);
 
         // The takeover adds to the buyer's debt, priced by the people in the group.
-        head.Debt = FirmLife.DebtNow(head.Debt, head.DebtUtc, now, firms) + people * firms.Takeover.DebtPerTraveller;
+        head.Debt = FirmLife.DebtNow(head.Debt, head.DebtUtc, now, _options) + people * _options.Takeover.DebtPerTraveller;
         head.DebtUtc = now;
 
         target.TakeoverParent = head.Name;
@@ -84,7 +80,7 @@ public sealed partial class FirmLifeService(
             .ToListAsync(ct);
 
         // Only clients working directly for the buyer celebrate, not those of its subsidiaries.
-        await ClientStateWrites.BeginAsync(save, staff, "Celebrating", "Celebrating the " + target.Name + " deal", now, operators?.Clients.Styles.States, ct);
+        await ClientStateWrites.BeginAsync(save, staff, "Celebrating", "Celebrating the " + target.Name + " deal", now, _charters?.Clients.Styles.States, ct);
 
         // The named filter is skipped, but deleted companies are still excluded by hand; the query
         // runs only inside AnyAsync.
@@ -93,11 +89,23 @@ public sealed partial class FirmLifeService(
             ? (Guid?)hp : null;
         var standings = await FirmAccountStore.StandingsAsync(save, target.Id, a, ct);
         // Negative hold days are clamped, so the hold never ends before now.
-        var hold = now.AddDays(Math.Max(0, firms.Takeover.PreferredHoldDays));
+        var hold = now.AddDays(Math.Max(0, _options.Takeover.PreferredHoldDays));
         var told = new HashSet<Guid>();
-        // Runs only when the buyer's operator already holds a Preferred standing with the target.
+        // The preferred company keeps its hold on the firm, and hears it first; a line passed in is
+        // told once to each company.
+        void Prefer(Guid company, string? line = null)
+        {
+            if (line is null)
+            {
+                target.PreferredCompanyId = company;
+                target.PreferredSinceUtc = now;
+                target.PreferredHeldUntilUtc = hold;
+            }
+            if (told.Add(company)) news.Add(company, line ?? Firms.KeptLine(target.Name), BoughtKind);
+        }
+        // Runs only when the buyer's preferred company already stands open with the target.
         if (p is { } buyerOperator
-            && standings.Any(s => s.Operator == buyerOperator && s.Standing == FirmAccountStandingKind.Preferred))
+            && standings.Any(s => s.CompanyId == buyerOperator && s.Open))
         {
             Prefer(buyerOperator);
         }
@@ -117,23 +125,23 @@ public sealed partial class FirmLifeService(
         // relation to the buyer's operator: a preferred relation takes the account off the books,
         // a known one adds rival trips to it.
         if (!p.HasValue
-            && relations is { Enabled: true }
+            && _relations is { Enabled: true }
             && risked.Count > 0
             && await FirmAccountStore.BuyerOperatorAsync(save, head.Id, ct) is var owner
             && owner is not null)
         {
             foreach (var fa in risked.ToList())
             {
-                switch ((await relations.OfAsync(save, fa.CompanyId, owner.Value.Item1, now, ct)).Standing)
+                switch ((await _relations.OfAsync(save, fa.CompanyId, owner.Value.Item1, now, ct)).Standing)
                 {
-                    case RelationStanding.Preferred:
+                    case RelationStanding.Partner:
                         save.FirmAccounts.Remove(fa);
                         risked.Remove(fa);
                         break;
-                    case RelationStanding.Known:
+                    case RelationStanding.Rival:
                         // Stored as a negative number; with KeepTrips 3 and RivalExtraTrips 2, the
                         // news line below reports 3 - (-2) = 5 trips.
-                        fa.KeptTrips = -Math.Max(0, firms.Takeover.RivalExtraTrips);
+                        fa.KeptTrips = -Math.Max(0, _options.Takeover.RivalExtraTrips);
                         break;
                 }
             }
@@ -164,7 +172,7 @@ public sealed partial class FirmLifeService(
         news.Public.Add(new FirmPublicLine(BoughtKind, FirmLife.BuysPublic(head.Name, target.Name), target, [head, target], target.Id));
         // The people count is every unretired client in the network, not only those in the target
         // firm.
-        logger?.LogInformation("Firm {Target} signed to {Buyer}: {People} people, {Risked} accounts at risk",
+        _logger.LogInformation("Firm {Target} signed to {Buyer}: {People} people, {Risked} accounts at risk",
             target.Name, head.Name, travellers.Count, risked.Count);
     }
 }

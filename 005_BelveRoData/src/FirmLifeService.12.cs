@@ -44,7 +44,7 @@ public sealed partial class FirmLifeService
             // target and buyer ids as its payload.
             foreach (var known in await PeopleAsync(run.Save, target.Id, ct))
             {
-                History(run.Save, known, ClientHistoryKind.FirmLifeTalksWith, run.Now,
+                History(run.Save, known, ClientHistoryKind.FirmTalks, run.Now,
                     $"{target.Name} is in talks to be bought by {buyer.Name}",
                     new { firm = target.Id, buyer = buyer.Id });
             }
@@ -53,7 +53,7 @@ public sealed partial class FirmLifeService
             // repeat of the same company, line and kind.
             run.News.Tell(await KnowersAsync(run.Save, target.Id, ct), line, TalksKind);
 
-            if (clients?.Clients.Styles.States is { Enabled: true } states)
+            if (_charters?.Clients.Styles.States is { Enabled: true } states)
             {
                 // The season ends at midnight after the signing day, so a signing at 15:00 keeps
                 // both sides in season through the rest of that day.
@@ -68,7 +68,7 @@ public sealed partial class FirmLifeService
                     run.Now, until, null, $"talks:{target.Id:N}");
             }
 
-            if (clientAgenda is not null && e.Visits is { Count: > 0 } visits)
+            if (_accounts is not null && e.Visits is { Count: > 0 } visits)
             {
                 var seller = await DealPeopleAsync(run.Save, buyer.Id, ct);
                 var body = await DealPeopleAsync(run.Save, target.Id, ct);
@@ -76,16 +76,12 @@ public sealed partial class FirmLifeService
                 // Each visit day becomes the start of the day after it, with the time of day
                 // dropped.
                 var suspicions = visits.Select(day => day.Date.Date.AddDays(1)).ToList();
-                // Every entry is stamped with this run's region id, and importance falls back to 3
+                // Each entry carries its person's region, and importance falls back to 3
                 // when content is null.
                 run.Save.ClientAgendaEntries.AddRange(FirmLife.DealEntries(
                     buyer.Id, buyer.HqIcao, seller, target.Id, target.Name, target.HqIcao, body, suspicions,
-                    signsAt, clientAgenda,
-                    _lives?.LifeEvents.MustGoImportance ?? 3)
-                    .Select(entry => entry with
-                                     {
-                                         From = run.RegionId
-                                     }));
+                    signsAt, _accounts,
+                    _lives?.LifeEvents.MustGoImportance ?? 3));
             }
 
             _logger.LogInformation("Firm {Target} in talks with {Buyer}, signing {Signs:yyyy-MM-dd}", target.Name, buyer.Name, target.DealSignsUtc);

@@ -56,7 +56,7 @@ public sealed partial class FirmLifeService
                     var (move, to) = FirmLife.PersonMonth(c.Id, month, firm.People, joinable, _options, seed);
                     // Founding ends this client's months; any later month is never rolled.
                     if (move == PersonMove.Founds) { await FoundOwnAsync(run, c, firm, sector, ct); break; }
-                    if (move != PersonMove.Joins) { continue; }
+                    if (move != PersonMove.Moves) { continue; }
                     var joined = market.FirstOrDefault(f => f.Id == to);
                     // A target outside the market is treated as no move, and the next month is
                     // tried.
@@ -80,8 +80,8 @@ public sealed partial class FirmLifeService
         // Counts move by one on each side, keeping the two firms' People in step with the client's
         // FirmId.
         c.Company = to.Name; c.FirmId = to.Id; FirmPeople.Add(from, -1); FirmPeople.Add(to, 1);
-        await DropFirmDatesAsync(save, c, from, now, ct);
-        History(save, c.Id, ClientHistoryKind.Explored, now, $"{c.Name} moved from {from.Name} to {to.Name}", new { firm = to.Id, from = from.Id });
+        await DropClientAgendaCascadeAsync(c, now, from, save, ct);
+        History(save, c.Id, ClientHistoryKind.FirmJoined, now, $"{c.Name} moved from {from.Name} to {to.Name}", new { firm = to.Id, from = from.Id });
         _logger.LogInformation("{Client} moved from {From} to {To}", c.Name, from.Name, to.Name);
     }
 
@@ -100,7 +100,7 @@ public sealed partial class FirmLifeService
         // news is skipped.
         if (e.Other is { } buyerId && _accounts is { } o && trading.FirstOrDefault(f => f.Id == buyerId) is { } buyer)
         {
-            await SignAsync(run.Save, unit, buyer, trading, o, run.Now, run.News, ct); return;
+            await SignAsync(run.Save, unit, buyer, run.Now, o, trading, run.News, ct); return;
         }
         var line = FirmLife.IndependentLine(unit.Name, head.Name);
         run.News.Tell(await KnowersAsync(run.Save, unit.Id, ct), line, SplitKind);
@@ -131,10 +131,10 @@ public sealed partial class FirmLifeService
         {
             c.Company = made.Name; c.FirmId = made.Id;
             History(run.Save, c.Id, ClientHistoryKind.FirmSplit, run.Now, $"{c.Name}'s part of {firm.Name} became {made.Name}", new { firm = made.Id, from = firm.Id });
-            await DropFirmDatesAsync(run.Save, c, firm, run.Now, ct);
+            await DropClientAgendaCascadeAsync(c, run.Now, firm, run.Save, ct);
         }
         FirmPeople.Add(firm, -leavers.Count);
-        await NewFirmsPreferredAsync(run, made, leavers.Select(c => c.Id).ToList(), ct);
+        await SetPreferredCompanyAsync(run, made, leavers.Select(c => c.Id).ToList(), ct);
         var line = FirmLife.SpunOffLine(firm.Name, made.Name);
         run.News.Tell(await KnowersAsync(run.Save, firm.Id, ct), line, SplitKind);
         // Companies linked to the firm and those linked to the leavers both get the same line.

@@ -39,7 +39,7 @@ public sealed partial class FirmLifeService
                 // while Stable to Struggling or Struggling to Growing is announced.
                 if ((was == "Struggling") != (health == "Struggling"))
                 {
-                    run.News.Tell(await AccountHoldersAsync(run.Save, f, ct),
+                    run.News.Tell(await FindFormerClientCompaniesAsync(f, run.Save, ct),
                         FirmLife.HealthLine(f.Name, health), HealthKind);
                 }
 
@@ -70,32 +70,32 @@ public sealed partial class FirmLifeService
                 // Returning skips the fall-through log, so only a real health change gets here.
                 return;
             }
-            case FirmEventKind.Growth:
+            case FirmEventKind.Fold:
                 // A firm that does not trade breaks instead of returning, so its skipped event is
                 // still logged.
                 if (!f.Trades) break;
-                await FoldAsync(run, f, sector, ct);
+                await ClosedAsync(f, run, sector ?? "", ct);
                 return;
-            case FirmEventKind.Dealer:
+            case FirmEventKind.Talks:
                 // A firm that already has a deal buyer starts no new talks.
                 if (!f.Trades || f.DealBuyerFirmId != null) break;
-                await TalksAsync(run, f, e, ct);
+                await FirmEvents(run, e, f, ct);
                 return;
-            case FirmEventKind.FleetTrouble:
+            case FirmEventKind.Blocked:
                 if (!f.Trades) break;
                 await BlockedAsync(run, f, e, sector, ct);
                 return;
             case FirmEventKind.Split:
                 if (!f.Trades) break;
-                await SplitAsync(run, f, e, sector, ct);
+                await SplitAsync(run, f, e, sector ?? "", ct);
                 return;
             case FirmEventKind.Division:
                 if (!f.Trades) break;
-                await DivisionAsync(run, f, e, month, sector, ct);
+                await DivisionAsync(run, f, e, month, sector ?? "", ct);
                 return;
             case FirmEventKind.Refill:
                 if (!f.Trades) break;
-                await RefillAsync(run, f, e, month, sector, ct);
+                await RefillAsync(run, f, e, month, sector ?? "", ct);
                 return;
         }
 

@@ -31,39 +31,39 @@ public sealed partial class FirmLifeService
             .Where(e => e.ClientId == c.Id &&
                         e.FirmDateKey != null &&
                         e.FirmDateKey.StartsWith(key) &&
-                        (e.Status == AgendaStatus.Pending || e.Status == AgendaStatus.Tentative || (e.Status == AgendaStatus.Confirmed && e.StartUtc > now)))
+                        (e.Status == AgendaStatus.Planned || e.Status == AgendaStatus.Posted || (e.Status == AgendaStatus.Contracted && e.StartUtc > now)))
             .ToListAsync(ct);
         // An unplaced agenda entry has no charter id to carry to the
         // lead's new home; it is stranded, not savable.
-        foreach (var ae in firmEntries.Where(ae => ae.CharterId == null))
+        foreach (var ae in firmEntries.Where(ae => ae.TripId == null))
         {
-            ae.Status = AgendaStatus.Missed;
+            ae.Status = AgendaStatus.Dropped;
             ae.UpdatedUtc = now;
         }
-        var savable = firmEntries.Where(ae => ae.CharterId != null).ToList();
+        var savable = firmEntries.Where(ae => ae.TripId != null).ToList();
         // The missed marks set above stay tracked even on this early return.
         if (savable.Count == 0) return;
 
-        var tripIds = savable.Select(ae => ae.CharterId!.Value).ToList();
+        var tripIds = savable.Select(ae => ae.TripId!.Value).ToList();
         var open = await save.Trips
-            .Where(b => tripIds.Contains(b.Id) && b.Status == BookingStatus.Requested && b.CompanyId == null && b.TenderKind == TenderKind.EmptyLeg)
+            .Where(b => tripIds.Contains(b.Id) && b.Status == TripStatus.Open && b.CompanyId == null && b.TenderKind == TenderKind.None)
             .ToListAsync(ct);
         // This only marks the trips for deletion on the context.
         save.Trips.RemoveRange(open);
 
-        foreach (var ae in savable.Where(ae => open.Any(t => t.Id == ae.CharterId)))
+        foreach (var ae in savable.Where(ae => open.Any(t => t.Id == ae.TripId)))
         {
-            ae.Status = AgendaStatus.Missed;
+            ae.Status = AgendaStatus.Dropped;
             ae.UpdatedUtc = now;
         }
 
         // A booked entry is a promise the Company cannot meet once the lead
         // is released to another firm; ask the client to release it instead.
-        var booked = savable.Where(ae => !open.Any(t => t.Id == ae.CharterId)).Select(ae => ae.Id).ToList();
+        var booked = savable.Where(ae => !open.Any(t => t.Id == ae.TripId)).Select(ae => ae.Id).ToList();
         // A null clientCancel skips cancellation, just like Enabled being false.
         if (booked.Count > 0 && _cancels?.Enabled == true)
         {
-            // Trips are matched by AgendaEntryId, not CharterId, with the "Company" query filter
+            // Trips are matched by AgendaEntryId, not TripId, with the "Company" query filter
             // turned off.
             await TripService.QueueClientCancelsAsync(save, save.Trips
                 .IgnoreQueryFilters(["Company"])

@@ -61,12 +61,12 @@ public sealed partial class FirmLifeService
         // Insurance booked with the firm is void.
         foreach (var account in await db.FirmAccounts
             .IgnoreQueryFilters(["Company"])
-            .Where(a => a.FirmId == firm.Id && a.Risk == AccountRisk.Insured)
+            .Where(a => a.FirmId == firm.Id && a.Risk == AccountRisk.AtRisk)
             .ToListAsync(ct))
         {
             // Bypassing the Company filter reaches insured accounts held by every company, and
             // each one is resolved as liquidated at the fold time.
-            Firms.Resolve(account, AccountRisk.Liquidated, now);
+            Firms.Resolve(account, AccountRisk.Lost, now);
         }
         // Only unretired clients move. Ordering by Id keeps the seeded destination loop
         // repeatable, because firms founded earlier in the loop become choices for later clients.
@@ -92,14 +92,14 @@ public sealed partial class FirmLifeService
 
         // The result maps each company to its released booking count. It is later read with
         // GetValueOrDefault, so a company with no bookings reads 0.
-        var released = await ReleaseBusinessAsync(db, ids, words, now,
-            (company, news) => run.News.Add(company, news), ct);
+        var released = await WithdrawClientsAsync(db, ids, null,
+            (company, news) => run.News.Add(company, news, FoldedKind), words, now, ct);
 
         // The hooks are optional, and their news carries FoldedKind, unlike the plain callback
         // used for released business.
-        if (lifeHooks != null)
+        if (_jetCards != null)
         {
-            foreach (var (company, news) in await lifeHooks.OnFirmFoldedAsync(
+            foreach (var (company, news) in await _jetCards.OnFirmFoldedAsync(
                 db, firm.Id, ct))
                 run.News.Add(company, news, FoldedKind);
         }
@@ -113,7 +113,7 @@ public sealed partial class FirmLifeService
         // one off breaks its standing, so its word walks with it
         // before the recall, whether it goes by choice or by a fold.
         await CallOffRoadshowsAsync(db, firm.Id, words, now,
-            (company, news) => run.News.Add(company, news), ct);
+            (company, news) => run.News.Add(company, news, FoldedKind), ct);
 
         // The old office goes empty-handed: its shuttle is off and
         // its charter leases come home, whatever happens next in
@@ -125,8 +125,8 @@ public sealed partial class FirmLifeService
                     || (c.FirmId == null && c.Kind == ContractKind.Shuttle
                         && c.ClientId != null
                         && ids.Contains(c.ClientId.Value)))
-                && (c.Status == ContractStatus.Scheduled
-                    || c.Status == ContractStatus.Assigned
+                && (c.Status == ContractStatus.Active
+                    || c.Status == ContractStatus.Taken
                     || c.Status == ContractStatus.Completed))
             .Select(c => c.Id)
             .ToListAsync(ct))
@@ -136,7 +136,7 @@ public sealed partial class FirmLifeService
             // separately with a no-charge notice.
             await ContractEnds.ForClientAsync(db, active, words
                     + ": its shuttle's flights left are off, at no charge.",
-                now, (company, news) => run.News.Add(company, news), ct);
+                now, (company, news) => run.News.Add(company, news, FoldedKind), ct);
         }
 
         // A fold is a drydock (C.29): the half-built jet goes back
@@ -158,10 +158,10 @@ public sealed partial class FirmLifeService
             // The choice uses the current market ids and run.Seed, and a null result means no firm
             // takes the client.
             var joinId = FirmLife.FoldDestination(client.Id, firm.Id,
-                market.Select(f => f.Id).ToList(), destinations, run.Seed);
+                market.Select(f => f.Id).ToList(), _options, run.Seed);
             Firm? target = joinId is { } jid
                 ? market.First(f => f.Id == jid) : null;
-            History(db, client.Id, ClientHistoryKind.ForeignLifeEnded, now,
+            History(db, client.Id, ClientHistoryKind.FirmFolded, now,
                 firm.Name + ", where " + client.Name + " worked,"
                     + " has closed", new { firm = firm.Id });
             if (target == null)
@@ -179,7 +179,7 @@ public sealed partial class FirmLifeService
                     .ThenBy(k => k.CompanyId)
                     .Select(k => (Guid?)k.CompanyId)
                     .FirstOrDefault();
-                History(db, client.Id, ClientHistoryKind.FoundedFirm, now,
+                History(db, client.Id, ClientHistoryKind.FirmFounded, now,
                     client.Name + " founded " + target.Name,
                     new FounderData(target.Id, firm.Id, charterer, false));
                 // Two wordings are stored: ToThis goes to the charterer company, and Unprompted
@@ -192,7 +192,7 @@ public sealed partial class FirmLifeService
             else
             {
                 FirmPeople.Add(target, 1);
-                History(db, client.Id, ClientHistoryKind.JoinedEmployer,
+                History(db, client.Id, ClientHistoryKind.FirmJoined,
                     now, client.Name + " joined " + target.Name,
                     new { firm = target.Id, from = firm.Id });
                 founded.Add((client.Id,

@@ -31,14 +31,15 @@ public sealed partial class FirmLifeService
         var region = await db.MarketRegions.SingleOrDefaultAsync(r => r.RegionId == regionId, ct);
         if (region is null) return null;                      // the firms have not been declared in this market
 
-        var months = MonthsDue(regionId, region.FirmsMonthUtc, now, _options);
+        var months = BelveRo.Core.Operators.OperatorLife.MonthsDue(regionId, region.FirmsMonthUtc, now,
+            new BelveRo.Core.Operators.OperatorLifeOptions { MaxCatchUpMonths = _options.Step.MaxCatchUpMonths });
         // If the calendar's month start already reaches the last due month, a repeated tick
         // returns null and changes nothing.
         if (months.Count == 0 || (region.FirmsMonthUtc is { } first && ClientLifeEvents.MonthStart(first) >= months[^1]))
             return null;               // no firm month is due
 
         var firms = await db.Firms.Where(f => f.RegionId == regionId).ToListAsync(ct);
-        var countable = firms.Where(Countable).ToList();
+        var countable = firms.Where(f => f.Trades).ToList();
 
         if (region.FirmsMonthUtc is null)
         {
@@ -52,19 +53,19 @@ public sealed partial class FirmLifeService
         }
 
         var seed = await _seeds.SeedAsync(ct);
-        var opened = await OpenAccountsAsync(db, countable.Select(f => f.FirmId).ToList(), ct);
+        var opened = await FirmsWithOpeningCompaniesAsync(db, countable.Select(f => f.Id).ToList(), ct);
         var run = new RegionRun(db, regionId, firms, countable, seed, now);
 
         foreach (var start in months)
         {
             // This set is rebuilt from the firms' current values at the start of each due month,
             // so it reflects any change made earlier in the run.
-            var buyersOf = countable.Where(f => f.Buyer && f.RequestMonthUtc is not null)
-                                    .Select(f => f.FirmId)
-                                    .ToHashSet();   // whose standing order is in
+            var buyersOf = countable.Where(f => f.DealBuyerFirmId is not null)
+                                    .Select(f => f.DealBuyerFirmId!.Value)
+                                    .ToHashSet();   // who is buying
             // Ordinal ordering of the market keys gives the same processing order, and so the same
             // event order, on every run.
-            foreach (var market in countable.GroupBy(f => StoresRunner.LifeTagFor(f.RegionId))
+            foreach (var market in countable.GroupBy(f => FirmLife.SectorOf(f.Industry, _options))
                                             .OrderBy(g => g.Key, StringComparer.Ordinal))
             {
                 var resident = market.Select(f => Resident(f, buyersOf, opened)).ToList();
@@ -76,11 +77,11 @@ public sealed partial class FirmLifeService
                     run.Folding.Add(e.Firm);
 
                 foreach (var e in events)
-                    await ApplyAsync(run, e, firms.First(f => f.FirmId == e.Firm), start, market.Key, ct);
+                    await OnFirmMonthAsync(run, firms.First(f => f.Id == e.Firm), e, start, market.Key, ct);
             }
         }
 
-        var removed = await RemoveOrphansAsync(db, firms, now, ct);
+        var removed = await DemolishRenderedUnreferencedAsync(firms, now, db, ct);
         region.FirmsMonthUtc = months[^1];
         // This count must come before the closing save, while the tracked firms still carry the
         // Modified state.
@@ -100,4 +101,10 @@ public sealed partial class FirmLifeService
             regionId, result.Months, result.Firms, result.Changed, result.Removed, (int)clock.Elapsed.TotalMilliseconds);
         return result;
     }
+
+    /// <summary>A firm as the month's rules see it: in talks while it is being bought or is buying,
+    /// and with an open account where enough of its people fly with one company.</summary>
+    private static FirmState Resident(Firm f, IReadOnlySet<Guid> buyers, IReadOnlySet<Guid> opened) =>
+        new(f.Id, f.People, f.MaxTravellers, f.FoundedUtc, f.ParentFirmId, f.Health, f.HealthSinceUtc, f.Debt, f.DebtUtc,
+            f.TakeoverUtc, f.DealBuyerFirmId is not null || buyers.Contains(f.Id), opened.Contains(f.Id));
 }

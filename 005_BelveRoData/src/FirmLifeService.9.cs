@@ -28,11 +28,11 @@ public sealed partial class FirmLifeService
         // Loads contract-free charters in four live statuses, with legs, and with the Company
         // query filter switched off. Expired trips are then dropped in memory against now.
         var trips = (await save.Trips.IgnoreQueryFilters(["Company"]).Include(t => t.Legs)
-            .Where(t => t.ClientId != null && people.Contains(t.ClientId.Value) && t.Type == TripType.Charter
+            .Where(t => t.ClientId != null && people.Contains(t.ClientId.Value) && !t.IsFerry
                 && t.ContractId == null && t.FirstBlockOutUtc == null
                 && (roadshowId == null || t.RoadshowId == roadshowId)
                 && (t.Status == TripStatus.Booked || t.Status == TripStatus.Open
-                    || t.Status == TripStatus.Retendered || t.Status == TripStatus.Open))
+                    || t.Status == TripStatus.Tendered))
             .ToListAsync(ct)).Where(t => t.ExpiresUtc == null || t.ExpiresUtc > now).ToList();
         var firm = new List<Trip>();
         foreach (Trip t in trips)
@@ -51,7 +51,7 @@ public sealed partial class FirmLifeService
                 save.Trips.Remove(t);
                 continue;
             }
-            if (t.Status is TripStatus.Open or TripStatus.Retendered && t.CompanyId == null)
+            if (t.Status is TripStatus.Open or TripStatus.Tendered && t.CompanyId == null)
             {
                 var bids = await save.TenderBids.IgnoreQueryFilters(["Company"])
                     .Where(b => b.TripId == t.Id && b.DeletedUtc == null)
@@ -66,7 +66,7 @@ public sealed partial class FirmLifeService
                     b.UpdatedUtc = now;
                 }
                 // Setting close and expiry to now shuts the tender at once.
-                t.Status = TripStatus.Lapsed;
+                t.Status = TripStatus.Expired;
                 t.BidClosesUtc = now;
                 t.ExpiresUtc = now;
                 continue;
@@ -77,7 +77,7 @@ public sealed partial class FirmLifeService
                 && LiveFlights.Times(t, Itinerary.Of(t)[0], 0).Item1 > now)
             {
                 // A quote not yet under way leaves the market's totals with the trip.
-                _totals?.OnSaved(save, batch => batch.Remove(t));
+                _totals?.OnSaved(save, batch => batch.Lapsed(t, now));
                 save.Trips.Remove(t);
             }
         }

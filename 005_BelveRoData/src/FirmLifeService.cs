@@ -14,6 +14,7 @@ using BelveRo.Core.Clients;
 using BelveRo.Core.Contracts;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
+using BelveRo.Core.News;
 using BelveRo.Core.Randomness;
 using BelveRo.Core.Trips;
 using BelveRo.Data;
@@ -40,6 +41,14 @@ public sealed partial class FirmLifeService
     private readonly ClientLivesOptions? _lives;
     private readonly CompanyNewsLog? _news;
     private readonly TimeProvider _time;
+    private readonly JetCardService? _jetCards;
+    private readonly OperatorRelationStore? _relations;
+    private readonly Newswire? _newswire;
+
+    // The kinds the firms' news goes out under.
+    private const string HealthKind = "firm.health", FoldedKind = "firm.folded", TalksKind = "firm.talks",
+        SplitKind = "firm.split", JoinedKind = "firm.joined", FoundedKind = "firm.founded", BoughtKind = "firm.bought",
+        BlockedKind = "firm.blocked";
 
     /// <summary>
     /// Only the first five arguments are required. Each option left null switches its part off:
@@ -50,7 +59,8 @@ public sealed partial class FirmLifeService
         TimeProvider time, ILogger<FirmLifeService> _logger, AccountsOptions? accounts = null,
         EconomyOptions? economy = null, OperatorOptions? operatorBooks = null, MarketTotals? totals = null,
         BelveRo.Core.Charters.CharterOptions? charters = null, ClientCancelOptions? cancels = null,
-        ClientLivesOptions? lives = null, CompanyNewsLog? news = null)
+        ClientLivesOptions? lives = null, CompanyNewsLog? news = null, JetCardService? jetCards = null,
+        OperatorRelationStore? relations = null, Newswire? newswire = null)
     {
         _saves = saves;
         _options = options;
@@ -65,6 +75,9 @@ public sealed partial class FirmLifeService
         _cancels = cancels;
         _lives = lives;
         _news = news;
+        _jetCards = jetCards;
+        _relations = relations;
+        _newswire = newswire;
     }
 
     /// <summary>Whether firms live at all in this world.</summary>
@@ -409,8 +422,8 @@ public sealed partial class FirmLifeService
             && _economy is not null && _operatorBooks is not null)
         {
             await SubcharterService.ReleaseForCancelAsync(
-                save, t, cancelId: null, now,
-                _economy.Penalties, _operatorBooks, log: true, ct);
+                save, t, null, now,
+                _economy.Penalties, _operatorBooks, true, ct);
         }
 
         // The caller's reason starts the release message, and SettledUtc marks the trip closed at
@@ -443,7 +456,7 @@ public sealed partial class FirmLifeService
         foreach (var show in await save.Roadshows.IgnoreQueryFilters(["Company"])
                      .Where(r => r.FirmId == firmId
                                  && (r.Status == RoadshowStatus.Posted
-                                     || r.Status == RoadshowStatus.Moved))
+                                     || r.Status == RoadshowStatus.Booked))
                      .ToListAsync(ct))
         {
             // A single trip out of the blocks keeps the whole show, and nothing of it is released.
@@ -457,18 +470,18 @@ public sealed partial class FirmLifeService
 
             // The show's clients are gathered with Distinct, so a client with several trips on the
             // show is passed once.
-            var released = await ReleaseBusinessAsync(
+            var released = await WithdrawClientsAsync(
                 save,
                 await save.Trips.IgnoreQueryFilters(["Company"])
                     .Where(t => t.RoadshowId == show.Id && t.ClientId != null)
                     .Select(t => t.ClientId!.Value)
                     .Distinct()
                     .ToListAsync(ct),
+                show.Id,
+                tell,
                 why,
                 now,
-                tell,
-                ct,
-                roadshowId: show.Id);
+                ct);
             // Only the ids that ReleaseBusinessAsync returns get this message. The show is still
             // cancelled below when none are returned.
             foreach (var id in released.Keys)
@@ -483,8 +496,8 @@ public sealed partial class FirmLifeService
             foreach (var e in await save.ClientAgendaEntries
                          .Where(e => e.Key == show.RoadshowKey
                                      && (e.Status == AgendaStatus.Planned
-                                         || e.Status == AgendaStatus.Followups
-                                         || e.Status == AgendaStatus.Moved))
+                                         || e.Status == AgendaStatus.Posted
+                                         || e.Status == AgendaStatus.Contracted))
                          .ToListAsync(ct))
             {
                 // Entries are matched by the show's RoadshowKey, and those in Followups status go
@@ -510,7 +523,7 @@ public sealed partial class FirmLifeService
         foreach (var project in await save.ClientProjects
                      .Where(p => p.FirmId == firmId
                                  && (p.Status == ProjectStatus.Planned
-                                     || p.Status == ProjectStatus.Logged))
+                                     || p.Status == ProjectStatus.Running))
                      .ToListAsync(ct))
         {
             project.Status = ProjectStatus.Completed;
@@ -522,13 +535,76 @@ public sealed partial class FirmLifeService
             foreach (var entry in await save.ClientAgendaEntries
                          .Where(e => e.ProjectId == project.Id
                                      && (e.Status == AgendaStatus.Planned
-                                         || e.Status == AgendaStatus.Followups))
+                                         || e.Status == AgendaStatus.Posted))
                          .ToListAsync(ct))
             {
                 entry.Status = AgendaStatus.Dropped;
                 entry.UpdatedUtc = now;
             }
         }
+    }
+
+    /// <summary>The firm's active people.</summary>
+    private static Task<List<Guid>> PeopleAsync(SaveDbContext save, Guid firmId, CancellationToken ct) =>
+        save.Clients.Where(c => c.FirmId == firmId && c.RetiredUtc == null).Select(c => c.Id).ToListAsync(ct);
+
+    /// <summary>A deal that ends takes its visits and its signing off the calendars.</summary>
+    private static async Task EndDealDatesAsync(SaveDbContext save, Guid buyerId, Guid targetId, string why,
+        DateTime now, CancellationToken ct)
+    {
+        var key = FirmLife.DealKeyPrefix(buyerId, targetId);
+        foreach (var e in await save.ClientAgendaEntries
+                     .Where(e => e.Key.StartsWith(key) && e.Status == AgendaStatus.Planned).ToListAsync(ct))
+        {
+            e.Status = AgendaStatus.Dropped;
+            e.UpdatedUtc = now;
+        }
+    }
+
+    /// <summary>Posts the run's news: each company's lines as its own, and each public line at the
+    /// firm's head office, at most <see cref="FirmNewsOptions.PublicPerRegionPerDay"/> a region. A
+    /// line's key carries its fingerprint, so a line told twice posts once.</summary>
+    private async Task PostNewsAsync(SaveDbContext save, FirmNewsBag news, DateTime now, CancellationToken ct)
+    {
+        if (_newswire is null || !_options.News.Enabled) return;
+        foreach (var (company, line, kind) in news.Lines)
+            await _newswire.PostAsync(save, NewsPost.Company(company, kind, line, $"{kind}:{Hash(line)}")
+                with { AtUtc = now, Weight = _options.News.Weight }, ct);
+        foreach (var p in news.Public.GroupBy(p => p.Firm.RegionId)
+                     .SelectMany(g => g.Take(Math.Max(0, _options.News.PublicPerRegionPerDay))))
+            await _newswire.PostAsync(save, NewsPost.Airport(p.Firm.HqIcao, p.Firm.RegionId, p.Kind, p.Headline,
+                $"{p.Kind}:{Hash(p.Headline)}") with { AtUtc = now, Weight = _options.News.Weight }, ct);
+    }
+
+    /// <summary>A person leaves their firm to found their own. Its first call is the company they are
+    /// most loyal to, at <see cref="FirmPeopleOptions.FirstCallLoyalty"/> or more; the companies that
+    /// know them hear of it.</summary>
+    private async Task FoundOwnAsync(RegionRun run, Client founder, Firm from, string sector, CancellationToken ct)
+    {
+        var made = Found(run, founder, from, sector);
+        founder.Company = made.Name;
+        founder.FirmId = made.Id;
+        FirmPeople.Add(from, -1);
+        await DropClientAgendaCascadeAsync(founder, run.Now, from, run.Save, ct);
+        var firstCall = await run.Save.ClientRelations.IgnoreQueryFilters(["Company"]).AsNoTracking()
+            .Where(r => r.ClientId == founder.Id && !r.IsDormant && r.Loyalty >= _options.People.FirstCallLoyalty)
+            .OrderByDescending(r => r.Loyalty).ThenBy(r => r.CompanyId)
+            .Select(r => (Guid?)r.CompanyId).FirstOrDefaultAsync(ct);
+        History(run.Save, founder.Id, ClientHistoryKind.FirmFounded, run.Now, founder.Name + " founded " + made.Name,
+            new FounderData(made.Id, from.Id, firstCall, false));
+        foreach (var company in await KnowersOfAsync(run.Save, [founder.Id], ct))
+            run.News.Add(company, FirmLife.FoundedLine(founder.Name, from.Name, made.Name, company == firstCall), FoundedKind);
+        _logger.LogInformation("{Client} left {From} to found {New}", founder.Name, from.Name, made.Name);
+    }
+
+    /// <summary>A bid the regional ceiling held back: the companies that know the target hear who
+    /// bid and why it was blocked, and the region hears a bid was blocked.</summary>
+    private async Task BlockedAsync(RegionRun run, Firm target, FirmEvent e, string? sector, CancellationToken ct)
+    {
+        if (e.Other is not { } bidderId || run.Firms.FirstOrDefault(f => f.Id == bidderId) is not { } bidder) return;
+        run.News.Tell(await KnowersAsync(run.Save, target.Id, ct),
+            FirmLife.BlockedLine(bidder.Name, target.Name, e.SharePercent, sector ?? ""), BlockedKind);
+        run.News.Public.Add(new FirmPublicLine(BlockedKind, FirmLife.BlockedPublic(target.Name), target, [bidder, target], target.Id));
     }
 
     /// <summary>
