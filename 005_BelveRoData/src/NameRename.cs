@@ -14,7 +14,9 @@ using System.Text;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
 
+using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
+using BelveRo.Core.Operators;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Names;
 using BelveRo.Core.News;

@@ -185,7 +185,7 @@ public sealed class OldJobsClearance
             // A taken job whose first leg departs, by LiveFlights.Times, at or before now is kept;
             // open jobs skip this check. With now at 14:00, a 13:30 departure is kept and a 14:30
             // one is cleared.
-            if (t.Status == TripStatus.Taken && LiveFlights.Times(t, Itinerary.Of(t)[0]).departUtc <= now)
+            if (t.Status == TripStatus.Taken && LiveFlights.Times(t, Itinerary.Of(t)[0], 0).DepartsUtc <= now)
             {
                 kept.Add(row with { KeptBecause = "left already" });
                 continue;

@@ -1,8 +1,8 @@
 /*
  * Allocates each profit-and-loss ledger entry to an aircraft in the fleet and returns one figures
- * row per aircraft plus an untied remainder. Non-flying entries are placed by the first rule that
+ * row per aircraft plus an untied remainder. Entries other than fuel are placed by the first rule that
  * fits: the flight's aircraft, a split over the trip's completed legs, a registration in the
- * description, or a hangar rental. Flying-hour entries are then split across the fleet's flights
+ * description, or a hangar rental. Fuel entries are then split across the fleet's flights
  * in the window. The rows are built from the per-aircraft tallies and sorted by net result.
  */
 using BelveRo.Core.Domain;
@@ -55,6 +55,7 @@ public sealed partial class ReportService : IReportService
         var hangars = await db.HangarRentals.AsNoTracking().ToListAsync(ct);
         var tallies = fleet.ToDictionary(a => a.Id, _ => new Tally());
         var untied = new Tally();
+        Tally Buckets(Guid id) => tallies[id];
         var plates = fleet.Select(a => a.Registration).Where(r => r.Length > 0).Distinct()
             .OrderByDescending(r => r.Length).ToList();
         // Longer registrations come first in the alternation, and the lookarounds stop a match
@@ -66,10 +67,10 @@ public sealed partial class ReportService : IReportService
         // The first ACTIVE aircraft on this registration keeps its costs.
         var byTail = fleet.Where(a => a.Registration.Length > 0).GroupBy(a => a.Registration)
             .ToDictionary(g => g.Key, g => g.OrderByDescending(a => a.DeletedUtc is null).First().Id);
-        foreach (var e in pnl.Where(e => e.Category != LedgerCategory.FlyingHours))
+        foreach (var e in pnl.Where(e => e.Category != LedgerCategory.Fuel))
         {
-            var flat = Statements.Section(e.Category) == StatementSection.Balance;
-            // Balance-section entries skip this rule so that a trip split takes precedence. They
+            var flat = Statements.Section(e.Category) is StatementSection.Investing or StatementSection.Financing;
+            // Investing and financing entries skip this rule so that a trip split takes precedence. They
             // go to their flight's aircraft only at the later check, when no trip applies.
             if (e.FlightLogId is Guid fid && !flat && flightAircraft.TryGetValue(fid, out var fa))
             { Buckets(fa).Add(e.Category, e.Amount); continue; }
@@ -81,20 +82,20 @@ public sealed partial class ReportService : IReportService
             var tagged = tail?.Match(e.Description) is { Success: true } m
                 ? byTail[m.Value] : (Guid?)null;
             if (tagged is Guid owner) Buckets(owner).Add(e.Category, e.Amount);
-            else if (e.Category == LedgerCategory.Hangar && Hangar(hangars, e) is Guid rented)
+            else if (e.Category == LedgerCategory.HangarRent && Hangar(hangars, e) is Guid rented)
                 Buckets(rented).Add(e.Category, e.Amount);
             else untied.Add(e.Category, e.Amount);
         }
-        // Flying-hour costs pro-rate by each aircraft's block hours weighted
+        // Fuel costs pro-rate by each aircraft's block hours weighted
         // by its burn density; with no flights to meter them they stay untied.
-        var density = fleet.ToDictionary(a => a.Id, BurnProfiles.BurnDensity);
+        var density = fleet.ToDictionary(a => a.Id, DensityOf);
         // Each weight is block hours times burn density. For example, 10 hours at density 1 and 5
         // hours at density 2 both weigh 10, so a cost splits evenly between them. Zero weights are
         // dropped, and ordering by id keeps the split repeatable.
         var burns = flights.GroupBy(f => f.AircraftId)
             .Select(b => (AircraftId: b.Key, Density: b.Sum(f => BlockHours(f) * density[b.Key])))
             .Where(b => b.Density > 0).OrderBy(b => b.AircraftId).ToList();
-        foreach (var e in pnl.Where(e => e.Category == LedgerCategory.FlyingHours))
+        foreach (var e in pnl.Where(e => e.Category == LedgerCategory.Fuel))
             if (burns.Count > 0) Split(e.Amount,
                 burns.Select(b => b.Density).ToList(), (i, cut) => Buckets(burns[i].AircraftId).Add(e.Category, cut));
             else untied.Add(e.Category, e.Amount);
@@ -104,10 +105,11 @@ public sealed partial class ReportService : IReportService
         // registration.
         var rows = fleet.Select(a =>
         {
-            var n = Net(a.Id); var q = tallies[a.Id];
-            return new AircraftFigures(a.Id, a.Registration, a.IcaoType, a.DeletedUtc is not null,
-                q.Trips, q.BlockHours, q.Revenue, q.Flying, q.Fixed, n.GrossOperatingProfit,
-                n.GrossOperatingProfit == 0 || q.BlockHours == 0 ? null : n.GrossOperatingProfit / (decimal)q.BlockHours);
+            var q = tallies[a.Id]; var net = q.Revenue + q.Flying + q.Fixed;
+            var own = flights.Where(f => f.AircraftId == a.Id).ToList(); var hours = own.Sum(BlockHours);
+            return new AircraftFigures(a.Id, a.Registration, a.Type?.Icao ?? "", a.DeletedUtc is not null,
+                own.Count, hours, q.Revenue, q.Flying, q.Fixed, net,
+                net == 0 || hours == 0 ? null : net / (decimal)hours);
         }).Where(r => r.Flights > 0 || r.Revenue != 0 || r.FlyingCosts != 0 || r.FixedCosts != 0)
         .OrderByDescending(r => r.Net).ThenBy(r => r.Registration, StringComparer.Ordinal).ToList();
         // The remainder row has no id, registration, flights or hours. Its net is the sum of its

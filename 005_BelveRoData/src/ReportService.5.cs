@@ -87,18 +87,18 @@ public sealed partial class ReportService : IReportService
             // counts only the 17th onward.
             var start = m < from ? from : m;
             var span = rangeEntries.Where(e => e.OccurredUtc >= start && e.OccurredUtc < m.AddMonths(1)).ToList();
-            var revenue = SectionTotal(span, StatementSection.Revenue);
-            var expenses = SectionTotal(span, StatementSection.OperatingCost);
-            var operating = SectionTotal(span, StatementSection.OperatingCost);
+            var revenue = SumSection(span, StatementSection.Revenue);
+            var expenses = SumSection(span, StatementSection.OperatingCost);
+            var operating = SumSection(span, StatementSection.OperatingCost);
             // A row is marked partial when it starts after the 1st or its month has not yet ended,
             // and its end is capped at now.
             months.Add(new MonthFigures(m.Year, m.Month, start, m.AddMonths(1) < now ? m.AddMonths(1) : now,
                 start > m || m.AddMonths(1) > now, revenue, expenses, operating, revenue + expenses + operating));
         }
 
-        var revenueSum = SectionTotal(incomeEntries, StatementSection.Revenue);
-        var expensesSum = SectionTotal(incomeEntries, StatementSection.OperatingCost);
-        var operatingSum = SectionTotal(incomeEntries, StatementSection.OperatingCost);
+        var revenueSum = SumSection(incomeEntries, StatementSection.Revenue);
+        var expensesSum = SumSection(incomeEntries, StatementSection.OperatingCost);
+        var operatingSum = SumSection(incomeEntries, StatementSection.OperatingCost);
         var net = revenueSum + expensesSum + operatingSum;
         // Sums the whole ledger, including entries before the range, unlike the section totals
         // above.
@@ -123,15 +123,15 @@ public sealed partial class ReportService : IReportService
         // aircraft created after now are left out.
         var aircraft = await db.Aircraft.IgnoreQueryFilters(["Deleted"]).AsNoTracking().Include(a => a.Type)
             .Where(a => a.CreatedUtc <= now && (a.DeletedUtc == null || a.DeletedUtc >= from)).ToListAsync(ct);
-        var (aircraftFigures, summer) = await AircraftAsync(db, aircraft, incomeEntries, from, now, ct);
+        var (aircraftFigures, summer) = await IncomeStatementByAircraftAsync(db, incomeEntries, aircraft, from, now, ct);
 
         // Trips get the full ledger and the range start rather than only the range entries.
         var (tripFigures, trips) = await TripsAsync(db, entries, from, ct);
 
-        // Month-end balance sheets while a balance sheet service is set, then today's.
+        // Month-end balance sheets while fleet options value the aircraft, then today's.
         var sheet = await SheetDataAsync(db, ct);
         var sheetPath = new List<SheetPoint>();
-        if (balanceSheetService is not null)
+        if (_fleet is not null)
         {
             // From a mid-January start with now in mid-March, points fall on 1 February and 1
             // March, before the current point.
@@ -158,5 +158,15 @@ public sealed partial class ReportService : IReportService
         // Returns the clipped range start, not today as the empty-ledger path does.
         return new FinanceCharts(period, from, now, figures, cashDays, cashMoves, months,
             shares, revenueShares, aircraftFigures, summer, tripFigures, trips, sheetPath, loans);
+    }
+
+    /// <summary>One loan for the charts, on its aircraft when it has one; the repaid share is null
+    /// for a loan without principal.</summary>
+    private static LoanFigures LoanFigure(Loan l, IReadOnlyDictionary<Guid, Aircraft> named, DateTime now)
+    {
+        var jet = l.AircraftId is { } id ? named.GetValueOrDefault(id) : null;
+        return new LoanFigures(l.Id, l.Kind, jet?.Registration ?? "", jet?.Type?.DisplayName ?? "", l.Principal, l.Balance,
+            l.Principal > 0 ? (double)((l.Principal - l.Balance) / l.Principal) : null, l.PaymentsMade, l.TermMonths,
+            l.MonthlyPayment, l.IsWeekly, l.NextDueUtc, l.MissedInARow);
     }
 }

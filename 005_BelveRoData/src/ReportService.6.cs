@@ -27,9 +27,9 @@ public sealed partial class ReportService : IReportService
         var lines = await db.LedgerEntries.AsNoTracking()
             .Where(e => e.OccurredUtc >= from && e.OccurredUtc < to)
             .ToListAsync(ct);
-        var operating = Section(StatementSection.Operating);
-        var investing = Section(StatementSection.Investing);
-        var financing = Section(StatementSection.Financing);
+        var operating = Section(StatementSection.Revenue);
+        var investing = Section(StatementSection.OperatingCost);
+        var financing = Section(StatementSection.FinancingCost);
         var opening = operating.Sum(l => l.Amount) + investing.Sum(l => l.Amount);
 
         // The Deleted filter is lifted so aircraft removed during or after the month still count:
@@ -43,10 +43,8 @@ public sealed partial class ReportService : IReportService
         var flights = (await db.FlightLogs.AsNoTracking()
                 .Where(f => f.BlockInUtc >= from && f.BlockInUtc < to).ToListAsync(ct))
             .Where(f => ids.Contains(f.AircraftId)).ToList();
-        var density = aircraft.ToDictionary(a => a.Id,
-            a => (double)FuelGrades.DensityLbPerGal(FuelGrades.For(a.Type, _economy.Fuel), _economy.Fuel));
-        var totalBurn = flights.Sum(f => f.EstimatedBurn(density[f.AircraftId]));
-        var fuelCost = -lines.Where(e => e.Category == LedgerCategory.FuelPurchase).Sum(e => e.Amount);
+        var totalBurn = flights.Sum(Burn);
+        var fuelCost = -lines.Where(e => e.Category == LedgerCategory.Fuel).Sum(e => e.Amount);
 
         var work = await db.MaintenanceWorks.AsNoTracking()
             .Where(w => w.StartedUtc >= from && w.StartedUtc < to).ToListAsync(ct);
@@ -59,5 +57,31 @@ public sealed partial class ReportService : IReportService
             opening, opening + financing.Sum(l => l.Amount),
             Line("Operating"), Line("Investing"), Line("Financing"), cash, closing, tails,
             await SheetAtAsync(db, to, closing, ct));
+
+        // The month's lines of one statement section, a row per category, largest first.
+        List<ReportLine> Section(StatementSection section) => [.. lines
+            .Where(e => Statements.Section(e.Category) == section)
+            .GroupBy(e => e.Category).Select(g => new ReportLine(g.Key, g.Sum(e => e.Amount)))
+            .OrderByDescending(l => Math.Abs(l.Amount))];
+
+        // The month's cash moved in one cash-flow group.
+        decimal Line(string group) => lines.Where(e => Statements.CashFlowGroup(e.Category) == group).Sum(e => e.Amount);
+
+        // Pounds burned block to block, or 0 when the log has no fuel figures.
+        static double Burn(FlightLog f) => f.FuelBlockOutLb - f.FuelBlockInLb is { } lb && lb > 0 ? lb : 0;
+
+        // One tail's month: its flights and hours, its share of the fuel bought by what it burned,
+        // the work started on it and the fees posted against it.
+        TailReport Tail(Aircraft a)
+        {
+            var own = flights.Where(f => f.AircraftId == a.Id).ToList();
+            var hours = own.Sum(BlockHours);
+            var fuel = totalBurn > 0 ? Math.Round(fuelCost * (decimal)(own.Sum(Burn) / totalBurn), 2) : 0m;
+            var maintenance = work.Where(w => w.AircraftId == a.Id).Sum(w => w.Cost);
+            var fees = -lines.Where(e => e.AircraftId == a.Id && e.Category == LedgerCategory.Fees).Sum(e => e.Amount);
+            var total = fuel + maintenance + fees;
+            return new TailReport(a.Registration, a.Type?.DisplayName ?? "", own.Count, hours, fuel, maintenance, fees,
+                total, Statements.PerHour(total, hours));
+        }
     }
 }

@@ -77,7 +77,7 @@ public sealed partial class ReportService : IReportService
     }
 
     /// <summary>
-    /// Listed categories always count as one-off. JetCard and LoanRepayment lines count only when
+    /// Listed categories always count as one-off. JetCardBalance and LoanPrincipal lines count only when
     /// their description matches, and that match is exact and ordinal.
     /// </summary>
     internal static bool IsOneOff(LedgerEntry e) => e.Category switch
@@ -87,13 +87,9 @@ public sealed partial class ReportService : IReportService
             or LedgerCategory.AircraftSale
             or LedgerCategory.LoanProceeds
             or LedgerCategory.LeaseDeposit
-            or LedgerCategory.InsurancePayout
-            or LedgerCategory.Refit
-            or LedgerCategory.CabinRefit
-            or LedgerCategory.Fine
-            or LedgerCategory.Grant => true,
-        LedgerCategory.JetCard => JetCardBooks.IsSaleOrRefund(e.Description),
-        LedgerCategory.LoanRepayment =>
+            or LedgerCategory.CabinInstall => true,
+        LedgerCategory.JetCardBalance => JetCardBooks.IsSaleOrRefund(e.Description),
+        LedgerCategory.LoanPrincipal =>
             e.Description is "Loan repaid in full" or "Early loan repayment"
             || e.Description.StartsWith("Lease-to-buy final payment", StringComparison.Ordinal)
             || e.Description.StartsWith("Loan called", StringComparison.Ordinal),

@@ -331,15 +331,15 @@ public static class EfbPayloads
             Look: look,
             App: app,
             State: s.State,
-            Title: title,
+            Headline: title,
             Subtitle: subtitle,
             Tags: tags,
             Aircraft: l?.Aircraft ?? s.Sample?.AircraftTitle ?? "",
             Phase: s.Phase is { } p ? (s.Suspended ? "Interrupted (" + PhaseName(p) + ")" : PhaseName(p))
                 : (s.State == "ready" ? "Ready" : "Not tracking"),
             Steps: Steps(s.Phase),
-            Verdict: verdict,
-            VerdictTone: verdictTone,
+            Outcome: verdict,
+            OutcomeTone: verdictTone,
             Warnings: s.Warnings,
             Times: Times(l, s.Flown, nowUtc),
             TimesNote: l is null ? s.Checkride is not null ? "The checkride's own times." : flying ? "Free flight: no plan to compare with." : ""
@@ -482,8 +482,8 @@ public static class EfbPayloads
         Standing: d.Standing.Take(8).Select(s => new EfbStandingLine(s.Who, s.Note, s.Change.Text, s.Change.Tone, s.Now)).ToList(),
         StandingNote: d.StandingNote,
         ClientWords: d.CardWords,
-        FboWelcome: d.FboWelcome, FboWelcomeDetail: d.FboWelcomeDetail,
-        FboWelcomeTone: d.FboWelcome.Length > 0 ? d.FboWelcomeTone : "",
+        Welcome: d.FboWelcome, WelcomeDetail: d.FboWelcomeDetail,
+        WelcomeTone: d.FboWelcome.Length > 0 ? d.FboWelcomeTone : "",
         WhileYouFlew: d.WhileYouFlew.Count > 0
             ? d.WhileYouFlew.Select(w => new EfbAlert(w.Text, w.Tone)).Cast<EfbAlert>().ToList() : null,
         WhileNote: d.WhileNote);
