@@ -70,7 +70,7 @@ internal static class CompanySince
         // The company's own news from the window (§11.2), heaviest first. Detail notes (the
         // ".detail" kind suffix) are excluded.
         var headlines = await db.NewsItems.AsNoTracking()
-            .Where(n => n.Scope == nameof(NewsScope.Company) && n.CompanyId == company
+            .Where(n => n.Scope == NewsScope.Company && n.CompanyId == company
                 && n.AtUtc > from && n.AtUtc <= to
                 && !n.Kind.EndsWith(".detail"))
             .OrderByDescending(n => n.Weight).ThenByDescending(n => n.Id)
@@ -80,10 +80,10 @@ internal static class CompanySince
         // World news, and the given region's news, from the same window, heaviest first, with
         // the company filter lifted.
         var economy = await db.NewsItems.IgnoreQueryFilters(["Company"]).AsNoTracking()
-            .Where(n => n.Scope != nameof(NewsScope.Company)
+            .Where(n => n.Scope != NewsScope.Company
                 && n.AtUtc > from && n.AtUtc <= to
                 && !n.Kind.EndsWith(".detail")
-                && (n.Scope == nameof(NewsScope.World) || (regionId != null && n.RegionId == regionId)))
+                && (n.Scope == NewsScope.World || (regionId != null && n.RegionId == regionId)))
             .OrderByDescending(n => n.Weight).ThenByDescending(n => n.Id)
             .Take(3)
             .Select(n => new { n.Headline, n.Tone })

@@ -6,6 +6,7 @@
  * by aircraft id. Pilot lanes copy trip blocks out of the aircraft lanes, so the aircraft loop
  * must run first.
  */
+using BelveRo.Core.Charters;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Fleet;
@@ -35,18 +36,18 @@ public sealed partial class PlannerService : IPlannerService
         var fleet = await _fleet.FleetAsync(ct);
         var crew  = await _crew.HiredAsync(ct);
         // Crew trips whose duty has already ended are dropped and never reach any lane.
-        var trips = (await _crewFlights.TripsAsync(ct)).Where(x => x.Duty.EndsUtc > now).ToList();
+        var trips = (await _crewFlights.TripsAsync(ct)).Where(x => x.Legs.Any(l => (l.BlockInUtc ?? l.PlannedBlockInUtc) > now)).ToList();
         string? here;
         // Reads the pilot location of the first company row; with no row, here stays null, the
         // operator lane shows no location and its chain starts from null.
         await using (var db = await _saves.CreateDbContextAsync(ct))
             here = await db.Companies.AsNoTracking().Select(c => c.PilotLocationIcao).FirstOrDefaultAsync(ct);
         // The held trip's id joins the booking ids only when a trip is held.
-        var agreed = await AgreedAsync(
+        var agreed = await ProposedPointsAsync(
             bookings.Select(b => b.Id).Concat(held is { } h ? [h.Id] : Array.Empty<Guid>()).ToList(), ct);
         var positioning = await PositioningPlansAsync(ct);
         var legs = new List<(Guid? AircraftId, LaneLeg Leg, string What, string? Clash, LegTimesRow Rec)>();
-        // Only queued bookings become legs, while timings below covers every booking's trip.
+        // Only queued bookings become legs.
         foreach (var b in bookings.Where(b => b.Queued))
         {
             var what = Surname(b.Trip.ClientName) + b.Kind switch
@@ -68,19 +69,12 @@ public sealed partial class PlannerService : IPlannerService
             foreach (var (l, rec) in LanePlan.LegsOf(held, now, _economy.Penalties, _charters.Itineraries.MaxWaitHours))
                 legs.Add((aircraftId, l, what, null, rec));
         }
-        // Maps each non-ferry trip id to today's cached lane result, or null when nothing is
-        // cached; ToDictionary throws if the held trip repeats a booking's trip id.
-        var timings = bookings.Select(b => b.Trip).Where(t => !t.IsFerry)
-            .Concat(held is { IsFerry: false } ? [held] : [])
-            .ToDictionary(t => t.Id,
-                          t => LaneCache.TryGet(new LaneKey(t.Id, now.Date), out var cached, out _) ? cached : null);
-        var crewLegs = trips.SelectMany(t => t.Legs.Select(leg => (Crew: t, Leg: leg))).ToList();
+        var crewLegs = trips.SelectMany(t => t.Legs.Select(leg => (Crew: t, Leg: CrewLeg(t, leg)))).ToList();
         var lanes = new List<PlanLane>();
         var chains = new Dictionary<Guid, LaneChain>();
 
         var queued = bookings.Where(b => b.Queued)
             .ToDictionary(b => b.Id, b => b.Trip);
-        var crewNames = crew.ToDictionary(c => c.Pilot.Id, c => c.Pilot.Name);
         foreach (var f in fleet)
         {
             var a = f.Aircraft;
@@ -103,21 +97,21 @@ public sealed partial class PlannerService : IPlannerService
             }
 
             var legsHere = legs.Where(x => x.AircraftId == a.Id).ToList();
-            var ferries = positioning.Where(p => p.AircraftId == a.Id).Select(p => p.Leg).ToList();
+            var ferries = positioning.Where(p => p.AircraftId == a.Id).Select(PositioningLeg).ToList();
             grey.AddRange(positioning.Where(p => p.AircraftId == a.Id)
-                .Select(p => new PlanBlock("rest", p.Span.Start, p.Span.End, p.Title)));
+                .Select(PositioningBlock));
             var flown = crewLegs.Where(x => x.Crew.AircraftId == a.Id).ToList();
             // The chain starts at the aircraft's current airport at now and takes booked legs,
             // then crew-flown legs, then positioning legs, against the shop and rental holds.
             var chain = await ChainAsync(a.LocationIcao, now,
                 legsHere.Select(x => x.Leg).Concat(flown.Select(x => x.Leg)).Concat(ferries), holds,
-                (code, name) => AirportLookup(a.OperatorId, code, name), now, Timed);
+                (code, name) => AirportLookup(a, code, name), now, null);
             chains[a.Id] = chain;
 
-            grey.AddRange(Blocks(chain, legsHere, flown, agreed).Select(Named));
-            grey.AddRange(chain.Hops.Select(h => new PlanBlock("trip", h.Span.Start, h.Span.End, h.Title)));
+            grey.AddRange(Blocks(chain, legsHere, flown, agreed));
+            grey.AddRange(chain.Hops.Select(HopBlock));
             // With no leg in progress this is the default tuple, whose Crew is null.
-            var flying = flown.FirstOrDefault(x => x.Leg.Span.Start <= now && x.Leg.Span.End > now);
+            var flying = flown.FirstOrDefault(x => x.Leg.StartUtc <= now && x.Leg.EndUtc > now);
             // The status line checks rental first, then shop, then on the ground, then in the air
             // with or without a known captain.
             lanes.Add(new("aircraft", a.Id, a.Registration, a.Type?.DisplayName ?? a.Type?.JetCardName ?? "",
@@ -125,65 +119,83 @@ public sealed partial class PlannerService : IPlannerService
                 : a.InMaintenanceUntilUtc > now ? $"in the shop at {a.LocationIcao}"
                 : a.InFlightSinceUtc is null ? $"at {a.LocationIcao}"
                 : flying.Crew is not null ? "in the air, Capt. " + Surname(flying.Crew.CaptainName) : "in the air",
-                flying.Crew is not null ? "Info" : "Accent", grey.OrderBy(x => x.Start).ToList()));
+                flying.Crew is not null ? "Info" : "Accent", grey.OrderBy(x => x.FromUtc).ToList()));
         }
 
-        var unassigned = positioning.Where(p => p.AircraftId is null).ToList();
+        var unassigned = positioning.Where(p => p.AircraftId == Guid.Empty).ToList();
         // The operator lane takes only legs leaving the operator's own airport plus positioning
         // with no aircraft, with no holds and no operator id for airport lookups.
         var yours = await ChainAsync(here, now,
-            legs.Where(x => x.Leg.FromIcao == here).Select(x => x.Leg).Concat(unassigned.Select(p => p.Leg)),
+            legs.Where(x => x.Leg.FromIcao == here).Select(x => x.Leg).Concat(unassigned.Select(PositioningLeg)),
             Array.Empty<LaneSpan>(),
-            (code, name) => AirportLookup(operatorId: null, code, name), now, Timed);
+            (code, name) => AirportLookup(null, code, name), now, null);
         var blocks = Blocks(yours, legs, [], agreed).ToList();
-        blocks.AddRange(unassigned.Select(p => new PlanBlock("rest", p.Span.Start, p.Span.End, p.Title)));
-        blocks.AddRange(yours.Hops.Select(h => new PlanBlock("trip", h.Span.Start, h.Span.End, h.Title)));
+        blocks.AddRange(unassigned.Select(PositioningBlock));
+        blocks.AddRange(yours.Hops.Select(HopBlock));
         lanes.Add(new("pilot", null, "You", "Every booking", here is null ? "" : "at " + here,
-                      "Accent", blocks.OrderBy(x => x.Start).ToList()));
+                      "Accent", blocks.OrderBy(x => x.FromUtc).ToList()));
 
         foreach (var c in crew)
         {
-            var ownLegs = crewLegs.Where(x => x.Crew.Pilot.Id == c.Pilot.Id).ToList();
+            var ownLegs = crewLegs.Where(x => x.Crew.CaptainId == c.Pilot.Id || x.Crew.FirstOfficerId == c.Pilot.Id).ToList();
             var own = ownLegs
-                .Select(x => new PlanBlock("trip", x.Leg.Span.Start, x.Leg.Span.End, x.Crew.ClientName))
+                .Select(x => new PlanBlock("trip", x.Leg.StartUtc, x.Leg.EndUtc, x.Crew.ClientName))
                 .ToList();
-            // A queued trip belongs to this pilot when any of its legs names the pilot.
-            var mineQueued = queued.Values.Where(t => t.Legs.Any(l => l.PilotId == c.Pilot.Id))
+            // A queued trip belongs to this pilot when it names the pilot as captain.
+            var mineQueued = queued.Values.Where(t => t.CaptainId == c.Pilot.Id)
                 .Select(t => t.Id).ToHashSet();
-            // Any aircraft-lane trip block that has a hint must hold a Guid string, or Guid.Parse
-            // throws.
+            // The aircraft lanes' booked-leg blocks of those trips join the pilot's lane.
             if (mineQueued.Count > 0)
                 own.AddRange(lanes.Where(l => l.Kind == "aircraft").SelectMany(l => l.Blocks).Where(b =>
-                    b.Kind == "trip" && b.Hint is { } key && mineQueued.Contains(Guid.Parse(key))));
+                    b.Kind == "mine" && b.TripId is { } key && mineQueued.Contains(key)));
             // Rest opens at the latest end of any block already started, or now; blocks started
             // before now that end at 09:00 and 11:00 give 11:00.
-            var opens = own.Where(bk => bk.Start <= now)
-                .Select(bk => bk.End).DefaultIfEmpty(now).Max();
+            var opens = own.Where(bk => bk.FromUtc <= now)
+                .Select(bk => bk.ToUtc).DefaultIfEmpty(now).Max();
             if (c.Duty?.RestedFromUtc is { } rested && rested > opens)
                 own.Add(new("rest", opens, rested, "Rest", "until " + Day(rested)));
             if (c.Duty?.ArrivesUtc is { } reports && reports > now)
                 own.Add(new("airline", now, reports, "by airline to " + c.Pilot.LocationIcao, "lands " + Day(reports)));
-            var role = c.Role == CrewRole.First_officer ? "First officer" : "Captain";
+            var role = c.Role == CrewRole.FirstOfficer ? "First officer" : "Captain";
             // Crew here is the crew trip whose leg is in progress, or null.
             var app = ownLegs.FirstOrDefault(
-                x => x.Leg.Span.Start <= now && x.Leg.Span.End > now).Crew;
+                x => x.Leg.StartUtc <= now && x.Leg.EndUtc > now).Crew;
             var moving = app is not null ? "flying " + app.Registration
                 : c.Duty is { ArrivesUtc: { } landing } && landing > now ? "travelling to " + c.Pilot.LocationIcao
                 : "at " + c.Pilot.LocationIcao;
             // The subtitle lists at most three of the types the pilot can fly after the role.
             lanes.Add(new("pilot", c.Pilot.Id, c.Pilot.Name, c.CanFly.Count > 0 ? $"{role} · " + string.Join(", ", c.CanFly.Take(3)) : role, moving,
-                "Info", own.OrderBy(x => x.Start).ToList()));
+                "Info", own.OrderBy(x => x.FromUtc).ToList()));
         }
 
         return (new PlannerView(lanes, now), chains);
+    }
 
-        // The leg id is ignored; a trip with no cached timing gives null, otherwise WithinSpec
-        // decides.
-        bool? Timed(Guid trip, Guid leg) =>
-            timings.TryGetValue(trip, out var timing) && timing is not null ? WithinSpec(timing) : null;
+    /// <summary>A crew trip's leg on the board, at its actual times where it has them.</summary>
+    private static LaneLeg CrewLeg(CrewTripView trip, CrewLegView leg) => new(trip.TripId, leg.Sequence,
+        leg.FromIcao, leg.ToIcao, leg.BlockOutUtc ?? leg.PlannedBlockOutUtc, leg.BlockInUtc ?? leg.PlannedBlockInUtc,
+        "crew", leg.PlannedBlockOutUtc, leg.PlannedBlockInUtc, leg.BlockInUtc is not null);
 
-        // Fills in the pilot's name only when the block's pilot id is a hired pilot.
-        PlanBlock Named(PlanBlock block) =>
-            block.PilotId is { } id && crewNames.TryGetValue(id, out var name) ? block with { Pilot = name } : block;
+    /// <summary>A planned positioning move as a lane leg, from its planned time for its block hours.</summary>
+    private static LaneLeg PositioningLeg(PositioningPlan p) => new(null, 0, p.FromIcao, p.ToIcao,
+        p.PlannedUtc, p.PlannedUtc.AddHours(p.BlockHours), "positioning", p.PlannedUtc, p.PlannedUtc);
+
+    /// <summary>A planned positioning move drawn on its lane.</summary>
+    private static PlanBlock PositioningBlock(PositioningPlan p) => new("rest", p.PlannedUtc,
+        p.PlannedUtc.AddHours(p.BlockHours), $"Positioning {p.FromIcao} → {p.ToIcao}");
+
+    /// <summary>A positioning hop the chain needs, drawn on its lane.</summary>
+    private static PlanBlock HopBlock(LaneHop h) => new("positioning", h.FromUtc, h.ToUtc,
+        $"Positioning {h.FromIcao} → {h.ToIcao}", h.Late ? "late" : "");
+
+    /// <summary>
+    /// A positioning hop's distance and block hours on the aircraft (by its cruise speed, one hour
+    /// without one, as a drafted plan), or null when the board knows no distance.
+    /// </summary>
+    private async Task<(double distanceNm, double hours)?> AirportLookup(Aircraft? jet, string fromIcao, string toIcao)
+    {
+        if (await _board.DistanceNmAsync(fromIcao, toIcao) is not { } nm) return null;
+        var ktas = jet?.Type?.MaxCruiseKtas ?? jet?.Type?.JetCardCruiseKtas ?? 0;
+        return (nm, ktas > 0 ? CharterPricing.EstimateBlockHours(nm, ktas, _economy.BlockTime) : 1.0);
     }
 }
