@@ -216,7 +216,7 @@ public sealed class CatchUpService : ICatchUpService
         // Bookings, then the day's happenings, then the trips' timing.
         await RunCompanyStep(CompanyStep.Bookings, "Bookings", () => BookingsAsync(news, ct));
         await RunCompanyStep(CompanyStep.Happenings, "The day's happenings", async () =>
-            news.AddRange(await _trips.RunHappeningsAsync(ct)));
+            news.AddRange(await _trips.LifeOnceAsync(ct)));
         await RunCompanyStep(CompanyStep.Timing, "The trips' timing", async () =>
             news.AddRange(await _trips.ScanTripLatenessAsync(ct)));
         // Contract flights come last and need the contract service, which also supplies the
@@ -261,7 +261,7 @@ public sealed class CatchUpService : ICatchUpService
     {
         // Results append as they arrive, so missed bookings precede subcharter and jet-card notes;
         // a throw here ends the rest of this method for the pass, since Step wraps it whole.
-        news.AddRange((await _trips.CheckMissedBookingsAsync(ct)).Select(s => s.Note));
+        news.AddRange((await _trips.SettleDueTripsAsync(ct)).Select(s => s.Note));
         if (_subcharters != null) news.AddRange(await _subcharters.ReconcileAsync(ct));
         // Jet-card calls are committed only when both services exist, because the commit is handed
         // the subcharter service.

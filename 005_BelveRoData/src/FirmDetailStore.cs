@@ -13,7 +13,7 @@ public sealed record FirmGroupRow(Guid FirmId, string Name, bool Known, bool Hea
 /// <summary>One operative on the roster, who they fly for now if anyone.</summary>
 public sealed record FirmPerson(
     Guid ClientId, string Name, string Role, double Loyalty, int TripsFlown,
-    string Note, Guid? NowAtFirmId = null);
+    string Note, Guid? NowAtFirmId = null, string? PreferredOperator = null);
 
 /// <summary>One row of the day ledger.</summary>
 public sealed record FirmDateRow(DateTime StartUtc, string Title, string PlaceIcao, string Aboard);

@@ -640,6 +640,10 @@ public static partial class GameServices
         // The news desk every service posts through, and the live weather feeds the weather jobs
         // and disruptions read.
         s.AddSingleton<Newswire>();
+        // The news room writes the storylines the catch-up's newswire step runs; the market event
+        // log keeps each pass's board changes by region for the services that take it.
+        s.AddSingleton<NewsRoom>();
+        s.AddSingleton<MarketEventLog>();
         s.AddSingleton<WeatherFeeds>();
         s.AddSingleton<IMetarSource>(sp => sp.GetRequiredService<WeatherFeeds>());
         s.AddSingleton<IStormSource>(sp => sp.GetRequiredService<WeatherFeeds>());

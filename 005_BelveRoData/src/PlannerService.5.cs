@@ -23,13 +23,13 @@ public sealed partial class PlannerService : IPlannerService
     /// </summary>
     internal async Task<(PlannerView, IReadOnlyDictionary<Guid, LaneChain>)> LanesCoreAsync(Guid? without = null, CancellationToken ct = default)
     {
-        // Read once so every comparison, cache key and chain in this pass uses the same instant.
+        // Read once so every comparison and chain in this pass uses the same instant.
         var now = Now;
 
-        var (bookings, held) = await _trips.PlannerBookingsAsync(ct);
+        var (bookings, held) = await _trips.PlannerAsync(ct);
         if (without is { } skip)
         {
-            bookings = bookings.Where(b => b.Id != skip).ToList();
+            bookings = bookings.Where(b => b.Trip.Id != skip).ToList();
             if (held?.Id == skip) held = null;
         }
 
@@ -44,11 +44,11 @@ public sealed partial class PlannerService : IPlannerService
             here = await db.Companies.AsNoTracking().Select(c => c.PilotLocationIcao).FirstOrDefaultAsync(ct);
         // The held trip's id joins the booking ids only when a trip is held.
         var agreed = await ProposedPointsAsync(
-            bookings.Select(b => b.Id).Concat(held is { } h ? [h.Id] : Array.Empty<Guid>()).ToList(), ct);
+            bookings.Select(b => b.Trip.Id).Concat(held is { } h ? [h.Id] : Array.Empty<Guid>()).ToList(), ct);
         var positioning = await PositioningPlansAsync(ct);
         var legs = new List<(Guid? AircraftId, LaneLeg Leg, string What, string? Clash, LegTimesRow Rec)>();
         // Only queued bookings become legs.
-        foreach (var b in bookings.Where(b => b.Queued))
+        foreach (var b in bookings.Where(Queued))
         {
             var what = Surname(b.Trip.ClientName) + b.Kind switch
             {
@@ -73,8 +73,8 @@ public sealed partial class PlannerService : IPlannerService
         var lanes = new List<PlanLane>();
         var chains = new Dictionary<Guid, LaneChain>();
 
-        var queued = bookings.Where(b => b.Queued)
-            .ToDictionary(b => b.Id, b => b.Trip);
+        var queued = bookings.Where(Queued)
+            .ToDictionary(b => b.Trip.Id, b => b.Trip);
         foreach (var f in fleet)
         {
             var a = f.Aircraft;
@@ -170,6 +170,9 @@ public sealed partial class PlannerService : IPlannerService
 
         return (new PlannerView(lanes, now), chains);
     }
+
+    /// <summary>A standing booking not yet under way: one the board lays out as legs.</summary>
+    private static bool Queued(PlannerBooking b) => b.Trip.Status == TripStatus.Booked && b.Trip.FirstBlockOutUtc == null;
 
     /// <summary>A crew trip's leg on the board, at its actual times where it has them.</summary>
     private static LaneLeg CrewLeg(CrewTripView trip, CrewLegView leg) => new(trip.TripId, leg.Sequence,

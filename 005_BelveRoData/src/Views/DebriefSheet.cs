@@ -76,6 +76,82 @@ public sealed record DebriefSheet
     public required string RowNetTone { get; init; } // Good|Bad|Muted
 
     /// <summary>
+    /// The debrief of one flight in words: its route, aircraft and chips, the figures flown, the
+    /// money with its net, the standards kept, the cabin's comfort (rated one, best, to five), the
+    /// requests, what moved on the card, the FBO's welcome and what happened while it flew.
+    /// <paramref name="typeName"/> names the aircraft type for the aircraft line.
+    /// </summary>
+    public static DebriefSheet Of(FlightDebrief d, ComfortOptions comfort, Func<string?, string> typeName)
+    {
+        var net = d.Money.Sum(m => m.Amount);
+        var tags = new List<Chip>();
+        if (d.SettledTrip && d.TripOutcome is { } o) tags.Add(TripTag(o));
+        if (d.Legs > 1) tags.Add(new Chip($"Leg {d.Leg} of {d.Legs}", "Muted"));
+        if (d.Positioning) tags.Add(new Chip("Positioning", "Muted"));
+        if (d.Freelance) tags.Add(new Chip("Freelance", "Muted"));
+        var figures = new List<DebriefFigure>();
+        if (d.BlockMinutes is { } block) figures.Add(new("Block", ViewText.HoursMinutes(block)));
+        if (d.AirMinutes is { } air) figures.Add(new("Air", ViewText.HoursMinutes(air)));
+        if (d.FuelUsedLb is { } fuel) figures.Add(new("Fuel", $"{fuel:N0} lb"));
+        if (d.TouchdownFpm is { } fpm) figures.Add(new("Touchdown", $"{ViewText.Fpm(fpm):N0} fpm", d.Landing ?? ""));
+        if (d.MaxAltitudeFt is { } alt) figures.Add(new("Highest", $"{alt:N0} ft"));
+        var standing = new List<DebriefStandingRow>();
+        if (d.HasReputation && d.ReputationGroup is { } g && d.ReputationDelta is { } rep)
+            standing.Add(new($"{GroupWords(g)} clients", "your reputation with them", Change(rep),
+                $"{d.ReputationAfter:0.0}", d.ReputationAfter ?? 0, Change(rep).Tone));
+        if (d.ClientName is { } client && d.LoyaltyDelta is { } loyalty)
+            standing.Add(new(client, d.Loyal ? "loyal to you" : "their loyalty", Change(loyalty),
+                $"{d.LoyaltyAfter:0}", d.LoyaltyAfter ?? 0, Change(loyalty).Tone));
+        var met = d.Requests.Count(r => r.Result == BelveRo.Core.Cabin.RequestResult.Met);
+        return new DebriefSheet
+        {
+            FlightLogId = d.FlightLogId,
+            Route = $"{d.From} → {d.To}",
+            When = d.FlownUtc.ToString("ddd d MMM, HH:mm'Z'", ViewText.Usd),
+            Aircraft = string.Join(" · ", new[] { d.Registration, typeName(d.AircraftType) }.Where(x => !string.IsNullOrEmpty(x))),
+            Tags = tags,
+            Figures = figures,
+            Money = [.. d.Money.Select(m => new DebriefMoneyRow(m.Label, m.Detail, Signed(m.Amount), m.Amount < 0 ? "Bad" : "Good")),
+                new DebriefMoneyRow("Net", d.Money.Any(m => m.Trip) ? "this leg and the trip's own lines" : "this flight", Signed(net),
+                    net < 0 ? "Bad" : net > 0 ? "Good" : "Muted", true)],
+            MoneyNote = d.PaidLater is { } later ? $"{Signed(later)} comes when the trip settles." : Sentence(d.TripNote ?? ""),
+            Checks = [.. d.Quality.Select(q => new DebriefCheckRow(q.Name, q.Detail ?? "", Change(q.Delta).Text, q.Met))],
+            ChecksNote = d.Quality.Count == 0 ? "No standards were scored on this flight." : "",
+            HasComfort = d.ComfortRating is not null,
+            ComfortValue = d.ComfortRating is { } rating ? $"{rating:0.0}" : "",
+            ComfortWords = d.ComfortWords ?? "",
+            ComfortPercent = d.ComfortRating is { } r ? Math.Clamp((5 - r) / 4 * 100, 0, 100) : 0,
+            ComfortTone = d.ComfortRating switch { null => "Muted", <= 2.5 => "Good", <= 3.5 => "Warn", _ => "Bad" },
+            ComfortReasons = d.ComfortReasons,
+            ComfortRows = [.. d.ComfortFigures.Select(f => new DebriefComfortRow(f.Name, f.Reached, f.Limit, Past(f, comfort)))],
+            Requests = [.. d.Requests.Select(RequestMark.Of)],
+            RequestsSummary = d.Requests.Count == 0 ? "" : $"{met} of {d.Requests.Count} requests met",
+            Squawks = d.Squawks,
+            Standing = standing,
+            StandingNote = standing.Count == 0 ? "Nothing on your standing moved." : "",
+            CardWords = d.CardWords ?? "",
+            FboWelcome = d.FboWelcome ?? "",
+            FboWelcomeDetail = d.FboWelcomeDetail ?? "",
+            FboWelcomeTone = d.FboMilestone ? "Good" : "Info",
+            WhileYouFlew = [.. d.WhileYouFlew.Lines.Select(l => new WhileRow(l.Text, l.Tone))],
+            WhileNote = d.WhileYouFlew.Lines.Count == 0 ? ""
+                : $"{d.WhileYouFlew.FromUtc.ToString("HH:mm'Z'", ViewText.Usd)} to {d.WhileYouFlew.ToUtc.ToString("HH:mm'Z'", ViewText.Usd)}",
+            CanShare = Shareable(d),
+            RowWhen = d.FlownUtc.ToString("d MMM", ViewText.Usd),
+            RowWho = d.ClientName ?? d.OperatorName ?? (d.Freelance ? "Freelance" : "Company flight"),
+            Outcome = d.Outcome switch
+            {
+                FlightOutcome.Valid => new Chip("Flown", "Good", "IconCheck"),
+                FlightOutcome.Voided => new Chip("Voided", "Bad", "IconClose", d.VoidReason ?? ""),
+                FlightOutcome.Aborted => new Chip("Aborted", "Bad", "IconClose"),
+                _ => new Chip("In progress", "Muted"),
+            },
+            RowNet = Signed(net),
+            RowNetTone = net < 0 ? "Bad" : net > 0 ? "Good" : "Muted",
+        };
+    }
+
+    /// <summary>
     /// Whether a flight can be lifted off the ledger into standing, logbook, reputation, or share.
     /// </summary>
     public static bool Shareable(FlightDebrief? d) => d is not null
