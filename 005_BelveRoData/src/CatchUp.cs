@@ -12,9 +12,6 @@ using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;
 
-/// <summary>What a catch-up pass produced: the day's headlines and any service-level problem
-/// (cached values stand when the refresh couldn't be had).</summary>
-public sealed record CatchUpResult(IReadOnlyList<string> News, string? Problem);
 
 /// <summary>
 /// Catch-up, as building blocks and a whole. The world half refreshes the board, the operators, the crew

@@ -112,6 +112,3 @@ public sealed partial class TimeTalksService : ITimeTalksService
         return done;
     }
 }
-
-/// <summary>A travel estimate between two airports.</summary>
-public sealed record TravelQuote(string FromIcao, string ToIcao, double DistanceNm, decimal CostUsd, double Hours);

@@ -15,9 +15,6 @@ using BelveRo.Core.Tracking;
 
 namespace BelveRo.Data;
 
-/// <param name="ArrivesUtc">When the pilot next has their feet on the ground — null when they're
-/// already on the ground.</param>
-public sealed record PilotWhereabouts(string Icao, DateTime? ArrivesUtc);
 
 /// <summary>
 /// Paying to go somewhere — and the gate on all of it. You can't be in two places: while a

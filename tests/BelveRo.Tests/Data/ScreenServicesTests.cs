@@ -41,7 +41,7 @@ public sealed class ScreenServicesTests : IAsyncLifetime
     public void EverySeamServiceResolves()
     {
         foreach (var (contract, implementation) in GameServices.Seam)
-            Assert.IsType(implementation, Services.GetRequiredService(contract));
+            Assert.IsAssignableFrom(contract, Assert.IsType(implementation, Services.GetRequiredService(contract)));
     }
 
     [Fact]
