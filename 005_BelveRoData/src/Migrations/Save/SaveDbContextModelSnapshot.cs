@@ -73,6 +73,9 @@ namespace BelveRo.Data.Migrations.Save
                     b.Property<double>("Score")
                         .HasColumnType("REAL");
 
+                    b.Property<double>("Standing")
+                        .HasColumnType("REAL");
+
                     b.Property<DateTime>("UpdatedUtc")
                         .HasColumnType("TEXT");
 
@@ -4277,6 +4280,7 @@ namespace BelveRo.Data.Migrations.Save
 
                     b.Property<string>("Scope")
                         .IsRequired()
+                        .HasMaxLength(32)
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Tone")
