@@ -51,7 +51,7 @@ namespace BelveRo.App.Controls
         /// </summary>
         public static EarthPin Pin(MapOwn own) => new(
             new GeoPoint(own.Lat, own.Lon),
-            own.Kind is "flying" or "crewFlying" ? EarthPinKind.Arriving : EarthPinKind.Ownship,
+            own.Kind is "flying" or "crewFlying" ? EarthPinKind.Aircraft : EarthPinKind.Ownship,
             own.Pick, Tip(own.Label, own.Detail), own.HeadingDeg, own.Label);
 
         public static EarthPin Pin(MapCrewSpot crew) => new(new GeoPoint(crew.Lat, crew.Lon), EarthPinKind.Crew, crew.Pick, Tip(crew.Label, crew.Detail));

@@ -543,7 +543,7 @@ public sealed class EarthLayersFeed(
                     .Select(icao => new GeoPoint(at[icao].Item1, at[icao].Item2))
                     .ToList();
                 for (var i = 1; i < points.Count; i++)
-                    legs.Add(new EarthLeg(points[i - 1], points[i], booked ? EarthLegKind.Booking : EarthLegKind.Trip));
+                    legs.Add(new EarthLeg(points[i - 1], points[i], booked ? EarthLegKind.Ahead : EarthLegKind.Route));
             }
         }
         catch (Exception ex)

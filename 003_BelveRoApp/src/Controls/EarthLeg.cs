@@ -26,4 +26,5 @@ public enum EarthPinKind
     Ownship,
     Departure, Arrival, DepartureArrival,
     FuelStop,
+    Airport, TrafficCoupled, Home, Office, Event,
 }

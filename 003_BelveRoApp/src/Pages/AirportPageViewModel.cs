@@ -782,9 +782,9 @@ public sealed partial class AirportPageViewModel : PageViewModel
 			// are compared with case, and ShowAsync upper-cases its code.
 			foreach (FleetAircraft a in fleet.Where(f => f.Aircraft.LocationIcao == info.Icao && !f.Aircraft.DeliveryDueUtc.HasValue))
 			{
-				AircraftHere.Add(new AircraftHereRow(a.Aircraft.Registration, a.Model?.Name ?? "",
-					AircraftLabels.Finance(a.Aircraft.OwnershipMode),
-					a.Aircraft.Condition is { } c ? c.ToString("P0") : ""));
+				AircraftHere.Add(new AircraftHereRow(a.Aircraft.Registration, a.Aircraft.Type?.DisplayName ?? "",
+					a.Aircraft.Tenure.ToString(),
+					(a.Aircraft.ConditionPercent / 100).ToString("P0")));
 			}
 		}
 		catch (Exception ex)

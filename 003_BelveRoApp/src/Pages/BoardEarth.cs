@@ -81,7 +81,7 @@ public static class BoardEarth
             // departures and 1 arrival, its second line reads "2 departures, 1 arrival".
             pins.Add(new(
                 point,
-                departures > 0 && arrivals > 0 ? Controls.EarthPinKind.Both
+                departures > 0 && arrivals > 0 ? Controls.EarthPinKind.DepartureArrival
                     : departures > 0 ? Controls.EarthPinKind.Departure
                     : Controls.EarthPinKind.Arrival,
                 "airport:" + icao,
@@ -153,7 +153,7 @@ public static class BoardEarth
 
                 // A fuel stop gets one pin, however often the route passes it.
                 if (isStop && stops is not null && seen.Add(icao))
-                    stops.Add(new(point, Controls.EarthPinKind.Stop, Stop + icao,
+                    stops.Add(new(point, Controls.EarthPinKind.FuelStop, Stop + icao,
                         $"{icao} {name?.Invoke(icao) ?? icao}\nFuel stop"));
             }
     }

@@ -135,8 +135,8 @@ public static class BookedEarth
             // Roles for a chosen A→B→C: A is Origin, while B and C are both End; airports the
             // chosen trip does not touch are Open.
             var isChosen = chosenStops.Any(s => Same(s, icao));
-            var role = !isChosen ? EarthPinKind.Open
-                : Same(chosenStops[0], icao) ? EarthPinKind.Origin : EarthPinKind.End;
+            var role = !isChosen ? EarthPinKind.Far
+                : Same(chosenStops[0], icao) ? EarthPinKind.Main : EarthPinKind.End;
             // The aircraft line goes only into the tooltip of the airport it is flown empty from.
             var tip = Tip(icao, Name(icao), mark.Bookings, now,
                 Same(icao, jetFrom) ? jet : null);
@@ -147,7 +147,7 @@ public static class BookedEarth
         // of the chosen pins. Its id carries the registration, or is null so it cannot be clicked
         // as a select pin.
         if (jetFrom is not null && !marks.ContainsKey(jetFrom) && At(jetFrom) is { } fromAt)
-            chosenBound.Insert(0, new EarthPin(fromAt, EarthPinKind.Fleet,
+            chosenBound.Insert(0, new EarthPin(fromAt, EarthPinKind.Aircraft,
                 chosen?.AircraftRegistration is { Length: > 0 } t ? "aircraft:" + t : null,
                 $"{jetFrom} {Name(jetFrom)}\n{jet}"));
 

@@ -54,11 +54,11 @@ public static class BookingsTimeline
             var surname = Surname(v.Trip.ClientName);
             var who = v.Kind switch
             {
-                BookingKind.OpenReturn => $"{surname}'s return",
+                BookingKind.Return => $"{surname}'s return",
                 BookingKind.Contract => $"{surname} · contract",
                 BookingKind.Tender => $"{surname} · tender",
-                BookingKind.Card => $"{surname} · jet card",
-                BookingKind.OwnerTrip => $"{surname} · owner trip",
+                BookingKind.JetCard => $"{surname} · jet card",
+                BookingKind.Owner => $"{surname} · owner trip",
                 _ => $"{surname} · booked",
             };
             // A non-empty Clash text marks the block as clashing; the aircraft rows later clear
@@ -219,7 +219,7 @@ public static class BookingsTimeline
             trip.FirstBlockOutUtc is null ? t.ReadyUtc : null,
             trip.FirstBlockOutUtc is null ? (t.DueByUtc ?? t.MissedUtc) : null,
             t.DueByUtc,
-            t.Kind is TimingKind.Punctual && trip.FirstBlockOutUtc is null && t.ReadyUtc > nowUtc ? t.ReadyUtc : null);
+            t.Kind is TimingKind.LeaveAt && trip.FirstBlockOutUtc is null && t.ReadyUtc > nowUtc ? t.ReadyUtc : null);
     }
 
     /// <summary>

@@ -26,18 +26,18 @@ public sealed partial class CardPlayItem(CardPlayRow row) : ObservableObject
     /// </summary>
     public bool CanPlay => Row.Blocked is null && Answer.Length == 0;
     /// <summary>
-    /// Any play kind other than Joint or Ask gets the vouch text.
+    /// Any play kind other than OfferTrip or Introduction gets the vouch text.
     /// </summary>
     public string Button => Row.Play switch {
-        CardPlay.Joint => "Offer the trip",
-        CardPlay.Ask => "Ask",
+        CardPlay.OfferTrip => "Offer the trip",
+        CardPlay.Introduction => "Ask",
         _ => "Ask to vouch" };
 
     /// <summary>The same word and tone the game gave this choice on the menu.</summary>
     public Chip? OddsChip => Row.Odds switch {
-        CardOdds.Favourable => new("Likely", "Good", "", "A yes is likely: their loyalty and their temperament"),
-        CardOdds.Open => new("Maybe", "Muted", "", "It could go either way"),
-        CardOdds.Resisted => new("Unlikely", "Warn", "", "A yes is unlikely: more loyalty helps"),
+        CardOdds.Likely => new("Likely", "Good", "", "A yes is likely: their loyalty and their temperament"),
+        CardOdds.Maybe => new("Maybe", "Muted", "", "It could go either way"),
+        CardOdds.Unlikely => new("Unlikely", "Warn", "", "A yes is unlikely: more loyalty helps"),
         _ => null };
 
     public bool HasAnswer => Answer.Length > 0;

@@ -409,6 +409,15 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     /// </summary>
     public static string TimelineOf(string kind, string name) => $"{BookedView}:{kind}:{name}";
 
+    /// <summary>The view that opens the board filtered to one region.</summary>
+    public static string RegionView(string regionId) => RegionPrefix + regionId;
+
+    /// <summary>The view that adds a region to the board's filter.</summary>
+    public static string AddRegionView(string regionId) => AddRegionPrefix + regionId;
+
+    /// <summary>The view that opens the board on one event's jobs: its field and its name.</summary>
+    public static string EventView(string field, string name) => EventPrefix + field + "|" + name;
+
     public override void OpenView(string view)
     {
         // Splitting into at most three parts keeps a name containing colons whole. The checks run

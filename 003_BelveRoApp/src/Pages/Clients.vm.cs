@@ -135,7 +135,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
                                                  .Where(c => c.Length > 0).Distinct(StringComparer.OrdinalIgnoreCase);
         // All lookups run together. Missing airports come back null and are skipped, and each
         // result is stored under the code it reports.
-        foreach (var info in await Task.WhenAll(codes.Select(c => service.FindAsync(0, c))))
+        foreach (var info in await Task.WhenAll(codes.Select(c => service.InfoAsync(c))))
             if (info is not null) found[info.Icao] = info;
         return found;
     }
@@ -233,7 +233,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         foreach (var date in firm.Dates) FirmDates.Add(new(date.StartUtc.ToString("ddd d MMM", CultureInfo.InvariantCulture), $"{date.Title} · {date.PlaceIcao} · {date.Aboard}"));
         foreach (var trip in firm.Trips ?? [])
             FirmTrips.Add(new($"{Dates.Day(trip.DepartsUtc)}  ·  {trip.ClientName}", trip.Route, Usd.Text(trip.Price),
-                trip.Outcome != TripOutcome.None ? new Chip(Words(trip.Outcome.ToString()), BelveRo.App.Accessibility.Tones.Outcome(trip.Outcome), "", "") : new Chip(Words(trip.Status.ToString()), trip.Status is TripStatus.Booked or TripStatus.Booked ? "Info" : "Muted", "", "")));
+                trip.Outcome != TripOutcome.None ? new Chip(Words(trip.Outcome.ToString()), Tones.Outcome(trip.Outcome), "", "") : new Chip(Words(trip.Status.ToString()), trip.Status is TripStatus.Booked or TripStatus.Booked ? "Info" : "Muted", "", "")));
         foreach (var item in firm.News ?? []) FirmNews.Add(new(item.Label, item.Text));
         // Null news means nothing has been learned. An empty list means there is genuinely
         // nothing, worded differently for a private firm.

@@ -321,19 +321,19 @@ public sealed partial class ClientsPageViewModel : PageViewModel
             foreach (var date in card.Calendar ?? Array.Empty<BelveRo.Core.Clients.ClientDate>())
                 Calendar.Add(new ClientTripRow(date.WhenUtc.ToString("ddd dd MMM", Formats.Usd),
                     date.Title + (date.AirportIcao is { } place && date.Kind != BelveRo.Core.Clients.ClientDateKind.SeasonMove ? "  ·  " + place : ""), "",
-                    date.Kind switch { BelveRo.Core.Clients.ClientDateKind.Entourage => new Chip("Their team", "Info"),
-                                       BelveRo.Core.Clients.ClientDateKind.Household => new Chip("They follow it", "Info"),
-                                       BelveRo.Core.Clients.ClientDateKind.Office => new Chip("Business", "Info"),
+                    date.Kind switch { BelveRo.Core.Clients.ClientDateKind.TeamGame => new Chip("Their team", "Info"),
+                                       BelveRo.Core.Clients.ClientDateKind.Event => new Chip("They follow it", "Info"),
+                                       BelveRo.Core.Clients.ClientDateKind.Business => new Chip("Business", "Info"),
                                        BelveRo.Core.Clients.ClientDateKind.Family => new Chip("Family", "Info"),
-                                       BelveRo.Core.Clients.ClientDateKind.Ties => new Chip("Appointment", "Muted"),
+                                       BelveRo.Core.Clients.ClientDateKind.Appointment => new Chip("Appointment", "Muted"),
                                        _ => new Chip("Second home", "Muted") }, null));
             // The remaining blocks load one after another, each given the show number so a newer
             // show stops them landing.
             await ContractsAsync(clientId, show);
             await PlaysAsync(clientId, show);
-            await RegularAsync(clientId, show);
+            await LoadRegularAsync(clientId, show);
             await JetCardAsync(clientId, show);
-            await ManagedAsync(clientId, show);
+            await LoadManagedAsync(clientId, show);
             await AssistantAsync(card, show);
             // HasCard is set only if no newer show began during the sub-loads.
             if (show != _showing) return;

@@ -139,7 +139,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         else
         {
             // The shown list can come back empty, and that case gets its own note below.
-            IReadOnlyList<string> shown = ClientInterests.Shown(profile, ClientText.LeisureInterestsOn());
+            IReadOnlyList<string> shown = ClientInterests.Followed(profile, ClientText.LeisureInterestsOn());
             foreach (string word in shown)
             {
                 InterestChips.Add(Tones.Interest(word));

@@ -192,20 +192,20 @@ public sealed partial class ClientsPageViewModel : PageViewModel
     /// ManagedOffered, not the held and for-sale flags.
     /// </summary>
     [RelayCommand]
-    private Task TakeManagedAsync() => ManagedCallAsync((s, id) => s.AcceptOfferAsync(id),
+    private Task TakeManagedAsync() => ManagedCallAsync((s, id) => s.AcceptOfferAsync(id, null),
         "Taken on: it's in your fleet at its owner's home, the first month's fee paid (Fleet).",
         "Couldn't take it on");
 
     [RelayCommand]
     private async Task DeclineManagedAsync()
     {
-        if (_management is null || _managedId is not { } id)
+        if (_managedAircraft is null || _managedId is not { } id)
         {
             return;
         }
         try
         {
-            await _management.ReleaseOfferAsync(id);
+            await _managedAircraft.ReleaseOfferAsync(id);
             ManagedOffered = false;
             ManagedNote = "Declined: they won't offer it again for a while.";
         }
@@ -230,13 +230,13 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         Func<IManagementService, Guid, Task<IReadOnlyList<string>>> call,
         string done, string failed)
     {
-        if (_management is null || _managedId is not { } id)
+        if (_managedAircraft is null || _managedId is not { } id)
         {
             return;
         }
         try
         {
-            var notes = await call(_management, id);
+            var notes = await call(_managedAircraft, id);
             // An empty note list means success, and all three managed flags are cleared, hiding
             // every managed action. Returned notes leave the flags as they were.
             ManagedNote = notes.Count > 0 ? string.Join(" ", notes) : done;

@@ -83,13 +83,13 @@ public sealed partial class ClientsPageViewModel : PageViewModel
     private async Task LoadManagedAsync(Guid clientId, int show)
     {
         // The reset runs before any await, so the previous client's aircraft never stays on screen
-        // during the read, or when management is null.
+        // during the read, or when _managedAircraft is null.
         HasManaged = false; ManagedOffered = false; ManagedHeld = false; ManagedForSale = false;
         ManagedText = ""; ManagedNote = ""; _managedId = null;
-        if (management is null) return;
+        if (_managedAircraft is null) return;
         try
         {
-            IReadOnlyList<ManagementRow> agreements = (await management.ListAsync(default)).Agreements;
+            IReadOnlyList<ManagementRow> agreements = (await _managedAircraft.ListAsync(default)).Agreements;
             // A newer load has replaced this one, so its result is dropped.
             if (show != _showing) return;
             // An open offer wins; otherwise any agreement not yet Ended is shown, Held or Ending
@@ -124,16 +124,16 @@ public sealed partial class ClientsPageViewModel : PageViewModel
             }
             HasManaged = true;
         }
-        catch (Exception e) { log.LogWarning(e, "Reading the client's managed aircraft failed"); }
+        catch (Exception e) { _logger.LogWarning(e, "Reading the client's managed aircraft failed"); }
     }
 
     private async Task LoadRegularAsync(Guid clientId, int show)
     {
         HasRegular = false; CanOfferRegular = false; RegularText = ""; RegularNote = "";
-        if (undercut is null) return;
+        if (_undercut is null) return;
         try
         {
-            UndercutRegularInfo? info = await undercut.RegularAsync(clientId, default);
+            UndercutRegularInfo? info = await _undercut.RegularAsync(clientId, default);
             // A null info means the client has no rival regular, and the section stays hidden.
             if (info is null || show != _showing) return;
             // The discount is stored as well as shown, and ManagedText is not touched here.
@@ -145,7 +145,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
             CanOfferRegular = info.Problem is null;
             HasRegular = true;
         }
-        catch (Exception e) { log.LogWarning(e, "Reading the standing offer failed"); }
+        catch (Exception e) { _logger.LogWarning(e, "Reading the standing offer failed"); }
     }
 }
 

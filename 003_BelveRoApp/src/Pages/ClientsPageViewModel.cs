@@ -285,7 +285,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
     private System.Guid? _shown;
     [ObservableProperty] private string _who = "Everyone";
 
-    private System.Nullable<System.ValueTuple<System.Collections.Generic.HashSet<System.Guid>, string>> _picked;
+    private (System.Collections.Generic.HashSet<System.Guid> Ids, string Label)? _picked;
     /// <summary>
     /// Compared with the show argument in PlaysAsync to tell a current read from an overtaken one.
     /// </summary>

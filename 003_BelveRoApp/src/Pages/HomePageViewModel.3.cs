@@ -59,7 +59,7 @@ public sealed partial class HomePageViewModel : PageViewModel
             // The low maps to y 46 and the high to y 6. In the example above, 100 plots at 6, 60
             // at 22 and 0 at 46.
             var y = 44 - (double)((vs[i] - low) / span) * 40 + 2;
-            curve.Add(new Point(x, y));
+            curve.Add(new System.Windows.Point(x, y));
         }
         // The collection is frozen before it is handed to the bound property.
         curve.Freeze();

@@ -159,7 +159,7 @@ public sealed partial class HomePageViewModel : PageViewModel
             else if (t.Status == TripStatus.Open && v.MyBid is not null && t.BidClosesUtc is { } closes && closes > now)
                 rows.Add(new(closes, new NextRow("IconGavel", $"Your bid on {route}",
                     $"{t.ClientName} · {v.Bidders} bid{(v.Bidders == 1 ? "" : "s")} · closes {closes:ddd HH:mm}Z",
-                    Countdown(closes, now), typeof(TendersPageViewModel), "Tenders")));
+                    Countdown(closes, now), typeof(TendersPageViewModel), "Tenders", false)));
         }
 
 

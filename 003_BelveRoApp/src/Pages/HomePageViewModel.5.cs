@@ -56,15 +56,22 @@ public sealed partial class HomePageViewModel : PageViewModel
     /// <summary>The lead flight, the fleet and the last 30 days, read side by side.</summary>
     private async Task LoadDeskAsync(IReadOnlyList<LedgerEntry> month, TripTotals settled, DateTime now)
     {
-        // The three reads run at once, each under its own label in AppServices.Fault. The 30-day
-        // bar pairs the ledger's gold hours and USD tenths with the settled trip hours.
+        // The three reads run at once, each under its own label in Fault. The 30-day bars come
+        // from the month's entries and the settled trips.
         await Task.WhenAll(
-            AppServices.Fault(() => NextFlightAsync(now), "next flight"),
-            AppServices.Fault(() => FleetNowAsync(now), "fleet"),
-            AppServices.Fault(() => LoadAsync(db => LedgerTableViewModel.LedgerAsync(db, 30, month, now), r => [new HoursBar("Last 30 days", GoldHours(r), settled.Hours, UsdTenths(r))]), "last 30 days"));
+            Fault(() => RefreshAsync(now), "next flight"),
+            Fault(() => FleetNowAsync(now), "fleet"),
+            Fault(() => LastThirtyDaysAsync(month, settled, now), "last 30 days"));
         // Raised once, after all three reads have ended, so bindings re-read HasFleetNow only
         // after the fleet read has finished.
         OnPropertyChanged(nameof(HasFleetNow));
+    }
+
+    /// <summary>Runs one of the desk's reads; a failure is logged and leaves that part as it was.</summary>
+    private async Task Fault(Func<Task> read, string what)
+    {
+        try { await read(); }
+        catch (Exception ex) { logger.LogWarning(ex, "The home page's {What} couldn't be read", what); }
     }
 
     public override void OnNavigatedFrom()
@@ -138,7 +145,7 @@ public sealed partial class HomePageViewModel : PageViewModel
                 // The active trip is read first; the lead flight and the fleet are then read
                 // together against the same instant.
                 _activeTrip = await trips.GetActiveTripAsync();
-                await Task.WhenAll(NextFlightAsync(now), FleetNowAsync(now));
+                await Task.WhenAll(RefreshAsync(now), FleetNowAsync(now));
                 OnPropertyChanged(nameof(HasFleetNow));
             } while (_followAgain && _shown);
         }
@@ -299,7 +306,7 @@ public sealed partial class HomePageViewModel : PageViewModel
         return rows.Length > 0 ? new DeskCheck(label, Short(rows.OrderBy(rank).First().Text), Tone(rank(rows.OrderBy(rank).First())), Rank(rank(rows.OrderBy(rank).First())), rows.OrderBy(rank).First().Text)
                                : new DeskCheck(label, clear, "Good", "✓", "");
         static string Tone(int rank) => rank == 0 ? "Bad" : rank == 1 ? "Warn" : "Good";
-        static string Rank(int rank) => rank == 0 ? DeskMarks.Bad : rank == 1 ? DeskMarks.Warn : DeskMarks.Good;
+        static string Rank(int rank) => rank == 0 ? "✕" : rank == 1 ? "!" : "✓";
     }
     /// <summary>A readiness check's own words, short enough for the column.</summary>
     private static string Verdict(ReadinessCheck c, TripLeg leg) => c.Label switch

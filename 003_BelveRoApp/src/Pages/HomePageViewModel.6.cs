@@ -101,7 +101,7 @@ public sealed partial class HomePageViewModel : PageViewModel
     }
 
     private async Task<IReadOnlyList<FlownHours>> HoursSinceAsync(DateTime sinceUtc) =>
-        await ledger!.AircraftHoursSinceAsync(sinceUtc, 2);
+        await logs.FlownHoursAsync(sinceUtc, validOnly: true);
 
     /// <summary>
     /// Each [ObservableProperty] partial property gets a generated body that raises change

@@ -284,12 +284,12 @@ public sealed partial class MarketMonitorViewModel(IMarketMonitorService monitor
             // When every value equals the low end (all zeros, say), a span of 1 avoids dividing by
             // zero and lays the line along the bottom.
             var span = high - low <= 0 ? 1 : high - low;
-            var points = values.Select((v, i) => new Point(i * TrendWidth / (values.Count - 1), TrendHeight - ((v - low) / span) * TrendHeight)).ToList();
+            var points = values.Select((v, i) => new System.Windows.Point(i * TrendWidth / (values.Count - 1), TrendHeight - ((v - low) / span) * TrendHeight)).ToList();
             stroke.Children.Add(new PathGeometry([new PathFigure(points[0], [new PolyLineSegment(points.Skip(1), isStroked: true)], closed: false)]));
         }
         // Two zero-length points pin the bounds to the full box, so a flat line doesn't collapse them.
-        stroke.Children.Add(new LineGeometry(new Point(0, 0), new Point(0, 0)));
-        stroke.Children.Add(new LineGeometry(new Point(TrendWidth, TrendHeight), new Point(TrendWidth, TrendHeight)));
+        stroke.Children.Add(new LineGeometry(new System.Windows.Point(0, 0), new System.Windows.Point(0, 0)));
+        stroke.Children.Add(new LineGeometry(new System.Windows.Point(TrendWidth, TrendHeight), new System.Windows.Point(TrendWidth, TrendHeight)));
         // Freezing makes the geometry read-only once it is built.
         stroke.Freeze();
         var last = values.Count > 0 ? values[^1].ToString(format, Us) : "–";

@@ -101,10 +101,10 @@ public sealed partial class SettingsPageViewModel : PageViewModel
     {
         // Each read calls Load, so the switch shows what is stored now rather than a copy held by
         // the page.
-        get => BelveRo.App.Sim.PlayerSettings.Load().StandsOn;
+        get => BelveRo.App.PlayerSettings.Load().StandsOn;
         set
         {
-            var settings = BelveRo.App.Sim.PlayerSettings.Load();
+            var settings = BelveRo.App.PlayerSettings.Load();
             // Returning on an unchanged value skips the save, the toast and the change notice,
             // which would otherwise run whenever a binding writes back the value it already holds.
             if(settings.StandsOn == value) return;
@@ -113,7 +113,7 @@ public sealed partial class SettingsPageViewModel : PageViewModel
             // Turning stands off also calls Gone on the marshaller, when there is one, before
             // SimClientService is told the settings changed.
             if(!value) this.marshaller?.Gone();
-            BelveRo.App.Sim.SimClientService.SettingsChanged();
+            BelveRo.App.SimClientService.SettingsChanged();
             this.toasts.Show(value ? "A parking stand is picked for each leg from the sim's scenery" : "No parking stand picked now");
             this.OnPropertyChanged(nameof(StandsOn));
         }
@@ -124,10 +124,10 @@ public sealed partial class SettingsPageViewModel : PageViewModel
     /// <summary>Whether a marshaller is placed beside the stand as the pilot lands.</summary>
     public bool StandMarshallerOn
     {
-        get => BelveRo.App.Sim.PlayerSettings.Load().StandMarshallerOn;
+        get => BelveRo.App.PlayerSettings.Load().StandMarshallerOn;
         set
         {
-            var settings = BelveRo.App.Sim.PlayerSettings.Load();
+            var settings = BelveRo.App.PlayerSettings.Load();
             if(settings.StandMarshallerOn == value) return;
             settings.StandMarshallerOn = value;
             settings.Save();
@@ -142,10 +142,10 @@ public sealed partial class SettingsPageViewModel : PageViewModel
     /// <summary>Whether the sim agent is switched on; switching it links it now or turns it off.</summary>
     public bool SimAgentOn
     {
-        get => BelveRo.App.Sim.PlayerSettings.Load().SimAgentOn;
+        get => BelveRo.App.PlayerSettings.Load().SimAgentOn;
         set
         {
-            var settings = BelveRo.App.Sim.PlayerSettings.Load();
+            var settings = BelveRo.App.PlayerSettings.Load();
             if(settings.SimAgentOn == value) return;
             settings.SimAgentOn = value;
             settings.Save();
@@ -220,10 +220,10 @@ public sealed partial class SettingsPageViewModel : PageViewModel
     /// <summary>Whether other operators' aircraft come to the ramp; switching it on clears the reason it last turned itself off.</summary>
     public bool RampTrafficOn
     {
-        get => BelveRo.App.Sim.PlayerSettings.Load().RampTrafficOn;
+        get => BelveRo.App.PlayerSettings.Load().RampTrafficOn;
         set
         {
-            var settings = BelveRo.App.Sim.PlayerSettings.Load();
+            var settings = BelveRo.App.PlayerSettings.Load();
             if(settings.RampTrafficOn == value) return;
             settings.RampTrafficOn = value;
             // Switching on clears the stored reason, so RampRow and RampNote stop reporting Turned
@@ -244,7 +244,7 @@ public sealed partial class SettingsPageViewModel : PageViewModel
     /// With no driver the status reads Off; a stored reason takes the place of the status, for
     /// example reason X gives Turned off: X.
     /// </summary>
-    public string RampTrafficNote => RampNote(BelveRo.App.Sim.PlayerSettings.Load().RampTrafficOffReason, this.ramp?.Status ?? "Off");
+    public string RampTrafficNote => RampNote(BelveRo.App.PlayerSettings.Load().RampTrafficOffReason, this.ramp?.Status ?? "Off");
 
     public string RampTrafficWhy => this.rampGate?.Why ?? "";
 
@@ -279,7 +279,7 @@ public sealed partial class SettingsPageViewModel : PageViewModel
     /// </summary>
     private void ReadConnections()
     {
-        var simBrief = BelveRo.App.Sim.AccountSettings.Load().SimBriefIdentity;
+        var simBrief = BelveRo.App.AccountSettings.Load().SimBriefIdentity;
         // Probes the add-on's folders afresh, so an install or removal made outside the page shows
         // on the next read.
         var link = TabletAppState();
@@ -288,7 +288,7 @@ public sealed partial class SettingsPageViewModel : PageViewModel
             this.Connections.Add(row);
         // Ramp traffic: another thing the player can switch off, so its state (on, off, or off and why) is a line here too.
         if(this.RampTrafficOffered)
-            this.Connections.Add(RampRow(this.RampTrafficOn, BelveRo.App.Sim.PlayerSettings.Load().RampTrafficOffReason, this.ramp?.Status ?? "Off"));
+            this.Connections.Add(RampRow(this.RampTrafficOn, BelveRo.App.PlayerSettings.Load().RampTrafficOffReason, this.ramp?.Status ?? "Off"));
         // Only Warn and Bad count, and the first such row in list order wins, so a read-only
         // shared world outranks a missing SimBrief identity and both outrank ramp traffic.
         var broken = this.Connections.FirstOrDefault(c => c.State.Tone is "Warn" or "Bad");
@@ -310,10 +310,10 @@ public sealed partial class SettingsPageViewModel : PageViewModel
     /// </summary>
     public bool TabletLinkOn
     {
-        get => !BelveRo.App.Sim.PlayerSettings.Load().EfbLinkOff;
+        get => !BelveRo.App.PlayerSettings.Load().EfbLinkOff;
         set
         {
-            var settings = BelveRo.App.Sim.PlayerSettings.Load();
+            var settings = BelveRo.App.PlayerSettings.Load();
             // Compares against the inverse: value true with EfbLinkOff false means nothing
             // changed.
             if(settings.EfbLinkOff == !value) return;
@@ -329,7 +329,7 @@ public sealed partial class SettingsPageViewModel : PageViewModel
     }
 
     /// <summary>Where things are kept: the company on the shared world's server, this PC's own flights' recordings in its recordings folder.</summary>
-    public string SaveFolderText => $"Your company is on the shared world's server ({shared.ServerName}), not on this PC. This PC keeps your flights' recordings, in {BelveRo.App.Sim.AppPaths.RecordingsDirectory}.";
+    public string SaveFolderText => $"Your company is on the shared world's server ({shared.ServerName}), not on this PC. This PC keeps your flights' recordings, in {BelveRo.App.AppPaths.RecordingsDirectory}.";
 
     /// <summary>Opens a named panel from outside the page, so a notice elsewhere in the app can take the pilot straight to the right place.</summary>
     public override void OpenView(string view) => Tab = view;
@@ -345,7 +345,7 @@ public sealed partial class SettingsPageViewModel : PageViewModel
     {
         ThemePalette.Apply(key);
         foreach(var shown in this.Palettes) shown.IsSelected = shown.Key == ThemePalette.Current.Key;
-        var settings = BelveRo.App.Sim.PlayerSettings.Load();
+        var settings = BelveRo.App.PlayerSettings.Load();
         settings.AccentPalette = ThemePalette.Current.Key;
         settings.Save();
     }
@@ -372,11 +372,11 @@ public sealed partial class SettingsPageViewModel : PageViewModel
     public bool EarthOnCard
     {
         // Stored inverted as EarthOnPainter, so the GPU is the choice whenever that flag is false.
-        get => !BelveRo.App.Sim.PlayerSettings.Load().EarthOnPainter;
+        get => !BelveRo.App.PlayerSettings.Load().EarthOnPainter;
         set
         {
             if(value == this.EarthOnCard) return;
-            var settings = BelveRo.App.Sim.PlayerSettings.Load();
+            var settings = BelveRo.App.PlayerSettings.Load();
             settings.EarthOnPainter = !value;
             settings.Save();
             // Saving only records the choice; assigning UseGpu hands it to GlassFrame in this run.
@@ -481,11 +481,11 @@ public sealed partial class SettingsPageViewModel : PageViewModel
     [RelayCommand]
     private void SaveSimBrief()
     {
-        var settings = BelveRo.App.Sim.AccountSettings.Load();
+        var settings = BelveRo.App.AccountSettings.Load();
         settings.SimBriefIdentity = this.SimBriefIdentity.Trim();
         settings.Save();
         // Tells the running client too, not just the next start.
-        BelveRo.App.Sim.SimClientService.SimBriefSaved(settings.SimBriefIdentity);
+        BelveRo.App.SimClientService.SimBriefSaved(settings.SimBriefIdentity);
         this.SimBriefSaved = settings.SimBriefIdentity.Length == 0 ? "Cleared." : "Saved.";
         this.ReadConnections();
         this.toasts.Show(settings.SimBriefIdentity.Length == 0 ? "SimBrief identity cleared" : "SimBrief identity saved");
@@ -503,13 +503,13 @@ public sealed partial class SettingsPageViewModel : PageViewModel
         // first word.
         try
         {
-            var bundled = BelveRo.App.Efb.EfbInstall.VersionOf(BelveRo.App.Efb.EfbInstall.Bundled);
+            var bundled = BelveRo.App.EfbInstall.VersionOf(BelveRo.App.EfbInstall.Bundled);
             if(bundled == null) return "This build doesn't carry it (a development build).";
-            var community = BelveRo.App.Efb.EfbInstall.CommunityFolder();
+            var community = BelveRo.App.EfbInstall.CommunityFolder();
             if(community == null) return "MSFS 2024's Community folder wasn't found.";
             // The probe looks in this one folder under Community and nowhere else.
             var destination = Path.Combine(community, "charterinc-efb-companion");
-            var installed = BelveRo.App.Efb.EfbInstall.VersionOf(destination);
+            var installed = BelveRo.App.EfbInstall.VersionOf(destination);
             // A folder that exists without a readable version is told apart from no folder at all,
             // so the pilot is pointed to reinstalling rather than a first install.
             return installed != null
@@ -524,8 +524,8 @@ public sealed partial class SettingsPageViewModel : PageViewModel
     }
 
     /// <summary>Whether the Install button means anything here: a build that carries the files and an MSFS 2024 Community folder.</summary>
-    public bool CanInstallTabletApp => BelveRo.App.Efb.EfbInstall.VersionOf(BelveRo.App.Efb.EfbInstall.Bundled) != null
-        && BelveRo.App.Efb.EfbInstall.CommunityFolder() != null;
+    public bool CanInstallTabletApp => BelveRo.App.EfbInstall.VersionOf(BelveRo.App.EfbInstall.Bundled) != null
+        && BelveRo.App.EfbInstall.CommunityFolder() != null;
 
     /// <summary>
     /// A static call, so it acts even when no EfbBridge was passed to this page.
@@ -542,7 +542,7 @@ public sealed partial class SettingsPageViewModel : PageViewModel
         string destination;
         try
         {
-            destination = BelveRo.App.Efb.EfbInstall.Install();
+            destination = BelveRo.App.EfbInstall.Install();
         }
         catch(System.Exception error) when(error is IOException or UnauthorizedAccessException or System.InvalidOperationException)
         {
@@ -558,7 +558,7 @@ public sealed partial class SettingsPageViewModel : PageViewModel
         this.logger.LogInformation("The tablet app is in the sim: {Folder}", destination);
         // Installing here is the same as choosing Install in the card: the offer stays off, and the Later it held shouldn't hold its
         // place if an uninstall brings it back. Cleared only after the copy has run, so a failure keeps the old Later's meaning.
-        var after = BelveRo.App.Sim.PlayerSettings.Load();
+        var after = BelveRo.App.PlayerSettings.Load();
         // Nothing stored means nothing to clear, so no save is made.
         if(string.IsNullOrEmpty(after.EfbLaterAt)) return;
         after.EfbLaterAt = "";
@@ -631,12 +631,12 @@ public sealed partial class SettingsPageViewModel : PageViewModel
         this.OnPropertyChanged(nameof(this.RampTrafficOffered)); this.OnPropertyChanged(nameof(this.RampTrafficOn)); this.OnPropertyChanged(nameof(this.RampTrafficNote)); this.OnPropertyChanged(nameof(this.StandMarshallerOffered));
         // Read before RefreshAsync, which skips the spot checks unless developer mode is on, and
         // before the Developer tab check just below.
-        this.DeveloperMode = BelveRo.App.Sim.PlayerSettings.Load().DeveloperTools;
+        this.DeveloperMode = BelveRo.App.PlayerSettings.Load().DeveloperTools;
         // OnTabChanged fires only on a change, so arriving with the Developer tab already open
         // loads the tools here.
         if(this.Tab == "Developer" && this.DeveloperMode)
             this.tools.LoadAsync();
-        this.SimBriefIdentity = BelveRo.App.Sim.AccountSettings.Load().SimBriefIdentity;
+        this.SimBriefIdentity = BelveRo.App.AccountSettings.Load().SimBriefIdentity;
         this.ReadConnections();
         this.OnPropertyChanged(nameof(this.SaveFolderText));
         // Clears the result lines left from a previous visit.

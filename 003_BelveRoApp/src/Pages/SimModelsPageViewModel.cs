@@ -213,7 +213,7 @@ public sealed partial class SimModelsPageViewModel : PageViewModel
             // submission for this model is still open, and the match wasn't made by title, which
             // Verdict reports as known or as an admin's to match.
             CanSend = summary.Enabled && summary.Problems.Count == 0 && summary.Open == null
-                && summary.Rule != ModelMatchRule.Title;
+                && summary.Rule != ModelMatchRule.TitleAlias;
         }
         catch (Exception ex)
         {
@@ -242,7 +242,7 @@ public sealed partial class SimModelsPageViewModel : PageViewModel
         switch (s?.TypeName)
         {
             // s can't be null in these arms, because a non-null TypeName was read from it.
-            case { } type when s!.Rule == ModelMatchRule.Title:
+            case { } type when s!.Rule == ModelMatchRule.TitleAlias:
                 // A title match whose flights resolve to the same type is fully known. Otherwise
                 // the scans point one way and the title another, and FlightsTypeName names what
                 // flights log as now, or the booked type when it is null.
@@ -253,7 +253,7 @@ public sealed partial class SimModelsPageViewModel : PageViewModel
                     + " An admin can match it.";
             // A livery match needs this sentence only when flights log as something else; when
             // FlightsTypeName equals the type it falls to the general arm below.
-            case { } type when s!.Rule == ModelMatchRule.Livery && s.FlightsTypeName != type:
+            case { } type when s!.Rule == ModelMatchRule.PackageAlias && s.FlightsTypeName != type:
                 return "Its package is the " + AircraftLabels.Name(type) + ", not this livery's title: it logs as the booked type."
                     + (s.Enabled ? " Send it: an admin matches it." : NotTaking);
             case { } type:
@@ -348,7 +348,7 @@ public sealed partial class SimModelsPageViewModel : PageViewModel
         Catalogue.Clear();
         foreach (var r in rows)
             Catalogue.Add(new ModelCatalogueLine(
-                AircraftNames.Display(r.TypeName, r.Icao),
+                BelveRo.Core.Fleet.AircraftNames.Display(r.TypeName, r.Icao),
                 ClassProfiles.DisplayName(r.Class),
                 r.SimModelText.Length == 0 ? "Not recorded" : r.SimModelText,
                 r.KnownModels.Count == 0 ? "" : string.Join("; ", r.KnownModels),
@@ -495,26 +495,26 @@ public sealed partial class SimModelsPageViewModel : PageViewModel
     public IReadOnlyList<string> Powerplants { get; } = Enum.GetNames<Powerplant>();
     public IReadOnlyList<string> Kinds { get; } = ModelService.Kinds;
     /// <summary>
-    /// Each input is keyed by its ModelFigure member name. AddTypeAsync looks every figure up with
+    /// Each input is keyed by its figure's name (a ModelFigure member's where it is one). AddTypeAsync looks every figure up with
     /// First, which throws if one it reads is missing here.
     /// </summary>
     public IReadOnlyList<ModelFigureInput> NewFigures { get; } = new[]
     {
-        new ModelFigureInput(nameof(ModelFigure.MinCrew), "Minimum crew"),
-        new ModelFigureInput(nameof(ModelFigure.MaxPax), "Most seats"),
-        new ModelFigureInput(nameof(ModelFigure.RangeNm), "Range (nm)"),
-        new ModelFigureInput(nameof(ModelFigure.MaxCruiseKtas), "Maximum cruise (KTAS)"),
-        new ModelFigureInput(nameof(ModelFigure.MtowLb), "MTOW (lb)"),
+        new ModelFigureInput("MinCrew", "Minimum crew"),
+        new ModelFigureInput("MaxPax", "Most seats"),
+        new ModelFigureInput("RangeNm", "Range (nm)"),
+        new ModelFigureInput("MaxCruiseKtas", "Maximum cruise (KTAS)"),
+        new ModelFigureInput("MtowLb", "MTOW (lb)"),
         new ModelFigureInput(nameof(ModelFigure.FuelCapacityUsGal), "Usable fuel (US gal)"),
-        new ModelFigureInput(nameof(ModelFigure.UsedValueUsd), "Used value (USD)"),
-        new ModelFigureInput(nameof(ModelFigure.CeilingFt), "Ceiling (ft)"),
-        new ModelFigureInput(nameof(ModelFigure.TakeoffFt), "Takeoff (ft)"),
-        new ModelFigureInput(nameof(ModelFigure.LandingFt), "Landing (ft)"),
+        new ModelFigureInput("UsedValueUsd", "Used value (USD)"),
+        new ModelFigureInput("CeilingFt", "Ceiling (ft)"),
+        new ModelFigureInput("TakeoffFt", "Takeoff (ft)"),
+        new ModelFigureInput("LandingFt", "Landing (ft)"),
         new ModelFigureInput(nameof(ModelFigure.BasicOperatingWeightLb), "BOW (lb)"),
         new ModelFigureInput(nameof(ModelFigure.MaxPayloadLb), "Maximum payload (lb)"),
         new ModelFigureInput(nameof(ModelFigure.MaxZeroFuelWeightLb), "MZFW (lb)"),
-        new ModelFigureInput(nameof(ModelFigure.FirstDeliveryYear), "First delivery (year)"),
-        new ModelFigureInput(nameof(ModelFigure.NewPriceMillionsUsd), "New price ($M)"),
+        new ModelFigureInput("FirstDeliveryYear", "First delivery (year)"),
+        new ModelFigureInput("NewPriceMillionsUsd", "New price ($M)"),
     };
 
     /// <summary>
@@ -627,7 +627,7 @@ public sealed partial class SimModelsPageViewModel : PageViewModel
     /// <summary>
     /// The form's starting class, kept as its display word so that ClassOf can map it back.
     /// </summary>
-    internal static readonly string DefaultClass = ClassProfiles.DisplayName(AircraftClass.TurboFanLight);
+    internal static readonly string DefaultClass = ClassProfiles.DisplayName(AircraftClass.LightJet);
 
     [RelayCommand]
     private Task AddTypeAsync()
@@ -650,12 +650,12 @@ public sealed partial class SimModelsPageViewModel : PageViewModel
             int.TryParse(NewEngines, out var eng) ? eng : 0,
             NewTypeRating.Trim().Length == 0 ? null : NewTypeRating.Trim(),
             EditionOf(NewEdition), NewModelName.Trim(), NewSources.Trim(),
-            Figure(nameof(ModelFigure.MinCrew)), Figure(nameof(ModelFigure.MaxPax)), Figure(nameof(ModelFigure.RangeNm)),
-            Figure(nameof(ModelFigure.MaxCruiseKtas)), Figure(nameof(ModelFigure.CeilingFt)), Figure(nameof(ModelFigure.TakeoffFt)),
-            Figure(nameof(ModelFigure.LandingFt)), Figure(nameof(ModelFigure.MtowLb)), Figure(nameof(ModelFigure.FuelCapacityUsGal)),
+            Figure("MinCrew"), Figure("MaxPax"), Figure("RangeNm"),
+            Figure("MaxCruiseKtas"), Figure("CeilingFt"), Figure("TakeoffFt"),
+            Figure("LandingFt"), Figure("MtowLb"), Figure(nameof(ModelFigure.FuelCapacityUsGal)),
             Figure(nameof(ModelFigure.BasicOperatingWeightLb)), Figure(nameof(ModelFigure.MaxPayloadLb)),
-            Figure(nameof(ModelFigure.MaxZeroFuelWeightLb)), Figure(nameof(ModelFigure.FirstDeliveryYear)),
-            Figure(nameof(ModelFigure.NewPriceMillionsUsd)), Figure(nameof(ModelFigure.UsedValueUsd)),
+            Figure(nameof(ModelFigure.MaxZeroFuelWeightLb)), Figure("FirstDeliveryYear"),
+            Figure("NewPriceMillionsUsd"), Figure("UsedValueUsd"),
             double.TryParse(NewValueAge, NumberStyles.Float, CultureInfo.InvariantCulture, out var age) ? age : 0,
             ReviewNote.Trim().Length == 0 ? null : ReviewNote.Trim());
 

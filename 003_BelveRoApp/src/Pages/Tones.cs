@@ -68,7 +68,7 @@ public static class Tones
     public static string Outcome(TripOutcome outcome) => outcome switch
     {
         TripOutcome.Delivered => "Good",
-        TripOutcome.DeliveredLate or TripOutcome.Diverted or TripOutcome.Repositioned => "Warn",
+        TripOutcome.DeliveredLate or TripOutcome.Diverted or TripOutcome.Alternate => "Warn",
         TripOutcome.None or TripOutcome.Delivered => "Muted",   // it already happened
         _ => "Bad",
     };
@@ -79,22 +79,22 @@ public static class Tones
     public static (string Tint, string Icon) Motive(DossierKind kind) => kind switch
     {
         DossierKind.Return          => ("Return",     "IconHome"),
-        DossierKind.Executive       => ("Executive",  "IconBriefcaseOutline"),
+        DossierKind.Business        => ("Executive",  "IconBriefcaseOutline"),
         DossierKind.Leisure         => ("Leisure",    "IconPalmTree"),
         DossierKind.Sports          => ("Sports",     "IconStadiumVariant"),
         DossierKind.Event           => ("Event",      "IconTicketConfirmation"),
         DossierKind.Medical         => ("Medical",    "IconStethoscope"),
-        DossierKind.Formalising     => ("Info",       "IconMapMarker"),
-        DossierKind.HoldingOut      => ("Muted",      "IconClockOutline"),
-        DossierKind.PrivateClient   => ("Premium",    "IconStar"),
-        DossierKind.WeatherShift    => ("Weather",    "IconWeatherCloudy"),
-        DossierKind.Resumed         => ("Return",     "IconRefresh"),
+        DossierKind.Place           => ("Info",       "IconMapMarker"),
+        DossierKind.Timing          => ("Muted",      "IconClockOutline"),
+        DossierKind.Premium         => ("Premium",    "IconStar"),
+        DossierKind.Weather         => ("Weather",    "IconWeatherCloudy"),
+        DossierKind.Home            => ("Return",     "IconRefresh"),
         DossierKind.Direct          => ("Direct",     "IconAccountTie"),
-        DossierKind.EmptyLeg        => ("Muted",      "IconAirplane"),
-        DossierKind.Notice          => ("Accent",     "IconInformationOutline"),
+        DossierKind.Aircraft        => ("Muted",      "IconAirplane"),
+        DossierKind.Request         => ("Accent",     "IconInformationOutline"),
         DossierKind.Reposition      => ("Reposition", "IconMapMarkerPath"),
         DossierKind.Ferry           => ("Ferry",      "IconMapMarkerPath"),
-        DossierKind.Charity         => ("Accent",     "IconHandHeart"),
+        DossierKind.Memory          => ("Accent",     "IconHandHeart"),
         _                           => ("Muted",      ""),
     };
 
