@@ -783,8 +783,8 @@ public sealed partial class AirportPageViewModel : PageViewModel
 			foreach (FleetAircraft a in fleet.Where(f => f.Aircraft.LocationIcao == info.Icao && !f.Aircraft.DeliveryDueUtc.HasValue))
 			{
 				AircraftHere.Add(new AircraftHereRow(a.Aircraft.Registration, a.Aircraft.Type?.DisplayName ?? "",
-					a.Aircraft.Tenure.ToString(),
-					(a.Aircraft.ConditionPercent / 100).ToString("P0")));
+					$"{a.Aircraft.Tenure} · condition {a.Aircraft.ConditionPercent:0}%",
+					"Muted"));
 			}
 		}
 		catch (Exception ex)

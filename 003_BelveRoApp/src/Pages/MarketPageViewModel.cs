@@ -927,7 +927,7 @@ public sealed partial class MarketPageViewModel(
 
     /// <summary>The ferry time: in hours when there are any, else in days.</summary>
     internal static string FerryTime(double hours, int days)
-        => hours > 0 ? TimeSpan.FromHours(hours).TimeLeft()
+        => hours > 0 ? Formats.TimeLeft(TimeSpan.FromHours(hours))
         : $"{days} day{(days == 1 ? "" : "s")}";
 
     /// <summary>"Needs $3.6M of credit available; you have $1.2M." for a lease that exceeds it.</summary>

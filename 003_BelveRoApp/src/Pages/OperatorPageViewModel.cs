@@ -619,13 +619,13 @@ public sealed partial class OperatorPageViewModel(
         AppPresence.Changed -= OnPresence;
         AppPresence.Changed += OnPresence;
         // The timer starts only when someone is engaged; otherwise it waits for OnPresence.
-        if (AppPresence.Level == FacePresence.Level.Engaged) _liveTimer.Start(); else _liveTimer.Stop();
+        if (AppPresence.Level == PresenceLevel.Normal) _liveTimer.Start(); else _liveTimer.Stop();
     }
 
     private void OnPresence(object? sender, EventArgs e)
     {
         if (!_visiting || _liveTimer is null || _drawn is null) return;
-        if (AppPresence.Level != FacePresence.Level.Engaged) { _liveTimer.Stop(); return; }
+        if (AppPresence.Level != PresenceLevel.Normal) { _liveTimer.Stop(); return; }
         // An already running timer is left alone, so the immediate refresh happens only when
         // ticking resumes.
         if (_liveTimer.IsEnabled) return;
@@ -653,7 +653,7 @@ public sealed partial class OperatorPageViewModel(
         // without anyone stopping them.
         if (_board is null || !HasOperator || _drawn is not { } drawn) { _liveTimer?.Stop(); return; }
         // Returns without stopping the timer; OnPresence stops it when presence changes.
-        if (AppPresence.Level != FacePresence.Level.Engaged) return; // nobody is in front of it
+        if (AppPresence.Level != PresenceLevel.Normal) return; // nobody is in front of it
         var load = _load;
         var seq = ++_liveSeq;
         try

@@ -148,7 +148,7 @@ public sealed partial class PilotPageViewModel(IPilotService pilot, ITravelServi
             try
             {
                 // The server's monthly totals are asked for from the window's first month onward.
-                var totals = await logs.FlownHoursAsync(FirstMonth(now));
+                var totals = await logs.FlownHoursAsync(FirstMonth(now), validOnly: true);
                 months = ByMonth(totals, now);
             }
             catch (Exception caught) when (HomePageViewModel.OlderOrAway(caught))
@@ -789,7 +789,7 @@ public sealed partial class PilotPageViewModel(IPilotService pilot, ITravelServi
         // code.
         foreach (var offer in state2.Offers.OrderBy(o => o.Held).ThenBy(o => o.FeeUsd).ThenBy(o => o.Code))
         {
-            var blockers = RatingRules.CheckrideBlockers(offer, state2.Held);
+            var blockers = RatingRules.CheckrideBlockers(offer, state2.Held, state2.Cash);
             // Held wins over booked, booked over ready, and any remaining blocker means Not yet.
             var status = offer.Held ? "Held" : state2.Booked?.Rating == offer.Code ? "Checkride booked" : blockers.Count == 0 ? "Ready to book" : "Not yet";
             var needs = offer.NeedsMultiEngine && !state2.Held.Contains("ME") ? "Needs the multi-engine rating first." : "";
@@ -820,7 +820,7 @@ public sealed partial class PilotPageViewModel(IPilotService pilot, ITravelServi
 
         try
         {
-            var quote = await crew.QuoteLiftAsync([], direct: true, to);
+            var quote = await crew.QuoteLiftAsync([], player: true, to);
             // An answer for an older TravelTo is dropped, so a slow quote can't overwrite the
             // newer one.
             if (version != _quoteVersion) { return; }
@@ -852,7 +852,7 @@ public sealed partial class PilotPageViewModel(IPilotService pilot, ITravelServi
         try
         {
             // Booked with the same arguments as the quote, plus the chosen aircraft.
-            var problems = await crew.BookLiftAsync([], direct: true, to, row.AircraftId);
+            var problems = await crew.BookLiftAsync([], player: true, to, row.AircraftId);
             Status = problems.Count == 0 ? $"{row.Operator} flies you to {to}, {row.When}." : string.Join(" ", problems);
             // Clearing TravelTo sets off a new quote pass, which is harmless because short input
             // clears everything.
@@ -1018,8 +1018,8 @@ public sealed partial class PilotPageViewModel(IPilotService pilot, ITravelServi
     /// <summary>The answer as its card's rows: the rating that's needed, the pilot's standing, and what the sim knows about the type.</summary>
     internal static IReadOnlyList<Fact> FactsOf(TypeMatchRow row, TypeSchools found)
     {
-        // Held is Good, Civilian has no tone, and every other standing is a warning.
-        var tone = found.Standing is RatingStanding.Held ? "Good" : found.Standing is RatingStanding.Civilian ? "" : "Warn";
+        // Held is Good, and every other standing is a warning.
+        var tone = found.Standing is RatingStanding.Held ? "Good" : "Warn";
         var facts = new List<Fact>
         {
             new("Needs", RatingCodes.Describe(found.Rating) + (found.Offer is { } offer ? ", course " + offer.FeeUsd.ToString("C0", Formats.Usd) : ""), "", ""),

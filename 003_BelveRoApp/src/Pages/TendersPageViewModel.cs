@@ -109,8 +109,8 @@ public sealed partial class TendersPageViewModel : PageViewModel
     /// the same scene as the board map.</summary>
     private void ShowMap()
     {
-        var scene = MapScenes.Board(_tenderTrips.Where(t => SelectedTender is null || t.Id == SelectedTender.Id), SelectedTender?.Id, _positions);
-        Earth = EarthLayers.View(scene, zoom: 0.72, top: 0.30, new System.Windows.Rect(0.45, 0.12, 0.53, 0.36));
+        var scene = MapScenes.Board(_tenderTrips.Where(t => SelectedTender is null || t.Id == SelectedTender.Id), SelectedTender?.Id, _positions, null);
+        Earth = EarthLayers.View(scene, 0.72, 0.30, new System.Windows.Rect(0.45, 0.12, 0.53, 0.36));
     }
 
     public override RuleList HowItWorks => Rules;
@@ -424,7 +424,7 @@ public sealed partial class TendersPageViewModel : PageViewModel
         // Here an aircraft of unknown type is blocked with a message, unlike ChoicesFor, where it
         // counts as usable. Usable aircraft are listed first.
         var choices = fleetNow.Select(a => (a.Aircraft, fit: a.Aircraft.Type is { } t
-                ? ContractRules.AircraftBlockers(c, legs, t, _options, new TailCabin(a.Aircraft.Registration, CabinRules.Seats(a.Aircraft, _cabin)))
+                ? ContractRules.AircraftBlockers(c, legs, t, _options, new TailCabin(a.Aircraft.Registration, CabinRules.Seats(a.Aircraft, _cabin), null, false, null, null))
                     .FirstOrDefault() : "Its type isn't known."))
             .Select(x => new TenderAircraftChoice(x.Aircraft.Id,
                 $"{x.Aircraft.Registration} · {x.Aircraft.Type?.DisplayName}", x.fit))

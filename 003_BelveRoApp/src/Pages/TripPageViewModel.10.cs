@@ -18,8 +18,7 @@ namespace BelveRo.App.Pages;
 /// (Ground consolidated with the operations surfaces: incidents/deicing, fueling/
 /// service, overnight), optional arrival times, and the Release confirm.
 /// </summary>
-public sealed partial class TripPageViewModel(IReadOnlyList<string> messageTemplates)
-    : PageViewModel("trip", "Briefing · Dispatch")
+public sealed partial class TripPageViewModel : PageViewModel
 {
     /// <summary>
     /// Starts as a fixed step label, so the tag shows before any trip data is assigned.

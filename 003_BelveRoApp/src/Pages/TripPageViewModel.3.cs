@@ -122,7 +122,7 @@ public sealed partial class TripPageViewModel : PageViewModel
             _toasts.Show($"Positioning flight {result.Trip.OriginIcao} → {result.Trip.DestinationIcao} planned",
                          (result.TravelNote is { } note ? note + " " : "") + "Plan it in SimBrief, fetch the OFP and dispatch.",
                          action: "Open");
-            await LoadAsync(force: false);
+            await LoadAsync();
         }
         catch (Exception ex)
         {
@@ -239,7 +239,7 @@ public sealed partial class TripPageViewModel : PageViewModel
         {
             PlanSummary = PlanRoute = PlanTitle = "";
             _legEarth = null;
-            SyncEarth(refit: true);
+            SyncEarth(force: true);
             return;
         }
         // With a fetched OFP, a throwaway leg carries only the ends and the OFP's alternate, so
@@ -252,16 +252,16 @@ public sealed partial class TripPageViewModel : PageViewModel
         // only when the key differs from the last one drawn, so redrawing the same plan does not
         // refit.
         var sceneKey = $"{shown.FromIcao}>{shown.ToIcao}>{shown.OfpAlternateIcao}:{details?.Navlog.Count}";
-        var scene = MapScenes.Leg(shown, details, work, refit: sceneKey != _mapDrawn);
+        var scene = MapScenes.Leg(shown, details, work, fit: sceneKey != _mapDrawn);
         _mapDrawn = sceneKey;
         // A navlog with fixes lets EarthLayers build a flight view; failing that, with both ends
         // in the scene, a bare two-pin leg is drawn; otherwise the globe gets no leg view.
         if (details is { Navlog: { Count: > 0 } } &&
-                EarthLayers.View(scene, startFraction: 0.76, endFraction: 0.72,
+                EarthLayers.View(scene, 0.76, 0.72,
                     OpenGround) is { } flight)
         {
             _legEarth = flight;
-            SyncEarth(refit: true);
+            SyncEarth(force: true);
         }
         else if (scene.Points.FirstOrDefault(p => p.Kind == "origin") is { } from
             && scene.Points.FirstOrDefault(p => p.Kind == "destination") is { } to)
@@ -269,16 +269,16 @@ public sealed partial class TripPageViewModel : PageViewModel
             // No shape to fly yet, but the two ends: a bare leg, the two names over their ends.
             var fromAt = new GeoPoint(from.Lat, from.Lon);
             var toAt = new GeoPoint(to.Lat, to.Lon);
-            _legEarth = EarthView.OfLeg(fromAt, toAt, startFraction: 0.76, endFraction: 0.72).With(
+            _legEarth = EarthView.OfLeg(fromAt, toAt, 0.76, 0.72).With(
                 [new EarthLeg(fromAt, toAt, EarthLegKind.Gold)],
                 [new EarthPin(fromAt, EarthPinKind.Main), new EarthPin(toAt, EarthPinKind.End)],
                 [new EarthLabel(fromAt, "", leg.FromIcao), new EarthLabel(toAt, "", leg.ToIcao)]);
-            SyncEarth(refit: true);
+            SyncEarth(force: true);
         }
         else
         {
             _legEarth = null;
-            SyncEarth(refit: true);
+            SyncEarth(force: true);
         }
         // Without details the map is still drawn, but the text fields are blanked.
         if (details is null)
@@ -472,7 +472,7 @@ public sealed partial class TripPageViewModel : PageViewModel
             // The result's note replaces Message before the reload; on failure the page is not
             // reloaded.
             Message = result.Note;
-            await LoadAsync(force: false);
+            await LoadAsync();
         }
         catch (Exception ex)
         {

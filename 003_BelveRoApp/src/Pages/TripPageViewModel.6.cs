@@ -392,7 +392,7 @@ public sealed partial class TripPageViewModel : PageViewModel
 
         // If no view comes back, the leg map stays. With an aircraft in the scene, the view
         // follows its latitude and longitude.
-        var view = EarthLayers.View(scene, ratio: 0.76, fov: 0.72, overlay: OpenGround);
+        var view = EarthLayers.View(scene, 0.76, 0.72, OpenGround);
         Earth = view == null ? _legEarth : scene.Aircraft == null ? view : view with { Follow = new GeoPoint(scene.Aircraft.Lat, scene.Aircraft.Lon) };
     }
 
