@@ -350,7 +350,7 @@ public sealed partial class TripPageViewModel
                 && (timing.PointOf(watch.Icao) ?? watch.Point) is var point and not null)
             {
                 var miles = Core.Tracking.GeoMath.DistanceNm(
-                    sample.Latitude, sample.Longitude, point.Value.Latitude, point.Value.Longitude);
+                    sample.Latitude, sample.Longitude, point.Value.Item1, point.Value.Item2);
                 // Within RecheckNm of the field, and when watch.Near() allows, a look is posted.
                 if (miles <= timing.RecheckNm && watch.Near())
                     _standUi.BeginInvoke(() => LookAgainAsync(watch.LegId, landed));
@@ -366,9 +366,8 @@ public sealed partial class TripPageViewModel
     // to the leg, so a report can't answer a later leg.
     internal Task LookAgainAsync(Guid legId, bool landed = false)
     {
-        // Looks again only when the service is on and CanTakeOff holds, for the current leg while
-        // it is loaded.
-        if (_stands is not { On: true, CanTakeOff: true }
+        // Looks again only when the service is on, for the current leg while it is loaded.
+        if (_stands is not { On: true }
             || StandLegOf(_trip) is not { } leg || leg.Id != legId || leg.Status != LegStatus.Dispatched)
             return Task.CompletedTask;
         // Before a landing, a stand already stored for the leg is kept and no look runs.
@@ -384,7 +383,7 @@ public sealed partial class TripPageViewModel
         var typed = _standType is { LegId: var onLeg, Icao: { Length: > 0 } icao } && onLeg == legId
             ? icao : null;
         if (typed is null && _standClass is null) return null;
-        return AircraftDrawings.For(typed, _standClass).Length;
+        return AircraftDrawings.For(typed, _standClass).Metres;
     }
 
     /// <summary>

@@ -363,8 +363,9 @@ public sealed partial class TripPageViewModel : PageViewModel
             // "+200" and a ratio of 1.04, while 4800 gives "-200".
             bars.Add(new WeightBar(label,
                 $"{kg:N0} / {max:N0} kg",
+                kg / max,
                 $"{(kg - max >= 0 ? "+" : "")}{kg - max:N0} kg",
-                WeightVisual.Barometer(kg / max)));
+                kg > max ? "Bad" : kg / max >= 0.95 ? "Warn" : "Good"));
         }
         Add("Zero fuel weight", d.ZeroFuelWeightLb, d.MaxZeroFuelWeightLb);
         Add("Takeoff weight", d.TakeoffWeightLb, d.MaxTakeoffWeightLb);

@@ -90,7 +90,7 @@ public sealed partial class TripPageViewModel : PageViewModel
     /// </summary>
     internal static bool NoShowDue(Core.Domain.Trip trip, DateTime nowUtc, PenaltyOptions penalties)
         => Core.Trips.TripRules.IsNoShow(trip, nowUtc, penalties)
-            || Core.Trips.TripRules.IsPastCutoff(trip, nowUtc, penalties, buying: false);
+            || Core.Trips.TripRules.IsPastCutoff(trip, nowUtc, penalties);
 
     /// <summary>
     /// Nothing escapes this method: the outer catch turns any failure into a Message, while the
@@ -374,9 +374,9 @@ public sealed partial class TripPageViewModel : PageViewModel
     internal static string InFlightLine(TripLeg leg, Core.Trips.LegInFlight flying, bool tracking)
     {
         // The time and place left are given until the leg has landed.
-        string progress = $"{global::BelveRo.Core.Trips.LegProgress.Span(flying.Flown)} since block-out at {leg.FromIcao}" +
+        string progress = $"{Core.Trips.LegProgress.Span(flying.Flown)} since block-out at {leg.FromIcao}" +
             (flying.Motion != LegMotion.Landed && flying.Left is { } left && flying.EtaUtc is { } eta
-                ? $", about {global::BelveRo.Core.Trips.LegProgress.Span(left)} to {leg.ToIcao} (ETA {eta:HH:mm}Z)" : "");
+                ? $", about {Core.Trips.LegProgress.Span(left)} to {leg.ToIcao} (ETA {eta:HH:mm}Z)" : "");
         // The remaining time and ETA appear only before landing and only when both are known; a
         // landed leg gets the shutdown instruction instead of progress.
         string where = flying.Motion switch

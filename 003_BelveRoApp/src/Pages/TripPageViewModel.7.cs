@@ -40,9 +40,9 @@ public sealed partial class TripPageViewModel : PageViewModel
     {
         // Status is null when there is no _clientMessages, and then nothing is shown.
         var status = _clientMessages?.Status(AppClock.UtcNow);
-        // Any state other than Done clears the field, so an unfinished message never lingers on
+        // Any state other than Concluded clears the field, so an unfinished message never lingers on
         // the page.
-        ClientMessageDone = status is { State: ActionState.Done } ? status : null;
+        ClientMessageDone = status is { State: ActionState.Concluded } ? status : null;
     }
     /// <summary>Put a happening card on the trip page: its words, the time left, one button per
     /// choice.</summary>
@@ -84,9 +84,9 @@ public sealed partial class TripPageViewModel : PageViewModel
     {
         // Returns the confirmation text for the two risky choices, or null when the choice needs
         // no prompt.
-        if (card.Kind == HappeningKind.UnexpectedPassenger && option.Choice == HappeningChoice.Answer)
+        if (card.Kind == HappeningKind.ExtraPassenger && option.Choice == HappeningChoice.Decline)
             return option.Effect + " Leave without them?";
-        if (RerouteRules.Rewrites(card.Kind) && option.Choice == HappeningChoice.Question)
+        if (RerouteRules.Rewrites(card.Kind) && option.Choice == HappeningChoice.Accept)
             return option.Effect + " Take it?";
         return null;
     }
@@ -108,22 +108,12 @@ public sealed partial class TripPageViewModel : PageViewModel
     }
 
     /// <summary>
-    /// Target is either a card id or a leg id. The card is found by exact id first, then, failing
-    /// that, by resolving a work-order kind against the cards the target leg can serve.
+    /// Target is the card's id: the trip in hand's card answers only when the target names it.
     /// </summary>
     internal async Task<(bool Ok, string Message)> AnswerHappeningFromTabletAsync(string? choice, string? target)
     {
-        var cards = await _trips.ActiveHappeningsAsync(default);
-        // When target is not a Guid, servable stays null and is passed to the resolver that way.
-        var servable = Guid.TryParse(target, out var legId) ? await _services.ServableForAsync(legId) : null;
-        // The one only when ITS FLIGHT is somewhere one can take it, not just anywhere on this
-        // sim: the one crewing elsewhere can't be keyed, and the same name in two resumes
-        // (the same first day, say) is no straight answer either.
-        var card = choice is not null && target is not null
-            ? cards.FirstOrDefault(c => c.Id.ToString() == target && Yours(c)) : null;
-        if (card is null && Enum.TryParse<WorkOrderKind>(choice, out var kind))
-            card = WorkOrderRules.Resolve(cards, servable, kind);
-        if (card is null) return (false, "No such order");
+        var card = choice is not null && target is not null ? await _trips.HappeningAsync(default) : null;
+        if (card is null || card.Id.ToString() != target) return (false, "No such order");
         // The refusal lists the card's own choices in lower case, joined with "or".
         if (!Enum.TryParse(choice, out HappeningChoice c))
             return (false, $"The order only means {string.Join(" or ", card.Options.Select(o => o.Choice.ToString().ToLowerInvariant()))}");
@@ -246,8 +236,8 @@ public sealed partial class TripPageViewModel : PageViewModel
     private static string RemedyWords(LateNoticeView notice) =>
         notice.Remedy switch
         {
-            "credit" => ", a " + Usd.Text(notice.RemedyUsd) + " credit",
-            "discount" => ", a " + Usd.Text(notice.RemedyUsd) + " discount",
+            "credit" => ", a " + Core.Economy.Usd.Text(notice.RemedyUsd) + " credit",
+            "discount" => ", a " + Core.Economy.Usd.Text(notice.RemedyUsd) + " discount",
             "catering" => ", better catering on the house",
             "car" => ", a car on the house",
             _ => "",

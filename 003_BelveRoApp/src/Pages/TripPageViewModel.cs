@@ -147,7 +147,7 @@ public sealed partial class TripPageViewModel : PageViewModel
     {
         try
         {
-            Message = (await _trips.SetFirstOfficerAsync()).Reason;
+            Message = (await _trips.SetFirstOfficerAsync()).Message;
             await LoadAsync();
         }
         catch (Exception ex) { Message = ex.Message; }
@@ -351,5 +351,5 @@ public sealed partial class TripPageViewModel : PageViewModel
     /// <summary>
     /// The leg and aircraft type from the latest readiness result, set together in ShowReadiness.
     /// </summary>
-    private (Guid LegId, string TypeName)? _standType;
+    private (Guid LegId, string Icao)? _standType;
 }
