@@ -413,8 +413,8 @@ public sealed class AppLinks(
         if (rankings is null || AppClock.UtcNow - _companiesRead < OperatorsEvery) return;
         try
         {
-            var hours = rankings.TableAsync(RankingMeasure.HoursFlown);
-            var revenue = rankings.TableAsync(RankingMeasure.Revenue);
+            var hours = rankings.TableAsync(RankingMeasure.HoursFlown, RankingPeriod.AllTime, "", false);
+            var revenue = rankings.TableAsync(RankingMeasure.Revenue, RankingPeriod.AllTime, "", false);
             await Task.WhenAll(hours, revenue);
             // Rows from both boards are pooled. NPC rows, hidden rows and rows without a code or a
             // name are dropped.

@@ -64,10 +64,10 @@ public sealed partial class ServiceLegView : ObservableObject
     public IReadOnlyList<FboChoiceView> Fbos { get; }
 
     /// <summary>
-    /// The picker shows only when facilities exist and some row requests JetA, AvGas or
-    /// FullService.
+    /// The picker shows only when facilities exist and some row asks the FBO for catering or
+    /// customs.
     /// </summary>
-    public bool HasFbos => Fbos.Count > 0 && Rows.Any(r => r.Request is CabinRequest.JetA or CabinRequest.AvGas or CabinRequest.FullService);
+    public bool HasFbos => Fbos.Count > 0 && Rows.Any(r => r.Request is CabinRequest.FullCatering or CabinRequest.LightCatering or CabinRequest.CustomsAtFbo);
 
     private readonly Func<Guid, string, Task> _choose;
 

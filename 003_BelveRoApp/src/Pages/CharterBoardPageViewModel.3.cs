@@ -25,8 +25,8 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     {
         // On a miss FirstOrDefault yields a default tuple whose trip is null, so an unknown id
         // returns with no effect.
-        var entry = _all.FirstOrDefault(x => x.trip.Id == id);
-        if (entry.trip is not { } job)
+        var entry = _all.FirstOrDefault(x => x.Job.Id == id);
+        if (entry.Job is not { } job)
             return;
 
         // Why a job can't be booked yet, if it can't: the soft clash

@@ -42,6 +42,10 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
         var ct = _loadCancel.Token;
         var clock = Stopwatch.StartNew();
         var calls = 0;
+        // Each read the pass makes is counted for the log line.
+        Task<T> Counted<T>(Task<T> read) { calls++; return read; }
+        // How long after one stage the next was seen; -1 when either never happened.
+        static long Later(long from, long to) => from < 0 || to < 0 ? -1 : to - from;
         // The view is captured once, so the list request and the log line name the same view even
         // if ListView changes during the load.
         var view = ListView;

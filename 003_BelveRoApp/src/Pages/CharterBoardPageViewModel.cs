@@ -150,7 +150,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     private readonly ToastService _toasts;
     private readonly IReputationService _reputation;
     private readonly ReputationOptions _repOptions;
-    private IReadOnlyList<(Trip Trip, CharterFit Fit)> _all = [];
+    private IReadOnlyList<(Trip Job, CharterFit? Fit)> _all = [];
     private readonly ITripDossierService _dossier;
     private IReadOnlyDictionary<Guid, TripMotive> _motives = new Dictionary<Guid, TripMotive>();
     private IReadOnlyDictionary<string, AircraftRatingInfo> _infos = new Dictionary<string, AircraftRatingInfo>();
@@ -256,7 +256,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     private readonly IAirportService _airports;
 
     private int _overlaySeq;
-    private IReadOnlyDictionary<string, (double, double)> _positions = new Dictionary<string, (double, double)>();
+    private IReadOnlyDictionary<string, (double Lat, double Lon)> _positions = new Dictionary<string, (double Lat, double Lon)>();
     private IReadOnlyDictionary<string, string> _names = new Dictionary<string, string>();
     private (string Icao, double Lat, double Lon)? _jetAt;
     private string? _pilotAt;

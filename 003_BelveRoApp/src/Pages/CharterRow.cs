@@ -163,6 +163,8 @@ public sealed partial record CharterRow : INotifyPropertyChanged
     /// <summary>The client's id and the command that opens the client; the link shows only when both
     /// are set.</summary>
     public Guid? ClientId { get; init; }
+    /// <summary>The fuel or quick stops the trip makes, for its chip; empty when it makes none.</summary>
+    public string StopsNote { get; init; }
     public ICommand? OpenClient { get; init; }
 
     public bool CanBook { get; init; }

@@ -48,7 +48,7 @@ public static class ClientText
         // Interests are worked out before the null check, reading the setting afresh on each call
         // so a changed setting applies at once.
         var interests = c is null ? System.Array.Empty<string>()
-                                  : Core.Clients.ClientInterests.Shown(c.Profile, LeisureInterestsOn());
+                                  : Core.Clients.ClientInterests.Followed(c.Profile, LeisureInterestsOn());
         if (c is null || c.HomeIcao.Length == 0) return System.Array.Empty<Fact>();
         var p = c.Profile;
         var rows = new List<Fact>();

@@ -364,7 +364,7 @@ public sealed partial class FinancePageViewModel(IFinanceService finance, Financ
         // off rather than blow up.
         try
         {
-            var charts = await _r.ChartsAsync(ChartPeriod.FiveYears);
+            var charts = await _r.ChartsAsync(ChartPeriod.All);
             // A sheet's date minus one day names its month; one stamped on the 1st of March is
             // labelled "end of February", and the current one is labelled "now".
             DebtPoints = [.. charts.Sheets.Select(p => new LinePoint(p.AtUtc,
@@ -561,7 +561,7 @@ public sealed partial class FinancePageViewModel(IFinanceService finance, Financ
                 l.Kind == LoanKind.Lease
                     ? $"Lease · {Years(l)} y · aircraft worth {Usd(l.Principal)}"
                     : l.Kind == LoanKind.LeaseToBuy
-                        ? $"Lease-to-buy {Usd(l.Principal)} · {Years(l)} y · {l.AnnualRatePercent:0.##}% · equity {Usd(l.Equity)} · final {Usd(l.FinalPayment)}" + (l.IsWeekly ? " · weekly" : "")
+                        ? $"Lease-to-buy {Usd(l.Principal)} · {Years(l)} y · {l.AnnualRatePercent:0.##}% · equity {Usd(l.Principal - l.Balance)} · final {Usd(l.FinalPayment)}" + (l.IsWeekly ? " · weekly" : "")
                         : l.Kind == LoanKind.Aircraft
                             ? $"Aircraft loan {Usd(l.Principal)} · {l.TermMonths / 12} y · {l.AnnualRatePercent:0.##}%"
                             : l.Kind == LoanKind.Training

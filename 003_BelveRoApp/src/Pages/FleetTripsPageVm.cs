@@ -353,7 +353,7 @@ public sealed partial class FleetTripsPageViewModel : PageViewModel
         // flies-on line, and every other choice gets the no-choice line.
         return CrewCallAsync(async () =>
             (await _crews.DecideAsync(tripId, choice))?.Note
-            ?? (choice == DiversionChoice.DivertOntoAlternate
+            ?? (choice == DiversionChoice.ContinueToDestination
                 ? "The crew flies on to the destination." : "There's no choice to make on that trip now."));
     }
 

@@ -52,14 +52,15 @@ public partial class FleetTripsPageViewModel
     /// </summary>
     private CrewTripCard Card(CrewTripView c) => new()
     {
-        Id = c.Id,
-        Tail = c.Tail,
-        Crew = c.Crew,
-        Remaining = c.Remaining,
-        Reason = c.Reason,
-        State = c.State,
-        SidexSide = c.SidexSide,
-        Income = c.Income,
+        Id = c.TripId,
+        Tail = $"{c.Registration} · {AircraftLabels.Name(c.TypeName)}",
+        Crew = c.CaptainName + (c.FirstOfficerName is { } fo ? " and " + fo : "")
+               + (c.ReliefNames is { Count: > 0 } relief ? ", relief " + string.Join(", ", relief) : ""),
+        Remaining = $"{c.Legs.Count(l => l.Phase is not (CrewLegPhase.Done or CrewLegPhase.Landed or CrewLegPhase.Cancelled))} legs to fly",
+        Reason = c.ClientName.Length > 0 ? $"{c.Route} for {c.ClientName}" : c.Route,
+        State = c.State ?? "",
+        SidexSide = c.FirstOfficerName is not null,
+        Income = "",
         Legs = c.Legs.Count(l => l.Phase != CrewLegPhase.Cancelled),
         Rows = c.Legs.Where(l => l.Phase != CrewLegPhase.Cancelled).Select(l =>
         {
@@ -74,17 +75,13 @@ public partial class FleetTripsPageViewModel
                 : l.Phase == CrewLegPhase.Landed ? "Good" : "Accent";
             return new CrewLegRow(leg, l.State, when, flown, l.Log, tone);
         }).ToList(),
-        Diversion = c.Diversion switch
-        {
-            not null => $"{c.Diversion.DistressedIcao} called weather and has no field to land on; the {c.Diversion.Alternate} "
-                        + $"alternate is {c.Diversion.LegHours:0.0} h along, {c.Diversion.FuelGal:N0} gal short and "
-                        + $"{(c.Diversion.RunwayAtSix ? "with" : "without")} a usable runway. "
-                        + "The crew flies the route and decides at the runway; until then it's that call.",
-            _ => "",
-        },
-        CanResolveDiversion = c.CanResolveDiversion,
+        Diversion = c.DivertedAtIcao is { } at
+            ? $"Your crew landed at {at}: choose what happens next"
+              + (c.DecisionDueUtc is { } due ? string.Create(Inv, $", or {c.CaptainName} decides at {due:HH:mm}Z.") : ".")
+            : "",
+        CanResolveDiversion = c.DecisionDueUtc is not null,
         CanRecall = c.CanRecall,
-        CanCancel = c.CanCancel,
+        CanCancel = c.Status == TripStatus.Booked,
     };
 }
 

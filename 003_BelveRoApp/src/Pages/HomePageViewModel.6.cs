@@ -22,7 +22,7 @@ public sealed partial class HomePageViewModel : PageViewModel
         // All three reads start before any await, so they run concurrently. When crews is null
         // the crew read is null and the loop below is skipped.
         Task<IReadOnlyList<FleetAircraft>> fleetRead = fleet.FleetAsync();
-        Task<JetActivity> activityRead = activity.AircraftActivityAsync();
+        Task<JetActivity> activityRead = status.AircraftActivityAsync();
         Task<IReadOnlyList<CrewTripView>>? crewTrips = crews?.TripsAsync();
         Observe([fleetRead, activityRead, crewTrips]);
         IReadOnlyList<FleetAircraft> owned = await fleetRead;

@@ -16,6 +16,7 @@ using BelveRo.Core.Economy;
 using BelveRo.Core.Trips;
 using BelveRo.Data;
 using BelveRo.Data.Views;
+using TripResult = BelveRo.Data.TripResult;
 
 namespace BelveRo.App.Pages;
 

@@ -324,8 +324,8 @@ public sealed partial class NewGameViewModel : ObservableObject
     /// </summary>
     private static string Category(AirportTier tier) => tier switch
     {
-        AirportTier.Hub => "Congested hub: one of the world's busiest airports",
-        AirportTier.Metro => "Major metro: a very busy airport or a major business-aviation hub",
+        AirportTier.CongestedHub => "Congested hub: one of the world's busiest airports",
+        AirportTier.MajorMetro => "Major metro: a very busy airport or a major business-aviation hub",
         AirportTier.SecondaryMetro => "Secondary metro: another airport of a charter region",
         AirportTier.Regional => "Regional: a towered field, or a long runway with an FBO",
         _ => "Remote: no tower, and no long runway with an FBO",

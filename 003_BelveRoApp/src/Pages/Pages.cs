@@ -193,7 +193,7 @@ public sealed partial class UndercutPlayRow : ObservableObject
     /// now. Other plays show the offered price, plus the decision time while Recorded or the
     /// sweeten deadline while Matched.
     /// </summary>
-    public string Detail => play.Kind == UndercutKind.Soften
+    public string Detail => play.Kind == UndercutKind.Regular
         ? string.Create(CultureInfo.InvariantCulture, $"{play.DiscountPercent:0.#}% off their next trip · odds {play.OddsBand}") +
           (play.HonourUntilUtc is { } h && h > now ? " · stands until " + Dates.ShortTime(h, now) : "")
         : $"You offered {Usd.Text(play.OfferedPrice)} · odds {play.OddsBand}" +

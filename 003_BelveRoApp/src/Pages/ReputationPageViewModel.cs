@@ -108,7 +108,7 @@ public sealed partial class ReputationPageViewModel : PageViewModel
         new("Gains", options.GainBands.Count > 0
             ? "Each gain counts less as the standing rises: the bands on the page."
             : GainLine(options)),
-        .. options.GainBands.Count > 0 ? [new Rule("Losses",
+        .. options.GainBands.Count > 0 ? (Rule[])[new Rule("Losses",
             "Count in full. Both apply to every group, your pilot reputation and each client's loyalty.")] : [],
         new("Builds it", "On-time arrivals and smooth landings."),
         new("Costs it", "Late arrivals (not excused by a declared weather delay or diversion), diversions, cancellations, no-shows and hard landings: each more than a good trip earns."),

@@ -55,7 +55,7 @@ public sealed partial class StarterRow : ObservableObject
     public required IReadOnlyList<Chip> RatingChips { get; init; }
 
     /// <summary>Whether it's an add-on you'd buy for the simulator, hidden until asked.</summary>
-    public bool IsAddOn => Offer.Sim == SimModel.SimConnect2024;
+    public bool IsAddOn => Offer.Sim == SimModel.AddOn;
 
     /// <summary>Whether this is the chosen one.</summary>
     [ObservableProperty]
@@ -260,7 +260,7 @@ public sealed partial class StarterPicker : ObservableObject
         BreakEven = o.BreakEvenHoursPerWeek is { } hrs
             ? $"about {hrs:0.#} paid hours a week cover it"
             : "a paid hour doesn't cover its own flying",
-        Edition = o.Sim == SimModel.SimConnect2024
+        Edition = o.Sim == SimModel.AddOn
                 ? new Chip("Add-on", "Muted", "", "")
                 : new Chip(Edition(o.Sim), "Info", "IconAirplane", ""),
         RatingChips = [.. o.Ratings.Select(r => new Chip(
@@ -280,7 +280,7 @@ public sealed partial class StarterPicker : ObservableObject
         // whether it is the add-on model.
         if (o.SimModelText.Length > 0)
             yield return new Fact("In the sim", o.SimModelText,
-                o.Sim == SimModel.SimConnect2024
+                o.Sim == SimModel.AddOn
                     ? "An add-on you'd buy for the sim"
                     : "Comes with that edition of the sim", "", false);
 
