@@ -956,7 +956,6 @@ public partial class Alpha49 : Migration
                 Percent = table.Column<double>(type: "REAL", nullable: false),
                 Reputation = table.Column<double>(type: "REAL", nullable: false),
                 OnTimePercent = table.Column<double>(type: "REAL", nullable: false),
-                Standing = table.Column<double>(type: "REAL", nullable: false),
                 PlacedUtc = table.Column<DateTime>(type: "TEXT", nullable: false),
                 Score = table.Column<double>(type: "REAL", nullable: false),
                 Won = table.Column<bool>(type: "INTEGER", nullable: false),
