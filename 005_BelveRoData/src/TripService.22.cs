@@ -384,9 +384,9 @@ public sealed partial class TripService : ITripService
 
             // The owner share is worked out on the taxable revenue plus the change fee, and booked
             // only when one is returned.
-            if (_managementRules is not null
-                && await ManagementService.OwnerShareAsync(db, trip, taxable + trip.ChangeFeeAmount, route, Now,
-                    _managementRules, ct) is { } share)
+            if (_management is not null
+                && await _management.CommitTenureFlownAsync(trip, taxable + trip.ChangeFeeAmount, db, Now,
+                    route, ct) is { } share)
                 db.LedgerEntries.Add(share);
         }
 
