@@ -384,8 +384,8 @@ public sealed partial class TripService : ITripService
 
             // The owner share is worked out on the taxable revenue plus the change fee, and booked
             // only when one is returned.
-            if (_management is not null
-                && await _management.CommitTenureFlownAsync(trip, taxable + trip.ChangeFeeAmount, db, Now,
+            if (_managementRules is not null
+                && await ManagementService.CommitTenureFlownAsync(trip, taxable + trip.ChangeFeeAmount, db, Now,
                     route, ct) is { } share)
                 db.LedgerEntries.Add(share);
         }

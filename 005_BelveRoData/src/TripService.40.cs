@@ -301,7 +301,7 @@ public sealed partial class TripService : ITripService
 
         // Ordering happens after the save, so an order failure doesn't undo the dispatch. The
         // amount ordered is the OFP planned ramp fuel.
-        var fuelNote = await _fuel.OrderForPlanAsync(
+        var fuelNote = await _fuel.AutoOrderFuelFromLegPlansAsync(
             jet.Id, ofp!.PlannedRampFuelLb, ct);
         return check with { Fuel = fuelNote };
     }

@@ -43,7 +43,7 @@ public sealed partial class TripService : ITripService
             // token.
             cutoff.CancelAfter(TimeSpan.FromSeconds(3));
             if (_history is not null
-                && await _fuel.PointAsync(jet.LocationIcao, ct) is { } p)
+                && await _fuel.AirportPointAsync(jet.LocationIcao, ct) is { } p)
                 readAt = (await _history.MetarsBeforeAsync(
                         p, log.BlockInUtc ?? Now, 1.5, cutoff.Token))
                     .MaxBy(m => m.ObservedUtc);
