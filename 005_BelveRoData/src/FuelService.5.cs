@@ -48,7 +48,7 @@ public sealed partial class FuelService : IFuelService
             if (calledAt)
                 return;
 
-            var p = await PointAsync(icao, ct);
+            var p = await AirportPointAsync(icao, ct);
             if (p is null)
                 return;
             // Parked at 02:00 and charged at 08:30 gives 6.5 hours, which becomes the weather

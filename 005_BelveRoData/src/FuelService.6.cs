@@ -4,7 +4,7 @@
  * aircraft once from a short-lived context and copies out only the values it needs. It then gets
  * the gallons short from FuelStart.OrderForPlan, using the grade's density and the tank size. A
  * shortfall under one gallon clears any order; otherwise QuoteAsync supplies the airport's FBO
- * prices and SetOrderAsync places the order. PointAsync reads an airport's coordinates from
+ * prices and SetOrderAsync places the order. AirportPointAsync reads an airport's coordinates from
  * the world database.
  */
 using Microsoft.EntityFrameworkCore;
@@ -21,7 +21,7 @@ public sealed partial class FuelService : IFuelService
     /// <summary>Orders the fuel the OFP's ramp fuel calls for at the active aircraft's airport.
     /// If it can't be done (another aircraft, no ramp fuel, no fuel on record) the reason is
     /// returned instead.</summary>
-    public async Task<string> OrderForPlanAsync(Guid aircraftId, double? rampFuelLb, CancellationToken ct)
+    public async Task<string> AutoOrderFuelFromLegPlansAsync(Guid aircraftId, double? rampFuelLb, CancellationToken ct)
     {
         // The handle is held until the method returns, so the checks, the quote and the order all
         // happen inside it.
@@ -82,7 +82,7 @@ public sealed partial class FuelService : IFuelService
     }
 
     /// <summary>Where the airport <paramref name="icao"/> lies, or null if it isn't known.</summary>
-    internal async Task<AirportPoint?> PointAsync(string icao, CancellationToken ct)
+    internal async Task<AirportPoint?> AirportPointAsync(string icao, CancellationToken ct)
     {
         // Each lookup opens its own context, reads without tracking, and yields null for an
         // unknown ICAO.

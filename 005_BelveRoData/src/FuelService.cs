@@ -178,7 +178,7 @@ public sealed partial class FuelService : IFuelService
     {
         Guid aircraftId;
         // The jet is read untracked in a short-lived context, without the game lock, and only its
-        // id goes on to OrderForPlanAsync once the context is gone.
+        // id goes on to AutoOrderFuelFromLegPlansAsync once the context is gone.
         await using (var db = await _saveFactory.CreateDbContextAsync(ct))
         {
             var jet = await FleetQueries.ActiveAircraftAsync(db, ct, track: false);
@@ -190,7 +190,7 @@ public sealed partial class FuelService : IFuelService
                 return $"No fuel ordered: the plan leaves from {originIcao}, and {jet.Registration} is at {jet.LocationIcao}.";
             aircraftId = jet.Id;
         }
-        return await OrderForPlanAsync(aircraftId, rampFuelLb, ct);
+        return await AutoOrderFuelFromLegPlansAsync(aircraftId, rampFuelLb, ct);
     }
 
     public async Task ClearOrderAsync(CancellationToken ct = default)

@@ -2,13 +2,15 @@
  * The fleet facts the management offers and the cap are decided from: the company's own classes
  * beside its managed ones, the cap's blocker when one aircraft leaves, whether a named pilot can
  * fly a managed aircraft, which types an owner's aircraft is drawn from, and the owner's aircraft
- * itself, drawn from the seed or taken from a market listing. The agreements these build are only
- * filled in; the callers add and save them.
+ * itself, drawn from the seed or taken from a market listing, and what a charter on a managed
+ * aircraft is judged against. The agreements these build are only filled in; the callers add and
+ * save them.
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Management;
+using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;
 
@@ -104,4 +106,27 @@ public sealed partial class ManagementService
         ConditionPercent = listing.ConditionPercent,
         BaseIcao = listing.LocationIcao,
     };
+
+    /// <summary>
+    /// What a charter on a managed aircraft is judged against: the owner's allowance used and this
+    /// trip's hours, its days away, pets, whether an owner's trip on the aircraft overlaps it, and a
+    /// freelance job. Null when the aircraft isn't under a live management agreement or the trip is
+    /// the owner's own.
+    /// </summary>
+    internal static async Task<ManagedCharterCheck?> CharterCheckAsync(SaveDbContext db, Aircraft jet, Trip trip,
+        CancellationToken ct)
+    {
+        if (jet.Tenure != AircraftTenure.Managed || jet.ManagementId is not { } id || trip.IsOwnerTrip) return null;
+        var a = await db.ManagementAgreements.IgnoreQueryFilters(["Company"]).AsNoTracking()
+            .FirstOrDefaultAsync(x => x.Id == id && (x.Status == ManagementStatus.Active || x.Status == ManagementStatus.Notice), ct);
+        if (a is null) return null;
+        var departs = TripRules.DepartsUtc(trip);
+        var ends = Itinerary.EndsUtc(trip);
+        var overOwner = await db.Trips.AsNoTracking().AnyAsync(t => t.Id != trip.Id && t.IsOwnerTrip
+            && t.ManagementId == id && t.Status == TripStatus.Booked
+            && t.DepartureWindowStartUtc < ends && t.DepartureWindowEndUtc > departs, ct);
+        return new ManagedCharterCheck(a.AllowanceUsedHours, trip.EstimatedBlockHours, a.AllowanceHours,
+            Math.Max(0, (ends - departs).TotalDays), Management.PetAboard(trip), a.NoPets, overOwner,
+            Freelance: trip.IsFreelance);
+    }
 }
