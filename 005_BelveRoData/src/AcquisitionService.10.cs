@@ -299,7 +299,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
 
                         // The number of contract offers opened on the seller's contracts is used
                         // only in the closing message.
-                        int offers = _contractService is null ? 0 : await _contractService.OfferOnAsync(db, op.Id, op.Name, company.Id, now, ct);
+                        int offers = _contractService is null ? 0 : await _contractService.ReorganiseSeasonsAsync(op.Id, op.Name, company.Id, now, db, ct);
                         // fleetIds joins what remains in the seller's fleet with all transferred
                         // aircraft, because joined aircraft were already removed from op.Fleet.
                         // Scheduled freelance trips with no company, on the seller or those

@@ -17,7 +17,7 @@ public sealed partial class FleetService : IFleetService
     /// Gives back the part of the current day's minimum rental charge that the hours flown that day
     /// already covered, and takes it back from the owning company.
     /// </summary>
-    private static async Task RefundCharterTimeAsync(Aircraft a, AircraftRental r, decimal charge, DateTime landed, SaveDbContext db, CancellationToken ct)
+    internal static async Task RefundCharterTimeAsync(Aircraft a, AircraftRental r, decimal charge, DateTime landed, SaveDbContext db, CancellationToken ct)
     {
         if (charge <= decimal.Zero || landed < r.StartedUtc)
             return;

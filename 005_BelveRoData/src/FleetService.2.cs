@@ -204,7 +204,7 @@ public sealed partial class FleetService : IFleetService
         await using SaveDbContext db = await _saveFactory.CreateDbContextAsync(ct);
         var all = await db.AircraftTypes.AsNoTracking().ToListAsync(ct);
         // The operator's fleet types are read through the same context before it is disposed.
-        return AircraftMarket.MarketTypes(all, _economy, Now, await RatingTypeNamesAsync(db, ct));
+        return AircraftMarket.MarketTypes(all, _economy, Now, await OperatorFleetTypesAsync(db, ct));
     }
 
     /// <summary>The operator's cash and credit from the save's own lines.</summary>

@@ -33,7 +33,7 @@ public sealed partial class FleetService : IFleetService
     }
 
     /// <summary>Every aircraft type in the fleet of an operator that has not folded, for rating search.</summary>
-    public static async Task<IReadOnlyList<string>> RatingTypeNamesAsync(SaveDbContext db, CancellationToken ct) =>
+    public static async Task<IReadOnlyList<string>> OperatorFleetTypesAsync(SaveDbContext db, CancellationToken ct) =>
         await db.OperatorAircraft.AsNoTracking()
             .Where(a => db.Operators.Any(o => o.Id == a.OperatorId && o.FoldedUtc == null))
             .Select(a => a.TypeName).Distinct().ToListAsync(ct);

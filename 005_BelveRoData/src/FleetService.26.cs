@@ -78,7 +78,7 @@ public sealed partial class FleetService : IFleetService
     }
 
     /// <summary>Why a rented aircraft takes no new work, or null: its owner has recalled it, its rental has run past the longest allowed, or its renter can't pay its rental days.</summary>
-    private static async Task<string?> RentalHandbackProblemAsync(SaveDbContext db, Aircraft aircraft, string what,
+    internal static async Task<string?> RentalHandbackProblemAsync(SaveDbContext db, Aircraft aircraft, string what,
         FleetOptions? options, DateTime now, CancellationToken ct)
     {
         // Any aircraft that isn't rented, or has no source aircraft recorded, never reports a

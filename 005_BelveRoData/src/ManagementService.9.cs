@@ -19,7 +19,7 @@ public sealed partial class ManagementService : IManagementService
     /// qualify — not a tenure flight on a tenure aircraft, or the residual share is zero. Tags
     /// the trip, increments the agreement's allowance hours and returns the -$ entry for the
     /// caller to save with the trip. A charter of 0 (as on a forfeit) books nothing. </summary>
-    public async Task<LedgerEntry?> CommitTenureFlownAsync(Trip trip, decimal charter,
+    public static async Task<LedgerEntry?> CommitTenureFlownAsync(Trip trip, decimal charter,
         SaveDbContext db, DateTime now, string route, CancellationToken ct)
     {
         // A charter of zero or less and a trip without a company both stop here, before any query
