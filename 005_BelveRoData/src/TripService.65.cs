@@ -112,8 +112,11 @@ public sealed partial class TripService : ITripService
         // Any refusal returns before the trip is touched, so nothing is saved.
         if (refusal is not null) return new FuelStopPickResult([refusal], []);
 
-        bool NeedsRest(DestinationAirport stop) => _money.IsRestStop(stop);
-        int Crossing(DestinationAirport from, DestinationAirport to) => _money.CrossingBetween(from, to);
+        // A stop outside the country the span leaves from clears customs there.
+        bool NeedsRest(DestinationAirport stop) => stop.Country is { } country && country != span.Chain[0].Country;
+        // The relief pilots a hop's block time calls for (-1: past any crew's limit).
+        int Crossing(DestinationAirport from, DestinationAirport to) =>
+            BelveRo.Core.Crew.CrewRules.ReliefPilotsNeeded(FuelStopPick.BlockHours([from, to], cruise, _money.BlockTime), span.Type, _crewTime!.Ai.Duty);
 
         // What stands there after the pick, with the alerts the route board would raise.
         var chain = span.Chain;
@@ -124,8 +127,8 @@ public sealed partial class TripService : ITripService
                  - FuelStopPick.BlockHours(chain, cruise, _money.BlockTime)) * 60;
         var deadline = Itinerary.ArriveByUtc(trip, 1);
         var tight = span.LeavesUtc.AddHours(FuelStopPick.BlockHours(after, cruise, _money.BlockTime)) > deadline;
-        // A rest warning is raised only when the pick needs rest and the airport now at index + 1
-        // did not.
+        // A customs warning is raised only when the pick needs customs and the airport now at
+        // index + 1 did not.
         var newRest = NeedsRest(picked!) && !NeedsRest(chain[index + 1]);
         var swap = _fuel is null ? null : await _fuel.QuoteAsync(chain[index + 1].Icao, ct);
 
