@@ -29,14 +29,14 @@ public sealed partial class ClientCourtingService : IRivalOfferService
         var p = Options.Play;
 
         // no book, no clients to court
-        var books = _program;
+        var books = _operatorBooks;
         if (books is not { Enabled: true })
         {
             return 0;
         }
 
         // With no rival operators there is no one to make a play, so nothing is rolled.
-        var rivals = await RivalsAsync(db, ct);
+        var rivals = await LoadRivalsAsync(db, ct);
         if (rivals.Count == 0) return 0;
 
         var count = 0;
@@ -59,7 +59,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
         {
             // The Company filter is ignored so one query covers every company in the batch.
             var plays = await db.UndercutPlays.IgnoreQueryFilters(["Company"]).AsNoTracking()
-                .Where(u => u.Status == UndercutPlayStatus.Accepted && u.Kind == UndercutKind.Regular && u.ResolvedUtc >= now.AddDays(-_undercut.Retaliation.Days))
+                .Where(u => u.Status == UndercutStatus.Won && u.Kind == UndercutKind.Regular && u.ResolvedUtc >= now.AddDays(-_undercut.Retaliation.Days))
                 .Select(u => new { u.CompanyId, u.OperatorId })
                 .ToListAsync(ct);
             retaliating = plays.GroupBy(x => x.CompanyId).ToDictionary(g => g.Key, g => g.Select(x => x.OperatorId).ToHashSet());
@@ -80,7 +80,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
             var courted = names.Count > 0 && await CourtableClientInAsync(db, companyId, names, now, ct);
 
             // the operator's standing with this company shapes the play
-            var standing = _standings is { Enabled: true } ? OperatorRelations.CourtingFactor(courted ? RelationStanding.Bought : RelationStanding.Neutral, factor, _standings.Options) : factor;
+            var standing = _standings is { Enabled: true } ? OperatorRelations.CourtingFactor(courted ? RelationStanding.Rival : RelationStanding.Neutral, factor, _standings.Options) : factor;
             // Math.Max keeps the at-risk factor from lowering the chance. Example: ChancePercent
             // 10, standing 1.5, at-risk factor 2 gives 30.
             var chance = p.ChancePercent * standing * (atRisk ? Math.Max(1, _accounts.AtRiskCourtingFactor) : 1);
@@ -91,7 +91,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
 
             // Example: a roll of 0.42 scales to 42, which is at least 30, so the company gets no
             // play today.
-            if (Seeded.Unit($"rival-play:{companyId:N}:{now:yyyyMMdd}") * 100 >= chance)
+            if ((double)Seeded.Unit($"rival-play:{companyId:N}:{now:yyyyMMdd}") * 100 >= chance)
             {
                 continue;
             }
@@ -111,7 +111,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
 
             // A null result ends the company for today, true counts a posted account play, and
             // false falls through to a client play.
-            if (accounts.Count > 0 && Seeded.Unit($"rival-play-account:{companyId:N}:{now:yyyyMMdd}") * 100 < _accounts.AccountPlayPercent)
+            if (accounts.Count > 0 && (double)Seeded.Unit($"rival-play-account:{companyId:N}:{now:yyyyMMdd}") * 100 < _accounts.AccountPlayPercent)
             {
                 nonSoliciting ??= await NonSolicitingAsync(db, now, ct);
                 var played = await AccountPlayAsync(db, companyId, accounts, rivals, books, first, nonSoliciting, partners, now, ct);
@@ -144,10 +144,10 @@ public sealed partial class ClientCourtingService : IRivalOfferService
             if (_styles is { Enabled: true })
             {
                 var clients = await db.Clients.AsNoTracking().Where(c => loyal.Contains(c.Id)).ToListAsync(ct);
-                var weights = clients.ToDictionary(c => c.Id, c => ClientCourting.Weight(c, p));
+                var weights = clients.ToDictionary(c => c.Id, c => ClientStyles.Effect(c, ClientStyle.Allegiance, StyleEffect.Courted, _styles));
                 // A client with no loaded row gets the default weight. The per-client roll is
                 // keyed by day, so the order repeats within a day.
-                order = ClientCourting.Order([.. loyal.Select(id => (id, weights.GetValueOrDefault(id)))], id => Seeded.Unit($"rival-play-order:{companyId:N}:{id:N}:{now:yyyyMMdd}"));
+                order = ClientCourting.Order([.. loyal.Select(id => (id, weights.GetValueOrDefault(id)))], id => (double)Seeded.Unit($"rival-play-order:{companyId:N}:{id:N}:{now:yyyyMMdd}"));
             }
 
             foreach (var clientId in order.Where(id => !cardHolders.Contains(id)))
@@ -170,7 +170,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
                 // Excludes rivals that once flew this client. It also drops those whose
                 // personality yields no discount percent.
                 var open = rivals.Where(op => !flewThem.Contains(op.Id))
-                    .Select(op => (Rival: op, Percent: ClientCourting.Percent(op.Personality, p)))
+                    .Select(op => (Rival: op, Percent: ClientCourting.PercentFor(Rivals.StyleOf(op.Id, books.Rivals), p)))
                     .Where(x => x.Percent.HasValue)
                     .ToList();
                 if (open.Count == 0)
@@ -196,7 +196,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
                     OperatorName = rival.Name,
                     Percent = percent!.Value,
                     ExpiresUtc = now.AddHours(p.AnswerHours),
-                    Status = RivalOfferStatus.Pending,
+                    Status = RivalOfferStatus.Open,
                 };
                 db.RivalOffers.Add(offer);
 
@@ -209,7 +209,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
                         .FirstOrDefaultAsync(ct);
                     // The price-sensitive hint applies only when a relation row exists for this
                     // client.
-                    learned = trips is int flown && ClientStyles.Learned(client, flown, _styles).Any(style => style.Item1 == ClientStyles.PriceSensitive);
+                    learned = trips is int flown && ClientStyles.Learned(client, flown, _styles).Any(style => style.Item1 == ClientStyle.Allegiance && style.Item2 < 0);
                 }
 
                 var post = NewsPost.Company(companyId, CourtedKind, ClientCourting.PlayLine(rival.Name, client.Name, percent.Value, p.AnswerHours, rivalTies.Contains(rival.Id), learned), $"{CourtedKind}:{offer.Id:N}")
@@ -233,5 +233,70 @@ public sealed partial class ClientCourtingService : IRivalOfferService
         }
 
         return count;
+    }
+
+    /// <summary>
+    /// For each client, the operators that flew them on a sub-charter within the no-solicitation
+    /// days: those make the client no play.
+    /// </summary>
+    private async Task<Dictionary<Guid, HashSet<Guid>>> NonSolicitingAsync(SaveDbContext db, DateTime now, CancellationToken ct)
+    {
+        var since = now.AddDays(-(_subcharters?.NoSolicitDays ?? 0));
+        return (await db.Subcharters.IgnoreQueryFilters(["Company"]).AsNoTracking()
+                .Where(s => s.ClientId != null && s.ConfirmedUtc >= since && s.Status != SubcharterStatus.Recalled)
+                .Select(s => new { ClientId = s.ClientId!.Value, s.OperatorId })
+                .ToListAsync(ct))
+            .GroupBy(x => x.ClientId).ToDictionary(g => g.Key, g => g.Select(x => x.OperatorId).ToHashSet());
+    }
+
+    /// <summary>
+    /// A rival's play for one of the company's courtable firm accounts: the first account whose
+    /// booker some rival may court is offered that rival's discount, as a client play is. True when
+    /// the play went out, null when it was made but its news could not be posted (no play today),
+    /// false when no account could be played, so a client play is tried.
+    /// </summary>
+    private async Task<bool?> AccountPlayAsync(SaveDbContext db, Guid companyId, List<Guid> accounts, List<Rival> rivals,
+        OperatorOptions books, HashSet<Guid> first, Dictionary<Guid, HashSet<Guid>> nonSoliciting, HashSet<Guid> partners,
+        DateTime now, CancellationToken ct)
+    {
+        var p = Options.Play;
+        foreach (var firmId in accounts)
+        {
+            if (await FirmAccountStore.BookerAsync(db, firmId, companyId, ct) is not { } bookerId
+                || await db.Clients.AsNoTracking().FirstOrDefaultAsync(c => c.Id == bookerId, ct) is not { } client)
+                continue;
+            var flewThem = nonSoliciting.GetValueOrDefault(bookerId) ?? [];
+            var open = rivals.Where(op => !partners.Contains(op.Id) && !flewThem.Contains(op.Id))
+                .Select(op => (Rival: op, Percent: ClientCourting.PercentFor(Rivals.StyleOf(op.Id, books.Rivals), p)))
+                .Where(x => x.Percent.HasValue)
+                .ToList();
+            if (open.Count == 0)
+                continue;
+            if (open.Where(x => first.Contains(x.Rival.Id)).ToList() is { Count: > 0 } preferred)
+                open = preferred;
+            var (rival, percent) = open[Seeded.Int($"rival-play-account-op:{companyId:N}:{firmId:N}:{now:yyyyMMdd}", 0, open.Count - 1)];
+            var offer = new RivalOffer
+            {
+                CompanyId = companyId,
+                ClientId = bookerId,
+                ClientName = client.Name,
+                OperatorId = rival.Id,
+                OperatorName = rival.Name,
+                Percent = percent!.Value,
+                ExpiresUtc = now.AddHours(p.AnswerHours),
+                Status = RivalOfferStatus.Open,
+            };
+            db.RivalOffers.Add(offer);
+            var post = NewsPost.Company(companyId, CourtedKind, ClientCourting.PlayLine(rival.Name, client.Name, percent.Value, p.AnswerHours, first.Contains(rival.Id)), $"{CourtedKind}:{offer.Id:N}")
+                with { Tone = "Warn", Weight = _newswire.Options.Rivalry.Weight };
+            if (await _newswire.PostRivalryAsync(db, post, ct))
+            {
+                _logger.LogInformation("{Operator} makes a play for {Client}'s account: {Percent}% off", rival.Name, client.Name, percent);
+                return true;
+            }
+            db.RivalOffers.Remove(offer);
+            return null;
+        }
+        return false;
     }
 }

@@ -39,7 +39,7 @@ internal static class ClientStateWrites
         // Missing ids are queried in chunks to bound each query's id list; with a chunk size of
         // 100, 250 missing ids take three queries. Ids that have no row are simply absent from the
         // result.
-        foreach (var chunk in ids.Where(id => !tracked.ContainsKey(id)).Chunk(Steps.Query.FleetSizes.ChunkSize))
+        foreach (var chunk in ids.Where(id => !tracked.ContainsKey(id)).Chunk(500))
             foreach (var c in await db.Clients.Where(c => chunk.Contains(c.Id)).ToListAsync(ct))
                 tracked[c.Id] = c;
         return tracked.Values;
