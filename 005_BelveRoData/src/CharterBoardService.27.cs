@@ -138,7 +138,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var trips = await q.OrderBy(t => t.DepartureWindowStartUtc).ToListAsync(ct);
 
         var bookings = await db.Trips.AsNoTracking()
-            .Where(t => t.Status == TripStatus.Completed)
+            .Where(t => t.Status == TripStatus.Booked || t.Status == TripStatus.Accepted)
             .ToListAsync(ct);
         var activeContracts = from c in db.Contracts where c.Status == ContractStatus.Active && c.CompanyId == co.Id select c.Id;
         var contractFlights = await db.ContractOccurrences.AsNoTracking()
@@ -176,7 +176,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             }
 
             // Freelance jobs carry no leg fuel. Only multi-leg trips get schedule rows.
-            jobs.Add(new BoardJob(c, nm, null, null,
+            jobs.Add(new BoardJob(c, nm, BoardClash(c, bookings, contractFlights, clashNow), null,
                 null, false, null,
                 Itinerary.IsMultiLeg(c)
                     ? LegSchedule.Rows(c, now, _economy.Penalties, _options.Itineraries.MaxWaitHours)

@@ -6,11 +6,13 @@
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Clients;
+using BelveRo.Core.Contracts;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Events;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Market;
 using BelveRo.Core.Tracking;
+using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;
 
@@ -184,6 +186,19 @@ public sealed partial class CharterBoardService : ICharterBoardService
     /// <summary>An event as the forecast counts it: its name, tier, importance and days.</summary>
     private ForecastEvent ToForecastEvent(RealEvent e, DateTime now)
         => new(e.Name, EventRules.Tier(e, _eventOptions ?? new EventOptions())?.Name ?? "", e.Importance, e.LocalDate, e.LastDay);
+
+    /// <summary>
+    /// Why taking a board job would clash with a trip already in hand or a contract flight still to
+    /// fly; null when it fits.
+    /// </summary>
+    private string? BoardClash(Trip job, IReadOnlyList<Trip> bookings, IReadOnlyList<ContractOccurrence> contractFlights, DateTime now)
+    {
+        if (bookings.FirstOrDefault(b => TripTimings.Clash(job, b, now, _economy.Penalties)) is { } trip)
+            return $"Clashes with your {Itinerary.Route(trip)} trip.";
+        var span = (job.DepartureWindowStartUtc, Itinerary.EndsUtc(job));
+        return contractFlights.FirstOrDefault(o => ContractRules.Overlap(ContractRules.Holds(o, _options), span)) is { } leg
+            ? $"Clashes with your contract flight {leg.FromIcao} → {leg.ToIcao}." : null;
+    }
 
     /// <summary>True when both airports are known and lie within <paramref name="maxNm"/> of each other.</summary>
     private static bool WithinReach(WorldGeo geo, string from, string to, double maxNm)
