@@ -54,6 +54,15 @@ public sealed partial class CharterBoardService : ICharterBoardService
     /// <summary>The whole of a price, in percent.</summary>
     private const double FullPercent = 100;
 
+    /// <summary>The market options the board fills its regions with.</summary>
+    internal MarketOptions MarketOptions => _options.Market;
+
+    /// <summary>The leisure interests clients follow.</summary>
+    internal LeisureInterestOptions LeisureInterests => _options.Clients.LeisureInterests;
+
+    /// <summary>How often the world market pass runs.</summary>
+    internal TimeSpan RefreshInterval => TimeSpan.FromMinutes(_options.RefreshMinutes);
+
     /// <summary>How long the live flights answer is kept before it is read again.</summary>
     private static readonly TimeSpan LiveKeep = TimeSpan.FromSeconds(30);
 
@@ -198,6 +207,21 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var span = (job.DepartureWindowStartUtc, Itinerary.EndsUtc(job));
         return contractFlights.FirstOrDefault(o => ContractRules.Overlap(ContractRules.Holds(o, _options), span)) is { } leg
             ? $"Clashes with your contract flight {leg.FromIcao} → {leg.ToIcao}." : null;
+    }
+
+    /// <summary>
+    /// A client at home at the airport, drawn with <paramref name="random"/> from the fifty lowest
+    /// ids, for a ferry to fly for; null when none lives there.
+    /// </summary>
+    internal async Task<(Guid Id, string Name, string? Company, ClientGroup Group)?> AircraftOwnerAsync(SaveDbContext db,
+        string icao, Random random, CancellationToken ct)
+    {
+        var owners = await db.Clients.AsNoTracking().Where(c => c.HomeIcao == icao && c.RetiredUtc == null)
+            .OrderBy(c => c.Id).Take(50).Select(c => new { c.Id, c.Name, c.Company, c.Group }).ToListAsync(ct);
+        if (owners.Count == 0)
+            return null;
+        var owner = owners[random.Next(owners.Count)];
+        return (owner.Id, owner.Name, owner.Company, owner.Group);
     }
 
     /// <summary>True when both airports are known and lie within <paramref name="maxNm"/> of each other.</summary>
