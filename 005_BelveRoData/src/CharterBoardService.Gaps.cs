@@ -4,6 +4,8 @@
  * is drawn from, a travel agreement's first call on a job, and the join of a shared firm date.
  */
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using BelveRo.Core.Airports;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Contracts;
@@ -222,6 +224,84 @@ public sealed partial class CharterBoardService : ICharterBoardService
             return null;
         var owner = owners[random.Next(owners.Count)];
         return (owner.Id, owner.Name, owner.Company, owner.Group);
+    }
+
+    /// <summary>
+    /// What a region's city profile is read from: its known airports, curated destinations, their
+    /// characters and place names, the institutions and teams at its airports, its season profile,
+    /// its financial centre (a blank one when it has none), the arts institutions, and position and
+    /// city lookups. Null for an unknown region.
+    /// </summary>
+    internal async Task<RegionInputs?> RegionInputsAsync(string regionId, CancellationToken ct)
+    {
+        var regions = Regions();
+        if (regions.FirstOrDefault(r => r.Id == regionId) is not { } region)
+            return null;
+        var geo = await GeoAsync(ct);
+        var data = LoadClientData();
+        NetworkCentres(regions);
+        bool Here(string? icao) => icao is not null && region.Airports.Contains(icao);
+        var curated = geo.Curated.Where(d => Here(d.Icao)).ToList();
+        var institutions = (data?.Institutions ?? []).Where(i => Here(i.AirportIcao)).ToList();
+        return new RegionInputs(region,
+            [.. region.Airports.Where(geo.Airports.ContainsKey).Select(i => new CityAirport(i, geo.Airports[i].Name, null, false))],
+            curated,
+            geo.Characters.Where(kv => Here(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value),
+            curated.ToDictionary(d => d.Icao, d => CityOf(geo, d.Icao) ?? d.Name),
+            institutions,
+            [.. (data?.Teams ?? []).Where(t => Here(t.AirportIcao))],
+            SeasonOf(region, geo),
+            _centres?.FirstOrDefault(c => Here(c.Icao)) ?? new FinancialCentre("", region.Country, 0, 0, ""),
+            [.. (data?.Institutions ?? []).Where(i => i.Kind == CityProfiles.ArtsSection)],
+            icao => geo.Airports.TryGetValue(icao, out var a) ? (a.Latitude, a.Longitude) : null,
+            region.Airports.ToDictionary(i => i, i => CityOf(geo, i) ?? i, StringComparer.OrdinalIgnoreCase));
+    }
+
+    /// <summary>
+    /// One pass of the world market: open postings past their expiry lapse, each region with a
+    /// usable airport is topped up to its market target with fresh jobs, and a firm's fresh jobs
+    /// are offered first to the company holding its travel agreement; all saved at once. The
+    /// problem says why no pass could run: the airport database is empty.
+    /// </summary>
+    internal async Task<(MarketPass? Pass, string? Problem)> RefreshAsync(CancellationToken ct = default)
+    {
+        var geo = await GeoAsync(ct);
+        if (geo.Usable.Count == 0)
+            return (null, "The airport database is empty: rebuild it in Settings with the sim running.");
+        var profiles = ClassProfiles.Build([.. (await TypesAsync(ct)).Values]);
+        var generator = WithStops(new CharterGenerator(_options, _economy, profiles, LoadNames(), new Random()), geo, profiles);
+        using var _ = await _game.EnterAsync(ct);
+        await using var save = await _saveFactory.CreateDbContextAsync(ct);
+        var now = _time.GetUtcNow().UtcDateTime;
+        var lapsed = await save.Trips.Where(t => t.Status == TripStatus.Open && t.ExpiresUtc <= now).ToListAsync(ct);
+        foreach (var t in lapsed)
+            t.Status = TripStatus.Expired;
+        var companies = await save.MarketRegions.AsNoTracking().ToDictionaryAsync(m => m.RegionId, m => m.Companies, ct);
+        var open = (await save.Trips.AsNoTracking()
+                .Where(t => t.Status == TripStatus.Open && t.RegionId != null && t.ExpiresUtc > now && t.TenderKind == TenderKind.None)
+                .GroupBy(t => t.RegionId!).Select(g => new { g.Key, Count = g.Count() }).ToListAsync(ct))
+            .ToDictionary(x => x.Key, x => x.Count);
+        var fresh = new List<Trip>();
+        var seeded = 0;
+        foreach (var region in Regions())
+        {
+            var origins = RegionOrigins(region, geo);
+            var short_ = WorldMarket.Target(region.Size, _options.Market, companies.GetValueOrDefault(region.Id)) - open.GetValueOrDefault(region.Id);
+            if (origins.Count == 0 || short_ <= 0)
+                continue;
+            seeded++;
+            foreach (var job in generator.Generate(short_, origins, geo.Curated, geo.RandomPool, now))
+            {
+                job.RegionId = region.Id;
+                job.PostedUtc = now;
+                save.Trips.Add(job);
+                fresh.Add(job);
+            }
+        }
+        await StampFirmsAsync(fresh, save, now, ct);
+        await save.SaveChangesAsync(ct);
+        _logger.LogInformation("World market: {Jobs} jobs posted in {Regions} regions, {Expired} lapsed", fresh.Count, seeded, lapsed.Count);
+        return (new MarketPass(Regions().Count, seeded, fresh.Count, lapsed.Count, open.Values.Sum(), 0), null);
     }
 
     /// <summary>True when both airports are known and lie within <paramref name="maxNm"/> of each other.</summary>

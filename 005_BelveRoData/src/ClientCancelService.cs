@@ -65,7 +65,7 @@ public sealed class ClientCancelService(
                 if (companyId is { } company)
                 {
                     using var scope = CompanyScope.For(company);
-                    if (await trips.RecordClientCancelAsync(id, ct)) calledOff++;
+                    if (await trips.CancelDueAsync(id, ct)) calledOff++;
                 }
                 else if (await OperatorsAsync(id, now, ct)) calledOff++;
             }

@@ -113,10 +113,10 @@ public sealed partial class SubcharterService : ISubcharterService
         }
 
         // The callback feeds Subcharters.Standing. Its cautious flag is true only when the
-        // operator's style is Cautious and Nervous(trip) also holds.
+        // operator's style is Budget and Nervous(trip) also holds.
         var settlement = await _trips.SettleSubcharterAsync(db, trip, plan, (outcome, _) =>
             Subcharters.Standing(outcome, plan.Comfort, sc.NoticeLoyalty,
-                Rivals.StyleOf(sc.OperatorId, _operators.Rivals) == OperatorStyle.Cautious && Nervous(trip),
+                Rivals.StyleOf(sc.OperatorId, _operators.Rivals) == OperatorStyle.Budget && Nervous(trip),
                 reputation, _options, requests), ct);
 
         // Every leg is counted as landed, whatever the plan's timings say.
