@@ -259,9 +259,10 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
     /// <summary>
     /// One pass of the world market: open postings past their expiry lapse, each region with a
-    /// usable airport is topped up to its market target with fresh jobs, and a firm's fresh jobs
-    /// are offered first to the company holding its travel agreement; all saved at once. The
-    /// problem says why no pass could run: the airport database is empty.
+    /// usable airport is topped up to its market target with fresh jobs, a firm's fresh jobs are
+    /// offered first to the company holding its travel agreement, and client projects move on;
+    /// all saved at once, after which the firm networks have their day. The problem says why no
+    /// pass could run: the airport database is empty.
     /// </summary>
     internal async Task<(MarketPass? Pass, string? Problem)> RefreshAsync(CancellationToken ct = default)
     {
@@ -269,6 +270,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         if (geo.Usable.Count == 0)
             return (null, "The airport database is empty: rebuild it in Settings with the sim running.");
         var profiles = ClassProfiles.Build([.. (await TypesAsync(ct)).Values]);
+        _projectProfiles = profiles;
         var generator = WithStops(new CharterGenerator(_options, _economy, profiles, LoadNames(), new Random()), geo, profiles);
         using var _ = await _game.EnterAsync(ct);
         await using var save = await _saveFactory.CreateDbContextAsync(ct);
@@ -299,7 +301,10 @@ public sealed partial class CharterBoardService : ICharterBoardService
             }
         }
         await StampFirmsAsync(fresh, save, now, ct);
+        await ProjectsDueAsync(save, now, ct);
         await save.SaveChangesAsync(ct);
+        if (_accounts is { Enabled: true, Networks.Enabled: true } accounts)
+            await NetworksDayAsync(Regions(), accounts.Networks, accounts, now, ct);
         _logger.LogInformation("World market: {Jobs} jobs posted in {Regions} regions, {Expired} lapsed", fresh.Count, seeded, lapsed.Count);
         return (new MarketPass(Regions().Count, seeded, fresh.Count, lapsed.Count, open.Values.Sum(), 0), null);
     }
