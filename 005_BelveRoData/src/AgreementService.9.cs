@@ -42,8 +42,8 @@ public sealed partial class AgreementService : IAgreementService
             .Where(a => a.EndedUtc == null || a.EndedUtc >= keepFrom)
             .ToListAsync(ct);
 
-        // Drafts are filtered in memory after the query, so they are never projected.
-        var list = agreements.Where(a => a.Status != AgreementStatus.Offered).ToList();
+        // An offer is projected only when it is made to this company.
+        var list = agreements.Where(a => a.Status != AgreementStatus.Offered || a.OfferedToCompanyId == company.Id).ToList();
         var ids = list.Select(a => a.Id).ToList();
         var counts = await db.AgreementBids.IgnoreQueryFilters(["Company"]).AsNoTracking()
             .Where(b => ids.Contains(b.AgreementId))
