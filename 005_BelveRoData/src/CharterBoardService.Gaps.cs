@@ -259,8 +259,10 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
     /// <summary>
     /// One pass of the world market: open postings past their expiry lapse, each region with a
-    /// usable airport is topped up to its market target with fresh jobs, a firm's fresh jobs are
-    /// offered first to the company holding its travel agreement, and client projects move on;
+    /// usable airport is topped up to its market target, first from its clients' due agenda dates
+    /// (drawn ahead for clients whose agenda runs short) and then with generated jobs, a firm's
+    /// fresh jobs are offered first to the company holding its travel agreement, and client
+    /// projects move on;
     /// all saved at once, after which the firm networks have their day. The problem says why no
     /// pass could run: the airport database is empty.
     /// </summary>
@@ -285,14 +287,31 @@ public sealed partial class CharterBoardService : ICharterBoardService
             .ToDictionary(x => x.Key, x => x.Count);
         var fresh = new List<Trip>();
         var seeded = 0;
-        foreach (var region in Regions())
+        var regions = Regions();
+        var data = LoadClientData();
+        var institutions = data?.Institutions ?? [];
+        if (_clientLives is { AgendaOn: true } lives)
+            await EnsureAgendaAsync(save, await save.Clients.Where(c => c.RetiredUtc == null
+                    && (c.AgendaThroughUtc == null || c.AgendaThroughUtc < now.AddDays(lives.Agenda.TopUpBeforeDays))).ToListAsync(ct),
+                regions, institutions, data?.Teams ?? [], geo, generator, now, ct);
+        var loyal = (await save.ClientRelations.AsNoTracking().Where(r => !r.IsDormant)
+                .Select(r => new { r.ClientId, r.CompanyId, r.Loyalty }).ToListAsync(ct))
+            .GroupBy(r => r.ClientId)
+            .ToDictionary(g => g.Key, g => g.OrderByDescending(r => r.Loyalty).Select(r => (r.CompanyId, r.Loyalty)).First());
+        var busy = new HashSet<Guid>();
+        var random = new Random();
+        foreach (var region in regions)
         {
             var origins = RegionOrigins(region, geo);
             var short_ = WorldMarket.Target(region.Size, _options.Market, companies.GetValueOrDefault(region.Id)) - open.GetValueOrDefault(region.Id);
             if (origins.Count == 0 || short_ <= 0)
                 continue;
             seeded++;
-            foreach (var job in generator.Generate(short_, origins, geo.Curated, geo.RandomPool, now))
+            // The region's due client dates take their share of the shortfall first.
+            var dated = await StampAgendaAsync(region, regions, institutions, now, save, geo, generator, origins, busy,
+                null, loyal, short_, random, ct);
+            short_ -= dated.Count;
+            foreach (var job in dated.Concat(generator.Generate(Math.Max(0, short_), origins, geo.Curated, geo.RandomPool, now)))
             {
                 job.RegionId = region.Id;
                 job.PostedUtc = now;
