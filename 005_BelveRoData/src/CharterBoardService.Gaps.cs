@@ -261,8 +261,8 @@ public sealed partial class CharterBoardService : ICharterBoardService
     /// One pass of the world market: open postings past their expiry lapse, each region with a
     /// usable airport is topped up to its market target, first from its clients' due agenda dates
     /// (drawn ahead for clients whose agenda runs short) and then with generated jobs, a firm's
-    /// fresh jobs are offered first to the company holding its travel agreement, and client
-    /// projects move on;
+    /// fresh jobs are offered first to the company holding its travel agreement or the one its
+    /// founders called first, and client projects move on;
     /// all saved at once, after which the firm networks have their day. The problem says why no
     /// pass could run: the airport database is empty.
     /// </summary>
@@ -320,6 +320,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             }
         }
         await StampFirmsAsync(fresh, save, now, ct);
+        await OfferIfConfiguredAsync(fresh, now, save, ct);
         await ProjectsDueAsync(save, now, ct);
         await save.SaveChangesAsync(ct);
         if (_accounts is { Enabled: true, Networks.Enabled: true } accounts)
