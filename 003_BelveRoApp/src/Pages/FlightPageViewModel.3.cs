@@ -21,10 +21,8 @@ using Microsoft.Extensions.Logging;
 using Serilog;
 using BelveRo.App.Dialogs;
 using BelveRo.Core;
-using BelveRo.Core.Comfort;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
-using BelveRo.Core.Sim;
 using BelveRo.Core.Tracking;
 using BelveRo.Core.Trips;
 using BelveRo.Data;
@@ -204,7 +202,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
                     return null;
                 }
                 // The pattern is built from the sim's latest sample at the moment of starting.
-                _pattern = await PatternForAsync(checkride, _sim.LatestSample);
+                _pattern = await PlanCheckrideAsync(checkride, _sim.LatestSample);
                 _patternView = _pattern?.View;
                 // The recording name comes from the UTC start time, formatted yyyyMMdd-HHmmss with
                 // a Z suffix; a checkride without an aircraft gets Guid.Empty.

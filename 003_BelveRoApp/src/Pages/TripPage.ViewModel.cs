@@ -74,7 +74,7 @@ public sealed partial class TripPageViewModel
                 string.Create(CultureInfo.InvariantCulture, $"{row.Stand.RadiusM * 2:0} m"),
                 double.IsNaN(row.MetresToFbo)
                     ? "" : string.Create(CultureInfo.InvariantCulture, $"{row.MetresToFbo:N0} m from the FBO"),
-                state, Pickable: row.Free && !yours && (row.Fits || !anyFits), Chosen: yours));
+                state, CanPick: row.Free && !yours && (row.Fits || !anyFits), Chosen: yours));
         }
         // With no chosen stand, noSpan decides between asking for the sim flight and saying
         // nothing is free. Otherwise the title reads like "icao: B12, your pick, smaller than your
@@ -334,7 +334,7 @@ public sealed partial class TripPageViewModel
             // Reports for any other leg are ignored.
             if (Volatile.Read(ref _standWatch) is not { } watch || flight.LegId != watch.LegId)
                 return;
-            if (tracker.Phase == Core.Tracking.FlightPhase.Complete)
+            if (tracker.Phase == Core.Tracking.FlightPhase.Parked)
             {
                 // The flight is over and nothing else will look: say where the sim
                 // says we're parked, so the owner sees the job end somewhere.
