@@ -65,7 +65,7 @@ public sealed partial class OperatorService : IOperatorService
 
             // The news.
             var news = await db.NewsItems.IgnoreQueryFilters(["Company"]).AsNoTracking()
-                .Where(n => n.AtUtc >= since && n.Scope != nameof(NewsScope.Company)
+                .Where(n => n.AtUtc >= since && n.Scope != NewsScope.Company
                             && n.OperatorId == operatorId)
                 .OrderByDescending(n => n.AtUtc)
                 .Take(200)
@@ -92,7 +92,7 @@ public sealed partial class OperatorService : IOperatorService
                                + await db.Operators.AsNoTracking().CountAsync(o => o.Name == said, ct);
 
                 var historical = await db.NewsItems.IgnoreQueryFilters(["Company"]).AsNoTracking()
-                    .Where(n => n.AtUtc >= since && n.Scope != nameof(NewsScope.Company)
+                    .Where(n => n.AtUtc >= since && n.Scope != NewsScope.Company
                                 && n.OperatorId == null && n.Headline.StartsWith(said))
                     .OrderByDescending(n => n.AtUtc)
                     .Take(200)

@@ -37,7 +37,7 @@ public sealed partial class OperatorService : IOperatorService
 		// than fifty lines may survive for a name.
 		foreach (var name in names.Distinct(StringComparer.Ordinal))
 			lines.AddRange((await db.NewsItems.AsNoTracking().IgnoreQueryFilters(["Company"])
-				.Where(n => n.AtUtc >= since && n.Scope == nameof(NewsScope.Company) && n.CompanyId == companyId
+				.Where(n => n.AtUtc >= since && n.Scope == NewsScope.Company && n.CompanyId == companyId
 					&& n.Headline.Contains(name))
 				.OrderByDescending(n => n.AtUtc).Take(50)
 				.ToListAsync(ct)).Where(n => OperatorPages.Names(n.Headline, name)));
