@@ -28,12 +28,6 @@ public sealed partial class CabinService : ICabinService
     static readonly IReadOnlyList<string> Off = new[] { "This isn't open yet." };
 
     /// <summary>
-    /// The Enabled switch here gates every scoring entry point, and the options are also passed to
-    /// every scoring call.
-    /// </summary>
-    readonly CabinOptions options;
-
-    /// <summary>
     /// The trip must have a CompanyId, because reading Value on a null nullable throws.
     /// </summary>
     static void Line(SaveDbContext db, Trip trip, FlightLog log, LedgerCategory category,
