@@ -109,7 +109,7 @@ public sealed partial class OperatorService : IOperatorService
                         && (l.Status == LegStatus.Pending || l.Status == LegStatus.Dispatched)
                         && !sandboxes.Contains(l.CompanyId))
             .Join(ctx.Trips.IgnoreQueryFilters(["Company"])
-                    .Where(t => (t.Status == TripStatus.Booked || t.Status == TripStatus.Booked)
+                    .Where(t => (t.Status == TripStatus.Booked || t.Status == TripStatus.Accepted)
                              && t.DepartureWindowStartUtc < through),
                 l => l.TripId, t => t.Id,
                 (l, t) => new
