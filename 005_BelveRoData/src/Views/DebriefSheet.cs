@@ -2,8 +2,9 @@
  * Holds one flight's debrief as ready-made text, tone words and chips, which the view reads
  * without doing any further formatting. The required properties must be set when the record is
  * built. The comfort, request, squawk, welcome and while-you-flew parts can be left out and then
- * stay empty or muted. Static helpers turn domain values into chips and strings with a tone of
- * Good, Warn, Bad or Muted, and Shareable decides which flights may leave the ledger.
+ * stay empty or muted. Of builds the sheet from a flight's debrief; static helpers turn domain
+ * values into chips and strings with a tone of Good, Warn, Bad or Muted, and Shareable decides
+ * which flights may leave the ledger.
  */
 using BelveRo.Core.Domain;
 using BelveRo.Core.News;
