@@ -1,0 +1,65 @@
+/*
+ * The world market's pass over the board. Open market jobs past their expiry lapse; then each
+ * region's board is topped up toward its target (WorldMarket.Target) with charters the generator
+ * draws from the region's airports, the curated destinations and the random pool. Everything is
+ * saved in one go, and the pass says what it did, or why the board had nothing to work from.
+ */
+using Microsoft.EntityFrameworkCore;
+using BelveRo.Core.Charters;
+using BelveRo.Core.Domain;
+using BelveRo.Core.Market;
+
+namespace BelveRo.Data;
+
+public sealed partial class CharterBoardService : ICharterBoardService
+{
+    /// <summary>
+    /// One market pass: lapses the expired open jobs, then posts new ones in every region short of
+    /// its target. Problem is set, and nothing is posted, when there are no regions, no priced
+    /// aircraft types or no usable airports.
+    /// </summary>
+    internal async Task<(MarketPass Pass, string? Problem)> RefreshAsync(CancellationToken ct = default)
+    {
+        using var turn = await _game.EnterAsync(ct);
+        await _gate.WaitAsync(ct);
+        try
+        {
+            var now = _time.GetUtcNow().UtcDateTime;
+            await using var save = await _saveFactory.CreateDbContextAsync(ct);
+            var expired = await save.Trips
+                .Where(t => t.Status == TripStatus.Open && t.CompanyId == null && t.ExpiresUtc <= now)
+                .ExecuteUpdateAsync(s => s.SetProperty(t => t.Status, TripStatus.Expired), ct);
+            var regions = Regions();
+            var geo = await GeoAsync(ct);
+            var profiles = ClassProfiles.Build(await save.AircraftTypes.AsNoTracking().ToListAsync(ct));
+            if (regions.Count == 0 || profiles.Count == 0 || geo.Usable.Count == 0)
+                return (new MarketPass(regions.Count, 0, 0, expired, 0, 0),
+                    "The market has no regions, priced aircraft types or airports to post from.");
+            var generator = WithStops(new CharterGenerator(_options, _economy, profiles, LoadNames(), Random.Shared), geo, profiles);
+            var open = (await save.Trips.AsNoTracking()
+                    .Where(t => t.Status == TripStatus.Open && t.CompanyId == null && t.RegionId != null)
+                    .Select(t => t.RegionId!).ToListAsync(ct))
+                .GroupBy(r => r).ToDictionary(g => g.Key, g => g.Count());
+            var posted = 0;
+            foreach (var region in regions)
+            {
+                var origins = region.Airports.Select(icao => geo.Airports.GetValueOrDefault(icao)).OfType<Airport>()
+                    .Select(a => new OriginAirport(a.Icao, a.Name, a.Latitude, a.Longitude)).ToList();
+                var wanted = WorldMarket.Target(region.Size, _options.Market) - open.GetValueOrDefault(region.Id);
+                if (origins.Count == 0 || wanted <= 0) continue;
+                foreach (var job in generator.Generate(wanted, origins, geo.Curated, geo.RandomPool, now))
+                {
+                    job.RegionId = region.Id;
+                    save.Trips.Add(job);
+                    posted++;
+                }
+            }
+            await save.SaveChangesAsync(ct);
+            return (new MarketPass(regions.Count, 0, posted, expired, 0, 0), null);
+        }
+        finally
+        {
+            _gate.Release();
+        }
+    }
+}
