@@ -118,7 +118,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
         {
             var pos = new GeoPoint(me.Lat, me.Lon);
             view = EarthView.Around(pos, around.X + around.Width / 2, around.Y + around.Height / 2, 3).With(null,
-                new[] { new EarthPin(pos, EarthPinKind.Aircraft, null, $"Your aircraft at {me.At}", 0) });
+                new[] { new EarthPin(pos, EarthPinKind.Aircraft, null, $"Your aircraft at {me.Icao}", 0) });
         }
         // Remembered for the next call's camera check; when the camera was kept, the old frame is
         // stored again rather than the current one.

@@ -20,7 +20,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     {
         // Only a change to the host's Rules property triggers Ruled; other property changes are
         // ignored.
-        if (e.PropertyName == nameof(ISimulationPageHost.Rules)) Ruled();
+        if (e.PropertyName == "Rules") Ruled();
     }
 
     /// <summary>

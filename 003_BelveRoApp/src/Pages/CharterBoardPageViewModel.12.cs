@@ -39,7 +39,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
             if (!j.IsFreelance)
             {
                 AircraftType type = jet?.Type;
-                c = ((type != null) ? CharterEligibility.Evaluate(j, type, htr.htl._options, htr.htl._economy.UpgradeBonus.MaxPercent, tail, htr.htl._cabinOptions) : null);
+                c = ((type != null) ? CharterEligibility.Evaluate(j, type, owner._options, owner._economy.UpgradeBonus.MaxPercent, tail, owner._cabinOptions) : null);
                 // The distance to the jet goes through NoteNowOnly, so it blocks booking now but
                 // is skipped when FirstBlocker picks the reason shown for the row.
                 if (c != null && pilotFromJet.HasValue && pilotFromJet.GetValueOrDefault() is double d && d > reach)
@@ -75,8 +75,8 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
                 {
                     return null;
                 }
-                c = CharterEligibility.Evaluate(j, value2, htr.htl._options, htr.htl._economy.UpgradeBonus.MaxPercent);
-                AircraftRatingInfo value3 = htr.htl._infos?.GetValueOrDefault(value2.JetCardName);
+                c = CharterEligibility.Evaluate(j, value2, owner._options, owner._economy.UpgradeBonus.MaxPercent);
+                AircraftRatingInfo value3 = owner._infos?.GetValueOrDefault(value2.JetCardName);
                 // Sandbox pilots skip the rating check, and so do types with no rating info.
                 if (!pilot.IsSandbox && value3 != null && !RatingRules.CanFly(pilot.Held, value3))
                 {
@@ -98,7 +98,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
             // Freelance jobs use the pilot hire floor below instead.
             if (!pilot.IsSandbox && !j.IsFreelance && c != null)
             {
-                double num = ReputationRules.Required(j, htr.htl._repOptions);
+                double num = ReputationRules.Required(j, owner._repOptions);
                 if (num > rep.Groups[j.ClientGroup])
                 {
                     c = c with
@@ -107,11 +107,11 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
                     };
                 }
             }
-            if (!pilot.IsSandbox && j.IsFreelance && c != null && rep.Pilot < htr.htl._repOptions.PilotHireFloor)
+            if (!pilot.IsSandbox && j.IsFreelance && c != null && rep.Pilot < owner._repOptions.PilotHireFloor)
             {
                 c = c with
                 {
-                    Blockers = c.Blockers.Append($"Operators won't hire you below {htr.htl._repOptions.PilotHireFloor:0} pilot reputation").ToList()
+                    Blockers = c.Blockers.Append($"Operators won't hire you below {owner._repOptions.PilotHireFloor:0} pilot reputation").ToList()
                 };
             }
             // A taken trip replaces every earlier blocker with the single booking line.
@@ -139,7 +139,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
             // Tries the first non-now-only blocker first. If there is none, a non-freelance trip
             // with no fit gets the no-aircraft message. Otherwise, including a fit with only
             // now-only or no blockers, it falls back to TripRules.BookBlocker.
-            return x.Item2?.Blockers.FirstOrDefault((string b) => !nowOnly.Contains(b)) ?? ((x.Item2 == null && !x.Item1.IsFreelance) ? "You have no aircraft for this job." : null) ?? TripRules.BookBlocker(x.Item1, at, htr.htl._options.Bookings);
+            return x.Item2?.Blockers.FirstOrDefault((string b) => !nowOnly.Contains(b)) ?? ((x.Item2 == null && !x.Item1.IsFreelance) ? "You have no aircraft for this job." : null) ?? TripRules.BookBlocker(x.Item1, at, owner._options.Bookings);
         }
 
         internal bool IsLasting(string b)

@@ -397,7 +397,10 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     }
 
     /// <summary>The ways of lining the trips up, one label per sort key.</summary>
-    public static IReadOnlyList<string> SortChoices { get; }
+    public static IReadOnlyList<string> SortChoices { get; } = ["Soonest first", "Best paid", "Best per hour", "Nearest first"];
+
+    /// <summary>The list's title for the chosen sort.</summary>
+    public string SortTitle => SortChoice;
 
     /// <summary>The chosen sort as its label; SortChoices and SortKeys line up by index.</summary>
     public string SortChoice

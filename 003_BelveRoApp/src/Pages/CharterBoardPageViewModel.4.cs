@@ -44,8 +44,6 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
         var calls = 0;
         // Each read the pass makes is counted for the log line.
         Task<T> Counted<T>(Task<T> read) { calls++; return read; }
-        // How long after one stage the next was seen; -1 when either never happened.
-        static long Later(long from, long to) => from < 0 || to < 0 ? -1 : to - from;
         // The view is captured once, so the list request and the log line name the same view even
         // if ListView changes during the load.
         var view = ListView;
@@ -156,6 +154,13 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
             var reach = _options.NearbyOriginMaxNm;
             var nowOnly = new HashSet<string>(StringComparer.Ordinal);
             var all = new List<(Trip Job, CharterFit? Fit)>(jobs.Count);
+            var fitting = new oq
+            {
+                owner = this, away = _away, reach = reach, jet = jet, pilotFromJet = pilotFromJet, tail = tail,
+                bags = _bags, types = _types ?? new Dictionary<string, AircraftType>(), pilot = pilot!, rep = rep!,
+                nowOnly = nowOnly, at = AppClock.UtcNow,
+            };
+            CharterFit? Fit(Trip j) => fitting.EvaluateFit(j);
             foreach (var job in jobs)
             {
                 var fit = Fit(job);
@@ -182,7 +187,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
             _all = all;
             // One timestamp serves every row, so all book verdicts are judged at the same moment.
             var at = AppClock.UtcNow;
-            _bookBlockers = all.ToDictionary(x => x.Job.Id, x => BookVerdict(x.Job, x.Fit, _rows, at, 0));
+            _bookBlockers = all.ToDictionary(x => x.Job.Id, x => fitting.FirstBlocker((x.Job, x.Fit!)));
             _pricing = pricing;
             // The distinct freelance operator types, sorted ordinally, supply the filter's type
             // choices.
@@ -283,7 +288,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
             // The map stage is reported only for a loaded pass and is -1 otherwise; a null view is
             // logged as "near me".
             _logger.Log(outcome is "loaded" or "failed" || ms >= 2000 ? LogLevel.Information : LogLevel.Debug, "Charter board {Outcome} in {Ms} ms with {Calls} calls ({Jobs} jobs, view {View}): the reads {Reads} ms, taken up {ReadsLate} ms later; the jobs checked {Checked} ms; the list shown {Shown} ms; the second reads {More} ms, taken up {MoreLate} ms later; the map and the earth {Map} ms",
-                outcome, ms, calls, jobCount, view ?? "near me", readsAt, Later(readsAt, readsSeen), Later(readsSeen, checkedAt), Later(checkedAt, shownAt), Later(shownAt, moreAt), Later(moreAt, moreSeen), outcome == "loaded" ? Later(moreSeen, ms) : -1L);
+                outcome, ms, calls, jobCount, view ?? "near me", readsAt, LegGapSeconds(readsAt, readsSeen), LegGapSeconds(readsSeen, checkedAt), LegGapSeconds(checkedAt, shownAt), LegGapSeconds(shownAt, moreAt), LegGapSeconds(moreAt, moreSeen), outcome == "loaded" ? LegGapSeconds(moreSeen, ms) : -1L);
         }
     }
 }

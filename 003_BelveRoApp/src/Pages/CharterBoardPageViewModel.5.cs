@@ -211,11 +211,11 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
             {
                 // For example, Paid 8,000 and a dead run of 9,500 gives net −1,500: the minus sign
                 // is written out, Usd formats the 1,500, and `NetIsLoss` is set.
-                var net = Paid((j, fit)) - deadhead.Money;
+                var net = Paid((j, fit)) - deadhead.Cost;
                 row = row with
                 {
                     GettingThere = $"{j.RepositionNm:N0} nm empty from {from}, about {deadhead.Hours:0.0} h",
-                    GettingThereCost = $"−{Usd(deadhead.Money)}",
+                    GettingThereCost = $"−{Usd(deadhead.Cost)}",
                     Net = (net < 0 ? "−" : "") + Usd(Math.Abs(net)),
                     NetIsLoss = net < 0,
                 };

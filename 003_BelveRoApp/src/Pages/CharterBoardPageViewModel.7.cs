@@ -95,10 +95,10 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     /// <summary>The label for what ties a job to its date, or null when nothing does.</summary>
     internal static string? DatedMark(Trip j) => j.DatedBy switch
     {
-        DateTie.Knot when j.ReturnOfTripId is not null => j.EventName is { } e ? $"Home from {e}" : "Home from an event",
-        DateTie.Knot => j.EventName is { } e ? $"For {e}" : "For an event",
-        DateTie.Bow => j.EventName is { } e ? $"Tender: {e}" : "A tender",
-        DateTie.Crew => "A contract's flight",
+        DateTie.Event when j.ReturnOfTripId is not null => j.EventName is { } e ? $"Home from {e}" : "Home from an event",
+        DateTie.Event => j.EventName is { } e ? $"For {e}" : "For an event",
+        DateTie.Tender => j.EventName is { } e ? $"Tender: {e}" : "A tender",
+        DateTie.Contract => "A contract's flight",
         DateTie.Weather => j.WeatherCause is { } w ? $"Weather: {w}" : $"Weather at {j.OriginIcao}",
         DateTie.ClientReturn => "The client's own date for the way back",
         DateTie.EmptyLeg => "An owner's empty leg, on their date",
@@ -132,7 +132,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     {
         // The towns along the picked job's route, and the codes they came from.
         if (SelectedJob is not { } row
-            || _all.FirstOrDefault(x => x.Trip.Id == row.Id).Trip is not { } job)
+            || _all.FirstOrDefault(x => x.Job.Id == row.Id).Job is not { } job)
         {
             // With nothing picked, or no trip matching the picked id, both lists are emptied so
             // the previous job's towns do not linger.

@@ -30,7 +30,11 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
 
         // Grouping keeps the first trip for each id, so a duplicated id in _all cannot make
         // ToDictionary throw.
-        var byId = _all.GroupBy(x => x.Trip.Id).ToDictionary(g => g.Key, g => g.First().Trip);
+        var byId = _all.GroupBy(x => x.Job.Id).ToDictionary(g => g.Key, g => g.First().Job);
+        // Where an airport lies and its short name, from what the board has read.
+        var map = new BoardMapScope { owner = this, byId = byId, kept = AirportFilter! };
+        GeoPoint? Geo(string icao) => map.PositionOf(icao);
+        string Short(string icao) => map.ShortName(icao);
 
         // Holds only the selected job's origin, compared case-insensitively; it is null when
         // nothing is selected or the selected id is not in _all.
@@ -122,7 +126,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
         if (_jetAt is { } jet)
         {
             // The aircraft pin is added only while the Fleet layer is off.
-            if (!LayersShown.HasFlag(EarthLayer.Fleet))
+            if (!LayersShown.HasFlag(Controls.EarthLayer.Fleet))
                 pins.Add(new EarthPin(new GeoPoint(jet.Lat, jet.Lon), EarthPinKind.Aircraft, null, "Your aircraft at " + jet.Icao));
         }
         // A found pin is skipped when it is the same airport as the kept marker; with no marker
@@ -156,18 +160,24 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
             if (id.StartsWith("job:", StringComparison.Ordinal) && Guid.TryParse(id[4..], out var jobId))
                 SelectedJobId = jobId;
             else
-                PickRegion(id);
+                PickOnMap(id);
             return true;
         }
         //  Open ground picks the nearest region; an adding click adds it to those chosen.
         var region = RegionAt(_earthPicks, click.At.Lat, click.At.Lon, _options.NearbyOriginMaxNm);
         // Open ground with no region in reach changes nothing, but the click still counts as
         // handled.
-        if (region is not null) PickRegion(click.Add ? AddRegionPrefix + region.Id : region.Id);
+        if (region is not null) PickOnMap(click.Add ? AddRegionPrefix + region.Id : region.Id);
         return true;
     }
 
-    public static IReadOnlyList<string> SizeChoices { get; }
+    public static IReadOnlyList<string> SizeChoices { get; } = [AnySize, .. Enum.GetValues<AircraftClass>().Select(CategoryName)];
+
+    /// <summary>A size category's name: the class's display name.</summary>
+    private static string CategoryName(AircraftClass cls) => ClassProfiles.DisplayName(cls);
+
+    /// <summary>The airport code of an airport pin's id ("airport:" and the code), else null.</summary>
+    private static string? PickedAirport(string id) => id.StartsWith("airport:", StringComparison.Ordinal) ? id["airport:".Length..] : null;
 
     /// <summary>
     /// A name that matches no category gives null, which InSizes treats as an open bound.

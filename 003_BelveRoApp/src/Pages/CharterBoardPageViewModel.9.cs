@@ -208,7 +208,7 @@ public sealed partial class CharterBoardPageViewModel
     private async Task RefreshRhythmLineAsync(IReadOnlyList<MapRegionPick> picks)
     {
         IReadOnlyList<string> chosen = [.. ChosenRegions.Select(r => r.Id)];
-        var regionId = RegionInView(chosen, View.Id, _jetAt is { } at ? (at.Latitude, at.Longitude) : null,
+        var regionId = RegionInView(chosen, View.Id, _jetAt is { } at ? (at.Lat, at.Lon) : null,
             picks, _options.NearbyOriginMaxNm);
         if (regionId is null)
         {
@@ -341,13 +341,13 @@ public sealed partial class CharterBoardPageViewModel
         var names = await _board.NamesAsync([code]);
         var name = names.GetValueOrDefault(code) ?? "";
         // The market of the airport, when one is within reach.
-        var region = RegionAt(await RegionPicksAsync(), spot.Latitude, spot.Longitude, _options.NearbyOriginMaxNm);
+        var region = RegionAt(await RegionPicksAsync(), spot.Lat, spot.Lon, _options.NearbyOriginMaxNm);
         // FoundRegion is set only when RegionList holds a choice with the pick's id.
         FoundRegion = region is null ? null : RegionList.FirstOrDefault(r => r.Id == region.Id);
         // This gives, for example, "KTEB Teterboro · in the North market". Trim drops the trailing
         // space when the name is empty.
         FoundText = $"{code} {name}".Trim() + (region is null ? " · no market region within reach" : $" · in the {region.Name} market");
-        _found = (code, new GeoPoint(spot.Latitude, spot.Longitude));
+        _found = (code, new GeoPoint(spot.Lat, spot.Lon));
         // ShowEarth runs after _found is set, so the map shows the new point.
         ShowEarth();
         return true;

@@ -100,11 +100,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     /// <summary>What the type chips toggle reads as.</summary>
     [ObservableProperty] private string _typeLabel;
     private IReadOnlySet<TripType> _typesOn = new HashSet<TripType>();
-    private static readonly string[] SortKeys =
-    [
-        SortCoded, SortPay, SortPerHour, SortProfit, SortMargin, SortLongest, SortShortest, SortDistance, SortDistanceReverse,
-        SortPop,
-    ];
+    private static readonly string[] SortKeys = ["Soonest", "Price", "PerHour", "Nearest"];
 
     /// <summary>Whether the filter bar is open - which its tap does.</summary>
     [ObservableProperty] private bool _barOpen;
@@ -128,7 +124,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     private readonly Dictionary<string, (double Row, double Bottom)> _bookedAt;
     private readonly Dictionary<string, string> _bookedNames;
     private int _bookedSeq;
-    private (string Id, string Name, EarthGround Ground, EarthView View)? _bookedFramed;
+    private (string Key, string Ground, EarthGround Frame, EarthView? View)? _bookedFramed;
     private const double TimelineChrome = 330;
     private const double BoardTop = 125;
     private const double ListRight = 760;
@@ -214,7 +210,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     private bool _openRegionAdded;
     private string? _lastMode;
     private static readonly BoardRegionChoice AnywhereChoice =
-        new(RegionValue.Anywhere, "Anywhere");
+        new("@past-anywhere", "Anywhere");
 
     /// <summary>The jobs whose type reads as typed, or Any.</summary>
     [ObservableProperty] private string _typeFilter;
@@ -286,8 +282,8 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     private (List<EarthPin> Pins, List<EarthArea> Areas) _earthLayer = ([], []);
     private IReadOnlyList<MapRegionPick> _earthPicks = [];
 
-    private (string Code, GeoPoint Point)? _found;
-    private (string Code, GeoPoint Point)? _keptAt;
+    private (string Icao, GeoPoint At)? _found;
+    private (string Icao, GeoPoint At)? _keptAt;
 
     /// <summary>The size rule within the filter bar: Any size, or a band drawn
     /// by Minimum and Maximum.</summary>
@@ -314,7 +310,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     private ICrewFlightService? _crewFlights;
     private IHomeBaseService _homeBases;
     [ObservableProperty] private string? _rhythmLine;
-    private (string Sentence, DateTime When, string Tip)? _rhythm;
+    private (string Region, DateTime ReadAt, string Line)? _rhythm;
     private static readonly TimeSpan RhythmKeep = TimeSpan.FromMinutes(2);
     private IReadOnlyList<MapRegionPick> _regionPicks = [];
     [ObservableProperty] private string? _findText;
