@@ -479,8 +479,8 @@ public sealed partial class GlassFrame : FrameworkElement
     private DispatcherTimer? _gpuSlow;
     private DispatcherTimer? _gpuRetry;
     private DispatcherTimer? _gpuHeldPoll;
-    private (IReadOnlyList<EarthLeg> Traces, IReadOnlyList<EarthArea> Fills, bool Night,
-        SegmentData[] Segments, FillData[] Drawn)? _linesKept;
+    private (IReadOnlyList<EarthLeg> Legs, IReadOnlyList<EarthArea> Areas, bool Night,
+        SegmentData[] Data, FillData[] Fills)? _linesKept;
     private bool _linesChanged;
     private bool _holdSaid;
 
@@ -504,8 +504,8 @@ public sealed partial class GlassFrame : FrameworkElement
     private EarthView? _drawn;
     private Size _drawnSize;
     private double _drawnDpi;
-    private (EarthView To, long FromTick)? _gpuGlide;
-    private (IReadOnlyList<EarthLeg> Traces, IReadOnlyList<EarthArea> Fills, bool Night)? _segmentsFor;
+    private (EarthView From, long At)? _gpuGlide;
+    private (IReadOnlyList<EarthLeg> Legs, IReadOnlyList<EarthArea> Areas, bool Night)? _segmentsFor;
     private long _lastTick;
     private bool _quietSkipped;
     private const double CameraGlideSeconds = 0.55;
@@ -526,7 +526,7 @@ public sealed partial class GlassFrame : FrameworkElement
     private TimeSpan _holdRenderingTime;
     private int _linesFailures;
     private long _linesRetryAt;
-    private (IReadOnlyList<EarthLeg> Traces, IReadOnlyList<EarthArea> Fills, bool Night)? _linesFailedFor;
+    private (IReadOnlyList<EarthLeg> Legs, IReadOnlyList<EarthArea> Areas, bool Night)? _linesFailedFor;
     private DispatcherTimer? _linesRetry;
     private DispatcherTimer? _quietRelease;
     private DispatcherTimer? _dataRelease;
@@ -571,9 +571,9 @@ public sealed partial class GlassFrame : FrameworkElement
     private const double CostLimitMs = 6;
     private long _movedChecked;
 
-    private static (bool Ground, bool Cities, bool ShapesReady, bool LooksReady) _detail;
-    private (bool Ground, bool Cities)? _detailForTest;
-    private (bool Ground, bool Cities)? _groundForTest;
+    private static (bool Borders, bool Cities, bool Urban, bool Roads) _detail;
+    private (bool Borders, bool Cities)? _detailForTest;
+    private (bool Urban, bool Roads)? _groundForTest;
     private (EarthView View, Size Size, bool Night, double Dpi)? _citiesWanted;
     private DispatcherTimer? _citiesSoon;
     private int _citiesTicket;
