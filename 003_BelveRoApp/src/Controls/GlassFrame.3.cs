@@ -93,7 +93,7 @@ public sealed partial class GlassFrame : FrameworkElement
                 // nothing moves, there is nothing new. The frame stops wanting, and Tick receives
                 // null.
                 if (still && _drawn is { } drawn
-                    && Earth.SameCamera(drawn, target) && _drawnSize == RenderSize
+                    && BelveRo.App.Controls.Earth.SameCamera(drawn, target) && _drawnSize == RenderSize
                     && Math.Abs(_drawnDpi - dpi) < 1e-6 && !moving
                     && Same(drawn.Pins, target.Pins) && Same(drawn.Labels, target.Labels))
                 { target = null; _gpuWanted = false; }
@@ -101,7 +101,7 @@ public sealed partial class GlassFrame : FrameworkElement
             // The card already shows this camera at this size and dpi, so only the marks may need
             // moving.
             if (slow && target is not null
-                && gpu.ShownView is { } showing && Earth.SameCamera(showing, target)
+                && gpu.ShownView is { } showing && BelveRo.App.Controls.Earth.SameCamera(showing, target)
                 && _drawnSize == RenderSize && Math.Abs(_drawnDpi - dpi) < 1e-6)
             {
                 // The card is redrawn only when the view isn't still and LowRedrawEvery has passed
@@ -139,7 +139,7 @@ public sealed partial class GlassFrame : FrameworkElement
             if (target is not null)
                 gpu.Traffic(target.Pins, dark);
             var tick = gpu.Tick(target, RenderSize, dpi,
-                warm, Earth.Subsolar(AppClock.UtcNow), mirrorWarm,
+                warm, BelveRo.App.Controls.Earth.Subsolar(AppClock.UtcNow), mirrorWarm,
                 BordersHere, (mirrorDark, (float)sunline), UrbanHere, RoadsHere);
             // By the log messages, HeldFor above zero means WPF is holding the card's images.
             // GlobeHolds.Judge weighs how long, how many frames were counted and the longest gap.

@@ -220,7 +220,7 @@ public sealed partial class GlassFrame
 		}
 		// The request is skipped only when night, size, DPI (within 1e-6) and camera all match,
 		// and the labels are the same list or equal element by element.
-		if(_citiesWanted is { } asked && asked.Night == night && asked.Size == RenderSize && Math.Abs(asked.Dpi - Dpi) < 1e-6 && Earth.SameCamera(asked.View, view))
+		if(_citiesWanted is { } asked && asked.Night == night && asked.Size == RenderSize && Math.Abs(asked.Dpi - Dpi) < 1e-6 && BelveRo.App.Controls.Earth.SameCamera(asked.View, view))
 		{
 			if(ReferenceEquals(asked.View.Labels, view.Labels) || asked.View.Labels.SequenceEqual(view.Labels)) return;
 		}
@@ -256,8 +256,8 @@ public sealed partial class GlassFrame
 		var ticket = ++_citiesTicket;
 		var (view, size, night, dpi) = wanted;
 		// The sun's point is passed only under the sun look; otherwise it is null.
-		var sun = LookShown == SunLookName ? (GeoPoint?)Earth.Subsolar(AppClock.UtcNow) : null;
-		Task.Run(() => Earth.CityMarks(view, size, keepClear, night, dpi, sun)).ContinueWith(made =>
+		var sun = LookShown == SunLookName ? (GeoPoint?)BelveRo.App.Controls.Earth.Subsolar(AppClock.UtcNow) : null;
+		Task.Run(() => BelveRo.App.Controls.Earth.CityMarks(view, size, keepClear, night, dpi, sun)).ContinueWith(made =>
 		{
 			// A failed layout is logged and leaves the layer's current marks in place.
 			if(made.IsFaulted) { GpuLog.Warning(made.Exception?.InnerException, "The earth's cities couldn't be laid out"); return; }
