@@ -11,7 +11,7 @@ namespace BelveRo.App.Controls;
 
 /// Where the camera stands over the ground, and what is drawn under it. A pure value: the caller
 /// feeds it a place and a reach, the renderer draws it.
-public sealed record EarthView(
+public sealed partial record EarthView(
     GeoPoint Camera,
     double Altitude,
     GeoPoint Target,

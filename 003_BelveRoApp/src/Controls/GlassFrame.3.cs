@@ -510,7 +510,7 @@ public sealed partial class GlassFrame : FrameworkElement
                 var stillWorking = AppPresence.SimRunning || AppPresence.FlightActive;
                 if (AppPresence.Level == PresenceLevel.Quiet)
                     GpuRelease(stillWorking ? "the window was hidden beside the sim" : "the window was hidden a minute",
-                        letGoAfter: !stillWorking);
+                        keepDevices: stillWorking);
             }, Dispatcher);
             // Stopping before setting Interval and starting again restarts the countdown from now.
             _quietRelease.Stop();
@@ -524,7 +524,7 @@ public sealed partial class GlassFrame : FrameworkElement
         if (!AppPresence.SimRunning && _devices is { Renderer.Reduced: true })
         {
             if (_gpu is not null)
-                GpuRelease("the sim closed: the earth's ground at its full size again", letGoAfter: false);
+                GpuRelease("the sim closed: the earth's ground at its full size again");
             else
                 GpuLetDevicesGo();
             if (_shown is not null) Paint(PaintFor.Again);
@@ -589,7 +589,7 @@ public sealed partial class GlassFrame : FrameworkElement
 
             _making = null;
             if (!made.IsCompletedSuccessfully)
-            { GpuFailed(made.Exception?.InnerException ?? made.Exception ?? new InvalidOperationException("The card's devices weren't made"), "made"); return; }
+            { GpuFailed(made.Exception?.InnerException ?? (Exception?)made.Exception ?? new InvalidOperationException("The card's devices weren't made"), "made"); return; }
             _devices = made.Result;
             _devicesMadeAt = Stopwatch.GetTimestamp();
             _devicesFrames = 0;

@@ -293,7 +293,7 @@ public sealed partial class GlassFrame
 			if(element is ButtonBase or TextBoxBase or PasswordBox or Selector or ListBoxItem
 				or System.Windows.Controls.Primitives.ScrollBar or System.Windows.Controls.Primitives.Thumb
 				or System.Windows.Controls.Primitives.RangeBase or MenuItem or TreeViewItem
-				or TextBlock or Image or Shape or System.Windows.Documents.Hyperlink or Label or ToolTip
+				or TextBlock or Image or Shape or System.Windows.Documents.Hyperlink or System.Windows.Controls.Label or System.Windows.Controls.ToolTip
 				or System.Windows.Controls.Primitives.Popup) return false;
 			if(element is UIElement typed)
 			{
