@@ -28,7 +28,7 @@ public sealed partial class TripService : ITripService
     /// apply (not cancellable, no company, leaving by then, a must-go date, or a crew already away),
     /// else settled through CancelAsync. True when the trip was called off; saves either way.
     /// </summary>
-    internal async Task<bool> RecordClientCancelAsync(Guid tripId, CancellationToken ct = default)
+    internal async Task<bool> CancelDueAsync(Guid tripId, CancellationToken ct = default)
     {
         if (_cancelRules is not { Enabled: true }) return false;
         await using var db = await _saves.CreateDbContextAsync(ct);
