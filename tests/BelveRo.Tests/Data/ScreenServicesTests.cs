@@ -41,7 +41,11 @@ public sealed class ScreenServicesTests : IAsyncLifetime
     public void EverySeamServiceResolves()
     {
         foreach (var (contract, implementation) in GameServices.Seam)
-            Assert.IsAssignableFrom(contract, Assert.IsType(implementation, Services.GetRequiredService(contract)));
+        {
+            var service = Services.GetRequiredService(contract);
+            Assert.IsType(implementation, service);
+            Assert.IsAssignableFrom(contract, service);
+        }
     }
 
     [Fact]
