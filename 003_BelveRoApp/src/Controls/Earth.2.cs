@@ -287,7 +287,7 @@ public static partial class Earth
             if (cam.Visible(p)) any = true;
             // The rim point is turned back into latitude and longitude in degrees and projected
             // even when hidden, so the ring stays closed.
-            pts.Add(cam.OnOrBeforeOrFar(new(Math.Asin(Math.Clamp(p.Z, -1, 1)) / Rad, Math.Atan2(p.Y, p.X) / Rad)));
+            pts.Add(cam.OnOrBeforeOrFar(new GeoPoint(Math.Asin(Math.Clamp(p.Z, -1, 1)) / Rad, Math.Atan2(p.Y, p.X) / Rad)));
         }
 
         // No rim point is visible: the cap either holds the whole view or lies behind the globe.

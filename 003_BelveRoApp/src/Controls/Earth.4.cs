@@ -379,7 +379,7 @@ public static partial class Earth
 
         if (label.Code.Length > 0) definings.Add((Text(label.Code,
 
-            Sans(FontWeights.SemiBold), TwilightDeg, gold, dpiScale, 0.06), 0, false));
+            Sans(FontWeights.SemiBold), CodeSize, gold, dpiScale, 0.06), 0, false));
 
         // With a code row above it, the name moves up by 2 px so the two rows sit tighter.
         definings.Add((Text(label.Name, Serif(), 26, ink, dpiScale), label.Code.Length > 0 ? -2 : 0, true));

@@ -292,7 +292,7 @@ public static partial class Earth
     /// <summary>The parts of one ring's stroke inside the clip box, one figure per visible run; null
     /// when nothing of it is visible. <paramref name="period"/> is the dash pattern's length, so the
     /// dashes keep their phase across the parts culled away; 0 for a solid stroke.</summary>
-    internal static StreamGeometry Cut(IReadOnlyList<Point> pts, Rect box, double period)
+    internal static StreamGeometry? Cut(IReadOnlyList<Point> pts, Rect box, double period = 0)
     {
         // A single point has no segment to stroke, so it yields null like an invisible ring.
         if (pts.Count < 2) return null;
@@ -305,7 +305,7 @@ public static partial class Earth
     }
 
     private static bool Cut(StreamGeometryContext ctx, IReadOnlyList<Point> pts, Rect box,
-        double period, bool smooth)
+        double period, bool smooth = true)
     {
         // Each run of the ring inside the box becomes one figure.
         bool any = false;

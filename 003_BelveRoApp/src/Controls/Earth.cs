@@ -275,7 +275,7 @@ public static partial class Earth
                 // A label's block starts as a 20 by 16 box left of its point and grows to cover
                 // each laid-out line, padded 4 px on each side.
                 var block = new Rect(lp.X - 20, lp.Y - 8, 20, 16);
-                foreach (var (line, at, _) in Layout(l, lp, Brushes.Black, Brushes.Black, Brushes.Black))
+                foreach (var (line, at, _) in Layout(l, lp, Brushes.Black, Brushes.Black, Brushes.Black, 1.0))
                     block.Union(new Rect(at.X - 4, at.Y, line.Width + 8, line.Height));
                 clear.Add(block);
             }

@@ -438,27 +438,13 @@ public sealed partial class GlassFrame : FrameworkElement
         Task.Run(() =>
         {
             if (fail) throw new InvalidOperationException("a synthetic test failure");
-            var data = new BelveRo.App.Controls.Gpu.GlobeData(night ? BordersDark : BordersLight);
-            var made = legs.Select(d => data.Leg(c => (float)c.Lat, c => (float)c.Lon, night,
-                    d.Kind, colour: d.Custom, pieces: d.Pieces)).ToList();
-            if (areas is not null)
-            {
-                var all = areas.SelectMany(a => a.FilledFrom(c => (float)c.Lat, c => (float)c.Lon));
-                // The result always has the boxed fills' contents. The earlier array is kept only
-                // when it is element-equal to the boxed one.
-                var reused = fills ?? BelveRo.App.Controls.Gpu.GlobeData.FillsOf(data, [.. all], boxes: false);
-                var boxed = BelveRo.App.Controls.Gpu.GlobeData.FillsOf(data, [.. all]);
-                var fd = reused.SequenceEqual(boxed) ? reused : boxed;
-                data.Area(fd, areas.Select(a => data.Buffered(
-                    a.Edge().Select(c => ((float)c.Lon, (float)c.Lat)).ToList(), false,
-                    a.SectionKey(), a.Kind, a.Legend)).ToList());
-                Array.ForEach(fd, fill => made.Add(data.Buffered(fill.Vertices, false, fill.SectionKey, fill.Kind, fill.Legend)));
-            }
+            // The legs' arcs and the areas' rims as line pieces, and the areas' fills as triangles
+            // (GlobeMarks); an earlier build's fills are kept when they are element-equal.
+            var segments = BelveRo.App.Controls.Gpu.GlobeMarks.Segments(legs, areas ?? [], night);
+            BelveRo.App.Controls.Gpu.FillData[] made = areas is null ? [] : BelveRo.App.Controls.Gpu.GlobeMarks.Fills(areas, night);
+            var madeFills = fills is not null && fills.SequenceEqual(made) ? fills : made;
             if (held > TimeSpan.Zero) Thread.Sleep(held);
-            // The card receives the made buffers from the worker thread, before the continuation
-            // runs.
-            gpu.RebuildLines(made.ToArray());
-            return (data.Segments, data.Fills);
+            return (segments, madeFills);
         }).ContinueWith(t => Dispatcher.BeginInvoke(() =>
         {
             // A faulted or cancelled build leaves the card's lines and _linesKept as they were.

@@ -18,6 +18,8 @@ internal struct SegmentData
     public float Bx, By, Bz;
     public float Width;
     public float R, G, B, A;
+    /// <summary>1 for a piece drawn into the soft (blurred) layer as well, 0 for the sharp one only.</summary>
+    public float Soft;
     /// <summary>The distance along the whole line at A; with DashOn and DashOff (0: solid) it places the dashes.</summary>
     public float Along, DashOn, DashOff;
 }
