@@ -4,13 +4,17 @@
  * is drawn from, a travel agreement's first call on a job, and the join of a shared firm date.
  */
 using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Logging;
+using BelveRo.Core.Airports;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Clients;
+using BelveRo.Core.Contracts;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Events;
 using BelveRo.Core.Fuel;
 using BelveRo.Core.Market;
 using BelveRo.Core.Tracking;
+using BelveRo.Core.Trips;
 
 namespace BelveRo.Data;
 
@@ -51,6 +55,15 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
     /// <summary>The whole of a price, in percent.</summary>
     private const double FullPercent = 100;
+
+    /// <summary>The market options the board fills its regions with.</summary>
+    internal MarketOptions MarketOptions => _options.Market;
+
+    /// <summary>The leisure interests clients follow.</summary>
+    internal LeisureInterestOptions LeisureInterests => _options.Clients.LeisureInterests;
+
+    /// <summary>How often the world market pass runs.</summary>
+    internal TimeSpan RefreshInterval => TimeSpan.FromMinutes(_options.RefreshMinutes);
 
     /// <summary>How long the live flights answer is kept before it is read again.</summary>
     private static readonly TimeSpan LiveKeep = TimeSpan.FromSeconds(30);
@@ -184,6 +197,137 @@ public sealed partial class CharterBoardService : ICharterBoardService
     /// <summary>An event as the forecast counts it: its name, tier, importance and days.</summary>
     private ForecastEvent ToForecastEvent(RealEvent e, DateTime now)
         => new(e.Name, EventRules.Tier(e, _eventOptions ?? new EventOptions())?.Name ?? "", e.Importance, e.LocalDate, e.LastDay);
+
+    /// <summary>
+    /// Why taking a board job would clash with a trip already in hand or a contract flight still to
+    /// fly; null when it fits.
+    /// </summary>
+    private string? BoardClash(Trip job, IReadOnlyList<Trip> bookings, IReadOnlyList<ContractOccurrence> contractFlights, DateTime now)
+    {
+        if (bookings.FirstOrDefault(b => TripTimings.Clash(job, b, now, _economy.Penalties)) is { } trip)
+            return $"Clashes with your {Itinerary.Route(trip)} trip.";
+        var span = (job.DepartureWindowStartUtc, Itinerary.EndsUtc(job));
+        return contractFlights.FirstOrDefault(o => ContractRules.Overlap(ContractRules.Holds(o, _options), span)) is { } leg
+            ? $"Clashes with your contract flight {leg.FromIcao} → {leg.ToIcao}." : null;
+    }
+
+    /// <summary>
+    /// A client at home at the airport, drawn with <paramref name="random"/> from the fifty lowest
+    /// ids, for a ferry to fly for; null when none lives there.
+    /// </summary>
+    internal async Task<(Guid Id, string Name, string? Company, ClientGroup Group)?> AircraftOwnerAsync(SaveDbContext db,
+        string icao, Random random, CancellationToken ct)
+    {
+        var owners = await db.Clients.AsNoTracking().Where(c => c.HomeIcao == icao && c.RetiredUtc == null)
+            .OrderBy(c => c.Id).Take(50).Select(c => new { c.Id, c.Name, c.Company, c.Group }).ToListAsync(ct);
+        if (owners.Count == 0)
+            return null;
+        var owner = owners[random.Next(owners.Count)];
+        return (owner.Id, owner.Name, owner.Company, owner.Group);
+    }
+
+    /// <summary>
+    /// What a region's city profile is read from: its known airports, curated destinations, their
+    /// characters and place names, the institutions and teams at its airports, its season profile,
+    /// its financial centre (a blank one when it has none), the arts institutions, and position and
+    /// city lookups. Null for an unknown region.
+    /// </summary>
+    internal async Task<RegionInputs?> RegionInputsAsync(string regionId, CancellationToken ct)
+    {
+        var regions = Regions();
+        if (regions.FirstOrDefault(r => r.Id == regionId) is not { } region)
+            return null;
+        var geo = await GeoAsync(ct);
+        var data = LoadClientData();
+        NetworkCentres(regions);
+        bool Here(string? icao) => icao is not null && region.Airports.Contains(icao);
+        var curated = geo.Curated.Where(d => Here(d.Icao)).ToList();
+        var institutions = (data?.Institutions ?? []).Where(i => Here(i.AirportIcao)).ToList();
+        return new RegionInputs(region,
+            [.. region.Airports.Where(geo.Airports.ContainsKey).Select(i => new CityAirport(i, geo.Airports[i].Name, null, false))],
+            curated,
+            geo.Characters.Where(kv => Here(kv.Key)).ToDictionary(kv => kv.Key, kv => kv.Value),
+            curated.ToDictionary(d => d.Icao, d => CityOf(geo, d.Icao) ?? d.Name),
+            institutions,
+            [.. (data?.Teams ?? []).Where(t => Here(t.AirportIcao))],
+            SeasonOf(region, geo),
+            _centres?.FirstOrDefault(c => Here(c.Icao)) ?? new FinancialCentre("", region.Country, 0, 0, ""),
+            [.. (data?.Institutions ?? []).Where(i => i.Kind == CityProfiles.ArtsSection)],
+            icao => geo.Airports.TryGetValue(icao, out var a) ? (a.Latitude, a.Longitude) : null,
+            region.Airports.ToDictionary(i => i, i => CityOf(geo, i) ?? i, StringComparer.OrdinalIgnoreCase));
+    }
+
+    /// <summary>
+    /// One pass of the world market: open postings past their expiry lapse, each region with a
+    /// usable airport is topped up to its market target, first from its clients' due agenda dates
+    /// (drawn ahead for clients whose agenda runs short) and then with generated jobs, a firm's
+    /// fresh jobs are offered first to the company holding its travel agreement or the one its
+    /// founders called first, and client projects move on;
+    /// all saved at once, after which the firm networks have their day. The problem says why no
+    /// pass could run: the airport database is empty.
+    /// </summary>
+    internal async Task<(MarketPass? Pass, string? Problem)> RefreshAsync(CancellationToken ct = default)
+    {
+        var geo = await GeoAsync(ct);
+        if (geo.Usable.Count == 0)
+            return (null, "The airport database is empty: rebuild it in Settings with the sim running.");
+        var profiles = ClassProfiles.Build([.. (await TypesAsync(ct)).Values]);
+        _projectProfiles = profiles;
+        var generator = WithStops(new CharterGenerator(_options, _economy, profiles, LoadNames(), new Random()), geo, profiles);
+        using var _ = await _game.EnterAsync(ct);
+        await using var save = await _saveFactory.CreateDbContextAsync(ct);
+        var now = _time.GetUtcNow().UtcDateTime;
+        var lapsed = await save.Trips.Where(t => t.Status == TripStatus.Open && t.ExpiresUtc <= now).ToListAsync(ct);
+        foreach (var t in lapsed)
+            t.Status = TripStatus.Expired;
+        var companies = await save.MarketRegions.AsNoTracking().ToDictionaryAsync(m => m.RegionId, m => m.Companies, ct);
+        var open = (await save.Trips.AsNoTracking()
+                .Where(t => t.Status == TripStatus.Open && t.RegionId != null && t.ExpiresUtc > now && t.TenderKind == TenderKind.None)
+                .GroupBy(t => t.RegionId!).Select(g => new { g.Key, Count = g.Count() }).ToListAsync(ct))
+            .ToDictionary(x => x.Key, x => x.Count);
+        var fresh = new List<Trip>();
+        var seeded = 0;
+        var regions = Regions();
+        var data = LoadClientData();
+        var institutions = data?.Institutions ?? [];
+        if (_clientLives is { AgendaOn: true } lives)
+            await EnsureAgendaAsync(save, await save.Clients.Where(c => c.RetiredUtc == null
+                    && (c.AgendaThroughUtc == null || c.AgendaThroughUtc < now.AddDays(lives.Agenda.TopUpBeforeDays))).ToListAsync(ct),
+                regions, institutions, data?.Teams ?? [], geo, generator, now, ct);
+        var loyal = (await save.ClientRelations.AsNoTracking().Where(r => !r.IsDormant)
+                .Select(r => new { r.ClientId, r.CompanyId, r.Loyalty }).ToListAsync(ct))
+            .GroupBy(r => r.ClientId)
+            .ToDictionary(g => g.Key, g => g.OrderByDescending(r => r.Loyalty).Select(r => (r.CompanyId, r.Loyalty)).First());
+        var busy = new HashSet<Guid>();
+        var random = new Random();
+        foreach (var region in regions)
+        {
+            var origins = RegionOrigins(region, geo);
+            var short_ = WorldMarket.Target(region.Size, _options.Market, companies.GetValueOrDefault(region.Id)) - open.GetValueOrDefault(region.Id);
+            if (origins.Count == 0 || short_ <= 0)
+                continue;
+            seeded++;
+            // The region's due client dates take their share of the shortfall first.
+            var dated = await StampAgendaAsync(region, regions, institutions, now, save, geo, generator, origins, busy,
+                null, loyal, short_, random, ct);
+            short_ -= dated.Count;
+            foreach (var job in dated.Concat(generator.Generate(Math.Max(0, short_), origins, geo.Curated, geo.RandomPool, now)))
+            {
+                job.RegionId = region.Id;
+                job.PostedUtc = now;
+                save.Trips.Add(job);
+                fresh.Add(job);
+            }
+        }
+        await StampFirmsAsync(fresh, save, now, ct);
+        await OfferIfConfiguredAsync(fresh, now, save, ct);
+        await ProjectsDueAsync(save, now, ct);
+        await save.SaveChangesAsync(ct);
+        if (_accounts is { Enabled: true, Networks.Enabled: true } accounts)
+            await NetworksDayAsync(Regions(), accounts.Networks, accounts, now, ct);
+        _logger.LogInformation("World market: {Jobs} jobs posted in {Regions} regions, {Expired} lapsed", fresh.Count, seeded, lapsed.Count);
+        return (new MarketPass(Regions().Count, seeded, fresh.Count, lapsed.Count, open.Values.Sum(), 0), null);
+    }
 
     /// <summary>True when both airports are known and lie within <paramref name="maxNm"/> of each other.</summary>
     private static bool WithinReach(WorldGeo geo, string from, string to, double maxNm)
