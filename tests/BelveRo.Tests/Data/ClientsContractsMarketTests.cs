@@ -1,0 +1,121 @@
+/*
+ * The services the clients, contracts, market, news and rankings screens call, through the
+ * container AddLannetroGame builds over fresh SQLite files and a new career at a shipped airport:
+ * a new career's book of clients is empty; the contracts list carries the shipped terms and an
+ * action on a contract that isn't there is refused in words; the market's new types are on the
+ * board and the monitor covers the asked window; a posted world line reaches the news while
+ * another region's line stays out of "near you"; the rankings know the home region and keep the
+ * choice to hide.
+ */
+using BelveRo.Core.News;
+using BelveRo.Core.Rankings;
+using BelveRo.Data;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+namespace BelveRo.Tests.Data;
+
+public sealed class ClientsContractsMarketTests : IAsyncLifetime
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("belvero-clients-").FullName;
+    private IHost _host = null!;
+    private IServiceProvider Services => _host.Services;
+
+    public async Task InitializeAsync()
+    {
+        var paths = new GamePaths { DataDirectory = _dir };
+        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { DisableDefaults = true });
+        builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "economy.json"));
+        builder.Services.AddLannetroGame(builder.Configuration, paths);
+        _host = builder.Build();
+        await _host.StartAsync();
+        await Services.GetRequiredService<NewGameService>().CreateCareerAsync("Pacific Charter", "KVNY", paths.AircraftCsvPath);
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _host.StopAsync();
+        _host.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    [Fact]
+    public async Task ANewCareerKnowsNoClientsOrFirms()
+    {
+        var clients = Services.GetRequiredService<IClientService>();
+
+        Assert.Empty(await clients.KnownAsync());
+        Assert.Empty(await clients.FirmsAsync());
+        Assert.Empty(await clients.WhereaboutsAsync());
+        Assert.Null(await clients.CardAsync(Guid.NewGuid()));
+        Assert.Null(await clients.FirmAsync(Guid.NewGuid()));
+    }
+
+    [Fact]
+    public async Task TheContractsListCarriesTheShippedTerms()
+    {
+        var view = await Services.GetRequiredService<IContractService>().ListAsync();
+
+        Assert.Empty(view.Contracts);
+        Assert.Equal(10, view.Terms.DiscountPercent);
+        Assert.Equal(48, view.Terms.DirectOfferHours);
+    }
+
+    [Fact]
+    public async Task AContractActionOnNothingIsRefusedInWords()
+    {
+        var contracts = Services.GetRequiredService<IContractService>();
+
+        Assert.Single(await contracts.AcceptOfferAsync(Guid.NewGuid(), Guid.NewGuid()));
+        Assert.False(string.IsNullOrWhiteSpace(await contracts.EndAsync(Guid.NewGuid())));
+        Assert.False(string.IsNullOrWhiteSpace(await contracts.CancelOccurrenceAsync(Guid.NewGuid())));
+    }
+
+    [Fact]
+    public async Task TheMarketsNewTypesAreOnTheBoard()
+    {
+        var types = await Services.GetRequiredService<ICharterBoardService>().TypesAsync();
+        var fresh = await Services.GetRequiredService<IFleetService>().NewTypesAsync();
+
+        Assert.NotEmpty(fresh);
+        Assert.All(fresh, t => Assert.Contains(t.JetCardName, types.Keys));
+    }
+
+    [Fact]
+    public async Task TheMarketMonitorCoversTheAskedWindow()
+    {
+        var monitor = Services.GetRequiredService<IMarketMonitorService>();
+
+        var report = await monitor.ReportAsync(24);
+        Assert.Equal(TimeSpan.FromHours(24), report.ToUtc - report.FromUtc);
+        Assert.Equal(0, report.Runs);
+        Assert.Equal(3, (await monitor.FiguresAsync(3)).Days);
+    }
+
+    [Fact]
+    public async Task AWorldLineReachesTheNewsAndAnotherRegionsStaysOutOfNearYou()
+    {
+        var wire = Services.GetRequiredService<Newswire>();
+        Assert.True(await wire.PostAsync(NewsPost.World("test", "World line", "w1")));
+        Assert.True(await wire.PostAsync(NewsPost.Region("ELSEWHERE", "test", "Far line", "r1")));
+        var news = Services.GetRequiredService<INewsService>();
+
+        Assert.Equal(["Far line", "World line"], (await news.FeedAsync(NewsFilter.All)).Select(l => l.Headline));
+        Assert.Equal(["World line"], (await news.FeedAsync(NewsFilter.NearYou)).Select(l => l.Headline));
+    }
+
+    [Fact]
+    public async Task TheRankingsKnowYourRegionAndKeepYourChoiceToHide()
+    {
+        var rankings = Services.GetRequiredService<IRankingService>();
+
+        Assert.Equal("SOCAL", (await rankings.HomeRegionAsync())?.Id);
+        Assert.True(await rankings.IsPublicAsync());
+        await rankings.SetPublicAsync(false);
+        Assert.False(await rankings.IsPublicAsync());
+        var table = await rankings.TableAsync(RankingMeasure.Revenue, RankingPeriod.AllTime, "SOCAL", false);
+        Assert.Empty(table.Rows);
+    }
+}
