@@ -12,7 +12,7 @@ public sealed class NewsItem
     public Guid? OperatorId { get; set; }
     public string? Detail { get; set; }
     public string Headline { get; set; } = "";
-    public string Icao { get; set; } = "";
+    public string? Icao { get; set; }
     public string Key { get; set; } = "";
     public string Kind { get; set; } = "";
     public string? RegionId { get; set; }
