@@ -32,10 +32,10 @@ public sealed partial class CrewService : ICrewService
         using var _ = await _game.EnterAsync(ct);
         await using var db = await _saves.CreateDbContextAsync(ct);
 
-        // The pilot counts as gone if it is no longer Available or if its availability cut-off is
+        // The pilot counts as gone if it is no longer a Candidate or if its availability cut-off is
         // at or before Now.
         var crew = await db.Crew.SingleOrDefaultAsync(x => x.Id == id, ct);
-        if (crew is null || crew.Status != CrewStatus.Hired
+        if (crew is null || crew.Status != CrewStatus.Candidate
                          || crew.AvailableUntilUtc is { } cut && cut <= Now)
             return ["That pilot is no longer available."];
         var me = await db.Companies.SingleAsync(ct);

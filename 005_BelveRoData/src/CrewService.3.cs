@@ -63,7 +63,7 @@ public sealed partial class CrewService : ICrewService
         var (monthly, dayRate) = PayFor(new HashSet<string>(ratings), hours, service, discipline, handling, role: null, types);
         // Named also produces the id, so the Guid used for the registry name is the member's Id.
         var (name, key) = Named(region.Id, home, first, last, random, out var id);
-        // The candidate starts Available, located at home, and the offer lapses after
+        // The candidate starts as a Candidate, located at home, and the offer lapses after
         // CandidateDays (an inclusive range) or after 14 days.
         return new CrewMember
         {
@@ -71,7 +71,7 @@ public sealed partial class CrewService : ICrewService
             RegionId = region.Id, HomeIcao = home, LocationIcao = home,
             Ratings = string.Join(';', ratings), TotalHours = hours,
             Service = service, Discipline = discipline, Handling = handling,
-            Status = CrewStatus.Hired, MonthlySalary = monthly, DayRate = dayRate,
+            Status = CrewStatus.Candidate, MonthlySalary = monthly, DayRate = dayRate,
             AvailableUntilUtc = now.AddDays(_crewOptions.CandidateDays is { Length: 2 } d ? random.Next(d[0], d[1] + 1) : 14)
         };
     }

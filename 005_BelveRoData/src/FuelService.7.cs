@@ -38,7 +38,8 @@ public sealed partial class FuelService : IFuelService
         // survive it.
         await using (var db = await _saveFactory.CreateDbContextAsync(ct))
         {
-            me = db.ScopeCompanyId;
+            // Outside a scope, the save's one company is the caller (none when there are several).
+            me = db.ScopeCompanyId ?? (await db.Companies.AsNoTracking().Select(c => c.Id).Take(2).ToListAsync(ct) is [Guid one] ? one : null);
             contract = _facilities is { Contracts.Enabled: true }
                 ? await FboDeals.ActiveAsync(db, me, ct)
                 : null;

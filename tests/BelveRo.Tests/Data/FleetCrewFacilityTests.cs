@@ -1,0 +1,105 @@
+/*
+ * The services the fleet, crew and facilities screens call, through the container AddLannetroGame
+ * builds over fresh SQLite files and a new career at a shipped airport: the starter lease shows on
+ * the fleet screen and, handed back, leaves it; a buy quote names what stands in its way; a pilot
+ * hired from the search shows on the roster; an FBO bought at the airport shows under yours.
+ */
+using BelveRo.Core.Crew;
+using BelveRo.Core.Domain;
+using BelveRo.Core.Economy;
+using BelveRo.Core.Finance;
+using BelveRo.Data;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+namespace BelveRo.Tests.Data;
+
+public sealed class FleetCrewFacilityTests : IAsyncLifetime
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("belvero-fleet-").FullName;
+    private IHost _host = null!;
+    private IServiceProvider Services => _host.Services;
+
+    public async Task InitializeAsync()
+    {
+        var paths = new GamePaths { DataDirectory = _dir };
+        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { DisableDefaults = true });
+        builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "economy.json"));
+        builder.Services.AddLannetroGame(builder.Configuration, paths);
+        _host = builder.Build();
+        await _host.StartAsync();
+        await Services.GetRequiredService<NewGameService>().CreateCareerAsync("Pacific Charter", "KVNY", paths.AircraftCsvPath);
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _host.StopAsync();
+        _host.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    [Fact]
+    public async Task TheStarterLeaseShowsOnTheFleetScreenAndHandedBackLeavesIt()
+    {
+        var starter = Services.GetRequiredService<IStarterService>();
+        var fleet = Services.GetRequiredService<IFleetService>();
+
+        Assert.Empty(await starter.TakeStarterLeaseAsync((await starter.StarterAsync()).Offers[0].TypeName));
+
+        var jet = Assert.Single(await fleet.FleetAsync());
+        Assert.True(jet.IsActive);
+        Assert.Equal(("KVNY", LoanKind.Lease), (jet.Aircraft.LocationIcao, jet.Financing.Kind));
+        Assert.Equal(30, Assert.Single(await fleet.DaysAsync(30)).Days.Count);
+        Assert.Equal(["A leased aircraft is returned, not sold."], await fleet.SellAsync(jet.Aircraft.Id));
+        Assert.Empty(await fleet.ReturnLeaseAsync(jet.Aircraft.Id));
+        Assert.Empty(await fleet.FleetAsync());
+    }
+
+    [Fact]
+    public async Task ABuyQuoteNamesWhatStandsInTheWay()
+    {
+        var fleet = Services.GetRequiredService<IFleetService>();
+        var type = (await fleet.NewTypesAsync())[0].JetCardName;
+
+        var (quote, problem) = await fleet.QuoteAsync(null, type, " kvny ");
+
+        Assert.Null(problem);
+        Assert.Equal((true, "KVNY"), (quote!.IsNew, quote.ToIcao));
+        Assert.Equal([$"You need {Usd.Text(quote.Price)} in cash up front; you have $0."],
+            await fleet.BuyBlockersAsync(null, type, "KVNY", PaymentMethod.Cash));
+        Assert.Equal(["Lease terms are 3, 5, 7 years."], await fleet.BuyBlockersAsync(null, type, "KVNY", PaymentMethod.Lease, 4));
+    }
+
+    [Fact]
+    public async Task APilotHiredFromTheSearchShowsOnTheRoster()
+    {
+        var crew = Services.GetRequiredService<ICrewService>();
+        await Services.GetRequiredService<CrewService>().RefillCrewAsync();
+        var pilot = (await crew.SearchCandidatesAsync(new CrewSearch())).Rows.First(r => r.View.Pilot.MonthlySalary > 0).View.Pilot;
+
+        Assert.StartsWith("The first month's salary is", Assert.Single(await crew.HireAsync(pilot.Id, CrewContract.Monthly)));
+        Assert.Empty(await crew.HireAsync(pilot.Id, CrewContract.PerFlight));
+
+        Assert.Equal(pilot.Id, Assert.Single(await crew.HiredAsync()).Pilot.Id);
+        Assert.DoesNotContain((await crew.SearchCandidatesAsync(new CrewSearch())).Rows, r => r.View.Pilot.Id == pilot.Id);
+    }
+
+    [Fact]
+    public async Task AnFboBoughtAtTheAirportShowsUnderYours()
+    {
+        var facilities = Services.GetRequiredService<IFacilityService>();
+        var fbo = (await facilities.AirportAsync(" kvny ")).Fbos[0];
+        Assert.StartsWith("You need ", await facilities.ProblemAsync("KVNY", fbo.FboId, null));
+
+        var finance = Services.GetRequiredService<IFinanceService>();
+        Assert.Empty(await finance.TakeLoanAsync(Services.GetRequiredService<FinanceOptions>().MinLoanUsd, 1));
+        Assert.Null(await facilities.ProblemAsync("KVNY", fbo.FboId, null));
+        Assert.Empty(await facilities.BuyAsync("KVNY", fbo.FboId));
+
+        Assert.Equal(fbo.Name, Assert.Single(await facilities.OwnedAsync()).Fbo.Name);
+        Assert.True((await facilities.AirportAsync("KVNY")).Fbos[0].Owned);
+        Assert.Equal(["It's already yours."], await facilities.BuyAsync("KVNY", fbo.FboId));
+    }
+}
