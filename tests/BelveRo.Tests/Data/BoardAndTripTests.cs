@@ -1,0 +1,109 @@
+/*
+ * The charter board and the trips, through the container AddLannetroGame builds over fresh SQLite
+ * files and a new career at a shipped airport whose pilot owns a Phenom and holds its rating: a
+ * world pass puts jobs on the board; booking a job moves it from the board to the Booked tab;
+ * cancelling the booking settles it into the trips' history; a job booked already is refused.
+ */
+using BelveRo.Core.Domain;
+using BelveRo.Core.Trips;
+using BelveRo.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+namespace BelveRo.Tests.Data;
+
+public sealed class BoardAndTripTests : IAsyncLifetime
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("belvero-board-").FullName;
+    private IHost _host = null!;
+    private IServiceProvider Services => _host.Services;
+    private ICharterBoardService Board => Services.GetRequiredService<ICharterBoardService>();
+    private ITripService Trips => Services.GetRequiredService<ITripService>();
+
+    public async Task InitializeAsync()
+    {
+        var paths = new GamePaths { DataDirectory = _dir };
+        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { DisableDefaults = true });
+        builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "economy.json"));
+        builder.Services.AddLannetroGame(builder.Configuration, paths);
+        _host = builder.Build();
+        await _host.StartAsync();
+        var company = await Services.GetRequiredService<NewGameService>().CreateCareerAsync("Pacific Charter", "KVNY", paths.AircraftCsvPath);
+
+        // The career's pilot has bought a Phenom at home and earned its rating.
+        await using var save = await Services.GetRequiredService<IDbContextFactory<SaveDbContext>>().CreateDbContextAsync();
+        var phenom = await save.AircraftTypes.SingleAsync(t => t.Icao == "E55P");
+        save.Aircraft.Add(new Aircraft { CompanyId = company.Id, AircraftTypeId = phenom.Id, Registration = "N300PC", LocationIcao = "KVNY", YearBuilt = 2024 });
+        foreach (var code in new[] { "EMB-505", "ME" })
+            save.PilotRatings.Add(new PilotRating { CompanyId = company.Id, Code = code, EarnedUtc = DateTime.UtcNow });
+        await save.SaveChangesAsync();
+    }
+
+    public async Task DisposeAsync()
+    {
+        await _host.StopAsync();
+        _host.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(_dir, recursive: true);
+    }
+
+    /// <summary>The world pass of a catch-up, then the board of the career's region.</summary>
+    private async Task<Trip> BoardJobAsync()
+    {
+        Assert.Null((await Services.GetRequiredService<ICatchUpService>().RunAsync()).Problem);
+        var jobs = (await Board.ListAsync("SOCAL")).Jobs;
+        Assert.NotEmpty(jobs);
+        return jobs[0].Job;
+    }
+
+    [Fact]
+    public async Task TheWorldPassPutsOpenJobsOnTheBoard()
+    {
+        var job = await BoardJobAsync();
+
+        Assert.Equal(TripStatus.Open, job.Status);
+        Assert.All(Itinerary.Of(job), l => Assert.NotEqual(l.FromIcao, l.ToIcao));
+    }
+
+    [Fact]
+    public async Task BookingAJobMovesItFromTheBoardToTheBookedTab()
+    {
+        var job = await BoardJobAsync();
+
+        var booked = await Trips.BookAsync(job.Id);
+
+        Assert.Empty(booked.Blockers);
+        Assert.Equal(TripStatus.Booked, booked.Trip.Status);
+        var row = Assert.Single(await Trips.BookingsAsync());
+        Assert.Equal((job.Id, "N300PC"), (row.Trip.Id, row.AircraftRegistration));
+        Assert.DoesNotContain((await Board.ListAsync("SOCAL")).Jobs, j => j.Job.Id == job.Id);
+    }
+
+    [Fact]
+    public async Task CancellingABookingSettlesItIntoTheTripsHistory()
+    {
+        var job = await BoardJobAsync();
+        await Trips.BookAsync(job.Id);
+
+        var settled = await Trips.CancelBookingAsync(job.Id);
+
+        Assert.Equal(TripOutcome.Cancelled, settled.Outcome);
+        Assert.Empty(await Trips.BookingsAsync());
+        Assert.Null(await Trips.GetActiveTripAsync());
+        Assert.Equal(TripStatus.Cancelled, Assert.Single(await Trips.RecentTripsAsync(10), t => t.Id == job.Id).Status);
+    }
+
+    [Fact]
+    public async Task AJobBookedAlreadyIsRefused()
+    {
+        var job = await BoardJobAsync();
+        await Trips.BookAsync(job.Id);
+
+        var again = await Trips.BookAsync(job.Id);
+
+        Assert.Null(again.Trip);
+        Assert.Equal("It's booked already.", Assert.Single(again.Blockers));
+    }
+}
