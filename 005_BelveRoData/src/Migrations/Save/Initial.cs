@@ -730,7 +730,7 @@ namespace BelveRo.Data.Migrations.Save
                     CompanyId = table.Column<Guid>(type: "TEXT", nullable: true),
                     Detail = table.Column<string>(type: "TEXT", maxLength: 400, nullable: true),
                     Headline = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
-                    Icao = table.Column<string>(type: "TEXT", maxLength: 8, nullable: false),
+                    Icao = table.Column<string>(type: "TEXT", maxLength: 8, nullable: true),
                     Key = table.Column<string>(type: "TEXT", maxLength: 200, nullable: false),
                     Kind = table.Column<string>(type: "TEXT", maxLength: 64, nullable: false),
                     RegionId = table.Column<string>(type: "TEXT", maxLength: 64, nullable: true),

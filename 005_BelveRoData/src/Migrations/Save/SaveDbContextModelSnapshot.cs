@@ -4257,7 +4257,6 @@ namespace BelveRo.Data.Migrations.Save
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Icao")
-                        .IsRequired()
                         .HasMaxLength(8)
                         .HasColumnType("TEXT");
 
