@@ -476,7 +476,7 @@ public sealed partial class SaveDbContext : DbContext
             e.Property(x => x.Headline).HasMaxLength(200);
             e.Property(x => x.Detail).HasMaxLength(400);
             e.Property(x => x.RegionId).HasMaxLength(64);
-            e.Property(x => x.Icao).HasMaxLength(8).IsRequired(false);
+            e.Property(x => x.Icao).HasMaxLength(8);
             e.Property(x => x.Tone).HasMaxLength(16);
             // Key is indexed but not unique, so several items may share a key and a lookup by key
             // returns all of them.
