@@ -187,18 +187,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
 
                 // Draws one of the remaining rivals with a roll keyed on company, client and day.
                 var (rival, percent) = open[Seeded.Int($"rival-play-op:{companyId:N}:{clientId:N}:{now:yyyyMMdd}", 0, open.Count - 1)];
-                var offer = new RivalOffer
-                {
-                    CompanyId = companyId,
-                    ClientId = clientId,
-                    ClientName = client.Name,
-                    OperatorId = rival.Id,
-                    OperatorName = rival.Name,
-                    Percent = percent!.Value,
-                    ExpiresUtc = now.AddHours(p.AnswerHours),
-                    Status = RivalOfferStatus.Open,
-                };
-                db.RivalOffers.Add(offer);
+                var offer = AddOffer(db, companyId, clientId, client.Name, rival, percent!.Value, now, p);
 
                 var learned = false;
                 if (_styles is { Enabled: true })
@@ -233,6 +222,24 @@ public sealed partial class ClientCourtingService : IRivalOfferService
         }
 
         return count;
+    }
+
+    /// <summary>A rival's open discount offer to one client, added to the save; it runs out after the answer hours.</summary>
+    private static RivalOffer AddOffer(SaveDbContext db, Guid companyId, Guid clientId, string clientName, Rival rival, double percent, DateTime now, CourtingPlayOptions p)
+    {
+        var offer = new RivalOffer
+        {
+            CompanyId = companyId,
+            ClientId = clientId,
+            ClientName = clientName,
+            OperatorId = rival.Id,
+            OperatorName = rival.Name,
+            Percent = percent,
+            ExpiresUtc = now.AddHours(p.AnswerHours),
+            Status = RivalOfferStatus.Open,
+        };
+        db.RivalOffers.Add(offer);
+        return offer;
     }
 
     /// <summary>
@@ -275,18 +282,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
             if (open.Where(x => first.Contains(x.Rival.Id)).ToList() is { Count: > 0 } preferred)
                 open = preferred;
             var (rival, percent) = open[Seeded.Int($"rival-play-account-op:{companyId:N}:{firmId:N}:{now:yyyyMMdd}", 0, open.Count - 1)];
-            var offer = new RivalOffer
-            {
-                CompanyId = companyId,
-                ClientId = bookerId,
-                ClientName = client.Name,
-                OperatorId = rival.Id,
-                OperatorName = rival.Name,
-                Percent = percent!.Value,
-                ExpiresUtc = now.AddHours(p.AnswerHours),
-                Status = RivalOfferStatus.Open,
-            };
-            db.RivalOffers.Add(offer);
+            var offer = AddOffer(db, companyId, bookerId, client.Name, rival, percent!.Value, now, p);
             var post = NewsPost.Company(companyId, CourtedKind, ClientCourting.PlayLine(rival.Name, client.Name, percent.Value, p.AnswerHours, first.Contains(rival.Id)), $"{CourtedKind}:{offer.Id:N}")
                 with { Tone = "Warn", Weight = _newswire.Options.Rivalry.Weight };
             if (await _newswire.PostRivalryAsync(db, post, ct))
