@@ -31,7 +31,7 @@ public sealed partial class CharterBoardService
         foreach (var d in dates)
         {
             // Uncommitted entries lapse whatever their trip or start time.
-            if (d.Status is AgendaStatus.Posted or AgendaStatus.Posted)
+            if (d.Status is AgendaStatus.Posted)
             {
                 d.Status = AgendaStatus.Dropped;
                 d.UpdatedUtc = now;

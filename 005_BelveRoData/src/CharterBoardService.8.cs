@@ -154,7 +154,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             // Only Proposed or Scheduled entries are reused; a Done or Missed entry with the same
             // key leaves the draft to be added as a new entry.
             var ex = existing.FirstOrDefault(e => e.ClientId == d.ClientId && e.Key == d.Key
-                && e.Status is AgendaStatus.Planned or AgendaStatus.Planned);
+                && e.Status is AgendaStatus.Planned);
             if (ex is not null)
             {
                 // Any earlier ProjectId on the entry is overwritten.

@@ -25,8 +25,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // The local check also catches contracts added to this context but not yet saved; it
         // ignores status, so any tracked contract for this client blocks a new offer.
         var alreadyOut = await save.Contracts.AnyAsync(x => x.ClientId == client.Id
-            && (x.Status == ContractStatus.Offered || x.Status == ContractStatus.Active
-                || x.Status == ContractStatus.Active), ct)
+            && (x.Status == ContractStatus.Offered || x.Status == ContractStatus.Active), ct)
             || save.Contracts.Local.Any(x => x.ClientId == client.Id);
         if (alreadyOut)
             return;

@@ -317,7 +317,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // Tenders, jobs sent straight to a company, lift jobs and expired jobs are left out, and
         // the earliest departure window comes first.
         return await save.Trips.AsNoTracking()
-            .Where(t => (t.Status == TripStatus.Open || t.Status == TripStatus.Open)
+            .Where(t => (t.Status == TripStatus.Open)
                         && t.RegionId == regionId
                         && t.ExpiresUtc > now
                         && t.TenderKind == TenderKind.None
@@ -347,7 +347,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     {
         DateTime now = _time.GetUtcNow().UtcDateTime;
         return save.Trips.AsNoTracking()
-            .Where(t => (t.Status == TripStatus.Open || t.Status == TripStatus.Open)
+            .Where(t => (t.Status == TripStatus.Open)
                         && t.EventId == eventId
                         && t.RegionId != null
                         && t.ExpiresUtc > now

@@ -34,8 +34,7 @@ public sealed partial class ClientService : IClientService
         var ids = relations.Keys.Union(
             await db.Trips.AsNoTracking()
                 .Where(t => t.CompanyId == company.Id && t.ClientId != null
-                            && (t.Status == TripStatus.Booked || t.Status == TripStatus.Completed
-                                || t.Status == TripStatus.Completed))
+                            && (t.Status == TripStatus.Booked || t.Status == TripStatus.Completed))
                 .Select(t => t.ClientId!.Value)
                 .Distinct()
                 .ToListAsync(ct)).ToList();

@@ -36,7 +36,7 @@ public sealed partial class ClientService : IClientService
         var until = now.AddDays(lives.Card.HorizonDays);
         // Upcoming dates within the card's horizon, as shown, kept to the
         // kinds this client has a reason to hear about.
-        var dates = (await db.ClientAgendaEntries.AsNoTracking().Where(e => e.ClientId == client.Id && e.StartUtc > now && e.StartUtc <= until && (e.Status == AgendaStatus.Planned || e.Status == AgendaStatus.Planned || e.Status == AgendaStatus.Planned)).OrderBy(e => e.StartUtc).ToListAsync(ct)).Select(Shown).Where(e => e.Kind is AgendaKind.Business or AgendaKind.Medical).ToList();
+        var dates = (await db.ClientAgendaEntries.AsNoTracking().Where(e => e.ClientId == client.Id && e.StartUtc > now && e.StartUtc <= until && (e.Status == AgendaStatus.Planned)).OrderBy(e => e.StartUtc).ToListAsync(ct)).Select(Shown).Where(e => e.Kind is AgendaKind.Business or AgendaKind.Medical).ToList();
         var mine = trips.Select(t => new IntelTrip(t.Id, t.Type, t.Status, t.Pax, Itinerary.Route(t, " → "), t.DepartureWindowStartUtc, t.SoftRequirements)).ToList();
         if (relation is not null)
         {
@@ -95,7 +95,7 @@ public sealed partial class ClientService : IClientService
         // to one of its agenda entries and is Scheduled, Completed or Settled.
         if (project.ToldCompanyId != company &&
             !trips.Any(t => t.AgendaEntryId is { } entry && dates.Any(d => d.Id == entry) &&
-                t.Status is TripStatus.Booked or TripStatus.Completed or TripStatus.Completed))
+                t.Status is TripStatus.Booked or TripStatus.Completed))
         {
             return null;
         }
@@ -156,7 +156,7 @@ public sealed partial class ClientService : IClientService
     {
         var related = await db.ClientRelations.AsNoTracking().Where(r => r.CompanyId == companyId).Select(r => r.ClientId).ToListAsync(ct);
         var contacts = await db.Trips.AsNoTracking().Where(t => t.CompanyId == companyId && t.ClientId != null &&
-            (t.Status == TripStatus.Completed || t.Status == TripStatus.Completed || t.Status == TripStatus.Booked)).Select(t => t.ClientId.Value).Distinct().ToListAsync(ct);
+            (t.Status == TripStatus.Completed || t.Status == TripStatus.Booked)).Select(t => t.ClientId.Value).Distinct().ToListAsync(ct);
         // A client found both ways appears once, since the set drops duplicates.
         return related.Union(contacts).ToHashSet();
     }

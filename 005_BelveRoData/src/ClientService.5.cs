@@ -44,7 +44,7 @@ public sealed partial class ClientService
         => x.DataJson is { } json ? JsonSerializer.Deserialize<GestureData>(json)?.Key : null;
 
     static bool IsClosed(Trip t)
-        => t.Status is TripStatus.Completed or TripStatus.Cancelled or TripStatus.Cancelled;
+        => t.Status is TripStatus.Completed or TripStatus.Cancelled;
 
     /// <summary>
     /// Matches the exact Blocked text, so any other wording counts as still markable.

@@ -54,7 +54,7 @@ public sealed partial class ClientService
             var collected = relation?.CardCollectedUtc.HasValue == true;
             // The latest departure among the trips flown or under way.
             var lastDeparture = trips
-                .Where(t => t.Status is TripStatus.Accepted or TripStatus.Completed or TripStatus.Completed)
+                .Where(t => t.Status is TripStatus.Accepted or TripStatus.Completed)
                 .Select(t => (DateTime?)t.DepartureWindowStartUtc)
                 .Max();
             // Only history rows with no company attached are read.

@@ -133,7 +133,7 @@ public sealed partial class ClientService : IClientService
             .OrderBy(t => t.DepartureWindowStartUtc).Take(FirmTripLines).ToListAsync(ct);
         // Booked is judged only from the 50 newest trips, so a client with 60 trips whose newest
         // 50 were all cancelled reads as not booked.
-        var booked = trips.Any(t => t.Status is TripStatus.Accepted or TripStatus.Completed or TripStatus.Accepted);
+        var booked = trips.Any(t => t.Status is TripStatus.Accepted or TripStatus.Completed);
         // Runs only when the intent option is on, before any other section is read.
         if (_clientLives?.IntentOn == true) await ClientIntentStore.RepairAsync(db, client, now, ct);
         // A booked client shows the institutions they are tied to, named from the world file.
@@ -264,7 +264,7 @@ public sealed partial class ClientService : IClientService
         var holder = relation is not null && relation.CardCollectedUtc.HasValue;
         // Latest departure among accepted, flown or in-flight trips; null when there are none,
         // which hides every unattributed row unless the card is held.
-        var lastTrip = trips.Where(t => t.Status is TripStatus.Accepted or TripStatus.Completed or TripStatus.Accepted)
+        var lastTrip = trips.Where(t => t.Status is TripStatus.Accepted or TripStatus.Completed)
             .Select(t => (DateTime?)t.DepartureWindowStartUtc).Max();
         // Up to 50 newest rows are fetched, the knowledge filter runs in memory, and then 10 are
         // kept, so known rows older than the 50th are never reached.

@@ -45,8 +45,7 @@ public sealed partial class ContractService : IContractService
         // Offered, Signed and Active each count as live; contracts in other states do not block a
         // firm.
         HashSet<Guid> busyFirms = (await db.Contracts.AsNoTracking()
-            .Where(c => c.FirmId != null && (
-                c.Status == ContractStatus.Offered || c.Status == ContractStatus.Active || c.Status == ContractStatus.Active))
+            .Where(c => c.FirmId != null && (c.Status == ContractStatus.Offered || c.Status == ContractStatus.Active))
             .Select(c => c.FirmId!.Value)
             .ToListAsync(ct))
             .ToHashSet();

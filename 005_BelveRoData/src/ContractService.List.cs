@@ -23,11 +23,9 @@ public sealed partial class ContractService : IContractService
         await using var db = await dbFactory.CreateDbContextAsync(ct);
         // Read once so that every clash check below compares against the same time.
         var now = Now;
-        var keepFrom = now.AddDays(-options.KeepClosedDays);
 
         // SingleAsync throws if the save holds no company or more than one.
         var company = await db.Companies.AsNoTracking().SingleAsync(ct);
-        var dormant = await ClientRelations.DormantClientsAsync(db, company.Id, ct);
 
         // Contracts the player has bid on, read straight off the bids table.
         var bidOn = await db.ContractBids

@@ -188,7 +188,7 @@ public sealed partial class ContractService
         // that ended 29 days before is kept.
         var before = now.AddDays(-options.KeepClosedDays);
         var old = await db.Contracts
-            .Where(c => (c.Status == ContractStatus.Completed || c.Status == ContractStatus.Completed)
+            .Where(c => (c.Status == ContractStatus.Completed)
                         && c.EndedUtc < before)
             .ToListAsync(ct);
         if (old.Count == 0) return;

@@ -94,7 +94,7 @@ public sealed partial class ContractService : IContractService
                 continue;
             }
             // Accepted and held trips are still ahead of their flight, so the leg stays booked.
-            if (trip.Status is TripStatus.Accepted or TripStatus.Accepted)
+            if (trip.Status is TripStatus.Accepted)
             {
                 continue; // not flown yet
             }
@@ -243,8 +243,7 @@ public sealed partial class ContractService : IContractService
         // booking.
         var others = await db.Trips.IgnoreQueryFilters(["Company"])
             .Where(t => t.ClientId == clientId && t.Id != trip.Id
-                        && (t.Status == TripStatus.Completed || t.Status == TripStatus.Accepted
-                            || t.Status == TripStatus.Completed || t.Status == TripStatus.Accepted)
+                        && (t.Status == TripStatus.Completed || t.Status == TripStatus.Accepted)
                         && (t.ContractId == null || t.AgendaEntryId != null)).AsNoTracking()
             .Select(t => new Trip
             {

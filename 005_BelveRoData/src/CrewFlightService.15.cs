@@ -100,20 +100,10 @@ public sealed partial class CrewFlightService : ICrewFlightService
             : null;
 
         return new CrewChoices(tripId, route, jet2.Id, CrewRules.NeedsFirstOfficer(type), aircraftChoices,
-            everyone.Select(c => CaptainChoice(c, types, jet2, trip, homes, now, playerFo2)).ToList(),
-            everyone.Select(c => FirstOfficerChoice(c, types, jet2, trip, homes, now, playerFo2)).ToList(), [],
+            everyone.Select(c => PilotChoice(c, types, jet2, homes, now, playerFo2, asCaptain: true)).ToList(),
+            everyone.Select(c => PilotChoice(c, types, jet2, homes, now, playerFo2, asCaptain: false)).ToList(), [],
             whole, house);
     }
-
-    /// <summary>A pilot offered as the trip's captain, with what keeps them from it.</summary>
-    private CrewChoice CaptainChoice(CrewMember c, IReadOnlyList<AircraftType> types, Aircraft jet, Trip trip,
-        IReadOnlyDictionary<string, AirportPoint> homes, DateTime now, IReadOnlySet<Guid> withPlayer) =>
-        PilotChoice(c, types, jet, homes, now, withPlayer, asCaptain: true);
-
-    /// <summary>A pilot offered as the trip's first officer, with what keeps them from it.</summary>
-    private CrewChoice FirstOfficerChoice(CrewMember c, IReadOnlyList<AircraftType> types, Aircraft jet, Trip trip,
-        IReadOnlyDictionary<string, AirportPoint> homes, DateTime now, IReadOnlySet<Guid> withPlayer) =>
-        PilotChoice(c, types, jet, homes, now, withPlayer, asCaptain: false);
 
     /// <summary>
     /// One pilot as a choice: their hours and where they are, with the distance to the aircraft

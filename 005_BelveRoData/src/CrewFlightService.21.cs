@@ -124,7 +124,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
 
         // Only Planned or Confirmed legs that haven't blocked out remain, in Sequence order.
         List<TripLeg> legs = trip.Legs
-            .Where(l => l.Status is LegStatus.Pending or LegStatus.Pending && !l.BlockOutUtc.HasValue)
+            .Where(l => l.Status is LegStatus.Pending && !l.BlockOutUtc.HasValue)
             .OrderBy(l => l.Sequence)
             .ToList();
         if (legs.Count == 0)
@@ -170,7 +170,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         {
             trips.AddCrewFuelStops(db, trip, stops);
             legs = trip.Legs
-                .Where(l => l.Status is LegStatus.Pending or LegStatus.Pending && !l.BlockOutUtc.HasValue)
+                .Where(l => l.Status is LegStatus.Pending && !l.BlockOutUtc.HasValue)
                 .OrderBy(l => l.Sequence)
                 .ToList();
         }

@@ -73,7 +73,7 @@ public sealed partial class CrewFlightService
 
         // An open or queued trip is taken on this aircraft for the quote: a
         // queued one moving to another aircraft is requoted first.
-        if (trip.Status is TripStatus.Booked or TripStatus.Booked)
+        if (trip.Status is TripStatus.Booked)
         {
             // Only a queued trip with no booked aircraft, or a different one, is requoted. A
             // queued trip already booked on this aircraft skips this step.

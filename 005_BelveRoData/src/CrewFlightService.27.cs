@@ -27,7 +27,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         // the final SaveChangesAsync.
         var all = await db.CrewLegs.Where(l => l.TripId == trip.Id).ToListAsync(ct);
         // Only Off or Waiting crew legs are re-worked; every other phase is left untouched.
-        var crews = all.Where(l => l.Phase is CrewLegPhase.Waiting or CrewLegPhase.Waiting).ToList();
+        var crews = all.Where(l => l.Phase is CrewLegPhase.Waiting).ToList();
         var pending = trip.Legs.Where(l => crews.Any(c => c.TripLegId == l.Id))
             .OrderBy(l => l.Sequence).ToList();
         // pending holds only trip legs that still have a re-workable crew leg, so this catches

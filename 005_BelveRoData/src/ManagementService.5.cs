@@ -45,7 +45,7 @@ public sealed partial class ManagementService : IManagementService
     public async Task EndAllOpenAgreementsAsync(SaveDbContext db, Guid companyId, DateTime now, CancellationToken ct)
     {
         var open = await db.ManagementAgreements.IgnoreQueryFilters(["Company"])
-            .Where(x => x.CompanyId == companyId && (x.Status == ManagementStatus.Offered || x.Status == ManagementStatus.Active || x.Status == ManagementStatus.Offered))
+            .Where(x => x.CompanyId == companyId && (x.Status == ManagementStatus.Offered || x.Status == ManagementStatus.Active))
             .ToListAsync(ct);
         foreach (var agr in open)
         {

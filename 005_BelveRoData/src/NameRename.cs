@@ -309,7 +309,7 @@ public sealed class NameRename
             .ExecuteUpdateAsync(u => u.SetProperty(t => t.TakenByOperatorName, name), ct);
         // The operator's own freelance trips, offered or under way, matched by ID.
         await trips.Where(t => t.IsFreelance && t.OperatorId == id
-                    && (t.Status == TripStatus.Open || t.Status == TripStatus.Open))
+                    && (t.Status == TripStatus.Open))
             .ExecuteUpdateAsync(u => u.SetProperty(t => t.OperatorName, name), ct);
         // Each dependent table is limited by status to rows still in play, so rows in any other
         // status keep the name they had.
@@ -329,7 +329,7 @@ public sealed class NameRename
             .ExecuteUpdateAsync(u => u.SetProperty(r => r.OperatorName, name), ct);
         // Trips flown for the operator are rewritten while offered, open or flown.
         await trips.Where(t => t.ForOperatorId == id
-                && (t.Status == TripStatus.Open || t.Status == TripStatus.Open || t.Status == TripStatus.Completed))
+                && (t.Status == TripStatus.Open || t.Status == TripStatus.Completed))
             .ExecuteUpdateAsync(u => u.SetProperty(t => t.ForOperatorName, name), ct);
         await db.PassOnOffers.IgnoreQueryFilters(["Company"]).Where(o => o.OperatorId == id && o.Status == PassOnStatus.Open)
             .ExecuteUpdateAsync(u => u.SetProperty(o => o.OperatorName, name), ct);

@@ -265,7 +265,8 @@ public sealed partial class RankingService : IRankingService
         var band = RankingRules.SizeBand(viewer is { } ? companySizes.GetValueOrDefault(viewer.Id) : 0, _options.SizeBands);
         // NPC sizes are looked up by name and company sizes by id; a missing entry counts as 0.
         var peers = Numbered(others.Where(c => (c.IsNpc ? npcSizes.GetValueOrDefault(c.Name) : companySizes.GetValueOrDefault(c.Id)) is var n && n >= band.Low && n <= (band.High ?? int.MaxValue)), measure);
-        var end = mine is null ? peers.Count : peers.Count(e => e.Position < RankingRules.RankOf(mine, peers, measure));
+        var peerRank = mine is null ? 0 : RankingRules.RankOf(mine, peers, measure);
+        var end = mine is null ? peers.Count : peers.Count(e => e.Position < peerRank);
         // A negative PeersAround is clamped to 0, and the same count is used above and below.
         var around = Math.Max(0, _options.PeersAround);
         var peerRows = RankingRules.Around(peers, end, around, mine is null ? 0 : around).Select(Row).ToList();

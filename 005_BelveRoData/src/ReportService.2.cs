@@ -110,7 +110,7 @@ public sealed partial class ReportService : IReportService
         // subtracts them from today's balances.
         List<LedgerEntry> later = await db.LedgerEntries.AsNoTracking()
             .Where(e => e.OccurredUtc >= to
-                && (e.Category == LedgerCategory.LoanPrincipal || e.Category == LedgerCategory.LoanPrincipal))
+                && (e.Category == LedgerCategory.LoanPrincipal))
             .ToListAsync(ct);
 
         // Deposit lines are flipped in sign and floored at 0, so a sum of -2,000 gives 2,000 and a

@@ -116,7 +116,7 @@ public sealed partial class ReportService : IReportService
 
         // Expense and operating entries are pooled into one share set and revenue into another,
         // each call getting its own sign argument.
-        var shares = Shares(incomeEntries.Where(e => Statements.Section(e.Category) is StatementSection.OperatingCost or StatementSection.OperatingCost), -1);
+        var shares = Shares(incomeEntries.Where(e => Statements.Section(e.Category) is StatementSection.OperatingCost), -1);
         var revenueShares = Shares(incomeEntries.Where(e => Statements.Section(e.Category) == StatementSection.Revenue), 1);
 
         // The "Deleted" filter is lifted so an aircraft removed during the range still reports;

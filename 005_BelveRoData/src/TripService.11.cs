@@ -178,7 +178,7 @@ public sealed partial class TripService : ITripService
         foreach (var l in legs.Where(l => l.ByRoute))
         {
             var v = _boardTime.LegVerdict(party, type, pilots, l.Nm, l.FuelLb * (double)density, l.From + " → " + l.To, LuggageOn);
-            if (v.Fit is LuggageFit.Over or LuggageFit.Over or LuggageFit.Over)
+            if (v.Fit is LuggageFit.Over)
                 notes.Add($"Bags on {l.From} → {l.To}: {v.Line}.");
         }
         return notes;

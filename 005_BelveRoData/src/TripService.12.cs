@@ -68,8 +68,7 @@ public sealed partial class TripService : ITripService
         SaveDbContext db, CancellationToken ct, Guid? exceptTripId = null)
     {
         var trips = await db.Trips
-            .Where(t => t.CompanyId != null && (t.Status == TripStatus.Booked
-                || t.Status == TripStatus.Accepted || t.Status == TripStatus.Booked)).ToListAsync(ct);
+            .Where(t => t.CompanyId != null && (t.Status == TripStatus.Booked || t.Status == TripStatus.Accepted)).ToListAsync(ct);
         // Null seats are filtered out before unwrapping, so unassigned seats add nothing.
         return trips.Where(t => t.Id != exceptTripId)
             .SelectMany(t => new[] { t.CaptainId, t.CopilotId })

@@ -119,7 +119,7 @@ public sealed partial class TripService : ITripService
         // are stated explicitly here.
         var booked = await db.Trips.AsNoTracking().IgnoreQueryFilters(["Company"])
             .Where(t => t.CompanyId == company.Id && t.Id != trip.Id && t.DeletedUtc == null
-                && (t.Status == TripStatus.Booked || t.Status == TripStatus.Booked))
+                && (t.Status == TripStatus.Booked))
             .Include(t => t.Legs).ToListAsync(ct);
         // All Booked trips are passed. Committed trips go in by two separate tests, so one may
         // appear in both lists or in neither. The finder returns a function that is applied to

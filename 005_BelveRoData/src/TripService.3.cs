@@ -155,22 +155,13 @@ public sealed partial class TripService : ITripService
         var holders = await _jetCard.HoldersAsync(db, ct);
         if (!holders.Any) return false;
         // Positions come from the charter board when there is one, or else from
-        // WorldPositionsAsync.
+        // the world database.
         return await _jetCard.TryCallAsync(db, job, holders, source,
             job.Type is TripType.Executive,
-            _boardTime is { } board ? board.PositionsAsync : WorldPositionsAsync,
+            _boardTime is { } board ? board.PositionsAsync : CoordinatesAsync,
             firmId, ct);
     }
 
-    /// <summary>Each known airport's position from the world database; unknown codes are left out.</summary>
-    private async Task<IReadOnlyDictionary<string, (double Lat, double Lon)>> WorldPositionsAsync(
-        IEnumerable<string> icaos, CancellationToken ct = default)
-    {
-        var wanted = icaos.Distinct().ToList();
-        await using var world = await _world.CreateDbContextAsync(ct);
-        return await world.Airports.AsNoTracking().Where(a => wanted.Contains(a.Icao))
-            .ToDictionaryAsync(a => a.Icao, a => (a.Latitude, a.Longitude), ct);
-    }
 
     /// <summary>
     /// Without contacts settings, default confirmation options apply.

@@ -91,7 +91,7 @@ public sealed partial class TripService : ITripService
 
         // Only legs still Scheduled or Blocked are cancelled; legs in any other status keep it.
         foreach (var leg in trip.Legs
-                     .Where(l => l.Status is LegStatus.Pending or LegStatus.Pending))
+                     .Where(l => l.Status is LegStatus.Pending))
             leg.Status = LegStatus.Voided;
 
         trip.ClientCancelReason = reason;

@@ -171,7 +171,7 @@ public sealed partial class TripService : ITripService
                 c.Reply += $" An operator flies it for you now, on its own plan: they'll fly {trip.Pax} as booked.";
             else if (c.ReplyKind == "party" && sheet?.PartyChange is int change && trip is not null
                 && !Confirmations.UnderWay(trip)
-                && trip.Status is TripStatus.Booked or TripStatus.Booked
+                && trip.Status is TripStatus.Booked
                 && trip.Pax + change >= 1)
             {
                 // Only a growing party is checked against seats; a shrinking one is applied
@@ -259,7 +259,7 @@ public sealed partial class TripService : ITripService
         trip.PenaltyAmount = 0m;
         trip.OutcomeNote = note;
         trip.Status = TripStatus.Cancelled;
-        foreach (var leg in trip.Legs.Where(l => l.Status is LegStatus.Pending or LegStatus.Pending))
+        foreach (var leg in trip.Legs.Where(l => l.Status is LegStatus.Pending))
             leg.Status = LegStatus.Voided;
         await SettleAsync(db, trip, settlement, null, true, null, ct);
         return settlement;

@@ -37,7 +37,7 @@ public sealed partial class TripService : ITripService
 		if (contacts.Count == 0)
 			return null;
 		var options = LateOptions;
-		var completed = s.Outcome is TripOutcome.Delivered or TripOutcome.Diverted or TripOutcome.Delivered;
+		var completed = s.Outcome is TripOutcome.Delivered or TripOutcome.Diverted;
 		foreach (var contact in contacts) {
 			JudgeNotice(contact, trip, options, Now);
 			// A contact the judging left without a result is closed as set-aside so none stays

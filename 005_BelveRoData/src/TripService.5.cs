@@ -281,7 +281,7 @@ public sealed partial class TripService : ITripService
     {
         // On-time, late and very-late outcomes mean the client arrived. Any other outcome goes on
         // to release the remainder.
-        if (s.Outcome is TripOutcome.Delivered or TripOutcome.DeliveredLate or TripOutcome.DeliveredLate) return;
+        if (s.Outcome is TripOutcome.Delivered or TripOutcome.DeliveredLate) return;
         // Only trips still Booked as this trip's return are released. Trips already started,
         // settled or cancelled are left alone.
         var booked = await db.Trips

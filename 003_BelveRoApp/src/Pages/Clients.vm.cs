@@ -233,7 +233,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         foreach (var date in firm.Dates) FirmDates.Add(new(date.StartUtc.ToString("ddd d MMM", CultureInfo.InvariantCulture), $"{date.Title} · {date.PlaceIcao} · {date.Aboard}"));
         foreach (var trip in firm.Trips ?? [])
             FirmTrips.Add(new($"{Dates.Day(trip.DepartsUtc)}  ·  {trip.ClientName}", trip.Route, Usd.Text(trip.Price),
-                trip.Outcome != TripOutcome.None ? new Chip(Words(trip.Outcome.ToString()), Tones.Outcome(trip.Outcome), "", "") : new Chip(Words(trip.Status.ToString()), trip.Status is TripStatus.Booked or TripStatus.Booked ? "Info" : "Muted", "", "")));
+                trip.Outcome != TripOutcome.None ? new Chip(Words(trip.Outcome.ToString()), Tones.Outcome(trip.Outcome), "", "") : new Chip(Words(trip.Status.ToString()), trip.Status is TripStatus.Booked ? "Info" : "Muted", "", "")));
         foreach (var item in firm.News ?? []) FirmNews.Add(new(item.Label, item.Text));
         // Null news means nothing has been learned. An empty list means there is genuinely
         // nothing, worded differently for a private firm.

@@ -114,7 +114,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
             relation is null ? "" : "/ 100"));
         // Only Scheduled and Confirmed trips count as booked ahead; trips with any other status
         // are left out.
-        int upcoming = card.Trips.Count(t => t.Status is TripStatus.Booked or TripStatus.Booked);
+        int upcoming = card.Trips.Count(t => t.Status is TripStatus.Booked);
         // A run of bad trips outranks the upcoming count in the sub-line, but only for a client
         // who is not dormant. The last flag still marks the run when they are dormant.
         Stats.Add(new Stat("Trips with you", $"{relation?.TripsFlown ?? 0}",
@@ -232,7 +232,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
             // name.
             Trips.Add(new ClientTripRow(trip.DepartsUtc.ToString("ddd dd MMM yyyy", Formats.Usd), trip.Route, Usd.Text(trip.Price),
                 trip.Outcome != TripOutcome.None ? new Data.Views.Chip(Words(trip.Outcome.ToString()), Tones.Outcome(trip.Outcome)) : new Data.Views.Chip(Words(trip.Status.ToString()),
-                    trip.Status is TripStatus.Booked or TripStatus.Booked ? "Info" : "Muted"), eventName is not null ? new Data.Views.Chip(eventName, "Event") : null,
+                    trip.Status is TripStatus.Booked ? "Info" : "Muted"), eventName is not null ? new Data.Views.Chip(eventName, "Event") : null,
                     notes.TryGetValue(trip.TripId, out (double Loyalty, double Standing) note) ? LoyaltyChip(note.Loyalty, note.Standing) : null));
         }
 

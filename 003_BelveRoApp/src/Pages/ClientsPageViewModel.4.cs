@@ -107,7 +107,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         // confirmed one; both give null when nothing matches, which ends in "".
         var last = trips.Where(t => t.Status == TripStatus.Completed).MaxBy(t => t.DepartsUtc);
         if (last != null) return "the last " + Dates.Short(last.DepartsUtc);
-        var next = trips.Where(t => t.Status is TripStatus.Booked or TripStatus.Booked).MinBy(t => t.DepartsUtc);
+        var next = trips.Where(t => t.Status is TripStatus.Booked).MinBy(t => t.DepartsUtc);
         return next == null ? "" : "next " + Dates.Short(next.DepartsUtc);
     }
 
