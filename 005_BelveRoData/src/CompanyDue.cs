@@ -309,7 +309,7 @@ public sealed class CompanyDue(IDbContextFactory<SaveDbContext> saveFactory, IDb
                     // its window starts within forecastHours from now.
                     DateTime soon = now.AddHours(forecastHours);
                     return db.Trips.Where(t => t.CompanyId != null
-                            && (t.Status == TripStatus.Booked || t.Status == TripStatus.Booked && t.DepartureWindowStartUtc <= soon))
+                            && (t.Status == TripStatus.Accepted || t.Status == TripStatus.Booked && t.DepartureWindowStartUtc <= soon))
                         .Select(t => t.CompanyId!.Value);
                 });
         }
