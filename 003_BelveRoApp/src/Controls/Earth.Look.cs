@@ -183,16 +183,13 @@ public static partial class Earth
             var v = Cross(nadir, u);
             double cosR = Math.Cos(_rho), sinR = Math.Sin(_rho);
             var silhouette = new List<Point>(n + 1);
-            var apparent = new List<Point>(n + 1);
             for (int i = 0; i <= n; i++)
             {
                 double t = i * 2 * Math.PI / n;
                 var p = Add(Mul(nadir, cosR), Mul(Add(Mul(u, Math.Cos(t)), Mul(v, Math.Sin(t))), sinR));
-                var s = OnOrBeforeOrFar(p);
-                silhouette.Add(s);
-                apparent.Add(s);
+                silhouette.Add(OnOrBeforeOrFar(p));
             }
-            return (silhouette, apparent);
+            return (silhouette, silhouette);
         }
     }
 }

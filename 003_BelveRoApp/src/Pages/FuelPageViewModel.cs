@@ -23,7 +23,6 @@ namespace BelveRo.App.Pages;
 /// </summary>
 public sealed partial class FuelPageViewModel(
     IFuelService fuel,
-    FuelOptions options,
     ILogger<FuelPageViewModel> logger) : PageViewModel
 {
     public override string Title => "Fuel";
