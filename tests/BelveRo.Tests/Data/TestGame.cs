@@ -1,0 +1,50 @@
+/*
+ * A game host as the tests start it: AddLannetroGame over the shipped economy.json (with any
+ * overrides a test gives) and fresh SQLite files in a folder of its own, a new career at KVNY.
+ */
+using BelveRo.Core.Domain;
+using BelveRo.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Configuration;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+
+namespace BelveRo.Tests.Data;
+
+public sealed class TestGame : IAsyncDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("belvero-test-").FullName;
+    private IHost _host = null!;
+
+    public IServiceProvider Services => _host.Services;
+    public GamePaths Paths { get; private set; } = null!;
+    public Company Company { get; private set; } = null!;
+
+    public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
+
+    /// <summary>Starts the host and makes the career "Pacific Charter" at KVNY (unless career is false).</summary>
+    public static async Task<TestGame> StartAsync(IDictionary<string, string?>? options = null, bool career = true)
+    {
+        var game = new TestGame();
+        game.Paths = new GamePaths { DataDirectory = game._dir };
+        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { DisableDefaults = true });
+        builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "economy.json"));
+        if (options is not null) builder.Configuration.AddInMemoryCollection(options);
+        builder.Services.AddLannetroGame(builder.Configuration, game.Paths);
+        game._host = builder.Build();
+        await game._host.StartAsync();
+        if (career)
+            game.Company = await game.Get<NewGameService>().CreateCareerAsync("Pacific Charter", "KVNY", game.Paths.AircraftCsvPath);
+        return game;
+    }
+
+    public Task<SaveDbContext> SaveAsync() => Get<IDbContextFactory<SaveDbContext>>().CreateDbContextAsync();
+
+    public async ValueTask DisposeAsync()
+    {
+        await _host.StopAsync();
+        _host.Dispose();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(_dir, recursive: true);
+    }
+}
