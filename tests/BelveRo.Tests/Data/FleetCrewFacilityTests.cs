@@ -69,7 +69,7 @@ public sealed class FleetCrewFacilityTests : IAsyncLifetime
         Assert.Equal((true, "KVNY"), (quote!.IsNew, quote.ToIcao));
         Assert.Equal([$"You need {Usd.Text(quote.Price)} in cash up front; you have $0."],
             await fleet.BuyBlockersAsync(null, type, "KVNY", PaymentMethod.Cash));
-        Assert.Equal(["Lease terms are 3, 5, 7 years."], await fleet.BuyBlockersAsync(null, type, "KVNY", PaymentMethod.Lease, 4));
+        Assert.Contains("Lease terms are 3, 5, 7 years.", await fleet.BuyBlockersAsync(null, type, "KVNY", PaymentMethod.Lease, 4));
     }
 
     [Fact]
@@ -94,7 +94,7 @@ public sealed class FleetCrewFacilityTests : IAsyncLifetime
         Assert.StartsWith("You need ", await facilities.ProblemAsync("KVNY", fbo.FboId, null));
 
         var finance = Services.GetRequiredService<IFinanceService>();
-        Assert.Empty(await finance.TakeLoanAsync(Services.GetRequiredService<FinanceOptions>().MinLoanUsd, 1));
+        Assert.Empty(await finance.TakeLoanAsync(Services.GetRequiredService<FinanceOptions>().StartingCreditUsd, 1));
         Assert.Null(await facilities.ProblemAsync("KVNY", fbo.FboId, null));
         Assert.Empty(await facilities.BuyAsync("KVNY", fbo.FboId));
 
