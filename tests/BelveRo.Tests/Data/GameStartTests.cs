@@ -41,7 +41,7 @@ public sealed class GameStartTests : IDisposable
         await using (var save = await services.GetRequiredService<IDbContextFactory<SaveDbContext>>().CreateDbContextAsync())
         {
             Assert.Equal(company.Id, (await save.Companies.SingleAsync()).Id);
-            Assert.Equal(3, await save.AircraftTypes.CountAsync());
+            Assert.Equal(5, await save.AircraftTypes.CountAsync());
         }
         await host.StopAsync();
     }
