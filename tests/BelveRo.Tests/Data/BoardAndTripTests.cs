@@ -53,9 +53,8 @@ public sealed class BoardAndTripTests : IAsyncLifetime
     private async Task<Trip> BoardJobAsync()
     {
         Assert.Null((await Services.GetRequiredService<ICatchUpService>().RunAsync()).Problem);
-        var jobs = (await Board.ListAsync("SOCAL")).Jobs;
-        Assert.NotEmpty(jobs);
-        return jobs[0].Job;
+        // The Phenom takes the light and smaller classes' jobs.
+        return (await Board.ListAsync("SOCAL")).Jobs.First(j => j.Job.MinClass <= AircraftClass.LightJet).Job;
     }
 
     [Fact]
