@@ -3,7 +3,9 @@
  * start finds its jet, the board offers the very light starter more than one job, and contracts,
  * crew courses, rankings, hangars and FBO prices answer with figures.
  */
+using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
+using BelveRo.Core.Rankings;
 using BelveRo.Core.NewGame;
 using BelveRo.Data;
 using Microsoft.EntityFrameworkCore;
@@ -23,5 +25,50 @@ public sealed class GameDataTests
         await using var db = await game.SaveAsync();
         var jet = await db.Aircraft.Include(a => a.Type).SingleAsync(a => a.CompanyId == company.Id);
         Assert.Equal((NewGameFactory.StarterAircraftName, "KVNY"), (jet.Type.JetCardName, jet.LocationIcao));
+    }
+
+    [Fact]
+    public async Task TheBoardOffersTheVeryLightStarterMoreThanOneJobItCanBook()
+    {
+        await using var game = await TestGame.StartAsync();
+        var starter = game.Get<IStarterService>();
+        Assert.Empty(await starter.TakeStarterLeaseAsync("Cessna Citation Mustang"));
+
+        Assert.Null((await game.Get<ICatchUpService>().RunAsync()).Problem);
+        var jobs = (await game.Get<ICharterBoardService>().ListAsync("SOCAL")).Jobs
+            .Where(j => j.Job.MinClass <= AircraftClass.VeryLightJet).ToList();
+
+        Assert.True(jobs.Count > 1);
+        Assert.Empty((await game.Get<ITripService>().BookAsync(jobs[0].Job.Id)).Blockers);
+    }
+
+    [Fact]
+    public async Task TheJobsThatWereOffAnswerWithFigures()
+    {
+        await using var game = await TestGame.StartAsync();
+        Assert.Empty(await game.Get<IStarterService>().TakeStarterLeaseAsync("Cessna Citation Mustang"));
+        Assert.Null((await game.Get<ICatchUpService>().RunAsync()).Problem);
+
+        // Contracts are open (offers come once the market makes clients), the rankings listed, an FBO priced.
+        Assert.True((await game.Get<IContractService>().ListAsync()).Enabled);
+        var table = await game.Get<IRankingService>().TableAsync(RankingMeasure.Reputation, RankingPeriod.AllTime, "SOCAL", false);
+        Assert.NotEqual("The rankings are off on this server.", table.Explanation);
+        Assert.All((await game.Get<IFacilityService>().AirportAsync("KVNY")).Fbos, f => Assert.True(f.Price > 0));
+
+        // A hired pilot is quoted a course with its fee.
+        var crew = game.Get<ICrewService>();
+        await game.Get<CrewService>().RefillCrewAsync();
+        var pilot = (await crew.SearchCandidatesAsync(new CrewSearch())).Rows.First(r => r.View.Pilot.MonthlySalary > 0).View.Pilot;
+        Assert.Empty(await game.Get<IFinanceService>().TakeLoanAsync(200_000m, 1));
+        Assert.Empty(await crew.HireAsync(pilot.Id, CrewContract.Monthly));
+        var quote = await crew.QuoteTrainingAsync(pilot.Id);
+        Assert.Empty(quote.Problems);
+        Assert.Contains(quote.Courses, c => c.Course.FeeUsd > 0);
+
+        // The starter jet gets a hangar at its rent.
+        var facilities = game.Get<IFacilityService>();
+        var jet = Assert.Single(await facilities.HangarsAsync());
+        Assert.True(jet.MonthlyRent > 0);
+        Assert.Empty(await facilities.RentHangarAsync(jet.AircraftId));
     }
 }
