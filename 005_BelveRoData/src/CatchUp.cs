@@ -14,7 +14,7 @@ namespace BelveRo.Data;
 
 
 /// <summary>
-/// Catch-up, as building blocks and a whole. The world half refreshes the board, the operators, the crew
+/// Catch-up, as building blocks and a whole. The world half refreshes the events, the board, the operators, the crew
 /// markets, tenders, contracts, jet cards, agreements, roadshows, managed aircraft, disruptions, weather,
 /// event airports and the newswire; the company half settles deliveries, salaries, facilities, Wi-Fi plans,
 /// the bank's calendar, empty-leg buyers, bookings, the day's happenings, the trips' timing and contract flights.
@@ -58,6 +58,7 @@ public sealed class CatchUpService : ICatchUpService
     private ManagementService?     _management;
     private OperatorLifeService?   _operatorLife;
     private OperatorReactionService? _operatorReactions;
+    private EventService?          _events;
     private readonly GameLock _game;                                      // the catch-up lock; shared via DI
     private readonly SemaphoreSlim _gate;                                // no overlap in this process
     /// <summary>
@@ -74,13 +75,14 @@ public sealed class CatchUpService : ICatchUpService
         EventCrowdService? crowds = null, SubcharterService? subcharters = null, OperatorRelationStore? relations = null,
         AgreementService? agreements = null, RoadshowService? roadshows = null, JetCardService? jetCards = null,
         FirmLifeService? firmLife = null, ManagementService? management = null, OperatorLifeService? operatorLife = null,
-        OperatorReactionService? operatorReactions = null)
+        OperatorReactionService? operatorReactions = null, EventService? events = null)
     {
         _board = board; _finance = finance; _fleet = fleet; _crew = crew; _facilities = facilities;
         _emptyLegs = emptyLegs; _tenders = tenders; _weatherJobs = weatherJobs; _trips = trips; _logger = logger; _time = time;
         _cabin = cabin; _newsRoom = newsRoom; _contracts = contracts; _operatorBooks = operatorBooks; _disruptions = disruptions;
         _crowds = crowds; _subcharters = subcharters; _relations = relations;
         _agreements = agreements; _roadshows = roadshows; _jetCards = jetCards; _firmLife = firmLife; _management = management; _operatorLife = operatorLife; _operatorReactions = operatorReactions;
+        _events = events;
         // Without an injected lock each instance makes its own GameLock, which then serializes
         // only this instance's passes rather than everyone using the shared one.
         this._game = game ?? new GameLock();
@@ -159,6 +161,8 @@ public sealed class CatchUpService : ICatchUpService
         var news = new List<string>(); string? problem = null;
 
         // If the board refresh throws, Step swallows it and problem stays null in the result.
+        // The events first: the market, the tenders and the event airports read them.
+        if (world && _events != null) await WorldStep("Events", () => _events.RefreshAsync(ct));
         if (world) await WorldStep("Running the world market", async () =>
             problem = (await _board.RefreshAsync(ct)).Problem);
         if (world && _operatorBooks != null) await WorldStep("The operators' books", () => _operatorBooks.RunAsync(ct));

@@ -12,7 +12,8 @@ public sealed record CharterDataFiles(
     string? TripMotivesJson = null,
     string? NameCulturesJson = null,
     string? CultureZonesJson = null,
-    string? SchoolCalendarsCsv = null)
+    string? SchoolCalendarsCsv = null,
+    string? RecurringEventsCsv = null)
 {
     /// <summary>True when the client-pool files are all present.</summary>
     public bool HasClientPool =>

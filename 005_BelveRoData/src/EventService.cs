@@ -11,7 +11,8 @@ using BelveRo.Core.Events;
 namespace BelveRo.Data;
 
 /// <summary>The dated crowds within the look-ahead period, so the requirement row and the notifications agree on the same source.</summary>
-public sealed class EventService(EventStore store, EventOptions options, TimeProvider time, IServiceProvider? services = null) : IEventService
+public sealed class EventService(EventStore store, EventOptions options, TimeProvider time, IServiceProvider? services = null,
+    CharterDataFiles? files = null) : IEventService
 {
     private readonly EventStore store = store;
     private readonly EventOptions options = options;
@@ -61,6 +62,19 @@ public sealed class EventService(EventStore store, EventOptions options, TimePro
                 x.Event.Category.ToString(), x.Event.League,
                 x.Event.LocalDate, x.Event.LastDay, x.Event.StartUtc, x.Event.AirportIcao!, x.Event.Venue, x.Event.City, x.Event.Country, x.Event.Source))
             .ToList();
+    }
+
+    /// <summary>The world pass's events step: the stored window from today is rewritten with the recurring
+    /// table's editions through RecurringLookAheadDays, and events over more than KeepPastDays ago are
+    /// pruned. Without the table nothing is touched.</summary>
+    public async Task RefreshAsync(CancellationToken ct = default)
+    {
+        if (files?.RecurringEventsCsv is not { } path || !File.Exists(path)) return;
+        List<RecurringRule> rules;
+        using (var reader = new StreamReader(path)) rules = RecurringEvents.Parse(reader);
+        var today = DateOnly.FromDateTime(time.GetUtcNow().UtcDateTime);
+        var editions = RecurringEvents.Editions(rules, today, today.AddDays(options.RecurringLookAheadDays));
+        await store.ReplaceFromAsync(today, EventRules.Merge(editions, options.SourcePriority), today.AddDays(-options.KeepPastDays), ct);
     }
 }
 

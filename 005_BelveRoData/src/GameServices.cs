@@ -544,7 +544,7 @@ public static partial class GameServices
             paths.DataFile("teams.csv"), paths.DataFile("airline-hubs.csv"),
             paths.DataFile("institutions.csv"), paths.DataFile("trip-motives.json"),
             paths.DataFile("name-cultures.json"), paths.DataFile("culture-zones.json"),
-            paths.DataFile("school-calendars.csv")));
+            paths.DataFile("school-calendars.csv"), paths.DataFile("recurring-events.csv")));
         s.AddSingleton(new FuelDataFiles(
             paths.DataFile("fbos.csv"), paths.DataFile("regions.csv"),
             paths.DataFile("airport-tiers.csv"), paths.DataFile("fbo-name-parts.json")));
@@ -625,7 +625,8 @@ public static partial class GameServices
             typeof(WorldSecretStore),
             typeof(JetCardService),
             typeof(PassOnService),
-            typeof(ManagementService) })
+            typeof(ManagementService),
+            typeof(CompanyNewsLog), typeof(AirportDemandStore), typeof(ClientStoryService) })
             s.AddSingleton(service);
         // The gameplay seam: each interface resolves to the singleton of the
         // class registered above, so the two names are one instance.

@@ -89,17 +89,17 @@ public sealed partial class ReportService : IReportService
             var span = rangeEntries.Where(e => e.OccurredUtc >= start && e.OccurredUtc < m.AddMonths(1)).ToList();
             var revenue = SumSection(span, StatementSection.Revenue);
             var expenses = SumSection(span, StatementSection.OperatingCost);
-            var operating = SumSection(span, StatementSection.OperatingCost);
+            var financing = SumSection(span, StatementSection.FinancingCost);
             // A row is marked partial when it starts after the 1st or its month has not yet ended,
             // and its end is capped at now.
             months.Add(new MonthFigures(m.Year, m.Month, start, m.AddMonths(1) < now ? m.AddMonths(1) : now,
-                start > m || m.AddMonths(1) > now, revenue, expenses, operating, revenue + expenses + operating));
+                start > m || m.AddMonths(1) > now, revenue, expenses, financing, revenue + expenses + financing));
         }
 
         var revenueSum = SumSection(incomeEntries, StatementSection.Revenue);
         var expensesSum = SumSection(incomeEntries, StatementSection.OperatingCost);
-        var operatingSum = SumSection(incomeEntries, StatementSection.OperatingCost);
-        var net = revenueSum + expensesSum + operatingSum;
+        var financingSum = SumSection(incomeEntries, StatementSection.FinancingCost);
+        var net = revenueSum + expensesSum + financingSum;
         // Sums the whole ledger, including entries before the range, unlike the section totals
         // above.
         var allSigned = entries.Sum(e => e.Amount);
@@ -108,7 +108,7 @@ public sealed partial class ReportService : IReportService
             allSigned, opening,
             revenueSum,
             expensesSum,
-            operatingSum,
+            financingSum,
             net,
             revenueSum > 0 ? Math.Round(net / revenueSum * 100, 1, MidpointRounding.AwayFromZero) : null,
             cashDays.MinBy(d => d.Close),

@@ -24,8 +24,8 @@ public sealed record TripPnl(
     private static readonly HashSet<LedgerCategory> Itemised = new()
     {
         LedgerCategory.CharterRevenue, LedgerCategory.PilotPay, LedgerCategory.ExciseCollected,
-        LedgerCategory.ExciseRemitted, LedgerCategory.Fuel, LedgerCategory.VariableCost,
-        LedgerCategory.Fees, LedgerCategory.Penalty,
+        LedgerCategory.ExciseRemitted, LedgerCategory.Fuel, LedgerCategory.VariableCost, LedgerCategory.MaintenanceWork,
+        LedgerCategory.Fees, LedgerCategory.FboCosts, LedgerCategory.Penalty,
     };
 
     /// <summary>
@@ -48,8 +48,8 @@ public sealed record TripPnl(
             ExciseCollected: sum(LedgerCategory.ExciseCollected),
             ExciseRemitted: sum(LedgerCategory.ExciseRemitted),
             Fuel: sum(LedgerCategory.Fuel),
-            Variable: sum(LedgerCategory.VariableCost),
-            Fees: sum(LedgerCategory.Fees),
+            Variable: sum(LedgerCategory.VariableCost) + sum(LedgerCategory.MaintenanceWork),
+            Fees: sum(LedgerCategory.Fees) + sum(LedgerCategory.FboCosts),
             Penalties: sum(LedgerCategory.Penalty),
             Other: list.Where(e => !Itemised.Contains(e.Category)).Sum(e => e.Amount));
     }

@@ -33,11 +33,12 @@ public static class Statements
     };
 
     /// <summary>
-    /// True only for revenue, financing cost and pass-through; operating cost, investing and
-    /// financing answer false.
+    /// True for revenue, operating cost, financing cost and pass-through; investing and financing
+    /// answer false.
     /// </summary>
     public static bool InProfitAndLoss(LedgerCategory c)
-        => Section(c) is StatementSection.Revenue or StatementSection.FinancingCost or StatementSection.PassThrough;
+        => Section(c) is StatementSection.Revenue or StatementSection.OperatingCost or StatementSection.FinancingCost
+            or StatementSection.PassThrough;
 
     /// <summary>
     /// Everything that is neither investing nor financing, revenue and pass-through included, is
