@@ -1,0 +1,116 @@
+/*
+ * Reports, events and the company news through the container AddLannetroGame builds: the analytics
+ * split a month's operating cost from a loan payment's interest, survive a leg flown in an aircraft
+ * outside the fleet, and itemise a trip's maintenance and FBO costs; the world pass lists the shipped
+ * recurring events and posts tenders for the major ones; a crew notice reaches the company news log.
+ */
+using BelveRo.Core.Crew;
+using BelveRo.Core.Domain;
+using BelveRo.Data;
+using Microsoft.EntityFrameworkCore;
+
+namespace BelveRo.Tests.Data;
+
+public sealed class ReportsEventsTests
+{
+    private static async Task PostAsync(TestGame game, params LedgerEntry[] entries)
+    {
+        await using var db = await game.SaveAsync();
+        foreach (var e in entries)
+        {
+            e.CompanyId = game.Company.Id;
+            e.OccurredUtc = DateTime.UtcNow.AddMinutes(-1);
+            db.LedgerEntries.Add(e);
+        }
+        await db.SaveChangesAsync();
+    }
+
+    [Fact]
+    public async Task TheAnalyticsSplitOperatingCostsFromFinancingAndTieALegOutsideTheFleetToNoAircraft()
+    {
+        await using var game = await TestGame.StartAsync();
+        var log = new FlightLog { CompanyId = game.Company.Id, AircraftId = Guid.NewGuid(), DepartureIcao = "KVNY", ArrivalIcao = "KPSP",
+            BlockOutUtc = DateTime.UtcNow.AddHours(-2), BlockInUtc = DateTime.UtcNow.AddHours(-1) };
+        await using (var db = await game.SaveAsync())
+        {
+            db.FlightLogs.Add(log);
+            await db.SaveChangesAsync();
+        }
+        await PostAsync(game,
+            new LedgerEntry { Category = LedgerCategory.StartingCapital, Amount = 50_000m, Description = "Capital" },
+            new LedgerEntry { Category = LedgerCategory.FixedCost, Amount = -2_000m, Description = "Insurance" },
+            new LedgerEntry { Category = LedgerCategory.LoanInterest, Amount = -500m, Description = "Loan payment: interest" },
+            new LedgerEntry { Category = LedgerCategory.LoanPrincipal, Amount = -1_500m, Description = "Loan payment: principal" },
+            new LedgerEntry { Category = LedgerCategory.PilotPay, Amount = 900m, FlightLogId = log.Id, Description = "Freelance leg" });
+
+        var charts = await game.Get<IReportService>().ChartsAsync(ChartPeriod.Days30);
+
+        var f = charts.Figures;
+        Assert.Equal((900m, -2_000m, -500m, -1_600m), (f.Revenue, f.OperatingCosts, f.FinancingCosts, f.NetIncome));
+        var month = charts.Months[^1];
+        Assert.Equal((-2_000m, -500m, -1_600m), (month.OperatingCosts, month.FinancingCosts, month.Net));
+        Assert.Equal(900m, charts.Untied.Revenue);
+    }
+
+    [Fact]
+    public async Task ATripResultItemisesItsMaintenanceAndFboCosts()
+    {
+        await using var game = await TestGame.StartAsync();
+        var trip = new Trip { OriginIcao = "KVNY", DestinationIcao = "KPSP", CompanyId = game.Company.Id, SettledUtc = DateTime.UtcNow };
+        await using (var db = await game.SaveAsync())
+        {
+            db.Trips.Add(trip);
+            await db.SaveChangesAsync();
+        }
+        await PostAsync(game,
+            new LedgerEntry { Category = LedgerCategory.CharterRevenue, Amount = 9_000m, TripId = trip.Id, Description = "Charter" },
+            new LedgerEntry { Category = LedgerCategory.MaintenanceWork, Amount = -700m, TripId = trip.Id, Description = "Maintenance and reserves" },
+            new LedgerEntry { Category = LedgerCategory.FboCosts, Amount = -300m, TripId = trip.Id, Description = "Landing and handling" });
+
+        var pnl = Assert.Single(await game.Get<ILedgerService>().TripResultsAsync()).Pnl;
+
+        Assert.Equal((-700m, -300m, 0m, 8_000m), (pnl.Variable, pnl.Fees, pnl.Other, pnl.Net));
+    }
+
+    [Fact]
+    public async Task TheWorldPassListsTheRecurringEventsAndPostsTendersForTheMajorOnes()
+    {
+        // A year ahead, so every shipped event's next edition is in both windows whatever the date.
+        await using var game = await TestGame.StartAsync(new Dictionary<string, string?>
+        {
+            ["Events:LookAheadDays"] = "400", ["Charters:Tenders:PostDaysBefore"] = "400",
+        });
+
+        await game.Get<CatchUpService>().RunWorldAsync();
+
+        var events = await game.Get<IEventService>().UpcomingAsync();
+        Assert.Contains(events, e => e.Name == "Academy Awards" && e.IsMajor && e.AirportIcao == "KVNY");
+        Assert.Contains(events, e => e.Name == "Los Angeles Marathon" && !e.IsMajor);
+        var major = events.Where(e => e.IsMajor).Select(e => e.Id).ToHashSet();
+        await using var db = await game.SaveAsync();
+        Assert.NotEmpty(await db.Trips.Where(t => t.EventId != null && t.TenderKey != null).Select(t => t.EventId!).ToListAsync());
+        Assert.All(await db.Trips.Where(t => t.TenderKey != null).Select(t => t.EventId!).ToListAsync(), id => Assert.Contains(id, major));
+    }
+
+    [Fact]
+    public async Task ACrewNoticeReachesTheCompanyNewsLog()
+    {
+        await using var game = await TestGame.StartAsync();
+        var crew = game.Get<ICrewService>();
+        await game.Get<CrewService>().RefillCrewAsync();
+        var pilot = (await crew.SearchCandidatesAsync(new CrewSearch())).Rows.First(r => r.View.Pilot.MonthlySalary > 0).View.Pilot;
+        Assert.Empty(await game.Get<IFinanceService>().TakeLoanAsync(200_000m, 1));
+        Assert.Empty(await crew.HireAsync(pilot.Id, CrewContract.Monthly));
+        await using (var db = await game.SaveAsync())
+        {
+            (await db.Crew.SingleAsync(c => c.Id == pilot.Id)).LeavesUtc = DateTime.UtcNow.AddDays(10);
+            await db.SaveChangesAsync();
+        }
+
+        await game.Get<CrewService>().TickAsync(default);
+
+        Assert.True(game.Get<CompanyNewsLog>().Reader.TryRead(out var item));
+        Assert.Equal(game.Company.Id, item.CompanyId);
+        Assert.Contains(pilot.Name, item.Line);
+    }
+}
