@@ -87,7 +87,7 @@ namespace BelveRo.Core.Domain
         /// Whether the matter had a visible consequence (cue_2025.18); null = no visible
         /// consequence yet.
         /// </summary>
-        public string Outcome { get; set; }
+        public string? Outcome { get; set; }
 
         // ----- cue_2025.17m/q: the operator's Cover -----
 
@@ -95,7 +95,7 @@ namespace BelveRo.Core.Domain
         /// The ICAO of the airport a cover is sent from (cue_2025.17m). Null = no cover
         /// offer from this operator here.
         /// </summary>
-        public string OfferIcao { get; set; }
+        public string? OfferIcao { get; set; }
 
         /// <summary>
         /// The FBO's Cover fee (cue_2025.17m). Null = no fee from this operator here.
@@ -106,7 +106,7 @@ namespace BelveRo.Core.Domain
         /// The reroute the operator's "Re-plan" nod buys (cue_2025.17n), as
         /// <c>TripLeg</c> JSON. Null = no re-plan legs were offered.
         /// </summary>
-        public string OfferLegsJson { get; set; }
+        public string? OfferLegsJson { get; set; }
 
         /// <summary>
         /// What the clock defaults to when the window closes with no decision

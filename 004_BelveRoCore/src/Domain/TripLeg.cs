@@ -79,7 +79,7 @@ namespace BelveRo.Core.Domain
         /// <summary>An operational flight number for this leg (cue_2025.17b), not a ticket
         /// number; null until the player fills one in. Validated by
         /// <see cref="BelveRo.Core.Dispatch.FlightNumbers.IsValidFlightNumber"/>.</summary>
-        public string FlightNumber { get; set; }
+        public string? FlightNumber { get; set; }
 
         /// <summary>When the aircraft actually pushed back (UTC), if it has yet (cue_2025.17b/c).</summary>
         public DateTime? BlockOutUtc { get; set; }
@@ -88,7 +88,7 @@ namespace BelveRo.Core.Domain
         public DateTime? Actual => BlockOutUtc;
 
         /// <summary>This sector's destination ICAO (cue_2025.17b); null on a leg not yet flown.</summary>
-        public string ArrivalIcao { get; set; }
+        public string? ArrivalIcao { get; set; }
 
         /// <summary>When this sector's wheels came down (UTC) (cue_2025.17b/c) — null while
         /// still airborne.</summary>
@@ -98,17 +98,17 @@ namespace BelveRo.Core.Domain
 
         /// <summary>The company's chosen destination FBO for this sector (cue_2025.17n).
         /// Null on a leg not yet flown (cue_2025.17c/d/n).</summary>
-        public string ArrivalFboId { get; set; }
+        public string? ArrivalFboId { get; set; }
 
         /// <summary>
         /// The destination stand is kept as raw JSON text, like TailCabinJson. This class never
         /// parses it, so its shape is whatever the writer stored.
         /// </summary>
-        public string ArrivalStandJson { get; set; }
+        public string? ArrivalStandJson { get; set; }
 
         /// <summary>The tail's cabin layout at this sector's destination (cue_2025.17d/e).
         /// Null on a leg not yet flown.</summary>
-        public string TailCabinJson { get; set; }
+        public string? TailCabinJson { get; set; }
 
         // ----- cue_2025.17o: the per-sector OFP -----
 
@@ -118,7 +118,7 @@ namespace BelveRo.Core.Domain
 
         /// <summary>SimBrief's chosen alternate for this leg (cue_2025.17o); null when the
         /// OFP named none.</summary>
-        public string OfpAlternateIcao { get; set; }
+        public string? OfpAlternateIcao { get; set; }
 
         /// <summary>The plan's ramp fuel in pounds (cue_2025.17o) — SimBrief computes in
         /// KGS or LBS per the pilot's own units, so it is converted here, once; null when
@@ -130,12 +130,12 @@ namespace BelveRo.Core.Domain
         public double? OfpPlannedBlockMinutes { get; set; }
 
         /// <summary>The plan's route, verbatim (cue_2025.17o).</summary>
-        public string OfpRoute { get; set; }
+        public string? OfpRoute { get; set; }
 
         /// <summary>The rest of SimBrief's flight plan for this sector (cue_2025.34a), as one
         /// JSON blob because nothing reads this across rows; null when the OFP couldn't
         /// be fetched or was never ordered.
         /// </summary>
-        public string OfpDetailsJson { get; set; }
+        public string? OfpDetailsJson { get; set; }
     }
 }

@@ -6532,19 +6532,16 @@ namespace BelveRo.Data.Migrations.Save
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("OfferIcao")
-                        .IsRequired()
                         .HasMaxLength(8)
                         .HasColumnType("TEXT");
 
                     b.Property<string>("OfferLegsJson")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<decimal?>("OfferPrice")
                         .HasColumnType("TEXT");
 
                     b.Property<string>("Outcome")
-                        .IsRequired()
                         .HasMaxLength(400)
                         .HasColumnType("TEXT");
 
@@ -6590,16 +6587,13 @@ namespace BelveRo.Data.Migrations.Save
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ArrivalFboId")
-                        .IsRequired()
                         .HasMaxLength(64)
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ArrivalIcao")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ArrivalStandJson")
-                        .IsRequired()
                         .HasMaxLength(512)
                         .HasColumnType("TEXT");
 
@@ -6622,7 +6616,6 @@ namespace BelveRo.Data.Migrations.Save
                         .HasColumnType("TEXT");
 
                     b.Property<string>("FlightNumber")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("FromIcao")
@@ -6636,11 +6629,9 @@ namespace BelveRo.Data.Migrations.Save
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("OfpAlternateIcao")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("OfpDetailsJson")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<DateTime?>("OfpGeneratedUtc")
@@ -6653,7 +6644,6 @@ namespace BelveRo.Data.Migrations.Save
                         .HasColumnType("REAL");
 
                     b.Property<string>("OfpRoute")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<int>("Sequence")
@@ -6668,7 +6658,6 @@ namespace BelveRo.Data.Migrations.Save
                         .HasColumnType("INTEGER");
 
                     b.Property<string>("TailCabinJson")
-                        .IsRequired()
                         .HasColumnType("TEXT");
 
                     b.Property<string>("ToIcao")
