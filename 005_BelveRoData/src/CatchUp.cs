@@ -58,6 +58,7 @@ public sealed class CatchUpService : ICatchUpService
     private ManagementService?     _management;
     private OperatorLifeService?   _operatorLife;
     private OperatorReactionService? _operatorReactions;
+    private CrewFlightService?     _crewFlights;
     private readonly GameLock _game;                                      // the catch-up lock; shared via DI
     private readonly SemaphoreSlim _gate;                                // no overlap in this process
     /// <summary>
@@ -74,13 +75,13 @@ public sealed class CatchUpService : ICatchUpService
         EventCrowdService? crowds = null, SubcharterService? subcharters = null, OperatorRelationStore? relations = null,
         AgreementService? agreements = null, RoadshowService? roadshows = null, JetCardService? jetCards = null,
         FirmLifeService? firmLife = null, ManagementService? management = null, OperatorLifeService? operatorLife = null,
-        OperatorReactionService? operatorReactions = null)
+        OperatorReactionService? operatorReactions = null, CrewFlightService? crewFlights = null)
     {
         _board = board; _finance = finance; _fleet = fleet; _crew = crew; _facilities = facilities;
         _emptyLegs = emptyLegs; _tenders = tenders; _weatherJobs = weatherJobs; _trips = trips; _logger = logger; _time = time;
         _cabin = cabin; _newsRoom = newsRoom; _contracts = contracts; _operatorBooks = operatorBooks; _disruptions = disruptions;
         _crowds = crowds; _subcharters = subcharters; _relations = relations;
-        _agreements = agreements; _roadshows = roadshows; _jetCards = jetCards; _firmLife = firmLife; _management = management; _operatorLife = operatorLife; _operatorReactions = operatorReactions;
+        _agreements = agreements; _roadshows = roadshows; _jetCards = jetCards; _firmLife = firmLife; _management = management; _operatorLife = operatorLife; _operatorReactions = operatorReactions; _crewFlights = crewFlights;
         // Without an injected lock each instance makes its own GameLock, which then serializes
         // only this instance's passes rather than everyone using the shared one.
         this._game = game ?? new GameLock();
@@ -171,6 +172,8 @@ public sealed class CatchUpService : ICatchUpService
         if (world && _operatorReactions is { On: true }) await WorldStep("The operators' answers", () => _operatorReactions.MonthAsync(ct));
         if (world) await WorldStep("Pilots for hire", () => _crew.RefillCrewAsync(ct));
         if (world) await WorldStep("Operators' crew moves", () => _board.ActivateAsync(ct));
+        if (world && _crewFlights != null) await WorldStep("Hired crews' flights",
+            () => _crewFlights.RunDueAsync((_time ?? TimeProvider.System).GetUtcNow().UtcDateTime, ct));
 
         // Deliveries and the aircraft market: in a world pass they share one step, which counts as a world
         // step when deliveries aren't asked for.

@@ -38,7 +38,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         var onHand = await db.TripLegs.AsNoTracking()
             .Where(l => l.AircraftId == aircraftId
                 && l.TripId != trip.Id)
-            .Join(db.Trips.Where(t => t.Status == TripStatus.Booked && !t.IsFreelance && t.CaptainId == null),
+            .Join(db.Trips.Where(t => t.Status == TripStatus.Accepted && !t.IsFreelance && t.CaptainId == null),
                 l => l.TripId, t => t.Id, (l, t) => t.Id)
             .AnyAsync(ct);
         if (onHand) return $"{a.Registration} is on your trip in hand";

@@ -48,11 +48,11 @@ public sealed partial class CrewFlightService : ICrewFlightService
 			return;
 		}
 
-		var current = trip.Legs.FirstOrDefault(x => x.Id == leg.Id);
-		// Also released when the trip still counts this leg as Pending or InProgress but no flight
-		// log exists.
+		var current = trip.Legs.FirstOrDefault(x => x.Id == leg.TripLegId);
+		// Also released when the trip no longer counts this leg as Pending or Dispatched but no
+		// flight log exists.
 		if (current is null
-			|| (current.Status is (LegStatus.Pending or LegStatus.Dispatched)
+			|| (current.Status is not (LegStatus.Pending or LegStatus.Dispatched)
 				&& leg.FlightLogId is null))
 		{
 			leg.Phase = CrewLegPhase.Done;

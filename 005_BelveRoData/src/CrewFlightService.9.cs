@@ -53,7 +53,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             // Only the count of matching legs matters; the selected captain ids are not read.
             var busy = await db.TripLegs.Where(l => l.AircraftId == a.Id && l.TripId != trip.Id)
                 .Join(
-                    db.Trips.Where(t => t.Status == TripStatus.Booked && !t.IsFreelance && t.CaptainId == null),
+                    db.Trips.Where(t => t.Status == TripStatus.Accepted && !t.IsFreelance && t.CaptainId == null),
                     l => l.TripId, t => t.Id, (l, t) => t.CaptainId)
                 .ToListAsync(ct);
             if (busy.Count > 0) blockers.Add("On your trip in hand.");

@@ -210,7 +210,7 @@ public sealed partial class CrewFlightService(
         // ViewsAsync receives them in that order.
         var rows = await db.Trips.AsNoTracking()
             .Include(t => t.Legs)
-            .Where(t => t.Status == TripStatus.Booked && t.CaptainId != null)
+            .Where(t => t.Status == TripStatus.Accepted && t.CaptainId != null)
             .OrderBy(t => t.AcceptedUtc)
             .ToListAsync(ct);
         return await ViewsAsync(db, rows, ct);

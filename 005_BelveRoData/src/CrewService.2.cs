@@ -41,7 +41,7 @@ public sealed partial class CrewService : ICrewService
 			.Where(l => l.AircraftId == aircraftId && l.TripId != trip.Id
 				&& l.Phase != CrewLegPhase.Done && l.Phase != CrewLegPhase.Cancelled
 				&& l.PlannedReportUtc < start)
-			.MaxAsync(l => l.BlockInUtc ?? l.PlannedBlockInUtc, ct);
+			.MaxAsync(l => (DateTime?)(l.BlockInUtc ?? l.PlannedBlockInUtc), ct);
 
 		// These trips are loaded first and timed in memory, because TripTimings.Of is C# code and
 		// cannot run inside the query.

@@ -170,9 +170,9 @@ public sealed partial class CrewService : ICrewService
     {
         // First looks for an active trip on which this pilot is copilot; failing that, for an
         // active, captainless trip among those where the pilot is a relief pilot.
-        var trip = await db.Trips.AsNoTracking().Include(t => t.Legs).FirstOrDefaultAsync(t => t.Status == TripStatus.Booked && t.CopilotId == c.Id, ct);
+        var trip = await db.Trips.AsNoTracking().Include(t => t.Legs).FirstOrDefaultAsync(t => t.Status == TripStatus.Accepted && t.CopilotId == c.Id, ct);
         if (trip is null && (await db.TripReliefPilots.AsNoTracking().Where(r => r.CrewMemberId == c.Id).Select(r => r.TripId).ToListAsync(ct)) is { Count: > 0 } seated)
-            trip = await db.Trips.AsNoTracking().Include(t => t.Legs).FirstOrDefaultAsync(t => seated.Contains(t.Id) && t.Status == TripStatus.Booked && t.CaptainId == null, ct);
+            trip = await db.Trips.AsNoTracking().Include(t => t.Legs).FirstOrDefaultAsync(t => seated.Contains(t.Id) && t.Status == TripStatus.Accepted && t.CaptainId == null, ct);
         if (trip is null) return null;
         var next = TripRules.NextLeg(trip)?.FromIcao;
         // Sending is allowed when the trip has no next leg or that leg leaves from the target.

@@ -63,7 +63,7 @@ public sealed partial class FleetService : IFleetService
             {
                 reasons.Add($"You aren't at {quote.FromIcao}.");
             }
-            if (await db.Trips.AnyAsync(t => t.Status == TripStatus.Booked && t.CaptainId == null, ct))
+            if (await db.Trips.AnyAsync(t => t.Status == TripStatus.Accepted && t.CaptainId == null, ct))
             {
                 reasons.Add("Finish your trip in hand before riding along. Or send it back to bookings, or cancel it (Trip page).");
             }

@@ -104,7 +104,7 @@ public sealed partial class FuelService : IFuelService
 
             // The leg at this airport, when one is airborne or next up — so the top-up lands on the flight.
             var flight = await db.Trips.AsNoTracking().Include(t => t.Legs)
-                .Where(t => t.Status == TripStatus.Booked && !t.IsFreelance && t.CaptainId == null)
+                .Where(t => t.Status == TripStatus.Accepted && !t.IsFreelance && t.CaptainId == null)
                 .OrderBy(t => t.CreatedUtc).FirstOrDefaultAsync(ct);
             var leg = flight is null ? null : TripRules.NextLeg(flight);
             // The trip is linked only when its next leg is flying and departs from this airport;

@@ -134,7 +134,7 @@ public sealed class TravelService : ITravelService
 
         // One thing at a time: a trip in hand waiting on you belongs to wherever you are.
         // Finish it, send it back, or cancel it first.
-        if (await db.Trips.AnyAsync(t => t.Status == TripStatus.Open && t.CaptainId == null, ct))
+        if (await db.Trips.AnyAsync(t => t.Status == TripStatus.Accepted && t.CaptainId == null, ct))
         {
             return "Finish your trip in hand before travelling. Or send it back to bookings, or cancel it (Trip page).";
         }

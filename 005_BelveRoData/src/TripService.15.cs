@@ -282,7 +282,7 @@ public sealed partial class TripService
         if (dryRun)
             return new AcceptResult(null, Array.Empty<string>());
 
-        // Booking for later returns here, before any pilot, client or pricing changes.
+        // Booking for later returns here, before any pilot or pricing changes; it makes the client too.
         if (payWait)
             return await BookForLaterAsync(db, trip, jet, company, needsClient, ct, agreed);
 
@@ -311,39 +311,7 @@ public sealed partial class TripService
         // Taken before the trip is changed, for the log line at the end.
         string clientName = trip.ClientName;
 
-        // A job without a client record gets one, starting where the job starts. Jobs flown
-        // for an operator don't.
-        const double ClientTripsPerYear = 6;
-        if (trip.ClientId == null && trip.ForOperatorId == null)
-        {
-            var created = new Client
-            {
-                Name = trip.ClientName,
-                Company = trip.ClientCompany,
-                Group = trip.ClientGroup,
-                PreferredClass = trip.MinClass,
-                HomeIcao = trip.OriginIcao,
-                CurrentIcao = trip.OriginIcao,
-                RegionId = trip.RegionId ?? "",
-                TripsPerYear = ClientTripsPerYear,
-            };
-            db.Clients.Add(created);
-            trip.ClientId = created.Id;
-            // Only agreements for this trip that have no client yet are given the new client.
-            var agreements = await db.TimeAgreements.Where(a => a.TripId == trip.Id && a.ClientId == null).ToListAsync(ct);
-            foreach (var agreement in agreements)
-                agreement.ClientId = created.Id;
-
-            // Loyalty already earned on the job's time agreements carries over to the new client.
-            var gained = agreements.Sum(a => a.Loyalty);
-            if (gained != 0)
-            {
-                // With two agreements holding loyalty 3 and 2, gained is 5 and moves the new
-                // relation through the gain bands.
-                var disposition = await ClientRelations.RelationAsync(db, created.Id, company.Id, ct);
-                disposition.Loyalty = ReputationRules.Move(disposition.Loyalty, gained, _reputation?.GainBands);
-            }
-        }
+        await AddClientAsync(db, trip, company, ct);
 
         // Read before repricing, and used again to withhold the reputation bonus.
         var agreedBefore = await AgreedRateAsync(db, trip, company.Id, ct);
@@ -499,5 +467,45 @@ public sealed partial class TripService
             logged.Length == 0 ? null : logged,
             second == null ? null : RestNote(second),
             artHeld.Count == 0 ? null : string.Join(" ", artHeld));
+    }
+
+    /// <summary>
+    /// Gives a job without a client record one, when it is taken in hand or booked for later.
+    /// </summary>
+    private async Task AddClientAsync(SaveDbContext db, Trip trip, Company company, CancellationToken ct)
+    {
+        // A job without a client record gets one, starting where the job starts. Jobs flown
+        // for an operator don't.
+        const double ClientTripsPerYear = 6;
+        if (trip.ClientId == null && trip.ForOperatorId == null)
+        {
+            var created = new Client
+            {
+                Name = trip.ClientName,
+                Company = trip.ClientCompany,
+                Group = trip.ClientGroup,
+                PreferredClass = trip.MinClass,
+                HomeIcao = trip.OriginIcao,
+                CurrentIcao = trip.OriginIcao,
+                RegionId = trip.RegionId ?? "",
+                TripsPerYear = ClientTripsPerYear,
+            };
+            db.Clients.Add(created);
+            trip.ClientId = created.Id;
+            // Only agreements for this trip that have no client yet are given the new client.
+            var agreements = await db.TimeAgreements.Where(a => a.TripId == trip.Id && a.ClientId == null).ToListAsync(ct);
+            foreach (var agreement in agreements)
+                agreement.ClientId = created.Id;
+
+            // Loyalty already earned on the job's time agreements carries over to the new client.
+            var gained = agreements.Sum(a => a.Loyalty);
+            if (gained != 0)
+            {
+                // With two agreements holding loyalty 3 and 2, gained is 5 and moves the new
+                // relation through the gain bands.
+                var disposition = await ClientRelations.RelationAsync(db, created.Id, company.Id, ct);
+                disposition.Loyalty = ReputationRules.Move(disposition.Loyalty, gained, _reputation?.GainBands);
+            }
+        }
     }
 }

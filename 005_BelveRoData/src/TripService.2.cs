@@ -156,10 +156,10 @@ public sealed partial class TripService : ITripService
         var booked = await db.Trips.AsNoTracking()
             .Where(t => t.Status == TripStatus.Booked && t.CompanyId == company.Id)
             .ToListAsync(ct);
-        // In hand means Booked with no captain. Unlike booked, this query does not filter by
+        // In hand means Accepted with no captain. Unlike booked, this query does not filter by
         // company.
         var inHand = await db.Trips.AsNoTracking()
-            .Where(t => t.Status == TripStatus.Booked && t.CaptainId == null)
+            .Where(t => t.Status == TripStatus.Accepted && t.CaptainId == null)
             .ToListAsync(ct);
         // Freelance jobs get no jet, so they also get no clash and no reposition.
         var jet = job.IsFreelance ? null : await AircraftForAsync(db, job, ct);

@@ -129,7 +129,7 @@ public sealed partial class TripService : ITripService
         // Only finished trips are returned, newest update first. The count is clamped, so 0 asks
         // for 1 and 500 asks for 100.
         return await db.Trips.AsNoTracking()
-            .Where(t => t.Status == TripStatus.Completed || t.Status == TripStatus.Cancelled || t.Status == TripStatus.Cancelled)
+            .Where(t => t.Status == TripStatus.Completed || t.Status == TripStatus.Cancelled || t.Status == TripStatus.Voided)
             .OrderByDescending(t => t.UpdatedUtc)
             .Take(Math.Clamp(count, 1, 100))
             .ToListAsync(ct);

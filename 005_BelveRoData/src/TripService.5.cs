@@ -39,6 +39,7 @@ public sealed partial class TripService : ITripService
         if (!await AgreedRateAsync(db, trip, company.Id, ct) && _aircraftPricing is not null
             && AircraftPricing.AppliesTo(trip, jet.Type))
             CharterPricing.ForAircraft(trip, await _aircraftPricing.FactorAsync(jet.Type!.JetCardName, ct));
+        await AddClientAsync(db, trip, company, ct);
         // An agreed deal is applied before the status and company are set, so it sees the trip as
         // it was offered.
         if (deal is not null) await deal.AgreeAsync(db, trip, company, ct);

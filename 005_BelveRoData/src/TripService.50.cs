@@ -33,9 +33,9 @@ public sealed partial class TripService : ITripService
         var trips = await db.Trips.AsNoTracking()
             .Where(t => t.Status == TripStatus.Open && t.CompanyId == company.Id)
             .ToListAsync(ct);
-        // Booked trips with no captain assigned.
+        // Trips in hand: accepted, with no captain assigned.
         var unstaffed = await db.Trips.AsNoTracking()
-            .Where(t => t.Status == TripStatus.Booked && t.CaptainId == null)
+            .Where(t => t.Status == TripStatus.Accepted && t.CaptainId == null)
             .ToListAsync(ct);
         var fleet = await db.Aircraft.AsNoTracking().Select(a => a.Id).ToListAsync(ct);
         // The pinned aircraft wins only if its ID is still in the fleet; otherwise the first fleet

@@ -25,7 +25,7 @@ public sealed partial class TripService : ITripService
         // Only the first trip matching this filter is read, and its legs are loaded with it.
         var trip = await db.Trips.AsNoTracking()
             .Include(t => t.Legs)
-            .FirstOrDefaultAsync(t => t.Status == TripStatus.Booked && t.CaptainId == null && !t.IsFreelance, ct);
+            .FirstOrDefaultAsync(t => t.Status == TripStatus.Accepted && t.CaptainId == null && !t.IsFreelance, ct);
         if (trip is null) return [];
         var legs = trip.Legs
             .Where(l => l.Status is LegStatus.Pending or LegStatus.Flown && l.FromIcao != l.ToIcao)

@@ -323,13 +323,14 @@ public sealed partial class TripService : ITripService
 
     /// <summary>
     /// Why the logged airframe doesn't count on the trip, or null when it does:
-    /// always null for a freelance trip or an operator's aircraft.
+    /// always null with no trip, for a freelance trip, the company's own or an operator's aircraft.
     /// </summary>
-    private static async Task<string?> WrongAircraftAsync(SaveDbContext db, FlightLog log, Trip trip, Aircraft jet, CancellationToken ct)
+    private static async Task<string?> WrongAircraftAsync(SaveDbContext db, FlightLog log, Trip? trip, Aircraft? jet, CancellationToken ct)
     {
-        // Rejection applies only to a company charter flown in an airframe that isn't an
-        // operator's aircraft.
-        if (trip.IsFreelance || await db.OperatorAircraft.AnyAsync(a => a.Id == log.AircraftId, ct)) return null;
+        // Rejection applies only to a company charter flown in an airframe that is neither the
+        // company's own nor an operator's aircraft.
+        if (trip is null || trip.IsFreelance || jet is not null
+            || await db.OperatorAircraft.AnyAsync(a => a.Id == log.AircraftId, ct)) return null;
         // The int? projection lets an absent row read as null, distinct from a sequence of 0. Any
         // leg of this trip in this airframe selects the impoundment message; no such leg selects
         // the wrong-aircraft message.

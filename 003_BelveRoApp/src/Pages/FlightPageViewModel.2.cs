@@ -484,6 +484,8 @@ public sealed partial class FlightPageViewModel : ObservableObject
         // the remote check comes last.
         await LoadRecentAsync();
         await RecoverLostFlightAsync();
+        // With no flight tracked or kept here, an aircraft still marked flying is a stray mark.
+        if (!IsTracking && !AgentFlying() && ActiveFlightFile.Load() is null) await _trips.ClearInFlightMarksAsync();
         await RefreshAsync(trip);
         await RestoreOpenFlightAsync();
     }

@@ -1,6 +1,6 @@
 /*
  * Creates new companies and checks their names, with no I/O or clock reads. Create builds a
- * sandbox start: a company at the fixed home base, one starter aircraft of the catalog type found
+ * sandbox start: a company at the fixed home base with its pilot there, one starter aircraft of the catalog type found
  * by name, and a ledger entry holding the starting cash. CreateCareer builds a non-sandbox company
  * with a checked name, base, optional airline code and optional telephony callsign. CompanyName is
  * the shared name gate. It normalises the name, refuses invisible or control characters, and
@@ -76,9 +76,10 @@ public static class NewGameFactory
             Name = name,
             HomeBaseIcao = HomeBaseIcao,
             IsSandbox = true,
+            PilotLocationIcao = HomeBaseIcao,
         };
 
-        // The aircraft sits at the home base, built this year, and every maintenance clock starts
+        // The aircraft sits at the home base, built this year in full condition, and every maintenance clock starts
         // at nowUtc. It and the ledger entry read company.Id from the freshly built company.
         var aircraft = new Aircraft
         {
@@ -87,6 +88,7 @@ public static class NewGameFactory
             Registration = registration,
             LocationIcao = HomeBaseIcao,
             YearBuilt = nowUtc.Year,
+            ConditionPercent = 100,
             WearCheckedUtc = nowUtc,
             LastMinorUtc = nowUtc,
             LastMajorUtc = nowUtc,
