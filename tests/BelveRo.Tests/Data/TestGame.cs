@@ -22,14 +22,17 @@ public sealed class TestGame : IAsyncDisposable
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
-    /// <summary>Starts the host and makes the career "Pacific Charter" at KVNY (unless career is false).</summary>
-    public static async Task<TestGame> StartAsync(IDictionary<string, string?>? options = null, bool career = true)
+    /// <summary>Starts the host and makes the career "Pacific Charter" at KVNY (unless career is false),
+    /// on the given clock if any.</summary>
+    public static async Task<TestGame> StartAsync(IDictionary<string, string?>? options = null, bool career = true,
+        TimeProvider? time = null)
     {
         var game = new TestGame();
         game.Paths = new GamePaths { DataDirectory = game._dir };
         var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { DisableDefaults = true });
         builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "economy.json"));
         if (options is not null) builder.Configuration.AddInMemoryCollection(options);
+        if (time is not null) builder.Services.AddSingleton(time);
         builder.Services.AddLannetroGame(builder.Configuration, game.Paths);
         game._host = builder.Build();
         await game._host.StartAsync();

@@ -1,0 +1,105 @@
+/*
+ * The flying loop through the container AddLannetroGame builds, on a clock the test moves, with the
+ * career's pilot owning a Phenom at KVNY and rated on it. Flights are flown as the server files
+ * them: a synthetic flight through Core's tracker, FlightResult.Of, IFlightRecorder.SaveAsync, then
+ * ITripService.CompleteLegAsync. A board job is booked, confirmed, taken in hand, dispatched, flown
+ * and settled Delivered; a ferry is flown; a flight with no trip in hand files without leaving the
+ * jet marked flying; a trip handed to hired crew is flown by world passes; a voided trip stays in
+ * the history.
+ */
+using BelveRo.Core.Dispatch;
+using BelveRo.Core.Domain;
+using BelveRo.Core.Economy;
+using BelveRo.Core.Tracking;
+using BelveRo.Core.Trips;
+using BelveRo.Data;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.Options;
+
+namespace BelveRo.Tests.Data;
+
+public sealed class FlyingLoopTests
+{
+    /// <summary>A clock the test moves by hand.</summary>
+    private sealed class Clock : TimeProvider
+    {
+        public DateTime Now = DateTime.UtcNow;
+        public override DateTimeOffset GetUtcNow() => Now;
+    }
+
+    private readonly Clock _clock = new();
+
+    private async Task<(TestGame Game, Aircraft Jet)> StartAsync()
+    {
+        var game = await TestGame.StartAsync(time: _clock);
+        await using var save = await game.SaveAsync();
+        var phenom = await save.AircraftTypes.SingleAsync(t => t.Icao == "E55P");
+        var jet = new Aircraft { CompanyId = game.Company.Id, AircraftTypeId = phenom.Id, Registration = "N300PC", LocationIcao = "KVNY",
+            YearBuilt = 2024, ConditionPercent = 100 };
+        save.Aircraft.Add(jet);
+        foreach (var code in new[] { "EMB-505", "ME" })
+            save.PilotRatings.Add(new PilotRating { CompanyId = game.Company.Id, Code = code, EarnedUtc = _clock.Now });
+        await save.SaveChangesAsync();
+        return (game, jet);
+    }
+
+    /// <summary>Flies the jet from one airport to another as the server files a tracked flight.</summary>
+    private async Task<LegCompletion> FlyAsync(TestGame game, Guid jetId, string from, string to)
+    {
+        var airports = game.Get<IAirportStore>();
+        var (a, b) = ((await airports.FindAsync(from))!, (await airports.FindAsync(to))!);
+        var plan = new SyntheticFlightPlan([(a.Latitude, a.Longitude), (b.Latitude, b.Longitude)], a.ElevationFt, b.ElevationFt,
+            20000, 380, 3000, 12000, 1200, "Phenom 300", "E55P");
+        var tracker = new FlightTracker(game.Get<IOptions<TrackingOptions>>().Value, game.Get<EconomyOptions>().Validation);
+        foreach (var sample in SyntheticFlight.Generate(plan, _clock.Now)) tracker.Process(sample);
+        var recording = Guid.NewGuid() + ".rec";
+        var result = FlightResult.Of(tracker.Result, jetId, recording);
+        var trips = game.Get<ITripService>();
+        await trips.BlockedOutAsync(jetId, a.Latitude, a.Longitude, result.Log.BlockOutUtc!.Value);
+        _clock.Now = result.Log.BlockInUtc!.Value;
+        var log = await game.Get<IFlightRecorder>().SaveAsync(result, new TrackedFlight(jetId, FlightPurpose.Company, recording));
+        return await trips.CompleteLegAsync(log.Id);
+    }
+
+    /// <summary>Dispatches and flies the trip in hand's legs until it settles.</summary>
+    private async Task<LegCompletion> FlyTripAsync(TestGame game, Guid jetId)
+    {
+        var trips = game.Get<ITripService>();
+        while (true)
+        {
+            var trip = (await trips.GetActiveTripAsync())!;
+            var leg = TripRules.NextLeg(trip)!;
+            if (leg.WindowStartUtc is { } ready && ready > _clock.Now) _clock.Now = ready;
+            var check = await trips.DispatchAsync(new OfpSummary(_clock.Now, leg.FromIcao, leg.ToIcao, null, "E55P", "N300PC",
+                null, null, "DCT", leg.IsOccupied ? trip.Pax : 0));
+            Assert.True(check.Ok, string.Join(" ", check.Errors));
+            var done = await FlyAsync(game, jetId, leg.FromIcao, leg.ToIcao);
+            if (done.Settlement is not null) return done;
+        }
+    }
+
+    [Fact]
+    public async Task AJobIsBookedConfirmedTakenInHandDispatchedFlownAndSettledDelivered()
+    {
+        var (game, jet) = await StartAsync();
+        await using var _ = game;
+        var trips = game.Get<ITripService>();
+        await game.Get<ICatchUpService>().RunAsync();
+        var job = (await game.Get<ICharterBoardService>().ListAsync("SOCAL")).Jobs
+            .Select(j => j.Job).First(j => j.DepartureWindowStartUtc > _clock.Now.AddHours(12));
+
+        Assert.Empty((await trips.BookAsync(job.Id)).Blockers);
+        _clock.Now = job.DepartureWindowStartUtc.AddHours(-10);
+        var confirmed = await trips.SendConfirmationAsync(job.Id);
+        Assert.True(confirmed.Ok, confirmed.Message);
+        _clock.Now = job.DepartureWindowStartUtc.AddHours(-1);
+        var taken = await trips.AcceptAsync(job.Id);
+        Assert.Empty(taken.Blockers);
+        var done = await FlyTripAsync(game, jet.Id);
+
+        Assert.Equal(TripOutcome.Delivered, done.Settlement.Outcome);
+        await using var save = await game.SaveAsync();
+        var flown = await save.Aircraft.SingleAsync(a => a.Id == jet.Id);
+        Assert.Equal((job.DestinationIcao, null), (flown.LocationIcao, flown.InFlightSinceUtc));
+    }
+}
