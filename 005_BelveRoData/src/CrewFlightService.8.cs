@@ -1,6 +1,6 @@
 /*
  * Lands one crew leg within its own context, loading the leg, its trip with legs and client, and
- * the aircraft with its type. A diverted booked trip parks the leg for a choice. A booked trip
+ * the aircraft with its type. A diverted accepted trip parks the leg for a choice. An accepted trip
  * with a known aircraft saves the done leg, then replans. Any other case saves it and cancels the
  * trip's open work.
  */
@@ -31,9 +31,9 @@ public sealed partial class CrewFlightService : ICrewFlightService
         var nowUtc = leg.BlockInUtc ?? Now;
         var tail = aircraft?.Registration ?? "Your aircraft";
 
-        // Only a booked trip with a divert airport set takes this path, and it returns before the
+        // Only an accepted trip with a divert airport set takes this path, and it returns before the
         // leg is marked done.
-        if (trip is { Status: TripStatus.Booked, DivertedAtIcao: { } diverted })
+        if (trip is { Status: TripStatus.Accepted, DivertedAtIcao: { } diverted })
         {
             leg.Phase = CrewLegPhase.Waiting;
             leg.NextMomentUtc = nowUtc.AddHours(Ai.DiversionDecisionHours);
@@ -52,7 +52,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         leg.DoneUtc = nowUtc;
         CrewLegRules.Note(leg, nowUtc, $"Parked at {leg.ArrivalIcao ?? leg.ToIcao}.");
 
-        if (trip is { Status: TripStatus.Booked } && aircraft is not null)
+        if (trip is { Status: TripStatus.Accepted } && aircraft is not null)
         {
             // Saves the closed leg before ReplanAsync runs on the same context.
             await db.SaveChangesAsync(ct);

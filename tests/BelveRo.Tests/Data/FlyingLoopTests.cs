@@ -4,7 +4,7 @@
  * them: a synthetic flight through Core's tracker, FlightResult.Of, IFlightRecorder.SaveAsync, then
  * ITripService.CompleteLegAsync. A board job is booked, confirmed, taken in hand, dispatched, flown
  * and settled Delivered; a ferry is flown; a flight with no trip in hand files without leaving the
- * jet marked flying; a trip handed to hired crew is flown by world passes; a voided trip stays in
+ * jet marked flying; a trip handed to hired crew is flown by a world pass; a voided trip stays in
  * the history.
  */
 using BelveRo.Core.Dispatch;
@@ -44,14 +44,15 @@ public sealed class FlyingLoopTests
     }
 
     /// <summary>Flies the jet from one airport to another as the server files a tracked flight.</summary>
-    private async Task<LegCompletion> FlyAsync(TestGame game, Guid jetId, string from, string to)
+    private async Task<LegCompletion?> FlyAsync(TestGame game, Guid jetId, string from, string to, bool slew = false)
     {
         var airports = game.Get<IAirportStore>();
         var (a, b) = ((await airports.FindAsync(from))!, (await airports.FindAsync(to))!);
         var plan = new SyntheticFlightPlan([(a.Latitude, a.Longitude), (b.Latitude, b.Longitude)], a.ElevationFt, b.ElevationFt,
             20000, 380, 3000, 12000, 1200, "Phenom 300", "E55P");
         var tracker = new FlightTracker(game.Get<IOptions<TrackingOptions>>().Value, game.Get<EconomyOptions>().Validation);
-        foreach (var sample in SyntheticFlight.Generate(plan, _clock.Now)) tracker.Process(sample);
+        var samples = SyntheticFlight.Generate(plan, _clock.Now);
+        foreach (var sample in samples) tracker.Process(slew && sample == samples[samples.Count / 2] ? sample with { SlewActive = true } : sample);
         var recording = Guid.NewGuid() + ".rec";
         var result = FlightResult.Of(tracker.Result, jetId, recording);
         var trips = game.Get<ITripService>();
@@ -62,7 +63,7 @@ public sealed class FlyingLoopTests
     }
 
     /// <summary>Dispatches and flies the trip in hand's legs until it settles.</summary>
-    private async Task<LegCompletion> FlyTripAsync(TestGame game, Guid jetId)
+    private async Task<LegCompletion> FlyTripAsync(TestGame game, Guid jetId, bool slew = false)
     {
         var trips = game.Get<ITripService>();
         while (true)
@@ -73,9 +74,22 @@ public sealed class FlyingLoopTests
             var check = await trips.DispatchAsync(new OfpSummary(_clock.Now, leg.FromIcao, leg.ToIcao, null, "E55P", "N300PC",
                 null, null, "DCT", leg.IsOccupied ? trip.Pax : 0));
             Assert.True(check.Ok, string.Join(" ", check.Errors));
-            var done = await FlyAsync(game, jetId, leg.FromIcao, leg.ToIcao);
-            if (done.Settlement is not null) return done;
+            var done = await FlyAsync(game, jetId, leg.FromIcao, leg.ToIcao, slew);
+            if (done!.Settlement is not null) return done;
         }
+    }
+
+    private async Task<Trip> BoardJobAsync(TestGame game)
+    {
+        await game.Get<ICatchUpService>().RunAsync();
+        return (await game.Get<ICharterBoardService>().ListAsync("SOCAL")).Jobs
+            .Select(j => j.Job).First(j => j.DepartureWindowStartUtc > _clock.Now.AddHours(12));
+    }
+
+    private static async Task<Aircraft> JetAsync(TestGame game, Guid id)
+    {
+        await using var save = await game.SaveAsync();
+        return await save.Aircraft.AsNoTracking().SingleAsync(a => a.Id == id);
     }
 
     [Fact]
@@ -84,9 +98,7 @@ public sealed class FlyingLoopTests
         var (game, jet) = await StartAsync();
         await using var _ = game;
         var trips = game.Get<ITripService>();
-        await game.Get<ICatchUpService>().RunAsync();
-        var job = (await game.Get<ICharterBoardService>().ListAsync("SOCAL")).Jobs
-            .Select(j => j.Job).First(j => j.DepartureWindowStartUtc > _clock.Now.AddHours(12));
+        var job = await BoardJobAsync(game);
 
         Assert.Empty((await trips.BookAsync(job.Id)).Blockers);
         _clock.Now = job.DepartureWindowStartUtc.AddHours(-10);
@@ -98,8 +110,63 @@ public sealed class FlyingLoopTests
         var done = await FlyTripAsync(game, jet.Id);
 
         Assert.Equal(TripOutcome.Delivered, done.Settlement.Outcome);
-        await using var save = await game.SaveAsync();
-        var flown = await save.Aircraft.SingleAsync(a => a.Id == jet.Id);
+        var flown = await JetAsync(game, jet.Id);
         Assert.Equal((job.DestinationIcao, null), (flown.LocationIcao, flown.InFlightSinceUtc));
+    }
+
+    [Fact]
+    public async Task AFerryAndAFlightWithNoTripInHandMoveTheJetAndParkIt()
+    {
+        var (game, jet) = await StartAsync();
+        await using var _ = game;
+
+        Assert.Empty((await game.Get<ITripService>().CreateFerryAsync("KBUR")).Blockers);
+        await FlyTripAsync(game, jet.Id);
+        Assert.Equal("KBUR", (await JetAsync(game, jet.Id)).LocationIcao);
+
+        await FlyAsync(game, jet.Id, "KBUR", "KSNA");
+        var parked = await JetAsync(game, jet.Id);
+        Assert.Equal(("KSNA", null), (parked.LocationIcao, parked.InFlightSinceUtc));
+    }
+
+    [Fact]
+    public async Task ATripHandedToHiredCrewIsFlownByAWorldPass()
+    {
+        var (game, jet) = await StartAsync();
+        await using var _ = game;
+        var job = await BoardJobAsync(game);
+        var captain = new CrewMember { CompanyId = game.Company.Id, Name = "Ann Hale", Status = CrewStatus.Hired, Contract = CrewContract.Monthly,
+            Role = CrewRole.Captain, Ratings = "ME;EMB-505", RegionId = "SOCAL", LocationIcao = "KVNY", HomeIcao = "KVNY", TotalHours = 4000,
+            MonthlySalary = 9000, HiredUtc = _clock.Now };
+        await using (var save = await game.SaveAsync())
+        {
+            save.Crew.Add(captain);
+            await save.SaveChangesAsync();
+        }
+
+        var handed = await game.Get<ICrewFlightService>().HandOverAsync(job.Id, jet.Id, captain.Id);
+        Assert.True(handed.Ok, string.Join(" ", handed.Problems));
+        _clock.Now = job.DepartureWindowStartUtc.AddDays(2);
+        await game.Get<ICatchUpService>().RunAsync();
+
+        var flown = Assert.Single(await game.Get<ITripService>().RecentTripsAsync(10), t => t.Id == job.Id);
+        Assert.Equal((TripStatus.Completed, TripOutcome.Delivered), (flown.Status, flown.Outcome));
+        Assert.Equal(job.DestinationIcao, (await JetAsync(game, jet.Id)).LocationIcao);
+    }
+
+    [Fact]
+    public async Task AVoidedTripStaysInTheHistory()
+    {
+        var (game, jet) = await StartAsync();
+        await using var _ = game;
+        var job = await BoardJobAsync(game);
+        await game.Get<ITripService>().BookAsync(job.Id);
+        _clock.Now = job.DepartureWindowStartUtc.AddHours(-1);
+        Assert.Empty((await game.Get<ITripService>().AcceptAsync(job.Id)).Blockers);
+
+        Assert.Equal(TripOutcome.Voided, (await FlyTripAsync(game, jet.Id, slew: true)).Settlement.Outcome);
+
+        var voided = Assert.Single(await game.Get<ITripService>().RecentTripsAsync(10));
+        Assert.Equal((job.Id, TripStatus.Voided), (voided.Id, voided.Status));
     }
 }
