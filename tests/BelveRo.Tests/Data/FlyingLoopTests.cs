@@ -82,8 +82,8 @@ public sealed class FlyingLoopTests
     private async Task<Trip> BoardJobAsync(TestGame game)
     {
         await game.Get<ICatchUpService>().RunAsync();
-        return (await game.Get<ICharterBoardService>().ListAsync("SOCAL")).Jobs
-            .Select(j => j.Job).First(j => j.DepartureWindowStartUtc > _clock.Now.AddHours(12));
+        return (await game.Get<ICharterBoardService>().ListAsync("SOCAL")).Jobs.Select(j => j.Job)
+            .Where(j => j.DepartureWindowStartUtc > _clock.Now.AddHours(12)).OrderBy(j => Itinerary.Of(j).Count).First();
     }
 
     private static async Task<Aircraft> JetAsync(TestGame game, Guid id)
