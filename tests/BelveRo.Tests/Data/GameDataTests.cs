@@ -36,7 +36,7 @@ public sealed class GameDataTests
 
         Assert.Null((await game.Get<ICatchUpService>().RunAsync()).Problem);
         var jobs = (await game.Get<ICharterBoardService>().ListAsync("SOCAL")).Jobs
-            .Where(j => j.Job.MinClass <= AircraftClass.VeryLightJet).ToList();
+            .Where(j => j.Job.MinClass <= AircraftClass.VeryLightJet && j.Job.DepartureWindowStartUtc > DateTime.UtcNow.AddHours(12)).ToList();
 
         Assert.True(jobs.Count > 1);
         Assert.Empty((await game.Get<ITripService>().BookAsync(jobs[0].Job.Id)).Blockers);
