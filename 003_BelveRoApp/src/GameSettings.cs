@@ -70,13 +70,19 @@ public sealed class GameSettings(ILogger<GameSettings> logger)
         return kept;
     }
 
-    /// <summary>Every settable property of the read section onto the held one.</summary>
+    /// <summary>Every settable property of the read section onto the held one; a nested options
+    /// object is filled in place the same way, so what was taken from it early follows too.</summary>
     private static void CopyInto(object held, object read)
     {
         foreach (PropertyInfo p in held.GetType().GetProperties(BindingFlags.Public | BindingFlags.Instance))
         {
-            if (p is { CanRead: true, CanWrite: true } && p.GetIndexParameters().Length == 0)
-                p.SetValue(held, p.GetValue(read));
+            if (!p.CanRead || p.GetIndexParameters().Length != 0) continue;
+            var value = p.GetValue(read);
+            if (value is not (null or string or System.Collections.IEnumerable) && value.GetType().IsClass
+                && p.GetValue(held) is { } inner && inner.GetType() == value.GetType())
+                CopyInto(inner, value);
+            else if (p.CanWrite)
+                p.SetValue(held, value);
         }
     }
 }

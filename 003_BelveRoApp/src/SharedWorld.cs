@@ -6,7 +6,8 @@
  * Enter hands that api to RemoteServices, which every game contract's proxy goes through, so no
  * game call leaves this PC before a company is entered. The company and the settings read here
  * are also kept in the account's read cache, which is how a company opens read-only when the
- * server can't be reached (EnterOffline). Hubs (tracker, sim, company news) are made on request
+ * server can't be reached (EnterOffline); once it answers again, the kept sign-in is taken up and
+ * that company entered (SignInAgainAsync). Hubs (tracker, sim, company news) are made on request
  * over the same address and tokens.
  */
 using System.Net.Http;
@@ -186,6 +187,26 @@ public sealed class SharedWorld : ISharedAccounts
         _services.Cache.Attach(CacheFile(email));
         _services.Api = Api;
         Api.SetReachable(false);
+    }
+
+    /// <summary>
+    /// After a read-only open, the server answers again: the kept sign-in is taken up (ResumeAsync),
+    /// then the company opened read-only is entered and checked against the server's.
+    /// </summary>
+    public async Task SignInAgainAsync()
+    {
+        if (_offlineEmail is null) return;
+        try
+        {
+            var shown = _services.Cache.FileCompany;
+            if (!await ResumeAsync(CancellationToken.None)) return;
+            Enter(shown);
+            if (shown is { } id) await CheckCompanyAsync(id);
+        }
+        catch (Exception ex)
+        {
+            _logger.LogWarning(ex, "The kept sign-in couldn't be taken up now the server answers");
+        }
     }
 
     /// <summary>Undoes EnterOffline; false, so the caller shows the login screen.</summary>

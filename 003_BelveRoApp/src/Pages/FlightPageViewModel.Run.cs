@@ -58,7 +58,7 @@ public sealed partial class FlightPageViewModel
             // Appended, so a resumed flight adds to its earlier samples; each line is on disk as
             // it is written.
             await using var writer = new StreamWriter(recording, append: true) { AutoFlush = true };
-            await Task.Run(() => TrackingSession.RunAsync(source, tracker, Tracked, ct, stretch =>
+            await Task.Run(() => TrackingSession.RunAsync(source, tracker, Record, ct, stretch =>
             {
                 if (joining)
                 {
@@ -68,7 +68,7 @@ public sealed partial class FlightPageViewModel
                 return _cabin.Stamp(shift == 0 ? stretch : stretch with { SimSession = stretch.SimSession + shift });
             }), ct);
 
-            void Tracked(SimSample sample)
+            void Record(SimSample sample)
             {
                 SampleJson.Write(writer, sample);
                 session.Add(sample, tracker);
@@ -82,6 +82,7 @@ public sealed partial class FlightPageViewModel
                     blockedOut = true;
                     _ = RecordBlockOutAsync(flight, (sample.Latitude, sample.Longitude), outUtc);
                 }
+                Tracked?.Invoke(sample, tracker, flight);
             }
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)

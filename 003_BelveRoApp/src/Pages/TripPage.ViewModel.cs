@@ -343,8 +343,7 @@ public sealed partial class TripPageViewModel
                 return;
             }
             if (_stands is not { On: true } timing) return;
-            var landed = tracker.Phase is Core.Tracking.FlightPhase.Approach
-                or Core.Tracking.FlightPhase.Descent;
+            var landed = tracker.Phase is Core.Tracking.FlightPhase.Landed;
             // In the air, the live field point is preferred over the one the watch was given.
             if (!landed && !sample.OnGround
                 && (timing.PointOf(watch.Icao) ?? watch.Point) is var point and not null)
@@ -356,8 +355,9 @@ public sealed partial class TripPageViewModel
                     _standUi.BeginInvoke(() => LookAgainAsync(watch.LegId, landed));
                 return;
             }
+            // Once landed, the look runs again and the marshaller is put out on the stand.
             if (landed && watch.Landed())
-                _standUi.BeginInvoke(() => LookAgainAsync(watch.LegId, landed));
+                _standUi.BeginInvoke(() => LookAndMarshalAsync(watch.LegId, landed));
         };
     }
 

@@ -3,7 +3,7 @@
  * its saved stand, saving a stand picked from the list, and sending a late-arrival notice once the
  * broker accepts the wording. Stand saves run one after another: each click waits on the save held
  * in _standLoad before starting its own. Results are shown only while the saved leg is still the
- * one on show.
+ * one on show. A late stop first seen on the trip opens the late-notice dialog.
  */
 using System.Windows;
 using System.Windows.Input;
@@ -130,6 +130,7 @@ public sealed partial class TripPageViewModel : PageViewModel
     /// Tells the client's side that the trip will land late, with the picked
     /// remedy, once the broker has agreed to the wording.
     /// </summary>
+    [RelayCommand]
     private async Task SendLateAsync()
     {
         if (_late is not LateCard card || card.Late is not StopForecast late) return;
@@ -142,10 +143,26 @@ public sealed partial class TripPageViewModel : PageViewModel
             + (remedy == null ? "" : " With " + LateRemedies.First(r => r.Key == remedy).Label.ToLowerInvariant() + ".")
             + (LateAskMove ? " And ask them to move their time." : "");
         if (!Confirm(ask)) return;
+        await TellLateAsync(card, late, LateAtUtc, remedy, LateAskMove);
+    }
 
+    /// <summary>
+    /// A late stop first seen on the card, untold and sendable: the dialog asks whether to tell
+    /// the client now, at its own time and remedy.
+    /// </summary>
+    private async Task NoticeLateAsync(LateCard? before)
+    {
+        if (!CanSendLate || _late is not { Late: { } late } card || card.Sent.Any(n => n.Stop == late.Stop)
+            || (before?.TripId == card.TripId && before.Late?.Stop == late.Stop)) return;
+        var choice = new LateNoticeChoice(card);
+        if (Dialogs.LateNoticeDialog.Ask(choice)) await TellLateAsync(card, late, choice.AtUtc, choice.Remedy, false);
+    }
+
+    private async Task TellLateAsync(LateCard card, StopForecast late, DateTime atUtc, string? remedy, bool askMove)
+    {
         try
         {
-            var result = await _trips.SendLateNoticeAsync(card.TripId, late.Stop, LateAtUtc, remedy, LateAskMove);
+            var result = await _trips.SendLateNoticeAsync(card.TripId, late.Stop, atUtc, remedy, askMove);
             Message = result.Message;
             if (result.Ok)
                 _toasts.Show("Late notice sent", result.Message, null, "Open", null);

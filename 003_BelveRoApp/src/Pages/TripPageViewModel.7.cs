@@ -137,7 +137,9 @@ public sealed partial class TripPageViewModel : PageViewModel
         LateCard? card = null;
         try { card = await _trips.LateCardAsync(null, default); }
         catch (Exception e) { _logger.LogDebug(e, "Reading the trip's late card failed"); }
+        var before = _late;
         ShowLate(card);
+        await NoticeLateAsync(before);
     }
 
     /// <summary>The trip's late card: what was told so far, the forecast, the remedies and the

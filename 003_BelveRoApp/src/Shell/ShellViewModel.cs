@@ -285,22 +285,24 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable {
         _charters = charters;
         // A delegate rather than a value, so ClientText reads the option each time it asks.
         ClientText.LeisureInterestsOn = () => charters.Clients.LeisureInterests.Enabled;
-        _shared.ReachableChanged += changed => System.Windows.Application.Current?.Dispatcher.BeginInvoke(() => {
+        _shared.ReachableChanged += changed => System.Windows.Application.Current?.Dispatcher.BeginInvoke(async () => {
             // The handler rereads Reachable on the UI thread instead of trusting the event's
             // argument, so a burst of changes settles on the latest state. The equality check
             // makes a repeat a no-op.
             var reachable = _shared.Reachable;
             if (reachable == ServerReachable) return;
             ServerReachable = reachable;
+            // After a read-only open, the kept sign-in is taken up before anything is read again.
+            if (reachable) await _shared.SignInAgainAsync();
             // A reload needs an open game; on the login or new-career screens there is no page to
             // refresh.
             if (reachable && HasGame) {
                 // Reachable again: the server's truth over whatever the last offline second showed.
-                if (CurrentPage is { } page) ReloadUnaskedAsync(page);
+                if (CurrentPage is { } page) _ = ReloadUnaskedAsync(page);
             }
             // A shared career reads the server's settings again once it answers, laying them over
             // the ones in use.
-            if (reachable && IsSharedCareer) ReadSettingsAgainAsync();
+            if (reachable && IsSharedCareer) _ = ReadSettingsAgainAsync();
         });
         // OnSignInExpired speaks only once, however many expiries arrive.
         _shared.Expired += () => System.Windows.Application.Current?.Dispatcher.BeginInvoke(OnSignInExpired);
@@ -354,15 +356,18 @@ public sealed partial class ShellViewModel : ObservableObject, IDisposable {
             System.Windows.Application.Current?.Dispatcher.BeginInvoke(() => OnPresenceChanged(AppPresence.Level));
         NewGameScreen = newGameScreen;
         // Created from the new-career screen: the company's header, then Home.
-        NewGameScreen.Created += (_, _) => {
+        NewGameScreen.Created += async (_, _) => {
             // The header takes the new company's values as entered on the screen: name trimmed,
-            // code trimmed and uppercased. No server read is needed before Home shows.
+            // code trimmed and uppercased. The company itself is read back (and kept for a
+            // read-only open) to be entered by its id, as the opening enters the one it reads.
             var name = NewGameScreen.CompanyName.Trim();
             var airport = NewGameScreen.HomeBase;
             var code = NewGameScreen.CompanyCode.Trim().ToUpperInvariant();
             CompanyName = name;
             CompanyBase = airport;
             CompanyCode = code;
+            try { _shared.Enter((await _shared.CompanyAsync())?.Id); }
+            catch (Exception exception) { _logger.LogWarning(exception, "The new company couldn't be read back to be entered"); }
             ShowGame("New game created");
         };
         // The drawer's order, one row apiece.

@@ -59,6 +59,8 @@ internal sealed class LinkForm : Form
         _copy.Click      += (_, _) => Clipboard.SetText(_code.Text);
         // The task is discarded; progress and errors reach the user through the labels.
         _again.Click     += (_, _) => _ = AskAsync();
+        // Shown with Show(), the form isn't closed by a DialogResult: Close and Escape close it.
+        _close.Click     += (_, _) => Close();
         Shown            += (_, _) => _ = AskAsync();
 
         // Cancels the token used by every request and delay, so a pending ask or wait returns
