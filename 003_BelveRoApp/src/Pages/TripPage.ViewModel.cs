@@ -343,7 +343,8 @@ public sealed partial class TripPageViewModel
                 return;
             }
             if (_stands is not { On: true } timing) return;
-            var landed = tracker.Phase is Core.Tracking.FlightPhase.Landed;
+            var landed = tracker.Phase is Core.Tracking.FlightPhase.Approach
+                or Core.Tracking.FlightPhase.Descent;
             // In the air, the live field point is preferred over the one the watch was given.
             if (!landed && !sample.OnGround
                 && (timing.PointOf(watch.Icao) ?? watch.Point) is var point and not null)
@@ -355,7 +356,7 @@ public sealed partial class TripPageViewModel
                     _standUi.BeginInvoke(() => LookAgainAsync(watch.LegId, landed));
                 return;
             }
-            // Once landed, the look runs again and the marshaller is put out on the stand.
+            // On the way down, the look runs again and the marshaller is put out on the stand.
             if (landed && watch.Landed())
                 _standUi.BeginInvoke(() => LookAndMarshalAsync(watch.LegId, landed));
         };
