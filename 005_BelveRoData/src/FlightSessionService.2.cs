@@ -29,7 +29,7 @@ public sealed partial class FlightSessionService
         // Both directions recorded on this flight, netted per firm and category.
         var entries = await context.LedgerEntries.IgnoreQueryFilters(["Company"])
             .Where(e => e.FlightLogId == log.Id
-                && (e.Category == LedgerCategory.RentalIncome || e.Category == LedgerCategory.RentalFee))
+                && (e.Category == LedgerCategory.RentalIncome || e.Category == LedgerCategory.AircraftRental))
             .ToListAsync(cancel);
         // The offsets carry the same FlightLogId and category as the originals, so once they are
         // saved a second call finds each group netting to zero and adds nothing.
@@ -79,7 +79,7 @@ public sealed partial class FlightSessionService
         if (trip.Revenue <= 0m || trip.ClientId is not { } clientId) return false;
         // Credit entries are picked out only by the "Credit used" prefix on their description.
         var credited = await context.LedgerEntries
-            .Where(e => e.TripId == trip.Id && e.Category == LedgerCategory.ClientCharge
+            .Where(e => e.TripId == trip.Id && (e.Category == LedgerCategory.Penalty || e.Category == LedgerCategory.VariableCost)
                 && e.Description.StartsWith("Credit used"))
             .Select(e => e.Amount).ToListAsync(cancel);
         // Each part is floored at zero. Revenue 1000 with penalty 1200 gives 0 before the credits,
@@ -119,7 +119,7 @@ public sealed partial class FlightSessionService
         // found, so a repeat call returns false.
         var occurrence = await context.ContractOccurrences.FirstOrDefaultAsync(o =>
             o.TripId == trip.Id && o.ContractId == contractId
-            && (o.Status == OccurrenceStatus.Flown || o.Status == OccurrenceStatus.Entered), cancel);
+            && (o.Status == OccurrenceStatus.Flown || o.Status == OccurrenceStatus.FlownLate), cancel);
         var contract = await context.Contracts.FirstOrDefaultAsync(c => c.Id == contractId, cancel);
         if (occurrence is null || contract is null) return false;
 

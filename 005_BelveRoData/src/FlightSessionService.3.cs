@@ -51,13 +51,13 @@ public sealed partial class FlightSessionService
         var completion = await _trips.CompleteLegAsync(logId, ct);
         // If completion is null, LegResult becomes null and the note falls back to the fixed
         // message.
-        session.LegResult = completion?.Result;
+        session.LegResult = completion?.Result.ToString();
         session.ResultNote = completion?.Message ?? "Flight saved: no trip leg was waiting for it.";
         // Settlement fields are written only when a settlement came back; otherwise the session's
         // existing values stay as they are.
         if (completion?.Settlement is { } settlement)
         {
-            session.SettlementOutcome = settlement.Outcome;
+            session.SettlementOutcome = settlement.Outcome.ToString();
             session.SettlementRevenue = settlement.Revenue;
             session.SettlementPenalty = settlement.Penalty;
             session.SettlementNote = settlement.Note;
@@ -153,7 +153,7 @@ public sealed partial class FlightSessionService
     {
         // For a leg, the company aircraft's type wins only if both the aircraft row and its type
         // are found; otherwise the code falls through to the trip or the log.
-        if (session.Purpose == FlightPurpose.Leg
+        if (session.Purpose == FlightPurpose.Company
             && (await db.Aircraft.AsNoTracking().Include(a => a.Type)
                 .FirstOrDefaultAsync(a => a.Id == session.AircraftId, ct))?.Type is { } own)
             return own;
@@ -161,7 +161,7 @@ public sealed partial class FlightSessionService
         // The trip's operator type is looked up only for an operator leg or when the log names no
         // type; if neither holds, the log's name is used directly.
         var tripType = session.TripId is Guid tripId
-                       && (session.Purpose == FlightPurpose.OperatorLeg || log.AircraftTypeName == null)
+                       && (session.Purpose == FlightPurpose.Freelance || log.AircraftTypeName == null)
             ? await db.Trips.AsNoTracking()
                 .Where(t => t.Id == tripId)
                 .Select(t => t.OperatorAircraftType)
@@ -184,7 +184,7 @@ public sealed partial class FlightSessionService
             return null;
         // Gallons per block hour times the density of the type's fuel grade gives pounds per hour;
         // for example, 100 gal/h at 6.7 lb/gal gives 670 lb/h.
-        return costs.FuelBurnGalPerBlockHour * FuelGrades.DensityLbPerGal(FuelGrades.For(type, _economy.Fuel), _economy.Fuel);
+        return costs.FuelBurnGalPerBlockHour * (double)FuelGrades.DensityLbPerGal(FuelGrades.For(type, _economy.Fuel), _economy.Fuel);
     }
 
     /// <summary>

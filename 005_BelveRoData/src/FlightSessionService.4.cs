@@ -54,13 +54,13 @@ public sealed partial class FlightSessionService
         // alone. Its rental hours are still taken back below.
         if (log is not null && log.Outcome != FlightOutcome.Voided)
         {
-            log.Outcome = FlightOutcome.Cancelled;
+            log.Outcome = FlightOutcome.Voided;
             log.VoidReason = stamp;
             log.ShareId = null;
             log.SharedUtc = null;
 
             if (trip is not null)
-                await TakeBackTripAsync(db, session.CompanyId, trip, route, stamp, taken, ct);
+                await CancelAsync(db, trip, session.CompanyId, stamp, route, taken, ct);
 
             if (session.Purpose == FlightPurpose.Checkride)
             {
@@ -71,7 +71,7 @@ public sealed partial class FlightSessionService
                         .Where(r => r.Code == ride.Rating && r.Source == "Checkride").ToListAsync(ct))
                         db.PilotRatings.Remove(rating);
                     // Back to planned with no passed log, so the checkride can be flown again.
-                    ride.Status = CheckrideStatus.Planned;
+                    ride.Status = CheckrideStatus.Booked;
                     ride.PassedFlightLogId = null;
                     ride.LastNote = stamp + ". Fly it again whenever you're ready.";
                     taken.Add($"the {ride.Rating} rating (its checkride is booked again)");
@@ -86,7 +86,7 @@ public sealed partial class FlightSessionService
         }
 
         string done = taken.Count == 0 ? "nothing came of it to take back" : "taken back: " + string.Join(", ", taken);
-        session.Status = FlightSessionStatus.Reviewed;
+        session.Status = FlightSessionStatus.Rejected;
         // done is never empty, and its first letter is capitalised: "taken back: …" becomes "Taken
         // back: …".
         session.ResultNote = $"{stamp}. {char.ToUpperInvariant(done[0]) + done[1..]}. The aircraft stays where it is.";

@@ -103,7 +103,7 @@ public sealed partial class FlightSessionService
             // Nothing flew: no log, and the block-off mark the session laid is put
             // back so the airframe is listed free again.
             await UndoBlockOutAsync(db, session!, finishToken);
-            session!.Status = FlightSessionStatus.Aborted;
+            session!.Status = FlightSessionStatus.Abandoned;
             session.ResultNote = "Nothing was flown (tracking ended before the aircraft left the stand), so nothing changed.";
             // LeftTheStand's non-null answer is used as a clause completing the disputed-report
             // sentence below.
@@ -169,8 +169,8 @@ public sealed partial class FlightSessionService
         var flown = await TypeFlownAsync(db, session, log, finishToken);
         // Only charter flights, and ferries with a real aircraft id, load the airframe. Without
         // it, there is no owned fuel, no tank size and no sublet billing.
-        var aircraft = session.Purpose == FlightPurpose.Charter ||
-                       (session.Purpose == FlightPurpose.Ferry && session.AircraftId != Guid.Empty)
+        var aircraft = session.Purpose == FlightPurpose.Company ||
+                       (session.Purpose == FlightPurpose.Delivery && session.AircraftId != Guid.Empty)
             ? await db.Aircraft.AsNoTracking().Include(a => a.Type).FirstOrDefaultAsync(a => a.Id == session.AircraftId, finishToken)
             : null;
         // The airframe's own type is preferred over the type flown when choosing the fuel grade
@@ -178,7 +178,7 @@ public sealed partial class FlightSessionService
         var purchase = aircraft?.Type ?? flown;
 
         // The fuel grade's density, for converting the report's and the trace's pounds to gallons.
-        var density = FuelGrades.DensityLbPerGal(FuelGrades.For(purchase, _economy.Fuel), _economy.Fuel);
+        var density = (double)FuelGrades.DensityLbPerGal(FuelGrades.For(purchase, _economy.Fuel), _economy.Fuel);
 
         // The fuel is judged estimated only when the report yields no block-in figure, whether or
         // not a substitute is found.
@@ -238,7 +238,7 @@ public sealed partial class FlightSessionService
             FuelOwnedGal = owned,
             FuelOwnedToleranceGal = owned is { } pinned ? _economy.Fuel.MatchToleranceGal(pinned) : 0,
             TankGal = aircraft is null ? null : FuelGrades.TankGallons(purchase!, _economy.Fuel)
-        }, _check, _economy.Validation, _economy.FlightChecks);
+        }, _tracking, _economy.Validation, _economy.FlightChecks);
         // Replay problems follow the findings and any trace or fuel problems already listed.
         problems.AddRange(replay.Problems);
         // The live share is stored rounded to three decimals.

@@ -74,23 +74,23 @@ public sealed partial class FlightSessionService
             }
 
             // A rental aircraft is theirs while the agreement runs (FleetService.RentalStopAsync).
-            if (fleetUse is not null && purpose != FlightPurpose.Freelance)
+            if (_fleet is not null && purpose != FlightPurpose.Freelance)
             {
                 var plane = await db.Aircraft.AsNoTracking()
-                    .FirstOrDefaultAsync(a => a.Id == aircraftId && a.Tenure == HangarTenure.Used
+                    .FirstOrDefaultAsync(a => a.Id == aircraftId && a.Tenure == AircraftTenure.Rented
                         && a.RentedFromAircraftId != null, ct);
                 // Only used aircraft with a RentedFromAircraftId are checked. A non-null message
                 // from RentalStopAsync blocks the flight.
-                if (plane is not null && await FleetService.RentalStopAsync(db, plane, fleetUse, Now, "flight", ct) is { } wait)
+                if (plane is not null && await FleetService.RentalHandbackProblemAsync(db, plane, "flight", _fleet, Now, ct) is { } wait)
                     problems.Add(wait);
             }
             if (purpose != FlightPurpose.Freelance)
             {
                 // The unfinished crew leg with the lowest Sequence is reported. Any leg not yet
-                // Returned or Complete holds the aircraft.
+                // Done or Cancelled holds the aircraft.
                 var crewLeg = await db.CrewLegs.AsNoTracking()
                     .Where(l => l.AircraftId == aircraftId && l.Phase != CrewLegPhase.Done
-                        && l.Phase != CrewLegPhase.Done)
+                        && l.Phase != CrewLegPhase.Cancelled)
                     .OrderBy(l => l.Sequence)
                     .FirstOrDefaultAsync(ct);
                 if (crewLeg is not null)
@@ -104,7 +104,7 @@ public sealed partial class FlightSessionService
                 problems.AddRange(TripRules.StartBlockers(trip, leg, Now));
 
             // A charter leg that hasn't left yet needs its crew aboard.
-            if (purpose == FlightPurpose.Charter && trip is not null && !trip.IsFreelance
+            if (purpose == FlightPurpose.Company && trip is not null && !trip.IsFreelance
                 && leg is not null && leg.Status == LegStatus.Pending && leg.BlockOutUtc is null)
             {
                 // Readiness is checked only before the leg has a block-out time, so a leg already
@@ -144,7 +144,7 @@ public sealed partial class FlightSessionService
             await db.SaveChangesAsync(ct);
             // The leg suffix is logged whenever there is a next leg, even when the session was not
             // linked to it.
-            log.LogInformation("Flight session {Id} opened for {Company}: {Purpose} flight {Flight}{Leg}",
+            _logger.LogInformation("Flight session {Id} opened for {Company}: {Purpose} flight {Flight}{Leg}",
                 session.Id, company.Name, purpose, clientFlightId,
                 leg is null ? "" : $", leg {leg.FromIcao}->{leg.ToIcao}");
             return new(session, [], false);

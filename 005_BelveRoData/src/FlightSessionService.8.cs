@@ -14,7 +14,7 @@ namespace BelveRo.Data;
 /// <summary>
 ///     Persists airborne flight sessions as sampled by the tracker. Tracker calls are matched to a Register-created session by Flight Plan when available, then by registered aircraft registration.
 /// </summary>
-public sealed partial class FlightSessionService(IDbContextFactory<SaveDbContext> factory, AirportStateService airportState)
+public sealed partial class FlightSessionService
 {
     /// <summary>
     ///     Persists supplied positions as session track points and updates the session's latest reported state.
@@ -23,7 +23,7 @@ public sealed partial class FlightSessionService(IDbContextFactory<SaveDbContext
     {
         DateTime? airportDepartureUtc = null;
         FlightSession session;
-        await using (SaveDbContext db = await factory.CreateDbContextAsync(ct))
+        await using (SaveDbContext db = await _saves.CreateDbContextAsync(ct))
         {
             // A missing session gives null, so the caller can tell it apart from a session that
             // was found but not updated.
@@ -33,7 +33,7 @@ public sealed partial class FlightSessionService(IDbContextFactory<SaveDbContext
             session = found;
             // Only OnBlock sessions take new data; any other status returns the stored session
             // unchanged.
-            if (session.Status != FlightSessionStatus.OnBlock)
+            if (session.Status != FlightSessionStatus.Open)
                 return session;
             // Each stored point advances LastPointUtc, so sorting by time keeps it rising through
             // the batch.
@@ -92,13 +92,13 @@ public sealed partial class FlightSessionService(IDbContextFactory<SaveDbContext
             await db.SaveChangesAsync(ct);
         }
 
-        if (airportDepartureUtc is DateTime departureUtc && session.Purpose != FlightPurpose.Observation)
+        if (airportDepartureUtc is DateTime departureUtc && session.Purpose != FlightPurpose.Crew)
         {
             // This position is the last one by Sequence, not the takeoff point. It always exists,
             // because setting block-out needs a non-empty positions list, which also sets
             // LastSequence.
             FlightPosition block = points.Append(latest).OfType<FlightPosition>().First(e => e.Sequence == session.LastSequence);
-            await airportState.BlockedOutAsync(session.AircraftId, block.Latitude, block.Longitude,
+            await _trips.BlockedOutAsync(session.AircraftId, block.Latitude, block.Longitude,
                 departureUtc, ct, session.Id);
         }
 

@@ -42,9 +42,8 @@ public sealed partial class FlightSessionService
 
         var ledger = await db.LedgerEntries.Where(e =>
             e.TripId == trip.Id
-            && (e.Category == LedgerCategory.Fares
-                || e.Category == LedgerCategory.LoyaltyPerks
-                || e.Category == LedgerCategory.OperatorReferrals)).ToListAsync(ct);
+            && (e.Category == LedgerCategory.CharterRevenue
+                || e.Category == LedgerCategory.TripServiceIncome)).ToListAsync(ct);
         var paid = 0m;
         foreach (var group in ledger.GroupBy(e => e.Category))
         {
@@ -65,7 +64,7 @@ public sealed partial class FlightSessionService
         }
         // Goodwill joins the same total, so all money appears as one line in the list.
         paid += await SubcharterService.TakeBackGoodwillAsync(
-            db, trip.Id, $"{TakenBack}: {path}, flight {route} cancelled", Now, Rng, ct);
+            db, trip.Id, $"{TakenBack}: {path}, flight {route} cancelled", Now, _operators, ct);
         if (paid > 0) taken.Add(Usd.Text(paid));
 
         if (countOnIt)
@@ -74,10 +73,10 @@ public sealed partial class FlightSessionService
                 taken.Add("the trip on its client's count and what it cost them");
             if (await TakeBackContractFlightAsync(db, trip, reason, ct))
                 taken.Add("its contract flight, now counted as missed");
-            // ManagementService may be null. The trip is keyed by its Id in "N" form, 32 hex
+            // The operator standings may be null. The trip is keyed by its Id in "N" form, 32 hex
             // digits without hyphens.
-            if (ManagementService is not null
-                && await ManagementService.TakeBackAsync(
+            if (_standings is not null
+                && await _standings.TakeBackAsync(
                     db, companyId, trip.Id.ToString("N"), Now, ct) > 0)
                 taken.Add("its standing with the operator it flew for");
         }

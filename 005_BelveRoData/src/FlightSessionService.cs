@@ -48,7 +48,8 @@ public sealed partial class FlightSessionService
 
     // The review board's filter (§11.24): a held flight or a flagged one.
     private static readonly System.Linq.Expressions.Expression<Func<FlightSession, bool>> FlaggedOrHeld
-        = s => s.Status == FlightSessionStatus.Held || s.ReviewStatus == FlightReviewStatus.Flagged;
+        = s => s.Status == FlightSessionStatus.Held || (s.Status != FlightSessionStatus.Abandoned
+            && s.Status != FlightSessionStatus.Open && s.Problems != null && s.ReviewedUtc == null);
 
     public const string TakenBack = "Taken back on review";
     private const string ClockNote = "The PC's clock ran ";
@@ -321,9 +322,9 @@ public sealed partial class FlightSessionService
             log.VoidReason = reason;
             await db.SaveChangesAsync(ct);
         }
-        // ApplyAsync runs for both approval and rejection; only revenue flights pass their grading
+        // ApplyAsync runs for both approval and rejection; only checkrides pass their grading
         // samples, and all others pass an empty list.
-        await ApplyAsync(session, logId, session.Purpose == FlightPurpose.Revenue
+        await ApplyAsync(session, logId, session.Purpose == FlightPurpose.Checkride
             ? await GradingSamplesAsync(db, session.Id, ct)
             : [], ct);
         // ResultNote is not set here: the log and news lines use whatever value it holds after

@@ -527,6 +527,8 @@ public static partial class GameServices
         Bind<AroundYouOptions>(s, configuration, "AroundYou",
             o => !o.Enabled || o is { WithinMinutes: > 0, MovesEach: >= 0, AlternatesWithinNm: >= 0, AlternatesShown: >= 0 },
             "economy.json AroundYou section needs WithinMinutes above 0 and no negative counts or distance while it's enabled");
+        // The flight sessions' tracking limits; a missing section keeps the class's own figures.
+        Bind<FlightSessionOptions>(s, configuration, "FlightSessions");
 
         // This line and the next two expose parts of bound options as their own singletons. They
         // resolve through the options singleton, so the section's validation runs before the part
@@ -592,7 +594,7 @@ public static partial class GameServices
             typeof(EventService), typeof(ClientService), typeof(WeatherJobService),
             typeof(DisruptionService), typeof(EventCrowdService), typeof(EventSlotService),
             typeof(HomeBaseService),
-            typeof(FlightRecorder),
+            typeof(FlightRecorder), typeof(FlightSessionService), typeof(FlightStreamStore),
             typeof(Tuning),
             typeof(DeveloperService),
             typeof(MarketMonitorService),
