@@ -100,12 +100,12 @@ public sealed partial class FlightSessionService
             // Trip start rules apply only while the next leg is still Pending, and never to a
             // checkride.
             if (purpose != FlightPurpose.Checkride && trip is not null && leg is not null
-                && leg.Status == LegStatus.Pending)
+                && leg.Status is LegStatus.Pending or LegStatus.Dispatched)
                 problems.AddRange(TripRules.StartBlockers(trip, leg, Now));
 
             // A charter leg that hasn't left yet needs its crew aboard.
             if (purpose == FlightPurpose.Company && trip is not null && !trip.IsFreelance
-                && leg is not null && leg.Status == LegStatus.Pending && leg.BlockOutUtc is null)
+                && leg is not null && leg.Status is LegStatus.Pending or LegStatus.Dispatched && leg.BlockOutUtc is null)
             {
                 // Readiness is checked only before the leg has a block-out time, so a leg already
                 // under way is not held back.
@@ -122,7 +122,7 @@ public sealed partial class FlightSessionService
             // trip, for example, fails the last test and leaves the session unlinked.
             var onLeg = purpose != FlightPurpose.Checkride
                 && leg is not null
-                && leg.Status == LegStatus.Pending
+                && leg.Status is LegStatus.Pending or LegStatus.Dispatched
                 && (purpose == FlightPurpose.Freelance) == trip!.IsFreelance;
             // ServerCabin ends up true only when the flight is also streamed.
             var session = new FlightSession

@@ -1,7 +1,7 @@
 /*
  * Stores a tracker batch for one flight session and reports its departure to the airport state.
  * RecordAsync loads the session and appends new positions as track points in time order. It then
- * picks the first non-parked position as block-out and copies the newest position onto the
+ * picks the first position past preflight as block-out and copies the newest position onto the
  * session. Changes are saved before the airport state is notified, and only when block-out was set
  * in this call.
  */
@@ -31,13 +31,13 @@ public sealed partial class FlightSessionService
             if (found is null)
                 return null;
             session = found;
-            // Only OnBlock sessions take new data; any other status returns the stored session
+            // Only open sessions take new data; any other status returns the stored session
             // unchanged.
             if (session.Status != FlightSessionStatus.Open)
                 return session;
             // Each stored point advances LastPointUtc, so sorting by time keeps it rising through
             // the batch.
-            foreach (FlightPosition p in points.Where(p => p.WallUtc >= session.LastPointUtc).OrderBy(p => p.WallUtc))
+            foreach (FlightPosition p in points.Where(p => p.WallUtc >= (session.LastPointUtc ?? DateTime.MinValue)).OrderBy(p => p.WallUtc))
             {
                 db.FlightTrackPoints.Add(new FlightTrackPoint
                 {
@@ -60,12 +60,12 @@ public sealed partial class FlightSessionService
             // stored time are kept, along with latest. For points at 10:00 and 10:01, only the
             // 10:01 one passes. Duplicates by Sequence are dropped and the rest are sorted by
             // Sequence.
-            List<FlightPosition> positions = [.. points.Append(latest).OfType<FlightPosition>().Where(p => p.WallUtc >= session.LastPointUtc)
+            List<FlightPosition> positions = [.. points.Append(latest).OfType<FlightPosition>().Where(p => p.WallUtc >= (session.LastPointUtc ?? DateTime.MinValue))
                 .DistinctBy(p => p.Sequence)
                 .OrderBy(p => p.Sequence)];
             if (session.BlockOutUtc is null)
             {
-                FlightPosition? takeoff = positions.FirstOrDefault(p => p.Phase != FlightPhase.Parked);
+                FlightPosition? takeoff = positions.FirstOrDefault(p => p.Phase != FlightPhase.Preflight);
                 if (takeoff is not null)
                 {
                     session.BlockOutUtc = takeoff.WallUtc;
