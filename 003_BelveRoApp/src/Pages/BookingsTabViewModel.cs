@@ -3,8 +3,9 @@
  * aircraft and crew lanes. A load reads the bookings, the trip in hand, the fleet and the crews
  * together, then rebuilds Views, the rows and the lanes; a failed read keeps what was shown. The
  * filter keeps the bookings of one aircraft or one pilot. Picking a row is what the globe follows,
- * and the two openings report the area the list or the timeline leaves free for it. Cancelling a
- * booking asks the trip service and reloads.
+ * and the two openings report the area the list or the timeline leaves free for it. A booking is
+ * started (then the trip page opens), cancelled, sent its first officer or its trip sheet through
+ * the services, which reload the tab; the operators' pass-on offers are answered here too.
  */
 using System.Collections.ObjectModel;
 using System.Globalization;
@@ -33,19 +34,18 @@ public sealed partial class BookingsTabViewModel : ObservableObject
     private readonly ILogger _logger;
     private readonly ICrewService? _crew;
     private readonly ICrewFlightService? _crewFlights;
+    private readonly IPassOnService? _passOn;
 
-    /// <summary>
-    /// The subcharter, planner, talks, jet card and pass-on services are the board's too; the tab
-    /// takes them so the board hands every service it has to both its tabs.
-    /// </summary>
     public BookingsTabViewModel(ITripService trips, IFleetService? fleet, Navigator navigator, ToastService toasts,
         EconomyOptions economy, ILogger logger, ICrewService? crew = null, ICrewFlightService? crewFlights = null,
-        ISubcharterService? subcharters = null, IPlannerService? planner = null, ITimeTalksService? talks = null,
-        TimeTalkOptions? talkOptions = null, IJetCardService? jetCards = null, IPassOnService? passOn = null)
+        IPassOnService? passOn = null)
     {
         _trips = trips; _fleet = fleet; _navigator = navigator; _toasts = toasts; _economy = economy;
-        _logger = logger; _crew = crew; _crewFlights = crewFlights;
+        _logger = logger; _crew = crew; _crewFlights = crewFlights; _passOn = passOn;
     }
+
+    /// <summary>The operators' open offers to pass a flight on to the company.</summary>
+    [ObservableProperty] private IReadOnlyList<PassOnOfferRow> _offers = [];
 
     /// <summary>Every booking as the trip service reports it, filtered to the aircraft or pilot asked for.</summary>
     [ObservableProperty] private IReadOnlyList<BookingView> _views = [];
@@ -105,8 +105,10 @@ public sealed partial class BookingsTabViewModel : ObservableObject
             var fleetRead = _fleet?.FleetAsync() ?? Task.FromResult<IReadOnlyList<FleetAircraft>>([]);
             var crewRead = _crew?.HiredAsync() ?? Task.FromResult<IReadOnlyList<CrewView>>([]);
             var crewTripsRead = _crewFlights?.TripsAsync() ?? Task.FromResult<IReadOnlyList<CrewTripView>>([]);
-            await Task.WhenAll(bookingsRead, inHandRead, fleetRead, crewRead, crewTripsRead);
+            var offersRead = _passOn?.OffersAsync() ?? Task.FromResult<IReadOnlyList<PassOnOfferInfo>>([]);
+            await Task.WhenAll(bookingsRead, inHandRead, fleetRead, crewRead, crewTripsRead, offersRead);
             _all = await bookingsRead;
+            Offers = [.. (await offersRead).Select(OfferRow)];
             Lanes = BookingsTimeline.Lanes(_all, await inHandRead, await fleetRead, await crewRead, await crewTripsRead,
                 AppClock.UtcNow, _economy.Penalties);
             Show();
@@ -153,18 +155,65 @@ public sealed partial class BookingsTabViewModel : ObservableObject
 
     /// <summary>Cancels a booking at the fee its row shows.</summary>
     [RelayCommand]
-    private async Task CancelAsync(BookingRow row)
+    private Task CancelAsync(BookingRow row) => RunAsync(async () =>
+    {
+        var settled = await _trips.CancelBookingAsync(row.Id);
+        _toasts.Show("Booking cancelled", settled.Note);
+        return null;
+    });
+
+    /// <summary>Starts a booking: it becomes the trip in hand and the trip page opens on it.</summary>
+    [RelayCommand]
+    private async Task StartAsync(BookingRow row)
     {
         try
         {
-            var settled = await _trips.CancelBookingAsync(row.Id);
-            _toasts.Show("Booking cancelled", settled.Note);
+            var result = await _trips.AcceptAsync(row.Id);
+            // A refusal names its blockers and the tab stays.
+            if (result.Trip is null) { Message = string.Join(" ", result.Blockers); return; }
+            if (result.TravelNote is { } n) _toasts.Show("Trip started", n, null, "Open");
+            _navigator.To<TripPageViewModel>(null);
         }
         catch (Exception ex)
         {
             Message = ex.Message;
         }
+    }
+
+    /// <summary>Sends the booking's first officer by airline to where the aircraft is.</summary>
+    [RelayCommand]
+    private Task SendCrewAsync(BookingRow row) => RunAsync(async () =>
+    {
+        if (_crew is null || row.SendCrewId is not { } id) return null;
+        var sent = await _crew.SendToAsync(id, row.SendCrewTo);
+        return $"{sent.Name} flies to {sent.ToIcao}, landing {sent.ArrivesUtc:ddd HH:mm}Z.";
+    });
+
+    /// <summary>Sends the client the booking's trip sheet.</summary>
+    [RelayCommand]
+    private Task ConfirmAsync(BookingRow row) => RunAsync(async () =>
+        (await _trips.SendConfirmationAsync(row.Id)).Message);
+
+    /// <summary>One pass-on offer's row: accepted with one of its aircraft, or declined.</summary>
+    private PassOnOfferRow OfferRow(PassOnOfferInfo o) => new(o, AppClock.UtcNow,
+        [.. o.Aircraft.Select(a => new PassOnAircraftRow(a,
+            new AsyncRelayCommand(() => RunAsync(async () => (await _passOn!.AcceptAsync(o.Id, a.AircraftId)).Message))))],
+        new AsyncRelayCommand(() => RunAsync(async () => (await _passOn!.RejectAsync(o.Id)).Message)));
+
+    /// <summary>Runs one action and reads the bookings again, then shows what the action said or why it failed.</summary>
+    private async Task RunAsync(Func<Task<string?>> action)
+    {
+        string? said;
+        try
+        {
+            said = await action();
+        }
+        catch (Exception ex)
+        {
+            said = ex.Message;
+        }
         await LoadAsync();
+        if (said is not null) Message = said;
     }
 
     /// <summary>One booking's row.</summary>
@@ -202,6 +251,9 @@ public sealed partial class BookingsTabViewModel : ObservableObject
             SendCrewId = v.SendCrewId,
             SendCrewTo = v.SendCrewTo ?? "",
             OperatedBy = v.OperatedBy ?? "",
+            Confirm = v.Confirmation is { } c ? ConfirmationText.Booking(c, now) : "",
+            CanConfirm = v.Confirmation?.State == "open",
+            ConfirmLabel = v.Confirmation is { } b ? ConfirmationText.Button(b) : "",
         };
     }
 }

@@ -221,8 +221,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
         Contracts = contracts is not null && fleet is not null
             ? new ContractsTabViewModel(contracts, fleet, trips, navigator, toasts, options, cabinOptions, logger, agreements)
             : null;
-        Bookings = new BookingsTabViewModel(trips, fleet, navigator, toasts, economy, logger, crew, crewFlights, subcharters,
-            planner, talks, _talkOptions, jetCards, passOn);
+        Bookings = new BookingsTabViewModel(trips, fleet, navigator, toasts, economy, logger, crew, crewFlights, passOn);
         Bookings.PropertyChanged += OnBookingsChanged;
         Bookings.ListOpen.Changed += OnBookedRoom;
         Bookings.TimelineOpen.Changed += OnBookedRoom;

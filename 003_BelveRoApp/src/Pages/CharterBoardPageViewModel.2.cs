@@ -363,7 +363,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
         j.EventId is not null || j.DatedBy == DateTie.Event;
 
     /// <summary>One toggle per trip type.</summary>
-    public ObservableCollection<TypeChoice> TypeChoices { get; }
+    public ObservableCollection<TypeChoice> TypeChoices { get; } = [.. Enum.GetValues<TripType>().Select(t => new TypeChoice(t))];
 
     /// <summary>The types switched on, or empty for all of them. Kept until a toggle changes.</summary>
     private IReadOnlySet<TripType> TypesOn => _typesOn ?? (_typesOn =
@@ -425,7 +425,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
         BarOpen = !BarOpen;
 
     /// <summary>One entry per pill, for the row of × buttons. Built only when something changed.</summary>
-    public ObservableCollection<ActiveFilter> ActiveFilters { get; }
+    public ObservableCollection<ActiveFilter> ActiveFilters { get; } = [];
 
     /// <summary>Only trips that need a reposition leg: the same switch as OriginFilter's "Reposition".</summary>
     public bool RepositionOnly

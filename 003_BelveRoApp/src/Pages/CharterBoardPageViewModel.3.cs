@@ -96,10 +96,10 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     /// <summary>What a row still says about work to do – null when there's nothing to say.</summary>
     internal static string? BookNote(Trip job, CharterFit? fit, string? blocker, DateTime nowUtc)
     {
-        // No note for a job that isn't a planned charter, for a freelance job with no fit, or when
+        // No note for a job that isn't open on the board, for a freelance job with no fit, or when
         // a fit exists and the blocker isn't among its own blockers (for example blocker "X" with
         // fit blockers ["Y"]).
-        if (job.Status != TripStatus.Booked || (job.IsFreelance && fit is null)
+        if (job.Status != TripStatus.Open || (job.IsFreelance && fit is null)
             || (blocker is not null && fit is not null && !fit.Blockers.Contains(blocker)))
             return null;
         if (blocker is not null)

@@ -26,6 +26,17 @@ namespace BelveRo.App.Pages;
 
 public sealed partial class CharterBoardPageViewModel : PageViewModel
 {
+    /// <summary>Arriving loads the board, and the Booked tab again when it is the one shown.</summary>
+    public override Task OnNavigatedToAsync()
+    {
+        _visiting = true;
+        if (IsBookedMode) _ = Bookings.LoadAsync();
+        _ = RefreshOverlayAsync();
+        return LoadAsync();
+    }
+
+    public override void OnNavigatedFrom() => _visiting = false;
+
     /// <summary>
     /// Failures inside the load are caught and turned into Problem text rather than thrown to the
     /// caller.

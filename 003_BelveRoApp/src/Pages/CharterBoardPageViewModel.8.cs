@@ -269,10 +269,10 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
         else { OnlyEligible = true; WhenFilter = WhenSoon; }
     }
 
-    public ObservableCollection<BoardRegionChoice> ChosenRegions { get; }
+    public ObservableCollection<BoardRegionChoice> ChosenRegions { get; } = [];
     public bool HasChosenRegions => ChosenRegions.Count > 0;
 
-    public ObservableCollection<BoardRegionChoice> RegionList { get; }
+    public ObservableCollection<BoardRegionChoice> RegionList { get; } = [];
 
     /// <summary>A choice is a region unless its id starts with '@'.</summary>
     private static bool IsRegion(BoardRegionChoice? choice)

@@ -68,7 +68,8 @@ public sealed partial class CharterBoardPageViewModel
         OnPropertyChanged(nameof(HasHowItWorks));
     }
 
-    /// <summary>Redraws the board's map: the regions to pick from, the chosen ones lit. A newer refresh wins.</summary>
+    /// <summary>Redraws the board's map: the regions to pick from, the chosen ones lit, and the rhythm line of the
+    /// market in view. A newer refresh wins.</summary>
     private async Task RefreshOverlayAsync()
     {
         var seq = ++_overlaySeq;
@@ -78,6 +79,7 @@ public sealed partial class CharterBoardPageViewModel
             if (seq != _overlaySeq) return;
             EarthLayer(new MapOverlay([], [], picks, [.. ChosenRegions.Select(r => r.Id)], _options.NearbyOriginMaxNm));
             OverlayStatus = "";
+            await RefreshRhythmLineAsync(picks);
         }
         catch (Exception ex)
         {

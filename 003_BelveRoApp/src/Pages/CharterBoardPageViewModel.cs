@@ -43,7 +43,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     public const string ToSide = "To";
 
     // The places typed into the From box, apart from the region chips.
-    private readonly List<PlaceChip> _fromPlaces;
+    private readonly List<PlaceChip> _fromPlaces = [];
 
     /// <summary>What the From box has typed.</summary>
     [ObservableProperty] private string _fromText;
@@ -53,7 +53,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
 
     // One read of places is held per cleaned query, so the same typing is
     // not read again.
-    private readonly Dictionary<string, IReadOnlyList<PlaceMatch>> _placesRead;
+    private readonly Dictionary<string, IReadOnlyList<PlaceMatch>> _placesRead = [];
     /// <summary>
     /// The cancellation source of each side's latest pending suggestion read. SuggestSoon cancels
     /// the previous one and stores the new one here. A cancelled source stays in the field until
@@ -121,8 +121,8 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     [ObservableProperty] private bool _typeOpen;
     private bool _resetting;
 
-    private readonly Dictionary<string, (double Row, double Bottom)> _bookedAt;
-    private readonly Dictionary<string, string> _bookedNames;
+    private readonly Dictionary<string, (double Row, double Bottom)> _bookedAt = new(StringComparer.OrdinalIgnoreCase);
+    private readonly Dictionary<string, string> _bookedNames = new(StringComparer.OrdinalIgnoreCase);
     private int _bookedSeq;
     private (string Key, string Ground, EarthGround Frame, EarthView? View)? _bookedFramed;
     private const double TimelineChrome = 330;
@@ -134,7 +134,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     private readonly ICabinService _cabin;
     private readonly CabinOptions _cabinOptions;
     private Guid? _jetId;
-    private readonly Dictionary<(Guid, Guid?), IReadOnlyList<RequestMark>> _requestMarks;
+    private readonly Dictionary<(Guid, Guid?), IReadOnlyList<RequestMark>> _requestMarks = [];
     private readonly ITripService _trips;
     private readonly Navigator _navigator;
     private readonly IFlightLogStore _logs;
@@ -149,7 +149,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     private IReadOnlyList<(Trip Job, CharterFit? Fit)> _all = [];
     private readonly ITripDossierService _dossier;
     private IReadOnlyDictionary<Guid, TripMotive> _motives = new Dictionary<Guid, TripMotive>();
-    private IReadOnlyDictionary<string, AircraftRatingInfo> _infos = new Dictionary<string, AircraftRatingInfo>();
+    private IReadOnlyDictionary<string, AircraftRatingInfo>? _infos;
     private Dictionary<Guid, string> _clashes = [];
     private Dictionary<Guid, LuggageVerdict> _bags = [];
     private Dictionary<Guid, IReadOnlyList<LegTimesRow>> _legs = [];
@@ -188,7 +188,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     /// ListView passes whether this equals "Past" into the search view, so the mode changes which
     /// list a From/To search shows.
     /// </summary>
-    [ObservableProperty] private string _mode;
+    [ObservableProperty] private string _mode = "Own";
 
     /// <summary>Whether a job on the list belongs to the pilot's own aircraft -
     /// what the page's one caption group reads off.</summary>
@@ -213,21 +213,21 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
         new("@past-anywhere", "Anywhere");
 
     /// <summary>The jobs whose type reads as typed, or Any.</summary>
-    [ObservableProperty] private string _typeFilter;
+    [ObservableProperty] private string _typeFilter = "All";
 
     /// <summary>The jobs that start at the airport chosen.</summary>
-    [ObservableProperty] private string _originFilter;
+    [ObservableProperty] private string _originFilter = "Anywhere";
     /// <summary>
     /// Changing the sort also raises SortTitle, so a title derived from it refreshes with it.
     /// </summary>
-    [ObservableProperty, NotifyPropertyChangedFor(nameof(SortTitle))] private string _sortBy;
-    [ObservableProperty] private string? _searchText;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(SortTitle))] private string _sortBy = "Soonest";
+    [ObservableProperty] private string? _searchText = "";
 
     private IReadOnlyDictionary<Guid, double?> _away = new Dictionary<Guid, double?>();
 
     /// <summary>Which aircraft the jobs are priced for - Any aircraft, the
     /// pilot's, or one type in the fleet.</summary>
-    [ObservableProperty] private string _aircraftFilter;
+    [ObservableProperty] private string _aircraftFilter = AnyAircraft;
 
     /// <summary>The Aircraft pile's two fixed ways - any type, then the types
     /// the simulator flies.</summary>
@@ -266,13 +266,13 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     private CancellationTokenSource _loadCancel;
 
     private bool _holdMap;
-    private IReadOnlyDictionary<string, double> _factors = new Dictionary<string, double>();
+    private IReadOnlyDictionary<string, double>? _factors;
     public const string WhenSoon = "Soon";
     public const string WhenAny = "Any";
 
     /// <summary>When the jobs are - Soon, Any, Day (the day the jet sits in)
     /// or Later.</summary>
-    [ObservableProperty] private string _whenFilter;
+    [ObservableProperty] private string _whenFilter = WhenSoon;
 
     /// <summary>Which view the board takes when it is too narrow for both.</summary>
     [ObservableProperty] private string _narrowView;
@@ -288,8 +288,8 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     /// <summary>The size rule within the filter bar: Any size, or a band drawn
     /// by Minimum and Maximum.</summary>
     public const string AnySize = "Any size";
-    [ObservableProperty] private string _minSize;
-    [ObservableProperty] private string _maxSize;
+    [ObservableProperty] private string _minSize = AnySize;
+    [ObservableProperty] private string _maxSize = AnySize;
     public const string WhenNow = "Now";
     public const string WhenWaits = "Waits";
     public const string AnyDay = "Any day";
@@ -299,8 +299,8 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     private DateTime _daysFor;
 
     /// <summary>When the jobs are open to start, earliest to latest.</summary>
-    [ObservableProperty] private string _readyFrom;
-    [ObservableProperty] private string _readyTo;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasReadyDates))] private string _readyFrom = AnyDay;
+    [ObservableProperty, NotifyPropertyChangedFor(nameof(HasReadyDates))] private string _readyTo = AnyDay;
     private const string SeveralView = "@several";
     private BoardRegionChoice? _several;
     private bool _choosingRegions;
@@ -312,7 +312,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     [ObservableProperty] private string? _rhythmLine;
     private (string Region, DateTime ReadAt, string Line)? _rhythm;
     private static readonly TimeSpan RhythmKeep = TimeSpan.FromMinutes(2);
-    private IReadOnlyList<MapRegionPick> _regionPicks = [];
+    private IReadOnlyList<MapRegionPick>? _regionPicks;
     [ObservableProperty] private string? _findText;
     [ObservableProperty] private string? _foundText;
     /// <summary>The one region Find has lit on the map and in the chips.</summary>
@@ -337,16 +337,16 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
 
     /// <summary>The chips the From box shows: the chosen regions, then the
     /// places typed in.</summary>
-    public ObservableCollection<PlaceChip> FromChips { get; }
+    public ObservableCollection<PlaceChip> FromChips { get; } = [];
 
     /// <summary>The chips on the To side, only places.</summary>
-    public ObservableCollection<PlaceChip> ToChips { get; }
+    public ObservableCollection<PlaceChip> ToChips { get; } = [];
 
     /// <summary>The places the typing may mean on the From side.</summary>
-    public ObservableCollection<PlaceSuggestion> FromSuggestions { get; }
+    public ObservableCollection<PlaceSuggestion> FromSuggestions { get; } = [];
 
     /// <summary>The same, for the To side.</summary>
-    public ObservableCollection<PlaceSuggestion> ToSuggestions { get; }
+    public ObservableCollection<PlaceSuggestion> ToSuggestions { get; } = [];
 
     /// <summary>
     /// A side counts as Anywhere only while none of its chips is accepted, so a chip that has not

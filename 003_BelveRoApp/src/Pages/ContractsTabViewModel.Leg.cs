@@ -1,7 +1,7 @@
 /*
  * One flight of a contract as a row: when and where it goes, its price, its state as a chip, and
- * whether it can still be cancelled (a scheduled flight of the player's active contract) or
- * started (one whose trip is on the board).
+ * whether it can still be cancelled (a scheduled or booked flight of the player's active contract)
+ * or started (one whose trip is booked).
  */
 using BelveRo.Core.Contracts;
 using BelveRo.Core.Domain;
@@ -26,7 +26,7 @@ public sealed partial class ContractsTabViewModel
             OccurrenceStatus.Waived => ("Waived for weather", "Muted"),
             _ => (o.Status.ToString(), "Muted"),
         };
-        var scheduled = o.Status == OccurrenceStatus.Scheduled && c.Status == ContractStatus.Active;
+        var scheduled = o.Status is OccurrenceStatus.Scheduled or OccurrenceStatus.Booked && c.Status == ContractStatus.Active;
         return new ContractLegRow(o.Id,
             o.DepartsUtc.ToString("ddd dd MMM HH:mm", Formats.Usd) + "Z",
             $"{o.FromIcao} → {o.ToIcao}" + (o.EventName is { Length: > 0 } ev ? $" · {ev}" : ""),

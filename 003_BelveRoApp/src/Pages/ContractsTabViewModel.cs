@@ -213,8 +213,8 @@ public sealed partial class ContractsTabViewModel : ObservableObject
             Clash = v.Clash ?? "",
             IsOffer = v.IsOfferedToMe,
             IsActive = v.IsMine && c.Status == ContractStatus.Active,
-            Next = rows.Where((r, i) => legs[i].Status is OccurrenceStatus.Scheduled or OccurrenceStatus.Cancelled).Take(8).ToArray(),
-            Past = rows.Where((r, i) => legs[i].Status is not (OccurrenceStatus.Scheduled or OccurrenceStatus.Cancelled)).TakeLast(6).ToArray(),
+            Next = rows.Where((r, i) => legs[i].Status is OccurrenceStatus.Scheduled or OccurrenceStatus.Booked).Take(8).ToArray(),
+            Past = rows.Where((r, i) => legs[i].Status is not (OccurrenceStatus.Scheduled or OccurrenceStatus.Booked)).TakeLast(6).ToArray(),
             Choices = choices,
             // The contract's own aircraft if it names one, else the first choice.
             Aircraft = choices.FirstOrDefault(x => c.AircraftId is { } a && x.Id == a)

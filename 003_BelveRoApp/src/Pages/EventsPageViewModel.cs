@@ -222,10 +222,10 @@ public sealed partial class EventsPageViewModel : PageViewModel
             // Only jobs tied to an event are kept; Select matches them by EventId.
             boardJobs = [.. jobs.Jobs.Select(j => j.Job).Where(j => j.EventId is not null)];
             var tenderList = await tendersRead;
-            // Keeps tenders that are still open or already bid on, and only those tied to an
+            // Keeps tenders that are still open, under bids or booked, and only those tied to an
             // event.
             tenderTrips = [.. tenderList.Select(v => v.Tender)
-                .Where(t => t.IsTender && t.EventId is not null && t.Status is TripStatus.Open or TripStatus.Tendered)];
+                .Where(t => t.IsTender && t.EventId is not null && t.Status is TripStatus.Open or TripStatus.Tendered or TripStatus.Booked)];
             here = (await pilotRead).Location;
             (Region near, double _)? nearRegion = here is null ? null : await board.RegionNearAsync(here);
             // No location or no nearby region leaves region null, which lifts the region filter on
@@ -294,7 +294,7 @@ public sealed partial class EventsPageViewModel : PageViewModel
                                          .OrderBy(t => t.BidClosesUtc))
                 EventTenders.Add(new EventWorkRow(Itinerary.Route(t), t.ClientId, t.ClientName,
                     $"  ·  {t.Pax} pax",
-                    t.Status == TripStatus.Tendered ? "Booked by you" : $"Bids close {t.BidClosesUtc?.ToString("ddd dd MMM HH:mm", Formats.Usd)}Z",
+                    t.Status == TripStatus.Booked ? "Booked by you" : $"Bids close {t.BidClosesUtc?.ToString("ddd dd MMM HH:mm", Formats.Usd)}Z",
                     Usd.Text(t.MarketPrice), Tones.TenderKind(t.TenderKind)));
         }
         JobsTitle = $"Jobs near you ({EventJobs.Count})";
@@ -306,8 +306,10 @@ public sealed partial class EventsPageViewModel : PageViewModel
         ShowSky(row);
     }
 
+    /// <summary>The board, on the picked event's jobs when one is picked.</summary>
     [RelayCommand]
-    private void OpenBoard() => navigator.To<CharterBoardPageViewModel>();
+    private void OpenBoard() => navigator.To<CharterBoardPageViewModel>(
+        SelectedEvent is { } e ? CharterBoardPageViewModel.EventView(e.Icao, e.Name) : null);
 
     [RelayCommand]
     private void OpenClient(Guid? clientId)

@@ -81,7 +81,7 @@ public partial class FleetTripsPageViewModel
             : "",
         CanResolveDiversion = c.DecisionDueUtc is not null,
         CanRecall = c.CanRecall,
-        CanCancel = c.Status == TripStatus.Booked,
+        CanCancel = c.Status == TripStatus.Accepted,
     };
 }
 

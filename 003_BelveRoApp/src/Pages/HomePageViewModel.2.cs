@@ -427,7 +427,7 @@ public sealed partial class HomePageViewModel : PageViewModel
                 owned.Select(f => f.Aircraft.LocationIcao).Concat(routes).Concat(fbos.Keys).Distinct());
 
             MapScene scene = MapScenes.World(
-                [],
+                owned.Select(f => (f.Aircraft.Registration, f.Aircraft.Type?.DisplayName ?? "", f.Aircraft.LocationIcao)),
                 active, booked,
                 positions, fbos);
 

@@ -111,7 +111,7 @@ public sealed partial class HomePageViewModel : PageViewModel
             // row. Every other status, or a missing date, adds nothing.
             switch (deal.Status)
             {
-                case BelveRo.Core.Domain.OperatorDealStatus.Countered when deal.AskExpiresUtc is { } until:
+                case BelveRo.Core.Domain.OperatorDealStatus.Asked when deal.AskExpiresUtc is { } until:
                     // A missing ask reads as zero. The flag is true once fewer than 24 hours
                     // remain.
                     rows.Add((until, new NextRow(

@@ -156,7 +156,7 @@ public sealed partial class HomePageViewModel : PageViewModel
                         ? $"Due at {t.DestinationIcao} by {due:ddd dd MMM HH:mm}Z: start it from the Charter board, Booked, in time to fly it."
                         : $"The client's ready at {t.OriginIcao} from {t.DepartureWindowStartUtc:ddd dd MMM HH:mm}Z. Be there with the aircraft before then, and start it from the Charter board, Booked.",
                     Countdown(TripRules.DepartsUtc(t), now), typeof(CharterBoardPageViewModel), "Booked", false, "Later", "Booked")));
-            else if (t.Status == TripStatus.Open && v.MyBid is not null && t.BidClosesUtc is { } closes && closes > now)
+            else if (t.Status == TripStatus.Tendered && v.MyBid is not null && t.BidClosesUtc is { } closes && closes > now)
                 rows.Add(new(closes, new NextRow("IconGavel", $"Your bid on {route}",
                     $"{t.ClientName} · {v.Bidders} bid{(v.Bidders == 1 ? "" : "s")} · closes {closes:ddd HH:mm}Z",
                     Countdown(closes, now), typeof(TendersPageViewModel), "Tenders", false)));

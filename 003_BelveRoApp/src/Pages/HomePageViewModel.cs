@@ -321,7 +321,7 @@ public sealed partial class HomePageViewModel(
     /// </summary>
     private readonly DispatcherTimer _leadMinute = new() { Interval = TimeSpan.FromMinutes(1) };
     private string _totalsUnknown = "";
-    private IReadOnlyList<MapRegionPick> _worldRegions = [];
+    private IReadOnlyList<MapRegionPick>? _worldRegions;
 
     /// <summary>
     /// NextFlight and HasNextFlight are a pair; the flag lets the view switch panels without a null

@@ -16,7 +16,7 @@ public sealed partial class TendersPageViewModel
     private TenderRow AgreementRow(AgreementView v, IReadOnlyList<FleetAircraft> fleetNow, DateTime now)
     {
         string Stamp(DateTime utc) => utc.ToString("ddd dd MMM HH:mm", Formats.Usd) + "Z";
-        var open = v.IsOfferedToMe && v.BidsCloseUtc is { } closes && closes > now;
+        var open = v.Status == AgreementStatus.Tendered && v.BidsCloseUtc is { } closes && closes > now;
         var choices = fleetNow.Select(a => new TenderAircraftChoice(a.Aircraft.Id,
             $"{a.Aircraft.Registration} · {a.Aircraft.Type?.DisplayName}")).ToList();
         var percent = v.MyBidPercent ?? v.Percent;

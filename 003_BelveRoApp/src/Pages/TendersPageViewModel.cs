@@ -311,10 +311,10 @@ public sealed partial class TendersPageViewModel : PageViewModel
         if (agreements is not null)
         try
         {
-            // Unlike recurring contracts, only agreements that are the player's or are offered to
-            // the player get a card.
+            // Unlike recurring contracts, only agreements that are the player's, offered to the
+            // player or open to bids get a card.
             foreach (var v in (await agreements).Agreements
-                .Where(v => v.IsMine || v.IsOfferedToMe))
+                .Where(v => v.IsMine || v.IsOfferedToMe || v.Status == AgreementStatus.Tendered))
             {
                 var row = AgreementRow(v, fleetNow, now);
                 // Agreements keep the chosen aircraft as MyAircraftId rather than on a bid.
@@ -419,7 +419,7 @@ public sealed partial class TendersPageViewModel : PageViewModel
         var c = v.Contract;
         var legs = v.Occurrences.OrderBy(o => o.DepartsUtc).ToList();
         // A null close time makes the lifted comparison false, so such a contract is never open.
-        var open = c.Status == ContractStatus.Offered && c.BidClosesUtc > now;
+        var open = c.Status == ContractStatus.Tendered && c.BidClosesUtc > now;
         var kind = ContractRules.KindName(c.Kind);
         // Here an aircraft of unknown type is blocked with a message, unlike ChoicesFor, where it
         // counts as usable. Usable aircraft are listed first.

@@ -343,8 +343,8 @@ public sealed partial class TripPageViewModel
                 return;
             }
             if (_stands is not { On: true } timing) return;
-            var landed = tracker.Phase is Core.Tracking.FlightPhase.Approach
-                or Core.Tracking.FlightPhase.Descent;
+            var landed = tracker.Phase is Core.Tracking.FlightPhase.Landed
+                or Core.Tracking.FlightPhase.TaxiIn;
             // In the air, the live field point is preferred over the one the watch was given.
             if (!landed && !sample.OnGround
                 && (timing.PointOf(watch.Icao) ?? watch.Point) is var point and not null)

@@ -135,8 +135,8 @@ public sealed partial class TripPageViewModel : PageViewModel
 
     [RelayCommand] private void OpenClient()
     {
-        // Navigates only when a client id is set; otherwise the command does nothing.
-        if (_clientId is { } id) _navigator.To<ClientsPageViewModel>(id.ToString());
+        // Navigates only when the trip has a client; otherwise the command does nothing.
+        if (_trip?.ClientId is { } id) _navigator.To<ClientsPageViewModel>(id.ToString());
     }
 
     /// <summary>

@@ -46,6 +46,7 @@ public sealed partial class TripPageViewModel : PageViewModel
     {
         // The no-show timer runs only while this page is on screen.
         _shown = false;
+        _openTrip = null;
         _noShowTimer.Stop();
     }
 
@@ -126,6 +127,9 @@ public sealed partial class TripPageViewModel : PageViewModel
             string before = LegState(_trip);
             bool hadTrip = _trip is not null;
             _trip = await _trips.GetActiveTripAsync();
+            // A booking opened by its id is read from the bookings, unless it is the trip in hand.
+            if (_openTrip is { } opened && _trip?.Id != opened)
+                _trip = (await _trips.BookingsAsync()).FirstOrDefault(b => b.Trip.Id == opened)?.Trip ?? _trip;
             // The grace ran out with no show: settle it and read the changed trip again.
             if (_trip is not null && NoShowDue(_trip, AppClock.UtcNow, _economy.Penalties))
             {

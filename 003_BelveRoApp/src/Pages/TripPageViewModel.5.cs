@@ -506,7 +506,9 @@ public sealed partial class TripPageViewModel : PageViewModel
 
     public override void OpenView(string view)
     {
-        // Each step answers to an older alias as well; any other view name is ignored.
+        // A trip's id opens that trip on its Trip step; each step answers to an older alias as
+        // well; any other view name is ignored.
+        if (Guid.TryParse(view, out var tripId)) { _openTrip = tripId; view = "Trip"; }
         var step = view switch
         {
             "Trip" or "Dossier" => "Trip",

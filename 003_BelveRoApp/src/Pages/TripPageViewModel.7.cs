@@ -401,7 +401,7 @@ public sealed partial class TripPageViewModel : PageViewModel
         if (leg is null) { HasStand = false; StandMissed = false; return; }
         // The client's own watch: a delay or a gate change lands as it happens,
         // not when somebody next presses the tool.
-        if (leg.Status == LegStatus.Pending) Watch(leg);
+        if (leg.Status is LegStatus.Pending or LegStatus.Dispatched) Watch(leg);
         // The leg is the SAME one the panel's showing: a refresh to resume the draw it
         // just broke, or a boarding with the door already shut, never
         // a wipe back to "looking". In every other case the panel forgets first.

@@ -73,7 +73,6 @@ public sealed partial class TripPageViewModel : PageViewModel
 
 
 
-    private Guid? _clientId;
 
 
     /// <summary>
@@ -109,6 +108,8 @@ public sealed partial class TripPageViewModel : PageViewModel
     private readonly ITripDossierService _dossier;
     private string? _stepFor;
     private string? _requestedStep;
+    // A booking opened by its id (the Booked tab's Open): shown in place of the trip in hand until the page is left.
+    private Guid? _openTrip;
 
 
 
