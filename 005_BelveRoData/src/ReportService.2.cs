@@ -45,7 +45,7 @@ public sealed partial class ReportService : IReportService
     }
 
     /// <summary>
-    /// Months that hold at least one posted line, plus the current month.
+    /// Months that hold at least one posted line, plus the current month, newest first.
     /// </summary>
     public async Task<IReadOnlyList<(int Year, int Month)>> MonthsAsync(CancellationToken ct = default)
     {
@@ -55,11 +55,11 @@ public sealed partial class ReportService : IReportService
             .Select(e => e.OccurredUtc)
             .Distinct().ToListAsync(ct);
         // The current month is added even when it has no posted lines. The set drops duplicates,
-        // so twenty lines in March give one entry for March, and no sorting is applied.
+        // so twenty lines in March give one entry for March; the newest month comes first.
         DateTime now = (_clock ?? TimeProvider.System).GetUtcNow().UtcDateTime;
         var months = dates.Select(d => (d.Year, d.Month)).ToHashSet();
         months.Add((now.Year, now.Month));
-        return [.. months];
+        return [.. months.OrderByDescending(m => m.Year).ThenByDescending(m => m.Month)];
     }
 
     /// <summary>The balance sheet as of now, from the whole ledger and the loaded fleet and loans.</summary>

@@ -163,17 +163,17 @@ public sealed partial class AcquisitionPanel : ObservableObject
 
     /// <summary>Whether the deal can be asked for right now.</summary>
     public bool CanApproach => !IsEstate && sheet.Enabled && sheet.Problem is null
-                                 && Deal?.Status is not (OperatorDealStatus.Asked or OperatorDealStatus.UnderOffer
-                                                        or OperatorDealStatus.Countered or OperatorDealStatus.Closed);
+                                 && Deal?.Status is not (OperatorDealStatus.Approached or OperatorDealStatus.Asked
+                                                        or OperatorDealStatus.Countered or OperatorDealStatus.UnderOffer);
 
     /// <summary>Whether the player may counter one.</summary>
-    public bool CanCounter => !IsEstate && Deal is { Status: OperatorDealStatus.UnderOffer, MinCounter: not null };
+    public bool CanCounter => !IsEstate && Deal is { Status: OperatorDealStatus.Asked, MinCounter: not null };
 
     /// <summary>Whether the player may take one.</summary>
-    public bool CanAccept => Deal is { Status: OperatorDealStatus.UnderOffer };
+    public bool CanAccept => Deal is { Status: OperatorDealStatus.Asked };
 
     /// <summary>Whether the player may walk away from one.</summary>
-    public bool CanWithdraw => Deal is not null && Deal.Status is OperatorDealStatus.Asked or OperatorDealStatus.UnderOffer or OperatorDealStatus.Countered or OperatorDealStatus.Closed;
+    public bool CanWithdraw => Deal is not null && Deal.Status is OperatorDealStatus.Approached or OperatorDealStatus.Asked or OperatorDealStatus.Countered or OperatorDealStatus.UnderOffer;
 
     /// <summary>The counter's floor, to the side of the box.</summary>
     public string CounterHint => Deal?.MinCounter is { } floor
@@ -238,10 +238,10 @@ public sealed partial class AcquisitionPanel : ObservableObject
     private async Task WithdrawAsync()
     {
         var deal = Deal!;
-        // The loss of the deposit is mentioned only once a deal is Accepted with a positive
-        // deposit. For example, Accepted with a 50,000 deposit warns of losing it, and OnOffer
-        // says nothing is charged.
-        var message = deal.Status == OperatorDealStatus.Closed && deal.Deposit is > 0
+        // The loss of the deposit is mentioned only once a deal is under offer (accepted) with a
+        // positive deposit. For example, UnderOffer with a 50,000 deposit warns of losing it, and
+        // Asked says nothing is charged.
+        var message = deal.Status == OperatorDealStatus.UnderOffer && deal.Deposit is > 0
             ? $"Walk away from {sheet.OperatorName}?\n\nThe {Usd.Text(deal.Deposit!.Value)} deposit is the seller's."
             : $"Walk away from {sheet.OperatorName}?\n\nNothing is charged.";
         // The second button keeps the deal and makes no call.

@@ -459,6 +459,8 @@ public sealed partial class AirportPageViewModel : PageViewModel
 	{
 		try
 		{
+			// Not awaited: the busiest list fills in on its own, whichever airport the page opens on.
+			BusiestAsync();
 			// A load already running, from OpenView or a pick, is the newest request, so the page
 			// waits for it rather than starting a second one.
 			if (!_showing.IsCompleted) { await _showing; return; }
@@ -478,8 +480,6 @@ public sealed partial class AirportPageViewModel : PageViewModel
 			// Nothing to show when neither the fleet nor the company names an airport. The page
 			// then stays empty without a status line.
 			if (target is not { Length: > 0 }) return;
-			// Not awaited: the busiest list fills in on its own.
-			BusiestAsync();
 			// Re-showing the same airport keeps its content on screen while it is read again,
 			// because ShowAsync skips Clear in that case.
 			_showing = ShowLoggedAsync(target);
@@ -786,6 +786,7 @@ public sealed partial class AirportPageViewModel : PageViewModel
 					$"{a.Aircraft.Tenure} · condition {a.Aircraft.ConditionPercent:0}%",
 					"Muted"));
 			}
+			AircraftEmpty = AircraftHere.Count == 0 ? "None of your aircraft is here." : "";
 		}
 		catch (Exception ex)
 		{

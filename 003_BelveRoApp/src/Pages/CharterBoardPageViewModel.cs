@@ -74,7 +74,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     /// <summary>What the filter reads about its regions: how many airports
     /// each holds, and which there are.</summary>
     [ObservableProperty] private string _regionsHint;
-    private IReadOnlyList<string> _lastRegions;
+    private IReadOnlyList<string> _lastRegions = [];
 
     /// <summary>Day (only trips of the jet's current day) or Later.</summary>
     public const string WhenDay = "Day";

@@ -388,7 +388,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
                 var route = c.Kind switch
                 {
                     // The season has no order: the place they fly it is its whole shape.
-                    BelveRo.Core.Domain.ContractKind.Project => c.OriginIcao + " season",
+                    BelveRo.Core.Domain.ContractKind.Season => c.OriginIcao + " season",
                     BelveRo.Core.Domain.ContractKind.Shuttle => view.Pattern.FirstOrDefault() ?? c.OriginIcao + " → " + c.DestinationIcao,
                     _ => c.OriginIcao + " ⇄ " + c.DestinationIcao
                 };

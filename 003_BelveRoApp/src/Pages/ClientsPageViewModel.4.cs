@@ -253,7 +253,7 @@ public sealed partial class ClientsPageViewModel : PageViewModel
         // origin → destination when there's none. Any other kind reads origin ⇄ destination.
         var route = c.Kind switch
         {
-            ContractKind.Project => c.OriginIcao + " season",
+            ContractKind.Season => c.OriginIcao + " season",
             ContractKind.Shuttle => v.Pattern.FirstOrDefault() ?? c.OriginIcao + " → " + c.DestinationIcao,
             _ => c.OriginIcao + " ⇄ " + c.DestinationIcao,
         };

@@ -23,6 +23,7 @@ public sealed partial class CrewPageViewModel
             string.Join(", ", v.CanFly.Take(3)) + (v.CanFly.Count > 3 ? $" and {v.CanFly.Count - 3} more" : ""),
             c.Status == CrewStatus.Hired, c.Service, c.Discipline, string.Join(Environment.NewLine, v.CanFly),
             c.LocationIcao, distanceNm, c.Handling,
-            Role: role, FoPay: foPay, CaptainPay: captainPay, Note: note, CameWith: v.CameWith ?? "");
+            Role: role, FoPay: foPay, CaptainPay: captainPay, Note: note, CameWith: v.CameWith ?? "",
+            PayShort: (v.AsCaptain ?? v.AsFirstOfficer) is { } offer ? $"{offer.Monthly.ToString("C0", Formats.Usd)}/mo" : "");
     }
 }

@@ -551,6 +551,15 @@ public sealed partial class CrewPageViewModel(
                 .OrderBy(t => t.SetsOffUtc).Select(t => TicketView.Of(t, now)).FirstOrDefault(),
             Tickets = tickets.Select(t => TicketView.Of(t, now)).ToList(),
             IsBusy = v.CrewTrip is not null || d?.State is { } state && !state.StartsWith("Free", StringComparison.Ordinal),
+            // The actions the service takes: promotion short of a captain, home from elsewhere, a
+            // send while on no crew trip, a stay bonus once they are leaving.
+            CanPromote = c.Contract != CrewContract.QuickHire && (v.Role ?? c.Role) != CrewRole.Captain,
+            CanSendHome = c.LocationIcao != c.HomeIcao,
+            CanSendTo = v.CrewTrip is null,
+            CanKeep = c.LeavesUtc is not null,
+            Leaving = c.LeavesUtc is { } leaves ? $"leaving {leaves:d MMMM}" : "",
+            Away = c.ArrivesUtc is { } back && back > now ? $"away {back:d MMMM}" : "",
+            PayShort = pay,
         };
     }
 
@@ -927,8 +936,8 @@ public sealed partial class CrewPageViewModel(
         // first trainee is picked.
         var keep = TrainPilot?.Id;
         Trainees.Clear();
-        // Trainees are monthly payroll rows whose Note is empty.
-        foreach (var h in Hired.Where(h => h.Note.Length == 0 && h.IsMonthly)) Trainees.Add(h);
+        // Trainees are the payroll rows that can be trained: monthly, with training on.
+        foreach (var h in Hired.Where(h => h.CanTrain)) Trainees.Add(h);
         TrainPilot = Trainees.FirstOrDefault(t => t.Id == keep) ?? Trainees.FirstOrDefault();
         // The note is set here only when there is nobody to train; otherwise the course quote that
         // follows sets it.

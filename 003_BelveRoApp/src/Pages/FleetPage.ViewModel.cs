@@ -63,7 +63,9 @@ public sealed partial class FleetPageViewModel(
             var aircraft = await aircraftRead;
             var days = (await daysRead).ToDictionary(d => d.AircraftId, d => d.Days);
             if (Superseded(ticket)) return;
+            // The registration asked for is applied once; later loads keep the player's pick.
             var wanted = _wanted ?? Picked?.Registration;
+            _wanted = null;
             Cards.Clear();
             foreach (var f in aircraft.OrderByDescending(f => f.IsActive).ThenBy(f => f.Aircraft.Registration))
                 Cards.Add(Card(f, days.GetValueOrDefault(f.Aircraft.Id) ?? []));

@@ -110,7 +110,7 @@ public sealed partial class HomePageViewModel : PageViewModel
         }
 
         // A crew trip awaiting a decision yields only the decision row. Otherwise its first leg
-        // that has neither landed nor been cancelled is shown, timed at the planned report while
+        // that has neither landed, ended nor been cancelled is shown, timed at the planned report while
         // scheduled, and at landing (or planned block-in) once under way.
         if (crewsRead is not null)
             foreach (var t in await crewsRead)
@@ -118,7 +118,7 @@ public sealed partial class HomePageViewModel : PageViewModel
                 rows.Add(new(now, new NextRow("IconAlertCircleOutline", $"Your crew landed at {t.DivertedAtIcao}: choose what happens next",
                     $"{t.Route} for {t.ClientName} · {t.CaptainName} decides at {due:HH:mm}Z if you don't", "now",
                     typeof(FleetTripsPageViewModel), "Decide", true, "Later")));
-            else if (t.Legs.FirstOrDefault(l => l.Phase is not (CrewLegPhase.Landed or CrewLegPhase.Cancelled)) is { } leg)
+            else if (t.Legs.FirstOrDefault(l => l.Phase is not (CrewLegPhase.Landed or CrewLegPhase.Done or CrewLegPhase.Cancelled)) is { } leg)
                 rows.Add(new(leg.Phase == CrewLegPhase.Planned ? leg.PlannedReportUtc : leg.LandingUtc ?? leg.PlannedBlockInUtc, new NextRow("IconAccountGroup",
                     $"Crew: {leg.FromIcao} → {leg.ToIcao} in {t.Registration}",
                     $"{leg.State} · {t.CaptainName}{(t.FirstOfficerName is null ? "" : " and " + t.FirstOfficerName)} · {t.Route} for {t.ClientName}",

@@ -250,12 +250,15 @@ public sealed partial class HomePageViewModel : PageViewModel
         }
     }
 
-    /// <summary>The trip sheet's confirmation, as the desk's check: not yet sent, sent without a reply, confirmed, or not yet open.</summary>
+    /// <summary>The trip sheet's confirmation, as the desk's check: not yet sent, sent without a reply, confirmed, kept or
+    /// changed as the client answered, or not yet open.</summary>
     internal static DeskCheck? ConfirmCheck(ConfirmationView? v, bool booking, DateTime now) => v?.State switch
     {
         "open" => new DeskCheck("Trip sheet", "Not confirmed", "Muted", "·", $"Confirm with {(v.ToAssistant ? $"their assistant, {v.ToName}" : v.ToName)} from {(booking ? "the Booked tab" : "the Trip page")}: the trip sheet, before they leave."),
         "waiting" => new DeskCheck("Trip sheet", "Sent, no reply yet", "Muted", "·", ConfirmationText.Line(v)),
         "replied" => new DeskCheck("Trip sheet", "Confirmed", "Good", "✓", v.Reply ?? ""),
+        "kept" => new DeskCheck("Trip sheet", "Kept as sent", "Good", "✓", ConfirmationText.Line(v)),
+        "changed" => new DeskCheck("Trip sheet", "Changed", "Warn", "!", ConfirmationText.Line(v)),
         "closed" when v.OpensUtc is { } at && at > now => new DeskCheck("Trip sheet", $"Opens {v.OpensUtc:ddd HH:mm}Z", "Muted", "·", v.Why ?? ""),
         _ => null,
     };

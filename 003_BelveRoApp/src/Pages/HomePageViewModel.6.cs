@@ -30,10 +30,10 @@ public sealed partial class HomePageViewModel : PageViewModel
         if (crewTrips != null)
             foreach (CrewTripView trip in await crewTrips)
             {
-                // Takes the first leg that is neither departing nor arrived. A trip with no such
+                // Takes the first leg that is neither departing, arrived nor ended. A trip with no such
                 // leg adds nothing, and a later trip for the same aircraft overwrites an earlier
                 // one.
-                CrewLegView? leg = trip.Legs.FirstOrDefault(l => l.Phase is not (CrewLegPhase.Taxiing or CrewLegPhase.Landed));
+                CrewLegView? leg = trip.Legs.FirstOrDefault(l => l.Phase is not (CrewLegPhase.Taxiing or CrewLegPhase.Landed or CrewLegPhase.Done));
                 if (leg == null) continue;
                 // The first text reads "FROM → TO · lands HH:mmZ" only for a flying leg that has a
                 // landing time; otherwise it ends with the leg's state.

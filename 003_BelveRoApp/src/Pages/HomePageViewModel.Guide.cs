@@ -39,6 +39,9 @@ public sealed partial class HomePageViewModel
             var done = steps.Count(s => s.Done);
             HasGuide = steps.Count > done;
             GuideTitle = firstDay ? "Your first day" : $"{done} of {steps.Count} done";
+            GuideCount = $"{done} of {steps.Count}";
+            GuideNext = steps.FirstOrDefault(s => s.IsNext)!;
+            GuideShare = steps.Count == 0 ? 1 : (double)done / steps.Count;
         }
         catch (Exception ex)
         {

@@ -25,7 +25,12 @@ public sealed partial class MarketPageViewModel
         SelectedIsUsed = row.ListingId is not null;
         SelectedKind = SelectedIsRental ? "For rent" : SelectedIsUsed ? "Used" : "New from the factory";
         SelectedTitle = row.Title;
-        SelectedName = row.Title;
+        SelectedName = row.InTheSim.Length > 0 ? $"{row.Title} · {row.InTheSim}" : row.Title;
+        // The listing's cells: what it seats and reaches, and its airframe's hours and condition.
+        SelectedCells.Clear();
+        foreach (var (label, value) in new[] { ("Seats", row.Pax > 0 ? $"{row.Pax}" : "—"),
+                     ("Range", row.RangeNm > 0 ? $"{row.RangeNm:N0} nm" : "—"), ("Hours", row.HoursText), ("Condition", row.ConditionText) })
+            SelectedCells.Add(new Fact(label, value));
         SelectedDetail = row.Detail;
         SelectedNoModelNote = row.NoModelNote;
         SelectedWhere = row.Where;

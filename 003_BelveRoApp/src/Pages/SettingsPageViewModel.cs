@@ -632,10 +632,9 @@ public sealed partial class SettingsPageViewModel : PageViewModel
         // Read before RefreshAsync, which skips the spot checks unless developer mode is on, and
         // before the Developer tab check just below.
         this.DeveloperMode = BelveRo.App.PlayerSettings.Load().DeveloperTools;
-        // OnTabChanged fires only on a change, so arriving with the Developer tab already open
-        // loads the tools here.
-        if(this.Tab == "Developer" && this.DeveloperMode)
-            this.tools.LoadAsync();
+        // OnTabChanged fires only on a change, so arriving with the Developer or Market tab already
+        // open loads it here.
+        this.OnTabChanged(this.Tab);
         this.SimBriefIdentity = BelveRo.App.AccountSettings.Load().SimBriefIdentity;
         this.ReadConnections();
         this.OnPropertyChanged(nameof(this.SaveFolderText));

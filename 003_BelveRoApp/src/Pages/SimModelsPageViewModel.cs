@@ -388,17 +388,17 @@ public sealed partial class SimModelsPageViewModel : PageViewModel
 
     /// <summary>
     /// Arms are tried top down, so Status wins over Decision: a rejected line shows as rejected
-    /// whatever its decision, and NoType shows as research pending only when none of the arms above
-    /// matched. The accepted arms read DecidedTypeName with !, so an accepted line must carry one.
+    /// whatever its decision, a folded (duplicate) line as a second look, and ResearchPending shows
+    /// as research pending only when none of the arms above matched; an open line waits for review. The accepted arms read DecidedTypeName with !, so an accepted line must carry one.
     /// </summary>
     internal static Chip State(ModelSubmissionLine l) => (l.Status, l.Decision) switch
     {
         (ModelSubmissionStatus.Rejected, _) => new Chip(l.Spam ? "Rejected as spam" : "Not taken", "Bad"),
-        (ModelSubmissionStatus.Open, _) => new Chip("A second look", "Muted"),
+        (ModelSubmissionStatus.Duplicate, _) => new Chip("A second look", "Muted"),
         (ModelSubmissionStatus.Approved, ModelDecision.NotType) => new Chip("Not a " + AircraftLabels.Name(l.DecidedTypeName!), "Warn"),
         (ModelSubmissionStatus.Approved, ModelDecision.NewType) => new Chip("Added: " + AircraftLabels.Name(l.DecidedTypeName!), "Good"),
         (ModelSubmissionStatus.Approved, _) => new Chip("Matched: " + AircraftLabels.Name(l.DecidedTypeName!), "Good"),
-        (_, ModelDecision.NotType) => new Chip("Research pending", "Info"),
+        (_, ModelDecision.ResearchPending) => new Chip("Research pending", "Info"),
         _ => new Chip("Waiting for review", "Info"),
     };
 
