@@ -356,7 +356,7 @@ public sealed partial class TripPageViewModel
                     _standUi.BeginInvoke(() => LookAgainAsync(watch.LegId, landed));
                 return;
             }
-            // On the way down, the look runs again and the marshaller is put out on the stand.
+            // Once landed, the look runs again and the marshaller is put out on the stand.
             if (landed && watch.Landed())
                 _standUi.BeginInvoke(() => LookAndMarshalAsync(watch.LegId, landed));
         };
