@@ -45,7 +45,7 @@ public sealed partial class FlightSessionService
             .FirstOrDefaultAsync(t => t.Legs.Any(l => l.FlightLogId == log.Id), ct);
         // This returns a message without saving, so the session stays flagged and can be cancelled
         // later.
-        if (trip is { Status: TripStatus.Booked })
+        if (trip is { Status: TripStatus.Accepted or TripStatus.Booked })
             return new FlightCancelResult(session,
                 $"Its trip {Itinerary.Route(trip, " → ")} is still under way: cancel the flight once the trip has settled.");
 

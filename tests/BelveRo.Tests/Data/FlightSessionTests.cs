@@ -43,17 +43,19 @@ public sealed class FlightSessionTests
         return (sessions, tracked);
     }
 
+    /// <summary>The report of a flight from KVNY's stand to KBUR's, blocked in 5 minutes ago.</summary>
+    private static FlightResult Report() => new(new FlightLog
+    {
+        Outcome = FlightOutcome.Valid, BlockOutUtc = Now.AddMinutes(-25), TakeoffUtc = Now.AddMinutes(-20),
+        LandingUtc = Now.AddMinutes(-8), BlockInUtc = Now.AddMinutes(-5), FuelBlockOutLb = 2000, FuelBlockInLb = 1500,
+    }, "E55P", (34.2098, -118.49), (34.2007, -118.359));
+
     [Fact]
     public async Task AFinishedSessionSettlesItsLegAndAnswersAgainWithItsResult()
     {
         await using var game = await TestGame.StartAsync();
         var (sessions, session) = await OffTheStandAsync(game);
-        var log = new FlightLog
-        {
-            Outcome = FlightOutcome.Valid, BlockOutUtc = Now.AddMinutes(-25), TakeoffUtc = Now.AddMinutes(-20),
-            LandingUtc = Now.AddMinutes(-8), BlockInUtc = Now.AddMinutes(-5), FuelBlockOutLb = 2000, FuelBlockInLb = 1500,
-        };
-        var report = new FlightResult(log, "E55P", (34.2098, -118.49), (34.2007, -118.359));
+        var report = Report();
 
         var finished = await sessions.FinishAsync(session.Id, report, null, null, default);
 
@@ -82,5 +84,22 @@ public sealed class FlightSessionTests
         await using var save = await game.SaveAsync();
         Assert.Null((await save.TripLegs.SingleAsync(l => l.Id == session.LegId)).BlockOutUtc);
         Assert.Null((await save.Aircraft.SingleAsync(a => a.Id == session.AircraftId)).InFlightSinceUtc);
+    }
+
+    [Fact]
+    public async Task ACancelOnReviewVoidsTheFlaggedFlightAndCancelsItsSettledTrip()
+    {
+        await using var game = await TestGame.StartAsync();
+        var (sessions, session) = await OffTheStandAsync(game);
+        // Filed with no trace, the flight is flagged for review.
+        Assert.True(FlightSessionService.IsFlagged((await sessions.FinishAsync(session.Id, Report(), null, null, default))!.Session));
+
+        var cancelled = await sessions.CancelOnReviewAsync(session.Id, "no trace", "reviewer");
+
+        Assert.Null(cancelled!.Refusal);
+        Assert.Equal(FlightSessionStatus.Rejected, cancelled.Session.Status);
+        await using var save = await game.SaveAsync();
+        Assert.Equal(FlightOutcome.Voided, (await save.FlightLogs.SingleAsync(l => l.Id == cancelled.Session.FlightLogId)).Outcome);
+        Assert.Equal(TripStatus.Cancelled, (await save.Trips.SingleAsync(t => t.Id == session.TripId)).Status);
     }
 }
