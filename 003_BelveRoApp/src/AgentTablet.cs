@@ -3,8 +3,8 @@
  * hooks OnJs and, for a process link, OnLinkReady, and then publishes it. FromServer forwards
  * server messages to the tablet, and a flight message gets the way back's ping stamped in. OnJs
  * records every hello or press, passes presses and plain hellos up through Up, and takes hellos
- * that carry a pong as answers. Tick runs once a second and asks the way back for a step,
- * restarting the link when it says so. Both handlers drop anything whose sender is not the current
+ * that carry a pong as answers. Tick runs once a second and asks the way back for a step: on Ask
+ * the hello goes to the server again for a fresh flight message, on Reconnect the link restarts. Both handlers drop anything whose sender is not the current
  * _link.
  */
 using System;
@@ -312,7 +312,13 @@ internal sealed class AgentTablet : IDisposable
 
         // Pings(_app) is false while no hello is known or the app predates 0.9.3.
         TabletWayBack.Step step = wayBack.Look(Pings(_app), link.Ready, now);
-        if (step == TabletWayBack.Step.Reconnect)
+        // The look: the server is asked for the flight again, and its flight message carries the
+        // ping (FromServer), which the tablet's pong answers.
+        if (step == TabletWayBack.Step.Ask)
+        {
+            HelloServerAgain();
+        }
+        else if (step == TabletWayBack.Step.Reconnect)
         {
             _logger.LogWarning(
                 "The tablet said nothing within {Seconds:0} s of the link's look going out: its presses may not reach the agent, so the link starts again ({Try} of {Most})",

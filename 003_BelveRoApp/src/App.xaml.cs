@@ -216,6 +216,8 @@ namespace BelveRo.App
                 // LinkOn comes from a fresh load of the settings file rather than from initial,
                 // and is set before Start.
                 efb.Start();
+                // A flight taken up after the program closed asks the tablet what it kept.
+                _host.Services.GetRequiredService<FlightPageViewModel>().AskTablet = efb.AskRecordAsync;
 
                 // Both helpers take the same singleton SimConnectManager and ToastService from the
                 // host, so their callbacks see the connection started above.

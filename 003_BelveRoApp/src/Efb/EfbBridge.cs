@@ -4,9 +4,15 @@
  * (FromServer), and the tablet's hellos and presses go up through the route ServeFromServer hands
  * in, while the server serves the tablet; with no route, nothing goes up and the tablet hears only
  * what this PC sends. The player's switch is LinkOn; switching it raises LinkSwitched, so the sim
- * hub registers again. The flight and settings pages ask the running bridge for a reconnect.
+ * hub registers again. The flight and settings pages ask the running bridge for a reconnect, and a
+ * flight taken up after the program closed asks it for the record the tablet kept.
  */
+using System.Collections.Concurrent;
+using System.Globalization;
+using System.Text.Json;
 using Microsoft.Extensions.Logging;
+using BelveRo.Core.Tracking;
+using BelveRo.Data.Efb;
 using BelveRo.Sim.Tracking;
 
 namespace BelveRo.App.Efb;
@@ -70,6 +76,44 @@ public sealed class EfbBridge(ITabletLink link, ILogger<EfbBridge> logger)
         if (!LinkOn) return;
         if (!link.SendToJs(eventName, json))
             logger.LogDebug("The server's {Event} for the tablet couldn't be sent: the link isn't up", eventName);
+    }
+
+    /// <summary>How long the tablet's record is waited for once asked.</summary>
+    private static readonly TimeSpan RecordWait = TimeSpan.FromSeconds(10);
+
+    /// <summary>
+    /// What the tablet kept from a time on, for a flight taken up after the program closed: asked
+    /// on the record event, its parts read until all have come or the wait runs out, each row a
+    /// sample. Empty while the link is off or can't send.
+    /// </summary>
+    public async Task<IReadOnlyList<SimSample>> AskRecordAsync(DateTime sinceUtc)
+    {
+        long ask = DateTimeOffset.UtcNow.ToUnixTimeMilliseconds();
+        var parts = new ConcurrentDictionary<int, EfbRecordPart>();
+        var all = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        void OnRecord(object? sender, JsMessage message)
+        {
+            if (message.Name != EfbContract.RecordEvent) return;
+            EfbRecordPart? part;
+            try { part = EfbContract.Deserialize<EfbRecordPart>(message.Data); }
+            catch (JsonException) { return; }
+            if (part is null || part.Ask != ask) return;
+            parts[part.Part] = part;
+            if (parts.Count >= part.Of) all.TrySetResult();
+        }
+        link.ListenToJs(EfbContract.RecordEvent);
+        link.JsMessageReceived += OnRecord;
+        try
+        {
+            var asked = EfbContract.Serialize(new EfbRecordAsk(EfbContract.Version, ask, sinceUtc.ToString("O", CultureInfo.InvariantCulture)));
+            if (!LinkOn || !link.SendToJs(EfbContract.RecordAskEvent, asked)) return [];
+            try { await all.Task.WaitAsync(RecordWait); }
+            catch (TimeoutException) { logger.LogInformation("The tablet's record came in {Count} parts within {Seconds} s, not all", parts.Count, RecordWait.TotalSeconds); }
+        }
+        finally { link.JsMessageReceived -= OnRecord; }
+        return parts.Values.OrderBy(p => p.Part)
+            .SelectMany(p => p.Samples.Select(f => TabletRecord.Sample(f, p.Title, p.AtcModel)))
+            .OfType<SimSample>().ToList();
     }
 
     /// <summary>The route up to the server while it serves the tablet; null: this PC keeps the tablet.</summary>

@@ -81,8 +81,9 @@ internal static class TabletLinkHost
                 await stop.CancelAsync();
             });
             // Blocks this thread until the relay finishes; PagesListen is passed as a delegate so
-            // the relay reads it when it needs it, not once here.
-            new TabletLinkRelay(sim, pipe, logger, () => sim.PagesListen).RunAsync(stop.Token).GetAwaiter().GetResult();
+            // the relay reads it when it needs it, not once here. It beats each second, well within
+            // the app's watch (TabletLinkProcess.SilentFor).
+            new TabletLinkRelay(sim, pipe, logger, () => sim.PagesListen, TimeSpan.FromSeconds(1)).RunAsync(stop.Token).GetAwaiter().GetResult();
             logger.LogInformation("The tablet's link ends");
             return 0;
         }

@@ -62,7 +62,9 @@ internal sealed class TabletLinkRelay(ITabletLink link, Stream pipe, Microsoft.E
         link.JsMessageReceived += (_, m) => back.Writer.TryWrite(new TabletLinkLine("js", m.Name, m.Data).Write());
         var every = beatEvery ?? TimeSpan.FromMinutes(2);
 
-        await Task.WhenAll(
+        // The reader ending cancels stop, so the drain and the beat end with it; their
+        // cancellation is the relay's end, not a fault.
+        try { await Task.WhenAll(
             Task.Run(async () =>
             {
                 await foreach (var line in back.Reader.ReadAllAsync(stop.Token))
@@ -142,6 +144,7 @@ internal sealed class TabletLinkRelay(ITabletLink link, Stream pipe, Microsoft.E
                 }
                 // The pipe closed: nothing should be promised until the next stream arrives.
                 link.Hold();
+                stop.Cancel();
             }, CancellationToken.None),
             // The beat, so a stretch the tablet said nothing about reads as a gap and not a wait.
             Task.Run(async () =>
@@ -150,6 +153,7 @@ internal sealed class TabletLinkRelay(ITabletLink link, Stream pipe, Microsoft.E
                 using var t = new PeriodicTimer(every);
                 while (await t.WaitForNextTickAsync(stop.Token))
                     lock (gate) writer.WriteLine(new TabletLinkLine("beat").Write());
-            }, CancellationToken.None));
+            }, CancellationToken.None)); }
+        catch (OperationCanceledException) { }
     }
 }

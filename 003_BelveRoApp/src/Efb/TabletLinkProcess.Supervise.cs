@@ -74,11 +74,25 @@ public sealed partial class TabletLinkProcess
             await foreach (var line in output.Reader.ReadAllAsync(round.Token))
                 await writer.WriteLineAsync(line.AsMemory(), round.Token);
         }, CancellationToken.None);
+        // The copy's lines, its beats among them, say it is still there; a copy silent past
+        // SilentFor ends the round, and the next round starts a fresh one.
+        var silence = new TabletLinkSilence(SilentFor, Clock());
+        var watching = Task.Run(async () =>
+        {
+            while (!round.IsCancellationRequested)
+            {
+                await WatchDelay(TimeSpan.FromSeconds(1), round.Token);
+                if (!silence.Look(Clock(), out var quiet)) continue;
+                _logger.LogWarning("The tablet's link {Number} copy said nothing for {Quiet} ms: it is stopped and a fresh one started", _number, quiet);
+                round.Cancel();
+            }
+        }, CancellationToken.None);
         try
         {
             using var reader = new StreamReader(pipe);
             while (await reader.ReadLineAsync(round.Token) is { } raw)
             {
+                silence.Heard(Clock());
                 if (TabletLinkLine.Read(raw) is { T: "js", E: { } eventName } line)
                     JsMessageReceived?.Invoke(this, new JsMessage(eventName, line.D ?? ""));
             }
@@ -94,7 +108,7 @@ public sealed partial class TabletLinkProcess
             output.Writer.TryComplete();
             round.Cancel();
             Interlocked.CompareExchange(ref _reconnect, null, round);
-            try { await writing; }
+            try { await Task.WhenAll(writing, watching); }
             catch (Exception ex) when (ex is IOException or OperationCanceledException or ObjectDisposedException) { }
         }
     }

@@ -58,9 +58,9 @@ internal sealed class RampLinkRelay
         // AutoFlush sends each answer out as soon as it is written, instead of leaving it in the
         // buffer.
         var writer = new StreamWriter(_pipe) { AutoFlush = true };
-        // Starting from the current state means a sim line goes out only on a change, not at
-        // start-up.
-        var connected = _sim.Connected;
+        // Starting from no state means the first look sends the sim's state, even one already
+        // open before the pipe, and later ones only on a change.
+        bool? connected = null;
         // One task writes the pipe, every request answers off to another, and the one
         // that watches whether MSFS 2024 is open sends it when that changes, so the tab
         // can say the link is up and say that it fell away.
@@ -79,11 +79,11 @@ internal sealed class RampLinkRelay
                 if (_sim.Connected == connected) continue;
                 connected = _sim.Connected;
                 // An Id of 0 marks this line as unasked rather than as the answer to a request.
-                back.Writer.TryWrite(new RampLinkLine("sim", 0, null, null, null, null, 0, 0, null, null, connected,
+                back.Writer.TryWrite(new RampLinkLine("sim", 0, null, null, null, null, 0, 0, null, null, connected.Value,
                     null, null, null, 0, 0, 0, 0).Write());
                 // When the simulator drops, its ids are forgotten without Remove calls, so the
                 // link neither claims them nor removes them later.
-                if (!connected) lock (_made) _made.Clear();
+                if (connected == false) lock (_made) _made.Clear();
             }
         });
 
@@ -109,11 +109,16 @@ internal sealed class RampLinkRelay
                     case "list": _ = ListAsync(line, back.Writer, stop.Token); break;
                     case "create": _ = CreateAsync(line, back.Writer, stop.Token); break;
                     case "park": _ = ParkAsync(line, back.Writer, stop.Token); break;
-                    // stands, traffic and user share one handler, which picks its query again by
-                    // T.
+                    // stands, traffic, user, where and tod share one handler, which picks its
+                    // query again by T.
                     case "stands": _ = GroundAsync(line, back.Writer, stop.Token); break;
                     case "traffic": _ = GroundAsync(line, back.Writer, stop.Token); break;
                     case "user": _ = GroundAsync(line, back.Writer, stop.Token); break;
+                    case "where": _ = GroundAsync(line, back.Writer, stop.Token); break;
+                    case "tod": _ = GroundAsync(line, back.Writer, stop.Token); break;
+                    // remove and clear are not answered: the app sends them and waits for nothing.
+                    case "remove": Remove(line.Obj); break;
+                    case "clear": Clear(); break;
                     default:
                         // Any other type, or a line that did not parse, gets a failed answer that
                         // echoes its Id, or 0.

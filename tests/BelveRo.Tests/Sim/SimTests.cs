@@ -8,14 +8,18 @@ namespace BelveRo.Tests.Sim;
 
 /// <summary>
 /// The simulator link against the SimConnect stand-in, whose host keeps one parked aircraft. One class, so
-/// the tests that share the host run one after another.
+/// the tests that share the host run one after another (with the links' tests, in one collection).
 /// </summary>
+[Collection(SimTests.Host)]
 public sealed class SimTests
 {
+    /// <summary>The collection of every test that reaches the stand-in's one host.</summary>
+    public const string Host = "SimHost";
+
     static SimConnectManager Manager(int sampleMs = 50) =>
         new(NullLogger<SimConnectManager>.Instance, TimeProvider.System, new TrackingOptions { SampleIntervalMs = sampleMs, FastSampleIntervalMs = sampleMs });
 
-    static void Until(Func<bool> done)
+    internal static void Until(Func<bool> done)
     {
         var end = DateTime.UtcNow.AddSeconds(5);
         while (!done() && DateTime.UtcNow < end) Thread.Sleep(20);
