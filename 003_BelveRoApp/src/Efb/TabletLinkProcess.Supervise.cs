@@ -2,8 +2,9 @@
  * The supervision loop of the tablet's link. Each round serves a named pipe, starts a copy of the
  * app on it (TabletLinkHost in that copy relays between the pipe and its own simulator link) and
  * waits for it to connect. Connected, the link is ready: the names listened for are sent, queued
- * lines go out, and the copy's "js" lines come back as JsMessageReceived. The round ends when the
- * pipe closes, Reconnect cancels it or the link is disposed; the copy is then given CleanEndWithin
+ * lines go out, and the copy's "js" lines come back as JsMessageReceived; every line, its beats
+ * among them, tells TabletLinkSilence the copy is there. The round ends when the pipe closes, the
+ * copy is silent past SilentFor, Reconnect cancels it or the link is disposed; the copy is then given CleanEndWithin
  * to end, stopped if it doesn't, its exit and last message logged, and after RestartDelay the next
  * round starts a fresh copy.
  */

@@ -4,8 +4,8 @@
  * answers can come back in any order and carry the request's Id to be matched. The handlers and a
  * watcher all push text into one unbounded channel, and a single writer task drains that channel
  * to the pipe. The ids of aircraft this link made are kept in a set guarded by a lock. Place, park
- * and create add to it, a simulator disconnect empties it, and when the link ends its aircraft are
- * removed from the simulator.
+ * and create add to it, remove and clear take from it, a simulator disconnect empties it, and when
+ * the link ends its aircraft are removed from the simulator.
  */
 using System.IO;
 using System.Linq;
