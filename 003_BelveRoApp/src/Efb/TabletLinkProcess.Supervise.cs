@@ -2,8 +2,9 @@
  * The supervision loop of the tablet's link. Each round serves a named pipe, starts a copy of the
  * app on it (TabletLinkHost in that copy relays between the pipe and its own simulator link) and
  * waits for it to connect. Connected, the link is ready: the names listened for are sent, queued
- * lines go out, and the copy's "js" lines come back as JsMessageReceived. The round ends when the
- * pipe closes, Reconnect cancels it or the link is disposed; the copy is then given CleanEndWithin
+ * lines go out, and the copy's "js" lines come back as JsMessageReceived; every line, its beats
+ * among them, tells TabletLinkSilence the copy is there. The round ends when the pipe closes, the
+ * copy is silent past SilentFor, Reconnect cancels it or the link is disposed; the copy is then given CleanEndWithin
  * to end, stopped if it doesn't, its exit and last message logged, and after RestartDelay the next
  * round starts a fresh copy.
  */
@@ -74,11 +75,25 @@ public sealed partial class TabletLinkProcess
             await foreach (var line in output.Reader.ReadAllAsync(round.Token))
                 await writer.WriteLineAsync(line.AsMemory(), round.Token);
         }, CancellationToken.None);
+        // The copy's lines, its beats among them, say it is still there; a copy silent past
+        // SilentFor ends the round, and the next round starts a fresh one.
+        var silence = new TabletLinkSilence(SilentFor, Clock());
+        var watching = Task.Run(async () =>
+        {
+            while (!round.IsCancellationRequested)
+            {
+                await WatchDelay(TimeSpan.FromSeconds(1), round.Token);
+                if (!silence.Look(Clock(), out var quiet)) continue;
+                _logger.LogWarning("The tablet's link {Number} copy said nothing for {Quiet} ms: it is stopped and a fresh one started", _number, quiet);
+                round.Cancel();
+            }
+        }, CancellationToken.None);
         try
         {
             using var reader = new StreamReader(pipe);
             while (await reader.ReadLineAsync(round.Token) is { } raw)
             {
+                silence.Heard(Clock());
                 if (TabletLinkLine.Read(raw) is { T: "js", E: { } eventName } line)
                     JsMessageReceived?.Invoke(this, new JsMessage(eventName, line.D ?? ""));
             }
@@ -94,7 +109,7 @@ public sealed partial class TabletLinkProcess
             output.Writer.TryComplete();
             round.Cancel();
             Interlocked.CompareExchange(ref _reconnect, null, round);
-            try { await writing; }
+            try { await Task.WhenAll(writing, watching); }
             catch (Exception ex) when (ex is IOException or OperationCanceledException or ObjectDisposedException) { }
         }
     }
