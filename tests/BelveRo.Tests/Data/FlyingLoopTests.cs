@@ -83,7 +83,7 @@ public sealed class FlyingLoopTests
     {
         await game.Get<ICatchUpService>().RunAsync();
         return (await game.Get<ICharterBoardService>().ListAsync("SOCAL")).Jobs.Select(j => j.Job)
-            .Where(j => j.DepartureWindowStartUtc > _clock.Now.AddHours(12)).OrderBy(j => Itinerary.Of(j).Count).First();
+            .Where(j => j.DepartureWindowStartUtc > _clock.Now.AddHours(12) && j.MinClass <= AircraftClass.LightJet).OrderBy(j => Itinerary.Of(j).Count).First();
     }
 
     private static async Task<Aircraft> JetAsync(TestGame game, Guid id)
