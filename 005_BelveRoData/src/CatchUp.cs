@@ -58,8 +58,8 @@ public sealed class CatchUpService : ICatchUpService
     private ManagementService?     _management;
     private OperatorLifeService?   _operatorLife;
     private OperatorReactionService? _operatorReactions;
-    private EventService?          _events;
     private CrewFlightService?     _crewFlights;
+    private EventService?          _events;
     private readonly GameLock _game;                                      // the catch-up lock; shared via DI
     private readonly SemaphoreSlim _gate;                                // no overlap in this process
     /// <summary>
@@ -76,7 +76,8 @@ public sealed class CatchUpService : ICatchUpService
         EventCrowdService? crowds = null, SubcharterService? subcharters = null, OperatorRelationStore? relations = null,
         AgreementService? agreements = null, RoadshowService? roadshows = null, JetCardService? jetCards = null,
         FirmLifeService? firmLife = null, ManagementService? management = null, OperatorLifeService? operatorLife = null,
-        OperatorReactionService? operatorReactions = null, EventService? events = null, CrewFlightService? crewFlights = null)
+        OperatorReactionService? operatorReactions = null, CrewFlightService? crewFlights = null,
+        EventService? events = null)
     {
         _board = board; _finance = finance; _fleet = fleet; _crew = crew; _facilities = facilities;
         _emptyLegs = emptyLegs; _tenders = tenders; _weatherJobs = weatherJobs; _trips = trips; _logger = logger; _time = time;

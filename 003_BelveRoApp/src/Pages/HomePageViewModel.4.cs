@@ -110,7 +110,7 @@ public sealed partial class HomePageViewModel : PageViewModel
         }
 
         // A crew trip awaiting a decision yields only the decision row. Otherwise its first leg
-        // that has neither landed nor been cancelled is shown, timed at the planned report while
+        // that has neither landed, ended nor been cancelled is shown, timed at the planned report while
         // scheduled, and at landing (or planned block-in) once under way.
         if (crewsRead is not null)
             foreach (var t in await crewsRead)
@@ -118,7 +118,7 @@ public sealed partial class HomePageViewModel : PageViewModel
                 rows.Add(new(now, new NextRow("IconAlertCircleOutline", $"Your crew landed at {t.DivertedAtIcao}: choose what happens next",
                     $"{t.Route} for {t.ClientName} · {t.CaptainName} decides at {due:HH:mm}Z if you don't", "now",
                     typeof(FleetTripsPageViewModel), "Decide", true, "Later")));
-            else if (t.Legs.FirstOrDefault(l => l.Phase is not (CrewLegPhase.Landed or CrewLegPhase.Cancelled)) is { } leg)
+            else if (t.Legs.FirstOrDefault(l => l.Phase is not (CrewLegPhase.Landed or CrewLegPhase.Done or CrewLegPhase.Cancelled)) is { } leg)
                 rows.Add(new(leg.Phase == CrewLegPhase.Planned ? leg.PlannedReportUtc : leg.LandingUtc ?? leg.PlannedBlockInUtc, new NextRow("IconAccountGroup",
                     $"Crew: {leg.FromIcao} → {leg.ToIcao} in {t.Registration}",
                     $"{leg.State} · {t.CaptainName}{(t.FirstOfficerName is null ? "" : " and " + t.FirstOfficerName)} · {t.Route} for {t.ClientName}",
@@ -156,7 +156,7 @@ public sealed partial class HomePageViewModel : PageViewModel
                         ? $"Due at {t.DestinationIcao} by {due:ddd dd MMM HH:mm}Z: start it from the Charter board, Booked, in time to fly it."
                         : $"The client's ready at {t.OriginIcao} from {t.DepartureWindowStartUtc:ddd dd MMM HH:mm}Z. Be there with the aircraft before then, and start it from the Charter board, Booked.",
                     Countdown(TripRules.DepartsUtc(t), now), typeof(CharterBoardPageViewModel), "Booked", false, "Later", "Booked")));
-            else if (t.Status == TripStatus.Open && v.MyBid is not null && t.BidClosesUtc is { } closes && closes > now)
+            else if (t.Status == TripStatus.Tendered && v.MyBid is not null && t.BidClosesUtc is { } closes && closes > now)
                 rows.Add(new(closes, new NextRow("IconGavel", $"Your bid on {route}",
                     $"{t.ClientName} · {v.Bidders} bid{(v.Bidders == 1 ? "" : "s")} · closes {closes:ddd HH:mm}Z",
                     Countdown(closes, now), typeof(TendersPageViewModel), "Tenders", false)));
