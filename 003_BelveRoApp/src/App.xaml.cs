@@ -375,10 +375,10 @@ namespace BelveRo.App
             builder.Services.AddSingleton<AgentSetup>();
             builder.Services.AddSingleton<Navigator>();
             // This client gets its own HttpClient with a 20 s timeout, unlike the infinite one
-            // given to Updates.
+            // given to Updates, and the fetcher's address from the player's settings.
             builder.Services.AddSingleton(_ =>
                 new BelveRo.Data.SimBriefClient(new HttpClient { Timeout = TimeSpan.FromSeconds(20) },
-                    _.GetRequiredService<ILogger<BelveRo.Data.SimBriefClient>>()));
+                    _.GetRequiredService<ILogger<BelveRo.Data.SimBriefClient>>(), PlayerSettings.Load().SimBriefUrl));
 
             builder.Services.AddSingleton<AppLinks>();
 

@@ -27,6 +27,9 @@ public sealed class PlayerSettings
     /// <summary>The release manifest's address; empty means the built-in one.</summary>
     public string UpdateManifestUrl { get; set; } = "";
 
+    /// <summary>SimBrief's flight-plan fetcher's address; empty means the built-in one.</summary>
+    public string SimBriefUrl { get; set; } = "";
+
     public bool DeveloperTools { get; set; }
 
     // The links to the simulator, the tablet and the agent.

@@ -3,7 +3,8 @@
  * writes the raw text to disk, and parses it into an OfpSummary. Every failure a user can act on
  * is logged and then turned into an OfpException carrying a readable message. A cancel requested
  * by the caller passes through untouched. The identity's form decides whether the query sends a
- * pilot ID or a username.
+ * pilot ID or a username. The fetcher's address is handed in (the player's setting); empty means
+ * the built-in one.
  */
 using System.Text.Json;
 using BelveRo.Core.Dispatch;
@@ -15,7 +16,7 @@ namespace BelveRo.Data;
 ///
 /// No API key needed — the identity is the pilot's own SimBrief username or
 /// pilot ID.</summary>
-public sealed class SimBriefClient(HttpClient http, ILogger<SimBriefClient> logger)
+public sealed class SimBriefClient(HttpClient http, ILogger<SimBriefClient> logger, string address = "")
 {
     private const string BaseUrl = "https://www.simbrief.com/api/xml.fetcher.php";
 
@@ -32,7 +33,7 @@ public sealed class SimBriefClient(HttpClient http, ILogger<SimBriefClient> logg
         // character as username.
         var key = identity.All(char.IsAsciiDigit) ? "userid" : "username";
         // Escaping keeps spaces or symbols in the identity from breaking the query string.
-        var url = $"{BaseUrl}?{key}={Uri.EscapeDataString(identity)}&json=v2";
+        var url = $"{(address.Trim() is { Length: > 0 } given ? given : BaseUrl)}?{key}={Uri.EscapeDataString(identity)}&json=v2";
         string json;
         try
         {
