@@ -438,28 +438,10 @@ public sealed partial class RampSimConnection : IRampSim, IDisposable
         // Published before the dial so that Post can wake this connection as soon as it exists.
         Volatile.Write(ref _wake, wake);
 
-        SimConnect sim;
-        try
+        if (Dial(ConnectionName, wake, _logger, ref _lastOpenFailure) is not { } sim)
         {
-            // Handing the wake event to SimConnect lets the sim signal it when messages are
-            // waiting, which ends the WaitAny below early.
-            sim = new SimConnect(ConnectionName, IntPtr.Zero, 0, wake, 0);
-        }
-        catch (COMException ex)
-        {
-            // Not installed, not running, or refusing: the loop comes back in a moment. The
-            // reason is logged once, and again only when it changes, or a session's log would
-            // carry the same line every five seconds.
-            if (ex.HResult != _lastOpenFailure)
-            {
-                _lastOpenFailure = ex.HResult;
-                _logger.LogInformation("MSFS 2024 isn't taking connections yet ({Reason}, 0x{HResult:X8})", ex.Message, ex.HResult);
-            }
             return;
         }
-        // Cleared so that a later failure with the same HResult as before the success is still
-        // logged.
-        _lastOpenFailure = 0;
 
         using (sim)
         {
@@ -516,22 +498,7 @@ public sealed partial class RampSimConnection : IRampSim, IDisposable
                 // this before looking at the sim and the queue again.
                 WaitHandle.WaitAny([wake, ct.WaitHandle], 250);
 
-                // A bounded drain per turn, so a connection that has something queued for it every
-                // time gets to the acceptance check and the work below instead of being dispatched
-                // forever.
-                for (var drain = 0; drain < 512; drain++)
-                {
-                    // Each ReceiveMessage handles at most one message. If a call runs no counted
-                    // handler, either nothing was waiting or the message was of an uncounted kind;
-                    // either way the drain ends for this turn. For example, three queued answers
-                    // take four calls, the last finding nothing.
-                    dispatched = 0;
-                    sim.ReceiveMessage();
-                    if (dispatched == 0 || quit)
-                    {
-                        break;
-                    }
-                }
+                Drain(sim, ref dispatched, ref quit);
 
                 // Open is the connection's acceptance: only then is the link reported connected.
                 if (opened && !_connected)
@@ -550,6 +517,60 @@ public sealed partial class RampSimConnection : IRampSim, IDisposable
                     // connection through Run's catch.
                     action(sim);
                 }
+            }
+        }
+    }
+
+    /// <summary>
+    /// Dials MSFS 2024 under the given name, or returns null when it refuses. The tracking link
+    /// dials through here too.
+    /// </summary>
+    internal static SimConnect? Dial(string name, AutoResetEvent wake, ILogger logger, ref int lastOpenFailure)
+    {
+        SimConnect sim;
+        try
+        {
+            // Handing the wake event to SimConnect lets the sim signal it when messages are
+            // waiting, which ends the pump's WaitAny early.
+            sim = new SimConnect(name, IntPtr.Zero, 0, wake, 0);
+        }
+        catch (COMException ex)
+        {
+            // Not installed, not running, or refusing: the loop comes back in a moment. The
+            // reason is logged once, and again only when it changes, or a session's log would
+            // carry the same line every five seconds.
+            if (ex.HResult != lastOpenFailure)
+            {
+                lastOpenFailure = ex.HResult;
+                logger.LogInformation("MSFS 2024 isn't taking connections yet ({Reason}, 0x{HResult:X8})", ex.Message, ex.HResult);
+            }
+            return null;
+        }
+        // Cleared so that a later failure with the same HResult as before the success is still
+        // logged.
+        lastOpenFailure = 0;
+        return sim;
+    }
+
+    /// <summary>
+    /// One turn's dispatch of what is waiting. The tracking link drains through here too.
+    /// </summary>
+    internal static void Drain(SimConnect sim, ref int dispatched, ref bool quit)
+    {
+        // A bounded drain per turn, so a connection that has something queued for it every
+        // time gets to the acceptance check and the work after it instead of being dispatched
+        // forever.
+        for (var drain = 0; drain < 512; drain++)
+        {
+            // Each ReceiveMessage handles at most one message. If a call runs no counted
+            // handler, either nothing was waiting or the message was of an uncounted kind;
+            // either way the drain ends for this turn. For example, three queued answers
+            // take four calls, the last finding nothing.
+            dispatched = 0;
+            sim.ReceiveMessage();
+            if (dispatched == 0 || quit)
+            {
+                break;
             }
         }
     }

@@ -11,11 +11,11 @@
  */
 using System.Collections.Concurrent;
 using System.Runtime.CompilerServices;
-using System.Runtime.InteropServices;
 using System.Threading.Channels;
 using Microsoft.Extensions.Logging;
 using Microsoft.FlightSimulator.SimConnect;
 using BelveRo.Core.Tracking;
+using BelveRo.Sim.Ramp;
 
 namespace BelveRo.Sim.Tracking;
 
@@ -447,22 +447,10 @@ public sealed class SimConnectManager : ISimSampleSource, ITabletLink, IDisposab
         // A reconnect asked for before this dial is answered by the dial itself.
         _redial = false;
 
-        SimConnect sim;
-        try
+        if (RampSimConnection.Dial(ConnectionName, wake, _logger, ref _lastOpenFailure) is not { } sim)
         {
-            sim = new SimConnect(ConnectionName, IntPtr.Zero, 0, wake, 0);
-        }
-        catch (COMException ex)
-        {
-            // Logged once, and again only when the reason changes.
-            if (ex.HResult != _lastOpenFailure)
-            {
-                _lastOpenFailure = ex.HResult;
-                _logger.LogInformation("MSFS 2024 isn't taking connections yet ({Reason}, 0x{HResult:X8})", ex.Message, ex.HResult);
-            }
             return;
         }
-        _lastOpenFailure = 0;
 
         using (sim)
         {
@@ -510,15 +498,7 @@ public sealed class SimConnectManager : ISimSampleSource, ITabletLink, IDisposab
                 var every = _fast ? _options.FastSampleIntervalMs : _options.SampleIntervalMs;
                 WaitHandle.WaitAny([wake, ct.WaitHandle], every > 0 ? Math.Clamp(every, 10, 250) : 250);
 
-                for (var drain = 0; drain < 512; drain++)
-                {
-                    dispatched = 0;
-                    sim.ReceiveMessage();
-                    if (dispatched == 0 || quit)
-                    {
-                        break;
-                    }
-                }
+                RampSimConnection.Drain(sim, ref dispatched, ref quit);
 
                 if (opened && !_connected)
                 {
