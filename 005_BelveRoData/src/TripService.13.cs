@@ -57,12 +57,7 @@ public sealed partial class TripService : ITripService
         trip.BookedAircraftId = jet.Id;
         // The limit is computed only after the company and booked aircraft have been written onto
         // the trip.
-        trip.ExpiresUtc = TripRules.NoShowLimitUtc(trip, _money.Penalties);
-        trip.AcceptedUtc = Now;
-        await RollPlansAsync(db, trip, ct);
-        return _slots is null
-            ? Array.Empty<string>()
-            : await _slots.HoldAsync(db, trip, company.Id, ct, jet.Type?.Class);
+        return await BookedStepsAsync(db, trip, company.Id, jet.Type?.Class, false, ct);
     }
 
     /// <summary>
