@@ -331,8 +331,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
     /// <summary>True when both airports are known and lie within <paramref name="maxNm"/> of each other.</summary>
     private static bool WithinReach(WorldGeo geo, string from, string to, double maxNm)
-        => geo.Airports.TryGetValue(from, out var a) && geo.Airports.TryGetValue(to, out var b)
-            && GeoMath.DistanceNm(a.Latitude, a.Longitude, b.Latitude, b.Longitude) <= maxNm;
+        => AwayNm(geo, from, to) <= maxNm;
 
     /// <summary>
     /// The other rows of a shared firm date fly on the job this row posts: they are posted with it,

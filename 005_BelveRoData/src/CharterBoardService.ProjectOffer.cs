@@ -10,7 +10,6 @@ using BelveRo.Core.Companies;
 using BelveRo.Core.Contracts;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
-using BelveRo.Core.Tracking;
 
 namespace BelveRo.Data;
 
@@ -39,8 +38,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         if (profile is null)
             return;
         var market = await CountryAsync(client.HomeIcao, ct);
-        var draft = ContractOffers.Project(client, p, thread, profile, (from, to) => geo.Airports.TryGetValue(from, out var a) && geo.Airports.TryGetValue(to, out var b)
-                ? GeoMath.DistanceNm(a.Latitude, a.Longitude, b.Latitude, b.Longitude) : null, now,
+        var draft = ContractOffers.Project(client, p, thread, profile, (from, to) => AwayNm(geo, from, to), now,
             _contracts, _economy, new Random(StableSeed($"{p.Id:N}:offer")), market,
             _cabin, _options.LongHaul.AugmentedCrew);
         if (draft is null)
