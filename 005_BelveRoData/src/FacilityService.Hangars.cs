@@ -33,17 +33,18 @@ public sealed partial class FacilityService
         {
             var icao = a.LocationIcao;
             var parked = a.ParkedAtIcao == icao ? a.ParkedFboId : null;
-            var quote = await _fuel.QuoteAsync(icao, ct);
+            // The FBO's quote is read only for an aircraft parked with one.
+            var quote = parked is null ? null : await _fuel.QuoteAsync(icao, ct);
             decimal month = 0m, night = 0m;
             string? name = null, free = null;
-            if (parked is not null && quote.Prices.Any(p => p.Fbo.Id == parked))
+            if (quote is not null && quote.Prices.Any(p => p.Fbo.Id == parked))
                 (month, night, name, free) = await FboDeals.HangarRatesAsync(
                     db, _fuel, _economy, _options, a, icao, parked, Now, ct, quote);
             else
                 month = await HangarRentAsync(a, icao, ct);
             result.Add(new HangarOffer(a.Id, a.Registration, icao, month,
                 open.FirstOrDefault(h => h.AircraftId == a.Id && h.Kind == HangarKind.Monthly),
-                parked is not null && quote.IsOwned(parked),
+                parked is not null && quote!.IsOwned(parked),
                 night, open.FirstOrDefault(h => h.AircraftId == a.Id && h.Kind == HangarKind.Nightly),
                 parked, name, a.HangarOvernight, a.InFlightSinceUtc is not null, free));
         }
