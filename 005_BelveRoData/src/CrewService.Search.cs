@@ -22,12 +22,12 @@ public sealed partial class CrewService : ICrewService
         var now = Now;
         await using var db = await _saves.CreateDbContextAsync(ct);
         var company = await db.Companies.AsNoTracking().FirstOrDefaultAsync(ct);
+        var active = (await FleetQueries.ActiveAircraftAsync(db, ct))?.LocationIcao;
         // The departure is the place asked for, else the active aircraft's, the player's, or the
         // home base.
         var from = search.NearIcao?.Trim().ToUpperInvariant() is { Length: > 0 } n
             ? n
-            : (await FleetQueries.ActiveAircraftAsync(db, ct))?.LocationIcao
-              ?? company?.PilotLocationIcao ?? company?.HomeBaseIcao;
+            : active ?? company?.PilotLocationIcao ?? company?.HomeBaseIcao;
         var info = search.TypeName is { Length: > 0 } ? _pilots.InfoFor(search.TypeName) : null;
         // A type the catalogue doesn't know ranks nobody.
         if (search.TypeName is { Length: > 0 } && info is null)
@@ -67,10 +67,10 @@ public sealed partial class CrewService : ICrewService
             _ => rows.OrderBy(r => r.Item3 ?? double.MaxValue).ThenBy(ranking.PayKey3),
         };
         var page = Math.Max(0, search.Page);
-        // The relocation target, asked once: the active aircraft's place, else the home base.
+        // The relocation target: the active aircraft's place, else the home base.
         if (_crewOptions.Relocation.Enabled)
         {
-            ranking.moveTo = (await FleetQueries.ActiveAircraftAsync(db, ct))?.LocationIcao ?? company?.HomeBaseIcao;
+            ranking.moveTo = active ?? company?.HomeBaseIcao;
             if (ranking.moveTo is { } to) ranking.moveRegion = RegionOf(to) ?? await RegionNearAsync(to, ct);
         }
         // Ordering by Id last keeps the order stable across pages.
