@@ -2,7 +2,7 @@
  * Lays trips out as lane legs and chains one aircraft's legs in time. LegsOf pairs each stop of a
  * trip's itinerary with its show-times row. Chain walks the legs from where the aircraft stands,
  * adding the positioning hop a leg needs from the last place, and flags a leg that overlaps the
- * one before, runs into a hold, cannot be reached in time or falls outside its agreed timing.
+ * one before, runs into a hold or cannot be reached in time.
  * MinAbove widens blocks too short to see on a sheet.
  */
 using BelveRo.Core.Domain;
@@ -37,10 +37,10 @@ public static class LanePlan
     /// The legs in time order from <paramref name="start"/>: a positioning hop before each leg that
     /// leaves from elsewhere (priced by <paramref name="hop"/>, late when it cannot be flown after
     /// the aircraft is free), and a conflict for each leg that overlaps the one before, meets a
-    /// hold, has no priced hop, or that <paramref name="rule"/> finds outside its timing.
+    /// hold or has no priced hop.
     /// </summary>
     public static LaneChain Chain(string? start, DateTime now, IReadOnlyList<LaneLeg> legs, IEnumerable<LaneSpan> spans,
-        Func<string, string, (double distanceNm, double hours)?> hop, DateTime nowUtc, Func<Guid, Guid, bool?>? rule = null)
+        Func<string, string, (double distanceNm, double hours)?> hop)
     {
         var ordered = legs.OrderBy(l => l.StartUtc).ToList();
         var holds = spans.ToList();
@@ -52,7 +52,7 @@ public static class LanePlan
         foreach (var leg in ordered)
         {
             // Flown legs only move the aircraft.
-            if (!leg.Flown && leg.EndUtc > nowUtc)
+            if (!leg.Flown && leg.EndUtc > now)
             {
                 string? clash = null, kind = null;
                 if (place is not null && place != leg.FromIcao)
@@ -72,8 +72,6 @@ public static class LanePlan
                     (kind, clash) = ("overlap", $"Overlaps {prev.FromIcao} → {prev.ToIcao}");
                 if (clash is null && holds.FirstOrDefault(s => s.FromUtc < leg.EndUtc && s.ToUtc > leg.StartUtc) is { } hold)
                     (kind, clash) = ("hold", $"The aircraft is held for {hold.Kind} then");
-                if (clash is null && leg.TripId is { } trip && rule?.Invoke(trip, Guid.Empty) is false)
-                    (kind, clash) = ("timing", "Outside the time agreed for it");
                 if (clash is not null)
                     conflicts.Add(new LaneConflict(leg.TripId, leg.Stop, kind == "overlap" ? prev?.TripId : null, kind!, clash));
             }

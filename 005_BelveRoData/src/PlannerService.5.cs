@@ -105,7 +105,7 @@ public sealed partial class PlannerService : IPlannerService
             // then crew-flown legs, then positioning legs, against the shop and rental holds.
             var chain = await ChainAsync(a.LocationIcao, now,
                 legsHere.Select(x => x.Leg).Concat(flown.Select(x => x.Leg)).Concat(ferries), holds,
-                (code, name) => AirportLookup(a, code, name), now, null);
+                (code, name) => AirportLookup(a, code, name));
             chains[a.Id] = chain;
 
             grey.AddRange(Blocks(chain, legsHere, flown, agreed));
@@ -128,7 +128,7 @@ public sealed partial class PlannerService : IPlannerService
         var yours = await ChainAsync(here, now,
             legs.Where(x => x.Leg.FromIcao == here).Select(x => x.Leg).Concat(unassigned.Select(PositioningLeg)),
             Array.Empty<LaneSpan>(),
-            (code, name) => AirportLookup(null, code, name), now, null);
+            (code, name) => AirportLookup(null, code, name));
         var blocks = Blocks(yours, legs, [], agreed).ToList();
         blocks.AddRange(unassigned.Select(PositioningBlock));
         blocks.AddRange(yours.Hops.Select(HopBlock));

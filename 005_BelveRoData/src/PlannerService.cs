@@ -154,8 +154,7 @@ public sealed partial class PlannerService : IPlannerService
     /// </summary>
     private static async Task<LaneChain?> ChainAsync(string? start, DateTime now,
         IEnumerable<LaneLeg> legs, IEnumerable<LaneSpan> spans,
-        Func<string, string, Task<(double distanceNm, double hours)?>> hop,
-        DateTime nowUtc, Func<Guid, Guid, bool?>? rule)
+        Func<string, string, Task<(double distanceNm, double hours)?>> hop)
     {
         // Materialised once, because the legs are scanned many times below.
         var list = legs.ToList();
@@ -170,7 +169,7 @@ public sealed partial class PlannerService : IPlannerService
         // The chain looks hops up in the cache without waiting; any pair that was not priced
         // returns null.
         return LanePlan.Chain(start, now, list, spans,
-            (f, t) => known.GetValueOrDefault((f, t)), nowUtc, rule: rule);
+            (f, t) => known.GetValueOrDefault((f, t)));
     }
 
     /// <summary>
