@@ -1,9 +1,9 @@
 /*
  * The glass's steering: the hand's tilt, heading and bank (Reorient), the zoom by wheel, key and
- * slider (Zoom, ZoomTo), the zoom bar's retirement once it has faded, the theme and earth-look
- * handlers that repaint, the click command, the device scale and the clock the frame reads its
- * delays by. Every change of view goes through the shown view and a paint, as the page's own
- * views do.
+ * slider (Zoom, ZoomTo), the hand's move of the view (MoveByHand, which the drag takes too), the
+ * zoom bar's retirement once it has faded, the theme and earth-look handlers that repaint, the
+ * click command, the device scale and the clock the frame reads its delays by. Every change of
+ * view goes through the shown view and a paint, as the page's own views do.
  */
 using System.Diagnostics;
 using System.Windows;
@@ -69,10 +69,19 @@ public sealed partial class GlassFrame
         if (_shown is not { } view) return;
         reach = Math.Clamp(reach, EarthView.MinReach, EarthView.MaxReach);
         if (Math.Abs(reach - view.Reach) < 1e-9) return;
+        MoveByHand(view, view.Subject, reach);
+    }
+
+    /// <summary>
+    /// The hand moves the view to another subject or reach: the glass stops following and reads
+    /// as turned away, and the moved view is shown and painted.
+    /// </summary>
+    private void MoveByHand(EarthView view, GeoPoint subject, double reach)
+    {
         _following = false;
         Turned(true);
         Worked();
-        _shown = view.Moved(view.Subject, reach).Tilted(_tilt).Oriented(_heading, _bank);
+        _shown = view.Moved(subject, reach).Tilted(_tilt).Oriented(_heading, _bank);
         EarthControls();
         if (OnGpu) GpuInvalidate();
         else Paint(PaintFor.Turn, true);
