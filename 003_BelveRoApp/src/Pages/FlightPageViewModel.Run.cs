@@ -106,17 +106,23 @@ public sealed partial class FlightPageViewModel
         takenUp?.Live?.Dispose();
         _view = TrackerView.Of(tracker);
 
-        if (tracker.IsComplete || _view.Phase is FlightPhase.Landed or FlightPhase.Parked)
-        {
-            // Over, or stopped once down: the landing counts, and Complete flight settles it.
-            Park(tracker, flight, session);
-            ShowTracker(_view);
-            return;
-        }
+        if (ParkedOnceDown(tracker, _view, flight, session)) return;
         // Stopped in the air or before take-off: the flight is aborted and sent as it stands.
         tracker.Abandon(AppClock.UtcNow, "Stopped by the pilot");
         flight = KeepStop(flight, tracker);
         await SendStoppedAsync(tracker, flight, session);
+    }
+
+    /// <summary>
+    /// Over, or stopped once down: the landing counts, so the flight is parked for Complete flight
+    /// and true comes back. False for a flight still short of that.
+    /// </summary>
+    private bool ParkedOnceDown(FlightTracker tracker, TrackerView view, ActiveFlight flight, FlightSessionClient session)
+    {
+        if (!tracker.IsComplete && view.Phase is not (FlightPhase.Landed or FlightPhase.Parked)) return false;
+        Park(tracker, flight, session);
+        ShowTracker(view);
+        return true;
     }
 
     /// <summary>
@@ -142,12 +148,7 @@ public sealed partial class FlightPageViewModel
             _view = TrackerView.Of(tracker);
             _logger.LogInformation("Flight {File} taken up as it stood", flight.RecordingFile);
             Resumed(ResumeKind.Parked);
-            if (tracker.IsComplete || _view.Phase is FlightPhase.Landed or FlightPhase.Parked)
-            {
-                Park(tracker, flight, session);
-                ShowTracker(_view);
-            }
-            else await SendStoppedAsync(tracker, flight, session);
+            if (!ParkedOnceDown(tracker, _view, flight, session)) await SendStoppedAsync(tracker, flight, session);
             return;
         }
 
