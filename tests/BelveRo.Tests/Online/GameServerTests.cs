@@ -1,0 +1,144 @@
+/*
+ * The stand-in server (stubs/GameServer) run in-process, reached through 001's own clients as the
+ * desktop program and the agent reach it: the account, the company, remote calls, devices and the
+ * company hub.
+ */
+using BelveRo.Contracts;
+using BelveRo.Core.Domain;
+using BelveRo.Data;
+using BelveRo.Online;
+using Microsoft.AspNetCore.Http.Connections;
+using Microsoft.AspNetCore.Http.Connections.Client;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.EntityFrameworkCore;
+using Microsoft.Extensions.DependencyInjection;
+
+namespace BelveRo.Tests.Online;
+
+public sealed class GameServerHost : WebApplicationFactory<Program>
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("belvero-server-").FullName;
+
+    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseSetting("GameServer:DataDirectory", _dir);
+
+    /// <summary>A new account, signed in as the desktop signs in.</summary>
+    public async Task<(SessionTokens Tokens, CharterApi Api)> SignInAsync()
+    {
+        var accounts = new AccountClient(CreateClient());
+        var email = Guid.NewGuid().ToString("N") + "@test.example";
+        await accounts.RegisterAsync(email, "a-password");
+        var tokens = new SessionTokens(accounts);
+        await tokens.SignInAsync(email, "a-password", remember: false);
+        return (tokens, new CharterApi(CreateClient(), async ct => (await tokens.AccessTokenAsync(ct))!, ct => tokens.RenewAsync(null, ct)));
+    }
+
+    /// <summary>A signed-in account with a company at KVNY.</summary>
+    public async Task<(SessionTokens Tokens, CharterApi Api, CompanyResponse Company)> CompanyAsync()
+    {
+        var (tokens, api) = await SignInAsync();
+        return (tokens, api, await api.CreateCompanyAsync(new CreateCompanyRequest("Pacific " + Guid.NewGuid().ToString("N")[..6], "KVNY")));
+    }
+
+    /// <summary>A hub connection over the in-process server.</summary>
+    public void Hub(HttpConnectionOptions o)
+    {
+        o.HttpMessageHandlerFactory = _ => Server.CreateHandler();
+        o.Transports = HttpTransportType.LongPolling;
+    }
+
+    public async Task<SaveDbContext> SaveAsync() => await Services.GetRequiredService<IDbContextFactory<SaveDbContext>>().CreateDbContextAsync();
+
+    public override async ValueTask DisposeAsync()
+    {
+        await base.DisposeAsync();
+        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+        Directory.Delete(_dir, recursive: true);
+    }
+}
+
+public sealed class GameServerTests(GameServerHost server) : IClassFixture<GameServerHost>
+{
+    [Fact]
+    public async Task ARegisteredAccountSignsInAndIsAskedForItsCompany()
+    {
+        var (tokens, api) = await server.SignInAsync();
+
+        Assert.True(tokens.SignedIn);
+        Assert.Null(await api.CompanyAsync());
+    }
+
+    [Fact]
+    public async Task ANewCompanyIsTheAccountsOwnAndOnlyOne()
+    {
+        var (_, api, company) = await server.CompanyAsync();
+
+        Assert.Equal((company.Id, "KVNY", 0), ((await api.CompanyAsync())!.Id, company.HomeBaseIcao, company.Aircraft));
+        var again = await Assert.ThrowsAsync<CharterApiException>(() => api.CreateCompanyAsync(new CreateCompanyRequest("Another", "KVNY")));
+        Assert.Equal(ErrorCodes.CompanyExists, again.Code);
+    }
+
+    [Fact]
+    public async Task TheBoardIsReadAndAJobBookedThroughRemoteServices()
+    {
+        var (_, api, company) = await server.CompanyAsync();
+        await using (var save = await server.SaveAsync())
+        {
+            var phenom = await save.AircraftTypes.SingleAsync(t => t.Icao == "E55P");
+            save.Aircraft.Add(new Aircraft { CompanyId = company.Id, AircraftTypeId = phenom.Id, Registration = "N" + company.Id.ToString("N")[..4], LocationIcao = "KVNY", YearBuilt = 2024 });
+            foreach (var code in new[] { "EMB-505", "ME" })
+                save.PilotRatings.Add(new PilotRating { CompanyId = company.Id, Code = code, EarnedUtc = DateTime.UtcNow });
+            await save.SaveChangesAsync();
+        }
+        using (CompanyScope.For(company.Id))
+            Assert.Null((await server.Services.GetRequiredService<ICatchUpService>().RunAsync()).Problem);
+        var services = new RemoteServices { Api = api };
+
+        var job = (await services.Create<ICharterBoardService>().ListAsync("SOCAL")).Jobs[0].Job;
+        var booked = await services.Create<ITripService>().BookAsync(job.Id);
+
+        Assert.Empty(booked.Blockers);
+        Assert.Equal(job.Id, Assert.Single(await services.Create<ITripService>().BookingsAsync()).Trip.Id);
+    }
+
+    [Fact]
+    public async Task AGameRefusalArrivesAsItsException()
+    {
+        var (_, api, _) = await server.CompanyAsync();
+
+        var refused = await Assert.ThrowsAsync<InvalidOperationException>(
+            () => new RemoteServices { Api = api }.Create<IFuelService>().ClearOrderAsync());
+
+        Assert.Equal("No aircraft to fuel.", refused.Message);
+    }
+
+    [Fact]
+    public async Task ALinkedDevicesTokenIsAccepted()
+    {
+        var (_, api, company) = await server.CompanyAsync();
+        var link = await api.AskForDeviceLinkAsync(new DeviceLinkRequest("PC", "agent"));
+        Assert.Null(await api.ClaimDeviceLinkAsync(link.Secret));
+        await api.ApproveDeviceLinkAsync(link.Code, await api.DeviceLinkTermsAsync(link.Code));
+
+        var claim = await api.ClaimDeviceLinkAsync(link.Secret);
+        var agent = new CharterApi(server.CreateClient(), _ => Task.FromResult(claim!.Token));
+
+        Assert.Equal(company.Id, claim!.CompanyId);
+        Assert.True((await agent.SettingsAsync()).TryGetProperty("Economy", out _));
+        Assert.True(Assert.Single((await agent.DevicesAsync()).Devices).IsThis);
+    }
+
+    [Fact]
+    public async Task ANewsLineReachesTheCompanyHub()
+    {
+        var (tokens, _, company) = await server.CompanyAsync();
+        var heard = new TaskCompletionSource<CompanyNewsMessage>();
+        await using var news = CompanyNewsClient.Create(server.Server.BaseAddress, async () => (await tokens.AccessTokenAsync())!, server.Hub);
+        news.News += m => heard.TrySetResult(m);
+        await news.StartAsync();
+
+        server.Services.GetRequiredService<CompanyNewsLog>().Add(company.Id, "A client wrote to say thanks.", DateTime.UtcNow);
+
+        Assert.Equal("A client wrote to say thanks.", (await heard.Task.WaitAsync(TimeSpan.FromSeconds(20))).Line);
+    }
+}
