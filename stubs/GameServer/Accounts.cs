@@ -281,7 +281,7 @@ public sealed class ServerAccountDirectory(Accounts accounts, IDbContextFactory<
 public sealed class BearerHandler(IOptionsMonitor<AuthenticationSchemeOptions> options, ILoggerFactory logger, UrlEncoder encoder, Accounts accounts)
     : AuthenticationHandler<AuthenticationSchemeOptions>(options, logger, encoder)
 {
-    public const string Scheme = "Bearer";
+    public const string Name = "Bearer";
     public const string AccountClaim = "account";
     public const string DeviceClaim = "device";
 
@@ -295,7 +295,7 @@ public sealed class BearerHandler(IOptionsMonitor<AuthenticationSchemeOptions> o
 
         List<Claim> claims = [new(AccountClaim, who.Account.ToString())];
         if (who.Device is { } device) claims.Add(new(DeviceClaim, device.ToString()));
-        return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(new ClaimsIdentity(claims, Scheme)), Scheme)));
+        return Task.FromResult(AuthenticateResult.Success(new AuthenticationTicket(new ClaimsPrincipal(new ClaimsIdentity(claims, Name)), Name)));
     }
 }
 

@@ -16,25 +16,100 @@ using BelveRo.Online;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.SignalR;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 
 namespace BelveRo.GameServer;
 
-internal static partial class Flights
+internal static class Flights
 {
-    public static void AddGame(IServiceCollection services) => services.TryAddSingleton<FlightStreamStore>();
-
     public static void Map(WebApplication app)
     {
+        var flights = app.MapGroup("api/v1/companies/mine/flights").RequireAuthorization();
+
+        flights.MapPost("", (StartFlightRequest body, HttpContext http, FlightSessionService sessions) => Server.ForCompanyAsync(http, async _ =>
+        {
+            if (!Enum.TryParse<FlightPurpose>(body.Purpose, out var purpose))
+                return Server.Problem(400, ErrorCodes.Invalid, $"There's no flight purpose {body.Purpose}.");
+            var opened = await sessions.OpenAsync(body.AircraftId, purpose, body.ClientFlightId, http.RequestAborted, body.Stream, body.ServerCabin);
+            if (opened.InProgress)
+                return Server.Problem(409, ErrorCodes.FlightInProgress, "Another flight is in progress.", blockers: opened.Blockers);
+            return opened.Blockers.Count > 0
+                ? Server.Problem(409, null, "The flight can't start.", string.Join(" ", opened.Blockers), blockers: opened.Blockers)
+                : Results.Json(Response(opened.Session, null));
+        }));
+
+        flights.MapGet("current", (HttpContext http, FlightSessionService sessions) => Server.ForCompanyAsync(http, async _ =>
+            await sessions.CurrentAsync(http.RequestAborted) is { } session
+                ? Results.Json(Response(session, null))
+                : Server.Problem(404, ErrorCodes.NoFlight, "No flight is open.")));
+
+        flights.MapGet("{id:guid}", (Guid id, HttpContext http, FlightSessionService sessions) => Server.ForCompanyAsync(http, async _ =>
+            await sessions.GetAsync(id, http.RequestAborted) is { } session ? Results.Json(Response(session, null)) : NoSuchFlight()));
+
+        flights.MapPost("{id:guid}/finish", (Guid id, FinishFlightRequest body, HttpContext http, FlightSessionService sessions,
+            FlightStreamStore stream, PlayerFlights air) => Server.ForCompanyAsync(http, async _ =>
+        {
+            if (await sessions.GetAsync(id, http.RequestAborted) is not { } session)
+                return NoSuchFlight();
+            byte[]? trace;
+            try { trace = body.Trace is { Length: > 0 } ? Convert.FromBase64String(body.Trace) : session.Streamed ? await StreamedTraceAsync(stream, id, http.RequestAborted) : null; }
+            catch (FormatException) { return Server.Problem(400, ErrorCodes.Invalid, "The trace isn't base64."); }
+
+            var finished = await sessions.FinishAsync(id, ResultOf(body.Report, session.AircraftId), null, trace, http.RequestAborted);
+            await TrackerHub.EndedAsync(air, id);
+            return finished is null ? NoSuchFlight() : Results.Json(Response(finished.Session, finished.Problems));
+        }));
+
+        flights.MapDelete("{id:guid}", (Guid id, HttpContext http, FlightSessionService sessions, PlayerFlights air) => Server.ForCompanyAsync(http, async _ =>
+        {
+            var discarded = await sessions.DiscardAsync(id, http.RequestAborted);
+            await TrackerHub.EndedAsync(air, id);
+            return discarded is null ? NoSuchFlight() : Results.Json(Response(discarded, null));
+        }));
+
+        flights.MapPut("{id:guid}/recording", (Guid id, HttpContext http, FlightSessionService sessions) => Server.ForCompanyAsync(http, async _ =>
+        {
+            using var read = new MemoryStream();
+            await http.Request.Body.CopyToAsync(read, http.RequestAborted);
+            return await sessions.SaveRecordingAsync(id, read.ToArray(), http.RequestAborted) ? Results.NoContent() : NoSuchFlight();
+        }));
     }
+
+    private static IResult NoSuchFlight() => Server.Problem(404, ErrorCodes.NotFound, "No such flight.");
 
     /// <summary>The company's open flight session, if any.</summary>
     public static async Task<Guid?> OpenSessionAsync(IServiceProvider sp, Guid companyId, CancellationToken ct = default)
     {
         using var scope = CompanyScope.For(companyId);
-        await using var db = await sp.GetRequiredService<IDbContextFactory<SaveDbContext>>().CreateDbContextAsync(ct);
-        return await db.FlightSessions.Where(s => s.Status == FlightSessionStatus.Open).Select(s => (Guid?)s.Id).FirstOrDefaultAsync(ct);
+        return (await sp.GetRequiredService<FlightSessionService>().CurrentAsync(ct))?.Id;
     }
+
+    /// <summary>A streamed flight's samples, as the trace its finish is checked against.</summary>
+    private static async Task<byte[]?> StreamedTraceAsync(FlightStreamStore stream, Guid id, CancellationToken ct)
+    {
+        List<SimSample> samples = [];
+        await foreach (var chunk in stream.ReadAsync(id, ct))
+            if (chunk.SampleCount > 0) samples.AddRange(SampleBatches.Decode(chunk.Data, UploadLimits.None));
+        return samples.Count > 0 ? FlightTraceJson.ToBytes(samples) : null;
+    }
+
+    /// <summary>The tracker's result as its report carries it (the reverse of 001's FlightReports.Of).</summary>
+    private static FlightResult ResultOf(FlightReport report, Guid aircraftId)
+    {
+        var log = new FlightLog { AircraftId = aircraftId, DepartureIcao = "????", Outcome = Enum.Parse<FlightOutcome>(report.Outcome) };
+        foreach (var field in typeof(FlightReport).GetProperties())
+            if (field.Name != nameof(FlightReport.Outcome) && typeof(FlightLog).GetProperty(field.Name) is { CanWrite: true } to && to.PropertyType == field.PropertyType)
+                to.SetValue(log, field.GetValue(report));
+        static (double, double)? At(double? lat, double? lon) => lat is { } a && lon is { } o ? (a, o) : null;
+        return new FlightResult(log, report.AtcModel, At(report.BlockOutLatitude, report.BlockOutLongitude), At(report.BlockInLatitude, report.BlockInLongitude))
+            { CabinInTrace = report.CabinInTrace };
+    }
+
+    public static FlightSessionResponse Response(FlightSession s, IReadOnlyList<string>? problems) => new(
+        s.Id, s.AircraftId, s.Purpose.ToString(), s.TripId, s.LegId, s.ClientFlightId, s.Status.ToString(), s.OpenedUtc, s.FinishedUtc,
+        s.LastSequence, s.PositionCount, s.LastSampleUtc, s.Phase ?? FlightPhase.Preflight.ToString(), s.Suspended, s.BlockOutUtc, s.FlightLogId, s.LegResult,
+        s.ResultNote, s.SettlementOutcome is { } outcome ? new SettlementResponse(outcome, s.SettlementRevenue ?? 0, s.SettlementPenalty ?? 0, s.SettlementNote ?? "") : null,
+        problems ?? s.Problems?.Split('\n', StringSplitOptions.RemoveEmptyEntries) ?? [], s.RecordingWanted,
+        s.TrackJson is { } track ? JsonSerializer.Deserialize<double[][]>(track)! : [], s.Streamed, s.Streamed ? s.LastSampleUtc : null, s.ServerCabin);
 }
 
 /// <summary>The flights the tracker hub hears, as the game's players in the air and the live map's traffic.</summary>
@@ -74,46 +149,31 @@ public sealed class PlayerFlights(IHubContext<TrackerHub> hub, TimeProvider time
 }
 
 [Authorize]
-public sealed class TrackerHub(Accounts accounts, IDbContextFactory<SaveDbContext> saves, FlightStreamStore stream, PlayerFlights flights,
-    TrackingOptions tracking, EconomyOptions economy, TimeProvider time) : Hub, ITrackerReceiver
+public sealed class TrackerHub(Accounts accounts, IDbContextFactory<SaveDbContext> saves, FlightSessionService sessions, FlightStreamStore stream,
+    PlayerFlights flights, TrackingOptions tracking, EconomyOptions economy, TimeProvider time) : Hub, ITrackerReceiver
 {
     /// <summary>A streamed flight's tracker, per session, for the phase its samples show.</summary>
     private static readonly ConcurrentDictionary<Guid, FlightTracker> Trackers = new();
 
     private DateTime Now => time.GetUtcNow().UtcDateTime;
 
-    /// <summary>The caller's open session, read and changed under its company's scope; a HubException when it has none such.</summary>
-    private async Task<T> WithSessionAsync<T>(Guid sessionId, Func<SaveDbContext, FlightSession, Task<T>> work)
+    /// <summary>Work on one of the caller's flight sessions, under its company's scope; a HubException when there's no such.</summary>
+    private async Task<T> WithSessionAsync<T>(Guid sessionId, Func<FlightSession, Task<T>> work)
     {
         var company = await accounts.CompanyOfAsync(Context.User!.Account(), Context.ConnectionAborted) ?? throw new HubException("No such flight");
         using var scope = CompanyScope.For(company.Id);
-        await using var db = await saves.CreateDbContextAsync(Context.ConnectionAborted);
-        var session = await db.FlightSessions.FirstOrDefaultAsync(s => s.Id == sessionId, Context.ConnectionAborted) ?? throw new HubException("No such flight");
-        return await work(db, session);
+        return await work(await sessions.GetAsync(sessionId, Context.ConnectionAborted) ?? throw new HubException("No such flight"));
     }
 
-    public Task<ReportAck> Report(Guid sessionId, PositionReport[] positions) => WithSessionAsync(sessionId, async (db, session) =>
+    public Task<ReportAck> Report(Guid sessionId, PositionReport[] positions) => WithSessionAsync(sessionId, async session =>
     {
-        var fresh = positions.Where(p => p.Sequence > session.LastSequence).OrderBy(p => p.Sequence).ToList();
-        if (session.Status != FlightSessionStatus.Open || fresh.Count == 0)
-            return new ReportAck(session.LastSequence, session.Status.ToString());
-
-        db.FlightTrackPoints.AddRange(fresh.Select(p => new FlightTrackPoint
-        {
-            SessionId = session.Id, CompanyId = session.CompanyId, WallUtc = p.WallUtc, ReceivedUtc = Now, Latitude = p.Latitude,
-            Longitude = p.Longitude, AltitudeFt = p.AltitudeFt, GroundSpeedKt = p.GroundSpeedKt, HeadingDeg = p.HeadingDeg, OnGround = p.OnGround, Phase = p.Phase,
-        }));
-        var last = fresh[^1];
-        session.LastSequence = last.Sequence;
-        session.PositionCount += fresh.Count;
-        session.LastReportUtc = Now;
-        Place(session, last.WallUtc, last.Latitude, last.Longitude, last.AltitudeFt, last.GroundSpeedKt, last.HeadingDeg, last.Phase, last.Suspended);
-        await db.SaveChangesAsync(Context.ConnectionAborted);
-        await HeardAsync(db, session);
+        if (session.Status == FlightSessionStatus.Open && positions.Length > 0)
+            session = await RecordAsync(session, [.. positions.Select(p => new FlightPosition(p.Sequence, p.WallUtc, Now, p.Latitude, p.Longitude, p.AltitudeFt,
+                p.GroundSpeedKt, p.HeadingDeg, p.OnGround, Enum.TryParse<FlightPhase>(p.Phase, out var phase) ? phase : FlightPhase.Parked, p.Suspended))]);
         return new ReportAck(session.LastSequence, session.Status.ToString());
     });
 
-    public Task<SampleAck> Samples(Guid sessionId, SampleBatch batch) => WithSessionAsync(sessionId, async (db, session) =>
+    public Task<SampleAck> Samples(Guid sessionId, SampleBatch batch) => WithSessionAsync(sessionId, async session =>
     {
         var mark = await stream.MarkAsync(session.Id, Context.ConnectionAborted);
         if (session.Status != FlightSessionStatus.Open)
@@ -138,31 +198,31 @@ public sealed class TrackerHub(Accounts accounts, IDbContextFactory<SaveDbContex
 
         if (fresh.Count > 0)
         {
+            // Each sample as a position, with the phase a tracker fed the flight's samples gives.
             var tracker = Trackers.GetOrAdd(session.Id, _ => new FlightTracker(tracking, economy.Validation));
-            foreach (var s in fresh) tracker.Process(s);
-            var last = fresh[^1];
-            session.LastSampleUtc = last.WallUtc;
-            Place(session, last.WallUtc, last.Latitude, last.Longitude, last.AltitudeFt, last.GroundSpeedKt, last.HeadingTrueDeg, tracker.Phase.ToString(), tracker.IsSuspended);
-            await db.SaveChangesAsync(Context.ConnectionAborted);
-            await HeardAsync(db, session);
+            List<FlightPosition> positions = [];
+            foreach (var s in fresh)
+            {
+                tracker.Process(s);
+                positions.Add(new FlightPosition(session.LastSequence + positions.Count + 1, s.WallUtc, Now, s.Latitude, s.Longitude, s.AltitudeFt,
+                    s.GroundSpeedKt, s.HeadingTrueDeg, s.OnGround, tracker.Phase, tracker.IsSuspended));
+            }
+            await RecordAsync(session, positions);
         }
         return new SampleAck(fresh.Count > 0 ? fresh[^1].WallUtc : mark.LastSampleUtc, mark.Samples + fresh.Count, session.Status.ToString());
     });
 
-    private static void Place(FlightSession session, DateTime at, double lat, double lon, double altitude, double speed, double heading, string phase, bool suspended)
+    /// <summary>Records positions on the session (FlightSessionService.RecordAsync) and tells the players in the air.</summary>
+    private async Task<FlightSession> RecordAsync(FlightSession session, IReadOnlyList<FlightPosition> positions)
     {
-        (session.LastPointUtc, session.Latitude, session.Longitude, session.AltitudeFt) = (at, lat, lon, altitude);
-        (session.GroundSpeedKt, session.HeadingDeg, session.Phase, session.Suspended) = (speed, heading, phase, suspended);
-    }
-
-    /// <summary>The session as a player in the air: its company, and its leg's airports.</summary>
-    private async Task HeardAsync(SaveDbContext db, FlightSession session)
-    {
+        session = await sessions.RecordAsync(session.Id, positions, null, positions.Count, Context.ConnectionAborted) ?? session;
+        await using var db = await saves.CreateDbContextAsync(Context.ConnectionAborted);
         var company = await db.Companies.AsNoTracking().FirstAsync(c => c.Id == session.CompanyId, Context.ConnectionAborted);
         var leg = session.LegId is { } legId ? await db.TripLegs.AsNoTracking().FirstOrDefaultAsync(l => l.Id == legId, Context.ConnectionAborted) : null;
         await flights.HeardAsync(session.CompanyId, new PlayerFlight(session.Id, company.Name, company.AirlineCode ?? "", leg?.FromIcao ?? "", leg?.ToIcao ?? "",
             session.Latitude ?? 0, session.Longitude ?? 0, (int)(session.AltitudeFt ?? 0), (int)(session.GroundSpeedKt ?? 0), (int)(session.HeadingDeg ?? 0),
             session.Phase ?? "", session.Suspended));
+        return session;
     }
 
     /// <summary>Forgets a closed flight: its tracker and its place in the air.</summary>

@@ -38,9 +38,8 @@ builder.Services.AddSingleton<IPlayerFlightSource>(sp => sp.GetRequiredService<P
 builder.Services.AddSingleton<SimRelay>();
 builder.Services.AddHostedService<NewsRelay>();
 builder.Services.AddHostedService<CompanyCatchUp>();
-Flights.AddGame(builder.Services);
 
-builder.Services.AddAuthentication(BearerHandler.Scheme).AddScheme<AuthenticationSchemeOptions, BearerHandler>(BearerHandler.Scheme, null);
+builder.Services.AddAuthentication(BearerHandler.Name).AddScheme<AuthenticationSchemeOptions, BearerHandler>(BearerHandler.Name, null);
 builder.Services.AddAuthorization();
 builder.Services.AddSignalR().AddMessagePackProtocol();
 builder.Services.ConfigureHttpJsonOptions(o => o.SerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.CamelCase);
@@ -217,7 +216,7 @@ namespace BelveRo.GameServer
     internal static class Server
     {
         /// <summary>A problem answer as the clients read it: title, detail, code, exception and blockers.</summary>
-        public static IResult Problem(int status, string code, string title, string? detail = null, string? exception = null, IEnumerable<string>? blockers = null)
+        public static IResult Problem(int status, string? code, string title, string? detail = null, string? exception = null, IEnumerable<string>? blockers = null)
             => Results.Json(new { status, title, detail, code, exception, blockers = blockers ?? [] }, statusCode: status, contentType: "application/problem+json");
 
         /// <summary>Runs work for the caller's company, under its scope; NO_COMPANY when it has none.</summary>

@@ -5,6 +5,9 @@
  */
 using BelveRo.Contracts;
 using BelveRo.Core.Domain;
+using BelveRo.Core.Economy;
+using BelveRo.Core.Tracking;
+using BelveRo.Core.Trips;
 using BelveRo.Data;
 using BelveRo.Online;
 using Microsoft.AspNetCore.Http.Connections;
@@ -38,6 +41,23 @@ public sealed class GameServerHost : WebApplicationFactory<Program>
     {
         var (tokens, api) = await SignInAsync();
         return (tokens, api, await api.CreateCompanyAsync(new CreateCompanyRequest("Pacific " + Guid.NewGuid().ToString("N")[..6], "KVNY")));
+    }
+
+    /// <summary>The company's pilot owns a Phenom at KVNY and holds its rating, and a world pass has filled the board: the Phenom's id.</summary>
+    public async Task<Guid> FlyingAsync(CompanyResponse company)
+    {
+        var phenom = new Aircraft { CompanyId = company.Id, Registration = "N" + company.Id.ToString("N")[..4], LocationIcao = "KVNY", YearBuilt = 2024 };
+        await using (var save = await SaveAsync())
+        {
+            phenom.AircraftTypeId = (await save.AircraftTypes.SingleAsync(t => t.Icao == "E55P")).Id;
+            save.Aircraft.Add(phenom);
+            foreach (var code in new[] { "EMB-505", "ME" })
+                save.PilotRatings.Add(new PilotRating { CompanyId = company.Id, Code = code, EarnedUtc = DateTime.UtcNow });
+            await save.SaveChangesAsync();
+        }
+        using (CompanyScope.For(company.Id))
+            Assert.Null((await Services.GetRequiredService<ICatchUpService>().RunAsync()).Problem);
+        return phenom.Id;
     }
 
     /// <summary>A hub connection over the in-process server.</summary>
@@ -82,16 +102,7 @@ public sealed class GameServerTests(GameServerHost server) : IClassFixture<GameS
     public async Task TheBoardIsReadAndAJobBookedThroughRemoteServices()
     {
         var (_, api, company) = await server.CompanyAsync();
-        await using (var save = await server.SaveAsync())
-        {
-            var phenom = await save.AircraftTypes.SingleAsync(t => t.Icao == "E55P");
-            save.Aircraft.Add(new Aircraft { CompanyId = company.Id, AircraftTypeId = phenom.Id, Registration = "N" + company.Id.ToString("N")[..4], LocationIcao = "KVNY", YearBuilt = 2024 });
-            foreach (var code in new[] { "EMB-505", "ME" })
-                save.PilotRatings.Add(new PilotRating { CompanyId = company.Id, Code = code, EarnedUtc = DateTime.UtcNow });
-            await save.SaveChangesAsync();
-        }
-        using (CompanyScope.For(company.Id))
-            Assert.Null((await server.Services.GetRequiredService<ICatchUpService>().RunAsync()).Problem);
+        await server.FlyingAsync(company);
         var services = new RemoteServices { Api = api };
 
         var job = (await services.Create<ICharterBoardService>().ListAsync("SOCAL")).Jobs[0].Job;
@@ -99,6 +110,38 @@ public sealed class GameServerTests(GameServerHost server) : IClassFixture<GameS
 
         Assert.Empty(booked.Blockers);
         Assert.Equal(job.Id, Assert.Single(await services.Create<ITripService>().BookingsAsync()).Trip.Id);
+    }
+
+    [Fact]
+    public async Task AFlightStartedStreamedAndFinishedSettlesItsLeg()
+    {
+        var (tokens, api, company) = await server.CompanyAsync();
+        var phenom = await server.FlyingAsync(company);
+        var trips = new RemoteServices { Api = api }.Create<ITripService>();
+        var job = (await new RemoteServices { Api = api }.Create<ICharterBoardService>().ListAsync("SOCAL")).Jobs[0].Job;
+        await trips.BookAsync(job.Id);
+        var leg = Itinerary.Of(job)[0];
+        Airport from, to;
+        await using (var world = await server.Services.GetRequiredService<IDbContextFactory<WorldDbContext>>().CreateDbContextAsync())
+            (from, to) = (await world.Airports.SingleAsync(a => a.Icao == leg.FromIcao), await world.Airports.SingleAsync(a => a.Icao == leg.ToIcao));
+        await using var tracker = TrackerConnection.Create(server.Server.BaseAddress, async () => await tokens.AccessTokenAsync(), configure: server.Hub);
+        await tracker.StartAsync();
+        await using var flight = new FlightSessionClient(api, tracker, new FlightCheckOptions()) { Stream = true };
+
+        var session = await flight.StartAsync(phenom, FlightPurpose.Company, "flight-1");
+        var tracked = new FlightTracker(server.Services.GetRequiredService<TrackingOptions>(), server.Services.GetRequiredService<EconomyOptions>().Validation);
+        foreach (var sample in SyntheticFlight.Generate(new SyntheticFlightPlan([(from.Latitude, from.Longitude), (to.Latitude, to.Longitude)],
+            from.ElevationFt, to.ElevationFt, 15000, 380, 3000, 7000, 1000, "Phenom 300", "E55P"), DateTime.UtcNow))
+        {
+            tracked.Process(sample);
+            flight.Add(sample, tracked);
+        }
+        using var limit = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+        var finished = await flight.FinishAsync(tracked, limit.Token);
+
+        Assert.Equal((session.Id, true, "Settled"), (finished.Id, session.Streamed, finished.Status));
+        await using var save = await server.SaveAsync();
+        Assert.Equal(LegStatus.Flown, (await save.TripLegs.SingleAsync(l => l.Id == session.LegId)).Status);
     }
 
     [Fact]
