@@ -4,6 +4,7 @@
  * company hub.
  */
 using BelveRo.Contracts;
+using BelveRo.Core.Dispatch;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Tracking;
@@ -43,8 +44,8 @@ public sealed class GameServerHost : WebApplicationFactory<Program>
         return (tokens, api, await api.CreateCompanyAsync(new CreateCompanyRequest("Pacific " + Guid.NewGuid().ToString("N")[..6], "KVNY")));
     }
 
-    /// <summary>The company's pilot owns a Phenom at KVNY and holds its rating, and a world pass has filled the board: the Phenom's id.</summary>
-    public async Task<Guid> FlyingAsync(CompanyResponse company)
+    /// <summary>The company's pilot owns a Phenom at KVNY and holds its rating, and a world pass has filled the board: the Phenom.</summary>
+    public async Task<Aircraft> FlyingAsync(CompanyResponse company)
     {
         var phenom = new Aircraft { CompanyId = company.Id, Registration = "N" + company.Id.ToString("N")[..4], LocationIcao = "KVNY", YearBuilt = 2024 };
         await using (var save = await SaveAsync())
@@ -57,7 +58,7 @@ public sealed class GameServerHost : WebApplicationFactory<Program>
         }
         using (CompanyScope.For(company.Id))
             Assert.Null((await Services.GetRequiredService<ICatchUpService>().RunAsync()).Problem);
-        return phenom.Id;
+        return phenom;
     }
 
     /// <summary>A hub connection over the in-process server.</summary>
@@ -118,20 +119,24 @@ public sealed class GameServerTests(GameServerHost server) : IClassFixture<GameS
         var (tokens, api, company) = await server.CompanyAsync();
         var phenom = await server.FlyingAsync(company);
         var trips = new RemoteServices { Api = api }.Create<ITripService>();
-        var job = (await new RemoteServices { Api = api }.Create<ICharterBoardService>().ListAsync("SOCAL")).Jobs[0].Job;
-        await trips.BookAsync(job.Id);
-        var leg = Itinerary.Of(job)[0];
+        Assert.Empty((await trips.CreateFerryAsync("KBUR")).Blockers);
+        await trips.DispatchAsync(new OfpSummary(DateTime.UtcNow, "KVNY", "KBUR", null, "E55P", phenom.Registration, 2000, 20, "DCT", 0));
         Airport from, to;
         await using (var world = await server.Services.GetRequiredService<IDbContextFactory<WorldDbContext>>().CreateDbContextAsync())
-            (from, to) = (await world.Airports.SingleAsync(a => a.Icao == leg.FromIcao), await world.Airports.SingleAsync(a => a.Icao == leg.ToIcao));
+            (from, to) = (await world.Airports.SingleAsync(a => a.Icao == "KVNY"), await world.Airports.SingleAsync(a => a.Icao == "KBUR"));
+        var flown = SyntheticFlight.Generate(new SyntheticFlightPlan([(from.Latitude, from.Longitude), (to.Latitude, to.Longitude)],
+            from.ElevationFt, to.ElevationFt, 6000, 250, 2000, 7000, 1000, "Phenom 300", "E55P"), DateTime.UtcNow).ToList();
         await using var tracker = TrackerConnection.Create(server.Server.BaseAddress, async () => await tokens.AccessTokenAsync(), configure: server.Hub);
         await tracker.StartAsync();
         await using var flight = new FlightSessionClient(api, tracker, new FlightCheckOptions()) { Stream = true };
 
-        var session = await flight.StartAsync(phenom, FlightPurpose.Company, "flight-1");
+        var session = await flight.StartAsync(phenom.Id, FlightPurpose.Company, "flight-1");
+        // The flight was flown in the half hour since it opened, ending now.
+        await using (var save = await server.SaveAsync())
+            await save.FlightSessions.Where(s => s.Id == session.Id).ExecuteUpdateAsync(u => u.SetProperty(s => s.OpenedUtc, DateTime.UtcNow.AddMinutes(-30)));
+        var back = flown[^1].WallUtc - DateTime.UtcNow.AddSeconds(-5);
         var tracked = new FlightTracker(server.Services.GetRequiredService<TrackingOptions>(), server.Services.GetRequiredService<EconomyOptions>().Validation);
-        foreach (var sample in SyntheticFlight.Generate(new SyntheticFlightPlan([(from.Latitude, from.Longitude), (to.Latitude, to.Longitude)],
-            from.ElevationFt, to.ElevationFt, 15000, 380, 3000, 7000, 1000, "Phenom 300", "E55P"), DateTime.UtcNow))
+        foreach (var sample in flown.Select(s => s with { WallUtc = s.WallUtc - back }))
         {
             tracked.Process(sample);
             flight.Add(sample, tracked);
@@ -139,9 +144,9 @@ public sealed class GameServerTests(GameServerHost server) : IClassFixture<GameS
         using var limit = new CancellationTokenSource(TimeSpan.FromMinutes(2));
         var finished = await flight.FinishAsync(tracked, limit.Token);
 
-        Assert.Equal((session.Id, true, "Settled"), (finished.Id, session.Streamed, finished.Status));
-        await using var save = await server.SaveAsync();
-        Assert.Equal(LegStatus.Flown, (await save.TripLegs.SingleAsync(l => l.Id == session.LegId)).Status);
+        Assert.Equal((session.Id, true, "Settled", true), (finished.Id, session.Streamed, finished.Status, finished.StreamedUntilUtc is not null));
+        await using var saved = await server.SaveAsync();
+        Assert.Equal(LegStatus.Flown, (await saved.TripLegs.SingleAsync(l => l.Id == session.LegId)).Status);
     }
 
     [Fact]
