@@ -23,14 +23,14 @@ internal static class Devices
             return Results.Json(new DeviceLinkResponse(link.Secret, link.Code, url, link.ExpiresUtc, IntervalSeconds));
         });
 
-        app.MapPost("api/v1/devices/link/claim", (DeviceClaimRequest body, HttpContext http, Accounts accounts, TimeProvider time) =>
+        app.MapPost("api/v1/devices/link/claim", async (DeviceClaimRequest body, HttpContext http, Accounts accounts, TimeProvider time) =>
         {
             var link = accounts.Links.Values.FirstOrDefault(l => l.Secret == body.Secret);
             if (link is null || link.ExpiresUtc < time.GetUtcNow().UtcDateTime)
                 return Server.Problem(410, ErrorCodes.LinkGone, "The code ended. Ask for a new one.");
             if (accounts.Claim(link, http.Request.Headers.UserAgent.ToString()) is not { } claimed)
                 return Results.StatusCode(202);
-            var company = accounts.CompanyOfAsync(claimed.Device.AccountId).GetAwaiter().GetResult();
+            var company = await accounts.CompanyOfAsync(claimed.Device.AccountId, http.RequestAborted);
             return Results.Json(new DeviceClaimResponse(claimed.Token, claimed.Device.Id, claimed.Device.Name,
                 accounts.Find(claimed.Device.AccountId)!.Email, company?.Id));
         });

@@ -92,11 +92,15 @@ app.MapPost("api/v1/companies", async (CreateCompanyRequest body, HttpContext ht
     if (string.IsNullOrWhiteSpace(body.Name) || body.Name.Trim().Length > 40)
         return Server.Problem(400, ErrorCodes.InvalidCompany, "A company's name takes 1 to 40 characters.");
 
+    var home = body.HomeBaseIcao.Trim().ToUpperInvariant();
+    await using (var world = await sp.GetRequiredService<IDbContextFactory<WorldDbContext>>().CreateDbContextAsync(http.RequestAborted))
+        if (!await world.Airports.AnyAsync(a => a.Icao == home, http.RequestAborted))
+            return Server.Problem(400, ErrorCodes.HomeBaseUnknown, $"{home} isn't on the airport list.");
     Company company;
     try
     {
         using (CompanyScope.For(Guid.NewGuid()))
-            company = await newGame.CreateCareerAsync(body.Name.Trim(), body.HomeBaseIcao.Trim().ToUpperInvariant(), paths.AircraftCsvPath,
+            company = await newGame.CreateCareerAsync(body.Name.Trim(), home, paths.AircraftCsvPath,
                 body.AirlineCode, body.TelephonyCallsign, http.RequestAborted);
     }
     catch (DbUpdateException)

@@ -106,11 +106,14 @@ public sealed class GameServerTests(GameServerHost server) : IClassFixture<GameS
         await server.FlyingAsync(company);
         var services = new RemoteServices { Api = api };
 
-        var job = (await services.Create<ICharterBoardService>().ListAsync("SOCAL")).Jobs[0].Job;
-        var booked = await services.Create<ITripService>().BookAsync(job.Id);
+        var jobs = (await services.Create<ICharterBoardService>().ListAsync("SOCAL")).Jobs;
+        // The first job the Phenom may take: the others answer with what blocks them.
+        AcceptResult? booked = null;
+        foreach (var job in jobs)
+            if ((booked = await services.Create<ITripService>().BookAsync(job.Job.Id)).Blockers.Count == 0) break;
 
-        Assert.Empty(booked.Blockers);
-        Assert.Equal(job.Id, Assert.Single(await services.Create<ITripService>().BookingsAsync()).Trip.Id);
+        Assert.Empty(booked!.Blockers);
+        Assert.Equal(booked.Trip!.Id, Assert.Single(await services.Create<ITripService>().BookingsAsync()).Trip.Id);
     }
 
     [Fact]
