@@ -58,7 +58,7 @@ public sealed partial class FlightPageViewModel
             // Appended, so a resumed flight adds to its earlier samples; each line is on disk as
             // it is written.
             await using var writer = new StreamWriter(recording, append: true) { AutoFlush = true };
-            await Task.Run(() => TrackingSession.RunAsync(source, tracker, Tracked, ct, stretch =>
+            await Task.Run(() => TrackingSession.RunAsync(source, tracker, Record, ct, stretch =>
             {
                 if (joining)
                 {
@@ -68,7 +68,7 @@ public sealed partial class FlightPageViewModel
                 return _cabin.Stamp(shift == 0 ? stretch : stretch with { SimSession = stretch.SimSession + shift });
             }), ct);
 
-            void Tracked(SimSample sample)
+            void Record(SimSample sample)
             {
                 SampleJson.Write(writer, sample);
                 session.Add(sample, tracker);
@@ -82,6 +82,7 @@ public sealed partial class FlightPageViewModel
                     blockedOut = true;
                     _ = RecordBlockOutAsync(flight, (sample.Latitude, sample.Longitude), outUtc);
                 }
+                Tracked?.Invoke(sample, tracker, flight);
             }
         }
         catch (OperationCanceledException) when (ct.IsCancellationRequested)
@@ -105,17 +106,23 @@ public sealed partial class FlightPageViewModel
         takenUp?.Live?.Dispose();
         _view = TrackerView.Of(tracker);
 
-        if (tracker.IsComplete || _view.Phase is FlightPhase.Landed or FlightPhase.Parked)
-        {
-            // Over, or stopped once down: the landing counts, and Complete flight settles it.
-            Park(tracker, flight, session);
-            ShowTracker(_view);
-            return;
-        }
+        if (ParkedOnceDown(tracker, _view, flight, session)) return;
         // Stopped in the air or before take-off: the flight is aborted and sent as it stands.
         tracker.Abandon(AppClock.UtcNow, "Stopped by the pilot");
         flight = KeepStop(flight, tracker);
         await SendStoppedAsync(tracker, flight, session);
+    }
+
+    /// <summary>
+    /// Over, or stopped once down: the landing counts, so the flight is parked for Complete flight
+    /// and true comes back. False for a flight still short of that.
+    /// </summary>
+    private bool ParkedOnceDown(FlightTracker tracker, TrackerView view, ActiveFlight flight, FlightSessionClient session)
+    {
+        if (!tracker.IsComplete && view.Phase is not (FlightPhase.Landed or FlightPhase.Parked)) return false;
+        Park(tracker, flight, session);
+        ShowTracker(view);
+        return true;
     }
 
     /// <summary>
@@ -141,12 +148,7 @@ public sealed partial class FlightPageViewModel
             _view = TrackerView.Of(tracker);
             _logger.LogInformation("Flight {File} taken up as it stood", flight.RecordingFile);
             Resumed(ResumeKind.Parked);
-            if (tracker.IsComplete || _view.Phase is FlightPhase.Landed or FlightPhase.Parked)
-            {
-                Park(tracker, flight, session);
-                ShowTracker(_view);
-            }
-            else await SendStoppedAsync(tracker, flight, session);
+            if (!ParkedOnceDown(tracker, _view, flight, session)) await SendStoppedAsync(tracker, flight, session);
             return;
         }
 
