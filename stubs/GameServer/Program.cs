@@ -17,7 +17,6 @@ using BelveRo.Data;
 using BelveRo.GameServer;
 using Microsoft.AspNetCore.Authentication;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 
 var builder = WebApplication.CreateBuilder(args);
 builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "economy.json"));
@@ -29,7 +28,6 @@ var paths = new GamePaths { DataDirectory = dataDirectory };
 // First, so save.db has its schema before the game's own start (WorldClock) runs.
 builder.Services.AddHostedService<SaveMigration>();
 builder.Services.AddLannetroGame(builder.Configuration, paths);
-builder.Services.TryAddSingleton<CompanyNewsLog>();
 builder.Services.AddSingleton<Accounts>();
 builder.Services.AddSingleton<ServerAccountDirectory>();
 builder.Services.AddSingleton<AccountDirectory>(sp => sp.GetRequiredService<ServerAccountDirectory>());
