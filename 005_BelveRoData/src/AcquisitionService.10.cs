@@ -56,14 +56,14 @@ public sealed partial class AcquisitionService : IAcquisitionService
                         var book = deal.BookJson is { Length: > 0 } json ? JsonSerializer.Deserialize<AcquisitionBook>(json) : null;
                         // For Estate deals, lotOf holds the registrations listed in the book (an
                         // empty set with no book), so only those aircraft are paid for. Other
-                        // kinds leave lotOf null, so no aircraft are bought and only the seller's
-                        // aircraft with a monthly charge come over, as lease takeovers.
-                        var lotOf = deal.Kind != OperatorDealKind.Estate
-                            ? null
-                            : book?.Fleet.Select(b => b.Registration).ToHashSet() ?? new HashSet<string>();
-                        var workCraft = op.Fleet.Where(a => lotOf is not null && lotOf.Contains(a.Registration))
+                        // kinds pay for the book's owned aircraft, as the deal view finances
+                        // them, and the seller's aircraft with a monthly charge come over, as
+                        // lease takeovers.
+                        var estate = deal.Kind == OperatorDealKind.Estate;
+                        var lotOf = book?.Fleet.Where(b => estate || !b.Leased).Select(b => b.Registration).ToHashSet() ?? new HashSet<string>();
+                        var workCraft = op.Fleet.Where(a => lotOf.Contains(a.Registration))
                             .OrderBy(a => a.Registration).ToList();
-                        var rentedCraft = lotOf is null
+                        var rentedCraft = !estate
                             ? op.Fleet.Where(a => a.MonthlyCharge > 0m).OrderBy(a => a.Registration).ToList()
                             : new List<OperatorAircraft>();
                         // shares lines up index by index with workCraft, which is why both follow

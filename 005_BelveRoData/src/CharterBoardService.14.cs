@@ -37,14 +37,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // Without a broker or consultant archetype no client can be made, so the lookup yields
         // null.
         if (archetypes.Count == 0) return null;
-        var world = new Core.Clients.ClientWorld(
-            geo.Usable, geo.Curated, data.Teams, archetypes,
-            LoadNames(), _options.Clients,
-            Institutions: data.Institutions,
-            Namer: ClientNamer(), CityOfAirport: Core.Clients.ClientWorld.CitiesOf(data.Regions),
-            Characters: geo.Characters,
-            Culture: Culture(), CultureOptions: _options.Rhythm.Culture,
-            WorldArchetypes: data.Archetypes);
+        var world = ClientWorldOf(geo, data, archetypes);
         var existing = await save.Clients.Where(c => c.RegionId == region.Id)
             .Select(c => new { c.Name, c.Company }).ToListAsync(ct);
         // Names and companies already used in the region are passed as case-insensitive sets, so

@@ -259,7 +259,8 @@ public sealed partial class CharterBoardService : ICharterBoardService
 
     /// <summary>
     /// One pass of the world market: open postings past their expiry lapse, each region with a
-    /// usable airport is topped up to its market target, first from its clients' due agenda dates
+    /// usable airport gets its market row and its share of operators, who take open jobs over the
+    /// hours since the last pass, and is topped up to its market target and its freelance board, first from its clients' due agenda dates
     /// (drawn ahead for clients whose agenda runs short) and then with generated jobs, a firm's
     /// fresh jobs are offered first to the company holding its travel agreement or the one its
     /// founders called first, and client projects move on;
@@ -279,12 +280,16 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var now = _time.GetUtcNow().UtcDateTime;
         var lapsed = await save.Trips.Where(t => t.Status == TripStatus.Open && t.ExpiresUtc <= now).ToListAsync(ct);
         foreach (var t in lapsed)
+        {
             t.Status = TripStatus.Expired;
-        var companies = await save.MarketRegions.AsNoTracking().ToDictionaryAsync(m => m.RegionId, m => m.Companies, ct);
+            _tally.Of(t.MinClass).Expired++;
+        }
+        _tally.GigsExpired += lapsed.Count(t => t.IsFreelance);
+        var markets = await save.MarketRegions.ToDictionaryAsync(m => m.RegionId, ct);
         var open = (await save.Trips.AsNoTracking()
                 .Where(t => t.Status == TripStatus.Open && t.RegionId != null && t.ExpiresUtc > now && t.TenderKind == TenderKind.None)
-                .GroupBy(t => t.RegionId!).Select(g => new { g.Key, Count = g.Count() }).ToListAsync(ct))
-            .ToDictionary(x => x.Key, x => x.Count);
+                .GroupBy(t => t.RegionId!).Select(g => new { g.Key, Count = g.Count(t => !t.IsFreelance), Gigs = g.Count(t => t.IsFreelance) }).ToListAsync(ct))
+            .ToDictionary(x => x.Key, x => x);
         var fresh = new List<Trip>();
         var seeded = 0;
         var regions = Regions();
@@ -300,34 +305,135 @@ public sealed partial class CharterBoardService : ICharterBoardService
             .ToDictionary(g => g.Key, g => g.OrderByDescending(r => r.Loyalty).Select(r => (r.CompanyId, r.Loyalty)).First());
         var busy = new HashSet<Guid>();
         var random = new Random();
+        var types = await TypesAsync(ct);
+        // The regions' operators, founded up to the region's share when the operators are on.
+        var opsByRegion = _operatorBooks is { Enabled: true }
+            ? (await save.Operators.Include(o => o.Fleet).Where(o => o.FoldedUtc == null).ToListAsync(ct))
+                .GroupBy(o => o.RegionId).ToDictionary(g => g.Key, g => g.ToList())
+            : null;
+        var names = _services?.GetService(typeof(NameRegistry)) as NameRegistry;
+        if (opsByRegion is not null && names is { On: true })
+            await names.EnsureAsync(ct);
+        var factory = new OperatorFactory(_options.Freelance, LoadNames(), random)
+        {
+            Namer = names is { On: true } ? o => names.OperatorName(o.RegionId, o.HomeIcao, o.Id, [o.HomeIcao])! : null!,
+        };
+        HashSet<string>? taken = null;
+        var targets = 0;
         foreach (var region in regions)
         {
             var origins = RegionOrigins(region, geo);
-            var short_ = WorldMarket.Target(region.Size, _options.Market, companies.GetValueOrDefault(region.Id)) - open.GetValueOrDefault(region.Id);
-            if (origins.Count == 0 || short_ <= 0)
+            if (origins.Count == 0)
+                continue;
+            if (!markets.TryGetValue(region.Id, out var market))
+                save.MarketRegions.Add(markets[region.Id] = market = new MarketRegion
+                    { RegionId = region.Id, DemandPercent = FullPercent, AdvancedUtc = now.AddHours(-_options.Market.SeedAgeHours) });
+            var hours = Math.Max(0, (now - market.AdvancedUtc).TotalHours);
+            market.AdvancedUtc = now;
+            market.UnservedJobs += lapsed.Count(t => t.RegionId == region.Id && !t.IsFreelance);
+            var ops = opsByRegion is null ? [] : await EnsureOperatorsAsync(save, region, geo, opsByRegion, factory, [.. types.Values],
+                async () => taken ??= [.. await save.Aircraft.IgnoreQueryFilters(["Company"]).Select(a => a.Registration)
+                    .Concat(save.OperatorAircraft.Select(a => a.Registration)).ToListAsync(ct)], null);
+            var took = await OperatorsTakeAsync(save, region.Id, market, ops, types, hours, random, now, ct);
+            var target = WorldMarket.Target(region.Size, _options.Market, market.Companies);
+            targets += target;
+            var short_ = target - (open.GetValueOrDefault(region.Id)?.Count ?? 0) + took;
+            var gigs = _options.Freelance.BoardSize - (open.GetValueOrDefault(region.Id)?.Gigs ?? 0);
+            if (short_ <= 0 && gigs <= 0)
                 continue;
             seeded++;
+            var clients = data is null ? null : new ClientSource(ClientWorldOf(geo, data, data.Archetypes), region.Id,
+                await save.Clients.Where(c => c.RegionId == region.Id && c.RetiredUtc == null).ToListAsync(ct), busy, random);
             // The region's due client dates take their share of the shortfall first.
-            var dated = await StampAgendaAsync(region, regions, institutions, now, save, geo, generator, origins, busy,
+            var dated = short_ <= 0 ? [] : await StampAgendaAsync(region, regions, institutions, now, save, geo, generator, origins, busy,
                 null, loyal, short_, random, ct);
             short_ -= dated.Count;
-            foreach (var job in dated.Concat(generator.Generate(Math.Max(0, short_), origins, geo.Curated, geo.RandomPool, now)))
+            // Freelance gigs fly in the operators' own aircraft from where each stands.
+            var fleet = ops.SelectMany(o => o.Fleet.Where(a => a.RentedByCompanyId == null && types.ContainsKey(a.TypeName))
+                    .Select(a => (o, a, origin: origins.FirstOrDefault(x => x.Icao == a.LocationIcao))))
+                .Where(x => x.origin is not null)
+                .Select(x => new FreelanceAircraft(x.o, x.a, types[x.a.TypeName], x.origin!)).ToList();
+            var posted = clients is null || gigs <= 0 || fleet.Count == 0 ? []
+                : generator.GenerateFreelance(gigs, fleet, geo.Curated, geo.RandomPool, now, clients, _options.Freelance.PilotSharePercent);
+            _tally.GigsPosted += posted.Count;
+            foreach (var job in dated.Concat(generator.Generate(Math.Max(0, short_), origins, geo.Curated, geo.RandomPool, now, clients)).Concat(posted))
             {
                 job.RegionId = region.Id;
                 job.PostedUtc = now;
                 save.Trips.Add(job);
                 fresh.Add(job);
+                _tally.Of(job.MinClass).Posted++;
+            }
+            if (clients is not null)
+            {
+                save.Clients.AddRange(clients.Created);
+                SaveEnriched(save, clients.Enriched);
             }
         }
         await StampFirmsAsync(fresh, save, now, ct);
         await OfferIfConfiguredAsync(fresh, now, save, ct);
         await ProjectsDueAsync(save, now, ct);
         await save.SaveChangesAsync(ct);
+        _tally.SeededRegions = seeded;
+        _tally.Target = targets;
+        await _tally.RecordAsync(save, regions.Count, now, ct);
+        if (_marketTotals is not null)
+            await _marketTotals.FlushAsync(save, now, ct);
         if (_accounts is { Enabled: true, Networks.Enabled: true } accounts)
             await NetworksDayAsync(Regions(), accounts.Networks, accounts, now, ct);
         _logger.LogInformation("World market: {Jobs} jobs posted in {Regions} regions, {Expired} lapsed", fresh.Count, seeded, lapsed.Count);
-        return (new MarketPass(Regions().Count, seeded, fresh.Count, lapsed.Count, open.Values.Sum(), 0), null);
+        return (new MarketPass(Regions().Count, seeded, fresh.Count, lapsed.Count, open.Values.Sum(x => x.Count), 0), null);
     }
+
+    /// <summary>The market's own running record of the passes, written as a snapshot after each.</summary>
+    private readonly MarketTally _tally = new();
+
+    /// <summary>
+    /// The region's operators take its open board jobs over the hours since the last pass, each job
+    /// by its take chance: a random operator with an aircraft of the job's class takes it, is
+    /// credited with the work, and becomes the client's usual operator when the client has none; a
+    /// job no operator can fly is turned away. Returns the jobs taken.
+    /// </summary>
+    private async Task<int> OperatorsTakeAsync(SaveDbContext save, string regionId, MarketRegion market, List<Operator> ops,
+        IReadOnlyDictionary<string, AircraftType> types, double hours, Random random, DateTime now, CancellationToken ct)
+    {
+        var took = 0;
+        foreach (var job in await save.Trips.Include(t => t.Client)
+                     .Where(t => t.RegionId == regionId && t.Status == TripStatus.Open && t.ExpiresUtc > now && t.CompanyId == null
+                         && !t.IsFreelance && !t.DirectToPlayer && t.TenderKind == TenderKind.None)
+                     .ToListAsync(ct))
+        {
+            if (random.NextDouble() >= WorldMarket.TakeChance(job, hours, now, _options.Market))
+                continue;
+            var fits = ops.Where(o => o.Fleet.Any(a => types.TryGetValue(a.TypeName, out var t) && t.Class >= job.MinClass)).ToList();
+            if (fits.Count == 0)
+            {
+                market.NpcTurnedAway++;
+                continue;
+            }
+            var op = fits[random.Next(fits.Count)];
+            job.Status = TripStatus.Taken;
+            job.OperatorId = op.Id;
+            job.OperatorName = job.TakenByOperatorName = op.Name;
+            job.TakenUtc = now;
+            if (job.Client is { } client)
+                client.UsualOperatorId ??= op.Id;
+            OperatorBooksService.Flew(op, job.Price, job.EstimatedBlockHours);
+            market.ServedJobs++;
+            _tally.NpcTook(job, now);
+            took++;
+        }
+        return took;
+    }
+
+    /// <summary>The world a region's clients are drawn from, with the given archetypes.</summary>
+    private ClientWorld ClientWorldOf(WorldGeo geo, ClientData data, IReadOnlyList<ClientArchetype> archetypes)
+        => new(geo.Usable, geo.Curated, data.Teams, archetypes, LoadNames(), _options.Clients,
+            Institutions: data.Institutions,
+            Namer: ClientNamer(), CityOfAirport: ClientWorld.CitiesOf(data.Regions),
+            Characters: geo.Characters,
+            Culture: Culture(), CultureOptions: _options.Rhythm.Culture,
+            WorldArchetypes: data.Archetypes);
 
     /// <summary>True when both airports are known and lie within <paramref name="maxNm"/> of each other.</summary>
     private static bool WithinReach(WorldGeo geo, string from, string to, double maxNm)

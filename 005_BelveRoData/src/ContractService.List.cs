@@ -41,6 +41,7 @@ public sealed partial class ContractService : IContractService
             .IgnoreQueryFilters(["Company"])
             .Where(c => c.CompanyId == company.Id
                 || (c.Status == ContractStatus.Offered && c.OfferedToCompanyId == company.Id)
+                || c.Status == ContractStatus.Tendered
                 || c.Status == ContractStatus.Completed
                 || bidOn.Contains(c.Id))
             .ToListAsync(ct);
@@ -48,7 +49,7 @@ public sealed partial class ContractService : IContractService
         // The type is included because each card shows the flying aircraft's JetCardName.
         var aircraft = await db.Aircraft.AsNoTracking().Include(a => a.Type).ToListAsync(ct);
 
-        // Only the company's own contract ids go on, so occurrences and bids are loaded for those
+        // Only the company's own contract ids go on, so occurrences are loaded for those
         // contracts alone.
         var ids = rows.Where(r => r.CompanyId == company.Id).Select(r => r.Id).ToList();
         var occurrences = await db.ContractOccurrences
@@ -62,11 +63,12 @@ public sealed partial class ContractService : IContractService
         var byContract = occurrences.GroupBy(o => o.ContractId)
             .ToDictionary(g => g.Key, g => g.ToList());
 
-        // Every other card therefore gets an empty bid list, with no player bid and no rival bid.
+        // The bids are loaded for every card listed, a tender's included.
+        var listed = rows.Select(r => r.Id).ToList();
         var bids = await db.ContractBids
             .AsNoTracking()
             .IgnoreQueryFilters(["Company"])
-            .Where(b => ids.Contains(b.ContractId))
+            .Where(b => listed.Contains(b.ContractId))
             .ToListAsync(ct);
         var byContractBid = bids.GroupBy(b => b.ContractId)
             .ToDictionary(g => g.Key, g => g.ToList());

@@ -88,10 +88,10 @@ public sealed partial class FleetService
                 await RenterCoverAsync(db, company.Id, rental, ct));
         }
 
-        // The refund is a positive RentalIncome entry, and a deposit of zero or less books
+        // The refund is a positive LeaseDeposit entry, and a deposit of zero or less books
         // nothing.
         if (rental.Deposit > 0)
-            Charge(db, company, LedgerCategory.RentalIncome, rental.Deposit, $"Rental deposit refunded: {a.Registration}");
+            Charge(db, company, LedgerCategory.LeaseDeposit, rental.Deposit, $"Rental deposit refunded: {a.Registration}");
         rental.EndedUtc = when;
 
         // A rental off a listing goes back on it: the ask moves with what the airframe is worth

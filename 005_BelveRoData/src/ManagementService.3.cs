@@ -39,10 +39,9 @@ public sealed partial class ManagementService : IManagementService
         if (type is null) return new[] { "The game no longer has this aircraft's type." };
 
         var (classes, managed) = await ClassesAsync(db, company.Id, ct);
-        // The cap is tested as if this jet were already managed, by adding its class to the
-        // current managed list.
+        // The cap is tested with this jet among the managed: its open offer is already counted.
         if (!Management.CapHolds(
-            classes, [.. managed, type.Class], _options))
+            classes, managed, _options))
             return new[] { $"At the cap. {Management.CapWords(_options)}" };
 
         var holdsJetCard = await db.JetCards.AnyAsync(c => c.ClientId == offer.ClientId

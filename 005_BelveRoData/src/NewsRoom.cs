@@ -90,17 +90,8 @@ public sealed partial class NewsRoom(
             () => acquisitions.TickAsync(now, ct));
         if (passOn is not null) written += await PassAsync("operators' overflow",
             async () => (await passOn.RunAsync(now, ct)).Hired.Count);
-        if (courting is not null && saves is not null) written += await PassAsync("rivals' courting", async () =>
-        {
-            // Every live company, placed by its home base; the offers the pass marks are saved here.
-            await using var db = await saves.CreateDbContextAsync(ct);
-            var companies = await db.Companies.IgnoreQueryFilters(["Company"]).AsNoTracking()
-                .Where(c => !c.IsSandbox && c.DeletedUtc == null)
-                .Select(c => new ValueTuple<Guid, string, string>(c.Id, c.Name, c.HomeBaseIcao)).ToListAsync(ct);
-            var offered = await courting.RunAsync(db, companies, now, ct);
-            await db.SaveChangesAsync(ct);
-            return offered;
-        });
+        if (courting is not null) written += await PassAsync("rivals' courting",
+            () => courting.TickCourtingAsync(now, ct));
         if (cancels is not null) written += await PassAsync("clients' cancellations",
             () => cancels.RunAsync(now, ct));
         if (talks is not null) written += await PassAsync("clients' asks to move",

@@ -19,6 +19,15 @@ namespace BelveRo.Data;
 
 public sealed partial class OperatorBooksService
 {
+    /// <summary>Credits an operator with a job it flew: the job, its hours and what it paid.</summary>
+    internal static void Flew(Operator op, decimal revenue, double hours)
+    {
+        op.WindowJobs++;
+        op.WindowBlockHours += hours;
+        op.WindowRevenue += revenue;
+        op.Cash += revenue;
+    }
+
     /// <summary>Book the operators a day further, trade, close and start, drift, base and post the news.</summary>
     public async Task<OperatorDay> RunAsync(CancellationToken ct = default)
     {
@@ -33,8 +42,9 @@ public sealed partial class OperatorBooksService
 
         await using var db = await saves.CreateDbContextAsync(ct);
 
-        // This existence check lets a day with nothing due return before any fleets are loaded.
-        if (!await db.Operators.AnyAsync(o => o.FoldedUtc == null
+        // This existence check lets a day with nothing due return before any fleets are loaded;
+        // a world with no operators goes on, to found them.
+        if (await db.Operators.AnyAsync(o => o.FoldedUtc == null, ct) && !await db.Operators.AnyAsync(o => o.FoldedUtc == null
             && (o.BookedThroughUtc == null || o.BookedThroughUtc < today), ct))
             return new OperatorDay(0, 0, 0, null);
 

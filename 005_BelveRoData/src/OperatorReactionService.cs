@@ -82,9 +82,18 @@ public sealed partial class OperatorReactionService : IOperatorReactionService
                 _ => [],
             };
             return new OperatorReactionView(r.Id, r.OperatorId, r.OperatorName, r.Kind.ToString(), r.Status.ToString(),
-                null, r.StartsUtc, r.UntilUtc, r.ExpiresUtc, answers, r.AnsweredUtc);
+                Text(r), r.StartsUtc, r.UntilUtc, r.ExpiresUtc, answers, r.AnsweredUtc);
         }).ToList();
     }
+
+    /// <summary>What the notice says, from what its row holds.</summary>
+    private static string Text(OperatorReaction r) => r.Kind switch
+    {
+        OperatorReactionKind.Undercut => $"{r.OperatorName} prices {r.Percent.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)}% under you on {r.Routes.Replace(";", ", ").Replace("-", " to ")}",
+        OperatorReactionKind.Based => $"{r.OperatorName} opens a base at your home field {r.Icao}",
+        OperatorReactionKind.Partnership => $"{r.OperatorName} offers you a partnership: its overflow to you first, 5% off both ways",
+        _ => $"{r.OperatorName} offers {r.CrewName} a {r.Percent.ToString("0.#", System.Globalization.CultureInfo.InvariantCulture)}% raise to join them",
+    };
 
     // ---------- standing lookups ----------
 

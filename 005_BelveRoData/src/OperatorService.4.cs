@@ -51,7 +51,7 @@ public sealed partial class OperatorService : IOperatorService
             {
                 matches = await db.Operators.AsNoTracking()
                     .Include(o => o.Fleet)
-                    .Where(o => o.Name == nameOrId)
+                    .Where(o => o.Name.ToLower() == nameOrId.ToLower())
                     .ToListAsync(ct);
                 if (matches.Count == 0)
                 {

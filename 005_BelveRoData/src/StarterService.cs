@@ -196,7 +196,6 @@ public sealed class StarterService : IStarterService
             Status = LoanStatus.Active,
             AircraftId = aircraft.Id,
             Principal = offer.Price,
-            Balance = offer.Price,
             AnnualRatePercent = offer.RatePercent,
             TermMonths = offer.TermYears * 52,
             MonthlyPayment = offer.Payment,

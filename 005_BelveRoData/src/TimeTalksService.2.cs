@@ -140,7 +140,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
         }
 
         // A booking of yours.
-        if (trip.Status == TripStatus.Open && trip.CompanyId == companyId)
+        if (trip.Status == TripStatus.Booked && trip.CompanyId == companyId)
         {
             // A pending booking owned by this company passes before the status check below would
             // reject it.

@@ -26,7 +26,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
                 ?? ScopeProblem(proposal);
             if (problem is not null)
                 return problem;
-            if (trip.Status != TripStatus.Booked)
+            if (trip.Status == TripStatus.Booked)
                 return "A booking's time is moved from the Booked tab.";
             var client = await service.ForTripAsync(company.Id, trip, db, ct, now);
             // These starts are read before Apply so each moved stop can be paired with its earlier

@@ -132,6 +132,13 @@ public sealed partial class TripService : ITripService
                     ? new Func<double, double>(v => PassOnRules.LoyaltyScale(v, passOn))
                     : null,
                 client, _charter.Clients.Styles);
+            // The booking client's own relation records the trip flown, as the others aboard do.
+            if (relation is not null && s.Outcome is not (TripOutcome.Cancelled or TripOutcome.NoShow))
+            {
+                relation.TripsFlown++;
+                relation.LastTripUtc = Now;
+                relation.LifetimeSpend += Math.Max(0m, s.Revenue - s.Penalty);
+            }
             // The name falls back from client to trip.ClientName to "The client".
             if (thanks is not null)
             {

@@ -170,11 +170,15 @@ public sealed partial class TripService : ITripService
             db.LedgerEntries.Add(new LedgerEntry
             {
                 CompanyId = trip.CompanyId!.Value, OccurredUtc = Now,
-                Category = LedgerCategory.ManagementIncome, Amount = take,
+                Category = LedgerCategory.PilotPay, Amount = take,
                 TripId = trip.Id,
                 Description = string.Create(CultureInfo.InvariantCulture,
                     $"Freelance pay {Itinerary.Route(trip, "→")} "
                     + $"for {trip.OperatorName} ({trip.PilotSharePercent:0.#}% of {s.Revenue:N0})"),
             });
+        // The operator is credited with the leg flown in its aircraft, less the pilot's share.
+        if (s.Outcome is not (TripOutcome.Cancelled or TripOutcome.NoShow) && trip.OperatorId is { } operatorId
+            && await db.Operators.FindAsync([operatorId], ct) is { } op)
+            OperatorBooksService.Flew(op, s.Revenue - take, trip.EstimatedBlockHours);
     }
 }

@@ -38,7 +38,7 @@ public sealed partial class UndercutService : IUndercutService
             // When the trip cannot be loaded, the stored summary stands in for the route text in
             // the failure line.
             var route = trip is null ? play.Summary : Itinerary.Route(trip, " to ");
-            if (trip is null || trip.Status != TripStatus.Booked || Undercut.HoursOut(trip, now) <= 0)
+            if (trip is null || trip.Status != TripStatus.Taken || Undercut.HoursOut(trip, now) <= 0)
                 return await EndAsync(company, sim, play, UndercutStatus.Failed,
                     Undercut.FailedLine(route, "the booking has gone, or the operator's flight has left."), now, ct);
             // Did the competitor land the booking?

@@ -47,7 +47,7 @@ public sealed partial class UndercutService : IUndercutService
                 return new UndercutResult(false, "There is nothing to sweeten any more.");
 
             Trip? trip = await db.Trips.Include(t => t.Client).FirstOrDefaultAsync(t => t.Id == play.TripId, ct);
-            if (trip is not { Status: TripStatus.Booked, Client: { } client })
+            if (trip is not { Status: TripStatus.Taken, Client: { } client })
                 return new UndercutResult(false, "That booking has gone.");
             Aircraft? heli = await db.Aircraft.Include(a => a.Type).FirstOrDefaultAsync(
                 a => a.Id == aircraftId && a.DeletedUtc == null, ct);

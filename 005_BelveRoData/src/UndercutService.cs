@@ -209,7 +209,7 @@ public sealed partial class UndercutService : IUndercutService
         // loaded list in memory, so the listing rule below can look at the whole pool.
         var pool = await db.Trips
             .AsNoTracking()
-            .Where(t => t.CompanyId == company.Id && t.TakenByOperatorName != null
+            .Where(t => t.CompanyId == null && t.TakenByOperatorName != null
                 && t.DepartureWindowStartUtc > now && t.DepartureWindowStartUtc <= now.AddDays(_options.Window.Days))
             .ToListAsync(ct);
         // No marked, real work for the operator to lift: the jobs it has taken must have moved
