@@ -291,6 +291,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 .GroupBy(t => t.RegionId!).Select(g => new { g.Key, Count = g.Count(t => !t.IsFreelance), Gigs = g.Count(t => t.IsFreelance) }).ToListAsync(ct))
             .ToDictionary(x => x.Key, x => x);
         var fresh = new List<Trip>();
+        var taken = new List<Trip>();
         var seeded = 0;
         var regions = Regions();
         var data = LoadClientData();
@@ -318,7 +319,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
         {
             Namer = names is { On: true } ? o => names.OperatorName(o.RegionId, o.HomeIcao, o.Id, [o.HomeIcao])! : null!,
         };
-        HashSet<string>? taken = null;
+        HashSet<string>? marks = null;
         var targets = 0;
         foreach (var region in regions)
         {
@@ -332,12 +333,13 @@ public sealed partial class CharterBoardService : ICharterBoardService
             market.AdvancedUtc = now;
             market.UnservedJobs += lapsed.Count(t => t.RegionId == region.Id && !t.IsFreelance);
             var ops = opsByRegion is null ? [] : await EnsureOperatorsAsync(save, region, geo, opsByRegion, factory, [.. types.Values],
-                async () => taken ??= [.. await save.Aircraft.IgnoreQueryFilters(["Company"]).Select(a => a.Registration)
+                async () => marks ??= [.. await save.Aircraft.IgnoreQueryFilters(["Company"]).Select(a => a.Registration)
                     .Concat(save.OperatorAircraft.Select(a => a.Registration)).ToListAsync(ct)], null);
             var took = await OperatorsTakeAsync(save, region.Id, market, ops, types, hours, random, now, ct);
+            taken.AddRange(took);
             var target = WorldMarket.Target(region.Size, _options.Market, market.Companies);
             targets += target;
-            var short_ = target - (open.GetValueOrDefault(region.Id)?.Count ?? 0) + took;
+            var short_ = target - (open.GetValueOrDefault(region.Id)?.Count ?? 0) + took.Count;
             var gigs = _options.Freelance.BoardSize - (open.GetValueOrDefault(region.Id)?.Gigs ?? 0);
             if (short_ <= 0 && gigs <= 0)
                 continue;
@@ -373,6 +375,12 @@ public sealed partial class CharterBoardService : ICharterBoardService
         await StampFirmsAsync(fresh, save, now, ct);
         await OfferIfConfiguredAsync(fresh, now, save, ct);
         await ProjectsDueAsync(save, now, ct);
+        _marketTotals?.OnSaved(save, b =>
+        {
+            foreach (var t in lapsed) b.Lapsed(t, now);
+            foreach (var t in taken) b.NpcTook(t, now);
+            foreach (var t in fresh) b.Posted(t, now);
+        });
         await save.SaveChangesAsync(ct);
         _tally.SeededRegions = seeded;
         _tally.Target = targets;
@@ -394,10 +402,10 @@ public sealed partial class CharterBoardService : ICharterBoardService
     /// credited with the work, and becomes the client's usual operator when the client has none; a
     /// job no operator can fly is turned away. Returns the jobs taken.
     /// </summary>
-    private async Task<int> OperatorsTakeAsync(SaveDbContext save, string regionId, MarketRegion market, List<Operator> ops,
+    private async Task<List<Trip>> OperatorsTakeAsync(SaveDbContext save, string regionId, MarketRegion market, List<Operator> ops,
         IReadOnlyDictionary<string, AircraftType> types, double hours, Random random, DateTime now, CancellationToken ct)
     {
-        var took = 0;
+        var took = new List<Trip>();
         foreach (var job in await save.Trips.Include(t => t.Client)
                      .Where(t => t.RegionId == regionId && t.Status == TripStatus.Open && t.ExpiresUtc > now && t.CompanyId == null
                          && !t.IsFreelance && !t.DirectToPlayer && t.TenderKind == TenderKind.None)
@@ -421,7 +429,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             OperatorBooksService.Flew(op, job.Price, job.EstimatedBlockHours);
             market.ServedJobs++;
             _tally.NpcTook(job, now);
-            took++;
+            took.Add(job);
         }
         return took;
     }

@@ -1,0 +1,112 @@
+/*
+ * The operators and the market, through the container AddLannetroGame builds over the shipped
+ * files with the operators' options on and every board job taken within the hour: a world pass
+ * founds a region's operators, who take board work and show it; an undercut play on an operator's
+ * booking is decided on its odds; a financed acquisition closes on the cash the loans leave due;
+ * the monitor and the world figures count the passes.
+ */
+using BelveRo.Core.Clients;
+using BelveRo.Core.Domain;
+using BelveRo.Data;
+using Microsoft.EntityFrameworkCore;
+
+namespace BelveRo.Tests.Data;
+
+public sealed class OperatorsMarketTests
+{
+    internal static readonly Dictionary<string, string?> Taking = new()
+    {
+        ["Charters:Market:NpcTakePercentPerHour"] = "100",
+        ["Charters:Market:MaxTakePercentPerHour"] = "100",
+    };
+
+    /// <summary>A new career on the CJ4 starter lease whose region has been through two world passes, its
+    /// operators taking the first's jobs.</summary>
+    internal static async Task<TestGame> WorldAsync(IDictionary<string, string?>? options = null)
+    {
+        var game = await TestGame.StartAsync(new Dictionary<string, string?>(Taking.Concat(options ?? new Dictionary<string, string?>())));
+        var starter = game.Get<IStarterService>();
+        Assert.Empty(await starter.TakeStarterLeaseAsync((await starter.StarterAsync()).Offers.First(o => o.TypeName.Contains("CJ4")).TypeName));
+        await game.Get<CatchUpService>().RunWorldAsync();
+        await game.Get<CatchUpService>().RunWorldAsync();
+        return game;
+    }
+
+    [Fact]
+    public async Task AWorldPassFoundsTheRegionsOperatorsWhoShowTheirWork()
+    {
+        await using var game = await WorldAsync();
+        var operators = game.Get<IOperatorService>();
+
+        var region = await operators.RegionAsync();
+        Assert.Equal(3, region.Select(o => o.Name).Distinct().Count());
+        Assert.Contains(region, o => o.Jobs30 > 0 && o.Revenue30 > 0);
+        Assert.NotNull(await operators.ProfileAsync(region[0].Name.ToUpperInvariant()));
+        await using var db = await game.SaveAsync();
+        Assert.All(await db.MarketRegions.ToListAsync(), m => Assert.True(m.ServedJobs > 0));
+        Assert.Contains(await db.Trips.ToListAsync(), t => t.IsFreelance && t.OperatorId != null && t.ClientId != null);
+    }
+
+    [Fact]
+    public async Task AnUndercutOnAnOperatorsBookingIsDecidedOnItsOdds()
+    {
+        await using var game = await WorldAsync();
+        var undercut = game.Get<IUndercutService>();
+        var booking = (await undercut.CandidatesAsync()).First();
+        await game.Get<IDeveloperService>().AddCashAsync(booking.Fee);
+        await using (var db = await game.SaveAsync())
+        {
+            var jet = await db.Aircraft.SingleAsync();
+            var offered = await undercut.OfferAsync(booking.TripId, jet.Id, booking.FloorPrice);
+            Assert.True(offered.Done, offered.Message);
+        }
+
+        await using var save = await game.SaveAsync();
+        var play = await save.UndercutPlays.SingleAsync();
+        await game.Get<UndercutService>().RunAsync(play.DecidesUtc);
+        await save.Entry(play).ReloadAsync();
+        Assert.NotEqual(UndercutStatus.Failed, play.Status);
+        Assert.NotEqual(UndercutStatus.Open, play.Status);
+    }
+
+    [Fact]
+    public async Task AFinancedAcquisitionClosesOnTheCashItsLoansLeaveDue()
+    {
+        await using var game = await WorldAsync(new Dictionary<string, string?>
+        {
+            ["Acquisitions:MinCompanyDays"] = "0", ["Acquisitions:MinDeliveredTrips"] = "0", ["Acquisitions:MinAverageReputation"] = "0",
+            ["Acquisitions:MinOwnedAircraft"] = "0", ["Acquisitions:MinBookDays"] = "0",
+            ["Acquisitions:WillingPercentByHealth:Steady"] = "100", ["Acquisitions:WillingPercentByHealth:Struggling"] = "100",
+        });
+        var acquisitions = game.Get<IAcquisitionService>();
+        var seller = (await game.Get<IOperatorService>().RegionAsync())[0];
+        Assert.True((await acquisitions.ApproachAsync(seller.Id)).Done, "approach");
+        var deal = (await acquisitions.DealsAsync()).Single();
+        await game.Get<AcquisitionService>().TickAsync(deal.AnswerDueUtc!.Value, default);
+        deal = (await acquisitions.DealsAsync()).Single();
+        // Cash for the deposit and what the loans leave due, short of the whole price.
+        Assert.True(deal.CashDueFinanced < deal.CashDue);
+        var cash = (await game.Get<IFinanceService>().StateAsync()).Cash;
+        await game.Get<IDeveloperService>().AddCashAsync(deal.Deposit!.Value + deal.CashDueFinanced!.Value - cash + 1000m);
+        var accepted = await acquisitions.AcceptAsync(deal.Id, financed: true);
+        Assert.True(accepted.Done, accepted.Message);
+        deal = (await acquisitions.DealsAsync()).Single();
+
+        await game.Get<AcquisitionService>().TickAsync(deal.ClosesUtc!.Value, default);
+        deal = (await acquisitions.DealsAsync()).Single();
+        Assert.Equal(OperatorDealStatus.Closed, deal.Status);
+        await using var db = await game.SaveAsync();
+        Assert.Contains(await db.Loans.ToListAsync(), l => l.Kind == LoanKind.Aircraft);
+    }
+
+    [Fact]
+    public async Task TheMonitorAndTheWorldFiguresCountThePasses()
+    {
+        await using var game = await WorldAsync();
+        var monitor = game.Get<IMarketMonitorService>();
+
+        Assert.Equal(2, (await monitor.ReportAsync(24)).Runs);
+        var work = (await monitor.FiguresAsync(1)).Work;
+        Assert.True(work.Posted > 0 && work.BookedByNpcs > 0, $"{work}");
+    }
+}
