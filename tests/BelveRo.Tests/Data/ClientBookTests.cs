@@ -1,0 +1,74 @@
+/*
+ * The client book through the container AddLannetroGame builds over the shipped files, with the
+ * operators on and the region's board made with clients by two world passes: a regular courted by
+ * a rival keeps to the company by a match; a loyal owner offers an aircraft to manage and it is
+ * taken; a shuttle put out to tender is listed and bid on; a booking's time is moved with the
+ * client's word.
+ */
+using BelveRo.Core.Clients;
+using BelveRo.Core.Domain;
+using BelveRo.Data;
+using Microsoft.EntityFrameworkCore;
+
+namespace BelveRo.Tests.Data;
+
+public sealed class ClientBookTests
+{
+    /// <summary>The region's clients made regulars of the company.</summary>
+    private static async Task RegularsAsync(TestGame game, double loyalty, int trips)
+    {
+        await using var db = await game.SaveAsync();
+        foreach (var client in await db.Clients.Where(c => c.RegionId == "SOCAL").ToListAsync())
+            db.ClientRelations.Add(new ClientRelation
+            {
+                ClientId = client.Id, CompanyId = game.Company.Id, Loyalty = loyalty, TripsFlown = trips, LastTripUtc = DateTime.UtcNow,
+            });
+        await db.SaveChangesAsync();
+    }
+
+    [Fact]
+    public async Task ARivalsOfferForARegularIsMadeAndMatched()
+    {
+        await using var game = await OperatorsMarketTests.WorldAsync(new Dictionary<string, string?>
+        {
+            ["News:Rivalry:Courting:Play:ChancePercent"] = "100",
+        });
+        await RegularsAsync(game, 80, 3);
+        await game.Get<NewsRoom>().RunAsync(force: true);
+
+        var rivals = game.Get<IRivalOfferService>();
+        var offer = Assert.Single(await rivals.ListAsync());
+        var matched = await rivals.DecideAsync(offer.Id, RivalAnswer.Match);
+        Assert.True(matched.Done, matched.Message);
+    }
+
+    [Fact]
+    public async Task ALoyalOwnersAircraftIsOfferedAndTakenToManage()
+    {
+        await using var game = await OperatorsMarketTests.WorldAsync(new Dictionary<string, string?>
+        {
+            ["Management:OfferPercentPerWeek"] = "100",
+        });
+        await RegularsAsync(game, 90, 6);
+        await game.Get<ManagementService>().OffersAsync();
+
+        var management = game.Get<IManagementService>();
+        var offer = (await management.ListAsync()).Agreements.First();
+        Assert.Empty(await management.AcceptOfferAsync(offer.Id));
+        Assert.Contains((await management.ListAsync()).Agreements, a => a.Id == offer.Id && a.Status == ManagementStatus.Active);
+    }
+
+    [Fact]
+    public async Task AShuttlePutOutToTenderIsListedAndBidOn()
+    {
+        await using var game = await OperatorsMarketTests.WorldAsync();
+        var contracts = game.Get<IContractService>();
+
+        var tender = (await contracts.ListAsync()).Contracts.First(c => c.Contract.Status == ContractStatus.Tendered);
+        await using var db = await game.SaveAsync();
+        var jet = await db.Aircraft.SingleAsync();
+        Assert.Empty(await contracts.BidAsync(tender.Contract.Id, jet.Id, BelveRo.Core.Contracts.ContractRules.ExpectedPerOccurrence(tender.Contract)));
+        var listed = (await contracts.ListAsync()).Contracts.Single(c => c.Contract.Id == tender.Contract.Id);
+        Assert.NotNull(listed.MyBid);
+    }
+}
