@@ -54,7 +54,7 @@ public sealed class BoardAndTripTests : IAsyncLifetime
     {
         Assert.Null((await Services.GetRequiredService<ICatchUpService>().RunAsync()).Problem);
         // The Phenom takes the light and smaller classes' jobs.
-        return (await Board.ListAsync("SOCAL")).Jobs.First(j => j.Job.MinClass <= AircraftClass.LightJet).Job;
+        return (await Board.ListAsync("SOCAL")).Jobs.First(j => !j.Job.IsFreelance && j.Job.MinClass <= AircraftClass.LightJet).Job;
     }
 
     [Fact]

@@ -1,9 +1,10 @@
 /*
  * The client book through the container AddLannetroGame builds over the shipped files, with the
- * operators on and the region's board made with clients by two world passes: a regular courted by
- * a rival keeps to the company by a match; a loyal owner offers an aircraft to manage and it is
+ * operators on and the region's board made with clients by world passes: a board job's client has
+ * the trip flown on their card and, a regular, is offered a jet card and buys it; a regular courted
+ * by a rival keeps to the company by a match; a loyal owner offers an aircraft to manage and it is
  * taken; a shuttle put out to tender is listed and bid on; a booking's time is moved with the
- * client's word.
+ * client's word; the starter lease owes nothing on the balance sheet.
  */
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
@@ -24,6 +25,35 @@ public sealed class ClientBookTests
                 ClientId = client.Id, CompanyId = game.Company.Id, Loyalty = loyalty, TripsFlown = trips, LastTripUtc = DateTime.UtcNow,
             });
         await db.SaveChangesAsync();
+    }
+
+    [Fact]
+    public async Task ABoardJobsClientHasTheTripOnTheirCardAndIsSoldAJetCard()
+    {
+        var fly = new FlyingLoopTests();
+        var (game, jet) = await fly.StartAsync(new Dictionary<string, string?> { ["JetCards:OfferChancePercent"] = "100" });
+        await using var _ = game;
+        var job = await fly.BoardJobAsync(game);
+        await using (var db = await game.SaveAsync())
+        {
+            db.ClientRelations.Add(new ClientRelation { ClientId = job.ClientId!.Value, CompanyId = game.Company.Id, Loyalty = 90, TripsFlown = 5 });
+            await db.SaveChangesAsync();
+        }
+        var trips = game.Get<ITripService>();
+        Assert.Empty((await trips.BookAsync(job.Id)).Blockers);
+        fly._clock.Now = job.DepartureWindowStartUtc.AddHours(-10);
+        var confirmed = await trips.SendConfirmationAsync(job.Id);
+        Assert.True(confirmed.Ok, confirmed.Message);
+        fly._clock.Now = job.DepartureWindowStartUtc.AddHours(-1);
+        Assert.Empty((await trips.AcceptAsync(job.Id)).Blockers);
+        await fly.FlyTripAsync(game, jet.Id);
+
+        var card = (await game.Get<IClientService>().CardAsync(job.ClientId!.Value))!;
+        Assert.Equal(6, card.Relation.TripsFlown);
+        Assert.Contains(card.Trips, t => t.TripId == job.Id);
+        var cards = game.Get<IJetCardService>();
+        var offer = Assert.Single((await cards.ListAsync()).Cards);
+        Assert.Empty(await cards.AcceptOfferAsync(offer.Id));
     }
 
     [Fact]

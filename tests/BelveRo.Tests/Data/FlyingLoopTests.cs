@@ -21,17 +21,17 @@ namespace BelveRo.Tests.Data;
 public sealed class FlyingLoopTests
 {
     /// <summary>A clock the test moves by hand.</summary>
-    private sealed class Clock : TimeProvider
+    internal sealed class Clock : TimeProvider
     {
         public DateTime Now = DateTime.UtcNow;
         public override DateTimeOffset GetUtcNow() => Now;
     }
 
-    private readonly Clock _clock = new();
+    internal readonly Clock _clock = new();
 
-    private async Task<(TestGame Game, Aircraft Jet)> StartAsync()
+    internal async Task<(TestGame Game, Aircraft Jet)> StartAsync(IDictionary<string, string?>? options = null)
     {
-        var game = await TestGame.StartAsync(time: _clock);
+        var game = await TestGame.StartAsync(options, time: _clock);
         await using var save = await game.SaveAsync();
         var phenom = await save.AircraftTypes.SingleAsync(t => t.Icao == "E55P");
         var jet = new Aircraft { CompanyId = game.Company.Id, AircraftTypeId = phenom.Id, Registration = "N300PC", LocationIcao = "KVNY",
@@ -63,7 +63,7 @@ public sealed class FlyingLoopTests
     }
 
     /// <summary>Dispatches and flies the trip in hand's legs until it settles.</summary>
-    private async Task<LegCompletion> FlyTripAsync(TestGame game, Guid jetId, bool slew = false)
+    internal async Task<LegCompletion> FlyTripAsync(TestGame game, Guid jetId, bool slew = false)
     {
         var trips = game.Get<ITripService>();
         while (true)
@@ -79,11 +79,11 @@ public sealed class FlyingLoopTests
         }
     }
 
-    private async Task<Trip> BoardJobAsync(TestGame game)
+    internal async Task<Trip> BoardJobAsync(TestGame game)
     {
         await game.Get<ICatchUpService>().RunAsync();
         return (await game.Get<ICharterBoardService>().ListAsync("SOCAL")).Jobs
-            .Select(j => j.Job).First(j => j.DepartureWindowStartUtc > _clock.Now.AddHours(12));
+            .Select(j => j.Job).First(j => !j.IsFreelance && Itinerary.Of(j).Count == 1 && j.DepartureWindowStartUtc > _clock.Now.AddHours(12));
     }
 
     private static async Task<Aircraft> JetAsync(TestGame game, Guid id)

@@ -76,14 +76,19 @@ public sealed class OperatorsMarketTests
         {
             ["Acquisitions:MinCompanyDays"] = "0", ["Acquisitions:MinDeliveredTrips"] = "0", ["Acquisitions:MinAverageReputation"] = "0",
             ["Acquisitions:MinOwnedAircraft"] = "0", ["Acquisitions:MinBookDays"] = "0",
-            ["Acquisitions:WillingPercentByHealth:Steady"] = "100", ["Acquisitions:WillingPercentByHealth:Struggling"] = "100",
+            ["Acquisitions:WillingPercentByHealth:Steady"] = "100", ["Acquisitions:WillingPercentByHealth:Growing"] = "100",
+            ["Acquisitions:WillingPercentByHealth:Struggling"] = "100", ["Acquisitions:WillingPercentByHealth:InTheRed"] = "100",
+            ["Acquisitions:WillingPercentRange:1"] = "100",
         });
         var acquisitions = game.Get<IAcquisitionService>();
-        var seller = (await game.Get<IOperatorService>().RegionAsync())[0];
-        Assert.True((await acquisitions.ApproachAsync(seller.Id)).Done, "approach");
+        Guid seller;
+        await using (var save = await game.SaveAsync())
+            seller = (await save.Operators.Include(o => o.Fleet).ToListAsync()).MaxBy(o => o.Fleet.Count(a => a.MonthlyCharge == 0))!.Id;
+        Assert.True((await acquisitions.ApproachAsync(seller)).Done, "approach");
         var deal = (await acquisitions.DealsAsync()).Single();
         await game.Get<AcquisitionService>().TickAsync(deal.AnswerDueUtc!.Value, default);
         deal = (await acquisitions.DealsAsync()).Single();
+        Assert.Equal(OperatorDealStatus.Asked, deal.Status);
         // Cash for the deposit and what the loans leave due, short of the whole price.
         Assert.True(deal.CashDueFinanced < deal.CashDue);
         var cash = (await game.Get<IFinanceService>().StateAsync()).Cash;
