@@ -3,8 +3,8 @@
  * operators on and the region's board made with clients by world passes: a board job's client has
  * the trip flown on their card and, a regular, is offered a jet card and buys it; a regular courted
  * by a rival keeps to the company by a match; a loyal owner offers an aircraft to manage and it is
- * taken; a shuttle put out to tender is listed and bid on; a booking's time is moved with the
- * client's word; the starter lease owes nothing on the balance sheet.
+ * taken; a shuttle put out to tender is listed and bid on; a board job's time is agreed and booked, and
+ * the booking talked over again; the starter lease owes nothing on the balance sheet.
  */
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
@@ -57,6 +57,22 @@ public sealed class ClientBookTests
     }
 
     [Fact]
+    public async Task ABoardJobsTimeIsAgreedAndBookedThenTalkedOverAsABooking()
+    {
+        var fly = new FlyingLoopTests();
+        var (game, _) = await fly.StartAsync();
+        await using var _ = game;
+        var job = await fly.BoardJobAsync(game);
+        var talks = game.Get<ITimeTalksService>();
+
+        var move = new TimeProposal([new TimeAsk(1, job.DepartureWindowStartUtc.AddHours(1))]);
+        var agreed = await talks.AgreeAsync(job.Id, move, book: true);
+        Assert.Empty(agreed.Result.Blockers);
+        var quote = await talks.QuoteAsync(job.Id, move);
+        Assert.True(quote.Yes, quote.Reason);
+    }
+
+    [Fact]
     public async Task ARivalsOfferForARegularIsMadeAndMatched()
     {
         await using var game = await OperatorsMarketTests.WorldAsync(new Dictionary<string, string?>
@@ -100,5 +116,16 @@ public sealed class ClientBookTests
         Assert.Empty(await contracts.BidAsync(tender.Contract.Id, jet.Id, BelveRo.Core.Contracts.ContractRules.ExpectedPerOccurrence(tender.Contract)));
         var listed = (await contracts.ListAsync()).Contracts.Single(c => c.Contract.Id == tender.Contract.Id);
         Assert.NotNull(listed.MyBid);
+    }
+
+    [Fact]
+    public async Task TheStarterLeaseOwesNothingOnTheBalanceSheet()
+    {
+        await using var game = await TestGame.StartAsync();
+        var starter = game.Get<IStarterService>();
+        Assert.Empty(await starter.TakeStarterLeaseAsync((await starter.StarterAsync()).Offers[0].TypeName));
+
+        var state = await game.Get<IFinanceService>().StateAsync();
+        Assert.Equal(state.Loans.Where(l => l.Kind != LoanKind.Lease).Sum(l => l.Balance), state.Sheet.Loans);
     }
 }
