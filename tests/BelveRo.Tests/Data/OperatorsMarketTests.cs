@@ -1,7 +1,8 @@
 /*
  * The operators and the market, through the container AddLannetroGame builds over the shipped
  * files with the operators' options on and every board job taken within the hour: a world pass
- * founds a region's operators, who take board work and show it; an undercut play on an operator's
+ * founds a region's operators, who take board work and show it; a freelance gig flown for an
+ * operator pays the pilot and credits the operator; an undercut play on an operator's
  * booking is decided on its odds; a financed acquisition closes on the cash the loans leave due;
  * the monitor and the world figures count the passes.
  */
@@ -45,6 +46,32 @@ public sealed class OperatorsMarketTests
         await using var db = await game.SaveAsync();
         Assert.All(await db.MarketRegions.ToListAsync(), m => Assert.True(m.ServedJobs > 0));
         Assert.Contains(await db.Trips.ToListAsync(), t => t.IsFreelance && t.OperatorId != null && t.ClientId != null);
+    }
+
+    [Fact]
+    public async Task AFreelanceGigFlownForAnOperatorPaysThePilotAndCreditsTheOperator()
+    {
+        var fly = new FlyingLoopTests();
+        var (game, _) = await fly.StartAsync();
+        await using var _ = game;
+        await game.Get<CatchUpService>().RunWorldAsync();
+        Trip gig;
+        await using (var db = await game.SaveAsync())
+        {
+            // The gig flies in a Phenom, the type the pilot is rated on.
+            gig = await db.Trips.FirstAsync(t => t.IsFreelance && t.Status == TripStatus.Open);
+            (await db.OperatorAircraft.SingleAsync(a => a.Id == gig.OperatorAircraftId)).TypeName = "Embraer Phenom 300E";
+            (await db.Trips.SingleAsync(t => t.Id == gig.Id)).OperatorAircraftType = "Embraer Phenom 300E";
+            await db.SaveChangesAsync();
+        }
+        await game.Get<IDeveloperService>().SetPilotAtAsync(gig.OriginIcao);
+        var taken = await game.Get<ITripService>().AcceptAsync(gig.Id);
+        Assert.Empty(taken.Blockers);
+        await fly.FlyTripAsync(game, gig.OperatorAircraftId!.Value);
+
+        await using var save = await game.SaveAsync();
+        Assert.Contains(await save.LedgerEntries.Where(e => e.TripId == gig.Id).ToListAsync(), e => e.Category == LedgerCategory.PilotPay && e.Amount > 0);
+        Assert.Equal(1, (await save.Operators.SingleAsync(o => o.Id == gig.OperatorId)).WindowJobs);
     }
 
     [Fact]
