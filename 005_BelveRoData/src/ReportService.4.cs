@@ -55,7 +55,8 @@ public sealed partial class ReportService : IReportService
         var hangars = await db.HangarRentals.AsNoTracking().ToListAsync(ct);
         var tallies = fleet.ToDictionary(a => a.Id, _ => new Tally());
         var untied = new Tally();
-        Tally Buckets(Guid id) => tallies[id];
+        // An aircraft outside the fleet, such as an operator's flown on a freelance leg, goes untied.
+        Tally Buckets(Guid id) => tallies.TryGetValue(id, out var t) ? t : untied;
         var plates = fleet.Select(a => a.Registration).Where(r => r.Length > 0).Distinct()
             .OrderByDescending(r => r.Length).ToList();
         // Longer registrations come first in the alternation, and the lookarounds stop a match

@@ -2,7 +2,7 @@
  * The operators and the market, through the container AddLannetroGame builds over the shipped
  * files with the operators' options on and every board job taken within the hour: a world pass
  * founds a region's operators, who take board work and show it; a freelance gig flown for an
- * operator pays the pilot and credits the operator; an undercut play on an operator's
+ * operator pays the pilot, credits the operator and charts; an undercut play on an operator's
  * booking is decided on its odds; a financed acquisition closes on the cash the loans leave due;
  * the monitor and the world figures count the passes.
  */
@@ -72,6 +72,7 @@ public sealed class OperatorsMarketTests
         await using var save = await game.SaveAsync();
         Assert.Contains(await save.LedgerEntries.Where(e => e.TripId == gig.Id).ToListAsync(), e => e.Category == LedgerCategory.PilotPay && e.Amount > 0);
         Assert.Equal(1, (await save.Operators.SingleAsync(o => o.Id == gig.OperatorId)).WindowJobs);
+        Assert.NotNull(await game.Get<IReportService>().ChartsAsync());
     }
 
     [Fact]
