@@ -46,6 +46,7 @@ public sealed class OperatorsMarketTests
         await using var db = await game.SaveAsync();
         Assert.All(await db.MarketRegions.ToListAsync(), m => Assert.True(m.ServedJobs > 0));
         Assert.Contains(await db.Trips.ToListAsync(), t => t.IsFreelance && t.OperatorId != null && t.ClientId != null);
+        Assert.Contains(await db.Clients.ToListAsync(), c => c.UsualOperatorId != null);
     }
 
     [Fact]
