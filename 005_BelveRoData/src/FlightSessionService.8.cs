@@ -1,7 +1,7 @@
 /*
  * Stores a tracker batch for one flight session and reports its departure to the airport state.
  * RecordAsync loads the session and appends new positions as track points in time order. It then
- * picks the first non-parked position as block-out and copies the newest position onto the
+ * picks the first position past preflight as block-out and copies the newest position onto the
  * session. Changes are saved before the airport state is notified, and only when block-out was set
  * in this call.
  */
@@ -14,7 +14,7 @@ namespace BelveRo.Data;
 /// <summary>
 ///     Persists airborne flight sessions as sampled by the tracker. Tracker calls are matched to a Register-created session by Flight Plan when available, then by registered aircraft registration.
 /// </summary>
-public sealed partial class FlightSessionService(IDbContextFactory<SaveDbContext> factory, AirportStateService airportState)
+public sealed partial class FlightSessionService
 {
     /// <summary>
     ///     Persists supplied positions as session track points and updates the session's latest reported state.
@@ -23,7 +23,7 @@ public sealed partial class FlightSessionService(IDbContextFactory<SaveDbContext
     {
         DateTime? airportDepartureUtc = null;
         FlightSession session;
-        await using (SaveDbContext db = await factory.CreateDbContextAsync(ct))
+        await using (SaveDbContext db = await _saves.CreateDbContextAsync(ct))
         {
             // A missing session gives null, so the caller can tell it apart from a session that
             // was found but not updated.
@@ -31,13 +31,13 @@ public sealed partial class FlightSessionService(IDbContextFactory<SaveDbContext
             if (found is null)
                 return null;
             session = found;
-            // Only OnBlock sessions take new data; any other status returns the stored session
+            // Only open sessions take new data; any other status returns the stored session
             // unchanged.
-            if (session.Status != FlightSessionStatus.OnBlock)
+            if (session.Status != FlightSessionStatus.Open)
                 return session;
             // Each stored point advances LastPointUtc, so sorting by time keeps it rising through
             // the batch.
-            foreach (FlightPosition p in points.Where(p => p.WallUtc >= session.LastPointUtc).OrderBy(p => p.WallUtc))
+            foreach (FlightPosition p in points.Where(p => p.WallUtc >= (session.LastPointUtc ?? DateTime.MinValue)).OrderBy(p => p.WallUtc))
             {
                 db.FlightTrackPoints.Add(new FlightTrackPoint
                 {
@@ -60,12 +60,12 @@ public sealed partial class FlightSessionService(IDbContextFactory<SaveDbContext
             // stored time are kept, along with latest. For points at 10:00 and 10:01, only the
             // 10:01 one passes. Duplicates by Sequence are dropped and the rest are sorted by
             // Sequence.
-            List<FlightPosition> positions = [.. points.Append(latest).OfType<FlightPosition>().Where(p => p.WallUtc >= session.LastPointUtc)
+            List<FlightPosition> positions = [.. points.Append(latest).OfType<FlightPosition>().Where(p => p.WallUtc >= (session.LastPointUtc ?? DateTime.MinValue))
                 .DistinctBy(p => p.Sequence)
                 .OrderBy(p => p.Sequence)];
             if (session.BlockOutUtc is null)
             {
-                FlightPosition? takeoff = positions.FirstOrDefault(p => p.Phase != FlightPhase.Parked);
+                FlightPosition? takeoff = positions.FirstOrDefault(p => p.Phase != FlightPhase.Preflight);
                 if (takeoff is not null)
                 {
                     session.BlockOutUtc = takeoff.WallUtc;
@@ -92,13 +92,13 @@ public sealed partial class FlightSessionService(IDbContextFactory<SaveDbContext
             await db.SaveChangesAsync(ct);
         }
 
-        if (airportDepartureUtc is DateTime departureUtc && session.Purpose != FlightPurpose.Observation)
+        if (airportDepartureUtc is DateTime departureUtc && session.Purpose != FlightPurpose.Crew)
         {
             // This position is the last one by Sequence, not the takeoff point. It always exists,
             // because setting block-out needs a non-empty positions list, which also sets
             // LastSequence.
             FlightPosition block = points.Append(latest).OfType<FlightPosition>().First(e => e.Sequence == session.LastSequence);
-            await airportState.BlockedOutAsync(session.AircraftId, block.Latitude, block.Longitude,
+            await _trips.BlockedOutAsync(session.AircraftId, block.Latitude, block.Longitude,
                 departureUtc, ct, session.Id);
         }
 

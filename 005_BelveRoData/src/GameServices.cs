@@ -527,6 +527,8 @@ public static partial class GameServices
         Bind<AroundYouOptions>(s, configuration, "AroundYou",
             o => !o.Enabled || o is { WithinMinutes: > 0, MovesEach: >= 0, AlternatesWithinNm: >= 0, AlternatesShown: >= 0 },
             "economy.json AroundYou section needs WithinMinutes above 0 and no negative counts or distance while it's enabled");
+        // The flight sessions' tracking limits; a missing section keeps the class's own figures.
+        Bind<FlightSessionOptions>(s, configuration, "FlightSessions");
 
         // This line and the next two expose parts of bound options as their own singletons. They
         // resolve through the options singleton, so the section's validation runs before the part
@@ -544,7 +546,7 @@ public static partial class GameServices
             paths.DataFile("teams.csv"), paths.DataFile("airline-hubs.csv"),
             paths.DataFile("institutions.csv"), paths.DataFile("trip-motives.json"),
             paths.DataFile("name-cultures.json"), paths.DataFile("culture-zones.json"),
-            paths.DataFile("school-calendars.csv")));
+            paths.DataFile("school-calendars.csv"), paths.DataFile("recurring-events.csv")));
         s.AddSingleton(new FuelDataFiles(
             paths.DataFile("fbos.csv"), paths.DataFile("regions.csv"),
             paths.DataFile("airport-tiers.csv"), paths.DataFile("fbo-name-parts.json")));
@@ -592,7 +594,7 @@ public static partial class GameServices
             typeof(EventService), typeof(ClientService), typeof(WeatherJobService),
             typeof(DisruptionService), typeof(EventCrowdService), typeof(EventSlotService),
             typeof(HomeBaseService),
-            typeof(FlightRecorder),
+            typeof(FlightRecorder), typeof(FlightSessionService), typeof(FlightStreamStore),
             typeof(Tuning),
             typeof(DeveloperService),
             typeof(MarketMonitorService),
@@ -625,7 +627,8 @@ public static partial class GameServices
             typeof(WorldSecretStore),
             typeof(JetCardService),
             typeof(PassOnService),
-            typeof(ManagementService) })
+            typeof(ManagementService),
+            typeof(CompanyNewsLog), typeof(AirportDemandStore), typeof(ClientStoryService) })
             s.AddSingleton(service);
         // The gameplay seam: each interface resolves to the singleton of the
         // class registered above, so the two names are one instance.
@@ -646,6 +649,7 @@ public static partial class GameServices
         s.AddSingleton<MarketEventLog>();
         s.AddSingleton<WeatherFeeds>();
         s.AddSingleton<IMetarSource>(sp => sp.GetRequiredService<WeatherFeeds>());
+        s.AddSingleton<ITafSource>(sp => sp.GetRequiredService<WeatherFeeds>());
         s.AddSingleton<IStormSource>(sp => sp.GetRequiredService<WeatherFeeds>());
 
         // The in-game clock, also run as a hosted service.

@@ -82,8 +82,9 @@ public sealed class FlyingLoopTests
     internal async Task<Trip> BoardJobAsync(TestGame game)
     {
         await game.Get<ICatchUpService>().RunAsync();
-        return (await game.Get<ICharterBoardService>().ListAsync("SOCAL")).Jobs
-            .Select(j => j.Job).First(j => !j.IsFreelance && Itinerary.Of(j).Count == 1 && j.DepartureWindowStartUtc > _clock.Now.AddHours(12));
+        return (await game.Get<ICharterBoardService>().ListAsync("SOCAL")).Jobs.Select(j => j.Job)
+            .Where(j => !j.IsFreelance && j.DepartureWindowStartUtc > _clock.Now.AddHours(12) && j.MinClass <= AircraftClass.LightJet)
+            .OrderBy(j => Itinerary.Of(j).Count).First();
     }
 
     private static async Task<Aircraft> JetAsync(TestGame game, Guid id)
