@@ -260,8 +260,9 @@ public sealed partial class CharterBoardService : ICharterBoardService
     /// <summary>
     /// One pass of the world market: open postings past their expiry lapse, each region with a
     /// usable airport gets its market row and its share of operators, who take open jobs over the
-    /// hours since the last pass, and is topped up to its market target and its freelance board, first from its clients' due agenda dates
-    /// (drawn ahead for clients whose agenda runs short) and then with generated jobs, a firm's
+    /// hours since the last pass, and is topped up to its market target and its freelance board,
+    /// first from its clients' due agenda dates (drawn ahead for clients whose agenda runs short)
+    /// and then with jobs generated for its clients, a firm's
     /// fresh jobs are offered first to the company holding its travel agreement or the one its
     /// founders called first, and client projects move on;
     /// all saved at once, after which the firm networks have their day. The problem says why no
