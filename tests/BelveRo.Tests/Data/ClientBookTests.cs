@@ -1,0 +1,131 @@
+/*
+ * The client book through the container AddLannetroGame builds over the shipped files, with the
+ * operators on and the region's board made with clients by world passes: a board job's client has
+ * the trip flown on their card and, a regular, is offered a jet card and buys it; a regular courted
+ * by a rival keeps to the company by a match; a loyal owner offers an aircraft to manage and it is
+ * taken; a shuttle put out to tender is listed and bid on; a board job's time is agreed and booked, and
+ * the booking talked over again; the starter lease owes nothing on the balance sheet.
+ */
+using BelveRo.Core.Clients;
+using BelveRo.Core.Domain;
+using BelveRo.Data;
+using Microsoft.EntityFrameworkCore;
+
+namespace BelveRo.Tests.Data;
+
+public sealed class ClientBookTests
+{
+    /// <summary>The region's clients made regulars of the company.</summary>
+    private static async Task RegularsAsync(TestGame game, double loyalty, int trips)
+    {
+        await using var db = await game.SaveAsync();
+        foreach (var client in await db.Clients.Where(c => c.RegionId == "SOCAL").ToListAsync())
+            db.ClientRelations.Add(new ClientRelation
+            {
+                ClientId = client.Id, CompanyId = game.Company.Id, Loyalty = loyalty, TripsFlown = trips, LastTripUtc = DateTime.UtcNow,
+            });
+        await db.SaveChangesAsync();
+    }
+
+    [Fact]
+    public async Task ABoardJobsClientHasTheTripOnTheirCardAndIsSoldAJetCard()
+    {
+        var fly = new FlyingLoopTests();
+        var (game, jet) = await fly.StartAsync(new Dictionary<string, string?> { ["JetCards:OfferChancePercent"] = "100" });
+        await using var _ = game;
+        var job = await fly.BoardJobAsync(game);
+        await using (var db = await game.SaveAsync())
+        {
+            db.ClientRelations.Add(new ClientRelation { ClientId = job.ClientId!.Value, CompanyId = game.Company.Id, Loyalty = 90, TripsFlown = 5 });
+            await db.SaveChangesAsync();
+        }
+        var trips = game.Get<ITripService>();
+        Assert.Empty((await trips.BookAsync(job.Id)).Blockers);
+        fly._clock.Now = job.DepartureWindowStartUtc.AddHours(-10);
+        var confirmed = await trips.SendConfirmationAsync(job.Id);
+        Assert.True(confirmed.Ok, confirmed.Message);
+        fly._clock.Now = job.DepartureWindowStartUtc.AddHours(-1);
+        Assert.Empty((await trips.AcceptAsync(job.Id)).Blockers);
+        await fly.FlyTripAsync(game, jet.Id);
+
+        var card = (await game.Get<IClientService>().CardAsync(job.ClientId!.Value))!;
+        Assert.Equal(6, card.Relation.TripsFlown);
+        Assert.Contains(card.Trips, t => t.TripId == job.Id);
+        var cards = game.Get<IJetCardService>();
+        var offer = Assert.Single((await cards.ListAsync()).Cards);
+        Assert.Empty(await cards.AcceptOfferAsync(offer.Id));
+    }
+
+    [Fact]
+    public async Task ABoardJobsTimeIsAgreedAndBookedThenTalkedOverAsABooking()
+    {
+        var fly = new FlyingLoopTests();
+        var (game, _) = await fly.StartAsync();
+        await using var _ = game;
+        var job = await fly.BoardJobAsync(game);
+        var talks = game.Get<ITimeTalksService>();
+
+        var move = new TimeProposal([new TimeAsk(1, job.DepartureWindowStartUtc.AddHours(1))]);
+        var agreed = await talks.AgreeAsync(job.Id, move, book: true);
+        Assert.Empty(agreed.Result.Blockers);
+        var quote = await talks.QuoteAsync(job.Id, move);
+        Assert.True(quote.Yes, quote.Reason);
+    }
+
+    [Fact]
+    public async Task ARivalsOfferForARegularIsMadeAndMatched()
+    {
+        await using var game = await OperatorsMarketTests.WorldAsync(new Dictionary<string, string?>
+        {
+            ["News:Rivalry:Courting:Play:ChancePercent"] = "100",
+        });
+        await RegularsAsync(game, 80, 3);
+        await game.Get<NewsRoom>().RunAsync(force: true);
+
+        var rivals = game.Get<IRivalOfferService>();
+        var offer = Assert.Single(await rivals.ListAsync());
+        var matched = await rivals.DecideAsync(offer.Id, RivalAnswer.Match);
+        Assert.True(matched.Done, matched.Message);
+    }
+
+    [Fact]
+    public async Task ALoyalOwnersAircraftIsOfferedAndTakenToManage()
+    {
+        await using var game = await OperatorsMarketTests.WorldAsync(new Dictionary<string, string?>
+        {
+            ["Management:OfferPercentPerWeek"] = "100",
+        });
+        await RegularsAsync(game, 90, 6);
+        await game.Get<ManagementService>().OffersAsync();
+
+        var management = game.Get<IManagementService>();
+        var offer = (await management.ListAsync()).Agreements.First();
+        Assert.Empty(await management.AcceptOfferAsync(offer.Id));
+        Assert.Contains((await management.ListAsync()).Agreements, a => a.Id == offer.Id && a.Status == ManagementStatus.Active);
+    }
+
+    [Fact]
+    public async Task AShuttlePutOutToTenderIsListedAndBidOn()
+    {
+        await using var game = await OperatorsMarketTests.WorldAsync();
+        var contracts = game.Get<IContractService>();
+
+        var tender = (await contracts.ListAsync()).Contracts.First(c => c.Contract.Status == ContractStatus.Tendered);
+        await using var db = await game.SaveAsync();
+        var jet = await db.Aircraft.SingleAsync();
+        Assert.Empty(await contracts.BidAsync(tender.Contract.Id, jet.Id, BelveRo.Core.Contracts.ContractRules.ExpectedPerOccurrence(tender.Contract)));
+        var listed = (await contracts.ListAsync()).Contracts.Single(c => c.Contract.Id == tender.Contract.Id);
+        Assert.NotNull(listed.MyBid);
+    }
+
+    [Fact]
+    public async Task TheStarterLeaseOwesNothingOnTheBalanceSheet()
+    {
+        await using var game = await TestGame.StartAsync();
+        var starter = game.Get<IStarterService>();
+        Assert.Empty(await starter.TakeStarterLeaseAsync((await starter.StarterAsync()).Offers[0].TypeName));
+
+        var state = await game.Get<IFinanceService>().StateAsync();
+        Assert.Equal(state.Loans.Where(l => l.Kind != LoanKind.Lease).Sum(l => l.Balance), state.Sheet.Loans);
+    }
+}
