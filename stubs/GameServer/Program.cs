@@ -19,7 +19,9 @@ using Microsoft.AspNetCore.Authentication;
 using Microsoft.EntityFrameworkCore;
 
 var builder = WebApplication.CreateBuilder(args);
-builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "economy.json"));
+// The environment and the command line still win over economy.json (the feeds stand-in's addresses, say).
+builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "economy.json"))
+    .AddEnvironmentVariables().AddCommandLine(args);
 var dataDirectory = builder.Configuration["GameServer:DataDirectory"] is { Length: > 0 } configured
     ? Path.GetFullPath(configured)
     : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BelveRo.GameServer");

@@ -188,8 +188,13 @@ public sealed class GameServerTests(GameServerHost server) : IClassFixture<GameS
         news.News += m => heard.TrySetResult(m);
         await news.StartAsync();
 
-        server.Services.GetRequiredService<CompanyNewsLog>().Add(company.Id, "A client wrote to say thanks.", DateTime.UtcNow);
+        // The hub puts a connection in its company's group just after the handshake, so a line is told until one is heard.
+        for (var i = 0; i < 40 && !heard.Task.IsCompleted; i++)
+        {
+            server.Services.GetRequiredService<CompanyNewsLog>().Add(company.Id, "A client wrote to say thanks.", DateTime.UtcNow);
+            await Task.WhenAny(heard.Task, Task.Delay(500));
+        }
 
-        Assert.Equal("A client wrote to say thanks.", (await heard.Task.WaitAsync(TimeSpan.FromSeconds(20))).Line);
+        Assert.Equal("A client wrote to say thanks.", (await heard.Task.WaitAsync(TimeSpan.FromSeconds(1))).Line);
     }
 }
