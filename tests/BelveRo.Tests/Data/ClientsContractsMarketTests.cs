@@ -26,7 +26,7 @@ public sealed class ClientsContractsMarketTests : IAsyncLifetime
     {
         var paths = new GamePaths { DataDirectory = _dir };
         var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { DisableDefaults = true });
-        builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "economy.json"));
+        builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "economy.json")).AddInMemoryCollection(TestGame.OnThisMachine);
         builder.Services.AddLannetroGame(builder.Configuration, paths);
         _host = builder.Build();
         await _host.StartAsync();

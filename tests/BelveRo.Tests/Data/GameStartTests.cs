@@ -26,7 +26,7 @@ public sealed class GameStartTests : IDisposable
     {
         var paths = new GamePaths { DataDirectory = _dir };
         var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { DisableDefaults = true });
-        builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "economy.json"));
+        builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "economy.json")).AddInMemoryCollection(TestGame.OnThisMachine);
         builder.Services.AddLannetroGame(builder.Configuration, paths);
         using var host = builder.Build();
 

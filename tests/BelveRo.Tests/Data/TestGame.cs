@@ -22,6 +22,14 @@ public sealed class TestGame : IAsyncDisposable
 
     public T Get<T>() where T : notnull => Services.GetRequiredService<T>();
 
+    /// <summary>The outside weather feeds pointed at this machine (a closed port), so no test reads the public ones.</summary>
+    public static readonly Dictionary<string, string?> OnThisMachine = new()
+    {
+        ["Weather:MetarUrl"] = "http://127.0.0.1:9/metar",
+        ["Weather:TafUrl"] = "http://127.0.0.1:9/taf",
+        ["Weather:MetarCacheUrl"] = "",
+    };
+
     /// <summary>Starts the host and makes the career "Pacific Charter" at KVNY (unless career is false),
     /// on the given clock if any.</summary>
     public static async Task<TestGame> StartAsync(IDictionary<string, string?>? options = null, bool career = true,
@@ -30,7 +38,7 @@ public sealed class TestGame : IAsyncDisposable
         var game = new TestGame();
         game.Paths = new GamePaths { DataDirectory = game._dir };
         var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { DisableDefaults = true });
-        builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "economy.json"));
+        builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "economy.json")).AddInMemoryCollection(OnThisMachine);
         if (options is not null) builder.Configuration.AddInMemoryCollection(options);
         if (time is not null) builder.Services.AddSingleton(time);
         builder.Services.AddLannetroGame(builder.Configuration, game.Paths);

@@ -24,7 +24,11 @@ public sealed class GameServerHost : WebApplicationFactory<Program>
 {
     private readonly string _dir = Directory.CreateTempSubdirectory("belvero-server-").FullName;
 
-    protected override void ConfigureWebHost(IWebHostBuilder builder) => builder.UseSetting("GameServer:DataDirectory", _dir);
+    protected override void ConfigureWebHost(IWebHostBuilder builder)
+    {
+        builder.UseSetting("GameServer:DataDirectory", _dir);
+        foreach (var (key, value) in BelveRo.Tests.Data.TestGame.OnThisMachine) builder.UseSetting(key, value);
+    }
 
     /// <summary>A new account, signed in as the desktop signs in.</summary>
     public async Task<(SessionTokens Tokens, CharterApi Api)> SignInAsync()
