@@ -31,7 +31,7 @@ public sealed class PilotTests
     }
 
     [Fact]
-    public async Task TheSandboxStartsAircraftIsInConditionAndItsPilotAtHome()
+    public async Task TheSandboxStartsJetIsAtHomeInConditionAndItsPilotThere()
     {
         await using var game = await TestGame.StartAsync(career: false);
 
@@ -39,7 +39,8 @@ public sealed class PilotTests
             new NewGameSettings("Sandbox Air", 5_000_000m, "N700LG"), game.Paths.AircraftCsvPath);
 
         await using var db = await game.SaveAsync();
-        var jet = await db.Aircraft.SingleAsync(a => a.CompanyId == company.Id);
+        var jet = await db.Aircraft.Include(a => a.Type).SingleAsync(a => a.CompanyId == company.Id);
+        Assert.Equal((NewGameFactory.StarterAircraftName, "KVNY"), (jet.Type.JetCardName, jet.LocationIcao));
         Assert.Equal((100, "KVNY"), (jet.ConditionPercent, (await db.Companies.SingleAsync()).PilotLocationIcao));
     }
 
