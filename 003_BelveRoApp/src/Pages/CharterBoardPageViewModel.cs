@@ -313,7 +313,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     private (string Region, DateTime ReadAt, string Line)? _rhythm;
     private static readonly TimeSpan RhythmKeep = TimeSpan.FromMinutes(2);
     private IReadOnlyList<MapRegionPick>? _regionPicks;
-    [ObservableProperty] private string? _findText;
+    [ObservableProperty] private string? _findText = "";
     [ObservableProperty] private string? _foundText;
     /// <summary>The one region Find has lit on the map and in the chips.</summary>
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasFoundRegion))]
