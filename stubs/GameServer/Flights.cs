@@ -50,11 +50,15 @@ internal static class Flights
         {
             if (await sessions.GetAsync(id, http.RequestAborted) is not { } session)
                 return NoSuchFlight();
+            var streamed = session.Streamed ? await StreamedSamplesAsync(stream, id, http.RequestAborted) : [];
             byte[]? trace;
-            try { trace = body.Trace is { Length: > 0 } ? Convert.FromBase64String(body.Trace) : session.Streamed ? await StreamedTraceAsync(stream, id, http.RequestAborted) : null; }
+            try { trace = body.Trace is { Length: > 0 } ? Convert.FromBase64String(body.Trace) : streamed.Count > 0 ? FlightTraceJson.ToBytes(streamed) : null; }
             catch (FormatException) { return Server.Problem(400, ErrorCodes.Invalid, "The trace isn't base64."); }
 
             var finished = await sessions.FinishAsync(id, ResultOf(body.Report, session.AircraftId), null, trace, http.RequestAborted);
+            // A streamed flight's recording is its stream (the app's own upload is refused): kept when the review wants one.
+            if (finished?.Session is { Streamed: true, RecordingWanted: true } && streamed.Count > 0)
+                await sessions.SaveStreamRecordingAsync(id, SampleBatches.Encode(streamed), http.RequestAborted);
             await TrackerHub.EndedAsync(air, id);
             return finished is null ? NoSuchFlight() : Results.Json(Response(finished.Session, finished.Problems));
         }));
@@ -70,7 +74,9 @@ internal static class Flights
         {
             using var read = new MemoryStream();
             await http.Request.Body.CopyToAsync(read, http.RequestAborted);
-            return await sessions.SaveRecordingAsync(id, read.ToArray(), http.RequestAborted) ? Results.NoContent() : NoSuchFlight();
+            // Not kept (a streamed flight's, or one that wants none) is still an answer for a flight that exists.
+            return await sessions.SaveRecordingAsync(id, read.ToArray(), http.RequestAborted) || await sessions.GetAsync(id, http.RequestAborted) is not null
+                ? Results.NoContent() : NoSuchFlight();
         }));
     }
 
@@ -83,13 +89,13 @@ internal static class Flights
         return (await sp.GetRequiredService<FlightSessionService>().CurrentAsync(ct))?.Id;
     }
 
-    /// <summary>A streamed flight's samples, as the trace its finish is checked against.</summary>
-    private static async Task<byte[]?> StreamedTraceAsync(FlightStreamStore stream, Guid id, CancellationToken ct)
+    /// <summary>A streamed flight's samples: the trace its finish is checked against, and its recording.</summary>
+    private static async Task<List<SimSample>> StreamedSamplesAsync(FlightStreamStore stream, Guid id, CancellationToken ct)
     {
         List<SimSample> samples = [];
         await foreach (var chunk in stream.ReadAsync(id, ct))
             if (chunk.SampleCount > 0) samples.AddRange(SampleBatches.Decode(chunk.Data, UploadLimits.None));
-        return samples.Count > 0 ? FlightTraceJson.ToBytes(samples) : null;
+        return samples;
     }
 
     /// <summary>The tracker's result as its report carries it (the reverse of 001's FlightReports.Of).</summary>

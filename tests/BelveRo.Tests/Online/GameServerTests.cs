@@ -65,6 +65,15 @@ public sealed class GameServerHost : WebApplicationFactory<Program>
         return phenom;
     }
 
+    /// <summary>A Phenom's flight from KVNY to KBUR, as the sim gives it, starting now.</summary>
+    public async Task<List<SimSample>> FlownAsync()
+    {
+        await using var world = await Services.GetRequiredService<IDbContextFactory<WorldDbContext>>().CreateDbContextAsync();
+        var (from, to) = (await world.Airports.SingleAsync(a => a.Icao == "KVNY"), await world.Airports.SingleAsync(a => a.Icao == "KBUR"));
+        return SyntheticFlight.Generate(new SyntheticFlightPlan([(from.Latitude, from.Longitude), (to.Latitude, to.Longitude)],
+            from.ElevationFt, to.ElevationFt, 6000, 250, 2000, 7000, 1000, "Phenom 300", "E55P"), DateTime.UtcNow).ToList();
+    }
+
     /// <summary>A hub connection over the in-process server.</summary>
     public void Hub(HttpConnectionOptions o)
     {
@@ -128,11 +137,7 @@ public sealed class GameServerTests(GameServerHost server) : IClassFixture<GameS
         var trips = new RemoteServices { Api = api }.Create<ITripService>();
         Assert.Empty((await trips.CreateFerryAsync("KBUR")).Blockers);
         await trips.DispatchAsync(new OfpSummary(DateTime.UtcNow, "KVNY", "KBUR", null, "E55P", phenom.Registration, 2000, 20, "DCT", 0));
-        Airport from, to;
-        await using (var world = await server.Services.GetRequiredService<IDbContextFactory<WorldDbContext>>().CreateDbContextAsync())
-            (from, to) = (await world.Airports.SingleAsync(a => a.Icao == "KVNY"), await world.Airports.SingleAsync(a => a.Icao == "KBUR"));
-        var flown = SyntheticFlight.Generate(new SyntheticFlightPlan([(from.Latitude, from.Longitude), (to.Latitude, to.Longitude)],
-            from.ElevationFt, to.ElevationFt, 6000, 250, 2000, 7000, 1000, "Phenom 300", "E55P"), DateTime.UtcNow).ToList();
+        var flown = await server.FlownAsync();
         await using var tracker = TrackerConnection.Create(server.Server.BaseAddress, async () => await tokens.AccessTokenAsync(), configure: server.Hub);
         await tracker.StartAsync();
         await using var flight = new FlightSessionClient(api, tracker, new FlightCheckOptions()) { Stream = true };
@@ -154,6 +159,25 @@ public sealed class GameServerTests(GameServerHost server) : IClassFixture<GameS
         Assert.Equal((session.Id, true, "Settled", true), (finished.Id, session.Streamed, finished.Status, finished.StreamedUntilUtc is not null));
         await using var saved = await server.SaveAsync();
         Assert.Equal(LegStatus.Flown, (await saved.TripLegs.SingleAsync(l => l.Id == session.LegId)).Status);
+    }
+
+    [Fact]
+    public async Task AStreamedFlightTheServerDoubtsKeepsItsStreamAsItsRecording()
+    {
+        var (tokens, api, company) = await server.CompanyAsync();
+        var phenom = await server.FlyingAsync(company);
+        var session = await api.StartFlightAsync(new StartFlightRequest(phenom.Id, nameof(FlightPurpose.Company), "doubted", Stream: true));
+        await using var tracker = TrackerConnection.Create(server.Server.BaseAddress, async () => await tokens.AccessTokenAsync(), configure: server.Hub);
+        await tracker.StartAsync();
+        await tracker.SamplesAsync(session.Id, new SampleBatch(SampleBatches.Encode((await server.FlownAsync()).Where(s => s.GroundSpeedKt >= 5).Take(50))));
+
+        // Its report says it never left the stand, which its stream belies.
+        var report = FlightReports.Of(new FlightTracker(server.Services.GetRequiredService<TrackingOptions>(), server.Services.GetRequiredService<EconomyOptions>().Validation).Result);
+        var finished = await api.FinishFlightAsync(session.Id, new FinishFlightRequest(report, ""));
+
+        Assert.True(finished.RecordingWanted);
+        await using var saved = await server.SaveAsync();
+        Assert.True(await saved.FlightRecordings.AnyAsync(r => r.SessionId == session.Id));
     }
 
     [Fact]
