@@ -100,6 +100,9 @@ public sealed class FlyingLoopTests
         await using var _ = game;
         var trips = game.Get<ITripService>();
         var job = await BoardJobAsync(game);
+        // A job with no client record yet, as a market without client data posts: booking makes one.
+        await using (var save = await game.SaveAsync())
+            await save.Trips.Where(t => t.Id == job.Id).ExecuteUpdateAsync(u => u.SetProperty(t => t.ClientId, (Guid?)null));
 
         Assert.Empty((await trips.BookAsync(job.Id)).Blockers);
         _clock.Now = job.DepartureWindowStartUtc.AddHours(-10);
@@ -145,6 +148,7 @@ public sealed class FlyingLoopTests
             await save.SaveChangesAsync();
         }
 
+        Assert.Empty((await game.Get<ICrewFlightService>().ChoicesAsync(job.Id, jet.Id)).Problems);
         var handed = await game.Get<ICrewFlightService>().HandOverAsync(job.Id, jet.Id, captain.Id);
         Assert.True(handed.Ok, string.Join(" ", handed.Problems));
         _clock.Now = job.DepartureWindowStartUtc.AddDays(2);
