@@ -253,7 +253,7 @@ public sealed class CompanyDue(IDbContextFactory<SaveDbContext> saveFactory, IDb
             .Where(s => s.Status == SubcharterStatus.Confirmed || s.Status == SubcharterStatus.Flying || s.Status == SubcharterStatus.Positioning).Select(s => s.CompanyId));
         // In progress with no captain assigned and a window start already passed.
         yield return new(CompanyStep.Bookings, "a trip in hand past its window's start: a no-show, a client stranded",
-            (db, now) => db.Trips.Where(t => t.Status == TripStatus.Booked && t.CompanyId != null
+            (db, now) => db.Trips.Where(t => t.Status == TripStatus.Accepted && t.CompanyId != null
                 && t.CaptainId == null && t.DepartureWindowStartUtc <= now).Select(t => t.CompanyId!.Value));
         if (jetCards is { Enabled: true })
         {
@@ -282,13 +282,13 @@ public sealed class CompanyDue(IDbContextFactory<SaveDbContext> saveFactory, IDb
         {
             // Every in-progress trip with a captain matches on every tick.
             yield return new(CompanyStep.Happenings, "a crew's trip in hand, before its next leg",
-                (db, now) => db.Trips.Where(t => t.Status == TripStatus.Booked && t.CompanyId != null && t.CaptainId != null).Select(t => t.CompanyId!.Value));
+                (db, now) => db.Trips.Where(t => t.Status == TripStatus.Accepted && t.CompanyId != null && t.CaptainId != null).Select(t => t.CompanyId!.Value));
             // Needs both the weather choice and disruptions enabled. For each in-progress trip,
             // the subquery looks for an open disruption at either end of any leg that has not yet
             // blocked out.
             if (happenings.WeatherChoice is { Enabled: true } && disruptions is { Enabled: true })
                 yield return new(CompanyStep.Happenings, "a trip in hand whose next legs touch a closed field",
-                    (db, now) => db.Trips.Where(t => t.Status == TripStatus.Booked && t.CompanyId != null
+                    (db, now) => db.Trips.Where(t => t.Status == TripStatus.Accepted && t.CompanyId != null
                         && db.AirportDisruptions.Any(d => d.EndedUtc == null
                             && t.Legs.Any(l => l.BlockOutUtc == null && (d.AirportIcao == l.FromIcao || d.AirportIcao == l.ToIcao))))
                         .Select(t => t.CompanyId!.Value));

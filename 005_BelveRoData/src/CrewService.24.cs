@@ -30,7 +30,7 @@ public sealed partial class CrewService : ICrewService
 
         // Anyone running a trip — as captain or as copilot — has to leave that
         // contract before they can be paid off.
-        if (await db.Trips.AnyAsync(t => t.Status == TripStatus.Booked
+        if (await db.Trips.AnyAsync(t => t.Status == TripStatus.Accepted
                                          && (t.CopilotId == who.Id || t.CaptainId == who.Id), ct)
             || (await TripService.WithPlayerAsync(db, ct)).Contains(who.Id))
             return new[] { $"{who.Name} is on a trip." };

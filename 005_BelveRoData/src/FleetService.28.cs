@@ -34,9 +34,9 @@ public sealed partial class FleetService : IFleetService
         if (aircraft.DeliveryDueUtc is not null)
             return aircraft.Registration + " hasn't been delivered yet.";
         if (RentedOutProblem(aircraft) is { } lent) return lent;
-        // A booked, non-freelance trip without a captain counts as the trip in hand, and any such
+        // An accepted, non-freelance trip without a captain counts as the trip in hand, and any such
         // trip blocks the switch, whatever aircraft it uses.
-        if (await db.Trips.AnyAsync(t => t.Status == TripStatus.Booked && !t.IsFreelance
+        if (await db.Trips.AnyAsync(t => t.Status == TripStatus.Accepted && !t.IsFreelance
                 && t.CaptainId == null, ct))
             return "Finish your trip in hand first. Or send it back to bookings, or cancel it (Trip page).";
         // Legs that are Done or Failed no longer tie up an aircraft.

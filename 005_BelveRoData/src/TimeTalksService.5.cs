@@ -94,7 +94,7 @@ public sealed partial class TimeTalksService : ITimeTalksService
             // calculations read.
             List<Trip> others = await db.Trips.IgnoreQueryFilters(["Company"]).AsNoTracking()
                 .Where(t => t.ClientId == client.Id && t.Id != trip.Id
-                    && (t.Status == TripStatus.Booked || t.Status == TripStatus.Completed)
+                    && (t.Status == TripStatus.Booked || t.Status == TripStatus.Accepted || t.Status == TripStatus.Completed)
                     && (t.ReturnOfTripId == null || t.ReturnOfTripId != trip.Id)
                     && (t.ContractId == null || t.AgendaEntryId != null))
                 .Select(t => new Trip { Id = t.Id, Status = t.Status, ClientId = t.ClientId, OriginIcao = t.OriginIcao,

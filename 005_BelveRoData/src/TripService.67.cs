@@ -29,7 +29,7 @@ public sealed partial class TripService : ITripService
                 // The trip must be in hand, have no captain, not be freelance, and contain the
                 // requested leg.
                 var trip = await db.Trips.Include(t => t.Legs).FirstOrDefaultAsync(
-                    t => t.Status == TripStatus.Booked
+                    t => t.Status == TripStatus.Accepted
                          && t.CaptainId == null
                          && !t.IsFreelance
                          && t.Legs.Any(l => l.Id == legId), ct);
