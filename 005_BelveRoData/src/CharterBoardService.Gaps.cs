@@ -321,6 +321,10 @@ public sealed partial class CharterBoardService : ICharterBoardService
             Namer = names is { On: true } ? o => names.OperatorName(o.RegionId, o.HomeIcao, o.Id, [o.HomeIcao])! : null!,
         };
         HashSet<string>? marks = null;
+        // The same for every region: the fleet types operators are founded with, and the world
+        // the regions' clients are drawn from.
+        List<AircraftType> fleetTypes = [.. types.Values];
+        var clientWorld = data is null ? null : ClientWorldOf(geo, data, data.Archetypes);
         var targets = 0;
         foreach (var region in regions)
         {
@@ -333,7 +337,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             var hours = Math.Max(0, (now - market.AdvancedUtc).TotalHours);
             market.AdvancedUtc = now;
             market.UnservedJobs += lapsed.Count(t => t.RegionId == region.Id && !t.IsFreelance);
-            var ops = opsByRegion is null ? [] : await EnsureOperatorsAsync(save, region, geo, opsByRegion, factory, [.. types.Values],
+            var ops = opsByRegion is null ? [] : await EnsureOperatorsAsync(save, region, geo, opsByRegion, factory, fleetTypes,
                 async () => marks ??= [.. await save.Aircraft.IgnoreQueryFilters(["Company"]).Select(a => a.Registration)
                     .Concat(save.OperatorAircraft.Select(a => a.Registration)).ToListAsync(ct)], null);
             var took = await OperatorsTakeAsync(save, region.Id, market, ops, types, hours, random, now, ct);
@@ -345,7 +349,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             if (short_ <= 0 && gigs <= 0)
                 continue;
             seeded++;
-            var clients = data is null ? null : new ClientSource(ClientWorldOf(geo, data, data.Archetypes), region.Id,
+            var clients = clientWorld is null ? null : new ClientSource(clientWorld, region.Id,
                 await save.Clients.Where(c => c.RegionId == region.Id && c.RetiredUtc == null).ToListAsync(ct), busy, random);
             // The region's due client dates take their share of the shortfall first.
             var dated = short_ <= 0 ? [] : await StampAgendaAsync(region, regions, institutions, now, save, geo, generator, origins, busy,
