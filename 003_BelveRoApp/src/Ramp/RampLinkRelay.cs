@@ -111,11 +111,7 @@ internal sealed class RampLinkRelay
                     case "park": _ = ParkAsync(line, back.Writer, stop.Token); break;
                     // stands, traffic, user, where and tod share one handler, which picks its
                     // query again by T.
-                    case "stands": _ = GroundAsync(line, back.Writer, stop.Token); break;
-                    case "traffic": _ = GroundAsync(line, back.Writer, stop.Token); break;
-                    case "user": _ = GroundAsync(line, back.Writer, stop.Token); break;
-                    case "where": _ = GroundAsync(line, back.Writer, stop.Token); break;
-                    case "tod": _ = GroundAsync(line, back.Writer, stop.Token); break;
+                    case "stands" or "traffic" or "user" or "where" or "tod": _ = GroundAsync(line, back.Writer, stop.Token); break;
                     // remove and clear are not answered: the app sends them and waits for nothing.
                     case "remove": Remove(line.Obj); break;
                     case "clear": Clear(); break;
