@@ -8,32 +8,24 @@ using BelveRo.Core.Domain;
 using BelveRo.Core.Trips;
 using BelveRo.Data;
 using Microsoft.EntityFrameworkCore;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 
 namespace BelveRo.Tests.Data;
 
 public sealed class BoardAndTripTests : IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("belvero-board-").FullName;
-    private IHost _host = null!;
-    private IServiceProvider Services => _host.Services;
+    private TestGame _game = null!;
+    private IServiceProvider Services => _game.Services;
     private ICharterBoardService Board => Services.GetRequiredService<ICharterBoardService>();
     private ITripService Trips => Services.GetRequiredService<ITripService>();
 
     public async Task InitializeAsync()
     {
-        var paths = new GamePaths { DataDirectory = _dir };
-        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { DisableDefaults = true });
-        builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "economy.json")).AddInMemoryCollection(TestGame.OnThisMachine);
-        builder.Services.AddLannetroGame(builder.Configuration, paths);
-        _host = builder.Build();
-        await _host.StartAsync();
-        var company = await Services.GetRequiredService<NewGameService>().CreateCareerAsync("Pacific Charter", "KVNY", paths.AircraftCsvPath);
+        _game = await TestGame.StartAsync();
+        var company = _game.Company;
 
         // The career's pilot has bought a Phenom at home and earned its rating.
-        await using var save = await Services.GetRequiredService<IDbContextFactory<SaveDbContext>>().CreateDbContextAsync();
+        await using var save = await _game.SaveAsync();
         var phenom = await save.AircraftTypes.SingleAsync(t => t.Icao == "E55P");
         save.Aircraft.Add(new Aircraft { CompanyId = company.Id, AircraftTypeId = phenom.Id, Registration = "N300PC", LocationIcao = "KVNY", YearBuilt = 2024 });
         foreach (var code in new[] { "EMB-505", "ME" })
@@ -41,13 +33,7 @@ public sealed class BoardAndTripTests : IAsyncLifetime
         await save.SaveChangesAsync();
     }
 
-    public async Task DisposeAsync()
-    {
-        await _host.StopAsync();
-        _host.Dispose();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(_dir, recursive: true);
-    }
+    public async Task DisposeAsync() => await _game.DisposeAsync();
 
     /// <summary>The world pass of a catch-up, then the board of the career's region.</summary>
     private async Task<Trip> BoardJobAsync()

@@ -6,36 +6,21 @@
  */
 using BelveRo.Core.Finance;
 using BelveRo.Data;
-using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.Hosting;
 
 namespace BelveRo.Tests.Data;
 
 public sealed class ScreenServicesTests : IAsyncLifetime
 {
-    private readonly string _dir = Directory.CreateTempSubdirectory("belvero-screens-").FullName;
-    private IHost _host = null!;
-    private IServiceProvider Services => _host.Services;
+    private TestGame _game = null!;
+    private IServiceProvider Services => _game.Services;
 
     public async Task InitializeAsync()
     {
-        var paths = new GamePaths { DataDirectory = _dir };
-        var builder = Host.CreateApplicationBuilder(new HostApplicationBuilderSettings { DisableDefaults = true });
-        builder.Configuration.AddJsonFile(Path.Combine(AppContext.BaseDirectory, "economy.json")).AddInMemoryCollection(TestGame.OnThisMachine);
-        builder.Services.AddLannetroGame(builder.Configuration, paths);
-        _host = builder.Build();
-        await _host.StartAsync();
-        await Services.GetRequiredService<NewGameService>().CreateCareerAsync("Pacific Charter", "KVNY", paths.AircraftCsvPath);
+        _game = await TestGame.StartAsync();
     }
 
-    public async Task DisposeAsync()
-    {
-        await _host.StopAsync();
-        _host.Dispose();
-        Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-        Directory.Delete(_dir, recursive: true);
-    }
+    public async Task DisposeAsync() => await _game.DisposeAsync();
 
     [Fact]
     public void EverySeamServiceResolves()
