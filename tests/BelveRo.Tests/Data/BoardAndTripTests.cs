@@ -7,7 +7,6 @@
 using BelveRo.Core.Domain;
 using BelveRo.Core.Trips;
 using BelveRo.Data;
-using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace BelveRo.Tests.Data;
@@ -22,15 +21,7 @@ public sealed class BoardAndTripTests : IAsyncLifetime
     public async Task InitializeAsync()
     {
         _game = await TestGame.StartAsync();
-        var company = _game.Company;
-
-        // The career's pilot has bought a Phenom at home and earned its rating.
-        await using var save = await _game.SaveAsync();
-        var phenom = await save.AircraftTypes.SingleAsync(t => t.Icao == "E55P");
-        save.Aircraft.Add(new Aircraft { CompanyId = company.Id, AircraftTypeId = phenom.Id, Registration = "N300PC", LocationIcao = "KVNY", YearBuilt = 2024 });
-        foreach (var code in new[] { "EMB-505", "ME" })
-            save.PilotRatings.Add(new PilotRating { CompanyId = company.Id, Code = code, EarnedUtc = DateTime.UtcNow });
-        await save.SaveChangesAsync();
+        await _game.RatedPhenomAsync(DateTime.UtcNow);
     }
 
     public async Task DisposeAsync() => await _game.DisposeAsync();

@@ -19,15 +19,7 @@ public sealed class FlightSessionTests
     /// <summary>A Phenom at KVNY with its pilot rated, a ferry to KBUR dispatched, and a session opened on it half an hour ago, tracked off the stand 25 minutes ago.</summary>
     private static async Task<(FlightSessionService Sessions, FlightSession Session)> OffTheStandAsync(TestGame game)
     {
-        var jet = new Aircraft { CompanyId = game.Company.Id, Registration = "N300PC", LocationIcao = "KVNY", YearBuilt = 2024 };
-        await using (var save = await game.SaveAsync())
-        {
-            jet.AircraftTypeId = (await save.AircraftTypes.SingleAsync(t => t.Icao == "E55P")).Id;
-            save.Aircraft.Add(jet);
-            foreach (var code in new[] { "EMB-505", "ME" })
-                save.PilotRatings.Add(new PilotRating { CompanyId = game.Company.Id, Code = code, EarnedUtc = Now });
-            await save.SaveChangesAsync();
-        }
+        var jet = await game.RatedPhenomAsync(Now);
         var trips = game.Get<ITripService>();
         Assert.Empty((await trips.CreateFerryAsync("KBUR")).Blockers);
         await trips.DispatchAsync(new OfpSummary(Now, "KVNY", "KBUR", null, "E55P", "N300PC", 2000, 20, "DCT", 0));

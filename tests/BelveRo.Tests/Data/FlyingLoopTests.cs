@@ -32,15 +32,7 @@ public sealed class FlyingLoopTests
     internal async Task<(TestGame Game, Aircraft Jet)> StartAsync(IDictionary<string, string?>? options = null)
     {
         var game = await TestGame.StartAsync(options, time: _clock);
-        await using var save = await game.SaveAsync();
-        var phenom = await save.AircraftTypes.SingleAsync(t => t.Icao == "E55P");
-        var jet = new Aircraft { CompanyId = game.Company.Id, AircraftTypeId = phenom.Id, Registration = "N300PC", LocationIcao = "KVNY",
-            YearBuilt = 2024, ConditionPercent = 100 };
-        save.Aircraft.Add(jet);
-        foreach (var code in new[] { "EMB-505", "ME" })
-            save.PilotRatings.Add(new PilotRating { CompanyId = game.Company.Id, Code = code, EarnedUtc = _clock.Now });
-        await save.SaveChangesAsync();
-        return (game, jet);
+        return (game, await game.RatedPhenomAsync(_clock.Now, conditionPercent: 100));
     }
 
     /// <summary>Flies the jet from one airport to another as the server files a tracked flight.</summary>

@@ -51,6 +51,20 @@ public sealed class TestGame : IAsyncDisposable
 
     public Task<SaveDbContext> SaveAsync() => Get<IDbContextFactory<SaveDbContext>>().CreateDbContextAsync();
 
+    /// <summary>The career's pilot has bought a Phenom, N300PC, at KVNY and earned its rating.</summary>
+    public async Task<Aircraft> RatedPhenomAsync(DateTime earnedUtc, double conditionPercent = 0)
+    {
+        await using var save = await SaveAsync();
+        var phenom = await save.AircraftTypes.SingleAsync(t => t.Icao == "E55P");
+        var jet = new Aircraft { CompanyId = Company.Id, AircraftTypeId = phenom.Id, Registration = "N300PC", LocationIcao = "KVNY",
+            YearBuilt = 2024, ConditionPercent = conditionPercent };
+        save.Aircraft.Add(jet);
+        foreach (var code in new[] { "EMB-505", "ME" })
+            save.PilotRatings.Add(new PilotRating { CompanyId = Company.Id, Code = code, EarnedUtc = earnedUtc });
+        await save.SaveChangesAsync();
+        return jet;
+    }
+
     public async ValueTask DisposeAsync()
     {
         await _host.StopAsync();
