@@ -77,10 +77,8 @@ app.MapGet("api/v1/settings", (IServiceProvider sp) => Results.Json(ClientSettin
     .RequireAuthorization();
 
 // ── Companies ────────────────────────────────────────────────────────────────
-app.MapGet("api/v1/companies/mine", async (HttpContext http, Accounts accounts, IServiceProvider sp) =>
-    await accounts.CompanyOfAsync(http.User.Account(), http.RequestAborted) is { } company
-        ? Results.Json(await Server.CompanyAsync(sp, company.Id, http.RequestAborted))
-        : Server.Problem(404, ErrorCodes.NoCompany, "This account has no company yet."))
+app.MapGet("api/v1/companies/mine", (HttpContext http, IServiceProvider sp) =>
+    Server.ForCompanyAsync(http, async id => Results.Json(await Server.CompanyAsync(sp, id, http.RequestAborted))))
     .RequireAuthorization();
 
 app.MapPost("api/v1/companies", async (CreateCompanyRequest body, HttpContext http, Accounts accounts, NewGameService newGame,
