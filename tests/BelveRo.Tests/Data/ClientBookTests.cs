@@ -39,13 +39,7 @@ public sealed class ClientBookTests
             db.ClientRelations.Add(new ClientRelation { ClientId = job.ClientId!.Value, CompanyId = game.Company.Id, Loyalty = 90, TripsFlown = 5 });
             await db.SaveChangesAsync();
         }
-        var trips = game.Get<ITripService>();
-        Assert.Empty((await trips.BookAsync(job.Id)).Blockers);
-        fly._clock.Now = job.DepartureWindowStartUtc.AddHours(-10);
-        var confirmed = await trips.SendConfirmationAsync(job.Id);
-        Assert.True(confirmed.Ok, confirmed.Message);
-        fly._clock.Now = job.DepartureWindowStartUtc.AddHours(-1);
-        Assert.Empty((await trips.AcceptAsync(job.Id)).Blockers);
+        await fly.TakeInHandAsync(game, job);
         await fly.FlyTripAsync(game, jet.Id);
 
         var card = (await game.Get<IClientService>().CardAsync(job.ClientId!.Value))!;

@@ -71,6 +71,18 @@ public sealed class FlyingLoopTests
         }
     }
 
+    /// <summary>Books the job, sends its confirmation ten hours before its window and takes it in hand an hour before.</summary>
+    internal async Task TakeInHandAsync(TestGame game, Trip job)
+    {
+        var trips = game.Get<ITripService>();
+        Assert.Empty((await trips.BookAsync(job.Id)).Blockers);
+        _clock.Now = job.DepartureWindowStartUtc.AddHours(-10);
+        var confirmed = await trips.SendConfirmationAsync(job.Id);
+        Assert.True(confirmed.Ok, confirmed.Message);
+        _clock.Now = job.DepartureWindowStartUtc.AddHours(-1);
+        Assert.Empty((await trips.AcceptAsync(job.Id)).Blockers);
+    }
+
     internal async Task<Trip> BoardJobAsync(TestGame game)
     {
         await game.Get<ICatchUpService>().RunAsync();
@@ -90,19 +102,12 @@ public sealed class FlyingLoopTests
     {
         var (game, jet) = await StartAsync();
         await using var _ = game;
-        var trips = game.Get<ITripService>();
         var job = await BoardJobAsync(game);
         // A job with no client record yet, as a market without client data posts: booking makes one.
         await using (var save = await game.SaveAsync())
             await save.Trips.Where(t => t.Id == job.Id).ExecuteUpdateAsync(u => u.SetProperty(t => t.ClientId, (Guid?)null));
 
-        Assert.Empty((await trips.BookAsync(job.Id)).Blockers);
-        _clock.Now = job.DepartureWindowStartUtc.AddHours(-10);
-        var confirmed = await trips.SendConfirmationAsync(job.Id);
-        Assert.True(confirmed.Ok, confirmed.Message);
-        _clock.Now = job.DepartureWindowStartUtc.AddHours(-1);
-        var taken = await trips.AcceptAsync(job.Id);
-        Assert.Empty(taken.Blockers);
+        await TakeInHandAsync(game, job);
         var done = await FlyTripAsync(game, jet.Id);
 
         Assert.Equal(TripOutcome.Delivered, done.Settlement.Outcome);
