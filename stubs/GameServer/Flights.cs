@@ -132,11 +132,12 @@ public sealed class PlayerFlights(IHubContext<TrackerHub> hub, TimeProvider time
 
     private DateTime Now => time.GetUtcNow().UtcDateTime;
 
-    public IReadOnlyList<(Guid CompanyId, PlayerFlight? Flight)> InTheAir()
-        => [.. _flights.Values.Where(f => Now - f.AtUtc < Quiet).Select(f => (f.CompanyId, (PlayerFlight?)f.Flight))];
+    /// <summary>The flights heard from within the quiet time.</summary>
+    private IEnumerable<Heard> Aloft => _flights.Values.Where(f => Now - f.AtUtc < Quiet);
 
-    public LiveFlightsSnapshot Snapshot()
-        => new(Interlocked.Read(ref _sequence), [.. _flights.Values.Where(f => Now - f.AtUtc < Quiet).Select(Live)], Now);
+    public IReadOnlyList<(Guid CompanyId, PlayerFlight? Flight)> InTheAir() => [.. Aloft.Select(f => (f.CompanyId, (PlayerFlight?)f.Flight))];
+
+    public LiveFlightsSnapshot Snapshot() => new(Interlocked.Read(ref _sequence), [.. Aloft.Select(Live)], Now);
 
     private static LiveFlight Live(Heard f) => new(f.Flight.Id, f.Flight.Company, f.Flight.FromIcao, f.Flight.ToIcao, f.Flight.Lat, f.Flight.Lon,
         f.Flight.AltitudeFt, f.Flight.GroundSpeedKt, f.Flight.HeadingDeg, f.Flight.Phase, f.Flight.Suspended, f.AtUtc, f.Flight.CompanyCode);
