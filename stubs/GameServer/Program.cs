@@ -249,8 +249,9 @@ namespace BelveRo.GameServer
         {
             if (http.Request.Headers[BelveRo.Online.CharterApi.IdempotencyHeader].ToString() is not { Length: > 0 } key)
                 return await work();
+            var slot = http.User.Account() + ":" + key;
             var mine = new TaskCompletionSource<IResult>(TaskCreationOptions.RunContinuationsAsynchronously);
-            var held = Answers.GetOrAdd(http.User.Account() + ":" + key, mine.Task);
+            var held = Answers.GetOrAdd(slot, mine.Task);
             if (held != mine.Task)
                 return held.IsCompleted ? await held : Problem(409, ErrorCodes.ActionInProgress, "This call is still running.");
             try
@@ -261,7 +262,7 @@ namespace BelveRo.GameServer
             }
             catch (Exception e)
             {
-                Answers.TryRemove(http.User.Account() + ":" + key, out _);
+                Answers.TryRemove(slot, out _);
                 mine.SetException(e);
                 throw;
             }
