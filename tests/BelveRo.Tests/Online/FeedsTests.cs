@@ -39,7 +39,6 @@ public sealed class FeedsTests(FeedsServer server) : IClassFixture<FeedsServer>
         {
             ["Weather:MetarUrl"] = server.Url + "/weather/metar",
             ["Weather:TafUrl"] = server.Url + "/weather/taf",
-            ["Weather:MetarCacheUrl"] = "",
         }, career: false);
 
         var weather = (await game.Get<ITripDossierService>().WeatherAsync(["KVNY", "klgb"]))!;
