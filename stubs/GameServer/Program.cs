@@ -77,10 +77,8 @@ app.MapGet("api/v1/settings", (IServiceProvider sp) => Results.Json(ClientSettin
     .RequireAuthorization();
 
 // ── Companies ────────────────────────────────────────────────────────────────
-app.MapGet("api/v1/companies/mine", async (HttpContext http, Accounts accounts, IServiceProvider sp) =>
-    await accounts.CompanyOfAsync(http.User.Account(), http.RequestAborted) is { } company
-        ? Results.Json(await Server.CompanyAsync(sp, company.Id, http.RequestAborted))
-        : Server.Problem(404, ErrorCodes.NoCompany, "This account has no company yet."))
+app.MapGet("api/v1/companies/mine", (HttpContext http, IServiceProvider sp) =>
+    Server.ForCompanyAsync(http, async id => Results.Json(await Server.CompanyAsync(sp, id, http.RequestAborted))))
     .RequireAuthorization();
 
 app.MapPost("api/v1/companies", async (CreateCompanyRequest body, HttpContext http, Accounts accounts, NewGameService newGame,
@@ -251,8 +249,9 @@ namespace BelveRo.GameServer
         {
             if (http.Request.Headers[BelveRo.Online.CharterApi.IdempotencyHeader].ToString() is not { Length: > 0 } key)
                 return await work();
+            var slot = http.User.Account() + ":" + key;
             var mine = new TaskCompletionSource<IResult>(TaskCreationOptions.RunContinuationsAsynchronously);
-            var held = Answers.GetOrAdd(http.User.Account() + ":" + key, mine.Task);
+            var held = Answers.GetOrAdd(slot, mine.Task);
             if (held != mine.Task)
                 return held.IsCompleted ? await held : Problem(409, ErrorCodes.ActionInProgress, "This call is still running.");
             try
@@ -263,7 +262,7 @@ namespace BelveRo.GameServer
             }
             catch (Exception e)
             {
-                Answers.TryRemove(http.User.Account() + ":" + key, out _);
+                Answers.TryRemove(slot, out _);
                 mine.SetException(e);
                 throw;
             }
