@@ -328,8 +328,9 @@ namespace BelveRo.App
             {
                 // The foreach variable is fresh on each pass, so every factory lambda captures its
                 // own contract; the tuple's second type isn't used here. Each client is created on
-                // first request, then reused.
-                builder.Services.AddSingleton(contract, sp => sp.GetRequiredService<RemoteServices>().Create(contract));
+                // first request, then reused. Naming local binds the call to Create(Type, object), not
+                // to Create<T> with T = Type.
+                builder.Services.AddSingleton(contract, sp => sp.GetRequiredService<RemoteServices>().Create(contract, local: null));
             }
 
             // The client's settings sections, each registered on the type it stands under
