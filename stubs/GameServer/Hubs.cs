@@ -8,6 +8,7 @@
  */
 using System.Collections.Concurrent;
 using BelveRo.Contracts;
+using BelveRo.Core.News;
 using BelveRo.Data;
 using BelveRo.Online;
 using Microsoft.AspNetCore.Authorization;
@@ -28,9 +29,12 @@ public sealed class CompanyHub(Accounts accounts) : Hub
     }
 }
 
-/// <summary>Drains CompanyNewsLog (its one reader) to the company hub's groups.</summary>
-public sealed class NewsRelay(CompanyNewsLog news, IHubContext<CompanyHub> hub) : BackgroundService
+/// <summary>Drains CompanyNewsLog (its one reader) to the company hub's groups, keeping each line as its company's
+/// news of kind company.line, which the desktop reads back for what it missed.</summary>
+public sealed class NewsRelay(CompanyNewsLog news, IHubContext<CompanyHub> hub, Newswire newswire, ILogger<NewsRelay> log) : BackgroundService
 {
+    public const string LineKind = "company.line";
+
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
         try
@@ -38,6 +42,15 @@ public sealed class NewsRelay(CompanyNewsLog news, IHubContext<CompanyHub> hub) 
             await foreach (var item in news.Reader.ReadAllAsync(stoppingToken))
             {
                 news.RaiseTold(item);
+                try
+                {
+                    await newswire.PostAsync(NewsPost.Company(item.CompanyId, LineKind, item.Line,
+                        $"{item.AtUtc.Ticks}:{Accounts.Hash(item.Line)}") with { AtUtc = item.AtUtc }, stoppingToken);
+                }
+                catch (Exception ex) when (ex is not OperationCanceledException)
+                {
+                    log.LogError(ex, "Company {Company}'s line wasn't kept", item.CompanyId);
+                }
                 await hub.Clients.Group(CompanyHub.Group(item.CompanyId))
                     .SendAsync(CompanyHubContract.News, new CompanyNewsMessage(item.Line, item.AtUtc), stoppingToken);
             }
@@ -48,8 +61,10 @@ public sealed class NewsRelay(CompanyNewsLog news, IHubContext<CompanyHub> hub) 
     }
 }
 
-/// <summary>Every company's own catch-up, under its scope, every GameServer:CompanyCatchUpSeconds.</summary>
-public sealed class CompanyCatchUp(IServiceProvider services, IConfiguration config, TimeProvider time, ILogger<CompanyCatchUp> log) : BackgroundService
+/// <summary>Every company's own catch-up, under its scope, every GameServer:CompanyCatchUpSeconds; its lines go to
+/// CompanyNewsLog like the game's other company lines.</summary>
+public sealed class CompanyCatchUp(IServiceProvider services, IConfiguration config, TimeProvider time, CompanyNewsLog news,
+    ILogger<CompanyCatchUp> log) : BackgroundService
 {
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
@@ -57,27 +72,33 @@ public sealed class CompanyCatchUp(IServiceProvider services, IConfiguration con
         try
         {
             while (await timer.WaitForNextTickAsync(stoppingToken))
-            {
-                List<Guid> companies;
-                await using (var db = await services.GetRequiredService<IDbContextFactory<SaveDbContext>>().CreateDbContextAsync(stoppingToken))
-                    companies = await db.Companies.Where(c => c.DeletedUtc == null).Select(c => c.Id).ToListAsync(stoppingToken);
-                foreach (var id in companies)
-                {
-                    using var scope = CompanyScope.For(id);
-                    try
-                    {
-                        if ((await services.GetRequiredService<CatchUpService>().RunCompanyAsync(stoppingToken)).Problem is { } problem)
-                            log.LogWarning("Company {Company}'s catch-up: {Problem}", id, problem);
-                    }
-                    catch (Exception ex) when (ex is not OperationCanceledException)
-                    {
-                        log.LogError(ex, "Company {Company}'s catch-up failed", id);
-                    }
-                }
-            }
+                await RunAsync(stoppingToken);
         }
         catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
         {
+        }
+    }
+
+    /// <summary>One pass over every live company.</summary>
+    public async Task RunAsync(CancellationToken ct)
+    {
+        List<Guid> companies;
+        await using (var db = await services.GetRequiredService<IDbContextFactory<SaveDbContext>>().CreateDbContextAsync(ct))
+            companies = await db.Companies.Where(c => c.DeletedUtc == null).Select(c => c.Id).ToListAsync(ct);
+        foreach (var id in companies)
+        {
+            using var scope = CompanyScope.For(id);
+            try
+            {
+                var result = await services.GetRequiredService<CatchUpService>().RunCompanyAsync(ct);
+                news.Add(id, result.News, time.GetUtcNow().UtcDateTime);
+                if (result.Problem is { } problem)
+                    log.LogWarning("Company {Company}'s catch-up: {Problem}", id, problem);
+            }
+            catch (Exception ex) when (ex is not OperationCanceledException)
+            {
+                log.LogError(ex, "Company {Company}'s catch-up failed", id);
+            }
         }
     }
 }
