@@ -40,4 +40,15 @@ public sealed class CompanyLinesTests(GameServerHost server) : IClassFixture<Gam
         Assert.Equal(read.ClientContacts.Single(c => c.CompanyId == company.Id).Reply, Assert.IsType<NewsLine>(kept).Headline);
     }
 
+    [Fact]
+    public async Task AnAirlineCodeAnotherCompanyHoldsIsRefusedOnTheSettingsCall()
+    {
+        var (_, held, _) = await server.CompanyAsync();
+        var (_, api, _) = await server.CompanyAsync();
+        Assert.Null(await new RemoteServices { Api = held }.Create<ICompanyService>().SetAirlineCodeAsync("QXA"));
+
+        var refused = await new RemoteServices { Api = api }.Create<ICompanyService>().SetAirlineCodeAsync("qxa");
+
+        Assert.Equal("That airline code is taken.", refused);
+    }
 }
