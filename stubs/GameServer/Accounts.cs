@@ -113,8 +113,7 @@ public sealed class Accounts(GamePaths paths, IDbContextFactory<SaveDbContext> s
         Dictionary<string, string[]> problems = [];
         if (email is not { Length: > 3 } || !email.Contains('@'))
             problems["InvalidEmail"] = [$"Email '{email}' is invalid."];
-        if (password is not { Length: >= 6 })
-            problems["PasswordTooShort"] = ["Passwords must be at least 6 characters."];
+        PasswordProblem(password, problems);
         lock (_gate)
         {
             if (problems.Count == 0 && Find(email!) is not null)
@@ -125,6 +124,12 @@ public sealed class Accounts(GamePaths paths, IDbContextFactory<SaveDbContext> s
         }
         log.LogInformation("Account {Email} made; it needs no confirmation here", email);
         return problems;
+    }
+
+    private static void PasswordProblem(string? password, Dictionary<string, string[]> problems)
+    {
+        if (password is not { Length: >= 6 })
+            problems["PasswordTooShort"] = ["Passwords must be at least 6 characters."];
     }
 
     /// <summary>Tokens for a right password; null for a wrong one.</summary>
@@ -175,17 +180,22 @@ public sealed class Accounts(GamePaths paths, IDbContextFactory<SaveDbContext> s
         log.LogWarning("Password reset code for {Email}: {Code}", account.Email, account.ResetCode);
     }
 
-    public bool ResetPassword(string? email, string? code, string? newPassword)
+    /// <summary>What is wrong with a reset, by field: its code, else its new password; empty when the password is set.</summary>
+    public Dictionary<string, string[]> ResetPassword(string? email, string? code, string? newPassword)
     {
-        if (email is null || Find(email) is not { } account || newPassword is not { Length: >= 6 }) return false;
+        Dictionary<string, string[]> problems = [];
+        var account = email is null ? null : Find(email);
         lock (_gate)
         {
-            if (account.ResetCode is null || !string.Equals(account.ResetCode, code, StringComparison.OrdinalIgnoreCase) || account.ResetUntilUtc < Now) return false;
-            account.PasswordHash = HashPassword(newPassword);
+            if (account?.ResetCode is null || !string.Equals(account.ResetCode, code, StringComparison.OrdinalIgnoreCase) || account.ResetUntilUtc < Now)
+                return new() { ["InvalidToken"] = ["Invalid token."] };
+            PasswordProblem(newPassword, problems);
+            if (problems.Count > 0) return problems;
+            account.PasswordHash = HashPassword(newPassword!);
             account.ResetCode = null;
             Save();
         }
-        return true;
+        return problems;
     }
 
     /// <summary>Who a bearer token signs in: the account, and the device when it is a device's token.</summary>

@@ -69,8 +69,7 @@ account.MapPost("forgotPassword", (Credentials body, Accounts accounts) =>
     return Results.Ok();
 });
 account.MapPost("resetPassword", (ResetBody body, Accounts accounts) =>
-    accounts.ResetPassword(body.Email, body.ResetCode, body.NewPassword) ? Results.Ok()
-        : Results.ValidationProblem(new Dictionary<string, string[]> { ["InvalidToken"] = ["Invalid token."] }));
+    accounts.ResetPassword(body.Email, body.ResetCode, body.NewPassword) is { Count: > 0 } problems ? Results.ValidationProblem(problems) : Results.Ok());
 
 // ── Settings ─────────────────────────────────────────────────────────────────
 app.MapGet("api/v1/settings", (IServiceProvider sp) => Results.Json(ClientSettings.Write(t => sp.GetRequiredService(t))))
