@@ -2,8 +2,8 @@
  * Reads and changes the single company row of a save, each call on its own short-lived context
  * from the factory. Look changes are normalised and validated first, then one conditional update
  * both enforces the ten-a-day limit and writes the fields. The ICAO code and telephony callsign
- * are normalised, and blank input clears them to null. Validation failures, a taken code and a
- * missing row come back as a message rather than an exception, and null means success.
+ * are normalised, and blank input clears them to null. Validation failures and a missing row come
+ * back as a message rather than an exception, and null means success.
  */
 namespace BelveRo.Data;
 
@@ -114,15 +114,7 @@ public sealed class CompanyService : ICompanyService
         if (company is null)
             return "There's no company in this save.";
         company.AirlineCode = value.Length == 0 ? null : value;
-        // Another live company's code breaks the unique index: the same refusal a new company gets.
-        try
-        {
-            await db.SaveChangesAsync(ct);
-        }
-        catch (DbUpdateException)
-        {
-            return "That airline code is taken.";
-        }
+        await db.SaveChangesAsync(ct);
         logger.LogInformation("ICAO code set to {Code}", company.AirlineCode ?? "(none)");
         // Raised only after the save completes, with the stored value, or null when the code was
         // cleared.

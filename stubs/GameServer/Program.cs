@@ -301,6 +301,11 @@ namespace BelveRo.GameServer
             {
                 return Problem(400, ErrorCodes.CallRefused, "The game refused the call.", e.Message, e.GetType().Name);
             }
+            catch (DbUpdateException) when (method.Name == nameof(ICompanyService.SetAirlineCodeAsync))
+            {
+                // Another company's code breaks the unique index: the create route's refusal.
+                return Problem(409, ErrorCodes.CodeTaken, "That airline code is taken.");
+            }
         }
     }
 }

@@ -2,6 +2,7 @@
  * What the stand-in server keeps of a company's lines and answers on its settings calls, reached
  * through 001's clients as the desktop program reaches it.
  */
+using BelveRo.Contracts;
 using BelveRo.Core.Domain;
 using BelveRo.Data;
 using BelveRo.GameServer;
@@ -47,8 +48,8 @@ public sealed class CompanyLinesTests(GameServerHost server) : IClassFixture<Gam
         var (_, api, _) = await server.CompanyAsync();
         Assert.Null(await new RemoteServices { Api = held }.Create<ICompanyService>().SetAirlineCodeAsync("QXA"));
 
-        var refused = await new RemoteServices { Api = api }.Create<ICompanyService>().SetAirlineCodeAsync("qxa");
+        var refused = await Assert.ThrowsAsync<CharterApiException>(() => new RemoteServices { Api = api }.Create<ICompanyService>().SetAirlineCodeAsync("qxa"));
 
-        Assert.Equal("That airline code is taken.", refused);
+        Assert.Equal(ErrorCodes.CodeTaken, refused.Code);
     }
 }
