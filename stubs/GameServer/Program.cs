@@ -69,8 +69,7 @@ account.MapPost("forgotPassword", (Credentials body, Accounts accounts) =>
     return Results.Ok();
 });
 account.MapPost("resetPassword", (ResetBody body, Accounts accounts) =>
-    accounts.ResetPassword(body.Email, body.ResetCode, body.NewPassword) ? Results.Ok()
-        : Results.ValidationProblem(new Dictionary<string, string[]> { ["InvalidToken"] = ["Invalid token."] }));
+    accounts.ResetPassword(body.Email, body.ResetCode, body.NewPassword) is { Count: > 0 } problems ? Results.ValidationProblem(problems) : Results.Ok());
 
 // ── Settings ─────────────────────────────────────────────────────────────────
 app.MapGet("api/v1/settings", (IServiceProvider sp) => Results.Json(ClientSettings.Write(t => sp.GetRequiredService(t))))
@@ -301,6 +300,11 @@ namespace BelveRo.GameServer
             catch (Exception e) when (e is ArgumentException or InvalidOperationException or KeyNotFoundException or NotSupportedException or FormatException)
             {
                 return Problem(400, ErrorCodes.CallRefused, "The game refused the call.", e.Message, e.GetType().Name);
+            }
+            catch (DbUpdateException) when (method.Name == nameof(ICompanyService.SetAirlineCodeAsync))
+            {
+                // Another company's code breaks the unique index: the create route's refusal.
+                return Problem(409, ErrorCodes.CodeTaken, "That airline code is taken.");
             }
         }
     }
