@@ -101,7 +101,10 @@ public sealed class CabinRun
     public void Restore(CabinLeg leg, SimSample last, FlightTracker tracker)
     {
         Leg = leg;
-        _cabin.Restore(last, tracker.Result);
+        // A service started and no longer under way is over.
+        _cabin.Adopt(new CabinState(last.CabinSignOff, last.CabinServing, last.CabinCalls, last.DescentCalled,
+            tracker.Result.DrinksStartedUtc is not null && last.CabinServing != InflightServing.Drinks,
+            tracker.Result.MealStartedUtc is not null && last.CabinServing != InflightServing.Meal, null, 0));
         _cockpitSwitch = last?.SeatbeltSwitchOn;
         _mirror = true;
         _mirrorAskedUtc = null;
@@ -177,12 +180,12 @@ public sealed class CabinRun
         // A flight log is built from the tracker's result only to derive the inflight facts that
         // scoring reads.
         var facts = InflightFacts.Of(FlightLogFactory.Create(tracker.Result, Guid.Empty, "????", null, null));
-        var score = InflightRules.Score(facts, Leg.Scoring, _inflight, gradeLanding: tracker.Phase < FlightPhase.TaxiIn);
+        var score = InflightRules.Score(facts, Leg.Scoring, _inflight, live: tracker.Phase < FlightPhase.TaxiIn);
         var serving = _cabin.Progress(tracker.Result, Leg);
         var aloft = !sample.OnGround;
         // Taxiing needs the aircraft on the ground, above the parked speed and in a ground phase;
         // moving on the ground in any other phase reads as on the ground.
-        var taxiing = sample.OnGround && sample.GroundSpeedKt > _tracking.ParkedSpeedKt && tracker.Phase is FlightPhase.Boarding or FlightPhase.TaxiOut or FlightPhase.TaxiIn or FlightPhase.Parked;
+        var taxiing = sample.OnGround && sample.GroundSpeedKt > _tracking.ParkedSpeedKt && tracker.Phase is FlightPhase.Preflight or FlightPhase.TaxiOut or FlightPhase.TaxiIn or FlightPhase.Parked;
         var r = tracker.Result;
 
         // Aloft, the rough flag wins over chop; with RoughNow false and RMS exactly at the chop
@@ -196,23 +199,23 @@ public sealed class CabinRun
         // The same figures again as facts for MidFlightActions.Cabin, so ActionsAt argues from
         // what the view shows.
         CabinFacts afterFacts = new(
-            SignOff: _cabin.SignOff, CrewBlocker: _cabin.SignBlocker(sample.WallUtc), Service: serving?.Serving ?? default,
-            ClockedMinutes: serving?.Clocked ?? 0, PlannedMinutes: serving?.Planned ?? 0, DrinksSpent: _cabin.DrinksOver, MealSpent: _cabin.MealOver,
-            Items: score.Items, DrinksOver: Ended(r.DrinksClock, r.DrinksSpilledUtc), MealOver: Ended(r.MealClock, r.MealSpilledUtc),
+            SignOff: _cabin.SignOff, SignBlocked: _cabin.SignBlocker(sample.WallUtc), Serving: serving?.Kind ?? default,
+            ServedMinutes: serving?.Done ?? 0, NeededMinutes: serving?.Needed ?? 0, DrinksOver: _cabin.DrinksOver, MealOver: _cabin.MealOver,
+            Items: score.Items, DrinksEndedUtc: Ended(r.DrinksClock, r.DrinksSpilledUtc), MealEndedUtc: Ended(r.MealClock, r.MealSpilledUtc),
             CallsLeft: tracker.AnnouncementsLeft, CallsPerFlight: _tracking.AnnouncementsPerFlight, LastCallUtc: r.Announcements.Count > 0 ? r.Announcements[^1] : null,
-            DescentCalled: _cabin.DescentCalled, DescentCallUtc: r.DescentCallUtc, Leg: Leg, Aloft: aloft, Cruising: tracker.Phase == FlightPhase.Cruise,
-            Taxiing: taxiing, RoughNow: r.RoughNow);
+            DescentCalled: _cabin.DescentCalled, DescentCallUtc: r.DescentCallUtc, Leg: Leg, Airborne: aloft, Cruising: tracker.Phase == FlightPhase.Cruise,
+            Taxiing: taxiing, RoughAir: r.RoughNow);
 
         _now = new CabinNow(
             SignOff: _cabin.SignOff,
             SignSource: _signSource,
-            Ride: ride,
-            RideClass: rideClass,
-            Service: serving?.Serving ?? default,
-            ClockedMinutes: serving?.Clocked ?? 0,
-            PlannedMinutes: serving?.Planned ?? 0,
-            DrinksSpent: _cabin.DrinksOver,
-            MealSpent: _cabin.MealOver,
+            Air: ride,
+            AirTone: rideClass,
+            Serving: serving?.Kind ?? default,
+            ServedMinutes: serving?.Done ?? 0,
+            NeededMinutes: serving?.Needed ?? 0,
+            DrinksOver: _cabin.DrinksOver,
+            MealOver: _cabin.MealOver,
             CallsLeft: tracker.AnnouncementsLeft,
             CallsPerFlight: _tracking.AnnouncementsPerFlight,
             DescentCalled: _cabin.DescentCalled,
@@ -220,7 +223,7 @@ public sealed class CabinRun
             Items: score.Items,
             Credit: score.Credit,
             Penalty: score.Penalty,
-            Aloft: aloft,
+            Airborne: aloft,
             Cruising: tracker.Phase == FlightPhase.Cruise,
             Notice: _notice,
             Taxiing: taxiing,
