@@ -1,7 +1,8 @@
 /*
  * Stands in for the game server's flight sessions: the flights routes run 005's
  * FlightSessionService under the caller's company, and the tracker hub (MessagePack) takes a
- * flight's positions (Report) or streamed samples (Samples, kept by FlightStreamStore). What the
+ * flight's positions (Report) or streamed samples (Samples, kept by FlightStreamStore, and run
+ * through the flight's ServerCabin when its cabin is on the server). What the
  * tracker hears is the players' live traffic: PlayerFlights is the game's IPlayerFlightSource, and
  * the live map's watchers get its changes ("LiveFlights").
  */
@@ -10,8 +11,10 @@ using System.Text.Json;
 using BelveRo.Contracts;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
+using BelveRo.Core.Inflight;
 using BelveRo.Core.Tracking;
 using BelveRo.Data;
+using BelveRo.Data.Efb;
 using BelveRo.Online;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.SignalR;
@@ -157,7 +160,8 @@ public sealed class PlayerFlights(IHubContext<TrackerHub> hub, TimeProvider time
 
 [Authorize]
 public sealed class TrackerHub(Accounts accounts, IDbContextFactory<SaveDbContext> saves, FlightSessionService sessions, FlightStreamStore stream,
-    PlayerFlights flights, TrackingOptions tracking, EconomyOptions economy, TimeProvider time) : Hub, ITrackerReceiver
+    PlayerFlights flights, TrackingOptions tracking, EconomyOptions economy, TimeProvider time, ICabinService cabins, InflightOptions inflight,
+    IHubContext<SimHub, ISimReceiver> sim) : Hub, ITrackerReceiver
 {
     /// <summary>A streamed flight's tracker, per session, for the phase its samples show.</summary>
     private static readonly ConcurrentDictionary<Guid, FlightTracker> Trackers = new();
@@ -207,14 +211,24 @@ public sealed class TrackerHub(Accounts accounts, IDbContextFactory<SaveDbContex
         {
             // Each sample as a position, with the phase a tracker fed the flight's samples gives.
             var tracker = Trackers.GetOrAdd(session.Id, _ => new FlightTracker(tracking, economy.Validation));
+            // A flight whose cabin runs on the server: its run takes each sample on the way to the tracker.
+            if (session.ServerCabin && !ServerCabin.Runs.ContainsKey(session.Id))
+            {
+                var run = new CabinRun(inflight, tracking, time);
+                run.Start(await cabins.InflightLegAsync(session.AircraftId, Context.ConnectionAborted));
+                ServerCabin.Runs.TryAdd(session.Id, new ServerCabin(Context.User!.Account(), session.Id, run, tracker));
+            }
+            var cabin = ServerCabin.Runs.GetValueOrDefault(session.Id);
             List<FlightPosition> positions = [];
             foreach (var s in fresh)
             {
-                tracker.Process(s);
+                if (cabin is not null) cabin.Take(s);
+                else tracker.Process(s);
                 positions.Add(new FlightPosition(session.LastSequence + positions.Count + 1, s.WallUtc, Now, s.Latitude, s.Longitude, s.AltitudeFt,
                     s.GroundSpeedKt, s.HeadingTrueDeg, s.OnGround, tracker.Phase, tracker.IsSuspended));
             }
             await RecordAsync(session, positions);
+            if (cabin is not null) await sim.Clients.Group(SimHub.Group(cabin.Account)).Cabin(cabin.Message());
         }
         return new SampleAck(fresh.Count > 0 ? fresh[^1].WallUtc : mark.LastSampleUtc, mark.Samples + fresh.Count, session.Status.ToString());
     });
@@ -232,10 +246,11 @@ public sealed class TrackerHub(Accounts accounts, IDbContextFactory<SaveDbContex
         return session;
     }
 
-    /// <summary>Forgets a closed flight: its tracker and its place in the air.</summary>
+    /// <summary>Forgets a closed flight: its tracker, its cabin and its place in the air.</summary>
     public static Task EndedAsync(PlayerFlights flights, Guid sessionId)
     {
         Trackers.TryRemove(sessionId, out _);
+        ServerCabin.Runs.TryRemove(sessionId, out _);
         return flights.EndedAsync(sessionId);
     }
 

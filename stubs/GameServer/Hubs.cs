@@ -2,7 +2,8 @@
  * Stands in for the game server's hubs and timers. The company hub carries CompanyNewsLog's lines
  * ("News") to each company's group. The sim hub meets an account's desktop and agent in one group:
  * the agent, when linked, holds the sim, and a desktop's FlightPress goes to it as an Order whose
- * OrderDone is the answer; the tablet and the cabin stay on each PC. The company catch-up runs
+ * OrderDone is the answer; a tablet's messages go on to the account's other PC, and a streamed
+ * flight opened with ServerCabin has its cabin here (ServerCabin.cs). The company catch-up runs
  * CatchUpService.RunCompanyAsync for each company, under its scope, on a timer. The tracker hub is
  * in Flights.cs.
  */
@@ -110,10 +111,11 @@ public sealed class SimRelay
 [Authorize]
 public sealed class SimHub(SimRelay relay, Accounts accounts, IServiceProvider services) : Hub<ISimReceiver>, ISimSender
 {
-    private static readonly TimeSpan OrderWait = TimeSpan.FromSeconds(22);
+    /// <summary>Past the agent's own answer time (AgentOrders.AnswerBy, 22 s after it hears an order) and up to its OrderWait.</summary>
+    private static readonly TimeSpan OrderWait = TimeSpan.FromSeconds(25);
 
     private Guid Account => Context.User!.Account();
-    private static string Group(Guid account) => "sim:" + account;
+    public static string Group(Guid account) => "sim:" + account;
 
     public async Task<SimRegistration> Register(SimRegister register)
     {
@@ -122,7 +124,7 @@ public sealed class SimHub(SimRelay relay, Accounts accounts, IServiceProvider s
         await Groups.AddToGroupAsync(Context.ConnectionId, Group(Account));
         await TellHoldingAsync();
         var holder = relay.Holder(Account)!.Value;
-        return new SimRegistration(holder.Key == Context.ConnectionId, holder.Value.Kind, TabletFrames: false, CabinOnServer: false,
+        return new SimRegistration(holder.Key == Context.ConnectionId, holder.Value.Kind, TabletFrames: true, CabinOnServer: true,
             PresenceSeconds: 5, holder.Value.Presence?.Connected);
     }
 
@@ -147,8 +149,8 @@ public sealed class SimHub(SimRelay relay, Accounts accounts, IServiceProvider s
         return Task.CompletedTask;
     }
 
-    /// <summary>The tablet stays on each PC (TabletFrames false): nothing to relay.</summary>
-    public Task TabletIn(string eventName, string json) => Task.CompletedTask;
+    /// <summary>A tablet's message, sent on to the account's other sim connections.</summary>
+    public Task TabletIn(string eventName, string json) => Clients.OthersInGroup(Group(Account)).TabletOut(eventName, json);
 
     public Task OrderDone(SimOrderDone done)
     {
@@ -156,8 +158,24 @@ public sealed class SimHub(SimRelay relay, Accounts accounts, IServiceProvider s
         return Task.CompletedTask;
     }
 
-    /// <summary>The cabin stays on each PC (CabinOnServer false).</summary>
-    public Task<SimPressAnswer> Press(string action) => Task.FromResult(new SimPressAnswer(false, "The cabin is worked on the PC that flies."));
+    /// <summary>A cabin button on the account's flight whose cabin runs here; a sign it sets goes to the sim's holder as a "sign" order.</summary>
+    public async Task<SimPressAnswer> Press(string action)
+    {
+        if (await accounts.CompanyOfAsync(Account) is not { } company || await Flights.OpenSessionAsync(services, company.Id) is not { } open
+            || !ServerCabin.Runs.TryGetValue(open, out var cabin))
+            return new SimPressAnswer(false, "The cabin is worked on the PC that flies.");
+
+        var (answer, mirror) = cabin.Press(action);
+        await Clients.Group(Group(Account)).Cabin(cabin.Message());
+        if (mirror is bool on && relay.Holder(Account) is { } holder)
+        {
+            var order = new SimOrder(Guid.NewGuid(), SimOrderKinds.Sign, SessionId: open, SignOn: on);
+            var done = relay.Orders[order.Id] = new TaskCompletionSource<SimOrderDone>(TaskCreationOptions.RunContinuationsAsynchronously);
+            _ = done.Task.ContinueWith(t => { if (!t.Result.Ok) cabin.Unreached(on); }, TaskContinuationOptions.OnlyOnRanToCompletion);
+            await Clients.Client(holder.Key).Order(order);
+        }
+        return new SimPressAnswer(answer.Ok, answer.Text);
+    }
 
     /// <summary>Plans are fetched on each PC: the name is not kept here.</summary>
     public Task SimBrief(string? name) => Task.CompletedTask;
