@@ -147,6 +147,8 @@ public sealed partial class FlightPageViewModel
         {
             _view = TrackerView.Of(tracker);
             _logger.LogInformation("Flight {File} taken up as it stood", flight.RecordingFile);
+            // A flight over or stopped is carried on by nobody: the agent's hand-over mark goes.
+            AgentHandOver.Clear();
             Resumed(ResumeKind.Parked);
             if (!ParkedOnceDown(tracker, _view, flight, session)) await SendStoppedAsync(tracker, flight, session);
             return;
@@ -157,9 +159,11 @@ public sealed partial class FlightPageViewModel
         if (last is not null)
         {
             await ResumePatternAsync(flight, last);
-            // The sim still flying the recording's own session is the same sim flight, joined
-            // where it stands.
-            joined = _sim.LatestSample is { } seen && seen.SimSession == last.SimSession && seen.WallUtc >= last.WallUtc;
+            // The agent's hand-over mark that still bounds the recording's last moment, or the sim
+            // still flying the recording's own session, is the same sim flight, joined where it
+            // stands. The mark is taken (and gone) on every resume, so it is judged once.
+            var handedOver = AgentHandOver.Take(flight.RecordingFile, last.WallUtc, AppClock.UtcNow, _sim.FlightSinceUtc);
+            joined = handedOver || _sim.LatestSample is { } seen && seen.SimSession == last.SimSession && seen.WallUtc >= last.WallUtc;
             if (!joined) takenUp = await ReadTabletRecordAsync(flight, last, tracker, session);
         }
         _resumeKind = KindOf(joined, takenUp is not null, tracker.Result.BlockOutUtc.HasValue);
