@@ -571,7 +571,7 @@ public sealed partial class GlassFrame : FrameworkElement
     private const double CostLimitMs = 6;
     private long _movedChecked;
 
-    private static (bool Borders, bool Cities, bool Urban, bool Roads) _detail;
+    private static (bool Borders, bool Cities, bool Urban, bool Roads) _detail = ReadDetail();
     private (bool Borders, bool Cities)? _detailForTest;
     private (bool Urban, bool Roads)? _groundForTest;
     private (EarthView View, Size Size, bool Night, double Dpi)? _citiesWanted;
@@ -624,10 +624,10 @@ public sealed partial class GlassFrame : FrameworkElement
     // A wheel click.
     private const double WheelStep = 1.18;
 
-    // What the page reserves for the zoom bar.
+    // Whether the page stands aside for the earth; a change brings the zoom bar up to date.
     public static readonly DependencyProperty PageAsideProperty
-        = DependencyProperty.Register(nameof(PageAside), typeof(double), typeof(GlassFrame),
-            new PropertyMetadata(0.0));
+        = DependencyProperty.Register(nameof(PageAside), typeof(bool), typeof(GlassFrame),
+            new PropertyMetadata(false, (d, _) => ((GlassFrame)d).EarthControls()));
 
     /// <summary>
     /// Shows the compass while the map is turned or banked, its needle on north.
