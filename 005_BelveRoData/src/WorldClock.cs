@@ -1,9 +1,10 @@
 /*
  * Keeps the shared world's time moving while the host runs. Every board refresh interval
  * (Charters.RefreshMinutes) it runs the world half of catch-up, so the board, the operators,
- * the markets and the news move on whether or not anybody is playing. The first pass waits one
- * interval. A pass that fails is logged and the clock goes on; stopping the host ends the loop.
- * Before the first pass, the host's start loads the shipped airport list into world.db.
+ * the markets and the news move on whether or not anybody is playing. The first pass runs as the
+ * clock starts. A pass that fails is logged and the clock goes on; stopping the host ends the loop.
+ * Before the first pass, the host's start loads the shipped airport list into world.db and the
+ * shipped aircraft types into save.db, so a fresh world's first pass has types to post jobs for.
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -20,11 +21,18 @@ public sealed class WorldClock(IServiceProvider services, CharterOptions charter
     /// <summary>The interval when the settings give none.</summary>
     private static readonly TimeSpan Fallback = TimeSpan.FromMinutes(5);
 
-    /// <summary>Loads the shipped airport list into world.db (AirportList.LoadAsync) before the clock starts.</summary>
+    /// <summary>Loads the shipped airport list into world.db (AirportList.LoadAsync) and the aircraft types into
+    /// save.db (AircraftTypeSync) before the clock starts.</summary>
     public override async Task StartAsync(CancellationToken cancellationToken)
     {
+        var paths = services.GetRequiredService<GamePaths>();
         await AirportList.LoadAsync(services.GetRequiredService<IDbContextFactory<WorldDbContext>>(),
-            services.GetRequiredService<GamePaths>().DataFile(AirportList.FileName), logger, cancellationToken);
+            paths.DataFile(AirportList.FileName), logger, cancellationToken);
+        await using (var save = await services.GetRequiredService<IDbContextFactory<SaveDbContext>>().CreateDbContextAsync(cancellationToken))
+        {
+            await save.Database.MigrateAsync(cancellationToken);
+            await AircraftTypeSync.SyncAsync(save, paths.AircraftCsvPath, cancellationToken);
+        }
         await base.StartAsync(cancellationToken);
     }
 
@@ -34,7 +42,7 @@ public sealed class WorldClock(IServiceProvider services, CharterOptions charter
         using var timer = new PeriodicTimer(every, time);
         try
         {
-            while (await timer.WaitForNextTickAsync(stoppingToken))
+            do
             {
                 try
                 {
@@ -48,6 +56,7 @@ public sealed class WorldClock(IServiceProvider services, CharterOptions charter
                     logger.LogError(ex, "The world's turn failed");
                 }
             }
+            while (await timer.WaitForNextTickAsync(stoppingToken));
         }
         catch (OperationCanceledException) when (stoppingToken.IsCancellationRequested)
         {

@@ -43,7 +43,8 @@ public sealed class ClientsContractsMarketTests : IAsyncLifetime
     {
         var view = await Services.GetRequiredService<IContractService>().ListAsync();
 
-        Assert.Empty(view.Contracts);
+        // The world clock's first pass has posted the region's contracts: none is the new career's.
+        Assert.DoesNotContain(view.Contracts, c => c.IsMine);
         Assert.Equal(10, view.Terms.DiscountPercent);
         Assert.Equal(48, view.Terms.DirectOfferHours);
     }
@@ -75,7 +76,8 @@ public sealed class ClientsContractsMarketTests : IAsyncLifetime
 
         var report = await monitor.ReportAsync(24);
         Assert.Equal(TimeSpan.FromHours(24), report.ToUtc - report.FromUtc);
-        Assert.Equal(0, report.Runs);
+        // The world clock's first pass, run as the game started.
+        Assert.Equal(1, report.Runs);
         Assert.Equal(3, (await monitor.FiguresAsync(3)).Days);
     }
 
@@ -87,8 +89,9 @@ public sealed class ClientsContractsMarketTests : IAsyncLifetime
         Assert.True(await wire.PostAsync(NewsPost.Region("ELSEWHERE", "test", "Far line", "r1")));
         var news = Services.GetRequiredService<INewsService>();
 
-        Assert.Equal(["Far line", "World line"], (await news.FeedAsync(NewsFilter.All)).Select(l => l.Headline));
-        Assert.Equal(["World line"], (await news.FeedAsync(NewsFilter.NearYou)).Select(l => l.Headline));
+        // The test's own lines: the world clock's first pass has put its lines beside them.
+        Assert.Equal(["Far line", "World line"], (await news.FeedAsync(NewsFilter.All)).Select(l => l.Headline).Where(h => h.EndsWith(" line")));
+        Assert.Equal(["World line"], (await news.FeedAsync(NewsFilter.NearYou)).Select(l => l.Headline).Where(h => h.EndsWith(" line")));
     }
 
     [Fact]

@@ -21,8 +21,8 @@ public sealed class OperatorsMarketTests
         ["Charters:Market:MaxTakePercentPerHour"] = "100",
     };
 
-    /// <summary>A new career on the CJ4 starter lease whose region has been through two world passes, its
-    /// operators taking the first's jobs.</summary>
+    /// <summary>A new career on the CJ4 starter lease whose region has been through the world clock's first pass
+    /// and two more, its operators taking the earlier passes' jobs.</summary>
     internal static async Task<TestGame> WorldAsync(IDictionary<string, string?>? options = null)
     {
         var game = await TestGame.StartAsync(new Dictionary<string, string?>(Taking.Concat(options ?? new Dictionary<string, string?>())));
@@ -139,7 +139,7 @@ public sealed class OperatorsMarketTests
         await using var game = await WorldAsync();
         var monitor = game.Get<IMarketMonitorService>();
 
-        Assert.Equal(2, (await monitor.ReportAsync(24)).Runs);
+        Assert.Equal(3, (await monitor.ReportAsync(24)).Runs);
         var work = (await monitor.FiguresAsync(1)).Work;
         Assert.True(work.Posted > 0 && work.BookedByNpcs > 0, $"{work}");
     }

@@ -1,6 +1,7 @@
 /*
  * A game host as the tests start it: AddLannetroGame over the shipped economy.json (with any
- * overrides a test gives) and fresh SQLite files in a folder of its own, a new career at KVNY.
+ * overrides a test gives) and fresh SQLite files in a folder of its own, the world clock's first
+ * pass run, a new career at KVNY.
  */
 using BelveRo.Core.Domain;
 using BelveRo.Data;
@@ -44,6 +45,9 @@ public sealed class TestGame : IAsyncDisposable
         builder.Services.AddLannetroGame(builder.Configuration, game.Paths);
         game._host = builder.Build();
         await game._host.StartAsync();
+        // The world clock's first pass runs as the host starts; the test goes on once it is done.
+        for (var waited = 0; game.Get<CatchUpService>().LastRunUtc is null && waited < 1200; waited++)
+            await Task.Delay(100);
         if (career)
             game.Company = await game.Get<NewGameService>().CreateCareerAsync("Pacific Charter", "KVNY", game.Paths.AircraftCsvPath);
         return game;
