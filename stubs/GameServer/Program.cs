@@ -27,8 +27,6 @@ var dataDirectory = builder.Configuration["GameServer:DataDirectory"] is { Lengt
     : Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "BelveRo.GameServer");
 var paths = new GamePaths { DataDirectory = dataDirectory };
 
-// First, so save.db has its schema before the game's own start (WorldClock) runs.
-builder.Services.AddHostedService<SaveMigration>();
 builder.Services.AddLannetroGame(builder.Configuration, paths);
 builder.Services.AddSingleton<Accounts>();
 builder.Services.AddSingleton<ServerAccountDirectory>();
@@ -203,17 +201,6 @@ namespace BelveRo.GameServer
     internal sealed record ResetBody(string? Email, string? ResetCode, string? NewPassword);
 
     /// <summary>Migrates save.db before the game starts.</summary>
-    internal sealed class SaveMigration(IDbContextFactory<SaveDbContext> saves) : IHostedService
-    {
-        public async Task StartAsync(CancellationToken ct)
-        {
-            await using var db = await saves.CreateDbContextAsync(ct);
-            await db.Database.MigrateAsync(ct);
-        }
-
-        public Task StopAsync(CancellationToken ct) => Task.CompletedTask;
-    }
-
     internal static class Server
     {
         /// <summary>A problem answer as the clients read it: title, detail, code, exception and blockers.</summary>
