@@ -104,9 +104,10 @@ public sealed class ClientBookTests
         await using var game = await OperatorsMarketTests.WorldAsync();
         var contracts = game.Get<IContractService>();
 
-        var tender = (await contracts.ListAsync()).Contracts.First(c => c.Contract.Status == ContractStatus.Tendered);
         await using var db = await game.SaveAsync();
-        var jet = await db.Aircraft.SingleAsync();
+        var jet = await db.Aircraft.Include(a => a.Type).SingleAsync();
+        // A tender the career's jet is large enough for.
+        var tender = (await contracts.ListAsync()).Contracts.First(c => c.Contract.Status == ContractStatus.Tendered && c.Contract.MinClass <= jet.Type.Class);
         Assert.Empty(await contracts.BidAsync(tender.Contract.Id, jet.Id, BelveRo.Core.Contracts.ContractRules.ExpectedPerOccurrence(tender.Contract)));
         var listed = (await contracts.ListAsync()).Contracts.Single(c => c.Contract.Id == tender.Contract.Id);
         Assert.NotNull(listed.MyBid);
