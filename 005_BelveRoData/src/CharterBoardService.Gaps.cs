@@ -273,7 +273,8 @@ public sealed partial class CharterBoardService : ICharterBoardService
         var geo = await GeoAsync(ct);
         if (geo.Usable.Count == 0)
             return (null, "The airport database is empty: rebuild it in Settings with the sim running.");
-        var profiles = ClassProfiles.Build([.. (await TypesAsync(ct)).Values]);
+        var types = await TypesAsync(ct);
+        var profiles = ClassProfiles.Build([.. types.Values]);
         _projectProfiles = profiles;
         var generator = WithStops(new CharterGenerator(_options, _economy, profiles, LoadNames(), new Random()), geo, profiles);
         using var _ = await _game.EnterAsync(ct);
@@ -307,7 +308,6 @@ public sealed partial class CharterBoardService : ICharterBoardService
             .ToDictionary(g => g.Key, g => g.OrderByDescending(r => r.Loyalty).Select(r => (r.CompanyId, r.Loyalty)).First());
         var busy = new HashSet<Guid>();
         var random = new Random();
-        var types = await TypesAsync(ct);
         // The regions' operators, founded up to the region's share when the operators are on.
         var opsByRegion = _operatorBooks is { Enabled: true }
             ? (await save.Operators.Include(o => o.Fleet).Where(o => o.FoldedUtc == null).ToListAsync(ct))
