@@ -198,8 +198,7 @@ public sealed class DeveloperService : IDeveloperService
 
         // A code that is neither a class rating nor among the current offers is refused, even one
         // that names a real rating further up the tree.
-        if (code is not (RatingCodes.SingleEnginePiston or RatingCodes.SingleEngineTurbine or RatingCodes.MultiEngine)
-            && state.Offers.All(o => o.Code != code))
+        if (!RatingCodes.IsClass(code) && state.Offers.All(o => o.Code != code))
         {
             throw new ArgumentException($"There's no rating {code}: a class (SEP, SET, ME) or a " +
                                         "type rating's code, as the Pilot page lists them.");

@@ -29,8 +29,11 @@ public static class RatingCodes
         var other => $"{other} type rating"
     };
 
+    /// <summary>True for the three class ratings (SEP, SET, ME).</summary>
+    public static bool IsClass(string code) => code is SingleEnginePiston or SingleEngineTurbine or MultiEngine;
+
     /// <summary>"SEP" -> "single-engine piston rating". For a sentence, not a heading.</summary>
-    public static string Phrase(string code) => code is SingleEnginePiston or SingleEngineTurbine or MultiEngine
+    public static string Phrase(string code) => IsClass(code)
         ? $"{Describe(code).ToLowerInvariant()} rating"
         : Describe(code);
 }
