@@ -3,7 +3,7 @@
  * share one database context and the current time. Late stops are checked first, and only when
  * _contacts.LateOn is set. Replies and assistants run next. Open late contacts are then judged against
  * their trips and saved in one batch. Quote asking runs last under WorkTally.Quiet and saves
- * again.
+ * again. The run's lines are told to the company's news log.
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core;
@@ -126,8 +126,11 @@ public sealed partial class TripService : ITripService
                 }
             }
 
-            // Blank lines from the helpers are dropped.
-            return done.Where(n => n.Length > 0).ToList();
+            // Blank lines from the helpers are dropped; the rest are told to the company like its
+            // other lines.
+            var lines = done.Where(n => n.Length > 0).ToList();
+            _news?.Add(company, lines, now);
+            return lines;
         }
         finally
         {

@@ -62,10 +62,8 @@ public sealed class NewsRelay(CompanyNewsLog news, IHubContext<CompanyHub> hub, 
     }
 }
 
-/// <summary>Every company's own catch-up, under its scope, every GameServer:CompanyCatchUpSeconds; its lines go to
-/// CompanyNewsLog like the game's other company lines.</summary>
-public sealed class CompanyCatchUp(IServiceProvider services, IConfiguration config, TimeProvider time, CompanyNewsLog news,
-    ILogger<CompanyCatchUp> log) : BackgroundService
+/// <summary>Every company's own catch-up, under its scope, every GameServer:CompanyCatchUpSeconds.</summary>
+public sealed class CompanyCatchUp(IServiceProvider services, IConfiguration config, TimeProvider time, ILogger<CompanyCatchUp> log) : BackgroundService
 {
     protected override async Task ExecuteAsync(CancellationToken stoppingToken)
     {
@@ -91,9 +89,7 @@ public sealed class CompanyCatchUp(IServiceProvider services, IConfiguration con
             using var scope = CompanyScope.For(id);
             try
             {
-                var result = await services.GetRequiredService<CatchUpService>().RunCompanyAsync(ct);
-                news.Add(id, result.News, time.GetUtcNow().UtcDateTime);
-                if (result.Problem is { } problem)
+                if ((await services.GetRequiredService<CatchUpService>().RunCompanyAsync(ct)).Problem is { } problem)
                     log.LogWarning("Company {Company}'s catch-up: {Problem}", id, problem);
             }
             catch (Exception ex) when (ex is not OperationCanceledException)
