@@ -169,22 +169,22 @@ public sealed class TrackerHub(Accounts accounts, IDbContextFactory<SaveDbContex
     private DateTime Now => time.GetUtcNow().UtcDateTime;
 
     /// <summary>Work on one of the caller's flight sessions, under its company's scope; a HubException when there's no such.</summary>
-    private async Task<T> WithSessionAsync<T>(Guid sessionId, Func<FlightSession, Task<T>> work)
+    private async Task<T> WithSessionAsync<T>(Guid sessionId, Func<Company, FlightSession, Task<T>> work)
     {
         var company = await accounts.CompanyOfAsync(Context.User!.Account(), Context.ConnectionAborted) ?? throw new HubException("No such flight");
         using var scope = CompanyScope.For(company.Id);
-        return await work(await sessions.GetAsync(sessionId, Context.ConnectionAborted) ?? throw new HubException("No such flight"));
+        return await work(company, await sessions.GetAsync(sessionId, Context.ConnectionAborted) ?? throw new HubException("No such flight"));
     }
 
-    public Task<ReportAck> Report(Guid sessionId, PositionReport[] positions) => WithSessionAsync(sessionId, async session =>
+    public Task<ReportAck> Report(Guid sessionId, PositionReport[] positions) => WithSessionAsync(sessionId, async (company, session) =>
     {
         if (session.Status == FlightSessionStatus.Open && positions.Length > 0)
-            session = await RecordAsync(session, [.. positions.Select(p => new FlightPosition(p.Sequence, p.WallUtc, Now, p.Latitude, p.Longitude, p.AltitudeFt,
+            session = await RecordAsync(company, session, [.. positions.Select(p => new FlightPosition(p.Sequence, p.WallUtc, Now, p.Latitude, p.Longitude, p.AltitudeFt,
                 p.GroundSpeedKt, p.HeadingDeg, p.OnGround, Enum.TryParse<FlightPhase>(p.Phase, out var phase) ? phase : FlightPhase.Parked, p.Suspended))]);
         return new ReportAck(session.LastSequence, session.Status.ToString());
     });
 
-    public Task<SampleAck> Samples(Guid sessionId, SampleBatch batch) => WithSessionAsync(sessionId, async session =>
+    public Task<SampleAck> Samples(Guid sessionId, SampleBatch batch) => WithSessionAsync(sessionId, async (company, session) =>
     {
         var mark = await stream.MarkAsync(session.Id, Context.ConnectionAborted);
         if (session.Status != FlightSessionStatus.Open)
@@ -227,18 +227,17 @@ public sealed class TrackerHub(Accounts accounts, IDbContextFactory<SaveDbContex
                 positions.Add(new FlightPosition(session.LastSequence + positions.Count + 1, s.WallUtc, Now, s.Latitude, s.Longitude, s.AltitudeFt,
                     s.GroundSpeedKt, s.HeadingTrueDeg, s.OnGround, tracker.Phase, tracker.IsSuspended));
             }
-            await RecordAsync(session, positions);
+            await RecordAsync(company, session, positions);
             if (cabin is not null) await sim.Clients.Group(SimHub.Group(cabin.Account)).Cabin(cabin.Message());
         }
         return new SampleAck(fresh.Count > 0 ? fresh[^1].WallUtc : mark.LastSampleUtc, mark.Samples + fresh.Count, session.Status.ToString());
     });
 
     /// <summary>Records positions on the session (FlightSessionService.RecordAsync) and tells the players in the air.</summary>
-    private async Task<FlightSession> RecordAsync(FlightSession session, IReadOnlyList<FlightPosition> positions)
+    private async Task<FlightSession> RecordAsync(Company company, FlightSession session, IReadOnlyList<FlightPosition> positions)
     {
         session = await sessions.RecordAsync(session.Id, positions, null, positions.Count, Context.ConnectionAborted) ?? session;
         await using var db = await saves.CreateDbContextAsync(Context.ConnectionAborted);
-        var company = await db.Companies.AsNoTracking().FirstAsync(c => c.Id == session.CompanyId, Context.ConnectionAborted);
         var leg = session.LegId is { } legId ? await db.TripLegs.AsNoTracking().FirstOrDefaultAsync(l => l.Id == legId, Context.ConnectionAborted) : null;
         await flights.HeardAsync(session.CompanyId, new PlayerFlight(session.Id, company.Name, company.AirlineCode ?? "", leg?.FromIcao ?? "", leg?.ToIcao ?? "",
             session.Latitude ?? 0, session.Longitude ?? 0, (int)(session.AltitudeFt ?? 0), (int)(session.GroundSpeedKt ?? 0), (int)(session.HeadingDeg ?? 0),
