@@ -132,12 +132,15 @@ public sealed class Accounts(GamePaths paths, IDbContextFactory<SaveDbContext> s
             problems["PasswordTooShort"] = ["Passwords must be at least 6 characters."];
     }
 
-    /// <summary>Tokens for a right password; null for a wrong one.</summary>
-    public object? SignIn(string? email, string? password)
+    /// <summary>The account a right password signs in; null for a wrong one.</summary>
+    public Account? Verify(string? email, string? password)
     {
         var account = email is null ? null : Find(email);
-        return account is not null && password is not null && PasswordMatches(password, account.PasswordHash) ? Tokens(account.Id) : null;
+        return account is not null && password is not null && PasswordMatches(password, account.PasswordHash) ? account : null;
     }
+
+    /// <summary>Tokens for a right password; null for a wrong one.</summary>
+    public object? SignIn(string? email, string? password) => Verify(email, password) is { } account ? Tokens(account.Id) : null;
 
     /// <summary>New tokens for a refresh token, which is used up; null when it is unknown or lapsed.</summary>
     public object? Refresh(string? refreshToken)

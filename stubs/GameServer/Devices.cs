@@ -64,11 +64,11 @@ internal static class Devices
         {
             var form = await http.Request.ReadFormAsync(http.RequestAborted);
             string code = form["code"].ToString().Trim().ToUpperInvariant(), email = form["email"].ToString();
-            if (accounts.SignIn(email, form["password"].ToString()) is null)
+            if (accounts.Verify(email, form["password"].ToString()) is not { } account)
                 return Page(code, "The e-mail or the password is wrong.");
             if (Pending(accounts, code, time) is not { } link)
                 return Page(code, "The code ended. Ask for a new one on the device.");
-            return Approve(accounts, link, accounts.Find(email)!.Id) is null
+            return Approve(accounts, link, account.Id) is null
                 ? Page(null, $"\"{link.Name}\" is linked: it carries on by itself.")
                 : Page(code, $"You have {Accounts.MaxDevices} devices linked: unlink one first.");
         });
