@@ -178,8 +178,7 @@ public sealed class SimHub(SimRelay relay, Accounts accounts, IServiceProvider s
     /// <summary>A cabin button on the account's flight whose cabin runs here; a sign it sets goes to the sim's holder as a "sign" order.</summary>
     public async Task<SimPressAnswer> Press(string action)
     {
-        if (await accounts.CompanyOfAsync(Account) is not { } company || await Flights.OpenSessionAsync(services, company.Id) is not { } open
-            || !ServerCabin.Runs.TryGetValue(open, out var cabin))
+        if (await OpenSessionAsync() is not { } open || !ServerCabin.Runs.TryGetValue(open, out var cabin))
             return new SimPressAnswer(false, "The cabin is worked on the PC that flies.");
 
         var (answer, mirror) = cabin.Press(action);
@@ -188,11 +187,20 @@ public sealed class SimHub(SimRelay relay, Accounts accounts, IServiceProvider s
         {
             var order = new SimOrder(Guid.NewGuid(), SimOrderKinds.Sign, SessionId: open, SignOn: on);
             var done = relay.Orders[order.Id] = new TaskCompletionSource<SimOrderDone>(TaskCreationOptions.RunContinuationsAsynchronously);
-            _ = done.Task.ContinueWith(t => { if (!t.Result.Ok) cabin.Unreached(on); }, TaskContinuationOptions.OnlyOnRanToCompletion);
+            // Not awaited (the holder may be this connection); an order left unanswered is dropped as FlightPress drops it.
+            _ = done.Task.WaitAsync(OrderWait).ContinueWith(t =>
+            {
+                if (t.IsCompletedSuccessfully) { if (!t.Result.Ok) cabin.Unreached(on); }
+                else relay.Orders.TryRemove(order.Id, out _);
+            });
             await Clients.Client(holder.Key).Order(order);
         }
         return new SimPressAnswer(answer.Ok, answer.Text);
     }
+
+    /// <summary>The open flight session of the account's company, if any.</summary>
+    private async Task<Guid?> OpenSessionAsync()
+        => await accounts.CompanyOfAsync(Account) is { } company ? await Flights.OpenSessionAsync(services, company.Id) : null;
 
     /// <summary>Plans are fetched on each PC: the name is not kept here.</summary>
     public Task SimBrief(string? name) => Task.CompletedTask;
@@ -207,7 +215,7 @@ public sealed class SimHub(SimRelay relay, Accounts accounts, IServiceProvider s
         if (press.Action == "start")
             order = new SimOrder(Guid.NewGuid(), SimOrderKinds.Start, Checkride: press.Choice == "checkride",
                 Purpose: press.Choice switch { "checkride" => SimStartPurposes.Checkride, "company" => SimStartPurposes.Leg, _ => SimStartPurposes.Free });
-        else if (await accounts.CompanyOfAsync(Account) is { } company && await Flights.OpenSessionAsync(services, company.Id) is { } open)
+        else if (await OpenSessionAsync() is { } open)
             order = new SimOrder(Guid.NewGuid(), SimOrderKinds.Finish, SessionId: open);
         else
             return new SimPressAnswer(false, "No flight is under way.");
