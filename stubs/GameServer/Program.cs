@@ -100,7 +100,7 @@ app.MapPost("api/v1/companies", async (CreateCompanyRequest body, HttpContext ht
     }
     catch (DbUpdateException)
     {
-        return Server.Problem(409, ErrorCodes.CodeTaken, "That airline code is taken.");
+        return Server.CodeTaken();
     }
 
     await using (var db = await saves.CreateDbContextAsync(http.RequestAborted))
@@ -200,12 +200,14 @@ namespace BelveRo.GameServer
     internal sealed record RefreshBody(string? RefreshToken);
     internal sealed record ResetBody(string? Email, string? ResetCode, string? NewPassword);
 
-    /// <summary>Migrates save.db before the game starts.</summary>
     internal static class Server
     {
         /// <summary>A problem answer as the clients read it: title, detail, code, exception and blockers.</summary>
         public static IResult Problem(int status, string? code, string title, string? detail = null, string? exception = null, IEnumerable<string>? blockers = null)
             => Results.Json(new { status, title, detail, code, exception, blockers = blockers ?? [] }, statusCode: status, contentType: "application/problem+json");
+
+        /// <summary>An airline code another company holds (its unique index broken).</summary>
+        public static IResult CodeTaken() => Problem(409, ErrorCodes.CodeTaken, "That airline code is taken.");
 
         /// <summary>Runs work for the caller's company, under its scope; NO_COMPANY when it has none.</summary>
         public static async Task<IResult> ForCompanyAsync(HttpContext http, Func<Guid, Task<IResult>> work)
@@ -291,7 +293,7 @@ namespace BelveRo.GameServer
             catch (DbUpdateException) when (method.Name == nameof(ICompanyService.SetAirlineCodeAsync))
             {
                 // Another company's code breaks the unique index: the create route's refusal.
-                return Problem(409, ErrorCodes.CodeTaken, "That airline code is taken.");
+                return CodeTaken();
             }
         }
     }
