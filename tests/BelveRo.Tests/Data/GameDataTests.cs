@@ -44,10 +44,7 @@ public sealed class GameDataTests
 
         // A hired pilot is quoted a course with its fee.
         var crew = game.Get<ICrewService>();
-        await game.Get<CrewService>().RefillCrewAsync();
-        var pilot = (await crew.SearchCandidatesAsync(new CrewSearch())).Rows.First(r => r.View.Pilot.MonthlySalary > 0).View.Pilot;
-        Assert.Empty(await game.Get<IFinanceService>().TakeLoanAsync(200_000m, 1));
-        Assert.Empty(await crew.HireAsync(pilot.Id, CrewContract.Monthly));
+        var pilot = await game.HiredPilotAsync();
         var quote = await crew.QuoteTrainingAsync(pilot.Id);
         Assert.Empty(quote.Problems);
         Assert.Contains(quote.Courses, c => c.Course.FeeUsd > 0);

@@ -4,7 +4,6 @@
  * outside the fleet, and itemise a trip's maintenance and FBO costs; the world pass lists the shipped
  * recurring events and posts tenders for the major ones; a crew notice reaches the company news log.
  */
-using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
 using BelveRo.Data;
 using Microsoft.EntityFrameworkCore;
@@ -96,11 +95,7 @@ public sealed class ReportsEventsTests
     public async Task ACrewNoticeReachesTheCompanyNewsLog()
     {
         await using var game = await TestGame.StartAsync();
-        var crew = game.Get<ICrewService>();
-        await game.Get<CrewService>().RefillCrewAsync();
-        var pilot = (await crew.SearchCandidatesAsync(new CrewSearch())).Rows.First(r => r.View.Pilot.MonthlySalary > 0).View.Pilot;
-        Assert.Empty(await game.Get<IFinanceService>().TakeLoanAsync(200_000m, 1));
-        Assert.Empty(await crew.HireAsync(pilot.Id, CrewContract.Monthly));
+        var pilot = await game.HiredPilotAsync();
         await using (var db = await game.SaveAsync())
         {
             (await db.Crew.SingleAsync(c => c.Id == pilot.Id)).LeavesUtc = DateTime.UtcNow.AddDays(10);

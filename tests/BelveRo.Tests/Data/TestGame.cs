@@ -3,6 +3,7 @@
  * overrides a test gives) and fresh SQLite files in a folder of its own, the world clock's first
  * pass run, a new career at KVNY.
  */
+using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
 using BelveRo.Data;
 using Microsoft.EntityFrameworkCore;
@@ -59,14 +60,32 @@ public sealed class TestGame : IAsyncDisposable
     public async Task<Aircraft> RatedPhenomAsync(DateTime earnedUtc, double conditionPercent = 0)
     {
         await using var save = await SaveAsync();
+        return await RatedPhenomAsync(save, Company.Id, "N300PC", earnedUtc, conditionPercent);
+    }
+
+    /// <summary>A company's Phenom at KVNY and its pilot's ratings for it, saved.</summary>
+    internal static async Task<Aircraft> RatedPhenomAsync(SaveDbContext save, Guid companyId, string registration, DateTime earnedUtc,
+        double conditionPercent = 0)
+    {
         var phenom = await save.AircraftTypes.SingleAsync(t => t.Icao == "E55P");
-        var jet = new Aircraft { CompanyId = Company.Id, AircraftTypeId = phenom.Id, Registration = "N300PC", LocationIcao = "KVNY",
+        var jet = new Aircraft { CompanyId = companyId, AircraftTypeId = phenom.Id, Registration = registration, LocationIcao = "KVNY",
             YearBuilt = 2024, ConditionPercent = conditionPercent };
         save.Aircraft.Add(jet);
         foreach (var code in new[] { "EMB-505", "ME" })
-            save.PilotRatings.Add(new PilotRating { CompanyId = Company.Id, Code = code, EarnedUtc = earnedUtc });
+            save.PilotRatings.Add(new PilotRating { CompanyId = companyId, Code = code, EarnedUtc = earnedUtc });
         await save.SaveChangesAsync();
         return jet;
+    }
+
+    /// <summary>A salaried candidate hired on a monthly contract, the pay borrowed: the pilot.</summary>
+    public async Task<CrewMember> HiredPilotAsync()
+    {
+        var crew = Get<ICrewService>();
+        await Get<CrewService>().RefillCrewAsync();
+        var pilot = (await crew.SearchCandidatesAsync(new CrewSearch())).Rows.First(r => r.View.Pilot.MonthlySalary > 0).View.Pilot;
+        Assert.Empty(await Get<IFinanceService>().TakeLoanAsync(200_000m, 1));
+        Assert.Empty(await crew.HireAsync(pilot.Id, CrewContract.Monthly));
+        return pilot;
     }
 
     public async ValueTask DisposeAsync()

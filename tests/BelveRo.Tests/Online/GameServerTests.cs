@@ -11,6 +11,7 @@ using BelveRo.Core.Tracking;
 using BelveRo.Core.Trips;
 using BelveRo.Data;
 using BelveRo.Online;
+using BelveRo.Tests.Data;
 using Microsoft.AspNetCore.Http.Connections;
 using Microsoft.AspNetCore.Http.Connections.Client;
 using Microsoft.AspNetCore.Hosting;
@@ -51,15 +52,9 @@ public sealed class GameServerHost : WebApplicationFactory<Program>
     /// <summary>The company's pilot owns a Phenom at KVNY and holds its rating, and a world pass has filled the board: the Phenom.</summary>
     public async Task<Aircraft> FlyingAsync(CompanyResponse company)
     {
-        var phenom = new Aircraft { CompanyId = company.Id, Registration = "N" + company.Id.ToString("N")[..4], LocationIcao = "KVNY", YearBuilt = 2024 };
+        Aircraft phenom;
         await using (var save = await SaveAsync())
-        {
-            phenom.AircraftTypeId = (await save.AircraftTypes.SingleAsync(t => t.Icao == "E55P")).Id;
-            save.Aircraft.Add(phenom);
-            foreach (var code in new[] { "EMB-505", "ME" })
-                save.PilotRatings.Add(new PilotRating { CompanyId = company.Id, Code = code, EarnedUtc = DateTime.UtcNow });
-            await save.SaveChangesAsync();
-        }
+            phenom = await TestGame.RatedPhenomAsync(save, company.Id, "N" + company.Id.ToString("N")[..4], DateTime.UtcNow);
         using (CompanyScope.For(company.Id))
             Assert.Null((await Services.GetRequiredService<ICatchUpService>().RunAsync()).Problem);
         return phenom;
