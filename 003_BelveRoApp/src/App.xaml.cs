@@ -217,7 +217,10 @@ namespace BelveRo.App
                 // and is set before Start.
                 efb.Start();
                 // A flight taken up after the program closed asks the tablet what it kept.
-                _host.Services.GetRequiredService<FlightPageViewModel>().AskTablet = efb.AskRecordAsync;
+                var flightPage = _host.Services.GetRequiredService<FlightPageViewModel>();
+                flightPage.AskTablet = efb.AskRecordAsync;
+                // The Flight step's "Reconnect tablet" follows the Settings switch too.
+                efb.LinkSwitched += flightPage.TabletLinkSwitched;
 
                 // Both helpers take the same singleton SimConnectManager and ToastService from the
                 // host, so their callbacks see the connection started above.

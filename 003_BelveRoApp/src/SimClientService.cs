@@ -138,8 +138,6 @@ public sealed class SimClientService : IAsyncDisposable
         _flight.ServerFlightPress = FlightPressAsync;
         _shared.FlightLive += OnFlightLive;
         _bridge.LinkSwitched += Reregister;
-        // The Flight step's "Reconnect tablet" follows the Settings switch too.
-        _bridge.LinkSwitched += _flight.TabletLinkSwitched;
         ThemeLook.Changed += Reregister;
         Changed += Reregister;
         SimBriefChanged += OnSimBriefSaved;
@@ -538,7 +536,6 @@ public sealed class SimClientService : IAsyncDisposable
         _shared.FlightLive -= OnFlightLive;
         ThemeLook.Changed -= Reregister;
         _bridge.LinkSwitched -= Reregister;
-        _bridge.LinkSwitched -= _flight.TabletLinkSwitched;
         _sim.StateChanged -= OnSimChanged;
         // Cancelled last, after the unhooking: this ends the presence loop and every hub call that
         // took the token.
