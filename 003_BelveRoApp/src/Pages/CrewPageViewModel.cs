@@ -559,7 +559,6 @@ public sealed partial class CrewPageViewModel(
             CanKeep = c.LeavesUtc is not null,
             Leaving = c.LeavesUtc is { } leaves ? $"leaving {leaves:d MMMM}" : "",
             Away = c.ArrivesUtc is { } back && back > now ? $"away {back:d MMMM}" : "",
-            PayShort = pay,
         };
     }
 
