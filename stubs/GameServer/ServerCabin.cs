@@ -41,12 +41,12 @@ public sealed class ServerCabin(Guid account, Guid sessionId, CabinRun run, Flig
             var airborne = _last is { OnGround: false };
             return action switch
             {
-                "sign-on" => run.SetSign(true, now),
-                "sign-off" => run.SetSign(false, now),
-                "serve-drinks" => (run.Serve(InflightServing.Drinks, tracker.Phase, airborne), null),
-                "serve-meal" => (run.Serve(InflightServing.Meal, tracker.Phase, airborne), null),
-                "call-descent" => (run.CallDescent(airborne), null),
-                "announce" => run.CallTurbulence(tracker, now),
+                MidFlightActions.SignOn => run.SetSign(true, now),
+                MidFlightActions.SignOff => run.SetSign(false, now),
+                MidFlightActions.Drinks => (run.Serve(InflightServing.Drinks, tracker.Phase, airborne), null),
+                MidFlightActions.Meal => (run.Serve(InflightServing.Meal, tracker.Phase, airborne), null),
+                MidFlightActions.Descent => (run.CallDescent(airborne), null),
+                MidFlightActions.Turbulence => run.CallTurbulence(tracker, now),
                 _ => (new CabinAnswer(false, "That isn't one of the cabin's buttons."), null),
             };
         }
