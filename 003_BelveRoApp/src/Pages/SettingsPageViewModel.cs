@@ -758,6 +758,8 @@ public sealed partial class SettingsPageViewModel : PageViewModel
 
     partial void OnDeveloperModeChanged(bool value)
     {
+        var settings = BelveRo.App.PlayerSettings.Load();
+        if(settings.DeveloperTools != value) { settings.DeveloperTools = value; settings.Save(); }
         // Switching developer mode off sends the marshaller away when it isn't switched on.
         if(!value && this.marshaller is { On: false }) this.marshaller.Gone();
     }
