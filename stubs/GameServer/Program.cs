@@ -2,9 +2,9 @@
  * A stand-in for the game's server, which is not in the code base: it hosts 005's game
  * (GameServices.AddLannetroGame over economy.json and data/ beside this program, with a data folder
  * of its own: GameServer:DataDirectory) behind the routes and hubs the desktop program and the
- * agent call. Here: the host, the account and company routes, settings, health and the remote
- * calls. Accounts.cs signs in, Devices.cs links agents, Flights.cs runs flight sessions, Hubs.cs
- * holds the three hubs and the timers. It listens on 127.0.0.1:5080 (appsettings.json).
+ * agent call. Here: the host, the account and company routes, settings, health, a shared flight's
+ * page and the remote calls. Accounts.cs signs in, Devices.cs links agents, Flights.cs runs flight
+ * sessions, Hubs.cs holds the three hubs and the timers. It listens on 127.0.0.1:5080 (appsettings.json).
  */
 using System.Collections.Concurrent;
 using System.Reflection;
@@ -47,6 +47,9 @@ app.UseAuthentication();
 app.UseAuthorization();
 
 app.MapGet("health/ready", () => Results.Ok());
+// A shared flight's page, at economy.json's Sharing:LinkBase ("share/") + its id: PublicAsync's data, else 404.
+app.MapGet("share/{id}", async (string id, FlightShareService shares, HttpContext http) =>
+    await shares.PublicAsync(id, http.RequestAborted) is { } flight ? Results.Json(flight) : Results.NotFound());
 
 // ── Account ──────────────────────────────────────────────────────────────────
 var account = app.MapGroup("api/v1/account");

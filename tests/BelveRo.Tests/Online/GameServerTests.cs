@@ -1,12 +1,15 @@
 /*
  * The stand-in server (stubs/GameServer) run in-process, reached through 001's own clients as the
- * desktop program and the agent reach it: the account, the company, remote calls, devices and the
- * company hub.
+ * desktop program and the agent reach it: the account, the company, remote calls, a shared flight's
+ * page, devices and the company hub.
  */
+using System.Net;
+using System.Net.Http.Json;
 using BelveRo.Contracts;
 using BelveRo.Core.Dispatch;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
+using BelveRo.Core.Sharing;
 using BelveRo.Core.Tracking;
 using BelveRo.Core.Trips;
 using BelveRo.Data;
@@ -69,6 +72,34 @@ public sealed class GameServerHost : WebApplicationFactory<Program>
             from.ElevationFt, to.ElevationFt, 6000, 250, 2000, 7000, 1000, "Phenom 300", "E55P"), DateTime.UtcNow).ToList();
     }
 
+    /// <summary>The company's Phenom ferried from KVNY to KBUR as the desktop flies it: a streamed session, started and finished.</summary>
+    public async Task<(FlightSessionResponse Session, FlightSessionResponse Finished)> FerryFlownAsync(SessionTokens tokens, CharterApi api,
+        CompanyResponse company)
+    {
+        var phenom = await FlyingAsync(company);
+        var trips = new RemoteServices { Api = api }.Create<ITripService>();
+        Assert.Empty((await trips.CreateFerryAsync("KBUR")).Blockers);
+        await trips.DispatchAsync(new OfpSummary(DateTime.UtcNow, "KVNY", "KBUR", null, "E55P", phenom.Registration, 2000, 20, "DCT", 0));
+        var flown = await FlownAsync();
+        await using var tracker = TrackerConnection.Create(Server.BaseAddress, async () => await tokens.AccessTokenAsync(), configure: Hub);
+        await tracker.StartAsync();
+        await using var flight = new FlightSessionClient(api, tracker, new FlightCheckOptions()) { Stream = true };
+
+        var session = await flight.StartAsync(phenom.Id, FlightPurpose.Company, "flight-1");
+        // The flight was flown in the half hour since it opened, ending now.
+        await using (var save = await SaveAsync())
+            await save.FlightSessions.Where(s => s.Id == session.Id).ExecuteUpdateAsync(u => u.SetProperty(s => s.OpenedUtc, DateTime.UtcNow.AddMinutes(-30)));
+        var back = flown[^1].WallUtc - DateTime.UtcNow.AddSeconds(-5);
+        var tracked = new FlightTracker(Services.GetRequiredService<TrackingOptions>(), Services.GetRequiredService<EconomyOptions>().Validation);
+        foreach (var sample in flown.Select(s => s with { WallUtc = s.WallUtc - back }))
+        {
+            tracked.Process(sample);
+            flight.Add(sample, tracked);
+        }
+        using var limit = new CancellationTokenSource(TimeSpan.FromMinutes(2));
+        return (session, await flight.FinishAsync(tracked, limit.Token));
+    }
+
     /// <summary>A hub connection over the in-process server.</summary>
     public void Hub(HttpConnectionOptions o)
     {
@@ -128,32 +159,28 @@ public sealed class GameServerTests(GameServerHost server) : IClassFixture<GameS
     public async Task AFlightStartedStreamedAndFinishedSettlesItsLeg()
     {
         var (tokens, api, company) = await server.CompanyAsync();
-        var phenom = await server.FlyingAsync(company);
-        var trips = new RemoteServices { Api = api }.Create<ITripService>();
-        Assert.Empty((await trips.CreateFerryAsync("KBUR")).Blockers);
-        await trips.DispatchAsync(new OfpSummary(DateTime.UtcNow, "KVNY", "KBUR", null, "E55P", phenom.Registration, 2000, 20, "DCT", 0));
-        var flown = await server.FlownAsync();
-        await using var tracker = TrackerConnection.Create(server.Server.BaseAddress, async () => await tokens.AccessTokenAsync(), configure: server.Hub);
-        await tracker.StartAsync();
-        await using var flight = new FlightSessionClient(api, tracker, new FlightCheckOptions()) { Stream = true };
 
-        var session = await flight.StartAsync(phenom.Id, FlightPurpose.Company, "flight-1");
-        // The flight was flown in the half hour since it opened, ending now.
-        await using (var save = await server.SaveAsync())
-            await save.FlightSessions.Where(s => s.Id == session.Id).ExecuteUpdateAsync(u => u.SetProperty(s => s.OpenedUtc, DateTime.UtcNow.AddMinutes(-30)));
-        var back = flown[^1].WallUtc - DateTime.UtcNow.AddSeconds(-5);
-        var tracked = new FlightTracker(server.Services.GetRequiredService<TrackingOptions>(), server.Services.GetRequiredService<EconomyOptions>().Validation);
-        foreach (var sample in flown.Select(s => s with { WallUtc = s.WallUtc - back }))
-        {
-            tracked.Process(sample);
-            flight.Add(sample, tracked);
-        }
-        using var limit = new CancellationTokenSource(TimeSpan.FromMinutes(2));
-        var finished = await flight.FinishAsync(tracked, limit.Token);
+        var (session, finished) = await server.FerryFlownAsync(tokens, api, company);
 
         Assert.Equal((session.Id, true, "Settled", true), (finished.Id, session.Streamed, finished.Status, finished.StreamedUntilUtc is not null));
         await using var saved = await server.SaveAsync();
         Assert.Equal(LegStatus.Flown, (await saved.TripLegs.SingleAsync(l => l.Id == session.LegId)).Status);
+    }
+
+    [Fact]
+    public async Task ASharedFlightOpensAtItsLinkAndNoLongerOnceTakenDown()
+    {
+        var (tokens, api, company) = await server.CompanyAsync();
+        var flightLogId = (await server.FerryFlownAsync(tokens, api, company)).Finished.FlightLogId!.Value;
+        var shares = new RemoteServices { Api = api }.Create<IFlightShareService>();
+        var page = server.CreateClient();
+
+        var link = new Uri((await shares.SetSharedAsync(flightLogId, true))!.Share!.Link).PathAndQuery;
+        var shared = await page.GetFromJsonAsync<SharedFlight>(link);
+        await shares.SetSharedAsync(flightLogId, false);
+
+        Assert.Equal((company.Name, "KVNY", "KBUR"), (shared!.Company, shared.FromIcao, shared.ToIcao));
+        Assert.Equal(HttpStatusCode.NotFound, (await page.GetAsync(link)).StatusCode);
     }
 
     [Fact]
