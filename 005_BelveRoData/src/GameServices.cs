@@ -649,6 +649,7 @@ public static partial class GameServices
         s.AddSingleton<MarketEventLog>();
         s.AddSingleton<WeatherFeeds>();
         s.AddSingleton<IMetarSource>(sp => sp.GetRequiredService<WeatherFeeds>());
+        s.AddSingleton<IMetarHistory>(sp => sp.GetRequiredService<WeatherFeeds>());
         s.AddSingleton<ITafSource>(sp => sp.GetRequiredService<WeatherFeeds>());
         s.AddSingleton<IStormSource>(sp => sp.GetRequiredService<WeatherFeeds>());
 

@@ -18,7 +18,7 @@ using Microsoft.Extensions.Logging.Abstractions;
 
 namespace BelveRo.Tests.Online;
 
-public sealed class FeedsServer : WebApplicationFactory<BelveRo.Feeds.FeedsHost>
+public class FeedsServer : WebApplicationFactory<BelveRo.Feeds.FeedsHost>
 {
     public FeedsServer()
     {
