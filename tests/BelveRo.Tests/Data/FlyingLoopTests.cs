@@ -35,16 +35,19 @@ public sealed class FlyingLoopTests
         return (game, await game.RatedPhenomAsync(_clock.Now, conditionPercent: 100));
     }
 
-    /// <summary>Flies the jet from one airport to another as the server files a tracked flight.</summary>
-    private async Task<LegCompletion?> FlyAsync(TestGame game, Guid jetId, string from, string to, bool slew = false)
+    /// <summary>Flies the jet from one airport to another, by way of any points given, as the server files a tracked flight;
+    /// each sample goes to the tracker through take where a test puts something between them.</summary>
+    private async Task<LegCompletion?> FlyAsync(TestGame game, Guid jetId, string from, string to, bool slew = false,
+        (double, double)[]? via = null, Action<FlightTracker, SimSample>? take = null)
     {
         var airports = game.Get<IAirportStore>();
         var (a, b) = ((await airports.FindAsync(from))!, (await airports.FindAsync(to))!);
-        var plan = new SyntheticFlightPlan([(a.Latitude, a.Longitude), (b.Latitude, b.Longitude)], a.ElevationFt, b.ElevationFt,
+        var plan = new SyntheticFlightPlan([(a.Latitude, a.Longitude), .. via ?? [], (b.Latitude, b.Longitude)], a.ElevationFt, b.ElevationFt,
             20000, 380, 3000, 12000, 1200, "Phenom 300", "E55P");
         var tracker = new FlightTracker(game.Get<IOptions<TrackingOptions>>().Value, game.Get<EconomyOptions>().Validation);
         var samples = SyntheticFlight.Generate(plan, _clock.Now);
-        foreach (var sample in samples) tracker.Process(slew && sample == samples[samples.Count / 2] ? sample with { SlewActive = true } : sample);
+        take ??= (t, s) => t.Process(s);
+        foreach (var sample in samples) take(tracker, slew && sample == samples[samples.Count / 2] ? sample with { SlewActive = true } : sample);
         var recording = Guid.NewGuid() + ".rec";
         var result = FlightResult.Of(tracker.Result, jetId, recording);
         var trips = game.Get<ITripService>();
@@ -54,8 +57,9 @@ public sealed class FlyingLoopTests
         return await trips.CompleteLegAsync(log.Id);
     }
 
-    /// <summary>Dispatches and flies the trip in hand's legs until it settles.</summary>
-    internal async Task<LegCompletion> FlyTripAsync(TestGame game, Guid jetId, bool slew = false)
+    /// <summary>Dispatches and flies the trip in hand's legs until it settles (each by way of via, through take, as FlyAsync).</summary>
+    internal async Task<LegCompletion> FlyTripAsync(TestGame game, Guid jetId, bool slew = false,
+        (double, double)[]? via = null, Action<FlightTracker, SimSample>? take = null)
     {
         var trips = game.Get<ITripService>();
         while (true)
@@ -66,7 +70,7 @@ public sealed class FlyingLoopTests
             var check = await trips.DispatchAsync(new OfpSummary(_clock.Now, leg.FromIcao, leg.ToIcao, null, "E55P", "N300PC",
                 null, null, "DCT", leg.IsOccupied ? trip.Pax : 0));
             Assert.True(check.Ok, string.Join(" ", check.Errors));
-            var done = await FlyAsync(game, jetId, leg.FromIcao, leg.ToIcao, slew);
+            var done = await FlyAsync(game, jetId, leg.FromIcao, leg.ToIcao, slew, via, take);
             if (done!.Settlement is not null) return done;
         }
     }

@@ -1,0 +1,96 @@
+/*
+ * The Inflight, ClientsMap, Forecast and Luggage sections of the shipped economy.json at work,
+ * through the container AddLannetroGame builds and a new career at KVNY with a Phenom: on a board
+ * job's leg with its party aboard, run through the server's CabinRun as the stand-in runs a
+ * streamed flight's cabin, the seatbelt sign and the drinks are taken at cruise, the leg is settled
+ * with a cabin score and the client is on the clients map; the week near you bands its weekend
+ * days quiet once the region posts by the hour and the week's rhythm has them post less; a board
+ * job carries the bags verdict for the jet.
+ */
+using BelveRo.Core.Domain;
+using BelveRo.Core.Inflight;
+using BelveRo.Core.Market;
+using BelveRo.Core.Tracking;
+using BelveRo.Core.Trips;
+using BelveRo.Data;
+using BelveRo.Data.Efb;
+using Microsoft.EntityFrameworkCore;
+
+namespace BelveRo.Tests.Data;
+
+public sealed class CabinForecastBagsTests
+{
+    [Fact]
+    public async Task TheSignAndTheDrinksAreTakenOnALegWithItsPartyScoredAtSettlementAndTheClientIsOnTheMap()
+    {
+        var fly = new FlyingLoopTests();
+        var (game, jet) = await fly.StartAsync();
+        await using var _ = game;
+        var job = await fly.BoardJobAsync(game);
+        // The jet and its pilot wait at the job's origin, so its first leg carries the party.
+        await using (var save = await game.SaveAsync())
+        {
+            await save.Aircraft.Where(a => a.Id == jet.Id).ExecuteUpdateAsync(u => u.SetProperty(a => a.LocationIcao, job.OriginIcao));
+            await save.Companies.ExecuteUpdateAsync(u => u.SetProperty(c => c.PilotLocationIcao, job.OriginIcao));
+        }
+        await fly.TakeInHandAsync(game, job);
+        var run = new CabinRun(game.Get<InflightOptions>(), game.Get<TrackingOptions>(), fly._clock);
+        run.Start(await game.Get<ICabinService>().InflightLegAsync(jet.Id));
+        var answers = new List<CabinAnswer>();
+
+        // Out over the sea and back, for a cruise long enough to serve in; each sample stamped by the
+        // run, taken by the tracker and the run moved on (stubs/GameServer/ServerCabin.cs's Take).
+        await fly.FlyTripAsync(game, jet.Id, via: [(33.0, -120.5)], take: (tracker, sample) =>
+        {
+            var stamped = run.Stamp(sample);
+            tracker.Process(stamped);
+            run.After(tracker, stamped);
+            if (tracker.Phase == FlightPhase.Cruise && answers.Count == 0)
+                answers.AddRange([run.SetSign(false, sample.WallUtc).Item1, run.Serve(InflightServing.Drinks, tracker.Phase, !sample.OnGround)]);
+            else if (tracker.Phase == FlightPhase.Descent && answers.Count == 2)
+                answers.Add(run.SetSign(true, sample.WallUtc).Item1);
+        });
+
+        Assert.True(answers.Count == 3 && answers.All(a => a.Ok), string.Join(" | ", answers.Select(a => a.Text)));
+        await using var db = await game.SaveAsync();
+        var first = await db.TripLegs.Where(l => l.TripId == job.Id && l.IsOccupied).OrderBy(l => l.Sequence).FirstAsync();
+        var log = await db.FlightLogs.SingleAsync(l => l.Id == first.FlightLogId);
+        Assert.True(log.InflightCredit > 0);
+        Assert.Equal("drinks for the passengers to help themselves at cruise", log.InflightCreditWords);
+        Assert.Contains(await game.Get<IClientService>().WhereaboutsAsync(), w => w.ClientId == job.ClientId);
+    }
+
+    [Fact]
+    public async Task TheWeekNearYouBandsTheDaysTheWeekPostsLessAsQuiet()
+    {
+        // The region posting a job an hour, and the week's rhythm on with its weekend days posting half a working day's.
+        await using var game = await TestGame.StartAsync(new Dictionary<string, string?>
+        {
+            ["Charters:Market:PostsPerHour:Major"] = "1",
+            ["Charters:Rhythm:Enabled"] = "true", ["Charters:Rhythm:Week:Enabled"] = "true",
+            ["Charters:Rhythm:Week:PostingByDay:FirstWeekendDay"] = "0.5", ["Charters:Rhythm:Week:PostingByDay:LastWeekendDay"] = "0.5",
+        });
+
+        var week = Assert.Single(await game.Get<ICharterBoardService>().ForecastAsync(["SOCAL"]));
+
+        Assert.Equal(7, week.Days.Count);
+        Assert.Equal([ForecastBand.Quiet, ForecastBand.Quiet],
+            week.Days.Where(d => d.Date.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday).Select(d => d.Band));
+        Assert.All(week.Days.Where(d => d.Date.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday)), d => Assert.Equal(ForecastBand.Usual, d.Band));
+    }
+
+    [Fact]
+    public async Task ABoardJobCarriesTheBagsVerdictForTheJet()
+    {
+        var fly = new FlyingLoopTests();
+        var (game, _) = await fly.StartAsync();
+        await using var _ = game;
+        await game.Get<ICatchUpService>().RunAsync();
+
+        var board = await game.Get<ICharterBoardService>().ListAsync("SOCAL");
+
+        var bags = board.Jobs.First(j => !j.Job.IsFreelance).Luggage!;
+        Assert.Equal(LuggageFit.Fits, bags.Fit);
+        Assert.EndsWith(" · fits", bags.Line);
+    }
+}
