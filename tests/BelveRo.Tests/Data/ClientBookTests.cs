@@ -37,6 +37,8 @@ public sealed class ClientBookTests
         await using (var db = await game.SaveAsync())
         {
             db.ClientRelations.Add(new ClientRelation { ClientId = job.ClientId!.Value, CompanyId = game.Company.Id, Loyalty = 90, TripsFlown = 5 });
+            // Flying often enough that a card's hours fit their budget, whatever their band.
+            (await db.Clients.SingleAsync(c => c.Id == job.ClientId)).TripsPerYear = 50;
             await db.SaveChangesAsync();
         }
         await fly.TakeInHandAsync(game, job);

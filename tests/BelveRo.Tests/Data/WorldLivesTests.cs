@@ -1,0 +1,79 @@
+/*
+ * The parts of the world that economy.json switches on for the shipped region, through the
+ * container AddLannetroGame builds over the shipped files: a booked client's card names their means
+ * and their trip's dossier their traits; a world pass posts a roadshow out to tender over the
+ * shipped financial centres; after the firms' and the operators' monthly steps a firm shows its
+ * health and an operator has opened a base away from home.
+ */
+using BelveRo.Core.Domain;
+using BelveRo.Core.Operators;
+using BelveRo.Core.Trips;
+using BelveRo.Data;
+
+namespace BelveRo.Tests.Data;
+
+public sealed class WorldLivesTests
+{
+    [Fact]
+    public async Task ABookedClientsCardNamesTheirMeansAndTheirTripTheirTraits()
+    {
+        var fly = new FlyingLoopTests();
+        var (game, _) = await fly.StartAsync();
+        await using var _ = game;
+        var job = await fly.BoardJobAsync(game);
+        await fly.TakeInHandAsync(game, job);
+
+        var card = (await game.Get<IClientService>().CardAsync(job.ClientId!.Value))!;
+        Assert.False(string.IsNullOrEmpty(card.WealthBand));
+        var dossier = await game.Get<ITripDossierService>().DossierAsync(job);
+        Assert.Equal(2, dossier!.Aboard?.Count);
+    }
+
+    /// <summary>A game on the test's clock whose firms are formed by a world pass an hour on: the clients' agenda,
+    /// which the shipped ClientLives section leaves off, is what forms them (CharterBoardService.Gaps.cs:301, .20.cs:70).</summary>
+    private static async Task<(TestGame Game, FlyingLoopTests.Clock Clock)> FirmsAsync(Dictionary<string, string?> options)
+    {
+        var clock = new FlyingLoopTests.Clock();
+        options["ClientLives:Enabled"] = options["ClientLives:Intent:Enabled"] = options["ClientLives:Agenda:Enabled"] = "true";
+        var game = await TestGame.StartAsync(options, time: clock);
+        clock.Now = clock.Now.AddHours(1);
+        await game.Get<CatchUpService>().RunWorldAsync();
+        return (game, clock);
+    }
+
+    [Fact]
+    public async Task AWorldPassPostsARoadshowOutToTender()
+    {
+        // Every hour a roadshow hour, so the pass rolls one.
+        var (game, _) = await FirmsAsync(new() { ["Roadshows:PerYearBySize:Major"] = "1000000" });
+        await using var _ = game;
+
+        var roadshow = Assert.Single(await game.Get<ITenderService>().ListAsync(), t => t.Tender.TenderKind == TenderKind.Roadshow).Tender;
+        Assert.Equal(TripStatus.Tendered, roadshow.Status);
+        Assert.True(Itinerary.Of(roadshow).Count >= 2);
+    }
+
+    [Fact]
+    public async Task AfterTheMonthlyStepsAFirmShowsItsHealthAndAnOperatorHasANewBase()
+    {
+        // Operators of three aircraft, the fewest a base is opened with.
+        var (game, clock) = await FirmsAsync(new() { ["Charters:Freelance:FleetSize:0"] = "3" });
+        await using var _ = game;
+        // Two months of days, the operators looking at the board each day: one month step at least on a full sample.
+        for (var day = 0; day < 62; day++)
+        {
+            clock.Now = clock.Now.AddDays(1);
+            await game.Get<FirmLifeService>().MonthAsync();
+            await game.Get<OperatorLifeService>().MonthAsync();
+        }
+
+        Guid firmId;
+        await using (var db = await game.SaveAsync())
+            firmId = db.Firms.First(f => f.FoldedUtc == null).Id;
+        Assert.NotNull((await game.Get<IClientService>().FirmAsync(firmId))!.Summary.Health);
+        var operators = game.Get<IOperatorService>();
+        var profiles = new List<OperatorProfile>();
+        foreach (var o in await operators.RegionAsync()) profiles.Add((await operators.ProfileAsync(o.Name))!);
+        Assert.Contains(profiles, p => p.Bases.Any(b => b.IsBase && !b.IsHome));
+    }
+}
