@@ -442,7 +442,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
     /// <summary>The world a region's clients are drawn from, with the given archetypes.</summary>
     private ClientWorld ClientWorldOf(WorldGeo geo, ClientData data, IReadOnlyList<ClientArchetype> archetypes)
         => new(geo.Usable, geo.Curated, data.Teams, archetypes, LoadNames(), _options.Clients,
-            Institutions: data.Institutions,
+            Institutions: data.Institutions, Lives: _clientLives, Traits: _clientTraits, Money: _clientMoney,
             Namer: ClientNamer(), CityOfAirport: ClientWorld.CitiesOf(data.Regions),
             Characters: geo.Characters,
             Culture: Culture(), CultureOptions: _options.Rhythm.Culture,

@@ -1,14 +1,15 @@
 /*
  * The parts of the world that economy.json switches on for the shipped region, through the
  * container AddLannetroGame builds over the shipped files: a booked client's card names their means
- * and their trip's dossier their traits; a world pass posts a roadshow out to tender over the
- * shipped financial centres; after the firms' and the operators' monthly steps a firm shows its
+ * and their trip's dossier their traits, and a household's assistant takes the client's card; a
+ * world pass posts a roadshow out to tender over the shipped financial centres; after the firms' and the operators' monthly steps a firm shows its
  * health and an operator has opened a base away from home.
  */
 using BelveRo.Core.Domain;
 using BelveRo.Core.Operators;
 using BelveRo.Core.Trips;
 using BelveRo.Data;
+using Microsoft.EntityFrameworkCore;
 
 namespace BelveRo.Tests.Data;
 
@@ -27,6 +28,16 @@ public sealed class WorldLivesTests
         Assert.False(string.IsNullOrEmpty(card.WealthBand));
         var dossier = await game.Get<ITripDossierService>().DossierAsync(job);
         Assert.Equal(2, dossier!.Aboard?.Count);
+
+        // The region's clients are drawn with households, some with an assistant, who takes the client's card.
+        Client client;
+        await using (var db = await game.SaveAsync())
+        {
+            Assert.Contains(await db.Clients.ToListAsync(), c => c.Household?.Assistant is { Length: > 0 });
+            client = await db.Clients.SingleAsync(c => c.Id == job.ClientId);
+        }
+        var assistant = (await game.Get<ITripService>().AssistantAsync(client.Id))!;
+        Assert.Equal(client.Household?.Assistant ?? client.Name, assistant.Name);
     }
 
     /// <summary>A game on the test's clock whose firms are formed by a world pass an hour on: the clients' agenda,
