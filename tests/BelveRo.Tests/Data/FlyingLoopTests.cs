@@ -35,13 +35,13 @@ public sealed class FlyingLoopTests
         return (game, await game.RatedPhenomAsync(_clock.Now, conditionPercent: 100));
     }
 
-    /// <summary>Flies the jet from one airport to another as the server files a tracked flight.</summary>
-    private async Task<LegCompletion?> FlyAsync(TestGame game, Guid jetId, string from, string to, bool slew = false)
+    /// <summary>Flies the jet from one airport to another as the server files a tracked flight, touching down at the given rate.</summary>
+    private async Task<LegCompletion?> FlyAsync(TestGame game, Guid jetId, string from, string to, bool slew = false, double touchdownFpm = -180)
     {
         var airports = game.Get<IAirportStore>();
         var (a, b) = ((await airports.FindAsync(from))!, (await airports.FindAsync(to))!);
         var plan = new SyntheticFlightPlan([(a.Latitude, a.Longitude), (b.Latitude, b.Longitude)], a.ElevationFt, b.ElevationFt,
-            20000, 380, 3000, 12000, 1200, "Phenom 300", "E55P");
+            20000, 380, 3000, 12000, 1200, "Phenom 300", "E55P", touchdownFpm);
         var tracker = new FlightTracker(game.Get<IOptions<TrackingOptions>>().Value, game.Get<EconomyOptions>().Validation);
         var samples = SyntheticFlight.Generate(plan, _clock.Now);
         foreach (var sample in samples) tracker.Process(slew && sample == samples[samples.Count / 2] ? sample with { SlewActive = true } : sample);
@@ -54,8 +54,8 @@ public sealed class FlyingLoopTests
         return await trips.CompleteLegAsync(log.Id);
     }
 
-    /// <summary>Dispatches and flies the trip in hand's legs until it settles.</summary>
-    internal async Task<LegCompletion> FlyTripAsync(TestGame game, Guid jetId, bool slew = false)
+    /// <summary>Dispatches and flies the trip in hand's legs until it settles, the client's legs touching down at the given rate.</summary>
+    internal async Task<LegCompletion> FlyTripAsync(TestGame game, Guid jetId, bool slew = false, double clientTouchdownFpm = -180)
     {
         var trips = game.Get<ITripService>();
         while (true)
@@ -66,7 +66,7 @@ public sealed class FlyingLoopTests
             var check = await trips.DispatchAsync(new OfpSummary(_clock.Now, leg.FromIcao, leg.ToIcao, null, "E55P", "N300PC",
                 null, null, "DCT", leg.IsOccupied ? trip.Pax : 0));
             Assert.True(check.Ok, string.Join(" ", check.Errors));
-            var done = await FlyAsync(game, jetId, leg.FromIcao, leg.ToIcao, slew);
+            var done = await FlyAsync(game, jetId, leg.FromIcao, leg.ToIcao, slew, leg.IsOccupied ? clientTouchdownFpm : -180);
             if (done!.Settlement is not null) return done;
         }
     }
