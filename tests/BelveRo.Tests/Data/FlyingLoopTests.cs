@@ -35,15 +35,15 @@ public sealed class FlyingLoopTests
         return (game, await game.RatedPhenomAsync(_clock.Now, conditionPercent: 100));
     }
 
-    /// <summary>Flies the jet from one airport to another, by way of any points given, as the server files a tracked flight;
-    /// each sample goes to the tracker through take where a test puts something between them.</summary>
+    /// <summary>Flies the jet from one airport to another, by way of any points given, as the server files a tracked flight,
+    /// touching down at the given rate; each sample goes to the tracker through take where a test puts something between them.</summary>
     private async Task<LegCompletion?> FlyAsync(TestGame game, Guid jetId, string from, string to, bool slew = false,
-        (double, double)[]? via = null, Action<FlightTracker, SimSample>? take = null)
+        (double, double)[]? via = null, Action<FlightTracker, SimSample>? take = null, double touchdownFpm = -180)
     {
         var airports = game.Get<IAirportStore>();
         var (a, b) = ((await airports.FindAsync(from))!, (await airports.FindAsync(to))!);
         var plan = new SyntheticFlightPlan([(a.Latitude, a.Longitude), .. via ?? [], (b.Latitude, b.Longitude)], a.ElevationFt, b.ElevationFt,
-            20000, 380, 3000, 12000, 1200, "Phenom 300", "E55P");
+            20000, 380, 3000, 12000, 1200, "Phenom 300", "E55P", touchdownFpm);
         var tracker = new FlightTracker(game.Get<IOptions<TrackingOptions>>().Value, game.Get<EconomyOptions>().Validation);
         var samples = SyntheticFlight.Generate(plan, _clock.Now);
         take ??= (t, s) => t.Process(s);
@@ -57,9 +57,10 @@ public sealed class FlyingLoopTests
         return await trips.CompleteLegAsync(log.Id);
     }
 
-    /// <summary>Dispatches and flies the trip in hand's legs until it settles (each by way of via, through take, as FlyAsync).</summary>
+    /// <summary>Dispatches and flies the trip in hand's legs until it settles (each by way of via, through take, as FlyAsync),
+    /// the client's legs touching down at the given rate.</summary>
     internal async Task<LegCompletion> FlyTripAsync(TestGame game, Guid jetId, bool slew = false,
-        (double, double)[]? via = null, Action<FlightTracker, SimSample>? take = null)
+        (double, double)[]? via = null, Action<FlightTracker, SimSample>? take = null, double clientTouchdownFpm = -180)
     {
         var trips = game.Get<ITripService>();
         while (true)
@@ -70,7 +71,7 @@ public sealed class FlyingLoopTests
             var check = await trips.DispatchAsync(new OfpSummary(_clock.Now, leg.FromIcao, leg.ToIcao, null, "E55P", "N300PC",
                 null, null, "DCT", leg.IsOccupied ? trip.Pax : 0));
             Assert.True(check.Ok, string.Join(" ", check.Errors));
-            var done = await FlyAsync(game, jetId, leg.FromIcao, leg.ToIcao, slew, via, take);
+            var done = await FlyAsync(game, jetId, leg.FromIcao, leg.ToIcao, slew, via, take, leg.IsOccupied ? clientTouchdownFpm : -180);
             if (done!.Settlement is not null) return done;
         }
     }

@@ -36,11 +36,10 @@ public sealed class WeatherDeclarationTests
     {
         await using var feeds = new OwnFeeds();
         var fly = new FlyingLoopTests();
-        // Weather.Waivers are zero in economy.json for now: the look-back and the delay set here.
+        // A look-back of an hour and a half, which the feed is asked for as two: the game's own window leaves out what lies between.
         var (game, jet) = await fly.StartAsync(new Dictionary<string, string?>
         {
-            ["Weather:MetarUrl"] = feeds.Url + "/weather/metar",
-            ["Weather:Waivers:DelayHours"] = "2", ["Weather:Waivers:LookBackHours"] = "1.5",
+            ["Weather:MetarUrl"] = feeds.Url + "/weather/metar", ["Weather:Waivers:LookBackHours"] = "1.5",
         });
         await using var _ = game;
         // The pilot and the jet wait at the job's origin, so the trip's first leg is the client's own.
