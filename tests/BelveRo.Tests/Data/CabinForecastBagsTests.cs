@@ -3,9 +3,8 @@
  * through the container AddLannetroGame builds and a new career at KVNY with a Phenom: on a board
  * job's leg with its party aboard, run through the server's CabinRun as the stand-in runs a
  * streamed flight's cabin, the seatbelt sign and the drinks are taken at cruise, the leg is settled
- * with a cabin score and the client is on the clients map; the week near you bands its weekend
- * days quiet once the region posts by the hour and the week's rhythm has them post less; a board
- * job carries the bags verdict for the jet.
+ * with a cabin score and the client is on the clients map; the week near you bands busy the days
+ * a shipped event lifts the region's postings; a board job carries the bags verdict for the jet.
  */
 using BelveRo.Core.Domain;
 using BelveRo.Core.Inflight;
@@ -61,22 +60,15 @@ public sealed class CabinForecastBagsTests
     }
 
     [Fact]
-    public async Task TheWeekNearYouBandsTheDaysTheWeekPostsLessAsQuiet()
+    public async Task TheWeekNearYouBandsTheDaysBeforeAnEventBusy()
     {
-        // The region posting a job an hour, and the week's rhythm on with its weekend days posting half a working day's.
-        await using var game = await TestGame.StartAsync(new Dictionary<string, string?>
-        {
-            ["Charters:Market:PostsPerHour:Major"] = "1",
-            ["Charters:Rhythm:Enabled"] = "true", ["Charters:Rhythm:Week:Enabled"] = "true",
-            ["Charters:Rhythm:Week:PostingByDay:FirstWeekendDay"] = "0.5", ["Charters:Rhythm:Week:PostingByDay:LastWeekendDay"] = "0.5",
-        });
+        // Four days before the Rose Bowl at KBUR (1 January): the days the event lifts the region's postings against the rest.
+        var clock = new FlyingLoopTests.Clock { Now = new DateTime(2027, 12, 28, 18, 0, 0, DateTimeKind.Utc) };
+        await using var game = await TestGame.StartAsync(time: clock);
 
         var week = Assert.Single(await game.Get<ICharterBoardService>().ForecastAsync(["SOCAL"]));
 
-        Assert.Equal(7, week.Days.Count);
-        Assert.Equal([ForecastBand.Quiet, ForecastBand.Quiet],
-            week.Days.Where(d => d.Date.DayOfWeek is DayOfWeek.Saturday or DayOfWeek.Sunday).Select(d => d.Band));
-        Assert.All(week.Days.Where(d => d.Date.DayOfWeek is not (DayOfWeek.Saturday or DayOfWeek.Sunday)), d => Assert.Equal(ForecastBand.Usual, d.Band));
+        Assert.Equal([.. Enumerable.Repeat(ForecastBand.Busy, 5), ForecastBand.Usual, ForecastBand.Usual], week.Days.Select(d => d.Band));
     }
 
     [Fact]
