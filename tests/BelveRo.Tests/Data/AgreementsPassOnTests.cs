@@ -2,7 +2,7 @@
  * Firms' travel agreements and operators' pass-ons through the container AddLannetroGame builds
  * over the shipped files: a company with a Phenom and a firm's record of settled trips places its
  * bid on a tendered agreement, within the hours its aircraft work a year; world passes have an
- * operator pass one of its booked trips on to the company and a firm put its travel out to tender.
+ * operator pass one of its booked trips on to the company and a firm they formed put its travel out to tender.
  */
 using BelveRo.Core.Charters;
 using BelveRo.Core.Clients;
@@ -56,28 +56,22 @@ public sealed class AgreementsPassOnTests
         }
         Assert.Contains(await passOn.OffersAsync(), o => o.Price > 0 && o.Aircraft.Single().Blockers.Count == 0);
 
-        // A firm of the region (the shipped world draws firms only with the client agenda, left off), with a
-        // traveller, tenders in the month of the first hour its region's roll hits.
+        // The passes have formed the region's firms through the clients' agenda; one tenders its travel in the first
+        // hour of its fiscal month that its region's roll hits.
         var region = game.Get<CharterBoardService>().Regions().Single(r => r.Airports.Contains("KVNY"));
         var (options, seed) = (game.Get<AgreementOptions>(), await game.Get<IWorldSecret>().SeedAsync());
+        List<Firm> firms;
+        await using (var db = await game.SaveAsync())
+            firms = await db.Firms.Where(f => f.RegionId == region.Id && f.MaxTravellers >= options.MinTravellers).ToListAsync();
         var chance = Agreements.HourlyChance(options.PerYearBySize, region.Size, 1, game.Get<CharterOptions>().Market);
         var hour = Enumerable.Range(1, 2 * 8760).Select(h => clock.Now.AddHours(h))
-            .FirstOrDefault(h => Agreements.RegionHit("agreement", region.Id, h, chance, seed));
+            .FirstOrDefault(h => Agreements.RegionHit("agreement", region.Id, h, chance, seed) && firms.Any(f => Agreements.FiscalMonth(f.Id) == h.Month));
         Assert.NotEqual(default, hour);
-        var firm = new Firm { Name = "Valley Partners", RegionId = region.Id, Group = ClientGroup.Corporate, HqIcao = "KVNY", MaxTravellers = 5 };
-        while (Agreements.FiscalMonth(firm.Id) != hour.Month) firm.Id = Guid.NewGuid();
-        await using (var db = await game.SaveAsync())
-        {
-            db.Firms.Add(firm);
-            (await db.Clients.FirstAsync(c => c.RegionId == region.Id)).FirmId = firm.Id;
-            await db.SaveChangesAsync();
-        }
         clock.Now = hour;
         await world.RunWorldAsync();
 
         await using var save = await game.SaveAsync();
-        var tendered = await save.TravelAgreements.IgnoreQueryFilters().SingleAsync(a => a.FirmId == firm.Id);
-        Assert.Equal(AgreementStatus.Tendered, tendered.Status);
-        Assert.True(tendered.BidsCloseUtc > hour);
+        Assert.Contains(await save.TravelAgreements.IgnoreQueryFilters().ToListAsync(),
+            a => a.Status == AgreementStatus.Tendered && a.BidsCloseUtc > hour);
     }
 }

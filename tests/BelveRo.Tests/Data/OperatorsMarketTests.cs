@@ -23,9 +23,9 @@ public sealed class OperatorsMarketTests
 
     /// <summary>A new career on the CJ4 starter lease whose region has been through the world clock's first pass
     /// and two more, its operators taking the earlier passes' jobs.</summary>
-    internal static async Task<TestGame> WorldAsync(IDictionary<string, string?>? options = null)
+    internal static async Task<TestGame> WorldAsync(IDictionary<string, string?>? options = null, TimeProvider? time = null)
     {
-        var game = await TestGame.StartAsync(new Dictionary<string, string?>(Taking.Concat(options ?? new Dictionary<string, string?>())));
+        var game = await TestGame.StartAsync(new Dictionary<string, string?>(Taking.Concat(options ?? new Dictionary<string, string?>())), time: time);
         var starter = game.Get<IStarterService>();
         Assert.Empty(await starter.TakeStarterLeaseAsync((await starter.StarterAsync()).Offers.First(o => o.TypeName.Contains("CJ4")).TypeName));
         await game.Get<CatchUpService>().RunWorldAsync();
@@ -79,9 +79,19 @@ public sealed class OperatorsMarketTests
     [Fact]
     public async Task AnUndercutOnAnOperatorsBookingIsDecidedOnItsOdds()
     {
-        await using var game = await WorldAsync();
+        var clock = new FlyingLoopTests.Clock();
+        await using var game = await WorldAsync(time: clock);
         var undercut = game.Get<IUndercutService>();
-        var booking = (await undercut.CandidatesAsync()).First();
+        // Hourly passes until an operator holds a booking far enough out: the list holds only those once one exists.
+        UndercutCandidate? booking = null;
+        for (var pass = 0; pass < 24; pass++)
+        {
+            booking = (await undercut.CandidatesAsync()).FirstOrDefault();
+            await using (var db = await game.SaveAsync())
+                if (booking is not null && Undercut.Blocker(await db.Trips.SingleAsync(t => t.Id == booking.TripId), clock.Now, game.Get<UndercutOptions>()) is null) break;
+            clock.Now = clock.Now.AddHours(1);
+            await game.Get<CatchUpService>().RunWorldAsync();
+        }
         await game.Get<IDeveloperService>().AddCashAsync(booking.Fee);
         await using (var db = await game.SaveAsync())
         {

@@ -29,23 +29,25 @@ public sealed class WorldLivesTests
         var dossier = await game.Get<ITripDossierService>().DossierAsync(job);
         Assert.Equal(2, dossier!.Aboard?.Count);
 
-        // The region's clients are drawn with households, some with an assistant, who takes the client's card.
+        // The region's clients are drawn with households, some with an assistant, who takes the client's card
+        // where the client's firm has no assistant of its own.
         Client client;
+        string? firmAssistant;
         await using (var db = await game.SaveAsync())
         {
             Assert.Contains(await db.Clients.ToListAsync(), c => c.Household?.Assistant is { Length: > 0 });
             client = await db.Clients.SingleAsync(c => c.Id == job.ClientId);
+            firmAssistant = await db.Firms.Where(f => f.Id == client.FirmId).Select(f => f.AssistantName).SingleOrDefaultAsync();
         }
         var assistant = (await game.Get<ITripService>().AssistantAsync(client.Id))!;
-        Assert.Equal(client.Household?.Assistant ?? client.Name, assistant.Name);
+        Assert.Equal(firmAssistant is { Length: > 0 } ? firmAssistant : client.Household?.Assistant ?? client.Name, assistant.Name);
     }
 
-    /// <summary>A game on the test's clock whose firms are formed by a world pass an hour on: the clients' agenda,
-    /// which the shipped ClientLives section leaves off, is what forms them (CharterBoardService.Gaps.cs:301, .20.cs:70).</summary>
+    /// <summary>A game on the test's clock whose firms are formed by a world pass an hour on, through the clients'
+    /// agenda that the shipped ClientLives section switches on (CharterBoardService.Gaps.cs:301, .20.cs:70).</summary>
     private static async Task<(TestGame Game, FlyingLoopTests.Clock Clock)> FirmsAsync(Dictionary<string, string?> options)
     {
         var clock = new FlyingLoopTests.Clock();
-        options["ClientLives:Enabled"] = options["ClientLives:Intent:Enabled"] = options["ClientLives:Agenda:Enabled"] = "true";
         var game = await TestGame.StartAsync(options, time: clock);
         clock.Now = clock.Now.AddHours(1);
         await game.Get<CatchUpService>().RunWorldAsync();
