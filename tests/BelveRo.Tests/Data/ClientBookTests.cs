@@ -109,12 +109,10 @@ public sealed class ClientBookTests
         await using var db = await game.SaveAsync();
         var jet = await db.Aircraft.Include(a => a.Type).SingleAsync();
         // A tender the career's jet is large enough for; each refresh puts one more client's shuttle out to tender.
-        var tender = (await contracts.ListAsync()).Contracts.FirstOrDefault(c => c.Contract.Status == ContractStatus.Tendered && c.Contract.MinClass <= jet.Type.Class);
-        for (var run = 0; run < 10 && tender is null; run++)
-        {
+        ContractView? tender;
+        for (var run = 0; (tender = (await contracts.ListAsync()).Contracts.FirstOrDefault(c =>
+                 c.Contract.Status == ContractStatus.Tendered && c.Contract.MinClass <= jet.Type.Class)) is null && run < 10; run++)
             await game.Get<ContractService>().RefreshAsync();
-            tender = (await contracts.ListAsync()).Contracts.FirstOrDefault(c => c.Contract.Status == ContractStatus.Tendered && c.Contract.MinClass <= jet.Type.Class);
-        }
         Assert.NotNull(tender);
         Assert.Empty(await contracts.BidAsync(tender.Contract.Id, jet.Id, BelveRo.Core.Contracts.ContractRules.ExpectedPerOccurrence(tender.Contract)));
         var listed = (await contracts.ListAsync()).Contracts.Single(c => c.Contract.Id == tender.Contract.Id);
