@@ -22,7 +22,7 @@ public sealed partial class ContractService : IContractService
         var current =
             await db.Contracts.AsNoTracking().Where(c =>
                 c.Kind == ContractKind.Shuttle &&
-                (c.Status == ContractStatus.Offered))
+                (c.Status == ContractStatus.Offered || c.Status == ContractStatus.Tendered))
             .GroupBy(c => c.RegionId).Select(g => new { Region = g.Key, Count = g.Count() })
             .ToListAsync(ct);
         var counts = current.ToDictionary(x => x.Region, x => x.Count);

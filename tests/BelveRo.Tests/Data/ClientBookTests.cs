@@ -103,16 +103,21 @@ public sealed class ClientBookTests
     [Fact]
     public async Task AShuttlePutOutToTenderIsListedAndBidOn()
     {
-        await using var game = await OperatorsMarketTests.WorldAsync();
+        var clock = new FlyingLoopTests.Clock();
+        await using var game = await OperatorsMarketTests.WorldAsync(time: clock);
         var contracts = game.Get<IContractService>();
 
         await using var db = await game.SaveAsync();
         var jet = await db.Aircraft.Include(a => a.Type).SingleAsync();
-        // A tender the career's jet is large enough for; each refresh puts one more client's shuttle out to tender.
+        // A tender the career's jet is large enough for; the region's open shuttles are held to its target, so each
+        // refresh comes once the open tenders have closed, and puts other clients' shuttles out to tender.
         ContractView? tender;
         for (var run = 0; (tender = (await contracts.ListAsync()).Contracts.FirstOrDefault(c =>
                  c.Contract.Status == ContractStatus.Tendered && c.Contract.MinClass <= jet.Type.Class)) is null && run < 10; run++)
+        {
+            clock.Now = clock.Now.AddHours(game.Get<BelveRo.Core.Contracts.ContractOptions>().TenderHours);
             await game.Get<ContractService>().RefreshAsync();
+        }
         Assert.NotNull(tender);
         Assert.Empty(await contracts.BidAsync(tender.Contract.Id, jet.Id, BelveRo.Core.Contracts.ContractRules.ExpectedPerOccurrence(tender.Contract)));
         var listed = (await contracts.ListAsync()).Contracts.Single(c => c.Contract.Id == tender.Contract.Id);

@@ -2,14 +2,18 @@
  * The services the clients, contracts, market, news and rankings screens call, through the
  * container AddLannetroGame builds over fresh SQLite files and a new career at a shipped airport:
  * a new career's book of clients is empty; the contracts list carries the shipped terms and an
- * action on a contract that isn't there is refused in words; the market's new types are on the
+ * action on a contract that isn't there is refused in words; refreshes top a region's shuttle
+ * tenders up to its size's target and no further; the market's new types are on the
  * board and the monitor covers the asked window; a posted world line reaches the news while
  * another region's line stays out of "near you"; the rankings know the home region and keep the
  * choice to hide.
  */
+using BelveRo.Core.Contracts;
+using BelveRo.Core.Domain;
 using BelveRo.Core.News;
 using BelveRo.Core.Rankings;
 using BelveRo.Data;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace BelveRo.Tests.Data;
@@ -57,6 +61,24 @@ public sealed class ClientsContractsMarketTests : IAsyncLifetime
         Assert.Single(await contracts.AcceptOfferAsync(Guid.NewGuid(), Guid.NewGuid()));
         Assert.False(string.IsNullOrWhiteSpace(await contracts.EndAsync(Guid.NewGuid())));
         Assert.False(string.IsNullOrWhiteSpace(await contracts.CancelOccurrenceAsync(Guid.NewGuid())));
+    }
+
+    [Fact]
+    public async Task RefreshesTopARegionsShuttleTendersUpToItsTargetAndNoFurther()
+    {
+        var region = _game.Get<CharterBoardService>().Regions().Single(r => r.Airports.Contains("KVNY"));
+        var target = (int)Math.Ceiling(_game.Get<ContractOptions>().Shuttle.OpenBySize[region.Size.ToString()]);
+        int open = 0;
+        // Each refresh posts at most one shuttle tender a region; the tenders stay open for TenderHours.
+        for (var run = 0; run < target + 3; run++)
+        {
+            await _game.Get<ContractService>().RefreshAsync();
+            await using var db = await _game.SaveAsync();
+            open = await db.Contracts.CountAsync(c => c.Kind == ContractKind.Shuttle && c.RegionId == region.Id
+                && (c.Status == ContractStatus.Offered || c.Status == ContractStatus.Tendered));
+            Assert.InRange(open, 0, target);
+        }
+        Assert.Equal(target, open);
     }
 
     [Fact]
