@@ -36,6 +36,7 @@ public sealed partial class FlightPageViewModel
     [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(StopTrackingCommand))]
     [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(ResumeFlightCommand))]
     [CommunityToolkit.Mvvm.ComponentModel.NotifyCanExecuteChangedFor(nameof(DiscardFlightCommand))]
+    [CommunityToolkit.Mvvm.ComponentModel.NotifyPropertyChangedFor(nameof(ShowsCabinButtons))]
     bool isTracking;
 
     [CommunityToolkit.Mvvm.ComponentModel.ObservableProperty]
@@ -142,6 +143,7 @@ public sealed partial class FlightPageViewModel
         // These derived flags depend on the debrief, so bindings are told to re-read them.
         OnPropertyChanged(nameof(HasComfortNow));
         OnPropertyChanged(nameof(HasCabinNow));
+        OnPropertyChanged(nameof(HasDebrief));
         // The read is started without being awaited. A null debrief or a null Sharing skips it.
         value?.Sharing?.ReadAsync();
     }

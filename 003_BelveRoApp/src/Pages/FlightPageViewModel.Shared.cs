@@ -217,6 +217,8 @@ public sealed partial class FlightPageViewModel : ObservableObject
     /// </summary>
     public bool ShowsStart => !AwaitingCompletion && !IsRemote;
     public bool ShowsComplete => AwaitingCompletion || RemoteParked;
+    /// <summary>The cabin's buttons, in the cases PressCabinAsync serves: tracked here, or flown on another PC.</summary>
+    public bool ShowsCabinButtons => IsTracking || IsRemote;
     /// <summary>
     /// Same rule as ShowsComplete.
     /// </summary>

@@ -97,6 +97,8 @@ public sealed partial class FlightPageViewModel : ObservableObject
     /// The cabin card hides as soon as a debrief exists, even if a snapshot is still held.
     /// </summary>
     public bool HasCabinNow => CabinCard is not null && Debrief is null;
+    /// <summary>The debrief shows once the settled flight's debrief exists.</summary>
+    public bool HasDebrief => Debrief is not null;
 
     public bool HasCheckride => Checkride is not null;
 
@@ -462,6 +464,7 @@ public sealed partial class FlightPageViewModel : ObservableObject
     [ObservableProperty]
     [NotifyCanExecuteChangedFor(nameof(StartTrackingCommand))]
     [NotifyPropertyChangedFor(nameof(ShowsStart))]
+    [NotifyPropertyChangedFor(nameof(ShowsCabinButtons))]
     private bool _isRemote;
 
     [ObservableProperty]
