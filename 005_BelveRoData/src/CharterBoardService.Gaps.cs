@@ -322,9 +322,14 @@ public sealed partial class CharterBoardService : ICharterBoardService
         };
         HashSet<string>? marks = null;
         // The same for every region: the fleet types operators are founded with, and the world
-        // the regions' clients are drawn from.
+        // the regions' clients are drawn from, with the events their trips may head for.
         List<AircraftType> fleetTypes = [.. types.Values];
-        var clientWorld = data is null ? null : ClientWorldOf(geo, data, data.Archetypes);
+        var clientWorld = data is null ? null : ClientWorldOf(geo, data, data.Archetypes) with
+        {
+            Events = _events is null ? null : await _events.ListAsync(DateOnly.FromDateTime(now),
+                DateOnly.FromDateTime(now).AddDays((int)Math.Ceiling(_options.Clients.EventTrips.WindowDays) + 1), ct),
+            EventOptions = _eventOptions,
+        };
         var targets = 0;
         foreach (var region in regions)
         {

@@ -1,7 +1,7 @@
 /*
  * Works out how much room each FBO at a crowded field has on a given day, and uses that to place,
  * move or carry over the slots a trip holds. The room comes from the saved crowds, the saved
- * slots, slots added but not yet saved, and a fuel quote. RoomAsync is the common step: HoldAsync,
+ * slots, unsaved slots added or handed over, and a fuel quote. RoomAsync is the common step: HoldAsync,
  * DispatchNoteAsync and MoveAsync read it through the caller's context, add or change EventSlot
  * rows without saving, and leave SaveChanges to the caller. Since unsaved Added slots count, a
  * slot placed earlier in the same unit of work already shrinks the room seen by later calls. With
@@ -79,12 +79,13 @@ public sealed class EventSlotService(
         var capacity = EventSlots.Capacity(quote.Setup.Tier, O);
         var all = await db.EventSlots.AsNoTracking()
             .Where(s => s.AirportIcao == icao && s.Day == day).ToListAsync(ct);
-        // Slots added in this context but not saved yet count as held too.
+        // Slots added or changed (a carried-over slot's new trip) in this context but not saved yet
+        // count as held too.
         var held = db.ChangeTracker.Entries<EventSlot>()
-            .Where(e => e.State == Microsoft.EntityFrameworkCore.EntityState.Added)
+            .Where(e => e.State is EntityState.Added or EntityState.Modified)
             .Select(e => e.Entity).ToList();
-        // Saved rows whose Id matches an Added entry are dropped, so a slot is never counted
-        // twice. Added slots at other fields or days are filtered out before they are appended.
+        // Saved rows whose Id matches a tracked entry are dropped, so a slot is never counted
+        // twice. Tracked slots at other fields or days are filtered out before they are appended.
         if (held.Count > 0)
         {
             all = [.. all.Where(s => s.AirportIcao == icao && s.Day == day && held.All(h => h.Id != s.Id)), .. held

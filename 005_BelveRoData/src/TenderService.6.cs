@@ -14,6 +14,7 @@ using BelveRo.Core.Charters;
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Events;
+using BelveRo.Core.Tracking;
 
 namespace BelveRo.Data;
 
@@ -26,7 +27,7 @@ namespace BelveRo.Data;
 ///      team itself is the client.
 ///
 ///   2. EVENT GROUP TENDERS.  A few round trips for every major event, each
-///      from an airport picked by weight, for a group of guests.
+///      from an airport within reach picked by weight, for a group of guests.
 ///
 /// A tender already posted for an event is not posted again; operators in
 /// the new tenders' regions bid on them.
@@ -133,9 +134,10 @@ public sealed partial class TenderService : ITenderService
                 // The seed comes from the slot key, and a given seed always yields the same
                 // sequence, so a slot's airport, class and size follow from its key.
                 var rng = new Random(StableSeed(kind));
-                var candidates = list.Where(a => a.Icao != venue.Icao).ToList();
-                // If the venue is the only airport, no origin exists and the remaining slots are
-                // dropped.
+                var candidates = list.Where(a => a.Icao != venue.Icao && GeoMath.DistanceNm(venue.Latitude, venue.Longitude, a.Latitude, a.Longitude)
+                    is var nm && nm >= _options.MinTripDistanceNm && nm <= O.GroupOriginMaxNm).ToList();
+                // If no airport lies within those distances of the venue, no origin exists and the
+                // remaining slots are dropped.
                 if (candidates.Count == 0) break;
                 var where = Weighted(candidates.Select(a => (a, a.Weight)), rng);
                 var that = Weighted(O.GroupClassWeights

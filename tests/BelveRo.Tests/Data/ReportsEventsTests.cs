@@ -2,9 +2,15 @@
  * Reports, events and the company news through the container AddLannetroGame builds: the analytics
  * split a month's operating cost from a loan payment's interest, survive a leg flown in an aircraft
  * outside the fleet, and itemise a trip's maintenance and FBO costs; the world pass lists the shipped
- * recurring events and posts tenders for the major ones; a crew notice reaches the company news log.
+ * recurring events and posts tenders for the major ones; three days before the shipped Rose Bowl, world
+ * passes draw clients' trips to it and its group tenders from origins within reach, and a round trip split
+ * as it is taken in hand holds one slot in the crowd; a crew notice reaches the company news log.
  */
+using BelveRo.Core.Charters;
 using BelveRo.Core.Domain;
+using BelveRo.Core.Events;
+using BelveRo.Core.Tracking;
+using BelveRo.Core.Trips;
 using BelveRo.Data;
 using Microsoft.EntityFrameworkCore;
 
@@ -89,6 +95,80 @@ public sealed class ReportsEventsTests
         await using var db = await game.SaveAsync();
         Assert.NotEmpty(await db.Trips.Where(t => t.EventId != null && t.TenderKey != null).Select(t => t.EventId!).ToListAsync());
         Assert.All(await db.Trips.Where(t => t.TenderKey != null).Select(t => t.EventId!).ToListAsync(), id => Assert.Contains(id, major));
+    }
+
+    /// <summary>Three days before the shipped Rose Bowl Game at KBUR (1 January, 22:00Z).</summary>
+    private static readonly DateTime RoseBowlEve = new(2026, 12, 29, 18, 0, 0, DateTimeKind.Utc);
+
+    private static async Task<EventListing> RoseBowlAsync(TestGame game)
+        => (await game.Get<IEventService>().UpcomingAsync()).Single(e => e.Name == "Rose Bowl Game");
+
+    [Fact]
+    public async Task WorldPassesDrawClientsTripsToTheRoseBowl()
+    {
+        var clock = new FlyingLoopTests.Clock { Now = RoseBowlEve };
+        await using var game = await TestGame.StartAsync(time: clock);
+        var bowl = await RoseBowlAsync(game);
+        await using var db = await game.SaveAsync();
+        // Each pass finds the board lapsed and draws it anew, until a client's own trip (no agenda date, no tender) heads for the game.
+        for (var pass = 0; pass < 40 && !await db.Trips.AnyAsync(t => t.EventId == bowl.Id && t.AgendaEntryId == null && t.TenderKey == null); pass++)
+        {
+            await db.Trips.Where(t => t.Status == TripStatus.Open && t.TenderKind == TenderKind.None)
+                .ExecuteUpdateAsync(u => u.SetProperty(t => t.ExpiresUtc, clock.Now));
+            await game.Get<CatchUpService>().RunWorldAsync();
+        }
+
+        Assert.True(await db.Trips.AnyAsync(t => t.EventId == bowl.Id && t.AgendaEntryId == null && t.TenderKey == null));
+    }
+
+    [Fact]
+    public async Task AWorldPassPostsTheRoseBowlsGroupTendersFromOriginsWithinReach()
+    {
+        await using var game = await TestGame.StartAsync(time: new FlyingLoopTests.Clock { Now = RoseBowlEve });
+        var bowl = await RoseBowlAsync(game);
+
+        await game.Get<CatchUpService>().RunWorldAsync();
+
+        await using var db = await game.SaveAsync();
+        var origins = await db.Trips.Where(t => t.TenderKey!.StartsWith(bowl.Id + ":group:")).Select(t => t.OriginIcao).ToListAsync();
+        Assert.Equal(2, origins.Count); // importance 0.8 at two a unit
+        var (airports, charters) = (game.Get<IAirportStore>(), game.Get<CharterOptions>());
+        var venue = (await airports.FindAsync(bowl.AirportIcao))!;
+        foreach (var icao in origins)
+        {
+            var origin = (await airports.FindAsync(icao))!;
+            Assert.InRange(GeoMath.DistanceNm(venue.Latitude, venue.Longitude, origin.Latitude, origin.Longitude),
+                charters.MinTripDistanceNm, charters.Tenders.GroupOriginMaxNm);
+        }
+    }
+
+    [Fact]
+    public async Task ARoundTripSplitAsItIsTakenInHandHoldsOneSlotInTheCrowd()
+    {
+        var fly = new FlyingLoopTests();
+        fly._clock.Now = RoseBowlEve;
+        var (game, _) = await fly.StartAsync();
+        await using var _ = game;
+        var job = await fly.BoardJobAsync(game);
+        // The job becomes a round trip from the game's field to KPSP, waiting there a day and flying back in on the game's morning.
+        var (leaves, back) = (RoseBowlEve.AddDays(1), new DateTime(2027, 1, 1, 14, 0, 0, DateTimeKind.Utc));
+        await using (var db = await game.SaveAsync())
+        {
+            job = await db.Trips.SingleAsync(t => t.Id == job.Id);
+            Itinerary.Set(job, [new("KBUR", "KPSP", leaves, leaves.AddHours(1), 95, 0.7, job.Price / 2),
+                new("KPSP", "KBUR", back, back.AddHours(1), 95, 0.7, job.Price - job.Price / 2)]);
+            (job.OriginIcao, job.DestinationIcao, job.DepartureWindowStartUtc, job.DepartureWindowEndUtc, job.DeadlineUtc) =
+                ("KBUR", "KBUR", leaves, leaves.AddHours(1), null);
+            (job.DistanceNm, job.EstimatedBlockHours, job.StandbyDays, job.StandbyAmount) = (95, 1.4, 0, 0m);
+            await db.SaveChangesAsync();
+        }
+
+        await fly.TakeInHandAsync(game, job);
+
+        await using var saved = await game.SaveAsync();
+        var slot = Assert.Single(await saved.EventSlots.Where(s => s.AirportIcao == "KBUR").ToListAsync());
+        var arriving = await saved.Trips.SingleAsync(t => t.ReturnOfTripId == job.Id);
+        Assert.Equal((arriving.Id, EventSlots.Day(back.AddHours(0.7))), (slot.TripId, slot.Day));
     }
 
     [Fact]
