@@ -194,6 +194,7 @@ public sealed partial class CabinService(IDbContextFactory<SaveDbContext> saveFa
                 InstalledUtc = now,
                 PricePaid = offer.InstalledUsd,
                 NextFeeUtc = offer.MonthlyUsd > 0 ? now.AddMonths(1) : null,
+                PlanRunning = CabinRules.IsWifi(item),
             });
         // Switching the layout back gets its own title, and that title is used for the ledger, the
         // work board and the log.
@@ -299,6 +300,7 @@ public sealed partial class CabinService(IDbContextFactory<SaveDbContext> saveFa
             PayDue(db, plan, a, now, null);
             plan.NextFeeUtc = null;
         }
+        plan.PlanRunning = running;
         await db.SaveChangesAsync(ct);
         logger.LogInformation("{Registration}'s Wi-Fi plan {State}", a.Registration,
             running ? "started" : "paused");

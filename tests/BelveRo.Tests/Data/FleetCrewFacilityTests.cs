@@ -2,8 +2,10 @@
  * The services the fleet, crew and facilities screens call, through the container AddLannetroGame
  * builds over fresh SQLite files and a new career at a shipped airport: the starter lease shows on
  * the fleet screen and, handed back, leaves it; a buy quote names what stands in its way; a pilot
- * hired from the search shows on the roster; an FBO bought at the airport shows under yours.
+ * hired from the search shows on the roster; an FBO bought at the airport shows under yours; Wi-Fi
+ * fitted on an owned jet is paid for and shows fitted, its plan paused and resumed.
  */
+using BelveRo.Core.Cabin;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
@@ -86,5 +88,27 @@ public sealed class FleetCrewFacilityTests : IAsyncLifetime
         Assert.Equal(fbo.Name, Assert.Single(await facilities.OwnedAsync()).Fbo.Name);
         Assert.True((await facilities.AirportAsync("KVNY")).Fbos[0].Owned);
         Assert.Equal(["It's already yours."], await facilities.BuyAsync("KVNY", fbo.FboId));
+    }
+
+    [Fact]
+    public async Task WifiFittedOnAnOwnedJetIsPaidForAndItsPlanPausesAndResumes()
+    {
+        var cabin = Services.GetRequiredService<ICabinService>();
+        var finance = Services.GetRequiredService<IFinanceService>();
+        var jet = await _game.RatedPhenomAsync(DateTime.UtcNow);
+        Assert.Empty(await finance.TakeLoanAsync(50_000m, 1));
+        async Task<CabinRow> Wifi() => (await cabin.FleetAsync()).Single(c => c.AircraftId == jet.Id).Rows.Single(r => r.Item == CabinItem.WifiMessaging);
+        var offer = await Wifi();
+        var cash = (await finance.StateAsync()).Cash;
+
+        Assert.Empty(await cabin.InstallAsync(jet.Id, CabinItem.WifiMessaging));
+
+        // The first month of its plan is paid with the fit.
+        Assert.Equal(cash - offer.Price - offer.MonthlyFee, (await finance.StateAsync()).Cash);
+        Assert.Equal((false, true, true), (offer.Fitted, (await Wifi()).Fitted, (await Wifi()).PlanRunning));
+        Assert.Empty(await cabin.SetPlanRunningAsync(jet.Id, false));
+        Assert.False((await Wifi()).PlanRunning);
+        Assert.Empty(await cabin.SetPlanRunningAsync(jet.Id, true));
+        Assert.True((await Wifi()).PlanRunning);
     }
 }
