@@ -3,14 +3,18 @@
  * and its last thirty days together and rebuilds the cards; the card a view names (a registration)
  * is the one picked. Each action (fly it, sell, hand a lease back, buy it out, offer it for rent,
  * stop offering, take it back) goes to the fleet service, shows the refusals it answers with, and
- * reloads.
+ * reloads. Each card also carries its aircraft's cabin, read from the cabin service beside the fleet:
+ * fitting an item, pausing or resuming its plan, and cleaning go there the same way.
  */
 using System.Collections.ObjectModel;
 using System.Globalization;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using Microsoft.Extensions.Logging;
+using BelveRo.App.Dialogs;
+using BelveRo.Core.Cabin;
 using BelveRo.Core.Domain;
+using BelveRo.Core.Economy;
 using BelveRo.Data;
 using BelveRo.Data.Views;
 
@@ -19,6 +23,7 @@ namespace BelveRo.App.Pages;
 /// <summary>The company's aircraft: where each is, what it is doing and what it earns, with what can be done with it.</summary>
 public sealed partial class FleetPageViewModel(
     IFleetService fleet,
+    ICabinService cabin,
     ILogger<FleetPageViewModel> logger) : PageViewModel
 {
     private static readonly CultureInfo Us = CultureInfo.GetCultureInfo("en-US");
@@ -60,15 +65,17 @@ public sealed partial class FleetPageViewModel(
         {
             var aircraftRead = fleet.FleetAsync();
             var daysRead = fleet.DaysAsync(30);
+            var cabinRead = cabin.FleetAsync();
             var aircraft = await aircraftRead;
             var days = (await daysRead).ToDictionary(d => d.AircraftId, d => d.Days);
+            var cabins = (await cabinRead).ToDictionary(c => c.AircraftId);
             if (Superseded(ticket)) return;
             // The registration asked for is applied once; later loads keep the player's pick.
             var wanted = _wanted ?? Picked?.Registration;
             _wanted = null;
             Cards.Clear();
             foreach (var f in aircraft.OrderByDescending(f => f.IsActive).ThenBy(f => f.Aircraft.Registration))
-                Cards.Add(Card(f, days.GetValueOrDefault(f.Aircraft.Id) ?? []));
+                Cards.Add(Card(f, days.GetValueOrDefault(f.Aircraft.Id) ?? [], cabins.GetValueOrDefault(f.Aircraft.Id)));
             Picked = Cards.FirstOrDefault(c => string.Equals(c.Registration, wanted, StringComparison.OrdinalIgnoreCase)) ?? Cards.FirstOrDefault();
             HeaderCount = Cards.Count == 1 ? "1 aircraft" : $"{Cards.Count} aircraft";
             LoadError = "";
@@ -103,6 +110,19 @@ public sealed partial class FleetPageViewModel(
         return RunAsync(() => fleet.OfferForRentAsync(card.Id, rate));
     }
 
+    /// <summary>Fits a cabin item, once its question is answered yes.</summary>
+    [RelayCommand]
+    private Task FitCabinAsync(CabinCardRow row) => AppDialog.Confirm(row.Question, row.Action, "Cancel")
+        ? RunAsync(() => cabin.InstallAsync(row.AircraftId, row.Item)) : Task.CompletedTask;
+
+    /// <summary>Pauses a running plan, or resumes a paused one once its question is answered yes.</summary>
+    [RelayCommand]
+    private Task TogglePlanAsync(CabinCardRow row) => row.PlanRunning || AppDialog.Confirm(row.ResumeQuestion, row.PauseLabel, "Cancel")
+        ? RunAsync(() => cabin.SetPlanRunningAsync(row.AircraftId, !row.PlanRunning)) : Task.CompletedTask;
+
+    [RelayCommand] private Task CleanNowAsync(CabinBlock block) => RunAsync(() => cabin.CleanNowAsync(block.AircraftId));
+    [RelayCommand] private Task CleanWhenDueAsync(CabinBlock block) => RunAsync(() => cabin.SetCleanWhenDueAsync(block.AircraftId, !block.CleanWhenDue));
+
     /// <summary>Runs one action, shows what it refused, and reloads.</summary>
     private async Task RunAsync(Func<Task<IReadOnlyList<string>>> action)
     {
@@ -117,8 +137,8 @@ public sealed partial class FleetPageViewModel(
         await LoadAsync();
     }
 
-    /// <summary>One aircraft's card and board row.</summary>
-    private static FleetCard Card(FleetAircraft f, IReadOnlyList<FleetDay> days)
+    /// <summary>One aircraft's card and board row, with its cabin where it has one.</summary>
+    private static FleetCard Card(FleetAircraft f, IReadOnlyList<FleetDay> days, AircraftCabin? cabin)
     {
         var a = f.Aircraft;
         var type = a.Type ?? AircraftType.Default;
@@ -175,7 +195,36 @@ public sealed partial class FleetPageViewModel(
             CanOfferForRent = f.RentOut is { HourlyRate: null, RentedTo: null, CantOffer.Length: 0 },
             CanStopOffering = f.RentOut is { HourlyRate: not null, RentedTo: null },
             CanTakeBack = f.RentOut?.CanTakeBack == true,
+            Cabin = cabin is null ? null : Block(cabin),
         };
+    }
+
+    /// <summary>One aircraft's cabin block: a row per item and the clean line.</summary>
+    private static CabinBlock Block(AircraftCabin c) => new(c.AircraftId, c.Registration, [.. c.Rows.Select(r => Row(c, r))], c.Note ?? "",
+        $"Flights since the last clean: {c.FlightsSinceClean}{(c.CleanDue ? ", due" : "")}{(c.CleanUsd is { } usd ? $"; a clean costs {Usd.Text(usd)}" : "")}",
+        c.CleanWhenDue, c.CleanBlocker is null && c.FlightsSinceClean > 0, c.CleanBlocker ?? "");
+
+    /// <summary>One cabin item: fitted on its own, or with the question that fits it (the executive layout's switches it back).</summary>
+    private static CabinCardRow Row(AircraftCabin c, CabinRow r)
+    {
+        var detail = string.Join(" · ", new[]
+        {
+            r.Price > 0 ? Usd.Text(r.Price) : "",
+            r.MonthlyFee > 0 ? Usd.Text(r.MonthlyFee) + " a month" : "",
+            r.ShopDays > 0 ? $"{r.ShopDays:0.#} days in the shop" : "",
+            r.Value > 0 ? "worth " + Usd.Text(r.Value) : "",
+        }.Where(s => s.Length > 0));
+        var state = r.Included ? new Chip("Included", "Muted") : r.Fitted ? new Chip("Fitted", "Good") : new Chip("Not fitted", "Muted");
+        var back = r.Fitted && r.Item == CabinItem.ExecutiveLayout;
+        var action = r.Included || r.Fitted && !back ? "" : back ? "Back to the most seats" : "Fit";
+        var question = action.Length == 0 ? ""
+            : $"{(back ? "Take " + c.Registration + " back to the most seats" : $"Fit {r.Name} to {c.Registration}")} for {Usd.Text(r.Price)}?\n\n"
+              + $"It stands in the shop {r.ShopDays:0.#} days{(r.MonthlyFee > 0 ? $", and its plan's first month, {Usd.Text(r.MonthlyFee)}, is paid now" : "")}.";
+        var plan = r.Fitted && CabinRules.IsWifi(r.Item);
+        return new CabinCardRow(c.AircraftId, c.Registration, r.Item, r.Name, detail, state, action, question,
+            action.Length == 0 ? "" : r.Blockers.FirstOrDefault() ?? c.Note ?? "",
+            plan, r.PlanRunning ? "Pause plan" : "Resume plan", r.PlanRunning,
+            plan && !r.PlanRunning ? $"Start {r.Name}'s plan on {c.Registration} again?\n\nA month already paid for runs out first; otherwise {Usd.Text(r.MonthlyFee)} is paid now." : "");
     }
 
     /// <summary>The type's tanks in US gallons, where known.</summary>
