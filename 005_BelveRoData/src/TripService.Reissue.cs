@@ -1,5 +1,5 @@
 /*
- * Moves an open booking that hasn't started onto another fleet aircraft. It refuses freelance,
+ * Moves a booking that hasn't started onto another fleet aircraft. It refuses freelance,
  * subchartered, crewed and under-way trips, then checks cabin class, owner rules and eligibility.
  * Each refusal comes back as a list of messages, and an empty list means the move was saved. Only
  * charter legs take the new aircraft id, and a news entry is added after the save.
@@ -16,7 +16,7 @@ namespace BelveRo.Data;
 public sealed partial class TripService
 {
     /// <summary>
-    /// Moves an OPEN trip onto a different aircraft.
+    /// Moves a booked trip onto a different aircraft.
     ///
     /// What it deliberately does NOT do: move a trip that is under way, that
     /// one of the company's crews holds, or that an operator is flying.
@@ -33,7 +33,7 @@ public sealed partial class TripService
 
         // Legs are loaded because both the under-way check and the leg update below read them.
         var trip = await db.Trips.Include(t => t.Legs).SingleOrDefaultAsync(t => t.Id == tripId, ct);
-        if (trip is null || trip.Status != TripStatus.Open || trip.IsFreelance)
+        if (trip is null || trip.Status != TripStatus.Booked || trip.IsFreelance)
             return new[] { "That isn't one of your bookings." };
         if (trip.SubcharterId is not null)
             return new[] { "An operator is flying it." };

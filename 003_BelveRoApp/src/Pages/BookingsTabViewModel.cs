@@ -4,8 +4,10 @@
  * together, then rebuilds Views, the rows and the lanes; a failed read keeps what was shown. The
  * filter keeps the bookings of one aircraft or one pilot. Picking a row is what the globe follows,
  * and the two openings report the area the list or the timeline leaves free for it. A booking is
- * started (then the trip page opens), cancelled, sent its first officer or its trip sheet through
- * the services, which reload the tab; the operators' pass-on offers are answered here too.
+ * started (then the trip page opens), cancelled, sent its first officer or its trip sheet, its
+ * client's ask to move it answered, its jet card's call kept, or moved to another of the fleet's
+ * aircraft through the services, which reload the tab; the operators' pass-on offers are answered
+ * here too.
  */
 using System.Collections.ObjectModel;
 using System.Globalization;
@@ -34,14 +36,19 @@ public sealed partial class BookingsTabViewModel : ObservableObject
     private readonly ILogger _logger;
     private readonly ICrewService? _crew;
     private readonly ICrewFlightService? _crewFlights;
+    private readonly ITimeTalksService? _talks;
+    private readonly TimeTalkOptions _talkOptions;
+    private readonly IJetCardService? _jetCards;
     private readonly IPassOnService? _passOn;
 
     public BookingsTabViewModel(ITripService trips, IFleetService? fleet, Navigator navigator, ToastService toasts,
-        EconomyOptions economy, ILogger logger, ICrewService? crew = null, ICrewFlightService? crewFlights = null,
-        IPassOnService? passOn = null)
+        EconomyOptions economy, ILogger logger, ICrewService? crew, ICrewFlightService? crewFlights,
+        ISubcharterService? subcharters, IPlannerService? planner, ITimeTalksService? talks, TimeTalkOptions talkOptions,
+        IJetCardService? jetCards, IPassOnService? passOn)
     {
         _trips = trips; _fleet = fleet; _navigator = navigator; _toasts = toasts; _economy = economy;
-        _logger = logger; _crew = crew; _crewFlights = crewFlights; _passOn = passOn;
+        _logger = logger; _crew = crew; _crewFlights = crewFlights; _talks = talks; _talkOptions = talkOptions;
+        _jetCards = jetCards; _passOn = passOn;
     }
 
     /// <summary>The operators' open offers to pass a flight on to the company.</summary>
@@ -68,6 +75,10 @@ public sealed partial class BookingsTabViewModel : ObservableObject
     /// <summary>What the filter keeps, or empty when it keeps everything.</summary>
     [ObservableProperty] private string _filterLine = "";
 
+    /// <summary>The fleet's aircraft a booking can be moved to, and the one picked.</summary>
+    [ObservableProperty] private IReadOnlyList<FleetAircraft> _moveChoices = [];
+    [ObservableProperty] private FleetAircraft? _moveTo;
+
     /// <summary>The last action's outcome or the read that failed.</summary>
     [ObservableProperty] private string _message = "";
 
@@ -83,6 +94,7 @@ public sealed partial class BookingsTabViewModel : ObservableObject
     public EarthOpening TimelineOpen { get; } = new();
 
     private IReadOnlyList<BookingView> _all = [];
+    private IReadOnlyList<ClientMoveView> _asks = [];
     private string? _aircraft;
     private string? _pilot;
 
@@ -106,8 +118,12 @@ public sealed partial class BookingsTabViewModel : ObservableObject
             var crewRead = _crew?.HiredAsync() ?? Task.FromResult<IReadOnlyList<CrewView>>([]);
             var crewTripsRead = _crewFlights?.TripsAsync() ?? Task.FromResult<IReadOnlyList<CrewTripView>>([]);
             var offersRead = _passOn?.OffersAsync() ?? Task.FromResult<IReadOnlyList<PassOnOfferInfo>>([]);
-            await Task.WhenAll(bookingsRead, inHandRead, fleetRead, crewRead, crewTripsRead, offersRead);
+            var asksRead = _talks is not null && _talkOptions.ClientMoves.Enabled
+                ? _talks.ClientMovesAsync() : Task.FromResult<IReadOnlyList<ClientMoveView>>([]);
+            await Task.WhenAll(bookingsRead, inHandRead, fleetRead, crewRead, crewTripsRead, offersRead, asksRead);
             _all = await bookingsRead;
+            _asks = await asksRead;
+            MoveChoices = await fleetRead;
             Offers = [.. (await offersRead).Select(OfferRow)];
             Lanes = BookingsTimeline.Lanes(_all, await inHandRead, await fleetRead, await crewRead, await crewTripsRead,
                 AppClock.UtcNow, _economy.Penalties);
@@ -130,7 +146,7 @@ public sealed partial class BookingsTabViewModel : ObservableObject
         FilterLine = _aircraft is not null ? $"{_aircraft}'s bookings" : _pilot is not null ? $"{_pilot}'s bookings" : "";
         var picked = Picked?.Id;
         Rows.Clear();
-        foreach (var v in kept.OrderBy(v => v.DepartsUtc)) Rows.Add(Row(v));
+        foreach (var v in kept.OrderBy(v => v.DepartsUtc)) Rows.Add(Row(v, _asks.FirstOrDefault(a => a.TripId == v.Trip.Id)));
         Views = kept;
         Picked = Rows.FirstOrDefault(r => r.Id == picked);
         if (Picked is not null) Picked.IsSelected = true;
@@ -194,6 +210,30 @@ public sealed partial class BookingsTabViewModel : ObservableObject
     private Task ConfirmAsync(BookingRow row) => RunAsync(async () =>
         (await _trips.SendConfirmationAsync(row.Id)).Message);
 
+    /// <summary>Answers a client's ask to move a booking: accepted, accepted with the change fee, or declined.</summary>
+    [RelayCommand]
+    private Task AcceptAskAsync(AskStrip ask) => AnswerAsync(ask, "accept");
+
+    [RelayCommand]
+    private Task FeeAskAsync(AskStrip ask) => AnswerAsync(ask, "fee");
+
+    [RelayCommand]
+    private Task DeclineAskAsync(AskStrip ask) => AnswerAsync(ask, "decline");
+
+    private Task AnswerAsync(AskStrip ask, string answer) => RunAsync(async () =>
+        (await _talks!.DecideClientMoveAsync(ask.Id, answer)).Line);
+
+    /// <summary>Keeps a jet card's call from the guarantee at its commit point, or lets the guarantee have it again.</summary>
+    [RelayCommand]
+    private Task KeepAsync(BookingRow row) => RunAsync(async () =>
+        string.Join(" ", await _jetCards!.CommitCallAsync(row.Id)));
+
+    /// <summary>Moves a booking to the aircraft picked in <see cref="MoveTo"/>.</summary>
+    [RelayCommand]
+    private Task MoveAsync(BookingRow row) => RunAsync(async () => MoveTo is { } to
+        ? string.Join(" ", await _trips.MoveToAircraftAsync(row.Id, to.Aircraft.Id))
+        : "Pick the aircraft to move it to.");
+
     /// <summary>One pass-on offer's row: accepted with one of its aircraft, or declined.</summary>
     private PassOnOfferRow OfferRow(PassOnOfferInfo o) => new(o, AppClock.UtcNow,
         [.. o.Aircraft.Select(a => new PassOnAircraftRow(a,
@@ -217,7 +257,7 @@ public sealed partial class BookingsTabViewModel : ObservableObject
     }
 
     /// <summary>One booking's row.</summary>
-    private static BookingRow Row(BookingView v)
+    private BookingRow Row(BookingView v, ClientMoveView? ask)
     {
         var t = v.Trip;
         var now = AppClock.UtcNow;
@@ -251,6 +291,10 @@ public sealed partial class BookingsTabViewModel : ObservableObject
             SendCrewId = v.SendCrewId,
             SendCrewTo = v.SendCrewTo ?? "",
             OperatedBy = v.OperatedBy ?? "",
+            CanKeep = _jetCards is not null && t.IsJetCardCall && v.OperatedBy is null && t.CallFailToldUtc is null,
+            Kept = t.CallKeptUtc is not null,
+            CanMove = t.FirstBlockOutUtc is null,
+            Ask = ask is null ? null : AskStrip.Of(ask),
             Confirm = v.Confirmation is { } c ? ConfirmationText.Booking(c, now) : "",
             CanConfirm = v.Confirmation?.State == "open",
             ConfirmLabel = v.Confirmation is { } b ? ConfirmationText.Button(b) : "",

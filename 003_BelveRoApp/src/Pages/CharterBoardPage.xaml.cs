@@ -207,12 +207,13 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
         VatsimFeed vatsim, SimConnectManager sim, VatsimOptions vatsimOptions, IAircraftPricingService aircraftPricing,
         ICabinService cabin, CabinOptions cabinOptions, IContractService? contracts = null, IFleetService? fleet = null,
         IAirportService? airports = null, ICrewService? crew = null, ICrewFlightService? crewFlights = null,
-        IHomeBaseService? homeBases = null, IClientService? clients = null,
-        IPlannerService? planner = null, ITimeTalksService? talks = null,
-        IAgreementService? agreements = null, IPassOnService? passOn = null)
+        IHomeBaseService? homeBases = null, IClientService? clients = null, ISubcharterService? subcharters = null,
+        IPlannerService? planner = null, ITimeTalksService? talks = null, TimeTalkOptions? talkOptions = null,
+        IJetCardService? jetCards = null, IAgreementService? agreements = null, IPassOnService? passOn = null)
     {
         _talks = talks;
         _planner = planner;
+        _talkOptions = talkOptions ?? new TimeTalkOptions();
         _fleetService = fleet;
         _crewService = crew;
         _crewFlights = crewFlights;
@@ -220,7 +221,8 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
         Contracts = contracts is not null && fleet is not null
             ? new ContractsTabViewModel(contracts, fleet, trips, navigator, toasts, options, cabinOptions, logger, agreements)
             : null;
-        Bookings = new BookingsTabViewModel(trips, fleet, navigator, toasts, economy, logger, crew, crewFlights, passOn);
+        Bookings = new BookingsTabViewModel(trips, fleet, navigator, toasts, economy, logger, crew, crewFlights, subcharters,
+            planner, talks, _talkOptions, jetCards, passOn);
         Bookings.PropertyChanged += OnBookingsChanged;
         Bookings.ListOpen.Changed += OnBookedRoom;
         Bookings.TimelineOpen.Changed += OnBookedRoom;

@@ -261,6 +261,7 @@ public sealed partial class CharterBoardPageViewModel : PageViewModel
     private bool _visiting;
     private readonly ITimeTalksService _talks;
     private readonly IPlannerService _planner;
+    private readonly TimeTalkOptions _talkOptions;
     private int _load;
     private CancellationTokenSource _loadCancel;
 
