@@ -5,9 +5,9 @@
  * filter keeps the bookings of one aircraft or one pilot. Picking a row is what the globe follows,
  * and the two openings report the area the list or the timeline leaves free for it. A booking is
  * started (then the trip page opens), cancelled, sent its first officer or its trip sheet, its
- * client's ask to move it answered, its jet card's call kept, or moved to another of the fleet's
- * aircraft through the services, which reload the tab; the operators' pass-on offers are answered
- * here too.
+ * client's ask to move it answered, its jet card's call kept, moved to another of the fleet's
+ * aircraft, hired out to an operator's aircraft or taken back through the services, which reload
+ * the tab; the operators' pass-on offers are answered here too.
  */
 using System.Collections.ObjectModel;
 using System.Globalization;
@@ -36,6 +36,7 @@ public sealed partial class BookingsTabViewModel : ObservableObject
     private readonly ILogger _logger;
     private readonly ICrewService? _crew;
     private readonly ICrewFlightService? _crewFlights;
+    private readonly ISubcharterService? _subcharters;
     private readonly ITimeTalksService? _talks;
     private readonly TimeTalkOptions _talkOptions;
     private readonly IJetCardService? _jetCards;
@@ -47,9 +48,15 @@ public sealed partial class BookingsTabViewModel : ObservableObject
         IJetCardService? jetCards, IPassOnService? passOn)
     {
         _trips = trips; _fleet = fleet; _navigator = navigator; _toasts = toasts; _economy = economy;
-        _logger = logger; _crew = crew; _crewFlights = crewFlights; _talks = talks; _talkOptions = talkOptions;
-        _jetCards = jetCards; _passOn = passOn;
+        _logger = logger; _crew = crew; _crewFlights = crewFlights; _subcharters = subcharters; _talks = talks;
+        _talkOptions = talkOptions; _jetCards = jetCards; _passOn = passOn;
     }
+
+    /// <summary>The booking asked about for a sub-charter: its route, price and what missing or cancelling it costs.</summary>
+    [ObservableProperty] private string _subcharterTerms = "";
+
+    /// <summary>The operators' aircraft on offer to fly it.</summary>
+    [ObservableProperty] private IReadOnlyList<SubcharterOfferRow> _subcharterOffers = [];
 
     /// <summary>The operators' open offers to pass a flight on to the company.</summary>
     [ObservableProperty] private IReadOnlyList<PassOnOfferRow> _offers = [];
@@ -125,6 +132,8 @@ public sealed partial class BookingsTabViewModel : ObservableObject
             _asks = await asksRead;
             MoveChoices = await fleetRead;
             Offers = [.. (await offersRead).Select(OfferRow)];
+            SubcharterTerms = "";
+            SubcharterOffers = [];
             Lanes = BookingsTimeline.Lanes(_all, await inHandRead, await fleetRead, await crewRead, await crewTripsRead,
                 AppClock.UtcNow, _economy.Penalties);
             Show();
@@ -234,6 +243,29 @@ public sealed partial class BookingsTabViewModel : ObservableObject
         ? string.Join(" ", await _trips.MoveToAircraftAsync(row.Id, to.Aircraft.Id))
         : "Pick the aircraft to move it to.");
 
+    /// <summary>Reads the operators' aircraft on offer to fly a booking, with its terms, or why none is.</summary>
+    [RelayCommand]
+    private async Task SubcharterAsync(BookingRow row)
+    {
+        try
+        {
+            var terms = await _subcharters!.OffersAsync(row.Id);
+            SubcharterTerms = terms is null ? ""
+                : $"{terms.Route} · {Usd.Text(terms.Price)} · missing it costs {terms.MissCost}, cancelling it {terms.CancelCost}";
+            SubcharterOffers = [.. (terms?.Offers ?? []).Select(o => new SubcharterOfferRow(o, new AsyncRelayCommand(() =>
+                RunAsync(async () => (await _subcharters.HireAsync(row.Id, o.OperatorAircraftId, o.Quote)).Message))))];
+            Message = SubcharterOffers.Count > 0 ? "" : terms?.Blocker ?? terms?.Note ?? "";
+        }
+        catch (Exception ex)
+        {
+            Message = ex.Message;
+        }
+    }
+
+    /// <summary>Takes a booking back from the operator flying it.</summary>
+    [RelayCommand]
+    private Task RecallAsync(BookingRow row) => RunAsync(async () => (await _subcharters!.RecallAsync(row.Id)).Message);
+
     /// <summary>One pass-on offer's row: accepted with one of its aircraft, or declined.</summary>
     private PassOnOfferRow OfferRow(PassOnOfferInfo o) => new(o, AppClock.UtcNow,
         [.. o.Aircraft.Select(a => new PassOnAircraftRow(a,
@@ -291,6 +323,7 @@ public sealed partial class BookingsTabViewModel : ObservableObject
             SendCrewId = v.SendCrewId,
             SendCrewTo = v.SendCrewTo ?? "",
             OperatedBy = v.OperatedBy ?? "",
+            CanSubcharter = _subcharters is not null && t.ClientId is not null && v.OperatedBy is null,
             CanKeep = _jetCards is not null && t.IsJetCardCall && v.OperatedBy is null && t.CallFailToldUtc is null,
             Kept = t.CallKeptUtc is not null,
             CanMove = t.FirstBlockOutUtc is null,

@@ -3,7 +3,8 @@
  * files, on a clock the test moves, the career's pilot owning a Phenom at KVNY: a client's ask to move
  * a booking, drawn by a world pass, answered with decline keeps the trip's times and with accept moves
  * them; a jet card's call kept is not handed on at its commit point; a booking moved to another of the
- * company's aircraft reads back on it, and one moved to a smaller class is refused.
+ * company's aircraft reads back on it, and one moved to a smaller class is refused; a booked client trip
+ * is offered operators' aircraft, hired out to one and taken back.
  */
 using BelveRo.Core.Charters;
 using BelveRo.Core.Domain;
@@ -105,5 +106,27 @@ public sealed class BookedTabTests
         Assert.Empty(await trips.MoveToAircraftAsync(job.Id, phenom.Id));
         Assert.Equal("N301PC", Assert.Single(await trips.BookingsAsync()).AircraftRegistration);
         Assert.Contains("smaller than the class", Assert.Single(await trips.MoveToAircraftAsync(job.Id, baron.Id)));
+    }
+
+    [Fact]
+    public async Task ABookedClientTripIsHiredOutToAnOperatorsAircraftAndTakenBack()
+    {
+        // The region's operators fly three aircraft each, so its four freelance gigs, each holding one till it
+        // lapses, can't hold them all (with the shipped one to three, they sometimes do).
+        var (game, job) = await BookedAsync(new Dictionary<string, string?>
+            { ["Charters:Freelance:FleetSize:0"] = "3", ["Charters:Freelance:FleetSize:1"] = "3" });
+        await using var _ = game;
+        var (subcharters, trips) = (game.Get<ISubcharterService>(), game.Get<ITripService>());
+        var offer = (await subcharters.OffersAsync(job.Id))!.Offers[0];
+        // The quote is paid when it's hired: a new career borrows it.
+        Assert.Empty(await game.Get<IFinanceService>().TakeLoanAsync(200_000m, 1));
+
+        var hired = await subcharters.HireAsync(job.Id, offer.OperatorAircraftId, offer.Quote);
+
+        Assert.True(hired.Done, hired.Message);
+        Assert.Equal(offer.OperatorName, Assert.Single(await trips.BookingsAsync()).OperatedBy);
+        var recalled = await subcharters.RecallAsync(job.Id);
+        Assert.True(recalled.Done, recalled.Message);
+        Assert.Null(Assert.Single(await trips.BookingsAsync()).OperatedBy);
     }
 }
