@@ -6,6 +6,7 @@
  * passes draw clients' trips to it and its group tenders from origins within reach, and a round trip split
  * as it is taken in hand holds one slot in the crowd; a crew notice reaches the company news log.
  */
+using System.Linq.Expressions;
 using BelveRo.Core.Charters;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Events;
@@ -110,15 +111,17 @@ public sealed class ReportsEventsTests
         await using var game = await TestGame.StartAsync(time: clock);
         var bowl = await RoseBowlAsync(game);
         await using var db = await game.SaveAsync();
-        // Each pass finds the board lapsed and draws it anew, until a client's own trip (no agenda date, no tender) heads for the game.
-        for (var pass = 0; pass < 40 && !await db.Trips.AnyAsync(t => t.EventId == bowl.Id && t.AgendaEntryId == null && t.TenderKey == null); pass++)
+        // A client's own trip (no agenda date, no tender) to the game.
+        Expression<Func<Trip, bool>> toTheGame = t => t.EventId == bowl.Id && t.AgendaEntryId == null && t.TenderKey == null;
+        // Each pass finds the board lapsed and draws it anew, until one is drawn.
+        for (var pass = 0; pass < 40 && !await db.Trips.AnyAsync(toTheGame); pass++)
         {
             await db.Trips.Where(t => t.Status == TripStatus.Open && t.TenderKind == TenderKind.None)
                 .ExecuteUpdateAsync(u => u.SetProperty(t => t.ExpiresUtc, clock.Now));
             await game.Get<CatchUpService>().RunWorldAsync();
         }
 
-        Assert.True(await db.Trips.AnyAsync(t => t.EventId == bowl.Id && t.AgendaEntryId == null && t.TenderKey == null));
+        Assert.True(await db.Trips.AnyAsync(toTheGame));
     }
 
     [Fact]
