@@ -36,6 +36,7 @@ public sealed partial class FlightPageViewModel
         _tracker = tracker;
         _view = TrackerView.Of(tracker);
         _comfortNow = null;
+        Debrief = null;
         await LoadCabinLegAsync(flight);
         FollowSessionCabin(session);
         using var cts = new CancellationTokenSource();
