@@ -71,7 +71,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 : null;
             AgendaInputs inputs = new(world.Events, teams,
                 icao => geo.Usable.TryGetValue(icao, out DestinationAirport? a) ? (a.Latitude, a.Longitude) : null,
-                icao => geo.Usable.TryGetValue(icao, out DestinationAirport? a) ? a.Country?.ToUpperInvariant() : null,
+                icao => world.RegionOfAirport.GetValueOrDefault(icao),
                 country != null && world.BreaksByCountry.TryGetValue(country, out List<SchoolBreak>? breaksHere)
                     ? breaksHere : [], patientIcao, _eventOptions ?? new(), _options.Clients, _options.WeekMaxDays,
                 ClientMoney.Tight(client, generator.MoneyOf(client), now, _clientMoney),

@@ -2,7 +2,8 @@
  * The parts of the world that economy.json switches on for the shipped region, through the
  * container AddLannetroGame builds over the shipped files: a booked client's card names their means
  * and their trip's dossier their traits, and a household's assistant takes the client's card; a
- * world pass posts a roadshow out to tender over the shipped financial centres; after the firms' and the operators' monthly steps a firm shows its
+ * world pass posts a roadshow out to tender over the shipped financial centres; a client's agenda date is
+ * filed under the board's region and, once due, posted on its board; after the firms' and the operators' monthly steps a firm shows its
  * health and an operator has opened a base away from home.
  */
 using BelveRo.Core.Domain;
@@ -64,6 +65,31 @@ public sealed class WorldLivesTests
         var roadshow = Assert.Single(await game.Get<ITenderService>().ListAsync(), t => t.Tender.TenderKind == TenderKind.Roadshow).Tender;
         Assert.Equal(TripStatus.Tendered, roadshow.Status);
         Assert.True(Itinerary.Of(roadshow).Count >= 2);
+    }
+
+    [Fact]
+    public async Task AClientsAgendaDateIsFiledUnderTheBoardsRegionAndPostedThereWhenDue()
+    {
+        var (game, clock) = await FirmsAsync(new());
+        await using var _ = game;
+        await using var db = await game.SaveAsync();
+        var socal = db.ClientAgendaEntries.Where(e => e.Status == AgendaStatus.Planned
+            && db.Clients.Any(c => c.Id == e.ClientId && c.RegionId == "SOCAL"));
+        Assert.Contains(await socal.Select(e => e.RegionId).ToListAsync(), r => r == "SOCAL");
+
+        // Each pass finds the board lapsed and every planned date due, until one is posted.
+        for (var pass = 0; pass < 20 && !await db.Trips.AnyAsync(t => t.AgendaEntryId != null); pass++)
+        {
+            clock.Now = clock.Now.AddHours(1);
+            await socal.Where(e => e.LastMomentUtc > clock.Now).ExecuteUpdateAsync(u => u.SetProperty(e => e.PostAtUtc, clock.Now));
+            await db.Trips.Where(t => t.Status == TripStatus.Open && t.TenderKind == TenderKind.None)
+                .ExecuteUpdateAsync(u => u.SetProperty(t => t.ExpiresUtc, clock.Now));
+            await game.Get<CatchUpService>().RunWorldAsync();
+        }
+
+        var trip = await db.Trips.FirstAsync(t => t.AgendaEntryId != null);
+        Assert.Equal("SOCAL", trip.RegionId);
+        Assert.Equal(trip.Id, (await db.ClientAgendaEntries.SingleAsync(e => e.Id == trip.AgendaEntryId)).TripId);
     }
 
     [Fact]
