@@ -52,7 +52,15 @@ public sealed class LiveMapClient : IDisposable
         // to WatchAsync.
         map._reconnected = _ => map.SnapshotAsync(CancellationToken.None);
         tracker.Hub.Reconnected += map._reconnected;
-        await map.SnapshotAsync(ct);
+        try
+        {
+            await map.SnapshotAsync(ct);
+        }
+        catch
+        {
+            map.Dispose();
+            throw;
+        }
         return map;
     }
 
