@@ -603,6 +603,12 @@ internal sealed class AgentStand : IAsyncDisposable
             return;
         }
 
+        // The watch's stand service holds the old link, so the next look builds one on a fresh link.
+        if (Volatile.Read(ref _watch) is { } watch)
+        {
+            watch.Stands = null;
+        }
+
         // The bay is released before the link goes away.
         parts.Marshaller.Gone();
 
