@@ -122,8 +122,10 @@ namespace BelveRo.App.Controls
             var at = pins.Select(p => p.At).ToList();
             if (at.Count == 0) return null;
             var south = at.Min(p => p.Lat); var north = at.Max(p => p.Lat);
-            // The centre longitude is the plain mean of the pin longitudes.
-            var lons = at.Select(p => p.Lon).ToList(); var west = lons.Average();
+            // Longitudes are taken as wrapped offsets from their mean round the circle, and the
+            // centre sits midway between the extreme offsets.
+            var mean = Math.Atan2(at.Sum(p => Math.Sin(p.Lon * Math.PI / 180)), at.Sum(p => Math.Cos(p.Lon * Math.PI / 180))) * 180 / Math.PI;
+            var lons = at.Select(p => Wrap(p.Lon - mean)).ToList(); var west = Wrap(mean + (lons.Min() + lons.Max()) / 2);
             // Span is the larger of the latitude extent and the longitude extent scaled by the
             // cosine of the mid latitude: 30–40°N across 20° of longitude gives max(10, 20·cos 35°
             // ≈ 16.4), so the first reach is 16.4/4.4 ≈ 3.7.
