@@ -447,8 +447,9 @@ public sealed partial class GlassFrame : FrameworkElement
             return (segments, madeFills);
         }).ContinueWith(t => Dispatcher.BeginInvoke(() =>
         {
-            // A faulted or cancelled build leaves the card's lines and _linesKept as they were.
+            // A faulted, cancelled or overtaken build leaves the card's lines and _linesKept as they were.
             if (!t.IsCompletedSuccessfully) return;
+            if (_segmentsFor is not { } current || !SameLines(current, key)) return;
             var (segments, madeFills) = t.Result;
             gpu.SetSegments(segments);
             gpu.SetFills(madeFills);
