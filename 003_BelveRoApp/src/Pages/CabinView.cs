@@ -73,12 +73,19 @@ public sealed partial class ServiceLegView : ObservableObject
 
     [ObservableProperty] private FboChoiceView? _arrivalFbo;
 
-    partial void OnArrivalFboChanged(FboChoiceView? value)
+    async partial void OnArrivalFboChanged(FboChoiceView? value)
     {
         // A cleared selection is ignored. Otherwise the leg id and the chosen facility's Id go to
-        // the callback.
+        // the callback, and other picks are ignored until its work ends.
         if (_loading || value is null) return;
         _loading = true;
-        _choose(LegId, value.Id);
+        try
+        {
+            await _choose(LegId, value.Id);
+        }
+        finally
+        {
+            _loading = false;
+        }
     }
 }
