@@ -829,6 +829,7 @@ public sealed partial class CrewPageViewModel(
         // which case it is left blank to type.
         SendingId = id; SendingName = row.Name; SendToIcao = _at is { } at && at != row.Icao ? at : "";
         SendQuote = ""; CanConfirmSend = false;
+        ++_liftVersion; SendLifts.Clear(); LiftNote = "";
         // Rebuilds the riders for this pilot, so choices from an earlier send don't carry over.
         FillLiftAlong(row);
         // The send form lives on the roster tab, so sending from elsewhere switches there.
@@ -838,6 +839,7 @@ public sealed partial class CrewPageViewModel(
     [RelayCommand] private void CancelSendTo()
     {
         SendingId = null; SendQuote = ""; CanConfirmSend = false; SendTicket = null;
+        ++_liftVersion; SendLifts.Clear(); LiftNote = "";
     }
 
     [RelayCommand]
@@ -1024,7 +1026,11 @@ public sealed partial class CrewPageViewModel(
     /// Any edit to the destination voids the earlier quote and its confirm, so a stale price can't
     /// be booked.
     /// </summary>
-    partial void OnSendToIcaoChanged(string value) { SendQuote = ""; CanConfirmSend = false; SendTicket = null; }
+    partial void OnSendToIcaoChanged(string value)
+    {
+        SendQuote = ""; CanConfirmSend = false; SendTicket = null;
+        ++_liftVersion; SendLifts.Clear(); LiftNote = "";
+    }
 
     [ObservableProperty, NotifyPropertyChangedFor(nameof(HasLiftAlong))]
     private bool _canLiftPlayer;

@@ -832,7 +832,7 @@ public sealed partial class PilotPageViewModel(IPilotService pilot, ITravelServi
         }
         catch (Exception caught)
         {
-            // A failed lift quote is only logged, and any earlier lift rows stay in place.
+            // A failed lift quote is only logged; the edit that asked for it already emptied the list.
             logger.LogWarning(caught, "The operators' lifts couldn't be quoted");
         }
     }
@@ -1114,6 +1114,9 @@ public sealed partial class PilotPageViewModel(IPilotService pilot, ITravelServi
         // Each change takes a new number; both the ticket text and the lift quote check it before
         // writing.
         var version = ++_quoteVersion;
+        // The lifts priced for the earlier airport go at once, so none of them is booked to this one.
+        Lifts.Clear();
+        LiftNote = "";
         try
         {
             var to = value.Trim();
