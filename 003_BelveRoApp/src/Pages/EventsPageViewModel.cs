@@ -385,7 +385,7 @@ public sealed partial class EventsPageViewModel : PageViewModel
         rows = Sort switch
         {
             // Biggest first groups by tier, soonest within it.
-            "Biggest first" => rows.OrderBy(r => r.Tier.Length == 0 ? "Z" : r.Tier).ThenBy(r => r.FirstDay),
+            "Biggest first" => rows.OrderBy(r => r.Tier.Length == 0 ? "Z" : r.Tier == "S" ? "0" : r.Tier).ThenBy(r => r.FirstDay),
             "Name" => rows.OrderBy(r => r.Name, StringComparer.OrdinalIgnoreCase),
             // Nearest overall: straight-line miles from where you fly; events with no known
             // distance sort last. Soonest within a ring.
