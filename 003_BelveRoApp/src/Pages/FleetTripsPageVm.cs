@@ -182,11 +182,11 @@ public sealed partial class FleetTripsPageViewModel : PageViewModel
             else
             {
                 // Restores the earlier captain only if they are still listed and usable. The flags
-                // are set directly, and the quote runs inside ChooseFirstOfficerAsync when a hired
-                // first officer was found.
+                // are set directly, and the quote runs again when a hired first officer was found.
                 if (keptCaptain is { } kept && HandOverCaptains.Any(r => r.Id == kept && r.Ok))
                     foreach (var r in HandOverCaptains) r.IsChosen = r.Id == kept;
-                if (hired is not null) await ChooseFirstOfficerAsync(hired.Id);
+                if (hired is not null)
+                    await (hired.IsChosen ? QuoteHandOverAsync() : ChooseFirstOfficerAsync(hired.Id));
             }
         }
         catch (Exception ex) { HandOverProblems = ex.Message; }
