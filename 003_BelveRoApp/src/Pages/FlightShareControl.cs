@@ -148,9 +148,14 @@ public sealed partial class FlightShareControl : ObservableObject
         Busy = true;
         try
         {
-            // The returned result is not inspected. Any call that doesn't throw is treated as
-            // success and clears Link.
-            await _shares.SetSharedAsync(_flightLogId, false);
+            // A result carrying a refusal reason leaves Link as it is and shows that reason; any
+            // other result that doesn't throw is treated as success and clears Link.
+            var stopped = await _shares.SetSharedAsync(_flightLogId, false);
+            if (stopped?.Refusal is { } refusal)
+            {
+                Status = refusal;
+                return;
+            }
             Link = "";   // the same link now answers "no"
             Status = "The flight isn't shared any more: its link now says so.";
         }
