@@ -174,9 +174,9 @@ public sealed partial class HomePageViewModel : PageViewModel
             if (scheduled is not null)
             {
                 trip = scheduled.Trip;
-                // The arrival shown is the ToIcao of the first itinerary entry, falling back to
+                // The arrival shown is the ToIcao of the last itinerary entry, falling back to
                 // the trip destination when the itinerary is empty.
-                var lastStop = Itinerary.Of(trip).FirstOrDefault()?.ToIcao ?? trip.DestinationIcao;
+                var lastStop = Itinerary.Of(trip).LastOrDefault()?.ToIcao ?? trip.DestinationIcao;
                 var from = NameOf(trip.OriginIcao);
                 var to = NameOf(lastStop);
                 var checks = new List<DeskCheck>
