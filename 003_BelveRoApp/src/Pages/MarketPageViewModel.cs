@@ -846,6 +846,7 @@ public sealed partial class MarketPageViewModel(
         IEnumerable<MarketRow> Order(IEnumerable<MarketRow> rows) => Sort switch
         {
             "Nearest first" => rows.OrderBy(r => r.DistanceNm ?? double.MaxValue).ThenBy(r => r.PriceValue),
+            "Type" => rows.OrderBy(r => r.Title, StringComparer.OrdinalIgnoreCase).ThenBy(r => r.PriceValue),
             "Price, low first" => rows.OrderBy(r => r.PriceValue),
             "Price, high first" => rows.OrderByDescending(r => r.PriceValue),
             "Newest" => rows.OrderByDescending(r => r.Year).ThenBy(r => r.Hours),
