@@ -168,7 +168,12 @@ public sealed partial class NewsPageViewModel : PageViewModel
         try
         {
             // Passes the oldest held line's id so the feed continues from there.
-            var lines = await news.FeedAsync(FilterOf(Filter), _read[^1].Id, PageSize);
+            var filter = Filter;
+            var lines = await news.FeedAsync(FilterOf(filter), _read[^1].Id, PageSize);
+            // The filter changed while awaiting; this page belongs to the previous list and is
+            // dropped.
+            if (filter != Filter)
+                return;
             var now = AppClock.UtcNow;
             _read.AddRange(lines.Select(line => NewsRow.Of(line, _regionNames, now)));
             // A page shorter than PageSize turns paging back off.
