@@ -84,13 +84,13 @@ public sealed partial class PlannerSheetViewModel : ObservableObject
         // is blank.
         if (_planner is null || Plan?.AircraftId is not { } aircraftId
             || RepositionTo.Trim().Length == 0) return;
-        // Uses the first dragged start if there is one, otherwise the plan's first leg.
-        var depart = Starts.Count > 0 ? Starts[0] : Plan!.Legs[0].StartUtc;
-        // Three hours before departure, but never earlier than one hour after the plan's now.
-        // Example: departure 14:00 and now 12:30 give 11:00 against 13:30, so 13:30 is used.
-        var at = depart.AddHours(-3) > Plan!.NowUtc.AddHours(1) ? depart.AddHours(-3) : Plan.NowUtc.AddHours(1);
         try
         {
+            // Uses the first dragged start if there is one, otherwise the plan's first leg.
+            var depart = Starts.Count > 0 ? Starts[0] : Plan!.Legs[0].StartUtc;
+            // Three hours before departure, but never earlier than one hour after the plan's now.
+            // Example: departure 14:00 and now 12:30 give 11:00 against 13:30, so 13:30 is used.
+            var at = depart.AddHours(-3) > Plan!.NowUtc.AddHours(1) ? depart.AddHours(-3) : Plan.NowUtc.AddHours(1);
             var planned = await _planner.AddPositioningAsync(aircraftId, RepositionTo.Trim(), at,
                 RepositionByFerry, _jobId);
             Status = planned.Problems.Count > 0
@@ -102,7 +102,7 @@ public sealed partial class PlannerSheetViewModel : ObservableObject
                       : ", you fly it (start it from the Booked tab).");
             // Reloads only on success, on the same jet, keeping the dragged starts so they are
             // quoted again.
-            if (planned.Problems.Count == 0) await LoadAsync(aircraftId, keepStarts: true);
+            if (planned.Problems.Count == 0) await LoadAsync(aircraftId, keepStarts: true, status: Status);
         }
         catch (Exception ex)
         {
