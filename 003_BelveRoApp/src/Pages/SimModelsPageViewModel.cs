@@ -445,7 +445,7 @@ public sealed partial class SimModelsPageViewModel : PageViewModel
         try
         {
             var d = await models.DetailAsync(row.Id);
-            if (d is null) return;
+            if (d is null || !Equals(row, Selected)) return;
             foreach (var (name, value) in Facts(d.Scan)) DetailFacts.Add(new ModelFact(name, value));
             // Pluralised by hand: 1 gives "1 company" and 3 gives "3 companies".
             DetailFacts.Add(new ModelFact("Sent by", $"{d.Line.CompanyName}{(d.ByAdmin ? " (an admin's own scan)" : "")}, {d.Line.SeenByCompanies} compan{(d.Line.SeenByCompanies == 1 ? "y" : "ies")} in all"));
