@@ -75,7 +75,7 @@ public sealed partial class TripPageViewModel : PageViewModel
 
             // The leg as now held in _trip is preferred, falling back to the leg that was on show
             // when the click came.
-            var leg = _trip?.Legs.FirstOrDefault(l => l.Id == clicked.Id) ?? _standLeg;
+            var leg = _trip?.Legs.FirstOrDefault(l => l.Id == clicked.Id) ?? clicked;
             _standLoadFor = leg.Id;
             // The task is stored before it is awaited, so a later click can wait on this save.
             await (_standLoad = SavePickAsync(leg, Current(row)));
