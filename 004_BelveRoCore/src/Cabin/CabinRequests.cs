@@ -109,7 +109,7 @@ public static class CabinRequests
             CabinRequest.LightCatering => leg.Catering is null ? RequestResult.Missed : RequestResult.Met,
             CabinRequest.HotMeal => leg.Catering is null ? RequestResult.Missed
                 : !leg.Galley ? RequestResult.Part
-                : leg.Catering >= CateringLevel.Hot ? RequestResult.Met : RequestResult.Missed,
+                : leg.Catering >= CateringLevel.Hot ? RequestResult.Met : RequestResult.Part,
             CabinRequest.FullCatering => (leg.Galley && leg.Catering == CateringLevel.Full) ? RequestResult.Met
                 : leg.Catering is null ? RequestResult.Missed : RequestResult.Part,
             CabinRequest.Champagne => leg.Catering is not null && leg.Champagne ? RequestResult.Met : RequestResult.Missed,
