@@ -23,7 +23,7 @@ public sealed record LegFacts(
     CabinItem? Wifi = null,
     double CoveredPercent = 0,
     bool Galley = false,
-    bool? ExecutiveCabin = false,
+    bool? ExecutiveCabin = null,
     bool? StandUpCabin = null,
     CateringLevel? Catering = null,
     bool Champagne = false,
