@@ -1168,6 +1168,7 @@ public sealed class CharterGenerator
         var weighted = curated
             .Where(d => d.Icao != origin.Icao && d.TripTypes.Contains(tripType) && skip?.Contains(d.Icao) != true && InRange(origin, d, maxDistanceNm))
             .Select(d => (d, d.Weight * SeasonFactor(d, month)))
+            .Where(x => x.Item2 > 0)
             .ToList();
         return weighted.Count == 0 ? null : PickWeighted(weighted);
     }
