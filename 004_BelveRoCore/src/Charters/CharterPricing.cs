@@ -457,10 +457,10 @@ public static class CharterPricing
         // A peak surcharge is recomputed only if the quote already had one; its period is not
         // checked again.
         var peak = q.PeakSurcharge > 0 ? RoundMoney(service * economy.PeakSurchargePercent / 100) : 0m;
-        // The long-range surcharge keeps the same ratio to the base amount that it had before the
-        // cut.
-        var longRange = q.BaseAmount > 0 ? RoundMoney(service * q.LongRangeSurcharge / q.BaseAmount) : 0m;
-        return q with { HourlyRate = rate, BaseAmount = service, PeakSurcharge = peak, LongRangeSurcharge = longRange };
+        // The long-range surcharge keeps the same ratio to the base amount without the relief-crew
+        // fee that it had before the cut.
+        var longRange = q.BaseAmount - q.AugmentedCrewAmount > 0 ? RoundMoney(service * q.LongRangeSurcharge / (q.BaseAmount - q.AugmentedCrewAmount)) : 0m;
+        return q with { HourlyRate = rate, BaseAmount = service + q.AugmentedCrewAmount, PeakSurcharge = peak, LongRangeSurcharge = longRange };
     }
 
     /// <summary>An event (a Grand Prix, a marathon…) whose SPECIFIC
