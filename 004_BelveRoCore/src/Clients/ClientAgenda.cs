@@ -215,6 +215,7 @@ public static class ClientAgenda
                 // Skipped are games beyond the radius, games at the home airport, and games
                 // flagged local that are within LocalTeamMaxNm of home.
                 if (en > radius || (local && en <= x.Pool.LocalTeamMaxNm) || ap == c.HomeIcao) continue;
+                if (dates.Any(d => d.Key == "event:" + e.Id)) continue; // a game already drawn for another followed team books it once
                 // Each game is rolled on its own key; it is drawn when the roll times 100 is under
                 // gamePct, so a 30 percent game is taken on rolls below 0.30.
                 if (Roll(c.Id, "game:" + e.Id).NextDouble() * 100 >= gamePct) continue;
