@@ -124,7 +124,7 @@ public static class CrewLegPlanner
         {
             // Builds a fresh array each call, so later additions to duties don't alter a list
             // already handed to CrewDutyRules.
-            var a = pilotDuties[pilot]; var b = duties;
+            var a = pilot < pilotDuties.Count ? pilotDuties[pilot] : System.Array.Empty<DutySpan>(); var b = duties;
             var all = new DutySpan[a.Count + b.Count];
             int k = 0;
             foreach (var d in a) all[k++] = d;
@@ -252,7 +252,7 @@ public static class CrewLegPlanner
             for (int p = 0; p < pilots; p++)
             {
                 var others = new List<DutySpan>();
-                others.AddRange(pilotDuties[p]);
+                if (p < pilotDuties.Count) others.AddRange(pilotDuties[p]);
                 // Duty i is left out of its own comparison set.
                 others.AddRange(duties.Where((_, j) => j != i));
                 var v = CrewDutyRules.Check(others, duties[i], pilots, o.Duty);
