@@ -497,7 +497,7 @@ public static class OptionChecks
             yield return $"{nameof(ReputationOptions.Upgrade)}: {nameof(UpgradeLoyaltyOptions.PerClass)} and {nameof(UpgradeLoyaltyOptions.Max)} must be 0 or more, {nameof(UpgradeLoyaltyOptions.Max)} at least {nameof(UpgradeLoyaltyOptions.PerClass)}";
         // MinComfort is bounded on both sides, from 0 to 5, while EveryDays only needs to be 0 or
         // more.
-        if (o.Upgrade.MinComfort is < 0 or > 5 || o.Upgrade.EveryDays < 0)
+        if (o.Upgrade is not null && (o.Upgrade.MinComfort is < 0 or > 5 || o.Upgrade.EveryDays < 0))
             yield return $"{nameof(ReputationOptions.Upgrade)}: {nameof(UpgradeLoyaltyOptions.MinComfort)} from 0 to 5, {nameof(UpgradeLoyaltyOptions.EveryDays)} 0 or more";
         // Length is checked only when enabled. IsFinite catches NaN and infinity, which the plain
         // comparisons before it would let pass.
