@@ -224,10 +224,10 @@ public sealed class CityAirports
     {
         if (string.IsNullOrWhiteSpace(country)) return null;
         var c = country.Trim();
-        // Any two ASCII letters are accepted as an ISO-2 code without checking that the country
-        // exists. For example, "gb" becomes "GB", while names and three-letter codes go through
-        // the table.
-        if (c.Length == 2 && c.All(char.IsAsciiLetter)) return c.ToUpperInvariant();
+        // Any two ASCII letters not in the table are accepted as an ISO-2 code without checking
+        // that the country exists. For example, "gb" becomes "GB" and "UK" goes through the table
+        // to "GB", as do names and three-letter codes.
+        if (c.Length == 2 && c.All(char.IsAsciiLetter)) return CountryNames.GetValueOrDefault(EventRules.Key(c)) ?? c.ToUpperInvariant();
         return CountryNames.GetValueOrDefault(EventRules.Key(c));
     }
 
