@@ -205,7 +205,7 @@ public static class EventRules
     };
 
     private static readonly System.Text.RegularExpressions.Regex NonWord =
-        new(@"[^\p{L}\p{N}]+", System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
+        new(@"[^\p{L}\p{Mn}\p{N}]+", System.Text.RegularExpressions.RegexOptions.Compiled | System.Text.RegularExpressions.RegexOptions.CultureInvariant);
 
     /// <summary>
     /// Matches whole tokens such as 2025 or 3rd. These are removed so that edition numbers never
