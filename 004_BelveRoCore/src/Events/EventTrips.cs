@@ -147,9 +147,10 @@ namespace BelveRo.Core.Events
                 // 0.
                 return interests.Any(i => EventRules.IsOfInterest(e, i, eventOptions)) ? o.InterestTiersUp : 0;
             }
-            // Each candidate's pull percent comes from EventRules using its distance and tiers-up,
-            // times the scale; events with no positive pull are dropped.
+            // Each candidate within the charter radius gets a pull percent from EventRules using its
+            // distance and tiers-up, times the scale; events with no positive pull are dropped.
             var interestPool = candidates
+                .Where(x => x.Nm <= reach)
                 .Select(x => (x.Event, x.Venue, Pct: scale * EventRules.PullPercent(x.Event, x.Nm, eventOptions, InterestStrengthOf(x.Event))))
                 .Where(x => x.Pct > 0)
                 .ToList();
