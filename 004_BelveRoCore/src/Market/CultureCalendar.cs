@@ -5,7 +5,7 @@
  * HebrewMonthDay. It then converts that month-day in every culture-calendar year that overlaps the
  * Gregorian year and keeps only the results inside it, so a rule can give no start, one start or
  * two. Any conversion that throws ArgumentOutOfRangeException is caught by Try and only drops that
- * date. MonthEnd maps a start found this way to the last day of its lunar month.
+ * date. MonthEnd maps a start found this way to the last day of its month in the rule's calendar.
  */
 using System.Collections.Concurrent;
 using System.Globalization;
@@ -112,6 +112,7 @@ public static class CultureCalendar
                 var (loM, loD) = MonthDay(parts[0]);
                 var (hiM, hiD) = MonthDay(parts[1]);
                 if (loM <= 0 || hiM <= 0) break;
+                if (loM > 12 || hiM > 12 || loD > DateTime.DaysInMonth(year, loM) || hiD > DateTime.DaysInMonth(year, hiM)) break;
                 var lo = new DateOnly(year, loM, loD);
                 var hi = new DateOnly(year, hiM, hiD);
                 for (var d = lo; d <= hi; d = d.AddDays(1))
@@ -124,8 +125,11 @@ public static class CultureCalendar
     /// The last day of the month that start falls in, in the rule's own calendar.
     public static DateOnly MonthEnd(string rule, DateOnly start)
     {
-        // The calendar the rule writes its month in — Hijri for "hijri:…", Chinese otherwise.
-        var cal = rule.StartsWith("hijri", StringComparison.OrdinalIgnoreCase) ? (Calendar)Hijri : Chinese;
+        // The calendar the rule writes its month in — Hijri for "hijri:…", Hebrew for "hebrew:…",
+        // Persian for "persian:…", Chinese otherwise.
+        var cal = rule.StartsWith("hijri", StringComparison.OrdinalIgnoreCase) ? (Calendar)Hijri
+            : rule.StartsWith("hebrew", StringComparison.OrdinalIgnoreCase) ? (Calendar)Hebrew
+            : rule.StartsWith("persian", StringComparison.OrdinalIgnoreCase) ? (Calendar)Persian : Chinese;
         var d = start.ToDateTime(TimeOnly.MinValue);
         // Adds the days left in the month; day 10 of a 29-day month gives start plus 19 days.
         return start.AddDays(cal.GetDaysInMonth(cal.GetYear(d), cal.GetMonth(d)) - cal.GetDayOfMonth(d));
