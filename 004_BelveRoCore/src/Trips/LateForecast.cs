@@ -78,6 +78,7 @@ public static class LateForecast
         // running is the quick-stop shift applied to later windows and deadlines.
         var moment = f.NowUtc;
         var eligible = true;
+        var first = true;
         var priorOccupied = false;
         string carry = null;
         var running = TimeSpan.Zero;
@@ -114,8 +115,11 @@ public static class LateForecast
             else
             {
                 var at = moment;
-                // eligible is true only for the first leg in the run; if that leg has already
-                // left, no later leg waits for holds or the ready time.
+                // A turn is added only after an occupied leg, because positioning legs already
+                // include their turn in their own end time.
+                if (priorOccupied) at = at.AddMinutes(o.TurnMinutes);
+                // eligible is true only for the first leg in the run that is not yet flying; legs
+                // already flying before it leave it eligible.
                 if (eligible)
                 {
                     // Waits are taken in end order, so the latest one that ends after the moment
@@ -134,11 +138,10 @@ public static class LateForecast
                     if (TripRules.ReadyFromUtc(trip, leg) is { } ready && ready > at)
                         at = ready;
                 }
-                else
+                // Every leg after the first in the run, the one after flying legs too, waits for
+                // the client's window.
+                if (!first)
                 {
-                    // A turn is added here only after an occupied leg, because positioning legs
-                    // already include their turn in their own end time.
-                    if (priorOccupied) at = at.AddMinutes(o.TurnMinutes);
                     // The client's window moves with the running quick-stop shift, and the cause
                     // is cleared because the delay then comes from the client's own time.
                     if (TripRules.WaitsForClient(trip, leg)
@@ -163,7 +166,8 @@ public static class LateForecast
             }
 
             moment = end;
-            eligible = false;
+            eligible = eligible && (LegProgress.HasLeft(leg) || f.Live?.LegId == leg.Id);
+            first = false;
             priorOccupied = leg.IsOccupied;
             // shift is captured before running is replaced, so this stop's deadline uses the shift
             // built up by earlier stops only.
