@@ -307,7 +307,7 @@ public static class TripDossier
         // A blank arrival FBO name reads "the FBO".
         var fbo = string.IsNullOrWhiteSpace(arrivalFbo) ? "the FBO" : arrivalFbo;
         // A group-booking client gets the coach, ahead of any institution.
-        if (t.Client?.Profile.BooksForGroup == true)
+        if (t.Client?.Profile?.BooksForGroup == true)
         {
             return MotiveTemplates.Say(phrases, t.Id, "groundGroup", "A coach meets the group at {fbo}.", ("fbo", fbo));
         }
