@@ -84,7 +84,8 @@ public static class Tfrs
             foreach (var a in n.Areas)
             {
                 // Only an area that says where it is counts.
-                if (a.RadiusNm is null && a.Polygon.Count < 3) { continue; }
+                if ((a.RadiusNm is null || a.CenterLat is null || a.CenterLon is null)
+                    && a.Polygon.Count < 3) { continue; }
                 // The time the restriction is actually in force, not every window it once had.
                 var during = a.Times.FirstOrDefault(
                     t => (t.From is null || t.From <= nowUtc) && (t.To is null || nowUtc < t.To));
