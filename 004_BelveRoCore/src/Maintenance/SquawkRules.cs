@@ -684,7 +684,7 @@ public static partial class SquawkRules
     }
 
     /// <summary>Thunderstorms, the way an aerodrome list marks one: a thunderstorm in progress or in the vicinity.</summary>
-    public static bool Stormy(Metar m) => m.Convective || m.Weather.Contains("TS", StringComparison.Ordinal);
+    public static bool Stormy(Metar m) => m.Convective || m.Weather?.Contains("TS", StringComparison.Ordinal) == true;
 
     /// <summary>When a squawk is due: on its deferral's day while it is deferred, otherwise before the next flight.</summary>
     public static string Standing(Squawk s, DateTime nowUtc) =>

@@ -42,7 +42,7 @@ public static class Disruptions
 
     /// <summary>Freezing rain or drizzle, heavy snow, or a thunderstorm at the field.</summary>
     public static bool Closes(string weather) =>
-        weather.Split(' ', StringSplitOptions.RemoveEmptyEntries).Any(t =>
+        (weather ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries).Any(t =>
             t.Contains("FZRA", StringComparison.Ordinal)
             || t.Contains("FZDZ", StringComparison.Ordinal)
             || (t.StartsWith('+') && t.Contains("SN", StringComparison.Ordinal))
@@ -118,7 +118,7 @@ public static class Disruptions
     /// <summary>The worst weather in a report, in words.</summary>
     public static string Cause(Metar m)
     {
-        var tokens = m.Weather.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var tokens = (m.Weather ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
         if (tokens.Any(t => t.Contains("TS", StringComparison.Ordinal) && !t.StartsWith("VC", StringComparison.Ordinal)))
         {
             return "Thunderstorms";

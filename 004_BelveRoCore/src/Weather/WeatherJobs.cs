@@ -226,8 +226,8 @@ public static class WeatherJobs
         // Convective weather wins, and FZ is checked before SN so a group with both reads as
         // freezing. The fallback prints the category in capitals, such as IFR.
         if (m.Convective) return m.Icao + " thunderstorms";
-        if (m.Weather.Contains("FZ", StringComparison.Ordinal)) return m.Icao + " freezing precipitation";
-        if (m.Weather.Contains("SN", StringComparison.Ordinal)) return m.Icao + " snow";
+        if (m.Weather?.Contains("FZ", StringComparison.Ordinal) == true) return m.Icao + " freezing precipitation";
+        if (m.Weather?.Contains("SN", StringComparison.Ordinal) == true) return m.Icao + " snow";
         return m.Icao + " " + m.Category.ToString().ToUpperInvariant();
     }
 
@@ -238,9 +238,9 @@ public static class WeatherJobs
     public static string Disruption(Metar m)
     {
         if (m.Convective) return "Thunderstorms";
-        if (m.Weather.Contains("FZ", StringComparison.Ordinal)) return "Freezing precipitation";
-        if (m.Weather.Contains("SN", StringComparison.Ordinal)) return "Snow";
-        if (m.Weather.Contains("FG", StringComparison.Ordinal)) return "Fog";
+        if (m.Weather?.Contains("FZ", StringComparison.Ordinal) == true) return "Freezing precipitation";
+        if (m.Weather?.Contains("SN", StringComparison.Ordinal) == true) return "Snow";
+        if (m.Weather?.Contains("FG", StringComparison.Ordinal) == true) return "Fog";
         return "Low cloud or poor visibility";
     }
 

@@ -39,7 +39,7 @@ public static class WeatherRules
     /// regardless of intensity.
     /// </remarks>
     public static bool IsConvective(string wx) =>
-        wx.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+        (wx ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries)
             .Any(t => t.Contains("TS", StringComparison.Ordinal) ||
                       t.Contains("FC", StringComparison.Ordinal) ||
                       t == "SQ");
@@ -66,7 +66,7 @@ public static class WeatherRules
         // only when a temperature is reported at or below IcingMaxTemperatureC. With a limit of 2,
         // -RA at 1 °C is icing but -RA with no temperature is not. Matches are substrings, so SHRA
         // counts as RA.
-        var tokens = wx.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+        var tokens = (wx ?? "").Split(' ', StringSplitOptions.RemoveEmptyEntries);
 
         if (tokens.Any(t => t.Contains("FZ", StringComparison.Ordinal) ||
                             t.Contains("PL", StringComparison.Ordinal)))
@@ -140,7 +140,7 @@ public static class WeatherRules
             if (IsConvective(p.Weather))
                 warnings.Add($"{taf.Icao} {when} thunderstorms from {p.FromUtc:HH:mm}Z");
 
-            if (p.Weather.Contains("FZ", StringComparison.Ordinal))
+            if (p.Weather?.Contains("FZ", StringComparison.Ordinal) == true)
                 warnings.Add($"{taf.Icao} {when} freezing precipitation from {p.FromUtc:HH:mm}Z");
 
             if (p.WindKt >= o.StrongWindKt || p.GustKt >= o.StrongGustKt)
