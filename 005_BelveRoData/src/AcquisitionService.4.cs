@@ -45,7 +45,7 @@ public sealed partial class AcquisitionService : IAcquisitionService
     public IReadOnlyList<AcquisitionContract> CharterBoard()
     {
         var now = _economy.Now();
-        var weekOut = now.AddDays(30);
+        var weekOut = now.AddDays(7);
         var op = data.FindOperator(Guid.Parse(session.Require()));
         var homeRegion = op.RegionId;
 
