@@ -7,7 +7,7 @@ using BelveRo.Core;
 
 namespace BelveRo.Data;
 
-public static class AirportList
+public static partial class AirportList
 {
     private sealed class OneFactory : IDbContextFactory<WorldDbContext>
     {
