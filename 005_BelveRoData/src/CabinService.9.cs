@@ -133,7 +133,7 @@ public sealed partial class CabinService : ICabinService
                 a.Registration,
                 rows,
                 CabinRules.Seats(a.Type, a.ExecutiveLayout),
-                a.RentedFromAircraftId is not null ? $"Its owner, {leasedOut.GetValueOrDefault(a.Id, "who rents it to you")}, fitted its cabin, which goes with it while you rent it. They pay the Wi-Fi plan, and the cleans your flights run up are yours." : CabinRules.CanBeFitted(a.Tenure) ? null : CantFit(a.Tenure),
+                a.RentedFromAircraftId is not null ? $"Its owner, {leasedOut.GetValueOrDefault(a.RentedFromAircraftId.Value, "who rents it to you")}, fitted its cabin, which goes with it while you rent it. They pay the Wi-Fi plan, and the cleans your flights run up are yours." : CabinRules.CanBeFitted(a.Tenure) ? null : CantFit(a.Tenure),
                 a.FlightsSinceClean,
                 a.CleanWhenDue,
                 CabinRules.CleanDue(a.FlightsSinceClean, options),
