@@ -247,7 +247,13 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 tracked.Entity.Household = client.Household;
                 continue;
             }
-            var entry = save.Clients.Attach(client);
+            Track(save, client);
+            var entry = save.Entry(client);
+            // An added client inserts every column, so its fields need no marking.
+            if (entry.State == EntityState.Added)
+            {
+                continue;
+            }
             // Marking only these three properties limits the update to their columns.
             foreach (var name in new[] { "Company", "Profile", "Household" })
             {
