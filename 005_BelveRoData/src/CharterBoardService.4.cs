@@ -74,6 +74,13 @@ public sealed partial class CharterBoardService : ICharterBoardService
     private static string? Country(Region region)
         => region.Country.Length > 0 ? region.Country : null;
 
+    /// <summary>The mean longitude of the region's usable airports, or 0 where it has none.</summary>
+    private static double RegionLongitude(Region region, CharterBoardService.WorldGeo geo)
+    {
+        List<DestinationAirport> airports = [.. region.Airports.Where(geo.Usable.ContainsKey).Select(i => geo.Usable[i])];
+        return airports.Count > 0 ? airports.Average(a => a.Longitude) : 0;
+    }
+
     /// <summary>
     /// A null or empty country, or one with no calendar row, gives null; the lookup key is
     /// upper-cased to match the calendar's keys.
@@ -110,10 +117,10 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // passes only at 10 or below. The key holds the local year-month and "up" or "down", so a
         // region can post once per direction each month. Ties in size are ordered by region Id so
         // that repeated runs pick the same regions.
-        List<(Region Region, double Index, double Latitude, string IndexLabel, DateTime Local, string Key)> timely = [.. regions
+        List<(Region Region, double Index, double Longitude, string IndexLabel, DateTime Local, string Key)> timely = [.. regions
             .Where(r => Math.Abs(r.Index - 1) * 100 >= options.AbovePercent)
-            .Select(r => (r.Region, r.Index, r.Latitude, r.IndexLabel, Local: WorldRhythm.Local(now, r.Latitude)))
-            .Select(r => (r.Region, r.Index, r.Latitude, r.IndexLabel, r.Local,
+            .Select(r => (r.Region, r.Index, Longitude: RegionLongitude(r.Region, geo), r.IndexLabel, Local: WorldRhythm.Local(now, RegionLongitude(r.Region, geo))))
+            .Select(r => (r.Region, r.Index, r.Longitude, r.IndexLabel, r.Local,
                 Key: $"rhythm:{r.Region.Id}:{r.Local:yyyy-MM}:{(r.Index > 1 ? "up" : "down")}"))
             .Where(r => !_busyNews.ContainsKey(r.Key))
             .OrderByDescending(r => Math.Abs(r.Index - 1))
