@@ -104,7 +104,7 @@ public sealed partial class ClientCourtingService : IRivalOfferService
             // Only the 20 earliest-departing tenders are checked. A dormant client whose tender
             // falls past them gets no offer in this run.
             var job = tenders.FirstOrDefault(t =>
-                dormant.Contains(t.ClientId!.Value));
+                !t.DirectToPlayer && dormant.Contains(t.ClientId!.Value));
 
             if (job == null) continue;
 
