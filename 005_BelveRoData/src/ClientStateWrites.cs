@@ -35,7 +35,7 @@ internal static class ClientStateWrites
     {
         // Local.FindEntry checks only the change tracker and never queries. Untracked ids give
         // null, which OfType drops.
-        var tracked = ids.Select(id => db.Clients.Local.FindEntry(id)?.Entity).OfType<Client>().ToDictionary(c => c.Id);
+        var tracked = ids.Distinct().Select(id => db.Clients.Local.FindEntry(id)?.Entity).OfType<Client>().ToDictionary(c => c.Id);
         // Missing ids are queried in chunks to bound each query's id list; with a chunk size of
         // 100, 250 missing ids take three queries. Ids that have no row are simply absent from the
         // result.
