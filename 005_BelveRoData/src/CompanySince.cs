@@ -47,10 +47,10 @@ internal static class CompanySince
             .Select(e => e.Amount)
             .ToListAsync(ct);
 
-        // Landings inside the window, earliest first, each reduced to its two airport codes.
+        // Other landings inside the window, earliest first, each reduced to its two airport codes.
         var flights = await db.FlightLogs.AsNoTracking()
             .Where(f => f.CompanyId == company
-                && f.Purpose == FlightPurpose.Delivery
+                && f.Purpose != FlightPurpose.Delivery && f.Id != log.Id
                 && f.BlockInUtc > from && f.BlockInUtc <= to)
             .OrderBy(f => f.BlockInUtc)
             .Select(f => new { f.DepartureIcao, f.ArrivalIcao })   // the cause chips (§11.2)
