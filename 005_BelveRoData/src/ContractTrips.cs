@@ -47,7 +47,7 @@ internal static class ContractTrips
 		TripSettlement settled = ContractRules.Cancel(trip, nowUtc, o, economy);
 
 		if (settled.Outcome == TripOutcome.ContractWaived)
-			return new(settled, OccurrenceStatus.Missed, new ContractStanding(null, null));
+			return new(settled, OccurrenceStatus.Waived, new ContractStanding(null, null));
 
 		if (!noticed)
 			return new(settled, OccurrenceStatus.Missed, new ContractStanding(o.MissedLoyalty, null));
