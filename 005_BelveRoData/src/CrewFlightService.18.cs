@@ -56,10 +56,17 @@ public sealed partial class CrewFlightService : ICrewFlightService
         string? firstProblem = null;
         foreach (var captain in captains)
         {
-            // When the first officer is this same captain, the quote is made without a first
-            // officer, so one pilot is never put in both seats.
-            var quote = await QuoteAsync(tripId, aircraftId, captain.Id,
-                firstOfficer?.Id == captain.Id ? null : firstOfficer?.Id, ct);
+            // When the first officer is this same captain, another Ok first officer is sought, and
+            // the captain is skipped if none is found, so one pilot is never put in both seats.
+            var officer = firstOfficer?.Id == captain.Id
+                ? choices.FirstOfficers.FirstOrDefault(o => o.Ok && o.Id != captain.Id)
+                : firstOfficer;
+            if (choices.NeedsFirstOfficer && officer == null)
+            {
+                firstProblem ??= "It needs a first officer, and none hired can sit beside the captain.";
+                continue;
+            }
+            var quote = await QuoteAsync(tripId, aircraftId, captain.Id, officer?.Id, ct);
             if (!quote.Ok)
             {
                 // The first failed quote's reason is kept to explain the outcome if no captain can
@@ -73,7 +80,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
             if (best != null && !(cost < best.Usd))
                 continue;
             best = new WayOut(action, tripId, title, cost,
-                $"Capt. {captain.Name}{(firstOfficer == null ? "" : " with " + firstOfficer.Name)}: {captain.Detail}.");
+                $"Capt. {captain.Name}{(officer == null ? "" : " with " + officer.Name)}: {captain.Detail}.");
         }
         return best ?? new WayOut(action, tripId, title, null, firstProblem ?? "No hired captain can take it.");
     }
