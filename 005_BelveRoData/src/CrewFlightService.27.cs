@@ -28,10 +28,11 @@ public sealed partial class CrewFlightService : ICrewFlightService
         var all = await db.CrewLegs.Where(l => l.TripId == trip.Id).ToListAsync(ct);
         // Only Off or Waiting crew legs are re-worked; every other phase is left untouched.
         var crews = all.Where(l => l.Phase is CrewLegPhase.Waiting).ToList();
-        var pending = trip.Legs.Where(l => crews.Any(c => c.TripLegId == l.Id))
+        var pending = trip.Legs.Where(l => crews.Any(c => c.TripLegId == l.Id)
+                || l.Status is LegStatus.Pending && !l.BlockOutUtc.HasValue && all.All(c => c.TripLegId != l.Id))
             .OrderBy(l => l.Sequence).ToList();
-        // pending holds only trip legs that still have a re-workable crew leg, so this catches
-        // crew legs whose trip leg is no longer on the trip.
+        // pending holds trip legs that still have a re-workable crew leg, or are still to fly and
+        // have no crew leg yet, so this catches crew legs whose trip leg is no longer on the trip.
         foreach (var crew in crews.Where(l => pending.All(p => p.Id != l.TripLegId)))
         {
             crew.Phase = CrewLegPhase.Cancelled;
