@@ -76,12 +76,18 @@ public sealed partial class CrewFlightService : ICrewFlightService
                                       .OrderByDescending(d => d.EndUtc).FirstOrDefaultAsync(ct);
         // A captain with no period on record never runs out.
         if (last == null) return false;
+        // A rest period, or one that ended at least the minimum rest before leaveAt, means a new
+        // period would start at leaveAt, as DutyOnAsync does.
+        var start = last.Kind != CrewDutyKind.Rest
+                    && (leaveAt - last.EndUtc).TotalHours < Ai.Duty.MinRestHours
+            ? last.StartUtc
+            : leaveAt;
 
         // The leg keeps its planned length but starts at leaveAt: leaving 15:00 on a 2 h leg with
         // 30 release minutes ends duty at 17:30, and from a period start of 06:00 that is 11.5 h,
         // over any MaxDutyHours below 11.5.
         var dutyEnd = leaveAt + (leg.PlannedBlockInUtc - leg.PlannedBlockOutUtc) + TimeSpan.FromMinutes(Ai.Duty.ReleaseMinutes);
-        return (dutyEnd - last.StartUtc).TotalHours > Ai.Duty.MaxDutyHours;
+        return (dutyEnd - start).TotalHours > Ai.Duty.MaxDutyHours;
     }
 
     private async Task BlockInAsync(SaveDbContext db, CrewLeg leg, Trip trip, Aircraft jet, DateTime due, CancellationToken ct)
