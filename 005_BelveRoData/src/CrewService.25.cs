@@ -148,6 +148,9 @@ public sealed partial class CrewService : ICrewService
 		string? moveRegion = moveTo is null
 			? null
 			: RegionOf(moveTo) ?? await RegionNearAsync(moveTo, ct);
+		if (moveTo is not null && !at.ContainsKey(moveTo))
+			at = await PlacesAsync(
+				fit.Select(h => h.Crew.LocationIcao).Append(from ?? "").Append(moveTo), ct);
 		// Ordering by Id last keeps the order stable across pages; with a PageSize of 20, page 2
 		// takes ranked rows 40–59.
 		List<CandidateMatch> slice = ranked
