@@ -34,7 +34,7 @@ public sealed partial class FirmLifeService
         // The group's members are taken before the acquired firm's own bodies move under the
         // buyer and the firm leaves its network.
         var network = market
-            .Where(f => f.Id != target.Id && f.ParentFirmId == head.Id)
+            .Where(f => f.Id != target.Id && f.ParentFirmId == target.Id)
             .Select(f => f.Id)
             .Append(target.Id)
             .ToList();
@@ -114,7 +114,7 @@ public sealed partial class FirmLifeService
         await CallOffRoadshowsAsync(save, target.Id, target.Name + " has been bought by " + head.Name, now, Prefer, ct);
 
         var risked = await FirmAccountStore.PutAtRiskAsync(save, target, now, a, ct);
-        foreach (var fa in risked.Where(fa => fa.CompanyId != p).ToList()) // the preferred account never goes
+        foreach (var fa in risked.Where(fa => fa.CompanyId == p).ToList()) // only the preferred company's account leaves the risk list
         {
             // Removed from both the context and the local list, so later counts and news skip it.
             save.FirmAccounts.Remove(fa);
