@@ -55,8 +55,10 @@ public sealed class FlightRecorder : IFlightRecorder
         log.Purpose = flight.Purpose;
         log.IsSynthetic = flight.Synthetic;
         // The type resolved from the ATC model and the sim title wins; failing that, the type the aircraft was booked by.
-        log.AircraftTypeName = await pilot.ResolveTypeAsync(result.AtcModel, log.SimAircraftTitle, ct)
-            ?? await BookedTypeAsync(flight, ct);
+        string? simType = null;
+        try { simType = await pilot.ResolveTypeAsync(result.AtcModel, log.SimAircraftTitle, ct); }
+        catch (Exception ex) { logger.LogWarning(ex, "Aircraft type resolution failed"); }
+        log.AircraftTypeName = simType ?? await BookedTypeAsync(flight, ct);
         return await logs.SaveAsync(log, ct);
     }
 
