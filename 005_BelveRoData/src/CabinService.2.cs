@@ -71,7 +71,7 @@ public sealed partial class CabinService : ICabinService
         if (tier is not { } t || !CabinRules.CleanOffered(t, options)
                               || CabinRules.CleanUsd(a.Type.Class, options) is not { } list)
             return null;
-        var own = await db.OwnedFbos.AsNoTracking().AnyAsync(f => f.AirportIcao == icao
+        var own = await db.OwnedFbos.AsNoTracking().AnyAsync(f => f.CompanyId == a.CompanyId && f.AirportIcao == icao
                                                                && f.SoldUtc == null, ct);
         var cost = CabinRules.CompanyCost(list, own, options);
         // An owned FBO skips the deal lookup; the parked FBO is passed only when the jet is parked

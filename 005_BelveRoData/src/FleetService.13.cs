@@ -41,7 +41,7 @@ public sealed partial class FleetService : IFleetService
         var rentals = await db.HangarRentals.AsNoTracking()
             .Where(h => h.EndedUtc == default).ToListAsync(ct);
         var hangared = await db.OwnedFbos.AsNoTracking()
-            .Where(f => f.SoldUtc == default).Select(f => f.AirportIcao).ToListAsync(ct);
+            .Where(f => f.SoldUtc == default).Select(f => new { f.CompanyId, f.AirportIcao }).ToListAsync(ct);
 
         foreach (var aircraft in fleet)
         {
@@ -73,7 +73,8 @@ public sealed partial class FleetService : IFleetService
             var checkedUpTo = aircraft.WearCheckedUtc ?? now;
             if (checkedUpTo < now
                 && airports.TryGetValue(aircraft.LocationIcao, out var airport)
-                && !FacilityService.Sheltered(aircraft, rentals, hangared))
+                && !FacilityService.Sheltered(aircraft, rentals,
+                    hangared.Where(f => f.CompanyId == aircraft.CompanyId).Select(f => f.AirportIcao)))
             {
                 var nights = AircraftMarket.NightsOutside(checkedUpTo, now, airport.Longitude,
                     legs.Where(f => f.AircraftId == aircraft.Id)

@@ -64,7 +64,7 @@ public sealed partial class FuelService : IFuelService
             // An unsold owned FBO at this airport, or an open hangar rental tied to an FBO, counts
             // as sheltered.
             var owned = await db.OwnedFbos.AsNoTracking()
-                .AnyAsync(f => f.AirportIcao == icao && f.SoldUtc == null, ct)
+                .AnyAsync(f => f.CompanyId == jet.CompanyId && f.AirportIcao == icao && f.SoldUtc == null, ct)
                 || hangar.Any(h => h.FboId != null && h.EndedUtc == null);
             var out_ = AircraftMarket.NightsOutside(parkedSince, atUtc, p.Longitude,
                 Array.Empty<(DateTime, DateTime)>());
