@@ -105,7 +105,7 @@ public sealed partial class ManagementService : IManagementService
             // Keeps the cached fleet in step, so the next cap check counts this class.
             owned.all.Add(preferred);
 
-            var t = types.Single(x => x.Class == preferred);
+            var t = types.Single(x => x.JetCardName == offer.TypeName);
             var line = $"{firm.Name} would place its {t.DisplayName} with the company, based at " +
                        $"{offer.BaseIcao}, booked through {key.Name}: " +
                        $"{Usd.Text(offer.FeePerMonth)} a month, {offer.SharePercent:0.#}% of its charters. " +
