@@ -6,8 +6,6 @@ using Microsoft.EntityFrameworkCore.Migrations;
 namespace BelveRo.Data.Migrations.Save
 {
     /// <inheritdoc />
-    [DbContext(typeof(SaveDbContext))]
-    [Migration("20261210000907_Alpha57")]
     public partial class Alpha57 : Migration
     {
         /// <inheritdoc />
