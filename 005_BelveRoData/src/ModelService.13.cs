@@ -75,9 +75,9 @@ public async Task<ModelReviewOutcome> ReopenAsync(Guid submissionId, string by, 
                         return Refusal($"{callers} aircraft are {type.JetCardName}s now: the type stays. Its matches can be changed instead.");
                     }
 
-                    // ExecuteDeleteAsync runs against the database immediately rather than waiting
-                    // for the save.
-                    await db.AircraftListings.Where(l => l.TypeName == type.JetCardName).ExecuteDeleteAsync(ct);
+                    // The listings are tracked for removal, so they are deleted only by the save.
+                    db.AircraftListings.RemoveRange(
+                        await db.AircraftListings.Where(l => l.TypeName == type.JetCardName).ToListAsync(ct));
                     db.AircraftTypes.Remove(type);
                 }
 
