@@ -58,7 +58,7 @@ public sealed partial class NewsRoom
                     $"rival.based:{op.Id:N}:{op.BasedUtc:yyyyMMdd}") with
                 {
                     Tone = "Warn",
-                    Weight = ((NewsPosterOptions)o).Weight
+                    Weight = o.Weight
                 };
 
                 // Only posts the poster reports as sent add to the count.
