@@ -150,6 +150,7 @@ public sealed partial class OperatorBooksService
 
         // Setting this on the shared listing object keeps it away from every later BuyAsync call
         // that uses the same market.
+        db.AircraftListings.Attach(pick);
         pick.SoldToOperatorUtc = now;
         // The monthly charge is a percentage of the asking price, rounded to whole units. For
         // example, 1,250,000 at 1.2 percent gives 15,000.
