@@ -51,13 +51,13 @@ public sealed partial class OperatorBooksService
         {
             // Checks are tried in order, so a lost own- base wins over a new opening, which wins
             // over a due review. Example: a base with no review date and a newer opening at home
-            // yields Scores. An operator with no base is placed once its review date is absent or
+            // yields Opened. An operator with no base is placed once its review date is absent or
             // past.
             var weigh = op.BaseFboId is { } id
                 ? id.StartsWith("own-", StringComparison.Ordinal) && !own.Contains(id) ? Weigh.Gone
-                    : acquired.TryGetValue(op.HomeIcao, out var got) && got >= (op.BaseCheckedUtc ?? DateTime.MinValue) ? Weigh.Scores
-                        : op.BaseReviewUtc is { } review && review <= now ? Weigh.Opened
-                            : own.Contains(id) ? Weigh.Review : Weigh.None
+                    : acquired.TryGetValue(op.HomeIcao, out var got) && got >= (op.BaseCheckedUtc ?? DateTime.MinValue) ? Weigh.Opened
+                        : op.BaseReviewUtc is { } review && review <= now ? Weigh.Review
+                            : own.Contains(id) ? Weigh.Scores : Weigh.None
                 : op.BaseReviewUtc is not { } none || none <= now ? Weigh.First : Weigh.None;
             // Only first basings are capped per day; moves and reviews always proceed.
             if (weigh == Weigh.None || weigh == Weigh.First && first >= books.MaxFirstBasingsPerDay)
