@@ -70,8 +70,8 @@ public sealed partial class OperatorBooksService(MarketIntervention mir)
                         $"{closing.Name}, closing down", false);
         }
         var week = now.AddDays(-7);
-        // With MaxFoldsPerWeek at 3 and one operator carrying DeletedUtc, two folds remain.
-        var folds = mir.MaxFoldsPerWeek - companies.Count(c => c.DeletedUtc != null);
+        // With MaxFoldsPerWeek at 3 and one operator deleted in the last seven days, two folds remain.
+        var folds = mir.MaxFoldsPerWeek - companies.Count(c => c.DeletedUtc > week);
         var founds = 0;
         // Highest reputation is tried first, and Id breaks ties so the order is stable.
         foreach (var op in companies.Where(c => c.DeletedUtc == null).OrderByDescending(c => c.ReputationMicros).ThenBy(c => c.Id).ToList())
