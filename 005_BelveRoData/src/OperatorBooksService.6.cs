@@ -64,10 +64,10 @@ public sealed partial class OperatorBooksService
         {
             // OfType drops any null values that the lookup returns, so the cost and class sums
             // skip them.
-            var fleet = op.Fleet.Select(a => types[a.TypeName]).OfType<AircraftType>().ToList();
+            var fleet = op.Fleet.Select(a => types.GetValueOrDefault(a.TypeName)).OfType<AircraftType>().ToList();
             foreach (var a in op.Fleet.Where(a => a.YearBuilt == 0))
             {
-                var type = types[a.TypeName];
+                if (!types.TryGetValue(a.TypeName, out var type)) continue;
                 var (year, hours) = OperatorBooks.SeedAirframe(
                     a.Registration, type.Class, this.fleet!.BuildYears(type, now.Year), now.Year, fleetOptions);
                 a.YearBuilt = year;
