@@ -88,7 +88,7 @@ public sealed partial class OperatorService : IOperatorService
             if (live is not null)
                 return new WorkFlying(a.Id, a.Type.Name, live.Leg.FromIcao, live.Leg.ToIcao, live.Connection, now);
             var legs = Itinerary.Of(run);
-            var stare = pos.GetValueOrDefault(a.Id) ?? legs[0].FromIcao;
+            var stare = pos.GetValueOrDefault(a.Id) ?? (legs.Count > 0 ? legs[0].FromIcao : null);
             // Example: an aircraft located at KTEB whose first leg leaves KJFK later is "Booked
             // out of KJFK". If it is already at KJFK, or the departure has passed, it falls back
             // to its position or to "Between runs".
