@@ -138,8 +138,10 @@ public sealed partial class OperatorService : IOperatorService
                 .Where(t => t.CompanyId != null
                             && (t.Status == TripStatus.Accepted || t.Status == TripStatus.Booked)
                             && t.DepartureWindowStartUtc < tomorrow
-                            && (t.OriginIcao == icao || t.DestinationIcao == icao))
+                            && (t.OriginIcao == icao || t.DestinationIcao == icao || t.ItineraryJson != null))
                 .ToListAsync(ct);
+            booked = booked.Where(t => t.OriginIcao == icao || t.DestinationIcao == icao
+                                       || Itinerary.Of(t).Any(l => l.FromIcao == icao || l.ToIcao == icao)).ToList();
 
             // When the log query runs, && binds tighter than ||, so each airport test pairs with
             // its own time range.
