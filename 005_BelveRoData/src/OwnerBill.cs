@@ -143,9 +143,14 @@ internal static class OwnerBill
         // Tracked trips, including ones added or changed in this save and not yet in the database,
         // are laid over the database result, so their current owner-trip agreement is the one
         // used.
-        var loaded = db.Trips.Local.Where(t => t.IsOwnerTrip && t.ManagementId != null && tripIds.Contains(t.Id));
+        var loaded = db.Trips.Local.Where(t => tripIds.Contains(t.Id));
         foreach (var t in loaded)
-            ownerTrips[t.Id] = t.ManagementId!.Value;
+        {
+            if (t.IsOwnerTrip && t.ManagementId != null)
+                ownerTrips[t.Id] = t.ManagementId!.Value;
+            else
+                ownerTrips.Remove(t.Id);
+        }
 
         // If no aircraft is managed and no trip is an owner trip, nothing can be billed and the
         // agreement read is skipped.
@@ -197,8 +202,13 @@ internal static class OwnerBill
                 .ToDictionary(t => t.Id, t => t.ManagementId!.Value);
 
         // As in the async path, tracked trips override the database read.
-        foreach (var t in db.Trips.Local.Where(t => t.IsOwnerTrip && t.ManagementId != null && tripIds.Contains(t.Id)))
-            ownerTrips[t.Id] = t.ManagementId!.Value;
+        foreach (var t in db.Trips.Local.Where(t => tripIds.Contains(t.Id)))
+        {
+            if (t.IsOwnerTrip && t.ManagementId != null)
+                ownerTrips[t.Id] = t.ManagementId!.Value;
+            else
+                ownerTrips.Remove(t.Id);
+        }
 
         if (managed.Count == 0 && ownerTrips.Count == 0)
             return;
