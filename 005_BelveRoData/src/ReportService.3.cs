@@ -50,7 +50,8 @@ public sealed partial class ReportService(CharterDb db) : IReportService
         var density = aircraft.ToDictionary(a => a.Id, a => a.FuelDensityKgPerLitre);
         // Only charter flights flown by airframes in the loaded fleet take part in burn, hours and
         // cost attribution.
-        var flights = (await db.FlightLogs.AsNoTracking().ToListAsync(ct))
+        var flights = (await db.FlightLogs.AsNoTracking()
+            .Where(f => f.BlockOutUtc >= yearStart && f.BlockOutUtc < nextYearStart).ToListAsync(ct))
             .Where(f => ids.Contains(f.AircraftId) && f.Purpose == FlightPurpose.Charter)
             .ToList();
         double burn(FlightLog f)
