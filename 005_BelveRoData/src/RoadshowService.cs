@@ -175,7 +175,7 @@ public sealed class RoadshowService
         RoadshowKind? kind = Roadshows.KindFor(firm.Industry, _options);
         if (kind is not { } rs) { return null; }
         var staff = await db.Clients.AsNoTracking()
-            .Where(c => c.FirmId == firm.Id)
+            .Where(c => c.FirmId == firm.Id && c.RetiredUtc == null)
             .Select(c => new { c.Id, c.Name, c.CreatedUtc })
             .ToListAsync(ct);
         // A firm without staff gets no roadshow.
