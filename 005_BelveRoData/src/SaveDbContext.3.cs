@@ -23,17 +23,18 @@ public sealed partial class SaveDbContext : DbContext
         // change scan and then passes through the history, fuel and time rules.
         OwnerBill.MirrorPending(this);
 
-        // PrepareSave hands back the caller's AutoDetectChangesEnabled value after switching it
-        // off, so it can be put back once the base save is done.
-        var autoDetect = PrepareSave();
+        // The caller's AutoDetectChangesEnabled value is kept before PrepareSave switches it off,
+        // so it can be put back once the base save is done.
+        var autoDetect = ChangeTracker.AutoDetectChangesEnabled;
         try
         {
+            PrepareSave();
             return base.SaveChanges(acceptAllChangesOnSuccess);
         }
         finally
         {
-            // Puts back the caller's setting whether the base save returns or throws, so the
-            // context doesn't stay with detection off after a failed write.
+            // Puts back the caller's setting whether the save returns or throws, so the context
+            // doesn't stay with detection off after a refused or failed write.
             ChangeTracker.AutoDetectChangesEnabled = autoDetect;
         }
     }
@@ -45,9 +46,10 @@ public sealed partial class SaveDbContext : DbContext
         // then the base save.
         await OwnerBill.MirrorPendingAsync(this, cancellationToken);
 
-        var autoDetect = PrepareSave();
+        var autoDetect = ChangeTracker.AutoDetectChangesEnabled;
         try
         {
+            PrepareSave();
             return await base.SaveChangesAsync(acceptAllChangesOnSuccess, cancellationToken);
         }
         finally
@@ -60,7 +62,7 @@ public sealed partial class SaveDbContext : DbContext
     /// The history check runs first, so a refused save throws before any aircraft column or
     /// timestamp is touched.
     /// </summary>
-    private bool PrepareSave()
+    private void PrepareSave()
     {
         var autoDetect = ChangeTracker.AutoDetectChangesEnabled;
         if (autoDetect)
@@ -76,7 +78,6 @@ public sealed partial class SaveDbContext : DbContext
         RefuseHistoryChanges();
         DropStrandedFuelOrders();
         StampTimes();
-        return autoDetect;
     }
 
     /// <summary>
