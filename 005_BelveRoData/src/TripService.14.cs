@@ -196,7 +196,7 @@ public sealed partial class TripService : ITripService
             var d = cards.First(d => d.Id == dealId);
             var owns = !string.IsNullOrWhiteSpace(d.OwnerName)
                 ? $", {d.OwnerName}" : "";
-            return programmes.Contains(d.JetCardCode)
+            return codes.Contains(d.JetCardCode)
                 ? (scope.FirstOrDefault(c => c.JetCardCode == d.JetCardCode)?.Name ?? d.JetCardCode)
                 : $"{d.Tail}, {DealContracts.Informal.JetCardName(d.JetCardCode, firmJetCards)}{owns}";
         }
@@ -217,7 +217,7 @@ public sealed partial class TripService : ITripService
             => d.OwningFirmId ?? (d.FirmCode is { Length: > 0 } c ? BelveRo.Core.Firms.DemoFirm.ById(c) : null)?.Id;
         // Card lookup keyed by deal.Id — NOT JetCardCode, which is now the programme identity and
         // is shared by every card on the same programme. A code-keyed dictionary throws on duplicate.
-        var informalById = cards.Where(d => !programmes.Contains(d.JetCardCode))
+        var informalById = cards.Where(d => !codes.Contains(d.JetCardCode))
             .Select(d => new { Deal = d, Card = firmJetCards.FirstOrDefault(c => c.Code == d.JetCardCode) })
             .Where(x => x.Card != null).ToList()
             .ToDictionary(x => x.Deal.Id, x => x.Card!);
@@ -229,7 +229,7 @@ public sealed partial class TripService : ITripService
             {
                 // Picks the firm name: the deal's own for programme cards, or the owning card's
                 // firm when the informal card has one.
-                var firm = programmes.Contains(d.JetCardCode)
+                var firm = codes.Contains(d.JetCardCode)
                     ? d.FirmName
                     : (informalById.TryGetValue(d.Id, out var c) && c.OwningFirmId != null
                         ? firmJetCards.FirstOrDefault(x => x.Id == c.OwningFirmId)?.FirmName ?? d.FirmName
