@@ -112,7 +112,7 @@ public sealed partial class TripService : ITripService
             || trip.PriceAgreed
             || trip.EmptyLegOfferId is { } offer
             || trip.BookedAircraftId is not { } bookedId
-            || bookedId == jet!.Id
+            || jet is null || bookedId == jet.Id
             || jet.Type is not { } type)
         {
             return null;
