@@ -72,7 +72,7 @@ public sealed partial class TripService : ITripService
                         .Where(l => l.Id == leg.Id && (int)l.Status == 0)
                         .ExecuteUpdateAsync(s => s.SetProperty(l => l.OfpPlannedBlockMinutes, blockMinutes), ct);
                 }
-                return check with { Errors = [NeedsRelief(night, seat)] };
+                return check with { Errors = [.. check.Errors, NeedsRelief(night, seat)] };
             }
 
             // Later seats and ReliefForAsync then skip this pilot, so one pilot never fills two
