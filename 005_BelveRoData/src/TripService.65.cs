@@ -100,12 +100,12 @@ public sealed partial class TripService : ITripService
         }
         var closed = false;
         // With no deadlines (an airport not on the board), closed stays false. Otherwise any open
-        // closure that has started by a landing time and is expected to end after now marks it
+        // closure that has started by a landing time and is expected to end after it marks it
         // closed.
         foreach (var landsAt in deadlines)
             closed |= await ctx.AirportDisruptions.AsNoTracking().AnyAsync(d =>
                 d.AirportIcao == icao && d.EndedUtc == null && d.Kind == DisruptionKind.Closed
-                && d.StartedUtc <= landsAt && d.ExpectedEndUtc > Now, ct);
+                && d.StartedUtc <= landsAt && d.ExpectedEndUtc > landsAt, ct);
 
         var refusal = FuelStopPick.Refusal(icao, picked, span.Before, span.After, span.Type,
             _charter.FuelStops, quote is null || quote.Prices.Count > 0, closed);
@@ -121,7 +121,7 @@ public sealed partial class TripService : ITripService
         // What stands there after the pick, with the alerts the route board would raise.
         var chain = span.Chain;
         var after = chain.Select((a, i) =>
-            i == index + 1 ? picked! : i == index + 2 ? chain[index + 1] : a).ToList();
+            i == index + 1 ? picked! : a).ToList();
         // Extra block time in minutes, for example 0.5 h more gives 30.
         var jet = (FuelStopPick.BlockHours(after, cruise, _money.BlockTime)
                  - FuelStopPick.BlockHours(chain, cruise, _money.BlockTime)) * 60;
