@@ -112,8 +112,8 @@ public sealed partial class TripService : ITripService
                 var hours = trip.Legs.Count == 1
                     ? trip.EstimatedBlockHours
                     : Math.Max(0.5, trip.EstimatedBlockHours / Math.Max(1, trip.Legs.Count));
-                // Riders named on any ticket loaded above, removed or kept, get no new one.
-                foreach (var id in wanted.Where(id => tickets.All(t => t.CrewMemberId != id)))
+                // Riders named on a kept user-booked ticket get no new one.
+                foreach (var id in wanted.Where(id => tickets.Where(t => t.Usd != 0m).All(t => t.CrewMemberId != id)))
                 {
                     db.TravelTickets.Add(TravelTickets.New(
                         company.Id, id, free[id].Name, TicketKind.Airline,
