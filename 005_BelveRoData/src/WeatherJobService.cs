@@ -540,7 +540,7 @@ public sealed partial class WeatherJobService(IDbContextFactory<SaveDbContext> s
         {
             // Origins are picked uniformly; destinations are weighted by their Weight.
             var origin = origins[_random.Next(origins.Count)];
-            var choices = destinations(origin);
+            var choices = destinations(origin).Where(d => d.Weight > 0).ToList();
             if (choices.Count == 0) continue;
             var destination = Weighted(choices.Select(d => (d, d.Weight)));
             // Class drawn by ClassWeights; a drawn class with no profile wastes the attempt.
