@@ -35,4 +35,25 @@ public sealed class WeatherTests
         Assert.False(WeatherRules.IsIcing("-RA", null, O));
         Assert.True(WeatherRules.IsIcing("FZDZ", 10, O));
     }
+
+    [Fact]
+    public void Reports_and_forecasts_without_a_weather_group_still_warn()
+    {
+        var now = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+        var m = new Metar("KBOS", now, "KBOS 011200Z 27030KT 10SM CLR 05/M02 A2992", FlightCategory.Vfr, null, 10, 270, 30, null, null, 5, false);
+        Assert.Contains("KBOS strong wind 270° 30 kt", WeatherRules.Warnings(m, now, O));
+        var taf = new Taf("KBOS", now, "", [new TafPeriod(now, now.AddHours(6), null, FlightCategory.Ifr, 600, 2, 10, null, null)]);
+        Assert.Contains(WeatherRules.Warnings(taf, now, now.AddHours(3), O), w => w.StartsWith("KBOS forecast IFR", StringComparison.Ordinal));
+    }
+
+    [Fact]
+    public void A_restriction_area_with_a_radius_but_no_centre_is_passed_over()
+    {
+        var now = new DateTime(2026, 1, 1, 12, 0, 0, DateTimeKind.Utc);
+        IReadOnlyList<(DateTime? From, DateTime? To)> window = [(now.AddHours(-1), now.AddHours(2))];
+        var notice = new TfrNotice("6/1234", "VIP", "", "", [new TfrArea("no centre", window, null, null, 3, []),
+                                                           new TfrArea("field", window, 42.36, -71.01, 5, [])]);
+        var effect = Assert.Single(Tfrs.Effects([notice], [("KBOS", 42.36, -71.01)], now, new TfrOptions()));
+        Assert.Equal(DisruptionKind.Closed, effect.Kind);
+    }
 }
