@@ -1,4 +1,5 @@
 using BelveRo.Core.Charters;
+using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Trips;
@@ -104,5 +105,26 @@ public sealed class TripRulesTests
         Assert.Equal(("EGLL", "EGHH"), (leg.FromIcao, leg.ToIcao));
         Assert.Equal(("EGHH", "LFPG", 2, 1), (onward.FromIcao, onward.ToIcao, onward.Sequence, onward.Stop));
         Assert.Equal(3, later.Sequence);
+    }
+
+    [Fact]
+    public void The_leg_after_one_in_the_air_waits_for_a_known_hold_and_its_turn()
+    {
+        var trip = Job(Noon);
+        trip.Status = TripStatus.Booked;
+        trip.Pax = 2;
+        trip.ClientId = Guid.NewGuid();
+        Itinerary.Set(trip, [new ItineraryLeg("EGLL", "LFPG", Noon, Noon.AddHours(1), 190, 1, 5_000m),
+                             new ItineraryLeg("LFPG", "LSGG", Noon.AddHours(2), Noon.AddHours(3), 220, 1, 5_000m)]);
+        var flying = Leg(1, 1, null);
+        flying.BlockOutUtc = Noon;
+        var next = new TripLeg { FromIcao = "LFPG", ToIcao = "LSGG", Sequence = 2, Stop = 2, IsOccupied = true };
+        DateTime? Leaves(DateTime crewLeaves) => LateForecast.Of(trip, [flying, next],
+            new LateFacts(Noon, [new LateWait(crewLeaves, "Capt. Reed leaves LFPG by the crew's plan")], _ => TimeSpan.FromHours(1)),
+            new LateNoticeOptions { TurnMinutes = 30 })[^1].LeavesUtc;
+        // Lands 13:00: the hold to 14:00 keeps the next leg on the ground, and a hold to 13:10
+        // still leaves it the 30-minute turn.
+        Assert.Equal(Noon.AddHours(2), Leaves(Noon.AddHours(2)));
+        Assert.Equal(Noon.AddMinutes(90), Leaves(Noon.AddMinutes(70)));
     }
 }
