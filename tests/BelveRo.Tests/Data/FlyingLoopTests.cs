@@ -4,8 +4,8 @@
  * them: a synthetic flight through Core's tracker, FlightResult.Of, IFlightRecorder.SaveAsync, then
  * ITripService.CompleteLegAsync. A board job is booked, confirmed, taken in hand, dispatched, flown
  * and settled Delivered; a ferry is flown; a flight with no trip in hand files without leaving the
- * jet marked flying; a trip handed to hired crew is flown by a world pass; a voided trip stays in
- * the history.
+ * jet marked flying; the debrief names the crews' landings while it flew, not its own; a trip handed
+ * to hired crew is flown by a world pass; a voided trip stays in the history.
  */
 using BelveRo.Core.Dispatch;
 using BelveRo.Core.Domain;
@@ -133,6 +133,29 @@ public sealed class FlyingLoopTests
         await FlyAsync(game, jet.Id, "KBUR", "KSNA");
         var parked = await JetAsync(game, jet.Id);
         Assert.Equal(("KSNA", null), (parked.LocationIcao, parked.InFlightSinceUtc));
+    }
+
+    [Fact]
+    public async Task TheDebriefNamesTheCrewsLandingsWhileItFlewButNotItsOwn()
+    {
+        var (game, jet) = await StartAsync();
+        await using var _ = game;
+        Assert.Empty((await game.Get<ITripService>().CreateFerryAsync("KBUR")).Blockers);
+        await FlyTripAsync(game, jet.Id);
+        FlightLog own;
+        await using (var save = await game.SaveAsync())
+        {
+            own = await save.FlightLogs.AsNoTracking().OrderByDescending(f => f.BlockInUtc).FirstAsync();
+            // A hired crew blocks in halfway through this flight.
+            var landed = own.TakeoffUtc!.Value + (own.BlockInUtc!.Value - own.TakeoffUtc.Value) / 2;
+            save.FlightLogs.Add(new FlightLog { CompanyId = game.Company.Id, AircraftId = jet.Id, Purpose = FlightPurpose.Crew,
+                DepartureIcao = "KSNA", ArrivalIcao = "KLAS", BlockOutUtc = landed.AddHours(-1), TakeoffUtc = landed.AddMinutes(-50),
+                LandingUtc = landed.AddMinutes(-5), BlockInUtc = landed });
+            await save.SaveChangesAsync();
+        }
+
+        var debrief = await game.Get<IFlightLogStore>().DebriefAsync(own.Id);
+        Assert.Equal(["Your crew flew KSNA → KLAS."], debrief!.WhileYouFlew.Lines.Where(l => l.Kind == "crews").Select(l => l.Text));
     }
 
     [Fact]
