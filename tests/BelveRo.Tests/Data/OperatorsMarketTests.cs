@@ -4,10 +4,12 @@
  * founds a region's operators, who take board work and show it; a freelance gig flown for an
  * operator pays the pilot, credits the operator and charts; an undercut play on an operator's
  * booking is decided on its odds; a financed acquisition closes on the cash the loans leave due;
- * the monitor and the world figures count the passes.
+ * an aircraft an operator buys off the market leaves it; the monitor and the world figures count
+ * the passes.
  */
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
+using BelveRo.Core.Operators;
 using BelveRo.Data;
 using Microsoft.EntityFrameworkCore;
 
@@ -141,6 +143,37 @@ public sealed class OperatorsMarketTests
         Assert.Equal(OperatorDealStatus.Closed, deal.Status);
         await using var db = await game.SaveAsync();
         Assert.Contains(await db.Loans.ToListAsync(), l => l.Kind == LoanKind.Aircraft);
+    }
+
+    [Fact]
+    public async Task AnAircraftAnOperatorBuysOffTheMarketLeavesTheMarket()
+    {
+        await using var game = await WorldAsync();
+        var now = game.Get<TimeProvider>().GetUtcNow().UtcDateTime;
+        await using (var db = await game.SaveAsync())
+        {
+            // Every operator wants to grow in a settled region, an aircraft of its own type for sale at its home.
+            var n = 0;
+            foreach (var op in await db.Operators.Include(o => o.Fleet).Where(o => o.FoldedUtc == null && o.Fleet.Any()).ToListAsync())
+            {
+                (op.Health, op.LastTradeUtc) = (OperatorHealth.Growing, null);
+                db.AircraftListings.Add(new AircraftListing { TypeName = op.Fleet[0].TypeName, Registration = $"N{++n}17OB",
+                    LocationIcao = op.HomeIcao, YearBuilt = 2020, AirframeHours = 100, AskingPrice = 1_000_000m, ListedUtc = now, ExpiresUtc = now.AddDays(30) });
+            }
+            await db.MarketRegions.ExecuteUpdateAsync(u => u.SetProperty(r => r.OperatorsSettledUtc, now));
+            await db.SaveChangesAsync();
+        }
+        await using (var db = await game.SaveAsync())
+        {
+            var types = await db.AircraftTypes.AsNoTracking().ToDictionaryAsync(t => t.JetCardName);
+            Assert.True((await game.Get<OperatorBooksService>().TickAsync(db, now, types, default)).Bought > 0);
+            await db.SaveChangesAsync();
+        }
+
+        // What an operator bought is no longer open on the market.
+        await using var save = await game.SaveAsync();
+        var flown = (await save.OperatorAircraft.Select(a => a.Registration).ToListAsync()).ToHashSet();
+        Assert.DoesNotContain(await save.AircraftListings.Where(l => l.SoldToOperatorUtc == null).ToListAsync(), l => flown.Contains(l.Registration));
     }
 
     [Fact]
