@@ -4,8 +4,8 @@
  * founds a region's operators, who take board work and show it; a freelance gig flown for an
  * operator pays the pilot, credits the operator and charts; an undercut play on an operator's
  * booking is decided on its odds; a financed acquisition closes on the cash the loans leave due;
- * an aircraft an operator buys off the market leaves it; the monitor and the world figures count
- * the passes.
+ * an aircraft an operator buys off the market leaves it; an operator's due base review sets its
+ * next; the monitor and the world figures count the passes.
  */
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
@@ -174,6 +174,31 @@ public sealed class OperatorsMarketTests
         await using var save = await game.SaveAsync();
         var flown = (await save.OperatorAircraft.Select(a => a.Registration).ToListAsync()).ToHashSet();
         Assert.DoesNotContain(await save.AircraftListings.Where(l => l.SoldToOperatorUtc == null).ToListAsync(), l => flown.Contains(l.Registration));
+    }
+
+    [Fact]
+    public async Task AnOperatorsDueBaseReviewSetsItsNextReview()
+    {
+        var clock = new FlyingLoopTests.Clock();
+        await using var game = await WorldAsync(new Dictionary<string, string?> { ["Facilities:Basing:Enabled"] = "true" }, clock);
+        var books = game.Get<OperatorBooksService>();
+        // A day on, the operators take their first bases; their reviews are then made due.
+        clock.Now = clock.Now.AddDays(1);
+        await books.RunAsync();
+        List<Guid> based;
+        await using (var db = await game.SaveAsync())
+        {
+            var ops = await db.Operators.Where(o => o.FoldedUtc == null && o.BaseFboId != null).ToListAsync();
+            foreach (var op in ops) op.BaseReviewUtc = clock.Now;
+            based = ops.Select(o => o.Id).ToList();
+            await db.SaveChangesAsync();
+        }
+        Assert.NotEmpty(based);
+
+        clock.Now = clock.Now.AddDays(1);
+        await books.RunAsync();
+        await using var save = await game.SaveAsync();
+        Assert.All(await save.Operators.Where(o => based.Contains(o.Id)).ToListAsync(), o => Assert.True(o.BaseReviewUtc > clock.Now));
     }
 
     [Fact]
