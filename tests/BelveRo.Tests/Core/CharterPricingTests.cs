@@ -76,4 +76,15 @@ public sealed class CharterPricingTests
         Assert.Equal(q.BaseAmount + 3000m, stopped.BaseAmount);
         Assert.Equal(3.6, stopped.EstimatedBlockHours);
     }
+
+    [Fact]
+    public void A_payout_cut_keeps_the_relief_crew_fee()
+    {
+        var economy = Economy();
+        var crewed = CharterPricing.WithAugmentedCrew(CharterPricing.Quote(AircraftClass.LightJet, 800, Light, June, economy), 1,
+            new AugmentedCrewPriceOptions { ReliefPilotDayUsd = 500m, NightUsd = 100m }, economy);
+        var cut = CharterPricing.WithPayout(crewed, 80, economy);
+        Assert.Equal(600m, cut.AugmentedCrewAmount);
+        Assert.Equal(5280m + 600m, cut.BaseAmount);
+    }
 }

@@ -2,6 +2,7 @@ using BelveRo.Core.Charters;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
+using BelveRo.Core.Reputation;
 
 namespace BelveRo.Tests.Core;
 
@@ -53,6 +54,11 @@ public sealed class OptionChecksTests
         o.Penalties.CancellationFees.Add(new CancellationFeeTier { MinHoursNotice = 0, FeePercent = 120 });
         Assert.Equal(["Penalties.CancellationFees: a fee of 120% is outside 0 to 100"], OptionChecks.Problems("Economy", o));
     }
+
+    [Fact]
+    public void A_missing_reputation_upgrade_section_is_reported()
+        => Assert.Contains("Upgrade: PerClass and Max must be 0 or more, Max at least PerClass",
+            OptionChecks.Problems("Reputation", new ReputationOptions { Upgrade = null! }));
 
     [Fact]
     public void The_priced_long_haul_crew_must_match_the_duty_rules()
