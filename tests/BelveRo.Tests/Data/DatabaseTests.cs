@@ -2,8 +2,9 @@
  * Opens fresh save and world databases the way the game does: a new career migrates save.db
  * through the game's own save factory, and the airport store migrates world.db. Both files must
  * come up to the current model with every migration applied and nothing left pending against the
- * model snapshots. On a fresh save, a company-scoped context sees only its own company, and a
- * client's history refuses to be rewritten.
+ * model snapshots. On a fresh save, a company-scoped context sees only its own company, a
+ * client's history refuses to be rewritten (leaving change detection on), and a cost on a trip
+ * no longer an owner's bills no owner.
  */
 using BelveRo.Core.Domain;
 using BelveRo.Data;
@@ -89,6 +90,40 @@ public sealed class DatabaseTests : IDisposable
         row.Line = "Another trip";
 
         await Assert.ThrowsAsync<InvalidOperationException>(() => db.SaveChangesAsync());
+    }
+
+    [Fact]
+    public async Task ARefusedSaveLeavesChangeDetectionOn()
+    {
+        var saves = await FreshSaveAsync();
+        var client = new Client { Name = "Ann Lee" };
+        var row = new ClientHistory { ClientId = client.Id, Line = "First trip" };
+        await using var db = saves.CreateDbContext();
+        db.AddRange(client, row);
+        await db.SaveChangesAsync();
+
+        row.Line = "Another trip";
+        Assert.Throws<InvalidOperationException>(() => db.SaveChanges());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => db.SaveChangesAsync());
+
+        Assert.True(db.ChangeTracker.AutoDetectChangesEnabled);
+    }
+
+    [Fact]
+    public async Task ACostOnATripNoLongerTheOwnersBillsNoOwner()
+    {
+        var saves = await FreshSaveAsync();
+        var deal = new ManagementAgreement { Status = ManagementStatus.Active, OwnerName = "Ann Lee" };
+        var trip = new Trip { OriginIcao = "KVNY", DestinationIcao = "KTEB", IsOwnerTrip = true, ManagementId = deal.Id };
+        await using var db = saves.CreateDbContext();
+        db.AddRange(deal, trip);
+        await db.SaveChangesAsync();
+
+        trip.IsOwnerTrip = false;
+        db.LedgerEntries.Add(new LedgerEntry { Amount = -500m, Category = LedgerCategory.Fuel, TripId = trip.Id, AircraftId = Guid.NewGuid() });
+        await db.SaveChangesAsync();
+
+        Assert.DoesNotContain(await db.LedgerEntries.ToListAsync(), l => l.MirrorOfId != null);
     }
 
     private async Task<SaveContextFactory> FreshSaveAsync()
