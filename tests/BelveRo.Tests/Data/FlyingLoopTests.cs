@@ -4,8 +4,9 @@
  * them: a synthetic flight through Core's tracker, FlightResult.Of, IFlightRecorder.SaveAsync, then
  * ITripService.CompleteLegAsync. A board job is booked, confirmed, taken in hand, dispatched, flown
  * and settled Delivered; a ferry is flown; a flight with no trip in hand files without leaving the
- * jet marked flying; the debrief names the crews' landings while it flew, not its own; a trip handed
- * to hired crew is flown by a world pass; a voided trip stays in the history.
+ * jet marked flying; the debrief names the crews' landings while it flew, not its own; a crew
+ * member put on a leg again still rides it; a trip handed to hired crew is flown by a world pass;
+ * a voided trip stays in the history.
  */
 using BelveRo.Core.Dispatch;
 using BelveRo.Core.Domain;
@@ -156,6 +157,28 @@ public sealed class FlyingLoopTests
 
         var debrief = await game.Get<IFlightLogStore>().DebriefAsync(own.Id);
         Assert.Equal(["Your crew flew KSNA → KLAS."], debrief!.WhileYouFlew.Lines.Where(l => l.Kind == "crews").Select(l => l.Text));
+    }
+
+    [Fact]
+    public async Task ACrewMemberPutOnALegAgainStillRidesIt()
+    {
+        var game = (await StartAsync(new Dictionary<string, string?> { ["Crew:Riders:Enabled"] = "true" })).Game;
+        await using var _ = game;
+        var trips = game.Get<ITripService>();
+        Assert.Empty((await trips.CreateFerryAsync("KBUR")).Blockers);
+        var rider = new CrewMember { CompanyId = game.Company.Id, Name = "Ann Hale", Status = CrewStatus.Hired, Contract = CrewContract.Monthly,
+            Role = CrewRole.Captain, RegionId = "SOCAL", LocationIcao = "KVNY", HomeIcao = "KVNY", HiredUtc = _clock.Now };
+        await using (var save = await game.SaveAsync())
+        {
+            save.Crew.Add(rider);
+            await save.SaveChangesAsync();
+        }
+
+        var leg = (await trips.RidersAsync()).First().LegId;
+        Assert.Empty(await trips.SetRidersAsync(leg, [rider.Id]));
+        Assert.Empty(await trips.SetRidersAsync(leg, [rider.Id]));
+
+        Assert.Equal(rider.Id, Assert.Single((await trips.RidersAsync()).First().Pilots).CrewId);
     }
 
     [Fact]
