@@ -45,7 +45,7 @@ public sealed class WorldLivesTests
     }
 
     /// <summary>A game on the test's clock whose firms are formed by a world pass an hour on, through the clients'
-    /// agenda that the shipped ClientLives section switches on (CharterBoardService.Gaps.cs:301, .20.cs:70).</summary>
+    /// agenda that the shipped ClientLives section switches on (CharterBoardService.Gaps.cs:301, .FirmShares.cs:70).</summary>
     private static async Task<(TestGame Game, FlyingLoopTests.Clock Clock)> FirmsAsync(Dictionary<string, string?> options)
     {
         var clock = new FlyingLoopTests.Clock();
