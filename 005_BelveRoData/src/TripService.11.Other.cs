@@ -1,5 +1,5 @@
 /*
- * Another version's move of a trip to another aircraft, moved out of TripService.11.cs and left out
+ * Another version's move of a trip to another aircraft, moved out of TripService.Courier.cs and left out
  * of the build: a MoveToAircraftAsync over recurrences, availability designators, duty seats and
  * plan snapshots this version has not. TripService.Reissue.cs's MoveToAircraftAsync is this version's.
  */

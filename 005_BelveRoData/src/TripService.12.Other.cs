@@ -1,8 +1,8 @@
 /*
- * Another version's relief crewing, moved out of TripService.12.cs and left out of the build: a
+ * Another version's relief crewing, moved out of TripService.Relief.cs and left out of the build: a
  * ReliefForAsync over hired-seat caps and chartered hire offers, a SeatReliefAsync and BringInAsync
  * over ops messages, duty days and land-time entries, and a SetReliefPilotAsync over freelance
- * seats, none of which this version has. TripService.59's CreateLegAsync and TripService.27's
+ * seats, none of which this version has. TripService.LegRelief.cs's CreateLegAsync and TripService.CrewReady.cs's
  * EnsureCrewReadyAsync seat and bring in relief pilots in this version.
  */
 using System.Globalization;

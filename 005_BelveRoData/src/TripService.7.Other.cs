@@ -1,6 +1,6 @@
 /*
- * Another version's flight filing, moved out of TripService.7.cs and left out of the build: a
- * CompleteLegCoreAsync over LandOnTripAsync and crew reminders (TripService.35's ApplyFlightAsync
+ * Another version's flight filing, moved out of TripService.CompleteLeg.cs and left out of the build: a
+ * CompleteLegCoreAsync over LandOnTripAsync and crew reminders (TripService.ApplyFlight.cs's ApplyFlightAsync
  * files flights in this version), and a hangar-occupancy and fuel-stop receipt step at parking
  * (FinanceTransaction, OccupantKind, charter drums) this version has not.
  */

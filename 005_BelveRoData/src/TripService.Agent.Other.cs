@@ -1,9 +1,9 @@
 /*
  * Another version's rider board and squawk report, moved out of TripService.Agent.cs and left out
  * of the build: RidersAsync, SetRidersAsync and FreeRidersAsync over crew Airborne* marks and a
- * PassengerPlanning this version has not (TripService.55's RidersAsync and TripService.67's
+ * PassengerPlanning this version has not (TripService.Riders.cs's RidersAsync and TripService.SetRiders.cs's
  * SetRidersAsync are this version's), and SquawkProblemsAsync over a squawk simulation
- * (TripService.69's LegSquawkProblems is this version's).
+ * (TripService.SquawkProblems.cs's LegSquawkProblems is this version's).
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;

@@ -3,7 +3,7 @@
  * result into readiness checks or dispatch bookings. ReliefNeededAsync supplies the seat count and
  * flight hours. The readiness path walks each seat, keeping a rostered relief pilot where possible
  * and otherwise searching via ReliefForAsync. SetReliefPilotAsync seats a leg's relief through
- * CreateLegAsync (TripService.59). StretchDay and
+ * CreateLegAsync (TripService.LegRelief.cs). StretchDay and
  * PayStretchAsync lengthen a quick hire's day and pay for extra hours. Every path reads the shared
  * _crewTime field and does nothing without it.
  */
