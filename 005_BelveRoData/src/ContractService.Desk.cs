@@ -1,5 +1,5 @@
 /*
- * Another version's contracts desk, moved out of ContractService.2.cs: the list over bidding
+ * Another version's contracts desk, moved out of ContractService.Lifecycle.cs: the list over bidding
  * seasons and airports kept in the save, accepting through a project planner and a jet controller,
  * and sealed bids, withdrawals and tails held on the contract itself.
  */
