@@ -1,10 +1,10 @@
 /*
- * Another version's halves of CrewService.3.cs, moved out of that file as they stood: leavers read
+ * Another version's halves of CrewService.Candidates.cs, moved out of that file as they stood: leavers read
  * from a payroll table, keeping training, lifts through a jet crew service, the candidate search
  * with its meter, places from a cities table, and a training quote over training cases. This
- * version does each under its own name (CrewService.16 RunAsync, CrewService.15 KeepAsync,
- * CrewService.17 and .6 for lifts, CrewService.25 SearchCandidatesAsync, CrewService.18
- * GetPositionsAsync, CrewService.22 QuoteTrainingAsync); this file stays out of the build.
+ * version does each under its own name (CrewService.Departures RunAsync, CrewService.Keep KeepAsync,
+ * CrewService.QuoteLift and .BookLift for lifts, CrewService.25 SearchCandidatesAsync, CrewService.Positions
+ * GetPositionsAsync, CrewService.QuoteTraining QuoteTrainingAsync); this file stays out of the build.
  */
 using System.Globalization;
 using Microsoft.EntityFrameworkCore;

@@ -2,7 +2,7 @@
  * Searches the pilots for hire and returns one page of ranked candidates. One query filters by
  * status, availability window and optional region; model fit, distance from the departure point,
  * market pay and the relocation offer are worked out in memory by the CandidateFilter,
- * CandidateRanking and DistanceLimit helpers of CrewService.5.cs. The departure point is settled
+ * CandidateRanking and DistanceLimit helpers of CrewService.Helpers.cs. The departure point is settled
  * before distances are measured, because each distance is taken from it.
  */
 using Microsoft.EntityFrameworkCore;

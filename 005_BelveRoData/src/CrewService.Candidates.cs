@@ -4,7 +4,7 @@
  * NewCandidate chains the rating draws, the hours, the attribute rolls, PayFor and Named, and
  * PayFor relies on ByName, which caches a name index in _typeIndex keyed on the list instance.
  * Names caches the parsed name lists in _names. QuoteLiftAsync and BookLiftAsync
- * (CrewService.6) both price through the QuoteLiftAsync of CrewService.17, so a quote and a
+ * (CrewService.BookLift) both price through the QuoteLiftAsync of CrewService.QuoteLift, so a quote and a
  * booking are built the same way.
  */
 using System.Globalization;
