@@ -1,8 +1,8 @@
 /*
- * Another version's fleet desk parts, moved out of FleetService.3.cs: a days-to-market list over
+ * Another version's fleet desk parts, moved out of FleetService.Ferry.cs: a days-to-market list over
  * listing appearance dates, a managed-ferry rule over synthetic fleet-day ids, ferry riders as
  * staff members with manifests, and rental offers from a held-type catalogue; and, moved out of
- * FleetService.5.cs, renting from a player over company credits, a copy's return through an
+ * FleetService.HandBack.cs, renting from a player over company credits, a copy's return through an
  * ExecuteUpdate and NPC rent-out days over a stocking AircraftService. This version's FleetService
  * answers these in its own halves (RentFromPlayerAsync in FleetService.Gaps.cs, NpcRentalPassAsync).
  */
