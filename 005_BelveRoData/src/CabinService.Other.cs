@@ -1,6 +1,6 @@
 /*
  * Another version's CabinService.Booking (legs, services and the legs that had work), moved here
- * from CabinService.5.cs; CabinService.6.cs holds this version's Booking (plans, places, rows and
+ * from CabinService.Scoring.cs; CabinService.Booking.cs holds this version's Booking (plans, places, rows and
  * the weather-car legs), which the cabin code reads.
  */
 using Microsoft.EntityFrameworkCore;
