@@ -1,5 +1,5 @@
 /*
- * Another version's hangar offers, moved out of FacilityService.3.cs: a list of open tier stands
+ * Another version's hangar offers, moved out of FacilityService.Standing.cs: a list of open tier stands
  * pinned to the based-operator terms (FboOptions.ScoreMidpoint, FboDeals.BasedTermsAsync,
  * HangarFees). This version's HangarsAsync lists the fleet's aircraft with their hangars, in
  * FacilityService.Hangars.cs.
