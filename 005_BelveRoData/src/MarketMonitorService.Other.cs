@@ -2,7 +2,7 @@
  * Another version's market-monitor report, moved here from MarketMonitorService.cs: a ReportAsync
  * over jobs, claim records and operator engagements (db.Jobs, PlayerJobClaims, OperatorEngagements,
  * MarketPricing, Demand) with its own RhythmAsync, CompaniesAsync and BooksAsync. This version reports
- * through MarketMonitorService.6.cs, with LoadAsync (.3), ReadAsync (.4) and RhythmsAsync (.7).
+ * through MarketMonitorService.Report.cs, with LoadAsync (.RivalBooks), ReadAsync (.Companies) and RhythmsAsync (.Rhythms).
  */
 using System.Text.Json;
 using BelveRo.Core.Charters;

@@ -1,7 +1,7 @@
 /*
  * Builds a market-monitor report from the save database by reading the market snapshots, posted
  * jobs, claim records and active company aircraft in a window that ends now and reaches back the
- * requested number of hours. ReportAsync (MarketMonitorService.6.cs) drives the work: it takes the
+ * requested number of hours. ReportAsync (MarketMonitorService.Report.cs) drives the work: it takes the
  * books' figures from LoadAsync and the companies' from ReadAsync, folds the snapshots into per-class
  * rows and summary figures, passes them to Series for the chart and to Observations for the
  * plain-English judgements, and finally awaits RhythmsAsync for the regional, weekday and hour
