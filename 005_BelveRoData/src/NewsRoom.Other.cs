@@ -1,7 +1,7 @@
 /*
- * Another version's busiest-board section, moved here from NewsRoom.2.cs: it sums DailyDemand over
+ * Another version's busiest-board section, moved here from NewsRoom.WeeklySections.cs: it sums DailyDemand over
  * save tables of airports and scenery airports by TrafficRegion, which the save does not hold.
- * This version's "Busiest board" section is TopRegionsAsync in NewsRoom.5.cs.
+ * This version's "Busiest board" section is TopRegionsAsync in NewsRoom.EventsAndRegions.cs.
  */
 using Microsoft.EntityFrameworkCore;
 
