@@ -1,8 +1,8 @@
 /*
  * Another version's OperatorService.RegionAsync and ProfileAsync (a shared operator roster read
  * through the board's world, with the company's memory of each operator), moved here from
- * OperatorService.cs; this version's region list is OperatorService.8's and its profile
- * OperatorService.4's.
+ * OperatorService.cs; this version's region list is OperatorService.Region's and its profile
+ * OperatorService.Profile's.
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
