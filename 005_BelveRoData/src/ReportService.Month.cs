@@ -1,7 +1,7 @@
 /*
  * Another version's monthly report: statement rows with write-off and repair books, cabin yield,
  * settlements, break-even and time splits over types this version has not. This version builds
- * the month in ReportService.6.cs over ReportService.2.cs's sheets.
+ * the month in ReportService.MonthReport.cs over ReportService.Sheets.cs's sheets.
  */
 using System.Text.RegularExpressions;
 using BelveRo.Core.Cabin;

@@ -1,7 +1,7 @@
 /*
  * Builds month statements and balance sheets from the posted ledger, fleet and loans, opening and
  * disposing a fresh context on every call. MonthsAsync lists the months that hold lines (the month
- * itself is built in ReportService.6.cs). SheetNow values the books
+ * itself is built in ReportService.MonthReport.cs). SheetNow values the books
  * at the present from the whole ledger. SheetAtAsync loads SheetData once and hands it to SheetAt,
  * which rebuilds a past moment by taking off the principal payments posted since. The clock is the
  * injected TimeProvider or the system clock, and aircraft valuation only runs when fleet options
