@@ -2,7 +2,7 @@
  * Another version's answers to clients' asks to move a booked trip: AnswerAsync (moving, charging
  * or cancelling the trip, with billing, event-room holds and news kinds this version has not) and
  * the daily RunClientMovesAsync over it. This version answers through AnswerClientMoveAsync
- * (TimeTalksService.4.cs) and ReconcileAsync (TimeTalksService.9.cs).
+ * (TimeTalksService.AnswerClientMove.cs) and ReconcileAsync (TimeTalksService.Reconcile.cs).
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
