@@ -4,8 +4,8 @@
  * does not have (UndercutOptions.StartingDiscountPercent, ResolveAfterDays and the Regular* windows;
  * Undercut.Eligible, ThirdBid, PreemptedIn, ResolvesPrice) and against helper classes declared
  * nowhere (NextYouCompany, RegularEconomics, ClientPricing, CompanyRival, ClientLoyalty, Contested,
- * BaseGap, CompetedOnWill). This version's are QuoteAsync (.10), RegularAsync (.11), OfferAsync (.7)
- * and OfferAgainAsync (.6), over Core's Undercut rules.
+ * BaseGap, CompetedOnWill). This version's are QuoteAsync (.Quote), RegularAsync (.Regular), OfferAsync (.Offer)
+ * and OfferAgainAsync (.OfferAgain), over Core's Undercut rules.
  */
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.Logging;
