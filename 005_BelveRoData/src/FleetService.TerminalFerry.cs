@@ -9,7 +9,7 @@ namespace BelveRo.Data;
 
 public sealed partial class FleetService : IFleetService
 {
-    public async Task<IReadOnlyList<string>> TerminalFeratAsync(
+    public async Task<IReadOnlyList<string>> FerryAtQuotedFeeAsync(
         Guid aircraftId, string fromIcao, string toIcao, decimal quotedFee,
         CancellationToken ct = default)
     {
