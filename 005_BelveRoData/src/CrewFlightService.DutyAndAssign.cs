@@ -328,7 +328,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
         if (problems.Count > 0) return new CrewQueueResult(false, problems, null, warnings);
 
         var requoted = trip.BookedAircraftId != jet.Id
-            ? await trips.ReElectedJetAsync(trip, jet, db, ct, true)
+            ? await trips.RequoteForAircraftAsync(trip, jet, db, ct, true)
             : null;
         var selfFlown = captainId is null;
         trip.BookedAircraftId = jet.Id;

@@ -79,7 +79,7 @@ public sealed partial class CrewFlightService
             // queued trip already booked on this aircraft skips this step.
             if (queued && (trip.BookedAircraftId is null || trip.BookedAircraftId != acft!.Id))
             {
-                await trips.ReElectedJetAsync(trip, acft!, db, ct, false);
+                await trips.RequoteForAircraftAsync(trip, acft!, db, ct, false);
             }
             // KeepPickAsync and Accept run before PrepareAsync, so whatever they set on the trip
             // is in place when the plan is built.

@@ -321,7 +321,7 @@ public sealed partial class TripService
             CharterPricing.ForAircraft(trip, await _aircraftPricing.FactorAsync(jet.Type.JetCardName, ct));
 
         // The returned requote text is joined into the result message at the end.
-        var requoteLog = await ReElectedJetAsync(trip, jet, db, ct, true);
+        var requoteLog = await RequoteForAircraftAsync(trip, jet, db, ct, true);
         await CrewQueues.ClearAsync(db, trip, ct);
 
         if (agreed != null)

@@ -98,7 +98,7 @@ public sealed partial class TripService : ITripService
     /// <summary>Reprices a booked trip that is flown by another aircraft than the one it was
     /// quoted for, scaling its price by the ratio of the two aircraft's placement costs. Returns
     /// a note of the new price, or null when the price stays.</summary>
-    internal async Task<string?> ReElectedJetAsync(
+    internal async Task<string?> RequoteForAircraftAsync(
         Trip trip, Aircraft? jet, SaveDbContext db, CancellationToken ct, bool log = false)
     {
         // Tenders, contracts, won trips, agreed prices and empty-leg offers keep their price, and

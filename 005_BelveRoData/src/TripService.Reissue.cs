@@ -105,7 +105,7 @@ public sealed partial class TripService
             return blockers;
 
         // This runs while trip.BookedAircraftId still points at the old aircraft.
-        await ReElectedJetAsync(trip, aircraft, db, ct, true);
+        await RequoteForAircraftAsync(trip, aircraft, db, ct, true);
 
         // The result only decides whether the crew sentence is added to the news entry.
         var crewMoved = CrewQueues.Moved(trip);
