@@ -130,13 +130,13 @@ public sealed partial class CrewFlightService
         when.AddRange(await trips.CrewBagsNotesAsync(db, trip, t,
             legs.Select(l => (l.Leg.FromIcao, l.Leg.ToIcao, l.Leg.DistanceNm, l.FuelGal, l.Leg.Occupied)), prep.Pilots.Count(), ct));
 
-        var wageCaptain = WagersToday(prep.Captain, now);
-        var wageFo = WagersToday(prep.FirstOfficer, now);
+        var wageCaptain = WageOwed(prep.Captain, now);
+        var wageFo = WageOwed(prep.FirstOfficer, now);
         // A ticket counts for the pilot it carries. Relief tickets are those that carry any relief
         // pilot.
         var captainTickets = prep.Tickets.Where(x => x.Pilot.Id == prep.Captain?.Id).Sum(x => x.Usd);
         var foTickets = prep.Tickets.Where(x => x.Pilot.Id == prep.FirstOfficer?.Id).Sum(x => x.Usd);
-        var relievedWage = prep.ReliefPilots.Sum(r => WagersToday(r, now));
+        var relievedWage = prep.ReliefPilots.Sum(r => WageOwed(r, now));
         var relievedTickets = prep.Tickets.Where(x => prep.ReliefPilots.Any(r => r.Id == x.Pilot.Id)).Sum(x => x.Usd);
 
         var pilots = prep.Pilots.ToList();
@@ -213,7 +213,7 @@ public sealed partial class CrewFlightService
 
         // A pilot paid by the day costs their day rate for each day of the plan not paid yet; a
         // salaried pilot, or a day pilot paid at the hire, costs nothing more.
-        decimal WagersToday(CrewMember? p, DateTime at) =>
+        decimal WageOwed(CrewMember? p, DateTime at) =>
             p is { Contract: CrewContract.PerFlight } && legs.Count > 0
                 ? p.DayRate * CrewRules.DaysToPay(legs.Min(l => l.Times.BlockOutUtc), legs.Max(l => l.Times.BlockInUtc), p.LastPaidDayUtc)
                 : 0m;
