@@ -41,7 +41,7 @@ public sealed partial class ModelService : IModelService
         return [.. rows.Select(new SubmissionLinesScope { ids = ids, seen = seen, service = this }.Line)];
     }
 
-    public async Task<List<(string Type, int Flights, int Companies)>> PopularTitleAsync(SaveDbContext db, string title, CancellationToken ct)
+    public async Task<List<(string Type, int Flights, int Companies)>> LoggedTypesOfTitleAsync(SaveDbContext db, string title, CancellationToken ct)
     {
         var since = Now.AddDays(-_options.SeenInFlightsDays);
         var normal = BelveRo.Core.ModelScans.ModelIdentity.NormalTitle(title);

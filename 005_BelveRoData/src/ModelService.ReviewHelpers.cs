@@ -201,7 +201,7 @@ public sealed partial class ModelService : IModelService
 
         // One entry per type the title's recent flights were logged as; each type differing from
         // toType adds a warning with its flight and company counts.
-        foreach ((string loggedAs, int flights, int companies) in await PopularTitleAsync(db, title, ct))
+        foreach ((string loggedAs, int flights, int companies) in await LoggedTypesOfTitleAsync(db, title, ct))
         {
             if (loggedAs != toType && (notType is null || loggedAs == notType))
             {
@@ -227,7 +227,7 @@ public sealed partial class ModelService : IModelService
         }
 
         (string? loggedAs, int flights, _) =
-            (await PopularTitleAsync(db, title, ct)).FirstOrDefault(l => l.Item1 != toType);
+            (await LoggedTypesOfTitleAsync(db, title, ct)).FirstOrDefault(l => l.Item1 != toType);
 
         // When every logged type equals toType, FirstOrDefault returns a default tuple whose type
         // is null, which this test treats as no conflict.
