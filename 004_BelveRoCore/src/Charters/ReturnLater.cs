@@ -104,22 +104,22 @@ public static class ReturnLater
         var held = Clients.ClientLife.PayoutBeforeTheCall(delivered);
         // The quote is taken at the new departure time, so peak surcharges follow the return date,
         // not the outbound one.
-        var repercored = CharterPricing.WithPayout(CharterPricing.Quote(delivered.MinClass, delivered.DistanceNm,
+        var quote = CharterPricing.WithPayout(CharterPricing.Quote(delivered.MinClass, delivered.DistanceNm,
             profile, departs, economy, country, delivered.Pax), held, economy);
 
         // he asked for the same stops going back, so he pays for them going back
         var restocked = delivered.PlannedFuelStopCount;
         if (restocked > 0)
-            repercored = CharterPricing.WithLongestLeg(repercored, CharterPricing.LegsOf(delivered, legsNm), profile, economy);
+            quote = CharterPricing.WithLongestLeg(quote, CharterPricing.LegsOf(delivered, legsNm), profile, economy);
         // The longest-leg and fuel-stop adjustments both run only when the outbound planned at
         // least one fuel stop.
         if (restocked > 0)
-            repercored = CharterPricing.WithFuelStops(repercored, delivered.MinClass, restocked, delivered.RestStops,
+            quote = CharterPricing.WithFuelStops(quote, delivered.MinClass, restocked, delivered.RestStops,
                                                       options.LongHaul, economy);
         // When WithCrewOn returns null, the quote is kept as it stands, so a return is always
         // produced here.
-        repercored = CharterPricing.WithCrewOn(repercored, delivered.MinClass, CharterPricing.LegsOf(delivered, legsNm),
-                                               profile, options.LongHaul.AugmentedCrew, economy) ?? repercored;
+        quote = CharterPricing.WithCrewOn(quote, delivered.MinClass, CharterPricing.LegsOf(delivered, legsNm),
+                                               profile, options.LongHaul.AugmentedCrew, economy) ?? quote;
         var back = new Trip
         {
             Type = delivered.Type,
@@ -134,22 +134,22 @@ public static class ReturnLater
             RegionId = delivered.RegionId,
             MinClass = delivered.MinClass,
             DistanceNm = delivered.DistanceNm,
-            EstimatedBlockHours = repercored.EstimatedBlockHours,
-            HourlyRate = repercored.HourlyRate,
-            BaseAmount = repercored.BaseAmount,
-            Fees = repercored.Fees,
-            PeakSurcharge = repercored.PeakSurcharge,
-            PeakName = repercored.PeakName,
-            LongRangeSurcharge = repercored.LongRangeSurcharge,
-            Price = repercored.Total,
+            EstimatedBlockHours = quote.EstimatedBlockHours,
+            HourlyRate = quote.HourlyRate,
+            BaseAmount = quote.BaseAmount,
+            Fees = quote.Fees,
+            PeakSurcharge = quote.PeakSurcharge,
+            PeakName = quote.PeakName,
+            LongRangeSurcharge = quote.LongRangeSurcharge,
+            Price = quote.Total,
             UpgradeBonusPercentPerClass = delivered.UpgradeBonusPercentPerClass,
         };
         // The posted stop list is reversed so the return flies the stops backwards: "A;B;C"
         // becomes "C;B;A".
         back.PlannedFuelStops = restocked > 0 ? string.Join(';', Enumerable.Reverse(delivered.PostedFuelStops.Split(';'))) : null;
-        back.RestStops = repercored.RestStops;
-        back.FuelStopAmount = repercored.FuelStopAmount;
-        back.AugmentedCrewAmount = repercored.AugmentedCrewAmount;
+        back.RestStops = quote.RestStops;
+        back.FuelStopAmount = quote.FuelStopAmount;
+        back.AugmentedCrewAmount = quote.AugmentedCrewAmount;
         back.PayoutPercent = held;
 
         back.DemandPercent = delivered.DemandPercent; // his mood is the mood he's in
