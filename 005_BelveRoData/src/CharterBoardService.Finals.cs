@@ -96,7 +96,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
             }
 
             // The kick-off airport, to fly to.
-            var areneas = geo.Usable[e.AirportIcao];
+            var venue = geo.Usable[e.AirportIcao];
 
             // Only the first few who get through ride it.
             var called = await save.Trips.CountAsync(t => t.FirstCallReason == "Their team is in the final" && t.EventId == e.Id, ct);
@@ -148,7 +148,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 var home = geo.Usable.ContainsKey(c.CurrentIcao) ? c.CurrentIcao : c.HomeIcao;
 
                 // Skips a client with no usable airport, or one already at the venue airport.
-                if (!geo.Usable.TryGetValue(home, out var homeNow) || home == areneas.Icao)
+                if (!geo.Usable.TryGetValue(home, out var homeNow) || home == venue.Icao)
                 {
                     continue;
                 }
@@ -158,7 +158,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 var found = await save.ClientAgendaEntries.FirstOrDefaultAsync(x => x.ClientId == c.Id && x.EventId == e.Id && x.Status == 0, ct);
                 // A fresh entry is built in memory only and is never added to the context.
                 var agenda = found
-                    ?? new ClientAgendaEntry { ClientId = c.Id, Kind = AgendaKind.Game, Key = $"event:{e.Id}", Title = e.Name, OriginIcao = home, PlaceIcao = areneas.Icao, StartUtc = EventTrips.ArriveBy(e, trips), Importance = 4, Party = Math.Max(1, c.Profile.PartyMin), TripType = TripType.Sports, EventId = e.Id };
+                    ?? new ClientAgendaEntry { ClientId = c.Id, Kind = AgendaKind.Game, Key = $"event:{e.Id}", Title = e.Name, OriginIcao = home, PlaceIcao = venue.Icao, StartUtc = EventTrips.ArriveBy(e, trips), Importance = 4, Party = Math.Max(1, c.Profile.PartyMin), TripType = TripType.Sports, EventId = e.Id };
                 // Uses the region of the departure airport, or the client's own region if that
                 // airport has none.
                 var regionId = regionOf.GetValueOrDefault(home) ?? c.RegionId;
@@ -172,7 +172,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 generator.MarketPercent = _options.Rhythm.IndexOn
                     ? (double?)(double)BelveRo.Core.Market.WorldRhythm.RatePercent(BelveRo.Core.Market.WorldRhythm.Index(regionId, now, _options.Rhythm), _options.Rhythm)
                     : null;
-                var job = generator.MakeAgendaJob(c, agenda, Origin(homeNow), areneas, e, trips, _eventOptions, now);
+                var job = generator.MakeAgendaJob(c, agenda, Origin(homeNow), venue, e, trips, _eventOptions, now);
                 // Restores the shared generator's settings before the next client.
                 generator.DemandPercent = dSave; generator.MarketPercent = rSave;
 
@@ -214,7 +214,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                 // Marks the client so that no later final in this run, nor the caller, books them
                 // again.
                 postedFor.Add(c.Id); flying.Add(c.Id);
-                var toast = ClientLife.FinalLine(c.Name, ops2.Name, areneas.Icao, job.FirstCallUntilUtc!.Value);
+                var toast = ClientLife.FinalLine(c.Name, ops2.Name, venue.Icao, job.FirstCallUntilUtc!.Value);
                 _finalToasts.Add((link.CompanyId, toast));
 
                 if (_newswire != null)
