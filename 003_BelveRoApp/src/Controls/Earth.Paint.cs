@@ -28,7 +28,6 @@ public static partial class Earth
         // flag.
         var marksNightNow = marksNight ?? night;
         var fadesNightNow = fadesNight ?? night;
-        var marknight = marksNightNow;
         // The camera is offset by Margin and the drawing area grows by Margin on every side, so
         // layers are painted with a border beyond the visible size; MarginShift is pushed around
         // them when drawing.
@@ -51,13 +50,13 @@ public static partial class Earth
         // and the subsolar point is passed only when sunLook is on and a sun time exists. Without
         // Cities in the detail the list is empty.
         var liveMarks = detail?.Cities == true
-            ? (reuse is { Cities.Count: > 0 } cached && cached.MarksNight == marknight
+            ? (reuse is { Cities.Count: > 0 } cached && cached.MarksNight == marksNightNow
                 && (draft || SameCities(cached, view, size, dpiScale, detail, sun, sunLook))
                 ? cached.Cities
-                : CityMarks(view, size, detail.KeepClear, marknight, dpiScale, sunLook && sun is { } s ? Subsolar(s) : null))
+                : CityMarks(view, size, detail.KeepClear, marksNightNow, dpiScale, sunLook && sun is { } s ? Subsolar(s) : null))
             : [];
         // The last argument is true only when the fades' style differs from the marks' style.
-        var marks = Marks(view, camera, area, marknight, dpiScale, draft, liveMarks, fadesNightNow != marknight);
+        var marks = Marks(view, camera, area, marksNightNow, dpiScale, draft, liveMarks, fadesNightNow != marksNightNow);
         // On reuse the frame keeps the earlier sun time, so later SameSun checks compare against
         // the time the base was actually drawn for, and slow drift eventually forces a repaint.
         return new EarthFrame(view, size, night, dpiScale, draft, under, marks, ride)
@@ -67,7 +66,7 @@ public static partial class Earth
             Borders = borders,
             Ground = ground,
             Cities = liveMarks,
-            MarksNight = marknight,
+            MarksNight = marksNightNow,
             FadesNight = fadesNightNow,
             Veil = veil,
             Detail = detail,
