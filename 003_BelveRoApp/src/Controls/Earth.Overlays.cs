@@ -375,21 +375,21 @@ public static partial class Earth
     {
         // Each entry holds a row's text, the extra gap added above it, and whether it is the name
         // row.
-        var definings = new List<(FormattedText glyph, double gap, bool measured)>();
+        var lines = new List<(FormattedText glyph, double gap, bool measured)>();
 
-        if (label.Code.Length > 0) definings.Add((Text(label.Code,
+        if (label.Code.Length > 0) lines.Add((Text(label.Code,
 
             Sans(FontWeights.SemiBold), CodeSize, gold, dpiScale, 0.06), 0, false));
 
         // With a code row above it, the name moves up by 2 px so the two rows sit tighter.
-        definings.Add((Text(label.Name, Serif(), 26, ink, dpiScale), label.Code.Length > 0 ? -2 : 0, true));
+        lines.Add((Text(label.Name, Serif(), 26, ink, dpiScale), label.Code.Length > 0 ? -2 : 0, true));
 
         if (label.Line.Length > 0)
-            definings.Add((Text(label.Line, Sans(FontWeights.Normal), 11.5, sub, dpiScale), 1, false));
+            lines.Add((Text(label.Line, Sans(FontWeights.Normal), 11.5, sub, dpiScale), 1, false));
 
         // The block height is the sum of row heights and gaps, so that the stack can be centred on
         // the point.
-        double block = definings.Sum(t => t.glyph.Height + t.gap);
+        double block = lines.Sum(t => t.glyph.Height + t.gap);
 
         // The block is centred 6 px below the anchor. For example, with s.Y = 100 and a block of
         // 40, the first row starts at 86.
@@ -397,7 +397,7 @@ public static partial class Earth
 
         var rows = new List<(FormattedText glyph, Point at, bool measured)>();
 
-        foreach (var (glyph, gap, measured) in definings)
+        foreach (var (glyph, gap, measured) in lines)
         {
             top += gap;
 
