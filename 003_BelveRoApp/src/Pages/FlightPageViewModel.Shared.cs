@@ -537,15 +537,14 @@ public sealed partial class FlightPageViewModel : ObservableObject
         // The items are copied into a new list, shared by the facts and the card.
         var items = new List<InflightItem>();
         items.AddRange(live.Items.Select(i => new InflightItem(i.Name, i.Result, i.Effect)));
-        IReadOnlyList<InflightItem> ittems = new List<InflightItem>(items);
         // The sign blocker comes from _cabin, which TakeRemoteCabin last set from this report.
         CabinFacts facts = new(sim.SignOff, _cabin.SignBlocker(flightNow),
-            serving, served, needed, sim.DrinksOver, sim.MealOver, ittems,
+            serving, served, needed, sim.DrinksOver, sim.MealOver, items,
             live.DrinksEndedUtc, live.MealEndedUtc, calls, live.CallsPerFlight, live.LastCallUtc,
             sim.DescentCalled, live.DescentCallUtc, leg, live.Airborne, live.Cruising, live.Taxiing, live.RoughAir);
 
         return new CabinNow(sim.SignOff, sim.SignSource, live.Air, live.AirTone, serving, served, needed,
-            sim.DrinksOver, sim.MealOver, calls, live.CallsPerFlight, sim.DescentCalled, leg, ittems,
+            sim.DrinksOver, sim.MealOver, calls, live.CallsPerFlight, sim.DescentCalled, leg, items,
             live.Credit, live.Penalty, live.Airborne, live.Cruising, sim.Notice, live.Taxiing, facts);
     }
 
