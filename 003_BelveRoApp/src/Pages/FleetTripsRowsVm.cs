@@ -59,7 +59,7 @@ public partial class FleetTripsPageViewModel
         Remaining = $"{c.Legs.Count(l => l.Phase is not (CrewLegPhase.Done or CrewLegPhase.Landed or CrewLegPhase.Cancelled))} legs to fly",
         Reason = c.ClientName.Length > 0 ? $"{c.Route} for {c.ClientName}" : c.Route,
         State = c.State ?? "",
-        SidexSide = c.FirstOfficerName is not null,
+        SideBySide = c.FirstOfficerName is not null,
         Income = "",
         Legs = c.Legs.Count(l => l.Phase != CrewLegPhase.Cancelled),
         Rows = c.Legs.Where(l => l.Phase != CrewLegPhase.Cancelled).Select(l =>

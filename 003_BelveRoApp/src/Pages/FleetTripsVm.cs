@@ -73,7 +73,7 @@ public sealed class CrewTripCard
     public required Guid Id { get; init; }
     public required string Tail { get; init; }
     public required string Crew { get; init; }
-    public required bool SidexSide { get; init; }
+    public required bool SideBySide { get; init; }
     public required string Remaining { get; init; }
     public required string Reason { get; init; }
     public required string State { get; init; }
