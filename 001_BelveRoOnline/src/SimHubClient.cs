@@ -154,7 +154,7 @@ public sealed class SimHubClient : IAsyncDisposable
             // A 404 means a server with no sim hub: the tablet and the cabin stay this PC's, no connecting loop.
             catch (HttpRequestException e) when (e.StatusCode == HttpStatusCode.NotFound)
             {
-                Log.LogInformation("The server has no sim hub (a server before step 3): the tablet and the cabin stay this PC's");
+                Log.LogInformation("The server has no sim hub (an older server): the tablet and the cabin stay this PC's");
                 return false;
             }
             catch (Exception e) when (!running.IsCancellationRequested)

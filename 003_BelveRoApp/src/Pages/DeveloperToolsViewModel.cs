@@ -20,10 +20,10 @@ using BelveRo.Data;
 namespace BelveRo.App.Pages;
 
 /// <summary>
-/// The developer's own tools, behind the one hidden page (#152). They're in the client: they go
+/// The developer's own tools, behind the one hidden page. They're in the client: they go
 /// through <see cref="IDeveloperService"/>, which calls the server as this account. Resetting the
 /// world is the one that can't run there, because it removes the database under the server: its
-/// steps are listed, to type once on the host (#019).
+/// steps are listed, to type once on the host.
 /// </summary>
 public sealed partial class DeveloperToolsViewModel : ObservableObject
 {
@@ -76,14 +76,14 @@ public sealed partial class DeveloperToolsViewModel : ObservableObject
     [ObservableProperty]
     private string _rating = "";
 
-    /// <summary>Who can open this page: the server's admins (#152).</summary>
+    /// <summary>Who can open this page: the server's admins.</summary>
     public string Where => $"{this.shared?.ServerName ?? "The world"}'s admins, made with: " +
                            "docker compose run --rm server --admin <e-mail>";
 
-    /// <summary>The reset, in the order it's done: copied one at a time to a terminal (#019).</summary>
+    /// <summary>The reset, in the order it's done: copied one at a time to a terminal.</summary>
     public IReadOnlyList<string> ResetSteps { get; }
 
-    /// <summary>Opens the page: the world card and the tuning's current values (#017).</summary>
+    /// <summary>Opens the page: the world card and the tuning's current values.</summary>
     public async Task LoadAsync()
     {
         // Where is computed and has no change notification of its own, so it is raised on each
@@ -159,7 +159,7 @@ public sealed partial class DeveloperToolsViewModel : ObservableObject
     private Task AddRatingAsync() => this.RunAsync("Rating", () =>
         this.tools.AddRatingAsync(this.Rating, default));
 
-    /// <summary>A day now, not the next midnight (#013).</summary>
+    /// <summary>A day now, not the next midnight.</summary>
     [RelayCommand]
     private Task RunWorldAsync() => this.RunAsync("World", () =>
         this.tools.RunWorldAsync(default));
@@ -193,7 +193,7 @@ public sealed partial class DeveloperToolsViewModel : ObservableObject
         : this.RunAsync("Tuning", () =>
             this.tools.SetTuningAsync(row.Key, null, default));
 
-    /// <summary>Copies a step to the clipboard: to a terminal, at the host (#019).</summary>
+    /// <summary>Copies a step to the clipboard: to a terminal, at the host.</summary>
     [RelayCommand]
     private void CopyStep(string? step)
     {
@@ -238,7 +238,7 @@ public sealed partial class DeveloperToolsViewModel : ObservableObject
     }
 }
 
-/// <summary>One tuning number, with the stock value it keeps without the override (#017).</summary>
+/// <summary>One tuning number, with the stock value it keeps without the override.</summary>
 public sealed partial class TuningRow : ObservableObject
 {
     private readonly TuningValue tuning;
