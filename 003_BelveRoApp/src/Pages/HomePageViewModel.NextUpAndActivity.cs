@@ -71,7 +71,7 @@ public sealed partial class HomePageViewModel : PageViewModel
             }
         }
 
-        // ─── THE LEG (09 doc 20 Part 4) — the flight carrying checks, and the next-up card points at it ────────
+        // ─── THE LEG — the flight carrying checks, and the next-up card points at it ────────
         if (_activeTrip is { } trip)
         {
             var leg = TripRules.NextLeg(trip);
