@@ -9,7 +9,7 @@ namespace BelveRo.Core.Clients;
 /// <summary>
 /// The one read of the persisted <c>State</c> JSON, shared by the client sheet and the world round
 /// trip export: one format, one reader, so the sheet and the export can't disagree about what the
-/// stored text holds (#1461). Null for null/empty/"null" input or any malformed JSON.
+/// stored text holds. Null for null/empty/"null" input or any malformed JSON.
 /// </summary>
 public static class ClientStateJson
 {

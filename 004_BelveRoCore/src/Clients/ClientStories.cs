@@ -10,7 +10,7 @@ using BelveRo.Core.Domain;
 namespace BelveRo.Core.Clients;
 
 /// <summary>
-/// Client-stories settings (#103): how far client awareness in the world goes. Off by default.
+/// Client-stories settings: how far client awareness in the world goes. Off by default.
 /// Discretion blends per client group, the notable tier floor, the weight and the per-event and
 /// per-day caps, and the loyalty a shared flight moves.
 /// </summary>
@@ -163,7 +163,7 @@ public static class ClientStories
         _ => null,
     };
 
-    /// <summary>The client sheet's reaction line (#103): the reason and its signed loyalty change.</summary>
+    /// <summary>The client sheet's reaction line: the reason and its signed loyalty change.</summary>
     public static string ShareLine(string client, Discretion d, string route, double loyaltyChange)
     {
         // The two-section format always shows a sign and at most one decimal: 3 gives "+3", -2.5

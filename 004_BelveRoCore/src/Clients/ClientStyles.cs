@@ -6,7 +6,7 @@
 namespace BelveRo.Core.Clients;
 
 /// <summary>
-/// Client styles settings (#1520): off by default; the cuts, the effects per style, the leanings
+/// Client styles settings: off by default; the cuts, the effects per style, the leanings
 /// by archetype and by trait, the spreads, how many styles one trip teaches, and the client states.
 /// </summary>
 public sealed class ClientStylesOptions
@@ -36,7 +36,7 @@ public sealed class ClientStylesOptions
 }
 
 /// <summary>
-/// Client styles (#1520): every client holds a style on each of seven axes, four gradations
+/// Client styles: every client holds a style on each of seven axes, four gradations
 /// either side of the middle. <see cref="Words"/> gives the words for a measured step.
 /// </summary>
 public static class ClientStyle

@@ -23,14 +23,14 @@ public sealed record ClosureHold(ClosedSide Side, AirportDisruption Closure, int
     public string ClosedIcao(TripLeg leg) => Side == ClosedSide.Departure ? leg.FromIcao : leg.ToIcao;
 }
 
-/// <summary>The client holds at a closed journey airport (stage 4).</summary>
+/// <summary>The client holds at a closed journey airport.</summary>
 public sealed record WeatherOffer(
     ClosureHold Hold,
     int? PostponeMinutes,
     RerouteOffer? Alternate,
     HappeningChoice Default);
 
-/// <summary>The client chooses between holding at the closed airport and deviating around it (economic suite, stage 4).</summary>
+/// <summary>The client chooses between holding at the closed airport and deviating around it.</summary>
 public static class WeatherChoices
 {
     /// <summary>

@@ -26,7 +26,7 @@ public static class AirportBoards
             // key.
             if (icao.Length == 0) return;
             var v = fields.GetValueOrDefault(icao.ToUpperInvariant());
-            // Show the NEXT movement still to come (#14), not the last event.
+            // Show the NEXT movement still to come, not the last event.
             var next = at > now && (v.NextUtc is null || at < v.NextUtc) ? at : v.NextUtc;
             // Arrivals add to Movements and departures to Departures, so a field with only
             // departures today ranks with zero movements.

@@ -52,7 +52,7 @@ public static class OperatorPages
         aircraft.OrderBy(a => a.What switch { RampWhat.Parked => 0, RampWhat.Due => 1, RampWhat.Leaving => 2, RampWhat.Flying => 3, RampWhat.Landed => 4, _ => 5 })
                 .ThenBy(a => a.AtUtc ?? DateTime.MaxValue).ThenBy(a => a.Registration, StringComparer.Ordinal).ToList();
 
-    /// <summary>Whether a headline is about the operator itself rather than only mentioning it: it must begin with the name, followed by its end, a space, an apostrophe, a comma or a colon (#22).</summary>
+    /// <summary>Whether a headline is about the operator itself rather than only mentioning it: it must begin with the name, followed by its end, a space, an apostrophe, a comma or a colon.</summary>
     public static bool IsAbout(string headline, string name) =>
         headline.StartsWith(name, StringComparison.Ordinal) && (headline.Length == name.Length || headline[name.Length] is ' ' or '\'' or ',' or ':');
 

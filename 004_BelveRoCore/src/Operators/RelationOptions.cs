@@ -3,7 +3,7 @@ using System.ComponentModel.DataAnnotations;
 namespace BelveRo.Core.Operators;
 
 /// <summary>
-/// The RELATIONSHIPS section of charter.json (Q-005, #83): point values per relation-kind, band thresholds, decay and related settings.
+/// The RELATIONSHIPS section of charter.json: point values per relation-kind, band thresholds, decay and related settings.
 /// Enabled off = the consolidated score is inert and every page behaves as before.
 /// </summary>
 public sealed class RelationOptions
@@ -61,13 +61,13 @@ public sealed class RelationOptions
 /// </summary>
 public static class RelationKinds
 {
-    /// <summary>A sold movement flown (#129).</summary>
+    /// <summary>A sold movement flown.</summary>
     public const string OverflowFlown = "overflow.flown";
 
-    /// <summary>A sold movement flown past its declared time (#129).</summary>
+    /// <summary>A sold movement flown past its declared time.</summary>
     public const string OverflowLate = "overflow.late";
 
-    /// <summary>A sold movement the buyer's books called a failed load (#129).</summary>
+    /// <summary>A sold movement the buyer's books called a failed load.</summary>
     public const string OverflowFailed = "overflow.failed";
 
     /// <summary>A sold movement the pilot skipped.</summary>
@@ -76,19 +76,19 @@ public static class RelationKinds
     /// <summary>A sold movement withdrawn before it flew.</summary>
     public const string OverflowCancelled = "overflow.cancelled";
 
-    /// <summary>A player crew's show flown with the seat filled (#126).</summary>
+    /// <summary>A player crew's show flown with the seat filled.</summary>
     public const string CrewMoveFlown = "crewmove.flown";
 
-    /// <summary>A crew's show flown past its declared time (#126).</summary>
+    /// <summary>A crew's show flown past its declared time.</summary>
     public const string CrewMoveLate = "crewmove.late";
 
-    /// <summary>An accepted crew show the crew let pass unflown (#126).</summary>
+    /// <summary>An accepted crew show the crew let pass unflown.</summary>
     public const string CrewMoveMissed = "crewmove.missed";
 
     /// <summary>A spot gig the pilot flew.</summary>
     public const string GigFlown = "gig.flown";
 
-    /// <summary>A spot gig flown past its declared time (#129).</summary>
+    /// <summary>A spot gig flown past its declared time.</summary>
     public const string GigLate = "gig.late";
 
     /// <summary>A spot gig the pilot skipped.</summary>
@@ -100,31 +100,31 @@ public static class RelationKinds
     /// <summary>A bought-out movement pulled back before it flew.</summary>
     public const string SubcharterRecalled = "subcharter.recalled";
 
-    /// <summary>A world operator's leg picked up (#89).</summary>
+    /// <summary>A world operator's leg picked up.</summary>
     public const string LiftPaid = "lift.paid";
 
-    /// <summary>A tenant returned the aircraft at end of term (#108).</summary>
+    /// <summary>A tenant returned the aircraft at end of term.</summary>
     public const string RentalReturned = "rental.returned";
 
-    /// <summary>A tenant left the aircraft damaged at return (#108).</summary>
+    /// <summary>A tenant left the aircraft damaged at return.</summary>
     public const string RentalDamaged = "rental.damaged";
 
-    /// <summary>An FBO tenant took a ramp (#114).</summary>
+    /// <summary>An FBO tenant took a ramp.</summary>
     public const string FboTenant = "fbo.tenant";
 
     /// <summary>A won public-tender leg.</summary>
     public const string TenderWon = "tender.won";
 
-    /// <summary>A won private-sector undercut (#126).</summary>
+    /// <summary>A won private-sector undercut.</summary>
     public const string UndercutWon = "undercut.won";
 
-    /// <summary>A regular lost to an undercut (#126).</summary>
+    /// <summary>A regular lost to an undercut.</summary>
     public const string UndercutRegular = "undercut.regular";
 
-    /// <summary>An undercut tried (#126).</summary>
+    /// <summary>An undercut tried.</summary>
     public const string UndercutTried = "undercut.tried";
 
-    /// <summary>Work an operator abandoned and later took back (#82).</summary>
+    /// <summary>Work an operator abandoned and later took back.</summary>
     public const string TakenBack = "taken-back";
 
     /// <summary>Whether a kind is a poach: a won undercut or a regular lost to one.</summary>
@@ -142,14 +142,14 @@ public static class RelationKinds
     ];
 }
 
-/// <summary>A consolidated player-vs-operator relation for one operator (#83): the score as of ScoreUtc, the standing, and when that standing was entered.</summary>
+/// <summary>A consolidated player-vs-operator relation for one operator: the score as of ScoreUtc, the standing, and when that standing was entered.</summary>
 public sealed record RelationState(double Score, DateTime ScoreUtc, RelationStanding Standing, DateTime? StandingSinceUtc)
 {
     /// <summary>Nothing on record: neutral, zero score, no standing time.</summary>
     public static RelationState None(DateTime now) => new(0, now, RelationStanding.Neutral, null);
 }
 
-/// <summary>The player's relation row for one operator (#83): standing, score and since when.</summary>
+/// <summary>The player's relation row for one operator: standing, score and since when.</summary>
 public sealed record RelationView(Guid CompanyId, Guid OperatorId, RelationStanding Standing, double Score, DateTime? SinceUtc)
 {
     /// <summary>Nothing on record: neutral, no claim time.</summary>
