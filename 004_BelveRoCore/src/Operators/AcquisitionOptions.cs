@@ -81,7 +81,7 @@ public sealed class AcquisitionOptions
     public Dictionary<string, double> WillingPointsByStanding { get; set; } = [];
 
     /// <summary>The resulting range clamp around the book figure — an operator
-    /// is a business, and no business goes for 25% of book (order #538).</summary>
+    /// is a business, and no business goes for 25% of book.</summary>
     public double[] WillingPercentRange { get; set; } = [];
 
     /// <summary>The likely-price band: this far either side of the ask.</summary>
@@ -102,7 +102,7 @@ public sealed class AcquisitionOptions
     /// <summary>My lean never values below this percent of the standing ask.</summary>
     public double MinCounterPercentOfAsk { get; set; } = 85;
 
-    /// <summary>The odds of my counter being met, percent (order #420).</summary>
+    /// <summary>The odds of my counter being met, percent.</summary>
     public double[] CounterOddsPercent { get; set; } = [];
 
     /// <summary>Counter points per health band.</summary>
@@ -111,18 +111,16 @@ public sealed class AcquisitionOptions
     /// <summary>The advance on agreeing, percent.</summary>
     public double DepositPercent { get; set; } = 5;
 
-    /// <summary>How many days a purchase takes to close (order #420) — [lo, hi).</summary>
+    /// <summary>How many days a purchase takes to close — [lo, hi).</summary>
     public double[] ClosingDays { get; set; } = [];
 
-    /// <summary>Years a taken-over lease runs on (order #420).</summary>
+    /// <summary>Years a taken-over lease runs on.</summary>
     public int LeaseTakeoverYears { get; set; } = 2;
 
-    /// <summary>How long a late joiner is held out of the market, in days
-    /// (order #420).</summary>
+    /// <summary>How long a late joiner is held out of the market, in days.</summary>
     public int LateJoinHoldDays { get; set; } = 365;
 
-    /// <summary>What comes across with the company and the seller loses for it
-    /// (order #420).</summary>
+    /// <summary>What comes across with the company and the seller loses for it.</summary>
     public AcquisitionCrewOptions Crew { get; set; } = new();
     /// <summary>
     /// Starts as a fresh object, so reading its values never meets null unless configuration sets
@@ -139,7 +137,7 @@ public sealed class AcquisitionOptions
     public EstateOptions Estate { get; set; } = new();
 }
 
-/// <summary>Whose livelihood has to survive an acquisition (§(d), order #420).</summary>
+/// <summary>Whose livelihood has to survive an acquisition.</summary>
 public sealed class AcquisitionCrewOptions
 {
     /// <summary>Crew below this loyalty will not go across into new ownership.</summary>
@@ -159,18 +157,16 @@ public sealed class AcquisitionCrewOptions
     public double StayBonusPercentOfYear { get; set; } = 30;
 }
 
-/// <summary>Whose money has to survive an acquisition (order #420).</summary>
+/// <summary>Whose money has to survive an acquisition.</summary>
 public sealed class AcquisitionClientOptions
 {
-    /// <summary>An inherited client's starting loyalty — order #420's thirty points.</summary>
+    /// <summary>An inherited client's starting loyalty — thirty points.</summary>
     public double InheritedLoyalty { get; set; } = 30;
 
-    /// <summary>The first regular-visit call to come is this far off, in days
-    /// (order #421).</summary>
+    /// <summary>The first regular-visit call to come is this far off, in days.</summary>
     public int FirstCallDays { get; set; } = 90;
 
-    /// <summary>A client below this willingness leaves rather than go across
-    /// (order #420).</summary>
+    /// <summary>A client below this willingness leaves rather than go across.</summary>
     public double LookingPercent { get; set; } = 20;
 }
 
@@ -178,18 +174,17 @@ public sealed class AcquisitionClientOptions
 /// turnover made once per crash however many lines bid.</summary>
 public sealed class EstateOptions
 {
-    /// <summary>On by default — order #351 named the estate a turnover the game
+    /// <summary>On by default — the estate is a turnover the game
     /// cannot otherwise make.</summary>
     public bool Enabled { get; set; } = true;
 
-    /// <summary>How long the estate holds the line, in days (order #351).</summary>
+    /// <summary>How long the estate holds the line, in days.</summary>
     public int Days { get; set; } = 5;
 
-    /// <summary>The closeness to the crash site that puts a line in the running
-    /// (orders #351/#352).</summary>
+    /// <summary>The closeness to the crash site that puts a line in the running.</summary>
     public double WithinNm { get; set; } = 500;
 
     /// <summary>An established line is in the running regardless: at least this
-    /// many deliveries signed off (orders #351/#352).</summary>
+    /// many deliveries signed off.</summary>
     public int MinDeliveredTrips { get; set; } = 10;
 }

@@ -18,13 +18,13 @@ public sealed record BuyerFacts(
     bool IsSandbox);
 
 /// <summary>
-/// How a prospective buyer's airline fits the paper's own terms (order #420):
+/// How a prospective buyer's airline fits the paper's own terms:
 /// which of the gates passes, and why the others do not.
 /// </summary>
 public sealed record AcquisitionGate(string Name, bool Met, string Detail);
 
 /// <summary>
-/// The board's ask, broken down for the operator's own eyes (order #420).
+/// The board's ask, broken down for the operator's own eyes.
 /// </summary>
 /// <param name="Fleet">Book at current health.</param>
 /// <param name="Work">Claimed work.</param>
@@ -32,7 +32,7 @@ public sealed record AcquisitionGate(string Name, bool Met, string Detail);
 /// <param name="Ask">The standing ask.</param>
 public sealed record AskParts(decimal Fleet, decimal Work, double LeanPercent, decimal Ask);
 
-/// <summary>The crew an operator brings with it on completion (order #420).</summary>
+/// <summary>The crew an operator brings with it on completion.</summary>
 /// <param name="Captains">Captains to seed on completion.</param>
 /// <param name="FirstOfficers">First officers to seed on completion.</param>
 public sealed record CrewToMake(int Captains, int FirstOfficers);
