@@ -41,7 +41,7 @@ public sealed record AgreementView(
 
 /// <summary>
 /// The charter-agreement desk, shaped for the Acquisitions workspace's third
-/// tab. <see cref="Enabled"/> is the ADR-001 phase-5 gate, mirrored out of
+/// tab. <see cref="Enabled"/> is the desk's on/off gate, mirrored out of
 /// settings; the tab renders it as a dormant preview — placeholder rows over
 /// the real panel chrome — until the charter-revenue loop enables.
 /// </summary>

@@ -16,7 +16,7 @@ using BelveRo.Core.Market;
 namespace BelveRo.Data;
 
 /// <summary>The real charter-board data read: geography, the seasonal lens, and the society, composed from curated
-/// JSON and the per-save export files (ADR 005 and 007).</summary>
+/// JSON and the per-save export files.</summary>
 public sealed partial class CharterBoardService : ICharterBoardService
 {
     /// <summary>Gathers the destination's airport and its world, the client society around it, and the airport's

@@ -69,7 +69,7 @@ public sealed partial class FacilityService : IFacilityService
     /// </summary>
     private DateTime Now=>_time.GetUtcNow().UtcDateTime;
     /// <summary>What one airport's FBOs cost you to open and own, and what each
-    /// earns you (ADR 0015)</summary>
+    /// earns you</summary>
     public async Task<AirportFbos> AirportAsync(string icao,CancellationToken ct=default)
     {
         // The query below compares AirportIcao exactly, so " kjfk " and "KJFK" must become the
@@ -233,7 +233,7 @@ public sealed partial class FacilityService : IFacilityService
         return await AcquireAsync(airport,fboId,offer.Name,offer.Price,false,
             FboOfferingRules.DefaultsFor(offer.Tier??FboTier.BrandedMid,Offer),ct);
     }
-    /// <summary>Opens an FBO of your own (ADR 0015)</summary>
+    /// <summary>Opens an FBO of your own</summary>
     public async Task<IReadOnlyList<string>>OpenAsync(string icao,string name,CancellationToken ct=default)
     {
         using var _=await _game.EnterAsync(ct);

@@ -23,8 +23,8 @@ public interface ITenderService
     Task<IReadOnlyList<string>> BidAsync(Guid tripId, Guid aircraftId, decimal price,
         CancellationToken ct = default);
 
-    /// <summary>Take the entry back (server-only) - one desktop, one request to the server's SetBid 'WITHDRAW' seam (Milestone VIII-d /
-    /// ADR-0795), with nothing small-business behind it. A booked trip stays booked; withdrawing one with nobody's name on it takes the
+    /// <summary>Take the entry back (server-only) - one desktop, one request to the server's SetBid 'WITHDRAW' seam,
+    /// with nothing small-business behind it. A booked trip stays booked; withdrawing one with nobody's name on it takes the
     /// sim's board back and says, once, that nobody came.</summary>
     [Online(OnlineRun.Server)]
     Task WithdrawBidAsync(Guid tripId, CancellationToken ct = default);

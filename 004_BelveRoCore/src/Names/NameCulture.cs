@@ -6,7 +6,7 @@
 namespace BelveRo.Core.Names;
 
 /// <summary>
-/// Western-register word-tables for sampling <i>personal</i> names. Conlangs generate their own (ADR-024);
+/// Western-register word-tables for sampling <i>personal</i> names. Conlangs generate their own;
 /// a name family may mix several cultures.
 /// </summary>
 public sealed record NameCulture(
@@ -39,7 +39,7 @@ public sealed record NameCulture(
     }
 }
 
-/// <summary>One family's name-culture mix (ADR-024).</summary>
+/// <summary>One family's name-culture mix.</summary>
 /// <param name="Parts">Each part's culture id and its non-negative share.</param>
 public sealed record CultureMix(IReadOnlyList<(string Culture, double Weight)> Parts)
 {

@@ -9,8 +9,8 @@ using BelveRo.Core.Airports;
 namespace BelveRo.Core.Ramp;
 
 /// <summary>
-/// Where the ground crew places the world's cone set (GDD-021). Kept apart from the assignment
-/// (ADR 0005, on §15.2): which stand and at what angle is the world's business and answered by
+/// Where the ground crew places the world's cone set. Kept apart from the assignment
+/// (§15.2): which stand and at what angle is the world's business and answered by
 /// <see cref="StandGeometry.Choose"/>; where to draw it is the client's, and lives here
 /// so the rule can be proved against a walk-in without a client running.
 ///

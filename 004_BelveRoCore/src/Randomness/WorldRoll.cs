@@ -10,7 +10,7 @@ using System.Text;
 namespace BelveRo.Core.Randomness;
 
 /// <summary>
-/// A deterministic roll by the world and the thing's own identity (ADR 0020): the same world,
+/// A deterministic roll by the world and the thing's own identity: the same world,
 /// the same ID and the same salt give the same answer every time, and rerolling one number means
 /// bumping its salt. There is no seed to keep alive between plays beyond the world's own, and
 /// nothing to rebuild when a structure or an operator's fleet changes.
@@ -31,7 +31,7 @@ public static class WorldRoll
 
     /// <summary>
     /// A Random seeded by the world, the thing and the reason, for the cases where one consumer
-    /// wants a sequence of numbers and so walks one whole set in order (ADR 0020).
+    /// wants a sequence of numbers and so walks one whole set in order.
     /// </summary>
     public static Random Rng(long seed, Guid id, string salt) => new(BitConverter.ToInt32(Mac(seed, $"{id:N}|{salt}"), 0));
 

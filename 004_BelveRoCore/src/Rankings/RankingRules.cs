@@ -11,7 +11,7 @@ namespace BelveRo.Core.Rankings;
 
 /// <summary>
 /// The ranking's own rules, kept apart from the storage that states them, so the sums can be proved
-/// against played trips rather than against the code that holds them (ADR 0018).
+/// against played trips rather than against the code that holds them.
 ///
 /// Ties share a rank and the next skips past them: 2, 2, 4.
 /// </summary>
@@ -171,7 +171,7 @@ public static class RankingRules
     };
 
     /// <summary>
-    /// An excerpt around one row (ADR 0019): the player's own company, which need not be on the
+    /// An excerpt around one row: the player's own company, which need not be on the
     /// chosen page, placed at a fixed position with as many rows either side as it has.
     /// </summary>
     public static IReadOnlyList<T> Around<T>(IReadOnlyList<T> rows, int at, int above, int below)
