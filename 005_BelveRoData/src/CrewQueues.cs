@@ -16,11 +16,11 @@ namespace BelveRo.Data;
 /// <summary>
 /// What takes a named crewmember off the crew's queue, and what happens when there is nothing to say about it.
 ///
-/// The queue is the crew sheet: BookedCaptainId holds BookedFirstOfficerId and any relief pilots on a trip
-/// (#569, #571), so every way a name leaves that sheet answers the same way. Trip.BookedAircraftId left out of the
-/// ways was the bug #564: releasing a plane kept the crew, and the crew drew from what it no longer had (#597).
+/// The queue is the crew sheet: BookedCaptainId holds BookedFirstOfficerId and any relief pilots on a trip,
+/// so every way a name leaves that sheet answers the same way. Trip.BookedAircraftId left out of the
+/// ways was a bug: releasing a plane kept the crew, and the crew drew from what it no longer had.
 /// One definition of each boundary, shared by the crew list, crewmember retirement, and aircraft retirement, so a
-/// queue cannot read one rule from one end and another from the other (#598).
+/// queue cannot read one rule from one end and another from the other.
 /// </summary>
 internal static class CrewQueues
 {
@@ -51,7 +51,7 @@ internal static class CrewQueues
 
     /// Its planned aircraft no longer flies it. The crew was checked for that aircraft - a first officer won without
     /// the other, a relief pilot took a wing, and in the move the soldier's own wing can be the one that goes, so
-    /// checking the name as it stands is not the remedy #471 asks for. Whether it can still crew the flight is framed
+    /// checking the name as it stands is not the remedy. Whether it can still crew the flight is framed
     /// again rather than answered from here; until it is, the flight drops out of the queue, because a crew drawn
     /// against what it no longer is falls back to the dealer's pick on every boundary that reads it.
     public static bool Moved(Trip trip)
@@ -64,11 +64,11 @@ internal static class CrewQueues
         return true;
     }
 
-    /// Takes a named crewmember off every boundary that reads it (#598).
+    /// Takes a named crewmember off every boundary that reads it.
     ///
     /// A wing pays two seats - the pilot and the first officer - and either name can stand alone, so leaving either
     /// column fake would answer two questions. The aircraft pays a third: the dealer draws a crew against the planned
-    /// wing and may read it as the pairing (#600), so the wing goes too rather than naming a soldier of fortune.
+    /// wing and may read it as the pairing, so the wing goes too rather than naming a soldier of fortune.
     public static async Task<List<string>> ClearPilotAsync(SaveDbContext db, CrewMember pilot, CancellationToken ct)
     {
         var lines = new List<string>();
@@ -94,7 +94,7 @@ internal static class CrewQueues
         return lines;
     }
 
-    /// What a soft delete does to the crew table: the rows go in the same save as the flag (#601). Crew rows stay under
+    /// What a soft delete does to the crew table: the rows go in the same save as the flag. Crew rows stay under
     /// a pool until that pool settles - an outdated wing's crew checks against the aircraft under the name in at least
     /// five places - so clear none of the crew's rows until the delete can clear them for good.
     public static List<string> ClearPilot(SaveDbContext db, CrewMember pilot)
@@ -144,13 +144,13 @@ internal static class CrewQueues
     }
 
     /// Relief seats on Planned trips still holding this pilot in any of their three columns. The legacy CrewMemberId
-    /// is the one the relief setter writes and the one that kept the seat closed (#581), so it leads.
+    /// is the one the relief setter writes and the one that kept the seat closed, so it leads.
     static IQueryable<TripReliefPilot> HeldRelief(SaveDbContext db, Guid pilotId) =>
         db.TripReliefPilots.Where(r => r.CrewMemberId == pilotId
             && db.Trips.Any(t => t.Id == r.TripId && t.Status == TripStatus.Booked
                 && (t.BookedCaptainId != null || t.BookedFirstOfficerId != null)));
 
-    /// Saved against the aircraft in the same save that makes it outdated (#550): the crew is checked against the wing
+    /// Saved against the aircraft in the same save that makes it outdated: the crew is checked against the wing
     /// below, so what it was checked against has to be gone in the same breath.
     public static void ClearAircraft(SaveDbContext db, Guid aircraftId)
     {

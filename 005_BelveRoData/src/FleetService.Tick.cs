@@ -64,7 +64,7 @@ public sealed partial class FleetService : IFleetService
             }
 
             // A plane that's still airborne (plan accepted, not alighted) is busy being flown right now - its daily checks will
-            // happen on the other side of it - so we don't nibble at its condition or age its maintenance here (Phase 7F.5).
+            // happen on the other side of it - so we don't nibble at its condition or age its maintenance here.
             if (aircraft.InFlightSinceUtc != null)
                 continue;
 

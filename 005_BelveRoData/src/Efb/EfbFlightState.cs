@@ -24,7 +24,7 @@ namespace BelveRo.Data.Efb;
 /// Pam's shifts are grocery runs, not airport trips) or the airport has no runways carried.</param>
 /// <param name="RunwaysNote">The source municipality's airport_note, surfaced alongside
 /// <paramref name="Runways"/> — conditions on the only runway documented (Rhea County's shortfield
-/// timber-through-the-climb note), per the Phase 1 §3.2 pass's deferred-note finding.</param>
+/// timber-through-the-climb note).</param>
 public sealed record EfbCardExtras(EfbForecast? Forecast, IReadOnlyCollection<int> AtRows, IReadOnlyList<EfbRunwayWind> Runways, string RunwaysNote)
 {
     /// <summary>

@@ -91,7 +91,7 @@ public class Subcharter
     public ChartererPosture Posture { get; set; } = ChartererPosture.SelfCatered;
 
     // Catering arrangement, chosen at application and pinned at assignment (the full
-    // onboard-services seam lands in Phase 4a). Crew + Provisioning is the existing
+    // onboard-services seam lands later). Crew + Provisioning is the existing
     // service. ShipSupplier is a recorded named-party arrangement: provisioning
     // becomes a per-page cost the owner snapshots and remits to the supplier, so the
     // charterer's personal books never carry it; as at assignment no supplier
