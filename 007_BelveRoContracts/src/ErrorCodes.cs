@@ -10,7 +10,7 @@ namespace BelveRo.Contracts;
 
 /// <summary>
 /// The stable set of error codes — sessions and clients branch on these, never
-/// on messages (ADR-0049 §1). Values match the wire's Constants.cs ErrorCode
+/// on messages. Values match the wire's Constants.cs ErrorCode
 /// (the pilot-actionable codes the apps branch on: sign-in, session recovery,
 /// locked out, confirm, two-factor, port-down honesty).
 /// </summary>
@@ -77,10 +77,9 @@ public static class ErrorCodes
     /// AcceptPlot — losing the documents-vs-flight race (a bid went
     /// subscription-ours after the dossier and before the file): the brief
     /// leg's airports are gone and nothing replaces them — pick another
-    /// (PACKET-tabletless-brief Decisions; honest value match — an error detail
-    /// must carry a value its producing webap emits as a HEADER today, even
-    /// where a runtime race rather than a verb-readiness gate minted it, see
-    /// ADR-0281; sims/startup/misc spotter descent's correctness-campaign NEW SURFACE (1)).
+    /// (an error detail must carry a value its producing webap emits as a
+    /// HEADER today, even where a runtime race rather than a verb-readiness
+    /// gate minted it).
     /// </summary>
     public const string NotFound = "NOT_FOUND";
 
@@ -105,19 +104,19 @@ public static class ErrorCodes
     /// <summary>Admin endpoints reject non-admin sessions.</summary>
     public const string Forbidden = "FORBIDDEN";
 
-    /// <summary>Signing in to admin is refused until two-factor is enabled for the login — a pilot may hold an admin role but admin powers stay off until 2FA (ADR-0026 §5).</summary>
+    /// <summary>Signing in to admin is refused until two-factor is enabled for the login — a pilot may hold an admin role but admin powers stay off until 2FA.</summary>
     public const string AdminTwoFactor = "ADMIN_TWO_FACTOR";
 
-    /// <summary>The serving code is older than this device's database — sign in on the web and wait for a restart (ADR-0038 §5; the tablet keeps its flight and retries).</summary>
+    /// <summary>The serving code is older than this device's database — sign in on the web and wait for a restart (the tablet keeps its flight and retries).</summary>
     public const string SignInAgain = "SIGN_IN_AGAIN";
 
     /// <summary>The call's step or state isn't available — re-read the call.</summary>
     public const string NotACall = "NOT_A_CALL";
 
-    /// <summary>Weather can't be reached or parsed right now — the call stands; try again (ADR-0039 §4).</summary>
+    /// <summary>Weather can't be reached or parsed right now — the call stands; try again.</summary>
     public const string BadCall = "BAD_CALL";
 
-    /// <summary>The messaging service refused the delivery — the pilot gets a toast and the practical fallback (the countdown keeps running) (ADR-0039 §4).</summary>
+    /// <summary>The messaging service refused the delivery — the pilot gets a toast and the practical fallback (the countdown keeps running).</summary>
     public const string CallRefused = "CALL_REFUSED";
 
     /// <summary>Sign-in refused: wrong company code or password, lockout or not (one code deliberately).</summary>
@@ -126,25 +125,25 @@ public static class ErrorCodes
     /// <summary>Sign-in refused while locked out (distinct from SIGN_IN_FAILED for a friendlier message).</summary>
     public const string LockedOut = "LOCKED_OUT";
 
-    /// <summary>The login has email confirmation on and hasn't clicked the link yet (ADR-0050 §5).</summary>
+    /// <summary>The login has email confirmation on and hasn't clicked the link yet.</summary>
     public const string NotConfirmed = "NOT_CONFIRMED";
 
-    /// <summary>Two-factor confirmation needed — the pilot retries with a code (TOTP or backup recovery, ADR-0025).</summary>
+    /// <summary>Two-factor confirmation needed — the pilot retries with a code (TOTP or backup recovery).</summary>
     public const string TwoFactorNeeded = "TWO_FACTOR_NEEDED";
 
-    /// <summary>/auth/login called while Carrier:Web:Enabled is off (ADR-0047).</summary>
+    /// <summary>/auth/login called while Carrier:Web:Enabled is off.</summary>
     public const string WebOff = "WEB_OFF";
 
-    /// <summary>/auth/login called with cookie=true while Carrier:Web:UseCookieAuth is off (ADR-0047).</summary>
+    /// <summary>/auth/login called with cookie=true while Carrier:Web:UseCookieAuth is off.</summary>
     public const string NoCookieSignIn = "NO_COOKIE_SIGN_IN";
 
-    /// <summary>Cookie sign-in without the Turnstile token the bar requires (ADR-0047).</summary>
+    /// <summary>Cookie sign-in without the Turnstile token the bar requires.</summary>
     public const string TurnstileNeeded = "TURNSTILE_NEEDED";
 
-    /// <summary>A cookie-carried /ops call while Carrier:Web:WebActions is off (ADR-0047 Phase 2).</summary>
+    /// <summary>A cookie-carried /ops call while Carrier:Web:WebActions is off.</summary>
     public const string WebActionsOff = "WEB_ACTIONS_OFF";
 
-    /// <summary>A cookie-carried /ops call without the X-Csrf header that the csrf cookie confirms (ADR-0047).</summary>
+    /// <summary>A cookie-carried /ops call without the X-Csrf header that the csrf cookie confirms.</summary>
     public const string CsrfFailed = "CSRF_FAILED";
     /// <summary>
     /// The two idempotency-key codes carry no notes of their own. Their values differ only in the
@@ -161,19 +160,17 @@ public static class ErrorCodes
     public const string IdempotencyKeyReused = "IDEMPOTENCY_KEY_REUSED";
 
     /// <summary>
-    /// A replay of a key whose ORIGINAL call crashed mid-handler (ADR-0360
-    /// §1a/§2) or a concurrent in-flight duplicate — 409, a refusal, not a
+    /// A replay of a key whose ORIGINAL call crashed mid-handler or a
+    /// concurrent in-flight duplicate — 409, a refusal, not a
     /// reconcile-fold signal: the wire mints "ActionInProgress" on the same
-    /// two paths (ADR-0282 §2a), unifying here under GetAircraftList's
-    /// ADR-0281 §2 precedent (sims/startup/misc spotter).
+    /// two paths, unifying here under GetAircraftList's precedent.
     /// </summary>
     public const string ActionInProgress = "ACTION_IN_PROGRESS";
 
     /// <summary>
     /// This account must accept a changed terms version before any other
-    /// action is allowed (ADR-0050 §6) — the web's dialog (ADR-0055
-    /// decision 7), the wire's counterpart the UA's own dialog (ADR-0053
-    /// §6).
+    /// action is allowed — the web's dialog, the wire's counterpart the UA's
+    /// own dialog.
     /// </summary>
     public const string TermsChanged = "TERMS_CHANGED";
 
@@ -187,49 +184,46 @@ public static class ErrorCodes
     public const string ClientTooOld = "CLIENT_TOO_OLD";
 
     /// <summary>
-    /// Data feedback's minimum viable send (decisions §3: consent implies at
-    /// least one frame, KH-0003) found no frame in the caller's 24h window —
+    /// Data feedback's minimum viable send (consent implies at
+    /// least one frame) found no frame in the caller's 24h window —
     /// nothing recorded, 409. The UA hides the feedback card on its own 24h
     /// GetFrames read, so the wire code shows only to other cookie clients
-    /// (ADR-0365 §2 — the UA's FEEDBACK_TOO_LARGE at 0378 slice D).
+    /// (the UA's FEEDBACK_TOO_LARGE).
     /// </summary>
     public const string SamplesMissing = "SAMPLES_MISSING";
 
     /// <summary>
-    /// A client device's entry criteria isn't met (ADR-0133 §8, the
-    /// authentication campaign ADR — spelling threaded): the body carries the
+    /// A client device's entry criteria isn't met: the body carries the
     /// device's current posture and the criteria it must first meet — the apps
-    /// open a takeover screen over it (ADR-0134 §6).
+    /// open a takeover screen over it.
     /// </summary>
     public const string DeviceNotAllowed = "DEVICE_NOT_ALLOWED";
 
     /// <summary>
-    /// A link code hasn't been confirmed yet by a full session (ADR-0134 §4) —
+    /// A link code hasn't been confirmed yet by a full session —
     /// 409: the pilot confirms the code on the web or in the UA, same screen.
     /// </summary>
     public const string LinkPending = "LINK_PENDING";
 
     /// <summary>
     /// A link code or approval is unknown, the requester refreshed past it (a
-    /// new device token), or it's expired (ADR-0134 §4/§8) — the device holds
+    /// new device token), or it's expired — the device holds
     /// no name: start over.
     /// </summary>
     public const string LinkGone = "LINK_GONE";
 
-    /// <summary>Eleven linked devices (ADR-0134 §5, configurable cap) — 409, the pilot unlinks one first.</summary>
+    /// <summary>Eleven linked devices (configurable cap) — 409, the pilot unlinks one first.</summary>
     public const string TooManyDevices = "TOO_MANY_DEVICES";
 
     /// <summary>
-    /// session.policy has both requirements off (ADR-0133 §8 — the kill,
+    /// session.policy has both requirements off (the kill,
     /// wire-side): linking is closed.
     /// </summary>
     public const string DevicesOff = "DEVICES_OFF";
 
     /// <summary>
     /// CreateFlight, SimHub SimBrief, FlyLiveFlight while Policy.WebFlying is
-    /// off (ADR-0253, the flying campaign's Decision 6 fold — refinery-minted,
-    /// no wire key: the later projections serve no value the way
-    /// flying-campaign's anti-launch decision-3 amendment refused): a 409
+    /// off (refinery-minted, no wire key): a 409
     /// BY DESIGN, a flag-off deployment your startup and first-flight smokes
     /// must EXPECT — never swallowed as a structural defect.
     /// </summary>
