@@ -5,7 +5,7 @@
 namespace BelveRo.Contracts;
 
 /// <summary>
-/// The web's market SignalR hub (ADR-0056, the wire's counterpart MarketHub.cs
+/// The web's market SignalR hub (the wire's counterpart MarketHub.cs
 /// — same hub name, method names and payloads as the shared wire, so one
 /// client codepath serves every sim).
 /// </summary>
@@ -19,10 +19,10 @@ public static class MarketHubContract
     /// <summary>Server → client, once per sim tick while rates are open.</summary>
     public const string Watch = nameof(Watch);
 
-    /// <summary>Server → client, when ColdTerritoryDropOff lands (ADR-0226).</summary>
+    /// <summary>Server → client, when ColdTerritoryDropOff lands.</summary>
     public const string Unwatch = nameof(Unwatch);
 
-    /// <summary>Server → client, when a rotation interval starts (ADR-0056 §1) — the client refetches the current set; one query, no body.</summary>
+    /// <summary>Server → client, when a rotation interval starts — the client refetches the current set; one query, no body.</summary>
     public const string RegionChanged = nameof(RegionChanged);
 
     /// <summary>

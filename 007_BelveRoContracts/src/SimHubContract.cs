@@ -10,15 +10,15 @@
 namespace BelveRo.Contracts;
 
 /// <summary>
-/// The web's sim SignalR hub (ADR-0247's twin; amended by ADR-0360 §1a) — the
+/// The web's sim SignalR hub — the
 /// wire's SimHub at /hub/sim, same method names and
 /// payload shapes (decisions §4: one client codepath serves every sim), the
 /// directions flipped the wire's way: the web CALLS the shell's orders (the
-/// ADR-0228 §5 pattern — the shell serves the methods, the web's SimHubClient
+/// shell serves the methods, the web's SimHubClient
 /// presents them; a server-to-server SimHubClient on the web instead would need
 /// the app's own URL and would have minted a second connection per shell).
 ///
-/// <br/><br/>Electron's tabletless-brief lift (ADR-0214): the server → client
+/// <br/><br/>Electron's tabletless-brief lift: the server → client
 /// <see cref="SimBrief"/> signal, and the web-side <see cref="FlightPress"/>
 /// order (the web's answer when its own service completes), extend THIS same
 /// hub — the wire's carriers are byte-identical on their path fragments and
@@ -42,7 +42,7 @@ public static class SimHubContract
 
     // ---- shell/MSFS → web (methods on this hub) ----
 
-    /// <summary>The shell's connect registration (envelope Sim): joins the shell to its sim's OWN group (ADR-0178 §1, amended target-aware). Re-register after a web restart (the hub's JOIN-2 trap).</summary>
+    /// <summary>The shell's connect registration (envelope Sim): joins the shell to its sim's OWN group (target-aware). Re-register after a web restart (the hub's JOIN-2 trap).</summary>
     public const string Register = nameof(Register);
 
     /// <summary>A shell's optional connectivity heartbeat (envelope Sim) — carries no data; freshness drives a dual-client company's Flying gate.</summary>
@@ -58,7 +58,7 @@ public static class SimHubContract
 
     // ---- server → the browser (its own per-sim group member, "browser:{sim}") ----
 
-    /// <summary>'a sim's status moved': carries nothing; the browser refetches SimStatus (a notification, not data — ADR-0216).</summary>
+    /// <summary>'a sim's status moved': carries nothing; the browser refetches SimStatus (a notification, not data).</summary>
     public const string Press = nameof(Press);
 
     /// <summary>Electron: a shell wants a SimBrief body — directive_in simbrief (body empty, RequestId set), addressed to the deep-linked sim's group (target-aware, CF-0102.43).</summary>
@@ -99,10 +99,10 @@ public static class SimOrderKinds
     /// </summary>
     public const string Finish = "finish";
 
-    /// <summary>WEB-ONLY on the wire's counterpart SimHub (ADR-0168) — on web too, like every abandon.</summary>
+    /// <summary>WEB-ONLY on the wire's counterpart SimHub — on web too, like every abandon.</summary>
     public const string Abandon = "abandon";
 
-    /// <summary>WEB-ONLY on the wire (ADR-0231); Electron's abandon surface (ADR-0153 — the Easter egg the armed template still seeds, decisions §9).</summary>
+    /// <summary>WEB-ONLY on the wire; Electron's abandon surface (the Easter egg the armed template still seeds).</summary>
     public const string Restore = "restore";
     /// <summary>
     /// Closes the verb set and carries no note. Any new verb needs its own literal in this class,
@@ -112,7 +112,7 @@ public static class SimOrderKinds
 }
 /// <summary>
 /// Engine.StartSession's Purpose vocabulary on the wire (values are the wire's
-/// exact text) — the starter taxonomy's values on web too (ADR-0220 §1):
+/// exact text) — the starter taxonomy's values on web too:
 /// <see cref="Leg"/> and <see cref="Checkride"/> first-class, <see cref="Free"/>
 /// the extinction hold. A dedicated constants class (the wire puts them here
 /// too) so the equality comparisons ride the shared path's references.
@@ -136,9 +136,9 @@ public static class SimStartPurposes
     public const string Free = "free";
 }
 /// <summary>
-/// The web's own copy of the wire's tracker SignalR hub (ADR-0338, same names
+/// The web's own copy of the wire's tracker SignalR hub (same names
 /// and payload shapes as Wire/Contracts/Hubs/TrackerHub.cs — the pilot's Heart
-/// and Soul clients point here, ADR-0336 §2): client → server methods Report,
+/// and Soul clients point here): client → server methods Report,
 /// Samples and WatchLive/UnwatchLive; server → client event LiveFlights.
 /// The web's Heartbeat
 /// hosts the same hub for any still-directed client — transitional, with the

@@ -25,7 +25,7 @@ public sealed record WebSessionResponse(
 /// <summary>The operating company's minimum public identity. Nothing personal: not the pilot.</summary>
 public sealed record WebCompanyLine(string Name, string Code, string Callsign, string HomeBaseIcao);
 
-/// <summary>One position reading of an in-air aircraft: the noun a fleet panel renders (ADR-0024).</summary>
+/// <summary>One position reading of an in-air aircraft: the noun a fleet panel renders.</summary>
 public sealed record WebPosition(
     double Latitude,
     double Longitude,
