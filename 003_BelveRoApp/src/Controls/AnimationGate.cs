@@ -8,7 +8,7 @@ using System.ComponentModel;
 
 namespace BelveRo.App.Controls;
 
-/// <summary>The in-window clock's worklet (§8.2's own-in-window member): an endlessly
+/// <summary>The in-window clock's worklet: an endlessly
 /// repeating animation runs only while the window is frontmost, so the window draws
 /// nothing between frames (a stopped clock is a valid clock). One instance, suspended
 /// and resumed by <see cref="AppPresence.Changed"/>.</summary>
@@ -18,7 +18,7 @@ public sealed class AnimationGate : INotifyPropertyChanged
     public static AnimationGate Instance { get; } = new AnimationGate();
 
     /// <summary>True from the moment the app is active: the clock runs — and so does every
-    /// other independent animation bound to this gate (DESIGN §8.2).</summary>
+    /// other independent animation bound to this gate.</summary>
     public bool On { get; private set; } = AppPresence.Window == WindowPresence.Foreground;
 
     /// <summary>

@@ -12,12 +12,12 @@ using System.Windows.Controls;
 namespace BelveRo.App.Controls;
 
 /// <summary>Lays its children out in <c>n</c> equal-width columns, <c>n</c> the largest that gives
-/// each at least <see cref="MinColumnWidth"/> (DESIGN §7.2 — a responsive column count, without very
+/// each at least <see cref="MinColumnWidth"/> (a responsive column count, without very
 /// narrow columns). The columns are balanced in height, so the overview "stays proportional as it
-/// fills ... no dead area at the bottom of a shorter column" (§7.2's flex).</summary>
+/// fills ... no dead area at the bottom of a shorter column".</summary>
 /// <remarks>The Drawings overview "is flowing sets in columns, not a grid": a <c>UniformGrid</c>'s
 /// rows are all as tall as the tallest set's body, which left a big empty strip under every card
-/// that carried few works (wide sets split into sub-sets, DESIGN §4.1).</remarks>
+/// that carried few works (wide sets split into sub-sets).</remarks>
 public sealed class ColumnFlow : Panel
 {
     /// <summary>

@@ -15,10 +15,10 @@ namespace BelveRo.App.Controls;
 
 /// <summary>The house's mark, drawn from a <see cref="CompanyLook"/>: the tinted tile
 /// with the company's own emblem in the receding colour, or its initials on a
-/// designed wordmark font when it has no curated glyph (DESIGN §7.6). Vectors, same as
+/// designed wordmark font when it has no curated glyph. Vectors, same as
 /// <see cref="CompanySigil"/> — and where the company has <em>uploaded</em> artwork, the uploaded
 /// artwork is drawn in the tile's place, the way
-/// <see cref="PersonAvatar"/> shows an uploaded face (§7.7).</summary>
+/// <see cref="PersonAvatar"/> shows an uploaded face.</summary>
 public sealed class CompanyMark : FrameworkElement
 {
     /// <summary>
@@ -52,14 +52,14 @@ public sealed class CompanyMark : FrameworkElement
         var tileRect = new Rect(0, 0, side, side);
 
         // The stock emblem and the initials alike sit on the tile in its companion colour.
-        // The uploaded artwork wins and keeps its own colours (§7.6).
+        // The uploaded artwork wins and keeps its own colours.
         if (look.Image is { } media && LogoImageCache.Get(media, this) is { } artwork)
             dc.DrawImage(artwork, tileRect);
         else
         {
             // Corner radius is 22% of the side, about 6.2 for the 28-pixel default.
             dc.DrawRoundedRectangle(tile, null, tileRect, side * 0.22, side * 0.22);
-            // The stock geometry's view box is 24×24; the mark occupies 66% of the tile (§7.6).
+            // The stock geometry's view box is 24×24; the mark occupies 66% of the tile.
         if (CompanyLooks.PathOf(look.Mark) is { } data && PathOf(data) is { } geometry)
             {
                 // The 24-unit view box is scaled to 66% of the side and offset 17% on each side,

@@ -12,7 +12,7 @@ using BelveRo.Data.Efb;
 namespace BelveRo.App.Efb;
 
 // The pilot's own EFB, on the tablet. The debrief the desktop draws is put into lines as the desktop draws it, the charter board's
-// rows likewise (docs/66_TABLET_EFB.md §7).
+// rows likewise.
 public static class EfbDesktopPayloads
 {
     public static EfbDebrief Debrief(FlightDebriefView d) => new(

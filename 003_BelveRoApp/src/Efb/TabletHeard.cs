@@ -6,8 +6,7 @@
  */
 namespace BelveRo.App.Efb;
 
-// Whether the tablet's link has spoken since it was started, and how long it is waited for before it counts as silent
-// (doc 66 §11.5).
+// Whether the tablet's link has spoken since it was started, and how long it is waited for before it counts as silent.
 internal sealed class TabletHeard
 {
     public static readonly TimeSpan TabletSilence = TimeSpan.FromSeconds(15);

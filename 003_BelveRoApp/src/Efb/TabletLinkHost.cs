@@ -25,7 +25,7 @@ internal static class TabletLinkHost
     public const string Argument = "--tablet-link";
     public const string ParentArgument = "--parent";
 
-    // The link's copy has no window to report on: its last fault goes down a text file beside the logs instead (doc 57 §17.4).
+    // The link's copy has no window to report on: its last fault goes down a text file beside the logs instead.
     public const string TrailFileName = "tablet-last-message.txt";
 
     /// <summary>
@@ -96,7 +96,7 @@ internal static class TabletLinkHost
 
     // ---- a crash gets no window for this copy ---------------------------
     // No critical-error or fault box is shown for this copy, and its crash report leaves the heap out: the copy has no window,
-    // and a box left standing would keep it from going (docs 57 §17.7, 59 §18.7).
+    // and a box left standing would keep it from going.
     private static void ExitAtOnceOnACrash()
     {
         try

@@ -19,7 +19,7 @@ namespace BelveRo.App.Efb;
 
 // The app's side of the link: it starts a copy of this program to do with the simulator whatever the tablet asks, and
 // keeps the copy going — restarted when it stops. The copy is the app's: it sees the app's process go and leaves,
-// and the app puts it down when it is disposed (doc 66 §4.3).
+// and the app puts it down when it is disposed.
 public sealed partial class TabletLinkProcess : ITabletLink, IDisposable
 {
     /// <summary>
@@ -115,7 +115,7 @@ public sealed partial class TabletLinkProcess : ITabletLink, IDisposable
 
     private static readonly TimeSpan ConnectWithin = TimeSpan.FromSeconds(30);
 
-    // The copy's last fault, from the trail file it writes beside the logs (docs 57 §17.4, 66 §11.5).
+    // The copy's last fault, from the trail file it writes beside the logs.
     private string? ReadTrail()
     {
         var file = TrailFile;

@@ -8,7 +8,7 @@
 namespace BelveRo.App.Pages;
 
 /// <summary>A pictured number and what it is — one panel of the realized board (CONTENT/PAYOUT/
-/// the public banner §10), or the world's size on WORLD AT A GLANCE. One row.</summary>
+/// the public banner), or the world's size on WORLD AT A GLANCE. One row.</summary>
 public sealed record BoardFigure(string Figure, string Label);
 
 /// <summary>One standing rule (or how-to) — a head and its plain-words note together, so a read
@@ -65,8 +65,7 @@ public sealed record LoanRow(Guid Id, string Taken, string Terms, string Payment
 /// <summary>One scheduled payment's next due instant, what it is, and how much.</summary>
 public sealed record Payment(DateTime DueUtc, string What, decimal Amount);
 
-/// <summary>One row of the BANKER'S BOOK's AHEAD list: when it falls due, what it is, how much
-/// (seams §13/§14).</summary>
+/// <summary>One row of the BANKER'S BOOK's AHEAD list: when it falls due, what it is, how much.</summary>
 public sealed record AheadRow(string When, string What, string Amount);
 
 /// <summary>One row of a financial statement on the FINANCES page: its label, its amount, and

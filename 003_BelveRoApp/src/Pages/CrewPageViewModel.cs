@@ -334,7 +334,7 @@ public sealed partial class CrewPageViewModel(
         .. DutyRows(_crewOptions.Ai.Duty),
     ]);
 
-    /// <summary>§28.1's tests, per placed pilot (scenario 98.5).</summary>
+    /// <summary>The AI crew's duty tests, per placed pilot.</summary>
     internal static IEnumerable<Rule> DutyRows(AiCrewDutyOptions d)
     {
         // Invariant culture keeps decimal points the same on every machine, and the :0 formats

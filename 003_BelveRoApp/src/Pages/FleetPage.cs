@@ -10,7 +10,7 @@ using BelveRo.Data.Views;
 
 namespace BelveRo.App.Pages;
 
-/// <summary>One scrap of an aircraft's file, the line with a movement measure (§10.4.2, §12.3.8).</summary>
+/// <summary>One scrap of an aircraft's file, the line with a movement measure.</summary>
 public sealed record FileLine(
     string When,
     string What,
@@ -25,7 +25,7 @@ public sealed record FileLine(
     public bool HasMeter => Meter is not null;
 }
 
-/// <summary>One aircraft board, the corp's whole flyable picture in one table (§10.4.2).</summary>
+/// <summary>One aircraft board, the corp's whole flyable picture in one table.</summary>
 public sealed record BoardRow(
     string TypeKey,
     AircraftClass? Class,

@@ -34,7 +34,7 @@ public sealed class StandMarshaller
     /// <summary>The world's clock; the tests set it.</summary>
     internal Func<DateTime> Now { get; set; } = () => AppClock.UtcNow;
 
-    /// <summary>How long a leg waits for SimConnect to come up before the add gives up (SPEC §15.4).</summary>
+    /// <summary>How long a leg waits for SimConnect to come up before the add gives up.</summary>
     internal TimeSpan SimConnectWait { get; set; } = TimeSpan.FromSeconds(3);
 
     /// <summary>The player's own setting for the marshaller; the tests set it.</summary>
@@ -172,7 +172,7 @@ public sealed class StandMarshaller
     /// <summary>
     /// Hears the ground link's connection to the sim. A drop the sim didn't
     /// report as its own close, within <c>MarshallerGuardSeconds</c> of a
-    /// placement, turns the marshaller off on this PC (SPEC §15.9).
+    /// placement, turns the marshaller off on this PC.
     /// </summary>
     public void Connection(bool connected, bool closedBySim)
     {
@@ -253,7 +253,7 @@ public sealed class StandMarshaller
         try
         {
             // The link starts first; one that wasn't running waits a bounded
-            // time for the sim's connection (SPEC §15.4)
+            // time for the sim's connection
             var was = _link.Running;
             // StartAsync is run on the thread pool; if it reports false, the leg and stand stay
             // recorded but nothing is placed.
@@ -395,7 +395,7 @@ public sealed class StandMarshaller
     }
 
     /// <summary>
-    /// A lamp on each cone that stands, so the row reads at night (SPEC §15.8):
+    /// A lamp on each cone that stands, so the row reads at night:
     /// only at the sim's night times of day, each lifted off the cone's foot as
     /// the sim reports it.
     /// </summary>
@@ -493,7 +493,7 @@ public sealed class StandMarshaller
         return null;
     }
 
-    // The parking guide for the leg's stand (SPEC §15.8); null when cones aren't offered
+    // The parking guide for the leg's stand; null when cones aren't offered
     ParkingGuide.Guide? _guide;
 
     // That guide's length and where it came from (the leg's aircraft when the order carried one, else the 16 m default)
@@ -519,7 +519,7 @@ public sealed class StandMarshaller
     /// <summary>
     /// The crew has parked on the leg: logs where the aircraft stopped against
     /// the stand and the guide, then takes everything away after
-    /// <see cref="StaysAfterParked"/> (SPEC §15.9).
+    /// <see cref="StaysAfterParked"/>.
     /// </summary>
     public void Parked(Guid legId, double? latitude = null, double? longitude = null)
     {
@@ -560,7 +560,7 @@ public sealed class StandMarshaller
             Gone();
     }
 
-    /// <summary>Takes whatever stands away and retires the turn (§15.9).</summary>
+    /// <summary>Takes whatever stands away and retires the turn.</summary>
     public void Gone()
     {
         Settle();
@@ -582,7 +582,7 @@ public sealed class StandMarshaller
             return;
         // Pending async steps from before the drop or end see a new turn and stop.
         _turn++;
-        if (why == TrackingDropped)             // the connection dropped: take back what stood (SPEC §15.9)
+        if (why == TrackingDropped)             // the connection dropped: take back what stood
             Take();
         // After an end, ids are dropped without Remove calls, since the sim's objects are already
         // gone.
