@@ -13,13 +13,13 @@ using BelveRo.Core.Domain;
 namespace BelveRo.Core.Cabin;
 
 /// <summary>
-/// The special requests a passenger gives (Operations Manual §6.2.14) — and whether the cabin
+/// The special requests a passenger gives — and whether the cabin
 /// met them, leg by leg and across the whole trip.
 ///
 /// <para>
-/// The amenity requests (Wi-Fi, the catering levels, champagne — §10.7.10) are met or missed by
-/// what the cabin holds and what was booked. Ground transport and customs (§4.2.4) are met by
-/// what the airports offer and what was booked there; a diverted leg excuses them (§4.3.31).
+/// The amenity requests (Wi-Fi, the catering levels, champagne) are met or missed by
+/// what the cabin holds and what was booked. Ground transport and customs are met by
+/// what the airports offer and what was booked there; a diverted leg excuses them.
 /// </para>
 /// </summary>
 public static class CabinRequests
@@ -51,7 +51,7 @@ public static class CabinRequests
 
     /// <summary>
     /// Reads a request's text, or false when it is not one of them — free text that no request
-    /// can be scored against (§6.2.15).
+    /// can be scored against.
     /// </summary>
     public static bool TryParse(string text, out CabinRequest request) =>
         ByText.TryGetValue(text.Trim(), out request);
@@ -74,7 +74,7 @@ public static class CabinRequests
         .Where(t => !ByText.ContainsKey(t)));
 
     /// <summary>
-    /// The requests in lower case, to read mid-sentence, with "Wi-Fi" left as it is (§6.2.5).
+    /// The requests in lower case, to read mid-sentence, with "Wi-Fi" left as it is.
     /// </summary>
     public static string InASentence(string softRequirements) => string.Join(", ",
         softRequirements.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
@@ -89,7 +89,7 @@ public static class CabinRequests
                                               && trip.Pax > 0;
 
     /// <summary>
-    /// Whether <paramref name="request"/> is met on one leg (§6.2.14). The trip-level result is
+    /// Whether <paramref name="request"/> is met on one leg. The trip-level result is
     /// <see cref="OnTrip(CabinRequest,IReadOnlyList{LegFacts},CabinOptions)"/>.
     /// </summary>
     public static RequestResult OnLeg(CabinRequest request, LegFacts leg, CabinOptions o) =>
@@ -113,7 +113,7 @@ public static class CabinRequests
             CabinRequest.FullCatering => (leg.Galley && leg.Catering == CateringLevel.Full) ? RequestResult.Met
                 : leg.Catering is null ? RequestResult.Missed : RequestResult.Part,
             CabinRequest.Champagne => leg.Catering is not null && leg.Champagne ? RequestResult.Met : RequestResult.Missed,
-            // A diverted leg (§4.3.31), or an airport that offers no car, excuses the request.
+            // A diverted leg, or an airport that offers no car, excuses the request.
             CabinRequest.GroundTransport or CabinRequest.CarToClinic =>
                 leg.Diverted || !leg.CarOffered ? RequestResult.Excused
                     : leg.Car ? RequestResult.Met : RequestResult.Missed,
@@ -136,7 +136,7 @@ public static class CabinRequests
         };
 
     /// <summary>
-    /// The request's result over the trip (§6.2.14): excused when every leg excuses it, met when
+    /// The request's result over the trip: excused when every leg excuses it, met when
     /// every other leg meets it, missed when every other leg misses it, and partly met otherwise.
     /// </summary>
     public static RequestResult OnTrip(CabinRequest request, IReadOnlyList<LegFacts> legs, CabinOptions o)
@@ -155,7 +155,7 @@ public static class CabinRequests
     }
 
     /// <summary>
-    /// A given set of requests, taken over the legs and scored — the window's row set (§6.2.15),
+    /// A given set of requests, taken over the legs and scored — the window's row set,
     /// each with the reason for its result.
     /// </summary>
     public static IReadOnlyList<ScoredRequest> Score(IReadOnlyList<CabinRequest> requests,
@@ -169,7 +169,7 @@ public static class CabinRequests
     }
 
     /// <summary>
-    /// The reputation and loyalty the trip's requests are worth (§6.2.14). Excused requests and
+    /// The reputation and loyalty the trip's requests are worth. Excused requests and
     /// the stand-up cabin are left out. Loyalty is earned per met and partly met request and lost
     /// per missed one, the loss capped; reputation comes from all requests met or from many missed.
     /// </summary>
@@ -257,7 +257,7 @@ public static class CabinRequests
         };
     }
 
-    /// <summary>Serializes the trip's scored requests for the trip log (§6.2.14).</summary>
+    /// <summary>Serializes the trip's scored requests for the trip log.</summary>
     public static string ToJson(IReadOnlyList<ScoredRequest> results) =>
         JsonSerializer.Serialize(results, Json);
 
@@ -268,7 +268,7 @@ public static class CabinRequests
     public static IReadOnlyList<ScoredRequest> FromJson(string json) =>
         string.IsNullOrEmpty(json) ? [] : JsonSerializer.Deserialize<List<ScoredRequest>>(json, Json) ?? [];
 
-    /// <summary>Serializes the tail's fitted cabin for the booking log (§6.2.14).</summary>
+    /// <summary>Serializes the tail's fitted cabin for the booking log.</summary>
     public static string ToJson(TailCabin tail) => JsonSerializer.Serialize(tail, Json);
 
     /// <summary>
@@ -300,14 +300,14 @@ public static class CabinRequests
     private static readonly JsonSerializerOptions Json = new() { Converters = { new JsonStringEnumConverter() } };
 }
 
-/// <summary>An equipment feature's cost and shop time (Operations Manual §10.7.10).</summary>
+/// <summary>An equipment feature's cost and shop time.</summary>
 /// <param name="InstalledUsd">Installed cost, charged at fit-out.</param>
-/// <param name="MonthlyUsd">What it costs each month, service fees included (§10.7.3).</param>
+/// <param name="MonthlyUsd">What it costs each month, service fees included.</param>
 /// <param name="ShopDays">The shop time the fit-out takes.</param>
 public sealed record CabinOffer(CabinItem Item, decimal InstalledUsd, decimal MonthlyUsd, double ShopDays);
 
 /// <summary>
-/// A tail's fitted cabin (Operations Manual §10.7.10.1): the extras the special requests are
+/// A tail's fitted cabin: the extras the special requests are
 /// scored against.
 /// </summary>
 /// <remarks><see cref="ExecutiveCabin"/> and <see cref="StandUpCabin"/> are nullable: null means the

@@ -24,7 +24,7 @@ public sealed record DestinationAirport(string Icao, string Name,
     IReadOnlySet<TripType> TripTypes, IReadOnlySet<int> SeasonMonths,
     bool Curated, bool Remote = false);
 
-/// <summary>Detects remote airports from the filtered dataset (plan §8a).</summary>
+/// <summary>Detects remote airports from the filtered dataset.</summary>
 public static class RemoteAirports
 {
     /// <summary>True when no peer airport lies within <paramref name="reachNm"/> of the field.</summary>

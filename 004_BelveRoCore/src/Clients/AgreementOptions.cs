@@ -9,7 +9,7 @@ using BelveRo.Core.News;
 namespace BelveRo.Core.Clients;
 
 /// <summary>
-/// How client agreements run (§5.1.5).
+/// How client agreements run.
 /// </summary>
 public sealed class AgreementOptions
 {
@@ -24,11 +24,11 @@ public sealed class AgreementOptions
     public bool Enabled { get; set; } = false;
     public int TermMonths { get; set; } = 12;
 
-    /// <summary>Travellers the client is owed, at least, whatever its size says (§9.2.2.4.2).</summary>
+    /// <summary>Travellers the client is owed, at least, whatever its size says.</summary>
     public int MinTravellers { get; set; } = 3;
 
     /// <summary>
-    /// What a client pays out a year, by its size (§9.2.2.4.6).
+    /// What a client pays out a year, by its size.
     /// </summary>
     public Dictionary<string, double> PerYearBySize { get; set; } = new();
 
@@ -56,16 +56,16 @@ public sealed class AgreementOptions
     /// <summary>A bid above this percent cannot win.</summary>
     public double MaxBidPercent { get; set; } = 110;
 
-    /// <summary>The weight of the record-only criterion (§9.2.2.4.1).</summary>
+    /// <summary>The weight of the record-only criterion.</summary>
     public double RecordWeight { get; set; } = 0.15;
 
-    /// <summary>How far back the client's own flown trips count (§9.2.2.4.4).</summary>
+    /// <summary>How far back the client's own flown trips count.</summary>
     public double RecordDays { get; set; } = 90;
 
-    /// <summary>The trips in those days that make a full record (§9.2.2.4.4).</summary>
+    /// <summary>The trips in those days that make a full record.</summary>
     public int MinTrips { get; set; } = 10;
 
-    /// <summary>What a single flight may take of a year's work for its client's agreement (§9.2.2.4.4).</summary>
+    /// <summary>What a single flight may take of a year's work for its client's agreement.</summary>
     public double MaxShareOfYearPercent { get; set; } = 50;
 
     public double BlockWorthPercent { get; set; } = 100;
@@ -79,13 +79,13 @@ public sealed class AgreementOptions
 
     public double ReviewEveryDays { get; set; } = 90;
 
-    /// <summary>A year taken this short of its work is marked against the client (§9.2.2.4.3).</summary>
+    /// <summary>A year taken this short of its work is marked against the client.</summary>
     public double MinTakenPercent { get; set; } = 60;
 
     /// <summary>A client is not judged on fewer calls than this.</summary>
     public int MinCallsToJudge { get; set; } = 3;
 
-    /// <summary>An agreement with this many reviews short of its work is ended (§9.2.2.4.3).</summary>
+    /// <summary>An agreement with this many reviews short of its work is ended.</summary>
     public int EndAfterReviewsUnder { get; set; } = 2;
 
     /// <summary>
@@ -102,7 +102,7 @@ public sealed class AgreementOptions
 
     public double NpcTakeFactor { get; set; } = 3;
 
-    /// <summary>A charter office is advertised only to companies within this distance (§9.2.2.4.2).</summary>
+    /// <summary>A charter office is advertised only to companies within this distance.</summary>
     public double ShowWithinNm { get; set; } = 750;
 
     /// <summary>

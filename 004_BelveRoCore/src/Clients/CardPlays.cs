@@ -15,7 +15,7 @@ using BelveRo.Core.Trips;
 
 namespace BelveRo.Core.Clients;
 
-/// <summary>What the rolodex makes possible (doc 27 §3 and §11, doc 29 §11). The business card is the gate; after that, each of the three plays asks this client, and what you are told is their own answer and their own reason. Nobody is picked for the player.</summary>
+/// <summary>What the rolodex makes possible. The business card is the gate; after that, each of the three plays asks this client, and what you are told is their own answer and their own reason. Nobody is picked for the player.</summary>
 public static class CardPlays
 {
     /// <summary>When this card was last played at all. Independent of the others, so a refusal, a vouch, and an introduction do not wait on each other.</summary>
@@ -101,7 +101,7 @@ public static class CardPlays
     public static bool SaysYes(ClientRelation r, CardPlay play, CardPlaysOptions o, Random random = null)
         => (random ?? Roll(r, play)).NextDouble() * 100 < YesPercent(r, play, o);
 
-    /// <summary>The events this client would go to, in date order, each with the words that say why (doc 29 §11.1): a team they follow first, otherwise one of their interests.
+    /// <summary>The events this client would go to, in date order, each with the words that say why: a team they follow first, otherwise one of their interests.
     ///
     /// Built once and read by both the offers the player is shown and the ones they ask for, so what is on offer is the same either way.</summary>
     public static IReadOnlyList<EventFit> Fits(Client c,
@@ -149,7 +149,7 @@ public static class CardPlays
         return ("aeiou".Contains(lower[0]) ? "is an " : "is a ") + lower;
     }
 
-    /// <summary>The line shown for an offer: event, how soon it is, and why. Who is travelling is the heading, not this. The why is their reasoning (doc 29 §11.5), so it is the line a player can read out, not a score.</summary>
+    /// <summary>The line shown for an offer: event, how soon it is, and why. Who is travelling is the heading, not this. The why is their reasoning, so it is the line a player can read out, not a score.</summary>
     public static string OfferRow(EventFit fit, DateTime nowUtc)
         => $"{fit.Event.Name} is {Countdown(fit.Event.StartUtc, nowUtc)}, and {fit.Why}";
 
@@ -173,14 +173,14 @@ public static class CardPlays
         int pax = Math.Clamp(c.Profile.PartyMin, 1, Math.Max(1, profile.GroupCap));
         DateTime arriveBy = Events.EventTrips.ArriveBy(e, ev);
         var quote = CharterPricing.Quote(c.PreferredClass, distanceNm, profile, arriveBy, economy, from.Country, pax);
-        // The crew the flight is priced with is the crew it will fly with
-        // (doc 27 §3.6): a trip too far for one cockpit on this class is offered for a second crew, or not at all.
+        // The crew the flight is priced with is the crew it will fly with:
+        // a trip too far for one cockpit on this class is offered for a second crew, or not at all.
         CharterQuote augmented = CharterPricing.WithCrewOn(quote, c.PreferredClass, [distanceNm], profile, charters.LongHaul.AugmentedCrew, economy);
         // A null result here is the case where no crew can fly the distance, so the whole offer is
         // dropped rather than priced without the crew it would need.
         if (augmented is null) return null;
         quote = augmented;
-        // An event with a tier that carries a premium adds it to the price (doc 27 §3.2).
+        // An event with a tier that carries a premium adds it to the price.
         Events.EventTier tier = Events.EventRules.Tier(e, eventOptions);
         // A premium is added only when the event has a tier and that tier's premium is positive.
         if (tier is not null && tier.PremiumPercent > 0)
@@ -221,7 +221,7 @@ public static class CardPlays
             AugmentedCrewAmount = quote.AugmentedCrewAmount,
             Price = quote.Total,
             PayoutPercent = 100,
-            // Who they are, and the event it is for (doc 29 §11.6a), dated by that event (doc 27 §2).
+            // Who they are, and the event it is for, dated by that event.
             ClientId = c.Id,
             ClientName = c.Name,
             ClientCompany = c.Company,
@@ -234,7 +234,7 @@ public static class CardPlays
             // Who is asking. Only the company whose postings board this goes on is told, and only they can take it.
             DirectToPlayer = true,
             OfferedToCompanyId = companyId,
-            // The runway at the destination (doc 27 §6.4).
+            // The runway at the destination.
             DestinationRunwayFt = to.LongestHardRunwayFt,
         };
         // A client who goes there is still to come back, when the event trip settings say so.
@@ -246,7 +246,7 @@ public static class CardPlays
         return trip;
     }
 
-    /// <summary>What they say back, in their words (doc 27 §3.1). It does not change anything: the yes is
+    /// <summary>What they say back, in their words. It does not change anything: the yes is
     /// SaysYes's already, and this only phrases it kindly, the way the customer cards at the desk are phrased already.</summary>
     public static string Answer(ClientRelation r, CardPlay play, bool yes, string clientName, string eventName = null)
     {
@@ -272,7 +272,7 @@ public static class CardPlays
         return $"{clientName}: \"{words}\"";
     }
 
-    /// <summary>The line for what coming to them does: one trip, on the charter board, only yours (doc 27 §3.4).</summary>
+    /// <summary>The line for what coming to them does: one trip, on the charter board, only yours.</summary>
     public static string OfferLine(string clientName, Trip trip)
         => $"{clientName} accepted your offer: {Itinerary.Route(trip, " → ")} for {trip.EventName}. It's on your Charter board, Direct bookings.";
 

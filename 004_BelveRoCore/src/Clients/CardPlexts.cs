@@ -8,10 +8,10 @@ using System.Text.Json.Serialization;
 
 namespace BelveRo.Core.Clients;
 
-/// <summary>The three things the business card at the desk is good for (doc 27 §3.1): a trip they would say yes to, someone new of theirs, and how well your bid is spoken of.</summary>
+/// <summary>The three things the business card at the desk is good for: a trip they would say yes to, someone new of theirs, and how well your bid is spoken of.</summary>
 public enum CardPlay { OfferTrip, Introduction, Vouch }
 
-/// <summary>The percentage a card play gives (doc 27 §3.2). MinLoyalty is read by CardPlays as the bar each play has to clear, no matter which one it is.</summary>
+/// <summary>The percentage a card play gives. MinLoyalty is read by CardPlays as the bar each play has to clear, no matter which one it is.</summary>
 public class CardPlayOptions
 {
     /// <summary>
@@ -27,19 +27,19 @@ public class CardPlayOptions
     public double WaitDays { get; set; } = 14;
 }
 
-/// <summary>The settings for asking a client to offer a trip (doc 27 §3.3), with a window in days of its own.</summary>
+/// <summary>The settings for asking a client to offer a trip, with a window in days of its own.</summary>
 public sealed class CardOfferOptions : CardPlayOptions
 {
     public double WindowDays { get; set; } = 14;
 }
 
-/// <summary>The settings for asking a client to put in a word for you (doc 27 §3.4), with the loyalty points it is worth.</summary>
+/// <summary>The settings for asking a client to put in a word for you, with the loyalty points it is worth.</summary>
 public sealed class CardVouchOptions : CardPlayOptions
 {
     public double LoyaltyPoints { get; set; } = 10;
 }
 
-/// <summary>How the three questions are asked (doc 27 §3): whether they can be, how agreeable clients are, and the settings of each play.</summary>
+/// <summary>How the three questions are asked: whether they can be, how agreeable clients are, and the settings of each play.</summary>
 public sealed class CardPlaysOptions
 {
     /// <summary>
@@ -52,10 +52,10 @@ public sealed class CardPlaysOptions
     /// </summary>
     public bool Enabled { get; set; } = true;
 
-    /// <summary>Swing either way for one client. Small, but not nothing: two clients at the same loyalty are not the same client (doc 27 §3.2).</summary>
+    /// <summary>Swing either way for one client. Small, but not nothing: two clients at the same loyalty are not the same client.</summary>
     public double TemperamentPoints { get; set; } = 15;
 
-    /// <summary>However soft or hard the client, the road is never certain nor closed: a hopeful ask always has some chance, and an unlikely one always a little (doc 27 §3.2).</summary>
+    /// <summary>However soft or hard the client, the road is never certain nor closed: a hopeful ask always has some chance, and an unlikely one always a little.</summary>
     public double MinYesPercent { get; set; } = 10;
     /// <summary>
     /// This is the upper end of the clamp on YesPercent and MinYesPercent is the lower end, so the

@@ -9,7 +9,7 @@ using BelveRo.Core.Domain;
 
 namespace BelveRo.Core.Clients;
 
-/// <summary>The drift rules (§11.38), used by <see cref="ClientLifeEvents"/> when drift is on.</summary>
+/// <summary>The drift rules, used by <see cref="ClientLifeEvents"/> when drift is on.</summary>
 public static class ClientDrift
 {
     /// <summary>

@@ -10,7 +10,7 @@ using BelveRo.Core.Domain;
 
 namespace BelveRo.Core.Clients;
 
-/// <summary>The household a client carries abroard (§11.16): a partner, children by life stage, an
+/// <summary>The household a client carries abroard: a partner, children by life stage, an
 /// assistant — kind-leaning per group, drawn to chance, kept on the body.</summary>
 public sealed class Household
 {
@@ -24,17 +24,17 @@ public sealed class Household
     public string? Assistant { get; set; }
 }
 
-/// <summary>One child: a name, and the life stage the destination rolls (§11.16.3).</summary>
+/// <summary>One child: a name, and the life stage the destination rolls.</summary>
 public sealed class HouseholdChild
 {
-    /// <summary>When the child came to be a child — installed by a client life event (§11.37.2); the
+    /// <summary>When the child came to be a child — installed by a client life event; the
     /// <see cref="ClientLives.MemberAt"/> truth floors it at their birthday, else 1 January of their
-    /// anniversary year (§11.42.2, §11.49.33.1).</summary>
+    /// anniversary year.</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public DateTime? MarriedUtc { get; set; }
 
     /// <summary>When <see cref="Stage"/> last changed — stamped by <see cref="ClientLives.AgeHousehold"/>
-    /// the day it re-draws; the child's own anniversary when they are made fresh (§11.49.33.1).</summary>
+    /// the day it re-draws; the child's own anniversary when they are made fresh.</summary>
     [JsonIgnore(Condition = JsonIgnoreCondition.WhenWritingNull)]
     public DateTime? StageFromUtc { get; set; }
 
@@ -45,7 +45,7 @@ public sealed class HouseholdChild
     public string Stage { get; set; } = "";
 
     /// <summary>The university the child attends for a "University" child; null for any other, and
-    /// for one whose draw found no host (§11.37.4).</summary>
+    /// for one whose draw found no host.</summary>
     public string? UniversityId { get; set; }
 
     /// <summary>The university's name; null where <see cref="UniversityId"/> is.</summary>
@@ -54,16 +54,16 @@ public sealed class HouseholdChild
     /// <summary>The university's destination ICAO; null where <see cref="UniversityId"/> is.</summary>
     public string? UniversityIcao { get; set; }
 
-    /// <summary>The sim day the child goes to the university (§11.49.16) — null for an un-placed
+    /// <summary>The sim day the child goes to the university — null for an un-placed
     /// child.</summary>
     public DateTime? StartedUtc { get; set; }
 }
 
 /// <summary>
-/// Client households (§11.16): each client's family rolls once — kind-leaning per group — onto their
+/// Client households: each client's family rolls once — kind-leaning per group — onto their
 /// brief's person: a partner when settled, children by the archetype's range, a retired couple's
 /// children grown and left behind. <see cref="Aboard"/> reads the day's body — a family flight carries
-/// them all, a business client's assistant goes along on a share of their trips (§11.16.3).
+/// them all, a business client's assistant goes along on a share of their trips.
 /// </summary>
 public static class ClientHousehold
 {
@@ -71,17 +71,17 @@ public static class ClientHousehold
     public const string Young = "Young";
 
     /// <summary>A child's stage: of school age; paired with <see cref="Young"/> as the stages that
-    /// travel with the family (§11.16.3).</summary>
+    /// travel with the family.</summary>
     public const string School = "School";
 
-    /// <summary>A child's stage: at university (§11.37, §11.37.4).</summary>
+    /// <summary>A child's stage: at university.</summary>
     public const string University = "University";
 
     /// <summary>A child's stage: grown and elsewhere.</summary>
     public const string Grown = "Grown";
 
     /// <summary>The child goes along — not grown, not at university. One truth across the draw, receipt,
-    /// and every screen (§11.43, §11.49.13.1).</summary>
+    /// and every screen.</summary>
     public static bool AtHome(HouseholdChild k) => k.Stage is Young or School;
 
     /// <summary>Draws a client's household, kind-leaning by their group — <paramref name="name"/>
@@ -121,7 +121,7 @@ public static class ClientHousehold
             // A retired couple's children are all Grown and use no stage roll. With no stages
             // configured, children are School.
             var stage = retires
-                ? Grown // a grown child, left behind (§11.16.3)
+                ? Grown // a grown child, left behind
                 : stages.Count == 0
                   ? School
                   : stages[LivesRoll.Weighted(r, stages.Select(s => s.Value).ToList())].Key;
@@ -138,15 +138,15 @@ public static class ClientHousehold
         return h;
     }
 
-    /// <summary>The FamilyParty size of the day (§11.2.1) — the client, their partner, and the children
+    /// <summary>The FamilyParty size of the day — the client, their partner, and the children
     /// at home. A child at university, or grown, is not aboard; their roster truth is the same
-    /// everywhere (§11.43).</summary>
+    /// everywhere.</summary>
     public static int FamilyParty(Household h) =>
         1 + (h.Partner is null ? 0 : 1) + h.Children.Count(AtHome);
 
-    /// <summary>Who goes along on a body's trip (§11.16.3): a passenger trip carries them all, a
+    /// <summary>Who goes along on a body's trip: a passenger trip carries them all, a
     /// business client's assistant on a share of their days — sourced from the client, so the resolved
-    /// receipt and a save in flight never drift apart. The day's one roll (§11.43).</summary>
+    /// receipt and a save in flight never drift apart. The day's one roll.</summary>
     public static IReadOnlyList<string> Aboard(Household h, TripType type, Random tripRoll, HouseholdOptions o)
     {
         // A trip type not listed below carries nobody and consumes no roll.

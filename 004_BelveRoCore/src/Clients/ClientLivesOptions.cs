@@ -3,9 +3,8 @@ using System.Text.Json.Serialization;
 namespace BelveRo.Core.Clients;
 
 /// <summary>
-/// Client lives knobs (§10.29.1) — the appsettings `ClientLives` section. Every switch defaults off,
-/// so a stock install is byte-identical (§6.49); life events carry §8.49, the day's roster §8.50, and
-/// durable homes and preferences §8.51.
+/// Client lives knobs — the appsettings `ClientLives` section. Every switch defaults off,
+/// so a stock install is byte-identical.
 /// </summary>
 public sealed class ClientLivesOptions
 {
@@ -13,70 +12,69 @@ public sealed class ClientLivesOptions
     public const string SectionName = "ClientLives";
 
     /// <summary>Master switch: clients live lives beyond the embark decision — intent, preferences,
-    /// interests, and the intelligence card (§6.52). Off spawns no intent and changes nothing.</summary>
+    /// interests, and the intelligence card. Off spawns no intent and changes nothing.</summary>
     public bool Enabled { get; set; }
 
     /// <summary>Whether client life events are used: a seat change, promotion, retirement, settling,
-    /// children, and the rest (§11.37).</summary>
+    /// children, and the rest.</summary>
     public bool LifeEventsOn => Enabled && LifeEvents.Enabled;
 
-    /// <summary>Whether a client's life drifts on the long dice (§11.38).</summary>
+    /// <summary>Whether a client's life drifts on the long dice.</summary>
     public bool DriftOn => LifeEventsOn && Drift.Enabled;
 
-    /// <summary>Whether a client's intent and planned days are used (§11.32).</summary>
+    /// <summary>Whether a client's intent and planned days are used.</summary>
     public bool IntentOn => Enabled && Intent.Enabled;
 
     /// <summary>Whether client projects are used — a trip for a reason, with days, days to spare,
-    /// teammates, and pressure rungs. Needs intent, life events, and the agenda. Off changes nothing
-    /// (§11.46).</summary>
+    /// teammates, and pressure rungs. Needs intent, life events, and the agenda. Off changes nothing.</summary>
     public bool ProjectsOn => AgendaOn && LifeEventsOn && Projects.Enabled;
 
     /// <summary>Client intent knobs.</summary>
     public IntentOptions Intent { get; set; } = new();
 
-    /// <summary>Whether the §11.34 day agenda is used — client-dated events layered onto intent. Needs
+    /// <summary>Whether the day agenda is used — client-dated events layered onto intent. Needs
     /// intent on and the agenda's own switch.</summary>
     public bool AgendaOn => IntentOn && Agenda.Enabled;
 
-    /// <summary>Client day-agenda knobs (§11.34).</summary>
+    /// <summary>Client day-agenda knobs.</summary>
     public AgendaOptions Agenda { get; set; } = new();
 
-    /// <summary>Client households — life-event household detail (§11.16). Off spawns no household.</summary>
+    /// <summary>Client households — life-event household detail. Off spawns no household.</summary>
     public HouseholdOptions Household { get; set; } = new();
 
-    /// <summary>Whether client households are used (§10.33.2).</summary>
+    /// <summary>Whether client households are used.</summary>
     public bool HouseholdOn => Enabled && Household.Enabled;
 
-    /// <summary>Client preference knobs (§10.34.1).</summary>
+    /// <summary>Client preference knobs.</summary>
     public PreferenceOptions Preferences { get; set; } = new();
 
-    /// <summary>Whether client preferences are used (§10.34.2). The lean is also switched by the traits
+    /// <summary>Whether client preferences are used. The lean is also switched by the traits
     /// and money switches — see <see cref="PreferenceOptions"/>.</summary>
     public bool PreferencesOn => Enabled && Preferences.Enabled;
 
-    /// <summary>Interest-strength knobs (§10.35.2).</summary>
+    /// <summary>Interest-strength knobs.</summary>
     public InterestStrengthOptions Interests { get; set; } = new();
 
-    /// <summary>Whether interest strength is used (§10.35.2).</summary>
+    /// <summary>Whether interest strength is used.</summary>
     public bool InterestsOn => Enabled && Interests.Enabled;
 
-    /// <summary>Intelligence-card knobs (§10.36.2).</summary>
+    /// <summary>Intelligence-card knobs.</summary>
     public IntelOptions Card { get; set; } = new();
 
-    /// <summary>Whether the intelligence card is used (§8.47).</summary>
+    /// <summary>Whether the intelligence card is used.</summary>
     public bool CardOn => IntentOn && Card.Enabled;
 
-    /// <summary>Client life-event knobs (§11.37).</summary>
+    /// <summary>Client life-event knobs.</summary>
     public LifeEventOptions LifeEvents { get; set; } = new();
 
-    /// <summary>Client drift knobs (§11.38).</summary>
+    /// <summary>Client drift knobs.</summary>
     public ClientDriftOptions Drift { get; set; } = new();
 
-    /// <summary>Client project knobs (§11.46).</summary>
+    /// <summary>Client project knobs.</summary>
     public ProjectOptions Projects { get; set; } = new();
 }
 
-/// <summary>Life-event knobs (§11.37) — <c>ClientLives:LifeEvents</c>: the per-year chances by group,
+/// <summary>Life-event knobs — <c>ClientLives:LifeEvents</c>: the per-year chances by group,
 /// the promotion and retirement shifts, the move-in chance, and the caps.</summary>
 public sealed class LifeEventOptions
 {
@@ -84,7 +82,7 @@ public sealed class LifeEventOptions
     public bool Enabled { get; set; }
 
     /// <summary>Per-year event chance by group — <c>0</c> business, <c>1</c> leisure — that the life
-    /// events decide, on a seeded roll per client per sim year (§11.37.1).</summary>
+    /// events decide, on a seeded roll per client per sim year.</summary>
     public Dictionary<string, double> PerYearPercent { get; set; } = new();
 
     /// <summary>Promotion: the stage-point shift toward <c>"luxury"</c> when a client is promoted
@@ -103,7 +101,7 @@ public sealed class LifeEventOptions
     public double MoveInRegionPercent { get; set; } = 70;
 
     /// <summary>The most second homes a renter's destinations can take over a timeline — rolls at the
-    /// cap are moved past (§11.37.1 health rule).</summary>
+    /// cap are moved past (a health rule).</summary>
     public int MaxSecondHomes { get; set; } = 2;
 
     /// <summary>The most children a household may have over a timeline — rolls at the cap are moved
@@ -111,14 +109,14 @@ public sealed class LifeEventOptions
     public int MaxChildren { get; set; } = 4;
 
     /// <summary>How many sim years a university child studies at the child's destination before the
-    /// child turns grown (§11.37.1 health rule) — the family timeline's years at university.</summary>
+    /// child turns grown (a health rule) — the family timeline's years at university.</summary>
     public int UniversityYears { get; set; } = 3;
 
     /// <summary>Life-event catch-up: the most the realised jurisdiction mix may make up per event
-    /// (§11.37.2) — the departure-feed favouring of §6.15.3, once a client's life has changed.</summary>
+    /// — the departure-feed favouring, once a client's life has changed.</summary>
     public int MaxCatchUpMonths { get; set; } = 24;
 
-    /// <summary>The look-back window, in sim years, for what a client remembers (§11.39.1).</summary>
+    /// <summary>The look-back window, in sim years, for what a client remembers.</summary>
     public double MemoryYears { get; set; } = 2;
 
     /// <summary>The importance at or above which a remembered problem counts as a <c>MustGo</c> — 3 is
@@ -126,89 +124,87 @@ public sealed class LifeEventOptions
     public int MustGoImportance { get; set; } = 3;
 
     /// <summary>How strong on-time or late-boarding doubles in a transfer window days before a worked
-    /// flight — and how many days ahead the match reaches (§11.33.1).</summary>
+    /// flight — and how many days ahead the match reaches.</summary>
     public double MissedTimingFactor { get; set; } = 2;
 
     /// <summary>The transfer window, in days: how many days ahead a flight's on-time or late-boarding
-    /// record reaches, doubled by <see cref="MissedTimingFactor"/> (§11.33.1).</summary>
+    /// record reaches, doubled by <see cref="MissedTimingFactor"/>.</summary>
     public double MissedTimingDays { get; set; } = 30;
 }
 
-/// <summary>Client intent knobs (§11.32) — <c>ClientLives:Intent</c>: the planning window.</summary>
+/// <summary>Client intent knobs — <c>ClientLives:Intent</c>: the planning window.</summary>
 public sealed class IntentOptions
 {
     /// <summary>The intent's own switch.</summary>
     public bool Enabled { get; set; }
 
     /// <summary>The slack in days the embark window tolerates between a client's best seat and their
-    /// planned day — the deadline is the intent's date plus this (§11.33).</summary>
+    /// planned day — the deadline is the intent's date plus this.</summary>
     public double PlanningDays { get; set; } = 30;
 }
 
-/// <summary>Client day-agenda knobs (§11.34) — <c>ClientLives:Agenda</c>. Every field defaults to the
-/// §11.34.1 values.</summary>
+/// <summary>Client day-agenda knobs — <c>ClientLives:Agenda</c>. Every field has a
+/// stock default.</summary>
 public sealed class AgendaOptions
 {
     /// <summary>The agenda's own switch.</summary>
     public bool Enabled { get; set; }
 
-    /// <summary>The days ahead around today that agenda events are scattered over (§11.34.1).</summary>
+    /// <summary>The days ahead around today that agenda events are scattered over.</summary>
     public double HorizonDays { get; set; } = 30;
 
     /// <summary>How long before an agenda event its local destination tops up (one flight for the next
-    /// two legs, reusing <c>DepartmentHubTopUp</c>'s mechanism) (§11.34.1).</summary>
+    /// two legs, reusing <c>DepartmentHubTopUp</c>'s mechanism).</summary>
     public double TopUpBeforeDays { get; set; } = 7;
 
-    /// <summary>The share ceiling a legacy client's trips may take while an event is close (§11.34.1).</summary>
+    /// <summary>The share ceiling a legacy client's trips may take while an event is close.</summary>
     public double MaxSharePercent { get; set; } = 60;
 
-    /// <summary>A legacy client's class-up roll is raised to this one while an agenda event is close
-    /// (§11.34.1).</summary>
+    /// <summary>A legacy client's class-up roll is raised to this one while an agenda event is close.</summary>
     public double FirstToLoyalFrom { get; set; } = 60;
 
-    /// <summary>Minimum hours between two of a client's agenda event days (§11.34.1).</summary>
+    /// <summary>Minimum hours between two of a client's agenda event days.</summary>
     public double MinHoursBetweenDates { get; set; } = 12;
 
     /// <summary>Days the agenda's "first time this sector: lands <c>FirstHours</c> before it" reads over
-    /// — hours, same season, also the <c>DirectTimeHealth</c> season (§11.34.1).</summary>
+    /// — hours, same season, also the <c>DirectTimeHealth</c> season.</summary>
     public double FirstHours { get; set; } = 24;
 
-    /// <summary>Days the agenda's "second straight day on each end" reads over (§11.34.1).</summary>
+    /// <summary>Days the agenda's "second straight day on each end" reads over.</summary>
     public double ChainDays { get; set; } = 3;
 
-    /// <summary>Board meetings a year in the agenda menu (§11.34.1).</summary>
+    /// <summary>Board meetings a year in the agenda menu.</summary>
     public int BoardMeetingsPerYear { get; set; } = 4;
 
     /// <summary>Check-up months in the agenda menu; empty (the default) means every year, three weeks
-    /// before the anniversary. <c>[4, 10]</c> is twice a year (§11.34.1).</summary>
+    /// before the anniversary. <c>[4, 10]</c> is twice a year.</summary>
     public int[] CheckUpMonths { get; set; } = [];
 
-    /// <summary>The move-in weeks of the §11.34.1 snowbird cluster, a fraction of a year before and
-    /// after spring and autumn — the same constant as the dwell pattern's <c>SeasonMoveWeeks</c>
-    /// (§11.31.2).</summary>
+    /// <summary>The move-in weeks of the snowbird cluster, a fraction of a year before and
+    /// after spring and autumn — the same constant as the dwell pattern's <c>SeasonMoveWeeks</c>.</summary>
     public double SeasonMoveDays { get; set; } = 3;
 
     /// <summary>Days the "she has an event on the ground" cluster reads off a local destination's
-    /// schedule (§11.34.1).</summary>
+    /// schedule.</summary>
     public double VisitFlexDays { get; set; } = 2;
 
     /// <summary>Days the "he is in the family way" cluster reads off a school break that coincides with
-    /// a resolved family move, around today (§11.34.1).</summary>
+    /// a resolved family move, around today.</summary>
     public double FamilyFlexDays { get; set; } = 1;
 
     /// <summary>Days the "she is off to check on a child in university" cluster reads off a child's
-    /// university arrival or the UK Easter/Christmas window (§11.34.1).</summary>
+    /// university arrival or the UK Easter/Christmas window.</summary>
     public double CheckUpFlexDays { get; set; } = 2;
 
-    /// <summary>Days an agenda trip is kept for a first match in the candidates' past (§11.34.1).</summary>
+    /// <summary>Days an agenda trip is kept for a first match in the candidates' past.</summary>
     public double KeepDays { get; set; } = 60;
 }
 
-/// <summary>Household knobs (§11.16, §10.33.1) — <c>ClientLives:Household</c>: a partner and children
+/// <summary>Household knobs — <c>ClientLives:Household</c>: a partner and children
 /// per life-event group, and the companions' weekend.</summary>
 public sealed class HouseholdOptions
 {
-    /// <summary>The master switch (§10.33.2) — off, nobody's household is carried (life-event
+    /// <summary>The master switch — off, nobody's household is carried (life-event
     /// destinations still scatter, and "family in tow" falls back to <c>ProfileInTow</c>).</summary>
     public bool Enabled { get; set; }
 
@@ -236,7 +232,7 @@ public sealed class HouseholdOptions
     public double AssistantTravelsPercent { get; set; } = 20;
 }
 
-/// <summary>A team archetype's chances of carrying a household abroard (§11.16.3).</summary>
+/// <summary>A team archetype's chances of carrying a household abroard.</summary>
 public sealed class HouseholdChances
 {
     /// <summary>Chance the client takes a partner on their trips.</summary>
@@ -250,23 +246,21 @@ public sealed class HouseholdChances
     public double AssistantPercent { get; set; }
 }
 
-/// <summary>Client preference knobs (§10.34) — <c>ClientLives:Preferences</c>: the planted menus, the
+/// <summary>Client preference knobs — <c>ClientLives:Preferences</c>: the planted menus, the
 /// chosen-or-not roll, and the preference lean.</summary>
 public sealed class PreferenceOptions
 {
-    /// <summary>The master switch (§10.34.2).</summary>
+    /// <summary>The master switch.</summary>
     public bool Enabled { get; set; }
 
-    /// <summary>At most this many preferences are kept per client — always-asks first, then often
-    /// (§10.34.1).</summary>
+    /// <summary>At most this many preferences are kept per client — always-asks first, then often.</summary>
     public int MaxKept { get; set; } = 4;
 
-    /// <summary>The "often" chance a kept preference is asked about per booking (§10.34.1) — "always"
+    /// <summary>The "often" chance a kept preference is asked about per booking — "always"
     /// is always asked.</summary>
     public double OftenPercent { get; set; } = 50;
 
-    /// <summary>The chance a booking names one from the week's radar that isn't among a client's own
-    /// (§10.34.1).</summary>
+    /// <summary>The chance a booking names one from the week's radar that isn't among a client's own.</summary>
     public double ExtraRequestPercent { get; set; } = 10;
 
     /// <summary>Team members' menus — already-chosen requests, <c>{ request: [always%, often%] }</c> —
@@ -275,77 +269,77 @@ public sealed class PreferenceOptions
     public Dictionary<string, Dictionary<string, double[]>> ByGroup { get; set; } = new();
 
     /// <summary>Team archetypes' own menus, keyed on <c>client-archetype.json</c>'s id — the primary
-    /// table, checked first (§10.34.1).</summary>
+    /// table, checked first.</summary>
     public Dictionary<string, Dictionary<string, double[]>> ByArchetype { get; set; } = new();
 
-    /// <summary>The preference lean's knobs (§10.34.2) — the request probabilities biased by traits,
+    /// <summary>The preference lean's knobs — the request probabilities biased by traits,
     /// sensitivity, and loyalty.</summary>
     public PreferenceLeanOptions Leans { get; set; } = new();
 }
 
-/// <summary>The preference lean's knobs (§10.34.2) — the request probabilities biased by traits,
+/// <summary>The preference lean's knobs — the request probabilities biased by traits,
 /// sensitivity, and loyalty. Off, or with a switch off, changes nothing.</summary>
 public sealed class PreferenceLeanOptions
 {
-    /// <summary>Per-trait factors on a request's draw chance — <c>{ traitKey: { request: factor } }</c>
-    /// (§10.34.2). Absent, nothing changes.</summary>
+    /// <summary>Per-trait factors on a request's draw chance — <c>{ traitKey: { request: factor } }</c>.
+    /// Absent, nothing changes.</summary>
     public Dictionary<string, Dictionary<string, double>> ByTrait { get; set; } = new();
 
-    /// <summary>The requests sensitivity prices (§10.34.2).</summary>
+    /// <summary>The requests sensitivity prices.</summary>
     public List<string> PaidRequests { get; set; } = [];
 
-    /// <summary>The clamp on sensitivity's lean factor, <c>[low, high]</c> (§10.34.2).</summary>
+    /// <summary>The clamp on sensitivity's lean factor, <c>[low, high]</c>.</summary>
     public double[] PriceLeanFactor { get; set; } = [];
 
-    /// <summary>The share-sum ceiling the lean's factor clamps against (§10.34.2).</summary>
+    /// <summary>The share-sum ceiling the lean's factor clamps against.</summary>
     public double MaxSharePercent { get; set; } = 95;
 
-    /// <summary>The kill switch (§10.34.2).</summary>
+    /// <summary>The kill switch.</summary>
     public bool Enabled { get; set; }
 }
 
-/// <summary>Interest-strength knobs (§10.35) — <c>ClientLives:Interests</c>: the weighted shares
+/// <summary>Interest-strength knobs — <c>ClientLives:Interests</c>: the weighted shares
 /// casual/fan/devoted per rule, the strength tiers for football/hockey/events, and the game and event
 /// widenings per tier.</summary>
 public sealed class InterestStrengthOptions
 {
-    /// <summary>The master switch (§10.35.2) — the kill switch makes every client casual.</summary>
+    /// <summary>The master switch — the kill switch makes every client casual.</summary>
     public bool Enabled { get; set; }
 
     /// <summary>Weighted shares casual/fan/devoted, one per strength tier (strict parse, length 3 —
-    /// non-negative, non-zero). The default-off kill switch (§10.35.2).</summary>
+    /// non-negative, non-zero). The default-off kill switch.</summary>
     public double[] StrengthShares { get; set; } = [];
 
-    /// <summary>The per-tier widenings, each strict-parsed to length 3 (§10.35.2): the interest radius
+    /// <summary>The per-tier widenings, each strict-parsed to length 3: the interest radius
     /// in nautical miles by tier (casual is the current 100).</summary>
     public double[] RadiusNm { get; set; } = [];
 
-    /// <summary>The per-tier widenings, each strict-parsed to length 3 (§10.35.2): the percent of extra
+    /// <summary>The per-tier widenings, each strict-parsed to length 3: the percent of extra
     /// games offered by tier in the weekly game schedule (casual is the current 0).</summary>
     public double[] GamePercent { get; set; } = [];
 
-    /// <summary>The per-tier widenings, each strict-parsed to length 3 (§10.35.2): the percent of extra
+    /// <summary>The per-tier widenings, each strict-parsed to length 3: the percent of extra
     /// events offered by tier in the weekly events schedule (casual is the current 0).</summary>
     public double[] EventPercent { get; set; } = [];
 
     /// <summary>Draw rolls up in device tiers — a jurisdiction's climb widens the clients' travel roll
-    /// by these tiers for that jurisdiction (§10.36.2).</summary>
+    /// by these tiers for that jurisdiction.</summary>
     public int[] TiersUp { get; set; } = [];
 }
 
-/// <summary>Intelligence-card knobs (§10.36) — <c>ClientLives:Card</c>: the horizon, the per-client
+/// <summary>Intelligence-card knobs — <c>ClientLives:Card</c>: the horizon, the per-client
 /// budget, and the prepare-before window.</summary>
 public sealed class IntelOptions
 {
     /// <summary>The card's own switch.</summary>
     public bool Enabled { get; set; }
 
-    /// <summary>Days ahead the card looks (§10.36.2).</summary>
+    /// <summary>Days ahead the card looks.</summary>
     public double HorizonDays { get; set; } = 30;
 
-    /// <summary>At most this many game-day signals per client per year (§10.36.2).</summary>
+    /// <summary>At most this many game-day signals per client per year.</summary>
     public int BudgetAfterTrips { get; set; } = 3;
 
-    /// <summary>The prepare-before window before a game day or a local event (§10.36.2).</summary>
+    /// <summary>The prepare-before window before a game day or a local event.</summary>
     public double PrepareWithinDays { get; set; } = 14;
 }

@@ -8,12 +8,12 @@ using BelveRo.Core.Domain;
 
 namespace BelveRo.Core.Clients;
 
-/// <summary>One planted preference (§10.34.1): the request, and whether the client always asks.</summary>
+/// <summary>One planted preference: the request, and whether the client always asks.</summary>
 public sealed record KeptPreference(string Request, bool Always);
 
 /// <summary>
-/// The preference lean's reading of a client (§10.34.2) — built once per booking from the client's
-/// traits and money truth; null below means no lean (§6.53.3).
+/// The preference lean's reading of a client — built once per booking from the client's
+/// traits and money truth; null below means no lean.
 /// </summary>
 public sealed record PreferenceLean(
     IReadOnlyCollection<string> Traits,
@@ -21,13 +21,13 @@ public sealed record PreferenceLean(
     double MeanSensitivity);
 
 /// <summary>
-/// Client preferences (§10.34, §10.34.1): the kept set, the per-booking "often" roll, and the lean
-/// (§10.34.2) — the request probabilities biased by the client's traits and their sensitivity.
+/// Client preferences: the kept set, the per-booking "often" roll, and the lean
+/// — the request probabilities biased by the client's traits and their sensitivity.
 /// Off, or for a client whose inputs are absent, nothing.
 /// </summary>
 public static class ClientPreferences
 {
-    /// <summary>The kept preferences — always-asks first, kept up to the cap (§10.34.1).</summary>
+    /// <summary>The kept preferences — always-asks first, kept up to the cap.</summary>
     public static IReadOnlyList<KeptPreference> Of(
         Client c,
         PreferenceOptions o,
@@ -62,7 +62,7 @@ public static class ClientPreferences
                 var f = LeanFactor(request, lean, o.Leans);
                 if (f != 1d)
                 {
-                    // The sum clamp is what keeps the table's own shares valid (§10.34.2).
+                    // The sum clamp is what keeps the table's own shares valid.
                     always = Math.Min(always * f, o.Leans.MaxSharePercent);
                     // Example with MaxSharePercent 95 and f = 2: always 30 becomes 60, and often
                     // 40 becomes min(80, 35) = 35, so the shares still sum to 95.
@@ -78,11 +78,11 @@ public static class ClientPreferences
                 kept.Add(new KeptPreference(request, false));
         }
 
-        // Maximum "sure things" must stay small (§10.34.1), and always-asks sort first.
+        // Maximum "sure things" must stay small, and always-asks sort first.
         return kept.OrderByDescending(k => k.Always).Take(Math.Max(0, o.MaxKept)).ToList();
     }
 
-    /// <summary>A request's lean factor (§10.34.2) — the per-trait factors multiplied, then sensitivity
+    /// <summary>A request's lean factor — the per-trait factors multiplied, then sensitivity
     /// on a paid-for request relative to the mean. Exactly 1 changes nothing.</summary>
     public static double LeanFactor(string request, PreferenceLean lean, PreferenceLeanOptions o)
     {
@@ -98,7 +98,7 @@ public static class ClientPreferences
             && o.PaidRequests.Contains(request))
         {
             // A client more sensitive than average leans off paid requests; one less sensitive leans
-            // on them (§10.34.2). The clamp applies only when a [low, high] pair is configured.
+            // on them. The clamp applies only when a [low, high] pair is configured.
             var raw = (1d - s) / (1d - lean.MeanSensitivity);
             // With a mean of 0.5: s = 0.8 gives a raw factor of 0.4, and s = 0.2 gives 1.6. A
             // [0.5, 1.5] clamp turns these into 0.5 and 1.5.
@@ -107,7 +107,7 @@ public static class ClientPreferences
         return f;
     }
 
-    /// <summary>The client's lean — traits and sensitivity (§10.34.2), or null when the lean is off.</summary>
+    /// <summary>The client's lean — traits and sensitivity, or null when the lean is off.</summary>
     public static PreferenceLean? LeanFor(
         Client c,
         PreferenceOptions o,
@@ -127,7 +127,7 @@ public static class ClientPreferences
         return new PreferenceLean(those, sensitivity, money?.MeanSensitivity ?? 0.5d);
     }
 
-    /// <summary>The booking request words this client asks about (§10.34.1) — kept preferences per their
+    /// <summary>The booking request words this client asks about — kept preferences per their
     /// rolls, plus sometimes a drawn demand the client doesn't keep.</summary>
     public static List<string> Requests(
         Client c,

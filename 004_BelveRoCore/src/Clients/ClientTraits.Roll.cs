@@ -13,8 +13,7 @@ namespace BelveRo.Core.Clients;
 /// The second person on the booking — and the thing the player did
 /// not know they were signing. Two or three traits, rolled once per
 /// client and deterministic in the client's identity: what they do
-/// with your business is what they <i>are</i>, not read off a page
-/// (023 §1.2).
+/// with your business is what they <i>are</i>, not read off a page.
 /// </summary>
 public static class ClientTraits
 {
@@ -73,7 +72,7 @@ public static class ClientTraits
 
     /// <summary>
     /// The flight weights this person carries: each factor at its
-    /// strongest trait — 023 §1.3. Null when the pool says nothing.
+    /// strongest trait. Null when the pool says nothing.
     /// </summary>
     public static ComfortWeights? Weights(
         IReadOnlyList<ClientTrait> traits)

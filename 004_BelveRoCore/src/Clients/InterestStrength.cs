@@ -8,18 +8,18 @@ using BelveRo.Core.Domain;
 namespace BelveRo.Core.Clients;
 
 /// <summary>
-/// Interest strength (§6.54.1): a seeded casual/fan/devoted draw per rule per client, widening the
+/// Interest strength: a seeded casual/fan/devoted draw per rule per client, widening the
 /// interest radius and the game and event schedules.
 /// </summary>
 public static class InterestStrength
 {
-    /// <summary>The casual tier — the current interest, games, and events menus (§10.35.1).</summary>
+    /// <summary>The casual tier — the current interest, games, and events menus.</summary>
     public const int Casual = 0;
 
-    /// <summary>The fan tier (§10.35.1).</summary>
+    /// <summary>The fan tier.</summary>
     public const int Fan = 1;
 
-    /// <summary>The devoted tier (§10.35.1).</summary>
+    /// <summary>The devoted tier.</summary>
     public const int Devoted = 2;
 
     /// <summary>The strength of one thing for a client: a sports executive is devoted to their own
@@ -34,7 +34,7 @@ public static class InterestStrength
     }
 
     /// <summary>A thing's strength by id alone — the watch match uses this for the focus and the other
-    /// thing independently (§10.35.1).</summary>
+    /// thing independently.</summary>
     public static int OfId(Guid id, string key, InterestStrengthOptions o)
     {
         // The key is part of the salt, so each interest rolls on its own stream and adding an

@@ -8,7 +8,7 @@ using BelveRo.Core.Domain;
 namespace BelveRo.Core.Clients;
 
 /// <summary>
-/// Client lives' seeded dice (§11.16.3): every pick is seeded from the client and a salt, so it is
+/// Client lives' seeded dice: every pick is seeded from the client and a salt, so it is
 /// reproducible and independent of the shared order-dice stream — no new state anywhere.
 /// </summary>
 internal static class LivesRoll

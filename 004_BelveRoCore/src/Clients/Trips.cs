@@ -1,9 +1,9 @@
 namespace BelveRo.Core.Clients;
 
 /// <summary>
-/// The trip sheet (039 §8.1) — the second door's terms, as the
+/// The trip sheet — the second door's terms, as the
 /// client's assistant reads them: aircraft, bases, crew, minders,
-/// cabin rate, car, the wish (028 §2.1). Nothing here is written
+/// cabin rate, car, the wish. Nothing here is written
 /// down yet when it exists — it becomes records when the charter
 /// commits, and until the day it is promises.
 /// </summary>
@@ -19,13 +19,13 @@ public sealed record TripSheet(
     bool Car,
     string? Wish = null,
     /// <summary>
-    /// A minder too many for the mount (039 §11.2): how many to
+    /// A minder too many for the mount: how many to
     /// add. A sheet, not a mount — charter again for exactness.
     /// </summary>
     int? PartyChange = null);
 
 /// <summary>
-/// What the confirmation mailbox holds (039 §8.2–§8.3): the trip
+/// What the confirmation mailbox holds: the trip
 /// sheet waiting to be opened — or seen through. State, client's
 /// words throughout: "waiting" unopened, "on the desk" opened —
 /// the Tower's words; "too far away" a cancellation that can

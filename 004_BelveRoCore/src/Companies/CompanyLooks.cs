@@ -16,12 +16,12 @@ namespace BelveRo.Core.Companies;
 ///
 /// Strokes are paths on a 24 by 24 grid, "d"s in SVG path syntax.
 ///
-/// The codes, the shapes and the fonts are contract (§9.2.2); the two
+/// The codes, the shapes and the fonts are contract; the two
 /// colours are tested against each other before a mark is written.
 /// </summary>
 public static partial class CompanyLooks
 {
-    /// <summary>How often a company may change its own look (§9.2.2).</summary>
+    /// <summary>How often a company may change its own look.</summary>
     public const int ChangesPerDay = 10;
 
     /// <summary>
@@ -34,7 +34,7 @@ public static partial class CompanyLooks
     public const int MaxHeavyImageSide = 2048;
     public const int ImageSide = 256;
 
-    /// <summary>Removing one starts this many days off again (§5.1.2).</summary>
+    /// <summary>Removing one starts this many days off again.</summary>
     public const int TakedownBlockDays = 30;
 
     /// <summary>
@@ -44,7 +44,7 @@ public static partial class CompanyLooks
     public const double MinContrast = 3.0;
 
     /// <summary>
-    /// Where the server sends a client for a company's picture (§5.1.2). The
+    /// Where the server sends a client for a company's picture. The
     /// version moves the link when the picture does.
     /// </summary>
     public static string ImagePath(string code, string hash) =>

@@ -60,21 +60,21 @@ public static class CrewLegRules
     public static string WeatherWords(Metar m)
         => m.Category.ToString().ToUpperInvariant() + (m.Convective ? ", thunderstorms" : "") + ": " + m.Raw;
 
-    /// <summary>The leg's airborne time (CrewCharter.md §3.4): the planned takeoff to landing,
+    /// <summary>The leg's airborne time: the planned takeoff to landing,
     /// times a hashed spread of <c>AirborneSpreadPercent</c>. At least a minute, always.</summary>
     public static TimeSpan Airborne(CrewLeg leg, AiCrewOptions o)
         => TimeSpan.FromMinutes(Math.Max(1,
             Math.Round((leg.PlannedLandingUtc - leg.PlannedTakeoffUtc).TotalMinutes
                 * CrewDraws.Spread(leg.Seed, 1, o.AirborneSpreadPercent))));
 
-    /// <summary>How long flying to the alternate takes (CrewCharter.md §3.6) — the alternate
+    /// <summary>How long flying to the alternate takes — the alternate
     /// distance at cruise, scaled by the block-time distance factor; 30 minutes when either
     /// is unknown.</summary>
     public static TimeSpan ToAlternate(CrewLeg leg, BlockTimeOptions bt)
         => TimeSpan.FromMinutes(Math.Round(
             leg.CruiseKtas > 0 && leg.AlternateNm > 0 ? leg.AlternateNm / leg.CruiseKtas * bt.DistanceFactor * 60 : 30));
 
-    /// <summary>The captain's top of descent (CrewCharter.md §3.8): a few minutes out, never
+    /// <summary>The captain's top of descent: a few minutes out, never
     /// before the takeoff.</summary>
     public static DateTime TopOfDescent(DateTime takeoffUtc, DateTime landingUtc, AiCrewOptions o)
     {
@@ -84,14 +84,14 @@ public static class CrewLegRules
         return tod > takeoffUtc ? tod : takeoffUtc;
     }
 
-    /// <summary>The crosswind on the runway in use (CrewCharter.md §3.7), either side. Zero
+    /// <summary>The crosswind on the runway in use, either side. Zero
     /// with no reported wind, calm, or no runway in use.</summary>
     public static double CrosswindKt(IReadOnlyList<RunwayEnd> ends, Metar? m, CheckrideOptions o)
         => m?.WindDirection is int d && m.WindKt is int k && k > 0
            && PatternRide.Active(ends, d, k, o) is { } e
             ? Math.Round(Math.Abs(k * Math.Sin((d - e.HeadingTrue) * Math.PI / 180)), 1) : 0;
 
-    /// <summary>Landing like a person (CrewCharter.md §3.7): the vertical speed at the wheels
+    /// <summary>Landing like a person: the vertical speed at the wheels
     /// — handling band, crosswind, the gusts above the wind — a hashed spread around it;
     /// a bounce by the handling band's chance. Negative fpm is a descent.</summary>
     public static (double Fpm, int Bounces) Touchdown(long seed, int handling, double crosswindKt,
@@ -115,7 +115,7 @@ public static class CrewLegRules
         return (-Math.Round(fpm), CrewDraws.Chance(seed, 3, bouncePct) ? 1 : 0);
     }
 
-    /// <summary>The airframe in the air (CrewCharter.md §3.7) — vertical and lateral ride RMS
+    /// <summary>The airframe in the air — vertical and lateral ride RMS
     /// (G): the airframe's base, raised for gusts and convection, a hashed spread around
     /// the product.</summary>
     public static (double Vertical, double Lateral) Ride(long seed, double baseVertical, double baseLateral,
@@ -132,7 +132,7 @@ public static class CrewLegRules
         return (Math.Round(Math.Max(0, v), 4), Math.Round(Math.Max(0, l), 4));
     }
 
-    /// <summary>A slip in the air (CrewCharter.md §3.7): by the handling band's chance, either
+    /// <summary>A slip in the air: by the handling band's chance, either
     /// steep-bank or overspeed seconds, one or the other.</summary>
     public static (double Steep, double Over) Slips(long seed, int handling, AiCrewOptions o)
     {
@@ -145,11 +145,11 @@ public static class CrewLegRules
     }
 
     /// <summary>Gusty enough to set the rides up — the same strong-gust line the weather
-    /// uses (CrewCharter.md §3.7).</summary>
+    /// uses.</summary>
     public static bool Gusty(Metar? m, WeatherOptions w)
         => m?.GustKt is int g && w.StrongGustKt > 0 && g >= w.StrongGustKt;
 
-    /// <summary>The crew's flight record for a leg (CrewCharter.md §5): the planned burn
+    /// <summary>The crew's flight record for a leg: the planned burn
     /// scaled to the block actually flown, fuel at each point in pounds.</summary>
     public static FlightLog FlightLogOf(CrewLeg leg, string typeName, double densityLbPerGal)
     {

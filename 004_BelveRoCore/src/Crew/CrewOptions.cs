@@ -11,7 +11,7 @@ using System.Collections.Generic;
 namespace BelveRo.Core.Crew;
 
 /// <summary>
-/// The crew settings, bound from the "Crew" configuration section (CrewCharter.md §2).
+/// The crew settings, bound from the "Crew" configuration section.
 /// </summary>
 public sealed class CrewOptions
 {
@@ -22,36 +22,34 @@ public sealed class CrewOptions
     /// </summary>
     public const string SectionName = "Crew";
 
-    /// <summary>Applicants generated per region the first time its board is seen
-    /// (CrewCharter.md §4.1).</summary>
+    /// <summary>Applicants generated per region the first time its board is seen.</summary>
     public int CandidatesPerRegion { get; set; }
 
-    /// <summary>Pay for multi-engine pilots, in % (CrewCharter.md §4.5).</summary>
+    /// <summary>Pay for multi-engine pilots, in %.</summary>
     public double MultiEnginePercent { get; set; }
 
-    /// <summary>A day rate is this share of the monthly pay (CrewCharter.md §3.9).</summary>
+    /// <summary>A day rate is this share of the monthly pay.</summary>
     public double DayRatePercentOfMonthly { get; set; }
 
-    /// <summary>When the day rate begins — minutes before the flight's takeoff (CrewCharter.md
-    /// §3.9, "report for duty").</summary>
+    /// <summary>When the day rate begins — minutes before the flight's takeoff ("report for duty").</summary>
     public double ReportMinutesBeforeDeparture { get; set; }
 
-    /// <summary>The quick-hire premium, in % (CrewCharter.md §4.4).</summary>
+    /// <summary>The quick-hire premium, in %.</summary>
     public double QuickHirePremiumPercent { get; set; }
 
-    /// <summary>The minimum flight hours per day of a quick hire (CrewCharter.md §3.3).</summary>
+    /// <summary>The minimum flight hours per day of a quick hire.</summary>
     public double QuickHireHoursPerDay { get; set; }
 
     /// <summary>The hours a quick hire is taken on for.</summary>
     public double QuickHireHours { get; set; }
 
-    /// <summary>The fewest hours a quick hire commits to (CrewCharter.md §3.3).</summary>
+    /// <summary>The fewest hours a quick hire commits to.</summary>
     public int QuickHireMinHours { get; set; }
 
-    /// <summary>Hours per type rating (CrewCharter.md §3.2).</summary>
+    /// <summary>Hours per type rating.</summary>
     public int HoursPerRating { get; set; }
 
-    /// <summary>A copilot's pay, in % of the captain's day rate (CrewCharter.md §3.3).</summary>
+    /// <summary>A copilot's pay, in % of the captain's day rate.</summary>
     public double CopilotEffectPercent { get; set; }
 
     /// <summary>Each priced attribute above the mediocre point raises the day rate by this
@@ -71,29 +69,29 @@ public sealed class CrewOptions
     /// <summary>Where a pilot's type-rating brackets break; edges must ascend.</summary>
     public int[] TypeRatings { get; set; } = [];
 
-    /// <summary>The AI crew's behaviour in the air (CrewCharter.md §3.5).</summary>
+    /// <summary>The AI crew's behaviour in the air.</summary>
     public AiCrewOptions Ai { get; set; } = new();
 
-    /// <summary>The crew search (CrewCharter.md §3.6).</summary>
+    /// <summary>The crew search.</summary>
     public CrewSearchOptions Search { get; set; } = new();
 
-    /// <summary>Simulator training (CrewCharter.md §3.6).</summary>
+    /// <summary>Simulator training.</summary>
     public CrewTrainingOptions Training { get; set; } = new();
 
-    /// <summary>Relocation of a new hire (CrewCharter.md §3.6). Off by default.</summary>
+    /// <summary>Relocation of a new hire. Off by default.</summary>
     public CrewRelocationOptions Relocation { get; set; } = new();
 
-    /// <summary>Captains' moves (CrewCharter.md §3.7).</summary>
+    /// <summary>Captains' moves.</summary>
     public CrewMovesOptions CrewMoves { get; set; } = new();
 
-    /// <summary>Crews lifted to an aircraft away from their base (CrewCharter.md §3.8).</summary>
+    /// <summary>Crews lifted to an aircraft away from their base.</summary>
     public CrewLiftOptions Lifts { get; set; } = new();
 
-    /// <summary>Riders — pilots deadheading on another aircraft's leg (CrewCharter.md §3.9).</summary>
+    /// <summary>Riders — pilots deadheading on another aircraft's leg.</summary>
     public CrewRidersOptions Riders { get; set; } = new();
 }
 
-/// <summary>Riders (CrewCharter.md §3.9): pilots carried as passengers on the company's own
+/// <summary>Riders: pilots carried as passengers on the company's own
 /// flights.</summary>
 public sealed class CrewRidersOptions
 {
@@ -104,7 +102,7 @@ public sealed class CrewRidersOptions
     public int BagsEach { get; set; } = 1;
 }
 
-/// <summary>Captains' moves (CrewCharter.md §3.7): whether a captain is posted away, under
+/// <summary>Captains' moves: whether a captain is posted away, under
 /// what rules.</summary>
 public sealed class CrewMovesOptions
 {
@@ -136,7 +134,7 @@ public sealed class CrewMovesOptions
     public int MaxOpenPerRegion { get; set; } = 2;
 }
 
-/// <summary>Lifts (CrewCharter.md §3.8): crews brought to an aircraft away from their base
+/// <summary>Lifts: crews brought to an aircraft away from their base
 /// on a ferry leg.</summary>
 public sealed class CrewLiftOptions
 {
@@ -146,17 +144,17 @@ public sealed class CrewLiftOptions
     /// <summary>How far to look for the aircraft, in nautical miles of straight line.</summary>
     public double SearchNm { get; set; } = 300;
 
-    /// <summary>The most the aircraft waits for a crew, in hours (CrewCharter.md §7.2).</summary>
+    /// <summary>The most the aircraft waits for a crew, in hours.</summary>
     public double MaxWaitHours { get; set; } = 12;
 
-    /// <summary>How long a crew is held once it is down, in hours (CrewCharter.md §7.2).</summary>
+    /// <summary>How long a crew is held once it is down, in hours.</summary>
     public double ReadyHours { get; set; } = 1.5;
 
-    /// <summary>At most this many options per aircraft (CrewCharter.md §7.2).</summary>
+    /// <summary>At most this many options per aircraft.</summary>
     public int MaxOptions { get; set; } = 3;
 }
 
-/// <summary>Relocation of a new hire (CrewCharter.md §3.6).</summary>
+/// <summary>Relocation of a new hire.</summary>
 public sealed class CrewRelocationOptions
 {
     /// <summary>Off by default.</summary>

@@ -13,7 +13,7 @@ using System.Text.Json;
 namespace BelveRo.Core.Events;
 
 /// <summary>
-/// Converts the fetched JSON into events (SR §5.3). Parsing is a pure
+/// Converts the fetched JSON into events. Parsing is a pure
 /// function of the source document.
 /// </summary>
 public static class EventParsers
@@ -137,8 +137,8 @@ public static class EventParsers
 
     /// <summary>
     /// Jolpica F1 schedule. The vessel spans the Grand Prix weekend: it
-    /// opens at the first practice session and ends on race day (SR §3.2,
-    /// §5.3). City, country and coordinates come from the circuit's
+    /// opens at the first practice session and ends on race day.
+    /// City, country and coordinates come from the circuit's
     /// location.
     /// </summary>
     public static List<RealEvent> JolpicaF1(string json)
@@ -203,7 +203,7 @@ public static class EventParsers
     }
 
     /// <summary>
-    /// NASCAR session list → one vessel per race weekend (SR §5.3). The
+    /// NASCAR session list → one vessel per race weekend. The
     /// vessel opens at the weekend's earliest session and ends on the
     /// race (run_type 3).
     /// </summary>
@@ -297,7 +297,7 @@ public static class EventParsers
     /// <summary>
     /// Ticketmaster Discovery. Raw segment names are mapped to event
     /// categories here once. `_embedded` is omitted entirely on empty
-    /// result sets (SR §5.3).
+    /// result sets.
     /// </summary>
     public static List<RealEvent> Ticketmaster(string json)
     {
@@ -346,7 +346,7 @@ public static class EventParsers
                 : default;
 
             // Vs events carry their participants in attractions —
-            // home/away are never guessed from the title (SR §5.3).
+            // home/away are never guessed from the title.
             var attractions = venues.ValueKind == JsonValueKind.Object &&
                               venues.TryGetProperty("attractions", out var a)
                 ? a.EnumerateArray().Select(x => Str(x, "name")).OfType<string>().ToList()
@@ -376,7 +376,7 @@ public static class EventParsers
                 },
                 League = segment == "Sports" ? subGenre ?? genre ?? "" : segment ?? "",
                 Name = Str(e, "name")!,
-                // dateTime is absent on TBA and TBD (SR §5.3) — the event
+                // dateTime is absent on TBA and TBD — the event
                 // falls back to midnight UTC of its local date.
                 StartUtc = Str(start, "dateTime") is { } t ? Utc(t) : localDate.ToDateTime(TimeOnly.MinValue, DateTimeKind.Utc),
                 LocalDate = localDate,
@@ -414,8 +414,8 @@ public static class EventParsers
     }
 
     /// <summary>
-    /// football-data.org matches (SR §5.3). Kickoff is the UTC instant the
-    /// service publishes (SR §3.2); matches without both teams are skipped.
+    /// football-data.org matches. Kickoff is the UTC instant the
+    /// service publishes; matches without both teams are skipped.
     /// </summary>
     public static List<RealEvent> FootballData(string json)
     {
@@ -466,7 +466,7 @@ public static class EventParsers
     }
 
     /// <summary>
-    /// Wikidata SPARQL bindings (SR §5.3). Labels arrive already resolved
+    /// Wikidata SPARQL bindings. Labels arrive already resolved
     /// by the label service.
     /// </summary>
     public static List<RealEvent> Wikidata(
@@ -517,7 +517,7 @@ public static class EventParsers
             }
 
             // SPARQL delivers a term with no English label as the
-            // identifier itself (SR §5.3), which is not a title.
+            // identifier itself, which is not a title.
             if (Value(row, "eLabel") is not { } title || title == id)
             {
                 continue;
@@ -709,7 +709,7 @@ public static class EventParsers
         return (events, string.IsNullOrEmpty(cursor) ? null : cursor);
     }
 
-    /// <summary>football.json schedules (SR §5.3). Kickoffs are local (the
+    /// <summary>football.json schedules. Kickoffs are local (the
     /// file carries no offset), so the league's zone converts them via
     /// TimeZoneInfo.ConvertTimeToUtc; a missing time means 15:00.</summary>
     public static List<RealEvent> OpenFootball(string json, string league, TimeZoneInfo zone)

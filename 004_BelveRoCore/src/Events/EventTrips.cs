@@ -261,7 +261,7 @@ namespace BelveRo.Core.Events
         public double WindowDays { get; set; }
 
         /// <summary>
-        /// Scales every interest pull — "how often clients ask for events" (WSS SP-03).
+        /// Scales every interest pull — "how often clients ask for events".
         /// 1 is as specified; 0 or less counts as 1.
         /// </summary>
         public double PullScale { get; set; }

@@ -9,7 +9,7 @@ using BelveRo.Core.Domain;
 
 namespace BelveRo.Core.Fleet;
 
-/// <summary>Rent-out arithmetic (CAP-AUTH-193): pricing from the game's own rate, the NPC
+/// <summary>Rent-out arithmetic: pricing from the game's own rate, the NPC
 /// renter deciding, and paying for damage on the airframe's value.</summary>
 public static class RentOutRules
 {
@@ -52,8 +52,8 @@ public static class RentOutRules
         ? (h[0] + h[1]) / 2.0
         : 0;
 
-    /// <summary>Chance PER DAY that some pool renter takes THIS airframe
-    /// (CAP-AUTH-193.INV.10): the class's daily demand in rentals (demand hours over the
+    /// <summary>Chance PER DAY that some pool renter takes THIS airframe:
+    /// the class's daily demand in rentals (demand hours over the
     /// mean rental) × the game's rate over the owner's rate, raised to elasticity. Capped.
     /// Zero when the option's off, there is no pool demand at all, or either rate is not
     /// positive.</summary>
@@ -97,7 +97,7 @@ public static class RentOutRules
     public static DateTime NpcDay(DateTime utc, double longitude, FleetOptions o)
         => (LocalSolar(utc, longitude) - TimeSpan.FromHours(o.RentOutNpcFromLocalHour)).Date;
 
-    /// <summary>The day's draw as FLYING (U-HT-143 [C]): a fraction over [Min, Max] hours,
+    /// <summary>The day's draw as FLYING: a fraction over [Min, Max] hours,
     /// rounded to a tenth of an hour, with the cycle estimate the same draw implies.</summary>
     public static (double Hours, int Cycles) NpcFlying(double draw, FleetOptions o)
     {
@@ -119,11 +119,11 @@ public static class RentOutRules
             hours / Math.Max(0.1, o.RentOutNpcHoursPerCycle), MidpointRounding.AwayFromZero));
 
     /// <summary>The airframe wear a day's draw adds — per flight hour and per cycle,
-    /// rounded to the thousandth (U-HT-143 [G]).</summary>
+    /// rounded to the thousandth.</summary>
     public static double NpcWear(double hours, int cycles, FleetOptions o)
         => Math.Round(hours * o.WearPerFlightHour + cycles * o.WearPerCycle, 3);
 
-    /// <summary>The points charged for handback state (CAP-AUTH-193.INV.1). Whether the
+    /// <summary>The points charged for handback state. Whether the
     /// renter pays for ordinary use wear is the operator's choice; heavy landing and
     /// overspeed are always charged, plus the crash loss when crashed. Clamped at zero,
     /// rounded to the thousandth.</summary>

@@ -6,7 +6,7 @@
  */
 namespace BelveRo.Core.Fleet;
 
-/// <summary>The resale guard (CAP-AUTH-140): for the first N days after a purchase, an
+/// <summary>The resale guard: for the first N days after a purchase, an
 /// airframe's sale value is capped by what was paid for it. Config-only.</summary>
 public static class ResaleGuard
 {

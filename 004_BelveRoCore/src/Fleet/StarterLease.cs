@@ -7,10 +7,10 @@ using BelveRo.Core.Domain;
 
 namespace BelveRo.Core.Fleet;
 
-/// <summary>The starter-lease offer's options (U-HT-53, CAP-AUTH-115).</summary>
+/// <summary>The starter-lease offer's options.</summary>
 public sealed class StarterLeaseOptions
 {
-    public string MaxClass { get; set; } = "Light";   // top of CAP-FM-115's ladder
+    public string MaxClass { get; set; } = "Light";   // top of the class ladder
     public int MaxMinCrew { get; set; } = 1;          // single-pilot only
     public double StretchFromHoursPerWeek { get; set; } = 15; // single-pilot window
     public int TermYears { get; set; } = 7;           // the canon-standard lease term

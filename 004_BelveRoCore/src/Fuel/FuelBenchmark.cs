@@ -8,7 +8,7 @@ using BelveRo.Core.Economy;
 
 namespace BelveRo.Core.Fuel;
 
-/// <summary>Which rung of the benchmark ladder produced the spot price (design §4.2).</summary>
+/// <summary>Which rung of the benchmark ladder produced the spot price.</summary>
 public enum BenchmarkSource { Fixed, Eia, FallbackSpot }
 
 /// <summary>

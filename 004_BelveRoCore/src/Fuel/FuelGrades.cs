@@ -16,7 +16,7 @@ namespace BelveRo.Core.Fuel;
 public static class FuelGrades
 {
     /// <summary>
-    /// 100LL for piston singles/multis off the jet list, Jet A for everything else (design §3).
+    /// 100LL for piston singles/multis off the jet list, Jet A for everything else.
     /// Turboprops burn Jet A.
     /// </summary>
     public static FuelGrade For(AircraftType? type, FuelOptions o) =>

@@ -8,7 +8,7 @@
 namespace BelveRo.Core.Fuel;
 
 /// <summary>
-/// Pure gallon arithmetic for tank refueling (design §4.4). Per-tank quantities are carried end to
+/// Pure gallon arithmetic for tank refueling. Per-tank quantities are carried end to
 /// end, but only the total matters for pricing and availability, so the distribution below is
 /// economically invisible.
 /// </summary>

@@ -88,7 +88,7 @@ public sealed class SpotHistory
 public static class FuelPriceModel
 {
     /// <summary>One FBO's Jet A on <paramref name="date"/>, with its 100LL derived from that Jet A
-    /// level (design §4.1).</summary>
+    /// level.</summary>
     public static FboPrice Price(
         Fbo fbo, AirportPricing airport, SpotHistory history, DateOnly date, FuelOptions options)
     {
@@ -108,8 +108,8 @@ public static class FuelPriceModel
     /// <summary>
     /// The jittered sticky level as posted on <paramref name="date"/>, and the revision date it was
     /// set. At each reprice slot a rise passes through in full and a fall only by
-    /// <see cref="FuelOptions.DecreasePassThrough"/>; changes become visible only at the next slot
-    /// (design §4.1). Before the first slot the level is the un-jittered target at the current basis.
+    /// <see cref="FuelOptions.DecreasePassThrough"/>; changes become visible only at the next slot.
+    /// Before the first slot the level is the un-jittered target at the current basis.
     /// </summary>
     public static (decimal JetA, DateOnly LastReprice) PostedJetA(
         Fbo fbo, AirportPricing airport, SpotHistory history, DateOnly date, FuelOptions options)
@@ -155,7 +155,7 @@ public static class FuelPriceModel
     }
 
     /// <summary>cost basis + tier markup + single-FBO premium + resort premium + continent adder +
-    /// the FBO's own tier offset (design §4.3).</summary>
+    /// the FBO's own tier offset.</summary>
     public static decimal Target(
         AirportPricing airport, decimal costBasis, decimal fboOffset, DateOnly date, FuelOptions options)
         => costBasis
@@ -166,7 +166,7 @@ public static class FuelPriceModel
            + fboOffset;
 
     /// <summary>Per-FBO tier offset, seed-stable — an FBO is the same shade of cheap or dear on every
-    /// revision; only the sticky level and the noise move (design §4.1).</summary>
+    /// revision; only the sticky level and the noise move.</summary>
     public static decimal FboOffset(Fbo fbo, FuelOptions options)
         => SeededIn(fbo.Id + ":offset", options.FboTierOffsetRange, fbo.Tier);
 

@@ -34,7 +34,7 @@ public sealed class HappeningOptions
     /// <summary>At most this many happenings per trip (departure included).</summary>
     public int MaxPerTrip { get; set; } = 1;
 
-    /// <summary>Default answer window: the live mode's wait (Happenings.md §3).</summary>
+    /// <summary>Default answer window: the live mode's wait.</summary>
     public int AnswerMinutes { get; set; } = 10;
 
     /// <summary>The in-flight answer window.</summary>
@@ -54,7 +54,7 @@ public sealed class HappeningOptions
 }
 
 /// <summary>
-/// The bad-weather choice (Happenings.md §4.3): wait it out or take an
+/// The bad-weather choice: wait it out or take an
 /// alternate.
 /// </summary>
 public sealed class WeatherChoiceOptions
@@ -121,7 +121,7 @@ public sealed class ExtraStopOptions
     public double MaxDetourPercent { get; set; } = 30d;
     public double MinLegNm { get; set; } = 30d;
 
-    /// <summary>Ground dwell at the inserted stop (Happenings.md §2 note).</summary>
+    /// <summary>Ground dwell at the inserted stop.</summary>
     public int GroundMinutes { get; set; } = 45;
 
     public double Weight { get; set; }

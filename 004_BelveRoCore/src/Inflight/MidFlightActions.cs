@@ -14,25 +14,25 @@ using BelveRo.Core.Clients;
 namespace BelveRo.Core.Inflight;
 
 /// <summary>
-/// The client and call actions of an air leg's card (Inflight.md §3).
+/// The client and call actions of an air leg's card.
 /// </summary>
 public static class MidFlightActions
 {
-    /// <summary>The seatbelt-sign toggle (Inflight.md §3.1).</summary>
+    /// <summary>The seatbelt-sign toggle.</summary>
     public const string SignOn = "sign-on";
     /// <summary>The seatbelt-sign toggle (one handler flips between them).</summary>
     public const string SignOff = "sign-off";
-    /// <summary>The drinks service (Inflight.md §5.1).</summary>
+    /// <summary>The drinks service.</summary>
     public const string Drinks = "serve-drinks";
-    /// <summary>The meal service (Inflight.md §5.1).</summary>
+    /// <summary>The meal service.</summary>
     public const string Meal = "serve-meal";
-    /// <summary>The turbulence announcement (Inflight.md §3.2).</summary>
+    /// <summary>The turbulence announcement.</summary>
     public const string Turbulence = "announce";
-    /// <summary>The descent call (Inflight.md §4.3).</summary>
+    /// <summary>The descent call.</summary>
     public const string Descent = "call-descent";
-    /// <summary>The client-message card (Inflight.md §3.3).</summary>
+    /// <summary>The client-message card.</summary>
     public const string ClientMessageId = "client-message";
-    /// <summary>The late-call card (Inflight.md §3.4).</summary>
+    /// <summary>The late-call card.</summary>
     public const string LateCall = "late-call";
 
     /// <summary>
@@ -101,7 +101,7 @@ public static class MidFlightActions
         return null;
     }
 
-    /// <summary>Every action row of an air leg's cabin section (Inflight.md §2.2).</summary>
+    /// <summary>Every action row of an air leg's cabin section.</summary>
     public static IReadOnlyList<ActionStatus> Cabin(
         CabinFacts f,
         InflightOptions o,
@@ -119,7 +119,7 @@ public static class MidFlightActions
         ];
     }
 
-    /// <summary>The seatbelt-sign toggle (Inflight.md §3.1).</summary>
+    /// <summary>The seatbelt-sign toggle.</summary>
     public static ActionStatus Sign(CabinFacts f)
     {
         // The id names what pressing the toggle would do: with the sign off it is SignOn, with the
@@ -160,7 +160,7 @@ public static class MidFlightActions
             "Off: the passengers can move about and be served.", CanPress: true);
     }
 
-    /// <summary>One service's row (Inflight.md §2.2): idle, under way, done.</summary>
+    /// <summary>One service's row: idle, under way, done.</summary>
     public static ActionStatus Service(CabinFacts f, InflightServing kind, InflightOptions o)
     {
         (string id, string title, bool over, DateTime? ended) =
@@ -209,7 +209,7 @@ public static class MidFlightActions
             CanPress: true);
     }
 
-    /// <summary>The turbulence announcement (Inflight.md §3.2).</summary>
+    /// <summary>The turbulence announcement.</summary>
     public static ActionStatus Call(CabinFacts f, double callCoversMinutes, DateTime nowUtc)
     {
         // A coverage of zero or less, or no calls allowed per flight, switches the row off before
@@ -255,7 +255,7 @@ public static class MidFlightActions
             left + ": keep them for turbulence you expect.", CanPress: true);
     }
 
-    /// <summary>The descent call (Inflight.md §4.3): counted at the landing.</summary>
+    /// <summary>The descent call: counted at the landing.</summary>
     public static ActionStatus DescentCall(CabinFacts f, InflightOptions o)
     {
         // A call already made is shown as Concluded before any other check, even once the aircraft
@@ -319,7 +319,7 @@ public static class MidFlightActions
     public static string OnTripPage(string note) => "Trip page: " + note;
 
     /// <summary>
-    /// "Tell them we're late" during a leg (Inflight.md §3.4): offered here
+    /// "Tell them we're late" during a leg: offered here
     /// once the aircraft is airborne. Null when there is no late card.
     /// </summary>
     public static ActionStatus? LateCallStatus(LateCard? card, bool airborne, DateTime nowUtc)

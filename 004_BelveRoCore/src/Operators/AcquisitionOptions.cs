@@ -10,7 +10,7 @@
 namespace BelveRo.Core.Operators;
 
 /// <summary>
-/// How buying an owned operator works (renewal-report.md 06): the gates that
+/// How buying an owned operator works: the gates that
 /// let one be offered at all, how it is valued, the negotiation — one
 /// counter, its replies, a band, a closing — what comes across with the
 /// company, and the estate of the fatal crash that can hand a rival's
@@ -29,7 +29,7 @@ public sealed class AcquisitionOptions
     /// years have no business up for sale.</summary>
     public bool Enabled { get; set; }
 
-    /// <summary>§2 gate 1 — the company must be this many days old (2 months).</summary>
+    /// <summary>Gate 1 — the company must be this many days old (2 months).</summary>
     public int MinCompanyDays { get; set; } = 60;
 
     /// <summary>Gate 2 — at least this many deliveries signed for.</summary>
@@ -170,7 +170,7 @@ public sealed class AcquisitionClientOptions
     public double LookingPercent { get; set; } = 20;
 }
 
-/// <summary>The estate of the fatal crash (renewal-report.md 06 §1, 08 §11): a
+/// <summary>The estate of the fatal crash: a
 /// turnover made once per crash however many lines bid.</summary>
 public sealed class EstateOptions
 {

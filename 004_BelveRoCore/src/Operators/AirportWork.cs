@@ -9,7 +9,7 @@ using System.Text.Json;
 namespace BelveRo.Core.Operators;
 
 /// <summary>
-/// The recent-history read behind TRAN-013 — what the operator has actually been doing at each
+/// The recent-history read — what the operator has actually been doing at each
 /// airport, as a small number of per-day buckets. Stored as JSON in the operator's reputation blob:
 /// no migration, no impact on anyone whose route never closed. Carries no claims of its own: the
 /// cost it prices in only exists when a route is gone, so that route's own claim pays it.
@@ -69,12 +69,12 @@ public sealed class AirportWork
         }
     }
 
-    /// <summary>Unserved base-days per Day, per Airport — TRAN-013. Zero where nothing unserved was seen.</summary>
+    /// <summary>Unserved base-days per Day, per Airport. Zero where nothing unserved was seen.</summary>
     public IReadOnlyDictionary<string, double> UnservedPerDay() =>
         Airports.ToDictionary(kv => kv.Key, kv => Days > 0 ? (double)kv.Value[0] / Days : 0.0,
             StringComparer.OrdinalIgnoreCase);
 
-    /// <summary>Jobs offered per Day at one Airport — TRAN-013's Demand weighting. Zero where unseen.</summary>
+    /// <summary>Jobs offered per Day at one Airport — the Demand weighting. Zero where unseen.</summary>
     public double PerDay(string icao)
     {
         if (Days <= 0 || !Airports.TryGetValue(icao, out var bucket))

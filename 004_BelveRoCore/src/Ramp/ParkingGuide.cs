@@ -9,8 +9,8 @@ using BelveRo.Core.Airports;
 namespace BelveRo.Core.Ramp;
 
 /// <summary>
-/// Where the ground crew places the world's cone set. Kept apart from the assignment
-/// (§15.2): which stand and at what angle is the world's business and answered by
+/// Where the ground crew places the world's cone set. Kept apart from the assignment:
+/// which stand and at what angle is the world's business and answered by
 /// <see cref="StandGeometry.Choose"/>; where to draw it is the client's, and lives here
 /// so the rule can be proved against a walk-in without a client running.
 ///
@@ -19,7 +19,7 @@ namespace BelveRo.Core.Ramp;
 /// </summary>
 public static class ParkingGuide
 {
-    /// <summary>The library's cone (GDD-021 §5); co-ordinate markers are for the editor, not the game.</summary>
+    /// <summary>The library's cone; co-ordinate markers are for the editor, not the game.</summary>
     public const string ConeTitle = "Cone_Medium";
 
     /// <summary>The library's marshaller; no arm lifts in this build, so the man stands and clears.</summary>
@@ -96,7 +96,7 @@ public static class ParkingGuide
     /// <summary>A position and the heading the piece is set to face.</summary>
     public sealed record Spot(double Latitude, double Longitude, double HeadingTrue);
 
-    /// <summary>The set, positioned (GDD-021 §4).</summary>
+    /// <summary>The set, positioned.</summary>
     public sealed record Guide(
         Spot NoseCone,
         Spot? LeftCone,

@@ -24,7 +24,7 @@ public static class RankingRules
     private static readonly CultureInfo Text = CultureInfo.InvariantCulture;
 
     /// <summary>
-    /// Landing rate runs the other way: a negative index, the harder the worse (PRD-018 §4.8).
+    /// Landing rate runs the other way: a negative index, the harder the worse.
     /// </summary>
     public static bool LowerIsBetter(RankingMeasure measure) => measure == RankingMeasure.SmoothLandings;
 
@@ -82,7 +82,7 @@ public static class RankingRules
     private static bool Same(double a, double b) => Math.Abs(a - b) < 1e-9;
 
     /// <summary>
-    /// The landing index (GDD-007 §6.1): the landings averaged, a bounce adding its value in
+    /// The landing index: the landings averaged, a bounce adding its value in
     /// descent rate. Both land in one number.
     /// </summary>
     public static double LandingScore(IReadOnlyCollection<(double VS, int Bounces)> landings, double bounceFpm)
@@ -134,7 +134,7 @@ public static class RankingRules
     };
 
     /// <summary>
-    /// The fleet band (PRD-018 §4.7). The bands are the named thresholds' own values, and a
+    /// The fleet band. The bands are the named thresholds' own values, and a
     /// threshold of zero or less is dropped. A fleet under the first threshold lands in the band
     /// up to it. The last band is open, so a large operator lands in it.
     /// </summary>
@@ -159,7 +159,7 @@ public static class RankingRules
         return (low, under + 1 < real.Count ? real[under + 1] - 1 : null);
     }
 
-    /// <summary>The band's words: "Fleets of 9 to 24 aircraft", never an exact fleet (PRD-018 §4.7).</summary>
+    /// <summary>The band's words: "Fleets of 9 to 24 aircraft", never an exact fleet.</summary>
     public static string SizeTitle((int Low, int? High) band) => band switch
     {
         (0, null) => "Every fleet",
@@ -191,7 +191,7 @@ public static class RankingRules
     }
 
     /// <summary>
-    /// A period's window in UTC (PRD-018 §4.3). All of it is unbounded, and a month begins at
+    /// A period's window in UTC. All of it is unbounded, and a month begins at
     /// midnight on the first; "last month" is exactly the one before this one.
     /// </summary>
     public static (DateTime? From, DateTime? To) Window(RankingPeriod period, DateTime nowUtc)
