@@ -128,7 +128,7 @@ public sealed partial class AgreementService(
     /// Withdraw the standing bid — the standing offer isn't the client's to
     /// retract. The firm's next call is set by the refreeze after, not by
     /// this: the room that would have backed the standing offer may be gone,
-    /// and a fabricated or stale one is the failure SPEC-09 §8.3 names.
+    /// and a fabricated or stale one is a failure.
     /// </summary>
     public async Task WithdrawAgreementBidAsync(Guid agreementId, CancellationToken ct = default)
     {
@@ -175,9 +175,9 @@ public sealed partial class AgreementService(
 
     /// <summary>
     /// A company ends a standing agreement before its time — no fee (that is
-    /// the §2.4.2 firm's growth engine, and it remains), but the travellers
+    /// the firm's growth engine, and it remains), but the travellers
     /// are told it was closed from below, loyalty drops at the travellers
-    /// actually flown when the relationship was (SPEC-09 §3.5), and the
+    /// actually flown when the relationship was, and the
     /// contract economy runs on its trips at the flag carriers from its next
     /// call. Changing the plan is part of the venture's freedom; doing it too
     /// lightly costs what the travellers have learned to expect.

@@ -58,7 +58,7 @@ public sealed class AirportService(
     /// </summary>
     private IReadOnlyList<KnownFboPlace>? _known;
 
-    // Reads per company per hour (ROAD-042): a running total in memory. Nothing is saved, so
+    // Reads per company per hour: a running total in memory. Nothing is saved, so
     // it comes back to nothing when the process is stopped. See the note where the limit is applied.
     private readonly Lock _looksGate = new();
     /// <summary>
@@ -71,7 +71,7 @@ public sealed class AirportService(
     /// source stops and frees the semaphore.
     /// </summary>
     private CancellationTokenSource? _ahead;
-    // BACKLOG-079: the airports with FBOs, read from the data file the first time they're asked for.
+    // The airports with FBOs, read from the data file the first time they're asked for.
     private IReadOnlyList<string>? _fboAirports;
 
     /// <summary>
@@ -90,7 +90,7 @@ public sealed class AirportService(
         if (icao.Length is > 8 or 0)
             return null;
 
-        // The airport, its fuel setup, and the region nearest to it when it has none of its own (ROAD-004).
+        // The airport, its fuel setup, and the region nearest to it when it has none of its own.
         Airport? airport;
         // Named fuel1 to keep it apart from the injected fuel service.
         AirportFuelSetup fuel1;
@@ -120,7 +120,7 @@ public sealed class AirportService(
                 : null;
         }
 
-        // What the pull says about the place's services (ROAD-004), when the pull is on.
+        // What the pull says about the place's services, when the pull is on.
         var services = pull.IsOn
             ? await pull.ServicesAsync(airport, ct)
             : [];
@@ -190,7 +190,7 @@ public sealed class AirportService(
         var hasTower = airport.HasTower;
         var isLarge = airport.IsLarge;
 
-        // What's going on at the airport now (ROAD-014): a disruption, and the crowd line of an event.
+        // What's going on at the airport now: a disruption, and the crowd line of an event.
         var disruption = await DisruptionAsync(icao, ct);
         // With no slot service there is no crowd line; the disruption helper handles its own
         // missing service.
@@ -230,7 +230,7 @@ public sealed class AirportService(
     /// </summary>
     public async Task<IReadOnlyList<AirportAlert>> AlertsAsync(CancellationToken ct = default)
     {
-        // What's wrong at each airport, and which airports an event crowds right now (READ-AHEAD-102)
+        // What's wrong at each airport, and which airports an event crowds right now
         var alerts = new List<(string Icao, string Kind, string Line)>();
 
         // Each open disruption gives one alert, with kind "closed" for a closure and "minimums"
@@ -324,7 +324,7 @@ public sealed class AirportService(
         if (airport is null)
             return new AirportGround(null, []);
 
-        // The places the chart says somebody works here (BACKLOG-078): what the FBOs list calls them.
+        // The places the chart says somebody works here: what the FBOs list calls them.
         List<(string Id, string Operator)> fbos;
         // The FBO operator names are turned into the query's name filter, so the map read also
         // returns buildings labelled with those names.
@@ -338,7 +338,7 @@ public sealed class AirportService(
         return new AirportGround(layout, FboPlaces.Of(fbos, layout, known));
     }
 
-    /// What the chart says somebody works at this airport, by identifier and by display name (BACKLOG-078).
+    /// What the chart says somebody works at this airport, by identifier and by display name.
     private List<(string Id, string Operator)> FbosOf(Airport airport) =>
         fuel
             .SetupOf(airport)
@@ -370,8 +370,7 @@ public sealed class AirportService(
         }
     }
 
-    /// What reads the map is either there or it was switched off, and a switch that's off creates no reader
-    /// (ROAD-002, BACKLOG-057).
+    /// What reads the map is either there or it was switched off, and a switch that's off creates no reader.
     private bool CanRead => source is not null && layouts.Enabled && layouts.OverpassUrl.Length > 0;
 
     /// <summary>
@@ -389,7 +388,7 @@ public sealed class AirportService(
         if (kept is not null && Fresh(kept.ReadUtc))
             return kept;
 
-        // Not read when the map is switched off (BACKLOG-057), nor again before the wait after a failure is over.
+        // Not read when the map is switched off, nor again before the wait after a failure is over.
         if (!CanRead)
             return kept;
 
@@ -398,7 +397,7 @@ public sealed class AirportService(
         if (_failedUntil.TryGetValue(icao, out var retryAt) && Now < retryAt)
             return kept;
 
-        // This company has looked up as much as a company is allowed in the last hour (ROAD-042).
+        // This company has looked up as much as a company is allowed in the last hour.
         if (!MayLook())
         {
             // Logged at information level, because the limit refusing a read is expected behaviour
@@ -408,7 +407,7 @@ public sealed class AirportService(
             return kept;
         }
 
-        // Somebody asked now (BACKLOG-080): the reading ahead gives way.
+        // Somebody asked now: the reading ahead gives way.
         try
         {
             // Cancelling before the semaphore wait lets a read-ahead round holding it stop, so
@@ -417,7 +416,7 @@ public sealed class AirportService(
         }
         catch (ObjectDisposedException)
         {
-            // The round reading ahead had already finished (BACKLOG-091): nothing is in flight to ask to stop.
+            // The round reading ahead had already finished: nothing is in flight to ask to stop.
         }
 
         // Takes the caller's token, so a caller that goes away while queued stops waiting without
@@ -426,7 +425,7 @@ public sealed class AirportService(
 
         try
         {
-            // Someone else's read of the same airport may have finished while this one waited (ROAD-056).
+            // Someone else's read of the same airport may have finished while this one waited.
             if (await KeptAsync(icao, ct) is { } shared && Fresh(shared.ReadUtc))
                 return shared;
 
@@ -439,7 +438,7 @@ public sealed class AirportService(
         }
         catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException or System.Text.Json.JsonException or IOException && !ct.IsCancellationRequested)
         {
-            // Waiting before the next read instead of asking again for every question that comes up (BACKLOG-060)
+            // Waiting before the next read instead of asking again for every question that comes up
             _failedUntil[icao] = Now.AddMinutes(Math.Max(1, layouts.RetryMinutes));
 
             logger.LogWarning(ex, "Airport layout: {Icao} couldn't be read from OpenStreetMap; {Kept}", icao, kept is null ? "none kept" : "the one kept is shown");
@@ -499,7 +498,7 @@ public sealed class AirportService(
     public Task<CityProfile?> CityAsync(string regionId, CancellationToken ct = default) =>
         cities is { Enabled: true } ? cities.CityAsync(regionId, ct) : Task.FromResult<CityProfile?>(null);
 
-    /// Reads the map and puts it in the store, in one go (ROAD-056).
+    /// Reads the map and puts it in the store, in one go.
     private async Task<AirportLayout> ReadAndKeepAsync(Airport airport, string fboNames, CancellationToken readCt)
     {
         // Called only after CanRead passed, which is why source can be dereferenced below.
@@ -536,7 +535,7 @@ public sealed class AirportService(
         return layout;
     }
 
-    /// What reading ahead reads, in the order it reads it in (BACKLOG-079): the airports with FBOs first, the
+    /// What reading ahead reads, in the order it reads it in: the airports with FBOs first, the
     /// charter world's destinations behind them, then the board's airports, the large ones first; without those
     /// already kept or waiting after a failure.
     public async Task<IReadOnlyList<string>> ReadAheadOrderAsync(CancellationToken ct = default)

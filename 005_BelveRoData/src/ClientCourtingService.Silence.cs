@@ -12,7 +12,7 @@ using BelveRo.Core.Reputation;
 
 namespace BelveRo.Data;
 
-/// <summary>Resolving rival's offers (Sim.4, FEATURE_SPEC §6.9) — the clock runs out, or the operator jumps in and chooses.</summary>
+/// <summary>Resolving rival's offers — the clock runs out, or the operator jumps in and chooses.</summary>
 public sealed partial class ClientCourtingService : IRivalOfferService
 {
     /// <summary>Every client the rival pursued loses loyalty and falls back to the offer's operator; the firm's preference and its slipping account are cleared.</summary>

@@ -12,7 +12,7 @@ using BelveRo.Core.News;
 namespace BelveRo.Data;
 
 /// <summary>
-/// The "while you flew" ticker digest (§11.2): a computation — running aggregates over the
+/// The "while you flew" ticker digest: a computation — running aggregates over the
 /// company's ledger, flights, trips, and news between two log stamps — not a stored fact.
 /// </summary>
 internal static class CompanySince
@@ -53,7 +53,7 @@ internal static class CompanySince
                 && f.Purpose != FlightPurpose.Delivery && f.Id != log.Id
                 && f.BlockInUtc > from && f.BlockInUtc <= to)
             .OrderBy(f => f.BlockInUtc)
-            .Select(f => new { f.DepartureIcao, f.ArrivalIcao })   // the cause chips (§11.2)
+            .Select(f => new { f.DepartureIcao, f.ArrivalIcao })   // the cause chips
             .ToListAsync(ct);
 
         var startedTrips = await db.Trips.AsNoTracking()
@@ -67,7 +67,7 @@ internal static class CompanySince
                 && t.SettledUtc > from && t.SettledUtc <= to
                 && t.Id != tripId
                 && (t.Outcome == TripOutcome.Delivered || t.Outcome == TripOutcome.Stranded), ct);
-        // The company's own news from the window (§11.2), heaviest first. Detail notes (the
+        // The company's own news from the window, heaviest first. Detail notes (the
         // ".detail" kind suffix) are excluded.
         var headlines = await db.NewsItems.AsNoTracking()
             .Where(n => n.Scope == NewsScope.Company && n.CompanyId == company

@@ -481,7 +481,7 @@ public sealed partial class ContractService : IContractService
                     msgs.Add($"Contract {c.ContractKey}: missed {leg.FromIcao}-{leg.ToIcao}");
                 }
 
-                // Further legs pin once their destination is known (CONTRACTS §3).
+                // Further legs pin once their destination is known.
                 if (charter.AutoBook)
                 {
                     // This contract's entry becomes the list MoreGamesAsync returns, and the later

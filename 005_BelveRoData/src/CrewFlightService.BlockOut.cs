@@ -56,7 +56,7 @@ public sealed partial class CrewFlightService
 
         if (held is not null)
         {
-            // The first time it holds: a client aboard who waived the weather at Dispatch is still going (§4.1).
+            // The first time it holds: a client aboard who waived the weather at Dispatch is still going.
             if (leg.WeatherHeldSinceUtc is null)
             {
                 // The hold start is stamped once, so the waiver, note and notice happen only on

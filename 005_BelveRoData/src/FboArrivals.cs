@@ -13,7 +13,7 @@ using BelveRo.Core.Facilities;
 namespace BelveRo.Data;
 
 /// <summary>
-/// Counting traffic against an owned FBO's arrivals (docs/fbo-ownership.md §5.9) -- the
+/// Counting traffic against an owned FBO's arrivals -- the
 /// reputation signal. Two sources, kept apart: the pilot's own landings
 /// (`PlayerAsync`) are personal traffic; NPC landings
 /// (`NpcAsync`) are the AIRPORT's other traffic, attributed to a named FBO by its

@@ -23,7 +23,7 @@ using BelveRo.Core.Operators;
 namespace BelveRo.Data;
 
 /// <summary>
-/// <item>§3 firm life: the weekly order, decay, growth, mergers, and
+/// <item>Firm life: the weekly order, decay, growth, mergers, and
 /// projects.</item>
 /// </summary>
 public sealed partial class FirmLifeService

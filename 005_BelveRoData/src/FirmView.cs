@@ -74,7 +74,7 @@ public sealed record FirmView(
     /// True when the firm carries one stored account covering several offices fed
     /// from different uploads — the pool row-level counting makes necessary. The
     /// folder leads with the account; the offices its stored stamp does not reach
-    /// speak in Network below. No file, no inference (ch. 48 §6), no claim of how
+    /// speak in Network below. No file, no inference, no claim of how
     /// the books are split. Console-computed from every file's identity path.
     /// </summary>
     bool GlobalAccount = false);

@@ -17,17 +17,16 @@ namespace BelveRo.Data;
 /// are bought tools and the retired airframe is a museum piece, so they are not part
 /// of the working fleet; charter aircraft are none of its business. The active
 /// airframe is preferred when on strength, else the first delivered tool — and
-/// it must be delivered: an awaiting-delivery owned craft cannot deploy
-/// (RELEASE-1-16.14.2, defect record §22 #7).
+/// it must be delivered: an awaiting-delivery owned craft cannot deploy.
 ///
 /// The same "owned and in service" question is asked with a staleness decision
 /// (can this trip be redrawn off the craft a leg left it on) and, separately, a
 /// liveness decision (may that trip be flown, NOW) — and the two are not the
 /// same question. A lessee may relocate a craft the operator lets flying, paid,
-/// from anywhere (RELEASE-1-16.14.3; CharterEndpoints.OperatorServicing), but
+/// from anywhere (CharterEndpoints.OperatorServicing), but
 /// while that is true the board must not call such a trip stale and remove it:
 /// the craft it is bound to may never come back inside the remaining window, so
-/// its revenue would be swept with no redraw ever attempted (same record §22 #8).
+/// its revenue would be swept with no redraw ever attempted.
 /// Both decisions live here, so they cannot drift apart again.</summary>
 public static class FleetQueries
 {
@@ -57,7 +56,7 @@ public static class FleetQueries
     /// <remarks>The pure summation, for a read that already holds its option rows
     /// (the history list). The alive filter is non-optional: a sold or scrapped
     /// fitting adds nothing to the fit's value, so counting it would inflate
-    /// every loss the valuer scheduled against it (cabin doc §6, server rule 4).</remarks>
+    /// every loss the valuer scheduled against it.</remarks>
     public static Dictionary<Guid, decimal> FittedValues(
         IEnumerable<AircraftOption> options, DateTime atUtc,
         CabinOptions? cabin, FleetOptions fleet)

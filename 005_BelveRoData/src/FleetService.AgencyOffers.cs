@@ -11,7 +11,7 @@ using BelveRo.Core.Tracking;
 
 namespace BelveRo.Data;
 
-public sealed partial class FleetService : IFleetService // §8.2.
+public sealed partial class FleetService : IFleetService
 {
     public async Task<IReadOnlyList<RentalOffer>> RentalOffersAsync(CancellationToken ct = default)
     {
@@ -30,7 +30,7 @@ public sealed partial class FleetService : IFleetService // §8.2.
         // Registrations already in the Aircraft table, compared case-insensitively; matching
         // listings are hidden and the set is passed on to player offers.
         var taken = (await db.Aircraft.AsNoTracking().Select(a => a.Registration).ToListAsync(ct)).ToHashSet(StringComparer.OrdinalIgnoreCase);
-        // §3.7: a player offer is published, so anyone may take it; §3.8: the agency's does
+        // A player offer is published, so anyone may take it; the agency's does
         // not show once it has been placed.
         var listings = await db.AircraftListings.AsNoTracking()
             .Where(l => l.ExpiresUtc > Now && l.RentedByCompanyId == null && l.SoldToOperatorUtc == null).ToListAsync(ct);
@@ -61,7 +61,7 @@ public sealed partial class FleetService : IFleetService // §8.2.
                 offers.Add(new(l.Id, l.Seller, l.TypeName, l.Registration, l.LocationIcao, Math.Round(d),
                                r.dailyMinimum, r.hourly, r.deposit, true, false, 0, 0, 0, null, null));
 
-        offers.AddRange(await RentalOffers(db, agency, base0, taken, ct)); // §8.2.
+        offers.AddRange(await RentalOffers(db, agency, base0, taken, ct));
         // Distances were rounded when the offers were built, so offers within the same whole
         // nautical mile are ordered by hourly rate.
         return offers.OrderBy(o => o.DistanceNm).ThenBy(o => o.HourlyRate).ToList();

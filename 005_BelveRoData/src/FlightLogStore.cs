@@ -18,7 +18,7 @@ namespace BelveRo.Data;
 
 /// <summary>
 /// Per-save access to the log of flown hops (the battery, not the WorldState blob).
-/// Where the log ROWS live — battery at the company's HOME (§92d).
+/// Where the log ROWS live — battery at the company's HOME.
 /// </summary>
 public sealed class FlightLogStore : IFlightLogStore
 {
@@ -29,7 +29,7 @@ public sealed class FlightLogStore : IFlightLogStore
     private const int MostLogs = 1000;
     private const int MostDebriefs = 50;
 
-    // Kept beside the rows (§92i): the battery table is the source, the helpers
+    // Kept beside the rows: the battery table is the source, the helpers
     // in Core do the maths.
     private IDbContextFactory<SaveDbContext> _saveFactory;
     /// <summary>
@@ -89,8 +89,8 @@ public sealed class FlightLogStore : IFlightLogStore
         // The crew filter runs before Take, so a request for 10 gets up to 10 non-crew logs rather
         // than 10 rows with crew hops removed afterwards.
         return await db.FlightLogs.AsNoTracking()
-            // Untracked AND bounded (§89): only the newest MostLogs are ever read.
-            // Crew hops (§93a) are on this table but not ON the books — filtered before the
+            // Untracked AND bounded: only the newest MostLogs are ever read.
+            // Crew hops are on this table but not ON the books — filtered before the
             // Take, so the category stays intact.
             .Where(f => includeCrew || f.Purpose != FlightPurpose.Crew)
             // Newest first by the stored record's creation time.
@@ -100,7 +100,7 @@ public sealed class FlightLogStore : IFlightLogStore
     }
 
     /// <summary>
-    /// The flight log back out of the battery (§94a) — net block hours per aircraft
+    /// The flight log back out of the battery — net block hours per aircraft
     /// per month, for hops blocked out since the given time.
     /// </summary>
     public async Task<IReadOnlyList<FlownHours>> FlownHoursAsync(
@@ -110,7 +110,7 @@ public sealed class FlightLogStore : IFlightLogStore
 
         // The rows read where they are, then grouped in memory.
         IQueryable<FlightLog> q = db.FlightLogs.AsNoTracking()
-            // A crew hop flies frames that are NOT in the company's fleet (§93a) — its
+            // A crew hop flies frames that are NOT in the company's fleet — its
             // hours are not company hours.
             .Where(f => f.Purpose != FlightPurpose.Crew)
             .Where(f => f.BlockOutUtc >= sinceUtc && f.BlockInUtc != null
@@ -134,9 +134,9 @@ public sealed class FlightLogStore : IFlightLogStore
     }
 
     /// <summary>
-    /// One flown flight as the debrief shows it (§19): the log queried by
+    /// One flown flight as the debrief shows it: the log queried by
     /// <b>key</b> and the debrief BUILT here from the log's own stored pay and
-    /// condition (§92g/§92h), with the FBO welcome and what happened while it flew.
+    /// condition, with the FBO welcome and what happened while it flew.
     /// </summary>
     public async Task<FlightDebrief?> DebriefAsync(Guid flightLogId, CancellationToken ct = default)
     {
@@ -156,9 +156,9 @@ public sealed class FlightLogStore : IFlightLogStore
                 FboWelcomeDetail = w.Detail.Length > 0 ? w.Detail : null,
                 FboMilestone = w.Milestone
             };
-        // What else happened in the world while the flight ran (news-illustrated
-        // §13), read in the region of the arrival airport.
-        // The region comes from the charter board when one is available (§99).
+        // What else happened in the world while the flight ran,
+        // read in the region of the arrival airport.
+        // The region comes from the charter board when one is available.
         string? region = _board is not null && !string.IsNullOrEmpty(log.ArrivalIcao)
             ? await _board.RegionIdAsync(log.ArrivalIcao, ct)
             : null;
@@ -176,14 +176,14 @@ public sealed class FlightLogStore : IFlightLogStore
     /// <summary>
     /// The most recent flights <b>read back out of the battery</b>, newest
     /// first, each turned into the same debrief that was presented the moment
-    /// the flight landed (§18f).
+    /// the flight landed.
     /// </summary>
     public async Task<IReadOnlyList<FlightDebrief>> DebriefsAsync(
         int count, CancellationToken ct = default, bool includeCrew = false)
     {
         await using SaveDbContext db = await _saveFactory.CreateDbContextAsync(ct);
         List<FlightLog> logs = await db.FlightLogs.AsNoTracking()
-            // Crew rotations (§93a) are not this company's charter history.
+            // Crew rotations are not this company's charter history.
             .Where(f => includeCrew || f.Purpose != FlightPurpose.Crew)
             .OrderByDescending(f => f.CreatedUtc)
             .Take(Math.Clamp(count, 1, MostDebriefs))
@@ -201,7 +201,7 @@ public sealed class FlightLogStore : IFlightLogStore
     public async Task<Aircraft?> PrimaryAircraftAsync(CancellationToken ct = default)
     {
         await using SaveDbContext db = await _saveFactory.CreateDbContextAsync(ct);
-        return await FleetQueries.ActiveAircraftAsync(db, ct); // §92l
+        return await FleetQueries.ActiveAircraftAsync(db, ct);
     }
 
     public async Task<Aircraft?> AircraftAsync(Guid aircraftId, CancellationToken ct = default)
@@ -225,7 +225,7 @@ public sealed class FlightLogStore : IFlightLogStore
             .FirstOrDefaultAsync(ct);
     }
 
-    // -- the fleet's home welcome (§97) ----------------------------------------
+    // -- the fleet's home welcome ----------------------------------------------
 
     // A landing that refuelled at an FBO: the refuel stop logged at block-in,
     // its arrival counts before and after this hop, and the welcome built from

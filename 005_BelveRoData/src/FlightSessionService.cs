@@ -17,7 +17,7 @@ using BelveRo.Core.Tracking;
 namespace BelveRo.Data;
 
 /// <summary>
-/// Tracked flights (§9.4): the sessions opened for a simulator flight, their discarding,
+/// Tracked flights: the sessions opened for a simulator flight, their discarding,
 /// their recordings, and the review of held or flagged flights.
 /// </summary>
 public sealed partial class FlightSessionService
@@ -46,7 +46,7 @@ public sealed partial class FlightSessionService
     // Invariant culture for the times written into notes.
     private static readonly System.Globalization.CultureInfo Text = System.Globalization.CultureInfo.InvariantCulture;
 
-    // The review board's filter (§11.24): a held flight or a flagged one.
+    // The review board's filter: a held flight or a flagged one.
     private static readonly System.Linq.Expressions.Expression<Func<FlightSession, bool>> FlaggedOrHeld
         = s => s.Status == FlightSessionStatus.Held || (s.Status != FlightSessionStatus.Abandoned
             && s.Status != FlightSessionStatus.Open && s.Problems != null && s.ReviewedUtc == null);
@@ -241,7 +241,7 @@ public sealed partial class FlightSessionService
     }
 
     /// <summary>
-    /// Flight review (§11.24): the held/flagged flights waiting for a captain's call, by
+    /// Flight review: the held/flagged flights waiting for a captain's call, by
     /// oldest finish — for the review board.
     /// </summary>
     public async Task<IReadOnlyList<FlightSession>> ForReviewAsync(CancellationToken ct = default)
@@ -262,7 +262,7 @@ public sealed partial class FlightSessionService
         return await db.FlightSessions.AsNoTracking().FirstOrDefaultAsync(s => s.Id == sessionId, ct);
     }
 
-    /// <summary>A session's uploaded recording (§11.25), or null while none was stored.</summary>
+    /// <summary>A session's uploaded recording, or null while none was stored.</summary>
     public async Task<FlightRecordingData?> RecordingAsync(Guid sessionId, CancellationToken ct = default)
     {
         await using var db = await _saves.CreateDbContextAsync(ct);
@@ -277,7 +277,7 @@ public sealed partial class FlightSessionService
     }
 
     /// <summary>
-    /// A captain's call on one held or flagged flight (§11.24). Approving a flagged flight
+    /// A captain's call on one held or flagged flight. Approving a flagged flight
     /// clears its flag. For a held flight, approve releases the hold and applies the logged
     /// result; reject voids the log with the reason noted. Either way, it leaves the
     /// review list.
@@ -312,7 +312,7 @@ public sealed partial class FlightSessionService
         // This is built on both paths but used only on reject; a note of "  late gear " gives
         // "Held for review and rejected: late gear".
         var reason = "Held for review and rejected" + (string.IsNullOrWhiteSpace(note) ? "" : $": {note.Trim()}");
-        // The log toggles and learns its VoidReason in one breath (§1.4).
+        // The log toggles and learns its VoidReason in one breath.
         if (!approve)
         {
             // The voided outcome and its reason are saved together before ApplyAsync is called, so

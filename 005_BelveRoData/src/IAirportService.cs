@@ -28,6 +28,6 @@ public interface IAirportService
     /// <summary>The profile of a region's city, or nothing when none exists yet.</summary>
     [Online(OnlineRun.Server, null, ReadOnly = true)]
     Task<CityProfile?> CityAsync(string regionId, CancellationToken ct = default);
-    /// <summary>The order the airports are read ahead in: the airports with FBOs first (BACKLOG-079).</summary>
+    /// <summary>The order the airports are read ahead in: the airports with FBOs first.</summary>
     Task<IReadOnlyList<string>> ReadAheadOrderAsync(CancellationToken ct = default);
 }

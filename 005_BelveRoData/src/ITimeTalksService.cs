@@ -7,7 +7,7 @@ namespace BelveRo.Data;
 public interface ITimeTalksService
 {
     /// <summary>The timetable planner's six-row table for a booked trip: its Reveal's cost battery, the job row worked here - the crew at the reach a LIMIT is risk
-    /// (0801) at <paramref name="aircraftId"/>'s rating, every row at a ratingless pilot's transfer percent (v7.15; CX-191) - and **Agree time** next to it, which
+    /// (0801) at <paramref name="aircraftId"/>'s rating, every row at a ratingless pilot's transfer percent - and **Agree time** next to it, which
     /// books nothing, or the reason it will not.</summary>
     [Online(OnlineRun.Server, ReadOnly = true)]
     Task<JobPlan?> PlanAsync(Guid tripId, Guid? aircraftId = null, CancellationToken ct = default);

@@ -12,7 +12,7 @@ namespace BelveRo.Data;
 public interface ITripDossierService
 {
     /// <summary>Read one trip's dossier cross the host - freshness-prioritised by what the dispatcher does with its answer: one named-fields GET, opt-in
-    /// (the widget looks no further than the trip opened in it - circle joins through airports/open, freight through the loads board, §I-6 - without a shell pull:
+    /// (the widget looks no further than the trip opened in it - circle joins through airports/open, freight through the loads board - without a shell pull:
     /// what the host owes is a read path that joins only what it is asked, never pruned everywhere). Server-only; distance/duration fall back to the savepoint
     /// great-circle estimate so the request never dies on a stale read.</summary>
     [Online(OnlineRun.Server, ReadOnly = true)]

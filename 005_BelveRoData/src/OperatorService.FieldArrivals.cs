@@ -17,7 +17,7 @@ namespace BelveRo.Data;
 
 /// <summary>
 /// Inbound arrivals of the NPC charter fleet at the player's corporate base, for
-/// the service market's NPC arrivals stream (spawn §2.9).
+/// the service market's NPC arrivals stream.
 /// </summary>
 public sealed partial class OperatorService : IOperatorService
 {

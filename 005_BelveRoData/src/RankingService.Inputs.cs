@@ -13,10 +13,10 @@ namespace BelveRo.Data;
 
 /// <summary>
 /// <para>
-/// Computes the CEO Ranking measures (components/ceo-rankings-page.md §13.1, §13.4).
+/// Computes the CEO Ranking measures.
 /// Reads every contributing entity UNFILTERED by tenant — the page is
 /// conglomerate-wide — and groups by the owning company. Every query carries the
-/// §13.1 window clause: no filter when both edges are null; a bound edge uses its
+/// window clause: no filter when both edges are null; a bound edge uses its
 /// own timestamp (settled/block-in) with its own half-open edge, the other
 /// timestamp non-null by definition.
 /// </para>
@@ -31,7 +31,7 @@ namespace BelveRo.Data;
 public sealed partial class RankingService : IRankingService
 {
     /// <summary>
-    /// Cost performance (§4.3): settled trips that are neither ferry, freelance
+    /// Cost performance: settled trips that are neither ferry, freelance
     /// nor subchartered; per trip its id and whether it was on time (neither
     /// departed late nor arrived late).
     /// </summary>
@@ -66,7 +66,7 @@ public sealed partial class RankingService : IRankingService
     }
 
     /// <summary>
-    /// Fleet utilisation (§4.4): completed, non-synthetic flights with both block
+    /// Fleet utilisation: completed, non-synthetic flights with both block
     /// times; per flight its active block hours, touchdown vertical speed,
     /// bounces and whether it was a positioning flight.
     /// </summary>

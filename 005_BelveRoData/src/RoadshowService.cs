@@ -20,13 +20,13 @@ namespace BelveRo.Data;
 
 /// <summary>The corporate roadshow. A firm flies part of its staff and its bankers around several
 /// financial centres. The operator holding the firm's agreement, or its preferred company, gets the
-/// first call; after that the firm tenders the trip (SPEC §79).</summary>
+/// first call; after that the firm tenders the trip.</summary>
 public sealed class RoadshowService
 {
-    /// <summary>Catalogue kind on the airport's notice channel — the bulletin, SPEC §63.</summary>
+    /// <summary>Catalogue kind on the airport's notice channel — the bulletin.</summary>
     public const string ListingKind = "account.roadshow";
 
-    /// <summary>How many of a region's firms are drawn as candidates for each roadshow roll (SPEC §79).</summary>
+    /// <summary>How many of a region's firms are drawn as candidates for each roadshow roll.</summary>
     const int FirmSample = 30;
 
     IDbContextFactory<SaveDbContext> _saveFactory;
@@ -67,7 +67,7 @@ public sealed class RoadshowService
     DateTime Now => _time.GetUtcNow().UtcDateTime;
 
     /// <summary>Tender the roadshows whose first call has lapsed, settle the concluded ones, then
-    /// post new ones where the hour's roll hits (SPEC §79).</summary>
+    /// post new ones where the hour's roll hits.</summary>
     public async Task<IReadOnlyList<string>> RefreshAsync(CancellationToken ct = default)
     {
         using (await _game.EnterAsync(ct))
@@ -168,7 +168,7 @@ public sealed class RoadshowService
     }
 
     /// <summary>Open one roadshow for a firm: plan its stops, put it on the party's agendas and give
-    /// the first call (SPEC §79).</summary>
+    /// the first call.</summary>
     internal async Task<Roadshow?> OpenAsync(SaveDbContext db, Firm firm, long seed, DateTime now, List<string> news,
         CancellationToken ct)
     {
@@ -302,7 +302,7 @@ public sealed class RoadshowService
         _companyNews?.Add(first, line, now);
     }
 
-    /// <summary>Put the roadshow trips whose first call has lapsed out to tender (SPEC §79).</summary>
+    /// <summary>Put the roadshow trips whose first call has lapsed out to tender.</summary>
     async Task ToTenderAsync(SaveDbContext db, DateTime now, CancellationToken ct)
     {
         // The trip must still be Open once its call deadline has passed, so trips already taken
@@ -393,7 +393,7 @@ public sealed class RoadshowService
                 });
             }
             // "and after the days they gather again at the airport to celebrate the launch of
-            // their joint initiative" (SPEC §79).
+            // their joint initiative".
             await ClientStateWrites.BeginAsync(db, party, "Celebrating", "Celebrating the roadshow", now,
                 _board.ClientStatesOptions, ct);
             // Only corporate roadshows reach the airport notice channel, and only when a newswire

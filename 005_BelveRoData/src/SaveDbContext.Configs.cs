@@ -113,7 +113,7 @@ public sealed partial class SaveDbContext
         e.HasIndex(x => x.AtUtc);
     }
 
-    // An operator's overnight location per in-game day (RFC-005). Indexed on (FboId, Day) because every board read
+    // An operator's overnight location per in-game day. Indexed on (FboId, Day) because every board read
     // asks "where is this operator tonight?", and on Day alone for the cooling ripple that walks forward from a
     // changed day.
     private void FboArrivalDayConfig(EntityTypeBuilder<FboArrivalDay> e)
@@ -158,7 +158,7 @@ public sealed partial class SaveDbContext
         e.HasIndex(x => new { x.ClientId, x.StartUtc });
     }
 
-    // A whole ask (RFC-008). Deleting the client deletes its projects.
+    // A whole ask. Deleting the client deletes its projects.
     private void ClientProjectConfig(EntityTypeBuilder<ClientProject> e)
     {
         e.Property(x => x.Kind).HasMaxLength(32);
@@ -216,7 +216,7 @@ public sealed partial class SaveDbContext
         e.Property(x => x.Id).ValueGeneratedNever();
     }
 
-    // The model census (RFC-009). The indexes cover the reads that exist: the committee's pending queue,
+    // The model census. The indexes cover the reads that exist: the committee's pending queue,
     // "is this title already answered" (TitleKey), and an account or company's past submissions. ModelKey is
     // indexed because the census join --- "how many firms named this package" --- is a GROUP BY over it.
     private void ModelSubmissionConfig(EntityTypeBuilder<ModelSubmission> e)
@@ -244,7 +244,7 @@ public sealed partial class SaveDbContext
         e.HasIndex(x => x.TitleKey);
     }
 
-    // The committee's read of a title (RFC-009 phase 2), looked up by (By, Value).
+    // The committee's read of a title, looked up by (By, Value).
     private void SimModelAliasConfig(EntityTypeBuilder<SimModelAlias> e)
     {
         e.Property(x => x.Value).HasMaxLength(800);
@@ -272,7 +272,7 @@ public sealed partial class SaveDbContext
         e.HasIndex(x => x.TypeName);
     }
 
-    // The fill channel (RFC-009). No database unique: a re-ask is separated by RemovedUtc, not a delete. The index
+    // The fill channel. No database unique: a re-ask is separated by RemovedUtc, not a delete. The index
     // is what the committee read and the sweeps filter by.
     private void TypeFigureFillConfig(EntityTypeBuilder<TypeFigureFill> e)
     {
@@ -285,15 +285,15 @@ public sealed partial class SaveDbContext
 
     private void AircraftConfig(EntityTypeBuilder<Aircraft> e)
     {
-        // The watches' small sets (RFC-009): the sweep and the weekly refresh pull only the entitled few.
+        // The watches' small sets: the sweep and the weekly refresh pull only the entitled few.
         e.HasIndex(x => x.DeliveryDueUtc).HasFilter("\"DeliveryDueUtc\" IS NOT NULL");
         // The key is RentedOutUntilUtc but only rows with RentedOutTo set are included; SQLite
         // uses a partial index only when the query's WHERE clause implies that filter, so a
         // read must test RentedOutTo IS NOT NULL to benefit.
         e.HasIndex(x => x.RentedOutUntilUtc).HasFilter("\"RentedOutTo\" IS NOT NULL");
-        // A listed frame is rare (RFC-013 slice B); the overnight repricing asks only for those.
+        // A listed frame is rare; the overnight repricing asks only for those.
         e.HasIndex(x => x.RentOutHourlyRate).HasFilter("\"RentOutHourlyRate\" IS NOT NULL");
-        // The write-off's readers (RFC-016 §6): the rosters and counts skip these.
+        // The write-off's readers: the rosters and counts skip these.
         e.HasIndex(x => x.DeletedUtc).HasFilter("\"DeletedUtc\" IS NOT NULL");
     }
 
@@ -308,7 +308,7 @@ public sealed partial class SaveDbContext
 
     private void FlightLogConfig(EntityTypeBuilder<FlightLog> e)
     {
-        // The match reads these per matched trip, once per settlement (RFC-016 §1) --- index what the lookups filter on.
+        // The match reads these per matched trip, once per settlement --- index what the lookups filter on.
         e.HasIndex(x => x.RecordingFile);
         // Gives a company's logs in BlockOutUtc order, for example the logs of one company
         // inside a block-time window.

@@ -19,7 +19,7 @@ namespace BelveRo.Data;
 public sealed partial class TripService : ITripService
 {
     /// <summary>
-    /// What diverting this trip would cost (spec §"The reroute offers"): the airports that
+    /// What diverting this trip would cost: the airports that
     /// may replace its destination or its stop, found through the airport service. Empty
     /// without that service, without a jet type, when neither offer carries weight, or when
     /// the trip does not fit a diversion.
@@ -53,7 +53,7 @@ public sealed partial class TripService : ITripService
             return offers;
         }
 
-        // The charter's own whittle of the fleet (spec §"The replacements"): nothing that
+        // The charter's own whittle of the fleet: nothing that
         // cannot fly THIS trip may be offered in its place.
         var types = await db.AircraftTypes.AsNoTracking().ToListAsync(ct);
         // The cruise speed from the trip's minimum-class profile is what both offers are built

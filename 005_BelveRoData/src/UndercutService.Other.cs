@@ -237,7 +237,7 @@ public sealed partial class UndercutService : IUndercutService
             floor > 0 ? (double)floor : null, gap,
             // Silence's asking — the dollar a Silence press hands this client, None when no save
             // is offered honestly. The press is the general-counsel verb the blank price panel
-            // wanted next to Press it to buy (Lannetro-1un), with the client's own hold-out bonus.
+            // wanted next to Press it to buy, with the client's own hold-out bonus.
             silencePrice,
             silencePrice is not null && client.PriceHoldStreak > 0 ? client.PriceHoldStreak : 0);
     }
@@ -331,8 +331,7 @@ public sealed partial class UndercutService : IUndercutService
         // A charter on the regular also repeats or moves the dollars the member has banked (held
         // yield, and a published since-gap price that a switch-to-the-rival ratchets down to the
         // daily slip); the fold below carries that repriced row on the one save this decision
-        // issues. None of it over a one-off account's own trip. Lannetro-kqr / Lannetro-xb5
-        // / Lannetro-9s8.
+        // issues. None of it over a one-off account's own trip.
         var banked = client.AccountId is not null
             ? RegularEconomics.BankPrices(client, decidedPrice, wage, NextYouCompany.FlootRateFor(_operatorBooks, _options),
                 trip.DepartsUtc, Now, Musical(client, _styles, Now, _operatorBooks, _options))
@@ -348,7 +347,7 @@ public sealed partial class UndercutService : IUndercutService
         // regular; otherwise the plain wage.
         var floor = once is null ? 0m : regular
             ? RegularEconomics.Floor(wage, discount, _money, margin) : wage;
-        // Lannetro-2xt: the ladder bids beyond the advertise rung clear the client's cap, the offer
+        // The ladder bids beyond the advertise rung clear the client's cap, the offer
         // windows close to walk-ins, plus the wider spread band and the member-round retention push.
         var clientCap = _styles is not null && client.ClientStyle == ClientTender.Musical
             && RegularEconomics.IsMember(client, company.Id, Now) ? _styles.Musical.ClientPriceCap[client.PriceRung] : (decimal?)null;
@@ -395,7 +394,7 @@ public sealed partial class UndercutService : IUndercutService
                 || client.RejectsLessThanNet && client.PriceHoldStreak >= ClientPricing.VeteranHolds),
             // A negotiated charter bids its own price for a priced shape — the banked offer she
             // issues at the price she set, the regular's yield and a client rule above a typed
-            // price over nothing (Lannetro-yhd) — while an unpriced or flag-stated trip still
+            // price over nothing — while an unpriced or flag-stated trip still
             // dictates the sticker (CompetedOnWill). Withdrawn from the public board, the regular,
             // the trend and a mature own-home alike, since each reads the price the board carries.
             dictateOverBid: regular && price > 0, wage: wage,
@@ -413,20 +412,20 @@ public sealed partial class UndercutService : IUndercutService
             styles: _styles, operators: _operatorBooks, statedDay: Now.Date,
             // A member regular's manner-only concession walks the ladder off its own offer (floor,
             // then four rungs) and holds the advertise rung at its cap — though per-call, never a
-            // banked streak, so the shelving friend's step up is gone next round (Lannetro-2xt).
+            // banked streak, so the shelving friend's step up is gone next round.
             bidAboveHold: retentionPush, rungCeiling: clientCap, memberOffer: member2 && _styles is not null,
             // A walk-in's admits wait until the dictated sticker would exceed its accepted maximum
-            // — legs_over_max or dwell_over_max (Lannetro-2xt) — rather than paying on first cross.
+            // — legs_over_max or dwell_over_max — rather than paying on first cross.
             shelfWaitsOnMax: once is null, watorOwnsTrips: once is { HomeIsOurs: false },
             // Scoring a KIND of load reads the trip's own cargo, never the advertised dimension
             // its values come from — which would test nearly every charter for the dimension the
             // regular already tests; Ag and Petro are commodities and do not score an equipment
-            // shape. Lannetro-al6 / Lannetro-ouf.
+            // shape.
             trip.Vip || trip.Hazardous || trip.Cold || trip.OilSpill is not null || trip.DeIcing || trip.Unmanned is not null);
         // The client made of it what the open board makes of the same offer: someone will take
         // this, at their own odds, before the close. Demand the regular carries the next-you is
         // wanted anyway. A main who has handed this client to a grown next-you has handed it to
-        // the whole company, the next-you included (Lannetro-xbk).
+        // the whole company, the next-you included.
         client.RegularStanding = NextYouCompany.FlyingRegularStanding(banked, relation, client.AccountId!);
         // A conversion target whose home is not ours gives a flat 100. Otherwise decided is true
         // when the offer is at or below the decided price or there is no positive wage. The
@@ -453,13 +452,13 @@ public sealed partial class UndercutService : IUndercutService
                 autoClose: _styles is not null && ClientStyles.Treatment(client, _styles, _operatorBooks, Now) == ClientStyleTreatment.Steady,
                 // The odds still remaining on a won account the decision passed on, read the way
                 // UndercutAccount reads them at the draw — a campaign player fell to a check they
-                // could see, the invisible odds being why (Lannetro-fs2).
+                // could see, the invisible odds being why.
                 campaignOnAccount: regular && client.StolenFromPlayer == true
                     && client.Importance + Undercut.RemainingHold(Now, client.MetUntilUtc, trip.DepartsUtc,
                         NextYouCompany.FlootRateFor(_operatorBooks, _options), _options) >= 30 + _options.CompanyImportanceFloor,
             musicalFloor: banked is not null && style.IsMusical ? decidedPrice : null);
         // A musical regular shows no odds, so any odds stored reads as nothing to show reliably
-        // (the zeros_like_waiting check keys on the stored odds being 0). Lannetro-al6.
+        // (the zeros_like_waiting check keys on the stored odds being 0).
         if (banked is not null && style.IsMusical)
             odds = 0;
         // She already treats the main as fleetless when an uninvolved contestant bids here first;
@@ -467,7 +466,7 @@ public sealed partial class UndercutService : IUndercutService
         // won-up archetype then falls away with the rest. The next-you
         // counts as a candidate the same way, once it is on the account — horizontal: running
         // the grown main's own load grown-up and cheaper sits before the main's aircraft, because
-        // tonight's carrier is not this client's trusted one (Lannetro-9zx).
+        // tonight's carrier is not this client's trusted one.
         var candidates = _options.CompanyRival.Enabled
             ? CompanyRival.Candidates(fairMind: company.Reputation(client.Group),
                 ownAircraftWins: trip.OperatorAircraftId is not null, incumbentHoldsRegistry: RegularEconomics.IsMember(client, company.Id, Now),
@@ -494,7 +493,7 @@ public sealed partial class UndercutService : IUndercutService
             // Clearing the flag drops the trip from the strict candidate listing once the save
             // below runs.
             trip.UndercutEligible = false;
-            // The regular's held staleness stops where her commitment is recorded (Lannetro-9es / 9hv):
+            // The regular's held staleness stops where her commitment is recorded:
             // PromisedRightsUntilUtc below, fed by this offer's accept and Done — not a standalone bump.
         }
         else
@@ -523,7 +522,7 @@ public sealed partial class UndercutService : IUndercutService
             // A shedding next-you bridges mid-outage: its own ownMargin shade, one cent back
             // per offering, down to the cost floor — the full fare while the shed lasts, with
             // the rider that the yield sheet stops working the working man once the main holds
-            // a listed offering again (Lannetro-uxd, supersedes Lannetro-78a).
+            // a listed offering again.
             if (borne == CompanyRival.Yielded && contest.Outcome == UndercutOutcome.Won)
                 contest = contest with { NextYouFare = ClientPricing.PricedAt(offered, trip.Sold ? 0 : 0.10), SheddingYield = true, Odds = odds };
             // A main-kept result always ends as a refusal, and no play is added on this branch.
@@ -575,7 +574,7 @@ public sealed partial class UndercutService : IUndercutService
                         ? $"{client.LastOperatorName} has made it quietly known at that price for some time — {client.Name} knows the price."
                     : $"{offered:C0} is more than {client.Name} will pay for this trip today.";
                 // A travelling client that stays asking walks or waits where it stands
-                // (Lannetro-fka) — the player and the main share this branch, and the player can
+                // — the player and the main share this branch, and the player can
                 // lose a client to a third bid outright before the trend ever reads the main's
                 // MainKept standing; the note branches where the client came to rest.
                 reason += client.Commitment == ClientCommitment.Travelling
@@ -627,9 +626,9 @@ public sealed partial class UndercutService : IUndercutService
             else if (contest.Outcome == UndercutOutcome.Won && contest.BidderFound && contest.ClientSawServerAbsent && contest.ServerInFlight is { } server)
             {
                 // Falling under a won-up member's will records its own pretender against
-                // them (Lannetro-0vj 0131), with the flown-loyalty pull — and
+                // them, with the flown-loyalty pull — and
                 // the server they fell under floors the member's asking for what the trip
-                // next pays: a second loss records the bigger asking (Lannetro-2xt 0327).
+                // next pays: a second loss records the bigger asking.
                 const decimal maximumPull = 0.55m;
                 client.WonUpTotal = ClientPricing.RecordServerLandings(server.ServerInFlight!.Value, maximumPull).applied;
                 client.BadOpinionStage = client.WonUpTotal.Pull >= ClientPricing.BadOpinionStageAfter(ClientPricing.BadOpinionStageSpan(trip.DepartsUtc, Now));
@@ -714,8 +713,8 @@ public sealed partial class UndercutService : IUndercutService
         var regular = await db.Clients.AsNoTracking().FirstAsync(c => c.Id == trip.ClientId, ct);
         var lean = _traits is not null ? ClientMoney.Traits(regular, _money) : null;
         // A "again" is the next open undercut from a player — piling on is not laying
-        // someone new out (PreemptedIn, shared with the Active opener through #469's
-        // SharedPackingPiles; the Open opener went further still, Lannetro-7jr).
+        // someone new out (PreemptedIn, shared with the Active opener through
+        // SharedPackingPiles; the Open opener went further still).
         var preempted = Undercut.PreemptedIn(trip, company, _options);
         var tripResolvedDeadline = trip.HonourUntilUtc ?? Now.AddDays(_options.ResolveAfterDays);
         var resolvesPrice = Undercut.ResolvesPrice(Now, regular.MetUntilUtc, tripResolvedDeadline, trip.DepartsUtc, _options);
@@ -799,7 +798,7 @@ public sealed partial class UndercutService : IUndercutService
             // and one of her bodies takes the trip, for one day only — the offer being built now
             // rode the way to MainKept off the floor it just passed when she was still the
             // assumed-winner. A jet her wing does not fly, on a longer day, is the regular's own
-            // and the winner's (Lannetro-t9f).
+            // and the winner's.
             && NextYouCompany.RegularKind(trip.Status == TripStatus.Booked
                 ? (regular.PriceBanks?.Floor > 0 ? CompetedOnWill.Floor : CompetedOnWill.Bank) : null) is UndercutKind.Booking
                 && NextYouCompany.ClientRunsOurWing(trip, regular, types, _styles) ? (bool?)null : (bool?)true;
@@ -822,7 +821,7 @@ public sealed partial class UndercutService : IUndercutService
         // against on the next renewal.
         play.ExpectedPrice = decidedPrice;
         play.OddsPercent = odds;
-        // One overturn in every five fails outright — the veteran keeps their word (Lannetro-635),
+        // One overturn in every five fails outright — the veteran keeps their word,
         // and the undercutter staked its trip on the bet adjourned.
         if (play.Status == UndercutStatus.Open && !undercutterWon)
         {

@@ -1,7 +1,7 @@
 namespace BelveRo.Data.Efb;
 
 // ── Debrief — how the leg went, told simply ────────────────────────────
-// The pilot-record view of one delivered job (design §3.3.1). Shaped for
+// The pilot-record view of one delivered job. Shaped for
 // rendering, not for business logic. The three lines that follow the job —
 // what you earn, how the folk feel, what your record says — and the one that
 // leads, how the delivery was received.
@@ -23,7 +23,7 @@ namespace BelveRo.Data.Efb;
 /// <param name="Standing">The record movements — "What your record says".</param>
 /// <param name="StandingNote">"Out here a thank-you is worth exactly as much as your word."</param>
 /// <param name="ClientWords">A supplied client line, or "" and the renderer shows the slot.</param>
-/// <param name="Welcome">Did you get the jobs you'd earned — gained / none (0.2.0, D142). "" = no hook-up.</param>
+/// <param name="Welcome">Did you get the jobs you'd earned — gained / none. "" = no hook-up.</param>
 /// <param name="WelcomeDetail">"Dale's gone quiet about it."</param>
 /// <param name="WelcomeTone">gain | flag — colours the Welcome figure.</param>
 /// <param name="WhileYouFlew">The pilot opening mail, one-line kind/text (0.2.0, M12.6).</param>
@@ -46,7 +46,7 @@ public sealed record EfbDebrief(
     IReadOnlyList<EfbStandingLine> Standing,
     string StandingNote,
     string ClientWords,
-    // The Welcome — did you get the jobs you'd earned (0.2.0, D142). Optional
+    // The Welcome — did you get the jobs you'd earned. Optional
     // so a caller without the hook-up still gets a debrief; "" means no Welcome
     // hook wired, so the view shows the wiring slot across all three fields.
     string Welcome = "",
@@ -57,9 +57,9 @@ public sealed record EfbDebrief(
     string WhileNote = "");
 
 /// <summary>
-/// A choice in a rendered in-runtime event, per <c>content_contract.md</c> §3 —
+/// A choice in a rendered in-runtime event —
 /// a rendered fact, no logic. A real choice has <c>Effect</c>; a hard `confirm`
-/// has <c>Confirm</c> (the confirm IS the effect, shown first — D132); an
+/// has <c>Confirm</c> (the confirm IS the effect, shown first); an
 /// <c>elsewhere</c> redirect has only an <c>Elsewhere</c> destination.
 /// </summary>
 public sealed record EfbChoice(
@@ -69,7 +69,7 @@ public sealed record EfbChoice(
     string? Confirm = null,
     string? Elsewhere = null);
 
-/// <summary>One named figure on the ledger — tap/expand, no maths pane (design §7.5).</summary>
+/// <summary>One named figure on the ledger — tap/expand, no maths pane.</summary>
 /// <param name="Name">e.g. "The empties back".</param>
 /// <param name="Value">the signed figure.</param>
 /// <param name="Tag">source rule id (label) or a phrase.</param>

@@ -13,12 +13,12 @@ using BelveRo.Data.Views;
 
 namespace BelveRo.Data.Efb;
 
-/// <param name="Forecast">MUNI-02's EFB-shaped values (see <see cref="EfbForecast"/>) — null when the prior
+/// <param name="Forecast">The EFB-shaped values (see <see cref="EfbForecast"/>) — null when the prior
 /// flight's lag_fireteam rows are absent or older than 15 min, or the target city's `airports` row has no
 /// elevation yet (first run before MunicipalityBriefing's throttled backfill catches up).</param>
-/// <param name="AtRows">RWX-01/G1 — this flight's lineup row indices (EfbLag.IndexOf), for the Russell
+/// <param name="AtRows">This flight's lineup row indices (EfbLag.IndexOf), for the Russell
 /// company-page badge derivation at ReadLagCrew time; empty when the persona has no loaded flight.</param>
-/// <param name="Runways">RWX-01/G2 — wind/crosswind/runway-length facts at the source municipality's
+/// <param name="Runways">Wind/crosswind/runway-length facts at the source municipality's
 /// selected airport for each requested runway's azimuth (the extension's airport:Heading.deg at
 /// cold-and-dark); empty when Pam's open shift isn't a Lannetro Airways charter flight (normal-operations
 /// Pam's shifts are grocery runs, not airport trips) or the airport has no runways carried.</param>
@@ -48,7 +48,7 @@ public sealed record EfbFlightState(string State)
 {
     /// <summary>The window's sim flight phase — in-flight execution state,
     /// resolved from Core's catalog by WindowController; ID strings never
-    /// cross a process boundary (MidFeature D29). Null off a sim session (the
+    /// cross a process boundary. Null off a sim session (the
     /// mock build, the level-A fallback).</summary>
     public FlightPhase? Phase { get; init; }
 
@@ -98,14 +98,14 @@ public sealed record EfbFlightState(string State)
     public EfbCheckride? Checkride { get; init; }
 
     /// <summary>The cabin's checkride foil continuation cycle (one increment per
-    /// tap, EXTENSIONS.md §4.2.2) — the deck's own counter.</summary>
+    /// tap) — the deck's own counter.</summary>
     public int Segment { get; init; }
 
-    /// <summary>BALT's touchdown card (EXTENSIONS.md §4.4.4) — null until a
+    /// <summary>BALT's touchdown card — null until a
     /// grounded sample has been seen.</summary>
     public EfbLanding? Landing { get; init; }
 
-    /// <summary>Russell's debrief closing frame (EXTENSIONS.md §4.3.3) — whole
+    /// <summary>Russell's debrief closing frame — whole
     /// minutes, three "work for your fare" reversals; null when no grade.</summary>
     public EfbDebrief? Debrief { get; init; }
 
@@ -114,7 +114,7 @@ public sealed record EfbFlightState(string State)
     /// port mirrors their action verbs).</summary>
     public IReadOnlyList<EfbAction> Actions { get; init; } = [];
 
-    /// <summary>THIS session's diff-then-say reply (RUSSELL.md §4.4) to the
+    /// <summary>THIS session's diff-then-say reply to the
     /// last voice clip: the table's CORRECTS contrasts broadcast to every
     /// cabin screen — nothing keyed to the pane of glass that heard it, since
     /// the cabin may be said and done at home long after the clip played (the
@@ -123,14 +123,14 @@ public sealed record EfbFlightState(string State)
     /// session of this service has clipped.</summary>
     public EfbReply? Reply { get; init; }
 
-    /// <summary>The gate's cabin sheet (EXTENSIONS.md §4.5) — what the
-    /// passenger entered at check-in and BALT's close cue (§5.4). Mirror
+    /// <summary>The gate's cabin sheet — what the
+    /// passenger entered at check-in and BALT's close cue. Mirror
     /// only for legacy services (the session's word stands). Null once the
-    /// service's cabin has gone home (stepped off at the flight's end,
-    /// EXTENSIONS.md §5.4.3) — before any cabin's turned up.</summary>
+    /// service's cabin has gone home (stepped off at the flight's end)
+    /// — before any cabin's turned up.</summary>
     public EfbCabin? Cabin { get; init; }
 
-    /// <summary>Russell's mid-flight notes (RUSSELL.md §5) — one per overdue
+    /// <summary>Russell's mid-flight notes — one per overdue
     /// band, copy of FlightPresenter.MidFlightNotes. Drives the cabin tab's
     /// labels and each note's var/act state; empty for a flight with nothing
     /// open.</summary>

@@ -8,7 +8,7 @@ using System.Collections.Generic;
 namespace BelveRo.Data.Efb;
 
 // The world news the company's intelligence desk assembled, for Cockpit and Dispatch alike. The desk
-// never reaches Data (§C.0), so every line arrives already written: at/headline/detail, a tone the
+// never reaches Data, so every line arrives already written: at/headline/detail, a tone the
 // app maps to its HTML class, and where and why as the desk's cited grounds. Note is a lead the desk
 // did not resolve, not a claim about the weather. An empty lines list with a present note is the
 // honest quiet hour the desk's own copy names. V/Seq stamp which brief this grammar reads.

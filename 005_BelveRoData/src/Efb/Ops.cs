@@ -9,12 +9,12 @@ using System.Collections.Generic;
 
 namespace BelveRo.Data.Efb;
 
-// V = 1 of the operations card grammar (family C, §C, Cockpit & Dispatch Experience Brief §3.6):
+// V = 1 of the operations card grammar (family C):
 // Cockpit and Dispatch draw one card — the aircraft the ROSTER gives the cockpit, the company's
 // ON-SCHEDULE DATA, one line of the board (JOBS at a virtual, TRIP MESSAGES at a kiosk), and here
 // — now and once any has run out — the agent's BOOKINGS board. The desk cites the agent, the
 // service, where and when and WHAT the agency knows, and it does not say WHY: that belongs to
-// Platform.scui.WhyIThinkThat alone (§C.7). Data never reads the desk's own tables (§C.0); the
+// Platform.scui.WhyIThinkThat alone. Data never reads the desk's own tables; the
 // snapshot service builds these lines from ItineraryDispatchRecord and AgentBookRecord. Seq is
 // effective desk revisions of the newspaper — boards and wires due now, a weather report in its
 // issue window, a departed date — never clock or ticks, and Messages/Bookings stay in the order
@@ -39,5 +39,5 @@ public sealed record EfbOps(
 }
 
 // Placeholder-only: present with V=1 for grammar stability, never rendered in Phase C. Phase G/H put
-// brand colour on screen (§C.12); these are the live company's documented values.
+// brand colour on screen; these are the live company's documented values.
 public sealed record EfbLogo(string Path, string Initials, string Primary, string Secondary);
