@@ -37,16 +37,16 @@ public static class ErrorCodes
     /// <summary>Create-sign-in livery (code or name) is already taken.</summary>
     public const string CodeTaken = "CODE_TAKEN";
 
-    /// <summary>SetInterests — the slug isn't on this sim's world's active regions (contracts-taxonomy slice §3).</summary>
+    /// <summary>SetInterests — the slug isn't on this sim's world's active regions.</summary>
     public const string NoSuchRegion = "NO_SUCH_REGION";
 
     /// <summary>Create-sign-in — the ICAO home base isn't on this sim's world (or is paused out) — the world-activity picker remains the guard; the picker supplies the values.</summary>
     public const string NoSuchAirport = "NO_SUCH_AIRPORT";
 
-    /// <summary>RefundBreach — the breach id isn't one the system charged / nothing to refund (commercial-codes slice §6).</summary>
+    /// <summary>RefundBreach — the breach id isn't one the system charged / nothing to refund.</summary>
     public const string NoSuchEvent = "NO_SUCH_EVENT";
 
-    /// <summary>SubmitOrder — the order id matches no ranking level on the requesting company's aircraft model (REVIEW-0079 §5).</summary>
+    /// <summary>SubmitOrder — the order id matches no ranking level on the requesting company's aircraft model.</summary>
     public const string NoSuchRanking = "NO_SUCH_RANKING";
 
     /// <summary>GetFleetProfile — the tail isn't a fleet tail (error-codes audit: a missing artefact is not a refusal — the list/folder precedent).</summary>
@@ -179,7 +179,7 @@ public static class ErrorCodes
     /// the body carries the MIN_PACKAGE_VERSION numeric (the floor the wire
     /// names; the UA translates it per wire via a numeric-spec pattern) — the
     /// pilot's Windows stockport sweep's typology, escalated from the wire's
-    /// standing 2026-07-05 §4 law to the enforced floor (decisions §9).
+    /// standing law to the enforced floor.
     /// </summary>
     public const string ClientTooOld = "CLIENT_TOO_OLD";
 
@@ -232,7 +232,7 @@ public static class ErrorCodes
     /// <summary>
     /// Review slice submit past the kind's cap (per flight for Complaint /
     /// Confirmation, per local day per departure->arrival pair for
-    /// SuggestSchedule, decisions §5): 409.
+    /// SuggestSchedule): 409.
     /// </summary>
     public const string TooMany = "TOO_MANY";
 }

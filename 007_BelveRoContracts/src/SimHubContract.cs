@@ -12,7 +12,7 @@ namespace BelveRo.Contracts;
 /// <summary>
 /// The web's sim SignalR hub — the
 /// wire's SimHub at /hub/sim, same method names and
-/// payload shapes (decisions §4: one client codepath serves every sim), the
+/// payload shapes (one client codepath serves every sim), the
 /// directions flipped the wire's way: the web CALLS the shell's orders (the
 /// shell serves the methods, the web's SimHubClient
 /// presents them; a server-to-server SimHubClient on the web instead would need
@@ -22,8 +22,8 @@ namespace BelveRo.Contracts;
 /// <see cref="SimBrief"/> signal, and the web-side <see cref="FlightPress"/>
 /// order (the web's answer when its own service completes), extend THIS same
 /// hub — the wire's carriers are byte-identical on their path fragments and
-/// vocabulary, so one client codepath serves both (decisions §4, KH-0012).
-/// Target-aware (the wire's CF-0102.43 solving): a plan request is addressed
+/// vocabulary, so one client codepath serves both.
+/// Target-aware: a plan request is addressed
 /// to the group of the sim the pilot is looking at, never "any/some" — the
 /// asking sim's group is the one it is joined to; an MSFS shell answers
 /// through the same hub (envelope <c>sim: "msfs"</c>). The RequestId bridges
@@ -61,7 +61,7 @@ public static class SimHubContract
     /// <summary>'a sim's status moved': carries nothing; the browser refetches SimStatus (a notification, not data).</summary>
     public const string Press = nameof(Press);
 
-    /// <summary>Electron: a shell wants a SimBrief body — directive_in simbrief (body empty, RequestId set), addressed to the deep-linked sim's group (target-aware, CF-0102.43).</summary>
+    /// <summary>Electron: a shell wants a SimBrief body — directive_in simbrief (body empty, RequestId set), addressed to the deep-linked sim's group (target-aware).</summary>
     public const string SimBrief = nameof(SimBrief);
 
     // ---- browser → server (an order, the answer to SimBrief — OUTSIDE directive_done's set: no LaneCookie to settle) ----
@@ -161,7 +161,7 @@ public static class TrackerHubContract
 
     /// <summary>
     /// Client → server — one coalesced batch of detail samples since the last
-    /// accepted report (late rows arrive here too, Soul decisions §5); the
+    /// accepted report (late rows arrive here too); the
     /// host writes them to the flight's row.
     /// </summary>
     public const string Samples = nameof(Samples);
