@@ -89,23 +89,9 @@ public sealed class DatabaseTests : IDisposable
 
         row.Line = "Another trip";
 
-        await Assert.ThrowsAsync<InvalidOperationException>(() => db.SaveChangesAsync());
-    }
-
-    [Fact]
-    public async Task ARefusedSaveLeavesChangeDetectionOn()
-    {
-        var saves = await FreshSaveAsync();
-        var client = new Client { Name = "Ann Lee" };
-        var row = new ClientHistory { ClientId = client.Id, Line = "First trip" };
-        await using var db = saves.CreateDbContext();
-        db.AddRange(client, row);
-        await db.SaveChangesAsync();
-
-        row.Line = "Another trip";
         Assert.Throws<InvalidOperationException>(() => db.SaveChanges());
         await Assert.ThrowsAsync<InvalidOperationException>(() => db.SaveChangesAsync());
-
+        // A refused save leaves change detection on.
         Assert.True(db.ChangeTracker.AutoDetectChangesEnabled);
     }
 
