@@ -137,14 +137,9 @@ public sealed class RegionPullService
         if (airport.IsLarge) return true;
         var setup = await _fuel.AirportAsync(icao, ct);
         // The airport's seeded FBO services are checked first, then the customs flag on saved
-        // FBOs (same rules as ServicesAsync: Company filter lifted, sold rows left out, earliest
-        // acquired row per FBO id).
-        if (setup.Fbos.Any(f => f.Services.Contains(CustomsService))) return true;
-        await using var save = await _save.CreateDbContextAsync(ct);
-        return (await save.OwnedFbos.IgnoreQueryFilters(["Company"]).AsNoTracking()
-                .Where(o => o.AirportIcao == icao && o.SoldUtc == null).ToListAsync(ct))
-            .GroupBy(o => o.FboId).Select(g => g.OrderBy(o => o.AcquiredUtc).First())
-            .Any(o => o.Customs);
+        // FBOs as ServicesAsync reads them.
+        return setup.Fbos.Any(f => f.Services.Contains(CustomsService))
+            || (await ServicesAsync(airport, ct)).Any(s => s.Customs);
     }
 
     /// <summary>What an airport's FBOs offer right now, per FBO — open-all-night and customs,
