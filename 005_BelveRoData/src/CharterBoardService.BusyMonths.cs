@@ -119,7 +119,8 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // that repeated runs pick the same regions.
         List<(Region Region, double Index, double Longitude, string IndexLabel, DateTime Local, string Key)> timely = [.. regions
             .Where(r => Math.Abs(r.Index - 1) * 100 >= options.AbovePercent)
-            .Select(r => (r.Region, r.Index, Longitude: RegionLongitude(r.Region, geo), r.IndexLabel, Local: WorldRhythm.Local(now, RegionLongitude(r.Region, geo))))
+            .Select(r => (r.Region, r.Index, Longitude: RegionLongitude(r.Region, geo), r.IndexLabel))
+            .Select(r => (r.Region, r.Index, r.Longitude, r.IndexLabel, Local: WorldRhythm.Local(now, r.Longitude)))
             .Select(r => (r.Region, r.Index, r.Longitude, r.IndexLabel, r.Local,
                 Key: $"rhythm:{r.Region.Id}:{r.Local:yyyy-MM}:{(r.Index > 1 ? "up" : "down")}"))
             .Where(r => !_busyNews.ContainsKey(r.Key))
