@@ -69,7 +69,7 @@ public sealed partial class CabinService : ICabinService
             case CabinRequest.Champagne:
                 if (booked)
                 {
-                    // Champagne needs a catering row, so one is created at Standard level when
+                    // Champagne needs a catering row, so one is created at Light level when
                     // none exists.
                     LegService legService6 = SoldFor(LegServiceKind.Catering) ?? AddFor(LegServiceKind.Catering, plan.FromIcao);
                     CateringLevel? catering3 = legService6.Catering;

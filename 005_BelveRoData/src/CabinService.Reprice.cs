@@ -42,8 +42,7 @@ public sealed partial class CabinService : ICabinService
                 var list = CateringList(catering.Catering.GetValueOrDefault(),
                     catering.Champagne && ChampagnePaysAt(leg, trip, b.Rows),
                     trip, departurePlace);
-                // Ownership here means an owned FBO whose Id equals the catering row's airport
-                // code.
+                // Ownership here means an owned FBO at the catering row's airport.
                 var ownDeparture = owned.Any(f => f.AirportIcao == catering.AirportIcao);
                 decimal cost = CabinRules.CompanyCost(list, ownDeparture, options);
                 // A contract level is looked up only when the departure is not owned and the trip
