@@ -148,10 +148,10 @@ public sealed partial class AcquisitionService : IAcquisitionService
             return new(AcquisitionOutcome.Failed, $"{op.Airline} doesn't have enough cash for the estate — is the full price wired in?");
 
         // The update matches only while Status is still Approached, so when two accepts race, only
-        // one of them changes the row. It writes straight to the database and does not refresh the
-        // tracked deal object. PriceUsd and DepositUsd both take the amount due, and ClosesUtc
-        // becomes now plus _books.CiviliansOfferExpiryDays.
-        await db.OperatorDeals
+        // one of them changes the row; the other changes none and fails here. It writes straight to
+        // the database and does not refresh the tracked deal object. PriceUsd and DepositUsd both
+        // take the amount due, and ClosesUtc becomes now plus _books.CiviliansOfferExpiryDays.
+        if (await db.OperatorDeals
             .Where(d => d.Id == deal.Id && d.Status == OperatorDealStatus.Approached)
             .ExecuteUpdateAsync(s => s
                 .SetProperty(d => d.Status, OperatorDealStatus.Open)
@@ -159,7 +159,8 @@ public sealed partial class AcquisitionService : IAcquisitionService
                 .SetProperty(d => d.DepositUsd, down)
                 .SetProperty(d => d.Financed, financed)
                 .SetProperty(d => d.ClosesUtc, now.AddDays(_books.CiviliansOfferExpiryDays))
-                .SetProperty(d => d.EndedUtc, now), ct);
+                .SetProperty(d => d.EndedUtc, now), ct) == 0)
+            return new(AcquisitionOutcome.Failed, "The operator's estate is already sold to someone else.");
         var lines = new List<NewsPost>();
         if (!await OpenEstateAsync(db, worlds, op, lot, acquisition, economy, fleet, now, lines, ct))
             return new(AcquisitionOutcome.Failed, "The operations book rejected the estate — try again.");
