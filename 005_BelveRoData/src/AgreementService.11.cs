@@ -59,8 +59,9 @@ public sealed partial class AgreementService : IAgreementService
         // tracked copy wins.
         var history = store.Where(a => local.All(l => l.Id != a.Id)).Concat(local).ToList();
         // Each roll is keyed by firm Id, not window position, so a firm's result holds however the
-        // window shifts.
-        var eligible = picked.Where(f => WorldRoll.Next(seed, $"agreement-firm:{hour:yyyyMMddHH}:{f.Id}") <
+        // window shifts. A firm with an offered, tendered or active agreement in history is left out.
+        var eligible = picked.Where(f => !history.Any(a => a.FirmId == f.Id && a.Status is AgreementStatus.Offered or AgreementStatus.Tendered or AgreementStatus.Active)
+                                         && WorldRoll.Next(seed, $"agreement-firm:{hour:yyyyMMddHH}:{f.Id}") <
                                          options.Base * SizeFactor(f) * ReputationFactor(f.Reputation) * MarketingFactor(f))
                              .ToList();
         if (eligible.Count == 0) return;
