@@ -50,7 +50,7 @@ public sealed partial class ContractService : IContractService
     }
 
     /// <summary>
-    /// Takes a customer's offer with the given aircraft. It refuses dormant clients and re-stamps
+    /// Takes a customer's offer with the given aircraft. It refuses a shut offer or a dormant client and re-stamps
     /// the legs for the contract's kind. It then either opens a project in one step, or books every
     /// leg as a trip before marking the contract Agreed.
     /// </summary>
@@ -61,6 +61,11 @@ public sealed partial class ContractService : IContractService
         var company = await db.Companies.AsNoTracking().SingleAsync(ct);
         var contract = await db.Contracts.SingleOrDefaultAsync(x => x.Id == contractId, ct)
             ?? throw new InvalidOperationException("That contract is shut.");
+        // Only a live offer held by this company can be taken: a second accept, or an agreed,
+        // expired or other company's contract, throws before any leg is re-stamped or booked.
+        if (contract.Status != ContractStatus.Offered || contract.OfferedToCompanyId != company.Id
+            || contract.OfferExpiresUtc <= Now)
+            throw new InvalidOperationException("There's no offer held for you on that contract.");
         // A dormant relation between the client and this company blocks acceptance; a contract
         // with no client skips the check.
         if (contract.ClientId is Guid clientId && await db.ClientRelations.AsNoTracking()
