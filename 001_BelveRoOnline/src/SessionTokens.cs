@@ -111,10 +111,10 @@ public sealed class SessionTokens
         lock (_gate)
         {
             _failed = null;
+            // Keep runs last because it reads Email and _remember to decide what to save. Under
+            // _gate, a renewal of the previous session cannot put its tokens over these.
+            Keep(tokens);
         }
-
-        // Keep runs last because it reads Email and _remember to decide what to save.
-        Keep(tokens);
     }
 
     /// <summary>
@@ -142,9 +142,9 @@ public sealed class SessionTokens
             lock (_gate)
             {
                 _failed = null;
+                Keep(tokens);
             }
 
-            Keep(tokens);
             return true;
         }
         catch (AccountException ex) when (ex.Status == HttpStatusCode.Unauthorized)
@@ -265,19 +265,20 @@ public sealed class SessionTokens
     /// </summary>
     public void SignOut()
     {
-        // The store is cleared first, while Email still names the entry to clear.
-        var email = Email;
-        if (email is not null)
-        {
-            _store?.Save(email, null);
-        }
-
         lock (_gate)
         {
             // Nulling _tokens makes any RefreshAsync still in flight discard its result, because
             // its seen object no longer matches.
             _tokens = null;
             _failed = null;
+        }
+
+        // The store is cleared after _tokens, so a token a renewal saved just before goes too.
+        // Email still names the entry to clear.
+        var email = Email;
+        if (email is not null)
+        {
+            _store?.Save(email, null);
         }
 
         Email = null;
@@ -329,7 +330,8 @@ public sealed class SessionTokens
             // Fully detached: the renewal is shared, so one caller cancelling does not fail everyone.
             var fresh = await _accounts.RefreshAsync(seen.RefreshToken, CancellationToken.None)
                 .ConfigureAwait(false);
-            // Checked under _gate so a SignOut or sign-in that finished meanwhile is seen.
+            // Checked under _gate so a SignOut or sign-in that finished meanwhile is seen, and kept
+            // under it so one cannot come between the check and Keep.
             lock (_gate)
             {
                 _failed = null;
@@ -337,22 +339,27 @@ public sealed class SessionTokens
                 {
                     return; // Signed out mid-refresh: the new tokens are not wanted.
                 }
-            }
 
-            // The new token object makes later RefreshOnce calls carrying the old one return at
-            // once.
-            Keep(fresh);
+                // The new token object makes later RefreshOnce calls carrying the old one return
+                // at once.
+                Keep(fresh);
+            }
         }
         catch (AccountException ex) when (ex.Status == HttpStatusCode.Unauthorized)
         {
-            if (!ReferenceEquals(_tokens, seen))
+            // Under _gate so a sign-in that lands after the check is not the session signed out.
+            lock (_gate)
             {
-                return; // Another attempt already judged these tokens refused.
+                if (!ReferenceEquals(_tokens, seen))
+                {
+                    return; // Another attempt already judged these tokens refused.
+                }
+
+                // Refused, not unreachable: the session is over. Expired lets the app
+                // prompt at once.
+                SignOut();
             }
 
-            // Refused, not unreachable: the session is over. Expired lets the app
-            // prompt at once.
-            SignOut();
             // Raised after SignOut, so handlers already see SignedIn as false.
             Expired?.Invoke();
         }

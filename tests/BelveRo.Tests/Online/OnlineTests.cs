@@ -335,4 +335,37 @@ public sealed class OnlineTests
         Assert.Null(await tokens.AccessTokenAsync());
         Assert.Equal((false, 1), (tokens.SignedIn, expired));
     }
+
+    sealed class Store : ITokenStore
+    {
+        public string? Token;
+        public Action? OnClear;
+        public (string Email, string RefreshToken)? Load() => null;
+        public void Save(string email, string? refreshToken) { Token = refreshToken; if (refreshToken is null) OnClear?.Invoke(); }
+    }
+
+    [Fact]
+    public async Task A_sign_out_during_a_renewal_leaves_no_token_in_the_store()
+    {
+        var clock = new Clock(new DateTimeOffset(2026, 5, 1, 12, 0, 0, TimeSpan.Zero));
+        var renewed = new TaskCompletionSource<HttpResponseMessage>(TaskCreationOptions.RunContinuationsAsynchronously);
+        var server = new Server((request, _) => request.RequestUri!.AbsolutePath.EndsWith("/login")
+            ? Task.FromResult(Json("""{"accessToken":"a1","expiresIn":3600,"refreshToken":"r1"}"""))
+            : renewed.Task);
+        var store = new Store();
+        var tokens = new SessionTokens(new AccountClient(new HttpClient(server) { BaseAddress = new Uri("http://server.test/") }, clock), store, clock);
+        await tokens.SignInAsync("me@x.test", "pw", true, CancellationToken.None);
+        var renewal = tokens.RenewAsync();
+        // The renewal's answer arrives while the sign-out is clearing the store.
+        store.OnClear = () =>
+        {
+            renewed.SetResult(Json("""{"accessToken":"a2","expiresIn":3600,"refreshToken":"r2"}"""));
+            tokens.RefreshedAsync().Wait(TimeSpan.FromSeconds(5));
+        };
+
+        tokens.SignOut();
+
+        Assert.False(await renewal);
+        Assert.Equal((false, null), (tokens.SignedIn, store.Token));
+    }
 }
