@@ -158,8 +158,8 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // The loyalty bar is the higher of the two thresholds, with each one taken as 0 when its
         // options are absent; LoyalAt 40 and FirstToLoyalFrom 60 give 60.
         double loyalFrom = Math.Max(_reputation?.LoyalAt ?? 0, _clientLives?.Agenda.FirstToLoyalFrom ?? 0);
-        // In the agenda query below, entries are ordered by ClientId before DistinctBy, so the
-        // lowest ClientId's entry is kept for a shared FirmDateKey. The
+        // In the agenda query below, entries are ordered by Id before DistinctBy, so a shared
+        // FirmDateKey keeps its lowest-Id entry, the one the board posts the date from. The
         // There/Engaged/Loyal/Preferred filter runs after that step, so if the kept entry fails
         // it, the firm date contributes nothing, even when another client's entry would have
         // passed.
@@ -192,7 +192,7 @@ public sealed partial class CharterBoardService : ICharterBoardService
                             && save.Firms.Any(f => f.Id == c.FirmId && f.PreferredCompanyId != null)
                     })
                 .ToListAsync(ct))
-                .OrderBy(d => d.ClientId)
+                .OrderBy(d => d.Id)
                 // One entry per firm date; an entry without one counts on its own.
                 .DistinctBy(d => d.FirmDateKey ?? d.Id.ToString("N"))
                 .Where(d => d.There && !d.Engaged && !d.Loyal && !d.Preferred)

@@ -4,7 +4,9 @@
  * job's leg with its party aboard, run through the server's CabinRun as the stand-in runs a
  * streamed flight's cabin, the seatbelt sign and the drinks are taken at cruise, the leg is settled
  * with a cabin score and the client is on the clients map; the week near you bands busy the days
- * a shipped event lifts the region's postings; a board job carries the bags verdict for the jet.
+ * a shipped event lifts the region's postings, and a firm date two clients share counts in the week
+ * when the client of its lead row is at the origin; a board job carries the bags verdict for the
+ * jet.
  */
 using BelveRo.Core.Domain;
 using BelveRo.Core.Inflight;
@@ -69,6 +71,31 @@ public sealed class CabinForecastBagsTests
         var week = Assert.Single(await game.Get<ICharterBoardService>().ForecastAsync(["SOCAL"]));
 
         Assert.Equal([.. Enumerable.Repeat(ForecastBand.Busy, 5), ForecastBand.Usual, ForecastBand.Usual], week.Days.Select(d => d.Band));
+    }
+
+    [Fact]
+    public async Task AFirmDateTwoClientsShareCountsInTheWeekWhenTheClientOfItsLeadRowIsAtTheOrigin()
+    {
+        var clock = new FlyingLoopTests.Clock { Now = new DateTime(2027, 6, 8, 18, 0, 0, DateTimeKind.Utc) };
+        await using var game = await TestGame.StartAsync(time: clock);
+        await using var db = await game.SaveAsync();
+        await db.ClientAgendaEntries.ExecuteUpdateAsync(u => u.SetProperty(e => e.Status, AgendaStatus.Dropped));
+        // The lower client id stands away from the origin; the other client, on the lead row (the lower row id), is there.
+        var two = (await db.Clients.Where(c => c.FirmId == null).Take(2).ToListAsync()).OrderBy(c => c.Id).ToList();
+        foreach (var (row, client, at) in new[] { (1, two[1], "KVNY"), (2, two[0], "KLAS") })
+        {
+            await db.Clients.Where(c => c.Id == client.Id).ExecuteUpdateAsync(u => u
+                .SetProperty(c => c.CurrentIcao, at).SetProperty(c => c.IntentUntilUtc, (DateTime?)null));
+            db.ClientAgendaEntries.Add(new ClientAgendaEntry { Id = new Guid($"00000000-0000-0000-0000-00000000000{row}"),
+                ClientId = client.Id, RegionId = "SOCAL", Status = AgendaStatus.Planned, OriginIcao = "KVNY", PlaceIcao = "KLAS",
+                FirmDateKey = "offsite", StartUtc = clock.Now.AddDays(2), PostAtUtc = clock.Now, LastMomentUtc = clock.Now.AddDays(2) });
+        }
+        await db.SaveChangesAsync();
+
+        var board = game.Get<CharterBoardService>();
+        var (_, week, _) = Assert.Single(await board.ForecastAsync([.. board.Regions().Where(r => r.Id == "SOCAL")], clock.Now, default));
+
+        Assert.Equal(1, week.Sum(d => d.ClientDates));
     }
 
     [Fact]
