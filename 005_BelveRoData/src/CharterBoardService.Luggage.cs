@@ -77,10 +77,10 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // neither has the code.
         var latitude = geo.Airports.TryGetValue(legIcao, out var position) ? position.Latitude : present?.Latitude ?? 0;
         var night = Luggage.NightsAway(job);
-        var home = job.Type == TripType.Executive
+        var home = job.Type == TripType.Leisure
             ? client?.Profile.SecondHomes.FirstOrDefault(h => h.Icao == legIcao)
             : null;
-        // A second home counts when it lists no months or lists the trip's month; only Adjunct
+        // A second home counts when it lists no months or lists the trip's month; only Leisure
         // trips look one up, matching its airport against the destination code.
         var method = home != null && (home.Months.Count == 0 || home.Months.Contains(month));
         var household = client?.Household;

@@ -6,8 +6,9 @@
  * with a cabin score and the client is on the clients map; the week near you bands busy the days
  * a shipped event lifts the region's postings, and a firm date two clients share counts in the week
  * when the client of its lead row is at the origin; a board job carries the bags verdict for the
- * jet.
+ * jet, and a leisure trip to the client's second home is weighed for the season there.
  */
+using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Inflight;
 using BelveRo.Core.Market;
@@ -111,5 +112,16 @@ public sealed class CabinForecastBagsTests
         var bags = board.Jobs.First(j => !j.Job.IsFreelance).Luggage!;
         Assert.Equal(LuggageFit.Fits, bags.Fit);
         Assert.EndsWith(" · fits", bags.Line);
+    }
+
+    [Fact]
+    public async Task ALeisureTripToTheClientsSecondHomeIsWeighedForTheSeasonThere()
+    {
+        await using var game = await TestGame.StartAsync(career: false);
+        var trip = new Trip { Type = TripType.Leisure, Pax = 2, OriginIcao = "KVNY", DestinationIcao = "KLAS",
+            DepartureWindowStartUtc = new DateTime(2027, 6, 8, 18, 0, 0, DateTimeKind.Utc) };
+        var client = new Client { Profile = new ClientProfile { SecondHomes = [new SeasonalHome { Icao = "KLAS" }] } };
+
+        Assert.True((await game.Get<CharterBoardService>().LuggageTripAsync(trip, client, default))!.SecondHomeSeason);
     }
 }
