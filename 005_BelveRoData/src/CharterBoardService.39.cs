@@ -72,9 +72,9 @@ public sealed partial class CharterBoardService(SaveDbContext save) : ICharterBo
         var planes = new List<PlaneRow>(filtered.Count);
         foreach (var row in filtered)
         {
-            // An airport id that is not found leaves the ICAO code and airport name null on the
-            // row.
-            airportsById.TryGetValue(row.AirportId!, out var airport);
+            // A null airport id, or one that is not found, leaves the ICAO code and airport name
+            // null on the row.
+            var airport = row.AirportId is null ? null : airportsById.GetValueOrDefault(row.AirportId);
             planes.Add(new PlaneRow(
                 row.Id, row.CompanyId, row.Registration, row.Status,
                 row.AirportId, airport?.Icao, airport?.Name,
