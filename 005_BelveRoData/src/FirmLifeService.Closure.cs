@@ -126,14 +126,14 @@ public sealed partial class FirmLifeService
                         && c.ClientId != null
                         && ids.Contains(c.ClientId.Value)))
                 && (c.Status == ContractStatus.Active
-                    || c.Status == ContractStatus.Taken
+                    || c.Status == ContractStatus.Offered
                     || c.Status == ContractStatus.Completed))
             .Select(c => c.Id)
             .ToListAsync(ct))
         {
             // This covers the firm's own contracts plus shuttle contracts with no firm that belong
-            // to its clients, in scheduled, assigned or completed status. Each one is ended
-            // separately with a no-charge notice.
+            // to its clients, in active, offered or completed status. Each active one is ended
+            // separately with a no-charge notice and each offer withdrawn; a completed one stays.
             await ContractEnds.ForClientAsync(db, active, words
                     + ": its shuttle's flights left are off, at no charge.",
                 now, (company, news) => run.News.Add(company, news, FoldedKind), ct);

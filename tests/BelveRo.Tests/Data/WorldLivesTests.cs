@@ -115,4 +115,43 @@ public sealed class WorldLivesTests
         foreach (var o in await operators.RegionAsync()) profiles.Add((await operators.ProfileAsync(o.Name))!);
         Assert.Contains(profiles, p => p.Bases.Any(b => b.IsBase && !b.IsHome));
     }
+
+    /// <summary>A game whose struggling firms fold at their next month and stay struggling until then: a firm
+    /// with people is made to struggle and the given state seeded before that month runs.</summary>
+    private static async Task<(TestGame Game, Firm Firm)> FoldAsync(Func<SaveDbContext, Firm, Task> seed)
+    {
+        var (game, clock) = await FirmsAsync(new()
+        {
+            ["FirmLife:Fold:AfterStrugglingMonths"] = "1", ["FirmLife:Fold:MonthPercent"] = "100",
+            ["FirmLife:Health:StrugglingToSteadyPercent"] = "0",
+        });
+        await game.Get<FirmLifeService>().MonthAsync();
+        await using var db = await game.SaveAsync();
+        var firm = await db.Firms.FirstAsync(f => f.FoldedUtc == null && db.Clients.Any(c => c.FirmId == f.Id && c.RetiredUtc == null));
+        firm.Health = "Struggling";
+        await seed(db, firm);
+        await db.SaveChangesAsync();
+        for (var month = 0; month < 3 && (await db.Firms.AsNoTracking().SingleAsync(f => f.Id == firm.Id)).FoldedUtc is null; month++)
+        {
+            clock.Now = clock.Now.AddDays(32);
+            await game.Get<FirmLifeService>().MonthAsync();
+        }
+        Assert.NotNull((await db.Firms.AsNoTracking().SingleAsync(f => f.Id == firm.Id)).FoldedUtc);
+        return (game, firm);
+    }
+
+    [Fact]
+    public async Task AFoldedFirmsContractOnOfferIsWithdrawn()
+    {
+        var contractId = Guid.NewGuid();
+        var (game, _) = await FoldAsync((db, firm) =>
+        {
+            db.Contracts.Add(new Contract { Id = contractId, ContractKey = "FOLD-1", OriginIcao = "KVNY", DestinationIcao = "KLAS",
+                Kind = ContractKind.Shuttle, Status = ContractStatus.Offered, FirmId = firm.Id });
+            return Task.CompletedTask;
+        });
+        await using var _ = game;
+        await using var db = await game.SaveAsync();
+        Assert.Equal(ContractStatus.Ended, (await db.Contracts.IgnoreQueryFilters().SingleAsync(c => c.Id == contractId)).Status);
+    }
 }
