@@ -530,12 +530,13 @@ public sealed partial class FirmLifeService
             project.EndedUtc = now;
             project.UpdatedUtc = now;
 
-            // Only Planned and Followups entries are cancelled here, and entries in Moved status
-            // keep their state.
+            // Planned and Posted entries are cancelled here, and so are Contracted ones still to
+            // come, whose bookings the fold has released; past Contracted entries keep their state.
             foreach (var entry in await save.ClientAgendaEntries
                          .Where(e => e.ProjectId == project.Id
                                      && (e.Status == AgendaStatus.Planned
-                                         || e.Status == AgendaStatus.Posted))
+                                         || e.Status == AgendaStatus.Posted
+                                         || (e.Status == AgendaStatus.Contracted && e.StartUtc > now)))
                          .ToListAsync(ct))
             {
                 entry.Status = AgendaStatus.Dropped;

@@ -154,4 +154,21 @@ public sealed class WorldLivesTests
         await using var db = await game.SaveAsync();
         Assert.Equal(ContractStatus.Ended, (await db.Contracts.IgnoreQueryFilters().SingleAsync(c => c.Id == contractId)).Status);
     }
+
+    [Fact]
+    public async Task AFoldedFirmsProjectDropsItsContractedDatesToCome()
+    {
+        var entryId = Guid.NewGuid();
+        var (game, _) = await FoldAsync(async (db, firm) =>
+        {
+            var client = await db.Clients.FirstAsync(c => c.FirmId == firm.Id && c.RetiredUtc == null);
+            var project = new ClientProject { ClientId = client.Id, FirmId = firm.Id, Status = ProjectStatus.Running };
+            db.ClientProjects.Add(project);
+            db.ClientAgendaEntries.Add(new ClientAgendaEntry { Id = entryId, ClientId = client.Id, ProjectId = project.Id,
+                Status = AgendaStatus.Contracted, StartUtc = DateTime.UtcNow.AddDays(200) });
+        });
+        await using var _ = game;
+        await using var db = await game.SaveAsync();
+        Assert.Equal(AgendaStatus.Dropped, (await db.ClientAgendaEntries.SingleAsync(e => e.Id == entryId)).Status);
+    }
 }
