@@ -68,7 +68,7 @@ public sealed partial class FleetService : IFleetService
         {
             CompanyId = owner,
             OccurredUtc = to,
-            Category = LedgerCategory.AircraftSale,
+            Category = LedgerCategory.RentalIncome,
             Amount = -refund,
             Description = prefix + " the daily minimum given back for hours flown that day",
         });
