@@ -136,9 +136,9 @@ public sealed partial class FleetService
                 Assignments.StampAsync(db, company, moves.Managers, a.Id, quote.Registration, now, quote.ArrivesUtc, 0);
             }
         };
-        // This clears CompanyId on the tracked aircraft. The change is written only if the caller
-        // reaches SaveChangesAsync.
-        a.CompanyId = null;
+        // The tracked aircraft stays the company's while it is ferried. The change is written only
+        // if the caller reaches SaveChangesAsync.
+        a.CompanyId = company.Id;
         // Records the ferry with its company, route, block hours, fee, start and arrival.
         QuotedFerries.Stamp(db, a.Id, company.Id, quote.FromIcao, quote.ToIcao, quote.BlockHours, quote.FeeUsd, now, quote.ArrivesUtc);
         // An empty refusal list tells BookFerryAsync to proceed.
