@@ -20,8 +20,8 @@ public partial class FboArrivalSchema : Migration
             {
                 FboId = table.Column<string>(type: "TEXT", maxLength: 16, nullable: false),
                 Day = table.Column<DateOnly>(type: "TEXT", nullable: false),
-                Players = table.Column<byte>(type: "INTEGER", nullable: false),
-                Npc = table.Column<byte>(type: "INTEGER", nullable: false)
+                Players = table.Column<int>(type: "INTEGER", nullable: false),
+                Npc = table.Column<int>(type: "INTEGER", nullable: false)
             },
             constraints: table => table.PrimaryKey("PK_FboArrivalDays", x => new { x.FboId, x.Day }));
     }
