@@ -1,7 +1,7 @@
 /*
  * Runs the departures pass over a save's crew. It loads active crew with a leave date, then
- * collects the ids of those still held by a scheduled or boarding trip, by a player trip, or by an
- * unfinished crew leg. Everyone inside the notice window gets a warning in the news. Anyone past
+ * collects the ids of those still held by a scheduled trip, by a player trip that is not boarding, or
+ * by an unfinished crew leg. Everyone inside the notice window gets a warning in the news. Anyone past
  * their date who isn't held is marked Left, cleared from the queues and unseated from boarding
  * trips, with one news line per trip. Only lines that were actually posted are returned.
  */
@@ -41,14 +41,15 @@ public sealed partial class CrewService : ICrewService
                             || (t.CaptainId != null && ids.Contains(t.CaptainId.Value))))
             .ToListAsync(ct);
         var leavesOf = crew.ToDictionary(c => c.Id, c => c.LeavesUtc!.Value);
-        // Every leaving person found in a captain or copilot seat of those trips goes into the
-        // held set; other seat ids are dropped.
-        var crewedTrips = activeTrips
+        // Every leaving person found in a captain or copilot seat of the scheduled ones among
+        // those trips goes into the held set; other seat ids are dropped.
+        var crewedTrips = activeTrips.Where(t => t.Status == TripStatus.Booked)
             .SelectMany(t => new[] { t.CaptainId, t.CopilotId }
                 .Where(id => id.HasValue && leavesOf.ContainsKey(id.Value))
                 .Select(id => id!.Value))
             .ToHashSet();
-        crewedTrips.UnionWith((await TripService.WithPlayerAsync(db, ct)).Where(leavesOf.ContainsKey)); // the player's own hold them, too
+        crewedTrips.UnionWith((await TripService.WithPlayerAsync(db, ct)).Where(id => leavesOf.ContainsKey(id)     // the player's own hold them, too,
+            && !activeTrips.Any(t => t.Status == TripStatus.Accepted && (t.CaptainId == id || t.CopilotId == id)))); // unless they sit on a boarding one
         // Pairs each leaving pilot with a boarding trip id, so that the release loop touches only
         // the trips that person sits on.
         var pastFor = activeTrips.Where(t => t.Status == TripStatus.Accepted)               // boarding trips that lose a leaving pilot

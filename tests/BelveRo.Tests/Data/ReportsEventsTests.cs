@@ -4,7 +4,8 @@
  * outside the fleet, and itemise a trip's maintenance and FBO costs; the world pass lists the shipped
  * recurring events and posts tenders for the major ones; three days before the shipped Rose Bowl, world
  * passes draw clients' trips to it and its group tenders from origins within reach, and a round trip split
- * as it is taken in hand holds one slot in the crowd; a crew notice reaches the company news log.
+ * as it is taken in hand holds one slot in the crowd; a crew notice reaches the company news log, and a crew
+ * member past their date leaves and is unseated from the boarding trip they sit on.
  */
 using System.Linq.Expressions;
 using BelveRo.Core.Charters;
@@ -190,5 +191,26 @@ public sealed class ReportsEventsTests
         Assert.True(game.Get<CompanyNewsLog>().Reader.TryRead(out var item));
         Assert.Equal(game.Company.Id, item.CompanyId);
         Assert.Contains(pilot.Name, item.Line);
+    }
+
+    [Fact]
+    public async Task ACrewMemberPastTheirDateLeavesAndIsUnseatedFromABoardingTrip()
+    {
+        await using var game = await TestGame.StartAsync();
+        var pilot = await game.HiredPilotAsync();
+        var trip = new Trip { OriginIcao = "KVNY", DestinationIcao = "KPSP", CompanyId = game.Company.Id, Status = TripStatus.Accepted,
+            CopilotId = pilot.Id };
+        await using (var db = await game.SaveAsync())
+        {
+            (await db.Crew.SingleAsync(c => c.Id == pilot.Id)).LeavesUtc = DateTime.UtcNow.AddDays(-1);
+            db.Trips.Add(trip);
+            await db.SaveChangesAsync();
+        }
+
+        await game.Get<CrewService>().TickAsync(default);
+
+        await using var saved = await game.SaveAsync();
+        Assert.Equal(CrewStatus.Released, (await saved.Crew.SingleAsync(c => c.Id == pilot.Id)).Status);
+        Assert.Null((await saved.Trips.SingleAsync(t => t.Id == trip.Id)).CopilotId);
     }
 }
