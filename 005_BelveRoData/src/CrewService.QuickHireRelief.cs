@@ -67,7 +67,7 @@ public sealed partial class CrewService : ICrewService
                 .Where(c => (int)c.Status == (int)CrewStatus.Hired
                     && c.Role == CrewRole.Captain && c.LocationIcao == at)
                 .ToListAsync(ct);
-            if (spare.FirstOrDefault(c => !not.Contains(c.Id)) is { } rested)
+            if (spare.FirstOrDefault(c => !not.Contains(c.Id) && CrewRules.Rated(c.Ratings, info)) is { } rested)
                 return (false, $"{rested.Name}, a rated captain, is free at {at}: seat them.");
             var pay = DayPilotPay(jet, CrewRole.Captain);
             // Cash equal to the pay is enough.

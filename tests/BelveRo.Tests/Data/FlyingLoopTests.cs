@@ -5,7 +5,8 @@
  * ITripService.CompleteLegAsync. A board job is booked, confirmed, taken in hand, dispatched, flown
  * and settled Delivered; a ferry is flown; a flight with no trip in hand files without leaving the
  * jet marked flying; the debrief names the crews' landings while it flew, not its own; a crew
- * member put on a leg again still rides it; a trip handed to hired crew is flown by a world pass;
+ * member put on a leg again still rides it; a relieving captain is quick hired though a captain unrated on
+ * the jet stands at the field; a trip handed to hired crew is flown by a world pass;
  * a voided trip stays in the history.
  */
 using BelveRo.Core.Dispatch;
@@ -179,6 +180,32 @@ public sealed class FlyingLoopTests
         Assert.Empty(await trips.SetRidersAsync(leg, [rider.Id]));
 
         Assert.Equal(rider.Id, Assert.Single((await trips.RidersAsync()).First().Pilots).CrewId);
+    }
+
+    [Fact]
+    public async Task ARelievingCaptainIsQuickHiredThoughACaptainUnratedOnTheJetStandsAtTheField()
+    {
+        var game = (await StartAsync(new Dictionary<string, string?> { ["Crew:Ai:Duty:Augmented:Enabled"] = "true",
+            ["Charters:LongHaul:AugmentedCrew:Enabled"] = "true", ["Charters:LongHaul:AugmentedCrew:MaxBlockHours"] = "15" })).Game;
+        await using var _ = game;
+        Assert.Empty(await game.Get<IFinanceService>().TakeLoanAsync(50_000m, 1));
+        await using (var save = await game.SaveAsync())
+        {
+            var jet = new Aircraft { CompanyId = game.Company.Id, AircraftTypeId = (await save.AircraftTypes.SingleAsync(t => t.Icao == "C700")).Id,
+                Registration = "N700PC", LocationIcao = "KVNY", YearBuilt = 2024 };
+            save.Aircraft.Add(jet);
+            save.Crew.Add(new CrewMember { CompanyId = game.Company.Id, Name = "Ann Hale", Status = CrewStatus.Hired, Contract = CrewContract.Monthly,
+                Role = CrewRole.Captain, Ratings = "ME;EMB-505", RegionId = "SOCAL", LocationIcao = "KVNY", HomeIcao = "KVNY", HiredUtc = _clock.Now });
+            var trip = new Trip { OriginIcao = "KVNY", DestinationIcao = "PHNL", CompanyId = game.Company.Id, Status = TripStatus.Accepted,
+                DepartureWindowStartUtc = _clock.Now.AddHours(1), DepartureWindowEndUtc = _clock.Now.AddHours(2) };
+            trip.Legs.Add(new TripLeg { CompanyId = game.Company.Id, FromIcao = "KVNY", ToIcao = "PHNL", AircraftId = jet.Id, OfpPlannedBlockMinutes = 660 });
+            save.Trips.Add(trip);
+            await save.SaveChangesAsync();
+        }
+
+        var (ok, message) = await game.Get<ICrewService>().QuickHireReliefAsync();
+
+        Assert.True(ok, message);
     }
 
     [Fact]
