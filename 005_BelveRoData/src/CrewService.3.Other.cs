@@ -48,9 +48,9 @@ public sealed partial class CrewService : ICrewService
         var people = await db.CrewMembers.Where(c => c.CompanyId == company.Id && c.Status == CrewStatus.Released
             && c.MonthlySalary > 0 && c.StatusAtUtc != null && c.StatusAtUtc >= since && c.StatusAtUtc < ago)
             .ToListAsync(ct);
-        // Rows are only marked for removal on the passed context; nothing is saved here, so the
-        // caller's save makes the removal stick.
-        foreach (var p2 in people) db.CrewMembers.Remove(p2);
+        // At most leave rows are marked for removal, only on the passed context; nothing is saved here,
+        // so the caller's save makes the removal stick.
+        foreach (var p2 in people.Take(leave)) db.CrewMembers.Remove(p2);
         // At most leave names are taken from the payroll entry's lines.
         return last.Split('\n').Take(leave).ToList();
     }
