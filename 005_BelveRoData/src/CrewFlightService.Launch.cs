@@ -21,7 +21,7 @@ public sealed partial class CrewFlightService : ICrewFlightService
   {
    await using var db = await saveFactory.CreateDbContextAsync(ct);
    var t = await db.Trips.FirstOrDefaultAsync(t => t.Id == tripId && t.Status == TripStatus.Booked, ct);
-   // A missing or non-Assigned trip, or one with no booked captain, only loses its retry entry and
+   // A missing or non-Booked trip, or one with no booked captain, only loses its retry entry and
    // reports true.
    if (t is null || t.BookedCaptainId is not Guid cap)
    {
