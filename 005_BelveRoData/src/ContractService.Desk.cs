@@ -50,9 +50,9 @@ public sealed partial class ContractService : IContractService
     }
 
     /// <summary>
-    /// Takes a customer's offer with the given aircraft. It refuses a shut offer or a dormant client and re-stamps
-    /// the legs for the contract's kind. It then either opens a project in one step, or books every
-    /// leg as a trip before marking the contract Agreed.
+    /// Takes a customer's offer with the given aircraft. It refuses a shut offer or a dormant client
+    /// and re-stamps the legs for the contract's kind. It then either opens a project in one step, or
+    /// books every leg as a trip before marking the contract Agreed.
     /// </summary>
     public async Task<IReadOnlyList<string>> AcceptOfferAsync(Guid contractId, Guid aircraftId, CancellationToken ct = default)
     {

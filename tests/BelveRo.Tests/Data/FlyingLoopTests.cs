@@ -5,8 +5,8 @@
  * ITripService.CompleteLegAsync. A board job is booked, confirmed, taken in hand, dispatched, flown
  * and settled Delivered; a ferry is flown; a flight with no trip in hand files without leaving the
  * jet marked flying; the debrief names the crews' landings while it flew, not its own; a crew
- * member put on a leg again still rides it; a relieving captain is quick hired though a captain unrated on
- * the jet stands at the field; a trip handed to hired crew is flown by a world pass;
+ * member put on a leg again still rides it; a relieving captain is quick hired though a captain
+ * unrated on the jet stands at the field; a trip handed to hired crew is flown by a world pass;
  * a voided trip stays in the history.
  */
 using BelveRo.Core.Dispatch;
