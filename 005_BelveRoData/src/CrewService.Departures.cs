@@ -48,8 +48,6 @@ public sealed partial class CrewService : ICrewService
                 .Where(id => id.HasValue && leavesOf.ContainsKey(id.Value))
                 .Select(id => id!.Value))
             .ToHashSet();
-        crewedTrips.UnionWith((await TripService.WithPlayerAsync(db, ct)).Where(id => leavesOf.ContainsKey(id)     // the player's own hold them, too,
-            && !activeTrips.Any(t => t.Status == TripStatus.Accepted && (t.CaptainId == id || t.CopilotId == id)))); // unless they sit on a boarding one
         // Pairs each leaving pilot with a boarding trip id, so that the release loop touches only
         // the trips that person sits on.
         var pastFor = activeTrips.Where(t => t.Status == TripStatus.Accepted)               // boarding trips that lose a leaving pilot
@@ -57,6 +55,8 @@ public sealed partial class CrewService : ICrewService
                 .Where(id => id.HasValue && leavesOf.ContainsKey(id.Value))
                 .Select(id => (Who: id!.Value, t.Id)))
             .ToHashSet();
+        crewedTrips.UnionWith((await TripService.WithPlayerAsync(db, ct)).Where(id => leavesOf.ContainsKey(id)     // the player's own hold them, too,
+            && !pastFor.Any(p => p.Who == id)));                                              // unless they sit on a boarding one
         // Legs in phase Done or Cancelled are not checked; on all other legs, any of the four seats
         // holds its person.
         crewedTrips.UnionWith((await db.CrewLegs.AsNoTracking()                                 // crew on a leg still to finish are held as well
