@@ -59,6 +59,9 @@ public sealed class ClientBookTests
         var (game, _) = await fly.StartAsync();
         await using var _ = game;
         var job = await fly.BoardJobAsync(game);
+        // The world may have drawn the client another date within the agenda's gap of this trip, and that refuses any move.
+        await using (var db = await game.SaveAsync())
+            await db.ClientAgendaEntries.Where(e => e.ClientId == job.ClientId && e.Id != job.AgendaEntryId).ExecuteDeleteAsync();
         var talks = game.Get<ITimeTalksService>();
 
         var move = new TimeProposal([new TimeAsk(1, job.DepartureWindowStartUtc.AddHours(1))]);
