@@ -1,11 +1,13 @@
 /*
  * Builds the market monitor's rhythm view from the board's per-region rhythms and the open board
  * trips read from the database. Trips are kept only if their region has a rhythm. Their departure
- * and posting times are then counted by weekday and by hour. It also makes headline figures from
- * the rhythms and ranks regions by busy factor to pick the busiest and quietest.
+ * and posting times, at the region's solar time, are then counted by weekday and by hour. It also
+ * makes headline figures from the rhythms and ranks regions by busy factor to pick the busiest and
+ * quietest.
  */
 using Microsoft.EntityFrameworkCore;
 using BelveRo.Core.Domain;
+using BelveRo.Core.Market;
 
 namespace BelveRo.Data;
 
@@ -28,7 +30,8 @@ public sealed partial class MarketMonitorService : IMarketMonitorService
         // cover only regions shown elsewhere.
         var jobs = open
             .Where(j => byId.TryGetValue(j.RegionId, out _))
-            .Select(j => (Posted: j.PostedUtc, Departure: j.DepartureWindowStartUtc)).ToList();
+            .Select(j => (Posted: WorldRhythm.Local(j.PostedUtc, byId[j.RegionId].Longitude),
+                Departure: WorldRhythm.Local(j.DepartureWindowStartUtc, byId[j.RegionId].Longitude))).ToList();
 
         var dayOrder = new[]
         {

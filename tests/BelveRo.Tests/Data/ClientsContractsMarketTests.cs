@@ -4,9 +4,9 @@
  * a new career's book of clients is empty; the contracts list carries the shipped terms and an
  * action on a contract that isn't there is refused in words; refreshes top a region's shuttle
  * tenders up to its size's target and no further; the market's new types are on the
- * board and the monitor covers the asked window; a posted world line reaches the news while
- * another region's line stays out of "near you"; the rankings know the home region and keep the
- * choice to hide.
+ * board and the monitor covers the asked window and counts open jobs at their region's solar
+ * time; a posted world line reaches the news while another region's line stays out of "near
+ * you"; the rankings know the home region and keep the choice to hide.
  */
 using BelveRo.Core.Contracts;
 using BelveRo.Core.Domain;
@@ -101,6 +101,28 @@ public sealed class ClientsContractsMarketTests : IAsyncLifetime
         // The world clock's first pass, run as the game started.
         Assert.Equal(1, report.Runs);
         Assert.Equal(3, (await monitor.FiguresAsync(3)).Days);
+    }
+
+    [Fact]
+    public async Task TheMonitorCountsOpenJobsAtTheirRegionsSolarTime()
+    {
+        var board = _game.Get<CharterBoardService>();
+        var socal = (await board.RhythmsAsync()).Single(r => r.Region.Id == "SOCAL");
+        var at = new DateTime(2026, 3, 4, 3, 0, 0, DateTimeKind.Utc);
+        await using var db = await _game.SaveAsync();
+        // Every open board job is put in the home region, posted and departing at 03:00 UTC on a
+        // Wednesday.
+        Assert.NotEqual(0, await db.Trips.Where(t => t.Status == TripStatus.Open && t.RegionId != null && !t.IsFreelance
+                && !t.DirectToPlayer && t.TenderKind == TenderKind.None)
+            .ExecuteUpdateAsync(u => u.SetProperty(t => t.RegionId, "SOCAL").SetProperty(t => t.PostedUtc, at)
+                .SetProperty(t => t.DepartureWindowStartUtc, at)));
+
+        var rhythm = await MarketMonitorService.RhythmsAsync(board, default, db);
+        // Near 118 degrees west that is Tuesday evening at the region's solar time.
+        var local = BelveRo.Core.Market.WorldRhythm.Local(at, socal.Longitude);
+        Assert.Equal(DayOfWeek.Tuesday, local.DayOfWeek);
+        Assert.Equal(100, rhythm!.DeparturesByHour.Single(b => b.Label == local.Hour.ToString("00")).Percent);
+        Assert.Equal(100, rhythm.PostedByDay.Single(b => b.Label == "Tue").Percent);
     }
 
     [Fact]
