@@ -67,7 +67,7 @@ public sealed partial class ReportService(CharterDb db) : IReportService
         var totalBurn = flights.Sum(burn);
         // With the default unit price of zero, every airframe's fuel cost is zero.
         var fuelCost = fuelUnitPrice * (decimal)totalBurn;
-        var work = await db.MaintenanceWork.AsNoTracking().Where(w => ids.Contains(w.AircraftId)).ToListAsync(ct);
+        var work = await db.MaintenanceWork.AsNoTracking().Where(w => ids.Contains(w.AircraftId) && w.StartedUtc >= yearStart && w.StartedUtc < nextYearStart).ToListAsync(ct);
         var rows = aircraft.Select(a =>
         {
             var mine = flights.Where(f => f.AircraftId == a.Id).ToList();
