@@ -101,8 +101,10 @@ public sealed partial class CharterBoardService : ICharterBoardService
         // With no trip ids, an empty set comes back and no query runs.
         if (tripIds.Count == 0) return withdrawn;
         // ToList takes a copy first, because detaching removes entities from the Local view while
-        // it is being walked. Detached trips are neither inserted nor updated by the later save.
-        foreach (var d in save.Trips.Local.Where(t => tripIds.Contains(t.Id) && t.Status == TripStatus.Open && t.CompanyId == null).ToList())
+        // it is being walked. Detached trips are neither inserted nor updated by the later save. A
+        // stored trip of another tender kind stays tracked, as it stays in the database below.
+        foreach (var d in save.Trips.Local.Where(t => tripIds.Contains(t.Id) && t.Status == TripStatus.Open && t.CompanyId == null
+                                                      && (t.TenderKind == TenderKind.None || save.Entry(t).State == EntityState.Added)).ToList())
         {
             save.Entry(d).State = EntityState.Detached;
             withdrawn.Add(d.Id);

@@ -4,7 +4,8 @@
  * and their trip's dossier their traits, and a household's assistant takes the client's card; a
  * world pass posts a roadshow out to tender over the shipped financial centres; a client's agenda date is
  * filed under the board's region and, once due, posted on its board; after the firms' and the operators' monthly steps a firm shows its
- * health and an operator has opened a base away from home.
+ * health and an operator has opened a base away from home; a lapsed project leaves an offered event group
+ * and its date as they stand.
  */
 using BelveRo.Core.Domain;
 using BelveRo.Core.Operators;
@@ -170,5 +171,27 @@ public sealed class WorldLivesTests
         await using var _ = game;
         await using var db = await game.SaveAsync();
         Assert.Equal(AgendaStatus.Dropped, (await db.ClientAgendaEntries.SingleAsync(e => e.Id == entryId)).Status);
+    }
+
+    [Fact]
+    public async Task ALapsedProjectLeavesAnOfferedEventGroupAndItsDateAsTheyStand()
+    {
+        var (game, clock) = await FirmsAsync(new());
+        await using var _ = game;
+        await using var db = await game.SaveAsync();
+        var client = await db.Clients.FirstAsync();
+        var leaves = clock.Now.AddDays(20);
+        var trip = new Trip { Status = TripStatus.Open, TenderKind = TenderKind.EventGroup, ClientId = client.Id, OriginIcao = "KVNY",
+            DestinationIcao = "KLAS", DepartureWindowStartUtc = leaves, DepartureWindowEndUtc = leaves.AddHours(2) };
+        var project = new ClientProject { ClientId = client.Id, Status = ProjectStatus.Running };
+        var date = new ClientAgendaEntry { ClientId = client.Id, ProjectId = project.Id, Status = AgendaStatus.Planned, TripId = trip.Id,
+            StartUtc = leaves };
+        db.AddRange(trip, project, date);
+        await db.SaveChangesAsync();
+
+        // The tender is still tracked as the project lapses, and stays offered in the database.
+        await game.Get<CharterBoardService>().EndLapsedProjectAsync(db, project, clock.Now);
+        await db.SaveChangesAsync();
+        Assert.Equal(AgendaStatus.Planned, (await db.ClientAgendaEntries.AsNoTracking().SingleAsync(e => e.Id == date.Id)).Status);
     }
 }
