@@ -63,12 +63,12 @@ public sealed partial class TimeTalksService : ITimeTalksService
             : await db.TimeAgreements.AsNoTracking()
                 .Where(a => a.TripId == trip.Id && a.ClientId == null && a.CompanyId == companyId && a.CreatedUtc >= since).ToListAsync(ct);
 
-        IEnumerable<TimeAgreement> yours = agreements.Where(a => a.Concession != TimeAgreement.Favour);
+        IEnumerable<TimeAgreement> yours = agreements.Where(a => a.Concession != TimeAgreement.Favour && a.CreatedUtc >= patience);
         // Non-rebook agreements share DateTime.MinValue, so several on one trip count once, while
         // each rebook counts apart: two confirmations plus rebooks at t1 and t2 on trip A give 3.
         int promises = yours.Select(a => (a.TripId, Rebook: a.Kind == "rebook" ? a.CreatedUtc : DateTime.MinValue)).Distinct().Count();
         // Only favours owed to this same company strain the talks.
-        bool verbalStrain = agreements.Any(a => a.Concession == TimeAgreement.Favour && a.CompanyId == companyId);
+        bool verbalStrain = agreements.Any(a => a.Concession == TimeAgreement.Favour && a.CompanyId == companyId && a.CreatedUtc >= cooldown);
 
         // A move asked for THIS trip cannot be the one that breaks it.
         ClientAgendaEntry? entry = trip.AgendaEntryId is { } eid

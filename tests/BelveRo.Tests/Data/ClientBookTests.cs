@@ -4,7 +4,8 @@
  * the trip flown on their card and, a regular, is offered a jet card and buys it; a regular courted
  * by a rival keeps to the company by a match; a loyal owner offers an aircraft to manage and it is
  * taken; a shuttle put out to tender is listed and bid on; a board job's time is agreed and booked, and
- * the booking talked over again; the starter lease owes nothing on the balance sheet.
+ * the booking talked over again; a favour past its cooldown no longer strains a time talk; the starter
+ * lease owes nothing on the balance sheet.
  */
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
@@ -69,6 +70,26 @@ public sealed class ClientBookTests
         Assert.Empty(agreed.Result.Blockers);
         var quote = await talks.QuoteAsync(job.Id, move);
         Assert.True(quote.Yes, quote.Reason);
+    }
+
+    [Fact]
+    public async Task AFavourPastItsCooldownNoLongerStrainsATimeTalk()
+    {
+        var fly = new FlyingLoopTests();
+        var (game, _) = await fly.StartAsync(new Dictionary<string, string?>
+        {
+            ["TimeTalks:PatienceDays"] = "30", ["TimeTalks:FavourCooldownDays"] = "14",
+        });
+        await using var _ = game;
+        var job = await fly.BoardJobAsync(game);
+        await using var db = await game.SaveAsync();
+        // A favour 20 days back: inside the patience, past the cooldown.
+        db.TimeAgreements.Add(new TimeAgreement { CompanyId = game.Company.Id, TripId = job.Id, ClientId = job.ClientId,
+            Concession = TimeAgreement.Favour, CreatedUtc = fly._clock.Now.AddDays(-20) });
+        await db.SaveChangesAsync();
+
+        var client = await game.Get<TimeTalksService>().ForTripAsync(game.Company.Id, job, db, default, fly._clock.Now);
+        Assert.False(client.FavourUsed);
     }
 
     [Fact]
