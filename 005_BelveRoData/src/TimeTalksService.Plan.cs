@@ -186,9 +186,10 @@ public sealed partial class TimeTalksService : ITimeTalksService
             // The other lanes on the sheet, with the jet on the toggle taken
             // out of the list.
             var (view, chains) = await _planner.LanesCoreAsync(trip.Id, ct);
-            // When no jet was chosen, the compared id is null, so every lane is kept.
+            // When no jet was chosen, the compared id is null, so every lane is kept. The first
+            // officer's own lane is left for the renamed one below.
             lanes.AddRange(view.Lanes
-                .Where(l => l.Id != jet?.Id)
+                .Where(l => l.Id != jet?.Id && (flies is null || l.Id != flies.Id))
                 .Select(Trim));
             if (seat)
             {

@@ -4,8 +4,8 @@
  * the trip flown on their card and, a regular, is offered a jet card and buys it; a regular courted
  * by a rival keeps to the company by a match; a loyal owner offers an aircraft to manage and it is
  * taken; a shuttle put out to tender is listed and bid on; a board job's time is agreed and booked, and
- * the booking talked over again; a favour past its cooldown no longer strains a time talk; the starter
- * lease owes nothing on the balance sheet.
+ * the booking talked over again; a favour past its cooldown no longer strains a time talk; a job's plan
+ * draws its first officer's lane once; the starter lease owes nothing on the balance sheet.
  */
 using BelveRo.Core.Clients;
 using BelveRo.Core.Domain;
@@ -90,6 +90,25 @@ public sealed class ClientBookTests
 
         var client = await game.Get<TimeTalksService>().ForTripAsync(game.Company.Id, job, db, default, fly._clock.Now);
         Assert.False(client.FavourUsed);
+    }
+
+    [Fact]
+    public async Task AJobsPlanDrawsItsFirstOfficersLaneOnce()
+    {
+        var fly = new FlyingLoopTests();
+        var (game, jet) = await fly.StartAsync();
+        await using var _ = game;
+        var job = await fly.BoardJobAsync(game);
+        var pilot = await game.HiredPilotAsync();
+        // The Phenom flown by two, the hired pilot named on the job as its first officer.
+        await using (var db = await game.SaveAsync())
+        {
+            await db.AircraftTypes.Where(t => t.Icao == "E55P").ExecuteUpdateAsync(u => u.SetProperty(t => t.MinCrew, 2));
+            await db.Trips.Where(t => t.Id == job.Id).ExecuteUpdateAsync(u => u.SetProperty(t => t.CopilotId, pilot.Id));
+        }
+
+        var plan = (await game.Get<ITimeTalksService>().PlanAsync(job.Id, jet.Id))!;
+        Assert.Single(plan.Lanes, l => l.Id == pilot.Id);
     }
 
     [Fact]
