@@ -84,11 +84,12 @@ public sealed partial class TripService : ITripService
     /// <summary>
     /// Gathers pilots on booked, in-progress or complete company trips, including each trip's
     /// booked captain and first officer, and adds the relief pilots on those trips.
+    /// exceptTripId keeps the calling trip from counting its own crew.
     /// </summary>
-    internal static async Task<HashSet<Guid>> OnCrewTripsAsync(SaveDbContext db, CancellationToken ct)
+    internal static async Task<HashSet<Guid>> OnCrewTripsAsync(SaveDbContext db, CancellationToken ct, Guid? exceptTripId = null)
     {
         var trips = await db.Trips
-            .Where(t => t.CompanyId != null && (t.Status == TripStatus.Booked
+            .Where(t => t.Id != exceptTripId && t.CompanyId != null && (t.Status == TripStatus.Booked
                 || t.Status == TripStatus.Accepted || t.Status == TripStatus.Completed)).ToListAsync(ct);
         var onCrew = trips.SelectMany(t => new[] { t.CaptainId, t.CopilotId, t.BookedCaptainId, t.BookedFirstOfficerId })
             .Where(id => id is not null).Select(id => id!.Value).ToHashSet();
@@ -168,7 +169,7 @@ public sealed partial class TripService : ITripService
         var checks = new List<ReadinessCheck>();
         var seats = await ReliefOfAsync(db, trip.Id, ct);
         var not = await NotReliefAsync(db, trip, ct);
-        var busy = await OnCrewTripsAsync(db, ct);
+        var busy = await OnCrewTripsAsync(db, ct, trip.Id);
         // previewed grows as seats are filled, so later seats never propose a pilot already placed
         // in this run or the previewed first officer.
         var previewed = new HashSet<Guid>(not);
@@ -190,7 +191,7 @@ public sealed partial class TripService : ITripService
                 var avoid = new HashSet<Guid>(previewed);
                 avoid.UnionWith(seats.Where(s => s.Row.Seat != seat && s.Pilot is not null)
                     .Select(s => s.Pilot!.Id));
-                // The rostered pilot is kept only if available now, not avoided and not on any
+                // The rostered pilot is kept only if available now, not avoided and not on another
                 // crew trip. Otherwise a fresh search runs for this seat.
                 var named = p is not null && CrewRules.Available(p, _crewTime!, now)
                     && !avoid.Contains(p.Id) && !busy.Contains(p.Id)

@@ -6,8 +6,8 @@
  * and settled Delivered; a ferry is flown; a flight with no trip in hand files without leaving the
  * jet marked flying; the debrief names the crews' landings while it flew, not its own; a crew
  * member put on a leg again still rides it; a relieving captain is quick hired though a captain
- * unrated on the jet stands at the field; a trip handed to hired crew is flown by a world pass;
- * a voided trip stays in the history.
+ * unrated on the jet stands at the field; a relief pilot rostered on the trip in hand keeps the
+ * seat; a trip handed to hired crew is flown by a world pass; a voided trip stays in the history.
  */
 using BelveRo.Core.Dispatch;
 using BelveRo.Core.Domain;
@@ -206,6 +206,35 @@ public sealed class FlyingLoopTests
         var (ok, message) = await game.Get<ICrewService>().QuickHireReliefAsync();
 
         Assert.True(ok, message);
+    }
+
+    [Fact]
+    public async Task AReliefPilotRosteredOnTheTripInHandKeepsTheSeat()
+    {
+        var game = (await StartAsync(new Dictionary<string, string?> { ["Crew:Ai:Duty:Augmented:Enabled"] = "true",
+            ["Charters:LongHaul:AugmentedCrew:Enabled"] = "true", ["Charters:LongHaul:AugmentedCrew:MaxBlockHours"] = "15" })).Game;
+        await using var _ = game;
+        await using (var save = await game.SaveAsync())
+        {
+            var jet = new Aircraft { CompanyId = game.Company.Id, AircraftTypeId = (await save.AircraftTypes.SingleAsync(t => t.Icao == "C700")).Id,
+                Registration = "N700PC", LocationIcao = "KVNY", YearBuilt = 2024 };
+            save.Aircraft.Add(jet);
+            var relief = new CrewMember { CompanyId = game.Company.Id, Name = "Ann Hale", Status = CrewStatus.Hired, Contract = CrewContract.Monthly,
+                Role = CrewRole.Captain, Ratings = "ME", RegionId = "SOCAL", LocationIcao = "KVNY", HomeIcao = "KVNY", HiredUtc = _clock.Now };
+            var firstOfficer = new CrewMember { CompanyId = game.Company.Id, Name = "Bo Lind", Status = CrewStatus.Hired, Contract = CrewContract.Monthly,
+                Role = CrewRole.FirstOfficer, Ratings = "ME", RegionId = "SOCAL", LocationIcao = "KVNY", HomeIcao = "KVNY", HiredUtc = _clock.Now };
+            save.Crew.AddRange(relief, firstOfficer);
+            var trip = new Trip { OriginIcao = "KVNY", DestinationIcao = "PHNL", CompanyId = game.Company.Id, Status = TripStatus.Accepted,
+                DepartureWindowStartUtc = _clock.Now.AddHours(1), DepartureWindowEndUtc = _clock.Now.AddHours(2), CopilotId = firstOfficer.Id };
+            trip.Legs.Add(new TripLeg { CompanyId = game.Company.Id, FromIcao = "KVNY", ToIcao = "PHNL", AircraftId = jet.Id, OfpPlannedBlockMinutes = 660 });
+            save.Trips.Add(trip);
+            save.TripReliefPilots.Add(new TripReliefPilot { CompanyId = game.Company.Id, TripId = trip.Id, CrewMemberId = relief.Id, Seat = 1 });
+            await save.SaveChangesAsync();
+        }
+
+        var seat = (await game.Get<ITripService>().ReadinessAsync())!.Checks.First(c => c.Label == "Relief pilot");
+
+        Assert.Equal((true, "Ann Hale, at KVNY."), (seat.Ok, seat.Text));
     }
 
     [Fact]
