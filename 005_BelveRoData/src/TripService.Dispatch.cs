@@ -41,6 +41,7 @@ public sealed partial class TripService : ITripService
 
         var jet = await AircraftForAsync(db, trip, ct)
                   ?? throw new InvalidOperationException("No aircraft for this trip.");
+        if (ofp is null) return new OfpCheck(["No OFP for this leg: plan it in SimBrief and fetch the OFP."], []);
 
         // The leg's planned block is swapped to the OFP figure only while relief is sized, then
         // put back; the leg receives its OFP figures for good further down.

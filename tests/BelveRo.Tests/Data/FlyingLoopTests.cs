@@ -7,7 +7,8 @@
  * jet marked flying; the debrief names the crews' landings while it flew, not its own; a crew
  * member put on a leg again still rides it; a relieving captain is quick hired though a captain
  * unrated on the jet stands at the field; a relief pilot rostered on the trip in hand keeps the
- * seat; a trip handed to hired crew is flown by a world pass; a voided trip stays in the history.
+ * seat; a dispatch with no OFP is refused; a trip handed to hired crew is flown by a world pass;
+ * a voided trip stays in the history.
  */
 using BelveRo.Core.Dispatch;
 using BelveRo.Core.Domain;
@@ -235,6 +236,25 @@ public sealed class FlyingLoopTests
         var seat = (await game.Get<ITripService>().ReadinessAsync())!.Checks.First(c => c.Label == "Relief pilot");
 
         Assert.Equal((true, "Ann Hale, at KVNY."), (seat.Ok, seat.Text));
+    }
+
+    [Fact]
+    public async Task ADispatchWithNoOfpIsRefused()
+    {
+        var (game, jet) = await StartAsync();
+        await using var _ = game;
+        await using (var save = await game.SaveAsync())
+        {
+            var trip = new Trip { OriginIcao = "KVNY", DestinationIcao = "KBUR", CompanyId = game.Company.Id, Status = TripStatus.Accepted,
+                DepartureWindowStartUtc = _clock.Now, DepartureWindowEndUtc = _clock.Now.AddHours(1) };
+            trip.Legs.Add(new TripLeg { CompanyId = game.Company.Id, FromIcao = "KVNY", ToIcao = "KBUR", AircraftId = jet.Id });
+            save.Trips.Add(trip);
+            await save.SaveChangesAsync();
+        }
+
+        var check = await game.Get<TripService>().DispatchTripAsync(null, null);
+
+        Assert.False(check.Ok);
     }
 
     [Fact]
