@@ -36,10 +36,10 @@ public sealed partial class TripService : ITripService
             return offers;
         }
 
-        // True only when a declined trip names this trip as its return; Fits gets this alongside
-        // the trip and leg.
+        // True only when a booked or accepted trip names this trip as its return; Fits gets this
+        // alongside the trip and leg.
         var hasReturn = await db.Trips.AnyAsync(t => t.ReturnOfTripId == trip.Id
-                                                     && t.Status == TripStatus.Cancelled, ct);
+                                                     && (t.Status == TripStatus.Booked || t.Status == TripStatus.Accepted), ct);
         if (!RerouteRules.Fits(trip, leg, hasReturn))
         {
             return offers;

@@ -7,8 +7,8 @@
  * jet marked flying; the debrief names the crews' landings while it flew, not its own; a crew
  * member put on a leg again still rides it; a relieving captain is quick hired though a captain
  * unrated on the jet stands at the field; a relief pilot rostered on the trip in hand keeps the
- * seat; a dispatch with no OFP is refused; a trip handed to hired crew is flown by a world pass;
- * a voided trip stays in the history.
+ * seat; a dispatch with no OFP is refused; a trip whose rest is booked is offered no diversion;
+ * a trip handed to hired crew is flown by a world pass; a voided trip stays in the history.
  */
 using BelveRo.Core.Dispatch;
 using BelveRo.Core.Domain;
@@ -255,6 +255,34 @@ public sealed class FlyingLoopTests
         var check = await game.Get<TripService>().DispatchTripAsync(null, null);
 
         Assert.False(check.Ok);
+    }
+
+    [Fact]
+    public async Task ATripWhoseRestIsBookedIsOfferedNoDiversion()
+    {
+        // Every leg draws a story before it leaves, and only a diversion or an extra stop can be drawn.
+        var (game, jet) = await StartAsync(new Dictionary<string, string?> { ["Happenings:PreDepartureChancePercent"] = "100",
+            ["Happenings:ClientLate:Weight"] = "0", ["Happenings:CateringLate:Weight"] = "0", ["Happenings:ExtraPassenger:Weight"] = "0" });
+        await using var _ = game;
+        var trip = new Trip { OriginIcao = "KVNY", DestinationIcao = "KPSP", CompanyId = game.Company.Id, Status = TripStatus.Accepted, Pax = 2,
+            MinClass = AircraftClass.LightJet, DepartureWindowStartUtc = _clock.Now, DepartureWindowEndUtc = _clock.Now.AddHours(1) };
+        trip.Legs.Add(new TripLeg { CompanyId = game.Company.Id, FromIcao = "KVNY", ToIcao = "KPSP", AircraftId = jet.Id, IsOccupied = true, Stop = 1 });
+        await using (var save = await game.SaveAsync())
+        {
+            save.Trips.Add(trip);
+            // The rest of the trip, split off as its own booking, leaves from the destination.
+            save.Trips.Add(new Trip { OriginIcao = "KPSP", DestinationIcao = "KVNY", CompanyId = game.Company.Id, Status = TripStatus.Booked, Pax = 2,
+                MinClass = AircraftClass.LightJet, ReturnOfTripId = trip.Id, DepartureWindowStartUtc = _clock.Now.AddDays(1),
+                DepartureWindowEndUtc = _clock.Now.AddDays(1).AddHours(1) });
+            await save.SaveChangesAsync();
+        }
+
+        var check = await game.Get<ITripService>().DispatchAsync(new OfpSummary(_clock.Now, "KVNY", "KPSP", null, "E55P", "N300PC",
+            null, null, "DCT", 2));
+
+        Assert.True(check.Ok, string.Join(" ", check.Errors));
+        await using var read = await game.SaveAsync();
+        Assert.False(await read.TripHappenings.AnyAsync(h => h.TripId == trip.Id));
     }
 
     [Fact]
