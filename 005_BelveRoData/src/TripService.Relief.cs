@@ -82,7 +82,7 @@ public sealed partial class TripService : ITripService
             .Select(r => r.CrewMemberId).ToListAsync(ct)).ToHashSet();
 
     /// <summary>
-    /// Gathers pilots on booked, in-progress or complete company trips, including each trip's
+    /// Gathers pilots on booked or in-progress company trips, including each trip's
     /// booked captain and first officer, and adds the relief pilots on those trips.
     /// exceptTripId keeps the calling trip from counting its own crew.
     /// </summary>
@@ -90,7 +90,7 @@ public sealed partial class TripService : ITripService
     {
         var trips = await db.Trips
             .Where(t => t.Id != exceptTripId && t.CompanyId != null && (t.Status == TripStatus.Booked
-                || t.Status == TripStatus.Accepted || t.Status == TripStatus.Completed)).ToListAsync(ct);
+                || t.Status == TripStatus.Accepted)).ToListAsync(ct);
         var onCrew = trips.SelectMany(t => new[] { t.CaptainId, t.CopilotId, t.BookedCaptainId, t.BookedFirstOfficerId })
             .Where(id => id is not null).Select(id => id!.Value).ToHashSet();
         // When no trip names anyone, this returns early and relief rows are not queried at all.

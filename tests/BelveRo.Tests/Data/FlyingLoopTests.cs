@@ -8,7 +8,8 @@
  * member put on a leg again still rides it; a relieving captain is quick hired though a captain
  * unrated on the jet stands at the field; a relief pilot rostered on the trip in hand keeps the
  * seat; a dispatch with no OFP is refused; a trip whose rest is booked is offered no diversion;
- * a trip handed to hired crew is flown by a world pass; a voided trip stays in the history.
+ * a first officer who flew a completed trip flies the next; a trip handed to hired crew is flown
+ * by a world pass; a voided trip stays in the history.
  */
 using BelveRo.Core.Dispatch;
 using BelveRo.Core.Domain;
@@ -283,6 +284,35 @@ public sealed class FlyingLoopTests
         Assert.True(check.Ok, string.Join(" ", check.Errors));
         await using var read = await game.SaveAsync();
         Assert.False(await read.TripHappenings.AnyAsync(h => h.TripId == trip.Id));
+    }
+
+    [Fact]
+    public async Task AFirstOfficerWhoFlewACompletedTripFliesTheNext()
+    {
+        var game = (await StartAsync()).Game;
+        await using var _ = game;
+        await using (var save = await game.SaveAsync())
+        {
+            var jet = new Aircraft { CompanyId = game.Company.Id, AircraftTypeId = (await save.AircraftTypes.SingleAsync(t => t.Icao == "C700")).Id,
+                Registration = "N700PC", LocationIcao = "KVNY", YearBuilt = 2024 };
+            save.Aircraft.Add(jet);
+            var firstOfficer = new CrewMember { CompanyId = game.Company.Id, Name = "Bo Lind", Status = CrewStatus.Hired, Contract = CrewContract.Monthly,
+                Role = CrewRole.FirstOfficer, Ratings = "ME;CE-700", RegionId = "SOCAL", LocationIcao = "KVNY", HomeIcao = "KVNY", HiredUtc = _clock.Now.AddDays(-30) };
+            save.Crew.Add(firstOfficer);
+            // The trip they flew last week, done and settled.
+            save.Trips.Add(new Trip { OriginIcao = "KLAS", DestinationIcao = "KVNY", CompanyId = game.Company.Id, Status = TripStatus.Completed,
+                DepartureWindowStartUtc = _clock.Now.AddDays(-7), DepartureWindowEndUtc = _clock.Now.AddDays(-7).AddHours(1), CopilotId = firstOfficer.Id });
+            var trip = new Trip { OriginIcao = "KVNY", DestinationIcao = "KBUR", CompanyId = game.Company.Id, Status = TripStatus.Accepted,
+                DepartureWindowStartUtc = _clock.Now, DepartureWindowEndUtc = _clock.Now.AddHours(1) };
+            trip.Legs.Add(new TripLeg { CompanyId = game.Company.Id, FromIcao = "KVNY", ToIcao = "KBUR", AircraftId = jet.Id });
+            save.Trips.Add(trip);
+            await save.SaveChangesAsync();
+        }
+
+        var check = await game.Get<ITripService>().DispatchAsync(new OfpSummary(_clock.Now, "KVNY", "KBUR", null, "C700", "N700PC",
+            null, null, "DCT", 0));
+
+        Assert.True(check.Ok, string.Join(" ", check.Errors));
     }
 
     [Fact]
