@@ -85,8 +85,8 @@ public sealed partial class CrewFlightService : ICrewFlightService
         foreach (var c in crew)
         {
             var used = await DutySpansAsync(c.Id, trip.Id, now, db, ct);
-            var restedAt = CrewDutyRules.RestedFromUtc(used.Where(d => d.EndUtc > now), Ai.Duty);
-            // Rested when running duties impose no rest or rest ends by duty start.
+            var restedAt = CrewDutyRules.RestedFromUtc(used.Where(d => d.StartUtc < duty.Start), Ai.Duty);
+            // Rested when duties begun before duty start impose no rest or rest ends by duty start.
             if (restedAt is not { } r || r <= duty.Start)
                 rested.Add(c.Id);
         }

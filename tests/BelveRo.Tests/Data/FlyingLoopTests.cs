@@ -6,10 +6,10 @@
  * and settled Delivered; a ferry is flown; a flight with no trip in hand files without leaving the
  * jet marked flying; the debrief names the crews' landings while it flew, not its own; a crew
  * member put on a leg again still rides it; a relieving captain is quick hired though a captain
- * unrated on the jet stands at the field; a relief pilot rostered on the trip in hand keeps the
- * seat; a dispatch with no OFP is refused; a trip whose rest is booked is offered no diversion;
- * a first officer who flew a completed trip flies the next; a trip handed to hired crew is flown
- * by a world pass; a voided trip stays in the history.
+ * unrated on the jet stands at the field; a captain off duty an hour ago ranks behind a rested one;
+ * a relief pilot rostered on the trip in hand keeps the seat; a dispatch with no OFP is refused; a
+ * trip whose rest is booked is offered no diversion; a first officer who flew a completed trip flies
+ * the next; a trip handed to hired crew is flown by a world pass; a voided trip stays in the history.
  */
 using BelveRo.Core.Dispatch;
 using BelveRo.Core.Domain;
@@ -208,6 +208,27 @@ public sealed class FlyingLoopTests
         var (ok, message) = await game.Get<ICrewService>().QuickHireReliefAsync();
 
         Assert.True(ok, message);
+    }
+
+    [Fact]
+    public async Task ACaptainOffDutyAnHourAgoRanksBehindARestedOne()
+    {
+        var (game, jet) = await StartAsync();
+        await using var _ = game;
+        await using var save = await game.SaveAsync();
+        CrewMember Captain(string name) => new() { CompanyId = game.Company.Id, Name = name, Status = CrewStatus.Hired, Contract = CrewContract.Monthly,
+            Role = CrewRole.Captain, Ratings = "ME;EMB-505", RegionId = "SOCAL", LocationIcao = "KVNY", HomeIcao = "KVNY", HiredUtc = _clock.Now };
+        var (tired, rested) = (Captain("Ann Hale"), Captain("Bea Moss"));
+        save.Crew.AddRange(tired, rested);
+        save.CrewDuties.Add(new CrewDutyPeriod { CompanyId = game.Company.Id, CrewMemberId = tired.Id, StartUtc = _clock.Now.AddHours(-9),
+            EndUtc = _clock.Now.AddHours(-1), Kind = CrewDutyKind.CrewTrip, Pilots = 2 });
+        await save.SaveChangesAsync();
+        var phenom = await save.AircraftTypes.SingleAsync(t => t.Icao == "E55P");
+
+        var picked = await game.Get<CrewFlightService>().CaptainsForAsync(new Trip { OriginIcao = "KVNY", DestinationIcao = "KLAS" },
+            new HashSet<Guid>(), phenom, [phenom], _clock.Now, (_clock.Now.AddHours(2), _clock.Now.AddHours(5)), [], "KVNY", null, save, jet.Id, 10);
+
+        Assert.Equal([rested.Id, tired.Id], picked.Select(c => c.Id).Where(id => id == tired.Id || id == rested.Id));
     }
 
     [Fact]
