@@ -192,11 +192,11 @@ public sealed partial class CrewService : ICrewService
             .Select(a => new { a.Icao, a.Latitude, a.Longitude }).ToListAsync(ct);
         var cities = await world.Cities.Where(c => names.Contains(c.Icao)).AsNoTracking()
             .Select(c => new { c.Icao, c.Latitude, c.Longitude }).ToListAsync(ct);
-        // Airport and city positions are merged, and an ICAO found in both tables makes
-        // ToDictionary throw.
+        // Airport and city positions are merged; an ICAO found in both tables keeps the airport's,
+        // and one in several city rows the first.
         return at.Select(a => (a.Icao, Position: (a.Latitude, a.Longitude)))
             .Concat(cities.Select(c => (c.Icao, Position: (c.Latitude, c.Longitude))))
-            .ToDictionary(x => x.Icao, x => x.Position);
+            .DistinctBy(x => x.Icao).ToDictionary(x => x.Icao, x => x.Position);
     }
 
     /// Reads a hire their training — the money priced to put them back (zero if not needed), and
