@@ -41,10 +41,10 @@ public sealed partial class FleetService : IFleetService
         // Expiry is inclusive: a listing whose ExpiresUtc equals now is removed this tick.
         List<AircraftListing> expired = listings.Where(l => l.ExpiresUtc <= now).ToList();
         db.AircraftListings.RemoveRange(expired);
-        // Rented listings survive the tick but don't count as stock, so TargetStock sees only
-        // offers still open to buyers.
+        // Rented and sold listings survive the tick but don't count as stock, so TargetStock sees
+        // only offers still open to buyers.
         List<AircraftListing> liveListings = listings.Except(expired)
-            .Where(l => l.RentedByCompanyId == null).ToList();
+            .Where(l => l.RentedByCompanyId == null && l.SoldToOperatorUtc == null).ToList();
         // the live-listing count per type
         Dictionary<string, int> live = liveListings
             .GroupBy(l => l.TypeName)

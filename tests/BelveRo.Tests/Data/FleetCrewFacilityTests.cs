@@ -3,7 +3,8 @@
  * builds over fresh SQLite files and a new career at a shipped airport: the starter lease shows on
  * the fleet screen and, handed back, leaves it; a buy quote names what stands in its way; a pilot
  * hired from the search shows on the roster; an FBO bought at the airport shows under yours; Wi-Fi
- * fitted on an owned jet is paid for and shows fitted, its plan paused and resumed.
+ * fitted on an owned jet is paid for and shows fitted, its plan paused and resumed; listings sold to
+ * operators are restocked.
  */
 using BelveRo.Core.Cabin;
 using BelveRo.Core.Crew;
@@ -11,6 +12,7 @@ using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
 using BelveRo.Core.Finance;
 using BelveRo.Data;
+using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace BelveRo.Tests.Data;
@@ -110,5 +112,17 @@ public sealed class FleetCrewFacilityTests : IAsyncLifetime
         Assert.False((await Wifi()).PlanRunning);
         Assert.Empty(await cabin.SetPlanRunningAsync(jet.Id, true));
         Assert.True((await Wifi()).PlanRunning);
+    }
+
+    [Fact]
+    public async Task ListingsSoldToOperatorsAreRestocked()
+    {
+        var fleet = Services.GetRequiredService<FleetService>();
+        await using (var db = await _game.SaveAsync())
+            await db.AircraftListings.ExecuteUpdateAsync(u => u.SetProperty(l => l.SoldToOperatorUtc, DateTime.UtcNow));
+
+        await fleet.CatchUpAsync(false, true);
+
+        Assert.NotEmpty(await fleet.ListingsAsync());
     }
 }
