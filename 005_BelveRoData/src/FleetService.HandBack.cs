@@ -63,12 +63,12 @@ public sealed partial class FleetService : IFleetService
             .Where(r => r.OwnerAircraftId != null && ids.Contains(r.OwnerAircraftId.Value)
                 && r.EndedUtc == null)
             .Select(r => r.OwnerAircraftId!.Value).ToListAsync(ct);
-        // Legs are joined to completed, non-freelance trips, so a plane flown on such a trip
-        // counts as busy.
+        // Legs are joined to booked or under-way, non-freelance trips, so a plane held by such a
+        // trip counts as busy.
         var onTrips = await db.TripLegs.IgnoreQueryFilters(["Company"])
             .Where(l => l.AircraftId != null && ids.Contains(l.AircraftId.Value))
-            .Join(db.Trips.IgnoreQueryFilters(["Company"]).Where(t => t.Status == TripStatus.Completed
-                    && !t.IsFreelance),
+            .Join(db.Trips.IgnoreQueryFilters(["Company"]).Where(t => (t.Status == TripStatus.Booked
+                    || t.Status == TripStatus.Accepted) && !t.IsFreelance),
                 l => l.TripId, t => t.Id, (l, _) => l.AircraftId!.Value).ToListAsync(ct);
         // Freelance jobs hold the plane they booked.
         var freelance = await db.Trips.IgnoreQueryFilters(["Company"])

@@ -4,7 +4,7 @@
  * the fleet screen and, handed back, leaves it; a buy quote names what stands in its way; a pilot
  * hired from the search shows on the roster; an FBO bought at the airport shows under yours; Wi-Fi
  * fitted on an owned jet is paid for and shows fitted, its plan paused and resumed; listings sold to
- * operators are restocked.
+ * operators are restocked; a plane that once finished a trip still goes to NPC renters.
  */
 using BelveRo.Core.Cabin;
 using BelveRo.Core.Crew;
@@ -124,5 +124,27 @@ public sealed class FleetCrewFacilityTests : IAsyncLifetime
         await fleet.CatchUpAsync(false, true);
 
         Assert.NotEmpty(await fleet.ListingsAsync());
+    }
+
+    [Fact]
+    public async Task APlaneThatOnceFinishedATripIsStillOfferedToNpcRenters()
+    {
+        // Local noon at KVNY, inside the renters' day.
+        var clock = new FlyingLoopTests.Clock { Now = DateTime.UtcNow.Date.AddHours(20) };
+        await using var game = await TestGame.StartAsync(time: clock);
+        var jet = await game.RatedPhenomAsync(clock.Now, 100);
+        await using (var db = await game.SaveAsync())
+        {
+            var trip = new Trip { OriginIcao = "KVNY", DestinationIcao = "KLAS", CompanyId = game.Company.Id, Status = TripStatus.Completed };
+            trip.Legs.Add(new TripLeg { CompanyId = game.Company.Id, FromIcao = "KVNY", ToIcao = "KLAS", AircraftId = jet.Id });
+            db.Trips.Add(trip);
+            (await db.Aircraft.SingleAsync(a => a.Id == jet.Id)).RentOutHourlyRate = 2_000m;
+            await db.SaveChangesAsync();
+        }
+
+        await game.Get<FleetService>().CatchUpAsync(true, false);
+
+        await using var save = await game.SaveAsync();
+        Assert.NotNull((await save.Aircraft.SingleAsync(a => a.Id == jet.Id)).RentOutCheckedUtc);
     }
 }
