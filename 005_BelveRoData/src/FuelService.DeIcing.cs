@@ -67,7 +67,7 @@ public sealed partial class FuelService : IFuelService
                 .AnyAsync(f => f.CompanyId == jet.CompanyId && f.AirportIcao == icao && f.SoldUtc == null, ct)
                 || hangar.Any(h => h.FboId != null && h.EndedUtc == null);
             var out_ = AircraftMarket.NightsOutside(parkedSince, atUtc, p.Longitude,
-                Array.Empty<(DateTime, DateTime)>());
+                hangar.Select(h => (h.StartedUtc, h.EndedUtc ?? atUtc)));
 
             // The weather fetch gets at most 3 seconds on top of the caller's token.
             using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);

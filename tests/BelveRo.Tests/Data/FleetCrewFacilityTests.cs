@@ -4,13 +4,17 @@
  * the fleet screen and, handed back, leaves it; a buy quote names what stands in its way; a pilot
  * hired from the search shows on the roster; an FBO bought at the airport shows under yours; Wi-Fi
  * fitted on an owned jet is paid for and shows fitted, its plan paused and resumed; listings sold to
- * operators are restocked; a plane that once finished a trip still goes to NPC renters.
+ * operators are restocked; a plane that once finished a trip still goes to NPC renters; nights in a
+ * rented hangar leave no frost to clear.
  */
 using BelveRo.Core.Cabin;
+using BelveRo.Core.Charters;
 using BelveRo.Core.Crew;
 using BelveRo.Core.Domain;
 using BelveRo.Core.Economy;
+using BelveRo.Core.Facilities;
 using BelveRo.Core.Finance;
+using BelveRo.Core.Weather;
 using BelveRo.Data;
 using Microsoft.EntityFrameworkCore;
 using Microsoft.Extensions.DependencyInjection;
@@ -146,5 +150,33 @@ public sealed class FleetCrewFacilityTests : IAsyncLifetime
 
         await using var save = await game.SaveAsync();
         Assert.NotNull((await save.Aircraft.SingleAsync(a => a.Id == jet.Id)).RentOutCheckedUtc);
+    }
+
+    private sealed class FrostMetars : IMetarHistory
+    {
+        public Task<IReadOnlyList<Metar>> MetarsBeforeAsync(AirportPoint airport, DateTime atUtc, double hoursBefore, CancellationToken ct = default) =>
+            Task.FromResult<IReadOnlyList<Metar>>([new Metar(airport.Icao, atUtc.AddMinutes(-10), $"{airport.Icao} 00/M01",
+                FlightCategory.Vfr, null, 10, null, null, null, null, 0, false)]);
+    }
+
+    [Fact]
+    public async Task NightsInARentedHangarLeaveNoFrost()
+    {
+        var now = DateTime.UtcNow;
+        var jet = await _game.RatedPhenomAsync(now);
+        await using var db = await _game.SaveAsync();
+        jet = await db.Aircraft.Include(a => a.Type).SingleAsync(a => a.Id == jet.Id);
+        db.FlightLogs.Add(new FlightLog { CompanyId = _game.Company.Id, AircraftId = jet.Id, DepartureIcao = "KLAS", ArrivalIcao = "KVNY",
+            BlockOutUtc = now.AddDays(-3).AddHours(-1), BlockInUtc = now.AddDays(-3) });
+        db.HangarRentals.Add(new HangarRental { CompanyId = _game.Company.Id, AircraftId = jet.Id, AirportIcao = "KVNY",
+            StartedUtc = now.AddDays(-3), NextPayUtc = now.AddDays(27) });
+        await db.SaveChangesAsync();
+        var options = new FacilityOptions();
+        (options.DeIcing.Enabled, options.DeIcing.FullUsdByClass[ClassProfiles.RateKey(jet.Type.Class)]) = (true, 1_000m);
+        var fuel = ActivatorUtilities.CreateInstance<FuelService>(Services, options, new FrostMetars());
+
+        await fuel.ChargeDeIcingAsync(jet, now, db, null, default);
+
+        Assert.Empty(db.FboUses.Local);
     }
 }
