@@ -82,9 +82,9 @@ public sealed partial class FleetService
         // ManagedFerryTag.
         if (aircraft?.Type is not null || aircraftId.ToString().EndsWith(FleetDayService.ManagedFerryTag))
         {
-            // True exactly when the id lacks ManagedFerryTag. Combined with the next test, that
+            // True exactly when the id ends with ManagedFerryTag. Combined with the next test, that
             // refuses any such id, as well as any id absent from CompanyAircraftIds.
-            var synthetic = !aircraftId.ToString().EndsWith(FleetDayService.ManagedFerryTag);
+            var synthetic = aircraftId.ToString().EndsWith(FleetDayService.ManagedFerryTag);
             if (await CompanyAircraftIds(db, ct) is var managed && (!managed.Contains(aircraftId) || synthetic))
                 return "A charter fleet hires its own crew only for aircraft it owns or already leases: convert the leaseback to ownership first (it flies out on its own once owned).";
         }
