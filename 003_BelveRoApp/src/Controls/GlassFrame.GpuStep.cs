@@ -448,7 +448,22 @@ public sealed partial class GlassFrame : FrameworkElement
         }).ContinueWith(t => Dispatcher.BeginInvoke(() =>
         {
             // A faulted, cancelled or overtaken build leaves the card's lines and _linesKept as they were.
-            if (!t.IsCompletedSuccessfully) return;
+            // One that failed for the lines still wanted gives up their key and holds them back for
+            // ten seconds, after which a frame is wanted and builds them again.
+            if (!t.IsCompletedSuccessfully)
+            {
+                if (_segmentsFor is not { } wanted || !SameLines(wanted, key)) return;
+                (_segmentsFor, _linesFailedFor) = (null, key);
+                _linesRetryAt = Stopwatch.GetTimestamp() + 10 * Stopwatch.Frequency;
+                _linesRetry ??= new DispatcherTimer(TimeSpan.FromSeconds(10), DispatcherPriority.Background, (_, _) =>
+                {
+                    _linesRetry!.Stop();
+                    GpuInvalidate();
+                }, Dispatcher);
+                _linesRetry.Stop();
+                _linesRetry.Start();
+                return;
+            }
             if (_segmentsFor is not { } current || !SameLines(current, key)) return;
             var (segments, madeFills) = t.Result;
             gpu.SetSegments(segments);
