@@ -48,7 +48,7 @@ public sealed partial class TripService : ITripService
         var working = await NotReliefAsync(db, trip, ct);
 
         // Crew already flying relief elsewhere.
-        var reliefing = await OnCrewTripsAsync(db, ct);
+        var reliefing = await OnCrewTripsAsync(db, ct, trip.Id);
         // Read once so every seat's availability and StretchDay use the same instant.
         var now = Now;
 

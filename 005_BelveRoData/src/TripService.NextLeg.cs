@@ -87,7 +87,7 @@ public sealed partial class TripService : ITripService
                 // OnCrewTripsAsync is queried only after the rule check passes; a pilot in its
                 // result is flying elsewhere and gets replaced.
                 if (stays)
-                    stays = !(await OnCrewTripsAsync(db, ct)).Contains(current!.Id);
+                    stays = !(await OnCrewTripsAsync(db, ct, trip.Id)).Contains(current!.Id);
                 if (stays)
                     continue;
 

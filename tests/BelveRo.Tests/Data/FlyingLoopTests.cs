@@ -256,8 +256,10 @@ public sealed class FlyingLoopTests
         }
 
         var seat = (await game.Get<ITripService>().ReadinessAsync())!.Checks.First(c => c.Label == "Relief pilot");
+        var seated = await game.Get<TripService>().SeatReliefPilotsAsync();
 
         Assert.Equal((true, "Ann Hale, at KVNY."), (seat.Ok, seat.Text));
+        Assert.Equal((true, "The relief pilots are aboard."), seated);
     }
 
     [Fact]
