@@ -72,6 +72,7 @@ public sealed partial class GlassFrame
 		// The timers stop before the card goes, so none fires a repaint after the window has
 		// closed.
 		_gpuRetry?.Stop();
+		_linesRetry?.Stop();
 		_quietRelease?.Stop();
 		_dataRelease?.Stop();
 		// The window closed: nothing left to draw on, so nothing to keep for it.
