@@ -220,8 +220,8 @@ public sealed partial class TimeTalksService : ITimeTalksService
     }
 
     /// <summary>After a move: drops the trip's event slots where it no longer lands, holds room again for the booked
-    /// jet's class, rolls the positioning plans unless a plans cancellation is already due, and returns what the
-    /// holds report.</summary>
+    /// jet's class, rolls the client's plans again while a plans cancellation is pending and not yet due, and returns
+    /// what the holds report.</summary>
     private async Task<IReadOnlyList<string>> RehomeAsync(SaveDbContext db, Trip trip, Guid companyId, DateTime now, CancellationToken ct)
     {
         // Each part lands at its destination on the day of its window start plus block hours; a
@@ -307,9 +307,9 @@ public sealed partial class TimeTalksService : ITimeTalksService
             && !TripTimings.Clash(new Trip { OriginIcao = trip.OriginIcao, DestinationIcao = trip.DestinationIcao, AcceptedUtc = fromUtc, Legs = trip.Legs }, o, now, Penalties));
         if (other is not null)
             return $" Taken, it would clash with your booking {Itinerary.Route(other)} on {Day(TripRules.DepartsUtc(other))}.";
-        // Only plans starting more than seven days short of DateTime.MaxValue count, and one
-        // counts when its block ends after fromUtc.
-        var later = DateTime.MaxValue - TimeSpan.FromDays(7);
+        // A plan counts when it starts before the trip, moved to toUtc, would end, and its block
+        // ends after fromUtc.
+        var later = Itinerary.EndsUtc(trip) + (toUtc - fromUtc);
         var working = (await db.PositioningPlans.AsNoTracking()
             .Where(p => p.AircraftId == jetId && p.Status == "planned").ToListAsync(ct))
             .FirstOrDefault(p => p.PlannedUtc < later && p.PlannedUtc.AddHours(p.BlockHours) > fromUtc);

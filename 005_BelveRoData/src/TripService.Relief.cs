@@ -242,10 +242,10 @@ public sealed partial class TripService : ITripService
             || log.BlockInUtc is not { } on) return;
         var paidLine = "Day pilot " + p.Name + ": ";
         // Once per trip: an existing crew entry with the same prefix and suffix, dated no later
-        // than block-out, means this pilot was already paid.
+        // than block-in (where this leg's own entry is dated), means this pilot was already paid.
         if (await db.LedgerEntries.AnyAsync(e => e.TripId == trip.Id
             && e.Category == LedgerCategory.CrewPay && e.Description.StartsWith(paidLine)
-            && e.Description.EndsWith("h more for the long leg") && e.OccurredUtc <= off, ct)) return;
+            && e.Description.EndsWith("h more for the long leg") && e.OccurredUtc <= on, ct)) return;
         var release = on.AddMinutes(_crewTime.Ai.Duty.ReleaseMinutes);
         // Paid time runs to hire time plus QuickHireHours. A later DayEndsUtc that falls no later
         // than block-out extends the paid time.

@@ -1,8 +1,8 @@
 /*
  * What the Booked tab does to a booking, through the container AddLannetroGame builds over the shipped
  * files, on a clock the test moves, the career's pilot owning a Phenom at KVNY: a client's ask to move
- * a booking, drawn by a world pass, answered with decline keeps the trip's times and with accept moves
- * them; a jet card's call kept is not handed on at its commit point; a booking moved to another of the
+ * a booking, drawn by a world pass (a positioning flight planned weeks later is not in its way),
+ * answered with decline keeps the trip's times and with accept moves them; a jet card's call kept is not handed on at its commit point; a booking moved to another of the
  * company's aircraft reads back on it, and one moved to a smaller class is refused; a booked client trip
  * is offered operators' aircraft, hired out to one and taken back.
  */
@@ -34,7 +34,8 @@ public sealed class BookedTabTests
     [Theory]
     [InlineData("decline")]
     [InlineData("accept")]
-    public async Task AClientsAskToMoveABookingAnsweredKeepsOrMovesItsTimes(string answer)
+    [InlineData("accept", true)]
+    public async Task AClientsAskToMoveABookingAnsweredKeepsOrMovesItsTimes(string answer, bool positionedWeeksLater = false)
     {
         // Every booking's client asks once (the shipped chance is a few in a hundred), on a trip leaving more than
         // a day and a half out, so that the ask comes a day ahead at least.
@@ -47,6 +48,13 @@ public sealed class BookedTabTests
             // Held to the client's calendar, as their agenda's trips are (the board's flexible ones are never asked to move).
             await db.Trips.Where(t => t.Id == job.Id).ExecuteUpdateAsync(u => u.SetProperty(t => t.DatedBy, DateTie.Calendar));
             booked = await db.Trips.AsNoTracking().Include(t => t.Legs).SingleAsync(t => t.Id == job.Id);
+            // A positioning flight planned for the jet weeks after the trip is not in the way of the ask.
+            if (positionedWeeksLater)
+            {
+                db.PositioningPlans.Add(new PositioningPlan { CompanyId = game.Company.Id, AircraftId = booked.BookedAircraftId!.Value,
+                    FromIcao = "KVNY", ToIcao = "KSNA", PlannedUtc = booked.DepartureWindowStartUtc.AddDays(30), BlockHours = 1 });
+                await db.SaveChangesAsync();
+            }
         }
         // The world pass at the hour the client's ask falls due.
         var draw = ClientMoves.Draw(booked, booked.AcceptedUtc ?? booked.PostedUtc, game.Get<TimeTalkOptions>().ClientMoves,
