@@ -2,9 +2,10 @@
  * What the Booked tab does to a booking, through the container AddLannetroGame builds over the shipped
  * files, on a clock the test moves, the career's pilot owning a Phenom at KVNY: a client's ask to move
  * a booking, drawn by a world pass (a positioning flight planned weeks later is not in its way),
- * answered with decline keeps the trip's times and with accept moves them; a jet card's call kept is not handed on at its commit point; a booking moved to another of the
- * company's aircraft reads back on it, and one moved to a smaller class is refused; a booked client trip
- * is offered operators' aircraft, hired out to one and taken back.
+ * answered with decline keeps the trip's times and with accept moves them; a jet card's call kept is
+ * not handed on at its commit point; a booking moved to another of the company's aircraft reads back on
+ * it, and one moved to a smaller class is refused; a booked client trip is offered operators' aircraft,
+ * hired out to one and taken back.
  */
 using BelveRo.Core.Charters;
 using BelveRo.Core.Domain;
