@@ -56,16 +56,17 @@ public sealed class AgreementsPassOnTests
         }
         Assert.Contains(await passOn.OffersAsync(), o => o.Price > 0 && o.Aircraft.Single().Blockers.Count == 0);
 
-        // The passes have formed the region's firms through the clients' agenda; one tenders its travel in the first
-        // hour of its fiscal month that its region's roll hits.
+        // The passes have formed the region's firms through the clients' agenda; one that has not tendered yet and may
+        // (Agreements.Tenders) tenders its travel in the first hour of its fiscal month that its region's roll hits.
         var region = game.Get<CharterBoardService>().Regions().Single(r => r.Airports.Contains("KVNY"));
         var (options, seed) = (game.Get<AgreementOptions>(), await game.Get<IWorldSecret>().SeedAsync());
         List<Firm> firms;
         await using (var db = await game.SaveAsync())
-            firms = await db.Firms.Where(f => f.RegionId == region.Id && f.MaxTravellers >= options.MinTravellers).ToListAsync();
+            firms = await db.Firms.Where(f => f.RegionId == region.Id
+                && !db.TravelAgreements.IgnoreQueryFilters().Any(a => a.FirmId == f.Id)).ToListAsync();
         var chance = Agreements.HourlyChance(options.PerYearBySize, region.Size, 1, game.Get<CharterOptions>().Market);
         var hour = Enumerable.Range(1, 2 * 8760).Select(h => clock.Now.AddHours(h))
-            .FirstOrDefault(h => Agreements.RegionHit("agreement", region.Id, h, chance, seed) && firms.Any(f => Agreements.FiscalMonth(f.Id) == h.Month));
+            .FirstOrDefault(h => Agreements.RegionHit("agreement", region.Id, h, chance, seed) && firms.Any(f => Agreements.Tenders(f, false, null, h, options, f.Health)));
         Assert.NotEqual(default, hour);
         clock.Now = hour;
         await world.RunWorldAsync();
