@@ -57,11 +57,12 @@ public sealed class BookedTabTests
                 await db.SaveChangesAsync();
             }
         }
-        // The world pass at the hour the client's ask falls due.
+        // The world pass at the hour the client's ask falls due, an hour after the last at the soonest, as the news room
+        // runs its storylines (the clients' asks among them) once an hour at most.
         var draw = ClientMoves.Draw(booked, booked.AcceptedUtc ?? booked.PostedUtc, game.Get<TimeTalkOptions>().ClientMoves,
             game.Get<CharterOptions>().Bookings.MinLeadHours);
         Assert.NotNull(draw);
-        _fly._clock.Now = draw.AskUtc;
+        _fly._clock.Now = draw.AskUtc > _fly._clock.Now.AddHours(1) ? draw.AskUtc : _fly._clock.Now.AddHours(1);
         await game.Get<ICatchUpService>().RunAsync();
         var talks = game.Get<ITimeTalksService>();
         var ask = Assert.Single(await talks.ClientMovesAsync(), a => a.TripId == job.Id);
